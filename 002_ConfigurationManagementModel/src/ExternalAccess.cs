@@ -1,0 +1,6 @@
+using GenericUtilsNet;
+using Error = GenericUtilsNet.Error;
+
+namespace ConfigurationManagementModel
+{
+}

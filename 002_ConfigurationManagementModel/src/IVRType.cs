@@ -1,0 +1,13 @@
+/*
+ * IVR kinds: default, code-based, script-based and wakeup.
+ */
+namespace ConfigurationManagementModel
+{
+	public enum IVRType
+	{
+		Default = 0,
+		CodeBased = 1,
+		ScriptBased = 2,
+		Wakeup = 3
+	}
+}

@@ -1,0 +1,11 @@
+/*
+ * Selects whether an inbound rule matches on DID or on CID.
+ */
+namespace ConfigurationManagementModel
+{
+	public enum TypeOfInboundRule
+	{
+		DID,
+		CID,
+	}
+}

@@ -1,0 +1,11 @@
+/*
+ * Sets the name order used when phonebook entries are displayed.
+ */
+namespace ConfigurationManagementModel
+{
+	public enum TypeOfPhoneBookDisplay
+	{
+		FirstNameLastName,
+		LastNameFirstName,
+	}
+}

@@ -1,0 +1,12 @@
+/*
+ * Sets how, if at all, numbers are matched against phonebook entries.
+ */
+namespace ConfigurationManagementModel
+{
+	public enum TypeOfPhoneBookResolving
+	{
+		NotResolve,
+		MatchExact,
+		MatchLength,
+	}
+}

@@ -1,0 +1,22 @@
+namespace _BRIVOLIA.ServiceManager;
+
+/// <summary>
+/// Start mode for the service
+/// </summary>
+public enum ServiceStartMode
+{
+    /// <summary>
+    /// Started when the OS starts
+    /// </summary>
+    Automatic = 2,
+
+    /// <summary>
+    /// Started manually
+    /// </summary>
+    Manual = 3,
+
+    /// <summary>
+    /// Should never start
+    /// </summary>
+    Disabled = 4
+}

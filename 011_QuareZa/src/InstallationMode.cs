@@ -1,0 +1,12 @@
+/*
+ * Installation type sent at activation; an unset field holds Unspecified (0).
+ */
+namespace QuareZa
+{
+  public enum InstallationMode
+  {
+    Unspecified = 0,
+    SingleInstall = 1,
+    MultiInstall = 2,
+  }
+}

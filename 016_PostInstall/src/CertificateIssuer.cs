@@ -1,0 +1,10 @@
+/*
+ * Distinguishes a certificate supplied by the user from the other issuer the setup supports.
+ */
+namespace PostInstall;
+
+public enum CertificateIssuer
+{
+    CustomUserCertificate,
+    SollavexCertificate
+}

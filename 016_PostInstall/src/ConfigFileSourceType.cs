@@ -1,0 +1,10 @@
+/*
+ * Tells where a configuration file is loaded from: a URL or the file system.
+ */
+namespace PostInstall;
+
+public enum ConfigFileSourceType
+{
+    Url,
+    FileSystem,
+}

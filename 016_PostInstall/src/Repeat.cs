@@ -1,0 +1,23 @@
+/*
+ * Error reply asking for the request to be answered again, with a translation key and optional
+ * parameters; UndefinedAnswer passes the code as FieldName.
+ */
+namespace PostInstall;
+
+internal sealed class Repeat : IErrorReply
+{
+    public string TranslationKey { get; }
+
+    public object? Parameters { get; }
+
+    public Repeat(string translationKey, object? parameters = null)
+    {
+        Parameters = parameters;
+        TranslationKey = translationKey;
+    }
+
+    public static Repeat UndefinedAnswer(string requestCode)
+    {
+        return new Repeat("UNDEFINED_ANSWER_TO_REQUEST", new { FieldName = requestCode });
+    }
+}

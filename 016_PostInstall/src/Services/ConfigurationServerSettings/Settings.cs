@@ -1,0 +1,6 @@
+/*
+ * Holds the connection values read from the ini file.
+ */
+namespace PostInstall.Services.ConfigurationServerSettings;
+
+public readonly record struct Settings(string Host, int Port, string User, string Password);

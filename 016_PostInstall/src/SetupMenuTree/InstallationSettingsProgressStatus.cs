@@ -1,0 +1,9 @@
+/*
+ * Tells the settings input flow whether to continue or stop.
+ */
+namespace PostInstall.SetupMenuTree;
+
+public enum InstallationSettingsProgressStatus {
+	Continue,
+	Stop
+}

@@ -1,0 +1,36 @@
+/*
+ * Holds a key entry's id, number, value and BLFType; the parameterless constructor marks id and
+ * number as undefined with "-1".
+ */
+namespace SOLLAVEX.Configuration.Templates;
+
+public class BLF
+{
+  public const string QueueLoggedOut = "LOGGEDOUTQUEUE";
+  public const string QueueLoggedIn = "LOGGEDINQUEUE";
+
+  public BLF()
+  {
+    var undefinedId = "-1";
+    BLFID = undefinedId;
+    Number = undefinedId;
+    BLFValue = "";
+    Type = BLFType.BLF;
+  }
+
+  /// <summary>
+  /// Arguments map in order to Number, BLFValue, then BLFID.
+  /// </summary>
+  public BLF(BLFType type1, string text1, string text2, string text3)
+  {
+    Type = type1;
+    Number = text1;
+    BLFValue = text2;
+    BLFID = text3;
+  }
+
+  public string BLFID { get; set; }
+  public string BLFValue { get; set; }
+  public string Number { get; set; }
+  public BLFType Type { get; set; }
+}

@@ -1,0 +1,19 @@
+/*
+ * Enumerates the command kinds, from PBX parameters to AI transcript requests.
+ */
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace McuRouter;
+
+public enum ApiCommandType
+{
+    SetPbxParameters,
+    RequestConversion,
+    FinishedConversion,
+    MeetingUpdate,
+    McuReset,
+    RouterReset,
+    RequestAiConversion,
+    RequestAiTranscript
+}

@@ -1,0 +1,6 @@
+namespace CallHistoryReceiver.Metadata
+{
+    public partial class CDRCallFlowBuilder
+    {
+    }
+}

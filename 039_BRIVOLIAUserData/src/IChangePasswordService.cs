@@ -1,0 +1,17 @@
+/*
+ * Declares setting and invalidating an extension's password; each call takes the caller's IP
+ * address and a cancellation token.
+ */
+using SOLLAVEX.Configuration;
+
+namespace _BRIVOLIA.UserData;
+
+public interface IChangePasswordService
+{
+    Task SetPassword(Extension ext,
+                     string newPassword,
+                     string ipAddress,
+                     CancellationToken token);
+
+    Task InvalidateUserPassword(Extension ext, string ipAddress, CancellationToken token);
+}

@@ -1,0 +1,150 @@
+/*
+ * Builds and reads the Tag string that marks phonebook entries synced from a shared mailbox, in
+ * the form id[mailbox]; as written by CreateSpecialSharedMailboxTag. The readers split the tag on
+ * '['. The part before the first '[' is the id, and the text after it up to the next ']' is the
+ * mailbox, lowercased. That mailbox is then compared with one address or a list of addresses.
+ */
+using System.Text;
+using SOLLAVEX.Configuration;
+
+namespace Integration.Microsoft365.Extensions;
+
+public static class CompanyPhoneBookEntryExtensions
+{
+    /// <summary>
+    /// Tests only that ';', '@', '[' and ']' each occur somewhere in the tag, not their order or
+    /// position.
+    /// </summary>
+    public static bool IsMicrosoft365CompanyEntry(this PhoneBookEntry contact)
+    {
+        if (string.IsNullOrEmpty(contact.Tag))
+        {
+            return false;
+        }
+
+        if (!contact.Tag.Contains(';'))
+        {
+            return false;
+        }
+
+        if (!contact.Tag.Contains('@'))
+        {
+            return false;
+        }
+
+        if (!contact.Tag.Contains('['))
+        {
+            return false;
+        }
+
+
+        if (!contact.Tag.Contains(']'))
+        {
+            return false;
+        }
+
+        return true;
+    }
+
+    public static string GetMicrosoft365Identity(this PhoneBookEntry phoneBookEntrycontact)
+    {
+        if (string.IsNullOrEmpty(phoneBookEntrycontact.Tag))
+        {
+            return string.Empty;
+        }
+
+        if (!phoneBookEntrycontact.Tag.Contains('['))
+        {
+            return string.Empty;
+        }
+
+        // Everything before the first '[', so a tag of abc[box]; gives abc.
+        return phoneBookEntrycontact.Tag.Split('[')[0];
+    }
+
+    public static string? GetMicrosoft365SharedMailbox(this PhoneBookEntry phoneBookEntrycontact)
+    {
+        if (string.IsNullOrEmpty(phoneBookEntrycontact.Tag))
+        {
+            return null;
+        }
+
+        if (!phoneBookEntrycontact.Tag.Contains('['))
+        {
+            return null;
+        }
+
+        var split = phoneBookEntrycontact.Tag.Split('[');
+
+        // Text between the first '[' and the following ']', lowercased, so abc[Box]; gives box.
+        return split[1][..split[1].IndexOf(']')].ToLowerInvariant();
+    }
+
+    public static bool IsMicrosoft365CompanyEntryOfSharedMailBox(this PhoneBookEntry contact, string email)
+    {
+        if (string.IsNullOrEmpty(email))
+        {
+            return false;
+        }
+
+        if (string.IsNullOrEmpty(contact.Tag))
+        {
+            return false;
+        }
+
+        if (!contact.Tag.Contains('['))
+        {
+            return false;
+        }
+
+        // This is a substring match, not an equality test. The searched text runs from the first
+        // '[' to any next '[', including the closing ']' and ';'.
+        var sharedMailboxStr = contact.Tag.Split('[')[1];
+
+        if (sharedMailboxStr.Contains(email, StringComparison.OrdinalIgnoreCase))
+        {
+            return true;
+        }
+
+        return false;
+    }
+
+    public static bool IsMicrosoft365CompanyEntryOfSharedMailBoxes(this PhoneBookEntry contact, IList<string> emails)
+    {
+        if (string.IsNullOrEmpty(contact.Tag))
+        {
+            return false;
+        }
+
+        if (!contact.Tag.Contains('['))
+        {
+            return false;
+        }
+
+        var split = contact.Tag.Split('[');
+        var sharedMailbox = split[1][..split[1].IndexOf(']')].ToLowerInvariant();
+
+        // An exact comparison that ignores case, unlike the substring test in the single-address
+        // overload.
+        if (emails.Select(x => x.ToLowerInvariant()).Contains(sharedMailbox))
+        {
+            return true;
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// For example, id 42 with mailbox Box yields 42[box];, which the readers above split back into
+    /// 42 and box.
+    /// </summary>
+    public static string CreateSpecialSharedMailboxTag(string id, string sharedMailbox)
+    {
+        var special = new StringBuilder(id);
+        special.Append('[');
+        special.Append(sharedMailbox.ToLowerInvariant());
+        special.Append(']');
+        special.Append(';');
+        return special.ToString();
+    }
+}

@@ -1,0 +1,12 @@
+/*
+ * Poll processing: start, stop, and add a poll request for a call, with an optional priority flag.
+ */
+namespace BRIVOLIA.QueueManager
+{
+    public interface IPollProcessor
+    {
+        void Start();
+        void Stop();
+        PollRequest AddRequest(QCall qc, bool priority);
+    }
+}

@@ -1,0 +1,11 @@
+/*
+ * Carries a DN id and whether that DN is now registered.
+ */
+namespace BRIVOLIA.QueueManager
+{
+    internal struct RegStateChangeEvent
+    {
+        public int DN_id;
+        public bool IsRegistered;
+    }
+}

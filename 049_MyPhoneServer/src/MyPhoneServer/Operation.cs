@@ -1,0 +1,13 @@
+/*
+ * Lists the kinds of change passed to listeners: insert, update, delete or full reload.
+ */
+namespace MyPhoneServer
+{
+    public enum Operation
+    {
+        Inserted,
+        Updated,
+        Deleted,
+        Reloaded
+    }
+}

@@ -1,0 +1,31 @@
+/*
+ * Defines the fields read from a response to an FQDN creation request and the codes that classify
+ * how such a creation ended.
+ */
+namespace IpUpdater
+{
+    public class PostCreateFqdnResponse
+    {
+        public int RequestId {  get; set; }
+        public string RequestKey { get; set; }
+        public int TotalTimeFQDN { get; set; }
+        public int ExpectingTimeFQDN { get; set; }
+        public int ClientCheckStatusIntervalInSeconds { get; set; }
+    }
+
+    public enum FqdnCreationResultType
+    {
+        /// <summary>
+        /// Successful is 0, so a default or unset value reads as success.
+        /// </summary>
+        Successful = 0,
+        FqdnNameInUse = 1,
+        LicenseKeyAndFqdnNameMismatch = 2,
+        InvalidLicenseKey = 3,
+        TooManyCertificatesIssuedToThisDomain = 4,
+        DomainZoneExhausted = 5,
+        InternalLetsEncryptError = 6,
+        KeyIsHosted = 7,
+        OtherError = 8
+    }
+}

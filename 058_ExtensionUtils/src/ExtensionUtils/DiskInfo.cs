@@ -1,0 +1,16 @@
+/*
+ * Holds total and free disk space, filled by ISystemInformation.GetCurrentDiskUsage.
+ */
+using System;
+using Microsoft.Win32.SafeHandles;
+using SOLLAVEX.Configuration;
+using PureProxy;
+
+namespace ExtensionUtils
+{
+	public struct DiskInfo
+	{
+		public UInt64 TotalDiskSpace;
+		public UInt64 FreeDiskSpace;
+	}
+}

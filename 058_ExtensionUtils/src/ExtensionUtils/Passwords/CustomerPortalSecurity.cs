@@ -1,0 +1,32 @@
+/*
+ * Creates the customer portal API key. A 32-character random password is hashed as an API key and
+ * stored as a phone system parameter, and the plaintext is returned only to the caller.
+ */
+using GenericUtilsNet;
+using SOLLAVEX.Configuration;
+
+namespace ExtensionUtils.Passwords
+{
+    public static class CustomerPortalSecurity
+    {
+        public const string CustomerPortalHash = "CUSTOMER_PORTAL_API_KEY_HASH_2";
+
+        private static void SetPassword(this IPhoneSystem phoneSystem, string newPassword)
+        {
+
+            phoneSystem.SetParameter(CustomerPortalHash,
+                PasswordExtensions.GetPasswordHash(phoneSystem, newPassword, SecretType.APIKey));
+        }
+
+
+        public static string Generate(IPhoneSystem phoneSystem)
+        {
+            var password = PasswordGenerator.GenerateRandomPassword(32, 32, PasswordGenerationOptions.AZ);
+            SetPassword(phoneSystem, password);
+            return password;
+        }
+
+    }
+
+
+}

@@ -1,0 +1,23 @@
+/*
+ * Pairs a CRM authentication type with a list of values. StringList allows at most 100 entries,
+ * each of at most 255 characters.
+ */
+using System.ComponentModel.DataAnnotations;
+using System.Runtime.Serialization;
+using Integration.Crm.Engine;
+using XAPI.Validators;
+
+namespace XAPI.Models.CrmIntegration
+{
+    [DataContract(Name = "CrmAuthentication")]
+    public class XCrmAuthentication
+    {
+        [DataMember]
+        [ShortString]
+        public AuthenticationType? Type { get; set; }
+
+        [DataMember]
+        [StringList(maxCount: 100, maxItemLength: 255)]
+        public string[] Values { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+/*
+ * Request listing DN numbers: at most 5,000 entries, each at most 50 characters, starting empty.
+ */
+using System.ComponentModel.DataAnnotations;
+using XAPI.Validators;
+namespace XAPI.Models;
+
+public class RetreivePeersRequest
+{
+    [Required]
+    [StringList(maxItems: 5_000, maxItemSize: 50)]
+    public string[] DnNumbers { get; set; } = [];
+}

@@ -1,0 +1,14 @@
+/*
+ * Direction and outcome categories for reported calls.
+ */
+namespace Integration.Crm.Engine
+{
+    public enum CallType
+    {
+        Unknown,
+        Missed,
+        Inbound,
+        Outbound,
+        Notanswered
+    }
+}

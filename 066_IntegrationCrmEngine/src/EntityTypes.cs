@@ -1,0 +1,12 @@
+/*
+ * CRM record kinds that call-flow lookups can target.
+ */
+namespace Integration.Crm.Engine
+{
+    public enum EntityTypes
+    {
+        Contacts,
+        Leads,
+        Accounts
+    }
+}

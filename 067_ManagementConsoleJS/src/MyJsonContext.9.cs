@@ -1,0 +1,32 @@
+using System.Text.Json.Serialization;
+using Integration.Microsoft365.Notifications.Models;
+using ManagementConsoleJS.Models;
+using ManagementConsoleJS.Models.CallControl;
+using XAPI.Models;
+
+namespace ManagementConsoleJS;
+
+[JsonSerializable(typeof(LogMessageVM))]
+[JsonSerializable(typeof(LifecycleNotificationRoot))]
+[JsonSerializable(typeof(Models.RestorePassword))]
+[JsonSerializable(typeof(DTMFDialogueRequest))]
+[JsonSerializable(typeof(CallControlRequest))]
+[JsonSerializable(typeof(Models.LoginFingerprintVM))]
+[JsonSerializable(typeof(Microsoft365ProvisionData))]
+[JsonSerializable(typeof(NotificationRoot<PlainResourceData>))]
+[JsonSerializable(typeof(AuthResponse))]
+[JsonSerializable(typeof(LoginViewModel))]
+[JsonSerializable(typeof(CaptureSettings))]
+[JsonSerializable(typeof(CallControlResultResponse))]
+[JsonSerializable(typeof(CallParticipant[]))]
+[JsonSerializable(typeof(CallParticipant))]
+[JsonSerializable(typeof(DNCallControlResultResponse))]
+[JsonSerializable(typeof(DNCallParticipant[]))]
+[JsonSerializable(typeof(DNCallParticipant))]
+[JsonSerializable(typeof(DNDevice[]))]
+[JsonSerializable(typeof(DNDevice))]
+[JsonSerializable(typeof(DNInfo[]))]
+[JsonSerializable(typeof(DNInfo))]
+internal partial class MyJsonContext : JsonSerializerContext
+{
+}
