@@ -3,8 +3,6 @@
  * expiry and edition flags. Three lookups are keyed by the ModuleId, LicenseFeature and
  * Functionality enums declared alongside it. Nothing here activates or changes a licence.
  */
-using CSCmdTransport;
-
 namespace QuareZa
 {
   public interface ILicenseService

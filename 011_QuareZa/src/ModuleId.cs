@@ -20,5 +20,17 @@ namespace QuareZa
     MODULE_SUPPORTPACKAGE = 11190560824008924820ul,
     MODULE_TRIALS = 9248155697839074372ul,
     MODULE_BRANDING = 1586153680813028776ul,
+    // Names callers use for the modules above.
+    SupportPackage = MODULE_SUPPORTPACKAGE,
+    Branding = MODULE_BRANDING,
+    SOLLAVEX_SP_BASIC_BRANDING_FIX = MODULE_BRANDING,
+    UCMM3128 = MODULE_SUPPORT,
+    // Modules that no file here gives an id for: the values are local and only need to differ
+    // from the others.
+    WebMeeting = 1,
+    X_PaidApps = 2,
+    X_NewApps = 3,
+    ManagementConsolePlatform = 4,
+    OperatorPanel_UserProvisioning = 5,
   }
 }

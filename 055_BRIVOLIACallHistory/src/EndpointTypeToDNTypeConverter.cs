@@ -36,6 +36,11 @@ public enum DNType
     ExternalLine = 0x80,
 
     /// <summary>
+    /// Second name of ExternalLine, written by callers that test for an external party.
+    /// </summary>
+    External = ExternalLine,
+
+    /// <summary>
     /// Voicemail box
     /// </summary>
     SpecialMenu = 0x100,

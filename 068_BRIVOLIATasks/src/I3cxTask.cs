@@ -34,6 +34,12 @@ namespace _BRIVOLIA.Tasks
         Waiting,
         Starting,
         Running,
+        Progress = Running,
+        /// <summary>
+        /// Never taken by a task; it orders right after the live states, so State &lt; Working
+        /// holds while a task is Waiting, Starting or Running.
+        /// </summary>
+        Working,
         Finishing,
         Finished,
         /// <summary>
@@ -43,6 +49,14 @@ namespace _BRIVOLIA.Tasks
         Cancelling,
         Cancelled,
         Skipped,
+        /// <summary>
+        /// Names callers test for that a task here never takes: an exception from the action goes
+        /// to the Error event and the task still ends Finished.
+        /// </summary>
+        Enabled,
+        Error,
+        Faulted = Error,
+        FinishedWithWarning,
     }
 
 }
