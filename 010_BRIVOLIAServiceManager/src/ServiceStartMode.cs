@@ -18,5 +18,11 @@ public enum ServiceStartMode
     /// <summary>
     /// Should never start
     /// </summary>
-    Disabled = 4
+    Disabled = 4,
+
+    /// <summary>
+    /// Names of Automatic used by callers written against other revisions
+    /// </summary>
+    Auto = Automatic,
+    SERVICE_AUTO_START = Automatic
 }

@@ -1,6 +1,6 @@
 /*
  * Restarts the services named in the arguments through a service manager resolved from an Autofac
- * container, returning 0 on success or 1 after printing any exception.
+ * container, returning 0 on success, 1 when a service did not restart or after printing any exception.
  */
 using System;
 using Autofac;
@@ -25,14 +25,15 @@ internal class Program
             var builder = new ContainerBuilder();
             // Copies the logging registrations into Autofac; this must happen before Build.
             builder.Populate(services);
-            builder.RegisterModule<BRIVOLIA.ServiceManager.Autofac.ServiceManagerModule>();
+            builder.RegisterModule<_BRIVOLIA.ServiceManager.Autofac.ServiceManagerModule>();
 
             using var container = builder.Build();
             
-            var serviceManager = container.Resolve<BRIVOLIA.ServiceManager.IServiceManager>();
+            var serviceManager = container.Resolve<_BRIVOLIA.ServiceManager.IServiceManager>();
             // Set before Restart so its progress messages reach the console.
             serviceManager.SetLogger(x => Console.WriteLine(x));
-            serviceManager.Restart(args);
+            if (!serviceManager.Restart(args))
+                return 1;
         }
         catch (Exception ex)
         {
