@@ -108,7 +108,7 @@ namespace GenericUtilsNet
             return true;
         }
 
-        public static bool IsValidEmail(string email, int maxLength = MaxEmailLength)
+        public static bool IsValidEmail(this string email, int maxLength = MaxEmailLength)
         {
             if (email is null) return false;
             if (email.Length > maxLength)
@@ -177,7 +177,7 @@ namespace GenericUtilsNet
             return new(domainOrIp, port);
         }
 
-        public static bool IsE164(string number)
+        public static bool IsE164(this string number)
         {
             return E164Validation().IsMatch(number);
         }
