@@ -34,7 +34,14 @@ namespace _BRIVOLIA.AuditLog
         Assign,
         Regenerate,
         Token,
-        Support
+        Support,
+        // Names used by callers of other revisions, appended so that stored values keep their numbers
+        CREATE, ADD, AddNew, New,
+        UPDATE, MODIFY, Modify, Modified, Edit, UpdateConfiguration,
+        DELETE, Deleted, Clean,
+        Download, DOWNLOAD, ExportAuditLogFile, ImportSettings, Execute, Send, Other, PasswordRegenerate,
+        StartService, StopService, RestartService, RESTART, EnableService, DisableService,
+        USER_WEB_LOGIN_OK, CheckinGuest, CheckoutGuest
     }
     public enum AuditGenericType
     {
@@ -71,6 +78,11 @@ namespace _BRIVOLIA.AuditLog
         RemoteArchiving,
         Firmwares,
         RequestHelp,
+        // Names used by callers of other revisions
+        Unknown, System, SystemStatus, Miscellaneous, Extensions, WindowsServices, EventLogs, BinaryLogs, DB_MAINTENANCE,
+        ScheduledReport, ChatHistoryReport, AuditCallLog, CallFlows, CallTypes, Chats, ChatSettingsTab,
+        Firmware, FIRMWARE, PhoneTemplate, TrunkTemplate, EmailTemplateChanged, WebsiteLink, Microsoft, PbxCaptureTrace,
+        LoggingSettings, XapiSetting, RequestApi, XAPI_SUPPORT_REQUEST,
         AuditSettings = 10000
     }
 }
