@@ -4,7 +4,6 @@
 using System;
 using Microsoft.Win32.SafeHandles;
 using SOLLAVEX.Configuration;
-using PureProxy;
 
 namespace ExtensionUtils
 {

@@ -25,6 +25,9 @@ namespace ExtensionUtils
 
     internal interface IBlackListMonitor
     {
+        /// <summary>Values of GetStatus.</summary>
+        enum STATUS { NOT_FOUND = BlackListConsts.UNDEF, BLOCKED = BlackListConsts.BLACK, WHITELISTED = BlackListConsts.WHITE }
+
         int GetStatus(IPAddress addr);
 
         BlackListEntry InsertOrUpdateEntry(IPAddress addr, TimeSpan expires, string description);

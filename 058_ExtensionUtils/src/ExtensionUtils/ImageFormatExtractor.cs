@@ -5,16 +5,6 @@
  */
 namespace ExtensionUtils;
 
-public enum ImageType
-{
-    Jpeg,
-    Bmp,
-    Gif,
-    Png,
-    Tiff,
-    Icon,
-}
-
 public static class ImageFormatExtractor
 {
     private static readonly Dictionary<ImageType, List<byte[]>> FormatMap = new()

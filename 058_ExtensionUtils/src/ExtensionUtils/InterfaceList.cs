@@ -14,13 +14,6 @@ using SOLLAVEX.Configuration;
 
 namespace ExtensionUtils;
 
-public interface IInterfaceList
-{
-    string[] GetAvailableIpAddresses(bool includeIPv6);
-    string GetFirstIpV6Address();
-    string[] GetAvailableProvisioningInterfaces(bool includeIPv6);
-}
-
 internal class InterfaceList : IInterfaceList, IDisposable
 {
     private static readonly string[] InterfaceParameterNames =

@@ -63,7 +63,7 @@ namespace ExtensionUtils
         {
             ipAndMask = string.Empty;
 
-            if (!TryConvertIpMaskToCidr(ip, mask, out var ipAndMaskTuple))
+            if (!TryConvertIpMaskToCidr(ip, mask, out (IPAddress ip, int mask) ipAndMaskTuple))
             {
                 return false;
             }

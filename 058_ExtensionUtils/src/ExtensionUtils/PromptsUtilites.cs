@@ -10,6 +10,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Xml.Linq;
 using GenericUtilsNet;
 using SOLLAVEX.Configuration;
+using ParameterType = SOLLAVEX.Configuration.ParameterType;
 
 namespace ExtensionUtils;
 

@@ -31,7 +31,7 @@ internal class UserGroupRolesService : IDisposable, IUserGroupRolesService
     /// </summary>
     /// <param name="extension"><see cref="DN"/> model from the backend.</param>
     /// <returns>Role index and string value.</returns>
-    public (int Index, string Role) GetExtensionRole(DN extension)
+    public (int owner, string role) GetExtensionRole(DN extension)
     {
         // cannot cache new extensions in progress
         if (extension.ID == 0) return GetExtensionRoleNoCache(extension);
@@ -46,7 +46,7 @@ internal class UserGroupRolesService : IDisposable, IUserGroupRolesService
     /// </summary>
     /// <param name="extension"><see cref="DN"/> model from the backend.</param>
     /// <returns>Role index and string value.</returns>
-    public (int Index, string Role) GetExtensionRoleNoCache(DN extension, bool skipGroupMemberCache = false)
+    public (int owner, string role) GetExtensionRoleNoCache(DN extension, bool skipGroupMemberCache = false)
     {
         // Starts at the users role, so an extension with no visible memberships gets it.
         var result = (Index: GroupHelper.UsersIndex, Role: "users");

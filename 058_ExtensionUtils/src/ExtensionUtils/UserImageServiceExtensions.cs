@@ -6,6 +6,7 @@
  */
 using ImageSizeReader.Model;
 using System.Diagnostics.CodeAnalysis;
+using GenericUtilsNet;
 using SOLLAVEX.Configuration;
 
 namespace ExtensionUtils;

@@ -12,6 +12,7 @@ using System.Linq;
 using GenericUtilsNet;
 using LoggerNet;
 using SOLLAVEX.Configuration;
+using ParameterType = SOLLAVEX.Configuration.ParameterType;
 
 namespace ExtensionUtils
 {

@@ -8,7 +8,6 @@
  * through object initialisers.
  */
 using _BRIVOLIA.ExtensionUtils.Models;
-using GenericUtilsNet.Models;
 using System;
 using System.Collections.Generic;
 

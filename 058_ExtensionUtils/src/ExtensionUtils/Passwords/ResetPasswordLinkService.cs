@@ -135,7 +135,7 @@ public class ResetPasswordLinkService : IResetPasswordLinkService
 
         var (localOrigin, externalOrigin) = GetLocalExternalOrigins(ext);
 
-        string lastUpdated = ext.GetOrInitLastUpdated(save: true);
+        string lastUpdated = ext.GetOrInitLastUpdated(saveIfNeeded: true);
 
         var message = new ResetPasswordData
         {

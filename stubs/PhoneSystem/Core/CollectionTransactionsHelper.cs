@@ -1,0 +1,15 @@
+// Stand-in for the configuration object model: deletes a list of configuration objects in one
+// transaction.
+namespace SOLLAVEX.Configuration;
+
+public static class CollectionTransactionsHelper
+{
+    /// <summary>Deletes all the objects in one committed batch.</summary>
+    public static IOMTransactionResult OMDelete<T>(this IEnumerable<T> items, string name = null) where T : IOMSnapshot
+    {
+        var list = items.ToArray();
+        using var batch = new OMTransaction((list.FirstOrDefault() as OMObject)?.Root ?? PhoneSystem.Root, name);
+        batch.AppendDelete(list.Cast<IOMSnapshot>().ToArray());
+        return batch.Commit();
+    }
+}

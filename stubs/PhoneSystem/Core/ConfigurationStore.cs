@@ -1,0 +1,273 @@
+// Stand-in for the phone system's configuration server: the records of the configuration kept in
+// memory and in one JSON file in the app data folder (<instance>/Data/configuration.json), shared
+// by every program of the back end. Each commit runs under a file lock: it first rereads the file
+// when another program changed it, applies its changes, writes the file whole and then raises the
+// notifications on every PhoneSystem of this process. A change of the file made by another
+// program is noticed (file watcher, and a check before each access), reread and notified the same
+// way.
+using System.Collections.Concurrent;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using SOLLAVEX.Configuration.Exceptions;
+
+namespace SOLLAVEX.Configuration;
+
+internal sealed class ConfigurationStore
+{
+    internal static readonly JsonSerializerOptions Json = new() { Converters = { new JsonStringEnumConverter() } };
+    private static readonly ConcurrentDictionary<string, ConfigurationStore> Stores = new();
+    private static readonly ConcurrentDictionary<string, Type> Types = new();
+
+    internal sealed record Record(string Type, JsonObject Data);
+
+    internal readonly record struct Op(OMObject Item, bool Delete);
+
+    private readonly record struct Change(UpdateOperation Operation, int Id, Record Record);
+
+    /// <summary>Read access to the records while the store is locked.</summary>
+    internal sealed class View(ConfigurationStore store, PhoneSystem root)
+    {
+        public IEnumerable<T> All<T>() where T : OMObject =>
+            store.records.Where(r => typeof(T).IsAssignableFrom(TypeOf(r.Value)))
+                .Select(r => (T)store.Materialize(root, r.Key, r.Value));
+    }
+
+    private readonly object sync = new();
+    private readonly string path;
+    private readonly List<PhoneSystem> roots = new();
+    private Dictionary<int, Record> records = new();
+    private int nextId = 1;
+    private (DateTime, long) stamp;
+    private FileSystemWatcher watcher;
+
+    private ConfigurationStore(string path)
+    {
+        this.path = path;
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        Load(out _);
+        try
+        {
+            watcher = new FileSystemWatcher(Path.GetDirectoryName(path), Path.GetFileName(path));
+            watcher.Changed += (_, _) => Refresh();
+            watcher.Created += (_, _) => Refresh();
+            watcher.Renamed += (_, _) => Refresh();
+            watcher.EnableRaisingEvents = true;
+        }
+        catch (Exception)
+        {
+            watcher = null; // no watcher available: changes are still seen at the next access
+        }
+    }
+
+    public static string DefaultPath =>
+        Path.Combine(GenericUtilsNet.PathUtils.GetAppDataInstancePath(), "Data", "configuration.json");
+
+    public static ConfigurationStore For(string path) => Stores.GetOrAdd(Path.GetFullPath(path), p => new ConfigurationStore(p));
+
+    public void Attach(PhoneSystem root) { lock (sync) roots.Add(root); }
+
+    public void Detach(PhoneSystem root) { lock (sync) roots.Remove(root); }
+
+    internal static Type TypeOf(Record r) =>
+        Types.GetOrAdd(r.Type, n => typeof(ConfigurationStore).Assembly.GetType(n) ?? throw new PhoneSystemException($"Unknown configuration type {n}"));
+
+    private OMObject Materialize(PhoneSystem root, int id, Record r)
+    {
+        var o = (OMObject)Activator.CreateInstance(TypeOf(r), true);
+        o.Root = root;
+        o.ID = id;
+        o.Data = (JsonObject)r.Data.DeepClone();
+        return o;
+    }
+
+    /// <summary>Copies of the stored objects of type T (and its subtypes), optionally filtered on their raw fields first.</summary>
+    public T[] Query<T>(PhoneSystem root, Func<JsonObject, bool> filter = null) where T : class
+    {
+        Refresh();
+        KeyValuePair<int, Record>[] items;
+        lock (sync) items = records.ToArray();
+        return items.Where(r => typeof(T).IsAssignableFrom(TypeOf(r.Value)) && (filter == null || filter(r.Value.Data)))
+            .OrderBy(r => r.Key).Select(r => Materialize(root, r.Key, r.Value)).OfType<T>().ToArray();
+    }
+
+    public T Get<T>(PhoneSystem root, int id) where T : class
+    {
+        Refresh();
+        Record r;
+        lock (sync)
+            if (!records.TryGetValue(id, out r)) return null;
+        return Materialize(root, id, r) as T;
+    }
+
+    /// <summary>Applies saves and deletes as one transaction: all of them or none.</summary>
+    public void Commit(IReadOnlyList<Op> ops)
+    {
+        var changes = new List<Change>();
+        List<Change> external;
+        lock (sync)
+        {
+            using var fileLock = LockFile();
+            Load(out external);
+            var before = new Dictionary<int, Record>(records);
+            var beforeNext = nextId;
+            var assigned = new List<OMObject>();
+            try
+            {
+                foreach (var op in ExpandReferences(ops))
+                    Apply(op, changes, assigned);
+            }
+            catch
+            {
+                records = before;
+                nextId = beforeNext;
+                assigned.ForEach(o => o.ID = 0);
+                throw;
+            }
+            Write();
+        }
+        Raise(external);
+        Raise(changes);
+    }
+
+    /// <summary>Unsaved objects that the saved ones refer to are saved first, in the same transaction.</summary>
+    private static IEnumerable<Op> ExpandReferences(IEnumerable<Op> ops)
+    {
+        var seen = new HashSet<OMObject>(ReferenceEqualityComparer.Instance);
+        IEnumerable<Op> Visit(Op op)
+        {
+            if (!seen.Add(op.Item)) yield break;
+            if (!op.Delete)
+                foreach (var dep in op.Item.PendingRefs.Values.SelectMany(x => x).Where(x => x.ID == 0))
+                    foreach (var inner in Visit(new Op(dep, false)))
+                        yield return inner;
+            yield return op;
+        }
+        return ops.SelectMany(Visit).ToList();
+    }
+
+    private void Apply(Op op, List<Change> changes, List<OMObject> assigned)
+    {
+        var item = op.Item;
+        if (item.Owner != null && item.ID == 0)
+        {
+            // an embedded part is written with its owner
+            if (op.Delete) throw new PhoneSystemException("An embedded object is deleted through its owner");
+            Apply(new Op(item.Owner, false), changes, assigned);
+            return;
+        }
+        if (op.Delete)
+        {
+            if (item.ID != 0 && records.Remove(item.ID, out var old))
+                changes.Add(new Change(UpdateOperation.Deleted, item.ID, old));
+            return;
+        }
+        item.ResolveRefs();
+        item.Validate(new View(this, item.Root));
+        var record = new Record(item.GetType().FullName, (JsonObject)item.Data.DeepClone());
+        if (item.ID == 0)
+        {
+            item.ID = nextId++;
+            assigned.Add(item);
+            records[item.ID] = record;
+            changes.Add(new Change(UpdateOperation.Inserted, item.ID, record));
+        }
+        else if (!records.TryGetValue(item.ID, out var current))
+            throw new PhoneSystemException($"{item.EntityName} {item.ID} no longer exists");
+        else if (!JsonNode.DeepEquals(current.Data, record.Data))
+        {
+            records[item.ID] = record;
+            changes.Add(new Change(UpdateOperation.Updated, item.ID, record));
+        }
+    }
+
+    /// <summary>Rereads the file when another program changed it, and notifies the changes.</summary>
+    public void Refresh()
+    {
+        List<Change> external;
+        lock (sync)
+        {
+            if (Stamp() == stamp) return;
+            Load(out external); // the file is replaced whole (rename), so a read needs no lock
+        }
+        Raise(external);
+    }
+
+    private (DateTime, long) Stamp()
+    {
+        var info = new FileInfo(path);
+        return info.Exists ? (info.LastWriteTimeUtc, info.Length) : default;
+    }
+
+    private void Load(out List<Change> changes)
+    {
+        changes = new List<Change>();
+        var current = Stamp();
+        if (current == stamp) return;
+        var loaded = new Dictionary<int, Record>();
+        var next = 1;
+        if (current != default)
+        {
+            var root = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
+            next = (int)root["NextId"];
+            foreach (var (key, value) in root["Objects"]!.AsObject())
+                loaded[int.Parse(key)] = new Record((string)value!["Type"], value["Data"]!.AsObject());
+        }
+        foreach (var (id, r) in loaded)
+        {
+            if (!records.TryGetValue(id, out var old))
+                changes.Add(new Change(UpdateOperation.Inserted, id, r));
+            else if (!JsonNode.DeepEquals(old.Data, r.Data))
+                changes.Add(new Change(UpdateOperation.Updated, id, r));
+        }
+        foreach (var (id, r) in records.Where(r => !loaded.ContainsKey(r.Key)))
+            changes.Add(new Change(UpdateOperation.Deleted, id, r));
+        records = loaded;
+        nextId = next;
+        stamp = current;
+    }
+
+    private void Write()
+    {
+        var objects = new JsonObject();
+        foreach (var (id, r) in records.OrderBy(r => r.Key))
+            objects[id.ToString()] = new JsonObject { ["Type"] = r.Type, ["Data"] = r.Data.DeepClone() };
+        var root = new JsonObject { ["NextId"] = nextId, ["Objects"] = objects };
+        var temp = path + ".tmp";
+        File.WriteAllText(temp, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.Move(temp, path, true);
+        stamp = Stamp();
+    }
+
+    /// <summary>Serialises writers of all programs: an exclusive lock file beside the store file.</summary>
+    private FileStream LockFile()
+    {
+        for (var i = 0; ; i++)
+        {
+            try
+            {
+                return new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            }
+            catch (IOException) when (i < 1000)
+            {
+                Thread.Sleep(10);
+            }
+        }
+    }
+
+    private void Raise(List<Change> changes)
+    {
+        if (changes.Count == 0) return;
+        PhoneSystem[] targets;
+        lock (sync) targets = roots.ToArray();
+        foreach (var change in changes)
+            foreach (var root in targets)
+            {
+                var o = Materialize(root, change.Id, change.Record);
+                root.Notify(change.Operation, new NotificationEventArgs
+                {
+                    EntityName = o.EntityName, RecID = change.Id, Operation = change.Operation, ConfObject = o
+                });
+            }
+    }
+}

@@ -1,0 +1,27 @@
+// Stand-in for the configuration object model: a list of configuration objects that disposes all
+// of them at the end of a using block (GetDisposer).
+using System.Collections;
+
+namespace SOLLAVEX.Configuration;
+
+public sealed class ObjectDisposer<T> : IEnumerable<T>, IDisposable
+{
+    private readonly T[] all;
+    private readonly T[] items;
+
+    internal ObjectDisposer(IEnumerable<T> source, Func<T, bool> filter)
+    {
+        all = source?.ToArray() ?? [];
+        items = filter == null ? all : all.Where(filter).ToArray();
+    }
+
+    public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+    public void Dispose()
+    {
+        foreach (var item in all)
+            (item as IDisposable)?.Dispose();
+    }
+}

@@ -1,0 +1,22 @@
+// Stand-in for the configuration object model: GetDisposer on any list of configuration objects.
+namespace SOLLAVEX.Configuration;
+
+public static class ObjectDisposerExtensions
+{
+    /// <summary>The items (those passing filter, when given); all of them are disposed with the result.</summary>
+    public static ObjectDisposer<T> GetDisposer<T>(this IEnumerable<T> items, Func<T, bool> filter = null) => new(items, filter);
+
+    /// <summary>The first item passing <paramref name="predicate"/> (or null); the other items are disposed.</summary>
+    public static T ExtractFirstOrDefault<T>(this IEnumerable<T> items, Func<T, bool> predicate) where T : class
+    {
+        T found = null;
+        foreach (var item in items)
+        {
+            if (found == null && predicate(item))
+                found = item;
+            else
+                (item as IDisposable)?.Dispose();
+        }
+        return found;
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for the configuration object model: where a call is routed.
+namespace SOLLAVEX.Configuration;
+
+public enum DestinationType
+{
+    Unknown,
+    None,
+    Extension,
+    External,
+    VoiceMail,
+}

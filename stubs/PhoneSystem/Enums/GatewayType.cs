@@ -1,0 +1,9 @@
+// Stand-in for the configuration object model: kind of gateway behind an external line.
+namespace SOLLAVEX.Configuration;
+
+public enum GatewayType
+{
+    Gateway,
+    BridgeSimpleExternal,
+    BridgeSimpleInternal,
+}

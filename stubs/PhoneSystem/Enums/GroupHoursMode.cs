@@ -1,0 +1,13 @@
+// Stand-in for the configuration object model: a group's office-hours state (Auto follows the schedules; the others are manual overrides).
+namespace SOLLAVEX.Configuration;
+
+[Flags]
+public enum GroupHoursMode
+{
+    Auto = 0,
+    Open = 1,
+    Closed = 2,
+    Break = 4,
+    Holiday = 8,
+    Custom = 16,
+}

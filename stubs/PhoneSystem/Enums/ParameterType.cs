@@ -1,0 +1,8 @@
+// Stand-in for the configuration object model: kind of a system parameter's value.
+namespace SOLLAVEX.Configuration;
+
+public enum ParameterType
+{
+    Text,
+    Integer,
+}

@@ -1,0 +1,12 @@
+// Stand-in for the configuration object model: kind of a schedule (hours of a rule or group).
+namespace SOLLAVEX.Configuration;
+
+public enum RuleHoursType
+{
+    OfficeHours,
+    Custom,
+    /// <summary>Hours with no break (a break-time schedule that never applies).</summary>
+    NoBreak,
+    /// <summary>Always open.</summary>
+    Open,
+}

@@ -1,0 +1,9 @@
+// Stand-in for the configuration object model: IPhoneSystem members of area BlackList (see PhoneSystem.BlackList.cs).
+namespace SOLLAVEX.Configuration;
+
+public partial interface IPhoneSystem
+{
+    BlackListEntry[] GetBlackListEntries();
+
+    BlackListEntry CreateBlackListEntry();
+}

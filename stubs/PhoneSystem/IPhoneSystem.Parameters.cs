@@ -1,0 +1,21 @@
+// Stand-in for the configuration object model: IPhoneSystem members of area Parameters (see PhoneSystem.Parameters.cs).
+namespace SOLLAVEX.Configuration;
+
+public partial interface IPhoneSystem
+{
+    Parameter GetParameterByName(string name);
+
+    Parameter[] GetParameters();
+
+    string GetParameterValue(string name);
+
+    string GetRequiredParameterValue(string name);
+
+    bool SetParameter(string name, string value, IOMTransaction transaction = null);
+
+    bool SetParameter(string name, string value, ParameterType type, string description, IOMTransaction transaction = null);
+
+    bool DeleteParameter(string name, IOMSnapshot deleter = null);
+
+    bool NotifyParameterUpdate(string name, string value);
+}

@@ -1,0 +1,11 @@
+// Stand-in for the configuration object model: IPhoneSystem members of area Statistics (see PhoneSystem.Statistics.cs).
+namespace SOLLAVEX.Configuration;
+
+public partial interface IPhoneSystem
+{
+    Statistics CreateStatistics(string table, string key = null);
+
+    Statistics[] InitializeStatistics(string table);
+
+    Statistics[] GetAllStatisticsRecords(string table);
+}

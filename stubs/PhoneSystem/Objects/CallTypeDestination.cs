@@ -1,0 +1,9 @@
+// Stand-in for the configuration object model: destination of all calls and of internal calls.
+namespace SOLLAVEX.Configuration;
+
+public class CallTypeDestination : OMObject
+{
+    public DestinationStruct AllCalls { get => GetDestination(); set => SetDestination(value); }
+
+    public DestinationStruct Internal { get => GetDestination(); set => SetDestination(value); }
+}

@@ -1,0 +1,52 @@
+// Stand-in for the configuration object model: a directory number (extension, queue, group...);
+// the DN kinds derive from it. Its properties and group memberships are embedded in it.
+namespace SOLLAVEX.Configuration;
+
+public class DN : OMObject
+{
+    public override string EntityName => "DN";
+
+    public string Number { get => Get<string>(); set => Set(value); }
+
+    /// <summary>A DN the phone system keeps for itself (hidden from lists).</summary>
+    public bool SystemDN { get => Get<bool>(); set => Set(value); }
+
+    public string ContactImage { get => Get<string>(); set => Set(value); }
+
+    /// <summary>Counters of the DN's voicemail box.</summary>
+    public VMBInformation VoiceMailBox { get => Get<VMBInformation>(); set => Set(value); }
+
+    public GroupMember[] GroupMembership { get => GetChildren<GroupMember>(); set => SetChildren(value); }
+
+    /// <summary>Groups of the memberships; setting it keeps the memberships of the groups given and adds users memberships for new ones.</summary>
+    public Group[] Groups
+    {
+        get => GroupMembership.Select(m => m.Group).Where(g => g != null).ToArray();
+        set => GroupMembership = (value ?? []).Select(g =>
+            GroupMembership.FirstOrDefault(m => m.Group?.ID == g.ID) ?? g.CreateGroupMember(this, "<role name=\"users\"/>")).ToArray();
+    }
+
+    /// <summary>Makes the membership of <paramref name="group"/> the primary one.</summary>
+    public void ResetPrimaryGroup(Group group)
+    {
+        foreach (var m in GroupMembership)
+            m.IsPrimary = group != null && m.Group?.ID == group.ID;
+    }
+
+    public string GetPropertyValue(string name) => PropertyValue(name);
+
+    public DNProperty SetProperty(string name, string value, PropertyType type = PropertyType.UserSettings, string description = "") =>
+        PutProperty<DNProperty>(name, value, type, description);
+
+    public void DeleteProperty(string name) => RemoveProperty(name);
+
+    public DNProperty[] GetProperties() => PropertyObjects<DNProperty>();
+
+    internal override void Validate(ConfigurationStore.View store)
+    {
+        if (string.IsNullOrEmpty(Number))
+            throw new Exceptions.PhoneSystemException($"{GetType().Name} without number");
+        if (store.All<DN>().Any(d => d.Number == Number && d.ID != ID))
+            throw new Exceptions.PhoneSystemException($"Number {Number} is already in use");
+    }
+}

@@ -1,0 +1,37 @@
+// Stand-in for the configuration object model: a call destination (kind, internal DN, external
+// number), stored in its owner's fields as {To, Internal: DN id, External}.
+using System.Text.Json.Nodes;
+
+namespace SOLLAVEX.Configuration;
+
+public struct DestinationStruct
+{
+    public DestinationType To { get; set; }
+
+    public DN Internal { get; set; }
+
+    public string External { get; set; }
+
+    public DestinationStruct(DestinationStruct other)
+    {
+        To = other.To;
+        Internal = other.Internal;
+        External = other.External;
+    }
+
+    internal static DestinationStruct FromNode(JsonNode node, PhoneSystem root) => node is JsonObject o
+        ? new DestinationStruct
+        {
+            To = Enum.Parse<DestinationType>((string)o["To"]),
+            Internal = root.GetByID<DN>((int?)o["Internal"] ?? 0),
+            External = (string)o["External"],
+        }
+        : default;
+
+    internal JsonObject ToNode() => new()
+    {
+        ["To"] = To.ToString(),
+        ["Internal"] = Internal?.ID ?? 0,
+        ["External"] = External,
+    };
+}

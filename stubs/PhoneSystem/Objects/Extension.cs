@@ -1,0 +1,71 @@
+// Stand-in for the configuration object model: a user extension with its forwarding profiles
+// (embedded; the current one kept by name).
+namespace SOLLAVEX.Configuration;
+
+public class Extension : DN
+{
+    public string FirstName { get => Get<string>(); set => Set(value); }
+
+    public string LastName { get => Get<string>(); set => Set(value); }
+
+    public string EmailAddress { get => Get<string>(); set => Set(value); }
+
+    /// <summary>Internal extension (not used by a person).</summary>
+    public bool Internal { get => Get<bool>(); set => Set(value); }
+
+    public string SIPID { get => Get<string>(); set => Set(value); }
+
+    public bool Enabled { get => Get<bool>(); set => Set(value); }
+
+    public bool VMEnabled { get => Get<bool>(); set => Set(value); }
+
+    public VMEmailOptionsType VMEmailOptions { get => Get<VMEmailOptionsType>(); set => Set(value); }
+
+    public bool SupportReinvite { get => Get<bool>(); set => Set(value); }
+
+    public bool SupportReplaces { get => Get<bool>(); set => Set(value); }
+
+    public FwdProfile[] FwdProfiles { get => GetChildren<FwdProfile>(); set => SetChildren(value); }
+
+    public FwdProfile CurrentProfile
+    {
+        get => FwdProfiles.FirstOrDefault(p => p.Name == Get<string>());
+        set => Set(value?.Name);
+    }
+
+    /// <summary>Profile that temporarily replaces the current one until OverrideExpiresAt.</summary>
+    public FwdProfile CurrentProfileOverride
+    {
+        get => FwdProfiles.FirstOrDefault(p => p.Name == Get<string>());
+        set => Set(value?.Name);
+    }
+
+    public DateTime OverrideExpiresAt { get => Get<DateTime>(); set => Set(value); }
+
+    /// <summary>Drops the temporary profile override.</summary>
+    public void ResetCurrentProfileOverride()
+    {
+        CurrentProfileOverride = null;
+        OverrideExpiresAt = default;
+    }
+
+    public UserStatusType UserStatus { get => Get<UserStatusType>(); set => Set(value); }
+
+    /// <summary>Voicemail PIN.</summary>
+    public string VMPIN { get => Get<string>(); set => Set(value); }
+
+    public Schedule Hours { get => GetSchedule(); set => SetSchedule(value); }
+
+    public Schedule BreakTime { get => GetSchedule(); set => SetSchedule(value); }
+
+    /// <summary>A new (unsaved) contact of the extension's personal phone book.</summary>
+    public PhoneBookEntry CreatePhoneBookEntry()
+    {
+        var entry = Root.New<PhoneBookEntry>();
+        entry.OwnerDN = ID;
+        return entry;
+    }
+
+    /// <summary>Contacts of the extension's personal phone book.</summary>
+    public PhoneBookEntry[] GetPhoneBookEntries() => ID == 0 ? [] : Root.GetAll<PhoneBookEntry>().Where(e => e.OwnerDN == ID).ToArray();
+}

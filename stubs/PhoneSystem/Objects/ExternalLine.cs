@@ -1,0 +1,13 @@
+// Stand-in for the configuration object model: an external line (trunk) through a gateway, with
+// its inbound rules.
+namespace SOLLAVEX.Configuration;
+
+public class ExternalLine : DN
+{
+    /// <summary>Authentication id (user) of the line at its provider.</summary>
+    public string AuthID { get => Get<string>(); set => Set(value); }
+
+    public Gateway Gateway { get => GetRef<Gateway>(); set => SetRef(value); }
+
+    public ExternalLineRule[] RoutingRules => ID == 0 ? [] : Root.GetAll<ExternalLineRule>().Where(r => r.Line?.ID == ID).ToArray();
+}

@@ -1,0 +1,14 @@
+// Stand-in for the configuration object model: a forwarding profile of an extension (embedded in
+// it): routes when available, or when away / out of office.
+namespace SOLLAVEX.Configuration;
+
+public class FwdProfile : OMObject
+{
+    public string Name { get => Get<string>(); set => Set(value); }
+
+    public RoutingType TypeOfRouting { get => Get<RoutingType>(); set => Set(value); }
+
+    public AvailableRouting AvailableRoute => GetChild<AvailableRouting>();
+
+    public AwayRouting AwayRoute => GetChild<AwayRouting>();
+}

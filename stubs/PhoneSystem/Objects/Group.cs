@@ -1,0 +1,52 @@
+// Stand-in for the configuration object model: a group (department) of DNs. It defines the
+// roles its members hold, its office hours and the routes for each hours state.
+namespace SOLLAVEX.Configuration;
+
+public class Group : DN
+{
+    public override string EntityName => "GRP";
+
+    public string Name { get => Get<string>(); set => Set(value); }
+
+    public RoleDescription[] Roles { get => Get<RoleDescription[]>() ?? []; set => Set(value); }
+
+    public Schedule Hours { get => GetSchedule(); set => SetSchedule(value); }
+
+    public Schedule BreakTime { get => GetSchedule(); set => SetSchedule(value); }
+
+    public bool AllowCallService { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>The group's own holidays apply instead of the tenant's.</summary>
+    public bool OverridesHolidays { get => Get<bool>(); set => Set(value); }
+
+    public GroupHoursMode CurrentGroupHours { get => Get<GroupHoursMode>(); set => Set(value); }
+
+    public DateTime OverrideExpiresAt { get => Get<DateTime>(); set => Set(value); }
+
+    public DestinationStruct OpenedHoursOperator { get => GetDestination(); set => SetDestination(value); }
+
+    public DestinationStruct ClosedHoursOperator { get => GetDestination(); set => SetDestination(value); }
+
+    public DestinationStruct BreakTimeOperator { get => GetDestination(); set => SetDestination(value); }
+
+    public DestinationStruct HolidayHoursOperator { get => GetDestination(); set => SetDestination(value); }
+
+    public DestinationStruct CustomOperator { get => GetDestination(); set => SetDestination(value); }
+
+    public OfficeHoliday[] OfficeHolidays { get => GetRefs<OfficeHoliday>(); set => SetRefs(value); }
+
+    /// <summary>Memberships of all DNs in this group.</summary>
+    public GroupMember[] GroupMembers => ID == 0 ? [] :
+        Root.GetAll<DN>().SelectMany(d => d.GroupMembership).Where(m => m.Group?.ID == ID).ToArray();
+
+    public GroupMember CreateGroupMember(DN dn, string roleTag)
+    {
+        var member = new GroupMember { Owner = dn, RoleTag = roleTag };
+        member.Group = this;
+        return member;
+    }
+
+    public Tenant GetTenant() => Root.GetTenant();
+
+    public OfficeHoliday GetOfficeHolidayFor(DateTime time) => OfficeHolidays.FirstOrDefault(h => h.Covers(time));
+}

@@ -1,0 +1,18 @@
+// Stand-in for the configuration object model: membership of a DN in a group with a role tag
+// (<role name="..."/>, see CommonRightsCache), embedded in the member DN.
+namespace SOLLAVEX.Configuration;
+
+public class GroupMember : OMObject
+{
+    public Group Group { get => GetRef<Group>(); set => SetRef(value); }
+
+    /// <summary>The member.</summary>
+    public DN DN => Owner as DN;
+
+    public string RoleTag { get => Get<string>(); set => Set(value); }
+
+    public bool IsPrimary { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>Rights of the member's role in the group with the member's own overrides.</summary>
+    public CommonRightsCache.RightsDescriptor CumulativeRights => Root.GetRights(this);
+}

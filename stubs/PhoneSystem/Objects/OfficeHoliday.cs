@@ -1,0 +1,35 @@
+// Stand-in for the configuration object model: a holiday (a day range with start and end times,
+// every year when recurrent) of the tenant or of a group.
+namespace SOLLAVEX.Configuration;
+
+public class OfficeHoliday : OMObject
+{
+    public override string EntityName => "HOLIDAY";
+
+    public string Name { get => Get<string>(); set => Set(value); }
+
+    public int Day { get => Get<int>(); set => Set(value); }
+
+    public int Month { get => Get<int>(); set => Set(value); }
+
+    public int Year { get => Get<int>(); set => Set(value); }
+
+    public int DayEnd { get => Get<int>(); set => Set(value); }
+
+    public int MonthEnd { get => Get<int>(); set => Set(value); }
+
+    public int YearEnd { get => Get<int>(); set => Set(value); }
+
+    public TimeSpan TimeOfStartDate { get => Get<TimeSpan>(); set => Set(value); }
+
+    public TimeSpan TimeOfEndDate { get => Get<TimeSpan>(); set => Set(value); }
+
+    public bool IsRecurrent { get => Get<bool>(); set => Set(value); }
+
+    internal bool Covers(DateTime time)
+    {
+        var start = new DateTime(IsRecurrent ? time.Year : Year, Month, Day) + TimeOfStartDate;
+        var end = new DateTime(IsRecurrent ? time.Year : YearEnd, MonthEnd, DayEnd) + TimeOfEndDate;
+        return time >= start && time < end;
+    }
+}

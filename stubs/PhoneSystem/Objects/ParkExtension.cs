@@ -1,0 +1,6 @@
+// Stand-in for the configuration object model: a call park orbit.
+namespace SOLLAVEX.Configuration;
+
+public class ParkExtension : DN
+{
+}

@@ -1,0 +1,10 @@
+// Stand-in for the configuration object model: a ring group and its member DNs.
+namespace SOLLAVEX.Configuration;
+
+public class RingGroup : DN
+{
+    /// <summary>Seconds the members' phones ring.</summary>
+    public int RingTime { get => Get<int>(); set => Set(value); }
+
+    public DN[] Members { get => GetRefs<DN>(); set => SetRefs(value); }
+}

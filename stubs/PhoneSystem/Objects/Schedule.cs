@@ -1,0 +1,53 @@
+// Stand-in for the configuration object model: weekly hours (time windows per day) of a given
+// kind. A schedule of kind OfficeHours stands for the tenant's office hours.
+using System.Collections;
+using System.Text.Json.Nodes;
+
+namespace SOLLAVEX.Configuration;
+
+public class Schedule : IEnumerable<KeyValuePair<DayOfWeek, (TimeSpan begin, TimeSpan end)[]>>
+{
+    private readonly SortedDictionary<DayOfWeek, List<(TimeSpan begin, TimeSpan end)>> days = new();
+
+    public RuleHoursType Type { get; set; }
+
+    public Schedule(RuleHoursType type) => Type = type;
+
+    public void Add(DayOfWeek day, TimeSpan begin, TimeSpan end)
+    {
+        if (!days.TryGetValue(day, out var list))
+            days[day] = list = new();
+        list.Add((begin, end));
+    }
+
+    /// <summary>True when the time falls in a window; an OfficeHours schedule uses the given office hours.</summary>
+    public bool IsActiveTime(DateTime time, Schedule officeHours)
+    {
+        var schedule = Type == RuleHoursType.OfficeHours && officeHours != null && officeHours != this ? officeHours : this;
+        return schedule.days.TryGetValue(time.DayOfWeek, out var list)
+            && list.Any(w => time.TimeOfDay >= w.begin && time.TimeOfDay < w.end);
+    }
+
+    public IEnumerator<KeyValuePair<DayOfWeek, (TimeSpan begin, TimeSpan end)[]>> GetEnumerator() =>
+        days.Select(d => KeyValuePair.Create(d.Key, d.Value.ToArray())).GetEnumerator();
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+    internal static Schedule FromNode(JsonNode node)
+    {
+        if (node is not JsonObject o) return null;
+        var schedule = new Schedule(Enum.Parse<RuleHoursType>((string)o["Type"]));
+        foreach (var (day, windows) in o["Days"]!.AsObject())
+            foreach (var w in windows!.AsArray())
+                schedule.Add(Enum.Parse<DayOfWeek>(day), TimeSpan.Parse((string)w![0]), TimeSpan.Parse((string)w[1]));
+        return schedule;
+    }
+
+    internal JsonObject ToNode()
+    {
+        var daysNode = new JsonObject();
+        foreach (var (day, windows) in days)
+            daysNode[day.ToString()] = new JsonArray(windows.Select(w => (JsonNode)new JsonArray(w.begin.ToString("c"), w.end.ToString("c"))).ToArray());
+        return new JsonObject { ["Type"] = Type.ToString(), ["Days"] = daysNode };
+    }
+}

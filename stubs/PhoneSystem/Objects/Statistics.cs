@@ -1,0 +1,33 @@
+// Stand-in for the configuration object model: a statistics record: named text values in a
+// statistics table (its entity name), found again by the table and an optional key.
+namespace SOLLAVEX.Configuration;
+
+public class Statistics : OMObject, IOMRemovable
+{
+    public override string EntityName => Get<string>("Table");
+
+    public string Key => Get<string>();
+
+    internal void Init(string table, string key)
+    {
+        Set(table, "Table");
+        Set(key, "Key");
+    }
+
+    /// <summary>The key of the record, also read as the value "__name".</summary>
+    public string GetName() => Key;
+
+    /// <summary>A value; null when not set.</summary>
+    public string this[string name]
+    {
+        get => name == "__name" ? Key : (string)Data["Values"]?[name];
+        set => (Data["Values"] ??= new System.Text.Json.Nodes.JsonObject())[name] = value;
+    }
+
+    /// <summary>Writes the record; false when the store refuses it.</summary>
+    public bool update()
+    {
+        try { Save(); return true; }
+        catch (Exceptions.PhoneSystemException) { return false; }
+    }
+}

@@ -1,0 +1,92 @@
+// Stand-in for the configuration object model: the tenant. It creates the DNs and other objects
+// of the configuration (returned unsaved, stored at their Save), hands out free numbers and
+// keeps the tenant properties (embedded in it) and the global office hours.
+namespace SOLLAVEX.Configuration;
+
+public class Tenant : OMObject
+{
+    public string Name { get => Get<string>(); set => Set(value); }
+
+    public Schedule Hours { get => GetSchedule(); set => SetSchedule(value); }
+
+    public Schedule BreakTime { get => GetSchedule(); set => SetSchedule(value); }
+
+    /// <summary>Holidays that no group lists as its own.</summary>
+    public OfficeHoliday[] GetOfficeHolidays()
+    {
+        var groupHolidays = Root.GetAll<Group>().SelectMany(g => g.OfficeHolidays).Select(h => h.ID).ToHashSet();
+        return Root.GetAll<OfficeHoliday>().Where(h => !groupHolidays.Contains(h.ID)).ToArray();
+    }
+
+    public OfficeHoliday GetOfficeHolidayFor(DateTime time) => GetOfficeHolidays().FirstOrDefault(h => h.Covers(time));
+
+    public TenantProperty[] GetProperties() => PropertyObjects<TenantProperty>();
+
+    public TenantProperty CreateOrGetProperty(string name) =>
+        GetPropertyObject<TenantProperty>(name) ?? PutProperty<TenantProperty>(name, "", PropertyType.UserSettings, "");
+
+    private T NewDN<T>(string number) where T : DN, new()
+    {
+        var dn = Root.New<T>();
+        dn.Number = number;
+        return dn;
+    }
+
+    /// <summary>A new extension with the standard forwarding profiles, "Available" being the current one.</summary>
+    public Extension CreateExtension(string number)
+    {
+        var extension = NewDN<Extension>(number);
+        extension.FwdProfiles =
+        [
+            new FwdProfile { Name = "Available", TypeOfRouting = RoutingType.AvailableRouting },
+            new FwdProfile { Name = "Away", TypeOfRouting = RoutingType.AwayOutOfOfficeRouting },
+            new FwdProfile { Name = "Out of office", TypeOfRouting = RoutingType.AwayOutOfOfficeRouting },
+        ];
+        extension.CurrentProfile = extension.FwdProfiles[0];
+        return extension;
+    }
+
+    public FaxExtension CreateFaxExtension(string number) => NewDN<FaxExtension>(number);
+
+    public ParkExtension CreateParkExtension(string number) => NewDN<ParkExtension>(number);
+
+    public Queue CreateQueue(string number) => NewDN<Queue>(number);
+
+    public RingGroup CreateRingGroup(string number) => NewDN<RingGroup>(number);
+
+    public IVR CreateIVR(string number) => NewDN<IVR>(number);
+
+    /// <summary>A new group with the given roles and the next free group number (GRP0001...).</summary>
+    public Group CreateGroup(string name, RoleDescription[] roles)
+    {
+        var used = Root.GetAll<Group>().Select(g => g.Number).ToHashSet();
+        var group = NewDN<Group>(Enumerable.Range(1, 9999).Select(i => $"GRP{i:D4}").First(n => !used.Contains(n)));
+        group.Name = name;
+        group.Roles = roles;
+        return group;
+    }
+
+    public OutboundRule CreateOutboundRule() => Root.New<OutboundRule>();
+
+    public PhoneBookEntry CreatePhoneBookEntry() => Root.New<PhoneBookEntry>();
+
+    public PhoneBookEntry[] GetPhoneBookEntries() => Root.GetAll<PhoneBookEntry>().Where(e => e.OwnerDN == 0).ToArray();
+
+    /// <summary>
+    /// The first number not used by a DN, counting up from <paramref name="startsFrom"/> padded
+    /// with zeros to <paramref name="length"/> digits, within that many digits; empty when none is left.
+    /// </summary>
+    public string GetNextAvailableDN(string startsFrom, int length = 0)
+    {
+        var candidate = startsFrom.PadRight(Math.Max(length, startsFrom.Length), '0');
+        if (candidate.Length == 0 || !candidate.All(char.IsAsciiDigit)) return string.Empty;
+        var used = Root.GetAll<DN>().Select(d => d.Number).ToHashSet();
+        var width = candidate.Length;
+        for (var n = long.Parse(candidate); n.ToString().Length <= width; n++)
+        {
+            var number = n.ToString("D" + width);
+            if (!used.Contains(number)) return number;
+        }
+        return string.Empty;
+    }
+}

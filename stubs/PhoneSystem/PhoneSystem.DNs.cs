@@ -1,0 +1,48 @@
+// Stand-in for the configuration object model: lookups of DNs, lines, rules, the tenant and the
+// rights of group members.
+namespace SOLLAVEX.Configuration;
+
+public partial class PhoneSystem
+{
+    public DN GetDNByNumber(string number) =>
+        number == null ? null : Store.Query<DN>(this, d => (string)d["Number"] == number).FirstOrDefault();
+
+    public DN[] GetDN() => GetAll<DN>();
+
+    public Group GetGroupByName(string name) =>
+        name == null ? null : Store.Query<Group>(this, g => (string)g["Name"] == name).FirstOrDefault();
+
+    public ExternalLine[] GetExternalLines() => GetAll<ExternalLine>();
+
+    public OutboundRule[] GetOutboundRules() => GetAll<OutboundRule>();
+
+    /// <summary>The tenant; made on first use.</summary>
+    public Tenant GetTenant()
+    {
+        var tenant = GetAll<Tenant>().FirstOrDefault();
+        if (tenant != null) return tenant;
+        lock (RootSync)
+        {
+            tenant = GetAll<Tenant>().FirstOrDefault();
+            if (tenant == null)
+            {
+                tenant = New<Tenant>();
+                tenant.Name = "DEFAULT";
+                tenant.Save();
+            }
+        }
+        return tenant;
+    }
+
+    /// <summary>Rights of the member's role as its group defines them, with the member's own overrides.</summary>
+    public CommonRightsCache.RightsDescriptor GetRights(GroupMember member)
+    {
+        var own = CommonRightsCache.RightsDescriptor.Parse(member.RoleTag);
+        if (own.Invalid) return own;
+        var roleData = member.Group?.Roles.FirstOrDefault(r => r.Name == own.rolename)?.RightsData;
+        return own.Over(roleData == null ? null : CommonRightsCache.RightsDescriptor.Parse(roleData));
+    }
+
+    /// <summary>The schedule kind to use for hours of the given kind.</summary>
+    public RuleHoursType GetRuleHourTypeByType(RuleHoursType type) => type;
+}

@@ -1,0 +1,19 @@
+// Stand-in for the configuration object model: the phone system's event log. An event is kept
+// as an EventLogEntry record (and so notified like any change).
+namespace SOLLAVEX.Configuration;
+
+public partial class PhoneSystem
+{
+    public void ReportLogEvent(LogEventEntryType type, string source, int eventId, string groupNumber, string[] args, bool notify = true)
+    {
+        var entry = New<EventLogEntry>();
+        entry.Time = DateTime.UtcNow;
+        entry.Type = type;
+        entry.Source = source;
+        entry.EventId = eventId;
+        entry.GroupNumber = groupNumber;
+        entry.Args = args ?? [];
+        entry.Notify = notify;
+        entry.Save();
+    }
+}

@@ -1,0 +1,70 @@
+// Stand-in for the configuration object model: system parameters by name.
+using SOLLAVEX.Configuration.Exceptions;
+
+namespace SOLLAVEX.Configuration;
+
+public partial class PhoneSystem
+{
+    public Parameter GetParameterByName(string name) =>
+        Store.Query<Parameter>(this, p => (string)p["Name"] == name).FirstOrDefault();
+
+    public Parameter[] GetParameters() => GetAll<Parameter>();
+
+    /// <summary>The value; null when the parameter does not exist.</summary>
+    public string GetParameterValue(string name) => GetParameterByName(name)?.Value;
+
+    /// <summary>The value; throws when the parameter does not exist.</summary>
+    public string GetRequiredParameterValue(string name) =>
+        GetParameterValue(name) ?? throw new PhoneSystemException($"Required parameter {name} is not set");
+
+    /// <summary>Sets the value, making the parameter (as Text) when missing; with a transaction, written at its commit.</summary>
+    public bool SetParameter(string name, string value, IOMTransaction transaction = null) =>
+        SetParameter(name, value, ParameterType.Text, null, transaction);
+
+    public bool SetParameter(string name, string value, ParameterType type, string description, IOMTransaction transaction = null)
+    {
+        var parameter = GetParameterByName(name);
+        if (parameter == null)
+        {
+            parameter = New<Parameter>();
+            parameter.Name = name;
+            parameter.Type = type;
+            parameter.Description = description ?? "";
+        }
+        else if (parameter.Value == value)
+            return false;
+        parameter.Value = value;
+        if (transaction != null)
+            transaction.AppendUpdate(parameter);
+        else
+            parameter.Save();
+        return true;
+    }
+
+    /// <summary>Deletes the parameter (with <paramref name="deleter"/>: as part of its transaction or save); false when it does not exist.</summary>
+    public bool DeleteParameter(string name, IOMSnapshot deleter = null)
+    {
+        var parameter = GetParameterByName(name);
+        if (parameter == null) return false;
+        if (deleter is IOMTransaction transaction)
+            transaction.AppendDelete(parameter);
+        else if (deleter is OMObject owner)
+            owner.DeleteOnSave([parameter]);
+        else
+            parameter.Delete();
+        return true;
+    }
+
+    /// <summary>Tells the listeners of this process that the parameter changed, without storing it.</summary>
+    public bool NotifyParameterUpdate(string name, string value)
+    {
+        var parameter = GetParameterByName(name) ?? New<Parameter>();
+        parameter.Name = name;
+        parameter.Value = value;
+        Notify(UpdateOperation.Updated, new NotificationEventArgs
+        {
+            EntityName = parameter.EntityName, RecID = parameter.ID, Operation = UpdateOperation.Updated, ConfObject = parameter
+        });
+        return true;
+    }
+}

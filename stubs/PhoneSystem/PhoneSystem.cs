@@ -1,0 +1,77 @@
+// Stand-in for the configuration object model: the root object a program connects with. All
+// roots of a process share one ConfigurationStore (the JSON file in the app data folder), so all
+// programs of the back end see one configuration; each root raises the notifications of every
+// change. Members are grouped by area in partial files (PhoneSystem.<Area>.cs).
+namespace SOLLAVEX.Configuration;
+
+public partial class PhoneSystem : IPhoneSystem
+{
+    private static PhoneSystem root;
+    private static readonly object RootSync = new();
+
+    internal ConfigurationStore Store { get; private set; }
+
+    private bool connected;
+
+    /// <summary>Connects to the store in the app data folder (the configuration server's address and account are not needed).</summary>
+    private PhoneSystem()
+    {
+        Store = ConfigurationStore.For(ConfigurationStore.DefaultPath);
+        Store.Attach(this);
+        connected = true;
+    }
+
+    /// <summary>The process's connection; made with default settings on first use unless Reset made one.</summary>
+    public static PhoneSystem Root
+    {
+        get
+        {
+            lock (RootSync)
+                return root ??= new PhoneSystem();
+        }
+    }
+
+    /// <summary>Makes a new connection and the process's Root (earlier connections stay open).</summary>
+    public static PhoneSystem Reset(string applicationName, string host, int port, string user, string password)
+    {
+        var ps = new PhoneSystem();
+        lock (RootSync)
+            root = ps;
+        return ps;
+    }
+
+    public bool WaitForConnect(TimeSpan timeout) => connected;
+
+    public void Disconnect()
+    {
+        Store.Detach(this);
+        connected = false;
+    }
+
+    public event EventHandler<NotificationEventArgs> Inserted;
+    public event EventHandler<NotificationEventArgs> Updated;
+    public event EventHandler<NotificationEventArgs> Deleted;
+
+    internal void Notify(UpdateOperation operation, NotificationEventArgs args)
+    {
+        var handler = operation switch
+        {
+            UpdateOperation.Inserted => Inserted,
+            UpdateOperation.Updated => Updated,
+            _ => Deleted,
+        };
+        handler?.Invoke(this, args);
+    }
+
+    /// <summary>Binds a new object to this connection; it is stored at its first Save.</summary>
+    internal T New<T>() where T : OMObject, new() => new T { Root = this };
+
+    public T[] GetAll<T>() where T : class, IOMSnapshot => Store.Query<T>(this);
+
+    public T[] GetOnly<T>(params int[] ids) where T : class, IOMSnapshot =>
+        ids.Select(GetByID<T>).Where(o => o != null).ToArray();
+
+    public T GetByID<T>(int id) where T : class, IOMSnapshot => id == 0 ? null : Store.Get<T>(this, id);
+
+    public IOMTransaction CreateBatch(string name = null) => new OMTransaction(this, name);
+}
