@@ -1,6 +1,6 @@
 /*
  * Keeps an in-memory copy of a configuration that is stored as JSON in a phone-system parameter,
- * and reloads it whenever the phone system reports that parameter updated or deleted, then raises
+ * and reloads it whenever the phone system reports that parameter inserted, updated or deleted, then raises
  * Updated with the new object. A second parameter works only as a signal: a notification for it
  * raises ResetCache and reads no data. The constructor subscribes to the phone system's
  * notifications and parses once, and Dispose unsubscribes. Reloading and the Updated event run
@@ -37,6 +37,8 @@ public sealed class Microsoft365ConfigurationRepository : IMicrosoft365Configura
         _phoneSystem = phoneSystem;
         _logger = logger;
         _phoneSystem.Updated += Root_Updated;
+        // The first write of the parameter inserts it, so insertion is routed here as well.
+        _phoneSystem.Inserted += Root_Updated;
         // Deletion is routed to the same handler, so removing the parameter also causes a reload,
         // which falls back to a default object when no value can be read.
         _phoneSystem.Deleted += Root_Updated;
@@ -46,6 +48,7 @@ public sealed class Microsoft365ConfigurationRepository : IMicrosoft365Configura
     public void Dispose()
     {
         _phoneSystem.Updated -= Root_Updated;
+        _phoneSystem.Inserted -= Root_Updated;
         _phoneSystem.Deleted -= Root_Updated;
     }
 

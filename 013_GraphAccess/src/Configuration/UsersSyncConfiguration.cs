@@ -41,9 +41,9 @@ public class UsersSyncConfiguration : IEmailConfiguration
         }
         return SyncType switch
         {
-            SyncType.All => true,
-            SyncType.Blacklist => !SelectedUsers.Contains(upn),
-            SyncType.Whitelist => SelectedUsers.Contains(upn),
+            SyncType.SyncAllUsers => true,
+            SyncType.SyncAllUsersExceptSelected => !SelectedUsers.Contains(upn),
+            SyncType.SyncSelected => SelectedUsers.Contains(upn),
             _ => false
         };
     }

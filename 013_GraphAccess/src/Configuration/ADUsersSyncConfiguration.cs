@@ -1,0 +1,37 @@
+/*
+ * Which directory users are synchronised, plus the features switched on for them: single sign-on,
+ * calendar events, guest users, personal contacts, presence, and the presence mapping. Compared
+ * by value.
+ */
+using System.ComponentModel.DataAnnotations;
+
+namespace Graph.Access.Configuration;
+
+public class ADUsersSyncConfiguration : UsersSyncConfiguration
+{
+    public bool EnableSSO { get; set; }
+
+    public bool SyncEvents { get; set; }
+
+    public bool SyncGuestUsers { get; set; }
+
+    public bool SyncPersonalContacts { get; set; }
+
+    public bool SetTeamsPresence { get; set; }
+
+    [Required] public StatusSyncConfiguration StatusSyncConfiguration { get; set; } = new();
+
+    public override bool Equals(object? obj)
+    {
+        return obj is ADUsersSyncConfiguration p && Equals(p);
+    }
+
+    public bool Equals(ADUsersSyncConfiguration p)
+    {
+        return base.Equals(p) && EnableSSO == p.EnableSSO && SyncEvents == p.SyncEvents
+               && SyncGuestUsers == p.SyncGuestUsers && SyncPersonalContacts == p.SyncPersonalContacts
+               && SetTeamsPresence == p.SetTeamsPresence && StatusSyncConfiguration.Equals(p.StatusSyncConfiguration);
+    }
+
+    public override int GetHashCode() => base.GetHashCode();
+}
