@@ -13,6 +13,13 @@ namespace _BRIVOLIA.Filesystem
         Logs,
         Sftp,
         GoogleBucket,
-        SharePoint
+        SharePoint,
+        // a local folder of a container install, listed like Local
+        Docker,
+        // other names callers use for the kinds above (the stored value is the number)
+        Smb = NetworkShare,
+        GoogleCloud = GoogleBucket,
+        GoogleCloudBucket = GoogleBucket,
+        Google = GoogleBucket
     }
 }

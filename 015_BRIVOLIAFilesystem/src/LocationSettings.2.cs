@@ -327,7 +327,7 @@ namespace _BRIVOLIA.Filesystem
 
                         var folder = backup.location.AdjustPath(common);
                         if (string.IsNullOrEmpty(folder)) folder = "/";
-                        RemoteStorageService.SetFolder(phoneSystem, backup.subsystem, folder);
+                        RemoteStorageService.SetFolder(phoneSystem, backup.subsystem, folder, null);
 
                         // With a shared base, reconfiguration is flagged only when backups were
                         // not scheduled.
@@ -359,11 +359,11 @@ namespace _BRIVOLIA.Filesystem
 
                 // this is done to sync the actual subsystem enabled state and the global enabled state
                 if (recordings.enabled)
-                    RemoteStorageService.SetEnabled(phoneSystem, primary.subsystem, primary.enabled);
+                    RemoteStorageService.SetEnabled(phoneSystem, primary.subsystem, primary.enabled, null);
                 // AdjustPath has already cut the folder out of unified's path, so the base written
                 // just below plus this folder give the old full path; the Write must stay after
                 // AdjustPath.
-                RemoteStorageService.SetFolder(phoneSystem, primary.subsystem, folder2);
+                RemoteStorageService.SetFolder(phoneSystem, primary.subsystem, folder2, null);
             }
             else
             {
@@ -390,7 +390,7 @@ namespace _BRIVOLIA.Filesystem
                     ScheduleFrequency.Monthly => 30,
                     _ => 7
                 };
-                RemoteStorageService.SetSchedule(phoneSystem, primary.subsystem, interval);
+                RemoteStorageService.SetSchedule(phoneSystem, primary.subsystem, interval, null);
             }
             return sb.ToString();
         }

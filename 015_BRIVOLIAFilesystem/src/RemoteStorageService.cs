@@ -227,9 +227,9 @@ public class RemoteStorageService : IRemoteStorageService
     {
         get
         {
-            // Any filesystem type other than plain File counts as remote storage; this property
+            // Any filesystem type other than Local counts as remote storage; this property
             // does not consult the per-subsystem enable parameter.
-            return Location.GetFileSystemType() != FileSystemType.File;
+            return Location.GetFileSystemType() != FileSystemType.Local;
         }
     }
 
@@ -348,7 +348,7 @@ public class RemoteStorageService : IRemoteStorageService
         }
 
         var baseFileSystemFolder = fs.OpenFolder(remoteBase);
-        await baseFileSystemFolder.DeleteSubfolderAsync(folder);
+        await baseFileSystemFolder.DeleteSubfolderAsync(folder, default);
         // True only means the delete call completed; failures in DeleteSubfolderAsync reach the
         // caller as exceptions, since nothing here catches them.
         return true;
@@ -372,7 +372,7 @@ public class RemoteStorageService : IRemoteStorageService
         if (!await remoteFilesystem.ValidatePath(remote, default))
         {
             // Create REMOTE FOLDER
-            await remoteFilesystem.OpenFolder(Location.ActualPath).CreateSubfolderAsync(sectionFolder);
+            await remoteFilesystem.OpenFolder(Location.ActualPath).CreateSubfolderAsync(sectionFolder, default);
         }
 
         // Open SUBFOLDER

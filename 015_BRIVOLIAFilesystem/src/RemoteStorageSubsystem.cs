@@ -1,5 +1,6 @@
 /*
- * Subsystem identifiers with explicit values from 0 through 4.
+ * Subsystem identifiers with explicit values from 0 through 8. The names form the names of the
+ * per-subsystem parameters (REC_REMOTE_FOLDER and so on).
  */
 namespace _BRIVOLIA.Filesystem
 {
@@ -9,6 +10,11 @@ namespace _BRIVOLIA.Filesystem
         VMAIL = 1,
         FAX = 2,
         CHAT = 3,
-        BACKUP = 4
+        BACKUP = 4,
+        // further subsystems some callers name
+        Other = 5,
+        MobileApp = 6,
+        Log = 7,
+        Phonebook = 8
     }
 }

@@ -87,7 +87,7 @@ class GbFile : IFile
     return storageClient.DownloadObjectAsync(Bucket, Path, destination, null, cancellationToken);
   }
 
-  public Stream GetStream(DownloadOptions? options)
+  public Stream GetStream(DownloadOptions? options = null)
   {
     // Only FileAccess.Read yields a download stream; Write and ReadWrite both yield an upload
     // stream.

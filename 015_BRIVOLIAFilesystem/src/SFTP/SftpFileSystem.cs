@@ -230,7 +230,7 @@ namespace _BRIVOLIA.Filesystem.SFTP
                 if (fl.IsDirectory) continue;
 
                 if (re.IsMatch(fl.Name))
-                    yield return new FileDesc(name: fl.Name, modified: fl.LastWriteTime, fl.Length);
+                    yield return new FileDesc(fl.Name, fl.LastWriteTime, fl.Length);
             }
         }
     }

@@ -227,7 +227,7 @@ namespace _BRIVOLIA.Filesystem.Samba.Smb2
             var status = smb.Store.CreateFile(out object handle,
                 out FileStatus fileStatus,
                 smb.RestPath,
-                AccessMask.FILE_LIST_DIRECTORY | AccessMask.SYNCHRONIZE,
+                (AccessMask)DirectoryAccessMask.FILE_LIST_DIRECTORY | AccessMask.SYNCHRONIZE,
                 0,
                 ShareAccess.Read | ShareAccess.Write | ShareAccess.Delete,
                 CreateDisposition.FILE_OPEN,

@@ -29,12 +29,12 @@ namespace _BRIVOLIA.Filesystem.Samba.Smb2
         const CreateOptions OptionsFile = CreateOptions.FILE_NON_DIRECTORY_FILE | CreateOptions.FILE_SYNCHRONOUS_IO_NONALERT;
 
         // https://learn.microsoft.com/en-gb/windows/win32/secauthz/access-mask-format
-        const AccessMask AccessFileAttributes = AccessMask.FILE_READ_ATTRIBUTES | AccessMask.SYNCHRONIZE;
+        const AccessMask AccessFileAttributes = (AccessMask)FileAccessMask.FILE_READ_ATTRIBUTES | AccessMask.SYNCHRONIZE;
         /// <summary>
         /// Attribute-only access is enough to probe existence; list access is needed to enumerate a
         /// directory.
         /// </summary>
-        const AccessMask AccessListDirectory = AccessMask.FILE_LIST_DIRECTORY | AccessMask.SYNCHRONIZE;
+        const AccessMask AccessListDirectory = (AccessMask)DirectoryAccessMask.FILE_LIST_DIRECTORY | AccessMask.SYNCHRONIZE;
 
         /// <summary>
         /// Throws on a null or empty path; Name is the last component of the path.
