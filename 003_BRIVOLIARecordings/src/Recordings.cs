@@ -198,12 +198,12 @@ internal sealed class Recordings : IRecordings
     /// caller number. Surrounding % signs and spaces are trimmed from each input first. Returns an
     /// empty string when no input is given, and CombineAnd and CombineOr then skip it.
     /// </summary>
-    private static string ParticipantConditions(string tableName, ParticipantFilter filter, List<NpgsqlParameter> prms)
+    private static string ParticipantConditions(string tableName, ParticipantFilter? filter, List<NpgsqlParameter> prms)
     {
         var lst = new List<string>();
 
         // query by display name (fts)
-        var name = filter.DNName?.Trim('%')?.Replace("'", "''")?.Trim();
+        var name = filter?.DNName?.Trim('%')?.Replace("'", "''")?.Trim();
         if (!string.IsNullOrEmpty(name))
         {
             List<string> subQueries = new();
@@ -230,14 +230,14 @@ internal sealed class Recordings : IRecordings
         }
 
         // query by DID number
-        var did = filter.DidNumber?.Trim('%')?.Replace("'", "''")?.Trim();
+        var did = filter?.DidNumber?.Trim('%')?.Replace("'", "''")?.Trim();
         if (!string.IsNullOrEmpty(did))
         {
             lst.Add($"({tableName}.did_number ilike :{AddLikeParam(prms, did)})");
         }
 
         // query by CallerID number
-        var callerID = filter.CallerId?.Trim('%')?.Replace("'", "''")?.Trim();
+        var callerID = filter?.CallerId?.Trim('%')?.Replace("'", "''")?.Trim();
         if (!string.IsNullOrEmpty(callerID))
         {
             lst.Add($"({tableName}.caller_number ilike :{AddLikeParam(prms, callerID)})");

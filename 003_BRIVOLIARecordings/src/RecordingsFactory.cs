@@ -32,7 +32,7 @@ public class RecordingsFactory : IRecordingsFactory
         Lazy<IFolder>? archiveStorage = null;
         try
         {
-            var storage = remoteStorageServiceFactory(RemoteStorageSubsystem.ArchivedRecordings);
+            var storage = remoteStorageServiceFactory(RemoteStorageSubsystem.REC);
             // PublicationOnly lets several first uses open the folder at the same time and keeps
             // the first result; a failure is not cached, so a later access tries again.
             if (storage.Enabled)                

@@ -210,7 +210,7 @@ namespace _BRIVOLIA.Recordings
                 // "rec.wav" in subfolder "ext100", while a URL with no slash is created at the
                 // storage root under its full name.
                 var splitted = RecordingUrl.Split(new char[] { '/' });
-                _BRIVOLIA.Filesystem.IFile arc = splitted.Length > 1 ? (await _config.ArchiveStorage.Value.CreateSubfolderAsync(splitted[0])).CreateFile(splitted[1]) : _config.ArchiveStorage.Value.CreateFile(RecordingUrl);
+                _BRIVOLIA.Filesystem.IFile arc = splitted.Length > 1 ? (await _config.ArchiveStorage.Value.CreateSubfolderAsync(splitted[0], CancellationToken.None)).CreateFile(splitted[1]) : _config.ArchiveStorage.Value.CreateFile(RecordingUrl);
 
                 using (arc)
                 {
@@ -419,7 +419,7 @@ namespace _BRIVOLIA.Recordings
                     logger.LogTrace("Deleting temporarily archived recording {Url}", RecordingUrl);
                     if (_config.ArchiveStorage != null)
                     {
-                        await _config.ArchiveStorage.Value.DeleteFileAsync(ArchivedUrl);
+                        await _config.ArchiveStorage.Value.DeleteFileAsync(ArchivedUrl, CancellationToken.None);
                     }
                 }
             }
@@ -461,7 +461,7 @@ namespace _BRIVOLIA.Recordings
                     // still deleted.
                     if (_config.ArchiveStorage != null)
                     {
-                        await _config.ArchiveStorage.Value.DeleteFileAsync(ArchivedUrl);
+                        await _config.ArchiveStorage.Value.DeleteFileAsync(ArchivedUrl, CancellationToken.None);
                     }
                 }
                 else
@@ -573,9 +573,9 @@ namespace _BRIVOLIA.Recordings
         /// <returns></returns>
         public static async Task<IList<RecordingData>> GetAllRecordings(this IRecordings recordings, DateTimeOffset? from, DateTimeOffset? to, bool? archived, int? offset, int? count)
         {
-            // AllCalls applies no call-type filter; the time range, archived flag, offset and
+            // All applies no call-type filter; the time range, archived flag, offset and
             // count are passed through unchanged.
-            var result = await recordings.Lookup(RecordingCallTypeFilter.AllCalls, from, to, archived: archived, offset: offset, count: count);
+            var result = await recordings.Lookup(RecordingCallTypeFilter.All, from, to, archived: archived, offset: offset, limit: count);
             return result;
         }
     }

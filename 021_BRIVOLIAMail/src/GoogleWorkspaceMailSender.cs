@@ -1,5 +1,5 @@
 using System.Net;
-using _BRIVOLIA.Integration.Google;
+using Integration.Google;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Gmail.v1;
 using Google.Apis.Http;

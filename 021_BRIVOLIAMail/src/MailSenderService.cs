@@ -68,7 +68,7 @@ public class MailSenderService(
                 errorMessage = "Connection refused";
 
             phoneSystem.ReportLogEvent(
-                PhoneSystem.LogEventEntryType.LogEntryError,
+                PhoneSystem.LogEventEntryType.Error,
                 "System Manager",
                 50026,
                 message.GroupNumber,

@@ -81,10 +81,10 @@ public static partial class MailTemplateFuncs
     }
 
     public static string? GetMailTemplate(this IPhoneSystem ps, string template) =>
-        GetMailTemplate(ps, template, out _);
+        GetMailTemplate(ps, template, ps.GetMyCulture2Letters, out _);
 
     public static string GetRequiredMailTemplate(this IPhoneSystem ps, string template) =>
-        GetMailTemplate(ps, template, out _) ?? throw new Exception("Mail template not found");
+        GetMailTemplate(ps, template, ps.GetMyCulture2Letters, out _) ?? throw new Exception("Mail template not found");
 
     private static string? GetMailTemplate(
         IPhoneSystem ps,
@@ -129,12 +129,12 @@ public static partial class MailTemplateFuncs
     {
         var sendToSysOwners = ps.GetParameterValue("NOTIFY_SYSTEM_OWNERS") == "1";
 
-        using var groups = ps.GetAll<Group>().GetDisposer();
+        using var groups = ps.GetAll<SOLLAVEX.Configuration.Group>().GetDisposer();
         var adminEmails = new HashSet<string>(groups
             .SelectMany(x => x.GroupMembers.Where(r =>
                 r.CumulativeRights.rolename == "system_admins" ||
                 (sendToSysOwners && r.CumulativeRights.rolename == "system_owners")))
-            .Select(x => (x.DN as Extension)?.EmailAddress));
+            .Select(x => (x.DN as SOLLAVEX.Configuration.Extension)?.EmailAddress));
 
         var additionalAdmins = ps.GetParameterValue("PBXERRORMAIL")?.Split(
             [','],

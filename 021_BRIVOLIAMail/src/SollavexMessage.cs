@@ -7,7 +7,7 @@ namespace _BRIVOLIA.Mail;
 public class SollavexMessage
 {
     public string? Subject { get; init; }
-    public bool IsBodyHtml { get; init; }
+    public bool IsBodyHtml { get; set; }
     public string? Body { get; init; }
     public string? Recipient { get; init; }
     public string? CcRecipients { get; init; }
@@ -16,5 +16,5 @@ public class SollavexMessage
     public string? DisplayName { get; init; }
     public string? GroupNumber { get; set; }
 
-    public Attachment[] Attachments { get; init; } = Array.Empty<Attachment>();
+    public Attachment[] Attachments { get; set; } = Array.Empty<Attachment>();
 }

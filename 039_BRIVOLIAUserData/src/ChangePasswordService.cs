@@ -13,6 +13,7 @@ using ExtensionUtils;
 
 namespace _BRIVOLIA.UserData
 {
+    using Extension = SOLLAVEX.Configuration.Extension;
     internal class ChangePasswordService : IChangePasswordService
     {
         private readonly IPhoneSystem ps;

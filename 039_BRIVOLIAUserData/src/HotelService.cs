@@ -17,6 +17,7 @@ using SOLLAVEX.Configuration.Templates;
 
 namespace _BRIVOLIA.UserData
 {
+	using Extension = SOLLAVEX.Configuration.Extension;
 	/// <summary>
 	/// A null field means the value was not supplied. IsNull is true only when all four fields are
 	/// null.

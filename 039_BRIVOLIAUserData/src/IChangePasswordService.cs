@@ -5,6 +5,7 @@
 using SOLLAVEX.Configuration;
 
 namespace _BRIVOLIA.UserData;
+using Extension = SOLLAVEX.Configuration.Extension;
 
 public interface IChangePasswordService
 {

@@ -24,6 +24,7 @@ using SOLLAVEX.Configuration;
 
 namespace _BRIVOLIA.UserData
 {
+	using Extension = SOLLAVEX.Configuration.Extension;
 	public sealed class UserDataService : IUserDataService, IDisposable
 	{
 		/// <summary>
@@ -283,7 +284,7 @@ namespace _BRIVOLIA.UserData
 			try
 			{
 				var recordingsService = _recordingsFactory.CreateRecordings();
-				var recordings = await recordingsService.Lookup(RecordingCallTypeFilter.None, null, null, null, null, null, number, true, null, default, default, default, null, null, null, null, false, CancellationToken.None);
+				var recordings = await recordingsService.Lookup(RecordingCallTypeFilter.All, null, null, null, null, null, number, true, null, default, default, default, null, null, null, null, false, CancellationToken.None);
 				// One connection is opened and shared by every delete. An exception on any
 				// recording ends the loop, and the error is logged below.
 				await using var conn = await dbDataSource.OpenConnectionAsync();

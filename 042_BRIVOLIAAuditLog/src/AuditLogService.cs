@@ -36,7 +36,7 @@ public class AuditLogService : IAuditLogService
     const string ShowPasswordsParameter = "AUDITLOG_SHOW_PASSWORDS";
     const string Columns = "id, time_stamp, user_name, host(ip), action, object_type, object_name, prev_data, new_data";
 
-    static readonly JsonSerializerOptions JsonOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    static readonly JsonSerializerOptions JsonOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, IncludeFields = true };
 
     public static readonly Regex PasswordPropertyNameRegex = new("pass(word|wd)|pwd", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 

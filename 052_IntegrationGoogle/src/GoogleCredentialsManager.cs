@@ -7,6 +7,7 @@
  */
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Http;
+using IHttpClientFactory = Google.Apis.Http.IHttpClientFactory;
 using System;
 using System.Collections.Generic;
 using SOLLAVEX.Configuration;

@@ -6,13 +6,13 @@ namespace Integration.Google;
 
 public interface IGoogleConfigurationRepository
 {
-    event EventHandler<Configuration.GoogleConfiguration> ConfigurationChanged;
-    Configuration.GoogleConfiguration Configuration { get; }
-    void SaveConfiguration( Configuration.GoogleConfiguration config );
+    event EventHandler<GoogleConfiguration> ConfigurationChanged;
+    GoogleConfiguration Configuration { get; }
+    void SaveConfiguration( GoogleConfiguration config );
 
-    event EventHandler<Configuration.GoogleOAuthConfiguration> OAuthConfigurationChanged;
-    Configuration.GoogleOAuthConfiguration OAuthConfiguration { get; }
-    void SaveConfiguration( Configuration.GoogleOAuthConfiguration config );
+    event EventHandler<GoogleOAuthConfiguration> OAuthConfigurationChanged;
+    GoogleOAuthConfiguration OAuthConfiguration { get; }
+    void SaveConfiguration( GoogleOAuthConfiguration config );
 
     bool IsExtensionAllowed( SOLLAVEX.Configuration.Extension dn );
 }

@@ -16,7 +16,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
 using ExtensionUtils;
-using BRIVOLIA.UserData;
+using _BRIVOLIA.UserData;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Npgsql;

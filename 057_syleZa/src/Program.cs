@@ -7,7 +7,7 @@
 using System.Threading.Tasks;
 using BRIVOLIA.AuditLog.Autofac;
 using BRIVOLIA.Extension.Hosting;
-using BRIVOLIA.UserData.Autofac;
+using _BRIVOLIA.UserData.Autofac;
 using Autofac;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;

@@ -8,7 +8,6 @@
  * DelayedNotification and CancelNotification share one CancellationTokenSource so a pending action
  * can be called off before its delay ends.
  */
-using _BRIVOLIA.SBC.Interfaces;
 using ExtensionUtils;
 using GenericUtilsNet;
 using Microsoft.Extensions.Logging;

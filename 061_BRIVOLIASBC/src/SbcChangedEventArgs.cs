@@ -2,7 +2,6 @@
  * Tells event handlers whether a controller's status, its address or both changed, and whether an
  * email should go out, which defaults to no.
  */
-using _BRIVOLIA.SBC.Interfaces;
 using GenericUtilsNet;
 using System;
 using System.Collections.Concurrent;

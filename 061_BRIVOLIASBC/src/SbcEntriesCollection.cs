@@ -2,7 +2,6 @@
  * Keeps the known controllers keyed by string in a concurrent dictionary and raises StatusChanged
  * through Notify, which does nothing when no handler is subscribed.
  */
-using _BRIVOLIA.SBC.Interfaces;
 using System;
 using System.Collections.Concurrent;
 

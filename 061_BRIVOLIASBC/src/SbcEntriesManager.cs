@@ -30,7 +30,7 @@ namespace _BRIVOLIA.SBC
             this.Logger = Logger;
             stateNotification = NotificationState;
             this.PhoneSystem = PhoneSystem;
-            NotifyAfterSeconds = new IntParameter("TNL_CLIENT_NOTIFICATION", this.PhoneSystem, def: 60 );
+            NotifyAfterSeconds = new IntParameter("TNL_CLIENT_NOTIFICATION", this.PhoneSystem, defValue: 60 );
             SbcItemStorage = sbcEntries;
         }
 
@@ -106,7 +106,7 @@ namespace _BRIVOLIA.SBC
 
             sbc.RunTimeData = new SBCConnection(conn, sbc);
 
-            if (prev_conn == false)
+            if (prev_conn == true)
             {
                 stateNotification.Notify(sbc, new SbcStateChangedEventArgs(false));
                 CheckStatus(sbc, prev_conn);

@@ -49,7 +49,6 @@ using ManagementConsoleJS.Helpers;
 using Quartz.Impl;
 using Quartz;
 using _BRIVOLIA.Extension.Hosting;
-using _BRIVOLIA.UserData.Attributes;
 using _BRIVOLIA.UserData;
 using _BRIVOLIA.Reports.Autofac;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;

@@ -3,8 +3,6 @@
  * owned, so the container never disposes it, and SmtpMail disposes each client its factory
  * creates.
  */
-using _BRIVOLIA.Mail.Graph;
-
 using Autofac;
 
 using MailKit.Net.Smtp;

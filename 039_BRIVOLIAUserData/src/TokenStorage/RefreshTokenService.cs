@@ -269,7 +269,7 @@ internal class RefreshTokenService : IRefreshTokenService
         var now = _provider.GetUtcNow();
         var result = await predicate.ExecuteUpdateAsync(updates =>
                                                                 updates.SetProperty(token => token.Revoked, now)
-                                                                       .SetProperty(token => token.RevokedReason, reason)
+                                                                       .SetProperty(token => token.ReasonRevoked, reason)
                                                                        .SetProperty(token => token.RevokedByIp, ipAddress.MaxLen(FieldMaxLength)),
                                                         cancellationToken);
         return result;

@@ -9,5 +9,7 @@ public enum RevokeReason
     SetPassword,
     InvalidatePassword,
     Logout,
-    Manual
+    Manual,
+    User,
+    AdminAction
 }

@@ -6,7 +6,7 @@
  * to create its logger.
  */
 using BRIVOLIA.Push;
-using BRIVOLIA.UserData;
+using _BRIVOLIA.UserData;
 using ExtensionUtils;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;

@@ -2,6 +2,8 @@
  * Registers the credentials manager and the configuration repository as single instances, so every
  * consumer shares one credential store and one configuration state.
  */
+using Autofac;
+
 namespace Integration.Google.Autofac;
 
 public class IntegrationGoogleModule : Module

@@ -4,6 +4,7 @@
  */
 using _BRIVOLIA.ExtensionUtils.Http;
 using Google.Apis.Http;
+using Microsoft.Extensions.DependencyInjection;
 using System.Net;
 using System.Net.Http;
 using IHttpClientFactory = Google.Apis.Http.IHttpClientFactory;

@@ -2,6 +2,9 @@
  * Holds the captcha site key, counted as enabled whenever it isn't blank, plus source-generated
  * JSON metadata for the OAuth settings.
  */
+using System.ComponentModel.DataAnnotations;
+using System.Text.Json.Serialization;
+
 namespace Integration.Google.Configuration;
 
 public record RecaptchaConfiguration

@@ -3,6 +3,8 @@
  * master switch with a full, blacklist or whitelist mode over a case-insensitive set of ids.
  */
 using _BRIVOLIA.ExtensionUtils;
+using System.ComponentModel.DataAnnotations;
+using System.Text.Json.Serialization;
 
 namespace Integration.Google.Configuration;
 
@@ -11,7 +13,7 @@ public record UserSyncConfiguration
     [Required]
     public bool IsEnabled { get; set; }
     [Required]
-    public ExtensionUtils.SyncType SyncType { get; set; } = ExtensionUtils.SyncType.BlackList;
+    public ExtensionUtils.SyncType SyncType { get; set; } = ExtensionUtils.SyncType.SyncAllUsersExceptSelected;
     /// <summary>
     /// Populate makes deserialization add into the existing set, so the case-insensitive comparer
     /// set here survives instead of being replaced by a default set.
@@ -38,9 +40,9 @@ public record UserSyncConfiguration
         // rejects it, and an unknown mode rejects everyone.
         return SyncType switch
         {
-            ExtensionUtils.SyncType.Full => true,
-            ExtensionUtils.SyncType.BlackList => !SelectedUsers.Contains( userId ),
-            ExtensionUtils.SyncType.WhiteList => SelectedUsers.Contains( userId ),
+            ExtensionUtils.SyncType.SyncAllUsers => true,
+            ExtensionUtils.SyncType.SyncAllUsersExceptSelected => !SelectedUsers.Contains( userId ),
+            ExtensionUtils.SyncType.SyncSelected => SelectedUsers.Contains( userId ),
             _ => false
         };
     }

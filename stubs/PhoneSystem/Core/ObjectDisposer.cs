@@ -15,6 +15,10 @@ public sealed class ObjectDisposer<T> : IEnumerable<T>, IDisposable
         items = filter == null ? all : all.Where(filter).ToArray();
     }
 
+    public int Length => items.Length;
+
+    public T this[int index] => items[index];
+
     public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -13,7 +13,7 @@ using BRIVOLIA.AuditLog;
 using BRIVOLIA.GenericUtils;
 using BRIVOLIA.Push;
 using BRIVOLIA.Recordings;
-using BRIVOLIA.UserData;
+using _BRIVOLIA.UserData;
 using BRIVOLIA.Webmeeting;
 using AuditLogExtensions;
 using ExtensionUtils;

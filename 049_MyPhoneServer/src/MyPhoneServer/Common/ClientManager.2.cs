@@ -18,7 +18,7 @@ using System.Text;
 using System.Threading.Tasks;
 using BRIVOLIA.Mail;
 using BRIVOLIA.QualityMonitor;
-using BRIVOLIA.UserData;
+using _BRIVOLIA.UserData;
 using ExtensionUtils;
 using GenericUtilsNet;
 using LoggerNet;

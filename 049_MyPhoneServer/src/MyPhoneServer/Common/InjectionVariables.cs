@@ -6,7 +6,7 @@
 using BRIVOLIA.Mail;
 using BRIVOLIA.Push;
 using BRIVOLIA.QualityMonitor;
-using BRIVOLIA.UserData;
+using _BRIVOLIA.UserData;
 using ExtensionUtils;
 using Microsoft.Extensions.Logging;
 using Npgsql;
