@@ -64,5 +64,16 @@ namespace QuareZa
     HttpsErr_FailedResponse = 46,
     HttpsErr_InvalidResponse = 47,
     HttpsError_Last_Unknown = 48,
+    // Names callers use for the codes above.
+    NONE = NoError,
+    NEW_LICENSEKEY_IS_NOTFOUND = KeyNotFound,
+    NEW_LKEY_ISNOT_ENABLED = KeyNotEnabled,
+    NEW_LKEY_MAINT_EXP = NewKeyMaintenanceIsExpired,
+    NEW_LKEY_EXPIRED = NewKeyIsExpired,
+    NEW_LKEY_IS_FREE = NewKeyIsFree,
+    NEW_LKEY_DEPRECATED_PRODTYPE = NewKeyProductTypeIsDeprecated,
+    ERR_KEY_BOUNDTO_FQDN = NewKeyIsBoundToFqdn,
+    // A code callers use that none above stands for.
+    NEW_LKEY_DEPRECATED_ACTPHONE_COUNT = 49,
   }
 }

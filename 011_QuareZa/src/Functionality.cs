@@ -11,5 +11,8 @@ namespace QuareZa
     FaxAllowed = 8,
     MultipleTrunksAllowed = 16,
     ReportsAllowed = 32,
+    // Names callers use.
+    QueueManagement = QueuesAllowed,
+    REFRESH_REGISTRATION = 64,
   }
 }

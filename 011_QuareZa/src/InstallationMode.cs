@@ -8,5 +8,8 @@ namespace QuareZa
     Unspecified = 0,
     SingleInstall = 1,
     MultiInstall = 2,
+    // Modes callers use: activation at setup, and activation of a new key.
+    Setup = 3,
+    INS_NEW_KEY = 4,
   }
 }

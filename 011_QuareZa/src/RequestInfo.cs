@@ -16,7 +16,7 @@ namespace QuareZa
     public string Country;
     public string ResellerId;
     /// <summary>
-    /// Left unset, this is InstallationMode.Unspecified, and the strings and Version are null.
+    /// Left unset, this is InstallationMode.Unspecified, the strings are null and Version is all zeros.
     /// </summary>
     public InstallationMode InstallationMode;
   }

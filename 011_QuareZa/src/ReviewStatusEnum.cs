@@ -16,5 +16,9 @@ namespace QuareZa
     PostalAddressNotOK = 7,
     PostalAddressResubmitted = 8,
     Last = 9,
+    // States callers use that none above stands for.
+    REVIEWING = 10,
+    REVIEW_CAUTION = 11,
+    REVIEW_SUSPENDED = 12,
   }
 }

@@ -106,7 +106,7 @@ namespace _BRIVOLIA.SBC
 
             sbc.RunTimeData = new SBCConnection(conn, sbc);
 
-            if (prev_conn == true)
+            if (prev_conn == false)
             {
                 stateNotification.Notify(sbc, new SbcStateChangedEventArgs(false));
                 CheckStatus(sbc, prev_conn);

@@ -49,7 +49,7 @@ namespace _BRIVOLIA.SBC
             var items = Entries.Where(x => x.LocalIPv4 == ip).ToArray();
             // Exactly one match is required; two entries sharing an address return null and are
             // logged at trace level.
-            if (items.Length >= 1)
+            if (items.Length == 1)
                 return items[0];
 
             if (items.Length > 1)
@@ -75,7 +75,7 @@ namespace _BRIVOLIA.SBC
             if (phoneMac != null)
             {
                 var checkDuplicateMac = Entries.FirstOrDefault(x => x.PhoneMAC == phoneMac);
-                if (checkDuplicateMac == this)
+                if (checkDuplicateMac != null)
                 {
                     logger.LogError("Failed to create paired SBC '{Name}': there is already SBC bound to the MAC", name);
                     return null;

@@ -167,6 +167,13 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
 
     public virtual void Delete() => Root.Store.Commit([new ConfigurationStore.Op(this, true)]);
 
+    /// <summary>Drops unsaved changes: rereads the stored record.</summary>
+    public void Refresh()
+    {
+        if (Root.GetByID<OMObject>(ID) is { } stored)
+            Data = stored.Data;
+    }
+
     public virtual object Clone()
     {
         var copy = (OMObject)MemberwiseClone();

@@ -7,12 +7,12 @@ public static class ObjectDisposerExtensions
     public static ObjectDisposer<T> GetDisposer<T>(this IEnumerable<T> items, Func<T, bool> filter = null) => new(items, filter);
 
     /// <summary>The first item passing <paramref name="predicate"/> (or null); the other items are disposed.</summary>
-    public static T ExtractFirstOrDefault<T>(this IEnumerable<T> items, Func<T, bool> predicate) where T : class
+    public static T ExtractFirstOrDefault<T>(this IEnumerable<T> items, Func<T, bool> predicate = null) where T : class
     {
         T found = null;
         foreach (var item in items)
         {
-            if (found == null && predicate(item))
+            if (found == null && (predicate == null || predicate(item)))
                 found = item;
             else
                 (item as IDisposable)?.Dispose();

@@ -6,4 +6,9 @@ public enum GatewayType
     Gateway,
     BridgeSimpleExternal,
     BridgeSimpleInternal,
+    Analog,
+    BRI,
+    T1,
+    E1,
+    External,
 }

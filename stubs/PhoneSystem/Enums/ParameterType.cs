@@ -5,4 +5,5 @@ public enum ParameterType
 {
     Text,
     Integer,
+    NoTranslate,
 }

@@ -6,4 +6,5 @@ public enum PropertyType
     UserSettings,
     System,
     String,
+    Internal,
 }

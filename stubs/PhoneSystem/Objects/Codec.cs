@@ -3,4 +3,6 @@ namespace SOLLAVEX.Configuration;
 
 public class Codec : OMObject
 {
+    /// <summary>The codec's name as SDP gives it (PCMU, G722, opus...).</summary>
+    public string RFCName { get => Get<string>(); set => Set(value); }
 }

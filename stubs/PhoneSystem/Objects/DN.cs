@@ -42,6 +42,9 @@ public class DN : OMObject
 
     public DNProperty[] GetProperties() => PropertyObjects<DNProperty>();
 
+    /// <summary>The registrations of the DN's devices.</summary>
+    public RegistrarRecord[] GetRegistrarContactsEx() => ID == 0 ? [] : Root.GetAll<RegistrarRecord>().Where(r => r.DN?.ID == ID).ToArray();
+
     internal override void Validate(ConfigurationStore.View store)
     {
         if (string.IsNullOrEmpty(Number))

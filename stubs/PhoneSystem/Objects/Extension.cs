@@ -15,6 +15,14 @@ public class Extension : DN
 
     public string SIPID { get => Get<string>(); set => Set(value); }
 
+    public string AuthID { get => Get<string>(); set => Set(value); }
+
+    public string AuthPassword { get => Get<string>(); set => Set(value); }
+
+    public string OutboundCallerID { get => Get<string>(); set => Set(value); }
+
+    public PhoneDevice[] PhoneDevices { get => GetChildren<PhoneDevice>(); set => SetChildren(value); }
+
     public bool Enabled { get => Get<bool>(); set => Set(value); }
 
     public bool VMEnabled { get => Get<bool>(); set => Set(value); }

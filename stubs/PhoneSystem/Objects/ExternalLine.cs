@@ -7,6 +7,12 @@ public class ExternalLine : DN
     /// <summary>Authentication id (user) of the line at its provider.</summary>
     public string AuthID { get => Get<string>(); set => Set(value); }
 
+    public string AuthPassword { get => Get<string>(); set => Set(value); }
+
+    public int SimultaneousCalls { get => Get<int>(); set => Set(value); }
+
+    public DirectionType Direction { get => Get<DirectionType>(); set => Set(value); }
+
     public Gateway Gateway { get => GetRef<Gateway>(); set => SetRef(value); }
 
     public ExternalLineRule[] RoutingRules => ID == 0 ? [] : Root.GetAll<ExternalLineRule>().Where(r => r.Line?.ID == ID).ToArray();

@@ -3,4 +3,7 @@ namespace SOLLAVEX.Configuration;
 
 public class FaxExtension : DN
 {
+    public string AuthID { get => Get<string>(); set => Set(value); }
+
+    public string AuthPassword { get => Get<string>(); set => Set(value); }
 }

@@ -6,5 +6,9 @@ public class RingGroup : DN
     /// <summary>Seconds the members' phones ring.</summary>
     public int RingTime { get => Get<int>(); set => Set(value); }
 
+    public string Name { get => Get<string>(); set => Set(value); }
+
+    public StrategyType RingStrategy { get => Get<StrategyType>(); set => Set(value); }
+
     public DN[] Members { get => GetRefs<DN>(); set => SetRefs(value); }
 }

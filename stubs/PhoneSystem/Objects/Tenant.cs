@@ -56,6 +56,14 @@ public class Tenant : OMObject
 
     public IVR CreateIVR(string number) => NewDN<IVR>(number);
 
+    /// <summary>A new (unsaved) external line through <paramref name="gateway"/>; an unsaved gateway is saved with it.</summary>
+    public ExternalLine CreateExternalLine(Gateway gateway, string number)
+    {
+        var line = NewDN<ExternalLine>(number);
+        line.Gateway = gateway;
+        return line;
+    }
+
     /// <summary>A new group with the given roles and the next free group number (GRP0001...).</summary>
     public Group CreateGroup(string name, RoleDescription[] roles)
     {

@@ -1,0 +1,9 @@
+// Stand-in for the configuration object model: which calls an external line takes.
+namespace SOLLAVEX.Configuration;
+
+public enum DirectionType
+{
+    Both,
+    Inbound,
+    Outbound,
+}

@@ -1,0 +1,11 @@
+// Stand-in for the configuration object model: for which side a trunk's registration is required.
+namespace SOLLAVEX.Configuration;
+
+public enum RequireRegistrationForType
+{
+    None,
+    Both,
+    Provider,
+    PBX,
+    Nothing,
+}

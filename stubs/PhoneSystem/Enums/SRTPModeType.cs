@@ -1,0 +1,9 @@
+// Stand-in for the configuration object model: SRTP use of a gateway or provider.
+namespace SOLLAVEX.Configuration;
+
+public enum SRTPModeType
+{
+    Disabled,
+    Required,
+    Enabled,
+}

@@ -1,0 +1,10 @@
+// Stand-in for the configuration object model: how a ring group rings its members.
+namespace SOLLAVEX.Configuration;
+
+public enum StrategyType
+{
+    Prioritized,
+    RingAll,
+    Paging,
+    SimRings,
+}

@@ -1,0 +1,9 @@
+// Stand-in for the configuration object model: IPhoneSystem members of area Commands (see PhoneSystem.Commands.cs).
+namespace SOLLAVEX.Configuration;
+
+public partial interface IPhoneSystem
+{
+    CoreCommand InvokeCommand(string command, Dictionary<string, string> args);
+
+    SpecialMenu[] GetSpecialMenus();
+}

@@ -1,0 +1,15 @@
+// Stand-in for the configuration object model: IPhoneSystem members of area Gateways (see PhoneSystem.Gateways.cs).
+namespace SOLLAVEX.Configuration;
+
+public partial interface IPhoneSystem
+{
+    Gateway CreateGateway();
+
+    VoipProvider CreateVoipProvider();
+
+    GatewayParameter[] GetGatewayParameters();
+
+    GatewayParameterValue[] GetGatewayParameterValues();
+
+    Codec[] GetCodecs();
+}

@@ -1,0 +1,17 @@
+// Stand-in for the configuration object model: gateways, providers, their parameters and the codecs.
+namespace SOLLAVEX.Configuration;
+
+public partial class PhoneSystem
+{
+    /// <summary>A new (unsaved) gateway.</summary>
+    public Gateway CreateGateway() => New<Gateway>();
+
+    /// <summary>A new (unsaved) VoIP provider.</summary>
+    public VoipProvider CreateVoipProvider() => New<VoipProvider>();
+
+    public GatewayParameter[] GetGatewayParameters() => GetAll<GatewayParameter>();
+
+    public GatewayParameterValue[] GetGatewayParameterValues() => GetAll<GatewayParameterValue>();
+
+    public Codec[] GetCodecs() => GetAll<Codec>();
+}
