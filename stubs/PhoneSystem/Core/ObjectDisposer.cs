@@ -4,10 +4,11 @@ using System.Collections;
 
 namespace SOLLAVEX.Configuration;
 
-public sealed class ObjectDisposer<T> : IEnumerable<T>, IDisposable
+public sealed class ObjectDisposer<T> : IArrayDisposer<T>
 {
     private readonly T[] all;
     private readonly T[] items;
+    private readonly HashSet<object> kept = new(ReferenceEqualityComparer.Instance);
 
     internal ObjectDisposer(IEnumerable<T> source, Func<T, bool> filter)
     {
@@ -23,9 +24,15 @@ public sealed class ObjectDisposer<T> : IEnumerable<T>, IDisposable
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
+    public void ExcludeFromDispose(T item)
+    {
+        if (item != null) kept.Add(item);
+    }
+
     public void Dispose()
     {
         foreach (var item in all)
-            (item as IDisposable)?.Dispose();
+            if (item == null || !kept.Contains(item))
+                (item as IDisposable)?.Dispose();
     }
 }
