@@ -430,7 +430,8 @@ namespace _BRIVOLIA.Push
                     _firebaseApp = FirebaseApp.Create(new AppOptions
                     {
                         Credential = GoogleCredential.FromAccessToken(firebaseToken),
-                        ProjectId = "YOUR_FIREBASE_PROJECT_ID"
+                        ProjectId = "YOUR_FIREBASE_PROJECT_ID",
+                        HttpClientFactory = new FcmHttpClientFactory(_phoneSystem)
                     });
                 }
                 // Saved so that the refresh path can tell whether another caller has replaced the
@@ -462,7 +463,8 @@ namespace _BRIVOLIA.Push
                         _firebaseApp = FirebaseApp.Create(new AppOptions
                         {
                             Credential = GoogleCredential.FromAccessToken(await GetFcmToken()),
-                            ProjectId = "YOUR_FIREBASE_PROJECT_ID"
+                            ProjectId = "YOUR_FIREBASE_PROJECT_ID",
+                            HttpClientFactory = new FcmHttpClientFactory(_phoneSystem)
                         });
                     }
                 }
@@ -901,7 +903,7 @@ namespace _BRIVOLIA.Push
             // File size and duration are added only together with a file type.
             if (message.FileType != null)
             {
-                preview += $",\"filetype\":\"{EscapeForJson(message.FileType)}\"";
+                preview += $",\"filetype\":\"{message.FileType}\"";
                 if (message.FileSize != null)
                 {
                     preview += $",\"filesize\":\"{message.FileSize}\"";
@@ -1185,7 +1187,7 @@ namespace _BRIVOLIA.Push
         bool CanSendPush(string num)
         {
             using var dn = _phoneSystem.GetDNByNumber(num);
-            if (dn is Extension ext)
+            if (dn is SOLLAVEX.Configuration.Extension ext)
             {
                 if ((dn.GetPropertyValue("PUSH_EXTENSION") ?? "1") == "1")
                 {

@@ -35,6 +35,9 @@ public class Extension : DN
 
     public FwdProfile[] FwdProfiles { get => GetChildren<FwdProfile>(); set => SetChildren(value); }
 
+    /// <summary>Forwarding exceptions (kept in the extension).</summary>
+    public ExtensionRule[] ForwardingRules { get => GetChildren<ExtensionRule>(); set => SetChildren(value); }
+
     public FwdProfile CurrentProfile
     {
         get => FwdProfiles.FirstOrDefault(p => p.Name == Get<string>());
@@ -49,6 +52,9 @@ public class Extension : DN
     }
 
     public DateTime OverrideExpiresAt { get => Get<DateTime>(); set => Set(value); }
+
+    /// <summary>A profile override is set and OverrideExpiresAt (UTC) has not passed.</summary>
+    public bool IsOverrideActiveNow => CurrentProfileOverride != null && OverrideExpiresAt > DateTime.UtcNow;
 
     /// <summary>Drops the temporary profile override.</summary>
     public void ResetCurrentProfileOverride()

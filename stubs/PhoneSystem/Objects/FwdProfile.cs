@@ -8,6 +8,9 @@ public class FwdProfile : OMObject
 
     public RoutingType TypeOfRouting { get => Get<RoutingType>(); set => Set(value); }
 
+    /// <summary>No push notifications of calls while this profile is active.</summary>
+    public bool BlockPushCalls { get => Get<bool>(); set => Set(value); }
+
     public AvailableRouting AvailableRoute => GetChild<AvailableRouting>();
 
     public AwayRouting AwayRoute => GetChild<AwayRouting>();
