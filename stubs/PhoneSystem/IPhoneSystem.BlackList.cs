@@ -6,4 +6,10 @@ public partial interface IPhoneSystem
     BlackListEntry[] GetBlackListEntries();
 
     BlackListEntry CreateBlackListEntry();
+
+    void UpdateBlackListEntries(IEnumerable<BlackListEntry> entries);
+
+    void DeleteBlackListEntries(IEnumerable<BlackListEntry> entries);
+
+    void PhoneBlackListChanged();
 }

@@ -9,6 +9,13 @@ public partial interface IPhoneSystem
 
     DN[] GetDN();
 
+    Extension[] GetExtensions();
+
+    Queue[] GetQueues();
+
+    /// <summary>The groups (departments) of extensions.</summary>
+    Group[] GetExtensionGroups();
+
     ExternalLine[] GetExternalLines();
 
     OutboundRule[] GetOutboundRules();

@@ -4,4 +4,6 @@ namespace SOLLAVEX.Configuration;
 public partial interface IPhoneSystem
 {
     void ReportLogEvent(PhoneSystem.LogEventEntryType type, string source, int eventId, string groupNumber, string[] args, bool notify = true);
+
+    void ReportLogEvent(PhoneSystem.LogEventEntryType type, string source, int eventId, string[] args, bool notify = true);
 }

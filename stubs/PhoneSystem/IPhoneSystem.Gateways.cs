@@ -12,4 +12,8 @@ public partial interface IPhoneSystem
     GatewayParameterValue[] GetGatewayParameterValues();
 
     Codec[] GetCodecs();
+
+    GatewayParameter GetGatewayParameterByName(string name);
+
+    Codec GetCodecByRFCName(string rfcName);
 }

@@ -13,7 +13,7 @@ public partial interface IPhoneSystem
 
     bool SetParameter(string name, string value, IOMTransaction transaction = null);
 
-    bool SetParameter(string name, string value, ParameterType type, string description, IOMTransaction transaction = null);
+    bool SetParameter(string name, string value, ParameterType type, string description = null, IOMTransaction transaction = null);
 
     bool DeleteParameter(string name, IOMSnapshot deleter = null);
 

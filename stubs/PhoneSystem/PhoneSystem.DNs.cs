@@ -9,6 +9,12 @@ public partial class PhoneSystem
 
     public DN[] GetDN() => GetAll<DN>();
 
+    public Extension[] GetExtensions() => GetAll<Extension>();
+
+    public Queue[] GetQueues() => GetAll<Queue>();
+
+    public Group[] GetExtensionGroups() => GetAll<Group>();
+
     public Group GetGroupByName(string name) =>
         name == null ? null : Store.Query<Group>(this, g => (string)g["Name"] == name).FirstOrDefault();
 

@@ -16,4 +16,8 @@ public partial class PhoneSystem
         entry.Notify = notify;
         entry.Save();
     }
+
+    /// <summary>An event not bound to a group.</summary>
+    public void ReportLogEvent(LogEventEntryType type, string source, int eventId, string[] args, bool notify = true) =>
+        ReportLogEvent(type, source, eventId, null, args, notify);
 }

@@ -14,4 +14,8 @@ public partial class PhoneSystem
     public GatewayParameterValue[] GetGatewayParameterValues() => GetAll<GatewayParameterValue>();
 
     public Codec[] GetCodecs() => GetAll<Codec>();
+
+    public GatewayParameter GetGatewayParameterByName(string name) => GetGatewayParameters().FirstOrDefault(p => p.Name == name);
+
+    public Codec GetCodecByRFCName(string rfcName) => GetCodecs().FirstOrDefault(c => c.RFCName == rfcName);
 }

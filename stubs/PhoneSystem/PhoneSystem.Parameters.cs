@@ -21,7 +21,7 @@ public partial class PhoneSystem
     public bool SetParameter(string name, string value, IOMTransaction transaction = null) =>
         SetParameter(name, value, ParameterType.Text, null, transaction);
 
-    public bool SetParameter(string name, string value, ParameterType type, string description, IOMTransaction transaction = null)
+    public bool SetParameter(string name, string value, ParameterType type, string description = null, IOMTransaction transaction = null)
     {
         var parameter = GetParameterByName(name);
         if (parameter == null)

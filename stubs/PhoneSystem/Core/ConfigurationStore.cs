@@ -101,7 +101,7 @@ internal sealed class ConfigurationStore
     }
 
     /// <summary>Applies saves and deletes as one transaction: all of them or none.</summary>
-    public void Commit(IReadOnlyList<Op> ops)
+    public void Commit(IReadOnlyList<Op> ops, Func<string, bool> notify = null)
     {
         var changes = new List<Change>();
         List<Change> external;
@@ -127,7 +127,7 @@ internal sealed class ConfigurationStore
             Write();
         }
         Raise(external);
-        Raise(changes);
+        Raise(changes, notify);
     }
 
     /// <summary>Unsaved objects that the saved ones refer to are saved first, in the same transaction.</summary>
@@ -151,8 +151,8 @@ internal sealed class ConfigurationStore
         var item = op.Item;
         if (item.Owner != null && item.ID == 0)
         {
-            // an embedded part is written with its owner
-            if (op.Delete) throw new PhoneSystemException("An embedded object is deleted through its owner");
+            // an embedded part is written (or removed) with its owner
+            if (op.Delete) item.Owner.DeleteOnSave([item]);
             Apply(new Op(item.Owner, false), changes, assigned);
             return;
         }
@@ -255,7 +255,7 @@ internal sealed class ConfigurationStore
         }
     }
 
-    private void Raise(List<Change> changes)
+    private void Raise(List<Change> changes, Func<string, bool> notify = null)
     {
         if (changes.Count == 0) return;
         PhoneSystem[] targets;
@@ -264,6 +264,7 @@ internal sealed class ConfigurationStore
             foreach (var root in targets)
             {
                 var o = Materialize(root, change.Id, change.Record);
+                if (notify != null && !notify(o.EntityName)) continue;
                 root.Notify(change.Operation, new NotificationEventArgs
                 {
                     EntityName = o.EntityName, RecID = change.Id, Operation = change.Operation, ConfObject = o

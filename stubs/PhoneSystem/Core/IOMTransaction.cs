@@ -9,4 +9,10 @@ public interface IOMTransaction : IDisposable
     void AppendDelete(params IOMSnapshot[] objects);
 
     IOMTransactionResult Commit();
+
+    /// <summary>Commits; only the changes of the entities named in <paramref name="notifiedEntities"/> are notified to the listeners of this process.</summary>
+    IOMTransactionResult Commit(IEnumerable<string> notifiedEntities);
+
+    /// <summary>Nothing was appended.</summary>
+    bool IsEmpty { get; }
 }

@@ -3,4 +3,6 @@ namespace SOLLAVEX.Configuration;
 
 public interface IOMTransactionResult : IDisposable
 {
+    /// <summary>Why the transaction failed; null when it succeeded (the stand-in throws a PhoneSystemException instead of failing).</summary>
+    string Explanation { get; }
 }

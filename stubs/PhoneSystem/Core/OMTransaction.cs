@@ -15,12 +15,19 @@ internal sealed class OMTransaction(PhoneSystem root, string name) : IOMTransact
     public void AppendDelete(params IOMSnapshot[] objects) =>
         ops.AddRange(objects.Select(o => new ConfigurationStore.Op((OMObject)o, true)));
 
-    public IOMTransactionResult Commit()
+    public IOMTransactionResult Commit() => Commit(null);
+
+    public IOMTransactionResult Commit(IEnumerable<string> notifiedEntities)
     {
-        root.Store.Commit(ops.ToList());
+        var notified = notifiedEntities?.ToHashSet();
+        root.Store.Commit(ops.ToList(), notified == null ? null : notified.Contains);
         ops.Clear();
         return this;
     }
+
+    public bool IsEmpty => ops.Count == 0;
+
+    public string Explanation => null;
 
     public void Dispose() => ops.Clear();
 }

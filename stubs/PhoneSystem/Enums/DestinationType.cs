@@ -8,4 +8,9 @@ public enum DestinationType
     Extension,
     External,
     VoiceMail,
+    Group,
+    Queue,
+    Ringgroup,
+    IVR,
+    Nothing,
 }

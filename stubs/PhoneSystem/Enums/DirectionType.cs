@@ -6,4 +6,5 @@ public enum DirectionType
     Both,
     Inbound,
     Outbound,
+    None,
 }

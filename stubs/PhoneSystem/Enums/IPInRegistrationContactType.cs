@@ -8,4 +8,5 @@ public enum IPInRegistrationContactType
     Internal,
     Specified,
     WSSync,
+    Original,
 }

@@ -8,4 +8,6 @@ public enum RequireRegistrationForType
     Provider,
     PBX,
     Nothing,
+    Nobody,
+    Inbound,
 }

@@ -9,4 +9,6 @@ public enum RuleHoursType
     NoBreak,
     /// <summary>Always open.</summary>
     Open,
+    /// <summary>Same as Open.</summary>
+    AlwaysOpen = Open,
 }

@@ -15,4 +15,7 @@ public class BlackListEntry : OMObject
     public DateTime ExpiresAt { get => Get<DateTime>(); set => Set(value); }
 
     public int BlockType { get => Get<int>(); set => Set(value); }
+
+    /// <summary>Who added the entry (a BlackListAddedByValues number as text; empty or "0" by the administrator).</summary>
+    public string AddedBy { get => Get<string>(); set => Set(value); }
 }

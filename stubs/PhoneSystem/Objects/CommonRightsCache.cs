@@ -35,12 +35,12 @@ public static class CommonRightsCache
 
         public RightsDescriptor() { }
 
-        /// <summary>A role with every flag set to <paramref name="flags"/> (null: unset).</summary>
-        public RightsDescriptor(string rolename, bool? flags = null)
+        /// <summary>A role with every flag set to <paramref name="isAdmin"/> (an admin may do all; null: unset).</summary>
+        public RightsDescriptor(string rolename, bool? isAdmin = null)
         {
             this.rolename = rolename;
             foreach (var f in Flags)
-                f.SetValue(this, flags);
+                f.SetValue(this, isAdmin);
         }
 
         /// <summary>This role's flags, where unset taken from <paramref name="role"/>.</summary>

@@ -33,6 +33,9 @@ public class DN : OMObject
             m.IsPrimary = group != null && m.Group?.ID == group.ID;
     }
 
+    /// <summary>Call legs in progress on this DN.</summary>
+    public ActiveConnection[] GetActiveConnections() => ID == 0 ? [] : Root.GetAll<ActiveConnection>().Where(c => c.InternalParty?.ID == ID).ToArray();
+
     public string GetPropertyValue(string name) => PropertyValue(name);
 
     public DNProperty SetProperty(string name, string value, PropertyType type = PropertyType.UserSettings, string description = "") =>

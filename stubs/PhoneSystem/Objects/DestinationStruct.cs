@@ -19,6 +19,15 @@ public struct DestinationStruct
         External = other.External;
     }
 
+    public void CopyFrom(DestinationStruct other) => this = other;
+
+    public void CopyFrom(Destination other)
+    {
+        To = other.To;
+        Internal = other.Internal;
+        External = other.External;
+    }
+
     internal static DestinationStruct FromNode(JsonNode node, PhoneSystem root) => node is JsonObject o
         ? new DestinationStruct
         {

@@ -15,5 +15,11 @@ public class ExternalLine : DN
 
     public Gateway Gateway { get => GetRef<Gateway>(); set => SetRef(value); }
 
+    /// <summary>The numbers (DIDs) the line receives calls for, comma-separated.</summary>
+    public string DIDNumbers { get => Get<string>() ?? ""; set => Set(value); }
+
+    /// <summary>The line is registered at its provider (as the core reports it).</summary>
+    public bool IsRegistered { get => Get<bool>(); set => Set(value); }
+
     public ExternalLineRule[] RoutingRules => ID == 0 ? [] : Root.GetAll<ExternalLineRule>().Where(r => r.Line?.ID == ID).ToArray();
 }

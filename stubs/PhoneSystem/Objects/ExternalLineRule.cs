@@ -1,7 +1,17 @@
-// Stand-in for the configuration object model: an inbound rule of an external line.
+// Stand-in for the configuration object model: an inbound rule of an external line: what it
+// matches, its hours and where it sends calls.
 namespace SOLLAVEX.Configuration;
 
-public class ExternalLineRule : OMObject
+public class ExternalLineRule : OMObject, ICalendarHolder
 {
     public ExternalLine Line { get => GetRef<ExternalLine>(); set => SetRef(value); }
+
+    public RuleConditions Conditions => GetChild<RuleConditions>();
+
+    public RuleDestinations ForwardDestinations => GetChild<RuleDestinations>();
+
+    public Schedule Hours { get => GetSchedule() ?? new Schedule(RuleHoursType.OfficeHours); set => SetSchedule(value); }
+
+    /// <summary>The rule routes calls coming in over its line.</summary>
+    public bool IsInboundRule() => Line != null;
 }

@@ -3,6 +3,14 @@ namespace SOLLAVEX.Configuration;
 
 public class IVR : DN
 {
+    public string Name { get => Get<string>(); set => Set(value); }
+
+    /// <summary>Where a call goes when the caller presses nothing.</summary>
+    public DN TimeoutForwardDN { get => GetRef<DN>(); set => SetRef(value); }
+
+    /// <summary>The key options (kept in the IVR).</summary>
+    public IVRForward[] Forwards { get => GetChildren<IVRForward>(); set => SetChildren(value); }
+
     /// <summary>Seconds to wait for the caller's input.</summary>
     public int Timeout { get => Get<int>(); set => Set(value); }
 }

@@ -26,6 +26,9 @@ public class OfficeHoliday : OMObject
 
     public bool IsRecurrent { get => Get<bool>(); set => Set(value); }
 
+    /// <summary>Prompt played during the holiday.</summary>
+    public string HolidayPrompt { get => Get<string>(); set => Set(value); }
+
     internal bool Covers(DateTime time)
     {
         var start = new DateTime(IsRecurrent ? time.Year : Year, Month, Day) + TimeOfStartDate;

@@ -3,6 +3,17 @@ namespace SOLLAVEX.Configuration;
 
 public class Queue : DN
 {
+    public string Name { get => Get<string>(); set => Set(value); }
+
+    /// <summary>Prompt played to callers when they enter the queue.</summary>
+    public string IntroFile { get => Get<string>(); set => Set(value); }
+
+    /// <summary>Prompt (music) played to callers while they wait.</summary>
+    public string OnHoldFile { get => Get<string>(); set => Set(value); }
+
+    /// <summary>Where a call goes when no agent answers (kept in the queue).</summary>
+    public Destination ForwardNoAnswer => GetChild<Destination>();
+
     /// <summary>Seconds an agent's phone rings.</summary>
     public int RingTimeout { get => Get<int>(); set => Set(value); }
 

@@ -11,4 +11,7 @@ public class RingGroup : DN
     public StrategyType RingStrategy { get => Get<StrategyType>(); set => Set(value); }
 
     public DN[] Members { get => GetRefs<DN>(); set => SetRefs(value); }
+
+    /// <summary>Where a call goes when no member answers (kept in the ring group).</summary>
+    public Destination ForwardNoAnswer => GetChild<Destination>();
 }

@@ -13,6 +13,9 @@ public class Schedule : IEnumerable<KeyValuePair<DayOfWeek, (TimeSpan begin, Tim
 
     public Schedule(RuleHoursType type) => Type = type;
 
+    /// <summary>The kind of the schedule.</summary>
+    public RuleHourType HoursType => new(Type);
+
     public void Add(DayOfWeek day, TimeSpan begin, TimeSpan end)
     {
         if (!days.TryGetValue(day, out var list))

@@ -22,6 +22,11 @@ public class Tenant : OMObject
 
     public TenantProperty[] GetProperties() => PropertyObjects<TenantProperty>();
 
+    public TenantProperty[] Properties => GetProperties();
+
+    /// <summary>Sets (or adds) a tenant property; stored at the tenant's Save.</summary>
+    public TenantProperty SetProperty(string name, string value) => PutProperty<TenantProperty>(name, value, PropertyType.UserSettings, "");
+
     public TenantProperty CreateOrGetProperty(string name) =>
         GetPropertyObject<TenantProperty>(name) ?? PutProperty<TenantProperty>(name, "", PropertyType.UserSettings, "");
 
@@ -55,6 +60,8 @@ public class Tenant : OMObject
     public RingGroup CreateRingGroup(string number) => NewDN<RingGroup>(number);
 
     public IVR CreateIVR(string number) => NewDN<IVR>(number);
+
+    public SpecialMenu CreateSpecialMenu(string number) => NewDN<SpecialMenu>(number);
 
     /// <summary>A new (unsaved) external line through <paramref name="gateway"/>; an unsaved gateway is saved with it.</summary>
     public ExternalLine CreateExternalLine(Gateway gateway, string number)

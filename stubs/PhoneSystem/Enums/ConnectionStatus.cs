@@ -1,0 +1,10 @@
+// Stand-in for the configuration object model: state of a call leg.
+namespace SOLLAVEX.Configuration;
+
+public enum ConnectionStatus
+{
+    Unknown,
+    Dialing,
+    Ringing,
+    Connected,
+}
