@@ -329,7 +329,7 @@ namespace SOLLAVEX.Configuration.Templates
                 faxExtension?.Dispose();
             }
 
-            return ParamsReplacer.Replace(contents, parameters, FormatDataType.IP);
+            return ParamsReplacer.Replace(contents, parameters);
         }
     }
 }

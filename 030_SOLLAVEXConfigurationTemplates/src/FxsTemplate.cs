@@ -45,6 +45,7 @@ namespace SOLLAVEX.Configuration.Templates
             ExtensionDisabledString = "";
 
             TimeZones = new Dictionary<string, TimeZoneData>();
+            LoadFromXml(doc);
         }
 
         public DeviceType DeviceType { get; private set; }

@@ -343,7 +343,7 @@ namespace SOLLAVEX.Configuration.Templates
             var element = new XElement((XName)PhDevNode, (object)new XAttribute((XName)"Version", (object)"1"));
             xmldoc.Add((object)element);
             BlfsToXml(blfs, xmldoc);
-            ext.SetProperty("SHARED_BLFS", xmldoc.ToString(SaveOptions.DisableFormatting), PropertyType.ptString,
+            ext.SetProperty("SHARED_BLFS", xmldoc.ToString(SaveOptions.DisableFormatting), PropertyType.String,
                 "Shared BLFs for this extension (used for all phones belong to this extension)");
             if (!save)
                 return;

@@ -48,6 +48,8 @@ namespace SOLLAVEX.Configuration.Templates
             SmsVariables = Array.Empty<MessagingTemplateVariable>();
             // MessagingTemplates.TemplateFactory always passes its subfolder name here.
             Folder = folder;
+            if (this is not GatewayTemplate)
+                LoadFromXml(doc);
         }
 
 

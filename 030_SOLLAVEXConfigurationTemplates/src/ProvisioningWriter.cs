@@ -152,7 +152,7 @@ namespace SOLLAVEX.Configuration.Templates
 			{
 				// In case of IDS under SBC, the name of SBC is used that represents PBX (called provisioning ID in here)
 				// Provisioning ID is also contained in the link for profile delivery (prov.sdp)
-				sb = TemplatesFactory.SetProvLinks(_psRoot, sb, phDev.ProvisionType, pt.AllowSslProvisioning, secret: phDev.Secret);
+				sb = TemplatesFactory.SetProvLinks(_psRoot, sb, phDev.ProvisionType, pt.AllowSslProvisioning, null, phDev.Secret);
 				sb = sb.Replace("%%pbx_ip%%", phDev.RemoteSpmHost);
 				if (phDev.IsSBC) { sb = sb.Replace("%%sbcprovid%%", phDev.SbcName); }
 			}
@@ -161,7 +161,7 @@ namespace SOLLAVEX.Configuration.Templates
 				// Only LAN-provisioned phones pass their interface as the local URI for the
 				// provisioning links; remote types pass null.
 				string localAddrMaybe = phDev.ProvisionType == ProvType.Local ? pd.Interface : null;
-				sb = TemplatesFactory.SetProvLinks(_psRoot, sb, phDev.ProvisionType, pt.AllowSslProvisioning, localUri: localAddrMaybe, secret: phDev.Secret);
+				sb = TemplatesFactory.SetProvLinks(_psRoot, sb, phDev.ProvisionType, pt.AllowSslProvisioning, localAddrMaybe, phDev.Secret);
 				// For RemoteExt this yields the PBX public IP parameter, for other types the
 				// device's interface, with IPv6 addresses bracketed.
 				sb = sb.Replace("%%pbx_ip%%", GetPBXIP(pd, phDev.ProvisionType, true));
@@ -221,8 +221,8 @@ namespace SOLLAVEX.Configuration.Templates
 
 			// The BXfer transfer type selects the template's BXfer pair; every other type selects
 			// the AttXfer pair.
-			sb = sb.Replace("%%XFERmethod_DkType%%", (phDev.XferType == LocalPhoneDevice.QueryXFerType.BXfer) ? pt.XferType.BXferDkType : pt.XferType.AttXferDkType);
-			sb = sb.Replace("%%XFERmethod_Value%%", (phDev.XferType == LocalPhoneDevice.QueryXFerType.BXfer) ? pt.XferType.BXferValue : pt.XferType.AttXferValue);
+			sb = sb.Replace("%%XFERmethod_DkType%%", (phDev.XferType == XferTypeEnum.BXfer) ? pt.XferType.BXferDkType : pt.XferType.AttXferDkType);
+			sb = sb.Replace("%%XFERmethod_Value%%", (phDev.XferType == XferTypeEnum.BXfer) ? pt.XferType.BXferValue : pt.XferType.AttXferValue);
 
 			res = sb.ToString();
 
@@ -996,7 +996,7 @@ namespace SOLLAVEX.Configuration.Templates
 				{
 					// An IF with no later ENDIF, at any depth, aborts the whole render with an
 					// exception.
-					throw new Exception($"IF without ENDIF at position:{startPos}. Text: {contents.Substring(cur.start, Math.Min(250, cur.end - cur.start))}");
+					throw new Exception($"IF without ENDIF at position:{startPos}. Text: {contents.Substring(cur.start, Math.Min(250, contents.Length - cur.start))}");
 				}
 				// Despite its name, this holds the index of whichever closing token (ELSE or
 				// ENDIF) comes first; an IF is treated as nested only when it starts before that

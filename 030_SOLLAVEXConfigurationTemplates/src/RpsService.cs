@@ -10,7 +10,7 @@ using GenericUtilsNet;
 using ExtensionUtils;
 using _BRIVOLIA.Mail;
 using Microsoft.Extensions.Logging;
-using PhoneSystem;
+using static SOLLAVEX.Configuration.PhoneSystem;
 using System;
 using System.Globalization;
 using System.Linq;
@@ -20,7 +20,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using static SOLLAVEX.Configuration.TemplatesFactory;
+using static SOLLAVEX.Configuration.Templates.TemplatesFactory;
 using static _BRIVOLIA.Mail.MailTemplateSender;
 
 namespace SOLLAVEX.Configuration.Templates;
@@ -148,10 +148,10 @@ public sealed class RpsService(
     /// The key reaches the extension only if the service answers "OK". The return value is either
     /// that status or the error text taken from the reply.
     /// </summary>
-    public async Task<string> Register((string mac, string vendor, string secret, string Interface) pd, Extension ext, bool save = true, bool reportFailure = true)
+    public async Task<string> Register((string, string, string, string) pd, Extension ext, bool save = true, bool reportFailure = true)
     {
         var rpsKey = CreateOrReuseKey(ext);
-        string status = await InvokeRps(pd.mac, pd.vendor, pd.Interface, ext.Number, rpsKey).ConfigureAwait(false);
+        string status = await InvokeRps(pd.Item1, pd.Item2, pd.Item4, ext.Number, rpsKey).ConfigureAwait(false);
 
         log.LogTrace("RPS Returned:{Status} ", status);
 
@@ -468,7 +468,7 @@ public sealed class RpsService(
                 };
             }
 
-            var sollavexMessage = PrepareMessage(ext.LoadMailTemplate(phoneSystem, "RPSLOGIN"), tplstring, ext.EmailAddress, ref subject);
+            var sollavexMessage = PrepareMessage(ext.LoadMailTemplate(phoneSystem, "RPSLOGIN"), tplstring, ext.EmailAddress, out subject);
 
             sollavexMessage.GroupNumber = grp?.Number;
             await mailSender.SendMailAsync(sollavexMessage);

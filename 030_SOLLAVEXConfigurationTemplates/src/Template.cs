@@ -20,7 +20,7 @@ namespace SOLLAVEX.Configuration.Templates
     using System.Xml.Linq;
 
     /// <summary>
-    /// Base for loaded templates: the constructor reads header values once through the virtual
+    /// Base for loaded templates: the constructors read header values once through the virtual
     /// LoadFromXml, and the properties expose them read-only.
     /// </summary>
     public class Template
@@ -103,15 +103,13 @@ namespace SOLLAVEX.Configuration.Templates
         }
 
         /// <summary>
-        /// LoadFromXml is virtual and runs from this constructor, so an override in a derived class
-        /// runs before that class's constructor body; it can rely on field initializers but not on
-        /// values set in that body.
+        /// The document is read by the derived class: it calls the virtual LoadFromXml at the end of
+        /// its constructor, once its own defaults and services are set.
         /// </summary>
         internal Template(IPhoneSystem ps, string filename, XDocument doc)
         {
             _phonesystem = ps;
             _templateFilename = filename;
-            this.LoadFromXml(doc);
         }
 
         /// <summary>

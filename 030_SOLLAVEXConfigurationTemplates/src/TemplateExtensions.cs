@@ -15,4 +15,6 @@ public static class TemplateExtensions
     {
         return isCustom ? $"{name} ({actualFileName})" : name;
     }
+
+    public static bool IsSpecified(this FieldStatusType type) => Template.IsSpecified(type);
 }

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
-using SOLLAVEX.SBC.VoipPeer;
 
 namespace SOLLAVEX.Configuration.Templates;
 

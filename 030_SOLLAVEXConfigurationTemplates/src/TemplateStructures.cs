@@ -17,5 +17,7 @@ public struct Plugin
 public enum ProvisionVersion
 {
     Standard = 2,
-    V3 = 3
+    V3 = 3,
+    V2 = Standard,
+    Authenticated = V3
 }

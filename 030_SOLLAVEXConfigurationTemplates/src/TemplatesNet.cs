@@ -13,7 +13,7 @@ using System.Xml.Linq;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics.CodeAnalysis;
-using SOLLAVEX.SBC;
+using _BRIVOLIA.SBC;
 using GenericUtilsNet;
 
 namespace SOLLAVEX.Configuration.Templates
@@ -339,6 +339,7 @@ namespace SOLLAVEX.Configuration.Templates
             OutboundParams = Array.Empty<GatewayTemplateParameterBinding>();
             Variables = Array.Empty<GatewayTemplateVariable>();
             Codecs = Array.Empty<Codec>();
+            LoadFromXml(doc);
         }
 
         /// <summary>

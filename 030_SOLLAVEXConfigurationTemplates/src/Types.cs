@@ -13,7 +13,9 @@ namespace SOLLAVEX.Configuration.Templates;
     {
         Unspecified,
         Specified,
-        ReadOnly
+        ReadOnly,
+        Writable = Specified,
+        Readonly = ReadOnly
     }
 
     public enum ProvType
@@ -21,13 +23,17 @@ namespace SOLLAVEX.Configuration.Templates;
         LocalLan,
         RemoteExt,
         RemoteExtSipProxyMgr,
-        SBC
+        SBC,
+        LocalHTTPS,
+        Local = LocalLan
     }
 
     public enum FileFormat
     {
         Undefined,
-        Xml
+        Xml,
+        INI,
+        XML = Xml
     }
 
     public enum TemplateType

@@ -301,6 +301,7 @@ namespace SOLLAVEX.Configuration
 			{
                 // The path is kept so GetDeviceConfig can reread the file later.
                 _fullPathFilename = fullPathFilename;
+                LoadFromXml(doc);
             }
 
 			private PhoneTemplate(PhoneTemplate templToCopy, string model, string ua) : base(templToCopy)

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Xml.XPath;
 
 using GenericUtilsNet;
+using SOLLAVEX.Configuration.Templates;
 
 namespace SOLLAVEX.Configuration;
 
