@@ -133,8 +133,54 @@ internal static class UserDataHost
         return (long)(await cmd.ExecuteScalarAsync())! > 0;
     }
 
+    /// <summary>
+    /// The number's history: a chat conversation (party and message text are the number) with an
+    /// unfinished result, the number as its local member and the message's sender, a call with
+    /// one segment whose party is the number, the number's own call-history row and a scheduled
+    /// report. Returns the call's id.
+    /// </summary>
+    public static async Task<int> AddHistory(string dn)
+    {
+        await using var cmd = Db.CreateCommand("""
+            WITH c AS (INSERT INTO chat_conversation (party) VALUES ($1) RETURNING id),
+            r AS (INSERT INTO chat_results (fkid_conversation) SELECT id FROM c),
+            m AS (INSERT INTO chat_conversation_member (fkid_conversation, participant_no, participant_pbx, type) SELECT id, $1, '', 0 FROM c RETURNING id),
+            msg AS (INSERT INTO chat_message (fkid_chat_conversation, message, time_sent) SELECT id, $1, now() FROM c RETURNING id_message),
+            p AS (INSERT INTO chat_participant (fkid_message, fkid_chat_conversation_member, is_sender) SELECT id_message, m.id, true FROM msg, m),
+            call AS (INSERT INTO cl_calls (start_time) VALUES (now()) RETURNING id),
+            info AS (INSERT INTO cl_party_info (dn) VALUES ($1) RETURNING id),
+            part AS (INSERT INTO cl_participants (call_id, info_id) SELECT call.id, info.id FROM call, info RETURNING id, call_id),
+            seg AS (INSERT INTO cl_segments (call_id, src_part_id, dst_part_id) SELECT call_id, id, id FROM part),
+            h AS (INSERT INTO myphone_callhistory_v14 (call_id, dnowner, start_time) SELECT id, $1, now() FROM call),
+            rep AS (INSERT INTO scheduled_reports (dn, name, type, schedule_type, filter_description, report_link, report_params, email_addresses) VALUES ($1, 'calls', 1, 1, '', 'link', '{}', ''))
+            SELECT id FROM call
+            """);
+        cmd.Parameters.AddWithValue(dn);
+        return (int)(await cmd.ExecuteScalarAsync())!;
+    }
+
+    /// <summary>What is left of AddHistory's rows: (chat: conversation, member, message; calls:
+    /// call, party, own row; scheduled reports).</summary>
+    public static async Task<(long Chat, long Calls, long Reports)> History(string dn, int callId)
+    {
+        await using var cmd = Db.CreateCommand("""
+            SELECT (SELECT count(*) FROM chat_conversation WHERE party = $1) + (SELECT count(*) FROM chat_conversation_member WHERE participant_no = $1) + (SELECT count(*) FROM chat_message WHERE message = $1),
+                   (SELECT count(*) FROM cl_calls WHERE id = $2) + (SELECT count(*) FROM cl_party_info WHERE dn = $1) + (SELECT count(*) FROM myphone_callhistory_v14 WHERE dnowner = $1),
+                   (SELECT count(*) FROM scheduled_reports WHERE dn = $1)
+            """);
+        cmd.Parameters.AddWithValue(dn);
+        cmd.Parameters.AddWithValue(callId);
+        await using var reader = await cmd.ExecuteReaderAsync();
+        await reader.ReadAsync();
+        return (reader.GetInt64(0), reader.GetInt64(1), reader.GetInt64(2));
+    }
+
     public static async Task Cleanup(string number)
     {
+        await using var history = Db.CreateCommand("SELECT sp_delete_mcm_entity_cl_call_history(:n); DELETE FROM myphone_callhistory_v14 WHERE dnowner = :n; DELETE FROM scheduled_reports WHERE dn = :n; "
+            + "DELETE FROM chat_message WHERE message = :n; DELETE FROM chat_conversation WHERE party = :n");
+        history.Parameters.AddWithValue("n", number);
+        await history.ExecuteNonQueryAsync();
         await using var cmd = Db.CreateCommand("DELETE FROM private.refresh_tokens WHERE username = $1");
         cmd.Parameters.AddWithValue(number);
         await cmd.ExecuteNonQueryAsync();

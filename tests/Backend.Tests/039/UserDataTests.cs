@@ -16,6 +16,7 @@ namespace Backend.Tests.Part039;
 public sealed class UserDataTests : IAsyncLifetime
 {
     readonly Extension ext = NewExtension();
+    string Other => ext.Number + "1";
 
     IHotelService Hotel => Services.GetRequiredService<IHotelService>();
 
@@ -23,7 +24,11 @@ public sealed class UserDataTests : IAsyncLifetime
 
     public Task InitializeAsync() => Task.CompletedTask;
 
-    public Task DisposeAsync() => Cleanup(ext.Number);
+    public async Task DisposeAsync()
+    {
+        await Cleanup(ext.Number);
+        await Cleanup(Other);
+    }
 
     [Fact]
     public async Task Password_change_and_invalidation_revoke_the_users_tokens()
@@ -82,9 +87,10 @@ public sealed class UserDataTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Check_out_clears_the_guests_data_and_recordings_and_audits()
+    public async Task Check_out_clears_the_guests_data_recordings_chats_and_call_history_and_audits()
     {
         var recording = await AddRecording(ext.Number);
+        var (call, othersCall) = (await AddHistory(ext.Number), await AddHistory(Other));
         var contact = ext.CreatePhoneBookEntry();
         contact.FirstName = "Friend";
         contact.Save();
@@ -101,6 +107,8 @@ public sealed class UserDataTests : IAsyncLifetime
         Assert.Empty(saved.GetPhoneBookEntries());
         Assert.False(await RecordingExists(recording.Id));
         Assert.False(File.Exists(recording.File));
+        Assert.Equal((0, 0, 0), await History(ext.Number, call));
+        Assert.Equal((3, 3, 1), await History(Other, othersCall));
         Assert.Equal((int)AuditActionType.CheckoutGuest, Assert.Single(await AuditRows(ext.Number)).Action);
     }
 
@@ -121,10 +129,11 @@ public sealed class UserDataTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Deleting_an_extension_removes_its_tokens_wake_up_files_statistics_and_favourites()
+    public async Task Deleting_an_extension_removes_its_tokens_wake_up_files_statistics_favourites_call_history_and_reports()
     {
         var n = ext.Number;
         await AddToken();
+        var (call, othersCall) = (await AddHistory(n), await AddHistory(Other));
         Hotel.SetWakeupCall(n, DateTime.UtcNow.AddHours(8), false);
         var image = Path.Combine(PathUtils.GetUserImagesPath(), n + ".png");
         var voicemail = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Ivr", "Voicemail", "Extensions", n);
@@ -155,6 +164,8 @@ public sealed class UserDataTests : IAsyncLifetime
         Assert.DoesNotContain(Ps.InitializeStatistics("S_MISSEDCALLSSTAT"), s => s["EXTID"] == ext.ID.ToString());
         Assert.DoesNotContain(Ps.InitializeStatistics("S_PUSH"), s => s["extension"] == n);
         Assert.Null(Ps.GetGroupByName("___FAVORITES___" + n));
+        Assert.Equal((3, 0, 0), await History(n, call)); // chats are cleared on check-out only
+        Assert.Equal((3, 3, 1), await History(Other, othersCall));
     }
 
     static Statistics Stat(string table, params (string Name, string Value)[] values)
