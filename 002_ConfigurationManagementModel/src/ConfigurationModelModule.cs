@@ -9,7 +9,6 @@ using _BRIVOLIA.Configuration.Services.Extensions;
 using _BRIVOLIA.SBC;
 using Autofac;
 using ConfigurationManagementModel.Phones;
-using ConfigurationManagementModel.Phones.Templates;
 using GenericUtilsNet;
 using Microsoft.Extensions.Hosting;
 using SOLLAVEX.Configuration;

@@ -9,12 +9,10 @@
  * settings use raw string keys instead of parameter objects.
  */
 using System.Linq;
-using GenericProps;
 using GenericUtilsNet;
 using ExtensionUtils;
 using System;
 using SOLLAVEX.Configuration;
-using SOLLAVEX.SbcManagement.Common;
 using Task = System.Threading.Tasks.Task;
 namespace ConfigurationManagementModel {
     /// <summary>

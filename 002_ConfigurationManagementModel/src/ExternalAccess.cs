@@ -1,5 +1,4 @@
 using GenericUtilsNet;
-using Error = GenericUtilsNet.Error;
 
 namespace ConfigurationManagementModel
 {

@@ -50,7 +50,7 @@ namespace ConfigurationManagementModel
         /// "all" maps to Any, so unknown values load without error.
         /// </summary>
         private string ModeAsString { get => Mode == FailoverMode.Active ? "active" : "passive"; set => Mode = value == "active" ? FailoverMode.Active : FailoverMode.Passive; }
-        private string ConditionAsString { get => Condition == FailoverCondition.All ? "all" : "any"; set => Condition = value == "all" ? FailoverCondition.All : FailoverCondition.Any; }
+        private string ConditionAsString { get => Condition == FailoverCondition.AllService ? "all" : "any"; set => Condition = value == "all" ? FailoverCondition.AllService : FailoverCondition.AnyService; }
 
         private string SaveXml(IPhoneSystem ps)
         {

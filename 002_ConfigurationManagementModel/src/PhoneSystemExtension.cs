@@ -12,7 +12,6 @@
 #region Usings
 
 using System.Net;
-using System.Text.RegularExpressions;
 using Autofac;
 using ExtensionUtils;
 using GenericUtilsNet;
@@ -163,9 +162,9 @@ namespace ConfigurationManagementModel
           string description = "",
           IOMTransaction? saver = null)
         {
-            // Every string write goes through this call with a nullable ParameterType holding the
-            // enum's default value. When saver is given, the write joins that transaction.
-            ps.SetParameter(propName, value, new ParameterType?(default), description, saver);
+            // Every string write goes through this call with the ParameterType enum's default
+            // value. When saver is given, the write joins that transaction.
+            ps.SetParameter(propName, value, default(SOLLAVEX.Configuration.ParameterType), description, saver);
         }
 
         /// <summary>
@@ -452,6 +451,14 @@ namespace ConfigurationManagementModel
                     destination.Internal = null;
                     break;
             }
+        }
+
+        private static void RemoveFixDestination(this ref DestinationStruct destination, DN redirectToDN)
+        {
+            var fixedDestination = new Destination();
+            fixedDestination.CopyFrom(destination);
+            fixedDestination.RemoveFixDestination(redirectToDN);
+            destination.CopyFrom(fixedDestination);
         }
 
         private static bool RemoveFix(Extension ext, DN removedDN, DN redirectToDN)

@@ -7,6 +7,7 @@ namespace ConfigurationManagementModel.Phones
 	[System.Flags]
 	public enum CfgNetworkDeviceCapabilities
 	{
+		None = 0,
 		New = 1<<(int)0,
 		CanBeRebooted = 1<<(int)1,
 		CanBeUpgraded = 1<<(int)2,

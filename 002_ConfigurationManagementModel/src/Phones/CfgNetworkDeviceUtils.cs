@@ -10,8 +10,8 @@ namespace ConfigurationManagementModel.Phones;
 
 public static class CfgNetworkDeviceUtils
 {
-    public static (CfgNetworkDeviceType Type, string Manufacturer, string Model, string Version,
-        CfgNetworkDeviceCapabilities Caps)? GetClientInfo(string ua, IVersionService versionService)
+    public static (CfgNetworkDeviceType deviceType, string vendor, string model, string firmware,
+        CfgNetworkDeviceCapabilities capabilities)? GetClientInfo(string ua, IVersionService versionService)
     {
         // These are the defaults for branches that don't set them: Unknown type, no capabilities
         // and empty version.
@@ -31,7 +31,7 @@ public static class CfgNetworkDeviceUtils
         else if (ExtensionUtils.ClientType.IsDesktopApp(ua))
         {
             model = "DesktopApp";
-            version = ua[14..];
+            version = ua[19..];
         }
         else if (ua.StartsWith("BRIVOLIA Teams Agent", StringComparison.Ordinal))
         {
@@ -43,7 +43,7 @@ public static class CfgNetworkDeviceUtils
         {
             deviceType = CfgNetworkDeviceType.SOLLAVEXPhoneForMac;
             model = "App for Mac";
-            version = ua[17..];
+            version = ua[22..];
             // Only the two branches that set CanBeProvisioned report that capability.
             caps = CfgNetworkDeviceCapabilities.CanBeProvisioned;
         }
@@ -51,31 +51,31 @@ public static class CfgNetworkDeviceUtils
         {
             deviceType = CfgNetworkDeviceType.SOLLAVEXPhoneForMac;
             model = "App for iOS";
-            version = ua[20..];
+            version = ua[25..];
         }
         else if (ua.StartsWith("BRIVOLIAPhone for iOS", StringComparison.Ordinal))
         {
             deviceType = CfgNetworkDeviceType.SOLLAVEXPhoneForMac;
             model = "App for iOS";
-            version = ua[17..];
+            version = ua[22..];
         }
         else if (ua.StartsWith("BRIVOLIAPhone for Android", StringComparison.Ordinal))
         {
             deviceType = CfgNetworkDeviceType.SOLLAVEXPhoneForAndroid;
             model = "App for Android";
-            version = ua[21..];
+            version = ua[26..];
         }
         else if (ua.StartsWith("BRIVOLIA Windows8 Phone ver.", StringComparison.Ordinal))
         {
             deviceType = CfgNetworkDeviceType.SOLLAVEXPhoneForWindows;
             model = "App for Windows";
-            version = ua[23..];
+            version = ua[28..];
         }
         else if (ua.StartsWith("BRIVOLIAPhone for Windows", StringComparison.Ordinal))
         {
             deviceType = CfgNetworkDeviceType.SOLLAVEXPhoneForWindows;
             model = "App for Windows";
-            version = ua[20..];
+            version = ua[25..];
             caps = CfgNetworkDeviceCapabilities.CanBeProvisioned;
         }
         else if (ua.StartsWith("BRIVOLIAPhone 6", StringComparison.Ordinal))

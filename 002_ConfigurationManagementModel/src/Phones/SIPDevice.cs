@@ -12,7 +12,6 @@ using System.Linq;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.Configuration.Templates;
 using GenericUtilsNet;
-using LoggerNet = _BRIVOLIA.Logger.Logger;
 using ConfigurationManagementModel.Extensions;
 using _BRIVOLIA.SBC;
 
@@ -252,14 +251,14 @@ namespace ConfigurationManagementModel.Phones
 
 					// Capabilities accumulate by OR; only provisioning-server devices get
 					// HasWebInterface.
-					if (localDevice.ProvisionType == ProvType.ProvisioningServer)
+					if (localDevice.ProvisionType == ProvType.LocalLan)
 					{
 						Capabilities |= CfgNetworkDeviceCapabilities.CanBeProvisioned;
 						Capabilities |= CfgNetworkDeviceCapabilities.CanBeRebooted;
 						Capabilities |= CfgNetworkDeviceCapabilities.CanBeUpgraded;
 						Capabilities |= CfgNetworkDeviceCapabilities.HasWebInterface;
 					}
-					else if (localDevice.ProvisionType == ProvType.SBCServer)
+					else if (localDevice.ProvisionType == ProvType.SBC)
 					{
 						Capabilities |= CfgNetworkDeviceCapabilities.CanBeProvisioned;
 						Capabilities |= CfgNetworkDeviceCapabilities.CanBeRebooted;
@@ -271,7 +270,7 @@ namespace ConfigurationManagementModel.Phones
 						SbcIp = localDevice.RemoteSpmHost;
 						SbcName = localDevice.SbcName;
 					}
-					else if (localDevice.ProvisionType == ProvType.SRV)
+					else if (localDevice.ProvisionType == ProvType.RemoteExt)
 					{
 						Capabilities |= CfgNetworkDeviceCapabilities.CanBeProvisioned;
 						Capabilities |= CfgNetworkDeviceCapabilities.CanBeRebooted;
@@ -596,14 +595,14 @@ namespace ConfigurationManagementModel.Phones
 			if (dev is not null)
 			{
 				var prov = dev.Provisioning;
-				if (prov.Method == ProvType.SBCServer)
+				if (prov.Method == ProvType.SBC)
 				{
 					Ip = ExtractIP(contact, prov.SbcName, prov.RemoteFQDN, resolver);
 					ProvMethod = "SBC";
 					SbcIp = prov.RemoteFQDN;
 					SbcName = prov.SbcName;
 				}
-				else if (prov.Method == ProvType.ProvisioningServer)
+				else if (prov.Method == ProvType.LocalLan)
 					Capabilities = CfgNetworkDeviceCapabilities.HasWebInterface;
 			}
 			else

@@ -110,7 +110,7 @@ namespace GenericUtilsNet
         /// <summary>
         /// Constructor
         /// </summary>
-        public BoolParameterObj(string name, string desc, bool defaultValue) : base(name, desc, defaultValue) { }
+        public BoolParameterObj(string name, string desc, bool defaultValue = false) : base(name, desc, defaultValue) { }
 
         /// <summary>
         /// Encode a boolean value as string.
@@ -158,7 +158,7 @@ namespace GenericUtilsNet
     public class IntParameterObj : ParameterObj<int>
     {
         /// <inheritdoc/>
-        public IntParameterObj(string name, string desc, int defaultValue) : base(name, desc, defaultValue) { }
+        public IntParameterObj(string name, string desc, int defaultValue = 0) : base(name, desc, defaultValue) { }
 
         /// <inheritdoc/>
         public override string Encode(int value) => value.ToString();
@@ -172,7 +172,7 @@ namespace GenericUtilsNet
     public class StringParameterObj : ParameterObj<string>
     {
         /// <inheritdoc/>
-        public StringParameterObj(string name, string desc, string defaultValue) : base(name, desc, defaultValue) { }
+        public StringParameterObj(string name, string desc, string defaultValue = null) : base(name, desc, defaultValue) { }
 
         /// <inheritdoc/>
         public override string Encode(string value) => value ?? string.Empty;
