@@ -112,9 +112,10 @@ internal sealed class ConfigurationStore
             var before = new Dictionary<int, Record>(records);
             var beforeNext = nextId;
             var assigned = new List<OMObject>();
+            var expanded = ExpandReferences(ops);
             try
             {
-                foreach (var op in ExpandReferences(ops))
+                foreach (var op in expanded)
                     Apply(op, changes, assigned);
             }
             catch
@@ -125,25 +126,36 @@ internal sealed class ConfigurationStore
                 throw;
             }
             Write();
+            foreach (var item in expanded.Select(op => op.Item))
+            {
+                item.HandedOut.Clear();
+                if (item.Stored != null) item.Stored = (JsonObject)item.Data.DeepClone();
+            }
         }
         Raise(external);
         Raise(changes, notify);
     }
 
-    /// <summary>Unsaved objects that the saved ones refer to are saved first, in the same transaction.</summary>
-    private static IEnumerable<Op> ExpandReferences(IEnumerable<Op> ops)
+    /// <summary>Unsaved objects that the saved ones refer to, and the changed stored objects they handed out, are saved first, in the same transaction.</summary>
+    private static List<Op> ExpandReferences(IReadOnlyList<Op> ops)
     {
         var seen = new HashSet<OMObject>(ReferenceEqualityComparer.Instance);
-        IEnumerable<Op> Visit(Op op)
+        var named = new HashSet<OMObject>(ops.Select(op => op.Item), ReferenceEqualityComparer.Instance);
+        IEnumerable<Op> Visit(Op op, bool write = true)
         {
             if (!seen.Add(op.Item)) yield break;
             if (!op.Delete)
+            {
                 foreach (var dep in op.Item.PendingRefs.Values.SelectMany(x => x).Where(x => x.ID == 0))
                     foreach (var inner in Visit(new Op(dep, false)))
                         yield return inner;
-            yield return op;
+                foreach (var handed in op.Item.HandedOut.Values.Where(x => !named.Contains(x)))
+                    foreach (var inner in Visit(new Op(handed, false), handed.Changed))
+                        yield return inner;
+            }
+            if (write) yield return op;
         }
-        return ops.SelectMany(Visit).ToList();
+        return ops.SelectMany(op => Visit(op)).ToList();
     }
 
     private void Apply(Op op, List<Change> changes, List<OMObject> assigned)

@@ -6,6 +6,9 @@
 // saved with their owner. A new configuration class derives from OMObject (or a subclass), has a
 // parameterless constructor and declares each field as a property over Get/Set, GetRef/SetRef
 // (another stored object, kept as its id) or GetChildren/SetChildren (embedded parts).
+// A stored object read through another one (a reference, or related records such as a line's
+// rules) is the same instance on each read until the owner is saved or refreshed; saving the
+// owner also writes those of them that were changed, in the same transaction.
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -22,6 +25,25 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
     internal List<IOMSnapshot> DeletedOnSave = new();
     /// <summary>Not yet saved objects this one refers to, by field; their ids are written at Save.</summary>
     internal Dictionary<string, OMObject[]> PendingRefs = new();
+    /// <summary>Stored objects handed out through this one, by id.</summary>
+    internal Dictionary<int, OMObject> HandedOut = new();
+    /// <summary>The data as last read or written, for an object handed out through another one.</summary>
+    internal JsonObject Stored;
+
+    /// <summary>A handed-out object changed since it was read or written.</summary>
+    internal bool Changed => Stored != null && !JsonNode.DeepEquals(Data, Stored);
+
+    /// <summary>The instance of this stored object already handed out through this owner, else <paramref name="item"/>, kept from now on.</summary>
+    internal T Track<T>(T item) where T : OMObject
+    {
+        if (item == null) return null;
+        if (HandedOut.TryGetValue(item.ID, out var known) && known is T same) return same;
+        item.Stored = (JsonObject)item.Data.DeepClone();
+        return (T)(HandedOut[item.ID] = item);
+    }
+
+    private T Handed<T>(int id) where T : OMObject =>
+        HandedOut.TryGetValue(id, out var known) && known is T same ? same : Track(Root.GetByID<T>(id));
 
     public int ID { get; internal set; }
 
@@ -44,7 +66,7 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
         Data[name] = JsonSerializer.SerializeToNode(value, ConfigurationStore.Json);
 
     protected T GetRef<T>([CallerMemberName] string name = null) where T : OMObject =>
-        PendingRefs.TryGetValue(name, out var p) ? (T)p[0] : Root.GetByID<T>(Get<int>(name));
+        PendingRefs.TryGetValue(name, out var p) ? (T)p[0] : Handed<T>(Get<int>(name));
 
     protected void SetRef(OMObject value, [CallerMemberName] string name = null)
     {
@@ -55,7 +77,7 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
 
     protected T[] GetRefs<T>([CallerMemberName] string name = null) where T : OMObject =>
         PendingRefs.TryGetValue(name, out var p) ? p.Cast<T>().ToArray()
-        : (Get<int[]>(name) ?? []).Select(id => Root.GetByID<T>(id)).Where(o => o != null).ToArray();
+        : (Get<int[]>(name) ?? []).Select(Handed<T>).Where(o => o != null).ToArray();
 
     protected void SetRefs(IEnumerable<OMObject> values, [CallerMemberName] string name = null)
     {
@@ -171,7 +193,11 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
     public void Refresh()
     {
         if (Root.GetByID<OMObject>(ID) is { } stored)
+        {
             Data = stored.Data;
+            HandedOut.Clear();
+            if (Stored != null) Stored = (JsonObject)Data.DeepClone();
+        }
     }
 
     public virtual object Clone()
@@ -181,6 +207,7 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
         copy.AttachedOnSave = new(AttachedOnSave);
         copy.DeletedOnSave = new(DeletedOnSave);
         copy.PendingRefs = new(PendingRefs);
+        copy.HandedOut = new();
         return copy;
     }
 

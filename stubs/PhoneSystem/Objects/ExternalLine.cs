@@ -21,5 +21,5 @@ public class ExternalLine : DN
     /// <summary>The line is registered at its provider (as the core reports it).</summary>
     public bool IsRegistered { get => Get<bool>(); set => Set(value); }
 
-    public ExternalLineRule[] RoutingRules => ID == 0 ? [] : Root.GetAll<ExternalLineRule>().Where(r => r.Line?.ID == ID).ToArray();
+    public ExternalLineRule[] RoutingRules => ID == 0 ? [] : Root.GetAll<ExternalLineRule>().Where(r => r.Line?.ID == ID).Select(r => Track(r)).ToArray();
 }

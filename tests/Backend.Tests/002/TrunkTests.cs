@@ -87,4 +87,21 @@ public sealed class TrunkTests : ConfigurationModelTestBase
         Assert.False(string.IsNullOrEmpty(master.AuthPassword));
         Assert.Equal(5060, ((ExternalLine)Ps.GetDNByNumber(slave.Number)).GetTunnelRemotePort());
     }
+
+    [Fact]
+    public void Removing_a_dn_sends_a_saved_trunks_inbound_rule_to_the_operator()
+    {
+        var removed = NewExtension(Number(1));
+        var op = NewExtension(Number(2));
+        SetParameter("OPERATOR", op.Number);
+        var trunk = Save(Ps.GetTenant().CreateExternalLine(Save(Ps.CreateVoipProvider()), Number(3)));
+        var rule = new ExternalLineRule { Line = trunk };
+        rule.ForwardDestinations.OfficeHoursDestination = new DestinationStruct { To = DestinationType.Extension, Internal = removed };
+        Save(rule);
+
+        Ps.RemoveDN(removed);
+
+        var stored = Assert.Single(((ExternalLine)Ps.GetDNByNumber(trunk.Number)).RoutingRules).ForwardDestinations.OfficeHoursDestination;
+        Assert.Equal((DestinationType.Extension, op.Number), (stored.To, stored.Internal?.Number));
+    }
 }
