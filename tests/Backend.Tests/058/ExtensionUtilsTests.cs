@@ -267,4 +267,30 @@ public class ExtensionUtilsTests
             InstallSampleIni();
         }
     }
+
+    [Fact]
+    public void SystemInformationReadsCpuDiskAndMemory()
+    {
+        var info = Resolve<ISystemInformation>();
+        Assert.True(info.Initialized);
+        var busyUntil = DateTime.UtcNow.AddMilliseconds(300);
+        while (DateTime.UtcNow < busyUntil) { }
+        Assert.InRange(info.GetCurrentCpuUsage(), 0.001, 100);
+
+        var folder = Directory.CreateDirectory(Path.Combine(PathUtils.GetAppDataPath(), "Daten-é€😀")).FullName;
+        var disk = new DiskInfo();
+        Assert.NotEqual(0, info.GetCurrentDiskUsage(folder, ref disk));
+        var drive = new DriveInfo(folder);
+        Assert.Equal((ulong)drive.TotalSize, disk.TotalDiskSpace);
+        Assert.InRange(disk.FreeDiskSpace, 0UL, disk.TotalDiskSpace);
+        Assert.True(Math.Abs((double)disk.FreeDiskSpace - drive.AvailableFreeSpace) < 1 << 30);
+        Assert.Equal(0, info.GetCurrentDiskUsage(Path.Combine(folder, "missing"), ref disk));
+
+        var memory = new MemoryInfo();
+        Assert.NotEqual(0, info.GetMemoryInfo(ref memory));
+        var memTotalKb = File.ReadLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:")).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1];
+        Assert.Equal(ulong.Parse(memTotalKb) * 1024, memory.TotalPhysicalMemory);
+        Assert.InRange(memory.FreePhysicalMemory, 1UL, memory.TotalPhysicalMemory);
+        Assert.Equal((ulong)drive.TotalSize, memory.TotalDiskSpace);
+    }
 }
