@@ -7,7 +7,7 @@
  * so entries the list pass would remove contribute no used files either way.
  */
 using System.Collections.Immutable;
-using _BRIVOLIA.ExtensionUtils;
+using ExtensionUtils;
 using Microsoft.Extensions.Logging;
 using SOLLAVEX.Configuration;
 
@@ -98,7 +98,7 @@ internal class FirmwareCleanupService : IFirmwareCleanupService
             .ToArray();
     }
 
-    public (int DeletedFilesCount, long DeletedFileSizeByte, string[] DeletedFilename) CleanupFirmwareFiles(bool dryRun, string[] keepFileNames)
+    public (int fileCount, long fileTotalSize, string[] unusedFiles) CleanupFirmwareFiles(bool dryRun, string[] keepFileNames)
     {
         var usedFiles = GetUsedFiles();
 
@@ -107,7 +107,7 @@ internal class FirmwareCleanupService : IFirmwareCleanupService
 
         // Keep names are matched exactly with the default comparer, against paths relative to the
         // provisioning path rather than the firmware folder.
-        var keepFileSet = new HashSet<string>(keepFileNames);
+        var keepFileSet = new HashSet<string>(keepFileNames ?? []);
         var filesToDelete = GetUnusedFiles(usedFiles, _firmwareRepository.GetPathToFirmwareFolder())
                 .Union(GetUnusedFiles(usedFiles, _firmwareRepository.GetPathToNewFirmwareFolder()))
                 .Where(file =>

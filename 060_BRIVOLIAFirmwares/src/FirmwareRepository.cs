@@ -312,7 +312,7 @@ namespace _BRIVOLIA.Firmwares
                 StringBuilder txt = new(
                     File.ReadAllText(fullPath, System.Text.Encoding.UTF8)
                 );
-                txt = TemplatesFactory.SetProvLinks(phoneSystem, txt);
+                txt = TemplatesFactory.SetProvLinks(phoneSystem, txt, ProvType.LocalLan, false, null, null);
                 txt = txt.Replace("%%firmware%%", alternative.Filename);
                 txt = txt.Replace("%%PROVSUBDIR%%", provSubDir);
                 File.WriteAllText(fullPath, txt.ToString(), System.Text.Encoding.UTF8);
@@ -383,14 +383,14 @@ namespace _BRIVOLIA.Firmwares
                         File.WriteAllText(Path.Combine(path, externalConfig), SnomModelExternal);
                     }
 
-                    Locals[name] = new Firmware(name, vendor, string.Empty, string.Empty, string.Empty, downloads, downloads, null, snomVendor, alt);
+                    Locals[name] = new Firmware(name, vendor, string.Empty, string.Empty, string.Empty, downloads, downloads, null, snomVendor, [alt]);
                 }
                 Outdated = true;
                 SaveVersions();
             }
         }
 
-        public bool TryFindAlternative(string alternativeKey, [NotNullWhen(true)] out (Firmware firmwareSet, FirmwareAlternative altetrnative)? output)
+        public bool TryFindAlternative(string alternativeKey, [NotNullWhen(true)] out (Firmware, FirmwareAlternative)? output)
         {
             lock (_outdatedSync)
             {

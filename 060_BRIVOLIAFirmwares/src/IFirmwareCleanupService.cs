@@ -12,7 +12,7 @@ public interface IFirmwareCleanupService
     /// </summary>
     /// <param name="keepFileNames">names of files to keep (even if not in use by an extension (and thus not incremented in the usage count))</param>
     /// <returns>The number of files and size of the files removed</returns>
-    (int fileCount, long fileTotalSize, string[] unusedFiles) CleanupFirmwareFiles(bool dryRun, string[] keepFileNames);
+    (int fileCount, long fileTotalSize, string[] unusedFiles) CleanupFirmwareFiles(bool dryRun = false, string[] keepFileNames = null);
     /// <summary>
     /// Gets rid of firmwares not installed any more. These might pop up after a failed download or because of other errors.
     /// </summary>

@@ -2,6 +2,8 @@
  * Registers the firmware cleanup, phone configuration and repository services as singletons with
  * Autofac.
  */
+using Autofac;
+
 namespace _BRIVOLIA.Firmwares.Autofac;
 
 public class FirmwaresModule : global::Autofac.Module
