@@ -7,6 +7,8 @@ using SOLLAVEX.Configuration;
 
 namespace _BRIVOLIA.Provisioning;
 
+using Extension = SOLLAVEX.Configuration.Extension;
+
 public class ProvItem
 {
     public required string ExtNumber { get; init; }

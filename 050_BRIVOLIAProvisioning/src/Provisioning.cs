@@ -22,6 +22,8 @@ using ExtensionUtils;
 
 namespace _BRIVOLIA.Provisioning;
 
+using Extension = SOLLAVEX.Configuration.Extension;
+
 public sealed class Provisioning : IDisposable, IProvisioning
 {
     private readonly ILogger<Provisioning> logger;
