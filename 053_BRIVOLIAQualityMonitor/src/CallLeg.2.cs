@@ -73,10 +73,10 @@ namespace _BRIVOLIA.QualityMonitor
 
         /// <summary>
         /// Duration-weighted mean over periods with a nonzero score, e.g. (10 s, 4.0), (20 s, 3.0),
-        /// (5 s, null) gives 100/30 = 3.33 with min 3.0; Silence stays true only when no period had
-        /// a usable score, and then the average is 0.
+        /// (5 s, null) gives 100/30 = 3.33 with min 3.0; the third value stays true only when no period
+        /// had a usable score, and then the average is 0.
         /// </summary>
-        public (float Avg, float? Min, bool Silence) CalcAverageMOS()
+        public (float avg, float? min, bool valid) CalcAverageMOS()
         {
             float average = 0;
             float? min = null;

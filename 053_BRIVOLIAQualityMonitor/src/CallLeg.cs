@@ -17,6 +17,8 @@ using SOLLAVEX.Configuration;
 
 namespace _BRIVOLIA.QualityMonitor;
 
+using Extension = SOLLAVEX.Configuration.Extension;
+
 public class CallLeg {
     /// <summary>
     /// Public fields that ResetStats replaces with new objects, so a reference to the old MediaStat

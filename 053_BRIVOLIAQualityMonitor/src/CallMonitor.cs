@@ -23,6 +23,8 @@ using System.Text.Json;
 
 namespace _BRIVOLIA.QualityMonitor;
 
+using Extension = SOLLAVEX.Configuration.Extension;
+
 /// <summary>
 /// Runs as a hosted service: StartAsync must run before any notifications are handled, and
 /// StopAsync disposes the instance.

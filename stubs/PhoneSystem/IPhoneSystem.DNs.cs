@@ -5,6 +5,8 @@ public partial interface IPhoneSystem
 {
     DN GetDNByNumber(string number);
 
+    ActiveConnection[] GetCallParticipants(int callId);
+
     Group GetGroupByName(string name);
 
     DN[] GetDN();

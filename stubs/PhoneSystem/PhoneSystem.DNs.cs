@@ -4,6 +4,9 @@ namespace SOLLAVEX.Configuration;
 
 public partial class PhoneSystem
 {
+    /// <summary>The legs of the call in progress.</summary>
+    public ActiveConnection[] GetCallParticipants(int callId) => GetAll<ActiveConnection>().Where(c => c.CallID == callId).ToArray();
+
     public DN GetDNByNumber(string number) =>
         number == null ? null : Store.Query<DN>(this, d => (string)d["Number"] == number).FirstOrDefault();
 

@@ -8,5 +8,6 @@ public partial class PhoneSystem
         Information,
         Warning,
         Error,
+        Client,
     }
 }

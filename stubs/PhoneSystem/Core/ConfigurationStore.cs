@@ -185,7 +185,7 @@ internal sealed class ConfigurationStore
             changes.Add(new Change(UpdateOperation.Inserted, item.ID, record));
         }
         else if (!records.TryGetValue(item.ID, out var current))
-            throw new PhoneSystemException($"{item.EntityName} {item.ID} no longer exists");
+            throw new ObjectSavingException($"{item.EntityName} {item.ID} no longer exists");
         else if (!JsonNode.DeepEquals(current.Data, record.Data))
         {
             records[item.ID] = record;

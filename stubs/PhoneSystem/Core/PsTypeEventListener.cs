@@ -15,6 +15,9 @@ public class PsTypeEventListener<T> : IDisposable where T : class
 
     public PsTypeEventListener(string entityName = null) => this.entityName = entityName;
 
+    /// <summary>The phone system the listener listens to.</summary>
+    public PhoneSystem PS => root ?? PhoneSystem.Root;
+
     /// <summary>Sets the handlers (any may be null); only objects passing <paramref name="filter"/> (when given) reach them. The deleted handler gets the record id too.</summary>
     public void SetTypeHandler(Action<T> updated, Action<T> inserted, Action<T, int> deleted, Func<T, bool> filter = null)
     {
@@ -50,7 +53,7 @@ public class PsTypeEventListener<T> : IDisposable where T : class
         if (Accepts(e, out var item)) deleted?.Invoke(item, e.RecID);
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         var ps = root;
         if (ps == null) return;

@@ -7,3 +7,9 @@ public class PhoneSystemException : Exception
 
     public PhoneSystemException(string message, Exception inner) : base(message, inner) { }
 }
+
+/// <summary>A record could not be written (it no longer exists).</summary>
+public class ObjectSavingException : PhoneSystemException
+{
+    public ObjectSavingException(string message) : base(message) { }
+}

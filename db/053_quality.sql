@@ -1,0 +1,46 @@
+-- 053 BRIVOLIAQualityMonitor: one voice-quality report per ended call (or transfer), written by
+-- CallMonitor.StoreReport; call_id is set later by the call-history receiver (038) from
+-- call_history_id, and GetReportAsync reads the rows by call_id.
+CREATE TABLE IF NOT EXISTS cl_quality ();
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS call_history_id varchar;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS call_id integer;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS summary smallint;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS transcoding boolean;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_caller boolean;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_caller boolean;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_number varchar(25);
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_number varchar(25);
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_name varchar(50);
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_name varchar(50);
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_useragent varchar(50);
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_useragent varchar(50);
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_address inet;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_address inet;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_tun_address inet;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_tun_address inet;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_rtt real;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_rtt real;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_codec varchar(10);
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_codec varchar(10);
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_mos_to_pbx real;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_mos_to_pbx real;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_mos_from_pbx real;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_mos_from_pbx real;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_rx integer;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_tx integer;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_rx integer;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_tx integer;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_rx_loss real;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_tx_loss real;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_rx_loss real;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_tx_loss real;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_tx_bursts integer;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_tx_bursts integer;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_burst_len smallint;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_burst_len smallint;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_rx_jitter real;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_tx_jitter real;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_rx_jitter real;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_tx_jitter real;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS a_duration smallint;
+ALTER TABLE cl_quality ADD COLUMN IF NOT EXISTS b_duration smallint;
