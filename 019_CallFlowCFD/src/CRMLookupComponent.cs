@@ -65,7 +65,7 @@ namespace CallFlow.CFD
         Integration.Crm.Engine.CFDQueryTypes GetCrmQueryType()
         {
             if (QueryType == QueryTypes.LookupNumber)
-                return Integration.Crm.Engine.CFDQueryTypes.LookupNumber;
+                return Integration.Crm.Engine.CFDQueryTypes.LookupByNumber;
 
             if (QueryType == QueryTypes.LookupID)
                 return Integration.Crm.Engine.CFDQueryTypes.LookupID;

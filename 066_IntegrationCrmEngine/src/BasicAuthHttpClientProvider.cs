@@ -14,6 +14,14 @@ internal class BasicAuthHttpClientProvider :  IHttpClientProvider
     private ProtocolAuthentication _authentication;
     private IHttpClientFactory _httpClientFactory;
 
+    public BasicAuthHttpClientProvider(ProcessingContext context, ProtocolAuthentication authentication, IHttpClientFactory httpClientFactory, ILogger<BasicAuthHttpClientProvider> logger)
+    {
+        Context = context;
+        _authentication = authentication;
+        _httpClientFactory = httpClientFactory;
+        _logger = logger;
+    }
+
     public ProcessingContext? Context { get; set; }
 
     public Task<HttpClient> Create(CancellationToken token)

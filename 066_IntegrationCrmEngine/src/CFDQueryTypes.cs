@@ -5,7 +5,7 @@ namespace Integration.Crm.Engine
 {
     public enum CFDQueryTypes
     {
-        LookupNumber,
+        LookupByNumber,
         LookupID,
         LookupFreeQuery
     }

@@ -9,6 +9,11 @@ namespace Integration.Crm.Engine
         Missed,
         Inbound,
         Outbound,
-        Notanswered
+        Notanswered,
+        CallBack,
+        InAnswered,
+        InMissed,
+        OutAnswered,
+        OutAbandoned
     }
 }

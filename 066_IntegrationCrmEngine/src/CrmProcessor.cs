@@ -616,9 +616,9 @@ internal class CrmProcessor : ICrmProcessor
     {
         try
         {
-            // Callbacks count as inbound, so CallDirection is "Outbound" only for the remaining
-            // call types.
-            bool isIncomingCall = callEndedEvent.CallType == CallType.Inbound || callEndedEvent.CallType == CallType.CallBack;
+            // Callbacks and answered or missed incoming calls count as inbound, so CallDirection
+            // is "Outbound" only for the remaining call types.
+            bool isIncomingCall = callEndedEvent.CallType is CallType.Inbound or CallType.CallBack or CallType.InAnswered or CallType.InMissed;
             string entityId = "";
             string entityType = "";
             // ContactRawData is read as "id|type"; "123|Contact" gives EntityId 123 and EntityType

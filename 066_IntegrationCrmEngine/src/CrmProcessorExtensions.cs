@@ -6,7 +6,6 @@
  * creation adds handling of its own.
  */
 using Microsoft.Extensions.Logging;
-using Integration.Crm.Data;
 using System.Threading;
 using System.Threading.Tasks;
 

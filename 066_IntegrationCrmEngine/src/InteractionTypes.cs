@@ -7,6 +7,10 @@ namespace Integration.Crm.Engine
     {
         InboundCall,
         OutboundCall,
-        Chat
+        Chat,
+        // names used by callers of other revisions
+        Call = InboundCall,
+        Inbound = InboundCall,
+        Outbound = OutboundCall
     }
 }

@@ -32,6 +32,19 @@ internal class ScenarioAuthHttpClientProvider : IHttpClientProvider, IDisposable
     private string? _headerName;
     private string? _headerValue;
     
+    public ScenarioAuthHttpClientProvider(ProcessingContext context, ProtocolAuthentication authentication, ILoggerFactory loggerFactory,
+        Func<NoAuthHttpClientProvider> noAuthFactory, IHttpClientFactory httpClientFactory, ISQLClientFactory sqlClientFactory, INoSQLClientFactory noSqlClientFactory)
+    {
+        Context = context;
+        _authentication = authentication;
+        _loggerFactory = loggerFactory;
+        _noAuthFactory = noAuthFactory;
+        _httpClientFactory = httpClientFactory;
+        _sqlClientFactory = sqlClientFactory;
+        _noSqlClientFactory = noSqlClientFactory;
+        logger = loggerFactory.CreateLogger<ScenarioAuthHttpClientProvider>();
+    }
+
     public ProcessingContext? Context { get; set; }
 
     private async Task PerformScenarioIfNeeded(CancellationToken token)

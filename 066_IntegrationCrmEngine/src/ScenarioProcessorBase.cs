@@ -1,7 +1,5 @@
 using System.Net;
 using System.Text;
-using Integration.Crm.SQLDatabase;
-using Integration.Crm.NoSQLDatabase;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -453,6 +451,62 @@ internal abstract partial class ScenarioProcessorBase
     }
 
     public delegate void Add(string propertyName, JToken value);
+
+    /// <summary>
+    /// Builds the JSON body or command from a tree of request values: each object becomes a JSON
+    /// object keyed by its items' Key, each array a JSON array in document order. Skipped items
+    /// are left out, and each value is written as its declared type.
+    /// </summary>
+    private JObject CreateJsonFromPostValues(RequestObject requestObject, IValueManager customManager)
+    {
+        var result = new JObject();
+        AddObjectItems(requestObject, customManager, (name, value) => result.Add(name, value));
+        return result;
+    }
+
+    private void AddObjectItems(RequestObject requestObject, IValueManager customManager, Add add)
+    {
+        foreach (var value in requestObject.Values ?? [])
+            AddItem(value, customManager, add);
+        foreach (var obj in requestObject.Objects ?? [])
+            AddItem(obj, customManager, add);
+        foreach (var array in requestObject.Arrays ?? [])
+            AddItem(array, customManager, add);
+    }
+
+    private void AddItem(RequestItem item, IValueManager customManager, Add add)
+    {
+        if (item.IsSkipped(_context, customManager))
+            return;
+        switch (item)
+        {
+            case RequestValue value:
+                add(value.Key, CreateJsonValue(value, customManager));
+                break;
+            case RequestObject obj:
+                var jObject = new JObject();
+                AddObjectItems(obj, customManager, (name, token) => jObject.Add(name, token));
+                add(obj.Key, jObject);
+                break;
+            case RequestArray array:
+                var jArray = new JArray();
+                foreach (var arrayItem in array.Items ?? [])
+                    AddItem(arrayItem, customManager, (_, token) => jArray.Add(token));
+                add(array.Key, jArray);
+                break;
+        }
+    }
+
+    private JToken CreateJsonValue(RequestValue value, IValueManager customManager)
+    {
+        var text = value.Evaluate(_context, customManager);
+        return value.ValueType switch
+        {
+            ValueType.Integer when long.TryParse(text, out var number) => new JValue(number),
+            ValueType.Boolean when bool.TryParse(text, out var flag) => new JValue(flag),
+            _ => new JValue(text)
+        };
+    }
 
     protected abstract void ProcessFinalResult(ProtocolScenario scenario, IValueManager valueManager);
     protected abstract IValueManager ProcessValueManager(IValueManager valueManager, VariablesProvider valueProvider);

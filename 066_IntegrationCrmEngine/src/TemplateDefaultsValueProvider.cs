@@ -21,7 +21,7 @@ namespace Integration.Crm.Engine
             // array throws here.
             _defaultParameterValues = parameters.
                 GroupBy(p => p.Name, StringComparer.OrdinalIgnoreCase).
-                ToDictionary(x => x.Key, x => x.First().Default, StringComparer.OrdinalIgnoreCase);
+                ToDictionary(x => x.Key, x => (object)x.First().Default, StringComparer.OrdinalIgnoreCase);
         }
 
         public bool TryGetValue(string path, [NotNullWhen(true)] out object value)
