@@ -1,4 +1,3 @@
-using Integration.Microsoft365.Interface;
 using SOLLAVEX.Configuration;
 
 namespace Integration.Microsoft365;

@@ -1,6 +1,7 @@
 /*
  * Which directory users are synchronised, plus the features switched on for them: single sign-on,
- * calendar events, guest users, personal contacts, presence, and the presence mapping. Compared
+ * calendar events, guest users, personal contacts, presence, and the presence mapping; whether the
+ * office phone and photo are copied to extensions, and the first number of new extensions. Compared
  * by value.
  */
 using System.ComponentModel.DataAnnotations;
@@ -19,6 +20,12 @@ public class ADUsersSyncConfiguration : UsersSyncConfiguration
 
     public bool SetTeamsPresence { get; set; }
 
+    public bool IsSyncOfficePhone { get; set; }
+
+    public bool IsSyncPhoto { get; set; }
+
+    public string StartingExtensionNumber { get; set; } = string.Empty;
+
     [Required] public StatusSyncConfiguration StatusSyncConfiguration { get; set; } = new();
 
     public override bool Equals(object? obj)
@@ -30,7 +37,9 @@ public class ADUsersSyncConfiguration : UsersSyncConfiguration
     {
         return base.Equals(p) && EnableSSO == p.EnableSSO && SyncEvents == p.SyncEvents
                && SyncGuestUsers == p.SyncGuestUsers && SyncPersonalContacts == p.SyncPersonalContacts
-               && SetTeamsPresence == p.SetTeamsPresence && StatusSyncConfiguration.Equals(p.StatusSyncConfiguration);
+               && SetTeamsPresence == p.SetTeamsPresence && IsSyncOfficePhone == p.IsSyncOfficePhone
+               && IsSyncPhoto == p.IsSyncPhoto && StartingExtensionNumber == p.StartingExtensionNumber
+               && StatusSyncConfiguration.Equals(p.StatusSyncConfiguration);
     }
 
     public override int GetHashCode() => base.GetHashCode();

@@ -10,6 +10,7 @@ using Integration.Microsoft365.Extensions;
 using Microsoft.Graph.Models;
 using Quartz;
 using SOLLAVEX.Configuration;
+using Extension = SOLLAVEX.Configuration.Extension;
 namespace Integration.Microsoft365.Events;
 
 

@@ -129,7 +129,7 @@ internal class Microsoft365NotificationProcessor : IMicrosoft365NotificationProc
 			// One notification with a bad ClientState rejects the whole batch. An empty batch
 			// passes because Any returns false. The secret is checked against a fixed identity,
 			// not per user.
-			if (notifications.Any(x => !_secretManager.IsValidSecret("nowhere@mail.example", x.ClientState)))
+			if (notifications.Any(x => !_secretManager.IsValidSecret("nowhere@company.example", x.ClientState)))
 			{
 				_logger.LogTrace("Ignore notification because notification secret is not supplied properly");
 				return;
@@ -229,7 +229,7 @@ internal class Microsoft365NotificationProcessor : IMicrosoft365NotificationProc
 					// No extension matched, so a fresh sync object creates or links one through
 					// the shared context.
 					var userSync = userSyncFactory();
-					await userSync.SynchronizeUserAsync(config, context, new Subscriptions(true), userObj, logger: null, CancellationToken.None);
+					await userSync.SynchronizeUserAsync(config, context, new Subscriptions(true), userObj, extension: null, CancellationToken.None);
 				}
 			}
 		}

@@ -141,6 +141,8 @@ public class Microsoft365TenantService : IHostedService
             })
             .UsingJobData("GroupId", groupId)
             .Build();
+        // A group that already has a trigger gets the new one in its place.
+        await StopSynchronize(groupId, cancellationToken);
         await scheduler.ScheduleJob(trigger, cancellationToken);
         if (startNow)
         {

@@ -34,11 +34,11 @@ public static class UsersSyncConfigurationExtensions
             selectedUsers.Add(selectedUser.ToLowerInvariant());
         }
 
-        // With keys A and B and a selection of a: Exclude leaves B, Include leaves A and
-        // IncludeAll leaves both.
+        // With keys A and B and a selection of a: all-except-selected leaves B, selected leaves A
+        // and all leaves both.
         switch (pubConfig.SyncType)
         {
-            case SyncType.Exclude:
+            case SyncType.SyncAllUsersExceptSelected:
                 // Iterating over a key snapshot lets entries be removed inside the loop.
                 foreach (string key in mergedUsers.Keys.ToArray())
                 {
@@ -49,7 +49,7 @@ public static class UsersSyncConfigurationExtensions
                 }
 
                 break;
-            case SyncType.Include:
+            case SyncType.SyncSelected:
                 foreach (string key in mergedUsers.Keys.ToArray())
                 {
                     if (!selectedUsers.Contains(key.ToLowerInvariant()))
@@ -59,7 +59,7 @@ public static class UsersSyncConfigurationExtensions
                 }
 
                 break;
-            case SyncType.IncludeAll:
+            case SyncType.SyncAllUsers:
                 break;
         }
 

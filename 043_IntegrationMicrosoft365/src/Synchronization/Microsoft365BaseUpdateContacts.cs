@@ -20,7 +20,7 @@ namespace Integration.Microsoft365.Synchronization
 {
 	public static class Microsoft365BaseUpdateContacts
 	{
-		public static PhoneBookEntry? UpdateContact(PhoneBookEntry dest, Contact src, bool isSharedBoxContact = false, string? sharedMailbox = null)
+		public static PhoneBookEntry? UpdateContact(this PhoneBookEntry dest, Contact src, bool isSharedBoxContact = false, string? sharedMailbox = null)
 		{
 			bool changed = false;
 			if (dest.FirstName != (src.GivenName ?? string.Empty))

@@ -21,6 +21,7 @@ using Integration.Microsoft365.Storing;
 using Microsoft.Graph.Models;
 
 using SOLLAVEX.Configuration;
+using Extension = SOLLAVEX.Configuration.Extension;
 
 
 namespace Integration.Microsoft365.Synchronization
@@ -122,7 +123,7 @@ namespace Integration.Microsoft365.Synchronization
 		/// Unlike the AzureDirectoryUser overload, this one only looks up and never writes the UPN
 		/// property.
 		/// </summary>
-		public static Extension? GetMatchedExtension(User user, IEnumerable<Extension> allExtensions)
+		public static Extension? GetMatchedExtension(this User user, IEnumerable<Extension> allExtensions)
 		{
 			// must be in this order:
 
@@ -149,7 +150,7 @@ namespace Integration.Microsoft365.Synchronization
 			return extension;
 		}
 
-		public static Extension? GetMatchedExtension(AzureDirectoryUser user, IEnumerable<Extension> allExtensions)
+		public static Extension? GetMatchedExtension(this AzureDirectoryUser user, IEnumerable<Extension> allExtensions)
 		{
 			// must be in this order:
 
@@ -187,7 +188,7 @@ namespace Integration.Microsoft365.Synchronization
 		/// Returns true if any property was written; isSyncOfficePhone decides whether the first
 		/// business phone overwrites OutboundCallerID.
 		/// </summary>
-		public static bool UpdateExtension(ExtensionContext context, Extension dest, AzureDirectoryUser src, bool isSyncOfficePhone)
+		public static bool UpdateExtension(this ExtensionContext context, Extension dest, AzureDirectoryUser src, bool isSyncOfficePhone)
 		{
 			bool changed = false;
 			// accountEnabled

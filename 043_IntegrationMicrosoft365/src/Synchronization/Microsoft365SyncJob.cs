@@ -12,7 +12,7 @@ using Integration.Microsoft365.Notifications;
 using Integration.Microsoft365.Storing;
 using Graph.Access.Configuration;
 using Integration.Microsoft365.Extensions;
-using Integration.Microsoft365.Settings;
+using Nito.AsyncEx;
 using Microsoft.Graph.Models;
 using Microsoft.Extensions.Logging;
 using Quartz;

@@ -10,6 +10,7 @@ using ExtensionUtils;
 using Microsoft.Graph.Models;
 using Microsoft.Extensions.Logging;
 using SOLLAVEX.Configuration;
+using Extension = SOLLAVEX.Configuration.Extension;
 
 namespace Integration.Microsoft365.Synchronization;
 

@@ -1,9 +1,18 @@
-// Stand-in for the configuration object model: deletes a list of configuration objects in one
-// transaction.
+// Stand-in for the configuration object model: saves or deletes a list of configuration objects in
+// one transaction.
 namespace SOLLAVEX.Configuration;
 
 public static class CollectionTransactionsHelper
 {
+    /// <summary>Saves all the objects in one committed batch.</summary>
+    public static IOMTransactionResult OMSave<T>(this IEnumerable<T> items, string name = null) where T : IOMSnapshot
+    {
+        var list = items.ToArray();
+        using var batch = new OMTransaction((list.FirstOrDefault() as OMObject)?.Root ?? PhoneSystem.Root, name);
+        batch.AppendUpdate(list.Cast<IOMSnapshot>().ToArray());
+        return batch.Commit();
+    }
+
     /// <summary>Deletes all the objects in one committed batch.</summary>
     public static IOMTransactionResult OMDelete<T>(this IEnumerable<T> items, string name = null) where T : IOMSnapshot
     {

@@ -41,7 +41,11 @@ public class DN : OMObject
     public DNProperty SetProperty(string name, string value, PropertyType type = PropertyType.UserSettings, string description = "") =>
         PutProperty<DNProperty>(name, value, type, description);
 
-    public void DeleteProperty(string name) => RemoveProperty(name);
+    /// <summary>False when the DN had no such property.</summary>
+    public bool DeleteProperty(string name) => RemoveProperty(name);
+
+    /// <summary>The property object (null when the DN has none of that name).</summary>
+    public DNProperty GetPropertyByName(string name) => GetPropertyObject<DNProperty>(name);
 
     public DNProperty[] GetProperties() => PropertyObjects<DNProperty>();
 
