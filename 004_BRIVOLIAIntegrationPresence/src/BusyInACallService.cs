@@ -18,6 +18,8 @@ using SOLLAVEX.Configuration;
 
 namespace _BRIVOLIA.Integration.Presence;
 
+using Extension = SOLLAVEX.Configuration.Extension;
+
 class BusyInACallService(
     Microsoft.Extensions.Logging.ILogger<BusyInACallService> logger,
     IMicrosoft365ConfigurationRepository configurationRepository,

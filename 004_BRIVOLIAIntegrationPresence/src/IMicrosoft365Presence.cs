@@ -3,12 +3,12 @@
  * authorization, supplying access tokens and building a Graph client, with an Updated event for
  * listeners.
  */
-using _BRIVOLIA.Graph.Access;
+using Graph.Access;
 using Azure.Core;
 using Microsoft.Extensions.Options;
 using Microsoft.Graph;
 using Microsoft.Identity.Client;
-using _BRIVOLIA.Integration.Office365;
+using Integration.Microsoft365;
 using Microsoft.IdentityModel.Tokens;
 using System;
 using System.IdentityModel.Tokens.Jwt;

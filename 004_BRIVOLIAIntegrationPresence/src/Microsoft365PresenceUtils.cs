@@ -19,6 +19,8 @@ using System;
 
 namespace _BRIVOLIA.Integration.Presence;
 
+using Extension = SOLLAVEX.Configuration.Extension;
+
 public static class Microsoft365PresenceUtils
 {
     public const string PresenceUpn = "presence@brivolia.com";
@@ -132,14 +134,14 @@ public static class Microsoft365PresenceUtils
             .FirstOrDefault(binding => binding.From == from)?.To;
 
     /// <summary>
-    /// Only these three names take part, and "Away" maps to the Busy PBX profile, which
+    /// Only these three names take part, and "Away" maps to the Away PBX profile, which
     /// ConvertToPbxPresence maps back to "Away".
     /// </summary>
     private static GTAC.SynchronizedPbxProfile? ConvertToPbxProfile(string from) =>
         from switch
         {
             "Available" => GTAC.SynchronizedPbxProfile.Available,
-            "Away" => GTAC.SynchronizedPbxProfile.Busy,
+            "Away" => GTAC.SynchronizedPbxProfile.Away,
             "Out of office" => GTAC.SynchronizedPbxProfile.OutOfOffice,
             _ => null
         };
@@ -168,8 +170,8 @@ public static class Microsoft365PresenceUtils
             "AvailableIdle" => GTAC.SynchronizedM365Profile.AvailableIdle,
             "Busy" => from.Activity switch
             {
-                "InAConferenceCall" => GTAC.SynchronizedM365Profile.InAConferenceCall,
-                "InACall" => GTAC.SynchronizedM365Profile.InACall,
+                "InAConferenceCall" => GTAC.SynchronizedM365Profile.InMeeting,
+                "InACall" => GTAC.SynchronizedM365Profile.InCall,
                 _ => GTAC.SynchronizedM365Profile.Busy
             },
             "BusyIdle" => GTAC.SynchronizedM365Profile.BusyIdle,
@@ -184,7 +186,7 @@ public static class Microsoft365PresenceUtils
         to switch
         {
             GTAC.SynchronizedPbxProfile.Available => "Available",
-            GTAC.SynchronizedPbxProfile.Busy => "Away",
+            GTAC.SynchronizedPbxProfile.Away => "Away",
             GTAC.SynchronizedPbxProfile.OutOfOffice => "Out of office",
             _ => null
         };

@@ -11,6 +11,8 @@ using Integration.Microsoft365.Extensions;
 
 namespace _BRIVOLIA.Integration.Presence
 {
+    using Extension = SOLLAVEX.Configuration.Extension;
+
     internal class PresenceUsersLookup : IDisposable, IPresenceUsersLookup
     {
         private readonly IOMLookup<string, Extension> extensionLookup;

@@ -30,21 +30,6 @@ using SOLLAVEX.Configuration;
 
 namespace _BRIVOLIA.Integration.Presence;
 
-public interface IRichNotificationsService
-{
-    (string, string, bool) GetEncryptionCertificate();
-
-    Task<bool> ValidateToken(
-        string token,
-        string tenantId,
-        IEnumerable<string> appIds,
-        CancellationToken cancellationToken);
-
-    bool TryDecryptNotification<T>(
-        MI.EncryptedContent encryptedContent,
-        [NotNullWhen(true)] out T? data) where T : class;
-}
-
 public class RichNotificationsService : IRichNotificationsService
 {
     TimeProvider timeProvider;
@@ -75,7 +60,7 @@ public class RichNotificationsService : IRichNotificationsService
             new LoggedDocumentRetriever(httpClientFactory));
     }
 
-    public (string, string, bool) GetEncryptionCertificate()
+    public (string publicKeyThumbprint, string publicKey, bool changed) GetEncryptionCertificate()
     {
         // Passing true lets a missing or nearly expired certificate be replaced; the third tuple
         // element tells the caller that a new one was made.

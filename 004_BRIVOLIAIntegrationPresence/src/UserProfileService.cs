@@ -25,6 +25,8 @@ using System.Threading;
 
 namespace _BRIVOLIA.Integration.Presence;
 
+using Extension = SOLLAVEX.Configuration.Extension;
+
 internal record Profile(
     string AzureId,
     string ProfileName

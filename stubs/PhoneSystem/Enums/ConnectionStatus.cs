@@ -7,4 +7,6 @@ public enum ConnectionStatus
     Dialing,
     Ringing,
     Connected,
+    /// <summary>The DN is in the call (talking or holding).</summary>
+    StatusHandlingCall,
 }

@@ -9,6 +9,9 @@ public class ActiveConnection : OMObject
 
     public DN InternalParty { get => GetRef<DN>(); set => SetRef(value); }
 
+    /// <summary>The DN of the leg (its internal party).</summary>
+    public DN DN => InternalParty;
+
     public string ExternalParty { get => Get<string>(); set => Set(value); }
 
     public bool IsOutbound { get => Get<bool>(); set => Set(value); }

@@ -216,6 +216,7 @@ public sealed class M365IntegrationTests : M365TestBase
         Cloud.Users.Add(PlayedCloud.User("id-hal", "hal@m365.example", "Hal", "Hill"));
         Cloud.Events["hal@m365.example"] = [Event("ev-1", "busy", DateTimeOffset.UtcNow.AddHours(3), DateTimeOffset.UtcNow.AddHours(4))];
         Host = await M365Host.Start(Cloud);
+        await Host.WaitExecuted(SyncGroup);
 
         Host.Get<IEventSyncProducer>().SyncEvents("Hal@m365.example");
 

@@ -71,6 +71,7 @@ public abstract class M365TestBase : IAsyncDisposable
         var ext = Ps.GetTenant().CreateExtension("43" + Random.Shared.Next(1000000, 9999999));
         ext.FirstName = "Old";
         ext.LastName = "Name";
+        ext.Enabled = true;
         set?.Invoke(ext);
         return Save(ext);
     }

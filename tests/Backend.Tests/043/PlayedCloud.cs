@@ -17,6 +17,8 @@ public sealed class PlayedCloud : HttpMessageHandler
     public readonly Dictionary<string, List<JsonObject>> Events = new(StringComparer.OrdinalIgnoreCase);
     public readonly Dictionary<string, JsonObject> Subscriptions = [];
     public bool RefuseSignIn;
+    /// <summary>Answers a token request by its body (null: an application token).</summary>
+    public Func<string, HttpResponseMessage> TokenAnswer;
     public HttpStatusCode? SubscriptionRefusal;
     /// <summary>Answers requests the directory does not cover (null: 404).</summary>
     public Func<HttpRequestMessage, string, HttpResponseMessage> Other;
@@ -55,7 +57,7 @@ public sealed class PlayedCloud : HttpMessageHandler
             {
                 "login.microsoftonline.com" when request.RequestUri.AbsolutePath.EndsWith("/token") => RefuseSignIn
                     ? Json(HttpStatusCode.BadRequest, new JsonObject { ["error"] = "invalid_client", ["error_description"] = "unknown application" })
-                    : Json(HttpStatusCode.OK, new JsonObject { ["token_type"] = "Bearer", ["expires_in"] = 3600, ["access_token"] = "played-token" }),
+                    : TokenAnswer?.Invoke(body) ?? Json(HttpStatusCode.OK, new JsonObject { ["token_type"] = "Bearer", ["expires_in"] = 3600, ["access_token"] = "played-token" }),
                 "graph.microsoft.com" => Answer(request, body),
                 _ => Other?.Invoke(request, body) ?? Error(HttpStatusCode.NotFound, "NotFound"),
             };
@@ -83,6 +85,8 @@ public sealed class PlayedCloud : HttpMessageHandler
                 return Json(HttpStatusCode.OK, Page(Events.TryGetValue(key, out var events) ? events : []));
             case ["users", _, "contacts"] when method == "GET":
                 return Json(HttpStatusCode.OK, Page([]));
+            case ["users", _, "presence", _] when method == "POST":
+                return new HttpResponseMessage(HttpStatusCode.OK);
             case ["subscriptions"] when method == "GET":
                 return Json(HttpStatusCode.OK, Page(Subscriptions.Values));
             case ["subscriptions"] when method == "POST":
