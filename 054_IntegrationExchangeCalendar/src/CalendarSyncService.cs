@@ -7,7 +7,6 @@
  * notifiers and completes the returned task.
  */
 using GenericUtilsNet;
-using LicenseManagerCache2;
 using Microsoft.Exchange.WebServices.Autodiscover;
 using Quartz;
 using System;

@@ -5,7 +5,6 @@
 using Microsoft.Exchange.WebServices.Autodiscover;
 using Microsoft.Exchange.WebServices.Data;
 using System.Collections.Generic;
-using SOLLAVEX.PBX;
 using static LoggerNet.Log;
 
 namespace Integration.Exchange.Calendar

@@ -12,7 +12,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
-using SOLLAVEX.PBX;
 using GenericUtilsNet;
 using static LoggerNet.Log;
 

@@ -100,7 +100,9 @@ namespace Integration.Exchange.Calendar
         /// <returns></returns>
         public override ICalendar Clone()
         {
-            WeekIntervalCalendar obj = (WeekIntervalCalendar)base.Clone();
+            // Quartz 3 no longer copies the derived type in BaseCalendar.Clone: the copy is made here.
+            WeekIntervalCalendar obj = new WeekIntervalCalendar(_startAt, _interval);
+            CloneFields(obj);
             // The two fields are set explicitly on the copy, so it keeps the same start and
             // interval.
             obj._interval = _interval;

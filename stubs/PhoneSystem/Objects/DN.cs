@@ -55,4 +55,15 @@ public class DN : OMObject
         if (store.All<DN>().Any(d => d.Number == Number && d.ID != ID))
             throw new Exceptions.PhoneSystemException($"Number {Number} is already in use");
     }
+
+    /// <summary>A new (unsaved) contact of the DN's personal phone book.</summary>
+    public PhoneBookEntry CreatePhoneBookEntry()
+    {
+        var entry = Root.New<PhoneBookEntry>();
+        entry.OwnerDN = ID;
+        return entry;
+    }
+
+    /// <summary>Contacts of the DN's personal phone book.</summary>
+    public PhoneBookEntry[] GetPhoneBookEntries() => ID == 0 ? [] : Root.GetAll<PhoneBookEntry>().Where(e => e.OwnerDN == ID).ToArray();
 }

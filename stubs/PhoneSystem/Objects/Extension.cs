@@ -71,15 +71,4 @@ public class Extension : DN
     public Schedule Hours { get => GetSchedule(); set => SetSchedule(value); }
 
     public Schedule BreakTime { get => GetSchedule(); set => SetSchedule(value); }
-
-    /// <summary>A new (unsaved) contact of the extension's personal phone book.</summary>
-    public PhoneBookEntry CreatePhoneBookEntry()
-    {
-        var entry = Root.New<PhoneBookEntry>();
-        entry.OwnerDN = ID;
-        return entry;
-    }
-
-    /// <summary>Contacts of the extension's personal phone book.</summary>
-    public PhoneBookEntry[] GetPhoneBookEntries() => ID == 0 ? [] : Root.GetAll<PhoneBookEntry>().Where(e => e.OwnerDN == ID).ToArray();
 }
