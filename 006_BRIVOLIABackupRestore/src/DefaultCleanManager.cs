@@ -838,7 +838,7 @@ namespace _BRIVOLIA.BackupRestore
         /// Callers in this class pass 0 for delete and 2 for restore, so for them the result
         /// depends on _ignoreParameters alone.
         /// </summary>
-        internal static bool IgnoreParameter(string param, int mode)
+        internal static bool IgnoreParameter(string param, int mode = 0)
         {
             if (_ignoreParameters.Contains(param))
                 return true;
@@ -1158,7 +1158,7 @@ namespace _BRIVOLIA.BackupRestore
                 [typeof(Queue)] = (x, y) => AdjustQueue((Queue)x),
                 [typeof(Parameter)] = (x, y) => AdjustParameter((Parameter)x),
                 [typeof(PhoneDevice)] = (x, y) => AdjustPhoneDevice((PhoneDevice)x),
-                [typeof(Extension)] = (x, y) => AdjustExtension((Extension)x),
+                [typeof(SOLLAVEX.Configuration.Extension)] = (x, y) => AdjustExtension((SOLLAVEX.Configuration.Extension)x),
                 [typeof(OfficeHoliday)] = (x, y) => AdjustOfficeHoliday((OfficeHoliday)x), 
                 [typeof(ExternalLine)] = (x, y) => AdjustExternalLine((ExternalLine)x),
                 [typeof(Prompt)] = (x, y) => AdjustPrompt((Prompt)x), 
@@ -1413,7 +1413,7 @@ namespace _BRIVOLIA.BackupRestore
         /// or converts an extension carrying EXTERNALAGENT_NUMBER into a tunnel-enabled,
         /// mobile-ringing extension.
         /// </summary>
-        private void AdjustExtension(Extension ext)
+        private void AdjustExtension(SOLLAVEX.Configuration.Extension ext)
         {
             // PROVPATH is rewritten with UniGetFileName directly, not AdjustPromptPath, so a
             // pipe-style value is also re-rooted.
@@ -1627,7 +1627,7 @@ namespace _BRIVOLIA.BackupRestore
         /// always ignore ring group calls, and also drop the forced queue status when bit value 4
         /// of OFFICEHOURSPROPERTIES is set.
         /// </summary>
-        private static void AdjustNormalExtension(Extension ext)
+        private static void AdjustNormalExtension(SOLLAVEX.Configuration.Extension ext)
         {
             var isDndEnabled = false;
 

@@ -514,7 +514,7 @@ namespace _BRIVOLIA.BackupRestore
                 }
                 else
                 {
-                    PhoneSystemRoot.SetParameter("PROVISIONING_FOLDER", ProvSubDirFound, ParameterType.Installation,
+                    PhoneSystemRoot.SetParameter("PROVISIONING_FOLDER", ProvSubDirFound, SOLLAVEX.Configuration.ParameterType.Installation,
                         "Subfolder of provisioning URL. Provisioning URL location is provided by Web Core");
                 }
                 

@@ -7,7 +7,6 @@ using _BRIVOLIA.Filesystem;
 using System.IO;
 using System.IO.Compression;
 using _BRIVOLIA.BackupRestore.BackupTasks;
-using _BRIVOLIA.BackupRestore.FilteredCopy;
 using System.Security.Cryptography; 
 using System.Security.Cryptography.X509Certificates;
 

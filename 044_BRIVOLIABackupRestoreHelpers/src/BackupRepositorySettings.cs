@@ -42,13 +42,13 @@ namespace _BRIVOLIA.BackupRestore.Helpers
         public static BackupRepositorySettings Read(IPhoneSystem phoneSystem, bool localOnly = false, IFilesystemFactory? filesystemFactory = null)
         {
             if (!localOnly)
-                localOnly = !RemoteStorageService.IsEnabled(phoneSystem, RemoteStorageSubsystem.BackupRestore);
+                localOnly = !RemoteStorageService.IsEnabled(phoneSystem, RemoteStorageSubsystem.BACKUP);
 
             var rc = new BackupRepositorySettings()
             {
                 Location = LocationSettings.Read(phoneSystem, localOnly),
                 LastBackupDateTime = GetLastBackupDateTime(phoneSystem),
-                RemoteFolder = localOnly ? null : RemoteStorageService.GetFolder(phoneSystem, RemoteStorageSubsystem.BackupRestore)
+                RemoteFolder = localOnly ? null : RemoteStorageService.GetFolder(phoneSystem, RemoteStorageSubsystem.BACKUP)
             };
 
             if (filesystemFactory is not null)
@@ -121,10 +121,10 @@ namespace _BRIVOLIA.BackupRestore.Helpers
                 return;
 
             var currpath = FileSystem.Combine(Location.ActualPath, RemoteFolder ?? "");
-            if (!await FileSystem.ValidatePath(currpath))
+            if (!await FileSystem.ValidatePath(currpath, CancellationToken.None))
             {
                 var f = FileSystem.OpenFolder(Location.ActualPath);
-                await f.CreateSubfolderAsync(RemoteFolder ?? "");
+                await f.CreateSubfolderAsync(RemoteFolder ?? "", CancellationToken.None);
             }
         }
     }

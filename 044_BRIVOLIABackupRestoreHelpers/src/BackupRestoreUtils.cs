@@ -211,9 +211,9 @@ namespace _BRIVOLIA.BackupRestore.Helpers
 			return result;
 		}
 		/// <summary>
-		/// Delegates to the base class, which takes the stream before the logger.
+		/// Delegates to the restore class, which takes the stream before the logger.
 		/// </summary>
-		public static bool ReadHeader(ILogger logger, Stream backupStream, out BackupHeader header) => _brivoliaBackupAndRestoreBase.ReadHeader(backupStream, logger, out header);
+		public static bool ReadHeader(ILogger logger, Stream backupStream, out BackupHeader header) => _brivoliaRestore.ReadHeader(backupStream, logger, out header);
 
 		/// <summary>
 		/// Port and UseTls are copied as strings through ToString, and the server type comes

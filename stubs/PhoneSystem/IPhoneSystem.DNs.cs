@@ -13,6 +13,12 @@ public partial interface IPhoneSystem
 
     Queue[] GetQueues();
 
+    RingGroup[] GetRingGroups();
+
+    IVR[] GetIVRs();
+
+    ConferencePlaceExtension[] GetConferencePlaceExtensions();
+
     /// <summary>The groups (departments) of extensions.</summary>
     Group[] GetExtensionGroups();
 

@@ -6,4 +6,6 @@ public partial interface IPhoneSystem
     void ReportLogEvent(PhoneSystem.LogEventEntryType type, string source, int eventId, string groupNumber, string[] args, bool notify = true);
 
     void ReportLogEvent(PhoneSystem.LogEventEntryType type, string source, int eventId, string[] args, bool notify = true);
+
+    void ReportLogEvent(PhoneSystem.LogEventEntryType type, string source, int eventId, params string[] args);
 }

@@ -13,6 +13,9 @@ public partial interface IPhoneSystem
 
     Codec[] GetCodecs();
 
+    /// <summary>The gateways and VoIP providers.</summary>
+    Gateway[] GetGateways();
+
     GatewayParameter GetGatewayParameterByName(string name);
 
     Codec GetCodecByRFCName(string rfcName);

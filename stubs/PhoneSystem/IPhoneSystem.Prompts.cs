@@ -6,4 +6,8 @@ public partial interface IPhoneSystem
     PromptSet[] GetPromptSets();
 
     PromptSet CreatePromptSet(string name, string folder, string languageCode, string cultureCode);
+
+    Announcement[] GetAllAnnouncements();
+
+    AudioFeed[] GetAllAudioFeeds();
 }

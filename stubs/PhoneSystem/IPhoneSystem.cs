@@ -16,4 +16,7 @@ public partial interface IPhoneSystem
     T GetByID<T>(int id) where T : class, IOMSnapshot;
 
     IOMTransaction CreateBatch(string name = null);
+
+    /// <summary>The connection to the configuration is open.</summary>
+    bool Connected { get; }
 }

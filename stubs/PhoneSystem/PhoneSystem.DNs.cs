@@ -13,6 +13,12 @@ public partial class PhoneSystem
 
     public Queue[] GetQueues() => GetAll<Queue>();
 
+    public RingGroup[] GetRingGroups() => GetAll<RingGroup>();
+
+    public IVR[] GetIVRs() => GetAll<IVR>();
+
+    public ConferencePlaceExtension[] GetConferencePlaceExtensions() => GetAll<ConferencePlaceExtension>();
+
     public Group[] GetExtensionGroups() => GetAll<Group>();
 
     public Group GetGroupByName(string name) =>

@@ -20,4 +20,8 @@ public partial class PhoneSystem
     /// <summary>An event not bound to a group.</summary>
     public void ReportLogEvent(LogEventEntryType type, string source, int eventId, string[] args, bool notify = true) =>
         ReportLogEvent(type, source, eventId, null, args, notify);
+
+    /// <summary>An event not bound to a group, its arguments listed.</summary>
+    public void ReportLogEvent(LogEventEntryType type, string source, int eventId, params string[] args) =>
+        ReportLogEvent(type, source, eventId, null, args, true);
 }

@@ -15,6 +15,8 @@ public partial class PhoneSystem
 
     public Codec[] GetCodecs() => GetAll<Codec>();
 
+    public Gateway[] GetGateways() => GetAll<Gateway>();
+
     public GatewayParameter GetGatewayParameterByName(string name) => GetGatewayParameters().FirstOrDefault(p => p.Name == name);
 
     public Codec GetCodecByRFCName(string rfcName) => GetCodecs().FirstOrDefault(c => c.RFCName == rfcName);

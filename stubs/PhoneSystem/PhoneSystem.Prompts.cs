@@ -5,6 +5,10 @@ public partial class PhoneSystem
 {
     public PromptSet[] GetPromptSets() => GetAll<PromptSet>();
 
+    public Announcement[] GetAllAnnouncements() => GetAll<Announcement>();
+
+    public AudioFeed[] GetAllAudioFeeds() => GetAll<AudioFeed>();
+
     /// <summary>A new (unsaved) prompt set.</summary>
     public PromptSet CreatePromptSet(string name, string folder, string languageCode, string cultureCode)
     {

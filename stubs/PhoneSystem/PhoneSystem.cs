@@ -42,6 +42,8 @@ public partial class PhoneSystem : IPhoneSystem
 
     public bool WaitForConnect(TimeSpan timeout) => connected;
 
+    public bool Connected => connected;
+
     public void Disconnect()
     {
         Store.Detach(this);

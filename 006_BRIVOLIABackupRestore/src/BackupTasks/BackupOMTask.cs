@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Xml;
 using System.Xml.Linq;
-using _BRIVOLIA.BackupRestore.Helpers;
 using _BRIVOLIA.Tasks;
 using GenericUtilsNet;
 using LoggerNet;

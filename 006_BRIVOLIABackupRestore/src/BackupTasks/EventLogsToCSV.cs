@@ -35,7 +35,7 @@ namespace _BRIVOLIA.BackupRestore.BackupTasks
                 throw new Exception("DbConfig is null");
             // A null count result becomes 0, so the maximum starts at zero and grows row by row in
             // WriteLogs.
-            object? o = await owner.DbConfig.ExecuteScalarAsync("select count(ideventlog) from eventlog");
+            object? o = await owner.DbConfig.ExecuteScalarAsync("select count(ideventlog) from eventlog", null);
             MaxProgressValue = Convert.ToInt64(o ?? 0);
             FireProgressChanged();
             using (MemoryStream ms = new())

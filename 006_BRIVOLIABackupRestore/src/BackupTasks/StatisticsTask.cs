@@ -76,5 +76,5 @@ internal class StatisticsTask : BaseDBTask
     MaxProgressFixed = true;
   }
 
-  protected override ExtensionUtils.IDbOperationAsync DbOperation => Owner.DbConfig;
+  protected override global::ExtensionUtils.IDbOperationAsync DbOperation => Owner.DbConfig;
 }

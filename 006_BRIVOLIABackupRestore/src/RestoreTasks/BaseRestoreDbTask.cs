@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using _BRIVOLIA.Tasks;
 using ExtensionUtils;
 using Microsoft.Extensions.Logging;
-using LoggerExtensions = SOLLAVEX.Configuration.LoggerExtensions;
 
 namespace _BRIVOLIA.BackupRestore.RestoreTasks
 {

@@ -12,6 +12,7 @@ using System.Linq;
 using _BRIVOLIA.Tasks;
 using Microsoft.Extensions.Logging;
 using SOLLAVEX.Configuration;
+using LoggerNet;
 using LoggerExtensions = LoggerNet.LoggerExtensions;
 
 namespace _BRIVOLIA.BackupRestore.RestoreTasks

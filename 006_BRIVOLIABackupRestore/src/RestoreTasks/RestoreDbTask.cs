@@ -192,7 +192,7 @@ namespace _BRIVOLIA.BackupRestore.RestoreTasks
         /// a name is added to two groups. Any other name, including a differently cased one,
         /// returns null.
         /// </summary>
-        protected override ExtensionUtils.IDbOperationAsync GetDbFor(string name)
+        protected override global::ExtensionUtils.IDbOperationAsync GetDbFor(string name)
         {
             if (statisticsNames.Contains(name) || recordingsNames.Contains(name) || privateNames.Contains(name))
                 return _owner.DbConfig;

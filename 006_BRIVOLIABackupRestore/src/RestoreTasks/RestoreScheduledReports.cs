@@ -38,7 +38,7 @@ internal class RestoreScheduledReports : BaseRestoreDbTask
     /// Only tables listed in the dependencies map resolve to the DbMyPhone connection; any other
     /// name gets null.
     /// </summary>
-    protected override ExtensionUtils.IDbOperationAsync GetDbFor(string name) => _dependencies.ContainsKey(name) ? _owner.DbMyPhone : null;
+    protected override global::ExtensionUtils.IDbOperationAsync GetDbFor(string name) => _dependencies.ContainsKey(name) ? _owner.DbMyPhone : null;
 
     public RestoreScheduledReports(_brivoliaRestore owner, params BaseTask[] depended) : base(owner, depended)
     {

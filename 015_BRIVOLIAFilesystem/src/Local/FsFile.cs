@@ -34,7 +34,7 @@ namespace _BRIVOLIA.Filesystem.Local
             return new FsFile(path, file, File.Open(path, FileMode.Open, access, FileShare.ReadWrite));
         }
 
-        public Task CopyToAsync(Stream destination, DownloadOptions options, CancellationToken cancellationToken)
+        public Task CopyToAsync(Stream destination, DownloadOptions options = null, CancellationToken cancellationToken = default)
         {
             return _stream.CopyToAsync(destination, cancellationToken);
         }

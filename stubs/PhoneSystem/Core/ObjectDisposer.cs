@@ -18,6 +18,9 @@ public sealed class ObjectDisposer<T> : IArrayDisposer<T>
 
     public int Length => items.Length;
 
+    /// <summary>The items.</summary>
+    public T[] Value => items;
+
     public T this[int index] => items[index];
 
     public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();

@@ -6,4 +6,6 @@ public enum ParameterType
     Text,
     Integer,
     NoTranslate,
+    /// <summary>Set by the installation (not by a user).</summary>
+    Installation,
 }

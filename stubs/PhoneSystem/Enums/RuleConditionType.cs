@@ -8,4 +8,6 @@ public enum RuleConditionType
     DID,
     /// <summary>The caller's number.</summary>
     CID,
+    /// <summary>The number the call was made to is in the rule's range (Data).</summary>
+    DestinationMatchesRange,
 }

@@ -3,4 +3,6 @@ namespace SOLLAVEX.Configuration;
 
 public class ConferencePlaceExtension : DN
 {
+    /// <summary>The conference place reached from outside (through a gateway).</summary>
+    public bool IsGateway { get => Get<bool>(); set => Set(value); }
 }

@@ -21,5 +21,19 @@ public class ExternalLine : DN
     /// <summary>The line is registered at its provider (as the core reports it).</summary>
     public bool IsRegistered { get => Get<bool>(); set => Set(value); }
 
-    public ExternalLineRule[] RoutingRules => ID == 0 ? [] : Root.GetAll<ExternalLineRule>().Where(r => r.Line?.ID == ID).Select(r => Track(r)).ToArray();
+    /// <summary>The line's own number (outbound caller id).</summary>
+    public string ExternalNumber { get => Get<string>(); set => Set(value); }
+
+    /// <summary>Setting it replaces the line's rules at its Save: the rules not given are deleted.</summary>
+    public ExternalLineRule[] RoutingRules
+    {
+        get => ID == 0 ? [] : Root.GetAll<ExternalLineRule>().Where(r => r.Line?.ID == ID).Select(r => Track(r)).ToArray();
+        set
+        {
+            var kept = (value ?? []).Where(r => r.ID != 0).Select(r => r.ID).ToHashSet();
+            DeleteOnSave(RoutingRules.Where(r => !kept.Contains(r.ID)));
+            foreach (var rule in value ?? []) rule.Line = this;
+            AttachOnSave(value ?? []);
+        }
+    }
 }

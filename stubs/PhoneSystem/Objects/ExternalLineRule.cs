@@ -6,6 +6,9 @@ public class ExternalLineRule : OMObject, ICalendarHolder
 {
     public ExternalLine Line { get => GetRef<ExternalLine>(); set => SetRef(value); }
 
+    /// <summary>What the condition matches (a number or range).</summary>
+    public string Data { get => Get<string>(); set => Set(value); }
+
     public RuleConditions Conditions => GetChild<RuleConditions>();
 
     public RuleDestinations ForwardDestinations => GetChild<RuleDestinations>();

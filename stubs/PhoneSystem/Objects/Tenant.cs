@@ -24,6 +24,12 @@ public class Tenant : OMObject
 
     public TenantProperty[] Properties => GetProperties();
 
+    /// <summary>The DNs of the tenant.</summary>
+    public DN[] DN => Root.GetDN();
+
+    /// <summary>Caller numbers whose inbound calls are blocked.</summary>
+    public CallerIDBlock[] InboundCallerIDBlock => Root.GetAll<CallerIDBlock>();
+
     /// <summary>Sets (or adds) a tenant property; stored at the tenant's Save.</summary>
     public TenantProperty SetProperty(string name, string value) => PutProperty<TenantProperty>(name, value, PropertyType.UserSettings, "");
 
