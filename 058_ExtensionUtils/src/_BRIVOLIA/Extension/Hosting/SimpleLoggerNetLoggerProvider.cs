@@ -1,6 +1,7 @@
 /*
  * Sends the program's ILogger output to the LoggerNet log file (and, when asked, to the console
- * too): each line carries the logger's category.
+ * too, on standard error: standard output may carry the program's data, such as a backup written
+ * to "-"): each line carries the logger's category.
  */
 using LoggerNet;
 using Microsoft.Extensions.Logging;
@@ -34,7 +35,7 @@ public sealed class SimpleLoggerNetLoggerProvider : ILoggerProvider
             var message = $"{category}: {formatter(state, exception)}";
             LoggerNet.Log.Write(logLevel, exception, message);
             if (echoToConsole)
-                Console.WriteLine(exception == null ? message : message + Environment.NewLine + exception);
+                Console.Error.WriteLine(exception == null ? message : message + Environment.NewLine + exception);
         }
     }
 }
