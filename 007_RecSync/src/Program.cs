@@ -6,11 +6,11 @@
  * the recordings factory, the mail service and the folder. The outcome is written to the
  * RECS_SYNC_REQUIRED parameter and mailed to administrators, and the process exits with 0 or 1.
  */
-using BRIVOLIA.Mail;
-using BRIVOLIA.Mail.Autofac;
-using BRIVOLIA.Recordings;
-using BRIVOLIA.Recordings.Autofac;
-using BRIVOLIA.CallHistory;
+using _BRIVOLIA.Mail;
+using _BRIVOLIA.Mail.Autofac;
+using _BRIVOLIA.Recordings;
+using _BRIVOLIA.Recordings.Autofac;
+using _BRIVOLIA.CallHistory;
 using Autofac;
 using Autofac.Builder;
 using Autofac.Extensions.DependencyInjection;
@@ -24,9 +24,9 @@ using System.Data;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using SOLLAVEX.Configuration;
-using BRIVOLIA.Extension.Hosting;
+using _BRIVOLIA.Extension.Hosting;
 using System.Xml.Linq;
-using BRIVOLIA.Filesystem.Autofac;
+using _BRIVOLIA.Filesystem.Autofac;
 
 namespace RecSync
 {
@@ -53,6 +53,8 @@ namespace RecSync
         static async Task<int> Main(string[] args)
         {
             Console.WriteLine("BRIVOLIA Recordings Synchronization Tool");
+            // The container outlives the try block: the catch still mails the failure through it.
+            IContainer container = null;
             try
             {
                 _appCfg = ApplicationConfiguration.FromPhoneSystem("RecSync");
@@ -77,7 +79,7 @@ namespace RecSync
                 cb.RegisterModule(new SollavexMailModule());
                 cb.RegisterNpgsqlDataSource();
 
-                using (var container = cb.Build(ContainerBuildOptions.None))
+                container = cb.Build(ContainerBuildOptions.None);
                 {
                     // These services are kept in static fields because the passes and
                     // SendResultToEmail are static and read them directly.
@@ -94,8 +96,8 @@ namespace RecSync
                         throw new DirectoryNotFoundException($"Could not find a part of the path '{_recsFolder}'");
                     }
 
-                    // The data source is resolved from the container, which stays alive until the
-                    // using block ends.
+                    // The data source is resolved from the container, which stays alive until
+                    // finally disposes it.
                     await Synchronize(container.Resolve<NpgsqlDataSource>());
 
                     Console.WriteLine("Done");
@@ -125,6 +127,7 @@ namespace RecSync
             {
                 // The ?. covers the case where configuration loading itself threw and _appCfg was
                 // never set.
+                container?.Dispose();
                 _appCfg?.Disconnect();
                 Log.Close();
             }
@@ -143,7 +146,7 @@ namespace RecSync
         static async Task FixDbRecords(NpgsqlDataSource dataSource)
         {
             Console.WriteLine("Fixing of DB records is in progress...");
-            var Recordings = await recordingsFactory.CreateRecordings().GetAllRecordings(null, null);
+            var Recordings = await recordingsFactory.CreateRecordings().GetAllRecordings(null, null, null, null, null);
             // One connection is opened for the whole loop and passed to each Delete. It is
             // disposed asynchronously when the loop ends or throws.
             await using (NpgsqlConnection conn = await dataSource.OpenConnectionAsync())
@@ -206,7 +209,7 @@ namespace RecSync
 
                             // Start and end time both take the parsed start, and
                             // cl_participants_id is fixed at -1.
-                            var parameters = new[] {
+                            var parameters = new NpgsqlParameter[] {
                                 new NpgsqlParameter<int>("cl_participants_id", -1),
                                 new NpgsqlParameter<string>("recording_url", fnData.recordingUrl),
                                 new NpgsqlParameter<DateTimeOffset>("start_time", fnData.startedAt),

@@ -49,6 +49,10 @@ public enum DNType
 
 public enum EndpointType
 {
+    /// <summary>
+    /// Kind not known (e.g. a participant read from a recording's file name)
+    /// </summary>
+    Unknown = -1,
     Extension = 0,
     /// <summary>
     /// Direct line to PSTN
