@@ -4,9 +4,9 @@
  */
 using Autofac;
 using System.Threading.Tasks;
-using BRIVOLIA.QueueManager;
+using _BRIVOLIA.QueueManager;
 using Microsoft.Extensions.Hosting;
-using BRIVOLIA.Extension.Hosting;
+using _BRIVOLIA.Extension.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace WelleRia

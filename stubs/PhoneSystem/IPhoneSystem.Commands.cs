@@ -5,5 +5,7 @@ public partial interface IPhoneSystem
 {
     CoreCommand InvokeCommand(string command, Dictionary<string, string> args);
 
+    CoreCommand ServiceCall(string dn, Dictionary<string, string> parameters);
+
     SpecialMenu[] GetSpecialMenus();
 }

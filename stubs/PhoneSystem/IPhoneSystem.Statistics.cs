@@ -7,5 +7,7 @@ public partial interface IPhoneSystem
 
     Statistics[] InitializeStatistics(string table);
 
+    Statistics[] InitializeStatistics();
+
     Statistics[] GetAllStatisticsRecords(string table);
 }

@@ -14,5 +14,16 @@ public partial class PhoneSystem
         return request;
     }
 
+    /// <summary>What happens to the ringing legs of a call that is dropped.</summary>
+    public enum DropRingingAction
+    {
+        Default,
+        Passthrough,
+    }
+
+    /// <summary>A request to the media service of the DN (play music or a prompt, transfer...).</summary>
+    public CoreCommand ServiceCall(string dn, Dictionary<string, string> parameters) =>
+        InvokeCommand("service-call", new Dictionary<string, string>(parameters ?? new()) { ["dn"] = dn });
+
     public SpecialMenu[] GetSpecialMenus() => GetAll<SpecialMenu>();
 }

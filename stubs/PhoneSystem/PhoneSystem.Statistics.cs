@@ -17,5 +17,8 @@ public partial class PhoneSystem
     public Statistics[] InitializeStatistics(string table) =>
         Store.Query<Statistics>(this, s => (string)s["Table"] == table);
 
+    /// <summary>All statistics records.</summary>
+    public Statistics[] InitializeStatistics() => GetAll<Statistics>();
+
     public Statistics[] GetAllStatisticsRecords(string table) => InitializeStatistics(table);
 }

@@ -13,4 +13,11 @@ public enum DestinationType
     Ringgroup,
     IVR,
     Nothing,
+    FollowMeMsg,
+    NamedLittleHelper,
+    Message,
+    CallBack,
+    /// <summary>No time-based route applies: the call proceeds.</summary>
+    ProceedWithNoExceptions = None,
+    dtExternalNumber = External,
 }

@@ -10,4 +10,9 @@ public enum GroupHoursMode
     Break = 4,
     Holiday = 8,
     Custom = 16,
+    PreferWork = Auto,
+    ForceWork = Open,
+    OutOfOfficeHours = Closed,
+    InBrake = Break,
+    ForceHoliday = Holiday,
 }

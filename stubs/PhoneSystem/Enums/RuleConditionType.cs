@@ -8,4 +8,6 @@ public enum RuleConditionType
     DID,
     /// <summary>The caller's number.</summary>
     CID,
+    rtAlways,
+    NoAnswer,
 }

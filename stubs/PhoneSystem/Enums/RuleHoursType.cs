@@ -11,4 +11,11 @@ public enum RuleHoursType
     Open,
     /// <summary>Same as Open.</summary>
     AlwaysOpen = Open,
+    OutOfHours,
+    Work,
+    ExplicitOffice,
+    NotAWorkingHours,
+    InBrake,
+    False,
+    True,
 }

@@ -45,6 +45,29 @@ public class DN : OMObject
 
     public DNProperty[] GetProperties() => PropertyObjects<DNProperty>();
 
+    public Tenant GetTenant() => Root.GetTenant();
+
+    /// <summary>A device of the DN is registered.</summary>
+    public bool IsRegistered => GetRegistrarContactsEx().Length > 0;
+
+    /// <summary>Whether office holidays change the DN's hours.</summary>
+    public HolidaysHandling HolidaysActivity { get => Get<HolidaysHandling>(); set => Set(value); }
+
+    /// <summary>Kind of the DN's hours.</summary>
+    public RuleHoursType CalendarHoursType { get => Get<RuleHoursType>(); set => Set(value); }
+
+    // Where calls go by the time of day; an unset route is None (calls proceed as usual).
+    public DestinationStruct OfficeHoursRoute { get => Route(); set => SetDestination(value); }
+
+    public DestinationStruct OutOfOfficeHoursRoute { get => Route(); set => SetDestination(value); }
+
+    public DestinationStruct BreakTimeRoute { get => Route(); set => SetDestination(value); }
+
+    public DestinationStruct HolidaysRoute { get => Route(); set => SetDestination(value); }
+
+    private DestinationStruct Route([System.Runtime.CompilerServices.CallerMemberName] string name = null) =>
+        Data[name] == null ? new DestinationStruct(DestinationType.None, this) : GetDestination(name);
+
     /// <summary>The registrations of the DN's devices.</summary>
     public RegistrarRecord[] GetRegistrarContactsEx() => ID == 0 ? [] : Root.GetAll<RegistrarRecord>().Where(r => r.DN?.ID == ID).ToArray();
 

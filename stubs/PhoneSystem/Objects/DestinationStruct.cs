@@ -12,6 +12,13 @@ public struct DestinationStruct
 
     public string External { get; set; }
 
+    public DestinationStruct(DestinationType to, DN dn)
+    {
+        To = to;
+        Internal = dn;
+        External = null;
+    }
+
     public DestinationStruct(DestinationStruct other)
     {
         To = other.To;

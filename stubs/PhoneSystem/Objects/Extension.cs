@@ -63,6 +63,15 @@ public class Extension : DN
         OverrideExpiresAt = default;
     }
 
+    /// <summary>The agent's log-in state in all its queues.</summary>
+    public QueueStatusType QueueStatus { get => Get<QueueStatusType>(); set => Set(value); }
+
+    /// <summary>The extension's agent records in the queues.</summary>
+    public QueueAgent[] QueueMembership => ID == 0 ? [] : Root.GetAll<Queue>().SelectMany(q => q.QueueAgents).Where(a => a.DN?.ID == ID).ToArray();
+
+    /// <summary>The queues the extension is an agent of.</summary>
+    public Queue[] GetQueues() => QueueMembership.Select(a => a.Queue).ToArray();
+
     public UserStatusType UserStatus { get => Get<UserStatusType>(); set => Set(value); }
 
     /// <summary>Voicemail PIN.</summary>

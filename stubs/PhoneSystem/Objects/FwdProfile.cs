@@ -11,6 +11,42 @@ public class FwdProfile : OMObject
     /// <summary>No push notifications of calls while this profile is active.</summary>
     public bool BlockPushCalls { get => Get<bool>(); set => Set(value); }
 
+    /// <summary>Queue log-in state the profile forces on the agent.</summary>
+    public enum QueueStatusCodeType
+    {
+        qscNone,
+        qscLogin,
+        qscLogout,
+    }
+
+    public QueueStatusCodeType ForceQueueStatus { get => Get<QueueStatusCodeType>(); set => Set(value); }
+
+    public BusyDetectionType BusyDetection { get => Get<BusyDetectionType>(); set => Set(value); }
+
+    /// <summary>
+    /// Where a call of the condition goes now: an available profile routes by its no-answer,
+    /// busy or not-registered destination; an away profile by its external-call destination
+    /// (out of office hours when <paramref name="hours"/> is not active). Null when none is set.
+    /// </summary>
+    public Destination GetCurrentDestination(DateTime now, RuleCallTypeType callType, Schedule hours, RuleConditionType condition)
+    {
+        DestinationStruct d;
+        if (TypeOfRouting == RoutingType.AvailableRouting)
+        {
+            var byType = condition == RuleConditionType.NoAnswer || condition == RuleConditionType.rtAlways ? AvailableRoute.NoAnswer : AvailableRoute.Busy;
+            d = callType == RuleCallTypeType.ctInternal ? byType.Internal : byType.AllCalls;
+        }
+        else
+        {
+            var route = callType == RuleCallTypeType.ctInternal ? AwayRoute.Internal : AwayRoute.External;
+            d = hours != null && !hours.IsActiveTime(now) ? route.OutOfOfficeHours : route.AllHours;
+        }
+        if (d.To == DestinationType.Unknown || d.To == DestinationType.None) return null;
+        var result = new Destination();
+        result.CopyFrom(d);
+        return result;
+    }
+
     public AvailableRouting AvailableRoute => GetChild<AvailableRouting>();
 
     public AwayRouting AwayRoute => GetChild<AwayRouting>();

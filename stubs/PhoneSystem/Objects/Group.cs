@@ -46,7 +46,9 @@ public class Group : DN
         return member;
     }
 
-    public Tenant GetTenant() => Root.GetTenant();
+    /// <summary>The manual hours mode in force at <paramref name="now"/> (Auto once the override expired).</summary>
+    public GroupHoursMode GetCurrentHoursModeOverride(DateTime now) =>
+        OverrideExpiresAt == default || OverrideExpiresAt > now ? CurrentGroupHours : GroupHoursMode.Auto;
 
     public OfficeHoliday GetOfficeHolidayFor(DateTime time) => OfficeHolidays.FirstOrDefault(h => h.Covers(time));
 }

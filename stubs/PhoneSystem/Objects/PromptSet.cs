@@ -21,6 +21,8 @@ public class PromptSet : OMObject
 
     public Prompt[] Prompts { get => GetChildren<Prompt>(); set => SetChildren(value); }
 
+    public Prompt GetPromptByID(string id) => Prompts.FirstOrDefault(p => p.Name == id);
+
     public Prompt CreatePrompt(string name, string filename, string transcription) =>
         new() { Name = name, Filename = filename, Transcription = transcription };
 }

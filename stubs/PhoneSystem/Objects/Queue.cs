@@ -18,4 +18,34 @@ public class Queue : DN
     public int RingTimeout { get => Get<int>(); set => Set(value); }
 
     public QueueAgent[] QueueAgents { get => GetChildren<QueueAgent>(); set => SetChildren(value); }
+
+    public PollingStrategyType PollingStrategy { get => Get<PollingStrategyType>(); set => Set(value); }
+
+    /// <summary>Play the intro prompt to callers entering the queue.</summary>
+    public bool EnableIntro { get => Get<bool>(); set => Set(value); }
+
+    public bool AnnounceQueuePosition { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>Seconds between announcements of the caller's position.</summary>
+    public ushort AnnouncementInterval { get => Get<ushort>(); set => Set(value); }
+
+    /// <summary>Longest time (seconds) a caller stays in the queue.</summary>
+    public int MasterTimeout { get => Get<int>(); set => Set(value); }
+
+    // Prompts played before a call is routed by the time of day, each with its switch.
+    public string OfficeHoursRoutePrompt { get => Get<string>(); set => Set(value); }
+
+    public bool OfficeHoursRoutePromptEnabled { get => Get<bool>(); set => Set(value); }
+
+    public string OutOfOfficeHoursRoutePrompt { get => Get<string>(); set => Set(value); }
+
+    public bool OutOfOfficeHoursRoutePromptEnabled { get => Get<bool>(); set => Set(value); }
+
+    public string BreakTimeRoutePrompt { get => Get<string>(); set => Set(value); }
+
+    public bool BreakTimeRoutePromptEnabled { get => Get<bool>(); set => Set(value); }
+
+    public string HolidaysRoutePrompt { get => Get<string>(); set => Set(value); }
+
+    public bool HolidaysRoutePromptEnabled { get => Get<bool>(); set => Set(value); }
 }

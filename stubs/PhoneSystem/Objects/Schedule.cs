@@ -31,6 +31,16 @@ public class Schedule : IEnumerable<KeyValuePair<DayOfWeek, (TimeSpan begin, Tim
             && list.Any(w => time.TimeOfDay >= w.begin && time.TimeOfDay < w.end);
     }
 
+    /// <summary>True when the time falls in a window of this schedule itself.</summary>
+    public bool IsActiveTime(DateTime time) => IsActiveTime(time, null);
+
+    /// <summary>An OfficeHours schedule follows <paramref name="officeHours"/>, which may itself follow <paramref name="tenantHours"/>.</summary>
+    public bool IsActiveTime(DateTime time, Schedule officeHours, Schedule tenantHours) =>
+        IsActiveTime(time, officeHours == null || officeHours.Type == RuleHoursType.OfficeHours ? tenantHours : officeHours);
+
+    /// <summary>Holidays do not change these hours.</summary>
+    public bool IgnoreHolidays { get; set; }
+
     public IEnumerator<KeyValuePair<DayOfWeek, (TimeSpan begin, TimeSpan end)[]>> GetEnumerator() =>
         days.Select(d => KeyValuePair.Create(d.Key, d.Value.ToArray())).GetEnumerator();
 

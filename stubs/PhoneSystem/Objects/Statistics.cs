@@ -15,7 +15,14 @@ public class Statistics : OMObject, IOMRemovable
     }
 
     /// <summary>The key of the record, also read as the value "__name".</summary>
-    public string GetName() => Key;
+    public string GetName() => Key ?? EntityName;
+
+    /// <summary>All values by name.</summary>
+    public Dictionary<string, string> Content
+    {
+        get => Data["Values"] is System.Text.Json.Nodes.JsonObject v ? v.ToDictionary(p => p.Key, p => (string)p.Value) : new();
+        set => Data["Values"] = new System.Text.Json.Nodes.JsonObject((value ?? new()).Select(p => KeyValuePair.Create(p.Key, (System.Text.Json.Nodes.JsonNode)p.Value)));
+    }
 
     /// <summary>A value; null when not set.</summary>
     public string this[string name]

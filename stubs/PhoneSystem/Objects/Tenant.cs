@@ -7,9 +7,11 @@ public class Tenant : OMObject
 {
     public string Name { get => Get<string>(); set => Set(value); }
 
-    public Schedule Hours { get => GetSchedule(); set => SetSchedule(value); }
+    /// <summary>The office hours (none set: no hours).</summary>
+    public Schedule Hours { get => GetSchedule() ?? new Schedule(RuleHoursType.Custom); set => SetSchedule(value); }
 
-    public Schedule BreakTime { get => GetSchedule(); set => SetSchedule(value); }
+    /// <summary>The break times (none set: no breaks).</summary>
+    public Schedule BreakTime { get => GetSchedule() ?? new Schedule(RuleHoursType.Custom); set => SetSchedule(value); }
 
     /// <summary>Holidays that no group lists as its own.</summary>
     public OfficeHoliday[] GetOfficeHolidays()
@@ -19,6 +21,12 @@ public class Tenant : OMObject
     }
 
     public OfficeHoliday GetOfficeHolidayFor(DateTime time) => GetOfficeHolidays().FirstOrDefault(h => h.Covers(time));
+
+    public HolidaysHandling HolidaysActivity { get => Get<HolidaysHandling>(); set => Set(value); }
+
+    public RuleHoursType CalendarHoursType { get => Get<RuleHoursType>(); set => Set(value); }
+
+    public string GetPropertyValue(string name) => PropertyValue(name);
 
     public TenantProperty[] GetProperties() => PropertyObjects<TenantProperty>();
 

@@ -12,7 +12,8 @@ using System.Text;
 using Microsoft.Extensions.Logging;
 using SOLLAVEX.Configuration;
 
-namespace BRIVOLIA.QueueManager;
+namespace _BRIVOLIA.QueueManager;
+using Extension = SOLLAVEX.Configuration.Extension;
 
 public class Agent
 {
@@ -30,7 +31,16 @@ public class Agent
         TempNotAvail = 32,
         ReservedForPoll = 64,
         WrapsUp = 128,
-        ReserverForThisQueue = 256
+        ReserverForThisQueue = 256,
+        // Names the poll strategies use when a NeverBusy queue widens its search: agents on a
+        // call first, then agents reserved for a poll.
+        Busy = OnCall,
+        Wired = OnCall,
+        Logout = TempNotAvail,
+        Rest = TempNotAvail,
+        Forward = ReservedForPoll,
+        Redirect = ReservedForPoll,
+        None = ReserverForThisQueue
     }
 
     /// <summary>

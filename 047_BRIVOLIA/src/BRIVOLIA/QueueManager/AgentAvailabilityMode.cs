@@ -1,4 +1,4 @@
-namespace BRIVOLIA.QueueManager;
+namespace _BRIVOLIA.QueueManager;
 
 /// <summary>
 /// Modes for when an agent becomes busy based on active calls
@@ -13,5 +13,11 @@ public enum AgentAvailabilityMode
     /// <summary>
     /// Agent is never considered busy regardless of active calls
     /// </summary>
-    NeverBusy = 1
+    NeverBusy = 1,
+
+    /// <summary>AGENT_AVAILABILITY_MODE "1"</summary>
+    Auto = NeverBusy,
+
+    /// <summary>AGENT_AVAILABILITY_MODE other than "1"</summary>
+    Manual = BusyOnAnyCall
 }

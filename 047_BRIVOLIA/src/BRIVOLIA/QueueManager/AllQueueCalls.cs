@@ -4,7 +4,7 @@
  */
 using System.Data;
 
-namespace BRIVOLIA.QueueManager;
+namespace _BRIVOLIA.QueueManager;
 
 public class AllQueueCalls
 {

@@ -10,12 +10,12 @@
 using System.Text;
 using Microsoft.Extensions.Logging;
 
-using BRIVOLIA.QueueManager.PollStrategies;
-using BRIVOLIA.QueueManager.Misc;
+using _BRIVOLIA.QueueManager.PollStrategies;
+using _BRIVOLIA.QueueManager.Misc;
 
 using SOLLAVEX.Configuration;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     public class CallsQ
     {
@@ -700,7 +700,7 @@ namespace BRIVOLIA.QueueManager
             {
                 _calls.Add(call);
             }
-            call.Initialize(update: false);
+            call.Initialize(taken_out: false);
             // CurCallsIn is written after Initialize, using the count worked out before the add.
             Stats.SetCounter(QCounters.CurCallsIn, curr_calls);
         }

@@ -9,11 +9,11 @@
  */
 using System;
 using System.Collections.Generic;
-using BRIVOLIA.QueueManager.Misc;
-using BRIVOLIA.QueueManager.QmInterfaces;
+using _BRIVOLIA.QueueManager.Misc;
+using _BRIVOLIA.QueueManager.QmInterfaces;
 using Microsoft.Extensions.Logging;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     public class DTMFMenu
     {

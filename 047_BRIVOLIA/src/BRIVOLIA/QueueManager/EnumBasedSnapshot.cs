@@ -9,11 +9,11 @@
 using System;
 
 using SOLLAVEX.Configuration;
-using BRIVOLIA.ExtensionUtils;
+using _BRIVOLIA.ExtensionUtils;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     // updates statistics counters indexed by enum values
     // async update with no delay results in inconsistent stats

@@ -9,10 +9,10 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using SOLLAVEX.Configuration;
-using BRIVOLIA.ExtensionUtils;
+using _BRIVOLIA.ExtensionUtils;
 using Microsoft.Extensions.Logging;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     public class Globals : IGlobals
     {

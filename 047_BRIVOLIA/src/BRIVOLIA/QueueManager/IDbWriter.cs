@@ -2,9 +2,9 @@
  * Database logging: agent log-in and log-out per queue, polling call records with the queue DN,
  * and queue call records.
  */
-using BRIVOLIA.QueueManager.Misc;
+using _BRIVOLIA.QueueManager.Misc;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     public interface IDbWriter
     {

@@ -2,11 +2,11 @@
  * Registry of queues and agents: each is created from its configuration object, looked up by
  * unique id, listed, counted and removed, and the whole registry can be cleaned up.
  */
-using BRIVOLIA.QueueManager.Misc;
+using _BRIVOLIA.QueueManager.Misc;
 using System.Collections.Generic;
 using SOLLAVEX.Configuration;
 
-namespace BRIVOLIA.QueueManager;
+namespace _BRIVOLIA.QueueManager;
 
 public interface IGlobals
 {

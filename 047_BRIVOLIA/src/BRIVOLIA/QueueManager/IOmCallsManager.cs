@@ -7,10 +7,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using BRIVOLIA.QueueManager.Misc;
+using _BRIVOLIA.QueueManager.Misc;
 using SOLLAVEX.Configuration;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     public interface IOmCallsManager
     {

@@ -1,7 +1,7 @@
 /*
  * Poll processing: start, stop, and add a poll request for a call, with an optional priority flag.
  */
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     public interface IPollProcessor
     {

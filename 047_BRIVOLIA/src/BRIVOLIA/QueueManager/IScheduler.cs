@@ -5,7 +5,7 @@
 using System;
 using System.Threading;
 
-namespace BRIVOLIA.QueueManager;
+namespace _BRIVOLIA.QueueManager;
 public interface IScheduler
 {
     void AddImmediateTask(Action func);

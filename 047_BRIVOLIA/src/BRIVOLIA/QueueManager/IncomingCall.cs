@@ -13,13 +13,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections.Concurrent;
 using SOLLAVEX.Configuration;
-using BRIVOLIA.QueueManager.Misc;
-using BRIVOLIA.QueueManager.QmInterfaces;
+using _BRIVOLIA.QueueManager.Misc;
+using _BRIVOLIA.QueueManager.QmInterfaces;
 using Microsoft.Extensions.Logging;
-using BRIVOLIA.ExtensionUtils;
+using _BRIVOLIA.ExtensionUtils;
 
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     /// <summary>
     /// Represents External Incoming call. Can be re-routed or rejected.
@@ -451,7 +451,7 @@ namespace BRIVOLIA.QueueManager
             phoneSystem.ServiceCall(Connection.DN.Number, parameters);
         }
 
-        public void PlayForeground(int id, string[] files)
+        public void PlayForeground(int id, params string[] files)
         {
             Dictionary<string, string> parameters = new Dictionary<string, string>()
             {

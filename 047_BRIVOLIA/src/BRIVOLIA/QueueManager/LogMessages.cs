@@ -15,7 +15,7 @@ using System.Text;
 
 using Microsoft.Extensions.Logging;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     public static partial class LogMessages
     {

@@ -4,7 +4,7 @@
  */
 using System;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     public class OMNotificationRecord
     {

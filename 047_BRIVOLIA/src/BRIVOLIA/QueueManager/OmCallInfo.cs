@@ -6,7 +6,7 @@
 using System.Linq;
 using SOLLAVEX.Configuration;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     public class OmCallInfo
     {

@@ -8,7 +8,7 @@
  * by SIP dialog set ID. Init rebuilds both the map and the stored callback statistics from the
  * current system state, and the event handlers keep them current afterwards.
  */
-using BRIVOLIA.QueueManager.Misc;
+using _BRIVOLIA.QueueManager.Misc;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;
@@ -20,7 +20,7 @@ using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.PBXAPI;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     public class OmCallsManager : IOmCallsManager
     {
@@ -479,7 +479,7 @@ namespace BRIVOLIA.QueueManager
         {
             logger.LogTrace("SqcallDialogChanged(act={Act}, confObject={Object})", act, confObject);
             var sipDlgId = confObject.GetName();
-            _ = _incomingToQueue.FirstOrDefault(x => x.Value.SipDialogSetId == sipDlgId).Value?.ProcessStatistics(confObject, act);
+            _incomingToQueue.FirstOrDefault(x => x.Value.SipDialogSetId == sipDlgId).Value?.ProcessStatistics(confObject, act);
         }
     }
 }

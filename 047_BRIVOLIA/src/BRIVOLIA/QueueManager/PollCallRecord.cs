@@ -8,7 +8,7 @@ using Npgsql;
 using NpgsqlTypes;
 using System;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     public class PollCallRecord : ICommandProvider
     {

@@ -10,9 +10,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Extensions.Logging;
-using BRIVOLIA.QueueManager.Misc;
+using _BRIVOLIA.QueueManager.Misc;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
   public class PollRequest
   {

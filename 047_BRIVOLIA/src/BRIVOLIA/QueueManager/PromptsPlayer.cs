@@ -11,10 +11,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.Extensions.Logging;
-using BRIVOLIA.QueueManager.Misc;
+using _BRIVOLIA.QueueManager.Misc;
 using SOLLAVEX.Configuration;
 
-namespace BRIVOLIA.QueueManager {
+namespace _BRIVOLIA.QueueManager {
 
   public static class PromptBuilder
   {

@@ -1,7 +1,7 @@
 /*
  * States of a queued call, with values 0 to 10 in the order listed.
  */
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     public enum QCallState
     {

@@ -21,7 +21,7 @@ using System.Globalization;
 using System.Data.Common;
 using SOLLAVEX.Configuration;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     /// <summary>
     /// Every append to the event list locks _queue, while the caller and destination fields are

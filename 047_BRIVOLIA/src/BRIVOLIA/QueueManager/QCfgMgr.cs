@@ -12,13 +12,12 @@ using System;
 using System.Collections.Generic;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.PBXAPI;
-using GenericUtils;
 using System.Linq;
 using Microsoft.Extensions.Logging;
-using BRIVOLIA.ExtensionUtils;
+using _BRIVOLIA.ExtensionUtils;
 using System.Collections.Concurrent;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     // class for configuration
     public class QCfgMgr : IQCfgMgr

@@ -2,7 +2,7 @@
  * Index names for queue counters and agent counters. They are grouped as instant call counts,
  * running totals and times, plus timestamps for the last agent events.
  */
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     /// <summary>
     /// The values run without gaps from CurCallsWaiting = 0 to LongestWaitingTime = 24, for 25

@@ -8,7 +8,7 @@ using Npgsql;
 using System;
 using SOLLAVEX.Configuration;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
 internal class QStatusCommandProvider : ICommandProvider
 {

@@ -1,12 +1,13 @@
 /*
  * Recording option modes: disabled, opt-out or opt-in.
  */
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     public enum RecOptOptions
     {
         Disabled,
         OptOut,
-        OptIn
+        OptIn,
+        Off = Disabled
     };
 }

@@ -1,7 +1,7 @@
 /*
  * Carries a DN id and whether that DN is now registered.
  */
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     internal struct RegStateChangeEvent
     {

@@ -4,7 +4,7 @@
  */
 using System;
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     /// <summary>
     /// For knowing in which sequence some phone has been registered and unregistered, as it is not guaranteed in the callback event

@@ -1,7 +1,7 @@
 /*
  * Menu levels: Main, CBReq and CBNumberEnter.
  */
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     public enum Submenu
     {

@@ -12,11 +12,12 @@ using Npgsql;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
-using SOLLAVEX.PBXAPI.CallControlAPI;
+using static SOLLAVEX.PBXAPI.CallControlAPI;
 using SOLLAVEX.Configuration;
 
 namespace _BRIVOLIA.QueueManager
 {
+    using Extension = SOLLAVEX.Configuration.Extension;
     internal static class CommonRoutingExtensions
     {
 

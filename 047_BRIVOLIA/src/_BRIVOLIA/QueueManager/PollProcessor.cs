@@ -6,6 +6,7 @@
  * logs a state report.
  */
 using System.Text;
+using Microsoft.Extensions.Logging;
 
 namespace _BRIVOLIA.QueueManager
 {

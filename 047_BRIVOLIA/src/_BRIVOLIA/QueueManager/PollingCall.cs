@@ -8,6 +8,7 @@
  * is always released when the attempt terminates.
  */
 using SOLLAVEX.Configuration;
+using Microsoft.Extensions.Logging;
 
 namespace _BRIVOLIA.QueueManager
 {

@@ -7,6 +7,7 @@
  * number disappears.
  */
 using SOLLAVEX.Configuration;
+using Microsoft.Extensions.Logging;
 
 namespace _BRIVOLIA.QueueManager;
 

@@ -20,6 +20,7 @@ using _BRIVOLIA.QueueManager.Misc;
 
 namespace _BRIVOLIA.QueueManager
 {
+    using Extension = SOLLAVEX.Configuration.Extension;
     /// <summary>
     /// One instance per agent extension; the per-queue flags in _log_stats are read by IsLoggedFor
     /// and written only by Initialize and OnDNCfgChanged.

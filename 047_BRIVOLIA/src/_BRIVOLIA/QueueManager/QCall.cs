@@ -1017,9 +1017,9 @@ namespace _BRIVOLIA.QueueManager
         /// <summary>
         /// Resolves the final state when the caller's leg ends, and is skipped for calls already
         /// Serviced. Callback statistics are built before _incall is nulled, because
-        /// InitiateCallback throws without it. A call connecting to an agent becomes Serviced only
-        /// on code 202 and only if OnCallRemoved has not fired; otherwise it becomes Abandoned, and
-        /// a performed callback keeps its state.
+        /// InitiateCallback throws without it. A call connecting to an agent becomes FinishedOK (and
+        /// then ConnectedToAgent) only on code 202 and only if OnCallRemoved has not fired;
+        /// otherwise it becomes Abandoned, and a performed callback keeps its state.
         /// </summary>
         void OnIncallTerminated()
         {
@@ -1059,7 +1059,7 @@ namespace _BRIVOLIA.QueueManager
                     case QCallState.ConnectingToAgent:
                         if (!_callback_performed)
                             _state = (_incall_term_code.code == 202)
-                                ? (_cm_incall_terminated ? QCallState.Abandoned : QCallState.Serviced)
+                                ? (_cm_incall_terminated ? QCallState.Abandoned : QCallState.FinishedOK)
                                 : QCallState.Abandoned;
                         break;
                 }

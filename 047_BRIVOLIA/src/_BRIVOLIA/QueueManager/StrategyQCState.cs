@@ -9,6 +9,7 @@ public struct StrategyQCState
     public int index;
     public HashSet<int> set;
     public string? data;
+    public HashSet<int> Set => set;
 
     public StrategyQCState()
     {

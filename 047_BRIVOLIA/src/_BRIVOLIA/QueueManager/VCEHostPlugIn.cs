@@ -9,11 +9,9 @@
  */
 using System.Text;
 using _BRIVOLIA.QueueManager.Misc;
-using _BRIVOLIA.QueueManager.Types;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Hosting;
 using ExtensionUtils;
-using ExtensionUtils.QUtils;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.Configuration.Exceptions;
 
@@ -239,7 +237,7 @@ public class VCEHostPlugIn : IHostedService
                 {
                     cfgMgr.MonitorDNCfg(queue.ID, On_DN_Event);
                     // Each queue gets a change monitor and is then created and initialized.
-                    _ = globals.CreateQueue(queue).Initialize();
+                    globals.CreateQueue(queue).Initialize();
                 }
             }
         }
@@ -283,8 +281,8 @@ public class VCEHostPlugIn : IHostedService
             if (queue != null)
             {
                 queue.Stop();
-                _ = globals.RemoveQueue(iddn);
-                _ = cfgMgr.RemoveMonitorDNCfg(iddn);
+                globals.RemoveQueue(iddn);
+                cfgMgr.RemoveMonitorDNCfg(iddn);
                 logger.LogTrace("Deleting queue: Queue {Value} has been removed", queue);
             }
             else
@@ -309,8 +307,8 @@ public class VCEHostPlugIn : IHostedService
                 {
                     return;
                 }
-                _ = cfgMgr.MonitorDNCfg(iddn, On_DN_Event);
-                _ = q.Initialize();
+                cfgMgr.MonitorDNCfg(iddn, On_DN_Event);
+                q.Initialize();
             }
             // Also runs for a queue created just above, so it gets the configuration carried by
             // this event.

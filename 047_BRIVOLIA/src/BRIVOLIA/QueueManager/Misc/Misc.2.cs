@@ -2,9 +2,9 @@
  * Defines the kinds of record change, the reasons a call is dropped, and a provider that supplies
  * an Npgsql command.
  */
-using BRIVOLIA.QueueManager;
+using _BRIVOLIA.QueueManager;
 
-namespace BRIVOLIA.QueueManager.Misc
+namespace _BRIVOLIA.QueueManager.Misc
 {
     public enum Record_Action
     {
@@ -20,7 +20,7 @@ namespace BRIVOLIA.QueueManager.Misc
     };
 }
 
-namespace BRIVOLIA.QueueManager
+namespace _BRIVOLIA.QueueManager
 {
     internal interface ICommandProvider
     {

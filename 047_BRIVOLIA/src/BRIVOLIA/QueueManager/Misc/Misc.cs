@@ -11,7 +11,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace BRIVOLIA.QueueManager.Misc;
+namespace _BRIVOLIA.QueueManager.Misc;
 
 internal struct Number : IEnumerable<Digit>
 {
@@ -185,7 +185,7 @@ public static class Helpers
     /// Returns "&lt;null&gt;" for a null sequence; otherwise the items are joined and bracketed,
     /// e.g. "[1, 2]".
     /// </summary>
-    public static string Print<T>(IEnumerable<T>? list, string delim = ", ") => list == null ? "<null>" : "[" + string.Join(delim, list) + "]";
+    public static string Print<T>(this IEnumerable<T>? list, string delim = ", ") => list == null ? "<null>" : "[" + string.Join(delim, list) + "]";
 
     public static string MakeSipUri(ILogger logger, string number, params string[] args)
     {

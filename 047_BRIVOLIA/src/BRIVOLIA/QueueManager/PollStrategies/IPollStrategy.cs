@@ -5,7 +5,7 @@
  */
 using System.Collections.Generic;
 
-namespace BRIVOLIA.QueueManager.PollStrategies
+namespace _BRIVOLIA.QueueManager.PollStrategies
 {
     public interface IPollStrategy
     {

@@ -3,7 +3,7 @@
  */
 using SOLLAVEX.Configuration;
 
-namespace BRIVOLIA.QueueManager.QmInterfaces
+namespace _BRIVOLIA.QueueManager.QmInterfaces
 {
     public enum DtmfType : int
     {

@@ -1,0 +1,11 @@
+// Stand-in for the configuration object model: whether office holidays change a DN's hours
+// (IncludeActivityDefaults: taken from the group, the tenant or the hours type).
+namespace SOLLAVEX.Configuration;
+
+public enum HolidaysHandling
+{
+    IncludeActivityDefaults,
+    Apply,
+    Ignore,
+    ApplyIfNoHoursRuleDefined,
+}

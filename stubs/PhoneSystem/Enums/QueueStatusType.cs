@@ -1,0 +1,8 @@
+// Stand-in for the configuration object model: an agent's log-in state in its queues.
+namespace SOLLAVEX.Configuration;
+
+public enum QueueStatusType
+{
+    qsLoggedOut,
+    qsLoggedIn,
+}
