@@ -10,4 +10,6 @@ public enum RuleConditionType
     CID,
     /// <summary>The number the call was made to is in the rule's range (Data).</summary>
     DestinationMatchesRange,
+    rtAlways,
+    NoAnswer,
 }

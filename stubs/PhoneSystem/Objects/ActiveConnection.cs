@@ -1,35 +1,79 @@
 // Stand-in for the configuration object model: a call leg in progress as the phone system's core
 // reports it (kept as a record of its own; no call is placed here): the call, the DN of the leg,
-// the other party's number, its direction and state, the call's history id and the data the core
-// attaches to the leg (such as its media endpoint, "msep_id").
+// the other party's number, its direction and state, the call's history id, its recording, and the
+// data attached to the leg by name (ticket, dialog id, caller name, media endpoint "msep_id"...).
+// Drop and AttachConnectionData are commands to the core: they are recorded (CoreCommand) and
+// change the record as the core would report it.
+using System.Text.Json.Nodes;
+
 namespace SOLLAVEX.Configuration;
 
 public class ActiveConnection : OMObject
 {
+    public override string EntityName => "CONNECTION";
+
     public int CallID { get => Get<int>(); set => Set(value); }
+
+    /// <summary>The leg's number within its call.</summary>
+    public int CallConnectionID { get => Get<int>(); set => Set(value); }
+
+    /// <summary>The call's id in the call history.</summary>
+    public string HistoryIDOfTheCall { get => Get<string>(); set => Set(value); }
 
     public DN InternalParty { get => GetRef<DN>(); set => SetRef(value); }
 
     /// <summary>The DN of the leg (its internal party).</summary>
-    public DN DN => InternalParty;
+    public DN DN { get => InternalParty; set => InternalParty = value; }
+
+    /// <summary>The DN the leg acts for (an agent ringing for a queue...).</summary>
+    public DN OnBehalfOf { get => GetRef<DN>(); set => SetRef(value); }
+
+    /// <summary>The DN that placed the call (a queue or ring group for its agents' legs).</summary>
+    public DN OriginatedBy { get => GetRef<DN>(); set => SetRef(value); }
 
     public string ExternalParty { get => Get<string>(); set => Set(value); }
 
     public bool IsOutbound { get => Get<bool>(); set => Set(value); }
 
+    public bool IsInbound { get => !IsOutbound; set => IsOutbound = !value; }
+
     public ConnectionStatus Status { get => Get<ConnectionStatus>(); set => Set(value); }
 
-    /// <summary>The leg's number within its call.</summary>
-    public int CallConnectionID { get => Get<int>(); set => Set(value); }
+    public RecordingAction RecordingState { get => Get<RecordingAction>(); set => Set(value); }
 
-    /// <summary>The DN of the leg (its internal party).</summary>
-    public DN DN { get => InternalParty; set => InternalParty = value; }
+    /// <summary>A value of the data attached to the leg; null when not attached.</summary>
+    public string this[string name]
+    {
+        get => (string)Data["AttachedData"]?[name];
+        set => (Data["AttachedData"] ??= new JsonObject())[name] = value;
+    }
 
-    public bool IsInbound => !IsOutbound;
+    /// <summary>The data attached to the leg (a copy: set the whole dictionary to change them).</summary>
+    public Dictionary<string, string> AttachedData
+    {
+        get => (Data["AttachedData"] as JsonObject)?.ToDictionary(p => p.Key, p => (string)p.Value) ?? new();
+        set => Data["AttachedData"] = new JsonObject(value.Select(p => KeyValuePair.Create(p.Key, (JsonNode)p.Value)));
+    }
 
-    /// <summary>The call's id in the call history.</summary>
-    public string HistoryIDOfTheCall { get => Get<string>(); set => Set(value); }
+    /// <summary>The other legs of the same call.</summary>
+    public ActiveConnection[] OtherCallParties =>
+        Root.GetAll<ActiveConnection>().Where(c => c.CallID == CallID && c.ID != ID).ToArray();
 
-    /// <summary>Named values the core attaches to the leg (a copy: set the whole dictionary to change them).</summary>
-    public Dictionary<string, string> AttachedData { get => Get<Dictionary<string, string>>() ?? new(); set => Set(value); }
+    /// <summary>Attaches named values to the leg (replacing values of the same name) and stores it.</summary>
+    public Task AttachConnectionData(Dictionary<string, string> data)
+    {
+        Root.InvokeCommand("attach-data", new Dictionary<string, string>(data) { ["connection"] = ID.ToString() });
+        foreach (var (key, value) in data)
+            this[key] = value;
+        Save();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Ends the leg: it leaves the DN.</summary>
+    public void Drop(PhoneSystem.DropRingingAction action = PhoneSystem.DropRingingAction.Default)
+    {
+        Root.InvokeCommand("drop", new Dictionary<string, string> { ["connection"] = ID.ToString(), ["action"] = action.ToString() });
+        if (Root.GetByID<ActiveConnection>(ID) != null)
+            Delete();
+    }
 }

@@ -14,11 +14,45 @@ public class FwdProfile : OMObject
     /// <summary>Calls also ring the user's mobile client.</summary>
     public bool RingMyMobile { get => Get<bool>(); set => Set(value); }
 
-    /// <summary>Queue status forced while the profile is active (0: none).</summary>
-    public int ForceQueueStatus { get => Get<int>(); set => Set(value); }
+    /// <summary>Queue status forced while the profile is active (QueueStatusCodeType: -1 none, 0 logged out, 1 logged in).</summary>
+    public int ForceQueueStatus { get => Get<int?>() ?? -1; set => Set(value); }
 
     /// <summary>Ring group calls do not ring while the profile is active.</summary>
     public bool DisableRingGroupCalls { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>Queue log-in state the profile forces on the agent (the values of ForceQueueStatus).</summary>
+    public enum QueueStatusCodeType
+    {
+        qscNone = -1,
+        qscLogout = 0,
+        qscLogin = 1,
+    }
+
+    public BusyDetectionType BusyDetection { get => Get<BusyDetectionType>(); set => Set(value); }
+
+    /// <summary>
+    /// Where a call of the condition goes now: an available profile routes by its no-answer,
+    /// busy or not-registered destination; an away profile by its external-call destination
+    /// (out of office hours when <paramref name="hours"/> is not active). Null when none is set.
+    /// </summary>
+    public Destination GetCurrentDestination(DateTime now, RuleCallTypeType callType, Schedule hours, RuleConditionType condition)
+    {
+        DestinationStruct d;
+        if (TypeOfRouting == RoutingType.AvailableRouting)
+        {
+            var byType = condition == RuleConditionType.NoAnswer || condition == RuleConditionType.rtAlways ? AvailableRoute.NoAnswer : AvailableRoute.Busy;
+            d = callType == RuleCallTypeType.ctInternal ? byType.Internal : byType.AllCalls;
+        }
+        else
+        {
+            var route = callType == RuleCallTypeType.ctInternal ? AwayRoute.Internal : AwayRoute.External;
+            d = hours != null && !hours.IsActiveTime(now) ? route.OutOfOfficeHours : route.AllHours;
+        }
+        if (d.To == DestinationType.Unknown || d.To == DestinationType.None) return null;
+        var result = new Destination();
+        result.CopyFrom(d);
+        return result;
+    }
 
     public AvailableRouting AvailableRoute => GetChild<AvailableRouting>();
 

@@ -20,6 +20,7 @@ using _BRIVOLIA.QueueManager.Misc;
 
 namespace _BRIVOLIA.QueueManager
 {
+    using Extension = SOLLAVEX.Configuration.Extension;
     /// <summary>
     /// One instance per agent extension; the per-queue flags in _log_stats are read by IsLoggedFor
     /// and written only by Initialize and OnDNCfgChanged.
@@ -103,9 +104,9 @@ namespace _BRIVOLIA.QueueManager
                 // is not individually logged out.
                 var profile = ext.IsOverrideActiveNow ? ext.CurrentProfileOverride : ext.CurrentProfile;
                 if (profile == null) profile = ext.CurrentProfile;
-                if (profile != null && profile.ForceQueueStatus != FwdProfile.QueueStatusCodeType.qscNone)
+                if (profile != null && (FwdProfile.QueueStatusCodeType)profile.ForceQueueStatus != FwdProfile.QueueStatusCodeType.qscNone)
                 {
-                    logged = profile.ForceQueueStatus == FwdProfile.QueueStatusCodeType.qscLogin;
+                    logged = (FwdProfile.QueueStatusCodeType)profile.ForceQueueStatus == FwdProfile.QueueStatusCodeType.qscLogin;
                     if (ext.IsOverrideActiveNow)
                     {
                         // Runs Update when the override expires so the forced status is
@@ -218,8 +219,8 @@ namespace _BRIVOLIA.QueueManager
                 // extension's own login for all queues.
                 var psa = ext.IsOverrideActiveNow ? ext.CurrentProfileOverride : ext.CurrentProfile;
                 if (psa == null) psa = ext.CurrentProfile;
-                if (psa != null && psa.ForceQueueStatus != FwdProfile.QueueStatusCodeType.qscNone)
-                    global_new_stat = psa.ForceQueueStatus == FwdProfile.QueueStatusCodeType.qscLogin;
+                if (psa != null && (FwdProfile.QueueStatusCodeType)psa.ForceQueueStatus != FwdProfile.QueueStatusCodeType.qscNone)
+                    global_new_stat = (FwdProfile.QueueStatusCodeType)psa.ForceQueueStatus == FwdProfile.QueueStatusCodeType.qscLogin;
 
                 var membership = new List<string>();
                 var loggedFor = new List<string>();
