@@ -15,6 +15,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks.Dataflow;
 using Newtonsoft.Json.Linq;
 using Npgsql;
+using Integration.Crm.Engine;
 using SOLLAVEX.Configuration;
 using Extension = SOLLAVEX.Configuration.Extension;
 using Integration.Crm.CallProcessing;

@@ -13,7 +13,7 @@ namespace Integration.Crm.Engine
     {
         static readonly XmlSerializer _serializer = new XmlSerializer(typeof(CrmIntegrationTemplate));
 
-        public static CrmIntegrationTemplate Read(Stream stream)
+        public static CrmIntegrationTemplate Read(this Stream stream)
         {
             CrmIntegrationTemplate template = _serializer.Deserialize(stream) as CrmIntegrationTemplate;
             if (template == null)
@@ -21,7 +21,7 @@ namespace Integration.Crm.Engine
             return template;
         }
 
-        public static void Write(Stream stream, CrmIntegrationTemplate template)
+        public static void Write(this Stream stream, CrmIntegrationTemplate template)
         {
             _serializer.Serialize(stream, template);
         }

@@ -67,7 +67,7 @@ namespace Integration.Crm.Storing
                 Configuration != null && 
                 oldConfiguration.TemplateName == Template.Name)
             {
-                var refreshTokenParams = Template.Parameters.Where(p => p.Type == ParameterType.RefreshToken);
+                var refreshTokenParams = Template.Parameters.Where(p => p.Type == ParameterType.OAuth);
                 if (refreshTokenParams.Any())
                 {
                     var val = refreshTokenParams.First().Name;

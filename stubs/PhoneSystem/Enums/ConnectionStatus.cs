@@ -7,4 +7,6 @@ public enum ConnectionStatus
     Dialing,
     Ringing,
     Connected,
+    /// <summary>The leg is connected and talking (the same state as Connected).</summary>
+    Talking = Connected,
 }

@@ -24,6 +24,8 @@ public class Tenant : OMObject
 
     public TenantProperty[] Properties => GetProperties();
 
+    public string GetPropertyValue(string name) => PropertyValue(name);
+
     /// <summary>Sets (or adds) a tenant property; stored at the tenant's Save.</summary>
     public TenantProperty SetProperty(string name, string value) => PutProperty<TenantProperty>(name, value, PropertyType.UserSettings, "");
 
@@ -86,6 +88,25 @@ public class Tenant : OMObject
     public PhoneBookEntry CreatePhoneBookEntry() => Root.New<PhoneBookEntry>();
 
     public PhoneBookEntry[] GetPhoneBookEntries() => Root.GetAll<PhoneBookEntry>().Where(e => e.OwnerDN == 0).ToArray();
+
+    /// <summary>
+    /// Company phone book contacts with a number matching <paramref name="number"/> (digits only):
+    /// the last PHONEBOOK_MIN_MATCH digits equal, or all digits when that is not set; at most
+    /// <paramref name="max"/>.
+    /// </summary>
+    public IEnumerable<PhoneBookEntry> FindContacts(string number, uint max)
+    {
+        static string Digits(string text) => new((text ?? "").Where(char.IsAsciiDigit).ToArray());
+        int.TryParse(Root.GetParameterValue("PHONEBOOK_MIN_MATCH"), out var minMatch);
+        string Tail(string digits) => minMatch > 0 && digits.Length > minMatch ? digits[^minMatch..] : digits;
+        var wanted = Tail(Digits(number));
+        bool Matches(PhoneBookEntry e) => wanted.Length > 0 && new[]
+        {
+            e.PhoneNumber, e.AddressNumberOrData0, e.AddressNumberOrData1, e.AddressNumberOrData2, e.AddressNumberOrData3,
+            e.AddressNumberOrData4, e.AddressNumberOrData6, e.AddressNumberOrData7, e.AddressNumberOrData8, e.AddressNumberOrData9,
+        }.Any(n => Tail(Digits(n)) == wanted);
+        return GetPhoneBookEntries().Where(Matches).Take((int)Math.Min(max, int.MaxValue)).ToArray();
+    }
 
     /// <summary>
     /// The first number not used by a DN, counting up from <paramref name="startsFrom"/> padded

@@ -1,27 +1,45 @@
 using _BRIVOLIA.Extension.Hosting;
 using Autofac;
+using Backend.Tests.Part030;
 using Backend.Tests.Part058;
+using ExtensionUtils.Autofac;
+using Integration.Crm.Autofac;
 using Integration.Crm.Engine;
+using QuareZa;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
 namespace Backend.Tests.Part066;
 
 /// <summary>
-/// The host as the programs that load the CRM engine build it (UsePhoneSystemHost registering the
-/// engine's module), with the shared HTTP client factory the engine's HTTP providers take.
+/// The host as the programs that load the CRM integration build it (UsePhoneSystemHost registering
+/// CrmIntegrationModule and IntegrationCrmEngineModule), with the shared HTTP client factory the
+/// engine's HTTP providers take, the helpers of 058 (database, recording links) and the licence
+/// service over this system's licence.
 /// </summary>
 internal static class CrmEngineHost
 {
-    private static readonly Lazy<IHost> host = new(() =>
+    private static readonly Lazy<IHost> host = new(Build);
+
+    public static IHost Build()
     {
         ExtensionUtilsHost.InstallSampleIni();
         return Host.CreateDefaultBuilder()
-            .UsePhoneSystemHost(new HostingOptions { WindowsServiceName = "CrmEngineTests", LogFilename = "CrmEngineTests.log" },
-                builder => builder.RegisterModule<IntegrationCrmEngineModule>())
-            .ConfigureServices(services => services.AddHttpClient3CX())
+            .UsePhoneSystemHost(new HostingOptions { WindowsServiceName = "CrmTests", LogFilename = "CrmTests.log" }, builder =>
+            {
+                builder.RegisterModule<CrmIntegrationModule>();
+                builder.RegisterModule<IntegrationCrmEngineModule>();
+                builder.RegisterModule<ExtensionUtilsModule>();
+                builder.RegisterType<SystemLicence>().As<ILicenseService>().SingleInstance();
+            })
+            .ConfigureServices(services =>
+            {
+                services.AddHttpClient3CX();
+                services.AddDataProtection().SetAdminApplicationName();
+            })
             .Build();
-    });
+    }
 
     public static T Resolve<T>() => host.Value.Services.GetRequiredService<T>();
 

@@ -1,0 +1,39 @@
+/*
+ * Registers the phone-system side of the CRM integration: the configuration and template stores,
+ * the options storage of a configuration, the processor wrappers and their cache, the lookup
+ * pipeline, and the call processing service as a hosted service. The processors themselves come
+ * from the engine's module (IntegrationCrmEngineModule), which the programs register beside this.
+ */
+using Autofac;
+using Integration.Crm.Engine;
+using Integration.Crm.NumberProcessors;
+using Integration.Crm.Storing;
+
+namespace Integration.Crm.Autofac;
+
+public class CrmIntegrationModule : Module
+{
+    protected override void Load(ContainerBuilder builder)
+    {
+        base.Load(builder);
+
+        builder.RegisterType<CrmTemplateProvider>().As<ICrmTemplateProvider>().SingleInstance();
+        builder.RegisterType<CrmIntegrationRepository>().As<ICrmIntegrationRepository>().SingleInstance();
+
+        // Func<CrmIntegrationConfiguration, IOptionsStorage> for the wrappers.
+        builder.RegisterType<CrmIntegrationOptionsStorage>().As<IOptionsStorage>();
+
+        builder.RegisterType<CrmProcessorWrapper>().As<ICrmProcessorWrapper>();
+        builder.Register<CrmProcessorWrapperFactory>(c =>
+        {
+            var context = c.Resolve<IComponentContext>();
+            return (identifier, onDispose) => context.Resolve<ICrmProcessorWrapper>(
+                new NamedParameter("identifier", identifier), new NamedParameter("onDispose", onDispose));
+        });
+        builder.RegisterType<CrmProcessorFactory>().As<ICrmProcessorFactory>().SingleInstance();
+
+        builder.RegisterType<CrmProcessorQueue>().SingleInstance();
+        builder.RegisterType<ProcessorChainFactory>().SingleInstance();
+        builder.RegisterType<CallProcessingService>().As<IHostedService>().SingleInstance();
+    }
+}

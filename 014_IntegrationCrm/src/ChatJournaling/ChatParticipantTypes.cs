@@ -1,0 +1,9 @@
+/*
+ * Kind of a chat participant.
+ */
+namespace Integration.Crm.ChatJournaling
+{
+    internal enum ChatParticipantTypes
+    {
+    }
+}
