@@ -9,4 +9,6 @@ public enum ConnectionStatus
     Connected,
     /// <summary>The DN is in the call (talking or holding).</summary>
     StatusHandlingCall,
+    /// <summary>The leg is connected and talking (the same state as Connected).</summary>
+    Talking = Connected,
 }
