@@ -25,7 +25,8 @@ namespace SOLLAVEX.Configuration.Templates;
         RemoteExtSipProxyMgr,
         SBC,
         LocalHTTPS,
-        Local = LocalLan
+        Local = LocalLan,
+        Secure = SBC
     }
 
     public enum FileFormat

@@ -13,5 +13,10 @@ namespace ConfigurationManagementModel.Phones
 		SOLLAVEXPhoneForWindows8,
 		SOLLAVEXPushService,
 		SOLLAVEXDialer,
+		iPad,
+		AndroidPad,
+		JabberClient = HardwarePhone,
+		iPhone = SOLLAVEXPhoneForMac,
+		AndroidPhone = SOLLAVEXPhoneForAndroid,
 	}
 }

@@ -14,6 +14,8 @@ using QuareZa;
 
 namespace _BRIVOLIA.Authorization;
 
+using Extension = SOLLAVEX.Configuration.Extension;
+
 internal class ClaimsService(IUserGroupRolesService userLevelCache, IPhoneSystem phoneSystem, IWhitelistService whitelistService, ILicenseService licenseService) : IClaimsService
 {
     public Claim[] GetClaims(DN dn, TokenRequestContext tokenRequestContext)

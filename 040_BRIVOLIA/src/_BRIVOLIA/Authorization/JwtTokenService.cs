@@ -16,7 +16,9 @@ using _BRIVOLIA.Authorization.Models;
 using Microsoft.Extensions.DependencyInjection;
 using System.Diagnostics.CodeAnalysis;
 using _BRIVOLIA.Authorization.JwtKeyStorage;
-using ILogger = Microsoft.Extensions.Logging.ILogger;
+using NetDevPack.Security.Jwt.Core.Interfaces;
+using NetDevPack.Security.Jwt.Core.Model;
+using Microsoft.Extensions.Logging;
 
 namespace _BRIVOLIA.Authorization;
 

@@ -11,7 +11,6 @@ using _BRIVOLIA.Authorization.Extensions;
 using _BRIVOLIA.Authorization.Models;
 using _BRIVOLIA.AuditLog;
 using _BRIVOLIA.UserData.TokenStorage;
-using AuditLogModel;
 using ConfigurationManagementModel;
 using ExtensionUtils;
 using ExtensionUtils.Passwords;
@@ -23,6 +22,8 @@ using SOLLAVEX.Configuration;
 using Microsoft.AspNetCore.Http;
 
 namespace _BRIVOLIA.Authorization;
+
+using Extension = SOLLAVEX.Configuration.Extension;
 
 class LoginService(IClaimsService claimsService, IMemoryCache memoryCache, TimeProvider timeProvider,
 	IExtensionEmailUniqueService extensionByEmail, IPhoneSystem phoneSystem, IAuditLog auditLog, IAuditLogService _auditService,
@@ -80,14 +81,14 @@ class LoginService(IClaimsService claimsService, IMemoryCache memoryCache, TimeP
 		if (dn is not Extension ext || !ext.GetAccessWebClient())
 		{
 			if (login.Password != null)
-				phoneSystem.FakePasswordValidation(login.Password);
+				phoneSystem.FakePasswordValidation(login.Password, SecretType.Password);
 			throw new InvalidPasswordException(remoteIp);
 		}
 
 		// With a null password, every check below is skipped and tokens are issued straight away.
 		if (login.Password != null)
 		{
-			if (!phoneSystem.ValidateUserPassword(ext, login.Password))
+			if (!ext.ValidateUserPassword(phoneSystem, login.Password))
 				throw new InvalidPasswordException(remoteIp);
 
 			// Enrolment branch, where two-factor is required but not yet enabled. Without a code,

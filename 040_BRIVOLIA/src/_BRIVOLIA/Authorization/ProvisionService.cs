@@ -17,6 +17,8 @@ using SOLLAVEX.Configuration.Templates;
 
 namespace _BRIVOLIA.Authorization;
 
+using Extension = SOLLAVEX.Configuration.Extension;
+
 public class ProvisionService(IPhoneSystem phoneSystem, IOneTimeProvisionService oneTimeProvisionService, ILogger<ProvisionService> logger) : IProvisionService
 {
 	public void Provision(IProvisionDevice device, Extension extension)
@@ -238,7 +240,7 @@ public class ProvisionService(IPhoneSystem phoneSystem, IOneTimeProvisionService
 	public Task<bool> Reboot(SIPDevice device)
 	{
 		// Devices lacking the Restart capability bit are refused without sending a command.
-		if ((device.Capabilities & PhoneCapabilities.Restart) == 0)
+		if ((device.Capabilities & CfgNetworkDeviceCapabilities.CanBeRebooted) == 0)
 		{
 			logger.LogWarning("Device {This} cannot be rebooted", this);
 			return Task.FromResult(false);

@@ -16,6 +16,8 @@ using _BRIVOLIA.Push;
 
 namespace _BRIVOLIA.Authorization;
 
+using Extension = SOLLAVEX.Configuration.Extension;
+
 internal class RegenerateExtensionService : IRegenerateExtensionService
 {
     private readonly IPhoneSystem _phoneSystem;

@@ -33,6 +33,8 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace _BRIVOLIA.Authorization;
 
+using Extension = SOLLAVEX.Configuration.Extension;
+
 /// <summary>
 /// Owns the semaphore, so it must be disposed to release it; every other dependency is injected and
 /// not owned here.
@@ -196,7 +198,7 @@ public sealed class ResetEmailService : IResetEmailService, IDisposable
             return (null, null, username, false);
         }
 
-        string role = _userGroupRolesService.GetExtensionRole(ext).roleId;
+        string role = _userGroupRolesService.GetExtensionRole(ext).role;
 
         const string OWNER_ROLE_ID = "system_owners";
         const string ADMIN_ROLE_ID = "system_admins";

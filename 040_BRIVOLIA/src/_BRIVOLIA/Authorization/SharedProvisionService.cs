@@ -15,6 +15,8 @@ using GenericUtilsNet;
 
 namespace _BRIVOLIA.Authorization;
 
+using Extension = SOLLAVEX.Configuration.Extension;
+
 internal class SharedProvisionService : IDisposable, ISharedProvisionService
 {
 

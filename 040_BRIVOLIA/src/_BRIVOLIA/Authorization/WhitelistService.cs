@@ -57,7 +57,7 @@ internal class WhitelistService : IWhitelistService, IDisposable
         var ipBytes = new List<(byte[], byte[])>();
         foreach (var ipEntry in _phoneSystem.GetIpWhitelist())
         {
-            if (ipEntry.TryParseCidr(out var v))
+            if (IpAddressFuncs.TryConvertCidrToIpMask(ipEntry, out var v))
             {
                 var ip = v.Item1.GetAddressBytes();
                 var msk = v.Item2.GetAddressBytes();
