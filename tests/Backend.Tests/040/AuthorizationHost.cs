@@ -24,6 +24,7 @@ using Npgsql;
 using QuareZa;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.Configuration.Templates.Autofac;
+using Xunit;
 
 namespace Backend.Tests.Part040;
 
@@ -36,6 +37,17 @@ namespace Backend.Tests.Part040;
 /// context). The licence is the system's (none is stored, so nothing is licensed). One host a
 /// test run; each test works on extensions and parameters of its own and removes them.
 /// </summary>
+[CollectionDefinition(Name)]
+public sealed class AuthorizationCollection : ICollectionFixture<AuthorizationCollection.HostLifetime>
+{
+    public const string Name = "Part040";
+
+    public sealed class HostLifetime : IDisposable
+    {
+        public void Dispose() => AuthorizationHost.Stop();
+    }
+}
+
 internal static class AuthorizationHost
 {
     static readonly Lazy<IHost> host = new(() =>
@@ -73,14 +85,19 @@ internal static class AuthorizationHost
                 services.AddDataProtection().SetAdminApplicationName();
             })
             .Build();
-        var ps = built.Services.GetRequiredService<IPhoneSystem>();
-        ps.SetParameter("WEB_ROOT_EXT_SEC", "https://pbx.test.example:5001/");
-        ps.SetParameter("WEB_ROOT_LOCAL_SEC", "https://pbx.test.local:5001/");
         built.Start();
         return built;
     });
 
     public static IServiceProvider Services => host.Value.Services;
+
+    /// <summary>Stops the host's background services (audit writer, hotel group sync) once this part's tests are done.</summary>
+    public static void Stop()
+    {
+        if (!host.IsValueCreated) return;
+        host.Value.StopAsync().GetAwaiter().GetResult();
+        host.Value.Dispose();
+    }
 
     public static IPhoneSystem Ps => Services.GetRequiredService<IPhoneSystem>();
 

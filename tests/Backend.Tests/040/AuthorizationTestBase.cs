@@ -7,6 +7,7 @@ using Xunit;
 namespace Backend.Tests.Part040;
 
 /// <summary>Extensions, parameters and rows of one test over the shared host, removed afterwards.</summary>
+[Collection(AuthorizationCollection.Name)]
 public abstract class AuthorizationTestBase : IDisposable
 {
     protected readonly string Tag = "t040" + Guid.NewGuid().ToString("N")[..8];
@@ -14,6 +15,12 @@ public abstract class AuthorizationTestBase : IDisposable
     protected static IPhoneSystem Ps => AuthorizationHost.Ps;
     readonly List<OMObject> created = new();
     readonly Dictionary<string, string> savedParameters = new();
+
+    protected AuthorizationTestBase()
+    {
+        SetParameter("WEB_ROOT_EXT_SEC", "https://pbx.test.example:5001/");
+        SetParameter("WEB_ROOT_LOCAL_SEC", "https://pbx.test.local:5001/");
+    }
 
     protected void SetParameter(string name, string value)
     {
