@@ -91,6 +91,14 @@ public sealed class FirmwaresTests : IDisposable
         Assert.Null(reread.GetLocalFirmware("D785"));
         Assert.False(File.Exists(Path.Combine(NewFolder("snom"), "D785.xml")));
         Assert.Empty(env.Start().GetRequiredService<IFirmwareManager>().Firmwares);
+
+        // deleting all removes both folders and leaves an empty catalogue
+        reread.AddAlternative("T54W", "acme", "t.bin");
+        Write(Path.Combine(PublishedFolder("acme"), "t.bin"), "T");
+        reread.DeleteAll();
+        Assert.Empty(reread.Firmwares);
+        Assert.False(Directory.Exists(PublishedFolder("acme")));
+        Assert.Equal("[]", File.ReadAllText(Path.Combine(env.ProvisioningPath, "firmware_new", "firmwares.json")));
     }
 
     [Fact]
