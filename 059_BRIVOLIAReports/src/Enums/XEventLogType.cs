@@ -2,7 +2,6 @@
  * Event log severities, serialized by name under the contract name EventLogType.
  */
 using System.Runtime.Serialization;
-using _BRIVOLIA.ExtensionUtils.Formatters.Json;
 
 namespace _BRIVOLIA.Reports.Enums
 {

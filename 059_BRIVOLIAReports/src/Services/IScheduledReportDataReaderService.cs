@@ -9,6 +9,8 @@ using _BRIVOLIA.Reports.Models;
 
 namespace _BRIVOLIA.Reports.Services
 {
+    using Extension = SOLLAVEX.Configuration.Extension;
+
     public interface IScheduledReportDataReaderService
     {
         /// <summary>

@@ -109,7 +109,7 @@ namespace _BRIVOLIA.Reports.Services.Reports
             return Enumerable.Empty<XAbandonedQueueCalls>().AsQueryable();
         }
 
-        public Task<(MemoryStream stream, bool hasRows)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
+        public Task<(MemoryStream Stream, bool Truncated)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
         {
             return this.GetReport(ExtractReportParams(serializedParams, clientTimeZoneInfo, referenceDate), clientTimeZoneInfo, _options, cancellationToken);
         }

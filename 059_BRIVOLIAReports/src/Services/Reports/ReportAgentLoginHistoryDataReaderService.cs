@@ -79,7 +79,7 @@ namespace _BRIVOLIA.Reports.Services.Reports
             return Enumerable.Empty<XAgentLoginHistory>().AsQueryable();
         }
 
-        public Task<(MemoryStream stream, bool hasRows)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
+        public Task<(MemoryStream Stream, bool Truncated)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
         {
             // The callback sorts first by the agent text from its first space onward, then by day
             // and login time descending. This keeps one agent's rows together. For example, "101

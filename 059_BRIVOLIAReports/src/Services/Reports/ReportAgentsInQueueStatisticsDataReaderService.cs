@@ -65,8 +65,8 @@ namespace _BRIVOLIA.Reports.Services.Reports
                     start_dt := {p.StartDt},
                     end_dt := {p.EndDt},
                     wait_interval := {queueWaitInterval},
-                    members := {tenantDNs.Value.members},
-                    observers := {tenantDNs.Value.observers}
+                    members := {tenantDNs.Value.MDSScope},
+                    observers := {tenantDNs.Value.ExcludeScope}
                 ) AS t
                 ORDER BY t.dn
                 ";
@@ -93,7 +93,7 @@ namespace _BRIVOLIA.Reports.Services.Reports
             return Enumerable.Empty<XAgentsInQueueStatistics>().AsQueryable();
         }
 
-        public Task<(MemoryStream stream, bool hasRows)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
+        public Task<(MemoryStream Stream, bool Truncated)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
         {
             return this.GetReport(ExtractReportParams(serializedParams, clientTimeZoneInfo, referenceDate), clientTimeZoneInfo, _options, cancellationToken);
         }

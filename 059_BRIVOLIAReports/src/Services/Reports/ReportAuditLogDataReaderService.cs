@@ -17,7 +17,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using System.Text.Json;
-using _BRIVOLIA.Reports.Models.AuditLogReports;
 using CfgItemType = ExtensionUtils.CfgItemType;
 using System.ComponentModel.DataAnnotations;
 
@@ -95,7 +94,7 @@ namespace _BRIVOLIA.Reports.Services.Reports
         /// No ordering callback is passed here, unlike the other two reports, so rows keep the SQL
         /// order with the newest id first.
         /// </summary>
-        public Task<(MemoryStream stream, bool isLimited)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
+        public Task<(MemoryStream Stream, bool Truncated)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
         {
             return this.GetReport(ExtractReportParams(serializedParams, clientTimeZoneInfo, referenceDate), clientTimeZoneInfo, _options, cancellationToken: cancellationToken);
         }

@@ -47,7 +47,7 @@ namespace _BRIVOLIA.Reports.Services.Reports
 
             // A null result means there are no participant lists to pass to the function, which
             // also ends in an empty result.
-            var participants = _tenant.GetParticipantDNsForReports(queueMembers: true, queueObservers: true, ccDelayAgents: false);
+            var participants = _tenant.GetParticipantDNsForReports(true, true, false);
 
             if (participants is not null)
             {
@@ -78,7 +78,7 @@ namespace _BRIVOLIA.Reports.Services.Reports
                     // Contains over this in-memory array of the tenant's queue numbers is
                     // translated into SQL, so EF Core applies the filter in the database on top of
                     // the function's rows.
-                    var queues = _tenant.GetAll<Queue>().Select(q => q.Number).ToArray();
+                    var queues = _tenant.GetAll<SOLLAVEX.Configuration.Queue>().Select(q => q.Number).ToArray();
 
                     return _dbContext.BreachesSla.FromSqlInterpolated(query)
                         .Where(t => queues.Contains(t.QueueDnNumber))
@@ -89,7 +89,7 @@ namespace _BRIVOLIA.Reports.Services.Reports
             return Enumerable.Empty<XBreachesSla>().AsQueryable();
         }
 
-        public Task<(MemoryStream stream, bool isLimited)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
+        public Task<(MemoryStream Stream, bool Truncated)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
         {
             // Rows run newest call first. Ties on call time are broken by queue name and then
             // caller ID, so rows with equal times keep a stable order between exports.
@@ -109,7 +109,7 @@ namespace _BRIVOLIA.Reports.Services.Reports
                         row.Queue ?? "",
                         row.CallerId ?? "",
                         row.WaitingTime.ToFullHoursMinutesSecondsString()
-                    }.Select(item => ExtensionUtils.CountryExitCodeConverter.EscapeForCSV(item))
+                    }.Select(item => global::ExtensionUtils.CountryExitCodeConverter.EscapeForCSV(item))
                 );
         }
 

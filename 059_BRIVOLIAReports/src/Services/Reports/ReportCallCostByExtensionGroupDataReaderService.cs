@@ -79,7 +79,7 @@ namespace _BRIVOLIA.Reports.Services.Reports
             return Enumerable.Empty<XCallCostByExtensionGroup>().AsQueryable();
         }
 
-        public Task<(MemoryStream stream, bool isLimited)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
+        public Task<(MemoryStream Stream, bool Truncated)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
         {
             // Rows are sorted by start time, newest first, on top of the query that
             // ApplyVisibilityFilter returns.
@@ -108,7 +108,7 @@ namespace _BRIVOLIA.Reports.Services.Reports
                         row.TalkingDur.ToFullHoursMinutesSecondsString(),
                         row.BillingCost.GetValueOrDefault().ToString("0.00",CultureInfo.InvariantCulture)
                     };
-            return string.Join(d, r.Select(item => ExtensionUtils.CountryExitCodeConverter.EscapeForCSV(item)));
+            return string.Join(d, r.Select(item => global::ExtensionUtils.CountryExitCodeConverter.EscapeForCSV(item)));
         }
 
         /// <summary>

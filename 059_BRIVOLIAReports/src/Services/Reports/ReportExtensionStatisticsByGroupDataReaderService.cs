@@ -21,6 +21,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Transactions;
 using SOLLAVEX.Configuration;
+using _BRIVOLIA.Reports.Models;
+using _BRIVOLIA.Reports.Extensions;
 
 namespace _BRIVOLIA.Reports.Services.Reports;
 
@@ -88,7 +90,7 @@ public class ReportExtensionStatisticsByGroupDataReaderService(
         return Enumerable.Empty<Models.XExtensionStatisticsByGroup>().AsQueryable();
     }
 
-    public Task<(MemoryStream? stream, bool isFinalStreamEntry)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate,
+    public Task<(MemoryStream? Stream, bool Truncated)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate,
         TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
     {
         // Parameters are resolved first, then the query is ordered by extension number.

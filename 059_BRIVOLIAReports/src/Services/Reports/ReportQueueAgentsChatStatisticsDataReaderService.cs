@@ -17,6 +17,7 @@ using System.Linq.Expressions;
 using System.Text.Json;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
+using _BRIVOLIA.Reports.Models;
 
 namespace _BRIVOLIA.Reports.Services.Reports;
 
@@ -72,7 +73,7 @@ public class ReportQueueAgentsChatStatisticsDataReaderService(
         return Enumerable.Empty<Models.XQueueAgentsChatStatistics>().AsQueryable();
     }
 
-    public Task<(MemoryStream? stream, bool isFinalStreamEntry)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate,
+    public Task<(MemoryStream? Stream, bool Truncated)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate,
         TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
     {
         // No extra ordering is passed here, unlike the extension statistics service.

@@ -12,6 +12,8 @@ using ExtensionUtils;
 using ExtensionUtils.Tenants;
 using Microsoft.EntityFrameworkCore;
 using SOLLAVEX.Configuration;
+using _BRIVOLIA.Reports.Models;
+using _BRIVOLIA.Reports.Extensions;
 
 namespace _BRIVOLIA.Reports.Services.Reports;
 
@@ -77,7 +79,7 @@ public class ReportQueueAnsweredCallsByWaitDataReaderService(
         return Enumerable.Empty<Models.XQueueAnsweredCallsByWaitTime>().AsQueryable();
     }
 
-    public Task<(MemoryStream? stream, bool isFinalStreamEntry)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate,
+    public Task<(MemoryStream? Stream, bool Truncated)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate,
         TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
     {
         // Parameters are resolved before the query is built, so a bad interval or null JSON is

@@ -60,7 +60,7 @@ public class ReportQueueCallbacksDataReaderService(
                 case GroupTenant:
                     // The group's queue numbers are loaded into an array first, so EF Core can
                     // translate Contains into a condition over the function's rows.
-                    var queues = tenant.GetAll<Queue>().Select(q => q.Number).ToArray();
+                    var queues = tenant.GetAll<SOLLAVEX.Configuration.Queue>().Select(q => q.Number).ToArray();
                     return dbContext.QueueCallbacks.FromSqlInterpolated(sql)
                         .Where(t => queues.Contains(t.QueueDnNumber));
             }
@@ -72,7 +72,7 @@ public class ReportQueueCallbacksDataReaderService(
     /// Parameter extraction runs before any query, so bad JSON fails here without touching the
     /// database.
     /// </summary>
-    public Task<(MemoryStream stream, bool headerIsWrittenAlready)> GetCsvStream(string serializedParams,
+    public Task<(MemoryStream Stream, bool Truncated)> GetCsvStream(string serializedParams,
         DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken) {
         var p = ExtractReportParams(serializedParams, clientTimeZoneInfo, referenceDate);
         return (this as IReport<XQueueCallbacks, ReportQueueCallbacksDataReaderServiceParams>).GetReport(p, clientTimeZoneInfo, options, cancellationToken);

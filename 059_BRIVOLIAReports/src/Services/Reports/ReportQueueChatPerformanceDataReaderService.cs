@@ -17,7 +17,7 @@ using System.Text.Json;
 using Exceptions;
 using Models;
 using Services.DB;
-using Tenants;
+using global::ExtensionUtils.Tenants;
 using Microsoft.EntityFrameworkCore;
 
 public class ReportQueueChatPerformanceDataReaderService(
@@ -61,7 +61,7 @@ public class ReportQueueChatPerformanceDataReaderService(
             // numbers are kept. The numbers are loaded into an array so the Contains can be
             // translated.
             case GroupTenant:
-                var queues = tenant.GetAll<Queue>().Select(q => q.Number).ToArray();
+                var queues = tenant.GetAll<SOLLAVEX.Configuration.Queue>().Select(q => q.Number).ToArray();
                 return dbContext.QueueChatPerformance.FromSqlInterpolated(sql)
                     .Where(t => queues.Contains(t.Queue));
         }
@@ -69,7 +69,7 @@ public class ReportQueueChatPerformanceDataReaderService(
         return Enumerable.Empty<XQueueChatPerformance>().AsQueryable();
     }
 
-    public Task<(MemoryStream stream, bool headerIsWrittenAlready)> GetCsvStream(string serializedParams,
+    public Task<(MemoryStream Stream, bool Truncated)> GetCsvStream(string serializedParams,
         DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken) {
         var p = ExtractReportParams(serializedParams, clientTimeZoneInfo, referenceDate);
         return (this as IReport<XQueueChatPerformance, ReportQueueChatPerformanceDataReaderServiceParams>).GetReport(p, clientTimeZoneInfo, options, cancellationToken);

@@ -19,7 +19,7 @@ using System.Runtime.Serialization;
 using System.Text.Json;
 using Exceptions;
 using Models;
-using Tenants;
+using global::ExtensionUtils.Tenants;
 using Microsoft.EntityFrameworkCore;
 
 public class ReportQueueDetailedStatisticsDataReaderService(
@@ -68,7 +68,7 @@ public class ReportQueueDetailedStatisticsDataReaderService(
                 case CommonTenant:
                     return dbContext.DetailedQueueStatistics.FromSqlInterpolated(sql);
                 case GroupTenant:
-                    var queues = tenant.GetAll<Queue>().Select(q => q.Number).ToArray();
+                    var queues = tenant.GetAll<SOLLAVEX.Configuration.Queue>().Select(q => q.Number).ToArray();
                     return dbContext.DetailedQueueStatistics.FromSqlInterpolated(sql)
                         .Where(t => queues.Contains(t.QueueDnNumber)); 
             }
@@ -76,7 +76,7 @@ public class ReportQueueDetailedStatisticsDataReaderService(
         return Enumerable.Empty<XDetailedQueueStatistics>().AsQueryable();
     }
 
-    public Task<(MemoryStream stream, bool headerIsWrittenAlready)> GetCsvStream(string serializedParams,
+    public Task<(MemoryStream Stream, bool Truncated)> GetCsvStream(string serializedParams,
         DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken) {
         var p = ExtractReportParams(serializedParams, clientTimeZoneInfo, referenceDate);
         return (this as IReport<XDetailedQueueStatistics, ReportQueueDetailedStatisticsDataReaderServiceParams>).GetReport(p, clientTimeZoneInfo, options, cancellationToken);

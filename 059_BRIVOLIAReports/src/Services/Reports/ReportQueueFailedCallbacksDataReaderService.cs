@@ -17,7 +17,7 @@ using System.Runtime.Serialization;
 using System.Text.Json;
 using Exceptions;
 using Models;
-using Tenants;
+using global::ExtensionUtils.Tenants;
 using Microsoft.EntityFrameworkCore;
 
 public class ReportQueueFailedCallbacksDataReaderService(
@@ -60,7 +60,7 @@ public class ReportQueueFailedCallbacksDataReaderService(
                 case GroupTenant:
                     // The array of group queue numbers lets EF Core translate Contains into a
                     // filter on queue_dn_number.
-                    var queues = tenant.GetAll<Queue>().Select(q => q.Number).ToArray();
+                    var queues = tenant.GetAll<SOLLAVEX.Configuration.Queue>().Select(q => q.Number).ToArray();
                     return dbContext.QueueFailedCallbacks.FromSqlInterpolated(sql)
                         .Where(t => queues.Contains(t.QueueDnNumber));
             }
@@ -68,7 +68,7 @@ public class ReportQueueFailedCallbacksDataReaderService(
         return Enumerable.Empty<XQueueFailedCallbacks>().AsQueryable();
     }
 
-    public Task<(MemoryStream stream, bool headerIsWrittenAlready)> GetCsvStream(string serializedParams,
+    public Task<(MemoryStream Stream, bool Truncated)> GetCsvStream(string serializedParams,
         DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken) {
         var p = ExtractReportParams(serializedParams, clientTimeZoneInfo, referenceDate);
         return (this as IReport<XQueueFailedCallbacks, ReportQueueFailedCallbacksDataReaderServiceParams>).GetReport(p, clientTimeZoneInfo, options, cancellationToken);

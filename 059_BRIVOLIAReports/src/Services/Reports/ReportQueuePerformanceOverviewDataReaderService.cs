@@ -10,7 +10,6 @@ using System.Globalization;
 using _BRIVOLIA.Reports.Exceptions;
 using _BRIVOLIA.Reports.Extensions;
 using _BRIVOLIA.Reports.Models;
-using _BRIVOLIA.Reports.Models.Streaming;
 using _BRIVOLIA.Reports.Services.DB;
 using ExtensionUtils;
 using ExtensionUtils.Tenants;
@@ -66,8 +65,8 @@ namespace _BRIVOLIA.Reports.Services.Reports{
                     period_to := {parameters.PeriodTo},
                     queue_dns := {parameters.QueueDns},
                     wait_interval := {waitIntervalAsTimeSpan},
-                    members := {dns.Value.members},
-                    observers := {dns.Value.observers}
+                    members := {dns.Value.MDSScope},
+                    observers := {dns.Value.ExcludeScope}
                 ) AS t";
 
                 if (tenant is CommonTenant)
@@ -97,7 +96,7 @@ namespace _BRIVOLIA.Reports.Services.Reports{
             return Enumerable.Empty<XQueuePerformanceOverview>().AsQueryable();
         }
 
-        public Task<(MemoryStream Stream, bool ManualAbortSuccess)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
+        public Task<(MemoryStream Stream, bool Truncated)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
         {
             ReportQueuePerformanceOverviewDataReaderServiceParams reportParams = ExtractReportParams(serializedParams, clientTimeZoneInfo, referenceDate);
 

@@ -10,7 +10,6 @@ using System.Globalization;
 using _BRIVOLIA.Reports.Exceptions;
 using _BRIVOLIA.Reports.Extensions;
 using _BRIVOLIA.Reports.Models;
-using _BRIVOLIA.Reports.Models.Streaming;
 using _BRIVOLIA.Reports.Services.DB;
 using ExtensionUtils;
 using ExtensionUtils.Tenants;
@@ -68,8 +67,8 @@ namespace _BRIVOLIA.Reports.Services.Reports
                     start_dt := {parameters.StartDt},
                     end_dt := {parameters.EndDt},
                     wait_interval := {waitIntervalAsTimeSpan},
-                    members := {dns.Value.members},
-                    observers := {dns.Value.observers}
+                    members := {dns.Value.MDSScope},
+                    observers := {dns.Value.ExcludeScope}
                 ) AS t";
 
                 // A common tenant keeps every row the function returns for its members and
@@ -96,7 +95,7 @@ namespace _BRIVOLIA.Reports.Services.Reports
             return Enumerable.Empty<XTeamQueueGeneralStatistics>().AsQueryable();
         }
 
-        public Task<(MemoryStream Stream, bool ManualAbortSuccess)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
+        public Task<(MemoryStream Stream, bool Truncated)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
         {
             ReportQueueTeamGeneralStatisticsDataReaderServiceParams reportParams = ExtractReportParams(serializedParams, clientTimeZoneInfo, referenceDate);
 

@@ -10,7 +10,6 @@ using System.Globalization;
 using _BRIVOLIA.Reports.Exceptions;
 using _BRIVOLIA.Reports.Extensions;
 using _BRIVOLIA.Reports.Models;
-using _BRIVOLIA.Reports.Models.Streaming;
 using _BRIVOLIA.Reports.Services.DB;
 using ExtensionUtils;
 using ExtensionUtils.Tenants;
@@ -55,8 +54,8 @@ namespace _BRIVOLIA.Reports.Services.Reports{
                     period_from := {p.PeriodFrom}, 
                     period_to := {p.PeriodTo}, 
                     ringroup_dns := {p.RingGroupDns},
-                    members := {dns.Value.members},
-                    observers := {dns.Value.observers}
+                    members := {dns.Value.MDSScope},
+                    observers := {dns.Value.ExcludeScope}
                 ) AS t
                 ORDER BY t.ring_group_display_name";
 
@@ -81,7 +80,7 @@ namespace _BRIVOLIA.Reports.Services.Reports{
             return Enumerable.Empty<XRingGroupStatistics>().AsQueryable();
         }
 
-        public Task<(MemoryStream Stream, bool ManualAbortSuccess)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
+        public Task<(MemoryStream Stream, bool Truncated)> GetCsvStream(string serializedParams, DateTimeOffset referenceDate, TimeZoneInfo clientTimeZoneInfo, CancellationToken cancellationToken)
         {
             ReportRingGroupStatisticsDataReaderServiceParams reportParams = ExtractReportParams(serializedParams, clientTimeZoneInfo, referenceDate);
 

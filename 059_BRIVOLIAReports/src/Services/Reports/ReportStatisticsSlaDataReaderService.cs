@@ -47,11 +47,11 @@ namespace _BRIVOLIA.Reports.Services.Reports {
     {
         private readonly ReportOptions _options;
         private readonly AppDbContext _dbContext;
-		private readonly ExtensionUtils.Tenants.ITenant _tenant;
+		private readonly global::ExtensionUtils.Tenants.ITenant _tenant;
 
 		#region Constructors
 
-		public ReportStatisticsSlaDataReaderService(ReportOptions Options, AppDbContext DbContext, ExtensionUtils.Tenants.ITenant Tenant)
+		public ReportStatisticsSlaDataReaderService(ReportOptions Options, AppDbContext DbContext, global::ExtensionUtils.Tenants.ITenant Tenant)
         {
             _options   = Options;
             _dbContext = DbContext;
@@ -83,7 +83,7 @@ namespace _BRIVOLIA.Reports.Services.Reports {
 
 			// If there are no participant lists, nothing is visible and the empty result is
 			// returned.
-			if (_tenant.GetParticipantDNsForReports(true, true) is { } participantsDns)
+			if (_tenant.GetParticipantDNsForReports(true, true, false) is { } participantsDns)
 			{
 				// Each interpolated value is sent as a database parameter, not spliced into the
 				// SQL text. queue_dn_number is the part of dn before the first " - ", and the
@@ -97,17 +97,17 @@ namespace _BRIVOLIA.Reports.Services.Reports {
                     start_dt := {parameters.StartDt},
                     end_dt := {parameters.EndDt},
                     wait_interval := {waitedLongerThan},
-                    members := {participantsDns.MembersDns},
-                    observers := {participantsDns.ObserversDns}
+                    members := {participantsDns.MDSScope},
+                    observers := {participantsDns.ExcludeScope}
                 ) AS t";
 
 				// Tenants of any other kind fall through to the empty result.
 				switch (_tenant)
 				{
-					case ExtensionUtils.Tenants.CommonTenant:
+					case global::ExtensionUtils.Tenants.CommonTenant:
 						return _dbContext.StatisticSla.FromSqlInterpolated(sql);
 
-					case ExtensionUtils.Tenants.GroupTenant:
+					case global::ExtensionUtils.Tenants.GroupTenant:
 						// The array is captured by the query and translated into a SQL membership
 						// test, so the filtering runs in the database.
 						var queues = _tenant.GetAll<SOLLAVEX.Configuration.Queue>().Select(q => q.Number).ToArray();
@@ -142,7 +142,7 @@ namespace _BRIVOLIA.Reports.Services.Reports {
 			row.ReceivedCount .GetValueOrDefault().ToString(CultureInfo.InvariantCulture),
 			row.BadSlaCallsCount.GetValueOrDefault().ToString(CultureInfo.InvariantCulture),
 			row.ReceivedCount.GetValueOrDefault() is > 0 and var totalCount ? (Math.Round(100M / totalCount * (row.BadSlaCallsCount ?? 0))).ToString(CultureInfo.InvariantCulture) + "%" : "0%"
-		}.Select(item => ExtensionUtils.CountryExitCodeConverter.EscapeForCSV(item)));
+		}.Select(item => global::ExtensionUtils.CountryExitCodeConverter.EscapeForCSV(item)));
 
 
 		#endregion
