@@ -23,13 +23,8 @@ public class CrmIntegrationModule : Module
         // Func<CrmIntegrationConfiguration, IOptionsStorage> for the wrappers.
         builder.RegisterType<CrmIntegrationOptionsStorage>().As<IOptionsStorage>();
 
+        // Autofac builds the CrmProcessorWrapperFactory delegate over this registration.
         builder.RegisterType<CrmProcessorWrapper>().As<ICrmProcessorWrapper>();
-        builder.Register<CrmProcessorWrapperFactory>(c =>
-        {
-            var context = c.Resolve<IComponentContext>();
-            return (identifier, onDispose) => context.Resolve<ICrmProcessorWrapper>(
-                new NamedParameter("identifier", identifier), new NamedParameter("onDispose", onDispose));
-        });
         builder.RegisterType<CrmProcessorFactory>().As<ICrmProcessorFactory>().SingleInstance();
 
         builder.RegisterType<CrmProcessorQueue>().SingleInstance();

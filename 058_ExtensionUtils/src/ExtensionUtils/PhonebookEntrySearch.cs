@@ -1,9 +1,9 @@
 /*
  * Keeps three in-memory maps from a phone book entry's email, CRM contact data and phone number to
  * the IDs of the entries that hold that value, so lookups don't scan the phone book. The first
- * search builds the maps once. After that, update and delete notifications only queue the affected
- * IDs. Every search first replays that queue by dropping each ID from the maps and re-reading its
- * entry. Release unsubscribes from the notifications and empties the maps.
+ * search builds the maps once. After that, insert, update and delete notifications only queue the
+ * affected IDs. Every search first replays that queue by dropping each ID from the maps and
+ * re-reading its entry. Release unsubscribes from the notifications and empties the maps.
  */
 using System;
 using System.Collections.Generic;
@@ -60,6 +60,7 @@ public static class PhonebookEntrySearch
                 hashSet.Add(pbe.ID);
             }
 
+            PhoneSystem.Root.Inserted += Root_Updated;
             PhoneSystem.Root.Updated += Root_Updated;
             PhoneSystem.Root.Deleted += Root_Deleted;
         }
@@ -72,6 +73,7 @@ public static class PhonebookEntrySearch
             if (!_inited) return;
         }
 
+        PhoneSystem.Root.Inserted -= Root_Updated;
         PhoneSystem.Root.Updated -= Root_Updated;
         PhoneSystem.Root.Deleted -= Root_Deleted;
 

@@ -234,4 +234,38 @@ public class CrmIntegrationTests : IAsyncLifetime
                 item.Delete();
         }
     }
+
+    // Job: CRM contacts merged into the company phone book while CRM_PHONEBOOK_SYNC is 1: a new
+    // contact is created, a known one (same contact URL) updated in place.
+    [Fact]
+    public void PhonebookSync_CreatesThenUpdatesByContactUrl()
+    {
+        var url = _crm.Url + "/contacts/" + Guid.NewGuid().ToString("N");
+        var contact = new CrmSearchResult { FirstName = "Ann;", LastName = "Lee", PhoneMobile = "+442079460001", Email = "ann@example.com", ContactUrl = url, ContactRawData = "1|Contacts" };
+        var logger = Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
+        _parameters.Add("CRM_PHONEBOOK_SYNC");
+        _ps.SetParameter("CRM_PHONEBOOK_SYNC", "0");
+        Integration.Crm.Util.SyncWith3cx(logger, [contact]);
+        using var tenant = _ps.GetTenant();
+        Assert.DoesNotContain(tenant.GetPhoneBookEntries(), e => e.CrmContactData == url);
+
+        _ps.SetParameter("CRM_PHONEBOOK_SYNC", "1");
+        Integration.Crm.Util.SyncWith3cx(logger, [contact]);
+        var entry = Assert.Single(tenant.GetPhoneBookEntries(), e => e.CrmContactData == url);
+        try
+        {
+            Assert.Equal(("Ann", "Lee", "+442079460001", "ann@example.com"), (entry.FirstName, entry.LastName, entry.PhoneNumber, entry.AddressNumberOrData5));
+            Assert.True(entry.IsCrmEntry());
+            Assert.EndsWith("][1|Contacts]", entry.Tag);
+
+            contact.LastName = "Lee-Smith";
+            Integration.Crm.Util.SyncWith3cx(logger, [contact]);
+            var updated = Assert.Single(tenant.GetPhoneBookEntries(), e => e.CrmContactData == url);
+            Assert.Equal((entry.ID, "Lee-Smith"), (updated.ID, updated.LastName));
+        }
+        finally
+        {
+            entry.Delete();
+        }
+    }
 }

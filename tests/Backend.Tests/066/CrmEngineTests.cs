@@ -209,6 +209,21 @@ public class CrmEngineTests : IAsyncLifetime
         Assert.Equal(1, _crm.TokensIssued);
     }
 
+    // Error path: a token the service refuses (401) is dropped from the options storage, so the
+    // next request signs in again.
+    [Fact]
+    public async Task ScenarioAuthentication_RefusedTokenRenewed()
+    {
+        _crm.RequiredAuthorization = "Bearer token-2";
+        _options.SetValue("RefreshToken", "refresh-0");
+        var processor = Processor(CrmTemplates.ScenarioAuthentication);
+        Assert.Empty(await processor.GetContactInfo("+44 20 7946 0001", InteractionTypes.InboundCall));
+        Assert.Equal("", _options.GetValue("_bearerExpirationUtc"));
+
+        Assert.Single(await processor.GetContactInfo("+44 20 7946 0001", InteractionTypes.InboundCall));
+        Assert.Equal("grant_type=refresh_token&refresh_token=refresh-1", _crm.To("/token")[1].Body);
+    }
+
     // Job: debugger attached: scenario steps, the request and the result reported to it.
     [Fact]
     public async Task AttachDebugger_ReportsScenarioSteps()
