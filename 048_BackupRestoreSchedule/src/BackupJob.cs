@@ -15,7 +15,6 @@ using Quartz.Impl.AdoJobStore.Common;
 using Microsoft.Extensions.Logging;
 using _BRIVOLIA.Mail;
 using ExtensionUtils;
-using ExtensionUtils.Extensions;
 using SOLLAVEX.Configuration;
 using _BRIVOLIA.Tasks;
 

@@ -16,7 +16,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using GenericUtilsNet;
 using ExtensionUtils;
-using ExtensionUtils.Extensions;
 
 namespace BackupRestoreSchedule
 {

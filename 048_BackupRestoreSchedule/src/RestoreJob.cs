@@ -13,7 +13,6 @@ using Quartz;
 using Quartz.Impl.AdoJobStore.Common;
 using System;
 using System.Runtime.InteropServices;
-using ExtensionUtils.Extensions;
 using SOLLAVEX.Configuration;
 
 namespace BackupRestoreSchedule;

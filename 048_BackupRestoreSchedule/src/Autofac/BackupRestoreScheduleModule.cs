@@ -4,7 +4,6 @@
  */
 using Autofac;
 using ExtensionUtils;
-using ExtensionUtils.Extensions;
 using SOLLAVEX.Configuration;
 
 namespace BackupRestoreSchedule.Autofac;
