@@ -10,7 +10,8 @@ public class BlackListEntry : OMObject
 
     public string IPMask { get => Get<string>(); set => Set(value); }
 
-    public string Description { get => Get<string>(); set => Set(value); }
+    /// <summary>Empty when not set.</summary>
+    public string Description { get => Get<string>() ?? ""; set => Set(value); }
 
     public DateTime ExpiresAt { get => Get<DateTime>(); set => Set(value); }
 

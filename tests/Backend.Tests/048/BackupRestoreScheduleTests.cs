@@ -16,21 +16,22 @@ namespace Backend.Tests.Part048;
 /// job (archive, rotation, notices, failover) and the restore job starting the restore program
 /// (RestoreCmd, through /usr/sbin/BRIVOLIARestoreCmd) on database_single and the run's store.
 /// </summary>
-public sealed class BackupRestoreScheduleTests : IDisposable
+public sealed class BackupRestoreScheduleTests : IClassFixture<ScheduleHost>, IDisposable
 {
+    private readonly ScheduleHost _host;
     private readonly IPhoneSystem _ps = PhoneSystem.Root;
     private readonly List<string> _parameters = [];
     private readonly string _name = "t048" + Guid.NewGuid().ToString("N")[..8];
     private readonly string _backups = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Backups");
 
-    public BackupRestoreScheduleTests()
+    public BackupRestoreScheduleTests(ScheduleHost host)
     {
+        _host = host;
         Directory.CreateDirectory(_backups);
         Directory.CreateDirectory(Path.Combine(PathUtils.GetAppDataPath(), "Data", "Http", "provsubdir"));
         if (_ps.GetParameterValue("VERSION") == null) Set("VERSION", "20.0.4.100");
         if (_ps.GetParameterValue("PROVISIONING_FOLDER_ROOT") == null)
             Set("PROVISIONING_FOLDER_ROOT", Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Http", "Interface", "provisioning"));
-        _ = ScheduleHost.Scheduler;
     }
 
     public void Dispose()
@@ -54,7 +55,7 @@ public sealed class BackupRestoreScheduleTests : IDisposable
         Assert.True(await condition());
     }
 
-    private static Task<ITrigger> Trigger(string name) => ScheduleHost.Scheduler.GetTrigger(new TriggerKey(name));
+    private Task<ITrigger> Trigger(string name) => _host.Scheduler.GetTrigger(new TriggerKey(name));
 
     private string Backup(string name = null) => Path.Combine(_backups, name ?? _name + ".zip");
 
@@ -84,7 +85,7 @@ public sealed class BackupRestoreScheduleTests : IDisposable
         Set(ParameterDefinitions.BackupLastDateTime.Name, "");
 
         for (var i = 0; i < 3; i++)
-            await ScheduleHost.Run(ScheduleHost.BackupJob, scheduled: false);
+            await _host.Run(ScheduleHost.BackupJob, scheduled: false);
 
         Assert.Equal([_name + ".1.zip", _name + ".zip"], Directory.GetFiles(_backups, _name + "*").Select(Path.GetFileName).Order());
         using (var zip = ZipFile.OpenRead(Backup()))
@@ -106,14 +107,14 @@ public sealed class BackupRestoreScheduleTests : IDisposable
         Set("NOTIFY_BACKUP_FAILED", "1");
         Set(BackupRestoreConsts.BackupFile, "bad name.zip");
 
-        await ScheduleHost.Run(ScheduleHost.BackupJob, scheduled: false);
+        await _host.Run(ScheduleHost.BackupJob, scheduled: false);
 
         var mail = MimeMessage.Load(new MemoryStream(Encoding.Latin1.GetBytes(await sink.Received.WaitAsync(TimeSpan.FromSeconds(30)))));
         Assert.Equal("Backup failed", mail.Subject);
         Assert.Contains("Filename is invalid", mail.TextBody);
 
         Set("HOSTED_BRIVOLIA", "1");
-        await ScheduleHost.Run(ScheduleHost.BackupJob, scheduled: false);
+        await _host.Run(ScheduleHost.BackupJob, scheduled: false);
 
         var entry = _ps.GetAll<EventLogEntry>().Last(e => e.EventId == 50022);
         entry.Delete();
@@ -127,16 +128,16 @@ public sealed class BackupRestoreScheduleTests : IDisposable
         Set(BackupRestoreConsts.BackupFile, _name + ".zip");
         Set("INST_FAILOVER_OPTIONS", "<failover enabled=\"True\" state=\"passive\"/>");
 
-        await ScheduleHost.Run(ScheduleHost.BackupJob, scheduled: true);
+        await _host.Run(ScheduleHost.BackupJob, scheduled: true);
         Assert.False(File.Exists(Backup()));
-        await ScheduleHost.Run(ScheduleHost.BackupJob, scheduled: false);
+        await _host.Run(ScheduleHost.BackupJob, scheduled: false);
         Assert.True(File.Exists(Backup()));
 
         var log = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Logs", "RestoreCmd.log");
         File.Delete(log);
         Set("INST_FAILOVER_OPTIONS", "<failover enabled=\"True\" state=\"active\"/>");
         Set(BackupRestoreConsts.RestoreFile, Backup());
-        await ScheduleHost.Run(ScheduleHost.RestoreJob, scheduled: true);
+        await _host.Run(ScheduleHost.RestoreJob, scheduled: true);
         Assert.False(File.Exists(log));
     }
 
@@ -148,10 +149,10 @@ public sealed class BackupRestoreScheduleTests : IDisposable
         Set(ParameterDefinitions.PsBackupEncryptEnabled.Name, "1");
         Set(ParameterDefinitions.PsBackupEncryptPassword.Name, "pa55word");
         Set(BackupRestoreConsts.BackupFile, _name + ".zip");
-        await ScheduleHost.Run(ScheduleHost.BackupJob, scheduled: false);
+        await _host.Run(ScheduleHost.BackupJob, scheduled: false);
         _ps.SetParameter(parameter, "after");
 
-        await ScheduleHost.RunAndWait(ScheduleHost.RestoreJob, () =>
+        await _host.RunAndWait(ScheduleHost.RestoreJob, () =>
         {
             Set(BackupRestoreConsts.RestoreFileNow, Backup());
             return Task.CompletedTask;

@@ -18,14 +18,17 @@ namespace Backend.Tests.Part048;
 /// <summary>
 /// The host as 025 (torreLin) builds it for the backup and restore schedule: UsePhoneSystemHost
 /// with the filesystem, mail and ExtensionUtils modules and BackupRestoreScheduleModule, Quartz's
-/// hosted scheduler with IScheduler, and BackupRestoreScheduleService; started once for the run.
+/// hosted scheduler with IScheduler, and BackupRestoreScheduleService; running while the tests of
+/// the schedule run (stopped after them, so that it leaves the parameters of other tests alone).
 /// </summary>
-internal static class ScheduleHost
+public sealed class ScheduleHost : IDisposable
 {
-    private static readonly Lazy<IHost> host = new(() =>
+    private readonly IHost host;
+
+    public ScheduleHost()
     {
         ExtensionUtilsHost.InstallSampleIni();
-        var built = Host.CreateDefaultBuilder()
+        host = Host.CreateDefaultBuilder()
             .UsePhoneSystemHost(new HostingOptions { WindowsServiceName = "ScheduleTests", LogFilename = "ScheduleTests.log" }, builder =>
             {
                 builder.RegisterModule<BackupRestoreScheduleModule>();
@@ -46,19 +49,22 @@ internal static class ScheduleHost
                 services.AddHostedService<BackupRestoreScheduleService>();
             })
             .Build();
-        built.StartAsync().Wait();
-        return built;
-    });
+        host.StartAsync().Wait();
+    }
 
-    public static IServiceProvider Services => host.Value.Services;
+    public void Dispose()
+    {
+        host.StopAsync().Wait();
+        host.Dispose();
+    }
 
-    public static IScheduler Scheduler => Services.GetRequiredService<IScheduler>();
+    public IScheduler Scheduler => host.Services.GetRequiredService<IScheduler>();
 
     public static readonly JobKey BackupJob = new("BackupJob", "BackupRestoreScheduleService");
     public static readonly JobKey RestoreJob = new("RestoreJob", "BackupRestoreScheduleService");
 
     /// <summary>Waits for the next run of the job to end (started by <paramref name="start"/>).</summary>
-    public static async Task RunAndWait(JobKey job, Func<Task> start)
+    public async Task RunAndWait(JobKey job, Func<Task> start)
     {
         var listener = new DoneListener();
         Scheduler.ListenerManager.AddJobListener(listener, KeyMatcher<JobKey>.KeyEquals(job));
@@ -74,7 +80,7 @@ internal static class ScheduleHost
     }
 
     /// <summary>Runs the job now, as a scheduled run (trigger data) or an immediate one.</summary>
-    public static Task Run(JobKey job, bool scheduled) =>
+    public Task Run(JobKey job, bool scheduled) =>
         RunAndWait(job, () => Scheduler.TriggerJob(job, new JobDataMap { { "RestoreScheduled", scheduled } }));
 
     private sealed class DoneListener : IJobListener
