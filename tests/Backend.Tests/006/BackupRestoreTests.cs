@@ -103,9 +103,10 @@ public sealed class BackupRestoreTests : IDisposable
     {
         var ext = Seed();
 
-        using var zip = new ZipArchive(new MemoryStream(Backup()));
+        var archive = Backup();
 
-        Assert.True(BackupRestoreUtils.ReadHeader(NullLogger.Instance, new MemoryStream(Backup()), out var header));
+        using var zip = new ZipArchive(new MemoryStream(archive));
+        Assert.True(BackupRestoreUtils.ReadHeader(NullLogger.Instance, new MemoryStream(archive), out var header));
         Assert.True(header.Options.IncludePhoneSystem);
         Assert.False(header.IsEncrypted);
         var db = Entry(zip, n => n.EndsWith("Db.xml"));
@@ -120,7 +121,7 @@ public sealed class BackupRestoreTests : IDisposable
     }
 
     [Fact]
-    public void Backup_with_a_password_is_encrypted_and_checks_the_password()
+    public void Backup_with_a_password_is_encrypted_and_restore_refuses_a_wrong_password()
     {
         Seed();
         var archive = Backup("pa55word");
@@ -134,6 +135,10 @@ public sealed class BackupRestoreTests : IDisposable
         restore.SetPassword("pa55word");
         Assert.True(restore.IsPasswordValid(header));
         Assert.Contains(_number, restore.ReadDbXml(new MemoryStream(archive)).ToString());
+
+        _ps.SetParameter(_parameter, "after");
+        Assert.Contains(Restore(archive, "wrong"), e => e.Message == "Specified password to decrypt this backup is wrong");
+        Assert.Equal("after", _ps.GetParameterValue(_parameter));
     }
 
     [Fact]

@@ -75,12 +75,14 @@ public sealed class BackupRestoreHelpersTests : IDisposable
         var logs = Path.Combine(TestEnvironment.AppData, _tag);
         Directory.CreateDirectory(logs);
         File.WriteAllText(Path.Combine(logs, "service.log"), "started");
-        Directory.CreateDirectory(PathUtils.GetAppDataBinPath());
-        var ini = Path.Combine(PathUtils.GetAppDataBinPath(), "3cxmediaserver.ini");
-        File.WriteAllLines(ini, ["[General]", "pbxuser=admin", "Password=secret", "Port=5060"]);
 
         using var info = new BackupRestoreUtils(_ps).CreateSupportInfo(PathUtils.GetAppDataInstancePath(), db.Operation, logs,
             new Dictionary<string, Action<StreamWriter>>(), new Dictionary<string, Func<Stream>>(), NullLogger.Instance);
+        // the media server's ini in the app data Bin folder, the first of the ini files support info takes
+        var ini = info.IniFiles[0];
+        Assert.Equal(PathUtils.GetAppDataBinPath(), Path.GetDirectoryName(ini));
+        Directory.CreateDirectory(PathUtils.GetAppDataBinPath());
+        File.WriteAllLines(ini, ["[General]", "pbxuser=admin", "Password=secret", "Port=5060"]);
         var stream = new MemoryStream();
         info.StartBackup(stream);
         info.WaitForFinish();
@@ -88,7 +90,7 @@ public sealed class BackupRestoreHelpersTests : IDisposable
         using var zip = new ZipArchive(new MemoryStream(stream.ToArray()));
         string Text(string name) => new StreamReader(zip.Entries.Single(e => e.FullName.Replace('\\', '/') == name).Open()).ReadToEnd();
         Assert.Equal("started", Text("Logs/service.log"));
-        Assert.Equal(["[General]", "", "", "Port=5060"], Text("3cxmediaserver.ini").Split(Environment.NewLine)[..4]);
+        Assert.Equal(["[General]", "", "", "Port=5060"], Text(Path.GetFileName(ini)).Split(Environment.NewLine)[..4]);
         var events = Text("eventlog.csv").Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal("ideventlog, severity, source, eventid, timegenerated, message", events[0]);
         Assert.Matches(@"^\d+, Warning, Core, 4401, .+, Trunk T1 is down$", Assert.Single(events[1..]));

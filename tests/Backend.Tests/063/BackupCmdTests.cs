@@ -80,6 +80,38 @@ public sealed class BackupCmdTests : IDisposable
     }
 
     [Fact]
+    public void Ctrl_C_cancels_the_backup_and_deletes_the_partial_file()
+    {
+        var prompts = Path.Combine(_appData, "Instance1", "Data", "Ivr", "Prompts");
+        Directory.CreateDirectory(prompts);
+        var noise = new byte[1 << 20];
+        using (var big = File.Create(Path.Combine(prompts, "big.wav")))
+            for (var i = 0; i < 400; i++)
+            {
+                Random.Shared.NextBytes(noise);
+                big.Write(noise);
+            }
+        var file = Path.Combine(_appData, "cancelled.zip");
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "BackupCmd.dll"), $"--file={file}", "--options=PROMPTS", "--noemail" })
+            start.ArgumentList.Add(a);
+        start.Environment["BACKEND_APPDATA"] = _appData;
+        using var process = Process.Start(start)!;
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        _ = process.StandardError.ReadToEndAsync();
+
+        for (var i = 0; i < 600 && !(File.Exists(file) && new FileInfo(file).Length > 1 << 20); i++)
+            Thread.Sleep(50);
+        Assert.True(File.Exists(file));
+        Process.Start("kill", ["-INT", process.Id.ToString()])!.WaitForExit();
+
+        Assert.True(process.WaitForExit(120_000));
+        Assert.Equal(0, process.ExitCode);
+        Assert.Contains("Cancelling backup...", stdout.Result);
+        Assert.False(File.Exists(file));
+    }
+
+    [Fact]
     public void Missing_file_shows_the_help()
     {
         var (code, stdout, _) = Run("--options=ALL");
