@@ -43,7 +43,7 @@ public static class SerializationExtension
     private static readonly (string Name, Func<PhoneSystem, IEnumerable<OMObject>> Items)[] TenantRecords =
     [
         // groups first: the other DNs refer to them
-        ("DN", ps => ps.GetDN().Where(d => !d.SystemDN).OrderBy(d => d is Group ? 0 : 1)),
+        ("DN", ps => ps.GetDN().OrderBy(d => d is Group ? 0 : 1)),
         ("PhoneBookEntries", ps => ps.GetAll<PhoneBookEntry>()),
         ("OfficeHolidays", ps => ps.GetAll<OfficeHoliday>()),
         ("OutboundRules", ps => ps.GetOutboundRules()),

@@ -83,9 +83,19 @@ public sealed class BackupRestoreHelpersTests : IDisposable
         Assert.Equal(PathUtils.GetAppDataBinPath(), Path.GetDirectoryName(ini));
         Directory.CreateDirectory(PathUtils.GetAppDataBinPath());
         File.WriteAllLines(ini, ["[General]", "pbxuser=admin", "Password=secret", "Port=5060"]);
+        // without a SIP domain support info asks no outside name server
+        var sipDomain = _ps.GetParameterValue("SIPDOMAIN");
+        _ps.DeleteParameter("SIPDOMAIN");
         var stream = new MemoryStream();
-        info.StartBackup(stream);
-        info.WaitForFinish();
+        try
+        {
+            info.StartBackup(stream);
+            info.WaitForFinish();
+        }
+        finally
+        {
+            if (sipDomain != null) _ps.SetParameter("SIPDOMAIN", sipDomain);
+        }
 
         using var zip = new ZipArchive(new MemoryStream(stream.ToArray()));
         string Text(string name) => new StreamReader(zip.Entries.Single(e => e.FullName.Replace('\\', '/') == name).Open()).ReadToEnd();
