@@ -61,7 +61,7 @@ public sealed class BackupRestoreTests : IDisposable
         ext.Groups = [group];
         ext.Save();
         _ps.SetParameter(_parameter, "before");
-        _db.Execute("INSERT INTO s_websitelink DEFAULT VALUES; INSERT INTO s_websitelink DEFAULT VALUES; INSERT INTO callcent_queuecalls DEFAULT VALUES;");
+        _db.Execute("INSERT INTO cl_calls DEFAULT VALUES; INSERT INTO cl_calls DEFAULT VALUES;");
         File.WriteAllText(Path.Combine(_instance, "Data/Ivr/Prompts", $"p{_number}.wav"), "prompt");
         File.WriteAllText(Path.Combine(_instance, "Data/Http/Reports/Logo", $"d{_number}.png"), "logo");
         return ext;
@@ -114,8 +114,9 @@ public sealed class BackupRestoreTests : IDisposable
         Assert.Contains("T006_PROP", db);
         Assert.Contains(_parameter, db);
         Assert.Contains($"ID=\"{ext.ID}\"", Entry(zip, n => n.Replace('\\', '/') == "OtherSettings/MappingTable.xml"));
-        var websites = Entry(zip, n => n.Replace('\\', '/') == "DbTables/s_websitelink.csv").Split('\n', StringSplitOptions.RemoveEmptyEntries);
-        Assert.Equal(["id", "1", "2"], websites);
+        var calls = Entry(zip, n => n.Replace('\\', '/') == "DbTables/cl_calls.csv").Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(3, calls.Length);
+        Assert.StartsWith("id,", calls[0]);
         var names = zip.Entries.Select(e => e.FullName.Replace('\\', '/')).ToList();
         Assert.True(names.Contains($"httpprompts/p{_number}.wav"), string.Join(", ", names));
     }
@@ -150,7 +151,7 @@ public sealed class BackupRestoreTests : IDisposable
         // the store, the database and the folders change after the backup
         _ps.GetDNByNumber(_number).Delete();
         _ps.SetParameter(_parameter, "after");
-        _db.Execute("DELETE FROM s_websitelink; INSERT INTO callcent_queuecalls DEFAULT VALUES;");
+        _db.Execute("DELETE FROM cl_calls WHERE id = 1; INSERT INTO cl_calls DEFAULT VALUES; INSERT INTO cl_calls DEFAULT VALUES;");
         File.Delete(Path.Combine(_instance, "Data/Ivr/Prompts", $"p{_number}.wav"));
 
         Assert.Empty(Restore(archive, "pa55word"));
@@ -161,9 +162,8 @@ public sealed class BackupRestoreTests : IDisposable
         Assert.Equal("kept", restored.GetPropertyValue("T006_PROP"));
         Assert.Equal("T006 " + _number, Assert.Single(restored.Groups).Name);
         Assert.Equal("before", _ps.GetParameterValue(_parameter));
-        Assert.Equal(2, _db.Scalar<int>("SELECT count(*) FROM s_websitelink"));
-        Assert.Equal(1, _db.Scalar<int>("SELECT count(*) FROM callcent_queuecalls"));
-        Assert.Equal(3, _db.Scalar<int>("SELECT nextval('seqs_websitelink')"));
+        Assert.Equal("1,2", _db.Scalar<string>("SELECT string_agg(id::text, ',' ORDER BY id) FROM cl_calls"));
+        Assert.Equal(3, _db.Scalar<int>("SELECT nextval('sqcl_calls')"));
         Assert.True(File.Exists(Path.Combine(_instance, "Data/Ivr/Prompts", $"p{_number}.wav")));
     }
 
