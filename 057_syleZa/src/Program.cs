@@ -5,16 +5,16 @@
  * process running until the host is told to stop.
  */
 using System.Threading.Tasks;
-using BRIVOLIA.AuditLog.Autofac;
-using BRIVOLIA.Extension.Hosting;
+using _BRIVOLIA.AuditLog.Autofac;
+using _BRIVOLIA.Extension.Hosting;
 using _BRIVOLIA.UserData.Autofac;
 using Autofac;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ExtensionUtils.Autofac;
 using Graph.Access;
-using BRIVOLIA.Recordings.Autofac;
-using BRIVOLIA.Filesystem.Autofac;
+using _BRIVOLIA.Recordings.Autofac;
+using _BRIVOLIA.Filesystem.Autofac;
 using SOLLAVEX.Configuration.Templates.Autofac;
 
 namespace syleZa

@@ -40,6 +40,16 @@ public partial class PhoneSystem : IPhoneSystem
         return ps;
     }
 
+    /// <summary>Closes the process's connection (Root); the next use of Root connects again.</summary>
+    public static void Shutdown()
+    {
+        lock (RootSync)
+        {
+            root?.Disconnect();
+            root = null;
+        }
+    }
+
     public bool WaitForConnect(TimeSpan timeout) => connected;
 
     public void Disconnect()
