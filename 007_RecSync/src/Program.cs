@@ -117,7 +117,7 @@ namespace RecSync
             {
                 Log.Exception(ex);
                 Console.WriteLine(ex.ToString());
-                _appCfg.PhoneSystemRoot.SetParameter("RECS_SYNC_REQUIRED", "2");
+                _appCfg?.PhoneSystemRoot.SetParameter("RECS_SYNC_REQUIRED", "2");
 
                 SendResultToEmail(ex);
 

@@ -67,7 +67,7 @@ public sealed class RecSyncTests : IDisposable
     }
 
     /// <summary>Runs the built program (RecSync.dll beside its runtime configuration) and returns its exit code and output.</summary>
-    private static (int code, string output) RunRecSync()
+    private static (int code, string output) RunRecSync(string appData = null)
     {
         var dll = Path.Combine(AppContext.BaseDirectory, "RecSync.dll");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
@@ -75,6 +75,8 @@ public sealed class RecSyncTests : IDisposable
         start.ArgumentList.Add("--runtimeconfig");
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "RecSync.runtimeconfig.json"));
         start.ArgumentList.Add(dll);
+        if (appData != null)
+            start.Environment["BACKEND_APPDATA"] = appData;
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
@@ -170,6 +172,19 @@ public sealed class RecSyncTests : IDisposable
         Assert.Equal("RecSync.log", log.FileName);
         var text = new StreamReader(log.Content.Open()).ReadToEnd();
         Assert.Contains($"Could not find a part of the path '{notAFolder}'", text);
+    }
+
+    [Fact]
+    public void Without_its_settings_file_the_run_ends_with_exit_code_1()
+    {
+        var empty = Path.Combine(_root, "no-app-data");
+        Directory.CreateDirectory(empty);
+
+        var (code, output) = RunRecSync(empty);
+
+        Assert.True(code == 1, output);
+        Assert.Contains("BRIVOLIAPhoneSystem.ini file can't be opened", output);
+        Assert.DoesNotContain("Unhandled exception", output);
     }
 
     [Fact]
