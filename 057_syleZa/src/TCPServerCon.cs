@@ -4,7 +4,7 @@
  * connection at a time; after a disconnect it takes the next one. Outgoing messages are the
  * strings the MyPMS senders build (already framed with STX and ETX) and are sent as UTF-8 bytes.
  *
- * Incoming layout (one message a frame): STX, then fields separated by '|', then ETX:
+ * Incoming layout (one message a frame): STX, then UTF-8 text of fields separated by '|', then ETX:
  *   function|extension[|KEY=VALUE]...
  * where function is a FctType name (case-insensitive) and each KEY is one of the MyPmsObj variable
  * names, e.g. STX "Name|101|FNAME=Ann|LNAME=Lee" ETX or STX "WakeUp|101|TIME=0630" ETX (an empty
