@@ -22,8 +22,8 @@ public class ActiveConnection : OMObject
 
     public DN InternalParty { get => GetRef<DN>(); set => SetRef(value); }
 
-    /// <summary>The DN of the leg (its internal party).</summary>
-    public DN DN { get => InternalParty; set => InternalParty = value; }
+    /// <summary>The DN that owns the leg (its internal party unless set apart, e.g. the external line).</summary>
+    public DN DN { get => GetRef<DN>() ?? InternalParty; set => SetRef(value); }
 
     /// <summary>The DN the leg acts for (an agent ringing for a queue...).</summary>
     public DN OnBehalfOf { get => GetRef<DN>(); set => SetRef(value); }
@@ -38,6 +38,9 @@ public class ActiveConnection : OMObject
     public bool IsInbound { get => !IsOutbound; set => IsOutbound = !value; }
 
     public ConnectionStatus Status { get => Get<ConnectionStatus>(); set => Set(value); }
+
+    /// <summary>When Status last changed (UTC).</summary>
+    public DateTime LastChangeStatus { get => Get<DateTime>(); set => Set(value); }
 
     public RecordingAction RecordingState { get => Get<RecordingAction>(); set => Set(value); }
 
