@@ -77,9 +77,11 @@ public class Extension : DN
     /// <summary>Voicemail PIN.</summary>
     public string VMPIN { get => Get<string>(); set => Set(value); }
 
-    public Schedule Hours { get => GetSchedule(); set => SetSchedule(value); }
+    /// <summary>The hours (none set: the office hours).</summary>
+    public Schedule Hours { get => GetSchedule() ?? new Schedule(RuleHoursType.OfficeHours); set => SetSchedule(value); }
 
-    public Schedule BreakTime { get => GetSchedule(); set => SetSchedule(value); }
+    /// <summary>The break times (none set: those of the office).</summary>
+    public Schedule BreakTime { get => GetSchedule() ?? new Schedule(RuleHoursType.OfficeHours); set => SetSchedule(value); }
 
     /// <summary>A new (unsaved) contact of the extension's personal phone book.</summary>
     public PhoneBookEntry CreatePhoneBookEntry()

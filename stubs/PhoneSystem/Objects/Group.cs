@@ -10,9 +10,11 @@ public class Group : DN
 
     public RoleDescription[] Roles { get => Get<RoleDescription[]>() ?? []; set => Set(value); }
 
-    public Schedule Hours { get => GetSchedule(); set => SetSchedule(value); }
+    /// <summary>The hours (none set: the office hours).</summary>
+    public Schedule Hours { get => GetSchedule() ?? new Schedule(RuleHoursType.OfficeHours); set => SetSchedule(value); }
 
-    public Schedule BreakTime { get => GetSchedule(); set => SetSchedule(value); }
+    /// <summary>The break times (none set: those of the office).</summary>
+    public Schedule BreakTime { get => GetSchedule() ?? new Schedule(RuleHoursType.OfficeHours); set => SetSchedule(value); }
 
     public bool AllowCallService { get => Get<bool>(); set => Set(value); }
 

@@ -15,6 +15,7 @@ internal sealed class QueueWorld : IAsyncDisposable
     private static int next = new Random().Next(100, 800) * 10;
     private static int nextCall = new Random().Next(10000, 90000);
     private readonly List<OMObject> made = new();
+    private readonly List<Call> calls = new();
     private readonly DateTime since = DateTime.UtcNow.AddSeconds(-1);
 
     public PhoneSystem Ps => PhoneSystem.Root;
@@ -23,13 +24,28 @@ internal sealed class QueueWorld : IAsyncDisposable
     public List<Extension> Agents { get; } = new();
     public WelleRiaHost Host { get; private set; }
 
-    /// <summary>A queue (number "77&lt;n&gt;") with <paramref name="agents"/> registered, logged-in agents.</summary>
-    public static QueueWorld Create(int agents, PollingStrategyType strategy = PollingStrategyType.RingAll, Action<Queue> configure = null)
+    /// <summary>Prompts of the test prompt set: each one a file named after it.</summary>
+    public static readonly string[] PromptIds =
+    [
+        "ERROR", "YOUR_AT_POSITION", "QUEUE_TOBE_CONNECTED", "QUEUE_UNATT", "CB_REQ", "CB_CONFIRM", "CB_BYE", "CANCELLED",
+        "NOACTPERF", "PLSENTER", "NUMBER_ENT", "THENPRESPND", "NUM_0", "NUM_1", "NUM_2", "NUM_3", "NUM_4", "NUM_5", "NUM_6",
+        "NUM_7", "NUM_8", "NUM_9", "NUM_AND", "NUM_HNDR", "NUM_THSND", "NUM_MLN",
+    ];
+
+    /// <summary>A queue (number "77&lt;n&gt;") with <paramref name="agents"/> registered, logged-in agents and a prompt set of its own.</summary>
+    public static QueueWorld Create(int agents, PollingStrategyType strategy = PollingStrategyType.RingAll, Action<QueueWorld, Queue> configure = null)
     {
         WelleRiaHost.InstallSampleIni();
         var w = new QueueWorld();
         var n = Interlocked.Add(ref next, 10);
         var tenant = w.Ps.GetTenant();
+        // prompt files live under IVRPROMPTPATH (a folder of the run), the set's in Sets/<folder>
+        if (w.Ps.GetParameterValue("IVRPROMPTPATH") == null)
+            w.Ps.SetParameter("IVRPROMPTPATH", Path.Combine(TestEnvironment.AppData, "Prompts"));
+        var set = new PromptSet { PromptSetName = "Queue prompts " + n, Folder = "qset" + n };
+        set.Prompts = PromptIds.Select(id => set.CreatePrompt(id, id + ".wav", id)).ToArray();
+        set.Save();
+        w.made.Add(set);
         for (var i = 1; i <= agents; i++)
         {
             var ext = tenant.CreateExtension($"7{n + i}");
@@ -52,7 +68,10 @@ internal sealed class QueueWorld : IAsyncDisposable
         q.RingTimeout = 20;
         q.MasterTimeout = 300;
         q.QueueAgents = w.Agents.Select(a => new QueueAgent { DN = a, QueueStatus = QueueStatusType.qsLoggedIn }).ToArray();
-        configure?.Invoke(q);
+        q.SetProperty("PROMPTSETID", set.Folder);
+        q.SetProperty("WRAPUP_TIME", "0");
+        w.Queue = q;
+        configure?.Invoke(w, q);
         q.Save();
         w.made.Add(q);
         w.Queue = q;
@@ -92,6 +111,7 @@ internal sealed class QueueWorld : IAsyncDisposable
         dialog.update();
         made.Add(dialog);
         call.Dialog = dialog;
+        calls.Add(call);
         var leg = Track(new ActiveConnection());
         leg.CallID = id;
         leg.CallConnectionID = 1;
@@ -144,9 +164,44 @@ internal sealed class QueueWorld : IAsyncDisposable
         return new StreamReader(s).ReadToEnd();
     }
 
+    /// <summary>An extension that is no agent (an operator, a no-answer destination).</summary>
+    public Extension NewExtension()
+    {
+        var ext = Ps.GetTenant().CreateExtension($"7{Interlocked.Add(ref next, 10) + 9}");
+        ext.Save();
+        return Keep(ext);
+    }
+
+    /// <summary>Keeps <paramref name="o"/> to be removed at the end.</summary>
+    public T Keep<T>(T o) where T : OMObject
+    {
+        made.Add(o);
+        return o;
+    }
+
+    /// <summary>Rings the agents of the call's reroute-to commands, <paramref name="answering"/> answers, then the call ends and is recorded.</summary>
+    public async Task Serve(Call call, int rung, Extension answering)
+    {
+        var before = Rows("callcent_queuecalls", "q_num", Queue.Number).Count;
+        var legs = await call.RingAgents(rung);
+        var leg = legs[answering.Number];
+        leg.Status = ConnectionStatus.Connected;
+        leg.Save();
+        await Task.Delay(600);
+        call.HangUp();
+        await WaitFor(() => Rows("callcent_queuecalls", "q_num", Queue.Number), r => r.Count > before, what: "queue call record");
+    }
+
     public async ValueTask DisposeAsync()
     {
         if (Host != null) await Host.StopAsync();
+        foreach (var call in calls)
+        {
+            foreach (var s in Ps.InitializeStatistics("S_QCALLBACK").Where(s => s.Key == call.QueueLeg?["public_qticket"]))
+                try { s.Delete(); } catch { }
+            foreach (var c in Ps.GetAll<ActiveConnection>().Where(c => c.CallID == call.Id))
+                try { c.Delete(); } catch { }
+        }
         foreach (var o in made.AsEnumerable().Reverse())
             try { if (Ps.GetByID<OMObject>(o.ID) != null) o.Delete(); } catch { }
         foreach (var c in Ps.GetAll<ActiveConnection>().Where(c => c.DN?.ID == Queue.ID || Agents.Any(a => a.ID == c.DN?.ID)))
@@ -202,6 +257,23 @@ internal sealed class Call(QueueWorld world, int id, string dialogId)
         }
         return legs;
     }
+
+    /// <summary>The core ends the ringing legs of the agents whose rings the engine cancelled.</summary>
+    public void EndCancelledRings()
+    {
+        foreach (var cancel in Cancels)
+            foreach (var leg in world.Ps.GetAll<ActiveConnection>().Where(c => c["requested-target-id"] == cancel.Args["requested-target-id"]))
+                leg.Delete();
+    }
+
+    /// <summary>The prompt requests (play_prompt with files) sent for the call, as their file names without folder and extension.</summary>
+    public (string id, string[] files)[] Prompts => ServiceCalls
+        .Where(c => c.Args["method"] == "play_prompt" && c.Args.ContainsKey("file000"))
+        .Select(c => (c.Args["prompt_id"], c.Args.Where(a => a.Key.StartsWith("file")).OrderBy(a => a.Key).Select(a => Path.GetFileNameWithoutExtension(a.Value)).ToArray()))
+        .ToArray();
+
+    /// <summary>The blind transfers requested for the call, as their destinations.</summary>
+    public string[] Transfers => ServiceCalls.Where(c => c.Args["method"] == "blind_transfer").Select(c => c.Args["dest"]).ToArray();
 
     /// <summary>The caller presses keys: the core adds them to the dialog record.</summary>
     public void Press(string keys)
