@@ -42,10 +42,30 @@ public partial class PhoneSystem : IPhoneSystem
 
     public bool WaitForConnect(TimeSpan timeout) => connected;
 
+    /// <summary>
+    /// Closes the connection: its notifications stop and the objects read through it can no longer
+    /// be read (PhoneSystemException); the next request through this root connects again.
+    /// </summary>
     public void Disconnect()
     {
-        Store.Detach(this);
-        connected = false;
+        lock (Store)
+        {
+            Store.Detach(this);
+            connected = false;
+        }
+    }
+
+    internal bool Connected => connected;
+
+    /// <summary>Opens the connection again when it was closed (before a request through it).</summary>
+    internal void Reconnect()
+    {
+        lock (Store)
+        {
+            if (connected) return;
+            Store.Attach(this);
+            connected = true;
+        }
     }
 
     public event EventHandler<NotificationEventArgs> Inserted;

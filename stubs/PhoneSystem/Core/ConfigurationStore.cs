@@ -84,6 +84,7 @@ internal sealed class ConfigurationStore
     /// <summary>Copies of the stored objects of type T (and its subtypes), optionally filtered on their raw fields first.</summary>
     public T[] Query<T>(PhoneSystem root, Func<JsonObject, bool> filter = null) where T : class
     {
+        root.Reconnect();
         Refresh();
         KeyValuePair<int, Record>[] items;
         lock (sync) items = records.ToArray();
@@ -93,6 +94,7 @@ internal sealed class ConfigurationStore
 
     public T Get<T>(PhoneSystem root, int id) where T : class
     {
+        root.Reconnect();
         Refresh();
         Record r;
         lock (sync)

@@ -59,8 +59,15 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
     /// <summary>Checks the object before it is written; runs inside the store's lock.</summary>
     internal virtual void Validate(ConfigurationStore.View store) { }
 
-    protected T Get<T>([CallerMemberName] string name = null) =>
-        Data[name] is JsonNode n ? n.Deserialize<T>(ConfigurationStore.Json) : default;
+    /// <summary>The connection the object was read through (its owner's for an embedded part).</summary>
+    private PhoneSystem Connection => root ?? Owner?.Connection;
+
+    protected T Get<T>([CallerMemberName] string name = null)
+    {
+        if (Connection is { Connected: false })
+            throw new Exceptions.PhoneSystemException("Not connected to the configuration server");
+        return Data[name] is JsonNode n ? n.Deserialize<T>(ConfigurationStore.Json) : default;
+    }
 
     protected void Set<T>(T value, [CallerMemberName] string name = null) =>
         Data[name] = JsonSerializer.SerializeToNode(value, ConfigurationStore.Json);

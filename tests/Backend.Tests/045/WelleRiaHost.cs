@@ -55,11 +55,15 @@ internal sealed class WelleRiaHost : IAsyncDisposable, IObserver<DiagnosticListe
     public async Task StopAsync()
     {
         if (main == null) return;
+        var connection = Resolve<IPhoneSystem>();
         await Host.StopAsync();
         await main.WaitAsync(TimeSpan.FromSeconds(30));
         main = null;
         subscriptions.ForEach(s => s.Dispose());
-        // the program disconnected its connection to the configuration: the tests go on with a new one
+        // The program closed its connection to the configuration on stop. Timers of the engine
+        // still running (a ring's or a transfer's guard) read the objects they hold through it:
+        // a request opens it again. The tests go on with a connection of their own.
+        connection.GetParameterValue("QM_PRINTSTATS");
         PhoneSystem.Reset("Backend.Tests", null, 0, null, null);
     }
 
