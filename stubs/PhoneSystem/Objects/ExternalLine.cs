@@ -19,7 +19,7 @@ public class ExternalLine : DN
     public string DIDNumbers { get => Get<string>() ?? ""; set => Set(value); }
 
     /// <summary>The line is registered at its provider (as the core reports it).</summary>
-    public bool IsRegistered { get => Get<bool>(); set => Set(value); }
+    public new bool IsRegistered { get => Get<bool>(); set => Set(value); }
 
     public ExternalLineRule[] RoutingRules => ID == 0 ? [] : Root.GetAll<ExternalLineRule>().Where(r => r.Line?.ID == ID).Select(r => Track(r)).ToArray();
 }

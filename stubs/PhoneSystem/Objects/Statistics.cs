@@ -14,7 +14,7 @@ public class Statistics : OMObject, IOMRemovable
         Set(key, "Key");
     }
 
-    /// <summary>The key of the record, also read as the value "__name".</summary>
+    /// <summary>The key of the record (the table name for a record without key), also read as the value "__name".</summary>
     public string GetName() => Key ?? EntityName;
 
     /// <summary>All values by name.</summary>
@@ -27,7 +27,7 @@ public class Statistics : OMObject, IOMRemovable
     /// <summary>A value; null when not set.</summary>
     public string this[string name]
     {
-        get => name == "__name" ? Key : (string)Data["Values"]?[name];
+        get => name == "__name" ? GetName() : (string)Data["Values"]?[name];
         set => (Data["Values"] ??= new System.Text.Json.Nodes.JsonObject())[name] = value;
     }
 

@@ -32,6 +32,23 @@ public class NoAnswerTests
     }
 
     [Fact]
+    public async Task A_caller_waiting_past_the_queue_time_limit_goes_to_the_no_answer_destination()
+    {
+        await using var world = await QueueWorld.Create(agents: 1, configure: (w, q) =>
+        {
+            NoAnswerToOperator(w, q);
+            q.MasterTimeout = 2;
+        }).StartAsync();
+        var call = world.Dial();
+        await call.RingAgents(1);
+        Assert.Empty(call.Transfers);
+
+        var transfers = await QueueWorld.WaitFor(() => call.Transfers, t => t.Length == 1, what: "transfer");
+        Assert.Equal(world.Queue.ForwardNoAnswer.Internal.Number, transfers[0]);
+        await QueueWorld.WaitFor(() => call.Cancels, c => c.Length == 1, what: "ring cancelled");
+    }
+
+    [Fact]
     public async Task With_no_agent_logged_in_the_caller_goes_to_the_no_answer_destination()
     {
         await using var world = await QueueWorld.Create(agents: 2, configure: (w, q) =>
