@@ -473,7 +473,7 @@ namespace _BRIVOLIA.QueueManager
 
         /// <summary>
         /// The record name is compared with each call's SipDialogSetId, and only the first match
-        /// gets the record. A record with no match is ignored, and the return value is discarded.
+        /// gets the record. A record with no match is ignored.
         /// </summary>
         public void SqcallDialogChanged(Statistics confObject, Record_Action act)
         {
