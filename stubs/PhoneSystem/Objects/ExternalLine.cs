@@ -19,7 +19,7 @@ public class ExternalLine : DN
     public string DIDNumbers { get => Get<string>() ?? ""; set => Set(value); }
 
     /// <summary>The line is registered at its provider (as the core reports it).</summary>
-    public bool IsRegistered { get => Get<bool>(); set => Set(value); }
+    public new bool IsRegistered { get => Get<bool>(); set => Set(value); }
 
     /// <summary>The line's own number (outbound caller id).</summary>
     public string ExternalNumber { get => Get<string>(); set => Set(value); }
