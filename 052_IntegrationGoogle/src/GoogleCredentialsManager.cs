@@ -96,7 +96,7 @@ public static class GoogleCredentialsManagerExtensions
     /// <summary>
     /// Passes an empty user, so the result is not tied to any user.
     /// </summary>
-    public static GoogleCredential GetCredential(this IGoogleCredentialsManager googleCredentialsManager, string[] scopes)
+    public static GoogleCredential GetCredential(this IGoogleCredentialsManager googleCredentialsManager, params string[] scopes)
     {
         return googleCredentialsManager.GetCredential(string.Empty, scopes);
     }

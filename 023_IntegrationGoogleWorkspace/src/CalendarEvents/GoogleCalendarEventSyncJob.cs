@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging;
 using Quartz;
 using SOLLAVEX.Configuration;
 using static Integration.Google.Workspace.UserSync.GoogleSyncUtils;
+using Integration.Google.Workspace.UserSync;
 
 namespace Integration.Google.Workspace.CalendarEvents;
 
@@ -77,13 +78,13 @@ public sealed class GoogleCalendarEventSyncJob : IJob
             }
 
             // The status is set to OK only when the sync or clear finished without throwing.
-            SetGoogleCalendarSyncStatusToOk(phoneSystem);
+            phoneSystem.SetGoogleCalendarSyncStatusToOk();
         }
         catch (TaskCanceledException) { }
         catch (Exception e)
         {
             logger.LogError(e, "Error has been happen during the sync job");
-            SetGoogleCalendarSyncStatus(phoneSystem, new GoogleSyncStatus(e.Message));
+            phoneSystem.SetGoogleCalendarSyncStatus(new GoogleSyncStatus(e.Message));
         }
 
         return Task.CompletedTask;

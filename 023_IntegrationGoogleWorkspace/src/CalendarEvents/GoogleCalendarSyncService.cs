@@ -12,8 +12,6 @@ using System.Threading.Tasks.Dataflow;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
 using GenericUtilsNet;
-using Integration.Google.Workspace.CalendarEvents.Jobs;
-using Integration.Google.Workspace.Directory;
 using Microsoft.Extensions.Logging;
 using Quartz;
 using SOLLAVEX.Configuration;

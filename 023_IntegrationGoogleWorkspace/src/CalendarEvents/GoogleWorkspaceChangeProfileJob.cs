@@ -89,7 +89,7 @@ internal sealed class GoogleWorkspaceChangeProfileJob : IJob
     private void ProcessProfileChange(string? forwardingProfileName, DateTimeOffset end, string userId)
     {
         using var extension = GetMatchedExtension(userId);
-        if (extension is null || !IsGoogleCalendarSyncEnabled(extension))
+        if (extension is null || !extension.IsGoogleCalendarSyncEnabled())
         {
             return;
         }

@@ -18,7 +18,6 @@ using Microsoft.Extensions.Logging;
 using Quartz.Util;
 
 using SOLLAVEX.Configuration;
-using SOLLAVEX.QueryExtensions;
 
 namespace Integration.Google.Workspace.DirectorySync;
 

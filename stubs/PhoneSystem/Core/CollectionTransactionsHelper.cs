@@ -1,5 +1,5 @@
-// Stand-in for the configuration object model: deletes a list of configuration objects in one
-// transaction.
+// Stand-in for the configuration object model: saves or deletes a list of configuration objects in
+// one transaction.
 namespace SOLLAVEX.Configuration;
 
 public static class CollectionTransactionsHelper
@@ -10,6 +10,15 @@ public static class CollectionTransactionsHelper
         var list = items.ToArray();
         using var batch = new OMTransaction((list.FirstOrDefault() as OMObject)?.Root ?? PhoneSystem.Root, name);
         batch.AppendDelete(list.Cast<IOMSnapshot>().ToArray());
+        return batch.Commit();
+    }
+
+    /// <summary>Saves (inserts or updates) all the objects in one committed batch.</summary>
+    public static IOMTransactionResult OMSave<T>(this IEnumerable<T> items, string name = null) where T : IOMSnapshot
+    {
+        var list = items.ToArray();
+        using var batch = new OMTransaction((list.FirstOrDefault() as OMObject)?.Root ?? PhoneSystem.Root, name);
+        batch.AppendUpdate(list.Cast<IOMSnapshot>().ToArray());
         return batch.Commit();
     }
 }

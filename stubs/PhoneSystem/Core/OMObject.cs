@@ -148,7 +148,7 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
     protected T[] PropertyObjects<T>() where T : OMObject, new() =>
         Properties.Select(p => p.Value).OfType<JsonObject>().Select(Child<T>).ToArray();
 
-    protected void RemoveProperty(string name) => Properties.Remove(name);
+    protected bool RemoveProperty(string name) => Properties.Remove(name);
 
     /// <summary>Objects saved in the same transaction as this one (before it).</summary>
     public void AttachOnSave(IEnumerable<IOMSnapshot> objects)

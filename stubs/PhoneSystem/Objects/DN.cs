@@ -41,7 +41,8 @@ public class DN : OMObject
     public DNProperty SetProperty(string name, string value, PropertyType type = PropertyType.UserSettings, string description = "") =>
         PutProperty<DNProperty>(name, value, type, description);
 
-    public void DeleteProperty(string name) => RemoveProperty(name);
+    /// <summary>Removes the property; true when the DN had it.</summary>
+    public bool DeleteProperty(string name) => RemoveProperty(name);
 
     public DNProperty[] GetProperties() => PropertyObjects<DNProperty>();
 

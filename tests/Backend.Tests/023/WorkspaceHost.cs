@@ -1,0 +1,85 @@
+using _BRIVOLIA.Extension.Hosting;
+using _torreLin;
+using Autofac;
+using ExtensionUtils.Autofac;
+using Integration.Google;
+using Integration.Google.Autofac;
+using Integration.Google.Workspace;
+using Integration.Google.Workspace.Autofac;
+using Integration.Google.Workspace.CalendarEvents;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using QuareZa;
+using Quartz;
+using SOLLAVEX.Configuration;
+
+namespace Backend.Tests.Part023;
+
+/// <summary>
+/// The shortest start of the Workspace integration as the hosting program (025) builds it:
+/// UsePhoneSystemHost with the ExtensionUtils, Google and Workspace modules and 025's licence
+/// service, the Google API support, Quartz with its hosted service and the IScheduler singleton,
+/// then the integration's three hosted services. Google is played behind the Google HTTP client
+/// factory.
+/// </summary>
+internal static class WorkspaceHost
+{
+    public const string SyncTime = "06:45:00";
+
+    public static readonly PlayedGoogle Played = new();
+
+    private static readonly Lazy<Task<IHost>> Shared = new(StartAsync);
+
+    public static IHost Instance => Shared.Value.Result;
+
+    public static T Resolve<T>() => Instance.Services.GetRequiredService<T>();
+
+    public static IPhoneSystem Ps => PhoneSystem.Root;
+
+    private static async Task<IHost> StartAsync()
+    {
+        Part058.ExtensionUtilsHost.InstallSampleIni();
+        Ps.SetParameter("GW_SYNC_TIME", SyncTime);
+        // The settings exist before the repository starts (it follows updates of them).
+        Ps.SetParameter("GOOGLE_WORKSPACE_CONFIG", "");
+        Ps.SetParameter("WEB_ROOT_EXT_SEC", "https://pbx.played.test:5001/");
+        var host = Host.CreateDefaultBuilder()
+            .UsePhoneSystemHost(new HostingOptions { WindowsServiceName = "torreLin01", LogFilename = "WorkspaceTests.log" }, builder =>
+            {
+                builder.RegisterModule<ExtensionUtilsModule>();
+                builder.RegisterType<LicenseService>().AsSelf().As<ILicenseService>().SingleInstance();
+                // 025 has the clock from the user data module (039).
+                builder.RegisterInstance(TimeProvider.System).SingleInstance();
+                builder.RegisterModule<IntegrationGoogleModule>();
+                builder.RegisterModule<GoogleWorkspaceIntegrationModule>();
+                builder.RegisterInstance<global::Google.Apis.Http.IHttpClientFactory>(new Part021.GoogleHttpFactory(Played));
+            })
+            .ConfigureServices(services =>
+            {
+                services.AddGoogleAPISupport();
+                services.AddQuartz(q => q.SchedulerName = "WorkspaceTests" + Guid.NewGuid().ToString("N"));
+                services.AddQuartzHostedService();
+                services.AddSingleton<IScheduler>(prov => prov.GetRequiredService<ISchedulerFactory>().GetScheduler().Result);
+                services.AddHostedService<GoogleWorkspaceIntegrationService>();
+                services.AddHostedService<GoogleWorkspaceUserWatcherService>();
+                services.AddHostedService<GoogleCalendarSyncRequestConsumer>();
+            })
+            .Build();
+        await host.StartAsync();
+        return host;
+    }
+
+    public static async Task Until(Func<bool> condition, int seconds = 20)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end)
+            {
+                lock (Played.All)
+                    throw new TimeoutException("condition not met; requests: " + string.Join(", ", Played.All.Select(r => r.Request.Method + " " + r.Request.RequestUri)));
+            }
+            await Task.Delay(100);
+        }
+    }
+}

@@ -1,0 +1,158 @@
+using System.Text.Json.Nodes;
+using ExtensionUtils;
+using GenericUtilsNet;
+using Integration.Google;
+using Integration.Google.Configuration;
+using Integration.Google.Workspace;
+using Integration.Google.Workspace.DirectorySync;
+using Quartz;
+using SOLLAVEX.Configuration;
+using Xunit;
+using static Backend.Tests.Part023.WorkspaceHost;
+
+namespace Backend.Tests.Part023;
+
+public sealed class WorkspaceTests : IDisposable
+{
+    private readonly List<OMObject> _objects = [];
+
+    public WorkspaceTests()
+    {
+        _ = Instance;
+        Played.Clear();
+        Ps.SetParameter(ParameterDefinitions.ExtNoLength, 5);
+        Ps.SetParameter("VOICEMAILBOX_PATH", Path.Combine(TestEnvironment.AppData, "voicemail"));
+        if (Ps.GetGroupByName("__DEFAULT__") == null)
+            GroupHelper.CreateGroup(Ps, "__DEFAULT__").Save();
+        Resolve<IGoogleCredentialsManager>().SetKey(PlayedGoogle.ServiceAccountKey());
+        // No earlier secret: a renewal by the job has no overlap to wait out.
+        Ps.DeleteParameter("GW_NOTIFICATION_SECRET");
+        Ps.DeleteParameter("GW_OLD_NOTIFICATION_SECRET");
+    }
+
+    public void Dispose()
+    {
+        // Sync off first, so no job run touches what is removed.
+        Resolve<IGoogleConfigurationRepository>().SaveConfiguration(new GoogleConfiguration { ProjectId = "project-1", CustomerId = "" });
+        foreach (var o in _objects)
+            o.Delete();
+    }
+
+    private static void Configure(Action<UserSyncConfiguration> sync = null)
+    {
+        var config = new GoogleConfiguration { ProjectId = "project-1", CustomerId = "C01" };
+        config.UserSyncConfiguration.IsEnabled = true;
+        sync?.Invoke(config.UserSyncConfiguration);
+        Resolve<IGoogleConfigurationRepository>().SaveConfiguration(config);
+    }
+
+    private static object User(string id, string email, string given, string family, string department = null, string workPhone = null, bool suspended = false) => new
+    {
+        id,
+        primaryEmail = email,
+        name = new { givenName = given, familyName = family },
+        phones = workPhone == null ? null : new[] { new { type = "work", value = workPhone } },
+        organizations = department == null ? null : new[] { new { primary = true, department } },
+        suspended
+    };
+
+    [Fact]
+    public async Task TriggersAreSetAtTheSyncTimeAndAllFireOnAConfigurationChange()
+    {
+        var scheduler = Resolve<IScheduler>();
+        var users = Assert.IsAssignableFrom<IDailyTimeIntervalTrigger>(await scheduler.GetTrigger(new TriggerKey("SOLLAVEXRecurringSyncTrigger", "GW-UserSync")));
+        Assert.Equal(new TimeOfDay(6, 45), users.StartTimeOfDay);
+        var calendar = Assert.IsAssignableFrom<IDailyTimeIntervalTrigger>(await scheduler.GetTrigger(new TriggerKey("SOLLAVEXRecurringSyncTrigger", "GW-Calendar")));
+        Assert.Equal(new TimeOfDay(6, 45), calendar.StartTimeOfDay);
+        var directory = Assert.IsAssignableFrom<ISimpleTrigger>(await scheduler.GetTrigger(new TriggerKey("SOLLAVEXRecurringSyncTrigger", "GW-Directory")));
+        Assert.Equal(TimeSpan.FromHours(4), directory.RepeatInterval);
+
+        Played.Route("GET /admin/directory/v1/users", new { users = Array.Empty<object>() });
+        Played.Route("POST /admin/directory/v1/users/watch", (_, body) => JsonNode.Parse(body));
+        Configure();
+
+        // The user sync lists the directory, the directory job opens its channels, the calendar
+        // job (calendar presence off) clears and records its status.
+        await Until(() => Played.Requests("GET /admin/directory/v1/users").Count > 0 && Played.Requests("POST /admin/directory/v1/users/watch").Count == 4);
+        Assert.Equal("C01", PlayedGoogle.Query(Played.Requests("GET /admin/directory/v1/users")[0].Request)["customer"]!.ToString());
+        await Until(() => Ps.GetParameterValue("GW_CALENDAR_SYNC_STATUS") == """{"ExceptionMsg":""}""");
+    }
+
+    [Fact]
+    public async Task DirectoryChannelsAreOpenedWithARotatedSecret()
+    {
+        Played.Route("GET /admin/directory/v1/users", new { users = Array.Empty<object>() });
+        Played.Route("POST /admin/directory/v1/users/watch", (_, body) => JsonNode.Parse(body));
+        Configure();
+        await Until(() => Played.Requests("POST /admin/directory/v1/users/watch").Count == 4);
+
+        var watches = Played.Requests("POST /admin/directory/v1/users/watch");
+        Assert.Equal(["add", "update", "delete", "undelete"], watches.Select(w => PlayedGoogle.Query(w.Request)["event"]!.ToString()));
+        var channels = watches.Select(w => JsonNode.Parse(w.Body)!).ToList();
+        Assert.All(channels, c =>
+        {
+            Assert.Equal("https://pbx.played.test:5001/goowork/directory", c["address"]!.ToString());
+            Assert.Equal("web_hook", c["type"]!.ToString());
+            Assert.Equal("14520", c["params"]!["ttl"]!.ToString());
+        });
+        var first = channels[0]["token"]!.ToString();
+        Assert.Equal(128, first.Length);
+        Assert.Single(channels.Select(c => c["token"]!.ToString()).Distinct());
+        Assert.True(NotificationSecretDirectory.IsValidToken(Ps, first));
+
+        // The next renewal rotates: the new secret is valid and the old one stays valid for the overlap.
+        Played.Clear();
+        Played.Route("POST /admin/directory/v1/users/watch", (_, body) => JsonNode.Parse(body));
+        _ = Resolve<IGoogleSubscriptionManager>().UpdateSubscriptionsAsync(TimeSpan.FromMinutes(60), CancellationToken.None);
+        await Until(() => Played.Requests("POST /admin/directory/v1/users/watch").Count == 4);
+        var second = JsonNode.Parse(Played.Requests("POST /admin/directory/v1/users/watch")[0].Body)!["token"]!.ToString();
+        Assert.NotEqual(first, second);
+        Assert.True(NotificationSecretDirectory.IsValidToken(Ps, second));
+        Assert.True(NotificationSecretDirectory.IsValidToken(Ps, first));
+        Assert.False(NotificationSecretDirectory.IsValidToken(Ps, new string('x', 128)));
+    }
+
+    [Fact]
+    public async Task UserSyncUpdatesAndCreatesExtensionsWithDepartmentsAndSkipsContactsUnlicensed()
+    {
+        using var tenant = Ps.GetTenant();
+        var ann = tenant.CreateExtension(tenant.GetNextAvailableDN("23"));
+        ann.EmailAddress = "ann@played.test";
+        ann.FirstName = "Old";
+        ann.Save();
+        _objects.Add(ann);
+        Played.Route("GET /admin/directory/v1/users", new
+        {
+            users = new[]
+            {
+                User("gw-u1", "ann@played.test", "Ann", "Lee", "Sales", "+1 555 0101"),
+                User("gw-u2", "bob.new@played.test", "Bob", "Ek", "Sales"),
+                User("gw-u3", "cy@played.test", "Cy", "Off", suspended: true)
+            }
+        });
+        Played.Route("POST /admin/directory/v1/users/watch", (_, body) => JsonNode.Parse(body));
+        Configure(c =>
+        {
+            c.IsSyncDepartments = true;
+            c.IsSyncPersonalContacts = true;
+        });
+
+        await Until(() => Ps.GetExtensions().Any(e => e.EmailAddress == "bob.new@played.test") && Ps.GetParameterValue("GW_SYNC_STATUS") == """{"ExceptionMsg":""}""");
+        var bob = Ps.GetExtensions().Single(e => e.EmailAddress == "bob.new@played.test");
+        _objects.Add(bob);
+        ann = (Extension)Ps.GetDNByNumber(ann.Number);
+        Assert.Equal(("Ann", "Lee"), (ann.FirstName, ann.LastName));
+        Assert.Equal("gw-u1", ann.GetPropertyValue("GW_CLIENT_ID"));
+        Assert.Equal("1", ann.GetPropertyValue("GW_USER"));
+        Assert.Equal("+1 555 0101", ann.GetMobileNumber());
+        Assert.Equal("Sales", ann.GetPropertyValue("GW_DEPARTMENT"));
+        Assert.Contains(ann.GroupMembership, m => m.Group.Name == "Sales");
+        Assert.Equal(("Bob", "Ek", "gw-u2"), (bob.FirstName, bob.LastName, bob.GetPropertyValue("GW_CLIENT_ID")));
+        Assert.Contains(bob.GroupMembership, m => m.Group.Name == "Sales");
+        // A suspended user gets no new extension; personal contacts wait for a licence.
+        Assert.DoesNotContain(Ps.GetExtensions(), e => e.EmailAddress == "cy@played.test");
+        Assert.Equal("""{"ExceptionMsg":""}""", Ps.GetParameterValue("GW_USER_SYNC_STATUS"));
+        Assert.Empty(Played.All.Where(r => r.Request.RequestUri!.Host == "people.googleapis.com"));
+        _objects.Add(Ps.GetGroupByName("Sales"));
+    }
+}
