@@ -62,7 +62,7 @@ internal sealed class PlayedGoogle : HttpMessageHandler
             _routes.Clear();
     }
 
-    private static string Key(HttpRequestMessage request) => request.Method.Method + " " + request.RequestUri!.AbsolutePath;
+    private static string Key(HttpRequestMessage request) => request.Method.Method + " " + Uri.UnescapeDataString(request.RequestUri!.AbsolutePath);
 
     private HttpResponseMessage Respond(HttpRequestMessage request, string body)
     {

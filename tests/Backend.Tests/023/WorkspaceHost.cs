@@ -69,6 +69,20 @@ internal static class WorkspaceHost
         return host;
     }
 
+    /// <summary>
+    /// Ends a directory renewal that waits out its secret overlap (the job would hold later runs
+    /// back for two minutes) and forgets the secrets, so the next renewal has no overlap.
+    /// </summary>
+    public static void ResetDirectorySecrets()
+    {
+        var scheduler = Resolve<IScheduler>();
+        var key = new JobKey("SOLLAVEX-GW-Directory", "GW-Directory");
+        scheduler.Interrupt(key).Wait();
+        Until(() => scheduler.GetCurrentlyExecutingJobs().Result.All(j => !j.JobDetail.Key.Equals(key))).Wait();
+        Ps.DeleteParameter("GW_NOTIFICATION_SECRET");
+        Ps.DeleteParameter("GW_OLD_NOTIFICATION_SECRET");
+    }
+
     public static async Task Until(Func<bool> condition, int seconds = 20)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);

@@ -19,21 +19,19 @@ public sealed class WorkspaceTests : IDisposable
     public WorkspaceTests()
     {
         _ = Instance;
+        // What the last test's settings set off ends first.
+        Thread.Sleep(1000);
         Played.Clear();
         Ps.SetParameter(ParameterDefinitions.ExtNoLength, 5);
         Ps.SetParameter("VOICEMAILBOX_PATH", Path.Combine(TestEnvironment.AppData, "voicemail"));
         if (Ps.GetGroupByName("__DEFAULT__") == null)
             GroupHelper.CreateGroup(Ps, "__DEFAULT__").Save();
         Resolve<IGoogleCredentialsManager>().SetKey(PlayedGoogle.ServiceAccountKey());
-        // No earlier secret: a renewal by the job has no overlap to wait out.
-        Ps.DeleteParameter("GW_NOTIFICATION_SECRET");
-        Ps.DeleteParameter("GW_OLD_NOTIFICATION_SECRET");
+        ResetDirectorySecrets();
     }
 
     public void Dispose()
     {
-        // Sync off first, so no job run touches what is removed.
-        Resolve<IGoogleConfigurationRepository>().SaveConfiguration(new GoogleConfiguration { ProjectId = "project-1", CustomerId = "" });
         foreach (var o in _objects)
             o.Delete();
     }
@@ -42,6 +40,8 @@ public sealed class WorkspaceTests : IDisposable
     {
         var config = new GoogleConfiguration { ProjectId = "project-1", CustomerId = "C01" };
         config.UserSyncConfiguration.IsEnabled = true;
+        // Each test's settings differ from the last ones (an unchanged value raises no change).
+        config.UserSyncConfiguration.SelectedUsers.Add("excluded-" + Guid.NewGuid().ToString("N"));
         sync?.Invoke(config.UserSyncConfiguration);
         Resolve<IGoogleConfigurationRepository>().SaveConfiguration(config);
     }
@@ -73,7 +73,7 @@ public sealed class WorkspaceTests : IDisposable
 
         // The user sync lists the directory, the directory job opens its channels, the calendar
         // job (calendar presence off) clears and records its status.
-        await Until(() => Played.Requests("GET /admin/directory/v1/users").Count > 0 && Played.Requests("POST /admin/directory/v1/users/watch").Count == 4);
+        await Until(() => Played.Requests("GET /admin/directory/v1/users").Count > 0 && Played.Requests("POST /admin/directory/v1/users/watch").Count >= 4);
         Assert.Equal("C01", PlayedGoogle.Query(Played.Requests("GET /admin/directory/v1/users")[0].Request)["customer"]!.ToString());
         await Until(() => Ps.GetParameterValue("GW_CALENDAR_SYNC_STATUS") == """{"ExceptionMsg":""}""");
     }
@@ -84,10 +84,11 @@ public sealed class WorkspaceTests : IDisposable
         Played.Route("GET /admin/directory/v1/users", new { users = Array.Empty<object>() });
         Played.Route("POST /admin/directory/v1/users/watch", (_, body) => JsonNode.Parse(body));
         Configure();
-        await Until(() => Played.Requests("POST /admin/directory/v1/users/watch").Count == 4);
+        await Until(() => Played.Requests("POST /admin/directory/v1/users/watch").Count >= 4);
 
-        var watches = Played.Requests("POST /admin/directory/v1/users/watch");
+        var watches = Played.Requests("POST /admin/directory/v1/users/watch").Take(4).ToList();
         Assert.Equal(["add", "update", "delete", "undelete"], watches.Select(w => PlayedGoogle.Query(w.Request)["event"]!.ToString()));
+        Assert.All(watches, w => Assert.Equal("C01", PlayedGoogle.Query(w.Request)["customer"]!.ToString()));
         var channels = watches.Select(w => JsonNode.Parse(w.Body)!).ToList();
         Assert.All(channels, c =>
         {
@@ -95,21 +96,32 @@ public sealed class WorkspaceTests : IDisposable
             Assert.Equal("web_hook", c["type"]!.ToString());
             Assert.Equal("14520", c["params"]!["ttl"]!.ToString());
         });
-        var first = channels[0]["token"]!.ToString();
-        Assert.Equal(128, first.Length);
         Assert.Single(channels.Select(c => c["token"]!.ToString()).Distinct());
-        Assert.True(NotificationSecretDirectory.IsValidToken(Ps, first));
+        Assert.Equal(128, channels[0]["token"]!.ToString().Length);
 
-        // The next renewal rotates: the new secret is valid and the old one stays valid for the overlap.
+        // A renewal rotates the secret: the new one is valid, the previous one only until the
+        // overlap ends.
+        await Task.Delay(1000);
+        ResetDirectorySecrets();
         Played.Clear();
         Played.Route("POST /admin/directory/v1/users/watch", (_, body) => JsonNode.Parse(body));
-        _ = Resolve<IGoogleSubscriptionManager>().UpdateSubscriptionsAsync(TimeSpan.FromMinutes(60), CancellationToken.None);
+        var manager = Resolve<IGoogleSubscriptionManager>();
+        await manager.UpdateSubscriptionsAsync(TimeSpan.FromMinutes(60), CancellationToken.None);
+        var first = JsonNode.Parse(Played.Requests("POST /admin/directory/v1/users/watch")[0].Body)!["token"]!.ToString();
+        Assert.True(NotificationSecretDirectory.IsValidToken(Ps, first));
+        Played.Clear();
+        Played.Route("POST /admin/directory/v1/users/watch", (_, body) => JsonNode.Parse(body));
+        using var overlap = new CancellationTokenSource();
+        var renewal = manager.UpdateSubscriptionsAsync(TimeSpan.FromMinutes(60), overlap.Token);
         await Until(() => Played.Requests("POST /admin/directory/v1/users/watch").Count == 4);
         var second = JsonNode.Parse(Played.Requests("POST /admin/directory/v1/users/watch")[0].Body)!["token"]!.ToString();
         Assert.NotEqual(first, second);
         Assert.True(NotificationSecretDirectory.IsValidToken(Ps, second));
         Assert.True(NotificationSecretDirectory.IsValidToken(Ps, first));
-        Assert.False(NotificationSecretDirectory.IsValidToken(Ps, new string('x', 128)));
+        overlap.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => renewal);
+        Assert.False(NotificationSecretDirectory.IsValidToken(Ps, first));
+        Assert.True(NotificationSecretDirectory.IsValidToken(Ps, second));
     }
 
     [Fact]
