@@ -88,7 +88,8 @@ public partial class SyncUserPhoto
 				File.Delete(Path.Combine(pathToProfileImages, pathToPhoto));
 			}
 
-			if (File.Exists(Path.Combine(pathToProfileImages, photoName)))
+			// An extension without an image yet has no name (null) to delete.
+			if (File.Exists(Path.Combine(pathToProfileImages, photoName ?? string.Empty)))
 			{
 				File.Delete(Path.Combine(pathToProfileImages, photoName));
 			}

@@ -143,10 +143,29 @@ public sealed class WorkspaceTests : IDisposable
             }
         });
         Played.Route("POST /admin/directory/v1/users/watch", (_, body) => JsonNode.Parse(body));
+        var photo = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0xFB, 0xFF, 0x01 };
+        Played.Route("GET /admin/directory/v1/users/gw-u1", new { id = "gw-u1", primaryEmail = "ann@played.test", thumbnailPhotoUrl = "https://photos.played.test/ann" });
+        Played.Route("GET /admin/directory/v1/users/gw-u2", new { id = "gw-u2", primaryEmail = "bob.new@played.test" });
+        Played.Route("GET /admin/directory/v1/users/gw-u1/photos/thumbnail", (_, _) =>
+        {
+            var answer = new HttpResponseMessage(System.Net.HttpStatusCode.OK)
+            {
+                Content = new StringContent(System.Text.Json.JsonSerializer.Serialize(new
+                {
+                    mimeType = "image/png",
+                    etag = "\"ph-01\"",
+                    // web-safe Base64 with '*' padding, as the directory sends it
+                    photoData = Convert.ToBase64String(photo).Replace('+', '-').Replace('/', '_').Replace('=', '*')
+                }), System.Text.Encoding.UTF8, "application/json")
+            };
+            answer.Headers.ETag = new System.Net.Http.Headers.EntityTagHeaderValue("\"ph-01\"");
+            return answer;
+        });
         Configure(c =>
         {
             c.IsSyncDepartments = true;
             c.IsSyncPersonalContacts = true;
+            c.IsSyncPhoto = true;
         });
 
         await Until(() => Ps.GetExtensions().Any(e => e.EmailAddress == "bob.new@played.test") && Ps.GetParameterValue("GW_SYNC_STATUS") == """{"ExceptionMsg":""}""");
@@ -160,6 +179,10 @@ public sealed class WorkspaceTests : IDisposable
         Assert.Equal("Sales", ann.GetPropertyValue("GW_DEPARTMENT"));
         Assert.Contains(ann.GroupMembership, m => m.Group.Name == "Sales");
         Assert.Equal(("Bob", "Ek", "gw-u2"), (bob.FirstName, bob.LastName, bob.GetPropertyValue("GW_CLIENT_ID")));
+        // The photo is saved under its tag; a user without one keeps no image.
+        Assert.Equal("ph01.png", ann.ContactImage);
+        Assert.Equal(photo, File.ReadAllBytes(Path.Combine(PathUtils.GetUserImagesPath(), "ph01.png")));
+        Assert.True(string.IsNullOrEmpty(bob.ContactImage));
         Assert.Contains(bob.GroupMembership, m => m.Group.Name == "Sales");
         // A suspended user gets no new extension; personal contacts wait for a licence.
         Assert.DoesNotContain(Ps.GetExtensions(), e => e.EmailAddress == "cy@played.test");
