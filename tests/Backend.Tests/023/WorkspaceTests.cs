@@ -79,6 +79,34 @@ public sealed class WorkspaceTests : IDisposable
     }
 
     [Fact]
+    public async Task NothingIsScheduledInMultiCompanyMode()
+    {
+        async Task<IReadOnlyCollection<JobKey>> JobsAfterStart(string multiCompany)
+        {
+            Ps.SetParameter("MULTICOMPANYMODE", multiCompany);
+            var props = new System.Collections.Specialized.NameValueCollection { ["quartz.scheduler.instanceName"] = "gw-mc-" + Guid.NewGuid().ToString("N") };
+            var scheduler = await new Quartz.Impl.StdSchedulerFactory(props).GetScheduler();
+            var service = new GoogleWorkspaceIntegrationService(Resolve<IGoogleConfigurationRepository>(), Ps, scheduler,
+                Microsoft.Extensions.Logging.Abstractions.NullLogger<GoogleWorkspaceIntegrationService>.Instance);
+            await service.StartAsync(CancellationToken.None);
+            var jobs = await scheduler.GetJobKeys(Quartz.Impl.Matchers.GroupMatcher<JobKey>.AnyGroup());
+            await service.StopAsync(CancellationToken.None);
+            await scheduler.Shutdown();
+            return jobs;
+        }
+
+        try
+        {
+            Assert.Equal(3, (await JobsAfterStart("0")).Count);
+            Assert.Empty(await JobsAfterStart("1"));
+        }
+        finally
+        {
+            Ps.DeleteParameter("MULTICOMPANYMODE");
+        }
+    }
+
+    [Fact]
     public async Task DirectoryChannelsAreOpenedWithARotatedSecret()
     {
         Played.Route("GET /admin/directory/v1/users", new { users = Array.Empty<object>() });
