@@ -115,3 +115,62 @@ public sealed class ExchangeCalendarTests : IDisposable
         Assert.DoesNotContain(await scheduler.GetCalendarNames(), n => n.StartsWith(Email, StringComparison.Ordinal));
     }
 }
+
+/// <summary>The streaming notifier of a mailbox group against a played mail server.</summary>
+public sealed class ExchangeNotifierTests : IDisposable
+{
+    public ExchangeNotifierTests()
+    {
+        Instance.Wait();
+    }
+
+    public void Dispose()
+    {
+        foreach (var name in new[] { "CDM_EX_URL", "CDM_EX_USER", "CDM_EX_PASS" })
+            Ps.DeleteParameter(name);
+    }
+
+    private static string Mailbox(XElement op) =>
+        (string)op.Parent!.Parent!.Descendants(T + "SmtpAddress").SingleOrDefault();
+
+    [Fact]
+    public async Task TheGroupIsSubscribedOnOneStreamAndANotificationResyncsTheUser()
+    {
+        string[] group = ["n1@example.test", "n2@example.test"];
+        using var server = new EwsServer(op => op.Name.LocalName switch
+        {
+            "Subscribe" => Success("Subscribe", new XElement(M + "SubscriptionId", "sub-" + Mailbox(op)), new XElement(M + "Watermark", "w")),
+            "GetStreamingEvents" => Success("GetStreamingEvents",
+                new XElement(M + "Notifications",
+                    new XElement(M + "Notification",
+                        new XElement(T + "SubscriptionId", "sub-n2@example.test"),
+                        new XElement(T + "ModifiedEvent", new XElement(T + "Watermark", "w2"), new XElement(T + "TimeStamp", "2026-01-01T00:00:00Z")))),
+                new XElement(M + "ConnectionStatus", "Closed")),
+            "SyncFolderItems" => Success("SyncFolderItems", new XElement(M + "SyncState", "s"), new XElement(M + "IncludesLastItemInRange", "true"), new XElement(M + "Changes")),
+            "Unsubscribe" => Success("Unsubscribe"),
+            _ => null
+        });
+        Ps.SetParameter("CDM_EX_URL", server.Url);
+        Ps.SetParameter("CDM_EX_USER", "svc");
+        Ps.SetParameter("CDM_EX_PASS", "secret");
+        var scheduler = Resolve<IScheduler>();
+
+        var notifier = new UserFreeBusyStatusNotifier(scheduler, new Integration.Exchange.ExchangeCredentials(), group, () => { }, CancellationToken.None);
+        Assert.True(await scheduler.CheckExists(new JobKey("ReconnectJob", group[0])));
+        // The reconnect job subscribes each mailbox as itself, then opens one stream for both.
+        await Until(() => server.Operations("GetStreamingEvents").Count >= 1, 20);
+        Assert.Equal(group, server.Operations("Subscribe").Select(Mailbox).Take(2));
+        Assert.Equal(["sub-n1@example.test", "sub-n2@example.test"],
+            server.Operations("GetStreamingEvents")[0].Descendants(T + "SubscriptionId").Select(x => x.Value));
+        Assert.Equal(group[0], Mailbox(server.Operations("GetStreamingEvents")[0]));
+        Assert.Equal("30", (string)server.Operations("GetStreamingEvents")[0].Element(M + "ConnectionTimeout"));
+        // The notified mailbox is synced again: its calendar is read once more as that user.
+        await Until(() => server.Operations("SyncFolderItems").Count(o => Mailbox(o) == group[1]) >= 3);
+        Assert.Equal(2, server.Operations("SyncFolderItems").Count(o => Mailbox(o) == group[0]));
+        Assert.Equal("s", (string)server.Operations("SyncFolderItems").Last(o => Mailbox(o) == group[1]).Element(M + "SyncState"));
+
+        await notifier.Complete();
+        Assert.False(await scheduler.CheckExists(new JobKey("ReconnectJob", group[0])));
+        Assert.False(await scheduler.CheckExists(new JobKey("ChangeProfile", group[1])));
+    }
+}
