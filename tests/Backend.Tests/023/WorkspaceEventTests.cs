@@ -27,6 +27,7 @@ public sealed class WorkspaceEventTests : IDisposable
         // What the last test's settings set off ends first.
         Thread.Sleep(1000);
         Played.Clear();
+        Prepare();
         Ps.SetParameter(ParameterDefinitions.ExtNoLength, 5);
         Resolve<IGoogleCredentialsManager>().SetKey(PlayedGoogle.ServiceAccountKey());
         ResetDirectorySecrets();

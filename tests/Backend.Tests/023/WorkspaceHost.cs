@@ -40,9 +40,7 @@ internal static class WorkspaceHost
     {
         Part058.ExtensionUtilsHost.InstallSampleIni();
         Ps.SetParameter("GW_SYNC_TIME", SyncTime);
-        // The settings exist before the repository starts (it follows updates of them).
-        Ps.SetParameter("GOOGLE_WORKSPACE_CONFIG", "");
-        Ps.SetParameter("WEB_ROOT_EXT_SEC", "https://pbx.played.test:5001/");
+        Prepare();
         var host = Host.CreateDefaultBuilder()
             .UsePhoneSystemHost(new HostingOptions { WindowsServiceName = "torreLin01", LogFilename = "WorkspaceTests.log" }, builder =>
             {
@@ -67,6 +65,17 @@ internal static class WorkspaceHost
             .Build();
         await host.StartAsync();
         return host;
+    }
+
+    /// <summary>
+    /// The settings a test starts from: the Workspace settings exist (the repository follows
+    /// updates of them, other tests delete them) and the webhook root is this test's.
+    /// </summary>
+    public static void Prepare()
+    {
+        if (Ps.GetParameterValue("GOOGLE_WORKSPACE_CONFIG") == null)
+            Ps.SetParameter("GOOGLE_WORKSPACE_CONFIG", "");
+        Ps.SetParameter("WEB_ROOT_EXT_SEC", "https://pbx.played.test:5001/");
     }
 
     /// <summary>

@@ -22,6 +22,7 @@ public sealed class WorkspaceTests : IDisposable
         // What the last test's settings set off ends first.
         Thread.Sleep(1000);
         Played.Clear();
+        Prepare();
         Ps.SetParameter(ParameterDefinitions.ExtNoLength, 5);
         Ps.SetParameter("VOICEMAILBOX_PATH", Path.Combine(TestEnvironment.AppData, "voicemail"));
         if (Ps.GetGroupByName("__DEFAULT__") == null)
