@@ -22,12 +22,4 @@ public static class CollectionTransactionsHelper
         return batch.Commit();
     }
 
-    /// <summary>Saves (inserts or updates) all the objects in one committed batch.</summary>
-    public static IOMTransactionResult OMSave<T>(this IEnumerable<T> items, string name = null) where T : IOMSnapshot
-    {
-        var list = items.ToArray();
-        using var batch = new OMTransaction((list.FirstOrDefault() as OMObject)?.Root ?? PhoneSystem.Root, name);
-        batch.AppendUpdate(list.Cast<IOMSnapshot>().ToArray());
-        return batch.Commit();
-    }
 }
