@@ -18,4 +18,12 @@ internal static class TestEnvironment
         Directory.CreateDirectory(AppData);
         Environment.SetEnvironmentVariable("BACKEND_APPDATA", AppData);
     }
+
+    /// <summary>
+    /// Quartz keeps one log provider for the process, the logger factory of the last host that made
+    /// a scheduler; the tests' hosts come and go, so a host clears it before and after it makes its
+    /// scheduler, and no host's factory (disposed with it) stays behind for the others.
+    /// </summary>
+    public static void ResetQuartzLogging() =>
+        Quartz.Logging.LogContext.SetCurrentLogProvider(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
 }

@@ -41,6 +41,7 @@ internal static class WorkspaceHost
         Part058.ExtensionUtilsHost.InstallSampleIni();
         Ps.SetParameter("GW_SYNC_TIME", SyncTime);
         Prepare();
+        TestEnvironment.ResetQuartzLogging();
         var host = Host.CreateDefaultBuilder()
             .UsePhoneSystemHost(new HostingOptions { WindowsServiceName = "torreLin01", LogFilename = "WorkspaceTests.log" }, builder =>
             {
@@ -64,18 +65,21 @@ internal static class WorkspaceHost
             })
             .Build();
         await host.StartAsync();
+        TestEnvironment.ResetQuartzLogging();
         return host;
     }
 
     /// <summary>
     /// The settings a test starts from: the Workspace settings exist (the repository follows
-    /// updates of them, other tests delete them) and the webhook root is this test's.
+    /// updates of them, other tests delete them) and the webhook root is this test's, with no
+    /// other port (another part's tests set one).
     /// </summary>
     public static void Prepare()
     {
         if (Ps.GetParameterValue("GOOGLE_WORKSPACE_CONFIG") == null)
             Ps.SetParameter("GOOGLE_WORKSPACE_CONFIG", "");
         Ps.SetParameter("WEB_ROOT_EXT_SEC", "https://pbx.played.test:5001/");
+        Ps.SetParameter("ALTERNATE_HTTPS_EXT_PORT", "");
     }
 
     /// <summary>

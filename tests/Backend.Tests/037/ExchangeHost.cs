@@ -30,6 +30,7 @@ internal static class ExchangeHost
     private static async Task<IHost> StartAsync()
     {
         Part058.ExtensionUtilsHost.InstallSampleIni();
+        TestEnvironment.ResetQuartzLogging();
         var host = Host.CreateDefaultBuilder()
             .UsePhoneSystemHost(new HostingOptions { WindowsServiceName = "torreLin01", LogFilename = "ExchangeTests.log" }, builder =>
             {
@@ -46,6 +47,7 @@ internal static class ExchangeHost
             })
             .Build();
         await host.StartAsync();
+        TestEnvironment.ResetQuartzLogging();
         return host;
     }
 

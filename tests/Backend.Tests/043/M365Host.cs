@@ -59,6 +59,7 @@ public sealed class M365Host : IAsyncDisposable
         while (!Directory.Exists(Path.Combine(dir.FullName, "058_ExtensionUtils"))) dir = dir.Parent;
         Directory.CreateDirectory(PathUtils.GetAppDataBinPath());
         File.Copy(Path.Combine(dir.FullName, "058_ExtensionUtils", "BRIVOLIAPhoneSystem.ini"), Path.Combine(PathUtils.GetAppDataBinPath(), "BRIVOLIAPhoneSystem.ini"), true);
+        TestEnvironment.ResetQuartzLogging();
         var built = Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder()
             .UsePhoneSystemHost(new HostingOptions { WindowsServiceName = "M365Tests", LogFilename = "M365Tests.log" }, b =>
             {
@@ -86,6 +87,7 @@ public sealed class M365Host : IAsyncDisposable
         var scheduler = host.Scheduler;
         scheduler.ListenerManager.AddJobListener(new Listener(host.Executed));
         await built.StartAsync();
+        TestEnvironment.ResetQuartzLogging();
         return host;
     }
 

@@ -28,6 +28,7 @@ public sealed class ScheduleHost : IDisposable
     public ScheduleHost()
     {
         ExtensionUtilsHost.InstallSampleIni();
+        TestEnvironment.ResetQuartzLogging();
         host = Host.CreateDefaultBuilder()
             .UsePhoneSystemHost(new HostingOptions { WindowsServiceName = "ScheduleTests", LogFilename = "ScheduleTests.log" }, builder =>
             {
@@ -50,6 +51,7 @@ public sealed class ScheduleHost : IDisposable
             })
             .Build();
         host.StartAsync().Wait();
+        TestEnvironment.ResetQuartzLogging();
     }
 
     public void Dispose()
