@@ -74,7 +74,7 @@ public sealed class PresenceTests : M365TestBase
 
     HttpResponseMessage TokenWithAccount() => PlayedCloud.Json(HttpStatusCode.OK, new JsonObject
     {
-        ["token_type"] = "Bearer", ["expires_in"] = 3600, ["access_token"] = "delegated-token", ["scope"] = "Presence.Read.All",
+        ["token_type"] = "Bearer", ["expires_in"] = 3600, ["access_token"] = "delegated-token", ["refresh_token"] = "refresh-1", ["scope"] = "Presence.Read.All",
         ["client_info"] = B64(new { uid = "uid-1", utid = "tenant-43" }),
         ["id_token"] = B64(new { alg = "none", typ = "JWT" }) + "." + B64(new
         {
@@ -101,6 +101,9 @@ public sealed class PresenceTests : M365TestBase
         Assert.Contains("redirect_uri=" + Uri.EscapeDataString("https://127.0.0.1:5001/oauth2presence"), redemption.Body);
         Assert.Equal("uid-1.tenant-43", Ps.GetParameterValue("PRESENCE_SYNC_PROFILE"));
         Assert.Equal("delegated-token", result.AccessToken);
+        Assert.Equal("delegated-token", (await presence.GetTokenAsync(CancellationToken.None)).Token);
+        Cloud.Subscriptions["sub-p"] = new JsonObject { ["id"] = "sub-p", ["resource"] = "/communications/presences" };
+        Assert.Contains((await presence.CreateClient().Subscriptions.GetAsync())!.Value!, s => s.Id == "sub-p");
 
         await presence.Deauthorize(CancellationToken.None);
 

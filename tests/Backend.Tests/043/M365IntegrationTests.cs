@@ -63,6 +63,7 @@ public sealed class M365IntegrationTests : M365TestBase
         {
             c.Public.ADUsers.SyncPersonalContacts = true;
             c.Public.ADUsers.SyncEvents = true;
+            c.Public.SharedMailboxesSync.IsEnabled = true;
         });
         var byUpn = NewExtension(e => e.SetProperty("AZURE_UPN", "ann@m365.example"));
         var gone = NewExtension(e =>
@@ -70,7 +71,14 @@ public sealed class M365IntegrationTests : M365TestBase
             e.SetProperty("AZURE_USER_ID", "id-gone");
             e.SetProperty("AZURE_AD_USER", "1");
         });
-        Cloud.Users.Add(PlayedCloud.User("id-ann", "ann@m365.example", "Ann", "Archer"));
+        var ann0 = PlayedCloud.User("id-ann", "ann@m365.example", "Ann", "Archer");
+        ann0["businessPhones"] = new JsonArray("+49 (30) 12345");
+        ann0["assignedPlans"]!.AsArray().Add(new JsonObject { ["service"] = "MicrosoftCommunicationsOnline", ["capabilityStatus"] = "Enabled", ["servicePlanId"] = "4828c8ec-dc2e-4779-b502-87ac9ce28ab7" });
+        Cloud.Users.Add(ann0);
+        var shared = PlayedCloud.User("id-sales", "sales@m365.example", null, null);
+        shared.Remove("givenName");
+        shared.Remove("surname");
+        Cloud.Users.Add(shared);
         Cloud.Users.Add(PlayedCloud.User("id-bob", "bob@m365.example", "Bob", "Baker", exchange: false));
         Cloud.Users.Add(PlayedCloud.User("id-guest", "guest@m365.example", "Gus", "Guest", type: "Guest"));
         var root = "https://127.0.0.1:5443";
@@ -87,6 +95,8 @@ public sealed class M365IntegrationTests : M365TestBase
 
         var ann = Reload(byUpn);
         Assert.Equal(("Ann", "Archer", "id-ann", "1"), (ann.FirstName, ann.LastName, ann.GetPropertyValue("AZURE_USER_ID"), ann.GetPropertyValue("HAS_EXCHANGE_LICENSE")));
+        Assert.Equal("+493012345;ext=" + ann.Number, ann.GetPropertyValue("TEAMS_NUMBER"));
+        Assert.Empty(Linked("id-sales"));
         var bob = Assert.Single(Linked("id-bob"));
         Assert.StartsWith("439", bob.Number);
         Assert.Equal(("Bob", "bob@m365.example", null), (bob.FirstName, bob.EmailAddress, bob.GetPropertyValue("HAS_EXCHANGE_LICENSE")));
@@ -102,7 +112,8 @@ public sealed class M365IntegrationTests : M365TestBase
         var kept = Assert.Single(Cloud.Subscriptions.Values);
         Assert.Equal("new-users", (string)kept["id"]);
         Assert.True(DateTimeOffset.Parse((string)kept["expirationDateTime"]) > DateTimeOffset.UtcNow.AddDays(1));
-        // no licence: no contacts, no calendar, no per-user subscriptions
+        Assert.Contains(Cloud.Graph, r => r.Method == HttpMethod.Post && r.Body.Contains("\"https://127.0.0.1:5443/m365/notifications\""));
+        // no licence: no contacts (personal or shared mailbox), no calendar, no per-user subscriptions
         Assert.DoesNotContain(Cloud.Graph, r => r.Path.Contains("/contacts") && r.Method == HttpMethod.Get || r.Path.Contains("calendarView"));
         Assert.DoesNotContain(Cloud.Graph, r => r.Method == HttpMethod.Post && (r.Body.Contains("/contacts") || r.Body.Contains("calendar")));
         Assert.Contains(Cloud.Sent, r => r.Uri.ToString() == "https://login.microsoftonline.com/tenant-43/oauth2/v2.0/token");
@@ -267,6 +278,8 @@ public sealed class M365IntegrationTests : M365TestBase
         var processor = Host.Get<IMicrosoft365NotificationProcessor>();
         var secrets = Host.Get<IMicrosoft365SubscriptionSecretManager>();
         var usersState = ((JsonObject)Cloud.Subscriptions.Values.Single(s => (string)s["resource"] == "/users"))["clientState"]!.GetValue<string>();
+        Assert.Equal(Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(
+            System.Text.Encoding.UTF8.GetBytes(Ps.GetParameterValue("OFFICE365_NOTIFICATION_SECRET") + "nowhere@company.example"))), usersState);
         Notification<PlainResourceData>[] Users(string state) =>
             [new() { ChangeType = "updated", ClientState = state, Resource = "Users/id-jay", ResourceData = new() { Id = "id-jay" } }];
         int asked() => Cloud.Graph.Count(r => r.Path.StartsWith("/v1.0/users/id-jay"));

@@ -5,8 +5,8 @@ using System.Text.Json.Nodes;
 namespace Backend.Tests.Part043;
 
 /// <summary>
-/// The outside servers as the HTTP client factory reaches them: the sign-in service (token
-/// endpoint, answered with a token unless told to refuse) and Graph (users, calendar views,
+/// The outside servers as the HTTP client factory reaches them: the sign-in service (instance
+/// discovery, and the token endpoint, answered with a token unless told to refuse) and Graph (users, calendar views,
 /// contacts, subscriptions, presence), answered from the directory the test lays out. Every
 /// request is recorded.
 /// </summary>
@@ -58,6 +58,16 @@ public sealed class PlayedCloud : HttpMessageHandler
                 "login.microsoftonline.com" when request.RequestUri.AbsolutePath.EndsWith("/token") => RefuseSignIn
                     ? Json(HttpStatusCode.BadRequest, new JsonObject { ["error"] = "invalid_client", ["error_description"] = "unknown application" })
                     : TokenAnswer?.Invoke(body) ?? Json(HttpStatusCode.OK, new JsonObject { ["token_type"] = "Bearer", ["expires_in"] = 3600, ["access_token"] = "played-token" }),
+                "login.microsoftonline.com" when request.RequestUri.AbsolutePath == "/common/discovery/instance" => Json(HttpStatusCode.OK, new JsonObject
+                {
+                    ["tenant_discovery_endpoint"] = "https://login.microsoftonline.com/common/v2.0/.well-known/openid-configuration",
+                    ["api-version"] = "1.1",
+                    ["metadata"] = new JsonArray(new JsonObject
+                    {
+                        ["preferred_network"] = "login.microsoftonline.com", ["preferred_cache"] = "login.windows.net",
+                        ["aliases"] = new JsonArray("login.microsoftonline.com", "login.windows.net", "login.microsoft.com", "sts.windows.net"),
+                    }),
+                }),
                 "graph.microsoft.com" => Answer(request, body),
                 _ => Other?.Invoke(request, body) ?? Error(HttpStatusCode.NotFound, "NotFound"),
             };
