@@ -115,7 +115,7 @@ public class Microsoft365PresenceSubscribeJob(
                 EncryptionCertificate = encryptionCertificateValue,
                 ChangeType = "updated",
                 NotificationUrl = subscriptionManager.GetNotificationsUri("/m365/presence"),
-                ClientState = secretManager.GetClientHash("presence@notifications.example"),
+                ClientState = secretManager.GetClientHash(Microsoft365PresenceUtils.PresenceUpn),
                 ExpirationDateTime = expiration,
                 Resource = filter,
             };

@@ -7,7 +7,7 @@ namespace Integration.Microsoft365.Notifications;
 
 public interface IMicrosoft365NotificationProcessor
 {
-    void ProcessContactNotificationAsync(string upn, Notification<PlainResourceData>[] notifications, bool isLicensed, bool isSharedMailbox = false);
+    void ProcessContactNotificationAsync(string upn, Notification<PlainResourceData>[] notifications, bool isLicensed, bool contactFolder = false);
     void ProcessUsersNotificationAsync(Notification<PlainResourceData>[] notifications);
     void ProcessEventNotificationAsync(string upn, Notification<PlainResourceData>[] notifications, bool isLicensed);
     Task ProcessLifecycleNotificationsAsync(LifecycleNotification[] lifecycleNotifications, CancellationToken token);

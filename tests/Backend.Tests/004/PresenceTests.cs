@@ -63,12 +63,17 @@ public sealed class PresenceTests : M365TestBase
         };
     }
 
-    async Task StartHost() => Host = await M365Host.Start(Cloud, b => b.RegisterModule<PresenceModule>(), s =>
+    /// <summary>Starts the host and lets the directory sync that runs at start end (it saves the extensions it reads).</summary>
+    async Task StartHost()
     {
-        s.AddDistributedMemoryCache();
-        s.AddDistributedTokenCaches();
-        s.AddSingleton<TimeProvider>(clock);
-    });
+        Host = await M365Host.Start(Cloud, b => b.RegisterModule<PresenceModule>(), s =>
+        {
+            s.AddDistributedMemoryCache();
+            s.AddDistributedTokenCaches();
+            s.AddSingleton<TimeProvider>(clock);
+        });
+        await Host.WaitExecuted("Microsoft365IntegrationService");
+    }
 
     static string B64(object o) => Base64UrlEncoder.Encode(JsonSerializer.Serialize(o));
 
@@ -229,6 +234,7 @@ public sealed class PresenceTests : M365TestBase
             e.SetProperty("AZURE_USER_ID", "id-sub");
             e.SetProperty("HAS_EXCHANGE_LICENSE", "1");
         });
+        Cloud.Users.Add(PlayedCloud.User("id-sub", "sub@m365.example", "Sue", "Sub"));
         await StartHost();
         var key = new TriggerKey("Microsoft365PresenceService");
 
@@ -274,7 +280,6 @@ public sealed class PresenceTests : M365TestBase
         Cloud.Users.Add(PlayedCloud.User("id-kim", "kim@m365.example", "Kim", "King"));
         Cloud.Users.Add(PlayedCloud.User("id-lou", "lou@m365.example", "Lou", "Lane", exchange: false));
         await StartHost();
-        await Host.WaitExecuted("Microsoft365IntegrationService");
         string[] presence() => Cloud.Graph.Where(r => r.Path.Contains("/presence/")).Select(r => r.Method + " " + r.Path + " " + r.Body).ToArray();
 
         var first = Call(licensed);
@@ -318,6 +323,7 @@ public sealed class PresenceTests : M365TestBase
             e.SetProperty("AZURE_USER_ID", "id-max");
             e.SetProperty("HAS_EXCHANGE_LICENSE", "1");
         });
+        Cloud.Users.Add(PlayedCloud.User("id-max", "max@m365.example", "Max", "Moss"));
         await StartHost();
 
         ext = Reload(ext);

@@ -59,6 +59,9 @@ public sealed class M365Host : IAsyncDisposable
         while (!Directory.Exists(Path.Combine(dir.FullName, "058_ExtensionUtils"))) dir = dir.Parent;
         Directory.CreateDirectory(PathUtils.GetAppDataBinPath());
         File.Copy(Path.Combine(dir.FullName, "058_ExtensionUtils", "BRIVOLIAPhoneSystem.ini"), Path.Combine(PathUtils.GetAppDataBinPath(), "BRIVOLIAPhoneSystem.ini"), true);
+        // Quartz 3 keeps the logger factory of the first host in a static; the hosts of the earlier
+        // tests are disposed, so the log provider is set anew for each one.
+        Quartz.Logging.LogContext.SetCurrentLogProvider(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
         var built = Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder()
             .UsePhoneSystemHost(new HostingOptions { WindowsServiceName = "M365Tests", LogFilename = "M365Tests.log" }, b =>
             {
@@ -111,8 +114,16 @@ public sealed class M365Host : IAsyncDisposable
         throw new TimeoutException(what);
     }
 
+    /// <summary>Fires no more triggers and lets running jobs end first: the scheduler does not wait
+    /// for them on shutdown, and a sync still running would unlink the next test's extensions.</summary>
     public async ValueTask DisposeAsync()
     {
+        await Scheduler.Standby();
+        for (int i = 0, idle = 0; i < 300 && idle < 4; i++)
+        {
+            idle = (await Scheduler.GetCurrentlyExecutingJobs()).Count == 0 ? idle + 1 : 0;
+            await Task.Delay(50);
+        }
         await Host.StopAsync();
         Host.Dispose();
     }

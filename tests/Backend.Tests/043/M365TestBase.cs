@@ -3,6 +3,7 @@ using ExtensionUtils;
 using Graph.Access;
 using Graph.Access.Configuration;
 using SOLLAVEX.Configuration;
+using Xunit;
 
 namespace Backend.Tests.Part043;
 
@@ -11,7 +12,7 @@ namespace Backend.Tests.Part043;
 /// the access certificate, the webhook root on 127.0.0.1, a voicemail folder, the default group)
 /// and puts back every parameter it touched and removes the extensions and groups it made.
 /// </summary>
-public abstract class M365TestBase : IAsyncDisposable
+public abstract class M365TestBase : IAsyncLifetime
 {
     static readonly string[] Touched =
     [
@@ -81,7 +82,9 @@ public abstract class M365TestBase : IAsyncDisposable
     /// <summary>Extensions linked to directory users of the played tenant (made by the sync).</summary>
     protected Extension[] Linked(string id) => Ps.GetExtensions().Where(e => e.GetPropertyValue("AZURE_USER_ID") == id).ToArray();
 
-    public virtual async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         if (Host != null)
             await Host.DisposeAsync();
