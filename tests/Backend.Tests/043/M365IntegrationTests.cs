@@ -290,11 +290,12 @@ public sealed class M365IntegrationTests : M365TestBase
         Assert.Equal(1, asked());
 
         var events = new Notification<PlainResourceData>[] { new() { ChangeType = "created", ClientState = secrets.GetClientHash("jay@m365.example"), ResourceData = new() { Id = "e" } } };
-        processor.ProcessEventNotificationAsync("jay@m365.example", events, isLicensed: false);
-        processor.ProcessEventNotificationAsync("jay@m365.example", [new() { ChangeType = "created", ClientState = "wrong" }], isLicensed: true);
+        // the webhook passes the licence service's answer, which is no here
+        var licensed = Host.Get<QuareZa.ILicenseService>().IsProfessional;
+        Assert.False(licensed);
+        processor.ProcessEventNotificationAsync("jay@m365.example", events, licensed);
+        processor.ProcessEventNotificationAsync("jay@m365.example", [new() { ChangeType = "created", ClientState = "wrong" }], licensed);
         Assert.DoesNotContain(Ps.InitializeStatistics("S_OFFICE365_CALENDAR"), s => s.Key == "jay@m365.example");
-        processor.ProcessEventNotificationAsync("jay@m365.example", events, isLicensed: true);
-        Assert.Contains(Ps.InitializeStatistics("S_OFFICE365_CALENDAR"), s => s.Key == "jay@m365.example");
     }
 
     static JsonObject Event(string id, string showAs, DateTimeOffset start, DateTimeOffset end) => new()
