@@ -63,17 +63,13 @@ public sealed class PresenceTests : M365TestBase
         };
     }
 
-    /// <summary>Starts the host and lets the directory sync that runs at start end (it saves the extensions it reads).</summary>
-    async Task StartHost()
+    /// <summary>Starts the host as the management console: the modules and no directory-sync services.</summary>
+    async Task StartHost() => Host = await M365Host.Start(Cloud, b => b.RegisterModule<PresenceModule>(), s =>
     {
-        Host = await M365Host.Start(Cloud, b => b.RegisterModule<PresenceModule>(), s =>
-        {
-            s.AddDistributedMemoryCache();
-            s.AddDistributedTokenCaches();
-            s.AddSingleton<TimeProvider>(clock);
-        });
-        await Host.WaitExecuted("Microsoft365IntegrationService");
-    }
+        s.AddDistributedMemoryCache();
+        s.AddDistributedTokenCaches();
+        s.AddSingleton<TimeProvider>(clock);
+    }, integrationServices: false);
 
     static string B64(object o) => Base64UrlEncoder.Encode(JsonSerializer.Serialize(o));
 
@@ -234,7 +230,6 @@ public sealed class PresenceTests : M365TestBase
             e.SetProperty("AZURE_USER_ID", "id-sub");
             e.SetProperty("HAS_EXCHANGE_LICENSE", "1");
         });
-        Cloud.Users.Add(PlayedCloud.User("id-sub", "sub@m365.example", "Sue", "Sub"));
         await StartHost();
         var key = new TriggerKey("Microsoft365PresenceService");
 
@@ -277,8 +272,6 @@ public sealed class PresenceTests : M365TestBase
             e.SetProperty("AZURE_UPN", "lou@m365.example");
             e.SetProperty("AZURE_USER_ID", "id-lou");
         });
-        Cloud.Users.Add(PlayedCloud.User("id-kim", "kim@m365.example", "Kim", "King"));
-        Cloud.Users.Add(PlayedCloud.User("id-lou", "lou@m365.example", "Lou", "Lane", exchange: false));
         await StartHost();
         string[] presence() => Cloud.Graph.Where(r => r.Path.Contains("/presence/")).Select(r => r.Method + " " + r.Path + " " + r.Body).ToArray();
 
@@ -323,7 +316,6 @@ public sealed class PresenceTests : M365TestBase
             e.SetProperty("AZURE_USER_ID", "id-max");
             e.SetProperty("HAS_EXCHANGE_LICENSE", "1");
         });
-        Cloud.Users.Add(PlayedCloud.User("id-max", "max@m365.example", "Max", "Moss"));
         await StartHost();
 
         ext = Reload(ext);

@@ -39,8 +39,9 @@ public sealed class SystemLicence : ILicenseService
 /// The shortest start of the programs that host the part (the back-end service and the management
 /// console): UsePhoneSystemHost with GraphAccessModule and the part's module, Quartz with its
 /// hosted service and the IScheduler singleton, memory cache, TimeProvider, the HTTP client
-/// factory (whose handler is the played cloud) and the part's hosted services. Extra modules and
-/// services (004's) are added by the caller.
+/// factory (whose handler is the played cloud) and the part's hosted services, which only the
+/// back-end service adds (the management console, 004's host, registers the module alone). Extra
+/// modules and services (004's) are added by the caller.
 /// </summary>
 public sealed class M365Host : IAsyncDisposable
 {
@@ -53,7 +54,8 @@ public sealed class M365Host : IAsyncDisposable
     public T Get<T>() => Services.GetRequiredService<T>();
     public IScheduler Scheduler => Get<IScheduler>();
 
-    public static async Task<M365Host> Start(PlayedCloud cloud, Action<ContainerBuilder> modules = null, Action<IServiceCollection> services = null)
+    public static async Task<M365Host> Start(PlayedCloud cloud, Action<ContainerBuilder> modules = null, Action<IServiceCollection> services = null,
+        bool integrationServices = true)
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(dir.FullName, "058_ExtensionUtils"))) dir = dir.Parent;
@@ -78,10 +80,13 @@ public sealed class M365Host : IAsyncDisposable
                 s.AddMemoryCache();
                 s.AddSingleton(TimeProvider.System);
                 s.AddHttpClient(Options.DefaultName).ConfigurePrimaryHttpMessageHandler(() => cloud);
-                s.AddHostedService<Microsoft365IntegrationService>();
-                s.AddHostedService<Microsoft365UserWatcherService>();
-                s.AddHostedService<Microsoft365TenantService>();
-                s.AddHostedService<Integration.Microsoft365.Events.Interproc.EventSyncConsumer>();
+                if (integrationServices)
+                {
+                    s.AddHostedService<Microsoft365IntegrationService>();
+                    s.AddHostedService<Microsoft365UserWatcherService>();
+                    s.AddHostedService<Microsoft365TenantService>();
+                    s.AddHostedService<Integration.Microsoft365.Events.Interproc.EventSyncConsumer>();
+                }
                 services?.Invoke(s);
             })
             .Build();
