@@ -63,18 +63,19 @@ public sealed class PresenceTests : M365TestBase
         };
     }
 
+    /// <summary>Starts the host as the management console: the modules and no directory-sync services.</summary>
     async Task StartHost() => Host = await M365Host.Start(Cloud, b => b.RegisterModule<PresenceModule>(), s =>
     {
         s.AddDistributedMemoryCache();
         s.AddDistributedTokenCaches();
         s.AddSingleton<TimeProvider>(clock);
-    });
+    }, integrationServices: false);
 
     static string B64(object o) => Base64UrlEncoder.Encode(JsonSerializer.Serialize(o));
 
     HttpResponseMessage TokenWithAccount() => PlayedCloud.Json(HttpStatusCode.OK, new JsonObject
     {
-        ["token_type"] = "Bearer", ["expires_in"] = 3600, ["access_token"] = "delegated-token", ["scope"] = "Presence.Read.All",
+        ["token_type"] = "Bearer", ["expires_in"] = 3600, ["access_token"] = "delegated-token", ["refresh_token"] = "refresh-1", ["scope"] = "Presence.Read.All",
         ["client_info"] = B64(new { uid = "uid-1", utid = "tenant-43" }),
         ["id_token"] = B64(new { alg = "none", typ = "JWT" }) + "." + B64(new
         {
@@ -101,6 +102,9 @@ public sealed class PresenceTests : M365TestBase
         Assert.Contains("redirect_uri=" + Uri.EscapeDataString("https://127.0.0.1:5001/oauth2presence"), redemption.Body);
         Assert.Equal("uid-1.tenant-43", Ps.GetParameterValue("PRESENCE_SYNC_PROFILE"));
         Assert.Equal("delegated-token", result.AccessToken);
+        Assert.Equal("delegated-token", (await presence.GetTokenAsync(CancellationToken.None)).Token);
+        Cloud.Subscriptions["sub-p"] = new JsonObject { ["id"] = "sub-p", ["resource"] = "/communications/presences" };
+        Assert.Contains((await presence.CreateClient().Subscriptions.GetAsync())!.Value!, s => s.Id == "sub-p");
 
         await presence.Deauthorize(CancellationToken.None);
 
@@ -268,10 +272,7 @@ public sealed class PresenceTests : M365TestBase
             e.SetProperty("AZURE_UPN", "lou@m365.example");
             e.SetProperty("AZURE_USER_ID", "id-lou");
         });
-        Cloud.Users.Add(PlayedCloud.User("id-kim", "kim@m365.example", "Kim", "King"));
-        Cloud.Users.Add(PlayedCloud.User("id-lou", "lou@m365.example", "Lou", "Lane", exchange: false));
         await StartHost();
-        await Host.WaitExecuted("Microsoft365IntegrationService");
         string[] presence() => Cloud.Graph.Where(r => r.Path.Contains("/presence/")).Select(r => r.Method + " " + r.Path + " " + r.Body).ToArray();
 
         var first = Call(licensed);
