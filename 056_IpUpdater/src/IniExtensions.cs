@@ -18,7 +18,7 @@ namespace IpUpdater
         /// null with a warning, and otherwise the parsed data is returned. Callers must handle
         /// null.
         /// </summary>
-        public static IniData ReadIniData(string path, ILogger logger)
+        public static IniData ReadIniData(this string path, ILogger logger)
         {
             logger.LogInformation("Reading ini file path = {Filename}", path);
             if (!File.Exists(path))

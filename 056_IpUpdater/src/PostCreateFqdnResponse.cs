@@ -26,6 +26,23 @@ namespace IpUpdater
         DomainZoneExhausted = 5,
         InternalLetsEncryptError = 6,
         KeyIsHosted = 7,
-        OtherError = 8
+        OtherError = 8,
+        // A caller gave up waiting for the service.
+        ErpTimedOut = 9,
+        // A communication error between the DNS servers and the certificate authority.
+        SepPaException = 10,
+
+        // The names other parts use for the codes above.
+        Success = Successful,
+        AlreadyInUse = FqdnNameInUse,
+        FqdnAlreadyInUse = FqdnNameInUse,
+        KeyAlreadyBoundToAnotherFqdn = LicenseKeyAndFqdnNameMismatch,
+        LicenseAndFqdnMismatch = LicenseKeyAndFqdnNameMismatch,
+        UnknownKey = InvalidLicenseKey,
+        TooManyRequest = TooManyCertificatesIssuedToThisDomain,
+        MaxCertificateLimit = TooManyCertificatesIssuedToThisDomain,
+        DnsZoneIsFull = DomainZoneExhausted,
+        LetsEncryptError = InternalLetsEncryptError,
+        AcmeClientError = InternalLetsEncryptError
     }
 }
