@@ -99,6 +99,9 @@ namespace _BRIVOLIACloudDBManager
 
         }
 
+        public static string PrepareScript(this IDBConnection connection, Dictionary<string, object> parameters, string scriptText, bool asResourceName) =>
+            PrepareScript(parameters, scriptText, asResourceName);
+
         /// <summary>
         /// Executes a script with given parameters. Script might be loaded from a resource
         /// </summary>

@@ -5,13 +5,11 @@
 using System;
 using System.Resources;
 using System.Security.Cryptography;
-using _BRIVOLIA.IpUpdater;
-using _BRIVOLIACloudDBManager.Configurators;
-using _BRIVOLIACloudDBManager.Preconfigs;
+using IpUpdater;
 using GenericUtilsNet;
 using Microsoft.Extensions.Logging;
 using Npgsql;
-using Tasks;
+using _BRIVOLIA.Tasks;
 
 namespace _BRIVOLIACloudDBManager;
 

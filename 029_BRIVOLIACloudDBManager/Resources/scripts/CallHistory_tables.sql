@@ -1,0 +1,2 @@
+-- the tables come with the first script (db/); this one checks they are there
+SELECT count(*) FROM cl_segments
