@@ -83,6 +83,8 @@ public class CloudDBManagerTests : IDisposable
         Assert.Equal("127.0.0.1", ini["CfgServerProfile"]["DBHost"]);
         Assert.Equal(InstanceUser, ini["CfgServerProfile"]["MasterDBUser"]);
         Assert.Equal("5485", ini["ConfService"]["ConfPort"]);
+        Assert.Equal("5432", ini["QMDatabase"]["DBPort"]);
+        Assert.Equal("ipw", ini["DbAdminREADONLY"]["Password"]);
         Assert.Equal("Instance1", ini["General"]["tenants"]);
         Assert.Equal("cm-secret", ini["Instance1"]["pbxpass"]);
         Assert.True(File.Exists(Path.Combine(instance.ProvisioningFolderRoot, "prov" + suffix, "phone.cfg")));
