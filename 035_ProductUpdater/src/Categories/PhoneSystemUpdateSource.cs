@@ -139,7 +139,7 @@ internal sealed class PhoneSystemUpdateSource : IUpdateSource
     
     public async Task<IEnumerable<IUpdate>> CheckAsync(IUpdateHandler updateService, CancellationToken cancellationToken)
     {
-        Update? nextVersion = null;
+        PhoneSystemUpdate? nextVersion = null;
         if (_systemAccessor.IsOSPlatform(OSPlatform.Linux)
             && !string.IsNullOrEmpty(_systemAccessor.AllowLatestVersion))
         {

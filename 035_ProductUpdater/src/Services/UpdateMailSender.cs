@@ -12,7 +12,6 @@ using ProductUpdater.Utilities;
 using SOLLAVEX.Configuration;
 using _BRIVOLIA.Mail;
 using static SOLLAVEX.Configuration.PhoneSystem;
-using Base3CX;
 
 
 namespace ProductUpdater.Services;
@@ -43,7 +42,7 @@ public class UpdateMailSender
             string mailSubject, mailBody;
 			if (success)
 			{			
-				_phoneSystemAccessor.ReportLogEvent(LogEventEntryType.Informational, "Web Manager", 10009, null, new[] { "" });			
+				_phoneSystemAccessor.ReportLogEvent(LogEventEntryType.Information, "Web Manager", 10009, null, new[] { "" });			
                 var updateSuccessful = SafeXDocument.Parse(MailTemplateFuncs.GetRequiredMailTemplate(_phoneSystemAccessor, "UPDATE_SUCCESSFUL"));
                 // The resolver returns the SIP domain for the %%FQDN%% key and an empty string for
                 // any other key.

@@ -37,7 +37,7 @@ public static class UpdateTypeUtilites
         return UpdateType.Release;
     }
 
-    public static T GetNextVersion<T>(IList<T> newVersions) where T : IUpdateType
+    public static T GetNextVersion<T>(this IList<T> newVersions) where T : IUpdateType
     {
         var releases = newVersions.FirstOrDefault(r => r.UpdateType == ProductUpdater.Utilities.UpdateType.Release);
         var hotfix = newVersions.FirstOrDefault(r => r.UpdateType == ProductUpdater.Utilities.UpdateType.Hotfix);
@@ -69,7 +69,7 @@ public static class UpdateTypeUtilites
         return result;
     }
 
-    public static bool IsAllowedForAutoUpdate(IUpdate update, bool def = false)
+    public static bool IsAllowedForAutoUpdate(this IUpdate update, bool def = false)
     {
         // Release, hotfix and major release may auto-install, while alpha and beta never do.
         // Updates without a channel return def, which the scheduled job passes as true.
