@@ -37,7 +37,7 @@ public class DebianUpgradeService : IDebianUpgradeService
             {
                 // If Process.Start throws, for example because the script is missing, the marker
                 // is never set. FinalizeUpdate then finds no marker and sends nothing.
-                using (var runner = Process.Start(new ProcessStartInfo("/usr/sbin/BRIVOLIAUpgradeDebian12")))
+                using (var runner = Process.Start(new ProcessStartInfo(OsPaths.Of("/usr/sbin/BRIVOLIAUpgradeDebian12"))))
                 {
                     _phoneSystemAccessor.SetParameter("DEBIAN_9_UPGRADE", _systemAccessor.DebianVersionMoniker);
                     runner.WaitForExit();
@@ -73,7 +73,7 @@ public class DebianUpgradeService : IDebianUpgradeService
             {
                 // hard code the log file name as file does not exist anymore during sending mail
                 const string UpdateLogBookworm = "/var/lib/3cxpbx/debian10to12.log";
-                string logFile = UpdateLogBookworm;
+                string logFile = OsPaths.Of(UpdateLogBookworm);
 
                 try
                 {

@@ -34,7 +34,7 @@ internal class SystemAccessor : ISystemAccessor
 
     public string AllowLatestVersion => _phoneSystemAccessor.GetParameterValue("ALLOW_LATEST_VERSION");
 
-    public string LinuxVersionCheckerScriptPath => "/usr/sbin/BRIVOLIAServicePackVersion";
+    public string LinuxVersionCheckerScriptPath => OsPaths.Of("/usr/sbin/BRIVOLIAServicePackVersion");
 
     public string UpdateNotificationList
     {
@@ -109,7 +109,7 @@ internal class SystemAccessor : ISystemAccessor
                 return string.Empty;
             }
 
-            string debianVersion = File.ReadAllText("/etc/debian_version");
+            string debianVersion = File.ReadAllText(OsPaths.Of("/etc/debian_version"));
             string debVersion = "unknown";
             // Only the leading characters are checked, so "12.5" gives bookworm, "10.13" gives
             // buster and any other release gives unknown.
@@ -158,7 +158,7 @@ internal class SystemAccessor : ISystemAccessor
         return _phoneSystemAccessor.GetParameterValue("INSTALLING") != null;
     }
 
-    public string LinuxUpdateLogPath => "/var/lib/3cxpbx/Data/Logs/Update.log";
+    public string LinuxUpdateLogPath => OsPaths.Of("/var/lib/3cxpbx/Data/Logs/Update.log");
 
     public int Hotfix
     {
