@@ -1,3 +1,4 @@
+using _BRIVOLIA.SBC;
 using Autofac;
 using ProductUpdater.Categories;
 using ProductUpdater.Exceptions;
@@ -83,7 +84,7 @@ public sealed class ProductUpdaterTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Template_update_is_installed_into_the_templates_folder_when_the_licence_allows()
+    public async Task Template_update_is_installed_into_the_templates_folder()
     {
         _server.Add("gateway/gatewaytemplate.xml", Feed("gw2.xml", "9", "Gateway Two"));
         _server.Add("gateway/gw2.xml", Template("9"));
@@ -91,12 +92,6 @@ public sealed class ProductUpdaterTests : IAsyncLifetime
         var gateway = _host.Get<IEnumerable<IUpdateSource>>().First(s => s.Name == "gateway");
         var item = Assert.Single(await service.BuildListForUpdateAsync(CancellationToken.None, gateway));
 
-        if (!_host.Get<IUpdatesRestrictionProvider>().IsUpdatesAllowed())
-        {
-            var refused = await Assert.ThrowsAnyAsync<Exception>(() => service.UpdateAsync([item], CancellationToken.None));
-            Assert.Contains("not allowed by license", refused.Message);
-            return;
-        }
         await service.UpdateAsync([item], CancellationToken.None);
         var target = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Http", "Templates", "gateway", "gw2.xml");
         Assert.Equal(Template("9"), File.ReadAllText(target));
@@ -142,6 +137,59 @@ public sealed class ProductUpdaterTests : IAsyncLifetime
         finally
         {
             repository.WriteSchedule(before);
+        }
+    }
+
+    /// <summary>The restriction as it stands while the licence's review status forbids updates.</summary>
+    sealed class Refused : IUpdatesRestrictionProvider
+    {
+        public bool IsUpdatesAllowed() => false;
+    }
+
+    [Fact]
+    public async Task Install_is_refused_when_updates_are_not_allowed()
+    {
+        await _host.DisposeAsync();
+        _host = await UpdaterHost.Start(b => b.RegisterType<Refused>().As<IUpdatesRestrictionProvider>().SingleInstance());
+        _server.Add("gateway/gatewaytemplate.xml", Feed("gw3.xml", "4", "Gateway Three"));
+        _server.Add("gateway/gw3.xml", Template("4"));
+        var service = _host.Get<IUpdateService>();
+        var gateway = _host.Get<IEnumerable<IUpdateSource>>().First(s => s.Name == "gateway");
+        var item = Assert.Single(await service.BuildListForUpdateAsync(CancellationToken.None, gateway));
+
+        var refused = await Assert.ThrowsAnyAsync<Exception>(() => service.UpdateAsync([item], CancellationToken.None));
+        Assert.Contains("not allowed by license", refused.Message);
+        Assert.False(File.Exists(Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Http", "Templates", "gateway", "gw3.xml")));
+    }
+
+    [Fact]
+    public async Task Connected_sbc_behind_the_released_version_is_listed_and_the_update_pushed_to_it()
+    {
+        var key = "t035" + Guid.NewGuid().ToString("N")[..8];
+        var stat = _ps.CreateStatistics(SbcParameters.S_SBC, key);
+        stat["link"] = key;
+        Assert.True(stat.update());
+        var runtime = new SbcRuntimeData(stat.ID) { ["client"] = key, ["version"] = "20.0.3.7" };
+        runtime.Save();
+        try
+        {
+            _server.Add("sbc/sbcupdate.xml",
+                "<updates><update><version>20.0.4.1</version><type>release</type><description>SBC release</description><resource_name64>sbc-20.0.4.1.deb</resource_name64><pbx_version>20.0</pbx_version></update>" +
+                "<update><version>20.0.9.1</version><type>release</type><resource_name64>sbc-other.deb</resource_name64><pbx_version>18.0</pbx_version></update></updates>");
+            var service = _host.Get<IUpdateService>();
+
+            var sbcItem = Assert.Single(await service.BuildListForUpdateAsync(CancellationToken.None), u => u.Category == "sbc");
+            Assert.Equal(("20.0.3", "20.0.4.1"), (sbcItem.LocalVersion, sbcItem.ServerVersion));
+            await service.UpdateAsync([sbcItem], CancellationToken.None);
+
+            var push = Assert.Single(_ps.GetAll<SbcPushRequest>(), p => p.SbcId == stat.ID);
+            Assert.Equal(("sbc-20.0.4.1.deb", true), (push.Data, push.Update));
+        }
+        finally
+        {
+            foreach (var p in _ps.GetAll<SbcPushRequest>().Where(p => p.SbcId == stat.ID).ToList()) p.Delete();
+            runtime.Delete();
+            stat.Delete();
         }
     }
 
