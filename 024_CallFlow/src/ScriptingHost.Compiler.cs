@@ -45,7 +45,10 @@ public static partial class ScriptingHost
         {
             typeof(object),
             typeof(ICallHandler),
-            typeof(ScriptingHost)
+            typeof(ScriptingHost),
+            // The configuration object model scripts see through ScriptBase<T>.MyDN (the stand-in
+            // assembly here, in place of the interop file named in the list below).
+            typeof(SOLLAVEX.Configuration.DN)
         };
 
         /// <summary>

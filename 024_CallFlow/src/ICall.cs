@@ -1,0 +1,70 @@
+/*
+ * The call as a script sees it: the connection's data and caller, the script handling it, the
+ * log lines the script writes, and the call control the scripts use.
+ */
+using SOLLAVEX.Configuration;
+
+namespace CallFlow;
+
+public interface ICall
+{
+    /// <summary>The script now handling the call.</summary>
+    ICallHandler CallHandler { get; set; }
+
+    /// <summary>The phone system the call is on.</summary>
+    object PS { get; }
+
+    ICallerInfo Caller { get; }
+
+    DN DN { get; }
+
+    DN OnBehalfOf { get; }
+
+    int ID { get; }
+
+    int CallID { get; }
+
+    int CallConnectionID { get; }
+
+    ConnectionStatus Status { get; }
+
+    DateTime LastChangeStatus { get; }
+
+    ActiveConnection[] OtherCallParties { get; }
+
+    /// <summary>A value of the data attached to the connection; empty when not attached.</summary>
+    string this[string idx] { get; }
+
+    event Action<char> OnDTMFInput;
+
+    event Action OnTerminated;
+
+    /// <summary>Hands the result of the script back to the flow that called it.</summary>
+    void Return(bool success);
+
+    void Terminate();
+
+    Task<bool> AssureMedia();
+
+    void SetBackgroundAudio(bool startstop, string[] files);
+
+    void ReplaceWith(string number);
+
+    Task<bool> Call(string CallFlow, Dictionary<string, string> CallerDataOverrides = null);
+
+    Task<bool> AttachCallerData(Dictionary<string, string> data);
+
+    void Trace(string format, params object[] data);
+
+    void Debug(string format, params object[] data);
+
+    void Info(string format, params object[] data);
+
+    void Warn(string format, params object[] data);
+
+    void Error(string format, params object[] data);
+
+    void Critical(string format, params object[] data);
+
+    void Exception(Exception ex);
+}
