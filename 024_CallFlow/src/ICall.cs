@@ -46,6 +46,21 @@ public interface ICall
 
     Task<bool> AssureMedia();
 
+    Task<bool> PlayPrompt(string promptset, string[] files, PlayPromptOptions options);
+
+    Task<bool> StartRecording(RecordDirection recordDirection);
+
+    Task<bool> StartRecording(string FileName, RecordDirection recordDirection = RecordDirection.Listen);
+
+    void StopRecording(bool deleteFile);
+
+    LocalRecordingState LocalRecordingState { get; }
+
+    /// <summary>The recorded audio while and after a local recording runs.</summary>
+    Stream LocalRecordingStream { get; }
+
+    void Drop(PhoneSystem.DropRingingAction ringing_action = PhoneSystem.DropRingingAction.Reject);
+
     void SetBackgroundAudio(bool startstop, string[] files);
 
     void ReplaceWith(string number);

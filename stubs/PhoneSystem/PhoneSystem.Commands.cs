@@ -19,6 +19,7 @@ public partial class PhoneSystem
     {
         Default,
         Passthrough,
+        Reject,
     }
 
     /// <summary>A request to the media service of the DN (play music or a prompt, transfer...).</summary>

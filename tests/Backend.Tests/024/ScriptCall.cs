@@ -26,6 +26,13 @@ internal sealed class ScriptCall : ICall
     public void Return(bool success) => Returned.TrySetResult(success);
     public void Terminate() { }
     public Task<bool> AssureMedia() => Task.FromResult(true);
+    public Task<bool> PlayPrompt(string promptset, string[] files, PlayPromptOptions options) => Task.FromResult(false);
+    public Task<bool> StartRecording(RecordDirection recordDirection) => Task.FromResult(false);
+    public Task<bool> StartRecording(string FileName, RecordDirection recordDirection = RecordDirection.Listen) => Task.FromResult(false);
+    public void StopRecording(bool deleteFile) { }
+    public LocalRecordingState LocalRecordingState => LocalRecordingState.Stopped;
+    public Stream LocalRecordingStream => null;
+    public void Drop(PhoneSystem.DropRingingAction ringing_action = PhoneSystem.DropRingingAction.Reject) { }
     public void SetBackgroundAudio(bool startstop, string[] files) { }
     public void ReplaceWith(string number) { }
     public Task<bool> Call(string CallFlow, Dictionary<string, string> CallerDataOverrides = null) => Task.FromResult(false);
