@@ -7,7 +7,10 @@ using CallFlow;
 using global::CallFlow;
 using Microsoft.Extensions.Logging;
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.PBXAPI;
 
@@ -34,6 +37,84 @@ namespace CallFlowCore
         /// the flag that allows only one delayed garbage-collection task at a time.
         /// </summary>
         private static readonly object _GCTaskSync = new object();
+
+        /// <summary>Set while a delayed garbage collection after a hang-up is pending.</summary>
+        private static bool GCTaskRunning;
+
+        /// <summary>Numbers the route requests of all calls (scriptinghost.N).</summary>
+        private static int RequestTargetID;
+
+        private static int currentRecording;
+
+        private static int CurrentPromptID;
+
+        private readonly PhoneSystem ps;
+        private readonly ILogger logger;
+        private readonly ILogger scriptLogger;
+
+        private ActiveConnection connection;
+
+        /// <summary>The media dialogue of the call (S_QCALLDIALOG statistics).</summary>
+        internal Statistics qdialogue;
+
+        private string _capturedID;
+        private readonly CallerInfo myCaller;
+
+        /// <summary>Return points of the flows that called other flows (Call/Return).</summary>
+        private readonly Stack<ReturnPoint> stack = new();
+
+        private readonly Lazy<CancellationTokenSource> MediaCancellationTokenSource = new(() => new CancellationTokenSource());
+
+        public ICallHandler CallHandler { get; set; }
+
+        public LocalRecordingState LocalRecordingState { get; set; }
+
+        public Stream LocalRecordingStream { get; private set; }
+
+        private bool IgnoreDTMF;
+        private Action<bool> RerouteComplete;
+        private string currentRouteID;
+        private int lastprompt;
+        private Action<bool> lastfinished;
+        private PlayPromptOptions lastPlayPromptOptions;
+        private string last_requested_file;
+        private bool backgroundmusic;
+        private bool answered;
+        private bool started;
+        private Action<bool> record_started_callback;
+
+        public CallPair(IPhoneSystem ps, ILoggerFactory loggerFactory)
+        {
+            this.ps = (PhoneSystem)ps;
+            logger = loggerFactory.CreateLogger<CallPair>();
+            scriptLogger = loggerFactory.CreateLogger("CallFlow.Script");
+            myCaller = new CallerInfo(this);
+        }
+
+        /// <summary>One call pair per connection and dialogue: equal when they hold the same ones.</summary>
+        public override bool Equals(object obj) =>
+            obj is CallPair other && ReferenceEquals(this, other)
+            || obj is CallPair pair && connection is not null && connection.Equals(pair.connection) && Equals(qdialogue, pair.qdialogue);
+
+        public override int GetHashCode() => connection?.ID ?? 0;
+
+        /// <summary>The calling party as its connection reports it, with the data attached to the call.</summary>
+        private sealed class CallerInfo(CallPair call) : ICallerInfoEx
+        {
+            public ActiveConnection CallerConnection { get; set; }
+
+            public string CallerID => CallerConnection?.ExternalParty is { Length: > 0 } number ? number : CallerConnection?.DN?.Number ?? "";
+
+            public string CallerName => this["caller_name"];
+
+            public string DIDName => this["did_name"];
+
+            public string CalledNumber => call.Connection?.DialedNumber ?? "";
+
+            public DN DN => CallerConnection?.DN;
+
+            public string this[string name] => CallerConnection?[name] ?? call.Connection?[name] ?? "";
+        }
 
         public void Log(string message)
         {

@@ -11,8 +11,8 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
 using CallFlow;
-using CallFlow.Utils;
-using CallFlowCore.Contracts;
+//using CallFlow.Utils;
+//using CallFlowCore.Contracts;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.PBXAPI;
 

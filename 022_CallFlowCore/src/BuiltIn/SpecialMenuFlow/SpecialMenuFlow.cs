@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using CallFlow;
-using CallFlow.ScriptingHost;
+using static CallFlow.ScriptingHost;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.PBXAPI;
 

@@ -1,0 +1,19 @@
+// Stand-in for the phone system's call-control interface (SOLLAVEX.PBXAPI): one target a call is
+// offered to, with the DN it is offered on behalf of, how long it rings and why it is routed.
+using SOLLAVEX.Configuration;
+
+namespace SOLLAVEX.PBXAPI;
+
+public class RouteRequest
+{
+    public DestinationStruct RouteTarget { get; set; }
+
+    /// <summary>A number to route to, where no RouteTarget is given.</summary>
+    public string Destination { get; set; }
+
+    public string OnBehalfOf { get; set; }
+
+    public TimeSpan TimeOut { get; set; }
+
+    public CallControlAPI.DivertReason Reason { get; set; }
+}
