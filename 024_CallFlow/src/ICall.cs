@@ -6,7 +6,10 @@ using SOLLAVEX.Configuration;
 
 namespace CallFlow;
 
-public interface ICall
+/// <summary>
+/// The call's connection record (its ID) names the leg in call-control commands.
+/// </summary>
+public interface ICall : IOMSnapshot
 {
     /// <summary>The script now handling the call.</summary>
     ICallHandler CallHandler { get; set; }
@@ -20,7 +23,11 @@ public interface ICall
 
     DN OnBehalfOf { get; }
 
-    int ID { get; }
+    /// <summary>The DN that transferred the call here.</summary>
+    DNRef ReferredByDN { get; }
+
+    /// <summary>The DN the call was routed to.</summary>
+    DNRef RouteTarget { get; }
 
     int CallID { get; }
 
@@ -61,7 +68,7 @@ public interface ICall
 
     void Drop(PhoneSystem.DropRingingAction ringing_action = PhoneSystem.DropRingingAction.Reject);
 
-    void SetBackgroundAudio(bool startstop, string[] files);
+    void SetBackgroundAudio(bool startstop, params string[] files);
 
     void ReplaceWith(string number);
 

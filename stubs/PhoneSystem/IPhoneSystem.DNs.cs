@@ -7,6 +7,8 @@ public partial interface IPhoneSystem
 
     ActiveConnection[] GetCallParticipants(int callId);
 
+    ActiveConnection[] GetCallParticipants(ActiveConnection connection);
+
     Group GetGroupByName(string name);
 
     DN[] GetDN();

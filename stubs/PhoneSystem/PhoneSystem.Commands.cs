@@ -20,6 +20,7 @@ public partial class PhoneSystem
         Default,
         Passthrough,
         Reject,
+        Drop,
     }
 
     /// <summary>A request to the media service of the DN (play music or a prompt, transfer...).</summary>

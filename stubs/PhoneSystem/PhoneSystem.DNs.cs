@@ -7,6 +7,9 @@ public partial class PhoneSystem
     /// <summary>The legs of the call in progress.</summary>
     public ActiveConnection[] GetCallParticipants(int callId) => GetAll<ActiveConnection>().Where(c => c.CallID == callId).ToArray();
 
+    /// <summary>The legs of the connection's call.</summary>
+    public ActiveConnection[] GetCallParticipants(ActiveConnection connection) => GetCallParticipants(connection.CallID);
+
     public DN GetDNByNumber(string number) =>
         number == null ? null : Store.Query<DN>(this, d => (string)d["Number"] == number).FirstOrDefault();
 

@@ -20,11 +20,18 @@ public class PsTypeEventListener<T> : IDisposable where T : class
 
     /// <summary>Sets the handlers (any may be null); only objects passing <paramref name="filter"/> (when given) reach them. The deleted handler gets the record id too.</summary>
     public void SetTypeHandler(Action<T> updated, Action<T> inserted, Action<T, int> deleted, Func<T, bool> filter = null)
+        => SetTypeHandler(updated, inserted, deleted, filter, null);
+
+    /// <summary>As above; <paramref name="existing"/> (when given) gets each stored object that passes the filter now.</summary>
+    public void SetTypeHandler(Action<T> updated, Action<T> inserted, Action<T, int> deleted, Func<T, bool> filter, Action<T> existing)
     {
         this.updated = updated;
         this.inserted = inserted;
         this.deleted = deleted;
         this.filter = filter;
+        if (existing != null)
+            foreach (var item in PhoneSystem.Root.GetAll<OMObject>().Where(o => entityName == null || o.EntityName == entityName).OfType<T>().Where(x => filter == null || filter(x)))
+                existing(item);
         if (root != null) return;
         root = PhoneSystem.Root;
         root.Inserted += OnInserted;

@@ -11,4 +11,6 @@ public enum ConnectionStatus
     StatusHandlingCall,
     /// <summary>The leg is connected and talking (the same state as Connected).</summary>
     Talking = Connected,
+    /// <summary>The call is offered to the DN (a reroute target not yet answering).</summary>
+    Offered = Ringing,
 }

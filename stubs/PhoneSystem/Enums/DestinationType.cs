@@ -20,4 +20,26 @@ public enum DestinationType
     /// <summary>No time-based route applies: the call proceeds.</summary>
     ProceedWithNoExceptions = None,
     dtExternalNumber = External,
+    /// <summary>Rejects the call (a member rung directly, not through its forwarding).</summary>
+    Reject,
+    InternalUseDestination,
+    /// <summary>A number dialled out as given (a caller of a voicemail message...).</summary>
+    PstnSubscriber,
+    Voicemail_Email,
+    Speaker,
+    Preset,
+    /// <summary>Back to the DN that parked or transferred the call.</summary>
+    Boomerang,
+    ExternalNumber = External,
+    /// <summary>A voice application (IVR kinds other than the menu).</summary>
+    VR,
+    RingGroup,
+    Pin,
+    PARK,
+    Overflow,
+    IvrMenu,
+    Forward,
+    DnTypeNumber,
+    CHS,
+    ActiveReception,
 }

@@ -22,4 +22,7 @@ public enum GatewayType
     BridgeSlaveNG,
     SDK2,
     Webmeeting,
+    SimpleVoip,
+    ISDN,
+    AdvancedVoIP,
 }

@@ -15,4 +15,6 @@ public enum GroupHoursMode
     OutOfOfficeHours = Closed,
     InBrake = Break,
     ForceHoliday = Holiday,
+    /// <summary>The group's custom prompt and operator until the override expires.</summary>
+    CustomPromptAndRedirect = 32,
 }

@@ -5,4 +5,5 @@ public enum RecordingAction
 {
     None,
     Active,
+    Stop,
 }

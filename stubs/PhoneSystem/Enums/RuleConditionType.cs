@@ -12,4 +12,13 @@ public enum RuleConditionType
     DestinationMatchesRange,
     rtAlways,
     NoAnswer,
+    NoAnswerRouting,
+    NotRegistered,
+    NoCallerId,
+    InboundData,
+    ExceptionProfile,
+    ConnectingCall,
+    Busy,
+    Unconditional = rtAlways,
+    CallerId = CID,
 }

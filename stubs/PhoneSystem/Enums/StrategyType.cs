@@ -7,4 +7,6 @@ public enum StrategyType
     RingAll,
     Paging,
     SimRings,
+    Hunt = Prioritized,
+    Simultaneous = RingAll,
 }

@@ -79,4 +79,94 @@ public class ActiveConnection : OMObject
         if (Root.GetByID<ActiveConnection>(ID) != null)
             Delete();
     }
+
+    /// <summary>The number the caller dialled.</summary>
+    public string DialedNumber { get => Get<string>(); set => Set(value); }
+
+    /// <summary>The record id of the leg that transferred this one (0: none).</summary>
+    public int ReferredBy { get => Get<int>(); set => Set(value); }
+
+    /// <summary>The DN that transferred the call here.</summary>
+    public DNRef ReferredByDN => Get<string>() is { Length: > 0 } number ? new DNRef(number) : null;
+
+    /// <summary>The DN the call was routed to.</summary>
+    public DNRef RouteTarget => Get<string>() is { Length: > 0 } number ? new DNRef(number) : null;
+
+    /// <summary>The record id of the other party's leg (the caller's leg for a DN's leg).</summary>
+    public int PartyConnectionID { get => Get<int>(); set => Set(value); }
+
+    /// <summary>Whether the SDP offer of the leg is there (media can be set up).</summary>
+    public bool OfferProvided { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>The leg that placed this one (a queue's leg for its agents' legs).</summary>
+    public ActiveConnection OriginatedByConnection => Root.GetByID<ActiveConnection>(Get<int>("OriginatedByConnectionID"));
+
+    /// <summary>The other party's leg: the one PartyConnectionID names, else the first other leg of the call.</summary>
+    public ActiveConnection GetPartyConnection() =>
+        (PartyConnectionID != 0 ? Root.GetByID<ActiveConnection>(PartyConnectionID) : null) ?? OtherCallParties.FirstOrDefault();
+
+    private CoreCommand Command(string name, Dictionary<string, string> args)
+    {
+        args["connection"] = ID.ToString();
+        args["callid"] = CallID.ToString();
+        return Root.InvokeCommand(name, args);
+    }
+
+    /// <summary>Puts the party of another leg in place of this leg's party.</summary>
+    public void ReplaceWithPartyOf(ActiveConnection otherConnection) =>
+        Command("replace-with-party-of", new() { ["other"] = otherConnection?.ID.ToString() ?? "" });
+
+    /// <summary>Replaces the leg's party with a call to the number.</summary>
+    public void ReplaceWith(string number) => Command("replace-with", new() { ["number"] = number ?? "" });
+
+    /// <summary>Moves the leg to another device of its DN.</summary>
+    public void MoveTo(RegistrarRecord device) => Command("move-to", new() { ["device"] = device?.ID.ToString() ?? "" });
+
+    /// <summary>Diverts the ringing leg to a number (or its voicemail box): the leg leaves the DN.</summary>
+    public void Divert(string destination, bool VMBox)
+    {
+        Command("divert", new() { ["number"] = destination ?? "", ["vmail"] = VMBox ? "1" : "0" });
+        if (Root.GetByID<ActiveConnection>(ID) != null)
+            Delete();
+    }
+
+    /// <summary>Diverts the ringing leg to a device.</summary>
+    public void Divert(RegistrarRecord the_device)
+    {
+        Command("divert", new() { ["device"] = the_device?.ID.ToString() ?? "" });
+        if (Root.GetByID<ActiveConnection>(ID) != null)
+            Delete();
+    }
+
+    public void Bargein(string dn, SOLLAVEX.PBXAPI.PBXConnection.BargeInMode mode) =>
+        Command("bargein", new() { ["dn"] = dn ?? "", ["mode"] = mode.ToString() });
+
+    public void Bargein(RegistrarRecord the_device, SOLLAVEX.PBXAPI.PBXConnection.BargeInMode mode) =>
+        Command("bargein", new() { ["device"] = the_device?.ID.ToString() ?? "", ["mode"] = mode.ToString() });
+
+    public void ChangeRecordingState(RecordingAction newState, string folder = "") =>
+        Command("recording", new() { ["state"] = newState.ToString(), ["folder"] = folder ?? "" });
+
+    /// <summary>Offers the call to the requests' targets as well; true when the core took the request.</summary>
+    public bool Reroute(IEnumerable<SOLLAVEX.PBXAPI.RouteRequest> routeRequests)
+    {
+        foreach (var request in routeRequests)
+            Command("reroute-to", new()
+            {
+                ["target"] = request.TargetID ?? "",
+                ["to"] = request.RouteTarget.To.ToString(),
+                ["internal"] = request.RouteTarget.Internal?.Number ?? "",
+                ["number"] = request.Destination ?? request.RouteTarget.External ?? "",
+                ["source"] = request.CustomSource ?? "",
+                ["timeout"] = ((int)request.TimeOut.TotalSeconds).ToString(),
+            });
+        return true;
+    }
+
+    /// <summary>Withdraws the offer made for the target id.</summary>
+    public bool CancelRerouteRequest(string targetId)
+    {
+        Command("cancel-reroute", new() { ["target"] = targetId ?? "" });
+        return true;
+    }
 }

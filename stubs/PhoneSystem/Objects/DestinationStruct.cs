@@ -19,6 +19,31 @@ public struct DestinationStruct
         External = null;
     }
 
+    /// <summary>A destination of a number that is not a DN (external, PSTN...), or of a DN.</summary>
+    public DestinationStruct(DestinationType to, DN dn = null, string number = null)
+    {
+        To = to;
+        Internal = dn;
+        External = number;
+    }
+
+    /// <summary>The DN itself, of the kind its type gives.</summary>
+    public DestinationStruct(DN dn)
+    {
+        To = dn switch
+        {
+            Queue => DestinationType.Queue,
+            RingGroup => DestinationType.Ringgroup,
+            IVR => DestinationType.IVR,
+            _ => DestinationType.Extension,
+        };
+        Internal = dn;
+        External = null;
+    }
+
+    public static implicit operator DestinationStruct(Destination other) =>
+        other is null ? default : new DestinationStruct { To = other.To, Internal = other.Internal, External = other.External };
+
     public DestinationStruct(DestinationStruct other)
     {
         To = other.To;

@@ -56,6 +56,34 @@ public class Extension : DN
     /// <summary>A profile override is set and OverrideExpiresAt (UTC) has not passed.</summary>
     public bool IsOverrideActiveNow => CurrentProfileOverride != null && OverrideExpiresAt > DateTime.UtcNow;
 
+    /// <summary>The voicemail menu reads out the caller's number of a message.</summary>
+    public bool VMPlayCallerID { get => Get<bool>(); set => Set(value); }
+
+    public VMPlayMsgDateTimeType VMPlayMsgDateTime { get => Get<VMPlayMsgDateTimeType>(); set => Set(value); }
+
+    /// <summary>
+    /// Where the active profile forwards a call of the condition now (null: ring the extension).
+    /// An available profile rings the extension first (no forwarding for a new or connecting
+    /// call) and forwards on no answer, busy or not registered; an away profile forwards every
+    /// call. Calls from an external line (or without a caller DN) are external calls.
+    /// </summary>
+    public Destination CheckForwarding(DateTime now, RuleConditionType condition, string callerID, DN callerDN)
+    {
+        var profile = IsOverrideActiveNow ? CurrentProfileOverride : CurrentProfile;
+        if (profile == null)
+            return null;
+        if (profile.TypeOfRouting == RoutingType.AvailableRouting
+            && condition is RuleConditionType.NoAnswerRouting or RuleConditionType.ConnectingCall)
+            return null;
+        var callType = callerDN is null or ExternalLine ? RuleCallTypeType.ctExternal : RuleCallTypeType.ctInternal;
+        return profile.GetCurrentDestination(now, callType, Hours,
+            condition is RuleConditionType.NoAnswerRouting or RuleConditionType.ConnectingCall ? RuleConditionType.NoAnswer : condition);
+    }
+
+    /// <summary>The forwarding exception for the caller's number, if the extension has one.</summary>
+    public Destination CheckExceptions(DateTime now, string callerID, DN callerDN) =>
+        string.IsNullOrEmpty(callerID) ? null : ForwardingRules.FirstOrDefault(r => r.CallerID == callerID)?.Forward;
+
     /// <summary>Drops the temporary profile override.</summary>
     public void ResetCurrentProfileOverride()
     {

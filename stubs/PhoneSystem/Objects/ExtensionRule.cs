@@ -4,5 +4,8 @@ namespace SOLLAVEX.Configuration;
 
 public class ExtensionRule : OMObject
 {
+    /// <summary>The caller number the exception applies to.</summary>
+    public string CallerID { get => Get<string>(); set => Set(value); }
+
     public Destination Forward => GetChild<Destination>();
 }

@@ -20,6 +20,9 @@ public class FwdProfile : OMObject
     /// <summary>Ring group calls do not ring while the profile is active.</summary>
     public bool DisableRingGroupCalls { get => Get<bool>(); set => Set(value); }
 
+    /// <summary>Seconds a call rings before the no-answer route (null: the default).</summary>
+    public int? NoAnswerTimeout { get => Get<int?>(); set => Set(value); }
+
     /// <summary>Queue log-in state the profile forces on the agent (the values of ForceQueueStatus).</summary>
     public enum QueueStatusCodeType
     {

@@ -8,6 +8,11 @@ public class Group : DN
 
     public string Name { get => Get<string>(); set => Set(value); }
 
+    /// <summary>The prompt played while the custom redirect is active.</summary>
+    public string CustomPrompt { get => Get<string>(); set => Set(value); }
+
+    public bool DisableCustomPrompt { get => Get<bool>(); set => Set(value); }
+
     public RoleDescription[] Roles { get => Get<RoleDescription[]>() ?? []; set => Set(value); }
 
     /// <summary>The hours (none set: the office hours).</summary>

@@ -3,4 +3,6 @@ namespace SOLLAVEX.Configuration;
 
 public class RoutePoint : DN
 {
+    /// <summary>The C# source of the DN's call-flow script (empty: none).</summary>
+    public string ScriptCode { get => Get<string>(); set => Set(value); }
 }

@@ -32,6 +32,12 @@ public class Statistics : OMObject, IOMRemovable
     }
 
     /// <summary>Writes the record; false when the store refuses it.</summary>
+    /// <summary>Removes all values of the record.</summary>
+    public void clearall() => Data.Remove("Values");
+
+    /// <summary>Writes the record, made when it does not exist yet.</summary>
+    public bool update(bool create) => update();
+
     public bool update()
     {
         try { Save(); return true; }

@@ -1,46 +1,162 @@
 // Stand-in for the phone system's call-control interface (SOLLAVEX.PBXAPI): commands that move a
 // call leg in the core. No core is reached: each command is kept as a CoreCommand record and the
-// leg leaves the DN it was on (its connection record is removed), as the core reports it.
+// leg leaves the DN it was on (its connection record is removed), as the core reports it. A leg is
+// named by any snapshot that carries its record id (the stored connection, or the call a script
+// holds).
 using SOLLAVEX.Configuration;
+using SOLLAVEX.Configuration.Interop;
 
 namespace SOLLAVEX.PBXAPI;
 
 public static class CallControlAPI
 {
-    /// <summary>Why a call is diverted by the time of day.</summary>
+    /// <summary>Why a call is routed or diverted.</summary>
     public enum DivertReason
     {
+        NotApplicable,
         OfficeHours,
         OutOfOficeHours,
         BreakTime,
         Holiday,
+        NoAnswer,
+        UserBusy,
+        ForwardReject,
+        DivertOverride,
+        ExplicitUserAction,
+        OffNormalTime,
+        OfficeHoursRoute,
+        OutOfOfficeRoute,
+        BreakTimeRoute,
+        HolidayRoute,
         OfficeTime = OfficeHours,
         NightTime = OutOfOficeHours,
     }
 
     /// <summary>Routes the call leg to the destination.</summary>
-    public static Task<CallControlResult> RouteToAsync(ActiveConnection connection, DestinationStruct destination)
-    {
-        var root = connection.Root;
-        var command = root.InvokeCommand("RouteTo", new Dictionary<string, string>
+    public static Task<CallControlResult> RouteToAsync(this IOMSnapshot connection, DestinationStruct destination) =>
+        RouteToAsync(connection, destination, 0, DivertReason.NotApplicable);
+
+    /// <summary>Offers the call to the destination for the given seconds.</summary>
+    public static Task<CallControlResult> RouteToAsync(this IOMSnapshot connection, DestinationStruct destination, int timeout, DivertReason reason = DivertReason.NotApplicable) =>
+        Move(connection, "RouteTo", new Dictionary<string, string>
         {
-            ["connection"] = connection.ID.ToString(),
-            ["callid"] = connection.CallID.ToString(),
             ["to"] = destination.To.ToString(),
             ["internal"] = destination.Internal?.Number ?? "",
             ["external"] = destination.External ?? "",
+            ["timeout"] = timeout.ToString(),
+            ["reason"] = reason.ToString(),
         });
-        if (root.GetByID<ActiveConnection>(connection.ID) is { } stored)
-            stored.Delete();
+
+    /// <summary>Offers the call to the request's target (or number) on behalf of its DN.</summary>
+    public static Task<CallControlResult> RouteToAsync(this IOMSnapshot connection, RouteRequest request) =>
+        Move(connection, "RouteTo", new Dictionary<string, string>
+        {
+            ["to"] = request.RouteTarget.To.ToString(),
+            ["internal"] = request.RouteTarget.Internal?.Number ?? "",
+            ["external"] = request.RouteTarget.External ?? request.Destination ?? "",
+            ["onbehalfof"] = request.OnBehalfOf ?? "",
+            ["timeout"] = ((int)request.TimeOut.TotalSeconds).ToString(),
+            ["reason"] = request.Reason.ToString(),
+        });
+
+    /// <summary>Diverts the ringing call to the destination.</summary>
+    public static Task<CallControlResult> DivertAsync(this IOMSnapshot connection, DestinationStruct destination, DivertReason reason) =>
+        Move(connection, "Divert", new Dictionary<string, string>
+        {
+            ["to"] = destination.To.ToString(),
+            ["internal"] = destination.Internal?.Number ?? "",
+            ["external"] = destination.External ?? "",
+            ["reason"] = reason.ToString(),
+        });
+
+    /// <summary>Diverts the ringing call to a number, or to its voicemail box.</summary>
+    public static Task<CallControlResult> DivertAsync(this IOMSnapshot connection, string destination, bool vmail, DivertReason reason = DivertReason.ExplicitUserAction) =>
+        Move(connection, "Divert", new Dictionary<string, string>
+        {
+            ["number"] = destination ?? "",
+            ["vmail"] = vmail ? "1" : "0",
+            ["reason"] = reason.ToString(),
+        });
+
+    /// <summary>Attaches named values to the leg.</summary>
+    public static async Task<CallControlResult> AttachConnectionDataAsync(IOMSnapshot connection, Dictionary<string, string> data)
+    {
+        var leg = Leg(connection);
+        await leg.AttachConnectionData(data);
+        return new CallControlResult(0, true);
+    }
+
+    /// <summary>A request to the media service of the DN.</summary>
+    public static Task<CallControlResult> ServiceCallAsync(DN dn, RPCParameters parameters)
+    {
+        var root = PhoneSystem.Root;
+        var command = root.ServiceCall(dn?.Number, parameters);
         return Task.FromResult(new CallControlResult(command.ID, true));
+    }
+
+    private static ActiveConnection Leg(IOMSnapshot connection) =>
+        PhoneSystem.Root.GetByID<ActiveConnection>(connection.ID)
+        ?? connection as ActiveConnection
+        ?? throw new OperationFailed($"Connection {connection.ID} does not exist")
+        {
+            TheResult = new CallControlResult(0, false) { Reason = CallControlResult.ReasonOfFailure.RequestorHangedUp },
+        };
+
+    private static Task<CallControlResult> Move(IOMSnapshot connection, string name, Dictionary<string, string> args)
+    {
+        try
+        {
+            var leg = Leg(connection);
+            args["connection"] = leg.ID.ToString();
+            args["callid"] = leg.CallID.ToString();
+            var command = PhoneSystem.Root.InvokeCommand(name, args);
+            if (PhoneSystem.Root.GetByID<ActiveConnection>(leg.ID) is { } stored)
+                stored.Delete();
+            return Task.FromResult(new CallControlResult(command.ID, true));
+        }
+        catch (OperationFailed failed)
+        {
+            return Task.FromException<CallControlResult>(failed);
+        }
     }
 }
 
 /// <summary>The answer of the core to a call-control command.</summary>
-public record CallControlResult(int RequestID, bool Success);
+public record CallControlResult(int RequestID, bool Success)
+{
+    public enum ReasonOfFailure
+    {
+        None,
+        UnknownError,
+        ImBusy,
+        ImBusy_REFER_REJECT,
+        PureBusy,
+        NotReached,
+        NotRegistered,
+        NoCallerDNConfigured,
+        RequestorHangedUp,
+        VMMailboxFull,
+        VR_Inactive,
+        VR_No_Mailbox,
+        SIP_REDIRECT,
+        SIP_AUTH,
+        SIP_FWD_STEP_NOT_ALLOWED,
+        SIP_TEMP_UNAVAIL,
+    }
+
+    public ReasonOfFailure Reason { get; init; }
+}
 
 /// <summary>The core rejected a command.</summary>
 public class OperationFailed : Exception
 {
     public OperationFailed(string message) : base(message) { }
+
+    public CallControlResult TheResult { get; init; }
+}
+
+/// <summary>The core is not reachable.</summary>
+public class PBXIsNotConnected : Exception
+{
+    public PBXIsNotConnected(string message) : base(message) { }
 }

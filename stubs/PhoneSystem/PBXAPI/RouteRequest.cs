@@ -6,6 +6,12 @@ namespace SOLLAVEX.PBXAPI;
 
 public class RouteRequest
 {
+    /// <summary>The id the offer is known by (to withdraw it, and in the leg it makes).</summary>
+    public string TargetID { get; set; }
+
+    /// <summary>The caller's name and address shown to the target.</summary>
+    public string CustomSource { get; set; }
+
     public DestinationStruct RouteTarget { get; set; }
 
     /// <summary>A number to route to, where no RouteTarget is given.</summary>

@@ -15,6 +15,11 @@ internal sealed class ScriptCall : ICall
     public DN DN => null;
     public DN OnBehalfOf => null;
     public int ID => 1;
+    public DNRef ReferredByDN => null;
+    public DNRef RouteTarget => null;
+    public void Save() { }
+    public void Delete() { }
+    public object Clone() => this;
     public int CallID => 1;
     public int CallConnectionID => 1;
     public ConnectionStatus Status => ConnectionStatus.Ringing;
