@@ -109,7 +109,7 @@ namespace CallFlowCore
 
         public IOMSnapshot Clone()
         {
-            return Connection?.Clone();
+            return (IOMSnapshot)Connection?.Clone();
         }
 
         public void Dispose()

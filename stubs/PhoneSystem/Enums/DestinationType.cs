@@ -18,8 +18,6 @@ public enum DestinationType
     Message,
     CallBack,
     /// <summary>No time-based route applies: the call proceeds.</summary>
-    ProceedWithNoExceptions = None,
-    dtExternalNumber = External,
     /// <summary>Rejects the call (a member rung directly, not through its forwarding).</summary>
     Reject,
     InternalUseDestination,
@@ -30,7 +28,6 @@ public enum DestinationType
     Preset,
     /// <summary>Back to the DN that parked or transferred the call.</summary>
     Boomerang,
-    ExternalNumber = External,
     /// <summary>A voice application (IVR kinds other than the menu).</summary>
     VR,
     RingGroup,
@@ -42,4 +39,8 @@ public enum DestinationType
     DnTypeNumber,
     CHS,
     ActiveReception,
+    Context,
+    ProceedWithNoExceptions = None,
+    dtExternalNumber = External,
+    ExternalNumber = External,
 }

@@ -17,4 +17,9 @@ public enum GroupHoursMode
     ForceHoliday = Holiday,
     /// <summary>The group's custom prompt and operator until the override expires.</summary>
     CustomPromptAndRedirect = 32,
+    normal = Auto,
+    alwaysOffice = Open,
+    alwaysOutOfOffice = Closed,
+    alwaysBreakTime = Break,
+    alwaysHoliday = Holiday,
 }

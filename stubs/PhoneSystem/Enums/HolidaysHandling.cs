@@ -8,4 +8,9 @@ public enum HolidaysHandling
     Apply,
     Ignore,
     ApplyIfNoHoursRuleDefined,
+    /// <summary>As the hours rule (the calendar hours type) defines it.</summary>
+    ruleDefined = IncludeActivityDefaults,
+    useHolidayRouteUseAfterhoursRoute = Apply,
+    ignoreHolidays = Ignore,
+    useHolidayRouteAlwaysRoute = ApplyIfNoHoursRuleDefined,
 }

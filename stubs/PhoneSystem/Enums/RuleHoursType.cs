@@ -18,4 +18,12 @@ public enum RuleHoursType
     InBrake,
     False,
     True,
+    businessHours1,
+    businessHours2,
+    businessHours3,
+    businessHours4,
+    afterHours2,
+    afterHours3,
+    afterHours4,
+    g,
 }

@@ -69,6 +69,23 @@ public class DN : OMObject
 
     public DestinationStruct HolidaysRoute { get => Route(); set => SetDestination(value); }
 
+    // Prompts played before a call is routed by the time of day, each with its switch.
+    public string OfficeHoursRoutePrompt { get => Get<string>(); set => Set(value); }
+
+    public bool OfficeHoursRoutePromptEnabled { get => Get<bool>(); set => Set(value); }
+
+    public string OutOfOfficeHoursRoutePrompt { get => Get<string>(); set => Set(value); }
+
+    public bool OutOfOfficeHoursRoutePromptEnabled { get => Get<bool>(); set => Set(value); }
+
+    public string BreakTimeRoutePrompt { get => Get<string>(); set => Set(value); }
+
+    public bool BreakTimeRoutePromptEnabled { get => Get<bool>(); set => Set(value); }
+
+    public string HolidaysRoutePrompt { get => Get<string>(); set => Set(value); }
+
+    public bool HolidaysRoutePromptEnabled { get => Get<bool>(); set => Set(value); }
+
     private DestinationStruct Route([System.Runtime.CompilerServices.CallerMemberName] string name = null) =>
         Data[name] == null ? new DestinationStruct(DestinationType.None, this) : GetDestination(name);
 

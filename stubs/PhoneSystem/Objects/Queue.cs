@@ -31,21 +31,4 @@ public class Queue : DN
 
     /// <summary>Longest time (seconds) a caller stays in the queue.</summary>
     public int MasterTimeout { get => Get<int>(); set => Set(value); }
-
-    // Prompts played before a call is routed by the time of day, each with its switch.
-    public string OfficeHoursRoutePrompt { get => Get<string>(); set => Set(value); }
-
-    public bool OfficeHoursRoutePromptEnabled { get => Get<bool>(); set => Set(value); }
-
-    public string OutOfOfficeHoursRoutePrompt { get => Get<string>(); set => Set(value); }
-
-    public bool OutOfOfficeHoursRoutePromptEnabled { get => Get<bool>(); set => Set(value); }
-
-    public string BreakTimeRoutePrompt { get => Get<string>(); set => Set(value); }
-
-    public bool BreakTimeRoutePromptEnabled { get => Get<bool>(); set => Set(value); }
-
-    public string HolidaysRoutePrompt { get => Get<string>(); set => Set(value); }
-
-    public bool HolidaysRoutePromptEnabled { get => Get<bool>(); set => Set(value); }
 }

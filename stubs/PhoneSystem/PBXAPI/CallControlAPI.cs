@@ -32,6 +32,25 @@ public static class CallControlAPI
         NightTime = OutOfOficeHours,
     }
 
+    /// <summary>The reason a forwarding condition gives a route or divert.</summary>
+    public static DivertReason ReasonOf(RuleConditionType condition) => condition switch
+    {
+        RuleConditionType.NoAnswer or RuleConditionType.NoAnswerRouting => DivertReason.NoAnswer,
+        RuleConditionType.Busy or RuleConditionType.NotRegistered => DivertReason.UserBusy,
+        RuleConditionType.ExceptionProfile => DivertReason.DivertOverride,
+        RuleConditionType.NoCallerId => DivertReason.ForwardReject,
+        _ => DivertReason.NotApplicable,
+    };
+
+    public static Task<CallControlResult> RouteToAsync(this IOMSnapshot connection, DestinationStruct destination, int timeout, RuleConditionType condition) =>
+        RouteToAsync(connection, destination, timeout, ReasonOf(condition));
+
+    public static Task<CallControlResult> DivertAsync(this IOMSnapshot connection, DestinationStruct destination, RuleConditionType condition) =>
+        DivertAsync(connection, destination, ReasonOf(condition));
+
+    public static Task<CallControlResult> DivertAsync(this IOMSnapshot connection, string destination, bool vmail, RuleConditionType condition) =>
+        DivertAsync(connection, destination, vmail, ReasonOf(condition));
+
     /// <summary>Routes the call leg to the destination.</summary>
     public static Task<CallControlResult> RouteToAsync(this IOMSnapshot connection, DestinationStruct destination) =>
         RouteToAsync(connection, destination, 0, DivertReason.NotApplicable);

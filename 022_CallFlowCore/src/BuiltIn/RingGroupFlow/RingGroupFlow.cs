@@ -9,6 +9,7 @@
  */
 using System;
 using System.Linq;
+using CallFlow;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using SOLLAVEX.Configuration;
@@ -51,7 +52,7 @@ namespace CallFlowCore.BuiltIn.RingGroupFlow
 					DateTime now = default;
 					TimeZoneInfo timeZone = default;
 					GroupHoursMode hoursMode = default;
-					var fwd = x.dn.CheckForwarding(CallFlow.CommonRoutingExtensions.Now(x.dn, ref now, ref timeZone, ref hoursMode), RuleConditionType.ConnectingCall, callerID, sourceDN);
+					var fwd = x.dn.CheckForwarding(CallFlow.CommonRoutingExtensions.Now(x.dn, out now, out timeZone, out hoursMode), RuleConditionType.ConnectingCall, callerID, sourceDN);
 					var request = new RouteRequest()
 					{
 						RouteTarget = (fwd == null) ?

@@ -318,7 +318,7 @@ public class Router : CallFlow.ScriptBase<Router>
                                 await MyCall.RouteToAsync(new RouteRequest
                                 {
                                     Destination = MyCall.Caller["inbound_did"],
-                                    Reason = fwdType
+                                    Reason = CallControlAPI.ReasonOf(fwdType)
                                 }) :
                                 await MyCall.DivertAsync(MyCall.Caller["inbound_did"], false, fwdType);
                             return true;
@@ -336,7 +336,7 @@ public class Router : CallFlow.ScriptBase<Router>
                                     OnBehalfOf = calledDN.Number,
                                     RouteTarget = destination,
                                     TimeOut = TimeSpan.FromSeconds(180),
-                                    Reason = fwdType
+                                    Reason = CallControlAPI.ReasonOf(fwdType)
                                 }
                             );
                             return true;
@@ -371,7 +371,7 @@ public class Router : CallFlow.ScriptBase<Router>
                                     OnBehalfOf = calledDN.Number,
                                     RouteTarget = destination,
                                     TimeOut = TimeSpan.FromSeconds(180),
-                                    Reason = fwdType
+                                    Reason = CallControlAPI.ReasonOf(fwdType)
                                 }
                             );
                             return true;

@@ -1,0 +1,126 @@
+using CallFlowCore;
+using Microsoft.Extensions.Logging.Abstractions;
+using SOLLAVEX.Configuration;
+using Xunit;
+
+namespace Backend.Tests.Part022;
+
+/// <summary>
+/// The script service on the configuration stand-in: route points with script code, and calls
+/// raised as the core reports them (a connection on the DN, its caller's leg, and the media
+/// dialogue of the same SIP dialog); the commands the scripts send to the core are recorded.
+/// </summary>
+public class ScriptRunnerTests
+{
+    private static int next = new Random().Next(100, 900) * 10;
+
+    private static string RoutingScript(string number) => $$"""
+        using System.Threading.Tasks;
+        using CallFlow;
+        using SOLLAVEX.Configuration;
+        using SOLLAVEX.PBXAPI;
+        namespace MyScripts
+        {
+            public class Forward : ScriptBase<Forward>
+            {
+                public override async Task<bool> StartAsync()
+                {
+                    var result = await MyCall.RouteToAsync(new DestinationStruct(DestinationType.External, null, "{{number}}"), 30);
+                    return result.Success;
+                }
+            }
+        }
+        """;
+
+    private static T Wait<T>(Func<T> read, Func<T, bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(20);
+        var value = read();
+        while (!done(value) && DateTime.UtcNow < until)
+        {
+            Thread.Sleep(100);
+            value = read();
+        }
+        return value;
+    }
+
+    private static string Property(string number, string name) => PhoneSystem.Root.GetDNByNumber(number)?.GetPropertyValue(name);
+
+    [Fact]
+    public void Route_point_code_is_compiled_and_a_failed_compile_keeps_the_last_working_code()
+    {
+        var number = "88" + Interlocked.Increment(ref next);
+        var rp = new RoutePoint { Number = number, ScriptCode = RoutingScript("5550123") };
+        rp.Save();
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            Assert.Equal("1", Wait(() => Property(number, "COMPILATION_SUCCEEDED"), v => v == "1"));
+            Assert.Equal("0", Property(number, "INVALID_SCRIPT"));
+            Assert.Contains("PhoneSystem", Property(number, "REFERENCES"));
+
+            var broken = RoutingScript("5550123").Replace("return result.Success;", "return missing;");
+            var stored = (RoutePoint)PhoneSystem.Root.GetDNByNumber(number);
+            stored.ScriptCode = broken;
+            stored.Save();
+
+            Assert.Equal("0", Wait(() => Property(number, "COMPILATION_SUCCEEDED"), v => v == "0"));
+            Assert.Contains("CS0103", Property(number, "COMPILATION_RESULT"));
+            Assert.Equal(broken, Property(number, "REJECTED_CODE"));
+            Assert.Equal(RoutingScript("5550123"), Wait(() => ((RoutePoint)PhoneSystem.Root.GetDNByNumber(number)).ScriptCode, c => c != broken));
+        }
+        finally
+        {
+            PhoneSystem.Root.GetDNByNumber(number)?.Delete();
+        }
+    }
+
+    [Fact]
+    public void A_call_on_the_route_point_runs_its_script_and_the_route_request_is_recorded()
+    {
+        var number = "88" + Interlocked.Increment(ref next);
+        var callId = 700000 + next;
+        var dialog = "dlg-" + Guid.NewGuid().ToString("N");
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var rp = new RoutePoint { Number = number, ScriptCode = RoutingScript("5550199") };
+        rp.Save();
+        var made = new List<OMObject>();
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            Assert.Equal("1", Wait(() => Property(number, "COMPILATION_SUCCEEDED"), v => v == "1"));
+
+            // the caller's leg, then the leg on the route point and its media dialogue
+            var caller = new ActiveConnection { CallID = callId, CallConnectionID = 1, ExternalParty = "5550100", Status = ConnectionStatus.Talking };
+            caller.Save();
+            made.Add(caller);
+            var dialogue = PhoneSystem.Root.CreateStatistics("S_QCALLDIALOG", dialog);
+            dialogue["state"] = "connected";
+            dialogue.update();
+            made.Add(dialogue);
+            var leg = new ActiveConnection
+            {
+                CallID = callId, CallConnectionID = 2, InternalParty = PhoneSystem.Root.GetDNByNumber(number),
+                Status = ConnectionStatus.Talking, PartyConnectionID = caller.ID, LastChangeStatus = DateTime.UtcNow,
+            };
+            leg["sip_dialog_set_id"] = dialog;
+            leg.Save();
+            made.Add(leg);
+
+            var route = Wait(() => PhoneSystem.Root.GetAll<CoreCommand>().FirstOrDefault(c => c.Time >= since && c.Name == "RouteTo" && c.Args.GetValueOrDefault("callid") == callId.ToString()),
+                c => c != null);
+            Assert.NotNull(route);
+            Assert.Equal("5550199", route.Args["external"]);
+            Assert.Equal(leg.ID.ToString(), route.Args["connection"]);
+            // the routed leg left the route point
+            Assert.Null(PhoneSystem.Root.GetByID<ActiveConnection>(leg.ID));
+        }
+        finally
+        {
+            foreach (var o in made)
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            PhoneSystem.Root.GetDNByNumber(number)?.Delete();
+        }
+    }
+}
