@@ -98,7 +98,7 @@ namespace CallFlowCore
                 x => VerifyScript(x),
                 x => VerifyScript(x),
                 (x, y) => RemoveScript(x, y),
-                x => (HasDN(x?.ID ?? 0)) || (x is SOLLAVEX.Configuration.Group) || (x is SOLLAVEX.Configuration.IVR) || (x is SOLLAVEX.Configuration.RoutePoint rp) || (x is RingGroup) || (x is ParkExtension),
+                x => (HasDN(x?.ID ?? 0)) || (x is SOLLAVEX.Configuration.Group) || (x is SOLLAVEX.Configuration.IVR) || (x is SOLLAVEX.Configuration.RoutePoint rp) || (x is RingGroup) || (x is ParkExtension) || (x is SpecialMenu),
                 null);
 
             this.ps = ps_in;
@@ -109,6 +109,7 @@ namespace CallFlowCore
                     .Union(ps.GetAll<RingGroup>())
                     .Union(ps.GetAll<ParkExtension>())
                     .Union(ps.GetAll<IVR>())
+                    .Union(ps.GetAll<SpecialMenu>())
                     .ToArray();
 
             // Only route points carry script code here; every other type stores null, which still
@@ -123,7 +124,7 @@ namespace CallFlowCore
             // extension or IVR. Non-ROUTER route points with blank code are skipped. For example,
             // a route point with empty code is left out, while an IVR passes because its null code
             // fails only the inner check.
-            var ruscripted = ru.Where(x => x.Number == "ROUTER" || !(String.IsNullOrWhiteSpace((x as RoutePoint)?.ScriptCode) && !(x is SOLLAVEX.Configuration.Group || x is RingGroup || x is ParkExtension || x is IVR))
+            var ruscripted = ru.Where(x => x.Number == "ROUTER" || !(String.IsNullOrWhiteSpace((x as RoutePoint)?.ScriptCode) && !(x is SOLLAVEX.Configuration.Group || x is RingGroup || x is ParkExtension || x is IVR || x is SpecialMenu))
             );
 
             logger.LogInformation("Compiling scripts...");
@@ -735,6 +736,14 @@ namespace CallFlowCore
                 logger.LogInformation("IVR script for {Number} updated. It is IVR routepoint", ivr.Number);
                 return;
 
+            }
+            else if (dnin is SpecialMenu menu)
+            {
+                // The voicemail menu runs the built-in menu flow.
+                CallFlow.ScriptingHost.AddBuiltInScript(menu.Number, typeof(BuiltIn.SpecialMenuFlow.SpecialMenuFlow).BaseType?.GetMethod("createNew", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static));
+                MyDNs[menu.ID] = null;
+                logger.LogInformation("Voicemail menu script for {Number} updated", menu.Number);
+                return;
             }
 
         }

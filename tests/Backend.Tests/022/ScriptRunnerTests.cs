@@ -124,3 +124,63 @@ public class ScriptRunnerTests
         }
     }
 }
+
+public class BuiltInFlowTests
+{
+    private static int next = new Random().Next(100, 900) * 10;
+
+    [Fact]
+    public void Built_in_flows_are_joined_to_their_dn_kinds_as_the_service_starts_and_as_dns_change()
+    {
+        var n = Interlocked.Add(ref next, 10);
+        var tenant = PhoneSystem.Root.GetTenant();
+        var made = new List<DN>();
+        T Make<T>(T dn) where T : DN { dn.Save(); made.Add(dn); return dn; }
+        var router = PhoneSystem.Root.GetDNByNumber("ROUTER") == null ? Make(new RoutePoint { Number = "ROUTER" }) : null;
+        var group = tenant.CreateGroup("Flows " + n, []);
+        group.AllowCallService = true;
+        Make(group);
+        var quietGroup = tenant.CreateGroup("Quiet " + n, []);
+        Make(quietGroup);
+        var hunt = tenant.CreateRingGroup($"6{n + 1}");
+        hunt.RingStrategy = StrategyType.Hunt;
+        Make(hunt);
+        var paging = tenant.CreateRingGroup($"6{n + 2}");
+        paging.RingStrategy = StrategyType.Paging;
+        Make(paging);
+        var shared = Make(tenant.CreateParkExtension($"SP{n}"));
+        var park = Make(tenant.CreateParkExtension($"*6{n}"));
+        var ivr = Make(tenant.CreateIVR($"6{n + 3}"));
+        var menu = Make(tenant.CreateSpecialMenu($"6{n + 4}"));
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            Type Flow(DN dn) => CallFlow.ScriptingHost.GetInstance(new Part024.ScriptCall(), dn.Number)?.GetType();
+            Assert.Equal(typeof(CallFlowCore.BuiltIn.Router.Router), Flow(PhoneSystem.Root.GetDNByNumber("ROUTER")));
+            Assert.Equal(typeof(CallFlowCore.BuiltIn.GroupEntrance.GroupEntrance), Flow(group));
+            Assert.Null(Flow(quietGroup));
+            Assert.Equal(typeof(CallFlowCore.BuiltIn.RingGroupFlow.RingGroupFlow), Flow(hunt));
+            Assert.Null(Flow(paging));
+            Assert.Equal(typeof(CallFlowCore.BuiltIn.SharedParkingFlow.SharedParkingFlow), Flow(shared));
+            Assert.Null(Flow(park));
+            Assert.Equal(typeof(CallFlowCore.BuiltIn.IVRFlow.IVRFlow), Flow(ivr));
+            Assert.Equal(typeof(CallFlowCore.BuiltIn.SpecialMenuFlow.SpecialMenuFlow), Flow(menu));
+
+            // a ring group turned into a paging group loses its flow
+            var stored = (RingGroup)PhoneSystem.Root.GetDNByNumber(hunt.Number);
+            stored.RingStrategy = StrategyType.Paging;
+            stored.Save();
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (Flow(hunt) != null && DateTime.UtcNow < until)
+                Thread.Sleep(100);
+            Assert.Null(Flow(hunt));
+        }
+        finally
+        {
+            foreach (var dn in made)
+                PhoneSystem.Root.GetByID<DN>(dn.ID)?.Delete();
+            foreach (var dn in made)
+                CallFlow.ScriptingHost.RemoveBuiltInScript(dn.Number);
+        }
+    }
+}
