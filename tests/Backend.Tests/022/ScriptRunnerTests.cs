@@ -183,4 +183,66 @@ public class BuiltInFlowTests
                 CallFlow.ScriptingHost.RemoveBuiltInScript(dn.Number);
         }
     }
+
+    [Fact]
+    public void A_call_on_a_hunt_ring_group_rings_its_member_on_behalf_of_the_group()
+    {
+        var n = Interlocked.Add(ref next, 10);
+        var callId = 800000 + n;
+        var dialog = "dlg-" + Guid.NewGuid().ToString("N");
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var tenant = PhoneSystem.Root.GetTenant();
+        var member = tenant.CreateExtension($"6{n + 5}");
+        member.Save();
+        var rg = tenant.CreateRingGroup($"6{n + 6}");
+        rg.RingStrategy = StrategyType.Hunt;
+        rg.RingTime = 20;
+        rg.Members = [member];
+        // no time-based override at any hour: the members are rung
+        var ring = new DestinationStruct(DestinationType.Reject, null);
+        rg.OfficeHoursRoute = ring;
+        rg.OutOfOfficeHoursRoute = ring;
+        rg.BreakTimeRoute = ring;
+        rg.HolidaysRoute = ring;
+        rg.Save();
+        var made = new List<OMObject>();
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            var caller = new ActiveConnection { CallID = callId, CallConnectionID = 1, ExternalParty = "5550100", Status = ConnectionStatus.Talking };
+            caller.Save();
+            made.Add(caller);
+            var dialogue = PhoneSystem.Root.CreateStatistics("S_QCALLDIALOG", dialog);
+            dialogue.update();
+            made.Add(dialogue);
+            var leg = new ActiveConnection
+            {
+                CallID = callId, CallConnectionID = 2, InternalParty = PhoneSystem.Root.GetDNByNumber(rg.Number),
+                Status = ConnectionStatus.Talking, PartyConnectionID = caller.ID, LastChangeStatus = DateTime.UtcNow,
+            };
+            leg["sip_dialog_set_id"] = dialog;
+            leg.Save();
+            made.Add(leg);
+
+            var until = DateTime.UtcNow.AddSeconds(20);
+            CoreCommand route = null;
+            while (route == null && DateTime.UtcNow < until)
+            {
+                Thread.Sleep(100);
+                route = PhoneSystem.Root.GetAll<CoreCommand>().FirstOrDefault(c => c.Time >= since && c.Name == "RouteTo" && c.Args.GetValueOrDefault("callid") == callId.ToString());
+            }
+            Assert.NotNull(route);
+            Assert.Equal(member.Number, route.Args["internal"]);
+            Assert.Equal("20", route.Args["timeout"]);
+            Assert.Equal(nameof(SOLLAVEX.PBXAPI.CallControlAPI.DivertReason.NoAnswer), route.Args["reason"]);
+        }
+        finally
+        {
+            foreach (var o in made)
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            PhoneSystem.Root.GetByID<DN>(rg.ID)?.Delete();
+            PhoneSystem.Root.GetByID<DN>(member.ID)?.Delete();
+        }
+    }
 }
