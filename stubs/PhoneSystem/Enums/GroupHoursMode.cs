@@ -15,4 +15,11 @@ public enum GroupHoursMode
     OutOfOfficeHours = Closed,
     InBrake = Break,
     ForceHoliday = Holiday,
+    /// <summary>The group's custom prompt and operator until the override expires.</summary>
+    CustomPromptAndRedirect = 32,
+    normal = Auto,
+    alwaysOffice = Open,
+    alwaysOutOfOffice = Closed,
+    alwaysBreakTime = Break,
+    alwaysHoliday = Holiday,
 }

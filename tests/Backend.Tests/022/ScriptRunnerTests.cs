@@ -1,0 +1,248 @@
+using CallFlowCore;
+using Microsoft.Extensions.Logging.Abstractions;
+using SOLLAVEX.Configuration;
+using Xunit;
+
+namespace Backend.Tests.Part022;
+
+/// <summary>
+/// The script service on the configuration stand-in: route points with script code, and calls
+/// raised as the core reports them (a connection on the DN, its caller's leg, and the media
+/// dialogue of the same SIP dialog); the commands the scripts send to the core are recorded.
+/// </summary>
+public class ScriptRunnerTests
+{
+    private static int next = new Random().Next(100, 900) * 10;
+
+    private static string RoutingScript(string number) => $$"""
+        using System.Threading.Tasks;
+        using CallFlow;
+        using SOLLAVEX.Configuration;
+        using SOLLAVEX.PBXAPI;
+        namespace MyScripts
+        {
+            public class Forward : ScriptBase<Forward>
+            {
+                public override async Task<bool> StartAsync()
+                {
+                    var result = await MyCall.RouteToAsync(new DestinationStruct(DestinationType.External, null, "{{number}}"), 30);
+                    return result.Success;
+                }
+            }
+        }
+        """;
+
+    private static T Wait<T>(Func<T> read, Func<T, bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(20);
+        var value = read();
+        while (!done(value) && DateTime.UtcNow < until)
+        {
+            Thread.Sleep(100);
+            value = read();
+        }
+        return value;
+    }
+
+    private static string Property(string number, string name) => PhoneSystem.Root.GetDNByNumber(number)?.GetPropertyValue(name);
+
+    [Fact]
+    public void Route_point_code_is_compiled_and_a_failed_compile_keeps_the_last_working_code()
+    {
+        var number = "88" + Interlocked.Increment(ref next);
+        var rp = new RoutePoint { Number = number, ScriptCode = RoutingScript("5550123") };
+        rp.Save();
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            Assert.Equal("1", Wait(() => Property(number, "COMPILATION_SUCCEEDED"), v => v == "1"));
+            Assert.Equal("0", Property(number, "INVALID_SCRIPT"));
+            Assert.Contains("PhoneSystem", Property(number, "REFERENCES"));
+
+            var broken = RoutingScript("5550123").Replace("return result.Success;", "return missing;");
+            var stored = (RoutePoint)PhoneSystem.Root.GetDNByNumber(number);
+            stored.ScriptCode = broken;
+            stored.Save();
+
+            Assert.Equal("0", Wait(() => Property(number, "COMPILATION_SUCCEEDED"), v => v == "0"));
+            Assert.Contains("CS0103", Property(number, "COMPILATION_RESULT"));
+            Assert.Equal(broken, Property(number, "REJECTED_CODE"));
+            Assert.Equal(RoutingScript("5550123"), Wait(() => ((RoutePoint)PhoneSystem.Root.GetDNByNumber(number)).ScriptCode, c => c != broken));
+        }
+        finally
+        {
+            PhoneSystem.Root.GetDNByNumber(number)?.Delete();
+        }
+    }
+
+    [Fact]
+    public void A_call_on_the_route_point_runs_its_script_and_the_route_request_is_recorded()
+    {
+        var number = "88" + Interlocked.Increment(ref next);
+        var callId = 700000 + next;
+        var dialog = "dlg-" + Guid.NewGuid().ToString("N");
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var rp = new RoutePoint { Number = number, ScriptCode = RoutingScript("5550199") };
+        rp.Save();
+        var made = new List<OMObject>();
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            Assert.Equal("1", Wait(() => Property(number, "COMPILATION_SUCCEEDED"), v => v == "1"));
+
+            // the caller's leg, then the leg on the route point and its media dialogue
+            var caller = new ActiveConnection { CallID = callId, CallConnectionID = 1, ExternalParty = "5550100", Status = ConnectionStatus.Talking };
+            caller.Save();
+            made.Add(caller);
+            var dialogue = PhoneSystem.Root.CreateStatistics("S_QCALLDIALOG", dialog);
+            dialogue["state"] = "connected";
+            dialogue.update();
+            made.Add(dialogue);
+            var leg = new ActiveConnection
+            {
+                CallID = callId, CallConnectionID = 2, InternalParty = PhoneSystem.Root.GetDNByNumber(number),
+                Status = ConnectionStatus.Talking, PartyConnectionID = caller.ID, LastChangeStatus = DateTime.UtcNow,
+            };
+            leg["sip_dialog_set_id"] = dialog;
+            leg.Save();
+            made.Add(leg);
+
+            var route = Wait(() => PhoneSystem.Root.GetAll<CoreCommand>().FirstOrDefault(c => c.Time >= since && c.Name == "RouteTo" && c.Args.GetValueOrDefault("callid") == callId.ToString()),
+                c => c != null);
+            Assert.NotNull(route);
+            Assert.Equal("5550199", route.Args["external"]);
+            Assert.Equal(leg.ID.ToString(), route.Args["connection"]);
+            // the routed leg left the route point
+            Assert.Null(PhoneSystem.Root.GetByID<ActiveConnection>(leg.ID));
+        }
+        finally
+        {
+            foreach (var o in made)
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            PhoneSystem.Root.GetDNByNumber(number)?.Delete();
+        }
+    }
+}
+
+public class BuiltInFlowTests
+{
+    private static int next = new Random().Next(100, 900) * 10;
+
+    [Fact]
+    public void Built_in_flows_are_joined_to_their_dn_kinds_as_the_service_starts_and_as_dns_change()
+    {
+        var n = Interlocked.Add(ref next, 10);
+        var tenant = PhoneSystem.Root.GetTenant();
+        var made = new List<DN>();
+        T Make<T>(T dn) where T : DN { dn.Save(); made.Add(dn); return dn; }
+        var router = PhoneSystem.Root.GetDNByNumber("ROUTER") == null ? Make(new RoutePoint { Number = "ROUTER" }) : null;
+        var group = tenant.CreateGroup("Flows " + n, []);
+        group.AllowCallService = true;
+        Make(group);
+        var quietGroup = tenant.CreateGroup("Quiet " + n, []);
+        Make(quietGroup);
+        var hunt = tenant.CreateRingGroup($"6{n + 1}");
+        hunt.RingStrategy = StrategyType.Hunt;
+        Make(hunt);
+        var paging = tenant.CreateRingGroup($"6{n + 2}");
+        paging.RingStrategy = StrategyType.Paging;
+        Make(paging);
+        var shared = Make(tenant.CreateParkExtension($"SP{n}"));
+        var park = Make(tenant.CreateParkExtension($"*6{n}"));
+        var ivr = Make(tenant.CreateIVR($"6{n + 3}"));
+        var menu = Make(tenant.CreateSpecialMenu($"6{n + 4}"));
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            Type Flow(DN dn) => CallFlow.ScriptingHost.GetInstance(new Part024.ScriptCall(), dn.Number)?.GetType();
+            Assert.Equal(typeof(CallFlowCore.BuiltIn.Router.Router), Flow(PhoneSystem.Root.GetDNByNumber("ROUTER")));
+            Assert.Equal(typeof(CallFlowCore.BuiltIn.GroupEntrance.GroupEntrance), Flow(group));
+            Assert.Null(Flow(quietGroup));
+            Assert.Equal(typeof(CallFlowCore.BuiltIn.RingGroupFlow.RingGroupFlow), Flow(hunt));
+            Assert.Null(Flow(paging));
+            Assert.Equal(typeof(CallFlowCore.BuiltIn.SharedParkingFlow.SharedParkingFlow), Flow(shared));
+            Assert.Null(Flow(park));
+            Assert.Equal(typeof(CallFlowCore.BuiltIn.IVRFlow.IVRFlow), Flow(ivr));
+            Assert.Equal(typeof(CallFlowCore.BuiltIn.SpecialMenuFlow.SpecialMenuFlow), Flow(menu));
+
+            // a ring group turned into a paging group loses its flow
+            var stored = (RingGroup)PhoneSystem.Root.GetDNByNumber(hunt.Number);
+            stored.RingStrategy = StrategyType.Paging;
+            stored.Save();
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (Flow(hunt) != null && DateTime.UtcNow < until)
+                Thread.Sleep(100);
+            Assert.Null(Flow(hunt));
+        }
+        finally
+        {
+            foreach (var dn in made)
+                PhoneSystem.Root.GetByID<DN>(dn.ID)?.Delete();
+            foreach (var dn in made)
+                CallFlow.ScriptingHost.RemoveBuiltInScript(dn.Number);
+        }
+    }
+
+    [Fact]
+    public void A_call_on_a_hunt_ring_group_rings_its_member_on_behalf_of_the_group()
+    {
+        var n = Interlocked.Add(ref next, 10);
+        var callId = 800000 + n;
+        var dialog = "dlg-" + Guid.NewGuid().ToString("N");
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var tenant = PhoneSystem.Root.GetTenant();
+        var member = tenant.CreateExtension($"6{n + 5}");
+        member.Save();
+        var rg = tenant.CreateRingGroup($"6{n + 6}");
+        rg.RingStrategy = StrategyType.Hunt;
+        rg.RingTime = 20;
+        rg.Members = [member];
+        // no time-based override at any hour: the members are rung
+        var ring = new DestinationStruct(DestinationType.Reject, null);
+        rg.OfficeHoursRoute = ring;
+        rg.OutOfOfficeHoursRoute = ring;
+        rg.BreakTimeRoute = ring;
+        rg.HolidaysRoute = ring;
+        rg.Save();
+        var made = new List<OMObject>();
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            var caller = new ActiveConnection { CallID = callId, CallConnectionID = 1, ExternalParty = "5550100", Status = ConnectionStatus.Talking };
+            caller.Save();
+            made.Add(caller);
+            var dialogue = PhoneSystem.Root.CreateStatistics("S_QCALLDIALOG", dialog);
+            dialogue.update();
+            made.Add(dialogue);
+            var leg = new ActiveConnection
+            {
+                CallID = callId, CallConnectionID = 2, InternalParty = PhoneSystem.Root.GetDNByNumber(rg.Number),
+                Status = ConnectionStatus.Talking, PartyConnectionID = caller.ID, LastChangeStatus = DateTime.UtcNow,
+            };
+            leg["sip_dialog_set_id"] = dialog;
+            leg.Save();
+            made.Add(leg);
+
+            var until = DateTime.UtcNow.AddSeconds(20);
+            CoreCommand route = null;
+            while (route == null && DateTime.UtcNow < until)
+            {
+                Thread.Sleep(100);
+                route = PhoneSystem.Root.GetAll<CoreCommand>().FirstOrDefault(c => c.Time >= since && c.Name == "RouteTo" && c.Args.GetValueOrDefault("callid") == callId.ToString());
+            }
+            Assert.NotNull(route);
+            Assert.Equal(member.Number, route.Args["internal"]);
+            Assert.Equal("20", route.Args["timeout"]);
+            Assert.Equal(nameof(SOLLAVEX.PBXAPI.CallControlAPI.DivertReason.NoAnswer), route.Args["reason"]);
+        }
+        finally
+        {
+            foreach (var o in made)
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            PhoneSystem.Root.GetByID<DN>(rg.ID)?.Delete();
+            PhoneSystem.Root.GetByID<DN>(member.ID)?.Delete();
+        }
+    }
+}
