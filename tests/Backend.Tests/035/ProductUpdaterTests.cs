@@ -140,6 +140,28 @@ public sealed class ProductUpdaterTests : IAsyncLifetime
         }
     }
 
+    [Fact]
+    public async Task Scheduled_general_check_installs_out_of_date_templates_and_refreshes_the_teams_root_certificate()
+    {
+        _server.Add("gateway/gatewaytemplate.xml", Feed("gw4.xml", "5", "Gateway Four"));
+        _server.Add("gateway/gw4.xml", Template("5"));
+        using var key = System.Security.Cryptography.ECDsa.Create();
+        var pem = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=Test Root", key, System.Security.Cryptography.HashAlgorithmName.SHA256)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30)).ExportCertificatePem();
+        _server.Add("templates/teamscert/root_cert_teamsdirectrouting.pem", pem);
+        var target = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Http", "Templates", "gateway", "gw4.xml");
+        var cert = Path.Combine(PathUtils.GetAppDataInstancePath(), "Bin", "Cert", "root_cert_teamsdirectrouting.pem");
+        Directory.CreateDirectory(Path.GetDirectoryName(cert)); // the install's certificate folder
+        File.Delete(cert);
+
+        await _host.Get<IScheduler>().TriggerJob(new JobKey(nameof(ScheduledUpdateService)),
+            new JobDataMap { { ScheduledUpdateExecutor.ScheduleCategoryKey, (int)ScheduleCategory.GeneralCheck } });
+
+        await Until(() => Task.FromResult(File.Exists(target) && File.Exists(cert)), "general updates installed");
+        Assert.Equal(Template("5"), File.ReadAllText(target));
+        Assert.Equal(pem, File.ReadAllText(cert));
+    }
+
     /// <summary>The restriction as it stands while the licence's review status forbids updates.</summary>
     sealed class Refused : IUpdatesRestrictionProvider
     {
