@@ -162,6 +162,23 @@ public sealed class ProductUpdaterTests : IAsyncLifetime
         Assert.Equal(pem, File.ReadAllText(cert));
     }
 
+    [Fact]
+    public async Task Start_installs_out_of_date_tls_certificates()
+    {
+        var name = "sip-" + Guid.NewGuid().ToString("N")[..8] + ".pem";
+        _server.Add("tlscert/certificates.xml", $"<doc><item><fileName>{name}</fileName><version>2</version><name>SIP</name><description>SIP certificate</description></item></doc>");
+        _server.Add("tlscert/" + name, "certificate 2");
+        var certDir = Path.Combine(PathUtils.GetAppDataInstancePath(), "Bin", "Cert");
+
+        await _host.DisposeAsync();
+        _host = await UpdaterHost.Start();
+
+        // the installed version is recorded once the file is in place
+        var list = Path.Combine(certDir, "certificates.xml");
+        await Until(() => Task.FromResult(File.Exists(list) && File.ReadAllText(list).Contains(name)), "certificate installed at start");
+        Assert.Equal("certificate 2", File.ReadAllText(Path.Combine(certDir, name)));
+    }
+
     /// <summary>The restriction as it stands while the licence's review status forbids updates.</summary>
     sealed class Refused : IUpdatesRestrictionProvider
     {
