@@ -117,7 +117,7 @@ public class ScriptRunnerTests
         }
         finally
         {
-            foreach (var o in made)
+            foreach (var o in Enumerable.Reverse(made))
                 if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
                     o.Delete();
             PhoneSystem.Root.GetDNByNumber(number)?.Delete();
@@ -238,11 +238,70 @@ public class BuiltInFlowTests
         }
         finally
         {
-            foreach (var o in made)
+            foreach (var o in Enumerable.Reverse(made))
                 if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
                     o.Delete();
             PhoneSystem.Root.GetByID<DN>(rg.ID)?.Delete();
             PhoneSystem.Root.GetByID<DN>(member.ID)?.Delete();
+        }
+    }
+
+    /// <summary>A call on the DN as the core reports it: the caller's leg, the media dialogue and the leg on the DN.</summary>
+    private static ActiveConnection RaiseCall(DN dn, int callId, List<OMObject> made)
+    {
+        var dialog = "dlg-" + Guid.NewGuid().ToString("N");
+        var caller = new ActiveConnection { CallID = callId, CallConnectionID = 1, ExternalParty = "5550100", Status = ConnectionStatus.Talking };
+        caller.Save();
+        made.Add(caller);
+        var dialogue = PhoneSystem.Root.CreateStatistics("S_QCALLDIALOG", dialog);
+        dialogue.update();
+        made.Add(dialogue);
+        var leg = new ActiveConnection
+        {
+            CallID = callId, CallConnectionID = 2, InternalParty = dn,
+            Status = ConnectionStatus.Talking, PartyConnectionID = caller.ID, LastChangeStatus = DateTime.UtcNow,
+        };
+        leg["sip_dialog_set_id"] = dialog;
+        leg.Save();
+        made.Add(leg);
+        return leg;
+    }
+
+    [Fact]
+    public void A_call_on_an_ivr_without_a_time_based_route_is_handed_to_the_ivr_service()
+    {
+        var n = Interlocked.Add(ref next, 10);
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var ivr = PhoneSystem.Root.GetTenant().CreateIVR($"6{n + 7}");
+        var ring = new DestinationStruct(DestinationType.Reject, null);
+        ivr.OfficeHoursRoute = ring;
+        ivr.OutOfOfficeHoursRoute = ring;
+        ivr.BreakTimeRoute = ring;
+        ivr.HolidaysRoute = ring;
+        ivr.Save();
+        var made = new List<OMObject>();
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            var leg = RaiseCall(PhoneSystem.Root.GetDNByNumber(ivr.Number), 810000 + n, made);
+
+            var until = DateTime.UtcNow.AddSeconds(20);
+            CoreCommand proceed = null;
+            while (proceed == null && DateTime.UtcNow < until)
+            {
+                Thread.Sleep(100);
+                proceed = PhoneSystem.Root.GetAll<CoreCommand>().FirstOrDefault(c => c.Time >= since && c.Name == "service-call"
+                    && c.Args.GetValueOrDefault("dn") == ivr.Number && c.Args.GetValueOrDefault("method") == "proceed");
+            }
+            Assert.NotNull(proceed);
+            Assert.Equal(leg["sip_dialog_set_id"], proceed.Args["sip_dialogue_id"]);
+        }
+        finally
+        {
+            foreach (var o in Enumerable.Reverse(made))
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            PhoneSystem.Root.GetByID<DN>(ivr.ID)?.Delete();
         }
     }
 }
