@@ -86,8 +86,12 @@ public class ActiveConnection : OMObject
     /// <summary>The record id of the leg that transferred this one (0: none).</summary>
     public int ReferredBy { get => Get<int>(); set => Set(value); }
 
-    /// <summary>The DN that transferred the call here.</summary>
-    public DNRef ReferredByDN => Get<string>() is { Length: > 0 } number ? new DNRef(number) : null;
+    /// <summary>The DN that transferred the call here (kept by its number).</summary>
+    public DNRef ReferredByDN
+    {
+        get => Get<string>() is { Length: > 0 } number ? new DNRef(number) : null;
+        set => Set(value?.Number);
+    }
 
     /// <summary>The DN the call was routed to.</summary>
     public DNRef RouteTarget => Get<string>() is { Length: > 0 } number ? new DNRef(number) : null;

@@ -304,4 +304,63 @@ public class BuiltInFlowTests
             PhoneSystem.Root.GetByID<DN>(ivr.ID)?.Delete();
         }
     }
+
+    [Fact]
+    public void A_call_parked_on_a_shared_park_returns_to_the_extension_that_parked_it_after_the_pickup_timeout()
+    {
+        var n = Interlocked.Add(ref next, 10);
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var tenant = PhoneSystem.Root.GetTenant();
+        var parker = tenant.CreateExtension($"6{n + 8}");
+        parker.Save();
+        var park = tenant.CreateParkExtension($"SP{n + 8}");
+        park.SetProperty("PARK_AUTOPICKUP", "1");
+        park.SetProperty("PARK_TIMEOUT_PICKUP", "1");
+        park.SetProperty("PARK_TIMEOUT_DESTINATION", "PO");
+        park.Save();
+        var made = new List<OMObject>();
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            var callId = 820000 + n;
+            var dialog = "dlg-" + Guid.NewGuid().ToString("N");
+            var caller = new ActiveConnection { CallID = callId, CallConnectionID = 1, ExternalParty = "5550100", Status = ConnectionStatus.Talking };
+            caller.Save();
+            made.Add(caller);
+            var dialogue = PhoneSystem.Root.CreateStatistics("S_QCALLDIALOG", dialog);
+            dialogue.update();
+            made.Add(dialogue);
+            var leg = new ActiveConnection
+            {
+                CallID = callId, CallConnectionID = 2, InternalParty = PhoneSystem.Root.GetDNByNumber(park.Number),
+                Status = ConnectionStatus.Talking, PartyConnectionID = caller.ID, LastChangeStatus = DateTime.UtcNow,
+                ReferredByDN = new DNRef(parker.Number),
+            };
+            leg["sip_dialog_set_id"] = dialog;
+            leg.Save();
+            made.Add(leg);
+
+            var until = DateTime.UtcNow.AddSeconds(20);
+            CoreCommand route = null;
+            while (route == null && DateTime.UtcNow < until)
+            {
+                Thread.Sleep(100);
+                route = PhoneSystem.Root.GetAll<CoreCommand>().FirstOrDefault(c => c.Time >= since && c.Name == "RouteTo" && c.Args.GetValueOrDefault("callid") == callId.ToString());
+            }
+            Assert.NotNull(route);
+            Assert.Equal(nameof(DestinationType.Boomerang), route.Args["to"]);
+            Assert.Equal(parker.Number, route.Args["internal"]);
+            // the caller heard music on hold meanwhile
+            Assert.Contains(PhoneSystem.Root.GetAll<CoreCommand>(), c => c.Time >= since && c.Name == "service-call"
+                && c.Args.GetValueOrDefault("dn") == park.Number && c.Args.GetValueOrDefault("sip_dialog_id") == dialog);
+        }
+        finally
+        {
+            foreach (var o in Enumerable.Reverse(made))
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            PhoneSystem.Root.GetByID<DN>(park.ID)?.Delete();
+            PhoneSystem.Root.GetByID<DN>(parker.ID)?.Delete();
+        }
+    }
 }
