@@ -363,4 +363,43 @@ public class BuiltInFlowTests
             PhoneSystem.Root.GetByID<DN>(parker.ID)?.Delete();
         }
     }
+
+    [Fact]
+    public void A_call_on_a_group_with_a_custom_redirect_goes_to_its_operator_until_the_override_expires()
+    {
+        var n = Interlocked.Add(ref next, 10);
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var group = PhoneSystem.Root.GetTenant().CreateGroup("Entrance " + n, []);
+        group.AllowCallService = true;
+        group.CurrentGroupHours = GroupHoursMode.CustomPromptAndRedirect;
+        group.OverrideExpiresAt = DateTime.Now.AddDays(1);
+        group.CustomOperator = new DestinationStruct(DestinationType.External, null, "5550155");
+        group.DisableCustomPrompt = true;
+        group.Save();
+        var made = new List<OMObject>();
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            var callId = 830000 + n;
+            RaiseCall(PhoneSystem.Root.GetByID<DN>(group.ID), callId, made);
+
+            var until = DateTime.UtcNow.AddSeconds(20);
+            CoreCommand route = null;
+            while (route == null && DateTime.UtcNow < until)
+            {
+                Thread.Sleep(100);
+                route = PhoneSystem.Root.GetAll<CoreCommand>().FirstOrDefault(c => c.Time >= since && c.Name == "RouteTo" && c.Args.GetValueOrDefault("callid") == callId.ToString());
+            }
+            Assert.NotNull(route);
+            Assert.Equal("5550155", route.Args["external"]);
+            Assert.Equal(nameof(SOLLAVEX.PBXAPI.CallControlAPI.DivertReason.DivertOverride), route.Args["reason"]);
+        }
+        finally
+        {
+            foreach (var o in Enumerable.Reverse(made))
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            PhoneSystem.Root.GetByID<DN>(group.ID)?.Delete();
+        }
+    }
 }
