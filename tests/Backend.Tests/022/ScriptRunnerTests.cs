@@ -247,7 +247,7 @@ public class BuiltInFlowTests
     }
 
     /// <summary>A call on the DN as the core reports it: the caller's leg, the media dialogue and the leg on the DN.</summary>
-    private static ActiveConnection RaiseCall(DN dn, int callId, List<OMObject> made)
+    private static ActiveConnection RaiseCall(DN dn, int callId, List<OMObject> made, Action<ActiveConnection> configure = null)
     {
         var dialog = "dlg-" + Guid.NewGuid().ToString("N");
         var caller = new ActiveConnection { CallID = callId, CallConnectionID = 1, ExternalParty = "5550100", Status = ConnectionStatus.Talking };
@@ -262,6 +262,7 @@ public class BuiltInFlowTests
             Status = ConnectionStatus.Talking, PartyConnectionID = caller.ID, LastChangeStatus = DateTime.UtcNow,
         };
         leg["sip_dialog_set_id"] = dialog;
+        configure?.Invoke(leg);
         leg.Save();
         made.Add(leg);
         return leg;
@@ -400,6 +401,60 @@ public class BuiltInFlowTests
                 if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
                     o.Delete();
             PhoneSystem.Root.GetByID<DN>(group.ID)?.Delete();
+        }
+    }
+
+    [Fact]
+    public void A_call_whose_leg_and_dialogue_are_gone_is_terminated_and_frees_its_park()
+    {
+        var n = Interlocked.Add(ref next, 10);
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var tenant = PhoneSystem.Root.GetTenant();
+        var parker = tenant.CreateExtension($"6{n + 9}");
+        parker.Save();
+        var park = tenant.CreateParkExtension($"SP{n + 9}");
+        park.Save();
+        var made = new List<OMObject>();
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            ActiveConnection Park(int callId, List<OMObject> list)
+            {
+                return RaiseCall(PhoneSystem.Root.GetByID<DN>(park.ID), callId, list, leg => leg.ReferredByDN = new DNRef(parker.Number));
+            }
+            bool OnHold(ActiveConnection leg)
+            {
+                var until = DateTime.UtcNow.AddSeconds(10);
+                while (DateTime.UtcNow < until)
+                {
+                    if (PhoneSystem.Root.GetAll<CoreCommand>().Any(c => c.Time >= since && c.Name == "service-call"
+                        && c.Args.GetValueOrDefault("sip_dialog_id") == leg["sip_dialog_set_id"]))
+                        return true;
+                    Thread.Sleep(100);
+                }
+                return false;
+            }
+
+            var first = new List<OMObject>();
+            Assert.True(OnHold(Park(840000 + n, first)));
+            // the park is taken: a second call is refused while the first is held
+            var busy = new List<OMObject>();
+            Assert.False(OnHold(Park(840001 + n, busy)));
+            foreach (var o in Enumerable.Reverse(busy))
+                o.Delete();
+
+            // the first call's leg and dialogue go: it is terminated and the park is free again
+            foreach (var o in Enumerable.Reverse(first))
+                o.Delete();
+            Assert.True(OnHold(Park(840002 + n, made)));
+        }
+        finally
+        {
+            foreach (var o in Enumerable.Reverse(made))
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            PhoneSystem.Root.GetByID<DN>(park.ID)?.Delete();
+            PhoneSystem.Root.GetByID<DN>(parker.ID)?.Delete();
         }
     }
 }
