@@ -23,9 +23,9 @@ public partial class PhoneSystem
         Drop,
     }
 
-    /// <summary>A request to the media service of the DN (play music or a prompt, transfer...).</summary>
+    /// <summary>A request to the media service of the DN (play music or a prompt, transfer...); arguments without a value are not sent.</summary>
     public CoreCommand ServiceCall(string dn, Dictionary<string, string> parameters) =>
-        InvokeCommand("service-call", new Dictionary<string, string>(parameters ?? new()) { ["dn"] = dn });
+        InvokeCommand("service-call", new Dictionary<string, string>((parameters ?? new()).Where(p => p.Value != null)) { ["dn"] = dn ?? "" });
 
     public SpecialMenu[] GetSpecialMenus() => GetAll<SpecialMenu>();
 }
