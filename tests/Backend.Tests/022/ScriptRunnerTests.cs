@@ -117,7 +117,7 @@ public class ScriptRunnerTests
         }
         finally
         {
-            foreach (var o in made)
+            foreach (var o in Enumerable.Reverse(made))
                 if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
                     o.Delete();
             PhoneSystem.Root.GetDNByNumber(number)?.Delete();
@@ -238,11 +238,223 @@ public class BuiltInFlowTests
         }
         finally
         {
-            foreach (var o in made)
+            foreach (var o in Enumerable.Reverse(made))
                 if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
                     o.Delete();
             PhoneSystem.Root.GetByID<DN>(rg.ID)?.Delete();
             PhoneSystem.Root.GetByID<DN>(member.ID)?.Delete();
+        }
+    }
+
+    /// <summary>A call on the DN as the core reports it: the caller's leg, the media dialogue and the leg on the DN.</summary>
+    private static ActiveConnection RaiseCall(DN dn, int callId, List<OMObject> made, Action<ActiveConnection> configure = null)
+    {
+        var dialog = "dlg-" + Guid.NewGuid().ToString("N");
+        var caller = new ActiveConnection { CallID = callId, CallConnectionID = 1, ExternalParty = "5550100", Status = ConnectionStatus.Talking };
+        caller.Save();
+        made.Add(caller);
+        var dialogue = PhoneSystem.Root.CreateStatistics("S_QCALLDIALOG", dialog);
+        dialogue.update();
+        made.Add(dialogue);
+        var leg = new ActiveConnection
+        {
+            CallID = callId, CallConnectionID = 2, InternalParty = dn,
+            Status = ConnectionStatus.Talking, PartyConnectionID = caller.ID, LastChangeStatus = DateTime.UtcNow,
+        };
+        leg["sip_dialog_set_id"] = dialog;
+        configure?.Invoke(leg);
+        leg.Save();
+        made.Add(leg);
+        return leg;
+    }
+
+    [Fact]
+    public void A_call_on_an_ivr_without_a_time_based_route_is_handed_to_the_ivr_service()
+    {
+        var n = Interlocked.Add(ref next, 10);
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var ivr = PhoneSystem.Root.GetTenant().CreateIVR($"6{n + 7}");
+        var ring = new DestinationStruct(DestinationType.Reject, null);
+        ivr.OfficeHoursRoute = ring;
+        ivr.OutOfOfficeHoursRoute = ring;
+        ivr.BreakTimeRoute = ring;
+        ivr.HolidaysRoute = ring;
+        ivr.Save();
+        var made = new List<OMObject>();
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            var leg = RaiseCall(PhoneSystem.Root.GetDNByNumber(ivr.Number), 810000 + n, made);
+
+            var until = DateTime.UtcNow.AddSeconds(20);
+            CoreCommand proceed = null;
+            while (proceed == null && DateTime.UtcNow < until)
+            {
+                Thread.Sleep(100);
+                proceed = PhoneSystem.Root.GetAll<CoreCommand>().FirstOrDefault(c => c.Time >= since && c.Name == "service-call"
+                    && c.Args.GetValueOrDefault("dn") == ivr.Number && c.Args.GetValueOrDefault("method") == "proceed");
+            }
+            Assert.NotNull(proceed);
+            Assert.Equal(leg["sip_dialog_set_id"], proceed.Args["sip_dialogue_id"]);
+        }
+        finally
+        {
+            foreach (var o in Enumerable.Reverse(made))
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            PhoneSystem.Root.GetByID<DN>(ivr.ID)?.Delete();
+        }
+    }
+
+    [Fact]
+    public void A_call_parked_on_a_shared_park_returns_to_the_extension_that_parked_it_after_the_pickup_timeout()
+    {
+        var n = Interlocked.Add(ref next, 10);
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var tenant = PhoneSystem.Root.GetTenant();
+        var parker = tenant.CreateExtension($"6{n + 8}");
+        parker.Save();
+        var park = tenant.CreateParkExtension($"SP{n + 8}");
+        park.SetProperty("PARK_AUTOPICKUP", "1");
+        park.SetProperty("PARK_TIMEOUT_PICKUP", "1");
+        park.SetProperty("PARK_TIMEOUT_DESTINATION", "PO");
+        park.Save();
+        var made = new List<OMObject>();
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            var callId = 820000 + n;
+            var dialog = "dlg-" + Guid.NewGuid().ToString("N");
+            var caller = new ActiveConnection { CallID = callId, CallConnectionID = 1, ExternalParty = "5550100", Status = ConnectionStatus.Talking };
+            caller.Save();
+            made.Add(caller);
+            var dialogue = PhoneSystem.Root.CreateStatistics("S_QCALLDIALOG", dialog);
+            dialogue.update();
+            made.Add(dialogue);
+            var leg = new ActiveConnection
+            {
+                CallID = callId, CallConnectionID = 2, InternalParty = PhoneSystem.Root.GetDNByNumber(park.Number),
+                Status = ConnectionStatus.Talking, PartyConnectionID = caller.ID, LastChangeStatus = DateTime.UtcNow,
+                ReferredByDN = new DNRef(parker.Number),
+            };
+            leg["sip_dialog_set_id"] = dialog;
+            leg.Save();
+            made.Add(leg);
+
+            var until = DateTime.UtcNow.AddSeconds(20);
+            CoreCommand route = null;
+            while (route == null && DateTime.UtcNow < until)
+            {
+                Thread.Sleep(100);
+                route = PhoneSystem.Root.GetAll<CoreCommand>().FirstOrDefault(c => c.Time >= since && c.Name == "RouteTo" && c.Args.GetValueOrDefault("callid") == callId.ToString());
+            }
+            Assert.NotNull(route);
+            Assert.Equal(nameof(DestinationType.Boomerang), route.Args["to"]);
+            Assert.Equal(parker.Number, route.Args["internal"]);
+            // the caller heard music on hold meanwhile
+            Assert.Contains(PhoneSystem.Root.GetAll<CoreCommand>(), c => c.Time >= since && c.Name == "service-call"
+                && c.Args.GetValueOrDefault("dn") == park.Number && c.Args.GetValueOrDefault("sip_dialog_id") == dialog);
+        }
+        finally
+        {
+            foreach (var o in Enumerable.Reverse(made))
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            PhoneSystem.Root.GetByID<DN>(park.ID)?.Delete();
+            PhoneSystem.Root.GetByID<DN>(parker.ID)?.Delete();
+        }
+    }
+
+    [Fact]
+    public void A_call_on_a_group_with_a_custom_redirect_goes_to_its_operator_until_the_override_expires()
+    {
+        var n = Interlocked.Add(ref next, 10);
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var group = PhoneSystem.Root.GetTenant().CreateGroup("Entrance " + n, []);
+        group.AllowCallService = true;
+        group.CurrentGroupHours = GroupHoursMode.CustomPromptAndRedirect;
+        group.OverrideExpiresAt = DateTime.Now.AddDays(1);
+        group.CustomOperator = new DestinationStruct(DestinationType.External, null, "5550155");
+        group.DisableCustomPrompt = true;
+        group.Save();
+        var made = new List<OMObject>();
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            var callId = 830000 + n;
+            RaiseCall(PhoneSystem.Root.GetByID<DN>(group.ID), callId, made);
+
+            var until = DateTime.UtcNow.AddSeconds(20);
+            CoreCommand route = null;
+            while (route == null && DateTime.UtcNow < until)
+            {
+                Thread.Sleep(100);
+                route = PhoneSystem.Root.GetAll<CoreCommand>().FirstOrDefault(c => c.Time >= since && c.Name == "RouteTo" && c.Args.GetValueOrDefault("callid") == callId.ToString());
+            }
+            Assert.NotNull(route);
+            Assert.Equal("5550155", route.Args["external"]);
+            Assert.Equal(nameof(SOLLAVEX.PBXAPI.CallControlAPI.DivertReason.DivertOverride), route.Args["reason"]);
+        }
+        finally
+        {
+            foreach (var o in Enumerable.Reverse(made))
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            PhoneSystem.Root.GetByID<DN>(group.ID)?.Delete();
+        }
+    }
+
+    [Fact]
+    public void A_call_whose_leg_and_dialogue_are_gone_is_terminated_and_frees_its_park()
+    {
+        var n = Interlocked.Add(ref next, 10);
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var tenant = PhoneSystem.Root.GetTenant();
+        var parker = tenant.CreateExtension($"6{n + 9}");
+        parker.Save();
+        var park = tenant.CreateParkExtension($"SP{n + 9}");
+        park.Save();
+        var made = new List<OMObject>();
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            ActiveConnection Park(int callId, List<OMObject> list)
+            {
+                return RaiseCall(PhoneSystem.Root.GetByID<DN>(park.ID), callId, list, leg => leg.ReferredByDN = new DNRef(parker.Number));
+            }
+            bool OnHold(ActiveConnection leg)
+            {
+                var until = DateTime.UtcNow.AddSeconds(10);
+                while (DateTime.UtcNow < until)
+                {
+                    if (PhoneSystem.Root.GetAll<CoreCommand>().Any(c => c.Time >= since && c.Name == "service-call"
+                        && c.Args.GetValueOrDefault("sip_dialog_id") == leg["sip_dialog_set_id"]))
+                        return true;
+                    Thread.Sleep(100);
+                }
+                return false;
+            }
+
+            var first = new List<OMObject>();
+            Assert.True(OnHold(Park(840000 + n, first)));
+            // the park is taken: a second call is refused while the first is held
+            var busy = new List<OMObject>();
+            Assert.False(OnHold(Park(840001 + n, busy)));
+            foreach (var o in Enumerable.Reverse(busy))
+                o.Delete();
+
+            // the first call's leg and dialogue go: it is terminated and the park is free again
+            foreach (var o in Enumerable.Reverse(first))
+                o.Delete();
+            Assert.True(OnHold(Park(840002 + n, made)));
+        }
+        finally
+        {
+            foreach (var o in Enumerable.Reverse(made))
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            PhoneSystem.Root.GetByID<DN>(park.ID)?.Delete();
+            PhoneSystem.Root.GetByID<DN>(parker.ID)?.Delete();
         }
     }
 }
