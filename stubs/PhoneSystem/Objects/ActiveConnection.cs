@@ -59,8 +59,7 @@ public class ActiveConnection : OMObject
     }
 
     /// <summary>The other legs of the same call.</summary>
-    public ActiveConnection[] OtherCallParties =>
-        Root.GetAll<ActiveConnection>().Where(c => c.CallID == CallID && c.ID != ID).ToArray();
+    public ActiveConnection[] OtherCallParties => Root.GetCallParticipants(CallID).Where(c => c.ID != ID).ToArray();
 
     /// <summary>Attaches named values to the leg (replacing values of the same name) and stores it.</summary>
     public Task AttachConnectionData(Dictionary<string, string> data)
