@@ -30,6 +30,7 @@ namespace Updater1
         private static StreamWriter _swLog;
         private static string _checksumToCheck;
         private static EventWaitHandle _gevt1;
+        private static Mutex _mtx1;
 
         private const long oneGb = 1024 * 1024 * 1024;
         private const long oneMb = 1024 * 1024;
@@ -69,12 +70,26 @@ namespace Updater1
 
         private static bool LockUpdater1Run()
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                // Named events are Windows-only in .NET: elsewhere a named mutex, held while this
+                // process runs, is the cross-process guard (Updater2 waits on the same name).
+                _mtx1 = new Mutex(false, "brivoliaUpdater1");
+                try { return _mtx1.WaitOne(0); }
+                catch (AbandonedMutexException) { return true; }
+            }
             _gevt1 = new EventWaitHandle(false, EventResetMode.ManualReset, "brivoliaUpdater1", out bool IsOK);
             return IsOK;
         }
 
         private static void UnlockUpdater1Run()
         {
+            if (_mtx1 != null)
+            {
+                _mtx1.ReleaseMutex();
+                _mtx1.Close();
+                return;
+            }
             _gevt1.Set();
             _gevt1.Close();
         }
@@ -221,7 +236,11 @@ namespace Updater1
             WriteLine("Starting updater2.exe");
             try
             {
-                Process.Start(new ProcessStartInfo(Path.Combine(downloadToFolder, "Programs", "Bin", "Updater2.exe"), "\"" + _globalBin + "\"")
+                string updater2 = Path.Combine(downloadToFolder, "Programs", "Bin", "Updater2.exe");
+                // The zip keeps no file modes: elsewhere than on Windows the start file is made executable
+                if (!OperatingSystem.IsWindows() && File.Exists(updater2))
+                    File.SetUnixFileMode(updater2, File.GetUnixFileMode(updater2) | UnixFileMode.UserExecute);
+                Process.Start(new ProcessStartInfo(updater2, "\"" + _globalBin + "\"")
                 {
                     UseShellExecute = true,
                 });

@@ -124,6 +124,7 @@ public sealed class UpdateServer : IDisposable
             if (Files.TryGetValue(path, out var body))
             {
                 context.Response.StatusCode = 200;
+                context.Response.ContentLength64 = body.Length;
                 await context.Response.OutputStream.WriteAsync(body);
             }
             else
