@@ -7,11 +7,8 @@
  * member rows through two lookup helpers that cache ids per instance. UpdateChatParties repairs
  * member identifiers and conversation parties according to the version being upgraded from.
  */
-using _BRIVOLIACloud.ChatLog;
-using _BRIVOLIACommon;
 using ExtensionUtils;
 using GenericUtilsNet;
-using GenericUtilsNet.Npgsql;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 using Npgsql;

@@ -7,8 +7,8 @@
  * end. ADJUST_FROM_VERSION is advanced only after everything completes, so a later start with the
  * same running version skips the whole version-gated part.
  */
-using _BRIVOLIA.Graph.Access.Configuration;
-using _BRIVOLIA.Integration.Microsoft365.Extensions;
+using Graph.Access.Configuration;
+using Integration.Microsoft365.Extensions;
 using ExtensionUtils;
 using ExtensionUtils.Passwords;
 using GenericUtilsNet;
@@ -35,6 +35,9 @@ using Version = System.Version;
 
 namespace _BRIVOLIA.Adjuster
 {
+    using Extension = SOLLAVEX.Configuration.Extension;
+    using ParameterType = SOLLAVEX.Configuration.ParameterType;
+
     /// <summary>
     /// Holds the two versions and the handles every step shares. Both versions are fixed at
     /// construction, so one instance serves one pass of AdjustAll.
@@ -174,7 +177,7 @@ namespace _BRIVOLIA.Adjuster
         /// again on the next start. Most steps catch and log their own errors, so they do not have
         /// this effect.
         /// </summary>
-        public async Task AdjustAll(CancellationToken startCancel)
+        public async Task AdjustAll(CancellationToken startCancel = default)
         {
             try
             {
@@ -680,7 +683,7 @@ namespace _BRIVOLIA.Adjuster
                         // record fixes SHA-512 and 10000 derivation iterations.
                         _phoneSystem.SetParameter("CUSTOMER_PORTAL_API_KEY_HASH_2", new PasswordParams
                         {
-                            Algorithm = HashAlgorithmRef.Sha512,
+                            Algorithm = HashAlgorithmRef.SHA512,
                             Hash = Convert.FromBase64String(apiHash),
                             DerivedBytesIterationCount = 10000,
                             Salt = Convert.FromBase64String(apiSalt)

@@ -35,4 +35,12 @@ public partial interface IPhoneSystem
     CommonRightsCache.RightsDescriptor GetRights(GroupMember member);
 
     RuleHoursType GetRuleHourTypeByType(RuleHoursType type);
+
+    RuleCondition GetRuleConditionByType(RuleConditionType type);
+
+    RuleCallType GetRuleCallTypeByType(RuleCallTypeType type);
+
+    ParkExtension[] GetParkExtensions();
+
+    RoutePoint[] GetRoutePoints();
 }

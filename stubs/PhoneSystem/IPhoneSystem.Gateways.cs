@@ -19,4 +19,9 @@ public partial interface IPhoneSystem
     GatewayParameter GetGatewayParameterByName(string name);
 
     Codec GetCodecByRFCName(string rfcName);
+
+    GatewayParameterValue GetGatewayParameterValueByName(string name);
+
+    /// <summary>The gateways that are VoIP providers.</summary>
+    VoipProvider[] GetVoipProviders();
 }

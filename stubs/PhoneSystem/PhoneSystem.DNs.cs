@@ -63,4 +63,12 @@ public partial class PhoneSystem
 
     /// <summary>The schedule kind to use for hours of the given kind.</summary>
     public RuleHoursType GetRuleHourTypeByType(RuleHoursType type) => type;
+
+    public RuleCondition GetRuleConditionByType(RuleConditionType type) => new() { Type = type };
+
+    public RuleCallType GetRuleCallTypeByType(RuleCallTypeType type) => new() { Type = type };
+
+    public ParkExtension[] GetParkExtensions() => GetAll<ParkExtension>();
+
+    public RoutePoint[] GetRoutePoints() => GetAll<RoutePoint>();
 }

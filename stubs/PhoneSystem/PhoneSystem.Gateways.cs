@@ -19,5 +19,9 @@ public partial class PhoneSystem
 
     public GatewayParameter GetGatewayParameterByName(string name) => GetGatewayParameters().FirstOrDefault(p => p.Name == name);
 
+    public GatewayParameterValue GetGatewayParameterValueByName(string name) => GetGatewayParameterValues().FirstOrDefault(v => v.Name == name);
+
+    public VoipProvider[] GetVoipProviders() => GetAll<VoipProvider>();
+
     public Codec GetCodecByRFCName(string rfcName) => GetCodecs().FirstOrDefault(c => c.RFCName == rfcName);
 }

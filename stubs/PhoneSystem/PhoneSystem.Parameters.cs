@@ -55,6 +55,9 @@ public partial class PhoneSystem
         return true;
     }
 
+    public GlobalParameters GetGlobalParams() =>
+        new(GetAll<GlobalParameter>().GroupBy(p => p.Name).ToDictionary(g => g.Key, g => g.Last().Value));
+
     /// <summary>Tells the listeners of this process that the parameter changed, without storing it.</summary>
     public bool NotifyParameterUpdate(string name, string value)
     {

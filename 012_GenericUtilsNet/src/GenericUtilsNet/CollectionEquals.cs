@@ -20,7 +20,7 @@ namespace GenericUtilsNet
             return left.Length == right.Length && !left.Except(right, equalityComparer).Any();
         }
 
-        public static bool EqualsInvariantOrder<TValue>(TValue[] left, TValue[] right)
+        public static bool EqualsInvariantOrder<TValue>(this TValue[] left, TValue[] right)
         {
             return EqualsInvariantOrder(left, right, EqualityComparer<TValue>.Default);
         }

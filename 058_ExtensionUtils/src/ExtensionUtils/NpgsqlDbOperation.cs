@@ -117,7 +117,7 @@ namespace ExtensionUtils
             return ExecuteScalarAsync(query, null);
         }
 
-        public async Task<object> ExecuteScalarAsync(string sqlQuery, NpgsqlParameter[] parameters,
+        public async Task<object> ExecuteScalarAsync(string sqlQuery, NpgsqlParameter[] parameters = null,
             NpgsqlConnection conn = null)
         {
             // The connection is disposed in finally only when this method opened it.

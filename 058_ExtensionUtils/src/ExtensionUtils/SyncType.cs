@@ -7,6 +7,10 @@ namespace ExtensionUtils
     {
         SyncAllUsers = 0,
         SyncAllUsersExceptSelected = 1,
-        SyncSelected = 2
+        SyncSelected = 2,
+
+        // the older Google configuration's kinds: nothing synchronized, the listed numbers skipped
+        NoSync = 3,
+        SkipNumbers = 4
     }
 }

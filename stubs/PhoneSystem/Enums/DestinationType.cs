@@ -40,6 +40,8 @@ public enum DestinationType
     CHS,
     ActiveReception,
     Context,
+    /// <summary>A web meeting (a call to the meeting portal).</summary>
+    Meeting,
     ProceedWithNoExceptions = None,
     dtExternalNumber = External,
     ExternalNumber = External,

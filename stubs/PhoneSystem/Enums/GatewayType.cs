@@ -25,4 +25,6 @@ public enum GatewayType
     SimpleVoip,
     ISDN,
     AdvancedVoIP,
+    /// <summary>A gateway of the phone system itself (the web-meeting bridge).</summary>
+    Native,
 }

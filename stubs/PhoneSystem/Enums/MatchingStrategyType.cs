@@ -6,4 +6,7 @@ public enum MatchingStrategyType
     ByNumber,
     ByIPAddress,
     BySourceIdentification,
+    /// <summary>Calls are not matched to the gateway.</summary>
+    None,
+    SourceIdentification = BySourceIdentification,
 }

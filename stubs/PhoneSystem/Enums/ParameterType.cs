@@ -8,4 +8,6 @@ public enum ParameterType
     NoTranslate,
     /// <summary>Set by the installation (not by a user).</summary>
     Installation,
+    /// <summary>Kept for the system itself (not shown to users).</summary>
+    Internal,
 }

@@ -5,4 +5,6 @@ public enum QueueStatusType
 {
     qsLoggedOut,
     qsLoggedIn,
+    Available = qsLoggedIn,
+    StaticallyLoggedOff = qsLoggedOut,
 }

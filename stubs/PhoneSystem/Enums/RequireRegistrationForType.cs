@@ -10,4 +10,6 @@ public enum RequireRegistrationForType
     Nothing,
     Nobody,
     Inbound,
+    /// <summary>Registration is needed for calls.</summary>
+    Calls,
 }

@@ -19,6 +19,9 @@ public enum RuleConditionType
     ExceptionProfile,
     ConnectingCall,
     Busy,
+    /// <summary>The call is connected to an extension given by the call (the web-meeting bridge).</summary>
+    ConnectToExtension,
     Unconditional = rtAlways,
     CallerId = CID,
+    NumberDialled = DID,
 }

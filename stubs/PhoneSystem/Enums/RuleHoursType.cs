@@ -26,4 +26,6 @@ public enum RuleHoursType
     afterHours3,
     afterHours4,
     g,
+    /// <summary>Hours set per object (its own schedule).</summary>
+    Advanced,
 }

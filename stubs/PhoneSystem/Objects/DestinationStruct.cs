@@ -51,6 +51,22 @@ public struct DestinationStruct
         External = other.External;
     }
 
+    /// <summary>
+    /// Reads the text form "Kind" or "Kind:Number" (Number names a DN when one has it, else an
+    /// outside number); false when the kind is not known.
+    /// </summary>
+    public static bool TryParse(string text, out DestinationStruct result)
+    {
+        result = default;
+        var parts = (text ?? "").Split(':', 2);
+        if (!Enum.TryParse<DestinationType>(parts[0].Trim(), true, out var to) || int.TryParse(parts[0], out _))
+            return false;
+        var number = parts.Length > 1 ? parts[1].Trim() : null;
+        var dn = string.IsNullOrEmpty(number) ? null : PhoneSystem.Root.GetDNByNumber(number);
+        result = new DestinationStruct(to, dn, dn == null ? number : null);
+        return true;
+    }
+
     public void CopyFrom(DestinationStruct other) => this = other;
 
     public void CopyFrom(Destination other)

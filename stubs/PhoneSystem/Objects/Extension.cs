@@ -2,7 +2,7 @@
 // (embedded; the current one kept by name).
 namespace SOLLAVEX.Configuration;
 
-public class Extension : DN
+public class Extension : DN, ICalendarHolder
 {
     public string FirstName { get => Get<string>(); set => Set(value); }
 

@@ -24,6 +24,9 @@ public class ExternalLine : DN
     /// <summary>The line's own number (outbound caller id).</summary>
     public string ExternalNumber { get => Get<string>(); set => Set(value); }
 
+    /// <summary>A new rule of the line (set it into RoutingRules to keep it).</summary>
+    public ExternalLineRule CreateRoutingRule() => new() { Line = this };
+
     /// <summary>Setting it replaces the line's rules at its Save: the rules not given are deleted.</summary>
     public ExternalLineRule[] RoutingRules
     {

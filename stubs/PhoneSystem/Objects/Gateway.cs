@@ -52,7 +52,7 @@ public class Gateway : OMObject
     public Dictionary<string, string> VariableChoices { get => Get<Dictionary<string, string>>() ?? new(); set => Set(value); }
 
     /// <summary>A binding of this gateway (set it into one of the binding lists to keep it).</summary>
-    public GatewayParameterBinding CreateGatewayParameterBinding(GatewayParameter param, GatewayParameterValue value, string custom) =>
+    public GatewayParameterBinding CreateGatewayParameterBinding(GatewayParameter param, GatewayParameterValue value, string custom = null) =>
         new() { Param = param, Value = value, CustomValue = custom };
 
     public ExternalLine[] GetExternalLines() => ID == 0 ? [] : Root.GetAll<ExternalLine>().Where(l => l.Gateway?.ID == ID).ToArray();

@@ -43,8 +43,24 @@ public class Group : DN
     public OfficeHoliday[] OfficeHolidays { get => GetRefs<OfficeHoliday>(); set => SetRefs(value); }
 
     /// <summary>Memberships of all DNs in this group.</summary>
-    public GroupMember[] GroupMembers => ID == 0 ? [] :
-        Root.GetAll<DN>().SelectMany(d => d.GroupMembership).Where(m => m.Group?.ID == ID).ToArray();
+    /// <summary>Memberships of all DNs in this group; edits of them are saved with the group.</summary>
+    public GroupMember[] GroupMembers
+    {
+        get => ID == 0 ? [] : Root.GetAll<DN>().Where(d => d.GroupMembership.Any(m => m.Group?.ID == ID)).Select(d => Track(d))
+            .SelectMany(d => d.GroupMembership).Where(m => m.Group?.ID == ID).ToArray();
+        set => AttachOnSave((value ?? []).Select(m => m.DN).Where(d => d != null && !HandedOut.ContainsKey(d.ID)).Distinct());
+    }
+
+    /// <summary>A new holiday of the group (saved with the group).</summary>
+    public OfficeHoliday CreateOfficeHoliday(string name, int day, int month, int year, TimeSpan timeOfStartDate,
+        int dayEnd, int monthEnd, int yearEnd, TimeSpan timeOfEndDate)
+    {
+        var holiday = Root.New<OfficeHoliday>();
+        (holiday.Name, holiday.Day, holiday.Month, holiday.Year, holiday.TimeOfStartDate) = (name, day, month, year, timeOfStartDate);
+        (holiday.DayEnd, holiday.MonthEnd, holiday.YearEnd, holiday.TimeOfEndDate) = (dayEnd, monthEnd, yearEnd, timeOfEndDate);
+        OfficeHolidays = OfficeHolidays.Append(holiday).ToArray();
+        return holiday;
+    }
 
     public GroupMember CreateGroupMember(DN dn, string roleTag)
     {

@@ -3,5 +3,5 @@ namespace SOLLAVEX.Configuration;
 
 public interface ICalendarHolder
 {
-    Schedule Hours { get; }
+    Schedule Hours { get; set; }
 }

@@ -13,4 +13,13 @@ public class IVR : DN
 
     /// <summary>Seconds to wait for the caller's input.</summary>
     public int Timeout { get => Get<int>(); set => Set(value); }
+
+    /// <summary>The menu prompt.</summary>
+    public string PromptFilename { get => Get<string>(); set => Set(value); }
+
+    /// <summary>What happens when the caller presses nothing.</summary>
+    public IVRForwardType TimeoutForwardType { get => Get<IVRForwardType>(); set => Set(value); }
+
+    /// <summary>The IVR looks callers up in the mail server's directory.</summary>
+    public bool UseMSExchange { get => Get<bool>(); set => Set(value); }
 }

@@ -31,4 +31,9 @@ public class Queue : DN
 
     /// <summary>Longest time (seconds) a caller stays in the queue.</summary>
     public int MasterTimeout { get => Get<int>(); set => Set(value); }
+
+    public QueueManager[] QueueManagers { get => GetChildren<QueueManager>(); set => SetChildren(value); }
+
+    /// <summary>A manager record for <paramref name="dn"/> (set it into QueueManagers to keep it).</summary>
+    public QueueManager CreateManager(DN dn) => new() { DN = dn };
 }

@@ -2,7 +2,7 @@
 // rights as the text of a CommonRightsCache.RightsDescriptor).
 namespace SOLLAVEX.Configuration;
 
-public class RoleDescription
+public record class RoleDescription
 {
     public string Name { get; set; }
 

@@ -7,4 +7,7 @@ public class RuleDestinations : OMObject
     public DestinationStruct OfficeHoursDestination { get => GetDestination(); set => SetDestination(value); }
 
     public DestinationStruct OutOfOfficeHoursDestination { get => GetDestination(); set => SetDestination(value); }
+
+    /// <summary>Out of office hours calls go to OutOfOfficeHoursDestination.</summary>
+    public bool AlterDestinationDuringOutOfOfficeHours { get => Get<bool>(); set => Set(value); }
 }

@@ -38,6 +38,9 @@ public class Schedule : IEnumerable<KeyValuePair<DayOfWeek, (TimeSpan begin, Tim
     public bool IsActiveTime(DateTime time, Schedule officeHours, Schedule tenantHours) =>
         IsActiveTime(time, officeHours == null || officeHours.Type == RuleHoursType.OfficeHours ? tenantHours : officeHours);
 
+    /// <summary>The number of days with time windows (0: an empty schedule).</summary>
+    public int Count => days.Count;
+
     /// <summary>Holidays do not change these hours.</summary>
     public bool IgnoreHolidays { get; set; }
 
