@@ -1,6 +1,6 @@
 -- 003 BRIVOLIARecordings: call recordings and their participants (written by 038, read and updated by
 -- 003), and the DN / group membership tables that the recordings visibility query joins.
-CREATE TABLE recordings (
+CREATE TABLE IF NOT EXISTS recordings (
     id_recording       serial PRIMARY KEY,
     cl_participants_id integer NOT NULL,
     recording_url      varchar NOT NULL,
@@ -14,7 +14,7 @@ CREATE TABLE recordings (
     archived           boolean NOT NULL DEFAULT false,
     archived_url       varchar
 );
-CREATE TABLE recording_participant (
+CREATE TABLE IF NOT EXISTS recording_participant (
     id_participant  serial PRIMARY KEY,
     fkid_recordings integer NOT NULL REFERENCES recordings (id_recording) ON DELETE CASCADE,
     dn_type         integer NOT NULL,
@@ -25,11 +25,11 @@ CREATE TABLE recording_participant (
     is_from         boolean NOT NULL,
     crm_contact     varchar
 );
-CREATE TABLE dn (
+CREATE TABLE IF NOT EXISTS dn (
     iddn  integer PRIMARY KEY,
     value varchar NOT NULL
 );
-CREATE TABLE dngrp (
+CREATE TABLE IF NOT EXISTS dngrp (
     fkiddn  integer NOT NULL,
     fkidgrp integer NOT NULL
 );

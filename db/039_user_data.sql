@@ -1,6 +1,6 @@
 -- 039 BRIVOLIAUserData: refresh tokens (EF Core RefreshTokenDataContext, RefreshToken entity).
 CREATE SCHEMA IF NOT EXISTS private;
-CREATE TABLE private.refresh_tokens (
+CREATE TABLE IF NOT EXISTS private.refresh_tokens (
     id                   serial PRIMARY KEY,
     username             varchar NOT NULL,
     display_name         varchar,

@@ -4,8 +4,8 @@
 -- dependencies are those the backup restore (006) names.
 
 -- Chat: conversations, their members and result, messages and each member's copy of a message.
-CREATE SEQUENCE schat_conversation;
-CREATE TABLE chat_conversation (
+CREATE SEQUENCE IF NOT EXISTS schat_conversation;
+CREATE TABLE IF NOT EXISTS chat_conversation (
     id                 integer PRIMARY KEY DEFAULT nextval('schat_conversation'),
     party              varchar,
     is_external        boolean NOT NULL DEFAULT false,
@@ -16,8 +16,8 @@ CREATE TABLE chat_conversation (
     taken_at           timestamptz
 );
 
-CREATE SEQUENCE schat_conversation_member;
-CREATE TABLE chat_conversation_member (
+CREATE SEQUENCE IF NOT EXISTS schat_conversation_member;
+CREATE TABLE IF NOT EXISTS chat_conversation_member (
     id                integer PRIMARY KEY DEFAULT nextval('schat_conversation_member'),
     fkid_conversation integer REFERENCES chat_conversation (id) ON DELETE CASCADE,
     participant_no    varchar,
@@ -38,7 +38,7 @@ CREATE TABLE chat_conversation_member (
     is_transferred    boolean NOT NULL DEFAULT false
 );
 
-CREATE TABLE chat_results (
+CREATE TABLE IF NOT EXISTS chat_results (
     fkid_conversation integer PRIMARY KEY REFERENCES chat_conversation (id) ON DELETE CASCADE,
     is_finished       boolean NOT NULL DEFAULT false,
     is_answered       boolean NOT NULL DEFAULT false,
@@ -49,8 +49,8 @@ CREATE TABLE chat_results (
     participants_gid  varchar
 );
 
-CREATE SEQUENCE schat_message;
-CREATE TABLE chat_message (
+CREATE SEQUENCE IF NOT EXISTS schat_message;
+CREATE TABLE IF NOT EXISTS chat_message (
     id_message             integer PRIMARY KEY DEFAULT nextval('schat_message'),
     fkid_chat_conversation integer,
     party                  varchar,
@@ -70,8 +70,8 @@ CREATE TABLE chat_message (
     file_archived          boolean NOT NULL DEFAULT false
 );
 
-CREATE SEQUENCE schat_participant;
-CREATE TABLE chat_participant (
+CREATE SEQUENCE IF NOT EXISTS schat_participant;
+CREATE TABLE IF NOT EXISTS chat_participant (
     id_participant                integer PRIMARY KEY DEFAULT nextval('schat_participant'),
     fkid_message                  integer REFERENCES chat_message (id_message) ON DELETE CASCADE,
     fkid_chat_conversation_member integer,
@@ -84,8 +84,8 @@ CREATE TABLE chat_participant (
 );
 
 -- Call log: a call, the parties' identities, each party's part in a call and the call's segments.
-CREATE SEQUENCE sqcl_calls;
-CREATE TABLE cl_calls (
+CREATE SEQUENCE IF NOT EXISTS sqcl_calls;
+CREATE TABLE IF NOT EXISTS cl_calls (
     id          integer PRIMARY KEY DEFAULT nextval('sqcl_calls'),
     start_time  timestamptz,
     end_time    timestamptz,
@@ -95,8 +95,8 @@ CREATE TABLE cl_calls (
     q_wait_dur  interval
 );
 
-CREATE SEQUENCE sqcl_party_info;
-CREATE TABLE cl_party_info (
+CREATE SEQUENCE IF NOT EXISTS sqcl_party_info;
+CREATE TABLE IF NOT EXISTS cl_party_info (
     id            integer PRIMARY KEY DEFAULT nextval('sqcl_party_info'),
     dn_type       integer,
     dn            varchar,
@@ -108,8 +108,8 @@ CREATE TABLE cl_party_info (
     crm_contact   varchar
 );
 
-CREATE SEQUENCE sqcl_participants;
-CREATE TABLE cl_participants (
+CREATE SEQUENCE IF NOT EXISTS sqcl_participants;
+CREATE TABLE IF NOT EXISTS cl_participants (
     id               integer PRIMARY KEY DEFAULT nextval('sqcl_participants'),
     call_id          integer REFERENCES cl_calls (id),
     info_id          integer REFERENCES cl_party_info (id),
@@ -130,8 +130,8 @@ CREATE TABLE cl_participants (
     billing_group    varchar
 );
 
-CREATE SEQUENCE sqcl_segments;
-CREATE TABLE cl_segments (
+CREATE SEQUENCE IF NOT EXISTS sqcl_segments;
+CREATE TABLE IF NOT EXISTS cl_segments (
     id              integer PRIMARY KEY DEFAULT nextval('sqcl_segments'),
     call_id         integer REFERENCES cl_calls (id),
     seq_order       integer,
@@ -146,8 +146,8 @@ CREATE TABLE cl_segments (
 );
 
 -- A user's own view of a call (dnowner is the user's number).
-CREATE SEQUENCE sq_mpch_14;
-CREATE TABLE myphone_callhistory_v14 (
+CREATE SEQUENCE IF NOT EXISTS sq_mpch_14;
+CREATE TABLE IF NOT EXISTS myphone_callhistory_v14 (
     idmpch14           integer PRIMARY KEY DEFAULT nextval('sq_mpch_14'),
     call_id            integer,
     calltype           integer,
@@ -177,7 +177,7 @@ CREATE TABLE myphone_callhistory_v14 (
 
 -- Deletes the call-log history of an entity (a DN number): every call in which a party with
 -- that number took part, with its segments and participants, and the number's party records.
-CREATE FUNCTION sp_delete_mcm_entity_cl_call_history(num text) RETURNS void LANGUAGE plpgsql AS $$
+CREATE OR REPLACE FUNCTION sp_delete_mcm_entity_cl_call_history(num text) RETURNS void LANGUAGE plpgsql AS $$
 DECLARE
     ids integer[] := ARRAY(SELECT p.call_id FROM cl_participants p JOIN cl_party_info i ON i.id = p.info_id WHERE i.dn = num);
 BEGIN
@@ -188,8 +188,8 @@ BEGIN
 END $$;
 
 -- Reports a user has scheduled to be mailed (dn is the owner's number).
-CREATE SEQUENCE sq_scheduled_reports;
-CREATE TABLE scheduled_reports (
+CREATE SEQUENCE IF NOT EXISTS sq_scheduled_reports;
+CREATE TABLE IF NOT EXISTS scheduled_reports (
     id                 integer PRIMARY KEY DEFAULT nextval('sq_scheduled_reports'),
     dn                 varchar NOT NULL,
     name               varchar NOT NULL,

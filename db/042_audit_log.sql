@@ -1,5 +1,5 @@
 -- 042 BRIVOLIAAuditLog: audit trail written by AuditLog, read by AuditLogService and the 059 audit report.
-CREATE TABLE audit_log (
+CREATE TABLE IF NOT EXISTS audit_log (
     id          serial PRIMARY KEY,
     time_stamp  timestamptz NOT NULL DEFAULT now(),
     source      integer,

@@ -19,4 +19,7 @@ public partial interface IPhoneSystem
 
     /// <summary>The connection to the configuration is open.</summary>
     bool Connected { get; }
+
+    /// <summary>Closes the connection.</summary>
+    void Disconnect();
 }
