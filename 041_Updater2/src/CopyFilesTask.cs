@@ -244,7 +244,7 @@ namespace Updater2
             // with To. With To = C:\Bin and file = C:\Bin\sub\a.dll, the backup goes to
             // RollbackFolder\sub\a.dll.
             string fileRelPath = file.Remove(0, _to.Length);
-            string rollbackPath = Path.Combine(RollbackFolder, fileRelPath.TrimStart('\\'));
+            string rollbackPath = Path.Combine(RollbackFolder, fileRelPath.TrimStart(Path.DirectorySeparatorChar));
 
             if (!Directory.Exists(Path.GetDirectoryName(rollbackPath)))
             {

@@ -18,6 +18,7 @@ namespace Updater2
     class Program
     {
         private static EventWaitHandle? _gevt1;
+        private static Mutex? _mtx1;
 
         static int Main(string[] args)
         {
@@ -75,6 +76,14 @@ namespace Updater2
 
         private static bool LockUpdater1Run()
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                // Named events are Windows-only in .NET: elsewhere Updater1 holds a named mutex of
+                // the same name while it runs; taking it now means Updater1 is gone.
+                _mtx1 = new Mutex(false, "brivoliaUpdater1");
+                try { return _mtx1.WaitOne(0); }
+                catch (AbandonedMutexException) { return true; }
+            }
             ///
             /// If this event can't be created, then Updater1.exe is running and will able to provide normal update sync
             ///
@@ -86,6 +95,12 @@ namespace Updater2
 
         private static void UnlockUpdater1Run()
         {
+            if (_mtx1 != null)
+            {
+                _mtx1.ReleaseMutex();
+                _mtx1.Close();
+                return;
+            }
             // Setting the manual-reset event releases every process waiting on it, not just one.
             _gevt1?.Set();
             _gevt1?.Close();
@@ -96,6 +111,12 @@ namespace Updater2
         /// </summary>
         private static void WaitForUpdater1Exit()
         {
+            if (_mtx1 != null)
+            {
+                try { _mtx1.WaitOne(); }
+                catch (AbandonedMutexException) { }
+                return;
+            }
             _gevt1?.WaitOne();
         }
 

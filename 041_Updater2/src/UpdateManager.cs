@@ -1,7 +1,7 @@
 /*
  * Turns an unpacked update package into an ordered list of steps on the inherited _tasks list,
  * then runs them through the base class. BuildTasks first makes sure the four root folders end in
- * a backslash. It then appends steps in a fixed order: global Bin, global data and templates,
+ * the platform's separator. It then appends steps in a fixed order: global Bin, global data and templates,
  * deletion of listed obsolete templates, the global database step, the per-instance copies and
  * deletions, and finally leftover config and .bak files. Each step gets this object as its owner.
  * Some steps also get earlier steps as constructor arguments, and each step's rollback path
@@ -20,7 +20,7 @@ namespace Updater2;
 
 /// <summary>
 /// The attribute makes the platform analyzer warn about calls from code not marked for Windows; the
-/// paths built here rely on backslash separators and Windows folder layout.
+/// paths built here follow the Windows folder layout.
 /// </summary>
 [SupportedOSPlatform("windows")]
 internal class UpdateManager : TasksProcessor
@@ -268,7 +268,7 @@ internal class UpdateManager : TasksProcessor
 
     /// <summary>
     /// The four folders are required, so an object initializer must set them all. BuildTasks
-    /// rewrites each one to end in a backslash, for example C:\Bin becomes C:\Bin\.
+    /// rewrites each one to end in the platform's separator, for example C:\Bin becomes C:\Bin\.
     /// </summary>
     public required string GlobalBinFolder { get; set; }
     public required string GlobalDataFolder { get; set; }
@@ -283,20 +283,20 @@ internal class UpdateManager : TasksProcessor
     /// </summary>
     public void BuildTasks()
     {
-        // The trailing backslash matters where a root is used as a string on its own, as with
+        // The trailing separator matters where a root is used as a string on its own, as with
         // GlobalBinFolder for task0. Path.Combine adds a separator itself either way. The EndsWith
         // check keeps a second call from adding another one.
-        if (!GlobalBinFolder.EndsWith('\\'))
-            GlobalBinFolder += "\\";
+        if (!GlobalBinFolder.EndsWith(Path.DirectorySeparatorChar))
+            GlobalBinFolder += Path.DirectorySeparatorChar;
 
-        if (!GlobalDataFolder.EndsWith('\\'))
-            GlobalDataFolder += "\\";
+        if (!GlobalDataFolder.EndsWith(Path.DirectorySeparatorChar))
+            GlobalDataFolder += Path.DirectorySeparatorChar;
 
-        if (!UpdatesFolder.EndsWith('\\'))
-            UpdatesFolder += "\\";
+        if (!UpdatesFolder.EndsWith(Path.DirectorySeparatorChar))
+            UpdatesFolder += Path.DirectorySeparatorChar;
 
-        if (!RollbackFolder.EndsWith('\\'))
-            RollbackFolder += "\\";
+        if (!RollbackFolder.EndsWith(Path.DirectorySeparatorChar))
+            RollbackFolder += Path.DirectorySeparatorChar;
 
         // Global Programs\\Bin and direct subfolders
 

@@ -185,8 +185,8 @@ internal class Updater
                     flag = true;
                 }
 
-                // Checks only the services at indexes 2 through 14 of AllServices.
-                for (int j = 2; j < 15; j++)
+                // Checks the services from index 2 of AllServices on.
+                for (int j = 2; j < ServiceManagerUtils.AllServices.Length; j++)
                 {
                     var value = ServiceManagerUtils.AllServices[j].Name;
                     var pathToService = GetPathToService(value);
