@@ -71,17 +71,17 @@ CREATE TABLE IF NOT EXISTS chat_message (
 );
 
 CREATE SEQUENCE IF NOT EXISTS schat_participant;
-CREATE TABLE IF NOT EXISTS chat_participant (
-    id_participant                integer PRIMARY KEY DEFAULT nextval('schat_participant'),
-    fkid_message                  integer REFERENCES chat_message (id_message) ON DELETE CASCADE,
-    fkid_chat_conversation_member integer,
-    is_sender                     boolean NOT NULL DEFAULT false,
-    is_received                   boolean NOT NULL DEFAULT false,
-    is_visible                    boolean NOT NULL DEFAULT true,
-    delivery_status               integer NOT NULL DEFAULT 0,
-    time_received                 timestamptz,
-    emoji                         varchar
-);
+-- (declared column by column: 020 adds columns of its own, in either loading order)
+CREATE TABLE IF NOT EXISTS chat_participant ();
+ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS id_participant integer PRIMARY KEY DEFAULT nextval('schat_participant');
+ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS fkid_message integer REFERENCES chat_message (id_message) ON DELETE CASCADE;
+ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS fkid_chat_conversation_member integer;
+ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS is_sender boolean NOT NULL DEFAULT false;
+ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS is_received boolean NOT NULL DEFAULT false;
+ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS is_visible boolean NOT NULL DEFAULT true;
+ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS delivery_status integer NOT NULL DEFAULT 0;
+ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS time_received timestamptz;
+ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS emoji varchar;
 
 -- Call log: a call, the parties' identities, each party's part in a call and the call's segments.
 CREATE SEQUENCE IF NOT EXISTS sqcl_calls;

@@ -28,6 +28,8 @@ public class CloudDBManagerTests : IDisposable
     {
         appData = Path.Combine(TestEnvironment.AppData, "029-" + suffix);
         Directory.CreateDirectory(Path.Combine(appData, "Bin"));
+        // the installer makes the management database: start without the one db/setup.sh made
+        Sql("DROP DATABASE IF EXISTS masterprofiles WITH (FORCE)");
     }
 
     public void Dispose()
