@@ -43,6 +43,13 @@ public static class UpdaterRun
         return appData;
     }
 
+    /// <summary>
+    /// The .NET install this test run uses, for the programs' launchers (Updater2.exe, Updater1)
+    /// wherever the install lies.
+    /// </summary>
+    public static string DotnetRoot { get; } = Environment.GetEnvironmentVariable("DOTNET_ROOT") ??
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location)!, "..", "..", ".."));
+
     /// <summary>Starts a program file (a .dll through dotnet, else the file itself) with the app data folder's settings.</summary>
     public static Process Start(string file, string appData, params string[] args)
     {
@@ -53,6 +60,7 @@ public static class UpdaterRun
         info.RedirectStandardError = true;
         info.UseShellExecute = false;
         info.Environment["BACKEND_APPDATA"] = appData;
+        info.Environment["DOTNET_ROOT"] = DotnetRoot;
         info.Environment["SYSTEMCTL_STATE_DIR"] = Path.Combine(appData, "systemctl");
         info.Environment["PATH"] = Path.Combine(Root, "stubs", "systemctl") + ":" + Environment.GetEnvironmentVariable("PATH");
         return Process.Start(info)!;

@@ -106,6 +106,7 @@ public sealed class UpdateRunTests : IAsyncLifetime
         // the console, its store and the updaters it starts all work in this test's app data folder
         SetEnv(PathUtils.AppDataVariable, _appData);
         SetEnv("SYSTEMCTL_STATE_DIR", AppData("systemctl"));
+        SetEnv("DOTNET_ROOT", UpdaterRun.DotnetRoot);
         SetEnv("PATH", Path.Combine(UpdaterRun.Root, "stubs", "systemctl") + ":" + Environment.GetEnvironmentVariable("PATH"));
         _server.Files["servicepack.zip"] = Pack();
         _smtp = new Part021.SmtpSink();
