@@ -30,6 +30,19 @@ namespace PostInstall
     private ILogger<MenuBuilder> _logger;
     private readonly StringProvider stringProvider;
 
+    public BackupFileRequest(IDataProviderFactory dataProviderFactory, IHttpClientFactory httpClientFactory, IBackupSettingsValidator validator,
+      IBackupSettingsLoader loader, IRestorer restorer, bool isManualInputAllowed, ILogger<MenuBuilder> logger)
+      : base("BackupFile")
+    {
+      _httpClientFactory = httpClientFactory;
+      _validator = validator;
+      _loader = loader;
+      _restorer = restorer;
+      _logger = logger;
+      IsManualInputAllowed = isManualInputAllowed;
+      stringProvider = dataProviderFactory.CreateStringProvider(Strings.Get("BACKUP_FILE_REQUEST"), Strings.Get("BACKUP_FILE_PROMPT"));
+    }
+
     public override bool IsManualInputAllowed { get; set; }
 
     public override object CheckBeforeRequest(IConsoleWrapper console, SetupSettings settings)
@@ -142,7 +155,7 @@ namespace PostInstall
         return true;
       }
 
-      var backupSettings = _loader.Load(value);
+      var backupSettings = _loader.Load(value, null);
 
       _logger.Debug("Settings readed from backup: {0}", backupSettings);
 

@@ -21,6 +21,18 @@ namespace PostInstall
     private IBackupSettingsValidator _validator;
     private ILogger<MenuBuilder> _logger;
     private readonly StringProvider passwordProvider;
+    public BackupPasswordRequest(IDataProviderFactory dataProviderFactory, IBackupSettingsLoader loader, IRestorer restorer,
+      IBackupSettingsValidator validator, bool isManualInputAllowed, ILogger<MenuBuilder> logger)
+      : base("BackupPassword")
+    {
+      _loader = loader;
+      _restorer = restorer;
+      _validator = validator;
+      _logger = logger;
+      IsManualInputAllowed = isManualInputAllowed;
+      passwordProvider = dataProviderFactory.CreatePasswordProvider(Strings.Get("BACKUP_PASSWORD_REQUEST"), Strings.Get("BACKUP_PASSWORD_PROMPT"));
+    }
+
     public override bool IsManualInputAllowed { get; set; }
     
 

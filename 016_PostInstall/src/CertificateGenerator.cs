@@ -714,6 +714,7 @@ internal sealed class CertificateGenerator : ICertificateGenerator
                 !temporaryCertificateGenerated,
                 csrPemFile,
                 isPassiveFailoverMode,
+                customFqdn: null,
                 sipPort: sipPort,
                 tunnelPort: tunnelPort,
                 httpPort: httpPort,
@@ -904,13 +905,13 @@ internal sealed class CertificateGenerator : ICertificateGenerator
                         updateSipService = true;
 
                         _logger.LogInformation("Setting parameter `{Name}` to `{Value}`", RegenerateCertificateExpiredInDaysParameterName, certificateGenerationResult.DaysBeforeExpiration);
-                        ps?.SetParameter(RegenerateCertificateExpiredInDaysParameterName, certificateGenerationResult.DaysBeforeExpiration.ToString(CultureInfo.InvariantCulture), ParameterType.Integer, null);
+                        ps?.SetParameter(RegenerateCertificateExpiredInDaysParameterName, certificateGenerationResult.DaysBeforeExpiration.ToString(CultureInfo.InvariantCulture), SOLLAVEX.Configuration.ParameterType.Integer, null);
                         
                         _logger.LogInformation("Setting parameter `{Name}` to `{Value}`", "WEBMEETING_FQDN", certificateGenerationResult.WebmeetingFqdn);
                         ps?.SetParameter("WEBMEETING_FQDN", certificateGenerationResult.WebmeetingFqdn);
 
                         _logger.LogInformation("Setting parameter `{Name}` to `0`", _config.TemporarySelfSignedCertificateGeneratedParameterName);
-                        ps?.SetParameter(_config.TemporarySelfSignedCertificateGeneratedParameterName, "0", ParameterType.Integer, null);
+                        ps?.SetParameter(_config.TemporarySelfSignedCertificateGeneratedParameterName, "0", SOLLAVEX.Configuration.ParameterType.Integer, null);
 
                         if (ps != null)
                         {

@@ -6,5 +6,7 @@ namespace PostInstall;
 public enum CertificateIssuer
 {
     CustomUserCertificate,
-    SollavexCertificate
+    SollavexCertificate,
+    Custom = CustomUserCertificate,
+    LetsEncrypt = SollavexCertificate,
 }

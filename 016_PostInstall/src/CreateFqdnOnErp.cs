@@ -9,7 +9,6 @@
 using IpUpdater;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using PostInstall.Utils;
 
 namespace PostInstall;
 

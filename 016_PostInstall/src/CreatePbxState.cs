@@ -12,7 +12,7 @@ public class CreatePbxState : SetupState<CreatePbxStep>
         Step = step;
     }
 
-    public CreatePbxState(CreatePbxStep step, decimal percent)
+    public CreatePbxState(CreatePbxStep step, decimal? percent)
     {
         Step = step;
         CurrentActionPercent = percent;

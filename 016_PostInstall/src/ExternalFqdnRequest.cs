@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using PostInstall.DataProviders;
 using System;
 using System.Linq;
-using lordalia;
 
 namespace PostInstall
 {

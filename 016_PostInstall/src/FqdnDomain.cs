@@ -15,6 +15,10 @@ namespace PostInstall
             Group = group;
         }
 
+        public FqdnDomain(string code) : this(code, null, null, null, false)
+        {
+        }
+
         public string Code { get; set; }
 
         public string Name { get; set; }

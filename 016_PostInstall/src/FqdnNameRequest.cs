@@ -6,7 +6,6 @@
  */
 using PostInstall.DataProviders;
 using System.Text.RegularExpressions;
-using lordalia;
 
 namespace PostInstall
 {

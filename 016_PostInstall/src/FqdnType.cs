@@ -7,4 +7,6 @@ public enum FqdnType
 {
     SplitDns = 0,
     DomainDns,
+    UsePublicHostname = SplitDns,
+    UseHostname = DomainDns,
 };

@@ -2,6 +2,8 @@
  * Sets the external HTTP port of Nginx. Port 443 is refused outright, and so is any port already
  * chosen as the HTTPS port; the shared prompting and checks come from PortRequest.
  */
+using PostInstall.DataProviders;
+
 namespace PostInstall
 {
     /// <summary>
@@ -9,6 +11,11 @@ namespace PostInstall
     /// </summary>
     internal sealed class HttpPortRequest : PortRequest
     {
+        public HttpPortRequest(IDataProviderFactory dataProviderFactory, IInstallConfig config, PortHelper portHelper)
+            : base(dataProviderFactory.CreateStringProvider(Strings.Get("HTTPPORT_REQUEST"), Strings.Get("PORT_PROMPT")), "HttpPort", config.NginxHttpPort, portHelper)
+        {
+        }
+
         protected override PortRange[] NotAllowedByConfigPorts => new[] {new PortRange(443)};
 
         protected override void SetPort(SetupSettings settings, ushort port)

@@ -1,6 +1,5 @@
 using Autofac;
 using ExtensionUtils;
-using ExtensionUtils.Logger;
 using GenericUtilsNet;
 using GenericUtilsNet.Directories;
 using Microsoft.Extensions.Logging;
@@ -43,7 +42,7 @@ public class InitialPbxSetup
         {
             _logger.LogInformation("Parameter not exists");
 
-            root.SetParameter(parameter.Name, value, ParameterType.String, parameter.Description);
+            root.SetParameter(parameter.Name, value, SOLLAVEX.Configuration.ParameterType.String, parameter.Description);
             return;
         }
 
@@ -598,7 +597,7 @@ public class InitialPbxSetup
         //(4527) Set up random password in place of static 'secret'
         if (fullSettings.SetupType != SetupType.NewSetup)
         {
-            root.SetParameter("CONFERENCEEXTPIN", PasswordGenerator.GenerateRandomPassword(6, 6, PasswordGenerationOptions.AlsoDigits), ParameterType.String, "Password Pin number for authentication for new created conferences");
+            root.SetParameter("CONFERENCEEXTPIN", PasswordGenerator.GenerateRandomPassword(6, 6, PasswordGenerationOptions.AlsoDigits), SOLLAVEX.Configuration.ParameterType.String, "Password Pin number for authentication for new created conferences");
         }
 
         SetParameter(root, new StringParameterObj("ENABLE_DNS_HELPER", "Enable DNS helper", "1"), fullSettings.NetworkSettings.EnableDnsHelper ? "1" : "0");

@@ -4,7 +4,6 @@
  * suggestion and kept. The backup flag is then cleared, so a later visit prompts.
  */
 using PostInstall.DataProviders;
-using lordalia;
 
 namespace PostInstall
 {

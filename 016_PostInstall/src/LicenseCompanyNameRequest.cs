@@ -21,7 +21,7 @@ namespace PostInstall
 
         public LicenseCompanyNameRequest(IDataProviderFactory dataProviderFactory) : base("LicenseCompanyName")
         {
-            stringProvider = dataProviderFactory.CreateStringProvider(prompt: Strings.Get("COMPANY_NAME"));
+            stringProvider = dataProviderFactory.CreateStringProvider(Strings.Get("COMPANY_NAME"), null);
         }
         
         public override object? CheckBeforeRequest(IConsoleWrapper console, SetupSettings settings)

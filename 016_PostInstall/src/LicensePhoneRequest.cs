@@ -17,7 +17,7 @@ namespace PostInstall
 
         public LicensePhoneRequest(IDataProviderFactory dataProviderFactory) : base("LicensePhone")
         {
-            stringProvider = dataProviderFactory.CreateStringProvider(prompt: Strings.Get("LICENSE_PHONE_PROMPT"));
+            stringProvider = dataProviderFactory.CreateStringProvider(Strings.Get("LICENSE_PHONE_PROMPT"), null);
         }
 
         public override object? CheckBeforeRequest(IConsoleWrapper console, SetupSettings settings)

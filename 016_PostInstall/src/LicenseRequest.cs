@@ -7,7 +7,6 @@
  * are skipped. Failures come back as Repeat results carrying a string key and are also sent to the
  * optional error callback.
  */
-using _BRIVOLIA.GenericUtils;
 using Microsoft.Extensions.Logging;
 using PostInstall.DataProviders;
 using PostInstall.Services.FqdnLicenseProviding;

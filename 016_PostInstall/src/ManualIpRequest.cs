@@ -13,6 +13,16 @@ namespace PostInstall
         private readonly bool isLocalIp;
         private readonly StringProvider stringProvider;
 
+        public ManualIpRequest(IDataProviderFactory dataProviderFactory, bool isLocalIp)
+            : base(isLocalIp ? "ManualLocalIP" : "ManualPublicIP")
+        {
+            this.isLocalIp = isLocalIp;
+            IsManualInputAllowed = true;
+            stringProvider = isLocalIp
+                ? dataProviderFactory.CreateStringProvider(Strings.Get("MANUAL_LOCAL_IP_REQUEST"), Strings.Get("MANUAL_IP_PROMPT"))
+                : dataProviderFactory.CreateStringProvider(Strings.Get("MANUAL_PUBLIC_IP_REQUEST"), Strings.Get("MANUAL_IP_PROMPT"));
+        }
+
         public override object CheckBeforeRequest(IConsoleWrapper console, SetupSettings settings)
         {
             return StdRequestResults.NotSkipRequest;

@@ -160,7 +160,7 @@ public class MenuTree
     private (object checkStatus, SetupMenuTree.InstallationSettingsProgressStatus progressStatus) Check(RequestBase request, SetupSettings setupSettings)
     {
         OnRequestCheckStarting(request);
-        var checkStatus = request.CheckBeforeRequest(_console, setupSettings);
+        object checkStatus = request.CheckBeforeRequest(_console, setupSettings);
         _logger.Debug("Check result: `{0}`", checkStatus);
         var progressStatus = OnRequestCheckFinished(request, checkStatus);
         return (checkStatus, progressStatus);
@@ -184,7 +184,7 @@ public class MenuTree
     {
         var option = setupSettings.SetupConfig?.Options?.FirstOrDefault(q => string.Equals(q.Code, request.RequestCode, StringComparison.Ordinal));
 
-        var requestDataResult = request.RequestData(_console, setupSettings, option?.Answer);
+        object requestDataResult = request.RequestData(_console, setupSettings, option?.Answer);
         _logger.Debug("User has selected: `{0}`", requestDataResult);
 
         OnDataRequested(request, requestDataResult);

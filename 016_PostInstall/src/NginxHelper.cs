@@ -16,7 +16,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using Newtonsoft.Json.Linq;
 using System.Diagnostics.CodeAnalysis;
-using PostInstall.Common.Linux;
 
 namespace PostInstall;
 

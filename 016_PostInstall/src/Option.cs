@@ -23,12 +23,12 @@ internal sealed class Option<SettingType>
     /// <summary>
     /// Переход, в случае выбора
     /// </summary>
-    public required dynamic? Transition { get; init; }
+    public dynamic? Transition { get; init; }
 
     /// <summary>
     /// Код в ответах
     /// </summary>
-    public required string Code { get; init; }
+    public string Code { get; init; }
 
     /// <summary>
     /// This is the value handed to the selection callback; for example, it is 4 for the four-digit

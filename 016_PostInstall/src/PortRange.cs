@@ -27,6 +27,9 @@ public struct PortRange
         MaxPort = maxPort;
     }
 
+    /// <summary>The <paramref name="length"/> ports from <paramref name="minPort"/> on.</summary>
+    public static PortRange CreateFromLenght(ushort minPort, ushort length) => new(minPort, (ushort)(minPort + length - 1));
+
     public ushort MinPort { get; }
     public ushort MaxPort { get; }
 

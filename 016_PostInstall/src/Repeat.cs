@@ -10,9 +10,9 @@ internal sealed class Repeat : IErrorReply
 
     public object? Parameters { get; }
 
-    public Repeat(string translationKey, object? parameters = null)
+    public Repeat(string translationKey = "TRY_AGAIN", object? messageParameters = null)
     {
-        Parameters = parameters;
+        Parameters = messageParameters;
         TranslationKey = translationKey;
     }
 

@@ -12,13 +12,9 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using _BRIVOLIA.Template;
 using _BRIVOLIACloudDBManager;
-using InstallationStepsState;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using PostInstall.Model;
-using PostInstall.OsUtils;
 
 namespace PostInstall
 {

@@ -24,6 +24,14 @@ internal sealed class SetupConfigPathRequest : RequestBase
     /// <summary>
     /// Overrides the base flag with its own auto-property, which starts as false.
     /// </summary>
+    public SetupConfigPathRequest(IDataProviderFactory dataProviderFactory, IHttpClientFactory httpClientFactory, ILogger<MenuBuilder> logger)
+        : base("SetupConfigPath")
+    {
+        this.httpClientFactory = httpClientFactory;
+        this.logger = logger;
+        stringProvider = dataProviderFactory.CreateStringProvider(Strings.Get("SETUP_CONFIG_PATH_REQUEST"), Strings.Get("SETUP_CONFIG_PATH_PROMPT"));
+    }
+
     public override bool IsManualInputAllowed { get; set; }
 
     public override dynamic CheckBeforeRequest(IConsoleWrapper console, SetupSettings settings)

@@ -35,7 +35,6 @@ using Directory = System.IO.Directory;
 using File = System.IO.File;
 using Path = System.IO.Path;
 using static ExtensionUtils.ExtensionUtilsExtensions;
-using SOLLAVEX.Template;
 using Version = QuareZa.Version;
 
 using static _BRIVOLIA.ServiceManager.ServiceManagerUtils;
@@ -790,7 +789,7 @@ internal class SetupExecutor(
             try
             {
                 // restore backup if required
-                if (_setupSettings.SetupType == SetupTypeEnum.Backup)
+                if (_setupSettings.SetupType == SetupType.BackupRestore)
                 {
                     stateChanged?.Invoke(new CreatePbxState(CreatePbxStep.RestoringBackup));
                     // Restore errors are printed and logged inside DoRestore, and setup continues
@@ -2603,7 +2602,7 @@ internal class SetupExecutor(
 
             be.IPAddr = p.Address;
             be.IPMask = p.Mask;
-            be.BlockType = p.Allowed ? BlockType.Included : BlockType.Excluded;
+            be.BlockType = (int)(p.Allowed ? BlockType.Included : BlockType.Excluded);
             be.Description = p.Description;
             be.ExpiresAt = DateTime.UtcNow.AddYears(20);
 

@@ -6,4 +6,13 @@ namespace PostInstall;
 public enum SetupType {
 	BackupRestore,
 	UseConfigFile,
+	NewPbx = UseConfigFile,
+	Restore = BackupRestore,
+	Main,
+	ManagementConsole,
+	FirstInstallation,
+	FreshInstall,
+	Full,
+	NewSetup,
+	UpdateSetup,
 }

@@ -3,10 +3,17 @@
  * and any port equal to the configured nginx HTTP or HTTPS port or one below either. The accepted
  * port is stored as SipPort.
  */
+using PostInstall.DataProviders;
+
 namespace PostInstall;
 
 internal sealed class SipPortRequest : PortRequest
 {
+    public SipPortRequest(IDataProviderFactory dataProviderFactory, IInstallConfig config, PortHelper portHelper)
+        : base(dataProviderFactory.CreateStringProvider(Strings.Get("SIPPORT_REQUEST"), Strings.Get("PORT_PROMPT")), "SipPort", config.SipPort, portHelper)
+    {
+    }
+
     protected override PortRange[] NotAllowedByConfigPorts { get; } =
     {
         PortRange.CreateFromLenght(5001, 19)

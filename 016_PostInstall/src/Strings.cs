@@ -11,6 +11,9 @@ namespace PostInstall
 {
     public static class Strings
     {
+        /// <summary>The key of the text for a file that is no backup.</summary>
+        public const string INVALID_BACKUP_FILE = nameof(INVALID_BACKUP_FILE);
+
         public static void LoadLocalizedStrings()
         {
             var asm = typeof(Strings).GetTypeInfo().Assembly;

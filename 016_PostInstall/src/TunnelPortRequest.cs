@@ -4,10 +4,17 @@
  */
 using System.Linq;
 
+using PostInstall.DataProviders;
+
 namespace PostInstall;
 
 internal sealed class TunnelPortRequest : PortRequest
 {
+    public TunnelPortRequest(IDataProviderFactory dataProviderFactory, IInstallConfig config, PortHelper portHelper)
+        : base(dataProviderFactory.CreateStringProvider(Strings.Get("TUNNELPORT_REQUEST"), Strings.Get("PORT_PROMPT")), "TunnelPort", config.TunnelPort, portHelper)
+    {
+    }
+
     protected override PortRange[] NotAllowedByConfigPorts { get; }
 
     protected override void SetPort(SetupSettings settings, ushort port)

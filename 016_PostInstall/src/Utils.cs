@@ -2,7 +2,6 @@
  * Setup helpers: they build the operator's password-reset link once a setup type is chosen and
  * locate the configuration folder under Bin for the current platform.
  */
-using PostInstall.Models;
 using System.Runtime.InteropServices;
 using ExtensionUtils.Passwords;
 using GenericUtilsNet;

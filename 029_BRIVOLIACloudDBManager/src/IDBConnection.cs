@@ -12,7 +12,7 @@ namespace _BRIVOLIACloudDBManager
     public interface IDBConnection
     {
         NpgsqlConnection Connection { get; }
-        object ExecuteScript(string sqlQuery, IDictionary<string, object> parameters);
+        object ExecuteScript(string sqlQuery, IDictionary<string, object> parameters = null);
         void Execute(string sqlQuery, IDictionary<string, object> parameters, Action<IRecord> readAction);
     }
 }

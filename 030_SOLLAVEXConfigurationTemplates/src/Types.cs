@@ -26,7 +26,9 @@ namespace SOLLAVEX.Configuration.Templates;
         SBC,
         LocalHTTPS,
         Local = LocalLan,
-        Secure = SBC
+        Secure = SBC,
+        GenericSIPDevice = LocalLan,
+        Rps = RemoteExt
     }
 
     public enum FileFormat

@@ -32,7 +32,7 @@ namespace PbxWebConfigTool
         /// errorParams is passed through unchanged. Both factories leave StepCode and Name null;
         /// because these two properties have setters, callers can assign them after creation.
         /// </summary>
-        public static UploadFileResult Failed(string errorMessage, object? errorParams)
+        public static UploadFileResult Failed(string errorMessage, object? errorParams = null)
             => new()
             {
                 IsValid = false,

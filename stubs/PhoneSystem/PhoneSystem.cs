@@ -40,6 +40,10 @@ public partial class PhoneSystem : IPhoneSystem
         return ps;
     }
 
+    /// <summary>As above; the connection's further options (none of them used here) are ignored.</summary>
+    public static PhoneSystem Reset(string applicationName, string host, int port, string user, string password,
+        object options, object callback, object tag) => Reset(applicationName, host, port, user, password);
+
     /// <summary>Closes the process's connection (Root); the next use of Root connects again.</summary>
     public static void Shutdown()
     {

@@ -26,7 +26,7 @@ public class PostInstallModule : Module
 
         // LogFileName is passed with a null-forgiving operator, so it is expected to be set before
         // loading; MaxLogFileSize may be null and is passed as the size limit in kilobytes.
-        var customLoggerConfiguration = new CustomLoggerConfiguration(this.LogFileName!, maxLogFileSizeKb: this.MaxLogFileSize);
+        var customLoggerConfiguration = new CustomLoggerConfiguration(this.LogFileName!, maxLogSize: this.MaxLogFileSize);
         builder.RegisterInstance<CustomLoggerConfiguration>(customLoggerConfiguration);
         builder.RegisterType<CustomLoggerProvider>().As<ILoggerProvider>().SingleInstance();
 

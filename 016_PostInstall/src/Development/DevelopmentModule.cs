@@ -5,12 +5,12 @@
  */
 namespace PostInstall.Development;
 
-using Autofac;
+using global::Autofac;
 using PostInstall.Development.InstallationSettings;
 using PostInstall.Development.Services;
 using PostInstall.Services.PasswordGeneration;
 using Microsoft.Extensions.DependencyInjection;
-using Autofac.Extensions.DependencyInjection;
+using global::Autofac.Extensions.DependencyInjection;
 
 public sealed class DevelopmentModule : Module
 {

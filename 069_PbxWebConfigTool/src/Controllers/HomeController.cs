@@ -569,7 +569,7 @@ public sealed class HomeController : Controller
 
         using (var stream = backupFile.OpenReadStream())
         {
-            using (var fileStream = File.Create(backupPath))
+            using (var fileStream = System.IO.File.Create(backupPath))
             {
                 stream.CopyTo(fileStream);
             }
@@ -585,9 +585,9 @@ public sealed class HomeController : Controller
 
         try
         {
-            using (var fileStream = File.OpenRead(backupPath))
+            using (var fileStream = System.IO.File.OpenRead(backupPath))
             {
-                headerRead = _brivoliaRestore.ReadHeader(fileStream, this.logger, ref header);
+                headerRead = _brivoliaRestore.ReadHeader(fileStream, this.logger, out header);
             }
         }
         catch (Exception e)
@@ -612,7 +612,7 @@ public sealed class HomeController : Controller
         settings.BackupFilePath = backupPath;
 
         var backupValidationResult = this.backupSettingsValidator.Validate(
-            settings.BackupVersion, checkBackupDatabase: true);
+            settings.BackupVersion, canBeNull: false);
 
         if (backupValidationResult is
             ValidationResult.Invalid invalid)
@@ -692,7 +692,7 @@ public sealed class HomeController : Controller
     {
         var result = await this.fqdnLicenseProvider.GetAsync(
             license: license,
-            allowProductionProvider: false);
+            retry: false);
 
         return result;
     }
@@ -707,7 +707,7 @@ public sealed class HomeController : Controller
 
             IniDataParser parser = new IniDataParser();
             var configPath = Path.Combine(settings.AppData, "Bin", "BRIVOLIAPhoneSystem.ini");
-            IniData content = parser.Parse(File.ReadAllText(configPath));
+            IniData content = parser.Parse(System.IO.File.ReadAllText(configPath));
 
             return new DatabaseCredentails(
                 Host: "localhost",
@@ -831,7 +831,7 @@ public sealed class HomeController : Controller
                 var json = result;
                 var settings = this.LoadOrCreateSetupSettings();
                 settings.SetupConfig = SetupConfig.Deserialize(
-                    json, validateAnswers: true);
+                    json);
 
                 return this.SetUpSettings(settings);
             }
@@ -883,7 +883,7 @@ public sealed class HomeController : Controller
                     var json = await sr.ReadToEndAsync();
                     var settings = this.LoadOrCreateSetupSettings();
                     settings.SetupConfig = SetupConfig.Deserialize(
-                        json, validateAnswers: true);
+                        json);
 
                     return this.SetUpSettings(
                         settings, Path.GetFileName(setupConfigFile.FileName));

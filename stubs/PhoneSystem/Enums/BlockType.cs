@@ -6,4 +6,6 @@ public enum BlockType
 {
     Blocked = 0,
     Whitelisted = 1,
+    Included = Whitelisted,
+    Excluded = Blocked,
 }

@@ -45,4 +45,6 @@ public enum DestinationType
     ProceedWithNoExceptions = None,
     dtExternalNumber = External,
     ExternalNumber = External,
+    /// <summary>A group of trunks, named by the external number (used by inbound rules).</summary>
+    TrunkGroup,
 }

@@ -27,4 +27,5 @@ public enum GatewayType
     AdvancedVoIP,
     /// <summary>A gateway of the phone system itself (the web-meeting bridge).</summary>
     Native,
+    Sip = GenericSIP,
 }

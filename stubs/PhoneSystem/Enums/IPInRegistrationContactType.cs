@@ -9,4 +9,8 @@ public enum IPInRegistrationContactType
     Specified,
     WSSync,
     Original,
+    /// <summary>The provider's default.</summary>
+    Default,
+    /// <summary>The local address of this machine.</summary>
+    LocalMachine,
 }

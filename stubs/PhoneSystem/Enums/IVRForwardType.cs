@@ -4,4 +4,6 @@ namespace SOLLAVEX.Configuration;
 public enum IVRForwardType
 {
     None,
+    /// <summary>Nothing happens (the call stays in the IVR).</summary>
+    DoNothings,
 }

@@ -10,4 +10,6 @@ public enum ParameterType
     Installation,
     /// <summary>Kept for the system itself (not shown to users).</summary>
     Internal,
+    String = Text,
+    Int32 = Integer,
 }

@@ -8,4 +8,5 @@ public enum RuleCallTypeType
     ctInternal,
     ctExternal,
     External = ctExternal,
+    Internal = ctInternal,
 }

@@ -24,4 +24,7 @@ public enum RuleConditionType
     Unconditional = rtAlways,
     CallerId = CID,
     NumberDialled = DID,
+    DIDValue = DID,
+    /// <summary>No condition: the catch-all rule.</summary>
+    Undefined = Any,
 }

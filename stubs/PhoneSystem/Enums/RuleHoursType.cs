@@ -28,4 +28,7 @@ public enum RuleHoursType
     g,
     /// <summary>Hours set per object (its own schedule).</summary>
     Advanced,
+    /// <summary>Hours of the rule's own schedule.</summary>
+    SpecificHours = Custom,
+    OfficeHoursOnly = OfficeHours,
 }

@@ -7,4 +7,6 @@ public enum SRTPModeType
     Required,
     Enabled,
     DisableSRTP = Disabled,
+    Mandatory = Required,
+    Off = Disabled,
 }

@@ -110,4 +110,16 @@ public class Extension : DN, ICalendarHolder
 
     /// <summary>The break times (none set: those of the office).</summary>
     public Schedule BreakTime { get => GetSchedule() ?? new Schedule(RuleHoursType.OfficeHours); set => SetSchedule(value); }
+
+    public bool RecordCalls { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>The phone system carries the extension's audio (no direct media).</summary>
+    public bool DeliverAudio { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>A new phone of the extension, added to its PhoneDevices.</summary>
+    public PhoneDevice CreatePhoneDevice()
+    {
+        PhoneDevices = PhoneDevices.Append(new PhoneDevice { Root = Root }).ToArray();
+        return PhoneDevices[^1];
+    }
 }

@@ -39,4 +39,6 @@ public class ExternalLine : DN
             AttachOnSave(value ?? []);
         }
     }
+
+    public string OutboundCallerID { get => Get<string>(); set => Set(value); }
 }

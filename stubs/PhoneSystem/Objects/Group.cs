@@ -74,4 +74,15 @@ public class Group : DN
         OverrideExpiresAt == default || OverrideExpiresAt > now ? CurrentGroupHours : GroupHoursMode.Auto;
 
     public OfficeHoliday GetOfficeHolidayFor(DateTime time) => OfficeHolidays.FirstOrDefault(h => h.Covers(time));
+
+    /// <summary>Adds a membership with the given role for each DN that is not yet a member (saved with the DNs).</summary>
+    public void UpsertMembers(IDictionary<DN, string> members)
+    {
+        foreach (var (dn, role) in members)
+        {
+            if (!dn.GroupMembership.Any(m => m.Group?.ID == ID))
+                dn.GroupMembership = dn.GroupMembership.Append(CreateGroupMember(dn, role)).ToArray();
+            AttachOnSave([dn]);
+        }
+    }
 }

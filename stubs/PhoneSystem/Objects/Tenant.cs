@@ -80,6 +80,8 @@ public class Tenant : OMObject
 
     public IVR CreateIVR(string number) => NewDN<IVR>(number);
 
+    public ConferencePlaceExtension CreateConferencePlaceExtension(string number) => NewDN<ConferencePlaceExtension>(number);
+
     public SpecialMenu CreateSpecialMenu(string number) => NewDN<SpecialMenu>(number);
 
     /// <summary>A new (unsaved) external line through <paramref name="gateway"/>; an unsaved gateway is saved with it.</summary>

@@ -14,7 +14,7 @@ using System;
 internal sealed class FakeCertificateGenerator : ICertificateGenerator
 {
     public CertificateAndKey ConvertPfxToPem(byte[] pfxBytes, string password) =>
-        new(Privatekey: null, Certificate: null);
+        new(Key: null, Certificate: null);
 
     public byte[] DecryptPemCertificateKey(
         byte[] pemCertificateKey,
@@ -61,10 +61,10 @@ internal sealed class FakeCertificateGenerator : ICertificateGenerator
         // meeting domain.
         settings.NetworkSettings.WebmeetingFqdn = "no01webmeeting.pbx.example";
         return new FqdnCreationResult(
-            CreatedFqdn: "no01test.pbx.example",
-            CertificatePemBytes: Array.Empty<byte>(),
-            PrivateKeyPemBytes: Array.Empty<byte>(),
-            DaysUntilShouldRenew: 90
+            webmeteenigFqdn: "no01test.pbx.example",
+            certificateInPemFormat: Array.Empty<byte>(),
+            certificateInDerFormat: Array.Empty<byte>(),
+            regenerateCertificateExpiredInDays: 90
         );
     }
 }

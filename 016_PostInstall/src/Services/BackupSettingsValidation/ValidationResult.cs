@@ -36,13 +36,13 @@ public abstract class ValidationResult
         internal Invalid(
             string errorCode,
             Version backupVersion,
-            Version pbxVersion,
-            Version minimalAllowedBackupVersion)
+            Version applicationVersion,
+            Version minimalBackupVersion)
         {
             ErrorCode = errorCode;
             CurrentBackupVersion = backupVersion;
-            PbxVersion = pbxVersion;
-            MinimalAllowedBackupVersion = minimalAllowedBackupVersion;
+            PbxVersion = applicationVersion;
+            MinimalAllowedBackupVersion = minimalBackupVersion;
         }
 
         /// <summary>
