@@ -290,7 +290,7 @@ public class InitialPbxSetup
             using (var client = _httpClientFactory.CreateClient())
             {
                 var str = await client
-                      .GetStringAsync("https://downloads.example/downloads/v200/templates/promptsets/promptsets.xml")
+                      .GetStringAsync(InstallConfig.Online("https://downloads.example/downloads/v200/templates/promptsets/promptsets.xml"))
                       .ConfigureAwait(false);
 
                 promptsDoc = SafeXDocument.Parse(str);

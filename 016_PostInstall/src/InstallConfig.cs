@@ -37,13 +37,28 @@ internal partial class InstallConfig : IInstallConfig
     [GeneratedRegex(@"^([A-Za-z0-9]){4}-([A-Za-z0-9]){4}-([A-Za-z0-9]){4}-([A-Za-z0-9]){4}$")]
     public static partial Regex LicenseKeyRegexGen();
 
-    public string[] UrlsToResolveBeforeInstallation => ["downloads.vendor.example", "activate.vendor.example"];
+    /// <summary>
+    /// The setting (environment variable) with the base address of the online services (e.g.
+    /// http://127.0.0.1:8000/); where it is set, every online service is asked at that address,
+    /// with the path of its own address, and its host name is the one to resolve.
+    /// </summary>
+    public const string OnlineServicesVariable = "BACKEND_INSTALLER_SERVICES";
 
-    public Uri FqdnDnsNamesUrl => new Uri("https://activate.vendor.example/apiv2/domains");
+    internal static Uri Online(string url)
+    {
+        var services = Environment.GetEnvironmentVariable(OnlineServicesVariable);
+        return string.IsNullOrEmpty(services) ? new Uri(url) : new Uri(new Uri(services), new Uri(url).PathAndQuery);
+    }
 
-    public Uri ExternalIpUrl => new Uri("https://discoverv4.vendor.example/getip");
+    public string[] UrlsToResolveBeforeInstallation => string.IsNullOrEmpty(Environment.GetEnvironmentVariable(OnlineServicesVariable))
+        ? ["downloads.vendor.example", "activate.vendor.example"]
+        : [Online("https://activate.vendor.example/").Host];
 
-    public Uri PrompsetsDownloadsUri => new Uri("https://downloads-global.vendor.example/downloads/v200/templates/promptsets/promptsets.xml");
+    public Uri FqdnDnsNamesUrl => Online("https://activate.vendor.example/apiv2/domains");
+
+    public Uri ExternalIpUrl => Online("https://discoverv4.vendor.example/getip");
+
+    public Uri PrompsetsDownloadsUri => Online("https://downloads-global.vendor.example/downloads/v200/templates/promptsets/promptsets.xml");
 
     public string[] CertificateFileExtensions => [".pem", ".crt", PfxFileExtension];
 

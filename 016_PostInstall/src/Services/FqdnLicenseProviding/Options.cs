@@ -7,7 +7,7 @@ namespace PostInstall.Services.FqdnLicenseProviding
 {
     internal sealed class Options
     {
-        public Uri LicenseInfoUrl { get; } = new("https://activate.example/api/key/activate?readonly=true");
+        public Uri LicenseInfoUrl { get; } = InstallConfig.Online("https://activate.example/api/key/activate?readonly=true");
 
         public int RetryCount { get; set; } = 5;
     }

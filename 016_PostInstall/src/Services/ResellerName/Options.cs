@@ -8,7 +8,7 @@ namespace PostInstall.Services.ResellerName;
 
 internal sealed class Options
 {
-    public Uri ResellerInfoUri { get; } = new("https://activate.example/api/key/ResellerInfo");
+    public Uri ResellerInfoUri { get; } = InstallConfig.Online("https://activate.example/api/key/ResellerInfo");
 
     public int RetryCount { get; set; } = 5;
 
