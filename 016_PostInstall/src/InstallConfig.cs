@@ -92,7 +92,14 @@ internal partial class InstallConfig : IInstallConfig
     /// On Linux the host is a directory, which PostgreSQL clients treat as the location of a
     /// Unix-domain socket. Elsewhere the connection goes over TCP loopback on DatabasePort.
     /// </summary>
-    public string DbHost => RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? "/var/run/postgresql" : "127.0.0.1";
+    public string DbHost => Environment.GetEnvironmentVariable(DbHostVariable) is { Length: > 0 } host ? host
+        : RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? "/var/run/postgresql" : "127.0.0.1";
+
+    /// <summary>
+    /// The setting (environment variable) naming the database server's host or socket folder, where
+    /// it is not the installation's own.
+    /// </summary>
+    public const string DbHostVariable = "BACKEND_INSTALLER_DBHOST";
     public IPAddress LocalHost => IPAddress.Parse("127.0.0.1");
     public ushort DatabasePort => 5432;
     public string MasterDbName => "masterprofiles";

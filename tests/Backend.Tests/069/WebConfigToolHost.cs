@@ -63,21 +63,25 @@ public sealed class WebConfigToolHost : IAsyncDisposable
 /// A PostgreSQL cluster of the test's own (initdb into a temporary folder, run as the postgres
 /// user on a free port of 127.0.0.1), so that what drops databases and changes the password does
 /// so there and not on the shared cluster. The superuser is phonesystem (password phonesystem).
+/// With socketOnly it listens on no TCP port, only on the socket of port 5432 in its folder
+/// (SocketFolder), where local connections need no password.
 /// </summary>
 public sealed class PrivateCluster : IDisposable
 {
     private const string Bin = "/usr/lib/postgresql/15/bin";
     private readonly string dir;
-    public int Port { get; } = Part021.SmtpSink.FreePort();
+    public int Port { get; }
+    public string SocketFolder => dir;
 
-    public PrivateCluster()
+    public PrivateCluster(bool socketOnly = false)
     {
+        Port = socketOnly ? 5432 : Part021.SmtpSink.FreePort();
         dir = Path.Combine("/tmp", "pg069-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         File.WriteAllText(Path.Combine(dir, "pw"), "phonesystem\n");
         Run("chown", "-R", "postgres", dir);
         AsPostgres($"{Bin}/initdb", "-D", $"{dir}/data", "-U", "phonesystem", "--auth-host=scram-sha-256", "--auth-local=trust", $"--pwfile={dir}/pw");
-        AsPostgres($"{Bin}/pg_ctl", "-D", $"{dir}/data", "-l", $"{dir}/log", "-w", "-o", $"-p {Port} -k {dir} -c listen_addresses=127.0.0.1", "start");
+        AsPostgres($"{Bin}/pg_ctl", "-D", $"{dir}/data", "-l", $"{dir}/log", "-w", "-o", $"-p {Port} -k {dir} -c listen_addresses={(socketOnly ? "''" : "127.0.0.1")}", "start");
     }
 
     private static void Run(string file, params string[] args)
