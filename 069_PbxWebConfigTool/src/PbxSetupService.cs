@@ -23,13 +23,19 @@ public sealed class PbxSetupService(
     private Task? running;
     private PbxInstallationResult? result;
 
+    /// <summary>The domain list of the online service; a refused or bad answer gives Failed with its message.</summary>
     public DomainSuffixesReult GetDomainNameSuffixes()
     {
         erpService.StartRequests(false);
-        var suffixes = erpService.DnsSuffixes;
-        return suffixes == null || suffixes.Length == 0
-            ? DomainSuffixesReult.Failed("ERROR_RECIVING_DNS_SUFFIXES")
-            : DomainSuffixesReult.Successed(suffixes);
+        try
+        {
+            return DomainSuffixesReult.Successed(erpService.DnsSuffixes);
+        }
+        catch (AggregateException e)
+        {
+            logger.LogInformation(e, "Domain list not received");
+            return DomainSuffixesReult.Failed(e.InnerException?.Message ?? e.Message);
+        }
     }
 
     public CreateFqdnState GetFqdnAndCertificateGenerationState()

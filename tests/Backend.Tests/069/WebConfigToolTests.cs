@@ -80,6 +80,34 @@ public class WebConfigToolTests
         }
     }
 
+    [Fact]
+    public async Task Domain_list_comes_from_the_online_service_and_a_refusal_is_reported()
+    {
+        using var services = new Part016.OnlineServices();
+        Environment.SetEnvironmentVariable("BACKEND_INSTALLER_SERVICES", services.Url);
+        try
+        {
+            await using (var tool = new WebConfigToolHost())
+            {
+                var refused = await Get(tool.Client, "Home/DomainNameSuffixes");
+                Assert.False((bool)refused["success"]!);
+                Assert.Empty(refused["dnsSuffixes"]!);
+            }
+
+            services.Files["apiv2/domains"] = """[{"code":"eu","name":"Europe","domain":"pbx.example.com","group":"Europe","allowedToNewRegistrations":true}]""";
+            await using (var tool = new WebConfigToolHost())
+            {
+                var list = await Get(tool.Client, "Home/DomainNameSuffixes");
+                Assert.True((bool)list["success"]!);
+                Assert.Equal("pbx.example.com", (string?)list["dnsSuffixes"]![0]!["domain"]);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BACKEND_INSTALLER_SERVICES", null);
+        }
+    }
+
     private static async Task<JToken> Get(HttpClient client, string path, bool post) =>
         JToken.Parse(await (await client.PostAsync(path, null)).EnsureSuccessStatusCode().Content.ReadAsStringAsync());
 
