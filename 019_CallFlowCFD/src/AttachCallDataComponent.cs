@@ -71,7 +71,7 @@ namespace CallFlow.CFD
 			// Attach the call data
 			await this.myCall.AttachCallerData(new Dictionary<string, string> { { DataName, DataValue } });
 			// Attach the connection data
-			await ((SOLLAVEX.Configuration.ActiveConnection)this.myCall).AttachConnectionData(new Dictionary<string, string> { { DataName, DataValue } });
+			await SOLLAVEX.PBXAPI.CallControlAPI.AttachConnectionDataAsync(this.myCall, new Dictionary<string, string> { { DataName, DataValue } });
 			// Reached only after both attach calls finish; the cast above throws
 			// InvalidCastException when myCall is not that connection type.
 			logFormatter.Trace("Data attached with Name='" + DataName + "' - Value='" + DataValue + "'");

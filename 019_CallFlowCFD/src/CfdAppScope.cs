@@ -31,16 +31,17 @@ namespace CallFlow.CFD
 			_logHeader = logHeader;
 		}
 
-		/// <summary>Creates a CFD component with the standard constructor signature.</summary>
+		/// <summary>Creates a CFD component with the standard constructor signature. The two strings are
+		/// passed by their parameter names (name, logHeader): typed parameters would give both the first.</summary>
 		public T CreateComponent<T>(string name) where T : notnull
 		{
 			// T must be registered in the container, as CfdAutofacModule does for each component
 			// type; Resolve throws for an unregistered type.
 			return _scope.Resolve<T>(
-				new TypedParameter(typeof(string), name),
+				new NamedParameter("name", name),
 				new TypedParameter(typeof(ICallflow), _callflow),
 				new TypedParameter(typeof(ICall), _myCall),
-				new TypedParameter(typeof(string), _logHeader));
+				new NamedParameter("logHeader", _logHeader));
 		}
 
 		/// <summary>
@@ -49,10 +50,10 @@ namespace CallFlow.CFD
 		public T CreateComponent<T>(string name, AbsSpeechToTextEngine speechToTextEngine) where T : notnull
 		{
 			return _scope.Resolve<T>(
-				new TypedParameter(typeof(string), name),
+				new NamedParameter("name", name),
 				new TypedParameter(typeof(ICallflow), _callflow),
 				new TypedParameter(typeof(ICall), _myCall),
-				new TypedParameter(typeof(string), _logHeader),
+				new NamedParameter("logHeader", _logHeader),
 				new TypedParameter(typeof(AbsSpeechToTextEngine), speechToTextEngine));
 		}
 

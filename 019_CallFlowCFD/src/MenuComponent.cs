@@ -87,7 +87,7 @@ namespace CallFlow.CFD
             )
             {
                 logFormatter.Trace("No more files to play, setting up timer to wait for DTMF input during " + Timeout + "ms...");
-                _ = timerManager.AddTimer(null, Timeout, -1);
+                timerManager.AddTimer(null, Timeout, -1);
             }
         }
 
@@ -106,8 +106,8 @@ namespace CallFlow.CFD
             if (++currentTryNumber <= MaxRetryCount)
             {
                 logFormatter.Trace(errorDescription + ", repeating menu...");
-                _ = await promptQueue.AddPrompts(errorPromptList, tempWavFileManager);
-                _ = await promptQueue.AddPrompts(SubsequentPrompts, tempWavFileManager);
+                await promptQueue.AddPrompts(errorPromptList, tempWavFileManager);
+                await promptQueue.AddPrompts(SubsequentPrompts, tempWavFileManager);
                 PlayNextFile(timerManager, promptQueue);
                 return EventResults.Wait;
             }
@@ -115,7 +115,7 @@ namespace CallFlow.CFD
             // The error prompts are still queued on exit, though playback is not started here;
             // Result records which kind of error ended the menu.
             logFormatter.Trace(errorDescription + ", but MaxRetryCount has been reached, exiting menu...");
-            _ = await promptQueue.AddPrompts(errorPromptList, tempWavFileManager);
+            await promptQueue.AddPrompts(errorPromptList, tempWavFileManager);
             Result = errorResult;
             return EventResults.MoveToNextComponent;
         }
@@ -144,7 +144,7 @@ namespace CallFlow.CFD
                 logFormatter.Trace("Digit '" + digit + "' is the option to repeat the menu, repeating menu...");
                 // Before any error the caller hears InitialPrompts again, after one the
                 // SubsequentPrompts; the retry counter is unchanged.
-                _ = await promptQueue.AddPrompts(currentTryNumber == 0 ? InitialPrompts : SubsequentPrompts, tempWavFileManager);
+                await promptQueue.AddPrompts(currentTryNumber == 0 ? InitialPrompts : SubsequentPrompts, tempWavFileManager);
                 PlayNextFile(timerManager, promptQueue);
                 return EventResults.Wait;
             }
@@ -186,7 +186,7 @@ namespace CallFlow.CFD
             Result = MenuResults.Timeout;
             SelectedOption = '0';
             currentTryNumber = 0;
-            _ = await promptQueue.AddPrompts(InitialPrompts, tempWavFileManager);
+            await promptQueue.AddPrompts(InitialPrompts, tempWavFileManager);
             PlayNextFile(timerManager, promptQueue);
             return EventResults.Wait;
         }
@@ -202,7 +202,7 @@ namespace CallFlow.CFD
             logFormatter.Trace("Digit detected: '" + digit + "' - canceling timer");
             // The timer is cancelled first so the wait started after the prompts cannot fire a
             // timeout for a menu that already has input.
-            _ = timerManager.CancelTimer();
+            timerManager.CancelTimer();
             return await CheckDtmf(
                 timerManager,
                 tempWavFileManager,
@@ -255,7 +255,7 @@ namespace CallFlow.CFD
             logFormatter.Trace(nameof(OnCallTerminated) + " canceling timer");
             // Cancels the pending wait so no timeout arrives after the call ended; Result keeps
             // its current value.
-            _ = timerManager.CancelTimer();
+            timerManager.CancelTimer();
             return Task.FromResult(EventResults.MoveToNextComponent);
         }
 

@@ -101,7 +101,8 @@ namespace CallFlow.CFD
         public enum TextToSpeechFormats
         {
             Text,
-            SSML
+            SSML,
+            ssml = SSML
         }
 
         public enum TextToSpeechVoiceTypes

@@ -9,17 +9,10 @@
  */
 using System.Diagnostics;
 using System.Threading.Tasks;
-using com.brivolia.phone.callcontrol.Interop;
-using com.brivolia.phone.server.callcontol.manager;
-using com.brivolia.phone.server.callflowsettings;
-using com.brivolia.phone.server.log;
-using Entities.AdminManager;
 using MailKit;
 using MimeKit;
 using SOLLAVEX.Configuration;
-using CFD;
-using com.brivolia.phone.callcontrol.AsyncLib;
-using BRIVOLIA.Mail;
+using _BRIVOLIA.Mail;
 
 namespace CallFlow.CFD
 {

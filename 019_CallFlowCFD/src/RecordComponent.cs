@@ -10,15 +10,8 @@
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using com.brivolia.phone.callcontrol.AsyncLib;
-using com.brivolia.phone.callcontrol.Interop;
-using com.brivolia.phone.server.callcontol.manager;
-using com.brivolia.phone.server.callflowsettings;
-using com.brivolia.phone.server.log;
-using Entities.AdminManager;
 using MailKit;
 using MimeKit;
-using CFD;
 
 namespace CallFlow.CFD
 {

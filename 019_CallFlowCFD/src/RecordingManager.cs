@@ -6,7 +6,6 @@
 using System;
 using System.IO;
 using SOLLAVEX.Configuration;
-using CFD;
 
 namespace CallFlow.CFD
 {

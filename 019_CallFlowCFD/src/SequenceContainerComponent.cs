@@ -8,12 +8,6 @@
  */
 using System;
 using System.Threading.Tasks;
-using com.brivolia.phone.server.callcontol.manager;
-using com.brivolia.phone.server.callflowsettings;
-using com.brivolia.phone.server.log;
-using CallFlow.Interfaces;
-using Entities.AdminManager;
-using CFD;
 
 namespace CallFlow.CFD
 {

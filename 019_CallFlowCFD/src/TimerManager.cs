@@ -31,7 +31,7 @@ public class TimerManager {
     /// </summary>
     public int MillisecondsSinceCallStart { get => (int)callTimeStopWatch.ElapsedMilliseconds; }
 
-    public void AddTimer(object? state, int dueTime, int period) {
+    public void AddTimer(object? state, int dueTime, int period = -1) {
         CancelTimer();
         timer = new Timer(OnTimerCallback, state, dueTime, period);
     }

@@ -302,7 +302,7 @@ namespace CallFlow.CFD
 
 				if (isCallEstablished)
 				{
-					myCall.StopRecording(beepOut: true);
+					myCall.StopRecording(false);
 				}
 			}
 		}

@@ -91,6 +91,9 @@ namespace CallFlowCore
             myCaller = new CallerInfo(this);
         }
 
+        /// <summary>The phone system as the call interface gives it to the call-flow components.</summary>
+        PhoneSystem ICall.PS => ps;
+
         /// <summary>One call pair per connection and dialogue: equal when they hold the same ones.</summary>
         public override bool Equals(object obj) =>
             obj is CallPair other && ReferenceEquals(this, other)

@@ -14,8 +14,8 @@ public interface ICall : IOMSnapshot
     /// <summary>The script now handling the call.</summary>
     ICallHandler CallHandler { get; set; }
 
-    /// <summary>The phone system the call is on.</summary>
-    object PS { get; }
+    /// <summary>The phone system the call is on (the call-flow components read and set its parameters and DNs).</summary>
+    PhoneSystem PS { get; }
 
     ICallerInfo Caller { get; }
 
@@ -55,11 +55,14 @@ public interface ICall : IOMSnapshot
 
     Task<bool> PlayPrompt(string promptset, string[] files, PlayPromptOptions options);
 
+    /// <summary>Plays the files; the callback gets whether they played to the end.</summary>
+    void PlayPrompt(string promptset, string[] files, PlayPromptOptions dtmfoptions, Action<bool> finished);
+
     Task<bool> StartRecording(RecordDirection recordDirection);
 
     Task<bool> StartRecording(string FileName, RecordDirection recordDirection = RecordDirection.Listen);
 
-    void StopRecording(bool deleteFile);
+    void StopRecording(bool deleteFile = false);
 
     LocalRecordingState LocalRecordingState { get; }
 

@@ -3,14 +3,14 @@
  * container, adds a memory cache and the call-flow hosted service, then runs until shutdown.
  */
 using _veldeRia;
-using BRIVOLIA.Extension.Hosting;
+using _BRIVOLIA.Extension.Hosting;
 using Autofac;
 using CallFlow.CFD;
 using Graph.Access;
 using Integration.Crm.Autofac;
 using Integration.Crm.Engine;
 using Integration.Google.Autofac;
-using BRIVOLIA.Mail.Autofac;
+using _BRIVOLIA.Mail.Autofac;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -44,6 +44,8 @@ static class Program
         await hostBuilder.ConfigureServices(services =>
         {
             services.AddMemoryCache();
+            // the HTTP client factory the call-flow module (web steps) and the CRM engine take
+            services.AddHttpClient3CX();
             services.AddHostedService<CallFlowService>();
         })
         .Build()

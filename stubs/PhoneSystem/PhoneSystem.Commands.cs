@@ -27,5 +27,9 @@ public partial class PhoneSystem
     public CoreCommand ServiceCall(string dn, Dictionary<string, string> parameters) =>
         InvokeCommand("service-call", new Dictionary<string, string>((parameters ?? new()).Where(p => p.Value != null)) { ["dn"] = dn ?? "" });
 
+    /// <summary>Starts (true) or pauses (false) the recording of a call on the DN.</summary>
+    public CoreCommand RecordCall(int callId, string dn, bool record) =>
+        InvokeCommand("record-call", new Dictionary<string, string> { ["callid"] = callId.ToString(), ["dn"] = dn ?? "", ["record"] = record ? "1" : "0" });
+
     public SpecialMenu[] GetSpecialMenus() => GetAll<SpecialMenu>();
 }

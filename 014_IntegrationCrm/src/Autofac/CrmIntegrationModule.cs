@@ -1,8 +1,9 @@
 /*
  * Registers the phone-system side of the CRM integration: the configuration and template stores,
  * the options storage of a configuration, the processor wrappers and their cache, the lookup
- * pipeline, and the call processing service as a hosted service. The processors themselves come
- * from the engine's module (IntegrationCrmEngineModule), which the programs register beside this.
+ * pipeline, and the call processing service (started as a hosted service by AddCrmIntegration, in
+ * the program that runs it). The processors themselves come from the engine's module
+ * (IntegrationCrmEngineModule), which the programs register beside this.
  */
 using Autofac;
 using Integration.Crm.Engine;
@@ -29,6 +30,6 @@ public class CrmIntegrationModule : Module
 
         builder.RegisterType<CrmProcessorQueue>().SingleInstance();
         builder.RegisterType<ProcessorChainFactory>().SingleInstance();
-        builder.RegisterType<CallProcessingService>().As<IHostedService>().SingleInstance();
+        builder.RegisterType<CallProcessingService>().AsSelf().SingleInstance();
     }
 }

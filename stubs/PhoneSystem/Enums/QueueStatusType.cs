@@ -5,4 +5,6 @@ public enum QueueStatusType
 {
     qsLoggedOut,
     qsLoggedIn,
+    LoggedOut = qsLoggedOut,
+    LoggedIn = qsLoggedIn,
 }

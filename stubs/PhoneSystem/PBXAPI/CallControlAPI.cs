@@ -113,6 +113,24 @@ public static class CallControlAPI
         return Task.FromResult(new CallControlResult(command.ID, true));
     }
 
+    /// <summary>Places a call from the registered device of an extension to the destination: the request is
+    /// recorded as a MakeCall command whose id is the new call's id; the call's legs are records written by
+    /// whoever plays the core.</summary>
+    public static Task<CallControlResult> MakeCallAsync(RegistrarRecord origin, string destination)
+    {
+        var command = PhoneSystem.Root.InvokeCommand("MakeCall", new Dictionary<string, string>
+        {
+            ["origin"] = origin?.DN?.Number ?? "",
+            ["contact"] = origin?.Contact ?? "",
+            ["destination"] = destination ?? "",
+        });
+        return Task.FromResult(new CallControlResult(command.ID, true)
+        {
+            FinalStatus = CallControlResult.CallRequestStatus.Processed,
+            Result = new CallControlResult.CallInfo(command.ID),
+        });
+    }
+
     private static ActiveConnection Leg(IOMSnapshot connection) =>
         PhoneSystem.Root.GetByID<ActiveConnection>(connection.ID)
         ?? connection as ActiveConnection
@@ -164,6 +182,20 @@ public record CallControlResult(int RequestID, bool Success)
     }
 
     public ReasonOfFailure Reason { get; init; }
+
+    /// <summary>How the core finished a call request.</summary>
+    public enum CallRequestStatus
+    {
+        Processed,
+        Failed,
+    }
+
+    public CallRequestStatus FinalStatus { get; init; }
+
+    /// <summary>The call a request placed.</summary>
+    public record CallInfo(int CallID);
+
+    public CallInfo Result { get; init; }
 }
 
 /// <summary>The core rejected a command.</summary>

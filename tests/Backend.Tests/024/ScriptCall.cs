@@ -10,7 +10,7 @@ internal sealed class ScriptCall : ICall
     public List<string> Lines { get; } = new();
 
     public ICallHandler CallHandler { get; set; }
-    public object PS => PhoneSystem.Root;
+    public PhoneSystem PS => PhoneSystem.Root;
     public ICallerInfo Caller { get; } = new Party();
     public DN DN => null;
     public DN OnBehalfOf => null;
@@ -32,6 +32,7 @@ internal sealed class ScriptCall : ICall
     public void Terminate() { }
     public Task<bool> AssureMedia() => Task.FromResult(true);
     public Task<bool> PlayPrompt(string promptset, string[] files, PlayPromptOptions options) => Task.FromResult(false);
+    public void PlayPrompt(string promptset, string[] files, PlayPromptOptions options, Action<bool> finished) => finished(false);
     public Task<bool> StartRecording(RecordDirection recordDirection) => Task.FromResult(false);
     public Task<bool> StartRecording(string FileName, RecordDirection recordDirection = RecordDirection.Listen) => Task.FromResult(false);
     public void StopRecording(bool deleteFile) { }

@@ -37,6 +37,7 @@ internal static class CrmEngineHost
             {
                 services.AddHttpClient3CX();
                 services.AddDataProtection().SetAdminApplicationName();
+                services.AddCrmIntegration();
             })
             .Build();
     }
