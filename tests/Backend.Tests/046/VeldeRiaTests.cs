@@ -1,0 +1,121 @@
+using CallFlow.CFD;
+using SOLLAVEX.Configuration;
+using Xunit;
+
+namespace Backend.Tests.Part046;
+
+/// <summary>
+/// The call-flow program run as its Main builds it: a route point's script compiled on the
+/// configuration, a call raised on the route point as the core reports one (the caller's leg, the
+/// leg on the route point and its media dialogue), the script's request to the core recorded, the
+/// call terminated when its records go, and the program stopped.
+/// </summary>
+public class VeldeRiaTests
+{
+    /// <summary>A script as a call flow of the designer makes one: it takes a step of the call-flow
+    /// module (the target number from a parameter) and routes the call there.</summary>
+    private static string Script(string parameter) => $$"""
+        using System.Collections.Generic;
+        using System.Threading.Tasks;
+        using CallFlow;
+        using CallFlow.CFD;
+        using SOLLAVEX.Configuration;
+        using SOLLAVEX.PBXAPI;
+        namespace MyScripts
+        {
+            public class Reception : ScriptBase<Reception>, ICallflow
+            {
+                public override async Task<bool> StartAsync()
+                {
+                    using var scope = CfdModule.Instance.CreateScope(this, MyCall, "Reception");
+                    var target = scope.CreateComponent<SollavexGetGlobalPropertyComponent>("target");
+                    target.PropertyName = "{{parameter}}";
+                    await target.Start(new Dictionary<string, Variable>());
+                    var result = await MyCall.RouteToAsync(new DestinationStruct(DestinationType.External, null, target.PropertyValue), 30);
+                    return result.Success;
+                }
+                public void PostStartEvent() { }
+                public void PostDTMFReceivedEvent(char digit) { }
+                public void PostPromptPlayedEvent() { }
+                public void PostTransferFailedEvent() { }
+                public void PostMakeCallResultEvent(bool result) { }
+                public void PostCallTerminatedEvent() { }
+                public void PostTimeoutEvent(object state) { }
+            }
+        }
+        """;
+
+    private static T Wait<T>(Func<T> read, Func<T, bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(30);
+        var value = read();
+        while (!done(value) && DateTime.UtcNow < until)
+        {
+            Thread.Sleep(100);
+            value = read();
+        }
+        return value;
+    }
+
+    // Job: the program's run: the script compiled, a call on the route point routed by it (the
+    // route request recorded), the call terminated when its leg and dialogue are gone, a clean stop.
+    [Fact]
+    public async Task Runs_the_route_points_script_for_a_call_until_stopped()
+    {
+        var number = "46" + Random.Shared.Next(1000, 9999);
+        var parameter = "CFD_RUN_TARGET_" + number;
+        var callId = Random.Shared.Next(460000, 469999);
+        var dialog = "dlg-" + Guid.NewGuid().ToString("N");
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        PhoneSystem.Root.SetParameter(parameter, "5550146");
+        var made = new List<OMObject>();
+        var host = await VeldeRiaHost.StartAsync();
+        try
+        {
+            Assert.Same(host.Resolve<CfdModule>(), CfdModule.Instance);
+            new RoutePoint { Number = number, ScriptCode = Script(parameter) }.Save();
+            Assert.Equal("1", Wait(() => PhoneSystem.Root.GetDNByNumber(number)?.GetPropertyValue("COMPILATION_SUCCEEDED"), v => v == "1"));
+
+            var caller = new ActiveConnection { CallID = callId, CallConnectionID = 1, ExternalParty = "5550100", Status = ConnectionStatus.Talking };
+            caller.Save();
+            made.Add(caller);
+            var dialogue = PhoneSystem.Root.CreateStatistics("S_QCALLDIALOG", dialog);
+            dialogue["state"] = "connected";
+            dialogue.update();
+            made.Add(dialogue);
+            var leg = new ActiveConnection
+            {
+                CallID = callId, CallConnectionID = 2, InternalParty = PhoneSystem.Root.GetDNByNumber(number),
+                Status = ConnectionStatus.Talking, PartyConnectionID = caller.ID, LastChangeStatus = DateTime.UtcNow,
+            };
+            leg["sip_dialog_set_id"] = dialog;
+            leg.Save();
+            made.Add(leg);
+
+            var route = Wait(() => PhoneSystem.Root.GetAll<CoreCommand>().FirstOrDefault(c => c.Time >= since && c.Name == "RouteTo" && c.Args.GetValueOrDefault("callid") == callId.ToString()),
+                c => c != null);
+            Assert.NotNull(route);
+            Assert.Equal("5550146", route.Args["external"]);
+
+            foreach (var o in Enumerable.Reverse(made))
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            // the routed leg left the route point; with its dialogue gone the call is terminated
+            var terminated = "FireTerminate and remove mapping for existing SIP dialogue " + dialog;
+            Assert.Contains(terminated, Wait(() => ReadLog(host), l => l.Contains(terminated)));
+        }
+        finally
+        {
+            await host.StopAsync();
+            PhoneSystem.Root.GetDNByNumber(number)?.Delete();
+            PhoneSystem.Root.GetParameterByName(parameter)?.Delete();
+        }
+        Assert.Contains("Application is shutting down", ReadLog(host));
+    }
+
+    private static string ReadLog(VeldeRiaHost host)
+    {
+        using var stream = new FileStream(host.LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        return new StreamReader(stream).ReadToEnd();
+    }
+}
