@@ -44,8 +44,10 @@ static class Program
         await hostBuilder.ConfigureServices(services =>
         {
             services.AddMemoryCache();
-            // the HTTP client factory the call-flow module (web steps) and the CRM engine take
+            // the HTTP client factory the call-flow module (web steps) and the CRM engine take, and
+            // the Google HTTP clients of the mail module's Google Workspace sender
             services.AddHttpClient3CX();
+            services.AddGoogleAPISupport();
             services.AddHostedService<CallFlowService>();
         })
         .Build()

@@ -11,7 +11,15 @@ public sealed class CfdHostFixture : IAsyncLifetime
 
     public CfdModule Module => Host.Resolve<CfdModule>();
 
-    public async Task InitializeAsync() => Host = await VeldeRiaHost.StartAsync();
+    /// <summary>The prompt folder of the run (IVRPROMPTPATH): the flows' audio, temporary and cached files go under its Callflows folder.</summary>
+    public static string PromptPath => SOLLAVEX.Configuration.PhoneSystem.Root.GetParameterValue("IVRPROMPTPATH");
+
+    public async Task InitializeAsync()
+    {
+        Host = await VeldeRiaHost.StartAsync();
+        if (string.IsNullOrEmpty(PromptPath))
+            SOLLAVEX.Configuration.PhoneSystem.Root.SetParameter("IVRPROMPTPATH", Path.Combine(TestEnvironment.AppData, "Prompts"));
+    }
 
     public async Task DisposeAsync() => await Host.StopAsync();
 }
