@@ -55,7 +55,8 @@ internal sealed class FlowCall : ICall
     public Stream LocalRecordingStream => Recording;
     public void Drop(PhoneSystem.DropRingingAction ringing_action = PhoneSystem.DropRingingAction.Reject) => Dropped = true;
     public void SetBackgroundAudio(bool startstop, string[] files) { }
-    public void ReplaceWith(string number) { }
+    public List<string> ReplacedWith { get; } = new();
+    public void ReplaceWith(string number) => ReplacedWith.Add(number);
     public Task<bool> Call(string CallFlow, Dictionary<string, string> CallerDataOverrides = null) => Task.FromResult(false);
     public Task<bool> AttachCallerData(Dictionary<string, string> data)
     {
