@@ -7,4 +7,6 @@ public enum QueueStatusType
     qsLoggedIn,
     Available = qsLoggedIn,
     StaticallyLoggedOff = qsLoggedOut,
+    LoggedOut = qsLoggedOut,
+    LoggedIn = qsLoggedIn,
 }
