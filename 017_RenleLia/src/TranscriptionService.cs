@@ -38,7 +38,10 @@ public class TranscriptionService : IDisposable, ITranscriptionService
         Nothing = 0,
         Mail = 1,
         Recordings = 2,
-        Both = Mail | Recordings
+        Both = Mail | Recordings,
+        // the names 025's workers use: voicemail, and recordings between extensions
+        Simple = Mail,
+        ExtensionsOnly = Recordings
     }
 
 
@@ -181,10 +184,10 @@ public class TranscriptionService : IDisposable, ITranscriptionService
                 IRemoteStorageService? remote = null;
                 // Google needs a storage bucket to upload audio to; the first enabled subsystem in
                 // this fixed order wins.
-                if (RemoteStorageService.IsEnabled(_phoneSystem, RemoteStorageSubsystem.Voicemail))
-                    remote = _remoteStorageFactory(RemoteStorageSubsystem.Voicemail);
-                else if (RemoteStorageService.IsEnabled(_phoneSystem, RemoteStorageSubsystem.Recording))
-                    remote = _remoteStorageFactory(RemoteStorageSubsystem.Recording);
+                if (RemoteStorageService.IsEnabled(_phoneSystem, RemoteStorageSubsystem.VMAIL))
+                    remote = _remoteStorageFactory(RemoteStorageSubsystem.VMAIL);
+                else if (RemoteStorageService.IsEnabled(_phoneSystem, RemoteStorageSubsystem.REC))
+                    remote = _remoteStorageFactory(RemoteStorageSubsystem.REC);
                 else if (RemoteStorageService.IsEnabled(_phoneSystem, RemoteStorageSubsystem.MobileApp))
                     remote = _remoteStorageFactory(RemoteStorageSubsystem.MobileApp);
                 else if (RemoteStorageService.IsEnabled(_phoneSystem, RemoteStorageSubsystem.Log))
@@ -197,7 +200,7 @@ public class TranscriptionService : IDisposable, ITranscriptionService
                     logger.LogWarning("SPEECH No folder to upload audio for transcription to!");
                     // With nothing enabled the voicemail storage is used anyway, and the type
                     // check below still applies to it.
-                    remote = _remoteStorageFactory(RemoteStorageSubsystem.Voicemail);
+                    remote = _remoteStorageFactory(RemoteStorageSubsystem.VMAIL);
                 }
 
                 // The thrown exception is caught at the end of this method, so a non-Google

@@ -7,4 +7,7 @@ public enum UpdateOperation
     Updated,
     Deleted,
     Delete = Deleted,
+    Remove = Deleted,
+    Add = Inserted,
+    Update = Updated,
 }
