@@ -22,7 +22,9 @@ namespace CallHistoryReceiver
         ByCallerID        = 5,
         ByDestinationID   = 6,
         OnTransferToBusy  = 7,
-        Deflected         = 8
+        Deflected         = 8,
+        // The routing point has not been forwarded.
+        NotForwarded      = -1
     }
     
     internal enum EndStatus
@@ -90,7 +92,10 @@ namespace CallHistoryReceiver
         Transferred                      = 39,
         Delivered                        = 40,
         AttTransferred                   = 41,
-        AttTransfer                      = 42
+        AttTransfer                      = 42,
+        // Names of Ok used by the call objects.
+        NoError                          = Ok,
+        NoFail                           = Ok
     }
 
     public enum FwdCase

@@ -32,6 +32,10 @@ namespace CallHistoryReceiver
 
 			QM_Assoc = 100,
 			QM_Polling = 101,
+			// Segment records: 201 opens a segment, 202 updates it (a segment record's log line
+			// reads NEW only for 201).
+			KeepAliveReq = 201,
+			KeepAliveRes = 202,
 			Invalid = 1000
 		}
 	}

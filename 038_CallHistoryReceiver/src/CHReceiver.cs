@@ -17,7 +17,7 @@ using System.Net.Sockets;
 using System.Threading;
 using GenericUtilsNet;
 using LoggerNet;
-using Recordings.Contract;
+using _BRIVOLIA.Recordings;
 using SOLLAVEX.Configuration;
 using CallHistoryReceiver.Metadata;
 

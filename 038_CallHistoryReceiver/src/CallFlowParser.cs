@@ -9,6 +9,7 @@
  * last call's CDRs, which are kept so recordings that arrive later can still be bound.
  */
 using _BRIVOLIA.CallHistory;
+using DNType = _BRIVOLIA.CallHistory.DNType;
 using _BRIVOLIA.Recordings;
 using ExtensionUtils;
 using GenericUtilsNet;
@@ -1883,7 +1884,7 @@ namespace CallHistoryReceiver
             }
             else
             {
-                jreceptor.AddPbxCall(donor);
+                jreceptor.AddPbxCall(donor, null);
             }
         }
 

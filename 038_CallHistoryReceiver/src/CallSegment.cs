@@ -53,9 +53,12 @@ public enum Action {
     QFwdToDNA,
     BargedIn,
     MissedQCalls,
+    JoinedSrc, JoinedDst, TakeOut, TakeIn, Recall, Accept, Abort, VoiceMail,
+    NotSet = None,
 
     Forwarded = 100, Fwd_NoAnswer, Fwd_OnBusy, Fwd_OnNotRegistered, Fwd_Unconditional, Fwd_ByCallerID, Fwd_ByDestinationID,
     Fwd_OnTransferToBusy, Fwd_Deflected, Fwd_OnOutOfOffice, Fwd_OnBreakTime, Fwd_OnHoliday, Fwd_OnOfficeTime,	Fwd_OnNoDestinations,
+    DialingErrorFwd,
 
     Failed = 400, DialCodeService, CallerNotFound, CallerDisabled, CallerForbidden, CallerBlacklisted, LicenseLimit, SrcLineBusy, TargetNotFound, TerminatedByRule,
     FeatureDisabled, ForwardingLoop, TargetBusy, NoAnswerTimeout, UserTerminated, NotAvailable, NotRegistered, NoRouteExists, Failed_Cancelled, Redirected,

@@ -11,7 +11,7 @@ namespace CallHistoryReceiver {
     internal List<Socket> _except;
     internal readonly List<SocketWrapper> _list = new List<SocketWrapper>();
 
-    internal FdSet(List<SocketWrapper> list) {
+    internal FdSet(List<SocketWrapper> list = null) {
       if (list != null && list.Count > 0)
         _list.AddRange(list);
     }

@@ -271,6 +271,10 @@ namespace CallHistoryReceiver
                         {
                             cdr.SourceDN = dn;
                         }
+                        else if (rec != null)
+                        {
+                            rec.PartyDN = dn;
+                        }
                         break;
                     }
                     case "ep.dn.type": // Directory number type
@@ -374,6 +378,9 @@ namespace CallHistoryReceiver
                                 else if (paramName == "terminated.reason.int") // Stop reason
                                 {
                                     cdr.TerminatedReasonId = iVal;
+                                    // Reported as it ends unless the call flow gives the segment
+                                    // another outcome.
+                                    cdr.ReportedTerminatedReasonId = iVal;
                                 }
                                 else if (paramName == "replaced_by.int") // New Segment id
                                 {

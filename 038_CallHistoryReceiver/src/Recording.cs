@@ -11,6 +11,7 @@ public class Recording
     public ulong? SegmentId { get; set; }
     public ulong Ison { get; set; }
     public string PartyId { get; set; }
+    public string PartyDN { get; set; }
     public string FileName { get; set; }
 
     public override string ToString()

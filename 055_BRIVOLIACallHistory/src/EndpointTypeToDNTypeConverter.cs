@@ -83,7 +83,50 @@ public enum EndpointType
     /// LastValid is an alias with the value 11, the same as DirSip, so Convert maps it to
     /// Extension.
     /// </summary>
-    LastValid = DirSip
+    LastValid = DirSip,
+
+    // Names the call-history receiver (038) uses, written against another revision of this enum.
+    // Those that name a kind above stand for its code, so Convert groups them the same way.
+    User = Extension,
+    ExtensionDn = Extension,
+    ExternalLine = Line,
+    Trunk = LineSet,
+    RingGroup = GroupRA,
+    VoiceMail = VMail,
+    Voicemail = VMail,
+    IVR = Ivr,
+    Parking = ParkOrb,
+    ParkedCall = ParkOrb,
+    Conference = ConfPlace,
+    Service = ServiceCall,
+    // Kinds of their own, numbered after the codes above.
+    None = 17,
+    Office = 18,
+    Group = 19,
+    ExtGroup = 20,
+    GroupPilot = 21,
+    QueueBackup = 22,
+    QueueCall = 23,
+    QueueOrRoute = 24,
+    LongestWaitingAgent = 25,
+    Pickup = 26,
+    FollowMe = 27,
+    SBC = 28,
+    DN = 29,
+    DN_anonymous = 30,
+    PC_INITIATOR = 31,
+    PhoneOut = 32,
+    PhoneDevice = 33,
+    MyPhoneAppDevice = 34,
+    WebMeetingParticipant = 35,
+    ServiceCode = 36,
+    ServiceWithCode = 37,
+    Feature = 38,
+    PlayFile = 39,
+    VmRecorder = 40,
+    NullEp = 41,
+    Other = 42,
+    UNEXPLAINED_SOURCE = 43
 }
 
 public static class EndpointTypeToDNTypeConverter

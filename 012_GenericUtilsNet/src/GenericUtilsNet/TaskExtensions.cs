@@ -21,5 +21,21 @@ namespace GenericUtilsNet
             }
             return await task.ConfigureAwait(false);
         }
+
+        /// <summary>
+        /// The same wait for a task without a result.
+        /// </summary>
+        public static async Task WithCancellation(this Task task, CancellationToken token)
+        {
+            var cancelled = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            using (token.Register(() => cancelled.TrySetResult(true)))
+            {
+                if (await Task.WhenAny(task, cancelled.Task).ConfigureAwait(false) != task)
+                {
+                    throw new TaskCanceledException(task);
+                }
+            }
+            await task.ConfigureAwait(false);
+        }
     }
 }

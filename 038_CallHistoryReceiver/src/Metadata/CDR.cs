@@ -155,6 +155,13 @@ namespace CallHistoryReceiver.Metadata
         public int SourceParticipantDBId { get; set; } = -1;
         public int DestParticipantDBId { get; set; } = -1;
         /// <summary>
+        /// The leg this segment belongs to in a third-party call and that leg's party; the call
+        /// flow builder hands an original leg's party to the last segment of the same call.
+        /// </summary>
+        public Leg? Leg { get; set; }
+        public string LegPartyId { get; set; }
+        public string ThirdPSCallId { get; set; }
+        /// <summary>
         /// The setter is private but the list is mutable; Clone and the MemberwiseClone snapshots
         /// share this same list instance.
         /// </summary>

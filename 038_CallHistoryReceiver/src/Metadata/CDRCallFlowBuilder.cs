@@ -17,7 +17,7 @@ using Autofac;
 using GenericUtilsNet;
 using Newtonsoft.Json;
 using _BRIVOLIA.CallHistory;
-using _BRIVOLIA.GenericUtils;
+using _Logger;
 
 namespace CallHistoryReceiver.Metadata;
 
@@ -322,7 +322,7 @@ public class CDRCallFlowBuilder
 		{
 			Logger logger = Composition.Kernel.Resolve<Logger>();
 			logger.Value = "SourceCallRoute";
-			logger.Write(LogLevel.Error, "Destination DN wasn't set, cdr=" + cdr.ToCDRLogString());
+			logger.Write(LogLevel.Error, "Destination DN wasn't set, cdr=" + cdr.ToString());
 			cdr.DestDN = "?";
 		});
 		// Each entry is a party plus an inclusive segment range whose segments are later given the
@@ -514,7 +514,7 @@ public class CDRCallFlowBuilder
 		{
 			Logger logger = Composition.Kernel.Resolve<Logger>();
 			logger.Value = "SourceCallRoute";
-			logger.Write(LogLevel.Error, "Destination DN wasn't set, cdr=" + cdr.ToCDRLogString());
+			logger.Write(LogLevel.Error, "Destination DN wasn't set, cdr=" + cdr.ToString());
 			cdr.DestDN = "?";
 		});
 		List<CDR> list3 = (from l in cdrItemsAll

@@ -584,7 +584,7 @@ namespace CallHistoryReceiver.Npgsql
             string displayName = recordingParticipant.DisplayName;
             // Conference parties always get the fixed name "Conference", whatever display name
             // they carried.
-            if (recordingParticipant.DnType == (int)DNType.DN_TYPE_CONFERENCE)
+            if (recordingParticipant.DnType == (int)_BRIVOLIA.CallHistory.EndpointType.Conference)
             {
                 displayName = "Conference";
             }

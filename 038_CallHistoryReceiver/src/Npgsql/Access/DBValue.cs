@@ -41,6 +41,8 @@ namespace Npgsql.Access
             return new(l);
         }
 
+        public static implicit operator DBValue(long l) => From(l);
+
 
         public static DBValue From(DateTime dt)
         {
