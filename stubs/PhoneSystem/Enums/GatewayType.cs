@@ -27,4 +27,6 @@ public enum GatewayType
     AdvancedVoIP,
     FXS,
     Web,
+    /// <summary>A gateway of the phone system itself (the web-meeting bridge).</summary>
+    Native,
 }
