@@ -8,8 +8,6 @@
  * files are being moved.
  */
 using _BRIVOLIA.Filesystem;
-using _BRIVOLIA.Logger;
-using _BRIVOLIA.Logger.Internal;
 using _BRIVOLIA.Reports;
 using ExtensionUtils;
 using GenericUtilsNet;
@@ -173,7 +171,7 @@ class ChatFilesArchiving : IHostedService
 
 	async Task ArchiveJobAsync(CancellationToken cancellationToken)
 	{
-		var location = _remoteStorageServiceFactory(RemoteStorageSubsystem.Chat);
+		var location = _remoteStorageServiceFactory(RemoteStorageSubsystem.CHAT);
 
 		// The purge runs before the enabled and passive-mode checks, so it happens even when
 		// archiving is off.
@@ -199,7 +197,7 @@ class ChatFilesArchiving : IHostedService
 		// Cleared on scheduled runs too, so a pending manual request is used up by whichever run
 		// comes first.
 		_phoneSystem.SetParameter("MANUAL_ARCHIVE_CHAT", "0");
-		location ??= _remoteStorageServiceFactory(RemoteStorageSubsystem.Chat);
+		location ??= _remoteStorageServiceFactory(RemoteStorageSubsystem.CHAT);
 
 		if (location == null || !location.IsConfigured())
 		{
@@ -366,7 +364,7 @@ class ChatFilesArchiving : IHostedService
 			_logger.LogInformation("{N} old chat messagese were deleted", messages);
 			// Runs after the message delete, so conversations emptied by this purge are removed as
 			// well.
-			await _db.ExecuteScalarAsync("delete from chat_conversation where (select count(*) from chat_message where fkid_chat_conversation=id)=0;");
+			await _db.ExecuteScalarAsync("delete from chat_conversation where (select count(*) from chat_message where fkid_chat_conversation=id)=0;", null);
 
 			var chatFolder = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Chat");
 			if (!Directory.Exists(chatFolder))
@@ -423,9 +421,9 @@ class ChatFilesArchiving : IHostedService
 				{
 					// Each file's existence is checked first, so a file already gone from the
 					// remote folder is skipped.
-					if (await target.FileExistsAsync(file))
+					if (await target.FileExistsAsync(file, CancellationToken.None))
 					{
-						await target.DeleteFileAsync(file);
+						await target.DeleteFileAsync(file, CancellationToken.None);
 					}
 				}
 			}

@@ -5,7 +5,6 @@
  * reset in finally.
  */
 using _BRIVOLIA.Filesystem;
-using _BRIVOLIA.GenericUtils;
 using ExtensionUtils;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

@@ -5,7 +5,6 @@
  * those conversations, adds a closing system message to each conversation, and adds a participant
  * row linking that message to each member.
  */
-using _BRIVOLIA.Logger;
 using ExtensionUtils;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -57,7 +56,7 @@ class CloseChatTask(IPhoneSystem phoneSystem, IDbOperationAsync db, ILogger<Clos
 
 		// The value placed into the SQL is always a parsed int, so only digits and an optional
 		// sign reach the query text.
-		await db.ExecuteScalarAsync(string.Format(null, CloseQuery, close));
+		await db.ExecuteScalarAsync(string.Format(null, CloseQuery, close), null);
 
 		logger.LogInformation("Closing chat script has been finished successfully");
 	}

@@ -14,7 +14,6 @@ using SOLLAVEX.Configuration;
 using Microsoft.Extensions.Hosting;
 using _torreLin.ObjectModelManager;
 using Microsoft.Extensions.Logging;
-using SOLLAVEX.BundledInfo;
 
 namespace _torreLin
 {

@@ -3,7 +3,7 @@
  */
 namespace _torreLin;
 
-internal delegate IDelayedTask CreateDelayedTask(Func<TimeSpan> period, Func<CancellationToken, Task> doJob, string name, bool ignoreTimeShifting = true);
+internal delegate IDelayedTask CreateDelayedTask(Func<TimeSpan> period, Func<CancellationToken, Task> doJob, string name, bool ignoreTimeShifting = true, bool enableLogging = true);
 
 internal interface IDelayedTask
 {

@@ -38,7 +38,7 @@ namespace _torreLin
         public string Name { get; set; }
         public bool IgnoreTimeShifting { get; private set; }
 
-        public DelayedTask(ILogger<DelayedTask> logger, LocalTimeWatcher localTimeWatcher,Func<TimeSpan> period, Func<CancellationToken, Task> doJob, string name, bool ignoreTimeShifting = true)
+        public DelayedTask(ILogger<DelayedTask> logger, LocalTimeWatcher localTimeWatcher,Func<TimeSpan> period, Func<CancellationToken, Task> doJob, string name, bool ignoreTimeShifting = true, bool enableLogging = true)
         {
             _logger = logger;
             _localTimeWatcher = localTimeWatcher;
@@ -48,7 +48,11 @@ namespace _torreLin
             _doJob = doJob ?? throw new ArgumentNullException(nameof(doJob));
             Name = name;
             IgnoreTimeShifting = ignoreTimeShifting;
+            _enableLogging = enableLogging;
         }
+
+        /// <summary>False: the task's schedule and starts are not logged.</summary>
+        private readonly bool _enableLogging;
 
 
 
@@ -79,7 +83,7 @@ namespace _torreLin
                     while ((delay != Timeout.InfiniteTimeSpan) && (!_cancellationTokenSource.IsCancellationRequested))
                     {
 
-                        _logger.LogInformation("DelayedTask '{Name}' will be triggered at: {ScheduledAt}", Name, DateTimeOffset.Now + delay);
+                        if (_enableLogging) _logger.LogInformation("DelayedTask '{Name}' will be triggered at: {ScheduledAt}", Name, DateTimeOffset.Now + delay);
 
                         try
                         {
@@ -100,7 +104,7 @@ namespace _torreLin
                         if (_cancellationTokenSource.IsCancellationRequested)
                             break;
 
-                        _logger.LogInformation("DelayedTask '{Name}' starting job", Name);
+                        if (_enableLogging) _logger.LogInformation("DelayedTask '{Name}' starting job", Name);
 
                         await SafeJob();
 

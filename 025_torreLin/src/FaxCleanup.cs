@@ -23,6 +23,13 @@ namespace _torreLin
         private IPhoneSystem phoneSystem;
         private ILogger<FaxCleanup> _logger;
 
+        public FaxCleanup(Func<RemoteStorageSubsystem, IRemoteStorageService> remoteStorageServiceFactory, IPhoneSystem phoneSystem, ILogger<FaxCleanup> logger)
+            : base(remoteStorageServiceFactory, RemoteStorageSubsystem.FAX, logger)
+        {
+            this.phoneSystem = phoneSystem;
+            _logger = logger;
+        }
+
         protected override async Task Cleanup(IRemoteStorageService storage,bool manual,System.Threading.CancellationToken cancellationToken)
         {
             IFolder targetDir = null;

@@ -727,7 +727,7 @@ namespace _torreLin
                         new Attachment(pdfName)
                     };
                     // body is passed by ref to PrepareMessage, and the PDF is the only attachment.
-                    var msg = MailTemplateSender.PrepareMessage(template, cb, email, ref body, att);
+                    var msg = MailTemplateSender.PrepareMessage(template, cb, email, out body, att);
                     msg.GroupNumber = groupNumber;
                     await _mailSenderService.SendMailAsync(msg);
 

@@ -92,12 +92,12 @@ namespace _torreLin
 
         private bool DoRefreshLicense(License license, string currentPbxVersion)
         {
-            var licenseVersion = new Version(
+            var licenseVersion = new System.Version(
                 (int)license.Request.Version.Major,
                 (int)license.Request.Version.Minor,
                 (int)license.Request.Version.Build,
                 (int)license.Request.Version.SP);
-            var currentVersion = new Version(currentPbxVersion);
+            var currentVersion = new System.Version(currentPbxVersion);
 
             if (currentVersion != licenseVersion)
             {

@@ -228,7 +228,7 @@ namespace _torreLin
 						try
 						{
 							string subj = null;
-							var m = MailTemplateSender.PrepareMessage(template, funcStrReplacer, emailToNotify, ref subj);
+							var m = MailTemplateSender.PrepareMessage(template, funcStrReplacer, emailToNotify, out subj);
 							m.GroupNumber = grpNumber;
 							await mailSenderService.SendMailAsync(m);
 						}

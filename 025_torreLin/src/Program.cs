@@ -185,6 +185,8 @@ internal static class Program
             services.AddMemoryCache();
             services.AddReports();
             services.AddUserData();
+            // the Google HTTP client factory the Google mail sender, storage and integrations are made with
+            services.AddGoogleAPISupport();
             // Registers a typed client for IApiHttpService whose HttpClient is built from the
             // named configuration "Forge.OpenAI".
             services.AddHttpClient<IApiHttpService>("Forge.OpenAI");

@@ -16,7 +16,8 @@ using _BRIVOLIA.Recordings;
 
 namespace _torreLin;
 
-internal class RecordingCleanup(SOLLAVEX.Configuration.IPhoneSystem phoneSystem, IRecordingsFactory recordingsFactory, IObjectModelManager objectModelManager, ILogger<RecordingCleanup> logger) : CleanupJobBase, IJob
+internal class RecordingCleanup(SOLLAVEX.Configuration.IPhoneSystem phoneSystem, IRecordingsFactory recordingsFactory, IObjectModelManager objectModelManager, ILogger<RecordingCleanup> logger,
+    Func<RemoteStorageSubsystem, IRemoteStorageService> remoteStorageServiceFactory) : CleanupJobBase(remoteStorageServiceFactory, RemoteStorageSubsystem.REC, logger), IJob
 {
     /// <summary>
     /// Keyed by statistic name, which is matched against each recording's RecordingUrl. The
@@ -140,7 +141,7 @@ internal class RecordingCleanup(SOLLAVEX.Configuration.IPhoneSystem phoneSystem,
         // is selected.
         var endDate = DateTimeOffset.UtcNow.AddDays(-olderThanDays);
         Exception error = null;
-        var recordings = await recs.GetAllRecordings(null, endDate, false);
+        var recordings = await recs.GetAllRecordings(null, endDate, false, null, null);
 
         foreach (var rec in recordings)
         {

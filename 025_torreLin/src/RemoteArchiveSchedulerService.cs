@@ -55,9 +55,9 @@ namespace _torreLin
         public async Task StartAsync(CancellationToken cancellationToken)
         {
             // Reset archiving status flags
-            RemoteStorageService.SetArchiving(PhoneSystem, RemoteStorageSubsystem.Recording, false);
-            RemoteStorageService.SetArchiving(PhoneSystem, RemoteStorageSubsystem.Fax, false);
-            RemoteStorageService.SetArchiving(PhoneSystem, RemoteStorageSubsystem.Voicemail, false);
+            RemoteStorageService.SetArchiving(PhoneSystem, RemoteStorageSubsystem.REC, false);
+            RemoteStorageService.SetArchiving(PhoneSystem, RemoteStorageSubsystem.FAX, false);
+            RemoteStorageService.SetArchiving(PhoneSystem, RemoteStorageSubsystem.VMAIL, false);
             RemoteStorageService.SetArchiving(PhoneSystem, RemoteStorageSubsystem.Other, false);
 
             // Fax cleanup

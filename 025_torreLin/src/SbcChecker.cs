@@ -106,7 +106,7 @@ namespace _torreLin
                             var pd = LocalPhoneDevice.GetPhoneDevice(device);
                             // Only SBC-provisioned phones with no SBC name yet are touched, so an
                             // existing assignment is never overwritten.
-                            if (pd.ProvisionType == ProvType.Sbc && string.IsNullOrEmpty(pd.SbcName))
+                            if (pd.ProvisionType == ProvType.SBC && string.IsNullOrEmpty(pd.SbcName))
                             {
                                 var sbc = Match(pd.RemoteSpmHost, sbcs);
                                 if (sbc == null)
@@ -141,7 +141,7 @@ namespace _torreLin
                 foreach (MultiaccountDevice md in multiaccountDeviceRepository.GetAll())
                 {
                     MultiaccountDeviceProvisioning mdp = md.Provisioning;
-                    if (mdp.Method == ProvType.Sbc && string.IsNullOrEmpty(mdp.SbcName))
+                    if (mdp.Method == ProvType.SBC && string.IsNullOrEmpty(mdp.SbcName))
                     {
                         var sbc = Match(mdp.RemoteFQDN, sbcs);
                         if (sbc == null)
@@ -182,7 +182,7 @@ namespace _torreLin
                     "SBC / Tunnel",
                     4102,
                     sbc.Group?.Number,
-                    sbc.DisplayName, sbc.PublicIPv4 ?? "", sbc.LocalIPv4 ?? "", sbc.Status, // {0} {1} {2} {3}
+                    new[] { sbc.DisplayName, sbc.PublicIPv4 ?? "", sbc.LocalIPv4 ?? "", sbc.Status }, // {0} {1} {2} {3}
                     email);
         }
 

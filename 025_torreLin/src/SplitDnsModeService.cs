@@ -177,7 +177,7 @@ namespace _torreLin
                                 var localDevice = LocalPhoneDevice.GetPhoneDevice(dev);
                                 // Only phones provisioned by templates are moved; other
                                 // provisioning types keep their interface and get no reboot.
-                                if (localDevice.ProvisionType == ProvType.Templates)
+                                if (localDevice.ProvisionType == ProvType.LocalLan)
                                 {
                                     if (string.Equals(dev.Interface, localIp, StringComparison.OrdinalIgnoreCase) 
                                         || string.Equals(dev.Interface, dnsName, StringComparison.OrdinalIgnoreCase))

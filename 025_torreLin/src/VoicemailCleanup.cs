@@ -28,6 +28,16 @@ namespace _torreLin
         private readonly EnforceQuotaService _cleanupService;
         private readonly ILogger<VoicemailCleanup> _logger;
 
+        public VoicemailCleanup(Func<RemoteStorageSubsystem, IRemoteStorageService> remoteStorageServiceFactory, IPhoneSystem phoneSystem,
+            BoxesMonitorFlow boxesMonitorFlow, EnforceQuotaService cleanupService, ILogger<VoicemailCleanup> logger)
+            : base(remoteStorageServiceFactory, RemoteStorageSubsystem.VMAIL, logger)
+        {
+            _phoneSystem = phoneSystem;
+            _boxesMonitorFlow = boxesMonitorFlow;
+            _cleanupService = cleanupService;
+            _logger = logger;
+        }
+
         protected override async Task Cleanup(IRemoteStorageService storage, bool manual, CancellationToken cancellationToken)
         {
             try

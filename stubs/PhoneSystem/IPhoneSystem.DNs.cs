@@ -43,4 +43,8 @@ public partial interface IPhoneSystem
     ParkExtension[] GetParkExtensions();
 
     RoutePoint[] GetRoutePoints();
+
+    DeviceInfo[] GetDetectedDevices();
+
+    Dictionary<int, ActiveConnection[]> GetActiveConnectionsByCallID();
 }

@@ -8,4 +8,6 @@ public partial interface IPhoneSystem
     void ReportLogEvent(PhoneSystem.LogEventEntryType type, string source, int eventId, string[] args, bool notify = true);
 
     void ReportLogEvent(PhoneSystem.LogEventEntryType type, string source, int eventId, params string[] args);
+
+    void ReportLogEvents(SOLLAVEX.PBXAgent.SOLLAVEXLogEvent[] events);
 }

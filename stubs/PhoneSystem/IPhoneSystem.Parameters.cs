@@ -17,7 +17,7 @@ public partial interface IPhoneSystem
 
     bool DeleteParameter(string name, IOMSnapshot deleter = null);
 
-    bool NotifyParameterUpdate(string name, string value);
+    bool NotifyParameterUpdate(string name, string value = null);
 
     /// <summary>The installation's parameters, shared by its instances.</summary>
     GlobalParameters GetGlobalParams();

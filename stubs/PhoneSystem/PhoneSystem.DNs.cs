@@ -71,4 +71,11 @@ public partial class PhoneSystem
     public ParkExtension[] GetParkExtensions() => GetAll<ParkExtension>();
 
     public RoutePoint[] GetRoutePoints() => GetAll<RoutePoint>();
+
+    /// <summary>Devices seen on the network asking for provisioning.</summary>
+    public DeviceInfo[] GetDetectedDevices() => GetAll<DeviceInfo>();
+
+    /// <summary>The active connections by the call they belong to.</summary>
+    public Dictionary<int, ActiveConnection[]> GetActiveConnectionsByCallID() =>
+        GetAll<ActiveConnection>().GroupBy(c => c.CallID).ToDictionary(g => g.Key, g => g.ToArray());
 }

@@ -24,4 +24,11 @@ public partial class PhoneSystem
     /// <summary>An event not bound to a group, its arguments listed.</summary>
     public void ReportLogEvent(LogEventEntryType type, string source, int eventId, params string[] args) =>
         ReportLogEvent(type, source, eventId, null, args, true);
+
+    /// <summary>Several events, each as ReportLogEvent keeps one.</summary>
+    public void ReportLogEvents(SOLLAVEX.PBXAgent.SOLLAVEXLogEvent[] events)
+    {
+        foreach (var e in events)
+            ReportLogEvent(e.entrytype, e.source, e.eventid, e.groupnumber, e.prms, e.notify);
+    }
 }

@@ -1,4 +1,5 @@
-// Stand-in for the configuration object model: severity of an event log entry.
+// Stand-in for the configuration object model: severity of an event log entry, and the ids of the
+// system's own event templates.
 namespace SOLLAVEX.Configuration;
 
 public partial class PhoneSystem
@@ -9,5 +10,15 @@ public partial class PhoneSystem
         Warning,
         Error,
         Client,
+        // kinds other parts report (025)
+        SuccessAudit,
+        SecurityAudit,
+        Success = Information,
+    }
+
+    /// <summary>Event ids of the system's own events (025's disk check).</summary>
+    public enum LogEventTemplate
+    {
+        TooLittleDiskSpace = 10004,
     }
 }

@@ -58,12 +58,13 @@ public partial class PhoneSystem
     public GlobalParameters GetGlobalParams() =>
         new(GetAll<GlobalParameter>().GroupBy(p => p.Name).ToDictionary(g => g.Key, g => g.Last().Value));
 
-    /// <summary>Tells the listeners of this process that the parameter changed, without storing it.</summary>
-    public bool NotifyParameterUpdate(string name, string value)
+    /// <summary>Tells the listeners of this process that the parameter changed, without storing it (no value: its current one).</summary>
+    public bool NotifyParameterUpdate(string name, string value = null)
     {
         var parameter = GetParameterByName(name) ?? New<Parameter>();
         parameter.Name = name;
-        parameter.Value = value;
+        if (value != null || parameter.ID == 0)
+            parameter.Value = value;
         Notify(UpdateOperation.Updated, new NotificationEventArgs
         {
             EntityName = parameter.EntityName, RecID = parameter.ID, Operation = UpdateOperation.Updated, ConfObject = parameter

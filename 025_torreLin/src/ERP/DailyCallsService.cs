@@ -4,7 +4,6 @@
  * constructor builds a delayed task with NextCallsCount as its scheduler and CountDailyCalls as
  * its work. StartAsync starts that task as scheduled, and StopAsync awaits its stop.
  */
-using _BRIVOLIA.GenericUtils;
 using ExtensionUtils;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;

@@ -17,10 +17,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using _torreLin.Crm;
-using _torreLin.Scheduler.Update;
-using _torreLin.Utilities;
-using _torreLin.View;
 using ExtensionUtils;
 using GenericUtilsNet;
 using Microsoft.Extensions.Logging;
@@ -92,7 +88,7 @@ internal class ErpStatistics
             // Adds recording and voicemail transcriptions into one scalar. Voicemail created_time
             // is compared against the cutoff rendered as yyyyMMddHHmmss.00 text, so that half of
             // the filter compares the two values in that text form.
-            var transc = await db.ExecuteScalarAsync("select (select count(*) from recordings where transcription is not null and transcription <> '' and end_time > (now() - interval '7 days')) + (select count(*) from s_voicemail where transcription is not null and transcription <> '' and created_time > TO_CHAR((now() - interval '7 days'), 'yyyyMMddHHmmss.00'))");
+            var transc = await db.ExecuteScalarAsync("select (select count(*) from recordings where transcription is not null and transcription <> '' and end_time > (now() - interval '7 days')) + (select count(*) from s_voicemail where transcription is not null and transcription <> '' and created_time > TO_CHAR((now() - interval '7 days'), 'yyyyMMddHHmmss.00'))", null);
             // The provider may box the sum as long or int. Any other type, including NULL, leaves
             // the count at 0.
             switch (transc)
@@ -188,7 +184,7 @@ internal class ErpStatistics
     /// </summary>
     private async Task<long> GetWMCount()
     {
-        switch (await db.ExecuteScalarAsync(string.Format(null, _numberOfWms, DateTime.UtcNow.AddDays(-7))))
+        switch (await db.ExecuteScalarAsync(string.Format(null, _numberOfWms, DateTime.UtcNow.AddDays(-7)), null))
         {
             case long l:
                 return l;
@@ -529,7 +525,7 @@ internal class ErpStatistics
 
                                 if (dev == null)
                                 {
-                                    FxsTemplate? fxs = templatesFactory.SearchFxsByUserAgent(r.UserAgent, ref dns);
+                                    FxsTemplate? fxs = templatesFactory.SearchFxsByUserAgent(r.UserAgent, out dns);
                                     if (dns != null && fxs != null)
                                     {
                                         val = fxs.GetBrandName() + " " + dns;

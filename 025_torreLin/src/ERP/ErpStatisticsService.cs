@@ -14,7 +14,7 @@ internal class ErpStatisticsService(IPhoneSystem phoneSystem, CreateDelayedTask 
 {
     private const int SecondsPerDay = 86400, SecondsPerWeek = SecondsPerDay * 7;
 
-    private readonly IDelayedTask _sendToErpTask = createDelayedTask(
+    private IDelayedTask _sendToErpTask => field ??= createDelayedTask(
         () => NextSend,
         (c) => erpStatistics.SendErpStats(c),
         "send ERP stats",

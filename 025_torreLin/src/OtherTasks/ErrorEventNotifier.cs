@@ -153,7 +153,7 @@ namespace _torreLin.OtherTasks
 		/// </summary>
 		private async Task<int> GetCurrentMaxId()
 		{
-			var n = await _db1.ExecuteScalarAsync("select max(ideventlog) from eventlog").ConfigureAwait(false);
+			var n = await _db1.ExecuteScalarAsync("select max(ideventlog) from eventlog", null).ConfigureAwait(false);
 			if (n == null || n == DBNull.Value)
 				return 0;
 			return (int)n;
@@ -496,7 +496,7 @@ namespace _torreLin.OtherTasks
 			{
 				// PrepareMessage runs even with no recipients, so body is filled for the chat
 				// step; if it throws, body stays null and no chat is sent.
-				var msg = MailTemplateSender.PrepareMessage(xd, s => tplParams.TryGetValue(s, out var x) ? x : "", admintEmail, ref body);
+				var msg = MailTemplateSender.PrepareMessage(xd, s => tplParams.TryGetValue(s, out var x) ? x : "", admintEmail, out body);
 				if (admintEmail != "")
 					await _mailSender.SendMailAsync(msg);
 			}
@@ -1004,7 +1004,7 @@ namespace _torreLin.OtherTasks
 				try
 				{
 					//send mail
-					var msg = MailTemplateSender.PrepareMessage(emailTemplate, repl, managerEmailAddress, ref body);
+					var msg = MailTemplateSender.PrepareMessage(emailTemplate, repl, managerEmailAddress, out body);
 					// Tags the mail with the event's group number so the sender can attribute it.
 					msg.GroupNumber = groupdn;
 					await _mailSender.SendMailAsync(msg);
@@ -1057,7 +1057,7 @@ namespace _torreLin.OtherTasks
 							if (x == "%%CALLER%%") return prms[2];
 							if (x == "%%GROUPNAME%%") return grp?.GetDisplayName() ?? "System wide";
 							return "";
-						}, managerEmailAddress, ref body);
+						}, managerEmailAddress, out body);
 
 						msg.GroupNumber = groupdn;
 						await _mailSender.SendMailAsync(msg);
@@ -1119,7 +1119,7 @@ namespace _torreLin.OtherTasks
 							if (x == "%%INTERNALCALLID%%") return prms[7];
 							if (x == "%%GROUPNAME%%") return grp?.GetDisplayName() ?? "System wide";
 							return "";
-						}, managerEmailAddress, ref body);
+						}, managerEmailAddress, out body);
 						msg.GroupNumber = groupdn;
 						await _mailSender.SendMailAsync(msg);
 					}

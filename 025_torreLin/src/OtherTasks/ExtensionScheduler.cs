@@ -426,7 +426,7 @@ namespace _torreLin.OtherTasks
                 if (Logger.IsEnabled(LogLevel.Information))
                 {
                     DateTime next = TimeZoneInfo.ConvertTimeFromUtc(nextUtc, timeZone);
-                    string scheduledAt = timeZone.ToString(next);
+                    string scheduledAt = $"{next} ({timeZone.Id})";
                     Logger.LogInformation("ExtensionScheduler.NextTime: [{Reason}] for {Entity} will be at {ScheduledAt}", Reason, entity, scheduledAt);
                 }
 

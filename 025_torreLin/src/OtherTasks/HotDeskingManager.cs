@@ -16,10 +16,11 @@ using Microsoft.Extensions.Logging;
 
 namespace _torreLin.OtherTasks;
 
-using Templates;
+using SOLLAVEX.Configuration;
+using SOLLAVEX.Configuration.Templates;
 using ObjectModelManager;
 using ExtensionUtils;
-using PhoneItem = PhoneSystem.LogEventEntryType;
+using PhoneItem = SOLLAVEX.Configuration.PhoneSystem.LogEventEntryType;
 
 /// <summary>
 /// Handles hot desking assignments and phone reprovisioning
@@ -109,7 +110,7 @@ internal class HotDeskingManager : IHostedService
         Logger.LogInformation("Starting");
         try
         {
-            using var extensions = PhoneSystem.GetExtensions();
+            using var extensions = PhoneSystem.GetExtensions().GetDisposer();
 
             // Materialised once so that both passes work on the same snapshot before the
             // collection is disposed.
@@ -744,7 +745,7 @@ internal class HotDeskingManager : IHostedService
     {
         // The scheduler's desks come from the phone system's hot-desking extensions, not from
         // Assignments.
-        using var extensions = PhoneSystem.GetExtensions(x => x.IsHotdesking());
+        using var extensions = PhoneSystem.GetExtensions().GetDisposer(x => x.IsHotdesking());
         return extensions.Select(x => x.Number).ToList();
     }
 

@@ -37,7 +37,7 @@ internal record PhoneInfo
 		RpsCapable = IsRpsCapable(phoneDevice, templates);
 		// RouterSbcName is set only when the second tuple item is true and otherwise stays null,
 		// while Secret is taken in both cases.
-		var (sbcName, flag, secret) = phoneDevice.GetSbcName();
+		var (sbcName, flag, secret) = SOLLAVEX.Configuration.Templates.LocalPhoneDevice.GetSbcName(phoneDevice);
 		if (flag)
 		{
 			RouterSbcName = sbcName;

@@ -8,7 +8,7 @@
  * phone triggers a one-time RPS unregistration. RPS calls for one extension run one at a time
  * through that extension's queue.
  */
-using BRIVOLIA.SBC;
+using _BRIVOLIA.SBC;
 using Autofac;
 using ExtensionUtils;
 using GenericUtilsNet;
@@ -22,7 +22,6 @@ using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using SOLLAVEX.Configuration;
-using SOLLAVEX.Configuration.Objects;
 using SOLLAVEX.Configuration.Templates;
 
 namespace _torreLin.OtherTasks

@@ -16,7 +16,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using TchLogger;
 using SOLLAVEX.Configuration;
 using QuareZa;
 

@@ -171,7 +171,7 @@ internal class SecurityUpdates : IHostedService
             {
                 // Lines that do not convert from CIDR are logged and skipped, so one bad line does
                 // not stop the sync.
-                if (line.TryConvertCidrToIpMask(out var ipandmask))
+                if (IpAddressFuncs.TryConvertCidrToIpMask(line, out var ipandmask))
                 {
                     var entry = _phoneSystem.CreateBlackListEntry();
                     entry.IPAddr = ipandmask.Item1.ToString();

@@ -9,6 +9,7 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.XPath;
+using Group = SOLLAVEX.Configuration.Group;
 using _BRIVOLIA.CallHistory;
 using _BRIVOLIA.Mail;
 using ExtensionUtils;

@@ -181,7 +181,7 @@ internal class RecordingEmailService : IHostedService
 
     private async Task Process(CallRec call)
     {
-        RecordingData? rec = await Recordings.GetRecordingById(call.RecId);
+        RecordingData? rec = await Recordings.GetRecordingById(call.RecId, CancellationToken.None);
         if (rec == null)
             return;
 

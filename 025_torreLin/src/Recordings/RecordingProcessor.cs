@@ -161,7 +161,7 @@ internal class RecordingProcessor : IHostedService
         if (!int.TryParse(stat["recording_id"], out int recId))
             return;
 
-        RecordingData rec = await RecordingsFactory.CreateRecordings().GetRecordingById(recId);
+        RecordingData rec = await RecordingsFactory.CreateRecordings().GetRecordingById(recId, CancellationToken.None);
         // A recording that can't be found marks the entry failed, so it does not stay in created.
         if (rec is null)
         {

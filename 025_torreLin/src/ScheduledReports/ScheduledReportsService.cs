@@ -8,10 +8,8 @@
  * to groups that were actually scheduled.
  */
 using _torreLin.ObjectModelManager;
-using _BRIVOLIA.Filesystem.Paths;
 using _BRIVOLIA.Reports;
 using _BRIVOLIA.Reports.Extensions;
-using _BRIVOLIA.Tasks.Extensions;
 using GenericUtilsNet;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -137,7 +135,8 @@ namespace _torreLin.ScheduledReports
             using var groups = _phoneSystem
                 .GetAll<Group>()
                 .GetDisposer()
-                .Extract(group => !group.IsHidden());
+                .Extract(group => !group.IsHidden())
+                .GetDisposer();
 
             foreach (var group in groups)
             {

@@ -23,7 +23,6 @@ using System.IO.Compression;
 using System.Text;
 using System.Web;
 using SOLLAVEX.Configuration;
-using _BRIVOLIA.BackupRestore.Schedule.Extensions;
 namespace _torreLin.ScheduledReports;
 
 /// <summary>
@@ -422,7 +421,7 @@ internal class SendReportEmailsJob : IJob
         // Only the %%RECIPIENTNAME%% placeholder gets a value; every other placeholder the sender
         // asks about resolves to an empty string. outValue is required by the call's ref parameter
         // and is not read afterwards.
-        SollavexMessage message = MailTemplateSender.PrepareMessage(SafeXDocument.Parse(mailTemplate), param => param == "%%RECIPIENTNAME%%" ? recipientName : "", emailAddress, ref outValue, attachments);
+        SollavexMessage message = MailTemplateSender.PrepareMessage(SafeXDocument.Parse(mailTemplate), param => param == "%%RECIPIENTNAME%%" ? recipientName : "", emailAddress, out outValue, attachments);
         
         // The recipient's primary group number, which may be null, is attached to the message
         // before it is sent.
@@ -437,11 +436,11 @@ internal class SendReportEmailsJob : IJob
 
     private static bool IsMonday(DateTimeOffset date) => date.DayOfWeek == DayOfWeek.Monday;
 
-    private static bool IsDaily(int scheduleType) => scheduleType == (int)ScheduleType.DAILY;
+    private static bool IsDaily(int scheduleType) => scheduleType == (int)_BRIVOLIA.Reports.Enums.ReportScheduleType.Daily;
     
-    private static bool IsWeekly(int scheduleType) => scheduleType == (int)ScheduleType.WEEKLY;
+    private static bool IsWeekly(int scheduleType) => scheduleType == (int)_BRIVOLIA.Reports.Enums.ReportScheduleType.Weekly;
     
-    private static bool IsMonthly(int scheduleType) => scheduleType == (int)ScheduleType.MONTHLY;
+    private static bool IsMonthly(int scheduleType) => scheduleType == (int)_BRIVOLIA.Reports.Enums.ReportScheduleType.Monthly;
     
     /// <summary>
     /// Keeps only letters and digits from the name and adds the day and month with no year, then a

@@ -15,7 +15,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using _torreLin.FileWatchers;
 using GenericUtilsNet;
 using LoggerNet;
 using SOLLAVEX.Configuration;

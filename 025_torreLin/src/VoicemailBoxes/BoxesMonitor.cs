@@ -11,7 +11,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using _torreLin.OtherTasks;
-using _torreLin.VoicemailBoxes.ONS;
 using _BRIVOLIA.Mail;
 using LoggerNet;
 using Microsoft.Extensions.Logging;

@@ -17,16 +17,11 @@ using System.Text;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using SOLLAVEX.Configuration;
-using _BRIVOLIAUserDataCenter;
-using _BRIVOLIA.FileSystemUtils;
 using _BRIVOLIA.Filesystem;
 using _BRIVOLIA.Mail;
-using _BRIVOLIALicenseWrapper.License;
-using GenericUtils;
 using ExtensionUtils;
 using System.Security.Cryptography;
 
-using FSPrm = ManagementTool.BackupRestore.FileSetDescriptor;
 using System.Threading;
 
 namespace _torreLin.VoicemailBoxes

@@ -126,7 +126,7 @@ namespace _torreLin.Webmeeting
                     {
                         en.IPMask = "255.255.255.255";
                     }
-                    en.BlockType = BlackListBlockType.WhiteListIP;
+                    en.BlockType = (int)BlockType.Whitelisted;
                     // Marks the entry as owned here, so later syncs may delete it.
                     en.AddedBy = "1";
                     en.ExpiresAt = BlackListConsts.WhitelistExpiresAt;

@@ -978,7 +978,7 @@ namespace _torreLin.Webmeeting
             string dummy = "";
             // Placeholders are resolved through GetParameter; the ref value is not used
             // afterwards.
-            var m = _BRIVOLIA.Mail.MailTemplateSender.PrepareMessage(SafeXDocument.Parse(tpl), x => GetParameter(x, meeting, stat, participant, lang), emailToSend, ref dummy);
+            var m = _BRIVOLIA.Mail.MailTemplateSender.PrepareMessage(SafeXDocument.Parse(tpl), x => GetParameter(x, meeting, stat, participant, lang), emailToSend, out dummy);
             m.GroupNumber = grpNumber;
 
             await mailSenderService.SendMailAsync(m);

@@ -367,7 +367,7 @@ internal class WmReportsSender : IHostedService
 				return repObj.OrganizerEmail;
 			}
 			return repObj.OrganizerName;
-		}, dn.EmailAddress, ref pi);
+		}, dn.EmailAddress, out pi);
 		// Attaches the recipient's primary group number, or null when the extension has no primary
 		// group.
 		sollavexMessage.GroupNumber = primaryGroup?.Number;

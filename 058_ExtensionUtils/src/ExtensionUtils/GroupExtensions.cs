@@ -253,6 +253,9 @@ public static class GroupExtensions
     /// </summary>
     public static bool IsHoliday(this Group group, DateTime now) => group.GetOfficeHolidayFor(now) != null;
 
+    /// <summary>True when one of the tenant's own holidays covers <paramref name="now"/>.</summary>
+    public static bool IsHoliday(this Tenant tenant, DateTime now) => tenant.GetOfficeHolidayFor(now) != null;
+
     public static string GetDefaultGroupName(this IPhoneSystem ps)
     {
         var result = ps.GetParameterValue(DefaultCustomPropName)!;

@@ -165,6 +165,9 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
                 AttachedOnSave.Add(o);
     }
 
+    /// <summary>One object saved in the same transaction as this one (before it).</summary>
+    public void AttachOnSave(IOMSnapshot item) => AttachOnSave([item]);
+
     /// <summary>Objects deleted in the same transaction as this one; embedded parts of this object are removed from it.</summary>
     public void DeleteOnSave(IEnumerable<IOMSnapshot> objects)
     {

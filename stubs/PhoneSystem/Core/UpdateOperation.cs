@@ -10,4 +10,13 @@ public enum UpdateOperation
     Remove = Deleted,
     Add = Inserted,
     Update = Updated,
+    // names of other revisions (025)
+    inserted = Inserted,
+    updated = Updated,
+    deleted = Deleted,
+    Create = Inserted,
+    Added = Inserted,
+    Edit = Updated,
+    Modified = Updated,
+    eUpdateDelete = Deleted,
 }

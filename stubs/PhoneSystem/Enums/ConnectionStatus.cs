@@ -13,4 +13,6 @@ public enum ConnectionStatus
     Talking = Connected,
     /// <summary>The call is offered to the DN (a reroute target not yet answering).</summary>
     Offered = Ringing,
+    // name of another revision (025)
+    Alerting = Ringing,
 }

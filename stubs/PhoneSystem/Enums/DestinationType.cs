@@ -45,4 +45,6 @@ public enum DestinationType
     ProceedWithNoExceptions = None,
     dtExternalNumber = External,
     ExternalNumber = External,
+    // name of another revision (025)
+    NONE = None,
 }

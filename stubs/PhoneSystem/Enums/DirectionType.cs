@@ -7,4 +7,6 @@ public enum DirectionType
     Inbound,
     Outbound,
     None,
+    // name of another revision (025)
+    IN = Inbound,
 }

@@ -29,4 +29,9 @@ public enum GatewayType
     Web,
     /// <summary>A gateway of the phone system itself (the web-meeting bridge).</summary>
     Native,
+    // names of other revisions (025)
+    WebMeeting = Webmeeting,
+    E_BRIDGE = BridgeMaster,
+    E_SLAVE = BridgeSlave,
+    E_SLAVE_SPECIFIC_HOST = BridgeSlaveTunnel,
 }

@@ -9,4 +9,6 @@ public enum MatchingStrategyType
     /// <summary>Calls are not matched to the gateway.</summary>
     None,
     SourceIdentification = BySourceIdentification,
+    // name of another revision (025)
+    Match = ByNumber,
 }

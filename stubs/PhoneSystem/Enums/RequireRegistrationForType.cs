@@ -12,4 +12,6 @@ public enum RequireRegistrationForType
     Inbound,
     /// <summary>Registration is needed for calls.</summary>
     Calls,
+    // name of another revision (025)
+    NOONE = Nobody,
 }

@@ -8,4 +8,6 @@ public enum RuleCallTypeType
     ctInternal,
     ctExternal,
     External = ctExternal,
+    // name of another revision (025)
+    Any = ctAny,
 }

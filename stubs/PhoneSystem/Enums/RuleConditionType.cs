@@ -24,4 +24,6 @@ public enum RuleConditionType
     Unconditional = rtAlways,
     CallerId = CID,
     NumberDialled = DID,
+    // name of another revision (025)
+    Anytime = Any,
 }

@@ -28,4 +28,8 @@ public enum RuleHoursType
     g,
     /// <summary>Hours set per object (its own schedule).</summary>
     Advanced,
+    // names of another revision (025)
+    ANYTIME = Open,
+    ALLWAYS_AVAILABLE = Open,
+    SAME_AS_GROUP = OfficeHours,
 }

@@ -7,4 +7,6 @@ public enum SRTPModeType
     Required,
     Enabled,
     DisableSRTP = Disabled,
+    // name of another revision (025)
+    DISABLED = Disabled,
 }

@@ -12,4 +12,7 @@ public class DeviceInfo : OMObject
     public string UserAgent { get => Get<string>(); set => Set(value); }
 
     public string Parameters { get => Get<string>(); set => Set(value); }
+
+    /// <summary>When the device was detected.</summary>
+    public DateTime DetectedAt { get => Get<DateTime>(); set => Set(value); }
 }

@@ -110,4 +110,8 @@ public class Extension : DN, ICalendarHolder
 
     /// <summary>The break times (none set: those of the office).</summary>
     public Schedule BreakTime { get => GetSchedule() ?? new Schedule(RuleHoursType.OfficeHours); set => SetSchedule(value); }
+
+    /// <summary>The extension's own contacts with a number matching <paramref name="number"/> (as the tenant's FindContacts matches).</summary>
+    public IEnumerable<PhoneBookEntry> FindContacts(string number, uint max) =>
+        Tenant.Match(Root, Root.GetAll<PhoneBookEntry>().Where(e => e.OwnerDN == ID), number, max);
 }

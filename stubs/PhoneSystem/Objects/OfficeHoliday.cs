@@ -35,4 +35,7 @@ public class OfficeHoliday : OMObject
         var end = new DateTime(IsRecurrent ? time.Year : YearEnd, MonthEnd, DayEnd) + TimeOfEndDate;
         return time >= start && time < end;
     }
+
+    /// <summary>The group whose holiday this is; null for a holiday of the tenant.</summary>
+    public Group GetOwner() => Root.GetAll<Group>().FirstOrDefault(g => g.OfficeHolidays.Any(h => h.ID == ID));
 }

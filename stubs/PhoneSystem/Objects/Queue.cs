@@ -36,4 +36,7 @@ public class Queue : DN
 
     /// <summary>A manager record for <paramref name="dn"/> (set it into QueueManagers to keep it).</summary>
     public QueueManager CreateManager(DN dn) => new() { DN = dn };
+
+    /// <summary>The agents (another revision's name of QueueAgents).</summary>
+    public QueueAgent[] QueueAgentsSet => QueueAgents;
 }

@@ -15,4 +15,7 @@ public class RegistrarRecord : OMObject
     public string this[string name] { get => Get<string>(name); set => Set(value, name); }
 
     public override string ToString() => $"{Contact} ({UserAgent})";
+
+    /// <summary>When the registration runs out (UTC).</summary>
+    public DateTime Expires { get => Get<DateTime>(); set => Set(value); }
 }

@@ -32,11 +32,27 @@ public class Schedule : IEnumerable<KeyValuePair<DayOfWeek, (TimeSpan begin, Tim
     }
 
     /// <summary>True when the time falls in a window of this schedule itself.</summary>
-    public bool IsActiveTime(DateTime time) => IsActiveTime(time, null);
+    public bool IsActiveTime(DateTime time) => IsActiveTime(time, (Schedule)null);
 
     /// <summary>An OfficeHours schedule follows <paramref name="officeHours"/>, which may itself follow <paramref name="tenantHours"/>.</summary>
     public bool IsActiveTime(DateTime time, Schedule officeHours, Schedule tenantHours) =>
         IsActiveTime(time, officeHours == null || officeHours.Type == RuleHoursType.OfficeHours ? tenantHours : officeHours);
+
+    /// <summary>
+    /// An OfficeHours schedule follows the first of <paramref name="parents"/>, which may follow the next
+    /// (an extension's hours after its group's, then the tenant's).
+    /// </summary>
+    public bool IsActiveTime(DateTime time, Schedule[] parents) =>
+        parents.Length == 0 ? IsActiveTime(time) : IsActiveTime(time, parents[0], parents.Length > 1 ? parents[1] : null);
+
+    /// <summary>One time window of a day.</summary>
+    public struct PeriodOfDay
+    {
+        public TimeSpan begin;
+        public TimeSpan end;
+
+        public static implicit operator PeriodOfDay((TimeSpan begin, TimeSpan end) window) => new() { begin = window.begin, end = window.end };
+    }
 
     /// <summary>The number of days with time windows (0: an empty schedule).</summary>
     public int Count => days.Count;

@@ -76,6 +76,14 @@ public class Tenant : OMObject
 
     public Queue CreateQueue(string number) => NewDN<Queue>(number);
 
+    /// <summary>A new route point running the given call-flow script.</summary>
+    public RoutePoint CreateRoutePoint(string number, string scriptCode)
+    {
+        var routePoint = NewDN<RoutePoint>(number);
+        routePoint.ScriptCode = scriptCode;
+        return routePoint;
+    }
+
     public RingGroup CreateRingGroup(string number) => NewDN<RingGroup>(number);
 
     public IVR CreateIVR(string number) => NewDN<IVR>(number);
@@ -113,8 +121,14 @@ public class Tenant : OMObject
     /// </summary>
     public IEnumerable<PhoneBookEntry> FindContacts(string number, uint max)
     {
+        return Match(Root, GetPhoneBookEntries(), number, max);
+    }
+
+    /// <summary>The entries with a number matching <paramref name="number"/> as FindContacts matches them.</summary>
+    internal static IEnumerable<PhoneBookEntry> Match(PhoneSystem root, IEnumerable<PhoneBookEntry> entries, string number, uint max)
+    {
         static string Digits(string text) => new((text ?? "").Where(char.IsAsciiDigit).ToArray());
-        int.TryParse(Root.GetParameterValue("PHONEBOOK_MIN_MATCH"), out var minMatch);
+        int.TryParse(root.GetParameterValue("PHONEBOOK_MIN_MATCH"), out var minMatch);
         string Tail(string digits) => minMatch > 0 && digits.Length > minMatch ? digits[^minMatch..] : digits;
         var wanted = Tail(Digits(number));
         bool Matches(PhoneBookEntry e) => wanted.Length > 0 && new[]
@@ -122,7 +136,7 @@ public class Tenant : OMObject
             e.PhoneNumber, e.AddressNumberOrData0, e.AddressNumberOrData1, e.AddressNumberOrData2, e.AddressNumberOrData3,
             e.AddressNumberOrData4, e.AddressNumberOrData6, e.AddressNumberOrData7, e.AddressNumberOrData8, e.AddressNumberOrData9,
         }.Any(n => Tail(Digits(n)) == wanted);
-        return GetPhoneBookEntries().Where(Matches).Take((int)Math.Min(max, int.MaxValue)).ToArray();
+        return entries.Where(Matches).Take((int)Math.Min(max, int.MaxValue)).ToArray();
     }
 
     /// <summary>

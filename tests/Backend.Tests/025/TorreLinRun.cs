@@ -1,0 +1,172 @@
+using System.Diagnostics;
+using System.Net;
+using System.Text;
+using Backend.Tests.Part058;
+using SOLLAVEX.Configuration;
+using Xunit;
+
+namespace Backend.Tests.Part025;
+
+/// <summary>
+/// The maintenance program run as the README runs it (its own process, over this test run's app data folder,
+/// configuration store and database_single), started once for the tests of its jobs. Before the start the
+/// store gets what the first jobs work on: a low-disk threshold above any disk and the admin mail, the
+/// downloads address of an HTTP listener on 127.0.0.1, an expired and a valid block-list entry, an old and a new
+/// detected device, an extension waiting for its welcome mail; mails go to an SMTP listener on 127.0.0.1.
+/// </summary>
+public sealed class TorreLinRun : IDisposable
+{
+    private readonly IPhoneSystem _ps = PhoneSystem.Root;
+    private readonly List<string> _parameters = [];
+    private readonly List<OMObject> _objects = [];
+    private readonly HttpListener _downloads = new();
+    private readonly Process _process;
+    private readonly StringBuilder _output = new();
+
+    internal readonly SmtpInbox Inbox = new();
+    public readonly string Tag = "t" + Guid.NewGuid().ToString("N")[..10];
+    public BlackListEntry Expired, Valid;
+    public DeviceInfo OldDevice, NewDevice;
+    public Extension Welcomed;
+    public readonly string UserAgents;
+
+    public TorreLinRun()
+    {
+        ExtensionUtilsHost.InstallSampleIni();
+        UserAgents = "BadAgent/" + Tag + "\nScanner/2";
+        var port = Part021.SmtpSink.FreePort();
+        _downloads.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _downloads.Start();
+        _ = ServeDownloads();
+
+        if (string.IsNullOrEmpty(_ps.GetParameterValue("VERSION")))
+            Set("VERSION", "20.0.4.100");
+        var recordings = Path.Combine(TestEnvironment.AppData, "Recordings025");
+        Directory.CreateDirectory(recordings);
+        Set("CALLRECORDSROOT", recordings);
+        Set("DOWNLOADS_URL", $"http://127.0.0.1:{port}/");
+        Set("MIN_FREE_MB", "1000000000");
+        Set("PBXERRORCODES", "2013");
+        Set("PBXERRORMAIL", "admin-" + Tag + "@test.local");
+        Set("MAIL_SERVER_TYPE", "Custom");
+        Set("MLSRVADDR", "127.0.0.1");
+        Set("MLSRVPORT", Inbox.Port.ToString());
+        Set("MLFROMADDR", "pbx@test.local");
+        Set("MLSRVTLS", "0");
+        Set("MAILTEMPLATE_MINFREESIZE_DEFAULT", "<mail><subject>Low disk " + Tag + "</subject><body>Free space is low.</body></mail>");
+        Set("MAILTEMPLATE_EXTWELCOME_DEFAULT", "<mail><subject>Welcome %%EXTFIRSTNAME%% " + Tag + "</subject><body>Your extension is %%EXTNUMBER%%.</body></mail>");
+        foreach (var name in new[] { "HD_STOP_RECORDINGS", "HD_STOP_VM", "SYSTEMLOGGINGLEVEL", "CMLOG_VERBOSITY", "SEC_IGNORE_USER_AGENT" })
+            _parameters.Add(name);
+
+        Expired = BlockListEntry("10.25.0.1", DateTime.UtcNow.AddDays(-1));
+        Valid = BlockListEntry("10.25.0.2", DateTime.UtcNow.AddDays(1));
+        OldDevice = Device("0025" + Tag[..8], DateTime.UtcNow.AddDays(-2));
+        NewDevice = Device("0125" + Tag[..8], DateTime.UtcNow);
+        Welcomed = ExtensionUtilsHost.NewExtension();
+        Welcomed.FirstName = "Ann";
+        Welcomed.EmailAddress = "ann-" + Tag + "@test.local";
+        Welcomed.SetProperty("REQUEST_WELCOME_EMAIL", "1");
+        Welcomed.Save();
+        _objects.Add(Welcomed);
+
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add("exec");
+        start.ArgumentList.Add("--runtimeconfig");
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "torreLin.runtimeconfig.json"));
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "torreLin.dll"));
+        start.Environment["BACKEND_APPDATA"] = TestEnvironment.AppData;
+        _process = new Process { StartInfo = start };
+        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.Start();
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+    }
+
+    /// <summary>What the program wrote to its console so far.</summary>
+    public string Output
+    {
+        get { lock (_output) return _output.ToString(); }
+    }
+
+    private void Set(string name, string value)
+    {
+        _parameters.Add(name);
+        _ps.SetParameter(name, value);
+    }
+
+    private BlackListEntry BlockListEntry(string ip, DateTime expires)
+    {
+        var entry = _ps.CreateBlackListEntry();
+        entry.IPAddr = ip;
+        entry.IPMask = "255.255.255.255";
+        entry.Description = Tag;
+        entry.ExpiresAt = expires;
+        entry.Save();
+        _objects.Add(entry);
+        return entry;
+    }
+
+    private DeviceInfo Device(string mac, DateTime detected)
+    {
+        var device = new DeviceInfo();
+        device.MAC = mac;
+        device.DetectedAt = detected;
+        device.Save();
+        _objects.Add(device);
+        return device;
+    }
+
+    private async Task ServeDownloads()
+    {
+        try
+        {
+            while (_downloads.IsListening)
+            {
+                var context = await _downloads.GetContextAsync();
+                var found = context.Request.Url!.AbsolutePath == "/templates/blockeduseragents.txt";
+                context.Response.StatusCode = found ? 200 : 404;
+                if (found)
+                    await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(UserAgents + "\n"));
+                context.Response.Close();
+            }
+        }
+        catch (HttpListenerException) { }
+        catch (ObjectDisposedException) { }
+    }
+
+    /// <summary>Waits until the condition holds (the program works in its own process).</summary>
+    public async Task Until(Func<bool> condition, int seconds = 60)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition() && DateTime.UtcNow < end)
+            await Task.Delay(250);
+        Assert.True(condition(), "not reached; program output:\n" + Output[Math.Max(0, Output.Length - 4000)..]);
+    }
+
+    /// <summary>Stops the program as a service manager does (SIGTERM) and returns its exit code.</summary>
+    public int Stop()
+    {
+        if (!_process.HasExited)
+        {
+            Process.Start("kill", ["-TERM", _process.Id.ToString()])!.WaitForExit();
+            if (!_process.WaitForExit(60_000))
+                _process.Kill(true);
+        }
+        _process.WaitForExit();
+        return _process.ExitCode;
+    }
+
+    public void Dispose()
+    {
+        Stop();
+        _process.Dispose();
+        _downloads.Stop();
+        Inbox.Dispose();
+        foreach (var o in _objects)
+            if (_ps.GetByID<OMObject>(o.ID) is IOMRemovable r)
+                r.Delete();
+        foreach (var name in _parameters)
+            _ps.DeleteParameter(name);
+    }
+}
