@@ -27,7 +27,8 @@ public sealed class TorreLinRun : IDisposable
     public readonly string Tag = "t" + Guid.NewGuid().ToString("N")[..10];
     public BlackListEntry Expired, Valid;
     public DeviceInfo OldDevice, NewDevice;
-    public Extension Welcomed;
+    public Extension Welcomed, MissedCallOwner;
+    public readonly int ChrPort = Part038.ReceiverHost.FreePort();
     public readonly string UserAgents;
 
     public TorreLinRun()
@@ -55,6 +56,9 @@ public sealed class TorreLinRun : IDisposable
         Set("MLSRVTLS", "0");
         Set("MAILTEMPLATE_MINFREESIZE_DEFAULT", "<mail><subject>Low disk " + Tag + "</subject><body>Free space is low.</body></mail>");
         Set("MAILTEMPLATE_EXTWELCOME_DEFAULT", "<mail><subject>Welcome %%EXTFIRSTNAME%% " + Tag + "</subject><body>Your extension is %%EXTNUMBER%%.</body></mail>");
+        Set("MAILTEMPLATE_NEWMISSEDCALL_DEFAULT", "<mail><subject>Missed call from %%PARTYCALLERID%% " + Tag + "</subject><body>To %%EXTNUMBER%%.</body></mail>");
+        Set("CHR_LISTEN_IP", "127.0.0.1");
+        Set("CHR_LISTEN_PORT", ChrPort.ToString());
         foreach (var name in new[] { "HD_STOP_RECORDINGS", "HD_STOP_VM", "SYSTEMLOGGINGLEVEL", "CMLOG_VERBOSITY", "SEC_IGNORE_USER_AGENT" })
             _parameters.Add(name);
 
@@ -68,6 +72,13 @@ public sealed class TorreLinRun : IDisposable
         Welcomed.SetProperty("REQUEST_WELCOME_EMAIL", "1");
         Welcomed.Save();
         _objects.Add(Welcomed);
+        MissedCallOwner = ExtensionUtilsHost.NewExtension();
+        MissedCallOwner.EmailAddress = "bob-" + Tag + "@test.local";
+        MissedCallOwner.SetProperty("EMAILMISSEDCALL", "1");
+        MissedCallOwner.Save();
+        _objects.Add(MissedCallOwner);
+        EventLogRow(DateTime.UtcNow.AddDays(-40));
+        EventLogRow(DateTime.UtcNow.AddDays(-1));
 
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add("exec");
@@ -117,6 +128,20 @@ public sealed class TorreLinRun : IDisposable
         return device;
     }
 
+    /// <summary>An event log row of this run (source: the run's tag).</summary>
+    private void EventLogRow(DateTime generated)
+    {
+        using var db = Part038.ReceiverHost.Db();
+        using var cmd = new Npgsql.NpgsqlCommand("INSERT INTO eventlog (entrytype, source, eventid, timegenerated, params) VALUES (1, $1, 1, $2, '{}')", db);
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = Tag });
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = generated });
+        cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>The times of this run's event log rows.</summary>
+    public async Task<DateTime[]> EventLogTimes() =>
+        (await Part038.ReceiverHost.Rows("SELECT timegenerated FROM eventlog WHERE source = $1", Tag)).Select(r => ((DateTime)r["timegenerated"]).ToUniversalTime()).ToArray();
+
     private async Task ServeDownloads()
     {
         try
@@ -163,6 +188,15 @@ public sealed class TorreLinRun : IDisposable
         _process.Dispose();
         _downloads.Stop();
         Inbox.Dispose();
+        using (var db = Part038.ReceiverHost.Db())
+        using (var cmd = new Npgsql.NpgsqlCommand("DELETE FROM eventlog WHERE source = $1", db))
+        {
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = Tag });
+            cmd.ExecuteNonQuery();
+        }
+        var missed = _ps.CreateStatistics("S_MISSEDCALLSSTAT", "MISSEDCALLS_" + MissedCallOwner.Number);
+        if (missed.ID != 0)
+            missed.Delete();
         foreach (var o in _objects)
             if (_ps.GetByID<OMObject>(o.ID) is IOMRemovable r)
                 r.Delete();

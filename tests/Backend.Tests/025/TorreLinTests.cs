@@ -50,4 +50,50 @@ public sealed class TorreLinTests(TorreLinRun run) : IClassFixture<TorreLinRun>
         Assert.Contains("Your extension is " + run.Welcomed.Number, mail.Data);
         await run.Until(() => ((Extension)Ps.GetDNByNumber(run.Welcomed.Number)).GetPropertyValue("REQUEST_WELCOME_EMAIL") == null);
     }
+
+    [Fact]
+    public async Task EventLogsCleanup_DeletesRowsOlderThanThePurgeAge()
+    {
+        await run.Until(() => run.EventLogTimes().Result.Length == 1, 120);
+        Assert.True(run.EventLogTimes().Result.Single() > DateTime.UtcNow.AddDays(-2));
+    }
+
+    [Fact]
+    public async Task MissedCalls_CallFromThePacketStream_CountsAndMailsTheExtension()
+    {
+        var line = Part038.CallHistoryReceiverTests.NewLine();
+        var caller = Part038.CallHistoryReceiverTests.NewCaller();
+        var extension = run.MissedCallOwner.Number;
+        var chid = "00000" + Guid.NewGuid().ToString("N")[..12] + "_" + Random.Shared.Next(1000, 9999);
+        var start = DateTime.UtcNow.AddMinutes(-1);
+        try
+        {
+            var packet = Part038.CallHistoryReceiverTests.End(Part038.CallHistoryReceiverTests.Segment(new Part038.Packet(), chid, 1, line, caller, extension,
+                start, null, start.AddSeconds(20), (ulong)CallHistoryReceiver.FailCode.NoAnswerTimeout), chid, start.AddSeconds(20)).ToBytes();
+            await run.Until(() => Send(packet));
+
+            await run.Until(() => run.Inbox.Messages.Any(m => m.Data.Contains("Missed call from " + caller + " " + run.Tag)));
+            Assert.Equal(run.MissedCallOwner.EmailAddress, run.Inbox.Messages.Single(m => m.Data.Contains("Missed call from " + caller)).To);
+            Assert.Equal("1", Ps.CreateStatistics("S_MISSEDCALLSSTAT", "MISSEDCALLS_" + extension)["MISSEDCALLSCOUNT"]);
+        }
+        finally
+        {
+            await Part038.ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
+
+    /// <summary>Sends the packets to the program's call-history listener; false while it doesn't listen yet.</summary>
+    private bool Send(byte[] packet)
+    {
+        try
+        {
+            using var client = new System.Net.Sockets.TcpClient("127.0.0.1", run.ChrPort);
+            client.GetStream().Write(packet);
+            return true;
+        }
+        catch (System.Net.Sockets.SocketException)
+        {
+            return false;
+        }
+    }
 }
