@@ -27,7 +27,8 @@ public sealed class TorreLinRun : IDisposable
     public readonly string Tag = "t" + Guid.NewGuid().ToString("N")[..10];
     public BlackListEntry Expired, Valid;
     public DeviceInfo OldDevice, NewDevice;
-    public Extension Welcomed, MissedCallOwner;
+    public Extension Welcomed, MissedCallOwner, BoxOwner, FaxTo;
+    public string FaxFolder;
     public readonly int ChrPort = Part038.ReceiverHost.FreePort();
     public readonly string UserAgents;
 
@@ -77,6 +78,34 @@ public sealed class TorreLinRun : IDisposable
         MissedCallOwner.SetProperty("EMAILMISSEDCALL", "1");
         MissedCallOwner.Save();
         _objects.Add(MissedCallOwner);
+        BoxOwner = ExtensionUtilsHost.NewExtension();
+        BoxOwner.EmailAddress = "carl-" + Tag + "@test.local";
+        BoxOwner.VMEmailOptions = VMEmailOptionsType.WithMedia;
+        BoxOwner.Save();
+        _objects.Add(BoxOwner);
+        var voicemail = Path.Combine(TestEnvironment.AppData, "Voicemail025");
+        var box = Path.Combine(voicemail, "Extensions", BoxOwner.Number);
+        Directory.CreateDirectory(box);
+        File.WriteAllBytes(Path.Combine(box, "vm1.wav"), new byte[1000]);
+        File.WriteAllText(Path.Combine(box, "vm1.xml"), "<VM><FILE CALLER=\"5550123\" CALLER_NAME=\"Dora\" DURATION=\"3\"/><CREATED>"
+            + DateTime.UtcNow.ToString("yyyyMMddHHmmss.ff") + "</CREATED></VM>");
+        Set("VOICEMAILBOX_PATH", voicemail);
+        Set("MAILTEMPLATE_VMAIL_DEFAULT", "<mail><subject>Voicemail from %%CALLER%% " + Tag + "</subject><body>Box %%EXTNUMBER%%, %%DURATION%%.</body></mail>");
+        FaxTo = ExtensionUtilsHost.NewExtension();
+        FaxTo.EmailAddress = "erin-" + Tag + "@test.local";
+        FaxTo.Save();
+        _objects.Add(FaxTo);
+        FaxFolder = Path.Combine(TestEnvironment.AppData, "Instance1", "Data", "Fax", "Faxes");
+        var toSend = Path.Combine(FaxFolder, "ToSend");
+        Directory.CreateDirectory(toSend);
+        WriteTiff(Path.Combine(toSend, Tag + ".tif"));
+        var time = DateTime.UtcNow.ToString("yyyyMMddHHmmss.fff");
+        File.WriteAllText(Path.Combine(toSend, Tag + ".xml"), $"<FAX><INFO PAGES=\"1\" FAX_ID=\"{Tag}\" CALLEE_ID=\"{FaxTo.Number}\" CALLER_ID=\"5550777\">"
+            + $"<IMGFILE>{Tag}.tif</IMGFILE><PDFFILE></PDFFILE><STARTTIME>{time}</STARTTIME><STOPTIME>{time}</STOPTIME></INFO></FAX>");
+        File.WriteAllText(Path.Combine(toSend, Tag + "-bad.tif"), "not an image");
+        File.WriteAllText(Path.Combine(toSend, Tag + "-bad.xml"), $"<FAX><INFO PAGES=\"1\" FAX_ID=\"{Tag}-bad\" CALLEE_ID=\"{FaxTo.Number}\" CALLER_ID=\"5550778\">"
+            + $"<IMGFILE>{Tag}-bad.tif</IMGFILE><PDFFILE></PDFFILE><STARTTIME>{time}</STARTTIME><STOPTIME>{time}</STOPTIME></INFO></FAX>");
+        Set("MAILTEMPLATE_FAX_DEFAULT", "<mail><subject>Fax from %%CALLER_ID%% " + Tag + "</subject><body>%%PAGES%% page(s).</body></mail>");
         EventLogRow(DateTime.UtcNow.AddDays(-40));
         EventLogRow(DateTime.UtcNow.AddDays(-1));
 
@@ -126,6 +155,29 @@ public sealed class TorreLinRun : IDisposable
         device.Save();
         _objects.Add(device);
         return device;
+    }
+
+    /// <summary>A one-page black-and-white fax image (200 dpi) with a black bar.</summary>
+    private static void WriteTiff(string path)
+    {
+        const int width = 320, height = 200;
+        using var tiff = BitMiracle.LibTiff.Classic.Tiff.Open(path, "w");
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.IMAGEWIDTH, width);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.IMAGELENGTH, height);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.BITSPERSAMPLE, 1);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.SAMPLESPERPIXEL, 1);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.PHOTOMETRIC, BitMiracle.LibTiff.Classic.Photometric.MINISWHITE);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.COMPRESSION, BitMiracle.LibTiff.Classic.Compression.CCITTFAX4);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.XRESOLUTION, 200.0);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.YRESOLUTION, 200.0);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.RESOLUTIONUNIT, BitMiracle.LibTiff.Classic.ResUnit.INCH);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.ROWSPERSTRIP, height);
+        var row = new byte[width / 8];
+        for (int y = 0; y < height; y++)
+        {
+            Array.Fill(row, (byte)(y is >= 50 and < 100 ? 0xFF : 0x00));
+            tiff.WriteScanline(row, y);
+        }
     }
 
     /// <summary>An event log row of this run (source: the run's tag).</summary>
@@ -202,5 +254,8 @@ public sealed class TorreLinRun : IDisposable
                 r.Delete();
         foreach (var name in _parameters)
             _ps.DeleteParameter(name);
+        foreach (var folder in new[] { "ToSend", "Sent", "Failed" })
+            foreach (var file in Directory.Exists(Path.Combine(FaxFolder, folder)) ? Directory.GetFiles(Path.Combine(FaxFolder, folder), Tag + "*") : [])
+                File.Delete(file);
     }
 }

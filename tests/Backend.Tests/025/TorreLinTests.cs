@@ -70,7 +70,8 @@ public sealed class TorreLinTests(TorreLinRun run) : IClassFixture<TorreLinRun>
         {
             var packet = Part038.CallHistoryReceiverTests.End(Part038.CallHistoryReceiverTests.Segment(new Part038.Packet(), chid, 1, line, caller, extension,
                 start, null, start.AddSeconds(20), (ulong)CallHistoryReceiver.FailCode.NoAnswerTimeout), chid, start.AddSeconds(20)).ToBytes();
-            await run.Until(() => Send(packet));
+            var sent = false;
+            await run.Until(() => sent = sent || Send(packet));
 
             await run.Until(() => run.Inbox.Messages.Any(m => m.Data.Contains("Missed call from " + caller + " " + run.Tag)));
             Assert.Equal(run.MissedCallOwner.EmailAddress, run.Inbox.Messages.Single(m => m.Data.Contains("Missed call from " + caller)).To);
@@ -80,6 +81,41 @@ public sealed class TorreLinTests(TorreLinRun run) : IClassFixture<TorreLinRun>
         {
             await Part038.ReceiverHost.CleanUp(chid, extension, line);
         }
+    }
+
+    [Fact]
+    public async Task BoxesMonitor_MessageInABox_IsRecordedAndMailedWithTheRecording()
+    {
+        var name = run.BoxOwner.Number + "/vm1";
+        await run.Until(() => run.Inbox.Messages.Any(m => m.Data.Contains("Voicemail from 5550123 " + run.Tag)));
+        var mail = run.Inbox.Messages.Single(m => m.Data.Contains("Voicemail from 5550123 " + run.Tag));
+        Assert.Equal(run.BoxOwner.EmailAddress, mail.To);
+        Assert.Contains("vm1.wav", mail.Data);
+        await run.Until(() => Ps.GetAllStatisticsRecords("S_VOICEMAIL").Any(s => s.GetName() == name && s["notification_sent"] == "1"));
+    }
+
+    [Fact]
+    public async Task FaxProcessor_FaxInToSend_IsMailedAsPdfAndMovedToSent()
+    {
+        await run.Until(() => run.Inbox.Messages.Any(m => m.Data.Contains("Fax from 5550777 " + run.Tag)));
+        var mail = run.Inbox.Messages.Single(m => m.Data.Contains("Fax from 5550777 " + run.Tag));
+        Assert.Equal(run.FaxTo.EmailAddress, mail.To);
+        Assert.Contains(run.Tag + ".pdf", mail.Data);
+        var sent = Path.Combine(run.FaxFolder, "Sent");
+        await run.Until(() => File.Exists(Path.Combine(sent, run.Tag + ".xml")));
+        var pdf = File.ReadAllText(Path.Combine(sent, run.Tag + ".pdf"), System.Text.Encoding.Latin1);
+        Assert.StartsWith("%PDF-", pdf);
+        Assert.Contains("/Width 320 /Height 200", pdf);
+        Assert.Contains("/MediaBox [ 0 0 115.2 72 ]", pdf);
+        Assert.True(File.Exists(Path.Combine(sent, run.Tag + ".tif")));
+    }
+
+    [Fact]
+    public async Task FaxProcessor_ImageThatIsNoTiff_IsMovedToFailedWithoutMail()
+    {
+        var failed = Path.Combine(run.FaxFolder, "Failed");
+        await run.Until(() => File.Exists(Path.Combine(failed, run.Tag + "-bad.xml")) && File.Exists(Path.Combine(failed, run.Tag + "-bad.tif")));
+        Assert.DoesNotContain(run.Inbox.Messages, m => m.Data.Contains("Fax from 5550778"));
     }
 
     /// <summary>Sends the packets to the program's call-history listener; false while it doesn't listen yet.</summary>
