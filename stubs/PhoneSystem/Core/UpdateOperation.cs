@@ -7,4 +7,16 @@ public enum UpdateOperation
     Updated,
     Deleted,
     Delete = Deleted,
+    Remove = Deleted,
+    Add = Inserted,
+    Update = Updated,
+    // names of other revisions (025)
+    inserted = Inserted,
+    updated = Updated,
+    deleted = Deleted,
+    Create = Inserted,
+    Added = Inserted,
+    Edit = Updated,
+    Modified = Updated,
+    eUpdateDelete = Deleted,
 }

@@ -47,4 +47,6 @@ public enum DestinationType
     ExternalNumber = External,
     /// <summary>A group of trunks, named by the external number (used by inbound rules).</summary>
     TrunkGroup,
+    // name of another revision (025)
+    NONE = None,
 }

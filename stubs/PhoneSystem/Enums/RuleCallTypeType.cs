@@ -9,4 +9,6 @@ public enum RuleCallTypeType
     ctExternal,
     External = ctExternal,
     Internal = ctInternal,
+    // name of another revision (025)
+    Any = ctAny,
 }

@@ -27,4 +27,6 @@ public enum RuleConditionType
     DIDValue = DID,
     /// <summary>No condition: the catch-all rule.</summary>
     Undefined = Any,
+    // name of another revision (025)
+    Anytime = Any,
 }

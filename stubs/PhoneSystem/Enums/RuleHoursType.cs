@@ -31,4 +31,8 @@ public enum RuleHoursType
     /// <summary>Hours of the rule's own schedule.</summary>
     SpecificHours = Custom,
     OfficeHoursOnly = OfficeHours,
+    // names of another revision (025)
+    ANYTIME = Open,
+    ALLWAYS_AVAILABLE = Open,
+    SAME_AS_GROUP = OfficeHours,
 }

@@ -9,4 +9,6 @@ public enum SRTPModeType
     DisableSRTP = Disabled,
     Mandatory = Required,
     Off = Disabled,
+    // name of another revision (025)
+    DISABLED = Disabled,
 }

@@ -122,4 +122,7 @@ public class Extension : DN, ICalendarHolder
         PhoneDevices = PhoneDevices.Append(new PhoneDevice { Root = Root }).ToArray();
         return PhoneDevices[^1];
     }
+    /// <summary>The extension's own contacts with a number matching <paramref name="number"/> (as the tenant's FindContacts matches).</summary>
+    public IEnumerable<PhoneBookEntry> FindContacts(string number, uint max) =>
+        Tenant.Match(Root, Root.GetAll<PhoneBookEntry>().Where(e => e.OwnerDN == ID), number, max);
 }
