@@ -21,7 +21,7 @@ using SOLLAVEX.Configuration;
 
 namespace CallHistoryReceiver
 {
-    class CDR_Recorder
+    class CDR_Recorder : IDisposable
     {
         readonly private IPhoneSystem _phsys;
         readonly private ApplicationConfiguration applicationConfiguration;
@@ -189,6 +189,16 @@ namespace CallHistoryReceiver
         /// Shuts down and drops the writer under the lock, then resets _style to 0 so the next
         /// ReadConfig with any non-zero style creates a fresh writer.
         /// </summary>
+        /// <summary>
+        /// Ends the subscription made at construction and shuts the writer down (a listening
+        /// socket is closed).
+        /// </summary>
+        public void Dispose()
+        {
+            _phsys.Updated -= UpdateConfig;
+            Disable();
+        }
+
         private void Disable()
         {
             Log.Info("[CDR] logging is turned off");

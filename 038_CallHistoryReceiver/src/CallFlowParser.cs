@@ -1965,13 +1965,14 @@ namespace CallHistoryReceiver
         }
 
         /// <summary>
-        /// Undoes both subscriptions made at construction, so the static CRM event no longer keeps
-        /// this instance alive, and releases the debug parameter.
+        /// Undoes the subscriptions made at construction (the CDR recorder's too), so the static
+        /// CRM event no longer keeps this instance alive, and releases the debug parameter.
         /// </summary>
         public void Dispose()
         {
             CrmContactForCall.OnCrmContactFound -= OnCrmContactFound;
             _PhSys.Updated -= _PhSys_Updated;
+            _cdr_rec.Dispose();
             _debug.Dispose();
         }
 

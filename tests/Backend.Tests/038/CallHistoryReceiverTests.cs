@@ -1,51 +1,76 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Backend.Tests.Part058;
 using CallHistoryReceiver;
+using SOLLAVEX.Configuration;
 using Xunit;
 
 namespace Backend.Tests.Part038;
 
 /// <summary>
 /// The call-history receiver as 025 starts it: packets sent over TCP to CHR_LISTEN_IP:CHR_LISTEN_PORT
-/// on 127.0.0.1, calls saved through the sp_chr__save_* procedures, the users' history rows and the
-/// call-ended event.
+/// on 127.0.0.1, calls saved through the sp_chr__save_* procedures, the users' history rows, the
+/// call-ended event, call class and billing, CDR lines, the quality-report link and bad packets.
 /// </summary>
 public class CallHistoryReceiverTests
 {
     private const ulong SegmentUpdate = 202;   // CHEventState.State.KeepAliveRes
     private const ulong Disconnected = 6;      // CHEventState.State.Disconnected
-    private const ulong Line = 1, User = 0;    // EndpointType codes the core sends
+    // EndpointType codes the core sends
+    private const ulong Line = 1, User = 0, Office = 18;
+
+    private static IPhoneSystem Ps => PhoneSystem.Root;
 
     /// <summary>A saved external line (on a gateway) the calls come in on.</summary>
     internal static string NewLine()
     {
-        var ps = SOLLAVEX.Configuration.PhoneSystem.Root;
-        var gateway = ps.CreateGateway();
+        var gateway = Ps.CreateGateway();
         gateway.Save();
-        var line = ps.GetTenant().CreateExternalLine(gateway, "8" + Random.Shared.Next(1000000, 9999999));
+        var line = Ps.GetTenant().CreateExternalLine(gateway, "8" + Random.Shared.Next(1000000, 9999999));
         line.Save();
         return line.Number;
     }
 
     internal static string NewCaller() => "555" + Random.Shared.Next(1000000, 9999999);
 
+    internal static string NewChid() => "00000" + Guid.NewGuid().ToString("N")[..12] + "_" + Random.Shared.Next(1000, 9999);
+
     /// <summary>The call's end, the last event of its packet.</summary>
     internal static Packet End(Packet p, string chid, DateTime ended) =>
         p.Int("cs", Disconnected).Time("ts", ended).Text("chid", chid).Text("ep.party.id", chid + "-src");
 
-    /// <summary>One finished segment of a call from an external number to an extension.</summary>
-    internal static Packet Segment(Packet p, string chid, ulong segment, string line, string caller, string extension,
-        DateTime started, DateTime? answered, DateTime ended, ulong reason)
+    /// <summary>One finished segment of a call from a party (DN and type) to another.</summary>
+    internal static Packet Segment(Packet p, string chid, ulong segment, string sourceDn, ulong sourceType, string caller,
+        string destDn, ulong destType, DateTime started, DateTime? answered, DateTime ended, ulong reason, string dialed = null)
     {
         p.Int("cs", SegmentUpdate).Time("ts", ended).Text("chid", chid)
-            .Text("ep.party.id", chid + "-src").Text("ep.dn", line).Int("ep.dn.type", Line)
+            .Text("ep.party.id", chid + "-src").Text("ep.dn", sourceDn).Int("ep.dn.type", sourceType)
             .Text("ep.dn.name", "Caller " + caller).Text("ep.name", caller).Text("caller_id", caller)
             .Int("segmid.int", segment).Time("started.int", started);
         if (answered.HasValue)
             p.Time("answered.int", answered.Value);
-        return p.Time("terminated.int", ended).Int("terminated.reason.int", reason)
-            .Text("dest.ep.party.id", chid + "-dst").Text("dest.ep.dn", extension).Int("dest.ep.dn.type", User)
-            .Text("dest.ep.name", extension);
+        p.Time("terminated.int", ended).Int("terminated.reason.int", reason).Text("terminated.party.id", chid + "-src")
+            .Text("dest.ep.party.id", chid + "-dst").Text("dest.ep.dn", destDn).Int("dest.ep.dn.type", destType)
+            .Text("dest.ep.name", destDn);
+        if (dialed != null)
+            p.Text("dest.ep.dialing", dialed);
+        return p;
     }
+
+    /// <summary>A whole call from an external number on a line to an extension, in one packet.</summary>
+    internal static byte[] InboundCall(string chid, string line, string caller, string extension, DateTime start, bool answered)
+    {
+        var end = start.AddSeconds(answered ? 65 : 20);
+        var p = Segment(new Packet(), chid, 1, line, Line, caller, extension, User, start,
+            answered ? start.AddSeconds(5) : null, end, (ulong)(answered ? FailCode.UserTerminated : FailCode.NoAnswerTimeout));
+        return End(p, chid, end).ToBytes();
+    }
+
+    private static Task<List<Dictionary<string, object>>> History(string owner, string party) =>
+        ReceiverHost.WaitFor(() => ReceiverHost.Rows(
+            "SELECT m.*, c.is_answered, c.talking_dur FROM myphone_callhistory_v14 m JOIN cl_calls c ON c.id = m.call_id WHERE m.dnowner = $1 AND m.party_callerid = $2",
+            owner, party), r => r.Count > 0);
 
     [Fact]
     public async Task MissedCallFromPacketStreamIsSavedAndEnded()
@@ -53,18 +78,13 @@ public class CallHistoryReceiverTests
         var extension = ExtensionUtilsHost.NewExtension().Number;
         var line = NewLine();
         var caller = NewCaller();
-        var chid = "00000" + Guid.NewGuid().ToString("N")[..12] + "_" + Random.Shared.Next(1000, 9999);
-        var start = DateTime.UtcNow.AddMinutes(-1);
+        var chid = NewChid();
         try
         {
             using var host = new ReceiverHost();
-            await host.Send(End(Segment(new Packet(), chid, 1, line, caller, extension, start, null, start.AddSeconds(20), (ulong)FailCode.NoAnswerTimeout), chid, start.AddSeconds(20)).ToBytes());
+            await host.Send(InboundCall(chid, line, caller, extension, DateTime.UtcNow.AddMinutes(-1), answered: false));
 
-            var rows = await ReceiverHost.WaitFor(() => ReceiverHost.Rows(
-                "SELECT m.*, c.is_answered FROM myphone_callhistory_v14 m JOIN cl_calls c ON c.id = m.call_id WHERE m.dnowner = $1 AND m.party_callerid = $2",
-                extension, caller), r => r.Count > 0);
-
-            var row = Assert.Single(rows);
+            var row = Assert.Single(await History(extension, caller));
             Assert.Equal((int)CallType.Missed, row["calltype"]);
             Assert.Equal(false, row["is_answered"]);
             Assert.Null(row["established_time"]);
@@ -72,14 +92,180 @@ public class CallHistoryReceiverTests
             Assert.Equal(CallType.Missed, ended.CallType);
             Assert.Equal(caller, ended.PartyCallerId);
             Assert.Equal(_BRIVOLIA.CallHistory.DNType.ExternalLine, ended.PartyDNType);
-            // the destination's party row
+            // both parties and the ringing segment between them, failed on no answer
             var parties = await ReceiverHost.Rows(
-                "SELECT i.dn, i.dn_type FROM cl_participants p JOIN cl_party_info i ON i.id = p.info_id WHERE p.call_id = $1", row["call_id"]);
+                "SELECT i.dn, p.id FROM cl_participants p JOIN cl_party_info i ON i.id = p.info_id WHERE p.call_id = $1", row["call_id"]);
             Assert.Contains(parties, p => (string)p["dn"] == extension);
+            Assert.Contains(parties, p => (string)p["dn"] == line);
+            var segment = Assert.Single(await ReceiverHost.Rows("SELECT type, action_id FROM cl_segments WHERE call_id = $1", row["call_id"]));
+            Assert.Equal(1, segment["type"]);
+            Assert.Equal(413, segment["action_id"]);   // CallSegment.Action.NoAnswerTimeout
         }
         finally
         {
             await ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
+
+    [Fact]
+    public async Task AnsweredCallHasTalkTimeAndTalkingSegment()
+    {
+        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var line = NewLine();
+        var caller = NewCaller();
+        var chid = NewChid();
+        var start = DateTime.UtcNow.AddMinutes(-2);
+        try
+        {
+            using var host = new ReceiverHost();
+            await host.Send(InboundCall(chid, line, caller, extension, start, answered: true));
+
+            var row = Assert.Single(await History(extension, caller));
+            Assert.Equal((int)CallType.Incoming, row["calltype"]);
+            Assert.Equal(TimeSpan.FromSeconds(60), row["talking_dur"]);
+            Assert.NotNull(row["established_time"]);
+            Assert.Equal(CallType.Incoming, Assert.Single(host.Ended, e => e.DnOwner == extension).CallType);
+            var segments = await ReceiverHost.Rows("SELECT type FROM cl_segments WHERE call_id = $1 ORDER BY seq_order", row["call_id"]);
+            Assert.Equal(new object[] { 1, 2 }, segments.Select(s => s["type"]));
+        }
+        finally
+        {
+            await ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
+
+    [Fact]
+    public async Task OutboundCallIsBilledByLongestPrefix()
+    {
+        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var chid = NewChid();
+        var number = "0044" + Random.Shared.Next(1000000, 9999999);
+        var start = DateTime.UtcNow.AddMinutes(-3);
+        Ps.SetParameter("BILLINGCODE", "**");
+        using (var tenant = Ps.GetTenant())
+        {
+            tenant.SetProperty("BILL_038A", "<rate n=\"Europe\" p=\"00\" r=\"0.1\"/>");
+            tenant.SetProperty("BILL_038B", "<rate n=\"UK\" p=\"0044\" r=\"0.5\"/>");
+            tenant.Save();
+        }
+        try
+        {
+            using var host = new ReceiverHost();
+            // answered after 10 s, 120 s of talk
+            var p = Segment(new Packet(), chid, 1, extension, User, extension, number, Office,
+                start, start.AddSeconds(10), start.AddSeconds(130), (ulong)FailCode.UserTerminated, dialed: number);
+            await host.Send(End(p, chid, start.AddSeconds(130)).ToBytes());
+
+            var billed = await ReceiverHost.WaitFor(() => ReceiverHost.Rows(
+                "SELECT p.billing_code, p.billing_ratename, p.billing_rate, p.billing_cost, p.billing_duration FROM cl_participants p JOIN cl_party_info i ON i.id = p.info_id WHERE i.caller_number = $1 AND p.is_inbound",
+                number), r => r.Count > 0);
+            var row = Assert.Single(billed);
+            Assert.Equal("0044", row["billing_code"]);
+            Assert.Equal("UK", row["billing_ratename"]);
+            Assert.Equal(0.5m, row["billing_rate"]);
+            Assert.Equal(1.0m, row["billing_cost"]);
+            Assert.Equal(TimeSpan.FromSeconds(120), row["billing_duration"]);
+        }
+        finally
+        {
+            // the rates stay: they are the test's own prefixes
+            await ReceiverHost.CleanUp(chid, extension, number);
+        }
+    }
+
+    [Fact]
+    public async Task ExternalCallerGetsTheCallClassOfItsNumber()
+    {
+        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var line = NewLine();
+        var caller = NewCaller();
+        var chid = NewChid();
+        using (var mobile = Ps.CreateStatistics("S_REPORTERCONFIG", "Mobile"))
+        {
+            mobile["rule_type"] = ((int)CallClassesInfo.CallClass.Mobile).ToString();
+            mobile["prefix"] = "555, 556";
+            mobile["length"] = "10";
+            mobile.update();
+        }
+        try
+        {
+            using var host = new ReceiverHost();
+            await host.Send(InboundCall(chid, line, caller, extension, DateTime.UtcNow.AddMinutes(-1), answered: false));
+
+            var party = Assert.Single(await ReceiverHost.WaitFor(() => ReceiverHost.Rows(
+                "SELECT dn_class FROM cl_party_info WHERE dn = $1 AND caller_number = $2", line, caller), r => r.Count > 0));
+            // stored one above the class, 0 being unknown
+            Assert.Equal((int)CallClassesInfo.CallClass.Mobile + 1, party["dn_class"]);
+        }
+        finally
+        {
+            await ReceiverHost.CleanUp(chid, extension, line);
+            using var mobile = Ps.CreateStatistics("S_REPORTERCONFIG", "Mobile");
+            mobile.clearall();
+            mobile.update();
+        }
+    }
+
+    [Fact]
+    public async Task QualityReportIsLinkedToTheSavedCall()
+    {
+        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var line = NewLine();
+        var caller = NewCaller();
+        var chid = NewChid();
+        var dumped = NewChid();
+        await ReceiverHost.Rows("INSERT INTO cl_quality (call_history_id) VALUES ($1), ($2) RETURNING call_history_id", chid, dumped);
+        try
+        {
+            using var host = new ReceiverHost();
+            // the quality monitor's signals come before the calls end: one report to keep, one to drop
+            Ps.SetParameter("CHR_HISTORY_ID_SAVE", chid);
+            Ps.SetParameter("CHR_HISTORY_ID_DUMP", dumped);
+            await host.Send(InboundCall(chid, line, caller, extension, DateTime.UtcNow.AddMinutes(-1), answered: true),
+                InboundCall(dumped, line, caller, extension, DateTime.UtcNow.AddMinutes(-1), answered: true));
+
+            var rows = await ReceiverHost.WaitFor(() => ReceiverHost.Rows(
+                "SELECT m.call_id FROM myphone_callhistory_v14 m WHERE m.dnowner = $1 AND m.has_quality_report", extension), r => r.Count > 0);
+            var callId = Assert.Single(rows)["call_id"];
+            var reports = await ReceiverHost.Rows("SELECT call_history_id, call_id FROM cl_quality WHERE call_history_id IN ($1, $2)", chid, dumped);
+            Assert.Equal(callId, reports.Single(r => (string)r["call_history_id"] == chid)["call_id"]);
+            Assert.Null(reports.Single(r => (string)r["call_history_id"] == dumped)["call_id"]);
+        }
+        finally
+        {
+            await ReceiverHost.Rows("DELETE FROM cl_quality WHERE call_history_id IN ($1, $2) RETURNING 1", chid, dumped);
+            await ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
+
+    [Fact]
+    public async Task BadPacketIsDroppedAndTheStreamGoesOn()
+    {
+        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var line = NewLine();
+        var caller = NewCaller();
+        var bad = NewChid();
+        var good = NewChid();
+        try
+        {
+            using var host = new ReceiverHost();
+            // a string whose length runs past the packet's end
+            var broken = new Packet().Int("cs", SegmentUpdate).Text("chid", bad).Str("ep.dn").Raw(100, (byte)'1', (byte)'2').ToBytes();
+            await host.Send(broken, InboundCall(good, line, caller, extension, DateTime.UtcNow.AddMinutes(-1), answered: false));
+
+            Assert.Single(await History(extension, caller));
+            Assert.DoesNotContain(host.Ended, e => e.CallId == bad.Split('_')[1]);
+
+            // a length beyond 1 MB: the receiver drops the connection
+            using var client = new TcpClient();
+            await client.ConnectAsync(IPAddress.Loopback, host.Port);
+            await client.GetStream().WriteAsync(BitConverter.GetBytes(2 * 1024 * 1024));
+            var read = await client.GetStream().ReadAsync(new byte[1]).AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(0, read);
+        }
+        finally
+        {
+            await ReceiverHost.CleanUp(good, extension, line);
         }
     }
 }
