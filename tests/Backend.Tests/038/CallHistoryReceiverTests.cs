@@ -268,4 +268,29 @@ public class CallHistoryReceiverTests
             await ReceiverHost.CleanUp(good, extension, line);
         }
     }
+
+    [Fact]
+    public async Task ReceiverListensAgainWhenItsPortChanges()
+    {
+        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var line = NewLine();
+        var caller = NewCaller();
+        var chid = NewChid();
+        try
+        {
+            using var host = new ReceiverHost();
+            await ReceiverHost.Send(host.Port);   // listening on the first port
+            var port = ReceiverHost.FreePort();
+            Ps.SetParameter("CHR_LISTEN_PORT", port.ToString());
+            await ReceiverHost.Send(port, InboundCall(chid, line, caller, extension, DateTime.UtcNow.AddMinutes(-1), answered: false));
+
+            Assert.Single(await History(extension, caller));
+            using var old = new TcpClient();
+            await Assert.ThrowsAsync<SocketException>(() => old.ConnectAsync(IPAddress.Loopback, host.Port));
+        }
+        finally
+        {
+            await ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
 }
