@@ -17,6 +17,7 @@ public class CallHistoryReceiverTests
 {
     private const ulong SegmentUpdate = 202;   // CHEventState.State.KeepAliveRes
     private const ulong Disconnected = 6;      // CHEventState.State.Disconnected
+    private const ulong Recording = 59;        // CHEventState.State.Recording
     // EndpointType codes the core sends
     private const ulong Line = 1, User = 0, Office = 18;
 
@@ -30,6 +31,16 @@ public class CallHistoryReceiverTests
         var line = Ps.GetTenant().CreateExternalLine(gateway, "8" + Random.Shared.Next(1000000, 9999999));
         line.Save();
         return line.Number;
+    }
+
+    /// <summary>A saved extension with its user's name.</summary>
+    internal static string NewExtension()
+    {
+        var extension = ExtensionUtilsHost.NewExtension();
+        extension.FirstName = "Ann";
+        extension.LastName = "Lee";
+        extension.Save();
+        return extension.Number;
     }
 
     internal static string NewCaller() => "555" + Random.Shared.Next(1000000, 9999999);
@@ -75,7 +86,7 @@ public class CallHistoryReceiverTests
     [Fact]
     public async Task MissedCallFromPacketStreamIsSavedAndEnded()
     {
-        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var extension = NewExtension();
         var line = NewLine();
         var caller = NewCaller();
         var chid = NewChid();
@@ -110,7 +121,7 @@ public class CallHistoryReceiverTests
     [Fact]
     public async Task AnsweredCallHasTalkTimeAndTalkingSegment()
     {
-        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var extension = NewExtension();
         var line = NewLine();
         var caller = NewCaller();
         var chid = NewChid();
@@ -137,7 +148,7 @@ public class CallHistoryReceiverTests
     [Fact]
     public async Task OutboundCallIsBilledByLongestPrefix()
     {
-        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var extension = NewExtension();
         var chid = NewChid();
         var number = "0044" + Random.Shared.Next(1000000, 9999999);
         var start = DateTime.UtcNow.AddMinutes(-3);
@@ -176,7 +187,7 @@ public class CallHistoryReceiverTests
     [Fact]
     public async Task ExternalCallerGetsTheCallClassOfItsNumber()
     {
-        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var extension = NewExtension();
         var line = NewLine();
         var caller = NewCaller();
         var chid = NewChid();
@@ -209,7 +220,7 @@ public class CallHistoryReceiverTests
     [Fact]
     public async Task QualityReportIsLinkedToTheSavedCall()
     {
-        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var extension = NewExtension();
         var line = NewLine();
         var caller = NewCaller();
         var chid = NewChid();
@@ -241,7 +252,7 @@ public class CallHistoryReceiverTests
     [Fact]
     public async Task BadPacketIsDroppedAndTheStreamGoesOn()
     {
-        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var extension = NewExtension();
         var line = NewLine();
         var caller = NewCaller();
         var bad = NewChid();
@@ -272,7 +283,7 @@ public class CallHistoryReceiverTests
     [Fact]
     public async Task ReceiverListensAgainWhenItsPortChanges()
     {
-        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var extension = NewExtension();
         var line = NewLine();
         var caller = NewCaller();
         var chid = NewChid();
@@ -287,6 +298,45 @@ public class CallHistoryReceiverTests
             Assert.Single(await History(extension, caller));
             using var old = new TcpClient();
             await Assert.ThrowsAsync<SocketException>(() => old.ConnectAsync(IPAddress.Loopback, host.Port));
+        }
+        finally
+        {
+            await ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
+
+    [Fact]
+    public async Task RecordingOfTheCallIsSavedWithItsParties()
+    {
+        var extension = NewExtension();
+        var line = NewLine();
+        var caller = NewCaller();
+        var chid = NewChid();
+        var file = $"{extension}/[Caller]_{caller}-{extension}_{chid}.wav";
+        var start = DateTime.UtcNow.AddMinutes(-2);
+        try
+        {
+            using var host = new ReceiverHost();
+            // recording started when the call was answered and stopped at its end
+            var p = new Packet()
+                .Int("cs", Recording).Time("ts", start.AddSeconds(5)).Text("chid", chid).Text("ep.party.id", chid + "-dst")
+                .Int("rec.segment.int", 1).Int("rec.ison.int", 1)
+                .Int("cs", Recording).Time("ts", start.AddSeconds(65)).Text("chid", chid).Text("ep.party.id", chid + "-dst")
+                .Int("rec.segment.int", 1).Int("rec.ison.int", 0).Text("rec.filename", file);
+            p = Segment(p, chid, 1, line, Line, caller, extension, User, start, start.AddSeconds(5), start.AddSeconds(65), (ulong)FailCode.UserTerminated);
+            await host.Send(End(p, chid, start.AddSeconds(65)).ToBytes());
+
+            var recording = Assert.Single(await ReceiverHost.WaitFor(() => ReceiverHost.Rows(
+                "SELECT r.id_recording, r.start_time, r.end_time FROM recordings r WHERE r.recording_url = $1", file), r => r.Count > 0));
+            Assert.Equal(TimeSpan.FromSeconds(60), (DateTime)recording["end_time"] - (DateTime)recording["start_time"]);
+            var parties = await ReceiverHost.Rows(
+                "SELECT dn, is_from FROM recording_participant WHERE fkid_recordings = $1 ORDER BY is_from", recording["id_recording"]);
+            Assert.Equal([(extension, false), (line, true)], parties.Select(x => ((string)x["dn"], (bool)x["is_from"])));
+            // the statistics record the recording waits in (003 archives it when it is ready)
+            using var data = Ps.CreateStatistics("S_RECORDINGDATA", file);
+            Assert.Equal("created", data["state"]);
+            Assert.Equal(chid, data["CallHistoryId"]);
+            Assert.Equal(recording["id_recording"].ToString(), data["recording_id"]);
         }
         finally
         {

@@ -41,7 +41,7 @@ public class CdrOutputTests
     [InlineData("2", "cdr-*.log")]
     public async Task CdrLineIsWrittenToFile(string style, string pattern)
     {
-        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var extension = NewExtension();
         var line = NewLine();
         var caller = NewCaller();
         var chid = NewChid();
@@ -65,7 +65,7 @@ public class CdrOutputTests
     [Fact]
     public async Task CdrLineGoesToClientsOfTheListeningSocket()
     {
-        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var extension = NewExtension();
         var line = NewLine();
         var caller = NewCaller();
         var chid = NewChid();
@@ -94,7 +94,7 @@ public class CdrOutputTests
     [Fact]
     public async Task CdrLineGoesToTheCdrServer()
     {
-        var extension = ExtensionUtilsHost.NewExtension().Number;
+        var extension = NewExtension();
         var line = NewLine();
         var caller = NewCaller();
         var chid = NewChid();
