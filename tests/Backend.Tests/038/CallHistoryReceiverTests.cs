@@ -20,6 +20,7 @@ public class CallHistoryReceiverTests
     private const ulong Recording = 59;        // CHEventState.State.Recording
     // EndpointType codes the core sends
     private const ulong Line = 1, User = 0, Office = 18;
+    private const ulong NoType = ulong.MaxValue;   // the segment carries no source type
 
     private static IPhoneSystem Ps => PhoneSystem.Root;
 
@@ -56,8 +57,10 @@ public class CallHistoryReceiverTests
         string destDn, ulong destType, DateTime started, DateTime? answered, DateTime ended, ulong reason, string dialed = null)
     {
         p.Int("cs", SegmentUpdate).Time("ts", ended).Text("chid", chid)
-            .Text("ep.party.id", chid + "-src").Text("ep.dn", sourceDn).Int("ep.dn.type", sourceType)
-            .Text("ep.dn.name", "Caller " + caller).Text("ep.name", caller).Text("caller_id", caller)
+            .Text("ep.party.id", chid + "-src").Text("ep.dn", sourceDn);
+        if (sourceType != NoType)
+            p.Int("ep.dn.type", sourceType);
+        p.Text("ep.dn.name", "Caller " + caller).Text("ep.name", caller).Text("caller_id", caller)
             .Int("segmid.int", segment).Time("started.int", started);
         if (answered.HasValue)
             p.Time("answered.int", answered.Value);
@@ -337,6 +340,35 @@ public class CallHistoryReceiverTests
             Assert.Equal("created", data["state"]);
             Assert.Equal(chid, data["CallHistoryId"]);
             Assert.Equal(recording["id_recording"].ToString(), data["recording_id"]);
+        }
+        finally
+        {
+            await ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
+
+    [Fact]
+    public async Task CallThatFailsToSaveLeavesNoRowsAndTheNextIsSaved()
+    {
+        var extension = NewExtension();
+        var line = NewLine();
+        var broken = NewCaller();
+        var caller = NewCaller();
+        var failing = NewChid();
+        var chid = NewChid();
+        var start = DateTime.UtcNow.AddMinutes(-3);
+        try
+        {
+            using var host = new ReceiverHost();
+            // the first call's segment lacks its source type: its parties are saved, then its history
+            // row cannot be made and the call's transaction is dropped
+            var p = Segment(new Packet(), failing, 1, line, NoType, broken, extension, User, start, null, start.AddSeconds(20), (ulong)FailCode.NoAnswerTimeout);
+            await host.Send(End(p, failing, start.AddSeconds(20)).ToBytes(),
+                InboundCall(chid, line, caller, extension, start.AddMinutes(1), answered: false));
+
+            Assert.Single(await History(extension, caller));
+            Assert.Empty(await ReceiverHost.Rows("SELECT id FROM cl_party_info WHERE caller_number = $1", broken));
+            Assert.DoesNotContain(host.Ended, e => e.PartyCallerId == broken);
         }
         finally
         {
