@@ -93,12 +93,14 @@ public class CallHistoryReceiverTests
         var line = NewLine();
         var caller = NewCaller();
         var chid = NewChid();
+        Ps.SetParameter("ERPSTATS_CALLS_PER_DAY", "0");
         try
         {
             using var host = new ReceiverHost();
             await host.Send(InboundCall(chid, line, caller, extension, DateTime.UtcNow.AddMinutes(-1), answered: false));
 
             var row = Assert.Single(await History(extension, caller));
+            Assert.Equal("1", Ps.GetParameterValue("ERPSTATS_CALLS_PER_DAY"));   // a day with calls, for the usage statistics
             Assert.Equal((int)CallType.Missed, row["calltype"]);
             Assert.Equal(false, row["is_answered"]);
             Assert.Null(row["established_time"]);
@@ -369,6 +371,32 @@ public class CallHistoryReceiverTests
             Assert.Single(await History(extension, caller));
             Assert.Empty(await ReceiverHost.Rows("SELECT id FROM cl_party_info WHERE caller_number = $1", broken));
             Assert.DoesNotContain(host.Ended, e => e.PartyCallerId == broken);
+        }
+        finally
+        {
+            await ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
+
+    [Fact]
+    public async Task CrmContactFoundForTheCallerIsKeptWithTheCall()
+    {
+        var extension = NewExtension();
+        var line = NewLine();
+        var caller = NewCaller();
+        var chid = NewChid();
+        var contact = "{\"name\":\"Contoso buyer\",\"id\":\"" + caller + "\"}";
+        try
+        {
+            using var host = new ReceiverHost();
+            // the CRM integration's lookup of the ringing call's caller (055's event)
+            _BRIVOLIA.CallHistory.CrmContactForCall.Add(chid, caller, contact);
+            await host.Send(InboundCall(chid, line, caller, extension, DateTime.UtcNow.AddMinutes(-1), answered: false));
+
+            var row = Assert.Single(await History(extension, caller));
+            Assert.Equal(contact, row["party_crm_contact"]);
+            Assert.Contains(await ReceiverHost.Rows("SELECT crm_contact FROM cl_party_info WHERE dn = $1 AND caller_number = $2", line, caller),
+                r => (string)r["crm_contact"] == contact);
         }
         finally
         {
