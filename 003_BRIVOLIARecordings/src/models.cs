@@ -152,9 +152,9 @@ namespace _BRIVOLIA.Recordings
         /// <returns>The name of the file with which the recording was archived or null if it wasn't</returns>
         public async Task<string?> ArchiveIfReady(IPhoneSystem phoneSystem)
         {
-            // Selects the statistics entries for this recording by parsing each entry's
-            // recording_id as an integer; a non-numeric value makes int.Parse throw.
-            using (var stats = phoneSystem.InitializeStatistics("S_RECORDINGDATA").GetDisposer(x => int.Parse(x["recording_id"]) == Id))
+            // Selects the statistics entries for this recording by their recording_id; the entries
+            // the call-history receiver keeps for calls without a recording have none.
+            using (var stats = phoneSystem.InitializeStatistics("S_RECORDINGDATA").GetDisposer(x => int.TryParse(x["recording_id"], out var id) && id == Id))
             {
                 // No entry means nothing is tracking the recording, so it is archived at once. An
                 // entry whose state is neither "success" nor "failed" means work is still pending,

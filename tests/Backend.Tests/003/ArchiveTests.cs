@@ -108,6 +108,11 @@ public sealed class ArchiveTests : IClassFixture<FtpServerFixture>, IDisposable
         stat["state"] = "transcribing";
         Assert.True(stat.update());
         _stats.Add(stat);
+        // the record the call-history receiver (038) keeps for a call without a recording
+        var empty = _env.Ps.CreateStatistics("S_RECORDINGDATA", "c-" + Guid.NewGuid().ToString("N"));
+        empty["state"] = "empty";
+        Assert.True(empty.update());
+        _stats.Add(empty);
 
         Assert.Null(await rec.ArchiveIfReady(_env.Ps));
         Assert.True(File.Exists(Path.Combine(_env.Folder, url)));

@@ -251,6 +251,7 @@ public class CallHistoryReceiverTests
         {
             await ReceiverHost.Rows("DELETE FROM cl_quality WHERE call_history_id IN ($1, $2) RETURNING 1", chid, dumped);
             await ReceiverHost.CleanUp(chid, extension, line);
+            await ReceiverHost.CleanUp(dumped, extension, line);
         }
     }
 
