@@ -15,5 +15,9 @@ public enum ApiCommandType
     McuReset,
     RouterReset,
     RequestAiConversion,
-    RequestAiTranscript
+    RequestAiTranscript,
+    SendStatus,
+    // the names the reply parser reads for the two commands above
+    WebmeetingUpdate = MeetingUpdate,
+    RequestAiCall = RequestAiConversion
 }

@@ -13,7 +13,7 @@ using Newtonsoft.Json.Linq;
 
 namespace McuRouter;
 
-public partial class CMUtils
+public static partial class CMUtils
 {
     /// <summary>
     /// Shared by DateTimeToMySql and MySqlToDateTime; the colons are escaped so they stay literal
@@ -319,7 +319,7 @@ public partial class CMUtils
         return $@"share/{baseDir}";
     }
     
-    public static double? JsonDouble(JObject jo, string name, double? def)
+    public static double? JsonDouble(this JObject jo, string name, double? def = default)
     {
         // A missing name yields def. A present value that cannot be converted makes the cast throw
         // and also yields def, while an explicit JSON null returns null.
@@ -337,7 +337,7 @@ public partial class CMUtils
         return def;
     }
     
-    public static JObject JsonJObject(JObject jo, string name, JObject def)
+    public static JObject JsonJObject(this JObject jo, string name, JObject def = default)
     {
         if (jo.Property(name) != null)
         {
@@ -353,7 +353,7 @@ public partial class CMUtils
         return def;
     }
     
-    public static JArray JsonJArray(JObject jo, string name, JArray def)
+    public static JArray JsonJArray(this JObject jo, string name, JArray def = default)
     {
         if (jo.Property(name) != null)
         {
@@ -369,7 +369,7 @@ public partial class CMUtils
         return def;
     }
     
-    public static int[] JsonIntArray(JObject jo, string name, int[] def)
+    public static int[] JsonIntArray(this JObject jo, string name, int[] def = default)
     {
         if (jo.Property(name) != null)
         {
@@ -387,7 +387,7 @@ public partial class CMUtils
         return def;
     }
     
-    public static string[] JsonStringArray(JObject jo, string name, string[] def)
+    public static string[] JsonStringArray(this JObject jo, string name, string[] def = default)
     {
         if (jo.Property(name) != null)
         {
@@ -403,7 +403,7 @@ public partial class CMUtils
         return def;
     }
     
-    public static string JsonString(JObject jo, string name, string def)
+    public static string JsonString(this JObject jo, string name, string def = default)
     {
         if (jo.Property(name) != null)
         {
@@ -419,7 +419,7 @@ public partial class CMUtils
         return def;
     }
     
-    public static string JsonStringNotEmpty(JObject jo, string name, string def)
+    public static string JsonStringNotEmpty(this JObject jo, string name, string def = default)
     {
         if (jo.Property(name) != null)
         {
@@ -437,7 +437,7 @@ public partial class CMUtils
         return def;
     }
     
-    public static int JsonInt(JObject jo, string name, int def)
+    public static int JsonInt(this JObject jo, string name, int def = default)
     {
         if (jo.Property(name) != null)
         {
@@ -454,7 +454,7 @@ public partial class CMUtils
         return def;
     }
     
-    public static int JsonIntNotEmpty(JObject jo, string name, int def)
+    public static int JsonIntNotEmpty(this JObject jo, string name, int def = default)
     {
         var v = JsonInt(jo, name, def);
     
@@ -464,7 +464,7 @@ public partial class CMUtils
         return v;
     }
     
-    public static DateTime? JsonDateTime(JObject jo, string name, DateTime? def)
+    public static DateTime? JsonDateTime(this JObject jo, string name, DateTime? def = default)
     {
         DateTime? v = def;
         try
@@ -479,7 +479,7 @@ public partial class CMUtils
         return v;
     }
     
-    public static bool JsonBool(JObject jo, string name, bool def)
+    public static bool JsonBool(this JObject jo, string name, bool def = default)
     {
         if (jo.Property(name) != null)
         {
