@@ -91,7 +91,9 @@ namespace Wm.PortalServer
   {
     Debian10,
     Debian11,
-    Debian12
+    Debian12,
+    ServerOSUbuntu2404,
+    Ubuntu
   }
 }
 

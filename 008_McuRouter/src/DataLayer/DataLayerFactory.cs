@@ -2,8 +2,6 @@
  * Hands out one shared DataLayerPBX, built and initialized on the first Create call and returned
  * unchanged afterwards.
  */
-using _BRIVOLIA.WebmeetingSDK;
-using _BRIVOLIA.WebmeetingSDK.UserToken;
 using System.Net.WebSockets;
 using System.Threading;
 using System.Text.Json;

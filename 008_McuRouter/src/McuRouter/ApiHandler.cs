@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 using System.Timers;
 using WebMeetingBridge;
 using WMClasses;
+using DateTime = System.DateTime;
 namespace McuRouter;
 
 public static class ApiHandler
@@ -61,7 +62,7 @@ public static class ApiHandler
     /// The key is the command name, "@" and the router host, e.g. "SetPbxParameters@" plus the
     /// host. With clearQueue, Clear is called with the same key before the command is appended.
     /// </summary>
-    public static Task Append(ApiCommand apiCommand, bool clearQueue)
+    public static Task Append(ApiCommand apiCommand, bool clearQueue = false)
 	{
 		if (ApiQueue != null)
 		{

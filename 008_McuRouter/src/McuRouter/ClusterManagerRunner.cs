@@ -11,6 +11,7 @@ using McuRouter.Receivers;
 using NLog;
 
 using MyPhone.Notifications;
+using WebMeetingBridge.ClusterManager;
 
 namespace McuRouter;
 

@@ -8,7 +8,6 @@
  * session still exists. StopAudioConference goes the other way: it finds the conference for a
  * meeting and asks the phone connector to delete it by pin.
  */
-using Zalnedor.Extensions;
 using MyPhone.Notifications;
 using Newtonsoft.Json.Linq;
 using NLog;
@@ -199,7 +198,7 @@ namespace McuRouter
             // UNKNOWN.
             MyLog.Debug("Status changed from {0} to {1} for participant '{2}'", !oldStatus.HasValue ? "UNKNOWN" : oldStatus, newStatus, displayName);
             // Retrieve conference info
-            if (newStatus == ConferenceParticipantStatus.CONNECTED || newStatus == ConferenceParticipantStatus.CANCELLED || newStatus == ConferenceParticipantStatus.MUTED)
+            if (newStatus == ConferenceParticipantStatus.CONNECTED || newStatus == ConferenceParticipantStatus.DISCONNECTED || newStatus == ConferenceParticipantStatus.MUTED)
             {
                 var mfr = await GetMeetingFullState(scheduleId);
                 if (mfr != null)
@@ -211,12 +210,9 @@ namespace McuRouter
                     else if (newStatus.HasValue)
                         switch (newStatus.Value)
                         {
-                            // From UNMUTED to MUTED state => notify the join as muted.
+                            // From CONNECTED (unmuted) to MUTED state => notify the join as muted.
                             case ConferenceParticipantStatus.MUTED:
-                                // Only UNMUTED to MUTED sends a join, flagged as muted. CONNECTED
-                                // to MUTED sends nothing here, because Update's participant branch
-                                // has already sent the mute indication for that change.
-                                if(oldStatus == ConferenceParticipantStatus.UNMUTED)
+                                if(oldStatus == ConferenceParticipantStatus.CONNECTED)
                                 {
                                     var uploader = mfr.McuData.Mcu;
                                     var json = await RemoteServiceRequest.CreateJoinAudioConferenceIndication(id,     //ConferenceParticipant.Id
@@ -249,7 +245,7 @@ namespace McuRouter
                                 }
                                 break;
                             // Quit audio conference
-                            case ConferenceParticipantStatus.CANCELLED:
+                            case ConferenceParticipantStatus.DISCONNECTED:
                                 {
                                     // Leaving is reported whatever the previous status was,
                                     // including null.
@@ -290,14 +286,14 @@ namespace McuRouter
                     if (c.Action.HasValue)
                         switch (c.Action.Value)
                         {
-                            case ActionType.DELETE:
+                            case ActionType.Deleted:
                                 {
                                     MyLog.Debug("ConferenceTable Delete row {0}", c.Id);
                                     // Removing an id that is not stored does nothing.
                                     storage.Remove(c.Id.Value);
                                     break;
                                 }
-                            case ActionType.FULL:
+                            case ActionType.FullUpdate:
                                 {
                                     MyLog.Debug("ConferenceTable FullUpdate row {0}", c.Id);
                                     // A full row replaces the stored one outright and sends no
@@ -307,7 +303,7 @@ namespace McuRouter
                                     MyLog.Trace(AsJson(storage[c.Id.Value]));
                                     break;
                                 }
-                            case ActionType.UPDATE:
+                            case ActionType.Updated:
                                 {
                                     MyLog.Debug("ConferenceTable Update row {0}", c.Id);
                                     MyLog.Trace(AsJson(c));
@@ -346,12 +342,12 @@ namespace McuRouter
                                             switch (c.Participants.Action.Value)
                                             {
                                                 // N/A
-                                                case ActionType.DELETE:
+                                                case ActionType.Deleted:
                                                 // Participant deletes are ignored, so the stored
                                                 // list is left unchanged.
                                                 default:
                                                     break;
-                                                case ActionType.FULL:
+                                                case ActionType.FullUpdate:
                                                     {
                                                         // A full participant list replaces the stored one.
                                                         // Notifications are sent only for participants that
@@ -383,7 +379,7 @@ namespace McuRouter
                                                         res.Participants = newParticipants;
                                                         break;
                                                     }
-                                                case ActionType.UPDATE:
+                                                case ActionType.Updated:
                                                     MyLog.Debug("ConferenceParticipants Update {0}", c.Id);
                                                     foreach (ConferenceParticipant part in c.Participants.Items)
                                                     {

@@ -15,6 +15,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using NLog;
+using GenericUtilsNet;
 
 namespace McuRouter
 {
@@ -326,6 +327,14 @@ namespace McuRouter
         /// Without the NotEmpty rule, a stored 0 and a missing value both give 0.
         /// </summary>
         public static int McuOnBoardConfiguration => ReadPbxConfig("WEBMEETING_ONBOARD", (int)0);
+
+        /// <summary>
+        /// WEBMEETING_ONBOARD values: Manual (0) uses the router's media servers of the zone.
+        /// </summary>
+        public static class OnBoardMcuConfiguation
+        {
+            public const int Manual = 0;
+        }
 
         public static MyPhoneConnector MyPhoneConnector { get; set; }
 
@@ -662,14 +671,14 @@ namespace McuRouter
             IsLinux = RuntimeInformation.IsOSPlatform(OSPlatform.Linux);
             IsWindows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
             // On Windows, the trailing separator is trimmed so that the joins below do not produce
-            // doubled separators. Other platforms use a fixed Bin directory.
-            BaseDirectory = IsWindows ? AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) : "/var/lib/3cxpbx/Bin";
+            // doubled separators. Other platforms use the Bin folder of the app data root.
+            BaseDirectory = IsWindows ? AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) : PathUtils.GetAppDataBinPath();
             // GetFullPath resolves the ".." segment, so the setup folder becomes a sibling of Bin.
             // For example, C:\App\Bin gives C:\App\setup.
             SetupDirectory = Path.GetFullPath(BaseDirectory + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + "setup");
             GCloudAuthFile = SetupDirectory + Path.DirectorySeparatorChar + "gcloud-webmeeting.json";
             DefaultLogoUrl = "https://wmr-cdn.vendor.example/static/img/logo.png";
-            LogDirectory = "/var/lib/3cxpbx/Instance1/Data/Logs/";
+            LogDirectory = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Logs") + Path.DirectorySeparatorChar;
             TempAudioFilesDirectory = "/tmp/wmb";
             // The Linux defaults above are assigned first. The check runs before InitLogger, so an
             // unsupported platform throws before any logging is set up.

@@ -8,6 +8,7 @@
  */
 using Newtonsoft.Json.Linq;
 using NLog;
+using McuRouter.Receivers;
 
 namespace McuRouter
 {

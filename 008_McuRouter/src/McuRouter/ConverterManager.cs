@@ -5,10 +5,8 @@
  * relaxed search. The fqdn is then looked up in the active dictionary kept by the base manager. An
  * empty string from the search means no candidate, and the method returns null.
  */
-using McuRouter.Services;
 using MyPhoneServer;
 using Newtonsoft.Json.Linq;
-using WMDataLayer;
 
 namespace McuRouter
 {

@@ -7,7 +7,6 @@
  */
 using MyPhoneServer;
 using Newtonsoft.Json.Linq;
-using WMDataLayer;
 
 namespace McuRouter
 {

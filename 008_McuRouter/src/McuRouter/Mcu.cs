@@ -16,7 +16,7 @@ using System.Threading.Tasks;
 using DataLayer;
 using System.Collections.Generic;
 using WmClasses;
-using static MyPhoneMessagesStd.MyPhoneMessagesCommon;
+using McuRouter.Receivers;
 
 namespace McuRouter
 {

@@ -16,9 +16,9 @@ using DataLayer;
 using Newtonsoft.Json.Linq;
 using NLog;
 using Wm.PortalServer;
-using Wm.PortalServer.ApiCommands;
 using MyPhone.Notifications;
 using WebMeetingBridge;
+using DateTime = System.DateTime;
 
 namespace McuRouter
 {
@@ -832,7 +832,7 @@ namespace McuRouter
                 },
                 Logo = null,
                 Participants = Array.Empty<ParticipantDetails>(),
-                MeetingProfile = WebMeetingProfile.WebMeeting.ToString()
+                MeetingProfile = WebMeetingProfile.Webmeeting.ToString()
             };
             // The organizer key is made before Utility.FillMeetingData, which receives it.
             var key = GenerateWebMeetingParticipantKey(parentMeeting.Organizer.Email, parentMeeting.Organizer.Name, mobj.MeetingParams.MeetingStart.ToString());

@@ -8,7 +8,6 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using System;
 using System.Threading.Tasks;
-using WebMeetingData;
 
 namespace McuRouter
 {

@@ -14,6 +14,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using System;
+using McuRouter.Receivers;
 
 namespace McuRouter
 {

@@ -18,8 +18,8 @@ using Wm.PortalServer;
 using GenericUtilsNet;
 using System.Linq;
 using WmClasses;
-using Api;
-using static ApiHandler;
+using static McuRouter.ApiHandler;
+using Nito.AsyncEx;
 
 namespace McuRouter
 {
@@ -256,7 +256,7 @@ namespace McuRouter
                 {
                     switch (m.Action)
                     {
-                        case ActionType.Remove: // Delete row
+                        case ActionType.Deleted: // Delete row
                         {
                             MyLog.Debug("MeetingRowsTable Delete row {0}", m.Id);
                             // Linear scan by schedule Id; FirstOrDefault on a KeyValuePair yields
@@ -293,7 +293,7 @@ namespace McuRouter
                             break;
                         }
                         
-                        case ActionType.UpdateObjectOnly:
+                        case ActionType.Updated:
                         {
                             if (string.IsNullOrEmpty(m.MeetingObject)) continue;
 

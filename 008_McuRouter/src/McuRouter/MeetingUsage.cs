@@ -6,16 +6,13 @@
  * sends it. Each async method logs its own exceptions and reports success as a bool rather than
  * throwing.
  */
-using MyPhoneMessages;
 using Newtonsoft.Json.Linq;
 using NLog;
 using ProtoBuf;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using WebMeetingData;
 using WmClasses;
-using static WmClasses.SpecialMeet;
 
 namespace McuRouter
 {

@@ -12,6 +12,7 @@ using MyPhone.Notifications;
 using Newtonsoft.Json.Linq;
 using NLog;
 using ProtoBuf;
+using WebMeetingBridge.ClusterManager;
 
 namespace McuRouter
 {
@@ -152,10 +153,10 @@ namespace McuRouter
             {
                 switch ((e as MeetingRows).Action)
                 {
-                    case ActionType.ActionInitialize:
+                    case ActionType.FullUpdate:
                         await MeetingRowsTable.Init((e as MeetingRows).Rows);
                         break;
-                    case ActionType.ActionUpdate:
+                    case ActionType.Updated:
                         await MeetingRowsTable.Update((e as MeetingRows).Rows);
                         break;
                     default:
@@ -167,10 +168,10 @@ namespace McuRouter
             {
                 switch ((e as Conferences).Action)
                 {
-                    case ActionType.ActionInitialize:
+                    case ActionType.FullUpdate:
                         await ConferenceTable.Init((e as Conferences).Items);
                         break;
-                    case ActionType.ActionUpdate:
+                    case ActionType.Updated:
                         await ConferenceTable.Update((e as Conferences).Items);
                         break;
                     default:
@@ -182,7 +183,7 @@ namespace McuRouter
             {
                 switch ((e as WmPollings).Action)
                 {
-                    case ActionType.ActionInitialize:
+                    case ActionType.FullUpdate:
                         await PollingTable.Init((e as WmPollings).Pollings);
                         // Ready is set only here and only once per connection, whether or not the
                         // other tables have been initialized yet.
@@ -194,7 +195,7 @@ namespace McuRouter
                             OnReady?.Invoke();
                         }
                         break;
-                    case ActionType.ActionUpdate:
+                    case ActionType.Updated:
                         await PollingTable.Update((e as WmPollings).Pollings);
                         break;
                     default:
@@ -206,10 +207,10 @@ namespace McuRouter
             {
                 switch ((e as MyWebRTCEndpoint).Action)
                 {
-                    case ActionType.ActionInitialize:
+                    case ActionType.FullUpdate:
                         await PhoneCallTable.Init(e as MyWebRTCEndpoint);
                         break;
-                    case ActionType.ActionUpdate:
+                    case ActionType.Updated:
                         await PhoneCallTable.Update(e as MyWebRTCEndpoint);
                         break;
                     default:

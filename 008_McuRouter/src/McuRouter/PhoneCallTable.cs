@@ -102,7 +102,7 @@ namespace McuRouter
                         // a non-null value, so null means unchanged. For example, a notice with
                         // only holdState set leaves sdp, the party number and transactionId as
                         // they were.
-                        case ActionType.Update:
+                        case ActionType.Updated:
                             phoneCall = null;
                             if (!storage.TryGetValue(c.Id.Value, out phoneCall))
                             {
@@ -221,7 +221,7 @@ namespace McuRouter
                         // The row is removed before the session is notified, so the call leaves
                         // the table even when the notice cannot be sent; a session that
                         // Meetings.Get does not find gets no notice.
-                        case ActionType.Delete:
+                        case ActionType.Deleted:
                             if (storage.TryGetValue(c.Id.Value, out phoneCall))
                             {
                                 storage.Remove(c.Id.Value);

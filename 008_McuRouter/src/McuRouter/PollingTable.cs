@@ -90,7 +90,7 @@ namespace McuRouter
                     {
                         switch (poll.Action.Value)
                         {
-                            case ActionType.Delete:
+                            case ActionType.Deleted:
                                 {
                                     MyLog.Debug("PollingTable Delete row {0}", poll.Id);
 
@@ -118,7 +118,7 @@ namespace McuRouter
                                 }
                                 break;
 
-                            case ActionType.Update:
+                            case ActionType.Updated:
                                 {
                                     MyLog.Debug("PollingTable Update row {0}", poll.Id);
 
@@ -263,14 +263,14 @@ namespace McuRouter
             else
             {
                 pollRequest.Id = pr.WmPolling.Id;
-                pollRequest.Action = ActionType.Update;
+                pollRequest.Action = ActionType.Updated;
             }
             pollRequest.Owner = extension;
             // For extension "101" the record name becomes "101-poll".
             pollRequest.Name = extension + "-poll";
             pollRequest.Fields.Add(new Param { Name = "pv_polling_data", Value = content });
             wmPollings.Pollings.Add(pollRequest);
-            wmPollings.Action = ActionType.Update;
+            wmPollings.Action = ActionType.Updated;
 
             // The response is only logged.
             var resp = await Config.MyPhoneConnector.Send(wmPollings);

@@ -18,7 +18,7 @@ namespace McuRouter
 				// The URL is parsed on each access. An empty or relative setting makes the Uri
 				// constructor throw, and PbxFqdn and PbxPort then throw too. With no explicit
 				// port, Uri reports the scheme default, such as 443 for https.
-				return new(Config.ReadPbxConfig<string>("WEB_ROOT_EXT_SEC", ""));
+				return new(Config.ReadPbxConfig("WEB_ROOT_EXT_SEC", ""));
 			}
 		}
 		public static string PbxFqdn
@@ -57,7 +57,7 @@ namespace McuRouter
 		{
 			get 
 			{
-				return Config.ReadPbxConfig<DateTime>("MAINTENANCEEXPIRATION", DateTime.UtcNow.AddDays(10));
+				return Config.ReadPbxConfig("MAINTENANCEEXPIRATION", DateTime.UtcNow.AddDays(10));
 			}
 		}
 
@@ -74,7 +74,7 @@ namespace McuRouter
 				if (MaxParticipantsOverride>0)
 					return MaxParticipantsOverride;
 				else 
-					return Config.ReadPbxConfig<int>("WM_MAXPARTICIPANTS", 0);
+					return Config.ReadPbxConfig("WM_MAXPARTICIPANTS", 0);
 			}
 		}
 

@@ -12,6 +12,7 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using System;
 using System.Threading.Tasks;
+using WebMeetingBridge;
 
 namespace McuRouter;
 

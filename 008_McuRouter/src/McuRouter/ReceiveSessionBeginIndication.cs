@@ -68,17 +68,17 @@ public class ReceiveSessionBeginIndication
                     {
                         foreach (var p in C.Participants.Items)
                         {
-                            // Only JoinPending and Join statuses are announced; participants in
+                            // Only JOINING and CONNECTED statuses are announced; participants in
                             // any other status are skipped.
-                            if (p.Value.Status == MyPhone.Notifications.ConferenceParticipantStatus.JoinPending ||
-                                p.Value.Status == MyPhone.Notifications.ConferenceParticipantStatus.Join)
+                            if (p.Value.Status == MyPhone.Notifications.ConferenceParticipantStatus.JOINING ||
+                                p.Value.Status == MyPhone.Notifications.ConferenceParticipantStatus.CONNECTED)
                             {
-                                await mcu.TrySendAsync(await RemoteServiceRequest.CreateJoinAudioConferenceIndication(conferenceid: p.Value.Id,
+                                await mcu.TrySendAsync(await RemoteServiceRequest.CreateJoinAudioConferenceIndication(id: p.Value.Id,
                                                                                                                       number: p.Value.Number,
-                                                                                                                      displayname: p.Value.DisplayName,
-                                                                                                                      sessionid: sessionId,
-                                                                                                                      meetingid: M.MeetingId,
-                                                                                                                      link: M.OpenLink,
+                                                                                                                      displayName: p.Value.DisplayName,
+                                                                                                                      sessionId: sessionId,
+                                                                                                                      meetingId: M.MeetingId,
+                                                                                                                      openLinkKey: M.OpenLink,
                                                                                                                       muted: p.Value.Muted));
                             }
                         }

@@ -13,6 +13,7 @@ using NLog;
 using System;
 using System.Threading.Tasks;
 using WmClasses;
+using DateTime = System.DateTime;
 
 namespace McuRouter;
 
@@ -77,7 +78,7 @@ public class ReceiveSessionEndIndication
                             MeetingStateNotifications n = new();
                             n.States.Add(new MeetingStateNotification
                             {
-                                Action = ActionType.UPDATE,
+                                Action = ActionType.Updated,
                                 Id = mfs.Id,
                                 State = 0,
                             });
@@ -135,12 +136,12 @@ public class ReceiveSessionEndIndication
                             // its own.
                             await i.TrySendAsync(await RemoteServiceRequest.CreateQuitMeetingIndication(
                                 CMUtils.GenerateUploadDirectory(
-                                    portalName: Portal.PbxFqdn,
+                                    portalFqdn: Portal.PbxFqdn,
                                     portalSalt: Config.PortalSaltString,
                                     meetingId: MD.Meeting.MeetingId,
-                                    meetingIdSalt: Config.MeetingIdSaltString,
+                                    meetingSalt: Config.MeetingIdSaltString,
                                     sessionId: sessionId,
-                                    sessionIdSalt: Config.SessionIdSaltString),
+                                    sessionSalt: Config.SessionIdSaltString),
                                     MD.Meeting.MeetingId));
                         }
                     }

@@ -13,6 +13,7 @@ using NLog;
 using System;
 using System.Data.SqlTypes;
 using System.Threading.Tasks;
+using DateTime = System.DateTime;
 
 namespace McuRouter
 {

@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using NLog;
 using Newtonsoft.Json.Linq;
-using McuRouter.RunningState;
 
 namespace McuRouter
 {

@@ -8,7 +8,6 @@
  * TrySendAsync lets other code send through the current transport.
  */
 using Newtonsoft.Json.Linq;
-using PhoneSystem.Library;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -38,7 +38,7 @@ namespace McuRouter
         /// <summary>
         /// The parameter order differs from the field order: sessionId comes last.
         /// </summary>
-        public RouterData(string meetingId, string mcuFqdn, DateTime ts, bool active, string sessionId)
+        public RouterData(string meetingId, string mcuFqdn, DateTime ts, bool active, string sessionId = "")
         {
             MeetingId = meetingId;
             McuFqdn = mcuFqdn;

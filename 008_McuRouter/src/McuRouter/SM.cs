@@ -13,6 +13,7 @@ using NLog;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using WebMeetingBridge.ClusterManager;
 
 namespace McuRouter
 {

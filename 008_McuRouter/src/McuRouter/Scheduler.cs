@@ -8,6 +8,8 @@
  * SendSetPbxParameters clears it so that a new one is drawn.
  */
 using NLog;
+using Newtonsoft.Json.Linq;
+using WebMeetingBridge.ApiHandler;
 
 namespace McuRouter
 {

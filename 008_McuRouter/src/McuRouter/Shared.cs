@@ -15,9 +15,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
-using V2101;
-using static WmClasses.Config;
-using VConference = V2101.VideoConference;
+using DateTime = System.DateTime;
 
 namespace McuRouter
 {
@@ -214,7 +212,7 @@ namespace McuRouter
                 // gone; the connector reply is only logged.
                 MeetingStateNotification ntf = new()
                 {
-                    Action = ActionType.DELETE,
+                    Action = ActionType.Deleted,
                     Id = row.Id,
                     State = 0
                 };

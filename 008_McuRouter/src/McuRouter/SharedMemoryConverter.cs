@@ -3,6 +3,7 @@
  * changes one field and saves the whole list, and an unknown host is ignored with nothing written.
  */
 using System.Collections.Concurrent;
+using Newtonsoft.Json.Linq;
 
 namespace McuRouter
 {

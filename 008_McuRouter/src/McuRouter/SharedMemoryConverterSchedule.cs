@@ -4,7 +4,6 @@
  * that are already gone are skipped by Remove.
  */
 using System.Runtime.Intrinsics.X86;
-using static McuRouter.Api;
 
 namespace McuRouter
 {

@@ -3,7 +3,6 @@
  * class semaphore.
  */
 using System.Runtime.Intrinsics.X86;
-using static McuRouter.Api;
 
 namespace McuRouter
 {

@@ -6,6 +6,7 @@
  * fields, save the whole list, and ignore unknown hosts.
  */
 using System.Text.Json.Nodes;
+using Newtonsoft.Json.Linq;
 
 namespace McuRouter
 {

@@ -35,7 +35,7 @@ namespace McuRouter
     public SystemMessage()
     { }
 
-    public SystemMessage(IDataLayer dB, int rifSysMsg)
+    public SystemMessage(IDataLayer dB, int rifSysMsg = 0)
     {
       DB = dB;
       Id = rifSysMsg;

@@ -23,6 +23,7 @@ using MyPhone.Notifications;
 using Newtonsoft.Json.Linq;
 using NLog;
 using Wm.PortalServer;
+using DateTime = System.DateTime;
 
 namespace WebMeetingBridge
 {
@@ -196,7 +197,7 @@ namespace WebMeetingBridge
             {
                 WebMeetingParticipant res = new WebMeetingParticipant
                 {
-                    Action = ActionType.Add
+                    Action = ActionType.Inserted
                 };
 
                 res.Email = Security.SanitizeEmailString(participant.Email);
@@ -391,7 +392,7 @@ namespace WebMeetingBridge
                     // all reach the phone system together.
                     WebMeetingState req = new WebMeetingState
                     {
-                        Action = ActionType.Edit,
+                        Action = ActionType.Updated,
                         Id = mfr.Id,
                         Participants = new WebMeetingParticipants()
                     };
@@ -414,7 +415,7 @@ namespace WebMeetingBridge
                             req.Participants.Items.Add(pi);
                             // The participants block is marked Edit only once at least one
                             // attendee has been added to it.
-                            req.Participants.Action = ActionType.Edit;
+                            req.Participants.Action = ActionType.Updated;
                         }
                         else
                         {

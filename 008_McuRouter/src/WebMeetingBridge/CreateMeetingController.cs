@@ -20,7 +20,8 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.Threading.Tasks;
 using Wm.PortalServer;
-using static WMClasses;
+using WMClasses;
+using DateTime = System.DateTime;
 
 namespace WebMeetingBridge
 {
@@ -64,7 +65,7 @@ namespace WebMeetingBridge
                 if (String.IsNullOrEmpty(ApiUser.Extension) && (request.Extension == null))
                 {
                     throw new ApiRequiredParameterException(
-                        String.Format(ApiMessages.RequiredParameter, "extension")
+                        String.Format(null, ApiMessages.RequiredParameter, "extension")
                         );
                 }
 
@@ -72,13 +73,13 @@ namespace WebMeetingBridge
                 if (request.DateTime == null)
                 {
                     throw new ApiRequiredParameterException(
-                        String.Format(ApiMessages.RequiredParameter, "datetime")
+                        String.Format(null, ApiMessages.RequiredParameter, "datetime")
                         );
                 }
                 if (request.Subject == null)
                 {
                     throw new ApiRequiredParameterException(
-                        String.Format(ApiMessages.RequiredParameter, "subject")
+                        String.Format(null, ApiMessages.RequiredParameter, "subject")
                         );
                 }
 
@@ -93,7 +94,7 @@ namespace WebMeetingBridge
                     if (extension != Security.SanitizeExtension(extension))
                     {
                         throw new ApiInvalidParameterException(
-                            String.Format(ApiMessages.InvalidParameter, "extension")
+                            String.Format(null, ApiMessages.InvalidParameter, "extension")
                             );
                     }
                 }
@@ -135,7 +136,7 @@ namespace WebMeetingBridge
                 if (request.DateTime < DateTime.UtcNow)
                 {
                     throw new ApiInvalidParameterException(
-                        String.Format(ApiMessages.InvalidParameter, "datetime in the past")
+                        String.Format(null, ApiMessages.InvalidParameter, "datetime in the past")
                         );
                 }
 
@@ -149,7 +150,7 @@ namespace WebMeetingBridge
                 if (string.IsNullOrEmpty(mySubject))
                 {
                     throw new ApiInvalidParameterException(
-                        String.Format(ApiMessages.InvalidParameter, "subject")
+                        String.Format(null, ApiMessages.InvalidParameter, "subject")
                         );
                 }
 
@@ -159,16 +160,16 @@ namespace WebMeetingBridge
                 {
                     ExtensionNumber = extension,
                     Moderator = true,
-                    Action = ActionType.Insert
+                    Action = ActionType.Inserted
                 };
 
                 // Collects the invited participants; the set is marked Insert so they are added
                 // along with the meeting, and it stays empty when the body lists none.
                 WebMeetingParticipants theOthers = new WebMeetingParticipants();
-                theOthers.Action = ActionType.Insert;
+                theOthers.Action = ActionType.Inserted;
 
                 // Decode Profiles & Params
-                WebMeetingProfile isWebinar = WebMeetingProfile.Meeting;
+                WebMeetingProfile isWebinar = WebMeetingProfile.Webmeeting;
                 // Any type other than Webinar, including an absent one, keeps the Meeting profile.
                 if (request.Type == ApiWebMeetingType.Webinar)
                 {
@@ -219,13 +220,13 @@ namespace WebMeetingBridge
                     {
                         duration = (int)request.Duration;
                         if (duration <= 0 || duration > 24 * 60) throw new ApiInvalidParameterException(
-                            String.Format(ApiMessages.InvalidParameter, "duration")
+                            String.Format(null, ApiMessages.InvalidParameter, "duration")
                             );
                     }
                     catch (Exception)
                     {
                         throw new ApiInvalidParameterException(
-                            String.Format(ApiMessages.InvalidParameter, "duration")
+                            String.Format(null, ApiMessages.InvalidParameter, "duration")
                             );
                     }
                 }
@@ -255,7 +256,7 @@ namespace WebMeetingBridge
                             }
                             else // Bad Mail Address
                             {
-                                reply.ErrorInformation = String.Format(ApiMessages.InvalidParameter, "participant (" + par + ")");
+                                reply.ErrorInformation = String.Format(null, ApiMessages.InvalidParameter, "participant (" + par + ")");
                                 return this.BadRequest(reply);
                             }
                         }
@@ -263,7 +264,7 @@ namespace WebMeetingBridge
                     catch (Exception)
                     {
                         throw new ApiInvalidParameterException(
-                            String.Format(ApiMessages.InvalidParameter, "participants")
+                            String.Format(null, ApiMessages.InvalidParameter, "participants")
                             );
                     }
                 }
@@ -276,7 +277,7 @@ namespace WebMeetingBridge
                 // "AVT", webinar defaults give "T", and all three off gives an empty string.
                 WebMeetingState NewMeeting = new WebMeetingState()
                 {
-                    Action = ActionType.Schedule,
+                    Action = ActionType.Inserted,
                     Organizer = fromParticipant,
                     StartAtUTC = CMUtils.DateTimeToMySql(request.DateTime),
                     Name = mySubject,

@@ -11,6 +11,7 @@ using Microsoft.Net.Http.Headers;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Threading.Tasks;
+using WMClasses;
 
 namespace WebMeetingBridge
 {
@@ -39,7 +40,7 @@ namespace WebMeetingBridge
             meetingId = McuRouter.Security.SanitizeParanoidString(meetingId);
             if (string.IsNullOrEmpty(meetingId))
             {
-                reply.ErrorInformation = String.Format(ApiMessages.RequiredParameter, "/meetingId");
+                reply.ErrorInformation = String.Format(null, ApiMessages.RequiredParameter, "/meetingId");
                 return this.BadRequest(reply);
             }
 
@@ -71,7 +72,7 @@ namespace WebMeetingBridge
                 {
                     MyPhone.Notifications.WebMeetingState DeleteMeeting = new MyPhone.Notifications.WebMeetingState()
                     {
-                        Action = MyPhone.Notifications.ActionType.Delete,
+                        Action = MyPhone.Notifications.ActionType.Deleted,
                         Id = mfr.Id
                     };
                     ProtoBuf.IExtensible resultReceived = await McuRouter.Config.MyPhoneConnector!.Send(DeleteMeeting);

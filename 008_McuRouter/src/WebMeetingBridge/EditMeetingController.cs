@@ -14,6 +14,9 @@ using MyPhone.Notifications;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Threading.Tasks;
+using DateTime = System.DateTime;
+using WMClasses;
+using ProtoBuf;
 
 namespace WebMeetingBridge
 {
@@ -38,7 +41,7 @@ namespace WebMeetingBridge
             meetingId = McuRouter.Security.SanitizeParanoidString(meetingId);
             if (string.IsNullOrEmpty(meetingId))
             {
-                reply.ErrorInformation = String.Format(ApiMessages.RequiredParameter, "/meetingId");
+                reply.ErrorInformation = String.Format(null, ApiMessages.RequiredParameter, "/meetingId");
                 return this.BadRequest(reply);
             }
 
@@ -70,7 +73,7 @@ namespace WebMeetingBridge
             {
                 MyPhone.Notifications.WebMeetingState MPRequest = new MyPhone.Notifications.WebMeetingState()
                 {
-                    Action = MyPhone.Notifications.ActionType.Update,
+                    Action = MyPhone.Notifications.ActionType.Updated,
                     Id = mfr.Id
                 };
 
@@ -94,7 +97,7 @@ namespace WebMeetingBridge
                         if (request.DateTime < DateTime.UtcNow)
                         {
                             throw new ApiInvalidParameterException(
-                                String.Format(ApiMessages.InvalidParameter, "datetime in the past")
+                                String.Format(null, ApiMessages.InvalidParameter, "datetime in the past")
                                 );
                         }
                         MPRequest.StartAtUTC = CMUtils.DateTimeToMySql(request.DateTime);

@@ -16,6 +16,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Threading.Tasks;
 using Wm.PortalServer;
+using WMClasses;
 
 namespace WebMeetingBridge
 {
@@ -40,7 +41,7 @@ namespace WebMeetingBridge
             meetingId = McuRouter.Security.SanitizeParanoidString(meetingId);
             if (string.IsNullOrEmpty(meetingId))
             {
-                reply.ErrorInformation = String.Format(ApiMessages.RequiredParameter, "/meetingId");
+                reply.ErrorInformation = String.Format(null, ApiMessages.RequiredParameter, "/meetingId");
                 return this.BadRequest(reply);
             }
 
@@ -75,7 +76,7 @@ namespace WebMeetingBridge
                 {
                     MyPhone.Notifications.WebMeetingState MPRequest = new MyPhone.Notifications.WebMeetingState()
                     {
-                        Action = MyPhone.Notifications.ActionType.Update,
+                        Action = MyPhone.Notifications.ActionType.Updated,
                         Id = mfr.Id,
                         Participants = new MyPhone.Notifications.WebMeetingParticipants()
                     };
@@ -92,21 +93,21 @@ namespace WebMeetingBridge
                             // item is marked Update, and so is the participant set that holds it.
                             if (mfr.Meeting.Participants.Where(p => p.Email.EmailEquals(part.Email)).FirstOrDefault() != null)
                             {
-                                part.Action = MyPhone.Notifications.ActionType.Update;
+                                part.Action = MyPhone.Notifications.ActionType.Updated;
                                 MPRequest.Participants.Items.Add(part);
-                                MPRequest.Participants.Action = MyPhone.Notifications.ActionType.Update;
+                                MPRequest.Participants.Action = MyPhone.Notifications.ActionType.Updated;
                             }
                             else
                             {
                                 MyLog.Info("Participant {0} not found in MeetingId {1}", part.Email, mfr.Meeting.MeetingId);
-                                reply.ErrorInformation = string.Format(ApiMessages.ParticipantNotFound, part.Email);
+                                reply.ErrorInformation = string.Format(null, ApiMessages.ParticipantNotFound, part.Email);
                                 return this.NotFound(reply);
                             }
 
                         }
                         else
                         {
-                            reply.ErrorInformation = String.Format(ApiMessages.InvalidParameter, "participant (" + par + ")");
+                            reply.ErrorInformation = String.Format(null, ApiMessages.InvalidParameter, "participant (" + par + ")");
                             return this.BadRequest(reply);
                         }
                     }

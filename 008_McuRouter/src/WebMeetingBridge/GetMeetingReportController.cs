@@ -35,7 +35,7 @@ namespace WebMeetingBridge
 
             if (string.IsNullOrEmpty(extension))
             {
-                reply.ErrorInformation = string.Format(ApiMessages.RequiredParameter, "/extension");
+                reply.ErrorInformation = string.Format(null, ApiMessages.RequiredParameter, "/extension");
                 return BadRequest(reply);
             }
 
@@ -53,7 +53,7 @@ namespace WebMeetingBridge
                 }
                 catch (Exception)
                 {
-                    reply.ErrorInformation = string.Format(ApiMessages.InvalidParameter, "startDate");
+                    reply.ErrorInformation = string.Format(null, ApiMessages.InvalidParameter, "startDate");
                     return BadRequest(reply);
                 }
             }
@@ -66,14 +66,14 @@ namespace WebMeetingBridge
                 }
                 catch (Exception)
                 {
-                    reply.ErrorInformation = string.Format(ApiMessages.InvalidParameter, "endDate");
+                    reply.ErrorInformation = string.Format(null, ApiMessages.InvalidParameter, "endDate");
                     return BadRequest(reply);
                 }
             }
 
             if (sDate != default && eDate != default && sDate > eDate)
             {
-                reply.ErrorInformation = string.Format(ApiMessages.InvalidParameter, "startDate-endDate range");
+                reply.ErrorInformation = string.Format(null, ApiMessages.InvalidParameter, "startDate-endDate range");
                 return BadRequest(reply);
             }
 

@@ -432,6 +432,7 @@ namespace WebMeetingBridge
         private string EncodedWmData;
         private string WmData;
         private string Title;
+        private string Theme;
         private string AppUrl;
         private string ClientUrl;
 

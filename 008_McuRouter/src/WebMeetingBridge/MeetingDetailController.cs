@@ -31,7 +31,7 @@ namespace WebMeetingBridge
 
             if (string.IsNullOrEmpty(meetingId))
             {
-                reply.ErrorInformation = string.Format(ApiMessages.RequiredParameter, "/meetingId");
+                reply.ErrorInformation = string.Format(null, ApiMessages.RequiredParameter, "/meetingId");
                 return BadRequest(reply);
             }
 

@@ -249,8 +249,8 @@ namespace WebMeetingBridge
                         {
                             await Config.WritePbxConfigAsync("WEBMEETING_ONBOARD", "0");
                             await SM.ResetAsync();
-                            await ApiHandler.Append(new ApiRouterReset(Config.McuRouterFqdn), true);
-                            await ApiHandler.TryAppendSetPbxParameters(true);
+                            await McuRouter.ApiHandler.Append(new ApiRouterReset(Config.McuRouterFqdn), true);
+                            await McuRouter.ApiHandler.TryAppendSetPbxParameters(true);
                             reply.Status = "success";
                         }
                         else
@@ -264,8 +264,8 @@ namespace WebMeetingBridge
                         {
                             await Config.WritePbxConfigAsync("WEBMEETING_ONBOARD", "1");
                             await SM.ResetAsync();
-                            await ApiHandler.Append(new ApiRouterReset(Config.McuRouterFqdn), true);
-                            await ApiHandler.TryAppendSetPbxParameters(true);
+                            await McuRouter.ApiHandler.Append(new ApiRouterReset(Config.McuRouterFqdn), true);
+                            await McuRouter.ApiHandler.TryAppendSetPbxParameters(true);
                             reply.Status = "success";
                         }
                         else

@@ -17,10 +17,10 @@ using System.Threading.Tasks;
 using MyPhone.Notifications;
 using ProtoBuf;
 using WMClasses;
-using McuRouter.lib;
 using Microsoft.AspNetCore.Http;
 using System.ComponentModel.DataAnnotations;
 using System.Net;
+using DateTime = System.DateTime;
 
 namespace WebMeetingBridge
 {

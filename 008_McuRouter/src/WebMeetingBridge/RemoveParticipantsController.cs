@@ -45,7 +45,7 @@ namespace WebMeetingBridge
             meetingId = Security.SanitizeParanoidString(meetingId, 0);
             if (String.IsNullOrEmpty(meetingId))
             {
-                reply.ErrorInformation = string.Format(ApiMessages.RequiredParameter, "/meetingId");
+                reply.ErrorInformation = string.Format(null, ApiMessages.RequiredParameter, "/meetingId");
                 return BadRequest(reply);
             }
 
@@ -80,7 +80,7 @@ namespace WebMeetingBridge
                 {
                     var participantRequest = new WebMeetingState
                     {
-                        Action = ActionType._EDIT,
+                        Action = ActionType.Updated,
                         Id = mfr.Id,
                         Participants = new WebMeetingParticipants()
                     };
@@ -89,7 +89,7 @@ namespace WebMeetingBridge
                     {
                         var part = new WebMeetingParticipant()
                         {
-                            Action = ActionType._DELETE
+                            Action = ActionType.Deleted
                         };
 
                         part.Email = Security.SanitizeEmailString(s.Email);
@@ -102,13 +102,13 @@ namespace WebMeetingBridge
                             if (found != null)
                             {
                                 part.Key = found.Key;
-                                participantRequest.Participants.Action = ActionType._EDIT;
+                                participantRequest.Participants.Action = ActionType.Updated;
                                 participantRequest.Participants.Items.Add(part);
                             }
                             else
                             {
                                 MyLog.Info("Participant {0} not found in MeetingId {1}", part.Email, mfr.Meeting.MeetingId);
-                                reply.ErrorInformation = string.Format(ApiMessages.ParticipantNotFound, part.Email);
+                                reply.ErrorInformation = string.Format(null, ApiMessages.ParticipantNotFound, part.Email);
                                 // This returns from inside the loop, so items already collected
                                 // for earlier emails are discarded and nothing is sent.
                                 return NotFound(reply);
@@ -126,7 +126,7 @@ namespace WebMeetingBridge
                     }
                     else
                     {
-                        reply.ErrorInformation = string.Format(ApiMessages.InvalidParameter, "participants");
+                        reply.ErrorInformation = string.Format(null, ApiMessages.InvalidParameter, "participants");
                         return BadRequest(reply);
                     }
                     // The reply becomes success once Send returns; its result is only logged, not

@@ -20,9 +20,9 @@ using ProtoBuf;
 using WMClasses;
 using McuRouter;
 using DataLayer;
-using McuRouter.lib;
 using Microsoft.AspNetCore.Http;
 using System.ComponentModel.DataAnnotations;
+using DateTime = System.DateTime;
 
 namespace WebMeetingBridge
 {

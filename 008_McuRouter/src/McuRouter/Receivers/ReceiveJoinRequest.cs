@@ -79,7 +79,7 @@ public class ReceiveJoinRequest
                         {
                             MyPhone.Notifications.MeetingStateNotifications msn = new MyPhone.Notifications.MeetingStateNotifications();
                             MyPhone.Notifications.MeetingStateNotification msn1 = new MyPhone.Notifications.MeetingStateNotification();
-                            msn1.Action = MyPhone.Notifications.ActionType.ADDED;
+                            msn1.Action = MyPhone.Notifications.ActionType.Inserted;
                             msn1.Id = mfr.Id;
                             msn1.State = (int)MyPhone.Notifications.MeetingStates.ACTIVE;
                             msn.States.Add(msn1);

@@ -6,6 +6,7 @@
  * token keeps being requested.
  */
 using NLog;
+using McuRouter;
 
 namespace WebMeetingBridge.ApiHandler
 {

@@ -2,10 +2,10 @@
  * Bundles an AudioInfo with a timestamp and an integer status; it holds data only.
  */
 using MyPhone.Notifications;
-using MyPhoneMessages;
 using NLog;
 using System;
 using WebMeetingBridge;
+using DateTime = System.DateTime;
 
 namespace WebMeetingBridge.ClusterManager;
 

@@ -16,6 +16,7 @@ using Newtonsoft.Json;
 using NLog;
 using MyPhone.Notifications;
 using WMClasses;
+using DateTime = System.DateTime;
 
 // ReSharper disable ConvertToUsingDeclaration
 
