@@ -68,8 +68,7 @@ public sealed class TorreLinTests(TorreLinRun run) : IClassFixture<TorreLinRun>
         var start = DateTime.UtcNow.AddMinutes(-1);
         try
         {
-            var packet = Part038.CallHistoryReceiverTests.End(Part038.CallHistoryReceiverTests.Segment(new Part038.Packet(), chid, 1, line, caller, extension,
-                start, null, start.AddSeconds(20), (ulong)CallHistoryReceiver.FailCode.NoAnswerTimeout), chid, start.AddSeconds(20)).ToBytes();
+            var packet = Part038.CallHistoryReceiverTests.InboundCall(chid, line, caller, extension, start, answered: false);
             var sent = false;
             await run.Until(() => sent = sent || Send(packet));
 
