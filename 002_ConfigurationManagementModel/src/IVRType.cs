@@ -8,6 +8,11 @@ namespace ConfigurationManagementModel
 		Default = 0,
 		CodeBased = 1,
 		ScriptBased = 2,
-		Wakeup = 3
+		Wakeup = 3,
+		Ivr,
+		NonDirectDN,
+		UngroupedFinalDestination,
+		UngroupedStarter,
+		WakeUp = Wakeup,
 	}
 }

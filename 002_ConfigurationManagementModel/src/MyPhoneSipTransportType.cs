@@ -7,6 +7,7 @@ namespace ConfigurationManagementModel
 	{
 		UDP = 0,
 		TCP = 1,
-		TLS = 2
+		TLS = 2,
+		Udp = UDP,
 	}
 }

@@ -28,7 +28,7 @@ public static partial class OutboundRuleExtensions
     /// Returns false for any entry it cannot accept and leaves result untouched unless the length
     /// cap is hit; duplicates collapse because values are gathered in a set.
     /// </summary>
-    public static bool RangeToComaSeparated(string val, ref string result, bool onlyNumbers = false)
+    public static bool RangeToComaSeparated(this string val, ref string result, bool onlyNumbers = false)
     {
         if (string.IsNullOrWhiteSpace(val))
         {
@@ -119,7 +119,7 @@ public static partial class OutboundRuleExtensions
     /// Plain numbers must match their own decimal form, so "007" stays as written among the
     /// non-numeric entries, which come first in the output in input order.
     /// </summary>
-    public static string ConvertToRanges(string val)
+    public static string ConvertToRanges(this string val)
     {
         if (string.IsNullOrWhiteSpace(val))
             return "";

@@ -838,7 +838,7 @@ namespace ConfigurationManagementModel
             ps.SetParameter(ParameterDefinitions.MailPort, port.ToString(), saver);
         }
 
-        public static (string Host, int Port) ParseMailServer(string server, bool enableSSL)
+        public static (string Host, int Port) ParseMailServer(this string server, bool enableSSL)
         {
             // Splits at the last colon, so "smtp.x:2525" gives ("smtp.x", 2525). Without a colon,
             // the port defaults to the well-known SMTP port for the mode, which is the reverse of

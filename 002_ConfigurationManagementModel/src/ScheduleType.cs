@@ -9,6 +9,7 @@ namespace ConfigurationManagementModel
 		Weekly = 1,
 		Monthly = 2,
 		Hourly = 3,
-		Immediate = 4
+		Immediate = 4,
+		EveryHours = Hourly,
 	}
 }

@@ -8,5 +8,6 @@ namespace ConfigurationManagementModel
 		Any,
 		IPV4,
 		IPV6,
+		Auto,
 	}
 }

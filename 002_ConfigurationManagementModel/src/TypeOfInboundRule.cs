@@ -7,5 +7,6 @@ namespace ConfigurationManagementModel
 	{
 		DID,
 		CID,
+		Did = DID,
 	}
 }

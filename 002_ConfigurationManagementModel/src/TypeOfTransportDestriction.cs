@@ -9,5 +9,6 @@ namespace ConfigurationManagementModel
 		UDP,
 		TCP,
 		TLS,
+		AUTO,
 	}
 }

@@ -62,4 +62,20 @@ public sealed class Microsoft365AccessTokenManager : IMicrosoft365AccessTokenMan
     public Task<string> GetAsync(CancellationToken token = default) => GetAsync(_repository.ReadConfig().TenantId, token);
 
     public void ResetAccessToken() => _apps.Clear();
+
+    public async Task<string[]> GetRolesAsync(CancellationToken token = default)
+    {
+        // The token is a JWT: its payload (the second dot-separated part, base64url) lists the
+        // granted application roles under "roles".
+        var accessToken = await GetAsync(token);
+        var parts = accessToken.Split('.');
+        if (parts.Length < 2)
+            return [];
+        var payload = parts[1].Replace('-', '+').Replace('_', '/');
+        payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
+        using var json = System.Text.Json.JsonDocument.Parse(Convert.FromBase64String(payload));
+        return json.RootElement.TryGetProperty("roles", out var roles) && roles.ValueKind == System.Text.Json.JsonValueKind.Array
+            ? roles.EnumerateArray().Select(r => r.GetString()).Where(r => r != null).ToArray()
+            : [];
+    }
 }

@@ -19,11 +19,11 @@ namespace _BRIVOLIA.Filesystem
 
         IFile CreateFile(string name);
 
-        Task DeleteFileAsync(string name, CancellationToken cancellationToken);
+        Task DeleteFileAsync(string name, CancellationToken cancellationToken = default);
 
         IFile OpenFile(string name);
 
-        Task<bool> FileExistsAsync(string name, CancellationToken cancellationToken);
+        Task<bool> FileExistsAsync(string name, CancellationToken cancellationToken = default);
 
         IEnumerable<string> GetSubfolders();
 

@@ -61,6 +61,9 @@ public record MultiaccountDevice
     public string TimeZone { get; set; } = string.Empty;
     public MultiaccountDeviceProvisioning Provisioning { get; set; }
     public string? RpsKey { get; set; }
+
+    /// <summary>A copy of the device no longer assigned to the group numbered <paramref name="group"/>.</summary>
+    public MultiaccountDevice WithGroupRemoved(string group) => Group == group ? this with { Group = string.Empty } : this;
     public string? RpsExpires { get; set; }
 }
 

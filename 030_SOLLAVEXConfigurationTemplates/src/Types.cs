@@ -26,7 +26,11 @@ namespace SOLLAVEX.Configuration.Templates;
         SBC,
         LocalHTTPS,
         Local = LocalLan,
-        Secure = SBC
+        Secure = SBC,
+        RPS,
+        Registrar,
+        RemoteSPM,
+        RemoteSecure,
     }
 
     public enum FileFormat
@@ -48,7 +52,8 @@ namespace SOLLAVEX.Configuration.Templates;
         /// left out of GetVoipProviderCountries.
         /// </summary>
         Deleted,
-        Unknown
+        Unknown,
+        deleted = Deleted,
     }
 
     public enum DeviceType
@@ -66,7 +71,19 @@ namespace SOLLAVEX.Configuration.Templates;
         QueueLogin,
         ProfileStatus,
         Line,
-        None
+        None,
+        AgentConsole,
+        CallPark,
+        CallPressure,
+        Conference,
+        DND,
+        Forward,
+        Paging,
+        PickUp,
+        Presence,
+        Profile,
+        Queue,
+        RingGroup,
     }
     
     public enum XferTypeEnum

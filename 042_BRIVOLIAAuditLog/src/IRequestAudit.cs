@@ -9,8 +9,8 @@ namespace _BRIVOLIA.AuditLog
     public interface IRequestAudit
     {
         bool IsEnabled { get; }
-        void Audit<TObjectType>(AuditActionType action, TObjectType objectType, string? objectName,
-            string? prevDataSerialized, string? newDataSerialized) where TObjectType : Enum;
+        void Audit<TObjectType>(AuditActionType action, TObjectType objectType, string? objectName = null,
+            string? prevDataSerialized = null, string? newDataSerialized = null) where TObjectType : Enum;
         void AuditMyPhone<TObjectType>(string userName, AuditActionType action, TObjectType objectType,
             string? objectName, string? prevDataSerialized, string? newDataSerialized) where TObjectType : Enum;
     }

@@ -79,6 +79,10 @@ public enum EndpointType
     ServiceCall = 14,
     Invalid = 15,
     RoutePoint = 16,
+    /// <summary>A queue's prompt being spoken to the caller.</summary>
+    SPEAK_QUEUE_PROMPT = 17,
+    /// <summary>A redirect of the call.</summary>
+    REDIRECT = 18,
     /// <summary>
     /// LastValid is an alias with the value 11, the same as DirSip, so Convert maps it to
     /// Extension.

@@ -134,7 +134,15 @@ namespace _BRIVOLIA.SBC
             }
         }
 
-        public Group Group { get; private set; }
+        public Group Group { get; set; }
+
+        /// <summary>The controller's stored record with its group field set from Group, to be saved in a batch.</summary>
+        public Statistics Record()
+        {
+            var stat = PhoneSystem.Root.CreateStatistics("S_SBC", Name);
+            stat[F_GROUP] = ((DN)Group)?.Number;
+            return stat;
+        }
 
         public string PhoneMAC { get; set; }
 

@@ -19,7 +19,7 @@ namespace XAPI
     using DNType = ExtensionUtils.DNType;
 
     public abstract class BaseDNController<TOMType, TXAPIType> : BaseEntityController<TOMType, TXAPIType>
-        where TOMType : class, IOMStorable, IDisposable
+        where TOMType : class, IOMStorable, IOMSnapshot, IDisposable
         where TXAPIType : XDN, new()
     {
         private readonly DNType _type;

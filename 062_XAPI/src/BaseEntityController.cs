@@ -13,11 +13,12 @@ using System.ComponentModel.DataAnnotations;
 using SOLLAVEX.Configuration;
 using XAPI.Helpers;
 using XAPI.Wizards;
+using _BRIVOLIA.AuditLog;
 
 namespace XAPI
 {
     public abstract class BaseEntityController<TOMType, TXAPIType> : BaseODataController<TOMType, TXAPIType>
-        where TOMType : class, IOMStorable, IDisposable
+        where TOMType : class, IOMStorable, IOMSnapshot, IDisposable
         where TXAPIType : class
     {
         [EnableQuery]

@@ -12,11 +12,13 @@ using SOLLAVEX.Configuration;
 using XAPI.Services;
 using XAPI.Validators;
 using XAPI.Wizards;
+using _BRIVOLIA.AuditLog;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace XAPI
 {
     public abstract class BaseODataController<TOMType, TXAPIType> : ODataController
-        where TOMType : class, IOMStorable, IDisposable
+        where TOMType : class, IOMStorable, IOMSnapshot, IDisposable
         where TXAPIType : class
     {
         protected IActionResult Saved(TOMType dest, Delta<TXAPIType> delta)

@@ -14,6 +14,8 @@ using System.ComponentModel.DataAnnotations;
 using SOLLAVEX.Configuration;
 using XAPI.Extensions;
 using XAPI.Wizards;
+using _BRIVOLIA.AuditLog;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace XAPI
 {

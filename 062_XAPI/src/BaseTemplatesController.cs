@@ -15,9 +15,10 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using SOLLAVEX.Configuration;
-using XAPI.Configuration;
 using XAPI.Models;
 using XAPI.Validators;
+using _BRIVOLIA.AuditLog;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace XAPI
 {

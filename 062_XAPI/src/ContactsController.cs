@@ -20,9 +20,7 @@ using ConfigurationManagementModel;
 using CsvHelper;
 using CsvHelper.Configuration;
 using ExtensionUtils;
-using GenericUtils;
 using GenericUtilsNet;
-using GenericUtilsNet.Contacts;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -409,7 +407,7 @@ namespace XAPI
         /// <response code="403">Forbidden in case of user does not have privilege to perform the action.</response>
         /// <response code="500">Internal Server error when something went wrong while compiling file.</response>
         [HttpGet("ExportContacts")]
-        [AllowTokenInQuery("access_token", foldTokenToCookie: false)]
+        [AllowTokenInQuery("access_token")]
         [AllowSynchronousIO]
         public IActionResult ExportContacts([FromServices] ITenant tenant, CancellationToken cancellationToken)
         {
@@ -480,7 +478,7 @@ namespace XAPI
         /// <response code="403">Forbidden in case of user does not have privilege to perform the action.</response>
         /// <response code="500">Internal Server error when something went wrong while compiling file.</response>
         [HttpPost("xapi/v1/Contacts/ExportSelectedContacts")]
-        [AllowTokenInQuery("access_token", foldTokenToCookie: true)]
+        [AllowTokenInQuery("access_token")]
         [AllowSynchronousIO]
         [ODataIgnored]
         public IActionResult ExportSelectedContacts([FromForm, Required] int[] ids, [FromServices] ITenant tenant, CancellationToken cancellationToken)
@@ -516,7 +514,7 @@ namespace XAPI
         [RequestFormLimits(MultipartBodyLengthLimit = 1024 * 1024 * 10)] // 10MB, Although actual value is limited by higher API logic
         [HttpPost("xapi/v1/Contacts/Pbx.ImportContacts")]
         [ODataIgnored] // Needed because we're not using formdata as the input parameter for the method
-        [AllowTokenInQuery("access_token", foldTokenToCookie: false)]
+        [AllowTokenInQuery("access_token")]
         public async Task<ImportResult> ImportContacts([Required] IFormFile fileInput, [FromServices] ITenant tenant, CancellationToken cancellationToken)
         {
             // Holds only rows that passed Validate. They are saved together after the read loop

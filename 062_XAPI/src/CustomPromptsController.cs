@@ -34,6 +34,7 @@ using XAPI.Models;
 using XAPI.Validators;
 using XAPI.Wizards;
 using _BRIVOLIA.AuditLog;
+using Microsoft.AspNetCore.OData.Formatter;
 
 namespace XAPI
 {

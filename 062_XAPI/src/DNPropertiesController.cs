@@ -17,7 +17,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Net.Mime;
 
-using BRIVOLIA.AuditLog;
+using _BRIVOLIA.AuditLog;
 
 using SOLLAVEX.Configuration;
 

@@ -117,7 +117,7 @@ namespace XAPI
                     GlobalACPRMSET = phoneSystem.GetParameterValue("ACPRMSET"),
                     Is3CXFQDN = phoneSystem.Is3CXFQDN(),
                     IsTranscriptionEnabled = phoneSystem.IsTranscriptionEnabled(),
-                    IsRemoteBackup = remoteStorageServiceFactory.Invoke(RemoteStorageSubsystem.BackupBlob).IsConfigured()
+                    IsRemoteBackup = remoteStorageServiceFactory.Invoke(RemoteStorageSubsystem.BACKUP).IsConfigured()
                 });
         }
 

@@ -15,7 +15,7 @@ using System.ComponentModel.DataAnnotations;
 using SOLLAVEX.Configuration;
 
 using XAPI.Models;
-using BRIVOLIA.AuditLog;
+using _BRIVOLIA.AuditLog;
 using ConfigurationManagementModel;
 using ExtensionUtils;
 

@@ -46,7 +46,7 @@ public class FxsController : ODataController
 	private readonly IModelConverter<MultiaccountDeviceProvisioning, XFxsProvisioning> _provConveter;
 	private readonly IMacAddressUniqueService _macAddressUniqueService;
 	private readonly IRpsService _rpsService;
-	private readonly BRIVOLIA.AuditLog.IRequestAudit _auditor;
+	private readonly _BRIVOLIA.AuditLog.IRequestAudit _auditor;
 
 	public FxsController(IMultiaccountDeviceRepository _multiAccountDeviceRepository, ITenant _tenant, IPhoneSystem _phoneSystem,
 		FxsTemplateReaderService _templateReaderService, IFxsTemplates _fxsTemplates,
@@ -54,7 +54,7 @@ public class FxsController : ODataController
 		IModelConverter<MultiaccountDevice, XFxs> _conveter, IModelConverter<SIPDevice, XRegistrarFxs> _xRegistrarFxsConveter,
 		IModelConverter<MultiaccountDeviceProvisioning, XFxsProvisioning> _provConveter,
 		IMacAddressUniqueService _macAddressUniqueService, IRpsService _rpsService,
-		BRIVOLIA.AuditLog.IRequestAudit _auditor)
+		_BRIVOLIA.AuditLog.IRequestAudit _auditor)
 	{
 		this._multiAccountDeviceRepository = _multiAccountDeviceRepository;
 		this._tenant = _tenant;
@@ -344,7 +344,7 @@ public class FxsController : ODataController
 		// after is read from the saved device, so the audit record and the Created body show what
 		// was stored.
 		var after = ToXAPI(dest);
-		_auditor.AuditAction(created ? BRIVOLIA.AuditLog.AuditActionType.AddNew : BRIVOLIA.AuditLog.AuditActionType.Modified, ExtensionUtils.CfgItemType.DectDevice, dest.Name, before, after);
+		_auditor.AuditAction(created ? _BRIVOLIA.AuditLog.AuditActionType.AddNew : _BRIVOLIA.AuditLog.AuditActionType.Modified, ExtensionUtils.CfgItemType.DectDevice, dest.Name, before, after);
 
 		// Registration starts only when the template enables it and the system property is set.
 		// The device is saved a second time only if Register returns true.

@@ -14,7 +14,7 @@ using SOLLAVEX.Configuration;
 using SOLLAVEX.Configuration.Templates;
 using XAPI.Models;
 using XAPI.Wizards;
-using BRIVOLIA.AuditLog;
+using _BRIVOLIA.AuditLog;
 using XAPI.Extensions;
 
 namespace XAPI;

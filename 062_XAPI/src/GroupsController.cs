@@ -251,11 +251,11 @@ namespace XAPI
             }
 
             // SBC files
-            foreach (var sbc in _sbcService.SBCList().Where(x => x.Group?.ID == company.ID))
+            foreach (var sbc in _sbcService.Entries.Where(x => x.Group?.ID == company.ID))
             {
                 // SBCs owned by the company move to the root group.
                 sbc.Group = _phoneSystem.RootGroup();
-                transaction.AppendUpdate(sbc);
+                transaction.AppendUpdate(sbc.Record());
             }
 
             //unassign multi account devices

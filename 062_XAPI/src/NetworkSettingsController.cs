@@ -20,7 +20,7 @@ using Microsoft.AspNetCore.OData.Routing.Controllers;
 using XAPI.Models;
 using ExtensionUtils;
 using SOLLAVEX.Configuration;
-using BRIVOLIA.AuditLog;
+using _BRIVOLIA.AuditLog;
 using NetworkInterface = System.Net.NetworkInformation.NetworkInterface;
 
 namespace XAPI;

@@ -18,7 +18,6 @@ using Microsoft.AspNetCore.OData.Formatter;
 using Microsoft.AspNetCore.OData.Query;
 using Microsoft.AspNetCore.OData.Routing.Controllers;
 using SOLLAVEX.Configuration;
-using XAPI.Authorization;
 using XAPI.Extensions;
 using XAPI.Helpers;
 using XAPI.Models;
@@ -38,8 +37,8 @@ namespace XAPI
         [EnableQuery(EnsureStableOrdering = false)]
         public IActionResult Get([FromServices] ITenant tenant, [FromServices] IPhoneSystem phoneSystem, ODataQueryOptions<XPeer> queryOptions)
         {
-            bool sysExtHidden = GetHideSystemExtensions(phoneSystem);
-            string faxServerNumber = GetFaxOverEmailGateway(phoneSystem);
+            bool sysExtHidden = phoneSystem.GetHideSystemExtensions();
+            string faxServerNumber = phoneSystem.GetFaxOverEmailGateway();
             IEnumerable<XPeer> peers = tenant.GetPeers().Select(dn => dn.DnToPeerFactory(phoneSystem, sysExtHidden, faxServerNumber));
             // The default comparer is applied only when no $orderby was sent; otherwise the query
             // layer sorts the sequence and a comparer sort here would just be replaced.
@@ -69,8 +68,8 @@ namespace XAPI
             // Only one peer is converted here, so the two settings are read inline rather than
             // held in locals.
             return Ok(dn.DnToPeerFactory(phoneSystem,
-                                GetHideSystemExtensions(phoneSystem),
-                                GetFaxOverEmailGateway(phoneSystem)));
+                                phoneSystem.GetHideSystemExtensions(),
+                                phoneSystem.GetFaxOverEmailGateway()));
         }
 
         /// <summary>
@@ -82,8 +81,8 @@ namespace XAPI
         {
             // Same pipeline as Get, but the source is the tenant's report peer set instead of all
             // peers.
-            bool sysExtHidden = GetHideSystemExtensions(phoneSystem);
-            string faxServerNumber = GetFaxOverEmailGateway(phoneSystem);
+            bool sysExtHidden = phoneSystem.GetHideSystemExtensions();
+            string faxServerNumber = phoneSystem.GetFaxOverEmailGateway();
             IEnumerable<XPeer> peers = tenant.GetReportPeers().Select(dn => dn.DnToPeerFactory(phoneSystem, sysExtHidden, faxServerNumber));
             if (queryOptions.OrderBy == null)
             {
@@ -105,8 +104,8 @@ namespace XAPI
             // The set gives constant-time lookups; because the filter walks the tenant's peers,
             // each peer appears at most once even if its number is repeated in the request.
             HashSet<string> peersSet = new(peersRequest.DnNumbers);
-            bool sysExtHidden = GetHideSystemExtensions(phoneSystem);
-            string faxServerNumber = GetFaxOverEmailGateway(phoneSystem);
+            bool sysExtHidden = phoneSystem.GetHideSystemExtensions();
+            string faxServerNumber = phoneSystem.GetFaxOverEmailGateway();
             // Matching uses the set's default ordinal string comparison, numbers with no peer are
             // silently left out, and the result keeps GetPeers order with no sorting.
             return Ok(tenant.GetPeers().Where(peer => peersSet.Contains(peer.Number))

@@ -7,7 +7,7 @@
  * request audit log. The purge, archive and bulk-archive endpoints hand the work to
  * IRecordingOperationsService and return without reporting results.
  */
-using BRIVOLIA.Recordings;
+using _BRIVOLIA.Recordings;
 using ConfigurationManagementModel;
 using ExtensionUtils;
 using ExtensionUtils.Extensions;
@@ -36,7 +36,7 @@ namespace XAPI
     /// </summary>
     [ApiExplorerSettings(IgnoreApi = true)]
     [ElectronCorsPolicy]
-    public class RecordingsController : DbDataController<BRIVOLIA.Reports.Models.XRecording>
+    public class RecordingsController : DbDataController<_BRIVOLIA.Reports.Models.XRecording>
     {
         private readonly ILogger<RecordingsController> _logger;
         private readonly IRecordings _recordings;
@@ -48,7 +48,7 @@ namespace XAPI
         /// Builds a remote storage service for a chosen subsystem; this controller only asks it for
         /// the recording archive, to learn whether archiving is configured.
         /// </summary>
-        private readonly Func<BRIVOLIA.Filesystem.RemoteStorageSubsystem, BRIVOLIA.Filesystem.IRemoteStorageService> _remoteStorageFactory;
+        private readonly Func<_BRIVOLIA.Filesystem.RemoteStorageSubsystem, _BRIVOLIA.Filesystem.IRemoteStorageService> _remoteStorageFactory;
 
         public RecordingsController(
             ILogger<RecordingsController> logger,
@@ -57,7 +57,7 @@ namespace XAPI
             IPhoneSystem phoneSystem,
             ISystemInformationService systemInformationService,
             AuditLog.IRequestAudit auditLog,
-            Func<BRIVOLIA.Filesystem.RemoteStorageSubsystem, BRIVOLIA.Filesystem.IRemoteStorageService> remoteStorageFactory)
+            Func<_BRIVOLIA.Filesystem.RemoteStorageSubsystem, _BRIVOLIA.Filesystem.IRemoteStorageService> remoteStorageFactory)
         {
             _logger = logger;
             _recordings = recordings;
@@ -74,7 +74,7 @@ namespace XAPI
         /// </summary>
         [HttpGet]
         [Authorize(Policy = nameof(GenericUtilsNet.PolicyName.XRecordings))]
-        public override Task<PageResult<BRIVOLIA.Reports.Models.XRecording>> Get([FromServices] Wizards.IDbReaderServce<BRIVOLIA.Reports.Models.XRecording> service, ODataQueryOptions<BRIVOLIA.Reports.Models.XRecording> queryOptions,
+        public override Task<PageResult<_BRIVOLIA.Reports.Models.XRecording>> Get([FromServices] Wizards.IDbReaderServce<_BRIVOLIA.Reports.Models.XRecording> service, ODataQueryOptions<_BRIVOLIA.Reports.Models.XRecording> queryOptions,
             CancellationToken cancelation)
         {
             return base.Get(service, queryOptions, cancelation);
@@ -272,7 +272,7 @@ namespace XAPI
                 RecordingPath = CustomProperties.GetRecordingPath(_phoneSystem),
                 RecordingUsedSpace = _phoneSystem.GetRecordingsUsedSpace(),
                 RecordingDiskSpace = QuotaRangeAttribute.GetTotalDiskSpace(CustomProperties.GetRecordingPath(_phoneSystem), _systemInformationService),
-                IsRecordingArchiveEnabled = _remoteStorageFactory(BRIVOLIA.Filesystem.RemoteStorageSubsystem.RecordingArchive).IsConfigured()
+                IsRecordingArchiveEnabled = _remoteStorageFactory(_BRIVOLIA.Filesystem.RemoteStorageSubsystem.RecordingArchive).IsConfigured()
             };
         }
 

@@ -7,8 +7,8 @@
  * executor. Callers need the X.Reports policy, and ChatLogAllowedAttribute runs as a class-level
  * filter in front of both actions.
  */
-using BRIVOLIA.Reports.Models;
-using BRIVOLIA.Reports.Services.Reports;
+using _BRIVOLIA.Reports.Models;
+using _BRIVOLIA.Reports.Services.Reports;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OData.Formatter;

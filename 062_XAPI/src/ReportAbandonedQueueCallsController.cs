@@ -7,8 +7,8 @@
  * receives along with the query. Unlike the chats report, the class carries no
  * ChatLogAllowedAttribute, so the X.Reports policy is its only access check.
  */
-using BRIVOLIA.Reports.Models;
-using BRIVOLIA.Reports.Services.Reports;
+using _BRIVOLIA.Reports.Models;
+using _BRIVOLIA.Reports.Services.Reports;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OData.Formatter;

@@ -5,7 +5,7 @@
  * time zone therefore also reaches the data service on the paged path. The download passes the
  * time zone a second time as the executor's own argument and adds a three-level sort.
  */
-using BRIVOLIA.Reports.Services.Reports;
+using _BRIVOLIA.Reports.Services.Reports;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OData.Formatter;
@@ -39,11 +39,11 @@ namespace XAPI
         /// controller keeps no other state between requests.
         /// </summary>
         private ReportAgentLoginHistoryDataReaderService _dataService = null;
-        private IReportExecutorService<BRIVOLIA.Reports.Models.XAgentLoginHistory> _reportExecutor;
+        private IReportExecutorService<_BRIVOLIA.Reports.Models.XAgentLoginHistory> _reportExecutor;
 
         public ReportAgentLoginHistoryController(
             ReportAgentLoginHistoryDataReaderService dataService,
-            IReportExecutorService<BRIVOLIA.Reports.Models.XAgentLoginHistory> reportExecutor)
+            IReportExecutorService<_BRIVOLIA.Reports.Models.XAgentLoginHistory> reportExecutor)
         {
             _dataService = dataService;
             _reportExecutor = reportExecutor;
@@ -57,10 +57,10 @@ namespace XAPI
         /// <response code="400"> $skip=15000 parameter is not allowed, please use $skiptoken.
         /// </response>
         [HttpGet]
-        [ProducesResponseType(typeof(PageResult<BRIVOLIA.Reports.Models.XAgentLoginHistory>), 200)]
+        [ProducesResponseType(typeof(PageResult<_BRIVOLIA.Reports.Models.XAgentLoginHistory>), 200)]
         [ProducesResponseType(typeof(void), 429)]
         [TypeFilter(typeof(ConcurrencyRateLimiting))]
-        public Task<PageResult<BRIVOLIA.Reports.Models.XAgentLoginHistory>> GetAgentLoginHistoryData([FromODataUri] string clientTimeZone, [FromODataUri] DateTimeOffset startDt, [FromODataUri] DateTimeOffset endDt, [FromODataUri] string queueDnStr, [FromODataUri] string agentDnStr, ODataQueryOptions<BRIVOLIA.Reports.Models.XAgentLoginHistory> queryOptions)
+        public Task<PageResult<_BRIVOLIA.Reports.Models.XAgentLoginHistory>> GetAgentLoginHistoryData([FromODataUri] string clientTimeZone, [FromODataUri] DateTimeOffset startDt, [FromODataUri] DateTimeOffset endDt, [FromODataUri] string queueDnStr, [FromODataUri] string agentDnStr, ODataQueryOptions<_BRIVOLIA.Reports.Models.XAgentLoginHistory> queryOptions)
         {
             // This is the only paged action in these reports that sends the client's time zone,
             // and it goes inside the params object rather than to the executor.
@@ -92,7 +92,7 @@ namespace XAPI
         [AllowTokenInQuery("access_token", false)]
         public IActionResult DownloadAgentLoginHistory(
             [FromODataUri] string clientTimeZone, [FromODataUri] DateTimeOffset startDt, [FromODataUri] DateTimeOffset endDt, [FromODataUri] string queueDnStr,
-            ODataQueryOptions<BRIVOLIA.Reports.Models.XAgentLoginHistory> queryOptions, [FromODataUri] string agentDnStr
+            ODataQueryOptions<_BRIVOLIA.Reports.Models.XAgentLoginHistory> queryOptions, [FromODataUri] string agentDnStr
         )
         {
             // clientTimeZone is passed twice: inside the params for the data service and as the

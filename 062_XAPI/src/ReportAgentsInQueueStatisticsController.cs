@@ -6,7 +6,7 @@
  * server's TimeZoneInfo.Local and a sort by Dn, so whatever the executor does with the zone uses
  * the machine's zone rather than the caller's.
  */
-using BRIVOLIA.Reports.Services.Reports;
+using _BRIVOLIA.Reports.Services.Reports;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OData.Formatter;
@@ -39,11 +39,11 @@ namespace XAPI
         /// afterwards.
         /// </summary>
         private ReportAgentsInQueueStatisticsDataReaderService _dataService = null;
-        private IReportExecutorService<BRIVOLIA.Reports.Models.XAgentsInQueueStatistics> _reportExecutor;
+        private IReportExecutorService<_BRIVOLIA.Reports.Models.XAgentsInQueueStatistics> _reportExecutor;
 
         public ReportAgentsInQueueStatisticsController(
             ReportAgentsInQueueStatisticsDataReaderService dataService,
-            IReportExecutorService<BRIVOLIA.Reports.Models.XAgentsInQueueStatistics> reportExecutor)
+            IReportExecutorService<_BRIVOLIA.Reports.Models.XAgentsInQueueStatistics> reportExecutor)
         {
             _dataService = dataService;
             _reportExecutor = reportExecutor;
@@ -57,10 +57,10 @@ namespace XAPI
         /// <response code="400"> $skip=15000 parameter is not allowed, please use $skiptoken.
         /// </response>
         [HttpGet]
-        [ProducesResponseType(typeof(PageResult<BRIVOLIA.Reports.Models.XAgentsInQueueStatistics>), 200)]
+        [ProducesResponseType(typeof(PageResult<_BRIVOLIA.Reports.Models.XAgentsInQueueStatistics>), 200)]
         [ProducesResponseType(typeof(void), 429)]
         [TypeFilter(typeof(ConcurrencyRateLimiting))]
-        public Task<PageResult<BRIVOLIA.Reports.Models.XAgentsInQueueStatistics>> GetAgentsInQueueStatisticsData([FromODataUri] string queueDnStr, [FromODataUri] DateTimeOffset startDt, [FromODataUri] DateTimeOffset endDt, [FromODataUri] string waitInterval, ODataQueryOptions<BRIVOLIA.Reports.Models.XAgentsInQueueStatistics> queryOptions)
+        public Task<PageResult<_BRIVOLIA.Reports.Models.XAgentsInQueueStatistics>> GetAgentsInQueueStatisticsData([FromODataUri] string queueDnStr, [FromODataUri] DateTimeOffset startDt, [FromODataUri] DateTimeOffset endDt, [FromODataUri] string waitInterval, ODataQueryOptions<_BRIVOLIA.Reports.Models.XAgentsInQueueStatistics> queryOptions)
         {
             // Both actions build identical params from identical inputs; the only differences on
             // this path are that no time zone and no ordering delegate are passed.
@@ -91,7 +91,7 @@ namespace XAPI
         [AllowTokenInQuery("access_token", false)]
         public IActionResult DownloadAgentsInQueueStatistics(
             [FromODataUri] string queueDnStr, [FromODataUri] DateTimeOffset startDt, [FromODataUri] DateTimeOffset endDt, [FromODataUri] string waitInterval,
-            ODataQueryOptions<BRIVOLIA.Reports.Models.XAgentsInQueueStatistics> queryOptions
+            ODataQueryOptions<_BRIVOLIA.Reports.Models.XAgentsInQueueStatistics> queryOptions
         )
         {
             // The time zone passed here belongs to the machine running the service and never

@@ -6,9 +6,9 @@
  * download first records an ExportAuditLogFile action through the request audit service, then
  * builds the file using the client's time zone.
  */
-using BRIVOLIA.AuditLog;
-using BRIVOLIA.Reports.Models;
-using BRIVOLIA.Reports.Services.Reports;
+using _BRIVOLIA.AuditLog;
+using _BRIVOLIA.Reports.Models;
+using _BRIVOLIA.Reports.Services.Reports;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OData.Formatter;
@@ -76,7 +76,7 @@ namespace XAPI
         [TypeFilter(typeof(ConcurrencyRateLimiting))]
         [AllowTokenInQuery("access_token", false)]
         public IActionResult DownloadAuditLog(
-            [FromServices] BRIVOLIA.AuditLog.IRequestAudit auditLog,
+            [FromServices] _BRIVOLIA.AuditLog.IRequestAudit auditLog,
             [FromODataUri] string clientTimeZone,
             ODataQueryOptions<XAuditLog> queryOptions
         )

@@ -6,14 +6,12 @@
  * string.
  */
 using ExtensionUtils;
-using ExtensionUtils._3CXPSComWrapper.Services;
 using ExtensionUtils.Passwords;
 using ExtensionUtils.Tenants;
 using GenericUtilsNet;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OData.Deltas;
-using OpenIdConnectExchange;
 using System;
 using System.ComponentModel.DataAnnotations;
 using XAPI.Extensions;

@@ -20,7 +20,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using OpenIdConnectExchange;
 using XAPI.Models;
 using _BRIVOLIA.AuditLog;
 using _BRIVOLIA.ServiceManager;

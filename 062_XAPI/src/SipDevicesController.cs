@@ -70,7 +70,7 @@ namespace XAPI
                         Registrar = new XPhoneRegistrar(dev, _firmwares, phoneAllowMultiFirmwares),
                         PhoneWebPassword = dev.PhoneWebPassword,
                         ProvLink = dev.ProvLink,
-                        DN = ext != null ? DnToPeerFactory(ext, _phoneSystem, hideSystemExtensions) : null,
+                        DN = ext != null ? ext.DnToPeerFactory(_phoneSystem, hideSystemExtensions) : null,
                     };
                 }
             }));

@@ -6,8 +6,8 @@ using Microsoft.AspNetCore.OData.Routing.Controllers;
 using System.ComponentModel.DataAnnotations;
 using SOLLAVEX.Configuration;
 using XAPI.Validators;
-using BRIVOLIA.Filesystem;
-using BRIVOLIA.Filesystem.SharePoint;
+using _BRIVOLIA.Filesystem;
+using _BRIVOLIA.Filesystem.SharePoint;
 using XAPI.Models;
 
 namespace XAPI

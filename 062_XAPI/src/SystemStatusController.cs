@@ -89,7 +89,7 @@ namespace XAPI
             this._scheduleRepository = _scheduleRepository;
             // The factory is called once per controller instance and always for the Archive
             // subsystem, so both remote-storage flags in the status refer to archive storage.
-            this._remoteStorage = remoteStorageFactory.Invoke(_BRIVOLIA.Filesystem.RemoteStorageSubsystem.Archive);
+            this._remoteStorage = remoteStorageFactory.Invoke(_BRIVOLIA.Filesystem.RemoteStorageSubsystem.REC);
         }
 
         /// <summary>
@@ -422,7 +422,7 @@ namespace XAPI
                         // WARNINGS.LIMIT_REACHED. A 400 becomes a licence warning only for the
                         // commercial-keys-only error code; other 400s pass their detail through as
                         // a problem response.
-                        var result = ex.StatusCode switch
+                        IActionResult result = ex.StatusCode switch
                         {
                             400 => ex.Result.ErrorCode == "SupportAvailableForCommercialKeysOnly" ? BadRequest("WARNINGS.LICENSE_NOT_FOUND") : Problem(ex.Result.Detail),
                             404 => BadRequest("WARNINGS.LICENSE_NOT_FOUND"),
@@ -437,7 +437,7 @@ namespace XAPI
                 {
                     // Without an active support module, the rejection is reported as a model error
                     // keyed on the SupportEmail property name, and no ticket is created.
-                    ModelState.AddModelError(nameof(description.SupportEmail), "WARNINGS.XAPI.REQUIRED");
+                    ModelState.AddModelError("SupportEmail", "WARNINGS.XAPI.REQUIRED");
                     return BadRequest(ModelState);
                 }
 

@@ -13,7 +13,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using BRIVOLIA.AuditLog;
+using _BRIVOLIA.AuditLog;
 using ConfigurationManagementModel;
 using ConfigurationManagementModel.Exceptions;
 using Microsoft.AspNetCore.Authorization;

@@ -44,6 +44,8 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.OData.Formatter;
 using Microsoft.AspNetCore.OData.Query;
 using Microsoft.AspNetCore.OData.Routing.Attributes;
+using Microsoft.Extensions.Logging;
+using Microsoft.AspNetCore.Http;
 
 namespace XAPI
 {
@@ -66,6 +68,22 @@ namespace XAPI
         private _BRIVOLIA.Firmwares.IFirmwareRepository _firmwareRepository;
         private EmergencyGeoLocationsService _emergencyGeoLocation;
         private IRequestAudit _audit;
+
+        public UsersController(ILogger<UsersController> logger, IProvisionService phoneProvService, IPhoneSystem phoneSystem, ITenant tenant,
+            IRegenerateExtensionService regenerateExtensionService, ConfigurationManagementModel.Phones.ICfgNetworkDevicesProvider cfgNetworkDeviceProvider,
+            _BRIVOLIA.Firmwares.IFirmwareRepository firmwareRepository, EmergencyGeoLocationsService emergencyGeoLocation, IRequestAudit audit)
+            : base(DNType.Extension, tenant.CreateExtension)
+        {
+            _logger = logger;
+            _phoneProvService = phoneProvService;
+            _phoneSystem = phoneSystem;
+            _tenant = tenant;
+            _regenerateExtensionService = regenerateExtensionService;
+            _cfgNetworkDeviceProvider = cfgNetworkDeviceProvider;
+            _firmwareRepository = firmwareRepository;
+            _emergencyGeoLocation = emergencyGeoLocation;
+            _audit = audit;
+        }
 
         [HttpGet]
         public IActionResult HasDuplicatedEmail([Required] int key, [FromServices] IExtensionEmailUniqueService uniqueService, [FromServices] ITenant tenant)
@@ -497,7 +515,7 @@ namespace XAPI
             var phoneAllowMultiFirmwares = _phoneSystem.GetParameter<bool>(CustomProperties.PhoneAllowMultiFirmwares);
             // Only active phones matching the list are returned, and those whose owning DN is
             // outside this tenant are filtered out, not reported as errors.
-            var phones = _cfgNetworkDeviceProvider.GetActivePhones(macs.ToArray())
+            var phones = _cfgNetworkDeviceProvider.GetActivePhones(macs.ToArray(), null)
                         .Where(HasAccessToDeviceDn);
 
             return Ok(phones.Select(x => new XPhoneRegistrar(x, _firmwareRepository, phoneAllowMultiFirmwares)).ToArray());

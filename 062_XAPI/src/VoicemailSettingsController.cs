@@ -7,8 +7,8 @@
  * snapshot against the request. The purge runs as a long-running operation that deletes voicemail
  * records in chunks and then triggers the used-space job.
  */
-using BRIVOLIA.AuditLog;
-using BRIVOLIA.Filesystem;
+using _BRIVOLIA.AuditLog;
+using _BRIVOLIA.Filesystem;
 using CsvHelper;
 using ExtensionUtils;
 using GenericUtilsNet;

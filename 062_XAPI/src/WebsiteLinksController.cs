@@ -4,7 +4,7 @@
  * ValidateLink checks friendly-name uniqueness for a pair without saving anything. BulkLinksDelete
  * resolves every id before deleting any, and audits each deletion.
  */
-using BRIVOLIA.AuditLog;
+using _BRIVOLIA.AuditLog;
 using System.ComponentModel.DataAnnotations;
 using ExtensionUtils.Tenants;
 using Microsoft.AspNetCore.Authorization;

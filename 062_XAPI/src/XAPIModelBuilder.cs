@@ -10,13 +10,10 @@
 using System;
 using _BRIVOLIA.Filesystem;
 using _BRIVOLIA.Firmwares;
-using _BRIVOLIA.Integration.Crm.Models;
 using _BRIVOLIA.QualityMonitor;
 using _BRIVOLIA.Reports.Models;
-using _BRIVOLIA.Reports.Models.Analytics;
 using ConfigurationManagementModel;
 using ExtensionUtils.Parameters;
-using ManagementData.ApiModel;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OData;
 using Microsoft.AspNetCore.OData.Edm;

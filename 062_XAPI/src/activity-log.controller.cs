@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.OData.Query;
 using Microsoft.AspNetCore.OData.Routing.Controllers;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.InteropServices;
-using SollavexBinLogWrapper;
 using XAPI.Filters;
 using XAPI.Models;
 using XAPI.Validators;
@@ -13,6 +12,7 @@ using SOLLAVEX.Configuration;
 using GenericUtilsNet;
 using ExtensionUtils;
 using _BRIVOLIA.AuditLog;
+using SollavexBinLogWrapper;
 
 namespace XAPI;
 

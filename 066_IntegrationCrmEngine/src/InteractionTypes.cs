@@ -11,6 +11,7 @@ namespace Integration.Crm.Engine
         // names used by callers of other revisions
         Call = InboundCall,
         Inbound = InboundCall,
-        Outbound = OutboundCall
+        Outbound = OutboundCall,
+        Popup,
     }
 }

@@ -23,6 +23,8 @@ namespace Integration.Crm.Engine
         [EnumMember(Value = "OAuth")]
         OAuth,
         [EnumMember(Value = "List")]
-        List
+        List,
+        [EnumMember(Value = "TextArea")]
+        TextArea
     }
 }

@@ -8,4 +8,6 @@ public partial interface IPhoneSystem
     CoreCommand ServiceCall(string dn, Dictionary<string, string> parameters);
 
     SpecialMenu[] GetSpecialMenus();
+
+    CoreCommand MakeCall(string kind, Dictionary<string, string> parameters);
 }

@@ -9,6 +9,8 @@ public partial interface IPhoneSystem
 
     ActiveConnection[] GetCallParticipants(ActiveConnection connection);
 
+    OMCallCollector CallStorage { get; }
+
     Group GetGroupByName(string name);
 
     DN[] GetDN();
@@ -30,9 +32,28 @@ public partial interface IPhoneSystem
 
     OutboundRule[] GetOutboundRules();
 
+    /// <summary>The outbound rules; the emergency ones (named EM_No_...) only when <paramref name="includeEmergency"/>.</summary>
+    OutboundRule[] GetOutboundRules(bool includeEmergency);
+
     Tenant GetTenant();
 
     CommonRightsCache.RightsDescriptor GetRights(GroupMember member);
 
     RuleHoursType GetRuleHourTypeByType(RuleHoursType type);
+
+    /// <summary>The memberships of the DNs in <paramref name="group"/>.</summary>
+    GroupMember[] GetDNsByGroup(Group group);
+
+    /// <summary>The group every DN belongs to when no other group has it.</summary>
+    Group RootGroup();
+
+    /// <summary>The forwarding profiles a new extension gets.</summary>
+    FwdProfile[] DefaultProfiles { get; }
+
+    RuleCallType GetRuleCallTypeByType(RuleCallTypeType type);
+
+    RuleCondition GetRuleConditionByType(RuleConditionType type);
+
+    /// <summary>Phones seen on the network that no extension has yet.</summary>
+    IArrayDisposer<DeviceInfo> GetDetectedDevices();
 }

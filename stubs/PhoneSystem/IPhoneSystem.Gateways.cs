@@ -19,4 +19,6 @@ public partial interface IPhoneSystem
     GatewayParameter GetGatewayParameterByName(string name);
 
     Codec GetCodecByRFCName(string rfcName);
+
+    VoipProvider[] GetVoipProviders();
 }

@@ -17,5 +17,11 @@ public partial interface IPhoneSystem
 
     bool DeleteParameter(string name, IOMSnapshot deleter = null);
 
-    bool NotifyParameterUpdate(string name, string value);
+    bool NotifyParameterUpdate(string name, string value = null);
+
+    /// <summary>A new (unsaved) parameter.</summary>
+    Parameter CreateParameter();
+
+    /// <summary>When backups run (BACKUP_SCHEDULE); null or empty when none are scheduled.</summary>
+    string GetBackupSchedule();
 }

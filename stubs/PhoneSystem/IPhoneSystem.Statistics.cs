@@ -10,4 +10,7 @@ public partial interface IPhoneSystem
     Statistics[] InitializeStatistics();
 
     Statistics[] GetAllStatisticsRecords(string table);
+
+    /// <summary>All statistics records (of every table).</summary>
+    IArrayDisposer<Statistics> GetAllCustomStatistics();
 }

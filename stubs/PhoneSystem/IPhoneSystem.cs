@@ -17,6 +17,12 @@ public partial interface IPhoneSystem
 
     IOMTransaction CreateBatch(string name = null);
 
+    /// <summary>A new batch (as CreateBatch).</summary>
+    IOMTransaction OMTransaction();
+
+    /// <summary>How many objects of each kind the store holds.</summary>
+    IEnumerable<KeyValuePair<string, string>> GetCacheHealthReport();
+
     /// <summary>The connection to the configuration is open.</summary>
     bool Connected { get; }
 }

@@ -21,6 +21,7 @@ public partial class PhoneSystem
         Passthrough,
         Reject,
         Drop,
+        DropCause,
     }
 
     /// <summary>A request to the media service of the DN (play music or a prompt, transfer...); arguments without a value are not sent.</summary>
@@ -28,4 +29,8 @@ public partial class PhoneSystem
         InvokeCommand("service-call", new Dictionary<string, string>((parameters ?? new()).Where(p => p.Value != null)) { ["dn"] = dn ?? "" });
 
     public SpecialMenu[] GetSpecialMenus() => GetAll<SpecialMenu>();
+
+    /// <summary>A call the core places itself (for instance to record a file by phone); recorded as a "make-call" command of that kind.</summary>
+    public CoreCommand MakeCall(string kind, Dictionary<string, string> parameters) =>
+        InvokeCommand("make-call", new Dictionary<string, string>((parameters ?? new()).Where(p => p.Value != null)) { ["kind"] = kind ?? "" });
 }

@@ -10,6 +10,11 @@ public partial class PhoneSystem
     /// <summary>The legs of the connection's call.</summary>
     public ActiveConnection[] GetCallParticipants(ActiveConnection connection) => GetCallParticipants(connection.CallID);
 
+    private OMCallCollector callStorage;
+
+    /// <summary>The collector of the live calls, built from the legs in the store.</summary>
+    public OMCallCollector CallStorage => callStorage ??= new OMCallCollector(this);
+
     public DN GetDNByNumber(string number) =>
         number == null ? null : Store.Query<DN>(this, d => (string)d["Number"] == number).FirstOrDefault();
 
@@ -33,6 +38,9 @@ public partial class PhoneSystem
     public ExternalLine[] GetExternalLines() => GetAll<ExternalLine>();
 
     public OutboundRule[] GetOutboundRules() => GetAll<OutboundRule>();
+
+    public OutboundRule[] GetOutboundRules(bool includeEmergency) =>
+        includeEmergency ? GetOutboundRules() : GetOutboundRules().Where(r => r.Name?.StartsWith("EM_No_", StringComparison.Ordinal) != true).ToArray();
 
     /// <summary>The tenant; made on first use.</summary>
     public Tenant GetTenant()
@@ -63,4 +71,16 @@ public partial class PhoneSystem
 
     /// <summary>The schedule kind to use for hours of the given kind.</summary>
     public RuleHoursType GetRuleHourTypeByType(RuleHoursType type) => type;
+
+    public GroupMember[] GetDNsByGroup(Group group) => group?.GroupMembers ?? [];
+
+    public Group RootGroup() => GetGroupByName("__DEFAULT__");
+
+    public FwdProfile[] DefaultProfiles => GetTenant().CreateExtension(null).FwdProfiles;
+
+    public RuleCallType GetRuleCallTypeByType(RuleCallTypeType type) => new(type);
+
+    public RuleCondition GetRuleConditionByType(RuleConditionType type) => new() { Type = type };
+
+    public IArrayDisposer<DeviceInfo> GetDetectedDevices() => GetAll<DeviceInfo>().GetDisposer();
 }

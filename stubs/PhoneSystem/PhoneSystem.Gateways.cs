@@ -20,4 +20,6 @@ public partial class PhoneSystem
     public GatewayParameter GetGatewayParameterByName(string name) => GetGatewayParameters().FirstOrDefault(p => p.Name == name);
 
     public Codec GetCodecByRFCName(string rfcName) => GetCodecs().FirstOrDefault(c => c.RFCName == rfcName);
+
+    public VoipProvider[] GetVoipProviders() => GetAll<VoipProvider>();
 }

@@ -56,15 +56,19 @@ public partial class PhoneSystem
     }
 
     /// <summary>Tells the listeners of this process that the parameter changed, without storing it.</summary>
-    public bool NotifyParameterUpdate(string name, string value)
+    public bool NotifyParameterUpdate(string name, string value = null)
     {
         var parameter = GetParameterByName(name) ?? New<Parameter>();
         parameter.Name = name;
-        parameter.Value = value;
+        parameter.Value = value ?? parameter.Value;
         Notify(UpdateOperation.Updated, new NotificationEventArgs
         {
             EntityName = parameter.EntityName, RecID = parameter.ID, Operation = UpdateOperation.Updated, ConfObject = parameter
         });
         return true;
     }
+
+    public Parameter CreateParameter() => New<Parameter>();
+
+    public string GetBackupSchedule() => GetParameterValue("BACKUP_SCHEDULE");
 }

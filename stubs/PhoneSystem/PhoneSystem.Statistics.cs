@@ -21,4 +21,6 @@ public partial class PhoneSystem
     public Statistics[] InitializeStatistics() => GetAll<Statistics>();
 
     public Statistics[] GetAllStatisticsRecords(string table) => InitializeStatistics(table);
+
+    public IArrayDisposer<Statistics> GetAllCustomStatistics() => GetAll<Statistics>().GetDisposer();
 }

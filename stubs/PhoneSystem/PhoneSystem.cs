@@ -104,4 +104,10 @@ public partial class PhoneSystem : IPhoneSystem
     public T GetByID<T>(int id) where T : class, IOMSnapshot => id == 0 ? null : Store.Get<T>(this, id);
 
     public IOMTransaction CreateBatch(string name = null) => new OMTransaction(this, name);
+
+    IOMTransaction IPhoneSystem.OMTransaction() => CreateBatch();
+
+    public IEnumerable<KeyValuePair<string, string>> GetCacheHealthReport() =>
+        GetAll<OMObject>().GroupBy(o => o.EntityName).OrderBy(g => g.Key)
+            .Select(g => KeyValuePair.Create(g.Key, g.Count().ToString()));
 }

@@ -20,7 +20,9 @@ public enum ScheduleCategory
     /// warning.
     /// </summary>
     [Obsolete("UpdatesSecurity is deprecated, Security updates are included in UpdatesPBX.", true)]
-    UpdatesSecurity
+    UpdatesSecurity,
 #pragma warning restore CS0618 // Type or member is obsolete
 #pragma warning restore CS0612 // Type or member is obsolete
+    PbxUpdate,
+    SystemUpdates,
 }

@@ -8,5 +8,7 @@ public enum ScheduleType
     None,
     Interval,
     Daily,
-    Monthly
+    Monthly,
+    /// <summary>Daily on the schedule's days (the days make it weekly).</summary>
+    Weekly = Daily,
 }

@@ -182,6 +182,11 @@ namespace ExtensionUtils
 		Messaging,
 		[Obsolete("No longer produced in PBX")]
 		MessagingTrunk,
+		ExchangeIntegration,
+		IpBlockList,
+		PhonebookTenant,
+		ServerUpdate,
+		User,
 	}
 
 	/// <summary>
@@ -205,7 +210,11 @@ namespace ExtensionUtils
 		EchoTest,
 		EchoCallBackTest,
 		SharedParkExtension,
-		RoutePoint
+		RoutePoint,
+		Receptionist,
+		SimpleUser,
+		Line,
+		Trunk
 	}
 
 	/// <summary>

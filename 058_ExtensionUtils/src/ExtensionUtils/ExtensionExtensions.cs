@@ -134,7 +134,7 @@ public static class ExtensionExtensions
     /// A null entry gives an empty string. Without a first name only the last name is returned;
     /// otherwise the first and last names are joined by a space.
     /// </summary>
-    public static string GetContactName(PhoneBookEntry pbentry)
+    public static string GetContactName(this PhoneBookEntry pbentry)
     {
         if (pbentry is null)
         {

@@ -27,7 +27,7 @@ namespace ExtensionUtils
 
         Task TruncateTablesAsync(NpgsqlConnection conn, params string[] tables);
 
-        Task<object> ExecuteScalarAsync(string sqlQuery, NpgsqlParameter[] parameters, NpgsqlConnection conn = null);
+        Task<object> ExecuteScalarAsync(string sqlQuery, NpgsqlParameter[] parameters = null, NpgsqlConnection conn = null);
 
         Task ExecuteReaderAsync(string sqlQuery, NpgsqlParameter[] parameters, Func<DbDataReader, Task> readAction, CancellationToken cancellationToken = default);
 

@@ -5,7 +5,6 @@
 using ExtensionUtils;
 using GenericUtilsNet;
 using XAPI.Services;
-using SOLLAVEX.GenericUtils;
 using SOLLAVEX.Configuration;
 
 namespace XAPI.Extensions

@@ -18,6 +18,13 @@ namespace XAPI.Extensions
     {
         private Func<Stream, ActionContext, Task>? _callback;
 
+        public FileCallbackResult(Func<Stream, ActionContext, Task> callback, Microsoft.Net.Http.Headers.MediaTypeHeaderValue contentType, string? fileDownloadName)
+            : base(contentType.ToString())
+        {
+            Callback = callback;
+            FileDownloadName = fileDownloadName ?? string.Empty;
+        }
+
         public Func<Stream, ActionContext, Task> Callback
         {
             get => _callback ?? throw new NullReferenceException();

@@ -103,7 +103,7 @@ namespace XAPI.Extensions
                 }
                 else
                 {
-                    if (!allowedRoles.Contains(userGroupRolesService.GetExtensionRole(extension).roleIndex))
+                    if (!allowedRoles.Contains(userGroupRolesService.GetExtensionRole(extension).Item1))
                         return false;
                 }
             }

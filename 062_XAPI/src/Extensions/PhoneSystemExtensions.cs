@@ -7,9 +7,7 @@
 using XAPI.Wizards;
 using GenericUtilsNet;
 using SOLLAVEX.Configuration;
-using SOLLAVEX.GenericUtils;
 using static ConfigurationManagementModel.CustomProperties;
-using static ConfigurationManagementModel.Extensions.PhoneSystemExtensions;
 using ExtensionUtils;
 
 namespace XAPI.Extensions;
@@ -113,5 +111,21 @@ internal static class PhoneSystemExtensions
         // only exact equality counts as a clash. Example: value *10 with park stored as *10 but
         // pending *11 is unique.
         return string.IsNullOrEmpty(value) || DialCodeProperties.All(p => p == parameterObj || (((otherDialCodes?.TryGetValue(p, out var dialCode) ?? false) ? dialCode : null) ?? phoneSystem.GetParameter(p)) != value);
+    }
+
+    /// <summary>
+    /// Sets the parameter (as the ExtensionUtils SetParameter does) and audits the change of its
+    /// value on <paramref name="auditLog"/>; with <paramref name="showValues"/> false the values
+    /// are left out of the entry. No entry is written when the value did not change.
+    /// </summary>
+    public static bool SetParameter<TValue>(this IPhoneSystem ps, ParameterObj<TValue> parameterObj, TValue value, _BRIVOLIA.AuditLog.IRequestAudit auditLog, bool showValues = true)
+    {
+        var before = ps.GetParameterValue(parameterObj.Name);
+        var result = ps.SetParameter(parameterObj, value);
+        var after = ps.GetParameterValue(parameterObj.Name);
+        if (auditLog != null && before != after)
+            auditLog.Audit(_BRIVOLIA.AuditLog.AuditActionType.Update, _BRIVOLIA.AuditLog.AuditGenericType.Parameter, parameterObj.Name,
+                showValues ? before : null, showValues ? after : null);
+        return result;
     }
 }

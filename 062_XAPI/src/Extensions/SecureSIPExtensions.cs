@@ -13,7 +13,7 @@ namespace XAPI.Extensions;
 
 internal static class SecureSIPExtensions
 {
-    public static bool TryReadCertificate(string certificateData, [NotNullWhen(true)] out X509Certificate? cert)
+    public static bool TryReadCertificate(this string certificateData, [NotNullWhen(true)] out X509Certificate? cert)
     {
         try
         {

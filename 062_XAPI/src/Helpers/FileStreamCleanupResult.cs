@@ -10,6 +10,13 @@ namespace XAPI.Helpers
     {
         private string tempFile;
 
+        /// <summary>Streams <paramref name="file"/> (opened for reading, deletable while open) as <paramref name="contentType"/>.</summary>
+        public FileStreamCleanupResult(string file, string contentType)
+            : base(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), contentType)
+        {
+            tempFile = file;
+        }
+
         public override async Task ExecuteResultAsync(ActionContext context)
         {
             // Deletion waits until the base result has finished writing; if that throws, no delete

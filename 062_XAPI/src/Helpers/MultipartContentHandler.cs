@@ -17,7 +17,7 @@ namespace XAPI.Helpers
 {
     internal static class MultipartContentHandler
     {
-        public static async Task<T?> Handle<T>(HttpRequest request, 
+        public static async Task<T?> Handle<T>(this HttpRequest request, 
             Func<string, MultipartSection, Task<T?>> sectionHandler, 
             Func<string, T> failResultFactory)
         {            
@@ -68,7 +68,7 @@ namespace XAPI.Helpers
             return default;
         }
 
-        public static async Task<bool> SaveAsync(MultipartSection section, string pathToFile, int sizeLimit)
+        public static async Task<bool> SaveAsync(this MultipartSection section, string pathToFile, int sizeLimit = int.MaxValue)
         {
             var bufferSize = 8192 * 5; // 40k
             var streamedFileContent = File.Create(pathToFile, bufferSize);

@@ -28,7 +28,7 @@ namespace XAPI.Helpers
         /// name as text; a null Custom becomes an empty attribute.
         /// </summary>
         private static XElement GatewayParameterField(string fieldName, GatewayParameterBinding parameter) => new XElement("field", 
-            new XAttribute("name", fieldName), new XAttribute("custom", parameter.Custom ?? string.Empty), new XAttribute("parameter", parameter.Param.Name), parameter.Value.Name);
+            new XAttribute("name", fieldName), new XAttribute("custom", parameter.CustomValue ?? string.Empty), new XAttribute("parameter", parameter.Param.Name), parameter.Value.Name);
 
         private static string TemplateTypeSubType(MessagingTemplate? template)
         {

@@ -12,7 +12,6 @@ using System.Xml.Linq;
 using XAPI.Models;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.Configuration.Templates;
-using ConfigurationManagementModel = SOLLAVEX.Configuration.ConfigurationManagementModel;
 
 namespace XAPI.Helpers
 {
@@ -346,7 +345,7 @@ namespace XAPI.Helpers
                 // Positions are 1-based strings, matching the keys produced by XmlToBlfs.
                 var number = (i + 1).ToString();
 
-                var type = AggregateMultiEditValue(users, user => blfs[user].TryGetValue(number, out var blf) ? blf.Type : BLFType.None);
+                var type = AggregateMultiEditValue(users, user => blfs[user].TryGetValue(number, out var blf) ? (BLFType?)blf.Type : BLFType.None);
                 var value = AggregateMultiEditValue(users, user => blfs[user].TryGetValue(number, out var blf) ? blf.BLFValue.Split('\n').First() : string.Empty);
                 var firstName = AggregateMultiEditValue(users, user => blfs[user].TryGetValue(number, out var blf) ? blf.BLFValue.Split('\n').Skip(1).FirstOrDefault() : string.Empty);
                 var lastName = AggregateMultiEditValue(users, user => blfs[user].TryGetValue(number, out var blf) ? blf.BLFValue.Split('\n').Skip(2).FirstOrDefault() : string.Empty);

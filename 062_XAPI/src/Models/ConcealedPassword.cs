@@ -22,7 +22,7 @@ public class ConcealedPassword : IComplexValue
     /// gives Concealed true and Value null; (null or "", true) gives null, meaning no password is
     /// set.
     /// </summary>
-    public static ConcealedPassword? Create(string? value, bool concealed)
+    public static ConcealedPassword? Create(string? value, bool concealed = false)
     {
         if (!concealed)
         {

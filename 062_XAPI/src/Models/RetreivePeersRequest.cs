@@ -8,6 +8,6 @@ namespace XAPI.Models;
 public class RetreivePeersRequest
 {
     [Required]
-    [StringList(maxItems: 5_000, maxItemSize: 50)]
+    [StringList(5_000, 50)]
     public string[] DnNumbers { get; set; } = [];
 }

@@ -21,7 +21,7 @@ namespace XAPI.Models
         [DataMember]
         public bool? Concealed { get; set; }
 
-        public static XConcealedDataFile? Create(string fileName, string contents, bool concealed)
+        public static XConcealedDataFile? Create(string fileName, string contents, bool concealed = false)
         {
             // With null or empty contents, a concealed file yields null, while an unconcealed one
             // yields Empty(), whose name stays null.

@@ -26,10 +26,10 @@ namespace XAPI.Models
         /// <summary>
         /// Allows up to 10000 addresses but only 1000 folders, each entry at most 255 characters.
         /// </summary>
-        [DataMember, StringList(maxItems: 10000, maxValueLength: 255)]
+        [DataMember, StringList(10000, 255)]
         public string[]? ExchangeEmailAddresses { get; set; }
 
-        [DataMember, StringList(maxItems: 1000, maxValueLength: 255)]
+        [DataMember, StringList(1000, 255)]
         public string[]? ExchangeFolders { get; set; }
     }
 }

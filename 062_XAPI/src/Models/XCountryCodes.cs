@@ -12,7 +12,7 @@ namespace XAPI.Models
     public class XCountryCodes
     {
 
-        [DataMember, StringList(maxItems: 1000, maxValueLength: 255)]
+        [DataMember, StringList(1000, 255)]
         public string[]? CountryCodes { get; set; }
     }
 }

@@ -7,7 +7,6 @@ using System.Runtime.Serialization;
 
 using SOLLAVEX.Configuration;
 
-using XAPI.Permissions;
 using XAPI.Validators;
 
 namespace XAPI.Models;

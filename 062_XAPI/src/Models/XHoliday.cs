@@ -8,10 +8,8 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using ConfigurationDataModel.Global;
 using ConfigurationManagementModel;
 using XAPI.Models;
-using ConfigurationDataModel.Global;
 using XAPI.Validators;
 namespace XAPI.Models
 {

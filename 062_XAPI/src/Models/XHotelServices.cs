@@ -6,12 +6,9 @@
  */
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
-using ConfigurationDataModel.Global;
-using ConfigurationManagementDataModel;
 using ConfigurationManagementModel;
 using XAPI.Models;
 using XAPI.Validators;
-using ProvisionModel;
 namespace XAPI.Models
 {
 	/// <summary>

@@ -102,7 +102,7 @@ namespace XAPI.Models
                     return new[] { new ValidationResult("WARNINGS.XAPI.REQUIRED", new string[] { "Condition" }) };
             }
 
-            if (this.Type == TrunkType.TWILIO)
+            if (this.Type == TrunkType.Twilio)
             {
                 if (string.IsNullOrEmpty(this.ApiKey))
                     return new[] { new ValidationResult("WARNINGS.XAPI.REQUIRED", new string[] { "ApiKey" }) };

@@ -24,7 +24,7 @@ public record XQueueAgent : XSnapshot
         get; init;
     }
 
-    [System.Runtime.Serialization.DataMember(), BRIVOLIA.AuditLog.AuditIgnore()]
+    [System.Runtime.Serialization.DataMember(), _BRIVOLIA.AuditLog.AuditIgnore()]
     public string Name
     {
         get; set;

@@ -18,7 +18,7 @@ public record XQueueManager : XSnapshot
         get; init;
     } = string.Empty;
 
-    [System.Runtime.Serialization.DataMember(), BRIVOLIA.AuditLog.AuditIgnore()]
+    [System.Runtime.Serialization.DataMember(), _BRIVOLIA.AuditLog.AuditIgnore()]
     public string Name
     {
         get; set;

@@ -16,6 +16,8 @@ namespace XAPI.Models
 	public enum XTrunkVariableType
 	{
 		[EnumMember] Text,
-		[EnumMember] Password
+		[EnumMember] Password,
+		String = Text,
+		Secret = Password
 	}
 }

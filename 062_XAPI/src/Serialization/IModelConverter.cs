@@ -6,7 +6,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using XAPI.Exceptions;
 using XAPI.Validators;
 
 namespace XAPI.Serialization

@@ -16,6 +16,7 @@ using SOLLAVEX.Configuration;
 using XAPI.Extensions;
 using XAPI.Models;
 using XAPI.Validators;
+using XAPI.Wizards;
 
 namespace XAPI.Services
 {
@@ -103,6 +104,11 @@ namespace XAPI.Services
         /// Converts Contact to XAPI model
         /// </summary>
         /// <param name="contact">Contact</param>
+        /// <summary>
+        /// Destinations belong to the objects that route to them and form no set of their own.
+        /// </summary>
+        public IEnumerable<XDestination> Get(ODataQueryOptions<XDestination> queryOptions) => throw new NotSupportedException();
+
         public XDestination ToXAPI(Destination contact, SelectExpandClause? selectExpand = null)
         {
             // Fetch number if user

@@ -70,7 +70,7 @@ namespace XAPI.Services
 
                     // Removes the stored result before the new run, so only this run's outcome is
                     // written back by OnFinish.
-                    _phoneSystem.DeleteParameter<bool>(ParameterDefinitions.FirewallCheckResult, null);
+                    _phoneSystem.DeleteParameter<bool>(ParameterDefinitions.FirewallCheckResult);
                     task = checker.Test(tokensrc.Token);
                     // OnFinish runs on the thread pool whether the test completes, faults or is
                     // cancelled.

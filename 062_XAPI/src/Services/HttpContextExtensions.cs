@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 using Microsoft.AspNetCore.Http;
 using SOLLAVEX.Configuration;
 using ConfigurationManagementModel.Extensions;
-using BRIVOLIA.Authorization.Extensions;
+using _BRIVOLIA.Authorization.Extensions;
 
 namespace XAPI.Services
 {

@@ -83,6 +83,7 @@ namespace XAPI.Services
         NewKeyIsExpired,
         CannotReplaceMcmKeyWithNonMcmKey,
         CannotReplaceCommercialKeyWithFreeKey,
+        Ok = Success,
     }
 
     /// <summary>
@@ -100,5 +101,6 @@ namespace XAPI.Services
         LinkedResellerNotFound,
         ResellerAlreadyLinked,
         CannotUnlinkResellerFromNfrKey,
+        Ok = Success,
     }
 }

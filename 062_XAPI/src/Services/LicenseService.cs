@@ -16,7 +16,6 @@ using Microsoft.Extensions.Logging;
 using ProductUpdater.Services;
 using System.Text;
 using System.Text.Json;
-using _BRIVOLIA.Authorization.Configuration;
 using QuareZa;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.Configuration.Templates;
@@ -36,7 +35,7 @@ namespace XAPI.Services
 		/// Running product version in the licence library's Version type, with Revision carried as
 		/// SP; every query and activation request sends it.
 		/// </summary>
-		private readonly Version pbxVersion;
+		private readonly QuareZa.Version pbxVersion;
 		private readonly IHttpClientFactory _httpClientFactory;
 		/// <summary>
 		/// Guards every read and reload of _license, since change notifications can reload it while
@@ -49,7 +48,7 @@ namespace XAPI.Services
 			_phoneSystem = phoneSystem;
 			_httpClientFactory = httpClientFactory;
 			var licenseVersion = versionService.Version;
-			pbxVersion = new Version()
+			pbxVersion = new QuareZa.Version()
 			{
 				Major = (ushort)licenseVersion.Major,
 				Minor = (ushort)licenseVersion.Minor,

@@ -7,6 +7,7 @@
 using XAPI.ErpLicenseService;
 using SOLLAVEX.Configuration;
 using System.Text.Json.Nodes;
+using XAPI.Wizards;
 
 namespace XAPI.Services;
 

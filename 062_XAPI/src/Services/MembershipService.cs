@@ -13,6 +13,7 @@ using ExtensionUtils;
 using ExtensionUtils.Tenants;
 using SOLLAVEX.Configuration;
 using XAPI.Serialization;
+using XAPI.Wizards;
 
 namespace XAPI.Services;
 

@@ -23,7 +23,6 @@ using GenericUtilsNet;
 
 using _BRIVOLIA.AuditLog;
 using _BRIVOLIA.Filesystem;
-using _BRIVOLIA.GenericUtils;
 using ExtensionUtils;
 
 using XAPI.Models;
@@ -211,7 +210,7 @@ public sealed class PurgeDbRecordsService
         // All chat files are deleted from remote storage
         if (period.All == true) {
             _logger.LogInformation("All chat files will be deleted from remote storage");
-            var rs = _remoteStorageServiceFactory(RemoteStorageSubsystem.Chat);
+            var rs = _remoteStorageServiceFactory(RemoteStorageSubsystem.CHAT);
             if (rs != null && rs.IsConfigured()) {
                 try {
                     // A remote failure is logged and does not undo the purge that was already
@@ -295,7 +294,7 @@ public sealed class PurgeDbRecordsService
     }
 
     private async Task<IFolder?> GetRemoteFolder() {
-        var remoteService = _remoteStorageServiceFactory(RemoteStorageSubsystem.Chat);
+        var remoteService = _remoteStorageServiceFactory(RemoteStorageSubsystem.CHAT);
         // Null when the factory returns null or the service is not configured; otherwise opens the
         // remote chat folder.
         return remoteService?.IsConfigured() != true ? null : await remoteService.OpenFolderAsync();

@@ -12,7 +12,6 @@ using Microsoft.AspNetCore.Http;
 
 using SOLLAVEX.Configuration;
 
-using XAPI.Controllers;
 
 
 namespace XAPI.Services;

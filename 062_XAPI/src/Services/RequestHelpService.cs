@@ -45,8 +45,8 @@ internal class RequestHelpService : IRequestHelpService
         protector = dataProtectionProvider.CreateProtector("RequestHelp.V1").ToTimeLimitedDataProtector();
     }
 
-    ///<inheritdoc cref="IRequestHelpService.TryUnpackToken(string, out (string Username, DateTimeOffset Expiration) data)"/>
-    public bool TryUnpackToken(string protectedToken, [NotNullWhen(true)] out (string Username, DateTimeOffset Expiration)? data) {
+    ///<inheritdoc cref="IRequestHelpService.TryUnpackToken(string, out (string user, DateTimeOffset date) data)"/>
+    public bool TryUnpackToken(string protectedToken, [NotNullWhen(true)] out (string user, DateTimeOffset date)? data) {
         try {
             // Throws when the token has been tampered with or has expired, and the catch below
             // turns that into false.
@@ -76,7 +76,7 @@ internal class RequestHelpService : IRequestHelpService
     ///<inheritdoc cref="IRequestHelpService.BuildLink(string, int)"/>
     public string BuildLink(string username, int grantPeriodDays) {
         // The random id is the only thing that ties a token to the link currently on record.
-        var helpRequestToken = PasswordGenerator.GenerateRandomPassword(length: 10, minSpecial: 10, options: PasswordGenerationOptions.UseComplexWords);
+        var helpRequestToken = PasswordGenerator.GenerateRandomPassword(10, 10, PasswordGenerationOptions.UseComplexWords);
 
         // Overwriting this parameter revokes any earlier link; CreateBody calls BuildLink as well,
         // so each email body it renders issues a fresh link.

@@ -6,8 +6,6 @@
  * generic-template trunks, devices on custom phone or FXS templates, and registered devices whose
  * firmware the local repository reports as outdated.
  */
-using XAPI.BackupRestore;
-using XAPI.Core;
 using System.IO.Compression;
 using SOLLAVEX.Configuration;
 using ConfigurationManagementModel.Phones;
@@ -24,6 +22,7 @@ using _BRIVOLIA.Tasks;
 using GenericUtilsNet;
 using ExtensionUtils;
 using XAPI.Models;
+using Microsoft.Extensions.Logging;
 
 namespace XAPI.Services;
 

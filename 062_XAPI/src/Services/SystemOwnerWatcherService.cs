@@ -4,7 +4,6 @@
  * against invalidation, while a cached value is returned without locking.
  */
 using SOLLAVEX.Configuration;
-using XAPI.Core;
 using ExtensionUtils;
 
 namespace XAPI.Services;

@@ -7,15 +7,9 @@ using Microsoft.Extensions.ObjectPool;
 using SOLLAVEX.Configuration;
 using GenericUtilsNet;
 using ExtensionUtils;
-using _BRIVOLIA.Template;
 using XAPI.Models;
-using XAPI.Api.Options;
-using XAPI.Providers;
 using Microsoft.Extensions.Options;
 using ProductUpdater.Items;
-using XAPI.Services.Interfaces;
-using XAPI.BackupRestore;
-using XAPI.Services.Templates;
 
 namespace XAPI.Services;
 

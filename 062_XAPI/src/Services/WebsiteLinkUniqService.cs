@@ -4,6 +4,7 @@
  * all DNs, keyed by C2CID.
  */
 using SOLLAVEX.Configuration;
+using XAPI.Validators;
 
 namespace XAPI.Services;
 

@@ -6,6 +6,7 @@
 using System.ComponentModel.DataAnnotations;
 using XAPI.Models;
 using XAPI.Services;
+using SOLLAVEX.Configuration;
 
 namespace XAPI.Validators;
 

@@ -46,7 +46,7 @@ internal class BlocklistService : IReaderService<BlackListEntry, XBlocklistAddr>
             (IPAddress address, IPAddress mask) address = default;
             // On a parse failure IPAddr and IPMask keep their previous values and only the error
             // is recorded.
-            if (IpAddressFuncs.TryConvertCidrToIpMask(ipCidr, ref address))
+            if (IpAddressFuncs.TryConvertCidrToIpMask(ipCidr, out address))
             {
                 entry.IPAddr = address.address.ToString();
                 entry.IPMask = address.mask.ToString();
@@ -95,7 +95,7 @@ internal class BlocklistService : IReaderService<BlackListEntry, XBlocklistAddr>
     {
         // An address and mask that do not form valid CIDR produce the literal "invalid" instead of
         // failing the read.
-        if (!IpAddressFuncs.TryConvertIpMaskToCidr(entry.IPAddr, entry.GetFixedIpMask(), out var mask))
+        if (!IpAddressFuncs.TryConvertIpMaskToCidr(entry.IPAddr, entry.GetFixedIpMask(), out string mask))
             mask = "invalid";
         // The stored expiry is tagged as UTC without conversion, matching the UtcDateTime written
         // on save; BlockType 1 maps to Gateway and every other value to Normal.

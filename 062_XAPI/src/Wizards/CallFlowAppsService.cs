@@ -18,6 +18,7 @@ using SOLLAVEX.Configuration;
 using XAPI.Extensions;
 using XAPI.Models;
 using XAPI.Serialization;
+using XAPI.Services;
 
 namespace XAPI.Wizards;
 

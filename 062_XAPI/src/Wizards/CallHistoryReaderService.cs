@@ -4,8 +4,8 @@
  * rows for any other tenant.
  */
 using System.Linq;
-using BRIVOLIA.Reports.Models;
-using BRIVOLIA.Reports.Services.DB;
+using _BRIVOLIA.Reports.Models;
+using _BRIVOLIA.Reports.Services.DB;
 using ExtensionUtils.Tenants;
 using Microsoft.EntityFrameworkCore;
 using SOLLAVEX.Configuration;

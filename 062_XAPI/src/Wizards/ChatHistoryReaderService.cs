@@ -4,7 +4,7 @@
  * tenant.
  */
 using System.Linq;
-using BRIVOLIA.Reports.Services.DB;
+using _BRIVOLIA.Reports.Services.DB;
 using ExtensionUtils.Tenants;
 using Microsoft.EntityFrameworkCore;
 using SOLLAVEX.Configuration;
@@ -12,12 +12,12 @@ using SOLLAVEX.Configuration;
 namespace XAPI.Wizards;
 
 public class ChatHistoryReaderService(ITenant tenant, AppDbContext appDbContext) 
-    : IDbReaderServce<BRIVOLIA.Reports.Models.XChatHistoryView>
+    : IDbReaderServce<_BRIVOLIA.Reports.Models.XChatHistoryView>
 {
-    public DbSet<BRIVOLIA.Reports.Models.XChatHistoryView> Context { get; private set; } =
+    public DbSet<_BRIVOLIA.Reports.Models.XChatHistoryView> Context { get; private set; } =
         appDbContext.ChatHistoryView;
 
-    public IQueryable<BRIVOLIA.Reports.Models.XChatHistoryView> Request()
+    public IQueryable<_BRIVOLIA.Reports.Models.XChatHistoryView> Request()
     {
        if(tenant is CommonTenant)
             return Context.FromSqlInterpolated(
@@ -37,6 +37,6 @@ public class ChatHistoryReaderService(ITenant tenant, AppDbContext appDbContext)
                 WHERE string_to_array({members},',')::varchar[] && chv.participants_grp_array
                 """);
         }
-        return Enumerable.Empty<BRIVOLIA.Reports.Models.XChatHistoryView>().AsQueryable();
+        return Enumerable.Empty<_BRIVOLIA.Reports.Models.XChatHistoryView>().AsQueryable();
     }
 }

@@ -5,8 +5,8 @@
  */
 using System;
 using System.Linq;
-using BRIVOLIA.Reports.Models;
-using BRIVOLIA.Reports.Services.DB;
+using _BRIVOLIA.Reports.Models;
+using _BRIVOLIA.Reports.Services.DB;
 using ExtensionUtils.Tenants;
 using Microsoft.EntityFrameworkCore;
 using SOLLAVEX.Configuration;

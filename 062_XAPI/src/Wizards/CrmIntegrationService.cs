@@ -23,6 +23,7 @@ using XAPI.Models;
 using XAPI.Models.CrmIntegration;
 using XAPI.Services;
 using XAPI.Validators;
+using _BRIVOLIA.AuditLog;
 
 namespace XAPI.Wizards
 {
@@ -38,7 +39,7 @@ namespace XAPI.Wizards
         private readonly IPhoneSystem phoneSystem;
         private readonly ICrmIntegrationRepository _crmIntegrationRepository;
         private readonly ICrmTemplateProvider _crmTemplateProvider;
-        private readonly BRIVOLIA.AuditLog.IRequestAudit _auditLog;
+        private readonly _BRIVOLIA.AuditLog.IRequestAudit _auditLog;
 
         /// <summary>
         /// Builds a CRM processor from a template and its option values; only Test uses it.
@@ -51,7 +52,7 @@ namespace XAPI.Wizards
         public CrmIntegrationService(IPhoneSystem phoneSystem,
            ICrmIntegrationRepository crmIntegrationRepository,
            ICrmTemplateProvider templateProvider,
-           BRIVOLIA.AuditLog.IRequestAudit auditLog,
+           _BRIVOLIA.AuditLog.IRequestAudit auditLog,
            CrmProcessorFactoryDelegate crmProcesssorFactory
          )
         {
@@ -234,7 +235,7 @@ namespace XAPI.Wizards
                 // Only TextArea parameters whose text parses as a boolean become bool: "true" or
                 // "True" gives true, while "abc" or any non-TextArea value stays a string. Keys
                 // with no matching template parameter are copied as strings.
-                if (templateType != null && templateType.Type == ParameterType.TextArea && bool.TryParse(item.Value, out bool b))
+                if (templateType != null && templateType.Type == Integration.Crm.Engine.ParameterType.TextArea && bool.TryParse(item.Value, out bool b))
                 {
                     result[item.Key] = b;
                 }
@@ -466,7 +467,7 @@ namespace XAPI.Wizards
                     entry.Delete();
                 }
 
-                _auditLog.AuditAction(BRIVOLIA.AuditLog.AuditActionType.Delete, ExtensionUtils.CfgItemType.PhonebookTenant, "CRM");
+                _auditLog.AuditAction(_BRIVOLIA.AuditLog.AuditActionType.Delete, ExtensionUtils.CfgItemType.PhonebookTenant, "CRM");
             }
         }
 

@@ -10,7 +10,6 @@
 using SOLLAVEX.Configuration;
 using ExtensionUtils;
 using ExtensionUtils.Tenants;
-using SOLLAVEX.TranslationsManager;
 using XAPI.Validators;
 using XAPI.Models;
 

@@ -12,6 +12,7 @@ using SOLLAVEX.Configuration;
 using XAPI.Models;
 using XAPI.Serialization;
 using XAPI.Validators;
+using XAPI.Services;
 
 namespace XAPI.Wizards
 {

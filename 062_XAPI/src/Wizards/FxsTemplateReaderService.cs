@@ -12,7 +12,6 @@ using System.Text.Json;
 using XAPI.Models;
 using ExtensionUtils;
 using System.IO;
-using SOLLAVEX.TranslationsManager;
 using ConfigurationManagementModel;
 using XAPI.Validators;
 

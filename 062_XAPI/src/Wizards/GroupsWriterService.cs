@@ -15,11 +15,8 @@ using ExtensionUtils;
 using ExtensionUtils.Tenants;
 using GenericUtilsNet;
 using SOLLAVEX.Configuration;
-using XAPI.Caches;
 using XAPI.Extensions;
-using XAPI.Mappers;
 using XAPI.Models;
-using XAPI.Queries;
 using XAPI.Serialization;
 using XAPI.Services;
 using XAPI.Validators;
@@ -280,7 +277,7 @@ namespace XAPI.Wizards
                 }
                 else
                 {
-                    group.SetTranscriptionMode(transcriptionMode);
+                    group.SetTranscriptionMode((GenericUtilsNet.TranscribeLevel)transcriptionMode);
                 }
             }
                 

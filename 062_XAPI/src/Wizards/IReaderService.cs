@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.OData.Query;
 using Microsoft.OData.UriParser;
 using System.Collections.Generic;
 using SOLLAVEX.Configuration;
-using XAPI.Exceptions;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace XAPI.Wizards

@@ -12,19 +12,14 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Text.RegularExpressions;
 using ConfigurationManagementModel;
-using ExtensionUtils.Exceptions;
-using ExtensionUtils.Monads;
 using GenericUtilsNet;
-using GenericUtilsNet.Tools;
 using Microsoft.AspNetCore.OData.Query;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Routing.Patterns;
 using ExtensionUtils;
 using ExtensionUtils.Tenants;
 using SOLLAVEX.Configuration;
-using XAPI.AsyncPipes;
 using XAPI.Extensions;
-using XAPI.Middleware;
 using XAPI.Models;
 using XAPI.Serialization;
 using XAPI.Validators;
@@ -191,7 +186,7 @@ internal class OutboundRuleWriterService : IWriterService<OutboundRule,XOutbound
     /// </summary>
     private void GroupsToPhoneSystem(ModelStack stack, OutboundRule outboundRule, int[] groupIds)
     {
-        var groups = _tenant.MyGroup != null ? new[] { _tenant.MyGroup } : groupIds.Select(_tenant.GetByID<Group>).ToArray();
+        var groups = _tenant.MyGroup != null ? new[] { _tenant.MyGroup } : groupIds.Select(_tenant.GetByID<SOLLAVEX.Configuration.Group>).ToArray();
         if (groups.Length == 0)
         {
             if (_tenant.CanCreateUngrouped)

@@ -11,7 +11,6 @@ using System.Data;
 using System.Linq;
 using SOLLAVEX.Configuration;
 using System;
-using XAPI.Middleware;
 using XAPI.Models;
 using XAPI.Serialization;
 using XAPI.Validators;

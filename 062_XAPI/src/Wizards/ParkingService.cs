@@ -9,10 +9,7 @@ using System.Data;
 using System.IO.Pipes;
 using System.Linq;
 using ConfigurationManagementModel;
-using ExtensionUtils.Exceptions;
-using ExtensionUtils.Monads;
 using GenericUtilsNet;
-using GenericUtilsNet.Tools;
 using Microsoft.AspNetCore.OData.Query;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Routing.Patterns;
@@ -20,12 +17,11 @@ using Microsoft.OData.UriParser;
 using ExtensionUtils;
 using ExtensionUtils.Tenants;
 using SOLLAVEX.Configuration;
-using XAPI.AsyncPipes;
 using XAPI.Extensions;
-using XAPI.Middleware;
 using XAPI.Models;
 using XAPI.Serialization;
 using XAPI.Validators;
+using XAPI.Services;
 
 namespace XAPI.Wizards;
 

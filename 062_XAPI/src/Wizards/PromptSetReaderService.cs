@@ -43,7 +43,7 @@ internal class PromptSetReaderService : IReaderService<PromptSet, XPromptSet>
         {
             Filename = prompt.Filename,
             Transcription = prompt.Transcription,
-            Id = prompt.ID,
+            Id = prompt.ID.ToString(),
         };
     }
     

@@ -14,11 +14,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using ConfigurationManagementModel;
-using ExtensionUtils.Exceptions;
-using ExtensionUtils.Monads;
-using GenericUtils;
 using GenericUtilsNet;
-using GenericUtilsNet.Tools;
 using Microsoft.AspNetCore.OData.Query;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Routing.Patterns;
@@ -26,14 +22,14 @@ using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
 using ExtensionUtils;
 using ExtensionUtils.Tenants;
-using StringUtils;
 using SOLLAVEX.Configuration;
-using XAPI.AsyncPipes;
+using Queue = SOLLAVEX.Configuration.Queue;
 using XAPI.Extensions;
-using XAPI.Middleware;
 using XAPI.Models;
 using XAPI.Serialization;
 using XAPI.Validators;
+using XAPI.Services;
+using ConfigurationManagementModel.Extensions;
 
 namespace XAPI.Wizards;
 
@@ -107,7 +103,7 @@ internal class QueuesReaderService : IReaderService<Queue,XQueue>
             ResetStatisticsScheduleEnabled = queue.GetResetStatisticsScheduleEnabled(),
             ResetQueueStatisticsSchedule = ToXAPIResetQueueStatisticsSchedule(queue),
             AgentAvailabilityMode = queue.GetAgentAvailabilityMode(),
-            TranscriptionMode = queue.GetTranscriptionMode(),
+            TranscriptionMode = (XTranscriptionType)queue.GetTranscriptionMode(),
         }, queue);
     }
 

@@ -21,6 +21,7 @@ using ExtensionUtils.Tenants;
 using static GenericUtilsNet.ParameterDefinitions;
 using static ConfigurationManagementModel.QueueExtension;
 using static ConfigurationManagementModel.DNExtension;
+using XAPI.Services;
 namespace XAPI.Wizards
 {
     class QueuesWriterService : IWriterService<Queue, XQueue>
@@ -130,7 +131,7 @@ namespace XAPI.Wizards
                 queue.SetAgentAvailabilityMode(agentAvailabilityMode);
 
             if (model.TranscriptionMode is XTranscriptionType transcriptionMode)
-                queue.SetTranscriptionMode(transcriptionMode);
+                queue.SetTranscriptionMode((GenericUtilsNet.TranscribeLevel)transcriptionMode);
 
             model.SetCallUsProperties(queue);
 

@@ -17,6 +17,7 @@ using static ConfigurationManagementModel.DNExtension;
 using static ConfigurationManagementModel.IVRExtension;
 using static GenericUtilsNet.ParameterDefinitions;
 using static XAPI.Extensions.DNExtensions;
+using XAPI.Services;
 namespace XAPI.Wizards
 {
     class ReceptionistReaderService : IReaderService<IVR, XReceptionist>
@@ -63,7 +64,7 @@ namespace XAPI.Wizards
                 PromptSet = receptionist.GetPromptSetFolder(),
                 Forwards = receptionist.Forwards.Select(ToXAPI).ToArray(),
                 PromptFilename = Path.GetFileName(receptionist.PromptFilename),
-                TranscriptionMode = receptionist.GetTranscriptionMode()
+                TranscriptionMode = (XTranscriptionType)receptionist.GetTranscriptionMode()
             }, receptionist);
             return receptionistModel;
         }

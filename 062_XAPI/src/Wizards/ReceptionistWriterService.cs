@@ -21,6 +21,7 @@ using static ConfigurationManagementModel.DNExtension;
 using static ConfigurationManagementModel.IVRExtension;
 using static ExtensionUtils.DNExtensions;
 using static GenericUtilsNet.ParameterDefinitions;
+using XAPI.Services;
 namespace XAPI.Wizards
 {
     class ReceptionistWriterService : IWriterService<IVR, XReceptionist>
@@ -108,7 +109,7 @@ namespace XAPI.Wizards
                 _membershipService.ToPhoneSystem(state.Next(nameof(model.Groups)), ivr, groups);
 
             if (model.TranscriptionMode is XTranscriptionType transcriptionMode)
-                ivr.SetTranscriptionMode(transcriptionMode);
+                ivr.SetTranscriptionMode((GenericUtilsNet.TranscribeLevel)transcriptionMode);
 
             return null;
         }

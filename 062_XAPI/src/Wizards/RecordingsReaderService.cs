@@ -2,11 +2,10 @@
  * Exposes the reporting database's recordings table as a query that callers can filter, sort and
  * page before any rows are read.
  */
-using BRIVOLIA.Reports.Configuration.Validation;
-using BRIVOLIA.Reports.Services.DB;
+using _BRIVOLIA.Reports.Services.DB;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
-using BRIVOLIA.Reports.Models;
+using _BRIVOLIA.Reports.Models;
 namespace XAPI.Wizards
 {
     public class RecordingsReaderService : IDbReaderServce<XRecording>

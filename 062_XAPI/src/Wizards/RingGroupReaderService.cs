@@ -20,6 +20,7 @@ using SOLLAVEX.Configuration;
 using XAPI.Extensions;
 using XAPI.Models;
 using XAPI.Serialization;
+using XAPI.Services;
 
 namespace XAPI.Wizards
 {
@@ -81,7 +82,7 @@ namespace XAPI.Wizards
                 MulticastPort = ringGroup.GetPropertyWithoutDefault(RingGroupExtension.RgMulticastPort),
                 MulticastCodec = GetMulticastCodec(ringGroup),
                 MulticastPacketTime = ringGroup.GetPropertyWithoutDefault(RingGroupExtension.RgMulticastPacketTime),
-                TranscriptionMode = ringGroup.GetTranscriptionMode(),
+                TranscriptionMode = (XTranscriptionType)ringGroup.GetTranscriptionMode(),
                 GreetingFile = Path.GetFileName(ringGroup.GetProperty(ParameterDefinitions.QueueGreeting))
             }, ringGroup);
         }

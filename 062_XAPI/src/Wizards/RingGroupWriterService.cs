@@ -17,6 +17,8 @@ using XAPI.Extensions;
 using XAPI.Models;
 using XAPI.Serialization;
 using XAPI.Validators;
+using XAPI.Services;
+using ExtensionUtils;
 
 namespace XAPI.Wizards
 {
@@ -134,7 +136,7 @@ namespace XAPI.Wizards
             // around it.
             model.SetCallUsProperties(ringGroup);
             if (model.TranscriptionMode is { } transcriptionMode)
-                ringGroup.SetTranscriptionMode(transcriptionMode);
+                ringGroup.SetTranscriptionMode((GenericUtilsNet.TranscribeLevel)transcriptionMode);
             if (model.GreetingFile is { } greetingFile)
             {
                 // The greeting is stored in the form returned by RelPromptPath; the reader later

@@ -9,7 +9,6 @@
  */
 using ConfigurationManagementModel;
 using ExtensionUtils;
-using ExtensionUtils.DNs;
 using ExtensionUtils.Passwords;
 using ExtensionUtils.Tenants;
 using GenericUtilsNet;
@@ -23,6 +22,7 @@ using XAPI.Extensions;
 using XAPI.Helpers;
 using XAPI.Models;
 using XAPI.Validators;
+using XAPI.Services;
 
 namespace XAPI.Wizards;
 

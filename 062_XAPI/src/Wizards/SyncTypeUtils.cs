@@ -3,8 +3,6 @@
  * XIntegrationSyncType, in both directions.
  */
 using ExtensionUtils;
-using ExtensionUtils.DNs;
-using ExtensionUtils.SecuredObjects;
 using ExtensionUtils.Tenants;
 using GenericUtilsNet;
 using Microsoft.AspNetCore.OData.Query;

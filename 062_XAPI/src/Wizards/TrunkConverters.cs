@@ -2,16 +2,12 @@
  * Bundles the model converters used for trunks, gateways and gateway parameters, so they can be
  * handed around as one object.
  */
-using ExtensionUtils.RootCertificates;
-using ExtensionUtils.SecuredObjects;
 using ExtensionUtils.Tenants;
-using GenericUtilsNet.Errors;
 using Microsoft.AspNetCore.OData.Query;
 using Microsoft.OData.UriParser;
 using SOLLAVEX.Configuration;
 using XAPI.Extensions;
 using XAPI.Models;
-using XAPI.Models.Wizards;
 using XAPI.Serialization;
 
 namespace XAPI.Wizards;

@@ -23,6 +23,7 @@ using ConfigurationManagementModel;
 using ExtensionUtils.Tenants;
 using GenericUtilsNet;
 using ExtensionUtils;
+using XAPI.Services;
 
 namespace XAPI.Wizards
 {
@@ -94,7 +95,7 @@ namespace XAPI.Wizards
             if (gateway is VoipProvider voipProvider)
             {
                 xGateway.ProxyHost = voipProvider.ProxyHost;
-                xGateway.ProxyPort = voipProvider.ProxyPort;
+                xGateway.ProxyPort = (ushort)voipProvider.ProxyPort;
                 xGateway.TimeBetweenReg = voipProvider.TimeBetweenReg;
 
                 // Auto is never copied, so an Auto setting leaves IPInRegistrationContact at its

@@ -85,14 +85,14 @@ namespace XAPI.Wizards
                 // skipped.
                 var st = stack.Next(index++);
                 SOLLAVEX.Configuration.GatewayParameter param = default;
-                if (!_gatewayParameterStore.TryGetNativeParameter(binding.ParamId, ref param))
+                if (!_gatewayParameterStore.TryGetNativeParameter(binding.ParamId, out param))
                 {
                     st.AddModelError(nameof(binding.ParamId), "WARNINGS.XAPI.NOT_FOUND");
                     continue;
                 }
 
                 SOLLAVEX.Configuration.GatewayParameterValue value = default;
-                if (!_gatewayParameterStore.TryGetNativeParameterValue(binding.ValueId, ref value))
+                if (!_gatewayParameterStore.TryGetNativeParameterValue(binding.ValueId, out value))
                 {
                     st.AddModelError(nameof(binding.ValueId), "WARNINGS.XAPI.NOT_FOUND");
                     continue;

@@ -81,7 +81,7 @@ internal class UserGroupReaderService : IReaderService<GroupMember, XUserGroup>
             GroupRights = groupRights,
             CanDelete = member.CanDelete(userGroupRolesService, allowedRoles, mySelf, _rightsCache),
             Tags = tags,
-            TranscriptionMode = group.GetRuntimeTranscriptionMode()
+            TranscriptionMode = (XTranscriptionType)group.GetRuntimeTranscriptionMode()
         };
     }
 

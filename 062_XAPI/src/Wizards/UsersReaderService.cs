@@ -17,16 +17,15 @@ using XAPI.Models;
 using XAPI.Serialization;
 using XAPI.Services;
 using XAPI.Tenants;
-using BRIVOLIA.SBC;
+using _BRIVOLIA.SBC;
 using ConfigurationManagementModel;
 using ExtensionUtils;
 using System.Linq;
 using XAPI.Extensions;
-using XAPI.Extensions.Models;
 using GenericUtilsNet;
-using BRIVOLIA.CustomFields;
 using Integration.Microsoft365.Extensions;
 using Integration.Google.Workspace.UserSync;
+using ExtensionUtils.Tenants;
 
 namespace XAPI.Wizards;
 
@@ -78,7 +77,7 @@ partial class UsersReaderService : IReaderService<Extension, XUser>
         string[] existingLocations = GetExistingGeoLocations();
 
         // Passes false as the third argument; the single-user ToXAPI below passes true.
-        return _tenant.ConvertAll(ext => ToXAPI(ext, expand, false, existingLocations));
+        return _tenant.ConvertAll<Extension, XUser>(ext => ToXAPI(ext, expand, false, existingLocations));
     }
 
     /// <summary>
@@ -307,6 +306,18 @@ partial class UsersReaderService : IReaderService<Extension, XUser>
         return ToXAPI(ext, selectExpand, true, existingLocations);
     }
 
+    /// <summary>
+    /// Expands what the $expand clause names among the user's expandable parts (groups, greetings,
+    /// forwarding profiles and exceptions, phones), handing the Groups sub-clause on; a null
+    /// clause expands none of them.
+    /// </summary>
+    public XUser ToXAPI(Extension ext, SelectExpandClause selectExpand, bool ignoreCache, string[] validEmergencyLocationIds)
+    {
+        string[] expandable = [nameof(XUser.Groups), nameof(XUser.Greetings), nameof(XUser.ForwardingProfiles), nameof(XUser.ForwardingExceptions), nameof(XUser.Phones)];
+        var expanded = selectExpand == null ? [] : expandable.Where(name => selectExpand.GetExpandedPropExpanded(name) != null).ToArray();
+        return ToXAPI(ext, expanded, selectExpand?.GetExpandedPropExpanded(nameof(XUser.Groups)), ignoreCache, validEmergencyLocationIds);
+    }
+
     private string[] GetExistingGeoLocations()
     {
         return _emergencyGeoLocations.GetAllLocations().Select(l => l.Id).ToArray();
@@ -408,7 +419,7 @@ partial class UsersReaderService : IReaderService<Extension, XUser>
 
             QueueStatus = ext.QueueStatus,
 
-            TranscriptionMode = ext.GetTranscriptionMode()
+            TranscriptionMode = (XTranscriptionType)ext.GetTranscriptionMode()
 
         }, ext) with
         {

@@ -14,7 +14,6 @@ using _BRIVOLIA.SBC;
 using _BRIVOLIA.UserData;
 using ConfigurationManagementModel;
 using ExtensionUtils;
-using ExtensionUtils.Authorization;
 using ExtensionUtils.Passwords;
 using ExtensionUtils.Tenants;
 using Integration.Google.Workspace.UserSync;
@@ -32,6 +31,7 @@ using XAPI.Models;
 using XAPI.Serialization;
 using XAPI.Validators;
 using DNEx = ConfigurationManagementModel.DNExtension;
+using XAPI.Services;
 
 /// <summary>
 /// Implements IWriterService for the Extension and XUser pair. All fields are read-only injected
@@ -410,7 +410,7 @@ class UsersWriterService : IWriterService<Extension, XUser>
         }
         if(model.TranscriptionMode is { } transcriptionMode)
         {
-            ((DN)ext).SetTranscriptionMode(transcriptionMode);
+            ((DN)ext).SetTranscriptionMode((GenericUtilsNet.TranscribeLevel)transcriptionMode);
         }
 
         // Greetings are loaded from the extension's greetings path, edited in memory and saved

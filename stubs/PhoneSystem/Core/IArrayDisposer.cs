@@ -10,4 +10,6 @@ public interface IArrayDisposer<T> : IEnumerable<T>, IDisposable
 
     /// <summary>Keeps <paramref name="item"/> alive when the list is disposed (the caller goes on using it).</summary>
     void ExcludeFromDispose(T item);
+
+    void ExcludeFromDispose(IEnumerable<T> items);
 }

@@ -2,12 +2,10 @@
 // (a snapshot of one stored record, saved back with Save).
 namespace SOLLAVEX.Configuration;
 
-public interface IOMSnapshot
+public interface IOMSnapshot : IOMStorable
 {
     /// <summary>Record id in the configuration store; 0 until the object is first saved.</summary>
     int ID { get; }
-
-    void Save();
 
     void Delete();
 

@@ -15,4 +15,7 @@ public interface IOMTransaction : IDisposable
 
     /// <summary>Nothing was appended.</summary>
     bool IsEmpty { get; }
+
+    /// <summary>Commits the batch; a failed write gives a result with status Failed and the batch's objects as failed items.</summary>
+    Task<IOMTransactionResult> ExecuteInTransactionAsync();
 }

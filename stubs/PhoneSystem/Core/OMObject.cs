@@ -158,12 +158,18 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
     protected bool RemoveProperty(string name) => Properties.Remove(name);
 
     /// <summary>Objects saved in the same transaction as this one (before it).</summary>
+    public void AttachOnSave(params IOMSnapshot[] objects) => AttachOnSave((IEnumerable<IOMSnapshot>)objects);
+
+    /// <summary>Objects saved in the same transaction as this one (before it).</summary>
     public void AttachOnSave(IEnumerable<IOMSnapshot> objects)
     {
         foreach (var o in objects)
             if (o is not OMObject { Owner: var owner } || owner != this)
                 AttachedOnSave.Add(o);
     }
+
+    /// <summary>Objects deleted in the same transaction as this one; embedded parts of this object are removed from it.</summary>
+    public void DeleteOnSave(params IOMSnapshot[] objects) => DeleteOnSave((IEnumerable<IOMSnapshot>)objects);
 
     /// <summary>Objects deleted in the same transaction as this one; embedded parts of this object are removed from it.</summary>
     public void DeleteOnSave(IEnumerable<IOMSnapshot> objects)

@@ -27,6 +27,35 @@ internal sealed class OMTransaction(PhoneSystem root, string name) : IOMTransact
 
     public bool IsEmpty => ops.Count == 0;
 
+    public Task<IOMTransactionResult> ExecuteInTransactionAsync()
+    {
+        // An embedded part (a group membership...) is written with the object that holds it.
+        for (var i = 0; i < ops.Count; i++)
+        {
+            var item = ops[i].Item;
+            while (item.Owner != null)
+                item = item.Owner;
+            ops[i] = new ConfigurationStore.Op(item, ops[i].Delete);
+        }
+        var items = ops.Select(o => (IOMSnapshot)o.Item).ToArray();
+        try
+        {
+            return Task.FromResult<IOMTransactionResult>(Commit());
+        }
+        catch (Exception e)
+        {
+            ops.Clear();
+            return Task.FromResult<IOMTransactionResult>(new FailedResult(e.Message, items));
+        }
+    }
+
+    private sealed record FailedResult(string Explanation, IOMSnapshot[] FailedItems) : IOMTransactionResult
+    {
+        public IOMTransactionResult.TransactionStatus Status => IOMTransactionResult.TransactionStatus.Failed;
+
+        public void Dispose() { }
+    }
+
     public string Explanation => null;
 
     public void Dispose() => ops.Clear();

@@ -21,6 +21,9 @@ public sealed class ObjectDisposer<T> : IArrayDisposer<T>
     /// <summary>The items.</summary>
     public T[] Value => items;
 
+    /// <summary>The objects (as Value).</summary>
+    public T[] Subject => items;
+
     public T this[int index] => items[index];
 
     public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
@@ -30,6 +33,12 @@ public sealed class ObjectDisposer<T> : IArrayDisposer<T>
     public void ExcludeFromDispose(T item)
     {
         if (item != null) kept.Add(item);
+    }
+
+    public void ExcludeFromDispose(IEnumerable<T> items)
+    {
+        foreach (var item in items ?? [])
+            ExcludeFromDispose(item);
     }
 
     public void Dispose()

@@ -7,4 +7,5 @@ public enum UpdateOperation
     Updated,
     Deleted,
     Delete = Deleted,
+    Added = Inserted,
 }

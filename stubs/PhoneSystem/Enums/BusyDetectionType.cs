@@ -5,4 +5,7 @@ public enum BusyDetectionType
 {
     Available,
     UsePBXStatus,
+    MultipleCallsOn,
+    OffhookDetect,
+    synchronous,
 }

@@ -9,4 +9,9 @@ public enum IPInRegistrationContactType
     Specified,
     WSSync,
     Original,
+    Auto,
+    Force,
+    None,
+    Use,
+    UseOnlyLocalIPAddress,
 }

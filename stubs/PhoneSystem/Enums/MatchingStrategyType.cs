@@ -6,4 +6,5 @@ public enum MatchingStrategyType
     ByNumber,
     ByIPAddress,
     BySourceIdentification,
+    TrunkNumber,
 }

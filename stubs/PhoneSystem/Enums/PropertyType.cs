@@ -7,4 +7,7 @@ public enum PropertyType
     System,
     String,
     Internal,
+    Generic,
+    Scalar,
+    Value,
 }

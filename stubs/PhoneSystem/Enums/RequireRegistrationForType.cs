@@ -10,4 +10,8 @@ public enum RequireRegistrationForType
     Nothing,
     Nobody,
     Inbound,
+    InboundCalls = Inbound,
+    Neither = Nothing,
+    OutboundCalls,
+    RemoteIP,
 }

@@ -7,4 +7,7 @@ public enum RuleCallTypeType
     ctAny,
     ctInternal,
     ctExternal,
+    ExternalCall,
+    Inbound,
+    RuleCallTypeExternalLine,
 }

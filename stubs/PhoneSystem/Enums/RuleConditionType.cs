@@ -21,4 +21,11 @@ public enum RuleConditionType
     Busy,
     Unconditional = rtAlways,
     CallerId = CID,
+    CalledVia,
+    Number,
+    NumberDialed,
+    OutCall,
+    RuleRegisterAsCallerIdCondition,
+    RuleRouteOnNumberCondition,
+    CallerID = CID,
 }

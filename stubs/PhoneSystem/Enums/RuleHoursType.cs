@@ -26,4 +26,8 @@ public enum RuleHoursType
     afterHours3,
     afterHours4,
     g,
+    AllHours = Open,
+    HoursTypeIndividualHours,
+    HoursTypeIndividualHoursWithHoliday,
+    HoursTypeOfficeHours = OfficeHours,
 }

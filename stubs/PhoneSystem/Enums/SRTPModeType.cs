@@ -6,4 +6,5 @@ public enum SRTPModeType
     Disabled,
     Required,
     Enabled,
+    AllowSecure,
 }

@@ -9,4 +9,6 @@ public enum StrategyType
     SimRings,
     Hunt = Prioritized,
     Simultaneous = RingAll,
+    Intercom,
+    Sequentially = Prioritized,
 }

@@ -17,4 +17,12 @@ public class Destination : OMObject
         Internal = other.Internal;
         External = other.External;
     }
+
+    /// <summary>A detached destination object holding the copy's values.</summary>
+    public static implicit operator Destination(DestinationStruct other)
+    {
+        var destination = new Destination();
+        destination.CopyFrom(other);
+        return destination;
+    }
 }

@@ -12,4 +12,7 @@ public class DeviceInfo : OMObject
     public string UserAgent { get => Get<string>(); set => Set(value); }
 
     public string Parameters { get => Get<string>(); set => Set(value); }
+
+    /// <summary>When the phone was last seen on the network.</summary>
+    public DateTimeOffset DetectedAt { get => Get<DateTimeOffset>(); set => Set(value); }
 }

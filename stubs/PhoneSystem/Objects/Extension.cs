@@ -110,4 +110,42 @@ public class Extension : DN
 
     /// <summary>The break times (none set: those of the office).</summary>
     public Schedule BreakTime { get => GetSchedule() ?? new Schedule(RuleHoursType.OfficeHours); set => SetSchedule(value); }
+
+    public bool RecordCalls { get => Get<bool>(); set => Set(value); }
+
+    public SRTPModeType SRTPMode { get => Get<SRTPModeType>(); set => Set(value); }
+
+    /// <summary>The phone system, not the phone, delivers the audio of calls (media through the server).</summary>
+    public bool DeliverAudio { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>A new forwarding exception of the extension, kept in it at its Save.</summary>
+    public ExtensionRule CreateForwardingRule()
+    {
+        var rule = new ExtensionRule { Owner = this };
+        ForwardingRules = [.. ForwardingRules, rule];
+        return ForwardingRules[^1];
+    }
+
+    /// <summary>A new phone of the extension, kept in it at its Save.</summary>
+    public PhoneDevice CreatePhoneDevice()
+    {
+        PhoneDevices = [.. PhoneDevices, new PhoneDevice()];
+        return PhoneDevices[^1];
+    }
+
+    /// <summary>The key a phone of this extension shows the remote provisioning service; made once and kept as a property.</summary>
+    public string GetRpsAccessKey()
+    {
+        var key = GetPropertyValue("RPS_ACCESS_KEY");
+        if (string.IsNullOrEmpty(key))
+        {
+            key = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+            SetProperty("RPS_ACCESS_KEY", key);
+            Save();
+        }
+        return key;
+    }
+
+    /// <summary>Contacts of the extension's personal phone book.</summary>
+    public PhoneBookEntry[] PhoneBookEntries => GetPhoneBookEntries();
 }

@@ -36,4 +36,22 @@ public class ExternalLine : DN
             AttachOnSave(value ?? []);
         }
     }
+
+    public string OutboundCallerID { get => Get<string>(); set => Set(value); }
+
+    /// <summary>A new inbound rule of the line, saved with the line.</summary>
+    public ExternalLineRule CreateRoutingRule()
+    {
+        var rule = Root.New<ExternalLineRule>();
+        rule.Line = this;
+        AttachOnSave([rule]);
+        return rule;
+    }
+
+    /// <summary>The line's rules followed by <paramref name="count"/> new ones (ID 0), which are saved with the line.</summary>
+    public ExternalLineRule[] AppendRules(int count)
+    {
+        var added = Enumerable.Range(0, count).Select(_ => CreateRoutingRule()).ToArray();
+        return [.. RoutingRules, .. added];
+    }
 }

@@ -6,4 +6,6 @@ public class FaxExtension : DN
     public string AuthID { get => Get<string>(); set => Set(value); }
 
     public string AuthPassword { get => Get<string>(); set => Set(value); }
+
+    public string OutboundCallerId { get => Get<string>(); set => Set(value); }
 }

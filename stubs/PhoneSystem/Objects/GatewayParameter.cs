@@ -11,4 +11,9 @@ public class GatewayParameter : OMObject
     public GatewayParameterValue[] PossibleValuesAsInbound { get => GetRefs<GatewayParameterValue>(); set => SetRefs(value); }
 
     public GatewayParameterValue[] PossibleValuesAsOutbound { get => GetRefs<GatewayParameterValue>(); set => SetRefs(value); }
+
+    public string Description { get => Get<string>(); set => Set(value); }
+
+    /// <summary>The parameter can carry the called number (DID).</summary>
+    public bool CanHaveDID { get => Get<bool>(); set => Set(value); }
 }

@@ -46,7 +46,7 @@ public class Group : DN
     public GroupMember[] GroupMembers => ID == 0 ? [] :
         Root.GetAll<DN>().SelectMany(d => d.GroupMembership).Where(m => m.Group?.ID == ID).ToArray();
 
-    public GroupMember CreateGroupMember(DN dn, string roleTag)
+    public GroupMember CreateGroupMember(DN dn, string roleTag = null)
     {
         var member = new GroupMember { Owner = dn, RoleTag = roleTag };
         member.Group = this;
@@ -58,4 +58,27 @@ public class Group : DN
         OverrideExpiresAt == default || OverrideExpiresAt > now ? CurrentGroupHours : GroupHoursMode.Auto;
 
     public OfficeHoliday GetOfficeHolidayFor(DateTime time) => OfficeHolidays.FirstOrDefault(h => h.Covers(time));
+
+    /// <summary>Seconds before the group's calls are answered.</summary>
+    public int AnswerAfter { get => Get<int>(); set => Set(value); }
+
+    public CallHandlingFlags CallHandlingMode { get => Get<CallHandlingFlags>(); set => Set(value); }
+
+    public OfficeHoliday[] GetOfficeHolidays() => OfficeHolidays;
+
+    /// <summary>A new holiday of the group: listed in it and saved with it.</summary>
+    public OfficeHoliday CreateOfficeHoliday()
+    {
+        var holiday = Root.New<OfficeHoliday>();
+        AttachOnSave([holiday]);
+        OfficeHolidays = [.. OfficeHolidays, holiday];
+        return holiday;
+    }
+
+    /// <summary>The group without the provider that provisioned it (its PROVIDER property), so it can be deleted.</summary>
+    public Group WithResetProvider()
+    {
+        DeleteProperty("PROVIDER");
+        return this;
+    }
 }

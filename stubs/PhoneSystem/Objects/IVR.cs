@@ -13,4 +13,13 @@ public class IVR : DN
 
     /// <summary>Seconds to wait for the caller's input.</summary>
     public int Timeout { get => Get<int>(); set => Set(value); }
+
+    public string PromptFilename { get => Get<string>(); set => Set(value); }
+
+    /// <summary>A new menu entry: what pressing <paramref name="input"/> does; kept in the IVR at its Save.</summary>
+    public IVRForward CreateIVRForward(string input, IVRForwardType type, DN forwardDN, string customData)
+    {
+        Forwards = [.. Forwards, new IVRForward { Input = input, ForwardType = type, ForwardDN = forwardDN, CustomData = customData }];
+        return Forwards[^1];
+    }
 }

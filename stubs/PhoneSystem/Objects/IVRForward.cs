@@ -4,4 +4,12 @@ namespace SOLLAVEX.Configuration;
 public class IVRForward : OMObject
 {
     public DN ForwardDN { get => GetRef<DN>(); set => SetRef(value); }
+
+    /// <summary>The digit(s) pressed.</summary>
+    public string Input { get => Get<string>(); set => Set(value); }
+
+    public IVRForwardType ForwardType { get => Get<IVRForwardType>(); set => Set(value); }
+
+    /// <summary>The prompt a custom entry plays, and the like.</summary>
+    public string CustomData { get => Get<string>(); set => Set(value); }
 }

@@ -35,4 +35,7 @@ public class PhoneBookEntry : OMObject
 
     /// <summary>True for a contact that a CRM lookup made (its Tag starts with "[CRM]").</summary>
     public bool IsCrmEntry() => Tag?.StartsWith("[CRM]", StringComparison.Ordinal) == true;
+
+    /// <summary>The DN whose personal phone book holds the entry; null for the company phone book.</summary>
+    public DN GetDN() => OwnerDN == 0 ? null : Root.GetByID<DN>(OwnerDN);
 }

@@ -31,4 +31,20 @@ public class Queue : DN
 
     /// <summary>Longest time (seconds) a caller stays in the queue.</summary>
     public int MasterTimeout { get => Get<int>(); set => Set(value); }
+
+    public QueueManager[] QueueManagers { get => GetChildren<QueueManager>(); set => SetChildren(value); }
+
+    /// <summary>A new agent of the queue, kept in it at its Save.</summary>
+    public QueueAgent CreateAgent(DN dn)
+    {
+        QueueAgents = [.. QueueAgents, new QueueAgent { DN = dn }];
+        return QueueAgents[^1];
+    }
+
+    /// <summary>A new manager of the queue, kept in it at its Save.</summary>
+    public QueueManager CreateManager(DN dn)
+    {
+        QueueManagers = [.. QueueManagers, new QueueManager { DN = dn }];
+        return QueueManagers[^1];
+    }
 }

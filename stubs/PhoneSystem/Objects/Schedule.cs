@@ -13,6 +13,14 @@ public class Schedule : IEnumerable<KeyValuePair<DayOfWeek, (TimeSpan begin, Tim
 
     public Schedule(RuleHoursType type) => Type = type;
 
+    /// <summary>A schedule of a fixed kind: AlwaysMatch is open every hour of every day.</summary>
+    public Schedule(SetAs kind, int reserved) : this(RuleHoursType.Open)
+    {
+        if (kind == SetAs.AlwaysMatch)
+            foreach (var day in Enum.GetValues<DayOfWeek>())
+                Add(day, TimeSpan.Zero, TimeSpan.FromDays(1));
+    }
+
     /// <summary>The kind of the schedule.</summary>
     public RuleHourType HoursType => new(Type);
 

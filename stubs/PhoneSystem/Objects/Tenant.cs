@@ -41,6 +41,8 @@ public class Tenant : OMObject
     /// <summary>Sets (or adds) a tenant property; stored at the tenant's Save.</summary>
     public TenantProperty SetProperty(string name, string value) => PutProperty<TenantProperty>(name, value, PropertyType.UserSettings, "");
 
+    public TenantProperty SetProperty(string name, string value, PropertyType type, string description) => PutProperty<TenantProperty>(name, value, type, description);
+
     public TenantProperty CreateOrGetProperty(string name) =>
         GetPropertyObject<TenantProperty>(name) ?? PutProperty<TenantProperty>(name, "", PropertyType.UserSettings, "");
 
@@ -136,5 +138,23 @@ public class Tenant : OMObject
             if (!used.Contains(number)) return number;
         }
         return string.Empty;
+    }
+
+    public Group[] Groups => Root.GetAll<Group>();
+
+    /// <summary>A new route point (call flow app or API app) running <paramref name="script"/>.</summary>
+    public RoutePoint CreateRoutePoint(string number, string script)
+    {
+        var routePoint = NewDN<RoutePoint>(number);
+        routePoint.ScriptCode = script;
+        return routePoint;
+    }
+
+    public TenantProperty GetPropertyByName(string name) => GetPropertyObject<TenantProperty>(name);
+
+    public void DeleteProperty(string name)
+    {
+        if (RemoveProperty(name))
+            Save();
     }
 }

@@ -113,6 +113,18 @@ public static class CallControlAPI
         return Task.FromResult(new CallControlResult(command.ID, true));
     }
 
+    /// <summary>Has the phone registered at <paramref name="device"/> call <paramref name="destination"/>; recorded as a "MakeCall" command.</summary>
+    public static Task<CallControlResult> MakeCallAsync(RegistrarRecord device, string destination)
+    {
+        var command = PhoneSystem.Root.InvokeCommand("MakeCall", new Dictionary<string, string>
+        {
+            ["device"] = device.ID.ToString(),
+            ["dn"] = device.DN?.Number ?? "",
+            ["destination"] = destination ?? "",
+        });
+        return Task.FromResult(new CallControlResult(command.ID, true));
+    }
+
     private static ActiveConnection Leg(IOMSnapshot connection) =>
         PhoneSystem.Root.GetByID<ActiveConnection>(connection.ID)
         ?? connection as ActiveConnection
@@ -164,6 +176,20 @@ public record CallControlResult(int RequestID, bool Success)
     }
 
     public ReasonOfFailure Reason { get; init; }
+
+    public enum CallRequestStatus
+    {
+        Failed,
+        Success,
+    }
+
+    public CallRequestStatus FinalStatus => Success ? CallRequestStatus.Success : CallRequestStatus.Failed;
+
+    /// <summary>Why the request failed, in words.</summary>
+    public string ReasonText { get; init; }
+
+    /// <summary>The leg the request made or moved, when the core reports one.</summary>
+    public ActiveConnection Result { get; init; }
 }
 
 /// <summary>The core rejected a command.</summary>

@@ -107,7 +107,7 @@ namespace ExtensionUtils.Passwords
         /// </summary>
         /// <param name="weakHashUpdate">If password hash has weak hash, it's updated with new preferred hash algorithm.
         /// Use this parameters to get the new password with the new hash algorithm</param>
-        public static bool ValidatePassword(IPhoneSystem phoneSystem, string password, SecretType secretType, string hashString, Action<string>? weakHashUpdate = null)
+        public static bool ValidatePassword(this IPhoneSystem phoneSystem, string password, SecretType secretType, string hashString, Action<string>? weakHashUpdate = null)
         {
             // An empty password is rejected before any hashing, which also keeps GetPasswordHash
             // from throwing in the fake path.
@@ -173,7 +173,7 @@ namespace ExtensionUtils.Passwords
             return (HashAlgorithmRef)hashInt;
         }
 
-        public static string GetPasswordHash(IPhoneSystem phoneSystem, string newPassword, SecretType secretType)
+        public static string GetPasswordHash(this IPhoneSystem phoneSystem, string newPassword, SecretType secretType)
         {
             var preferredHashAlgo = phoneSystem.GetPreferredHashAlgo();
 

@@ -6,6 +6,7 @@ namespace ExtensionUtils.Passwords
     public enum SecretType
     {
         Password = 0,
-        APIKey   = 1
+        APIKey   = 1,
+        Generic,
     }
 }

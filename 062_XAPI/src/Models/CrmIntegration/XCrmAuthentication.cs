@@ -17,7 +17,7 @@ namespace XAPI.Models.CrmIntegration
         public AuthenticationType? Type { get; set; }
 
         [DataMember]
-        [StringList(maxCount: 100, maxItemLength: 255)]
+        [StringList(100, 255)]
         public string[] Values { get; set; }
     }
 }

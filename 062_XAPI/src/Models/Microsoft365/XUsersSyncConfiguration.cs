@@ -18,7 +18,7 @@ namespace XAPI.Models.Microsoft365
         /// </summary>
         [DataMember]
         [ConverterIgnore]
-        [StringList(maxCount: 10000, maxItemLength: 255)]
+        [StringList(10000, 255)]
         public string[] SelectedUsers { get; set; } = Array.Empty<string>();
 
         [DataMember]

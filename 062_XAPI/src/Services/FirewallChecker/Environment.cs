@@ -3,7 +3,6 @@ using System.Net;
 using System.Threading.Tasks;
 using TelvoRa.Udp;
 using TelvoRa.STUN;
-using _BRIVOLIA.BinaryLog;
 using ExtensionUtils;
 
 namespace XAPI.Services.FirewallChecker

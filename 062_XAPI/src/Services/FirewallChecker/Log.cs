@@ -41,6 +41,8 @@ namespace XAPI.Services.FirewallChecker
             lock (_sync) { nested.Add(step); }
         }
 
+        public void Close(TestResolution resolution) => Close((object)resolution);
+
         public void Close(object resolution = null)
         {
             this.status = Status.CLOSED;

@@ -1,7 +1,6 @@
 /*
  * Immutable value holding a rule name, a caller ID and its in-office destination.
  */
-using _BRIVOLIA.Configuration.Services.Rules;
 using GenericUtilsNet;
 using SOLLAVEX.Configuration;
 

@@ -31,7 +31,8 @@ namespace XAPI.Services.ImportExport
 		/// <summary>
 		/// Enlisted value affects unknow object.
 		/// </summary>
-		Unknown
+		Unknown,
+		ExtensionProperty,
 		
 	}
 

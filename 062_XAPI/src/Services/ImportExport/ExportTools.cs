@@ -63,7 +63,7 @@ namespace XAPI.Services.ImportExport
             return ids.Split(",", StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
         }
 
-        public static string SanitizeNumber(string value)
+        public static string SanitizeNumber(this string value)
         {
             // Trims the value before filtering, and a null value stays null through the
             // conditional call.

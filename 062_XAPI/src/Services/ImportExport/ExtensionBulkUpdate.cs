@@ -7,9 +7,7 @@
  */
 using _BRIVOLIA.Filesystem;
 using _BRIVOLIA.SBC;
-using Const;
 using ExtensionUtils.Passwords;
-using Helpers;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -48,7 +46,7 @@ public class ExtensionBulkUpdate(ISbcService sbcService, ILogger<ExtensionBulkUp
     /// matches and no holiday destination.
     /// </summary>
     private readonly RuleCondition Condition = new(RuleConditionType.CalledVia, "", "");
-    private readonly RuleCallType CallType = new(RuleCallTypeValue.All);
+    private readonly RuleCallType CallType = new(RuleCallTypeType.ctAny);
     private readonly Schedule Schedule = new(SetAs.AlwaysMatch, 0);
     private readonly DestinationStruct Holiday = new(DestinationType.None, null, "");
 

@@ -22,7 +22,7 @@ using SOLLAVEX.Configuration;
 using SOLLAVEX.Configuration.Templates;
 using QuareZa;
 using XAPI.Filters;
-using BRIVOLIA.SBC;
+using _BRIVOLIA.SBC;
 
 namespace XAPI.Services.ImportExport;
 

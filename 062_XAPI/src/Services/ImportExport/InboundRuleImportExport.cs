@@ -24,7 +24,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
 using XAPI.Extensions;
-using BRIVOLIA.Configuration.Services.Extensions;
+using _BRIVOLIA.Configuration.Services.Extensions;
 
 namespace XAPI.Services.ImportExport
 {
@@ -400,7 +400,7 @@ namespace XAPI.Services.ImportExport
         /// to 17:00 followed by Tuesday gives "[MON:09:00-17:00][TUE:...]", the form that
         /// ImportAsync splits on ']'.
         /// </summary>
-        private static void AppendTimeRanges(StringBuilder sb, IDictionary<DayOfWeek, SOLLAVEX.Configuration.Schedule.PeriodsOfDay> schedule)
+        private static void AppendTimeRanges(StringBuilder sb, SOLLAVEX.Configuration.Schedule schedule)
         {
             foreach (var daysAndSchedule in schedule)
             {

@@ -13,6 +13,7 @@ using CsvHelper.Configuration;
 using ExtensionUtils;
 using GenericUtilsNet;
 using SOLLAVEX.Configuration;
+using XAPI.Services.ImportExport;
 
 namespace XAPI.Services.ImportExport;
 public static class PhoneBookImportExport

@@ -4,8 +4,6 @@
  */
 using Microsoft.Extensions.Logging;
 using SOLLAVEX.Configuration;
-using SOLLAVEX.Configuration.JsonCfg;
-using SOLLAVEX.MCM.Common.JsonObjects;
 using XAPI.Models;
 using XAPI.Models.Enums;
 using XAPI.Wizards;

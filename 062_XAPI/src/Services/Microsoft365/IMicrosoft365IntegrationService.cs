@@ -5,7 +5,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
-using XAPI.Models.ActiveDirectory;
 using XAPI.Models.Microsoft365;
 
 namespace XAPI.Services.Microsoft365

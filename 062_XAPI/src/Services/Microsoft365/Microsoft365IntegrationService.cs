@@ -21,7 +21,7 @@ namespace XAPI.Services.Microsoft365
 		}
 
 		#region acquiring informaion from Azure
-		public async Task<(XExternalAccount[] users, string? nextPageToken)> GetUsersAsync(string? nextPageToken, 
+		public async Task<(XExternalAccount[], string?)> GetUsersAsync(string? nextPageToken, 
 																			int count, 
 																			string? search, 
 																			XTypeOfUser userMode,

@@ -8,13 +8,12 @@ using ConfigurationManagementModel;
 using DnsClient;
 using ExtensionUtils;
 using GenericUtilsNet;
-using GenericUtilsNet.ExpressionValidators;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using SOLLAVEX.Configuration;
-using SOLLAVEX.XConfiguration;
+using Graph.Access;
 using XAPI.Extensions;
 
 namespace XAPI.Services.Microsoft365
@@ -63,7 +62,7 @@ namespace XAPI.Services.Microsoft365
 		#region powershell scripts
 		public string? GetDialPlanScript(string dialPlanCode, string sbcFqdn, int? tlsPort, string areaCode)
 		{
-			using Stream? stream = ResourceManager<Microsoft365TeamsIntegrationController>.GetManifestResourceStream(dialPlanCode + "_DialPlan.ps1");
+			using Stream? stream = ResourceManager<SystemStatusController>.GetManifestResourceStream(dialPlanCode + "_DialPlan.ps1");
 
 			if (stream is null)
 				return null;
@@ -109,7 +108,7 @@ namespace XAPI.Services.Microsoft365
 		/// Retrieves the properties of Azure users from the BRIVOLIA extension entities.
 		/// </summary>
 		/// <returns>Array of Azure users properties</returns>
-		public (string AzureUPN, string TeamsAlias, bool teamsPhoneIsValid)[] GetAzureUsersProperties()
+		public (string name, string value, bool isDynamic)[] GetAzureUsersProperties()
 		{
 			using var extensions = _phoneSystem.GetExtensions().GetDisposer();
 

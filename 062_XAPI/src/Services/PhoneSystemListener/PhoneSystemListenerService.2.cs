@@ -8,7 +8,6 @@
  * call monitor that the constructor adds and Dispose removes.
  */
 using SOLLAVEX.Configuration;
-using SOLLAVEX.XConfiguration;
 using ExtensionUtils;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;

@@ -8,7 +8,7 @@
 using System.Collections.Concurrent;
 using ConfigurationManagementModel.Extensions;
 using SOLLAVEX.Configuration;
-using SOLLAVEX.Configuration.OMCallCollector;
+using static SOLLAVEX.Configuration.OMCallCollector;
 using XAPI.Models;
 
 namespace XAPI.Services.PhoneSystemListener

@@ -3,7 +3,6 @@
  * a downloadable file. The report and its parameters are typed together, so TParams is inferred at
  * each call.
  */
-using Etc.Ldap;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OData.Results;
 using Microsoft.AspNetCore.OData.Routing.Controllers;
@@ -11,29 +10,26 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using SOLLAVEX.Reporting.Services.Reports;
 using XAPI.Extensions;
 using XAPI.Models;
 using XAPI.Models.Enums;
 using XAPI.Models.Reports;
-using ApiSrc.Services.Files;
 using Microsoft.AspNetCore.OData.Query;
-using XAPI.Services.Reports.Sql;
 
 namespace XAPI.Services.Reports
 {
 	public interface IReportExecutorService<TData>
 	{
-		Task<PageResult<TData>> Paged<TParams>( SOLLAVEX.Reporting.Services.Reports.IReport<TData, TParams> dataService, ODataQueryOptions<TData> queryOptions, TParams reportParams );
+		Task<PageResult<TData>> Paged<TParams>( _BRIVOLIA.Reports.Services.Reports.IReport<TData, TParams> dataService, ODataQueryOptions<TData> queryOptions, TParams reportParams );
 		/// <summary>
 		/// Takes the client time zone as a string; the optional extras delegate, null by default,
 		/// lets a caller compose extra query operators onto the report data.
 		/// </summary>
-		IActionResult File<TParams>( SOLLAVEX.Reporting.Services.Reports.IReport<TData, TParams> dataService, ODataQueryOptions<TData> queryOptions, TParams reportParams, string clientTimeZone, Func<IQueryable<TData>, IQueryable<TData>> extras = null );
+		IActionResult File<TParams>( _BRIVOLIA.Reports.Services.Reports.IReport<TData, TParams> dataService, ODataQueryOptions<TData> queryOptions, TParams reportParams, string clientTimeZone, Func<IQueryable<TData>, IQueryable<TData>> extras = null );
 		/// <summary>
 		/// Same inputs, but with a resolved TimeZoneInfo, and it returns the concrete
 		/// FileCallbackResult instead of IActionResult.
 		/// </summary>
-		FileCallbackResult File<TParams>( SOLLAVEX.Reporting.Services.Reports.IReport<TData, TParams> dataService, ODataQueryOptions<TData> queryOptions, TParams reportParams, TimeZoneInfo clientTimeZoneInfo, Func<IQueryable<TData>, IQueryable<TData>> extras = null );
+		FileCallbackResult File<TParams>( _BRIVOLIA.Reports.Services.Reports.IReport<TData, TParams> dataService, ODataQueryOptions<TData> queryOptions, TParams reportParams, TimeZoneInfo clientTimeZoneInfo, Func<IQueryable<TData>, IQueryable<TData>> extras = null );
 	}
 }

@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.OData.Results;
 using Microsoft.EntityFrameworkCore;
 using XAPI.Extensions;
 using XAPI.Services.Reports;
+using Microsoft.AspNetCore.Http;
 
 namespace XAPI.Services.Reports
 {

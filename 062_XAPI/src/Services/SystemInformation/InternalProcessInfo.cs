@@ -9,6 +9,7 @@
  */
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using Microsoft.Extensions.Logging;
 
 namespace XAPI.Services.SystemInformation
 {

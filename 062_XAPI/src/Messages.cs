@@ -1,0 +1,20 @@
+/*
+ * The validation message keys the wizards put into the model state, under the names they use; each
+ * is the key of the same meaning in ExtensionUtils.Warnings.
+ */
+using ExtensionUtils;
+
+namespace XAPI;
+
+public static class Messages
+{
+    public const string XAPI_INVALID = Warnings.Invalid;
+    public const string XAPI_INVALID_LICENSE_TYPE = Warnings.InvalidLicenseType;
+    public const string XAPI_NOT_FOUND = Warnings.NotFound;
+    public const string XAPI_REQUIRED = Warnings.Requried;
+    public const string XAPI_DUPLICATE = Warnings.Duplicate;
+    public const string XAPI_ALREADY_IN_USE = Warnings.InUse;
+    public const string XAPI_TOO_MANY_PHONES = Warnings.TooManyPhones;
+    public const string XAPI_TOO_MANY_SBC = Warnings.TooManySBC;
+    public const string XAPI_FILE_FORMAT_IS_INCORRECT = Warnings.InvalidFileFormat;
+}

@@ -1,0 +1,12 @@
+// Stand-in for the configuration object model: what a digit pressed in a digital receptionist
+// (IVR) does: go to a DN, hang up, play a custom prompt, fall back, or keep listening.
+namespace SOLLAVEX.Configuration;
+
+public enum IVRForwardType
+{
+    ForwardType_DN,
+    ForwardType_Disconnect,
+    ForwardType_IVR_Custom,
+    ForwardType_IVR_Fallback,
+    ForwardType_Keep_Listening,
+}

@@ -1,0 +1,9 @@
+// Stand-in for the configuration object model: a manager of a queue (kept in the queue).
+namespace SOLLAVEX.Configuration;
+
+public class QueueManager : OMObject
+{
+    public DN DN { get => GetRef<DN>(); set => SetRef(value); }
+
+    public Queue Queue => Owner as Queue;
+}
