@@ -13,7 +13,7 @@ using System.Text.Json;
 
 namespace XAPI.Services
 {
-    public interface ILicenseServiceEx : IUpdatesRestrictionProvider
+    public interface ILicenseServiceEx : ILicenseService, IUpdatesRestrictionProvider
     {
         bool IsLicenseExpired { get; }
 
