@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using SOLLAVEX.Configuration;
 using Xunit;
 
 namespace Backend.Tests.Part062;
@@ -8,14 +9,29 @@ namespace Backend.Tests.Part062;
 public class SystemStatusTests
 {
     [Fact]
-    public async Task System_status_shows_the_refused_licence_and_the_configuration_counts()
+    public async Task System_status_shows_the_refused_licence_the_stopped_services_and_the_extensions()
     {
-        using var client = XapiHost.Client();
-        var response = await client.GetAsync("/xapi/v1/SystemStatus");
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == HttpStatusCode.OK, body);
-        using var json = JsonDocument.Parse(body);
-        Assert.True(json.RootElement.TryGetProperty("ExtensionsTotal", out _), body);
+        var tenant = XapiHost.Ps.GetTenant();
+        var ext = tenant.CreateExtension("62901");
+        ext.FirstName = "Status";
+        ext.Save();
+        try
+        {
+            using var client = XapiHost.Client();
+            var response = await client.GetAsync("/xapi/v1/SystemStatus");
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.StatusCode == HttpStatusCode.OK, body);
+            var status = JsonDocument.Parse(body).RootElement;
+            // No licence is stored and the licence server refuses: the licence is shown as not active.
+            Assert.False(status.GetProperty("LicenseActive").GetBoolean());
+            // The services the stand-in knows are installed but not started.
+            Assert.True(status.GetProperty("HasNotRunningServices").GetBoolean());
+            Assert.True(status.GetProperty("ExtensionsTotal").GetInt32() >= 1, body);
+        }
+        finally
+        {
+            XapiHost.Ps.GetByID<Extension>(ext.ID)?.Delete();
+        }
     }
 
     [Fact]
@@ -24,5 +40,17 @@ public class SystemStatusTests
         using var client = XapiHost.Client("100", "users");
         var response = await client.GetAsync("/xapi/v1/SystemStatus");
         Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_help_request_is_refused_without_the_support_module()
+    {
+        using var client = XapiHost.Client();
+        var response = await client.PostAsync("/xapi/v1/SystemStatus/Pbx.RequestHelp", new StringContent(
+            """{ "description": { "IssueDescription": "phones do not register", "ReplyEmail": "admin@example.com", "Name": "Admin" } }""",
+            System.Text.Encoding.UTF8, "application/json"));
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.BadRequest, body);
+        Assert.Contains("SupportEmail", body);
     }
 }

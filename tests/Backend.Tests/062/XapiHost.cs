@@ -101,6 +101,7 @@ internal static class XapiHost
                 {
                     services.AddHttpClient();
                     services.AddGoogleAPISupport();
+                    services.AddHttpContextAccessor();
                     services.AddMemoryCache();
                     services.AddDbContextPool<JwtSigningKeysContext>((provider, optionsBuilder) => optionsBuilder.UseNpgsql(), poolSize: 1024);
                     services.Configure<JwtOptions>(opt => opt.Jws = NetDevPack.Security.Jwt.Core.Jwa.Algorithm.Create("ES256"));
