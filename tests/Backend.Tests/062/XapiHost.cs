@@ -45,7 +45,8 @@ namespace Backend.Tests.Part062;
 /// UsePhoneSystemHost over the run's app data folder with the modules 067 registers for the parts
 /// in the build and XAPIModule, MVC with AddXAPI(), the CORS and output-cache policies the
 /// controllers name, and a test sign-in. The caller's claims are the ones 067's token carries:
-/// its role as the "X.*" policies read it. One host a test run; each test works on objects and
+/// its roles (a global admin's token carries GlobalAdmin, which gives the common tenant) as the
+/// "X.*" policies and the tenant factory read them. One host a test run; each test works on objects and
 /// parameters of its own and removes them.
 /// </summary>
 [CollectionDefinition(Name)]
@@ -141,6 +142,13 @@ internal static class XapiHost
             .Build();
         TestEnvironment.ResetQuartzLogging();
         built.Start();
+        // An installed phone system knows its version...
+        var ps = built.Services.GetRequiredService<IPhoneSystem>();
+        if (ps.GetParameterValue("VERSION") == null) ps.SetParameter("VERSION", "20.0.4.100");
+        // ... and its extension number length.
+        if (ps.GetParameterValue("ENL") == null) ps.SetParameter("ENL", "3");
+        // The system owner's own extension, which a global admin's requests are made as.
+        if (ps.GetDNByNumber("000") == null) ps.GetTenant().CreateExtension("000").Save();
         TestEnvironment.ResetQuartzLogging();
         return built;
     });
@@ -157,7 +165,7 @@ internal static class XapiHost
     }
 
     /// <summary>A client signed in as <paramref name="user"/> with <paramref name="role"/>.</summary>
-    public static HttpClient Client(string user = "000", string role = "system_owners")
+    public static HttpClient Client(string user = "000", string role = "system_owners,GlobalAdmin")
     {
         var client = host.Value.GetTestClient();
         client.DefaultRequestHeaders.Add("X-Test-User", user);
@@ -173,8 +181,9 @@ internal static class XapiHost
         {
             if (!Request.Headers.TryGetValue("X-Test-User", out var user))
                 return Task.FromResult(AuthenticateResult.NoResult());
-            var identity = new ClaimsIdentity(
-                [new Claim(ClaimTypes.Name, user.ToString()), new Claim(ClaimTypes.Role, Request.Headers["X-Test-Role"].ToString())], Scheme.Name);
+            var claims = new List<Claim> { new(ClaimTypes.Name, user.ToString()) };
+            claims.AddRange(Request.Headers["X-Test-Role"].ToString().Split(',').Select(role => new Claim(ClaimTypes.Role, role)));
+            var identity = new ClaimsIdentity(claims, Scheme.Name);
             return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), Scheme.Name)));
         }
     }

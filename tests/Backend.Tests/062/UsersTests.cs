@@ -1,0 +1,59 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using SOLLAVEX.Configuration;
+using Xunit;
+
+namespace Backend.Tests.Part062;
+
+[Collection(XapiCollection.Name)]
+public class UsersTests
+{
+    static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");
+
+    [Fact]
+    public async Task A_user_created_without_a_number_gets_the_first_free_one_and_is_read_back()
+    {
+        using var client = XapiHost.Client();
+        var response = await client.PostAsync("/xapi/v1/Users", Json("""{ "FirstName": "Xapi", "LastName": "Created", "EmailAddress": "xapi.created@example.com" }"""));
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, body);
+        var created = JsonDocument.Parse(body).RootElement;
+        var id = created.GetProperty("Id").GetInt32();
+        try
+        {
+            var number = created.GetProperty("Number").GetString();
+            Assert.False(string.IsNullOrEmpty(number));
+            var stored = XapiHost.Ps.GetByID<Extension>(id);
+            Assert.Equal(("Xapi", "Created", number), (stored.FirstName, stored.LastName, stored.Number));
+
+            var read = await client.GetAsync($"/xapi/v1/Users({id})");
+            var readBody = await read.Content.ReadAsStringAsync();
+            Assert.True(read.StatusCode == HttpStatusCode.OK, readBody);
+            Assert.Equal("xapi.created@example.com", JsonDocument.Parse(readBody).RootElement.GetProperty("EmailAddress").GetString());
+        }
+        finally
+        {
+            XapiHost.Ps.GetByID<Extension>(id)?.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task A_user_number_that_is_taken_is_refused()
+    {
+        var ext = XapiHost.Ps.GetTenant().CreateExtension("62902");
+        ext.Save();
+        try
+        {
+            using var client = XapiHost.Client();
+            var response = await client.PostAsync("/xapi/v1/Users", Json("""{ "Number": "62902", "FirstName": "Taken" }"""));
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.StatusCode == HttpStatusCode.BadRequest, body);
+            Assert.Contains("Number", body);
+        }
+        finally
+        {
+            XapiHost.Ps.GetByID<Extension>(ext.ID)?.Delete();
+        }
+    }
+}
