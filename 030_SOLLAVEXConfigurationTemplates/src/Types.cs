@@ -25,6 +25,10 @@ namespace SOLLAVEX.Configuration.Templates;
         RemoteExtSipProxyMgr,
         SBC,
         LocalHTTPS,
+        RPS,
+        Registrar,
+        RemoteSPM,
+        RemoteSecure,
         Local = LocalLan,
         Secure = SBC,
         GenericSIPDevice = LocalLan,
@@ -50,7 +54,8 @@ namespace SOLLAVEX.Configuration.Templates;
         /// left out of GetVoipProviderCountries.
         /// </summary>
         Deleted,
-        Unknown
+        Unknown,
+        deleted = Deleted,
     }
 
     public enum DeviceType
@@ -68,7 +73,19 @@ namespace SOLLAVEX.Configuration.Templates;
         QueueLogin,
         ProfileStatus,
         Line,
-        None
+        None,
+        AgentConsole,
+        CallPark,
+        CallPressure,
+        Conference,
+        DND,
+        Forward,
+        Paging,
+        PickUp,
+        Presence,
+        Profile,
+        Queue,
+        RingGroup,
     }
     
     public enum XferTypeEnum

@@ -21,4 +21,9 @@ public partial interface IPhoneSystem
 
     /// <summary>The installation's parameters, shared by its instances.</summary>
     GlobalParameters GetGlobalParams();
+    /// <summary>A new (unsaved) parameter.</summary>
+    Parameter CreateParameter();
+
+    /// <summary>When backups run (BACKUP_SCHEDULE); null or empty when none are scheduled.</summary>
+    string GetBackupSchedule();
 }

@@ -59,16 +59,22 @@ public partial class PhoneSystem
         new(GetAll<GlobalParameter>().GroupBy(p => p.Name).ToDictionary(g => g.Key, g => g.Last().Value));
 
     /// <summary>Tells the listeners of this process that the parameter changed, without storing it (no value: its current one).</summary>
+    /// <summary>Tells the listeners of this process that the parameter changed, without storing it.</summary>
     public bool NotifyParameterUpdate(string name, string value = null)
     {
         var parameter = GetParameterByName(name) ?? New<Parameter>();
         parameter.Name = name;
         if (value != null || parameter.ID == 0)
             parameter.Value = value;
+        parameter.Value = value ?? parameter.Value;
         Notify(UpdateOperation.Updated, new NotificationEventArgs
         {
             EntityName = parameter.EntityName, RecID = parameter.ID, Operation = UpdateOperation.Updated, ConfObject = parameter
         });
         return true;
     }
+
+    public Parameter CreateParameter() => New<Parameter>();
+
+    public string GetBackupSchedule() => GetParameterValue("BACKUP_SCHEDULE");
 }

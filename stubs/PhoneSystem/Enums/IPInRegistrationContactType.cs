@@ -13,4 +13,9 @@ public enum IPInRegistrationContactType
     Default,
     /// <summary>The local address of this machine.</summary>
     LocalMachine,
+    Auto,
+    Force,
+    None,
+    Use,
+    UseOnlyLocalIPAddress,
 }

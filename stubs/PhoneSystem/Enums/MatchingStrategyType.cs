@@ -11,4 +11,5 @@ public enum MatchingStrategyType
     SourceIdentification = BySourceIdentification,
     // name of another revision (025)
     Match = ByNumber,
+    TrunkNumber,
 }

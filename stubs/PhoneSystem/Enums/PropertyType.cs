@@ -8,4 +8,7 @@ public enum PropertyType
     String,
     Internal,
     Int32,
+    Generic,
+    Scalar,
+    Value,
 }

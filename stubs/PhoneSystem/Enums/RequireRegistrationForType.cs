@@ -14,4 +14,8 @@ public enum RequireRegistrationForType
     Calls,
     // name of another revision (025)
     NOONE = Nobody,
+    InboundCalls = Inbound,
+    Neither = Nothing,
+    OutboundCalls,
+    RemoteIP,
 }

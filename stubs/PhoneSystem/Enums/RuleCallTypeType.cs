@@ -11,4 +11,7 @@ public enum RuleCallTypeType
     Internal = ctInternal,
     // name of another revision (025)
     Any = ctAny,
+    ExternalCall,
+    Inbound,
+    RuleCallTypeExternalLine,
 }

@@ -29,4 +29,11 @@ public enum RuleConditionType
     Undefined = Any,
     // name of another revision (025)
     Anytime = Any,
+    CalledVia,
+    Number,
+    NumberDialed,
+    OutCall,
+    RuleRegisterAsCallerIdCondition,
+    RuleRouteOnNumberCondition,
+    CallerID = CID,
 }

@@ -35,4 +35,8 @@ public enum RuleHoursType
     ANYTIME = Open,
     ALLWAYS_AVAILABLE = Open,
     SAME_AS_GROUP = OfficeHours,
+    AllHours = Open,
+    HoursTypeIndividualHours,
+    HoursTypeIndividualHoursWithHoliday,
+    HoursTypeOfficeHours = OfficeHours,
 }

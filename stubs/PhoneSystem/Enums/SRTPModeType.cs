@@ -11,4 +11,5 @@ public enum SRTPModeType
     Off = Disabled,
     // name of another revision (025)
     DISABLED = Disabled,
+    AllowSecure,
 }

@@ -13,6 +13,6 @@ public class DeviceInfo : OMObject
 
     public string Parameters { get => Get<string>(); set => Set(value); }
 
-    /// <summary>When the device was detected.</summary>
-    public DateTime DetectedAt { get => Get<DateTime>(); set => Set(value); }
+    /// <summary>When the phone was last seen on the network.</summary>
+    public DateTimeOffset DetectedAt { get => Get<DateTimeOffset>(); set => Set(value); }
 }

@@ -41,4 +41,11 @@ public class ExternalLine : DN
     }
 
     public string OutboundCallerID { get => Get<string>(); set => Set(value); }
+
+    /// <summary>The line's rules followed by <paramref name="count"/> new ones (ID 0), saved when given back to RoutingRules.</summary>
+    public ExternalLineRule[] AppendRules(int count)
+    {
+        var added = Enumerable.Range(0, count).Select(_ => CreateRoutingRule()).ToArray();
+        return [.. RoutingRules, .. added];
+    }
 }

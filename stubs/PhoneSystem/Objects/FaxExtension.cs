@@ -9,4 +9,5 @@ public class FaxExtension : DN
 
     /// <summary>The address received faxes are mailed to.</summary>
     public string FaxEmailAddress { get => Get<string>(); set => Set(value); }
+    public string OutboundCallerId { get => Get<string>(); set => Set(value); }
 }

@@ -42,7 +42,6 @@ public class Group : DN
 
     public OfficeHoliday[] OfficeHolidays { get => GetRefs<OfficeHoliday>(); set => SetRefs(value); }
 
-    /// <summary>Memberships of all DNs in this group.</summary>
     /// <summary>Memberships of all DNs in this group; edits of them are saved with the group.</summary>
     public GroupMember[] GroupMembers
     {
@@ -62,7 +61,7 @@ public class Group : DN
         return holiday;
     }
 
-    public GroupMember CreateGroupMember(DN dn, string roleTag)
+    public GroupMember CreateGroupMember(DN dn, string roleTag = null)
     {
         var member = new GroupMember { Owner = dn, RoleTag = roleTag };
         member.Group = this;
@@ -84,5 +83,28 @@ public class Group : DN
                 dn.GroupMembership = dn.GroupMembership.Append(CreateGroupMember(dn, role)).ToArray();
             AttachOnSave([dn]);
         }
+    }
+
+    /// <summary>Seconds before the group's calls are answered.</summary>
+    public int AnswerAfter { get => Get<int>(); set => Set(value); }
+
+    public CallHandlingFlags CallHandlingMode { get => Get<CallHandlingFlags>(); set => Set(value); }
+
+    public OfficeHoliday[] GetOfficeHolidays() => OfficeHolidays;
+
+    /// <summary>A new holiday of the group: listed in it and saved with it.</summary>
+    public OfficeHoliday CreateOfficeHoliday()
+    {
+        var holiday = Root.New<OfficeHoliday>();
+        AttachOnSave([holiday]);
+        OfficeHolidays = [.. OfficeHolidays, holiday];
+        return holiday;
+    }
+
+    /// <summary>The group without the provider that provisioned it (its PROVIDER property), so it can be deleted.</summary>
+    public Group WithResetProvider()
+    {
+        DeleteProperty("PROVIDER");
+        return this;
     }
 }

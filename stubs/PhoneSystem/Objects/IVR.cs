@@ -22,4 +22,11 @@ public class IVR : DN
 
     /// <summary>The IVR looks callers up in the mail server's directory.</summary>
     public bool UseMSExchange { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>A new menu entry: what pressing <paramref name="input"/> does; kept in the IVR at its Save.</summary>
+    public IVRForward CreateIVRForward(string input, IVRForwardType type, DN forwardDN, string customData)
+    {
+        Forwards = [.. Forwards, new IVRForward { Input = input, ForwardType = type, ForwardDN = forwardDN, CustomData = customData }];
+        return Forwards[^1];
+    }
 }

@@ -11,4 +11,6 @@ public class OutboundRoute : OMObject
     public string Prepend { get => Get<string>(); set => Set(value); }
 
     public string Append { get => Get<string>(); set => Set(value); }
+
+    public string CallerID { get => Get<string>(); set => Set(value); }
 }

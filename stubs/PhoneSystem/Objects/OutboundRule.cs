@@ -1,7 +1,7 @@
 // Stand-in for the configuration object model: an outbound call rule (prefix, groups it applies to).
 namespace SOLLAVEX.Configuration;
 
-public class OutboundRule : OMObject
+public class OutboundRule : OMObject, IEnumerable<OutboundRoute>
 {
     public string Name { get => Get<string>(); set => Set(value); }
 
@@ -28,6 +28,18 @@ public class OutboundRule : OMObject
         set => OutboundRoutes = OutboundRoutes.Take(value).Concat(Enumerable.Range(0, Math.Max(0, value - OutboundRoutes.Length)).Select(_ => new OutboundRoute { Root = Root })).ToArray();
     }
 
-    /// <summary>The route in slot <paramref name="index"/>.</summary>
-    public OutboundRoute this[int index] => OutboundRoutes[index];
+    /// <summary>The route in slot <paramref name="index"/>; slots up to it are added when the rule has fewer.</summary>
+    public OutboundRoute this[int index]
+    {
+        get
+        {
+            if (index >= OutboundRoutes.Length)
+                NumberOfRoutes = index + 1;
+            return OutboundRoutes[index];
+        }
+    }
+
+    public IEnumerator<OutboundRoute> GetEnumerator() => ((IEnumerable<OutboundRoute>)OutboundRoutes).GetEnumerator();
+
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }

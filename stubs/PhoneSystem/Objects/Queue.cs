@@ -34,9 +34,21 @@ public class Queue : DN
 
     public QueueManager[] QueueManagers { get => GetChildren<QueueManager>(); set => SetChildren(value); }
 
-    /// <summary>A manager record for <paramref name="dn"/> (set it into QueueManagers to keep it).</summary>
-    public QueueManager CreateManager(DN dn) => new() { DN = dn };
 
     /// <summary>The agents (another revision's name of QueueAgents).</summary>
     public QueueAgent[] QueueAgentsSet => QueueAgents;
+
+    /// <summary>A new agent of the queue, kept in it at its Save.</summary>
+    public QueueAgent CreateAgent(DN dn)
+    {
+        QueueAgents = [.. QueueAgents, new QueueAgent { DN = dn }];
+        return QueueAgents[^1];
+    }
+
+    /// <summary>A new manager of the queue, kept in it at its Save.</summary>
+    public QueueManager CreateManager(DN dn)
+    {
+        QueueManagers = [.. QueueManagers, new QueueManager { DN = dn }];
+        return QueueManagers[^1];
+    }
 }

@@ -5,18 +5,27 @@ public class RuleConditions : OMObject
 {
     public RuleCondition Condition { get => Get<RuleCondition>() ?? new(); set => Set(value); }
 
-    public RuleCallType CallType { get => Get<RuleCallType>() ?? new(); set => Set(value); }
-
-    /// <summary>Kind of the hours the rule applies in.</summary>
+    /// <summary>When the rule applies (office hours, all hours, its own hours...).</summary>
     public RuleHoursType Hours { get => Get<RuleHoursType>(); set => Set(value); }
+
+    /// <summary>Which calls the rule applies to.</summary>
+    public RuleCallType CallType { get => Get<RuleCallType>() ?? new(RuleCallTypeType.ctAny); set => Set(value); }
 }
 
 public class RuleCondition
 {
-    public RuleConditionType Type { get; set; }
-}
+    public RuleCondition()
+    {
+    }
 
-public class RuleCallType
-{
-    public RuleCallTypeType Type { get; set; }
+    /// <summary>A condition of the given type with its arguments (numbers or names it matches).</summary>
+    public RuleCondition(RuleConditionType type, params string[] arguments)
+    {
+        Type = type;
+        Arguments = arguments;
+    }
+
+    public RuleConditionType Type { get; set; }
+
+    public string[] Arguments { get; set; } = [];
 }

@@ -10,4 +10,8 @@ public class RuleDestinations : OMObject
 
     /// <summary>Out of office hours calls go to OutOfOfficeHoursDestination.</summary>
     public bool AlterDestinationDuringOutOfOfficeHours { get => Get<bool>(); set => Set(value); }
+
+    public bool AlterDestinationDuringHolidays { get => Get<bool>(); set => Set(value); }
+
+    public DestinationStruct HolidaysDestination { get => GetDestination(); set => SetDestination(value); }
 }

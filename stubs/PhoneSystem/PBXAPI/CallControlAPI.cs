@@ -127,7 +127,7 @@ public static class CallControlAPI
         return Task.FromResult(new CallControlResult(command.ID, true)
         {
             FinalStatus = CallControlResult.CallRequestStatus.Processed,
-            Result = new CallControlResult.CallInfo(command.ID),
+            Result = new ActiveConnection { CallID = command.ID },
         });
     }
 
@@ -188,14 +188,23 @@ public record CallControlResult(int RequestID, bool Success)
     {
         Processed,
         Failed,
+        Success,
     }
 
-    public CallRequestStatus FinalStatus { get; init; }
+    private readonly CallRequestStatus? finalStatus;
 
-    /// <summary>The call a request placed.</summary>
-    public record CallInfo(int CallID);
+    /// <summary>As the core reported it; else Success or Failed by the result.</summary>
+    public CallRequestStatus FinalStatus
+    {
+        get => finalStatus ?? (Success ? CallRequestStatus.Success : CallRequestStatus.Failed);
+        init => finalStatus = value;
+    }
 
-    public CallInfo Result { get; init; }
+    /// <summary>Why the request failed, in words.</summary>
+    public string ReasonText { get; init; }
+
+    /// <summary>The leg the request made or moved, when the core reports one.</summary>
+    public ActiveConnection Result { get; init; }
 }
 
 /// <summary>The core rejected a command.</summary>
