@@ -17,6 +17,8 @@ namespace ConfigurationManagementModel
 		NetworkError = 12293,
 		STUNError = 12295,
 		StorageLimit = 2013,
-		CallDenied = 12296
+		CallDenied = 12296,
+		EmergencyNumberDialing = EmergencyNumberDialied,
+		RequestAntiHackingExceeded = RequestAntiHacked
 	}
 }

@@ -710,6 +710,25 @@ namespace ConfigurationManagementModel
             CustomProperties.SetCDRAddressPort(ps, $"{address}:{port}");            
         }
 
+        private static readonly EnumValueParameterObj<TypeOfCDRLog> CDRLogType = new("CDR_LOGGING_STYLE", "How call records are written", TypeOfCDRLog.SingleFileForAllCalls);
+        private static readonly IntParameterObj CDRLogSize = new("CDR_LOGGING_FILESIZE", "Size of a call record file", 0);
+        private static readonly StringParameterObj CDRString = new("CDR_STRING", "Fields of a call record", string.Empty);
+        private static readonly BoolParameterObj RemoveCommaDelimitersFromCdrString = new("CDR_REMOVE_COMMA_DELIMITERS", "Remove commas from the call record fields", false);
+        private static readonly StringParameterObj ConferenceNumber = new("CONFERENCEMAINNUMBER", "Number of the conference place", string.Empty);
+        private static readonly StringParameterObj ConferenceLogo = new("CONFERENCE_LOGO", "Logo file of the web meetings", string.Empty);
+
+        public static TypeOfCDRLog GetCDRLogType(this IPhoneSystem ps) => ps.GetParameter(CDRLogType);
+        public static void SetCDRLogType(this IPhoneSystem ps, TypeOfCDRLog value) => ps.SetParameter(CDRLogType, value);
+        public static int GetCDRLogSize(this IPhoneSystem ps) => ps.GetParameter(CDRLogSize);
+        public static void SetCDRLogSize(this IPhoneSystem ps, int value) => ps.SetParameter(CDRLogSize, value);
+        public static string GetCDRString(this IPhoneSystem ps) => ps.GetParameter(CDRString);
+        public static void SetCDRString(this IPhoneSystem ps, string value) => ps.SetParameter(CDRString, value);
+        public static bool GetRemoveCommaDelimitersFromCdrString(this IPhoneSystem ps) => ps.GetParameter(RemoveCommaDelimitersFromCdrString);
+        public static void SetRemoveCommaDelimitersFromCdrString(this IPhoneSystem ps, bool value) => ps.SetParameter(RemoveCommaDelimitersFromCdrString, value);
+        public static string GetConferenceNumber(this IPhoneSystem ps) => ps.GetParameter(ConferenceNumber);
+        public static void SetConferenceNumber(this IPhoneSystem ps, string value) => ps.SetParameter(ConferenceNumber, value);
+        public static void SetConferenceLogo(this IPhoneSystem ps, string value) => ps.SetParameter(ConferenceLogo, value);
+
         public static string[] GetCDMExchangeFolders(this IPhoneSystem ps)
         {
             var folders = ps.GetProperty(CustomProperties.PsCDMExchangeFolders);

@@ -9,6 +9,10 @@ namespace ConfigurationManagementModel
 		DN = 1,
 		ExtensionVoiceMail = 2,
 		ExternalNumber = 3,
-		RoutePoint = 4
+		RoutePoint = 4,
+		Queue = 5,
+		ShowPark = TransferBack,
+		Extension = DN,
+		Voicemail = ExtensionVoiceMail,
 	}
 }

@@ -8,6 +8,7 @@ namespace ConfigurationManagementModel
 		off = 0,
 		MyGroupManagers = 1,
 		MyGroupAllMembers = 2,
-		AllGroupsManagers = 3
+		AllGroupsManagers = 3,
+		None = off
 	}
 }

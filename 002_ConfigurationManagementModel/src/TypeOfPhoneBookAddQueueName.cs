@@ -8,5 +8,6 @@ namespace ConfigurationManagementModel
 		NotAdd,
 		Append,
 		Prepend,
+		Disabled = NotAdd,
 	}
 }

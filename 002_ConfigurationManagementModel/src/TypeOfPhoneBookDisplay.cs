@@ -7,5 +7,7 @@ namespace ConfigurationManagementModel
 	{
 		FirstNameLastName,
 		LastNameFirstName,
+		FirstLast = FirstNameLastName,
+		LastFirst = LastNameFirstName,
 	}
 }

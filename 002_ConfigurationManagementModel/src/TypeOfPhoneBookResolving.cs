@@ -8,5 +8,8 @@ namespace ConfigurationManagementModel
 		NotResolve,
 		MatchExact,
 		MatchLength,
+		Disabled = NotResolve,
+		Accurate = MatchExact,
+		PartialMatch = MatchLength,
 	}
 }

@@ -83,6 +83,9 @@ public static partial class MailTemplateFuncs
     public static string? GetMailTemplate(this IPhoneSystem ps, string template) =>
         GetMailTemplate(ps, template, ps.GetMyCulture2Letters, out _);
 
+    public static string? GetMailTemplate(this IPhoneSystem ps, string template, out bool isDefault) =>
+        GetMailTemplate(ps, template, ps.GetMyCulture2Letters, out isDefault);
+
     public static string GetRequiredMailTemplate(this IPhoneSystem ps, string template) =>
         GetMailTemplate(ps, template, ps.GetMyCulture2Letters, out _) ?? throw new Exception("Mail template not found");
 

@@ -45,7 +45,7 @@ namespace SOLLAVEX.Configuration.Templates
     /// constructor and read-only afterwards. Later changes in the phone system are not seen until a
     /// new store is built.
     /// </summary>
-    internal class GatewayParameterStore : IGatewayParameterStore
+    public class GatewayParameterStore : IGatewayParameterStore
     {
         /// <summary>
         /// Parameter wrappers keyed by parameter name, ignoring case, so a template's "parameter"

@@ -14,7 +14,6 @@ using System;
 using System.Globalization;
 using System.Linq;
 
-using __N3CXLicenseWrapper;
 
 using _BRIVOLIA.AuditLog;
 

@@ -8,6 +8,7 @@ using Integration.Crm.Engine;
 using Microsoft.AspNetCore.Hosting;
 using ExtensionUtils.CallCosts;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.OData.Formatter;
 using Microsoft.AspNetCore.OData.Query;
 using Microsoft.AspNetCore.OData.Routing;
 using Microsoft.AspNetCore.OData.Routing.Attributes;

@@ -32,7 +32,8 @@ using XAPI.Wizards;
 using Models;
 using Validators;
 
-using static XAPI.Helpers;
+using XAPI.Helpers;
+using XAPI.Services;
 using ModelStack = Validators.ModelStack;
 
 /// <summary>

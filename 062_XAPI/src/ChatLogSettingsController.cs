@@ -18,7 +18,6 @@ using GenericUtilsNet;
 
 using SOLLAVEX.Configuration;
 
-using __N3CXLicenseWrapper;
 
 using _BRIVOLIA.AuditLog;
 
@@ -69,7 +68,7 @@ public class ChatLogSettingsController : ODataController
 
         // The factory returns the storage service for the subsystem passed to it; here that is the
         // chat transcript store.
-        var remoteStorageService = this.remoteStorageFactory(RemoteStorageSubsystem.ChatTranscripts);
+        var remoteStorageService = this.remoteStorageFactory(RemoteStorageSubsystem.CHAT);
         var configured = remoteStorageService.IsConfigured();
 
         return new XAPI.Models.XChatLogSettings

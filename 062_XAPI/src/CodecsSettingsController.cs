@@ -8,7 +8,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Collections.Immutable;
 using System;
 
-using __N3CXLicenseWrapper;
 
 using _BRIVOLIA.AuditLog;
 

@@ -31,13 +31,11 @@ using Microsoft.AspNetCore.OData.Routing.Attributes;
 using Microsoft.AspNetCore.OData.Routing.Controllers;
 using Microsoft.AspNetCore.OData.Query;
 
-using XAPI.Authentication;
 using XAPI.Validators;
 using XAPI.Extensions;
 using XAPI.Models;
 
 using SOLLAVEX.Configuration;
-using SOLLAVEX.PBX;
 
 using Wm.PortalServer;
 
@@ -108,7 +106,7 @@ namespace XAPI
             // audit object would go.
             this
                 .phoneSystem
-                .DeleteParameter(ParameterDefinitions.WebMeetingApiKey, null);
+                .DeleteParameter(ParameterDefinitions.WebMeetingApiKey, (IOMSnapshot)null);
 
             return NoContent();
         }

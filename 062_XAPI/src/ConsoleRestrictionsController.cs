@@ -14,7 +14,6 @@ using ExtensionUtils;
 
 using SOLLAVEX.Configuration;
 
-using XAPI.Authentication;
 using XAPI.Extensions;
 using XAPI.Models;
 using _BRIVOLIA.AuditLog;

@@ -34,7 +34,7 @@ namespace XAPI
         public IActionResult Get()
         {
             // A null result is reported as the missing-prefix warning.
-            var values = ExtensionUtils.CountryExitCodeConverter.GetPureNotAllowedCountryCodes(acs,strictly:true);
+            var values = ExtensionUtils.CountryExitCodeConverter.GetPureNotAllowedCountryCodes(acs, true);
             if (values == null)
             {
                 return BadRequest("WARNINGS.INTERNATIONALPREFIX_IS_MISSING");
@@ -51,7 +51,7 @@ namespace XAPI
             var value = delta.GetInstance();
             // The old list is captured before anything is written so the audit entry shows the
             // previous state. A null is stored as an empty array.
-            var oldValue = ExtensionUtils.CountryExitCodeConverter.GetPureNotAllowedCountryCodes(acs, strictly: true) ?? Array.Empty<string>();
+            var oldValue = ExtensionUtils.CountryExitCodeConverter.GetPureNotAllowedCountryCodes(acs, true) ?? Array.Empty<string>();
             if (!TryValidateModel(value))
             {
                 return BadRequest(ModelState);

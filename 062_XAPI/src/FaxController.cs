@@ -36,6 +36,14 @@ public class FaxController : BaseDNController<FaxExtension, X>
 	private IDNCreateService _numberService;
 	private IRequestAudit _auditLog;
 
+	public FaxController(IPhoneSystem phoneSystem, IDNCreateService numberService, IRequestAudit auditLog, ITenant tenant)
+		: base(DNType.Fax, tenant.CreateFaxExtension)
+	{
+		_phoneSystem = phoneSystem;
+		_numberService = numberService;
+		_auditLog = auditLog;
+	}
+
 	protected override Enum AuditType => CfgItemType.FaxExtension;
 	protected override string ObjectName(FaxExtension om) => om.Number;
 

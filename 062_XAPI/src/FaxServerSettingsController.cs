@@ -152,7 +152,7 @@ public class FaxServerSettingsController : ODataController
 		Number = new DnGenerator(_phoneSystem, DNType.Fax).NewDn(),
 		AuthId = PasswordGenerator.DefaultAuthId(),
 		AuthPassword = ConcealedPassword.Create(PasswordGenerator.DefaultPassword(), false),
-		RemoteStorageEnabled = _remoteStorageFactory(RemoteStorageSubsystem.FaxEmailCleanup).IsConfigured(),
+		RemoteStorageEnabled = _remoteStorageFactory(RemoteStorageSubsystem.FAX).IsConfigured(),
 		G711ToT38Fallback = _phoneSystem.GetParameter(ParameterDefinitions.G711ToT38Failback) > 0,
 		AutoCleanup = _phoneSystem.GetParameter(ParameterDefinitions.FaxAutoCleanup),
 		MaxAge = _phoneSystem.GetParameter(ParameterDefinitions.FaxMaxAge),
@@ -168,7 +168,7 @@ public class FaxServerSettingsController : ODataController
 		G711ToT38Fallback = _phoneSystem.GetParameter(ParameterDefinitions.G711ToT38Failback) > 0,
 		AutoCleanup = _phoneSystem.GetParameter(ParameterDefinitions.FaxAutoCleanup),
 		MaxAge = _phoneSystem.GetParameter(ParameterDefinitions.FaxMaxAge),
-		RemoteStorageEnabled = _remoteStorageFactory(RemoteStorageSubsystem.FaxEmailCleanup).IsConfigured(),
+		RemoteStorageEnabled = _remoteStorageFactory(RemoteStorageSubsystem.FAX).IsConfigured(),
 	};
 
 	/// <summary>

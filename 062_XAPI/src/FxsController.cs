@@ -6,12 +6,11 @@
  * existing one. Both then hand off to Saved, which applies the delta, validates, copies the model
  * back through ToPhoneSystem, saves, audits and may start background registration.
  */
-using com.brivolia.contact.priv;
 using ConfigurationManagementModel;
 using ConfigurationManagementModel.Extensions;
 using ConfigurationManagementModel.Phones;
 using ExtensionUtils.Tenants;
-using ExtensionUtils.Wizards;
+using _BRIVOLIA.AuditLog;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OData.Deltas;

@@ -30,6 +30,15 @@ public partial class FxsTemplatesController : BaseTemplatesController<XFxsTempla
 	private readonly FxsTemplateReaderService _templateReaderService;
 	private readonly IPhoneSystem phoneSystem;
 
+	public FxsTemplatesController(IFxsTemplates fxsTemplatesRepo, IMultiaccountDeviceRepository devicesRepo, Microsoft.Extensions.Logging.ILogger<FxsTemplatesController> logger,
+		FxsTemplateReaderService templateReaderService, IPhoneSystem phoneSystem) : base("fxs", TemplateName(), phoneSystem)
+	{
+		_fxsTemplatesRepo = fxsTemplatesRepo;
+		_devicesRepo = devicesRepo;
+		_logger = logger;
+		_templateReaderService = templateReaderService;
+		this.phoneSystem = phoneSystem;
+	}
 
 	/// <summary>
 	/// Accepts 1 to 50 letters, digits, dashes, underscores or dots followed by .fxs.xml, for

@@ -286,7 +286,7 @@ namespace XAPI
             // Image is valid, save it
             var outGuid = UserImageServiceExtensions.GetNewFilename(_userImageService.ProfileImagePath, fileExt);
             // The new file is written under ProfileImagePath before the old one is deleted.
-            File.WriteAllBytes(Path.Combine(_userImageService.ProfileImagePath, outGuid), actualBytes);
+            System.IO.File.WriteAllBytes(Path.Combine(_userImageService.ProfileImagePath, outGuid), actualBytes);
 
             // Delete the old file and repoint the parameter at the new one
             _userImageService.DeleteImage(_phoneSystem.GetParameter(param));
@@ -308,7 +308,7 @@ namespace XAPI
                 b = System.IO.File.ReadAllBytes(filepath);
 
                 // The type comes from the file's bytes, not its extension.
-                if (ImageFormatExtractor.TryGetImageType(b, ref fileType))
+                if (ImageFormatExtractor.TryGetImageType(b, out fileType))
                 {
                     if (fileType == ImageType.Jpeg)
                     {

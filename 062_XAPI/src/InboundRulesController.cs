@@ -7,11 +7,12 @@
  * the response starts. Imports run one at a time under a static semaphore.
  */
 using _BRIVOLIA.AuditLog;
-using _BRIVOLIA.Configuration.Models.Storable;
 using ExtensionUtils;
 using ExtensionUtils.Tenants;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.Extensions;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OData.Deltas;
 using Microsoft.AspNetCore.OData.Formatter;

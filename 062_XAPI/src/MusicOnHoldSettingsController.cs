@@ -100,7 +100,7 @@ namespace XAPI
 
                 // The new object is the request model rather than a re-read, so unsupplied fields
                 // show as null here while oldModel holds the sanitized saved paths.
-                _auditLog.AuditUpdate(CfgItemType.MUSIC_ON_HOLD, newObject: model, oldObject: oldModel);
+                _auditLog.AuditUpdate(CfgItemType.MUSIC_ON_HOLD, null, oldModel, model);
                 return NoContent();
             }
         }

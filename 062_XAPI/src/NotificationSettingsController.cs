@@ -2,6 +2,7 @@ using System.ComponentModel.DataAnnotations;
 using _BRIVOLIA.AuditLog;
 using ExtensionUtils;
 using GenericUtilsNet;
+using Graph.Access;
 using Graph.Access.Configuration;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

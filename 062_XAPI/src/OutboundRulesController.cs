@@ -8,7 +8,9 @@
  * in the same category. On hosted multi-company installs, a per-group limit is checked before any
  * rule is created.
  */
+using _BRIVOLIA.AuditLog;
 using Microsoft.AspNetCore.Authorization;
+using Group = SOLLAVEX.Configuration.Group;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;

@@ -16,9 +16,7 @@ using Microsoft.AspNetCore.OData.Deltas;
 using Microsoft.OData.ModelBuilder;
 using System.ComponentModel.DataAnnotations;
 using SOLLAVEX.Configuration;
-using XAPI.Authorization;
 using XAPI.Models;
-using PolicyManager = XAPI.Authorization.PolicyManager;
 using Microsoft.AspNetCore.OData.Routing.Controllers;
 
 namespace XAPI
@@ -146,7 +144,7 @@ namespace XAPI
             // Reread after the writes, so a PartialMatch with no length comes back unchanged
             // rather than echoing the request.
             var currentPhonebookSettings = ToXAPI();
-            auditLog.AuditUpdate(CfgItemType.PhonebookSettings, oldVal: previousPhonebookSettings, newVal: currentPhonebookSettings);
+            auditLog.AuditUpdate(CfgItemType.PhonebookSettings, null, previousPhonebookSettings, currentPhonebookSettings);
             return Ok(currentPhonebookSettings);
         }
     }

@@ -31,7 +31,7 @@ namespace XAPI
     [ApiExplorerSettings(IgnoreApi = true)]
     [ElectronCorsPolicy]
     [Authorize]
-    public partial class PhoneTemplatesController(IPhoneSystem phoneSystem) : BaseTemplatesController<XPhoneTemplate>
+    public partial class PhoneTemplatesController(IPhoneSystem phoneSystem) : BaseTemplatesController<XPhoneTemplate>("phones", TemplateName(), phoneSystem)
     {
         private readonly IPhoneSystem phoneSystem = phoneSystem;
 

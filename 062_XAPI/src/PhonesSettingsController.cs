@@ -18,7 +18,6 @@ using _BRIVOLIA.AuditLog;
 using _BRIVOLIA.Firmwares;
 using GenericUtilsNet;
 using static SOLLAVEX.Configuration.Templates.TemplatesFactory;
-using Template = GenericUtilsNet.Template;
 
 namespace XAPI
 {
@@ -116,7 +115,7 @@ namespace XAPI
             // If the patch only resends current values, parameters are still written but no audit
             // entry is made.
             if (!before.Equals(mid))
-                auditLog.AuditUpdate(CfgItemType.OtherSetting, before: before, after: mid);
+                auditLog.AuditUpdate(CfgItemType.OtherSetting, null, before, mid);
 
             return NoContent();
         }

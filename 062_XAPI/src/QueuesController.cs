@@ -8,7 +8,6 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using _BRIVOLIA.AuditLog;
 using ConfigurationManagementModel;
-using ConfigurationManagementModel.BulkOperations;
 using ConfigurationManagementModel.Extensions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -17,14 +16,11 @@ using Microsoft.AspNetCore.OData.Deltas;
 using Microsoft.AspNetCore.OData.Query;
 using Microsoft.OData;
 using ExtensionUtils;
-using ExtensionUtils.Logging;
 using ExtensionUtils.Tenants;
 using SOLLAVEX.Configuration;
 using XAPI.Extensions;
-using XAPI.Extensions.OData;
 using XAPI.Filters;
 using XAPI.Models;
-using XAPI.Swagger;
 using XAPI.Validators;
 
 namespace XAPI
@@ -37,6 +33,12 @@ namespace XAPI
 	{
 		private readonly ITenant tenant;
 		private readonly IRequestAudit audit;
+
+		public QueuesController(ITenant tenant, IRequestAudit audit) : base(DNType.Queue, tenant.CreateQueue)
+		{
+			this.tenant = tenant;
+			this.audit = audit;
+		}
 
 		/// <summary>
 		/// Supplies the item type that audit entries for queue changes carry.

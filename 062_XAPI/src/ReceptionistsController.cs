@@ -5,7 +5,6 @@
  */
 using System;
 using _BRIVOLIA.AuditLog;
-using ConfigurationManagementModel.BulkOperations;
 using ConfigurationManagementModel.Extensions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -18,15 +17,12 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.OData;
 using Microsoft.OData.UriParser;
 using ExtensionUtils;
-using ExtensionUtils.Logging;
 using ExtensionUtils.Tenants;
 using System.ComponentModel.DataAnnotations;
 using SOLLAVEX.Configuration;
 using XAPI.Extensions;
-using XAPI.Extensions.OData;
 using XAPI.Filters;
 using XAPI.Models;
-using XAPI.Swagger;
 using XAPI.Validators;
 
 namespace XAPI

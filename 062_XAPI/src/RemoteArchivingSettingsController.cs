@@ -67,11 +67,11 @@ public sealed class RemoteArchivingSettingsController(
         var result = new XRemoteArchivingSettings
         {
             Location = location,
-            Backups = Load(RemoteStorageSubsystem.Backup, 3),
-            Recordings = Load(RemoteStorageSubsystem.Recording, 7),
-            Voicemails = Load(RemoteStorageSubsystem.Voicemail, 7),
-            Faxes = Load(RemoteStorageSubsystem.Fax, 7),
-            Chats = Load(RemoteStorageSubsystem.Chat, 7)
+            Backups = Load(RemoteStorageSubsystem.BACKUP, 3),
+            Recordings = Load(RemoteStorageSubsystem.REC, 7),
+            Voicemails = Load(RemoteStorageSubsystem.VMAIL, 7),
+            Faxes = Load(RemoteStorageSubsystem.FAX, 7),
+            Chats = Load(RemoteStorageSubsystem.CHAT, 7)
         };
 
         return result;
@@ -163,7 +163,7 @@ public sealed class RemoteArchivingSettingsController(
 
                 // Backups pass no auto-delete parameter, so enabling them never touches a cleanup
                 // setting.
-                var backup = Update(RemoteStorageSubsystem.Backup, current.Backups, update.Backups, default, tran);
+                var backup = Update(RemoteStorageSubsystem.BACKUP, current.Backups, update.Backups, default, tran);
 
                 if (Duplicate(backup, folders))
                 {
@@ -173,7 +173,7 @@ public sealed class RemoteArchivingSettingsController(
 
                 // The cleanup parameter is only passed on a remote location, so enabling archiving
                 // on local storage leaves auto-delete as it is.
-                var recording = Update(RemoteStorageSubsystem.Recording, current.Recordings, update.Recordings,
+                var recording = Update(RemoteStorageSubsystem.REC, current.Recordings, update.Recordings,
                     model.Remote ? ParameterDefinitions.RecordingAutoDeleteEnabled.Name : default, tran);
 
                 if (Duplicate(recording, folders))
@@ -182,7 +182,7 @@ public sealed class RemoteArchivingSettingsController(
                     return BadRequest(ModelState);
                 }
 
-                var voicemail = Update(RemoteStorageSubsystem.Voicemail, current.Voicemails, update.Voicemails,
+                var voicemail = Update(RemoteStorageSubsystem.VMAIL, current.Voicemails, update.Voicemails,
                     model.Remote ? ParameterDefinitions.VoicemailAutoDeleteEnabled.Name : default, tran);
 
                 if (Duplicate(voicemail, folders))
@@ -191,7 +191,7 @@ public sealed class RemoteArchivingSettingsController(
                     return BadRequest(ModelState);
                 }
 
-                var fax = Update(RemoteStorageSubsystem.Fax, current.Faxes, update.Faxes,
+                var fax = Update(RemoteStorageSubsystem.FAX, current.Faxes, update.Faxes,
                     model.Remote ? ParameterDefinitions.FaxAutoCleanup.Name : default, tran);
 
                 if (Duplicate(fax, folders))
@@ -200,7 +200,7 @@ public sealed class RemoteArchivingSettingsController(
                     return BadRequest(ModelState);
                 }
 
-                var chat = Update(RemoteStorageSubsystem.Chat, current.Chats, update.Chats,
+                var chat = Update(RemoteStorageSubsystem.CHAT, current.Chats, update.Chats,
                     model.Remote ? ParameterDefinitions.AutoPurgeChatParam.Name : default, tran);
 
                 if (Duplicate(chat, folders))
@@ -381,7 +381,7 @@ public sealed class RemoteArchivingSettingsController(
     {
         // Only types with remote archiving enabled can be started by hand; any other type gets a
         // problem response.
-        if (RemoteStorageService.IsEnabled(_phoneSystem, RemoteStorageSubsystem.Recording))
+        if (RemoteStorageService.IsEnabled(_phoneSystem, RemoteStorageSubsystem.REC))
         {
             // The audit entry and trace are only written when NotifyParameter returns true, but
             // the response is 204 either way.
@@ -402,7 +402,7 @@ public sealed class RemoteArchivingSettingsController(
     [HttpPost]
     public IActionResult ArchiveChats()
     {
-        if (RemoteStorageService.IsEnabled(_phoneSystem, RemoteStorageSubsystem.Chat))
+        if (RemoteStorageService.IsEnabled(_phoneSystem, RemoteStorageSubsystem.CHAT))
         {
             if (_phoneSystem.NotifyParameter(ParameterDefinitions.ManualArchiveChat, true))
             {
@@ -419,7 +419,7 @@ public sealed class RemoteArchivingSettingsController(
     [HttpPost]
     public IActionResult ArchiveFaxes()
     {
-        if (RemoteStorageService.IsEnabled(_phoneSystem, RemoteStorageSubsystem.Fax))
+        if (RemoteStorageService.IsEnabled(_phoneSystem, RemoteStorageSubsystem.FAX))
         {
             if (_phoneSystem.NotifyParameter(ParameterDefinitions.ManualArchiveFax, true))
             {
@@ -436,7 +436,7 @@ public sealed class RemoteArchivingSettingsController(
     [HttpPost]
     public IActionResult ArchiveVoicemail()
     {
-        if (RemoteStorageService.IsEnabled(_phoneSystem, RemoteStorageSubsystem.Voicemail))
+        if (RemoteStorageService.IsEnabled(_phoneSystem, RemoteStorageSubsystem.VMAIL))
         {
             if (_phoneSystem.NotifyParameter(ParameterDefinitions.ManualArchiveMail, true))
             {

@@ -6,23 +6,18 @@
  * path: it goes straight to the SBC service and audits the removed entry's display name.
  */
 using ConfigurationManagementModel;
-using ExtensionUtils._3CXPSComWrapper.Services;
-using ExtensionUtils.Collections;
 using ExtensionUtils.Tenants;
 using GenericUtilsNet;
-using MediaMasterCS;
+using _BRIVOLIA.AuditLog;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OData.Deltas;
-using OpenIdConnectExchange;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Net.NetworkInformation;
 using SOLLAVEX.Configuration;
 using XAPI.Models;
-using XAPI.Security;
-using XAPI.Security.Secrets;
 using XAPI.Validators;
 using XAPI.Wizards;
 

@@ -7,7 +7,6 @@
  */
 using ConfigurationManagementModel;
 using ExtensionUtils;
-using ExtensionUtils._3CXPSComWrapper.Services;
 using ExtensionUtils.Passwords;
 using ExtensionUtils.Tenants;
 using GenericUtilsNet;
@@ -16,7 +15,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OData.Deltas;
 using Microsoft.AspNetCore.OData.Routing.Controllers;
-using OpenIdConnectExchange;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.X509;
 using System;
@@ -26,8 +24,6 @@ using System.Text;
 using System.IO;
 using SOLLAVEX.Configuration;
 using XAPI.Models;
-using XAPI.Security;
-using XAPI.Security.Secrets;
 using _BRIVOLIA.AuditLog;
 
 namespace XAPI

@@ -33,6 +33,22 @@ namespace XAPI
     {
         private readonly IPhoneSystem phoneSystem;
 
+        public TrunkTemplatesController(IPhoneSystem phoneSystem) : base("provider", TemplateName(), phoneSystem)
+        {
+            this.phoneSystem = phoneSystem;
+        }
+
+        /// <summary>A provider template is valid when the template factory builds one from it.</summary>
+        protected override bool ValidateContent(System.Xml.Linq.XDocument document)
+        {
+            return VoipProviders.TemplateFactory(document, new GatewayParameterStore(phoneSystem), true, "provider", "test.pv.xml") is not null;
+        }
+
+        /// <summary>Trunks made from a template keep their settings; nothing else refers to the file.</summary>
+        protected override void OnTemplateDeleted(string key)
+        {
+        }
+
         [GeneratedRegex("^[-a-zA-Z0-9_]{1,50}\\.pv\\.xml$", RegexOptions.Compiled)]
         private static partial Regex TemplateName();
 

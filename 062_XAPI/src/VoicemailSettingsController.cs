@@ -54,7 +54,7 @@ namespace XAPI
             this._auditLog = _auditLog;
             // The factory is called once per controller instance with the Voicemail subsystem, so
             // RemoteStorageEnabled reports on voicemail storage only.
-            this._remoteStorage = remoteStorageFactory(RemoteStorageSubsystem.Voicemail);
+            this._remoteStorage = remoteStorageFactory(RemoteStorageSubsystem.VMAIL);
         }
 
         [HttpGet]

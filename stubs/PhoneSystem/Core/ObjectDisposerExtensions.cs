@@ -1,7 +1,7 @@
 // Stand-in for the configuration object model: GetDisposer on any list of configuration objects.
 namespace SOLLAVEX.Configuration;
 
-public static class ObjectDisposerExtensions
+public static class ArrayDisposerExtension
 {
     /// <summary>The items (those passing filter, when given); all of them are disposed with the result.</summary>
     public static ObjectDisposer<T> GetDisposer<T>(this IEnumerable<T> items, Func<T, bool> filter = null) => new(items, filter);

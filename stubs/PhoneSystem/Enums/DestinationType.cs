@@ -58,4 +58,7 @@ public enum DestinationType
     Mobile,
     NA,
     NoneType,
+    RoutePoint,
+    Ivr = IVR,
+    Voicemail = VoiceMail,
 }

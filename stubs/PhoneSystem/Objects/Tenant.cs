@@ -22,6 +22,12 @@ public class Tenant : OMObject
 
     public OfficeHoliday GetOfficeHolidayFor(DateTime time) => GetOfficeHolidays().FirstOrDefault(h => h.Covers(time));
 
+    /// <summary>The tenant's own holidays (those no group lists).</summary>
+    public OfficeHoliday[] OfficeHolidays => GetOfficeHolidays();
+
+    /// <summary>A new holiday of the tenant, stored at its Save (AttachOnSave).</summary>
+    public OfficeHoliday CreateOfficeHoliday() => Root.New<OfficeHoliday>();
+
     public HolidaysHandling HolidaysActivity { get => Get<HolidaysHandling>(); set => Set(value); }
 
     public RuleHoursType CalendarHoursType { get => Get<RuleHoursType>(); set => Set(value); }
