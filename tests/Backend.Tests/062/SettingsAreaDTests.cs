@@ -68,4 +68,33 @@ public class SettingsAreaDTests
         var response = await client.GetAsync("/xapi/v1/CDRSettings");
         Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
     }
+
+    [Fact]
+    public async Task E164_settings_patch_writes_the_supplied_field_in_one_batch()
+    {
+        var area = GenericUtilsNet.ParameterDefinitions.AreaCode.Name;
+        var country = GenericUtilsNet.ParameterDefinitions.CountryCode.Name;
+        var areaBefore = XapiHost.Ps.GetParameterValue(area);
+        var countryBefore = XapiHost.Ps.GetParameterValue(country);
+        try
+        {
+            using var client = XapiHost.Client();
+            var patch = await client.PatchAsync("/xapi/v1/E164Settings", Json("""{ "AreaCode": "629" }"""));
+            Assert.True(patch.IsSuccessStatusCode, await patch.Content.ReadAsStringAsync());
+            Assert.Equal("629", XapiHost.Ps.GetParameterValue(area));
+            Assert.Equal(countryBefore, XapiHost.Ps.GetParameterValue(country));
+            var read = JsonDocument.Parse(await client.GetStringAsync("/xapi/v1/E164Settings")).RootElement;
+            Assert.Equal("629", read.GetProperty("AreaCode").GetString());
+        }
+        finally
+        {
+            if (areaBefore is null) XapiHost.Ps.DeleteParameter(area);
+            else
+            {
+                var p = XapiHost.Ps.GetParameterByName(area);
+                p.Value = areaBefore;
+                p.Save();
+            }
+        }
+    }
 }
