@@ -64,4 +64,7 @@ public enum DestinationType
     Mobile,
     NA,
     NoneType,
+    RoutePoint,
+    Ivr = IVR,
+    Voicemail = VoiceMail,
 }
