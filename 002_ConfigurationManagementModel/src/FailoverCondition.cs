@@ -6,6 +6,7 @@ namespace ConfigurationManagementModel
 	public enum FailoverCondition
 	{
 		AllService = 0,
-		AnyService = 1
+		AnyService = 1,
+		Both = 2
 	}
 }

@@ -6,6 +6,7 @@ namespace ConfigurationManagementModel
 	public enum FailoverMode
 	{
 		Active = 0,
-		Passive = 1
+		Passive = 1,
+		Manual = 2
 	}
 }

@@ -8,5 +8,6 @@ namespace ConfigurationManagementModel
 		DID,
 		CID,
 		Did = DID,
+		FIC,
 	}
 }

@@ -83,6 +83,7 @@ namespace _BRIVOLIA.AuditLog
         ScheduledReport, ChatHistoryReport, AuditCallLog, CallFlows, CallTypes, Chats, ChatSettingsTab,
         Firmware, FIRMWARE, PhoneTemplate, TrunkTemplate, EmailTemplateChanged, WebsiteLink, Microsoft, PbxCaptureTrace,
         LoggingSettings, XapiSetting, RequestApi, XAPI_SUPPORT_REQUEST,
+        Microsoft365,
         AuditSettings = 10000
     }
 }

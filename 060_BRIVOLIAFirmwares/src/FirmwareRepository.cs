@@ -390,7 +390,7 @@ namespace _BRIVOLIA.Firmwares
             }
         }
 
-        public bool TryFindAlternative(string alternativeKey, [NotNullWhen(true)] out (Firmware, FirmwareAlternative)? output)
+        public bool TryFindAlternative(string alternativeKey, [NotNullWhen(true)] out (Firmware Firmware, FirmwareAlternative Alternative)? output)
         {
             lock (_outdatedSync)
             {

@@ -16,7 +16,7 @@ public interface IFirmwareManager
     /// <summary>
     /// NotNullWhen(true) tells callers that output holds a value whenever the method returns true.
     /// </summary>
-    bool TryFindAlternative(string alternativeKey, [NotNullWhen(true)] out (Firmware, FirmwareAlternative)? output);
+    bool TryFindAlternative(string alternativeKey, [NotNullWhen(true)] out (Firmware Firmware, FirmwareAlternative Alternative)? output);
     void AddAlternative(string name, string vendor, string filename);
     void Delete(string alternativeKey);
     bool Delete(Firmware firmware);

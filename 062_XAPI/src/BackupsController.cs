@@ -399,7 +399,7 @@ public sealed partial class BackupsController(
 
     SaveBackupFailoverSettings(newValue);
 
-    _auditLog.AuditUpdate(CfgItemType.BackupFailover, name: null, oldValue, newValue);
+    _auditLog.AuditUpdate(CfgItemType.BackupFailover, null, oldValue, newValue);
 
     return NoContent();
   }
@@ -598,7 +598,7 @@ public sealed partial class BackupsController(
     phoneSystem.SetProperty("BACKUP_FILENAME", "BRIVOLIAScheduledBackup.zip");
     // The request model, not a reloaded state, is audited as the new value, so fields the request
     // left null show as null there.
-    _auditLog.AuditUpdate(CfgItemType.BackupScheduler, name: null, oldValue, settings);
+    _auditLog.AuditUpdate(CfgItemType.BackupScheduler, null, oldValue, settings);
     return NoContent();
   }
 
@@ -647,7 +647,7 @@ public sealed partial class BackupsController(
       // only LocalPath.
       var r = previous with { LocalPath = local };
       r.ToLocationSettings().Write(_phoneSystem);
-      _auditLog.AuditUpdate(CfgItemType.Backup, name: null, previous, r);
+      _auditLog.AuditUpdate(CfgItemType.Backup, null, previous, r);
     }
 
     return NoContent();
@@ -719,7 +719,7 @@ public sealed partial class BackupsController(
     // The restore file is always set to the same fixed name that SetBackupSettings gives scheduled
     // backups.
     _phoneSystem.SetBackupRestoreFile("BRIVOLIAScheduledBackup.zip");
-    _auditLog.AuditUpdate(CfgItemType.RestoreScheduler, name: null, oldValue, settings);
+    _auditLog.AuditUpdate(CfgItemType.RestoreScheduler, null, oldValue, settings);
     return NoContent();
   }
 

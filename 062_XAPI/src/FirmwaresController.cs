@@ -115,7 +115,7 @@ namespace XAPI
             
             // The callback returns an error result to stop, or null on success. In that case resut
             // stays null and the action answers NoContent.
-            var resut = await MultipartContentHandler.Handle(HttpContext.Request, async (filename, section) =>
+            var resut = await MultipartContentHandler.Handle<IActionResult>(HttpContext.Request, async (filename, section) =>
             {
                 if (!Utilities.IsValidFilename(filename))
                 {
@@ -167,7 +167,7 @@ namespace XAPI
         }
 
         [HttpPost]
-        public IActionResult PushFirmwareForPhones([Required] string key, [FromServices] IProvisionService provisionService, [FromServices] IFirmwareRepository firmwares, [FromServices] Phones.ICfgNetworkDevicesProvider provider)
+        public IActionResult PushFirmwareForPhones([Required] string key, [FromServices] IProvisionService provisionService, [FromServices] IFirmwareRepository firmwares, [FromServices] ICfgNetworkDevicesProvider provider)
         {
             if (!this.IsPhoneAllowMultiFirmwares())
             {

@@ -80,7 +80,7 @@ public sealed class GoogleSettingsController : ODataController
         string? google = await integrationProvision.GetGoogleAccessToken(User, cancellationToken);
         // A non-blank GbJson path counts as a provided JSON file; that flag, the token (which may
         // be null) and the project ID are what the setup link is built from.
-        string path = LocationSettings.Read(phoneSystem, readonlyAccess: false).GbJson;
+        string path = LocationSettings.Read(phoneSystem).GbJson;
         bool isJsonProvided = !string.IsNullOrWhiteSpace(path);
         result.ProvisionUrl = integrationProvision.GetGoogleProvisionURL(google, isJsonProvided, configuration.ProjectId);
 

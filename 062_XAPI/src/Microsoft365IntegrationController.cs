@@ -16,7 +16,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using _BRIVOLIA.AuditLog;
 using _BRIVOLIA.ExtensionUtils;
-using _BRIVOLIA.Webmeeting;
 using Graph.Access;
 using Graph.Access.Configuration;
 using Integration.Microsoft365.Notifications;

@@ -161,7 +161,7 @@ namespace XAPI
             // Re-read after the writes, so the audit records what was actually stored, such as the
             // lowercased FQDN.
             var newSavedSettings = GetSavedSettings(concealSecuredData: false);
-            _auditLog.AuditUpdate(AuditType, newObject: newSavedSettings, oldObject: oldModel);
+            _auditLog.AuditUpdate(AuditType, null, oldModel, newSavedSettings);
             return NoContent();
         }
 
@@ -198,7 +198,7 @@ namespace XAPI
             var azureUsersProperties = _teamsService.GetAzureUsersProperties();
             // The script is offered only when at least one user is ControlledByOnSBC; otherwise
             // the request gets 400 with a warning key.
-            if(!azureUsersProperties.Any(properties => properties.ControlledByOnSBC))
+            if(!azureUsersProperties.Any(properties => properties.isDynamic))
                 return BadRequest("WARNINGS.XAPI.NO_USERS_IN_TEAMS");
             
             var script = Microsoft365TeamsService.GetMapUsersScript(azureUsersProperties);
@@ -212,7 +212,7 @@ namespace XAPI
             var azureUsersProperties = _teamsService.GetAzureUsersProperties();
             // Returns the same condition GetMapUsersScript checks, so a client can tell beforehand
             // whether the download will succeed.
-            return Ok(azureUsersProperties.Any(properties => properties.ControlledByOnSBC));
+            return Ok(azureUsersProperties.Any(properties => properties.isDynamic));
         }
 
         /// <summary>

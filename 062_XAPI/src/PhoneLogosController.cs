@@ -22,7 +22,6 @@ using System.IO;
 using System.Linq;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.Configuration.Templates;
-using XAPI.Authorization;
 using XAPI.Models;
 
 namespace XAPI

@@ -8,7 +8,6 @@
  * attempts.
  */
 using _BRIVOLIA.AuditLog;
-using _AssemblyUtils;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -7,6 +7,7 @@
  * directory derived from a set's folder, and GetPromptFilePath is the only route from a set ID and
  * prompt ID to such a file for download, upload, play and record.
  */
+using _BRIVOLIA.AuditLog;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -27,7 +28,6 @@ using XAPI.Filters;
 using XAPI.Models;
 using XAPI.Validators;
 using SOLLAVEX.Configuration;
-using SOLLAVEX.Configuration.Capabilities;
 using XAPI.Wizards;
 
 namespace XAPI

@@ -7,10 +7,10 @@
  * request audit log. The purge, archive and bulk-archive endpoints hand the work to
  * IRecordingOperationsService and return without reporting results.
  */
+using _BRIVOLIA.AuditLog;
 using _BRIVOLIA.Recordings;
 using ConfigurationManagementModel;
 using ExtensionUtils;
-using ExtensionUtils.Extensions;
 using ExtensionUtils.Tenants;
 using GenericUtilsNet;
 using Microsoft.AspNetCore.Authorization;
@@ -19,11 +19,13 @@ using Microsoft.AspNetCore.OData.Formatter;
 using Microsoft.AspNetCore.OData.Query;
 using Microsoft.AspNetCore.OData.Results;
 using Microsoft.AspNetCore.OData.Routing.Attributes;
+using Microsoft.Extensions.Logging;
 using Npgsql;
 using System.ComponentModel.DataAnnotations;
 using System.IO.Compression;
 using System.Text;
 using SOLLAVEX.Configuration;
+using XAPI.Extensions;
 using XAPI.Services;
 using XAPI.Validators;
 using File = System.IO.File;
@@ -43,7 +45,7 @@ namespace XAPI
         private readonly IRecordingOperationsService _operationsService;
         private readonly IPhoneSystem _phoneSystem;
         private readonly ISystemInformationService _systemInformationService;
-        private readonly AuditLog.IRequestAudit _auditLog;
+        private readonly _BRIVOLIA.AuditLog.IRequestAudit _auditLog;
         /// <summary>
         /// Builds a remote storage service for a chosen subsystem; this controller only asks it for
         /// the recording archive, to learn whether archiving is configured.
@@ -56,7 +58,7 @@ namespace XAPI
             IRecordingOperationsService operationsService,
             IPhoneSystem phoneSystem,
             ISystemInformationService systemInformationService,
-            AuditLog.IRequestAudit auditLog,
+            _BRIVOLIA.AuditLog.IRequestAudit auditLog,
             Func<_BRIVOLIA.Filesystem.RemoteStorageSubsystem, _BRIVOLIA.Filesystem.IRemoteStorageService> remoteStorageFactory)
         {
             _logger = logger;
@@ -272,7 +274,7 @@ namespace XAPI
                 RecordingPath = CustomProperties.GetRecordingPath(_phoneSystem),
                 RecordingUsedSpace = _phoneSystem.GetRecordingsUsedSpace(),
                 RecordingDiskSpace = QuotaRangeAttribute.GetTotalDiskSpace(CustomProperties.GetRecordingPath(_phoneSystem), _systemInformationService),
-                IsRecordingArchiveEnabled = _remoteStorageFactory(_BRIVOLIA.Filesystem.RemoteStorageSubsystem.RecordingArchive).IsConfigured()
+                IsRecordingArchiveEnabled = _remoteStorageFactory(_BRIVOLIA.Filesystem.RemoteStorageSubsystem.REC).IsConfigured()
             };
         }
 

@@ -25,7 +25,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
-using XAPI.Controllers.Attributes;
 using XAPI.Extensions;
 using XAPI.Filters;
 using XAPI.Models;

@@ -96,7 +96,7 @@ namespace XAPI
         [EnableQuery(EnsureStableOrdering = false)]
         [HttpGet]
         [TypeFilter(typeof(ConcurrencyRateLimiting))]
-        [AllowTokenInQueryAttribute("access_token", explicitAuth: false)]
+        [AllowTokenInQueryAttribute("access_token")]
         public IActionResult DownloadCallLog([FromServices] IRequestAudit audit, [FromODataUri] DateTimeOffset periodFrom,
                                                         [FromODataUri] DateTimeOffset periodTo,
                                                         int sourceType,

@@ -64,7 +64,7 @@ namespace XAPI
         [EnableQuery(EnsureStableOrdering = false, AllowedQueryOptions = AllowedQueryOptions.Filter | AllowedQueryOptions.OrderBy | AllowedQueryOptions.Search)]
         [HttpGet]
         [Microsoft.AspNetCore.Mvc.TypeFilter(typeof(Filters.ConcurrencyRateLimiting))]
-        [Filters.AllowTokenInQueryAttribute("access_token", explicitAuth: false)]
+        [Filters.AllowTokenInQueryAttribute("access_token")]
         public IActionResult DownloadDetailedQueueStatistics([FromODataUri] string queueDnStr
                     , [FromODataUri] DateTimeOffset startDt
                     , [FromODataUri] DateTimeOffset endDt

@@ -16,6 +16,7 @@ using Microsoft.AspNetCore.OData.Query;
 using Microsoft.AspNetCore.OData.Results;
 using Microsoft.AspNetCore.OData.Routing.Controllers;
 using Microsoft.EntityFrameworkCore;
+using ExtensionUtils.Tenants;
 using XAPI.Extensions;
 using XAPI.Filters;
 
@@ -52,7 +53,7 @@ public class ReportQueuePerformanceTotalsController : ODataController
             return Enumerable.Empty<XQueuePerformanceTotals>().AsQueryable();
         }
 
-        var participantVisibility = _tenant.GetParticipantDNsForReports();
+        var participantVisibility = _tenant.GetParticipantDNsForReports(true, true, false);
         if (participantVisibility != null)
         {
             // FromSqlInterpolated turns every interpolated value into a database parameter rather
@@ -72,8 +73,8 @@ public class ReportQueuePerformanceTotalsController : ODataController
                     period_to := {periodTo},
                     queue_dns := {queueDns},
                     wait_interval := {wait},
-                    members := {participantVisibility.Value.members},
-                    observers := {participantVisibility.Value.observers}
+                    members := {participantVisibility.Value.MDSScope},
+                    observers := {participantVisibility.Value.ExcludeScope}
                 ) AS s
                 GROUP BY s.queue_dn, s.queue_display_name
                 ORDER BY s.queue_display_name";

@@ -16,7 +16,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using ExtensionUtils.Extensions;
 using ExtensionUtils.Tenants;
 using GenericUtilsNet;
 using Microsoft.AspNetCore.Http;
@@ -198,7 +197,7 @@ public class ReportUserActivityController : ODataController
             var data = String.Join(",",
                 new string[]
                 {
-                    item.XValue.HasValue ? item.XValue.Value.ToClientTime(tz).ToString(reportOptions.ReportDateTimeFormat) : "",
+                    item.XValue.HasValue ? XAPI.Extensions.DateTimeExtensions.ToClientTime(item.XValue.Value, tz).ToString(reportOptions.ReportDateTimeFormat) : "",
                     item.YValue1.GetValueOrDefault().ToString(CultureInfo.InvariantCulture),
                     item.YValue2.GetValueOrDefault().ToString(CultureInfo.InvariantCulture),
                 }.Select(item => item.EscapeForCSV())

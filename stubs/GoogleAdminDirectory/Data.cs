@@ -24,6 +24,7 @@ public class UserName
 {
     [JsonProperty("givenName")] public virtual string GivenName { get; set; }
     [JsonProperty("familyName")] public virtual string FamilyName { get; set; }
+    [JsonProperty("fullName")] public virtual string FullName { get; set; }
 }
 
 public class UserPhone

@@ -102,6 +102,14 @@ public class UsersResource
         [RequestParameter("pageToken", RequestParameterType.Query)]
         public virtual string PageToken { get; set; }
 
+        /// <summary>Partial response: the fields the answer holds.</summary>
+        [RequestParameter("fields", RequestParameterType.Query)]
+        public virtual string Fields { get; set; }
+
+        /// <summary>Search text the users must match.</summary>
+        [RequestParameter("query", RequestParameterType.Query)]
+        public virtual string Query { get; set; }
+
         public override string MethodName => "list";
 
         public override string HttpMethod => "GET";
@@ -114,6 +122,8 @@ public class UsersResource
             AddParameter("customer", "query");
             AddParameter("maxResults", "query");
             AddParameter("pageToken", "query");
+            AddParameter("fields", "query");
+            AddParameter("query", "query");
         }
     }
 

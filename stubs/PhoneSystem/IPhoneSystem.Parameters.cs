@@ -24,4 +24,24 @@ public partial interface IPhoneSystem
 
     /// <summary>When backups run (BACKUP_SCHEDULE); null or empty when none are scheduled.</summary>
     string GetBackupSchedule();
+
+    /// <summary>Sets when backups run (BACKUP_SCHEDULE).</summary>
+    void SetBackupSchedule(string schedule);
+
+    /// <summary>When the scheduled restore runs (RESTORE_SCHEDULE); null or empty when none is scheduled.</summary>
+    string GetBackupRestoreSchedule();
+
+    void SetBackupRestoreSchedule(string schedule);
+
+    /// <summary>Removes the scheduled restore.</summary>
+    void DeleteBackupRestoreSchedule();
+
+    /// <summary>The backup file the scheduled restore takes (RESTORE_FILE).</summary>
+    void SetBackupRestoreFile(string fileName);
+
+    /// <summary>The phones' provisioning folder: PROVISIONING_FOLDER_ROOT with PROVISIONING_FOLDER under it.</summary>
+    string GetProvisioningFolder();
+
+    /// <summary>A new (unsaved) audio feed.</summary>
+    AudioFeed CreateAudioFeed();
 }

@@ -71,4 +71,22 @@ public partial class PhoneSystem
     public Parameter CreateParameter() => New<Parameter>();
 
     public string GetBackupSchedule() => GetParameterValue("BACKUP_SCHEDULE");
+
+    public void SetBackupSchedule(string schedule) => SetParameter("BACKUP_SCHEDULE", schedule);
+
+    public string GetBackupRestoreSchedule() => GetParameterValue("RESTORE_SCHEDULE");
+
+    public void SetBackupRestoreSchedule(string schedule) => SetParameter("RESTORE_SCHEDULE", schedule);
+
+    public void DeleteBackupRestoreSchedule()
+    {
+        if (GetParameterByName("RESTORE_SCHEDULE") is { } parameter) parameter.Delete();
+    }
+
+    public void SetBackupRestoreFile(string fileName) => SetParameter("RESTORE_FILE", fileName);
+
+    public string GetProvisioningFolder() =>
+        Path.Combine(GetParameterValue("PROVISIONING_FOLDER_ROOT") ?? string.Empty, GetParameterValue("PROVISIONING_FOLDER") ?? string.Empty);
+
+    public AudioFeed CreateAudioFeed() => New<AudioFeed>();
 }

@@ -187,6 +187,16 @@ namespace ExtensionUtils
 		PhonebookTenant,
 		ServerUpdate,
 		User,
+		Backup,
+		BackupFailover,
+		BackupScheduler,
+		RestoreScheduler,
+		PhonebookCrmSync,
+		GoogleOAuthConfiguration,
+		MICROSOFT_365_TEAMS,
+		AudioFeed,
+		RECORDING,
+		RECORDING_PREFERENCES,
 	}
 
 	/// <summary>

@@ -16,7 +16,7 @@ namespace XAPI.Extensions
                 : participant.CallerNumber;
         }
         
-        public static string AuditName(RecordingData data)
+        public static string AuditName(this RecordingData data)
         {
             var dnsText = string.Join(" : ", data.Participants.Select(RecordingParticipantToString).ToArray());
             // The start time uses the server's local time zone and the current culture's format.

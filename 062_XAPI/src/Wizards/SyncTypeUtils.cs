@@ -17,7 +17,7 @@ internal static class SyncTypeUtils
     /// Any SyncType outside the three listed values throws NotImplementedException rather than
     /// falling back to a default mode.
     /// </summary>
-    public static XIntegrationSyncType ToXAPI(SyncType syncType)
+    public static XIntegrationSyncType ToXAPI(this SyncType syncType)
     { 
         return syncType switch
         {
@@ -32,7 +32,7 @@ internal static class SyncTypeUtils
     /// Mirror of ToXAPI; an unlisted value, for example an undefined cast integer, throws
     /// NotImplementedException.
     /// </summary>
-    public static SyncType ToPhoneSystem(XIntegrationSyncType syncType)
+    public static SyncType ToPhoneSystem(this XIntegrationSyncType syncType)
     {
         return syncType switch
         {

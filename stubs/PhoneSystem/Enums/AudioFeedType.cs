@@ -4,6 +4,12 @@ namespace SOLLAVEX.Configuration;
 
 public enum AudioFeedType
 {
+    /// <summary>Not set yet (a new feed).</summary>
+    None,
     Live,
     Recorded,
+    /// <summary>A playlist played in random order.</summary>
+    RandomFiles,
+    /// <summary>A playlist played in folder order.</summary>
+    OrderedFiles,
 }

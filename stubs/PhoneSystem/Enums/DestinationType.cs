@@ -58,4 +58,5 @@ public enum DestinationType
     Mobile,
     NA,
     NoneType,
+    Fax,
 }

@@ -10,4 +10,10 @@ public class AudioFeed : OMObject
 
     /// <summary>Where the audio comes from: the playlist's folder or the live source.</summary>
     public string Source { get => Get<string>(); set => Set(value); }
+
+    /// <summary>Whether the player levels the volume itself.</summary>
+    public bool AutoGain { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>The loudest the player goes, in percent.</summary>
+    public int MaxVolume { get => Get<int>(); set => Set(value); }
 }

@@ -25,4 +25,7 @@ public class PromptSet : OMObject
 
     public Prompt CreatePrompt(string name, string filename, string transcription) =>
         new() { Name = name, Filename = filename, Transcription = transcription };
+
+    /// <summary>An empty prompt of this set, filled in by the caller.</summary>
+    public Prompt CreatePrompt() => new();
 }

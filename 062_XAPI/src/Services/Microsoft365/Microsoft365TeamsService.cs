@@ -62,7 +62,7 @@ namespace XAPI.Services.Microsoft365
 		#region powershell scripts
 		public string? GetDialPlanScript(string dialPlanCode, string sbcFqdn, int? tlsPort, string areaCode)
 		{
-			using Stream? stream = ResourceManager<SystemStatusController>.GetManifestResourceStream(dialPlanCode + "_DialPlan.ps1");
+			using Stream? stream = ResourceManager<Microsoft365TeamsIntegrationController>.GetManifestResourceStream(dialPlanCode + "_DialPlan.ps1");
 
 			if (stream is null)
 				return null;
