@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Backend.Tests.Part062;
 
-/// <summary>Area G: the chat history export asks for the chat log to be kept.</summary>
+/// <summary>Area G: the chat history export, refused while no chat log is kept, and for a client time zone it does not know.</summary>
 [Collection(XapiCollection.Name)]
 public class HistoryExportTests
 {
@@ -19,6 +19,23 @@ public class HistoryExportTests
             using var client = XapiHost.Client();
             var response = await client.GetAsync("/xapi/v1/ChatHistoryView/Pbx.DownloadChatHistory(clientTimeZone='UTC')");
             Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+        }
+        finally
+        {
+            XapiHost.Ps.SetParameter(ParameterDefinitions.EnableChatLogs.Name, before ?? "0");
+        }
+    }
+
+    [Fact]
+    public async Task The_chat_history_export_refuses_an_unknown_client_time_zone()
+    {
+        var before = XapiHost.Ps.GetParameterValue(ParameterDefinitions.EnableChatLogs.Name);
+        XapiHost.Ps.SetParameter(ParameterDefinitions.EnableChatLogs.Name, "1");
+        try
+        {
+            using var client = XapiHost.Client();
+            var refused = await client.GetAsync("/xapi/v1/ChatHistoryView/Pbx.DownloadChatHistory(clientTimeZone='Nowhere')");
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
         }
         finally
         {
