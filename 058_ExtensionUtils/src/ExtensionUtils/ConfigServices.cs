@@ -218,6 +218,16 @@ namespace ExtensionUtils
 		Sbc,
 		SecureSipSettings,
 		VoicemailSettings,
+		Backup,
+		BackupFailover,
+		BackupScheduler,
+		RestoreScheduler,
+		PhonebookCrmSync,
+		GoogleOAuthConfiguration,
+		MICROSOFT_365_TEAMS,
+		AudioFeed,
+		RECORDING,
+		RECORDING_PREFERENCES,
 	}
 
 	/// <summary>

@@ -65,6 +65,7 @@ public enum DestinationType
     NA,
     NoneType,
     RoutePoint,
+    Fax,
     Ivr = IVR,
     Voicemail = VoiceMail,
 }
