@@ -7,7 +7,7 @@ namespace ConfigurationManagementModel
 	{
 		DID,
 		CID,
-		Did = DID,
 		FIC,
+		Did = DID,
 	}
 }

@@ -6,8 +6,6 @@ namespace PostInstall;
 public enum SetupType {
 	BackupRestore,
 	UseConfigFile,
-	NewPbx = UseConfigFile,
-	Restore = BackupRestore,
 	Main,
 	ManagementConsole,
 	FirstInstallation,
@@ -15,4 +13,6 @@ public enum SetupType {
 	Full,
 	NewSetup,
 	UpdateSetup,
+	NewPbx = UseConfigFile,
+	Restore = BackupRestore,
 }

@@ -80,9 +80,9 @@ public enum EndpointType
     Invalid = 15,
     RoutePoint = 16,
     /// <summary>A queue's prompt being spoken to the caller.</summary>
-    SPEAK_QUEUE_PROMPT = 17,
+    SPEAK_QUEUE_PROMPT = 44,
     /// <summary>A redirect of the call.</summary>
-    REDIRECT = 18,
+    REDIRECT = 45,
     /// <summary>
     /// LastValid is an alias with the value 11, the same as DirSip, so Convert maps it to
     /// Extension.

@@ -8,10 +8,10 @@ namespace Integration.Crm.Engine
         InboundCall,
         OutboundCall,
         Chat,
+        Popup,
         // names used by callers of other revisions
         Call = InboundCall,
         Inbound = InboundCall,
         Outbound = OutboundCall,
-        Popup,
     }
 }

@@ -42,13 +42,8 @@ public enum DestinationType
     Context,
     /// <summary>A web meeting (a call to the meeting portal).</summary>
     Meeting,
-    ProceedWithNoExceptions = None,
-    dtExternalNumber = External,
-    ExternalNumber = External,
     /// <summary>A group of trunks, named by the external number (used by inbound rules).</summary>
     TrunkGroup,
-    // name of another revision (025)
-    NONE = None,
     DestAnswering,
     DestConditionalChoice,
     DestExtension,
@@ -66,6 +61,11 @@ public enum DestinationType
     NoneType,
     RoutePoint,
     Fax,
+    ProceedWithNoExceptions = None,
+    dtExternalNumber = External,
+    ExternalNumber = External,
+    // name of another revision (025)
+    NONE = None,
     Ivr = IVR,
     Voicemail = VoiceMail,
 }

@@ -8,8 +8,8 @@ public enum MatchingStrategyType
     BySourceIdentification,
     /// <summary>Calls are not matched to the gateway.</summary>
     None,
+    TrunkNumber,
     SourceIdentification = BySourceIdentification,
     // name of another revision (025)
     Match = ByNumber,
-    TrunkNumber,
 }

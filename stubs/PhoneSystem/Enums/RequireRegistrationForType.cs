@@ -12,10 +12,10 @@ public enum RequireRegistrationForType
     Inbound,
     /// <summary>Registration is needed for calls.</summary>
     Calls,
+    OutboundCalls,
+    RemoteIP,
     // name of another revision (025)
     NOONE = Nobody,
     InboundCalls = Inbound,
     Neither = Nothing,
-    OutboundCalls,
-    RemoteIP,
 }

@@ -7,11 +7,11 @@ public enum RuleCallTypeType
     ctAny,
     ctInternal,
     ctExternal,
+    ExternalCall,
+    Inbound,
+    RuleCallTypeExternalLine,
     External = ctExternal,
     Internal = ctInternal,
     // name of another revision (025)
     Any = ctAny,
-    ExternalCall,
-    Inbound,
-    RuleCallTypeExternalLine,
 }

@@ -21,6 +21,12 @@ public enum RuleConditionType
     Busy,
     /// <summary>The call is connected to an extension given by the call (the web-meeting bridge).</summary>
     ConnectToExtension,
+    CalledVia,
+    Number,
+    NumberDialed,
+    OutCall,
+    RuleRegisterAsCallerIdCondition,
+    RuleRouteOnNumberCondition,
     Unconditional = rtAlways,
     CallerId = CID,
     NumberDialled = DID,
@@ -29,11 +35,5 @@ public enum RuleConditionType
     Undefined = Any,
     // name of another revision (025)
     Anytime = Any,
-    CalledVia,
-    Number,
-    NumberDialed,
-    OutCall,
-    RuleRegisterAsCallerIdCondition,
-    RuleRouteOnNumberCondition,
     CallerID = CID,
 }

@@ -9,8 +9,6 @@ public enum RuleHoursType
     NoBreak,
     /// <summary>Always open.</summary>
     Open,
-    /// <summary>Same as Open.</summary>
-    AlwaysOpen = Open,
     OutOfHours,
     Work,
     ExplicitOffice,
@@ -28,6 +26,10 @@ public enum RuleHoursType
     g,
     /// <summary>Hours set per object (its own schedule).</summary>
     Advanced,
+    HoursTypeIndividualHours,
+    HoursTypeIndividualHoursWithHoliday,
+    /// <summary>Same as Open.</summary>
+    AlwaysOpen = Open,
     /// <summary>Hours of the rule's own schedule.</summary>
     SpecificHours = Custom,
     OfficeHoursOnly = OfficeHours,
@@ -36,7 +38,5 @@ public enum RuleHoursType
     ALLWAYS_AVAILABLE = Open,
     SAME_AS_GROUP = OfficeHours,
     AllHours = Open,
-    HoursTypeIndividualHours,
-    HoursTypeIndividualHoursWithHoliday,
     HoursTypeOfficeHours = OfficeHours,
 }

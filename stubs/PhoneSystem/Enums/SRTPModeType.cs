@@ -6,10 +6,10 @@ public enum SRTPModeType
     Disabled,
     Required,
     Enabled,
+    AllowSecure,
     DisableSRTP = Disabled,
     Mandatory = Required,
     Off = Disabled,
     // name of another revision (025)
     DISABLED = Disabled,
-    AllowSecure,
 }

@@ -7,8 +7,8 @@ public enum StrategyType
     RingAll,
     Paging,
     SimRings,
+    Intercom,
     Hunt = Prioritized,
     Simultaneous = RingAll,
-    Intercom,
     Sequentially = Prioritized,
 }

@@ -20,8 +20,6 @@ public class Tenant : OMObject
         return Root.GetAll<OfficeHoliday>().Where(h => !groupHolidays.Contains(h.ID)).ToArray();
     }
 
-    public OfficeHoliday[] OfficeHolidays => GetOfficeHolidays();
-
     /// <summary>The first free number from <paramref name="number"/> on, of the same length.</summary>
     public string GetNextAvDnNo(string number) => GetNextAvailableDN(number, number.Length);
 
