@@ -92,6 +92,7 @@ internal sealed class TestFlow : ICallflow, IDisposable
     public List<EventResults> Results { get; } = new();
     public List<Exception> Errors { get; } = new();
     private readonly SemaphoreSlim handled = new(0);
+    private int read;
 
     public TestFlow(CfdModule module, string project = "testproject")
     {
@@ -121,7 +122,7 @@ internal sealed class TestFlow : ICallflow, IDisposable
     {
         if (!await handled.WaitAsync(TimeSpan.FromSeconds(20))) throw new TimeoutException("no event handled");
         if (Errors.Count > 0) throw Errors[^1];
-        return Results[^1];
+        return Results[read++];
     }
 
     /// <summary>Ends the prompt now playing, as the core reports it.</summary>
