@@ -65,7 +65,7 @@ public sealed class RecordingsTests : IDisposable
         // after is inclusive, before exclusive
         Assert.Equal([inbound], Ids(await recordings.Lookup(after: _env.Day.AddMinutes(20), before: _env.Day.AddMinutes(30))));
 
-        Assert.Equal([outbound], Ids(await recordings.Lookup(after: _env.Day, archived: true)));
+        Assert.Equal([outbound], Ids(await recordings.Lookup(after: _env.Day, before: _env.Day.AddDays(1), archived: true)));
         Assert.Equal([inbound], Ids(await recordings.Lookup(id_recording: inbound)));
         Assert.Equal([outbound], Ids(await recordings.Lookup(recordingUrl: outboundUrl)));
         Assert.Equal([local, inbound, outbound], Ids(await recordings.Lookup(after: _env.Day, before: _env.Day.AddDays(1), sortPredicate: "startDate")));
