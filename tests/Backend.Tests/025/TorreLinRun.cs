@@ -14,7 +14,7 @@ namespace Backend.Tests.Part025;
 /// downloads address of an HTTP listener on 127.0.0.1, an expired and a valid block-list entry, an old and a new
 /// detected device, an extension waiting for its welcome mail; mails go to an SMTP listener on 127.0.0.1.
 /// </summary>
-public sealed class TorreLinRun : IDisposable
+public class TorreLinRun : IDisposable
 {
     private readonly IPhoneSystem _ps = PhoneSystem.Root;
     private readonly List<string> _parameters = [];
@@ -24,6 +24,9 @@ public sealed class TorreLinRun : IDisposable
     private readonly StringBuilder _output = new();
 
     internal readonly SmtpInbox Inbox = new();
+    public readonly Part015.FtpServerFixture Ftp = new();
+    public int RecordingId;
+    public string RecordingUrl;
     public readonly string Tag = "t" + Guid.NewGuid().ToString("N")[..10];
     public BlackListEntry Expired, Valid;
     public DeviceInfo OldDevice, NewDevice;
@@ -32,8 +35,14 @@ public sealed class TorreLinRun : IDisposable
     public readonly int ChrPort = Part038.ReceiverHost.FreePort();
     public readonly string UserAgents;
 
-    public TorreLinRun()
+    private readonly long _logStart;
+
+    public TorreLinRun() : this(false) { }
+
+    /// <summary>With <paramref name="mailDown"/>, the SMTP settings name a port of 127.0.0.1 on which nothing listens.</summary>
+    protected TorreLinRun(bool mailDown)
     {
+        _logStart = File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
         ExtensionUtilsHost.InstallSampleIni();
         UserAgents = "BadAgent/" + Tag + "\nScanner/2";
         var port = Part021.SmtpSink.FreePort();
@@ -46,13 +55,27 @@ public sealed class TorreLinRun : IDisposable
         var recordings = Path.Combine(TestEnvironment.AppData, "Recordings025");
         Directory.CreateDirectory(recordings);
         Set("CALLRECORDSROOT", recordings);
+        Directory.CreateDirectory(Path.Combine(Ftp.Root, "archive"));
+        new _BRIVOLIA.Filesystem.LocationSettings
+        {
+            FileSystemType = _BRIVOLIA.Filesystem.FileSystemType.Ftp, FtpPath = Ftp.Url("archive"),
+            FtpUser = Part015.FtpServerFixture.User, FtpPassword = Part015.FtpServerFixture.Password
+        }.Write(_ps);
+        _parameters.Add(GenericUtilsNet.ParameterDefinitions.RemoteStorage.Name);
+        Set("REC_REMOTE_ENABLE", "1");
+        Set("REC_REMOTE_FOLDER", "Rec");
+        Set("REC_REMOTE_SCHEDULE", "0");
+        RecordingUrl = "025" + Tag + "/call.wav";
+        Directory.CreateDirectory(Path.Combine(recordings, "025" + Tag));
+        File.WriteAllBytes(Path.Combine(recordings, RecordingUrl), new byte[5000]);
+        RecordingId = Recording(RecordingUrl, DateTime.UtcNow.AddDays(-2));
         Set("DOWNLOADS_URL", $"http://127.0.0.1:{port}/");
         Set("MIN_FREE_MB", "1000000000");
         Set("PBXERRORCODES", "2013");
         Set("PBXERRORMAIL", "admin-" + Tag + "@test.local");
         Set("MAIL_SERVER_TYPE", "Custom");
         Set("MLSRVADDR", "127.0.0.1");
-        Set("MLSRVPORT", Inbox.Port.ToString());
+        Set("MLSRVPORT", (mailDown ? Part021.SmtpSink.FreePort() : Inbox.Port).ToString());
         Set("MLFROMADDR", "pbx@test.local");
         Set("MLSRVTLS", "0");
         Set("MAILTEMPLATE_MINFREESIZE_DEFAULT", "<mail><subject>Low disk " + Tag + "</subject><body>Free space is low.</body></mail>");
@@ -123,10 +146,25 @@ public sealed class TorreLinRun : IDisposable
         _process.BeginErrorReadLine();
     }
 
+    public bool HasExited => _process.HasExited;
+
     /// <summary>What the program wrote to its console so far.</summary>
     public string Output
     {
         get { lock (_output) return _output.ToString(); }
+    }
+
+    private static string LogFile => Path.Combine(TestEnvironment.AppData, "Instance1", "Data", "Logs", "torreLin.log");
+
+    /// <summary>What the program wrote to its log file since this run began.</summary>
+    public string Log
+    {
+        get
+        {
+            using var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            stream.Position = Math.Min(_logStart, stream.Length);
+            return new StreamReader(stream).ReadToEnd();
+        }
     }
 
     private void Set(string name, string value)
@@ -178,6 +216,28 @@ public sealed class TorreLinRun : IDisposable
             Array.Fill(row, (byte)(y is >= 50 and < 100 ? 0xFF : 0x00));
             tiff.WriteScanline(row, y);
         }
+    }
+
+    /// <summary>A recording row (extension 100 calls 101) of a call that started at <paramref name="start"/>.</summary>
+    private static int Recording(string url, DateTime start)
+    {
+        using var db = Part038.ReceiverHost.Db();
+        using var cmd = new Npgsql.NpgsqlCommand("INSERT INTO recordings (cl_participants_id, recording_url, start_time, end_time, call_type) VALUES (0, $1, $2, $3, 0) RETURNING id_recording", db);
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = url });
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = start });
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = start.AddMinutes(1) });
+        var id = (int)cmd.ExecuteScalar()!;
+        using var party = new Npgsql.NpgsqlCommand("INSERT INTO recording_participant (fkid_recordings, dn_type, dn, caller_number, is_from) VALUES ($1, 0, '100', '100', true), ($1, 0, '101', '101', false)", db);
+        party.Parameters.Add(new Npgsql.NpgsqlParameter { Value = id });
+        party.ExecuteNonQuery();
+        return id;
+    }
+
+    /// <summary>Whether the recording row is marked archived, and where.</summary>
+    public async Task<(bool Archived, string Url)> RecordingRow()
+    {
+        var row = (await Part038.ReceiverHost.Rows("SELECT archived, archived_url FROM recordings WHERE id_recording = $1", RecordingId)).Single();
+        return ((bool)row["archived"], row["archived_url"] as string);
     }
 
     /// <summary>An event log row of this run (source: the run's tag).</summary>
@@ -246,6 +306,14 @@ public sealed class TorreLinRun : IDisposable
             cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = Tag });
             cmd.ExecuteNonQuery();
         }
+        using (var db = Part038.ReceiverHost.Db())
+        foreach (var sql in new[] { "DELETE FROM recording_participant WHERE fkid_recordings = $1", "DELETE FROM recordings WHERE id_recording = $1" })
+            using (var cmd = new Npgsql.NpgsqlCommand(sql, db))
+            {
+                cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = RecordingId });
+                cmd.ExecuteNonQuery();
+            }
+        Ftp.Dispose();
         var missed = _ps.CreateStatistics("S_MISSEDCALLSSTAT", "MISSEDCALLS_" + MissedCallOwner.Number);
         if (missed.ID != 0)
             missed.Delete();

@@ -117,6 +117,16 @@ public sealed class TorreLinTests(TorreLinRun run) : IClassFixture<TorreLinRun>
         Assert.DoesNotContain(run.Inbox.Messages, m => m.Data.Contains("Fax from 5550778"));
     }
 
+    [Fact]
+    public async Task RecordingCleanup_ArchivesTheRecordingToTheFtpServer()
+    {
+        var archived = Path.Combine(run.Ftp.Root, "archive", "Rec", run.RecordingUrl);
+        await run.Until(() => File.Exists(archived) && run.RecordingRow().Result.Archived, 120);
+        Assert.Equal(5000, new FileInfo(archived).Length);
+        Assert.Equal(run.RecordingUrl, run.RecordingRow().Result.Url);
+        Assert.False(File.Exists(Path.Combine(Ps.GetParameterValue("CALLRECORDSROOT"), run.RecordingUrl)));
+    }
+
     /// <summary>Sends the packets to the program's call-history listener; false while it doesn't listen yet.</summary>
     private bool Send(byte[] packet)
     {
