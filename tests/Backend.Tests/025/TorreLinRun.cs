@@ -25,12 +25,13 @@ public class TorreLinRun : IDisposable
 
     internal readonly SmtpInbox Inbox = new();
     public readonly Part015.FtpServerFixture Ftp = new();
+    internal readonly Part031.PushListener Push = new();
     public int RecordingId;
     public string RecordingUrl;
     public readonly string Tag = "t" + Guid.NewGuid().ToString("N")[..10];
     public BlackListEntry Expired, Valid;
     public DeviceInfo OldDevice, NewDevice;
-    public Extension Welcomed, MissedCallOwner, BoxOwner, FaxTo;
+    public Extension Welcomed, MissedCallOwner, PushOwner, BoxOwner, FaxTo;
     public string FaxFolder;
     public readonly int ChrPort = Part038.ReceiverHost.FreePort();
     public readonly string UserAgents;
@@ -93,7 +94,8 @@ public class TorreLinRun : IDisposable
         Welcomed = ExtensionUtilsHost.NewExtension();
         Welcomed.FirstName = "Ann";
         Welcomed.EmailAddress = "ann-" + Tag + "@test.local";
-        Welcomed.SetProperty("REQUEST_WELCOME_EMAIL", "1");
+        if (!mailDown) // a refused welcome mail keeps its request, for the next run in this store
+            Welcomed.SetProperty("REQUEST_WELCOME_EMAIL", "1");
         Welcomed.Save();
         _objects.Add(Welcomed);
         MissedCallOwner = ExtensionUtilsHost.NewExtension();
@@ -101,6 +103,22 @@ public class TorreLinRun : IDisposable
         MissedCallOwner.SetProperty("EMAILMISSEDCALL", "1");
         MissedCallOwner.Save();
         _objects.Add(MissedCallOwner);
+        Push.StartAsync().GetAwaiter().GetResult();
+        Set("HMS_ERP_LINK", Push.HttpUrl + "/erp/hms?facilityId={0}");
+        Set("HMS_PUSH_URL", Push.HttpUrl + "/hms/send");
+        Set("FCM_ERP_LINK", Push.HttpUrl + "/erp/fcm?facilityId={0}");
+        Set("FCM_PUSH_URL", Push.HttpUrl);
+        PushOwner = ExtensionUtilsHost.NewExtension();
+        PushOwner.EmailAddress = "dan-" + Tag + "@test.local";
+        PushOwner.SetProperty("EMAILMISSEDCALL", "1");
+        PushOwner.Save();
+        _objects.Add(PushOwner);
+        var device = _ps.CreateStatistics("S_PUSH", PushOwner.Number + "." + Tag);
+        device["extension"] = PushOwner.Number;
+        device["delivery_type"] = "H";
+        device["destination_address"] = Tag;
+        device["model_name"] = "H-phone";
+        device.Save();
         BoxOwner = ExtensionUtilsHost.NewExtension();
         BoxOwner.EmailAddress = "carl-" + Tag + "@test.local";
         BoxOwner.VMEmailOptions = VMEmailOptionsType.WithMedia;
@@ -109,9 +127,12 @@ public class TorreLinRun : IDisposable
         var voicemail = Path.Combine(TestEnvironment.AppData, "Voicemail025");
         var box = Path.Combine(voicemail, "Extensions", BoxOwner.Number);
         Directory.CreateDirectory(box);
-        File.WriteAllBytes(Path.Combine(box, "vm1.wav"), new byte[1000]);
-        File.WriteAllText(Path.Combine(box, "vm1.xml"), "<VM><FILE CALLER=\"5550123\" CALLER_NAME=\"Dora\" DURATION=\"3\"/><CREATED>"
+        if (!mailDown) // nor is a message whose mail was refused, for a box of the same number in the next run
+        {
+            File.WriteAllBytes(Path.Combine(box, "vm1.wav"), new byte[1000]);
+            File.WriteAllText(Path.Combine(box, "vm1.xml"), "<VM><FILE CALLER=\"5550123\" CALLER_NAME=\"Dora\" DURATION=\"3\"/><CREATED>"
             + DateTime.UtcNow.ToString("yyyyMMddHHmmss.ff") + "</CREATED></VM>");
+        }
         Set("VOICEMAILBOX_PATH", voicemail);
         Set("MAILTEMPLATE_VMAIL_DEFAULT", "<mail><subject>Voicemail from %%CALLER%% " + Tag + "</subject><body>Box %%EXTNUMBER%%, %%DURATION%%.</body></mail>");
         FaxTo = ExtensionUtilsHost.NewExtension();
@@ -314,9 +335,15 @@ public class TorreLinRun : IDisposable
                 cmd.ExecuteNonQuery();
             }
         Ftp.Dispose();
-        var missed = _ps.CreateStatistics("S_MISSEDCALLSSTAT", "MISSEDCALLS_" + MissedCallOwner.Number);
-        if (missed.ID != 0)
-            missed.Delete();
+        foreach (var owner in new[] { MissedCallOwner, PushOwner })
+        {
+            var missed = _ps.CreateStatistics("S_MISSEDCALLSSTAT", "MISSEDCALLS_" + owner.Number);
+            if (missed.ID != 0)
+                missed.Delete();
+        }
+        foreach (var record in _ps.InitializeStatistics("S_PUSH").Where(s => s["extension"] == PushOwner.Number))
+            record.Delete();
+        Push.DisposeAsync().AsTask().GetAwaiter().GetResult();
         foreach (var o in _objects)
             if (_ps.GetByID<OMObject>(o.ID) is IOMRemovable r)
                 r.Delete();

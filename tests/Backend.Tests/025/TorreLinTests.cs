@@ -83,6 +83,30 @@ public sealed class TorreLinTests(TorreLinRun run) : IClassFixture<TorreLinRun>
     }
 
     [Fact]
+    public async Task MissedCalls_UnderTheRefusingLicence_MailsButSendsNoPush()
+    {
+        var line = Part038.CallHistoryReceiverTests.NewLine();
+        var caller = Part038.CallHistoryReceiverTests.NewCaller();
+        var extension = run.PushOwner.Number;
+        var chid = "00000" + Guid.NewGuid().ToString("N")[..12] + "_" + Random.Shared.Next(1000, 9999);
+        try
+        {
+            var packet = Part038.CallHistoryReceiverTests.InboundCall(chid, line, caller, extension, DateTime.UtcNow.AddMinutes(-1), answered: false);
+            var sent = false;
+            await run.Until(() => sent = sent || Send(packet));
+
+            await run.Until(() => run.Inbox.Messages.Any(m => m.Data.Contains("Missed call from " + caller + " " + run.Tag)));
+            Assert.Equal(run.PushOwner.EmailAddress, run.Inbox.Messages.Single(m => m.Data.Contains("Missed call from " + caller)).To);
+            await Task.Delay(2000);
+            Assert.Empty(run.Push.Received);
+        }
+        finally
+        {
+            await Part038.ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
+
+    [Fact]
     public async Task BoxesMonitor_MessageInABox_IsRecordedAndMailedWithTheRecording()
     {
         var name = run.BoxOwner.Number + "/vm1";
