@@ -83,6 +83,30 @@ public sealed class TorreLinTests(TorreLinRun run) : IClassFixture<TorreLinRun>
     }
 
     [Fact]
+    public async Task MissedCalls_UnderTheRefusingLicence_MailsButSendsNoPush()
+    {
+        var line = Part038.CallHistoryReceiverTests.NewLine();
+        var caller = Part038.CallHistoryReceiverTests.NewCaller();
+        var extension = run.PushOwner.Number;
+        var chid = "00000" + Guid.NewGuid().ToString("N")[..12] + "_" + Random.Shared.Next(1000, 9999);
+        try
+        {
+            var packet = Part038.CallHistoryReceiverTests.InboundCall(chid, line, caller, extension, DateTime.UtcNow.AddMinutes(-1), answered: false);
+            var sent = false;
+            await run.Until(() => sent = sent || Send(packet));
+
+            await run.Until(() => run.Inbox.Messages.Any(m => m.Data.Contains("Missed call from " + caller + " " + run.Tag)));
+            Assert.Equal(run.PushOwner.EmailAddress, run.Inbox.Messages.Single(m => m.Data.Contains("Missed call from " + caller)).To);
+            await Task.Delay(2000);
+            Assert.Empty(run.Push.Received);
+        }
+        finally
+        {
+            await Part038.ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
+
+    [Fact]
     public async Task BoxesMonitor_MessageInABox_IsRecordedAndMailedWithTheRecording()
     {
         var name = run.BoxOwner.Number + "/vm1";
@@ -115,6 +139,16 @@ public sealed class TorreLinTests(TorreLinRun run) : IClassFixture<TorreLinRun>
         var failed = Path.Combine(run.FaxFolder, "Failed");
         await run.Until(() => File.Exists(Path.Combine(failed, run.Tag + "-bad.xml")) && File.Exists(Path.Combine(failed, run.Tag + "-bad.tif")));
         Assert.DoesNotContain(run.Inbox.Messages, m => m.Data.Contains("Fax from 5550778"));
+    }
+
+    [Fact]
+    public async Task RecordingCleanup_ArchivesTheRecordingToTheFtpServer()
+    {
+        var archived = Path.Combine(run.Ftp.Root, "archive", "Rec", run.RecordingUrl);
+        await run.Until(() => File.Exists(archived) && run.RecordingRow().Result.Archived, 120);
+        Assert.Equal(5000, new FileInfo(archived).Length);
+        Assert.Equal(run.RecordingUrl, run.RecordingRow().Result.Url);
+        Assert.False(File.Exists(Path.Combine(Ps.GetParameterValue("CALLRECORDSROOT"), run.RecordingUrl)));
     }
 
     /// <summary>Sends the packets to the program's call-history listener; false while it doesn't listen yet.</summary>
