@@ -16,7 +16,8 @@ public class DN : OMObject
     /// <summary>Counters of the DN's voicemail box.</summary>
     public VMBInformation VoiceMailBox { get => Get<VMBInformation>(); set => Set(value); }
 
-    public GroupMember[] GroupMembership { get => GetChildren<GroupMember>(); set => SetChildren(value); }
+    /// <summary>Memberships of groups that were deleted since are not listed.</summary>
+    public GroupMember[] GroupMembership { get => GetChildren<GroupMember>().Where(m => !m.OfDeletedGroup).ToArray(); set => SetChildren(value); }
 
     /// <summary>Groups of the memberships; setting it keeps the memberships of the groups given and adds users memberships for new ones.</summary>
     public Group[] Groups

@@ -6,6 +6,8 @@ public class GroupMember : OMObject
 {
     public Group Group { get => GetRef<Group>(); set => SetRef(value); }
 
+    internal bool OfDeletedGroup => Get<int>(nameof(Group)) != 0 && Group == null;
+
     /// <summary>The member.</summary>
     public DN DN => Owner as DN;
 
