@@ -35,6 +35,9 @@ public class TorreLinRun : IDisposable
     public string FaxFolder;
     public readonly int ChrPort = Part038.ReceiverHost.FreePort();
     public readonly string UserAgents;
+    public ExternalLine BridgeLine;
+    public Extension Organizer;
+    public int OldMeeting, ReportedMeeting;
 
     private readonly long _logStart;
 
@@ -72,7 +75,8 @@ public class TorreLinRun : IDisposable
         RecordingId = Recording(RecordingUrl, DateTime.UtcNow.AddDays(-2));
         Set("DOWNLOADS_URL", $"http://127.0.0.1:{port}/");
         Set("MIN_FREE_MB", "1000000000");
-        Set("PBXERRORCODES", "2013");
+        Set("PBXERRORCODES", "2013,12293");
+        Set("MAILTEMPLATE_DNSFAILURE_DEFAULT", "<mail><subject>DNS failure %%PRODUCTION%%</subject><body>Destination %%DESTINATION%%.</body></mail>");
         Set("PBXERRORMAIL", "admin-" + Tag + "@test.local");
         Set("MAIL_SERVER_TYPE", "Custom");
         Set("MLSRVADDR", "127.0.0.1");
@@ -150,6 +154,48 @@ public class TorreLinRun : IDisposable
         File.WriteAllText(Path.Combine(toSend, Tag + "-bad.xml"), $"<FAX><INFO PAGES=\"1\" FAX_ID=\"{Tag}-bad\" CALLEE_ID=\"{FaxTo.Number}\" CALLER_ID=\"5550778\">"
             + $"<IMGFILE>{Tag}-bad.tif</IMGFILE><PDFFILE></PDFFILE><STARTTIME>{time}</STARTTIME><STOPTIME>{time}</STOPTIME></INFO></FAX>");
         Set("MAILTEMPLATE_FAX_DEFAULT", "<mail><subject>Fax from %%CALLER_ID%% " + Tag + "</subject><body>%%PAGES%% page(s).</body></mail>");
+        // fax clean-up: sent faxes older than the remote schedule's day go to the FTP server
+        Set("FAX_REMOTE_ENABLE", "1");
+        Set("FAX_REMOTE_FOLDER", "Fax");
+        Set("FAX_REMOTE_SCHEDULE", "1");
+        Directory.CreateDirectory(Path.Combine(Ftp.Root, "archive", "Fax"));
+        var sent = Path.Combine(FaxFolder, "Sent");
+        Directory.CreateDirectory(sent);
+        foreach (var ext in new[] { ".tif", ".pdf", ".xml" })
+        {
+            File.WriteAllText(Path.Combine(sent, Tag + "-old" + ext), ext);
+            File.SetLastWriteTimeUtc(Path.Combine(sent, Tag + "-old" + ext), DateTime.UtcNow.AddDays(-3));
+        }
+        // a web-meeting bridge line for the gateway service's file
+        var gateway = _ps.CreateGateway();
+        gateway.Save();
+        _objects.Add(gateway);
+        BridgeLine = _ps.GetTenant().CreateExternalLine(gateway, "8" + Random.Shared.Next(1000000, 9999999));
+        BridgeLine.AuthPassword = "pw" + Tag;
+        BridgeLine.SetProperty("WEBRTC_ACTIVE_BRIDGE", "1");
+        BridgeLine.Save();
+        _objects.Add(BridgeLine);
+        // a built-in route point for the configuration adjuster to restore
+        if (_ps.GetDNByNumber("DialCode") is IOMRemovable dialCode)
+            dialCode.Delete();
+        // an old web-meeting session, and a finished meeting's report for its organizer
+        Organizer = ExtensionUtilsHost.NewExtension();
+        Organizer.FirstName = "Fay";
+        Organizer.EmailAddress = "fay-" + Tag + "@test.local";
+        Organizer.Save();
+        _objects.Add(Organizer);
+        OldMeeting = Meeting(DateTime.UtcNow.AddDays(-100), null, null);
+        ReportedMeeting = Meeting(DateTime.UtcNow, Organizer.Number,
+            "{\"organizer_name\":\"Fay\",\"organizer_email\":\"" + Organizer.EmailAddress + "\",\"meeting_start\":\"2026-01-02T10:00:00Z\","
+            + "\"meeting_end\":\"2026-01-02T10:30:00Z\",\"meetingtitle\":\"Plan " + Tag + "\",\"duration\":1800,"
+            + "\"participants\":[{\"name\":\"Gus\",\"email\":\"gus@test.local\"}],\"summary\":[{\"name\":\"Gus\",\"email\":\"gus@test.local\",\"joins\":2,\"duration\":900}]}");
+        // an audit-log entry older than the 12-month backlog
+        using (var db = Part038.ReceiverHost.Db())
+        using (var cmd = new Npgsql.NpgsqlCommand("INSERT INTO audit_log (time_stamp, action, object_type, object_name) VALUES (now() - interval '400 days', 0, 0, $1)", db))
+        {
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = Tag });
+            cmd.ExecuteNonQuery();
+        }
         EventLogRow(DateTime.UtcNow.AddDays(-40));
         EventLogRow(DateTime.UtcNow.AddDays(-1));
 
@@ -271,6 +317,26 @@ public class TorreLinRun : IDisposable
         cmd.ExecuteNonQuery();
     }
 
+    /// <summary>A web-meeting session row of this run (its id).</summary>
+    private static int Meeting(DateTime time, string organizer, string report)
+    {
+        using var db = Part038.ReceiverHost.Db();
+        using var cmd = new Npgsql.NpgsqlCommand("INSERT INTO meetingsession (time_stamp, organizer_extension, report) VALUES ($1, $2, $3) RETURNING id", db);
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = time });
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = (object)organizer ?? DBNull.Value, NpgsqlDbType = NpgsqlTypes.NpgsqlDbType.Varchar });
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = (object)report ?? DBNull.Value, NpgsqlDbType = NpgsqlTypes.NpgsqlDbType.Varchar });
+        return (int)cmd.ExecuteScalar()!;
+    }
+
+    /// <summary>This run's web-meeting sessions still stored: id and whether its report was marked sent.</summary>
+    public async Task<Dictionary<int, bool>> Meetings() =>
+        (await Part038.ReceiverHost.Rows("SELECT id, sent_at FROM meetingsession WHERE id = ANY($1)", new[] { OldMeeting, ReportedMeeting }))
+        .ToDictionary(r => (int)r["id"], r => r["sent_at"] is DateTime);
+
+    /// <summary>Whether this run's old audit-log entry is still stored.</summary>
+    public async Task<bool> AuditEntryStored() =>
+        (await Part038.ReceiverHost.Rows("SELECT id FROM audit_log WHERE object_name = $1", Tag)).Count > 0;
+
     /// <summary>The times of this run's event log rows.</summary>
     public async Task<DateTime[]> EventLogTimes() =>
         (await Part038.ReceiverHost.Rows("SELECT timegenerated FROM eventlog WHERE source = $1", Tag)).Select(r => ((DateTime)r["timegenerated"]).ToUniversalTime()).ToArray();
@@ -322,9 +388,16 @@ public class TorreLinRun : IDisposable
         _downloads.Stop();
         Inbox.Dispose();
         using (var db = Part038.ReceiverHost.Db())
-        using (var cmd = new Npgsql.NpgsqlCommand("DELETE FROM eventlog WHERE source = $1", db))
+        foreach (var sql in new[] { "DELETE FROM eventlog WHERE source LIKE $1 || '%'", "DELETE FROM audit_log WHERE object_name = $1" })
+            using (var cmd = new Npgsql.NpgsqlCommand(sql, db))
+            {
+                cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = Tag });
+                cmd.ExecuteNonQuery();
+            }
+        using (var db = Part038.ReceiverHost.Db())
+        using (var cmd = new Npgsql.NpgsqlCommand("DELETE FROM meetingsession WHERE id = ANY($1)", db))
         {
-            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = Tag });
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = new[] { OldMeeting, ReportedMeeting } });
             cmd.ExecuteNonQuery();
         }
         using (var db = Part038.ReceiverHost.Db())

@@ -8,7 +8,7 @@ namespace Backend.Tests.Part025;
 /// hosted workers at start), seen through the shared configuration store, the downloads listener and the mail
 /// listener.
 /// </summary>
-public sealed class TorreLinTests(TorreLinRun run) : IClassFixture<TorreLinRun>
+public sealed partial class TorreLinTests(TorreLinRun run) : IClassFixture<TorreLinRun>
 {
     private static IPhoneSystem Ps => PhoneSystem.Root;
 

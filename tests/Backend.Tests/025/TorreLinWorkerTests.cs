@@ -1,0 +1,101 @@
+using SOLLAVEX.Configuration;
+using Xunit;
+
+namespace Backend.Tests.Part025;
+
+/// <summary>
+/// More of the maintenance program's jobs and workers, in the same run as <see cref="TorreLinTests"/>: the
+/// configuration adjuster and the gateway-service file at start, the audit-log purge (16 s), the purge of old
+/// web-meeting sessions (20 s) and the mailing of finished meetings' reports, the fax clean-up to the FTP server
+/// (1 min), and the event-log notifier's admin mail.
+/// </summary>
+public sealed partial class TorreLinTests
+{
+    [Fact]
+    public async Task ConfigAdjuster_RestoresTheBuiltInRoutePointsAndTheWebMeetingBridge()
+    {
+        await run.Until(() => Ps.GetDNByNumber("DialCode") is RoutePoint);
+        Assert.Contains(Ps.GetGateways(), g => g.Name == "WebMeeting bridge" && g.Type == GatewayType.WebMeeting);
+    }
+
+    [Fact]
+    public async Task GsConfigUpdater_WritesTheBridgeLinesCredentialsAndFollowsTheirChanges()
+    {
+        var file = Path.Combine(TestEnvironment.AppData, "Bin", "BRIVOLIAGatewayService.config.json");
+        await run.Until(() => Read(file).Contains("\"User\": \"" + run.BridgeLine.Number + "\""));
+        Assert.Contains("\"Password\": \"pw" + run.Tag + "\"", Read(file));
+        // the line changes in the store: the program rewrites the file
+        var line = (ExternalLine)Ps.GetDNByNumber(run.BridgeLine.Number);
+        line.AuthPassword = "new" + run.Tag;
+        line.Save();
+        await run.Until(() => Read(file).Contains("\"Password\": \"new" + run.Tag + "\""));
+    }
+
+    [Fact]
+    public async Task AuditLogPurgeService_DeletesEntriesBeyondTheBacklog()
+    {
+        await run.Until(() => !run.AuditEntryStored().Result, 120);
+    }
+
+    [Fact]
+    public async Task LogBackups_DeletesOldMeetingSessions_WmReportsSender_MailsTheReportToTheOrganizerOnce()
+    {
+        await run.Until(() => run.Inbox.Messages.Any(m => m.Data.Contains("Plan " + run.Tag)));
+        var mail = Assert.Single(run.Inbox.Messages, m => m.Data.Contains("Plan " + run.Tag));
+        Assert.Equal(run.Organizer.EmailAddress, mail.To);
+        Assert.Contains("Gus <gus@test.local> Joined 2 time(s)", mail.Data);
+        await run.Until(() => run.Meetings().Result is var m && m.TryGetValue(run.ReportedMeeting, out var sent) && sent && !m.ContainsKey(run.OldMeeting), 120);
+    }
+
+    [Fact]
+    public async Task FaxCleanup_ArchivesOldSentFaxesToTheFtpServer()
+    {
+        var archive = Path.Combine(run.Ftp.Root, "archive", "Fax");
+        var sent = Path.Combine(run.FaxFolder, "Sent");
+        await run.Until(() => new[] { ".tif", ".pdf", ".xml" }.All(e => File.Exists(Path.Combine(archive, run.Tag + "-old" + e))
+            && !File.Exists(Path.Combine(sent, run.Tag + "-old" + e))), 180);
+        Assert.Equal(".xml", File.ReadAllText(Path.Combine(archive, run.Tag + "-old.xml")));
+    }
+
+    [Fact]
+    public async Task ErrorEventNotifier_LoggedEventOfAnErrorCode_IsMailedToTheAdmin()
+    {
+        await run.Until(() => run.Output.Contains("LogEvent processor started"));
+        var addedMessage = (await Part038.ReceiverHost.Rows("SELECT eventid FROM eventmessage WHERE eventid = 12293")).Count == 0;
+        if (addedMessage)
+            await Part038.ReceiverHost.Rows("INSERT INTO eventmessage (eventid, message) VALUES (12293, 'DNS resolution failed') RETURNING eventid");
+        try
+        {
+            await Part038.ReceiverHost.Rows("INSERT INTO eventlog (entrytype, source, eventid, timegenerated, params) VALUES (1, $1, 12293, now(), $2) RETURNING ideventlog",
+                run.Tag + "e", new[] { "prod-" + run.Tag, "sip.test.local" });
+            // the phone system's core announces new rows through EVENTLOGUPDATED
+            var end = DateTime.UtcNow.AddSeconds(90);
+            while (!run.Inbox.Messages.Any(m => m.Data.Contains("DNS failure prod-" + run.Tag)) && DateTime.UtcNow < end)
+            {
+                Ps.SetParameter("EVENTLOGUPDATED", Guid.NewGuid().ToString("N"));
+                await Task.Delay(3000);
+            }
+            var mail = Assert.Single(run.Inbox.Messages, m => m.Data.Contains("DNS failure prod-" + run.Tag));
+            Assert.Contains("admin-" + run.Tag + "@test.local", mail.To);
+            Assert.Contains("Destination sip.test.local.", mail.Data);
+        }
+        finally
+        {
+            Ps.DeleteParameter("EVENTLOGUPDATED");
+            if (addedMessage)
+                await Part038.ReceiverHost.Rows("DELETE FROM eventmessage WHERE eventid = 12293 RETURNING eventid");
+        }
+    }
+
+    private static string Read(string file)
+    {
+        try
+        {
+            return File.ReadAllText(file);
+        }
+        catch (IOException)
+        {
+            return "";
+        }
+    }
+}
