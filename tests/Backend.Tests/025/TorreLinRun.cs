@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Text;
 using Backend.Tests.Part058;
+using ExtensionUtils;
 using SOLLAVEX.Configuration;
 using Xunit;
 
@@ -37,7 +38,9 @@ public class TorreLinRun : IDisposable
     public readonly string UserAgents;
     public ExternalLine BridgeLine;
     public Extension Organizer;
-    public int OldMeeting, ReportedMeeting;
+    public int OldMeeting, ReportedMeeting, ScheduledReport;
+    public Group ReportsGroup;
+    public Extension ReportsOwner;
 
     private readonly long _logStart;
 
@@ -189,6 +192,33 @@ public class TorreLinRun : IDisposable
             "{\"organizer_name\":\"Fay\",\"organizer_email\":\"" + Organizer.EmailAddress + "\",\"meeting_start\":\"2026-01-02T10:00:00Z\","
             + "\"meeting_end\":\"2026-01-02T10:30:00Z\",\"meetingtitle\":\"Plan " + Tag + "\",\"duration\":1800,"
             + "\"participants\":[{\"name\":\"Gus\",\"email\":\"gus@test.local\"}],\"summary\":[{\"name\":\"Gus\",\"email\":\"gus@test.local\",\"joins\":2,\"duration\":900}]}");
+        // a group whose daily report time passed 20 minutes ago, after its stored next fire time, and its owner's report
+        ReportsGroup = GroupHelper.CreateGroup(_ps, "Reports " + Tag);
+        ReportsGroup.Save();
+        _objects.Add(ReportsGroup);
+        var local = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow.AddMinutes(-20), ReportsGroup.GetTimeZoneInfo());
+        ReportsGroup.SetProperty("SCHEDULED_REPORT_GENERATION_HOUR", local.ToString("HH:mm"));
+        ReportsGroup.SetProperty("REPORT_NEXT_FIRE_TIME_UTC", DateTimeOffset.UtcNow.AddHours(-1).ToString("o"));
+        ReportsGroup.Save();
+        ReportsOwner = ExtensionHelper.CreateExtension(_ps, ReportsGroup);
+        ReportsOwner.GroupMembership = [ReportsGroup.CreateGroupMember(ReportsOwner, "<role name=\"group_owners\"/>")];
+        ReportsOwner.ResetPrimaryGroup(ReportsGroup);
+        ReportsOwner.FirstName = "Hal";
+        ReportsOwner.EmailAddress = "hal-" + Tag + "@test.local";
+        ReportsOwner.Save();
+        _objects.Add(ReportsOwner);
+        Set("MAILTEMPLATE_REPORTS_DEFAULT", "<mail><subject>Reports for %%RECIPIENTNAME%% " + Tag
+            + "</subject><body>%%SCHEDULED_REPORTS_LIST_START%%[%%REPORT_NAME%%]%%SCHEDULED_REPORTS_LIST_END%%</body></mail>");
+        using (var db = Part038.ReceiverHost.Db())
+        using (var cmd = new Npgsql.NpgsqlCommand("INSERT INTO scheduled_reports (dn, name, type, schedule_type, filter_description, report_link, report_params, email_addresses) "
+            + "VALUES ($1, $2, $3, 0, '', 'https://127.0.0.1/reports', $4, '') RETURNING id", db))
+        {
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = ReportsOwner.Number });
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = "Calls " + Tag });
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = (int)_BRIVOLIA.Reports.Models.XScheduledReportType.CallLogs });
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = "{\"DateRangeType\":" + (int)_BRIVOLIA.Reports.Models.XReportDateRangeType.Yesterday + "}" });
+            ScheduledReport = (int)cmd.ExecuteScalar()!;
+        }
         // an audit-log entry older than the 12-month backlog
         using (var db = Part038.ReceiverHost.Db())
         using (var cmd = new Npgsql.NpgsqlCommand("INSERT INTO audit_log (time_stamp, action, object_type, object_name) VALUES (now() - interval '400 days', 0, 0, $1)", db))
@@ -401,6 +431,12 @@ public class TorreLinRun : IDisposable
             cmd.ExecuteNonQuery();
         }
         using (var db = Part038.ReceiverHost.Db())
+        using (var cmd = new Npgsql.NpgsqlCommand("DELETE FROM scheduled_reports WHERE id = $1", db))
+        {
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = ScheduledReport });
+            cmd.ExecuteNonQuery();
+        }
+        using (var db = Part038.ReceiverHost.Db())
         foreach (var sql in new[] { "DELETE FROM recording_participant WHERE fkid_recordings = $1", "DELETE FROM recordings WHERE id_recording = $1" })
             using (var cmd = new Npgsql.NpgsqlCommand(sql, db))
             {
@@ -417,7 +453,7 @@ public class TorreLinRun : IDisposable
         foreach (var record in _ps.InitializeStatistics("S_PUSH").Where(s => s["extension"] == PushOwner.Number))
             record.Delete();
         Push.DisposeAsync().AsTask().GetAwaiter().GetResult();
-        foreach (var o in _objects)
+        foreach (var o in Enumerable.Reverse(_objects))
             if (_ps.GetByID<OMObject>(o.ID) is IOMRemovable r)
                 r.Delete();
         foreach (var name in _parameters)

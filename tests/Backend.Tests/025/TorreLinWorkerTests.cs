@@ -87,6 +87,19 @@ public sealed partial class TorreLinTests
         }
     }
 
+    [Fact]
+    public async Task ScheduledReportsService_GroupsReportTimePassed_SendReportEmailsJobMailsTheOwnersReport()
+    {
+        await run.Until(() => run.Inbox.Messages.Any(m => m.Data.Contains("Reports for Hal")), 120);
+        var mail = Assert.Single(run.Inbox.Messages, m => m.Data.Contains("Reports for Hal"));
+        Assert.Equal(run.ReportsOwner.EmailAddress, mail.To);
+        Assert.Contains("[Calls " + run.Tag + "]", mail.Data);
+        Assert.Contains(".csv", mail.Data);
+        // the group's next fire time is moved on to the next day's report time
+        await run.Until(() => DateTimeOffset.TryParse(Ps.GetByID<Group>(run.ReportsGroup.ID).GetPropertyValue("REPORT_NEXT_FIRE_TIME_UTC"), out var next)
+            && next > DateTimeOffset.UtcNow.AddHours(20));
+    }
+
     private static string Read(string file)
     {
         try
