@@ -15,6 +15,7 @@ namespace XAPI;
 using System.IO.Compression;
 using GenericUtilsNet;
 using ConfigurationManagementModel;
+using ConfigurationManagementModel.Extensions;
 using Extensions;
 using Microsoft.OData.UriParser;
 using SOLLAVEX.Configuration;
@@ -108,7 +109,7 @@ public class CallFlowAppsController : BaseEntityController<RoutePoint, XCallFlow
         if (!ModelState.IsValid)
             return BadRequest(ModelState);
 
-        return Ok(modifiedRp.ToXAPI());
+        return Ok(Reader.ToXAPI(modifiedRp));
     }
 
     private static RoutePoint? FindRoutePoint(
@@ -180,7 +181,7 @@ public class CallFlowAppsController : BaseEntityController<RoutePoint, XCallFlow
             // with Number "8001" stores "Sales", while Name "Sales" with no number creates route
             // point "Sales" and stores an empty name.
             routePoint.SetProperty(RoutePointProperties.CF_APP_NAME, !string.IsNullOrWhiteSpace(app.Name) && app.Name != routePoint.Number ? app.Name : string.Empty);
-            routePoint.SetProperty(ExtensionExtensions.ExtensionAllowLanOnly, true);
+            routePoint.SetProperty(ExtensionUtils.ExtensionExtensions.ExtensionAllowLanOnly, true);
         }
 
         // Routing type, script and groups are applied only when present in the request, which

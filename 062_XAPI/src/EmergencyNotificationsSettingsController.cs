@@ -132,11 +132,11 @@ namespace XAPI
 
         private XEmergencyNotificationsSettings GetSavedSettings()
         {
-            string emergencyCallTo = GetEmergencyCallTo(ado);
+            string emergencyCallTo = ado.GetEmergencyCallTo();
 
             // By default Emergency_Do_Not_Call_Extension param remains unchanged when a DN is deleted in Users & groups.
             // A check for an DN existence should be made when trying to return the value.
-            string emergencyPlayPrompt = GetEmergencyPrompt(ado);
+            string emergencyPlayPrompt = ado.GetEmergencyPrompt();
             XPeer extensionPlayEmergencyPrompt = null;
             // The stored number may name an extension that no longer exists. If the lookup fails,
             // EmergencyDNPrompt is returned as null even though a value is stored.

@@ -19,6 +19,7 @@ using Microsoft.AspNetCore.OData.Routing.Controllers;
 using System.ComponentModel.DataAnnotations;
 using SOLLAVEX.Configuration;
 using XAPI.Models;
+using XAPI.Extensions;
 
 namespace XAPI;
 
@@ -202,9 +203,9 @@ public class FaxServerSettingsController : ODataController
 		{
 			// A file that cannot be deleted is skipped so that one failure does not stop the rest.
 			// The clean-up is audited even when some files remain.
-			EnumerableExtensions.ForEach(EnumerateFiles(), file =>
+			GenericUtilsNet.EnumerableExtensions.ForEach(EnumerateFiles(), file =>
 			{
-				try { File.Delete(file); }
+				try { System.IO.File.Delete(file); }
 				catch { /* swallow exception if files don't exist anymore */ }
 			});
 

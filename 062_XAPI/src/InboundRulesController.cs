@@ -355,7 +355,7 @@ namespace XAPI
 				else if (result.importCount > 0)
 				{
 					logger.LogDebug("Imported {Count} caller id rules", result.importCount);
-					auditor.AuditAction(AuditActionType.Import, AuditType, file.FileName, count: result.importCount);
+					auditor.AuditAction(AuditActionType.Import, AuditType, file.FileName, before: null, after: result.importCount, affectedPropertyName: "count");
 				}
 				return result;
 			}

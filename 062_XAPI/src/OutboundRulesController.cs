@@ -20,6 +20,8 @@ using Microsoft.AspNetCore.OData.Query;
 using System.ComponentModel.DataAnnotations;
 using System.Text.RegularExpressions;
 using SOLLAVEX.Configuration;
+using ConfigurationManagementModel;
+using ExtensionUtils;
 using XAPI.Filters;
 using XAPI.Models;
 using XAPI.Validators;
@@ -188,7 +190,7 @@ namespace XAPI
                 // Copies the model onto the new rule and collects errors into ModelState; the
                 // returned action is run only on the error path before the bad request is
                 // returned.
-                var writeAction = model.ToPhoneSystem(new ModelStack(ModelState), om);
+                var writeAction = Writer.ToPhoneSystem(new ModelStack(ModelState), om, model);
                 if (!ModelState.IsValid)
                 {
                     writeAction?.Invoke();

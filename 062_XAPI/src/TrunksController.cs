@@ -23,6 +23,8 @@ using Microsoft.OData.UriParser;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.Configuration.Templates;
 using XAPI.Extensions;
+using ConfigurationManagementModel.Extensions;
+using GenericUtilsNet;
 using XAPI.Filters;
 using XAPI.Helpers;
 using XAPI.Models;
@@ -160,7 +162,7 @@ public class TrunksController : BaseEntityController<ExternalLine, XTrunk>
                     if (ModelState.IsValid)
                     {
                         ivr.Save();
-                        m_RequestAudit.AuditUpdate(CfgItemType.RoutePoint, ivr.Number, oldGroupId, newGroupId, nameof(XExtension.GroupId));
+                        m_RequestAudit.AuditUpdate(CfgItemType.RoutePoint, ivr.Number, oldGroupId, newGroupId, nameof(XUserGroup.GroupId));
                     }
                 }
             }

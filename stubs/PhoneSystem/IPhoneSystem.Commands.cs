@@ -7,6 +7,8 @@ public partial interface IPhoneSystem
 
     CoreCommand ServiceCall(string dn, Dictionary<string, string> parameters);
 
+    CoreCommand RefreshRegistration(string trunkNumber);
+
     SpecialMenu[] GetSpecialMenus();
 
     CoreCommand MakeCall(string kind, Dictionary<string, string> parameters);

@@ -32,6 +32,10 @@ public partial class PhoneSystem
     public CoreCommand RecordCall(int callId, string dn, bool record) =>
         InvokeCommand("record-call", new Dictionary<string, string> { ["callid"] = callId.ToString(), ["dn"] = dn ?? "", ["record"] = record ? "1" : "0" });
 
+    /// <summary>Asks the core to register the trunk (by its number) with its provider again.</summary>
+    public CoreCommand RefreshRegistration(string trunkNumber) =>
+        InvokeCommand("refresh-registration", new Dictionary<string, string> { ["dn"] = trunkNumber ?? "" });
+
     public SpecialMenu[] GetSpecialMenus() => GetAll<SpecialMenu>();
 
     /// <summary>A call the core places itself (for instance to record a file by phone); recorded as a "make-call" command of that kind.</summary>

@@ -19,4 +19,7 @@ public class XTwilioPhoneNumber
 
     [DataMember]
     public bool IsInTrunk { get; set; }
+
+    [DataMember]
+    public bool IsMessagingEnabled { get; set; }
 }

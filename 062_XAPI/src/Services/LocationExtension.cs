@@ -89,7 +89,7 @@ namespace XAPI.Services
         /// update with FtpUser null and a saved value of "admin" keeps "admin". A null saved model
         /// counts as empty, and it must hold real secrets or ArgumentException is thrown.
         /// </summary>
-        public static XLocationSettings Patch(XLocationSettings update, XLocationSettings savedModel)
+        public static XLocationSettings Patch(this XLocationSettings update, XLocationSettings savedModel)
         {
             savedModel ??= new XLocationSettings();
             EnsurePasswordsAreNotConcealed(savedModel, nameof(savedModel));

@@ -13,6 +13,12 @@ public static class CollectionTransactionsHelper
         return batch.Commit();
     }
 
+    /// <summary>Saves one object in a committed batch.</summary>
+    public static IOMTransactionResult OMSave(this IOMSnapshot item, string name = null) => new[] { item }.OMSave(name);
+
+    /// <summary>Deletes one object in a committed batch.</summary>
+    public static IOMTransactionResult OMDelete(this IOMSnapshot item, string name = null) => new[] { item }.OMDelete(name);
+
     /// <summary>Deletes all the objects in one committed batch.</summary>
     public static IOMTransactionResult OMDelete<T>(this IEnumerable<T> items, string name = null) where T : IOMSnapshot
     {

@@ -160,12 +160,18 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
     /// <summary>Objects saved in the same transaction as this one (before it).</summary>
     public void AttachOnSave(params IOMSnapshot[] objects) => AttachOnSave((IEnumerable<IOMSnapshot>)objects);
 
+    /// <summary>Whether objects were attached or deleted on save since the last save.</summary>
+    public bool HasAttached { get; private set; }
+
     /// <summary>Objects saved in the same transaction as this one (before it).</summary>
     public void AttachOnSave(IEnumerable<IOMSnapshot> objects)
     {
         foreach (var o in objects)
+        {
+            HasAttached = true;
             if (o is not OMObject { Owner: var owner } || owner != this)
                 AttachedOnSave.Add(o);
+        }
     }
 
     /// <summary>One object saved in the same transaction as this one (before it).</summary>
@@ -179,6 +185,7 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
     {
         foreach (var o in objects)
         {
+            HasAttached = true;
             if (o is OMObject child && child.Owner == this && child.Data.Parent is JsonObject parent)
                 parent.Remove(child.Data.GetPropertyName());
             else if (o is OMObject item && item.Owner == this && item.Data.Parent is JsonArray array)
@@ -201,6 +208,7 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
         Root.Store.Commit(ops.ToList());
         AttachedOnSave.Clear();
         DeletedOnSave.Clear();
+        HasAttached = false;
     }
 
     public virtual void Delete() => Root.Store.Commit([new ConfigurationStore.Op(this, true)]);

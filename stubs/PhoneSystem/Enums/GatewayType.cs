@@ -35,4 +35,7 @@ public enum GatewayType
     E_BRIDGE = BridgeMaster,
     E_SLAVE = BridgeSlave,
     E_SLAVE_SPECIFIC_HOST = BridgeSlaveTunnel,
+    // names of another revision (062)
+    MasterBridge = BridgeMaster,
+    Voip = VoipProvider,
 }

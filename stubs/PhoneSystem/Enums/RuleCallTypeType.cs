@@ -14,4 +14,6 @@ public enum RuleCallTypeType
     Internal = ctInternal,
     // name of another revision (025)
     Any = ctAny,
+    // name of another revision (062)
+    All = ctAny,
 }

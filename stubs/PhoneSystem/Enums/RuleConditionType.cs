@@ -27,6 +27,8 @@ public enum RuleConditionType
     OutCall,
     RuleRegisterAsCallerIdCondition,
     RuleRouteOnNumberCondition,
+    /// <summary>Calls no other rule of the line matched: the catch-all rule kept last.</summary>
+    Others,
     Unconditional = rtAlways,
     CallerId = CID,
     NumberDialled = DID,
@@ -36,4 +38,7 @@ public enum RuleConditionType
     // name of another revision (025)
     Anytime = Any,
     CallerID = CID,
+    // names of another revision (062)
+    AsIs = Number,
+    ALL = Others,
 }

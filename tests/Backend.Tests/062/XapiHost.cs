@@ -78,6 +78,7 @@ internal static class XapiHost
                 b.RegisterModule<FilesystemModule>();
                 b.RegisterModule<SollavexRecordingsModule>();
                 b.RegisterModule<XAPIModule>();
+                b.RegisterModule<_BRIVOLIA.Integration.Trunks.Autofac.TrunksIntegrationModule>();
                 b.RegisterModule<AuditModule>();
                 b.RegisterModule<AuditWriterModule>();
                 b.RegisterModule<FirmwaresModule>();
