@@ -43,12 +43,12 @@ public class CallHistoryViewController : DbDataController<XCallHistoryView>
         {
             // leaveOpen leaves the response stream to the file result; disposing the writer only
             // flushes it.
-            using var writer = new StreamWriter(outputStream, leaveOpen: true);
+            await using var writer = new StreamWriter(outputStream, leaveOpen: true);
             await writer.WriteLineAsync("Date and time,From,To,TalkTime");
 
             // OfType restores the element type after ApplyTo. Rows come newest segment first and
             // stop at MaxReportRowsCount, and the cancellation token is checked between rows.
-            await foreach (var row in queryOptions.ApplyTo(service.Request())
+            await foreach (var row in queryOptions.ApplyTo(service.Request(), new ODataQuerySettings { EnsureStableOrdering = false, TimeZone = TimeZoneInfo.Utc })
                 .OfType<XCallHistoryView>()
                 .OrderByDescending(t => t.SegmentId)
                 .Take(reportHelperService.MaxReportRowsCount)

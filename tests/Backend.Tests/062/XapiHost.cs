@@ -124,6 +124,8 @@ internal static class XapiHost
                         o.AddPolicy("X.Reports", p => p.RequireRole("system_owners", "system_admins"));
                         foreach (var name in new[] { "Users", "MyUser", "MyGroup", "Directory", "Parameters", "Updates", "AuditLog" })
                             o.AddPolicy(name, p => p.RequireAuthenticatedUser());
+                        foreach (var name in new[] { "CustomPromptsRead", "BackupAndRestore", "InboundRulesReport", "XRecordings", "SingleCompany" })
+                            o.AddPolicy(name, p => p.RequireRole("system_owners", "system_admins"));
                         // Licence-gated roles never come with the test sign-in.
                         foreach (var name in new[] { "Paid", "Enterprise", "X.AdminLicense", "X.GroupOwnerLicense" })
                             o.AddPolicy(name, p => p.RequireClaim("licence"));

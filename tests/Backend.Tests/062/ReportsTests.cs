@@ -1,0 +1,170 @@
+using System.Net;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+using SOLLAVEX.Configuration;
+using Xunit;
+
+namespace Backend.Tests.Part062;
+
+/// <summary>
+/// Area H: the reports' Get…Data pages and Download… CSV files over queue calls and calls this
+/// class puts in, under a queue and an extension of its own, on a day of 2004 of its own; the rows
+/// and objects are removed afterwards.
+/// </summary>
+[Collection(XapiCollection.Name)]
+public sealed class ReportsTests : IDisposable
+{
+    readonly string queue = "62" + Random.Shared.Next(100, 999);
+    readonly string agent = "6" + Random.Shared.Next(1000, 9999);
+    readonly DateTimeOffset day = new DateTimeOffset(2004, 1, 1, 0, 0, 0, TimeSpan.Zero).AddDays(Random.Shared.Next(0, 360));
+    readonly NpgsqlDataSource db = XapiHost.Services.GetRequiredService<NpgsqlDataSource>();
+    readonly List<DN> made = new();
+
+    public ReportsTests()
+    {
+        var tenant = XapiHost.Ps.GetTenant();
+        var q = tenant.CreateQueue(queue);
+        q.Save();
+        made.Add(q);
+        var e = tenant.CreateExtension(agent);
+        e.Save();
+        made.Add(e);
+        // The names the reports show for the two numbers.
+        Exec("INSERT INTO rpt_dn (dn, display_name) VALUES (@q, 'Queue ' || @q), (@a, 'Agent ' || @a) ON CONFLICT (dn) DO UPDATE SET display_name = excluded.display_name");
+    }
+
+    public void Dispose()
+    {
+        Exec("DELETE FROM callcent_queuecalls WHERE q_num = @q");
+        Exec("DELETE FROM rpt_dn WHERE dn IN (@q, @a)");
+        Exec("""
+            WITH ids AS (SELECT p.call_id FROM cl_participants p JOIN cl_party_info i ON i.id = p.info_id WHERE i.dn = @a),
+                 p AS (DELETE FROM cl_participants WHERE call_id IN (SELECT call_id FROM ids))
+            DELETE FROM cl_calls WHERE id IN (SELECT call_id FROM ids)
+            """);
+        Exec("DELETE FROM cl_party_info WHERE dn = @a OR caller_number = @a || '99'");
+        foreach (var dn in made) XapiHost.Ps.GetDNByNumber(dn.Number)?.Delete();
+    }
+
+    void Exec(string sql)
+    {
+        using var cmd = db.CreateCommand(sql);
+        cmd.Parameters.AddWithValue("q", queue);
+        cmd.Parameters.AddWithValue("a", agent);
+        cmd.Parameters.AddWithValue("d", day);
+        cmd.ExecuteNonQuery();
+    }
+
+    static string Date(DateTimeOffset t) => t.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ");
+
+    static async Task<JsonElement[]> Rows(HttpResponseMessage response)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.OK, text);
+        return JsonDocument.Parse(text).RootElement.GetProperty("value").EnumerateArray().ToArray();
+    }
+
+    static long Sum(IEnumerable<JsonElement> rows, string name) => rows.Sum(r => r.GetProperty(name).ValueKind == JsonValueKind.Number ? r.GetProperty(name).GetInt64() : 0);
+
+    [Fact]
+    public async Task Queue_reports_count_the_queue_calls_put_in_and_refuse_a_queue_the_tenant_may_not_see()
+    {
+        // Two answered calls (waited 10 and 20 s) and one nobody took (waited 30 s), in hour 9.
+        var at = day.AddHours(9).AddMinutes(5);
+        Exec($"""
+            INSERT INTO callcent_queuecalls (q_num, time_start, time_end, ts_waiting, ts_polling, ts_servicing, to_dn, from_userpart, polling_attempts) VALUES
+            (@q, @d + interval '9 hours 5 minutes', @d + interval '9 hours 7 minutes', interval '10 seconds', interval '5 seconds', interval '100 seconds', @a, '5551', 1),
+            (@q, @d + interval '9 hours 10 minutes', @d + interval '9 hours 12 minutes', interval '20 seconds', interval '5 seconds', interval '60 seconds', @a, '5552', 1),
+            (@q, @d + interval '9 hours 20 minutes', @d + interval '9 hours 21 minutes', interval '30 seconds', interval '30 seconds', interval '0', NULL, '5553', 2)
+            """);
+        using var client = XapiHost.Client();
+        var chart = $"chartDate={Date(day.AddHours(12))},chartBy='hour',queueDnStr='{queue}',clientTimeZone='UTC',waitInterval='00:00:00'";
+
+        var counts = await Rows(await client.GetAsync($"/xapi/v1/ReportQueueAnUnCalls/Pbx.GetQueueAnUnCallsData({chart})"));
+        Assert.Equal(24, counts.Length);
+        Assert.Equal((2L, 1L), (Sum(counts, "YValue1"), Sum(counts, "YValue2")));
+        // (this function takes its parameters in another order)
+        var waitChart = $"chartDate={Date(day.AddHours(12))},chartBy='hour',queueDnStr='{queue}',waitInterval='00:00:00',clientTimeZone='UTC'";
+        var waits = await Rows(await client.GetAsync($"/xapi/v1/ReportAverageQueueWaitingTime/Pbx.GetAverageQueueWaitingTimeData({waitChart})"));
+        Assert.Equal((15L, 30L), (Sum(waits, "YValue1"), Sum(waits, "YValue2")));
+
+        var csv = await client.GetStringAsync($"/xapi/v1/ReportQueueAnUnCalls/Pbx.DownloadQueueAnUnCallsReport({chart})");
+        var lines = csv.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        Assert.Equal("X, Y1, Y2", lines[0]);
+        Assert.Single(lines, l => l.EndsWith(",2,1"));
+
+        var period = $"periodFrom={Date(day)},periodTo={Date(day.AddDays(1))},queueDns='{queue}',waitInterval='00:00:00'";
+        var totals = await Rows(await client.GetAsync($"/xapi/v1/ReportQueuePerformanceTotals/Pbx.GetQueuePerformanceTotalsData({period})"));
+        var total = Assert.Single(totals);
+        Assert.Equal((queue, 3L, 2L), (total.GetProperty("QueueDn").GetString(), total.GetProperty("QueueReceivedCount").GetInt64(), total.GetProperty("ExtensionAnsweredCount").GetInt64()));
+        var abandoned = await Rows(await client.GetAsync($"/xapi/v1/ReportAbandonedQueueCalls/Pbx.GetAbandonedQueueCallsData({period})"));
+        Assert.Equal("5553", Assert.Single(abandoned).GetProperty("CallerId").GetString());
+        var totalsCsv = await client.GetStringAsync($"/xapi/v1/ReportQueuePerformanceTotals/Pbx.DownloadQueuePerformanceTotals({period})");
+        Assert.Contains("Queue " + queue + ",3,2,0", totalsCsv);
+
+        // A queue number the tenant has no such queue for, and a wait interval that is no time span, are refused.
+        var refused = await client.GetAsync($"/xapi/v1/ReportQueueAnUnCalls/Pbx.GetQueueAnUnCallsData({chart.Replace(queue, agent)})");
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        refused = await client.GetAsync($"/xapi/v1/ReportAverageQueueWaitingTime/Pbx.GetAverageQueueWaitingTimeData({waitChart.Replace("00:00:00", "soon")})");
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+    }
+
+    [Fact]
+    public async Task Call_charts_and_extension_statistics_count_the_calls_put_in()
+    {
+        // An answered incoming call from outside to the extension in hour 14, and an unanswered
+        // internal one from the extension in hour 15.
+        Exec("""
+            WITH ext AS (INSERT INTO cl_party_info (dn_type, dn, caller_number, display_name, dn_class) VALUES (0, @a, @a, 'Agent ' || @a, 0) RETURNING id),
+                 out AS (INSERT INTO cl_party_info (dn_type, dn, caller_number, display_name, dn_class) VALUES (1, '10000', @a || '99', 'Caller', 0) RETURNING id),
+                 c1 AS (INSERT INTO cl_calls (start_time, end_time, is_answered) VALUES (@d + interval '14 hours', @d + interval '14 hours 3 minutes', true) RETURNING id),
+                 c2 AS (INSERT INTO cl_calls (start_time, end_time, is_answered) VALUES (@d + interval '15 hours', @d + interval '15 hours 1 minute', false) RETURNING id)
+            INSERT INTO cl_participants (call_id, info_id, is_inbound, start_time, answer_time, end_time)
+            SELECT c1.id, out.id, false, @d + interval '14 hours', @d + interval '14 hours', @d + interval '14 hours 3 minutes' FROM c1, out
+            UNION ALL SELECT c1.id, ext.id, true, @d + interval '14 hours 0 minutes 1 second', @d + interval '14 hours 0 minutes 5 seconds', @d + interval '14 hours 3 minutes' FROM c1, ext
+            UNION ALL SELECT c2.id, ext.id, false, @d + interval '15 hours', NULL, @d + interval '15 hours 1 minute' FROM c2, ext
+            """);
+        using var client = XapiHost.Client();
+        var chart = $"chartDate={Date(day)},chartBy='hour',includeInternalCalls=true,includeQueueCalls=false,queueDnStr='',clientTimeZone='UTC',waitInterval='00:00:00'";
+        var distribution = await Rows(await client.GetAsync($"/xapi/v1/ReportCallDistribution/Pbx.GetCallDistributionData({chart.Replace("queueDnStr=''", "queueDnStr='',groupStr=''")})"));
+        Assert.Equal((1L, 1L), (Sum(distribution, "YValue1"), Sum(distribution, "YValue2")));
+        var activity = await Rows(await client.GetAsync($"/xapi/v1/ReportUserActivity/Pbx.GetUserActivityData({chart})"));
+        Assert.Equal((1L, 1L), (Sum(activity, "YValue1"), Sum(activity, "YValue2")));
+        // Without internal calls only the call from outside is left.
+        activity = await Rows(await client.GetAsync($"/xapi/v1/ReportUserActivity/Pbx.GetUserActivityData({chart.Replace("includeInternalCalls=true", "includeInternalCalls=false")})"));
+        Assert.Equal((1L, 0L), (Sum(activity, "YValue1"), Sum(activity, "YValue2")));
+        var csv = await client.GetStringAsync($"/xapi/v1/ReportUserActivity/Pbx.DownloadUserActivityReport({chart})");
+        Assert.Equal(2, csv.Split('\n').Count(l => l.TrimEnd().EndsWith(",1,0") || l.TrimEnd().EndsWith(",0,1")));
+
+        var period = $"periodFrom={Date(day)},periodTo={Date(day.AddDays(1))},extensionFilter='{agent}',callArea=0";
+        var stats = await Rows(await client.GetAsync($"/xapi/v1/ReportExtensionStatistics/Pbx.GetExtensionStatisticsData({period})"));
+        var row = Assert.Single(stats);
+        Assert.Equal((agent, 1L, 1L), (row.GetProperty("Dn").GetString(), row.GetProperty("InboundAnsweredCount").GetInt64(), row.GetProperty("OutboundUnansweredCount").GetInt64()));
+        var statsCsv = await client.GetStringAsync($"/xapi/v1/ReportExtensionStatistics/Pbx.DownloadExtensionStatistics({period})");
+        Assert.Contains("Agent " + agent + ",1,0,0,1,1,1,", statsCsv);
+
+        var refused = await client.GetAsync($"/xapi/v1/ReportCallDistribution/Pbx.GetCallDistributionData({chart.Replace("queueDnStr=''", "queueDnStr='',groupStr=''").Replace("clientTimeZone='UTC'", "clientTimeZone='Nowhere'")})");
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+    }
+
+    [Fact]
+    public async Task Audit_log_and_inbound_rules_reports_are_shown_on_a_single_company_install()
+    {
+        using var client = XapiHost.Client();
+        var audit = await client.GetAsync("/xapi/v1/ReportAuditLog/Pbx.GetAuditLogData()?$top=5");
+        Assert.True(audit.StatusCode == HttpStatusCode.OK, await audit.Content.ReadAsStringAsync());
+        var auditCsv = await client.GetAsync("/xapi/v1/ReportAuditLog/Pbx.DownloadAuditLog(clientTimeZone='UTC')");
+        Assert.Equal(HttpStatusCode.OK, auditCsv.StatusCode);
+
+        var rules = await client.GetAsync("/xapi/v1/ReportInboundRules/Pbx.GetInboundRulesData()");
+        Assert.True(rules.StatusCode == HttpStatusCode.OK, await rules.Content.ReadAsStringAsync());
+        var rulesCsv = await client.GetStringAsync("/xapi/v1/ReportInboundRules/Pbx.DownloadInboundRules()");
+        Assert.StartsWith("Id,Trunk,DID,Name,Destination", rulesCsv);
+
+        // No sign-in, no report.
+        using var anonymous = XapiHost.Client();
+        anonymous.DefaultRequestHeaders.Remove("X-Test-User");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/xapi/v1/ReportInboundRules/Pbx.GetInboundRulesData()")).StatusCode);
+    }
+}
