@@ -19,7 +19,7 @@ namespace XAPI.Extensions
         private Func<Stream, ActionContext, Task>? _callback;
 
         public FileCallbackResult(Func<Stream, ActionContext, Task> callback, Microsoft.Net.Http.Headers.MediaTypeHeaderValue contentType, string? fileDownloadName)
-            : base(contentType.ToString())
+            : base(contentType?.ToString() ?? "application/octet-stream")
         {
             Callback = callback;
             FileDownloadName = fileDownloadName ?? string.Empty;

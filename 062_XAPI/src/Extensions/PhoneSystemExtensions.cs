@@ -46,10 +46,10 @@ internal static class PhoneSystemExtensions
 
     public static AudioFeed[] GetAllPlaylists(this IPhoneSystem ps, ExtensionUtils.Tenants.ITenant tenant)
     {
-        // A tenant with a group gets no playlists, and only live and recorded feeds are kept.
+        // A tenant with a group gets no playlists, and only live, recorded and file (random or ordered) feeds are kept.
         if (tenant.MyGroup != default)
             return [];
-        return ps.GetAllAudioFeeds().Extract(feed => feed.Type is AudioFeedType.Live or AudioFeedType.Recorded).ToArray();
+        return ps.GetAllAudioFeeds().Extract(feed => feed.Type is AudioFeedType.Live or AudioFeedType.Recorded or AudioFeedType.RandomFiles or AudioFeedType.OrderedFiles).ToArray();
     }
 
     public static string[] GetPlaylistAndPromptPaths(this IPhoneSystem phoneSystem, ExtensionUtils.Tenants.ITenant tenant)

@@ -95,6 +95,9 @@ internal static class XapiHost
                 b.RegisterModule<ProductUpdaterModule>();
                 b.RegisterModule<CrmIntegrationModule>();
                 b.RegisterModule<IntegrationCrmEngineModule>();
+                // As 067's ManagementConsoleModule: a recordings reader a request; its recording operations come with 067.
+                b.Register(c => c.Resolve<_BRIVOLIA.Recordings.IRecordingsFactory>().CreateRecordings()).As<_BRIVOLIA.Recordings.IRecordings>();
+                b.RegisterType<RecordingOperationsPending>().As<XAPI.Services.IRecordingOperationsService>();
             })
             .ConfigureWebHost(web => web
                 .UseTestServer()
