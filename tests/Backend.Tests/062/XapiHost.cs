@@ -96,6 +96,9 @@ internal static class XapiHost
                 b.RegisterModule<ProductUpdaterModule>();
                 b.RegisterModule<CrmIntegrationModule>();
                 b.RegisterModule<IntegrationCrmEngineModule>();
+                // As 067's ManagementConsoleModule: a recordings reader a request; its recording operations come with 067.
+                b.Register(c => c.Resolve<_BRIVOLIA.Recordings.IRecordingsFactory>().CreateRecordings()).As<_BRIVOLIA.Recordings.IRecordings>();
+                b.RegisterType<RecordingOperationsPending>().As<XAPI.Services.IRecordingOperationsService>();
             })
             .ConfigureWebHost(web => web
                 .UseTestServer()
@@ -125,6 +128,8 @@ internal static class XapiHost
                         o.AddPolicy("X.Reports", p => p.RequireRole("system_owners", "system_admins"));
                         foreach (var name in new[] { "Users", "MyUser", "MyGroup", "Directory", "Parameters", "Updates", "AuditLog" })
                             o.AddPolicy(name, p => p.RequireAuthenticatedUser());
+                        foreach (var name in new[] { "CustomPromptsRead", "BackupAndRestore", "InboundRulesReport", "XRecordings", "SingleCompany" })
+                            o.AddPolicy(name, p => p.RequireRole("system_owners", "system_admins"));
                         // Licence-gated roles never come with the test sign-in.
                         foreach (var name in new[] { "Paid", "Enterprise", "X.AdminLicense", "X.GroupOwnerLicense" })
                             o.AddPolicy(name, p => p.RequireClaim("licence"));
