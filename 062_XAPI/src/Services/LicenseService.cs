@@ -173,6 +173,9 @@ namespace XAPI.Services
 			return Activate(vm, cancellationToken);
 		}
 
+		/// <summary>The activation service's address; the ACTIVATION_URL_OVERRIDE parameter replaces it.</summary>
+		private string ActivationUrl => _phoneSystem.GetParameterValue("ACTIVATION_URL_OVERRIDE") is { Length: > 0 } url ? url.TrimEnd('/') + "/" : "https://activate.example/";
+
 		/// <summary>
 		/// Deserialize uses default options, so JSON property names must match Id and Name exactly
 		/// in case. A successful null body raises UserWarningException and any non-success status
@@ -181,7 +184,7 @@ namespace XAPI.Services
 		public async Task<ResellerInfo> GetResellerInfo(string resellerId, CancellationToken cancellationToken)
 		{
 			using var client = _httpClientFactory.CreateClient();
-			var response = await client.GetAsync("https://activate.example/api/key/ResellerInfo?resellerId=" + resellerId, cancellationToken);
+			var response = await client.GetAsync(ActivationUrl + "api/key/ResellerInfo?resellerId=" + resellerId, cancellationToken);
 			var data = await response.Content.ReadAsStringAsync(cancellationToken);
 
 			if (response.IsSuccessStatusCode)
@@ -209,7 +212,7 @@ namespace XAPI.Services
 			var licenseKeyObj = new { licenseKey = GetLicenseKey() };
 			var content = new StringContent(JsonSerializer.Serialize(licenseKeyObj), Encoding.UTF8,
 				"application/json");
-			var response = await client.PostAsync("https://activate.example/api/key/UnlinkReseller", content, cancellationToken);
+			var response = await client.PostAsync(ActivationUrl + "api/key/UnlinkReseller", content, cancellationToken);
 
 			if (!response.IsSuccessStatusCode)
 				throw new ResellerException(response.StatusCode);

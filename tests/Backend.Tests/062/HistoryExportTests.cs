@@ -31,6 +31,8 @@ public class HistoryExportTests
     {
         var before = XapiHost.Ps.GetParameterValue(ParameterDefinitions.EnableChatLogs.Name);
         XapiHost.Ps.SetParameter(ParameterDefinitions.EnableChatLogs.Name, "1");
+        // In multi-company mode the reports policy asks no Paid, which the unlicensed system never has.
+        XapiHost.Ps.SetParameter("MULTICOMPANYMODE", "1");
         try
         {
             using var client = XapiHost.Client();
@@ -39,6 +41,7 @@ public class HistoryExportTests
         }
         finally
         {
+            XapiHost.Ps.SetParameter("MULTICOMPANYMODE", "0");
             XapiHost.Ps.SetParameter(ParameterDefinitions.EnableChatLogs.Name, before ?? "0");
         }
     }
