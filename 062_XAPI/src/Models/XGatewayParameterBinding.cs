@@ -15,6 +15,7 @@ public class XGatewayParameterBinding
 {
     [DataMember]
     [LongString]
+    [Pbx(Name = "CustomValue")]
     public string? Custom { get; set; }
 
     [DataMember]

@@ -81,7 +81,7 @@ internal static class XapiHost
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(dir.FullName, "058_ExtensionUtils"))) dir = dir.Parent;
         // The OS service manager is the systemctl stand-in, as in 010's tests.
-        Part010.Systemctl.FreshState("postgresql", "nginx");
+        SystemctlState = Part010.Systemctl.FreshState("postgresql", "nginx");
         Directory.CreateDirectory(PathUtils.GetAppDataBinPath());
         File.Copy(Path.Combine(dir.FullName, "058_ExtensionUtils", "BRIVOLIAPhoneSystem.ini"), Path.Combine(PathUtils.GetAppDataBinPath(), "BRIVOLIAPhoneSystem.ini"), true);
         erp = ErpServerStandIn.StartAsync().GetAwaiter().GetResult();
@@ -165,6 +165,8 @@ internal static class XapiHost
         if (ps.GetParameterValue("VERSION") == null) ps.SetParameter("VERSION", "20.0.4.100");
         // ... and its extension number length.
         if (ps.GetParameterValue("ENL") == null) ps.SetParameter("ENL", "3");
+        // ... and its SIP domain.
+        if (ps.GetParameterValue("SIPDOMAIN") == null) ps.SetParameter("SIPDOMAIN", "pbx.test.local");
         // The ERP licence server and the activation service are the refusing stand-in.
         ps.SetParameter("ERP_URL_OVERRIDE", erp.BaseUrl);
         ps.SetParameter("ACTIVATION_URL_OVERRIDE", erp.BaseUrl);
@@ -174,6 +176,9 @@ internal static class XapiHost
     });
 
     static ErpServerStandIn erp;
+
+    /// <summary>The systemctl stand-in's state folder.</summary>
+    public static string SystemctlState { get; private set; }
 
     /// <summary>The refusing ERP licence server stand-in the API is pointed at.</summary>
     public static ErpServerStandIn Erp => host.Value is null ? null : erp;
