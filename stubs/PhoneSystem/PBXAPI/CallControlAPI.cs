@@ -127,7 +127,7 @@ public static class CallControlAPI
         return Task.FromResult(new CallControlResult(command.ID, true)
         {
             FinalStatus = CallControlResult.CallRequestStatus.Processed,
-            Result = new ActiveConnection { CallID = command.ID },
+            Result = new ActiveConnection { CallID = command.ID, DN = origin?.DN },
         });
     }
 

@@ -122,6 +122,8 @@ internal static class XapiHost
                         o.AddPolicy("X.Admin", p => p.RequireRole("system_owners", "system_admins"));
                         o.AddPolicy("X.GlobalAdmin", p => p.RequireRole("system_owners"));
                         o.AddPolicy("X.Reports", p => p.RequireRole("system_owners", "system_admins"));
+                        foreach (var name in new[] { "Groups.Read", "Groups.ReadWrite", "Groups.Create", "X.Contacts", "X.Peers" })
+                            o.AddPolicy(name, p => p.RequireRole("system_owners", "system_admins"));
                         foreach (var name in new[] { "Users", "MyUser", "MyGroup", "Directory", "Parameters", "Updates", "AuditLog" })
                             o.AddPolicy(name, p => p.RequireAuthenticatedUser());
                         // Licence-gated roles never come with the test sign-in.

@@ -32,7 +32,7 @@ namespace XAPI.Services.ImportExport
 		/// Enlisted value affects unknow object.
 		/// </summary>
 		Unknown,
-		ExtensionProperty,
+		ExtensionProperty = Extension,
 		
 	}
 

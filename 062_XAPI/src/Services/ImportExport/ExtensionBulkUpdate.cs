@@ -17,7 +17,7 @@ using SOLLAVEX.Configuration;
 
 namespace XAPI.Services.ImportExport;
 
-public class ExtensionBulkUpdate(ISbcService sbcService, ILogger<ExtensionBulkUpdate> logger) : IExtensionBulkUpdate
+public class ExtensionBulkUpdate(ISbcService sbcService, ILogger<ExtensionBulkUpdate> logger, IPhoneSystem phoneSystem) : IExtensionBulkUpdate
 {
     /// <summary>
     /// bulk set of extensions to be changed
@@ -50,7 +50,7 @@ public class ExtensionBulkUpdate(ISbcService sbcService, ILogger<ExtensionBulkUp
     private readonly Schedule Schedule = new(SetAs.AlwaysMatch, 0);
     private readonly DestinationStruct Holiday = new(DestinationType.None, null, "");
 
-    private readonly IPhoneSystem _phoneSystem;
+    private readonly IPhoneSystem _phoneSystem = phoneSystem;
 
     public void LoadFrom(Dictionary<string, Tuple<ExternalLine, Extension>> routes)
     {
