@@ -18,6 +18,7 @@ public enum RecordingCallTypeFilter
     External,
     Inbound,
     Outbound,
+    SystemRecording,
 }
 
 public enum RecordingCallType

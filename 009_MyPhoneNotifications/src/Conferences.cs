@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using ProtoBuf;
-using MyPhone.Utils;
 
 namespace MyPhone.Notifications
 {

@@ -135,6 +135,10 @@ namespace MyPhone.Notifications
 		CDS_Delivered = 1,
 		[ProtoEnum(Name = "CDS_Failed", Value = 2)]
 		CDS_Failed = 2,
+		[ProtoEnum(Name = @"CDS_Read", Value = 3)]
+		CDS_Read = 3,
+		[ProtoEnum(Name = @"CDS_Creating", Value = 4)]
+		CDS_Creating = 4,
 	}
 
     /// <summary>
@@ -205,6 +209,10 @@ namespace MyPhone.Notifications
 		CMT_Muted = 19,
 		[ProtoEnum(Name = "CMT_CallInitiated", Value = 20)]
 		CMT_CallInitiated = 20,
+		[ProtoEnum(Name = @"CMT_Question", Value = 21)]
+		CMT_Question = 21,
+		[ProtoEnum(Name = @"CMT_YouTubeLink", Value = 22)]
+		CMT_YouTubeLink = 22,
 	}
 
     /// <summary>
@@ -239,6 +247,24 @@ namespace MyPhone.Notifications
 		CRT_External = 3,
 		[ProtoEnum(Name = "CRT_System", Value = 5)]
 		CRT_System = 5,
+		[ProtoEnum(Name = @"CRT_Customer", Value = 6)]
+		CRT_Customer = 6,
+		[ProtoEnum(Name = @"CRT_ExternalQueue", Value = 7)]
+		CRT_ExternalQueue = 7,
+		[ProtoEnum(Name = @"CRT_ExternalUser", Value = 8)]
+		CRT_ExternalUser = 8,
+		[ProtoEnum(Name = @"CRT_Local_Pending", Value = 9)]
+		CRT_Local_Pending = 9,
+		[ProtoEnum(Name = @"CRT_ProgressServer", Value = 10)]
+		CRT_ProgressServer = 10,
+		[ProtoEnum(Name = @"CRT_Removed", Value = 11)]
+		CRT_Removed = 11,
+		[ProtoEnum(Name = @"CRT_Room", Value = 12)]
+		CRT_Room = 12,
+		[ProtoEnum(Name = @"CRT_Unknown", Value = 13)]
+		CRT_Unknown = 13,
+		[ProtoEnum(Name = @"CRT_BRIVOLIA_WEB_CLIENT", Value = 14)]
+		CRT_BRIVOLIA_WEB_CLIENT = 14,
 	}
 
     /// <summary>
@@ -321,6 +347,10 @@ namespace MyPhone.Notifications
         AB_Office365 = 2,
         [ProtoEnum(Name = "AB_Google", Value = 3)]
         AB_Google = 3,
+        [ProtoEnum(Name = @"AB_Unknown", Value = 4)]
+        AB_Unknown = 4,
+        [ProtoEnum(Name = @"AB_Other", Value = 5)]
+        AB_Other = 5,
     }
 
     /// <summary>
@@ -506,6 +536,7 @@ namespace MyPhone.Notifications
 		ConnectionIdList = 3,
 	}
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
     /// <summary>
     /// None is zero and every other member is one bit from 1 to 512, so Extension | Queue = 3 is a
     /// valid mask; ContactSource reuses these same numbers for its first ten members.
@@ -536,7 +567,9 @@ namespace MyPhone.Notifications
 		[ProtoEnum(Name = "Service", Value = 512)]
 		Service = 512,
 	}
+#endif
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
     /// <summary>
     /// Success is zero, so default(ErrorCodes) reads as success. Codes -1 to -10 are negative, and
     /// protobuf encodes a negative int32 as a ten-byte varint, while positive codes below 128 take
@@ -654,7 +687,9 @@ namespace MyPhone.Notifications
 		[ProtoEnum(Name = "StillProcessing", Value = 44)]
 		StillProcessing = 44,
 	}
+#endif
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
     /// <summary>
     /// Seven exclusive reasons from 0 to 6; ECCR_LogoutByAnonymous is zero, so a value that was
     /// never set reads as that member.
@@ -677,5 +712,6 @@ namespace MyPhone.Notifications
         [ProtoEnum(Name = "ECCR_AutoClose", Value = 6)]
         ECCR_AutoClose = 6,
     }
+#endif
 
 }

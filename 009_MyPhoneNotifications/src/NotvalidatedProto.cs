@@ -508,6 +508,7 @@ namespace MyPhone.Notifications
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
   }
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
   [global::ProtoBuf.ProtoContractAttribute(Name=@"PushSubscriptionData")]
   public partial class PushSubscriptionData : global::ProtoBuf.IExtensible
   {
@@ -567,7 +568,9 @@ namespace MyPhone.Notifications
     global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
   }
+#endif
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
   [global::ProtoBuf.ProtoContractAttribute(Name=@"PushSubscription")]
   public partial class PushSubscription : global::ProtoBuf.IExtensible
   {
@@ -620,6 +623,7 @@ namespace MyPhone.Notifications
     global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
   }
+#endif
 
   [global::ProtoBuf.ProtoContractAttribute(Name=@"PushSubscriptions")]
   public partial class PushSubscriptions : global::ProtoBuf.IExtensible

@@ -70,6 +70,7 @@ namespace MyPhone.Notifications
         Extensible.GetExtensionObject(ref this.extensionObject, createIfMissing);
   }
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
   /// <summary>
   /// One meeting described by twelve optional fields plus a required Action; when it sits in
   /// MeetingRows, each row carries its own Action alongside the wrapper's Action.
@@ -204,6 +205,7 @@ namespace MyPhone.Notifications
     IExtension IExtensible.GetExtensionObject(bool createIfMissing) =>
         Extensible.GetExtensionObject(ref this.extensionObject, createIfMissing);
   }
+#endif
 
   /// <summary>
   /// Sends only a meeting's Id and its new Documents string, without the rest of the MeetingRow; Id
@@ -285,6 +287,7 @@ namespace MyPhone.Notifications
         Extensible.GetExtensionObject(ref this.extensionObject, createIfMissing);
   }
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
   [ProtoContract(Name = "WmPolling")]
   public class WmPolling : IExtensible
   {
@@ -339,6 +342,7 @@ namespace MyPhone.Notifications
     IExtension IExtensible.GetExtensionObject(bool createIfMissing) =>
         Extensible.GetExtensionObject(ref this.extensionObject, createIfMissing);
   }
+#endif
 
   /// <summary>
   /// Id, State and IsQuickMeeting are all optional; State is a bare int whose values this contract

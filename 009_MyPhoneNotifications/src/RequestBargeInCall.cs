@@ -86,5 +86,8 @@ namespace MyPhone.Notifications
         {
             return Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
         }
+
+        [global::ProtoBuf.ProtoMember(5, IsRequired = false, Name = @"Destination")]
+        public string Destination { get; set; }
     }
 }

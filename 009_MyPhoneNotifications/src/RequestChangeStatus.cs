@@ -10,7 +10,6 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using ProtoBuf;
-using MyPhone.Utils;
 
 namespace MyPhone.Notifications
 {

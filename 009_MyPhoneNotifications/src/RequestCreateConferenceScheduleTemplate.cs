@@ -5,7 +5,6 @@
  */
 using System.Diagnostics.CodeAnalysis;
 using ProtoBuf;
-using MyPhone.Utils;
 
 namespace MyPhone.Notifications
 {

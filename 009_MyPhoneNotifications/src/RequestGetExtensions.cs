@@ -35,6 +35,7 @@ namespace MyPhone.Notifications
 #pragma warning disable CS0612, CS0618, CS0169, CS1591
 namespace MyPhone.Notifications
 {
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
     [global::ProtoBuf.ProtoContractAttribute(Name = @"ResponseGetExtensions")]
     [System.Obsolete("Use RequestLookup")]
     public class ResponseGetExtensions : global::ProtoBuf.IExtensible
@@ -64,4 +65,5 @@ namespace MyPhone.Notifications
         global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
             => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
     }
+#endif
 }

@@ -7,7 +7,6 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using ProtoBuf;
-using MyPhone.Utils;
 
 namespace MyPhone.Notifications
 {
@@ -19,9 +18,9 @@ namespace MyPhone.Notifications
         /// Marked IsRequired and carries a UsersFolder value as its underlying integer; the
         /// nullable type only allows it to be unset in memory before sending.
         /// </summary>
-        private System.Nullable<MyPhone.Utils.UsersFolder> _Folder;
+        private System.Nullable<MyPhone.Notifications.UsersFolder> _Folder;
         [ProtoMember(1, IsRequired = true, Name=@"Folder", DataFormat = global::ProtoBuf.DataFormat.TwosComplement)]
-        public System.Nullable<MyPhone.Utils.UsersFolder> Folder
+        public System.Nullable<MyPhone.Notifications.UsersFolder> Folder
         {
             get {return _Folder;}
             set {_Folder = value;}

@@ -89,5 +89,14 @@ namespace MyPhone.Notifications
         {
             return Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
         }
+
+        [global::ProtoBuf.ProtoMember(5, IsRequired = false, Name = @"DestinationID")]
+        public string DestinationID { get; set; }
+
+        [global::ProtoBuf.ProtoMember(6, IsRequired = false, Name = @"options")]
+        public string options { get; set; }
+
+        [global::ProtoBuf.ProtoMember(7, IsRequired = false, Name = @"FwdDest")]
+        public string FwdDest { get; set; }
     }
 }

@@ -55,6 +55,21 @@ namespace MyPhone.Notifications
     private global::ProtoBuf.IExtension extensionObject;
     global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
+
+    [global::ProtoBuf.ProtoMember(4, IsRequired = false, Name = @"Mode")]
+    public Wm.Statistics.PortalConstants.WmHistoryTimeMode? Mode { get; set; }
+
+    [global::ProtoBuf.ProtoMember(5, IsRequired = false, Name = @"Time")]
+    public DateTime Time { get; set; }
+
+    [global::ProtoBuf.ProtoMember(6, IsRequired = false, Name = @"RecCount")]
+    public int RecCount { get; set; }
+
+    [global::ProtoBuf.ProtoMember(7, IsRequired = false, Name = @"RecOffset")]
+    public long RecOffset { get; set; }
+
+    [global::ProtoBuf.ProtoMember(8, IsRequired = false, Name = @"LastModified")]
+    public System.DateTime? LastModified { get; set; }
   }
 
   [global::ProtoBuf.ProtoContract(Name = @"ResponseMeetingDetails")]
@@ -75,5 +90,11 @@ namespace MyPhone.Notifications
     private global::ProtoBuf.IExtension extensionObject;
     global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
+
+    [global::ProtoBuf.ProtoMember(2, IsRequired = false, Name = @"LastModified")]
+    public System.DateTime? LastModified { get; set; }
+
+    [global::ProtoBuf.ProtoMember(3, Name = @"MeetingDetail")]
+    public List<ResponseMeetingDetail> MeetingDetail { get; set; } = new List<ResponseMeetingDetail>();
   }
 }

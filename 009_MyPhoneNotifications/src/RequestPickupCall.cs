@@ -88,5 +88,8 @@ namespace MyPhone.Notifications
         {
             return Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
         }
+
+        [global::ProtoBuf.ProtoMember(5, IsRequired = false, Name = @"PickupDest")]
+        public string PickupDest { get; set; }
     }
 }

@@ -8,7 +8,6 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using ProtoBuf;
-using MyPhone.Utils;
 
 namespace MyPhone.Notifications
 {
@@ -16,9 +15,9 @@ namespace MyPhone.Notifications
     public  class RequestPutFile : global::ProtoBuf.IExtensible
     {
 
-        private System.Nullable<MyPhone.Utils.UsersFolder> _Folder;
+        private System.Nullable<MyPhone.Notifications.UsersFolder> _Folder;
         [ProtoMember(1, IsRequired = true, Name=@"Folder", DataFormat = global::ProtoBuf.DataFormat.TwosComplement)]
-        public System.Nullable<MyPhone.Utils.UsersFolder> Folder
+        public System.Nullable<MyPhone.Notifications.UsersFolder> Folder
         {
             get {return _Folder;}
             set {_Folder = value;}

@@ -68,5 +68,20 @@ namespace MyPhone.Notifications
         {
             return Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
         }
+
+        [global::ProtoBuf.ProtoMember(4, IsRequired = false, Name = @"destination")]
+        public string destination { get; set; }
+
+        [global::ProtoBuf.ProtoMember(5, IsRequired = false, Name = @"destinationIsLocal")]
+        public bool? destinationIsLocal { get; set; }
+
+        [global::ProtoBuf.ProtoMember(6, IsRequired = false, Name = @"destinationLocalConnectionId")]
+        public int? destinationLocalConnectionId { get; set; }
+
+        [global::ProtoBuf.ProtoMember(7, IsRequired = false, Name = @"destinationType")]
+        public int? destinationType { get; set; }
+
+        [global::ProtoBuf.ProtoMember(8, IsRequired = false, Name = @"StickyAttempts")]
+        public string StickyAttempts { get; set; }
     }
 }

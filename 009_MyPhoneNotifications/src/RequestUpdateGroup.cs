@@ -271,5 +271,50 @@ namespace MyPhone.Notifications
     private global::ProtoBuf.IExtension extensionObject;
     global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
+
+    [global::ProtoBuf.ProtoMember(18, IsRequired = false, Name = @"GroupName")]
+    public string GroupName { get; set; }
+
+    [global::ProtoBuf.ProtoMember(19, IsRequired = false, Name = @"OfflineBehaviour")]
+    public int? OfflineBehaviour { get; set; }
+
+    [global::ProtoBuf.ProtoMember(20, IsRequired = false, Name = @"DoNotDisturb")]
+    public bool? DoNotDisturb { get; set; }
+
+    [global::ProtoBuf.ProtoMember(21, IsRequired = false, Name = @"OutsideOfficeHours")]
+    public bool? OutsideOfficeHours { get; set; }
+
+    [global::ProtoBuf.ProtoMember(22, IsRequired = false, Name = @"MaxCallCount")]
+    public int? MaxCallCount { get; set; }
+
+    [global::ProtoBuf.ProtoMember(23, IsRequired = false, Name = @"MaxCallCountHandling")]
+    public int? MaxCallCountHandling { get; set; }
+
+    [global::ProtoBuf.ProtoMember(24, IsRequired = false, Name = @"ActionBusyDst")]
+    public string ActionBusyDst { get; set; }
+
+    [global::ProtoBuf.ProtoMember(25, IsRequired = false, Name = @"ActionNoanswerDst")]
+    public string ActionNoanswerDst { get; set; }
+
+    [global::ProtoBuf.ProtoMember(26, IsRequired = false, Name = @"ActionUserincontrol")]
+    public bool? ActionUserincontrol { get; set; }
+
+    [global::ProtoBuf.ProtoMember(27, IsRequired = false, Name = @"PrimaryFM")]
+    public ForwardDestination PrimaryFM { get; set; }
+
+    [global::ProtoBuf.ProtoMember(28, IsRequired = false, Name = @"SecondaryFM")]
+    public ForwardDestination SecondaryFM { get; set; }
+
+    [global::ProtoBuf.ProtoMember(29, IsRequired = false, Name = @"NoAnswerAction")]
+    public ForwardDestination NoAnswerAction { get; set; }
+
+    [global::ProtoBuf.ProtoMember(30, IsRequired = false, Name = @"BusyAction")]
+    public ForwardDestination BusyAction { get; set; }
+
+    [global::ProtoBuf.ProtoMember(31, IsRequired = false, Name = @"OutsideOfficeHoursAction")]
+    public ForwardDestination OutsideOfficeHoursAction { get; set; }
+
+    [global::ProtoBuf.ProtoMember(32, Name = @"Content")]
+    public List<string> Content { get; set; } = new List<string>();
   }
 }

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using ProtoBuf;
-using MyPhone.Utils;
 
 namespace MyPhone.Notifications
 {

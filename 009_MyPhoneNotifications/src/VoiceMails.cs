@@ -11,6 +11,7 @@ using System;
 
 namespace MyPhone.Notifications
 {
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
   /// <summary>
   /// Pairs one Action with a list of VoiceMail entries. The wire format identifies fields only by
   /// tag number, not by the Name strings, so members can be renamed but tags must stay fixed for
@@ -83,7 +84,9 @@ namespace MyPhone.Notifications
       return sb.ToString();
     }
   }
+#endif
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
   /// <summary>
   /// Same shape as VoiceMails but with GroupMember entries. Group.Members carries it as a nested
   /// sub-message, and the nested copy has its own Action separate from the enclosing Group's
@@ -115,7 +118,9 @@ namespace MyPhone.Notifications
     global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
   }
+#endif
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
   /// <summary>
   /// One group entity: the required Action and Id, then optional name, member list, language, hours
   /// mode, an override expiry, four ForwardDestination sub-messages, four prompt strings, four
@@ -352,7 +357,9 @@ namespace MyPhone.Notifications
     global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
   }
+#endif
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
   /// <summary>
   /// One group entry for a member: the required Action and Id, an optional Name, tri-state
   /// permission flags at tags 4 to 11, 14 and 15, and RoleName and Number strings at tags 12 and
@@ -513,7 +520,9 @@ namespace MyPhone.Notifications
     global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
   }
+#endif
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
   /// <summary>
   /// Wraps a list of GroupId entries under one Action. Each entry also carries its own required
   /// Action.
@@ -544,6 +553,7 @@ namespace MyPhone.Notifications
     global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
   }
+#endif
 
   /// <summary>
   /// One call participant: the required Action and Id plus optional CallerName and CallerID strings
@@ -624,6 +634,7 @@ namespace MyPhone.Notifications
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
   }
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
   /// <summary>
   /// Wraps LocalConnection entries under one Action, in the same shape as the other list wrappers.
   /// </summary>
@@ -652,7 +663,9 @@ namespace MyPhone.Notifications
     global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
   }
+#endif
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
   /// <summary>
   /// One call: the required Action and Id, the Owner, TalkingTo and RoutingTo strings, and the
   /// StartedAt and AnsweredAt times. Tag 3 is not declared, so data carrying tag 3 goes to the
@@ -738,7 +751,9 @@ namespace MyPhone.Notifications
     global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
   }
+#endif
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
   /// <summary>
   /// Wraps Call entries under one Action, with a readonly Items list that is filled by appending.
   /// </summary>
@@ -767,7 +782,9 @@ namespace MyPhone.Notifications
     global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
   }
+#endif
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
   /// <summary>
   /// One conference participant: the required Action and Id, optional Number and DisplayName
   /// strings, and an optional Status enum.
@@ -826,7 +843,9 @@ namespace MyPhone.Notifications
     global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
       => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
   }
+#endif
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
   /// <summary>
   /// One inbound web-call rule: the required Action and Id, a tri-state IsEnabled flag, and the DID
   /// and CallUrl strings. Its ToString gives a one-line text for logs.
@@ -899,4 +918,5 @@ namespace MyPhone.Notifications
       return $"IsEnabled: {IsEnabled ?? false}, DID: {DID ?? "<null>"}, CallUrl: {CallUrl ?? "<null>"}";
     }
   }
+#endif
 }

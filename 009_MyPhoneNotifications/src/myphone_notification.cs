@@ -2,6 +2,7 @@
 namespace MyPhone.Notifications
 {
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
     /// <summary>
     /// Holds one extension's whole profile as sent to the client. Only tags 1 and 2 are marked
     /// required; every other member is optional, so a message can carry just the parts that apply.
@@ -643,6 +644,7 @@ namespace MyPhone.Notifications
         global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
             => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
     }
+#endif
 
     /// <summary>
     /// Chat notice with two members: PartyInfo at tag 1 is marked required, and TransferredBy at
@@ -853,6 +855,7 @@ namespace MyPhone.Notifications
             => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
     }
 
+#if !MYPHONESERVER // 049 declares this type again (its copy is built)
     /// <summary>
     /// FwdType at tag 1 is marked required and Number at tag 2 is optional, so a destination can be
     /// sent with a type and no number.
@@ -889,5 +892,6 @@ namespace MyPhone.Notifications
         global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing)
             => global::ProtoBuf.Extensible.GetExtensionObject(ref extensionObject, createIfMissing);
     }
+#endif
 }
 #pragma warning restore CS1591, CS0612, CS3021, IDE1006

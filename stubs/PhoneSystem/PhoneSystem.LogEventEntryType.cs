@@ -9,5 +9,7 @@ public partial class PhoneSystem
         Warning,
         Error,
         Client,
+        SuccessAudit,
+        CRMError,
     }
 }

@@ -3,7 +3,7 @@
  * request and the other as a cancellation. Both set IsAttachment to false, so the two differ only
  * in the content type they declare.
  */
-using BRIVOLIA.Mail;
+using _BRIVOLIA.Mail;
 
 namespace MyPhoneServer;
 internal static class ConferenceUtils

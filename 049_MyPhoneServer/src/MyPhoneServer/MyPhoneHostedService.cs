@@ -5,7 +5,7 @@
  * when ClientManager.Start runs. Static code such as ObjectModel reads those members, for example
  * to create its logger.
  */
-using BRIVOLIA.Push;
+using _BRIVOLIA.Push;
 using _BRIVOLIA.UserData;
 using ExtensionUtils;
 using Microsoft.Extensions.Hosting;
@@ -32,8 +32,8 @@ namespace MyPhoneServer
             IPhoneSystem phoneSystem,
             NpgsqlDataSource dataSource,
             ILoggerFactory loggerFactory,
-            BRIVOLIA.Mail.IMailSenderService mailSenderService,
-            BRIVOLIA.QualityMonitor.ICallMonitor callMonitor)
+            _BRIVOLIA.Mail.IMailSenderService mailSenderService,
+            _BRIVOLIA.QualityMonitor.ICallMonitor callMonitor)
         {
             // These assignments must happen before ObjectModel is first used: its static Log field
             // is created from InjectionVariables.LoggerFactory when the type initializes, and a

@@ -394,7 +394,7 @@ namespace MyPhoneServer
 			}
 		}
 
-		internal static async Task<Tout> InvokeOnDNType<Tout, T>(string user, Func<T, Task<Tout>> toCall) where T : class, DN
+		internal static async Task<Tout> InvokeOnDNType<Tout, T>(string user, Func<T, Task<Tout>> toCall) where T : DN
 		{
 			if (user == null)
 				return default(Tout);
@@ -431,6 +431,9 @@ namespace MyPhoneServer
 			try { return typedStorage[Entity<T, U>.EntityName].GetObject(hashCode) as T; }
 			catch { return default(T); }
 		}
+
+		/// <summary>The cached DN with the given hash (its id), or null.</summary>
+		internal static DN GetDNByHash(int hashCode) => GetCachedObject<DN, DNObject>(DNObject.EntityType, hashCode);
 
 		internal static void PostDNUpdateEvent(string DNNumber)
 		{

@@ -9,7 +9,6 @@
  * WmBridge.NotifyAll.
  */
 using Microsoft.Extensions.Logging;
-using MyPhone.Common;
 using MyPhone.Notifications;
 using MyPhoneServer.Bridges;
 using MyPhoneServer.Common;
@@ -18,6 +17,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using SOLLAVEX.Configuration;
+using Group = SOLLAVEX.Configuration.Group;
+using GroupMember = SOLLAVEX.Configuration.GroupMember;
+using Queue = SOLLAVEX.Configuration.Queue;
+using QueueAgent = SOLLAVEX.Configuration.QueueAgent;
 
 namespace MyPhoneServer
 {

@@ -3,7 +3,7 @@
  * typed caches. Each publisher class U derives from Entity<T,U>, whose static constructor creates
  * a singleton U and reads the name from U's EntityName attribute. Subscription<T,U> holds a
  * multicast event of ISubscriber<T,U> listeners, and every event carries the publisher singleton.
- * PersistentObjectCache reads objects from PhoneSystem.Root by ID, while VirtualObjectCache
+ * PersistentObjectCache reads objects from SOLLAVEX.Configuration.PhoneSystem.Root by ID, while VirtualObjectCache
  * forwards to handlers supplied by its owner. Both concrete caches pass themselves to
  * ObjectModel.AddObjectCache in their constructors.
  */
@@ -67,7 +67,12 @@ public class Entity<T, U>
         string name = attr?.Name;
         if (name == null) throw new ArgumentNullException("U");
         EntityName = name;
-    }   
+    }
+
+    /// <summary>
+    /// A subscriber of this publisher: the form ClientManagerSubscriber lists its bases in.
+    /// </summary>
+    public interface ISubscriber : ISubscriber<T, U> { }
 }
 
 /// <summary>
@@ -139,7 +144,7 @@ internal abstract class Subscription<T, U> : IObjectCache
         where T : class
         where U : Entity<T, U>, new()
 {
-    private static readonly ILogger Log = LoggerFactory.CreateLogger("MyPhone.Subscription");
+    private static readonly ILogger Log = InjectionVariables.LoggerFactory.CreateLogger("MyPhone.Subscription");
 
     /// Listener is called for change of the subscribed object
     public abstract void EventListener(Operation op, NotificationEventArgs obj);
@@ -265,7 +270,7 @@ internal class PersistentObjectCache<T,U> : Subscription<T, U>
     where T : class, IOMSnapshot
     where U : Entity<T, U>, new()
 {
-    private static readonly ILogger Log = LoggerFactory.CreateLogger("MyPhone.PersistentObjectCache");
+    private static readonly ILogger Log = InjectionVariables.LoggerFactory.CreateLogger("MyPhone.PersistentObjectCache");
 
     /// <summary>
     /// Fill the cache
@@ -302,16 +307,16 @@ internal class PersistentObjectCache<T,U> : Subscription<T, U>
     /// <returns></returns>
     public override object GetObject(int hashCode)
     {
-        // The object comes from PhoneSystem.Root, not from any notification.
-        return PhoneSystem.Root.GetByID<T>(hashCode);
+        // The object comes from SOLLAVEX.Configuration.PhoneSystem.Root, not from any notification.
+        return SOLLAVEX.Configuration.PhoneSystem.Root.GetByID<T>(hashCode);
     }
 
     public override void EventListener(object obj)
     {
         // Uses the object's hash code as the record ID, or 0 when obj is null, and fires Updated
-        // with the object found in PhoneSystem.Root. Example: an obj with hash 42 fires Updated
+        // with the object found in SOLLAVEX.Configuration.PhoneSystem.Root. Example: an obj with hash 42 fires Updated
         // with GetByID<T>(42) if that returns an object; otherwise it is logged and ignored.
-        var o = PhoneSystem.Root.GetByID<T>(obj?.GetHashCode() ?? 0);
+        var o = SOLLAVEX.Configuration.PhoneSystem.Root.GetByID<T>(obj?.GetHashCode() ?? 0);
         if (o == null)
         {
             Log.LogTrace("Ignored verification event for inexisting object {Name}.{Value}", Subscription<T, U>.EntityName, obj?.GetHashCode() ?? 0);

@@ -21,7 +21,7 @@ using static MyPhoneServer.Common.InjectionVariables;
 
 internal class RefQueue : IDisposable
 {
-    private static readonly ILogger Log = LoggerFactory.CreateLogger("MyPhone.RefQueue");
+    private static readonly ILogger Log = InjectionVariables.LoggerFactory.CreateLogger("MyPhone.RefQueue");
 
     /// <summary>
     /// While true, Put drops every notification, so nothing is queued until Start is called.
@@ -88,7 +88,7 @@ internal class RefQueue : IDisposable
     /// </summary>
     public void putDNUpdate(string dnnumber)
     {
-        var dn = PhoneSystem.Root.GetDNByNumber(dnnumber);
+        var dn = SOLLAVEX.Configuration.PhoneSystem.Root.GetDNByNumber(dnnumber);
         if (dn != null)
         {
             Log.LogTrace("Put verification event for DN '{Dn}'", dn);

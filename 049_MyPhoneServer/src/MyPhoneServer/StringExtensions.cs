@@ -16,4 +16,8 @@ public static class StringExtensions
     {
         return GenericUtilsNet.Utilities.MaxLen(value, value.Length / 2) + "***";
     }
+
+    /// <summary>True when the client info names the web client.</summary>
+    public static bool IsWebclient(this string clientInfo) =>
+        clientInfo != null && clientInfo.Contains("web", StringComparison.OrdinalIgnoreCase);
 }

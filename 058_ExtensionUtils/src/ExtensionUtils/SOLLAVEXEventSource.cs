@@ -45,6 +45,11 @@ namespace ExtensionUtils
         /// <summary>
         /// BRIVOLIA Resource Allocation Service
         /// </summary>
-        RPS = 8
+        RPS = 8,
+        Administrator = 9,
+        LoginFailed = 10,
+        SipPeerInvite = 11,
+        TSPI = 12,
+        Tapi = 13,
     }
 }

@@ -17,4 +17,7 @@ public class NotificationEventArgs : EventArgs
 
     /// <summary>The object as stored after the change (before it, for a delete).</summary>
     public IOMSnapshot ConfObject { get; init; }
+
+    /// <summary>A copy of the notification (to be queued apart from the one raised).</summary>
+    public NotificationEventArgs Clone() => (NotificationEventArgs)MemberwiseClone();
 }

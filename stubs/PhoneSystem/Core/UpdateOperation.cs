@@ -7,4 +7,6 @@ public enum UpdateOperation
     Updated,
     Deleted,
     Delete = Deleted,
+    StartTransaction,
+    EndTransaction,
 }

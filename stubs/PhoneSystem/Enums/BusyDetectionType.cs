@@ -5,4 +5,6 @@ public enum BusyDetectionType
 {
     Available,
     UsePBXStatus,
+    phone = Available,
+    network = UsePBXStatus,
 }

@@ -25,4 +25,6 @@ public enum GatewayType
     SimpleVoip,
     ISDN,
     AdvancedVoIP,
+    BridgeSlaveOverTunnel = BridgeSlaveTunnel,
+    WebMeetingBridge = Webmeeting,
 }

@@ -7,4 +7,5 @@ public enum PropertyType
     System,
     String,
     Internal,
+    DATA,
 }

@@ -5,4 +5,9 @@ public enum QueueStatusType
 {
     qsLoggedOut,
     qsLoggedIn,
+    LoggedIn = qsLoggedIn,
+    Logged_In = qsLoggedIn,
+    Login = qsLoggedIn,
+    QM_EnabledOn = qsLoggedIn,
+    Logout = qsLoggedOut,
 }

@@ -5,4 +5,5 @@ public enum RoutingType
 {
     AvailableRouting,
     AwayOutOfOfficeRouting,
+    Static_destinations = AvailableRouting,
 }

@@ -7,4 +7,5 @@ public enum RuleCallTypeType
     ctAny,
     ctInternal,
     ctExternal,
+    external = ctExternal,
 }

@@ -21,4 +21,6 @@ public enum RuleConditionType
     Busy,
     Unconditional = rtAlways,
     CallerId = CID,
+    caller_id = CID,
+    SMS = 100,
 }

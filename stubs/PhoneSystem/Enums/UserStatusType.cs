@@ -5,4 +5,6 @@ public enum UserStatusType
 {
     Available,
     Busy,
+    DND = Busy,
+    Do_not_disturb = Busy,
 }

@@ -5,4 +5,7 @@ namespace SOLLAVEX.Configuration.Interop;
 public sealed class RPCParameters : Dictionary<string, string>, IDisposable
 {
     public void Dispose() => Clear();
+
+    /// <summary>Adds a value by its text.</summary>
+    public void Add(string key, object value) => this[key] = value?.ToString();
 }

@@ -23,6 +23,7 @@ public static class CommonRightsCache
         public bool? canIntercom;
         public bool? canBargeIn;
         public bool? canSeeGroupRecordings;
+        public bool? allowToChangePresence;
 
         /// <summary>The text could not be read as rights.</summary>
         public bool Invalid { get; set; }

@@ -110,4 +110,33 @@ public class DN : OMObject
 
     /// <summary>Contacts of the DN's personal phone book.</summary>
     public PhoneBookEntry[] GetPhoneBookEntries() => ID == 0 ? [] : Root.GetAll<PhoneBookEntry>().Where(e => e.OwnerDN == ID).ToArray();
+
+    // Contact data of the DN (as on a phone book entry).
+    public string AddressNumberOrData0 { get => Get<string>(); set => Set(value); }
+    public string AddressNumberOrData1 { get => Get<string>(); set => Set(value); }
+    public string AddressNumberOrData2 { get => Get<string>(); set => Set(value); }
+    public string AddressNumberOrData3 { get => Get<string>(); set => Set(value); }
+    public string AddressNumberOrData4 { get => Get<string>(); set => Set(value); }
+    public string AddressNumberOrData5 { get => Get<string>(); set => Set(value); }
+    public string AddressNumberOrData6 { get => Get<string>(); set => Set(value); }
+    public string AddressNumberOrData7 { get => Get<string>(); set => Set(value); }
+    public string AddressNumberOrData8 { get => Get<string>(); set => Set(value); }
+    public string AddressNumberOrData9 { get => Get<string>(); set => Set(value); }
+
+    /// <summary>A placeholder DN (not a configured one).</summary>
+    public bool IsPseudoDN { get => Get<bool>(); set => Set(value); }
+
+    public bool IsPseudo => IsPseudoDN;
+
+    /// <summary>The groups in which the DN holds a manager role.</summary>
+    public List<Group> AdminGroups => GroupMembership.Where(m => m.RoleTag != null && m.RoleTag.StartsWith("manager", StringComparison.OrdinalIgnoreCase)).Select(m => m.Group).Where(g => g != null).ToList();
+
+    /// <summary>Inbound rules of the lines that route to the DN in office hours.</summary>
+    public ExternalLineRule[] InOfficeInboundReferences => ID == 0 ? [] : Root.GetAll<ExternalLineRule>().Where(r => r.ForwardDestinations.OfficeHoursDestination.Internal?.ID == ID).ToArray();
+
+    /// <summary>Inbound rules of the lines that route to the DN out of office hours.</summary>
+    public ExternalLineRule[] OutOfOfficeInboundReferences => ID == 0 ? [] : Root.GetAll<ExternalLineRule>().Where(r => r.ForwardDestinations.OutOfOfficeHoursDestination.Internal?.ID == ID).ToArray();
+
+    /// <summary>Inbound rules of the lines that route to the DN on holidays (their out-of-office target).</summary>
+    public ExternalLineRule[] HolidayInboundReferences => OutOfOfficeInboundReferences;
 }

@@ -8,4 +8,11 @@ public class ExtensionRule : OMObject
     public string CallerID { get => Get<string>(); set => Set(value); }
 
     public Destination Forward => GetChild<Destination>();
+
+    /// <summary>The caller number the rule matches.</summary>
+    public string Data { get => CallerID; set => CallerID = value; }
+
+    public RuleConditions Conditions => GetChild<RuleConditions>();
+
+    public Schedule Hours { get => GetSchedule() ?? new Schedule(RuleHoursType.Open); set => SetSchedule(value); }
 }

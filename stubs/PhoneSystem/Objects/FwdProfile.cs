@@ -60,4 +60,8 @@ public class FwdProfile : OMObject
     public AvailableRouting AvailableRoute => GetChild<AvailableRouting>();
 
     public AwayRouting AwayRoute => GetChild<AwayRouting>();
+
+    public string CustomName { get => Get<string>(); set => Set(value); }
+
+    public string CustomMessage { get => Get<string>(); set => Set(value); }
 }

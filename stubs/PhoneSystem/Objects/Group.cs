@@ -58,4 +58,17 @@ public class Group : DN
         OverrideExpiresAt == default || OverrideExpiresAt > now ? CurrentGroupHours : GroupHoursMode.Auto;
 
     public OfficeHoliday GetOfficeHolidayFor(DateTime time) => OfficeHolidays.FirstOrDefault(h => h.Covers(time));
+
+    public string OpenedHoursPrompt { get => Get<string>(); set => Set(value); }
+    public string ClosedHoursPrompt { get => Get<string>(); set => Set(value); }
+    public string BreakTimePrompt { get => Get<string>(); set => Set(value); }
+    public bool DisableOpenedHoursPrompt { get => Get<bool>(); set => Set(value); }
+    public bool DisableClosedHoursPrompt { get => Get<bool>(); set => Set(value); }
+    public bool DisableBreakTimePrompt { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>True once the group is stored.</summary>
+    public bool HasAttached => ID != 0;
+
+    /// <summary>The member DNs.</summary>
+    public DN[] Members => GroupMembers.Select(m => m.DN).Where(d => d != null).ToArray();
 }

@@ -15,4 +15,9 @@ public class GroupMember : OMObject
 
     /// <summary>Rights of the member's role in the group with the member's own overrides.</summary>
     public CommonRightsCache.RightsDescriptor CumulativeRights => Root.GetRights(this);
+
+    public DN DNRef => DN;
+
+    /// <summary>The rights the member's own settings override in the group.</summary>
+    public CommonRightsCache.RightsDescriptor Overrides { get => Get<CommonRightsCache.RightsDescriptor>() ?? new(); set => Set(value); }
 }

@@ -35,4 +35,15 @@ public class PhoneBookEntry : OMObject
 
     /// <summary>True for a contact that a CRM lookup made (its Tag starts with "[CRM]").</summary>
     public bool IsCrmEntry() => Tag?.StartsWith("[CRM]", StringComparison.Ordinal) == true;
+
+    /// <summary>The entry's position (its record id).</summary>
+    public int RecordIndex => ID;
+
+    /// <summary>Keep the entry in the archive when it is deleted.</summary>
+    public bool ArchiveOnDelete { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>The DN whose personal phone book holds the entry (null for the company phone book).</summary>
+    public DN GetDN() => OwnerDN == 0 ? null : Root.GetByID<DN>(OwnerDN);
+
+    public Tenant GetTenant() => Root.GetTenant();
 }

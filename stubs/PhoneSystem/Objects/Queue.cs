@@ -31,4 +31,9 @@ public class Queue : DN
 
     /// <summary>Longest time (seconds) a caller stays in the queue.</summary>
     public int MasterTimeout { get => Get<int>(); set => Set(value); }
+
+    public QueueAgent[] QueueAgentsSet => QueueAgents;
+
+    /// <summary>The DNs that manage the queue.</summary>
+    public DN[] QueueManagers { get => GetRefs<DN>(); set => SetRefs(value); }
 }

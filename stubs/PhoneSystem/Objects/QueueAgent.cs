@@ -12,4 +12,8 @@ public class QueueAgent : OMObject
     public QueueStatusType QueueStatus { get => Get<QueueStatusType>(); set => Set(value); }
 
     public string SkillGroup { get => Get<string>(); set => Set(value); }
+
+    public DN DNRef => DN;
+
+    public int Priority { get => Get<int>(); set => Set(value); }
 }

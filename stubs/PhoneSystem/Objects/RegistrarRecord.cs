@@ -15,4 +15,8 @@ public class RegistrarRecord : OMObject
     public string this[string name] { get => Get<string>(name); set => Set(value, name); }
 
     public override string ToString() => $"{Contact} ({UserAgent})";
+
+    public string SourceAddress { get => Get<string>(); set => Set(value); }
+
+    public DateTime Expires { get => Get<DateTime>(); set => Set(value); }
 }

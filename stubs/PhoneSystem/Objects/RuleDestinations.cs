@@ -7,4 +7,8 @@ public class RuleDestinations : OMObject
     public DestinationStruct OfficeHoursDestination { get => GetDestination(); set => SetDestination(value); }
 
     public DestinationStruct OutOfOfficeHoursDestination { get => GetDestination(); set => SetDestination(value); }
+
+    public bool AlterDestinationDuringOutOfOfficeHours { get => Get<bool>(); set => Set(value); }
+
+    public bool AlterDestinationDuringHolidays { get => Get<bool>(); set => Set(value); }
 }

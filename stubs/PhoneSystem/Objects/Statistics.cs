@@ -43,4 +43,8 @@ public class Statistics : OMObject, IOMRemovable
         try { Save(); return true; }
         catch (Exceptions.PhoneSystemException) { return false; }
     }
+
+    /// <summary>A value that holds a list, as its comma-separated items.</summary>
+    public string[] GetArray(string name) =>
+        (this[name] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 }

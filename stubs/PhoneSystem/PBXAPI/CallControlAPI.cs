@@ -113,6 +113,74 @@ public static class CallControlAPI
         return Task.FromResult(new CallControlResult(command.ID, true));
     }
 
+    /// <summary>Answers the ringing leg (it stays on its DN).</summary>
+    public static Task<CallControlResult> AnswerAsync(IOMSnapshot connection) => Record(connection, "Answer", new());
+
+    /// <summary>Drops the leg.</summary>
+    public static Task<CallControlResult> DropAsync(IOMSnapshot connection) => Move(connection, "Drop", new());
+
+    /// <summary>Drops the leg; a ringing leg is handled as the action says.</summary>
+    public static Task<CallControlResult> DropAsync(IOMSnapshot connection, PhoneSystem.DropRingingAction ifRinging) =>
+        Move(connection, "Drop", new() { ["ifringing"] = ifRinging.ToString() });
+
+    /// <summary>Transfers the call of the leg to a number.</summary>
+    public static Task<CallControlResult> TransferAsync(IOMSnapshot connection, string destination) =>
+        Move(connection, "Transfer", new() { ["number"] = destination ?? "" });
+
+    /// <summary>Transfers the call of the leg to another leg (attended transfer).</summary>
+    public static Task<CallControlResult> TransferAsync(IOMSnapshot connection, IOMSnapshot destination) =>
+        Move(connection, "Transfer", new() { ["destconnection"] = destination?.ID.ToString() ?? "" });
+
+    /// <summary>Replaces the leg with the other party of the moved leg.</summary>
+    public static Task<CallControlResult> ReplaceWithPartyOfAsync(IOMSnapshot connection, IOMSnapshot moved) =>
+        Move(connection, "ReplaceWithPartyOf", new() { ["moved"] = moved?.ID.ToString() ?? "" });
+
+    /// <summary>Picks up for the DN the call ringing at another DN (or any ringing call of its group).</summary>
+    public static Task<CallControlResult> PickupAsync(string number, string pickFrom)
+    {
+        var command = PhoneSystem.Root.InvokeCommand("Pickup", new Dictionary<string, string> { ["number"] = number ?? "", ["from"] = pickFrom ?? "" });
+        return Task.FromResult(new CallControlResult(command.ID, true));
+    }
+
+    /// <summary>Asks the user's device to pick up (barge into) the call.</summary>
+    public static void UserDevicePickup(string number, int callId) =>
+        PhoneSystem.Root.InvokeCommand("UserDevicePickup", new Dictionary<string, string> { ["number"] = number ?? "", ["callid"] = callId.ToString() });
+
+    /// <summary>Calls the user's number first, then the destination.</summary>
+    public static void CallMeback(string number, string destination, string destinationId, int options, string callerName) =>
+        PhoneSystem.Root.InvokeCommand("MakeCall", new Dictionary<string, string>
+        {
+            ["number"] = number ?? "",
+            ["destination"] = destination ?? "",
+            ["destinationid"] = destinationId ?? "",
+            ["options"] = options.ToString(),
+            ["callername"] = callerName ?? "",
+        });
+
+    /// <summary>The registration of the user's DN (the first of its registered devices).</summary>
+    public static RegistrarRecord GetMyRegistrarRecord(string number) =>
+        PhoneSystem.Root.GetDNByNumber(number)?.GetRegistrarContactsEx().FirstOrDefault();
+
+    /// <summary>A request to the media service of a registered device's DN.</summary>
+    public static Task<CallControlResult> ServiceCallAsync(RegistrarRecord record, RPCParameters parameters) =>
+        ServiceCallAsync(record?.DN, parameters);
+
+    private static Task<CallControlResult> Record(IOMSnapshot connection, string name, Dictionary<string, string> args)
+    {
+        try
+        {
+            var leg = Leg(connection);
+            args["connection"] = leg.ID.ToString();
+            args["callid"] = leg.CallID.ToString();
+            var command = PhoneSystem.Root.InvokeCommand(name, args);
+            return Task.FromResult(new CallControlResult(command.ID, true));
+        }
+        catch (OperationFailed failed)
+        {
+            return Task.FromException<CallControlResult>(failed);
+        }
+    }
+
     private static ActiveConnection Leg(IOMSnapshot connection) =>
         PhoneSystem.Root.GetByID<ActiveConnection>(connection.ID)
         ?? connection as ActiveConnection

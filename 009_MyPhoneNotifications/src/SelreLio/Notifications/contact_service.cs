@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using ProtoBuf;
 
-namespace SelreLio.Notifications
+namespace MyPhone.Notifications
 {
     /// <summary>
     /// One audio item to process. The numbers in the ProtoMember attributes, not the property

@@ -14,8 +14,6 @@ using SOLLAVEX.Configuration;
 
 using MyPhoneServer;
 using MyPhoneServer.Common;
-using SOLLAVEX.RC.Server;
-using SOLLAVEX.Configuration.Messages;
 using Microsoft.Extensions.Logging;
 using static MyPhoneServer.CallStorage;
 using System.Collections.Concurrent;

@@ -135,7 +135,7 @@ namespace MyPhone.Notifications
 			// Editable entries are always AB_Unknown. Otherwise the CRM check is tried first, then
 			// Microsoft 365, and AB_Other is the fallback, so an entry passing both checks is
 			// reported as CRM.
-			AddedBy = IsEditable.Value ? ContactAddedByEnum.AB_Unknown : pb.IsCrmEntry() ? ContactAddedByEnum.AB_CRM : pb.IsMicrosoft365Entry() ? ContactAddedByEnum.AB_Graph_Api : ContactAddedByEnum.AB_Other;
+			AddedBy = IsEditable.Value ? ContactAddedByEnum.AB_Unknown : pb.IsCrmEntry() ? ContactAddedByEnum.AB_Crm : pb.IsMicrosoft365Entry() ? ContactAddedByEnum.AB_Office365 : ContactAddedByEnum.AB_Other;
 			AvailableForTransfer = false;
 
 			PrepareContact();

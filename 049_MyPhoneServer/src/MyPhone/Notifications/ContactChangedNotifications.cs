@@ -13,7 +13,6 @@ using ProtoBuf;
 using System;
 using System.Collections.Generic;
 
-using SOLLAVEX.AddressBook;
 using System.ComponentModel;
 
 namespace MyPhone.Notifications

@@ -36,6 +36,24 @@ namespace MyPhone.Notifications
         [ProtoBuf.ProtoEnum(Name = @"SpecialMenu", Value = 256)]
         SpecialMenu = 256,
         [ProtoBuf.ProtoEnum(Name = @"Service", Value = 512)]
-        Service = 512
+        Service = 512,
+        [ProtoBuf.ProtoEnum(Name = @"Group", Value = 1024)]
+        Group = 1024,
+        [ProtoBuf.ProtoEnum(Name = @"Voicemail", Value = 2048)]
+        Voicemail = 2048,
+        [ProtoBuf.ProtoEnum(Name = @"WebMeeting", Value = 4096)]
+        WebMeeting = 4096,
+        [ProtoBuf.ProtoEnum(Name = @"WebclientUser", Value = 8192)]
+        WebclientUser = 8192,
+        [ProtoBuf.ProtoEnum(Name = @"WebStandaloneUser", Value = 16384)]
+        WebStandaloneUser = 16384,
+        [ProtoBuf.ProtoEnum(Name = @"Monitor", Value = 32768)]
+        Monitor = 32768,
+        [ProtoBuf.ProtoEnum(Name = @"InboundCampaign", Value = 65536)]
+        InboundCampaign = 65536,
+        [ProtoBuf.ProtoEnum(Name = @"OutboundCampaign", Value = 131072)]
+        OutboundCampaign = 131072,
+        [ProtoBuf.ProtoEnum(Name = @"Any", Value = -1)]
+        Any = -1,
     }
 }

@@ -112,7 +112,7 @@ namespace MyPhone.Notifications
     }
 
     [ProtoBuf.ProtoContract(Name = @"ForwardingProfile")]
-    public partial class ForwardingProfile : IExtensibleExt, IExtensibleExtGeneric<ForwardingProfile>
+    public partial class ForwardingProfile : IExtensibleExt, IExtensibleExtGeneric<ForwardingProfile>, ProtoBuf.IExtensible
     {
 
         /// <summary>
@@ -334,7 +334,7 @@ namespace MyPhone.Notifications
     }
 
     [ProtoBuf.ProtoContract(Name = @"ForwardingProfiles")]
-    public partial class ForwardingProfiles : ExtensibleExtListBase<ForwardingProfiles, ForwardingProfile>, IExtensibleExtList<ForwardingProfile>
+    public partial class ForwardingProfiles : ExtensibleExtListBase<ForwardingProfiles, ForwardingProfile>, IExtensibleExtList<ForwardingProfile>, ProtoBuf.IExtensible
     {
 
         public ForwardingProfiles(Extension ext) : this(ext.FwdProfiles, ext) { }

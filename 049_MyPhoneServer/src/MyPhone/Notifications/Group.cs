@@ -18,10 +18,7 @@ using MyPhoneServer.Common;
 using LoggerNet;
 using SOLLAVEX.Configuration;
 using ExtensionUtils;
-using SOLLAVEX.Configuration.Objects.GroupScope;
 using System.Collections;
-using SOLLAVEX.GenericUtils;
-using SOLLAVEX.Configuration.Objects.ExtensionScope;
 
 namespace MyPhone.Notifications
 {

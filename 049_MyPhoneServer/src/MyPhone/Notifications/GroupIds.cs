@@ -14,7 +14,7 @@ namespace MyPhone.Notifications
 {
 
     [ProtoContract(Name = ("GroupIds"))]
-    public class GroupIds : ExtensibleExtListBase<GroupIds, GroupId>
+    public class GroupIds : ExtensibleExtListBase<GroupIds, GroupId>, IExtensibleExtList<GroupId>, ProtoBuf.IExtensible
     {
         private readonly List<GroupId> _Items = new List<GroupId>();
 

@@ -20,7 +20,8 @@ using MyPhoneServer.Common;
 using Newtonsoft.Json;
 using ProtoBuf;
 using SOLLAVEX.Configuration;
-using BRIVOLIA.QualityMonitor;
+using _BRIVOLIA.QualityMonitor;
+using Configuration = SOLLAVEX.Configuration;
 
 namespace MyPhone.Notifications
 {

@@ -17,7 +17,6 @@ using System.Threading;
 using Microsoft.Extensions.Logging;
 using MyPhoneServer;
 using MyPhoneServer.Common;
-using MyPhone.DBClasses;
 using LoggerNet;
 
 using System.ComponentModel.DataAnnotations;

@@ -15,13 +15,13 @@ using System.ComponentModel;
 using System.Linq;
 using System.Text;
 using Microsoft.Extensions.Logging;
-using MyPhoneServer.Common.ClientManager;
 using MyPhone;
 using MyPhone.Notifications;
 using ProtoBuf;
 using SOLLAVEX.Configuration;
-using SOLLAVEX.Configuration.OMCallCollector;
-using BRIVOLIA.QualityMonitor;
+using _BRIVOLIA.QualityMonitor;
+using static MyPhoneServer.Common.ClientManager;
+using static SOLLAVEX.Configuration.OMCallCollector;
 
 namespace MyPhone.Notifications
 {

@@ -20,6 +20,10 @@ namespace MyPhone.Notifications
         [ProtoBuf.ProtoEnum(Name = @"LCCT_AdHocPrivate", Value = 2)]
         LCCT_AdHocPrivate = 2,
         [ProtoBuf.ProtoEnum(Name = @"LCCT_Scheduled", Value = 3)]
-        LCCT_Scheduled = 3
+        LCCT_Scheduled = 3,
+        [ProtoBuf.ProtoEnum(Name = @"LCCT_Conference", Value = 4)]
+        LCCT_Conference = 4,
+        [ProtoBuf.ProtoEnum(Name = @"LCCT_PAPIConference", Value = 5)]
+        LCCT_PAPIConference = 5,
     }
 }

@@ -15,6 +15,10 @@ namespace MyPhone.Notifications
         [ProtoBuf.ProtoEnum(Name = @"WebMeeting", Value = 1)]
         WebMeeting = 1,
         [ProtoBuf.ProtoEnum(Name = @"Mixed", Value = 2)]
-        Mixed = 2
+        Mixed = 2,
+        [ProtoBuf.ProtoEnum(Name = @"OutboundAudio", Value = 3)]
+        OutboundAudio = 3,
+        [ProtoBuf.ProtoEnum(Name = @"Internal", Value = 4)]
+        Internal = 4,
     }
 }

@@ -180,7 +180,7 @@ namespace MyPhone.Notifications
         /// Refusal count and start of the current reporting window, shared by every refusal path.
         /// </summary>
         static int _skippedRequests;
-        static DateTime _skippingStarted = DateTime.Now;
+        static DateTime _skippingStarted = System.DateTime.Now;
         /// <summary>
         /// Logs at most once per window: once more than a minute has passed and more than two
         /// refusals are counted, it reports the count and elapsed time, then opens a new window. A
@@ -189,7 +189,7 @@ namespace MyPhone.Notifications
         private static void MonitorSkippedRequests()
         {
             _skippedRequests++;
-            var skipped_dur = DateTime.Now - _skippingStarted;
+            var skipped_dur = System.DateTime.Now - _skippingStarted;
             if (skipped_dur > TimeSpan.FromMinutes(1.0) &&
                 _skippedRequests > 2)
             {
@@ -202,12 +202,12 @@ namespace MyPhone.Notifications
                                                     "Web Manager",
                                                     30032,
                                                     new[] { _skippedRequests.ToString(),
-                                                            (DateTime.Now - _skippingStarted).ToString("g") },
+                                                            (System.DateTime.Now - _skippingStarted).ToString("g") },
                                                     false);
                 }
 
                 _skippedRequests = 0;
-                _skippingStarted = DateTime.Now;
+                _skippingStarted = System.DateTime.Now;
             }
         }
 

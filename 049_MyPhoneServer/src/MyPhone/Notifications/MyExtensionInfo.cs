@@ -16,6 +16,7 @@ using MyPhoneServer;
 using MyPhoneServer.Common;
 using ProtoBuf;
 using SOLLAVEX.Configuration;
+using License = MyPhoneServer.Common.License;
 
 namespace MyPhone.Notifications;
 
@@ -139,8 +140,8 @@ public class MyExtensionInfo : BaseCallUpdater, IExtensibleExt, IExtensibleExtGe
 
         // The expiration is requested only when ShouldMonitor returns true; its out value is
         // discarded.
-        System.DateTime? monitorExpiration = BRIVOLIA.QualityMonitor.CallMonitor.ShouldMonitor(ext, out _)
-            ? BRIVOLIA.QualityMonitor.CallMonitor.GetMonitorExpiration(ext)
+        System.DateTime? monitorExpiration = _BRIVOLIA.QualityMonitor.CallMonitor.ShouldMonitor(ext, out _)
+            ? _BRIVOLIA.QualityMonitor.CallMonitor.GetMonitorExpiration(ext)
             : null;
         MonitorExpiration = monitorExpiration.HasValue ? monitorExpiration.Value : null;
 

@@ -86,7 +86,7 @@ namespace MyPhone.Notifications
             // Web.
             var schedObj = ObjectModel.GetCachedObject<SOLLAVEX.Configuration.Statistics, ScheduledConfObject>(Entity<SOLLAVEX.Configuration.Statistics, ScheduledConfObject>.EntityType, ScheduleID.Value);
             var temp = schedObj?["pv_meeting_type"];
-            Type = temp == "2" ? MeetingType.Web : MeetingType.Audio;
+            Type = temp == "2" ? MeetingType.WebMeeting : MeetingType.AudioConference;
             OwnedBy = ScheduleID == 0 ? stat["moderators"] : "";
         }
 
@@ -169,7 +169,7 @@ namespace MyPhone.Notifications
             var temp = ObjectModel.GetCachedObject<SOLLAVEX.Configuration.Statistics, ScheduledConfObject>(Entity<SOLLAVEX.Configuration.Statistics, ScheduledConfObject>.EntityType, val.ScheduleID.Value)?["pv_meeting_type"];
             // "2" maps to Web, "1" to OutboundAudio, and any other value, including a missing
             // schedule object, to Audio.
-            val.Type = temp == "2" ? MeetingType.Web : temp == "1" ? MeetingType.OutboundAudio : MeetingType.Audio;
+            val.Type = temp == "2" ? MeetingType.WebMeeting : temp == "1" ? MeetingType.OutboundAudio : MeetingType.AudioConference;
 
             return SyncProps2(this, val, stat.GetHashCode());
         }

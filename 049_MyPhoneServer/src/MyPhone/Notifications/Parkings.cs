@@ -12,7 +12,6 @@ using Microsoft.Extensions.Logging;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Extensions.Options;
 using System.Net.WebSockets;
-using static MyPhoneServer.Common.MpsApplication;
 
 namespace MyPhone.Notifications
 {

@@ -9,7 +9,6 @@ namespace MyPhone.Notifications
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using CPToolkit;
     using Microsoft.Extensions.Logging;
     using MyPhoneServer;
     using MyPhoneServer.Common;

@@ -1,3 +1,4 @@
+using Common = MyPhoneServer.Common;
 /*
  * Keeps one call queue's live state and turns each change into a sparse protobuf message for the
  * clients watching that queue. The constructor builds a full snapshot from configuration. The

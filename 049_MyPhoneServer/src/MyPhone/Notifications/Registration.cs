@@ -99,7 +99,7 @@ namespace MyPhone.Notifications
     }
 
     [ProtoBuf.ProtoContract(Name = @"Registration")]
-    public partial class Registration : IExtensibleExt, IExtensibleExtGeneric<Registration>
+    public partial class Registration : IExtensibleExt, IExtensibleExtGeneric<Registration>, ProtoBuf.IExtensible
     {
 
         /// <summary>
@@ -228,7 +228,7 @@ namespace MyPhone.Notifications
     }
 
     [ProtoBuf.ProtoContract(Name = @"Registrations")]
-    public partial class Registrations : ExtensibleExtListBase<Registrations, Registration>, IExtensibleExtList<Registration>
+    public partial class Registrations : ExtensibleExtListBase<Registrations, Registration>, IExtensibleExtList<Registration>, ProtoBuf.IExtensible
     {
 
         /// <summary>

@@ -15,6 +15,7 @@ using MyPhoneServer.Common;
 using MyPhoneServer.Http;
 using ProtoBuf;
 using SOLLAVEX.Configuration;
+using HttpClient = MyPhoneServer.Http.HttpClient;
 
 namespace MyPhoneServer.Bridges
 {

@@ -15,6 +15,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using MyPhoneServer.Http;
 using SOLLAVEX.Configuration;
+using HttpClient = MyPhoneServer.Http.HttpClient;
 
 namespace MyPhoneServer.Bridges
 {

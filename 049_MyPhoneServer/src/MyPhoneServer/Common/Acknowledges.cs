@@ -532,5 +532,38 @@ namespace MyPhoneServer.Common
 
             return ack;
         }
+            // Replies the handlers name and this file lacked, built like the ones above.
+        internal static readonly ResponseAcknowledge Fail = new()
+        {
+            Success = false,
+            Message = "Operation failed",
+            ErrorType = ErrorCodes.OperationFailed,
+        };
+
+        internal static readonly ResponseAcknowledge InterruptedCall = new()
+        {
+            Success = false,
+            Message = "The call was interrupted",
+            ErrorType = ErrorCodes.OperationFailed,
+        };
+
+        internal static readonly ResponseAcknowledge ClientNotAdmin = NoPermission("Client is not an administrator of the group");
+
+        internal static readonly ResponseAcknowledge ClientDoesNotBelongToThisGroup = NoPermission("Client does not belong to this group");
+
+        internal static readonly ResponseAcknowledge ProvisioningServerFail = new()
+        {
+            Success = false,
+            Message = "Provisioning server failed",
+            ErrorType = ErrorCodes.OperationFailed,
+        };
+
+        internal static ResponseAcknowledge CannotSaveTransferIsSelfLoop(string message) => InvalidValue("Transfer", message);
+
+        internal static ResponseAcknowledge NotAModerator() => NoPermission("Participant is not a moderator");
+
+        internal static ResponseAcknowledge InvalidQueue() => InvalidValue("Queue", "Invalid queue");
+
+        internal static ResponseAcknowledge InvalidChat() => InvalidValue("IdConversation", "Invalid conversation");
     }
 }

@@ -8,8 +8,8 @@
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
 using System.Threading.Channels;
-using static MyPhoneServer.ChatManager;
-using static MyPhoneServer.Engine;
+using static MyPhoneServer.Common.ChatManager;
+using LoggerNet;
 
 namespace MyPhoneServer.Common
 {

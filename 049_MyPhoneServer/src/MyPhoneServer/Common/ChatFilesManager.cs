@@ -13,8 +13,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
-using FreeImageAPI;
-using FreeImageAPI.Drawing.Imaging;
 
 using GenericUtilsNet;
 using GenericUtilsNet.CustomStreams;
@@ -23,7 +21,6 @@ using ImageSizeReader;
 
 using LoggerNet;
 
-using MediaInfo;
 
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
@@ -207,7 +204,7 @@ public static class ChatFilesManager
         };
 
         var r2 = await ChatManager.SendChatToConversation(message.Message ?? "", message.ReplyOnIdMessage, message.IdConversation.Value,
-            client, updateLastChatBox: true, ChatMessageType.MT_Text, message.MsgGid, null, token, cfrt, message.IdSender);
+            client, updateLastChatBox: true, ChatMessageType.CMT_Normal, message.MsgGid, null, token, cfrt, message.IdSender);
 
         if (r2?.Success != true)
         {

@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using BRIVOLIA.ExtensionUtils.Extensions;
 using LoggerNet;
 using MyPhone.Notifications;
 using MyPhoneServer.Bridges;
-using MyPhoneServer.Common.Extensions;
 using Npgsql;
+using DateTime = System.DateTime;
 
 namespace MyPhoneServer.Common;
 
@@ -354,6 +353,7 @@ static partial class ChatManager
         return (totalUnread, countPartyUnread, totalParties);
     }
 
+#if !MYPHONESERVER // second copy: the synchronous one in ChatManager.4.cs is built (ClientManager.23 calls it without awaiting)
     /// <summary>
     /// SetMyMessagesAsDelivered
     /// </summary>
@@ -449,4 +449,5 @@ static partial class ChatManager
             Log.LogException(ex, "SetMyMessagesAsDelivered");
         }
     }
+#endif
 }

@@ -10,12 +10,7 @@
  * run their statements one after another on the caller's open connection.
  */
 using MyPhone.Notifications;
-using MyPhone.Notifications.Json;
 using MyPhoneServer.Common;
-using MyPhoneServer.Generic;
-using MyPhoneServer.NotificationMessage;
-using MyPhoneServer.PhonebookServer;
-using BRIVOLIA.Integration.Tenant;
 using Npgsql;
 using NpgsqlTypes;
 using System.Data;
@@ -30,6 +25,7 @@ namespace MyPhoneServer.Common
 {
     static partial class ChatManager
     {
+#if !MYPHONESERVER // uncalled second copy: gateway chat delivery is synchronised by ChatManager.SetReceivedFromGateway (ChatManager.4.cs)
         internal static async Task SyncChatNotifications(NpgsqlConnection connDB, GatewayClient gw, CancellationToken token2)
         {
             // Keyed first by sender uri and then by conversation id, so each sender and
@@ -130,6 +126,8 @@ returning main.idmsg, main.msggid, main.senderno, main.senderpbx, main.sendertyp
                 }
             }
         }
+#endif
+#if !MYPHONESERVER // second copy: the one in ChatManager.4.cs is built (ClientManager.18 calls it)
         internal static async Task SetReceivedFromGateway(NpgsqlConnection connDB, NotificationChatMessageStatus message, GatewayClient gw, CancellationToken token)
         {
             // On the default path both statements select messages by integer id: the UPDATE writes
@@ -267,6 +265,8 @@ where cpme.fkid_chat_conversation_member=:idmember and cpsender.is_sender and ms
             }
 
         }
+#endif
+#if !MYPHONESERVER // used only by the SyncChatNotifications copy above
         /// <summary>
         /// Sends the permissions of every conversation whose party is among cnvId's participant
         /// gids as one batch through NotifyUsersServerMany, and the batch always holds at least one
@@ -350,6 +350,7 @@ where cpme.fkid_chat_conversation_member=:idmember and cpsender.is_sender and ms
             }
             CtiServer.GetCtiServer().ManagementServer.NotifyUsersServerMany(evList);
         }
+#endif
         /// <summary>
         /// Hides the listed conversations from extension extNum, but only if none of them is an
         /// external chat that is still active.

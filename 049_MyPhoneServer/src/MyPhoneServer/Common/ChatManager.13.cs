@@ -19,16 +19,11 @@ using MyPhone.Notifications;
 using MyPhoneServer.Bridges;
 using Npgsql;
 using SOLLAVEX.Configuration;
-using Integration.Crm.Data;
 using Integration.Crm.Storing;
 using MyPhone;
 using GenericUtilsNet;
-using PhoneConfiguration;
-using QueueTask;
 using System.Xml.Linq;
 using ExtensionUtils;
-using SOLLAVEX.ChatLogger.Wrapper;
-using SOLLAVEX.ChatWrapper;
 
 namespace MyPhoneServer.Common
 {

@@ -11,18 +11,12 @@ using MyPhone.Notifications;
 using Npgsql;
 using SOLLAVEX.Configuration;
 using System.Threading;
-using MyPhone.DBUtils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Common.Utils;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using GenericUtilsNet;
-using GenericUtils;
-using DB;
-using ServiceManagers;
-using MyPhone.Common;
 
 namespace MyPhoneServer.Common
 {
@@ -30,6 +24,7 @@ namespace MyPhoneServer.Common
 	{
         private sealed partial class AgentTakeOverContext
         {
+#if !MYPHONESERVER // second copy: the agent takeover runs in ChatManager.AgentTakesOverChat (ChatManager.5.cs)
             /// <summary>
             /// Results go into the context's fields (resp, qNo, cnvGid, idCustomer, idAgent, me,
             /// anoClients) rather than a return value, so callers read resp after awaiting.
@@ -332,6 +327,7 @@ namespace MyPhoneServer.Common
                     resp = Acknowledges.Success();
                 }
             }
+#endif
         }
     }
 }

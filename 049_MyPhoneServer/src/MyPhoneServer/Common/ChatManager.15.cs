@@ -7,7 +7,6 @@
  * message ids, seen and fetched times and lock flags, and takes the next value of the shared
  * chatSessionSequence counter.
  */
-using MediaInfo.Wrapper.Core;
 using MyPhone.Notifications;
 using Npgsql;
 using ProtoBuf;
@@ -20,22 +19,18 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading.Channels;
 using System.Xml.Linq;
-using static MyPhoneServer.ExtensionCtxInfo;
-using static MyPhoneServer.MyPhoneProfile;
-using static MyPhoneServer.MyPhoneQueueOperator;
-using static MyPhoneServer.Tenant;
 
 using SOLLAVEX.Configuration;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 using System.Threading;
-using PhoneSystem.Library;
 using System.Data.Common;
 using MyPhoneServer;
 using System.Text.Json;
 using System.Text.Unicode;
 using System.Text.Json.Serialization;
 using System.Text.Encodings.Web;
+using DateTime = System.DateTime;
 
 namespace MyPhoneServer.Common
 {	
@@ -45,6 +40,7 @@ namespace MyPhoneServer.Common
 	internal static partial class ChatManager {
 		#region > Methods : Public
 
+#if !MYPHONESERVER // uncalled second copy: forwarding and conversation set-up run through ChatManager.ForwardMessage (ChatManager.cs), ConversationIdFromPartyTask (ChatManager.8.cs) and UpdateConversation (ChatManager.5.cs)
 		/// <summary>
 		/// Public entry point that passes every argument unchanged to the private loader, which
 		/// reads the message and then creates the conversation.
@@ -52,11 +48,13 @@ namespace MyPhoneServer.Common
 		public static Task CreateConversationByCallbackAsync(int idCnvSrc, int idMessage, string username, bool unarchiveForAll, CancellationToken token) {
 			return CreateNewCnvByClientActionSCAsync(idCnvSrc, idMessage, username, unarchiveForAll, token);
 		}
+#endif
 
 		#endregion ^ ChatEnvelopes : Send Target - Predecessor ^
 
 		#region v ChatEnvelopes : Send Forwarded Message to target v
 
+#if !MYPHONESERVER // uncalled second copy: forwarding and conversation set-up run through ChatManager.ForwardMessage (ChatManager.cs), ConversationIdFromPartyTask (ChatManager.8.cs) and UpdateConversation (ChatManager.5.cs)
 		/// <summary>
 		/// When no row matches, idCnvSrc stays 0 and message and file stay null, and these values
 		/// are still passed to SendChatMessageAsync, whose result is returned.
@@ -93,6 +91,7 @@ namespace MyPhoneServer.Common
 			}
 			return await SendChatMessageAsync(client, idCnvSrc, message, file, token);
 		}
+#endif
 
 		#endregion ^ ChatEnvelopes : Send Forwarded Message to target ^
 
@@ -100,6 +99,7 @@ namespace MyPhoneServer.Common
 
 		#region v ChatEnvelopes : Set Conversation v
 
+#if !MYPHONESERVER // uncalled second copy: forwarding and conversation set-up run through ChatManager.ForwardMessage (ChatManager.cs), ConversationIdFromPartyTask (ChatManager.8.cs) and UpdateConversation (ChatManager.5.cs)
 		/// <summary>
 		/// A result that is already a ConversationInfo is filled in place; otherwise a new one is
 		/// created and filled.
@@ -118,7 +118,7 @@ namespace MyPhoneServer.Common
 				// For external conversations the party column is the external label, and the third
 				// column becomes a boolean telling whether the conversation is external; a missing
 				// row makes ok false.
-				bool ok = await DBUtils.ExecuteReaderAsync(connDB, "select case when type="+(int)ChatRecipientType.CRT_Extern + " then external_party_label else party end as party, queue_no, type = " + (int)ChatRecipientType.CRT_Extern + ", cnv_gid from chat_conversation a where id_conversation=:a limit 1;", (dr, t) => {
+				bool ok = await DBUtils.ExecuteReaderAsync(connDB, "select case when type="+(int)ChatRecipientType.CRT_External + " then external_party_label else party end as party, queue_no, type = " + (int)ChatRecipientType.CRT_External + ", cnv_gid from chat_conversation a where id_conversation=:a limit 1;", (dr, t) => {
 					party = dr.Get<string>("party");
 					queue = dr.Get<string>("queue_no");
 					isExternal = dr.Get<bool>("type");
@@ -179,7 +179,7 @@ namespace MyPhoneServer.Common
 				// External conversations load member types from 0 up to CRT_Extern, internal ones
 				// from CRT_Extern up to 10000. The left join matches extensions on participant_no
 				// cast to numeric.
-				await DBUtils.ExecuteReaderAsync(connDB, "select id_chat_conversation_member, type, participant_no, c.extension, c.display_name from chat_conversation_member a left join extensions c on c.extension=a.participant_no::numeric where fkid_conversation=$1 and type >= " + (ext ? 0: (int)ChatRecipientType.CRT_Extern) +" and type <= " + (ext ? (int)ChatRecipientType.CRT_Extern: 10000), async (dr, t) => {
+				await DBUtils.ExecuteReaderAsync(connDB, "select id_chat_conversation_member, type, participant_no, c.extension, c.display_name from chat_conversation_member a left join extensions c on c.extension=a.participant_no::numeric where fkid_conversation=$1 and type >= " + (ext ? 0: (int)ChatRecipientType.CRT_External) +" and type <= " + (ext ? (int)ChatRecipientType.CRT_External: 10000), async (dr, t) => {
 					var recipientType = (ChatRecipientType)dr.Get<int>("type");
 					var no = dr.Get<string>("participant_no");
 					var extension = dr.Get<string>("extension");
@@ -363,7 +363,7 @@ namespace MyPhoneServer.Common
 					// Takes the first non-external member in the map's enumeration order, and its
 					// extension info decides whether the caller can pick up and whether the
 					// conversation is locked.
-					var theOtherGuy = cnv.Members.Values.Where(extNumber => extNumber.RecipientType!= ChatRecipientType.CRT_Extern).FirstOrDefault();
+					var theOtherGuy = cnv.Members.Values.Where(extNumber => extNumber.RecipientType!= ChatRecipientType.CRT_External).FirstOrDefault();
 					ExtensionCtxInfo? theOtherGuyInfo = theOtherGuy != null ? ClientManager.GetExtensionInfo(theOtherGuy.ExtNumber) : null;
 					cnv.AreYouObserving = false;
 					cnv.CanPickUpExtension = theOtherGuyInfo?.QueueIdMatches(queue) == true;
@@ -375,10 +375,12 @@ namespace MyPhoneServer.Common
 				cnv.SessionSequence = chatSessionSequence ++;
 			}
 		}
+#endif
 
 		#endregion ^ ChatEnvelopes : Set Conversation ^
 		#region v ChatEnvelopes : Send CreateConversation v
 
+#if !MYPHONESERVER // uncalled second copy: forwarding and conversation set-up run through ChatManager.ForwardMessage (ChatManager.cs), ConversationIdFromPartyTask (ChatManager.8.cs) and UpdateConversation (ChatManager.5.cs)
 		/// <summary>
 		/// The query returns a message only when it sits in an external conversation whose queue
 		/// number is a local participant of that message. Only $1 is bound; the type values are
@@ -395,7 +397,7 @@ namespace MyPhoneServer.Common
 					"where id_message=$1 and (select count(*)>0 from chat_participant\r\n" +
 					"join chat_conversation_member on fkid_chat_conversation_member=id\r\n" +
 					"where fkid_message=$1 and type=" + (int)ChatRecipientType.CRT_Local + " and chat_conversation_member.participant_no=b.queue_no)\r\n" +
-					"and type=" + (int)ChatRecipientType.CRT_Extern + ";";
+					"and type=" + (int)ChatRecipientType.CRT_External + ";";
 				using var dbCommand = new NpgsqlCommand(query, connDB);
 				dbCommand.Parameters.Add(new NpgsqlParameter { Value = idMessage });
 				await DBUtils.ExecuteReaderAsync(dbCommand, async (dr, t) => {
@@ -411,6 +413,7 @@ namespace MyPhoneServer.Common
 			// queue stay null.
 			await CreateNewCnvByClientActionAsync(false, idCnvSrc, username, message, file, queue, null, unarchiveForAll, token);
 		}
+#endif
 		#endregion ^ ChatEnvelopes : Send CreateConversation ^
 
 	}

@@ -8,9 +8,7 @@
  * logged-in clients, and commits. The scope's fields carry state between stages: party, queue, the
  * member map, ids and the results.
  */
-using MyPhone.Logger;
 using MyPhone.Notifications;
-using MyPhoneServer.Common.Integrations;
 using Newtonsoft.Json;
 using Npgsql;
 using ProtoBuf;
@@ -21,34 +19,20 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
-using tcxbase;
 using SOLLAVEX.Configuration;
-using SOLLAVEX.ExtensionUtils;
 using MyPhoneServer.Bridges;
-using WeCallClient.Utils;
 using System.IO;
 using System.Threading;
-using SOLLAVEX.Webmeeting.DataLayer;
 using System.Security.Cryptography;
-using SOLLAVEX.Webmeeting;
 using System.Net.Http;
-using SOLLAVEX.AuditLog;
-using static MyPhone.DBUtils;
-using static MyPhoneServer.ClientsExtensions;
-using CCN = MyPhoneServer.Common.ClientChatNotification;
-using SOLLAVEX.UserData;
-using WeCallClient.IntegrationAPIs;
-using SOLLAVEX.QualityMonitor.DataLayer;
+using static MyPhoneServer.Common.DBUtils;
+using static MyPhoneServer.Common.ClientsExtensions;
 using System.Data.Common;
 using System.Net.Mime;
 using System.Threading.Channels;
 using ProtoBuf.Serializers;
-using SOLLAVEX.Webmeeting.ClientFramework.Sfu;
-using SOLLAVEX.QualityMonitor;
+using Microsoft.Extensions.Logging;
 
-using static MyPhoneServer.Common.Background;
-using SOLLAVEX.Integration.Crm;
-using SOLLAVEX.CallHistory.CrmDataSource.Simple;
 
 namespace MyPhoneServer.Common
 {
@@ -57,6 +41,7 @@ namespace MyPhoneServer.Common
     {
         private sealed partial class TransferChatScope
         {
+#if !MYPHONESERVER // second copy: the transfer runs in ChatManager.TransferChatTo (ChatManager.5.cs)
             /// <summary>
             /// Callers read ok and result after this returns. An early return leaves ok false with
             /// a refusal in result, and nothing is written to the database. A thrown exception
@@ -614,7 +599,7 @@ namespace MyPhoneServer.Common
                                                     Party = lastMessage.Party,
                                                     PartyNew = lastMessage.PartyNew,
                                                     Message = lastMessage.Message,
-                                                    MessageType = ChatMessageType.CMT_Text,
+                                                    MessageType = ChatMessageType.CMT_Normal,
                                                     Param = lastMessage.Param,
                                                     MsgGid = lastMessage.MsgGid,
                                                     IsNew = lastMessage.IsNew,
@@ -657,6 +642,7 @@ namespace MyPhoneServer.Common
                     }
                 }
             }
+#endif
         }
     }
 #endregion

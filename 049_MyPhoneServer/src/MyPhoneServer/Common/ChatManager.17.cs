@@ -8,27 +8,22 @@
  * queue managers whether a close is allowed, and ListEvents reads one page of events; all of them
  * use the caller's open Npgsql connection.
  */
-using Integration.Crm.Engine.Lib.Utils;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
-using MyPhone.Logging;
 using MyPhone.Notifications;
-using MyPhone.Notifications.Extensions;
-using MyPhone.OMClient;
-using MyPhone.OMClient.ChatGPT;
-using MyPhoneServer.QueueChatMonitoring;
-using MyPhoneServer.Services;
 using Npgsql;
 using NpgsqlTypes;
 using System.Data.Common;
 using System.Linq;
 using SOLLAVEX.Configuration;
 using static MyPhoneServer.Common.ClientManager;
+using Group = SOLLAVEX.Configuration.Group;
 
 namespace MyPhoneServer.Common
 {
     internal static partial class ChatManager
     {
+#if !MYPHONESERVER // uncalled second copy: the takeover's database step is ChatManager.DoDbTakeOver in ChatManager.5.cs
         /// <summary>
         /// Takes conversation idCnv over for the agent whose member id is agentId and pushes the
         /// new state to everyone involved. Nothing is returned: any exception is logged and
@@ -140,7 +135,9 @@ namespace MyPhoneServer.Common
                 Log.LogException(ex);
             }
         }
+#endif
 
+#if !MYPHONESERVER // uncalled second copy: conversations are found or made by the ConversationIdFromPartyTask in ChatManager.8.cs (ChatManager.3 and ChatCreateProcessor call it)
         /// <summary>
         /// Builds the recipient list for a new chat from startChatInfo.Party and returns a
         /// conversation key derived from it. It returns null when there are no parties or no
@@ -314,6 +311,7 @@ namespace MyPhoneServer.Common
             participantRecipients = null;
             return null;
         }
+#endif
 
         /// <summary>
         /// Reports whether the conversation of the member with memberGid may be closed for the
@@ -405,6 +403,15 @@ where chat_conversation_member.member_gid=$1;", connDB))
             }
             return OK;
         }
+        /// <summary>Which side of a dialog ListEvents reads the events for.</summary>
+        public enum DialogKind
+        {
+            Internal,
+            External,
+            Visitor,
+        }
+
+#if !MYPHONESERVER // second copy: conversation events are read by ChatManager.GetEvents (ChatManager.cs)
         /// <summary>
         /// Loads one page of conversation events on a background task. kind selects which
         /// participant number ($1) the events are filtered by and which id FillRecipient receives:
@@ -498,5 +505,6 @@ order by sender.type=0 desc, time_sent, message_type desc
                 return resp;
             });
         }
+#endif
     }
 }

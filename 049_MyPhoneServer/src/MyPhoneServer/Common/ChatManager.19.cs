@@ -1,7 +1,6 @@
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
-using MyPhoneServer.Common.UserSubscriptions;
 using Npgsql;
 using System;
 using System.Collections.Generic;
@@ -54,7 +53,7 @@ namespace MyPhoneServer.Common
 			else
 				dtSent = (DateTime)msg.Time;
 
-			var msgType = msg.MessageType ?? ChatMessageType.CMT_ChatMessage;
+			var msgType = msg.MessageType ?? ChatMessageType.CMT_Normal;
 			Log.LogDebug("SendChatToConversation(*, {Id}, {Sender}, {BridgeNumber}, {Name}, *)", idCnv, senderExt, senderPbx, senderName);
 
 			var recipients = new Dictionary<int, ChatRecipient>();
@@ -164,7 +163,7 @@ namespace MyPhoneServer.Common
 						sender = candidates.FirstOrDefault().Value; //no matter who
 				}
 
-				if (msgType == ChatMessageType.CMT_ChatMessage)
+				if (msgType == ChatMessageType.CMT_Normal)
 				{
 					if (sender == null || (sender.IsRemoved && !sender.IsQM))
 					{
@@ -268,7 +267,7 @@ namespace MyPhoneServer.Common
 					await cmd.PrepareAsync(token);
 					idMessage = await DBUtils.ExecuteCommandAsync(cmd, token);
 				}
-				bool mustInsertUnread = msgType != ChatMessageType.CMT_ChatMessage || sender.RecipientType != ChatRecipientType.CRT_Anonymous;
+				bool mustInsertUnread = msgType != ChatMessageType.CMT_Normal || sender.RecipientType != ChatRecipientType.CRT_Anonymous;
 				// Insert message for itself, without flags
 				const string CmdChatParticipant = "INSERT INTO chat_participant (fkid_message, is_received, is_sender, time_received, fkid_chat_conversation_member, is_visible) " +
 												  "VALUES (:fkid, false, true, :dtsent, :idmember, :isvisible);";
@@ -367,7 +366,7 @@ namespace MyPhoneServer.Common
 				acknowledge = Acknowledges.ExceptionOccured(ex, "SendChatToConversation");
 			}
 
-			if (msgType != ChatMessageType.CMT_ChatMessage)
+			if (msgType != ChatMessageType.CMT_Normal)
 				if (sender.RecipientType == ChatRecipientType.CRT_Anonymous)
 					recipients.Remove((int)sender.IdRecipient!);
 

@@ -16,6 +16,7 @@ using MyPhone.Notifications;
 using MyPhoneServer.Bridges;
 using Npgsql;
 using System.Runtime.CompilerServices;
+using DateTime = System.DateTime;
 
 namespace MyPhoneServer.Common;
 

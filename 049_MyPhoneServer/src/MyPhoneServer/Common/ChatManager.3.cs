@@ -13,6 +13,7 @@ using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
 using Npgsql;
 using ProtoBuf;
+using DateTime = System.DateTime;
 
 namespace MyPhoneServer.Common;
 
@@ -301,7 +302,7 @@ internal static partial class ChatManager
                   SenderName = msg.SenderName,
                   Time = msg.Time,
                   PartyNew = partyNew,
-                  MessageType = msg.MessageType ?? ChatMessageType.CMT_Text,
+                  MessageType = msg.MessageType ?? ChatMessageType.CMT_Normal,
                   Param = msg.Param,
                   MsgGid = msg.MsgGid,
                   CnvGid = msg.CnvGid,
@@ -481,7 +482,7 @@ internal static partial class ChatManager
          // id, message id and message type.
          var unreadMessages = new Lazy<object>(() => toNumber);
 
-         BRIVOLIA.Push.ChatPushMessage pmsg = new(unreadMessages, new(() => (uint)idCnv), new(() => (uint)idMsg), new(() => (uint)cmt))
+         _BRIVOLIA.Push.ChatPushMessage pmsg = new(unreadMessages, new(() => (uint)idCnv), new(() => (uint)idMsg), new(() => (uint)cmt))
          {
             ExtNumber = toNumber,
             Message = message,
@@ -489,7 +490,7 @@ internal static partial class ChatManager
             FromName = fromName ?? "unknown",
             IdCnv = idCnv,
             ImageUrl = contactSender?.ContactImage,
-            IdMessage = cmt == ChatMessageType.CMT_Text ? idMsg : 0,
+            IdMessage = cmt == ChatMessageType.CMT_Normal ? idMsg : 0,
             PhonebookLastFirst = ClientManager.PhonebookLastFirst,
             ChatMessageType = (int)cmt,
          };

@@ -17,7 +17,6 @@ using NpgsqlTypes;
 using Microsoft.Extensions.Logging;
 using LoggerNet;
 using DateTime = MyPhone.Notifications.DateTime;
-using ChatParticipant = MyPhone.Notifications.ChatParticipant;
 using Process = System.Diagnostics.Process;
 
 namespace MyPhoneServer.Common

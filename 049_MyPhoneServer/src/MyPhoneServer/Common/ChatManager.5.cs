@@ -28,7 +28,6 @@ using Newtonsoft.Json.Linq;
 using Npgsql;
 using NpgsqlTypes;
 using ProtoBuf;
-using RC;
 using SOLLAVEX.Configuration;
 using Action = System.Action;
 using DateTime = MyPhone.Notifications.DateTime;
@@ -604,6 +603,7 @@ update chat_conversation set recipients=replace(recipients, :old, :new) where id
             }
         }
 
+#if !MYPHONESERVER // second copy: the one in ChatManager.20.cs is built (its retry caller, AbstractClient.UserInfoUpdated, waits for the conversation it looks up)
         /// <summary>
         /// Registers a website visitor as a member of the current chat and links them to a pending
         /// external conversation. The visitor's identity comes from session keys: a
@@ -806,6 +806,7 @@ where not exists(select * from chat_conversation where party=:pnum and chat_star
                     return true;
                 }, CancellationToken.None);
         }
+#endif
 
         /// <summary>
         /// Takes over a conversation only when its stored taken_by_member_id compares equal to 0.
@@ -1407,7 +1408,7 @@ insert into chat_participant(fkid_chat_conversation_member, fkid_message, is_rec
                     {
                         dbCommand.Parameters.Add(new NpgsqlParameter<int>("id", idCnv));
                         dbCommand.Parameters.Add(new NpgsqlParameter<string>("my", replaceMe));
-                        dbCommand.Parameters.Add(new NpgsqlParameter<int>("mt", (int)ChatMessageType.CM_Transfer));
+                        dbCommand.Parameters.Add(new NpgsqlParameter<int>("mt", (int)ChatMessageType.CMT_Transferred));
                         dbCommand.Parameters.Add(new NpgsqlParameter<int>("mem", myId));
                         dbCommand.Parameters.Add(new NpgsqlParameter<string>("trantype", "Trasfered By"));
 
@@ -1432,7 +1433,7 @@ insert into chat_participant(fkid_chat_conversation_member, fkid_message, is_rec
                     {
                         dbCommand.Parameters.Add(new NpgsqlParameter<int>("id", idCnv));
                         dbCommand.Parameters.Add(new NpgsqlParameter<string>("my", replaceMe));
-                        dbCommand.Parameters.Add(new NpgsqlParameter<int>("mt", (int)ChatMessageType.CM_Transfer));
+                        dbCommand.Parameters.Add(new NpgsqlParameter<int>("mt", (int)ChatMessageType.CMT_Transferred));
                         dbCommand.Parameters.Add(new NpgsqlParameter<int>("mem", myId));
                         dbCommand.Parameters.Add(new NpgsqlParameter<string>("trantype", "Trasfering To"));
                         await dbCommand.ExecuteNonQueryAsync(token);
@@ -1485,7 +1486,7 @@ insert into chat_participant(fkid_chat_conversation_member, fkid_message, is_rec
                         {
                             dbCommand.Parameters.Add(new NpgsqlParameter<int>("id", idCnv));
                             dbCommand.Parameters.Add(new NpgsqlParameter<string>("my", replaceMe));
-                            dbCommand.Parameters.Add(new NpgsqlParameter<int>("mt", (int)ChatMessageType.CM_Transfer));
+                            dbCommand.Parameters.Add(new NpgsqlParameter<int>("mt", (int)ChatMessageType.CMT_Transferred));
                             dbCommand.Parameters.Add(new NpgsqlParameter<int>("mem", myId));
                             dbCommand.Parameters.Add(new NpgsqlParameter<string>("trantype", "[name]removed and replaced by [name] as a moderator"));
                             await dbCommand.ExecuteNonQueryAsync(token);

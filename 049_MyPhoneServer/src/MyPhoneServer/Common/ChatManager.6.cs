@@ -14,15 +14,15 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Integration.Crm.Interfaces;
 using Integration.Crm.Storing;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 using Npgsql;
 using MyPhone.Notifications;
 using ProtoBuf;
-using SOLLAVEX.ChatDB;
 using SOLLAVEX.Configuration;
+using Group = SOLLAVEX.Configuration.Group;
+using QueueAgent = SOLLAVEX.Configuration.QueueAgent;
 
 namespace MyPhoneServer.Common;
 
@@ -218,7 +218,7 @@ internal static partial class ChatManager
                                         x.Recipient is
                                         { RecipientType: ChatRecipientType.CRT_Local } && x.Recipient.ExtNumber == agent.DN.Number && x.IsRemoved != true);
                                     if (rcp != null) {
-                                        rcp.Staus = ClientManager.LoggedIn(agent) ? ChatRecipientStatus.CRST_Available : ChatRecipientStatus.CRST_NotAvailable;
+                                        rcp.Staus = ClientManager.LoggedIn(agent) ? ChatRecipientStatus.CRS_Available : ChatRecipientStatus.CRS_Offline;
                                     }
                                 }
                                 filled = true;
@@ -236,7 +236,7 @@ internal static partial class ChatManager
                             {
                                 if (dn is Extension ext) {
                                     var prof = ext.IsOverrideActiveNow ? ext.CurrentProfileOverride : ext.CurrentProfile; 
-                                    r.Staus = onlineProfs.Contains(prof?.Name??"") ? ChatRecipientStatus.CRST_Available : ChatRecipientStatus.CRST_NotAvailable;
+                                    r.Staus = onlineProfs.Contains(prof?.Name??"") ? ChatRecipientStatus.CRS_Available : ChatRecipientStatus.CRS_Offline;
                                     // In this fallback belongsTo ends up as the number of the last
                                     // local extension processed.
                                     belongsTo = ext.Number;

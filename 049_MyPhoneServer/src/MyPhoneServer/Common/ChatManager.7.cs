@@ -121,7 +121,7 @@ where chat_conversation_member.fkid_conversation = $1 order by id_member;", conn
                                 if (q != null) {
                                     // Within a queue, a member is online only if it is one of the
                                     // queue's agents and that agent is logged in.
-                                    cr.Staus = q.QueueAgentsSet.FirstOrDefault(y => y.DNRef.Number == cr.Recipient.ExtNumber) is { } agent && ClientManager.LoggedIn(agent) ? ChatRecipientStatus.CRS_Online : ChatRecipientStatus.CRS_Offline;
+                                    cr.Staus = q.QueueAgentsSet.FirstOrDefault(y => y.DNRef.Number == cr.Recipient.ExtNumber) is { } agent && ClientManager.LoggedIn(agent) ? ChatRecipientStatus.CRS_Available : ChatRecipientStatus.CRS_Offline;
                                 } else {
                                     if (root.GetDNByNumber(cr.Recipient.ExtNumber) is Extension e) {
                                         var fp = e.IsOverrideActiveNow ? e.CurrentProfileOverride : e.CurrentProfile;
@@ -129,7 +129,7 @@ where chat_conversation_member.fkid_conversation = $1 order by id_member;", conn
                                         // Matching is exact, with no trimming, against the
                                         // comma-separated list; an extension with no current
                                         // profile gives "" and counts as offline.
-                                        cr.Staus = online_profiles.Split(',').Contains(profile_name) ? ChatRecipientStatus.CRS_Online : ChatRecipientStatus.CRS_Offline;
+                                        cr.Staus = online_profiles.Split(',').Contains(profile_name) ? ChatRecipientStatus.CRS_Available : ChatRecipientStatus.CRS_Offline;
                                     } else {
                                         cr.Staus = ChatRecipientStatus.CRS_Offline;
                                     }

@@ -10,9 +10,7 @@
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
-using MyPhone.Server;
 using MyPhoneServer.Bridges;
-using MyPhoneServer.BRIVOLIACrmExtension.Models;
 using Npgsql;
 using System.Data.Common;
 

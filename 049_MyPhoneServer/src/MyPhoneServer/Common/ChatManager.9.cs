@@ -9,7 +9,6 @@
  * to it, and StartRemoveExtAsync drains it until StopRemoveExtAsync completes the writer or the
  * token is cancelled.
  */
-using Chexum.Objects;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;

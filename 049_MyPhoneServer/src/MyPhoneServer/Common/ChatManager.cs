@@ -13,12 +13,10 @@ using GenericUtilsNet;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
 using MyPhoneServer.Bridges;
-using MyPhoneServer.ClientHandling;
-using MyPhoneServer.Common.SmsHandleProcessor;
-using MyPhoneServer.DBStore;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using ProtoBuf;
+using DateTime = System.DateTime;
 
 namespace MyPhoneServer.Common;
 
@@ -149,7 +147,7 @@ internal static partial class ChatManager
                 }
                 // The original message id is passed along with the text and file, with dueToNotify
                 // false; the result of SendChatToConversation becomes the response.
-                return await ChatManager.SendChatToConversation(message, null, idCnvDst, client, dueToNotify: false, ChatMessageType.Regular, null, idMessage, token, file);
+                return await ChatManager.SendChatToConversation(message, null, idCnvDst, client, dueToNotify: false, ChatMessageType.CMT_Normal, null, idMessage, token, file);
             }
 
             // try monitoring conversation forwarding
@@ -214,7 +212,7 @@ internal static partial class ChatManager
 
             // Same send call as the member path, so a supervisor's forward goes out under the
             // supervisor's own client.
-            return await ChatManager.SendChatToConversation(message, null, idCnvDst, client, dueToNotify: false, ChatMessageType.Regular, null, idMessage, token, file);
+            return await ChatManager.SendChatToConversation(message, null, idCnvDst, client, dueToNotify: false, ChatMessageType.CMT_Normal, null, idMessage, token, file);
         }
         catch (Exception o)
         {

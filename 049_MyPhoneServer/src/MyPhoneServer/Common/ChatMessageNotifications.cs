@@ -12,8 +12,8 @@ using System.Data;
 using System.Data.Common;
 using MyPhoneServer.Bridges;
 using ProtoBuf;
-using MyPhoneServer.Common.Helpers;
 using DateTime = System.DateTime;
+using LoggerNet;
 
 namespace MyPhoneServer.Common
 {
@@ -328,7 +328,7 @@ where id_message = $1;", connDB))
             byte[] bytes = ClientManager.serializer.Serialize(message);
             foreach ((string os, string cs, ChatRecipientType type, bool sender) in participants)
             {
-                if (type == ChatRecipientType.CRT_Extension)
+                if (type == ChatRecipientType.CRT_Local)
                 {
                     var id = ObjectModel.InvokeOnDNType<int?, DN>(os, dn => dn?.ID);
                     if (id != null)

@@ -21,6 +21,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
+using Group = SOLLAVEX.Configuration.Group;
+using LoggerNet;
 
 namespace MyPhoneServer.Common
 {

@@ -12,22 +12,17 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using MediaInfo.DotNetWrapper.Enumerations;
 using MyPhone.Notifications;
 using MyPhoneServer.Bridges;
-using MyPhoneServer.EntityFramework;
 using ProtoBuf;
 using SOLLAVEX.Configuration;
 using _BRIVOLIA.Filesystem;
-using _BRIVOLIA.GenericUtils;
 using _BRIVOLIA.QualityMonitor;
-using CallHistory;
 using Graph.Access;
 using Graph.Access.Configuration;
 using Integration.Crm;
-using Integration.Crm.Entities;
 using Integration.Crm.Storing;
-using Message = Graph.Access.Adapters.Message;
+using LoggerNet;
 
 namespace MyPhoneServer.Common
 {

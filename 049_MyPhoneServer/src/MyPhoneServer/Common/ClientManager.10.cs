@@ -8,26 +8,14 @@
  * ClientManager.clientsHashes lock. Conference, queue and missed-call events are passed on to the
  * allConferences, allQueues and per-extension missed-call state.
  */
-using BRIVOLIA.Mail;
+using _BRIVOLIA.Mail;
 using GenericUtilsNet;
-using GenericUtilsNet.PluginUtil;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
-using MyPhone.Bridges;
-using MyPhone.Common.WebRTC;
 using MyPhone.Notifications;
-using MyPhoneServer.Archive;
 using MyPhoneServer.Bridges;
 using MyPhoneServer.Common;
-using MyPhoneServer.Common.Cfg;
-using MyPhoneServer.Common.Data;
 using MyPhoneServer.Common.WebRTC;
-using MyPhoneServer.Pkcs7Log;
-using MyPhoneServer.Pkcs7Log.Bridges;
-using MyPhoneServer.Pkcs7Log.Cfg;
-using MyPhoneServer.Pkcs7Log.DbModel;
-using MyPhoneServer.Tenant;
-using MyPhoneServer.Integration;
 using Newtonsoft.Json;
 using Npgsql;
 using ProtoBuf;
@@ -40,7 +28,7 @@ using System.Net.WebSockets;
 using System.Net.Mail;
 using System.Web;
 using SOLLAVEX.Configuration;
-using BRIVOLIA.ExtensionUtils;
+using _BRIVOLIA.ExtensionUtils;
 
 namespace MyPhoneServer.Common
 {

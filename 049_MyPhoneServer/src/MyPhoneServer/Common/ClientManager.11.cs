@@ -9,11 +9,7 @@
  * Single-contact lookups share a memory cache of lookup tasks, guarded by a lock, which can also
  * be seeded from JSON.
  */
-using BRIVOLIA.GraphAccess;
-using BRIVOLIA.QualityMonitor;
-using BRIVOLIA.Webmeeting.Bridge;
-using BRIVOLIALicenseChecker.Inner.Enums;
-using BRIVOLIALicenseWrapper;
+using _BRIVOLIA.QualityMonitor;
 using ExtensionUtils;
 using GenericUtilsNet;
 using Integration.Crm.Engine;
@@ -24,8 +20,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Kiota.Abstractions.Serialization;
 using MyPhone.Notifications;
 using MyPhoneServer.Bridges;
-using MyPhoneServer.QualityMonitor;
-using MyPhoneServerLib;
 using ProtoBuf;
 using System;
 using System.Collections.Concurrent;
@@ -45,8 +39,11 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
-using SOLLAVEX.Conpresentation;
 using ILogger = Microsoft.Extensions.Logging.ILogger;
+using Group = SOLLAVEX.Configuration.Group;
+using GroupMember = SOLLAVEX.Configuration.GroupMember;
+using ContactType = MyPhone.Notifications.ContactType;
+using Microsoft.Extensions.Logging;
 
 #nullable enable
 

@@ -7,39 +7,20 @@
  * interaction-history handler awaits. The shared _meetingStates dictionary holds the last state
  * forwarded for each meeting id, so repeated meeting-state reports are not sent to clients again.
  */
-using BRIVOLIACrypto;
-using BRIVOLIAUtils;
-using BRIVOLIA.AuditLog;
-using BRIVOLIA.GenericUtils;
-using BRIVOLIA.Push;
-using BRIVOLIA.Recordings;
+using _BRIVOLIA.AuditLog;
+using _BRIVOLIA.Push;
+using _BRIVOLIA.Recordings;
 using _BRIVOLIA.UserData;
-using BRIVOLIA.Webmeeting;
-using AuditLogExtensions;
 using ExtensionUtils;
-using FileSystemCfgEx;
-using Filesystem;
 using Integration.Crm.Engine;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 using MyPhone;
 using MyPhone.Notifications;
 using MyPhoneServer.Bridges;
-using MyPhoneServer.ChatManager.DataTypes;
 using MyPhoneServer.Common;
-using MyPhoneServer.DNProvID;
-using MyPhoneServer.FileDownloadManager;
-using MyPhoneServer.FilesProvisioning;
-using MyPhoneServer.ImageStorage;
-using MyPhoneServer.Logic.CallQualityMonitor;
 using GenNotify = MyPhone.Notifications;
-using QueueUtils;
-using MyPhoneServer.StreamRelay;
-using MyPhoneServer.Logic.CrmManager;
 using Npgsql;
-using OConnH;
-using OptionsApplyMes;
-using QualityMonitor;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -53,7 +34,7 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using SOLLAVEX.Configuration;
-using TimeExtensions;
+using DateTime = System.DateTime;
 
 namespace MyPhoneServer.Common;
 

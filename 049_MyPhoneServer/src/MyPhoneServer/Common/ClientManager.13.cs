@@ -47,7 +47,7 @@ namespace MyPhoneServer.Common
                         // next one.
                         switch (p.Action)
                         {
-                            case ActionType.Added:
+                            case ActionType.Inserted:
                             case ActionType.Updated:
                                 // Added and Updated share one path. The record is obtained by
                                 // name, so an Id is needed to confirm that the name belongs to the
@@ -599,7 +599,7 @@ namespace MyPhoneServer.Common
             public Task<IExtensible> processLoginCallback(Login msg, CallbackArgs args)
             {
                 //-- Setup client session for this object
-                return Task.FromResult(ClientManager.ProcessLogin(msg, (AbstractClient)args.Client, (RequestContext)args.Transport));
+                return Task.FromResult(ClientManager.ProcessLogin(msg, (AbstractClient)args.Client, (RequestContext)args.Transport, false));
             }
 
             /// <summary>

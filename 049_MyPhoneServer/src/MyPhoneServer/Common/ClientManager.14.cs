@@ -17,11 +17,12 @@ using System.Linq;
 using System.Data.Common;
 using System.Threading;
 using System.Threading.Tasks;
-using BRIVOLIA.Filesystem;
+using _BRIVOLIA.Filesystem;
 using SOLLAVEX.Configuration;
 using ExtensionUtils;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
+using DateTime = System.DateTime;
 
 namespace MyPhoneServer.Common
 {
@@ -69,7 +70,7 @@ namespace MyPhoneServer.Common
                         {   // CRM integration 
                             // A missing CRM context and a context without a processor are treated
                             // alike: both end at the NoPermission answer after this block.
-                            CrmUserContexts.CrmContextInfo? crmContext = CrmUtils.GetMyCrmProcessor( client.UserID, crmProcessorFactory );
+                            Integration.Crm.Storing.ICrmProcessorWrapper? crmContext = CrmUtils.GetMyCrmProcessor( client.UserID, crmProcessorFactory );
                             Integration.Crm.Engine.ICrmProcessor crmProc = crmContext?.Processor;
                             if( crmProc != null )
                             {
@@ -381,7 +382,7 @@ namespace MyPhoneServer.Common
 
                                     Log.LogDebug( $"ProcessUpdateContact: PB entry deleted id:{nums[0]}" );
                                 }
-                                else if( request.Action == ActionType.Modified )
+                                else if( request.Action == ActionType.Updated )
                                 {
                                     // An invalid image makes UpdatePhonebookEntry throw before
                                     // Save, so the error goes to the catch below and the changes

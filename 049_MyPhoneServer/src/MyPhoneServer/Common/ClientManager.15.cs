@@ -20,21 +20,16 @@ using System.Threading.Tasks;
 
 using MyPhone.Notifications;
 
-using SOLLAVEX.ConfigurationCore;
 using SOLLAVEX.Configuration;
 using ExtensionUtils;
-using GenericUtils;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Npgsql;
-using PostgreSQL.Parameter;
 using ProtoBuf;
-using SOLLAVEXHelper;
-using SOLLAVEXWebRTCEE;
-using VCE;
 using TalleTra;
-using PBXCallLogEntry = SOLLAVEX.Configuration.CallLogEntry;
+using Group = SOLLAVEX.Configuration.Group;
+using QueueAgent = SOLLAVEX.Configuration.QueueAgent;
 
 namespace MyPhoneServer.Common
 {
@@ -49,7 +44,7 @@ namespace MyPhoneServer.Common
             /// the archive step succeeded, and the method always reports Success.
             /// </summary>
             private static async Task<IExtensible> DeleteVoiceMails(Extension ext, IEnumerable<int> ids,
-                Func<BRIVOLIA.Filesystem.RemoteStorageSubsystem, BRIVOLIA.Filesystem.IRemoteStorageService>
+                Func<_BRIVOLIA.Filesystem.RemoteStorageSubsystem, _BRIVOLIA.Filesystem.IRemoteStorageService>
                     remoteStorageServiceFactory)
             {
                 // Collects the rows so that all of them are removed by a single OMDelete call
@@ -72,7 +67,7 @@ namespace MyPhoneServer.Common
                     // as false.
                     if (mail.IsArchived == true)
                     {
-                        var remoteStorageService = remoteStorageServiceFactory(BRIVOLIA.Filesystem.RemoteStorageSubsystem.VoiceMail);
+                        var remoteStorageService = remoteStorageServiceFactory(_BRIVOLIA.Filesystem.RemoteStorageSubsystem.VMAIL);
 
                         if (remoteStorageService.IsConfigured())
                         {
@@ -107,7 +102,7 @@ namespace MyPhoneServer.Common
             /// Archive failures or missing storage still end in Success.
             /// </summary>
             private static async Task<IExtensible> DeleteOneVoiceMail(Extension ext, int id,
-                Func<BRIVOLIA.Filesystem.RemoteStorageSubsystem, BRIVOLIA.Filesystem.IRemoteStorageService>
+                Func<_BRIVOLIA.Filesystem.RemoteStorageSubsystem, _BRIVOLIA.Filesystem.IRemoteStorageService>
                     remoteStorageServiceFactory)
             {
                 VoiceMail mail;
@@ -120,7 +115,7 @@ namespace MyPhoneServer.Common
                 if (mail.IsArchived == true)
                 {
                     var remoteStorageService =
-                        remoteStorageServiceFactory(BRIVOLIA.Filesystem.RemoteStorageSubsystem.VoiceMail);
+                        remoteStorageServiceFactory(_BRIVOLIA.Filesystem.RemoteStorageSubsystem.VMAIL);
 
                     if (remoteStorageService.IsConfigured())
                     {
@@ -149,7 +144,7 @@ namespace MyPhoneServer.Common
             /// </summary>
             public async Task<IExtensible> processRequestPlayVoiceMailCallback(RequestPlayVoiceMail msg,
                 CallbackArgs args,
-                Func<BRIVOLIA.Filesystem.RemoteStorageSubsystem, BRIVOLIA.Filesystem.IRemoteStorageService>
+                Func<_BRIVOLIA.Filesystem.RemoteStorageSubsystem, _BRIVOLIA.Filesystem.IRemoteStorageService>
                     remoteStorageServiceFactory)
             {
                 IClient client = args.Client;
@@ -187,7 +182,7 @@ namespace MyPhoneServer.Common
                         if (vm.IsArchived == true)
                         {
                             var remoteStorageService =
-                                remoteStorageServiceFactory(BRIVOLIA.Filesystem.RemoteStorageSubsystem.VoiceMail);
+                                remoteStorageServiceFactory(_BRIVOLIA.Filesystem.RemoteStorageSubsystem.VMAIL);
 
                             if (remoteStorageService.IsConfigured())
                             {
@@ -326,7 +321,7 @@ namespace MyPhoneServer.Common
                         else
                         {
                             // Any folder type not named here stays disallowed for non-admins.
-                            if (folder is UsersFolder.Voicemail or UsersFolder.VoicemailGreetings)
+                            if (folder is UsersFolder.VoiceMailFolder or UsersFolder.GreetingsFolder)
                             {
                                 //anonymous can play their own voicemais and personal greetings
                                 allowed = true;
@@ -429,8 +424,8 @@ namespace MyPhoneServer.Common
                             }
                             else
                             {
-                                if (folder is UsersFolder.VoicemailGreetings
-                                    or UsersFolder.Voicemail) //anonymous can play their own voicemais and personal greetings
+                                if (folder is UsersFolder.GreetingsFolder
+                                    or UsersFolder.VoiceMailFolder) //anonymous can play their own voicemais and personal greetings
                                     allowed = true;
                             }
 
@@ -481,7 +476,7 @@ namespace MyPhoneServer.Common
             /// </summary>
             public async Task<IExtensible> processRequestPlayRecordingCallback(RequestPlayRecording msg,
                 CallbackArgs args,
-                BRIVOLIA.Recordings.IRecordings recordings)
+                _BRIVOLIA.Recordings.IRecordings recordings)
             {
                 IClient client = args.Client;
 
@@ -493,7 +488,7 @@ namespace MyPhoneServer.Common
                     if (msg.Id == null)
                         return Acknowledges.FileNotFound;
 
-                    var recs = await recordings.Lookup(callType: BRIVOLIA.Recordings.RecordingCallTypeFilter.SystemRecording,
+                    var recs = await recordings.Lookup(callType: _BRIVOLIA.Recordings.RecordingCallTypeFilter.SystemRecording,
                         conversationID: client.UserID,
                         recordingID: msg.Id.Value);
 
@@ -672,7 +667,7 @@ namespace MyPhoneServer.Common
             /// Builds new mail settings from the configuration root on every read, so the current
             /// sender address is returned each time.
             /// </summary>
-            private static string MailServerFromAddress { get { return new BRIVOLIA.Mail.MailSettings(PhoneSystem.Root).FromAddress; } }
+            private static string MailServerFromAddress { get { return new _BRIVOLIA.Mail.MailSettings(PhoneSystem.Root).FromAddress; } }
         }
     }
 }

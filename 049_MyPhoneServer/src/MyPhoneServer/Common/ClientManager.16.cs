@@ -15,7 +15,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using BRIVOLIA.Mail;
+using _BRIVOLIA.Mail;
 using System.Xml.Linq;
 using System.Net;
 using LoggerNet;

@@ -13,19 +13,16 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using BRIVOLIA.Recordings;
+using _BRIVOLIA.Recordings;
 using ExtensionUtils;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
 using MyPhoneServer.Bridges;
-using MyPhoneServer.Extensions.Asterisk;
-using MyPhoneServer.Kubernetes;
-using MyPhoneServer.LookupClass;
 using Npgsql;
 using ProtoBuf;
 using SOLLAVEX.Configuration;
-using ClientTypes = ExtensionUtils.ClientTypes;
+using ClientTypes = MyPhoneServer.Common.ClientTypes;
 
 namespace MyPhoneServer.Common
 {
@@ -233,12 +230,12 @@ namespace MyPhoneServer.Common
             /// Maps the notification participant filter onto the recordings filter field by field;
             /// a null filter becomes an empty filter instead of null.
             /// </summary>
-            private static BRIVOLIA.Recordings.ParticipantFilter ConvertPartFilter(MyPhone.Notifications.ParticipantFilter filter)
+            private static _BRIVOLIA.Recordings.ParticipantFilter ConvertPartFilter(MyPhone.Notifications.ParticipantFilter filter)
             {
                 if (filter == null)
                     return new();
 
-                return new BRIVOLIA.Recordings.ParticipantFilter
+                return new _BRIVOLIA.Recordings.ParticipantFilter
                 {
                     CallerId = filter.CallerId,
                     DNName = filter.DNName,
@@ -643,7 +640,7 @@ namespace MyPhoneServer.Common
                     string closeMessage = null;
                     var msgType = ChatMessageType.CMT_ClosedByProvider;
 
-                    if (reason == ExternalChatCloseReason.ECCR_TimeOut)
+                    if (reason == ExternalChatCloseReason.ECCR_AutoClose)
                     {
                         closeMessage = "Conversation has been closed because business messaging allows up to 24 hours to respond to customer.";
                     }

@@ -23,18 +23,17 @@ using System.Threading.Tasks;
 using SOLLAVEX.PBXAPI;
 using Microsoft.Extensions.Options;
 using GenericUtilsNet;
-using MyPhoneServer.Detection;
 using System.Data;
 using System.Net.Http.Headers;
 using System.Globalization;
 using Wm.PortalServer;
 using Wm.Statistics;
 using System.Collections.Generic;
-using Wm.Server.Utils.Configuration;
-using BRIVOLIA.Mail;
+using _BRIVOLIA.Mail;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
-using Wm.MeetingNotificationsExtension.AppSettings;
+using DateTime = System.DateTime;
+using LoggerNet;
 
 namespace MyPhoneServer.Common
 {
@@ -214,7 +213,7 @@ namespace MyPhoneServer.Common
                     participant.Extension!,
                     parameter => WmMailStrings.ComposeInviteEmailText(meeting, stat, participant, parameter),
                     MailTemplateSender.GetPrimaryGroupNumber((ParticipantDTO?)null, meeting.PBXGroup?.Number),
-                    attachments: new List<BRIVOLIA.Mail.Attachment> { ConferenceUtils.CreateConference(meeting, stat) }
+                    attachments: new List<_BRIVOLIA.Mail.Attachment> { ConferenceUtils.CreateConference(meeting, stat) }
                 );
             }
 

@@ -16,8 +16,8 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using BRIVOLIA.Mail;
-using BRIVOLIA.QualityMonitor;
+using _BRIVOLIA.Mail;
+using _BRIVOLIA.QualityMonitor;
 using _BRIVOLIA.UserData;
 using ExtensionUtils;
 using GenericUtilsNet;
@@ -28,7 +28,9 @@ using Newtonsoft.Json;
 using ProtoBuf;
 using SOLLAVEX.Configuration;
 using TalleTra;
-using BlackListManager = InjectionVariables.BlackListManager;
+using Group = SOLLAVEX.Configuration.Group;
+using GroupMember = SOLLAVEX.Configuration.GroupMember;
+using DateTime = System.DateTime;
 
 #nullable enable
 
@@ -56,7 +58,7 @@ static internal partial class ClientManager
             // Records are matched on the first non-empty segment of their name, so "101/a" and
             // "/101/a" both belong to extension 101.
             voiceMailBoxes[ext.Number] = vmails = new ( 
-                PhoneSystem.Root.GetAllStatisticsRecords( "S_VOICEMAIL" )
+                SOLLAVEX.Configuration.PhoneSystem.Root.GetAllStatisticsRecords( "S_VOICEMAIL" )
                 .Where(x => x.GetName().Split('/', StringSplitOptions.RemoveEmptyEntries )[0] == dn.Number), ext.ID );
 
             // NotifyClientSync takes the clientsHashes lock before sending, so the send does not
@@ -157,9 +159,9 @@ static internal partial class ClientManager
 
             // GroupBy yields each extension number once, so ToDictionary never meets a duplicate
             // key. For example, records "101/a" and "101/b" form one group under "101".
-            var boxes = PhoneSystem.Root.InitializeStatistics( "S_VOICEMAIL" ).GroupBy( x => x.GetName().Split('/', StringSplitOptions.RemoveEmptyEntries)[0] ).ToDictionary(x => x.Key, x => x);
+            var boxes = SOLLAVEX.Configuration.PhoneSystem.Root.InitializeStatistics( "S_VOICEMAIL" ).GroupBy( x => x.GetName().Split('/', StringSplitOptions.RemoveEmptyEntries)[0] ).ToDictionary(x => x.Key, x => x);
 
-            using ( var dns = PhoneSystem.Root.GetExtensions().GetDisposer() )
+            using ( var dns = SOLLAVEX.Configuration.PhoneSystem.Root.GetExtensions().GetDisposer() )
                 foreach ( var dn in dns )
                 {
                     if (boxes.TryGetValue(dn.Number, out var b))
@@ -288,7 +290,7 @@ static internal partial class ClientManager
     {
         SOLLAVEXEventSource source = SOLLAVEXEventSource.LoginFailed; // default source login failed
         if( !String.IsNullOrEmpty( client.UserID ) )
-            using( DN dN = PhoneSystem.Root.GetDNByNumber( client.UserID ) )
+            using( DN dN = SOLLAVEX.Configuration.PhoneSystem.Root.GetDNByNumber( client.UserID ) )
                 // if user id is a SIP trunk, block it as SipPeerInvite, network trunks and provider(SIP connector) use it
                 source = dN is ExternalLine ? SOLLAVEXEventSource.SipPeerInvite : SOLLAVEXEventSource.LoginFailed;
 
@@ -332,7 +334,7 @@ static internal partial class ClientManager
             if( System.String.IsNullOrEmpty( ip ) || IPAddress.IsLoopback( System.Net.IPAddress.Parse( ip ) ) )
                 return;
 
-            if( !BlackListManager.IsWhiteListed( ip ) )
+            if( !InjectionVariables.BlackListManager.IsWhiteListed( ip ) )
             {
                 if( _freshInstance )
                 {
@@ -357,7 +359,7 @@ static internal partial class ClientManager
                         return;
 
                     Log.LogError( "IP {Ip} is blacklisted", ip );
-                    BlackListManager.BlockIP( ip, userAgent, $"{BlackListManager.GetSourceName( source )} blocked - BRIVOLIA API Component", source );
+                    InjectionVariables.BlackListManager.BlockIP( ip, userAgent, $"{InjectionVariables.BlackListManager.GetSourceName( source )} blocked - BRIVOLIA API Component", source );
 
                     // The counter is dropped once the IP is blocked, so a later failure from the
                     // same address starts again at one.
@@ -570,7 +572,7 @@ static internal partial class ClientManager
     /// </summary>
     private static void CheckSystemOwner( bool send )
     {
-        using ( var allGroups = PhoneSystem.Root.GetAll<Group>().GetDisposer())
+        using ( var allGroups = SOLLAVEX.Configuration.PhoneSystem.Root.GetAll<Group>().GetDisposer())
         {
             bool newHaveSystemOwner = allGroups.Any(x => x.GroupMembers.Any(r => r.CumulativeRights.rolename == "system_owners"));
 
@@ -583,7 +585,7 @@ static internal partial class ClientManager
 
                     if (HasSystemOwner == false)
                     {
-                        PhoneSystem.Root.ReportLogEvent(PhoneSystem.LogEventEntryType.Error, "Web Manager",
+                        SOLLAVEX.Configuration.PhoneSystem.Root.ReportLogEvent(PhoneSystem.LogEventEntryType.Error, "Web Manager",
                             30046);
                     }
                 }

@@ -13,13 +13,15 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using BRIVOLIA.Mail;
-using BRIVOLIA.Recordings;
+using _BRIVOLIA.Mail;
+using _BRIVOLIA.Recordings;
 using ExtensionUtils;
 using GenericUtilsNet;
 using MyPhone.Notifications;
 using SOLLAVEX.Configuration;
 using Wm.PortalServer;
+using Group = SOLLAVEX.Configuration.Group;
+using GroupMember = SOLLAVEX.Configuration.GroupMember;
 
 namespace MyPhoneServer.Common
 {

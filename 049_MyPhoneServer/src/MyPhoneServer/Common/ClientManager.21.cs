@@ -15,12 +15,13 @@ using Newtonsoft.Json;
 using Npgsql;
 using ExtensionUtils;
 
-using IRecordings = BRIVOLIA.Recordings.IRecordings;
+using IRecordings = _BRIVOLIA.Recordings.IRecordings;
 
-using BRIVOLIA.Recordings;
+using _BRIVOLIA.Recordings;
 using Microsoft.Extensions.Logging;
 using Integration.Crm.Engine;
-using BRIVOLIA.CallHistory;
+using _BRIVOLIA.CallHistory;
+using ContactType = MyPhone.Notifications.ContactType;
 
 namespace MyPhoneServer.Common
 {
@@ -28,6 +29,7 @@ namespace MyPhoneServer.Common
     {
         internal partial class ServerMessageProcessor : MyPhone.Notifications.ServerMessageProcessor<CallbackArgs>
         {
+#if !MYPHONESERVER // second copy: RequestGetMeetingDetails is handled by processRequestGetMeetingDetailsCallback (ClientManager.19.cs)
             internal async Task<ProtoBuf.IExtensible> ProcessGetMeetingDetails(IClient client, MyPhone.Notifications.RequestGetMeetingDetails message, CancellationToken cancel)
             {
                 MyPhone.Notifications.ResponseMeetingDetails result = new MyPhone.Notifications.ResponseMeetingDetails();
@@ -99,6 +101,8 @@ namespace MyPhoneServer.Common
                 }
                 return result;
             }
+#endif
+#if !MYPHONESERVER // second copy: RequestGetRecordings is handled by processRequestGetRecordingsCallback (ClientManager.18.cs)
             internal async Task<ProtoBuf.IExtensible> ProcessGetRecordings(IClient client, MyPhone.Notifications.RequestGetRecordings message, IRecordings recordings, CancellationToken cancel)
             {
                 try
@@ -126,7 +130,7 @@ namespace MyPhoneServer.Common
                         }
                     }
                     var result = await recordings.Lookup(
-                        message.InternalCallsOnly.GetValueOrDefault() ? RecordingCallTypeFilter.Internal : RecordingCallTypeFilter.Any,
+                        message.InternalCallsOnly.GetValueOrDefault() ? RecordingCallTypeFilter.Local : RecordingCallTypeFilter.All,
                         after,
                         before,
                         searchType: default(int?),
@@ -187,7 +191,7 @@ namespace MyPhoneServer.Common
                                         contact = LookupCollection.ExactMatch(number,
                                             client.DNHash,
                                             true, true, true,
-                                            DnType.Internal | DnType.WebclientUser | DnType.Voicemail | DnType.WebStandaloneUser | DnType.ExternalLine | DnType.Park | DnType.Queue | DnType.RingGroup | DnType.Conference | DnType.Monitor,
+                                            DnType.Extension | DnType.WebclientUser | DnType.Voicemail | DnType.WebStandaloneUser | DnType.ExternalLine | DnType.Parking | DnType.Queue | DnType.RingGroup | DnType.Conference | DnType.Monitor,
                                             null);
                                         callids.Add(number, contact);
                                     }
@@ -207,6 +211,8 @@ namespace MyPhoneServer.Common
                     return Acknowledges.ExceptionOccured(ex, "GetRecordings");
                 }
             }
+#endif
+#if !MYPHONESERVER // second copy: RequestUpdateGroup is handled by processRequestUpdateGroupCallback (ClientManager.12.cs), which the dispatcher calls
             internal ProtoBuf.IExtensible ProcessUpdateGroup(IClient client, MyPhone.Notifications.RequestUpdateGroup message, IPhoneSystem ps)
             {
 
@@ -374,7 +380,9 @@ namespace MyPhoneServer.Common
                 }
                 return Acknowledges.Success(null);
             }
+#endif
 
+#if !MYPHONESERVER // second copy: RequestUpdateContact is handled by ProcessUpdateContact in ClientManager.14.cs (the form processRequestUpdateContactCallback calls)
             internal async Task<ProtoBuf.IExtensible> ProcessUpdateContact(IClient client, RequestUpdateContact request, IPhoneSystem ps, CancellationToken token)
             {
                 return ObjectModel.InvokeOnDNType(client.UserID, (SOLLAVEX.Configuration.Extension ext) =>
@@ -473,7 +481,9 @@ namespace MyPhoneServer.Common
                     }
                 });
             }
+#endif
 
+#if !MYPHONESERVER // second copy: used only by the ProcessUpdateContact copy above
             internal async Task AttachNewContactAsync(IClient client, RequestUpdateContact request, IPhoneSystem ps, CrmSearchResult crmSearchResult, CancellationToken token)
             {
                 var json = new Lazy<string>(() => JsonConvert.SerializeObject(crmSearchResult));
@@ -557,6 +567,7 @@ namespace MyPhoneServer.Common
                     }
                 }
             }
+#endif
         }
     }
 }

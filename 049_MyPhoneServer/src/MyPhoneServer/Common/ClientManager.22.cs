@@ -16,7 +16,8 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
 using Wm.PortalServer;
-using BRIVOLIA.Mail;
+using _BRIVOLIA.Mail;
+using DateTime = System.DateTime;
 
 namespace MyPhoneServer.Common
 {
@@ -139,7 +140,7 @@ namespace MyPhoneServer.Common
                             ReplyTo = meeting.Organizer.Email,
                             IsBodyHtml = body.Contains("<html>"),
                             DisplayName = meeting.Organizer.Name?.Replace("\r", "").Replace("\n", " "),
-                            Attachments = new BRIVOLIA.Mail.Attachment[1] { ConferenceUtils.CreateConference(stringBuilder.ToString()) },
+                            Attachments = new _BRIVOLIA.Mail.Attachment[1] { ConferenceUtils.CreateConference(stringBuilder.ToString()) },
                             GroupNumber = groupNumber
                         }, CancellationToken.None);
                     }

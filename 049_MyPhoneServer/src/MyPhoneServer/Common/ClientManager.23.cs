@@ -29,6 +29,7 @@ namespace MyPhoneServer.Common
 {
     static partial class ClientManager
     {
+#if !MYPHONESERVER // second copy: RequestMyInfo is handled by ProcessRequestMyInfo in ClientManager.3.cs (the form processRequestMyInfoCallback calls)
         /// <summary>
         /// Always returns an acknowledgement synchronously. For website chat routes the
         /// conversation work continues after it returns, so the client may get the acknowledgement
@@ -357,6 +358,7 @@ namespace MyPhoneServer.Common
             }
 
         }
+#endif
 
         /// <summary>
         /// Transfers the connection to request.Destination, passing the DN of the line carrying the

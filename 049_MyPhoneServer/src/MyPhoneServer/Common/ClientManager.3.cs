@@ -7,7 +7,6 @@
  * archived items asynchronously from remote storage.
  */
 using _BRIVOLIA.Filesystem;
-using Common.Messages;
 using ExtensionUtils;
 using GenericUtilsNet;
 using Integration.Crm.Storing;
@@ -23,6 +22,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
+using HttpClient = MyPhoneServer.Http.HttpClient;
 
 namespace MyPhoneServer.Common
 {
@@ -51,13 +51,13 @@ namespace MyPhoneServer.Common
                 // When CRM contacts are hidden, each list the client left unconstrained is limited
                 // to Company and Internal entries.
                 if (musk is null && HideCrmContacts)
-                    musk = ContactOptionMask.Company | ContactOptionMask.Internal;
+                    musk = ContactOptionMask.CO_BRIVOLIA;
                 if (muskCompany is null && HideCrmContacts)
-                    muskCompany = ContactOptionMask.Company | ContactOptionMask.Internal;
+                    muskCompany = ContactOptionMask.CO_BRIVOLIA;
 
                 var response = new ResponseLookup();
                 // With no SearchBy, the input is matched against number, first name and last name.
-                var mask = (SearchByMask?)request.SearchBy ?? (SearchByMask.Number | SearchByMask.FirstName | SearchByMask.LastName);
+                var mask = (SearchByMask?)request.SearchBy ?? (SearchByMask.SBM_ExtNumber | SearchByMask.SBM_OtherNumber | SearchByMask.SBM_FirstName | SearchByMask.SBM_LastName);
                 // A missing SysExtsMask becomes 0, and then the queue availability step below is
                 // skipped.
                 var sysDnMask = (DnType)(request.SysExtsMask ?? 0);
@@ -364,7 +364,7 @@ namespace MyPhoneServer.Common
                     // extension number and file name, and the whole file is buffered in memory.
                     if (vm.IsArchived == true)
                     {
-                        var remoteStorageService = remoteStorageServiceFactory(RemoteStorageSubsystem.VoiceMailArchive);
+                        var remoteStorageService = remoteStorageServiceFactory(RemoteStorageSubsystem.VMAIL);
                         if (remoteStorageService.IsConfigured())
                         {
                             using (var remoteFile = remoteStorageService.OpenFile(ext.Number, vm.Filename))

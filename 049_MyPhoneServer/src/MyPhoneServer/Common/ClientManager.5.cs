@@ -10,16 +10,15 @@ using Integration.Crm.Storing;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
-using MyPhoneServer.AuditLog;
+using ProtoBuf;
 using MyPhoneServer.Bridges;
 using MyPhoneServer.Common;
 using MyPhoneServer.Http;
 
 using SOLLAVEX.Configuration;
 
-using SOLLAVEX.QualityMonitor.Reports;
-using TermCap;
 using Version = System.Version;
+using HttpClient = MyPhoneServer.Http.HttpClient;
 
 namespace MyPhoneServer.Common;
 

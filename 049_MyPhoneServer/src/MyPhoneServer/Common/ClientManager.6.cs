@@ -18,25 +18,19 @@ using System.Threading;
 using System.Threading.Tasks;
 using MyPhone;
 using MyPhone.Notifications;
-using MyPhone.Notifications.SupportCenter;
 using MyPhoneServer;
 using MyPhoneServer.Bridges;
 using ProtoBuf;
 using SOLLAVEX.Configuration;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
-using CdrStorage;
-using SOLLAVEX.CallControl;
-using GenericUtils;
 using Microsoft.Extensions.Caching.Memory;
-using ObjectModel = SOLLAVEX.Configuration.ObjectModel;
+using ObjectModel = MyPhoneServer.ObjectModel;
 using PS = SOLLAVEX.Configuration.PhoneSystem;
-using SOLLAVEX.Provisioning;
-using MyPhoneServer.Integration;
-using MyPhone.Utils;
-using BRIVOLIA.QualityMonitor;
+using _BRIVOLIA.QualityMonitor;
 using System.Text.Json;
-using ChatFilesManager = MyPhoneServer.ChatFilesManager;
+using ChatFilesManager = MyPhoneServer.Common.ChatFilesManager;
+using Group = SOLLAVEX.Configuration.Group;
 
 namespace MyPhoneServer.Common
 {
@@ -296,7 +290,7 @@ namespace MyPhoneServer.Common
                     // an empty name.
                     var receiver = BridgeManager.GetReceiver(rcp.BridgeNumber);
                     rcp.Name = receiver?.FindRemoteName(rcp.ExtNumber) ?? "";
-                    rcp.RecipientType = receiver != null ? ChatRecipientType.CRT_Remote : ChatRecipientType.CRT_Unknown;
+                    rcp.RecipientType = receiver != null ? ChatRecipientType.CRT_brivoliaBridge : ChatRecipientType.CRT_Unknown;
                 }
                 // Local entries that did not resolve to an extension are rejected, except the one
                 // fixed number tested here, which passes through unchanged.

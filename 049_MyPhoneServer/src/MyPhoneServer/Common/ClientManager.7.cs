@@ -8,17 +8,9 @@
  * connection from the DN type, shared groups, licence and queue management. Exceptions are logged
  * and mapped to failure acknowledges rather than thrown to the caller.
  */
-using MediaEngine;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
-using MyPhone.Notifications.ConferenceControl;
-using MyPhone.Notifications.Messages;
-using Notifications;
-using Notifications.I3CX;
-using Notifications.Xhr;
 using ProtoBuf;
-using Shared.Providers;
-using Shared.Recordings;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -28,28 +20,15 @@ using System.Runtime.Serialization.Json;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using SOLLAVEX.AuditLogger;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.PBXAPI;
-using SOLLAVEX.HTTPClient;
-using SOLLAVEX.InAppChat;
-using SOLLAVEX.Remoting;
 using Microsoft.Extensions.DependencyInjection;
-using BRIVOLIA.DeskPhone;
-using BRIVOLIA.DeskPhone.Model;
 using Microsoft.Extensions.Logging.Abstractions;
 using ChatRecipientType = MyPhone.Notifications.ChatRecipientType;
 using ChatMessage = MyPhone.Notifications.ChatMessage;
-using SOLLAVEX.Applications;
-using ChatMessages = SOLLAVEX.InAppChat.ChatMessages;
-using SOLLAVEX.Webmeeting.Database;
-using SOLLAVEX.Webmeeting.Protocol;
-using SOLLAVEX.XAPI.Model;
-using CommonRightsCache = SOLLAVEX.Configuration.CommonRightsCache;
-using CallHistory = SOLLAVEX.CallHistory.CallHistory;
-using Contact = BRIVOLIA.DeskPhone.Model.Contact;
-using SOLLAVEX.XAPI;
 using ExtensionUtils;
+using Queue = SOLLAVEX.Configuration.Queue;
+using LoggerNet;
 
 namespace MyPhoneServer.Common
 {
@@ -185,7 +164,7 @@ namespace MyPhoneServer.Common
                                 manageCalls |= canPickUp && License.AllFeaturesEnabled
                                                          && connState2.OtherPartyDn != extension.Number
                                                          && connState2.OtherPartyType is not DnType.Group
-                                                             and not DnType.Queue and not DnType.ParkedCalls
+                                                             and not DnType.Queue and not DnType.Parking
                                                              and not DnType.WebMeeting
                                                              and not DnType.OutboundCampaign
                                                              and not DnType.InboundCampaign;
@@ -443,7 +422,7 @@ namespace MyPhoneServer.Common
                                     if (l != null && (l.Capabilities & ConnectionCapabilities.CC_Transfer) != 0)
                                     {
                                         var dst = CallStorage.GetCallState(lcall.CallID)?.GetConnectionState(request.destinationLocalConnectionId ?? -1);
-                                        if (dst is { State: LocalConnectionState.Alerting or LocalConnectionState.Connected or LocalConnectionState.Dialing })
+                                        if (dst is { State: LocalConnectionState.Ringing or LocalConnectionState.Connected or LocalConnectionState.Dialing })
                                         {
                                             await CallControlAPI.TransferAsync(lcall, dst);
                                             return Acknowledges.Success("Local call transferred");
@@ -942,7 +921,7 @@ namespace MyPhoneServer.Common
                     // other than the user's, checked both by reference and by Equals. If there is
                     // none, pickFromDN is null and is passed on as null.
                     var pickFromDN = state?.Connections
-                            .FirstOrDefault(x => x.State == LocalConnectionState.Alerting && x.DN != dn && !x.DN.Equals(dn))?.DN.Number;
+                            .FirstOrDefault(x => x.State == LocalConnectionState.Ringing && x.DN != dn && !x.DN.Equals(dn))?.DN.Number;
 
                     await CallControlAPI.PickupAsync(dn.Number, pickFromDN);
                     return Acknowledges.Success("Pickup call notified");

@@ -15,7 +15,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using _BRIVOLIA.ExtensionUtils;
-using _BRIVOLIA.QualityMonitor.Serialization;
 using _BRIVOLIA.UserData;
 using GenericUtilsNet;
 using LoggerNet;

@@ -14,28 +14,18 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
 using ExtensionUtils;
-using FreeImageAPI;
 using Integration.Crm;
-using MediaInfoLib;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
 using MyPhoneServer.Bridges;
-using MyPhoneServer.Common.Archive;
 using MyPhoneServer.Common.WebRTC;
 using Npgsql;
 using SOLLAVEX.Configuration;
-using SOLLAVEX.Configuration.OMCallCollector;
-using SOLLAVEX.QualityMonitor;
 using ActionType = MyPhone.Notifications.ActionType;
-using ContactUpdate = MyPhoneServer.Common.Archive.ContactUpdate;
-using HisRecord = MyPhone.Notifications.HisRecord;
-using RecSession = MyPhone.Notifications.RecSession;
-using RegistryInfo = MyPhone.Notifications.RegistryInfo;
-using Scope = SOLLAVEX.Configuration.Scope;
-using ServerConnectionInfo = MyPhone.Notifications.ServerConnectionInfo;
-using ServerLicense = MyPhone.Notifications.ServerLicense;
-using ServerStatus = MyPhone.Notifications.ServerStatus;
 using Task = System.Threading.Tasks.Task;
+using Group = SOLLAVEX.Configuration.Group;
+using GroupMember = SOLLAVEX.Configuration.GroupMember;
+using static SOLLAVEX.Configuration.OMCallCollector;
 
 namespace MyPhoneServer.Common
 {
@@ -59,6 +49,15 @@ namespace MyPhoneServer.Common
             Entity<Tenant, TenantObject>.ISubscriber, ISubscriber<Tenant, TenantObject>,
             Entity<Statistics, VoiceMailEntryObject>.ISubscriber, ISubscriber<Statistics, VoiceMailEntryObject>
         {
+            /// <summary>
+            /// The connection to the configuration server: requests are refused while it is gone
+            /// (ConfigurationServerConnected), and served again once it is back.
+            /// </summary>
+            public void EventListener(Operation op, PhoneSystem obj, ServerConnectionObject name)
+            {
+                ConfigurationServerConnected = op != Operation.Deleted;
+            }
+
             public void EventListener(Operation op, DN obj, DNObject name)
             {
                 // On Reloaded, queues, bridges, the override schedule and the mapping are rebuilt
@@ -212,10 +211,10 @@ namespace MyPhoneServer.Common
                         {
                             Id = obj.ID,
                             Action = ActionType.Deleted,
-                            ContactType = (dn == null ? ContactType.CONTACT : ContactType.USER)
+                            ContactType = (dn == null ? ContactType.CompanyPhonebook : ContactType.LocalUser)
                         };
                     else if (op == Operation.Updated || op == Operation.Inserted)
-                        resp.Update = new MyPhone.Notifications.Contact(obj, dn == null ? ContactType.CONTACT : ContactType.USER);
+                        resp.Update = new MyPhone.Notifications.Contact(obj, dn == null ? ContactType.CompanyPhonebook : ContactType.LocalUser);
                     
                     // Plain contact changes go to all clients except bridges. Changes to a user
                     // entry go only to the clients of that DN.

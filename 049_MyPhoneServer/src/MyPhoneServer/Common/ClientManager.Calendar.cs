@@ -8,9 +8,13 @@
  * PIN with default times for a new conference.
  */
 using MyPhone.Notifications;
+using ProtoBuf;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using SOLLAVEX.Configuration;
+using DateTime = System.DateTime;
+using LoggerNet;
+using Microsoft.Extensions.Logging;
 
 namespace MyPhoneServer.Common
 {

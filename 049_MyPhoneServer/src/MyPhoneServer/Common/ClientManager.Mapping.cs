@@ -18,27 +18,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
 using _BRIVOLIA.AuditLog;
-using _BRIVOLIA.Authentication;
-using _BRIVOLIA.Authentication.Responses;
-using _BRIVOLIA.CallLog;
-using _BRIVOLIA.Chat;
-using _BRIVOLIA.Common;
-using _BRIVOLIA.Database;
-using _BRIVOLIA.DeviceProvisioning;
 using _BRIVOLIA.Filesystem;
-using _BRIVOLIA.Informer;
-using _BRIVOLIA.Integration.Crm;
-using _BRIVOLIA.LDAP;
 using _BRIVOLIA.Mail;
-using _BRIVOLIA.Montage;
-using _BRIVOLIA.Provisioning;
 using _BRIVOLIA.QualityMonitor;
 using _BRIVOLIA.Recordings;
-using _BRIVOLIA.Statistics;
-using _BRIVOLIA.Util;
-using _BRIVOLIA.Util.FeatureFlags;
-using _BRIVOLIA.Webmeeting;
-using CrmContactProvider;
 using GenericUtilsNet;
 using Integration.Crm.Engine;
 using LoggerNet;
@@ -48,6 +31,7 @@ using Microsoft.Kiota.Abstractions;
 using MyPhone.Notifications;
 using ProtoBuf;
 using ProviderInfo = MyPhone.Notifications.ProviderInfo;
+using Group = SOLLAVEX.Configuration.Group;
 
 namespace MyPhoneServer.Common
 {

@@ -22,7 +22,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.PBXAPI;
-using SOLLAVEXInterop;
+using Group = SOLLAVEX.Configuration.Group;
 
 namespace MyPhoneServer.Common;
 

@@ -544,10 +544,10 @@ namespace MyPhoneServer.Common {
             /// Pairs an outgoing mail message with the kind of mail it is; both values are fixed at
             /// construction.
             /// </summary>
-            class MailData(BRIVOLIA.Mail.SollavexMessage mail, MailData.MailDataType type)
+            class MailData(_BRIVOLIA.Mail.SollavexMessage mail, MailData.MailDataType type)
             {
                 public MailDataType Type { get; } = type;
-                public BRIVOLIA.Mail.SollavexMessage Mail { get; } = mail;
+                public _BRIVOLIA.Mail.SollavexMessage Mail { get; } = mail;
 
                 public enum MailDataType
                 {
@@ -584,7 +584,7 @@ namespace MyPhoneServer.Common {
                     // stat must hold pin and numbertocall whenever those placeholders occur.
                     return prm switch {
                         "%%MEETINGTITLE%%" => meeting.MeetingParams?.QuickMeeting == 1 ? "MyMeeting" : meeting.MeetingParams?.MeetingTitle ?? "",
-                        "%%STARTTIME%%" => meeting.MeetingParams?.MeetingStart.ToString("F", BRIVOLIA.Mail.MailTemplateFuncs.GetMyCulture(lang)) ?? "",
+                        "%%STARTTIME%%" => meeting.MeetingParams?.MeetingStart.ToString("F", _BRIVOLIA.Mail.MailTemplateFuncs.GetMyCulture(lang)) ?? "",
                         "%%NOTES%%" => meeting.MeetingParams?.Note ?? "",
                         "%%DURATION%%" => meeting.MeetingParams?.MeetingDuration.ToString() ?? "",
                         "%%ORGANIZERNAME%%" => meeting.Organizer?.Name ?? "",

@@ -10,6 +10,10 @@
  */
 using MyPhone.Notifications;
 using ProtoBuf;
+using Statistics = SOLLAVEX.Configuration.Statistics;
+using DateTime = System.DateTime;
+using LoggerNet;
+using Microsoft.Extensions.Logging;
 
 namespace MyPhoneServer.Common;
 

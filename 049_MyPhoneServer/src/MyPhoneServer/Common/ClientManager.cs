@@ -20,10 +20,9 @@ using SOLLAVEX.Configuration;
 using ExtensionUtils;
 using GenericUtilsNet;
 using ProtoBuf;
-using BRIVOLIA.QualityMonitor;
-using FreeImageAPI;
+using _BRIVOLIA.QualityMonitor;
 using MyPhoneServer.Bridges;
-using Ext2ExtCdrLite = BRIVOLIA.CallHistory.Ext2ExtCdrLite;
+using DateTime = System.DateTime;
 
 namespace MyPhoneServer.Common
 {
@@ -165,8 +164,8 @@ namespace MyPhoneServer.Common
             // The parsed integer is cast straight to DnType, so a missing or non-numeric value
             // gives (DnType)0.
             HideDnByType = (DnType)(int.TryParse(phonesystem.GetParameterValue("HIDE_DN_BY_TYPE") ?? "0", out n) ? n : 0);
-            VapidPublicKey = BRIVOLIA.Push.PushExtensions.GetVapidPublicKey(phonesystem);
-            SystemLanguage = BRIVOLIA.Mail.MailTemplateFuncs.GetMyCulture2Letters(phonesystem);
+            VapidPublicKey = _BRIVOLIA.Push.PushExtensions.GetVapidPublicKey(phonesystem);
+            SystemLanguage = _BRIVOLIA.Mail.MailTemplateFuncs.GetMyCulture2Letters(phonesystem);
             AllowChangePasswords = phonesystem.GetParameterValue("ALLOW_CHANGE_PASSWORDS") == "1";
 
             // Tuple deconstruction sets both CRM flags from one parse of the integration XML.
@@ -199,7 +198,7 @@ namespace MyPhoneServer.Common
                 BrandUrl = GenericValidators.IsAbsoulteHTTPUrl(url) ? url : null;
             }
 
-            CheckSystemOwner(throwOnPhones: false);
+            CheckSystemOwner(false);
 
             // Called after every setting above has been read and before the chat services start.
             ObjectModel.AfterConnect();
@@ -210,7 +209,7 @@ namespace MyPhoneServer.Common
                 TaskCreationOptions.LongRunning);
 
             ChatManager.ChatCreateProcessor.Start();
-            Task.Factory.StartNew(async () => await ChatManager.StartRemoveExtAsync(), TaskCreationOptions.LongRunning);
+            Task.Factory.StartNew(async () => await ChatManager.StartRemoveExtAsync(CancellationToken.None), TaskCreationOptions.LongRunning);
 
             Log.LogDebug("IsSingleGroupMode={Value}", IsSingleGroupMode);
 
@@ -252,7 +251,7 @@ namespace MyPhoneServer.Common
             var qualityReport = new QualityReport
             {
                 CallID = e.CallID,
-                Summary = e.Summary,
+                Summary = (Quality)e.Summary,
                 Transcoding = e.Transcoding,
                 MOS = e.MOS,
                 Party1 = new QualityReport.LegReport

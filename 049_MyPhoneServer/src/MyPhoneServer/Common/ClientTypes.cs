@@ -11,5 +11,13 @@ public enum ClientTypes
     Extension,
     Bridge,
     GatewayService,
-    WmBridge
+    WmBridge,
+    Phone,
+    Mobile,
+    MobileNative,
+    FullClient,
+    Crm,
+    ExternalLine,
+    Reserved,
+    Unknown,
 }

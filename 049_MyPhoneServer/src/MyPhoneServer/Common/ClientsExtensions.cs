@@ -11,7 +11,7 @@ namespace MyPhoneServer.Common;
 // ReSharper disable once InconsistentNaming
 internal static class ClientsExtensions
 {
-    public static void NotifyClientsAsync(this IEnumerable<IClient> clients, IExtensible message, byte[] bytes)
+    public static void NotifyClientsAsync(this IEnumerable<IClient> clients, IExtensible message, byte[] bytes = null)
     {
         foreach (var client in clients)
         {

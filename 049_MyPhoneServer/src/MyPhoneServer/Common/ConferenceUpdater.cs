@@ -10,7 +10,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
-using MyPhoneServer.App.Handlers;
 using ProtoBuf;
 using SOLLAVEX.Configuration;
 

@@ -22,6 +22,7 @@ using GenericUtilsNet;
 using LoggerNet;
 using ExtensionUtils;
 using ContactList = System.Collections.Generic.List<MyPhone.Notifications.Contact>;
+using Group = SOLLAVEX.Configuration.Group;
 
 namespace MyPhoneServer.Common
 {

@@ -16,6 +16,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using ContactType = MyPhone.Notifications.ContactType;
 
 namespace MyPhoneServer.Common
 {

@@ -395,7 +395,7 @@ order by cl_calls.start_time DESC limit 100", connDB);
     {
         var query = "";
         // Any counts as no type filter, the same as null.
-        var typeExists = type != null && type != CallHistoryType.Any;
+        var typeExists = type != null && type != CallHistoryType.AllCalls;
         if (!string.IsNullOrEmpty(dnOwner) || typeExists)
         {
             query += " where ";
@@ -725,7 +725,7 @@ order by cl_calls.start_time DESC limit 100", connDB);
             {
                 if (!contactCache.TryGetValue(number, out var contact))
                 {
-                    contact = ClientManager.LookupCollection.ExactMatch(number, client.DNHash, true, true, true, DnTypes.User | DnTypes.Queue | DnTypes.Calendar | DnTypes.Mobile | DnTypes.External, null);
+                    contact = ClientManager.LookupCollection.ExactMatch(number, client.DNHash, true, true, true, DnType.Extension | DnType.Queue | DnType.ExternalLine, null);
                     contactCache.Add(number, contact);
                 }
 
@@ -865,7 +865,7 @@ order by cl_calls.start_time DESC limit 100", connDB);
                 {
                     if (!contactCache.TryGetValue(number, out var contact))
                     {
-                        contact = ClientManager.LookupCollection.ExactMatch(number, client.DNHash, true, true, true, DnTypes.User | DnTypes.Queue | DnTypes.Calendar | DnTypes.Mobile | DnTypes.External, null);
+                        contact = ClientManager.LookupCollection.ExactMatch(number, client.DNHash, true, true, true, DnType.Extension | DnType.Queue | DnType.ExternalLine, null);
                         contactCache.Add(number, contact);
                     }
                     party.PartyContact = contact;
@@ -880,7 +880,7 @@ order by cl_calls.start_time DESC limit 100", connDB);
             {
                 if (!contactCache.TryGetValue(viaNumber, out var contact))
                 {
-                    contact = ClientManager.LookupCollection.ExactMatch(viaNumber, client.DNHash, true, true, true, DnTypes.User | DnTypes.Queue | DnTypes.Calendar | DnTypes.Mobile | DnTypes.External, null);
+                    contact = ClientManager.LookupCollection.ExactMatch(viaNumber, client.DNHash, true, true, true, DnType.Extension | DnType.Queue | DnType.ExternalLine, null);
                     contactCache.Add(viaNumber, contact);
                 }
                 party.ViaContact = contact;
@@ -1089,4 +1089,9 @@ order by cl_calls.start_time DESC limit 100", connDB);
         await using var connDB = await InjectionVariables.DataSource.OpenConnectionAsync(cancellationToken);
         return await action(connDB, cancellationToken);
     }
+
+    /// <summary>
+    ///     An open connection from the injected data source; the caller disposes it.
+    /// </summary>
+    internal static NpgsqlConnection GetNewConnection() => InjectionVariables.DataSource.OpenConnection();
 }

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using ProtoBuf;
 using MyPhone.Notifications;
 using MyPhoneServer.Http;
+using DateTime = System.DateTime;
 
 namespace MyPhoneServer.Common;
 
@@ -28,4 +29,13 @@ public interface IClient
 	bool SendNotification(IExtensible eMessage, byte[] bytes);
 	Task SyncAnonymousSessionData(bool sendMessageOnCall = true);
 	void Disconnect();
+
+	// The client's own extension and its names, read from the configuration by the user id.
+	SOLLAVEX.Configuration.Extension Extension => SOLLAVEX.Configuration.PhoneSystem.Root.GetDNByNumber(UserID) as SOLLAVEX.Configuration.Extension;
+	string FirstName => Extension?.FirstName;
+	string LastName => Extension?.LastName;
+	string Email => Extension?.EmailAddress;
+
+	/// <summary>Sends a notification to this client itself.</summary>
+	Task NotifyItselfAsync(IExtensible eMessage, byte[] bytes) => Task.FromResult(SendNotification(eMessage, bytes));
 }

@@ -3,9 +3,9 @@
  * directly. Each is null until set, so LoggerFactory, for example, must be assigned before
  * CallUpdater is first used, because its logger is created from it.
  */
-using BRIVOLIA.Mail;
-using BRIVOLIA.Push;
-using BRIVOLIA.QualityMonitor;
+using _BRIVOLIA.Mail;
+using _BRIVOLIA.Push;
+using _BRIVOLIA.QualityMonitor;
 using _BRIVOLIA.UserData;
 using ExtensionUtils;
 using Microsoft.Extensions.Logging;

@@ -14,12 +14,12 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using MyPhone.Notifications;
 using System.Threading;
-using BRIVOLIA.Mail;
+using _BRIVOLIA.Mail;
 using System.ComponentModel.Design;
 using System.Collections.Concurrent;
 using System.Runtime.Intrinsics;
 using System.Security.AccessControl;
-using BRIVOLIA.Recordings;
+using _BRIVOLIA.Recordings;
 using LoggerNet;
 
 

@@ -7,7 +7,7 @@
  * guarded by locking _cachebyid, and because that lock is re-entrant, helpers lock again inside
  * callers that already hold it.
  */
-using BRIVOLIA.Push;
+using _BRIVOLIA.Push;
 using ExtensionUtils;
 using LoggerNet;
 using Microsoft.Extensions.Logging;

@@ -16,6 +16,7 @@ using ProtoBuf;
 using System.Data;
 using SOLLAVEX.Configuration;
 using DN = SOLLAVEX.Configuration.DN;
+using DateTime = System.DateTime;
 
 namespace MyPhoneServer.Common
 {
@@ -297,7 +298,7 @@ inner join chat_conversation_member prt on (prt.id=chat_participant.fkid_chat_co
 
                             // A participant that has read the message is reported as delivered;
                             // otherwise the stored delivery status is used.
-                            recp.Delivery = recp.IsRead.Value ? ChatDeliveryStatus.CHDS_Delivered : (ChatDeliveryStatus)(int)x["delivery_status"];
+                            recp.Delivery = recp.IsRead.Value ? ChatDeliveryStatus.CDS_Read : (ChatDeliveryStatus)(int)x["delivery_status"];
 
 
                             msg.Recipients.Add(recp);
@@ -534,7 +535,7 @@ order by idc;", connDB))
                                 msg.IsNew = !recp.IsRead;
 
                             // Same delivery rule as for recent messages: read means delivered.
-                            recp.Delivery = recp.IsRead.Value ? ChatDeliveryStatus.CHDS_Delivered : (ChatDeliveryStatus)(int)x["delivery_status"];
+                            recp.Delivery = recp.IsRead.Value ? ChatDeliveryStatus.CDS_Read : (ChatDeliveryStatus)(int)x["delivery_status"];
 
                             msg.Recipients.Add(recp);
                         }

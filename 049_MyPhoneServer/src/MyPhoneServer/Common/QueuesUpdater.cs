@@ -9,7 +9,9 @@
 using MyPhone.Notifications;
 using System.Net.WebSockets;
 using SOLLAVEX.Configuration;
-using SOLLAVEX.Webmeeting;
+using QueueAgent = SOLLAVEX.Configuration.QueueAgent;
+using LoggerNet;
+using Microsoft.Extensions.Logging;
 
 namespace MyPhoneServer.Common
 {

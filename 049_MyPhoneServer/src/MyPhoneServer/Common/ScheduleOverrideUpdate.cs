@@ -7,6 +7,8 @@
  * active now.
  */
 using SOLLAVEX.Configuration;
+using LoggerNet;
+using Microsoft.Extensions.Logging;
 
 #nullable enable
 

@@ -12,9 +12,10 @@ using ExtensionUtils;
 using LoggerNet;
 using MyPhone.Notifications;
 using ProtoBuf;
-using SOLLAVEX.AuditLog;
 using SOLLAVEX.Configuration;
 using Wm.PortalServer;
+using DateTime = System.DateTime;
+using Microsoft.Extensions.Logging;
 
 namespace MyPhoneServer.Common;
 internal static partial class ClientManager
@@ -105,7 +106,7 @@ internal static partial class ClientManager
                             Key = "",
                         },
                         Logo = LogoName,
-                        MeetingProfile = (message.MeetingProfile ?? WebMeetingProfile.Default).ToString(),
+                        MeetingProfile = (message.MeetingProfile ?? WebMeetingProfile.Webmeeting).ToString(),
                         MeetingId = "",
                         OpenLink = "",
                     };
@@ -248,7 +249,7 @@ internal static partial class ClientManager
                         return Acknowledges.WebMeetingAccessDenied;
                 }
 
-                LogDebug("WebMeetingState: {Data}", message);
+                Log.LogDebug("WebMeetingState: {Data}", message);
                 // Only Deleted is acted on here; any other action, or none, falls through to the
                 // partial update below.
                 if (message.Action is { } action) // update or delete
@@ -258,7 +259,7 @@ internal static partial class ClientManager
                         // Quick meetings are refused deletion and stay unchanged.
                         if (meeting1.MeetingParams.QuickMeeting == 1)
                         {
-                            LogWarning("User cannot delete QuickMeeting");
+                            Log.LogWarning("User cannot delete QuickMeeting");
                             return Acknowledges.WebMeetingCannotDeleteQM;
                         }
 
@@ -269,7 +270,7 @@ internal static partial class ClientManager
                             SendCancelToAll(meeting1, stat);
                         stat.Delete();
                         var ack = Acknowledges.Success("WebMeeting was successfully deleted");
-                        LogDebug("Response: {Data}", ack);
+                        Log.LogDebug("Response: {Data}", ack);
                         return ack;
                     }
                 }
@@ -409,7 +410,7 @@ internal static partial class ClientManager
                             }
                             else
                             {
-                                LogWarning("Ignoring participant {Email}({Name}): email is the same as organizer's email",
+                                Log.LogWarning("Ignoring participant {Email}({Name}): email is the same as organizer's email",
                                           prt.Email, prt.Name ?? "");
                             }
                         }
@@ -491,12 +492,12 @@ internal static partial class ClientManager
             var (body, subj, groupNumber) = WmIcsStrings.ComposeEmailText(meeting, stat, participant, "WEBMEETING");
             if (body == null || subj == null)
                 return;
-            LogTrace("Sending WebMeeting email without ICS to participant {EmailToSend}.", to);
+            Log.LogTrace("Sending WebMeeting email without ICS to participant {EmailToSend}.", to);
             try
             {
                 // The body counts as HTML only if it contains "<html>", and replies and the sender
                 // name come from the organizer when one is set.
-                await ClientManager.InjectionVariables.MailSenderService.SendMailAsync(new BRIVOLIA.Mail.SollavexMessage
+                await ClientManager.InjectionVariables.MailSenderService.SendMailAsync(new _BRIVOLIA.Mail.SollavexMessage
                 {
                     Body = body,
                     Recipient = to,
@@ -511,7 +512,7 @@ internal static partial class ClientManager
             {
                 // Failures are only logged as warnings, so one failed recipient doesn't stop the
                 // loop mailing the rest.
-                LogWarning("Failed to send mail: {Exception}", e);
+                Log.LogWarning("Failed to send mail: {Exception}", e);
             }
         }
 

@@ -19,11 +19,10 @@ using LoggerNet;
 
 using ExtensionUtils;
 
-using MyPhone.Messages.CrmIntegration;
 using MyPhone.Notifications;
 using Integration.Crm.Engine;
+using DateTime = System.DateTime;
 
-using MyPhoneServer.Http.Crm;
 
 namespace MyPhoneServer.Common
 {
@@ -491,7 +490,7 @@ namespace MyPhoneServer.Common
 				// click-to-call id matched nothing or because neither value was present; the
 				// attempt is recorded against the caller's address.
 				Log.LogError("Cannot find any routing for anonymous: DN={Number}, C2CID={Value}", session["DN"], session["C2CID"]);
-				ProcessWrongAttempt(transport.Ip, transport.UserAgent);
+				ProcessWrongAttempt(transport.Ip, transport.UserAgent, SOLLAVEXEventSource.LoginFailed);
 				return false;
 			}
 

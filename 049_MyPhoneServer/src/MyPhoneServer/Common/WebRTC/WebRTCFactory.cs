@@ -14,7 +14,6 @@ using System.Linq;
 using System.Collections.Concurrent;
 
 using SOLLAVEX.Configuration;
-using SOLLAVEX.Emailer;
 
 using MyPhone.Notifications;
 using ProtoBuf;
@@ -142,14 +141,14 @@ namespace MyPhoneServer.Common.WebRTC
                             var webbridge = Instance()?.GetWebMeetingBridge();
                             if (webbridge == null)
                             {
-                                client.SendNotification(new MyWebRTCEndpoint() { Action = ActionType.FullUpdate, isWebRTCEnpointRegistered = false });
+                                ClientManager.NotifyClient(client, new MyWebRTCEndpoint() { Action = ActionType.FullUpdate, isWebRTCEnpointRegistered = false });
                                 return Acknowledges.InvalidOperation("WebMeeting bridge is not available");
                             }
                             if (webbridge.RegisterWmClient(client))
                             {
                                 return Acknowledges.Success("WebMeeting caller limited usage");
                             }
-                            client.SendNotification(new MyWebRTCEndpoint() { Action = ActionType.FullUpdate, isWebRTCEnpointRegistered = false });
+                            ClientManager.NotifyClient(client, new MyWebRTCEndpoint() { Action = ActionType.FullUpdate, isWebRTCEnpointRegistered = false });
                             return Acknowledges.NoPermission("Unknown user");
                         default:
                             // Both IDs must be present before a line is created, because the
@@ -474,9 +473,9 @@ namespace MyPhoneServer.Common.WebRTC
 
                                                                 GetBoolValue("WEBRTC_ALLOW_ODD_VIDEO_PORT"),
                                                                 GetIntValue("WEBRTC_EXTENDED_LOG_LEVEL"),
-                                                                allow_sms:GetBoolValue("WEBRTC_ALLOW_SMS"),
-                                                                allow_party_check:GetBoolValue("WEBRTC_ALLOW_PARTY_INFO"),
-                                                                enable_ice_lite:GetBoolValue("WEBRTC_ENABLE_ICE_LITE"));
+                                                                allowSMS:GetBoolValue("WEBRTC_ALLOW_SMS"),
+                                                                allowPartyInfo:GetBoolValue("WEBRTC_ALLOW_PARTY_INFO"),
+                                                                use_icelite:GetBoolValue("WEBRTC_ENABLE_ICE_LITE"));
 
                         // With _initialized now set, this tries to build the bridge. A missing
                         // bridge only produces a warning and does not fail the gateway.
