@@ -17,6 +17,7 @@ using System.Reflection;
 using SOLLAVEX.Configuration;
 using GenericUtilsNet;
 using Microsoft.Extensions.Logging;
+using MyPhoneServer.Common;
 using static MyPhoneServer.Common.InjectionVariables;
 
 /// <summary>

@@ -6,4 +6,7 @@ public class CallTypeDestination : OMObject
     public DestinationStruct AllCalls { get => GetDestination(); set => SetDestination(value); }
 
     public DestinationStruct Internal { get => GetDestination(); set => SetDestination(value); }
+
+    /// <summary>Internal calls go where all calls go (no separate internal destination).</summary>
+    public bool InternalInactive { get => Get<bool>(); set => Set(value); }
 }

@@ -44,6 +44,14 @@ public struct DestinationStruct
     public static implicit operator DestinationStruct(Destination other) =>
         other is null ? default : new DestinationStruct { To = other.To, Internal = other.Internal, External = other.External };
 
+    /// <summary>A detached destination object holding the same target.</summary>
+    public static implicit operator Destination(DestinationStruct other)
+    {
+        var d = new Destination();
+        d.CopyFrom(other);
+        return d;
+    }
+
     public DestinationStruct(DestinationStruct other)
     {
         To = other.To;

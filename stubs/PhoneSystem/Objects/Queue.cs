@@ -34,6 +34,6 @@ public class Queue : DN
 
     public QueueAgent[] QueueAgentsSet => QueueAgents;
 
-    /// <summary>The DNs that manage the queue.</summary>
-    public DN[] QueueManagers { get => GetRefs<DN>(); set => SetRefs(value); }
+    /// <summary>The managers of the queue (each names its DN).</summary>
+    public QueueManager[] QueueManagers { get => GetChildren<QueueManager>(); set => SetChildren(value); }
 }

@@ -67,7 +67,7 @@ namespace MyPhone.Notifications
         /// The sequence is enumerated here, which also runs the side effects of a lazy query such
         /// as the one DistributeUpdate builds for shown-member changes.
         /// </summary>
-        public static Group MakeUpdate(Group grp, IEnumerable<MyPhone.Notifications.GroupMember> member)
+        public static Group MakeUpdate(Group grp, params IEnumerable<MyPhone.Notifications.GroupMember> member)
         {
             grp.Members.Items.AddRange((from x in member
                                         select x.Action == ActionType.FullUpdate ? ProtoBuf.Serializer.DeepClone(x) : x));

@@ -23,7 +23,7 @@ namespace MyPhone.Notifications
             Action = ActionType.FullUpdate;
 
             // The cast to DN throws InvalidCastException if ext is not a DN.
-            foreach(GroupMember member in ((DN) ext).GroupMembership)
+            foreach(SOLLAVEX.Configuration.GroupMember member in ((DN) ext).GroupMembership)
             {
                 var o=new GroupId(member);
                 // Entries without an Id are skipped, since TheList is keyed by Id.Value; with
@@ -38,7 +38,7 @@ namespace MyPhone.Notifications
 
         public GroupIds CompareAndUpdate(GroupIds fullupdate)
         {
-            return JoinTool.CompareAndUpdate(this,fullupdate);
+            return JoinTool.CompareAndUpdate<GroupIds, GroupId>(this,fullupdate);
         }
 
         public override string? ToString()

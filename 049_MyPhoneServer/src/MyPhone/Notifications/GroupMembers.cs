@@ -241,7 +241,7 @@ public class GroupMembers : ExtensibleExtListBase<GroupMembers, GroupMember>, IE
   /// </summary>
   public GroupMembers CompareAndUpdate(GroupMembers gm)
   {
-    return JoinTool.CompareAndUpdate(this, gm);
+    return JoinTool.CompareAndUpdate<GroupMembers, GroupMember>(this, gm);
   }
 
   /// <summary>

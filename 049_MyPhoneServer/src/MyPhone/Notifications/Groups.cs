@@ -949,7 +949,7 @@ namespace MyPhone.Notifications
         /// </summary>
         internal void QueueFullState(IClient theClient) 
         {
-            var data = new FullUpdateData (theClient, DateTime.UtcNow);
+            var data = new FullUpdateData (theClient, System.DateTime.UtcNow);
             lock (fullDataSync)
             {
                 if (queueFullDataCollected.Add(data))
@@ -1154,7 +1154,7 @@ namespace MyPhone.Notifications
                             // Latency is measured from each request's RequestedAt to now, and the
                             // worst one in the batch is logged.
                             var maxlattency = targets.SelectMany(x => x.Value)
-                                                     .Select(x => DateTime.UtcNow - x.RequestedAt)
+                                                     .Select(x => System.DateTime.UtcNow - x.RequestedAt)
                                                      .Max();
 
                             Log.LogTrace("GROUPUPDATER: Everything is done for {Count} clients - total time {Elapsed}ms (Max Lattency of this delivery is {Value})", queueToSend.Count, stopWatch.Elapsed.TotalMilliseconds, maxlattency);

@@ -13,7 +13,7 @@ namespace MyPhone.Notifications
     {
         public WebRtcInboundRules CompareAndUpdate(WebRtcInboundRules fullupdate)
         {
-            return JoinTool.CompareAndUpdate(this, fullupdate);
+            return JoinTool.CompareAndUpdate<WebRtcInboundRules, WebRtcInboundRule>(this, fullupdate);
         }
 
         private readonly List<WebRtcInboundRule> _Items = new List<WebRtcInboundRule>();

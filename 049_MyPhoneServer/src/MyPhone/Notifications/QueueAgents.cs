@@ -49,7 +49,7 @@ namespace MyPhone.Notifications
         /// <summary>
         /// Passes this list as the new state and fullupdate as the stored state to JoinTool.
         /// </summary>
-        public QueueAgents CompareAndUpdate(QueueAgents fullupdate) => JoinTool.CompareAndUpdate(this, fullupdate);
+        public QueueAgents CompareAndUpdate(QueueAgents fullupdate) => JoinTool.CompareAndUpdate<QueueAgents, QueueAgent>(this, fullupdate);
 
         /// <summary>
         /// Leaves Action null and the list empty.

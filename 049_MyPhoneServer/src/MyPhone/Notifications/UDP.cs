@@ -58,8 +58,8 @@ namespace MyPhone.Notifications
             // AssumeUniversal reads the text as UTC but returns local time, and ToUniversalTime
             // converts it back, so the result holds the written clock time with Kind Utc whatever
             // the server's time zone.
-            this.StartAt = DateTime.ParseExact(stat["startat"], @"yyyy-MM-dd HH\:mm\:ss", CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.AssumeUniversal).ToUniversalTime();
-            this.EndAt = DateTime.ParseExact(stat["endat"], @"yyyy-MM-dd HH\:mm\:ss", CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.AssumeUniversal).ToUniversalTime();
+            this.StartAt = System.DateTime.ParseExact(stat["startat"], @"yyyy-MM-dd HH\:mm\:ss", CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.AssumeUniversal).ToUniversalTime();
+            this.EndAt = System.DateTime.ParseExact(stat["endat"], @"yyyy-MM-dd HH\:mm\:ss", CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.AssumeUniversal).ToUniversalTime();
             this.MeetingObject = stat["pv_meeting_objects"];
             // A missing or non-numeric type becomes 0, so rows built here never have a null
             // MeetingType; for example "2" gives 2 and "x" gives 0.

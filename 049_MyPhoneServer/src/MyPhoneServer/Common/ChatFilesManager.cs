@@ -13,6 +13,8 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
+using FreeImageAPI;
+using FreeImageAPI.Drawing.Imaging;
 
 using GenericUtilsNet;
 using GenericUtilsNet.CustomStreams;
@@ -21,6 +23,7 @@ using ImageSizeReader;
 
 using LoggerNet;
 
+using MediaInfo;
 
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
@@ -559,7 +562,7 @@ public static class ChatFilesManager
                 }
                 if (o.TryGetValue("FileType", out v))
                 {
-                    FileType = v == null ? FileType.FT_Unknown : (FileType)(int)v;
+                    FileType = v == null ? FileType.FT_Uknown : (FileType)(int)v;
                 }
                 if (o.TryGetValue("Width", out v))
                 {
@@ -643,7 +646,7 @@ public static class ChatFilesManager
                     Format = infoWrapper.Format;
 
                     FileType = infoWrapper.HasVideo ? FileType.FT_Video :
-                        ((infoWrapper.AudioChannels > 0 || Format == "Ogg") ? FileType.FT_Audio : FileType.FT_Unknown);
+                        ((infoWrapper.AudioChannels > 0 || Format == "Ogg") ? FileType.FT_Audio : FileType.FT_Uknown);
 
                     DurationMs = infoWrapper.Duration;
                     FileData = Newtonsoft.Json.JsonConvert.SerializeObject(new { HasPreview = false, FileType, Width, Height, AudioRate = infoWrapper.AudioRate, Duration = DurationMs, AudioChannels = infoWrapper.AudioChannels, VideoRate = infoWrapper.VideoRate, Format, Size });

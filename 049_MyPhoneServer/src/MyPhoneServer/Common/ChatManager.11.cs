@@ -342,7 +342,7 @@ static partial class ChatManager
         return (id, idCnv, idToRecp);
     }
 
-    static (uint totalUnread, uint countPartyUnread, uint totalParties) GetUnreadMessagesCount(string toNumber, int idCnv)
+    internal static (uint totalUnread, uint countPartyUnread, uint totalParties) GetUnreadMessagesCount(string toNumber, int idCnv)
     {
         var unreadMessages = new Lazy<object>(() => GetUnreadMessagesCount(toNumber, CancellationToken.None).Result);
 

@@ -1,6 +1,7 @@
 /*
  * The conversation a client's session is in: kept under the session key "Conversation", where
- * UpdateLiveChatUser (ChatManager.20.cs) reads it back.
+ * UpdateLiveChatUser (ChatManager.20.cs) reads it back; and the gateway service's client, to which
+ * chat for outside channels is also sent (ClientManager.Notify.cs).
  */
 using MyPhone.Notifications;
 
@@ -8,6 +9,9 @@ namespace MyPhoneServer.Common;
 
 static partial class ChatManager
 {
+    /// <summary>The client of the gateway service that relays chat to outside channels, when one is logged in (else null).</summary>
+    internal static IClient _gatewayService;
+
     internal static void SetCurrentConversation(IClient client, ChatPartyInfo conversation)
     {
         if (client?.Session != null)

@@ -497,7 +497,7 @@ internal static partial class ClientManager
             {
                 // The body counts as HTML only if it contains "<html>", and replies and the sender
                 // name come from the organizer when one is set.
-                await ClientManager.InjectionVariables.MailSenderService.SendMailAsync(new _BRIVOLIA.Mail.SollavexMessage
+                await InjectionVariables.MailSenderService.SendMailAsync(new _BRIVOLIA.Mail.SollavexMessage
                 {
                     Body = body,
                     Recipient = to,
