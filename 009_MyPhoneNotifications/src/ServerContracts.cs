@@ -290,7 +290,7 @@ namespace MyPhone.Notifications
   public partial class ResponseConnectionAccessRights : IExtensible
   {
     [ProtoMember(1, IsRequired = false, Name = @"ConnectionCapabilities")]
-    public ConnectionCapabilities? ConnectionCapabilities { get; set; }
+    public int? ConnectionCapabilities { get; set; }
     private IExtension extensionObject;
     IExtension IExtensible.GetExtensionObject(bool createIfMissing) =>
         Extensible.GetExtensionObject(ref this.extensionObject, createIfMissing);
@@ -681,14 +681,14 @@ namespace MyPhone.Notifications
     public string EndAtUTC { get; set; }
     [ProtoMember(7, IsRequired = false, Name = @"EmailBody")]
     public string EmailBody { get; set; }
-    [ProtoMember(8, Name = @"Emails")]
-    public List<string> Emails { get; set; } = new List<string>();
-    [ProtoMember(9, Name = @"InternalParticipants")]
-    public List<string> InternalParticipants { get; set; } = new List<string>();
-    [ProtoMember(10, Name = @"Moderators")]
-    public List<string> Moderators { get; set; } = new List<string>();
-    [ProtoMember(11, Name = @"CallToExternalNumbers")]
-    public List<string> CallToExternalNumbers { get; set; } = new List<string>();
+    [ProtoMember(8, IsRequired = false, Name = @"Emails")]
+    public string Emails { get; set; }
+    [ProtoMember(9, IsRequired = false, Name = @"InternalParticipants")]
+    public string InternalParticipants { get; set; }
+    [ProtoMember(10, IsRequired = false, Name = @"Moderators")]
+    public string Moderators { get; set; }
+    [ProtoMember(11, IsRequired = false, Name = @"CallToExternalNumbers")]
+    public string CallToExternalNumbers { get; set; }
     [ProtoMember(12, IsRequired = false, Name = @"ExternalNumberOfConference")]
     public string ExternalNumberOfConference { get; set; }
     [ProtoMember(13, IsRequired = false, Name = @"DisableUserInteractions")]

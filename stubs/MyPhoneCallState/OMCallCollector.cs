@@ -177,13 +177,13 @@ public class OMCallCollector
                 AnsweredAt = State == LocalConnectionState.Connected ? ac.LastChangeStatus : null;
                 Recording = ac["recordstate"] == "1";
                 SLABreach = ac["sla_breach"] == "1";
-                Capabilities = State switch
+                Capabilities = (int)(State switch
                 {
                     LocalConnectionState.Ringing => ConnectionCapabilities.CC_Drop | ConnectionCapabilities.CC_Divert | ConnectionCapabilities.CC_Pickup,
                     LocalConnectionState.Connected => ConnectionCapabilities.CC_Drop | ConnectionCapabilities.CC_Transfer | ConnectionCapabilities.CC_BargeIn,
                     LocalConnectionState.Dialing => ConnectionCapabilities.CC_Drop,
                     _ => ConnectionCapabilities.CC_None,
-                };
+                });
             }
 
             public int ID { get; }
@@ -215,7 +215,7 @@ public class OMCallCollector
             public System.DateTime? AnsweredAt { get; }
             public bool? Recording { get; }
             public bool? SLABreach { get; }
-            public ConnectionCapabilities Capabilities { get; }
+            public int Capabilities { get; }
         }
     }
 }

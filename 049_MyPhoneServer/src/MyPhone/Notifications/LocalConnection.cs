@@ -574,7 +574,7 @@ namespace MyPhone.Notifications
             // The CanChangeRecording bit is added when the owner DN is the connection's own DN
             // number, or when the connection's DN is an Extension that CallMonitor.CanMonitorUser
             // accepts.
-            CallCapabilitiesMask = (int)connectionState.Capabilities;
+            CallCapabilitiesMask = connectionState.Capabilities;
             if (OwnerDn == ac.DN.Number || ((ac.DN is Extension e) && CallMonitor.CanMonitorUser(e, ac.DN)))
                 CallCapabilitiesMask |= (int)maskValues.CanChangeRecording;
             SLABreach = connectionState.SLABreach;

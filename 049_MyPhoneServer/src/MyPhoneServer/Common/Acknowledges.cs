@@ -387,7 +387,7 @@ namespace MyPhoneServer.Common
         /// long") gives "Value provided for parameter 'Name' is invalid: too long" with Parameters
         /// ["Name", "too long"].
         /// </summary>
-        internal static ResponseAcknowledge InvalidValue(string paramName, string message, int subCode = 0) => new ResponseAcknowledge
+        internal static ResponseAcknowledge InvalidValue(string paramName, string message = "", int subCode = 0) => new ResponseAcknowledge
         {
             Success = false,
             Message = "Value provided for parameter '" + paramName + "' is invalid: " + message,

@@ -23,6 +23,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
 using HttpClient = MyPhoneServer.Http.HttpClient;
+using Group = SOLLAVEX.Configuration.Group;
 
 namespace MyPhoneServer.Common
 {
@@ -148,6 +149,63 @@ namespace MyPhoneServer.Common
 
         internal static IExtensible ProcessRequestMyInfo(RequestMyInfo request, IClient client, ICrmProcessorFactory crmProcessorFactory)
         {
+            // The state pushed to a user (as ClientManager.23.cs's copy does for the "extension"
+            // route): the extension, push subscriptions and voicemail box, then groups, queues,
+            // conferences and the meeting state; then messages to the user are marked delivered.
+            ResponseAcknowledge cxn(DN dn)
+            {
+                switch (dn)
+                {
+                    case SOLLAVEX.Configuration.Extension extension:
+                        lock (clientsHashes)
+                        {
+                            var e = GetMyExtensionInfo(extension);
+                            e.Subscriptions = PushStorage.GetFullState(extension.Number);
+                            e.VoiceMailBox = GetFullVoiceMailBoxInfo(extension);
+                            NotifyClient(client, e);
+                            e.Subscriptions = null;
+                            e.VoiceMailBox = null;
+                            groupsUpdater.QueueFullState(client);
+                            NotifyClient(client, allQueues.GetFullQueueStat(client.DNHash));
+                            NotifyClient(client, allConferences.GetFullState(client.DNHash));
+                        }
+                        MyPhoneServer.Bridges.BridgeManager.CheckReceiver(client, client.DNHash);
+                        var meeting = ObjectModelCache.ScheduledConfStorage.MeetingByExtension(client.UserID);
+                        if (meeting != null && meeting.Id.HasValue && _meetingStates.TryGetValue(meeting.Id.Value, out var state) && state != 0)
+                            NotifyClient(client, new MeetingStateNotification() { State = state, IsQuickMeeting = meeting.IsQuickMeeting });
+                        ChatManager.SetMyMessagesAsDelivered(extension.Number);
+                        return Acknowledges.Success();
+                    case ExternalLine:
+                        return Acknowledges.Success();
+                    default:
+                        client.Disconnect();
+                        return Acknowledges.ExtensionNotFound(client.UserID);
+                }
+            }
+
+            // Run once the notification channel is connected: the user's state.
+            void cxm() => ObjectModel.InvokeOnDNType<ResponseAcknowledge, DN>(client.UserID, cxn);
+
+            // An anonymous visitor: the conversation with the DN it came for (its route), as
+            // ClientManager.23.cs's copy opens it for a website route.
+            async Task cxp()
+            {
+                try
+                {
+                    var route = (client.Session["AnonymousOwner"] ?? client.Session["DN"]) as string;
+                    var party = string.Join(':', new List<string> { $"{client.UserID}@webrtc", route }.OrderBy(x => x));
+                    await ChatManager.GetOrCreateConversation(new RequestCreateConversation()
+                    {
+                        Party = party,
+                        UserData = client.Session["CRM_CONTACT"]?.ToString()
+                    }, client, crmProcessorFactory, CancellationToken.None);
+                }
+                catch (Exception ex)
+                {
+                    Log.LogException(ex);
+                }
+            }
+
             // The client must be an HttpClient, because the cast throws for any other IClient and
             // this method has no catch.
             HttpClient httpClient = (HttpClient)client;
@@ -285,7 +343,7 @@ namespace MyPhoneServer.Common
                 if (r.Folder is null)
                     return Acknowledges.RequiredFieldIsEmpty("Parameters Folder and FileName must be specified", "Folder");
 
-                if (r.Folder is UsersFolder.VoiceMail)
+                if (r.Folder is UsersFolder.VoiceMailFolder)
                 {
                     // A voicemail can be requested by file name or by ItemId, and a name that is
                     // empty but not null still passes this check.
@@ -335,7 +393,7 @@ namespace MyPhoneServer.Common
                     if (string.IsNullOrEmpty(file))
                         return Acknowledges.NoPermission();
                 }
-                else if (r.Folder is UsersFolder.VoiceMail)
+                else if (r.Folder is UsersFolder.VoiceMailFolder)
                 {
                     // The extension is disposed when the method returns, after the remote read has
                     // finished.

@@ -22,6 +22,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.PBXAPI;
+using SOLLAVEX.Configuration.Interop;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using ChatRecipientType = MyPhone.Notifications.ChatRecipientType;
@@ -207,7 +208,7 @@ namespace MyPhoneServer.Common
                 // Example: an owner on a Connected call with manageCalls set gets the stored
                 // Capabilities plus CC_Drop. The same call while still alerting gets only the
                 // stored Capabilities. A missing connection state gives 0 either way.
-                return isMe ? (connState2?.Capabilities ?? 0) + ((connState2?.State == LocalConnectionState.Connected && manageCalls) ? ConnectionCapabilities.CC_Drop : 0) : 0;
+                return isMe ? (connState2?.Capabilities ?? 0) + ((connState2?.State == LocalConnectionState.Connected && manageCalls) ? (int)ConnectionCapabilities.CC_Drop : 0) : 0;
             }
             catch (Exception ex)
             {
@@ -419,7 +420,7 @@ namespace MyPhoneServer.Common
                                 // looked up as -1.
                                 if (request.destinationIsLocal ?? false)
                                 {
-                                    if (l != null && (l.Capabilities & ConnectionCapabilities.CC_Transfer) != 0)
+                                    if (l != null && (l.Capabilities & (int)ConnectionCapabilities.CC_Transfer) != 0)
                                     {
                                         var dst = CallStorage.GetCallState(lcall.CallID)?.GetConnectionState(request.destinationLocalConnectionId ?? -1);
                                         if (dst is { State: LocalConnectionState.Ringing or LocalConnectionState.Connected or LocalConnectionState.Dialing })

@@ -13,6 +13,8 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using SOLLAVEX.Configuration;
 using DateTime = System.DateTime;
+using Ack = MyPhone.Notifications.ResponseAcknowledge;
+using ExtensionUtils;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 
@@ -287,9 +289,9 @@ namespace MyPhoneServer.Common
                                                             // exception leaves the stored value untouched.
                                                             static bool IsPhoneNumber(string str) => (str.StartsWith('+') && str[1..].All(char.IsAsciiDigit)) || str.All(char.IsAsciiDigit);
                                                             var rdt = new HashSet<string>();
-                                                            foreach (var v in message.CallToExternalNumbers.Replace(" ", "").Split(',', StringSplitOptions.RemoveEmptyEntries))
-                                                                if (IsPhoneNumber(v))
-                                                                    rdt.Add(v);
+                                                            foreach (var number in message.CallToExternalNumbers.Replace(" ", "").Split(',', StringSplitOptions.RemoveEmptyEntries))
+                                                                if (IsPhoneNumber(number))
+                                                                    rdt.Add(number);
                                                             content["pv_call_to_external_numbers"] = string.Join(",", rdt);
                                                         }
                                                         catch

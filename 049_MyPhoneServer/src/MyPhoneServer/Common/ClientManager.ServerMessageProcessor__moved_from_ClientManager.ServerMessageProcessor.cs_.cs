@@ -11,6 +11,7 @@
 using MyPhone.Notifications;
 using ProtoBuf;
 using Statistics = SOLLAVEX.Configuration.Statistics;
+using PhoneSystem = SOLLAVEX.Configuration.PhoneSystem;
 using DateTime = System.DateTime;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
