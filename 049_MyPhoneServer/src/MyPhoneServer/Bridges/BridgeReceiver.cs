@@ -131,7 +131,7 @@ internal class BridgeReceiver : IDisposable
     /// A null extId skips the permission check and gets the book; a non-null id that is not in
     /// allowedIds gets null.
     /// </summary>
-    public EntityPhoneBook? GetPhoneBookFor( int? extId )
+    public EntityPhoneBook? GetPhoneBookFor( int? extId = null )
     {
         if (extId != null && !allowedIds.Contains(extId.Value))
             return null;

@@ -786,7 +786,7 @@ public static class ChatFilesManager
             }
 
             var e = ClientManager.serializer.Serialize(resp);
-            _ = clients.NotifyClientsAsync(resp, e);
+            clients.NotifyClientsAsync(resp, e);
 
             lock (_bridges)
             {

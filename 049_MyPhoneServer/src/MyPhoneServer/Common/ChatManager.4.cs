@@ -535,7 +535,7 @@ where id=:idcnv and not chat_results.is_finished;", connDB);
                     // The notification is serialized once per id and passed along with the object.
                     // The send is not awaited, so delivery failures never reach this reply.
                     byte[] ntf = ClientManager.serializer.Serialize(rmmsg);
-                    _ = notiphones.NotifyClientsAsync(rmmsg, ntf);
+                    notiphones.NotifyClientsAsync(rmmsg, ntf);
                 }
             }
             return resp;

@@ -279,7 +279,7 @@ namespace MyPhoneServer.Common
                         // destinations route to the destination's internal number. Other
                         // destinations use that internal object's FORWARD_SMS_TO property, if it
                         // has one.
-                        var grp = ObjectModel.InvokeOnDNType(rcp.ExtNumber, dn => dn as SOLLAVEX.Configuration.Group)?.GetCurrentDestination();
+                        var grp = ObjectModel.InvokeOnDNType<SOLLAVEX.Configuration.Group, SOLLAVEX.Configuration.DN>(rcp.ExtNumber, dn => dn as SOLLAVEX.Configuration.Group)?.GetCurrentDestination();
                         var routeTo = rcp.ExtNumber;
                         if (grp != null)
                         {
@@ -312,7 +312,7 @@ namespace MyPhoneServer.Common
                         // number at all; a number that exists but is not an extension is still
                         // accepted.
                         var isDN = false;
-                        if (ObjectModel.InvokeOnDNType(routeTo, dn => { isDN = true; return dn is SOLLAVEX.Configuration.Extension; }) != true)
+                        if (ObjectModel.InvokeOnDNType<bool, SOLLAVEX.Configuration.DN>(routeTo, dn => { isDN = true; return dn is SOLLAVEX.Configuration.Extension; }) != true)
                         {
                             if (!isDN)
                             {
@@ -347,7 +347,7 @@ namespace MyPhoneServer.Common
                     rcp.IsRemoved = hr.IsRemoved ?? false;
                     if (rcp.RecipientType == ChatRecipientType.CRT_Local)
                     {
-                        if (!ObjectModel.InvokeOnDNType(rcp.ExtNumber, dn =>
+                        if (!ObjectModel.InvokeOnDNType<bool, SOLLAVEX.Configuration.DN>(rcp.ExtNumber, dn =>
                         {
                             if (dn is SOLLAVEX.Configuration.Extension ext)
                             {

@@ -85,7 +85,7 @@ namespace MyPhoneServer.Common
                         if (groupsExtension?.Id is { } updateDnId)
                         {
                             Log.LogTrace("Sending rights update to clients of Extension '{Number}'\n    {Data}", number, groupsExtension.MyGroups);
-                            NotifyClients(updateDnId, groupsExtension);
+                            NotifyClientSync(updateDnId, groupsExtension);
                         }
                         else Log.LogTrace("No GroupIds updates for the Extension '{Number}'", number);
                         // This runs whether or not any extension's groups changed.

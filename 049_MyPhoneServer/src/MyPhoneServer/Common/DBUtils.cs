@@ -980,7 +980,7 @@ order by cl_calls.start_time DESC limit 100", connDB);
     /// first row as T. It returns default when that value is null, DBNull or another type. For
     /// example, count(*) returns a long, so asking for int yields 0.
     /// </summary>
-    internal static async Task<T> ExecuteScalarAsync<T>(string query, CancellationToken cancellationToken)
+    internal static async Task<T> ExecuteScalarAsync<T>(string query, CancellationToken cancellationToken = default)
     {
         var res = await ExecuteActionAsync<object>(async (connDB, token) =>
         {
@@ -1032,6 +1032,14 @@ order by cl_calls.start_time DESC limit 100", connDB);
         if (res is int i) return i;
         return 0;
     }
+
+    /// <summary>A statement without parameters, run on a new connection (the integer result as ExecuteCommandAsync gives it).</summary>
+    internal static Task<int> ExecuteCommandAsync(string query, CancellationToken token = default) =>
+        ExecuteActionAsync(async (connDB, t) =>
+        {
+            await using var dbCommand = new NpgsqlCommand(query, connDB);
+            return await ExecuteCommandAsync(dbCommand, t);
+        }, token);
 
     /// <summary>
     /// Synchronous counterpart of ExecuteCommandAsync, which blocks the calling thread for the

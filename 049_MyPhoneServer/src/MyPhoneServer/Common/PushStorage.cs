@@ -453,7 +453,7 @@ namespace MyPhoneServer.Common
                         // a listed entry is removed without notifying anyone.
                         if (deleteInfo?.Id != null)
                         {
-                            _ = ClientManager.NotifyClientSync(deleteInfo.Id.Value, deleteInfo);
+                            ClientManager.NotifyClientSync(deleteInfo.Id.Value, deleteInfo);
                         }
                     }
                     break;
@@ -502,7 +502,7 @@ namespace MyPhoneServer.Common
                         // No message is sent when the record's extension has no list.
                         if (foundNull is not null && foundNull.Id is not null)
                         {
-                            _ = ClientManager.NotifyClientSync(foundNull.Id.Value, foundNull);
+                            ClientManager.NotifyClientSync(foundNull.Id.Value, foundNull);
                         }
                     }
                     break;
