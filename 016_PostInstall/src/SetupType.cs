@@ -6,4 +6,13 @@ namespace PostInstall;
 public enum SetupType {
 	BackupRestore,
 	UseConfigFile,
+	Main,
+	ManagementConsole,
+	FirstInstallation,
+	FreshInstall,
+	Full,
+	NewSetup,
+	UpdateSetup,
+	NewPbx = UseConfigFile,
+	Restore = BackupRestore,
 }

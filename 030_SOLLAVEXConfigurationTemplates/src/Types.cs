@@ -25,8 +25,14 @@ namespace SOLLAVEX.Configuration.Templates;
         RemoteExtSipProxyMgr,
         SBC,
         LocalHTTPS,
+        RPS,
+        Registrar,
+        RemoteSPM,
+        RemoteSecure,
         Local = LocalLan,
-        Secure = SBC
+        Secure = SBC,
+        GenericSIPDevice = LocalLan,
+        Rps = RemoteExt
     }
 
     public enum FileFormat
@@ -48,7 +54,8 @@ namespace SOLLAVEX.Configuration.Templates;
         /// left out of GetVoipProviderCountries.
         /// </summary>
         Deleted,
-        Unknown
+        Unknown,
+        deleted = Deleted,
     }
 
     public enum DeviceType
@@ -66,7 +73,19 @@ namespace SOLLAVEX.Configuration.Templates;
         QueueLogin,
         ProfileStatus,
         Line,
-        None
+        None,
+        AgentConsole,
+        CallPark,
+        CallPressure,
+        Conference,
+        DND,
+        Forward,
+        Paging,
+        PickUp,
+        Presence,
+        Profile,
+        Queue,
+        RingGroup,
     }
     
     public enum XferTypeEnum

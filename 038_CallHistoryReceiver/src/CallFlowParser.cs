@@ -9,6 +9,7 @@
  * last call's CDRs, which are kept so recordings that arrive later can still be bound.
  */
 using _BRIVOLIA.CallHistory;
+using DNType = _BRIVOLIA.CallHistory.DNType;
 using _BRIVOLIA.Recordings;
 using ExtensionUtils;
 using GenericUtilsNet;
@@ -1883,7 +1884,7 @@ namespace CallHistoryReceiver
             }
             else
             {
-                jreceptor.AddPbxCall(donor);
+                jreceptor.AddPbxCall(donor, null);
             }
         }
 
@@ -1964,13 +1965,14 @@ namespace CallHistoryReceiver
         }
 
         /// <summary>
-        /// Undoes both subscriptions made at construction, so the static CRM event no longer keeps
-        /// this instance alive, and releases the debug parameter.
+        /// Undoes the subscriptions made at construction (the CDR recorder's too), so the static
+        /// CRM event no longer keeps this instance alive, and releases the debug parameter.
         /// </summary>
         public void Dispose()
         {
             CrmContactForCall.OnCrmContactFound -= OnCrmContactFound;
             _PhSys.Updated -= _PhSys_Updated;
+            _cdr_rec.Dispose();
             _debug.Dispose();
         }
 

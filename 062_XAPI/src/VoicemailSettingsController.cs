@@ -7,8 +7,8 @@
  * snapshot against the request. The purge runs as a long-running operation that deletes voicemail
  * records in chunks and then triggers the used-space job.
  */
-using BRIVOLIA.AuditLog;
-using BRIVOLIA.Filesystem;
+using _BRIVOLIA.AuditLog;
+using _BRIVOLIA.Filesystem;
 using CsvHelper;
 using ExtensionUtils;
 using GenericUtilsNet;
@@ -54,7 +54,7 @@ namespace XAPI
             this._auditLog = _auditLog;
             // The factory is called once per controller instance with the Voicemail subsystem, so
             // RemoteStorageEnabled reports on voicemail storage only.
-            this._remoteStorage = remoteStorageFactory(RemoteStorageSubsystem.Voicemail);
+            this._remoteStorage = remoteStorageFactory(RemoteStorageSubsystem.VMAIL);
         }
 
         [HttpGet]

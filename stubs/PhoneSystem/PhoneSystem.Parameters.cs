@@ -55,16 +55,44 @@ public partial class PhoneSystem
         return true;
     }
 
+    public GlobalParameters GetGlobalParams() =>
+        new(GetAll<GlobalParameter>().GroupBy(p => p.Name).ToDictionary(g => g.Key, g => g.Last().Value));
+
+    /// <summary>Tells the listeners of this process that the parameter changed, without storing it (no value: its current one).</summary>
     /// <summary>Tells the listeners of this process that the parameter changed, without storing it.</summary>
-    public bool NotifyParameterUpdate(string name, string value)
+    public bool NotifyParameterUpdate(string name, string value = null)
     {
         var parameter = GetParameterByName(name) ?? New<Parameter>();
         parameter.Name = name;
-        parameter.Value = value;
+        if (value != null || parameter.ID == 0)
+            parameter.Value = value;
+        parameter.Value = value ?? parameter.Value;
         Notify(UpdateOperation.Updated, new NotificationEventArgs
         {
             EntityName = parameter.EntityName, RecID = parameter.ID, Operation = UpdateOperation.Updated, ConfObject = parameter
         });
         return true;
     }
+
+    public Parameter CreateParameter() => New<Parameter>();
+
+    public string GetBackupSchedule() => GetParameterValue("BACKUP_SCHEDULE");
+
+    public void SetBackupSchedule(string schedule) => SetParameter("BACKUP_SCHEDULE", schedule);
+
+    public string GetBackupRestoreSchedule() => GetParameterValue("RESTORE_SCHEDULE");
+
+    public void SetBackupRestoreSchedule(string schedule) => SetParameter("RESTORE_SCHEDULE", schedule);
+
+    public void DeleteBackupRestoreSchedule()
+    {
+        if (GetParameterByName("RESTORE_SCHEDULE") is { } parameter) parameter.Delete();
+    }
+
+    public void SetBackupRestoreFile(string fileName) => SetParameter("RESTORE_FILE", fileName);
+
+    public string GetProvisioningFolder() =>
+        Path.Combine(GetParameterValue("PROVISIONING_FOLDER_ROOT") ?? string.Empty, GetParameterValue("PROVISIONING_FOLDER") ?? string.Empty);
+
+    public AudioFeed CreateAudioFeed() => New<AudioFeed>();
 }

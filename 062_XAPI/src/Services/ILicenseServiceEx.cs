@@ -13,7 +13,7 @@ using System.Text.Json;
 
 namespace XAPI.Services
 {
-    public interface ILicenseServiceEx : IUpdatesRestrictionProvider
+    public interface ILicenseServiceEx : ILicenseService, IUpdatesRestrictionProvider
     {
         bool IsLicenseExpired { get; }
 
@@ -83,6 +83,7 @@ namespace XAPI.Services
         NewKeyIsExpired,
         CannotReplaceMcmKeyWithNonMcmKey,
         CannotReplaceCommercialKeyWithFreeKey,
+        Ok = Success,
     }
 
     /// <summary>
@@ -100,5 +101,6 @@ namespace XAPI.Services
         LinkedResellerNotFound,
         ResellerAlreadyLinked,
         CannotUnlinkResellerFromNfrKey,
+        Ok = Success,
     }
 }

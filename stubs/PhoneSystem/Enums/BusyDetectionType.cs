@@ -5,6 +5,9 @@ public enum BusyDetectionType
 {
     Available,
     UsePBXStatus,
+    MultipleCallsOn,
+    OffhookDetect,
+    synchronous,
     phone = Available,
     network = UsePBXStatus,
 }

@@ -25,6 +25,16 @@ public enum GatewayType
     SimpleVoip,
     ISDN,
     AdvancedVoIP,
+    FXS,
+    Web,
+    /// <summary>A gateway of the phone system itself (the web-meeting bridge).</summary>
+    Native,
     BridgeSlaveOverTunnel = BridgeSlaveTunnel,
     WebMeetingBridge = Webmeeting,
+    Sip = GenericSIP,
+    // names of other revisions (025)
+    WebMeeting = Webmeeting,
+    E_BRIDGE = BridgeMaster,
+    E_SLAVE = BridgeSlave,
+    E_SLAVE_SPECIFIC_HOST = BridgeSlaveTunnel,
 }

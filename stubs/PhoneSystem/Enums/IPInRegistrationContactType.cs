@@ -9,4 +9,13 @@ public enum IPInRegistrationContactType
     Specified,
     WSSync,
     Original,
+    /// <summary>The provider's default.</summary>
+    Default,
+    /// <summary>The local address of this machine.</summary>
+    LocalMachine,
+    Auto,
+    Force,
+    None,
+    Use,
+    UseOnlyLocalIPAddress,
 }

@@ -8,4 +8,8 @@ public enum ParameterType
     NoTranslate,
     /// <summary>Set by the installation (not by a user).</summary>
     Installation,
+    /// <summary>Kept for the system itself (not shown to users).</summary>
+    Internal,
+    String = Text,
+    Int32 = Integer,
 }

@@ -10,4 +10,7 @@ public enum QueueStatusType
     Login = qsLoggedIn,
     QM_EnabledOn = qsLoggedIn,
     Logout = qsLoggedOut,
+    Available = qsLoggedIn,
+    StaticallyLoggedOff = qsLoggedOut,
+    LoggedOut = qsLoggedOut,
 }

@@ -9,8 +9,6 @@ public enum RuleHoursType
     NoBreak,
     /// <summary>Always open.</summary>
     Open,
-    /// <summary>Same as Open.</summary>
-    AlwaysOpen = Open,
     OutOfHours,
     Work,
     ExplicitOffice,
@@ -26,4 +24,19 @@ public enum RuleHoursType
     afterHours3,
     afterHours4,
     g,
+    /// <summary>Hours set per object (its own schedule).</summary>
+    Advanced,
+    HoursTypeIndividualHours,
+    HoursTypeIndividualHoursWithHoliday,
+    /// <summary>Same as Open.</summary>
+    AlwaysOpen = Open,
+    /// <summary>Hours of the rule's own schedule.</summary>
+    SpecificHours = Custom,
+    OfficeHoursOnly = OfficeHours,
+    // names of another revision (025)
+    ANYTIME = Open,
+    ALLWAYS_AVAILABLE = Open,
+    SAME_AS_GROUP = OfficeHours,
+    AllHours = Open,
+    HoursTypeOfficeHours = OfficeHours,
 }

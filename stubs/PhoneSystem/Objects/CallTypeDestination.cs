@@ -7,6 +7,6 @@ public class CallTypeDestination : OMObject
 
     public DestinationStruct Internal { get => GetDestination(); set => SetDestination(value); }
 
-    /// <summary>Internal calls go where all calls go (no separate internal destination).</summary>
+    /// <summary>Internal calls follow the destination of all calls (the internal one is not used).</summary>
     public bool InternalInactive { get => Get<bool>(); set => Set(value); }
 }

@@ -24,6 +24,9 @@ public class ExternalLine : DN
     /// <summary>The line's own number (outbound caller id).</summary>
     public string ExternalNumber { get => Get<string>(); set => Set(value); }
 
+    /// <summary>A new rule of the line (set it into RoutingRules to keep it).</summary>
+    public ExternalLineRule CreateRoutingRule() => new() { Line = this };
+
     /// <summary>Setting it replaces the line's rules at its Save: the rules not given are deleted.</summary>
     public ExternalLineRule[] RoutingRules
     {
@@ -35,5 +38,14 @@ public class ExternalLine : DN
             foreach (var rule in value ?? []) rule.Line = this;
             AttachOnSave(value ?? []);
         }
+    }
+
+    public string OutboundCallerID { get => Get<string>(); set => Set(value); }
+
+    /// <summary>The line's rules followed by <paramref name="count"/> new ones (ID 0), saved when given back to RoutingRules.</summary>
+    public ExternalLineRule[] AppendRules(int count)
+    {
+        var added = Enumerable.Range(0, count).Select(_ => CreateRoutingRule()).ToArray();
+        return [.. RoutingRules, .. added];
     }
 }

@@ -42,11 +42,26 @@ public class Group : DN
 
     public OfficeHoliday[] OfficeHolidays { get => GetRefs<OfficeHoliday>(); set => SetRefs(value); }
 
-    /// <summary>Memberships of all DNs in this group.</summary>
-    public GroupMember[] GroupMembers => ID == 0 ? [] :
-        Root.GetAll<DN>().SelectMany(d => d.GroupMembership).Where(m => m.Group?.ID == ID).ToArray();
+    /// <summary>Memberships of all DNs in this group; edits of them are saved with the group.</summary>
+    public GroupMember[] GroupMembers
+    {
+        get => ID == 0 ? [] : Root.GetAll<DN>().Where(d => d.GroupMembership.Any(m => m.Group?.ID == ID)).Select(d => Track(d))
+            .SelectMany(d => d.GroupMembership).Where(m => m.Group?.ID == ID).ToArray();
+        set => AttachOnSave((value ?? []).Select(m => m.DN).Where(d => d != null && !HandedOut.ContainsKey(d.ID)).Distinct());
+    }
 
-    public GroupMember CreateGroupMember(DN dn, string roleTag)
+    /// <summary>A new holiday of the group (saved with the group).</summary>
+    public OfficeHoliday CreateOfficeHoliday(string name, int day, int month, int year, TimeSpan timeOfStartDate,
+        int dayEnd, int monthEnd, int yearEnd, TimeSpan timeOfEndDate)
+    {
+        var holiday = Root.New<OfficeHoliday>();
+        (holiday.Name, holiday.Day, holiday.Month, holiday.Year, holiday.TimeOfStartDate) = (name, day, month, year, timeOfStartDate);
+        (holiday.DayEnd, holiday.MonthEnd, holiday.YearEnd, holiday.TimeOfEndDate) = (dayEnd, monthEnd, yearEnd, timeOfEndDate);
+        OfficeHolidays = OfficeHolidays.Append(holiday).ToArray();
+        return holiday;
+    }
+
+    public GroupMember CreateGroupMember(DN dn, string roleTag = null)
     {
         var member = new GroupMember { Owner = dn, RoleTag = roleTag };
         member.Group = this;
@@ -71,4 +86,38 @@ public class Group : DN
 
     /// <summary>The member DNs.</summary>
     public DN[] Members => GroupMembers.Select(m => m.DN).Where(d => d != null).ToArray();
+
+    /// <summary>Adds a membership with the given role for each DN that is not yet a member (saved with the DNs).</summary>
+    public void UpsertMembers(IDictionary<DN, string> members)
+    {
+        foreach (var (dn, role) in members)
+        {
+            if (!dn.GroupMembership.Any(m => m.Group?.ID == ID))
+                dn.GroupMembership = dn.GroupMembership.Append(CreateGroupMember(dn, role)).ToArray();
+            AttachOnSave([dn]);
+        }
+    }
+
+    /// <summary>Seconds before the group's calls are answered.</summary>
+    public int AnswerAfter { get => Get<int>(); set => Set(value); }
+
+    public CallHandlingFlags CallHandlingMode { get => Get<CallHandlingFlags>(); set => Set(value); }
+
+    public OfficeHoliday[] GetOfficeHolidays() => OfficeHolidays;
+
+    /// <summary>A new holiday of the group: listed in it and saved with it.</summary>
+    public OfficeHoliday CreateOfficeHoliday()
+    {
+        var holiday = Root.New<OfficeHoliday>();
+        AttachOnSave([holiday]);
+        OfficeHolidays = [.. OfficeHolidays, holiday];
+        return holiday;
+    }
+
+    /// <summary>The group without the provider that provisioned it (its PROVIDER property), so it can be deleted.</summary>
+    public Group WithResetProvider()
+    {
+        DeleteProperty("PROVIDER");
+        return this;
+    }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the configuration object model: a manager of a queue (embedded in the queue).
+// Stand-in for the configuration object model: a manager of a queue (kept in the queue).
 namespace SOLLAVEX.Configuration;
 
 public class QueueManager : OMObject

@@ -18,5 +18,6 @@ public class RegistrarRecord : OMObject
 
     public string SourceAddress { get => Get<string>(); set => Set(value); }
 
+    /// <summary>When the registration runs out (UTC).</summary>
     public DateTime Expires { get => Get<DateTime>(); set => Set(value); }
 }

@@ -20,7 +20,16 @@ public class Tenant : OMObject
         return Root.GetAll<OfficeHoliday>().Where(h => !groupHolidays.Contains(h.ID)).ToArray();
     }
 
+    /// <summary>The first free number from <paramref name="number"/> on, of the same length.</summary>
+    public string GetNextAvDnNo(string number) => GetNextAvailableDN(number, number.Length);
+
     public OfficeHoliday GetOfficeHolidayFor(DateTime time) => GetOfficeHolidays().FirstOrDefault(h => h.Covers(time));
+
+    /// <summary>The tenant's own holidays (those no group lists).</summary>
+    public OfficeHoliday[] OfficeHolidays => GetOfficeHolidays();
+
+    /// <summary>A new holiday of the tenant, stored at its Save (AttachOnSave).</summary>
+    public OfficeHoliday CreateOfficeHoliday() => Root.New<OfficeHoliday>();
 
     public HolidaysHandling HolidaysActivity { get => Get<HolidaysHandling>(); set => Set(value); }
 
@@ -40,6 +49,8 @@ public class Tenant : OMObject
 
     /// <summary>Sets (or adds) a tenant property; stored at the tenant's Save.</summary>
     public TenantProperty SetProperty(string name, string value) => PutProperty<TenantProperty>(name, value, PropertyType.UserSettings, "");
+
+    public TenantProperty SetProperty(string name, string value, PropertyType type, string description) => PutProperty<TenantProperty>(name, value, type, description);
 
     public TenantProperty CreateOrGetProperty(string name) =>
         GetPropertyObject<TenantProperty>(name) ?? PutProperty<TenantProperty>(name, "", PropertyType.UserSettings, "");
@@ -71,9 +82,19 @@ public class Tenant : OMObject
 
     public Queue CreateQueue(string number) => NewDN<Queue>(number);
 
+    /// <summary>A new route point running the given call-flow script.</summary>
+    public RoutePoint CreateRoutePoint(string number, string scriptCode)
+    {
+        var routePoint = NewDN<RoutePoint>(number);
+        routePoint.ScriptCode = scriptCode;
+        return routePoint;
+    }
+
     public RingGroup CreateRingGroup(string number) => NewDN<RingGroup>(number);
 
     public IVR CreateIVR(string number) => NewDN<IVR>(number);
+
+    public ConferencePlaceExtension CreateConferencePlaceExtension(string number) => NewDN<ConferencePlaceExtension>(number);
 
     public SpecialMenu CreateSpecialMenu(string number) => NewDN<SpecialMenu>(number);
 
@@ -108,8 +129,14 @@ public class Tenant : OMObject
     /// </summary>
     public IEnumerable<PhoneBookEntry> FindContacts(string number, uint max)
     {
+        return Match(Root, GetPhoneBookEntries(), number, max);
+    }
+
+    /// <summary>The entries with a number matching <paramref name="number"/> as FindContacts matches them.</summary>
+    internal static IEnumerable<PhoneBookEntry> Match(PhoneSystem root, IEnumerable<PhoneBookEntry> entries, string number, uint max)
+    {
         static string Digits(string text) => new((text ?? "").Where(char.IsAsciiDigit).ToArray());
-        int.TryParse(Root.GetParameterValue("PHONEBOOK_MIN_MATCH"), out var minMatch);
+        int.TryParse(root.GetParameterValue("PHONEBOOK_MIN_MATCH"), out var minMatch);
         string Tail(string digits) => minMatch > 0 && digits.Length > minMatch ? digits[^minMatch..] : digits;
         var wanted = Tail(Digits(number));
         bool Matches(PhoneBookEntry e) => wanted.Length > 0 && new[]
@@ -117,7 +144,7 @@ public class Tenant : OMObject
             e.PhoneNumber, e.AddressNumberOrData0, e.AddressNumberOrData1, e.AddressNumberOrData2, e.AddressNumberOrData3,
             e.AddressNumberOrData4, e.AddressNumberOrData6, e.AddressNumberOrData7, e.AddressNumberOrData8, e.AddressNumberOrData9,
         }.Any(n => Tail(Digits(n)) == wanted);
-        return GetPhoneBookEntries().Where(Matches).Take((int)Math.Min(max, int.MaxValue)).ToArray();
+        return entries.Where(Matches).Take((int)Math.Min(max, int.MaxValue)).ToArray();
     }
 
     /// <summary>
@@ -136,5 +163,16 @@ public class Tenant : OMObject
             if (!used.Contains(number)) return number;
         }
         return string.Empty;
+    }
+
+    public Group[] Groups => Root.GetAll<Group>();
+
+    /// <summary>A new route point (call flow app or API app) running <paramref name="script"/>.</summary>
+    public TenantProperty GetPropertyByName(string name) => GetPropertyObject<TenantProperty>(name);
+
+    public void DeleteProperty(string name)
+    {
+        if (RemoveProperty(name))
+            Save();
     }
 }

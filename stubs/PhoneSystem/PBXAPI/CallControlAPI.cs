@@ -181,6 +181,24 @@ public static class CallControlAPI
         }
     }
 
+    /// <summary>Places a call from the registered device of an extension to the destination: the request is
+    /// recorded as a MakeCall command whose id is the new call's id; the call's legs are records written by
+    /// whoever plays the core.</summary>
+    public static Task<CallControlResult> MakeCallAsync(RegistrarRecord origin, string destination)
+    {
+        var command = PhoneSystem.Root.InvokeCommand("MakeCall", new Dictionary<string, string>
+        {
+            ["origin"] = origin?.DN?.Number ?? "",
+            ["contact"] = origin?.Contact ?? "",
+            ["destination"] = destination ?? "",
+        });
+        return Task.FromResult(new CallControlResult(command.ID, true)
+        {
+            FinalStatus = CallControlResult.CallRequestStatus.Processed,
+            Result = new ActiveConnection { CallID = command.ID },
+        });
+    }
+
     private static ActiveConnection Leg(IOMSnapshot connection) =>
         PhoneSystem.Root.GetByID<ActiveConnection>(connection.ID)
         ?? connection as ActiveConnection
@@ -232,6 +250,29 @@ public record CallControlResult(int RequestID, bool Success)
     }
 
     public ReasonOfFailure Reason { get; init; }
+
+    /// <summary>How the core finished a call request.</summary>
+    public enum CallRequestStatus
+    {
+        Processed,
+        Failed,
+        Success,
+    }
+
+    private readonly CallRequestStatus? finalStatus;
+
+    /// <summary>As the core reported it; else Success or Failed by the result.</summary>
+    public CallRequestStatus FinalStatus
+    {
+        get => finalStatus ?? (Success ? CallRequestStatus.Success : CallRequestStatus.Failed);
+        init => finalStatus = value;
+    }
+
+    /// <summary>Why the request failed, in words.</summary>
+    public string ReasonText { get; init; }
+
+    /// <summary>The leg the request made or moved, when the core reports one.</summary>
+    public ActiveConnection Result { get; init; }
 }
 
 /// <summary>The core rejected a command.</summary>
