@@ -113,19 +113,19 @@ public class OMCallCollector
         public static string ToCallerStr(ConnectionState c) =>
             c == null ? "" : $"{c.OwnerCallerId}:{c.OwnerDisplayName}";
 
-        public static DnType TypeOfDN(DN dn) => dn switch
+        public static global::MyPhone.Notifications.DnType TypeOfDN(DN dn) => dn switch
         {
-            null => DnType.None,
-            Extension => DnType.Extension,
-            Queue => DnType.Queue,
-            RingGroup => DnType.RingGroup,
-            IVR => DnType.IVR,
-            FaxExtension => DnType.Fax,
-            ConferencePlaceExtension => DnType.Conference,
-            ParkExtension => DnType.Parking,
-            ExternalLine => DnType.ExternalLine,
-            SpecialMenu => DnType.SpecialMenu,
-            _ => DnType.Service,
+            null => global::MyPhone.Notifications.DnType.None,
+            Extension => global::MyPhone.Notifications.DnType.Extension,
+            Queue => global::MyPhone.Notifications.DnType.Queue,
+            RingGroup => global::MyPhone.Notifications.DnType.RingGroup,
+            IVR => global::MyPhone.Notifications.DnType.IVR,
+            FaxExtension => global::MyPhone.Notifications.DnType.Fax,
+            ConferencePlaceExtension => global::MyPhone.Notifications.DnType.Conference,
+            ParkExtension => global::MyPhone.Notifications.DnType.Parking,
+            ExternalLine => global::MyPhone.Notifications.DnType.ExternalLine,
+            SpecialMenu => global::MyPhone.Notifications.DnType.SpecialMenu,
+            _ => global::MyPhone.Notifications.DnType.Service,
         };
 
         /// <summary>The external party for a line, else the DN's name, else its number.</summary>
@@ -197,15 +197,15 @@ public class OMCallCollector
             public LocalConnectionState? State { get; set; }
             /// <summary>The device (registrar record) id of the leg's endpoint.</summary>
             public string EPId => DN is Extension ? OwnerDeviceContact : null;
-            public DnType? OwnerType { get; }
+            public global::MyPhone.Notifications.DnType? OwnerType { get; }
             public string OwnerDn { get; }
             public string OwnerCallerId { get; }
             public string OwnerDisplayName { get; }
             public string OwnerDeviceContact { get; }
-            public DnType? OriginatorType { get; }
+            public global::MyPhone.Notifications.DnType? OriginatorType { get; }
             public string OriginatorDn { get; }
             public string OriginatorName { get; }
-            public DnType? OtherPartyType { get; }
+            public global::MyPhone.Notifications.DnType? OtherPartyType { get; }
             public string OtherPartyDn { get; }
             public string OtherPartyCallerId { get; }
             public string OtherPartyDisplayName { get; }
