@@ -312,7 +312,7 @@ namespace MyPhone.Notifications
     [ProtoMember(2, IsRequired = false, Name = @"sdpType")]
     public WebRTCEndpointSDPState? sdpType { get; set; }
     [ProtoMember(3, IsRequired = false, Name = @"transactionId")]
-    public string transactionId { get; set; }
+    public int? transactionId { get; set; }
     [ProtoMember(4, IsRequired = false, Name = @"sdp")]
     public string sdp { get; set; }
     [ProtoMember(5, IsRequired = false, Name = @"destination_number")]

@@ -5,4 +5,10 @@ public partial interface IPhoneSystem
 {
     /// <summary>The address of the update server (parameter DOWNLOADS_URL).</summary>
     string DownloadsUrl();
+
+    /// <summary>The statistics record of the given table with the id, or null.</summary>
+    Statistics GetByID(string table, int id);
+
+    /// <summary>The folder of the phones' provisioning files.</summary>
+    string GetProvisioningPath();
 }

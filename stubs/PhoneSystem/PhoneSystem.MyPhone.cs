@@ -10,6 +10,8 @@ public partial class PhoneSystem
 
     public string DownloadsUrl() => GetParameterValue("DOWNLOADS_URL");
 
+    public string GetProvisioningPath() => Path.Combine(GenericUtilsNet.PathUtils.GetAppDataInstancePath(), "Data", "Http", "Interface", "provisioning");
+
     /// <summary>The public host name of the phone system (parameter PBXPUBLICIP).</summary>
     public string GetPbxExternalHost() => GetParameterValue("PBXPUBLICIP");
 

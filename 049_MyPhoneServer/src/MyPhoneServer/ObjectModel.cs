@@ -167,7 +167,7 @@ namespace MyPhoneServer
 			{
 				method(ac, args);
 			}
-			catch (PBXAPI.PBXIsNotConnected)
+			catch (SOLLAVEX.PBXAPI.PBXIsNotConnected)
 			{
 				method(ac, args);
 			}

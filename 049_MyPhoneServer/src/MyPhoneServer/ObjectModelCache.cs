@@ -227,7 +227,7 @@ namespace MyPhoneServer
             {
                 // ToArray takes a snapshot, so later inserts or deletes do not disturb a caller
                 // that is still enumerating.
-                return new IEnumeratorHelper<Statistics>(conferences.Values.ToArray());
+                return conferences.Values.ToArray();
             }
         }
 

@@ -13,7 +13,7 @@ namespace MyPhoneServer
 
         private int referenceCount;
 
-        internal Operation operation => args.Operation;
+        internal Operation operation => (Operation)args.Operation;
 
         internal NotificationEventArgs args { get; private set; }
 

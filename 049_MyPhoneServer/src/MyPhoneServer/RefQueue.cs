@@ -92,7 +92,7 @@ internal class RefQueue : IDisposable
         if (dn != null)
         {
             Log.LogTrace("Put verification event for DN '{Dn}'", dn);
-            putVerificationEvent(DN.EntityName, dn.ID, dn);
+            putVerificationEvent(dn.EntityName, dn.ID, dn);
         }
         else
         {

@@ -15,6 +15,11 @@ public class NotificationEventArgs : EventArgs
 
     public UpdateOperation Operation { get; init; }
 
+    public NotificationEventArgs() { }
+
+    public NotificationEventArgs(string entityName, int recId, object confObject, UpdateOperation operation) =>
+        (EntityName, RecID, ConfObject, Operation) = (entityName, recId, confObject as IOMSnapshot, operation);
+
     /// <summary>The object as stored after the change (before it, for a delete).</summary>
     public IOMSnapshot ConfObject { get; init; }
 

@@ -28,6 +28,12 @@ public enum RuleHoursType
     Advanced,
     HoursTypeIndividualHours,
     HoursTypeIndividualHoursWithHoliday,
+    // kinds the user-client protocol names (049)
+    SpecificHoursExcludingHolidays,
+    OutOfSpecificHours,
+    OutOfSpecificHoursIncludingHolidays,
+    Never,
+    BreakTime,
     /// <summary>Same as Open.</summary>
     AlwaysOpen = Open,
     /// <summary>Hours of the rule's own schedule.</summary>
@@ -39,4 +45,5 @@ public enum RuleHoursType
     SAME_AS_GROUP = OfficeHours,
     AllHours = Open,
     HoursTypeOfficeHours = OfficeHours,
+    OutOfOfficeHours = OutOfHours,
 }

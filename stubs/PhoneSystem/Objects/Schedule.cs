@@ -31,6 +31,8 @@ public class Schedule : IEnumerable<KeyValuePair<DayOfWeek, (TimeSpan begin, Tim
         list.Add((begin, end));
     }
 
+    public void Add(DayOfWeek day, PeriodOfDay period) => Add(day, period.begin, period.end);
+
     /// <summary>True when the time falls in a window; an OfficeHours schedule uses the given office hours.</summary>
     public bool IsActiveTime(DateTime time, Schedule officeHours)
     {
@@ -58,6 +60,8 @@ public class Schedule : IEnumerable<KeyValuePair<DayOfWeek, (TimeSpan begin, Tim
     {
         public TimeSpan begin;
         public TimeSpan end;
+
+        public PeriodOfDay(TimeSpan begin, TimeSpan end) => (this.begin, this.end) = (begin, end);
 
         public static implicit operator PeriodOfDay((TimeSpan begin, TimeSpan end) window) => new() { begin = window.begin, end = window.end };
     }

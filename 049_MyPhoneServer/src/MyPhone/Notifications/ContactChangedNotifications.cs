@@ -369,7 +369,7 @@ namespace MyPhone.Notifications
                 // whatever the source rule had, because the message carries neither.
                 dst.Conditions.Condition = SOLLAVEX.Configuration.PhoneSystem.Root.GetRuleConditionByType(SOLLAVEX.Configuration.RuleConditionType.caller_id);
                 // A missing hours type defaults to AllHours.
-                dst.Conditions.Hours = SOLLAVEX.Configuration.PhoneSystem.Root.GetRuleHourTypeByType(rule.Hours.RuleHoursType.GetValueOrDefault(HoursType.AllHours));
+                dst.Conditions.Hours = SOLLAVEX.Configuration.PhoneSystem.Root.GetRuleHourTypeByType(HoursTypes.ToRule(rule.Hours.RuleHoursType.GetValueOrDefault(HoursType.AllHours)));
                 dst.Conditions.CallType = SOLLAVEX.Configuration.PhoneSystem.Root.GetRuleCallTypeByType(SOLLAVEX.Configuration.RuleCallTypeType.external);
                 // Hours and destination fill in the rest of dst. UpdateRule copies the target into
                 // dst.Forward and leaves it as created when the destination's FwdType is null.
@@ -826,7 +826,7 @@ namespace MyPhone.Notifications
         /// </summary>
         public override string ToString()
         {
-            return ((DateTime)From).ToString("HH:mm") + "  -  " + ((DateTime)To).ToString("HH:mm");
+            return ((System.DateTime)From).ToString("HH:mm") + "  -  " + ((System.DateTime)To).ToString("HH:mm");
         }
         public TimeRange() { }
     }

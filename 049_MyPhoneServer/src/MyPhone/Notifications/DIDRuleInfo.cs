@@ -42,7 +42,7 @@ namespace MyPhone.Notifications
             Id = therule.ID;
             DIDNumber = therule.Data;
             DIDName = therule.RuleName;
-            ActiveHoursType = therule.Conditions.Hours.Type;
+            ActiveHoursType = HoursTypes.FromRule(therule.Conditions.Hours);
             var ddest = therule.ForwardDestinations;
             CalledAtSpecifiedTime = dn.Equals(ddest.OfficeHoursDestination.Internal);
             // True when the rule covers all hours and this DN is the office-hours target, or when

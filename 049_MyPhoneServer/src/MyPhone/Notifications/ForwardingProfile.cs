@@ -25,7 +25,7 @@ namespace MyPhone.Notifications
         /// </summary>
         public OfficeHoursRule(Schedule schedule) : this()
         {
-            RuleHoursType = schedule.HoursType.Type;
+            RuleHoursType = HoursTypes.FromRule(schedule.HoursType.Type);
 
             foreach(var s in schedule)
             {
@@ -48,14 +48,14 @@ namespace MyPhone.Notifications
         /// </summary>
         public void UpdateFwdProfile(ExtensionRule rule)
         {
-            SOLLAVEX.Configuration.RuleHours rulehours;
+            SOLLAVEX.Configuration.RuleHoursType rulehours;
             // When this message names an hours type other than the one the rule already uses, the
             // matching RuleHours is looked up from PhoneSystem.Root. With no type, or the same
             // type, the rule's own hours object is reused.
-            if (RuleHoursType.HasValue && rule.Conditions.Hours.Type != RuleHoursType.Value)
+            if (RuleHoursType.HasValue && HoursTypes.FromRule(rule.Conditions.Hours) != RuleHoursType.Value)
             {
                 // get proper rule
-                rulehours = PhoneSystem.Root.GetRuleHourTypeByType(RuleHoursType.Value);
+                rulehours = PhoneSystem.Root.GetRuleHourTypeByType(HoursTypes.ToRule(RuleHoursType.Value));
             }
             else
             {
@@ -67,7 +67,7 @@ namespace MyPhone.Notifications
             {
                 // Each range becomes a PeriodOfDay built from the time of day only, so the
                 // 0001-01-01 date set by the constructor is dropped.
-                hours.Add(h.Day.Value, new Schedule.PeriodOfDay(new TimeSpan(h.From.Hour.Value, h.From.Minute.Value, h.From.Second.Value), new TimeSpan(h.To.Hour.Value, h.To.Minute.Value, h.To.Second.Value)));
+                hours.Add((System.DayOfWeek)h.Day.Value, new Schedule.PeriodOfDay(new TimeSpan(h.From.Hour.Value, h.From.Minute.Value, h.From.Second.Value), new TimeSpan(h.To.Hour.Value, h.To.Minute.Value, h.To.Second.Value)));
             }
 
             rule.Hours = hours;

@@ -129,7 +129,7 @@ namespace MyPhone.Notifications
             Name = GroupExtensions.GetDisplayName(grp);
             Members = new GroupMembers(grp.GroupMembers);
             Language = grp.GetPropertyValue("LANGUAGE_OVERRIDE");
-            CurrentGroupHours = grp.CurrentGroupHours;
+            CurrentGroupHours = (GroupHoursMode)grp.CurrentGroupHours;
             // The stored expiry is read as an unspecified-kind time in the group's zone, or in the
             // server's local zone when IsFavorite() is true, and converted to UTC. Example: 10:00
             // in a zone at UTC+2 becomes 08:00 UTC.

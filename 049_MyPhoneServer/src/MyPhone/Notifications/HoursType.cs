@@ -37,4 +37,19 @@ namespace MyPhone.Notifications
         [ProtoBuf.ProtoEnum(Name = @"BreakTime", Value = 9)]
         BreakTime = 9
     }
+
+    /// <summary>The protocol's hours types and the configuration's kinds of rule hours, by name.</summary>
+    internal static class HoursTypes
+    {
+        internal static SOLLAVEX.Configuration.RuleHoursType ToRule(HoursType type) => Enum.Parse<SOLLAVEX.Configuration.RuleHoursType>(type.ToString());
+
+        internal static HoursType FromRule(SOLLAVEX.Configuration.RuleHoursType type) => type switch
+        {
+            SOLLAVEX.Configuration.RuleHoursType.Open => HoursType.AllHours,
+            SOLLAVEX.Configuration.RuleHoursType.OfficeHours => HoursType.OfficeHours,
+            SOLLAVEX.Configuration.RuleHoursType.OutOfHours => HoursType.OutOfOfficeHours,
+            SOLLAVEX.Configuration.RuleHoursType.Custom => HoursType.SpecificHours,
+            _ => Enum.TryParse<HoursType>(type.ToString(), out var named) ? named : HoursType.AllHours,
+        };
+    }
 }

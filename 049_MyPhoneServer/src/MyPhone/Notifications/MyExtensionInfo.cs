@@ -71,7 +71,7 @@ public class MyExtensionInfo : BaseCallUpdater, IExtensibleExt, IExtensibleExtGe
             // Profiles are identified by the GetHashCode of the profile object. CurrentProfile
             // below uses the same scheme, so the two values can be compared.
             CurrentProfileOverride = ext.CurrentProfileOverride.GetHashCode();
-            OverrideExpiresAtUTCTime = ext.OverrideExpiresAt!.Value;
+            OverrideExpiresAtUTCTime = ext.OverrideExpiresAt;
             OverrideCurrentStatus = ext.CurrentProfileOverride.CustomMessage;
             OverrideAttachedData = ext.GetPropertyValue("OVERRIDE_ATTACHED_DATA") ?? "";
         }

@@ -203,7 +203,7 @@ namespace MyPhoneServer.Bridges
         /// </summary>
         public static bool BridgeUpdate(Operation op, ExternalLine bridge)
         {
-            if (op == Operation.Added || op == Operation.Changed)
+            if (op == Operation.Inserted || op == Operation.Updated)
             {
                 return AddBridge(bridge);
             }

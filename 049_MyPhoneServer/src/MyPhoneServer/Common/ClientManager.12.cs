@@ -319,7 +319,7 @@ internal static partial class ClientManager
 
 			if (message.CurrentGroupHours != null)
 			{
-				groupOverride.Mode = message.CurrentGroupHours.Value;
+				groupOverride.Mode = (SOLLAVEX.Configuration.GroupHoursMode)message.CurrentGroupHours.Value;
 				if (group.CurrentGroupHours != groupOverride.Mode)
 				{
 					group.CurrentGroupHours = groupOverride.Mode;
@@ -333,7 +333,7 @@ internal static partial class ClientManager
 			if (message.OverrideExpiresAt != null)
 			{
 				groupOverride.OverrideExpiresAt =
-					TimeZoneInfo.ConvertTime(DateTime.SpecifyKind(message.OverrideExpiresAt.Value, DateTimeKind.Utc), TimeZoneInfo.Utc, group.GetTimeZoneInfo());
+					TimeZoneInfo.ConvertTime(DateTime.SpecifyKind((DateTime)message.OverrideExpiresAt, DateTimeKind.Utc), TimeZoneInfo.Utc, group.GetTimeZoneInfo());
 				if (groupOverride.OverrideExpiresAt != group.OverrideExpiresAt)
 				{
 					group.OverrideExpiresAt = groupOverride.OverrideExpiresAt;

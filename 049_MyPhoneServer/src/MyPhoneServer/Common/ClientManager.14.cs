@@ -697,7 +697,7 @@ namespace MyPhoneServer.Common
                 {
                     return Task.FromResult(respErr);
                 }
-                return ProcessDropCall(msg, client);
+                return ProcessDropCall(client, msg);
             }
             public Task<ProtoBuf.IExtensible> processRequestDivertCallCallback(RequestDivertCall msg, CallbackArgs args)
             {

@@ -86,7 +86,7 @@ namespace MyPhoneServer.Common
                     
                     // The row is looked up by id alone, so an id that passed the mailbox check but
                     // has no row simply adds nothing.
-                    var dbRow = phonesystem.GetByID(nameof(Template_ObjectTypes.S_VOICEMAIL), id);
+                    var dbRow = phonesystem.GetByID("S_VOICEMAIL", id);
                     if (dbRow != null)
                         toDelete.Add(dbRow);
                 }
@@ -132,7 +132,7 @@ namespace MyPhoneServer.Common
 
                 // The null-conditional call makes a missing database row a no-op rather than an
                 // error.
-                phonesystem.GetByID(nameof(Template_ObjectTypes.S_VOICEMAIL), id)?.Delete();
+                phonesystem.GetByID("S_VOICEMAIL", id)?.Delete();
                 return Acknowledges.Success();
             }
 
@@ -563,7 +563,7 @@ namespace MyPhoneServer.Common
 
                     // The hash is resolved through the object cache; an unknown hash gives a null
                     // extension number and ends in NoPermission.
-                    string agentExtension = ObjectModel.GetCachedObject<DN, DNObject>(DN.EntityType, agentHash)
+                    string agentExtension = ObjectModel.GetCachedObject<DN, DNObject>(DNObject.EntityType, agentHash)
                         ?.Number;
 
                     QueueStat qs = allQueues.GetQueueStat(req.QueueId.Value);

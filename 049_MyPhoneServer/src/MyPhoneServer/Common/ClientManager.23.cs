@@ -359,6 +359,7 @@ namespace MyPhoneServer.Common
 
         }
 #endif
+#if !MYPHONESERVER // uncalled second copies: transfer, barge-in, make-call and pick-up run in ClientManager.7.cs (the forms the dispatcher calls)
 
         /// <summary>
         /// Transfers the connection to request.Destination, passing the DN of the line carrying the
@@ -539,5 +540,6 @@ namespace MyPhoneServer.Common
                 }
             });
         }
+#endif
     }
 }

@@ -272,6 +272,7 @@ namespace MyPhoneServer.Common
 
         #region DropCall
 
+#if !MYPHONESERVER // second copy: RequestDropCall is handled by ProcessDropCall in ClientManager.Notify.cs (the form processRequestDropCallCallback calls)
         /// <summary>
         /// Drops a connection on which the client holds CC_Drop, but only while the client also has
         /// a call connection of their own.
@@ -337,6 +338,7 @@ namespace MyPhoneServer.Common
             }
         }
 
+#endif
         #endregion
 
         #region DivertCall
@@ -498,8 +500,8 @@ namespace MyPhoneServer.Common
                                 // Connected is the local state reset to Connected, one attempt
                                 // used and the foreign station challenged before the loop runs
                                 // again.
-                                lcall = ObjectModelCache.CallStorage.GetCall(lcall.CallID);
-                                if (lcall?.State == InternalConnectionState.Connected)
+                                lcall = ObjectModel.GetActiveConnection(lcall.CallID, lcall.CallConnectionID);
+                                if (lcall?.Status == ConnectionStatus.Connected)
                                 {
                                     l.State = LocalConnectionState.Connected;
 

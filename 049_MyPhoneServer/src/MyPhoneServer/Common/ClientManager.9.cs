@@ -298,7 +298,7 @@ namespace MyPhoneServer.Common
                             }
                             // The cached DN decides the route: queues get a per-queue call update,
                             // and any other DN goes to the group tracker.
-                            if (ObjectModel.GetCachedObject<DN, DNObject>(DN.EntityType, extId) is { } extOrQueue)
+                            if (ObjectModel.GetCachedObject<DN, DNObject>(DNObject.EntityType, extId) is { } extOrQueue)
                             {
                                 if (extOrQueue is Queue queue)
                                     allQueues.UpdateCall(queue, op, obj);

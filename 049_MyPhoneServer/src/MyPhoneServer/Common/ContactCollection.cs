@@ -218,7 +218,7 @@ namespace MyPhoneServer.Common
         private static int Search2<T>(Contact c, IEnumerable<string> input, IEnumerable<string> sinput, T searchBy)
         {
             var thisString = sinput.First();
-            var mf = GetMatching<T>(searchBy, !string.IsNullOrEmpty(thisString));
+            var mf = searchBy is ContactFields fields ? GetMatching(fields, !string.IsNullOrEmpty(thisString)) : GetMatching((SearchByMask)(object)searchBy, !string.IsNullOrEmpty(thisString));
             var inputArray = input.ToArray();
             var result = mf(inputArray.First(), thisString, c) ? 1 : 0;
             if (inputArray.Length > 1)
@@ -1361,7 +1361,7 @@ namespace MyPhoneServer.Common
 
                     if (personalPhonebook != null)
                     {
-                        c = personalPhonebook.ExactMatchByEmail(email, null);
+                        c = personalPhonebook.ExactMatchByEmail(email, null, null);
                     }
                     if (c != null)
                     {
@@ -1377,7 +1377,7 @@ namespace MyPhoneServer.Common
                     {
                         foreach (var x in bridges.Where(x => x != null))
                         {
-                            c = x?.ExactMatchByEmail(email, null);
+                            c = x?.ExactMatchByEmail(email, null, null);
                             if (c != null)
                             {
                                 return c;
@@ -1388,7 +1388,7 @@ namespace MyPhoneServer.Common
             }
 
             // search in tenant phonebook
-            return !searchCompany ? null : TenantContacts.ExactMatchByEmail(email, null);
+            return !searchCompany ? null : TenantContacts.ExactMatchByEmail(email, null, null);
         }
 
         /// <summary>

@@ -52,7 +52,7 @@ namespace MyPhoneServer.Common
                 // A recipient is skipped only when its contact came from somewhere other than the
                 // CRM and the phonebook has priority. Recipients with no contact, or with a
                 // CRM-added contact, are always looked up, whatever the option is set to.
-                if (crmRcp.Contact?.AddedBy is not (null or ContactAddedByEnum.AB_Crm) && procWrapper.Configuration?.PhonebookPriorityOptions == PhonebookPriorityOptions.PhonebookFirst)
+                if (crmRcp.Contact?.AddedBy is not (null or ContactAddedByEnum.AB_Crm) && procWrapper.Configuration?.PhonebookPriorityOptions == PhonebookPriorityOptions.NotQueryIfInPhonebookFound)
                 {
                     continue;
                 }
@@ -83,7 +83,7 @@ namespace MyPhoneServer.Common
                 return false;
             }
 
-            if (rcp.Contact?.AddedBy is not (null or ContactAddedByEnum.AB_Crm) && procWrapper.Configuration?.PhonebookPriorityOptions == PhonebookPriorityOptions.PhonebookFirst)
+            if (rcp.Contact?.AddedBy is not (null or ContactAddedByEnum.AB_Crm) && procWrapper.Configuration?.PhonebookPriorityOptions == PhonebookPriorityOptions.NotQueryIfInPhonebookFound)
             {
                 return false;
             }

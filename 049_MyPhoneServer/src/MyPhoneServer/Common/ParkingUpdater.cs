@@ -4,6 +4,7 @@
  */
 using MyPhone.Notifications;
 using System;
+using SOLLAVEX.Configuration;
 
 namespace MyPhoneServer.Common
 {

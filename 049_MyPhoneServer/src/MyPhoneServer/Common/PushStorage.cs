@@ -220,7 +220,7 @@ namespace MyPhoneServer.Common
             string del_type = stat["delivery_type"];
             if (del_type != "V" && del_type != "F")
             {
-                PushTask task = InjectionVariables.PushTransport.CreatePushTask(stat, (string t, int x) => "\"type\":" + 3, "normal", false, MessageTypes.URGENT, CancellationToken.None);
+                PushTask task = InjectionVariables.PushTransport.CreatePushTask(stat, (string t, int x) => "\"type\":" + 3, "normal", false, MessageTypes.Delete, CancellationToken.None);
                 if (task != null)
                 {
                     InjectionVariables.PushTransport.Run(task);

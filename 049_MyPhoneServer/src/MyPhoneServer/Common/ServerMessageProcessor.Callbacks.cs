@@ -214,7 +214,7 @@ internal static partial class ClientManager
                     // must be set on meeting by now.
                     s["pv_meeting_objects"] = Serialize(meeting);
                     s["pv_meeting_type"] = ((int)meetingType).ToString();
-                    s["pv_calendar_type"] = (message.CalendarType ?? CalendarServiceType.Default).ToString();
+                    s["pv_calendar_type"] = (message.CalendarType ?? CalendarServiceType.NoService).ToString();
                     s["pv_organizer_name"] = meeting.Organizer.Name;
                     s["pv_organizer_email"] = meeting.Organizer.Email;
                     s["pv_version"] = phonesystem.GetParameterValue("WEBMEETING_VERSION")!;
@@ -284,7 +284,7 @@ internal static partial class ClientManager
                 // inserted participants below.
                 if (!int.TryParse(stat["pv_meeting_type"], out var typeInt))
                     typeInt = 2; // 3. Internal + External, 2. Mixed, 1. External, 0 - internal
-                var meetingType = (MeetingType)typeInt;
+                var storedMeetingType = (MeetingType)typeInt;
                 // PIN and number to call cannot change: they may be omitted or repeat the stored
                 // value, and both checks run before the record is touched.
                 if (!string.IsNullOrEmpty(message.Pin) && stat["pin"] != message.Pin)
@@ -396,7 +396,7 @@ internal static partial class ClientManager
                                     var (particip, dn) = ParticipantToDetails(prt, meeting1.MeetingParams.MeetingStart.ToString("yyyy-MM-dd HH\\:mm\\:ss"), singlegroupExtensions);
                                     if (particip == null)
                                         return Acknowledges.WebMeetingInvalidParticipantWithError(prt.Name?.Length > 255 ? prt.Name?[..255] ?? "" : prt.Name ?? "", dn!);
-                                    if (meetingType != 0 &&
+                                    if (storedMeetingType != 0 &&
                                         message.CalendarType == CalendarServiceType.Sollavex &&
                                         string.IsNullOrWhiteSpace(particip.Email))
                                     {
@@ -448,7 +448,7 @@ internal static partial class ClientManager
                     {
                         foreach (var p in removedParticipants)
                         {
-                            await SendCancelToParticipant(meeting1, statContent, p, sendMail: false);
+                            await SendCancelToParticipant(meeting1, statContent, p);
                         }
                         foreach (var p in addedParticipants)
                         {
@@ -489,7 +489,7 @@ internal static partial class ClientManager
             string to = participant.Email;
             // Nothing is sent when ComposeEmailText yields no body or no subject; groupNumber is
             // passed on to the mail service as is.
-            var (body, subj, groupNumber) = WmIcsStrings.ComposeEmailText(meeting, stat, participant, "WEBMEETING");
+            var (body, subj, groupNumber) = WmIcsStrings.ComposeEmailText(meeting, stat, participant, "WEBMEETING", false);
             if (body == null || subj == null)
                 return;
             Log.LogTrace("Sending WebMeeting email without ICS to participant {EmailToSend}.", to);

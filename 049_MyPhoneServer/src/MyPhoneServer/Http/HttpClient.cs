@@ -199,7 +199,7 @@ public sealed class HttpClient : AbstractClient
         {
             var realDestination = "";
 
-            var myConversation = await ChatManager.ChatPartyInfoById(UserID, idCnv, DNHash, this);
+            var myConversation = await ChatManager.ChatPartyInfoById(UserID, idCnv, DNHash, this, CancellationToken.None);
 
             if (myConversation != null)
             {
@@ -214,7 +214,7 @@ public sealed class HttpClient : AbstractClient
                     {
                         _ = Task.Run(async () =>
                             await ChatManager.SendChatToConversation(anoName + " started conversation by call", null,
-                                idCnv, this, true, MyPhone.Notifications.ChatMessageType.CMT_CallInitiated));
+                                idCnv, this, true, MyPhone.Notifications.ChatMessageType.CMT_CallInitiated, null, null, CancellationToken.None));
                     }
                 }
 
@@ -278,7 +278,7 @@ public sealed class HttpClient : AbstractClient
                     {
                         if (dn is SOLLAVEX.Configuration.Extension extension)
                         {
-                            displayName = ClientManager.LookupCollection.ExactMatchByEmail(email, extension.ID)?.GetDisplayName(ClientManager.PhonebookLastFirst) ?? "";
+                            displayName = ClientManager.LookupCollection.ExactMatchByEmail(email, extension.ID, false, true, true, false)?.GetDisplayName(ClientManager.PhonebookLastFirst) ?? "";
                         }
                     });
                 }
