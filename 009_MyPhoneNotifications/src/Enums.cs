@@ -331,6 +331,8 @@ namespace MyPhone.Notifications
         CC_BargeIn = 16,
         [ProtoEnum(Name = "CC_Quality", Value = 32)]
         CC_Quality = 32,
+        [ProtoEnum(Name = "CC_CanMonitor", Value = 64)]
+        CC_CanMonitor = 64,
     }
 
     /// <summary>

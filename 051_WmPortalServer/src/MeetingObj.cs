@@ -31,6 +31,15 @@ namespace Wm.PortalServer
     /// therefore the DataMember names, and an absent key on an IsRequired member makes reading
     /// fail.
     /// </summary>
+    /// <summary>How the meeting's invitations are handled.</summary>
+    [DataContract]
+    public class InviteOptions
+    {
+        /// <summary>Public participants wait in the lobby (and are sent an invitation).</summary>
+        [DataMember( Name = "allowwaiting", IsRequired = false )]
+        public bool? AllowWaiting { get; set; }
+    }
+
     [DataContract] // Used in Webmeeting.js
     public class MeetingObj
     {
@@ -71,6 +80,13 @@ namespace Wm.PortalServer
 
         [DataMember( Name = "documentlist", IsRequired = false )]
         public string DocumentList { get; set; }
+
+        /// <summary>Participants who join by the public link (invited only when waiting is allowed).</summary>
+        [DataMember( Name = "publicparticipants", IsRequired = false )]
+        public ParticipantDetails[] PublicParticipants { get; set; } = [];
+
+        [DataMember( Name = "inviteoptions", IsRequired = false )]
+        public InviteOptions InviteOptions { get; set; } = new();
 
         // Useful to have to avoid using datetimeformats to serialize objects
         public static MeetingObj Deserialize( string content )
@@ -229,6 +245,10 @@ namespace Wm.PortalServer
 
         [DataMember( Name = "clicktocall", EmitDefaultValue = false )]
         public int? ClickToCall { get; set; }
+
+        /// <summary>Until when the meeting's link opens the meeting.</summary>
+        [DataMember( Name = "meetinglinkexpire", IsRequired = false )]
+        public DateTime? MeetingLinkExpire { get; set; }
     }
 
     // Used in MyCalendar

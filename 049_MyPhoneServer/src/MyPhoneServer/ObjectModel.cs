@@ -23,6 +23,12 @@ namespace MyPhoneServer
 	/// </summary>
 	internal static class ObjectModel
 	{
+		/// <summary>The phone system this server serves: it runs on the same machine, so its clock is this one.</summary>
+		internal static class Server
+		{
+			internal static TimeSpan ServerTimeOffset => TimeSpan.Zero;
+		}
+
 		/// <summary>
 		/// Common signature that lets Generic wrap different operations with the same retry;
 		/// arguments travel untyped in args and are cast back by position.

@@ -157,6 +157,15 @@ public static class CallControlAPI
             ["callername"] = callerName ?? "",
         });
 
+    /// <summary>Asks the device (endpoint id) of the leg's DN to confirm the call it holds: recorded as a command.</summary>
+    public static void CCChallengeForeignStation(ActiveConnection connection, string endpointId) =>
+        PhoneSystem.Root.InvokeCommand("ChallengeForeignStation", new Dictionary<string, string>
+        {
+            ["connection"] = connection?.ID.ToString() ?? "",
+            ["callid"] = connection?.CallID.ToString() ?? "",
+            ["endpoint"] = endpointId ?? "",
+        });
+
     /// <summary>The registration of the user's DN (the first of its registered devices).</summary>
     public static RegistrarRecord GetMyRegistrarRecord(string number) =>
         PhoneSystem.Root.GetDNByNumber(number)?.GetRegistrarContactsEx().FirstOrDefault();

@@ -89,7 +89,7 @@ namespace MyPhoneServer.Common
                                         , token
                                     );
                                     
-                                    var ret = new ResponseLookup();
+                                    var found = new ResponseLookup();
                                     // An empty result counts as failure: the exception thrown
                                     // below is caught by the handler after this block, which logs
                                     // a CRM error event and answers with ExceptionOccured.
@@ -115,14 +115,14 @@ namespace MyPhoneServer.Common
                                             using( var newEntry = Integration.Crm.Util.SyncWith3cx( Log, crmSearchResult, ps ) )
                                             {
                                                 if( newEntry != null )
-                                                    ret.Entries.Add( new Contact( newEntry, ContactType.CompanyPhonebook ) );
+                                                    found.Entries.Add( new Contact( newEntry, ContactType.CompanyPhonebook ) );
                                                 else
-                                                    ret.Entries.Add( ContactFromCrmSearchResult( crmSearchResult ) );
+                                                    found.Entries.Add( ContactFromCrmSearchResult( crmSearchResult ) );
                                             }
                                         }
                                         else
                                         {
-                                            ret.Entries.Add( ContactFromCrmSearchResult( crmSearchResult ) );
+                                            found.Entries.Add( ContactFromCrmSearchResult( crmSearchResult ) );
                                         }                                        
                                         
                                         // delete ( dispose ) call we have made with CreateContactFromPhoneCallInfo, 
@@ -136,8 +136,8 @@ namespace MyPhoneServer.Common
                                     }
 
                                     // Reached only when the CRM returned at least one result, so
-                                    // ret holds exactly one entry here.
-                                    return ret; // created at CRM
+                                    // found holds exactly one entry here.
+                                    return found; // created at CRM
                                 }
                                 catch( Exception ex )
                                 {
@@ -260,7 +260,7 @@ namespace MyPhoneServer.Common
                                 if( contact != null )
                                 {
                                     string? contactId = contact.Id;
-                                    var ret = new ResponseLookup();
+                                    var found = new ResponseLookup();
 
                                     // When personal contact sync is on, the new Graph contact is
                                     // also written into the extension's personal phonebook, linked
@@ -285,11 +285,11 @@ namespace MyPhoneServer.Common
                                                 if( Integration.Microsoft365.Synchronization.Microsoft365BaseUpdateContacts.UpdateContact( entry, contact ) != null )
                                                 {   
                                                     ((IOMStorable)entry).Save();
-                                                    ret.Entries.Add( new Contact( entry, ContactType.PersonalPhonebook ) );
+                                                    found.Entries.Add( new Contact( entry, ContactType.PersonalPhonebook ) );
                                                 }
                                                 else
                                                 {
-                                                    ret.Entries.Add( ContactFromO365SearchResult(contact) );
+                                                    found.Entries.Add( ContactFromO365SearchResult(contact) );
                                                 }
                                             }
                                             finally
@@ -302,9 +302,9 @@ namespace MyPhoneServer.Common
                                     }
                                     else
                                     {   // don't save it locally
-                                        ret.Entries.Add( ContactFromO365SearchResult(contact) );
+                                        found.Entries.Add( ContactFromO365SearchResult(contact) );
                                     }
-                                    return ret;
+                                    return found;
                                 }                                
                             }
                             catch( Exception ex )
@@ -378,7 +378,7 @@ namespace MyPhoneServer.Common
                                     DeleteImageContent( pbe );
 
                                     pbe.ArchiveOnDelete = true;
-                                    ((IOMStorable)pbe).Delete();
+                                    pbe.Delete();
 
                                     Log.LogDebug( $"ProcessUpdateContact: PB entry deleted id:{nums[0]}" );
                                 }
@@ -397,7 +397,7 @@ namespace MyPhoneServer.Common
                         }
                         catch( Exception ex )
                         {
-                            XPSingletons.Log.LogException( ex );
+                            Log.LogException( ex );
                             return Acknowledges.ExceptionOccured( ex );
                         }
                     }
@@ -519,7 +519,7 @@ namespace MyPhoneServer.Common
                 bool dontNotify = string.IsNullOrEmpty(firstMsg.SenderBridgeNumber);
                 if (!dontNotify)
                 {
-                    var senderInfo = LookupCollection.ExactMatch(firstMsg.SenderNumber, 0, squash: true, false, false, DnType.Extension, x => x.ExtensionNumber != firstMsg.SenderNumber);
+                    var senderInfo = LookupCollection.ExactMatch(firstMsg.SenderNumber, 0, true, false, false, DnType.Extension, x => x.ExtensionNumber != firstMsg.SenderNumber);
                     if (senderInfo != null)
                     {
                         // The name order follows PhonebookLastFirst; when no match is found, the
@@ -548,7 +548,7 @@ namespace MyPhoneServer.Common
                             isTaken = !(DBNull.Value == tbmid );
                             isFinished = (bool?) x["is_finished"] ?? false;
                         }
-                    }
+                    }, null, default
                 );
                 // A finished conversation gets AnonymousSessionClosed with auto-close as the
                 // reason instead of an acknowledge, and the message is not stored.
@@ -571,7 +571,7 @@ namespace MyPhoneServer.Common
                     // is stored only once.
                     return Acknowledges.InvalidValue("MsgGid", "duplicate message detected");
                 }
-                (var msgId, var ack, var recps, var postAction) = await ChatManager.SendChatToConversation(firstMsg, queueNo);
+                (var msgId, var ack, var recps, var postAction) = await ChatManager.SendChatToConversation(firstMsg, queueNo, default);
                 // Success is a nullable bool, so null counts as failure; a failed send returns its
                 // ack without any notifications.
                 if (ack.Success == true && recps != null)

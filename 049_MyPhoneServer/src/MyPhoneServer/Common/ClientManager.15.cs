@@ -488,9 +488,9 @@ namespace MyPhoneServer.Common
                     if (msg.Id == null)
                         return Acknowledges.FileNotFound;
 
-                    var recs = await recordings.Lookup(callType: _BRIVOLIA.Recordings.RecordingCallTypeFilter.SystemRecording,
-                        conversationID: client.UserID,
-                        recordingID: msg.Id.Value);
+                    var recs = await recordings.Lookup(callTypeFilter: _BRIVOLIA.Recordings.RecordingCallTypeFilter.SystemRecording,
+                        visibleToDn: client.UserID,
+                        id_recording: msg.Id.Value);
 
                     // An empty lookup result means there is no matching recording for this user
                     // and id.

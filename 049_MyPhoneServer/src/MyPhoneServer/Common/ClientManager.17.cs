@@ -720,7 +720,7 @@ namespace MyPhoneServer.Common
 
                 response = ObjectModel.InvokeOnDNType(client.UserID, (Extension? ext) =>
                 {
-                    return FavoritesUtils.UpdateFavoritesFromMessage(message, ext, Log);
+                    return new UpdateFavoritesScope { client = client, message = message }.UpdateFavorites(ext);
                 });
 
                 response ??= Acknowledges.OperationFailed();

@@ -63,7 +63,7 @@ namespace MyPhoneServer.Common
                 if (!IsRequestValid(args, message, out var resp))
                     return Task.FromResult(resp);
 
-                return Task.FromResult(GetWakeupCallsCallback(message, args.Client));
+                return Task.FromResult(ProcessGetWakeupCalls(args.Client));
             }
 
             public Task<IExtensible> processChatTypingCallback(ChatTyping message, CallbackArgs args)
@@ -254,7 +254,7 @@ namespace MyPhoneServer.Common
                 if (!IsRequestValid(args, message, out var resp))
                     return Task.FromResult(resp);
 
-                return GetRecordings(message, client, recordings, args.CancellationToken);
+                return ProcessGetRecordings(client, message, recordings, args.CancellationToken);
             }
 
             /// <summary>
@@ -452,7 +452,7 @@ namespace MyPhoneServer.Common
                                     message.SearchCompany ?? false,
                                     message.SearchPersonal ?? false,
                                     message.SearchBridge ?? false,
-                                    message.DnType ?? DnType.Any)
+                                    (DnType?)message.DnType ?? DnType.Any)
                         };
                     }
                     catch (Exception ex)
@@ -496,7 +496,7 @@ namespace MyPhoneServer.Common
                             item.SearchCompany ?? false,
                             item.SearchPersonal ?? false,
                             item.SearchBridge ?? false,
-                            item.DnType ?? DnType.Any);
+                            (DnType?)item.DnType ?? DnType.Any);
 
                     // Every non-empty item adds an entry even when nothing matches; Contact is
                     // then whatever ExactMatch returned.
@@ -519,7 +519,7 @@ namespace MyPhoneServer.Common
                 if (!IsRequestValid(args, message, out var resp))
                     return Task.FromResult(resp);
 
-                resp = ObjectModel.InvokeOnDNType(client.UserID, (Extension ext) =>
+                resp = ObjectModel.InvokeOnDNType<IExtensible, Extension>(client.UserID, (Extension ext) =>
                 {
                     if (ext == null)
                     {

@@ -188,7 +188,7 @@ namespace MyPhoneServer.Common
             {
                 try
                 {
-                    await SendInviteToParticipant(meeting, stat, participant, emailToSend, "WEBMEETING");
+                    await SendInviteToParticipant(participant, meeting, emailToSend, stat, "WEBMEETING");
                 }
                 catch (Exception ex)
                 {
@@ -196,6 +196,7 @@ namespace MyPhoneServer.Common
                 }
             }
 
+#if !MYPHONESERVER // second copy: the invitation mail is sent by SendInviteToParticipant in ClientManager.22.cs (same parameters, other order)
             private static async Task SendInviteToParticipant(MeetingObj meeting, IDictionary<string, string> stat, ParticipantDetails participant, string? emailToSend, string mailTemplateParam)
             {
                 // A queue member address passed in wins over the participant's own Email.
@@ -216,6 +217,7 @@ namespace MyPhoneServer.Common
                     attachments: new List<_BRIVOLIA.Mail.Attachment> { ConferenceUtils.CreateConference(meeting, stat) }
                 );
             }
+#endif
 
             /// <summary>
             /// Sends one invitation, to the organizer only, for a quick private-room meeting. The
@@ -707,7 +709,7 @@ WHERE (schedconf_detail::jsonb)->'Organizer'->>'Extension'=:extension", connDB))
                                         result.MeetingDetail.Add(new ResponseMeetingDetail
                                         {
                                             StatisticsRowId = (int)id,
-                                            ScheduleConfDetail = JSON.Deserialize<ScheduleConfDetail>(dr2.GetString(4)),
+                                            ScheduleConfDetail = Newtonsoft.Json.JsonConvert.DeserializeObject<ScheduleConfDetail>(dr2.GetString(4)),
                                             Queue = dr2.GetExtensionNumber(1),
                                             Begin = dr2.GetDateTime(2),
                                             End = dr2.GetOptionalDateTime(3),

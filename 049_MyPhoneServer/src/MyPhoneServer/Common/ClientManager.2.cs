@@ -478,7 +478,7 @@ static internal partial class ClientManager
         string SysName = LicenseStrings.ChatFromName( phonesystem );
         // The expiry date is formatted as a short date ("d") in the culture from MailTemplateFuncs
         // and placed into the body format string.
-        string message = string.Format( LicenseStrings.ChatBody( phonesystem ), expDate.ToString( "d", MailTemplateFuncs.GetMyCulture() ) );
+        string message = string.Format( LicenseStrings.ChatBody( phonesystem ), expDate.ToString( "d", MailTemplateFuncs.GetMyCulture( (string)null ) ) );
         
         using var dns = phonesystem.GetExtensions().GetDisposer();
         var recipients = dns

@@ -328,7 +328,7 @@ namespace MyPhoneServer.Common
                                                                                 showMyPresence = true
                                                                             }.ToString()
                                                                };
-                            myFavorites = PhoneSystem.Root.GetTenant().CreateGroup(groupName, new RoleDescription[2] { roleDescription, roleDescription2 }, null);
+                            myFavorites = PhoneSystem.Root.GetTenant().CreateGroup(groupName, new RoleDescription[2] { roleDescription, roleDescription2 });
                             myFavorites.Number = "FGRP" + ext.Number;
                             myFavorites.SetProperty("ALLOW_LAN_ONLY", "1");
                             myFavorites.AttachOnSave(myFavorites.CreateGroupMember(ext, new CommonRightsCache.RightsDescriptor("managers", null).ToString()));

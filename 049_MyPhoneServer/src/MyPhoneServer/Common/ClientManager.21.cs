@@ -102,7 +102,6 @@ namespace MyPhoneServer.Common
                 return result;
             }
 #endif
-#if !MYPHONESERVER // second copy: RequestGetRecordings is handled by processRequestGetRecordingsCallback (ClientManager.18.cs)
             internal async Task<ProtoBuf.IExtensible> ProcessGetRecordings(IClient client, MyPhone.Notifications.RequestGetRecordings message, IRecordings recordings, CancellationToken cancel)
             {
                 try
@@ -211,7 +210,6 @@ namespace MyPhoneServer.Common
                     return Acknowledges.ExceptionOccured(ex, "GetRecordings");
                 }
             }
-#endif
 #if !MYPHONESERVER // second copy: RequestUpdateGroup is handled by processRequestUpdateGroupCallback (ClientManager.12.cs), which the dispatcher calls
             internal ProtoBuf.IExtensible ProcessUpdateGroup(IClient client, MyPhone.Notifications.RequestUpdateGroup message, IPhoneSystem ps)
             {

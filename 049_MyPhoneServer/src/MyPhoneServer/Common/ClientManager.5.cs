@@ -390,7 +390,7 @@ static partial class ClientManager
 
             try
             {
-                return await ChatManager.SendChatToConversation(request.Message, request.ReplyOnIdMessage, request.IdConversation.Value, client, sendAnonymousActive, token: token);
+                return await ChatManager.SendChatToConversation(request.Message, request.ReplyOnIdMessage, request.IdConversation.Value, client, sendAnonymousActive, ChatMessageType.CMT_Normal, null, null, token: token);
             }
             catch (Exception x)
             {

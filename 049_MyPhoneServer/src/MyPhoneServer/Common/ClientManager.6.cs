@@ -302,7 +302,7 @@ namespace MyPhoneServer.Common
                 // sender is dropped before FillRecipient runs.
                 if (_uniqueParticipants.Add(participant))
                 {
-                    ChatManager.FillRecipient(rcp);
+                    ChatManager.FillRecipient(rcp, client.DNHash);
                     newRecips.Add(rcp);
                 }
             }

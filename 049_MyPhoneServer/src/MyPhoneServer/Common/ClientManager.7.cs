@@ -500,7 +500,7 @@ namespace MyPhoneServer.Common
                                 // Connected is the local state reset to Connected, one attempt
                                 // used and the foreign station challenged before the loop runs
                                 // again.
-                                lcall = ObjectModel.GetActiveConnection(lcall.CallID, lcall.CallConnectionID);
+                                lcall = CallStorage.GetActiveConnection(lcall.CallID, lcall.CallConnectionID);
                                 if (lcall?.Status == ConnectionStatus.Connected)
                                 {
                                     l.State = LocalConnectionState.Connected;
@@ -512,7 +512,7 @@ namespace MyPhoneServer.Common
                                     {
                                         // A failed challenge is logged but does not stop the
                                         // retry.
-                                        CCChallengeForeignStation(lcall, l.EPId);
+                                        CallControlAPI.CCChallengeForeignStation(lcall, l.EPId);
                                     }
                                     catch (Exception exc)
                                     {

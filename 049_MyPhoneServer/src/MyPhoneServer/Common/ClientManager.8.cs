@@ -422,7 +422,7 @@ internal static partial class ClientManager
                     await InjectionVariables.HotelService.AssignAsync(
                         message.TargetExtension,
                         new AssignInfo { FirstName = message.FirstName, LastName = message.LastName, Email = message.Email, MobileNumber = message.Mobile },
-                        isPreview: false, client.UserID ?? string.Empty, client.Session?.UserHostAddress ?? string.Empty);
+                        nameOnly: false, client.UserID ?? string.Empty, client.Session?.UserHostAddress ?? string.Empty);
 
                 return Task.FromResult((IExtensible?)Acknowledges.Success());
             }
@@ -434,6 +434,7 @@ internal static partial class ClientManager
         }).Unwrap();
     }
 
+#if !MYPHONESERVER // second copy: RequestGetWakeupCalls is answered by ProcessGetWakeupCalls in ClientManager.Notify.cs (the form processRequestGetWakeupCallsCallback calls)
     internal static IExtensible? GetWakeupCallsCallback(RequestGetWakeupCalls message, IClient client)
     {
         // Reads the caller's own wake-up calls with no rights check.
@@ -458,6 +459,7 @@ internal static partial class ClientManager
             return Acknowledges.ExceptionOccured(e, "GetWakeupCallsCallback");
         }
     }
+#endif
 
     internal static IExtensible? SetWakeupCallCallback(RequestSetWakeupCall message, IClient client)
     {

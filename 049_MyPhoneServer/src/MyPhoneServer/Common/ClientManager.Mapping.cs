@@ -409,15 +409,21 @@ namespace MyPhoneServer.Common
 
 			return ObjectModel.InvokeOnDNType<ResponseAcknowledge, Extension>(client.UserID, cxi =>
 			{
-				cxi.ForwardingProfiles.UnionWith(request.Update.Items.Select(x =>
+				// Each item updates the extension's profile of its id (or name), and the custom message
+				// goes with it; the exceptions item rebuilds the extension's forwarding rules.
+				foreach (var x in request.Update.Items)
 				{
-					// A missing PartyIdentityInfo is created so that the custom message can be
-					// copied onto it.
-					x.PartyIdentityInfo ??= new PartyIdentityInformation();
-					x.PartyIdentityInfo.ProtoCustomMessage = x.CustomMessage; // workaround to set a custom message for profile
-
-					return ForwardingProfilesMapper.UpdateProfileInCache(x);
-				}));
+					var dst = cxi.FwdProfiles.FirstOrDefault(p => p.ID == x.Id || p.Name == x.Name);
+					if (dst != null)
+					{
+						if (x.CustomMessage != null)
+							dst.CustomMessage = x.CustomMessage;
+						x.Available?.UpdateFwdProfile(dst, cxi);
+						x.Away?.UpdateFwdProfile(dst, cxi, RuleHoursType.OfficeHours);
+					}
+					x.Exceptions?.UpdateFwdProfile(cxi);
+				}
+				cxi.Save();
 				return null;
 			}) ?? Acknowledges.OperationFailed();
 		}

@@ -1025,13 +1025,46 @@ order by cl_calls.start_time DESC limit 100", connDB);
     /// Applies the same conversion as the integer ExecuteScalarAsync, but to a command and
     /// connection the caller supplies, and without preparing the command.
     /// </summary>
-    internal static async Task<int> ExecuteCommandAsync(NpgsqlCommand dbCommand, CancellationToken token)
+    internal static async Task<int> ExecuteCommandAsync(this NpgsqlCommand dbCommand, CancellationToken token)
     {
         var res = await dbCommand.ExecuteScalarAsync(token);
         if (res is long v1) return (int)v1;
         if (res is int i) return i;
         return 0;
     }
+
+    /// <summary>Adds the parameter to the command's parameters; disposing the result takes it out again.</summary>
+    internal static IDisposable AddTo(this NpgsqlParameter parameter, NpgsqlParameterCollection parameters)
+    {
+        parameters.Add(parameter);
+        return new ParameterScope(parameter, parameters);
+    }
+
+    private sealed record ParameterScope(NpgsqlParameter Parameter, NpgsqlParameterCollection Parameters) : IDisposable
+    {
+        public void Dispose() => Parameters.Remove(Parameter);
+    }
+
+    internal static int? GetOptionalInt(this NpgsqlDataReader reader, int ordinal) =>
+        reader.IsDBNull(ordinal) ? null : Convert.ToInt32(reader.GetValue(ordinal));
+
+    internal static System.DateTime? GetOptionalDateTime(this NpgsqlDataReader reader, int ordinal) =>
+        reader.IsDBNull(ordinal) ? null : reader.GetDateTime(ordinal);
+
+    /// <summary>The extension number in the column: a DN id is read as that DN's number, text as it is.</summary>
+    internal static string GetExtensionNumber(this NpgsqlDataReader reader, int ordinal) =>
+        reader.IsDBNull(ordinal) ? null : ExtensionNumberOf(reader.GetValue(ordinal));
+
+    /// <summary>The extension numbers in an array column (DN ids or numbers).</summary>
+    internal static string[] GetExtensionNumbers(this NpgsqlDataReader reader, int ordinal) =>
+        reader.IsDBNull(ordinal) ? [] : ((Array)reader.GetValue(ordinal)).Cast<object>().Select(ExtensionNumberOf).Where(n => n != null).ToArray();
+
+    private static string ExtensionNumberOf(object value) => value switch
+    {
+        int id => PhoneSystem.Root.GetByID<DN>(id)?.Number,
+        long id => PhoneSystem.Root.GetByID<DN>((int)id)?.Number,
+        _ => value?.ToString(),
+    };
 
     /// <summary>A statement without parameters, run on a new connection (the integer result as ExecuteCommandAsync gives it).</summary>
     internal static Task<int> ExecuteCommandAsync(string query, CancellationToken token = default) =>
