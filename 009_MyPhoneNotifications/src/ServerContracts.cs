@@ -386,7 +386,7 @@ namespace MyPhone.Notifications
     [ProtoMember(4, IsRequired = false, Name = @"IsArchived")]
     public bool? IsArchived { get; set; }
     [ProtoMember(5, Name = @"Participants")]
-    public List<ChatRecipientRef> Participants { get; set; } = new List<ChatRecipientRef>();
+    public List<ChatRecipientEx> Participants { get; set; } = new List<ChatRecipientEx>();
     /// <summary>Held by the server only; not on the wire.</summary>
     public MyPhoneServer.Common.IClient Client { get; set; }
     /// <summary>Held by the server only; not on the wire.</summary>

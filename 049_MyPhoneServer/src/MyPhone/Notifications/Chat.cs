@@ -187,7 +187,7 @@ namespace MyPhone.Notifications
         /// check.
         /// </summary>
         [global::ProtoBuf.ProtoMemberAttribute(14, Name = @"Recipients", DataFormat = ProtoBuf.DataFormat.Default)]
-        public List<ChatRecipientRef> Recipients { get; } = new List<ChatRecipientRef>();
+        public List<ChatRecipientRef> Recipients { get; set; } = new List<ChatRecipientRef>();
 
 
         /// <summary>

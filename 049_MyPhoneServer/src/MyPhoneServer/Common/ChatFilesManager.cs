@@ -184,7 +184,7 @@ public static class ChatFilesManager
 
             message.Party = ChatManager.NormalizeParty(message.Party, me);
 
-            (idcnv, _, var r, _) = await ChatManager.ConversationIdFromParty(client, message.Party, createIfNeeded: true);
+            (idcnv, _, var r, _) = await ChatManager.ConversationIdFromParty(client, message.Party, null, null, null, create: true);
             if (r.Success != true)
                 return r;
 
@@ -207,7 +207,7 @@ public static class ChatFilesManager
         };
 
         var r2 = await ChatManager.SendChatToConversation(message.Message ?? "", message.ReplyOnIdMessage, message.IdConversation.Value,
-            client, updateLastChatBox: true, ChatMessageType.CMT_Normal, message.MsgGid, null, token, cfrt, message.IdSender);
+            client, sendAnonymousActive: true, ChatMessageType.CMT_Normal, message.MsgGid, null, token, cfrt, message.IdSender);
 
         if (r2?.Success != true)
         {

@@ -25,7 +25,7 @@ namespace MyPhoneServer.Common
 {
     static partial class ChatManager
     {
-#if !MYPHONESERVER // uncalled second copy: gateway chat delivery is synchronised by ChatManager.SetReceivedFromGateway (ChatManager.4.cs)
+#if !MYPHONESERVER // uncalled second copy: gateway chat delivery is synchronised by ChatManager.SetReceivedFromGateway (below)
         internal static async Task SyncChatNotifications(NpgsqlConnection connDB, GatewayClient gw, CancellationToken token2)
         {
             // Keyed first by sender uri and then by conversation id, so each sender and
@@ -127,8 +127,10 @@ returning main.idmsg, main.msggid, main.senderno, main.senderpbx, main.sendertyp
             }
         }
 #endif
-#if !MYPHONESERVER // second copy: the one in ChatManager.4.cs is built (ClientManager.18 calls it)
-        internal static async Task SetReceivedFromGateway(NpgsqlConnection connDB, NotificationChatMessageStatus message, GatewayClient gw, CancellationToken token)
+        internal static Task<(int? idCnv, Dictionary<string, DeliveryInfo>)> SetReceivedFromGateway(NotificationChatMessageStatus message) =>
+            DBUtils.ExecuteActionAsync((connDB, token) => SetReceivedFromGateway(connDB, message, token));
+
+        internal static async Task<(int? idCnv, Dictionary<string, DeliveryInfo>)> SetReceivedFromGateway(NpgsqlConnection connDB, NotificationChatMessageStatus message, CancellationToken token)
         {
             // On the default path both statements select messages by integer id: the UPDATE writes
             // the receipt for the member, and the SELECT returns each affected message with its
@@ -196,7 +198,7 @@ where cpme.fkid_chat_conversation_member=:idmember and cpsender.is_sender and ms
                     dbCommand.Parameters.Add(new NpgsqlParameter("gids", NpgsqlDbType.Array | NpgsqlDbType.Text));
                     dbCommand.Parameters["gids"].Value = message.MsgGid.ToArray();
                 }
-                dbCommand.Parameters.Add(new NpgsqlParameter<DateTime>("dtreceived", DateTime.UtcNow));
+                dbCommand.Parameters.Add(new NpgsqlParameter<System.DateTime>("dtreceived", System.DateTime.UtcNow));
                 // IdRecipient must be set, because a null throws here. A null Delivery binds the
                 // enum's default value, and a null IsRead binds false.
                 dbCommand.Parameters.Add(new NpgsqlParameter<int>("idmember", message.RecipientStatus.IdRecipient!.Value));
@@ -229,8 +231,13 @@ where cpme.fkid_chat_conversation_member=:idmember and cpsender.is_sender and ms
                                 // One row is enough to mark the conversation answered: a
                                 // CDS_Delivered receipt for a CMT_Message row from a CLMT_ALL
                                 // sender sets the flag.
+#if !MYPHONESERVER // sender and message kinds of another revision: an agent's (local member's) plain message delivered to the outside party
                                 if (sendertype == (int)ChatLiveMessageType.CLMT_ALL
                                     && message.RecipientStatus.Delivery == ChatDeliveryStatus.CDS_Delivered && messageType == ChatMessageType.CMT_Message)
+#else
+                                if (sendertype == (int)ChatRecipientType.CRT_Local
+                                    && message.RecipientStatus.Delivery == ChatDeliveryStatus.CDS_Delivered && messageType == ChatMessageType.CMT_Normal)
+#endif
                                 {
                                     setAnswered = true;
                                 }
@@ -261,11 +268,10 @@ where cpme.fkid_chat_conversation_member=:idmember and cpsender.is_sender and ms
                     await dbUpdate.PrepareAsync(token);
                     await DBUtils.ExecuteCommandAsync(dbUpdate, token);
                 }
-
+                return (idCnv, senders);
             }
 
         }
-#endif
 #if !MYPHONESERVER // used only by the SyncChatNotifications copy above
         /// <summary>
         /// Sends the permissions of every conversation whose party is among cnvId's participant

@@ -24,7 +24,6 @@ namespace MyPhoneServer.Common
 	{
         private sealed partial class AgentTakeOverContext
         {
-#if !MYPHONESERVER // second copy: the agent takeover runs in ChatManager.AgentTakesOverChat (ChatManager.5.cs)
             /// <summary>
             /// Results go into the context's fields (resp, qNo, cnvGid, idCustomer, idAgent, me,
             /// anoClients) rather than a return value, so callers read resp after awaiting.
@@ -186,7 +185,11 @@ namespace MyPhoneServer.Common
                         string name = null;
                         ObjectModel.InvokeOnDNType<DN>(qNo, (DN dn) =>
                         {
+#if !MYPHONESERVER // department path of another configuration model: the queue's own name is taken
                             name = DataConfigurationComponent.GetPath(dn.Id, Strings.DepartmentSystemType, Common.ModStrings.Caption(Application.Language));
+#else
+                            name = (dn as Queue)?.Name;
+#endif
                         });
                         if (name == null)
                         {
@@ -317,7 +320,7 @@ namespace MyPhoneServer.Common
                     }
                     // The takeover is recorded with the agent row, anonymous sessions and queue
                     // number.
-                    await DoDbTakeOver(connDB, idCnv, idAgent, first, anoClients, qNo, token2);
+                    await DoDbTakeOver(idCnv, connDB, idAgent, token2, first, qNo, anoClients);
                     // The success path clears the in-progress marker too, just before reporting
                     // success.
                     lock (_takenConversions)
@@ -327,7 +330,6 @@ namespace MyPhoneServer.Common
                     resp = Acknowledges.Success();
                 }
             }
-#endif
         }
     }
 }

@@ -41,7 +41,6 @@ namespace MyPhoneServer.Common
     {
         private sealed partial class TransferChatScope
         {
-#if !MYPHONESERVER // second copy: the transfer runs in ChatManager.TransferChatTo (ChatManager.5.cs)
             /// <summary>
             /// Callers read ok and result after this returns. An early return leaves ok false with
             /// a refusal in result, and nothing is written to the database. A thrown exception
@@ -260,7 +259,7 @@ namespace MyPhoneServer.Common
                                 if (string.IsNullOrEmpty(recp.MemberGid))
                                 {
                                     recp.MemberGid = (recp.RecipientType == ChatRecipientType.CRT_Local)
-                                        ? ObjectModel.InvokeOnDNType(recp.ExtNumber, dn => dn.ObjectID) ?? Guid.NewGuid().ToString("N")
+                                        ? ObjectModel.InvokeOnDNType<string, DN>(recp.ExtNumber, dn => dn.GetPropertyValue("EXTGUID")) ?? Guid.NewGuid().ToString("N")
                                         : Guid.NewGuid().ToString("N");
                                 }
 
@@ -277,7 +276,7 @@ namespace MyPhoneServer.Common
                                     cmdMemberInsert.Parameters.Add(new NpgsqlParameter<int>("type", (int)recp.RecipientType));
                                     // The whisperer flag follows the queue's chat monitoring
                                     // setting. It is false whenever the lookup yields no Queue.
-                                    cmdMemberInsert.Parameters.Add(new NpgsqlParameter<bool>("isqm", ObjectModel.InvokeOnDNType(queue, dn => (dn as Queue)?.Chat.ChatMonitoring ?? false)));
+                                    cmdMemberInsert.Parameters.Add(new NpgsqlParameter<bool>("isqm", queue != null && QueueChatMonitoring.QueueIsMonitored(queue)));
 
                                     await cmdMemberInsert.PrepareAsync(token2);
                                     idmember = await DBUtils.ExecuteCommandAsync(cmdMemberInsert, token2);
@@ -319,8 +318,8 @@ namespace MyPhoneServer.Common
                                 // client notice carries current values, not the ones loaded at the
                                 // start.
                                 var info = await PartyFromConversationId(connDB, idCnv, token2);
-                                ntt.PartyNew = info.Party;
-                                ntt.CnvGid = info.CnvGid;
+                                ntt.PartyNew = info.party;
+                                ntt.CnvGid = info.cnvGid;
 
                                 if (clients != null)
                                 {
@@ -365,7 +364,7 @@ namespace MyPhoneServer.Common
                             string myName = "";
                             // myName stays empty unless the directory lookup for the caller's
                             // extension runs its callback.
-                            ObjectModel.InvokeOnDNType(replaceMe, dn => myName = dn.Caption);
+                            ObjectModel.InvokeOnDNType<Extension>(replaceMe, dn => myName = ExtensionUtils.ExtensionUtilsExtensions.GetName(dn));
 
                             // A target with a bridge number belongs to a linked office. That
                             // office gets the transfer notice and then the pending office
@@ -398,7 +397,7 @@ namespace MyPhoneServer.Common
                                 // from the directory entry, else 0.
                                 var clis = ClientManager.FindLoggedInClient(recp.ExtNumber);
                                 var me = clis.FirstOrDefault();
-                                var mf = me?.DNHash ?? (ObjectModel.InvokeOnDNType(recp.ExtNumber, dn => dn.HashedName) ?? 0);
+                                var mf = me?.DNHash ?? (ObjectModel.InvokeOnDNType<int?, DN>(recp.ExtNumber, dn => dn.GetHashCode()) ?? 0);
                                 chatTransferred = new NotificationChatTransferred()
                                 {
                                     TransferredBy = new ChatRecipient() { IdRecipient = myId, MemberGid = myGid, BridgeNumber = "", ExtNumber = replaceMe, Name = myName, RecipientType = ChatRecipientType.CRT_Local, IsModerator = true },
@@ -573,6 +572,7 @@ namespace MyPhoneServer.Common
                                 }
 
                                 // send last messages to chat member
+#if !MYPHONESERVER // hand-over of the last message to outside chat integration servers: no part declares them
                                 if (crSender != null)
                                 {
                                     // The integration send needs a known sender plus the message
@@ -610,7 +610,6 @@ namespace MyPhoneServer.Common
                                                     SenderName = lastMessage.SenderName,
                                                     SenderNumber = lastMessage.SenderNumber,
                                                     IsAnonymousActive = lastMessage.IsAnonymousActive,
-                                                    SpecialRecipient = lastMessage.SpecialRecipient,
                                                     File = lastMessage.File,
                                                     CnvGid = lastMessage.CnvGid
                                                 };
@@ -626,6 +625,7 @@ namespace MyPhoneServer.Common
                                         });
                                     }
                                 }
+#endif
                             }
                         }
                         // Reached only when every step above succeeded. The new member row, the
@@ -642,7 +642,6 @@ namespace MyPhoneServer.Common
                     }
                 }
             }
-#endif
         }
     }
 #endregion

@@ -23,7 +23,6 @@ namespace MyPhoneServer.Common
 {
     internal static partial class ChatManager
     {
-#if !MYPHONESERVER // uncalled second copy: the takeover's database step is ChatManager.DoDbTakeOver in ChatManager.5.cs
         /// <summary>
         /// Takes conversation idCnv over for the agent whose member id is agentId and pushes the
         /// new state to everyone involved. Nothing is returned: any exception is logged and
@@ -119,7 +118,7 @@ namespace MyPhoneServer.Common
                 // number.
                 if (!string.IsNullOrEmpty(qNo))
                 {
-                    await QueueChatMonitoring.QueueChatMonitoring.SendTakenOver(qNo, idCnv, connDB);
+                    await QueueChatMonitoring.SendTakenOver(qNo, idCnv, connDB);
                 }
                 // Anonymous clients receive the same external-filtered view as the gateway. A null
                 // or empty sequence skips this step, because null?.Count() > 0 is false.
@@ -135,7 +134,6 @@ namespace MyPhoneServer.Common
                 Log.LogException(ex);
             }
         }
-#endif
 
 #if !MYPHONESERVER // uncalled second copy: conversations are found or made by the ConversationIdFromPartyTask in ChatManager.8.cs (ChatManager.3 and ChatCreateProcessor call it)
         /// <summary>

@@ -24,7 +24,7 @@ namespace MyPhoneServer.Common
         /// Appends to result rather than replacing it. The prms value must be a string naming the
         /// reading user as extension, optionally followed by '@' and a bridge id.
         /// </summary>
-        private static async Task ReadMyMessages(object prms, DbDataReader dr, CancellationToken token, List<ChatMessage> result)
+        private static async Task ReadMyMessages(DbDataReader dr, List<ChatMessage> result, object prms, CancellationToken token)
         {
             if (prms is not string s)
                 throw new ArgumentNullException(nameof(prms));

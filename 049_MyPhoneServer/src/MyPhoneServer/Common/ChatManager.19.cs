@@ -24,14 +24,14 @@ namespace MyPhoneServer.Common
 		/// </summary>
 		/// <param name="tr">Optional transaction to use. Can be null</param>
 		/// <param name="token">Cancellation token to use</param>
-		public static async Task<(int id, ResponseAcknowledge acknlowledge, Dictionary<int, ChatRecipient> recipients, Action pushConfigChanged)> SendChatToConversation(
-			ChatMessage msg,
-			ChatFilesManager.ChatFileRunTime? file,
+		public static async Task<(int MessageId, ResponseAcknowledge Result, Dictionary<int, ChatRecipient> Clients, Action pushConfigChanged)> SendChatToConversation(
 			NpgsqlConnection connDB,
-			string? excludeFilter,
+			NpgsqlTransaction? tr,
 			CancellationToken token,
-			NpgsqlTransaction? tr = null,
-			string? qNo = null)
+			ChatMessage msg,
+			string? qNo = null,
+			ChatFilesManager.ChatFileRunTime? file = null,
+			string? excludeFilter = null)
 		{
 			// get the conversation id
 			if (msg.IdConversation == null)
@@ -302,6 +302,7 @@ namespace MyPhoneServer.Common
 						if (r.Value.RecipientType == ChatRecipientType.CRT_Local && ClientManager.ChatAllowed)
 						{
 							bool canSend = true;
+#if !MYPHONESERVER // quick-chat state of a logged-in user: the configuration model of this revision keeps none, so every local recipient is pushed
 							if (qNo != null)
 							{
 								void forEachUser(DN dn)
@@ -321,6 +322,7 @@ namespace MyPhoneServer.Common
 								}
 								ObjectModel.InvokeOnDNType(r.Value.ExtNumber!, forEachUser);
 							}
+#endif
 							if (canSend)
 							{
 								mustPushScreen = true;
@@ -341,8 +343,10 @@ namespace MyPhoneServer.Common
 				{
 					//check external users, if any -- do a callback (since callback is maintainig its own data)
 					var external = recipients.FirstOrDefault(x => x.Value.RecipientType == ChatRecipientType.CRT_External);
+#if !MYPHONESERVER // activity tracking of external users: no part declares it
 					if (external.Value?.IdRecipient == senderIdMember)
 						pushConfigChanged = () => UserActivityManager.Instance.NotifyIsActive(external.Value.ExtNumber!);
+#endif
 				}
 
 				acknowledge = new ResponseAcknowledge
@@ -355,9 +359,14 @@ namespace MyPhoneServer.Common
 				if (sendPushTo.Count != 0)
 					_ = Task.Run(async () =>
 					{
+#if !MYPHONESERVER // the push goes out through SendChatPush (ChatManager.3.cs)
 						await ChatMessageNotifier.NotifyNewMessage(
 							pbxSender: sender.BridgeNumber!, sendPushTo.ToArray(),
 							msgType, message, senderName, msg: msg, idCnv: idCnv);
+#else
+						foreach (var to in sendPushTo)
+							await SendChatPush(sender, senderName, message, to, idCnv, idMessage, msgType, file);
+#endif
 					});
 			}
 			catch (Exception ex)

@@ -57,11 +57,11 @@ internal static partial class ChatManager
                     idCnv = message.IdConversation.Value;
                     var p = await PartyFromConversationId(connDB, idCnv, token);
                     message.Party = p.party;
-                    message.CnvGid = p.cnvguid;
+                    message.CnvGid = p.cnvGid;
                 }
                 else if (!string.IsNullOrEmpty(message.CnvGid))
                 {
-                    var i = await ConversationIdFromGidAsync(connDB, message.CnvGid, returnNullIfClosed: false, token: token);
+                    var i = await ConversationIdFromGidAsync(connDB, message.CnvGid, excludeClosed: false, token: token);
                     message.IdConversation = i.idCnv;
                     if (message.IdConversation != null)
                         idCnv = message.IdConversation.Value;
@@ -214,7 +214,7 @@ internal static partial class ChatManager
     /// message id, the acknowledgement, the stored recipients and an optional action that the
     /// caller runs after notifications.
     /// </summary>
-    internal static Task<(int, ResponseAcknowledge, Dictionary<int, ChatRecipient>, Action)> SendChatToConversation(ChatMessage msg, string qNo, CancellationToken token, ChatFilesManager.ChatFileRunTime file = null, string excludeFilter = "")
+    internal static Task<(int, ResponseAcknowledge, Dictionary<int, ChatRecipient>, Action)> SendChatToConversation(ChatMessage msg, string qNo, CancellationToken token = default, ChatFilesManager.ChatFileRunTime file = null, string excludeFilter = "")
     {
         return DBUtils.ExecuteActionAsync(async (connDB, token2) =>
         {
@@ -261,7 +261,7 @@ internal static partial class ChatManager
     /// take over a queued chat. Anonymous visitors are held to their session's conversation and a
     /// message count. Any other type, or a client with no user id, gets NoPermission.
     /// </summary>
-    internal static async Task<ResponseAcknowledge> SendChatToConversation(string message, int? replyIdMsg, int idCnv, IClient client, bool sendAnonymousActive, ChatMessageType msgType, string msgGid, int? fwdId, CancellationToken token, ChatFilesManager.ChatFileRunTime file = null, int? idSender = null)
+    internal static async Task<ResponseAcknowledge> SendChatToConversation(string message, int? replyIdMsg, int idCnv, IClient client, bool sendAnonymousActive, ChatMessageType msgType = ChatMessageType.CMT_Normal, string msgGid = null, int? fwdId = null, CancellationToken token = default, ChatFilesManager.ChatFileRunTime file = null, int? idSender = null)
     {
         var senderName = string.Empty;
         string senderExt = string.Empty;
@@ -278,7 +278,7 @@ internal static partial class ChatManager
             var isTaken = false;
             string? cnvGid = null;
             // If no conversation row exists, qNo and cnvGid stay null and isTaken stays false.
-            await DBUtils.ExecuteReaderWithParamsAsync("select queue_no, taken_by_member_id, cnv_gid from chat_conversation where id=$1;", [new NpgsqlParameter { Value = idCnv }], async (x, token, o) =>
+            await DBUtils.ExecuteReaderWithParamsAsync<object>("select queue_no, taken_by_member_id, cnv_gid from chat_conversation where id=$1;", [new NpgsqlParameter { Value = idCnv }], async (x, token, o) =>
             {
                 while (await x.ReadAsync(token))
                 {
@@ -304,7 +304,7 @@ internal static partial class ChatManager
             // no row matches, they stay empty.
             if (connType == ClientTypes.GatewayService && idSender is not null)
             {
-                await DBUtils.ExecuteReaderWithParamsAsync("select participant_no, participant_pbx, participant_name from chat_conversation_member where id=$1", [new NpgsqlParameter { Value = idSender!.Value }], async (x, token, o) =>
+                await DBUtils.ExecuteReaderWithParamsAsync<object>("select participant_no, participant_pbx, participant_name from chat_conversation_member where id=$1", [new NpgsqlParameter { Value = idSender!.Value }], async (x, token, o) =>
                 {
                     while (await x.ReadAsync(token))
                     {
@@ -449,7 +449,7 @@ internal static partial class ChatManager
                 {
                     var c = await PartyFromConversationId(idCnv);
                     msg.PartyNew = c.party;
-                    msg.CnvGid = c.cnvguid;
+                    msg.CnvGid = c.cnvGid;
                 }
                 await ClientManager.SendChatNotifications(msg, recps, file, sendAnonymousActive);
                 if (!string.IsNullOrEmpty(qNo))
@@ -597,8 +597,12 @@ internal static partial class ChatManager
                 SenderNumber = senderExt,
                 SenderBridgeNumber = senderPbx,
                 Time = dtSent,
+#if !MYPHONESERVER // recipient reference of another revision: the protocol's reference names the member by id and gid
                 Recipients = [.. recipients.Where(x => x.RecipientType == ChatRecipientType.CRT_Local && x.IdRecipient is not null).Select(x => new ChatRecipientRef { IdRecipient = x.IdRecipient!.Value, ExtensionObject = x.ExtensionObject, ExternalNumber = x.ExtNumber })],
                 ClientID = null,
+#else
+                Recipients = [.. recipients.Where(x => x.RecipientType == ChatRecipientType.CRT_Local && x.IdRecipient is not null).Select(x => new ChatRecipientRef { IdRecipient = x.IdRecipient!.Value, MemberGid = x.MemberGid })],
+#endif
                 MessageType = msgType,
                 MsgGid = msgGid,
                 CnvGid = cnvGid,

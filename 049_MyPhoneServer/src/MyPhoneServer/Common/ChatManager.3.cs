@@ -34,7 +34,7 @@ internal static partial class ChatManager
             {
                // A non-zero id means a local conversation already carries this gid, so only its
                // identifiers are reconciled.
-               var (idCnv, _, _, _) = await ConversationIdFromGidAsync(connDB, cnv.CnvGid, false, token);
+               var (idCnv, _) = await ConversationIdFromGidAsync(connDB, cnv.CnvGid, false, token);
                if (idCnv != 0)
                {
                   await CheckAndUpdate(connDB, cnv, idCnv, BridgeNumber, token);
@@ -44,7 +44,7 @@ internal static partial class ChatManager
                // The fallback lookup uses the party string rebuilt relative to this bridge, which
                // can match a conversation stored before it got a cnv_gid.
                var pnew = ConvertParty(cnv.Party, BridgeNumber);
-               (idCnv, _, _, _) = await ConversationIdFromPartyAsync(connDB, pnew, token);
+               (idCnv, _) = await ConversationIdFromPartyAsync(connDB, pnew, token);
                if (idCnv != 0)
                {
                   await CheckAndUpdate(connDB, cnv, idCnv, BridgeNumber, token);
@@ -115,7 +115,7 @@ internal static partial class ChatManager
       // The transaction only wraps the read of the local party info and is committed straight
       // away.
       using var tr = connDB.BeginTransaction();
-      var myparty = await ChatPartyInfoById(connDB, token, null, myIdCnv, transaction: tr);
+      var myparty = await ChatPartyInfoById(connDB, token, null, myIdCnv, tr: tr);
       await tr.CommitAsync(token);
       // A conversation that cannot be loaded is left untouched.
       if (myparty is null)
@@ -311,7 +311,7 @@ internal static partial class ChatManager
                cmm.Recipients.Add(msg.Recipients.FirstOrDefault(x => x.IsSender.GetValueOrDefault()));
 
                //insert to db
-               var (idMsg, resp, cnvToSend, _) = await SendChatToConversation(connDB, null, cancellationToken: token, cmm, null, cfrt);
+               var (idMsg, resp, cnvToSend, _) = await SendChatToConversation(connDB, null, token, cmm, null, cfrt);
                // Notifications go out only after a successful insert that yields a conversation.
                if (resp.Success == true && cnvToSend != null)
                {
@@ -419,7 +419,7 @@ internal static partial class ChatManager
 
       // Otherwise the existing conversation is updated with the bridge's public name and the
       // rebuilt member list.
-      return await UpdateConversation(null, idCnv, default, cinfo.PublicName, "", myList);
+      return await UpdateConversation(null, idCnv, default, cinfo.PublicName, "", myList, null, default);
    }
 
    private static async Task SendChatPush(ChatRecipient sender, string fromName, string message, string toNumber, int idCnv, int idMsg, ChatMessageType cmt, ChatFilesManager.ChatFileRunTime? file)

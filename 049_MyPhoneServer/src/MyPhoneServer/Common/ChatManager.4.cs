@@ -372,6 +372,7 @@ where csender.participant_no=:ext and chat_participant.delivery_status<1 and cha
             });
         }
 
+#if !MYPHONESERVER // second copy, of another revision (one message gid, a positional delivery record): the one in ChatManager.12.cs is built
         // Used by Server2PBX
         public static async Task<(int? idCnv, Dictionary<string, DeliveryInfo>)> SetReceivedFromGateway(NotificationChatMessageStatus message)
         {
@@ -434,6 +435,7 @@ where not cpp.is_sender and mn.msg_gid=$1 and mp.id_message<mn.id_message and mp
             });
             return (idCnv, senders);
         }
+#endif
 
         /// <summary>
         /// <para>Client performs this request to delete conversations</para>

@@ -185,6 +185,7 @@ where me.participant_no=:ext and me.type=0 and id_message=ANY(:msgids)", connDB)
         }
 
 
+#if !MYPHONESERVER // second copy, of another message revision: rows are read by ReadMyMessages in ChatManager.18.cs
         /// <summary>
         /// Maps each joined row to a ChatMessage by column position: 0-17 are message and
         /// conversation columns, 18-25 the participant member (id, number, pbx, name, removed,
@@ -238,6 +239,7 @@ where me.participant_no=:ext and me.type=0 and id_message=ANY(:msgids)", connDB)
 
             }
         }
+#endif
         /// <summary>
         /// Applies moderator-only settings (archive flag and private name on the caller's own
         /// member row, public name on the conversation) and then reconciles the member list against
@@ -294,6 +296,7 @@ where me.participant_no=:ext and me.type=0 and id_message=ANY(:msgids)", connDB)
 
                 // All reads and writes run inside one callback on one connection, and the
                 // acknowledgement it returns becomes resp.
+#if !MYPHONESERVER // database step of another revision (recipients text, customer and device ids): it runs in UpdateConversationCore (ChatManager.13.cs)
                 var resp = await DBUtils.ExecuteActionAsync(async (connDB, token) =>
                 {
                     var roleModerator = 0;
@@ -590,6 +593,11 @@ update chat_conversation set recipients=replace(recipients, :old, :new) where id
                     }
                     return Acknowledges.Success();
                 }, token);
+#else
+                var resp = await DBUtils.ExecuteActionAsync((connDB, token) => UpdateConversationCore(connDB,
+                    new RequestConversationChange { IdConversation = idCnv, IsArchived = isArchived, PublicName = publicName, PrivateName = privateName, Participants = participants ?? [], Client = client, CrmProcessorFactory = crmProcessorFactory },
+                    clientType, mainquery, sets.Count > 0 ? query : "", token), token);
+#endif
 
                 // A null result from the database action is reported as OperationFailed.
                 return resp ?? Acknowledges.OperationFailed();
@@ -814,7 +822,7 @@ where not exists(select * from chat_conversation where party=:pnum and chat_star
         /// </summary>
         internal static async Task AutoTakeOver(IClient client, int idCnv, CancellationToken token)
         {
-            if (await DBUtils.ExecuteScalarAsync("select taken_by_member_id from chat_conversation where id=:id;", token, new NpgsqlParameter<int>("id", idCnv)) != 0) // already taken
+            if ((await DBUtils.ExecuteScalarWithParamsAsync("select taken_by_member_id from chat_conversation where id=:id;", [new NpgsqlParameter<int>("id", idCnv)], token) as int? ?? 0) != 0) // already taken
                 return;
 
             await AgentTakesOverChat(client, idCnv, token);
@@ -860,6 +868,7 @@ where not exists(select * from chat_conversation where party=:pnum and chat_star
                     _takenConversions.Add(idCnv);
                 }
 
+#if !MYPHONESERVER // database step of another revision (users, chat_queue, switchboard tables): it runs in AgentTakeOverContext (ChatManager.14.cs)
                 await DBUtils.ExecuteActionAsync(async (connDB, token) =>
                 {
                     // The agent id is found through the queue's agent_id. A null result, meaning
@@ -995,6 +1004,11 @@ where id=:id and not exists(select * from chat_conversation where id=:id and tak
                     // queue's logged-in clients and the queue number.
                     await DoDbTakeOver(connDB, idCnv, idAgent, me.FirstOrDefault(), anoClients, qNo, token);
                 }, token);
+#else
+                var scope = new AgentTakeOverContext { client = client, idCnv = idCnv, resp = resp };
+                await DBUtils.ExecuteActionAsync(scope.TakeOverAgentConversation, token);
+                resp = scope.resp;
+#endif
 
                 Log.LogInformation("AgentTakesOverChat: finished with result {Response}", resp);
                 
@@ -1060,6 +1074,7 @@ where id=:id and not exists(select * from chat_conversation where id=:id and tak
             ChangeWrtcDestination(anoClient, extClient.UserID, extClient.DNHash);
         }
 
+#if !MYPHONESERVER // second copy, of another revision (chat_queue, customer and device ids): a transfer runs in TransferChatScope (ChatManager.16.cs), entered from ChatManager.Entry.cs
         /// <summary>
         /// Moves a conversation into the group queue derived from the target's number and records a
         /// transfer message. It builds the transfer notification from fresh party info and finds
@@ -1304,6 +1319,7 @@ insert into chat_participant(fkid_chat_conversation_member, fkid_message, is_rec
 
             return result;
         }
+#endif
 
         /// <summary>
         /// Hands a conversation from the replacer to recp. It makes recp a member (new row or
@@ -1346,6 +1362,7 @@ insert into chat_participant(fkid_chat_conversation_member, fkid_message, is_rec
                 if (recp.RecipientType == null && recp.BridgeNumber == "")
                     recp.RecipientType = ChatRecipientType.CRT_Local;
                 Log.LogInformation("TransferChatTo({Value}, {Id}, {Recipient})", replaceMe, idCnv, recp);
+#if !MYPHONESERVER // database step of another revision (customer and device ids, switchboard): it runs in TransferChatScope (ChatManager.16.cs)
                 await DBUtils.ExecuteActionAsync(async (connDB, token) =>
                 {
                     // One row supplies the replacer's type-0 member id, is_external, party, queue,
@@ -1609,6 +1626,12 @@ insert into chat_participant(fkid_chat_conversation_member, fkid_message, is_rec
                         }
                     }
                 }, token);
+#else
+                var scope = new TransferChatScope { replacer = replacer, replaceMe = replaceMe, recp = recp, idCnv = idCnv, members = members, result = result, ok = true };
+                await DBUtils.ExecuteActionAsync(scope.TransferChatTo, token);
+                (result, ok, anoClients, isExternal, meRemoved, party, queue, meMonitoring, myId, toRemoveId, myGid, idmember, cnvGid, chatTransferred, chatTransferredBytes) =
+                    (scope.result, scope.ok, scope.anoClients?.ToList(), scope.isExternal, scope.meRemoved, scope.party, scope.queue, scope.meMonitoring, scope.myId, scope.toRemoveId, scope.myGid, scope.idmember, scope.cnvGid, scope.chatTransferred, scope.chatTransferredBytes);
+#endif
 
                 // Notifications go out only after the database work succeeded.
                 if (ok)
@@ -1841,6 +1864,7 @@ insert into chat_participant(fkid_chat_conversation_member, fkid_message, is_rec
             return result;
         }
 
+#if !MYPHONESERVER // second copy, of another revision (users and queue tables): the takeover's database step is DoDbTakeOver in ChatManager.17.cs
         /// <summary>
         /// Records and announces who owns a visitor chat. With an agent id, it sets taken_by to the
         /// agent's type-2 member, sends fresh party info to local recipients, and then informs the
@@ -1972,5 +1996,6 @@ insert into chat_participant(fkid_chat_conversation_member, fkid_message, is_rec
                 }
             }
         }
+#endif
     }
 }

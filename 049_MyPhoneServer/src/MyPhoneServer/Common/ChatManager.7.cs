@@ -29,8 +29,8 @@ namespace MyPhoneServer.Common {
         /// unit of work. Returns null when the conversation has no member rows, or when the caller
         /// is not a member and is not allowed to watch it.
         /// </summary>
-        private static async Task<ChatPartyInfo> ChatPartyInfoById(NpgsqlConnection connDB, CancellationToken token, string myExt, int idCnv, int myIddn, IClient client,
-            NpgsqlTransaction tr) {
+        private static async Task<ChatPartyInfo> ChatPartyInfoById(NpgsqlConnection connDB, CancellationToken token, string myExt, int idCnv, int myIddn = 0, IClient client = null,
+            NpgsqlTransaction tr = null) {
             var root = PhoneSystem.Root;
             // When the parameter is unset, members on the profiles "Available" or "Custom 1" count
             // as online.
@@ -198,7 +198,7 @@ where chat_conversation_member.fkid_conversation = $1 order by id_member;", conn
         /// <summary>
         /// Opens its own connection through DBUtils and runs without a transaction.
         /// </summary>
-        internal static Task<ChatPartyInfo> ChatPartyInfoById(string myExt, int idCnv, int myIddn, IClient client, CancellationToken token) {
+        internal static Task<ChatPartyInfo> ChatPartyInfoById(string myExt, int idCnv, int myIddn, IClient client = null, CancellationToken token = default) {
             return DBUtils.ExecuteActionAsync(async (connDB, token2) => await ChatPartyInfoById(connDB, token2, myExt, idCnv, myIddn, client, null), token);
         }
 

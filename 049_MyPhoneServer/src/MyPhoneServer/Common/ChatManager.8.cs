@@ -7,6 +7,7 @@
  * optional result row and one member row per recipient inside one transaction. Both lookup helpers
  * log database errors and return id 0, so callers see an error the same way as no match.
  */
+using ExtensionUtils;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
@@ -524,7 +525,7 @@ namespace MyPhoneServer.Common
         /// conversation also needs a chat_results row whose is_finished is false, so a conversation
         /// without such a row is not found. No matching row and any error both give (0, null).
         /// </summary>
-        internal static async Task<(int, string?)> ConversationIdFromGidAsync(NpgsqlConnection connDB, string gid, bool excludeClosed, CancellationToken token)
+        internal static async Task<(int idCnv, string? party)> ConversationIdFromGidAsync(NpgsqlConnection connDB, string gid, bool excludeClosed, CancellationToken token)
         {
             try
             {
@@ -568,7 +569,7 @@ where not is_finished and cnv_gid = $1;" : @"select id, party from chat_conversa
         /// inner join on non-removed members, a conversation whose members are all removed is never
         /// returned. Errors are logged and give (0, null), the same as no match.
         /// </summary>
-        internal static async Task<(int, string?)> ConversationIdFromPartyAsync(NpgsqlConnection connDB, string party, CancellationToken token)
+        internal static async Task<(int idCnv, string? CnvGid)> ConversationIdFromPartyAsync(NpgsqlConnection connDB, string party, CancellationToken token)
         {
             try
             {

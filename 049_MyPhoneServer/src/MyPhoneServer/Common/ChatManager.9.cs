@@ -199,7 +199,7 @@ where type = 3 and member_gid=$1;", connDB))
     /// caller is refused, or on any database error.
     /// </summary>
     internal static async Task<bool> CloseExternalConversation(int idCnv, ExternalChatCloseReason reason,
-      string? closeMessage, ChatMessageType msgType, CancellationToken token, IClient? client = null)
+      string? closeMessage, ChatMessageType msgType, CancellationToken token = default, IClient? client = null)
     {
       HashSet<string> toNotify = new();
       bool notifyGateway = false;
@@ -318,7 +318,7 @@ where type = 3 and member_gid=$1;", connDB))
           if (client != null)
           {
             await SendChatToConversation(closeMessage, null, idCnv, client,
-              false, msgType, null, null, token, idGateway: idGateway);
+              false, msgType, null, null, token, idSender: idGateway);
           }
           else if (anoClients != null)
           {
@@ -367,7 +367,7 @@ where type = 3 and member_gid=$1;", connDB))
         // Only a close by a client with the IsHandled reason also records the finished state
         // through UpdateConversation.
         if (client != null && reason == ExternalChatCloseReason.ECCR_IsHandled)
-          await UpdateConversation(client, idCnv, isFinished: true, null, null, null, null, token);
+          await UpdateConversation(client, idCnv, isArchived: true, null, null, null, null, token);
 
         PhoneSystem.Root.NotifyParameterUpdate("CHAT_CONVERSATION_CLOSED", null);
       }
@@ -382,7 +382,7 @@ where type = 3 and member_gid=$1;", connDB))
     /// every logged-in local member's view and the queue monitors' view, and returns the new
     /// recipient.
     /// </summary>
-    internal static async Task<(bool, ChatRecipient?)> AddQmAsParticipant(int idCnv, IClient client,
+    internal static async Task<(bool isM, ChatRecipient? recipient)> AddQmAsParticipant(int idCnv, IClient client,
       string? queueNumber, IEnumerable<string> toNotify, NpgsqlConnection connDB, CancellationToken token)
     {
       if (client.UserID == null)

@@ -94,6 +94,7 @@ internal static partial class ChatManager
                 {
                     idCnvSrc = platformComponent.DBStore.DbNull2Default<int>(rd, 0);
                     message = platformComponent.DBStore.DbNull2Default<string?>(rd, 1);
+#if !MYPHONESERVER // file record of another revision (broadcast conversations, download states): the file is read by ChatFilesManager.GetOrAddFile
                     // forwarding to broadcast - no file sending
                     if (idCnvDst != ChatConversationManager.BroadcastConversationId)
                     {
@@ -107,6 +108,9 @@ internal static partial class ChatManager
                             file.DownloadStatClient = 0;
                         }
                     }
+#else
+                    file = ChatFilesManager.GetOrAddFile(idMessage, null, idCnvSrc, rd);
+#endif
                 }
             }
 
@@ -147,14 +151,14 @@ internal static partial class ChatManager
                 }
                 // The original message id is passed along with the text and file, with dueToNotify
                 // false; the result of SendChatToConversation becomes the response.
-                return await ChatManager.SendChatToConversation(message, null, idCnvDst, client, dueToNotify: false, ChatMessageType.CMT_Normal, null, idMessage, token, file);
+                return await ChatManager.SendChatToConversation(message, null, idCnvDst, client, sendAnonymousActive: false, ChatMessageType.CMT_Normal, null, idMessage, token, file);
             }
 
             // try monitoring conversation forwarding
             // RequestForwardChatMessage also may be sent from active chat, monitoring client, opened by supervisor for the agent
 
             // check inside queues
-            QueueInfoRunTime? queue = null;
+            string? queue = null;
 
             // Fallback query with no membership join, so any existing message is found, and its
             // conversation's queue number is read for the permission check below. It binds a
@@ -177,6 +181,7 @@ internal static partial class ChatManager
                 {
                     message = platformComponent.DBStore.DbNull2Default<string?>(rd, 0);
                     idCnvSrc = platformComponent.DBStore.DbNull2Default<int>(rd, 4);
+#if !MYPHONESERVER // queue and file records of another revision: the queue is its number (queue_no), the file is read by ChatFilesManager.GetOrAddFile
                     int queueNo = platformComponent.DBStore.DbNull2Default<int>(rd, 5);
                     if (idCnvDst != ChatConversationManager.BroadcastConversationId)
                     {
@@ -187,6 +192,10 @@ internal static partial class ChatManager
                     // A queue number with no entry in QueuesSearch leaves queue null, which is
                     // refused below.
                     QueueManager.QueuesSearch.TryGetValue(queueNo, out queue);
+#else
+                    queue = platformComponent.DBStore.DbNull2Default<string?>(rd, 5);
+                    file = ChatFilesManager.GetOrAddFile(idMessage, null, idCnvSrc, rd);
+#endif
                 }
             }
             await DBUtils.ExecuteActionAsync(SelectQueueConversation, token);
@@ -212,7 +221,7 @@ internal static partial class ChatManager
 
             // Same send call as the member path, so a supervisor's forward goes out under the
             // supervisor's own client.
-            return await ChatManager.SendChatToConversation(message, null, idCnvDst, client, dueToNotify: false, ChatMessageType.CMT_Normal, null, idMessage, token, file);
+            return await ChatManager.SendChatToConversation(message, null, idCnvDst, client, sendAnonymousActive: false, ChatMessageType.CMT_Normal, null, idMessage, token, file);
         }
         catch (Exception o)
         {
@@ -456,7 +465,7 @@ internal static partial class ChatManager
             recp.RecipientType = ChatRecipientType.CRT_Anonymous;
             if (!string.IsNullOrEmpty(recp.Email))
             {
-                recp.Contact = ClientManager.LookupCollection.Lookup(false, false, true, true, DnType.None, recp.Email, true, false, SearchByMask.SBM_Email, iddnRequestor).FirstOrDefault();
+                recp.Contact = ClientManager.LookupCollection.Lookup(false, false, true, true, DnType.None, recp.Email, true, false, SearchByMask.SBM_Email, iddnRequestor, null, null).FirstOrDefault();
             }
         }
         else
@@ -561,6 +570,7 @@ internal static partial class ChatManager
             }
             await cmd.PrepareAsync(token);
             await using NpgsqlDataReader dataReader = await cmd.ExecuteReaderAsync(token);
+#if !MYPHONESERVER // event record of another revision (event types, subjects, direction): rows are read into the protocol's ConversationEvent
             // Holds the previously read row, which is the next newer event in time.
             MyPhone.Notifications.ConversationEvents? prevevt = null;
             while (await dataReader.ReadAsync(token))
@@ -600,6 +610,35 @@ internal static partial class ChatManager
                 events.Subject = events.EventType == MyPhone.Notifications.ConversationEventType.CET_Created ? events.Sender.DisplayName : (events.IsIncoming ? events.Sender.DisplayName : null);
                 resp.Events.Insert(0, prevevt = events);
             }
+#else
+            while (await dataReader.ReadAsync(token))
+            {
+                var ev = new ConversationEvent
+                {
+                    IdMessage = platformComponent.DBStore.DbNull2Default<int>(dataReader, 0),
+                    MessageType = (ChatMessageType)platformComponent.DBStore.DbNull2Default<int>(dataReader, 1),
+                    TimeSent = DateTime.SpecifyKind(dataReader.GetDateTime(2), DateTimeKind.Utc),
+                    Message = platformComponent.DBStore.DbNull2Default<string?>(dataReader, 3),
+                    Sender = dataReader.IsDBNull(4) ? null : new ChatRecipient
+                    {
+                        IdRecipient = dataReader.GetInt32(4),
+                        ExtNumber = platformComponent.DBStore.DbNull2Default<string?>(dataReader, 5),
+                        BridgeNumber = platformComponent.DBStore.DbNull2Default<string?>(dataReader, 6),
+                        Name = platformComponent.DBStore.DbNull2Default<string?>(dataReader, 7),
+                        Email = platformComponent.DBStore.DbNull2Default<string?>(dataReader, 8),
+                        UserData = platformComponent.DBStore.DbNull2Default<string?>(dataReader, 9),
+                        RecipientType = (ChatRecipientType)platformComponent.DBStore.DbNull2Default<int>(dataReader, 10),
+                        PhoneNumber = platformComponent.DBStore.DbNull2Default<string?>(dataReader, 11),
+                        IpAddress = platformComponent.DBStore.DbNull2Default<string?>(dataReader, 12),
+                        IsModerator = platformComponent.DBStore.DbNull2Default<bool>(dataReader, 13),
+                        MemberGid = platformComponent.DBStore.DbNull2Default<string?>(dataReader, 14),
+                    },
+                };
+                if (ev.Sender != null)
+                    FillRecipient(ev.Sender, iddn);
+                resp.Events.Insert(0, ev);
+            }
+#endif
         }
         // The watcher scope wraps the whole database read.
         using (new MyPhoneWatcher(ChatManager.Log, "GetEvents(ext={0}, cnvid={1}, from={2}, count={3})", ext, request.IdConversation, request.Offset, request.Count))

@@ -728,7 +728,7 @@ where chat_conversation.id=:idcnv and not is_finished order by participant_id;",
 
                         partyInfo.Recipients.Add(r);
                     }
-                });
+                }, CancellationToken.None);
             }
 
             // The taker is resolved after all members are read and stays null if its member row is
