@@ -7,5 +7,7 @@ namespace ConfigurationManagementModel
 	{
 		DID,
 		CID,
+		FIC,
+		Did = DID,
 	}
 }

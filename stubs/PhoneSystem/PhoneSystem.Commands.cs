@@ -21,11 +21,20 @@ public partial class PhoneSystem
         Passthrough,
         Reject,
         Drop,
+        DropCause,
     }
 
     /// <summary>A request to the media service of the DN (play music or a prompt, transfer...); arguments without a value are not sent.</summary>
     public CoreCommand ServiceCall(string dn, Dictionary<string, string> parameters) =>
         InvokeCommand("service-call", new Dictionary<string, string>((parameters ?? new()).Where(p => p.Value != null)) { ["dn"] = dn ?? "" });
 
+    /// <summary>Starts (true) or pauses (false) the recording of a call on the DN.</summary>
+    public CoreCommand RecordCall(int callId, string dn, bool record) =>
+        InvokeCommand("record-call", new Dictionary<string, string> { ["callid"] = callId.ToString(), ["dn"] = dn ?? "", ["record"] = record ? "1" : "0" });
+
     public SpecialMenu[] GetSpecialMenus() => GetAll<SpecialMenu>();
+
+    /// <summary>A call the core places itself (for instance to record a file by phone); recorded as a "make-call" command of that kind.</summary>
+    public CoreCommand MakeCall(string kind, Dictionary<string, string> parameters) =>
+        InvokeCommand("make-call", new Dictionary<string, string>((parameters ?? new()).Where(p => p.Value != null)) { ["kind"] = kind ?? "" });
 }

@@ -6,4 +6,10 @@ public enum MatchingStrategyType
     ByNumber,
     ByIPAddress,
     BySourceIdentification,
+    /// <summary>Calls are not matched to the gateway.</summary>
+    None,
+    TrunkNumber,
+    SourceIdentification = BySourceIdentification,
+    // name of another revision (025)
+    Match = ByNumber,
 }

@@ -7,5 +7,9 @@ public enum PropertyType
     System,
     String,
     Internal,
+    Int32,
+    Generic,
+    Scalar,
+    Value,
     DATA,
 }

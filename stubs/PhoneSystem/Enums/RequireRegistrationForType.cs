@@ -10,4 +10,12 @@ public enum RequireRegistrationForType
     Nothing,
     Nobody,
     Inbound,
+    /// <summary>Registration is needed for calls.</summary>
+    Calls,
+    OutboundCalls,
+    RemoteIP,
+    // name of another revision (025)
+    NOONE = Nobody,
+    InboundCalls = Inbound,
+    Neither = Nothing,
 }

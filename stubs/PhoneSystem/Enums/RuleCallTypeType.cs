@@ -7,5 +7,12 @@ public enum RuleCallTypeType
     ctAny,
     ctInternal,
     ctExternal,
+    ExternalCall,
+    Inbound,
+    RuleCallTypeExternalLine,
     external = ctExternal,
+    External = ctExternal,
+    Internal = ctInternal,
+    // name of another revision (025)
+    Any = ctAny,
 }

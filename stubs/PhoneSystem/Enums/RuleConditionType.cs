@@ -19,8 +19,23 @@ public enum RuleConditionType
     ExceptionProfile,
     ConnectingCall,
     Busy,
+    /// <summary>The call is connected to an extension given by the call (the web-meeting bridge).</summary>
+    ConnectToExtension,
+    CalledVia,
+    Number,
+    NumberDialed,
+    OutCall,
+    RuleRegisterAsCallerIdCondition,
+    RuleRouteOnNumberCondition,
     Unconditional = rtAlways,
     CallerId = CID,
     caller_id = CID,
     SMS = 100,
+    NumberDialled = DID,
+    DIDValue = DID,
+    /// <summary>No condition: the catch-all rule.</summary>
+    Undefined = Any,
+    // name of another revision (025)
+    Anytime = Any,
+    CallerID = CID,
 }

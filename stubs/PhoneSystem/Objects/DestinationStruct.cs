@@ -44,19 +44,27 @@ public struct DestinationStruct
     public static implicit operator DestinationStruct(Destination other) =>
         other is null ? default : new DestinationStruct { To = other.To, Internal = other.Internal, External = other.External };
 
-    /// <summary>A detached destination object holding the same target.</summary>
-    public static implicit operator Destination(DestinationStruct other)
-    {
-        var d = new Destination();
-        d.CopyFrom(other);
-        return d;
-    }
-
     public DestinationStruct(DestinationStruct other)
     {
         To = other.To;
         Internal = other.Internal;
         External = other.External;
+    }
+
+    /// <summary>
+    /// Reads the text form "Kind" or "Kind:Number" (Number names a DN when one has it, else an
+    /// outside number); false when the kind is not known.
+    /// </summary>
+    public static bool TryParse(string text, out DestinationStruct result)
+    {
+        result = default;
+        var parts = (text ?? "").Split(':', 2);
+        if (!Enum.TryParse<DestinationType>(parts[0].Trim(), true, out var to) || int.TryParse(parts[0], out _))
+            return false;
+        var number = parts.Length > 1 ? parts[1].Trim() : null;
+        var dn = string.IsNullOrEmpty(number) ? null : PhoneSystem.Root.GetDNByNumber(number);
+        result = new DestinationStruct(to, dn, dn == null ? number : null);
+        return true;
     }
 
     public void CopyFrom(DestinationStruct other) => this = other;

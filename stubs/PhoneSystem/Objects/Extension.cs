@@ -2,7 +2,7 @@
 // (embedded; the current one kept by name).
 namespace SOLLAVEX.Configuration;
 
-public class Extension : DN
+public class Extension : DN, ICalendarHolder
 {
     public string FirstName { get => Get<string>(); set => Set(value); }
 
@@ -110,4 +110,45 @@ public class Extension : DN
 
     /// <summary>The break times (none set: those of the office).</summary>
     public Schedule BreakTime { get => GetSchedule() ?? new Schedule(RuleHoursType.OfficeHours); set => SetSchedule(value); }
+
+    public bool RecordCalls { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>The phone system carries the extension's audio (no direct media).</summary>
+    public bool DeliverAudio { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>A new phone of the extension, added to its PhoneDevices.</summary>
+    public PhoneDevice CreatePhoneDevice()
+    {
+        PhoneDevices = PhoneDevices.Append(new PhoneDevice { Root = Root }).ToArray();
+        return PhoneDevices[^1];
+    }
+    /// <summary>The extension's own contacts with a number matching <paramref name="number"/> (as the tenant's FindContacts matches).</summary>
+    public IEnumerable<PhoneBookEntry> FindContacts(string number, uint max) =>
+        Tenant.Match(Root, Root.GetAll<PhoneBookEntry>().Where(e => e.OwnerDN == ID), number, max);
+
+    public SRTPModeType SRTPMode { get => Get<SRTPModeType>(); set => Set(value); }
+
+    /// <summary>A new forwarding exception of the extension, kept in it at its Save.</summary>
+    public ExtensionRule CreateForwardingRule()
+    {
+        var rule = new ExtensionRule { Owner = this };
+        ForwardingRules = [.. ForwardingRules, rule];
+        return ForwardingRules[^1];
+    }
+
+    /// <summary>The key a phone of this extension shows the remote provisioning service; made once and kept as a property.</summary>
+    public string GetRpsAccessKey()
+    {
+        var key = GetPropertyValue("RPS_ACCESS_KEY");
+        if (string.IsNullOrEmpty(key))
+        {
+            key = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+            SetProperty("RPS_ACCESS_KEY", key);
+            Save();
+        }
+        return key;
+    }
+
+    /// <summary>Contacts of the extension's personal phone book.</summary>
+    public PhoneBookEntry[] PhoneBookEntries => GetPhoneBookEntries();
 }

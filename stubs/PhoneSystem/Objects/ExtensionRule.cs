@@ -9,10 +9,10 @@ public class ExtensionRule : OMObject
 
     public Destination Forward => GetChild<Destination>();
 
-    /// <summary>The caller number the rule matches.</summary>
+    /// <summary>What the exception matches (the caller id).</summary>
     public string Data { get => CallerID; set => CallerID = value; }
 
     public RuleConditions Conditions => GetChild<RuleConditions>();
 
-    public Schedule Hours { get => GetSchedule() ?? new Schedule(RuleHoursType.Open); set => SetSchedule(value); }
+    public Schedule Hours { get => GetSchedule() ?? new Schedule(RuleHoursType.OfficeHours); set => SetSchedule(value); }
 }

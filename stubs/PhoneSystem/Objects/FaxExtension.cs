@@ -9,4 +9,6 @@ public class FaxExtension : DN
     public string FaxEmailAddress { get => Get<string>(); set => Set(value); }
 
     public string AuthPassword { get => Get<string>(); set => Set(value); }
+
+    public string OutboundCallerId { get => Get<string>(); set => Set(value); }
 }

@@ -42,8 +42,8 @@ public class PhoneBookEntry : OMObject
     /// <summary>Keep the entry in the archive when it is deleted.</summary>
     public bool ArchiveOnDelete { get => Get<bool>(); set => Set(value); }
 
-    /// <summary>The DN whose personal phone book holds the entry (null for the company phone book).</summary>
-    public DN GetDN() => OwnerDN == 0 ? null : Root.GetByID<DN>(OwnerDN);
-
     public Tenant GetTenant() => Root.GetTenant();
+
+    /// <summary>The DN whose personal phone book holds the entry; null for the company phone book.</summary>
+    public DN GetDN() => OwnerDN == 0 ? null : Root.GetByID<DN>(OwnerDN);
 }

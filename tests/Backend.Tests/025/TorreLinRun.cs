@@ -1,0 +1,356 @@
+using System.Diagnostics;
+using System.Net;
+using System.Text;
+using Backend.Tests.Part058;
+using SOLLAVEX.Configuration;
+using Xunit;
+
+namespace Backend.Tests.Part025;
+
+/// <summary>
+/// The maintenance program run as the README runs it (its own process, over this test run's app data folder,
+/// configuration store and database_single), started once for the tests of its jobs. Before the start the
+/// store gets what the first jobs work on: a low-disk threshold above any disk and the admin mail, the
+/// downloads address of an HTTP listener on 127.0.0.1, an expired and a valid block-list entry, an old and a new
+/// detected device, an extension waiting for its welcome mail; mails go to an SMTP listener on 127.0.0.1.
+/// </summary>
+public class TorreLinRun : IDisposable
+{
+    private readonly IPhoneSystem _ps = PhoneSystem.Root;
+    private readonly List<string> _parameters = [];
+    private readonly List<OMObject> _objects = [];
+    private readonly HttpListener _downloads = new();
+    private readonly Process _process;
+    private readonly StringBuilder _output = new();
+
+    internal readonly SmtpInbox Inbox = new();
+    public readonly Part015.FtpServerFixture Ftp = new();
+    internal readonly Part031.PushListener Push = new();
+    public int RecordingId;
+    public string RecordingUrl;
+    public readonly string Tag = "t" + Guid.NewGuid().ToString("N")[..10];
+    public BlackListEntry Expired, Valid;
+    public DeviceInfo OldDevice, NewDevice;
+    public Extension Welcomed, MissedCallOwner, PushOwner, BoxOwner, FaxTo;
+    public string FaxFolder;
+    public readonly int ChrPort = Part038.ReceiverHost.FreePort();
+    public readonly string UserAgents;
+
+    private readonly long _logStart;
+
+    public TorreLinRun() : this(false) { }
+
+    /// <summary>With <paramref name="mailDown"/>, the SMTP settings name a port of 127.0.0.1 on which nothing listens.</summary>
+    protected TorreLinRun(bool mailDown)
+    {
+        _logStart = File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
+        ExtensionUtilsHost.InstallSampleIni();
+        UserAgents = "BadAgent/" + Tag + "\nScanner/2";
+        var port = Part021.SmtpSink.FreePort();
+        _downloads.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _downloads.Start();
+        _ = ServeDownloads();
+
+        if (string.IsNullOrEmpty(_ps.GetParameterValue("VERSION")))
+            Set("VERSION", "20.0.4.100");
+        var recordings = Path.Combine(TestEnvironment.AppData, "Recordings025");
+        Directory.CreateDirectory(recordings);
+        Set("CALLRECORDSROOT", recordings);
+        Directory.CreateDirectory(Path.Combine(Ftp.Root, "archive"));
+        new _BRIVOLIA.Filesystem.LocationSettings
+        {
+            FileSystemType = _BRIVOLIA.Filesystem.FileSystemType.Ftp, FtpPath = Ftp.Url("archive"),
+            FtpUser = Part015.FtpServerFixture.User, FtpPassword = Part015.FtpServerFixture.Password
+        }.Write(_ps);
+        _parameters.Add(GenericUtilsNet.ParameterDefinitions.RemoteStorage.Name);
+        Set("REC_REMOTE_ENABLE", "1");
+        Set("REC_REMOTE_FOLDER", "Rec");
+        Set("REC_REMOTE_SCHEDULE", "0");
+        RecordingUrl = "025" + Tag + "/call.wav";
+        Directory.CreateDirectory(Path.Combine(recordings, "025" + Tag));
+        File.WriteAllBytes(Path.Combine(recordings, RecordingUrl), new byte[5000]);
+        RecordingId = Recording(RecordingUrl, DateTime.UtcNow.AddDays(-2));
+        Set("DOWNLOADS_URL", $"http://127.0.0.1:{port}/");
+        Set("MIN_FREE_MB", "1000000000");
+        Set("PBXERRORCODES", "2013");
+        Set("PBXERRORMAIL", "admin-" + Tag + "@test.local");
+        Set("MAIL_SERVER_TYPE", "Custom");
+        Set("MLSRVADDR", "127.0.0.1");
+        Set("MLSRVPORT", (mailDown ? Part021.SmtpSink.FreePort() : Inbox.Port).ToString());
+        Set("MLFROMADDR", "pbx@test.local");
+        Set("MLSRVTLS", "0");
+        Set("MAILTEMPLATE_MINFREESIZE_DEFAULT", "<mail><subject>Low disk " + Tag + "</subject><body>Free space is low.</body></mail>");
+        Set("MAILTEMPLATE_EXTWELCOME_DEFAULT", "<mail><subject>Welcome %%EXTFIRSTNAME%% " + Tag + "</subject><body>Your extension is %%EXTNUMBER%%.</body></mail>");
+        Set("MAILTEMPLATE_NEWMISSEDCALL_DEFAULT", "<mail><subject>Missed call from %%PARTYCALLERID%% " + Tag + "</subject><body>To %%EXTNUMBER%%.</body></mail>");
+        Set("CHR_LISTEN_IP", "127.0.0.1");
+        Set("CHR_LISTEN_PORT", ChrPort.ToString());
+        foreach (var name in new[] { "HD_STOP_RECORDINGS", "HD_STOP_VM", "SYSTEMLOGGINGLEVEL", "CMLOG_VERBOSITY", "SEC_IGNORE_USER_AGENT" })
+            _parameters.Add(name);
+
+        Expired = BlockListEntry("10.25.0.1", DateTime.UtcNow.AddDays(-1));
+        Valid = BlockListEntry("10.25.0.2", DateTime.UtcNow.AddDays(1));
+        OldDevice = Device("0025" + Tag[..8], DateTime.UtcNow.AddDays(-2));
+        NewDevice = Device("0125" + Tag[..8], DateTime.UtcNow);
+        Welcomed = ExtensionUtilsHost.NewExtension();
+        Welcomed.FirstName = "Ann";
+        Welcomed.EmailAddress = "ann-" + Tag + "@test.local";
+        if (!mailDown) // a refused welcome mail keeps its request, for the next run in this store
+            Welcomed.SetProperty("REQUEST_WELCOME_EMAIL", "1");
+        Welcomed.Save();
+        _objects.Add(Welcomed);
+        MissedCallOwner = ExtensionUtilsHost.NewExtension();
+        MissedCallOwner.EmailAddress = "bob-" + Tag + "@test.local";
+        MissedCallOwner.SetProperty("EMAILMISSEDCALL", "1");
+        MissedCallOwner.Save();
+        _objects.Add(MissedCallOwner);
+        Push.StartAsync().GetAwaiter().GetResult();
+        Set("HMS_ERP_LINK", Push.HttpUrl + "/erp/hms?facilityId={0}");
+        Set("HMS_PUSH_URL", Push.HttpUrl + "/hms/send");
+        Set("FCM_ERP_LINK", Push.HttpUrl + "/erp/fcm?facilityId={0}");
+        Set("FCM_PUSH_URL", Push.HttpUrl);
+        PushOwner = ExtensionUtilsHost.NewExtension();
+        PushOwner.EmailAddress = "dan-" + Tag + "@test.local";
+        PushOwner.SetProperty("EMAILMISSEDCALL", "1");
+        PushOwner.Save();
+        _objects.Add(PushOwner);
+        var device = _ps.CreateStatistics("S_PUSH", PushOwner.Number + "." + Tag);
+        device["extension"] = PushOwner.Number;
+        device["delivery_type"] = "H";
+        device["destination_address"] = Tag;
+        device["model_name"] = "H-phone";
+        device.Save();
+        BoxOwner = ExtensionUtilsHost.NewExtension();
+        BoxOwner.EmailAddress = "carl-" + Tag + "@test.local";
+        BoxOwner.VMEmailOptions = VMEmailOptionsType.WithMedia;
+        BoxOwner.Save();
+        _objects.Add(BoxOwner);
+        var voicemail = Path.Combine(TestEnvironment.AppData, "Voicemail025");
+        var box = Path.Combine(voicemail, "Extensions", BoxOwner.Number);
+        Directory.CreateDirectory(box);
+        if (!mailDown) // nor is a message whose mail was refused, for a box of the same number in the next run
+        {
+            File.WriteAllBytes(Path.Combine(box, "vm1.wav"), new byte[1000]);
+            File.WriteAllText(Path.Combine(box, "vm1.xml"), "<VM><FILE CALLER=\"5550123\" CALLER_NAME=\"Dora\" DURATION=\"3\"/><CREATED>"
+            + DateTime.UtcNow.ToString("yyyyMMddHHmmss.ff") + "</CREATED></VM>");
+        }
+        Set("VOICEMAILBOX_PATH", voicemail);
+        Set("MAILTEMPLATE_VMAIL_DEFAULT", "<mail><subject>Voicemail from %%CALLER%% " + Tag + "</subject><body>Box %%EXTNUMBER%%, %%DURATION%%.</body></mail>");
+        FaxTo = ExtensionUtilsHost.NewExtension();
+        FaxTo.EmailAddress = "erin-" + Tag + "@test.local";
+        FaxTo.Save();
+        _objects.Add(FaxTo);
+        FaxFolder = Path.Combine(TestEnvironment.AppData, "Instance1", "Data", "Fax", "Faxes");
+        var toSend = Path.Combine(FaxFolder, "ToSend");
+        Directory.CreateDirectory(toSend);
+        WriteTiff(Path.Combine(toSend, Tag + ".tif"));
+        var time = DateTime.UtcNow.ToString("yyyyMMddHHmmss.fff");
+        File.WriteAllText(Path.Combine(toSend, Tag + ".xml"), $"<FAX><INFO PAGES=\"1\" FAX_ID=\"{Tag}\" CALLEE_ID=\"{FaxTo.Number}\" CALLER_ID=\"5550777\">"
+            + $"<IMGFILE>{Tag}.tif</IMGFILE><PDFFILE></PDFFILE><STARTTIME>{time}</STARTTIME><STOPTIME>{time}</STOPTIME></INFO></FAX>");
+        File.WriteAllText(Path.Combine(toSend, Tag + "-bad.tif"), "not an image");
+        File.WriteAllText(Path.Combine(toSend, Tag + "-bad.xml"), $"<FAX><INFO PAGES=\"1\" FAX_ID=\"{Tag}-bad\" CALLEE_ID=\"{FaxTo.Number}\" CALLER_ID=\"5550778\">"
+            + $"<IMGFILE>{Tag}-bad.tif</IMGFILE><PDFFILE></PDFFILE><STARTTIME>{time}</STARTTIME><STOPTIME>{time}</STOPTIME></INFO></FAX>");
+        Set("MAILTEMPLATE_FAX_DEFAULT", "<mail><subject>Fax from %%CALLER_ID%% " + Tag + "</subject><body>%%PAGES%% page(s).</body></mail>");
+        EventLogRow(DateTime.UtcNow.AddDays(-40));
+        EventLogRow(DateTime.UtcNow.AddDays(-1));
+
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add("exec");
+        start.ArgumentList.Add("--runtimeconfig");
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "torreLin.runtimeconfig.json"));
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "torreLin.dll"));
+        start.Environment["BACKEND_APPDATA"] = TestEnvironment.AppData;
+        _process = new Process { StartInfo = start };
+        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.Start();
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+    }
+
+    public bool HasExited => _process.HasExited;
+
+    /// <summary>What the program wrote to its console so far.</summary>
+    public string Output
+    {
+        get { lock (_output) return _output.ToString(); }
+    }
+
+    private static string LogFile => Path.Combine(TestEnvironment.AppData, "Instance1", "Data", "Logs", "torreLin.log");
+
+    /// <summary>What the program wrote to its log file since this run began.</summary>
+    public string Log
+    {
+        get
+        {
+            using var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            stream.Position = Math.Min(_logStart, stream.Length);
+            return new StreamReader(stream).ReadToEnd();
+        }
+    }
+
+    private void Set(string name, string value)
+    {
+        _parameters.Add(name);
+        _ps.SetParameter(name, value);
+    }
+
+    private BlackListEntry BlockListEntry(string ip, DateTime expires)
+    {
+        var entry = _ps.CreateBlackListEntry();
+        entry.IPAddr = ip;
+        entry.IPMask = "255.255.255.255";
+        entry.Description = Tag;
+        entry.ExpiresAt = expires;
+        entry.Save();
+        _objects.Add(entry);
+        return entry;
+    }
+
+    private DeviceInfo Device(string mac, DateTime detected)
+    {
+        var device = new DeviceInfo();
+        device.MAC = mac;
+        device.DetectedAt = detected;
+        device.Save();
+        _objects.Add(device);
+        return device;
+    }
+
+    /// <summary>A one-page black-and-white fax image (200 dpi) with a black bar.</summary>
+    private static void WriteTiff(string path)
+    {
+        const int width = 320, height = 200;
+        using var tiff = BitMiracle.LibTiff.Classic.Tiff.Open(path, "w");
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.IMAGEWIDTH, width);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.IMAGELENGTH, height);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.BITSPERSAMPLE, 1);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.SAMPLESPERPIXEL, 1);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.PHOTOMETRIC, BitMiracle.LibTiff.Classic.Photometric.MINISWHITE);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.COMPRESSION, BitMiracle.LibTiff.Classic.Compression.CCITTFAX4);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.XRESOLUTION, 200.0);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.YRESOLUTION, 200.0);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.RESOLUTIONUNIT, BitMiracle.LibTiff.Classic.ResUnit.INCH);
+        tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.ROWSPERSTRIP, height);
+        var row = new byte[width / 8];
+        for (int y = 0; y < height; y++)
+        {
+            Array.Fill(row, (byte)(y is >= 50 and < 100 ? 0xFF : 0x00));
+            tiff.WriteScanline(row, y);
+        }
+    }
+
+    /// <summary>A recording row (extension 100 calls 101) of a call that started at <paramref name="start"/>.</summary>
+    private static int Recording(string url, DateTime start)
+    {
+        using var db = Part038.ReceiverHost.Db();
+        using var cmd = new Npgsql.NpgsqlCommand("INSERT INTO recordings (cl_participants_id, recording_url, start_time, end_time, call_type) VALUES (0, $1, $2, $3, 0) RETURNING id_recording", db);
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = url });
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = start });
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = start.AddMinutes(1) });
+        var id = (int)cmd.ExecuteScalar()!;
+        using var party = new Npgsql.NpgsqlCommand("INSERT INTO recording_participant (fkid_recordings, dn_type, dn, caller_number, is_from) VALUES ($1, 0, '100', '100', true), ($1, 0, '101', '101', false)", db);
+        party.Parameters.Add(new Npgsql.NpgsqlParameter { Value = id });
+        party.ExecuteNonQuery();
+        return id;
+    }
+
+    /// <summary>Whether the recording row is marked archived, and where.</summary>
+    public async Task<(bool Archived, string Url)> RecordingRow()
+    {
+        var row = (await Part038.ReceiverHost.Rows("SELECT archived, archived_url FROM recordings WHERE id_recording = $1", RecordingId)).Single();
+        return ((bool)row["archived"], row["archived_url"] as string);
+    }
+
+    /// <summary>An event log row of this run (source: the run's tag).</summary>
+    private void EventLogRow(DateTime generated)
+    {
+        using var db = Part038.ReceiverHost.Db();
+        using var cmd = new Npgsql.NpgsqlCommand("INSERT INTO eventlog (entrytype, source, eventid, timegenerated, params) VALUES (1, $1, 1, $2, '{}')", db);
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = Tag });
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = generated });
+        cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>The times of this run's event log rows.</summary>
+    public async Task<DateTime[]> EventLogTimes() =>
+        (await Part038.ReceiverHost.Rows("SELECT timegenerated FROM eventlog WHERE source = $1", Tag)).Select(r => ((DateTime)r["timegenerated"]).ToUniversalTime()).ToArray();
+
+    private async Task ServeDownloads()
+    {
+        try
+        {
+            while (_downloads.IsListening)
+            {
+                var context = await _downloads.GetContextAsync();
+                var found = context.Request.Url!.AbsolutePath == "/templates/blockeduseragents.txt";
+                context.Response.StatusCode = found ? 200 : 404;
+                if (found)
+                    await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(UserAgents + "\n"));
+                context.Response.Close();
+            }
+        }
+        catch (HttpListenerException) { }
+        catch (ObjectDisposedException) { }
+    }
+
+    /// <summary>Waits until the condition holds (the program works in its own process).</summary>
+    public async Task Until(Func<bool> condition, int seconds = 60)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition() && DateTime.UtcNow < end)
+            await Task.Delay(250);
+        Assert.True(condition(), "not reached; program output:\n" + Output[Math.Max(0, Output.Length - 4000)..]);
+    }
+
+    /// <summary>Stops the program as a service manager does (SIGTERM) and returns its exit code.</summary>
+    public int Stop()
+    {
+        if (!_process.HasExited)
+        {
+            Process.Start("kill", ["-TERM", _process.Id.ToString()])!.WaitForExit();
+            if (!_process.WaitForExit(60_000))
+                _process.Kill(true);
+        }
+        _process.WaitForExit();
+        return _process.ExitCode;
+    }
+
+    public void Dispose()
+    {
+        Stop();
+        _process.Dispose();
+        _downloads.Stop();
+        Inbox.Dispose();
+        using (var db = Part038.ReceiverHost.Db())
+        using (var cmd = new Npgsql.NpgsqlCommand("DELETE FROM eventlog WHERE source = $1", db))
+        {
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = Tag });
+            cmd.ExecuteNonQuery();
+        }
+        using (var db = Part038.ReceiverHost.Db())
+        foreach (var sql in new[] { "DELETE FROM recording_participant WHERE fkid_recordings = $1", "DELETE FROM recordings WHERE id_recording = $1" })
+            using (var cmd = new Npgsql.NpgsqlCommand(sql, db))
+            {
+                cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = RecordingId });
+                cmd.ExecuteNonQuery();
+            }
+        Ftp.Dispose();
+        foreach (var owner in new[] { MissedCallOwner, PushOwner })
+        {
+            var missed = _ps.CreateStatistics("S_MISSEDCALLSSTAT", "MISSEDCALLS_" + owner.Number);
+            if (missed.ID != 0)
+                missed.Delete();
+        }
+        foreach (var record in _ps.InitializeStatistics("S_PUSH").Where(s => s["extension"] == PushOwner.Number))
+            record.Delete();
+        Push.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        foreach (var o in _objects)
+            if (_ps.GetByID<OMObject>(o.ID) is IOMRemovable r)
+                r.Delete();
+        foreach (var name in _parameters)
+            _ps.DeleteParameter(name);
+        foreach (var folder in new[] { "ToSend", "Sent", "Failed" })
+            foreach (var file in Directory.Exists(Path.Combine(FaxFolder, folder)) ? Directory.GetFiles(Path.Combine(FaxFolder, folder), Tag + "*") : [])
+                File.Delete(file);
+    }
+}
