@@ -399,7 +399,7 @@ internal static partial class ChatManager
         return cm;
     }
 
-    internal static void FillRecipient(ChatRecipient recp, int iddnRequestor)
+    internal static void FillRecipient(ChatRecipient recp, int iddnRequestor = 0)
     {
         // With a known type, resolution is delegated to ContactByRecipient. The name is then
         // overwritten by the contact's display name whenever a contact is found, whereas

@@ -439,6 +439,7 @@ namespace MyPhoneServer.Common
         /// </summary>
         internal static async Task SendChatNotifications(ChatMessage msg, Dictionary<int, ChatRecipient> recps, ChatFilesManager.ChatFileRunTime cfrt = null, bool anonymousActive = true, params string[] excludeBridge)
         {
+#if !MYPHONESERVER // second copy: the notifications are built and sent by the other SendChatNotifications (ClientManager.Notify.cs)
             var notifications = await ChatManager.PrepareMyMessagesNotifications(msg, recps, cfrt, anonymousActive, excludeBridge);
             foreach (var notif in notifications)
             {
@@ -465,6 +466,9 @@ namespace MyPhoneServer.Common
                     cfrt?.NotifyAboutProgress(notif.Item1);
                 }
             }
+#else
+            await SendChatNotifications(msg, anonymousActive, recps, cfrt, excludeBridge);
+#endif
         }
         
         /// <summary>
