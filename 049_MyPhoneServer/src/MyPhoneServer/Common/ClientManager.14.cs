@@ -358,7 +358,7 @@ namespace MyPhoneServer.Common
                             // Holds the requested id only for the debug messages below.
                             var nums = new List<int>() 
                             { 
-                                request.NewContact.Id 
+                                request.NewContact.Id.GetValueOrDefault() 
                             };
 
                             using IArrayDisposer<PhoneBookEntry> pbDisposer = ext.GetPhoneBookEntries().GetDisposer();

@@ -435,7 +435,7 @@ namespace MyPhoneServer.Common
 
                 // The extension is resolved only to confirm it still exists; the lookup itself is
                 // keyed by client.DNHash.
-                resp = ObjectModel.InvokeOnDNType(client.UserID, (Extension ext) =>
+                resp = ObjectModel.InvokeOnDNType<IExtensible, Extension>(client.UserID, (Extension ext) =>
                 {
                     if (ext == null)
                     {

@@ -132,19 +132,15 @@ namespace MyPhoneServer.Common
                         message.InternalCallsOnly.GetValueOrDefault() ? RecordingCallTypeFilter.Local : RecordingCallTypeFilter.All,
                         after,
                         before,
-                        searchType: default(int?),
-                        callHistoryId: null,
                         personalOnly: message.PersonalOnly,
-                        currentExtension: client.UserID, // Current extension for which we want recordings
+                        visibleToDn: client.UserID, // Current extension for which we want recordings
                         transcription: message.Transcription,
-                        from: ConvertPartFilter(message.From),
-                        to: ConvertPartFilter(message.To),
-                        filter: ConvertPartFilter(message.Filter),
-                        typePrefix: null,
-                        isArchived: message.IsArchived,
+                        fromParticipant: ConvertPartFilter(message.From),
+                        toParticipant: ConvertPartFilter(message.To),
+                        anyParticipant: ConvertPartFilter(message.Filter),
+                        archived: message.IsArchived,
                         offset: message.Offset,
-                        limit: message.Limit,
-                        anyId: default(bool?)
+                        limit: message.Limit
 
                     , cancellationToken: cancel);
                     Dictionary<string, MyPhone.Notifications.Contact> callids = new Dictionary<string, MyPhone.Notifications.Contact>();
@@ -165,7 +161,7 @@ namespace MyPhoneServer.Common
                         {
                             var part_data = new MyPhone.Notifications.RecordingParticipant
                             {
-                                DNType = EndpointTypeToDNTypeConverter.Convert(y.DnType),
+                                DNType = (DnType)EndpointTypeToDNTypeConverter.Convert(y.DnType),
                                 DN = y.Dn,
                                 CallerId = y.CallerNumber,
                                 DNName = y.DisplayName,

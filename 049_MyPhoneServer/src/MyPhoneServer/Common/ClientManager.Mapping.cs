@@ -424,7 +424,7 @@ namespace MyPhoneServer.Common
 					x.Exceptions?.UpdateFwdProfile(cxi);
 				}
 				cxi.Save();
-				return null;
+				return (ResponseAcknowledge)null;
 			}) ?? Acknowledges.OperationFailed();
 		}
 

@@ -399,4 +399,16 @@ internal static partial class ClientManager
             }
         }
     }
+
+	/// <summary>The company phone book contacts with the requested ids (ids with no contact are left out).</summary>
+	public static ProtoBuf.IExtensible ProcessContactsByRef(RequestContactsByRef request)
+	{
+		var response = new ResponseLookup();
+		foreach (var id in request.IntRefs.OfType<int>())
+		{
+			if (LookupCollection.GetByID(id, ContactType.CompanyPhonebook, 0) is { } contact)
+				response.Entries.Add(contact);
+		}
+		return response;
+	}
 }

@@ -173,4 +173,14 @@ namespace MyPhoneServer.Common
             return res;
         }
     }
+
+    internal static partial class ChatManager
+    {
+        /// <summary>
+        /// Ends the CRM call records made for the contacts of <paramref name="results"/> while they were
+        /// looked up. This server makes none (it creates contacts through CreateContactFromClient, not
+        /// from a call), so there is nothing to end.
+        /// </summary>
+        internal static Task EndCRMCalls(ContactCollection lookup, IEnumerable<CrmSearchResult> results, object reason) => Task.CompletedTask;
+    }
 }
