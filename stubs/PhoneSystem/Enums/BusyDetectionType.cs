@@ -8,4 +8,6 @@ public enum BusyDetectionType
     MultipleCallsOn,
     OffhookDetect,
     synchronous,
+    phone = Available,
+    network = UsePBXStatus,
 }

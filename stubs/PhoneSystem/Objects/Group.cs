@@ -74,6 +74,19 @@ public class Group : DN
 
     public OfficeHoliday GetOfficeHolidayFor(DateTime time) => OfficeHolidays.FirstOrDefault(h => h.Covers(time));
 
+    public string OpenedHoursPrompt { get => Get<string>(); set => Set(value); }
+    public string ClosedHoursPrompt { get => Get<string>(); set => Set(value); }
+    public string BreakTimePrompt { get => Get<string>(); set => Set(value); }
+    public bool DisableOpenedHoursPrompt { get => Get<bool>(); set => Set(value); }
+    public bool DisableClosedHoursPrompt { get => Get<bool>(); set => Set(value); }
+    public bool DisableBreakTimePrompt { get => Get<bool>(); set => Set(value); }
+
+    /// <summary>True once the group is stored.</summary>
+    public bool HasAttached => ID != 0;
+
+    /// <summary>The member DNs.</summary>
+    public DN[] Members => GroupMembers.Select(m => m.DN).Where(d => d != null).ToArray();
+
     /// <summary>Adds a membership with the given role for each DN that is not yet a member (saved with the DNs).</summary>
     public void UpsertMembers(IDictionary<DN, string> members)
     {

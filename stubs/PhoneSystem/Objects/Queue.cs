@@ -32,6 +32,7 @@ public class Queue : DN
     /// <summary>Longest time (seconds) a caller stays in the queue.</summary>
     public int MasterTimeout { get => Get<int>(); set => Set(value); }
 
+    /// <summary>The managers of the queue (each names its DN).</summary>
     public QueueManager[] QueueManagers { get => GetChildren<QueueManager>(); set => SetChildren(value); }
 
 

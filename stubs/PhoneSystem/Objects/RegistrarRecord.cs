@@ -16,6 +16,8 @@ public class RegistrarRecord : OMObject
 
     public override string ToString() => $"{Contact} ({UserAgent})";
 
+    public string SourceAddress { get => Get<string>(); set => Set(value); }
+
     /// <summary>When the registration runs out (UTC).</summary>
     public DateTime Expires { get => Get<DateTime>(); set => Set(value); }
 }

@@ -184,7 +184,7 @@ public static class ChatFilesManager
 
             message.Party = ChatManager.NormalizeParty(message.Party, me);
 
-            (idcnv, _, var r, _) = await ChatManager.ConversationIdFromParty(client, message.Party, createIfNeeded: true);
+            (idcnv, _, var r, _) = await ChatManager.ConversationIdFromParty(client, message.Party, null, null, null, create: true);
             if (r.Success != true)
                 return r;
 
@@ -207,7 +207,7 @@ public static class ChatFilesManager
         };
 
         var r2 = await ChatManager.SendChatToConversation(message.Message ?? "", message.ReplyOnIdMessage, message.IdConversation.Value,
-            client, updateLastChatBox: true, ChatMessageType.MT_Text, message.MsgGid, null, token, cfrt, message.IdSender);
+            client, sendAnonymousActive: true, ChatMessageType.CMT_Normal, message.MsgGid, null, token, cfrt, message.IdSender);
 
         if (r2?.Success != true)
         {
@@ -562,7 +562,7 @@ public static class ChatFilesManager
                 }
                 if (o.TryGetValue("FileType", out v))
                 {
-                    FileType = v == null ? FileType.FT_Unknown : (FileType)(int)v;
+                    FileType = v == null ? FileType.FT_Uknown : (FileType)(int)v;
                 }
                 if (o.TryGetValue("Width", out v))
                 {
@@ -646,7 +646,7 @@ public static class ChatFilesManager
                     Format = infoWrapper.Format;
 
                     FileType = infoWrapper.HasVideo ? FileType.FT_Video :
-                        ((infoWrapper.AudioChannels > 0 || Format == "Ogg") ? FileType.FT_Audio : FileType.FT_Unknown);
+                        ((infoWrapper.AudioChannels > 0 || Format == "Ogg") ? FileType.FT_Audio : FileType.FT_Uknown);
 
                     DurationMs = infoWrapper.Duration;
                     FileData = Newtonsoft.Json.JsonConvert.SerializeObject(new { HasPreview = false, FileType, Width, Height, AudioRate = infoWrapper.AudioRate, Duration = DurationMs, AudioChannels = infoWrapper.AudioChannels, VideoRate = infoWrapper.VideoRate, Format, Size });
@@ -786,7 +786,7 @@ public static class ChatFilesManager
             }
 
             var e = ClientManager.serializer.Serialize(resp);
-            _ = clients.NotifyClientsAsync(resp, e);
+            clients.NotifyClientsAsync(resp, e);
 
             lock (_bridges)
             {

@@ -10,12 +10,7 @@
  * run their statements one after another on the caller's open connection.
  */
 using MyPhone.Notifications;
-using MyPhone.Notifications.Json;
 using MyPhoneServer.Common;
-using MyPhoneServer.Generic;
-using MyPhoneServer.NotificationMessage;
-using MyPhoneServer.PhonebookServer;
-using BRIVOLIA.Integration.Tenant;
 using Npgsql;
 using NpgsqlTypes;
 using System.Data;
@@ -30,6 +25,7 @@ namespace MyPhoneServer.Common
 {
     static partial class ChatManager
     {
+#if !MYPHONESERVER // uncalled second copy: gateway chat delivery is synchronised by ChatManager.SetReceivedFromGateway (below)
         internal static async Task SyncChatNotifications(NpgsqlConnection connDB, GatewayClient gw, CancellationToken token2)
         {
             // Keyed first by sender uri and then by conversation id, so each sender and
@@ -130,7 +126,11 @@ returning main.idmsg, main.msggid, main.senderno, main.senderpbx, main.sendertyp
                 }
             }
         }
-        internal static async Task SetReceivedFromGateway(NpgsqlConnection connDB, NotificationChatMessageStatus message, GatewayClient gw, CancellationToken token)
+#endif
+        internal static Task<(int? idCnv, Dictionary<string, DeliveryInfo>)> SetReceivedFromGateway(NotificationChatMessageStatus message) =>
+            DBUtils.ExecuteActionAsync((connDB, token) => SetReceivedFromGateway(connDB, message, token));
+
+        internal static async Task<(int? idCnv, Dictionary<string, DeliveryInfo>)> SetReceivedFromGateway(NpgsqlConnection connDB, NotificationChatMessageStatus message, CancellationToken token)
         {
             // On the default path both statements select messages by integer id: the UPDATE writes
             // the receipt for the member, and the SELECT returns each affected message with its
@@ -198,7 +198,7 @@ where cpme.fkid_chat_conversation_member=:idmember and cpsender.is_sender and ms
                     dbCommand.Parameters.Add(new NpgsqlParameter("gids", NpgsqlDbType.Array | NpgsqlDbType.Text));
                     dbCommand.Parameters["gids"].Value = message.MsgGid.ToArray();
                 }
-                dbCommand.Parameters.Add(new NpgsqlParameter<DateTime>("dtreceived", DateTime.UtcNow));
+                dbCommand.Parameters.Add(new NpgsqlParameter<System.DateTime>("dtreceived", System.DateTime.UtcNow));
                 // IdRecipient must be set, because a null throws here. A null Delivery binds the
                 // enum's default value, and a null IsRead binds false.
                 dbCommand.Parameters.Add(new NpgsqlParameter<int>("idmember", message.RecipientStatus.IdRecipient!.Value));
@@ -231,8 +231,13 @@ where cpme.fkid_chat_conversation_member=:idmember and cpsender.is_sender and ms
                                 // One row is enough to mark the conversation answered: a
                                 // CDS_Delivered receipt for a CMT_Message row from a CLMT_ALL
                                 // sender sets the flag.
+#if !MYPHONESERVER // sender and message kinds of another revision: an agent's (local member's) plain message delivered to the outside party
                                 if (sendertype == (int)ChatLiveMessageType.CLMT_ALL
                                     && message.RecipientStatus.Delivery == ChatDeliveryStatus.CDS_Delivered && messageType == ChatMessageType.CMT_Message)
+#else
+                                if (sendertype == (int)ChatRecipientType.CRT_Local
+                                    && message.RecipientStatus.Delivery == ChatDeliveryStatus.CDS_Delivered && messageType == ChatMessageType.CMT_Normal)
+#endif
                                 {
                                     setAnswered = true;
                                 }
@@ -263,10 +268,11 @@ where cpme.fkid_chat_conversation_member=:idmember and cpsender.is_sender and ms
                     await dbUpdate.PrepareAsync(token);
                     await DBUtils.ExecuteCommandAsync(dbUpdate, token);
                 }
-
+                return (idCnv, senders);
             }
 
         }
+#if !MYPHONESERVER // used only by the SyncChatNotifications copy above
         /// <summary>
         /// Sends the permissions of every conversation whose party is among cnvId's participant
         /// gids as one batch through NotifyUsersServerMany, and the batch always holds at least one
@@ -350,6 +356,7 @@ where cpme.fkid_chat_conversation_member=:idmember and cpsender.is_sender and ms
             }
             CtiServer.GetCtiServer().ManagementServer.NotifyUsersServerMany(evList);
         }
+#endif
         /// <summary>
         /// Hides the listed conversations from extension extNum, but only if none of them is an
         /// external chat that is still active.

@@ -11,18 +11,12 @@ using MyPhone.Notifications;
 using Npgsql;
 using SOLLAVEX.Configuration;
 using System.Threading;
-using MyPhone.DBUtils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Common.Utils;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using GenericUtilsNet;
-using GenericUtils;
-using DB;
-using ServiceManagers;
-using MyPhone.Common;
 
 namespace MyPhoneServer.Common
 {
@@ -191,7 +185,11 @@ namespace MyPhoneServer.Common
                         string name = null;
                         ObjectModel.InvokeOnDNType<DN>(qNo, (DN dn) =>
                         {
+#if !MYPHONESERVER // department path of another configuration model: the queue's own name is taken
                             name = DataConfigurationComponent.GetPath(dn.Id, Strings.DepartmentSystemType, Common.ModStrings.Caption(Application.Language));
+#else
+                            name = (dn as Queue)?.Name;
+#endif
                         });
                         if (name == null)
                         {
@@ -322,7 +320,7 @@ namespace MyPhoneServer.Common
                     }
                     // The takeover is recorded with the agent row, anonymous sessions and queue
                     // number.
-                    await DoDbTakeOver(connDB, idCnv, idAgent, first, anoClients, qNo, token2);
+                    await DoDbTakeOver(idCnv, connDB, idAgent, token2, first, qNo, anoClients);
                     // The success path clears the in-progress marker too, just before reporting
                     // success.
                     lock (_takenConversions)

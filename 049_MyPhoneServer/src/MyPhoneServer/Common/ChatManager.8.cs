@@ -7,12 +7,11 @@
  * optional result row and one member row per recipient inside one transaction. Both lookup helpers
  * log database errors and return id 0, so callers see an error the same way as no match.
  */
+using ExtensionUtils;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
-using MyPhone.Server;
 using MyPhoneServer.Bridges;
-using MyPhoneServer.BRIVOLIACrmExtension.Models;
 using Npgsql;
 using System.Data.Common;
 
@@ -281,7 +280,7 @@ namespace MyPhoneServer.Common
                         // destinations route to the destination's internal number. Other
                         // destinations use that internal object's FORWARD_SMS_TO property, if it
                         // has one.
-                        var grp = ObjectModel.InvokeOnDNType(rcp.ExtNumber, dn => dn as SOLLAVEX.Configuration.Group)?.GetCurrentDestination();
+                        var grp = ObjectModel.InvokeOnDNType<SOLLAVEX.Configuration.Group, SOLLAVEX.Configuration.DN>(rcp.ExtNumber, dn => dn as SOLLAVEX.Configuration.Group)?.GetCurrentDestination();
                         var routeTo = rcp.ExtNumber;
                         if (grp != null)
                         {
@@ -314,7 +313,7 @@ namespace MyPhoneServer.Common
                         // number at all; a number that exists but is not an extension is still
                         // accepted.
                         var isDN = false;
-                        if (ObjectModel.InvokeOnDNType(routeTo, dn => { isDN = true; return dn is SOLLAVEX.Configuration.Extension; }) != true)
+                        if (ObjectModel.InvokeOnDNType<bool, SOLLAVEX.Configuration.DN>(routeTo, dn => { isDN = true; return dn is SOLLAVEX.Configuration.Extension; }) != true)
                         {
                             if (!isDN)
                             {
@@ -349,7 +348,7 @@ namespace MyPhoneServer.Common
                     rcp.IsRemoved = hr.IsRemoved ?? false;
                     if (rcp.RecipientType == ChatRecipientType.CRT_Local)
                     {
-                        if (!ObjectModel.InvokeOnDNType(rcp.ExtNumber, dn =>
+                        if (!ObjectModel.InvokeOnDNType<bool, SOLLAVEX.Configuration.DN>(rcp.ExtNumber, dn =>
                         {
                             if (dn is SOLLAVEX.Configuration.Extension ext)
                             {
@@ -526,7 +525,7 @@ namespace MyPhoneServer.Common
         /// conversation also needs a chat_results row whose is_finished is false, so a conversation
         /// without such a row is not found. No matching row and any error both give (0, null).
         /// </summary>
-        internal static async Task<(int, string?)> ConversationIdFromGidAsync(NpgsqlConnection connDB, string gid, bool excludeClosed, CancellationToken token)
+        internal static async Task<(int idCnv, string? party)> ConversationIdFromGidAsync(NpgsqlConnection connDB, string gid, bool excludeClosed, CancellationToken token)
         {
             try
             {
@@ -570,7 +569,7 @@ where not is_finished and cnv_gid = $1;" : @"select id, party from chat_conversa
         /// inner join on non-removed members, a conversation whose members are all removed is never
         /// returned. Errors are logged and give (0, null), the same as no match.
         /// </summary>
-        internal static async Task<(int, string?)> ConversationIdFromPartyAsync(NpgsqlConnection connDB, string party, CancellationToken token)
+        internal static async Task<(int idCnv, string? CnvGid)> ConversationIdFromPartyAsync(NpgsqlConnection connDB, string party, CancellationToken token)
         {
             try
             {

@@ -20,29 +20,17 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using _BRIVOLIA.Logger;
 using _BRIVOLIA.Recordings;
-using _BRIVOLIA.Template;
 using _BRIVOLIA.UserData;
-using Common.CallHistory;
-using Common.ChatsDB;
 using GenericUtilsNet;
-using Logger.Tracing;
 using LoggerNet;
 using MyPhone.Notifications;
 using MyPhoneServer.Bridges;
-using MyPhoneServer.Common.Notifications;
-using MyPhoneServer.STUN;
 using Newtonsoft.Json;
 using Npgsql;
-using ObjectModelNet;
-using ObjectModelNet.Structure;
 using ProtoBuf;
-using QualityReportService;
 using SOLLAVEX.Configuration;
-using SOLLAVEX.Configuration.Dial;
 using SOLLAVEX.Configuration.Templates;
-using FileInfo = _BRIVOLIA.Logger.FileInfo;
 using Directory = System.IO.Directory;
 
 namespace MyPhoneServer.Common
@@ -732,7 +720,7 @@ namespace MyPhoneServer.Common
 
                 response = ObjectModel.InvokeOnDNType(client.UserID, (Extension? ext) =>
                 {
-                    return FavoritesUtils.UpdateFavoritesFromMessage(message, ext, Log);
+                    return new UpdateFavoritesScope { client = client, message = message }.UpdateFavorites(ext);
                 });
 
                 response ??= Acknowledges.OperationFailed();

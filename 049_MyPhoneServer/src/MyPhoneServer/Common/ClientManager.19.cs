@@ -23,18 +23,17 @@ using System.Threading.Tasks;
 using SOLLAVEX.PBXAPI;
 using Microsoft.Extensions.Options;
 using GenericUtilsNet;
-using MyPhoneServer.Detection;
 using System.Data;
 using System.Net.Http.Headers;
 using System.Globalization;
 using Wm.PortalServer;
 using Wm.Statistics;
 using System.Collections.Generic;
-using Wm.Server.Utils.Configuration;
-using BRIVOLIA.Mail;
+using _BRIVOLIA.Mail;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
-using Wm.MeetingNotificationsExtension.AppSettings;
+using DateTime = System.DateTime;
+using LoggerNet;
 
 namespace MyPhoneServer.Common
 {
@@ -189,7 +188,7 @@ namespace MyPhoneServer.Common
             {
                 try
                 {
-                    await SendInviteToParticipant(meeting, stat, participant, emailToSend, "WEBMEETING");
+                    await SendInviteToParticipant(participant, meeting, emailToSend, stat, "WEBMEETING");
                 }
                 catch (Exception ex)
                 {
@@ -197,6 +196,7 @@ namespace MyPhoneServer.Common
                 }
             }
 
+#if !MYPHONESERVER // second copy: the invitation mail is sent by SendInviteToParticipant in ClientManager.22.cs (same parameters, other order)
             private static async Task SendInviteToParticipant(MeetingObj meeting, IDictionary<string, string> stat, ParticipantDetails participant, string? emailToSend, string mailTemplateParam)
             {
                 // A queue member address passed in wins over the participant's own Email.
@@ -214,9 +214,10 @@ namespace MyPhoneServer.Common
                     participant.Extension!,
                     parameter => WmMailStrings.ComposeInviteEmailText(meeting, stat, participant, parameter),
                     MailTemplateSender.GetPrimaryGroupNumber((ParticipantDTO?)null, meeting.PBXGroup?.Number),
-                    attachments: new List<BRIVOLIA.Mail.Attachment> { ConferenceUtils.CreateConference(meeting, stat) }
+                    attachments: new List<_BRIVOLIA.Mail.Attachment> { ConferenceUtils.CreateConference(meeting, stat) }
                 );
             }
+#endif
 
             /// <summary>
             /// Sends one invitation, to the organizer only, for a quick private-room meeting. The
@@ -708,7 +709,7 @@ WHERE (schedconf_detail::jsonb)->'Organizer'->>'Extension'=:extension", connDB))
                                         result.MeetingDetail.Add(new ResponseMeetingDetail
                                         {
                                             StatisticsRowId = (int)id,
-                                            ScheduleConfDetail = JSON.Deserialize<ScheduleConfDetail>(dr2.GetString(4)),
+                                            ScheduleConfDetail = Newtonsoft.Json.JsonConvert.DeserializeObject<ScheduleConfDetail>(dr2.GetString(4)),
                                             Queue = dr2.GetExtensionNumber(1),
                                             Begin = dr2.GetDateTime(2),
                                             End = dr2.GetOptionalDateTime(3),

@@ -13,13 +13,15 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using BRIVOLIA.Mail;
-using BRIVOLIA.Recordings;
+using _BRIVOLIA.Mail;
+using _BRIVOLIA.Recordings;
 using ExtensionUtils;
 using GenericUtilsNet;
 using MyPhone.Notifications;
 using SOLLAVEX.Configuration;
 using Wm.PortalServer;
+using Group = SOLLAVEX.Configuration.Group;
+using GroupMember = SOLLAVEX.Configuration.GroupMember;
 
 namespace MyPhoneServer.Common
 {
@@ -326,7 +328,7 @@ namespace MyPhoneServer.Common
                                                                                 showMyPresence = true
                                                                             }.ToString()
                                                                };
-                            myFavorites = PhoneSystem.Root.GetTenant().CreateGroup(groupName, new RoleDescription[2] { roleDescription, roleDescription2 }, null);
+                            myFavorites = PhoneSystem.Root.GetTenant().CreateGroup(groupName, new RoleDescription[2] { roleDescription, roleDescription2 });
                             myFavorites.Number = "FGRP" + ext.Number;
                             myFavorites.SetProperty("ALLOW_LAN_ONLY", "1");
                             myFavorites.AttachOnSave(myFavorites.CreateGroupMember(ext, new CommonRightsCache.RightsDescriptor("managers", null).ToString()));

@@ -10,16 +10,15 @@ using Integration.Crm.Storing;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
-using MyPhoneServer.AuditLog;
+using ProtoBuf;
 using MyPhoneServer.Bridges;
 using MyPhoneServer.Common;
 using MyPhoneServer.Http;
 
 using SOLLAVEX.Configuration;
 
-using SOLLAVEX.QualityMonitor.Reports;
-using TermCap;
 using Version = System.Version;
+using HttpClient = MyPhoneServer.Http.HttpClient;
 
 namespace MyPhoneServer.Common;
 
@@ -391,7 +390,7 @@ static partial class ClientManager
 
             try
             {
-                return await ChatManager.SendChatToConversation(request.Message, request.ReplyOnIdMessage, request.IdConversation.Value, client, sendAnonymousActive, token: token);
+                return await ChatManager.SendChatToConversation(request.Message, request.ReplyOnIdMessage, request.IdConversation.Value, client, sendAnonymousActive, ChatMessageType.CMT_Normal, null, null, token: token);
             }
             catch (Exception x)
             {

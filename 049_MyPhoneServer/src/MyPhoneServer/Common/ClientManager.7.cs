@@ -8,17 +8,9 @@
  * connection from the DN type, shared groups, licence and queue management. Exceptions are logged
  * and mapped to failure acknowledges rather than thrown to the caller.
  */
-using MediaEngine;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
-using MyPhone.Notifications.ConferenceControl;
-using MyPhone.Notifications.Messages;
-using Notifications;
-using Notifications.I3CX;
-using Notifications.Xhr;
 using ProtoBuf;
-using Shared.Providers;
-using Shared.Recordings;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -28,28 +20,16 @@ using System.Runtime.Serialization.Json;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using SOLLAVEX.AuditLogger;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.PBXAPI;
-using SOLLAVEX.HTTPClient;
-using SOLLAVEX.InAppChat;
-using SOLLAVEX.Remoting;
+using SOLLAVEX.Configuration.Interop;
 using Microsoft.Extensions.DependencyInjection;
-using BRIVOLIA.DeskPhone;
-using BRIVOLIA.DeskPhone.Model;
 using Microsoft.Extensions.Logging.Abstractions;
 using ChatRecipientType = MyPhone.Notifications.ChatRecipientType;
 using ChatMessage = MyPhone.Notifications.ChatMessage;
-using SOLLAVEX.Applications;
-using ChatMessages = SOLLAVEX.InAppChat.ChatMessages;
-using SOLLAVEX.Webmeeting.Database;
-using SOLLAVEX.Webmeeting.Protocol;
-using SOLLAVEX.XAPI.Model;
-using CommonRightsCache = SOLLAVEX.Configuration.CommonRightsCache;
-using CallHistory = SOLLAVEX.CallHistory.CallHistory;
-using Contact = BRIVOLIA.DeskPhone.Model.Contact;
-using SOLLAVEX.XAPI;
 using ExtensionUtils;
+using Queue = SOLLAVEX.Configuration.Queue;
+using LoggerNet;
 
 namespace MyPhoneServer.Common
 {
@@ -185,7 +165,7 @@ namespace MyPhoneServer.Common
                                 manageCalls |= canPickUp && License.AllFeaturesEnabled
                                                          && connState2.OtherPartyDn != extension.Number
                                                          && connState2.OtherPartyType is not DnType.Group
-                                                             and not DnType.Queue and not DnType.ParkedCalls
+                                                             and not DnType.Queue and not DnType.Parking
                                                              and not DnType.WebMeeting
                                                              and not DnType.OutboundCampaign
                                                              and not DnType.InboundCampaign;
@@ -228,7 +208,7 @@ namespace MyPhoneServer.Common
                 // Example: an owner on a Connected call with manageCalls set gets the stored
                 // Capabilities plus CC_Drop. The same call while still alerting gets only the
                 // stored Capabilities. A missing connection state gives 0 either way.
-                return isMe ? (connState2?.Capabilities ?? 0) + ((connState2?.State == LocalConnectionState.Connected && manageCalls) ? ConnectionCapabilities.CC_Drop : 0) : 0;
+                return isMe ? (connState2?.Capabilities ?? 0) + ((connState2?.State == LocalConnectionState.Connected && manageCalls) ? (int)ConnectionCapabilities.CC_Drop : 0) : 0;
             }
             catch (Exception ex)
             {
@@ -292,6 +272,7 @@ namespace MyPhoneServer.Common
 
         #region DropCall
 
+#if !MYPHONESERVER // second copy: RequestDropCall is handled by ProcessDropCall in ClientManager.Notify.cs (the form processRequestDropCallCallback calls)
         /// <summary>
         /// Drops a connection on which the client holds CC_Drop, but only while the client also has
         /// a call connection of their own.
@@ -357,6 +338,7 @@ namespace MyPhoneServer.Common
             }
         }
 
+#endif
         #endregion
 
         #region DivertCall
@@ -440,10 +422,10 @@ namespace MyPhoneServer.Common
                                 // looked up as -1.
                                 if (request.destinationIsLocal ?? false)
                                 {
-                                    if (l != null && (l.Capabilities & ConnectionCapabilities.CC_Transfer) != 0)
+                                    if (l != null && (l.Capabilities & (int)ConnectionCapabilities.CC_Transfer) != 0)
                                     {
                                         var dst = CallStorage.GetCallState(lcall.CallID)?.GetConnectionState(request.destinationLocalConnectionId ?? -1);
-                                        if (dst is { State: LocalConnectionState.Alerting or LocalConnectionState.Connected or LocalConnectionState.Dialing })
+                                        if (dst is { State: LocalConnectionState.Ringing or LocalConnectionState.Connected or LocalConnectionState.Dialing })
                                         {
                                             await CallControlAPI.TransferAsync(lcall, dst);
                                             return Acknowledges.Success("Local call transferred");
@@ -518,8 +500,8 @@ namespace MyPhoneServer.Common
                                 // Connected is the local state reset to Connected, one attempt
                                 // used and the foreign station challenged before the loop runs
                                 // again.
-                                lcall = ObjectModelCache.CallStorage.GetCall(lcall.CallID);
-                                if (lcall?.State == InternalConnectionState.Connected)
+                                lcall = CallStorage.GetActiveConnection(lcall.CallID, lcall.CallConnectionID);
+                                if (lcall?.Status == ConnectionStatus.Connected)
                                 {
                                     l.State = LocalConnectionState.Connected;
 
@@ -530,7 +512,7 @@ namespace MyPhoneServer.Common
                                     {
                                         // A failed challenge is logged but does not stop the
                                         // retry.
-                                        CCChallengeForeignStation(lcall, l.EPId);
+                                        CallControlAPI.CCChallengeForeignStation(lcall, l.EPId);
                                     }
                                     catch (Exception exc)
                                     {
@@ -942,7 +924,7 @@ namespace MyPhoneServer.Common
                     // other than the user's, checked both by reference and by Equals. If there is
                     // none, pickFromDN is null and is passed on as null.
                     var pickFromDN = state?.Connections
-                            .FirstOrDefault(x => x.State == LocalConnectionState.Alerting && x.DN != dn && !x.DN.Equals(dn))?.DN.Number;
+                            .FirstOrDefault(x => x.State == LocalConnectionState.Ringing && x.DN != dn && !x.DN.Equals(dn))?.DN.Number;
 
                     await CallControlAPI.PickupAsync(dn.Number, pickFromDN);
                     return Acknowledges.Success("Pickup call notified");

@@ -18,27 +18,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
 using _BRIVOLIA.AuditLog;
-using _BRIVOLIA.Authentication;
-using _BRIVOLIA.Authentication.Responses;
-using _BRIVOLIA.CallLog;
-using _BRIVOLIA.Chat;
-using _BRIVOLIA.Common;
-using _BRIVOLIA.Database;
-using _BRIVOLIA.DeviceProvisioning;
 using _BRIVOLIA.Filesystem;
-using _BRIVOLIA.Informer;
-using _BRIVOLIA.Integration.Crm;
-using _BRIVOLIA.LDAP;
 using _BRIVOLIA.Mail;
-using _BRIVOLIA.Montage;
-using _BRIVOLIA.Provisioning;
 using _BRIVOLIA.QualityMonitor;
 using _BRIVOLIA.Recordings;
-using _BRIVOLIA.Statistics;
-using _BRIVOLIA.Util;
-using _BRIVOLIA.Util.FeatureFlags;
-using _BRIVOLIA.Webmeeting;
-using CrmContactProvider;
 using GenericUtilsNet;
 using Integration.Crm.Engine;
 using LoggerNet;
@@ -48,6 +31,7 @@ using Microsoft.Kiota.Abstractions;
 using MyPhone.Notifications;
 using ProtoBuf;
 using ProviderInfo = MyPhone.Notifications.ProviderInfo;
+using Group = SOLLAVEX.Configuration.Group;
 
 namespace MyPhoneServer.Common
 {
@@ -425,16 +409,22 @@ namespace MyPhoneServer.Common
 
 			return ObjectModel.InvokeOnDNType<ResponseAcknowledge, Extension>(client.UserID, cxi =>
 			{
-				cxi.ForwardingProfiles.UnionWith(request.Update.Items.Select(x =>
+				// Each item updates the extension's profile of its id (or name), and the custom message
+				// goes with it; the exceptions item rebuilds the extension's forwarding rules.
+				foreach (var x in request.Update.Items)
 				{
-					// A missing PartyIdentityInfo is created so that the custom message can be
-					// copied onto it.
-					x.PartyIdentityInfo ??= new PartyIdentityInformation();
-					x.PartyIdentityInfo.ProtoCustomMessage = x.CustomMessage; // workaround to set a custom message for profile
-
-					return ForwardingProfilesMapper.UpdateProfileInCache(x);
-				}));
-				return null;
+					var dst = cxi.FwdProfiles.FirstOrDefault(p => p.ID == x.Id || p.Name == x.Name);
+					if (dst != null)
+					{
+						if (x.CustomMessage != null)
+							dst.CustomMessage = x.CustomMessage;
+						x.Available?.UpdateFwdProfile(dst, cxi);
+						x.Away?.UpdateFwdProfile(dst, cxi, RuleHoursType.OfficeHours);
+					}
+					x.Exceptions?.UpdateFwdProfile(cxi);
+				}
+				cxi.Save();
+				return (ResponseAcknowledge)null;
 			}) ?? Acknowledges.OperationFailed();
 		}
 

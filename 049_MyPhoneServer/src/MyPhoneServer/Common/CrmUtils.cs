@@ -16,6 +16,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using ContactType = MyPhone.Notifications.ContactType;
 
 namespace MyPhoneServer.Common
 {
@@ -51,7 +52,7 @@ namespace MyPhoneServer.Common
                 // A recipient is skipped only when its contact came from somewhere other than the
                 // CRM and the phonebook has priority. Recipients with no contact, or with a
                 // CRM-added contact, are always looked up, whatever the option is set to.
-                if (crmRcp.Contact?.AddedBy is not (null or ContactAddedByEnum.AB_Crm) && procWrapper.Configuration?.PhonebookPriorityOptions == PhonebookPriorityOptions.PhonebookFirst)
+                if (crmRcp.Contact?.AddedBy is not (null or ContactAddedByEnum.AB_Crm) && procWrapper.Configuration?.PhonebookPriorityOptions == PhonebookPriorityOptions.NotQueryIfInPhonebookFound)
                 {
                     continue;
                 }
@@ -82,7 +83,7 @@ namespace MyPhoneServer.Common
                 return false;
             }
 
-            if (rcp.Contact?.AddedBy is not (null or ContactAddedByEnum.AB_Crm) && procWrapper.Configuration?.PhonebookPriorityOptions == PhonebookPriorityOptions.PhonebookFirst)
+            if (rcp.Contact?.AddedBy is not (null or ContactAddedByEnum.AB_Crm) && procWrapper.Configuration?.PhonebookPriorityOptions == PhonebookPriorityOptions.NotQueryIfInPhonebookFound)
             {
                 return false;
             }
@@ -171,5 +172,15 @@ namespace MyPhoneServer.Common
 
             return res;
         }
+    }
+
+    internal static partial class ChatManager
+    {
+        /// <summary>
+        /// Ends the CRM call records made for the contacts of <paramref name="results"/> while they were
+        /// looked up. This server makes none (it creates contacts through CreateContactFromClient, not
+        /// from a call), so there is nothing to end.
+        /// </summary>
+        internal static Task EndCRMCalls(ContactCollection lookup, IEnumerable<CrmSearchResult> results, object reason) => Task.CompletedTask;
     }
 }

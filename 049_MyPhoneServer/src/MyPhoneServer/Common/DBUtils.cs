@@ -395,7 +395,7 @@ order by cl_calls.start_time DESC limit 100", connDB);
     {
         var query = "";
         // Any counts as no type filter, the same as null.
-        var typeExists = type != null && type != CallHistoryType.Any;
+        var typeExists = type != null && type != CallHistoryType.AllCalls;
         if (!string.IsNullOrEmpty(dnOwner) || typeExists)
         {
             query += " where ";
@@ -725,7 +725,7 @@ order by cl_calls.start_time DESC limit 100", connDB);
             {
                 if (!contactCache.TryGetValue(number, out var contact))
                 {
-                    contact = ClientManager.LookupCollection.ExactMatch(number, client.DNHash, true, true, true, DnTypes.User | DnTypes.Queue | DnTypes.Calendar | DnTypes.Mobile | DnTypes.External, null);
+                    contact = ClientManager.LookupCollection.ExactMatch(number, client.DNHash, true, true, true, DnType.Extension | DnType.Queue | DnType.ExternalLine, null);
                     contactCache.Add(number, contact);
                 }
 
@@ -865,7 +865,7 @@ order by cl_calls.start_time DESC limit 100", connDB);
                 {
                     if (!contactCache.TryGetValue(number, out var contact))
                     {
-                        contact = ClientManager.LookupCollection.ExactMatch(number, client.DNHash, true, true, true, DnTypes.User | DnTypes.Queue | DnTypes.Calendar | DnTypes.Mobile | DnTypes.External, null);
+                        contact = ClientManager.LookupCollection.ExactMatch(number, client.DNHash, true, true, true, DnType.Extension | DnType.Queue | DnType.ExternalLine, null);
                         contactCache.Add(number, contact);
                     }
                     party.PartyContact = contact;
@@ -880,7 +880,7 @@ order by cl_calls.start_time DESC limit 100", connDB);
             {
                 if (!contactCache.TryGetValue(viaNumber, out var contact))
                 {
-                    contact = ClientManager.LookupCollection.ExactMatch(viaNumber, client.DNHash, true, true, true, DnTypes.User | DnTypes.Queue | DnTypes.Calendar | DnTypes.Mobile | DnTypes.External, null);
+                    contact = ClientManager.LookupCollection.ExactMatch(viaNumber, client.DNHash, true, true, true, DnType.Extension | DnType.Queue | DnType.ExternalLine, null);
                     contactCache.Add(viaNumber, contact);
                 }
                 party.ViaContact = contact;
@@ -980,7 +980,7 @@ order by cl_calls.start_time DESC limit 100", connDB);
     /// first row as T. It returns default when that value is null, DBNull or another type. For
     /// example, count(*) returns a long, so asking for int yields 0.
     /// </summary>
-    internal static async Task<T> ExecuteScalarAsync<T>(string query, CancellationToken cancellationToken)
+    internal static async Task<T> ExecuteScalarAsync<T>(string query, CancellationToken cancellationToken = default)
     {
         var res = await ExecuteActionAsync<object>(async (connDB, token) =>
         {
@@ -1025,13 +1025,54 @@ order by cl_calls.start_time DESC limit 100", connDB);
     /// Applies the same conversion as the integer ExecuteScalarAsync, but to a command and
     /// connection the caller supplies, and without preparing the command.
     /// </summary>
-    internal static async Task<int> ExecuteCommandAsync(NpgsqlCommand dbCommand, CancellationToken token)
+    internal static async Task<int> ExecuteCommandAsync(this NpgsqlCommand dbCommand, CancellationToken token)
     {
         var res = await dbCommand.ExecuteScalarAsync(token);
         if (res is long v1) return (int)v1;
         if (res is int i) return i;
         return 0;
     }
+
+    /// <summary>Adds the parameter to the command's parameters; disposing the result takes it out again.</summary>
+    internal static IDisposable AddTo(this NpgsqlParameter parameter, NpgsqlParameterCollection parameters)
+    {
+        parameters.Add(parameter);
+        return new ParameterScope(parameter, parameters);
+    }
+
+    private sealed record ParameterScope(NpgsqlParameter Parameter, NpgsqlParameterCollection Parameters) : IDisposable
+    {
+        public void Dispose() => Parameters.Remove(Parameter);
+    }
+
+    internal static int? GetOptionalInt(this NpgsqlDataReader reader, int ordinal) =>
+        reader.IsDBNull(ordinal) ? null : Convert.ToInt32(reader.GetValue(ordinal));
+
+    internal static System.DateTime? GetOptionalDateTime(this NpgsqlDataReader reader, int ordinal) =>
+        reader.IsDBNull(ordinal) ? null : reader.GetDateTime(ordinal);
+
+    /// <summary>The extension number in the column: a DN id is read as that DN's number, text as it is.</summary>
+    internal static string GetExtensionNumber(this NpgsqlDataReader reader, int ordinal) =>
+        reader.IsDBNull(ordinal) ? null : ExtensionNumberOf(reader.GetValue(ordinal));
+
+    /// <summary>The extension numbers in an array column (DN ids or numbers).</summary>
+    internal static string[] GetExtensionNumbers(this NpgsqlDataReader reader, int ordinal) =>
+        reader.IsDBNull(ordinal) ? [] : ((Array)reader.GetValue(ordinal)).Cast<object>().Select(ExtensionNumberOf).Where(n => n != null).ToArray();
+
+    private static string ExtensionNumberOf(object value) => value switch
+    {
+        int id => PhoneSystem.Root.GetByID<DN>(id)?.Number,
+        long id => PhoneSystem.Root.GetByID<DN>((int)id)?.Number,
+        _ => value?.ToString(),
+    };
+
+    /// <summary>A statement without parameters, run on a new connection (the integer result as ExecuteCommandAsync gives it).</summary>
+    internal static Task<int> ExecuteCommandAsync(string query, CancellationToken token = default) =>
+        ExecuteActionAsync(async (connDB, t) =>
+        {
+            await using var dbCommand = new NpgsqlCommand(query, connDB);
+            return await ExecuteCommandAsync(dbCommand, t);
+        }, token);
 
     /// <summary>
     /// Synchronous counterpart of ExecuteCommandAsync, which blocks the calling thread for the
@@ -1089,4 +1130,9 @@ order by cl_calls.start_time DESC limit 100", connDB);
         await using var connDB = await InjectionVariables.DataSource.OpenConnectionAsync(cancellationToken);
         return await action(connDB, cancellationToken);
     }
+
+    /// <summary>
+    ///     An open connection from the injected data source; the caller disposes it.
+    /// </summary>
+    internal static NpgsqlConnection GetNewConnection() => InjectionVariables.DataSource.OpenConnection();
 }

@@ -12,9 +12,10 @@ using ExtensionUtils;
 using LoggerNet;
 using MyPhone.Notifications;
 using ProtoBuf;
-using SOLLAVEX.AuditLog;
 using SOLLAVEX.Configuration;
 using Wm.PortalServer;
+using DateTime = System.DateTime;
+using Microsoft.Extensions.Logging;
 
 namespace MyPhoneServer.Common;
 internal static partial class ClientManager
@@ -105,7 +106,7 @@ internal static partial class ClientManager
                             Key = "",
                         },
                         Logo = LogoName,
-                        MeetingProfile = (message.MeetingProfile ?? WebMeetingProfile.Default).ToString(),
+                        MeetingProfile = (message.MeetingProfile ?? WebMeetingProfile.Webmeeting).ToString(),
                         MeetingId = "",
                         OpenLink = "",
                     };
@@ -213,7 +214,7 @@ internal static partial class ClientManager
                     // must be set on meeting by now.
                     s["pv_meeting_objects"] = Serialize(meeting);
                     s["pv_meeting_type"] = ((int)meetingType).ToString();
-                    s["pv_calendar_type"] = (message.CalendarType ?? CalendarServiceType.Default).ToString();
+                    s["pv_calendar_type"] = (message.CalendarType ?? CalendarServiceType.NoService).ToString();
                     s["pv_organizer_name"] = meeting.Organizer.Name;
                     s["pv_organizer_email"] = meeting.Organizer.Email;
                     s["pv_version"] = phonesystem.GetParameterValue("WEBMEETING_VERSION")!;
@@ -248,7 +249,7 @@ internal static partial class ClientManager
                         return Acknowledges.WebMeetingAccessDenied;
                 }
 
-                LogDebug("WebMeetingState: {Data}", message);
+                Log.LogDebug("WebMeetingState: {Data}", message);
                 // Only Deleted is acted on here; any other action, or none, falls through to the
                 // partial update below.
                 if (message.Action is { } action) // update or delete
@@ -258,7 +259,7 @@ internal static partial class ClientManager
                         // Quick meetings are refused deletion and stay unchanged.
                         if (meeting1.MeetingParams.QuickMeeting == 1)
                         {
-                            LogWarning("User cannot delete QuickMeeting");
+                            Log.LogWarning("User cannot delete QuickMeeting");
                             return Acknowledges.WebMeetingCannotDeleteQM;
                         }
 
@@ -269,7 +270,7 @@ internal static partial class ClientManager
                             SendCancelToAll(meeting1, stat);
                         stat.Delete();
                         var ack = Acknowledges.Success("WebMeeting was successfully deleted");
-                        LogDebug("Response: {Data}", ack);
+                        Log.LogDebug("Response: {Data}", ack);
                         return ack;
                     }
                 }
@@ -283,7 +284,7 @@ internal static partial class ClientManager
                 // inserted participants below.
                 if (!int.TryParse(stat["pv_meeting_type"], out var typeInt))
                     typeInt = 2; // 3. Internal + External, 2. Mixed, 1. External, 0 - internal
-                var meetingType = (MeetingType)typeInt;
+                var storedMeetingType = (MeetingType)typeInt;
                 // PIN and number to call cannot change: they may be omitted or repeat the stored
                 // value, and both checks run before the record is touched.
                 if (!string.IsNullOrEmpty(message.Pin) && stat["pin"] != message.Pin)
@@ -395,7 +396,7 @@ internal static partial class ClientManager
                                     var (particip, dn) = ParticipantToDetails(prt, meeting1.MeetingParams.MeetingStart.ToString("yyyy-MM-dd HH\\:mm\\:ss"), singlegroupExtensions);
                                     if (particip == null)
                                         return Acknowledges.WebMeetingInvalidParticipantWithError(prt.Name?.Length > 255 ? prt.Name?[..255] ?? "" : prt.Name ?? "", dn!);
-                                    if (meetingType != 0 &&
+                                    if (storedMeetingType != 0 &&
                                         message.CalendarType == CalendarServiceType.Sollavex &&
                                         string.IsNullOrWhiteSpace(particip.Email))
                                     {
@@ -409,7 +410,7 @@ internal static partial class ClientManager
                             }
                             else
                             {
-                                LogWarning("Ignoring participant {Email}({Name}): email is the same as organizer's email",
+                                Log.LogWarning("Ignoring participant {Email}({Name}): email is the same as organizer's email",
                                           prt.Email, prt.Name ?? "");
                             }
                         }
@@ -447,7 +448,7 @@ internal static partial class ClientManager
                     {
                         foreach (var p in removedParticipants)
                         {
-                            await SendCancelToParticipant(meeting1, statContent, p, sendMail: false);
+                            await SendCancelToParticipant(meeting1, statContent, p);
                         }
                         foreach (var p in addedParticipants)
                         {
@@ -488,15 +489,15 @@ internal static partial class ClientManager
             string to = participant.Email;
             // Nothing is sent when ComposeEmailText yields no body or no subject; groupNumber is
             // passed on to the mail service as is.
-            var (body, subj, groupNumber) = WmIcsStrings.ComposeEmailText(meeting, stat, participant, "WEBMEETING");
+            var (body, subj, groupNumber) = WmIcsStrings.ComposeEmailText(meeting, stat, participant, "WEBMEETING", false);
             if (body == null || subj == null)
                 return;
-            LogTrace("Sending WebMeeting email without ICS to participant {EmailToSend}.", to);
+            Log.LogTrace("Sending WebMeeting email without ICS to participant {EmailToSend}.", to);
             try
             {
                 // The body counts as HTML only if it contains "<html>", and replies and the sender
                 // name come from the organizer when one is set.
-                await ClientManager.InjectionVariables.MailSenderService.SendMailAsync(new BRIVOLIA.Mail.SollavexMessage
+                await InjectionVariables.MailSenderService.SendMailAsync(new _BRIVOLIA.Mail.SollavexMessage
                 {
                     Body = body,
                     Recipient = to,
@@ -511,7 +512,7 @@ internal static partial class ClientManager
             {
                 // Failures are only logged as warnings, so one failed recipient doesn't stop the
                 // loop mailing the rest.
-                LogWarning("Failed to send mail: {Exception}", e);
+                Log.LogWarning("Failed to send mail: {Exception}", e);
             }
         }
 
