@@ -12,9 +12,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
-using XAPI.Exceptions;
 using XAPI.Extensions;
-using ManagementConsoleJS.Models.User;
 using Quartz;
 
 namespace ManagementConsoleJS.Controllers;

@@ -17,13 +17,9 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using _BRIVOLIA.Authorization.Extensions;
 using Microsoft.AspNetCore.Http.Features;
-using ExtensionUtils.Audit;
-using ExtensionUtils.Auth;
 using Microsoft.Extensions.Primitives;
 using SOLLAVEX.Configuration;
-using _BRIVOLIA.TokenCache;
 using Microsoft.Identity.Web;
-using NetDevPack.Utilities;
 using ManagementConsoleJS.Results;
 
 namespace ManagementConsoleJS.Controllers;

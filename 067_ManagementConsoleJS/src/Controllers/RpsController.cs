@@ -14,8 +14,6 @@ using _BRIVOLIA.Authorization.Exceptions;
 using _BRIVOLIA.Authorization.Extensions;
 using _BRIVOLIA.Provisioning;
 using ExtensionUtils;
-using ExtensionUtils.Audit;
-using ExtensionUtils.Auth;
 using ManagementConsoleJS.Results;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

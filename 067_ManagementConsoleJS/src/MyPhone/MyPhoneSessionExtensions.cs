@@ -20,7 +20,7 @@ public static class MyPhoneSessionExtensions
 {
     private const string MyPhoneCookieName = "MyPhoneSession";
 
-    public static string GetSessionIdFromContext(HttpContext context, bool allowCookie = true)
+    public static string GetSessionIdFromContext(this HttpContext context, bool allowCookie = true)
     {
         string MyPhoneSessionID = null;
 

@@ -562,7 +562,7 @@ namespace ManagementConsoleJS.Services
             }
         }
 
-        public (int code, DNInfo[] result) GetFullInfo(string appID)
+        public (int, DNInfo[]) GetFullInfo(string appID)
         {
             // An unknown app gives 403; otherwise the result holds one DNInfo per DN in the
             // application's map, and the fetched DNs are disposed after conversion.
@@ -573,14 +573,14 @@ namespace ManagementConsoleJS.Services
 
             return (StatusCodes.Status200OK, accdns.Select(x => new DNInfo(x)).ToArray());
         }
-        public (int code, DNInfo result) GetDNInfo(string appID, string dnnumber)
+        public (int, DNInfo) GetDNInfo(string appID, string dnnumber)
         {
             using var dn = GetAccessibleDN(appID, dnnumber);
             if (dn is null)
                 return (StatusCodes.Status403Forbidden, null);
             return (StatusCodes.Status200OK, new DNInfo(dn));
         }
-        public (int code, DNDevice[] result) GetDNDevices(string appID, string dnnumber)
+        public (int, DNDevice[]) GetDNDevices(string appID, string dnnumber)
         {
             using var dn = GetAccessibleDN(appID, dnnumber);
             if (dn is null)
@@ -588,7 +588,7 @@ namespace ManagementConsoleJS.Services
             return (StatusCodes.Status200OK, DNDevice.GetDNDevices(dn));
         }
 
-        public (int code, DNDevice result) GetDNDevice(string appID, string dnnumber, string deviceid)
+        public (int, DNDevice) GetDNDevice(string appID, string dnnumber, string deviceid)
         {
             using var dn = GetAccessibleDN(appID, dnnumber);
             // Picks the registrar contact whose Contact equals deviceid; a null dn skips the
@@ -603,7 +603,7 @@ namespace ManagementConsoleJS.Services
             return (StatusCodes.Status200OK, new DNDevice(dn, device));
         }
 
-        public (int code, DNCallParticipant[] result) GetDNParticipants(string appID, string dnnumber)
+        public (int, DNCallParticipant[]) GetDNParticipants(string appID, string dnnumber)
         {
             using var dn = GetAccessibleDN(appID, dnnumber);
             if (dn is null)
@@ -612,7 +612,7 @@ namespace ManagementConsoleJS.Services
             return (StatusCodes.Status200OK, DNCallParticipant.GetDNParticipants(dn));
 
         }
-        public (int code, DNCallParticipant result) GetDNParticipant(string appID, string dnnumber, int participant_id)
+        public (int, DNCallParticipant) GetDNParticipant(string appID, string dnnumber, int participant_id)
         {
             using var dn = GetAccessibleDN(appID, dnnumber);
             using var participant = ps.GetByID<ActiveConnection>(participant_id);
@@ -626,7 +626,7 @@ namespace ManagementConsoleJS.Services
                     return (StatusCodes.Status404NotFound, null);
             return (StatusCodes.Status403Forbidden, null);
         }
-        public async Task<(int code, DNCallControlResultResponse result)> ControlParticipantAsync(string appID, string dnnumber, int participant_id, string method, CallControlRequest request)
+        public async Task<(int, DNCallControlResultResponse)> ControlParticipantAsync(string appID, string dnnumber, int participant_id, string method, CallControlRequest request)
         {
             using var dn = GetAccessibleDN(appID, dnnumber);
             using var participant = ps.GetByID<ActiveConnection>(participant_id);
@@ -728,7 +728,7 @@ namespace ManagementConsoleJS.Services
 
         }
 
-        public async Task<(int code, DNCallControlResultResponse result)> MakeCallFromDNAsync(string appID, string dnnumber, CallControlRequest request)
+        public async Task<(int, DNCallControlResultResponse)> MakeCallFromDNAsync(string appID, string dnnumber, CallControlRequest request)
         {
             using var dn = GetAccessibleDN(appID, dnnumber);
 
@@ -764,7 +764,7 @@ namespace ManagementConsoleJS.Services
             return (StatusCodes.Status403Forbidden, null);
         }
 
-        public async Task<(int code, DNCallControlResultResponse result)> MakeCallFromDNDeviceAsync(string appID, string dnnumber, string deviceid, CallControlRequest request)
+        public async Task<(int, DNCallControlResultResponse)> MakeCallFromDNDeviceAsync(string appID, string dnnumber, string deviceid, CallControlRequest request)
         {
             using var dn = GetAccessibleDN(appID, dnnumber);
             // The device is searched only when the DN is accessible, and the using disposes the
@@ -803,7 +803,7 @@ namespace ManagementConsoleJS.Services
             return (StatusCodes.Status403Forbidden, null);
         }
 
-        public async Task<(int code, Stream)> GetRTStreamAsync(string appID, string dnnumber, int participant_id)
+        public async Task<(int, Stream)> GetRTStreamAsync(string appID, string dnnumber, int participant_id)
         {
             using var dn = GetAccessibleDN(appID, dnnumber);
             using var participant = ps.GetByID<ActiveConnection>(participant_id);
@@ -822,7 +822,7 @@ namespace ManagementConsoleJS.Services
         }
 
 
-        public async Task<(int code, object result)> PostRTStreamAsync(string appID, string dnnumber, int participant_id, Stream fromWeb)
+        public async Task<(int, object)> PostRTStreamAsync(string appID, string dnnumber, int participant_id, Stream fromWeb)
         {
             using var dn = GetAccessibleDN(appID, dnnumber);
             using var participant = ps.GetByID<ActiveConnection>(participant_id);
