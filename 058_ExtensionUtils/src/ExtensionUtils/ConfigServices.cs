@@ -228,6 +228,7 @@ namespace ExtensionUtils
 		AudioFeed,
 		RECORDING,
 		RECORDING_PREFERENCES,
+		ActiveDirectory,
 	}
 
 	/// <summary>

@@ -45,6 +45,12 @@ namespace ExtensionUtils
         /// <summary>
         /// BRIVOLIA Resource Allocation Service
         /// </summary>
-        RPS = 8
+        RPS = 8,
+        Authentication,
+        AuthCustom,
+        CaptchaValidation,
+        LogonFailedMgmt,
+        Provisioning,
+        SOLLAVEXConfig,
     }
 }

@@ -9,6 +9,8 @@ namespace XAPI.Models
     public enum XAnimationStyle
     {
         [EnumMember]
-        NoAnimation
+        NoAnimation,
+        [EnumMember]
+        AnimatedAll
     }
 }

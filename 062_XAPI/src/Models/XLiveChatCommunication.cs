@@ -9,6 +9,8 @@ namespace XAPI.Models
     public enum XLiveChatCommunication
     {
         [EnumMember]
-        PhoneAndChat
+        PhoneAndChat,
+        [EnumMember]
+        ChatAndCall
     }
 }

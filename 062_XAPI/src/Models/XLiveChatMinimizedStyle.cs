@@ -9,6 +9,8 @@ namespace XAPI.Models
     public enum XLiveChatMinimizedStyle
     {
         [EnumMember]
-        BottomRight
+        BottomRight,
+        [EnumMember]
+        CallMeButtonAndAvatar
     }
 }

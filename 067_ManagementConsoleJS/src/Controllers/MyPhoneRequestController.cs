@@ -956,7 +956,7 @@ namespace ManagementConsoleJS.Controllers
                         {
                             // Archived files are read from the chat remote storage root folder by
                             // internal name; storage that is missing or not configured gives 404.
-                            var storage = remoteStorageServiceFactory(RemoteStorageSubsystem.Chat);
+                            var storage = remoteStorageServiceFactory(RemoteStorageSubsystem.CHAT);
                             if (storage == null || !storage.IsConfigured())
                             {
                                 return this.NotFound();

@@ -168,7 +168,7 @@ namespace ManagementConsoleJS.Controllers
                 if (app == null || !licenseService.IsEnterprise)
                 {
                     //for security
-                    PasswordExtensions.FakePasswordValidation(phoneSystem, client_secret, SecretType.CallFlowApp_v10_ApiAccess);
+                    PasswordExtensions.FakePasswordValidation(phoneSystem, client_secret, SecretType.Generic);
                 }
                 else if (app != null && app.CheckPassword(phoneSystem, client_secret))
                 {

@@ -248,11 +248,11 @@ namespace ManagementConsoleJS.OpenIdConnect
             {
                 switch (ExtensionSignIn.SyncType)
                 {
-                    case SyncType.None:
+                    case SyncType.SyncAllUsers:
                         return true;
-                    case SyncType.ADUsersExcept:
+                    case SyncType.SyncAllUsersExceptSelected:
                         return !ExtensionSignIn.SelectedUsers.Contains(token);
-                    case SyncType.ADUsersOnly:
+                    case SyncType.SyncSelected:
                         return ExtensionSignIn.SelectedUsers.Contains(token);
                 }
             }
@@ -296,7 +296,7 @@ namespace ManagementConsoleJS.OpenIdConnect
             IsSignInConfigured = isSignInConfigured;
 
             ExtensionSignIn = !isMulticompany ?
-                publicConfig.ADUsers : new ADUsersSyncConfiguration { IsEnabled = true, SyncType = SyncType.None, EnableSSO = true };
+                publicConfig.ADUsers : new ADUsersSyncConfiguration { IsEnabled = true, SyncType = SyncType.SyncAllUsers, EnableSSO = true };
         }
 
         /// <summary>

@@ -36,11 +36,11 @@ internal sealed class CaptchaService(IGoogleConfigurationRepository configuratio
 
         switch(await recaptchaService.ValidateAsync(token, expectedAction, cancellationToken))
         {
-            case CaptchaStatus.Ok:
+            case CaptchaStatus.Valid:
                 return true;
             // Only Unsafe counts as a login failure; any other status except Ok just returns
             // false.
-            case CaptchaStatus.Unsafe:
+            case CaptchaStatus.Invalid:
                 failedLoginService.LoginFailure(httpContext, SOLLAVEXEventSource.CaptchaValidation);
                 return false;
             default: return false;

@@ -97,7 +97,7 @@ namespace ManagementConsoleJS.Services
                     if (deleted > 0)
                     {
                         logger.LogInformation("Deleted {Deleted} {Type} records in total, elapsed {Elapsed}", deleted, type, timer.Elapsed);
-                        auditLog.AuditAction(AuditActionType.Delete, CfgItemType.Recording, type, null, deleted);
+                        auditLog.AuditAction(AuditActionType.Delete, CfgItemType.RECORDING, type, null, deleted);
                     }
                 }
 
@@ -178,7 +178,7 @@ namespace ManagementConsoleJS.Services
                     // One audit entry lists the names of all archived recordings, joined by
                     // commas.
                     if (archived.Count > 0)
-                        auditLog.AuditAction(AuditActionType.Update, CfgItemType.Recording, string.Join(",", archived));
+                        auditLog.AuditAction(AuditActionType.Update, CfgItemType.RECORDING, string.Join(",", archived));
                 }
                 catch (Exception ex)
                 {
@@ -242,7 +242,7 @@ namespace ManagementConsoleJS.Services
                     if (moved > 0)
                     {
                         logger.LogInformation("Archived {Moved} records in total, elapsed {Elapsed}", moved, timer.Elapsed);
-                        auditLog.AuditAction( AuditActionType.Delete, CfgItemType.Recording, "Move to Archive", null, moved );
+                        auditLog.AuditAction( AuditActionType.Delete, CfgItemType.RECORDING, "Move to Archive", null, moved );
                     }
                 }
 

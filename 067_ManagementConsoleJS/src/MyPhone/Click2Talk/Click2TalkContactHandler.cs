@@ -64,7 +64,7 @@ internal class Click2TalkContactHandler : IClick2TalkContactHandler
             using var existingEntry = _phoneSystem.GetByID<PhoneBookEntry>(ids.First());
             // For example, a hand-made local contact with this e-mail stops the lookup under
             // LocalContactsFirst, while a CRM-created entry lets it go on.
-            if ((existingEntry == null || !existingEntry.IsCrmEntry()) && _processorWrapper?.Configuration?.PhonebookPriorityOptions == PhonebookPriorityOptions.LocalContactsFirst)
+            if ((existingEntry == null || !existingEntry.IsCrmEntry()) && _processorWrapper?.Configuration?.PhonebookPriorityOptions == PhonebookPriorityOptions.NotQueryIfInPhonebookFound)
                 return;
         }
 
