@@ -18,7 +18,7 @@ namespace _BRIVOLIA.GatewayService.Server
         event EventHandler<string> OnProviderUpdated;
 
         ExternalLine GetTrunkByTypeAndNumber(string type, string number);
-        Task<(ChatPartyInfo, ChatRecipientEx)> GetContext(ExternalLine provider, string type, string src, string dest, Func<Task<string>> userData, bool dontCreate);
+        Task<(ChatPartyInfo, ChatRecipientEx)> GetContext(ExternalLine provider, string type, string src, string dest, Func<Task<string>> userData = null, bool dontCreate = false);
         void CloseConversation(int cnvId);
         Task<IExtensible> RequestAsync(IExtensible request);
         string ChannelUri { get; }

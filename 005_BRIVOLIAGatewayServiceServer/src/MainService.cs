@@ -499,7 +499,7 @@ namespace _BRIVOLIA.GatewayService.Server
             var currentDest = GetCurrentDestination(provider, dest);
             // When currentDest is null, forwardTo is null and currentDest stays null, ending in
             // the routing error below.
-            if (currentDest is not (Extension or Queue or RingGroup or Group))
+            if (currentDest is not (SOLLAVEX.Configuration.Extension or Queue or RingGroup or SOLLAVEX.Configuration.Group))
             {
                 // External forward destination is not permitted, try using FORWARD_SMS_TO
                 var forwardTo = currentDest?.GetPropertyValue("FORWARD_SMS_TO");
@@ -509,7 +509,7 @@ namespace _BRIVOLIA.GatewayService.Server
 
             // Checked again because the FORWARD_SMS_TO lookup can return a DN of any kind, or
             // null.
-            if (currentDest is Extension or Queue or RingGroup or Group)
+            if (currentDest is SOLLAVEX.Configuration.Extension or Queue or RingGroup or SOLLAVEX.Configuration.Group)
             {
                 // The set removes a duplicate if both parts are equal. Here the untrimmed src is
                 // used, while lookups use the trimmed number.

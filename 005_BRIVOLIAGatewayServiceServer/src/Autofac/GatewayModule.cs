@@ -27,10 +27,10 @@ namespace _BRIVOLIA.GatewayService.Server.Autofac
             builder.RegisterType<WhatsappProvider>().As<ISmsProviderService>();
             // TelnyxProvider is registered twice, with "telnyx" here and "generic" below as its
             // string constructor argument, which gives two separate services.
-            builder.RegisterType<TelnyxProvider>().As<ISmsProviderService>().WithParameter(typeof(string), "telnyx");
+            builder.RegisterType<TelnyxProvider>().As<ISmsProviderService>().WithParameter(new TypedParameter(typeof(string), "telnyx"));
             builder.RegisterType<TwilioProvider>().As<ISmsProviderService>();
             builder.RegisterType<FlowrouteProvider>().As<ISmsProviderService>();
-            builder.RegisterType<TelnyxProvider>().As<ISmsProviderService>().WithParameter(typeof(string), "generic");
+            builder.RegisterType<TelnyxProvider>().As<ISmsProviderService>().WithParameter(new TypedParameter(typeof(string), "generic"));
             builder.RegisterType<SkyetelProvider>().As<ISmsProviderService>();
             builder.RegisterType<FacebookProvider>().As<ISmsProviderService>();
         }

@@ -15,6 +15,7 @@ using System.Net.Http;
 using System.Text;
 
 using SOLLAVEX.Configuration;
+using DateTime = System.DateTime;
 
 namespace _BRIVOLIA.GatewayService.Server.SmsProviders
 {

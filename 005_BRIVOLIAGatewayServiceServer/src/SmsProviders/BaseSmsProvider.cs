@@ -6,6 +6,7 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using MyPhone.Notifications;
 using SOLLAVEX.Configuration;
+using DateTime = System.DateTime;
 using ExtensionUtils;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;

@@ -171,7 +171,7 @@ internal class FacebookProvider : ISmsProviderService
         Lazy<(ChatPartyInfo, ChatRecipientEx)> cnvGetter = new Lazy<(ChatPartyInfo, ChatRecipientEx)>(() => _gatewayService.GetContext(provider, Name, src, dest, async delegate
         {
             return await GetUserProfile(provider, src);
-        }, createIfNotFound: false).Result);
+        }, dontCreate: true).Result);
         string text = message["text"]?.ToString();
         JToken attachments = message["attachments"];
         if (attachments != null)

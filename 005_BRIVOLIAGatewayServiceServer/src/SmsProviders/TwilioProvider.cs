@@ -16,6 +16,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using SOLLAVEX.Configuration;
+using DateTime = System.DateTime;
 
 //https://www.twilio.com/docs/sms/api#global-outbound-sms
 
@@ -24,6 +25,12 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
     internal class TwilioProvider : BaseSmsProvider
     {
         private ILogger<TwilioProvider> logger;
+
+        public TwilioProvider(IPhoneSystem phoneSystem, ILogger<TwilioProvider> logger, IGatewayService gatewayService, IHttpClientFactory httpClientFactory)
+            : base(phoneSystem, logger, gatewayService, httpClientFactory)
+        {
+            this.logger = logger;
+        }
 
         public override string Name => "twilio";
 

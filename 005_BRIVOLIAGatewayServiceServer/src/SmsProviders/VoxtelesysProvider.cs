@@ -12,6 +12,7 @@ using Newtonsoft.Json.Linq;
 using System.Net;
 using System.Text;
 using SOLLAVEX.Configuration;
+using DateTime = System.DateTime;
 
 //https://developers.voxtelesys.com/
 
@@ -20,6 +21,12 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
     internal class VoxtelesysProvider : BaseSmsProvider
     {
         private ILogger<VoxtelesysProvider> logger;
+
+        public VoxtelesysProvider(IPhoneSystem phoneSystem, ILogger<VoxtelesysProvider> logger, IGatewayService gatewayService, IHttpClientFactory httpClientFactory)
+            : base(phoneSystem, logger, gatewayService, httpClientFactory)
+        {
+            this.logger = logger;
+        }
 
         public override string Name => "voxtelesys";
         public override bool DeliverySupported => true;

@@ -9,6 +9,7 @@ using MyPhone.Notifications;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SOLLAVEX.Configuration;
+using DateTime = System.DateTime;
 
 namespace _BRIVOLIA.GatewayService.Server.SmsProviders
 {

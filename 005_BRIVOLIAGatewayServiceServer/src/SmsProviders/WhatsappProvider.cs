@@ -18,6 +18,7 @@ using System.Collections.Concurrent;
 namespace _BRIVOLIA.GatewayService.Server.SmsProviders;
 
 using SOLLAVEX.Configuration;
+using DateTime = System.DateTime;
 
 #pragma warning disable 1591
 /// <summary>
@@ -158,7 +159,7 @@ internal class WhatsappProvider : ISmsProviderService
                                 // the primary group number of the line and with the error text.
                                 if (e != "")
                                 {
-                                    _phoneSystem.ReportLogEvent(PhoneSystem.LogEventEntryType.Error, "Web Manager", 30045, provider.GetPrimaryGroup()?.Number, Name, e, false);
+                                    _phoneSystem.ReportLogEvent(PhoneSystem.LogEventEntryType.Error, "Web Manager", 30045, provider.GetPrimaryGroup()?.Number, new[] { Name, e }, false);
                                 }
                             }
                         }
@@ -922,7 +923,7 @@ internal class WhatsappProvider : ISmsProviderService
                 // Besides the failed status, the failure is written to the event log with the
                 // bridge number, the external number and the raw errors JSON, or an empty string
                 // when there are no errors.
-                _phoneSystem.ReportLogEvent(PhoneSystem.LogEventEntryType.Error, "Web Manager", 30030, provider.GetPrimaryGroup()?.Number, Name, memberGuid.Recipient.BridgeNumber, memberGuid.Recipient.ExtNumber, errors?.ToString() ?? "", true);
+                _phoneSystem.ReportLogEvent(PhoneSystem.LogEventEntryType.Error, "Web Manager", 30030, provider.GetPrimaryGroup()?.Number, new[] { Name, memberGuid.Recipient.BridgeNumber, memberGuid.Recipient.ExtNumber, errors?.ToString() ?? "" }, true);
                 if (errors != null)
                 {
                     if (errors.Any(x => x["code"]?.ToString() == "131000"))
@@ -1193,7 +1194,7 @@ internal class WhatsappProvider : ISmsProviderService
         if (response.StatusCode >= System.Net.HttpStatusCode.BadRequest)
         {
             // save into log...
-            _phoneSystem.ReportLogEvent(PhoneSystem.LogEventEntryType.Error, "Web Manager", 30030, provider.GetPrimaryGroup()?.Number, Name, from, to, responseContent, true);
+            _phoneSystem.ReportLogEvent(PhoneSystem.LogEventEntryType.Error, "Web Manager", 30030, provider.GetPrimaryGroup()?.Number, new[] { Name, from, to, responseContent }, true);
         }
     }
 
@@ -1241,7 +1242,7 @@ internal class WhatsappProvider : ISmsProviderService
         if ((int)response.StatusCode >= 400)
         {
             // save into log...
-            _phoneSystem.ReportLogEvent(PhoneSystem.LogEventEntryType.Error, "Web Manager", 30030, provider.GetPrimaryGroup()?.Number, Name, from, recipient.ExtNumber, responseContent, true);
+            _phoneSystem.ReportLogEvent(PhoneSystem.LogEventEntryType.Error, "Web Manager", 30030, provider.GetPrimaryGroup()?.Number, new[] { Name, from, recipient.ExtNumber, responseContent }, true);
         }
     }
 

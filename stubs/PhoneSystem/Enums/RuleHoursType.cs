@@ -28,6 +28,8 @@ public enum RuleHoursType
     Advanced,
     HoursTypeIndividualHours,
     HoursTypeIndividualHoursWithHoliday,
+    /// <summary>Always closed (no time window).</summary>
+    AlwaysClose,
     /// <summary>Same as Open.</summary>
     AlwaysOpen = Open,
     /// <summary>Hours of the rule's own schedule.</summary>
