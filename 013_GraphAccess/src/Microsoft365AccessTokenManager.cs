@@ -65,9 +65,17 @@ public sealed class Microsoft365AccessTokenManager : IMicrosoft365AccessTokenMan
 
     public async Task<string[]> GetRolesAsync(CancellationToken token = default)
     {
+        return (await GetAsync(token)).GetRoles();
+    }
+}
+
+public static class AccessTokenExtensions
+{
+    /// <summary>The application roles an access token grants (its payload's "roles").</summary>
+    public static string[] GetRoles(this string accessToken)
+    {
         // The token is a JWT: its payload (the second dot-separated part, base64url) lists the
         // granted application roles under "roles".
-        var accessToken = await GetAsync(token);
         var parts = accessToken.Split('.');
         if (parts.Length < 2)
             return [];

@@ -52,6 +52,8 @@ public partial interface IPhoneSystem
     DeviceInfo[] GetDetectedDevices();
 
     Dictionary<int, ActiveConnection[]> GetActiveConnectionsByCallID();
+    /// <summary>All call legs.</summary>
+    ActiveConnection[] GetActiveConnections();
     /// <summary>The memberships of the DNs in <paramref name="group"/>.</summary>
     GroupMember[] GetDNsByGroup(Group group);
 

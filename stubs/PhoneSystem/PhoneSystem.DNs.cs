@@ -84,6 +84,8 @@ public partial class PhoneSystem
     public DeviceInfo[] GetDetectedDevices() => GetAll<DeviceInfo>();
 
     /// <summary>The active connections by the call they belong to.</summary>
+    public ActiveConnection[] GetActiveConnections() => GetAll<ActiveConnection>();
+
     public Dictionary<int, ActiveConnection[]> GetActiveConnectionsByCallID() =>
         GetAll<ActiveConnection>().GroupBy(c => c.CallID).ToDictionary(g => g.Key, g => g.ToArray());
     public GroupMember[] GetDNsByGroup(Group group) => group?.GroupMembers ?? [];

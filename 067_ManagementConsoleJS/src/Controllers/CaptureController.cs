@@ -174,7 +174,7 @@ public class CaptureController : Controller
 
             // The audit entry is written only once the process has started, with the chosen
             // interface as its value.
-            _auditLog.AuditAction(AuditActionType.Start, AuditType, string.Empty, value: captureArg.Interface);
+            _auditLog.AuditAction(AuditActionType.Start, AuditType, string.Empty, null, captureArg.Interface);
             
             var exitTask = process.WaitForExitAsync(cancellationToken);
             // The exit task is not awaited here. The result is given the task, so the response

@@ -42,7 +42,7 @@ public class GoogleWorkspaceProvisionController : Controller
             return BadRequest(ModelState);
         }
         credentialManager.SetKey(serviceAccountKey);
-        auditor.AuditUpdate(CfgItemType.ActiveDirectory, propertyName: "service account key");
+        auditor.AuditAction(AuditActionType.Update, CfgItemType.ActiveDirectory, "service account key");
 
         var currentConfig = configRepository.Configuration;
         // Working on a deep clone keeps currentConfig unchanged, so the final audit entry can

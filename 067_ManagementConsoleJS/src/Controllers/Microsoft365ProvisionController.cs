@@ -6,6 +6,7 @@
  * because it fills ModelState with errors and yields the certificate that both the token request
  * and the BouncyCastle conversion use.
  */
+using ConfigurationManagementModel;
 using Graph.Access;
 using Graph.Access.Configuration;
 using System;

@@ -68,6 +68,7 @@ using _BRIVOLIA.Authorization;
 using _BRIVOLIA.Authorization.Extensions;
 using _BRIVOLIA.Filesystem;
 using _BRIVOLIA.Recordings;
+using QueueStatusType = SOLLAVEX.Configuration.QueueStatusType;
 
 namespace ManagementConsoleJS.Controllers
 {

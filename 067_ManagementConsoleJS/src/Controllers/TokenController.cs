@@ -119,7 +119,7 @@ namespace ManagementConsoleJS.Controllers
                     {
                         // The tenant route value is tried first as a DN number that must be a
                         // Group, then as a group name; if neither finds one the response is 403.
-                        var tenantGroup = phoneSystem.GetDNByNumber(tenant) as Group ?? phoneSystem.GetGroupByName(tenant);
+                        var tenantGroup = phoneSystem.GetDNByNumber(tenant) as SOLLAVEX.Configuration.Group ?? phoneSystem.GetGroupByName(tenant);
 
                         if (tenantGroup == null)
                         {

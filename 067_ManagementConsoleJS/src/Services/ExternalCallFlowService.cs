@@ -20,12 +20,15 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using ExtensionUtils;
 using ManagementConsoleJS.Models.CallControl;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.Configuration.Interop;
 using SOLLAVEX.PBXAPI;
+using XAPI.Extensions;
+using XAPI.Models;
 
 namespace ManagementConsoleJS.Services
 {
@@ -332,6 +335,29 @@ namespace ManagementConsoleJS.Services
             // Replaces the application's DN map after the diff, so the next comparison starts from
             // these settings.
             app.DNs = appSettings.DNs;
+        }
+
+        /// <summary>
+        /// The settings of the call-flow app a route point defines: a service principal with call control
+        /// enabled; the app id is its number, the secret its stored secret, and it may control the route
+        /// point itself and its peers (DNLIST).
+        /// </summary>
+        private bool TryCreateApplicationSettings(RoutePoint dn, out ExternalAppSettings appSettings)
+        {
+            appSettings = null;
+            if (dn.GetProperty<XRoutePointType>(RoutePointProperties.CF_APP_TYPE) != XRoutePointType.ServicePrincipal
+                || !dn.GetProperty(RoutePointProperties.CALL_CONTROL_ENABLED))
+                return false;
+            var dns = new ConcurrentDictionary<int, string>();
+            dns[dn.ID] = dn.Number;
+            foreach (var number in (dn.GetProperty(RoutePointProperties.PEERS) ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            {
+                using var peer = ps.GetDNByNumber(number);
+                if (peer != null)
+                    dns[peer.ID] = peer.Number;
+            }
+            appSettings = new ExternalAppSettings(dn.Number, dn.GetPropertyValue("APPSECRET") ?? "", dns);
+            return true;
         }
 
         private void DNupdate(RoutePoint dn)

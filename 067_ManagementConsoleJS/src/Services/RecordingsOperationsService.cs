@@ -97,7 +97,7 @@ namespace ManagementConsoleJS.Services
                     if (deleted > 0)
                     {
                         logger.LogInformation("Deleted {Deleted} {Type} records in total, elapsed {Elapsed}", deleted, type, timer.Elapsed);
-                        auditLog.AuditAction(AuditActionType.Delete, CfgItemType.RECORDING, type, null, deleted);
+                        auditLog.AuditAction(AuditActionType.Delete, CfgItemType.RECORDING, type, null, deleted, null);
                     }
                 }
 
@@ -242,7 +242,7 @@ namespace ManagementConsoleJS.Services
                     if (moved > 0)
                     {
                         logger.LogInformation("Archived {Moved} records in total, elapsed {Elapsed}", moved, timer.Elapsed);
-                        auditLog.AuditAction( AuditActionType.Delete, CfgItemType.RECORDING, "Move to Archive", null, moved );
+                        auditLog.AuditAction( AuditActionType.Delete, CfgItemType.RECORDING, "Move to Archive", null, moved, null );
                     }
                 }
 

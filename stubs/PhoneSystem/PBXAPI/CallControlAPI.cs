@@ -189,6 +189,8 @@ public record CallControlResult(int RequestID, bool Success)
         Processed,
         Failed,
         Success,
+        /// <summary>Not yet handed to the core.</summary>
+        NotStarted,
     }
 
     private readonly CallRequestStatus? finalStatus;
