@@ -376,7 +376,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     // Holidays apply only to rules with real schedules: AlwaysOpen and AlwaysClose
                     // rules skip to the hours check. On a holiday the holiday destination is used
                     // if the rule alters it for holidays, otherwise the out-of-office one.
-                    if (isHolidays && scheduleType != RuleHoursType.AlwaysOpen && scheduleType != RuleHoursType.AlwaysClose)
+                    if (isHolidays && scheduleType != RuleHoursType.AlwaysOpen && scheduleType != RuleHoursType.Never)
                     {
                         dest1 = selectedRule.ForwardDestinations.AlterDestinationDuringHolidays ?
                             selectedRule.ForwardDestinations.HolidaysDestination :
@@ -408,7 +408,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     bool isHolidays = tenant.GetOfficeHolidayFor(System.DateTime.Now) != null;
                     var scheduleType = selectedRule.Hours.HoursType.Type;
                     DestinationStruct dest1;
-                    if (isHolidays && scheduleType != RuleHoursType.AlwaysOpen && scheduleType != RuleHoursType.AlwaysClose)
+                    if (isHolidays && scheduleType != RuleHoursType.AlwaysOpen && scheduleType != RuleHoursType.Never)
                     {
                         dest1 = selectedRule.ForwardDestinations.AlterDestinationDuringHolidays ?
                             selectedRule.ForwardDestinations.HolidaysDestination :

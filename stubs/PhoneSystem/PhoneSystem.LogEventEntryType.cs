@@ -13,6 +13,7 @@ public partial class PhoneSystem
         // kinds other parts report (025)
         SuccessAudit,
         SecurityAudit,
+        CRMError,
         Success = Information,
     }
 

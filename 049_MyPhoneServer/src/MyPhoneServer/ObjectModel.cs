@@ -23,6 +23,12 @@ namespace MyPhoneServer
 	/// </summary>
 	internal static class ObjectModel
 	{
+		/// <summary>The phone system this server serves: it runs on the same machine, so its clock is this one.</summary>
+		internal static class Server
+		{
+			internal static TimeSpan ServerTimeOffset => TimeSpan.Zero;
+		}
+
 		/// <summary>
 		/// Common signature that lets Generic wrap different operations with the same retry;
 		/// arguments travel untyped in args and are cast back by position.
@@ -167,7 +173,7 @@ namespace MyPhoneServer
 			{
 				method(ac, args);
 			}
-			catch (PBXAPI.PBXIsNotConnected)
+			catch (SOLLAVEX.PBXAPI.PBXIsNotConnected)
 			{
 				method(ac, args);
 			}
@@ -394,7 +400,7 @@ namespace MyPhoneServer
 			}
 		}
 
-		internal static async Task<Tout> InvokeOnDNType<Tout, T>(string user, Func<T, Task<Tout>> toCall) where T : class, DN
+		internal static async Task<Tout> InvokeOnDNType<Tout, T>(string user, Func<T, Task<Tout>> toCall) where T : DN
 		{
 			if (user == null)
 				return default(Tout);
@@ -431,6 +437,9 @@ namespace MyPhoneServer
 			try { return typedStorage[Entity<T, U>.EntityName].GetObject(hashCode) as T; }
 			catch { return default(T); }
 		}
+
+		/// <summary>The cached DN with the given hash (its id), or null.</summary>
+		internal static DN GetDNByHash(int hashCode) => GetCachedObject<DN, DNObject>(DNObject.EntityType, hashCode);
 
 		internal static void PostDNUpdateEvent(string DNNumber)
 		{

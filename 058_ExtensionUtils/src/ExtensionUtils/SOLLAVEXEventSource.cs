@@ -46,6 +46,11 @@ namespace ExtensionUtils
         /// BRIVOLIA Resource Allocation Service
         /// </summary>
         RPS = 8,
+        Administrator = 9,
+        LoginFailed = 10,
+        SipPeerInvite = 11,
+        TSPI = 12,
+        Tapi = 13,
         Authentication,
         AuthCustom,
         CaptchaValidation,

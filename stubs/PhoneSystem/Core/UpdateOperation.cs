@@ -6,6 +6,8 @@ public enum UpdateOperation
     Inserted,
     Updated,
     Deleted,
+    StartTransaction,
+    EndTransaction,
     Delete = Deleted,
     Remove = Deleted,
     Add = Inserted,

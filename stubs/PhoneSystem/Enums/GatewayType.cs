@@ -29,6 +29,8 @@ public enum GatewayType
     Web,
     /// <summary>A gateway of the phone system itself (the web-meeting bridge).</summary>
     Native,
+    BridgeSlaveOverTunnel = BridgeSlaveTunnel,
+    WebMeetingBridge = Webmeeting,
     Sip = GenericSIP,
     // names of other revisions (025)
     WebMeeting = Webmeeting,

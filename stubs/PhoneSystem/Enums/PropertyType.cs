@@ -11,4 +11,5 @@ public enum PropertyType
     Generic,
     Scalar,
     Value,
+    DATA,
 }

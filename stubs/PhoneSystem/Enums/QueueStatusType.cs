@@ -5,8 +5,12 @@ public enum QueueStatusType
 {
     qsLoggedOut,
     qsLoggedIn,
+    LoggedIn = qsLoggedIn,
+    Logged_In = qsLoggedIn,
+    Login = qsLoggedIn,
+    QM_EnabledOn = qsLoggedIn,
+    Logout = qsLoggedOut,
     Available = qsLoggedIn,
     StaticallyLoggedOff = qsLoggedOut,
     LoggedOut = qsLoggedOut,
-    LoggedIn = qsLoggedIn,
 }

@@ -10,6 +10,7 @@ public enum RuleCallTypeType
     ExternalCall,
     Inbound,
     RuleCallTypeExternalLine,
+    external = ctExternal,
     External = ctExternal,
     Internal = ctInternal,
     // name of another revision (025)

@@ -29,6 +29,8 @@ public enum RuleConditionType
     RuleRouteOnNumberCondition,
     Unconditional = rtAlways,
     CallerId = CID,
+    caller_id = CID,
+    SMS = 100,
     NumberDialled = DID,
     DIDValue = DID,
     /// <summary>No condition: the catch-all rule.</summary>

@@ -28,8 +28,12 @@ public enum RuleHoursType
     Advanced,
     HoursTypeIndividualHours,
     HoursTypeIndividualHoursWithHoliday,
-    /// <summary>Always closed (no time window).</summary>
-    AlwaysClose,
+    // kinds the user-client protocol names (049)
+    SpecificHoursExcludingHolidays,
+    OutOfSpecificHours,
+    OutOfSpecificHoursIncludingHolidays,
+    Never,
+    BreakTime,
     /// <summary>Same as Open.</summary>
     AlwaysOpen = Open,
     /// <summary>Hours of the rule's own schedule.</summary>
@@ -41,4 +45,5 @@ public enum RuleHoursType
     SAME_AS_GROUP = OfficeHours,
     AllHours = Open,
     HoursTypeOfficeHours = OfficeHours,
+    OutOfOfficeHours = OutOfHours,
 }

@@ -7,4 +7,6 @@ public class QueueManager : OMObject
 
     /// <summary>The queue the manager belongs to.</summary>
     public Queue Queue => Owner as Queue;
+
+    public DN DNRef => DN;
 }

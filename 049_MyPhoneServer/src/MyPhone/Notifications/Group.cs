@@ -18,10 +18,7 @@ using MyPhoneServer.Common;
 using LoggerNet;
 using SOLLAVEX.Configuration;
 using ExtensionUtils;
-using SOLLAVEX.Configuration.Objects.GroupScope;
 using System.Collections;
-using SOLLAVEX.GenericUtils;
-using SOLLAVEX.Configuration.Objects.ExtensionScope;
 
 namespace MyPhone.Notifications
 {
@@ -70,7 +67,7 @@ namespace MyPhone.Notifications
         /// The sequence is enumerated here, which also runs the side effects of a lazy query such
         /// as the one DistributeUpdate builds for shown-member changes.
         /// </summary>
-        public static Group MakeUpdate(Group grp, IEnumerable<MyPhone.Notifications.GroupMember> member)
+        public static Group MakeUpdate(Group grp, params IEnumerable<MyPhone.Notifications.GroupMember> member)
         {
             grp.Members.Items.AddRange((from x in member
                                         select x.Action == ActionType.FullUpdate ? ProtoBuf.Serializer.DeepClone(x) : x));
@@ -132,7 +129,7 @@ namespace MyPhone.Notifications
             Name = GroupExtensions.GetDisplayName(grp);
             Members = new GroupMembers(grp.GroupMembers);
             Language = grp.GetPropertyValue("LANGUAGE_OVERRIDE");
-            CurrentGroupHours = grp.CurrentGroupHours;
+            CurrentGroupHours = (GroupHoursMode)grp.CurrentGroupHours;
             // The stored expiry is read as an unspecified-kind time in the group's zone, or in the
             // server's local zone when IsFavorite() is true, and converted to UTC. Example: 10:00
             // in a zone at UTC+2 becomes 08:00 UTC.

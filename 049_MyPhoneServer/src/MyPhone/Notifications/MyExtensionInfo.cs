@@ -16,6 +16,7 @@ using MyPhoneServer;
 using MyPhoneServer.Common;
 using ProtoBuf;
 using SOLLAVEX.Configuration;
+using License = MyPhoneServer.Common.License;
 
 namespace MyPhone.Notifications;
 
@@ -70,7 +71,7 @@ public class MyExtensionInfo : BaseCallUpdater, IExtensibleExt, IExtensibleExtGe
             // Profiles are identified by the GetHashCode of the profile object. CurrentProfile
             // below uses the same scheme, so the two values can be compared.
             CurrentProfileOverride = ext.CurrentProfileOverride.GetHashCode();
-            OverrideExpiresAtUTCTime = ext.OverrideExpiresAt!.Value;
+            OverrideExpiresAtUTCTime = ext.OverrideExpiresAt;
             OverrideCurrentStatus = ext.CurrentProfileOverride.CustomMessage;
             OverrideAttachedData = ext.GetPropertyValue("OVERRIDE_ATTACHED_DATA") ?? "";
         }
@@ -139,8 +140,8 @@ public class MyExtensionInfo : BaseCallUpdater, IExtensibleExt, IExtensibleExtGe
 
         // The expiration is requested only when ShouldMonitor returns true; its out value is
         // discarded.
-        System.DateTime? monitorExpiration = BRIVOLIA.QualityMonitor.CallMonitor.ShouldMonitor(ext, out _)
-            ? BRIVOLIA.QualityMonitor.CallMonitor.GetMonitorExpiration(ext)
+        System.DateTime? monitorExpiration = _BRIVOLIA.QualityMonitor.CallMonitor.ShouldMonitor(ext, out _)
+            ? _BRIVOLIA.QualityMonitor.CallMonitor.GetMonitorExpiration(ext)
             : null;
         MonitorExpiration = monitorExpiration.HasValue ? monitorExpiration.Value : null;
 

@@ -9,7 +9,6 @@ namespace MyPhone.Notifications
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using CPToolkit;
     using Microsoft.Extensions.Logging;
     using MyPhoneServer;
     using MyPhoneServer.Common;
@@ -50,7 +49,7 @@ namespace MyPhone.Notifications
         /// <summary>
         /// Passes this list as the new state and fullupdate as the stored state to JoinTool.
         /// </summary>
-        public QueueAgents CompareAndUpdate(QueueAgents fullupdate) => JoinTool.CompareAndUpdate(this, fullupdate);
+        public QueueAgents CompareAndUpdate(QueueAgents fullupdate) => JoinTool.CompareAndUpdate<QueueAgents, QueueAgent>(this, fullupdate);
 
         /// <summary>
         /// Leaves Action null and the list empty.

@@ -15,6 +15,7 @@ using MyPhoneServer.Common;
 using MyPhoneServer.Http;
 using ProtoBuf;
 using SOLLAVEX.Configuration;
+using HttpClient = MyPhoneServer.Http.HttpClient;
 
 namespace MyPhoneServer.Bridges
 {
@@ -202,7 +203,7 @@ namespace MyPhoneServer.Bridges
         /// </summary>
         public static bool BridgeUpdate(Operation op, ExternalLine bridge)
         {
-            if (op == Operation.Added || op == Operation.Changed)
+            if (op == Operation.Inserted || op == Operation.Updated)
             {
                 return AddBridge(bridge);
             }

@@ -1,7 +1,6 @@
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
-using MyPhoneServer.Common.UserSubscriptions;
 using Npgsql;
 using System;
 using System.Collections.Generic;
@@ -25,14 +24,14 @@ namespace MyPhoneServer.Common
 		/// </summary>
 		/// <param name="tr">Optional transaction to use. Can be null</param>
 		/// <param name="token">Cancellation token to use</param>
-		public static async Task<(int id, ResponseAcknowledge acknlowledge, Dictionary<int, ChatRecipient> recipients, Action pushConfigChanged)> SendChatToConversation(
-			ChatMessage msg,
-			ChatFilesManager.ChatFileRunTime? file,
+		public static async Task<(int MessageId, ResponseAcknowledge Result, Dictionary<int, ChatRecipient> Clients, Action pushConfigChanged)> SendChatToConversation(
 			NpgsqlConnection connDB,
-			string? excludeFilter,
+			NpgsqlTransaction? tr,
 			CancellationToken token,
-			NpgsqlTransaction? tr = null,
-			string? qNo = null)
+			ChatMessage msg,
+			string? qNo = null,
+			ChatFilesManager.ChatFileRunTime? file = null,
+			string? excludeFilter = null)
 		{
 			// get the conversation id
 			if (msg.IdConversation == null)
@@ -54,7 +53,7 @@ namespace MyPhoneServer.Common
 			else
 				dtSent = (DateTime)msg.Time;
 
-			var msgType = msg.MessageType ?? ChatMessageType.CMT_ChatMessage;
+			var msgType = msg.MessageType ?? ChatMessageType.CMT_Normal;
 			Log.LogDebug("SendChatToConversation(*, {Id}, {Sender}, {BridgeNumber}, {Name}, *)", idCnv, senderExt, senderPbx, senderName);
 
 			var recipients = new Dictionary<int, ChatRecipient>();
@@ -164,7 +163,7 @@ namespace MyPhoneServer.Common
 						sender = candidates.FirstOrDefault().Value; //no matter who
 				}
 
-				if (msgType == ChatMessageType.CMT_ChatMessage)
+				if (msgType == ChatMessageType.CMT_Normal)
 				{
 					if (sender == null || (sender.IsRemoved && !sender.IsQM))
 					{
@@ -268,7 +267,7 @@ namespace MyPhoneServer.Common
 					await cmd.PrepareAsync(token);
 					idMessage = await DBUtils.ExecuteCommandAsync(cmd, token);
 				}
-				bool mustInsertUnread = msgType != ChatMessageType.CMT_ChatMessage || sender.RecipientType != ChatRecipientType.CRT_Anonymous;
+				bool mustInsertUnread = msgType != ChatMessageType.CMT_Normal || sender.RecipientType != ChatRecipientType.CRT_Anonymous;
 				// Insert message for itself, without flags
 				const string CmdChatParticipant = "INSERT INTO chat_participant (fkid_message, is_received, is_sender, time_received, fkid_chat_conversation_member, is_visible) " +
 												  "VALUES (:fkid, false, true, :dtsent, :idmember, :isvisible);";
@@ -303,6 +302,7 @@ namespace MyPhoneServer.Common
 						if (r.Value.RecipientType == ChatRecipientType.CRT_Local && ClientManager.ChatAllowed)
 						{
 							bool canSend = true;
+#if !MYPHONESERVER // quick-chat state of a logged-in user: the configuration model of this revision keeps none, so every local recipient is pushed
 							if (qNo != null)
 							{
 								void forEachUser(DN dn)
@@ -322,6 +322,7 @@ namespace MyPhoneServer.Common
 								}
 								ObjectModel.InvokeOnDNType(r.Value.ExtNumber!, forEachUser);
 							}
+#endif
 							if (canSend)
 							{
 								mustPushScreen = true;
@@ -342,8 +343,10 @@ namespace MyPhoneServer.Common
 				{
 					//check external users, if any -- do a callback (since callback is maintainig its own data)
 					var external = recipients.FirstOrDefault(x => x.Value.RecipientType == ChatRecipientType.CRT_External);
+#if !MYPHONESERVER // activity tracking of external users: no part declares it
 					if (external.Value?.IdRecipient == senderIdMember)
 						pushConfigChanged = () => UserActivityManager.Instance.NotifyIsActive(external.Value.ExtNumber!);
+#endif
 				}
 
 				acknowledge = new ResponseAcknowledge
@@ -356,9 +359,14 @@ namespace MyPhoneServer.Common
 				if (sendPushTo.Count != 0)
 					_ = Task.Run(async () =>
 					{
+#if !MYPHONESERVER // the push goes out through SendChatPush (ChatManager.3.cs)
 						await ChatMessageNotifier.NotifyNewMessage(
 							pbxSender: sender.BridgeNumber!, sendPushTo.ToArray(),
 							msgType, message, senderName, msg: msg, idCnv: idCnv);
+#else
+						foreach (var to in sendPushTo)
+							await SendChatPush(sender, senderName, message, to, idCnv, idMessage, msgType, file);
+#endif
 					});
 			}
 			catch (Exception ex)
@@ -367,7 +375,7 @@ namespace MyPhoneServer.Common
 				acknowledge = Acknowledges.ExceptionOccured(ex, "SendChatToConversation");
 			}
 
-			if (msgType != ChatMessageType.CMT_ChatMessage)
+			if (msgType != ChatMessageType.CMT_Normal)
 				if (sender.RecipientType == ChatRecipientType.CRT_Anonymous)
 					recipients.Remove((int)sender.IdRecipient!);
 

@@ -17,7 +17,6 @@ using NpgsqlTypes;
 using Microsoft.Extensions.Logging;
 using LoggerNet;
 using DateTime = MyPhone.Notifications.DateTime;
-using ChatParticipant = MyPhone.Notifications.ChatParticipant;
 using Process = System.Diagnostics.Process;
 
 namespace MyPhoneServer.Common
@@ -373,6 +372,7 @@ where csender.participant_no=:ext and chat_participant.delivery_status<1 and cha
             });
         }
 
+#if !MYPHONESERVER // second copy, of another revision (one message gid, a positional delivery record): the one in ChatManager.12.cs is built
         // Used by Server2PBX
         public static async Task<(int? idCnv, Dictionary<string, DeliveryInfo>)> SetReceivedFromGateway(NotificationChatMessageStatus message)
         {
@@ -435,6 +435,7 @@ where not cpp.is_sender and mn.msg_gid=$1 and mp.id_message<mn.id_message and mp
             });
             return (idCnv, senders);
         }
+#endif
 
         /// <summary>
         /// <para>Client performs this request to delete conversations</para>
@@ -536,7 +537,7 @@ where id=:idcnv and not chat_results.is_finished;", connDB);
                     // The notification is serialized once per id and passed along with the object.
                     // The send is not awaited, so delivery failures never reach this reply.
                     byte[] ntf = ClientManager.serializer.Serialize(rmmsg);
-                    _ = notiphones.NotifyClientsAsync(rmmsg, ntf);
+                    notiphones.NotifyClientsAsync(rmmsg, ntf);
                 }
             }
             return resp;

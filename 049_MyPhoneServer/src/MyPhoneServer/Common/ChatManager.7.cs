@@ -29,8 +29,8 @@ namespace MyPhoneServer.Common {
         /// unit of work. Returns null when the conversation has no member rows, or when the caller
         /// is not a member and is not allowed to watch it.
         /// </summary>
-        private static async Task<ChatPartyInfo> ChatPartyInfoById(NpgsqlConnection connDB, CancellationToken token, string myExt, int idCnv, int myIddn, IClient client,
-            NpgsqlTransaction tr) {
+        private static async Task<ChatPartyInfo> ChatPartyInfoById(NpgsqlConnection connDB, CancellationToken token, string myExt, int idCnv, int myIddn = 0, IClient client = null,
+            NpgsqlTransaction tr = null) {
             var root = PhoneSystem.Root;
             // When the parameter is unset, members on the profiles "Available" or "Custom 1" count
             // as online.
@@ -121,7 +121,7 @@ where chat_conversation_member.fkid_conversation = $1 order by id_member;", conn
                                 if (q != null) {
                                     // Within a queue, a member is online only if it is one of the
                                     // queue's agents and that agent is logged in.
-                                    cr.Staus = q.QueueAgentsSet.FirstOrDefault(y => y.DNRef.Number == cr.Recipient.ExtNumber) is { } agent && ClientManager.LoggedIn(agent) ? ChatRecipientStatus.CRS_Online : ChatRecipientStatus.CRS_Offline;
+                                    cr.Staus = q.QueueAgentsSet.FirstOrDefault(y => y.DNRef.Number == cr.Recipient.ExtNumber) is { } agent && ClientManager.LoggedIn(agent) ? ChatRecipientStatus.CRS_Available : ChatRecipientStatus.CRS_Offline;
                                 } else {
                                     if (root.GetDNByNumber(cr.Recipient.ExtNumber) is Extension e) {
                                         var fp = e.IsOverrideActiveNow ? e.CurrentProfileOverride : e.CurrentProfile;
@@ -129,7 +129,7 @@ where chat_conversation_member.fkid_conversation = $1 order by id_member;", conn
                                         // Matching is exact, with no trimming, against the
                                         // comma-separated list; an extension with no current
                                         // profile gives "" and counts as offline.
-                                        cr.Staus = online_profiles.Split(',').Contains(profile_name) ? ChatRecipientStatus.CRS_Online : ChatRecipientStatus.CRS_Offline;
+                                        cr.Staus = online_profiles.Split(',').Contains(profile_name) ? ChatRecipientStatus.CRS_Available : ChatRecipientStatus.CRS_Offline;
                                     } else {
                                         cr.Staus = ChatRecipientStatus.CRS_Offline;
                                     }
@@ -198,7 +198,7 @@ where chat_conversation_member.fkid_conversation = $1 order by id_member;", conn
         /// <summary>
         /// Opens its own connection through DBUtils and runs without a transaction.
         /// </summary>
-        internal static Task<ChatPartyInfo> ChatPartyInfoById(string myExt, int idCnv, int myIddn, IClient client, CancellationToken token) {
+        internal static Task<ChatPartyInfo> ChatPartyInfoById(string myExt, int idCnv, int myIddn, IClient client = null, CancellationToken token = default) {
             return DBUtils.ExecuteActionAsync(async (connDB, token2) => await ChatPartyInfoById(connDB, token2, myExt, idCnv, myIddn, client, null), token);
         }
 

@@ -13,19 +13,16 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using BRIVOLIA.Recordings;
+using _BRIVOLIA.Recordings;
 using ExtensionUtils;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
 using MyPhoneServer.Bridges;
-using MyPhoneServer.Extensions.Asterisk;
-using MyPhoneServer.Kubernetes;
-using MyPhoneServer.LookupClass;
 using Npgsql;
 using ProtoBuf;
 using SOLLAVEX.Configuration;
-using ClientTypes = ExtensionUtils.ClientTypes;
+using ClientTypes = MyPhoneServer.Common.ClientTypes;
 
 namespace MyPhoneServer.Common
 {
@@ -66,7 +63,7 @@ namespace MyPhoneServer.Common
                 if (!IsRequestValid(args, message, out var resp))
                     return Task.FromResult(resp);
 
-                return Task.FromResult(GetWakeupCallsCallback(message, args.Client));
+                return Task.FromResult(ProcessGetWakeupCalls(args.Client));
             }
 
             public Task<IExtensible> processChatTypingCallback(ChatTyping message, CallbackArgs args)
@@ -233,12 +230,12 @@ namespace MyPhoneServer.Common
             /// Maps the notification participant filter onto the recordings filter field by field;
             /// a null filter becomes an empty filter instead of null.
             /// </summary>
-            private static BRIVOLIA.Recordings.ParticipantFilter ConvertPartFilter(MyPhone.Notifications.ParticipantFilter filter)
+            private static _BRIVOLIA.Recordings.ParticipantFilter ConvertPartFilter(MyPhone.Notifications.ParticipantFilter filter)
             {
                 if (filter == null)
                     return new();
 
-                return new BRIVOLIA.Recordings.ParticipantFilter
+                return new _BRIVOLIA.Recordings.ParticipantFilter
                 {
                     CallerId = filter.CallerId,
                     DNName = filter.DNName,
@@ -257,7 +254,7 @@ namespace MyPhoneServer.Common
                 if (!IsRequestValid(args, message, out var resp))
                     return Task.FromResult(resp);
 
-                return GetRecordings(message, client, recordings, args.CancellationToken);
+                return ProcessGetRecordings(client, message, recordings, args.CancellationToken);
             }
 
             /// <summary>
@@ -438,7 +435,7 @@ namespace MyPhoneServer.Common
 
                 // The extension is resolved only to confirm it still exists; the lookup itself is
                 // keyed by client.DNHash.
-                resp = ObjectModel.InvokeOnDNType(client.UserID, (Extension ext) =>
+                resp = ObjectModel.InvokeOnDNType<IExtensible, Extension>(client.UserID, (Extension ext) =>
                 {
                     if (ext == null)
                     {
@@ -455,7 +452,7 @@ namespace MyPhoneServer.Common
                                     message.SearchCompany ?? false,
                                     message.SearchPersonal ?? false,
                                     message.SearchBridge ?? false,
-                                    message.DnType ?? DnType.Any)
+                                    (DnType?)message.DnType ?? DnType.Any)
                         };
                     }
                     catch (Exception ex)
@@ -499,7 +496,7 @@ namespace MyPhoneServer.Common
                             item.SearchCompany ?? false,
                             item.SearchPersonal ?? false,
                             item.SearchBridge ?? false,
-                            item.DnType ?? DnType.Any);
+                            (DnType?)item.DnType ?? DnType.Any);
 
                     // Every non-empty item adds an entry even when nothing matches; Contact is
                     // then whatever ExactMatch returned.
@@ -522,7 +519,7 @@ namespace MyPhoneServer.Common
                 if (!IsRequestValid(args, message, out var resp))
                     return Task.FromResult(resp);
 
-                resp = ObjectModel.InvokeOnDNType(client.UserID, (Extension ext) =>
+                resp = ObjectModel.InvokeOnDNType<IExtensible, Extension>(client.UserID, (Extension ext) =>
                 {
                     if (ext == null)
                     {
@@ -643,7 +640,7 @@ namespace MyPhoneServer.Common
                     string closeMessage = null;
                     var msgType = ChatMessageType.CMT_ClosedByProvider;
 
-                    if (reason == ExternalChatCloseReason.ECCR_TimeOut)
+                    if (reason == ExternalChatCloseReason.ECCR_AutoClose)
                     {
                         closeMessage = "Conversation has been closed because business messaging allows up to 24 hours to respond to customer.";
                     }

@@ -18,25 +18,19 @@ using System.Threading;
 using System.Threading.Tasks;
 using MyPhone;
 using MyPhone.Notifications;
-using MyPhone.Notifications.SupportCenter;
 using MyPhoneServer;
 using MyPhoneServer.Bridges;
 using ProtoBuf;
 using SOLLAVEX.Configuration;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
-using CdrStorage;
-using SOLLAVEX.CallControl;
-using GenericUtils;
 using Microsoft.Extensions.Caching.Memory;
-using ObjectModel = SOLLAVEX.Configuration.ObjectModel;
+using ObjectModel = MyPhoneServer.ObjectModel;
 using PS = SOLLAVEX.Configuration.PhoneSystem;
-using SOLLAVEX.Provisioning;
-using MyPhoneServer.Integration;
-using MyPhone.Utils;
-using BRIVOLIA.QualityMonitor;
+using _BRIVOLIA.QualityMonitor;
 using System.Text.Json;
-using ChatFilesManager = MyPhoneServer.ChatFilesManager;
+using ChatFilesManager = MyPhoneServer.Common.ChatFilesManager;
+using Group = SOLLAVEX.Configuration.Group;
 
 namespace MyPhoneServer.Common
 {
@@ -296,7 +290,7 @@ namespace MyPhoneServer.Common
                     // an empty name.
                     var receiver = BridgeManager.GetReceiver(rcp.BridgeNumber);
                     rcp.Name = receiver?.FindRemoteName(rcp.ExtNumber) ?? "";
-                    rcp.RecipientType = receiver != null ? ChatRecipientType.CRT_Remote : ChatRecipientType.CRT_Unknown;
+                    rcp.RecipientType = receiver != null ? ChatRecipientType.CRT_brivoliaBridge : ChatRecipientType.CRT_Unknown;
                 }
                 // Local entries that did not resolve to an extension are rejected, except the one
                 // fixed number tested here, which passes through unchanged.
@@ -308,7 +302,7 @@ namespace MyPhoneServer.Common
                 // sender is dropped before FillRecipient runs.
                 if (_uniqueParticipants.Add(participant))
                 {
-                    ChatManager.FillRecipient(rcp);
+                    ChatManager.FillRecipient(rcp, client.DNHash);
                     newRecips.Add(rcp);
                 }
             }
@@ -445,6 +439,7 @@ namespace MyPhoneServer.Common
         /// </summary>
         internal static async Task SendChatNotifications(ChatMessage msg, Dictionary<int, ChatRecipient> recps, ChatFilesManager.ChatFileRunTime cfrt = null, bool anonymousActive = true, params string[] excludeBridge)
         {
+#if !MYPHONESERVER // second copy: the notifications are built and sent by the other SendChatNotifications (ClientManager.Notify.cs)
             var notifications = await ChatManager.PrepareMyMessagesNotifications(msg, recps, cfrt, anonymousActive, excludeBridge);
             foreach (var notif in notifications)
             {
@@ -471,6 +466,9 @@ namespace MyPhoneServer.Common
                     cfrt?.NotifyAboutProgress(notif.Item1);
                 }
             }
+#else
+            await SendChatNotifications(msg, anonymousActive, recps, cfrt, excludeBridge);
+#endif
         }
         
         /// <summary>

@@ -22,7 +22,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.PBXAPI;
-using SOLLAVEXInterop;
+using Group = SOLLAVEX.Configuration.Group;
 
 namespace MyPhoneServer.Common;
 
@@ -399,4 +399,16 @@ internal static partial class ClientManager
             }
         }
     }
+
+	/// <summary>The company phone book contacts with the requested ids (ids with no contact are left out).</summary>
+	public static ProtoBuf.IExtensible ProcessContactsByRef(RequestContactsByRef request)
+	{
+		var response = new ResponseLookup();
+		foreach (var id in request.IntRefs.OfType<int>())
+		{
+			if (LookupCollection.GetByID(id, ContactType.CompanyPhonebook, 0) is { } contact)
+				response.Entries.Add(contact);
+		}
+		return response;
+	}
 }

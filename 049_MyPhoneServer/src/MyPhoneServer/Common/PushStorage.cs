@@ -7,7 +7,7 @@
  * guarded by locking _cachebyid, and because that lock is re-entrant, helpers lock again inside
  * callers that already hold it.
  */
-using BRIVOLIA.Push;
+using _BRIVOLIA.Push;
 using ExtensionUtils;
 using LoggerNet;
 using Microsoft.Extensions.Logging;
@@ -220,7 +220,7 @@ namespace MyPhoneServer.Common
             string del_type = stat["delivery_type"];
             if (del_type != "V" && del_type != "F")
             {
-                PushTask task = InjectionVariables.PushTransport.CreatePushTask(stat, (string t, int x) => "\"type\":" + 3, "normal", false, MessageTypes.URGENT, CancellationToken.None);
+                PushTask task = InjectionVariables.PushTransport.CreatePushTask(stat, (string t, int x) => "\"type\":" + 3, "normal", false, MessageTypes.Delete, CancellationToken.None);
                 if (task != null)
                 {
                     InjectionVariables.PushTransport.Run(task);
@@ -453,7 +453,7 @@ namespace MyPhoneServer.Common
                         // a listed entry is removed without notifying anyone.
                         if (deleteInfo?.Id != null)
                         {
-                            _ = ClientManager.NotifyClientSync(deleteInfo.Id.Value, deleteInfo);
+                            ClientManager.NotifyClientSync(deleteInfo.Id.Value, deleteInfo);
                         }
                     }
                     break;
@@ -502,7 +502,7 @@ namespace MyPhoneServer.Common
                         // No message is sent when the record's extension has no list.
                         if (foundNull is not null && foundNull.Id is not null)
                         {
-                            _ = ClientManager.NotifyClientSync(foundNull.Id.Value, foundNull);
+                            ClientManager.NotifyClientSync(foundNull.Id.Value, foundNull);
                         }
                     }
                     break;

@@ -1,0 +1,14 @@
+// Stand-in for the configuration object model: members the user-client server (049) calls.
+namespace SOLLAVEX.Configuration;
+
+public partial interface IPhoneSystem
+{
+    /// <summary>The address of the update server (parameter DOWNLOADS_URL).</summary>
+    string DownloadsUrl();
+
+    /// <summary>The statistics record of the given table with the id, or null.</summary>
+    Statistics GetByID(string table, int id);
+
+    /// <summary>The folder of the phones' provisioning files.</summary>
+    string GetProvisioningPath();
+}
