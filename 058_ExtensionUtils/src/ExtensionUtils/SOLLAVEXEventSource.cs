@@ -51,5 +51,11 @@ namespace ExtensionUtils
         SipPeerInvite = 11,
         TSPI = 12,
         Tapi = 13,
+        Authentication,
+        AuthCustom,
+        CaptchaValidation,
+        LogonFailedMgmt,
+        Provisioning,
+        SOLLAVEXConfig,
     }
 }

@@ -12,8 +12,6 @@ using ConfigurationManagementModel;
 using ConfigurationManagementModel.Extensions;
 using ExtensionUtils;
 using GenericUtilsNet;
-using ManagementConsoleJS.Attributes;
-using ManagementConsoleJS.Configuration;
 using ManagementConsoleJS.Controllers;
 using ManagementConsoleJS.Extensions;
 using ManagementConsoleJS.Filters;
@@ -60,7 +58,6 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using SOLLAVEX.Configuration;
 using SOLLAVEX.Configuration.Templates;
-using SOLLAVEX.TokenCache;
 using XAPI;
 using XAPI.Models;
 using XAPI.Services;
@@ -68,10 +65,10 @@ using XAPI.Validators;
 using _BRIVOLIA;
 using _BRIVOLIA.AuditLog;
 using _BRIVOLIA.Authorization;
-using _BRIVOLIA.Authorization.Api;
 using _BRIVOLIA.Authorization.Extensions;
 using _BRIVOLIA.Filesystem;
 using _BRIVOLIA.Recordings;
+using QueueStatusType = SOLLAVEX.Configuration.QueueStatusType;
 
 namespace ManagementConsoleJS.Controllers
 {
@@ -960,7 +957,7 @@ namespace ManagementConsoleJS.Controllers
                         {
                             // Archived files are read from the chat remote storage root folder by
                             // internal name; storage that is missing or not configured gives 404.
-                            var storage = remoteStorageServiceFactory(RemoteStorageSubsystem.Chat);
+                            var storage = remoteStorageServiceFactory(RemoteStorageSubsystem.CHAT);
                             if (storage == null || !storage.IsConfigured())
                             {
                                 return this.NotFound();

@@ -119,7 +119,7 @@ namespace ManagementConsoleJS.Controllers
                     {
                         // The tenant route value is tried first as a DN number that must be a
                         // Group, then as a group name; if neither finds one the response is 403.
-                        var tenantGroup = phoneSystem.GetDNByNumber(tenant) as Group ?? phoneSystem.GetGroupByName(tenant);
+                        var tenantGroup = phoneSystem.GetDNByNumber(tenant) as SOLLAVEX.Configuration.Group ?? phoneSystem.GetGroupByName(tenant);
 
                         if (tenantGroup == null)
                         {
@@ -168,7 +168,7 @@ namespace ManagementConsoleJS.Controllers
                 if (app == null || !licenseService.IsEnterprise)
                 {
                     //for security
-                    PasswordExtensions.FakePasswordValidation(phoneSystem, client_secret, SecretType.CallFlowApp_v10_ApiAccess);
+                    PasswordExtensions.FakePasswordValidation(phoneSystem, client_secret, SecretType.Generic);
                 }
                 else if (app != null && app.CheckPassword(phoneSystem, client_secret))
                 {
