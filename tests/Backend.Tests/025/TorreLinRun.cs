@@ -21,6 +21,8 @@ public class TorreLinRun : IDisposable
     private readonly List<string> _parameters = [];
     private readonly List<OMObject> _objects = [];
     private readonly HttpListener _downloads = new();
+    private readonly System.Net.Sockets.TcpListener _proxy = new(IPAddress.Loopback, 0);
+    private readonly List<string> _proxied = [];
     private readonly Process _process;
     private readonly StringBuilder _output = new();
 
@@ -77,6 +79,12 @@ public class TorreLinRun : IDisposable
         File.WriteAllBytes(Path.Combine(recordings, RecordingUrl), new byte[5000]);
         RecordingId = Recording(RecordingUrl, DateTime.UtcNow.AddDays(-2));
         Set("DOWNLOADS_URL", $"http://127.0.0.1:{port}/");
+        // the security program: its block list is asked of the outside server through the HTTPS proxy setting
+        Set("SEC_DEFENSE_PROGRAM", "1");
+        Set("SEC_DEFENSE_PROGRAM_STARTNOW", "1");
+        _parameters.Add("LAST_BLACKLIST_DOWNLOAD");
+        _proxy.Start();
+        _ = ServeProxy();
         Set("MIN_FREE_MB", "1000000000");
         Set("PBXERRORCODES", "2013,12293");
         Set("MAILTEMPLATE_DNSFAILURE_DEFAULT", "<mail><subject>DNS failure %%PRODUCTION%%</subject><body>Destination %%DESTINATION%%.</body></mail>");
@@ -219,6 +227,17 @@ public class TorreLinRun : IDisposable
             cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = "{\"DateRangeType\":" + (int)_BRIVOLIA.Reports.Models.XReportDateRangeType.Yesterday + "}" });
             ScheduledReport = (int)cmd.ExecuteScalar()!;
         }
+        // quotas below what the recordings and voicemail folders hold, with a warning mail at half of them
+        Set("INST_QUOTA_RECORDINGS", "0.000001");
+        Set("SEND_EMAIL_WHEN_RECQUOTA_REACHED", "50");
+        Set("MAILTEMPLATE_RECQUOTA_REACHED_DEFAULT", "<mail><subject>Recordings quota " + Tag + "</subject><body>%%CURRENTSIZE_PERCENT%% of %%QUOTASIZE%% used.</body></mail>");
+        Directory.CreateDirectory(Path.Combine(recordings, "q" + Tag));
+        File.WriteAllBytes(Path.Combine(recordings, "q" + Tag, "kept.wav"), new byte[5000]);
+        Set("INST_QUOTA_VMBOX", "0.0000004");
+        Set("SEND_EMAIL_WHEN_VMQUOTA_REACHED", "50");
+        Set("MAILTEMPLATE_VMQUOTA_REACHED_DEFAULT", "<mail><subject>Voicemail quota " + Tag + "</subject><body>%%CURRENTSIZE_PERCENT%% used.</body></mail>");
+        foreach (var name in new[] { "STOP_RECORDINGS", "STOP_VM", "QUOTA_STOP_RECORDINGS", "QUOTA_STOP_VM" })
+            _parameters.Add(name);
         // an audit-log entry older than the 12-month backlog
         using (var db = Part038.ReceiverHost.Db())
         using (var cmd = new Npgsql.NpgsqlCommand("INSERT INTO audit_log (time_stamp, action, object_type, object_name) VALUES (now() - interval '400 days', 0, 0, $1)", db))
@@ -235,6 +254,8 @@ public class TorreLinRun : IDisposable
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "torreLin.runtimeconfig.json"));
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "torreLin.dll"));
         start.Environment["BACKEND_APPDATA"] = TestEnvironment.AppData;
+        start.Environment["HTTPS_PROXY"] = "http://127.0.0.1:" + ((IPEndPoint)_proxy.LocalEndpoint).Port;
+        start.Environment["NO_PROXY"] = "127.0.0.1,localhost";
         _process = new Process { StartInfo = start };
         _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
@@ -389,6 +410,29 @@ public class TorreLinRun : IDisposable
         catch (ObjectDisposedException) { }
     }
 
+    /// <summary>The first line of each request to the HTTPS proxy (CONNECT host:port), which refuses them all.</summary>
+    public string[] Proxied
+    {
+        get { lock (_proxied) return _proxied.ToArray(); }
+    }
+
+    private async Task ServeProxy()
+    {
+        try
+        {
+            while (true)
+            {
+                using var client = await _proxy.AcceptTcpClientAsync();
+                var line = await new StreamReader(client.GetStream()).ReadLineAsync();
+                lock (_proxied)
+                    _proxied.Add(line);
+                await client.GetStream().WriteAsync("HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\n\r\n"u8.ToArray());
+            }
+        }
+        catch (ObjectDisposedException) { }
+        catch (System.Net.Sockets.SocketException) { }
+    }
+
     /// <summary>Waits until the condition holds (the program works in its own process).</summary>
     public async Task Until(Func<bool> condition, int seconds = 60)
     {
@@ -416,6 +460,7 @@ public class TorreLinRun : IDisposable
         Stop();
         _process.Dispose();
         _downloads.Stop();
+        _proxy.Stop();
         Inbox.Dispose();
         using (var db = Part038.ReceiverHost.Db())
         foreach (var sql in new[] { "DELETE FROM eventlog WHERE source LIKE $1 || '%'", "DELETE FROM audit_log WHERE object_name = $1" })

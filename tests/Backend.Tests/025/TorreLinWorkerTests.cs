@@ -4,10 +4,11 @@ using Xunit;
 namespace Backend.Tests.Part025;
 
 /// <summary>
-/// More of the maintenance program's jobs and workers, in the same run as <see cref="TorreLinTests"/>: the
-/// configuration adjuster and the gateway-service file at start, the audit-log purge (16 s), the purge of old
-/// web-meeting sessions (20 s) and the mailing of finished meetings' reports, the fax clean-up to the FTP server
-/// (1 min), and the event-log notifier's admin mail.
+/// More of the maintenance program's jobs and workers, in the same run as <see cref="TorreLinTests"/>: at start the
+/// configuration adjuster, the gateway-service file and the media-server settings file; the audit-log purge (16 s), the
+/// purge of old web-meeting sessions (20 s) and the mailing of finished meetings' reports, the block-list download
+/// (25 s), the fax clean-up to the FTP server (1 min), the scheduled reports, the quota checks (3 min); the event-log
+/// notifier's admin mail, the media-server allow list and the clean-up after a deleted extension.
 /// </summary>
 public sealed partial class TorreLinTests
 {
@@ -98,6 +99,94 @@ public sealed partial class TorreLinTests
         // the group's next fire time is moved on to the next day's report time
         await run.Until(() => DateTimeOffset.TryParse(Ps.GetByID<Group>(run.ReportsGroup.ID).GetPropertyValue("REPORT_NEXT_FIRE_TIME_UTC"), out var next)
             && next > DateTimeOffset.UtcNow.AddHours(20));
+    }
+
+    [Fact]
+    public async Task RecordingsAndVoicemailQuotaCheckers_FoldersOverQuota_StopRecordingAndMailTheAdmin()
+    {
+        // the checks run 3 minutes after the start
+        await run.Until(() => Ps.GetParameterValue("QUOTA_STOP_RECORDINGS") == "1" && Ps.GetParameterValue("QUOTA_STOP_VM") == "1", 300);
+        Assert.Equal("1", Ps.GetParameterValue("STOP_RECORDINGS"));
+        await run.Until(() => run.Inbox.Messages.Any(m => m.Data.Contains("Recordings quota " + run.Tag))
+            && run.Inbox.Messages.Any(m => m.Data.Contains("Voicemail quota " + run.Tag)));
+        var mail = Assert.Single(run.Inbox.Messages, m => m.Data.Contains("Recordings quota " + run.Tag));
+        Assert.Contains("admin-" + run.Tag + "@test.local", mail.To);
+        Assert.DoesNotContain("%%", mail.Data);
+    }
+
+    [Fact]
+    public async Task DnCleanup_DeletedExtension_LosesItsVoicemailsAndTheirRecords()
+    {
+        var extension = Part058.ExtensionUtilsHost.NewExtension();
+        var box = Path.Combine(TestEnvironment.AppData, "Instance1", "Data", "Ivr", "Voicemail", "Extensions", extension.Number);
+        Directory.CreateDirectory(box);
+        File.WriteAllBytes(Path.Combine(box, "old.wav"), new byte[100]);
+        var record = Ps.CreateStatistics("S_VOICEMAIL", extension.Number + "/old");
+        record["callee"] = extension.Number;
+        record.Save();
+        // the workers after DnCleanup have started
+        await run.Until(() => run.Log.Contains("Starting ScheduledReportsService"));
+        extension.Delete();
+        await run.Until(() => !File.Exists(Path.Combine(box, "old.wav"))
+            && !Ps.GetAllStatisticsRecords("S_VOICEMAIL").Any(s => s.GetName() == extension.Number + "/old"));
+    }
+
+    [Fact]
+    public async Task PhoneSystemIni_CodecListChange_IsWrittenToTheSettingsFile()
+    {
+        var ini = Part058.ExtensionUtilsHost.IniPath;
+        await run.Until(() => run.Log.Contains("Starting ScheduledReportsService"));
+        var codecs = "G722 PCMU " + run.Tag;
+        try
+        {
+            Ps.SetParameter("MS_LOCAL_CODEC_LIST", codecs);
+            await run.Until(() => Read(ini).Contains("LocalCodecs = " + codecs));
+            Assert.Contains("[CfgServerProfile]", Read(ini));
+        }
+        finally
+        {
+            Ps.DeleteParameter("MS_LOCAL_CODEC_LIST");
+        }
+    }
+
+    [Fact]
+    public async Task McuListIpUpdater_KeepsTheAllowListInStepWithTheMediaServerList()
+    {
+        await run.Until(() => run.Log.Contains("Starting ScheduledReportsService"));
+        string[] Allowed() => Ps.GetBlackListEntries().Where(e => e.AddedBy == "1" && e.BlockType == (int)BlockType.Whitelisted).Select(e => e.IPAddr).ToArray();
+        try
+        {
+            Ps.SetParameter("WEBMEETING_MCU_LIST", "[\"10.26.1.1\",\"10.26.1.2\"]");
+            await run.Until(() => Allowed().Contains("10.26.1.1") && Allowed().Contains("10.26.1.2"));
+            Ps.SetParameter("WEBMEETING_MCU_LIST", "[\"10.26.1.2\"]");
+            await run.Until(() => !Allowed().Contains("10.26.1.1"));
+            Assert.Single(Allowed(), "10.26.1.2");
+        }
+        finally
+        {
+            Ps.DeleteParameter("WEBMEETING_MCU_LIST");
+            foreach (var entry in Ps.GetBlackListEntries().Where(e => e.AddedBy == "1" && e.IPAddr.StartsWith("10.26.1.")))
+                entry.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task ScheduleListenerService_LogsEachJobsStartAndDuration()
+    {
+        await run.Until(() => run.Log.Contains("Job RemoteArchiveSchedulerService.RecordingCleanup done in"));
+        Assert.True(run.Log.IndexOf("Job RemoteArchiveSchedulerService.RecordingCleanup starting", StringComparison.Ordinal)
+            < run.Log.IndexOf("Job RemoteArchiveSchedulerService.RecordingCleanup done in", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task SecurityUpdates_AsksTheBlockListServerAndGoesOnWhenItIsRefused()
+    {
+        // 25 seconds after the start (SEC_DEFENSE_PROGRAM_STARTNOW), through the proxy setting
+        await run.Until(() => run.Proxied.Any(l => l.StartsWith("CONNECT pbxservices.example:443")), 120);
+        await run.Until(() => run.Log.Contains("Downloading latest blacklist entries from https://pbxservices.example/v1/red/blacklist"));
+        Assert.Equal("0", Ps.GetParameterValue("SEC_DEFENSE_PROGRAM_STARTNOW"));
+        Assert.NotNull(Ps.GetParameterValue("LAST_BLACKLIST_DOWNLOAD"));
+        Assert.False(run.HasExited);
     }
 
     private static string Read(string file)
