@@ -1,6 +1,8 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using GenericUtilsNet;
+using Npgsql;
 using SOLLAVEX.Configuration;
 using Xunit;
 
@@ -151,6 +153,148 @@ public class SystemAreaATests
         Assert.True(status == HttpStatusCode.NoContent, body);
         Assert.Null(XapiHost.Ps.GetTenant().GetPropertyValue(name));
         (status, _) = await Send(client, HttpMethod.Delete, $"/xapi/v1/TenantProperties('{name}')");
+        Assert.Equal(HttpStatusCode.NotFound, status);
+    }
+
+    static readonly NpgsqlDataSource Db = NpgsqlDataSource.Create("Host=127.0.0.1;Port=5432;Username=phonesystem;Password=phonesystem;Database=database_single");
+
+    static async Task Sql(string sql, params object[] values)
+    {
+        await using var cmd = Db.CreateCommand(sql);
+        foreach (var value in values) cmd.Parameters.AddWithValue(value);
+        await cmd.ExecuteNonQueryAsync();
+    }
+
+    static async Task<long> Count(string sql, params object[] values)
+    {
+        await using var cmd = Db.CreateCommand(sql);
+        foreach (var value in values) cmd.Parameters.AddWithValue(value);
+        return Convert.ToInt64(await cmd.ExecuteScalarAsync());
+    }
+
+    [Fact]
+    public async Task Event_logs_are_listed_and_exported_and_a_non_admin_sees_only_the_own_groups_rows()
+    {
+        var eventId = Random.Shared.Next(620_000_000, 629_999_999);
+        var group = XapiHost.Ps.GetTenant().CreateGroup("EventLogs" + eventId,
+            [new RoleDescription { Name = "group_owners", RightsData = "<role name=\"group_owners\"/>" }]);
+        group.Save();
+        var owner = XapiHost.Ps.GetTenant().CreateExtension("62" + Random.Shared.Next(100000, 999999));
+        owner.GroupMembership = [group.CreateGroupMember(owner, "<role name=\"group_owners\"/>")];
+        owner.Save();
+        await Sql("INSERT INTO eventmessage (eventid, message) VALUES ($1, 'Trunk %1 is down')", eventId);
+        await Sql("INSERT INTO eventlog (entrytype, source, eventid, timegenerated, params, group_dn) VALUES (1, 'test', $1, now(), ARRAY['own'], $2), (1, 'test', $1, now(), ARRAY['other'], 'no-such-group')", eventId, group.Number);
+        try
+        {
+            using var admin = XapiHost.Client();
+            var (status, body) = await Send(admin, HttpMethod.Get, $"/xapi/v1/EventLogs?$filter=EventId eq {eventId}");
+            Assert.True(status == HttpStatusCode.OK, body);
+            Assert.Equal(2, JsonDocument.Parse(body).RootElement.GetProperty("value").GetArrayLength());
+            (status, body) = await Send(admin, HttpMethod.Get, "/xapi/v1/EventLogs/Pbx.DownloadEventLogs()");
+            Assert.True(status == HttpStatusCode.OK, body);
+            Assert.StartsWith("Level,Event ID,Date & Time,Details,Source,Department", body);
+            Assert.Contains("Trunk own is down", body);
+
+            using var groupOwner = XapiHost.Client(owner.Number);
+            (status, body) = await Send(groupOwner, HttpMethod.Get, $"/xapi/v1/EventLogs?$filter=EventId eq {eventId}");
+            Assert.True(status == HttpStatusCode.OK, body);
+            var row = Assert.Single(JsonDocument.Parse(body).RootElement.GetProperty("value").EnumerateArray());
+            Assert.Equal(group.Number, row.GetProperty("Group").GetString());
+            // Only admins purge the log.
+            (status, _) = await Send(groupOwner, HttpMethod.Post, "/xapi/v1/EventLogs/Pbx.PurgeEventLog");
+            Assert.Equal(HttpStatusCode.Forbidden, status);
+        }
+        finally
+        {
+            await Sql("DELETE FROM eventlog WHERE eventid = $1", eventId);
+            await Sql("DELETE FROM eventmessage WHERE eventid = $1", eventId);
+            XapiHost.Ps.GetByID<Extension>(owner.ID)?.Delete();
+            XapiHost.Ps.GetByID<Group>(group.ID)?.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task Calls_of_a_period_are_purged_and_a_period_with_all_is_refused()
+    {
+        var id = Random.Shared.Next(620_000_000, 629_999_999);
+        var start = new DateTimeOffset(2001, 6, 2, 10, 0, 0, TimeSpan.Zero);
+        await Sql("INSERT INTO cl_calls (id, start_time, end_time, is_answered) VALUES ($1, $2, $2, true)", id, start);
+        try
+        {
+            using var client = XapiHost.Client();
+            var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/PurgeCalls", """{ "period": { "All": true, "Stop": "2001-06-03T00:00:00Z" } }""");
+            Assert.True(status == HttpStatusCode.BadRequest, body);
+            Assert.Equal(1, await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id));
+            (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/PurgeCalls", """{ "period": { "Start": "2001-06-02T00:00:00Z", "Stop": "2001-06-03T00:00:00Z" } }""");
+            Assert.True(status == HttpStatusCode.NoContent, body);
+            for (var i = 0; i < 200 && await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id) > 0; i++) await Task.Delay(50);
+            Assert.Equal(0, await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id));
+        }
+        finally
+        {
+            await Sql("DELETE FROM cl_calls WHERE id = $1", id);
+        }
+    }
+
+    [Fact]
+    public async Task Purging_all_logs_erases_the_captures_and_measures_the_log_folders_again()
+    {
+        var logs = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Logs");
+        Directory.CreateDirectory(logs);
+        var capture = Path.Combine(logs, "test62.pcap");
+        File.WriteAllBytes(capture, new byte[4096]);
+        XapiHost.Ps.SetParameter("LOGS_USED_SPACE", "-1");
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/PurgeAllLogs");
+        Assert.True(status == HttpStatusCode.NoContent, body);
+        await Until(() => !File.Exists(capture) && XapiHost.Ps.GetParameterValue("LOGS_USED_SPACE") != "-1");
+        Assert.True(long.Parse(XapiHost.Ps.GetParameterValue("LOGS_USED_SPACE")) >= 0);
+    }
+
+    [Fact]
+    public async Task The_local_directory_is_listed_and_refused_on_a_hosted_system()
+    {
+        var root = Path.Combine(TestEnvironment.AppData, "dirs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(root, "alpha"));
+        Directory.CreateDirectory(Path.Combine(root, "beta"));
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/GetDirectoryInfo", $$"""{ "parameters": { "Path": "{{root}}", "Filesystem": "Local" } }""");
+        Assert.True(status == HttpStatusCode.OK, body);
+        var dirs = JsonDocument.Parse(body).RootElement.GetProperty("Dirs").EnumerateArray().Select(d => d.GetString()).Order();
+        Assert.Equal(["alpha", "beta"], dirs);
+        var hosted = XapiHost.Ps.GetParameterValue("HOSTED_BRIVOLIA");
+        XapiHost.Ps.SetParameter("HOSTED_BRIVOLIA", "1");
+        try
+        {
+            (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/GetDirectoryInfo", $$"""{ "parameters": { "Path": "{{root}}", "Filesystem": "Local" } }""");
+            Assert.True(status == HttpStatusCode.BadRequest, body);
+        }
+        finally
+        {
+            XapiHost.Ps.SetParameter("HOSTED_BRIVOLIA", hosted ?? "0");
+        }
+    }
+
+    [Fact]
+    public async Task DN_properties_are_created_read_changed_and_deleted_and_an_unknown_number_is_not_found()
+    {
+        var name = "XAPI_TEST_" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/DNProperties/Pbx.CreateDNProperty",
+            $$"""{ "dnNumber": "{{XapiHost.Owner}}", "property": { "Name": "{{name}}", "Value": "one" } }""");
+        Assert.True(status is HttpStatusCode.OK or HttpStatusCode.NoContent or HttpStatusCode.Created, body);
+        Assert.Equal("one", XapiHost.Ps.GetDNByNumber(XapiHost.Owner).GetPropertyValue(name));
+        (status, body) = await Send(client, HttpMethod.Get, $"/xapi/v1/DNProperties/Pbx.GetDNPropertyByName(dnNumber='{XapiHost.Owner}',name='{name}')");
+        Assert.True(status == HttpStatusCode.OK, body);
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/DNProperties/Pbx.UpdateDNProperty",
+            $$"""{ "dnNumber": "{{XapiHost.Owner}}", "property": { "Name": "{{name}}", "Value": "two" } }""");
+        Assert.True(status is HttpStatusCode.OK or HttpStatusCode.NoContent, body);
+        Assert.Equal("two", XapiHost.Ps.GetDNByNumber(XapiHost.Owner).GetPropertyValue(name));
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/DNProperties/Pbx.DeleteDNProperty",
+            $$"""{ "dnNumber": "{{XapiHost.Owner}}", "propertyName": "{{name}}" }""");
+        Assert.True(status is HttpStatusCode.OK or HttpStatusCode.NoContent, body);
+        Assert.Null(XapiHost.Ps.GetDNByNumber(XapiHost.Owner).GetPropertyValue(name));
+        (status, _) = await Send(client, HttpMethod.Get, "/xapi/v1/DNProperties/Pbx.GetPropertiesByDn(dnNumber='no-such-dn')");
         Assert.Equal(HttpStatusCode.NotFound, status);
     }
 }

@@ -1,0 +1,61 @@
+-- 062 (administration API): the event log with its department, the departments' names, the count
+-- of outbound calls and the ranged purge of the call history. Safe to run again.
+CREATE TABLE IF NOT EXISTS eventlog ();
+ALTER TABLE eventlog ADD COLUMN IF NOT EXISTS ideventlog serial;
+ALTER TABLE eventlog ADD COLUMN IF NOT EXISTS entrytype integer;
+ALTER TABLE eventlog ADD COLUMN IF NOT EXISTS source varchar;
+ALTER TABLE eventlog ADD COLUMN IF NOT EXISTS eventid integer;
+ALTER TABLE eventlog ADD COLUMN IF NOT EXISTS timegenerated timestamptz;
+ALTER TABLE eventlog ADD COLUMN IF NOT EXISTS params varchar[];
+ALTER TABLE eventlog ADD COLUMN IF NOT EXISTS group_dn varchar;
+CREATE TABLE IF NOT EXISTS eventmessage ();
+ALTER TABLE eventmessage ADD COLUMN IF NOT EXISTS eventid integer;
+ALTER TABLE eventmessage ADD COLUMN IF NOT EXISTS message varchar;
+CREATE TABLE IF NOT EXISTS dn ();
+ALTER TABLE dn ADD COLUMN IF NOT EXISTS iddn integer;
+ALTER TABLE dn ADD COLUMN IF NOT EXISTS value varchar;
+CREATE TABLE IF NOT EXISTS grp ();
+ALTER TABLE grp ADD COLUMN IF NOT EXISTS idgrp integer;
+ALTER TABLE grp ADD COLUMN IF NOT EXISTS fkiddn integer;
+ALTER TABLE grp ADD COLUMN IF NOT EXISTS name varchar;
+CREATE TABLE IF NOT EXISTS cl_calls ();
+ALTER TABLE cl_calls ADD COLUMN IF NOT EXISTS id integer;
+ALTER TABLE cl_calls ADD COLUMN IF NOT EXISTS start_time timestamptz;
+CREATE TABLE IF NOT EXISTS cl_participants ();
+ALTER TABLE cl_participants ADD COLUMN IF NOT EXISTS id integer;
+ALTER TABLE cl_participants ADD COLUMN IF NOT EXISTS call_id integer;
+ALTER TABLE cl_participants ADD COLUMN IF NOT EXISTS info_id integer;
+ALTER TABLE cl_participants ADD COLUMN IF NOT EXISTS is_inbound boolean;
+CREATE TABLE IF NOT EXISTS cl_segments ();
+ALTER TABLE cl_segments ADD COLUMN IF NOT EXISTS id integer;
+ALTER TABLE cl_segments ADD COLUMN IF NOT EXISTS call_id integer;
+CREATE TABLE IF NOT EXISTS cl_party_info ();
+ALTER TABLE cl_party_info ADD COLUMN IF NOT EXISTS id integer;
+
+-- Calls started in [start_dt, end_dt) with a participant the call went out to.
+CREATE OR REPLACE FUNCTION fn_get_outbound_calls_count(start_dt timestamptz, end_dt timestamptz)
+RETURNS bigint LANGUAGE sql STABLE AS $$
+    SELECT count(DISTINCT c.id)
+    FROM cl_calls c JOIN cl_participants p ON p.call_id = c.id
+    WHERE c.start_time >= start_dt AND c.start_time < end_dt AND p.is_inbound = false
+$$;
+
+-- Deletes the calls started in [period_from, period_to) (a NULL bound: open) with their segments,
+-- participants and the participants' party records; true when done.
+CREATE OR REPLACE FUNCTION delete_call_history(period_from timestamptz, period_to timestamptz)
+RETURNS boolean LANGUAGE plpgsql AS $$
+BEGIN
+    WITH calls AS (
+        SELECT id FROM cl_calls
+        WHERE (period_from IS NULL OR start_time >= period_from) AND (period_to IS NULL OR start_time < period_to)
+    ), segments AS (
+        DELETE FROM cl_segments s USING calls WHERE s.call_id = calls.id
+    ), participants AS (
+        DELETE FROM cl_participants p USING calls WHERE p.call_id = calls.id RETURNING p.info_id
+    ), parties AS (
+        DELETE FROM cl_party_info i USING participants WHERE i.id = participants.info_id
+    )
+    DELETE FROM cl_calls c USING calls WHERE c.id = calls.id;
+    RETURN true;
+END
+$$;
