@@ -111,9 +111,9 @@ namespace XAPI
             var backup = _phoneSystem.GetBackupSchedule();
 
             XAPI.Models.XSystemStatus result;
-            // Takes the first schedule option in the SystemUpdates category; when there is none,
+            // Takes the first schedule option in the PBX updates category; when there is none,
             // scheduledUpdate stays null and AutoUpdateEnabled later falls back to false.
-            var scheduledUpdate = _scheduleRepository.ReadSchedule().Options.FirstOrDefault(p => p.Key == ScheduleCategory.SystemUpdates)?.Value;
+            var scheduledUpdate = _scheduleRepository.ReadSchedule().Options.FirstOrDefault(p => p.Key == ScheduleCategory.UpdatesPbx)?.Value;
             DateTimeOffset lastCheckForUpdates;
             // Both update timestamps are stored as strings; a missing or unparsable value leaves
             // the parse flag false, and the result field is then set to null rather than a default

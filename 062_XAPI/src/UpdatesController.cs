@@ -131,7 +131,7 @@ namespace XAPI
         {
             var pbx =
                 _scheduleRepository.ReadSchedule().Options.FirstOrDefault(
-                    p => p.Key == ScheduleCategory.PbxUpdate)?.Value;
+                    p => p.Key == ScheduleCategory.UpdatesPbx)?.Value;
             // The schedule has no PbxUpdate entry, so there is nothing to report and a problem
             // response is returned.
             if (pbx == null)
@@ -200,7 +200,7 @@ namespace XAPI
             var old = _scheduleRepository.ReadSchedule();
             var pbx =
                 old.Options.FirstOrDefault(
-                    p => p.Key == ScheduleCategory.PbxUpdate)?.Value;
+                    p => p.Key == ScheduleCategory.UpdatesPbx)?.Value;
             if (pbx == null)
             {
                 return Problem("PBX Update is not found");
@@ -209,7 +209,7 @@ namespace XAPI
             // before the change, while pbx from old receives the edits.
             var current =
                 _scheduleRepository.ReadSchedule().Options.FirstOrDefault(
-                p => p.Key == ScheduleCategory.PbxUpdate)?.Value;
+                p => p.Key == ScheduleCategory.UpdatesPbx)?.Value;
             var validator = new ModelStack(this.ModelState);
 
             // Any AutoUpdateEnabled value, even false, is rejected when the phone system's hosted

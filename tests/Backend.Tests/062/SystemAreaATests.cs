@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using GenericUtilsNet;
 using Npgsql;
+using Microsoft.Extensions.DependencyInjection;
 using SOLLAVEX.Configuration;
 using Xunit;
 
@@ -225,7 +226,7 @@ public class SystemAreaATests
             var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/PurgeCalls", """{ "period": { "All": true, "Stop": "2001-06-03T00:00:00Z" } }""");
             Assert.True(status == HttpStatusCode.BadRequest, body);
             Assert.Equal(1, await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id));
-            (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/PurgeCalls", """{ "period": { "Start": "2001-06-02T00:00:00Z", "Stop": "2001-06-03T00:00:00Z" } }""");
+            (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/PurgeCalls", """{ "period": { "All": false, "Start": "2001-06-02T00:00:00Z", "Stop": "2001-06-03T00:00:00Z" } }""");
             Assert.True(status == HttpStatusCode.NoContent, body);
             for (var i = 0; i < 200 && await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id) > 0; i++) await Task.Delay(50);
             Assert.Equal(0, await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id));
@@ -296,5 +297,142 @@ public class SystemAreaATests
         Assert.Null(XapiHost.Ps.GetDNByNumber(XapiHost.Owner).GetPropertyValue(name));
         (status, _) = await Send(client, HttpMethod.Get, "/xapi/v1/DNProperties/Pbx.GetPropertiesByDn(dnNumber='no-such-dn')");
         Assert.Equal(HttpStatusCode.NotFound, status);
+    }
+
+    [Fact]
+    public async Task Multi_company_mode_is_set_by_a_global_admin_only()
+    {
+        var admin = "62" + Random.Shared.Next(100000, 999999);
+        var before = XapiHost.Ps.GetParameterValue("MULTICOMPANYMODE");
+        try
+        {
+            using var client = XapiHost.Client();
+            var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/SystemStatus/Pbx.SetMultiCompanyMode", """{ "enable": true }""");
+            Assert.True(status == HttpStatusCode.NoContent, body);
+            Assert.Equal("1", XapiHost.Ps.GetParameterValue("MULTICOMPANYMODE"));
+            // A system admin is an admin but not a global one.
+            using var systemAdmin = XapiHost.Client(admin, "system_admins");
+            (status, _) = await Send(systemAdmin, HttpMethod.Post, "/xapi/v1/SystemStatus/Pbx.SetMultiCompanyMode", """{ "enable": false }""");
+            Assert.Equal(HttpStatusCode.Forbidden, status);
+            Assert.Equal("1", XapiHost.Ps.GetParameterValue("MULTICOMPANYMODE"));
+        }
+        finally
+        {
+            XapiHost.Ps.SetParameter("MULTICOMPANYMODE", before ?? "0");
+            (XapiHost.Ps.GetDNByNumber(admin) as Extension)?.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task A_help_link_is_issued_for_the_caller_redeemed_once_and_its_period_is_bounded()
+    {
+        if (XapiHost.Ps.GetParameterValue("WEB_ROOT_EXT_SEC") == null) XapiHost.Ps.SetParameter("WEB_ROOT_EXT_SEC", "https://pbx.test.local:5001/");
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/SystemStatus/Pbx.GetRequestHelpLink(grantPeriodDays=3)");
+        Assert.True(status == HttpStatusCode.OK, body);
+        var link = JsonDocument.Parse(body).RootElement.GetProperty("value").GetString();
+        Assert.StartsWith(XapiHost.Ps.GetParameterValue("WEB_ROOT_EXT_SEC") + "#/support?token=", link);
+        var help = XapiHost.Services.GetRequiredService<XAPI.Services.IRequestHelpService>();
+        var token = link[(link.IndexOf("token=") + 6)..];
+        Assert.True(help.TryUnpackToken(token, out var data));
+        Assert.Equal(XapiHost.Owner, data.Value.user);
+        Assert.False(help.TryUnpackToken(token, out _));
+        (status, _) = await Send(client, HttpMethod.Get, "/xapi/v1/SystemStatus/Pbx.GetRequestHelpLink(grantPeriodDays=11)");
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+    }
+
+    [Fact]
+    public async Task The_activity_log_lists_its_numbers_and_filters_by_number_and_a_page_too_large_is_refused()
+    {
+        var logs = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Logs");
+        Directory.CreateDirectory(logs);
+        var file = Path.Combine(logs, "test62-" + Guid.NewGuid().ToString("N") + ".blrec");
+        var dn = "62" + Random.Shared.Next(100000, 999999);
+        File.WriteAllLines(file, [
+            $"2026-01-05T10:00:00Z\terror\t{dn}\tcall-{dn}\tRegistration of {dn} failed",
+            $"2026-01-05T10:00:01Z\tinfo\tother-{dn}\tcall-x{dn}\tSomething else",
+        ]);
+        try
+        {
+            using var client = XapiHost.Client();
+            var (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/ActivityLog/Pbx.GetFilter()");
+            Assert.True(status == HttpStatusCode.OK, body);
+            Assert.Contains($"\"Number\":\"{dn}\"", body);
+            (status, body) = await Send(client, HttpMethod.Get,
+                $"/xapi/v1/ActivityLog/Pbx.GetLogs(startDate=2026-01-01T00:00:00Z,endDate=2026-01-31T00:00:00Z,extension='{dn}',call=null,search=null,severity=null,top=10,skip=0)");
+            Assert.True(status == HttpStatusCode.OK, body);
+            var record = Assert.Single(JsonDocument.Parse(body).RootElement.GetProperty("value").EnumerateArray());
+            Assert.Contains($"Registration of {dn} failed", record.GetProperty("Message").GetString());
+            (status, body) = await Send(client, HttpMethod.Get,
+                $"/xapi/v1/ActivityLog/Pbx.GetLogs(startDate=2026-01-01T00:00:00Z,endDate=2026-01-31T00:00:00Z,extension='{dn}',call=null,search=null,severity=null,top=100001,skip=0)");
+            Assert.True(status == HttpStatusCode.BadRequest, body);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task The_support_package_is_a_zip_and_extra_logging_a_text()
+    {
+        using var client = XapiHost.Client();
+        using var response = await client.GetAsync("/xapi/v1/SupportInfo");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("application/zip", response.Content.Headers.ContentType?.MediaType);
+        using (var zip = new System.IO.Compression.ZipArchive(await response.Content.ReadAsStreamAsync()))
+            Assert.NotEmpty(zip.Entries);
+        using var extra = await client.GetAsync("/xapi/v1/ExtraLogging(network)");
+        Assert.Equal(HttpStatusCode.OK, extra.StatusCode);
+        Assert.NotEmpty(await extra.Content.ReadAsStringAsync());
+        using var user = XapiHost.Client("100", "users");
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/xapi/v1/SupportInfo")).StatusCode);
+    }
+
+    [Fact]
+    public async Task The_firewall_check_starts_and_stops_with_its_state()
+    {
+        // The STUN servers and the SIP-ALG detector are asked at this machine.
+        foreach (var name in new[] { "STUNSRV", "STUNSRV2", "STUNSRV3", "SIPALG_DETECTOR_HOST" })
+            XapiHost.Ps.SetParameter(name, "127.0.0.1");
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/Firewall/Pbx.StartCheck");
+        Assert.True(status == HttpStatusCode.NoContent, body);
+        (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/Firewall");
+        Assert.True(status == HttpStatusCode.OK, body);
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/Firewall/Pbx.StopCheck");
+        Assert.True(status == HttpStatusCode.NoContent, body);
+        JsonElement state = default;
+        for (var i = 0; i < 600; i++)
+        {
+            state = JsonDocument.Parse((await Send(client, HttpMethod.Get, "/xapi/v1/Firewall")).Body).RootElement;
+            if (!state.GetProperty("Running").GetBoolean()) break;
+            await Task.Delay(50);
+        }
+        Assert.False(state.GetProperty("Running").GetBoolean());
+        Assert.False(state.GetProperty("Stopping").GetBoolean());
+        Assert.False(string.IsNullOrEmpty(state.GetProperty("Html").GetString()));
+    }
+
+    [Fact]
+    public async Task The_update_schedule_is_read_and_changed_and_an_install_with_an_unknown_list_is_refused()
+    {
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/GetUpdateSettings()");
+        Assert.True(status == HttpStatusCode.OK, body);
+        var enabled = JsonDocument.Parse(body).RootElement.GetProperty("AutoUpdateEnabled").GetBoolean();
+        try
+        {
+            (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/SetUpdateSettings", $$"""{ "settings": { "AutoUpdateEnabled": {{(!enabled).ToString().ToLowerInvariant()}} } }""");
+            Assert.True(status == HttpStatusCode.NoContent, body);
+            (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/GetUpdateSettings()");
+            Assert.Equal(!enabled, JsonDocument.Parse(body).RootElement.GetProperty("AutoUpdateEnabled").GetBoolean());
+        }
+        finally
+        {
+            await Send(client, HttpMethod.Post, "/xapi/v1/SetUpdateSettings", $$"""{ "settings": { "AutoUpdateEnabled": {{enabled.ToString().ToLowerInvariant()}} } }""");
+        }
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/InstallUpdates", $$"""{ "install": { "Key": "{{Guid.NewGuid()}}", "Entries": [] } }""");
+        Assert.True(status == HttpStatusCode.InternalServerError, body);
     }
 }

@@ -47,7 +47,7 @@ public class SystemStatusTests
     {
         using var client = XapiHost.Client();
         var response = await client.PostAsync("/xapi/v1/SystemStatus/Pbx.RequestHelp", new StringContent(
-            """{ "description": { "IssueDescription": "phones do not register", "ReplyEmail": "admin@example.com", "Name": "Admin" } }""",
+            """{ "description": { "IssueDescription": "phones do not register", "ReplyEmail": "admin@example.com", "Name": "Admin", "GrantPeriodDays": 3 } }""",
             System.Text.Encoding.UTF8, "application/json"));
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.StatusCode == HttpStatusCode.BadRequest, body);

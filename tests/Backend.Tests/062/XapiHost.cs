@@ -53,7 +53,7 @@ namespace Backend.Tests.Part062;
 /// The management console's web host (067) as it hosts the administration API, until 067 joins:
 /// UsePhoneSystemHost over the run's app data folder with the modules 067 registers for the parts
 /// in the build and XAPIModule, MVC with AddXAPI(), the CORS and output-cache policies the
-/// controllers name, the console's access policies (<see cref="ConsolePolicyProvider"/>), Quartz
+/// controllers name, the console's access policies (<see cref="ConsolePolicyProvider"/>) and model-state filter, Quartz
 /// with the used-space jobs under the keys the API triggers, and a test sign-in whose claims are
 /// the ones 067's token carries: the basic claims and 040's ClaimsService's for the signed-in
 /// extension, asked from the caller's address. The container's start sets the API's in-process
@@ -141,6 +141,8 @@ internal static class XapiHost
                     });
                     services.AddQuartzHostedService();
                     services.AddSingleton<IScheduler>(prov => prov.GetRequiredService<ISchedulerFactory>().GetScheduler().Result);
+                    // The console's global filter: an action whose bound parameters failed validation is answered 400.
+                    services.Configure<Microsoft.AspNetCore.Mvc.MvcOptions>(o => o.Filters.Add(new ModelStateValidation()));
                     services.AddControllers().AddApplicationPart(typeof(SystemStatusController).Assembly).AddXAPI();
                 })
                 .Configure(app =>
@@ -248,6 +250,16 @@ internal static class XapiHost
             claims.AddRange(Context.RequestServices.GetRequiredService<IClaimsService>().GetClaims(dn, new TokenRequestContext(Context.GetRemoteIp(), "Webclient")));
             var identity = new ClaimsIdentity(claims, Scheme.Name);
             return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), Scheme.Name)));
+        }
+    }
+
+    /// <summary>The console's model-state filter (067): an action whose bound parameters failed validation does not run; 400 with the errors.</summary>
+    sealed class ModelStateValidation : Microsoft.AspNetCore.Mvc.Filters.ActionFilterAttribute
+    {
+        public override void OnActionExecuting(Microsoft.AspNetCore.Mvc.Filters.ActionExecutingContext context)
+        {
+            if (!context.ModelState.IsValid)
+                context.Result = new Microsoft.AspNetCore.Mvc.BadRequestObjectResult(context.ModelState);
         }
     }
 
