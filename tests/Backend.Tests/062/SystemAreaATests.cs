@@ -1,6 +1,9 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using GenericUtilsNet;
+using Npgsql;
+using Microsoft.Extensions.DependencyInjection;
 using SOLLAVEX.Configuration;
 using Xunit;
 
@@ -152,5 +155,286 @@ public class SystemAreaATests
         Assert.Null(XapiHost.Ps.GetTenant().GetPropertyValue(name));
         (status, _) = await Send(client, HttpMethod.Delete, $"/xapi/v1/TenantProperties('{name}')");
         Assert.Equal(HttpStatusCode.NotFound, status);
+    }
+
+    static readonly NpgsqlDataSource Db = NpgsqlDataSource.Create("Host=127.0.0.1;Port=5432;Username=phonesystem;Password=phonesystem;Database=database_single");
+
+    static async Task Sql(string sql, params object[] values)
+    {
+        await using var cmd = Db.CreateCommand(sql);
+        foreach (var value in values) cmd.Parameters.AddWithValue(value);
+        await cmd.ExecuteNonQueryAsync();
+    }
+
+    static async Task<long> Count(string sql, params object[] values)
+    {
+        await using var cmd = Db.CreateCommand(sql);
+        foreach (var value in values) cmd.Parameters.AddWithValue(value);
+        return Convert.ToInt64(await cmd.ExecuteScalarAsync());
+    }
+
+    [Fact]
+    public async Task Event_logs_are_listed_and_exported_and_a_non_admin_sees_only_the_own_groups_rows()
+    {
+        var eventId = Random.Shared.Next(620_000_000, 629_999_999);
+        var group = XapiHost.Ps.GetTenant().CreateGroup("EventLogs" + eventId,
+            [new RoleDescription { Name = "group_owners", RightsData = "<role name=\"group_owners\"/>" }]);
+        group.Save();
+        var owner = XapiHost.Ps.GetTenant().CreateExtension("62" + Random.Shared.Next(100000, 999999));
+        owner.GroupMembership = [group.CreateGroupMember(owner, "<role name=\"group_owners\"/>")];
+        owner.Save();
+        await Sql("INSERT INTO eventmessage (eventid, message) VALUES ($1, 'Trunk %1 is down')", eventId);
+        await Sql("INSERT INTO eventlog (entrytype, source, eventid, timegenerated, params, group_dn) VALUES (1, 'test', $1, now(), ARRAY['own'], $2), (1, 'test', $1, now(), ARRAY['other'], 'no-such-group')", eventId, group.Number);
+        try
+        {
+            using var admin = XapiHost.Client();
+            var (status, body) = await Send(admin, HttpMethod.Get, $"/xapi/v1/EventLogs?$filter=EventId eq {eventId}");
+            Assert.True(status == HttpStatusCode.OK, body);
+            Assert.Equal(2, JsonDocument.Parse(body).RootElement.GetProperty("value").GetArrayLength());
+            (status, body) = await Send(admin, HttpMethod.Get, "/xapi/v1/EventLogs/Pbx.DownloadEventLogs()");
+            Assert.True(status == HttpStatusCode.OK, body);
+            Assert.StartsWith("Level,Event ID,Date & Time,Details,Source,Department", body);
+            Assert.Contains("Trunk own is down", body);
+
+            using var groupOwner = XapiHost.Client(owner.Number);
+            (status, body) = await Send(groupOwner, HttpMethod.Get, $"/xapi/v1/EventLogs?$filter=EventId eq {eventId}");
+            Assert.True(status == HttpStatusCode.OK, body);
+            var row = Assert.Single(JsonDocument.Parse(body).RootElement.GetProperty("value").EnumerateArray());
+            Assert.Equal(group.Number, row.GetProperty("Group").GetString());
+            // Only admins purge the log.
+            (status, _) = await Send(groupOwner, HttpMethod.Post, "/xapi/v1/EventLogs/Pbx.PurgeEventLog");
+            Assert.Equal(HttpStatusCode.Forbidden, status);
+        }
+        finally
+        {
+            await Sql("DELETE FROM eventlog WHERE eventid = $1", eventId);
+            await Sql("DELETE FROM eventmessage WHERE eventid = $1", eventId);
+            XapiHost.Ps.GetByID<Extension>(owner.ID)?.Delete();
+            XapiHost.Ps.GetByID<Group>(group.ID)?.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task Calls_of_a_period_are_purged_and_a_period_with_all_is_refused()
+    {
+        var id = Random.Shared.Next(620_000_000, 629_999_999);
+        var start = new DateTimeOffset(2001, 6, 2, 10, 0, 0, TimeSpan.Zero);
+        await Sql("INSERT INTO cl_calls (id, start_time, end_time, is_answered) VALUES ($1, $2, $2, true)", id, start);
+        try
+        {
+            using var client = XapiHost.Client();
+            var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/PurgeCalls", """{ "period": { "All": true, "Stop": "2001-06-03T00:00:00Z" } }""");
+            Assert.True(status == HttpStatusCode.BadRequest, body);
+            Assert.Equal(1, await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id));
+            (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/PurgeCalls", """{ "period": { "All": false, "Start": "2001-06-02T00:00:00Z", "Stop": "2001-06-03T00:00:00Z" } }""");
+            Assert.True(status == HttpStatusCode.NoContent, body);
+            for (var i = 0; i < 200 && await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id) > 0; i++) await Task.Delay(50);
+            Assert.Equal(0, await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id));
+        }
+        finally
+        {
+            await Sql("DELETE FROM cl_calls WHERE id = $1", id);
+        }
+    }
+
+    [Fact]
+    public async Task Purging_all_logs_erases_the_captures_and_measures_the_log_folders_again()
+    {
+        var logs = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Logs");
+        Directory.CreateDirectory(logs);
+        var capture = Path.Combine(logs, "test62.pcap");
+        File.WriteAllBytes(capture, new byte[4096]);
+        XapiHost.Ps.SetParameter("LOGS_USED_SPACE", "-1");
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/PurgeAllLogs");
+        Assert.True(status == HttpStatusCode.NoContent, body);
+        await Until(() => !File.Exists(capture) && XapiHost.Ps.GetParameterValue("LOGS_USED_SPACE") != "-1");
+        Assert.True(long.Parse(XapiHost.Ps.GetParameterValue("LOGS_USED_SPACE")) >= 0);
+    }
+
+    [Fact]
+    public async Task The_local_directory_is_listed_and_refused_on_a_hosted_system()
+    {
+        var root = Path.Combine(TestEnvironment.AppData, "dirs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(root, "alpha"));
+        Directory.CreateDirectory(Path.Combine(root, "beta"));
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/GetDirectoryInfo", $$"""{ "parameters": { "Path": "{{root}}", "Filesystem": "Local" } }""");
+        Assert.True(status == HttpStatusCode.OK, body);
+        var dirs = JsonDocument.Parse(body).RootElement.GetProperty("Dirs").EnumerateArray().Select(d => d.GetString()).Order();
+        Assert.Equal(["alpha", "beta"], dirs);
+        var hosted = XapiHost.Ps.GetParameterValue("HOSTED_BRIVOLIA");
+        XapiHost.Ps.SetParameter("HOSTED_BRIVOLIA", "1");
+        try
+        {
+            (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/GetDirectoryInfo", $$"""{ "parameters": { "Path": "{{root}}", "Filesystem": "Local" } }""");
+            Assert.True(status == HttpStatusCode.BadRequest, body);
+        }
+        finally
+        {
+            XapiHost.Ps.SetParameter("HOSTED_BRIVOLIA", hosted ?? "0");
+        }
+    }
+
+    [Fact]
+    public async Task DN_properties_are_created_read_changed_and_deleted_and_an_unknown_number_is_not_found()
+    {
+        var name = "XAPI_TEST_" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/DNProperties/Pbx.CreateDNProperty",
+            $$"""{ "dnNumber": "{{XapiHost.Owner}}", "property": { "Name": "{{name}}", "Value": "one" } }""");
+        Assert.True(status is HttpStatusCode.OK or HttpStatusCode.NoContent or HttpStatusCode.Created, body);
+        Assert.Equal("one", XapiHost.Ps.GetDNByNumber(XapiHost.Owner).GetPropertyValue(name));
+        (status, body) = await Send(client, HttpMethod.Get, $"/xapi/v1/DNProperties/Pbx.GetDNPropertyByName(dnNumber='{XapiHost.Owner}',name='{name}')");
+        Assert.True(status == HttpStatusCode.OK, body);
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/DNProperties/Pbx.UpdateDNProperty",
+            $$"""{ "dnNumber": "{{XapiHost.Owner}}", "property": { "Name": "{{name}}", "Value": "two" } }""");
+        Assert.True(status is HttpStatusCode.OK or HttpStatusCode.NoContent, body);
+        Assert.Equal("two", XapiHost.Ps.GetDNByNumber(XapiHost.Owner).GetPropertyValue(name));
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/DNProperties/Pbx.DeleteDNProperty",
+            $$"""{ "dnNumber": "{{XapiHost.Owner}}", "propertyName": "{{name}}" }""");
+        Assert.True(status is HttpStatusCode.OK or HttpStatusCode.NoContent, body);
+        Assert.Null(XapiHost.Ps.GetDNByNumber(XapiHost.Owner).GetPropertyValue(name));
+        (status, _) = await Send(client, HttpMethod.Get, "/xapi/v1/DNProperties/Pbx.GetPropertiesByDn(dnNumber='no-such-dn')");
+        Assert.Equal(HttpStatusCode.NotFound, status);
+    }
+
+    [Fact]
+    public async Task Multi_company_mode_is_set_by_a_global_admin_only()
+    {
+        var admin = "62" + Random.Shared.Next(100000, 999999);
+        var before = XapiHost.Ps.GetParameterValue("MULTICOMPANYMODE");
+        try
+        {
+            using var client = XapiHost.Client();
+            var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/SystemStatus/Pbx.SetMultiCompanyMode", """{ "enable": true }""");
+            Assert.True(status == HttpStatusCode.NoContent, body);
+            Assert.Equal("1", XapiHost.Ps.GetParameterValue("MULTICOMPANYMODE"));
+            // A system admin is an admin but not a global one.
+            using var systemAdmin = XapiHost.Client(admin, "system_admins");
+            (status, _) = await Send(systemAdmin, HttpMethod.Post, "/xapi/v1/SystemStatus/Pbx.SetMultiCompanyMode", """{ "enable": false }""");
+            Assert.Equal(HttpStatusCode.Forbidden, status);
+            Assert.Equal("1", XapiHost.Ps.GetParameterValue("MULTICOMPANYMODE"));
+        }
+        finally
+        {
+            XapiHost.Ps.SetParameter("MULTICOMPANYMODE", before ?? "0");
+            (XapiHost.Ps.GetDNByNumber(admin) as Extension)?.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task A_help_link_is_issued_for_the_caller_redeemed_once_and_its_period_is_bounded()
+    {
+        if (XapiHost.Ps.GetParameterValue("WEB_ROOT_EXT_SEC") == null) XapiHost.Ps.SetParameter("WEB_ROOT_EXT_SEC", "https://pbx.test.local:5001/");
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/SystemStatus/Pbx.GetRequestHelpLink(grantPeriodDays=3)");
+        Assert.True(status == HttpStatusCode.OK, body);
+        var link = JsonDocument.Parse(body).RootElement.GetProperty("value").GetString();
+        Assert.StartsWith(XapiHost.Ps.GetParameterValue("WEB_ROOT_EXT_SEC") + "#/support?token=", link);
+        var help = XapiHost.Services.GetRequiredService<XAPI.Services.IRequestHelpService>();
+        var token = link[(link.IndexOf("token=") + 6)..];
+        Assert.True(help.TryUnpackToken(token, out var data));
+        Assert.Equal(XapiHost.Owner, data.Value.user);
+        Assert.False(help.TryUnpackToken(token, out _));
+        (status, _) = await Send(client, HttpMethod.Get, "/xapi/v1/SystemStatus/Pbx.GetRequestHelpLink(grantPeriodDays=11)");
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+    }
+
+    [Fact]
+    public async Task The_activity_log_lists_its_numbers_and_filters_by_number_and_a_page_too_large_is_refused()
+    {
+        var logs = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Logs");
+        Directory.CreateDirectory(logs);
+        var file = Path.Combine(logs, "test62-" + Guid.NewGuid().ToString("N") + ".blrec");
+        var dn = "62" + Random.Shared.Next(100000, 999999);
+        File.WriteAllLines(file, [
+            $"2026-01-05T10:00:00Z\terror\t{dn}\tcall-{dn}\tRegistration of {dn} failed",
+            $"2026-01-05T10:00:01Z\tinfo\tother-{dn}\tcall-x{dn}\tSomething else",
+        ]);
+        try
+        {
+            using var client = XapiHost.Client();
+            var (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/ActivityLog/Pbx.GetFilter()");
+            Assert.True(status == HttpStatusCode.OK, body);
+            Assert.Contains($"\"Number\":\"{dn}\"", body);
+            (status, body) = await Send(client, HttpMethod.Get,
+                $"/xapi/v1/ActivityLog/Pbx.GetLogs(startDate=2026-01-01T00:00:00Z,endDate=2026-01-31T00:00:00Z,extension='{dn}',call=null,search=null,severity=null,top=10,skip=0)");
+            Assert.True(status == HttpStatusCode.OK, body);
+            var record = Assert.Single(JsonDocument.Parse(body).RootElement.GetProperty("value").EnumerateArray());
+            Assert.Contains($"Registration of {dn} failed", record.GetProperty("Message").GetString());
+            (status, body) = await Send(client, HttpMethod.Get,
+                $"/xapi/v1/ActivityLog/Pbx.GetLogs(startDate=2026-01-01T00:00:00Z,endDate=2026-01-31T00:00:00Z,extension='{dn}',call=null,search=null,severity=null,top=100001,skip=0)");
+            Assert.True(status == HttpStatusCode.BadRequest, body);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task The_support_package_is_a_zip_and_extra_logging_a_text()
+    {
+        using var client = XapiHost.Client();
+        using var response = await client.GetAsync("/xapi/v1/SupportInfo");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("application/zip", response.Content.Headers.ContentType?.MediaType);
+        using (var zip = new System.IO.Compression.ZipArchive(await response.Content.ReadAsStreamAsync()))
+            Assert.NotEmpty(zip.Entries);
+        using var extra = await client.GetAsync("/xapi/v1/ExtraLogging(network)");
+        Assert.Equal(HttpStatusCode.OK, extra.StatusCode);
+        Assert.NotEmpty(await extra.Content.ReadAsStringAsync());
+        using var user = XapiHost.Client("100", "users");
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/xapi/v1/SupportInfo")).StatusCode);
+    }
+
+    [Fact]
+    public async Task The_firewall_check_starts_and_stops_with_its_state()
+    {
+        // The STUN servers and the SIP-ALG detector are asked at this machine.
+        foreach (var name in new[] { "STUNSRV", "STUNSRV2", "STUNSRV3", "SIPALG_DETECTOR_HOST" })
+            XapiHost.Ps.SetParameter(name, "127.0.0.1");
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/Firewall/Pbx.StartCheck");
+        Assert.True(status == HttpStatusCode.NoContent, body);
+        (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/Firewall");
+        Assert.True(status == HttpStatusCode.OK, body);
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/Firewall/Pbx.StopCheck");
+        Assert.True(status == HttpStatusCode.NoContent, body);
+        JsonElement state = default;
+        for (var i = 0; i < 600; i++)
+        {
+            state = JsonDocument.Parse((await Send(client, HttpMethod.Get, "/xapi/v1/Firewall")).Body).RootElement;
+            if (!state.GetProperty("Running").GetBoolean()) break;
+            await Task.Delay(50);
+        }
+        Assert.False(state.GetProperty("Running").GetBoolean());
+        Assert.False(state.GetProperty("Stopping").GetBoolean());
+        Assert.False(string.IsNullOrEmpty(state.GetProperty("Html").GetString()));
+    }
+
+    [Fact]
+    public async Task The_update_schedule_is_read_and_changed_and_an_install_with_an_unknown_list_is_refused()
+    {
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/GetUpdateSettings()");
+        Assert.True(status == HttpStatusCode.OK, body);
+        var enabled = JsonDocument.Parse(body).RootElement.GetProperty("AutoUpdateEnabled").GetBoolean();
+        try
+        {
+            (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/SetUpdateSettings", $$"""{ "settings": { "AutoUpdateEnabled": {{(!enabled).ToString().ToLowerInvariant()}} } }""");
+            Assert.True(status == HttpStatusCode.NoContent, body);
+            (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/GetUpdateSettings()");
+            Assert.Equal(!enabled, JsonDocument.Parse(body).RootElement.GetProperty("AutoUpdateEnabled").GetBoolean());
+        }
+        finally
+        {
+            await Send(client, HttpMethod.Post, "/xapi/v1/SetUpdateSettings", $$"""{ "settings": { "AutoUpdateEnabled": {{enabled.ToString().ToLowerInvariant()}} } }""");
+        }
+        // The licence's review status allows updates; a list key that no list request gave is refused.
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/InstallUpdates", $$"""{ "install": { "Key": "{{Guid.NewGuid()}}", "Entries": [] } }""");
+        Assert.True(status == HttpStatusCode.InternalServerError, body);
+        Assert.Contains("Requested update not found", body);
     }
 }
