@@ -433,15 +433,15 @@ public static class XAPIModelBuilder
         functions.Collection.Action("DeleteCompanyByNumber").Parameter<string>("number").NonNullable();
         functions.Collection.Action("DeleteCompanyById").Parameter<int>("id").NonNullable();
         functions.Function("GetRestrictions").Returns<XRestrictions>().NonNullable();
-        // Both licenseKey and groupId are required strings. The group is named in the body, not in
-        // the URL key.
+        // licenseKey is a required string and GroupId the group's required id, as the controller
+        // binds them. The group is named in the body, not in the URL key.
         var replaceKey = functions.Collection.Action("ReplaceGroupLicenseKey");
         replaceKey.Parameter<string>("licenseKey").NonNullable();
-        replaceKey.Parameter<string>("groupId").NonNullable();
+        replaceKey.Parameter<int>("GroupId").NonNullable();
         functions.Collection.Action("UnlinkGroupPartner");
         var linkPartner = functions.Collection.Action("LinkGroupPartner");
         linkPartner.Parameter<string>("resellerId").NonNullable();
-        linkPartner.Parameter<string>("groupId").NonNullable();
+        linkPartner.Parameter<int>("GroupId").NonNullable();
     }
 
     /// <summary>

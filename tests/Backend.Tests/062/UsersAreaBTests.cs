@@ -285,7 +285,7 @@ public class UsersAreaBTests
         try
         {
             // An admin signed in as 62919.
-            using var client = XapiHost.Client("62919");
+            using var client = XapiHost.Client("62919", "system_admins");
             var refusedOperator = await client.DeleteAsync($"/xapi/v1/Users({op.ID})");
             Assert.Contains("OPERATOR_CANNOT_BE_DELETED", await Body(refusedOperator));
             Assert.Equal(HttpStatusCode.BadRequest, refusedOperator.StatusCode);
