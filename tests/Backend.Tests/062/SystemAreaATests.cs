@@ -1,6 +1,8 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using GenericUtilsNet;
+using Npgsql;
 using SOLLAVEX.Configuration;
 using Xunit;
 
@@ -29,5 +31,270 @@ public class SystemAreaATests
         Assert.NotNull(XapiHost.Ps.GetParameterValue("ENL"));
         (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/Parameters/Pbx.GetParameterByName(name='ENL')");
         Assert.True(status == HttpStatusCode.NotFound, body);
+    }
+
+    [Fact]
+    public async Task Licence_refresh_key_replace_and_partner_calls_are_refused_by_the_licence_servers()
+    {
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/LicenseStatus");
+        Assert.True(status == HttpStatusCode.OK, body);
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/LicenseStatus/Pbx.RefreshLicenseStatus");
+        Assert.True(status == HttpStatusCode.InternalServerError, body);
+        // The partner lookup reaches the refusing stand-in, which answers 403: the generic reseller error.
+        var asked = XapiHost.Erp.Requests.Count;
+        (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/LicenseStatus/Pbx.PartnerInfo(resellerId='1234')");
+        Assert.True(status == HttpStatusCode.InternalServerError, body);
+        Assert.Contains("license_error.ResellerOtherError", body);
+        Assert.Contains("GET /api/key/ResellerInfo?resellerId=1234", XapiHost.Erp.Requests.Skip(asked));
+        // A partner id that is not a number is refused before any call.
+        (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/LicenseStatus/Pbx.PartnerInfo(resellerId='12a')");
+        Assert.True(status == HttpStatusCode.BadRequest, body);
+        Assert.Contains("WARNINGS.XAPI.INVALID", body);
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/LicenseStatus/Pbx.UnlinkPartner");
+        Assert.True(status == HttpStatusCode.InternalServerError, body);
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/LicenseStatus/Pbx.ReplaceLicenseKey", """{ "licenseKey": "ABCD-EFGH-IJKL-MNOP" }""");
+        Assert.True(status is HttpStatusCode.InternalServerError or HttpStatusCode.BadRequest, body);
+        Assert.Null(XapiHost.Ps.GetParameterValue("PBX_LICKEY") is { Length: > 0 } key && key.Contains("ABCD") ? key : null);
+    }
+
+    [Fact]
+    public async Task Services_are_listed_and_started_and_stopped_through_the_service_manager()
+    {
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/Services");
+        Assert.True(status == HttpStatusCode.OK, body);
+        var nginx = JsonDocument.Parse(body).RootElement.GetProperty("value").EnumerateArray().Single(s => s.GetProperty("Name").GetString() == "nginx");
+        // The web server the console runs behind is not offered for start and stop.
+        Assert.False(nginx.GetProperty("StartStopEnabled").GetBoolean());
+
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/Services/Pbx.Start", """{ "options": { "ServiceNames": ["postgresql"] } }""");
+        Assert.True(status == HttpStatusCode.NoContent, body);
+        var active = Path.Combine(XapiHost.SystemctlState, "postgresql.active");
+        await Until(() => File.Exists(active));
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/Services/Pbx.Stop", """{ "options": { "ServiceNames": ["postgresql"] } }""");
+        Assert.True(status == HttpStatusCode.NoContent, body);
+        await Until(() => !File.Exists(active));
+    }
+
+    static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public async Task Active_calls_are_listed_and_a_dropped_call_leaves_the_list()
+    {
+        var callId = Random.Shared.Next(62_000_000, 62_999_999);
+        var leg = new ActiveConnection { CallID = callId, InternalParty = XapiHost.Ps.GetDNByNumber(XapiHost.Owner), ExternalParty = "+15550162", Status = ConnectionStatus.Connected };
+        leg.Save();
+        try
+        {
+            using var client = XapiHost.Client();
+            string body = null;
+            await Until(() => (body = Send(client, HttpMethod.Get, "/xapi/v1/ActiveCalls").Result.Body).Contains($"\"Id\":{callId}"));
+            var (status, dropBody) = await Send(client, HttpMethod.Post, $"/xapi/v1/ActiveCalls({callId})/Pbx.DropCall");
+            Assert.True(status == HttpStatusCode.NoContent, dropBody);
+            Assert.Empty(XapiHost.Ps.GetCallParticipants(callId));
+            await Until(() => !Send(client, HttpMethod.Get, "/xapi/v1/ActiveCalls").Result.Body.Contains($"\"Id\":{callId}"));
+        }
+        finally
+        {
+            XapiHost.Ps.GetByID<ActiveConnection>(leg.ID)?.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task Definitions_tell_a_system_owner_exists_and_the_routes_to_a_number()
+    {
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/Defs/Pbx.HasSystemOwner()");
+        Assert.True(status == HttpStatusCode.OK, body);
+        Assert.True(JsonDocument.Parse(body).RootElement.GetProperty("value").GetBoolean());
+        (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/Defs?$select=Id");
+        Assert.True(status == HttpStatusCode.OK, body);
+        // A number that is no DN gets no routes entry.
+        var owner = XapiHost.Ps.GetDNByNumber(XapiHost.Owner).ID;
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/Defs/Pbx.GetRoutes", $$"""{ "ids": [{{owner}}, -5] }""");
+        Assert.True(status == HttpStatusCode.OK, body);
+        var routes = JsonDocument.Parse(body).RootElement.GetProperty("value");
+        Assert.Equal(owner, routes.EnumerateArray().Single().GetProperty("Id").GetInt32());
+    }
+
+    [Fact]
+    public async Task Countries_and_network_interfaces_are_listed()
+    {
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/Countries?$filter=ErpCode eq 'US'");
+        Assert.True(status == HttpStatusCode.OK, body);
+        Assert.NotEmpty(JsonDocument.Parse(body).RootElement.GetProperty("value").EnumerateArray());
+        (status, body) = await Send(client, HttpMethod.Get, "/xapi/v1/NetworkInterfaces");
+        Assert.True(status == HttpStatusCode.OK, body);
+        Assert.NotEmpty(JsonDocument.Parse(body).RootElement.GetProperty("value").EnumerateArray());
+        // Without a sign-in the interfaces are not listed.
+        using var anonymous = XapiHost.Client();
+        anonymous.DefaultRequestHeaders.Remove("X-Test-User");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Send(anonymous, HttpMethod.Get, "/xapi/v1/NetworkInterfaces")).Status);
+    }
+
+    [Fact]
+    public async Task Tenant_properties_are_created_changed_and_removed()
+    {
+        var name = "XAPI_TEST_" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/TenantProperties", $$"""{ "Name": "{{name}}", "Value": "one", "Description": "test" }""");
+        Assert.True(status == HttpStatusCode.Created, body);
+        Assert.Equal("one", XapiHost.Ps.GetTenant().GetPropertyValue(name));
+        (status, body) = await Send(client, HttpMethod.Patch, $"/xapi/v1/TenantProperties('{name}')", """{ "Value": "two" }""");
+        Assert.True(status is HttpStatusCode.OK or HttpStatusCode.NoContent, body);
+        Assert.Equal("two", XapiHost.Ps.GetTenant().GetPropertyValue(name));
+        (status, body) = await Send(client, HttpMethod.Delete, $"/xapi/v1/TenantProperties('{name}')");
+        Assert.True(status == HttpStatusCode.NoContent, body);
+        Assert.Null(XapiHost.Ps.GetTenant().GetPropertyValue(name));
+        (status, _) = await Send(client, HttpMethod.Delete, $"/xapi/v1/TenantProperties('{name}')");
+        Assert.Equal(HttpStatusCode.NotFound, status);
+    }
+
+    static readonly NpgsqlDataSource Db = NpgsqlDataSource.Create("Host=127.0.0.1;Port=5432;Username=phonesystem;Password=phonesystem;Database=database_single");
+
+    static async Task Sql(string sql, params object[] values)
+    {
+        await using var cmd = Db.CreateCommand(sql);
+        foreach (var value in values) cmd.Parameters.AddWithValue(value);
+        await cmd.ExecuteNonQueryAsync();
+    }
+
+    static async Task<long> Count(string sql, params object[] values)
+    {
+        await using var cmd = Db.CreateCommand(sql);
+        foreach (var value in values) cmd.Parameters.AddWithValue(value);
+        return Convert.ToInt64(await cmd.ExecuteScalarAsync());
+    }
+
+    [Fact]
+    public async Task Event_logs_are_listed_and_exported_and_a_non_admin_sees_only_the_own_groups_rows()
+    {
+        var eventId = Random.Shared.Next(620_000_000, 629_999_999);
+        var group = XapiHost.Ps.GetTenant().CreateGroup("EventLogs" + eventId,
+            [new RoleDescription { Name = "group_owners", RightsData = "<role name=\"group_owners\"/>" }]);
+        group.Save();
+        var owner = XapiHost.Ps.GetTenant().CreateExtension("62" + Random.Shared.Next(100000, 999999));
+        owner.GroupMembership = [group.CreateGroupMember(owner, "<role name=\"group_owners\"/>")];
+        owner.Save();
+        await Sql("INSERT INTO eventmessage (eventid, message) VALUES ($1, 'Trunk %1 is down')", eventId);
+        await Sql("INSERT INTO eventlog (entrytype, source, eventid, timegenerated, params, group_dn) VALUES (1, 'test', $1, now(), ARRAY['own'], $2), (1, 'test', $1, now(), ARRAY['other'], 'no-such-group')", eventId, group.Number);
+        try
+        {
+            using var admin = XapiHost.Client();
+            var (status, body) = await Send(admin, HttpMethod.Get, $"/xapi/v1/EventLogs?$filter=EventId eq {eventId}");
+            Assert.True(status == HttpStatusCode.OK, body);
+            Assert.Equal(2, JsonDocument.Parse(body).RootElement.GetProperty("value").GetArrayLength());
+            (status, body) = await Send(admin, HttpMethod.Get, "/xapi/v1/EventLogs/Pbx.DownloadEventLogs()");
+            Assert.True(status == HttpStatusCode.OK, body);
+            Assert.StartsWith("Level,Event ID,Date & Time,Details,Source,Department", body);
+            Assert.Contains("Trunk own is down", body);
+
+            using var groupOwner = XapiHost.Client(owner.Number);
+            (status, body) = await Send(groupOwner, HttpMethod.Get, $"/xapi/v1/EventLogs?$filter=EventId eq {eventId}");
+            Assert.True(status == HttpStatusCode.OK, body);
+            var row = Assert.Single(JsonDocument.Parse(body).RootElement.GetProperty("value").EnumerateArray());
+            Assert.Equal(group.Number, row.GetProperty("Group").GetString());
+            // Only admins purge the log.
+            (status, _) = await Send(groupOwner, HttpMethod.Post, "/xapi/v1/EventLogs/Pbx.PurgeEventLog");
+            Assert.Equal(HttpStatusCode.Forbidden, status);
+        }
+        finally
+        {
+            await Sql("DELETE FROM eventlog WHERE eventid = $1", eventId);
+            await Sql("DELETE FROM eventmessage WHERE eventid = $1", eventId);
+            XapiHost.Ps.GetByID<Extension>(owner.ID)?.Delete();
+            XapiHost.Ps.GetByID<Group>(group.ID)?.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task Calls_of_a_period_are_purged_and_a_period_with_all_is_refused()
+    {
+        var id = Random.Shared.Next(620_000_000, 629_999_999);
+        var start = new DateTimeOffset(2001, 6, 2, 10, 0, 0, TimeSpan.Zero);
+        await Sql("INSERT INTO cl_calls (id, start_time, end_time, is_answered) VALUES ($1, $2, $2, true)", id, start);
+        try
+        {
+            using var client = XapiHost.Client();
+            var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/PurgeCalls", """{ "period": { "All": true, "Stop": "2001-06-03T00:00:00Z" } }""");
+            Assert.True(status == HttpStatusCode.BadRequest, body);
+            Assert.Equal(1, await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id));
+            (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/PurgeCalls", """{ "period": { "Start": "2001-06-02T00:00:00Z", "Stop": "2001-06-03T00:00:00Z" } }""");
+            Assert.True(status == HttpStatusCode.NoContent, body);
+            for (var i = 0; i < 200 && await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id) > 0; i++) await Task.Delay(50);
+            Assert.Equal(0, await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id));
+        }
+        finally
+        {
+            await Sql("DELETE FROM cl_calls WHERE id = $1", id);
+        }
+    }
+
+    [Fact]
+    public async Task Purging_all_logs_erases_the_captures_and_measures_the_log_folders_again()
+    {
+        var logs = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Logs");
+        Directory.CreateDirectory(logs);
+        var capture = Path.Combine(logs, "test62.pcap");
+        File.WriteAllBytes(capture, new byte[4096]);
+        XapiHost.Ps.SetParameter("LOGS_USED_SPACE", "-1");
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/PurgeAllLogs");
+        Assert.True(status == HttpStatusCode.NoContent, body);
+        await Until(() => !File.Exists(capture) && XapiHost.Ps.GetParameterValue("LOGS_USED_SPACE") != "-1");
+        Assert.True(long.Parse(XapiHost.Ps.GetParameterValue("LOGS_USED_SPACE")) >= 0);
+    }
+
+    [Fact]
+    public async Task The_local_directory_is_listed_and_refused_on_a_hosted_system()
+    {
+        var root = Path.Combine(TestEnvironment.AppData, "dirs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(root, "alpha"));
+        Directory.CreateDirectory(Path.Combine(root, "beta"));
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/GetDirectoryInfo", $$"""{ "parameters": { "Path": "{{root}}", "Filesystem": "Local" } }""");
+        Assert.True(status == HttpStatusCode.OK, body);
+        var dirs = JsonDocument.Parse(body).RootElement.GetProperty("Dirs").EnumerateArray().Select(d => d.GetString()).Order();
+        Assert.Equal(["alpha", "beta"], dirs);
+        var hosted = XapiHost.Ps.GetParameterValue("HOSTED_BRIVOLIA");
+        XapiHost.Ps.SetParameter("HOSTED_BRIVOLIA", "1");
+        try
+        {
+            (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/GetDirectoryInfo", $$"""{ "parameters": { "Path": "{{root}}", "Filesystem": "Local" } }""");
+            Assert.True(status == HttpStatusCode.BadRequest, body);
+        }
+        finally
+        {
+            XapiHost.Ps.SetParameter("HOSTED_BRIVOLIA", hosted ?? "0");
+        }
+    }
+
+    [Fact]
+    public async Task DN_properties_are_created_read_changed_and_deleted_and_an_unknown_number_is_not_found()
+    {
+        var name = "XAPI_TEST_" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+        using var client = XapiHost.Client();
+        var (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/DNProperties/Pbx.CreateDNProperty",
+            $$"""{ "dnNumber": "{{XapiHost.Owner}}", "property": { "Name": "{{name}}", "Value": "one" } }""");
+        Assert.True(status is HttpStatusCode.OK or HttpStatusCode.NoContent or HttpStatusCode.Created, body);
+        Assert.Equal("one", XapiHost.Ps.GetDNByNumber(XapiHost.Owner).GetPropertyValue(name));
+        (status, body) = await Send(client, HttpMethod.Get, $"/xapi/v1/DNProperties/Pbx.GetDNPropertyByName(dnNumber='{XapiHost.Owner}',name='{name}')");
+        Assert.True(status == HttpStatusCode.OK, body);
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/DNProperties/Pbx.UpdateDNProperty",
+            $$"""{ "dnNumber": "{{XapiHost.Owner}}", "property": { "Name": "{{name}}", "Value": "two" } }""");
+        Assert.True(status is HttpStatusCode.OK or HttpStatusCode.NoContent, body);
+        Assert.Equal("two", XapiHost.Ps.GetDNByNumber(XapiHost.Owner).GetPropertyValue(name));
+        (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/DNProperties/Pbx.DeleteDNProperty",
+            $$"""{ "dnNumber": "{{XapiHost.Owner}}", "propertyName": "{{name}}" }""");
+        Assert.True(status is HttpStatusCode.OK or HttpStatusCode.NoContent, body);
+        Assert.Null(XapiHost.Ps.GetDNByNumber(XapiHost.Owner).GetPropertyValue(name));
+        (status, _) = await Send(client, HttpMethod.Get, "/xapi/v1/DNProperties/Pbx.GetPropertiesByDn(dnNumber='no-such-dn')");
+        Assert.Equal(HttpStatusCode.NotFound, status);
     }
 }
