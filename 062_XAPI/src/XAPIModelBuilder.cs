@@ -421,7 +421,7 @@ public static class XAPIModelBuilder
 
     /// <summary>
     /// Groups get the renamed Group type. Collection actions here address a group by number, id or
-    /// groupId, while the MyGroup operations in GetXAPIEdmModelV1 bind to a single group.
+    /// GroupId, while the MyGroup operations in GetXAPIEdmModelV1 bind to a single group.
     /// </summary>
     private static void AddGroups(this ODataConventionModelBuilder builder)
     {
@@ -438,7 +438,7 @@ public static class XAPIModelBuilder
         var replaceKey = functions.Collection.Action("ReplaceGroupLicenseKey");
         replaceKey.Parameter<string>("licenseKey").NonNullable();
         replaceKey.Parameter<int>("GroupId").NonNullable();
-        functions.Collection.Action("UnlinkGroupPartner");
+        functions.Collection.Action("UnlinkGroupPartner").Parameter<int>("GroupId").NonNullable();
         var linkPartner = functions.Collection.Action("LinkGroupPartner");
         linkPartner.Parameter<string>("resellerId").NonNullable();
         linkPartner.Parameter<int>("GroupId").NonNullable();

@@ -91,6 +91,7 @@ public class GroupsAreaBTests
     {
         var group = GroupHelper.CreateGroup(XapiHost.Ps, "AreaB Company");
         group.SetProperty("SUBSCRIPTION", "AREA-BCMP-KEY0-0001");
+        group.SetProperty("STARTUP_RESELLER_ID", "62");
         group.Save();
         var owner = UsersAreaBTests.NewExtension("62938", firstName: "Owner");
         owner.GroupMembership = [group.CreateGroupMember(owner, "<role name=\"group_owners\"/>")];
@@ -115,6 +116,13 @@ public class GroupsAreaBTests
             var refusedBody = await Body(refused);
             Assert.True(refused.StatusCode == HttpStatusCode.InternalServerError, refusedBody);
             Assert.Contains("license_error.OtherError", refusedBody);
+
+            // Unlinking the company's partner is refused by the licence server too; the link stays.
+            var unlink = await client.PostAsync("/xapi/v1/Groups/Pbx.UnlinkGroupPartner", Json($$"""{ "GroupId": {{group.ID}} }"""));
+            var unlinkBody = await Body(unlink);
+            Assert.True(unlink.StatusCode == HttpStatusCode.InternalServerError, unlinkBody);
+            Assert.Contains("license_error.ResellerOtherError", unlinkBody);
+            Assert.Equal("62", XapiHost.Ps.GetByID<Group>(group.ID).GetPropertyValue("STARTUP_RESELLER_ID"));
         }
         finally
         {
