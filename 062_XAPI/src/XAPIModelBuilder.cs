@@ -421,7 +421,7 @@ public static class XAPIModelBuilder
 
     /// <summary>
     /// Groups get the renamed Group type. Collection actions here address a group by number, id or
-    /// groupId, while the MyGroup operations in GetXAPIEdmModelV1 bind to a single group.
+    /// GroupId, while the MyGroup operations in GetXAPIEdmModelV1 bind to a single group.
     /// </summary>
     private static void AddGroups(this ODataConventionModelBuilder builder)
     {
@@ -433,15 +433,15 @@ public static class XAPIModelBuilder
         functions.Collection.Action("DeleteCompanyByNumber").Parameter<string>("number").NonNullable();
         functions.Collection.Action("DeleteCompanyById").Parameter<int>("id").NonNullable();
         functions.Function("GetRestrictions").Returns<XRestrictions>().NonNullable();
-        // Both licenseKey and groupId are required strings. The group is named in the body, not in
-        // the URL key.
+        // licenseKey is a required string and GroupId the group's required id, as the controller
+        // binds them. The group is named in the body, not in the URL key.
         var replaceKey = functions.Collection.Action("ReplaceGroupLicenseKey");
         replaceKey.Parameter<string>("licenseKey").NonNullable();
-        replaceKey.Parameter<string>("groupId").NonNullable();
-        functions.Collection.Action("UnlinkGroupPartner");
+        replaceKey.Parameter<int>("GroupId").NonNullable();
+        functions.Collection.Action("UnlinkGroupPartner").Parameter<int>("GroupId").NonNullable();
         var linkPartner = functions.Collection.Action("LinkGroupPartner");
         linkPartner.Parameter<string>("resellerId").NonNullable();
-        linkPartner.Parameter<string>("groupId").NonNullable();
+        linkPartner.Parameter<int>("GroupId").NonNullable();
     }
 
     /// <summary>

@@ -57,6 +57,82 @@ public class GroupsAreaBTests
     }
 
     [Fact]
+    public async Task A_groups_licence_key_replacement_is_refused_by_the_licence_server()
+    {
+        var group = GroupHelper.CreateGroup(XapiHost.Ps, "AreaB Licensed");
+        group.SetProperty("SUBSCRIPTION", "AREA-BOLD-KEY0-0001");
+        group.Save();
+        try
+        {
+            using var client = XapiHost.Client();
+            var before = XapiHost.Erp.Requests.Count;
+            var refused = await client.PostAsync("/xapi/v1/Groups/Pbx.ReplaceGroupLicenseKey", Json($$"""{ "GroupId": {{group.ID}}, "licenseKey": "AREA-BNEW-KEY0-0002" }"""));
+            var body = await Body(refused);
+            Assert.True(refused.StatusCode == HttpStatusCode.InternalServerError, body);
+            Assert.Contains("license_error.OtherError", body);
+            Assert.True(XapiHost.Erp.Requests.Count > before);
+            // The group keeps its key.
+            Assert.Equal("AREA-BOLD-KEY0-0001", XapiHost.Ps.GetByID<Group>(group.ID).GetPropertyValue("SUBSCRIPTION"));
+
+            // A group that is not there.
+            var unknown = await client.PostAsync("/xapi/v1/Groups/Pbx.ReplaceGroupLicenseKey", Json("""{ "GroupId": 987654321, "licenseKey": "AREA-BNEW-KEY0-0002" }"""));
+            var unknownBody = await Body(unknown);
+            Assert.True(unknown.StatusCode == HttpStatusCode.BadRequest, unknownBody);
+            Assert.Contains("groupId", unknownBody);
+        }
+        finally
+        {
+            XapiHost.Ps.GetByID<Group>(group.ID)?.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task A_group_owner_reads_their_group_and_its_members_may_not_rename_it_and_a_key_replacement_is_refused_by_the_licence_server()
+    {
+        var group = GroupHelper.CreateGroup(XapiHost.Ps, "AreaB Company");
+        group.SetProperty("SUBSCRIPTION", "AREA-BCMP-KEY0-0001");
+        group.SetProperty("STARTUP_RESELLER_ID", "62");
+        group.Save();
+        var owner = UsersAreaBTests.NewExtension("62938", firstName: "Owner");
+        owner.GroupMembership = [group.CreateGroupMember(owner, "<role name=\"group_owners\"/>")];
+        owner.Save();
+        // The own group is a company's: multi-company mode.
+        XapiHost.Ps.SetParameter("MULTICOMPANYMODE", "1");
+        try
+        {
+            using var client = XapiHost.Client("62938");
+            var read = await client.GetAsync("/xapi/v1/MyGroup");
+            var body = await Body(read);
+            Assert.True(read.StatusCode == HttpStatusCode.OK, body);
+            Assert.Equal("AreaB Company", JsonDocument.Parse(body).RootElement.GetProperty("Name").GetString());
+            var members = JsonDocument.Parse(await client.GetStringAsync("/xapi/v1/MyGroup/Members")).RootElement.GetProperty("value");
+            Assert.Contains(members.EnumerateArray(), m => m.GetProperty("Number").GetString() == "62938");
+
+            var renamed = await client.PatchAsync("/xapi/v1/MyGroup", Json("""{ "Name": "Other" }"""));
+            Assert.Equal(HttpStatusCode.Forbidden, renamed.StatusCode);
+            Assert.Equal("AreaB Company", XapiHost.Ps.GetByID<Group>(group.ID).Name);
+
+            var refused = await client.PostAsync("/xapi/v1/MyGroup/Pbx.ReplaceMyGroupLicenseKey", Json("""{ "licenseKey": "AREA-BCMP-KEY0-0002" }"""));
+            var refusedBody = await Body(refused);
+            Assert.True(refused.StatusCode == HttpStatusCode.InternalServerError, refusedBody);
+            Assert.Contains("license_error.OtherError", refusedBody);
+
+            // Unlinking the company's partner is refused by the licence server too; the link stays.
+            var unlink = await client.PostAsync("/xapi/v1/Groups/Pbx.UnlinkGroupPartner", Json($$"""{ "GroupId": {{group.ID}} }"""));
+            var unlinkBody = await Body(unlink);
+            Assert.True(unlink.StatusCode == HttpStatusCode.InternalServerError, unlinkBody);
+            Assert.Contains("license_error.ResellerOtherError", unlinkBody);
+            Assert.Equal("62", XapiHost.Ps.GetByID<Group>(group.ID).GetPropertyValue("STARTUP_RESELLER_ID"));
+        }
+        finally
+        {
+            XapiHost.Ps.SetParameter("MULTICOMPANYMODE", "0");
+            UsersAreaBTests.Remove("62938");
+            XapiHost.Ps.GetByID<Group>(group.ID)?.Delete();
+        }
+    }
+
+    [Fact]
     public async Task The_built_in_group_is_not_deleted()
     {
         // The default group every installed system has.
@@ -166,7 +242,9 @@ public class GroupsAreaBTests
     public async Task A_user_schedules_a_report_reads_patches_and_deletes_it_and_an_invalid_recipient_is_refused()
     {
         UsersAreaBTests.NewExtension("62936");
-        using var client = XapiHost.Client("62936", "system_admins,GlobalAdmin");
+        // In multi-company mode the reports policy asks no Paid, which the unlicensed system never has.
+        XapiHost.Ps.SetParameter("MULTICOMPANYMODE", "1");
+        using var client = XapiHost.Client("62936", "system_owners");
         int? id = null;
         try
         {
@@ -193,7 +271,7 @@ public class GroupsAreaBTests
             Assert.Contains("EmailAddresses", invalidBody);
 
             // Another user does not see it.
-            using var other = XapiHost.Client("000", "system_owners,GlobalAdmin");
+            using var other = XapiHost.Client();
             Assert.Equal(HttpStatusCode.NotFound, (await other.GetAsync($"/xapi/v1/ScheduledReports({id})")).StatusCode);
 
             var deleted = await client.DeleteAsync($"/xapi/v1/ScheduledReports({id})");
@@ -204,6 +282,7 @@ public class GroupsAreaBTests
         finally
         {
             if (id is not null) await client.DeleteAsync($"/xapi/v1/ScheduledReports({id})");
+            XapiHost.Ps.SetParameter("MULTICOMPANYMODE", "0");
             UsersAreaBTests.Remove("62936");
         }
     }
