@@ -36,6 +36,6 @@ public enum GatewayType
     E_SLAVE = BridgeSlave,
     E_SLAVE_SPECIFIC_HOST = BridgeSlaveTunnel,
     // names of another revision (062)
-    MasterBridge = BridgeMaster,
+    MasterBridge = Bridge,
     Voip = VoipProvider,
 }

@@ -9,6 +9,8 @@ public class ExternalLineRule : OMObject, ICalendarHolder
     /// <summary>What the condition matches (a number or range).</summary>
     public string Data { get => Get<string>(); set => Set(value); }
 
+    public string CustomData { get => Get<string>(); set => Set(value); }
+
     public string RuleName { get => Get<string>(); set => Set(value); }
 
     public RuleConditions Conditions => GetChild<RuleConditions>();

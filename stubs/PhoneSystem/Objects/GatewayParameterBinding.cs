@@ -8,4 +8,7 @@ public class GatewayParameterBinding : OMObject
     public GatewayParameterValue Value { get => GetRef<GatewayParameterValue>(); set => SetRef(value); }
 
     public string CustomValue { get => Get<string>(); set => Set(value); }
+
+    /// <summary>The custom value under the name of another revision (062).</summary>
+    public string Custom { get => CustomValue; set => CustomValue = value; }
 }

@@ -4,4 +4,6 @@ namespace SOLLAVEX.Configuration;
 public class GatewayParameterValue : OMObject
 {
     public string Name { get => Get<string>(); set => Set(value); }
+
+    public string Description { get => Get<string>(); set => Set(value); }
 }

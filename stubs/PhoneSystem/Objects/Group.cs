@@ -55,8 +55,8 @@ public class Group : DN
         int dayEnd, int monthEnd, int yearEnd, TimeSpan timeOfEndDate)
     {
         var holiday = Root.New<OfficeHoliday>();
-        (holiday.Name, holiday.Day, holiday.Month, holiday.Year, holiday.TimeOfStartDate) = (name, day, month, year, timeOfStartDate);
-        (holiday.DayEnd, holiday.MonthEnd, holiday.YearEnd, holiday.TimeOfEndDate) = (dayEnd, monthEnd, yearEnd, timeOfEndDate);
+        (holiday.Name, holiday.Day, holiday.Month, holiday.Year, holiday.TimeOfStartDate) = (name, (byte)day, (byte)month, (ushort)year, timeOfStartDate);
+        (holiday.DayEnd, holiday.MonthEnd, holiday.YearEnd, holiday.TimeOfEndDate) = ((byte)dayEnd, (byte)monthEnd, (ushort)yearEnd, timeOfEndDate);
         OfficeHolidays = OfficeHolidays.Append(holiday).ToArray();
         return holiday;
     }

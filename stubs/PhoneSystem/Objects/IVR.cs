@@ -12,7 +12,7 @@ public class IVR : DN
     public IVRForward[] Forwards { get => GetChildren<IVRForward>(); set => SetChildren(value); }
 
     /// <summary>Seconds to wait for the caller's input.</summary>
-    public int Timeout { get => Get<int>(); set => Set(value); }
+    public ushort Timeout { get => Get<ushort>(); set => Set(value); }
 
     /// <summary>The menu prompt.</summary>
     public string PromptFilename { get => Get<string>(); set => Set(value); }

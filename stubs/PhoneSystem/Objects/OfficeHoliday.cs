@@ -8,17 +8,17 @@ public class OfficeHoliday : OMObject
 
     public string Name { get => Get<string>(); set => Set(value); }
 
-    public int Day { get => Get<int>(); set => Set(value); }
+    public byte Day { get => Get<byte>(); set => Set(value); }
 
-    public int Month { get => Get<int>(); set => Set(value); }
+    public byte Month { get => Get<byte>(); set => Set(value); }
 
-    public int Year { get => Get<int>(); set => Set(value); }
+    public ushort Year { get => Get<ushort>(); set => Set(value); }
 
-    public int DayEnd { get => Get<int>(); set => Set(value); }
+    public byte DayEnd { get => Get<byte>(); set => Set(value); }
 
-    public int MonthEnd { get => Get<int>(); set => Set(value); }
+    public byte MonthEnd { get => Get<byte>(); set => Set(value); }
 
-    public int YearEnd { get => Get<int>(); set => Set(value); }
+    public ushort YearEnd { get => Get<ushort>(); set => Set(value); }
 
     public TimeSpan TimeOfStartDate { get => Get<TimeSpan>(); set => Set(value); }
 

@@ -6,7 +6,7 @@ public class OutboundRoute : OMObject
 {
     public Gateway Gateway { get => GetRef<Gateway>(); set => SetRef(value); }
 
-    public int StripDigits { get => Get<int>(); set => Set(value); }
+    public byte StripDigits { get => Get<byte>(); set => Set(value); }
 
     public string Prepend { get => Get<string>(); set => Set(value); }
 

@@ -15,7 +15,7 @@ public class Queue : DN
     public Destination ForwardNoAnswer => GetChild<Destination>();
 
     /// <summary>Seconds an agent's phone rings.</summary>
-    public int RingTimeout { get => Get<int>(); set => Set(value); }
+    public ushort RingTimeout { get => Get<ushort>(); set => Set(value); }
 
     public QueueAgent[] QueueAgents { get => GetChildren<QueueAgent>(); set => SetChildren(value); }
 
@@ -30,7 +30,7 @@ public class Queue : DN
     public ushort AnnouncementInterval { get => Get<ushort>(); set => Set(value); }
 
     /// <summary>Longest time (seconds) a caller stays in the queue.</summary>
-    public int MasterTimeout { get => Get<int>(); set => Set(value); }
+    public ushort MasterTimeout { get => Get<ushort>(); set => Set(value); }
 
     public QueueManager[] QueueManagers { get => GetChildren<QueueManager>(); set => SetChildren(value); }
 

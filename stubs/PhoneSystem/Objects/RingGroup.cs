@@ -4,7 +4,7 @@ namespace SOLLAVEX.Configuration;
 public class RingGroup : DN
 {
     /// <summary>Seconds the members' phones ring.</summary>
-    public int RingTime { get => Get<int>(); set => Set(value); }
+    public ushort RingTime { get => Get<ushort>(); set => Set(value); }
 
     public string Name { get => Get<string>(); set => Set(value); }
 

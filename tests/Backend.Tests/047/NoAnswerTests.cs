@@ -78,8 +78,8 @@ public class NoAnswerTests
             var today = DateTime.Now.Date;
             var holiday = w.Keep(new OfficeHoliday
             {
-                Name = "Test holiday", Day = today.AddDays(-1).Day, Month = today.AddDays(-1).Month, Year = today.AddDays(-1).Year,
-                DayEnd = today.AddDays(1).Day, MonthEnd = today.AddDays(1).Month, YearEnd = today.AddDays(1).Year,
+                Name = "Test holiday", Day = (byte)today.AddDays(-1).Day, Month = (byte)today.AddDays(-1).Month, Year = (ushort)today.AddDays(-1).Year,
+                DayEnd = (byte)today.AddDays(1).Day, MonthEnd = (byte)today.AddDays(1).Month, YearEnd = (ushort)today.AddDays(1).Year,
             });
             holiday.Save();
             var group = w.Keep(w.Ps.GetTenant().CreateGroup("Holiday group " + q.Number, []));

@@ -72,6 +72,14 @@ internal static class XapiHost
         Part010.Systemctl.FreshState("postgresql", "nginx");
         Directory.CreateDirectory(PathUtils.GetAppDataBinPath());
         File.Copy(Path.Combine(dir.FullName, "058_ExtensionUtils", "BRIVOLIAPhoneSystem.ini"), Path.Combine(PathUtils.GetAppDataBinPath(), "BRIVOLIAPhoneSystem.ini"), true);
+        // The template catalogues (030) load from Data/Http/Templates, laid out as the README's settings step does.
+        var shipped = Path.Combine(dir.FullName, "030_SOLLAVEXConfigurationTemplates", "Templates");
+        foreach (var file in Directory.GetFiles(shipped, "*.xml", SearchOption.AllDirectories))
+        {
+            var to = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Http", "Templates", Path.GetRelativePath(shipped, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.Copy(file, to, true);
+        }
         var built = Host.CreateDefaultBuilder()
             .UsePhoneSystemHost(new HostingOptions { WindowsServiceName = "XapiTests", LogFilename = "XapiTests.log" }, b =>
             {
@@ -123,6 +131,11 @@ internal static class XapiHost
                         o.AddPolicy("X.Admin", p => p.RequireRole("system_owners", "system_admins"));
                         o.AddPolicy("X.GlobalAdmin", p => p.RequireRole("system_owners"));
                         o.AddPolicy("X.Reports", p => p.RequireRole("system_owners", "system_admins"));
+                        foreach (var name in new[] { "X.Trunks", "X.OutboundRules" })
+                            o.AddPolicy(name, p => p.RequireRole("system_owners", "system_admins"));
+                        // An API app's token carries Apps.ReadWrite only with a valid licence, else Apps.Read (067's token check).
+                        o.AddPolicy("Apps.Read", p => p.RequireRole("Apps.Read", "Apps.ReadWrite"));
+                        o.AddPolicy("Apps.ReadWrite", p => p.RequireRole("Apps.ReadWrite"));
                         foreach (var name in new[] { "Users", "MyUser", "MyGroup", "Directory", "Parameters", "Updates", "AuditLog" })
                             o.AddPolicy(name, p => p.RequireAuthenticatedUser());
                         // Licence-gated roles never come with the test sign-in.
