@@ -116,7 +116,13 @@ public class Tenant : OMObject
         return group;
     }
 
-    public OutboundRule CreateOutboundRule() => Root.New<OutboundRule>();
+    /// <summary>A new rule, not saved, with an empty name.</summary>
+    public OutboundRule CreateOutboundRule()
+    {
+        var rule = Root.New<OutboundRule>();
+        rule.Name = "";
+        return rule;
+    }
 
     public PhoneBookEntry CreatePhoneBookEntry() => Root.New<PhoneBookEntry>();
 
