@@ -84,6 +84,14 @@ internal static class XapiHost
         SystemctlState = Part010.Systemctl.FreshState("postgresql", "nginx");
         Directory.CreateDirectory(PathUtils.GetAppDataBinPath());
         File.Copy(Path.Combine(dir.FullName, "058_ExtensionUtils", "BRIVOLIAPhoneSystem.ini"), Path.Combine(PathUtils.GetAppDataBinPath(), "BRIVOLIAPhoneSystem.ini"), true);
+        // The template catalogues (030) load from Data/Http/Templates, laid out as the README's settings step does.
+        var shipped = Path.Combine(dir.FullName, "030_SOLLAVEXConfigurationTemplates", "Templates");
+        foreach (var file in Directory.GetFiles(shipped, "*.xml", SearchOption.AllDirectories))
+        {
+            var to = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Http", "Templates", Path.GetRelativePath(shipped, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.Copy(file, to, true);
+        }
         erp = ErpServerStandIn.StartAsync().GetAwaiter().GetResult();
         TestEnvironment.ResetQuartzLogging();
         var built = Host.CreateDefaultBuilder()
