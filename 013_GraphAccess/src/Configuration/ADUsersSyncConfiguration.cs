@@ -1,7 +1,7 @@
 /*
  * Which directory users are synchronised, plus the features switched on for them: single sign-on,
  * calendar events, guest users, personal contacts, presence, and the presence mapping; whether the
- * office phone and photo are copied to extensions, and the first number of new extensions. Compared
+ * office phone, photo and departments are copied to extensions, and the first number of new extensions. Compared
  * by value.
  */
 using System.ComponentModel.DataAnnotations;
@@ -24,6 +24,8 @@ public class ADUsersSyncConfiguration : UsersSyncConfiguration
 
     public bool IsSyncPhoto { get; set; }
 
+    public bool IsSyncDepartments { get; set; }
+
     public string StartingExtensionNumber { get; set; } = string.Empty;
 
     [Required] public StatusSyncConfiguration StatusSyncConfiguration { get; set; } = new();
@@ -38,7 +40,7 @@ public class ADUsersSyncConfiguration : UsersSyncConfiguration
         return base.Equals(p) && EnableSSO == p.EnableSSO && SyncEvents == p.SyncEvents
                && SyncGuestUsers == p.SyncGuestUsers && SyncPersonalContacts == p.SyncPersonalContacts
                && SetTeamsPresence == p.SetTeamsPresence && IsSyncOfficePhone == p.IsSyncOfficePhone
-               && IsSyncPhoto == p.IsSyncPhoto && StartingExtensionNumber == p.StartingExtensionNumber
+               && IsSyncPhoto == p.IsSyncPhoto && IsSyncDepartments == p.IsSyncDepartments && StartingExtensionNumber == p.StartingExtensionNumber
                && StatusSyncConfiguration.Equals(p.StatusSyncConfiguration);
     }
 

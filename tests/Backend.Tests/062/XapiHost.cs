@@ -87,6 +87,7 @@ internal static class XapiHost
                 b.RegisterModule<GraphAccessModule>();
                 b.RegisterModule<SollavexMailModule>();
                 b.RegisterModule<IntegrationGoogleModule>();
+                b.RegisterModule<Integration.Google.Workspace.Autofac.GoogleWorkspaceIntegrationModule>();
                 b.RegisterModule<ConfigurationModelModule>();
                 b.RegisterModule<AuthorizationModule>();
                 b.RegisterModule<UserDataModule>();
@@ -152,6 +153,8 @@ internal static class XapiHost
         if (ps.GetParameterValue("VERSION") == null) ps.SetParameter("VERSION", "20.0.4.100");
         // ... and its extension number length.
         if (ps.GetParameterValue("ENL") == null) ps.SetParameter("ENL", "3");
+        // ... and the address its web server is reached at (the tokens it issues name it).
+        if (ps.GetParameterValue("WEB_ROOT_EXT_SEC") == null) ps.SetParameter("WEB_ROOT_EXT_SEC", "https://127.0.0.1:5001");
         // The system owner's own extension, which a global admin's requests are made as.
         if (ps.GetDNByNumber("000") == null) ps.GetTenant().CreateExtension("000").Save();
         TestEnvironment.ResetQuartzLogging();
