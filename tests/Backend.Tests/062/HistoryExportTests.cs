@@ -82,6 +82,7 @@ public class HistoryExportTests
             FROM c JOIN p s ON s.call_id = c.id AND s.info_id = (SELECT id FROM ext) JOIN p d ON d.call_id = c.id AND d.info_id = (SELECT id FROM out)
             """;
         Exec(seed, key, day);
+        using var mode = new MultiCompanyMode();
         var before = XapiHost.Ps.GetParameterValue("REPORT_ROW_LIMIT");
         try
         {
@@ -131,6 +132,7 @@ public class HistoryExportTests
             INSERT INTO chat_message (fkid_chat_conversation, party, message, time_sent)
             SELECT c.id, @k, 'Hello' || chr(10) || 'there', @d + interval '23 hours 30 minutes' FROM c UNION ALL SELECT c.id, @k || 'v', 'Hi', @d + interval '23 hours 31 minutes' FROM c
             """.Replace("@g", "'" + group.Number + "'"), key, day);
+        using var mode = new MultiCompanyMode();
         try
         {
             using var client = XapiHost.Client();

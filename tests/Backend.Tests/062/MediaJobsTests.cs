@@ -149,6 +149,7 @@ public class MediaJobsTests
         }
         try
         {
+            using var mode = new MultiCompanyMode();
             using var client = XapiHost.Client();
             var row = Assert.Single((await Read(await client.GetAsync($"/xapi/v1/Recordings?$filter=Id eq {id}"))).GetProperty("value").EnumerateArray());
             Assert.Equal(("000", "Owner", "5550100", "Caller"), (row.GetProperty("FromDn").GetString(), row.GetProperty("FromDisplayName").GetString(),

@@ -78,6 +78,7 @@ public sealed class ReportsTests : IDisposable
             (@q, @d + interval '9 hours 10 minutes', @d + interval '9 hours 12 minutes', interval '20 seconds', interval '5 seconds', interval '60 seconds', @a, '5552', 1),
             (@q, @d + interval '9 hours 20 minutes', @d + interval '9 hours 21 minutes', interval '30 seconds', interval '30 seconds', interval '0', NULL, '5553', 2)
             """);
+        using var mode = new MultiCompanyMode();
         using var client = XapiHost.Client();
         var chart = $"chartDate={Date(day.AddHours(12))},chartBy='hour',queueDnStr='{queue}',clientTimeZone='UTC',waitInterval='00:00:00'";
 
@@ -125,6 +126,7 @@ public sealed class ReportsTests : IDisposable
             UNION ALL SELECT c1.id, ext.id, true, @d + interval '14 hours 0 minutes 1 second', @d + interval '14 hours 0 minutes 5 seconds', @d + interval '14 hours 3 minutes' FROM c1, ext
             UNION ALL SELECT c2.id, ext.id, false, @d + interval '15 hours', NULL, @d + interval '15 hours 1 minute' FROM c2, ext
             """);
+        using var mode = new MultiCompanyMode();
         using var client = XapiHost.Client();
         var chart = $"chartDate={Date(day)},chartBy='hour',includeInternalCalls=true,includeQueueCalls=false,queueDnStr='',clientTimeZone='UTC',waitInterval='00:00:00'";
         var distribution = await Rows(await client.GetAsync($"/xapi/v1/ReportCallDistribution/Pbx.GetCallDistributionData({chart.Replace("queueDnStr=''", "queueDnStr='',groupStr=''")})"));
@@ -151,6 +153,9 @@ public sealed class ReportsTests : IDisposable
     [Fact]
     public async Task Audit_log_and_inbound_rules_reports_are_shown_on_a_single_company_install()
     {
+        var before = XapiHost.Ps.GetParameterValue("MULTICOMPANYMODE");
+        XapiHost.Ps.SetParameter("MULTICOMPANYMODE", "0");
+        using var restore = new Restore(() => XapiHost.Ps.SetParameter("MULTICOMPANYMODE", before ?? "0"));
         using var client = XapiHost.Client();
         var audit = await client.GetAsync("/xapi/v1/ReportAuditLog/Pbx.GetAuditLogData()?$top=5");
         Assert.True(audit.StatusCode == HttpStatusCode.OK, await audit.Content.ReadAsStringAsync());
@@ -161,10 +166,17 @@ public sealed class ReportsTests : IDisposable
         Assert.True(rules.StatusCode == HttpStatusCode.OK, await rules.Content.ReadAsStringAsync());
         var rulesCsv = await client.GetStringAsync("/xapi/v1/ReportInboundRules/Pbx.DownloadInboundRules()");
         Assert.StartsWith("Id,Trunk,DID,Name,Destination", rulesCsv);
+        // The other reports ask for a paid licence on a single-company install.
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/xapi/v1/ReportQueueCallbacks/Pbx.GetQueueCallbacksData(queueDnStr='',startDt=2004-01-01T00:00:00Z,endDt=2004-01-02T00:00:00Z)")).StatusCode);
 
         // No sign-in, no report.
         using var anonymous = XapiHost.Client();
         anonymous.DefaultRequestHeaders.Remove("X-Test-User");
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/xapi/v1/ReportInboundRules/Pbx.GetInboundRulesData()")).StatusCode);
+    }
+
+    sealed class Restore(Action action) : IDisposable
+    {
+        public void Dispose() => action();
     }
 }
