@@ -38,6 +38,7 @@ public sealed class ReportsTests : IDisposable
     {
         Exec("DELETE FROM callcent_queuecalls WHERE q_num = @q");
         Exec("DELETE FROM rpt_dn WHERE dn IN (@q, @a)");
+        Exec("DELETE FROM callcent_agent_logins WHERE q_num = @q");
         Exec("""
             WITH ids AS (SELECT p.call_id FROM cl_participants p JOIN cl_party_info i ON i.id = p.info_id WHERE i.dn = @a),
                  p AS (DELETE FROM cl_participants WHERE call_id IN (SELECT call_id FROM ids))
@@ -109,6 +110,48 @@ public sealed class ReportsTests : IDisposable
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
         refused = await client.GetAsync($"/xapi/v1/ReportAverageQueueWaitingTime/Pbx.GetAverageQueueWaitingTimeData({waitChart.Replace("00:00:00", "soon")})");
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+    }
+
+    [Fact]
+    public async Task Every_queue_report_pages_and_downloads_the_queue_calls_put_in()
+    {
+        // Two answered calls (10 and 20 s wait), one abandoned (30 s), one failed callback, and the agent's log-in.
+        Exec("""
+            INSERT INTO callcent_queuecalls (q_num, time_start, time_end, ts_waiting, ts_polling, ts_servicing, to_dn, from_userpart, polling_attempts, is_callback, callback_no, callback_failed) VALUES
+            (@q, @d + interval '9 hours 5 minutes', @d + interval '9 hours 7 minutes', interval '10 seconds', interval '5 seconds', interval '100 seconds', @a, '5551', 1, false, NULL, false),
+            (@q, @d + interval '9 hours 10 minutes', @d + interval '9 hours 12 minutes', interval '20 seconds', interval '5 seconds', interval '60 seconds', @a, '5552', 1, false, NULL, false),
+            (@q, @d + interval '9 hours 20 minutes', @d + interval '9 hours 21 minutes', interval '30 seconds', interval '30 seconds', interval '0', NULL, '5553', 2, false, NULL, false),
+            (@q, @d + interval '9 hours 30 minutes', @d + interval '9 hours 31 minutes', interval '5 seconds', interval '20 seconds', interval '0', NULL, '5554', 1, true, '5554', true);
+            INSERT INTO callcent_agent_logins (q_num, agent_dn, logged_in, logged_out) VALUES (@q, @a, @d + interval '8 hours', @d + interval '12 hours');
+            """);
+        using var mode = new MultiCompanyMode();
+        using var client = XapiHost.Client();
+        var span = $"queueDnStr='{queue}',startDt={Date(day)},endDt={Date(day.AddDays(1))}";
+        var period = $"periodFrom={Date(day)},periodTo={Date(day.AddDays(1))},queueDns='{queue}',waitInterval='00:00:15'";
+        var reports = new (string Set, string Get, string Download)[]
+        {
+            ("ReportAgentsInQueueStatistics", $"GetAgentsInQueueStatisticsData({span},waitInterval='00:00:00')", $"DownloadAgentsInQueueStatistics({span},waitInterval='00:00:00')"),
+            ("ReportBreachesSla", $"GetBreachesSlaData({span},waitInterval='00:00:15')", $"DownloadBreachesSla({span},waitInterval='00:00:15',clientTimeZone='UTC')"),
+            ("ReportStatisticSla", $"GetStatisticSlaData({span},waitInterval='00:00:15')", $"DownloadStatisticSla({span},waitInterval='00:00:15')"),
+            ("ReportDetailedQueueStatistics", $"GetDetailedQueueStatisticsData({span},waitInterval='00:00:00')", $"DownloadDetailedQueueStatistics({span},waitInterval='00:00:00')"),
+            ("ReportTeamQueueGeneralStatistics", $"GetTeamQueueGeneralStatisticsData({span},waitInterval='00:00:00')", $"DownloadTeamQueueGeneralStatistics({span},waitInterval='00:00:00')"),
+            ("ReportQueueCallbacks", $"GetQueueCallbacksData({span})", $"DownloadQueueCallbacks({span})"),
+            ("ReportQueueFailedCallbacks", $"GetQueueFailedCallbacksData({span})", $"DownloadQueueFailedCallbacks({span},clientTimeZone='UTC')"),
+            ("ReportQueueAnsweredCallsByWaitTime", $"GetQueueAnsweredCallsByWaitTimeData({span},answerInterval='00:00:00')", $"DownloadQueueAnsweredCallsByWaitTime({span},answerInterval='00:00:00',clientTimeZone='UTC')"),
+            ("ReportQueuePerformanceOverview", $"GetQueuePerformanceOverviewData({period})", $"DownloadQueuePerformanceOverview({period})"),
+            ("ReportAbandonedQueueCalls", $"GetAbandonedQueueCallsData({period})", $"DownloadAbandonedQueueCalls({period},clientTimeZone='UTC')"),
+            ("ReportAgentLoginHistory", $"GetAgentLoginHistoryData(clientTimeZone='UTC',startDt={Date(day)},endDt={Date(day.AddDays(1))},queueDnStr='{queue}',agentDnStr='{agent}')",
+                $"DownloadAgentLoginHistory(clientTimeZone='UTC',startDt={Date(day)},endDt={Date(day.AddDays(1))},queueDnStr='{queue}',agentDnStr='{agent}')"),
+        };
+        foreach (var (set, get, download) in reports)
+        {
+            var rows = await Rows(await client.GetAsync($"/xapi/v1/{set}/Pbx.{get}"));
+            Assert.True(rows.Length > 0, set);
+            var csv = await client.GetAsync($"/xapi/v1/{set}/Pbx.{download}");
+            var text = await csv.Content.ReadAsStringAsync();
+            Assert.True(csv.StatusCode == HttpStatusCode.OK, $"{set}: {(int)csv.StatusCode} {text}");
+            Assert.True(text.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length >= 2 && (text.Contains(queue) || text.Contains(agent)), $"{set}: {text}");
+        }
     }
 
     [Fact]
