@@ -155,6 +155,56 @@ public sealed class ReportsTests : IDisposable
     }
 
     [Fact]
+    public async Task Chat_reports_page_and_download_the_queue_chats_put_in()
+    {
+        // Two web chats to the queue: one the agent took, one nobody answered.
+        Exec("""
+            WITH c AS (INSERT INTO chat_conversation (is_external, queue_no, public_name, source) SELECT true, @q, 'web ' || n, 'webrtc' FROM generate_series(1, 2) n RETURNING id, public_name),
+                 v AS (INSERT INTO chat_conversation_member (fkid_conversation, participant_no, participant_name, participant_email, type) SELECT id, @q || 'v', 'Visitor', 'v@example.org', 1 FROM c RETURNING id),
+                 a AS (INSERT INTO chat_conversation_member (fkid_conversation, participant_no, participant_name, type) SELECT id, @a, 'Agent', 0 FROM c WHERE public_name = 'web 1' RETURNING id, fkid_conversation),
+                 t AS (UPDATE chat_conversation SET taken_by_member_id = a.id FROM a WHERE chat_conversation.id = a.fkid_conversation),
+                 r AS (INSERT INTO chat_results (fkid_conversation, is_finished, is_answered) SELECT id, true, public_name = 'web 1' FROM c)
+            INSERT INTO chat_message (fkid_chat_conversation, party, message, time_sent) SELECT id, @q || 'v', 'Hello', @d + interval '10 hours' FROM c
+            """);
+        var chatLogs = XapiHost.Ps.GetParameterValue(GenericUtilsNet.ParameterDefinitions.EnableChatLogs.Name);
+        XapiHost.Ps.SetParameter(GenericUtilsNet.ParameterDefinitions.EnableChatLogs.Name, "1");
+        try
+        {
+            using var mode = new MultiCompanyMode();
+            using var client = XapiHost.Client();
+            var span = $"queueDnStr='{queue}',startDt={Date(day)},endDt={Date(day.AddDays(1))},participantType=0";
+            foreach (var (set, get, download) in new[]
+            {
+                ("ReportQueueChatPerformance", $"GetQueueChatPerformanceData({span})", $"DownloadQueueChatPerformance({span})"),
+                ("ReportQueueAgentsChatStatistics", $"GetQueueAgentsChatStatisticsData({span})", $"DownloadQueueAgentsChatStatistics({span})"),
+                ("ReportQueueAgentsChatStatisticsTotals", $"GetQueueAgentsChatStatisticsTotalsData({span})", $"DownloadQueueAgentsChatStatisticsTotals({span})"),
+                ("ReportAbandonedChatsStatistics", $"GetAbandonedChatsStatisticsData({span})", $"DownloadAbandonedChatsStatistics({span},clientTimeZone='UTC')"),
+            })
+            {
+                var rows = await Rows(await client.GetAsync($"/xapi/v1/{set}/Pbx.{get}"));
+                Assert.True(rows.Length == 1, $"{set}: {rows.Length}");
+                var csv = await client.GetAsync($"/xapi/v1/{set}/Pbx.{download}");
+                var text = await csv.Content.ReadAsStringAsync();
+                Assert.True(csv.StatusCode == HttpStatusCode.OK && text.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length == 2, $"{set}: {(int)csv.StatusCode} {text}");
+            }
+            // Without a chat log the chat reports are refused.
+            XapiHost.Ps.SetParameter(GenericUtilsNet.ParameterDefinitions.EnableChatLogs.Name, "0");
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync($"/xapi/v1/ReportQueueChatPerformance/Pbx.GetQueueChatPerformanceData({span})")).StatusCode);
+        }
+        finally
+        {
+            XapiHost.Ps.SetParameter(GenericUtilsNet.ParameterDefinitions.EnableChatLogs.Name, chatLogs ?? "0");
+            Exec("""
+                WITH c AS (SELECT id FROM chat_conversation WHERE queue_no = @q),
+                     m AS (DELETE FROM chat_message WHERE fkid_chat_conversation IN (SELECT id FROM c)),
+                     r AS (DELETE FROM chat_results WHERE fkid_conversation IN (SELECT id FROM c)),
+                     p AS (DELETE FROM chat_conversation_member WHERE fkid_conversation IN (SELECT id FROM c))
+                DELETE FROM chat_conversation WHERE id IN (SELECT id FROM c)
+                """);
+        }
+    }
+
+    [Fact]
     public async Task Call_charts_and_extension_statistics_count_the_calls_put_in()
     {
         // An answered incoming call from outside to the extension in hour 14, and an unanswered
