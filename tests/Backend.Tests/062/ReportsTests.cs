@@ -38,6 +38,7 @@ public sealed class ReportsTests : IDisposable
     {
         Exec("DELETE FROM callcent_queuecalls WHERE q_num = @q");
         Exec("DELETE FROM rpt_dn WHERE dn IN (@q, @a)");
+        Exec("DELETE FROM callcent_agent_logins WHERE q_num = @q");
         Exec("""
             WITH ids AS (SELECT p.call_id FROM cl_participants p JOIN cl_party_info i ON i.id = p.info_id WHERE i.dn = @a),
                  p AS (DELETE FROM cl_participants WHERE call_id IN (SELECT call_id FROM ids))
@@ -78,6 +79,7 @@ public sealed class ReportsTests : IDisposable
             (@q, @d + interval '9 hours 10 minutes', @d + interval '9 hours 12 minutes', interval '20 seconds', interval '5 seconds', interval '60 seconds', @a, '5552', 1),
             (@q, @d + interval '9 hours 20 minutes', @d + interval '9 hours 21 minutes', interval '30 seconds', interval '30 seconds', interval '0', NULL, '5553', 2)
             """);
+        using var mode = new MultiCompanyMode();
         using var client = XapiHost.Client();
         var chart = $"chartDate={Date(day.AddHours(12))},chartBy='hour',queueDnStr='{queue}',clientTimeZone='UTC',waitInterval='00:00:00'";
 
@@ -111,6 +113,98 @@ public sealed class ReportsTests : IDisposable
     }
 
     [Fact]
+    public async Task Every_queue_report_pages_and_downloads_the_queue_calls_put_in()
+    {
+        // Two answered calls (10 and 20 s wait), one abandoned (30 s), one failed callback, and the agent's log-in.
+        Exec("""
+            INSERT INTO callcent_queuecalls (q_num, time_start, time_end, ts_waiting, ts_polling, ts_servicing, to_dn, from_userpart, polling_attempts, is_callback, callback_no, callback_failed) VALUES
+            (@q, @d + interval '9 hours 5 minutes', @d + interval '9 hours 7 minutes', interval '10 seconds', interval '5 seconds', interval '100 seconds', @a, '5551', 1, false, NULL, false),
+            (@q, @d + interval '9 hours 10 minutes', @d + interval '9 hours 12 minutes', interval '20 seconds', interval '5 seconds', interval '60 seconds', @a, '5552', 1, false, NULL, false),
+            (@q, @d + interval '9 hours 20 minutes', @d + interval '9 hours 21 minutes', interval '30 seconds', interval '30 seconds', interval '0', NULL, '5553', 2, false, NULL, false),
+            (@q, @d + interval '9 hours 30 minutes', @d + interval '9 hours 31 minutes', interval '5 seconds', interval '20 seconds', interval '0', NULL, '5554', 1, true, '5554', true);
+            INSERT INTO callcent_agent_logins (q_num, agent_dn, logged_in, logged_out) VALUES (@q, @a, @d + interval '8 hours', @d + interval '12 hours');
+            """);
+        using var mode = new MultiCompanyMode();
+        using var client = XapiHost.Client();
+        var span = $"queueDnStr='{queue}',startDt={Date(day)},endDt={Date(day.AddDays(1))}";
+        var period = $"periodFrom={Date(day)},periodTo={Date(day.AddDays(1))},queueDns='{queue}',waitInterval='00:00:15'";
+        var reports = new (string Set, string Get, string Download)[]
+        {
+            ("ReportAgentsInQueueStatistics", $"GetAgentsInQueueStatisticsData({span},waitInterval='00:00:00')", $"DownloadAgentsInQueueStatistics({span},waitInterval='00:00:00')"),
+            ("ReportBreachesSla", $"GetBreachesSlaData({span},waitInterval='00:00:15')", $"DownloadBreachesSla({span},waitInterval='00:00:15',clientTimeZone='UTC')"),
+            ("ReportStatisticSla", $"GetStatisticSlaData({span},waitInterval='00:00:15')", $"DownloadStatisticSla({span},waitInterval='00:00:15')"),
+            ("ReportDetailedQueueStatistics", $"GetDetailedQueueStatisticsData({span},waitInterval='00:00:00')", $"DownloadDetailedQueueStatistics({span},waitInterval='00:00:00')"),
+            ("ReportTeamQueueGeneralStatistics", $"GetTeamQueueGeneralStatisticsData({span},waitInterval='00:00:00')", $"DownloadTeamQueueGeneralStatistics({span},waitInterval='00:00:00')"),
+            ("ReportQueueCallbacks", $"GetQueueCallbacksData({span})", $"DownloadQueueCallbacks({span})"),
+            ("ReportQueueFailedCallbacks", $"GetQueueFailedCallbacksData({span})", $"DownloadQueueFailedCallbacks({span},clientTimeZone='UTC')"),
+            ("ReportQueueAnsweredCallsByWaitTime", $"GetQueueAnsweredCallsByWaitTimeData({span},answerInterval='00:00:00')", $"DownloadQueueAnsweredCallsByWaitTime({span},answerInterval='00:00:00',clientTimeZone='UTC')"),
+            ("ReportQueuePerformanceOverview", $"GetQueuePerformanceOverviewData({period})", $"DownloadQueuePerformanceOverview({period})"),
+            ("ReportAbandonedQueueCalls", $"GetAbandonedQueueCallsData({period})", $"DownloadAbandonedQueueCalls({period},clientTimeZone='UTC')"),
+            ("ReportAgentLoginHistory", $"GetAgentLoginHistoryData(clientTimeZone='UTC',startDt={Date(day)},endDt={Date(day.AddDays(1))},queueDnStr='{queue}',agentDnStr='{agent}')",
+                $"DownloadAgentLoginHistory(clientTimeZone='UTC',startDt={Date(day)},endDt={Date(day.AddDays(1))},queueDnStr='{queue}',agentDnStr='{agent}')"),
+        };
+        foreach (var (set, get, download) in reports)
+        {
+            var rows = await Rows(await client.GetAsync($"/xapi/v1/{set}/Pbx.{get}"));
+            Assert.True(rows.Length > 0, set);
+            var csv = await client.GetAsync($"/xapi/v1/{set}/Pbx.{download}");
+            var text = await csv.Content.ReadAsStringAsync();
+            Assert.True(csv.StatusCode == HttpStatusCode.OK, $"{set}: {(int)csv.StatusCode} {text}");
+            Assert.True(text.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length >= 2 && (text.Contains(queue) || text.Contains(agent)), $"{set}: {text}");
+        }
+    }
+
+    [Fact]
+    public async Task Chat_reports_page_and_download_the_queue_chats_put_in()
+    {
+        // Two web chats to the queue: one the agent took, one nobody answered.
+        Exec("""
+            WITH c AS (INSERT INTO chat_conversation (is_external, queue_no, public_name, source) SELECT true, @q, 'web ' || n, 'webrtc' FROM generate_series(1, 2) n RETURNING id, public_name),
+                 v AS (INSERT INTO chat_conversation_member (fkid_conversation, participant_no, participant_name, participant_email, type) SELECT id, @q || 'v', 'Visitor', 'v@example.org', 1 FROM c RETURNING id),
+                 a AS (INSERT INTO chat_conversation_member (fkid_conversation, participant_no, participant_name, type) SELECT id, @a, 'Agent', 0 FROM c WHERE public_name = 'web 1' RETURNING id, fkid_conversation),
+                 t AS (UPDATE chat_conversation SET taken_by_member_id = a.id FROM a WHERE chat_conversation.id = a.fkid_conversation),
+                 r AS (INSERT INTO chat_results (fkid_conversation, is_finished, is_answered) SELECT id, true, public_name = 'web 1' FROM c)
+            INSERT INTO chat_message (fkid_chat_conversation, party, message, time_sent) SELECT id, @q || 'v', 'Hello', @d + interval '10 hours' FROM c
+            """);
+        var chatLogs = XapiHost.Ps.GetParameterValue(GenericUtilsNet.ParameterDefinitions.EnableChatLogs.Name);
+        XapiHost.Ps.SetParameter(GenericUtilsNet.ParameterDefinitions.EnableChatLogs.Name, "1");
+        try
+        {
+            using var mode = new MultiCompanyMode();
+            using var client = XapiHost.Client();
+            var span = $"queueDnStr='{queue}',startDt={Date(day)},endDt={Date(day.AddDays(1))},participantType=0";
+            foreach (var (set, get, download) in new[]
+            {
+                ("ReportQueueChatPerformance", $"GetQueueChatPerformanceData({span})", $"DownloadQueueChatPerformance({span})"),
+                ("ReportQueueAgentsChatStatistics", $"GetQueueAgentsChatStatisticsData({span})", $"DownloadQueueAgentsChatStatistics({span})"),
+                ("ReportQueueAgentsChatStatisticsTotals", $"GetQueueAgentsChatStatisticsTotalsData({span})", $"DownloadQueueAgentsChatStatisticsTotals({span})"),
+                ("ReportAbandonedChatsStatistics", $"GetAbandonedChatsStatisticsData({span})", $"DownloadAbandonedChatsStatistics({span},clientTimeZone='UTC')"),
+            })
+            {
+                var rows = await Rows(await client.GetAsync($"/xapi/v1/{set}/Pbx.{get}"));
+                Assert.True(rows.Length == 1, $"{set}: {rows.Length}");
+                var csv = await client.GetAsync($"/xapi/v1/{set}/Pbx.{download}");
+                var text = await csv.Content.ReadAsStringAsync();
+                Assert.True(csv.StatusCode == HttpStatusCode.OK && text.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length == 2, $"{set}: {(int)csv.StatusCode} {text}");
+            }
+            // Without a chat log the chat reports are refused.
+            XapiHost.Ps.SetParameter(GenericUtilsNet.ParameterDefinitions.EnableChatLogs.Name, "0");
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync($"/xapi/v1/ReportQueueChatPerformance/Pbx.GetQueueChatPerformanceData({span})")).StatusCode);
+        }
+        finally
+        {
+            XapiHost.Ps.SetParameter(GenericUtilsNet.ParameterDefinitions.EnableChatLogs.Name, chatLogs ?? "0");
+            Exec("""
+                WITH c AS (SELECT id FROM chat_conversation WHERE queue_no = @q),
+                     m AS (DELETE FROM chat_message WHERE fkid_chat_conversation IN (SELECT id FROM c)),
+                     r AS (DELETE FROM chat_results WHERE fkid_conversation IN (SELECT id FROM c)),
+                     p AS (DELETE FROM chat_conversation_member WHERE fkid_conversation IN (SELECT id FROM c))
+                DELETE FROM chat_conversation WHERE id IN (SELECT id FROM c)
+                """);
+        }
+    }
+
+    [Fact]
     public async Task Call_charts_and_extension_statistics_count_the_calls_put_in()
     {
         // An answered incoming call from outside to the extension in hour 14, and an unanswered
@@ -125,6 +219,7 @@ public sealed class ReportsTests : IDisposable
             UNION ALL SELECT c1.id, ext.id, true, @d + interval '14 hours 0 minutes 1 second', @d + interval '14 hours 0 minutes 5 seconds', @d + interval '14 hours 3 minutes' FROM c1, ext
             UNION ALL SELECT c2.id, ext.id, false, @d + interval '15 hours', NULL, @d + interval '15 hours 1 minute' FROM c2, ext
             """);
+        using var mode = new MultiCompanyMode();
         using var client = XapiHost.Client();
         var chart = $"chartDate={Date(day)},chartBy='hour',includeInternalCalls=true,includeQueueCalls=false,queueDnStr='',clientTimeZone='UTC',waitInterval='00:00:00'";
         var distribution = await Rows(await client.GetAsync($"/xapi/v1/ReportCallDistribution/Pbx.GetCallDistributionData({chart.Replace("queueDnStr=''", "queueDnStr='',groupStr=''")})"));
@@ -151,6 +246,9 @@ public sealed class ReportsTests : IDisposable
     [Fact]
     public async Task Audit_log_and_inbound_rules_reports_are_shown_on_a_single_company_install()
     {
+        var before = XapiHost.Ps.GetParameterValue("MULTICOMPANYMODE");
+        XapiHost.Ps.SetParameter("MULTICOMPANYMODE", "0");
+        using var restore = new Restore(() => XapiHost.Ps.SetParameter("MULTICOMPANYMODE", before ?? "0"));
         using var client = XapiHost.Client();
         var audit = await client.GetAsync("/xapi/v1/ReportAuditLog/Pbx.GetAuditLogData()?$top=5");
         Assert.True(audit.StatusCode == HttpStatusCode.OK, await audit.Content.ReadAsStringAsync());
@@ -161,10 +259,17 @@ public sealed class ReportsTests : IDisposable
         Assert.True(rules.StatusCode == HttpStatusCode.OK, await rules.Content.ReadAsStringAsync());
         var rulesCsv = await client.GetStringAsync("/xapi/v1/ReportInboundRules/Pbx.DownloadInboundRules()");
         Assert.StartsWith("Id,Trunk,DID,Name,Destination", rulesCsv);
+        // The other reports ask for a paid licence on a single-company install.
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/xapi/v1/ReportQueueCallbacks/Pbx.GetQueueCallbacksData(queueDnStr='',startDt=2004-01-01T00:00:00Z,endDt=2004-01-02T00:00:00Z)")).StatusCode);
 
         // No sign-in, no report.
         using var anonymous = XapiHost.Client();
         anonymous.DefaultRequestHeaders.Remove("X-Test-User");
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/xapi/v1/ReportInboundRules/Pbx.GetInboundRulesData()")).StatusCode);
+    }
+
+    sealed class Restore(Action action) : IDisposable
+    {
+        public void Dispose() => action();
     }
 }
