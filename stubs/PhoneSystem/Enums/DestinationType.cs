@@ -85,3 +85,12 @@ public enum DestinationType
     Ivr = IVR,
     Voicemail = VoiceMail,
 }
+
+public static class DestinationTypeNames
+{
+    /// <summary>The first declared name of the kind (the later names of a value are other revisions' aliases, which
+    /// ToString may pick instead).</summary>
+    public static string Name(this DestinationType type) =>
+        typeof(DestinationType).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+            .FirstOrDefault(f => (DestinationType)f.GetValue(null) == type)?.Name ?? type.ToString();
+}

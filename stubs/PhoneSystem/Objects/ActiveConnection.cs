@@ -157,7 +157,7 @@ public class ActiveConnection : OMObject
             Command("reroute-to", new()
             {
                 ["target"] = request.TargetID ?? "",
-                ["to"] = request.RouteTarget.To.ToString(),
+                ["to"] = request.RouteTarget.To.Name(),
                 ["internal"] = request.RouteTarget.Internal?.Number ?? "",
                 ["number"] = request.Destination ?? request.RouteTarget.External ?? "",
                 ["source"] = request.CustomSource ?? "",

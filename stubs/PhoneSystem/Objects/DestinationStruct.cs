@@ -87,7 +87,7 @@ public struct DestinationStruct
 
     internal JsonObject ToNode() => new()
     {
-        ["To"] = To.ToString(),
+        ["To"] = To.Name(),
         ["Internal"] = Internal?.ID ?? 0,
         ["External"] = External,
     };

@@ -59,7 +59,7 @@ public static class CallControlAPI
     public static Task<CallControlResult> RouteToAsync(this IOMSnapshot connection, DestinationStruct destination, int timeout, DivertReason reason = DivertReason.NotApplicable) =>
         Move(connection, "RouteTo", new Dictionary<string, string>
         {
-            ["to"] = destination.To.ToString(),
+            ["to"] = destination.To.Name(),
             ["internal"] = destination.Internal?.Number ?? "",
             ["external"] = destination.External ?? "",
             ["timeout"] = timeout.ToString(),
@@ -70,7 +70,7 @@ public static class CallControlAPI
     public static Task<CallControlResult> RouteToAsync(this IOMSnapshot connection, RouteRequest request) =>
         Move(connection, "RouteTo", new Dictionary<string, string>
         {
-            ["to"] = request.RouteTarget.To.ToString(),
+            ["to"] = request.RouteTarget.To.Name(),
             ["internal"] = request.RouteTarget.Internal?.Number ?? "",
             ["external"] = request.RouteTarget.External ?? request.Destination ?? "",
             ["onbehalfof"] = request.OnBehalfOf ?? "",
@@ -82,7 +82,7 @@ public static class CallControlAPI
     public static Task<CallControlResult> DivertAsync(this IOMSnapshot connection, DestinationStruct destination, DivertReason reason) =>
         Move(connection, "Divert", new Dictionary<string, string>
         {
-            ["to"] = destination.To.ToString(),
+            ["to"] = destination.To.Name(),
             ["internal"] = destination.Internal?.Number ?? "",
             ["external"] = destination.External ?? "",
             ["reason"] = reason.ToString(),
