@@ -339,8 +339,8 @@ namespace MyPhoneServer.Common
 				}
 				response = Acknowledges.NoPermission();
 				// The bridge gets an allow-list, and desktop and CRM clients get a deny-list.
-				// Every other client type falls through. Only Anonymous sessions then pass, and
-				// only for the chat and WebRTC requests listed.
+				// Every other client type falls through: Anonymous sessions pass only for the chat
+				// and WebRTC requests listed, the other logged-in clients (extensions) for all.
 				switch (clientType)
 				{
 					// Web Meeting bridge
@@ -370,7 +370,7 @@ namespace MyPhoneServer.Common
 				}
 
 				// Web PBX
-				return clientType == ClientTypes.Anonymous && request
+				return clientType != ClientTypes.Anonymous || request
 					is RequestSendChatMessage
 					or RequestGetMyMessages
 					or RequestSetChatReceived
