@@ -23,6 +23,8 @@ internal sealed class Client : IAsyncDisposable
     {
         var number = Users.Make("pw-" + Guid.NewGuid().ToString("N")[..8], setup);
         var ext = (SOLLAVEX.Configuration.Extension)SOLLAVEX.Configuration.PhoneSystem.Root.GetDNByNumber(number);
+        // the server's object model takes the new extension in on its event thread
+        await Task.Delay(1000);
         var channel = ClientChannelFactory.CreateChannel(NullLogger.Instance, MyPhoneHost.Url, "Backend.Tests", false);
         var client = new Client(channel, number);
         var info = await channel.LoginAsync(number, ext.AuthPassword);
@@ -45,7 +47,8 @@ internal sealed class Client : IAsyncDisposable
                 if (Events.OfType<T>().FirstOrDefault(m => test == null || test(m)) is { } found) return found;
             await Task.Delay(50);
         }
-        throw new TimeoutException($"no {typeof(T).Name} on the stream");
+        lock (Events)
+            throw new TimeoutException($"no {typeof(T).Name} on the stream: " + string.Join(",", Events.Select(e => e.GetType().Name)));
     }
 
     public async ValueTask DisposeAsync()

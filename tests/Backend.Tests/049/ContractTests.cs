@@ -27,4 +27,16 @@ public class ContractTests
             Assert.Equal(slot.PropertyType.Name, BaseMessageProcessor.NameFromMessageId(tag));
         }
     }
+
+    [Fact]
+    public void WireDateTimeConvertsBothWaysAtSecondPrecision()
+    {
+        var time = new System.DateTime(2026, 5, 4, 3, 2, 1, 789, DateTimeKind.Utc);
+        MyPhone.Notifications.DateTime wire = time;
+        using var stream = new MemoryStream();
+        Serializer.Serialize(stream, wire);
+        stream.Position = 0;
+        System.DateTime back = Serializer.Deserialize<MyPhone.Notifications.DateTime>(stream);
+        Assert.Equal(time.AddMilliseconds(-789), back);
+    }
 }

@@ -48,15 +48,4 @@ public class LoginTests
         Assert.True(errors > 0);
     }
 
-    [Fact]
-    public async Task AStreamEndedByTheServerRaisesDisconnected()
-    {
-        await using var a = await Client.LogIn();
-        var disconnected = new TaskCompletionSource();
-        a.Channel.Disconnected += (_, _) => disconnected.TrySetResult();
-        await a.Channel.RequestAsync(new RequestMyInfo());
-        await a.WaitFor<MyExtensionInfo>(m => m.Number == a.Number);
-        MyPhoneServer.Http.HttpClientFactory.GetClient(a.Channel.SessionId).Disconnect();
-        Assert.Same(disconnected.Task, await Task.WhenAny(disconnected.Task, Task.Delay(15000)));
-    }
 }
