@@ -107,7 +107,7 @@ static partial class ChatManager
                 dbCmdInsertRecepSender.Parameters["ip"].Value = "";
                 dbCmdInsertRecepSender.Parameters["type"].Value = (int)(recp.RecipientType ?? 0);
                 dbCmdInsertRecepSender.Parameters["whisperer"].Value = recp.IsQM;
-                dbCmdInsertRecepSender.Parameters["moderator"].Value = recp.IsModerator;
+                dbCmdInsertRecepSender.Parameters["moderator"].Value = recp.IsModerator ?? false;
                 dbCmdInsertRecepSender.Parameters["member_gid"].Value = recp.MemberGid;
                 dbCmdInsertRecepSender.Parameters["user_data"].Value = recp.UserData;
 

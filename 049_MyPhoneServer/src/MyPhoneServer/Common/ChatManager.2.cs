@@ -564,6 +564,7 @@ internal static partial class ChatManager
         bool external = sender.RecipientType is ChatRecipientType.CRT_brivoliaBridge or ChatRecipientType.CRT_External;
         int idCnv = 0;
         int idsender = 0;
+#if !MYPHONESERVER // step of another revision (a message without a conversation id, which SendChatToConversation refuses): the conversation is found or made and the message stored by AddMessage (ChatManager.11.cs)
         return await DBUtils.ExecuteActionAsync(async (connDB, token2) =>
         {
             if (msgType == ChatMessageType.CMT_Normal && idCnv is not 0 && !string.IsNullOrEmpty(queueNum) && !external && !string.IsNullOrEmpty(senderExt) && ClientManager.ChatAllowed)
@@ -611,6 +612,9 @@ internal static partial class ChatManager
             var (msgId, _, recps, _) = await SendChatToConversation(connDB, null, token2, chatMessage, queueNum, file);
             return (msgId, chatMessage.IdConversation ?? 0, recps);
         }, default);
+#else
+        return await AddMessage(grp, idCnv, external, recipients, cnvGid, queueNum, senderExt, senderPbx, sender, idsender, message, msgType, msgGid, dtSent, file, noPush);
+#endif
     }
 
     private static string? ConvertParty(string? party, string myid)

@@ -360,6 +360,7 @@ namespace MyPhoneServer.Common
 							or ResponseAudioTranscode;
 
 					// Desktop
+					case ClientTypes.Extension:
 					case ClientTypes.FullClient:
 					case ClientTypes.Crm:
 						return request is not RequestPutWebMeetingReports
