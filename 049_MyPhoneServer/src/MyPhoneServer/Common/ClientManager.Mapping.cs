@@ -360,7 +360,6 @@ namespace MyPhoneServer.Common
 							or ResponseAudioTranscode;
 
 					// Desktop
-					case ClientTypes.Extension:
 					case ClientTypes.FullClient:
 					case ClientTypes.Crm:
 						return request is not RequestPutWebMeetingReports
