@@ -12,11 +12,15 @@ internal sealed class Client : IAsyncDisposable
     public string Number { get; }
     public List<IExtensible> Events { get; } = new();
 
+    /// <summary>Completed when the notification stream has started.</summary>
+    public TaskCompletionSource Connected { get; } = new();
+
     Client(IClientChannel channel, string number)
     {
         Channel = channel;
         Number = number;
         channel.ServerEvent += (_, message) => { lock (Events) Events.Add(message); };
+        channel.Connected += (_, _) => Connected.TrySetResult();
     }
 
     public static async Task<Client> LogIn(Action<SOLLAVEX.Configuration.Extension> setup = null)

@@ -34,5 +34,4 @@ public class RequestTests
         var reply = await a.Channel.RequestAsync(new RequestMakeCall { Destination = "49998" });
         Assert.Contains(PhoneSystem.Root.GetAll<CoreCommand>().Skip(count), c => c.Args.Values.Contains("49998"));
     }
-
 }
