@@ -183,4 +183,20 @@ public class ChatTests
         await using var a = await ChatClient.New();
         Assert.Null(await ChatFilesManager.GetFileByToken("no-such-token-" + a.Number));
     }
+    [Fact]
+    public async Task ForwardedMessageReachesTheOtherConversation()
+    {
+        await using var a = await ChatClient.New();
+        await using var b = await ChatClient.New();
+        await using var c = await ChatClient.New();
+        await ChatSwitch.On(a);
+        await Conversation(a, b, "to be forwarded");
+        var original = await a.Message("to be forwarded");
+        var toC = await Conversation(a, c, "hello c");
+
+        var ack = await a.Request<ResponseAcknowledge>(new RequestForwardChatMessage { SrcIdMessage = original.Id, DstIdConversation = toC });
+        Assert.True(ack.Success, ack.Message);
+        var forwarded = await c.WaitFor<ResponseMyMessages, ChatMessage>(r => r.Messages.FirstOrDefault(m => m.Message == "to be forwarded" && m.IdConversation == toC));
+        Assert.Equal(a.Number, forwarded.SenderNumber);
+    }
 }
