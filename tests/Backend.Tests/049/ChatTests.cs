@@ -63,7 +63,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task EditEmojiAndReadsOfTheConversation()
+    public async Task ReadsUnreadCountAndEventsOfTheConversation()
     {
         await using var a = await ChatClient.New();
         await using var b = await ChatClient.New();
