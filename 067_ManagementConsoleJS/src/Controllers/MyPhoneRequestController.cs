@@ -36,12 +36,10 @@ using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.IO;
-using MyPhone.Common;
 using MyPhone.Notifications;
 using MyPhoneServer;
 using MyPhoneServer.Common;
 using MyPhoneServer.Http;
-using MyPhoneServer.Sip;
 using ProtoBuf;
 using System;
 using System.Collections.Generic;
@@ -69,6 +67,8 @@ using _BRIVOLIA.Authorization.Extensions;
 using _BRIVOLIA.Filesystem;
 using _BRIVOLIA.Recordings;
 using QueueStatusType = SOLLAVEX.Configuration.QueueStatusType;
+using DateTime = System.DateTime;
+using Group = SOLLAVEX.Configuration.Group;
 
 namespace ManagementConsoleJS.Controllers
 {
@@ -722,7 +722,7 @@ namespace ManagementConsoleJS.Controllers
                     }
 
                     // check existance of recording in the current user recordings
-                    var recordingCollection = await recordings.Lookup(participant: client.UserID, recordingUrl: recording.RecordingUrl, cancellationToken: cancellationToken);
+                    var recordingCollection = await recordings.Lookup(anyParticipant: new _BRIVOLIA.Recordings.ParticipantFilter { DidNumber = client.UserID }, recordingUrl: recording.RecordingUrl, cancellationToken: cancellationToken);
                     // The id alone is not enough: the recording's URL must appear among the
                     // recordings where this user is a participant, so an id from another user's
                     // history gives 404.

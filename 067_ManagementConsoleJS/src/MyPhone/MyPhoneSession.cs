@@ -43,7 +43,7 @@ public sealed class MyPhoneSession : IMyPhoneSession, IDisposable
     /// <param name="tokenId">Client ID</param>
     public MyPhoneSession(IMyPhoneSessionCache cache, string remoteIp, string sessionId, string tokenId = null)
     {
-        AuthPhase = LoginPhase.LoginStatusIdle;
+        AuthPhase = LoginPhase.None;
         UserHostAddress = remoteIp;
         SessionID = sessionId;
         SessionID4Log = sessionId.Truncate4Log();
@@ -127,7 +127,7 @@ public sealed class MyPhoneSession : IMyPhoneSession, IDisposable
             // change, while setting Authenticated again still refreshes ConnectedAt.
             bool fireAuthStateChanged = _authPhase != value;
             _authPhase = value;
-            if (_authPhase == LoginPhase.LoginStatusAuthenticated)
+            if (_authPhase == LoginPhase.PwdValidated)
             {
                 _connectedAt = DateTime.UtcNow;
             }

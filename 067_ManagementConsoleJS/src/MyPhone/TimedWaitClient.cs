@@ -12,6 +12,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using DateTime = System.DateTime;
 
 
 #nullable enable

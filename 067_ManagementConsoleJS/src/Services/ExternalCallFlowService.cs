@@ -687,29 +687,29 @@ namespace ManagementConsoleJS.Services
                             // destination that parses goes as an internal destination, and any
                             // other value goes as a plain number; a missing or unknown reason
                             // becomes ExplicitUserAction.
-                            case (_, "divert", { }) when participant.Status == ConnectionStatus.Dialing && DestinationStruct.TryParse(request.Destination, ref destination):      // internal destination
+                            case (_, "divert", { }) when participant.Status == ConnectionStatus.Dialing && DestinationStruct.TryParse(request.Destination, out destination):      // internal destination
                                 result = await CallControlAPI.DivertAsync(participant, destination, Enum.TryParse<CallControlAPI.DivertReason>(request.Reason, out var reason) ? reason : CallControlAPI.DivertReason.ExplicitUserAction);
                                 break;
-                            case (_, "divert", { }) when participant.Status == ConnectionStatus.Dialing && !DestinationStruct.TryParse(request.Destination, ref destination):      // external number
+                            case (_, "divert", { }) when participant.Status == ConnectionStatus.Dialing && !DestinationStruct.TryParse(request.Destination, out destination):      // external number
                                 result = await CallControlAPI.DivertAsync(participant, request.Destination, false, Enum.TryParse<CallControlAPI.DivertReason>(request.Reason?.ToString(), out var diverreason) ? diverreason : CallControlAPI.DivertReason.ExplicitUserAction);
                                 break;
                             // Passes request.Timeout, or 180 when it is absent, and defaults the
                             // reason to NotApplicable. A destination that parses to eNotValid
                             // matches neither routeto case and ends in 422.
-                            case (_, "routeto", { } rr) when DestinationStruct.TryParse(rr.Destination, ref destination) && destination.To != DestinationType.eNotValid:     // internal destination type
+                            case (_, "routeto", { } rr) when DestinationStruct.TryParse(rr.Destination, out destination) && destination.To != DestinationType.None:     // internal destination type
                                 result = await CallControlAPI.RouteToAsync(participant, destination, request.Timeout ?? 180, Enum.TryParse<CallControlAPI.DivertReason>(request.Reason, out var tm) ? tm : CallControlAPI.DivertReason.NotApplicable);
                                 break;
                             // An unparsable destination is passed as a raw string; a null
                             // destination falls to the default case and gives 422.
-                            case (_, "routeto", { } rt) when !DestinationStruct.TryParse(rt.Destination, ref destination) && rt.Destination is not null:       // internal destination number or external number
+                            case (_, "routeto", { } rt) when !DestinationStruct.TryParse(rt.Destination, out destination) && rt.Destination is not null:       // internal destination number or external number
                                 result = await CallControlAPI.RouteToAsync(participant, rt.Destination, request.Timeout ?? 180, Enum.TryParse<CallControlAPI.DivertReason>(request.Reason, out var rtm) ? rtm : CallControlAPI.DivertReason.NotApplicable);
                                 break;
                             // Replaces the participant with the destination; unlike routeto, no
                             // timeout is passed.
-                            case (_, "transferto", { } rt) when DestinationStruct.TryParse(rt.Destination, ref destination) && destination.To != DestinationType.eNotValid:     // internal destination type
+                            case (_, "transferto", { } rt) when DestinationStruct.TryParse(rt.Destination, out destination) && destination.To != DestinationType.None:     // internal destination type
                                 result = await CallControlAPI.ReplaceWithAsync(participant, destination, null, Enum.TryParse<CallControlAPI.DivertReason>(request.Reason, out var ttm) ? ttm : CallControlAPI.DivertReason.NotApplicable);
                                 break;
-                            case (_, "transferto", { } rt) when !DestinationStruct.TryParse(rt.Destination, ref destination):       // internal destination number or external number
+                            case (_, "transferto", { } rt) when !DestinationStruct.TryParse(rt.Destination, out destination):       // internal destination number or external number
                                 result = await CallControlAPI.ReplaceWithAsync(participant, rt.Destination, null, Enum.TryParse<CallControlAPI.DivertReason>(request.Reason, out var trtm) ? trtm : CallControlAPI.DivertReason.NotApplicable);
                                 break;
                             // Attached data is accepted only when at least one key starts with
@@ -803,7 +803,7 @@ namespace ManagementConsoleJS.Services
                         DestinationStruct target = default;
                         // A destination that parses is called as an internal destination; any
                         // other value is dialed as a raw string.
-                        if (DestinationStruct.TryParse(request.Destination, ref target))
+                        if (DestinationStruct.TryParse(request.Destination, out target))
                         {
                             var result2 = await CallControlAPI.MakeCallAsync(device, target);
                             return (StatusCodes.Status200OK, new DNCallControlResultResponse(result2));

@@ -78,6 +78,35 @@ public static class CallControlAPI
             ["reason"] = request.Reason.ToString(),
         });
 
+    /// <summary>Offers the call to a number (an internal DN's or an outside one) for the given seconds.</summary>
+    public static Task<CallControlResult> RouteToAsync(this IOMSnapshot connection, string destination, int timeout, DivertReason reason = DivertReason.NotApplicable) =>
+        Move(connection, "RouteTo", new Dictionary<string, string>
+        {
+            ["external"] = destination ?? "",
+            ["timeout"] = timeout.ToString(),
+            ["reason"] = reason.ToString(),
+        });
+
+    /// <summary>Replaces the leg with a new call to the destination (transfer), with data attached to the new leg.</summary>
+    public static Task<CallControlResult> ReplaceWithAsync(this IOMSnapshot connection, DestinationStruct destination, Dictionary<string, string> attachedData, DivertReason reason = DivertReason.NotApplicable) =>
+        Move(connection, "ReplaceWith", new Dictionary<string, string>
+        {
+            ["to"] = destination.To.ToString(),
+            ["internal"] = destination.Internal?.Number ?? "",
+            ["external"] = destination.External ?? "",
+            ["data"] = attachedData == null ? "" : string.Join(";", attachedData.Select(kv => kv.Key + "=" + kv.Value)),
+            ["reason"] = reason.ToString(),
+        });
+
+    /// <summary>Replaces the leg with a new call to a number (transfer).</summary>
+    public static Task<CallControlResult> ReplaceWithAsync(this IOMSnapshot connection, string destination, Dictionary<string, string> attachedData, DivertReason reason = DivertReason.NotApplicable) =>
+        Move(connection, "ReplaceWith", new Dictionary<string, string>
+        {
+            ["external"] = destination ?? "",
+            ["data"] = attachedData == null ? "" : string.Join(";", attachedData.Select(kv => kv.Key + "=" + kv.Value)),
+            ["reason"] = reason.ToString(),
+        });
+
     /// <summary>Diverts the ringing call to the destination.</summary>
     public static Task<CallControlResult> DivertAsync(this IOMSnapshot connection, DestinationStruct destination, DivertReason reason) =>
         Move(connection, "Divert", new Dictionary<string, string>
@@ -199,6 +228,25 @@ public static class CallControlAPI
         {
             ["origin"] = origin?.DN?.Number ?? "",
             ["contact"] = origin?.Contact ?? "",
+            ["destination"] = destination ?? "",
+        });
+        return Task.FromResult(new CallControlResult(command.ID, true)
+        {
+            FinalStatus = CallControlResult.CallRequestStatus.Processed,
+            Result = new ActiveConnection { CallID = command.ID },
+        });
+    }
+
+    /// <summary>Places a call from the registered device to an internal destination.</summary>
+    public static Task<CallControlResult> MakeCallAsync(RegistrarRecord origin, DestinationStruct destination) =>
+        MakeCallAsync(origin, destination.Internal?.Number ?? destination.External);
+
+    /// <summary>Places a call from a DN (its devices ring first) to the destination, recorded as a MakeCall command.</summary>
+    public static Task<CallControlResult> MakeCallAsync(DN origin, string destination)
+    {
+        var command = PhoneSystem.Root.InvokeCommand("MakeCall", new Dictionary<string, string>
+        {
+            ["origin"] = origin?.Number ?? "",
             ["destination"] = destination ?? "",
         });
         return Task.FromResult(new CallControlResult(command.ID, true)
