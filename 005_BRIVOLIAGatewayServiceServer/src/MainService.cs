@@ -234,7 +234,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     case Queue queue:
                         foreach (var cnv in _conversations.Where(x => x.Value.QueueNo == queue.Number && x.Value.TakenBy == null))
                         {
-                            var rcp = cnv.Value.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.ExternalParty)?.Recipient;
+                            var rcp = cnv.Value.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External)?.Recipient;
                             if (rcp != null)
                                 toDelete.Add((cnv.Value, rcp));
                         }
@@ -243,7 +243,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     case RingGroup rg:
                         foreach (var cnv in _conversations.Where(x => x.Value.QueueNo == rg.Number && x.Value.TakenBy == null))
                         {
-                            var rcp = cnv.Value.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.ExternalParty)?.Recipient;
+                            var rcp = cnv.Value.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External)?.Recipient;
                             if (rcp != null)
                                 toDelete.Add((cnv.Value, rcp));
                         }
@@ -483,7 +483,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     _conversations[conv.IdConversation.Value] = conv;
                 // EndsWith lets the trimmed number match a stored number with a country code, e.g.
                 // "5551234567" in "15551234567".
-                rcp = conv.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.ExternalParty
+                rcp = conv.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External
                     && x.Recipient.ExtNumber.EndsWith(number, StringComparison.OrdinalIgnoreCase)
                     && x.Recipient.BridgeNumber == $"{dest}.{type}");
                 logger.LogDebug("{Type}: Conversation is received from myphone {Conversation}. Recepient: {Recp}", type, conv, rcp);
@@ -528,7 +528,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     conv = resp.Conversation;
                     lock (_conversations)
                         _conversations[cnvid] = conv;
-                    rcp = conv.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.ExternalParty
+                    rcp = conv.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External
                         && x.Recipient.ExtNumber.EndsWith(number, StringComparison.OrdinalIgnoreCase)
                         && x.Recipient.BridgeNumber == $"{dest}.{type}");
                 }
@@ -572,8 +572,8 @@ namespace _BRIVOLIA.GatewayService.Server
         {
             var request = new RequestCreateConversation() { IdConversation = cnvid };
             var response = await RequestAsync(request);
-            // An acknowledge with error End yields null without logging.
-            if (response is ResponseAcknowledge { ErrorType: ErrorCodes.End })
+            // An acknowledge with error InvalidValue (no conversation with that id) yields null without logging.
+            if (response is ResponseAcknowledge { ErrorType: ErrorCodes.InvalidValue })
                 return null;
 
             // Any other reply without a conversation id is logged and returned as is, which can be
@@ -607,7 +607,7 @@ namespace _BRIVOLIA.GatewayService.Server
                         // suffix comparison ignores case.
                         var rcp = cnv.Recipients.FirstOrDefault(x => x is
                         {
-                            Recipient.RecipientType: ChatRecipientType.ExternalParty,
+                            Recipient.RecipientType: ChatRecipientType.CRT_External,
                             Recipient.ExtNumber: var ce
                         } && ce.EndsWith(extParticipant, StringComparison.OrdinalIgnoreCase) && x.Recipient.BridgeNumber == bridge);
                         if (rcp != null)
@@ -638,7 +638,7 @@ namespace _BRIVOLIA.GatewayService.Server
                         {
                             // A file not yet available is parked in _files by message id and sent
                             // later by the NotificationChatFileProgress branch.
-                            if (msg.File.FileState != ChatFileState.Available && msg.Id is { } mid)
+                            if (msg.File.FileState != ChatFileState.CF_Available && msg.Id is { } mid)
                             {
                                 lock (_files)
                                     _files[mid] = msg;
@@ -650,8 +650,8 @@ namespace _BRIVOLIA.GatewayService.Server
                             continue;
                         }
 
-                        // Messages of SMS or WhatsApp type are not relayed to providers.
-                        if (msg.MessageType is ChatMessageType.Sms or ChatMessageType.WhatsApp)
+                        // Closing notices from the provider side are not relayed back to providers.
+                        if (msg.MessageType is ChatMessageType.CMT_ClosedByProvider)
                             continue;
 
                         if (msg.IdConversation is not { } cnvid)
@@ -670,9 +670,9 @@ namespace _BRIVOLIA.GatewayService.Server
 
                         // A typing change is forwarded as a message to every external party's
                         // provider, with no sender check and no status.
-                        if (msg.MessageType == ChatMessageType.ChangeTyping)
+                        if (msg.MessageType == ChatMessageType.CMT_Reserved)
                         {
-                            var rcps = cnv.Recipients.Where(x => x.Recipient.RecipientType == ChatRecipientType.ExternalParty);
+                            var rcps = cnv.Recipients.Where(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External);
                             if (rcps != null && rcps.Any())
                             {
                                 foreach (var rcp in rcps)
@@ -725,7 +725,7 @@ namespace _BRIVOLIA.GatewayService.Server
                             logger.LogDebug("GS: {ChatRecipient}", rcp);
                             // Only external parties not removed from the conversation get the
                             // message; employees are skipped.
-                            if (rcp is { Recipient.RecipientType: ChatRecipientType.ExternalParty, IsRemoved: not true })
+                            if (rcp is { Recipient.RecipientType: ChatRecipientType.CRT_External, IsRemoved: not true })
                             {
                                 // BridgeNumber is "DID.type": the last segment selects the
                                 // provider service and the first is the DID used for error
@@ -754,7 +754,7 @@ namespace _BRIVOLIA.GatewayService.Server
                                             {
                                                 RecipientStatus = new ChatRecipientRef()
                                                 {
-                                                    Delivery = ChatDeliveryStatus.SendInProgress,
+                                                    Delivery = ChatDeliveryStatus.CDS_NotDelivered,
                                                     IsRead = false,
                                                     IsSender = false,
                                                     IdRecipient = rcp.Recipient.IdRecipient,
@@ -779,7 +779,7 @@ namespace _BRIVOLIA.GatewayService.Server
                                         {
                                             RecipientStatus = new ChatRecipientRef()
                                             {
-                                                Delivery = ChatDeliveryStatus.Failed,
+                                                Delivery = ChatDeliveryStatus.CDS_Failed,
                                                 IsRead = false,
                                                 IsSender = false,
                                                 IdRecipient = rcp.Recipient.IdRecipient,
@@ -821,7 +821,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     var cnv = await GetConversation((int)st.IdConversation, true);
                     if (cnv == null)
                         return;
-                    var rcp = cnv.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.ExternalParty && x.Recipient.MemberGid == st.SenderGid);
+                    var rcp = cnv.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External && x.Recipient.MemberGid == st.SenderGid);
                     if (rcp != null)
                     {
                         var numbers = rcp.Recipient.BridgeNumber.Split('.');
@@ -845,7 +845,7 @@ namespace _BRIVOLIA.GatewayService.Server
                         return;
                     // Typing is forwarded to every external party except the one whose MemberGid
                     // is typing.
-                    var rcps = cnv.Recipients.Where(x => x.Recipient.RecipientType == ChatRecipientType.ExternalParty && x.Recipient.MemberGid != ct.MemberGid);
+                    var rcps = cnv.Recipients.Where(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External && x.Recipient.MemberGid != ct.MemberGid);
                     if (rcps != null && rcps.Any())
                     {
                         foreach (var rcp in rcps)
@@ -862,7 +862,7 @@ namespace _BRIVOLIA.GatewayService.Server
                 {
                     // Only the transition to Available triggers sending; a progress event for a
                     // message not parked in _files is logged and ignored.
-                    if (fp.Id != null && fp.File.FileState == ChatFileState.Available)
+                    if (fp.Id != null && fp.File.FileState == ChatFileState.CF_Available)
                     {
                         ChatMessage msg = null;
                         lock (_files)
@@ -892,7 +892,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     if (!_conversations.TryGetValue(sc.IdConversation!.Value, out var cnv))
                         return;
                     var list = new List<(ChatPartyInfo, ChatRecipient)>();
-                    var rcp = cnv.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.ExternalParty);
+                    var rcp = cnv.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External);
                     if (rcp != null)
                         list.Add((cnv, rcp.Recipient));
                     // With sendCloseToPbx false only CloseConversation runs, so the cache entry is
@@ -910,7 +910,7 @@ namespace _BRIVOLIA.GatewayService.Server
                 {
                     // The transferred conversation replaces the cached copy so later routing sees
                     // the new participants.
-                    var destRecep = transferred.PartyInfo.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.Employee && x.IsRemoved == false);
+                    var destRecep = transferred.PartyInfo.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.CRT_Local && x.IsRemoved == false);
                     PartyChanged(transferred.PartyInfo);
                 }
                 else if (e is NotificationChatMessageChanged chatMessageChanged)
@@ -922,7 +922,7 @@ namespace _BRIVOLIA.GatewayService.Server
                         return;
 
                     // Message edits go to every external party, whatever their removed state.
-                    var externalParties = cnv.Recipients.Where(x => x.Recipient.RecipientType == ChatRecipientType.ExternalParty);
+                    var externalParties = cnv.Recipients.Where(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External);
                     foreach (var party in externalParties)
                     {
                         var numbers = party.Recipient.BridgeNumber.Split('.');
@@ -978,7 +978,7 @@ namespace _BRIVOLIA.GatewayService.Server
             }
 
             // Recipients are not filtered by removed state here, unlike the text message path.
-            var rcps = cnv.Recipients.Where(x => x.Recipient.RecipientType == ChatRecipientType.ExternalParty && x.Recipient.IdRecipient != sender.IdRecipient);
+            var rcps = cnv.Recipients.Where(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External && x.Recipient.IdRecipient != sender.IdRecipient);
             if ((rcps == null || !rcps.Any()))
                 return;
 
@@ -1019,7 +1019,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     {
                         RecipientStatus = new ChatRecipientRef()
                         {
-                            Delivery = ChatDeliveryStatus.SendInProgress,
+                            Delivery = ChatDeliveryStatus.CDS_NotDelivered,
                             IsRead = false,
                             IsSender = false,
                             IdRecipient = rcp.Recipient.IdRecipient,
@@ -1034,7 +1034,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     {
                         RecipientStatus = new ChatRecipientRef()
                         {
-                            Delivery = ChatDeliveryStatus.Failed,
+                            Delivery = ChatDeliveryStatus.CDS_Failed,
                             IsRead = false,
                             IsSender = false,
                             IdRecipient = rcp.Recipient.IdRecipient,
@@ -1082,7 +1082,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     IdRecipient = rcp.Recipient.IdRecipient,
                     IsSender = false,
                     IsRead = false,
-                    Delivery = ChatDeliveryStatus.ServerReceived,
+                    Delivery = ChatDeliveryStatus.CDS_NotDelivered,
                     MemberGid = rcp.Recipient.MemberGid,
                 };
                 // The matching recipient becomes sender and its number, bridge number and name are
@@ -1134,7 +1134,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     var cnv = cnvid.Item1;
                     // The closing event is posted as sent by the external recipient; a null
                     // recipient id becomes 0.
-                    await SendMessageToPbx(cnv, "Chat closed by system", ChatMessageType.Event, cnvid.Item2.IdRecipient.GetValueOrDefault());
+                    await SendMessageToPbx(cnv, "Chat closed by system", ChatMessageType.CMT_Closed, cnvid.Item2.IdRecipient.GetValueOrDefault());
                     // Close reason 6 is sent unchanged with the conversation id.
                     await _client.RequestAsync(new RequestCloseConversation() { IdConversation = cnvid.Item1.IdConversation, CloseReason = 6 });
                 }

@@ -115,7 +115,7 @@ namespace _BRIVOLIA.GatewayService.Server.MyPhoneClient
                     _channel.Disconnected -= channel_Disconnected;
                     _channel.ServerEvent -= channel_ServerEvent;
                     _channel.LogoutAsync().Wait();
-                    _channel.Dispose();
+                    (_channel as IDisposable)?.Dispose();
                     _channel = null;
                 }
             }

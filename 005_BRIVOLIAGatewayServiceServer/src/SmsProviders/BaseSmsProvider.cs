@@ -125,7 +125,7 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
         IsNew = true,
         PartyNew = cnv.Party,
         Time = sent,
-        MessageType = ChatMessageType.Default,
+        MessageType = ChatMessageType.CMT_Normal,
         CnvGid = cnv.CnvGid,
         MsgGid = msgGid
       };
@@ -137,7 +137,7 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
           IdRecipient = recipient.Recipient.IdRecipient,
           IsSender = false,
           IsRead = false,
-          Delivery = ChatDeliveryStatus.Queued,
+          Delivery = ChatDeliveryStatus.CDS_NotDelivered,
           MemberGid = recipient.Recipient.MemberGid
         };
 
@@ -163,9 +163,9 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
         }
         else
         {
-          if (ack.ErrorType == ErrorCodes.GatewayDisabled)
+          if (ack.ErrorType == ErrorCodes.ChatIsDisabled)
             return "disabled";
-          if (ack.ErrorType == ErrorCodes.ObjectNotFound)
+          if (ack.ErrorType == ErrorCodes.InvalidOperation)
           {
             CloseConversation(cnvId);
             return "deleted";
@@ -300,14 +300,14 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
               }
               else if (respFileUpload is ResponseAcknowledge respErr)
               {
-                if (respErr.ErrorType == ErrorCodes.GatewayDisabled)
+                if (respErr.ErrorType == ErrorCodes.ChatIsDisabled)
                   return "disabled";
-                else if (respErr.ErrorType == ErrorCodes.ObjectNotFound)
+                else if (respErr.ErrorType == ErrorCodes.InvalidOperation)
                 {
                   CloseConversation(cnv.IdConversation.Value);
                   return "deleted";
                 }
-                else if (respErr.ErrorType == ErrorCodes.ActionsLimited && respErr.Parameters.FirstOrDefault() == "Name")
+                else if (respErr.ErrorType == ErrorCodes.InvalidValue && respErr.Parameters.FirstOrDefault() == "Name")
                 {
                   // report sending is suppressed
                   if (string.IsNullOrEmpty(msg))
@@ -333,7 +333,7 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
           {
             _deliveries.Remove(id);
             var priRecipient = location.Item2.Recipients.FirstOrDefault(x =>
-              x.Recipient.RecipientType == ChatRecipientType.Primary && x.Recipient.IdRecipient == location.Item3.IdRecipient);
+              x.Recipient.RecipientType == ChatRecipientType.CRT_External && x.Recipient.IdRecipient == location.Item3.IdRecipient);
             senderParticipant = priRecipient;
             if (priRecipient != null)
             {
@@ -341,7 +341,7 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
               {
                 RecipientStatus = new ChatRecipientRef()
                 {
-                  Delivery = ChatDeliveryStatus.Sent,
+                  Delivery = ChatDeliveryStatus.CDS_Delivered,
                   IsRead = true,
                   IsSender = false,
                   IdRecipient = priRecipient.Recipient.IdRecipient,
@@ -361,7 +361,7 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
           {
             _deliveries.Remove(id);
             var priRecipient = location.Item2.Recipients.FirstOrDefault(x =>
-              x.Recipient.RecipientType == ChatRecipientType.Primary && x.Recipient.IdRecipient == location.Item3.IdRecipient);
+              x.Recipient.RecipientType == ChatRecipientType.CRT_External && x.Recipient.IdRecipient == location.Item3.IdRecipient);
             senderParticipant = priRecipient;
             if (priRecipient != null)
             {
@@ -369,7 +369,7 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
               {
                 RecipientStatus = new ChatRecipientRef()
                 {
-                  Delivery = ChatDeliveryStatus.Failed,
+                  Delivery = ChatDeliveryStatus.CDS_Failed,
                   IsRead = false,
                   IsSender = false,
                   IdRecipient = priRecipient.Recipient.IdRecipient,

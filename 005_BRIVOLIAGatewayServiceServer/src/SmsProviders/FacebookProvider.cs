@@ -143,7 +143,7 @@ internal class FacebookProvider : ISmsProviderService
         {
             if (_deliveries.TryGetValue(externalMessageId, out var delivery))
             {
-                sender = delivery.Item2.Recipients.FirstOrDefault((ChatRecipientEx x) => x.Recipient.RecipientType == ChatRecipientType.User && x.Recipient.IdRecipient == delivery.Item3.IdRecipient);
+                sender = delivery.Item2.Recipients.FirstOrDefault((ChatRecipientEx x) => x.Recipient.RecipientType == ChatRecipientType.CRT_External && x.Recipient.IdRecipient == delivery.Item3.IdRecipient);
                 if (sender == null)
                 {
                     return "";
@@ -153,7 +153,7 @@ internal class FacebookProvider : ISmsProviderService
                 {
                     RecipientStatus = new ChatRecipientRef
                     {
-                        Delivery = ChatDeliveryStatus.Received,
+                        Delivery = ChatDeliveryStatus.CDS_Delivered,
                         IsRead = true,
                         IsSender = false,
                         IdRecipient = sender.Recipient.IdRecipient,
@@ -230,13 +230,13 @@ internal class FacebookProvider : ISmsProviderService
                 if (response is ResponseAcknowledge acknowledge)
                 {
                     ErrorCodes? errorType;
-                    if (acknowledge.ErrorType == ErrorCodes.IllegalOperation)
+                    if (acknowledge.ErrorType == ErrorCodes.ChatIsDisabled)
                     {
                         return "chat is disabled";
                     }
 
                     errorType = acknowledge.ErrorType;
-                    if (errorType == ErrorCodes.SessionNotFound)
+                    if (errorType == ErrorCodes.InvalidOperation)
                     {
                         CloseConversation(cnv.IdConversation);
                         if (!repeat)
@@ -247,7 +247,7 @@ internal class FacebookProvider : ISmsProviderService
                     }
 
                     errorType = acknowledge.ErrorType;
-                    if (errorType == ErrorCodes.ValidationFailed && acknowledge.Parameters.FirstOrDefault() == "Name")
+                    if (errorType == ErrorCodes.InvalidValue && acknowledge.Parameters.FirstOrDefault() == "Name")
                     {
                         text = ((!string.IsNullOrEmpty(text)) ? (((text.Length <= 10000) ? text : text.Substring(0, 10000)) + "\r\n") : string.Empty);
                         text = text + "File " + fileName + " has been blocked for security reasons.";
@@ -262,13 +262,13 @@ internal class FacebookProvider : ISmsProviderService
                             else
                             {
                                 errorType = blockedAcknowledge.ErrorType;
-                                if (errorType == ErrorCodes.IllegalOperation)
+                                if (errorType == ErrorCodes.ChatIsDisabled)
                                 {
                                     return "chat is disabled";
                                 }
 
                                 errorType = blockedAcknowledge.ErrorType;
-                                if (errorType == ErrorCodes.SessionNotFound)
+                                if (errorType == ErrorCodes.InvalidOperation)
                                 {
                                     CloseConversation(cnv.IdConversation);
                                     if (!repeat)
@@ -329,13 +329,13 @@ internal class FacebookProvider : ISmsProviderService
                     else
                     {
                         ErrorCodes? errorType;
-                        if (acknowledge.ErrorType == ErrorCodes.IllegalOperation)
+                        if (acknowledge.ErrorType == ErrorCodes.ChatIsDisabled)
                         {
                             return "chat is disabled";
                         }
 
                         errorType = acknowledge.ErrorType;
-                        if (errorType == ErrorCodes.SessionNotFound)
+                        if (errorType == ErrorCodes.InvalidOperation)
                         {
                             CloseConversation(cnv.IdConversation);
                             if (!repeat)
@@ -377,7 +377,7 @@ internal class FacebookProvider : ISmsProviderService
             IsNew = true,
             PartyNew = cnv.Party,
             Time = (MyPhone.Notifications.DateTime)sent,
-            MessageType = ChatMessageType.Text,
+            MessageType = ChatMessageType.CMT_Normal,
             CnvGid = cnv.CnvGid,
             MsgGid = safeMsgGid,
             ReplyOnMsgGid = replyOnMsgGid
@@ -389,7 +389,7 @@ internal class FacebookProvider : ISmsProviderService
                 IdRecipient = recipient.Recipient.IdRecipient,
                 IsSender = false,
                 IsRead = false,
-                Delivery = ChatDeliveryStatus.NoData,
+                Delivery = ChatDeliveryStatus.CDS_NotDelivered,
                 MemberGid = recipient.Recipient.MemberGid
             };
             int? idRecipient = recipient.Recipient.IdRecipient;
@@ -447,7 +447,7 @@ internal class FacebookProvider : ISmsProviderService
                 {
                     attachment = new
                     {
-                        type = ((message.File.Type == FileType.Image) ? "image" : ((message.File.Type == FileType.Audio) ? "audio" : ((message.File.Type == FileType.Video) ? "video" : "file"))),
+                        type = ((message.File.Type == FileType.FT_Image) ? "image" : ((message.File.Type == FileType.FT_Audio) ? "audio" : ((message.File.Type == FileType.FT_Video) ? "video" : "file"))),
                         payload = new { url = file.FileLink, is_reusable = true }
                     }
                 }

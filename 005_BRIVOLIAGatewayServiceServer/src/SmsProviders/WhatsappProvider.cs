@@ -574,11 +574,11 @@ internal class WhatsappProvider : ISmsProviderService
                     _ = int.TryParse(ack.Parameters.FirstOrDefault(), out var i);
                     _logger.LogTrace("{Name}: ResponseMyMessages was sent successfully to myphone. Id={MessageId}", Name, i);
                 }
-                else if (ack.ErrorType == ErrorCodes.ChatDisabled)
+                else if (ack.ErrorType == ErrorCodes.ChatIsDisabled)
                 {
                     return "chat is disabled";
                 }
-                else if (ack.ErrorType == ErrorCodes.AnonymousSessionClosed)
+                else if (ack.ErrorType == ErrorCodes.InvalidOperation)
                 {
                     // The stale conversation is closed before the retry, so that the retry's
                     // lookups do not return it again. If repeat is already true, the message is
@@ -687,12 +687,12 @@ internal class WhatsappProvider : ISmsProviderService
             {
                 // A disabled chat on a file request is returned as an error text, just as on the
                 // text path.
-                if (acknowledge.ErrorType == ErrorCodes.ChatDisabled)
+                if (acknowledge.ErrorType == ErrorCodes.ChatIsDisabled)
                 {
                     // this conversation is over
                     return "chat is disabled";
                 }
-                else if (acknowledge.ErrorType == ErrorCodes.AnonymousSessionClosed)
+                else if (acknowledge.ErrorType == ErrorCodes.InvalidOperation)
                 {
                     // A closed session on the file acknowledgement is handled like the text path:
                     // the conversation is closed and the message is retried once.
@@ -706,7 +706,7 @@ internal class WhatsappProvider : ISmsProviderService
 
                     return "";
                 }
-                else if (acknowledge.ErrorType == ErrorCodes.FileNotAllowed && acknowledge.Parameters.FirstOrDefault() == "Name")
+                else if (acknowledge.ErrorType == ErrorCodes.InvalidValue && acknowledge.Parameters.FirstOrDefault() == "Name")
                 {
                     // report error to client
                     if (string.IsNullOrEmpty(message))
@@ -735,11 +735,11 @@ internal class WhatsappProvider : ISmsProviderService
                             _logger.LogTrace("{Name}: ResponseMyMessages was sent successfully to myphone. Id={MessageId}", Name, i);
                             
                         }
-                        else if (ack.ErrorType == ErrorCodes.ChatDisabled)
+                        else if (ack.ErrorType == ErrorCodes.ChatIsDisabled)
                         {
                             return "chat is disabled";
                         }
-                        else if (ack.ErrorType == ErrorCodes.AnonymousSessionClosed)
+                        else if (ack.ErrorType == ErrorCodes.InvalidOperation)
                         {
                             CloseConversation(cnv.IdConversation);
                             // Try it again. AnonymousConversationClosed is usually sent if a conversation was closed on server, but 
@@ -815,7 +815,7 @@ internal class WhatsappProvider : ISmsProviderService
             IsNew = true,
             PartyNew = cnv.Party,
             Time = sent,
-            MessageType = ChatMessageType.Text,
+            MessageType = ChatMessageType.CMT_Normal,
             CnvGid = cnv.CnvGid,
             MsgGid = messageId,
             ReplyOnMsgGid = replyOnMsgGid
@@ -830,7 +830,7 @@ internal class WhatsappProvider : ISmsProviderService
                 IdRecipient = r.Recipient.IdRecipient,
                 IsSender = false,
                 IsRead = false,
-                Delivery = ChatDeliveryStatus.Pending,
+                Delivery = ChatDeliveryStatus.CDS_NotDelivered,
                 MemberGid = r.Recipient.MemberGid
             };
 
@@ -871,14 +871,14 @@ internal class WhatsappProvider : ISmsProviderService
                 _deliveries.Remove(externalMessageId);
                 // The notice is sent only if the stored recipient is a customer member of the
                 // conversation that was stored at send time.
-                var memberGuid = tuple.participant.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.Customer && x.Recipient.IdRecipient == tuple.recipient.IdRecipient);
+                var memberGuid = tuple.participant.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External && x.Recipient.IdRecipient == tuple.recipient.IdRecipient);
                 if (memberGuid != null)
                 {
                     var notification = new NotificationChatMessageStatus()
                     {
                         RecipientStatus = new ChatRecipientRef()
                         {
-                            Delivery = ChatDeliveryStatus.Delivered,
+                            Delivery = ChatDeliveryStatus.CDS_Delivered,
                             IsRead = true,
                             IsSender = false,
                             IdRecipient = memberGuid.Recipient.IdRecipient,
@@ -898,7 +898,7 @@ internal class WhatsappProvider : ISmsProviderService
             if (_deliveries.TryGetValue(externalMessageId, out var tuple))
             {
                 _deliveries.Remove(externalMessageId);
-                var memberGuid = tuple.participant.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.Customer && x.Recipient.IdRecipient == tuple.recipient.IdRecipient);
+                var memberGuid = tuple.participant.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External && x.Recipient.IdRecipient == tuple.recipient.IdRecipient);
                 if (memberGuid == null)
                 {
                     _logger.LogError("{Name}: Cannot find external participant", Name);
@@ -909,7 +909,7 @@ internal class WhatsappProvider : ISmsProviderService
                 {
                     RecipientStatus = new ChatRecipientRef()
                     {
-                        Delivery = ChatDeliveryStatus.Failed,
+                        Delivery = ChatDeliveryStatus.CDS_Failed,
                         IsRead = false,
                         IsSender = false,
                         IdRecipient = memberGuid.Recipient.IdRecipient,
@@ -1146,7 +1146,7 @@ internal class WhatsappProvider : ISmsProviderService
 
         // look what was the last sender
         var agents = cnv.Recipients.Where(x =>
-            x.Recipient.RecipientType == ChatRecipientType.Operator && x.IsRemoved == false);
+            x.Recipient.RecipientType == ChatRecipientType.CRT_Local && x.IsRemoved == false);
         // With more than one active operator it is unclear whose reaction to mirror, so the update
         // is dropped. With exactly one operator, that operator's entry supplies the emoji.
         if (agents.Count() > 1)
