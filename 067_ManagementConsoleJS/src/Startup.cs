@@ -63,6 +63,7 @@ using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using Microsoft.AspNetCore.OData;
 using _BRIVOLIA.Integration.Presence.Autofac;
 using Integration.Crm.Autofac;
+using Integration.Google.Autofac;
 using Integration.Crm.Engine;
 using ConfigurationManagementModel;
 using MyPhoneServer;
@@ -94,6 +95,7 @@ namespace ManagementConsoleJS
             // IAuthorizationPolicyProvider returns CustomPolicyProvider instead of the default
             // one.
             services.AddSingleton<IAuthorizationPolicyProvider, CustomPolicyProvider>();
+            services.AddGoogleAPISupport();
             services.AddHostedService<MyPhoneHostedService>();
 
             services.Configure<Microsoft.AspNetCore.Server.Kestrel.Core.KestrelServerOptions>(options => {
