@@ -1,0 +1,75 @@
+using ExtensionUtils.Passwords;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using SOLLAVEX.Configuration;
+using System.Net;
+using Xunit;
+
+namespace Backend.Tests.Part067;
+
+[CollectionDefinition(Name)]
+public sealed class ManagementConsoleCollection : ICollectionFixture<ManagementConsoleCollection.HostLifetime>
+{
+    public const string Name = "Part067";
+
+    public sealed class HostLifetime : IDisposable
+    {
+        public void Dispose()
+        {
+            if (ManagementConsoleHost.Started)
+                ManagementConsoleHost.Host.StopAsync().GetAwaiter().GetResult();
+        }
+    }
+}
+
+/// <summary>
+/// The program's own host (Program.CreateHostBuilder), listening on 127.0.0.1 with an ephemeral
+/// port instead of its fixed one and Unix socket. One host a run (049's client manager is static).
+/// </summary>
+internal static class ManagementConsoleHost
+{
+    static readonly Lazy<IHost> host = new(() =>
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir.FullName, "058_ExtensionUtils"))) dir = dir.Parent;
+        Directory.CreateDirectory(GenericUtilsNet.PathUtils.GetAppDataBinPath());
+        File.Copy(Path.Combine(dir.FullName, "058_ExtensionUtils", "BRIVOLIAPhoneSystem.ini"), Path.Combine(GenericUtilsNet.PathUtils.GetAppDataBinPath(), "BRIVOLIAPhoneSystem.ini"), true);
+        // parameters a running system has, read when the modules start
+        foreach (var name in new[] { "WEB_ROOT_EXT_SEC", "MYPHONE_LINK_EXT_SEC" })
+            if (string.IsNullOrEmpty(PhoneSystem.Root.GetParameterValue(name)))
+                PhoneSystem.Root.SetParameter(name, "https://127.0.0.1:5001/");
+        TestEnvironment.ResetQuartzLogging();
+        var built = ManagementConsoleJS.Program.CreateHostBuilder([])
+            .ConfigureServices(s => s.Configure<KestrelServerOptions>(k => k.Listen(IPAddress.Loopback, 0)))
+            .Build();
+        built.Start();
+        TestEnvironment.ResetQuartzLogging();
+        return built;
+    });
+
+    public static bool Started => host.IsValueCreated;
+    public static IHost Host => host.Value;
+
+    public static Uri BaseAddress => new(Host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First() + "/");
+
+    public static HttpClient Client() => new() { BaseAddress = BaseAddress };
+
+    static int next = Random.Shared.Next(0, 9000);
+
+    /// <summary>A saved extension (number 67xxxxx) with a web password; the caller removes it.</summary>
+    public static Extension MakeUser(string password)
+    {
+        _ = Host;
+        var ps = PhoneSystem.Root;
+        var ext = ps.GetTenant().CreateExtension("67" + Interlocked.Increment(ref next).ToString("D5"));
+        ext.FirstName = "Web";
+        ext.LastName = "User";
+        ext.EmailAddress = ext.Number + "@test.local";
+        ext.SetUserPassword(ps, password);
+        ext.Save();
+        return ext;
+    }
+}
