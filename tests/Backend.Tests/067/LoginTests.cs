@@ -32,6 +32,13 @@ public class LoginTests
         }
     }
 
+    [Fact]
+    public async Task Metrics_answer()
+    {
+        using var client = ManagementConsoleHost.Client();
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("metrics")).StatusCode);
+    }
+
     static JsonElement Prop(JsonElement e, string name) =>
         e.EnumerateObject().First(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)).Value;
 }
