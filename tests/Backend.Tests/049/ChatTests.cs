@@ -11,7 +11,7 @@ namespace Backend.Tests.Part049;
 /// Chat between logged-in users through the test host: messages, their delivery state, the
 /// conversation's reads and the chat switch.
 /// </summary>
-[Collection(MyPhoneCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class ChatTests
 {
     [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Backend.Tests.Part049;
 
-[Collection(MyPhoneCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class LoginTests
 {
     [Fact]
