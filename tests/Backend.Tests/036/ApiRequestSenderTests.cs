@@ -8,12 +8,14 @@ namespace Backend.Tests.Part036;
 
 public class ApiRequestSenderTests
 {
+    // the sender's user agent is set by the queue before any request is sent
+    public ApiRequestSenderTests() => ApiRequestSender.UserAgent = "bridge-test/2.0";
+
     [Fact]
     public async Task Send_PostsTheBodyWithTheUserAgent_AndParsesA200Reply()
     {
         using var router = new RouterListener { Answer = _ => (200, "{\"result\":true,\"challenge\":\"c1\",\"maxparticipants\":25}") };
         var parser = new SetPbxParser();
-        ApiRequestSender.UserAgent = "bridge-test/2.0";
 
         var reply = await ApiRequestSender.Send(new TestCommand(router.Url + "manager/setpbxparameters", body: "{\"fqdn\":\"pbx.test.local\"}",
             type: ApiCommandType.SetPbxParameters), parser, new CancellationTokenSource());
