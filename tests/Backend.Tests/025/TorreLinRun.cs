@@ -305,7 +305,8 @@ public class TorreLinRun : IDisposable
 
     private DeviceInfo Device(string mac, DateTime detected)
     {
-        var device = new DeviceInfo();
+        // as the phone system records a detected phone (other tests list every detected phone)
+        var device = new DeviceInfo { NetworkAddress = "192.0.2.25", UserAgent = "TorreLin/1.0", Parameters = "" };
         device.MAC = mac;
         device.DetectedAt = detected;
         device.Save();
