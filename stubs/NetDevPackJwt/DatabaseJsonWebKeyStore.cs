@@ -18,7 +18,8 @@ public class DatabaseJsonWebKeyStore<TContext>(TContext context) : IJsonWebKeySt
     {
         var now = DateTime.UtcNow;
         return context.Set<KeyMaterial>().AsNoTracking()
-            .Where(k => !k.IsRevoked && (k.ExpiredAt == null || k.ExpiredAt > now))
+            // a key without its private part (as a restore from a backup gives it back) verifies but can't sign
+            .Where(k => !k.IsRevoked && (k.ExpiredAt == null || k.ExpiredAt > now) && k.Parameters != null)
             .OrderByDescending(k => k.CreationDate)
             .FirstOrDefaultAsync();
     }
