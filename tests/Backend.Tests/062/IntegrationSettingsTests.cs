@@ -61,16 +61,18 @@ public class IntegrationSettingsTests
         var before = await Read(await client.GetAsync("/xapi/v1/GoogleSettings"));
         var clientId = $"c62-{Guid.NewGuid():N}";
         var start = before.GetProperty("UserSync").GetProperty("StartingExtensionNumber").GetString();
+        // a number as long as the system's extension numbers (ENL), which the model checks
+        var first = "62".PadRight(Math.Max(ExtensionUtils.PhonesystemExtensions.GetENL(XapiHost.Ps), 3), '0');
         await NoContent(await client.PatchAsync("/xapi/v1/GoogleSettings", Json(new
         {
             ClientId = clientId,
             IsExtensionSignInEnabled = true,
-            UserSync = new { IsEnabled = false, StartingExtensionNumber = "620", SyncType = "SyncAllUsers" },
+            UserSync = new { IsEnabled = false, StartingExtensionNumber = first, SyncType = "SyncAllUsers" },
         })));
         try
         {
             var after = await Read(await client.GetAsync("/xapi/v1/GoogleSettings"));
-            Assert.Equal((clientId, true, "620"), (after.GetProperty("ClientId").GetString(), after.GetProperty("IsExtensionSignInEnabled").GetBoolean(),
+            Assert.Equal((clientId, true, first), (after.GetProperty("ClientId").GetString(), after.GetProperty("IsExtensionSignInEnabled").GetBoolean(),
                 after.GetProperty("UserSync").GetProperty("StartingExtensionNumber").GetString()));
             Assert.Contains("/google", after.GetProperty("ProvisionUrl").GetString());
 
