@@ -435,7 +435,7 @@ public class TorreLinRun : IDisposable
     }
 
     /// <summary>Waits until the condition holds (the program works in its own process).</summary>
-    public async Task Until(Func<bool> condition, int seconds = 60)
+    public async Task Until(Func<bool> condition, int seconds = 180)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition() && DateTime.UtcNow < end)

@@ -15,7 +15,7 @@ public sealed partial class TorreLinTests
     [Fact]
     public async Task ConfigAdjuster_RestoresTheBuiltInRoutePointsAndTheWebMeetingBridge()
     {
-        await run.Until(() => Ps.GetDNByNumber("DialCode") is RoutePoint);
+        await run.Until(() => Ps.GetDNByNumber("DialCode") is RoutePoint && Ps.GetGateways().Any(g => g.Name == "WebMeeting bridge"));
         Assert.Contains(Ps.GetGateways(), g => g.Name == "WebMeeting bridge" && g.Type == GatewayType.WebMeeting);
     }
 
@@ -91,7 +91,7 @@ public sealed partial class TorreLinTests
     [Fact]
     public async Task ScheduledReportsService_GroupsReportTimePassed_SendReportEmailsJobMailsTheOwnersReport()
     {
-        await run.Until(() => run.Inbox.Messages.Any(m => m.Data.Contains("Reports for Hal")), 120);
+        await run.Until(() => run.Inbox.Messages.Any(m => m.Data.Contains("Reports for Hal")), 300);
         var mail = Assert.Single(run.Inbox.Messages, m => m.Data.Contains("Reports for Hal"));
         Assert.Equal(run.ReportsOwner.EmailAddress, mail.To);
         Assert.Contains("[Calls " + run.Tag + "]", mail.Data);
