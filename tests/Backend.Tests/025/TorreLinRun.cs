@@ -43,6 +43,7 @@ public class TorreLinRun : IDisposable
     public int OldMeeting, ReportedMeeting, ScheduledReport;
     public Group ReportsGroup;
     public Extension ReportsOwner;
+    public DateTimeOffset ReportsDueUtc;
 
     private readonly long _logStart;
 
@@ -204,7 +205,8 @@ public class TorreLinRun : IDisposable
         ReportsGroup = GroupHelper.CreateGroup(_ps, "Reports " + Tag);
         ReportsGroup.Save();
         _objects.Add(ReportsGroup);
-        var local = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow.AddMinutes(-20), ReportsGroup.GetTimeZoneInfo());
+        ReportsDueUtc = DateTimeOffset.UtcNow.AddMinutes(-20);
+        var local = TimeZoneInfo.ConvertTime(ReportsDueUtc, ReportsGroup.GetTimeZoneInfo());
         ReportsGroup.SetProperty("SCHEDULED_REPORT_GENERATION_HOUR", local.ToString("HH:mm"));
         ReportsGroup.SetProperty("REPORT_NEXT_FIRE_TIME_UTC", DateTimeOffset.UtcNow.AddHours(-1).ToString("o"));
         ReportsGroup.Save();
