@@ -76,7 +76,8 @@ public class IntegrationSettingsTests
                 after.GetProperty("UserSync").GetProperty("StartingExtensionNumber").GetString()));
             Assert.Contains("/google", after.GetProperty("ProvisionUrl").GetString());
 
-            // Without the directory's credentials the user page is refused.
+            // Without the directory's credentials the user page is refused (another part's test may have left a key).
+            XapiHost.Ps.SetParameter("GOOGLE_SERVICEACCOUNT_KEY", "");
             var users = await client.PostAsync("/xapi/v1/GoogleSettings/Pbx.GetGoogleUsers", Json(new { options = new { Count = 10 } }));
             Assert.Equal(HttpStatusCode.BadRequest, users.StatusCode);
         }
