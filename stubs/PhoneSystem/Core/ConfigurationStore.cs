@@ -165,8 +165,13 @@ internal sealed class ConfigurationStore
         var item = op.Item;
         if (item.Owner != null && item.ID == 0)
         {
-            // an embedded part is written (or removed) with its owner
+            // an embedded part is written (or removed) with its owner; a new membership joins its DN's
             if (op.Delete) item.Owner.DeleteOnSave([item]);
+            else if (item is GroupMember { DN: { } dn } member && item.Data.Parent == null)
+            {
+                member.ResolveRefs();
+                dn.GroupMembership = dn.GroupMembership.Append(member).ToArray();
+            }
             Apply(new Op(item.Owner, false), changes, assigned);
             return;
         }

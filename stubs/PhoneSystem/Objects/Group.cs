@@ -81,9 +81,6 @@ public class Group : DN
     public bool DisableClosedHoursPrompt { get => Get<bool>(); set => Set(value); }
     public bool DisableBreakTimePrompt { get => Get<bool>(); set => Set(value); }
 
-    /// <summary>True once the group is stored.</summary>
-    public bool HasAttached => ID != 0;
-
     /// <summary>The member DNs.</summary>
     public DN[] Members => GroupMembers.Select(m => m.DN).Where(d => d != null).ToArray();
 

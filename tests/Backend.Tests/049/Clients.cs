@@ -21,6 +21,7 @@ internal sealed class Client : IAsyncDisposable
         Number = number;
         channel.ServerEvent += (_, message) => { lock (Events) Events.Add(message); };
         channel.Connected += (_, _) => Connected.TrySetResult();
+        channel.Disconnected += (_, _) => Disconnected.TrySetResult();
     }
 
     public static async Task<Client> LogIn(Action<SOLLAVEX.Configuration.Extension> setup = null)
@@ -54,6 +55,9 @@ internal sealed class Client : IAsyncDisposable
         lock (Events)
             throw new TimeoutException($"no {typeof(T).Name} on the stream: " + string.Join(",", Events.Select(e => e.GetType().Name)));
     }
+
+    /// <summary>Completed when the notification stream has ended.</summary>
+    public TaskCompletionSource Disconnected { get; } = new();
 
     public async ValueTask DisposeAsync()
     {

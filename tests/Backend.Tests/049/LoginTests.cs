@@ -1,4 +1,12 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Reflection;
+using System.Text.Json;
+using ExtensionUtils;
+using ManagementConsoleJS.MyPhone;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using MyPhoneServer.Http;
 using MyPhone.Notifications;
 using MyPhoneClientChannelNet.Interfaces;
 using SOLLAVEX.Configuration;
@@ -48,4 +56,71 @@ public class LoginTests
         Assert.True(errors > 0);
     }
 
+    [Fact]
+    public async Task TokenLoginWithTheWebClientSessionOpensRequestsAndTheStream()
+    {
+        var ext = Part067.ManagementConsoleHost.MakeUser("Token-pw49");
+        try
+        {
+            using var http = Part067.ManagementConsoleHost.Client();
+            var token = await http.PostAsJsonAsync("webclient/api/Login/GetAccessToken", new { Username = ext.Number, Password = "Token-pw49" });
+            using var tokenBody = JsonDocument.Parse(await token.Content.ReadAsStringAsync());
+            var access = Prop(Prop(tokenBody.RootElement, "Token"), "access_token").GetString();
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", access);
+            var session = await http.PostAsJsonAsync("webclient/api/MyPhone/session", new { name = "Backend.Tests", version = "1.0", isHuman = false });
+            Assert.True(session.IsSuccessStatusCode, session.StatusCode.ToString());
+            using var data = JsonDocument.Parse(await session.Content.ReadAsStringAsync());
+
+            var channel = ClientChannelFactory.CreateChannel(NullLogger.Instance, MyPhoneHost.Url, "Backend.Tests", false);
+            var connected = new TaskCompletionSource();
+            channel.Connected += (_, _) => connected.TrySetResult();
+            channel.LoginWithToken(MyPhoneHost.Url, data.RootElement.GetProperty("sessionKey").GetString(), data.RootElement.GetProperty("pass").GetString());
+            await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.IsType<ResponseServerTime>(await channel.RequestAsync(new RequestServerTime()));
+            Assert.True(await channel.LogoutAsync());
+        }
+        finally
+        {
+            ext.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task RepeatedWrongPasswordsFromOneAddressBlockItAfterTheStartUpGracePeriod()
+    {
+        var number = Users.Make("password3");
+        var ip = "198.51.100." + Random.Shared.Next(1, 250);
+        var blackList = MyPhoneHost.Get<IBlackListManager>();
+        var old = PhoneSystem.Root.GetParameterValue("MAX_LOGIN_ATTEMPTS_MYPHONE");
+        // failures in the first minutes after the server started are not counted
+        var manager = typeof(HttpClientFactory).Assembly.GetType("MyPhoneServer.Common.ClientManager")!;
+        var started = (System.DateTime)manager.GetField("_startedAt", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var wait = started.AddMinutes(3.1) - System.DateTime.Now;
+        if (wait > TimeSpan.Zero) await Task.Delay(wait);
+        try
+        {
+            PhoneSystem.Root.SetParameter("MAX_LOGIN_ATTEMPTS_MYPHONE", "2");
+            using var scope = MyPhoneHost.Host.Services.CreateScope();
+            for (var i = 0; i < 3; i++)
+            {
+                Assert.False(blackList.IsIpBlocked(ip));
+                // every refusal abandons the session: each try comes on a new one, as from a new client
+                var client = HttpClientFactory.CreateClient(new MyPhoneSession(MyPhoneHost.Get<IMyPhoneSessionCache>(), ip, Guid.NewGuid().ToString("N")));
+                foreach (var login in new[] { new Login { User = number, ProtocolVersion = "3.1", ClientInfo = "Backend.Tests" }, new Login { User = number, Password = "wrong" } })
+                {
+                    using var response = new MemoryStream();
+                    await client.HandleRequest(scope.ServiceProvider, BaseMessageProcessor.ToGenericMessage(login), new RequestContext(ip, "Backend.Tests"), System.DateTime.UtcNow, response, "t", CancellationToken.None);
+                }
+            }
+            Assert.True(blackList.IsIpBlocked(ip));
+        }
+        finally
+        {
+            PhoneSystem.Root.SetParameter("MAX_LOGIN_ATTEMPTS_MYPHONE", old ?? "");
+            PhoneSystem.Root.DeleteBlackListEntries(PhoneSystem.Root.GetBlackListEntries().Where(e => e.IPAddr == ip).ToArray());
+        }
+    }
+
+    static JsonElement Prop(JsonElement e, string name) =>
+        e.EnumerateObject().First(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)).Value;
 }

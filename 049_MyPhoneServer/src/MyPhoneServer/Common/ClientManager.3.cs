@@ -210,7 +210,10 @@ namespace MyPhoneServer.Common
             // this method has no catch.
             HttpClient httpClient = (HttpClient)client;
             // Until the notification channel is connected, cxm is stored as PushInitialData and
-            // success is returned without checking the session.
+            // success is returned without checking the session. The client's monitor is the one the
+            // stream's start holds while it attaches the handler and runs PushInitialData, so the
+            // state is pushed once either way.
+            lock (httpClient)
             if (httpClient.NotificationConnected == false)
             {
                 httpClient.PushInitialData = cxm;
@@ -242,10 +245,11 @@ namespace MyPhoneServer.Common
                     // still succeeds.
                     WmBridge.GetBridge(client.DNHash)?.RequestMyInfoReceived();
                     break;
+                case ClientTypes.Extension:
                 case ClientTypes.Mobile:
                 case ClientTypes.MobileNative:
                     {
-                        // Mobile clients get the acknowledgement produced by cxn for their own DN,
+                        // Users with a connected stream get their state now; mobile clients get the acknowledgement produced by cxn for their own DN,
                         // and a null result becomes NoPermission.
                         return ObjectModel.InvokeOnDNType<ResponseAcknowledge, DN>(client.UserID, cxn)
                             ?? Acknowledges.NoPermission();
