@@ -525,6 +525,7 @@ where id=:idcnv and not chat_results.is_finished;", connDB);
             }, token);
             if (!allowed)
                 return Acknowledges.NoPermission("Cannot delete external conversation which is still active. Close it first.");
+            await DBUtils.ExecuteActionAsync((connDB, token2) => BanUserFromForum(connDB, ids, extNum, token2), token);
             // Each id sends its own notification to the caller's sibling clients, which are looked
             // up again for every id.
             foreach (int id in ids)

@@ -120,7 +120,8 @@ group by c.id, c.party order by c.id;", connDB);
 
         /// <summary>
         /// The conversations of one extension, newest message first: archived or not, only the
-        /// open ones when isActive, and those whose names or party hold the search text.
+        /// open ones when isActive, and those whose names or party hold the search text. One whose
+        /// messages the extension deleted (all its copies hidden) is left out.
         /// </summary>
         internal static Task<IExtensible> SearchMyConversations(string ext, int? from, int? count, bool? isArchived, string search, bool isActive, int dnHash, CancellationToken token) =>
             DBUtils.ExecuteActionAsync<IExtensible>(async (connDB, token2) =>
@@ -131,6 +132,7 @@ inner join chat_conversation_member m on (m.fkid_conversation=c.id)
 where m.participant_no=$1 and coalesce(m.participant_pbx, '')='' and m.type=0 and not m.is_removed
 and ($2::boolean is null or m.is_archived=$2)
 and ($3='' or c.party ilike $3 or coalesce(c.public_name, '') ilike $3 or coalesce(m.conversation_name, '') ilike $3)
+and (not exists(select 1 from chat_participant cp where cp.fkid_chat_conversation_member=m.id) or exists(select 1 from chat_participant cp where cp.fkid_chat_conversation_member=m.id and cp.is_visible))
 and (not $4 or not c.is_external or exists(select 1 from chat_results r where r.fkid_conversation=c.id and not r.is_finished))
 order by (select max(id_message) from chat_message where fkid_chat_conversation=c.id) desc nulls last, c.id desc offset $5 limit $6;", connDB))
                 {
