@@ -42,7 +42,7 @@ CREATE TABLE IF NOT EXISTS chat_results (
     fkid_conversation integer PRIMARY KEY REFERENCES chat_conversation (id) ON DELETE CASCADE,
     is_finished       boolean NOT NULL DEFAULT false,
     is_answered       boolean NOT NULL DEFAULT false,
-    close_reason      integer,
+    close_reason      integer NOT NULL DEFAULT 0,
     closed_at         timestamptz,
     rating            integer,
     comments          varchar,

@@ -1,0 +1,120 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using MyPhone.Notifications;
+using MyPhoneClientChannelNet.Interfaces;
+using Npgsql;
+using SOLLAVEX.Configuration;
+using Xunit;
+
+namespace Backend.Tests.Part049;
+
+/// <summary>
+/// Chats with outside parties: the messaging gateway (logged in as "GatewayService" with the
+/// system's gateway password) opens a conversation for an SMS number; agents hand it on, the
+/// gateway rates it, the agent closes it. The SMS providers come from the external lines.
+/// </summary>
+[Collection(Part067.ManagementConsoleCollection.Name)]
+public class ExternalChatTests
+{
+    static NpgsqlDataSource Db => MyPhoneHost.Host.Services.GetRequiredService<NpgsqlDataSource>();
+
+    /// <summary>The messaging gateway's session through the client library.</summary>
+    static async Task<IClientChannel> Gateway()
+    {
+        var password = "gw-" + Guid.NewGuid().ToString("N")[..8];
+        PhoneSystem.Root.SetParameter("GATEWAY_SERVICE_PASSWORD", password);
+        var channel = ClientChannelFactory.CreateChannel(NullLogger.Instance, MyPhoneHost.Url, "Backend.Tests", false);
+        var info = await channel.LoginAsync("GatewayService", password);
+        Assert.True(channel.IsAuthenticated, info?.ValidationMessage);
+        return channel;
+    }
+
+    static async Task<object> Scalar(string sql, params object[] values)
+    {
+        await using var conn = await Db.OpenConnectionAsync();
+        await using var cmd = new NpgsqlCommand(sql, conn);
+        foreach (var v in values) cmd.Parameters.Add(new NpgsqlParameter { Value = v });
+        return await cmd.ExecuteScalarAsync();
+    }
+
+    [Fact]
+    public async Task SmsConversationIsTransferredRatedAndClosed()
+    {
+        await using var a = await ChatClient.New();
+        await using var b = await ChatClient.New();
+        await ChatSwitch.On(a);
+        var gateway = await Gateway();
+        var outside = "1555" + a.Number;
+        try
+        {
+            var made = await gateway.RequestAsync(new RequestCreateConversation { Party = $"{outside}@sms49:{a.Number}", PublicName = "SMS " + outside });
+            var info = Assert.IsType<ResponseConversationInfo>(made);
+            Assert.True(info.IsNew);
+            Assert.True(info.Conversation.IsExternal);
+            var idCnv = info.Conversation.IdConversation!.Value;
+
+            var toAgent = await a.Request<ResponseAcknowledge>(new RequestTransferChatTo { IdConversation = idCnv, Participant = new ChatRecipient { ExtNumber = b.Number, RecipientType = ChatRecipientType.CRT_Local } });
+            Assert.True(toAgent.Success, toAgent.Message);
+            var handed = await b.WaitFor<NotificationChatTransferred, NotificationChatTransferred>(n => n.PartyInfo?.IdConversation == idCnv ? n : null);
+            Assert.Equal(a.Number, handed.TransferredBy.ExtNumber);
+            Assert.Equal(true, await Scalar("select is_removed from chat_conversation_member where fkid_conversation=$1 and participant_no=$2 and type=0", idCnv, a.Number));
+
+            var rated = await gateway.RequestAsync(new RequestChatRating { Rating = new ChatRating { IdConversation = idCnv, Rating = 4, Comments = "quick" } });
+            Assert.IsType<ResponseAcknowledge>(rated);
+            Assert.Equal(4, await Scalar("select rating from chat_results where fkid_conversation=$1", idCnv));
+
+            Assert.Equal(ErrorCodes.NoPermission, (await a.Request<ResponseAcknowledge>(new RequestCloseConversation { IdConversation = idCnv, IsHandled = true })).ErrorType);
+            Assert.True((await b.Request<ResponseAcknowledge>(new RequestCloseConversation { IdConversation = idCnv, IsHandled = true })).Success);
+            Assert.Equal(true, await Scalar("select is_finished from chat_results where fkid_conversation=$1", idCnv));
+        }
+        finally
+        {
+            try { await gateway.LogoutAsync(); } catch { }
+            PhoneSystem.Root.SetParameter("GATEWAY_SERVICE_PASSWORD", null);
+            await Scalar("delete from chat_conversation where id in (select fkid_conversation from chat_conversation_member where participant_no=$1)", outside);
+        }
+    }
+
+    [Fact]
+    public async Task SendChatRecordReachesItsRecipientsAndIsDeleted()
+    {
+        await using var a = await ChatClient.New();
+        await ChatSwitch.On(a);
+        var text = "system notice for " + a.Number;
+        var record = PhoneSystem.Root.CreateStatistics("S_SENDCHAT");
+        record["sender_number"] = "sys" + a.Number;
+        record["sender_name"] = "System";
+        record["message"] = text;
+        record["recipients"] = a.Number;
+        record.Save();
+        try
+        {
+            var got = await a.Message(text);
+            Assert.Equal(ChatMessageType.CMT_Emergency, got.MessageType);
+            for (var i = 0; i < 100 && PhoneSystem.Root.GetAllStatisticsRecords("S_SENDCHAT").Any(s => s["message"] == text); i++)
+                await Task.Delay(50);
+            Assert.DoesNotContain(PhoneSystem.Root.GetAllStatisticsRecords("S_SENDCHAT"), s => s["message"] == text);
+        }
+        finally
+        {
+            await Scalar("delete from chat_conversation where id in (select fkid_conversation from chat_conversation_member where participant_no=$1)", "sys" + a.Number);
+        }
+    }
+
+    [Fact]
+    public async Task DeletedExtensionIsTakenOutOfItsChats()
+    {
+        await using var a = await ChatClient.New();
+        await using var b = await ChatClient.New();
+        await using var c = await ChatClient.New();
+        await ChatSwitch.On(a);
+        var made = await a.Request<ResponseConversationInfo>(new RequestCreateConversation { Party = $"{b.Number}:{c.Number}", PublicName = "three" });
+        var idCnv = made.Conversation.IdConversation!.Value;
+
+        PhoneSystem.Root.GetDNByNumber(c.Number).Delete();
+        for (var i = 0; i < 200 && !Equals(await Scalar("select is_removed from chat_conversation_member where fkid_conversation=$1 and participant_no=$2", idCnv, c.Number), true); i++)
+            await Task.Delay(50);
+        Assert.Equal(true, await Scalar("select is_removed from chat_conversation_member where fkid_conversation=$1 and participant_no=$2", idCnv, c.Number));
+        Assert.Equal(false, await Scalar("select is_removed from chat_conversation_member where fkid_conversation=$1 and participant_no=$2", idCnv, b.Number));
+    }
+}
