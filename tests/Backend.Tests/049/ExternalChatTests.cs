@@ -117,4 +117,40 @@ public class ExternalChatTests
         Assert.Equal(true, await Scalar("select is_removed from chat_conversation_member where fkid_conversation=$1 and participant_no=$2", idCnv, c.Number));
         Assert.Equal(false, await Scalar("select is_removed from chat_conversation_member where fkid_conversation=$1 and participant_no=$2", idCnv, b.Number));
     }
+
+    [Fact]
+    public async Task SmsProvidersOfALineReachItsAgentAndOnlyTheGatewayMapsThem()
+    {
+        await using var a = await ChatClient.New();
+        await ChatSwitch.On(a);
+        var gw = PhoneSystem.Root.CreateGateway();
+        gw.Name = "Messaging " + a.Number;
+        var line = PhoneSystem.Root.GetTenant().CreateExternalLine(gw, "8" + a.Number);
+        line.DIDNumbers = "5550" + a.Number;
+        line.SetProperty("MESSAGING_ENABLED", "1");
+        line.SetProperty("MESSAGING_PROVIDER_TYPE", "SMS49");
+        var rule = line.CreateRoutingRule();
+        rule.ForwardDestinations.OfficeHoursDestination = new DestinationStruct(DestinationType.Extension, PhoneSystem.Root.GetDNByNumber(a.Number));
+        line.RoutingRules = [rule];
+        line.Save();
+        var gateway = await Gateway();
+        try
+        {
+            var encoded = "5550" + a.Number + ".sms49";
+            var mine = await a.WaitFor<ResponseAvailableProviders, ProviderInfo>(r => r.Providers.FirstOrDefault(p => p.EncodedProvider == encoded));
+            Assert.Equal(gw.Name, mine.InstanceName);
+            var asked = await a.Request<ResponseAvailableProviders>(new RequestAvailableProviders());
+            Assert.Contains(asked.Providers, p => p.EncodedProvider == encoded && p.ExternalNumber == "5550" + a.Number);
+
+            Assert.Equal(ErrorCodes.NoPermission, (await a.Request<ResponseAcknowledge>(new RequestProviderMapping())).ErrorType);
+            Assert.True(Assert.IsType<ResponseAcknowledge>(await gateway.RequestAsync(new RequestProviderMapping())).Success);
+        }
+        finally
+        {
+            try { await gateway.LogoutAsync(); } catch { }
+            PhoneSystem.Root.SetParameter("GATEWAY_SERVICE_PASSWORD", null);
+            line.Delete();
+            gw.Delete();
+        }
+    }
 }
