@@ -162,7 +162,7 @@ namespace MyPhoneServer.Common
 					var cnt = await DBUtils.GetQueueCallsCount(searchInQueues, msg.TimeStart, msg.Search, args.CancellationToken);
 					// A null count from the database becomes 0, and the count is sent in
 					// ResponseCallHistoryCount.
-					return new ResponseCallHistoryCount { Count = cnt != null ? (int)cnt : 0 };
+					return new ResponseCallHistoryCount { Count = cnt != null ? Convert.ToInt32(cnt) : 0 };
 				}
 				catch (Exception ex)
 				{
