@@ -4,6 +4,9 @@ namespace SOLLAVEX.Configuration;
 
 public class PhoneBookEntry : OMObject
 {
+    /// <summary>The entity name change notifications carry for phone book contacts.</summary>
+    public override string EntityName => "PHONEBOOK";
+
     public string FirstName { get => Get<string>(); set => Set(value); }
 
     public string LastName { get => Get<string>(); set => Set(value); }
