@@ -26,8 +26,46 @@ CREATE TABLE IF NOT EXISTS dnprop ();
 ALTER TABLE dnprop ADD COLUMN IF NOT EXISTS fkiddn integer;
 ALTER TABLE dnprop ADD COLUMN IF NOT EXISTS name varchar;
 ALTER TABLE dnprop ADD COLUMN IF NOT EXISTS value varchar;
--- the first chat upgrade stage links message participants (by number, PBX and name) to conversation members
-CREATE TABLE IF NOT EXISTS chat_participant ();
+-- the first chat upgrade stage links message participants (by number, PBX and name) to conversation members;
+-- this file loads before 039, so it declares chat_message and chat_participant as 039 does (column order of
+-- 025's positional INSERTs)
+CREATE SEQUENCE IF NOT EXISTS schat_message;
+CREATE TABLE IF NOT EXISTS chat_message (
+    id_message             integer PRIMARY KEY DEFAULT nextval('schat_message'),
+    message                varchar,
+    time_sent              timestamptz,
+    public_file_name       varchar,
+    internal_file_name     varchar,
+    party                  varchar,
+    fkid_chat_conversation integer,
+    message_type           integer,
+    msg_gid                varchar,
+    param                  varchar,
+    edited_at              timestamptz,
+    replyon_id             integer,
+    replyon_msg_gid        varchar,
+    forward_id             integer,
+    group_no               varchar,
+    file_info              varchar,
+    file_archived          boolean NOT NULL DEFAULT false
+);
+
+CREATE SEQUENCE IF NOT EXISTS schat_participant;
+CREATE TABLE IF NOT EXISTS chat_participant (
+    id_participant                integer PRIMARY KEY DEFAULT nextval('schat_participant'),
+    fkid_message                  integer REFERENCES chat_message (id_message) ON DELETE CASCADE,
+    participant_no                varchar,
+    participant_pbx               varchar,
+    participant_name              varchar,
+    time_received                 timestamptz,
+    is_visible                    boolean NOT NULL DEFAULT true,
+    is_sender                     boolean NOT NULL DEFAULT false,
+    is_received                   boolean NOT NULL DEFAULT false,
+    fkid_chat_conversation_member integer,
+    delivery_status               integer NOT NULL DEFAULT 0,
+    emoji                         varchar
+);
+
 ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS participant_no varchar;
 ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS participant_pbx varchar;
 ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS participant_name varchar;

@@ -49,39 +49,44 @@ CREATE TABLE IF NOT EXISTS chat_results (
     participants_gid  varchar
 );
 
+-- chat_message and chat_participant: the column order fits 025's positional INSERTs (CloseChatTask);
+-- 020 loads first and declares both the same way.
 CREATE SEQUENCE IF NOT EXISTS schat_message;
 CREATE TABLE IF NOT EXISTS chat_message (
     id_message             integer PRIMARY KEY DEFAULT nextval('schat_message'),
-    fkid_chat_conversation integer,
-    party                  varchar,
     message                varchar,
     time_sent              timestamptz,
+    public_file_name       varchar,
+    internal_file_name     varchar,
+    party                  varchar,
+    fkid_chat_conversation integer,
     message_type           integer,
-    param                  varchar,
     msg_gid                varchar,
-    group_no               varchar,
+    param                  varchar,
     edited_at              timestamptz,
     replyon_id             integer,
     replyon_msg_gid        varchar,
     forward_id             integer,
-    public_file_name       varchar,
-    internal_file_name     varchar,
+    group_no               varchar,
     file_info              varchar,
     file_archived          boolean NOT NULL DEFAULT false
 );
 
 CREATE SEQUENCE IF NOT EXISTS schat_participant;
--- (declared column by column: 020 adds columns of its own, in either loading order)
-CREATE TABLE IF NOT EXISTS chat_participant ();
-ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS id_participant integer PRIMARY KEY DEFAULT nextval('schat_participant');
-ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS fkid_message integer REFERENCES chat_message (id_message) ON DELETE CASCADE;
-ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS fkid_chat_conversation_member integer;
-ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS is_sender boolean NOT NULL DEFAULT false;
-ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS is_received boolean NOT NULL DEFAULT false;
-ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS is_visible boolean NOT NULL DEFAULT true;
-ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS delivery_status integer NOT NULL DEFAULT 0;
-ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS time_received timestamptz;
-ALTER TABLE chat_participant ADD COLUMN IF NOT EXISTS emoji varchar;
+CREATE TABLE IF NOT EXISTS chat_participant (
+    id_participant                integer PRIMARY KEY DEFAULT nextval('schat_participant'),
+    fkid_message                  integer REFERENCES chat_message (id_message) ON DELETE CASCADE,
+    participant_no                varchar,
+    participant_pbx               varchar,
+    participant_name              varchar,
+    time_received                 timestamptz,
+    is_visible                    boolean NOT NULL DEFAULT true,
+    is_sender                     boolean NOT NULL DEFAULT false,
+    is_received                   boolean NOT NULL DEFAULT false,
+    fkid_chat_conversation_member integer,
+    delivery_status               integer NOT NULL DEFAULT 0,
+    emoji                         varchar
+);
 
 -- Call log: a call, the parties' identities, each party's part in a call and the call's segments.
 CREATE SEQUENCE IF NOT EXISTS sqcl_calls;

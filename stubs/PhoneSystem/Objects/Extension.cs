@@ -8,7 +8,8 @@ public class Extension : DN, ICalendarHolder
 
     public string LastName { get => Get<string>(); set => Set(value); }
 
-    public string EmailAddress { get => Get<string>(); set => Set(value); }
+    /// <summary>Empty when unset, as the configuration server reads it.</summary>
+    public string EmailAddress { get => Get<string>() ?? ""; set => Set(value); }
 
     /// <summary>Internal extension (not used by a person).</summary>
     public bool Internal { get => Get<bool>(); set => Set(value); }

@@ -27,7 +27,8 @@ public class PhoneBookEntry : OMObject
     public string AddressNumberOrData2 { get => Get<string>(); set => Set(value); }
     public string AddressNumberOrData3 { get => Get<string>(); set => Set(value); }
     public string AddressNumberOrData4 { get => Get<string>(); set => Set(value); }
-    public string AddressNumberOrData5 { get => Get<string>(); set => Set(value); }
+    /// <summary>Empty when unset, as the configuration server reads it.</summary>
+    public string AddressNumberOrData5 { get => Get<string>() ?? ""; set => Set(value); }
     public string AddressNumberOrData6 { get => Get<string>(); set => Set(value); }
     public string AddressNumberOrData7 { get => Get<string>(); set => Set(value); }
     public string AddressNumberOrData8 { get => Get<string>(); set => Set(value); }

@@ -28,18 +28,37 @@ public class Statistics : OMObject, IOMRemovable
     public string this[string name]
     {
         get => name == "__name" ? GetName() : (string)Data["Values"]?[name];
-        set => (Data["Values"] ??= new System.Text.Json.Nodes.JsonObject())[name] = value;
+        set
+        {
+            (Data["Values"] ??= new System.Text.Json.Nodes.JsonObject())[name] = value;
+            _changed?.Add(name);
+        }
     }
 
+    /// <summary>The values set since <see cref="clearall"/>: only these are written over the stored record (null: the whole record).</summary>
+    private HashSet<string> _changed;
+
     /// <summary>Writes the record; false when the store refuses it.</summary>
-    /// <summary>Removes all values of the record.</summary>
-    public void clearall() => Data.Remove("Values");
+    /// <summary>Removes all values of this copy of the record; the next update writes only the values set after it, the others stay stored.</summary>
+    public void clearall()
+    {
+        Data.Remove("Values");
+        _changed = [];
+    }
 
     /// <summary>Writes the record, made when it does not exist yet.</summary>
     public bool update(bool create) => update();
 
     public bool update()
     {
+        if (_changed != null && ID != 0 && Root.GetByID<Statistics>(ID) is { } stored)
+        {
+            var values = stored.Content;
+            foreach (var name in _changed)
+                values[name] = this[name];
+            Content = values;
+        }
+        _changed = null;
         try { Save(); return true; }
         catch (Exceptions.PhoneSystemException) { return false; }
     }

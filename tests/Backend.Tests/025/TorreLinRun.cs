@@ -15,7 +15,7 @@ namespace Backend.Tests.Part025;
 /// downloads address of an HTTP listener on 127.0.0.1, an expired and a valid block-list entry, an old and a new
 /// detected device, an extension waiting for its welcome mail; mails go to an SMTP listener on 127.0.0.1.
 /// </summary>
-public class TorreLinRun : IDisposable
+public partial class TorreLinRun : IDisposable
 {
     private readonly IPhoneSystem _ps = PhoneSystem.Root;
     private readonly List<string> _parameters = [];
@@ -249,6 +249,7 @@ public class TorreLinRun : IDisposable
         }
         EventLogRow(DateTime.UtcNow.AddDays(-40));
         EventLogRow(DateTime.UtcNow.AddDays(-1));
+        PrepareMore(mailDown);
 
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add("exec");
@@ -462,6 +463,7 @@ public class TorreLinRun : IDisposable
     {
         Stop();
         _process.Dispose();
+        CleanUpMore();
         _downloads.Stop();
         _proxy.Stop();
         Inbox.Dispose();
