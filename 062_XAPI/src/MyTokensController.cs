@@ -16,7 +16,6 @@ using Microsoft.AspNetCore.OData.Routing;
 using System.ComponentModel.DataAnnotations;
 using System.Net.Mime;
 using XAPI.Models;
-using _BRIVOLIA.UserData.TokenStorage.Entities;
 using System.Threading;
 using System.Threading.Tasks;
 using XAPI.Extensions;

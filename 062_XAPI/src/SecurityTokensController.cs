@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using XAPI.Extensions;
 using _BRIVOLIA.Authorization.Extensions;
 using _BRIVOLIA.UserData.TokenStorage;
-using OpenIdConnectExchange;
 using Microsoft.AspNetCore.OData.Query;
 using System.ComponentModel.DataAnnotations;
 

@@ -3,9 +3,10 @@
  * clients that use it. It returns the service's revoke count, or 0 when no unrevoked token has
  * that id.
  */
+extern alias MyPhone;
 using _BRIVOLIA.UserData.TokenStorage;
 using Microsoft.EntityFrameworkCore;
-using MyPhoneServer.Http;
+using MyPhone::MyPhoneServer.Http;
 
 namespace XAPI.Extensions;
 

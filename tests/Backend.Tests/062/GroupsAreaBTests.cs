@@ -9,7 +9,7 @@ using Xunit;
 namespace Backend.Tests.Part062;
 
 /// <summary>Area B: groups, peers, detected and registered phones, scheduled reports and the licence-gated contacts and API apps, through the test host.</summary>
-[Collection(XapiCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class GroupsAreaBTests
 {
     static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");

@@ -14,7 +14,7 @@ namespace Backend.Tests.Part062;
 /// the client's zone); the chat history export, refused while no chat log is kept, and for a
 /// client time zone it does not know.
 /// </summary>
-[Collection(XapiCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class HistoryExportTests
 {
     [Fact]

@@ -10,7 +10,7 @@ namespace Backend.Tests.Part062;
 /// lookups stopping before an outside server is asked; CRM templates and Teams refused at the
 /// licence policies the test sign-in never passes.
 /// </summary>
-[Collection(XapiCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class IntegrationSettingsTests
 {
     static StringContent Json(object body) => new(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");

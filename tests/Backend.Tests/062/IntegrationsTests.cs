@@ -4,7 +4,7 @@ using Xunit;
 namespace Backend.Tests.Part062;
 
 /// <summary>Area F: the CRM integration asks for a paid licence, which the test sign-in never has.</summary>
-[Collection(XapiCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class IntegrationsTests
 {
     [Fact]

@@ -15,7 +15,7 @@ namespace Backend.Tests.Part062;
 /// the tests' own; backups and phone logos refused at the Enterprise policy the test sign-in never
 /// passes, and their anonymous downloads refused with a bad secret or key.
 /// </summary>
-[Collection(XapiCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class MediaJobsTests
 {
     /// <summary>A WAV file the phone system plays: PCM, 8 kHz, 16 bit, mono.</summary>
@@ -65,8 +65,7 @@ public class MediaJobsTests
             var listed = (await Read(await client.GetAsync("/xapi/v1/CustomPrompts"))).GetProperty("value").EnumerateArray()
                 .Single(p => p.GetProperty("Filename").GetString() == name);
             var link = listed.GetProperty("FileLink").GetString();
-            using var anonymous = XapiHost.Client();
-            anonymous.DefaultRequestHeaders.Remove("X-Test-User");
+            using var anonymous = XapiHost.Anonymous();
             Assert.Equal(wav, await anonymous.GetByteArrayAsync(link));
 
             // Recording by phone asks the core for a call to the extension that records into the prompts folder.
@@ -158,8 +157,10 @@ public class MediaJobsTests
             Assert.Equal(wav, await client.GetByteArrayAsync($"/xapi/v1/Recordings/Pbx.DownloadRecording(recId={id})"));
             Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/xapi/v1/Recordings/Pbx.DownloadRecording(recId=-1)")).StatusCode);
 
-            var zipped = await client.PostAsync("/xapi/v1/Recordings/DownloadRecordings", new FormUrlEncodedContent([new("ids", id.ToString()), new("ids", "-1")]));
-            using (var zip = new ZipArchive(await zipped.Content.ReadAsStreamAsync()))
+            // A browser posts the form with its token in it, as the console reads it for this download.
+            var zipped = await client.PostAsync("/xapi/v1/Recordings/DownloadRecordings", new FormUrlEncodedContent([new("ids", id.ToString()), new("ids", "-1"), new("access_token", client.DefaultRequestHeaders.Authorization.Parameter)]));
+            Assert.Equal(HttpStatusCode.OK, zipped.StatusCode);
+            using (var zip = new ZipArchive(new MemoryStream(await zipped.Content.ReadAsByteArrayAsync())))
             {
                 var entry = Assert.Single(zip.Entries);
                 Assert.Equal(Path.GetFileName(url), entry.Name);
@@ -188,8 +189,7 @@ public class MediaJobsTests
         Assert.True(failover.StatusCode == HttpStatusCode.Forbidden, $"{failover.StatusCode} {await failover.Content.ReadAsStringAsync()}");
         Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("/xapi/v1/CustomCompanyLogo(1)/1", File("logo.png", [1, 2, 3]))).StatusCode);
 
-        using var anonymous = XapiHost.Client();
-        anonymous.DefaultRequestHeaders.Remove("X-Test-User");
+        using var anonymous = XapiHost.Anonymous();
         Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.GetAsync("/xapi/v1/Backups/download/not-a-secret")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await anonymous.GetAsync("/xapi/v1/CustomCompanyLogo/Download/a:b.png")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await anonymous.GetAsync($"/xapi/v1/CustomCompanyLogo/Download/none{Guid.NewGuid():N}.png")).StatusCode);

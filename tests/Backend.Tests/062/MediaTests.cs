@@ -6,7 +6,7 @@ using Xunit;
 namespace Backend.Tests.Part062;
 
 /// <summary>Area E: the anonymous custom-prompt download by a data-protected, time-limited key.</summary>
-[Collection(XapiCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class MediaTests
 {
     [Fact]
@@ -20,8 +20,7 @@ public class MediaTests
                 .CreateProtector("XAPI.V1.CustomPrompts").ToTimeLimitedDataProtector()
                 .Protect(file, TimeSpan.FromHours(1));
             // No sign-in: the download is anonymous.
-            using var client = XapiHost.Client();
-            client.DefaultRequestHeaders.Remove("X-Test-User");
+            using var client = XapiHost.Anonymous();
             var response = await client.GetAsync("/xapi/v1/CustomPrompts/Download/" + Uri.EscapeDataString(key));
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal("audio/x-wav", response.Content.Headers.ContentType?.MediaType);

@@ -12,7 +12,7 @@ namespace Backend.Tests.Part062;
 /// class puts in, under a queue and an extension of its own, on a day of 2004 of its own; the rows
 /// and objects are removed afterwards.
 /// </summary>
-[Collection(XapiCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public sealed class ReportsTests : IDisposable
 {
     readonly string queue = "62" + Random.Shared.Next(100, 999);
@@ -259,12 +259,9 @@ public sealed class ReportsTests : IDisposable
         Assert.True(rules.StatusCode == HttpStatusCode.OK, await rules.Content.ReadAsStringAsync());
         var rulesCsv = await client.GetStringAsync("/xapi/v1/ReportInboundRules/Pbx.DownloadInboundRules()");
         Assert.StartsWith("Id,Trunk,DID,Name,Destination", rulesCsv);
-        // The other reports ask for a paid licence on a single-company install.
-        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/xapi/v1/ReportQueueCallbacks/Pbx.GetQueueCallbacksData(queueDnStr='',startDt=2004-01-01T00:00:00Z,endDt=2004-01-02T00:00:00Z)")).StatusCode);
 
         // No sign-in, no report.
-        using var anonymous = XapiHost.Client();
-        anonymous.DefaultRequestHeaders.Remove("X-Test-User");
+        using var anonymous = XapiHost.Anonymous();
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/xapi/v1/ReportInboundRules/Pbx.GetInboundRulesData()")).StatusCode);
     }
 

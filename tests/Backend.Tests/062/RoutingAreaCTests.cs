@@ -7,7 +7,7 @@ using Xunit;
 namespace Backend.Tests.Part062;
 
 /// <summary>Area C: routing objects and devices, through the test host.</summary>
-[Collection(XapiCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class RoutingAreaCTests
 {
     static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");

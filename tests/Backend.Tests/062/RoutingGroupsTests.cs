@@ -6,7 +6,7 @@ using Xunit;
 namespace Backend.Tests.Part062;
 
 /// <summary>Area C: queues and ring groups, through the test host.</summary>
-[Collection(XapiCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class RoutingGroupsTests
 {
     static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");

@@ -6,7 +6,7 @@ using Xunit;
 namespace Backend.Tests.Part062;
 
 /// <summary>Area D: emergency notifications, fax server and remote archiving settings, through the test host.</summary>
-[Collection(XapiCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class SettingsRoutingDTests
 {
     static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");

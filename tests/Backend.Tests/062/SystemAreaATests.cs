@@ -10,7 +10,7 @@ using Xunit;
 namespace Backend.Tests.Part062;
 
 /// <summary>Area A jobs (system and operations) over /xapi/v1, signed in through the host's sign-in.</summary>
-[Collection(XapiCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class SystemAreaATests
 {
     static async Task<(HttpStatusCode Status, string Body)> Send(HttpClient client, HttpMethod method, string path, string json = null)
@@ -134,8 +134,7 @@ public class SystemAreaATests
         Assert.True(status == HttpStatusCode.OK, body);
         Assert.NotEmpty(JsonDocument.Parse(body).RootElement.GetProperty("value").EnumerateArray());
         // Without a sign-in the interfaces are not listed.
-        using var anonymous = XapiHost.Client();
-        anonymous.DefaultRequestHeaders.Remove("X-Test-User");
+        using var anonymous = XapiHost.Anonymous();
         Assert.Equal(HttpStatusCode.Unauthorized, (await Send(anonymous, HttpMethod.Get, "/xapi/v1/NetworkInterfaces")).Status);
     }
 

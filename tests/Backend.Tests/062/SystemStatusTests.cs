@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Backend.Tests.Part062;
 
-[Collection(XapiCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class SystemStatusTests
 {
     [Fact]

@@ -16,7 +16,7 @@ using Xunit;
 namespace Backend.Tests.Part062;
 
 /// <summary>Area B: the users' jobs beyond creation (UsersTests), and the caller's own user, through the test host.</summary>
-[Collection(XapiCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class UsersAreaBTests
 {
     static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");

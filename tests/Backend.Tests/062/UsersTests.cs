@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Backend.Tests.Part062;
 
-[Collection(XapiCollection.Name)]
+[Collection(Part067.ManagementConsoleCollection.Name)]
 public class UsersTests
 {
     static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");

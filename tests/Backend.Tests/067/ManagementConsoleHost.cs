@@ -41,11 +41,16 @@ internal static class ManagementConsoleHost
         foreach (var name in new[] { "WEB_ROOT_EXT_SEC", "MYPHONE_LINK_EXT_SEC" })
             if (string.IsNullOrEmpty(PhoneSystem.Root.GetParameterValue(name)))
                 PhoneSystem.Root.SetParameter(name, "https://127.0.0.1:5001/");
+        // the console takes the company mode into its access policies when it starts: started as a multi-company install (062's reports and exports ask no paid licence there), then set back as found
+        var mode = PhoneSystem.Root.GetParameterValue("MULTICOMPANYMODE");
+        PhoneSystem.Root.SetParameter("MULTICOMPANYMODE", "1");
         TestEnvironment.ResetQuartzLogging();
         var built = ManagementConsoleJS.Program.CreateHostBuilder([])
             .ConfigureServices(s => s.Configure<KestrelServerOptions>(k => k.Listen(IPAddress.Loopback, 0)))
             .Build();
         built.Start();
+        built.Services.GetRequiredService<Microsoft.AspNetCore.Authorization.IAuthorizationPolicyProvider>();
+        PhoneSystem.Root.SetParameter("MULTICOMPANYMODE", mode ?? "0");
         TestEnvironment.ResetQuartzLogging();
         return built;
     });
