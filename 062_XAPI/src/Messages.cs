@@ -8,13 +8,13 @@ namespace XAPI;
 
 public static class Messages
 {
-    public const string XAPI_INVALID = Warnings.Invalid;
-    public const string XAPI_INVALID_LICENSE_TYPE = Warnings.InvalidLicenseType;
-    public const string XAPI_NOT_FOUND = Warnings.NotFound;
-    public const string XAPI_REQUIRED = Warnings.Requried;
-    public const string XAPI_DUPLICATE = Warnings.Duplicate;
-    public const string XAPI_ALREADY_IN_USE = Warnings.InUse;
-    public const string XAPI_TOO_MANY_PHONES = Warnings.TooManyPhones;
-    public const string XAPI_TOO_MANY_SBC = Warnings.TooManySBC;
-    public const string XAPI_FILE_FORMAT_IS_INCORRECT = Warnings.InvalidFileFormat;
+    public const string XAPI_INVALID = ExtensionUtils.Warnings.Invalid;
+    public const string XAPI_INVALID_LICENSE_TYPE = ExtensionUtils.Warnings.InvalidLicenseType;
+    public const string XAPI_NOT_FOUND = ExtensionUtils.Warnings.NotFound;
+    public const string XAPI_REQUIRED = ExtensionUtils.Warnings.Requried;
+    public const string XAPI_DUPLICATE = ExtensionUtils.Warnings.Duplicate;
+    public const string XAPI_ALREADY_IN_USE = ExtensionUtils.Warnings.InUse;
+    public const string XAPI_TOO_MANY_PHONES = ExtensionUtils.Warnings.TooManyPhones;
+    public const string XAPI_TOO_MANY_SBC = ExtensionUtils.Warnings.TooManySBC;
+    public const string XAPI_FILE_FORMAT_IS_INCORRECT = ExtensionUtils.Warnings.InvalidFileFormat;
 }

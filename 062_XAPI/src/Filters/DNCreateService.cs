@@ -63,7 +63,7 @@ public sealed class DNCreateService(IPhoneSystem phoneSystem, ITenant tenant) : 
 
         if (string.IsNullOrEmpty(number))
         {
-            stack.AddModelError(Warnings.NoMoreNumbersAvailable);
+            stack.AddModelError(ExtensionUtils.Warnings.NoMoreNumbersAvailable);
             number = null;
             return false;
         }
