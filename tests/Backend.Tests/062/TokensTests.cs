@@ -13,7 +13,7 @@ public class TokensTests
     [Fact]
     public async Task An_admin_lists_a_users_sign_in_and_revokes_it_after_which_its_token_is_refused()
     {
-        var number = "629" + Random.Shared.Next(10, 99);
+        var number = "6294" + Random.Shared.Next(0, 10);
         try
         {
             using var user = XapiHost.Client(number, "users");
@@ -42,7 +42,7 @@ public class TokensTests
     [Fact]
     public async Task A_user_sees_and_revokes_only_own_tokens()
     {
-        var number = "629" + Random.Shared.Next(10, 99);
+        var number = "6294" + Random.Shared.Next(0, 10);
         try
         {
             using var other = XapiHost.Client();
