@@ -16,9 +16,10 @@ namespace QuareZa
     PostalAddressNotOK = 7,
     PostalAddressResubmitted = 8,
     Last = 9,
-    // States callers use that none above stands for.
-    REVIEWING = 10,
-    REVIEW_CAUTION = 11,
-    REVIEW_SUSPENDED = 12,
+    // The names another revision's callers give the same states: a licence not yet reviewed is
+    // under review, wrong details call for caution, a cancelled one is suspended.
+    REVIEWING = PendingReview,
+    REVIEW_CAUTION = Reviewed_WrongDetails,
+    REVIEW_SUSPENDED = Cancelled,
   }
 }

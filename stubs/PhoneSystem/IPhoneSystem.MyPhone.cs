@@ -3,9 +3,6 @@ namespace SOLLAVEX.Configuration;
 
 public partial interface IPhoneSystem
 {
-    /// <summary>The address of the update server (parameter DOWNLOADS_URL).</summary>
-    string DownloadsUrl();
-
     /// <summary>The statistics record of the given table with the id, or null.</summary>
     Statistics GetByID(string table, int id);
 

@@ -8,8 +8,6 @@ public partial class PhoneSystem
 
     public static int CfgServerPort => 0;
 
-    public string DownloadsUrl() => GetParameterValue("DOWNLOADS_URL");
-
     public string GetProvisioningPath() => Path.Combine(GenericUtilsNet.PathUtils.GetAppDataInstancePath(), "Data", "Http", "Interface", "provisioning");
 
     /// <summary>The public host name of the phone system (parameter PBXPUBLICIP).</summary>

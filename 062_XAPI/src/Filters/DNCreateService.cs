@@ -2,7 +2,7 @@
  * Numbers for new DNs. A chosen number must have the form its kind needs
  * (UniqueDNNumberAttribute.IsValid), lie in the caller's group's range for the kind (when the
  * group has one) and be neither an existing DN nor an emergency number. A new number is the first
- * free one of that range, or, without a range, comes from DnGenerator, which starts where the
+ * free one of that range (a parking: the first free SP<n>), or, without a range, comes from DnGenerator, which starts where the
  * kind's numbers start (users at 1, queues, ring groups and IVRs at 8, faxes at 88) and skips
  * taken and emergency numbers. Callers hold the DNCreateLock around allocation and save, so two
  * requests don't get the same number.
@@ -38,7 +38,13 @@ public sealed class DNCreateService(IPhoneSystem phoneSystem, ITenant tenant) : 
     public bool TryAllocate(ModelStack stack, DNType type, out string number)
     {
         var range = GetRangeForDnType(phoneSystem.GetENL(), tenant.MyGroup, type);
-        if (range != null)
+        if (type == DNType.ParkExtension)
+        {
+            // Parkings are numbered SP0, SP1, ...: the first free one.
+            var taken = phoneSystem.GetAll<DN>().Select(dn => dn.Number).ToHashSet();
+            number = Enumerable.Range(0, int.MaxValue).Select(n => $"SP{n}").First(n => !taken.Contains(n));
+        }
+        else if (range != null)
         {
             number = GetNextAvailableDnInRange(range, phoneSystem, []);
         }

@@ -1,21 +1,24 @@
 // Stand-in for the configuration object model: which address a provider registration puts in its Contact header.
+// Numbered as the provider templates' IpInContactReg codes, which the template reader casts and the
+// trunk export writes (1, 2, 4); other revisions' names of the same settings stand beside them.
 namespace SOLLAVEX.Configuration;
 
 public enum IPInRegistrationContactType
 {
-    Anonymous,
+    /// <summary>The provider's default: no address of its own.</summary>
+    None,
+    Force,
+    Use,
+    Specified,
+    /// <summary>The local address of this machine.</summary>
+    UseOnlyLocalIPAddress,
     External,
     Internal,
-    Specified,
     WSSync,
     Original,
-    /// <summary>The provider's default.</summary>
-    Default,
-    /// <summary>The local address of this machine.</summary>
-    LocalMachine,
     Auto,
-    Force,
-    None,
-    Use,
-    UseOnlyLocalIPAddress,
+    // names of other revisions
+    Anonymous = None,
+    Default = None,
+    LocalMachine = UseOnlyLocalIPAddress,
 }

@@ -3,19 +3,21 @@ namespace SOLLAVEX.Configuration;
 
 public enum RequireRegistrationForType
 {
+    /// <summary>No registration is required.</summary>
     None,
     Both,
+    /// <summary>Registration is required for the calls out to the provider.</summary>
     Provider,
     PBX,
-    Nothing,
-    Nobody,
     Inbound,
     /// <summary>Registration is needed for calls.</summary>
     Calls,
-    OutboundCalls,
     RemoteIP,
-    // name of another revision (025)
-    NOONE = Nobody,
+    // names of other revisions (025, 002, 062)
+    Nothing = None,
+    Nobody = None,
+    NOONE = None,
+    Neither = None,
+    OutboundCalls = Provider,
     InboundCalls = Inbound,
-    Neither = Nothing,
 }

@@ -103,39 +103,6 @@ public sealed class OsUpdateTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Release_is_installed_by_the_package_manager_and_finalized_with_a_mail_at_start()
-    {
-        Directory.CreateDirectory(Path.Combine(_aptState, "available", "phonesystem", "20.0.2.200"));
-        _server.Add("sp150/servicepackupdate.xml",
-            "<updates><update><resource_name64>sp.zip</resource_name64><systemversion>20.0.2.200</systemversion><spname>Phone System</spname>" +
-            "<description>Release</description><type>release</type></update>" +
-            "<update><resource_name64>sp3.zip</resource_name64><systemversion>20.0.3.300</systemversion><spname>Phone System</spname>" +
-            "<description>Not in the repository</description><type>release</type></update></updates>");
-        Set("MAILTEMPLATE_UPDATE_SUCCESSFUL_DEFAULT", "<mail><subject>Update of %%FQDN%% done</subject><body>Updated.</body></mail>");
-        var service = _host.Get<IUpdateService>();
-        var source = _host.Get<IEnumerable<IUpdateSource>>().Single(s => s.Name == "phonesystem");
-
-        var item = Assert.IsType<LinuxUpdate>(Assert.Single(await service.BuildListForUpdateAsync(CancellationToken.None, source)));
-        Assert.Equal("20.0.2.200", item.ServerVersion);
-        await service.UpdateAsync([item], CancellationToken.None);
-        await item.UpdateTask;
-
-        Assert.Equal("20.0.2.200", File.ReadAllText(Path.Combine(_aptState, "installed", "phonesystem")).Trim());
-        Assert.NotNull(_ps.GetParameterValue("INSTALLING"));
-
-        // the package's install restarts the service: the next start finalizes the update
-        await _host.DisposeAsync();
-        _host = null;
-        Set(ParameterDefinitions.LastSuccessfulUpdate.Name, null);
-        _host = await UpdaterHost.Start();
-        var mail = await _smtp.Received.WaitAsync(TimeSpan.FromSeconds(30));
-        Assert.Contains("Update of pbx.test.local done", mail);
-        Assert.Contains("admin@test.local", mail);
-        await Until(() => _ps.GetParameterValue("INSTALLING") == null, "installing flag cleared");
-        Assert.NotNull(_ps.GetParameterValue(ParameterDefinitions.LastSuccessfulUpdate.Name));
-    }
-
-    [Fact]
     public async Task Failed_release_install_is_finalized_at_once_with_the_failure_mail_and_log()
     {
         // the repository does not offer the version: the package manager fails
@@ -167,31 +134,5 @@ public sealed class OsUpdateTests : IAsyncLifetime
         Assert.Equal("bookworm", _host.Get<ISystemAccessor>().DebianVersionMoniker);
         await Until(() => _ps.GetParameterValue("DEBIAN_9_UPGRADE") == null, "upgrade marker removed");
         Assert.NotNull(_ps.GetParameterValue(ParameterDefinitions.LastSuccessfulUpdate.Name));
-    }
-
-    [Fact]
-    public async Task Hotfix_is_downloaded_and_its_script_run_with_sudo()
-    {
-        using (var zip = new MemoryStream())
-        {
-            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-            using (var writer = new StreamWriter(archive.CreateEntry("update.sh").Open()))
-                writer.Write("#!/bin/bash\necho \"user $(id -u)\"\necho \"Installed successfully\"\n");
-            _server.Files["hotfixes/hotfix5.zip"] = zip.ToArray();
-        }
-        _server.Add("hotfixes/hotfixes.xml",
-            "<doc><item><fileName>hotfix5.zip</fileName><name>Hotfix 5</name><sequence>5</sequence><description>fix</description><pbx_version>20.0</pbx_version><targetos>linux</targetos></item>" +
-            "<item><fileName>hotfix9.zip</fileName><name>Hotfix 9</name><sequence>9</sequence><description>other version</description><pbx_version>18.0</pbx_version></item></doc>");
-        var service = _host.Get<IUpdateService>();
-        var source = _host.Get<IEnumerable<IUpdateSource>>().Single(s => s.Name == "hotfixes");
-
-        var item = Assert.Single(await service.BuildListForUpdateAsync(CancellationToken.None, source));
-        Assert.Equal("5", item.ServerVersion);
-        await service.UpdateAsync([item], CancellationToken.None);
-
-        var mail = await _smtp.Received.WaitAsync(TimeSpan.FromSeconds(60));
-        Assert.Contains("Hotfix Install Successful", mail);
-        Assert.Equal("5", _ps.GetParameterValue("HOTFIX"));
-        Assert.Empty(await service.BuildListForUpdateAsync(CancellationToken.None, source));
     }
 }

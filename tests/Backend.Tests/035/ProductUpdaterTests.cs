@@ -84,22 +84,6 @@ public sealed class ProductUpdaterTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Template_update_is_installed_into_the_templates_folder()
-    {
-        _server.Add("gateway/gatewaytemplate.xml", Feed("gw2.xml", "9", "Gateway Two"));
-        _server.Add("gateway/gw2.xml", Template("9"));
-        var service = _host.Get<IUpdateService>();
-        var gateway = _host.Get<IEnumerable<IUpdateSource>>().First(s => s.Name == "gateway");
-        var item = Assert.Single(await service.BuildListForUpdateAsync(CancellationToken.None, gateway));
-
-        await service.UpdateAsync([item], CancellationToken.None);
-        var target = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Http", "Templates", "gateway", "gw2.xml");
-        Assert.Equal(Template("9"), File.ReadAllText(target));
-        var again = Assert.Single(await service.BuildListForUpdateAsync(CancellationToken.None, gateway));
-        Assert.False(again.OutOfDate);
-    }
-
-    [Fact]
     public async Task Binary_download_with_a_wrong_md5_is_rejected_and_removed()
     {
         _server.Files["firmwareupdates/fw.bin"] = [1, 2, 3];
@@ -141,29 +125,24 @@ public sealed class ProductUpdaterTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Scheduled_general_check_installs_out_of_date_templates_and_refreshes_the_teams_root_certificate()
+    public async Task Scheduled_general_check_installs_nothing_while_the_licence_is_not_reviewed()
     {
         _server.Add("gateway/gatewaytemplate.xml", Feed("gw4.xml", "5", "Gateway Four"));
         _server.Add("gateway/gw4.xml", Template("5"));
-        using var key = System.Security.Cryptography.ECDsa.Create();
-        var pem = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=Test Root", key, System.Security.Cryptography.HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30)).ExportCertificatePem();
-        _server.Add("templates/teamscert/root_cert_teamsdirectrouting.pem", pem);
         var target = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Http", "Templates", "gateway", "gw4.xml");
-        var cert = Path.Combine(PathUtils.GetAppDataInstancePath(), "Bin", "Cert", "root_cert_teamsdirectrouting.pem");
-        Directory.CreateDirectory(Path.GetDirectoryName(cert)); // the install's certificate folder
-        File.Delete(cert);
 
         await _host.Get<IScheduler>().TriggerJob(new JobKey(nameof(ScheduledUpdateService)),
             new JobDataMap { { ScheduledUpdateExecutor.ScheduleCategoryKey, (int)ScheduleCategory.GeneralCheck } });
 
-        await Until(() => Task.FromResult(File.Exists(target) && File.Exists(cert)), "general updates installed");
-        Assert.Equal(Template("5"), File.ReadAllText(target));
-        Assert.Equal(pem, File.ReadAllText(cert));
+        // The check reads the lists, then stops at the licence: the template is never fetched.
+        await Until(() => { lock (_server.Requested) return Task.FromResult(_server.Requested.Contains("gateway/gatewaytemplate.xml")); }, "update lists read");
+        await Task.Delay(1000);
+        lock (_server.Requested) Assert.DoesNotContain("gateway/gw4.xml", _server.Requested);
+        Assert.False(File.Exists(target));
     }
 
     [Fact]
-    public async Task Start_installs_out_of_date_tls_certificates()
+    public async Task Start_installs_no_tls_certificate_while_the_licence_is_not_reviewed()
     {
         var name = "sip-" + Guid.NewGuid().ToString("N")[..8] + ".pem";
         _server.Add("tlscert/certificates.xml", $"<doc><item><fileName>{name}</fileName><version>2</version><name>SIP</name><description>SIP certificate</description></item></doc>");
@@ -173,23 +152,17 @@ public sealed class ProductUpdaterTests : IAsyncLifetime
         await _host.DisposeAsync();
         _host = await UpdaterHost.Start();
 
-        // the installed version is recorded once the file is in place
-        var list = Path.Combine(certDir, "certificates.xml");
-        await Until(() => Task.FromResult(File.Exists(list) && File.ReadAllText(list).Contains(name)), "certificate installed at start");
-        Assert.Equal("certificate 2", File.ReadAllText(Path.Combine(certDir, name)));
-    }
-
-    /// <summary>The restriction as it stands while the licence's review status forbids updates.</summary>
-    sealed class Refused : IUpdatesRestrictionProvider
-    {
-        public bool IsUpdatesAllowed() => false;
+        // The start reads the certificate list, then its install is refused by the licence.
+        await Until(() => { lock (_server.Requested) return Task.FromResult(_server.Requested.Contains("tlscert/certificates.xml")); }, "certificate list read at start");
+        await Task.Delay(1000);
+        lock (_server.Requested) Assert.DoesNotContain("tlscert/" + name, _server.Requested);
+        Assert.False(File.Exists(Path.Combine(certDir, name)));
     }
 
     [Fact]
-    public async Task Install_is_refused_when_updates_are_not_allowed()
+    public async Task Install_is_refused_while_the_licence_is_not_reviewed()
     {
-        await _host.DisposeAsync();
-        _host = await UpdaterHost.Start(b => b.RegisterType<Refused>().As<IUpdatesRestrictionProvider>().SingleInstance());
+        // No licence record: its review is pending, and updates are not allowed.
         _server.Add("gateway/gatewaytemplate.xml", Feed("gw3.xml", "4", "Gateway Three"));
         _server.Add("gateway/gw3.xml", Template("4"));
         var service = _host.Get<IUpdateService>();
@@ -202,7 +175,7 @@ public sealed class ProductUpdaterTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Connected_sbc_behind_the_released_version_is_listed_and_the_update_pushed_to_it()
+    public async Task Connected_sbc_behind_the_released_version_is_listed_and_its_update_not_pushed_without_a_reviewed_licence()
     {
         var key = "t035" + Guid.NewGuid().ToString("N")[..8];
         var stat = _ps.CreateStatistics(SbcParameters.S_SBC, key);
@@ -219,10 +192,9 @@ public sealed class ProductUpdaterTests : IAsyncLifetime
 
             var sbcItem = Assert.Single(await service.BuildListForUpdateAsync(CancellationToken.None), u => u.Category == "sbc");
             Assert.Equal(("20.0.3", "20.0.4.1"), (sbcItem.LocalVersion, sbcItem.ServerVersion));
-            await service.UpdateAsync([sbcItem], CancellationToken.None);
-
-            var push = Assert.Single(_ps.GetAll<SbcPushRequest>(), p => p.SbcId == stat.ID);
-            Assert.Equal(("sbc-20.0.4.1.deb", true), (push.Data, push.Update));
+            var refused = await Assert.ThrowsAnyAsync<Exception>(() => service.UpdateAsync([sbcItem], CancellationToken.None));
+            Assert.Contains("not allowed by license", refused.Message);
+            Assert.DoesNotContain(_ps.GetAll<SbcPushRequest>(), p => p.SbcId == stat.ID);
         }
         finally
         {

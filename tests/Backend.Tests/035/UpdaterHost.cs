@@ -23,7 +23,7 @@ namespace Backend.Tests.Part035;
 /// <summary>
 /// The update restriction the start gives until the API part joins: updates are refused while the
 /// licence's review status is suspended, under review or caution (over 011's License; the licence
-/// server stand-in refuses).
+/// server stand-in refuses, so no record loads and the review stays pending: updates are refused).
 /// </summary>
 public sealed class ReviewStatusRestriction : IUpdatesRestrictionProvider
 {

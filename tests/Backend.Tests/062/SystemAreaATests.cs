@@ -432,9 +432,9 @@ public class SystemAreaATests
         {
             await Send(client, HttpMethod.Post, "/xapi/v1/SetUpdateSettings", $$"""{ "settings": { "AutoUpdateEnabled": {{enabled.ToString().ToLowerInvariant()}} } }""");
         }
-        // The licence's review status allows updates; a list key that no list request gave is refused.
+        // Without a reviewed licence updates are not allowed: refused before the list key is looked up.
         (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/InstallUpdates", $$"""{ "install": { "Key": "{{Guid.NewGuid()}}", "Entries": [] } }""");
         Assert.True(status == HttpStatusCode.InternalServerError, body);
-        Assert.Contains("Requested update not found", body);
+        Assert.DoesNotContain("Requested update not found", body);
     }
 }

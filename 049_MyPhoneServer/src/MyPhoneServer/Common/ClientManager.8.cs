@@ -209,7 +209,7 @@ internal static partial class ClientManager
                 // Building a `Uri` from the downloads URL throws if the value is not a valid
                 // absolute URI. The catch below then turns that into an `ExceptionOccured`
                 // response, so no parameters are returned.
-                _ = new Uri(phonesystem.DownloadsUrl());
+                _ = new Uri(ExtensionUtils.PhonesystemExtensions.DownloadsUrl(phonesystem));
                 ResponseSystemParameters response = new()
                 {
                     VmailDialCode = phonesystem.GetParameterValue(ParameterDefinitions.DialCodeVMail.Name),
