@@ -81,7 +81,7 @@ namespace McuRouter {
             cx.PinCode = c.PinCode!;
             cx.ScheduleID = c.ScheduleID!.HasValue ? c.ScheduleID.Value : 0;
             cx.StartAt = c.StartAt!;
-            cx.Type = c.Type!.HasValue ? c.Type!.Value : MeetingType.Regular;
+            cx.Type = c.Type!.HasValue ? c.Type!.Value : MeetingType.AudioConference;
             // Stays null unless a meeting row exists for the schedule id.
             cx.MeetingId = null;
 

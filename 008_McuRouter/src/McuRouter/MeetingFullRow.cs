@@ -165,7 +165,7 @@ namespace McuRouter
                 Description = "",
                 ForceModerator = true,
                 CalendarType = null,
-                Type = MyPhone.Notifications.MeetingType.AdHoc
+                Type = MyPhone.Notifications.MeetingType.Mixed
             };
 
             // A meeting state reply means the phone system created the meeting, an acknowledge

@@ -603,13 +603,13 @@ namespace McuRouter
             {
                 ["action"] = m.Action.ToString(),
                 ["description"] = m.Description,
-                ["endat"] = m.EndAt,
+                ["endat"] = m.EndAt != null ? (JToken)(System.DateTime)m.EndAt : null,
                 ["id"] = m.Id,
                 ["meeting"] = JObject.Parse(MeetingObj.Serialize(m.Meeting)),
                 ["meetingtype"] = m.MeetingType,
                 ["name"] = m.Name,
                 ["pin"] = m.Pin,
-                ["startat"] = m.StartAt,
+                ["startat"] = m.StartAt != null ? (JToken)(System.DateTime)m.StartAt : null,
                 ["target"] = m.Target,
                 ["uniquename"] = m.UniqueName
             };

@@ -2,8 +2,8 @@
  * Keeps an in-memory table of phone calls keyed by call id and drives media negotiation between
  * the phone server and meeting sessions. Init replaces the whole table from an endpoint snapshot,
  * Update applies change notices, and SetSession attaches a meeting session, meeting id,
- * negotiation transaction id and the original request to a call. When a notice reports AnswerSent,
- * the phone server's SDP is stored and a state change is requested; when it reports OfferSend,
+ * negotiation transaction id and the original request to a call. When a notice reports WRTCAnswerProvided,
+ * the phone server's SDP is stored and a state change is requested; when it reports WRTCConfirmed,
  * that stored SDP goes back to the meeting session as the reply to its saved request. A delete
  * removes the row and tells the session the call stopped. One semaphore serializes every table
  * access.
@@ -151,24 +151,25 @@ namespace McuRouter
 
                             // Branches on the sdpType carried by this notice, not the stored one;
                             // a notice without sdpType matches no case and triggers nothing.
+                            // The states are the protocol's: the phone system's answer comes as
+                            // WRTCAnswerProvided, the confirmation asked for comes back as
+                            // WRTCConfirmed; the others need nothing here.
                             switch (c.sdpType)
                             {
-                                case WebRTCEndpointSDPState.NotAvailable:
-                                case WebRTCEndpointSDPState.OfferError:
-                                case WebRTCEndpointSDPState.OfferProcessing:
-                                case WebRTCEndpointSDPState.OfferReceived:
-                                case WebRTCEndpointSDPState.OfferSent:
-                                case WebRTCEndpointSDPState.AnswerError:
-                                case WebRTCEndpointSDPState.Answerprocessing:
-                                case WebRTCEndpointSDPState.AnswerReceived:
-                                case WebRTCEndpointSDPState.Established:
+                                case WebRTCEndpointSDPState.WRTCTerminate:
+                                case WebRTCEndpointSDPState.WRTCReject:
+                                case WebRTCEndpointSDPState.WRTCProcessingOffer:
+                                case WebRTCEndpointSDPState.WRTCOffer:
+                                case WebRTCEndpointSDPState.WRTCConfirm:
+                                case WebRTCEndpointSDPState.WRTCPreparingOffer:
+                                case WebRTCEndpointSDPState.WRTCAnswer:
                                     break;
 
                                 // The phone server has produced its SDP: it is kept as PbxSdp for
-                                // the later reply to the session, and the server is asked to move
-                                // the call to OfferSent using the stored call id and the
+                                // the later reply to the session, and the server is asked to confirm
+                                // the answer (WRTCConfirm) using the stored call id and the
                                 // transaction id that SetSession wrote into WebRTCCall.
-                                case WebRTCEndpointSDPState.AnswerSent:
+                                case WebRTCEndpointSDPState.WRTCAnswerProvided:
                                     if (c.sdp != null)
                                     {
                                         phoneCall.PbxSdp = c.sdp;
@@ -176,7 +177,7 @@ namespace McuRouter
                                         {
                                             Id = phoneCall.WebRTCCall.Id,
                                             transactionId = phoneCall.WebRTCCall.transactionId,
-                                            sdpType = WebRTCEndpointSDPState.OfferSent
+                                            sdpType = WebRTCEndpointSDPState.WRTCConfirm
                                         };
                                         await Config.MyPhoneConnector.Send(req);
                                     }
@@ -187,7 +188,7 @@ namespace McuRouter
                                 // "SessionId Not Found" goes to the same session id instead.
                                 // Failures here are logged at debug level and do not end the
                                 // batch.
-                                case WebRTCEndpointSDPState.OfferSend:
+                                case WebRTCEndpointSDPState.WRTCConfirmed:
                                     try
                                     {
                                         if (await Meetings.Get(phoneCall.SessionId) != null)
@@ -330,7 +331,7 @@ namespace McuRouter
                     phoneCall.SessionId = sessionId;
                     phoneCall.TransactionId = sdpTransactionId;
                     phoneCall.Request = jo;
-                    // Clears SDP left from an earlier negotiation so the next OfferSend reply does
+                    // Clears SDP left from an earlier negotiation so the next WRTCConfirmed reply does
                     // not carry it.
                     phoneCall.PbxSdp = null;
                     // Keeps the call's transactionId equal to the session's, because the
@@ -356,7 +357,7 @@ namespace McuRouter
         }
 
         /// <summary>
-        /// Asks the phone server to set the call's SDP state to NotAvailable without reading or
+        /// Asks the phone server to set the call's SDP state to WRTCTerminate (drop it) without reading or
         /// changing the table; the direct cast throws InvalidCastException if the connector returns
         /// another type.
         /// </summary>
@@ -366,7 +367,7 @@ namespace McuRouter
             {
                 Id = callId,
                 transactionId = sdpTransactionId,
-                sdpType = WebRTCEndpointSDPState.NotAvailable
+                sdpType = WebRTCEndpointSDPState.WRTCTerminate
             };
             return (ResponseWebRTCChangeSDPState)await Config.MyPhoneConnector.Send(req);
         }

@@ -81,9 +81,7 @@ public class ReceiveLoginRequest
                     {
                         RequestWebMeetingError r = new()
                         {
-                            ErrorCode = 30013,
-                            ErrorMessage = "Maximum number of WebMeeting participants reached",
-                            Severity = 1
+                            ErrorCode = 30013
                         };
 
                         MyLog.Info(await Config.MyPhoneConnector.Send(r));

@@ -51,7 +51,7 @@ namespace McuRouter
                     CallerID = md.Meeting.MeetingId,
                     transactionId = sdpTransactionId,
                     sdp = sdp,
-                    sdpType = WebRTCEndpointSDPState.Offered
+                    sdpType = WebRTCEndpointSDPState.WRTCOffer
                 };
                 MyLog.Info("RequestWebRTCChangeSDPState Id={0} CallerDisplayName={1} CallerId={2} DestinationNumber={3} TransactionId={4} SdpType={5} SDP={6}",
                     reqSdpExchange.Id,

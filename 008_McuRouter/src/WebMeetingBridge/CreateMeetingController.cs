@@ -291,7 +291,7 @@ namespace WebMeetingBridge
                     ParticipantsProperties = (AudioOnStart ? "A" : "") + (VideoOnStart ? "V" : "") + (ChatOnStart ? "T" : ""),
                     Description = MyDescription,
                     CalendarType = CalendarServiceType.Office365,
-                    Type = MeetingType.Scheduled
+                    Type = MeetingType.Mixed
                 };
 
                 // The code handles two reply types, the stored WebMeetingState or a

@@ -120,7 +120,7 @@ namespace WebMeetingBridge
                     if (n >= Portal.MaxParticipants)
                     {
                         MyLog.Error("Maximum number of WebMeeting participants reached");
-                        RequestWebMeetingError req = new RequestWebMeetingError { ErrorCode = 30013, ErrorMessage = "Maximum number of WebMeeting participants reached", Severity = 1 };
+                        RequestWebMeetingError req = new RequestWebMeetingError { ErrorCode = 30013 };
                         IExtensible reply = await Config.MyPhoneConnector.Send(req);
                         MyLog.Info(reply);
                         throw new Exception("Maximum number of WebMeeting participants reached");
@@ -221,13 +221,12 @@ namespace WebMeetingBridge
                             JHttpReply httpReply = await SendJsonHttpRequest(mcuRouterUrl, userAgentRaw, postData, _clientFactory.CreateClient(), HttpMethod.Post, 30);
                             if (!httpReply.Result)
                             {
-                                RequestWebMeetingError req = new RequestWebMeetingError { Severity = 1 };
+                                RequestWebMeetingError req = new RequestWebMeetingError();
                                 // A status code of 0 is treated as a network failure. Both cases
                                 // report code 50014 and throw the same message to the guest.
                                 if (httpReply.StatusCode == 0)
                                 {
                                     req.ErrorCode = 50014;
-                                    req.ErrorMessage = "WMR Connection Failed. Check your network";
                                     IExtensible reply = await Config.MyPhoneConnector.Send(req);
                                     MyLog.Info(reply);
                                     MyLog.Error("WMR Connection Failed. Check your network");
@@ -236,7 +235,7 @@ namespace WebMeetingBridge
                                 else
                                 {
                                     req.ErrorCode = 50014;
-                                    req.ErrorMessage = "Video Conferencing service temporarily not available (0x0012)";
+                                    MyLog.Error("Video Conferencing service temporarily not available (0x0012)");
                                     IExtensible reply = await Config.MyPhoneConnector.Send(req);
                                     MyLog.Info(reply);
                                     MyLog.Error(httpReply);
@@ -249,11 +248,11 @@ namespace WebMeetingBridge
                             // available" in any letter case switches the report to code 50015.
                             if (!mcuRouterReply.Result)
                             {
-                                RequestWebMeetingError req = new RequestWebMeetingError { Severity = 1, ErrorCode = 50014, ErrorMessage = "Video Conferencing service temporarily not available. Please try again later (0x0018)" };
+                                RequestWebMeetingError req = new RequestWebMeetingError { ErrorCode = 50014 };
                                 if (mcuRouterReply.Error.Contains("no mcu available", StringComparison.OrdinalIgnoreCase))
                                 {
                                     req.ErrorCode = 50015;
-                                    req.ErrorMessage = "No MCU Available in your Zone. Please try again later";
+                                    MyLog.Error("No MCU Available in your Zone. Please try again later");
                                 }
                                 MyLog.Error("Video Conferencing service temporarily not available. Please try again later (0x0018)");
                                 IExtensible reply = await Config.MyPhoneConnector.Send(req);
