@@ -8,6 +8,7 @@
  * each external recipient's bridge number selects the provider, and delivery statuses are posted
  * back. Trunk, queue or group changes close the affected conversations.
  */
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
@@ -49,6 +50,11 @@ namespace _BRIVOLIA.GatewayService.Server
         private readonly ILogger<MainService> logger;
         private readonly IPhoneSystem _phoneSystem;
         private readonly ISmsProviderFactory smsProviderFactory;
+        /// <summary>
+        /// The program's settings: GatewayService:MyPhoneUri names the client service to log in to
+        /// (the hosting program's own MyPhone endpoint).
+        /// </summary>
+        private readonly IConfiguration configuration;
 
         /// <summary>
         /// Base external address used to build the download links for files sent to providers; read
@@ -80,8 +86,9 @@ namespace _BRIVOLIA.GatewayService.Server
         /// Stores the dependencies; GetRequiredParameterValue is called here, so the external link
         /// parameter is read during construction, before StartAsync runs.
         /// </summary>
-        public MainService(ILogger<MainService> logger, IPhoneSystem phoneSystem, ISmsProviderFactory smsProviderFactory, GatewayClient gatewayClient)
+        public MainService(ILogger<MainService> logger, IPhoneSystem phoneSystem, ISmsProviderFactory smsProviderFactory, GatewayClient gatewayClient, IConfiguration configuration)
         {
+            this.configuration = configuration;
             _client = gatewayClient;
             this.logger = logger;
             _phoneSystem = phoneSystem;
@@ -123,7 +130,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     _phoneSystem.SetParameter("GATEWAY_SERVICE_PASSWORD", password);
                     _client.OnMessageFromPbx += Client_OnMessageFromPbx;
                     ExternalLink = _phoneSystem.GetRequiredParameterValue("MYPHONE_LINK_EXT_SEC");
-                    var uriBuilder = new UriBuilder("http://127.0.0.1:5004/MyPhone/MPWebService.asmx") { Host = "127.0.0.1" };
+                    var uriBuilder = new UriBuilder(configuration["GatewayService:MyPhoneUri"] ?? "http://127.0.0.1:5004/MyPhone/MPWebService.asmx") { Host = "127.0.0.1" };
                     _client.Start(uriBuilder.Uri.ToString(), "GatewayService", password);
                 }
             }

@@ -2,6 +2,7 @@ using ExtensionUtils.Passwords;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using SOLLAVEX.Configuration;
@@ -38,12 +39,16 @@ internal static class ManagementConsoleHost
         Directory.CreateDirectory(GenericUtilsNet.PathUtils.GetAppDataBinPath());
         File.Copy(Path.Combine(dir.FullName, "058_ExtensionUtils", "BRIVOLIAPhoneSystem.ini"), Path.Combine(GenericUtilsNet.PathUtils.GetAppDataBinPath(), "BRIVOLIAPhoneSystem.ini"), true);
         // parameters a running system has, read when the modules start
-        foreach (var name in new[] { "WEB_ROOT_EXT_SEC", "MYPHONE_LINK_EXT_SEC" })
+        foreach (var (name, value) in new[] { ("WEB_ROOT_EXT_SEC", "https://127.0.0.1:5001/"), ("MYPHONE_LINK_EXT_SEC", "https://127.0.0.1:5001/"), ("VERSION", "20.0.4.100") })
             if (string.IsNullOrEmpty(PhoneSystem.Root.GetParameterValue(name)))
-                PhoneSystem.Root.SetParameter(name, "https://127.0.0.1:5001/");
+                PhoneSystem.Root.SetParameter(name, value);
         TestEnvironment.ResetQuartzLogging();
         var built = ManagementConsoleJS.Program.CreateHostBuilder([])
-            .ConfigureServices(s => s.Configure<KestrelServerOptions>(k => k.Listen(IPAddress.Loopback, 0)))
+            .ConfigureServices(s =>
+            {
+                s.Configure<KestrelServerOptions>(k => k.Listen(IPAddress.Loopback, 0));
+                s.AddHostedService<OwnAddressSetting>();
+            })
             .Build();
         built.Start();
         TestEnvironment.ResetQuartzLogging();
@@ -56,6 +61,21 @@ internal static class ManagementConsoleHost
     public static Uri BaseAddress => new(Host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First() + "/");
 
     public static HttpClient Client() => new() { BaseAddress = BaseAddress };
+
+    /// <summary>
+    /// Started after the server has bound its ephemeral port and before the gateway (005), which the
+    /// container starts last: points the gateway's setting at this host's own MyPhone endpoint.
+    /// </summary>
+    sealed class OwnAddressSetting(IServer server, IConfiguration configuration) : IHostedService
+    {
+        public Task StartAsync(CancellationToken cancellationToken)
+        {
+            configuration["GatewayService:MyPhoneUri"] = server.Features.Get<IServerAddressesFeature>().Addresses.First() + "/MyPhone/MPWebService.asmx";
+            return Task.CompletedTask;
+        }
+
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    }
 
     static int next = Random.Shared.Next(0, 9000);
 
