@@ -184,6 +184,170 @@ public class JobsTests
     }
 
     [Fact]
+    public async Task Phonebook_file_imported_to_the_users_own_book_company_import_refused_and_cleared()
+    {
+        var ps = PhoneSystem.Root;
+        var mode = ps.GetParameterValue("MULTICOMPANYMODE");
+        var ext = ManagementConsoleHost.MakeUser(Password);
+        try
+        {
+            ps.SetParameter("MULTICOMPANYMODE", "0");
+            using var client = ManagementConsoleHost.Client();
+            var (access, _) = await SignIn(client, ext);
+            MultipartFormDataContent File() => new() { { new StringContent("FirstName,Mobile\nAnn,5550167\n"), "fileInput", "book.csv" } };
+
+            var own = await client.SendAsync(Bearer(HttpMethod.Post, "webclient/api/Phonebook/import", access, File()));
+            Assert.True(own.StatusCode == HttpStatusCode.OK, await own.Content.ReadAsStringAsync());
+            var entry = Assert.Single(ps.GetByID<Extension>(ext.ID).GetPhoneBookEntries());
+            Assert.Equal(("Ann", "5550167"), (entry.FirstName, entry.PhoneNumber));
+
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Bearer(HttpMethod.Post, "webclient/api/Phonebook/import?toCompanyPhonebook=true", access, File()))).StatusCode);
+
+            Assert.Equal(HttpStatusCode.NoContent, (await client.SendAsync(Bearer(HttpMethod.Post, "webclient/api/Phonebook/clear", access))).StatusCode);
+            Assert.Empty(ps.GetByID<Extension>(ext.ID).GetPhoneBookEntries());
+        }
+        finally
+        {
+            Restore(ps, "MULTICOMPANYMODE", mode);
+            foreach (var e in ps.GetByID<Extension>(ext.ID)?.GetPhoneBookEntries() ?? [])
+                e.Delete();
+            ext.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task Profile_image_is_set_served_and_removed()
+    {
+        var ps = PhoneSystem.Root;
+        var ext = ManagementConsoleHost.MakeUser(Password);
+        try
+        {
+            using var client = ManagementConsoleHost.Client();
+            var (access, _) = await SignIn(client, ext);
+            var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+            var set = await client.SendAsync(Bearer(HttpMethod.Post, "webclient/api/ProfileImage", access,
+                new MultipartFormDataContent { { new ByteArrayContent(png), "fileInput", "me.png" } }));
+            Assert.True(set.IsSuccessStatusCode, await set.Content.ReadAsStringAsync());
+            var image = ps.GetByID<Extension>(ext.ID).ContactImage;
+            Assert.False(string.IsNullOrEmpty(image));
+            Assert.Equal(png, await client.GetByteArrayAsync("user_images/" + image));
+
+            Assert.True((await client.SendAsync(Bearer(HttpMethod.Delete, "webclient/api/ProfileImage", access))).IsSuccessStatusCode);
+            Assert.True(string.IsNullOrEmpty(ps.GetByID<Extension>(ext.ID).ContactImage));
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("user_images/" + image)).StatusCode);
+        }
+        finally
+        {
+            ext.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task Size_job_writes_the_used_space_of_the_voicemail_folder()
+    {
+        var ps = PhoneSystem.Root;
+        var (path, used) = (ps.GetParameterValue("VOICEMAILBOX_PATH"), ps.GetParameterValue("VMAIL_USED_SPACE"));
+        var folder = Path.Combine(TestEnvironment.AppData, "Voicemail067-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(folder, "Extensions", "100"));
+        File.WriteAllBytes(Path.Combine(folder, "Extensions", "100", "a.wav"), new byte[1000]);
+        Directory.CreateDirectory(Path.Combine(folder, "Extensions", "101"));
+        File.WriteAllBytes(Path.Combine(folder, "Extensions", "101", "b.wav"), new byte[234]);
+        try
+        {
+            ps.SetParameter("VOICEMAILBOX_PATH", folder);
+            var scheduler = await ManagementConsoleHost.Host.Services.GetRequiredService<Quartz.ISchedulerFactory>().GetScheduler();
+            await scheduler.TriggerJob(new Quartz.JobKey("VMAIL_USED_SPACE"));
+            for (var i = 0; i < 100 && ps.GetParameterValue("VMAIL_USED_SPACE") != "1234"; i++)
+                await Task.Delay(100);
+            Assert.Equal("1234", ps.GetParameterValue("VMAIL_USED_SPACE"));
+        }
+        finally
+        {
+            Restore(ps, "VOICEMAILBOX_PATH", path);
+            Restore(ps, "VMAIL_USED_SPACE", used);
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public async Task Unsubscribe_removes_the_push_record()
+    {
+        var ps = PhoneSystem.Root;
+        var token = "push67-" + Guid.NewGuid().ToString("N");
+        var record = ps.CreateStatistics("S_PUSH", "67." + token);
+        record["instance"] = "inst67";
+        record["destination_address"] = token;
+        record.Save();
+        try
+        {
+            using var client = ManagementConsoleHost.Client();
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"unsubscribe?inst=inst67&token={token}")).StatusCode);
+            Assert.DoesNotContain(ps.InitializeStatistics("S_PUSH"), x => x["destination_address"] == token);
+        }
+        finally
+        {
+            foreach (var r in ps.InitializeStatistics("S_PUSH").Where(x => x["destination_address"] == token))
+                r.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task Unknown_shared_recording_chat_file_and_click_to_talk_name_are_not_found()
+    {
+        var ps = PhoneSystem.Root;
+        var root = ps.GetParameterValue("CALLRECORDSROOT");
+        using var client = ManagementConsoleHost.Client();
+        try
+        {
+            ps.SetParameter("CALLRECORDSROOT", root ?? Path.Combine(TestEnvironment.AppData, "Recordings067"));
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("Recording/not-a-key")).StatusCode);
+        }
+        finally
+        {
+            Restore(ps, "CALLRECORDSROOT", root);
+        }
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("MyPhone/downloadchatfile/nosuchtoken67")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("nosuchchat67")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Forgotten_password_mail_carries_a_reset_key_whose_new_password_signs_in()
+    {
+        var ps = PhoneSystem.Root;
+        var names = new[] { "MAIL_SERVER_TYPE", "MLSRVADDR", "MLSRVPORT", "MLFROMADDR", "MAILTEMPLATE_PASSWORDRECOVERY_CUSTOM", "WEB_ROOT_LOCAL_SEC" };
+        var before = names.ToDictionary(n => n, n => ps.GetParameterValue(n));
+        var ext = ManagementConsoleHost.MakeUser(Password);
+        using var inbox = new Part021.SmtpSink();
+        try
+        {
+            ps.SetParameter("MAIL_SERVER_TYPE", "Custom");
+            ps.SetParameter("MLSRVADDR", "127.0.0.1");
+            ps.SetParameter("MLSRVPORT", inbox.Port.ToString());
+            ps.SetParameter("MLFROMADDR", "pbx@example.com");
+            ps.SetParameter("WEB_ROOT_LOCAL_SEC", "https://127.0.0.1:5001/");
+            ps.SetParameter("MAILTEMPLATE_PASSWORDRECOVERY_CUSTOM", "<mail><subject>Reset</subject><body>Open %%RECOVERY_LOCAL_LINK%% now</body></mail>");
+            using var client = ManagementConsoleHost.Client();
+            Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("Forget", new { Username = ext.EmailAddress })).StatusCode);
+
+            var data = await inbox.Received.WaitAsync(TimeSpan.FromSeconds(30));
+            var mail = MimeKit.MimeMessage.Load(new MemoryStream(Encoding.Latin1.GetBytes(data)));
+            Assert.Equal(ext.EmailAddress, mail.To.Mailboxes.Single().Address);
+            var key = System.Text.RegularExpressions.Regex.Match(mail.TextBody ?? mail.HtmlBody, "key=([A-Za-z0-9_-]+)").Groups[1].Value;
+            Assert.NotEmpty(key);
+
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("Reset", Form(("Key", "not-a-key"), ("NewPassword", "Newpass-6767")))).StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("Reset", Form(("Key", key), ("NewPassword", "Newpass-6767")))).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("webclient/api/Login/GetAccessToken", new { Username = ext.Number, Password = "Newpass-6767" })).StatusCode);
+        }
+        finally
+        {
+            foreach (var (name, value) in before)
+                Restore(ps, name, value);
+            ext.Delete();
+        }
+    }
+
+    [Fact]
     public async Task Gateway_logs_in_to_this_program_and_a_provider_webhook_opens_a_conversation_at_the_extension()
     {
         var gateway = ManagementConsoleHost.Host.Services.GetRequiredService<IGatewayService>();
@@ -204,12 +368,19 @@ public class JobsTests
         trunk.SetProperty("MESSAGING_ENABLED", "1");
         trunk.SetProperty("MESSAGING_PROVIDER_TYPE", "generic");
         trunk.SetProperty("MESSAGING_WEBHOOK", salt);
+        using var providerApi = new Part016.OnlineServices();
+        trunk.SetProperty("PROVIDER_URL", providerApi.Url + "messages");
+        int? conversationId = null;
         trunk.Save();
         var rule = new ExternalLineRule { Line = trunk, Hours = new Schedule(RuleHoursType.AlwaysOpen) };
         rule.ForwardDestinations.OfficeHoursDestination = new DestinationStruct { To = DestinationType.Extension, Internal = ext };
         rule.Save();
         try
         {
+            // the extension, signed in to the client service, answers from there
+            ext.AuthPassword = Password;
+            ext.Save();
+            await using var agent = await Part049.ChatClient.Login(ext.Number, Password);
             using var client = ManagementConsoleHost.Client();
             var message = "{\"data\":{\"event_type\":\"message.received\",\"payload\":{\"id\":\"m1\",\"from\":{\"phone_number\":\"+15550001167\"},\"to\":[{\"phone_number\":\"" + did + "\"}],\"text\":\"hello\"}}}";
             Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("sms/generic/wrong" + salt, new StringContent(message, Encoding.UTF8, "application/json"))).StatusCode);
@@ -228,9 +399,28 @@ public class JobsTests
             }
             Assert.NotNull(conversation);
             Assert.Contains(ext.Number, conversation.Party);
+            conversationId = conversation.IdConversation;
+
+            // the extension's reply goes to the provider at the line's address
+            var ack = await agent.Request<ResponseAcknowledge>(new RequestSendChatMessageToConversation { IdConversation = conversationId, Message = "reply 67" });
+            Assert.True(ack.Success, ack.ToString());
+            var sent = providerApi.WaitFor(r => r.Path == "messages");
+            Assert.Equal("POST", sent.Method);
+            Assert.Contains("reply 67", sent.Body);
+            Assert.Contains("15550001167", sent.Body);
         }
         finally
         {
+            if (conversationId != null)
+            {
+                await using var conn = await ManagementConsoleHost.Host.Services.GetRequiredService<Npgsql.NpgsqlDataSource>().OpenConnectionAsync();
+                foreach (var sql in new[] { "delete from chat_message where fkid_chat_conversation=$1", "delete from chat_conversation where id=$1" })
+                {
+                    await using var cmd = new Npgsql.NpgsqlCommand(sql, conn);
+                    cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = conversationId.Value });
+                    await cmd.ExecuteNonQueryAsync();
+                }
+            }
             Restore(ps, "CHAT_VERSION", chat.Item1);
             Restore(ps, "CHAT_IS_ENABLED", chat.Item2);
             rule.Delete();

@@ -9,8 +9,8 @@ namespace MyPhoneServer.Common;
 
 static partial class ChatManager
 {
-    /// <summary>The client of the gateway service that relays chat to outside channels, when one is logged in (else null).</summary>
-    internal static IClient _gatewayService;
+    /// <summary>The client of the gateway service that relays chat to outside channels, when one is logged in (else null): the one its log-in sets.</summary>
+    internal static IClient _gatewayService => ClientManager._gatewayService;
 
     internal static void SetCurrentConversation(IClient client, ChatPartyInfo conversation)
     {
