@@ -348,6 +348,36 @@ public class JobsTests
     }
 
     [Fact]
+    public async Task Administrator_passes_the_admin_policy_but_a_paid_call_is_refused_by_the_licence()
+    {
+        var ps = PhoneSystem.Root;
+        var ext = ManagementConsoleHost.MakeUser(Password);
+        try
+        {
+            var group = ps.RootGroup();
+            if (group == null)
+            {
+                group = ps.GetTenant().CreateGroup("__DEFAULT__",
+                    [.. new[] { "system_owners", "system_admins", "group_owners", "managers", "receptionists", "users" }.Select(r => new RoleDescription { Name = r, RightsData = $"<role name=\"{r}\"/>" })]);
+                group.Save();
+            }
+            ext.GroupMembership = [.. ext.GroupMembership.Where(m => m.Group?.ID != group.ID), group.CreateGroupMember(ext, "<role name=\"system_admins\"/>")];
+            ext.Save();
+            using var client = ManagementConsoleHost.Client();
+            var (access, _) = await SignIn(client, ext);
+
+            var read = await client.SendAsync(Bearer(HttpMethod.Get, "xapi/v1/CrmIntegration", access));
+            Assert.True(read.StatusCode == HttpStatusCode.OK, await read.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.SendAsync(Bearer(HttpMethod.Patch, "xapi/v1/CrmIntegration", access,
+                new StringContent("{}", Encoding.UTF8, "application/json")))).StatusCode);
+        }
+        finally
+        {
+            ext.Delete();
+        }
+    }
+
+    [Fact]
     public async Task Gateway_logs_in_to_this_program_and_a_provider_webhook_opens_a_conversation_at_the_extension()
     {
         var gateway = ManagementConsoleHost.Host.Services.GetRequiredService<IGatewayService>();
