@@ -176,6 +176,9 @@ public class JobsTests
             var text = await doc.Content.ReadAsStringAsync();
             Assert.True(doc.StatusCode == HttpStatusCode.OK, text);
             Assert.Contains("webclient/api/Login/GetAccessToken", text);
+            var callControl = await client.GetAsync("swagger/ccapi/swagger.json");
+            Assert.True(callControl.StatusCode == HttpStatusCode.OK, await callControl.Content.ReadAsStringAsync());
+            Assert.Contains("/callcontrol", await callControl.Content.ReadAsStringAsync());
         }
         finally
         {
