@@ -21,6 +21,12 @@ namespace Backend.Tests.Part062;
 /// (its basic claims and ClaimsService's for the extension), which 067's bearer check takes.
 /// Each test works on objects and parameters of its own and removes them.
 /// </summary>
+/// <summary>062's tests run in 067's collection (one host a run); the name stays for the tests that name it.</summary>
+internal static class XapiCollection
+{
+    public const string Name = ManagementConsoleCollection.Name;
+}
+
 internal static class XapiHost
 {
     static readonly Lazy<IHost> host = new(() =>
