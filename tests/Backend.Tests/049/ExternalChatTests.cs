@@ -153,4 +153,42 @@ public class ExternalChatTests
             gw.Delete();
         }
     }
+
+    [Fact]
+    public async Task OnlyTheQueuesManagerMonitorsItsChats()
+    {
+        await using var manager = await ChatClient.New();
+        await using var agent = await ChatClient.New();
+        await ChatSwitch.On(manager);
+        var queue = PhoneSystem.Root.GetTenant().CreateQueue("8" + manager.Number);
+        queue.Name = "Chat queue " + manager.Number;
+        queue.CreateAgent(PhoneSystem.Root.GetDNByNumber(agent.Number));
+        queue.CreateManager(PhoneSystem.Root.GetDNByNumber(manager.Number));
+        queue.Save();
+        try
+        {
+            var answer = await RetryUntil(() => manager.Request(new RequestStartChatMonitoring { QueueNumber = queue.Number }), r => r is ResponseChatMonitoring);
+            Assert.IsType<ResponseChatMonitoring>(answer);
+            Assert.Equal(ErrorCodes.NoPermission, (await agent.Request<ResponseAcknowledge>(new RequestStartChatMonitoring { QueueNumber = queue.Number })).ErrorType);
+            Assert.Equal(ErrorCodes.ExtensionNotFound, (await manager.Request<ResponseAcknowledge>(new RequestStartChatMonitoring { QueueNumber = agent.Number })).ErrorType);
+            Assert.True((await manager.Request<ResponseAcknowledge>(new RequestStopChatMonitoring())).Success);
+        }
+        finally
+        {
+            queue.Delete();
+        }
+    }
+
+    /// <summary>Asks again (the server takes a new queue in on its event thread) until the answer passes.</summary>
+    static async Task<ProtoBuf.IExtensible> RetryUntil(Func<Task<ProtoBuf.IExtensible>> ask, Func<ProtoBuf.IExtensible, bool> done)
+    {
+        ProtoBuf.IExtensible answer = null;
+        for (var i = 0; i < 100; i++)
+        {
+            answer = await ask();
+            if (done(answer)) break;
+            await Task.Delay(100);
+        }
+        return answer;
+    }
 }
