@@ -32,8 +32,12 @@ public class Statistics : OMObject, IOMRemovable
     }
 
     /// <summary>Writes the record; false when the store refuses it.</summary>
-    /// <summary>Removes all values of the record.</summary>
-    public void clearall() => Data.Remove("Values");
+    /// <summary>
+    /// Starts a new set of changes: the values set after it are the ones update writes. Its
+    /// callers set only the values they change and expect the others to stay, so the stand-in,
+    /// which writes the whole record, keeps them.
+    /// </summary>
+    public void clearall() { }
 
     /// <summary>Writes the record, made when it does not exist yet.</summary>
     public bool update(bool create) => update();
