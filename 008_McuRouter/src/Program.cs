@@ -42,6 +42,8 @@ public static class Program
         var builder = WebApplication.CreateBuilder(args);
         builder.WebHost.UseUrls($"http://127.0.0.1:{builder.Configuration["McuRouter:Port"] ?? "5070"}");
         builder.Services.AddControllers().AddApplicationPart(typeof(Program).Assembly);
+        // the guest, router and on-board controllers take their HTTP clients from the factory
+        builder.Services.AddHttpClient();
         var app = builder.Build();
         app.MapControllers();
         return app;

@@ -1,0 +1,55 @@
+using Backend.Tests.Part067;
+using Microsoft.AspNetCore.Builder;
+using SOLLAVEX.Configuration;
+
+namespace Backend.Tests.Part008;
+
+/// <summary>
+/// The web-meeting bridge as its Program starts it, connected to the running 067 host (whose
+/// MyPhone endpoint serves it through 049's WmBridge) with a bridge line of its own
+/// (WEBRTC_ACTIVE_BRIDGE=1). One run a test process: the bridge's state is static, and so is 049's.
+/// </summary>
+internal static class McuRouterRun
+{
+    public const string ApiKey = "api-key-of-the-008-tests";
+
+    public static ExternalLine Line { get; private set; }
+
+    static readonly Lazy<Task<WebApplication>> app = new(async () =>
+    {
+        _ = ManagementConsoleHost.Host;
+        var ps = PhoneSystem.Root;
+        // 049 takes a line marked WEBRTC_ACTIVE_BRIDGE as a web-meeting bridge on a bridge gateway
+        var gateway = ps.CreateGateway();
+        gateway.Type = GatewayType.BridgeMaster;
+        gateway.Save();
+        Line = ps.GetTenant().CreateExternalLine(gateway, "8" + Random.Shared.Next(1000000, 9999999));
+        Line.AuthPassword = "pw" + Guid.NewGuid().ToString("N")[..8];
+        Line.SetProperty("WEBRTC_ACTIVE_BRIDGE", "1");
+        Line.Save();
+        ps.SetParameter("WEBMEETING_APIKEY", GenericUtilsNet.SecurityUtils.GetBasicAPIKeyHash(ApiKey));
+        File.WriteAllText(Path.Combine(GenericUtilsNet.PathUtils.GetAppDataBinPath(), "BRIVOLIAGatewayService.config.json"),
+            $$"""{"Bridges":[{"MyPhoneUri":"{{new Uri(ManagementConsoleHost.BaseAddress, "MyPhone/MPWebService.asmx")}}","User":"{{Line.Number}}","Password":"{{Line.AuthPassword}}"}]}""");
+        var built = McuRouter.Program.Build(["--McuRouter:Port=0"]);
+        await built.StartAsync();
+        await Until(() => McuRouter.Config.MyPhoneConnector.Ready, 60);
+        return built;
+    });
+
+    public static Task<WebApplication> App => app.Value;
+
+    public static async Task<HttpClient> Client(bool withKey = true)
+    {
+        var client = new HttpClient { BaseAddress = new Uri((await App).Urls.First() + "/") };
+        if (withKey) client.DefaultRequestHeaders.Add("BRIVOLIA-ApiKey", ApiKey);
+        return client;
+    }
+
+    public static async Task Until(Func<bool> done, int seconds = 30)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done() && DateTime.UtcNow < end)
+            await Task.Delay(100);
+        Xunit.Assert.True(done());
+    }
+}
