@@ -10,3 +10,7 @@ ALTER TABLE meetingsession ADD COLUMN IF NOT EXISTS report varchar;
 ALTER TABLE meetingsession ADD COLUMN IF NOT EXISTS sent_at timestamptz;
 CREATE TABLE IF NOT EXISTS eventlog ();
 ALTER TABLE eventlog ADD COLUMN IF NOT EXISTS group_dn varchar;
+-- tables the weekly maintenance (DbMaintenanceTask) vacuums and reindexes that no part's SQL declares
+CREATE TABLE IF NOT EXISTS s_qcallback ();
+CREATE TABLE IF NOT EXISTS phonebook ();
+CREATE TABLE IF NOT EXISTS blacklist ();

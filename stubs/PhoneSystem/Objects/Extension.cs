@@ -18,7 +18,8 @@ public class Extension : DN, ICalendarHolder
 
     public string AuthID { get => Get<string>(); set => Set(value); }
 
-    public string AuthPassword { get => Get<string>(); set => Set(value); }
+    /// <summary>Empty when unset, as the configuration server reads it.</summary>
+    public string AuthPassword { get => Get<string>() ?? ""; set => Set(value); }
 
     public string OutboundCallerID { get => Get<string>(); set => Set(value); }
 

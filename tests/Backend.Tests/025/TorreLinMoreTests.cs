@@ -13,7 +13,8 @@ public sealed partial class TorreLinTests
     public async Task CloseChatTask_ClosesOnlyTheIdleQueueChatWithAClosingMessageToEachMember()
     {
         await run.Until(() => Finished(run.IdleChat).Result, 120);
-        Assert.False(await Finished(run.ActiveChat));
+        // (the chat active a day ago gets no closing message; the shared database's other chat code may still finish it)
+        Assert.Empty(await Part038.ReceiverHost.Rows("SELECT id_message FROM chat_message WHERE fkid_chat_conversation = $1 AND message_type = 16", run.ActiveChat));
         var closing = await Part038.ReceiverHost.Rows(
             "SELECT m.message, m.message_type, m.group_no, length(m.msg_gid) AS gid, p.is_visible, p.is_sender, p.is_received, p.delivery_status, mem.type, mem.is_archived "
             + "FROM chat_message m JOIN chat_participant p ON p.fkid_message = m.id_message JOIN chat_conversation_member mem ON mem.id = p.fkid_chat_conversation_member "
@@ -73,5 +74,29 @@ public sealed partial class TorreLinTests
         Assert.True(int.TryParse(Ps.GetParameterValue("TIME_REFRESH_LICENSE"), out var seconds) && seconds is > 0 and < 86400);
         Assert.DoesNotContain("License was changed.", run.Log);
         Assert.False(run.HasExited);
+    }
+
+    [Fact]
+    public async Task ErpStatisticsService_AtItsTimeOfTheWeek_PostsTheUsageStatisticsToTheStatisticsServer()
+    {
+        await run.Until(() => run.Proxied.Any(l => l.StartsWith("CONNECT stats.example:443")), 300);
+        var log = run.Log;
+        var sent = log[log.IndexOf("Sending to ERP:", StringComparison.Ordinal)..];
+        Assert.Contains("\"LicenseKey\": \"***\"", sent);
+        Assert.Contains("\"TranscriptionEngine\"", sent);
+        Assert.False(run.HasExited);
+    }
+
+    [Fact]
+    public async Task DbMaintenanceTask_StartRequested_VacuumsAndReindexesTheTablesAndResetsTheRequest()
+    {
+        await run.Until(() => run.Log.Contains("Starting ScheduledReportsService"));
+        Ps.SetParameter("DBMAINTENANCE_START", "1");
+        await run.Until(() => run.Log.Contains("Database maintenance task is finished"), 240);
+        Assert.Contains("Vacuum is in progress for table s_trunklocation", run.Log);
+        Assert.Contains("Reindexing is in progress for table s_trunklocation", run.Log);
+        Assert.DoesNotContain("DB maintenance has failed", run.Log);
+        Assert.Equal("0", Ps.GetParameterValue("DBMAINTENANCE_START"));
+        await run.Until(() => Ps.GetParameterValue("DBMAINTENANCE_STATE") == "0");
     }
 }

@@ -42,6 +42,13 @@ public partial class TorreLinRun
         _ps.DeleteParameter("TIME_REFRESH_LICENSE");
         _parameters.Add("TIME_REFRESH_LICENSE");
 
+        // the weekly usage statistics: their time of the week two minutes from now, the payload logged
+        var now = DateTimeOffset.Now;
+        Set("TIME_ERP_SEND", (((int)now.DayOfWeek * 86400 + (int)now.TimeOfDay.TotalSeconds + 120) % (7 * 86400)).ToString());
+        Set("LOG_ERP_STATISTICS_ENABLED", "1");
+        foreach (var name in new[] { "DBMAINTENANCE_START", "DBMAINTENANCE_STATE" })
+            _parameters.Add(name);
+
         // voicemail clean-up: heard messages older than the remote schedule's day go to the FTP server
         Set("VMAIL_REMOTE_ENABLE", "1");
         Set("VMAIL_REMOTE_FOLDER", "VM");
