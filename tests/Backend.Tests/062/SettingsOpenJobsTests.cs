@@ -135,4 +135,25 @@ public class SettingsOpenJobsTests
             await client.PatchAsync("/xapi/v1/ConsoleRestrictions", Json($$"""{ "AccessRestricted": {{restricted.ToString().ToLowerInvariant()}}, "IpWhitelist": {{whitelist}} }"""));
         }
     }
+
+    [Fact]
+    public async Task A_test_mail_is_sent_to_the_given_SMTP_server_and_one_without_recipients_reported()
+    {
+        using var sink = new Part021.SmtpSink();
+        using var client = XapiHost.Client();
+        var missing = await client.PostAsync("/xapi/v1/NotificationSettings/Pbx.TestEmail", Json(
+            $$"""{ "settings": { "MailServerType": "Custom", "MailServer": "127.0.0.1:{{sink.Port}}", "MailAddress": "pbx626@test.local" } }"""));
+        var missingBody = await missing.Content.ReadAsStringAsync();
+        Assert.True(missing.StatusCode == HttpStatusCode.OK, missingBody);
+        Assert.Contains("EmailAddresses: WARNINGS.XAPI.REQUIRED", missingBody);
+
+        var sent = await client.PostAsync("/xapi/v1/NotificationSettings/Pbx.TestEmail", Json(
+            $$"""{ "settings": { "MailServerType": "Custom", "MailServer": "127.0.0.1:{{sink.Port}}", "MailSslEnabled": false, "MailAddress": "pbx626@test.local", "EmailAddresses": "a626@test.local" } }"""));
+        var body = await sent.Content.ReadAsStringAsync();
+        Assert.True(sent.StatusCode == HttpStatusCode.OK, body);
+        Assert.True(JsonDocument.Parse(body).RootElement.GetProperty("Success").GetBoolean(), body);
+        var mail = await sink.Received.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Contains("a626@test.local", mail);
+        Assert.Contains("pbx626@test.local", mail);
+    }
 }
