@@ -16,7 +16,8 @@ public sealed partial class TorreLinTests
     public async Task ConfigAdjuster_RestoresTheBuiltInRoutePointsAndTheWebMeetingBridge()
     {
         await run.Until(() => Ps.GetDNByNumber("DialCode") is RoutePoint && Ps.GetGateways().Any(g => g.Name == "WebMeeting bridge"));
-        Assert.Contains(Ps.GetGateways(), g => g.Name == "WebMeeting bridge" && g.Type == GatewayType.WebMeeting);
+        // made by this program (WebMeeting) or, earlier in the run, by 020's adjuster (Native): either one is kept
+        Assert.Contains(Ps.GetGateways(), g => g.Name == "WebMeeting bridge" && g.Type is GatewayType.WebMeeting or GatewayType.Native);
     }
 
     [Fact]

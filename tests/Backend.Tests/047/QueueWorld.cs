@@ -56,6 +56,7 @@ internal sealed class QueueWorld : IAsyncDisposable
             var record = new RegistrarRecord();
             w.Track(record).DN = ext;
             record.Contact = $"sip:{ext.Number}@127.0.0.1";
+            record.UserAgent = "Test Phone 1.0";
             record.Save();
             w.Agents.Add(ext);
         }

@@ -19,8 +19,21 @@ public class ExternalChatTests
     static NpgsqlDataSource Db => MyPhoneHost.Host.Services.GetRequiredService<NpgsqlDataSource>();
 
     /// <summary>The messaging gateway's session through the client library.</summary>
+    // the program's own gateway (005) is the one chats go out through: the test's gateway session takes its place while it runs
+    static readonly System.Reflection.FieldInfo gatewayField = typeof(ResponseAcknowledge).Assembly.GetType("MyPhoneServer.Common.ClientManager").GetField("_gatewayService", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+    static object programsGateway;
+    static string programsPassword;
+
+    static void GiveBackGateway()
+    {
+        gatewayField.SetValue(null, programsGateway);
+        PhoneSystem.Root.SetParameter("GATEWAY_SERVICE_PASSWORD", programsPassword);
+    }
+
     static async Task<IClientChannel> Gateway()
     {
+        programsGateway = gatewayField.GetValue(null);
+        programsPassword = PhoneSystem.Root.GetParameterValue("GATEWAY_SERVICE_PASSWORD");
         var password = "gw-" + Guid.NewGuid().ToString("N")[..8];
         PhoneSystem.Root.SetParameter("GATEWAY_SERVICE_PASSWORD", password);
         var channel = ClientChannelFactory.CreateChannel(NullLogger.Instance, MyPhoneHost.Url, "Backend.Tests", false);
@@ -70,7 +83,7 @@ public class ExternalChatTests
         finally
         {
             try { await gateway.LogoutAsync(); } catch { }
-            PhoneSystem.Root.SetParameter("GATEWAY_SERVICE_PASSWORD", null);
+            GiveBackGateway();
             await Scalar("delete from chat_conversation where id in (select fkid_conversation from chat_conversation_member where participant_no=$1)", outside);
         }
     }
@@ -148,7 +161,7 @@ public class ExternalChatTests
         finally
         {
             try { await gateway.LogoutAsync(); } catch { }
-            PhoneSystem.Root.SetParameter("GATEWAY_SERVICE_PASSWORD", null);
+            GiveBackGateway();
             line.Delete();
             gw.Delete();
         }
