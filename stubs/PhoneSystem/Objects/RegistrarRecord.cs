@@ -10,7 +10,7 @@ public class RegistrarRecord : OMObject
 
     public string Contact { get => Get<string>(); set => Set(value); }
 
-    public string UserAgent { get => Get<string>(); set => Set(value); }
+    public string UserAgent { get => Get<string>() ?? ""; set => Set(value); }
 
     public string this[string name] { get => Get<string>(name); set => Set(value, name); }
 

@@ -60,7 +60,11 @@ internal sealed class QueueWorld : IAsyncDisposable
             record.Save();
             w.Agents.Add(ext);
         }
-        w.Line = tenant.CreateExternalLine(null, $"10{n}");
+        // a line is always on a gateway (062's listener, alive in the same run, reads it)
+        var gateway = w.Ps.CreateGateway();
+        gateway.Save();
+        w.made.Add(gateway);
+        w.Line = tenant.CreateExternalLine(gateway, $"10{n}");
         w.Line.Save();
         w.made.Add(w.Line);
         var q = tenant.CreateQueue($"77{n}");
