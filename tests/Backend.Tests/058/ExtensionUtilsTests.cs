@@ -46,7 +46,8 @@ public class ExtensionUtilsTests
         fax.Save();
 
         var stored = (Extension)ps.GetDNByNumber(first.Number);
-        Assert.Matches("^1[0-9]{4}$", stored.Number);
+        // The number length is the system's ENL (another part's test may set it).
+        Assert.Matches("^1[0-9]{" + (ps.GetENL() - 1) + "}$", stored.Number);
         Assert.NotEqual(first.Number, second.Number);
         Assert.True(stored.VMEnabled && stored.Enabled);
         Assert.Equal("1", stored.GetPropertyValue("ALLOW_LAN_ONLY"));
