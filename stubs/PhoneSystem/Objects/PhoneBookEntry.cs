@@ -4,6 +4,9 @@ namespace SOLLAVEX.Configuration;
 
 public class PhoneBookEntry : OMObject
 {
+    /// <summary>The entity name change notifications carry for phone book contacts.</summary>
+    public override string EntityName => "PHONEBOOK";
+
     public string FirstName { get => Get<string>(); set => Set(value); }
 
     public string LastName { get => Get<string>(); set => Set(value); }
@@ -27,7 +30,8 @@ public class PhoneBookEntry : OMObject
     public string AddressNumberOrData2 { get => Get<string>(); set => Set(value); }
     public string AddressNumberOrData3 { get => Get<string>(); set => Set(value); }
     public string AddressNumberOrData4 { get => Get<string>(); set => Set(value); }
-    public string AddressNumberOrData5 { get => Get<string>(); set => Set(value); }
+    /// <summary>Empty when unset, as the configuration server reads it.</summary>
+    public string AddressNumberOrData5 { get => Get<string>() ?? ""; set => Set(value); }
     public string AddressNumberOrData6 { get => Get<string>(); set => Set(value); }
     public string AddressNumberOrData7 { get => Get<string>(); set => Set(value); }
     public string AddressNumberOrData8 { get => Get<string>(); set => Set(value); }
