@@ -156,4 +156,29 @@ public class SettingsOpenJobsTests
         Assert.Contains("a626@test.local", mail);
         Assert.Contains("pbx626@test.local", mail);
     }
+
+    [Fact]
+    public async Task A_mail_template_is_customised_read_back_and_set_to_its_default_again()
+    {
+        using var client = XapiHost.Client();
+        var list = JsonDocument.Parse(await client.GetStringAsync("/xapi/v1/EmailTemplate")).RootElement.GetProperty("value");
+        var key = list.EnumerateArray().First().GetProperty("TemplatePath").GetString();
+        var defaultName = _BRIVOLIA.Mail.MailTemplateFuncs.GetDefaultTemplatePath(key);
+        var customName = _BRIVOLIA.Mail.MailTemplateFuncs.GetCustomTemplatePath(key);
+        using var kept = new Kept(defaultName, customName);
+        XapiHost.Ps.SetParameter(defaultName, "<template lang=\"en\"><from_display_name>PBX</from_display_name><subject>Default 626</subject><body>Default body</body></template>");
+        XapiHost.Ps.DeleteParameter(customName);
+
+        var patch = await client.PatchAsync($"/xapi/v1/EmailTemplate('{key}')", Json("""{ "Subject": "Custom 626" }"""));
+        Assert.True(patch.IsSuccessStatusCode, $"{(int)patch.StatusCode} {await patch.Content.ReadAsStringAsync()}");
+        Assert.Contains("Custom 626", XapiHost.Ps.GetParameterValue(customName));
+        var read = JsonDocument.Parse(await client.GetStringAsync($"/xapi/v1/EmailTemplate('{key}')")).RootElement;
+        Assert.Equal("Custom 626", read.GetProperty("Subject").GetString());
+        Assert.False(read.GetProperty("IsDefault").GetBoolean());
+
+        var reset = await client.PostAsync($"/xapi/v1/EmailTemplate('{key}')/Pbx.SetDefault", Json("{}"));
+        Assert.True(reset.IsSuccessStatusCode, await reset.Content.ReadAsStringAsync());
+        Assert.Null(XapiHost.Ps.GetParameterValue(customName));
+        Assert.Equal("Default 626", JsonDocument.Parse(await client.GetStringAsync($"/xapi/v1/EmailTemplate('{key}')")).RootElement.GetProperty("Subject").GetString());
+    }
 }
