@@ -63,4 +63,17 @@ public class StreamTests
         await a.Disconnected.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.False(a.Channel.IsAuthenticated);
     }
+
+    [Fact]
+    public async Task KeepAliveHoldsAQuietStreamOpen()
+    {
+        await using var a = await Client.LogIn();
+        await a.Connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var before = a.Channel.NotificationBytesReceived;
+        // the client library gives up on a stream silent for twice the keep-alive time
+        await Task.Delay(a.Channel.AddpTimeout * 2 + 3000);
+        Assert.False(a.Disconnected.Task.IsCompleted);
+        Assert.True(a.Channel.IsAuthenticated);
+        Assert.True(a.Channel.NotificationBytesReceived > before);
+    }
 }
