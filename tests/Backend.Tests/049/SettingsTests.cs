@@ -1,3 +1,6 @@
+using _BRIVOLIA.Mail;
+using ExtensionUtils.Passwords;
+using Microsoft.Extensions.Logging.Abstractions;
 using MyPhone.Notifications;
 using SOLLAVEX.Configuration;
 using Xunit;
@@ -52,17 +55,57 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task WelcomeEmailIsRequestedOnlyForAUserWithAnAddress()
+    public async Task WelcomeEmailIsRequestedOnlyForAUserWithAnAddressAndMailedByTheMaintenanceProgram()
     {
-        await using var a = await Client.LogIn(e => e.EmailAddress = "welcome@test.local");
+        var email = $"welcome.{Guid.NewGuid():N}@test.local";
+        await using var a = await Client.LogIn(e => e.EmailAddress = email);
         var ack = await a.Request<ResponseAcknowledge>(new RequestWelcomeEmail());
         Assert.True(ack.Success, ack.Message);
         Assert.Equal("1", PhoneSystem.Root.GetDNByNumber(a.Number).GetPropertyValue("REQUEST_WELCOME_EMAIL"));
+
+        // the maintenance program (025) mails the request through the SMTP server of the settings
+        using var inbox = new Part025.SmtpInbox();
+        using (Fixtures.Parameters(("MAIL_SERVER_TYPE", "Custom"), ("MLSRVADDR", "127.0.0.1"), ("MLSRVPORT", inbox.Port.ToString()),
+                   ("MLFROMADDR", "pbx@test.local"),
+                   ("MAILTEMPLATE_EXTWELCOME_DEFAULT", "<mail><subject>Welcome</subject><body>Your extension is %%EXTNUMBER%%.</body></mail>")))
+        {
+            var ps = MyPhoneHost.Get<IPhoneSystem>();
+            using var models = new _torreLin.ObjectModelManager.ObjModelManager(ps, NullLogger<_torreLin.ObjectModelManager.ObjModelManager>.Instance);
+            var sender = new _torreLin.OtherTasks.WelcomeEmailSender(ps, models, MyPhoneHost.Get<IMailSenderService>(),
+                NullLogger<_torreLin.OtherTasks.WelcomeEmailSender>.Instance);
+            await sender.StartAsync(CancellationToken.None);
+            try
+            {
+                var mail = await Fixtures.Until(() => Task.FromResult(inbox.Messages.FirstOrDefault(m => m.To == email).Data), m => m != null);
+                Assert.Contains("Your extension is " + a.Number, mail);
+            }
+            finally
+            {
+                await sender.StopAsync(CancellationToken.None);
+            }
+        }
 
         await using var b = await Client.LogIn();
         var refused = await b.Request<ResponseAcknowledge>(new RequestWelcomeEmail());
         Assert.False(refused.Success);
         Assert.NotEqual("1", PhoneSystem.Root.GetDNByNumber(b.Number).GetPropertyValue("REQUEST_WELCOME_EMAIL"));
+    }
+
+    [Fact]
+    public async Task WebClientPasswordIsChangedWhenTheOldOneIsRight()
+    {
+        await using var a = await Client.LogIn(e => e.SetUserPassword(PhoneSystem.Root, "OldPassw0rd49"));
+        using var allowed = Fixtures.Parameters(("ALLOW_CHANGE_PASSWORDS", "1"));
+        // the server takes the parameter in on its own thread
+        var ack = await Fixtures.Until(() => a.Request<ResponseAcknowledge>(new RequestChangeWebClientPassword { OldPassword = "Wrong", NewPassword = "NewPassw0rd49" }),
+            r => r.Message != null && r.Message.Contains("Old password"));
+        Assert.False(ack.Success, ack.Message);
+
+        ack = await a.Request<ResponseAcknowledge>(new RequestChangeWebClientPassword { OldPassword = "OldPassw0rd49", NewPassword = "NewPassw0rd49" });
+        Assert.True(ack.Success, ack.Message);
+        var ext = (Extension)PhoneSystem.Root.GetDNByNumber(a.Number);
+        Assert.True(ext.ValidateUserPassword(PhoneSystem.Root, "NewPassw0rd49"));
+        Assert.False(ext.ValidateUserPassword(PhoneSystem.Root, "OldPassw0rd49"));
     }
 
     [Fact]
