@@ -96,8 +96,8 @@ public class Extension : DN, ICalendarHolder
     /// <summary>The agent's log-in state in all its queues.</summary>
     public QueueStatusType QueueStatus { get => Get<QueueStatusType>(); set => Set(value); }
 
-    /// <summary>The extension's agent records in the queues.</summary>
-    public QueueAgent[] QueueMembership => ID == 0 ? [] : Root.GetAll<Queue>().SelectMany(q => q.QueueAgents).Where(a => a.DN?.ID == ID).ToArray();
+    /// <summary>The extension's agent records in the queues (a changed one is saved with the extension).</summary>
+    public QueueAgent[] QueueMembership => ID == 0 ? [] : Root.GetAll<Queue>().Select(q => Track(q)).SelectMany(q => q.QueueAgents).Where(a => a.DN?.ID == ID).ToArray();
 
     /// <summary>The queues the extension is an agent of.</summary>
     public Queue[] GetQueues() => QueueMembership.Select(a => a.Queue).ToArray();

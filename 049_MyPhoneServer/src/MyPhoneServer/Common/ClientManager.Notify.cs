@@ -100,9 +100,8 @@ internal static partial class ClientManager
 			string status = "";
 			WakeupCall wakeupCall2 = wakeupCall;
 			System.DateTime? dateTime = InjectionVariables.HotelService?.GetWakeupCall(item2, ref status);
-			// A missing date is sent as a null When. Otherwise it is converted to the protocol
-			// DateTime type.
-			wakeupCall2.When = (dateTime.HasValue ? ((MyPhone.Notifications.DateTime)dateTime.GetValueOrDefault()) : null);
+			// A missing date leaves When unset.
+			if (dateTime.HasValue) wakeupCall2.When = dateTime.Value;
 			wakeupCall.Status = status;
 			responseWakeupCalls.WakeupCalls.Add(wakeupCall);
 		}
