@@ -29,10 +29,14 @@ namespace Integration.Crm.Storing
             // The removal callback lets a wrapper drop itself from the cache when it disposes, so
             // the next Get builds a fresh one. Under contention, GetOrAdd may call the factory
             // more than once but keeps only one result.
-            return _wrappers.GetOrAdd(crmIntegrationId, id => _crmProcessorWrapperFactory(id, i =>
+            var wrapper = _wrappers.GetOrAdd(crmIntegrationId, id => _crmProcessorWrapperFactory(id, i =>
             {
                 _wrappers.TryRemove(i, out _);
             }));
+            // a wrapper disposed while it was built (no usable configuration) was not in the cache yet when it asked to be dropped
+            if (wrapper.Processor == null)
+                _wrappers.TryRemove(KeyValuePair.Create(crmIntegrationId, wrapper));
+            return wrapper;
         }
 
         public void Dispose()
