@@ -250,6 +250,7 @@ public partial class TorreLinRun : IDisposable
         EventLogRow(DateTime.UtcNow.AddDays(-40));
         EventLogRow(DateTime.UtcNow.AddDays(-1));
         PrepareMore(mailDown);
+        PrepareRecordings();
 
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add("exec");

@@ -1,0 +1,53 @@
+using Backend.Tests.Part058;
+using SOLLAVEX.Configuration;
+
+namespace Backend.Tests.Part025;
+
+/// <summary>
+/// What the recording workers and the chat archiving of the run work on, set before the start: a transcription
+/// engine that queues recordings (the refusing licence lets none be transcribed), the web root of the recording
+/// links, an extension that asked for recording mails, and chat files archived to the FTP server.
+/// </summary>
+public partial class TorreLinRun
+{
+    public Extension RecordingNotified;
+
+    private void PrepareRecordings()
+    {
+        Set("VMAIL_TRANSCRIBE_ENGINE", "OpenAI");
+        Set("WEB_ROOT_EXT_SEC", "https://pbx-" + Tag + ".test.local/");
+        RecordingNotified = ExtensionUtilsHost.NewExtension();
+        RecordingNotified.FirstName = "Joe";
+        RecordingNotified.EmailAddress = "joe-" + Tag + "@test.local";
+        RecordingNotified.SetProperty("REC_NOTIFICATION", "1");
+        RecordingNotified.Save();
+        _objects.Add(RecordingNotified);
+        Set("CHAT_REMOTE_ENABLE", "1");
+        Set("CHAT_REMOTE_FOLDER", "Chat");
+        Directory.CreateDirectory(Path.Combine(Ftp.Root, "archive", "Chat"));
+        _parameters.Add("MANUAL_ARCHIVE_CHAT");
+        _parameters.Add("CHAT_ARCHIVE_SECONDS");
+    }
+
+    /// <summary>A recording row of a call from <paramref name="from"/> to <paramref name="to"/> (its id).</summary>
+    public int Recording(string url, string from, string to)
+    {
+        using var db = Part038.ReceiverHost.Db();
+        using var cmd = new Npgsql.NpgsqlCommand("INSERT INTO recordings (cl_participants_id, recording_url, start_time, end_time, call_type) VALUES (0, $1, now(), now() + interval '1 minute', 0) RETURNING id_recording", db);
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = url });
+        var id = (int)cmd.ExecuteScalar()!;
+        using var party = new Npgsql.NpgsqlCommand("INSERT INTO recording_participant (fkid_recordings, dn_type, dn, caller_number, is_from) VALUES ($1, 0, $2, $2, true), ($1, 0, $3, $3, false)", db);
+        party.Parameters.Add(new Npgsql.NpgsqlParameter { Value = id });
+        party.Parameters.Add(new Npgsql.NpgsqlParameter { Value = from });
+        party.Parameters.Add(new Npgsql.NpgsqlParameter { Value = to });
+        party.ExecuteNonQuery();
+        return id;
+    }
+
+    /// <summary>Deletes a recording row and its participants.</summary>
+    public static async Task DeleteRecording(int id)
+    {
+        await Part038.ReceiverHost.Rows("DELETE FROM recording_participant WHERE fkid_recordings = $1 RETURNING fkid_recordings", id);
+        await Part038.ReceiverHost.Rows("DELETE FROM recordings WHERE id_recording = $1 RETURNING id_recording", id);
+    }
+}
