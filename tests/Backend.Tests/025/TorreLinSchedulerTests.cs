@@ -1,0 +1,63 @@
+using ExtensionUtils;
+using SOLLAVEX.Configuration;
+using Xunit;
+
+namespace Backend.Tests.Part025;
+
+/// <summary>
+/// Workers of the same run that follow the configuration: the office-hours scheduler of the extensions, the
+/// hot-desking manager.
+/// </summary>
+public sealed partial class TorreLinTests
+{
+    [Fact]
+    public async Task ExtensionScheduler_OfficeHoursBegin_SwitchesTheExtensionToAvailableAndLiftsItsInternalFlag()
+    {
+        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
+        var extension = Part058.ExtensionUtilsHost.NewExtension();
+        try
+        {
+            // auto-switching of the profile (2) and internal-only outside office hours (16), out of office now,
+            // its own office hours beginning half a minute from now in its group's local time
+            extension.SetExtensionOfficeHoursProperties(2 | 16);
+            extension.CurrentProfile = extension.FwdProfiles.Single(p => p.Name == "Out of office");
+            extension.Internal = true;
+            var begin = extension.GetLocalTime().AddSeconds(30);
+            var hours = new Schedule(RuleHoursType.SpecificHours);
+            hours.Add(begin.DayOfWeek, begin.TimeOfDay, begin.TimeOfDay + TimeSpan.FromHours(1));
+            extension.Hours = hours;
+            extension.Save();
+
+            await run.Until(() => Ps.GetDNByNumber(extension.Number) is Extension e && e.CurrentProfile?.Name == "Available" && !e.Internal, 120);
+        }
+        finally
+        {
+            extension.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task HotDeskingManager_UserLogsIntoADesk_IsLoggedAsLoggedIntoThatDesk()
+    {
+        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
+        var desk = Ps.GetTenant().CreateExtension("HD" + Random.Shared.Next(100000, 999999));
+        desk.Save();
+        var user = Part058.ExtensionUtilsHost.NewExtension();
+        try
+        {
+            await run.Until(() => LogSoFar().Contains(desk.Number + " Added"));
+            desk = (Extension)Ps.GetDNByNumber(desk.Number);
+            desk.SetProperty("HOTDESKING_ASSIGNMENT", user.Number);
+            desk.Save();
+
+            await run.Until(() => Ps.GetAll<EventLogEntry>().Any(e => e.EventId == 10035 && e.Args.SequenceEqual([user.Number, "logged into", desk.Number])));
+            // the desk has no phone to reboot
+            await run.Until(() => LogSoFar().Contains(desk.Number + " No phone found!"));
+        }
+        finally
+        {
+            desk.Delete();
+            user.Delete();
+        }
+    }
+}
