@@ -11,6 +11,9 @@ namespace Backend.Tests.Part025;
 public partial class TorreLinRun
 {
     public Extension RecordingNotified;
+    public Extension SbcPhoneOwner;
+    public string SbcId;
+    public string SbcIp;
 
     private void PrepareRecordings()
     {
@@ -27,6 +30,30 @@ public partial class TorreLinRun
         Directory.CreateDirectory(Path.Combine(Ftp.Root, "archive", "Chat"));
         _parameters.Add("MANUAL_ARCHIVE_CHAT");
         _parameters.Add("CHAT_ARCHIVE_SECONDS");
+
+        // an SBC of a known local address, and a phone provisioned through an SBC at that address but bound to none:
+        // the one-time assignment at start binds them
+        _ps.DeleteParameter("SBC_PHONES_REASSIGNED");
+        _parameters.Add("SBC_PHONES_REASSIGNED");
+        SbcId = "sbc" + Tag;
+        SbcIp = "198.51.100." + Random.Shared.Next(1, 250);
+        var sbc = _ps.CreateStatistics("S_SBC", SbcId);
+        sbc["link"] = "Branch " + Tag;
+        sbc["description"] = "";
+        sbc["password"] = "pw" + Tag;
+        sbc["secure"] = "0";
+        sbc["local"] = SbcIp;
+        sbc.Save();
+        _objects.Add(sbc);
+        SbcPhoneOwner = ExtensionUtilsHost.NewExtension();
+        var local = SOLLAVEX.Configuration.Templates.LocalPhoneDevice.CreatePhoneDevice();
+        local.ProvisionType = SOLLAVEX.Configuration.Templates.ProvType.SBC;
+        local.RemoteSpmHost = SbcIp;
+        var phone = new PhoneDevice { MAC = "0c25" + Tag[..8], TemplateFilename = "yealink.xml", ProvisioningFilename2 = "T46" };
+        local.Save(phone);
+        SbcPhoneOwner.PhoneDevices = [phone];
+        SbcPhoneOwner.Save();
+        _objects.Add(SbcPhoneOwner);
     }
 
     /// <summary>A recording row of a call from <paramref name="from"/> to <paramref name="to"/> (its id).</summary>

@@ -6,7 +6,7 @@ namespace Backend.Tests.Part025;
 
 /// <summary>
 /// Workers of the same run that follow the configuration: the office-hours scheduler of the extensions, the
-/// hot-desking manager.
+/// hot-desking manager, the SBC checker.
 /// </summary>
 public sealed partial class TorreLinTests
 {
@@ -59,5 +59,14 @@ public sealed partial class TorreLinTests
             desk.Delete();
             user.Delete();
         }
+    }
+
+    [Fact]
+    public async Task SbcChecker_AtStart_BindsThePhoneBehindAnSbcToTheSbcOfItsAddressAndMarksItDone()
+    {
+        await run.Until(() => Ps.GetParameterValue("SBC_PHONES_REASSIGNED") == "1");
+        var owner = (Extension)Ps.GetDNByNumber(run.SbcPhoneOwner.Number);
+        Assert.Equal(run.SbcId, SOLLAVEX.Configuration.Templates.LocalPhoneDevice.GetPhoneDevice(owner.PhoneDevices.Single()).SbcName);
+        Assert.Contains("is now assigned by IP match " + run.SbcIp, LogSoFar());
     }
 }
