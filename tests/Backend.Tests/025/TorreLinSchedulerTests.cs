@@ -6,7 +6,7 @@ namespace Backend.Tests.Part025;
 
 /// <summary>
 /// Workers of the same run that follow the configuration: the office-hours scheduler of the extensions, the
-/// hot-desking manager, the SBC checker.
+/// hot-desking manager, the SBC checker, the push of ringing calls.
 /// </summary>
 public sealed partial class TorreLinTests
 {
@@ -68,5 +68,33 @@ public sealed partial class TorreLinTests
         var owner = (Extension)Ps.GetDNByNumber(run.SbcPhoneOwner.Number);
         Assert.Equal(run.SbcId, SOLLAVEX.Configuration.Templates.LocalPhoneDevice.GetPhoneDevice(owner.PhoneDevices.Single()).SbcName);
         Assert.Contains("is now assigned by IP match " + run.SbcIp, LogSoFar());
+    }
+
+    [Fact]
+    public async Task PushCalls_RingingCallUnderTheRefusingLicence_SendsNoPush()
+    {
+        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
+        var before = LogSoFar().Length;
+        var ringing = new ActiveConnection
+        {
+            CallID = Random.Shared.Next(100000, 999999),
+            InternalParty = Ps.GetDNByNumber(run.PushOwner.Number),
+            ExternalParty = "5550999",
+            Status = ConnectionStatus.Dialing
+        };
+        ringing["public_push_pickupinfo"] = "pickup-" + run.Tag;
+        ringing["public_push_callerid"] = "5550999";
+        ringing["devcontact"] = "sip:" + run.PushOwner.Number + "@127.0.0.1:5060";
+        ringing.Save();
+        try
+        {
+            await run.Until(() => LogSoFar()[Math.Min(before, LogSoFar().Length)..].Contains("licenseService.IsMaintenanceExpired == true"));
+            await Task.Delay(2000);
+            Assert.Empty(run.Push.Received);
+        }
+        finally
+        {
+            ringing.Delete();
+        }
     }
 }
