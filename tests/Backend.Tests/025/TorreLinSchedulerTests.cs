@@ -6,7 +6,7 @@ namespace Backend.Tests.Part025;
 
 /// <summary>
 /// Workers of the same run that follow the configuration: the office-hours scheduler of the extensions, the
-/// hot-desking manager, the SBC checker, the push of ringing calls.
+/// hot-desking manager, the SBC checker, the push of ringing calls, the split-DNS conversion.
 /// </summary>
 public sealed partial class TorreLinTests
 {
@@ -95,6 +95,45 @@ public sealed partial class TorreLinTests
         finally
         {
             ringing.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task SplitDnsModeService_ConversionRequested_MovesLocalProvisioningAndTheDomainToThePublicAddress()
+    {
+        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
+        string[] names = ["PBXPUBLICIP", "DEFAULTLOCALIP", "SIPDOMAIN", "SIPDOMAIN2", "INST_ERPINTERNALFQDN", "SPLITDNSMODESTATE", "SPLITDNSMODEPROGRESS",
+            "WEB_ROOT_LOCAL", "WEB_ROOT_LOCAL_SEC", "MYPHONE_LINK_LOCAL", "MYPHONE_LINK_LOCAL_SEC", "REPORTER_LINK_LOCAL", "REPORTER_LINK_LOCAL_SEC",
+            "PROVISIONING_LINK_LOCAL", "PROVISIONING_LINK_LOCAL_SEC", "MANAGEMENT_LINK_LOCAL", "MANAGEMENT_LINK_LOCAL_SEC"];
+        var saved = names.ToDictionary(n => n, n => Ps.GetParameterValue(n));
+        var publicIp = "203.0.113." + Random.Shared.Next(1, 250);
+        var localIp = "192.0.2." + Random.Shared.Next(100, 250);
+        var extension = Part058.ExtensionUtilsHost.NewExtension();
+        try
+        {
+            Ps.SetParameter("PBXPUBLICIP", publicIp);
+            Ps.SetParameter("DEFAULTLOCALIP", localIp);
+            Ps.SetParameter("SIPDOMAIN2", "split-" + run.Tag + ".test.local");
+            Ps.SetParameter("PROVISIONING_LINK_LOCAL", "https://split-" + run.Tag + ".test.local:5001/provisioning/");
+            extension.SetProperty("MYPHONETEMPLATEINFO", "<info><LocalInterface>" + localIp + "</LocalInterface></info>");
+            extension.Save();
+            Ps.SetParameter("SPLITDNSMODESTATE", "1");
+
+            // (the state is set first, the domain and the links after it)
+            await run.Until(() => Ps.GetParameterValue("SPLITDNSMODESTATE") == "3"
+                && Ps.GetParameterValue("PROVISIONING_LINK_LOCAL") == "https://" + publicIp + ":5001/provisioning/", 120);
+            Assert.Equal("100.00", Ps.GetParameterValue("SPLITDNSMODEPROGRESS"));
+            Assert.Equal(publicIp, Ps.GetParameterValue("SIPDOMAIN"));
+            Assert.Contains("<LocalInterface>" + publicIp + "</LocalInterface>", ((Extension)Ps.GetDNByNumber(extension.Number)).GetPropertyValue("MYPHONETEMPLATEINFO"));
+        }
+        finally
+        {
+            extension.Delete();
+            foreach (var (name, value) in saved)
+                if (value == null)
+                    Ps.DeleteParameter(name);
+                else
+                    Ps.SetParameter(name, value);
         }
     }
 }
