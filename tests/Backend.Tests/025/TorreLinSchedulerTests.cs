@@ -1,0 +1,139 @@
+using ExtensionUtils;
+using SOLLAVEX.Configuration;
+using Xunit;
+
+namespace Backend.Tests.Part025;
+
+/// <summary>
+/// Workers of the same run that follow the configuration: the office-hours scheduler of the extensions, the
+/// hot-desking manager, the SBC checker, the push of ringing calls, the split-DNS conversion.
+/// </summary>
+public sealed partial class TorreLinTests
+{
+    [Fact]
+    public async Task ExtensionScheduler_OfficeHoursBegin_SwitchesTheExtensionToAvailableAndLiftsItsInternalFlag()
+    {
+        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
+        var extension = Part058.ExtensionUtilsHost.NewExtension();
+        try
+        {
+            // auto-switching of the profile (2) and internal-only outside office hours (16), out of office now,
+            // its own office hours beginning half a minute from now in its group's local time
+            extension.SetExtensionOfficeHoursProperties(2 | 16);
+            extension.CurrentProfile = extension.FwdProfiles.Single(p => p.Name == "Out of office");
+            extension.Internal = true;
+            var begin = extension.GetLocalTime().AddSeconds(30);
+            var hours = new Schedule(RuleHoursType.SpecificHours);
+            hours.Add(begin.DayOfWeek, begin.TimeOfDay, begin.TimeOfDay + TimeSpan.FromHours(1));
+            extension.Hours = hours;
+            extension.Save();
+
+            await run.Until(() => Ps.GetDNByNumber(extension.Number) is Extension e && e.CurrentProfile?.Name == "Available" && !e.Internal, 120);
+        }
+        finally
+        {
+            extension.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task HotDeskingManager_UserLogsIntoADesk_IsLoggedAsLoggedIntoThatDesk()
+    {
+        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
+        var desk = Ps.GetTenant().CreateExtension("HD" + Random.Shared.Next(100000, 999999));
+        desk.Save();
+        var user = Part058.ExtensionUtilsHost.NewExtension();
+        try
+        {
+            await run.Until(() => LogSoFar().Contains(desk.Number + " Added"));
+            desk = (Extension)Ps.GetDNByNumber(desk.Number);
+            desk.SetProperty("HOTDESKING_ASSIGNMENT", user.Number);
+            desk.Save();
+
+            await run.Until(() => Ps.GetAll<EventLogEntry>().Any(e => e.EventId == 10035 && e.Args.SequenceEqual([user.Number, "logged into", desk.Number])));
+            // the desk has no phone to reboot
+            await run.Until(() => LogSoFar().Contains(desk.Number + " No phone found!"));
+        }
+        finally
+        {
+            desk.Delete();
+            user.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task SbcChecker_AtStart_BindsThePhoneBehindAnSbcToTheSbcOfItsAddressAndMarksItDone()
+    {
+        await run.Until(() => Ps.GetParameterValue("SBC_PHONES_REASSIGNED") == "1");
+        var owner = (Extension)Ps.GetDNByNumber(run.SbcPhoneOwner.Number);
+        Assert.Equal(run.SbcId, SOLLAVEX.Configuration.Templates.LocalPhoneDevice.GetPhoneDevice(owner.PhoneDevices.Single()).SbcName);
+        Assert.Contains("is now assigned by IP match " + run.SbcIp, LogSoFar());
+    }
+
+    [Fact]
+    public async Task PushCalls_RingingCallUnderTheRefusingLicence_SendsNoPush()
+    {
+        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
+        var before = LogSoFar().Length;
+        var ringing = new ActiveConnection
+        {
+            CallID = Random.Shared.Next(100000, 999999),
+            InternalParty = Ps.GetDNByNumber(run.PushOwner.Number),
+            ExternalParty = "5550999",
+            Status = ConnectionStatus.Dialing
+        };
+        ringing["public_push_pickupinfo"] = "pickup-" + run.Tag;
+        ringing["public_push_callerid"] = "5550999";
+        ringing["devcontact"] = "sip:" + run.PushOwner.Number + "@127.0.0.1:5060";
+        ringing.Save();
+        try
+        {
+            await run.Until(() => LogSoFar()[Math.Min(before, LogSoFar().Length)..].Contains("licenseService.IsMaintenanceExpired == true"));
+            await Task.Delay(2000);
+            Assert.Empty(run.Push.Received);
+        }
+        finally
+        {
+            ringing.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task SplitDnsModeService_ConversionRequested_MovesLocalProvisioningAndTheDomainToThePublicAddress()
+    {
+        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
+        string[] names = ["PBXPUBLICIP", "DEFAULTLOCALIP", "SIPDOMAIN", "SIPDOMAIN2", "INST_ERPINTERNALFQDN", "SPLITDNSMODESTATE", "SPLITDNSMODEPROGRESS",
+            "WEB_ROOT_LOCAL", "WEB_ROOT_LOCAL_SEC", "MYPHONE_LINK_LOCAL", "MYPHONE_LINK_LOCAL_SEC", "REPORTER_LINK_LOCAL", "REPORTER_LINK_LOCAL_SEC",
+            "PROVISIONING_LINK_LOCAL", "PROVISIONING_LINK_LOCAL_SEC", "MANAGEMENT_LINK_LOCAL", "MANAGEMENT_LINK_LOCAL_SEC"];
+        var saved = names.ToDictionary(n => n, n => Ps.GetParameterValue(n));
+        var publicIp = "203.0.113." + Random.Shared.Next(1, 250);
+        var localIp = "192.0.2." + Random.Shared.Next(100, 250);
+        var extension = Part058.ExtensionUtilsHost.NewExtension();
+        try
+        {
+            Ps.SetParameter("PBXPUBLICIP", publicIp);
+            Ps.SetParameter("DEFAULTLOCALIP", localIp);
+            Ps.SetParameter("SIPDOMAIN2", "split-" + run.Tag + ".test.local");
+            Ps.SetParameter("PROVISIONING_LINK_LOCAL", "https://split-" + run.Tag + ".test.local:5001/provisioning/");
+            extension.SetProperty("MYPHONETEMPLATEINFO", "<info><LocalInterface>" + localIp + "</LocalInterface></info>");
+            extension.Save();
+            Ps.SetParameter("SPLITDNSMODESTATE", "1");
+
+            // (the state is set first, the domain and the links after it)
+            await run.Until(() => Ps.GetParameterValue("SPLITDNSMODESTATE") == "3"
+                && Ps.GetParameterValue("PROVISIONING_LINK_LOCAL") == "https://" + publicIp + ":5001/provisioning/", 120);
+            Assert.Equal("100.00", Ps.GetParameterValue("SPLITDNSMODEPROGRESS"));
+            Assert.Equal(publicIp, Ps.GetParameterValue("SIPDOMAIN"));
+            Assert.Contains("<LocalInterface>" + publicIp + "</LocalInterface>", ((Extension)Ps.GetDNByNumber(extension.Number)).GetPropertyValue("MYPHONETEMPLATEINFO"));
+        }
+        finally
+        {
+            extension.Delete();
+            foreach (var (name, value) in saved)
+                if (value == null)
+                    Ps.DeleteParameter(name);
+                else
+                    Ps.SetParameter(name, value);
+        }
+    }
+}
