@@ -121,7 +121,7 @@ namespace XAPI.Wizards
 				DefaultRecord = bool.TryParse(stat["pv_def_record"], out var defRecord) && defRecord,
 				ChatEnabled = !bool.TryParse(stat["pv_chat_enabled"], out var chatEnabled) || chatEnabled,
 				CallsEnabled = !bool.TryParse(stat["pv_calls_enabled"], out var callsEnabled) || callsEnabled,
-				Website = stat["pv_cors"].Split(",", StringSplitOptions.RemoveEmptyEntries),
+				Website = (stat["pv_cors"] ?? "").Split(",", StringSplitOptions.RemoveEmptyEntries),
 				Name = stat["pv_name"],
 				Hidden = bool.TryParse(stat["pv_hidden"], out bool hidden) && hidden,
 				Translations = new Models.XWebsiteLinksTranslations
