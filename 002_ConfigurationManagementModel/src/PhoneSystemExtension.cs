@@ -715,7 +715,7 @@ namespace ConfigurationManagementModel
         private static readonly StringParameterObj CDRString = new("CDR_STRING", "Fields of a call record", string.Empty);
         private static readonly BoolParameterObj RemoveCommaDelimitersFromCdrString = new("CDR_REMOVE_COMMA_DELIMITERS", "Remove commas from the call record fields", false);
         private static readonly StringParameterObj ConferenceNumber = new("CONFERENCEMAINNUMBER", "Number of the conference place", string.Empty);
-        private static readonly StringParameterObj ConferenceLogo = new("CONFERENCE_LOGO", "Logo file of the web meetings", string.Empty);
+        private static readonly StringParameterObj ConferenceLogo = new("COMPANY_LOGO", "Logo file of the web meetings", string.Empty);
 
         public static TypeOfCDRLog GetCDRLogType(this IPhoneSystem ps) => ps.GetParameter(CDRLogType);
         public static void SetCDRLogType(this IPhoneSystem ps, TypeOfCDRLog value) => ps.SetParameter(CDRLogType, value);

@@ -1,0 +1,149 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using GenericUtilsNet;
+using Xunit;
+
+namespace Backend.Tests.Part062;
+
+/// <summary>
+/// Area D: call costs, network settings and the conference settings' API key and logo, through the
+/// test host. Values of their own start 627; the parameters touched are put back.
+/// </summary>
+[Collection(XapiCollection.Name)]
+public class SettingsCostsNetworkTests
+{
+    static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");
+
+    static async Task<JsonElement> Ok(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == expected, $"{(int)response.StatusCode}: {body}");
+        return body.Length == 0 || !body.StartsWith('{') ? default : JsonDocument.Parse(body).RootElement.Clone();
+    }
+
+    static MultipartFormDataContent File(string field, string name, byte[] bytes, string type)
+    {
+        var file = new ByteArrayContent(bytes);
+        file.Headers.ContentType = new MediaTypeHeaderValue(type);
+        return new MultipartFormDataContent { { file, field, name } };
+    }
+
+    /// <summary>Keeps the named parameters' values and puts them back (removing those that had none).</summary>
+    sealed class Kept(params string[] names) : IDisposable
+    {
+        readonly Dictionary<string, string> before = names.ToDictionary(n => n, n => XapiHost.Ps.GetParameterValue(n));
+
+        public void Dispose()
+        {
+            foreach (var (name, value) in before)
+                if (value is null) XapiHost.Ps.DeleteParameter(name);
+                else XapiHost.Ps.SetParameter(name, value);
+        }
+    }
+
+    [Fact]
+    public async Task Call_costs_are_imported_from_XML_listed_and_exported_and_a_malformed_file_is_refused()
+    {
+        using var client = XapiHost.Client();
+        const string xml = """
+            <TenantProperties><TenantProperty><name>BILL_9627</name><description/><type>UserSettings</type><value n="Land 627" p="627" r="0.25"/></TenantProperty></TenantProperties>
+            """;
+        try
+        {
+            await Ok(await client.PostAsync("/xapi/v1/CallCostSettings/Import", File("file", "costs.xml", Encoding.UTF8.GetBytes(xml), "application/xml")), HttpStatusCode.NoContent);
+            var cost = Assert.Single((await Ok(await client.GetAsync("/xapi/v1/CallCostSettings"))).GetProperty("value").EnumerateArray(), c => c.GetProperty("Id").GetInt32() == 9627);
+            Assert.Equal("Land 627", cost.GetProperty("CountryName").GetString());
+            Assert.Equal("627", cost.GetProperty("Prefix").GetString());
+            Assert.Equal(0.25, cost.GetProperty("Rate").GetDouble(), 3);
+
+            var export = await client.GetAsync("/xapi/v1/CallCostSettings/Pbx.ExportCallCosts()");
+            var exported = await export.Content.ReadAsStringAsync();
+            Assert.True(export.StatusCode == HttpStatusCode.OK, exported);
+            Assert.Contains("<name>BILL_9627</name>", exported);
+            Assert.Contains("n=\"Land 627\"", exported);
+
+            var refused = await client.PostAsync("/xapi/v1/CallCostSettings/Import", File("file", "costs.xml", Encoding.UTF8.GetBytes("<TenantProperties><BILL"), "application/xml"));
+            Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
+            Assert.Contains("Import failed", await refused.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            XapiHost.Ps.GetTenant().DeleteProperty("BILL_9627");
+        }
+    }
+
+    [Fact]
+    public async Task Network_settings_keep_a_static_address_only_without_STUN_list_the_interfaces_and_refuse_a_bad_address()
+    {
+        using var kept = new Kept(ParameterDefinitions.StunDisabled.Name, ParameterDefinitions.DefaultConfiguredPublicIP.Name, ParameterDefinitions.StunServer.Name);
+        using var client = XapiHost.Client();
+        var stunHost = (await Ok(await client.GetAsync("/xapi/v1/NetworkSettings"))).GetProperty("StunPrimaryHost").GetString();
+
+        await Ok(await client.PatchAsync("/xapi/v1/NetworkSettings", Json(
+            """{ "StunDisabled": true, "PublicStaticIP": "203.0.113.27", "StunPrimaryHost": "stun627.test" }""")), HttpStatusCode.NoContent);
+        var read = await Ok(await client.GetAsync("/xapi/v1/NetworkSettings"));
+        Assert.True(read.GetProperty("StunDisabled").GetBoolean());
+        Assert.Equal("203.0.113.27", read.GetProperty("PublicStaticIP").GetString());
+        Assert.Equal(stunHost, read.GetProperty("StunPrimaryHost").GetString());
+
+        var refused = await client.PatchAsync("/xapi/v1/NetworkSettings", Json("""{ "PublicStaticIP": "203.0.113.627" }"""));
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Equal("203.0.113.27", XapiHost.Ps.GetParameterValue(ParameterDefinitions.DefaultConfiguredPublicIP.Name));
+
+        var ifaces = await Ok(await client.GetAsync("/xapi/v1/NetworkSettings/Pbx.GetIfaces()"));
+        Assert.Equal(JsonValueKind.Array, ifaces.GetProperty("value").ValueKind);
+    }
+
+    [Fact]
+    public async Task A_web_meeting_API_key_is_made_with_only_its_hash_stored_and_deleted()
+    {
+        using var kept = new Kept(ParameterDefinitions.WebMeetingApiKey.Name);
+        using var client = XapiHost.Client();
+        var key = (await Ok(await client.GetAsync("/xapi/v1/ConferenceSettings/Pbx.GenerateApiKey()"))).GetProperty("value").GetString();
+        Assert.Equal(64, key.Length);
+        var stored = XapiHost.Ps.GetParameterValue(ParameterDefinitions.WebMeetingApiKey.Name);
+        Assert.Equal(SecurityUtils.GetBasicAPIKeyHash(key), stored);
+        Assert.NotEqual(key, stored);
+
+        await Ok(await client.PostAsync("/xapi/v1/ConferenceSettings/Pbx.DeleteApiKey", Json("{}")), HttpStatusCode.NoContent);
+        Assert.True(string.IsNullOrEmpty(XapiHost.Ps.GetParameterValue(ParameterDefinitions.WebMeetingApiKey.Name)));
+    }
+
+    static byte[] Png(int width, int height) =>
+    [
+        137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R',
+        0, 0, (byte)(width >> 8), (byte)width, 0, 0, (byte)(height >> 8), (byte)height, 8, 6, 0, 0, 0, 0, 0, 0, 0,
+    ];
+
+    [Fact]
+    public async Task A_conference_logo_is_uploaded_and_shown_and_one_too_large_or_not_an_image_refused()
+    {
+        using var kept = new Kept(ParameterDefinitions.ConferenceLogo.Name);
+        using var client = XapiHost.Client();
+        var uploaded = await Ok(await client.PostAsync("/xapi/v1/ConferenceSettings/Logo/Upload", File("fileInput", "logo627.png", Png(64, 64), "image/png")));
+        Assert.Equal("logo627.png", uploaded.GetProperty("Name").GetString());
+        var path = XapiHost.Ps.GetParameterValue(ParameterDefinitions.ConferenceLogo.Name);
+        try
+        {
+            Assert.True(System.IO.File.Exists(path), path);
+            Assert.Equal("logo627.png", (await Ok(await client.GetAsync("/xapi/v1/ConferenceSettings"))).GetProperty("LogoPath").GetString());
+
+            var large = await client.PostAsync("/xapi/v1/ConferenceSettings/Logo/Upload", File("fileInput", "big627.png", Png(500, 64), "image/png"));
+            Assert.Equal(HttpStatusCode.BadRequest, large.StatusCode);
+            Assert.Contains("WARNINGS.XAPI.FILE_IS_TOO_LARGE", await large.Content.ReadAsStringAsync());
+            var text = await client.PostAsync("/xapi/v1/ConferenceSettings/Logo/Upload", File("fileInput", "text627.png", Encoding.UTF8.GetBytes("not an image"), "image/png"));
+            Assert.Equal(HttpStatusCode.BadRequest, text.StatusCode);
+            Assert.Contains("WARNINGS.XAPI.FILE_FORMAT_IS_INCORRECT", await text.Content.ReadAsStringAsync());
+            Assert.Equal(path, XapiHost.Ps.GetParameterValue(ParameterDefinitions.ConferenceLogo.Name));
+
+            await Ok(await client.PatchAsync("/xapi/v1/ConferenceSettings", Json("""{ "LogoPath": "" }""")), HttpStatusCode.NoContent);
+            Assert.Equal("", (await Ok(await client.GetAsync("/xapi/v1/ConferenceSettings"))).GetProperty("LogoPath").GetString());
+        }
+        finally
+        {
+            if (path != null) System.IO.File.Delete(path);
+        }
+    }
+}
