@@ -127,6 +127,71 @@ public class JobsTests
     }
 
     [Fact]
+    public async Task One_time_link_from_the_xapi_gives_the_client_provisioning_file_with_a_refresh_token_once()
+    {
+        var ext = ManagementConsoleHost.MakeUser(Password);
+        try
+        {
+            using var client = ManagementConsoleHost.Client();
+            var (access, _) = await SignIn(client, ext);
+            var answer = await client.SendAsync(Bearer(HttpMethod.Get, "xapi/v1/MyUser/Pbx.GenerateProvLink()", access));
+            var text = await answer.Content.ReadAsStringAsync();
+            Assert.True(answer.StatusCode == HttpStatusCode.OK, text);
+            string link;
+            using (var body = JsonDocument.Parse(text))
+                link = body.RootElement.GetProperty("value").GetString();
+            Assert.StartsWith("/p1/", link);
+
+            var file = await client.GetAsync(link.TrimStart('/') + "?version=3");
+            var xml = await file.Content.ReadAsStringAsync();
+            Assert.True(file.StatusCode == HttpStatusCode.OK, xml);
+            var root = System.Xml.Linq.XDocument.Parse(xml).Root;
+            Assert.Equal((ext.Number, "3"), (root.Element("Extension")?.Value, root.Element("ConfigVersion")?.Value));
+            var refresh = root.Element("RefreshToken")?.Value;
+            Assert.False(string.IsNullOrEmpty(refresh));
+            // the token in the file renews the access
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("connect/token", Form(("grant_type", "refresh_token"), ("refresh_token", refresh)))).StatusCode);
+            // the link is used up
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(link.TrimStart('/'))).StatusCode);
+        }
+        finally
+        {
+            ext.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task Device_file_from_the_provisioning_folder_and_the_sbc_configuration_are_served()
+    {
+        var ps = PhoneSystem.Root;
+        var folder = ps.GetParameterValue("PROVISIONING_FOLDER");
+        var secret = "prov67" + Guid.NewGuid().ToString("N")[..10];
+        var dir = Path.Combine(GenericUtilsNet.PathUtils.GetAppDataInstancePath(), "Data", "Http", "Interface", "provisioning", secret);
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "fw67.bin"), "firmware 67");
+        var sbcs = ManagementConsoleHost.Host.Services.GetRequiredService<_BRIVOLIA.SBC.ISbcService>();
+        var sbc = sbcs.Create("sbc67-" + secret, "branch 67", null, null, null, null);
+        try
+        {
+            ps.SetParameter("PROVISIONING_FOLDER", secret);
+            using var client = ManagementConsoleHost.Client();
+            Assert.Equal("firmware 67", await client.GetStringAsync($"provisioning/{secret}/fw67.bin"));
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("provisioning/wrong67/fw67.bin")).StatusCode);
+
+            var config = await client.GetAsync("sbc/" + sbc.Name);
+            Assert.Equal(HttpStatusCode.OK, config.StatusCode);
+            Assert.Equal(sbcs.Get(sbc.Name).GenerateConfig(true), await config.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("sbc/nosuchsbc67")).StatusCode);
+        }
+        finally
+        {
+            Restore(ps, "PROVISIONING_FOLDER", folder);
+            sbcs.Delete(sbc.Name);
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public async Task Call_flow_app_token_is_refused_without_an_enterprise_licence()
     {
         using var client = ManagementConsoleHost.Client();
