@@ -70,6 +70,39 @@ public class JobsTests
     }
 
     [Fact]
+    public async Task Ten_failed_logins_from_one_address_block_it()
+    {
+        var ps = PhoneSystem.Root;
+        var ext = ManagementConsoleHost.MakeUser(Password);
+        // a client behind the local reverse proxy, which names it in X-Forwarded-For (loopback itself is never blocked)
+        var ip = $"192.0.2.{Random.Shared.Next(1, 255)}";
+        HttpRequestMessage Login(string password) => new(HttpMethod.Post, "webclient/api/Login/GetAccessToken")
+        {
+            Headers = { { "X-Forwarded-For", ip } },
+            Content = JsonContent.Create(new { Username = ext.Number, Password = password }),
+        };
+        try
+        {
+            using var client = ManagementConsoleHost.Client();
+            for (var i = 0; i < 9; i++)
+                Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Login("wrong-pw"))).StatusCode);
+            Assert.DoesNotContain(ps.GetAll<BlackListEntry>(), e => e.IPAddr == ip);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Login("wrong-pw"))).StatusCode);
+            var entry = Assert.Single(ps.GetAll<BlackListEntry>(), e => e.IPAddr == ip);
+            Assert.Equal(0, entry.BlockType);
+            // the blocked address is refused even with the right password; others are not
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.SendAsync(Login(Password))).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("webclient/api/Login/GetAccessToken", new { Username = ext.Number, Password })).StatusCode);
+        }
+        finally
+        {
+            foreach (var e in ps.GetAll<BlackListEntry>().Where(e => e.IPAddr == ip))
+                e.Delete();
+            ext.Delete();
+        }
+    }
+
+    [Fact]
     public async Task Xapi_own_user_with_the_token_and_policies_refuse_the_rest()
     {
         var ext = ManagementConsoleHost.MakeUser(Password);
