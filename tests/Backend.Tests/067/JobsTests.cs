@@ -225,6 +225,45 @@ public class JobsTests
     }
 
     [Fact]
+    public async Task Chat_file_is_uploaded_by_its_sender_and_downloaded_by_token()
+    {
+        var ps = PhoneSystem.Root;
+        var chat = (ps.GetParameterValue("CHAT_VERSION"), ps.GetParameterValue("CHAT_IS_ENABLED"));
+        try
+        {
+            await using var a = await Part049.ChatClient.New();
+            await using var b = await Part049.ChatClient.New();
+            await Part049.ChatSwitch.On(a);
+            var progress = await a.Request<NotificationChatFileProgress>(new RequestSendChatFile { Name = "note67.txt", Party = b.Number });
+            var upload = progress.File.FileLink;
+            Assert.False(string.IsNullOrEmpty(upload));
+
+            using var client = ManagementConsoleHost.Client();
+            HttpRequestMessage Upload(string session) => new(HttpMethod.Post, "MyPhone/uploadchatfile/" + upload)
+            {
+                Headers = { { "MyPhoneSession", session } },
+                Content = new ByteArrayContent(Encoding.UTF8.GetBytes("file of 67")),
+            };
+            // only the sender's session uploads
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Upload(b.Channel.SessionId))).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(Upload(a.Channel.SessionId))).StatusCode);
+            Assert.Equal(HttpStatusCode.MethodNotAllowed, (await client.SendAsync(Upload(a.Channel.SessionId))).StatusCode);
+
+            var file = await MyPhoneServer.Common.ChatFilesManager.GetFileByToken(upload);
+            var download = file.GetChatFileFor(b.Channel.SessionId).FileLink;
+            Assert.NotEqual(upload, download);
+            var got = await client.GetAsync($"MyPhone/downloadchatfile/{download}?sessionId={b.Channel.SessionId}");
+            Assert.Equal(HttpStatusCode.OK, got.StatusCode);
+            Assert.Equal("file of 67", await got.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            Restore(ps, "CHAT_VERSION", chat.Item1);
+            Restore(ps, "CHAT_IS_ENABLED", chat.Item2);
+        }
+    }
+
+    [Fact]
     public async Task Call_flow_app_token_is_refused_without_an_enterprise_licence()
     {
         using var client = ManagementConsoleHost.Client();
