@@ -70,6 +70,39 @@ public class JobsTests
     }
 
     [Fact]
+    public async Task Ten_failed_logins_from_one_address_block_it()
+    {
+        var ps = PhoneSystem.Root;
+        var ext = ManagementConsoleHost.MakeUser(Password);
+        // a client behind the local reverse proxy, which names it in X-Forwarded-For (loopback itself is never blocked)
+        var ip = $"192.0.2.{Random.Shared.Next(1, 255)}";
+        HttpRequestMessage Login(string password) => new(HttpMethod.Post, "webclient/api/Login/GetAccessToken")
+        {
+            Headers = { { "X-Forwarded-For", ip } },
+            Content = JsonContent.Create(new { Username = ext.Number, Password = password }),
+        };
+        try
+        {
+            using var client = ManagementConsoleHost.Client();
+            for (var i = 0; i < 9; i++)
+                Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Login("wrong-pw"))).StatusCode);
+            Assert.DoesNotContain(ps.GetAll<BlackListEntry>(), e => e.IPAddr == ip);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Login("wrong-pw"))).StatusCode);
+            var entry = Assert.Single(ps.GetAll<BlackListEntry>(), e => e.IPAddr == ip);
+            Assert.Equal(0, entry.BlockType);
+            // the blocked address is refused even with the right password; others are not
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.SendAsync(Login(Password))).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("webclient/api/Login/GetAccessToken", new { Username = ext.Number, Password })).StatusCode);
+        }
+        finally
+        {
+            foreach (var e in ps.GetAll<BlackListEntry>().Where(e => e.IPAddr == ip))
+                e.Delete();
+            ext.Delete();
+        }
+    }
+
+    [Fact]
     public async Task Xapi_own_user_with_the_token_and_policies_refuse_the_rest()
     {
         var ext = ManagementConsoleHost.MakeUser(Password);
@@ -124,6 +157,110 @@ public class JobsTests
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("p/wrongfoldersecret/abc")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("p1/no-such-link")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("rps/100:wrongkey/cfg.xml")).StatusCode);
+    }
+
+    [Fact]
+    public async Task One_time_link_from_the_xapi_gives_the_client_provisioning_file_with_a_refresh_token_once()
+    {
+        var ext = ManagementConsoleHost.MakeUser(Password);
+        try
+        {
+            using var client = ManagementConsoleHost.Client();
+            var (access, _) = await SignIn(client, ext);
+            var answer = await client.SendAsync(Bearer(HttpMethod.Get, "xapi/v1/MyUser/Pbx.GenerateProvLink()", access));
+            var text = await answer.Content.ReadAsStringAsync();
+            Assert.True(answer.StatusCode == HttpStatusCode.OK, text);
+            string link;
+            using (var body = JsonDocument.Parse(text))
+                link = body.RootElement.GetProperty("value").GetString();
+            Assert.StartsWith("/p1/", link);
+
+            var file = await client.GetAsync(link.TrimStart('/') + "?version=3");
+            var xml = await file.Content.ReadAsStringAsync();
+            Assert.True(file.StatusCode == HttpStatusCode.OK, xml);
+            var root = System.Xml.Linq.XDocument.Parse(xml).Root;
+            Assert.Equal((ext.Number, "3"), (root.Element("Extension")?.Value, root.Element("ConfigVersion")?.Value));
+            var refresh = root.Element("RefreshToken")?.Value;
+            Assert.False(string.IsNullOrEmpty(refresh));
+            // the token in the file renews the access
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("connect/token", Form(("grant_type", "refresh_token"), ("refresh_token", refresh)))).StatusCode);
+            // the link is used up
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(link.TrimStart('/'))).StatusCode);
+        }
+        finally
+        {
+            ext.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task Device_file_from_the_provisioning_folder_and_the_sbc_configuration_are_served()
+    {
+        var ps = PhoneSystem.Root;
+        var folder = ps.GetParameterValue("PROVISIONING_FOLDER");
+        var secret = "prov67" + Guid.NewGuid().ToString("N")[..10];
+        var dir = Path.Combine(GenericUtilsNet.PathUtils.GetAppDataInstancePath(), "Data", "Http", "Interface", "provisioning", secret);
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "fw67.bin"), "firmware 67");
+        var sbcs = ManagementConsoleHost.Host.Services.GetRequiredService<_BRIVOLIA.SBC.ISbcService>();
+        var sbc = sbcs.Create("sbc67-" + secret, "branch 67", null, null, null, null);
+        try
+        {
+            ps.SetParameter("PROVISIONING_FOLDER", secret);
+            using var client = ManagementConsoleHost.Client();
+            Assert.Equal("firmware 67", await client.GetStringAsync($"provisioning/{secret}/fw67.bin"));
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("provisioning/wrong67/fw67.bin")).StatusCode);
+
+            var config = await client.GetAsync("sbc/" + sbc.Name);
+            Assert.Equal(HttpStatusCode.OK, config.StatusCode);
+            Assert.Equal(sbcs.Get(sbc.Name).GenerateConfig(true), await config.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("sbc/nosuchsbc67")).StatusCode);
+        }
+        finally
+        {
+            Restore(ps, "PROVISIONING_FOLDER", folder);
+            sbcs.Delete(sbc.Name);
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public async Task Chat_file_is_uploaded_by_its_sender_and_downloaded_by_token()
+    {
+        var ps = PhoneSystem.Root;
+        var chat = (ps.GetParameterValue("CHAT_VERSION"), ps.GetParameterValue("CHAT_IS_ENABLED"));
+        try
+        {
+            await using var a = await Part049.ChatClient.New();
+            await using var b = await Part049.ChatClient.New();
+            await Part049.ChatSwitch.On(a);
+            var progress = await a.Request<NotificationChatFileProgress>(new RequestSendChatFile { Name = "note67.txt", Party = b.Number });
+            var upload = progress.File.FileLink;
+            Assert.False(string.IsNullOrEmpty(upload));
+
+            using var client = ManagementConsoleHost.Client();
+            HttpRequestMessage Upload(string session) => new(HttpMethod.Post, "MyPhone/uploadchatfile/" + upload)
+            {
+                Headers = { { "MyPhoneSession", session } },
+                Content = new ByteArrayContent(Encoding.UTF8.GetBytes("file of 67")),
+            };
+            // only the sender's session uploads
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Upload(b.Channel.SessionId))).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(Upload(a.Channel.SessionId))).StatusCode);
+            Assert.Equal(HttpStatusCode.MethodNotAllowed, (await client.SendAsync(Upload(a.Channel.SessionId))).StatusCode);
+
+            var file = await MyPhoneServer.Common.ChatFilesManager.GetFileByToken(upload);
+            var download = file.GetChatFileFor(b.Channel.SessionId).FileLink;
+            Assert.NotEqual(upload, download);
+            var got = await client.GetAsync($"MyPhone/downloadchatfile/{download}?sessionId={b.Channel.SessionId}");
+            Assert.Equal(HttpStatusCode.OK, got.StatusCode);
+            Assert.Equal("file of 67", await got.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            Restore(ps, "CHAT_VERSION", chat.Item1);
+            Restore(ps, "CHAT_IS_ENABLED", chat.Item2);
+        }
     }
 
     [Fact]
