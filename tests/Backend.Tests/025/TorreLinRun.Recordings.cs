@@ -6,7 +6,8 @@ namespace Backend.Tests.Part025;
 /// <summary>
 /// What the recording workers and the chat archiving of the run work on, set before the start: a transcription
 /// engine that queues recordings (the refusing licence lets none be transcribed), the web root of the recording
-/// links, an extension that asked for recording mails, and chat files archived to the FTP server.
+/// links, an extension that asked for recording mails, chat files archived to the FTP server, the provisioning
+/// folder's settings, SBCs.
 /// </summary>
 public partial class TorreLinRun
 {
@@ -14,6 +15,7 @@ public partial class TorreLinRun
     public Extension SbcPhoneOwner;
     public string SbcId;
     public string SbcIp;
+    public string OrphanSbcId;
 
     private void PrepareRecordings()
     {
@@ -25,6 +27,11 @@ public partial class TorreLinRun
         RecordingNotified.SetProperty("REC_NOTIFICATION", "1");
         RecordingNotified.Save();
         _objects.Add(RecordingNotified);
+        // the provisioning folder the system names in its settings (the web-meeting scheduler looks for the logo there)
+        if (_ps.GetParameterValue("PROVISIONING_FOLDER_ROOT") == null)
+            Set("PROVISIONING_FOLDER_ROOT", Path.Combine(TestEnvironment.AppData, "Instance1", "Data", "Http", "Interface", "provisioning"));
+        if (_ps.GetParameterValue("PROVISIONING_FOLDER") == null)
+            Set("PROVISIONING_FOLDER", "prov" + Tag);
         Set("CHAT_REMOTE_ENABLE", "1");
         Set("CHAT_REMOTE_FOLDER", "Chat");
         Directory.CreateDirectory(Path.Combine(Ftp.Root, "archive", "Chat"));
@@ -45,6 +52,16 @@ public partial class TorreLinRun
         sbc["local"] = SbcIp;
         sbc.Save();
         _objects.Add(sbc);
+        // an SBC paired with a router phone (its MAC) that no extension has: the phone service removes it at start
+        OrphanSbcId = "osbc" + Tag;
+        var orphan = _ps.CreateStatistics("S_SBC", OrphanSbcId);
+        orphan["link"] = "Router " + Tag;
+        orphan["description"] = "";
+        orphan["password"] = "pw" + Tag;
+        orphan["secure"] = "0";
+        orphan["pv_phone_mac"] = "0d25" + Tag[..8];
+        orphan.Save();
+        _objects.Add(orphan);
         SbcPhoneOwner = ExtensionUtilsHost.NewExtension();
         var local = SOLLAVEX.Configuration.Templates.LocalPhoneDevice.CreatePhoneDevice();
         local.ProvisionType = SOLLAVEX.Configuration.Templates.ProvType.SBC;

@@ -205,7 +205,10 @@ public partial class TorreLinRun : IDisposable
         ReportsGroup = GroupHelper.CreateGroup(_ps, "Reports " + Tag);
         ReportsGroup.Save();
         _objects.Add(ReportsGroup);
+        // (on the minute: the job's trigger fires at hour and minute, and a backup restored at or after that fire time,
+        // such as another test's restore, makes the job skip that run)
         ReportsDueUtc = DateTimeOffset.UtcNow.AddMinutes(-20);
+        ReportsDueUtc = ReportsDueUtc.AddTicks(-(ReportsDueUtc.Ticks % TimeSpan.TicksPerMinute));
         var local = TimeZoneInfo.ConvertTime(ReportsDueUtc, ReportsGroup.GetTimeZoneInfo());
         ReportsGroup.SetProperty("SCHEDULED_REPORT_GENERATION_HOUR", local.ToString("HH:mm"));
         ReportsGroup.SetProperty("REPORT_NEXT_FIRE_TIME_UTC", DateTimeOffset.UtcNow.AddHours(-1).ToString("o"));

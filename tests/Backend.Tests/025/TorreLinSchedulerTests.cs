@@ -6,7 +6,9 @@ namespace Backend.Tests.Part025;
 
 /// <summary>
 /// Workers of the same run that follow the configuration: the office-hours scheduler of the extensions, the
-/// hot-desking manager, the SBC checker, the push of ringing calls, the split-DNS conversion.
+/// hot-desking manager, the SBC checker, the push of ringing calls, the split-DNS conversion,
+/// the quick meetings of the web-meeting scheduler, the phone service's clean-up of SBCs paired with no phone,
+/// the public and local address updater.
 /// </summary>
 public sealed partial class TorreLinTests
 {
@@ -125,6 +127,83 @@ public sealed partial class TorreLinTests
             Assert.Equal("100.00", Ps.GetParameterValue("SPLITDNSMODEPROGRESS"));
             Assert.Equal(publicIp, Ps.GetParameterValue("SIPDOMAIN"));
             Assert.Contains("<LocalInterface>" + publicIp + "</LocalInterface>", ((Extension)Ps.GetDNByNumber(extension.Number)).GetPropertyValue("MYPHONETEMPLATEINFO"));
+        }
+        finally
+        {
+            extension.Delete();
+            foreach (var (name, value) in saved)
+                if (value == null)
+                    Ps.DeleteParameter(name);
+                else
+                    Ps.SetParameter(name, value);
+        }
+    }
+
+    [Fact]
+    public async Task WebMeetingScheduler_NewExtension_GetsItsQuickMeetingRecordAndKey()
+    {
+        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
+        var extension = Part058.ExtensionUtilsHost.NewExtension();
+        extension.FirstName = "Lea";
+        extension.EmailAddress = "lea-" + run.Tag + "@test.local";
+        extension.Save();
+        Statistics Meeting() => Ps.GetAllStatisticsRecords("S_SCHEDULEDCONF").FirstOrDefault(s => s.GetName() == "*" + extension.Number);
+        string Key() => Ps.GetDNByNumber(extension.Number)?.GetPropertyValue("QUICKMEETING_KEY");
+        try
+        {
+            await run.Until(() => Meeting() != null && !string.IsNullOrEmpty(Key()));
+            var meeting = Meeting();
+            Assert.Equal("quick meeting", meeting["name"]);
+            Assert.Equal(extension.Number, meeting["target"]);
+            Assert.Equal("1", meeting["pv_meeting_type"]);
+            Assert.Contains(Key(), meeting["pv_meeting_objects"]);
+            Assert.Contains(extension.EmailAddress, meeting["pv_meeting_objects"]);
+        }
+        finally
+        {
+            extension.Delete();
+            Meeting()?.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task PhoneService_AtStart_RemovesTheSbcPairedWithARouterPhoneNoExtensionHas()
+    {
+        await run.Until(() => Ps.GetAllStatisticsRecords("S_SBC").All(s => s.GetName() != run.OrphanSbcId));
+        Assert.Contains(Ps.GetAllStatisticsRecords("S_SBC"), s => s.GetName() == run.SbcId);
+        Assert.Contains("Removing orphan SBC 'Router " + run.Tag + "'", LogSoFar());
+    }
+
+    [Fact]
+    public async Task PublicIpUpdater_StaticPublicAddressAndNewLocalAddress_SetTheMediaServerAddressAndMoveThePhones()
+    {
+        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
+        string[] names = ["STUNDISABLED", "STUN_RESOLVED_PUBLIC_IP", "DEFAULTLOCALIP", "DEFAULT_CONFIGURED_PUBLIC_IP", "MS_BLINDEXTPORTS", "CMEXTERNALADDRESS",
+            "MSEXTERNALADDRESS", "SIPDOMAIN2", "WEB_ROOT_LOCAL", "WEB_ROOT_LOCAL_SEC", "MYPHONE_LINK_LOCAL", "MYPHONE_LINK_LOCAL_SEC", "REPORTER_LINK_LOCAL",
+            "REPORTER_LINK_LOCAL_SEC", "PROVISIONING_LINK_LOCAL", "PROVISIONING_LINK_LOCAL_SEC", "MANAGEMENT_LINK_LOCAL", "MANAGEMENT_LINK_LOCAL_SEC"];
+        var saved = names.ToDictionary(n => n, n => Ps.GetParameterValue(n));
+        var publicIp = "203.0.113." + Random.Shared.Next(1, 250);
+        var oldLocal = "192.0.2." + Random.Shared.Next(1, 100);
+        var newLocal = "192.0.2." + Random.Shared.Next(100, 250);
+        var extension = Part058.ExtensionUtilsHost.NewExtension();
+        try
+        {
+            // a static public address (STUN off), already the configured one (a new one is reported to the outside FQDN
+            // service, which retries for minutes), and a local address this machine doesn't have
+            Ps.SetParameter("DEFAULT_CONFIGURED_PUBLIC_IP", publicIp);
+            Ps.SetParameter("STUNDISABLED", "1");
+            Ps.SetParameter("STUN_RESOLVED_PUBLIC_IP", publicIp);
+            Ps.SetParameter("DEFAULTLOCALIP", oldLocal);
+            await run.Until(() => Ps.GetParameterValue("MSEXTERNALADDRESS") == publicIp);
+            Assert.Equal(publicIp, Ps.GetParameterValue("CMEXTERNALADDRESS"));
+            Assert.Equal("1", Ps.GetParameterValue("MS_BLINDEXTPORTS"));
+
+            // a phone on the old local address: moved with it
+            extension.PhoneDevices = [new PhoneDevice { MAC = "0e25" + run.Tag[..8], TemplateFilename = "yealink.xml", ProvisioningFilename2 = "T46", Interface = oldLocal }];
+            extension.Save();
+            await Task.Delay(1000);
+            Ps.SetParameter("DEFAULTLOCALIP", newLocal);
+            await run.Until(() => ((Extension)Ps.GetDNByNumber(extension.Number)).PhoneDevices.Single().Interface == newLocal);
         }
         finally
         {
