@@ -13,7 +13,8 @@ public sealed partial class TorreLinTests
     [Fact]
     public async Task RecordingProcessor_NewRecordingUnderTheRefusingLicence_IsMarkedDone_RecordingEmailService_MailsItsLink()
     {
-        await run.Until(() => LogSoFar().Contains("EmailProcessor started") && LogSoFar().Contains("SPEECH RecordingProcessor started"));
+        // (the hosted workers start in turn: both recording workers listen once a later one starts)
+        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
         var other = "55" + Random.Shared.Next(10000000, 99999999);
         var name = "025rec" + run.Tag;
         var id = run.Recording(name + "/call.wav", run.RecordingNotified.Number, other);

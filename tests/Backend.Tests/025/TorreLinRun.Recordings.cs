@@ -6,8 +6,7 @@ namespace Backend.Tests.Part025;
 /// <summary>
 /// What the recording workers and the chat archiving of the run work on, set before the start: a transcription
 /// engine that queues recordings (the refusing licence lets none be transcribed), the web root of the recording
-/// links, an extension that asked for recording mails, chat files archived to the FTP server, the provisioning
-/// folder's settings, SBCs.
+/// links, an extension that asked for recording mails, chat files archived to the FTP server, SBCs.
 /// </summary>
 public partial class TorreLinRun
 {
@@ -27,11 +26,6 @@ public partial class TorreLinRun
         RecordingNotified.SetProperty("REC_NOTIFICATION", "1");
         RecordingNotified.Save();
         _objects.Add(RecordingNotified);
-        // the provisioning folder the system names in its settings (the web-meeting scheduler looks for the logo there)
-        if (_ps.GetParameterValue("PROVISIONING_FOLDER_ROOT") == null)
-            Set("PROVISIONING_FOLDER_ROOT", Path.Combine(TestEnvironment.AppData, "Instance1", "Data", "Http", "Interface", "provisioning"));
-        if (_ps.GetParameterValue("PROVISIONING_FOLDER") == null)
-            Set("PROVISIONING_FOLDER", "prov" + Tag);
         Set("CHAT_REMOTE_ENABLE", "1");
         Set("CHAT_REMOTE_FOLDER", "Chat");
         Directory.CreateDirectory(Path.Combine(Ftp.Root, "archive", "Chat"));

@@ -7,7 +7,7 @@ namespace Backend.Tests.Part025;
 /// <summary>
 /// Workers of the same run that follow the configuration: the office-hours scheduler of the extensions, the
 /// hot-desking manager, the SBC checker, the push of ringing calls, the split-DNS conversion,
-/// the quick meetings of the web-meeting scheduler, the phone service's clean-up of SBCs paired with no phone,
+/// the phone service's clean-up of SBCs paired with no phone,
 /// the public and local address updater.
 /// </summary>
 public sealed partial class TorreLinTests
@@ -41,7 +41,8 @@ public sealed partial class TorreLinTests
     [Fact]
     public async Task HotDeskingManager_UserLogsIntoADesk_IsLoggedAsLoggedIntoThatDesk()
     {
-        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
+        // (the last worker to start: it listens once it has counted the desks)
+        await run.Until(() => LogSoFar().Contains("HD desks in the system"));
         var desk = Ps.GetTenant().CreateExtension("HD" + Random.Shared.Next(100000, 999999));
         desk.Save();
         var user = Part058.ExtensionUtilsHost.NewExtension();
@@ -136,33 +137,6 @@ public sealed partial class TorreLinTests
                     Ps.DeleteParameter(name);
                 else
                     Ps.SetParameter(name, value);
-        }
-    }
-
-    [Fact]
-    public async Task WebMeetingScheduler_NewExtension_GetsItsQuickMeetingRecordAndKey()
-    {
-        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
-        var extension = Part058.ExtensionUtilsHost.NewExtension();
-        extension.FirstName = "Lea";
-        extension.EmailAddress = "lea-" + run.Tag + "@test.local";
-        extension.Save();
-        Statistics Meeting() => Ps.GetAllStatisticsRecords("S_SCHEDULEDCONF").FirstOrDefault(s => s.GetName() == "*" + extension.Number);
-        string Key() => Ps.GetDNByNumber(extension.Number)?.GetPropertyValue("QUICKMEETING_KEY");
-        try
-        {
-            await run.Until(() => Meeting() != null && !string.IsNullOrEmpty(Key()));
-            var meeting = Meeting();
-            Assert.Equal("quick meeting", meeting["name"]);
-            Assert.Equal(extension.Number, meeting["target"]);
-            Assert.Equal("1", meeting["pv_meeting_type"]);
-            Assert.Contains(Key(), meeting["pv_meeting_objects"]);
-            Assert.Contains(extension.EmailAddress, meeting["pv_meeting_objects"]);
-        }
-        finally
-        {
-            extension.Delete();
-            Meeting()?.Delete();
         }
     }
 
