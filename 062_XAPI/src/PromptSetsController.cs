@@ -285,11 +285,12 @@ namespace XAPI
             var originalDirectory = ConfigurationManagementModel.CustomProperties.GetPromptSetDir(_phoneSystem, originalPromptSet.Folder);
             var newDirectory = ConfigurationManagementModel.CustomProperties.GetPromptSetDir(_phoneSystem, folder);
             //prompt sets copying directories & files
+            Directory.CreateDirectory(newDirectory);
             foreach (string dirPath in Directory.GetDirectories(originalDirectory, "*", SearchOption.AllDirectories))
             {
                 // Each path is mapped by replacing the source directory prefix with the new one,
-                // e.g. <source>/sub becomes <new>/sub. Directories are created before any file is
-                // copied so the targets exist.
+                // e.g. <source>/sub becomes <new>/sub. The new folder and its subfolders are created
+                // before any file is copied so the targets exist.
                 Directory.CreateDirectory(dirPath.Replace(originalDirectory, newDirectory));
             }
 

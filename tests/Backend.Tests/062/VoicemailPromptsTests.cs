@@ -1,4 +1,7 @@
 using System.Net;
+using System.Net.Http.Headers;
+using ConfigurationManagementModel;
+using SOLLAVEX.Configuration;
 using System.Text;
 using System.Text.Json;
 using Xunit;
@@ -51,6 +54,83 @@ public class VoicemailPromptsTests
         {
             foreach (var s in ps.InitializeStatistics("S_VOICEMAIL").Where(s => s.Key?.StartsWith("627") == true).ToArray()) s.Delete();
             if (languages is null) ps.DeleteParameter("VMAIL_TRANSCRIBE_LANGUAGES"); else ps.SetParameter("VMAIL_TRANSCRIBE_LANGUAGES", languages);
+        }
+    }
+
+    /// <summary>A WAV file the phone system plays: PCM, 8 kHz, 16 bit, mono.</summary>
+    static byte[] Wav(int samples = 800)
+    {
+        using var ms = new MemoryStream();
+        using var w = new BinaryWriter(ms);
+        w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + samples * 2); w.Write(Encoding.ASCII.GetBytes("WAVE"));
+        w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+        w.Write(Encoding.ASCII.GetBytes("data")); w.Write(samples * 2);
+        for (var i = 0; i < samples; i++) w.Write((short)(i * 37));
+        w.Flush();
+        return ms.ToArray();
+    }
+
+    static MultipartFormDataContent File(string name, byte[] content)
+    {
+        var file = new ByteArrayContent(content);
+        file.Headers.ContentType = new MediaTypeHeaderValue("audio/wav");
+        return new MultipartFormDataContent { { file, "file", name } };
+    }
+
+    [Fact]
+    public async Task A_prompt_set_is_copied_made_active_its_prompt_downloaded_and_replaced_and_the_copy_deleted()
+    {
+        var ps = XapiHost.Ps;
+        var folder = "627set-" + Guid.NewGuid().ToString("N");
+        var dir = ps.GetPromptSetDir(folder);
+        Directory.CreateDirectory(dir);
+        System.IO.File.WriteAllText(Path.Combine(dir, "SetInfo.xml"), $"""
+            <promptset><info language="en" id="{folder}" name="627 set" version="1" system="0"><description>627</description><langopts num_style="0"/></info><prompts><prompt id="P627" file="p627.wav"><description>627</description></prompt></prompts></promptset>
+            """);
+        System.IO.File.WriteAllBytes(Path.Combine(dir, "p627.wav"), Wav(100));
+        var set = ps.CreatePromptSet("627 set", folder, "en", "en-US");
+        set.Prompts = [set.CreatePrompt("P627", "p627.wav", "six two seven")];
+        set.Save();
+        var active = ps.GetParameterValue("ACPRMSET");
+        using var client = XapiHost.Client();
+        string copyDir = null;
+        int copyId = 0;
+        try
+        {
+            var copy = await Ok(await client.PostAsync($"/xapi/v1/PromptSets({set.ID})/Pbx.Copy", Json("""{ "overrides": { "PromptSetName": "627 copy" } }""")), HttpStatusCode.Created);
+            copyId = copy.GetProperty("Id").GetInt32();
+            var copied = ps.GetByID<PromptSet>(copyId);
+            copyDir = ps.GetPromptSetDir(copied.Folder);
+            Assert.Equal(Wav(100), System.IO.File.ReadAllBytes(Path.Combine(copyDir, "p627.wav")));
+            Assert.Contains("name=\"627 copy\"", System.IO.File.ReadAllText(Path.Combine(copyDir, "SetInfo.xml")));
+            var twice = await client.PostAsync($"/xapi/v1/PromptSets({set.ID})/Pbx.Copy", Json("""{ "overrides": { "PromptSetName": "627 copy" } }"""));
+            Assert.Equal(HttpStatusCode.BadRequest, twice.StatusCode);
+            Assert.Contains("WARNINGS.XAPI.DUPLICATE", await twice.Content.ReadAsStringAsync());
+
+            await Ok(await client.PostAsync($"/xapi/v1/PromptSets({copyId})/Pbx.SetActive", Json("{}")), HttpStatusCode.NoContent);
+            Assert.Equal("627 copy", (await Ok(await client.GetAsync("/xapi/v1/PromptSets/Pbx.GetActive()"))).GetProperty("PromptSetName").GetString());
+
+            var download = await client.GetAsync($"/xapi/v1/PromptSets({set.ID})/DownloadPrompt?promptId=P627");
+            Assert.Equal(HttpStatusCode.OK, download.StatusCode);
+            Assert.Equal(Wav(100), await download.Content.ReadAsByteArrayAsync());
+            await Ok(await client.PostAsync($"/xapi/v1/PromptSets({set.ID})/UploadPrompt?promptId=P627", File("new627.wav", Wav(400))), HttpStatusCode.NoContent);
+            Assert.Equal(Wav(400), System.IO.File.ReadAllBytes(Path.Combine(dir, "p627.wav")));
+            var refused = await client.PostAsync($"/xapi/v1/PromptSets({set.ID})/UploadPrompt?promptId=P627", File("new627.mp3", Encoding.ASCII.GetBytes("ID3 not a wave")));
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/xapi/v1/PromptSets({set.ID})/DownloadPrompt?promptId=P999")).StatusCode);
+
+            if (active is null) ps.DeleteParameter("ACPRMSET"); else ps.SetParameter("ACPRMSET", active);
+            await Ok(await client.DeleteAsync($"/xapi/v1/PromptSets({copyId})"), HttpStatusCode.NoContent);
+            Assert.Null(ps.GetByID<PromptSet>(copyId));
+            Assert.False(Directory.Exists(copyDir));
+        }
+        finally
+        {
+            if (active is null) ps.DeleteParameter("ACPRMSET"); else ps.SetParameter("ACPRMSET", active);
+            if (copyId != 0) ps.GetByID<PromptSet>(copyId)?.Delete();
+            if (copyDir != null && Directory.Exists(copyDir)) Directory.Delete(copyDir, true);
+            ps.GetByID<PromptSet>(set.ID)?.Delete();
+            Directory.Delete(dir, true);
         }
     }
 }
