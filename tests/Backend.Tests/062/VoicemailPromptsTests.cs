@@ -133,4 +133,41 @@ public class VoicemailPromptsTests
             Directory.Delete(dir, true);
         }
     }
+
+    [Fact]
+    public async Task A_firmware_is_uploaded_for_a_phone_template_listed_pushed_and_deleted_and_refused_while_multiple_firmwares_are_off()
+    {
+        var ps = XapiHost.Ps;
+        var multiple = ps.GetParameterValue("IPPHONE_MULTI_FIRMWARES");
+        using var client = XapiHost.Client();
+        var url = "/xapi/v1/Firmwares/generic_phone.xml/UploadFirmware?model=" + Uri.EscapeDataString("Generic Phone");
+        string id = null;
+        try
+        {
+            ps.SetParameter("IPPHONE_MULTI_FIRMWARES", "0");
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync(url, File("fw627.bin", [6, 2, 7]))).StatusCode);
+
+            ps.SetParameter("IPPHONE_MULTI_FIRMWARES", "1");
+            await Ok(await client.PostAsync(url, File("fw627.bin", [6, 2, 7])), HttpStatusCode.NoContent);
+            var firmware = Assert.Single((await Ok(await client.GetAsync("/xapi/v1/Firmwares"))).GetProperty("value").EnumerateArray(),
+                f => f.GetProperty("Filename").GetString() == "fw627.bin");
+            id = firmware.GetProperty("Id").GetString();
+            var twice = await client.PostAsync(url, File("fw627.bin", [6, 2, 7]));
+            Assert.Equal(HttpStatusCode.BadRequest, twice.StatusCode);
+            Assert.Contains("WARNINGS.XAPI.DUPLICATE", await twice.Content.ReadAsStringAsync());
+
+            await Ok(await client.PostAsync($"/xapi/v1/Firmwares('{Uri.EscapeDataString(id)}')/Pbx.PushFirmwareForPhones", Json("{}")), HttpStatusCode.NoContent);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("/xapi/v1/Firmwares('none627.bin')/Pbx.PushFirmwareForPhones", Json("{}"))).StatusCode);
+            await Ok(await client.GetAsync("/xapi/v1/Firmwares/Pbx.GetFirmwareState()"));
+
+            await Ok(await client.DeleteAsync($"/xapi/v1/Firmwares('{Uri.EscapeDataString(id)}')"), HttpStatusCode.NoContent);
+            Assert.DoesNotContain((await Ok(await client.GetAsync("/xapi/v1/Firmwares"))).GetProperty("value").EnumerateArray(), f => f.GetProperty("Filename").GetString() == "fw627.bin");
+            id = null;
+        }
+        finally
+        {
+            if (id != null) await client.DeleteAsync($"/xapi/v1/Firmwares('{Uri.EscapeDataString(id)}')");
+            if (multiple is null) ps.DeleteParameter("IPPHONE_MULTI_FIRMWARES"); else ps.SetParameter("IPPHONE_MULTI_FIRMWARES", multiple);
+        }
+    }
 }
