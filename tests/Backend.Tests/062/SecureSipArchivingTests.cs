@@ -1,0 +1,78 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
+using ConfigurationManagementModel;
+using SOLLAVEX.Configuration;
+using Xunit;
+
+namespace Backend.Tests.Part062;
+
+/// <summary>
+/// Area D: the SIP certificate, remote archiving and the apps' branding images, through the test
+/// host. Names start 627; the parameters and files touched are put back.
+/// </summary>
+[Collection(XapiCollection.Name)]
+public class SecureSipArchivingTests
+{
+    static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");
+
+    static async Task<JsonElement> Ok(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == expected, $"{(int)response.StatusCode}: {body}");
+        return body.Length == 0 || !body.StartsWith('{') ? default : JsonDocument.Parse(body).RootElement.Clone();
+    }
+
+    /// <summary>A self-signed certificate for the domain and its private key, as PEM texts.</summary>
+    static (string Certificate, string Key) Pair(string domain)
+    {
+        using var rsa = RSA.Create(2048);
+        var request = new CertificateRequest($"CN={domain}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        return (cert.ExportCertificatePem(), rsa.ExportRSAPrivateKeyPem());
+    }
+
+    [Fact]
+    public async Task A_generated_certificate_and_key_are_stored_for_the_SIP_domain_and_signalled_and_a_mismatched_pair_refused()
+    {
+        var ps = XapiHost.Ps;
+        var domain = ps.GetParameterValue("SIPDOMAIN");
+        ps.SetParameter("SIPDOMAIN", "sip627.test.local");
+        var signalled = new List<string>();
+        void Updated(object sender, NotificationEventArgs e) { if (e.ConfObject is Parameter p) lock (signalled) signalled.Add(p.Name); }
+        ps.Updated += Updated;
+        var certPath = Path.Combine(ps.GetCertPath(), NetworkUtils.GetDomainCertName("sip627.test.local"));
+        var keyPath = Path.Combine(ps.GetCertPath(), NetworkUtils.GetDomainPrivateKeyName("sip627.test.local"));
+        using var client = XapiHost.Client();
+        try
+        {
+            var (cert, key) = Pair("sip627.test.local");
+            await Ok(await client.PatchAsync("/xapi/v1/SecureSipSettings", Json(JsonSerializer.Serialize(new
+            {
+                Certificate = new { Contents = cert },
+                PrivateKey = new { Contents = key },
+            }))), HttpStatusCode.NoContent);
+            Assert.Equal(cert.Trim(), System.IO.File.ReadAllText(certPath).Trim());
+            Assert.Equal(key.Trim(), System.IO.File.ReadAllText(keyPath).Trim());
+            lock (signalled) Assert.Contains("UPDATE_CERTIFICATES", signalled);
+            var read = await Ok(await client.GetAsync("/xapi/v1/SecureSipSettings"));
+            Assert.Equal(Path.GetFileName(certPath), read.GetProperty("Certificate").GetProperty("Name").GetString());
+            Assert.DoesNotContain(key, read.GetRawText());
+
+            var (_, other) = Pair("sip627.test.local");
+            var refused = await client.PatchAsync("/xapi/v1/SecureSipSettings", Json(JsonSerializer.Serialize(new { PrivateKey = new { Contents = other } })));
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Contains("WARNINGS.XAPI.INVALID", await refused.Content.ReadAsStringAsync());
+            Assert.Equal(key.Trim(), System.IO.File.ReadAllText(keyPath).Trim());
+        }
+        finally
+        {
+            ps.Updated -= Updated;
+            System.IO.File.Delete(certPath);
+            System.IO.File.Delete(keyPath);
+            if (domain is null) ps.DeleteParameter("SIPDOMAIN"); else ps.SetParameter("SIPDOMAIN", domain);
+        }
+    }
+}
