@@ -264,6 +264,38 @@ public class JobsTests
     }
 
     [Fact]
+    public async Task Users_notification_sound_is_served_and_client_resources_need_a_session()
+    {
+        var ext = ManagementConsoleHost.MakeUser(Password);
+        var folder = Path.Combine(GenericUtilsNet.PathUtils.GetExtensionResourcePath(), ext.Number);
+        Directory.CreateDirectory(Path.Combine(folder, "Notifications"));
+        File.WriteAllBytes(Path.Combine(folder, "Notifications", "ring67.mp3"), [1, 2, 3, 67]);
+        var root = PhoneSystem.Root.GetParameterValue("CALLRECORDSROOT");
+        try
+        {
+            PhoneSystem.Root.SetParameter("CALLRECORDSROOT", root ?? Path.Combine(TestEnvironment.AppData, "Recordings067"));
+            using var client = ManagementConsoleHost.Client();
+            var (access, _) = await SignIn(client, ext);
+            var sound = await client.SendAsync(Bearer(HttpMethod.Get, "webclient/api/CurrentUser/notification/ring67.mp3", access));
+            Assert.Equal(HttpStatusCode.OK, sound.StatusCode);
+            Assert.Equal(new byte[] { 1, 2, 3, 67 }, await sound.Content.ReadAsByteArrayAsync());
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("webclient/api/CurrentUser/notification/ring67.mp3")).StatusCode);
+
+            // a messaging provider's icon and a recording only for a client session
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("MyPhone/providericon?encodedProvider=generic&sessionId=nosession67")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("MyPhone/downloadRecording/1?sessionId=nosession67")).StatusCode);
+            // no live chat on an unknown route
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("MyPhone/config/nosuchroute67")).StatusCode);
+        }
+        finally
+        {
+            Restore(PhoneSystem.Root, "CALLRECORDSROOT", root);
+            Directory.Delete(folder, true);
+            ext.Delete();
+        }
+    }
+
+    [Fact]
     public async Task Call_flow_app_token_is_refused_without_an_enterprise_licence()
     {
         using var client = ManagementConsoleHost.Client();
