@@ -27,13 +27,13 @@ public enum GatewayType
     AdvancedVoIP,
     FXS,
     Web,
-    /// <summary>A gateway of the phone system itself (the web-meeting bridge).</summary>
-    Native,
     BridgeSlaveOverTunnel = BridgeSlaveTunnel,
     WebMeetingBridge = Webmeeting,
     Sip = GenericSIP,
     // names of other revisions (025)
     WebMeeting = Webmeeting,
+    // name of another revision (020): the web-meeting bridge's gateway
+    Native = Webmeeting,
     E_BRIDGE = BridgeMaster,
     E_SLAVE = BridgeSlave,
     E_SLAVE_SPECIFIC_HOST = BridgeSlaveTunnel,

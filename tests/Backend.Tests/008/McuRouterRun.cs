@@ -19,9 +19,9 @@ internal static class McuRouterRun
     {
         _ = ManagementConsoleHost.Host;
         var ps = PhoneSystem.Root;
-        // 049 takes a line marked WEBRTC_ACTIVE_BRIDGE as a web-meeting bridge on a bridge gateway
+        // 049 takes a line marked WEBRTC_ACTIVE_BRIDGE on the web-meeting gateway type as a web-meeting bridge
         var gateway = ps.CreateGateway();
-        gateway.Type = GatewayType.BridgeMaster;
+        gateway.Type = GatewayType.WebMeetingBridge;
         gateway.Save();
         Line = ps.GetTenant().CreateExternalLine(gateway, "8" + Random.Shared.Next(1000000, 9999999));
         Line.AuthPassword = "pw" + Guid.NewGuid().ToString("N")[..8];

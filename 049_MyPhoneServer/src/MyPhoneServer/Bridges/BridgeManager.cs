@@ -135,8 +135,8 @@ namespace MyPhoneServer.Bridges
         {
             var type = el.Gateway.Type;
 
-            // if this is not a 'remote pbx' bridge, ignore it
-            if (type != GatewayType.BridgeMaster && type != GatewayType.BridgeSlave && type != GatewayType.BridgeSlaveOverTunnel)
+            // if this is neither a 'remote pbx' bridge nor the WebMeeting bridge, ignore it
+            if (type != GatewayType.BridgeMaster && type != GatewayType.BridgeSlave && type != GatewayType.BridgeSlaveOverTunnel && type != GatewayType.WebMeetingBridge)
                 return false;
 
             // if WebMeeting Bridge, register separately and exit
