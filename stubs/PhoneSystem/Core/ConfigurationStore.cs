@@ -163,7 +163,7 @@ internal sealed class ConfigurationStore
     private void Apply(Op op, List<Change> changes, List<OMObject> assigned)
     {
         var item = op.Item;
-        if (item.Owner != null && item.ID == 0)
+        if (item.Owner != null)
         {
             // an embedded part is written (or removed) with its owner; a new membership joins its DN's
             if (op.Delete) item.Owner.DeleteOnSave([item]);
@@ -183,6 +183,10 @@ internal sealed class ConfigurationStore
         }
         item.ResolveRefs();
         item.Validate(new View(this, item.Root));
+        // forwarding profiles are objects with ids of their own, given when their extension is first written with them
+        if (item.Data["FwdProfiles"] is JsonArray profiles)
+            foreach (var profile in profiles.OfType<JsonObject>().Where(p => p["ID"] == null))
+                profile["ID"] = nextId++;
         var record = new Record(item.GetType().FullName, (JsonObject)item.Data.DeepClone());
         if (item.ID == 0)
         {

@@ -114,6 +114,8 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
         foreach (var item in items ?? [])
         {
             var node = item.Data.Parent == null ? item.Data : (JsonObject)item.Data.DeepClone();
+            // a part moved to another owner is a new one there: it gets an id of its own when saved
+            if (item.Owner != this && node.Remove("ID")) item.ID = 0;
             array.Add(node);
             item.Data = node;
             item.Owner = this;
@@ -134,7 +136,8 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
     protected void SetSchedule(Schedule value, [CallerMemberName] string name = null) => Data[name] = value?.ToNode();
 
     /// <summary>Wraps a node of this object's Data as an embedded object.</summary>
-    protected T Child<T>(JsonObject node) where T : OMObject, new() => new T { Data = node, Owner = this };
+    protected T Child<T>(JsonObject node) where T : OMObject, new() =>
+        new T { Data = node, Owner = this, ID = node["ID"] is JsonValue id ? id.GetValue<int>() : 0 };
 
     // Named properties (DN and tenant properties): Data["Properties"][name] = {Name, Value, Type, Description}.
     private JsonObject Properties => Data["Properties"] as JsonObject ?? (JsonObject)(Data["Properties"] = new JsonObject());

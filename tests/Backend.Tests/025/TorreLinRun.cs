@@ -286,6 +286,7 @@ public partial class TorreLinRun : IDisposable
     {
         get
         {
+            if (!File.Exists(LogFile)) return "";
             using var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
             stream.Position = Math.Min(_logStart, stream.Length);
             return new StreamReader(stream).ReadToEnd();

@@ -409,11 +409,11 @@ namespace MyPhoneServer.Common
 
 			return ObjectModel.InvokeOnDNType<ResponseAcknowledge, Extension>(client.UserID, cxi =>
 			{
-				// Each item updates the extension's profile of its name (or id), and the custom message
+				// Each item updates the extension's profile of its id (or name), and the custom message
 				// goes with it; the exceptions item rebuilds the extension's forwarding rules.
 				foreach (var x in request.Update.Items)
 				{
-					var dst = cxi.FwdProfiles.FirstOrDefault(p => p.Name == x.Name) ?? cxi.FwdProfiles.FirstOrDefault(p => p.ID == x.Id);
+					var dst = cxi.FwdProfiles.FirstOrDefault(p => p.ID == x.Id || p.Name == x.Name);
 					if (dst != null)
 					{
 						if (x.CustomMessage != null)
