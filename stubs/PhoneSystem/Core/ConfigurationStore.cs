@@ -78,6 +78,7 @@ internal sealed class ConfigurationStore
         o.Root = root;
         o.ID = id;
         o.Data = (JsonObject)r.Data.DeepClone();
+        o.Base = r.Data;
         return o;
     }
 
@@ -130,6 +131,9 @@ internal sealed class ConfigurationStore
             Write();
             foreach (var item in expanded.Select(op => op.Item))
             {
+                // (what this copy holds as stored: the record, or its own data where the record kept another writer's changes)
+                item.Base = !records.TryGetValue(item.ID, out var written) || expanded.Any(op => op.Delete && op.Item == item) ? null
+                    : JsonNode.DeepEquals(written.Data, item.Data) ? written.Data : (JsonObject)item.Data.DeepClone();
                 item.HandedOut.Clear();
                 if (item.Stored != null) item.Stored = (JsonObject)item.Data.DeepClone();
             }
@@ -193,11 +197,37 @@ internal sealed class ConfigurationStore
         }
         else if (!records.TryGetValue(item.ID, out var current))
             throw new ObjectSavingException($"{item.EntityName} {item.ID} no longer exists");
-        else if (!JsonNode.DeepEquals(current.Data, record.Data))
+        else
         {
-            records[item.ID] = record;
-            changes.Add(new Change(UpdateOperation.Updated, item.ID, record));
+            if (item.Base != null && !ReferenceEquals(item.Base, current.Data))
+                record = record with { Data = Merged(current.Data, item.Base, record.Data) };
+            if (!JsonNode.DeepEquals(current.Data, record.Data))
+            {
+                records[item.ID] = record;
+                changes.Add(new Change(UpdateOperation.Updated, item.ID, record));
+            }
         }
+    }
+
+    /// <summary>
+    /// What a save writes over a record that changed since the object was read: the stored record with the fields (and
+    /// the named properties) that the object changed since then, so that two writers of one record keep each other's changes.
+    /// </summary>
+    private static JsonObject Merged(JsonObject current, JsonObject read, JsonObject written, bool properties = false)
+    {
+        var merged = (JsonObject)current.DeepClone();
+        foreach (var name in read.Select(p => p.Key).Union(written.Select(p => p.Key)).ToList())
+        {
+            if (JsonNode.DeepEquals(read[name], written[name]) && read.ContainsKey(name) == written.ContainsKey(name))
+                continue;
+            if (!written.ContainsKey(name))
+                merged.Remove(name);
+            else if (!properties && name == "Properties" && read[name] is JsonObject r && written[name] is JsonObject w && merged[name] is JsonObject m)
+                merged[name] = Merged(m, r, w, true);
+            else
+                merged[name] = written[name]?.DeepClone();
+        }
+        return merged;
     }
 
     /// <summary>Rereads the file when another program changed it, and notifies the changes.</summary>

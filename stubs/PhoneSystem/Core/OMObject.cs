@@ -29,6 +29,8 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
     internal Dictionary<int, OMObject> HandedOut = new();
     /// <summary>The data as last read or written, for an object handed out through another one.</summary>
     internal JsonObject Stored;
+    /// <summary>The stored record as this copy was read or last written (null for a new object): Save writes only what changed since.</summary>
+    internal JsonObject Base;
 
     /// <summary>A handed-out object changed since it was read or written.</summary>
     internal bool Changed => Stored != null && !JsonNode.DeepEquals(Data, Stored);
@@ -219,6 +221,7 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
         if (Root.GetByID<OMObject>(ID) is { } stored)
         {
             Data = stored.Data;
+            Base = stored.Base;
             HandedOut.Clear();
             if (Stored != null) Stored = (JsonObject)Data.DeepClone();
         }

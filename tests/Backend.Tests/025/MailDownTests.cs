@@ -3,7 +3,10 @@ using Xunit;
 
 namespace Backend.Tests.Part025;
 
-/// <summary>The maintenance program run with its SMTP settings naming a port on which nothing listens.</summary>
+/// <summary>
+/// The maintenance program run with its SMTP settings naming a port on which nothing listens, in a time zone whose day
+/// ends a minute and a half after the start.
+/// </summary>
 public sealed class TorreLinRunMailDown() : TorreLinRun(mailDown: true);
 
 /// <summary>An error path of the mailing jobs: the mail listener is down.</summary>
@@ -19,6 +22,13 @@ public sealed class MailDownTests(TorreLinRunMailDown run) : IClassFixture<Torre
         // The jobs after it still run (the block list at 13 s) and the program keeps running.
         await run.Until(() => ps.GetBlackListEntries().All(e => e.ID != run.Expired.ID));
         Assert.False(run.HasExited);
+    }
+
+    [Fact]
+    public async Task DailyCallsService_AtTheEndOfADayWithoutCalls_CountsOneMoreDayOfInactivity()
+    {
+        var ps = PhoneSystem.Root;
+        await run.Until(() => ps.GetParameterValue("ERPSTATS_DAYS_INACTIVITY") == "4", 150);
     }
 
     /// <summary>The log from the job's mail to the admin on.</summary>

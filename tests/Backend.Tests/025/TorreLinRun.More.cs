@@ -17,6 +17,7 @@ public partial class TorreLinRun
     public Extension PhonebookExt;
     public string OldVoicemail;
     private string _multiCompanyMode;
+    private HashSet<string> _meetingsBefore;
 
     private void PrepareMore(bool mailDown)
     {
@@ -48,6 +49,15 @@ public partial class TorreLinRun
         Set("LOG_ERP_STATISTICS_ENABLED", "1");
         foreach (var name in new[] { "DBMAINTENANCE_START", "DBMAINTENANCE_STATE" })
             _parameters.Add(name);
+
+        // the web-meeting scheduler (quick meetings, reminders): the company logo is looked for in the provisioning
+        // folder, which a set-up system names
+        foreach (var (name, value) in new[] { ("PROVISIONING_FOLDER_ROOT", Path.Combine(GenericUtilsNet.PathUtils.GetAppDataInstancePath(), "Data", "Http", "Interface", "provisioning")),
+            ("PROVISIONING_FOLDER", "prov" + Tag) })
+            if (_ps.GetParameterValue(name) == null)
+                Set(name, value);
+        Set("MAILTEMPLATE_WEBMEETINGREMINDER_DEFAULT", "<mail><subject>Meeting %%MEETINGTITLE%% soon</subject><body>Organized by %%ORGANIZERNAME%%.</body></mail>");
+        _meetingsBefore = _ps.GetAllStatisticsRecords("S_SCHEDULEDCONF").Select(s => s.GetName()).ToHashSet();
 
         // voicemail clean-up: heard messages older than the remote schedule's day go to the FTP server
         Set("VMAIL_REMOTE_ENABLE", "1");
@@ -95,6 +105,9 @@ public partial class TorreLinRun
                 cmd.ExecuteNonQuery();
             }
         foreach (var record in _ps.GetAllStatisticsRecords("S_VOICEMAIL").Where(s => s.GetName() == OldVoicemail))
+            record.Delete();
+        // the meetings the program made (a quick meeting for each extension) and the test's
+        foreach (var record in _ps.GetAllStatisticsRecords("S_SCHEDULEDCONF").Where(s => !_meetingsBefore.Contains(s.GetName())))
             record.Delete();
     }
 }

@@ -23,6 +23,7 @@ public partial class TorreLinRun : IDisposable
     private readonly HttpListener _downloads = new();
     private readonly System.Net.Sockets.TcpListener _proxy = new(IPAddress.Loopback, 0);
     private readonly List<string> _proxied = [];
+    internal readonly OutsideServices Outside = new(TestEnvironment.AppData);
     private readonly Process _process;
     private readonly StringBuilder _output = new();
 
@@ -100,6 +101,11 @@ public partial class TorreLinRun : IDisposable
         Set("MAILTEMPLATE_NEWMISSEDCALL_DEFAULT", "<mail><subject>Missed call from %%PARTYCALLERID%% " + Tag + "</subject><body>To %%EXTNUMBER%%.</body></mail>");
         Set("CHR_LISTEN_IP", "127.0.0.1");
         Set("CHR_LISTEN_PORT", ChrPort.ToString());
+        if (mailDown) // (the run whose day ends after its start) three days without calls so far, none today
+        {
+            Set("ERPSTATS_DAYS_INACTIVITY", "3");
+            Set("ERPSTATS_CALLS_PER_DAY", "0");
+        }
         foreach (var name in new[] { "HD_STOP_RECORDINGS", "HD_STOP_VM", "SYSTEMLOGGINGLEVEL", "CMLOG_VERBOSITY", "SEC_IGNORE_USER_AGENT" })
             _parameters.Add(name);
 
@@ -263,6 +269,10 @@ public partial class TorreLinRun : IDisposable
         start.Environment["BACKEND_APPDATA"] = TestEnvironment.AppData;
         start.Environment["HTTPS_PROXY"] = "http://127.0.0.1:" + ((IPEndPoint)_proxy.LocalEndpoint).Port;
         start.Environment["NO_PROXY"] = "127.0.0.1,localhost";
+        // the certificate of the outside services the test plays, trusted by the program
+        start.Environment["SSL_CERT_FILE"] = Outside.CertificateFile;
+        if (mailDown)
+            start.Environment["TZ"] = DayEndingZone();
         _process = new Process { StartInfo = start };
         _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
@@ -429,16 +439,62 @@ public partial class TorreLinRun : IDisposable
         try
         {
             while (true)
-            {
-                using var client = await _proxy.AcceptTcpClientAsync();
-                var line = await new StreamReader(client.GetStream()).ReadLineAsync();
-                lock (_proxied)
-                    _proxied.Add(line);
-                await client.GetStream().WriteAsync("HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\n\r\n"u8.ToArray());
-            }
+                _ = Tunnel(await _proxy.AcceptTcpClientAsync());
         }
         catch (ObjectDisposedException) { }
         catch (System.Net.Sockets.SocketException) { }
+    }
+
+    /// <summary>Refuses each CONNECT but those to the outside services the test plays (<see cref="OutsideServices"/>).</summary>
+    private async Task Tunnel(System.Net.Sockets.TcpClient client)
+    {
+        using (client)
+            try
+            {
+                var stream = client.GetStream();
+                var line = await ReadLine(stream);
+                lock (_proxied)
+                    _proxied.Add(line);
+                while ((await ReadLine(stream)).Length > 0) { }
+                if (!line.StartsWith("CONNECT " + OutsideServices.FqdnHost + ":443 ", StringComparison.Ordinal)
+                    && !line.StartsWith("CONNECT " + OutsideServices.ReputationHost + ":443 ", StringComparison.Ordinal))
+                {
+                    await stream.WriteAsync("HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\n\r\n"u8.ToArray());
+                    return;
+                }
+                await stream.WriteAsync("HTTP/1.1 200 Connection established\r\n\r\n"u8.ToArray());
+                await Outside.Serve(stream);
+            }
+            catch (Exception e) when (e is IOException or System.Net.Sockets.SocketException or ObjectDisposedException or System.Security.Authentication.AuthenticationException) { }
+    }
+
+    /// <summary>One line of a request head, read byte by byte (what follows stays in the stream).</summary>
+    internal static async Task<string> ReadLine(Stream stream)
+    {
+        var bytes = new List<byte>();
+        var one = new byte[1];
+        while (await stream.ReadAsync(one) == 1 && one[0] != '\n')
+            if (one[0] != '\r')
+                bytes.Add(one[0]);
+        return Encoding.ASCII.GetString(bytes.ToArray());
+    }
+
+    /// <summary>
+    /// A time zone file (made by the system's zone compiler) whose local time is a minute and a half before midnight
+    /// now, for the program's jobs of the day's end.
+    /// </summary>
+    private string DayEndingZone()
+    {
+        var minutes = (int)Math.Round(23 * 60 + 58.5 - DateTime.UtcNow.TimeOfDay.TotalMinutes);
+        minutes = ((minutes % 1440) + 1440) % 1440;
+        if (minutes > 14 * 60)
+            minutes -= 1440;
+        var folder = Path.Combine(TestEnvironment.AppData, "zone" + Tag);
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "zone.txt"), $"Zone DayEnd {(minutes < 0 ? "-" : "")}{Math.Abs(minutes) / 60}:{Math.Abs(minutes) % 60:00} - TST\n");
+        using var zic = Process.Start("zic", ["-d", folder, Path.Combine(folder, "zone.txt")])!;
+        zic.WaitForExit();
+        return Path.Combine(folder, "DayEnd");
     }
 
     /// <summary>Waits until the condition holds (the program works in its own process).</summary>

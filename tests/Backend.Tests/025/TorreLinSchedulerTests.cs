@@ -189,4 +189,69 @@ public sealed partial class TorreLinTests
                     Ps.SetParameter(name, value);
         }
     }
+
+    [Fact]
+    public async Task PublicIpUpdater_NewPublicAddress_IsReportedToTheFqdnServiceAndStored()
+    {
+        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
+        string[] names = ["STUNDISABLED", "STUN_RESOLVED_PUBLIC_IP", "DEFAULT_CONFIGURED_PUBLIC_IP", "MS_BLINDEXTPORTS", "CMEXTERNALADDRESS", "MSEXTERNALADDRESS",
+            "SIPPORT", "MANAGEMENT_LINK_EXT", "MANAGEMENT_LINK_EXT_SEC", "TNL_CLIENT_LISTEN_PORT", "INST_ERPEXTERNALFQDN", "INST_ERPFQDNCODE"];
+        var saved = names.ToDictionary(n => n, n => Ps.GetParameterValue(n));
+        var oldIp = "203.0.113." + Random.Shared.Next(1, 120);
+        var newIp = "203.0.113." + Random.Shared.Next(130, 250);
+        try
+        {
+            // the system's domain name and the ports the request to the FQDN service carries, and a static public address
+            // already configured
+            Ps.SetParameter("INST_ERPEXTERNALFQDN", "pbx-" + run.Tag + ".test.local");
+            Ps.SetParameter("INST_ERPFQDNCODE", "de");
+            Ps.SetParameter("SIPPORT", "5060");
+            Ps.SetParameter("MANAGEMENT_LINK_EXT", "http://pbx-" + run.Tag + ".test.local:5000/");
+            Ps.SetParameter("MANAGEMENT_LINK_EXT_SEC", "https://pbx-" + run.Tag + ".test.local:5001/");
+            Ps.SetParameter("TNL_CLIENT_LISTEN_PORT", "5090");
+            Ps.SetParameter("DEFAULT_CONFIGURED_PUBLIC_IP", oldIp);
+            Ps.SetParameter("STUNDISABLED", "1");
+            Ps.SetParameter("STUN_RESOLVED_PUBLIC_IP", oldIp);
+            await run.Until(() => Ps.GetParameterValue("MSEXTERNALADDRESS") == oldIp);
+
+            // a new one: reported to the FQDN service (through the proxy), then stored as the configured one
+            Ps.SetParameter("STUN_RESOLVED_PUBLIC_IP", newIp);
+            await run.Until(() => Ps.GetParameterValue("DEFAULT_CONFIGURED_PUBLIC_IP") == newIp, 60);
+            var request = System.Text.Json.Nodes.JsonNode.Parse(run.Outside.FqdnRequests.Last())!;
+            Assert.Equal(newIp, (string)request["ext_ipv4"]);
+            Assert.Equal("de", (string)request["domaincode"]);
+            Assert.Equal(5001, (int)request["https_port"]);
+            Assert.Equal(5090, (int)request["tunnel_tcp_port"]);
+            Assert.Contains("ERP has been updated successfully", LogSoFar());
+        }
+        finally
+        {
+            foreach (var (name, value) in saved)
+                if (value == null)
+                    Ps.DeleteParameter(name);
+                else
+                    Ps.SetParameter(name, value);
+        }
+    }
+
+    [Fact]
+    public async Task SollavexTasksController_QueuesScheduledTask_TogglesTheQueuesStatisticsReset()
+    {
+        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
+        var queue = Ps.GetTenant().CreateQueue("86" + Random.Shared.Next(10000, 99999));
+        queue.Name = "Tasks " + run.Tag;
+        // a one-time task 15 seconds from now (the program's local time)
+        var at = DateTime.Now.AddSeconds(15).ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+        queue.SetProperty("QUEUESCHEDULEDTASKSEN", "1");
+        queue.SetProperty("QUEUESCHEDULEDTASKS", $"<task><id>{Guid.NewGuid()}</id><name>Reset {run.Tag}</name><startAt>{at}</startAt><tasktype>0</tasktype></task>");
+        queue.Save();
+        try
+        {
+            await run.Until(() => Ps.GetByID<Queue>(queue.ID)?.GetPropertyValue("RESET_STATS") == "1", 60);
+        }
+        finally
+        {
+            Ps.GetByID<Queue>(queue.ID)?.Delete();
+        }
+    }
 }

@@ -40,6 +40,38 @@ public sealed partial class TorreLinTests
     }
 
     [Fact]
+    public async Task WebMeetingScheduler_GivesTheExtensionItsQuickMeeting_AndRemindsTheOrganizerAnHourBeforeAMeeting()
+    {
+        // at start each extension gets its quick meeting: a record named by its number, the key on the extension
+        await run.Until(() => Ps.GetDNByNumber(run.Organizer.Number).GetPropertyValue("QUICKMEETING_KEY") is { Length: > 0 });
+        var quick = Assert.Single(Ps.GetAllStatisticsRecords("S_SCHEDULEDCONF"), s => s.GetName() == "*" + run.Organizer.Number);
+        Assert.Equal("1", quick["pv_meeting_type"]);
+        Assert.Equal(run.Organizer.Number, quick["target"]);
+
+        // a meeting of the organizer that begins in an hour and 15 seconds
+        var start = DateTime.UtcNow.AddHours(1).AddSeconds(15);
+        var meeting = new Wm.PortalServer.MeetingObj
+        {
+            MeetingParams = new Wm.PortalServer.MeetingParams { MeetingTitle = "Review " + run.Tag, MeetingStart = start, MeetingDuration = 30 },
+            Organizer = new Wm.PortalServer.ParticipantDetails { Name = "Fay", Email = run.Organizer.EmailAddress, Extension = run.Organizer.Number, Moderator = 1, Key = "k" + run.Tag },
+            Participants = [], MeetingId = "", OpenLink = ""
+        };
+        var record = Ps.CreateStatistics("S_SCHEDULEDCONF", "wm" + run.Tag);
+        record["name"] = meeting.MeetingParams.MeetingTitle;
+        record["pv_meeting_type"] = "2";
+        record["startat"] = record["endat"] = start.ToString("yyyy-MM-dd HH\\:mm\\:ss");
+        record["target"] = run.Organizer.Number;
+        record["pin"] = "4711";
+        record["numbertocall"] = "";
+        record["pv_meeting_objects"] = _torreLin.Webmeeting.MeetingSerializer.Serialize(meeting);
+        record.update();
+        await run.Until(() => run.Inbox.Messages.Any(m => m.Data.Contains("Meeting Review " + run.Tag + " soon")), 90);
+        var mail = Assert.Single(run.Inbox.Messages, m => m.Data.Contains("Meeting Review " + run.Tag + " soon"));
+        Assert.Equal(run.Organizer.EmailAddress, mail.To);
+        Assert.Contains("Organized by Fay.", mail.Data);
+    }
+
+    [Fact]
     public async Task LogBackups_DeletesOldMeetingSessions_WmReportsSender_MailsTheReportToTheOrganizerOnce()
     {
         await run.Until(() => run.Inbox.Messages.Any(m => m.Data.Contains("Plan " + run.Tag)));
@@ -192,6 +224,36 @@ public sealed partial class TorreLinTests
         Assert.Equal("0", Ps.GetParameterValue("SEC_DEFENSE_PROGRAM_STARTNOW"));
         Assert.NotNull(Ps.GetParameterValue("LAST_BLACKLIST_DOWNLOAD"));
         Assert.False(run.HasExited);
+    }
+
+    [Fact]
+    public async Task BlacklistNotifier_BlockedAddressEvent_IsReportedToTheReputationService()
+    {
+        await run.Until(() => run.Output.Contains("LogEvent processor started"));
+        var addedMessage = (await Part038.ReceiverHost.Rows("SELECT eventid FROM eventmessage WHERE eventid = 12290")).Count == 0;
+        if (addedMessage)
+            await Part038.ReceiverHost.Rows("INSERT INTO eventmessage (eventid, message) VALUES (12290, 'Address blocked') RETURNING eventid");
+        try
+        {
+            // (the security program is on) an address blocked for its requests, and its user agent
+            var ip = "198.51.100." + Random.Shared.Next(1, 250);
+            await Part038.ReceiverHost.Rows("INSERT INTO eventlog (entrytype, source, eventid, timegenerated, params) VALUES (2, $1, 12290, now(), $2) RETURNING ideventlog",
+                run.Tag + "b", new[] { ip, "5", "60", "sip", "Scanner/" + run.Tag });
+            var end = DateTime.UtcNow.AddSeconds(90);
+            while (!run.Outside.Reports.Any(r => r.Contains("ip=" + ip)) && DateTime.UtcNow < end)
+            {
+                Ps.SetParameter("EVENTLOGUPDATED", Guid.NewGuid().ToString("N"));
+                await Task.Delay(3000);
+            }
+            var report = Assert.Single(run.Outside.Reports, r => r.Contains("ip=" + ip));
+            Assert.Contains("ua=Scanner%2F" + run.Tag, report);
+        }
+        finally
+        {
+            Ps.DeleteParameter("EVENTLOGUPDATED");
+            if (addedMessage)
+                await Part038.ReceiverHost.Rows("DELETE FROM eventmessage WHERE eventid = 12290 RETURNING eventid");
+        }
     }
 
     private static string Read(string file)
