@@ -1,5 +1,5 @@
 -- 062 (administration API): the event log with its department, the departments' names, the count
--- of outbound calls and the ranged purge of the call history. Safe to run again.
+-- of outbound calls, the ranged purge of the call history and a company's chat erase. Safe to run again.
 CREATE TABLE IF NOT EXISTS eventlog ();
 ALTER TABLE eventlog ADD COLUMN IF NOT EXISTS ideventlog serial;
 ALTER TABLE eventlog ADD COLUMN IF NOT EXISTS entrytype integer;
@@ -57,5 +57,27 @@ BEGIN
     )
     DELETE FROM cl_calls c USING calls WHERE c.id = calls.id;
     RETURN true;
+END
+$$;
+
+-- Deletes the chat history of a company (multi-company mode) by its group number: the conversations
+-- in which one of the group's members (dn/dngrp/grp) takes part, with their messages, each member's
+-- copy of a message, the members and the result.
+CREATE OR REPLACE FUNCTION sp_delete_mcm_group_chat_history(num varchar)
+RETURNS void LANGUAGE plpgsql AS $$
+DECLARE
+    cnv integer[];
+BEGIN
+    SELECT array_agg(DISTINCT cm.fkid_conversation) INTO cnv FROM chat_conversation_member cm
+    WHERE COALESCE(cm.participant_pbx, '') = '' AND cm.participant_no IN (
+        SELECT m.value FROM grp g JOIN dn gd ON gd.iddn = g.fkiddn
+        JOIN dngrp mg ON mg.fkidgrp = g.idgrp JOIN dn m ON m.iddn = mg.fkiddn
+        WHERE gd.value = num);
+    DELETE FROM chat_participant p USING chat_message msg
+    WHERE p.fkid_message = msg.id_message AND msg.fkid_chat_conversation = ANY (cnv);
+    DELETE FROM chat_message WHERE fkid_chat_conversation = ANY (cnv);
+    DELETE FROM chat_conversation_member WHERE fkid_conversation = ANY (cnv);
+    DELETE FROM chat_results WHERE fkid_conversation = ANY (cnv);
+    DELETE FROM chat_conversation WHERE id = ANY (cnv);
 END
 $$;

@@ -159,6 +159,63 @@ public class GroupsAreaBTests
     }
 
     [Fact]
+    public async Task A_company_deleted_in_multi_company_mode_loses_its_members_chats_and_its_members_go_to_the_root_group()
+    {
+        var mode = XapiHost.Ps.GetParameterValue("MULTICOMPANYMODE");
+        var root = XapiHost.Ps.RootGroup();
+        var madeRoot = root is null;
+        if (madeRoot) { root = GroupHelper.CreateGroup(XapiHost.Ps, GroupExtension.DefaultGroupName); root.Save(); }
+        var company = GroupHelper.CreateGroup(XapiHost.Ps, "AreaB Company");
+        company.Save();
+        var member = UsersAreaBTests.NewExtension("62939");
+        member.GroupMembership = [company.CreateGroupMember(member, "<role name=\"users\"/>")];
+        member.Save();
+        // The database lists the company and its member as the phone system keeps them (dn, grp, dngrp).
+        var ids = Enumerable.Range(0, 2).Select(_ => Random.Shared.Next(620_000_000, 629_999_999)).ToArray();
+        await SystemAreaATests.Sql("INSERT INTO dn (iddn, value) VALUES ($1, $2), ($3, '62939')", ids[0], company.Number, ids[1]);
+        await SystemAreaATests.Sql("INSERT INTO grp (idgrp, fkiddn, name) VALUES ($1, $1, 'AreaB Company')", ids[0]);
+        await SystemAreaATests.Sql("INSERT INTO dngrp (fkiddn, fkidgrp) VALUES ($1, $2)", ids[1], ids[0]);
+        var chats = new List<int>();
+        foreach (var number in new[] { "62939", "62940" })
+        {
+            var cnv = (int)await SystemAreaATests.Count("INSERT INTO chat_conversation (party) VALUES ('areab') RETURNING id");
+            await SystemAreaATests.Sql("INSERT INTO chat_conversation_member (fkid_conversation, participant_no, participant_pbx) VALUES ($1, $2, '')", cnv, number);
+            await SystemAreaATests.Sql("INSERT INTO chat_message (fkid_chat_conversation, message) VALUES ($1, 'hello')", cnv);
+            chats.Add(cnv);
+        }
+        try
+        {
+            using var client = XapiHost.Client();
+            // Outside multi-company mode a company is not deleted.
+            XapiHost.Ps.SetParameter("MULTICOMPANYMODE", "0");
+            var refused = await client.PostAsync("/xapi/v1/Groups/Pbx.DeleteCompanyById", Json($$"""{ "id": {{company.ID}} }"""));
+            Assert.Contains("MCM_MODE_REQUIRED", await Body(refused));
+            using var mcm = new MultiCompanyMode();
+            var deleted = await client.PostAsync("/xapi/v1/Groups/Pbx.DeleteCompanyById", Json($$"""{ "id": {{company.ID}} }"""));
+            Assert.True(deleted.IsSuccessStatusCode, await Body(deleted));
+            Assert.Null(XapiHost.Ps.GetByID<Group>(company.ID));
+            Assert.Equal(root.ID, Assert.Single(XapiHost.Ps.GetByID<Extension>(member.ID).GroupMembership).Group.ID);
+            // The member's chat is gone with its message; another user's chat stays.
+            Assert.Equal(0, await SystemAreaATests.Count("SELECT count(*) FROM chat_conversation WHERE id = $1", chats[0]));
+            Assert.Equal(0, await SystemAreaATests.Count("SELECT count(*) FROM chat_message WHERE fkid_chat_conversation = $1", chats[0]));
+            Assert.Equal(1, await SystemAreaATests.Count("SELECT count(*) FROM chat_message WHERE fkid_chat_conversation = $1", chats[1]));
+        }
+        finally
+        {
+            await SystemAreaATests.Sql("DELETE FROM chat_message WHERE fkid_chat_conversation = ANY($1)", chats.ToArray());
+            await SystemAreaATests.Sql("DELETE FROM chat_conversation_member WHERE fkid_conversation = ANY($1)", chats.ToArray());
+            await SystemAreaATests.Sql("DELETE FROM chat_conversation WHERE id = ANY($1)", chats.ToArray());
+            await SystemAreaATests.Sql("DELETE FROM dngrp WHERE fkidgrp = $1", ids[0]);
+            await SystemAreaATests.Sql("DELETE FROM grp WHERE idgrp = $1", ids[0]);
+            await SystemAreaATests.Sql("DELETE FROM dn WHERE iddn = ANY($1)", ids);
+            XapiHost.Ps.SetParameter("MULTICOMPANYMODE", mode ?? "0");
+            if (madeRoot) XapiHost.Ps.GetByID<Group>(root.ID)?.Delete();
+            UsersAreaBTests.Remove("62939");
+            XapiHost.Ps.GetByID<Group>(company.ID)?.Delete();
+        }
+    }
+
+    [Fact]
     public async Task Peers_are_listed_and_found_by_number_and_a_lookup_by_an_empty_number_list_is_refused()
     {
         UsersAreaBTests.NewExtension("62932", firstName: "Peer");

@@ -158,14 +158,14 @@ public class SystemAreaATests
 
     static readonly NpgsqlDataSource Db = NpgsqlDataSource.Create("Host=127.0.0.1;Port=5432;Username=phonesystem;Password=phonesystem;Database=database_single");
 
-    static async Task Sql(string sql, params object[] values)
+    internal static async Task Sql(string sql, params object[] values)
     {
         await using var cmd = Db.CreateCommand(sql);
         foreach (var value in values) cmd.Parameters.AddWithValue(value);
         await cmd.ExecuteNonQueryAsync();
     }
 
-    static async Task<long> Count(string sql, params object[] values)
+    internal static async Task<long> Count(string sql, params object[] values)
     {
         await using var cmd = Db.CreateCommand(sql);
         foreach (var value in values) cmd.Parameters.AddWithValue(value);
@@ -173,7 +173,7 @@ public class SystemAreaATests
     }
 
     [Fact]
-    public async Task Event_logs_are_listed_and_exported_and_a_non_admin_sees_only_the_own_groups_rows()
+    public async Task Event_logs_are_listed_exported_and_purged_and_a_non_admin_sees_only_the_own_groups_rows()
     {
         var eventId = Random.Shared.Next(620_000_000, 629_999_999);
         var group = XapiHost.Ps.GetTenant().CreateGroup("EventLogs" + eventId,
@@ -203,6 +203,9 @@ public class SystemAreaATests
             // Only admins purge the log.
             (status, _) = await Send(groupOwner, HttpMethod.Post, "/xapi/v1/EventLogs/Pbx.PurgeEventLog");
             Assert.Equal(HttpStatusCode.Forbidden, status);
+            (status, body) = await Send(admin, HttpMethod.Post, "/xapi/v1/EventLogs/Pbx.PurgeEventLog");
+            Assert.True(status == HttpStatusCode.NoContent, body);
+            Assert.Equal(0, await Count("SELECT count(*) FROM eventlog WHERE eventid = $1", eventId));
         }
         finally
         {

@@ -35,6 +35,35 @@ public class SystemStatusTests
     }
 
     [Fact]
+    public async Task The_database_information_counts_the_calls_and_todays_outbound_calls()
+    {
+        using var client = XapiHost.Client();
+        async Task<JsonElement> Read()
+        {
+            var response = await client.GetAsync("/xapi/v1/SystemStatus/Pbx.SystemDatabaseInformation()");
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.StatusCode == HttpStatusCode.OK, body);
+            return JsonDocument.Parse(body).RootElement;
+        }
+        var before = await Read();
+        // A call of today that went out, and one of today that only came in.
+        var outbound = await SystemAreaATests.Count("INSERT INTO cl_calls (start_time, end_time, is_answered) VALUES (now(), now(), true) RETURNING id");
+        var inbound = await SystemAreaATests.Count("INSERT INTO cl_calls (start_time, end_time, is_answered) VALUES (now(), now(), true) RETURNING id");
+        await SystemAreaATests.Sql("INSERT INTO cl_participants (call_id, is_inbound) VALUES ($1, false), ($2, true)", (int)outbound, (int)inbound);
+        try
+        {
+            var after = await Read();
+            Assert.True(after.GetProperty("CallHistoryCount").GetInt64() >= before.GetProperty("CallHistoryCount").GetInt64() + 2, after.ToString());
+            Assert.Equal(before.GetProperty("TodayOutboundCallsCount").GetInt64() + 1, after.GetProperty("TodayOutboundCallsCount").GetInt64());
+        }
+        finally
+        {
+            await SystemAreaATests.Sql("DELETE FROM cl_participants WHERE call_id = ANY($1)", new[] { (int)outbound, (int)inbound });
+            await SystemAreaATests.Sql("DELETE FROM cl_calls WHERE id = ANY($1)", new[] { (int)outbound, (int)inbound });
+        }
+    }
+
+    [Fact]
     public async Task System_status_is_refused_to_a_user_who_is_not_an_admin()
     {
         using var client = XapiHost.Client("100", "users");
