@@ -344,11 +344,11 @@ public class SystemAreaATests
     }
 
     [Fact]
-    public async Task The_activity_log_lists_its_numbers_and_filters_by_number_and_a_page_too_large_is_refused()
+    public async Task The_activity_log_lists_its_numbers_filters_by_number_refuses_a_page_too_large_and_is_purged()
     {
         var logs = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Logs");
         Directory.CreateDirectory(logs);
-        var file = Path.Combine(logs, "test62-" + Guid.NewGuid().ToString("N") + ".blrec");
+        var file = Path.Combine(logs, "BRIVOLIAPhoneSystem-test62-" + Guid.NewGuid().ToString("N") + ".blrec");
         var dn = "62" + Random.Shared.Next(100000, 999999);
         File.WriteAllLines(file, [
             $"2026-01-05T10:00:00Z\terror\t{dn}\tcall-{dn}\tRegistration of {dn} failed",
@@ -368,10 +368,16 @@ public class SystemAreaATests
             (status, body) = await Send(client, HttpMethod.Get,
                 $"/xapi/v1/ActivityLog/Pbx.GetLogs(startDate=2026-01-01T00:00:00Z,endDate=2026-01-31T00:00:00Z,extension='{dn}',call=null,search=null,severity=null,top=100001,skip=0)");
             Assert.True(status == HttpStatusCode.BadRequest, body);
+            // The purge deletes the log files and asks the phone system to purge its own.
+            (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/ActivityLog/Pbx.PurgeLogs");
+            Assert.True(status is HttpStatusCode.OK or HttpStatusCode.NoContent, body);
+            Assert.False(File.Exists(file));
+            Assert.Equal("1", XapiHost.Ps.GetParameterValue("PURGE_BINARY_LOG"));
         }
         finally
         {
             File.Delete(file);
+            XapiHost.Ps.SetParameter("PURGE_BINARY_LOG", "0");
         }
     }
 
