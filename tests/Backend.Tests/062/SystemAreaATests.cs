@@ -217,11 +217,17 @@ public class SystemAreaATests
     }
 
     [Fact]
-    public async Task Calls_of_a_period_are_purged_and_a_period_with_all_is_refused()
+    public async Task Calls_and_chats_of_a_period_are_purged_and_a_period_with_all_is_refused()
     {
         var id = Random.Shared.Next(620_000_000, 629_999_999);
         var start = new DateTimeOffset(2001, 6, 2, 10, 0, 0, TimeSpan.Zero);
         await Sql("INSERT INTO cl_calls (id, start_time, end_time, is_answered) VALUES ($1, $2, $2, true)", id, start);
+        var conversation = (int)await Count("INSERT INTO chat_conversation (party) VALUES ('purge62') RETURNING id");
+        var file = "purge62-" + Guid.NewGuid().ToString("N") + ".txt";
+        var attachment = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Chat", file);
+        Directory.CreateDirectory(Path.GetDirectoryName(attachment));
+        File.WriteAllText(attachment, "attached");
+        await Sql("INSERT INTO chat_message (fkid_chat_conversation, message, time_sent, internal_file_name) VALUES ($1, 'old', $2, $3)", conversation, start, file);
         try
         {
             using var client = XapiHost.Client();
@@ -232,10 +238,20 @@ public class SystemAreaATests
             Assert.True(status == HttpStatusCode.NoContent, body);
             for (var i = 0; i < 200 && await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id) > 0; i++) await Task.Delay(50);
             Assert.Equal(0, await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id));
+
+            // Chat messages of the period go with their attachment, and their emptied conversation.
+            (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/PurgeChats", """{ "period": { "All": false, "Start": "2001-06-02T00:00:00Z", "Stop": "2001-06-03T00:00:00Z" } }""");
+            Assert.True(status == HttpStatusCode.NoContent, body);
+            await Until(() => Count("SELECT count(*) FROM chat_conversation WHERE id = $1", conversation).Result == 0);
+            Assert.Equal(0, await Count("SELECT count(*) FROM chat_message WHERE fkid_chat_conversation = $1", conversation));
+            await Until(() => !File.Exists(attachment));
         }
         finally
         {
             await Sql("DELETE FROM cl_calls WHERE id = $1", id);
+            await Sql("DELETE FROM chat_message WHERE fkid_chat_conversation = $1", conversation);
+            await Sql("DELETE FROM chat_conversation WHERE id = $1", conversation);
+            File.Delete(attachment);
         }
     }
 
