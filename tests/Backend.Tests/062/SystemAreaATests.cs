@@ -158,14 +158,14 @@ public class SystemAreaATests
 
     static readonly NpgsqlDataSource Db = NpgsqlDataSource.Create("Host=127.0.0.1;Port=5432;Username=phonesystem;Password=phonesystem;Database=database_single");
 
-    static async Task Sql(string sql, params object[] values)
+    internal static async Task Sql(string sql, params object[] values)
     {
         await using var cmd = Db.CreateCommand(sql);
         foreach (var value in values) cmd.Parameters.AddWithValue(value);
         await cmd.ExecuteNonQueryAsync();
     }
 
-    static async Task<long> Count(string sql, params object[] values)
+    internal static async Task<long> Count(string sql, params object[] values)
     {
         await using var cmd = Db.CreateCommand(sql);
         foreach (var value in values) cmd.Parameters.AddWithValue(value);
@@ -173,7 +173,7 @@ public class SystemAreaATests
     }
 
     [Fact]
-    public async Task Event_logs_are_listed_and_exported_and_a_non_admin_sees_only_the_own_groups_rows()
+    public async Task Event_logs_are_listed_exported_and_purged_and_a_non_admin_sees_only_the_own_groups_rows()
     {
         var eventId = Random.Shared.Next(620_000_000, 629_999_999);
         var group = XapiHost.Ps.GetTenant().CreateGroup("EventLogs" + eventId,
@@ -203,6 +203,9 @@ public class SystemAreaATests
             // Only admins purge the log.
             (status, _) = await Send(groupOwner, HttpMethod.Post, "/xapi/v1/EventLogs/Pbx.PurgeEventLog");
             Assert.Equal(HttpStatusCode.Forbidden, status);
+            (status, body) = await Send(admin, HttpMethod.Post, "/xapi/v1/EventLogs/Pbx.PurgeEventLog");
+            Assert.True(status == HttpStatusCode.NoContent, body);
+            Assert.Equal(0, await Count("SELECT count(*) FROM eventlog WHERE eventid = $1", eventId));
         }
         finally
         {
@@ -214,11 +217,17 @@ public class SystemAreaATests
     }
 
     [Fact]
-    public async Task Calls_of_a_period_are_purged_and_a_period_with_all_is_refused()
+    public async Task Calls_and_chats_of_a_period_are_purged_and_a_period_with_all_is_refused()
     {
         var id = Random.Shared.Next(620_000_000, 629_999_999);
         var start = new DateTimeOffset(2001, 6, 2, 10, 0, 0, TimeSpan.Zero);
         await Sql("INSERT INTO cl_calls (id, start_time, end_time, is_answered) VALUES ($1, $2, $2, true)", id, start);
+        var conversation = (int)await Count("INSERT INTO chat_conversation (party) VALUES ('purge62') RETURNING id");
+        var file = "purge62-" + Guid.NewGuid().ToString("N") + ".txt";
+        var attachment = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Chat", file);
+        Directory.CreateDirectory(Path.GetDirectoryName(attachment));
+        File.WriteAllText(attachment, "attached");
+        await Sql("INSERT INTO chat_message (fkid_chat_conversation, message, time_sent, internal_file_name) VALUES ($1, 'old', $2, $3)", conversation, start, file);
         try
         {
             using var client = XapiHost.Client();
@@ -229,10 +238,20 @@ public class SystemAreaATests
             Assert.True(status == HttpStatusCode.NoContent, body);
             for (var i = 0; i < 200 && await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id) > 0; i++) await Task.Delay(50);
             Assert.Equal(0, await Count("SELECT count(*) FROM cl_calls WHERE id = $1", id));
+
+            // Chat messages of the period go with their attachment, and their emptied conversation.
+            (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/PurgeChats", """{ "period": { "All": false, "Start": "2001-06-02T00:00:00Z", "Stop": "2001-06-03T00:00:00Z" } }""");
+            Assert.True(status == HttpStatusCode.NoContent, body);
+            await Until(() => Count("SELECT count(*) FROM chat_conversation WHERE id = $1", conversation).Result == 0);
+            Assert.Equal(0, await Count("SELECT count(*) FROM chat_message WHERE fkid_chat_conversation = $1", conversation));
+            await Until(() => !File.Exists(attachment));
         }
         finally
         {
             await Sql("DELETE FROM cl_calls WHERE id = $1", id);
+            await Sql("DELETE FROM chat_message WHERE fkid_chat_conversation = $1", conversation);
+            await Sql("DELETE FROM chat_conversation WHERE id = $1", conversation);
+            File.Delete(attachment);
         }
     }
 
@@ -341,11 +360,11 @@ public class SystemAreaATests
     }
 
     [Fact]
-    public async Task The_activity_log_lists_its_numbers_and_filters_by_number_and_a_page_too_large_is_refused()
+    public async Task The_activity_log_lists_its_numbers_filters_by_number_refuses_a_page_too_large_and_is_purged()
     {
         var logs = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Logs");
         Directory.CreateDirectory(logs);
-        var file = Path.Combine(logs, "test62-" + Guid.NewGuid().ToString("N") + ".blrec");
+        var file = Path.Combine(logs, "BRIVOLIAPhoneSystem-test62-" + Guid.NewGuid().ToString("N") + ".blrec");
         var dn = "62" + Random.Shared.Next(100000, 999999);
         File.WriteAllLines(file, [
             $"2026-01-05T10:00:00Z\terror\t{dn}\tcall-{dn}\tRegistration of {dn} failed",
@@ -365,10 +384,16 @@ public class SystemAreaATests
             (status, body) = await Send(client, HttpMethod.Get,
                 $"/xapi/v1/ActivityLog/Pbx.GetLogs(startDate=2026-01-01T00:00:00Z,endDate=2026-01-31T00:00:00Z,extension='{dn}',call=null,search=null,severity=null,top=100001,skip=0)");
             Assert.True(status == HttpStatusCode.BadRequest, body);
+            // The purge deletes the log files and asks the phone system to purge its own.
+            (status, body) = await Send(client, HttpMethod.Post, "/xapi/v1/ActivityLog/Pbx.PurgeLogs");
+            Assert.True(status is HttpStatusCode.OK or HttpStatusCode.NoContent, body);
+            Assert.False(File.Exists(file));
+            Assert.Equal("1", XapiHost.Ps.GetParameterValue("PURGE_BINARY_LOG"));
         }
         finally
         {
             File.Delete(file);
+            XapiHost.Ps.SetParameter("PURGE_BINARY_LOG", "0");
         }
     }
 
