@@ -12,7 +12,10 @@ namespace Backend.Tests.Part020;
 /// <summary>Collects what a step logs.</summary>
 internal sealed class ListLogger : ILogger
 {
-    public readonly List<(LogLevel Level, string Text)> Entries = [];
+    private readonly List<(LogLevel Level, string Text)> entries = [];
+
+    /// <summary>What was logged so far (a copy: a step's background work may still be logging).</summary>
+    public List<(LogLevel Level, string Text)> Entries { get { lock (entries) return [.. entries]; } }
 
     public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
 
@@ -20,7 +23,7 @@ internal sealed class ListLogger : ILogger
 
     public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
     {
-        lock (Entries) Entries.Add((logLevel, formatter(state, exception) + (exception == null ? "" : " " + exception)));
+        lock (entries) entries.Add((logLevel, formatter(state, exception) + (exception == null ? "" : " " + exception)));
     }
 
     public IEnumerable<string> Errors => Entries.Where(e => e.Level >= LogLevel.Error).Select(e => e.Text);
