@@ -79,6 +79,9 @@ public sealed class BackupCmdTests : IDisposable
         Assert.True(File.Exists(Path.Combine(_appData, "Instance1", "Data", "Backups", "nightly.zip")));
     }
 
+    [System.Runtime.InteropServices.DllImport("libc")]
+    private static extern int kill(int pid, int signal);
+
     [Fact]
     public void Ctrl_C_cancels_the_backup_and_deletes_the_partial_file()
     {
@@ -103,7 +106,7 @@ public sealed class BackupCmdTests : IDisposable
         for (var i = 0; i < 600 && !(File.Exists(file) && new FileInfo(file).Length > 1 << 20); i++)
             Thread.Sleep(50);
         Assert.True(File.Exists(file));
-        Process.Start("kill", ["-INT", process.Id.ToString()])!.WaitForExit();
+        kill(process.Id, 2); // SIGINT at once (a kill program started under load may come after the backup's end)
 
         Assert.True(process.WaitForExit(120_000));
         Assert.Equal(0, process.ExitCode);
