@@ -108,7 +108,8 @@ public sealed class WorkspaceEventTests : IDisposable
         Assert.Equal("true", list["singleEvents"]!.ToString());
         Assert.Equal("startTime", list["orderBy"]!.ToString());
         Assert.Equal(windowEnd.UtcDateTime, DateTime.Parse(list["timeMax"]!.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal), TimeSpan.FromSeconds(30));
-        var triggers = (await scheduler.GetTriggersOfJob(jobKey)).OrderBy(t => t.StartTimeUtc).ToList();
+        // by profile: the all-day event's midnight comes before the next hour late in the evening
+        var triggers = (await scheduler.GetTriggersOfJob(jobKey)).OrderBy(t => t.JobDataMap.GetString("profile")).ToList();
         Assert.Equal(2, triggers.Count);
         Assert.Equal("Away", triggers[0].JobDataMap.GetString("profile"));
         Assert.Equal(now.AddHours(1).ToUnixTimeSeconds(), triggers[0].StartTimeUtc.ToUnixTimeSeconds());
