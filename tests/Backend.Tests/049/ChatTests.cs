@@ -80,6 +80,9 @@ public class ChatTests
         var parties = await a.Request<ResponseMyChatParties>(new RequestMyChatParties { Count = 50 });
         Assert.Contains(parties.Participants, p => p.IdConversation == idCnv);
 
+        var news = await b.Request<ResponseMyMessages>(new RequestGetMyMessages { OnlyNew = true });
+        Assert.Equal(a.Number, Assert.Single(news.Messages, m => m.IdConversation == idCnv).SenderNumber);
+
         var unread = await b.Request<ResponseUnreadMessagesCount>(new RequestUnreadMessagesCount());
         Assert.Equal(1, unread.Items.Single(i => i.IdConversation == idCnv).Count);
 

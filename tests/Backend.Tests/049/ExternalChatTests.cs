@@ -192,6 +192,91 @@ public class ExternalChatTests
         }
     }
 
+    /// <summary>A chat queue of the given agents, managed by <paramref name="manager"/>.</summary>
+    static Queue ChatQueue(ChatClient manager, params ChatClient[] agents)
+    {
+        var queue = PhoneSystem.Root.GetTenant().CreateQueue("8" + manager.Number);
+        queue.Name = "Chat queue " + manager.Number;
+        foreach (var a in agents) queue.CreateAgent(PhoneSystem.Root.GetDNByNumber(a.Number));
+        queue.CreateManager(PhoneSystem.Root.GetDNByNumber(manager.Number));
+        queue.Save();
+        return queue;
+    }
+
+    [Fact]
+    public async Task QueueChatReachesItsAgentsIsWhisperedToAndTakenOver()
+    {
+        await using var manager = await ChatClient.New();
+        await using var a1 = await ChatClient.New();
+        await using var a2 = await ChatClient.New();
+        await ChatSwitch.On(manager);
+        var queue = ChatQueue(manager, a1, a2);
+        var gateway = await Gateway();
+        var outside = "1556" + a1.Number;
+        try
+        {
+            // the queue stands for its agents
+            var made = Assert.IsType<ResponseConversationInfo>(await RetryUntil(() => gateway.RequestAsync(new RequestCreateConversation { Party = $"{outside}@sms49:{queue.Number}", PublicName = "SMS " + outside }), r => r is ResponseConversationInfo));
+            var idCnv = made.Conversation.IdConversation!.Value;
+            Assert.Equal(queue.Number, made.Conversation.QueueNo);
+            Assert.Equal([a1.Number, a2.Number], made.Conversation.Recipients.Where(r => r.Recipient.RecipientType == ChatRecipientType.CRT_Local).Select(r => r.Recipient.ExtNumber).Order());
+            Assert.True((await a1.Request<ResponseAcknowledge>(new RequestSendChatMessageToConversation { IdConversation = idCnv, Message = "hello, how can we help?" })).Success);
+            await a2.Message("hello, how can we help?");
+
+            // the queue's manager whispers to its agents
+            Assert.IsType<ResponseChatMonitoring>(await manager.Request(new RequestStartChatMonitoring { QueueNumber = queue.Number }));
+            var whisper = await manager.Request<ResponseAcknowledge>(new RequestWhisperMessage { IdConversation = idCnv, Message = "offer the discount" });
+            Assert.True(whisper.Success, whisper.Message);
+            Assert.Equal(ChatMessageType.CMT_Whisper, (await a2.Message("offer the discount")).MessageType);
+
+            // one agent takes it over, the other is taken out
+            var taken = await a1.Request<ResponseAcknowledge>(new RequestAgentTakesOverChat { IdConversation = idCnv });
+            Assert.True(taken.Success, taken.Message);
+            var removed = await a2.WaitFor<NotificationConversationRemoved, NotificationConversationRemoved>(n => n.IdConversation == idCnv ? n : null);
+            Assert.Equal(a1.Number, removed.TakenBy.ExtNumber);
+            Assert.Equal(true, await Scalar("select is_removed from chat_conversation_member where fkid_conversation=$1 and participant_no=$2", idCnv, a2.Number));
+        }
+        finally
+        {
+            try { await manager.Request(new RequestStopChatMonitoring()); await gateway.LogoutAsync(); } catch { }
+            GiveBackGateway();
+            await Scalar("delete from chat_conversation where id in (select fkid_conversation from chat_conversation_member where participant_no=$1)", outside);
+            queue.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task ChatTransferredToAQueueReachesItsOtherAgents()
+    {
+        await using var manager = await ChatClient.New();
+        await using var a1 = await ChatClient.New();
+        await using var a2 = await ChatClient.New();
+        await ChatSwitch.On(manager);
+        var queue = ChatQueue(manager, a1, a2);
+        var gateway = await Gateway();
+        var outside = "1557" + a1.Number;
+        try
+        {
+            var made = Assert.IsType<ResponseConversationInfo>(await gateway.RequestAsync(new RequestCreateConversation { Party = $"{outside}@sms49:{a1.Number}", PublicName = "SMS " + outside }));
+            var idCnv = made.Conversation.IdConversation!.Value;
+
+            // once the server has the queue
+            Assert.IsType<ResponseChatMonitoring>(await RetryUntil(() => manager.Request(new RequestStartChatMonitoring { QueueNumber = queue.Number }), r => r is ResponseChatMonitoring));
+            var moved = await a1.Request<ResponseAcknowledge>(new RequestTransferChatTo { IdConversation = idCnv, Participant = new ChatRecipient { ExtNumber = queue.Number, RecipientType = ChatRecipientType.CRT_Local } });
+            Assert.True(moved.Success, moved.Message);
+            var handed = await a2.WaitFor<NotificationChatTransferred, NotificationChatTransferred>(n => n.PartyInfo?.IdConversation == idCnv ? n : null);
+            Assert.Equal(a1.Number, handed.TransferredBy.ExtNumber);
+            Assert.Equal(true, await Scalar("select is_removed from chat_conversation_member where fkid_conversation=$1 and participant_no=$2", idCnv, a1.Number));
+        }
+        finally
+        {
+            try { await manager.Request(new RequestStopChatMonitoring()); await gateway.LogoutAsync(); } catch { }
+            GiveBackGateway();
+            await Scalar("delete from chat_conversation where id in (select fkid_conversation from chat_conversation_member where participant_no=$1)", outside);
+            queue.Delete();
+        }
+    }
+
     /// <summary>Asks again (the server takes a new queue in on its event thread) until the answer passes.</summary>
     static async Task<ProtoBuf.IExtensible> RetryUntil(Func<Task<ProtoBuf.IExtensible>> ask, Func<ProtoBuf.IExtensible, bool> done)
     {

@@ -560,8 +560,9 @@ internal static partial class ChatManager
         string senderExt = sender.ExtNumber!;
         string senderPbx = sender.BridgeNumber ?? "";
 
-        // Bridge and external senders skip the queue take-over check.
-        bool external = sender.RecipientType is ChatRecipientType.CRT_brivoliaBridge or ChatRecipientType.CRT_External;
+        // Bridge, outside and visitor senders make an outside conversation (with its chat_results
+        // row, which closing it reads) and skip the queue take-over check.
+        bool external = sender.RecipientType is ChatRecipientType.CRT_brivoliaBridge or ChatRecipientType.CRT_External or ChatRecipientType.CRT_Anonymous;
         int idCnv = 0;
         int idsender = 0;
 #if !MYPHONESERVER // step of another revision (a message without a conversation id, which SendChatToConversation refuses): the conversation is found or made and the message stored by AddMessage (ChatManager.11.cs)

@@ -273,6 +273,21 @@ namespace MyPhoneServer.Common
                             }
                         }
                     }
+                    else if (ObjectModel.InvokeOnDNType<bool, SOLLAVEX.Configuration.DN>(rcp.ExtNumber, dn =>
+                    {
+                        // A queue stands for its agents: each extension agent becomes a member
+                        // (its managers as whisperers), and the queue is the conversation's.
+                        if (dn is not SOLLAVEX.Configuration.Queue q) return false;
+                        queueNo = q.Number;
+                        var managers = q.QueueManagers.Select(x => x.DN.ID).ToArray();
+                        foreach (var agent in q.QueueAgentsSet.Select(x => x.DN).OfType<SOLLAVEX.Configuration.Extension>())
+                            if (uniqueParticipants.Add(agent.Number))
+                                recipients.Add(new ChatRecipient { ExtNumber = agent.Number, Name = ClientManager.GetExtName(agent), RecipientType = ChatRecipientType.CRT_Local, IsQM = managers.Contains(agent.ID), IsModerator = true, MemberGid = agent.GetPropertyValue("EXTGUID") ?? Guid.NewGuid().ToString("N") });
+                        return true;
+                    }))
+                    {
+                        continue;
+                    }
                     else
                     {
                         // A plain number may be a group, and its current destination decides where

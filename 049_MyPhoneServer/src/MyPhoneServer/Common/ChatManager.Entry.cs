@@ -3,7 +3,7 @@
  * (AgentTakeOverContext.TakeOverAgentConversation) and ChatManager.16.cs
  * (TransferChatScope.TransferChatTo). AgentTakesOverChat and TransferChatTo (ChatManager.5.cs) fill
  * a scope, run its step on one connection and read the results back. A transfer to a queue goes the
- * same way, with the queue as the new handler. Also the pieces the request handlers and the
+ * same way, to each of its agents. Also the pieces the request handlers and the
  * linked-office (bridge) receivers call: unread-messages count, typing notices, delivery states
  * from a linked office, and the search of one's conversations.
  */
@@ -153,7 +153,21 @@ order by (select max(id_message) from chat_message where fkid_chat_conversation=
                 return resp;
             }, token);
 
-        internal static Task<IExtensible> TransferChatToGroup(IClient replacer, int idCnv, ChatRecipient target, CancellationToken token) =>
-            TransferChatTo(replacer, idCnv, target, token);
+        /// <summary>
+        /// A queue stands for its agents, as when a conversation is made with it: the chat is
+        /// handed to each of its extension agents but the one handing it on.
+        /// </summary>
+        internal static async Task<IExtensible> TransferChatToGroup(IClient replacer, int idCnv, ChatRecipient target, CancellationToken token)
+        {
+            var agents = ObjectModel.InvokeOnDNType<string[], SOLLAVEX.Configuration.DN>(target.ExtNumber, dn => (dn as SOLLAVEX.Configuration.Queue)?.QueueAgentsSet
+                .Select(x => x.DN).OfType<SOLLAVEX.Configuration.Extension>().Select(x => x.Number).Where(x => x != replacer.UserID).ToArray()) ?? [];
+            if (agents.Length == 0)
+                return Acknowledges.InvalidOperation("There are no agents in the queue");
+            IExtensible result = null;
+            foreach (var agent in agents)
+                if ((result = await TransferChatTo(replacer, idCnv, new ChatRecipient { ExtNumber = agent, RecipientType = ChatRecipientType.CRT_Local }, token)) is ResponseAcknowledge { Success: false })
+                    break;
+            return result;
+        }
     }
 }
