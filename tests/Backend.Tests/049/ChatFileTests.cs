@@ -54,6 +54,31 @@ public class ChatFileTests
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"MyPhone/downloadchatfile/{Guid.NewGuid():N}?sessionId={b.Channel.SessionId}")).StatusCode);
     }
 
+    [Fact]
+    public async Task SoundFileGetsItsMediaFacts()
+    {
+        await using var a = await ChatClient.New();
+        await using var b = await ChatClient.New();
+        await ChatSwitch.On(a);
+        var sent = await a.Request<NotificationChatFileProgress>(new RequestSendChatFile { Name = "voice.wav", Party = b.Number });
+
+        // 100 ms of 8 kHz 16-bit mono sound
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        w.Write("RIFF"u8); w.Write(36 + 1600); w.Write("WAVE"u8);
+        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+        w.Write("data"u8); w.Write(1600); w.Write(new byte[1600]);
+        using var http = Part067.ManagementConsoleHost.Client();
+        var upload = new HttpRequestMessage(HttpMethod.Post, "MyPhone/uploadchatfile/" + sent.File.FileLink) { Content = new ByteArrayContent(ms.ToArray()) };
+        upload.Headers.Add("MyPhoneSession", a.Channel.SessionId);
+        Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(upload)).StatusCode);
+
+        var file = await b.WaitFor<ResponseMyMessages, ChatFile>(r => r.Messages.FirstOrDefault(m => m.File?.FileName == "voice.wav")?.File);
+        var facts = await Fixtures.Until(() => MyPhoneServer.Common.ChatFilesManager.GetFileByToken(file.FileLink), f => f?.FileType == FileType.FT_Audio);
+        Assert.Equal(FileType.FT_Audio, facts.FileType);
+        Assert.Equal(100, facts.DurationMs);
+    }
+
     static async Task<MyPhoneServer.Common.ChatFilesManager.ChatFileRunTime> Ready(string token)
     {
         var file = await MyPhoneServer.Common.ChatFilesManager.GetFileByToken(token);

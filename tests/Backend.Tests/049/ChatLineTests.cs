@@ -83,4 +83,17 @@ public class ChatLineTests
         Assert.Empty((await a.Request<ResponseMyMessages>(new RequestGetMyLastMessages { IdConversation = idCnv, Count = 10 })).Messages);
         Assert.Contains((await b.Request<ResponseMyChatParties>(new RequestMyChatParties { Count = 50 })).Participants, p => p.IdConversation == idCnv);
     }
+
+    [Fact]
+    public async Task ConversationAskedForManyTimesAtOnceIsMadeOnce()
+    {
+        await using var a = await ChatClient.New();
+        await using var b = await ChatClient.New();
+        await using var c = await ChatClient.New();
+        await ChatSwitch.On(a);
+
+        var answers = await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => a.Request<ResponseConversationInfo>(new RequestCreateConversation { Party = $"{b.Number}:{c.Number}", PublicName = "at once" })));
+        Assert.Single(answers.Select(r => r.Conversation.IdConversation).Distinct());
+        Assert.Single(answers, r => r.IsNew == true);
+    }
 }
