@@ -224,10 +224,13 @@ public class ExternalChatTests
             await a2.Message("hello, how can we help?");
 
             // the queue's manager whispers to its agents
-            Assert.IsType<ResponseChatMonitoring>(await manager.Request(new RequestStartChatMonitoring { QueueNumber = queue.Number }));
+            var monitored = Assert.IsType<ResponseChatMonitoring>(await manager.Request(new RequestStartChatMonitoring { QueueNumber = queue.Number }));
+            Assert.Contains(monitored.Conversations, c => c.IdConversation == idCnv);
             var whisper = await manager.Request<ResponseAcknowledge>(new RequestWhisperMessage { IdConversation = idCnv, Message = "offer the discount" });
             Assert.True(whisper.Success, whisper.Message);
             Assert.Equal(ChatMessageType.CMT_Whisper, (await a2.Message("offer the discount")).MessageType);
+            var seen = await manager.Request<ResponseMyMessages>(new RequestGetQMLastMessages { IdConversation = idCnv });
+            Assert.Equal(["hello, how can we help?", "offer the discount"], seen.Messages.Select(m => m.Message).Order());
 
             // one agent takes it over, the other is taken out
             var taken = await a1.Request<ResponseAcknowledge>(new RequestAgentTakesOverChat { IdConversation = idCnv });
