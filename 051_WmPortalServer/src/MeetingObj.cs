@@ -246,9 +246,11 @@ namespace Wm.PortalServer
         [DataMember( Name = "clicktocall", EmitDefaultValue = false )]
         public int? ClickToCall { get; set; }
 
-        /// <summary>Until when the meeting's link opens the meeting.</summary>
+        /// <summary>Until when the meeting's link opens the meeting: unless set, the meeting's end.</summary>
+        public DateTime? MeetingLinkExpire { get => meetingLinkExpire ?? MeetingStart.AddMinutes( MeetingDuration ); set => meetingLinkExpire = value; }
+
         [DataMember( Name = "meetinglinkexpire", IsRequired = false )]
-        public DateTime? MeetingLinkExpire { get; set; }
+        private DateTime? meetingLinkExpire;
     }
 
     // Used in MyCalendar

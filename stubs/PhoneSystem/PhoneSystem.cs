@@ -94,7 +94,10 @@ public partial class PhoneSystem : IPhoneSystem
             UpdateOperation.Updated => Updated,
             _ => Deleted,
         };
-        handler?.Invoke(this, args);
+        // a listener's fault is its own: the writer's save stands, as when the server sends the notification
+        foreach (var listener in handler?.GetInvocationList() ?? [])
+            try { ((EventHandler<NotificationEventArgs>)listener)(this, args); }
+            catch (Exception e) { System.Diagnostics.Trace.TraceError("listener of {0}: {1}", args.EntityName, e); }
     }
 
     /// <summary>Binds a new object to this connection; it is stored at its first Save.</summary>

@@ -63,6 +63,9 @@ public class Statistics : OMObject, IOMRemovable
         catch (Exceptions.PhoneSystemException) { return false; }
     }
 
+    /// <summary>Its id: 0 for a record not saved yet, as callers tell a new record by its hash.</summary>
+    public override int GetHashCode() => ID;
+
     /// <summary>A value that holds a list, as its comma-separated items.</summary>
     public string[] GetArray(string name) =>
         (this[name] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
