@@ -336,4 +336,28 @@ public class MeetingTests
                 s.Delete();
         }
     }
+
+    [Fact]
+    public async Task WebMeetingIsScheduledAndReadAsAConferenceSchedule()
+    {
+        await using var a = await Organizer();
+        var name = "combined " + Guid.NewGuid().ToString("N")[..8];
+        var made = await a.Request<ResponseAcknowledge>(new RequestUpsertScheduledConference
+        {
+            webMeetingScheduleState = NewMeeting(name), InternalParticipants = a.Number, CallToExternalNumbers = "+4930123",
+        });
+        Assert.True(made.Success, made.Message);
+        var stat = Assert.Single(PhoneSystem.Root.GetAllStatisticsRecords("S_SCHEDULEDCONF"), s => s["name"] == name);
+        try
+        {
+            Assert.Equal((a.Number, "+4930123"), (stat["internalparticipants"], stat["pv_call_to_external_numbers"]));
+            var read = await Fixtures.Until(() => a.Channel.RequestAsync(new RequestGetConferenceSchedule { Id = stat.ID, PinCode = stat["pin"] }),
+                r => r is RequestUpsertScheduledConference);
+            Assert.Equal(name, Assert.IsType<RequestUpsertScheduledConference>(read).webMeetingScheduleState.Name);
+        }
+        finally
+        {
+            stat.Delete();
+        }
+    }
 }
