@@ -8,7 +8,9 @@ namespace Backend.Tests.Part049;
 
 /// <summary>
 /// Scheduled web meetings (S_SCHEDULEDCONF records of the configuration stand-in) made, read,
-/// changed and deleted by their organizer through the client library, and who may ask for them.
+/// changed and deleted by their organizer through the client library, and who may ask for them;
+/// their mails with conference.ics read back from an SMTP listener on 127.0.0.1; scheduled
+/// conferences; what a web-meeting gateway line logged in with the client library reports and reads.
 /// </summary>
 [Collection(Part067.ManagementConsoleCollection.Name)]
 public class MeetingTests
