@@ -190,7 +190,7 @@ static partial class ClientManager
             var hint = session.ClientType;
 
             var pwd = "";
-            if (hint is ClientTypes.Extension or ClientTypes.ExternalLine)
+            if (hint is ClientTypes.Extension or ClientTypes.ExternalLine or ClientTypes.Bridge)
             {
                 ObjectModel.InvokeOnDNType<DN>(client.UserID, (dn) =>
                 {
