@@ -116,6 +116,53 @@ public class HistoryExportTests
     }
 
     [Fact]
+    public async Task The_chat_history_is_exported_from_its_view_filtered_in_the_client_time_zone_and_cut_at_the_row_cap()
+    {
+        var key = "62" + Random.Shared.Next(10000, 99999);
+        var day = new DateTimeOffset(2005, 1, 1, 0, 0, 0, TimeSpan.Zero).AddDays(Random.Shared.Next(0, 360));
+        var chatLogs = XapiHost.Ps.GetParameterValue(ParameterDefinitions.EnableChatLogs.Name);
+        XapiHost.Ps.SetParameter(ParameterDefinitions.EnableChatLogs.Name, "1");
+        var limit = XapiHost.Ps.GetParameterValue("REPORT_ROW_LIMIT");
+        // A visitor's web chat with the extension: the visitor's message at 23:30 UTC, the answer a minute later.
+        Exec("""
+            WITH c AS (INSERT INTO chat_conversation (is_external, public_name, source) VALUES (true, 'chat ' || @k, 'webrtc') RETURNING id),
+                 m AS (INSERT INTO chat_conversation_member (fkid_conversation, participant_no, participant_name, participant_email, type)
+                       SELECT c.id, @k, 'Agent ' || @k, NULL, 0 FROM c UNION ALL SELECT c.id, @k || 'v', 'Visitor', 'v@example.org', 1 FROM c RETURNING id)
+            INSERT INTO chat_message (fkid_chat_conversation, party, message, time_sent)
+            SELECT c.id, @k || 'v', 'Hi', @d + interval '23 hours 30 minutes' FROM c UNION ALL SELECT c.id, @k, 'Hello', @d + interval '23 hours 31 minutes' FROM c
+            """, key, day);
+        using var mode = new MultiCompanyMode();
+        try
+        {
+            using var client = XapiHost.Client();
+            var url = "/xapi/v1/ChatHistoryView/Pbx.DownloadChatHistory(clientTimeZone='W. Europe Standard Time')?$filter=" + Uri.EscapeDataString($"ChatName eq 'chat {key}'");
+            var response = await client.GetAsync(url);
+            var text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.StatusCode == HttpStatusCode.OK, $"{(int)response.StatusCode} {text}");
+            Assert.Equal("text/csv", response.Content.Headers.ContentType?.MediaType);
+            var lines = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            Assert.Equal("Date and time,From,Email,To,Type", lines[0]);
+            // Newest first, in Berlin's time (the next day), the visitor's e-mail on each line.
+            var berlin = TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin");
+            Assert.Equal([$"{TimeZoneInfo.ConvertTime(day.AddHours(23).AddMinutes(31), berlin):yyyy-MM-ddTHH:mm:ss},Agent {key},v@example.org,chat {key},webrtc",
+                          $"{TimeZoneInfo.ConvertTime(day.AddHours(23).AddMinutes(30), berlin):yyyy-MM-ddTHH:mm:ss},Visitor,v@example.org,chat {key},webrtc"], lines.Skip(1));
+
+            XapiHost.Ps.SetParameter("REPORT_ROW_LIMIT", "1");
+            Assert.Equal(2, (await client.GetStringAsync(url)).Split('\n', StringSplitOptions.RemoveEmptyEntries).Length);
+        }
+        finally
+        {
+            XapiHost.Ps.SetParameter("REPORT_ROW_LIMIT", limit ?? "");
+            XapiHost.Ps.SetParameter(ParameterDefinitions.EnableChatLogs.Name, chatLogs ?? "0");
+            Exec("""
+                DELETE FROM chat_message WHERE fkid_chat_conversation IN (SELECT fkid_conversation FROM chat_conversation_member WHERE participant_no = @k);
+                DELETE FROM chat_conversation WHERE id IN (SELECT fkid_conversation FROM chat_conversation_member WHERE participant_no = @k);
+                DELETE FROM chat_conversation_member WHERE participant_no LIKE @k || '%';
+                """, key, day);
+        }
+    }
+
+    [Fact]
     public async Task Chat_messages_are_exported_in_the_client_time_zone_for_the_groups_taking_part()
     {
         var group = GroupHelper.CreateGroup(XapiHost.Ps, "Chats " + Guid.NewGuid().ToString("N")[..8]);

@@ -140,6 +140,9 @@ namespace _BRIVOLIA.Reports.Services.DB
 
 			modelBuilder.Entity<XQueueCallbacks>().HasNoKey();
 
+			// A conversation's messages share its id: read as keyed rows, each message would come back as the first.
+			modelBuilder.Entity<XChatHistoryView>().HasNoKey();
+
 
 
 			// Required because the SLA rows come from raw SQL with no key column, and the report
