@@ -17,6 +17,8 @@ public sealed class ReportsTests : IDisposable
 {
     readonly string queue = "62" + Random.Shared.Next(100, 999);
     readonly string agent = "6" + Random.Shared.Next(1000, 9999);
+    readonly string ring = "63" + Random.Shared.Next(100, 999);
+    readonly string other = "7" + Random.Shared.Next(1000, 9999);
     readonly DateTimeOffset day = new DateTimeOffset(2004, 1, 1, 0, 0, 0, TimeSpan.Zero).AddDays(Random.Shared.Next(0, 360));
     readonly NpgsqlDataSource db = XapiHost.Services.GetRequiredService<NpgsqlDataSource>();
     readonly List<DN> made = new();
@@ -37,14 +39,15 @@ public sealed class ReportsTests : IDisposable
     public void Dispose()
     {
         Exec("DELETE FROM callcent_queuecalls WHERE q_num = @q");
-        Exec("DELETE FROM rpt_dn WHERE dn IN (@q, @a)");
+        Exec("DELETE FROM rpt_dn WHERE dn IN (@q, @a, @r)");
         Exec("DELETE FROM callcent_agent_logins WHERE q_num = @q");
         Exec("""
-            WITH ids AS (SELECT p.call_id FROM cl_participants p JOIN cl_party_info i ON i.id = p.info_id WHERE i.dn = @a),
+            WITH ids AS (SELECT p.call_id FROM cl_participants p JOIN cl_party_info i ON i.id = p.info_id WHERE i.dn IN (@a, @o)),
+                 s AS (DELETE FROM cl_segments WHERE call_id IN (SELECT call_id FROM ids)),
                  p AS (DELETE FROM cl_participants WHERE call_id IN (SELECT call_id FROM ids))
             DELETE FROM cl_calls WHERE id IN (SELECT call_id FROM ids)
             """);
-        Exec("DELETE FROM cl_party_info WHERE dn = @a OR caller_number = @a || '99'");
+        Exec("DELETE FROM cl_party_info WHERE dn IN (@a, @o, @r) OR caller_number = @a || '99'");
         foreach (var dn in made) XapiHost.Ps.GetDNByNumber(dn.Number)?.Delete();
     }
 
@@ -53,6 +56,8 @@ public sealed class ReportsTests : IDisposable
         using var cmd = db.CreateCommand(sql);
         cmd.Parameters.AddWithValue("q", queue);
         cmd.Parameters.AddWithValue("a", agent);
+        cmd.Parameters.AddWithValue("r", ring);
+        cmd.Parameters.AddWithValue("o", other);
         cmd.Parameters.AddWithValue("d", day);
         cmd.ExecuteNonQuery();
     }
@@ -241,6 +246,130 @@ public sealed class ReportsTests : IDisposable
 
         var refused = await client.GetAsync($"/xapi/v1/ReportCallDistribution/Pbx.GetCallDistributionData({chart.Replace("queueDnStr=''", "queueDnStr='',groupStr=''").Replace("clientTimeZone='UTC'", "clientTimeZone='Nowhere'")})");
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+    }
+
+    /// <summary>
+    /// Three calls on the day: from outside through the ring group to the agent (answered at 14:00),
+    /// the agent's call out at 16:00 (a national number, billing group "B" and the agent's number,
+    /// costing 1.50), and the other extension's call out at 17:00; a segment each leg.
+    /// </summary>
+    void PutInCalls() => Exec("""
+        WITH ext AS (INSERT INTO cl_party_info (dn_type, dn, caller_number, display_name, dn_class) VALUES (0, @a, @a, 'Agent ' || @a, 0) RETURNING id),
+             oth AS (INSERT INTO cl_party_info (dn_type, dn, caller_number, display_name, dn_class) VALUES (0, @o, @o, 'Other ' || @o, 0) RETURNING id),
+             rg AS (INSERT INTO cl_party_info (dn_type, dn, caller_number, display_name, dn_class) VALUES (2, @r, @r, 'Ring ' || @r, 0) RETURNING id),
+             out AS (INSERT INTO cl_party_info (dn_type, dn, caller_number, display_name, dn_class) VALUES (1, '10000', @a || '99', 'Outside', 2) RETURNING id),
+             c AS (INSERT INTO cl_calls (start_time, end_time, is_answered) SELECT @d + h * interval '1 hour', @d + h * interval '1 hour' + interval '2 minutes', true
+                   FROM unnest(ARRAY[14, 16, 17]) h RETURNING id, start_time),
+             legs (h, n, src, dst, cost, billing) AS (SELECT * FROM (VALUES (14, 1, 'out', 'rg', NULL::numeric, NULL), (14, 2, 'rg', 'ext', NULL, NULL),
+                   (16, 1, 'ext', 'out', 1.5, 'B' || @a), (17, 1, 'oth', 'out', 0.5, 'B' || @o)) v),
+             party AS (SELECT 'ext' AS k, id FROM ext UNION ALL SELECT 'oth', id FROM oth UNION ALL SELECT 'rg', id FROM rg UNION ALL SELECT 'out', id FROM out),
+             p AS (INSERT INTO cl_participants (call_id, info_id, is_inbound, start_time, answer_time, end_time, billing_cost, billing_group)
+                   SELECT DISTINCT ON (c.id, party.id) c.id, party.id, party.k = l.dst, c.start_time, c.start_time + interval '5 seconds', c.start_time + interval '2 minutes',
+                          CASE WHEN party.k = l.dst THEN l.cost END, CASE WHEN party.k = l.src THEN l.billing END
+                   FROM legs l JOIN c ON c.start_time = @d + l.h * interval '1 hour' JOIN party ON party.k IN (l.src, l.dst)
+                   ORDER BY c.id, party.id, party.k = l.dst DESC
+                   RETURNING id, call_id, info_id)
+        INSERT INTO cl_segments (call_id, seq_order, src_part_id, dst_part_id, start_time, end_time, type, action_id)
+        SELECT c.id, l.n, s.id, d.id, c.start_time, c.start_time + interval '2 minutes', 1, 1
+        FROM legs l JOIN c ON c.start_time = @d + l.h * interval '1 hour'
+        JOIN party ps ON ps.k = l.src JOIN p s ON s.call_id = c.id AND s.info_id = ps.id
+        JOIN party pd ON pd.k = l.dst JOIN p d ON d.call_id = c.id AND d.info_id = pd.id
+        """);
+
+    /// <summary>A company of the extension and the ring group, with an owner who may see its reports.</summary>
+    (Group Group, Extension Owner) Company()
+    {
+        var tenant = XapiHost.Ps.GetTenant();
+        var group = tenant.CreateGroup("Reports62" + Random.Shared.Next(1000, 9999),
+            [new RoleDescription { Name = "group_owners", RightsData = "<role name=\"group_owners\" canSeeGroupRecordings=\"true\"/>" },
+             new RoleDescription { Name = "users", RightsData = "<role name=\"users\"/>" }]);
+        group.Save();
+        var owner = tenant.CreateExtension("6" + Random.Shared.Next(10000, 99999));
+        owner.GroupMembership = [group.CreateGroupMember(owner, "<role name=\"group_owners\"/>")];
+        owner.Save();
+        made.Insert(0, owner);
+        made.Add(group);
+        foreach (var dn in new DN[] { XapiHost.Ps.GetDNByNumber(agent), tenant.CreateRingGroup(ring) })
+        {
+            if (dn is RingGroup rg) rg.Members = [XapiHost.Ps.GetDNByNumber(agent)];
+            dn.GroupMembership = [group.CreateGroupMember(dn, "<role name=\"users\"/>")];
+            dn.Save();
+            if (dn is RingGroup) made.Insert(0, dn);
+        }
+        return (group, owner);
+    }
+
+    [Fact]
+    public async Task Call_log_ring_group_group_and_call_cost_reports_page_and_download_the_calls_put_in()
+    {
+        PutInCalls();
+        var (group, _) = Company();
+        Exec("INSERT INTO rpt_dn (dn, display_name) VALUES (@r, 'Ring ' || @r), (@a, 'Agent ' || @a) ON CONFLICT (dn) DO UPDATE SET display_name = excluded.display_name");
+        using var mode = new MultiCompanyMode();
+        using var client = XapiHost.Client();
+        var period = $"periodFrom={Date(day)},periodTo={Date(day.AddDays(1))}";
+
+        var rings = await Rows(await client.GetAsync($"/xapi/v1/ReportRingGroupStatistics/Pbx.GetRingGroupStatisticsData({period},ringGroupDns='{ring}')"));
+        var row = Assert.Single(rings);
+        Assert.Equal((ring, 1L, 1L), (row.GetProperty("RingGroupDn").GetString(), row.GetProperty("RingGroupReceivedCount").GetInt64(), row.GetProperty("RingGroupAnsweredCount").GetInt64()));
+        row = Assert.Single(await Rows(await client.GetAsync($"/xapi/v1/ReportExtensionsStatisticsByRingGroups/Pbx.GetExtensionsStatisticsByRingGroupsData({period},ringGroupDns='{ring}')")));
+        Assert.Equal((ring, agent, 1L), (row.GetProperty("RingGroupDn").GetString(), row.GetProperty("ExtensionDn").GetString(), row.GetProperty("ExtensionAnsweredCount").GetInt64()));
+        // The group's members only: the agent, answering one call in and one out (the owner has none).
+        row = Assert.Single(await Rows(await client.GetAsync($"/xapi/v1/ReportExtensionStatisticsByGroup/Pbx.GetExtensionStatisticsByGroupData(groupNumber='{group.Number}',{period},callArea=0)")));
+        Assert.Equal((agent, 1L, 1L), (row.GetProperty("Dn").GetString(), row.GetProperty("InboundAnsweredCount").GetInt64(), row.GetProperty("OutboundAnsweredCount").GetInt64()));
+        row = Assert.Single(await Rows(await client.GetAsync($"/xapi/v1/ReportCallCostByExtensionGroup/Pbx.GetCallCostByExtensionGroupData({period},groupFilter='B{agent}',callClass=0)")));
+        Assert.Equal((agent, "National", 1.5m), (row.GetProperty("SrcDn").GetString(), row.GetProperty("CallType").GetString(), row.GetProperty("BillingCost").GetDecimal()));
+        var log = $"{period},sourceType=0,sourceFilter='',destinationType=0,destinationFilter='',callsType=0,callTimeFilterType=0,callTimeFilterFrom='',callTimeFilterTo='',hidePcalls=false";
+        var calls = await Rows(await client.GetAsync($"/xapi/v1/ReportCallLogData/Pbx.GetCallLogData({log})?$filter=" + Uri.EscapeDataString($"startswith(SourceCallerId,'{agent}') or startswith(DestinationCallerId,'{agent}') or SourceDn eq '{other}'")));
+        Assert.Equal([(0, "10000", ring), (1, ring, agent), (0, agent, "10000"), (0, other, "10000")],
+            calls.Select(c => (c.GetProperty("Indent").GetInt32(), c.GetProperty("SourceDn").GetString(), c.GetProperty("DestinationDn").GetString())).OrderBy(c => c.Item2 == other).ThenBy(c => c.Item2 == agent));
+
+        foreach (var (set, download, expected) in new[]
+        {
+            ("ReportRingGroupStatistics", $"DownloadRingGroupStatistics({period},ringGroupDns='{ring}')", $"Ring {ring},1,1,0"),
+            ("ReportExtensionsStatisticsByRingGroups", $"DownloadExtensionsStatisticsByRingGroups({period},ringGroupDns='{ring}')", $"Agent {agent}"),
+            ("ReportExtensionStatisticsByGroup", $"DownloadExtensionStatisticsByGroup(groupNumber='{group.Number}',{period},callArea=0)", $"Agent {agent},1,0,1,0,2,0"),
+            ("ReportCallCostByExtensionGroup", $"DownloadCallCostByExtensionGroup({period},groupFilter='B{agent}',callClass=0,clientTimeZone='UTC')", "Answered"),
+            ("ReportCallLogData", $"DownloadCallLog({log},clientTimeZone='UTC')?$filter=" + Uri.EscapeDataString($"SourceDn eq '{agent}'"), $"Agent {agent}"),
+        })
+        {
+            var csv = await client.GetAsync($"/xapi/v1/{set}/Pbx.{download}");
+            var text = await csv.Content.ReadAsStringAsync();
+            Assert.True(csv.StatusCode == HttpStatusCode.OK, $"{set}: {(int)csv.StatusCode} {text}");
+            var lines = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            Assert.True(lines.Length == 2 && lines[1].Contains(expected), $"{set}: {text}");
+        }
+        // A client time zone the call log does not know is refused.
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"/xapi/v1/ReportCallLogData/Pbx.DownloadCallLog({log},clientTimeZone='Nowhere')")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_company_owner_sees_the_reports_of_the_company_only()
+    {
+        PutInCalls();
+        var (_, owner) = Company();
+        using var mode = new MultiCompanyMode();
+        var period = $"periodFrom={Date(day)},periodTo={Date(day.AddDays(1))}";
+        var stats = $"/xapi/v1/ReportExtensionStatistics/Pbx.GetExtensionStatisticsData({period},extensionFilter='{agent} {other}',callArea=0)";
+        var log = $"/xapi/v1/ReportCallLogData/Pbx.GetCallLogData({period},sourceType=0,sourceFilter='',destinationType=0,destinationFilter='',callsType=0,callTimeFilterType=0,callTimeFilterFrom='',callTimeFilterTo='',hidePcalls=false)?$filter="
+            + Uri.EscapeDataString($"SourceDn eq '{agent}' or SourceDn eq '{other}'");
+        var cost = $"/xapi/v1/ReportCallCostByExtensionGroup/Pbx.GetCallCostByExtensionGroupData({period},groupFilter='',callClass=0)?$filter=" + Uri.EscapeDataString($"SrcDn eq '{agent}' or SrcDn eq '{other}'");
+        static string[] Dns(JsonElement[] rows, string name) => [.. rows.Select(r => r.GetProperty(name).GetString()).Order()];
+
+        // The system's owner sees both extensions' calls ...
+        using (var admin = XapiHost.Client())
+        {
+            Assert.Equal([agent, other], Dns(await Rows(await admin.GetAsync(stats)), "Dn"));
+            Assert.Equal([agent, other], Dns(await Rows(await admin.GetAsync(log)), "SourceDn"));
+            Assert.Equal([agent, other], Dns(await Rows(await admin.GetAsync(cost)), "SrcDn"));
+        }
+        // ... the company's owner only those of the company's extension.
+        using var client = XapiHost.Client(owner.Number);
+        Assert.Equal([agent], Dns(await Rows(await client.GetAsync(stats)), "Dn"));
+        Assert.Equal([agent], Dns(await Rows(await client.GetAsync(log)), "SourceDn"));
+        Assert.Equal([agent], Dns(await Rows(await client.GetAsync(cost)), "SrcDn"));
+        var ringRows = await Rows(await client.GetAsync($"/xapi/v1/ReportRingGroupStatistics/Pbx.GetRingGroupStatisticsData({period},ringGroupDns='{ring}')"));
+        Assert.Equal(ring, Assert.Single(ringRows).GetProperty("RingGroupDn").GetString());
     }
 
     [Fact]
