@@ -4,6 +4,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
+using ConfigurationManagementModel;
 using Npgsql;
 using SOLLAVEX.Configuration;
 using Xunit;
@@ -84,6 +85,43 @@ public class MediaJobsTests
         }
         var after = (await Read(await client.GetAsync("/xapi/v1/CustomPrompts"))).GetProperty("value").EnumerateArray();
         Assert.DoesNotContain(after, p => p.GetProperty("Filename").GetString() == name);
+    }
+
+    [Fact]
+    public async Task A_groups_prompt_limit_refuses_a_new_prompt_uploaded_or_recorded_but_not_a_replaced_one()
+    {
+        // A company's owner, whose prompts go to the company's folder, counted against its limit.
+        using var mode = new MultiCompanyMode();
+        var group = XapiHost.Ps.GetTenant().CreateGroup("Prompts62" + Random.Shared.Next(1000, 9999),
+            [new RoleDescription { Name = "group_owners", RightsData = "<role name=\"group_owners\"/>" }]);
+        group.SetProperty("PROMPTS_MAX_COUNT", "1");
+        group.Save();
+        var owner = XapiHost.Ps.GetTenant().CreateExtension("62" + Random.Shared.Next(100000, 999999));
+        owner.GroupMembership = [group.CreateGroupMember(owner, "<role name=\"group_owners\"/>")];
+        owner.Save();
+        var folder = group.GetCustomPromptsPath(XapiHost.Ps);
+        try
+        {
+            using var client = XapiHost.Client(owner.Number);
+            Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("/xapi/v1/CustomPrompts", File("one.wav", Wav()))).StatusCode);
+            Assert.True(System.IO.File.Exists(Path.Combine(folder, "one.wav")));
+            var refused = await client.PostAsync("/xapi/v1/CustomPrompts", File("two.wav", Wav()));
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Contains("WARNINGS.XAPI.TOO_MANY_PROMPTS", await refused.Content.ReadAsStringAsync());
+            refused = await client.PostAsync("/xapi/v1/CustomPrompts/Pbx.MakeCallRecordCustomPrompt", Json(new { filename = "two.wav", dn = owner.Number }));
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Contains("WARNINGS.XAPI.TOO_MANY_PROMPTS", await refused.Content.ReadAsStringAsync());
+            // Replacing the prompt there is, by upload or by phone, is no new prompt.
+            Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("/xapi/v1/CustomPrompts", File("one.wav", Wav(400)))).StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("/xapi/v1/CustomPrompts/Pbx.MakeCallRecordCustomPrompt", Json(new { filename = "one.wav", dn = owner.Number }))).StatusCode);
+            Assert.Equal(["one.wav"], Directory.GetFiles(folder).Select(Path.GetFileName));
+        }
+        finally
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            XapiHost.Ps.GetByID<Extension>(owner.ID)?.Delete();
+            XapiHost.Ps.GetByID<Group>(group.ID)?.Delete();
+        }
     }
 
     [Fact]

@@ -1,7 +1,10 @@
 using System.Net;
+using System.Reflection;
 using System.Text.Json;
 using _BRIVOLIA.UserData.TokenStorage;
+using ManagementConsoleJS.MyPhone;
 using Microsoft.Extensions.DependencyInjection;
+using MyPhoneServer.Http;
 using SOLLAVEX.Configuration;
 using Xunit;
 
@@ -25,9 +28,19 @@ public class TokensTests
             Assert.True(listed.StatusCode == HttpStatusCode.OK, body);
             var token = Assert.Single(JsonDocument.Parse(body).RootElement.GetProperty("value").EnumerateArray());
             var id = token.GetProperty("Id").GetInt32();
+            // A MyPhone client that goes by this token, and one that goes by another.
+            string refresh;
+            using (var scope = XapiHost.Services.CreateScope())
+                refresh = scope.ServiceProvider.GetRequiredService<IRefreshTokenService>().GetTokens(number).Single(t => t.Id == id).Token;
+            var (byToken, other) = (Connect(refresh), Connect("other-" + refresh));
 
             var revoked = await admin.PostAsync($"/xapi/v1/SecurityTokens({id})/Pbx.RevokeToken", null);
             Assert.Equal(HttpStatusCode.NoContent, revoked.StatusCode);
+            // Its clients are disconnected (their session closes, which takes them off the list), the other stays.
+            for (var i = 0; i < 100 && HttpClientFactory.GetClient(byToken) != null; i++) await Task.Delay(50);
+            Assert.Null(HttpClientFactory.GetClient(byToken));
+            Assert.NotNull(HttpClientFactory.GetClient(other));
+            HttpClientFactory.GetClient(other).Disconnect();
             // Revoked in the store: the access token made with it is no longer taken.
             Assert.Equal(HttpStatusCode.Unauthorized, (await user.GetAsync("/xapi/v1/MyTokens")).StatusCode);
             // A token already revoked is not found again.
@@ -71,6 +84,18 @@ public class TokensTests
         {
             await Cleanup(number);
         }
+    }
+
+    /// <summary>A MyPhone client with a session of 067's, listed under the user id <paramref name="userId"/> as a signed-in client is; its session id.</summary>
+    static string Connect(string userId)
+    {
+        var session = new MyPhoneSession(XapiHost.Services.GetRequiredService<IMyPhoneSessionCache>(), "127.0.0.1", Guid.NewGuid().ToString("N"));
+        var client = HttpClientFactory.CreateClient(session);
+        client.UserID = userId;
+        typeof(HttpClientFactory).Assembly.GetType("MyPhoneServer.Common.ClientManager")!
+            .GetMethod("AddClient", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [client]);
+        Assert.Same(client, HttpClientFactory.GetClient(session.SessionID));
+        return session.SessionID;
     }
 
     static async Task Cleanup(string number)

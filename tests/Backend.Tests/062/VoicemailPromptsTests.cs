@@ -118,6 +118,12 @@ public class VoicemailPromptsTests
             var refused = await client.PostAsync($"/xapi/v1/PromptSets({set.ID})/UploadPrompt?promptId=P627", File("new627.mp3", Encoding.ASCII.GetBytes("ID3 not a wave")));
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/xapi/v1/PromptSets({set.ID})/DownloadPrompt?promptId=P999")).StatusCode);
+            // Recording the prompt by phone asks the core for a call to the extension that records into its file.
+            var since = DateTime.UtcNow;
+            await Ok(await client.PostAsync($"/xapi/v1/PromptSets({set.ID})/Pbx.RecordPrompt", Json("""{ "promptId": "P627", "extension": "000" }""")), HttpStatusCode.NoContent);
+            var call = ps.GetAll<CoreCommand>().Last(c => c.Name == "make-call" && c.Time >= since);
+            Assert.Equal(("RecordFile", "000", Path.Combine(dir, "p627.wav")), (call.Args["kind"], call.Args["extension"], call.Args["filename"]));
+            Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"/xapi/v1/PromptSets({set.ID})/Pbx.RecordPrompt", Json("""{ "promptId": "P999", "extension": "000" }"""))).StatusCode);
 
             if (active is null) ps.DeleteParameter("ACPRMSET"); else ps.SetParameter("ACPRMSET", active);
             await Ok(await client.DeleteAsync($"/xapi/v1/PromptSets({copyId})"), HttpStatusCode.NoContent);
@@ -158,11 +164,18 @@ public class VoicemailPromptsTests
 
             await Ok(await client.PostAsync($"/xapi/v1/Firmwares('{Uri.EscapeDataString(id)}')/Pbx.PushFirmwareForPhones", Json("{}")), HttpStatusCode.NoContent);
             Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("/xapi/v1/Firmwares('none627.bin')/Pbx.PushFirmwareForPhones", Json("{}"))).StatusCode);
-            await Ok(await client.GetAsync("/xapi/v1/Firmwares/Pbx.GetFirmwareState()"));
+            // No phone of the system is of its model: the state counts its file as one the cleanup removes.
+            Assert.Contains((await Ok(await client.GetAsync("/xapi/v1/Firmwares/Pbx.GetFirmwareState()"))).GetProperty("FileNames").EnumerateArray(), f => f.GetString().EndsWith("fw627.bin"));
 
             await Ok(await client.DeleteAsync($"/xapi/v1/Firmwares('{Uri.EscapeDataString(id)}')"), HttpStatusCode.NoContent);
             Assert.DoesNotContain((await Ok(await client.GetAsync("/xapi/v1/Firmwares"))).GetProperty("value").EnumerateArray(), f => f.GetProperty("Filename").GetString() == "fw627.bin");
             id = null;
+
+            // Uploaded again, it is removed by the cleanup, with its file.
+            await Ok(await client.PostAsync(url, File("fw627.bin", [6, 2, 7])), HttpStatusCode.NoContent);
+            await Ok(await client.PostAsync("/clean", Json("{}")));
+            Assert.DoesNotContain((await Ok(await client.GetAsync("/xapi/v1/Firmwares"))).GetProperty("value").EnumerateArray(), f => f.GetProperty("Filename").GetString() == "fw627.bin");
+            Assert.DoesNotContain((await Ok(await client.GetAsync("/xapi/v1/Firmwares/Pbx.GetFirmwareState()"))).GetProperty("FileNames").EnumerateArray(), f => f.GetString().EndsWith("fw627.bin"));
         }
         finally
         {
