@@ -95,6 +95,7 @@ public sealed class ReportsTests : IDisposable
         var waitChart = $"chartDate={Date(day.AddHours(12))},chartBy='hour',queueDnStr='{queue}',waitInterval='00:00:00',clientTimeZone='UTC'";
         var waits = await Rows(await client.GetAsync($"/xapi/v1/ReportAverageQueueWaitingTime/Pbx.GetAverageQueueWaitingTimeData({waitChart})"));
         Assert.Equal((15L, 30L), (Sum(waits, "YValue1"), Sum(waits, "YValue2")));
+        Assert.Single((await client.GetStringAsync($"/xapi/v1/ReportAverageQueueWaitingTime/Pbx.DownloadAverageQueueWaitingTimeReport({waitChart})")).Split('\n'), l => l.TrimEnd().EndsWith(",15,30"));
 
         var csv = await client.GetStringAsync($"/xapi/v1/ReportQueueAnUnCalls/Pbx.DownloadQueueAnUnCallsReport({chart})");
         var lines = csv.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
@@ -229,6 +230,8 @@ public sealed class ReportsTests : IDisposable
         var chart = $"chartDate={Date(day)},chartBy='hour',includeInternalCalls=true,includeQueueCalls=false,queueDnStr='',clientTimeZone='UTC',waitInterval='00:00:00'";
         var distribution = await Rows(await client.GetAsync($"/xapi/v1/ReportCallDistribution/Pbx.GetCallDistributionData({chart.Replace("queueDnStr=''", "queueDnStr='',groupStr=''")})"));
         Assert.Equal((1L, 1L), (Sum(distribution, "YValue1"), Sum(distribution, "YValue2")));
+        var distributionCsv = await client.GetStringAsync($"/xapi/v1/ReportCallDistribution/Pbx.DownloadCallDistributionReport({chart.Replace("queueDnStr=''", "queueDnStr='',groupStr=''")})");
+        Assert.Equal(2, distributionCsv.Split('\n').Count(l => l.TrimEnd().EndsWith(",1,0") || l.TrimEnd().EndsWith(",0,1")));
         var activity = await Rows(await client.GetAsync($"/xapi/v1/ReportUserActivity/Pbx.GetUserActivityData({chart})"));
         Assert.Equal((1L, 1L), (Sum(activity, "YValue1"), Sum(activity, "YValue2")));
         // Without internal calls only the call from outside is left.
