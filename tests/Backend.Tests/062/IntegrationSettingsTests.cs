@@ -1,4 +1,5 @@
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Xunit;
@@ -55,7 +56,7 @@ public class IntegrationSettingsTests
     }
 
     [Fact]
-    public async Task Google_settings_are_read_and_patched_and_the_user_page_is_refused_while_unconfigured()
+    public async Task Google_settings_are_read_and_patched_and_the_user_page_is_refused_while_unconfigured_and_fails_where_the_directory_is_asked()
     {
         using var client = XapiHost.Client();
         var before = await Read(await client.GetAsync("/xapi/v1/GoogleSettings"));
@@ -80,6 +81,29 @@ public class IntegrationSettingsTests
             XapiHost.Ps.SetParameter("GOOGLE_SERVICEACCOUNT_KEY", "");
             var users = await client.PostAsync("/xapi/v1/GoogleSettings/Pbx.GetGoogleUsers", Json(new { options = new { Count = 10 } }));
             Assert.Equal(HttpStatusCode.BadRequest, users.StatusCode);
+
+            // With a service account key and a customer, the page is asked of the directory client, whose
+            // sign-in fails here (the key's token address is the refusing stand-in): the failure is shown.
+            var workspace = XapiHost.Ps.GetParameterValue("GOOGLE_WORKSPACE_CONFIG");
+            using var rsa = RSA.Create(2048);
+            XapiHost.Ps.SetParameter("GOOGLE_SERVICEACCOUNT_KEY", JsonSerializer.Serialize(new Dictionary<string, string>
+            {
+                ["type"] = "service_account", ["project_id"] = "p62", ["private_key_id"] = "k62", ["private_key"] = rsa.ExportPkcs8PrivateKeyPem(),
+                ["client_email"] = "sync@p62.example", ["client_id"] = "62", ["token_uri"] = XapiHost.Erp.BaseUrl.TrimEnd('/') + "/token",
+            }));
+            XapiHost.Ps.SetParameter("GOOGLE_WORKSPACE_CONFIG", """{ "CustomerId": "C62" }""");
+            try
+            {
+                users = await client.PostAsync("/xapi/v1/GoogleSettings/Pbx.GetGoogleUsers", Json(new { options = new { Count = 10 } }));
+                var problem = await users.Content.ReadAsStringAsync();
+                Assert.True(users.StatusCode == HttpStatusCode.InternalServerError, $"{(int)users.StatusCode} {problem}");
+                Assert.False(string.IsNullOrEmpty(JsonDocument.Parse(problem).RootElement.GetProperty("detail").GetString()));
+            }
+            finally
+            {
+                XapiHost.Ps.SetParameter("GOOGLE_SERVICEACCOUNT_KEY", "");
+                XapiHost.Ps.SetParameter("GOOGLE_WORKSPACE_CONFIG", workspace ?? "");
+            }
         }
         finally
         {
