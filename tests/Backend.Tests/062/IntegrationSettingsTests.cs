@@ -48,6 +48,11 @@ public class IntegrationSettingsTests
             var refused = await client.PostAsync("/xapi/v1/Microsoft365Integration/Pbx.GetM365Users",
                 Json(new { options = new { NextPageToken = "https://elsewhere.example/users?page=2", Count = 10 } }));
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            // A first page of users, and users by name, stop where Graph's token would be asked for.
+            var page = await client.PostAsync("/xapi/v1/Microsoft365Integration/Pbx.GetM365Users", Json(new { options = new { Count = 10 } }));
+            Assert.Equal(HttpStatusCode.InternalServerError, page.StatusCode);
+            var byName = await client.PostAsync("/xapi/v1/Microsoft365Integration/Pbx.GetUsersByPrincipalNames", Json(new { principalNames = new[] { "a@p62.example" } }));
+            Assert.Equal(HttpStatusCode.InternalServerError, byName.StatusCode);
         }
         finally
         {
