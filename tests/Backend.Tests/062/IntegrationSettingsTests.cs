@@ -86,6 +86,11 @@ public class IntegrationSettingsTests
             XapiHost.Ps.SetParameter("GOOGLE_SERVICEACCOUNT_KEY", "");
             var users = await client.PostAsync("/xapi/v1/GoogleSettings/Pbx.GetGoogleUsers", Json(new { options = new { Count = 10 } }));
             Assert.Equal(HttpStatusCode.BadRequest, users.StatusCode);
+            // ... and so is bot protection, which the same credentials serve.
+            var protection = await client.PatchAsync("/xapi/v1/GoogleSettings", Json(new { ReCaptchaEnabled = true }));
+            Assert.Equal(HttpStatusCode.BadRequest, protection.StatusCode);
+            Assert.Contains("ReCaptchaEnabled", await protection.Content.ReadAsStringAsync());
+            Assert.False((await Read(await client.GetAsync("/xapi/v1/GoogleSettings"))).GetProperty("ReCaptchaEnabled").GetBoolean());
 
             // With a service account key and a customer, the page is asked of the directory client, whose
             // sign-in fails here (the key's token address is the refusing stand-in): the failure is shown.
