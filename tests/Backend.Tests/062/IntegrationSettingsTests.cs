@@ -1,4 +1,5 @@
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Xunit;
@@ -47,6 +48,11 @@ public class IntegrationSettingsTests
             var refused = await client.PostAsync("/xapi/v1/Microsoft365Integration/Pbx.GetM365Users",
                 Json(new { options = new { NextPageToken = "https://elsewhere.example/users?page=2", Count = 10 } }));
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            // A first page of users, and users by name, stop where Graph's token would be asked for.
+            var page = await client.PostAsync("/xapi/v1/Microsoft365Integration/Pbx.GetM365Users", Json(new { options = new { Count = 10 } }));
+            Assert.Equal(HttpStatusCode.InternalServerError, page.StatusCode);
+            var byName = await client.PostAsync("/xapi/v1/Microsoft365Integration/Pbx.GetUsersByPrincipalNames", Json(new { principalNames = new[] { "a@p62.example" } }));
+            Assert.Equal(HttpStatusCode.InternalServerError, byName.StatusCode);
         }
         finally
         {
@@ -55,7 +61,7 @@ public class IntegrationSettingsTests
     }
 
     [Fact]
-    public async Task Google_settings_are_read_and_patched_and_the_user_page_is_refused_while_unconfigured()
+    public async Task Google_settings_are_read_and_patched_and_the_user_page_is_refused_while_unconfigured_and_fails_where_the_directory_is_asked()
     {
         using var client = XapiHost.Client();
         var before = await Read(await client.GetAsync("/xapi/v1/GoogleSettings"));
@@ -80,6 +86,34 @@ public class IntegrationSettingsTests
             XapiHost.Ps.SetParameter("GOOGLE_SERVICEACCOUNT_KEY", "");
             var users = await client.PostAsync("/xapi/v1/GoogleSettings/Pbx.GetGoogleUsers", Json(new { options = new { Count = 10 } }));
             Assert.Equal(HttpStatusCode.BadRequest, users.StatusCode);
+            // ... and so is bot protection, which the same credentials serve.
+            var protection = await client.PatchAsync("/xapi/v1/GoogleSettings", Json(new { ReCaptchaEnabled = true }));
+            Assert.Equal(HttpStatusCode.BadRequest, protection.StatusCode);
+            Assert.Contains("ReCaptchaEnabled", await protection.Content.ReadAsStringAsync());
+            Assert.False((await Read(await client.GetAsync("/xapi/v1/GoogleSettings"))).GetProperty("ReCaptchaEnabled").GetBoolean());
+
+            // With a service account key and a customer, the page is asked of the directory client, whose
+            // sign-in fails here (the key's token address is the refusing stand-in): the failure is shown.
+            var workspace = XapiHost.Ps.GetParameterValue("GOOGLE_WORKSPACE_CONFIG");
+            using var rsa = RSA.Create(2048);
+            XapiHost.Ps.SetParameter("GOOGLE_SERVICEACCOUNT_KEY", JsonSerializer.Serialize(new Dictionary<string, string>
+            {
+                ["type"] = "service_account", ["project_id"] = "p62", ["private_key_id"] = "k62", ["private_key"] = rsa.ExportPkcs8PrivateKeyPem(),
+                ["client_email"] = "sync@p62.example", ["client_id"] = "62", ["token_uri"] = XapiHost.Erp.BaseUrl.TrimEnd('/') + "/token",
+            }));
+            XapiHost.Ps.SetParameter("GOOGLE_WORKSPACE_CONFIG", """{ "CustomerId": "C62" }""");
+            try
+            {
+                users = await client.PostAsync("/xapi/v1/GoogleSettings/Pbx.GetGoogleUsers", Json(new { options = new { Count = 10 } }));
+                var problem = await users.Content.ReadAsStringAsync();
+                Assert.True(users.StatusCode == HttpStatusCode.InternalServerError, $"{(int)users.StatusCode} {problem}");
+                Assert.False(string.IsNullOrEmpty(JsonDocument.Parse(problem).RootElement.GetProperty("detail").GetString()));
+            }
+            finally
+            {
+                XapiHost.Ps.SetParameter("GOOGLE_SERVICEACCOUNT_KEY", "");
+                XapiHost.Ps.SetParameter("GOOGLE_WORKSPACE_CONFIG", workspace ?? "");
+            }
         }
         finally
         {
