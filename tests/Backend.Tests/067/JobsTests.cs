@@ -348,6 +348,11 @@ public class JobsTests
             var callControl = await client.GetAsync("swagger/ccapi/swagger.json");
             Assert.True(callControl.StatusCode == HttpStatusCode.OK, await callControl.Content.ReadAsStringAsync());
             Assert.Contains("/callcontrol", await callControl.Content.ReadAsStringAsync());
+            var xapi = await client.GetAsync("xapi/v1/swagger.yaml");
+            var yaml = await xapi.Content.ReadAsStringAsync();
+            Assert.True(xapi.StatusCode == HttpStatusCode.OK, yaml);
+            Assert.StartsWith("openapi: 3.0", yaml);
+            Assert.Contains("/MyUser:", yaml);
         }
         finally
         {
