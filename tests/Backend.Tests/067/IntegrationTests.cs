@@ -201,6 +201,8 @@ public class IntegrationTests
             var bad = await client.SendAsync(Bearer(HttpMethod.Post, "office365/provision", provisionToken, Json(body)));
             Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
             Assert.Contains("Certificate", await bad.Content.ReadAsStringAsync());
+            // the presence sign-in's answer carries the token in its form (state): the role passes, the code is required
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("OAuth2Presence", new FormUrlEncodedContent([new("state", provisionToken)]))).StatusCode);
         }
         finally
         {
@@ -238,7 +240,8 @@ public class IntegrationTests
             // the authority's metadata document is where the outside server would answer: stood in here by its authorization endpoint
             var ms = oidc.Get("oidc");
             Assert.Equal("https://login.microsoftonline.com/common", ms.Authority);
-            ms.Configuration = new Microsoft.IdentityModel.Protocols.OpenIdConnect.OpenIdConnectConfiguration { AuthorizationEndpoint = ms.Authority + "/oauth2/v2.0/authorize" };
+            ms.ConfigurationManager = new Microsoft.IdentityModel.Protocols.StaticConfigurationManager<Microsoft.IdentityModel.Protocols.OpenIdConnect.OpenIdConnectConfiguration>(
+                new() { AuthorizationEndpoint = ms.Authority + "/oauth2/v2.0/authorize" });
             var microsoft = await client.GetAsync("SignIn/microsoft");
             Assert.Equal(HttpStatusCode.Redirect, microsoft.StatusCode);
             Assert.StartsWith("https://login.microsoftonline.com/common/oauth2/v2.0/authorize?", microsoft.Headers.Location.ToString());
