@@ -298,10 +298,25 @@ public class JobsTests
     [Fact]
     public async Task Call_flow_app_token_is_refused_without_an_enterprise_licence()
     {
-        using var client = ManagementConsoleHost.Client();
-        var answer = await client.PostAsync("connect/token", Form(("grant_type", "client_credentials"), ("client_id", "no-app-67"), ("client_secret", "secret")));
-        Assert.Equal(HttpStatusCode.Unauthorized, answer.StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("callcontrol")).StatusCode);
+        // a call-flow app with call control on and its own secret: the licence (IsEnterprise) refuses it
+        var ps = PhoneSystem.Root;
+        var app = ps.GetTenant().CreateRoutePoint("67" + Random.Shared.Next(10000, 99999), "");
+        ExtensionUtils.DNExtensions.SetProperty(app, XAPI.Extensions.RoutePointProperties.CF_APP_TYPE, XAPI.Models.XRoutePointType.ServicePrincipal);
+        ExtensionUtils.DNExtensions.SetProperty(app, XAPI.Extensions.RoutePointProperties.CALL_CONTROL_ENABLED, true);
+        var secret = XAPI.Extensions.RoutePointProperties.Generate(app, ps);
+        app.Save();
+        try
+        {
+            using var client = ManagementConsoleHost.Client();
+            var answer = await client.PostAsync("connect/token", Form(("grant_type", "client_credentials"), ("client_id", app.Number), ("client_secret", secret)));
+            Assert.Equal(HttpStatusCode.Unauthorized, answer.StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("connect/token", Form(("grant_type", "client_credentials"), ("client_id", app.Number)))).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("callcontrol")).StatusCode);
+        }
+        finally
+        {
+            app.Delete();
+        }
     }
 
     [Fact]
