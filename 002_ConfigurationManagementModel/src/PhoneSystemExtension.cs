@@ -714,7 +714,6 @@ namespace ConfigurationManagementModel
         private static readonly IntParameterObj CDRLogSize = new("CDR_LOGGING_FILESIZE", "Size of a call record file", 0);
         private static readonly StringParameterObj CDRString = new("CDR_STRING", "Fields of a call record", string.Empty);
         private static readonly BoolParameterObj RemoveCommaDelimitersFromCdrString = new("CDR_REMOVE_COMMA_DELIMITERS", "Remove commas from the call record fields", false);
-        private static readonly StringParameterObj ConferenceNumber = new("CONFERENCEMAINNUMBER", "Number of the conference place", string.Empty);
         private static readonly StringParameterObj ConferenceLogo = new("COMPANY_LOGO", "Logo file of the web meetings", string.Empty);
 
         public static TypeOfCDRLog GetCDRLogType(this IPhoneSystem ps) => ps.GetParameter(CDRLogType);
@@ -725,8 +724,21 @@ namespace ConfigurationManagementModel
         public static void SetCDRString(this IPhoneSystem ps, string value) => ps.SetParameter(CDRString, value);
         public static bool GetRemoveCommaDelimitersFromCdrString(this IPhoneSystem ps) => ps.GetParameter(RemoveCommaDelimitersFromCdrString);
         public static void SetRemoveCommaDelimitersFromCdrString(this IPhoneSystem ps, bool value) => ps.SetParameter(RemoveCommaDelimitersFromCdrString, value);
-        public static string GetConferenceNumber(this IPhoneSystem ps) => ps.GetParameter(ConferenceNumber);
-        public static void SetConferenceNumber(this IPhoneSystem ps, string value) => ps.SetParameter(ConferenceNumber, value);
+        /// <summary>The conference place's number (CONFERENCEMAINNUMBER keeps the external numbers).</summary>
+        public static string GetConferenceNumber(this IPhoneSystem ps)
+        {
+            using var place = ps.GetConferencePlaceExtensions().ExtractFirstOrDefault();
+            return place?.Number;
+        }
+
+        /// <summary>Gives the conference place the number <paramref name="value"/>.</summary>
+        public static void SetConferenceNumber(this IPhoneSystem ps, string value)
+        {
+            using var place = ps.GetConferencePlaceExtensions().ExtractFirstOrDefault();
+            if (place == null) return;
+            place.Number = value;
+            place.Save();
+        }
         public static void SetConferenceLogo(this IPhoneSystem ps, string value) => ps.SetParameter(ConferenceLogo, value);
 
         public static string[] GetCDMExchangeFolders(this IPhoneSystem ps)

@@ -290,12 +290,11 @@ namespace XAPI
         [AllowTokenInQuery("access_token", false)]
         public IActionResult ExportCallerIdRules(ODataQueryOptions<XInboundRule> queryOptions, CancellationToken cancellationToken)
         {
-            // The query options are applied to the reader output, and only rules with condition
-            // Any are kept. The query is deferred, so it runs only when the callback enumerates
-            // it.
+            // The query options are applied to the reader output, and only caller-ID rules are
+            // kept. The query is deferred, so it runs only when the callback enumerates it.
             var ruleIds = queryOptions.ApplyTo(inboundRuleReaderService.Get(queryOptions).AsQueryable())
                 .OfType<XInboundRule>()
-                .Where(rule => rule.Condition == (int)RuleConditionType.Any)
+                .Where(rule => rule.Condition == RuleConditionType.CallerID)
                 .Select(rule => rule.Id.Value);
 
             // The callback writes the CSV into the response stream. The audit runs only after the

@@ -64,8 +64,8 @@ internal class QueuesReaderService : IReaderService<Queue,XQueue>
     {
         // File fields expose only the file name, and Path.GetFileName passes null through. An
         // on-hold source starting with \\.\pipe is a named pipe path and is kept whole. Agents and
-        // Managers stay null unless selectExpand marks them as expanded navigation properties, so
-        // a plain read does not enumerate them.
+        // Managers stay null when a query leaves them out of its expansion; with no query (the
+        // Agents and Managers reads) they are built.
         return _conv.ToXAPI(new XQueue
         {
             IsRegistered = queue.IsRegistered,
@@ -98,8 +98,8 @@ internal class QueuesReaderService : IReaderService<Queue,XQueue>
             CallUsEnableVideo = queue.GetProperty(ConfigurationManagementModel.DNExtension.DnCallUsEnableVideo),
             ClickToCallId = queue.GetProperty(ConfigurationManagementModel.DNExtension.DnCallUsFriendlyName),
             ForwardNoAnswer = _destinationReader.ToXAPI(queue.ForwardNoAnswer),
-            Agents = (selectExpand?.IsNavigationPropExpanded("Agents") == true) ? queue.QueueAgents.Select(ToXAPI).ToArray() : null,
-            Managers = (selectExpand?.IsNavigationPropExpanded("Managers") == true) ? queue.QueueManagers.Select(ToXAPI).ToArray() : null,
+            Agents = selectExpand.IsNavigationPropExpanded("Agents") ? queue.QueueAgents.Select(ToXAPI).ToArray() : null,
+            Managers = selectExpand.IsNavigationPropExpanded("Managers") ? queue.QueueManagers.Select(ToXAPI).ToArray() : null,
             ResetStatisticsScheduleEnabled = queue.GetResetStatisticsScheduleEnabled(),
             ResetQueueStatisticsSchedule = ToXAPIResetQueueStatisticsSchedule(queue),
             AgentAvailabilityMode = queue.GetAgentAvailabilityMode(),

@@ -207,10 +207,18 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
             Owner.Save();
             return;
         }
-        var ops = AttachedOnSave.Select(o => new ConfigurationStore.Op((OMObject)o, false))
+        Root.Store.Commit(SaveOps().ToList());
+        Saved();
+    }
+
+    /// <summary>What saving this object writes: the objects attached on save, itself, then the deletes on save.</summary>
+    internal IEnumerable<ConfigurationStore.Op> SaveOps() =>
+        AttachedOnSave.Select(o => new ConfigurationStore.Op((OMObject)o, false))
             .Append(new ConfigurationStore.Op(this, false))
             .Concat(DeletedOnSave.Select(o => new ConfigurationStore.Op((OMObject)o, true)));
-        Root.Store.Commit(ops.ToList());
+
+    internal void Saved()
+    {
         AttachedOnSave.Clear();
         DeletedOnSave.Clear();
         HasAttached = false;

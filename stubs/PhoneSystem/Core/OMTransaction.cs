@@ -20,7 +20,9 @@ internal sealed class OMTransaction(PhoneSystem root, string name) : IOMTransact
     public IOMTransactionResult Commit(IEnumerable<string> notifiedEntities)
     {
         var notified = notifiedEntities?.ToHashSet();
-        root.Store.Commit(ops.ToList(), notified == null ? null : notified.Contains);
+        // an updated object brings what is attached to it or deleted on its save, as its Save does
+        root.Store.Commit(ops.SelectMany(op => op.Delete ? new[] { op } : op.Item.SaveOps()).ToList(), notified == null ? null : notified.Contains);
+        foreach (var op in ops.Where(op => !op.Delete)) op.Item.Saved();
         ops.Clear();
         return this;
     }

@@ -25,8 +25,6 @@ public enum RuleConditionType
     Number,
     NumberDialed,
     OutCall,
-    RuleRegisterAsCallerIdCondition,
-    RuleRouteOnNumberCondition,
     /// <summary>Calls no other rule of the line matched: the catch-all rule kept last.</summary>
     Others,
     Unconditional = rtAlways,
@@ -42,5 +40,7 @@ public enum RuleConditionType
     CallerID = CID,
     // names of another revision (062)
     AsIs = Number,
+    RuleRegisterAsCallerIdCondition = CID,
+    RuleRouteOnNumberCondition = Number,
     ALL = Others,
 }

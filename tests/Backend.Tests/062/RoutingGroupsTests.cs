@@ -53,4 +53,33 @@ public class RoutingGroupsTests
         Assert.Equal(HttpStatusCode.Forbidden, post.StatusCode);
         Assert.Null(XapiHost.Ps.GetDNByNumber(number));
     }
+
+    [Fact]
+    public async Task A_queues_agents_and_managers_are_read_its_statistics_reset_refused_without_a_paid_licence_and_it_is_deleted()
+    {
+        var ps = XapiHost.Ps;
+        using var owner = ps.GetDNByNumber(XapiHost.Owner);
+        var queue = ps.GetTenant().CreateQueue("62801");
+        queue.Name = "62cd queue";
+        queue.CreateAgent(owner);
+        queue.CreateManager(owner);
+        queue.Save();
+        using var client = XapiHost.Client();
+        try
+        {
+            var agents = JsonDocument.Parse(await client.GetStringAsync($"/xapi/v1/Queues({queue.ID})/Agents")).RootElement.GetProperty("value");
+            Assert.Equal([XapiHost.Owner], agents.EnumerateArray().Select(a => a.GetProperty("Number").GetString()));
+            var managers = JsonDocument.Parse(await client.GetStringAsync($"/xapi/v1/Queues({queue.ID})/Managers")).RootElement.GetProperty("value");
+            Assert.Equal([XapiHost.Owner], managers.EnumerateArray().Select(a => a.GetProperty("Number").GetString()));
+
+            var reset = await client.PostAsync($"/xapi/v1/Queues({queue.ID})/Pbx.ResetQueueStatistics", Json("{}"));
+            Assert.Equal(HttpStatusCode.Forbidden, reset.StatusCode);
+        }
+        finally
+        {
+            var deleted = await client.DeleteAsync($"/xapi/v1/Queues({queue.ID})");
+            Assert.True(deleted.StatusCode == HttpStatusCode.NoContent, await deleted.Content.ReadAsStringAsync());
+        }
+        Assert.Null(ps.GetDNByNumber("62801"));
+    }
 }

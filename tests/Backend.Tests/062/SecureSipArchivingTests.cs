@@ -75,4 +75,51 @@ public class SecureSipArchivingTests
             if (domain is null) ps.DeleteParameter("SIPDOMAIN"); else ps.SetParameter("SIPDOMAIN", domain);
         }
     }
+
+    [Fact]
+    public async Task Recordings_are_archived_to_a_folder_made_on_the_FTP_server_and_a_manual_run_is_signalled()
+    {
+        using var ftp = new Part015.FtpServerFixture();
+        Directory.CreateDirectory(Path.Combine(ftp.Root, "arch627"));
+        using var kept = new ParametersKept();
+        var signalled = new List<string>();
+        void Updated(object sender, NotificationEventArgs e) { if (e.ConfObject is Parameter p) lock (signalled) signalled.Add(p.Name); }
+        XapiHost.Ps.Updated += Updated;
+        using var client = XapiHost.Client();
+        try
+        {
+            await Ok(await client.PatchAsync("/xapi/v1/RemoteArchivingSettings", Json($$"""
+                { "Location": { "FileSystemType": "Ftp", "FtpPath": "{{ftp.Url("arch627")}}", "FtpUser": "{{Part015.FtpServerFixture.User}}", "FtpPassword": { "Value": "{{Part015.FtpServerFixture.Password}}" } },
+                  "Recordings": { "Enabled": true, "Folder": "/rec627/", "Archiving": true, "ScheduleDays": 2 } }
+                """)), HttpStatusCode.NoContent);
+            Assert.True(Directory.Exists(Path.Combine(ftp.Root, "arch627", "rec627")));
+            var read = await Ok(await client.GetAsync("/xapi/v1/RemoteArchivingSettings"));
+            Assert.Equal("Ftp", read.GetProperty("Location").GetProperty("FileSystemType").GetString());
+            Assert.DoesNotContain(Part015.FtpServerFixture.Password, read.GetRawText());
+            var recordings = read.GetProperty("Recordings");
+            Assert.Equal(("rec627", 2, true), (recordings.GetProperty("Folder").GetString(), recordings.GetProperty("ScheduleDays").GetInt32(), recordings.GetProperty("Enabled").GetBoolean()));
+
+            await Ok(await client.PostAsync("/xapi/v1/RemoteArchivingSettings/Pbx.ArchiveRecordings", Json("{}")), HttpStatusCode.NoContent);
+            lock (signalled) Assert.Contains(GenericUtilsNet.ParameterDefinitions.ManualArchiveRec.Name, signalled);
+        }
+        finally
+        {
+            XapiHost.Ps.Updated -= Updated;
+        }
+    }
+
+    [Fact]
+    public async Task Branding_images_are_not_stored_without_the_paid_apps_licence_while_the_other_fields_are()
+    {
+        using var kept = new ParametersKept();
+        var ps = XapiHost.Ps;
+        var (url, logo) = (ps.GetParameterValue(GenericUtilsNet.ParameterDefinitions.BrandUrl.Name), ps.GetParameterValue(GenericUtilsNet.ParameterDefinitions.BrandLogoImage.Name));
+        using var client = XapiHost.Client();
+        var png = Convert.ToBase64String([137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R', 0, 0, 0, 32, 0, 0, 0, 32, 8, 6, 0, 0, 0, 0, 0, 0, 0]);
+        await Ok(await client.PatchAsync("/xapi/v1/GeneralSettingsForApps", Json($$"""
+            { "NameOfCustomAvailableStatus": "Avail 627", "BrandUrl": "https://brand627.example", "BrandLogoImage": "data:image/png;base64,{{png}}" }
+            """)), HttpStatusCode.NoContent);
+        Assert.Equal("Avail 627", ps.GetParameterValue(GenericUtilsNet.ParameterDefinitions.Custom1Name.Name));
+        Assert.Equal((url, logo), (ps.GetParameterValue(GenericUtilsNet.ParameterDefinitions.BrandUrl.Name), ps.GetParameterValue(GenericUtilsNet.ParameterDefinitions.BrandLogoImage.Name)));
+    }
 }

@@ -146,4 +146,76 @@ public class SettingsCostsNetworkTests
             if (path != null) System.IO.File.Delete(path);
         }
     }
+
+    [Fact]
+    public async Task The_conference_number_is_the_conference_places_and_a_number_in_use_is_refused()
+    {
+        var ps = XapiHost.Ps;
+        using var kept = new Kept("ENL", ParameterDefinitions.ConfMainNumber.Name);
+        var place = ps.GetConferencePlaceExtensions().FirstOrDefault();
+        var made = place == null;
+        if (made) { place = ps.GetTenant().CreateConferencePlaceExtension("62870"); place.Save(); }
+        var before = place.Number;
+        var taken = ps.GetTenant().CreateExtension("62872");
+        taken.Save();
+        // The numbers are of the extension number length.
+        ps.SetParameter("ENL", "5");
+        using var client = XapiHost.Client();
+        try
+        {
+            Assert.Equal(before, (await Ok(await client.GetAsync("/xapi/v1/ConferenceSettings"))).GetProperty("Extension").GetString());
+            await Ok(await client.PatchAsync("/xapi/v1/ConferenceSettings", Json("""{ "Extension": "62871", "ExternalNumbers": "+1 555 0627" }""")), HttpStatusCode.NoContent);
+            Assert.Equal("62871", ps.GetByID<SOLLAVEX.Configuration.ConferencePlaceExtension>(place.ID).Number);
+            Assert.Equal("+1 555 0627", ps.GetParameterValue(ParameterDefinitions.ConfMainNumber.Name));
+            var read = await Ok(await client.GetAsync("/xapi/v1/ConferenceSettings"));
+            Assert.Equal(("62871", "+1 555 0627"), (read.GetProperty("Extension").GetString(), read.GetProperty("ExternalNumbers").GetString()));
+
+            var refused = await client.PatchAsync("/xapi/v1/ConferenceSettings", Json("""{ "Extension": "62872" }"""));
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Contains("WARNINGS.XAPI.ALREADY_IN_USE", await refused.Content.ReadAsStringAsync());
+            Assert.Equal("62871", ps.GetByID<SOLLAVEX.Configuration.ConferencePlaceExtension>(place.ID).Number);
+        }
+        finally
+        {
+            taken.Delete();
+            if (made) place.Delete();
+            else { place = ps.GetByID<SOLLAVEX.Configuration.ConferencePlaceExtension>(place.ID); place.Number = before; place.Save(); }
+        }
+    }
+
+    [Fact]
+    public async Task The_on_board_MCU_data_is_read_from_the_bridge_and_a_second_request_refused_while_one_is_in_progress()
+    {
+        var ps = XapiHost.Ps;
+        var gateway = new SOLLAVEX.Configuration.Gateway { Name = "62cd mcu bridge" };
+        var line = ps.GetTenant().CreateExternalLine(gateway, "62873");
+        line.SetProperty("WEBRTC_ACTIVE_BRIDGE", "1");
+        line.SetProperty(ParameterDefinitions.OnBoardMcus.Name, """{ "m627": { "Fqdn": "mcu627.test.local", "Cpu": 27 } }""");
+        line.Save();
+        using var client = XapiHost.Client();
+        try
+        {
+            var mcus = await Ok(await client.GetAsync("/xapi/v1/ConferenceSettings/Pbx.GetOnboardMcuData()"));
+            var mcu = Assert.Single(mcus.GetProperty("value").EnumerateArray());
+            Assert.Equal(("mcu627.test.local", 27), (mcu.GetProperty("Fqdn").GetString(), mcu.GetProperty("Cpu").GetInt32()));
+
+            var none = await client.GetAsync("/xapi/v1/ConferenceSettings/Pbx.GetMCURequestStatus()");
+            Assert.Equal(HttpStatusCode.BadRequest, none.StatusCode);
+            Assert.Contains("WARNINGS.MCU_REQUEST_NOT_FOUND", await none.Content.ReadAsStringAsync());
+
+            var request = Json("""{ "request": { "Operation": "Create", "McuId": "m627" } }""");
+            await Ok(await client.PostAsync("/xapi/v1/ConferenceSettings/Pbx.UpdateMCURequestStatus", request), HttpStatusCode.NoContent);
+            var status = await Ok(await client.GetAsync("/xapi/v1/ConferenceSettings/Pbx.GetMCURequestStatus()"));
+            Assert.Equal(("Create", "m627"), (status.GetProperty("Operation").GetString(), status.GetProperty("McuId").GetString()));
+
+            var again = await client.PostAsync("/xapi/v1/ConferenceSettings/Pbx.UpdateMCURequestStatus", Json("""{ "request": { "Operation": "Delete", "McuId": "m627" } }"""));
+            Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
+            Assert.Contains("WARNINGS.MCU_REQUEST_ALREADY_IN_PROGRESS", await again.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            line.Delete();
+            gateway.Delete();
+        }
+    }
 }

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using System.Net;
 using System.Net.Http.Headers;
 using ConfigurationManagementModel;
@@ -25,7 +26,7 @@ public class VoicemailPromptsTests
     }
 
     [Fact]
-    public async Task Transcription_languages_are_listed_and_purging_voicemails_keeps_the_archived_ones()
+    public async Task Transcription_languages_are_listed_and_purging_voicemails_keeps_the_archived_ones_then_measures_the_folder()
     {
         var ps = XapiHost.Ps;
         var languages = ps.GetParameterValue("VMAIL_TRANSCRIBE_LANGUAGES");
@@ -36,6 +37,14 @@ public class VoicemailPromptsTests
         var purged = ps.CreateStatistics("S_VOICEMAIL", "627new");
         purged["pv_archived"] = "0";
         purged.update();
+        var usedSpace = ps.GetParameterValue("VMAIL_USED_SPACE");
+        ps.SetParameter("VMAIL_USED_SPACE", "-1");
+        // The voicemail folder an installed system names.
+        var box = ps.GetParameterValue("VOICEMAILBOX_PATH");
+        var folder = Directory.CreateTempSubdirectory("627vmail").FullName;
+        Directory.CreateDirectory(Path.Combine(folder, "Extensions", "627"));
+        File.WriteAllBytes(Path.Combine(folder, "Extensions", "627", "627.wav"), new byte[627]);
+        ps.SetParameter("VOICEMAILBOX_PATH", folder);
         using var client = XapiHost.Client();
         try
         {
@@ -49,9 +58,20 @@ public class VoicemailPromptsTests
             var left = ps.InitializeStatistics("S_VOICEMAIL").Select(s => s.Key).ToArray();
             Assert.DoesNotContain("627new", left);
             Assert.Contains("627archived", left);
+
+            // Then the voicemail folder's size is measured again: the run keeps its place until it
+            // triggers the VMAIL_USED_SPACE job, after the fixed minute the code waits.
+            var operations = XapiHost.Services.GetRequiredService<XAPI.Services.ILongRunningOperations>();
+            Assert.False(operations.TryStart("DeleteAllUserVoicemails", () => Task.CompletedTask));
+            Assert.True(await XapiHost.Services.GetRequiredService<Quartz.IScheduler>().CheckExists(new Quartz.JobKey("VMAIL_USED_SPACE")));
+            for (var i = 0; i < 900 && ps.GetParameterValue("VMAIL_USED_SPACE") == "-1"; i++) await Task.Delay(100);
+            Assert.Equal("627", ps.GetParameterValue("VMAIL_USED_SPACE"));
         }
         finally
         {
+            if (box is null) ps.DeleteParameter("VOICEMAILBOX_PATH"); else ps.SetParameter("VOICEMAILBOX_PATH", box);
+            Directory.Delete(folder, true);
+            if (usedSpace is null) ps.DeleteParameter("VMAIL_USED_SPACE"); else ps.SetParameter("VMAIL_USED_SPACE", usedSpace);
             foreach (var s in ps.InitializeStatistics("S_VOICEMAIL").Where(s => s.Key?.StartsWith("627") == true).ToArray()) s.Delete();
             if (languages is null) ps.DeleteParameter("VMAIL_TRANSCRIBE_LANGUAGES"); else ps.SetParameter("VMAIL_TRANSCRIBE_LANGUAGES", languages);
         }

@@ -82,7 +82,7 @@ namespace XAPI.Services.ImportExport
                 // Enum.TryParse. A voicemail destination exports its External text, an internal
                 // destination exports its DN number, and anything else exports an empty cell.
                 var lineToExport = new string[] { 
-                    rule.RuleName, rule.Data, rule.Line.Number, ((int)officeHoursDest.To).ToString("d"),
+                    rule.Line.Number, rule.RuleName, rule.Data, ((int)officeHoursDest.To).ToString("d"),
                     officeHoursDest.To == SOLLAVEX.Configuration.DestinationType.DestVoicemail ? officeHoursDest.External : officeHoursDest.Internal != null ? officeHoursDest.Internal.Number : ""
                 }.Select(item => item.EscapeForCSV());
                 string lineString = string.Join(",", lineToExport);
