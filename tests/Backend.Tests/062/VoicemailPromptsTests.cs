@@ -43,7 +43,7 @@ public class VoicemailPromptsTests
         var box = ps.GetParameterValue("VOICEMAILBOX_PATH");
         var folder = Directory.CreateTempSubdirectory("627vmail").FullName;
         Directory.CreateDirectory(Path.Combine(folder, "Extensions", "627"));
-        File.WriteAllBytes(Path.Combine(folder, "Extensions", "627", "627.wav"), new byte[627]);
+        System.IO.File.WriteAllBytes(Path.Combine(folder, "Extensions", "627", "627.wav"), new byte[627]);
         ps.SetParameter("VOICEMAILBOX_PATH", folder);
         using var client = XapiHost.Client();
         try
