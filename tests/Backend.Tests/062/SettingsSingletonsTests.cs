@@ -31,6 +31,7 @@ public class SettingsSingletonsTests
     [InlineData("VoicemailSettings", "MinDuration", "627", "-1")]
     [InlineData("GeneralSettingsForPbx", "BusyMonitorTimeout", "627", "5")]
     [InlineData("PhonesSettings", "FanvilUpdateInterval", "627", "2")]
+    [InlineData("CallTypesSettings", "Local", "{\"Prefix\":\"627\",\"DigitsLength\":\"7\"}", "{\"Prefix\":\"6a\"}")]
     public async Task A_singleton_writes_the_supplied_field_is_audited_and_refuses_a_value_out_of_range(string singleton, string field, string value, string refused)
     {
         using var kept = new ParametersKept();
