@@ -66,4 +66,53 @@ public class SettingsSingletonsTests
             await clean.ExecuteNonQueryAsync();
         }
     }
+
+    [Fact]
+    public async Task Edition_gated_fields_are_refused_without_a_professional_licence()
+    {
+        using var kept = new ParametersKept();
+        var ps = XapiHost.Ps;
+        using var client = XapiHost.Client();
+
+        // The mail server type of the phone system's own relay stays.
+        ps.SetParameter("MAIL_SERVER_TYPE", "BRIVOLIA");
+        var mail = await client.PatchAsync("/xapi/v1/NotificationSettings", Json("""{ "MailServerType": "Custom" }"""));
+        Assert.Equal(HttpStatusCode.BadRequest, mail.StatusCode);
+        Assert.Contains("WARNINGS.XAPI.FORBIDDEN_CHANGE", await mail.Content.ReadAsStringAsync());
+        Assert.Equal("BRIVOLIA", ps.GetParameterValue("MAIL_SERVER_TYPE"));
+
+        // The park code moves its DN; the hot-desking code sent with it is not written; a code in use is refused.
+        var made = new List<SOLLAVEX.Configuration.DN>();
+        foreach (var code in new[] { ps.GetParameterValue("PARK") ?? "*0", ps.GetParameterValue("UNPARK") ?? "*1" })
+            if (ps.GetDNByNumber(code) == null)
+            {
+                var dn = ps.GetTenant().CreateParkExtension(code);
+                dn.Save();
+                made.Add(dn);
+            }
+        var park = ps.GetDNByNumber(ps.GetParameterValue("PARK") ?? "*0");
+        var parkBefore = park.Number;
+        try
+        {
+            var patch = await client.PatchAsync("/xapi/v1/DialCodeSettings", Json("""{ "DialCodePark": "*627", "DialCodeHotdesking": "*628" }"""));
+            Assert.True(patch.StatusCode == HttpStatusCode.NoContent, await patch.Content.ReadAsStringAsync());
+            Assert.Equal("*627", ps.GetParameterValue("PARK"));
+            Assert.Equal("*627", ps.GetByID<SOLLAVEX.Configuration.DN>(park.ID).Number);
+            Assert.NotEqual("*628", JsonDocument.Parse(await client.GetStringAsync("/xapi/v1/DialCodeSettings")).RootElement.GetProperty("DialCodeHotdesking").GetString());
+
+            var used = await client.PatchAsync("/xapi/v1/DialCodeSettings", Json("""{ "DialCodeUnpark": "*627" }"""));
+            Assert.Equal(HttpStatusCode.BadRequest, used.StatusCode);
+            Assert.Contains("WARNINGS.XAPI.ALREADY_IN_USE", await used.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            foreach (var dn in made) ps.GetByID<SOLLAVEX.Configuration.DN>(dn.ID)?.Delete();
+            if (made.All(d => d.ID != park.ID))
+            {
+                park = ps.GetByID<SOLLAVEX.Configuration.DN>(park.ID);
+                park.Number = parkBefore;
+                park.Save();
+            }
+        }
+    }
 }
