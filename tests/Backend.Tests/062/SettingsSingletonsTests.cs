@@ -81,6 +81,13 @@ public class SettingsSingletonsTests
         Assert.Contains("WARNINGS.XAPI.FORBIDDEN_CHANGE", await mail.Content.ReadAsStringAsync());
         Assert.Equal("BRIVOLIA", ps.GetParameterValue("MAIL_SERVER_TYPE"));
 
+        // Voicemail transcription stays off, with its language.
+        var transcription = await client.PatchAsync("/xapi/v1/VoicemailSettings", Json("""{ "TranscribeEngine": "Google", "TranscribeLanguage": "en-627" }"""));
+        Assert.True(transcription.IsSuccessStatusCode, await transcription.Content.ReadAsStringAsync());
+        var voicemail = JsonDocument.Parse(await client.GetStringAsync("/xapi/v1/VoicemailSettings")).RootElement;
+        Assert.Equal("None", voicemail.GetProperty("TranscribeEngine").GetString());
+        Assert.NotEqual("en-627", voicemail.GetProperty("TranscribeLanguage").GetString());
+
         // The park code moves its DN; the hot-desking code sent with it is not written; a code in use is refused.
         var made = new List<SOLLAVEX.Configuration.DN>();
         foreach (var code in new[] { ps.GetParameterValue("PARK") ?? "*0", ps.GetParameterValue("UNPARK") ?? "*1" })
