@@ -557,12 +557,13 @@ namespace McuRouter
         }
 
         /// <summary>
-        /// Returns the table's value unchanged, so an empty stored string stays empty. Only an
-        /// exception from the table yields defaultValue.
+        /// Returns the table's value unchanged, so an empty stored string stays empty. An
+        /// exception from the table, or a value held as null, yields defaultValue.
         /// </summary>
         public static string ReadPbxConfig(string paramName, string defaultValue = "")
         {
-            try { return PbxParametersTable.Get(paramName); }
+            // a parameter the phone system holds without a value reads as the default
+            try { return PbxParametersTable.Get(paramName) ?? defaultValue; }
             catch { }
             return defaultValue;
         }

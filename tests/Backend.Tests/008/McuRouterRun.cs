@@ -18,6 +18,7 @@ internal static class McuRouterRun
     static readonly Lazy<Task<WebApplication>> app = new(async () =>
     {
         _ = ManagementConsoleHost.Host;
+        await WebMeetingClusterRun.Started;
         var ps = PhoneSystem.Root;
         // 049 takes a line marked WEBRTC_ACTIVE_BRIDGE on the web-meeting gateway type as a web-meeting bridge
         var gateway = ps.CreateGateway();
