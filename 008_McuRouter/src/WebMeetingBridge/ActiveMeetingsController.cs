@@ -26,7 +26,7 @@ namespace WebMeetingBridge
         public async Task<IActionResult> GetAsync()
         {
             //the return value
-            var reply = new WMClasses.JApiReply("Request Failed"); 
+            var reply = new WMClasses.JApiReply("Request Failed", "error"); 
 
             if (ApiUser == null)
             {

@@ -257,7 +257,7 @@ namespace WebMeetingBridge
         /// </summary>
         public static IActionResult ApiFailedRequest(ActionContext context)
         {
-            WMClasses.JApiReply reply = new WMClasses.JApiReply("Invalid API Request");
+            WMClasses.JApiReply reply = new WMClasses.JApiReply("Invalid API Request", "error");
             var firstBadParameter = context.ModelState.FirstOrDefault(ms => ms.Value!.ValidationState == ModelValidationState.Invalid && ms.Key != "request");
             // FirstOrDefault over key/value pairs returns a default pair with a null Key when
             // nothing matches, and in that case the reply is returned as it was built.
@@ -322,7 +322,7 @@ namespace WebMeetingBridge
         [Produces(MediaTypeNames.Application.Json)]
         public async Task<IActionResult> GetAsync([FromBody][Required] ApiRequestParticipantsItem[] request, [FromRoute][Required] string meetingId, [FromQuery] int? maxParticipants)
         {
-            WMClasses.JApiReply reply = new WMClasses.JApiReply("Request Failed");
+            WMClasses.JApiReply reply = new WMClasses.JApiReply("Request Failed", "error");
 
             if (ApiUser == null)
             {

@@ -25,7 +25,7 @@ namespace WebMeetingBridge
         [Produces(MediaTypeNames.Application.Json)]
         public async Task<IActionResult> GetAsync([FromRoute][Required] string meetingId)
         {
-            WMClasses.JApiReply reply = new WMClasses.JApiReply("Request Failed");
+            WMClasses.JApiReply reply = new WMClasses.JApiReply("Request Failed", "error");
             if (ApiUser == null)
             {
                 reply.ErrorInformation = ApiAuthError;

@@ -47,6 +47,14 @@ public class McuRouterMeetingTests
             stat.update();
             await McuRouterRun.Until(() => McuRouter.MeetingRowsTable.GetQuickMeetingByExtension(organizer.Number).Result != null);
 
+            // a guest of the quick meeting is routed only within the licence's participant cap (none, refused licence)
+            using (var guest = await McuRouterRun.Client(withKey: false))
+            {
+                guest.DefaultRequestHeaders.Add("User-Agent", "Mozilla/5.0 (X11; Linux x86_64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/120.0 Safari/537.36");
+                var routed = await guest.GetStringAsync("router?reference=" + key + "&name=Guest");
+                Assert.Contains("Maximum number of WebMeeting participants reached", routed);
+            }
+
             using var client = await McuRouterRun.Client();
             var created = await client.PostAsJsonAsync("webmeeting/api/v1/scheduled", new
             {
@@ -64,10 +72,53 @@ public class McuRouterMeetingTests
             // stored by the phone system
             Assert.NotNull(PhoneSystem.Root.GetByID("S_SCHEDULEDCONF", made.Value));
 
+            // not started: no meeting is active
+            var active = await client.GetAsync("webmeeting/api/v1/meetings/active");
+            Assert.Equal(HttpStatusCode.NotFound, active.StatusCode);
+            Assert.Contains("No Meetings", await active.Content.ReadAsStringAsync());
+
             var list = await client.GetStringAsync("webmeeting/api/v1/meetings?extension=" + organizer.Number);
             Assert.Contains("Review " + organizer.Number, list);
             var detail = await client.GetStringAsync("webmeeting/api/v1/scheduled/" + meetingId);
             Assert.Contains("guest1@test.local", detail);
+
+            // edited: the phone system takes the new subject, and the list shows it once mirrored back
+            var edited = await client.PatchAsJsonAsync("webmeeting/api/v1/scheduled/" + meetingId, new { Subject = "Edited " + organizer.Number });
+            Assert.True(edited.IsSuccessStatusCode, await edited.Content.ReadAsStringAsync());
+            await McuRouterRun.Until(() => client.GetStringAsync("webmeeting/api/v1/meetings?extension=" + organizer.Number).Result.Contains("Edited " + organizer.Number));
+
+            // participants: one added (counted with the organizer), then removed by e-mail
+            var added = await client.PostAsJsonAsync("webmeeting/api/v1/participants/" + meetingId, new[] { new { Name = "Guest Two", Email = "guest2@test.local" } });
+            Assert.True(added.IsSuccessStatusCode, added.StatusCode + " " + await added.Content.ReadAsStringAsync());
+            await McuRouterRun.Until(() => client.GetStringAsync("webmeeting/api/v1/scheduled/" + meetingId).Result.Contains("guest2@test.local"));
+            var count = JObject.Parse(await client.GetStringAsync("webmeeting/api/v1/countparticipants/" + meetingId));
+            Assert.Equal(3, (int)count.SelectToken("$..participants"));
+            var removed = await client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, "webmeeting/api/v1/participants/" + meetingId)
+            {
+                Content = JsonContent.Create(new[] { new { Email = "guest2@test.local" } })
+            });
+            Assert.True(removed.IsSuccessStatusCode, await removed.Content.ReadAsStringAsync());
+            await McuRouterRun.Until(() => !client.GetStringAsync("webmeeting/api/v1/scheduled/" + meetingId).Result.Contains("guest2@test.local"));
+
+            // the organizer's report over the period answers (no meeting held: no rows)
+            var report = await client.GetAsync($"webmeeting/api/v1/reports/{organizer.Number}?startDate={DateTime.UtcNow.AddDays(-1):yyyy-MM-dd}&endDate={DateTime.UtcNow.AddDays(1):yyyy-MM-dd}");
+            Assert.True(report.IsSuccessStatusCode, await report.Content.ReadAsStringAsync());
+
+            // deleted: gone from the phone system and from the bridge
+            var deleted = await client.DeleteAsync("webmeeting/api/v1/scheduled/" + meetingId);
+            Assert.True(deleted.IsSuccessStatusCode, await deleted.Content.ReadAsStringAsync());
+            var id = made.Value;
+            await McuRouterRun.Until(() => PhoneSystem.Root.GetByID("S_SCHEDULEDCONF", id) == null);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("webmeeting/api/v1/scheduled/" + meetingId)).StatusCode);
+            made = null;
+
+            // ad hoc: an instant meeting in the organizer's room, named by the organizer's e-mail
+            var adhoc = await client.PostAsync($"webmeeting/api/v1/adhoc?email={organizer.Number}@test.local&extension=&subject=Now", null);
+            var adhocBody = await adhoc.Content.ReadAsStringAsync();
+            Assert.True(adhoc.IsSuccessStatusCode, adhoc.StatusCode + " " + adhocBody);
+            var adhocId = (string)JObject.Parse(adhocBody).SelectToken("$..meetingid");
+            await McuRouterRun.Until(() => client.GetAsync("webmeeting/api/v1/scheduled/" + adhocId).Result.IsSuccessStatusCode);
+            made = McuRouter.MeetingRowsTable.GetByMeetingId(adhocId).Result.Id;
         }
         finally
         {
