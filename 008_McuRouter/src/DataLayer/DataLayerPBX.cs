@@ -1236,13 +1236,13 @@ namespace DataLayer
         }
 
         /// <summary>
-        /// Calls made through an IDataLayer reference land here and throw without logging. They do
-        /// not reach the synchronous public ConvertersUpdateGeolocation above, which only a
-        /// DataLayerPBX-typed reference reaches.
+        /// Calls made through an IDataLayer reference are handed on to the synchronous public
+        /// ConvertersUpdateGeolocation above.
         /// </summary>
         Task IDataLayer.ConvertersUpdateGeolocation(string converterHost, string country, string countryName, string cityName, double? latitude, double? longitude)
         {
-            throw new NotImplementedException();
+            ConvertersUpdateGeolocation(converterHost, country, countryName, cityName, latitude, longitude);
+            return Task.CompletedTask;
         }
 
         /// <summary>

@@ -37,5 +37,17 @@ public class McuRouterClusterTests
         }
     }
 
+    [Fact]
+    public async Task ConverterChannel_RefusedFirst_IsReconnected_AndTheConverterIsStartedAndKeptInTheState()
+    {
+        await McuRouterRun.App;
+        await McuRouterRun.Until(() => Cluster.Connected(McuRouterRun.Converter), 60);
+        Assert.True(Cluster.ChannelAttempts.Count(h => h == McuRouterRun.Converter) >= 2);
+        // on connecting, the bridge sends the converter its start request, and marks it connected in its state
+        await McuRouterRun.Until(() => Cluster.Messages.Any(m => m.Host == McuRouterRun.Converter && m.FromBridge));
+        await McuRouterRun.Until(() => McuRouter.SM.Converters.Get(McuRouterRun.Converter).Result?.Connected == true);
+        await McuRouterRun.Until(() => ((ExternalLine)PhoneSystem.Root.GetDNByNumber(McuRouterRun.Line.Number)).GetPropertyValue("WMCM_SM_CONVERTERS")?.Contains(McuRouterRun.Converter) == true);
+    }
+
     static int Resets(string host) => Cluster.Requests.Count(r => r.Path == "/manager/routerreset" && r.Host == host);
 }

@@ -12,6 +12,7 @@ namespace Backend.Tests.Part008;
 internal static class McuRouterRun
 {
     public const string ApiKey = "api-key-of-the-008-tests";
+    public const string Converter = "conv1.vendor.example";
 
     public static ExternalLine Line { get; private set; }
 
@@ -27,6 +28,10 @@ internal static class McuRouterRun
         Line = ps.GetTenant().CreateExternalLine(gateway, "8" + Random.Shared.Next(1000000, 9999999));
         Line.AuthPassword = "pw" + Guid.NewGuid().ToString("N")[..8];
         Line.SetProperty("WEBRTC_ACTIVE_BRIDGE", "1");
+        // a recording converter of the cluster (the bridge's settings are properties of its line), whose first
+        // channel connection is refused
+        Line.SetProperty("WMCM_CONVERTER_LIST", $$$"""{"{{{Converter}}}":{"id":1,"host":"{{{Converter}}}","port":443,"name":"Converter","enabled":true,"secret":"converter-secret","zone":""}}""");
+        WebMeetingClusterRun.Cluster.RefuseChannels(1);
         Line.Save();
         ps.SetParameter("WEBMEETING_APIKEY", GenericUtilsNet.SecurityUtils.GetBasicAPIKeyHash(ApiKey));
         File.WriteAllText(Path.Combine(GenericUtilsNet.PathUtils.GetAppDataBinPath(), "BRIVOLIAGatewayService.config.json"),
