@@ -49,5 +49,32 @@ public class McuRouterClusterTests
         await McuRouterRun.Until(() => ((ExternalLine)PhoneSystem.Root.GetDNByNumber(McuRouterRun.Line.Number)).GetPropertyValue("WMCM_SM_CONVERTERS")?.Contains(McuRouterRun.Converter) == true);
     }
 
+    [Fact]
+    public async Task Scheduler_PurgesStaleInactiveRoutesEveryMinute_AndTheStoredRouterStateFollows()
+    {
+        await McuRouterRun.App;
+        // the cluster manager (its state loaded and reset) is running
+        await McuRouterRun.Until(() => McuRouter.SM.McuManager?.Started == true);
+        var stale = "stale" + Guid.NewGuid().ToString("N")[..8];
+        var live = "live" + Guid.NewGuid().ToString("N")[..8];
+        await McuRouter.SM.Router.Set(stale, new McuRouter.RouterData(stale, "mcu1.vendor.example", DateTime.UtcNow.AddMinutes(-5), false));
+        await McuRouter.SM.Router.Set(live, new McuRouter.RouterData(live, "mcu1.vendor.example", DateTime.UtcNow.AddMinutes(-5), true));
+        try
+        {
+            await McuRouterRun.Until(() => RouterState().Contains(stale));
+            await McuRouterRun.Until(() => !RouterState().Contains(stale), 75);
+            Assert.Null(await McuRouter.SM.Router.Get(stale));
+            Assert.NotNull(await McuRouter.SM.Router.Get(live));
+            Assert.Contains(live, RouterState());
+        }
+        finally
+        {
+            await McuRouter.SM.Router.Remove(live);
+        }
+    }
+
+    static string RouterState() =>
+        ((ExternalLine)PhoneSystem.Root.GetDNByNumber(McuRouterRun.Line.Number)).GetPropertyValue("WMCM_SM_ROUTER") ?? "";
+
     static int Resets(string host) => Cluster.Requests.Count(r => r.Path == "/manager/routerreset" && r.Host == host);
 }
