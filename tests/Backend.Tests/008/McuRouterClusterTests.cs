@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Backend.Tests.Part067;
 using SOLLAVEX.Configuration;
 using Xunit;
@@ -47,6 +48,14 @@ public class McuRouterClusterTests
         await McuRouterRun.Until(() => Cluster.Messages.Any(m => m.Host == McuRouterRun.Converter && m.FromBridge));
         await McuRouterRun.Until(() => McuRouter.SM.Converters.Get(McuRouterRun.Converter).Result?.Connected == true);
         await McuRouterRun.Until(() => ((ExternalLine)PhoneSystem.Root.GetDNByNumber(McuRouterRun.Line.Number)).GetPropertyValue("WMCM_SM_CONVERTERS")?.Contains(McuRouterRun.Converter) == true);
+
+        // the converter's start reply and its status: load and free instances kept, the status acknowledged
+        await Cluster.SendAsync(McuRouterRun.Converter, new JsonObject { ["notification"] = "start", ["action"] = "reply", ["id"] = 1, ["details"] = new JsonObject { ["version"] = "2.1.0", ["activesessions"] = new JsonArray() } });
+        var before = Cluster.Messages.Count(m => m.Host == McuRouterRun.Converter && m.FromBridge);
+        await Cluster.SendAsync(McuRouterRun.Converter, new JsonObject { ["notification"] = "status", ["action"] = "indication", ["id"] = 2, ["status"] = new JsonObject { ["cpu"] = 7, ["instances"] = 2, ["sessions"] = new JsonObject() } });
+        await McuRouterRun.Until(() => McuRouter.SM.Converters.Get(McuRouterRun.Converter).Result?.Cpu == 7);
+        Assert.Equal(2, (await McuRouter.SM.Converters.Get(McuRouterRun.Converter)).Instances);
+        await McuRouterRun.Until(() => Cluster.Messages.Count(m => m.Host == McuRouterRun.Converter && m.FromBridge) > before);
     }
 
     [Fact]
