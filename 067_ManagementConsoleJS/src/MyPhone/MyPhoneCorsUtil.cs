@@ -75,7 +75,7 @@ internal class MyPhoneCorsUtil : IDisposable
         var config = _phoneSystem.GetParameterValue(AllowWebVisitorOrigin)?.Split(';') ?? [];
 
         using var statsArray = _phoneSystem.InitializeStatistics("S_WEBSITELINK").GetDisposer();
-        var urls = statsArray.Select(stat => stat["pv_cors"].Split(",", StringSplitOptions.RemoveEmptyEntries)).SelectMany(x => x).ToArray();
+        var urls = statsArray.Select(stat => (stat["pv_cors"] ?? "").Split(",", StringSplitOptions.RemoveEmptyEntries)).SelectMany(x => x).ToArray();
         // Union drops exact duplicates and keeps first-seen order, e.g. config a;b with links b,c
         // gives a,b,c.
         return config.Union(urls).ToArray();

@@ -1,0 +1,359 @@
+using _BRIVOLIA.ExtensionUtils.ExternalLinks;
+using ConfigurationManagementModel;
+using ConfigurationManagementModel.Extensions;
+using ExtensionUtils;
+using Microsoft.Extensions.DependencyInjection;
+using SOLLAVEX.Configuration;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using Xunit;
+
+namespace Backend.Tests.Part067;
+
+/// <summary>The web-client extras (click-to-talk, event streams, downloads) and the background jobs, against the program's own host.</summary>
+[Collection(ManagementConsoleCollection.Name)]
+public class ExtrasTests
+{
+    static IPhoneSystem Ps => PhoneSystem.Root;
+
+    static HttpRequestMessage From(string ip, string url, HttpMethod method = null) =>
+        new(method ?? HttpMethod.Get, url) { Headers = { { "X-Forwarded-For", ip } } };
+
+    static string Ip() => $"198.51.100.{Random.Shared.Next(1, 255)}";
+
+    static void Restore(string name, string value)
+    {
+        if (value != null)
+            Ps.SetParameter(name, value);
+        else
+            Ps.GetParameterByName(name)?.Delete();
+    }
+
+    /// <summary>A website link (S_WEBSITELINK record) to the extension; its key is also its route.</summary>
+    static Statistics Link(string dn, string cors = null)
+    {
+        var record = Ps.CreateStatistics("S_WEBSITELINK", "c2c67" + Random.Shared.Next(10000000, 99999999));
+        record["pv_dn"] = dn;
+        record["pv_name"] = "Site 67";
+        if (cors != null)
+            record["pv_cors"] = cors;
+        record.Save();
+        return record;
+    }
+
+    [Fact]
+    public async Task Website_link_gives_click_to_talk_info_configuration_redirect_and_a_visitor_session()
+    {
+        var ext = ManagementConsoleHost.MakeUser("Extras-pw67");
+        var link = Link(ext.Number);
+        try
+        {
+            using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = ManagementConsoleHost.BaseAddress };
+            var ip = Ip();
+            using (var info = JsonDocument.Parse(await (await client.SendAsync(From(ip, "MyPhone/c2cinfo?c2cid=" + link.Key))).Content.ReadAsStringAsync()))
+            {
+                Assert.Equal("Web User", info.RootElement.GetProperty("name").GetString());
+                Assert.False(info.RootElement.GetProperty("isQueue").GetBoolean());
+            }
+            Assert.Equal(HttpStatusCode.NotFound, (await client.SendAsync(From(ip, "MyPhone/c2cinfo?c2cid=nosuchlink67"))).StatusCode);
+
+            var config = await client.SendAsync(From(ip, "MyPhone/config/" + link.Key));
+            var text = await config.Content.ReadAsStringAsync();
+            Assert.True(config.StatusCode == HttpStatusCode.OK, text);
+            Assert.Contains($"\"Link\":\"{link.Key}\"", text);
+
+            var redirect = await client.GetAsync(link.Key);
+            Assert.Equal(HttpStatusCode.Redirect, redirect.StatusCode);
+            Assert.Equal("/callus/#" + link.Key, redirect.Headers.Location?.OriginalString);
+
+            var login = await client.SendAsync(From(ip, $"MyPhone/c2clogin?c2cid={link.Key}&displayname=Visitor67&email=v67@example.com"));
+            text = await login.Content.ReadAsStringAsync();
+            Assert.True(login.StatusCode == HttpStatusCode.OK, text);
+            string token;
+            using (var session = JsonDocument.Parse(text))
+            {
+                Assert.False(string.IsNullOrEmpty(session.RootElement.GetProperty("sessionId").GetString()));
+                token = session.RootElement.GetProperty("token").GetString();
+            }
+            // the visitor's token opens the next session; a forged one is refused
+            Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(From(Ip(), $"MyPhone/c2clogin?c2cid={link.Key}&token={Uri.EscapeDataString(token)}"))).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.SendAsync(From(Ip(), $"MyPhone/c2clogin?c2cid={link.Key}&token=forged67"))).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.SendAsync(From(Ip(), $"MyPhone/c2clogin?c2cid={link.Key}&email=not-a-mail"))).StatusCode);
+        }
+        finally
+        {
+            link.Delete();
+            ext.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task Click_to_call_requests_are_throttled_per_address()
+    {
+        var ip = Ip();
+        using var client = ManagementConsoleHost.Client();
+        var limit = Ps.GetC2cMaxRequestPerPeriod();
+        for (var i = 0; i < limit; i++)
+            Assert.Equal(HttpStatusCode.NotFound, (await client.SendAsync(From(ip, "MyPhone/c2cinfo?c2cid=nosuchlink67"))).StatusCode);
+        Assert.Equal((HttpStatusCode)429, (await client.SendAsync(From(ip, "MyPhone/c2cinfo?c2cid=nosuchlink67"))).StatusCode);
+        Assert.Equal((HttpStatusCode)429, (await client.SendAsync(From(ip, "MyPhone/config/nosuchlink67"))).StatusCode);
+        // another address is not held back
+        Assert.Equal(HttpStatusCode.NotFound, (await client.SendAsync(From(Ip() + "1", "MyPhone/c2cinfo?c2cid=nosuchlink67"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task Password_reset_is_throttled_after_five_tries_from_one_address()
+    {
+        var ip = Ip();
+        using var client = ManagementConsoleHost.Client();
+        HttpRequestMessage Reset()
+        {
+            var request = From(ip, "Reset", HttpMethod.Post);
+            request.Content = new FormUrlEncodedContent([new("Key", "not-a-key"), new("NewPassword", "Newpass-6767")]);
+            return request;
+        }
+        for (var i = 0; i < 5; i++)
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.SendAsync(Reset())).StatusCode);
+        Assert.Equal((HttpStatusCode)429, (await client.SendAsync(Reset())).StatusCode);
+    }
+
+    async Task<(string SessionId, string Pass)> VisitorSession(HttpClient client, Statistics link)
+    {
+        var login = await client.SendAsync(From(Ip(), $"MyPhone/c2clogin?c2cid={link.Key}&login=true&displayname=Visitor67"));
+        var text = await login.Content.ReadAsStringAsync();
+        Assert.True(login.StatusCode == HttpStatusCode.OK, text);
+        using var session = JsonDocument.Parse(text);
+        return (session.RootElement.GetProperty("sessionId").GetString(), session.RootElement.GetProperty("pass").GetString());
+    }
+
+    [Fact]
+    public async Task Event_stream_and_websocket_start_for_a_session_and_refuse_a_wrong_pass()
+    {
+        var ext = ManagementConsoleHost.MakeUser("Extras-pw67");
+        var link = Link(ext.Number);
+        try
+        {
+            using var client = ManagementConsoleHost.Client();
+            client.Timeout = TimeSpan.FromSeconds(30);
+            var (sessionId, pass) = await VisitorSession(client, link);
+
+            using (var wrong = await client.GetAsync($"MyPhone/a.MyPhoneAsyncHandler?sessionId={sessionId}&pass=wrong67", HttpCompletionOption.ResponseHeadersRead))
+                Assert.Equal("NOT AUTH", await new StreamReader(await wrong.Content.ReadAsStreamAsync()).ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(15)));
+
+            (sessionId, pass) = await VisitorSession(client, link);
+            using (var stream = await client.GetAsync($"MyPhone/a.MyPhoneAsyncHandler?sessionId={sessionId}&pass={pass}&eventsource=true", HttpCompletionOption.ResponseHeadersRead))
+            {
+                Assert.Equal("text/event-stream", stream.Content.Headers.ContentType?.MediaType);
+                using var reader = new StreamReader(await stream.Content.ReadAsStreamAsync());
+                var first = await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(15));
+                Assert.Equal("data: START", first);
+            }
+
+            (sessionId, pass) = await VisitorSession(client, link);
+            using var socket = new ClientWebSocket();
+            var ws = new UriBuilder(ManagementConsoleHost.BaseAddress) { Scheme = "ws", Path = "ws/notifications", Query = $"sessionId={sessionId}&pass={pass}" }.Uri;
+            await socket.ConnectAsync(ws, new CancellationTokenSource(15000).Token);
+            var buffer = new byte[1024];
+            var got = await socket.ReceiveAsync(buffer, new CancellationTokenSource(15000).Token);
+            Assert.Equal("START", Encoding.UTF8.GetString(buffer, 0, got.Count));
+            await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, new CancellationTokenSource(15000).Token);
+            // a plain request to the websocket route
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"ws/notifications?sessionId={sessionId}&pass={pass}")).StatusCode);
+        }
+        finally
+        {
+            link.Delete();
+            ext.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task Website_link_origins_are_allowed_by_cors_also_beside_a_link_without_origins()
+    {
+        var ext = ManagementConsoleHost.MakeUser("Extras-pw67");
+        // a scheduled conference's audio link (049) has no origins
+        var audio = Link("*67");
+        var site = "https://site" + Random.Shared.Next(1000, 9999) + ".example";
+        var link = Link(ext.Number, site + ",https://other67.example");
+        try
+        {
+            using var client = ManagementConsoleHost.Client();
+            async Task<string> Allowed(string origin)
+            {
+                var request = From(Ip(), "MyPhone/c2cinfo?c2cid=" + link.Key);
+                request.Headers.Add("Origin", origin);
+                var answer = await client.SendAsync(request);
+                return answer.Headers.TryGetValues("Access-Control-Allow-Origin", out var v) ? v.Single() : null;
+            }
+            Assert.Equal(site, await Allowed(site));
+            Assert.Null(await Allowed("https://elsewhere67.example"));
+        }
+        finally
+        {
+            link.Delete();
+            audio.Delete();
+            ext.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task Messaging_provider_icon_is_served_to_a_client_session()
+    {
+        var tag = "prov67" + Guid.NewGuid().ToString("N")[..8];
+        var folder = Path.Combine(GenericUtilsNet.PathUtils.GetAppDataInstancePath(), "Data", "Http", "Templates", "messaging");
+        Directory.CreateDirectory(folder);
+        var template = Path.Combine(folder, tag + ".xml");
+        File.WriteAllText(Path.Combine(folder, tag + ".png"), "icon " + tag);
+        File.WriteAllText(template, $"<template><header><name>{tag}</name><type>messaging-template</type><description>ZZ</description><image>{tag}.png</image></header>"
+            + $"<data><sms><field name=\"ProviderType\">{tag}</field></sms></data></template>");
+        try
+        {
+            await using var user = await Part049.ChatClient.New();
+            using var client = ManagementConsoleHost.Client();
+            var url = $"MyPhone/providericon?encodedProvider={tag}&sessionId={user.Channel.SessionId}";
+            var icon = await client.GetAsync(url);
+            for (var i = 0; i < 50 && icon.StatusCode == HttpStatusCode.NotFound; i++)
+            {
+                await Task.Delay(100);
+                icon = await client.GetAsync(url);
+            }
+            Assert.Equal(HttpStatusCode.OK, icon.StatusCode);
+            Assert.Equal("icon " + tag, await icon.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"MyPhone/providericon?encodedProvider=none{tag}&sessionId={user.Channel.SessionId}")).StatusCode);
+        }
+        finally
+        {
+            File.Delete(template);
+            File.Delete(Path.Combine(folder, tag + ".png"));
+        }
+    }
+
+    [Fact]
+    public async Task Recording_is_downloaded_by_its_participant_and_by_a_shared_link()
+    {
+        var root = Ps.GetParameterValue("CALLRECORDSROOT");
+        var env = new Part003.RecordingsEnv();
+        try
+        {
+            await using var user = await Part049.ChatClient.New(e => e.SetMyPhoneShowRecordings(true));
+            await using var other = await Part049.ChatClient.New(e => e.SetMyPhoneShowRecordings(true));
+            var url = $"67/{Guid.NewGuid():N}.wav";
+            var id = await env.AddRecording(url, 1, 0, Part003.RecordingsEnv.Bytes(67),
+                Part003.RecordingsEnv.Party(true, user.Number, did: user.Number), Part003.RecordingsEnv.Party(false, "5550167"));
+            var missing = await env.AddRecording($"67/{Guid.NewGuid():N}.wav", 2, 0, null, Part003.RecordingsEnv.Party(true, user.Number, did: user.Number));
+            using var client = ManagementConsoleHost.Client();
+
+            var wav = await client.GetAsync($"MyPhone/downloadRecording/{id}?sessionId={user.Channel.SessionId}");
+            Assert.Equal(HttpStatusCode.OK, wav.StatusCode);
+            Assert.Equal("audio/wav", wav.Content.Headers.ContentType?.MediaType);
+            Assert.Equal(Part003.RecordingsEnv.Bytes(67), await wav.Content.ReadAsByteArrayAsync());
+            // not a participant of it; a row without its file
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"MyPhone/downloadRecording/{id}?sessionId={other.Channel.SessionId}")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"MyPhone/downloadRecording/{missing}?sessionId={user.Channel.SessionId}")).StatusCode);
+
+            var links = ManagementConsoleHost.Host.Services.GetRequiredService<IRecordingExternalLinkService>();
+            var shared = await client.SendAsync(From(Ip(), "Recording/" + links.GetTokenFromFile(url, TimeSpan.FromDays(1))));
+            Assert.Equal(HttpStatusCode.OK, shared.StatusCode);
+            Assert.Equal(Part003.RecordingsEnv.Bytes(67), await shared.Content.ReadAsByteArrayAsync());
+            Assert.Equal(HttpStatusCode.NotFound, (await client.SendAsync(From(Ip(), "Recording/" + links.GetTokenFromFile("67/none.wav", TimeSpan.FromDays(1))))).StatusCode);
+        }
+        finally
+        {
+            env.Dispose();
+            Restore("CALLRECORDSROOT", root);
+        }
+    }
+
+    /// <summary>Changes the parameter twice (an existing parameter's change is what the used-space service hears).</summary>
+    static void Touch(string name)
+    {
+        Ps.SetParameter(name, Guid.NewGuid().ToString("N"));
+        Ps.SetParameter(name, Guid.NewGuid().ToString("N"));
+    }
+
+    static async Task<string> Changed(string name, string from)
+    {
+        for (var i = 0; i < 150 && Ps.GetParameterValue(name) == from; i++)
+            await Task.Delay(100);
+        return Ps.GetParameterValue(name);
+    }
+
+    [Fact]
+    public async Task Used_space_triggers_run_the_size_jobs_of_recordings_chats_and_logs()
+    {
+        var names = new[] { "CALLRECORDSROOT", "RECORDINGS_USED_SPACE", "CHATS_USED_SPACE", "LOGS_USED_SPACE", "RECORDINGS_USED_SPACE_TRIGGER", "CHATS_USED_SPACE_TRIGGER", "LOGS_USED_SPACE_TRIGGER" };
+        var before = names.ToDictionary(n => n, n => Ps.GetParameterValue(n));
+        var id = "size67-" + Guid.NewGuid().ToString("N");
+        var recordings = Path.Combine(TestEnvironment.AppData, id);
+        Directory.CreateDirectory(Path.Combine(recordings, "100"));
+        File.WriteAllBytes(Path.Combine(recordings, "100", "a.wav"), new byte[1000]);
+        File.WriteAllBytes(Path.Combine(recordings, "b.wav"), new byte[234]);
+        var chats = Path.Combine(GenericUtilsNet.PathUtils.GetAppDataInstancePath(), "Data", "Chat", id);
+        var logs = Path.Combine(GenericUtilsNet.PathUtils.GetAppDataInstancePath(), "Data", "Logs", id);
+        foreach (var folder in new[] { chats, logs })
+        {
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, "x.bin"), new byte[50_000]);
+        }
+        try
+        {
+            _ = ManagementConsoleHost.Host;
+            Ps.SetParameter("CALLRECORDSROOT", recordings);
+            foreach (var name in new[] { "RECORDINGS_USED_SPACE", "CHATS_USED_SPACE", "LOGS_USED_SPACE" })
+            {
+                Ps.SetParameter(name, "-1");
+                Touch(name + "_TRIGGER");
+            }
+            Assert.Equal("1234", await Changed("RECORDINGS_USED_SPACE", "-1"));
+            Assert.True(ulong.Parse(await Changed("CHATS_USED_SPACE", "-1")) >= 50_000);
+            Assert.True(ulong.Parse(await Changed("LOGS_USED_SPACE", "-1")) >= 50_000);
+        }
+        finally
+        {
+            foreach (var (name, value) in before)
+                Restore(name, value);
+            foreach (var folder in new[] { recordings, chats, logs })
+                Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public async Task Firmware_cleanup_job_removes_unused_firmware_files_when_enabled()
+    {
+        var names = new[] { "PROVISIONING_FOLDER", "FIRMWARE_AUTO_CLEANUP" };
+        var before = names.ToDictionary(n => n, n => Ps.GetParameterValue(n));
+        var secret = "fw67" + Guid.NewGuid().ToString("N")[..10];
+        var scheduler = await ManagementConsoleHost.Host.Services.GetRequiredService<Quartz.ISchedulerFactory>().GetScheduler();
+        var keys = await scheduler.GetJobKeys(Quartz.Impl.Matchers.GroupMatcher<Quartz.JobKey>.AnyGroup());
+        Quartz.JobKey job = null;
+        foreach (var key in keys)
+            if ((await scheduler.GetJobDetail(key))?.JobType.Name == "FirmwareCleanup")
+                job = key;
+        Assert.NotNull(job);
+        try
+        {
+            Ps.SetParameter("PROVISIONING_FOLDER", secret);
+            var vendor = Path.Combine(Ps.GetProvisioningPath(), "firmware", "acme67");
+            Directory.CreateDirectory(vendor);
+            File.WriteAllText(Path.Combine(vendor, "old.bin"), "old");
+            File.WriteAllText(Path.Combine(vendor, "settings.xml"), "<x/>");
+            Ps.SetParameter("FIRMWARE_AUTO_CLEANUP", "1");
+            await scheduler.TriggerJob(job);
+            for (var i = 0; i < 100 && File.Exists(Path.Combine(vendor, "old.bin")); i++)
+                await Task.Delay(100);
+            Assert.False(File.Exists(Path.Combine(vendor, "old.bin")));
+            Assert.True(File.Exists(Path.Combine(vendor, "settings.xml")));
+        }
+        finally
+        {
+            var path = Ps.GetProvisioningPath();
+            foreach (var (name, value) in before)
+                Restore(name, value);
+            if (Directory.Exists(path))
+                Directory.Delete(path, true);
+        }
+    }
+}
