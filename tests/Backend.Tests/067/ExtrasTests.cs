@@ -356,4 +356,59 @@ public class ExtrasTests
                 Directory.Delete(path, true);
         }
     }
+
+    [Fact]
+    public async Task Bulk_archive_from_the_recordings_api_moves_the_chosen_recording_to_the_archive_storage()
+    {
+        var names = new[] { "CALLRECORDSROOT", GenericUtilsNet.ParameterDefinitions.RemoteStorage.Name, "REC_REMOTE_ENABLE", "REC_REMOTE_FOLDER" };
+        var before = names.ToDictionary(n => n, n => Ps.GetParameterValue(n));
+        using var ftp = new Part015.FtpServerFixture();
+        var env = new Part003.RecordingsEnv();
+        var owner = ManagementConsoleHost.MakeUser("Extras-pw67");
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(ftp.Root, "archive"));
+            new _BRIVOLIA.Filesystem.LocationSettings
+            {
+                FileSystemType = _BRIVOLIA.Filesystem.FileSystemType.Ftp, FtpPath = ftp.Url("archive"),
+                FtpUser = Part015.FtpServerFixture.User, FtpPassword = Part015.FtpServerFixture.Password
+            }.Write(Ps);
+            _BRIVOLIA.Filesystem.RemoteStorageService.SetEnabled(Ps, _BRIVOLIA.Filesystem.RemoteStorageSubsystem.REC, true, null);
+            _BRIVOLIA.Filesystem.RemoteStorageService.SetFolder(Ps, _BRIVOLIA.Filesystem.RemoteStorageSubsystem.REC, "Rec", null);
+            var url = $"67/{Guid.NewGuid():N}.wav";
+            var id = await env.AddRecording(url, 3, 0, Part003.RecordingsEnv.Bytes(671), Part003.RecordingsEnv.Party(true, "100"));
+
+            var group = Ps.RootGroup();
+            if (group == null)
+            {
+                group = Ps.GetTenant().CreateGroup("__DEFAULT__",
+                    [.. new[] { "system_owners", "system_admins", "group_owners", "managers", "receptionists", "users" }.Select(r => new RoleDescription { Name = r, RightsData = $"<role name=\"{r}\"/>" })]);
+                group.Save();
+            }
+            owner.GroupMembership = [.. owner.GroupMembership.Where(m => m.Group?.ID != group.ID), group.CreateGroupMember(owner, "<role name=\"system_owners\"/>")];
+            owner.Save();
+            using var client = ManagementConsoleHost.Client();
+            var signIn = await client.PostAsJsonAsync("webclient/api/Login/GetAccessToken", new { Username = owner.Number, Password = "Extras-pw67" });
+            using var body = JsonDocument.Parse(await signIn.Content.ReadAsStringAsync());
+            var token = body.RootElement.EnumerateObject().First(p => p.Name.Equals("Token", StringComparison.OrdinalIgnoreCase)).Value.GetProperty("access_token").GetString();
+            var archive = new HttpRequestMessage(HttpMethod.Post, "xapi/v1/Recordings/Pbx.BulkRecordingsArchive") { Content = JsonContent.Create(new { ids = new[] { id } }) };
+            archive.Headers.Authorization = new("Bearer", token);
+            var answer = await client.SendAsync(archive);
+            Assert.True(answer.StatusCode == HttpStatusCode.NoContent, await answer.Content.ReadAsStringAsync());
+
+            var moved = Path.Combine(ftp.Root, "archive", "Rec", url);
+            for (var i = 0; i < 100 && !(await env.Row(id))!.Value.Archived; i++)
+                await Task.Delay(100);
+            Assert.True((await env.Row(id))!.Value.Archived);
+            Assert.Equal(Part003.RecordingsEnv.Bytes(671), File.ReadAllBytes(moved));
+            Assert.False(File.Exists(Path.Combine(env.Folder, url)));
+        }
+        finally
+        {
+            owner.Delete();
+            env.Dispose();
+            foreach (var (name, value) in before)
+                Restore(name, value);
+        }
+    }
 }
