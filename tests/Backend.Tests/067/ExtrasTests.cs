@@ -140,11 +140,14 @@ public class ExtrasTests
             client.Timeout = TimeSpan.FromSeconds(30);
             var (sessionId, pass) = await VisitorSession(client, link);
 
-            using (var wrong = await client.GetAsync($"MyPhone/a.MyPhoneAsyncHandler?sessionId={sessionId}&pass=wrong67", HttpCompletionOption.ResponseHeadersRead))
+            // each stream on a connection of its own
+            using (var streams = ManagementConsoleHost.Client())
+            using (var wrong = await streams.GetAsync($"MyPhone/a.MyPhoneAsyncHandler?sessionId={sessionId}&pass=wrong67", HttpCompletionOption.ResponseHeadersRead))
                 Assert.Equal("NOT AUTH", await new StreamReader(await wrong.Content.ReadAsStreamAsync()).ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(15)));
 
             (sessionId, pass) = await VisitorSession(client, link);
-            using (var stream = await client.GetAsync($"MyPhone/a.MyPhoneAsyncHandler?sessionId={sessionId}&pass={pass}&eventsource=true", HttpCompletionOption.ResponseHeadersRead))
+            using (var streams = ManagementConsoleHost.Client())
+            using (var stream = await streams.GetAsync($"MyPhone/a.MyPhoneAsyncHandler?sessionId={sessionId}&pass={pass}&eventsource=true", HttpCompletionOption.ResponseHeadersRead))
             {
                 Assert.Equal("text/event-stream", stream.Content.Headers.ContentType?.MediaType);
                 using var reader = new StreamReader(await stream.Content.ReadAsStreamAsync());
