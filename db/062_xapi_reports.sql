@@ -9,8 +9,9 @@ CREATE TABLE IF NOT EXISTS grp (idgrp integer PRIMARY KEY);
 ALTER TABLE grp ADD COLUMN IF NOT EXISTS fkiddn integer;
 ALTER TABLE grp ADD COLUMN IF NOT EXISTS name varchar;
 
+-- Is the value one of the words of the list (blank: any)? No backslash in these files: 029 builds its instance script from them as MSBuild items, which turn \ into /.
 CREATE OR REPLACE FUNCTION rpt_in_words(value varchar, list text) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$
-    SELECT COALESCE(btrim(list), '') = '' OR value = ANY (regexp_split_to_array(btrim(list), '[\s,]+'))
+    SELECT COALESCE(btrim(list), '') = '' OR value = ANY (regexp_split_to_array(btrim(list), '[[:space:],]+'))
 $$;
 
 -- Is the number a member of one of the groups (group numbers; blank: any)?

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using ExtensionUtils;
 using GenericUtilsNet;
 using Xunit;
 
@@ -187,10 +188,14 @@ public class SettingsCostsNetworkTests
     public async Task The_on_board_MCU_data_is_read_from_the_bridge_and_a_second_request_refused_while_one_is_in_progress()
     {
         var ps = XapiHost.Ps;
-        var gateway = new SOLLAVEX.Configuration.Gateway { Name = "62cd mcu bridge" };
-        var line = ps.GetTenant().CreateExternalLine(gateway, "62873");
+        // the system's bridge is the first line marked as one (another part's test may have made it): its MCU state is set back after
+        var existing = ps.GetExternalLines().FirstOrDefault(x => x.IsWebmeetingBridge());
+        var gateway = existing == null ? new SOLLAVEX.Configuration.Gateway { Name = "62cd mcu bridge" } : null;
+        var line = existing ?? ps.GetTenant().CreateExternalLine(gateway, "62873");
+        var before = (Mcus: line.GetPropertyValue(ParameterDefinitions.OnBoardMcus.Name), Request: line.GetPropertyValue(ParameterDefinitions.OnBoardMCURequest.Name));
         line.SetProperty("WEBRTC_ACTIVE_BRIDGE", "1");
         line.SetProperty(ParameterDefinitions.OnBoardMcus.Name, """{ "m627": { "Fqdn": "mcu627.test.local", "Cpu": 27 } }""");
+        line.DeleteProperty(ParameterDefinitions.OnBoardMCURequest.Name);
         line.Save();
         using var client = XapiHost.Client();
         try
@@ -214,8 +219,18 @@ public class SettingsCostsNetworkTests
         }
         finally
         {
-            line.Delete();
-            gateway.Delete();
+            if (existing == null)
+            {
+                line.Delete();
+                gateway.Delete();
+            }
+            else
+            {
+                line = ps.GetByID<SOLLAVEX.Configuration.ExternalLine>(line.ID);
+                foreach (var (name, value) in new[] { (ParameterDefinitions.OnBoardMcus.Name, before.Mcus), (ParameterDefinitions.OnBoardMCURequest.Name, before.Request) })
+                    if (value == null) line.DeleteProperty(name); else line.SetProperty(name, value);
+                line.Save();
+            }
         }
     }
 }
