@@ -216,9 +216,9 @@ public class CallHistoryReceiverTests
         finally
         {
             await ReceiverHost.CleanUp(chid, extension, line);
+            // removed, not left empty: the call types are read back by position (058's CallTypesInfo)
             using var mobile = Ps.CreateStatistics("S_REPORTERCONFIG", "Mobile");
-            mobile.clearall();
-            mobile.update();
+            mobile.Delete();
         }
     }
 

@@ -103,13 +103,15 @@ public class VoiceMailTests
 public class PlayTests(Part015.FtpServerFixture ftp) : IClassFixture<Part015.FtpServerFixture>
 {
     /// <summary>The route point whose phone plays files, and its registration.</summary>
-    static (SOLLAVEX.Configuration.RoutePoint, SOLLAVEX.Configuration.RegistrarRecord) PlayService()
+    static (SOLLAVEX.Configuration.RoutePoint, SOLLAVEX.Configuration.RegistrarRecord, bool Made) PlayService()
     {
-        var rp = SOLLAVEX.Configuration.PhoneSystem.Root.GetTenant().CreateRoutePoint("PlayFile", "");
-        rp.Save();
+        // the system's route point where there is one (025's adjuster makes it with the other predefined ones), else the test's own
+        var rp = SOLLAVEX.Configuration.PhoneSystem.Root.GetDNByNumber("PlayFile") as SOLLAVEX.Configuration.RoutePoint;
+        var made = rp == null;
+        if (made) (rp = SOLLAVEX.Configuration.PhoneSystem.Root.GetTenant().CreateRoutePoint("PlayFile", "")).Save();
         var phone = new SOLLAVEX.Configuration.RegistrarRecord { DN = rp, Contact = "sip:PlayFile@127.0.0.1:5062" };
         phone.Save();
-        return (rp, phone);
+        return (rp, phone, made);
     }
 
     /// <summary>The files the phone was asked to play for the extension.</summary>
@@ -124,7 +126,7 @@ public class PlayTests(Part015.FtpServerFixture ftp) : IClassFixture<Part015.Ftp
         var root = Directory.CreateTempSubdirectory("rec049").FullName;
         using var _ = Fixtures.Parameters(("CALLRECORDSROOT", root));
         var id = await RecordingTests.Recording(day, a.Number);
-        var (rp, phone) = PlayService();
+        var (rp, phone, made) = PlayService();
         try
         {
             var file = Path.Combine(root, await Fixtures.Scalar<string>("select recording_url from recordings where id_recording=$1", id));
@@ -140,7 +142,7 @@ public class PlayTests(Part015.FtpServerFixture ftp) : IClassFixture<Part015.Ftp
             await Fixtures.Sql("delete from recordings where id_recording=$1", id);
             Directory.Delete(root, true);
             phone.Delete();
-            rp.Delete();
+            if (made) rp.Delete();
         }
     }
 
@@ -168,7 +170,7 @@ public class PlayTests(Part015.FtpServerFixture ftp) : IClassFixture<Part015.Ftp
         new _BRIVOLIA.Filesystem.LocationSettings { FileSystemType = _BRIVOLIA.Filesystem.FileSystemType.Ftp, FtpPath = ftp.Url("archive"), FtpUser = Part015.FtpServerFixture.User, FtpPassword = Part015.FtpServerFixture.Password }.Write(ps);
         _BRIVOLIA.Filesystem.RemoteStorageService.SetEnabled(ps, _BRIVOLIA.Filesystem.RemoteStorageSubsystem.VMAIL, true, null);
         _BRIVOLIA.Filesystem.RemoteStorageService.SetFolder(ps, _BRIVOLIA.Filesystem.RemoteStorageSubsystem.VMAIL, "Vm", null);
-        var (rp, phone) = PlayService();
+        var (rp, phone, made) = PlayService();
         var inBox = VoiceMail(a.Number, false);
         var archived = VoiceMail(a.Number, true);
         try
@@ -194,7 +196,7 @@ public class PlayTests(Part015.FtpServerFixture ftp) : IClassFixture<Part015.Ftp
             inBox.Delete();
             archived.Delete();
             phone.Delete();
-            rp.Delete();
+            if (made) rp.Delete();
             Directory.Delete(root, true);
         }
     }
