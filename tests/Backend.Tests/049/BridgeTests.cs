@@ -194,6 +194,25 @@ public class BridgeTests
     }
 
     [Fact]
+    public async Task BridgeLineReadsConversationsByGidAndAUserMayNot()
+    {
+        await using var a = await ChatClient.New();
+        await using var b = await ChatClient.New();
+        await ChatSwitch.On(a);
+        Assert.True((await a.Request<ResponseAcknowledge>(new RequestSendChatMessage { Message = "read by the bridge", Recipients = { new ChatRecipient { ExtNumber = b.Number } } })).Success);
+        var idCnv = (await b.Message("read by the bridge")).IdConversation!.Value;
+        var gid = await Fixtures.Scalar<string>("select cnv_gid from chat_conversation where id=$1", idCnv);
+        await using var line = await Line.Open(GatewayType.BridgeMaster, ("REMOTEPBX_PUBLISH", "1"));
+        Assert.True(line.Channel.IsAuthenticated, line.Info?.ValidationMessage);
+
+        var got = Assert.Single((await line.Request<ResponseGetConversations>(new RequestGetConversations { CnvGids = { gid } })).Conversations);
+        Assert.Equal(idCnv, got.IdConversation);
+        Assert.Equal(new[] { a.Number, b.Number }, got.Recipients.Select(r => r.Recipient.ExtNumber).Order());
+        // only a line to another phone system lists conversations
+        Assert.Equal(ErrorCodes.NoPermission, (await a.Request<ResponseAcknowledge>(new RequestGetConversations { CnvGids = { gid } })).ErrorType);
+    }
+
+    [Fact]
     public async Task BridgeLineLogsInToItsPublisherButGetsNoReceiverWithoutALicence()
     {
         // the other phone system, which a receiver would log in to
