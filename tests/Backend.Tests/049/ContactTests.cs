@@ -110,6 +110,29 @@ public class ContactTests
     }
 
     [Fact]
+    public async Task CompanyContactIsReadonlyInMultiCompanyMode()
+    {
+        await using var a = await Client.LogIn();
+        var entry = CompanyEntry(Name(), Fixtures.Number());
+        var before = PhoneSystem.Root.GetParameterValue("MULTICOMPANYMODE");
+        try
+        {
+            PhoneSystem.Root.SetParameter("MULTICOMPANYMODE", "1");
+            var update = new RequestUpdateContact { Action = ActionType.Updated, NewContact = new Contact { Id = entry.ID, FirstName = "New", ContactType = ContactType.CompanyPhonebook } };
+            ResponseAcknowledge refused = null;
+            for (var i = 0; i < 50 && refused?.ErrorType != ErrorCodes.NoPermission; i++, await Task.Delay(100))
+                refused = await a.Request<ResponseAcknowledge>(update);
+            Assert.Equal(ErrorCodes.NoPermission, refused.ErrorType);
+            Assert.Equal("Ada", PhoneSystem.Root.GetByID<PhoneBookEntry>(entry.ID).FirstName);
+        }
+        finally
+        {
+            PhoneSystem.Root.SetParameter("MULTICOMPANYMODE", before ?? "0");
+            entry.Delete();
+        }
+    }
+
+    [Fact]
     public async Task Microsoft365ContactGoesThroughTheGraphFactory()
     {
         await using var a = await Client.LogIn();
