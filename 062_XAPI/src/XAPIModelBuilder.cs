@@ -1145,6 +1145,13 @@ public static class XAPIModelBuilder
         builder.Singleton<XPhonesSettings>("PhonesSettings");
         builder.Singleton<XOfficeHours>("OfficeHours");
         builder.Singleton<XPhoneBookSettings>("PhoneBookSettings");
+        // Its enum values go by the names its controller writes, not by the first names 002 declares for the same values.
+        builder.EnumType<TypeOfPhoneBookResolving>().Member(TypeOfPhoneBookResolving.Disabled).Name = nameof(TypeOfPhoneBookResolving.Disabled);
+        builder.EnumType<TypeOfPhoneBookResolving>().Member(TypeOfPhoneBookResolving.Accurate).Name = nameof(TypeOfPhoneBookResolving.Accurate);
+        builder.EnumType<TypeOfPhoneBookResolving>().Member(TypeOfPhoneBookResolving.PartialMatch).Name = nameof(TypeOfPhoneBookResolving.PartialMatch);
+        builder.EnumType<TypeOfPhoneBookDisplay>().Member(TypeOfPhoneBookDisplay.FirstLast).Name = nameof(TypeOfPhoneBookDisplay.FirstLast);
+        builder.EnumType<TypeOfPhoneBookDisplay>().Member(TypeOfPhoneBookDisplay.LastFirst).Name = nameof(TypeOfPhoneBookDisplay.LastFirst);
+        builder.EnumType<TypeOfPhoneBookAddQueueName>().Member(TypeOfPhoneBookAddQueueName.Disabled).Name = nameof(TypeOfPhoneBookAddQueueName.Disabled);
         builder.Singleton<XEmergencyNotificationsSettings>("EmergencyNotificationsSettings");
         builder.Singleton<XCallTypesSettings>("CallTypesSettings");
         builder.Singleton<XLoggingSettings>("LoggingSettings");
