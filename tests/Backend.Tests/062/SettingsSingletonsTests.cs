@@ -32,21 +32,36 @@ public class SettingsSingletonsTests
     [InlineData("GeneralSettingsForPbx", "BusyMonitorTimeout", "627", "5")]
     [InlineData("PhonesSettings", "FanvilUpdateInterval", "627", "2")]
     [InlineData("CallTypesSettings", "Local", "{\"Prefix\":\"627\",\"DigitsLength\":\"7\"}", "{\"Prefix\":\"6a\"}")]
-    public async Task A_singleton_writes_the_supplied_field_is_audited_and_refuses_a_value_out_of_range(string singleton, string field, string value, string refused)
+    [InlineData("CodecsSettings", "LocalCodecList", "[\"G722\",\"PCMU\"]", "[\"X627\"]")]
+    [InlineData("PhoneBookSettings", "ResolvingLength", "9", "5", "\"ResolvingType\":\"PartialMatch\"")]
+    [InlineData("MusicOnHoldSettings", "MusicOnHoldRandomize", "true", "\"missing627.wav\"", "\"MusicOnHoldRandomizePerCall\":true", "MusicOnHold1")]
+    // Its time zone is left alone: a found one would be handed to the OS (the refused one is not found, so it never is).
+    [InlineData("OfficeHours", "SystemLanguage", "\"FR\"", "\"999\"", null, "TimeZoneId")]
+    // Its controller refuses no value.
+    [InlineData("LoggingSettings", "KeepLogsDays", "27", null, "\"KeepLogs\":true")]
+    public async Task A_singleton_writes_the_supplied_field_is_audited_and_refuses_a_value_out_of_range(string singleton, string field, string value, string refused, string with = null, string refusedField = null)
     {
         using var kept = new ParametersKept();
+        // The codecs an installed phone system holds, the only ones a codec list takes.
+        var codecs = new[] { "G722", "PCMU" }.Where(c => XapiHost.Ps.GetCodecByRFCName(c) == null).Select(c => new SOLLAVEX.Configuration.Codec { RFCName = c }).ToArray();
+        foreach (var codec in codecs) codec.Save();
+        // Fields supplied with the one checked.
+        var others = JsonDocument.Parse($"{{{with}}}").RootElement;
         var db = XapiHost.Services.GetRequiredService<NpgsqlDataSource>();
-        await using (var max = db.CreateCommand("SELECT coalesce(max(id), 0) FROM audit_log"))
+        try
         {
+            await using var max = db.CreateCommand("SELECT coalesce(max(id), 0) FROM audit_log");
             var start = Convert.ToInt64(await max.ExecuteScalarAsync());
             using var client = XapiHost.Client();
             var before = JsonDocument.Parse(await client.GetStringAsync($"/xapi/v1/{singleton}")).RootElement;
-            var patch = await client.PatchAsync($"/xapi/v1/{singleton}", Json($$"""{ "{{field}}": {{value}} }"""));
+            var patch = await client.PatchAsync($"/xapi/v1/{singleton}", Json($$"""{ "{{field}}": {{value}}{{(with == null ? "" : ", " + with)}} }"""));
             Assert.True(patch.IsSuccessStatusCode, $"{(int)patch.StatusCode} {await patch.Content.ReadAsStringAsync()}");
             var after = JsonDocument.Parse(await client.GetStringAsync($"/xapi/v1/{singleton}")).RootElement;
             Assert.Equal(value, after.GetProperty(field).GetRawText());
-            // Only the supplied field changed.
-            foreach (var p in before.EnumerateObject().Where(p => p.Name != field && !p.Name.StartsWith('@') && p.Name != "UsedSpace"))
+            foreach (var p in others.EnumerateObject())
+                Assert.Equal(p.Value.GetRawText(), after.GetProperty(p.Name).GetRawText());
+            // Only the supplied fields changed.
+            foreach (var p in before.EnumerateObject().Where(p => p.Name != field && !others.TryGetProperty(p.Name, out _) && !p.Name.StartsWith('@') && p.Name != "UsedSpace"))
                 Assert.Equal(p.Value.GetRawText(), after.GetProperty(p.Name).GetRawText());
 
             // The change is audited (written in the background).
@@ -56,14 +71,22 @@ public class SettingsSingletonsTests
             for (var i = 0; i < 100 && Convert.ToInt64(await audited.ExecuteScalarAsync()) == 0; i++) await Task.Delay(100);
             Assert.NotEqual(0L, Convert.ToInt64(await audited.ExecuteScalarAsync()));
 
-            var bad = await client.PatchAsync($"/xapi/v1/{singleton}", Json($$"""{ "{{field}}": {{refused}} }"""));
-            Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
-            Assert.Equal(value, JsonDocument.Parse(await client.GetStringAsync($"/xapi/v1/{singleton}")).RootElement.GetProperty(field).GetRawText());
+            if (refused != null)
+            {
+                var bad = await client.PatchAsync($"/xapi/v1/{singleton}", Json($$"""{ "{{refusedField ?? field}}": {{refused}} }"""));
+                Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
+                var unchanged = JsonDocument.Parse(await client.GetStringAsync($"/xapi/v1/{singleton}")).RootElement;
+                Assert.Equal(after.GetProperty(refusedField ?? field).GetRawText(), unchanged.GetProperty(refusedField ?? field).GetRawText());
+            }
 
             await using var clean = db.CreateCommand("DELETE FROM audit_log WHERE id > @start AND new_data LIKE @data");
             clean.Parameters.AddWithValue("start", start);
             clean.Parameters.AddWithValue("data", $"%{field}%{value}%");
             await clean.ExecuteNonQueryAsync();
+        }
+        finally
+        {
+            foreach (var codec in codecs) codec.Delete();
         }
     }
 
