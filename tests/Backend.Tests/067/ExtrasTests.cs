@@ -360,40 +360,53 @@ public class ExtrasTests
         }
     }
 
+    /// <summary>Makes the user a system owner (role GlobalAdmin, which the recordings API asks) and signs it in.</summary>
+    static async Task<string> OwnerToken(HttpClient client, Extension owner)
+    {
+        var group = Ps.RootGroup();
+        if (group == null)
+        {
+            group = Ps.GetTenant().CreateGroup("__DEFAULT__",
+                [.. new[] { "system_owners", "system_admins", "group_owners", "managers", "receptionists", "users" }.Select(r => new RoleDescription { Name = r, RightsData = $"<role name=\"{r}\"/>" })]);
+            group.Save();
+        }
+        owner.GroupMembership = [.. owner.GroupMembership.Where(m => m.Group?.ID != group.ID), group.CreateGroupMember(owner, "<role name=\"system_owners\"/>")];
+        owner.Save();
+        var signIn = await client.PostAsJsonAsync("webclient/api/Login/GetAccessToken", new { Username = owner.Number, Password = "Extras-pw67" });
+        using var body = JsonDocument.Parse(await signIn.Content.ReadAsStringAsync());
+        return body.RootElement.EnumerateObject().First(p => p.Name.Equals("Token", StringComparison.OrdinalIgnoreCase)).Value.GetProperty("access_token").GetString();
+    }
+
+    static readonly string[] ArchiveSettings = ["CALLRECORDSROOT", GenericUtilsNet.ParameterDefinitions.RemoteStorage.Name, "REC_REMOTE_ENABLE", "REC_REMOTE_FOLDER"];
+
+    /// <summary>Recording archiving on (REC remote storage): the FTP server's folder archive/Rec.</summary>
+    static void ArchiveOnFtp(Part015.FtpServerFixture ftp)
+    {
+        Directory.CreateDirectory(Path.Combine(ftp.Root, "archive"));
+        new _BRIVOLIA.Filesystem.LocationSettings
+        {
+            FileSystemType = _BRIVOLIA.Filesystem.FileSystemType.Ftp, FtpPath = ftp.Url("archive"),
+            FtpUser = Part015.FtpServerFixture.User, FtpPassword = Part015.FtpServerFixture.Password
+        }.Write(Ps);
+        _BRIVOLIA.Filesystem.RemoteStorageService.SetEnabled(Ps, _BRIVOLIA.Filesystem.RemoteStorageSubsystem.REC, true, null);
+        _BRIVOLIA.Filesystem.RemoteStorageService.SetFolder(Ps, _BRIVOLIA.Filesystem.RemoteStorageSubsystem.REC, "Rec", null);
+    }
+
     [Fact]
     public async Task Bulk_archive_from_the_recordings_api_moves_the_chosen_recording_to_the_archive_storage()
     {
-        var names = new[] { "CALLRECORDSROOT", GenericUtilsNet.ParameterDefinitions.RemoteStorage.Name, "REC_REMOTE_ENABLE", "REC_REMOTE_FOLDER" };
-        var before = names.ToDictionary(n => n, n => Ps.GetParameterValue(n));
+        var before = ArchiveSettings.ToDictionary(n => n, n => Ps.GetParameterValue(n));
         using var ftp = new Part015.FtpServerFixture();
         var env = new Part003.RecordingsEnv();
         var owner = ManagementConsoleHost.MakeUser("Extras-pw67");
         try
         {
-            Directory.CreateDirectory(Path.Combine(ftp.Root, "archive"));
-            new _BRIVOLIA.Filesystem.LocationSettings
-            {
-                FileSystemType = _BRIVOLIA.Filesystem.FileSystemType.Ftp, FtpPath = ftp.Url("archive"),
-                FtpUser = Part015.FtpServerFixture.User, FtpPassword = Part015.FtpServerFixture.Password
-            }.Write(Ps);
-            _BRIVOLIA.Filesystem.RemoteStorageService.SetEnabled(Ps, _BRIVOLIA.Filesystem.RemoteStorageSubsystem.REC, true, null);
-            _BRIVOLIA.Filesystem.RemoteStorageService.SetFolder(Ps, _BRIVOLIA.Filesystem.RemoteStorageSubsystem.REC, "Rec", null);
+            ArchiveOnFtp(ftp);
             var url = $"67/{Guid.NewGuid():N}.wav";
             var id = await env.AddRecording(url, 3, 0, Part003.RecordingsEnv.Bytes(671), Part003.RecordingsEnv.Party(true, "100"));
 
-            var group = Ps.RootGroup();
-            if (group == null)
-            {
-                group = Ps.GetTenant().CreateGroup("__DEFAULT__",
-                    [.. new[] { "system_owners", "system_admins", "group_owners", "managers", "receptionists", "users" }.Select(r => new RoleDescription { Name = r, RightsData = $"<role name=\"{r}\"/>" })]);
-                group.Save();
-            }
-            owner.GroupMembership = [.. owner.GroupMembership.Where(m => m.Group?.ID != group.ID), group.CreateGroupMember(owner, "<role name=\"system_owners\"/>")];
-            owner.Save();
             using var client = ManagementConsoleHost.Client();
-            var signIn = await client.PostAsJsonAsync("webclient/api/Login/GetAccessToken", new { Username = owner.Number, Password = "Extras-pw67" });
-            using var body = JsonDocument.Parse(await signIn.Content.ReadAsStringAsync());
-            var token = body.RootElement.EnumerateObject().First(p => p.Name.Equals("Token", StringComparison.OrdinalIgnoreCase)).Value.GetProperty("access_token").GetString();
+            var token = await OwnerToken(client, owner);
             var archive = new HttpRequestMessage(HttpMethod.Post, "xapi/v1/Recordings/Pbx.BulkRecordingsArchive") { Content = JsonContent.Create(new { ids = new[] { id } }) };
             archive.Headers.Authorization = new("Bearer", token);
             var answer = await client.SendAsync(archive);
@@ -408,6 +421,117 @@ public class ExtrasTests
         }
         finally
         {
+            owner.Delete();
+            env.Dispose();
+            foreach (var (name, value) in before)
+                Restore(name, value);
+        }
+    }
+
+    // The purge and archive-all actions work on every recording of the database (the tests run one at a time); each test checks its own rows.
+    static async Task<HttpResponseMessage> RecordingsAction(HttpClient client, string token, string action) =>
+        await client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "xapi/v1/Recordings/Pbx." + action) { Headers = { Authorization = new("Bearer", token) } });
+
+    static async Task Until(Func<Task<bool>> done)
+    {
+        for (var i = 0; i < 100 && !await done(); i++)
+            await Task.Delay(100);
+    }
+
+    /// <summary>The count written by the bulk job's audit row for the signed-in user (the row is written in the background).</summary>
+    static async Task<int> AuditedCount(Extension owner, string objectName)
+    {
+        var dataSource = ManagementConsoleHost.Host.Services.GetRequiredService<Npgsql.NpgsqlDataSource>();
+        for (var i = 0; i < 50; i++, await Task.Delay(100))
+        {
+            await using var cmd = dataSource.CreateCommand("select new_data from audit_log where user_name like $1 and object_type=$2 and object_name=$3 and action=$4");
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = owner.Number + " %" });
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = (int)CfgItemType.RECORDING });
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = objectName });
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = (int)_BRIVOLIA.AuditLog.AuditActionType.Delete });
+            if (await cmd.ExecuteScalarAsync() is string data)
+                return int.Parse(data);
+        }
+        return 0;
+    }
+
+    static async Task DropAudit(Extension owner)
+    {
+        await using var cmd = ManagementConsoleHost.Host.Services.GetRequiredService<Npgsql.NpgsqlDataSource>().CreateCommand("delete from audit_log where user_name like $1");
+        cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = owner.Number + " %" });
+        await cmd.ExecuteNonQueryAsync();
+    }
+
+    [Fact]
+    public async Task Purge_local_from_the_recordings_api_deletes_local_recordings_with_their_files_keeps_archived_ones_and_audits()
+    {
+        var root = Ps.GetParameterValue("CALLRECORDSROOT");
+        var env = new Part003.RecordingsEnv();
+        var owner = ManagementConsoleHost.MakeUser("Extras-pw67");
+        try
+        {
+            var urls = new[] { $"67/{Guid.NewGuid():N}.wav", $"67/{Guid.NewGuid():N}.wav" };
+            var ids = new[] { await env.AddRecording(urls[0], 1, 0, Part003.RecordingsEnv.Bytes(1)), await env.AddRecording(urls[1], 2, 0, Part003.RecordingsEnv.Bytes(2)) };
+            var archived = await env.AddRecording($"67/{Guid.NewGuid():N}.wav", 3);
+            await using (var cmd = env.Db.CreateCommand("update recordings set archived=true, archived_url=recording_url where id_recording=$1"))
+            {
+                cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = archived });
+                await cmd.ExecuteNonQueryAsync();
+            }
+            using var client = ManagementConsoleHost.Client();
+            var token = await OwnerToken(client, owner);
+
+            Assert.True((await RecordingsAction(client, token, "PurgeLocal")).IsSuccessStatusCode);
+            await Until(async () => await env.Row(ids[0]) == null && await env.Row(ids[1]) == null);
+            Assert.Null(await env.Row(ids[0]));
+            Assert.Null(await env.Row(ids[1]));
+            Assert.All(urls, url => Assert.False(File.Exists(Path.Combine(env.Folder, url))));
+            Assert.NotNull(await env.Row(archived));
+            Assert.True(await AuditedCount(owner, "Local") >= 2);
+        }
+        finally
+        {
+            await DropAudit(owner);
+            owner.Delete();
+            env.Dispose();
+            Restore("CALLRECORDSROOT", root);
+        }
+    }
+
+    [Fact]
+    public async Task Archive_all_moves_local_recordings_to_the_archive_storage_and_purge_archive_deletes_them_there()
+    {
+        var before = ArchiveSettings.ToDictionary(n => n, n => Ps.GetParameterValue(n));
+        using var ftp = new Part015.FtpServerFixture();
+        var env = new Part003.RecordingsEnv();
+        var owner = ManagementConsoleHost.MakeUser("Extras-pw67");
+        try
+        {
+            ArchiveOnFtp(ftp);
+            var urls = new[] { $"67/{Guid.NewGuid():N}.wav", $"67/{Guid.NewGuid():N}.wav" };
+            var ids = new[] { await env.AddRecording(urls[0], 1, 0, Part003.RecordingsEnv.Bytes(3)), await env.AddRecording(urls[1], 2, 0, Part003.RecordingsEnv.Bytes(4)) };
+            using var client = ManagementConsoleHost.Client();
+            var token = await OwnerToken(client, owner);
+
+            Assert.True((await RecordingsAction(client, token, "Archive")).IsSuccessStatusCode);
+            await Until(async () => (await env.Row(ids[0]))!.Value.Archived && (await env.Row(ids[1]))!.Value.Archived);
+            Assert.True((await env.Row(ids[0]))!.Value.Archived);
+            Assert.True((await env.Row(ids[1]))!.Value.Archived);
+            Assert.Equal(Part003.RecordingsEnv.Bytes(3), File.ReadAllBytes(Path.Combine(ftp.Root, "archive", "Rec", urls[0])));
+            Assert.Equal(Part003.RecordingsEnv.Bytes(4), File.ReadAllBytes(Path.Combine(ftp.Root, "archive", "Rec", urls[1])));
+            Assert.All(urls, url => Assert.False(File.Exists(Path.Combine(env.Folder, url))));
+            Assert.True(await AuditedCount(owner, "Move to Archive") >= 2);
+
+            Assert.True((await RecordingsAction(client, token, "PurgeArchive")).IsSuccessStatusCode);
+            await Until(async () => await env.Row(ids[0]) == null && await env.Row(ids[1]) == null);
+            Assert.Null(await env.Row(ids[0]));
+            Assert.Null(await env.Row(ids[1]));
+            Assert.All(urls, url => Assert.False(File.Exists(Path.Combine(ftp.Root, "archive", "Rec", url))));
+            Assert.True(await AuditedCount(owner, "Archive") >= 2);
+        }
+        finally
+        {
+            await DropAudit(owner);
             owner.Delete();
             env.Dispose();
             foreach (var (name, value) in before)
