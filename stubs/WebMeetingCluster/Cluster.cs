@@ -45,7 +45,7 @@ public sealed class Cluster : IAsyncDisposable
 
     public ConcurrentQueue<Request> Requests { get; } = new();
     public ConcurrentQueue<ChannelMessage> Messages { get; } = new();
-    /// <summary>Registrations by phone-system FQDN (setpbxparameters fields), dropped by a router reset.</summary>
+    /// <summary>Registrations by phone-system FQDN (setpbxparameters fields and the challenge handed out), dropped by a router reset.</summary>
     public ConcurrentDictionary<string, IReadOnlyDictionary<string, string>> Registrations { get; } = new();
     /// <summary>Meetings as the last meeting update sent them, by session id.</summary>
     public ConcurrentDictionary<string, string> Meetings { get; } = new();
@@ -141,8 +141,9 @@ public sealed class Cluster : IAsyncDisposable
         switch (path)
         {
             case "/manager/setpbxparameters":
-                Registrations[fields.GetValueOrDefault("fqdn", "")] = fields;
-                answer["challenge"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+                var challenge = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+                Registrations[fields.GetValueOrDefault("fqdn", "")] = new Dictionary<string, string>(fields) { ["challenge"] = challenge };
+                answer["challenge"] = challenge;
                 answer["pbxparameters"] = new JsonObject();
                 answer["mcuips"] = new JsonArray();
                 break;
@@ -162,6 +163,11 @@ public sealed class Cluster : IAsyncDisposable
                 answer["url"] = $"https://{context.Request.Host}/upload/{id}";
                 answer["expiration"] = DateTime.UtcNow.AddHours(1).ToString("o");
                 answer["uuid"] = id;
+                break;
+            case "/router" when !Registrations.Values.Any(r => r["challenge"] == fields.GetValueOrDefault("challenge")):
+                // only a registered phone system is routed: it sends the challenge its registration was given
+                answer["result"] = false;
+                answer["error"] = "Unknown phone system";
                 break;
             case "/router":
                 // routes every meeting to one cloud media server of the domain; its channel goes through the proxy

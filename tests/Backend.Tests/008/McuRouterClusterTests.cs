@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
+using Backend.Tests.Part049;
 using Backend.Tests.Part067;
+using ExtensionUtils;
 using SOLLAVEX.Configuration;
 using Xunit;
 
@@ -79,6 +81,71 @@ public class McuRouterClusterTests
         finally
         {
             await McuRouter.SM.Router.Remove(live);
+        }
+    }
+
+    [Fact]
+    public async Task McuChannel_IsOpenedOnlyForARegisteredPhoneSystem_WhichTheRefusedLicenceKeepsFromRegistering()
+    {
+        await McuRouterRun.App;
+        await using var organizer = await Client.LogIn(e =>
+        {
+            e.EmailAddress = e.Number + "@test.local";
+            e.SetProperty("WM_FRIENDLYNAME", "room" + e.Number);
+        });
+        using var stat = McuRouterRun.QuickMeeting(organizer.Number, out var key);
+        try
+        {
+            stat.update();
+            await McuRouterRun.Until(() => McuRouter.MeetingRowsTable.GetQuickMeetingByExtension(organizer.Number).Result != null);
+            using var guest = await McuRouterRun.Client(withKey: false);
+            guest.DefaultRequestHeaders.Add("User-Agent", "Mozilla/5.0 (X11; Linux x86_64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/120.0 Safari/537.36");
+            // a troubleshooting meeting is not counted against the participant cap: the bridge asks the router for a media server
+            var routed = await guest.GetStringAsync("router?reference=" + key + "&name=Guest&diag=1");
+            // but with no facility id (refused licence) the bridge never registered, so it has no challenge: the router
+            // lists no media server, and no channel to one is opened
+            Assert.Contains("0x0018", routed);
+            Assert.Contains(Cluster.Requests, r => r.Path == "/router" && r.Fields.GetValueOrDefault("meetingobj", "").Contains(organizer.Number) && string.IsNullOrEmpty(r.Fields.GetValueOrDefault("challenge")));
+            Assert.DoesNotContain(Cluster.Requests, r => r.Path == "/manager/setpbxparameters");
+            Assert.DoesNotContain("mcu1." + Cluster.Domain, Cluster.ChannelAttempts);
+            Assert.Null(await McuRouter.SM.McuTable.Get("mcu1." + Cluster.Domain));
+        }
+        finally
+        {
+            stat.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task Transcription_OfARecording_IsNotHandedToTheBridgeUnderTheRefusedLicence()
+    {
+        await McuRouterRun.App;
+        var ps = PhoneSystem.Root;
+        var caller = ps.GetTenant().CreateExtension("69" + Random.Shared.Next(0, 9999).ToString("D4"));
+        caller.SetTranscriptionMode(GenericUtilsNet.TranscribeLevel.RecordingsOnly);
+        caller.Save();
+        var name = "008rec" + Guid.NewGuid().ToString("N")[..8] + ".wav";
+        using var engine = Fixtures.Parameters(("VMAIL_TRANSCRIBE_ENGINE", "BRIVOLIA"));
+        using var stat = ps.CreateStatistics("S_RECORDINGDATA", name);
+        try
+        {
+            stat["recording_id"] = "8";
+            stat["CallerDn"] = stat["CallerNumber"] = caller.Number;
+            stat["CalleeDn"] = stat["CalleeNumber"] = "5512345678";
+            stat["state"] = "created";
+            stat["created_at"] = DateTimeOffset.UtcNow.ToString("yyyyMMddHHmmss");
+            stat.Save();
+            await Task.Delay(3000);
+            // the bridge is logged in and chosen as the engine, the caller asks for transcripts: 049 hands a recording
+            // to the bridge (and marks it processing) only under a licence that allows transcription
+            Assert.True(McuRouter.Config.MyPhoneConnector.Ready);
+            Assert.NotEqual("processing", ps.CreateStatistics("S_RECORDINGDATA", name)["state"]);
+            Assert.DoesNotContain(Cluster.Requests, r => r.Path == "/manager/requestaiconversion");
+        }
+        finally
+        {
+            stat.Delete();
+            caller.Delete();
         }
     }
 

@@ -23,24 +23,7 @@ public class McuRouterMeetingTests
             e.EmailAddress = e.Number + "@test.local";
             e.SetProperty("WM_FRIENDLYNAME", "room" + e.Number);
         });
-        // the extension's quick meeting, as 025's web-meeting scheduler keeps it in S_SCHEDULEDCONF
-        var key = "k" + Guid.NewGuid().ToString("N")[..23];
-        var quick = new Wm.PortalServer.MeetingObj
-        {
-            MeetingParams = new Wm.PortalServer.MeetingParams { MeetingTitle = "quick meeting", Note = "", MeetingStart = DateTime.UtcNow.AddMinutes(5), MeetingDuration = 60, Mcu = "", CanChangeMedia = 1, NeedOrganizer = 1, QuickMeeting = 1, OrganizerProperties = "AVT", ParticipantsProperties = "AVT" },
-            Organizer = new Wm.PortalServer.ParticipantDetails { Name = "User " + organizer.Number, Email = organizer.Number + "@test.local", Extension = organizer.Number, Moderator = 1, Key = key },
-            FriendlyName = "room" + organizer.Number,
-            MeetingId = "", OpenLink = "", Logo = "", Theme = "", MeetingProfile = "0",
-            Participants = [],
-        };
-        Wm.PortalServer.Utility.FillMeetingData(quick, key);
-        using var stat = PhoneSystem.Root.CreateStatistics("S_SCHEDULEDCONF", "*" + organizer.Number);
-        stat["name"] = "quick meeting";
-        stat["pin"] = "*" + organizer.Number;
-        stat["endat"] = stat["startat"] = quick.MeetingParams.MeetingStart.ToString("yyyy-MM-dd HH\\:mm\\:ss");
-        stat["target"] = organizer.Number;
-        stat["pv_meeting_objects"] = _torreLin.Webmeeting.MeetingSerializer.Serialize(quick);
-        stat["pv_meeting_type"] = "1";
+        using var stat = McuRouterRun.QuickMeeting(organizer.Number, out var key);
         int? made = null;
         try
         {

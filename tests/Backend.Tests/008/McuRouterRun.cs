@@ -51,6 +51,32 @@ internal static class McuRouterRun
         return client;
     }
 
+    /// <summary>
+    /// The extension's quick meeting, as 025's web-meeting scheduler keeps it in S_SCHEDULEDCONF (not yet saved), and
+    /// its organizer's key. The extension needs an e-mail address and WM_FRIENDLYNAME for 049 to mirror it.
+    /// </summary>
+    public static Statistics QuickMeeting(string number, out string key)
+    {
+        key = "k" + Guid.NewGuid().ToString("N")[..23];
+        var quick = new Wm.PortalServer.MeetingObj
+        {
+            MeetingParams = new Wm.PortalServer.MeetingParams { MeetingTitle = "quick meeting", Note = "", MeetingStart = DateTime.UtcNow.AddMinutes(5), MeetingDuration = 60, Mcu = "", CanChangeMedia = 1, NeedOrganizer = 1, QuickMeeting = 1, OrganizerProperties = "AVT", ParticipantsProperties = "AVT" },
+            Organizer = new Wm.PortalServer.ParticipantDetails { Name = "User " + number, Email = number + "@test.local", Extension = number, Moderator = 1, Key = key },
+            FriendlyName = "room" + number,
+            MeetingId = "", OpenLink = "", Logo = "", Theme = "", MeetingProfile = "0",
+            Participants = [],
+        };
+        Wm.PortalServer.Utility.FillMeetingData(quick, key);
+        var stat = PhoneSystem.Root.CreateStatistics("S_SCHEDULEDCONF", "*" + number);
+        stat["name"] = "quick meeting";
+        stat["pin"] = "*" + number;
+        stat["endat"] = stat["startat"] = quick.MeetingParams.MeetingStart.ToString("yyyy-MM-dd HH\\:mm\\:ss");
+        stat["target"] = number;
+        stat["pv_meeting_objects"] = _torreLin.Webmeeting.MeetingSerializer.Serialize(quick);
+        stat["pv_meeting_type"] = "1";
+        return stat;
+    }
+
     public static async Task Until(Func<bool> done, int seconds = 30)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
