@@ -100,7 +100,9 @@ public class RoutingLinksTests
         {
             XapiHost.Ps.SetParameter("INTERNATIONALPREFIX", "00");
             XapiHost.Ps.SetParameter("NOTALLOWED_COUNTRYCODES", "");
+            var start = await SettingsSingletonsTests.AuditStart();
             await Ok(await client.PatchAsync("/xapi/v1/CountryCodes", Json("""{ "CountryCodes": [ "627", "44" ] }""")), HttpStatusCode.NoContent);
+            await SettingsSingletonsTests.Audited(start, "%[\"627\",\"44\"]%");
             Assert.Equal("00627,0044,+627,+44", XapiHost.Ps.GetParameterValue("NOTALLOWED_COUNTRYCODES"));
             Assert.Equal(["627", "44"], (await Ok(await client.GetAsync("/xapi/v1/CountryCodes"))).GetProperty("CountryCodes").EnumerateArray().Select(e => e.GetString()));
 

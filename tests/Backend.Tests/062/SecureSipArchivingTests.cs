@@ -49,6 +49,7 @@ public class SecureSipArchivingTests
         try
         {
             var (cert, key) = Pair("sip627.test.local");
+            var start = await SettingsSingletonsTests.AuditStart();
             await Ok(await client.PatchAsync("/xapi/v1/SecureSipSettings", Json(JsonSerializer.Serialize(new
             {
                 Certificate = new { Contents = cert },
@@ -57,6 +58,7 @@ public class SecureSipArchivingTests
             Assert.Equal(cert.Trim(), System.IO.File.ReadAllText(certPath).Trim());
             Assert.Equal(key.Trim(), System.IO.File.ReadAllText(keyPath).Trim());
             lock (signalled) Assert.Contains("UPDATE_CERTIFICATES", signalled);
+            await SettingsSingletonsTests.Audited(start, "%Certificate%BEGIN CERTIFICATE%");
             var read = await Ok(await client.GetAsync("/xapi/v1/SecureSipSettings"));
             Assert.Equal(Path.GetFileName(certPath), read.GetProperty("Certificate").GetProperty("Name").GetString());
             Assert.DoesNotContain(key, read.GetRawText());
@@ -86,6 +88,7 @@ public class SecureSipArchivingTests
         void Updated(object sender, NotificationEventArgs e) { if (e.ConfObject is Parameter p) lock (signalled) signalled.Add(p.Name); }
         XapiHost.Ps.Updated += Updated;
         using var client = XapiHost.Client();
+        var start = await SettingsSingletonsTests.AuditStart();
         try
         {
             await Ok(await client.PatchAsync("/xapi/v1/RemoteArchivingSettings", Json($$"""
@@ -93,6 +96,7 @@ public class SecureSipArchivingTests
                   "Recordings": { "Enabled": true, "Folder": "/rec627/", "Archiving": true, "ScheduleDays": 2 } }
                 """)), HttpStatusCode.NoContent);
             Assert.True(Directory.Exists(Path.Combine(ftp.Root, "arch627", "rec627")));
+            await SettingsSingletonsTests.Audited(start, "%Recordings%rec627%");
             var read = await Ok(await client.GetAsync("/xapi/v1/RemoteArchivingSettings"));
             Assert.Equal("Ftp", read.GetProperty("Location").GetProperty("FileSystemType").GetString());
             Assert.DoesNotContain(Part015.FtpServerFixture.Password, read.GetRawText());

@@ -82,8 +82,10 @@ public class SettingsCostsNetworkTests
         using var client = XapiHost.Client();
         var stunHost = (await Ok(await client.GetAsync("/xapi/v1/NetworkSettings"))).GetProperty("StunPrimaryHost").GetString();
 
+        var start = await SettingsSingletonsTests.AuditStart();
         await Ok(await client.PatchAsync("/xapi/v1/NetworkSettings", Json(
             """{ "StunDisabled": true, "PublicStaticIP": "203.0.113.27", "StunPrimaryHost": "stun627.test" }""")), HttpStatusCode.NoContent);
+        await SettingsSingletonsTests.Audited(start, "%PublicStaticIP%203.0.113.27%");
         var read = await Ok(await client.GetAsync("/xapi/v1/NetworkSettings"));
         Assert.True(read.GetProperty("StunDisabled").GetBoolean());
         Assert.Equal("203.0.113.27", read.GetProperty("PublicStaticIP").GetString());
@@ -165,7 +167,9 @@ public class SettingsCostsNetworkTests
         try
         {
             Assert.Equal(before, (await Ok(await client.GetAsync("/xapi/v1/ConferenceSettings"))).GetProperty("Extension").GetString());
+            var start = await SettingsSingletonsTests.AuditStart();
             await Ok(await client.PatchAsync("/xapi/v1/ConferenceSettings", Json("""{ "Extension": "62871", "ExternalNumbers": "+1 555 0627" }""")), HttpStatusCode.NoContent);
+            await SettingsSingletonsTests.Audited(start, "%ExternalNumbers%+1 555 0627%");
             Assert.Equal("62871", ps.GetByID<SOLLAVEX.Configuration.ConferencePlaceExtension>(place.ID).Number);
             Assert.Equal("+1 555 0627", ps.GetParameterValue(ParameterDefinitions.ConfMainNumber.Name));
             var read = await Ok(await client.GetAsync("/xapi/v1/ConferenceSettings"));

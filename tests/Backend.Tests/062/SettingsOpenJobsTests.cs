@@ -63,25 +63,6 @@ public class SettingsOpenJobsTests
     }
 
     [Fact]
-    public async Task Anti_hacking_settings_write_only_the_supplied_field_and_a_negative_count_is_refused()
-    {
-        var auth = GenericUtilsNet.ParameterDefinitions.HackFailedAuth.Name;
-        var challenge = ConfigurationManagementModel.CustomProperties.PsHackChallengeRequests.Name;
-        using var kept = new Kept(auth, challenge);
-        using var client = XapiHost.Client();
-        var challengeBefore = XapiHost.Ps.GetParameterValue(challenge);
-        var post = await client.PatchAsync("/xapi/v1/AntiHackingSettings", Json("""{ "HackAuthRequests": 626 }"""));
-        Assert.True(post.IsSuccessStatusCode, $"{(int)post.StatusCode} {await post.Content.ReadAsStringAsync()}");
-        Assert.Equal("626", XapiHost.Ps.GetParameterValue(auth));
-        Assert.Equal(challengeBefore, XapiHost.Ps.GetParameterValue(challenge));
-        Assert.Equal(626, JsonDocument.Parse(await client.GetStringAsync("/xapi/v1/AntiHackingSettings")).RootElement.GetProperty("HackAuthRequests").GetInt32());
-
-        var refused = await client.PatchAsync("/xapi/v1/AntiHackingSettings", Json("""{ "HackAuthRequests": -1 }"""));
-        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
-        Assert.Equal("626", XapiHost.Ps.GetParameterValue(auth));
-    }
-
-    [Fact]
     public async Task Call_parking_slots_follow_the_maximum_and_an_out_of_range_maximum_is_refused()
     {
         using var client = XapiHost.Client();
@@ -90,8 +71,10 @@ public class SettingsOpenJobsTests
         var slotsBefore = Slots();
         try
         {
+            var start = await SettingsSingletonsTests.AuditStart();
             var patch = await client.PatchAsync("/xapi/v1/CallParkingSettings", Json("""{ "MaximumParkedCalls": 3 }"""));
             Assert.True(patch.IsSuccessStatusCode, await patch.Content.ReadAsStringAsync());
+            await SettingsSingletonsTests.Audited(start, "%MaximumParkedCalls%3%");
             Assert.Equal(["SP0", "SP1", "SP2", "SP3"], Slots());
             Assert.Equal(3, JsonDocument.Parse(await client.GetStringAsync("/xapi/v1/CallParkingSettings")).RootElement.GetProperty("MaximumParkedCalls").GetInt32());
 
@@ -120,8 +103,10 @@ public class SettingsOpenJobsTests
         var whitelist = before.GetProperty("IpWhitelist").GetRawText();
         try
         {
+            var start = await SettingsSingletonsTests.AuditStart();
             var patch = await client.PatchAsync("/xapi/v1/ConsoleRestrictions", Json("""{ "AccessRestricted": false, "IpWhitelist": [ "10.62.6.0/24" ] }"""));
             Assert.True(patch.IsSuccessStatusCode, await patch.Content.ReadAsStringAsync());
+            await SettingsSingletonsTests.Audited(start, "%IpWhitelist%10.62.6.0/24%");
             var read = JsonDocument.Parse(await client.GetStringAsync("/xapi/v1/ConsoleRestrictions")).RootElement;
             Assert.Equal(["10.62.6.0/24"], read.GetProperty("IpWhitelist").EnumerateArray().Select(e => e.GetString()));
             Assert.False(string.IsNullOrEmpty(read.GetProperty("MyIpAddress").GetString()));
@@ -158,7 +143,7 @@ public class SettingsOpenJobsTests
     }
 
     [Fact]
-    public async Task A_mail_template_is_customised_read_back_and_set_to_its_default_again()
+    public async Task A_mail_template_is_customised_audited_and_set_to_its_default_and_one_without_a_body_refused()
     {
         using var client = XapiHost.Client();
         var list = JsonDocument.Parse(await client.GetStringAsync("/xapi/v1/EmailTemplate")).RootElement.GetProperty("value");
@@ -169,8 +154,13 @@ public class SettingsOpenJobsTests
         XapiHost.Ps.SetParameter(defaultName, "<template lang=\"en\"><from_display_name>PBX</from_display_name><subject>Default 626</subject><body>Default body</body></template>");
         XapiHost.Ps.DeleteParameter(customName);
 
+        var start = await SettingsSingletonsTests.AuditStart();
         var patch = await client.PatchAsync($"/xapi/v1/EmailTemplate('{key}')", Json("""{ "Subject": "Custom 626" }"""));
         Assert.True(patch.IsSuccessStatusCode, $"{(int)patch.StatusCode} {await patch.Content.ReadAsStringAsync()}");
+        Assert.Contains("Custom 626", XapiHost.Ps.GetParameterValue(customName));
+        await SettingsSingletonsTests.Audited(start, "%Subject%Custom 626%");
+        // A template without a body is refused.
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PatchAsync($"/xapi/v1/EmailTemplate('{key}')", Json("""{ "Body": "" }"""))).StatusCode);
         Assert.Contains("Custom 626", XapiHost.Ps.GetParameterValue(customName));
         var read = JsonDocument.Parse(await client.GetStringAsync($"/xapi/v1/EmailTemplate('{key}')")).RootElement;
         Assert.Equal("Custom 626", read.GetProperty("Subject").GetString());

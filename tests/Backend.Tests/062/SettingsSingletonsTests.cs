@@ -39,6 +39,11 @@ public class SettingsSingletonsTests
     [InlineData("OfficeHours", "SystemLanguage", "\"FR\"", "\"999\"", null, "TimeZoneId")]
     // Its controller refuses no value.
     [InlineData("LoggingSettings", "KeepLogsDays", "27", null, "\"KeepLogs\":true")]
+    [InlineData("AntiHackingSettings", "HackAuthRequests", "626", "-1")]
+    [InlineData("CDRSettings", "LogSize", "5", "5000", "\"LogType\":\"SingleFileForEachCall\"")]
+    // Its other fields are written only while it is enabled.
+    [InlineData("E164Settings", "AreaCode", "\"629\"", "\"629456789012345678901234567890123456789012345678901\"", "\"Enabled\":true")]
+    [InlineData("GeneralSettingsForApps", "NameOfCustomOutOfOfficeStatus", "\"Away 627\"", "\"brand627\"", null, "BrandUrl")]
     public async Task A_singleton_writes_the_supplied_field_is_audited_and_refuses_a_value_out_of_range(string singleton, string field, string value, string refused, string with = null, string refusedField = null)
     {
         using var kept = new ParametersKept();
@@ -47,11 +52,9 @@ public class SettingsSingletonsTests
         foreach (var codec in codecs) codec.Save();
         // Fields supplied with the one checked.
         var others = JsonDocument.Parse($"{{{with}}}").RootElement;
-        var db = XapiHost.Services.GetRequiredService<NpgsqlDataSource>();
         try
         {
-            await using var max = db.CreateCommand("SELECT coalesce(max(id), 0) FROM audit_log");
-            var start = Convert.ToInt64(await max.ExecuteScalarAsync());
+            var start = await AuditStart();
             using var client = XapiHost.Client();
             var before = JsonDocument.Parse(await client.GetStringAsync($"/xapi/v1/{singleton}")).RootElement;
             var patch = await client.PatchAsync($"/xapi/v1/{singleton}", Json($$"""{ "{{field}}": {{value}}{{(with == null ? "" : ", " + with)}} }"""));
@@ -64,12 +67,7 @@ public class SettingsSingletonsTests
             foreach (var p in before.EnumerateObject().Where(p => p.Name != field && !others.TryGetProperty(p.Name, out _) && !p.Name.StartsWith('@') && p.Name != "UsedSpace"))
                 Assert.Equal(p.Value.GetRawText(), after.GetProperty(p.Name).GetRawText());
 
-            // The change is audited (written in the background).
-            await using var audited = db.CreateCommand("SELECT count(*) FROM audit_log WHERE id > @start AND new_data LIKE @data");
-            audited.Parameters.AddWithValue("start", start);
-            audited.Parameters.AddWithValue("data", $"%{field}%{value}%");
-            for (var i = 0; i < 100 && Convert.ToInt64(await audited.ExecuteScalarAsync()) == 0; i++) await Task.Delay(100);
-            Assert.NotEqual(0L, Convert.ToInt64(await audited.ExecuteScalarAsync()));
+            await Audited(start, $"%{field}%{value}%");
 
             if (refused != null)
             {
@@ -78,16 +76,33 @@ public class SettingsSingletonsTests
                 var unchanged = JsonDocument.Parse(await client.GetStringAsync($"/xapi/v1/{singleton}")).RootElement;
                 Assert.Equal(after.GetProperty(refusedField ?? field).GetRawText(), unchanged.GetProperty(refusedField ?? field).GetRawText());
             }
-
-            await using var clean = db.CreateCommand("DELETE FROM audit_log WHERE id > @start AND new_data LIKE @data");
-            clean.Parameters.AddWithValue("start", start);
-            clean.Parameters.AddWithValue("data", $"%{field}%{value}%");
-            await clean.ExecuteNonQueryAsync();
         }
         finally
         {
             foreach (var codec in codecs) codec.Delete();
         }
+    }
+
+    /// <summary>The audit log's last row id, taken before a change.</summary>
+    internal static async Task<long> AuditStart()
+    {
+        await using var max = XapiHost.Services.GetRequiredService<NpgsqlDataSource>().CreateCommand("SELECT coalesce(max(id), 0) FROM audit_log");
+        return Convert.ToInt64(await max.ExecuteScalarAsync());
+    }
+
+    /// <summary>Asserts that a row after start holds new data like the pattern (audits are written in the background), and removes it.</summary>
+    internal static async Task Audited(long start, string newData)
+    {
+        var db = XapiHost.Services.GetRequiredService<NpgsqlDataSource>();
+        await using var audited = db.CreateCommand("SELECT count(*) FROM audit_log WHERE id > @start AND new_data LIKE @data");
+        audited.Parameters.AddWithValue("start", start);
+        audited.Parameters.AddWithValue("data", newData);
+        for (var i = 0; i < 100 && Convert.ToInt64(await audited.ExecuteScalarAsync()) == 0; i++) await Task.Delay(100);
+        Assert.True(Convert.ToInt64(await audited.ExecuteScalarAsync()) != 0, $"no audit row like {newData}");
+        await using var clean = db.CreateCommand("DELETE FROM audit_log WHERE id > @start AND new_data LIKE @data");
+        clean.Parameters.AddWithValue("start", start);
+        clean.Parameters.AddWithValue("data", newData);
+        await clean.ExecuteNonQueryAsync();
     }
 
     [Fact]
@@ -124,8 +139,10 @@ public class SettingsSingletonsTests
         var parkBefore = park.Number;
         try
         {
+            var start = await AuditStart();
             var patch = await client.PatchAsync("/xapi/v1/DialCodeSettings", Json("""{ "DialCodePark": "*627", "DialCodeHotdesking": "*628" }"""));
             Assert.True(patch.StatusCode == HttpStatusCode.NoContent, await patch.Content.ReadAsStringAsync());
+            await Audited(start, "%DialCodePark%*627%");
             Assert.Equal("*627", ps.GetParameterValue("PARK"));
             Assert.Equal("*627", ps.GetByID<SOLLAVEX.Configuration.DN>(park.ID).Number);
             Assert.NotEqual("*628", JsonDocument.Parse(await client.GetStringAsync("/xapi/v1/DialCodeSettings")).RootElement.GetProperty("DialCodeHotdesking").GetString());
