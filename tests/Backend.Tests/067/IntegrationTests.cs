@@ -94,6 +94,8 @@ public class IntegrationTests
             // directory channel: the stored value is the hash of the channel's secret; a deleted user disables its extension
             var config = repository.Configuration.DeepClone();
             config.UserSyncConfiguration.IsEnabled = true;
+            // directory sync only: calendar presence left on by 023's tests would set off a calendar sync in 023's test host too
+            config.UserSyncConfiguration.UseCalendarEventsAsPresence = false;
             repository.SaveConfiguration(config);
             var secret = new string('k', 127) + "7";
             Ps.SetParameter("GW_NOTIFICATION_SECRET", Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(secret))));
