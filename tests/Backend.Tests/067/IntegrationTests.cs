@@ -140,7 +140,7 @@ public class IntegrationTests
             var key = "{\"type\":\"service_account\",\"project_id\":\"proj-67\",\"client_email\":\"sa@proj-67.example\"}";
             string Body(string serviceAccountKey) => JsonSerializer.Serialize(new
             {
-                projectId = "proj-67", customerId = "cust-67", usersSynchronization = true, personalContactsSync = true, useCalendarEventsAsPresence = true,
+                projectId = "proj-67", customerId = "cust-67", usersSynchronization = true, personalContactsSync = true, useCalendarEventsAsPresence = false,
                 serviceAccountKey, allowMail = true, useTranscription = false, noReplyEmail = "noreply@gw.example", bucketName = "pbx-bucket-67",
             });
             Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("googleworkspace/provision", Json(Body("e30="))).ConfigureAwait(false)).StatusCode);
