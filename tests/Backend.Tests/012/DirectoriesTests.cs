@@ -29,7 +29,10 @@ public class DirectoriesTests
     {
         var berlin = Timezones.GetTimezone("Europe/Berlin");
         Assert.Equal(("Europe/Berlin", "W. Europe Standard Time", "1:00"), (berlin.LinuxTimezone, berlin.WindowsTimezone, berlin.Offset));
-        Assert.Equal("Europe/Berlin", Timezones.GetTimezone("W. Europe Standard Time").Id);
+        Assert.Equal("Europe/Berlin", Timezones.GetTimezone("W. Europe Standard Time").LinuxTimezone);
+        Assert.Same(berlin, Timezones.GetTimezone(berlin.Id));
+        Assert.Equal(("America/Los_Angeles", "-8:00"), (Timezones.GetTimezone("6").LinuxTimezone, Timezones.GetTimezone("6").Offset)); // the stored default
+        Assert.Equal("America/Denver", Timezones.GetTimezone("America/Boise").LinuxTimezone);                                    // by its Windows zone
         Assert.Equal("5:30", Timezones.GetTimezone("Asia/Kolkata").Offset);
         Assert.Equal("-8:00", Timezones.GetTimezone("America/Los_Angeles").Offset);
         Assert.Null(Timezones.GetTimezone("Mars/Olympus"));

@@ -83,6 +83,24 @@ public class SettingsSingletonsTests
         }
     }
 
+    [Fact]
+    public async Task Office_hours_take_a_time_zone_the_definitions_offer_and_store_it_with_its_offset()
+    {
+        using var kept = new ParametersKept();
+        var start = await AuditStart();
+        using var client = XapiHost.Client();
+        var zones = JsonDocument.Parse(await client.GetStringAsync("/xapi/v1/Defs/TimeZones")).RootElement.GetProperty("value");
+        var berlin = zones.EnumerateArray().Single(z => z.GetProperty("IanaName").GetString() == "Europe/Berlin").GetProperty("Id").GetString();
+
+        // The OS program that sets the machine's zone is a stand-in that changes nothing.
+        var patch = await client.PatchAsync("/xapi/v1/OfficeHours", Json($$"""{ "TimeZoneId": "{{berlin}}" }"""));
+        Assert.True(patch.IsSuccessStatusCode, $"{(int)patch.StatusCode} {await patch.Content.ReadAsStringAsync()}");
+        var after = JsonDocument.Parse(await client.GetStringAsync("/xapi/v1/OfficeHours")).RootElement;
+        Assert.Equal(berlin, after.GetProperty("TimeZoneId").GetString());
+        Assert.Equal((berlin, "1:00"), (XapiHost.Ps.GetParameterValue("TIMEZONE_GLOBAL_ID"), XapiHost.Ps.GetParameterValue("TIMEZONE_GLOBAL_ZONE")));
+        await Audited(start, $"%TimeZoneId%{berlin}%");
+    }
+
     /// <summary>The audit log's last row id, taken before a change.</summary>
     internal static async Task<long> AuditStart()
     {
