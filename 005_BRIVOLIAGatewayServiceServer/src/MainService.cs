@@ -579,8 +579,8 @@ namespace _BRIVOLIA.GatewayService.Server
         {
             var request = new RequestCreateConversation() { IdConversation = cnvid };
             var response = await RequestAsync(request);
-            // An acknowledge with error InvalidValue (no conversation with that id) yields null without logging.
-            if (response is ResponseAcknowledge { ErrorType: ErrorCodes.InvalidValue })
+            // An acknowledge with error End yields null without logging.
+            if (response is ResponseAcknowledge { ErrorType: ErrorCodes.End })
                 return null;
 
             // Any other reply without a conversation id is logged and returned as is, which can be
@@ -657,8 +657,8 @@ namespace _BRIVOLIA.GatewayService.Server
                             continue;
                         }
 
-                        // Closing notices from the provider side are not relayed back to providers.
-                        if (msg.MessageType is ChatMessageType.CMT_ClosedByProvider)
+                        // Messages of SMS or WhatsApp type are not relayed to providers.
+                        if (msg.MessageType is ChatMessageType.Sms or ChatMessageType.WhatsApp)
                             continue;
 
                         if (msg.IdConversation is not { } cnvid)
@@ -677,7 +677,7 @@ namespace _BRIVOLIA.GatewayService.Server
 
                         // A typing change is forwarded as a message to every external party's
                         // provider, with no sender check and no status.
-                        if (msg.MessageType == ChatMessageType.CMT_Reserved)
+                        if (msg.MessageType == ChatMessageType.ChangeTyping)
                         {
                             var rcps = cnv.Recipients.Where(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External);
                             if (rcps != null && rcps.Any())
@@ -761,7 +761,7 @@ namespace _BRIVOLIA.GatewayService.Server
                                             {
                                                 RecipientStatus = new ChatRecipientRef()
                                                 {
-                                                    Delivery = ChatDeliveryStatus.CDS_NotDelivered,
+                                                    Delivery = ChatDeliveryStatus.SendInProgress,
                                                     IsRead = false,
                                                     IsSender = false,
                                                     IdRecipient = rcp.Recipient.IdRecipient,
@@ -1026,7 +1026,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     {
                         RecipientStatus = new ChatRecipientRef()
                         {
-                            Delivery = ChatDeliveryStatus.CDS_NotDelivered,
+                            Delivery = ChatDeliveryStatus.SendInProgress,
                             IsRead = false,
                             IsSender = false,
                             IdRecipient = rcp.Recipient.IdRecipient,
@@ -1089,7 +1089,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     IdRecipient = rcp.Recipient.IdRecipient,
                     IsSender = false,
                     IsRead = false,
-                    Delivery = ChatDeliveryStatus.CDS_NotDelivered,
+                    Delivery = ChatDeliveryStatus.ServerReceived,
                     MemberGid = rcp.Recipient.MemberGid,
                 };
                 // The matching recipient becomes sender and its number, bridge number and name are

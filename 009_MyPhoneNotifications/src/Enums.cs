@@ -139,6 +139,14 @@ namespace MyPhone.Notifications
 		CDS_Read = 3,
 		[ProtoEnum(Name = @"CDS_Creating", Value = 4)]
 		CDS_Creating = 4,
+		/// <summary>
+		/// The messaging gateway's (005) states: a message handed to the provider and still on its
+		/// way, and a message the server holds for its recipients.
+		/// </summary>
+		[ProtoEnum(Name = @"SendInProgress", Value = 5)]
+		SendInProgress = 5,
+		[ProtoEnum(Name = @"ServerReceived", Value = 6)]
+		ServerReceived = 6,
 	}
 
     /// <summary>
@@ -158,7 +166,7 @@ namespace MyPhone.Notifications
 	}
 
     /// <summary>
-    /// Values run 0 to 20 with no gaps, so a range check from 0 to 20 accepts exactly the declared
+    /// Values run 0 to 25 with no gaps, so a range check from 0 to 25 accepts exactly the declared
     /// members; appending a kind at the end leaves every earlier number unchanged for peers.
     /// </summary>
     [ProtoContract(Name = "ChatMessageType")]
@@ -213,6 +221,16 @@ namespace MyPhone.Notifications
 		CMT_Question = 21,
 		[ProtoEnum(Name = @"CMT_YouTubeLink", Value = 22)]
 		CMT_YouTubeLink = 22,
+		/// <summary>
+		/// The messaging gateway's (005) kinds: SMS and WhatsApp messages, which it does not relay
+		/// to providers, and a typing change, which it forwards to every outside party.
+		/// </summary>
+		[ProtoEnum(Name = @"Sms", Value = 23)]
+		Sms = 23,
+		[ProtoEnum(Name = @"WhatsApp", Value = 24)]
+		WhatsApp = 24,
+		[ProtoEnum(Name = @"ChangeTyping", Value = 25)]
+		ChangeTyping = 25,
 	}
 
     /// <summary>

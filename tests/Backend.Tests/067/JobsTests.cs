@@ -630,6 +630,9 @@ public class JobsTests
             Assert.Equal("POST", sent.Method);
             Assert.Contains("reply 67", sent.Body);
             Assert.Contains("15550001167", sent.Body);
+            // and the extension learns that it is on its way
+            var status = await agent.WaitFor<NotificationChatMessageStatus, NotificationChatMessageStatus>(n => n.IdConversation == conversationId ? n : null);
+            Assert.Equal(ChatDeliveryStatus.SendInProgress, status.RecipientStatus.Delivery);
         }
         finally
         {

@@ -127,10 +127,16 @@ namespace MyPhone.Notifications
         [ProtoBuf.ProtoEnum(Name = @"OperationFailed", Value = 43)]
         OperationFailed = 43,
         /// <summary>
-        /// StillProcessing, at 44, is the highest value. Any added code needs a number that no
-        /// other member uses, on both the server and the clients.
+        /// Any added code needs a number that no other member uses, on both the server and the
+        /// clients.
         /// </summary>
         [ProtoBuf.ProtoEnum(Name = @"StillProcessing", Value = 44)]
-        StillProcessing = 44
+        StillProcessing = 44,
+        /// <summary>
+        /// Named by the messaging gateway (005), which takes an acknowledge with it as no
+        /// conversation.
+        /// </summary>
+        [ProtoBuf.ProtoEnum(Name = @"End", Value = 45)]
+        End = 45
     }
 }
