@@ -15,7 +15,7 @@ internal sealed class TunnelPortRequest : PortRequest
     {
     }
 
-    protected override PortRange[] NotAllowedByConfigPorts { get; }
+    protected override PortRange[] NotAllowedByConfigPorts { get; } = { };
 
     protected override void SetPort(SetupSettings settings, ushort port)
         => settings.NetworkSettings.TunnelPort = port;

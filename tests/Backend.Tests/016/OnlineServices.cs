@@ -5,12 +5,13 @@ namespace Backend.Tests.Part016;
 
 /// <summary>
 /// The installer's online services on 127.0.0.1 (port picked free): answers GETs with the texts the
-/// test lays out by path, 404 otherwise, and records every request with its body.
+/// test lays out by path, 501 (down) on the paths in Down, 404 otherwise, and records every request with its body.
 /// </summary>
 public sealed class OnlineServices : IDisposable
 {
     private readonly HttpListener listener = new();
     public Dictionary<string, string> Files { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public HashSet<string> Down { get; } = [];
     public List<(string Method, string Path, string Body)> Requests { get; } = [];
     public string Url { get; }
 
@@ -54,7 +55,7 @@ public sealed class OnlineServices : IDisposable
                 await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(text));
             }
             else
-                context.Response.StatusCode = context.Request.HttpMethod == "POST" && path == "progress" ? 200 : 404;
+                context.Response.StatusCode = context.Request.HttpMethod == "POST" && path == "progress" ? 200 : Down.Contains(path) ? 501 : 404;
             context.Response.Close();
         }
     }

@@ -36,7 +36,7 @@ public class PostInstallTests : IDisposable
         services.Dispose();
     }
 
-    private string AnswersFile(string licenseKey)
+    private string AnswersFile(string licenseKey, string more = "")
     {
         var path = Path.Combine(TestEnvironment.AppData, "answers-" + Guid.NewGuid().ToString("N") + ".xml");
         File.WriteAllText(path, $"""
@@ -45,13 +45,29 @@ public class PostInstallTests : IDisposable
               <tcxinit>
                 <option><code>WebOrConsole</code><answer>console</answer></option>
                 <option><code>InstallationType</code><answer>new</answer></option>
-                <option><code>LicenseKey</code><answer>{licenseKey}</answer></option>
+                <option><code>LicenseKey</code><answer>{licenseKey}</answer></option>{more}
               </tcxinit>
               <extensions><extension><Number>100</Number><EmailAddress>op@example.com</EmailAddress></extension></extensions>
               <ReportInstallationProgressUrl>{services.Url}progress</ReportInstallationProgressUrl>
             </SetupConfig>
             """);
         return path;
+    }
+
+    /// <summary>
+    /// Answers from the public IP to the tunnel port (the product's FQDN), with the licence service
+    /// down (no licence information) and the tunnel port on the one after the SIP port.
+    /// </summary>
+    internal static string ThroughThePorts(OnlineServices services)
+    {
+        services.Files["getip"] = "127.0.0.1";
+        services.Files["apiv2/domains"] = """[{"code":"eu","name":"Europe","domain":"pbx.example.com","group":"Europe","allowedToNewRegistrations":true}]""";
+        services.Down.Add("api/key/activate");
+        var sip = Part021.SmtpSink.FreePort();
+        (string, object)[] answers = [("PublicIP", "auto"), ("StaticOrDynamicIP", "static"), ("LocalIP", "auto"), ("NAT", "nonat"),
+            ("NeedFqdn", "yes"), ("Hostname", "mypbx"), ("DomainGroup", "Europe"), ("DnsSuffix", "eu"), ("HasLocalDns", "no"),
+            ("HttpsPort", Part021.SmtpSink.FreePort()), ("HttpPort", Part021.SmtpSink.FreePort()), ("SipPort", sip), ("TunnelPort", sip + 1)];
+        return string.Concat(answers.Select(a => $"<option><code>{a.Item1}</code><answer>{a.Item2}</answer></option>"));
     }
 
     private static string Run(Action action)
@@ -87,6 +103,17 @@ public class PostInstallTests : IDisposable
 
         Assert.Contains(services.Requests, r => r.Path == "api/key/activate");
         Assert.Contains("answer LicenseKey", output);
+    }
+
+    [Fact]
+    public void Answers_file_run_goes_through_the_network_answers_to_the_tunnel_port_check()
+    {
+        var setup = container.Resolve<Setup>();
+        var answers = AnswersFile("AB12-CD34-EF56-GH78", ThroughThePorts(services));
+
+        var output = Run(() => setup.RequestSetupParametersAndExecute(typeof(PostInstallTests).Assembly.Location, ["-answers", answers, "-nologo"]));
+
+        Assert.Contains("answer TunnelPort: Ports should not be equal", output);
     }
 
     [Fact]

@@ -13,17 +13,26 @@ namespace Backend.Tests.Part069;
 /// </summary>
 public class WebConfigToolTests
 {
-    private static string Answers(string progressUrl) => $"""
+    private static string Answers(string progressUrl, string more = "") => $"""
         <?xml version="1.0"?>
         <SetupConfig>
           <tcxinit>
             <option><code>InstallationType</code><answer>new</answer></option>
-            <option><code>LicenseKey</code><answer>AB12-CD34-EF56-GH78</answer></option>
+            <option><code>LicenseKey</code><answer>AB12-CD34-EF56-GH78</answer></option>{more}
           </tcxinit>
           <extensions><extension><Number>100</Number><EmailAddress>op@example.com</EmailAddress></extension></extensions>
           <ReportInstallationProgressUrl>{progressUrl}</ReportInstallationProgressUrl>
         </SetupConfig>
         """;
+
+    private static async Task<JToken> Upload(HttpClient client, string answers)
+    {
+        using var form = new MultipartFormDataContent();
+        var file = new ByteArrayContent(Encoding.UTF8.GetBytes(answers));
+        file.Headers.ContentType = new MediaTypeHeaderValue("text/xml");
+        form.Add(file, "setupConfigFile", "answers.xml");
+        return JToken.Parse(await (await client.PostAsync("Home/UploadSetupConfigFile", form)).Content.ReadAsStringAsync());
+    }
 
     private static async Task<JToken> Get(HttpClient client, string path) =>
         JToken.Parse(await (await client.GetAsync(path)).EnsureSuccessStatusCode().Content.ReadAsStringAsync());
@@ -41,11 +50,7 @@ public class WebConfigToolTests
             var defaults = await Get(client, "Home/PortDefaults");
             Assert.Equal(443, (int)defaults["httpsPort"]!);
 
-            using var form = new MultipartFormDataContent();
-            var file = new ByteArrayContent(Encoding.UTF8.GetBytes(Answers(services.Url + "progress")));
-            file.Headers.ContentType = new MediaTypeHeaderValue("text/xml");
-            form.Add(file, "setupConfigFile", "answers.xml");
-            var upload = JToken.Parse(await (await client.PostAsync("Home/UploadSetupConfigFile", form)).Content.ReadAsStringAsync());
+            var upload = await Upload(client, Answers(services.Url + "progress"));
             // the licence look-up is refused (the listener knows no key), so the answers stop at the key
             Assert.False((bool)upload["isValid"]!);
             Assert.Equal("LicenseKey", (string?)upload["stepCode"]);
@@ -73,6 +78,26 @@ public class WebConfigToolTests
             Assert.False((bool)result["licenseActivated"]!);
             Assert.False(string.IsNullOrEmpty((string?)result["errorMessage"]));
             Assert.Contains(steps, s => s != "Initial");
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BACKEND_INSTALLER_SERVICES", null);
+        }
+    }
+
+    [Fact]
+    public async Task Answers_file_goes_through_the_network_answers_to_the_tunnel_port_check()
+    {
+        using var services = new Part016.OnlineServices();
+        Environment.SetEnvironmentVariable("BACKEND_INSTALLER_SERVICES", services.Url);
+        try
+        {
+            await using var tool = new WebConfigToolHost();
+
+            var upload = await Upload(tool.Client, Answers(services.Url + "progress", Part016.PostInstallTests.ThroughThePorts(services)));
+
+            Assert.Equal("TunnelPort", (string?)upload["stepCode"]);
+            Assert.Equal("PORTS_SHOULD_NOT_BE_EQUAL_SETUP_CONFIG", (string?)upload["errorMessage"]);
         }
         finally
         {
