@@ -4,6 +4,8 @@
  * prints the proxy and the certificate a run of the bridge uses (HTTPS_PROXY, SSL_CERT_FILE), and runs
  * until stopped.
  */
+using System.Runtime.InteropServices;
+
 namespace WebMeetingCluster;
 
 public static class Program
@@ -16,7 +18,8 @@ public static class Program
         Console.WriteLine("SSL_CERT_FILE=" + cluster.CertificateFile);
         var stop = new TaskCompletionSource();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
+        // SIGTERM (a service manager's or a script's kill) stops it as Ctrl+C does
+        using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.TrySetResult(); });
         await stop.Task;
     }
 }
