@@ -8,50 +8,51 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 
-namespace McuRouter;
-
-public static class Program
+namespace McuRouter
 {
-    public static async Task Main(string[] args)
+    public static class Program
     {
-        var app = Build(args);
-        await app.RunAsync();
-        await StopAsync();
-    }
-
-    static ClusterManagerRunner runner;
-
-    public static WebApplication Build(string[] args)
-    {
-        Config.Init();
-        runner = new ClusterManagerRunner();
-        var started = false;
-        Config.MyPhoneConnector = new MyPhoneConnector { OnParameterChanged = ConfigEvents.OnParameterChanged };
-        Config.MyPhoneConnector.OnReady = () =>
+        public static async Task Main(string[] args)
         {
-            Config.Load();
-            // the connector is ready again after each reconnect; the cluster manager starts once
-            if (!started)
+            var app = Build(args);
+            await app.RunAsync();
+            await StopAsync();
+        }
+
+        static ClusterManagerRunner runner;
+
+        public static WebApplication Build(string[] args)
+        {
+            Config.Init();
+            runner = new ClusterManagerRunner();
+            var started = false;
+            Config.MyPhoneConnector = new MyPhoneConnector { OnParameterChanged = ConfigEvents.OnParameterChanged };
+            Config.MyPhoneConnector.OnReady = () =>
             {
-                started = true;
-                runner.Start();
-            }
-        };
-        Config.MyPhoneConnector.Start();
+                Config.Load();
+                // the connector is ready again after each reconnect; the cluster manager starts once
+                if (!started)
+                {
+                    started = true;
+                    runner.Start();
+                }
+            };
+            Config.MyPhoneConnector.Start();
 
-        var builder = WebApplication.CreateBuilder(args);
-        builder.WebHost.UseUrls($"http://127.0.0.1:{builder.Configuration["McuRouter:Port"] ?? "5070"}");
-        builder.Services.AddControllers().AddApplicationPart(typeof(Program).Assembly);
-        // the guest, router and on-board controllers take their HTTP clients from the factory
-        builder.Services.AddHttpClient();
-        var app = builder.Build();
-        app.MapControllers();
-        return app;
-    }
+            var builder = WebApplication.CreateBuilder(args);
+            builder.WebHost.UseUrls($"http://127.0.0.1:{builder.Configuration["McuRouter:Port"] ?? "5070"}");
+            builder.Services.AddControllers().AddApplicationPart(typeof(Program).Assembly);
+            // the guest, router and on-board controllers take their HTTP clients from the factory
+            builder.Services.AddHttpClient();
+            var app = builder.Build();
+            app.MapControllers();
+            return app;
+        }
 
-    public static async Task StopAsync()
-    {
-        await runner.StopAsync();
-        Config.MyPhoneConnector.Stop();
+        public static async Task StopAsync()
+        {
+            await runner.StopAsync();
+            Config.MyPhoneConnector.Stop();
+        }
     }
 }

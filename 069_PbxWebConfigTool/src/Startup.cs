@@ -18,40 +18,41 @@ using PostInstall.Autofac;
 using PostInstall.Services;
 using SOLLAVEX.Configuration.Templates.Autofac;
 
-namespace PbxWebConfigTool;
-
-public sealed class Startup
+namespace PbxWebConfigTool
 {
-    public void ConfigureServices(IServiceCollection services)
+    public sealed class Startup
     {
-        services.AddDistributedMemoryCache();
-        services.AddSession(options => options.IdleTimeout = TimeSpan.FromHours(8));
-        services.AddControllers().AddNewtonsoftJson();
-        services.AddSwaggerGen(options => options.OperationFilter<AssignContentTypeFilter>());
-        services.AddHttpClient3CX();
-        services.AddInstallerServices();
-    }
+        public void ConfigureServices(IServiceCollection services)
+        {
+            services.AddDistributedMemoryCache();
+            services.AddSession(options => options.IdleTimeout = TimeSpan.FromHours(8));
+            services.AddControllers().AddNewtonsoftJson();
+            services.AddSwaggerGen(options => options.OperationFilter<AssignContentTypeFilter>());
+            services.AddHttpClient3CX();
+            services.AddInstallerServices();
+        }
 
-    public void ConfigureContainer(ContainerBuilder builder)
-    {
-        builder.RegisterModule<TemplateModule>();
-        builder.RegisterModule(new PostInstallModule { LogFileName = "PbxWebConfigTool.log" });
-        builder.RegisterModule<PlatformSupportModule>();
-        builder.RegisterModule<ServiceManagerModule>();
-        builder.RegisterType<FakeConsole>().As<IConsoleWrapper>();
-        builder.RegisterType<NoRepeatAllowed>().As<IAllowedRepeatRequest>();
-        builder.RegisterType<SettingsService>().AsSelf().SingleInstance();
-        builder.RegisterType<PbxSetupService>().AsSelf().SingleInstance();
-    }
+        public void ConfigureContainer(ContainerBuilder builder)
+        {
+            builder.RegisterModule<TemplateModule>();
+            builder.RegisterModule(new PostInstallModule { LogFileName = "PbxWebConfigTool.log" });
+            builder.RegisterModule<PlatformSupportModule>();
+            builder.RegisterModule<ServiceManagerModule>();
+            builder.RegisterType<FakeConsole>().As<IConsoleWrapper>();
+            builder.RegisterType<NoRepeatAllowed>().As<IAllowedRepeatRequest>();
+            builder.RegisterType<SettingsService>().AsSelf().SingleInstance();
+            builder.RegisterType<PbxSetupService>().AsSelf().SingleInstance();
+        }
 
-    public void Configure(IApplicationBuilder app)
-    {
-        app.UseMiddleware<ExceptionMiddleware>();
-        app.UseSwagger();
-        app.UseDefaultFiles();
-        app.UseCompressedStaticFiles();
-        app.UseRouting();
-        app.UseSession();
-        app.UseEndpoints(endpoints => endpoints.MapControllers());
+        public void Configure(IApplicationBuilder app)
+        {
+            app.UseMiddleware<ExceptionMiddleware>();
+            app.UseSwagger();
+            app.UseDefaultFiles();
+            app.UseCompressedStaticFiles();
+            app.UseRouting();
+            app.UseSession();
+            app.UseEndpoints(endpoints => endpoints.MapControllers());
+        }
     }
 }
