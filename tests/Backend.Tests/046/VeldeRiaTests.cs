@@ -113,6 +113,69 @@ public class VeldeRiaTests
         Assert.Contains("Application is shutting down", ReadLog(host));
     }
 
+    /// <summary>A call on the DN as the core reports it: the caller's leg, the media dialogue and the leg on the DN.</summary>
+    private static ActiveConnection RaiseCall(DN dn, int callId, List<OMObject> made)
+    {
+        var dialog = "dlg-" + Guid.NewGuid().ToString("N");
+        var caller = new ActiveConnection { CallID = callId, CallConnectionID = 1, ExternalParty = "5550100", Status = ConnectionStatus.Talking };
+        caller.Save();
+        made.Add(caller);
+        var dialogue = PhoneSystem.Root.CreateStatistics("S_QCALLDIALOG", dialog);
+        dialogue["state"] = "connected";
+        dialogue.update();
+        made.Add(dialogue);
+        var leg = new ActiveConnection
+        {
+            CallID = callId, CallConnectionID = 2, InternalParty = dn,
+            Status = ConnectionStatus.Talking, PartyConnectionID = caller.ID, LastChangeStatus = DateTime.UtcNow,
+        };
+        leg["sip_dialog_set_id"] = dialog;
+        leg.Save();
+        made.Add(leg);
+        return leg;
+    }
+
+    private static CoreCommand Command(DateTime since, string name, string key, string value) =>
+        Wait(() => PhoneSystem.Root.GetAll<CoreCommand>().FirstOrDefault(c => c.Time >= since && c.Name == name && c.Args.GetValueOrDefault(key) == value), c => c != null);
+
+    // A connected call on an IVR asks for the routing prompt and, once the core reports it played,
+    // is routed to the IVR's time-based destination.
+    [Fact]
+    public async Task A_call_on_an_ivr_is_routed_once_its_routing_prompt_has_played()
+    {
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var callId = Random.Shared.Next(470000, 479999);
+        var ivr = PhoneSystem.Root.GetTenant().CreateIVR("47" + Random.Shared.Next(1000, 9999));
+        var route = new DestinationStruct(DestinationType.External, null, "5550147");
+        (ivr.OfficeHoursRoute, ivr.OutOfOfficeHoursRoute, ivr.BreakTimeRoute, ivr.HolidaysRoute) = (route, route, route, route);
+        ivr.OfficeHoursRoutePromptEnabled = true;
+        ivr.OfficeHoursRoutePrompt = "Welcome.wav";
+        ivr.Save();
+        var made = new List<OMObject>();
+        var host = await VeldeRiaHost.StartAsync();
+        try
+        {
+            var leg = RaiseCall(PhoneSystem.Root.GetDNByNumber(ivr.Number), callId, made);
+            Assert.NotNull(Command(since, "service-call", "method", "play_routing_prompt"));
+            leg = PhoneSystem.Root.GetByID<ActiveConnection>(leg.ID);
+            leg["public_routing_prompt_played"] = "1";
+            leg.Save();
+
+            var routed = Command(since, "RouteTo", "callid", callId.ToString());
+            Assert.NotNull(routed);
+            Assert.Equal("5550147", routed.Args["external"]);
+            Assert.DoesNotContain("Skip routing due to call termination", ReadLog(host));
+        }
+        finally
+        {
+            foreach (var o in Enumerable.Reverse(made))
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            await host.StopAsync();
+            PhoneSystem.Root.GetByID<DN>(ivr.ID)?.Delete();
+        }
+    }
+
     private static string ReadLog(VeldeRiaHost host)
     {
         using var stream = new FileStream(host.LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
