@@ -176,6 +176,40 @@ public class VeldeRiaTests
         }
     }
 
+    // A group made while the program runs gets its entrance flow, which routes its calls.
+    [Fact]
+    public async Task A_group_made_while_running_routes_its_calls()
+    {
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var callId = Random.Shared.Next(480000, 489999);
+        var host = await VeldeRiaHost.StartAsync();
+        var group = PhoneSystem.Root.GetTenant().CreateGroup("Entrance " + callId, []);
+        var made = new List<OMObject>();
+        try
+        {
+            group.AllowCallService = true;
+            group.CurrentGroupHours = GroupHoursMode.CustomPromptAndRedirect;
+            group.OverrideExpiresAt = DateTime.Now.AddDays(1);
+            group.CustomOperator = new DestinationStruct(DestinationType.External, null, "5550148");
+            group.DisableCustomPrompt = true;
+            group.Save();
+
+            RaiseCall(PhoneSystem.Root.GetByID<DN>(group.ID), callId, made);
+            var routed = Command(since, "RouteTo", "callid", callId.ToString());
+            Assert.NotNull(routed);
+            Assert.Equal("5550148", routed.Args["external"]);
+        }
+        finally
+        {
+            foreach (var o in Enumerable.Reverse(made))
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            await host.StopAsync();
+            PhoneSystem.Root.GetByID<DN>(group.ID)?.Delete();
+            CallFlow.ScriptingHost.RemoveBuiltInScript(group.Number);
+        }
+    }
+
     private static string ReadLog(VeldeRiaHost host)
     {
         using var stream = new FileStream(host.LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
