@@ -1,6 +1,6 @@
 // Stand-in for the configuration object model: calls handlers for the inserts, updates and
 // deletes of one kind of configuration object (type T, and the entity name when one is given)
-// that the process's PhoneSystem.Root notifies. Nothing is heard before SetTypeHandler; Dispose
+// that the process's PhoneSystem.Root notifies; a "DN" listener hears every kind of DN, groups too. Nothing is heard before SetTypeHandler; Dispose
 // stops it.
 namespace SOLLAVEX.Configuration;
 
@@ -42,7 +42,7 @@ public class PsTypeEventListener<T> : IDisposable where T : class
     private bool Accepts(NotificationEventArgs e, out T item)
     {
         item = e.ConfObject as T;
-        return item != null && (entityName == null || e.EntityName == entityName) && (filter == null || filter(item));
+        return item != null && (entityName == null || e.EntityName == entityName || entityName == "DN" && item is DN) && (filter == null || filter(item));
     }
 
     private void OnInserted(object sender, NotificationEventArgs e)
