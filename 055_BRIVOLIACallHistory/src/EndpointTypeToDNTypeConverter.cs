@@ -93,6 +93,7 @@ public enum EndpointType
     // Those that name a kind above stand for its code, so Convert groups them the same way.
     User = Extension,
     ExtensionDn = Extension,
+    Office = Extension,
     ExternalLine = Line,
     Trunk = LineSet,
     RingGroup = GroupRA,
@@ -105,7 +106,6 @@ public enum EndpointType
     Service = ServiceCall,
     // Kinds of their own, numbered after the codes above.
     None = 17,
-    Office = 18,
     Group = 19,
     ExtGroup = 20,
     GroupPilot = 21,

@@ -19,7 +19,7 @@ public class CallHistoryReceiverTests
     private const ulong Disconnected = 6;      // CHEventState.State.Disconnected
     private const ulong Recording = 59;        // CHEventState.State.Recording
     // EndpointType codes the core sends
-    private const ulong Line = 1, User = 0, Office = 18;
+    private const ulong Line = 1, User = 0;   // User: the extension's kind (038's Office too)
     private const ulong NoType = ulong.MaxValue;   // the segment carries no source type
 
     private static IPhoneSystem Ps => PhoneSystem.Root;
@@ -138,6 +138,7 @@ public class CallHistoryReceiverTests
 
             var row = Assert.Single(await History(extension, caller));
             Assert.Equal((int)CallType.Incoming, row["calltype"]);
+            Assert.Equal(true, row["is_answered"]);
             Assert.Equal(TimeSpan.FromSeconds(60), row["talking_dur"]);
             Assert.NotNull(row["established_time"]);
             Assert.Equal(CallType.Incoming, Assert.Single(host.Ended, e => e.DnOwner == extension).CallType);
@@ -168,7 +169,7 @@ public class CallHistoryReceiverTests
         {
             using var host = new ReceiverHost();
             // answered after 10 s, 120 s of talk
-            var p = Segment(new Packet(), chid, 1, extension, User, extension, number, Office,
+            var p = Segment(new Packet(), chid, 1, extension, User, extension, number, User,
                 start, start.AddSeconds(10), start.AddSeconds(130), (ulong)FailCode.UserTerminated, dialed: number);
             await host.Send(End(p, chid, start.AddSeconds(130)).ToBytes());
 
