@@ -119,8 +119,10 @@ CREATE OR REPLACE FUNCTION rpt_in_scope(value varchar, members text, observers t
     SELECT rpt_in_list(value, members) AND NOT (value IS NOT NULL AND value = ANY (string_to_array(replace(COALESCE(observers, ''), ' ', ''), ',')))
 $$;
 
+-- A number's name: its rpt_dn row, else the name its latest call saved in the call history.
 CREATE OR REPLACE FUNCTION rpt_name(number varchar) RETURNS varchar LANGUAGE sql STABLE AS $$
-    SELECT COALESCE((SELECT display_name FROM rpt_dn WHERE dn = number), '')
+    SELECT COALESCE((SELECT display_name FROM rpt_dn WHERE dn = number),
+        (SELECT display_name FROM cl_party_info WHERE dn = number AND display_name <> '' ORDER BY id DESC LIMIT 1), '')
 $$;
 
 -- "800 - Sales"

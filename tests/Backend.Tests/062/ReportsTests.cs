@@ -240,10 +240,12 @@ public sealed class ReportsTests : IDisposable
         var csv = await client.GetStringAsync($"/xapi/v1/ReportUserActivity/Pbx.DownloadUserActivityReport({chart})");
         Assert.Equal(2, csv.Split('\n').Count(l => l.TrimEnd().EndsWith(",1,0") || l.TrimEnd().EndsWith(",0,1")));
 
+        // The extension's name is the one its calls saved (it has none of its own for the reports).
+        Exec("DELETE FROM rpt_dn WHERE dn = @a");
         var period = $"periodFrom={Date(day)},periodTo={Date(day.AddDays(1))},extensionFilter='{agent}',callArea=0";
         var stats = await Rows(await client.GetAsync($"/xapi/v1/ReportExtensionStatistics/Pbx.GetExtensionStatisticsData({period})"));
         var row = Assert.Single(stats);
-        Assert.Equal((agent, 1L, 1L), (row.GetProperty("Dn").GetString(), row.GetProperty("InboundAnsweredCount").GetInt64(), row.GetProperty("OutboundUnansweredCount").GetInt64()));
+        Assert.Equal((agent, "Agent " + agent, 1L, 1L), (row.GetProperty("Dn").GetString(), row.GetProperty("DisplayName").GetString(), row.GetProperty("InboundAnsweredCount").GetInt64(), row.GetProperty("OutboundUnansweredCount").GetInt64()));
         var statsCsv = await client.GetStringAsync($"/xapi/v1/ReportExtensionStatistics/Pbx.DownloadExtensionStatistics({period})");
         Assert.Contains("Agent " + agent + ",1,0,0,1,1,1,", statsCsv);
 
