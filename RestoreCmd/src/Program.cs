@@ -40,26 +40,35 @@ internal static class Program
             else b.AddConsole();
         });
         var logger = loggerFactory.CreateLogger("RestoreCmd");
-        var builder = new ContainerBuilder();
-        builder.RegisterInstance(ApplicationConfiguration.FromPhoneSystem("RestoreCmd"));
-        builder.AddPhoneSystem();
-        builder.RegisterType<NpgsqlDbOperation>().As<IDbOperationAsync>().SingleInstance();
-        builder.RegisterNpgsqlDataSource();
-        using var container = builder.Build();
-
-        logger.LogInformation("Restoring {File}{Failover}", file, failover ? " on a failover node" : "");
-        using var restore = new BackupRestoreUtils(container.Resolve<IPhoneSystem>())
-            .CreateRestore(PathUtils.GetAppDataInstancePath(), container.Resolve<IDbOperationAsync>(), logger);
-        if (!string.IsNullOrEmpty(password))
+        try
         {
-            restore.SetPassword(password);
-            restore.EncryptionEnabled = true;
+            var builder = new ContainerBuilder();
+            builder.RegisterInstance(ApplicationConfiguration.FromPhoneSystem("RestoreCmd"));
+            builder.AddPhoneSystem();
+            builder.RegisterType<NpgsqlDbOperation>().As<IDbOperationAsync>().SingleInstance();
+            builder.RegisterNpgsqlDataSource();
+            using var container = builder.Build();
+
+            logger.LogInformation("Restoring {File}{Failover}", file, failover ? " on a failover node" : "");
+            using var restore = new BackupRestoreUtils(container.Resolve<IPhoneSystem>())
+                .CreateRestore(PathUtils.GetAppDataInstancePath(), container.Resolve<IDbOperationAsync>(), logger);
+            if (!string.IsNullOrEmpty(password))
+            {
+                restore.SetPassword(password);
+                restore.EncryptionEnabled = true;
+            }
+            restore.StartRestore(() => File.OpenRead(file), false);
+            restore.WaitForFinish();
+            foreach (var error in restore.Exceptions)
+                logger.LogError(error, "Restore error");
+            logger.LogInformation("Restore finished: {Count} error(s)", restore.Exceptions.Count);
+            return restore.Exceptions.Count == 0 ? 0 : 1;
         }
-        restore.StartRestore(() => File.OpenRead(file), false);
-        restore.WaitForFinish();
-        foreach (var error in restore.Exceptions)
-            logger.LogError(error, "Restore error");
-        logger.LogInformation("Restore finished: {Count} error(s)", restore.Exceptions.Count);
-        return restore.Exceptions.Count == 0 ? 0 : 1;
+        catch (Exception e)
+        {
+            // a missing archive or settings file: logged, and the exit code of a failed restore
+            logger.LogError(e, "Restore error");
+            return 1;
+        }
     }
 }

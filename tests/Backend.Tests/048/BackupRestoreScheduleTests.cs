@@ -163,4 +163,19 @@ public sealed class BackupRestoreScheduleTests : IClassFixture<ScheduleHost>, ID
         Assert.Contains("Restore finished: 0 error(s)",
             File.ReadAllText(Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Logs", "RestoreCmd.log")));
     }
+
+    [Fact]
+    public async Task Restore_of_a_missing_archive_logs_the_error()
+    {
+        var log = Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Logs", "RestoreCmd.log");
+        File.Delete(log);
+
+        await _host.RunAndWait(ScheduleHost.RestoreJob, () =>
+        {
+            Set(BackupRestoreConsts.RestoreFileNow, Backup());
+            return Task.CompletedTask;
+        });
+
+        Assert.Contains("Restore error", File.ReadAllText(log));
+    }
 }
