@@ -15,6 +15,10 @@ namespace Backend.Tests.Part023;
 internal sealed class PlayedGoogle : HttpMessageHandler
 {
     public const string TokenUri = "https://oauth2.played.test/token";
+
+    /// <summary>The played Google of a run, which the console's Google clients meet through <see cref="Router"/>.</summary>
+    public static readonly PlayedGoogle Shared = new();
+
     private readonly Dictionary<string, Func<HttpRequestMessage, string, object>> _routes = new();
 
     /// <summary>The requests received, with their bodies (gzip undone).</summary>
@@ -77,6 +81,20 @@ internal sealed class PlayedGoogle : HttpMessageHandler
             return new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent("""{"error":{"code":404,"message":"not played"}}""") };
         var answer = route(request, body);
         return answer as HttpResponseMessage ?? Json(answer);
+    }
+
+    /// <summary>
+    /// In the Google clients' handler chain: a token request to the played sign-in, and a request
+    /// that it signed, go to the played Google; any other request goes on as it would.
+    /// </summary>
+    public sealed class Router : DelegatingHandler
+    {
+        private readonly HttpMessageInvoker _played = new(Shared, false);
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            request.RequestUri!.ToString() == TokenUri || request.Headers.Authorization?.Parameter == "played-token"
+                ? _played.SendAsync(request, cancellationToken)
+                : base.SendAsync(request, cancellationToken);
     }
 
     private static HttpResponseMessage Json(object value) =>

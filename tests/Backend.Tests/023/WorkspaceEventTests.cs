@@ -12,18 +12,18 @@ using Integration.Google.Workspace.DirectorySync;
 using Quartz;
 using SOLLAVEX.Configuration;
 using Xunit;
-using static Backend.Tests.Part023.WorkspaceHost;
+using static Backend.Tests.Part023.WorkspaceJobs;
 
 namespace Backend.Tests.Part023;
 
 /// <summary>Calendar presence, directory notifications, calendar requests between programs, reCAPTCHA.</summary>
-public sealed class WorkspaceEventTests : IDisposable
+[Collection(Part067.ManagementConsoleCollection.Name)]
+public sealed class WorkspaceEventTests : IClassFixture<WorkspaceJobs>, IDisposable
 {
     private readonly List<OMObject> _objects = [];
 
     public WorkspaceEventTests()
     {
-        _ = Instance;
         // What the last test's settings set off ends first.
         Thread.Sleep(1000);
         Played.Clear();

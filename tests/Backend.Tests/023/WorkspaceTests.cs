@@ -8,17 +8,17 @@ using Integration.Google.Workspace.DirectorySync;
 using Quartz;
 using SOLLAVEX.Configuration;
 using Xunit;
-using static Backend.Tests.Part023.WorkspaceHost;
+using static Backend.Tests.Part023.WorkspaceJobs;
 
 namespace Backend.Tests.Part023;
 
-public sealed class WorkspaceTests : IDisposable
+[Collection(Part067.ManagementConsoleCollection.Name)]
+public sealed class WorkspaceTests : IClassFixture<WorkspaceJobs>, IDisposable
 {
     private readonly List<OMObject> _objects = [];
 
     public WorkspaceTests()
     {
-        _ = Instance;
         // What the last test's settings set off ends first.
         Thread.Sleep(1000);
         Played.Clear();

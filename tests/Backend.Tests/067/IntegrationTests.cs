@@ -94,7 +94,7 @@ public class IntegrationTests
             // directory channel: the stored value is the hash of the channel's secret; a deleted user disables its extension
             var config = repository.Configuration.DeepClone();
             config.UserSyncConfiguration.IsEnabled = true;
-            // directory sync only: calendar presence left on by 023's tests would set off a calendar sync in 023's test host too
+            // directory sync only: the test checks no calendar presence
             config.UserSyncConfiguration.UseCalendarEventsAsPresence = false;
             repository.SaveConfiguration(config);
             var secret = new string('k', 127) + "7";

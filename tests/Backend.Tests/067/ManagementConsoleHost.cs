@@ -51,6 +51,9 @@ internal static class ManagementConsoleHost
             {
                 s.Configure<KestrelServerOptions>(k => k.Listen(IPAddress.Loopback, 0));
                 s.AddHostedService<OwnAddressSetting>();
+                // Google's APIs as 023's tests play them: what the played sign-in asks or signs meets the played Google, the rest goes out as it would
+                s.AddHttpClient("allowsDecompression").AddHttpMessageHandler(() => new Part023.PlayedGoogle.Router());
+                s.AddHttpClient("disallowsDecompression").AddHttpMessageHandler(() => new Part023.PlayedGoogle.Router());
             })
             .Build();
         built.Start();
