@@ -142,7 +142,7 @@ internal sealed class ConfigurationStore
         Raise(changes, notify);
     }
 
-    /// <summary>Unsaved objects that the saved ones refer to, and the changed stored objects they handed out, are saved first, in the same transaction.</summary>
+    /// <summary>Unsaved objects that the saved ones (or their embedded parts) refer to, and the changed stored objects they handed out, are saved first, in the same transaction.</summary>
     private static List<Op> ExpandReferences(IReadOnlyList<Op> ops)
     {
         var seen = new HashSet<OMObject>(ReferenceEqualityComparer.Instance);
@@ -152,7 +152,7 @@ internal sealed class ConfigurationStore
             if (!seen.Add(op.Item)) yield break;
             if (!op.Delete)
             {
-                foreach (var dep in op.Item.PendingRefs.Values.SelectMany(x => x).Where(x => x.ID == 0))
+                foreach (var dep in op.Item.PendingParts.Where(p => ReferenceEquals(p.Data.Root, op.Item.Data)).Append(op.Item).SelectMany(o => o.PendingRefs.Values).SelectMany(x => x).Where(x => x.ID == 0))
                     foreach (var inner in Visit(new Op(dep, false)))
                         yield return inner;
                 foreach (var handed in op.Item.HandedOut.Values.Where(x => !named.Contains(x)))

@@ -25,6 +25,8 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
     internal List<IOMSnapshot> DeletedOnSave = new();
     /// <summary>Not yet saved objects this one refers to, by field; their ids are written at Save.</summary>
     internal Dictionary<string, OMObject[]> PendingRefs = new();
+    /// <summary>Embedded parts with pending references: their ids are written at the owner's Save.</summary>
+    internal List<OMObject> PendingParts = new();
     /// <summary>Stored objects handed out through this one, by id.</summary>
     internal Dictionary<int, OMObject> HandedOut = new();
     /// <summary>The data as last read or written, for an object handed out through another one.</summary>
@@ -99,6 +101,7 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
     /// <summary>Writes the ids of referenced objects that were saved after being set.</summary>
     internal void ResolveRefs()
     {
+        PendingParts.RemoveAll(p => { p.ResolveRefs(); return p.PendingRefs.Count == 0; });
         foreach (var (name, refs) in PendingRefs.ToArray())
         {
             if (refs.Any(o => o.ID == 0)) continue;
@@ -121,6 +124,7 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
             array.Add(node);
             item.Data = node;
             item.Owner = this;
+            if (item.PendingRefs.Count > 0) PendingParts.Add(item);
         }
         Data[name] = array;
     }
@@ -139,7 +143,7 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
 
     /// <summary>Wraps a node of this object's Data as an embedded object.</summary>
     protected T Child<T>(JsonObject node) where T : OMObject, new() =>
-        new T { Data = node, Owner = this, ID = node["ID"] is JsonValue id ? id.GetValue<int>() : 0 };
+        PendingParts.OfType<T>().FirstOrDefault(p => ReferenceEquals(p.Data, node)) ?? new T { Data = node, Owner = this, ID = node["ID"] is JsonValue id ? id.GetValue<int>() : 0 };
 
     // Named properties (DN and tenant properties): Data["Properties"][name] = {Name, Value, Type, Description}.
     private JsonObject Properties => Data["Properties"] as JsonObject ?? (JsonObject)(Data["Properties"] = new JsonObject());
@@ -245,6 +249,7 @@ public abstract class OMObject : IOMSnapshot, IOMStorable, IDisposable, ICloneab
         copy.AttachedOnSave = new(AttachedOnSave);
         copy.DeletedOnSave = new(DeletedOnSave);
         copy.PendingRefs = new(PendingRefs);
+        copy.PendingParts = new();
         copy.HandedOut = new();
         return copy;
     }

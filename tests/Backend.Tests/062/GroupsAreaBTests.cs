@@ -57,6 +57,29 @@ public class GroupsAreaBTests
     }
 
     [Fact]
+    public async Task A_group_created_with_a_member_stores_the_membership_naming_the_new_group()
+    {
+        var member = UsersAreaBTests.NewExtension("62941");
+        int groupId = 0;
+        try
+        {
+            using var client = XapiHost.Client();
+            var created = await client.PostAsync("/xapi/v1/Groups", Json("""{ "Name": "AreaB Members", "Members": [ { "Number": "62941" } ] }"""));
+            var body = await Body(created);
+            Assert.True(created.IsSuccessStatusCode, body);
+            groupId = JsonDocument.Parse(body).RootElement.GetProperty("Id").GetInt32();
+            var membership = Assert.Single(XapiHost.Ps.GetByID<Extension>(member.ID).GroupMembership);
+            Assert.Equal(groupId, membership.Group?.ID);
+            Assert.True(membership.IsPrimary);
+        }
+        finally
+        {
+            UsersAreaBTests.Remove("62941");
+            XapiHost.Ps.GetByID<Group>(groupId)?.Delete();
+        }
+    }
+
+    [Fact]
     public async Task A_groups_licence_key_replacement_is_refused_by_the_licence_server()
     {
         var group = GroupHelper.CreateGroup(XapiHost.Ps, "AreaB Licensed");
