@@ -111,9 +111,9 @@ internal sealed class ConfigurationStore
         lock (sync)
         {
             using var fileLock = LockFile();
+            // (a failed commit leaves the store as before it, another program's changes unread: the next access notifies them)
+            var (before, beforeNext, beforeStamp) = (new Dictionary<int, Record>(records), nextId, stamp);
             Load(out external);
-            var before = new Dictionary<int, Record>(records);
-            var beforeNext = nextId;
             var assigned = new List<OMObject>();
             var expanded = ExpandReferences(ops);
             try
@@ -125,6 +125,7 @@ internal sealed class ConfigurationStore
             {
                 records = before;
                 nextId = beforeNext;
+                stamp = beforeStamp;
                 assigned.ForEach(o => o.ID = 0);
                 throw;
             }

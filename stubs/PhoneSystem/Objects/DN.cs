@@ -13,8 +13,16 @@ public class DN : OMObject
 
     public string ContactImage { get => Get<string>(); set => Set(value); }
 
-    /// <summary>Counters of the DN's voicemail box.</summary>
-    public VMBInformation VoiceMailBox { get => Get<VMBInformation>(); set => Set(value); }
+    /// <summary>Counters of the DN's voicemail box: a live field, written to the store at once for a stored DN.</summary>
+    public VMBInformation VoiceMailBox
+    {
+        get => Get<VMBInformation>();
+        set
+        {
+            Set(value);
+            if (Root.GetByID<DN>(ID) is { } stored) { stored.Set(value, nameof(VoiceMailBox)); stored.Save(); }
+        }
+    }
 
     /// <summary>Memberships of groups that were deleted since are not listed.</summary>
     public GroupMember[] GroupMembership { get => GetChildren<GroupMember>().Where(m => !m.OfDeletedGroup).ToArray(); set => SetChildren(value); }

@@ -118,6 +118,12 @@ public sealed partial class TorreLinTests(TorreLinRun run) : IClassFixture<Torre
     }
 
     [Fact]
+    public async Task BoxesMonitor_UnheardMessageInABox_IsCountedInTheStoredBox()
+    {
+        await run.Until(() => Ps.GetByID<Extension>(run.BoxOwner.ID).VoiceMailBox.New == 1);
+    }
+
+    [Fact]
     public async Task FaxProcessor_FaxInToSend_IsMailedAsPdfAndMovedToSent()
     {
         await run.Until(() => run.Inbox.Messages.Any(m => m.Data.Contains("Fax from 5550777 " + run.Tag)));
