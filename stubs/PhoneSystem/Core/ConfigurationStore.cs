@@ -111,9 +111,9 @@ internal sealed class ConfigurationStore
         lock (sync)
         {
             using var fileLock = LockFile();
+            // (a failed commit leaves the store as before it, another program's changes unread: the next access notifies them)
+            var (before, beforeNext, beforeStamp) = (new Dictionary<int, Record>(records), nextId, stamp);
             Load(out external);
-            var before = new Dictionary<int, Record>(records);
-            var beforeNext = nextId;
             var assigned = new List<OMObject>();
             var expanded = ExpandReferences(ops);
             try
@@ -125,6 +125,7 @@ internal sealed class ConfigurationStore
             {
                 records = before;
                 nextId = beforeNext;
+                stamp = beforeStamp;
                 assigned.ForEach(o => o.ID = 0);
                 throw;
             }
@@ -142,7 +143,7 @@ internal sealed class ConfigurationStore
         Raise(changes, notify);
     }
 
-    /// <summary>Unsaved objects that the saved ones refer to, and the changed stored objects they handed out, are saved first, in the same transaction.</summary>
+    /// <summary>Unsaved objects that the saved ones (or their embedded parts) refer to, and the changed stored objects they handed out, are saved first, in the same transaction.</summary>
     private static List<Op> ExpandReferences(IReadOnlyList<Op> ops)
     {
         var seen = new HashSet<OMObject>(ReferenceEqualityComparer.Instance);
@@ -152,7 +153,7 @@ internal sealed class ConfigurationStore
             if (!seen.Add(op.Item)) yield break;
             if (!op.Delete)
             {
-                foreach (var dep in op.Item.PendingRefs.Values.SelectMany(x => x).Where(x => x.ID == 0))
+                foreach (var dep in op.Item.PendingParts.Where(p => ReferenceEquals(p.Data.Root, op.Item.Data)).Append(op.Item).SelectMany(o => o.PendingRefs.Values).SelectMany(x => x).Where(x => x.ID == 0))
                     foreach (var inner in Visit(new Op(dep, false)))
                         yield return inner;
                 foreach (var handed in op.Item.HandedOut.Values.Where(x => !named.Contains(x)))
