@@ -5,7 +5,4 @@ public partial interface IPhoneSystem
 {
     /// <summary>The statistics record of the given table with the id, or null.</summary>
     Statistics GetByID(string table, int id);
-
-    /// <summary>The folder of the phones' provisioning files.</summary>
-    string GetProvisioningPath();
 }

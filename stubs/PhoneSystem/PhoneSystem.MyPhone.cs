@@ -8,11 +8,6 @@ public partial class PhoneSystem
 
     public static int CfgServerPort => 0;
 
-    public string GetProvisioningPath() => Path.Combine(GenericUtilsNet.PathUtils.GetAppDataInstancePath(), "Data", "Http", "Interface", "provisioning");
-
-    /// <summary>The public host name of the phone system (parameter PBXPUBLICIP).</summary>
-    public string GetPbxExternalHost() => GetParameterValue("PBXPUBLICIP");
-
     /// <summary>The company phone book.</summary>
     public PhoneBookEntry[] GetPhoneBook() => GetAll<PhoneBookEntry>().Where(e => e.OwnerDN == 0).ToArray();
 

@@ -37,9 +37,6 @@ public class PhoneBookEntry : OMObject
     public string AddressNumberOrData8 { get => Get<string>(); set => Set(value); }
     public string AddressNumberOrData9 { get => Get<string>(); set => Set(value); }
 
-    /// <summary>True for a contact that a CRM lookup made (its Tag starts with "[CRM]").</summary>
-    public bool IsCrmEntry() => Tag?.StartsWith("[CRM]", StringComparison.Ordinal) == true;
-
     /// <summary>The entry's position (its record id).</summary>
     public int RecordIndex => ID;
 

@@ -1,5 +1,6 @@
 using Backend.Tests.Part058;
 using Backend.Tests.Part066;
+using ExtensionUtils;
 using GenericUtilsNet;
 using Integration.Crm.Engine;
 using Integration.Crm.Storing;

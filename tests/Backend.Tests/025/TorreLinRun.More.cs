@@ -30,8 +30,13 @@ public partial class TorreLinRun
         // the phonebook files: generated unless the system is in multi-company mode
         _multiCompanyMode = _ps.GetParameterValue("MULTICOMPANYMODE");
         _ps.SetParameter("MULTICOMPANYMODE", "0");
-        // (the configuration object model's provisioning folder of this app data folder)
-        ProvisioningFolder = _ps.GetProvisioningPath();
+        // the provisioning folder the phones are given, which a set-up system names (the phonebook files go there;
+        // the web-meeting scheduler looks for the company logo there)
+        foreach (var (name, value) in new[] { ("PROVISIONING_FOLDER_ROOT", Path.Combine(GenericUtilsNet.PathUtils.GetAppDataInstancePath(), "Data", "Http", "Interface", "provisioning")),
+            ("PROVISIONING_FOLDER", "prov" + Tag) })
+            if (_ps.GetParameterValue(name) == null)
+                Set(name, value);
+        ProvisioningFolder = Path.Combine(_ps.GetParameterValue("PROVISIONING_FOLDER_ROOT"), _ps.GetParameterValue("PROVISIONING_FOLDER"));
         _parameters.Add("PHONEBOOK_LAST_FIRST");
         PhonebookExt = ExtensionUtilsHost.NewExtension();
         PhonebookExt.FirstName = "Ivy";
@@ -50,12 +55,6 @@ public partial class TorreLinRun
         foreach (var name in new[] { "DBMAINTENANCE_START", "DBMAINTENANCE_STATE" })
             _parameters.Add(name);
 
-        // the web-meeting scheduler (quick meetings, reminders): the company logo is looked for in the provisioning
-        // folder, which a set-up system names
-        foreach (var (name, value) in new[] { ("PROVISIONING_FOLDER_ROOT", Path.Combine(GenericUtilsNet.PathUtils.GetAppDataInstancePath(), "Data", "Http", "Interface", "provisioning")),
-            ("PROVISIONING_FOLDER", "prov" + Tag) })
-            if (_ps.GetParameterValue(name) == null)
-                Set(name, value);
         Set("MAILTEMPLATE_WEBMEETINGREMINDER_DEFAULT", "<mail><subject>Meeting %%MEETINGTITLE%% soon</subject><body>Organized by %%ORGANIZERNAME%%.</body></mail>");
         _meetingsBefore = _ps.GetAllStatisticsRecords("S_SCHEDULEDCONF").Select(s => s.GetName()).ToHashSet();
 

@@ -122,6 +122,8 @@ public class SettingsTests
             PhoneSystem.Root.SetParameter("CUSTOM1NAME", "Custom49");
             var parameters = await a.Request<ResponseSystemParameters>(new RequestGetSystemParameters());
             Assert.Equal("Custom49", parameters.Custom1Name);
+            // the phone system's public host: that of its external web address
+            Assert.Equal(new Uri(PhoneSystem.Root.GetParameterValue("WEB_ROOT_EXT_SEC")).Authority, parameters.PbxExternalHost);
         }
         finally
         {

@@ -38,8 +38,10 @@ internal static class ManagementConsoleHost
         while (!Directory.Exists(Path.Combine(dir.FullName, "058_ExtensionUtils"))) dir = dir.Parent;
         Directory.CreateDirectory(GenericUtilsNet.PathUtils.GetAppDataBinPath());
         File.Copy(Path.Combine(dir.FullName, "058_ExtensionUtils", "BRIVOLIAPhoneSystem.ini"), Path.Combine(GenericUtilsNet.PathUtils.GetAppDataBinPath(), "BRIVOLIAPhoneSystem.ini"), true);
-        // parameters a running system has, read when the modules start (the codec lists set at install: the client provisioning file lists them)
-        foreach (var (name, value) in new[] { ("WEB_ROOT_EXT_SEC", "https://127.0.0.1:5001/"), ("MYPHONE_LINK_EXT_SEC", "https://127.0.0.1:5001/"), ("VERSION", "20.0.4.100"), ("MS_LOCAL_CODEC_LIST", "opus PCMU PCMA G722"), ("MS_EXTERNAL_CODEC_LIST", "PCMU PCMA G722") })
+        // parameters a running system has, read when the modules start (the codec lists set at install: the client provisioning file lists them;
+        // the provisioning folder the phones are given, where the web meetings' logo is looked for)
+        foreach (var (name, value) in new[] { ("WEB_ROOT_EXT_SEC", "https://127.0.0.1:5001/"), ("MYPHONE_LINK_EXT_SEC", "https://127.0.0.1:5001/"), ("VERSION", "20.0.4.100"), ("MS_LOCAL_CODEC_LIST", "opus PCMU PCMA G722"), ("MS_EXTERNAL_CODEC_LIST", "PCMU PCMA G722"),
+                     ("PROVISIONING_FOLDER_ROOT", Path.Combine(GenericUtilsNet.PathUtils.GetAppDataInstancePath(), "Data", "Http", "Interface", "provisioning")), ("PROVISIONING_FOLDER", "prov") })
             if (string.IsNullOrEmpty(PhoneSystem.Root.GetParameterValue(name)))
                 PhoneSystem.Root.SetParameter(name, value);
         // the console takes the company mode into its access policies when it starts: started as a multi-company install (062's reports and exports ask no paid licence there), then set back as found

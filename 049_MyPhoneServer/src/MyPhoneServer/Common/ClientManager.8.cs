@@ -22,6 +22,7 @@ using Microsoft.Extensions.Logging;
 using MyPhone.Notifications;
 using MyPhoneServer.Bridges;
 using ProtoBuf;
+using ExtensionUtils;
 using SOLLAVEX.Configuration;
 
 namespace MyPhoneServer.Common;

@@ -10,6 +10,7 @@
  */
 using MyPhone.Notifications;
 using ProtoBuf;
+using ExtensionUtils;
 using SOLLAVEX.Configuration;
 using Statistics = SOLLAVEX.Configuration.Statistics;
 using PhoneSystem = SOLLAVEX.Configuration.PhoneSystem;
