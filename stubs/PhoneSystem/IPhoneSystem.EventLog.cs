@@ -9,5 +9,7 @@ public partial interface IPhoneSystem
 
     void ReportLogEvent(PhoneSystem.LogEventEntryType type, string source, int eventId, params string[] args);
 
+    void ReportLogEvent(PhoneSystem.LogEventEntryType type, string source, int eventId, string groupNumber, string arg);
+
     void ReportLogEvents(SOLLAVEX.PBXAgent.SOLLAVEXLogEvent[] events);
 }

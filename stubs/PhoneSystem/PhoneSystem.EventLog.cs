@@ -25,6 +25,10 @@ public partial class PhoneSystem
     public void ReportLogEvent(LogEventEntryType type, string source, int eventId, params string[] args) =>
         ReportLogEvent(type, source, eventId, null, args, true);
 
+    /// <summary>An event of the group (null: none) with its one argument.</summary>
+    public void ReportLogEvent(LogEventEntryType type, string source, int eventId, string groupNumber, string arg) =>
+        ReportLogEvent(type, source, eventId, groupNumber, [arg], true);
+
     /// <summary>Several events, each as ReportLogEvent keeps one.</summary>
     public void ReportLogEvents(SOLLAVEX.PBXAgent.SOLLAVEXLogEvent[] events)
     {

@@ -118,7 +118,7 @@ public sealed class BackupRestoreHelpersTests : IDisposable
         Assert.Equal("Backup nightly.zip done", mail.Subject);
         Assert.Equal("admin@test.local", Assert.Single(mail.To.Mailboxes).Address);
         Assert.Contains("/backups/nightly.zip", mail.TextBody);
-        Assert.Equal(["nightly.zip"], Event(10031).Args.Where(a => a != null));
+        Assert.Equal(["nightly.zip"], Event(10031).Args);
     }
 
     [Fact]
