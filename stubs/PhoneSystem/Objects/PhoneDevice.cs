@@ -9,7 +9,8 @@ public class PhoneDevice : OMObject
     /// <summary>Template file the phone is provisioned from.</summary>
     public string TemplateFilename { get => Get<string>(); set => Set(value); }
 
-    public string ProvisioningFilename { get => Get<string>(); set => Set(value); }
+    /// <summary>"1" for a custom template, "0" for a stock one; empty when unset (the template decides).</summary>
+    public string ProvisioningFilename { get => Get<string>() ?? ""; set => Set(value); }
 
     /// <summary>The phone's model.</summary>
     public string ProvisioningFilename2 { get => Get<string>(); set => Set(value); }

@@ -56,4 +56,36 @@ public class UsersTests
             XapiHost.Ps.GetByID<Extension>(ext.ID)?.Delete();
         }
     }
+
+    [Fact]
+    public async Task A_phone_added_to_a_user_is_provisioned_and_a_wrong_MAC_is_not()
+    {
+        var ps = XapiHost.Ps;
+        var ext = ps.GetTenant().CreateExtension("62903");
+        ext.Save();
+        var folder = ps.GetParameterValue("PROVISIONING_FOLDER");
+        var secret = "prov62" + Guid.NewGuid().ToString("N")[..10];
+        var mac = "0062" + Random.Shared.Next().ToString("x8");
+        try
+        {
+            ps.SetParameter("PROVISIONING_FOLDER", secret);
+            using var client = XapiHost.Client();
+            var patch = await client.PatchAsync($"/xapi/v1/Users({ext.ID})", Json($$"""{ "Phones": [{ "TemplateName": "generic_phone.xml", "Name": "Generic Phone", "MacAddress": "{{mac}}" }] }"""));
+            Assert.True(patch.IsSuccessStatusCode, await patch.Content.ReadAsStringAsync());
+
+            // the provisioning index takes the saved phone in on its change notification
+            HttpResponseMessage file = null;
+            for (var i = 0; i < 50 && file?.StatusCode != HttpStatusCode.OK; i++, await Task.Delay(100))
+                file = await client.GetAsync($"provisioning/{secret}/{mac}.cfg");
+            Assert.Equal(HttpStatusCode.OK, file.StatusCode);
+            Assert.Contains("account.1.number=62903", await file.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"provisioning/{secret}/0062ffffffff.cfg")).StatusCode);
+        }
+        finally
+        {
+            if (folder != null) ps.SetParameter("PROVISIONING_FOLDER", folder);
+            else ps.GetParameterByName("PROVISIONING_FOLDER")?.Delete();
+            XapiHost.Ps.GetByID<Extension>(ext.ID)?.Delete();
+        }
+    }
 }
