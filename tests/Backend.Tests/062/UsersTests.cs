@@ -63,12 +63,15 @@ public class UsersTests
         var ps = XapiHost.Ps;
         var ext = ps.GetTenant().CreateExtension("62903");
         ext.Save();
-        var folder = ps.GetParameterValue("PROVISIONING_FOLDER");
         var secret = "prov62" + Guid.NewGuid().ToString("N")[..10];
         var mac = "0062" + Random.Shared.Next().ToString("x8");
+        // the provisioning folder and the links a set-up system has (the file names its link), put back after
+        var names = new[] { "PROVISIONING_FOLDER", "PROVISIONING_LINK_LOCAL", "PROVISIONING_LINK_LOCAL_SEC", "PROVISIONING_LINK_EXT", "PROVISIONING_LINK_EXT_SEC" };
+        var old = names.Select(ps.GetParameterValue).ToArray();
         try
         {
-            ps.SetParameter("PROVISIONING_FOLDER", secret);
+            foreach (var (name, value) in names.Zip(new[] { secret, "http://127.0.0.1:5000/provisioning/", "https://127.0.0.1:5001/provisioning/", "http://127.0.0.1:5000/provisioning/", "https://127.0.0.1:5001/provisioning/" }))
+                ps.SetParameter(name, value);
             using var client = XapiHost.Client();
             var patch = await client.PatchAsync($"/xapi/v1/Users({ext.ID})", Json($$"""{ "Phones": [{ "TemplateName": "generic_phone.xml", "Name": "Generic Phone", "MacAddress": "{{mac}}" }] }"""));
             Assert.True(patch.IsSuccessStatusCode, await patch.Content.ReadAsStringAsync());
@@ -83,8 +86,9 @@ public class UsersTests
         }
         finally
         {
-            if (folder != null) ps.SetParameter("PROVISIONING_FOLDER", folder);
-            else ps.GetParameterByName("PROVISIONING_FOLDER")?.Delete();
+            for (var i = 0; i < names.Length; i++)
+                if (old[i] != null) ps.SetParameter(names[i], old[i]);
+                else ps.DeleteParameter(names[i]);
             XapiHost.Ps.GetByID<Extension>(ext.ID)?.Delete();
         }
     }
