@@ -65,7 +65,6 @@ public class VeldeRiaTests
         var number = "46" + Random.Shared.Next(1000, 9999);
         var parameter = "CFD_RUN_TARGET_" + number;
         var callId = Random.Shared.Next(460000, 469999);
-        var dialog = "dlg-" + Guid.NewGuid().ToString("N");
         var since = DateTime.UtcNow.AddSeconds(-1);
         PhoneSystem.Root.SetParameter(parameter, "5550146");
         var made = new List<OMObject>();
@@ -76,24 +75,9 @@ public class VeldeRiaTests
             new RoutePoint { Number = number, ScriptCode = Script(parameter) }.Save();
             Assert.Equal("1", Wait(() => PhoneSystem.Root.GetDNByNumber(number)?.GetPropertyValue("COMPILATION_SUCCEEDED"), v => v == "1"));
 
-            var caller = new ActiveConnection { CallID = callId, CallConnectionID = 1, ExternalParty = "5550100", Status = ConnectionStatus.Talking };
-            caller.Save();
-            made.Add(caller);
-            var dialogue = PhoneSystem.Root.CreateStatistics("S_QCALLDIALOG", dialog);
-            dialogue["state"] = "connected";
-            dialogue.update();
-            made.Add(dialogue);
-            var leg = new ActiveConnection
-            {
-                CallID = callId, CallConnectionID = 2, InternalParty = PhoneSystem.Root.GetDNByNumber(number),
-                Status = ConnectionStatus.Talking, PartyConnectionID = caller.ID, LastChangeStatus = DateTime.UtcNow,
-            };
-            leg["sip_dialog_set_id"] = dialog;
-            leg.Save();
-            made.Add(leg);
+            var dialog = RaiseCall(PhoneSystem.Root.GetDNByNumber(number), callId, made)["sip_dialog_set_id"];
 
-            var route = Wait(() => PhoneSystem.Root.GetAll<CoreCommand>().FirstOrDefault(c => c.Time >= since && c.Name == "RouteTo" && c.Args.GetValueOrDefault("callid") == callId.ToString()),
-                c => c != null);
+            var route = Command(since, "RouteTo", "callid", callId.ToString());
             Assert.NotNull(route);
             Assert.Equal("5550146", route.Args["external"]);
 
