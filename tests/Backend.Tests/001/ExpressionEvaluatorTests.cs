@@ -131,6 +131,13 @@ public class ExpressionEvaluatorTests
     }
 
     [Fact]
+    public void Operators_AfterQuotedSignsAndCalls_AndTextPlusInt()
+    {
+        Assert.Equal("a+bAnn", Eval("\"a+b\" + [name]", true));
+        Assert.Equal("Hi !", Eval("[Greet()] + \"!\"", true));
+    }
+
+    [Fact]
     public void TrailingToStringIsDroppedToALookup() => Assert.Equal(42, Eval("[order.total.ToString()]"));
 
     [Fact]

@@ -50,7 +50,7 @@ class RpnInfixModifier
       // over ">". Example: "a + b" yields "a ", "+" and " b".
       foreach (var sign in Operator.Signs)
       {
-        if (str.IndexOf(sign, StringComparison.Ordinal) != i) continue;
+        if (str.IndexOf(sign, i, StringComparison.Ordinal) != i) continue;
         if (i > 0)
         {
           var newStr = str.Substring(0, i);
@@ -84,7 +84,7 @@ class RpnInfixModifier
     {
       // Calls that already carry arguments were parsed as real calls and count as operands, not
       // operators.
-      if (!(element is FunctionElement functionElement) || functionElement.Arguments.Count > 0) { processedElements.Add(element); continue; }
+      if (!(element is FunctionElement functionElement) || functionElement.Arguments.Count > 0 || (GetOperator(functionElement) == null && functionElement.Function != "(" && functionElement.Function != ")")) { processedElements.Add(element); continue; }
       if (functionElement.Function == "(")
       {
         functionsStack.Push(functionElement);
@@ -121,7 +121,7 @@ class RpnInfixModifier
     var answerStack = new Stack<Element>();
     for (var i = 0; i < processedElements.Count; i++)
     {
-      if (processedElements[i] is FunctionElement funcElem && funcElem.Arguments.Count == 0)
+      if (processedElements[i] is FunctionElement funcElem && funcElem.Arguments.Count == 0 && GetOperator(funcElem) != null)
       {
         for (var j = 0; j < GetOperator(funcElem).OperandCount; j++)
         {
