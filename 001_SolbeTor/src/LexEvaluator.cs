@@ -302,7 +302,7 @@ internal class LexEvaluator
 
   private string Concat(IValueManager valueManager, List<Element> args)
   {
-    return string.Concat(args.Select(arg => Process(arg, valueManager, false).ToString()));
+    return string.Concat(args.Select(arg => Process(arg, valueManager, false)?.ToString()));
   }
 
   private object IIfQuestion(IValueManager valueManager, Element condition, Element choose)

@@ -138,6 +138,12 @@ public class ExpressionEvaluatorTests
     }
 
     [Fact]
+    public void NullValues_AreSkippedByConcat_AndEndAPath()
+    {
+        Assert.Equal("xy", Eval("[concat(\"x\", [none], \"y\")]"));
+    }
+
+    [Fact]
     public void TrailingToStringIsDroppedToALookup() => Assert.Equal(42, Eval("[order.total.ToString()]"));
 
     [Fact]
