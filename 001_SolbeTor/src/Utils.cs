@@ -166,10 +166,11 @@ public static class Utils
         }
         if (o1 is int i)
         {
-            // Numeric text on the right is parsed, so 2 + "3" gives 5, not "23".
+            // Numeric text on the right is parsed, so 2 + "3" gives 5, not "23"; other text is
+            // concatenated.
             if (o2 is string stringVal)
             {
-                return i + int.Parse(stringVal);
+                return int.TryParse(stringVal, out var number) ? i + number : (object)(i + stringVal);
             }
             return i + (int)o2;
         }
@@ -183,11 +184,11 @@ public static class Utils
         }
         if (o1 is string)
         {
-            if (o2 is int i2)
+            if (o2 is int i2 && int.TryParse((string)o1, out var parsed))
             {
-                // Numeric text plus an int is added as numbers: "2" + 3 gives 5; any other right
-                // operand is concatenated.
-                return int.Parse((string)o1) + i2;
+                // Numeric text plus an int is added as numbers: "2" + 3 gives 5; otherwise the
+                // operands are concatenated.
+                return parsed + i2;
             }
 
             return o1 + o2.ToString();

@@ -135,6 +135,8 @@ public class ExpressionEvaluatorTests
     {
         Assert.Equal("a+bAnn", Eval("\"a+b\" + [name]", true));
         Assert.Equal("Hi !", Eval("[Greet()] + \"!\"", true));
+        Assert.Equal("Page 5", Eval("\"Page \" + [n]", true));
+        Assert.Equal("5 pages", Eval("[n] + \" pages\"", true));
     }
 
     [Fact]
