@@ -29,19 +29,21 @@ namespace SolbeTor
         {
             // An empty path returns null without consulting any provider.
             object? currentObject = null;
+            bool isFirst = true;
 
             foreach (var pathItem in path)
             {
                 bool found = false;
-                // When a segment yields null, the next segment is looked up from the providers
-                // again.
-                if (currentObject == null)
+                // Only the first segment is looked up from the providers; a null result makes the
+                // next segment fail.
+                if (isFirst)
                 {
+                    isFirst = false;
                     currentObject = ProcessFromRoot(pathItem, ref found);
                 }
                 else
                 {
-                    currentObject = ProcessCurrent(currentObject, pathItem, ref found);
+                    currentObject = ProcessCurrent(currentObject!, pathItem, ref found);
                 }
 
                 if (!found)

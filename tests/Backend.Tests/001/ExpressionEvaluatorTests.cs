@@ -143,6 +143,7 @@ public class ExpressionEvaluatorTests
     public void NullValues_AreSkippedByConcat_AndEndAPath()
     {
         Assert.Equal("xy", Eval("[concat(\"x\", [none], \"y\")]"));
+        Assert.Throws<Exception>(() => Create().Item2.GetByPath("none", "name"));
     }
 
     [Fact]
