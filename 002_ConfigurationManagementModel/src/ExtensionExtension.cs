@@ -508,6 +508,8 @@ namespace ConfigurationManagementModel {
         {
             if (!enabled)
                 ex.DeleteProperty(ExtensionMyPhoneUseCTI);
+            else if (ex.IsPropertyEmpty(ExtensionMyPhoneUseCTI))
+                ex.SetProperty(ExtensionMyPhoneUseCTI, -1);
         }
       
         
