@@ -58,9 +58,9 @@ namespace ConfigurationManagementModel
             // empty script name is written as an empty element; otherwise a name such as "pre.sh"
             // becomes the script folder joined with "pre.sh".
             var xml = $"<failover_options enabled=\"{Enabled}\" state=\"{ModeAsString}\" interval=\"{Interval}\" triggered_by=\"{ConditionAsString}\">" +
-                $"<remote_fqdn>{RemoteServer}</remote_fqdn>" +
-                $"<pre_start_script>{(string.IsNullOrEmpty(PreStartScript) ? "" : System.IO.Path.Combine(ps.GetFailoverScriptPath(), PreStartScript))}</pre_start_script>" +
-                $"<post_start_script>{(string.IsNullOrEmpty(PostStartScript) ? "" : System.IO.Path.Combine(ps.GetFailoverScriptPath(), PostStartScript))}</post_start_script>" +
+                $"<remote_fqdn>{System.Security.SecurityElement.Escape(RemoteServer)}</remote_fqdn>" +
+                $"<pre_start_script>{(string.IsNullOrEmpty(PreStartScript) ? "" : System.Security.SecurityElement.Escape(System.IO.Path.Combine(ps.GetFailoverScriptPath(), PreStartScript)))}</pre_start_script>" +
+                $"<post_start_script>{(string.IsNullOrEmpty(PostStartScript) ? "" : System.Security.SecurityElement.Escape(System.IO.Path.Combine(ps.GetFailoverScriptPath(), PostStartScript)))}</post_start_script>" +
                 $"<check_sip_server enabled=\"{TestSIPServer}\"/>" +
                 $"<check_http enabled=\"{TestWebServer}\"/>" +
                 $"<check_tunnel enabled=\"{TestTunnel}\" />" +
