@@ -66,8 +66,8 @@ public static partial class OutboundRuleExtensions
                     {
                         // Trying to prevent too big ranges like 1000000000-2000000000
 
-                        if ((ulong)(last - first + 1 + (ulong)newVals.Count) < MaxDidsInRange)
-                            for (var i = first; i <= last; i++)
+                        if (last - first < MaxDidsInRange && (ulong)(last - first + 1 + (ulong)newVals.Count) < MaxDidsInRange)
+                            for (var i = first; i <= last && i >= first; i++)
                             {
                                 if (addZeroes)
                                     newVals.Add(i.ToString().PadLeft(lenghtOfFirst, '0'));
