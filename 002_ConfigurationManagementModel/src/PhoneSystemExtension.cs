@@ -365,7 +365,7 @@ namespace ConfigurationManagementModel
             using var pks = ps.GetAll<ParkExtension>().GetDisposer(x => x.Number.StartsWith("SP", StringComparison.Ordinal));
             // Parses the text after the two-letter prefix. For example, "SP12" gives 12, and "SPA"
             // does not parse and counts as 0.
-            return pks.Max(x => int.TryParse(x.Number.AsSpan(2), out var res) ? res : 0);
+            return pks.Select(x => int.TryParse(x.Number.AsSpan(2), out var res) ? res : 0).DefaultIfEmpty(0).Max();
         }
 
         public static void RemoveDN(this IPhoneSystem ps, DN removedDN)
@@ -524,7 +524,7 @@ namespace ConfigurationManagementModel
                 x => x.DN?.Equals(removedDN) ?? false))
             {
                 queue.QueueAgents = queue.QueueAgents.Where(
-                    x => !x.DN.Equals(removedDN)).ToArray();
+                    x => !(x.DN?.Equals(removedDN) ?? false)).ToArray();
                 rv = true;
             }
 
@@ -576,7 +576,7 @@ namespace ConfigurationManagementModel
             // rewritten by number.
             if (removedDN.Number == ivr.GetInvalidKeyForwardDn())
             {
-                ivr.SetInvalidKeyForwardDn(redirectToDN.Number);
+                ivr.SetInvalidKeyForwardDn(redirectToDN?.Number ?? string.Empty);
                 rv = true;
             }
 
@@ -785,10 +785,16 @@ namespace ConfigurationManagementModel
             // Manually split the mails string because some email addresses have a comma in the user name
             var parts = new List<string>();
             var sb = new System.Text.StringBuilder();
+            bool inQuotes = false;
             for (int i = 0; i < mails.Length; i++)
             {
                 char c = mails[i];
-                if (c == ',')
+                if (c == '"')
+                {
+                    inQuotes = !inQuotes;
+                }
+
+                if (c == ',' && !inQuotes)
                 {
                     parts.Add(sb.ToString().Trim());
                     sb.Length = 0;
@@ -803,10 +809,10 @@ namespace ConfigurationManagementModel
             parts.Add(sb.ToString().Trim());
 
             var possibleAddresses = ps.GetCDMPossibleExchangeEmailAddresses();
-            // Each stored address is mapped to the first current label that contains it. Addresses
-            // no longer held by any extension match nothing and are dropped, so the result is
-            // always a subset of the current labels.
-            return parts.Select(x => possibleAddresses.FirstOrDefault(y => y.Contains(x)))
+            // Each stored address is mapped to its current label, "address (numbers)". Addresses no
+            // longer held by any extension match nothing and are dropped, so the result is always a
+            // subset of the current labels.
+            return parts.Select(x => possibleAddresses.FirstOrDefault(y => y.StartsWith(x + " (", StringComparison.Ordinal)))
                 .Where(y => y != null).ToArray();
         }
 
@@ -1096,7 +1102,7 @@ namespace ConfigurationManagementModel
 
             // Each queue yields two prompts, its intro file and its on-hold file, both labelled
             // with the queue name.
-            var queues = ps.GetQueues();
+            using var queues = ps.GetQueues().GetDisposer();
             foreach (var queue in queues)
             {
                 yield return new UsedPrompt(queue.IntroFile, queue.Name);

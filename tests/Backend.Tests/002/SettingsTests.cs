@@ -170,6 +170,18 @@ public sealed class SettingsTests : ConfigurationModelTestBase
     }
 
     [Fact]
+    public void Exchange_mailboxes_are_read_back_by_their_whole_address()
+    {
+        Keep(CustomProperties.PsCDMExchangeEmailAddresses.Name);
+        var other = NewExtension(Number(1), $"jo.{Tag}@example.com");
+        var own = NewExtension(Number(2), $"{Tag}@example.com");
+        var quoted = NewExtension(Number(3), $"\"a,{Tag}\"@example.com");
+        string[] chosen = [$"{own.EmailAddress} ({own.Number})", $"{quoted.EmailAddress} ({quoted.Number})"];
+        Ps.SetCDMExchangeEmailAddresses(chosen);
+        Assert.Equal(chosen, Ps.GetCDMExchangeEmailAddresses());
+    }
+
+    [Fact]
     public void Removing_a_dn_sends_what_pointed_at_it_to_the_operator_and_drops_it_from_members()
     {
         var tenant = Ps.GetTenant();
@@ -196,5 +208,20 @@ public sealed class SettingsTests : ConfigurationModelTestBase
         Assert.Equal((DestinationType.Extension, op.Number, op.Number), (queue.ForwardNoAnswer.To, queue.ForwardNoAnswer.Internal?.Number, Assert.Single(queue.QueueAgents).DN.Number));
         Assert.Equal(op.Number, Assert.Single(Reread(ringGroup).Members).Number);
         Assert.Equal((op.Number, op.Number), (Reread(ivr).TimeoutForwardDN?.Number, Reread(ivr).GetInvalidKeyForwardDn()));
+    }
+
+    [Fact]
+    public void Removing_a_dn_without_an_operator_still_removes_it()
+    {
+        var removed = NewExtension(Number(1));
+        SetParameter("OPERATOR", Number(9));
+        var ivr = Ps.GetTenant().CreateIVR(Number(5));
+        ivr.SetInvalidKeyForwardDn(removed.Number);
+        Save(ivr);
+
+        Ps.RemoveDN(removed);
+
+        Assert.Null(Ps.GetDNByNumber(removed.Number));
+        Assert.Equal("", Reread(ivr).GetInvalidKeyForwardDn());
     }
 }
