@@ -73,13 +73,25 @@ internal class CfgNetworkDevicesProvider : ICfgNetworkDevicesProvider, IDisposab
     /// <summary>
     /// Callers hold SyncRegistrars. The rebuilt device replaces the cached one by ID. When it has a
     /// MAC, it replaces the same-Id entry in that MAC's list or is appended to it, and a new MAC
-    /// gets its own list.
+    /// gets its own list. A device whose MAC changed leaves the list of its previous MAC.
     /// </summary>
     private void RegistrarChanged(RegistrarRecordEx registrarData, DN extension)
     {
         var device = sipDeviceFactory(registrarData, extension);
         if (Registrars != null)
         {
+            if (DeviceByMac != null && Registrars.TryGetValue(registrarData.Id, out var previous) &&
+                !string.IsNullOrEmpty(previous.MacAddress) &&
+                !string.Equals(previous.MacAddress, device.MacAddress, StringComparison.OrdinalIgnoreCase) &&
+                DeviceByMac.TryGetValue(previous.MacAddress, out var previousList))
+            {
+                previousList.RemoveAll(listedDevice => listedDevice.Id == device.Id);
+                if (previousList.Count < 1)
+                {
+                    DeviceByMac.Remove(previous.MacAddress);
+                }
+            }
+
             Registrars[registrarData.Id] = device;
         }
 

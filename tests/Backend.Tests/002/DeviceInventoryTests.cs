@@ -62,6 +62,20 @@ public sealed class DeviceInventoryTests : ConfigurationModelTestBase
     }
 
     [Fact]
+    public void A_phone_that_registers_with_another_mac_is_no_longer_found_by_the_old_one()
+    {
+        var phone = Register(NewExtension(Number(1)), "snomD785/10.1.1.1 " + mac);
+        var devices = Start().Resolve<ICfgNetworkDevicesProvider>();
+        Assert.NotNull(devices.GetDeviceByMac(mac));
+
+        var other = Convert.ToHexString(Guid.NewGuid().ToByteArray()[..6]);
+        phone.UserAgent = "snomD785/10.1.1.1 " + other;
+        phone.Save();
+        WaitFor(() => devices.GetDeviceByMac(other) != null);
+        Assert.Null(devices.GetDeviceByMac(mac));
+    }
+
+    [Fact]
     public void A_registered_phone_is_matched_to_the_template_of_its_extensions_device()
     {
         var file = PhoneTemplate();
