@@ -90,7 +90,7 @@ namespace ConfigurationManagementModel.Phones
                                 break;
                             }
                             //Check exact substring of model
-                            string substModel = displayNameLower.Replace(vendor, string.Empty).Trim();
+                            string substModel = (vendor.Length == 0 ? displayNameLower : displayNameLower.Replace(vendor, string.Empty)).Trim();
                             // The empty-remainder check matters because every string contains the
                             // empty string. Without it, a template whose display name is just the
                             // vendor would count as a model match.
