@@ -68,6 +68,11 @@ namespace ConfigurationManagementModel.Phones
                         // angle brackets, e.g. proxy="<sip:x;lr>" gives "<sip:x;lr>".
                         int proxyIndex = paramString.IndexOf("proxy", StringComparison.Ordinal);
                         int startIndex = paramString.IndexOf("\"<", proxyIndex, StringComparison.Ordinal);
+                        if (startIndex < 0)
+                        {
+                            Proxy = pair[1].Trim('"');
+                            continue;
+                        }
                         int endIndex = paramString.IndexOf(">\"", startIndex, StringComparison.Ordinal);
                         Proxy = paramString.Substring(startIndex, endIndex - startIndex + 2).Trim('"');
                         continue;
