@@ -430,7 +430,7 @@ namespace ConfigurationManagementModel.Phones
 					else
 					{
 						var splits = ua.Split(' ');
-						if (splits.Length >= 2)
+						if (splits.Length >= 3)
 						{
 							UserAgent = splits[1];
 							FirmwareVersion = splits[2];
@@ -645,20 +645,26 @@ namespace ConfigurationManagementModel.Phones
 
 		public override int GetHashCode()
 		{
-			// Combines Ip and Model.
-			return Ip.GetHashCode() ^ Model.GetHashCode();
+			// Equals may match by MAC or by Ip and Model, so no field is shared by all equal
+			// devices; a constant keeps the hash consistent with Equals.
+			return 0;
+		}
+
+		private static bool HasMac(string mac)
+		{
+			return !string.IsNullOrEmpty(mac) && mac != "UNPROVISIONED";
 		}
 
 		/// <summary>
-		/// When both MACs are non-empty, only they are compared, ignoring case; otherwise Ip and
-		/// Model must both match.
+		/// When both MACs are non-empty and not the placeholder, only they are compared, ignoring
+		/// case; otherwise Ip and Model must both match.
 		/// </summary>
 		public override bool Equals(object obj)
 		{
 			if (!(obj is SIPDevice dev))
 				return false;
 
-			if (!string.IsNullOrEmpty(MacAddress) && !string.IsNullOrEmpty(dev.MacAddress))
+			if (HasMac(MacAddress) && HasMac(dev.MacAddress))
 				return MacAddress.Equals(dev.MacAddress, StringComparison.OrdinalIgnoreCase);
 
 			return Ip == dev.Ip && Model == dev.Model;
