@@ -2,10 +2,10 @@
  * Tracks which extensions are in an active call and mirrors that to Microsoft Graph presence: the
  * first active call on an extension sets it to Busy/InACall, and ending the last one clears the
  * presence session. Phone-system Inserted, Updated and Deleted events go through GetConnInfo,
- * which keeps only connections that are handling a call on an extension and hands back that
- * extension's set of connection IDs. Busy and Available read the configuration again on every
- * call. They contact Graph only when TryGetUserIdentity passes every configuration and
- * per-extension check.
+ * which keeps only connections on an extension and hands back that extension's set of connection
+ * IDs; Inserted and Updated count only connections that are handling a call. Busy and Available
+ * read the configuration again on every call. They contact Graph only when TryGetUserIdentity
+ * passes every configuration and per-extension check.
  */
 using _BRIVOLIA.Integration.Presence;
 using Graph.Access.Configuration;
@@ -62,10 +62,9 @@ class BusyInACallService(
 
     (int ConnID, int ExtensionId, HashSet<int>)? GetConnInfo(NotificationEventArgs e)
     {
-        // Returns null for anything that is not an ActiveConnection on an Extension in the
-        // handling-call state. The check applies to Deleted notifications too, so a deletion is
-        // counted only while its object still reports that status.
-        if (e.ConfObject is not ActiveConnection { DN: Extension ext } ac || ac.Status != ConnectionStatus.StatusHandlingCall)
+        // Returns null for anything that is not an ActiveConnection on an Extension. The status is
+        // not checked here, so a deletion is counted whatever status its object reports.
+        if (e.ConfObject is not ActiveConnection { DN: Extension ext } ac)
             return default;
 
         int extId = ext.ID;
@@ -92,6 +91,9 @@ class BusyInACallService(
 
     void PhoneSystem_Updated(object sender, NotificationEventArgs e)
     {
+        // Only a connection handling a call is counted; it stays counted until it is deleted.
+        if (e.ConfObject is ActiveConnection { Status: not ConnectionStatus.StatusHandlingCall })
+            return;
         if (GetConnInfo(e) is { } info)
         {
             var (id, extensionId, calls) = info;
