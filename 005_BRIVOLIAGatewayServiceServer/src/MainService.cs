@@ -66,8 +66,8 @@ namespace _BRIVOLIA.GatewayService.Server
         public bool IsConnected => _client.IsConnected;
 
         /// <summary>
-        /// Cache of conversations keyed by conversation id; every path except two notification
-        /// handlers reads and writes it under a lock on the dictionary itself.
+        /// Cache of conversations keyed by conversation id; every path reads and writes it under a
+        /// lock on the dictionary itself.
         /// </summary>
         readonly Dictionary<int, ChatPartyInfo> _conversations = new Dictionary<int, ChatPartyInfo>();
         /// <summary>
@@ -180,6 +180,7 @@ namespace _BRIVOLIA.GatewayService.Server
                             // to the map.
                             oldDids.ExceptWith(newDids);
                             var toClear = new List<(ChatPartyInfo, ChatRecipient)>();
+                            lock (_conversations)
                             foreach (var cnv in _conversations)
                             {
                                 var rcp = cnv.Value.Recipients.FirstOrDefault(x => oldDids.Contains(x.Recipient.BridgeNumber))?.Recipient;
@@ -225,6 +226,7 @@ namespace _BRIVOLIA.GatewayService.Server
                         // are closed, but the event is still raised.
                         if (_trunkToDids.TryGetValue(trunk.ID, out var targets))
                         {
+                            lock (_conversations)
                             foreach (var cnv in _conversations)
                             {
                                 var rcp = cnv.Value.Recipients.FirstOrDefault(x => targets.Contains(x.Recipient.BridgeNumber))?.Recipient;
@@ -239,6 +241,7 @@ namespace _BRIVOLIA.GatewayService.Server
                     // Conversations with TakenBy set are left open; they stay with the agent who
                     // took them.
                     case Queue queue:
+                        lock (_conversations)
                         foreach (var cnv in _conversations.Where(x => x.Value.QueueNo == queue.Number && x.Value.TakenBy == null))
                         {
                             var rcp = cnv.Value.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External)?.Recipient;
@@ -248,6 +251,7 @@ namespace _BRIVOLIA.GatewayService.Server
                         break;
                     // Same rule as for queues: QueueNo is compared with the ring group's number.
                     case RingGroup rg:
+                        lock (_conversations)
                         foreach (var cnv in _conversations.Where(x => x.Value.QueueNo == rg.Number && x.Value.TakenBy == null))
                         {
                             var rcp = cnv.Value.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External)?.Recipient;
@@ -649,7 +653,7 @@ namespace _BRIVOLIA.GatewayService.Server
                             {
                                 lock (_files)
                                     _files[mid] = msg;
-                                return;
+                                continue;
                             }
                             // Available files go out with their own per-recipient statuses from
                             // SendFileToProvider, not through the batch dictionaries.
@@ -753,8 +757,8 @@ namespace _BRIVOLIA.GatewayService.Server
                                     // any other text is an error reason reported as Failed.
                                     if (result == "")
                                     {
-                                        // Only the first successful message for a recipient in
-                                        // this batch creates a status entry.
+                                        // The first successful message for a recipient in this
+                                        // batch creates a status entry; later ones are added to it.
                                         if (!statuses.TryGetValue(rcp.Recipient.IdRecipient.Value, out var status))
                                         {
                                             status = new NotificationChatMessageStatus()
@@ -777,6 +781,13 @@ namespace _BRIVOLIA.GatewayService.Server
                                                 status.MsgGid.Add(msg.MsgGid!);
                                             statuses.Add(rcp.Recipient.IdRecipient.Value, status);
                                         }
+                                        else
+                                        {
+                                            if (msg.Id is { } mid)
+                                                status.IdMessage.Add(mid);
+                                            if (expectedMsgGuid != msg.MsgGid)
+                                                status.MsgGid.Add(msg.MsgGid!);
+                                        }
                                     }
                                     else
                                     {
@@ -798,7 +809,15 @@ namespace _BRIVOLIA.GatewayService.Server
                                             status.IdMessage.Add(mid);
                                         if (expectedMsgGuid != msg.MsgGid)
                                             status.MsgGid.Add(msg.MsgGid!);
-                                        statuses2.Add(rcp.Recipient.IdRecipient.Value, status);
+                                        if (statuses2.TryGetValue(rcp.Recipient.IdRecipient.Value, out var failed))
+                                        {
+                                            foreach (var m in status.IdMessage)
+                                                failed.IdMessage.Add(m);
+                                            foreach (var g in status.MsgGid)
+                                                failed.MsgGid.Add(g);
+                                        }
+                                        else
+                                            statuses2.Add(rcp.Recipient.IdRecipient.Value, status);
 
                                         // The error is also written to the system log under the
                                         // trunk's primary group: provider name, DID, external
@@ -892,12 +911,16 @@ namespace _BRIVOLIA.GatewayService.Server
                 }
                 else if (e is AnonymousSessionClosed sc)
                 {
-                    // Reads the cache without the lock, then drops the conversation locally; no
+                    // Reads the cache under the lock, then drops the conversation locally; no
                     // close is sent because the session already ended.
                     if (sc.IdConversation == null)
                         return;
-                    if (!_conversations.TryGetValue(sc.IdConversation!.Value, out var cnv))
-                        return;
+                    ChatPartyInfo cnv;
+                    lock (_conversations)
+                    {
+                        if (!_conversations.TryGetValue(sc.IdConversation!.Value, out cnv))
+                            return;
+                    }
                     var list = new List<(ChatPartyInfo, ChatRecipient)>();
                     var rcp = cnv.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External);
                     if (rcp != null)
