@@ -132,6 +132,7 @@ namespace _BRIVOLIA.GatewayService.Server.MyPhoneClient
 
             lock (_reconnectSync)
             {
+                DisposeReceiver();
                 _channel = ClientChannelFactory.CreateChannel(logger, new Uri(ChannelUri),
                     GenericUtilsNet.StaticVersion.UserAgent, phoneSystem.GetCertificateRevocationEnabled());
                 _channel.ClientVersion = GenericUtilsNet.StaticVersion.FileVersion.ToString();
