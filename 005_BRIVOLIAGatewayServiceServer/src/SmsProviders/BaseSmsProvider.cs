@@ -293,7 +293,12 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
                       clientForUploadingContent.DefaultRequestHeaders.Add("MyPhoneSession", _gatewayService.SessionId);
 
                       _logger.LogTrace("{Name}: Uploading content of `{Url}` to myphone...", Name, url);
-                      await clientForUploadingContent.PostAsync(uriBuilder.Uri, new StreamContent(body));
+                      using (var uploadContent = new StreamContent(body))
+                      using (var uploadResponse = await clientForUploadingContent.PostAsync(uriBuilder.Uri, uploadContent))
+                      {
+                        if (!uploadResponse.IsSuccessStatusCode)
+                          _logger.LogError("{Name}: Uploading content of `{Url}` to myphone failed. Status: {StatusCode}", Name, url, (int)uploadResponse.StatusCode);
+                      }
                     }
                   }
                 }
@@ -329,9 +334,8 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
         }
         else if (IsDelivered(data))
         {
-          if (Get3cxMessageId(data) is string id && _deliveries.TryGetValue(id, out var location))
+          if (Get3cxMessageId(data) is string id && TryTakeDelivery(id, out var location))
           {
-            _deliveries.Remove(id);
             var priRecipient = location.Item2.Recipients.FirstOrDefault(x =>
               x.Recipient.RecipientType == ChatRecipientType.CRT_External && x.Recipient.IdRecipient == location.Item3.IdRecipient);
             senderParticipant = priRecipient;
@@ -357,9 +361,8 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
         }
         else if (IsFailed(data))
         {
-          if (Get3cxMessageId(data) is string id && _deliveries.TryGetValue(id, out var location))
+          if (Get3cxMessageId(data) is string id && TryTakeDelivery(id, out var location))
           {
-            _deliveries.Remove(id);
             var priRecipient = location.Item2.Recipients.FirstOrDefault(x =>
               x.Recipient.RecipientType == ChatRecipientType.CRT_External && x.Recipient.IdRecipient == location.Item3.IdRecipient);
             senderParticipant = priRecipient;
@@ -381,7 +384,7 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
 
               await _gatewayService.RequestAsync(status);
 
-              var external_number = priRecipient.Recipient.BridgeNumber.Split(',')[0];
+              var external_number = priRecipient.Recipient.BridgeNumber.Split('.')[0];
               var exernal_line = FindProvider(external_number);
 
               phoneSystem.ReportLogEvent(PhoneSystem.LogEventEntryType.Warning, "Web Manager", 30030, exernal_line?.GetPrimaryGroup()?.Number, new string[] { Name, priRecipient.Recipient.BridgeNumber, priRecipient.Recipient.ExtNumber, data.ToString() }, true);
@@ -422,7 +425,7 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
       string sbcNumber = null;
       if (me != null)
       {
-        var provider = FindProvider(me.Recipient.BridgeNumber.Split(',')[0]);
+        var provider = FindProvider(me.Recipient.BridgeNumber.Split('.')[0]);
         sbcNumber = provider?.GetPrimaryGroup()?.Number;
       }
       phoneSystem.ReportLogEvent(PhoneSystem.LogEventEntryType.Warning, "Web Manager", 30045, sbcNumber, new[] { Name, errorMessage });
@@ -449,7 +452,16 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
     protected virtual void AddToDelivery(string extMsgId, int locMsgId, ChatPartyInfo cnv, ChatRecipient receiver)
     {
       if (!string.IsNullOrEmpty(extMsgId))
-        this._deliveries[extMsgId] = (locMsgId, cnv, receiver);
+        lock (_deliveries)
+        {
+          this._deliveries[extMsgId] = (locMsgId, cnv, receiver);
+        }
+    }
+
+    private bool TryTakeDelivery(string id, out (int, ChatPartyInfo, ChatRecipient) location)
+    {
+      lock (_deliveries)
+        return _deliveries.Remove(id, out location);
     }
 
     public async Task<string> SendMessage(ChatMessage message, ChatPartyInfo cnv, ChatRecipientEx receiver)
