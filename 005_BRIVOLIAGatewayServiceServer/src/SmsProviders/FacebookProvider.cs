@@ -141,7 +141,14 @@ internal class FacebookProvider : ISmsProviderService
         ChatRecipientEx sender;
         if (isEcho)
         {
-            if (_deliveries.TryGetValue(externalMessageId, out var delivery))
+            (int, ChatPartyInfo, ChatRecipient) delivery;
+            bool found;
+            lock (_deliveries)
+            {
+                found = _deliveries.TryGetValue(externalMessageId, out delivery);
+            }
+
+            if (found)
             {
                 sender = delivery.Item2.Recipients.FirstOrDefault((ChatRecipientEx x) => x.Recipient.RecipientType == ChatRecipientType.CRT_External && x.Recipient.IdRecipient == delivery.Item3.IdRecipient);
                 if (sender == null)
@@ -164,7 +171,10 @@ internal class FacebookProvider : ISmsProviderService
                 status.IdMessage.Add(delivery.Item1);
                 status.MsgGid.Add(externalMessageId);
                 await _gatewayService.RequestAsync(status);
-                _deliveries.Remove(externalMessageId);
+                lock (_deliveries)
+                {
+                    _deliveries.Remove(externalMessageId);
+                }
             }
             return "";
         }
@@ -221,7 +231,11 @@ internal class FacebookProvider : ISmsProviderService
                         using HttpClient client = _httpClientFactory.CreateClient();
                         client.DefaultRequestHeaders.Add("MyPhoneSession", _gatewayService.SessionId);
                         _logger.LogTrace("{Name}: Uploading content of `{Url}` to myphone...", Name, link);
-                        await client.PostAsync(uriBuilder.Uri, new StreamContent(stream));
+                        using HttpResponseMessage uploadResponse = await client.PostAsync(uriBuilder.Uri, new StreamContent(stream));
+                        if (!uploadResponse.IsSuccessStatusCode)
+                        {
+                            _logger.LogError("{Name}: Uploading content of `{Url}` to myphone failed. Status: {StatusCode}", Name, link, (int)uploadResponse.StatusCode);
+                        }
                     }
 
                     continue;
@@ -470,7 +484,10 @@ internal class FacebookProvider : ISmsProviderService
             if (!string.IsNullOrEmpty(messageId))
             {
                 message.MsgGid = messageId;
-                _deliveries.Add(messageId, (localmsgid, cnv, receiver.Recipient));
+                lock (_deliveries)
+                {
+                    _deliveries.Add(messageId, (localmsgid, cnv, receiver.Recipient));
+                }
             }
             return "";
         }
