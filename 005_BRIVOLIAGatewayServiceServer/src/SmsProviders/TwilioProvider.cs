@@ -182,7 +182,8 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
         }
         public override bool IsFailed(JObject data)
         {
-            return data["SmsStatus"]?.ToString() == "failed";
+            var status = data["SmsStatus"]?.ToString();
+            return status == "failed" || status == "undelivered";
         }
         public override bool CanIgnore(JObject data)
         {
