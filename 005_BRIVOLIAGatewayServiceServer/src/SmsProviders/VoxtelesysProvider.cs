@@ -132,11 +132,15 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
         }
         public override bool IsFailed(JObject data)
         {
-            logger.LogError("Error: {ErrorMessage}", data);
             // Any per-recipient status other than "delivered" counts as failed, so for such a
             // report exactly one of IsDelivered and IsFailed is true.
             if (data["type"]?.ToString() == "per_recipient")
-                return data["status"]?.ToString() != "delivered";
+            {
+                var failed = data["status"]?.ToString() != "delivered";
+                if (failed)
+                    logger.LogError("Error: {ErrorMessage}", data);
+                return failed;
+            }
             return false;
         }
         public override bool IsIncomingMessage(JObject data)
