@@ -122,6 +122,8 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
       var source = data["from"]?.ToString();
       if (source == null)
         return null;
+      if (!source.StartsWith('+'))
+        source = '+' + source;
       return source;
     }
 
