@@ -670,17 +670,19 @@ internal class WhatsappProvider : ISmsProviderService
                     client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "Mozilla/5.0");
                     // The WhatsApp download URL needs the same bearer key. Its body is passed as a
                     // stream into the upload POST, and the upload is tied to this gateway session
-                    // by the MyPhoneSession header. Failures are only logged, so the method still
-                    // returns success.
+                    // by the MyPhoneSession header. Failures are logged and returned as the error
+                    // text.
                     using var stream = await client.GetStreamAsync(link);
                     using var uploader = _httpClientFactory.CreateClient();
                     uploader.DefaultRequestHeaders.Add("MyPhoneSession", _gatewayService.SessionId);
                     _logger.LogTrace("{Name}: Uploading content of `{Url}` to myphone...", Name, link);
-                    await uploader.PostAsync(uriBuilder.Uri, new StreamContent(stream));
+                    using var response = await uploader.PostAsync(uriBuilder.Uri, new StreamContent(stream));
+                    response.EnsureSuccessStatusCode();
                 }
                 catch (Exception e)
                 {
                     _logger.LogError(e, "Upload to myphone failed");
+                    return "Upload to myphone failed: " + e.Message;
                 }
             }
             else if (result is ResponseAcknowledge acknowledge)
@@ -866,9 +868,8 @@ internal class WhatsappProvider : ISmsProviderService
         {
             // The entry is removed on first use, so only the first of 'delivered' or 'read' for an
             // id produces a notification. That notification reports delivered and read together.
-            if (_deliveries.TryGetValue(externalMessageId, out var tuple))
+            if (TryTakeDelivery(externalMessageId, out var tuple))
             {
-                _deliveries.Remove(externalMessageId);
                 // The notice is sent only if the stored recipient is a customer member of the
                 // conversation that was stored at send time.
                 var memberGuid = tuple.participant.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External && x.Recipient.IdRecipient == tuple.recipient.IdRecipient);
@@ -895,9 +896,8 @@ internal class WhatsappProvider : ISmsProviderService
         {
             // The failed status uses the same lookup and removal as delivered and read, so a
             // failure that arrives after a delivered status is ignored.
-            if (_deliveries.TryGetValue(externalMessageId, out var tuple))
+            if (TryTakeDelivery(externalMessageId, out var tuple))
             {
-                _deliveries.Remove(externalMessageId);
                 var memberGuid = tuple.participant.Recipients.FirstOrDefault(x => x.Recipient.RecipientType == ChatRecipientType.CRT_External && x.Recipient.IdRecipient == tuple.recipient.IdRecipient);
                 if (memberGuid == null)
                 {
@@ -1075,9 +1075,12 @@ internal class WhatsappProvider : ISmsProviderService
                     var mid = messages?[0]["id"]?.ToString();
                     if (!string.IsNullOrEmpty(mid))
                     {
-                        // no synchronization here.
+                        // the map is shared with ProcessStatus, so it is locked.
                         message.MsgGid = mid;
-                        _deliveries.Add(mid, (message.Id.Value, cnv, receiver.Recipient));
+                        lock (_deliveries)
+                        {
+                            _deliveries.Add(mid, (message.Id.Value, cnv, receiver.Recipient));
+                        }
                     }
                 }
                 return "";
@@ -1243,6 +1246,14 @@ internal class WhatsappProvider : ISmsProviderService
         {
             // save into log...
             _phoneSystem.ReportLogEvent(PhoneSystem.LogEventEntryType.Error, "Web Manager", 30030, provider.GetPrimaryGroup()?.Number, new[] { Name, from, recipient.ExtNumber, responseContent }, true);
+        }
+    }
+
+    private bool TryTakeDelivery(string id, out (int idMessage, ChatPartyInfo participant, ChatRecipient recipient) entry)
+    {
+        lock (_deliveries)
+        {
+            return _deliveries.Remove(id, out entry);
         }
     }
 
