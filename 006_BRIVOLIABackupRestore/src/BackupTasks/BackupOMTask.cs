@@ -301,7 +301,7 @@ namespace _BRIVOLIA.BackupRestore.BackupTasks
 					return;
 
 				xmlWriter.WriteStartElement("Tenants");
-				PhoneSystemRoot.GetTenant().SerializeObject(context).WriteTo(xmlWriter);
+				tenant.SerializeObject(context).WriteTo(xmlWriter);
 				xmlWriter.WriteEndElement();
 
 				// Tenant-level collections are not advanced one by one; progress jumps straight to
@@ -383,7 +383,7 @@ namespace _BRIVOLIA.BackupRestore.BackupTasks
 					Log.LogInformation("Writing General Settings");
 					xmlWriter.WriteStartElement("generalSettings");
 
-					if (_owner.MailSettings != null)
+					if (_owner.GeneralSettings != null)
 					{
 						xmlWriter.WriteStartElement("backupPath");
 						xmlWriter.WriteString(_owner.GeneralSettings.BackupPath);
@@ -430,15 +430,15 @@ namespace _BRIVOLIA.BackupRestore.BackupTasks
 		private void WriteVersion(XmlWriter xmlWriter)
 		{
 			xmlWriter.WriteStartElement("version");
-			var value = PhoneSystemRoot.GetParameterValue("VERSION");
-			if (value != null)
-				xmlWriter.WriteString(value.Trim());
-			value = PhoneSystemRoot.GetParameterValue("SPSVN_VERS");
+			var value = PhoneSystemRoot.GetParameterValue("SPSVN_VERS");
 			if (value != null)
 				xmlWriter.WriteAttributeString("SpSvnVersion", value);
 			value = PhoneSystemRoot.GetParameterValue("SP_BRIVOLIA");
 			if (value != null)
 				xmlWriter.WriteAttributeString("SpVersion", value);
+			value = PhoneSystemRoot.GetParameterValue("VERSION");
+			if (value != null)
+				xmlWriter.WriteString(value.Trim());
 			xmlWriter.WriteEndElement();
 		}
 	}

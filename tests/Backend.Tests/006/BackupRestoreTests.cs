@@ -122,6 +122,16 @@ public sealed class BackupRestoreTests : IDisposable
     }
 
     [Fact]
+    public void Backup_records_the_version_with_the_installed_update_number()
+    {
+        Set("SPSVN_VERS", "4");
+
+        using var zip = new ZipArchive(new MemoryStream(Backup()));
+
+        Assert.Contains($"SpSvnVersion=\"4\">{_ps.GetParameterValue("VERSION")}</version>", Entry(zip, n => n.EndsWith("Db.xml")));
+    }
+
+    [Fact]
     public void Backup_with_a_password_is_encrypted_and_restore_refuses_a_wrong_password()
     {
         Seed();
