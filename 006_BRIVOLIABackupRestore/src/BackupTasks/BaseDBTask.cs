@@ -50,6 +50,7 @@ internal abstract class BaseDBTask : BaseTask
             return;
 
         Dictionary<string, DbTransaction> transactions = new(); 
+        List<DbConnection> connections = new();
 
         try
         {
@@ -76,6 +77,7 @@ internal abstract class BaseDBTask : BaseTask
                         throw;
                     }
                     transactions[group] = transaction;
+                    connections.Add(con);
                 }
                 try
                 {
@@ -109,12 +111,11 @@ internal abstract class BaseDBTask : BaseTask
         {
             foreach (DbTransaction t in transactions.Values)
             {
-                // The connection is read from the transaction before the transaction is disposed,
-                // and then disposed after it.
-                DbConnection? db = t.Connection;
+                // Each transaction is disposed first, and the connections are disposed after them.
                 t.Dispose();
-                db?.Dispose();
             }
+            foreach (DbConnection db in connections)
+                db.Dispose();
         }
 
         Owner.Log.LogInformation("Task {Name} was processed for {TotalSeconds} seconds.", Name, (DateTime.Now - ts).TotalSeconds);
