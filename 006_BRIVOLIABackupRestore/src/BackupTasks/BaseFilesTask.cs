@@ -89,6 +89,7 @@ namespace _BRIVOLIA.BackupRestore.BackupTasks
             }
             // The whole tree is listed before any file is copied, so MaxProgressValue equals the
             // job count. Both passes below add exactly one step per job.
+            _jobs.Clear();
             PopulateFilesRec(From, _to, 0);
             MaxProgressValue = _jobs.Count;
             MaxProgressFixed = true;
