@@ -86,7 +86,7 @@ namespace _BRIVOLIA.BackupRestore.BackupTasks
 
                     // Support csv format
                     if (msg.Contains(',')) //Coma separated need delimiter
-                        sw.WriteLine("\"" + msg + "\"");
+                        sw.WriteLine("\"" + msg.Replace("\"", "\"\"") + "\"");
                     else
                         sw.WriteLine(msg);
 
@@ -107,7 +107,7 @@ namespace _BRIVOLIA.BackupRestore.BackupTasks
         private static string FormatParams(string msg, params string?[] args)
         {
             string rst = msg;
-            for (int p = 0; p < args.Length; ++p)
+            for (int p = args.Length - 1; p >= 0; --p)
                 rst = rst.Replace("%" + (p + 1).ToString(), args[p]);
             return rst;
         }
