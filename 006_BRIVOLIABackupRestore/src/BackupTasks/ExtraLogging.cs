@@ -293,7 +293,7 @@ namespace _BRIVOLIA.BackupRestore.BackupTasks
 		{
 			try
 			{
-				var proc = new Process();
+				using var proc = new Process();
 				proc.StartInfo.UseShellExecute = false;
 				proc.StartInfo.FileName = cmd;
 				if (args != null)
@@ -464,13 +464,9 @@ namespace _BRIVOLIA.BackupRestore.BackupTasks
 									sw.WriteLine(GetInfo("systeminfo", null));
 									sw.WriteLine("[Installed Softwares]");
 									var keyLocalMachine = Microsoft.Win32.Registry.LocalMachine;
-									// Every step is null-conditional, so any missing key in the
-									// path yields an empty list and no entries are printed.
-									var key = keyLocalMachine?.OpenSubKey("SOFTWARE")
-										?.OpenSubKey("Microsoft")
-										?.OpenSubKey("Windows")
-										?.OpenSubKey("CurrentVersion")
-										?.OpenSubKey("Uninstall");
+									// A missing key anywhere in the path yields null, so the list
+									// is empty and no entries are printed.
+									using var key = keyLocalMachine?.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
 									var subKeys = key?.GetSubKeyNames() ?? Array.Empty<string>();
 									for (var i = 0; i < subKeys.Length; i++)
 									{
@@ -479,7 +475,7 @@ namespace _BRIVOLIA.BackupRestore.BackupTasks
 										// DisplayName value are printed.
 										if (string.CompareOrdinal(subKeys[i].ToString(), 0, "KB", 0, 2) != 0)
 										{
-											var subKey = key?.OpenSubKey(subKeys[i]);
+											using var subKey = key?.OpenSubKey(subKeys[i]);
 											if (subKey?.GetValue("DisplayName") != null)
 											{
 												var displayName = subKey?.GetValue("DisplayName")?.ToString();
