@@ -28,7 +28,7 @@ namespace _BRIVOLIA.BackupRestore.RestoreTasks
 
 		/// <summary>
 		/// Looked up by bare table name in RestoreTables; Item1 supplies the data and Item2 is
-		/// disposed after a successful load.
+		/// disposed once the load attempt ends.
 		/// </summary>
 		private Dictionary<string, (Stream, Stream)> _entries = new Dictionary<string, (Stream, Stream)>();
 		private readonly ManualResetEvent _startAllowed = new ManualResetEvent(false);
@@ -55,25 +55,35 @@ namespace _BRIVOLIA.BackupRestore.RestoreTasks
 			_startAllowed.Set();
 		}
 
-		private async Task RestoreTable(string tableName, (Stream, Stream) streams)
+		private async Task RestoreTable(string tableName, (Stream, Stream) streams, Task? after = null)
 		{
-			var db = GetDbFor(tableName);
-			if (db != null)
+			try
 			{
-				_owner.Log.LogInformation("Restoring {TableName}", tableName);
-				await db.RestoreTableAsync(tableName, streams.Item1);
-
-				if (Sequences.TryGetValue(tableName, out var sinfo))
+				// A table waits for the tables it depends on and is not loaded when one of them
+				// failed.
+				if (after != null)
+					await after;
+				var db = GetDbFor(tableName);
+				if (db != null)
 				{
-					await db.ResetSequenceAsync(tableName, sinfo.IdField, sinfo.Sequence);
-				}
+					_owner.Log.LogInformation("Restoring {TableName}", tableName);
+					await db.RestoreTableAsync(tableName, streams.Item1);
 
-				_owner.Log.LogInformation("Restored {TableName}", tableName);
-				streams.Item2.Dispose();
+					if (Sequences.TryGetValue(tableName, out var sinfo))
+					{
+						await db.ResetSequenceAsync(tableName, sinfo.IdField, sinfo.Sequence);
+					}
+
+					_owner.Log.LogInformation("Restored {TableName}", tableName);
+				}
+				else
+				{
+					throw new Exception("Cannot connect to DB");
+				}
 			}
-			else
+			finally
 			{
-				throw new Exception("Cannot connect to DB");
+				streams.Item2.Dispose();
 			}
 		}
 
@@ -119,10 +129,9 @@ namespace _BRIVOLIA.BackupRestore.RestoreTasks
 						if (dependent.Value.All(x => restoreTasks.ContainsKey(x)))
 						{
 							var deps = restoreTasks.Where(x => dependent.Value.Contains(x.Key)).Select(x => x.Value).ToArray();
-							// ContinueWith yields a Task of Task; Unwrap makes the stored task
-							// complete only when the load itself completes, so later dependents
-							// wait for the actual restore.
-							var task = Task.WhenAll(deps).ContinueWith(x => RestoreTable(dependent.Key, entry)).Unwrap();
+							// The stored task completes only when the load itself completes, so
+							// later dependents wait for the actual restore.
+							var task = RestoreTable(dependent.Key, entry, Task.WhenAll(deps));
 							restoreTasks.Add(dependent.Key, task);
 						}
 						else
