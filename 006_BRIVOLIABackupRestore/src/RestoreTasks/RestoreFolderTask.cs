@@ -96,10 +96,20 @@ namespace _BRIVOLIA.BackupRestore.RestoreTasks
                     break;
 
                 _watch.Start();
-                CreateFile(file);
-                file.Dispose();
-                _watch.Stop();
+                try
+                {
+                    CreateFile(file);
+                }
+                finally
+                {
+                    file.Dispose();
+                    _watch.Stop();
+                }
             }
+            // Jobs still queued when a cancel ends the loop are disposed too, which closes their
+            // streams and removes their temp files.
+            while (_fileQueue.Dequeue(0) is { } left)
+                left.Dispose();
             GC.Collect();
         }
 
