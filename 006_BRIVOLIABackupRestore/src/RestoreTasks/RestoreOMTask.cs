@@ -123,7 +123,7 @@ internal class RestoreOMTask : DependedTask, IRestoreOMContext
                     _owner.GeneralSettings.BackupPath = objectsNode.Element("backupPath")?.Value;
                     _owner.GeneralSettings.RecordingPath = objectsNode.Element("recordingPath")?.Value;
                 }
-                else if (!objectsNode.Name.LocalName.Equals("header")) // jump over this name
+                else if (!objectsNode.Name.LocalName.Equals("header") && !objectsNode.Name.LocalName.Equals("fqdn")) // jump over these names
                     objectModelRestorer.ReadPhoneSystemObjects(objectsNode);
 
                 CurrentProgressValue++;
