@@ -53,10 +53,10 @@ namespace _BRIVOLIA.BackupRestore.RestoreTasks
                     onTargetSection = false;
                 else if (onTargetSection)
                 {
-                    // With empty parts removed, "Password=a=b" gives Password, a and b, and the
-                    // join below rebuilds "a=b". The value keeps any space that follows the first
-                    // equal sign.
-                    var p = cline.Split('=', StringSplitOptions.RemoveEmptyEntries);
+                    // Splitting at the first equal sign only, "Password=a=b" gives Password and
+                    // a=b, and the join below keeps "a=b". The value keeps any space that follows
+                    // the first equal sign.
+                    var p = cline.Split('=', 2);
                     if (p.Length > 1 && p[0].Trim().Equals("Password", StringComparison.OrdinalIgnoreCase))
                     {
                         // the password could possibly contain an equal sign
