@@ -308,7 +308,19 @@ namespace _BRIVOLIA.BackupRestore
             _zipStream = new ZipArchive(zipFileStream, ZipArchiveMode.Create, false, new ZipEntryNameEncoder());
             // The metadata entry is always the first entry in the archive, written before any task
             // runs.
-            WriteMetadata(_zipStream);
+            try
+            {
+                WriteMetadata(_zipStream);
+            }
+            catch
+            {
+                if (_originalStream != null)
+                {
+                    _zipStream.Dispose();
+                    File.Delete(_tempFile);
+                }
+                throw;
+            }
             DoTasks();
         }
 
