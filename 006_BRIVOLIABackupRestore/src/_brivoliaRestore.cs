@@ -614,7 +614,7 @@ namespace _BRIVOLIA.BackupRestore
                 () => Folders.Certificates, new[] { cleanCertificates }));
 
             // Stamps the restore time and sets the logging verbosity after the object model
-            // restore; its skip option is the call history restore flag.
+            // restore; its skip option is the phone system restore flag.
             var finalize = new DependedTask(this, x =>
                 {
                     if (validateContent.State == TaskState.Cancelled ||
@@ -631,7 +631,7 @@ namespace _BRIVOLIA.BackupRestore
             {
                 Name = "Finalization",
                 Description = "Finalizing restore",
-                SkipTask = () => Options.IncludeCallHistory.Restore == false,
+                SkipTask = () => Options.IncludePhoneSystem.Restore == false,
                 HasProgress = false
             };
             _allTasks.Add(finalize);
@@ -689,6 +689,7 @@ namespace _BRIVOLIA.BackupRestore
                     fs.Flush();
                     fs.Seek(0, SeekOrigin.Begin);
                     _backupStream = fs;
+                    _ownStream = fs;
                 }
                 catch
                 {
@@ -1187,7 +1188,8 @@ namespace _BRIVOLIA.BackupRestore
 
                 if (tableMappingEntry != null)
                 {
-                    MapXml = XDocument.Load(OpenEntry(tableMappingEntry));
+                    using var mapStream = OpenEntry(tableMappingEntry);
+                    MapXml = XDocument.Load(mapStream);
                 }
                 else
                 {
@@ -1357,6 +1359,7 @@ namespace _BRIVOLIA.BackupRestore
 
                     // Blocks until a slot is free and takes its index.
                     var i = Task.WaitAny(tasks);
+                    tasks[i].GetAwaiter().GetResult();
                     streams[i] ??= _streamGetter();
 
                     // The entry is opened and re-pointed at the slot's stream on the loop thread,
