@@ -15,18 +15,23 @@ namespace DataLayer
     public static class DataLayerFactory
     {
         private static DataLayerPBX? DataLayerPBXinstance;
+        private static readonly object DataLayerPBXlock = new object();
 
         public static IDataLayer Create(CancellationToken token)
         {
-            if(DataLayerPBXinstance == null)
+            lock (DataLayerPBXlock)
             {
-                DataLayerPBXinstance = new DataLayerPBX();
-                // Only the first caller's token reaches Init; tokens passed on later calls are
-                // ignored.
-                DataLayerPBXinstance.Init(token, McuRouter.Config.Json!);
-            }
+                if(DataLayerPBXinstance == null)
+                {
+                    var instance = new DataLayerPBX();
+                    // Only the first caller's token reaches Init; tokens passed on later calls are
+                    // ignored.
+                    instance.Init(token, McuRouter.Config.Json!);
+                    DataLayerPBXinstance = instance;
+                }
 
-            return DataLayerPBXinstance;
+                return DataLayerPBXinstance;
+            }
         }
     }
 }
