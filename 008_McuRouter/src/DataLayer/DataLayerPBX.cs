@@ -584,8 +584,8 @@ namespace DataLayer
                 { "clicktocall", meetingFullRow.Meeting.MeetingParams.ClickToCall },
                 { "meetingtoken", meetingToken }
             });
-            // Participant rows keep their own meetingkey, email and clientname but take rif_user
-            // and pbx_extension from the organizer.
+            // Participant rows keep their own meetingkey, email, clientname and moderator flag but
+            // take rif_user and pbx_extension from the organizer.
             foreach (var p in meetingFullRow.Meeting.Participants)
             {
                 rows.Add(new JObject {
@@ -605,7 +605,7 @@ namespace DataLayer
                     { "org_properties", meetingFullRow.Meeting.MeetingParams.OrganizerProperties },
                     { "needorganizer", meetingFullRow.Meeting.MeetingParams.NeedOrganizer },
                     { "forcemoderator", meetingFullRow.Meeting.MeetingParams.ForceModerator },
-                    { "moderator", meetingFullRow.Meeting.Organizer.Moderator },
+                    { "moderator", p.Moderator },
                     { "part_properties", meetingFullRow.Meeting.MeetingParams.ParticipantsProperties },
                     { "hideparticipants", meetingFullRow.Meeting.MeetingParams.HideParticipants },
                     { "rif_document", 0 },
