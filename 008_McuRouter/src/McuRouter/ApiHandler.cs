@@ -280,7 +280,10 @@ public static class ApiHandler
                 var mcus = await SM.Mcus.GetAll();
                 onBoardMcus = String.Join(',', mcus.Where(x => !x.Mcu.Cloud).Select(x => x.Mcu.Host).ToList());
             }
-            catch { }
+            catch (Exception e)
+            {
+                MyLog.Error(e, "Could not read on-board MCU list");
+            }
         }
 
         // The reset flag is also passed as clearQueue, so a reset first clears queued
