@@ -51,7 +51,14 @@ namespace McuRouter
                 // A repeated Id keeps the last entry in the list, because the indexer overwrites.
                 // An exception ends the loop, is logged, and leaves the entries built before it.
                 foreach (ConferenceState c in confList)
+                {
+                    if (!c.Id.HasValue)
+                    {
+                        MyLog.Warn("Null Id, skipping {0}", c);
+                        continue;
+                    }
                     storage[c.Id.Value] = await ConferenceStateEx.Create(c);
+                }
             }
             catch (Exception exc) { MyLog.Error("Init: " + exc.Message); }
             finally
@@ -368,6 +375,10 @@ namespace McuRouter
                                                                 // notify new join / notify quit
                                                                 if (c.Participants.Items[i].Status != null && oldPart.Status != c.Participants.Items[i].Status)
                                                                 {
+                                                                    if (oldPart.Status == ConferenceParticipantStatus.CONNECTED && part.Status == ConferenceParticipantStatus.MUTED)
+                                                                        await SendMcuMutedNotification(res.ScheduleID, part.Id, true);
+                                                                    else if (oldPart.Status == ConferenceParticipantStatus.MUTED && part.Status == ConferenceParticipantStatus.CONNECTED)
+                                                                        await SendMcuMutedNotification(res.ScheduleID, part.Id, false);
                                                                     await SendMcuJoinQuitNotification(res.ScheduleID, oldPart.Status, part.Status, part.Id, part.Number, part.DisplayName, part.Muted);
                                                                 }
                                                             }
@@ -434,6 +445,8 @@ namespace McuRouter
                                                         else
                                                         {
                                                             MyLog.Warn("ConferenceTable: Update on non existent participant {0}", part.Id);
+                                                            if (!part.Id.HasValue)
+                                                                continue;
                                                             // An update for an unknown participant is added as a
                                                             // new participant and reported like a first
                                                             // sighting, with a null old status.
@@ -533,11 +546,11 @@ namespace McuRouter
                 foreach (var s in c.webMeetingParticipants.Items)
                     jb.Add(new JObject()
                     {
-                        { "action", (int)s.Action.Value },
+                        { "action", s.Action.HasValue ? (int)s.Action.Value : (int?)null },
                         { "displayname", s.DisplayName },
                         { "id", s.Id },
                         { "number", s.Number },
-                        { "status", (int) s.Status.Value},
+                        { "status", s.Status.HasValue ? (int)s.Status.Value : (int?)null },
                     }
                 );
             return new JObject() {
