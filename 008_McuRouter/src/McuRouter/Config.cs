@@ -782,7 +782,7 @@ namespace McuRouter
             SupportedLanguages = new List<string>() { "en", "it", "es", "fr", "de", "ru", "pt", "zh", "el", "pl" };
             // A stored profile object replaces the built-in map entirely. The two are not merged.
             BitrateProfiles = ReadPbxConfigNotEmpty("WMCM_BITRATE_PROFILES", BitrateProfiles);
-            BitrateProfilesDefault = ReadPbxConfigNotEmpty("WMCM_BITRATE_PROFILES", BitrateProfilesDefault);
+            BitrateProfilesDefault = BitrateProfiles.Where(kv => kv.Value["default"]?.Type == JTokenType.Boolean && (bool)kv.Value["default"]).Select(kv => kv.Key).DefaultIfEmpty(BitrateProfilesDefault).First();
             BitrateProfilesMcu = ReadPbxConfigNotEmpty("WMCM_BITRATE_PROFILES_MCU", BitrateProfilesMcu);
             // The built-in list is converted to a JArray so it can serve as the array fallback,
             // and the result is converted back to a list of strings.
