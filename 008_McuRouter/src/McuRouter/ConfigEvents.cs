@@ -25,6 +25,8 @@ namespace McuRouter
         {
             _ = Task.Run( async () =>
             {
+                try
+                {
                 MyLog.Info("Parameter {0} changed from {1} to {2}", param.Name, oldValue, param.Value);
                 switch( param.Name)
                 {
@@ -62,9 +64,9 @@ namespace McuRouter
 
                     case "WEBMEETING_ONBOARD":
                         // Only a previous value of 1 first closes the self-hosted server at the
-                        // phone system address; a null old value converts to 0 and skips this. The
+                        // phone system address; any other old value, null included, skips this. The
                         // two second pause lets the close take effect before the restart below.
-                        if( Convert.ToInt32(oldValue) == 1)
+                        if( int.TryParse(oldValue, out var oldOnBoard) && oldOnBoard == 1)
                         {
                             await SM.Mcus.SendCloseAsync( Portal.PbxFqdn);
                             await Task.Delay( 2000);
@@ -186,6 +188,11 @@ namespace McuRouter
                             }
                         }
                         break;
+                }
+                }
+                catch (Exception ex)
+                {
+                    MyLog.Error(ex, "Handling of parameter {0} failed", param.Name);
                 }
             });
 
