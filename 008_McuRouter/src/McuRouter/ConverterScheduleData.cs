@@ -115,6 +115,7 @@ namespace McuRouter
             Attempts = (int)jo["attempts"];
             Reschedule = (int)jo["reschedule"];
             LastError = (string)jo["lasterror"];
+            IgnoreRec = (int?)jo["ignorerec"] ?? 0;
             Profile = (string)jo["profile"];
             Result = (int)jo["result"];
             Log = (string)jo["log"];
