@@ -44,7 +44,7 @@ namespace McuRouter
 
                 // E.g. 3 sessions on 4 instances gives 30 / 4 = 7 and a score of 3, while an idle
                 // converter scores 10.
-                int scoreSessions = 10 - cd.Sessions.Count * 10 / cd.Instances;     //points per free slots
+                int scoreSessions = 10 - (cd.Instances - sessions) * 10 / cd.Instances;     //points per free slots
 
                 // E.g. distance weight 2 and slot weight 1 with parts 8 and 3 give (16 + 3) / 3 =
                 // 6.33, which rounds to 6.
