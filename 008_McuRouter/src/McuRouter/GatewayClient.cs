@@ -157,6 +157,7 @@ namespace McuRouter
             {
                 // A new channel is built on every attempt, and its version string comes from this
                 // assembly.
+                DisposeReceiver();
                 _channel = ClientChannelFactory.CreateChannel(_msLogger, new Uri(ChannelUri), WmController.DefaultUserAgent(), false);
                 _channel.ClientVersion = typeof(GatewayClient).GetTypeInfo().Assembly.GetName().Version.ToString();
                 _channel.ClientInfo = "GatewayClient ver." + _channel.ClientVersion;
