@@ -158,6 +158,8 @@ namespace McuRouter
             Fqdn = (string)jo["fqdn"];
             NetOut = (int)jo["netout"];
             NetIn = (int)jo["netin"];
+            Cpu = (int)jo["cpu"];
+            Memory = (int)jo["memory"];
             Ts = CMUtils.MySqlToDateTime((string)jo["ts"]);
             StartTime = CMUtils.MySqlToDateTime((string)jo["starttime"]);
             RestartTime = CMUtils.MySqlToDateTime((string)jo["restarttime"]);
