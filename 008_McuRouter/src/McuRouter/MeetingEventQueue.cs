@@ -269,12 +269,12 @@ namespace McuRouter
                             break;
                     }
                 }
-                catch (TaskCanceledException)
+                catch (TaskCanceledException) when (QueueCts.IsCancellationRequested)
                 {
                     // expected
                     break;
                 }
-                catch (InvalidOperationException)
+                catch (InvalidOperationException) when (QueueCts.IsCancellationRequested || Queue.Completion.IsCompleted)
                 {
                     // completed
                     break;
