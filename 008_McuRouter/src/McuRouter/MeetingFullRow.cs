@@ -185,7 +185,10 @@ namespace McuRouter
                     {
                         mfr = await MeetingRowsTable.GetByScheduleId( Convert.ToInt32( mpWebState.Id));
                     }
-                    catch{}
+                    catch( Exception ex)
+                    {
+                        MyLog.Warn( ex, "Meeting lookup failed Id={0}", mpWebState.Id);
+                    }
 
                     if( mfr == null)
                     {
