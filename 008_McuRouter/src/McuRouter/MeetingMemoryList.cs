@@ -105,7 +105,8 @@ namespace McuRouter
         {
             // Only the first 40 characters of the sanitized key are compared with each meeting's
             // OpenLink, so a longer input matches on that prefix alone.
-            var openlink = Security.SanitizeParanoidString(key, 0).Substring(0, 40);
+            var openlink = Security.SanitizeParanoidString(key, 0);
+            openlink = openlink.Substring(0, Math.Min(40, openlink.Length));
             await semaphoreSlim.WaitAsync();
             Meeting foundItem = null;
             try
