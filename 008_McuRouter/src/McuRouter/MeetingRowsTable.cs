@@ -117,12 +117,18 @@ namespace McuRouter
             }
             
 
-            // Update: only fields whose value changed are re-indexed; friendly names only when the
-            // old row is a quick meeting, extensions only when the new row is one.
+            // Update: only fields whose value changed are re-indexed; a changed MeetingId
+            // re-indexes the whole row.
             if (old != null && upd != null)
             {
                 //update row
-                if (old.Meeting.MeetingParams.QuickMeeting == 1 && old.Meeting.FriendlyName != upd.Meeting.FriendlyName)
+                if (old.Meeting.MeetingId != upd.Meeting.MeetingId)
+                {
+                    UpdateIndexes(old, null);
+                    UpdateIndexes(null, upd);
+                    return;
+                }
+                if (old.Meeting.FriendlyName != upd.Meeting.FriendlyName)
                 {
                     if (!string.IsNullOrEmpty(old.Meeting.FriendlyName))
                     {
@@ -138,10 +144,16 @@ namespace McuRouter
                     indexOpenLink.Remove(old.Meeting.OpenLink);
                     indexOpenLink[upd.Meeting.OpenLink] = upd.Meeting.MeetingId;
                 }
-                if (upd.Meeting.MeetingParams.QuickMeeting == 1 && upd.Meeting.Organizer.Extension != old.Meeting.Organizer.Extension)
+                if (upd.Meeting.MeetingParams.QuickMeeting != old.Meeting.MeetingParams.QuickMeeting || upd.Meeting.Organizer.Extension != old.Meeting.Organizer.Extension)
                 {
-                    indexExtensionQuickMeeting.Remove(old.Meeting.Organizer.Extension);
-                    indexExtensionQuickMeeting[upd.Meeting.Organizer.Extension] = upd.Meeting.MeetingId;
+                    if (old.Meeting.MeetingParams.QuickMeeting == 1)
+                    {
+                        indexExtensionQuickMeeting.Remove(old.Meeting.Organizer.Extension);
+                    }
+                    if (upd.Meeting.MeetingParams.QuickMeeting == 1)
+                    {
+                        indexExtensionQuickMeeting[upd.Meeting.Organizer.Extension] = upd.Meeting.MeetingId;
+                    }
                 }
                 if (upd.Meeting.Organizer.Key != old.Meeting.Organizer.Key)
                 {
@@ -284,11 +296,12 @@ namespace McuRouter
                             MyLog.Debug(mr.ToString());
                             // Re-keys storage first if the notification carries a new MeetingId,
                             // so the assignment below lands under the current id.
-                            string meetingId = CheckMeetingIdChanged(mr, m);
+                            KeyValuePair<string, MeetingFullRow> x = storage.Where(mf => mf.Value.Id == m.Id).FirstOrDefault();
+                            string meetingId = x.Value != null ? CheckMeetingIdChanged(x.Value, m) : mr.Meeting.MeetingId;
                             
-                            // Indexed as an insert: new values are added or overwritten, but
-                            // entries only the earlier stored row had are not removed here.
-                            UpdateIndexes(null, mr);
+                            // Indexed as an update against the earlier stored row, or as an
+                            // insert when there is none.
+                            UpdateIndexes(x.Value, mr);
                             storage[meetingId] = mr;
                             break;
                         }

@@ -109,4 +109,30 @@ public class McuRouterMeetingTests
             stat.Delete();
         }
     }
+
+    [Fact]
+    public async Task MeetingRows_AFullUpdateOfARowUnderANewMeetingId_ReplacesTheRowAndItsLink()
+    {
+        await McuRouterRun.App;
+        var id = Random.Shared.Next(900000000, 999999999);
+        using var meeting = McuRouterRun.QuickMeeting("9" + id, out var key);
+        var obj = Wm.PortalServer.MeetingObj.Deserialize(meeting["pv_meeting_objects"]);
+        MeetingRow Row() => new() { Id = id, Action = ActionType.FullUpdate, MeetingObject = Wm.PortalServer.MeetingObj.Serialize(obj) };
+        var (oldId, oldLink) = (obj.MeetingId, obj.OpenLink);
+        try
+        {
+            await McuRouter.MeetingRowsTable.Update([Row()]);
+            // the phone system sends the row again with the meeting's id and link made anew
+            Wm.PortalServer.Utility.FillMeetingData(obj, key);
+            await McuRouter.MeetingRowsTable.Update([Row()]);
+            Assert.Single((await McuRouter.MeetingRowsTable.GetAll()).Where(r => r.Id == id));
+            Assert.Equal(obj.MeetingId, (await McuRouter.MeetingRowsTable.GetByOpenLink(obj.OpenLink)).Meeting.MeetingId);
+            await Assert.ThrowsAsync<Exception>(() => McuRouter.MeetingRowsTable.GetByMeetingId(oldId));
+            await Assert.ThrowsAsync<Exception>(() => McuRouter.MeetingRowsTable.GetByOpenLink(oldLink));
+        }
+        finally
+        {
+            await McuRouter.MeetingRowsTable.Update([new MeetingRow { Id = id, Action = ActionType.Deleted }]);
+        }
+    }
 }
