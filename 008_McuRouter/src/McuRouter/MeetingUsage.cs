@@ -109,6 +109,10 @@ namespace McuRouter
                 {
                     MyLog.Info("MeetingUsage.QuitMeeting: " + count.ToString() + " non-closed records when quitmeeting received");
                     await SetMeetingUsageRecordsClosed(sessionid, ts);
+                    if (await DB.MeetingUsageCountUnprocessed(sessionid) > 0)
+                    {
+                        return false;
+                    }
                 }
                 return true;
             }
