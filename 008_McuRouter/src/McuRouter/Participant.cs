@@ -19,7 +19,7 @@ namespace McuRouter
 		private static readonly NLog.Logger MyLog = NLog.LogManager.GetCurrentClassLogger();
 
 		private string _name;
-		private readonly string _email;
+		private string _email;
 		private bool _moderator;
 		private bool _organizer;
 		private string _pbx_extension;
@@ -47,8 +47,8 @@ namespace McuRouter
 			}
 			set
 			{
-				Changed = _name != Security.SanitizeParanoidString(value, 0);
-				_name = Security.SanitizeParanoidString(value, 0);
+				Changed = _email != Security.SanitizeEmailString(value);
+				_email = Security.SanitizeEmailString(value);
 			}
 		}
 		
