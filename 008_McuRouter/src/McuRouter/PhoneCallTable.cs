@@ -44,6 +44,11 @@ namespace McuRouter
                 storage.Clear();
                 foreach (var c in ep.Items)
                 {
+                    if (c.Id == null)
+                    {
+                        MyLog.Warn("Received null WebRTCCall.Id");
+                        continue;
+                    }
                     var w = new PhoneCallRow(c);
                     storage[c.Id.Value] = w;
                 }
