@@ -114,6 +114,7 @@ namespace McuRouter
 
                                     // Stored under the owner, replacing any row already held for
                                     // that extension.
+                                    if (itemByIdPair.Value != null) storage.Remove(itemByIdPair.Key);
                                     storage[poll.Owner] = w;
                                 }
                                 break;
@@ -121,6 +122,7 @@ namespace McuRouter
                             case ActionType.Updated:
                                 {
                                     MyLog.Debug("PollingTable Update row {0}", poll.Id);
+                                    if (itemByIdPair.Value == null) continue;
 
                                     // Only non-null fields are applied; poll data is written to
                                     // both Content and the stored record so the two stay equal.
@@ -137,6 +139,8 @@ namespace McuRouter
                                     if (poll.Owner != null)//change owner
                                     {
                                         itemByIdPair.Value.WmPolling.Owner = poll.Owner;
+                                        storage.Remove(itemByIdPair.Key);
+                                        storage[poll.Owner] = itemByIdPair.Value;
                                     }
                                     
                                     if (poll.Name != null)//change name
