@@ -8,6 +8,7 @@
 using Newtonsoft.Json.Linq;
 using NLog;
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace McuRouter;
@@ -15,11 +16,13 @@ namespace McuRouter;
 public class ReceivePollingIndication
 {
     private static readonly Logger MyLog = LogManager.GetCurrentClassLogger();
+    private static readonly SemaphoreSlim PollLock = new SemaphoreSlim(1, 1);
 
     public static async Task Create(JObject jo, Mcu mcu)
     {
         _ = Task.Run(async () =>
         {
+            bool pollLockHeld = false;
             try
             {
                 mcu = await McuManager.GetMcuFromFqdn(mcu.Host);
@@ -35,6 +38,8 @@ public class ReceivePollingIndication
                 // An unknown session throws, which routes to the failure ack.
                 MeetingData MD = await SM.Meetings.Get(sessionid) ?? throw new Exception("SessionId not found");
                 DataLayer.DataLayerFactory.Create(SM.TokenSource.Token);
+                await PollLock.WaitAsync(SM.TokenSource.Token);
+                pollLockHeld = true;
                 JObject pollings = await PollingTable.GetByExtensionAsJson(MD.Meeting.Organizer.PbxExtension);
 
                 // A save reads the id from inside the poll object, while a delete reads it from
@@ -69,6 +74,8 @@ public class ReceivePollingIndication
                         throw new Exception("Unknown operation: " + (data["operation"]?.ToString()));
                 }
 
+                PollLock.Release();
+                pollLockHeld = false;
                 await mcu.TrySendAsync(RemoteServiceReply.CreateAck(jo, ""));
             }
             catch (OperationCanceledException)
@@ -81,6 +88,10 @@ public class ReceivePollingIndication
                 MyLog.Error(jo.ToString(Newtonsoft.Json.Formatting.None));
 
                 await mcu.TrySendAsync(RemoteServiceReply.CreateAck(jo, "Command failed"));
+            }
+            finally
+            {
+                if (pollLockHeld) PollLock.Release();
             }
         }, SM.TokenSource.Token);
         
