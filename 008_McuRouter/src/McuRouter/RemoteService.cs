@@ -184,7 +184,9 @@ namespace McuRouter
 				catch { }				
 				MyLog.Info("RemoteService " + Host + ":" + Port + " stopping...");
 				ItemTokenSource.Cancel();
-				if (RunnerTask!=null && RunnerTask.Status != TaskStatus.WaitingForActivation) //If the task is not MainLoopAsync, e.g. Task.CompletedTask -> it cant be wait
+				// A running MainLoopAsync (WaitingForActivation) is not waited for: its OnDisconnected may
+				// call back into the manager that is stopping it, under the manager's lock.
+				if (RunnerTask!=null && RunnerTask.Status != TaskStatus.WaitingForActivation)
 					RunnerTask.Wait();
 				MyLog.Info("RemoteService " + Host + ":" + Port + " stopped");
 
@@ -206,13 +208,15 @@ namespace McuRouter
 		/// <returns></returns>
 		private async Task MainLoopAsync()
 		{
-			RemoteServiceSession = new();
-			RemoteServiceSession.Init(this);			
-			await RemoteServiceSession.RunAsync();		
-			// The null-conditional covers the case where Stop cleared the field while RunAsync was
+			var session = new RemoteServiceSession();
+			RemoteServiceSession = session;
+			session.Init(this);			
+			await session.RunAsync();		
+			// The local reference covers the case where Stop cleared the field while RunAsync was
 			// awaited.
-			RemoteServiceSession?.Dispose();
-			RemoteServiceSession = null;
+			session.Dispose();
+			if (RemoteServiceSession == session)
+				RemoteServiceSession = null;
 		}
 
 		#endregion Main Loop
