@@ -422,13 +422,13 @@ namespace McuRouter
                             await OnItemModified((T)m.Value);
                         }
 
-                        // A start is issued only when the Host's ActiveList entry is missing or
-                        // reports Disconnected. A connected service keeps its existing session
-                        // after the in-place update.
-                        if (!ActiveList.TryGetValue(m.Value.Host, out var o) || o.Status == RemoteServiceStatus.Disconnected)
+                        // A start is issued only when the Host's ActiveList entry reports
+                        // Disconnected, and it is issued on that tracked instance. A connected
+                        // service keeps its existing session after the in-place update.
+                        if (ActiveList.TryGetValue(m.Value.Host, out var o) && o.Status == RemoteServiceStatus.Disconnected)
                         {
                             MyLog.Debug("Restarting Service {0}", m.Value.Host);
-                            m.Value.Start();
+                            o.Start();
                         }
                     }
                 }
@@ -491,8 +491,7 @@ namespace McuRouter
         /// <summary>
         /// Rebuilds the service from its own ToJson snapshot rather than reusing m, so the new
         /// instance starts with fresh state and bypasses the IsDifferent check in UpdateAsync. If
-        /// m.Host is not active, nothing is stopped and the new instance is simply added and
-        /// started.
+        /// m is no longer the active instance for its Host, nothing is done.
         /// </summary>
         public async Task RestartItemAsync(T m)
         {
@@ -507,6 +506,11 @@ namespace McuRouter
                 //
                 // Stop current server
                 //
+                if (!ActiveList.TryGetValue(m.Host, out var current) || !ReferenceEquals(current, m))
+                {
+                    return;
+                }
+
                 if (ActiveList.ContainsKey(m.Host))
                 {
                     m.Stop();
