@@ -135,16 +135,30 @@ namespace McuRouter
             {
                 _ = Task.Run(async () =>
                 {
-                    MyLog.Debug("Scheduler: hourly task started at " + DateTime.UtcNow.ToLongTimeString());
-                    await MeetingUsageCleanupAsync(Config.MaxMeetingDurationHours).ConfigureAwait(false);
-                    MyLog.Debug("Scheduler: hourly task finished at " + DateTime.UtcNow.ToLongTimeString());
+                    try
+                    {
+                        MyLog.Debug("Scheduler: hourly task started at " + DateTime.UtcNow.ToLongTimeString());
+                        await MeetingUsageCleanupAsync(Config.MaxMeetingDurationHours).ConfigureAwait(false);
+                        MyLog.Debug("Scheduler: hourly task finished at " + DateTime.UtcNow.ToLongTimeString());
+                    }
+                    catch (Exception ex)
+                    {
+                        MyLog.Error(ex);
+                    }
                 }, TokenSource.Token);
             }
             _ = Task.Run(async () =>
             {
-                await MeetingEventQueue.GetStatus().ConfigureAwait(false);
+                try
+                {
+                    await MeetingEventQueue.GetStatus().ConfigureAwait(false);
 
-                _ = DataLayer.DataLayerFactory.Create(SM.TokenSource.Token);
+                    _ = DataLayer.DataLayerFactory.Create(SM.TokenSource.Token);
+                }
+                catch (Exception ex)
+                {
+                    MyLog.Error(ex);
+                }
                 try
                 {
                     await schedulerLock.WaitAsync();
