@@ -94,11 +94,13 @@ namespace McuRouter
                     ItemList.Remove(key);
                     indexMeetingId.Remove(res.Meeting.MeetingId);
                     indexOpenLink.Remove(res.Meeting.OpenLink);
-                    indexKey.Remove(res.Meeting.Organizer.Key);
+                    if (indexKey.TryGetValue(res.Meeting.Organizer.Key, out string orgKey) && orgKey == key)
+                        indexKey.Remove(res.Meeting.Organizer.Key);
                     // Only participants still in the meeting at removal time are unindexed; a key
                     // indexed earlier and later dropped from Participants stays in indexKey.
                     foreach (KeyValuePair<string, Participant> p in res.Meeting.Participants)
-                        indexKey.Remove(p.Key);
+                        if (indexKey.TryGetValue(p.Key, out string partKey) && partKey == key)
+                            indexKey.Remove(p.Key);
                     SaveToFile();
                 }
                 else
@@ -316,7 +318,7 @@ namespace McuRouter
         /// </summary>
         public async Task<MeetingData> SearchByOpenlink(string key)
         {
-            _ = Security.SanitizeParanoidString(key)[..40];
+            _ = string.Concat(Security.SanitizeParanoidString(key).Take(40));
             await semaphoreSlim.WaitAsync();
             MeetingData md = null;
             try
