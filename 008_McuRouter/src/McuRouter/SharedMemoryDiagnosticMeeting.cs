@@ -14,9 +14,10 @@ namespace McuRouter
 
         internal async Task<Meeting?> GetByOpenLink(string openLink)
         {
-            // The sanitized link is cut to its first 40 characters. A shorter link makes Substring
-            // throw before the lock is taken.
-            openLink = McuRouter.Security.SanitizeParanoidString(openLink, 0).Substring(0, 40);
+            // The sanitized link is cut to its first 40 characters. A shorter link is kept
+            // whole.
+            openLink = McuRouter.Security.SanitizeParanoidString(openLink, 0);
+            openLink = openLink.Substring(0, Math.Min(40, openLink.Length));
 
             Meeting? mtg = null;
 
