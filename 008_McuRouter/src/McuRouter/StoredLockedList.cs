@@ -37,6 +37,7 @@ namespace McuRouter
     /// other.
     /// </summary>
     protected static readonly SemaphoreSlim semaphoreSlim = new SemaphoreSlim(1, 1);
+    private static readonly AsyncLocal<bool> lockHeld = new AsyncLocal<bool>();
     protected SortedDictionary<string, T> ItemList;
     protected string FileName;
     /// <summary>
@@ -65,18 +66,25 @@ namespace McuRouter
         {
           while (!CTS.IsCancellationRequested)
           {
-            // Cancelling CTS ends this wait early, which is how Dispose stops the loop.
-            await Task.Delay(Config.DataWriterFlushTime, CTS.Token);
+            // Cancelling CTS ends this wait early; a pending flush still runs before the loop stops.
+            try
+            {
+              await Task.Delay(Config.DataWriterFlushTime, CTS.Token);
+            }
+            catch (OperationCanceledException)
+            {
+            }
             if (WannaWrite)
             {
               await semaphoreSlim.WaitAsync();
+              lockHeld.Value = true;
               try
               {
                 WannaWrite = false;
                 try
                 {
-                  // The lock is already held here, so ToJsonConvertibleAsync sees a CurrentCount
-                  // of zero and reads the items without waiting again.
+                  // The lock is already held here and marked as held in this flow, so
+                  // ToJsonConvertibleAsync reads the items without waiting again.
                   JObject jo = await ToJsonConvertibleAsync();
                   string s = jo.ToString();
                   if (s != lastSaved)
@@ -91,9 +99,10 @@ namespace McuRouter
                     else
                     {
                       // The parent directory is created only when the file does not exist yet.
-                      if (!File.Exists(FileName))
+                      string dir = Path.GetDirectoryName(FileName);
+                      if (!File.Exists(FileName) && !string.IsNullOrEmpty(dir))
                       {
-                        Directory.CreateDirectory(Path.GetDirectoryName(FileName));
+                        Directory.CreateDirectory(dir);
                       }
                       File.WriteAllText(FileName, s);
                     }
@@ -110,6 +119,7 @@ namespace McuRouter
               }
               finally
               {
+                lockHeld.Value = false;
                 semaphoreSlim.Release();
               }
             }
@@ -127,7 +137,14 @@ namespace McuRouter
       CTS.Cancel();
       if (FileWriter != null)
       {
-        FileWriter.Wait();
+        try
+        {
+          FileWriter.Wait();
+        }
+        catch (AggregateException e)
+        {
+          MyLog.Error("Dispose: " + e.Message);
+        }
         FileWriter.Dispose();
       }
       CTS.Dispose();
@@ -309,10 +326,10 @@ namespace McuRouter
     {
       JObject jo = new JObject();
       bool locked = false;
-      // The lock is taken only when it looks free. When a caller already holds it, as the
-      // background writer does, the read goes ahead without it, so that caller does not wait on
+      // The lock is taken unless this flow already holds it. When it does, as the background
+      // writer does, the read goes ahead without waiting, so that caller does not wait on
       // itself.
-      if (semaphoreSlim.CurrentCount > 0)
+      if (!lockHeld.Value)
       {
         locked = true;
         await semaphoreSlim.WaitAsync();
