@@ -81,7 +81,7 @@ namespace McuRouter
     {
       JObject jo = new JObject();
       JArray ja = new JArray();
-      if (Id > 0)
+      if (Id > 0 && Body != null && Params != null)
       {
         ja.Add(new JObject(
           new JProperty("type", "message"),
