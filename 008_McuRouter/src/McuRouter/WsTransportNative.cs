@@ -312,7 +312,7 @@ namespace McuRouter {
             try {
                 while (TokenSource.IsCancellationRequested == false) {
                     await Task.Delay(100, TokenSource.Token);
-                    TimeoutCounter++;
+                    Interlocked.Increment(ref TimeoutCounter);
                     // If Config.WebSocketReadTimeout were 30000, this trips on tick 301, about
                     // 30.1 s after the last complete message. Only ReadLoopAsync resets the
                     // counter, and only when a whole message arrives.
@@ -346,7 +346,7 @@ namespace McuRouter {
                     String msg = await RealReceive();
                     // Any complete message, keepalives included, counts as proof that the link is
                     // alive.
-                    TimeoutCounter = 0; // Reset timeout after ReadAsync
+                    Interlocked.Exchange(ref TimeoutCounter, 0); // Reset timeout after ReadAsync
 
                     // Pass it to next Queue
                     await RecvQueue.SendAsync(msg, TokenSource.Token);
@@ -394,13 +394,14 @@ namespace McuRouter {
         }
 
         public async Task CloseAsync() {
-            // Cancelling first stops the loops. The close handshake itself takes no token, so this
-            // cancellation cannot cut it short.
-            TokenSource.Cancel();
+            // The close handshake runs before cancelling, because cancelling a pending receive
+            // aborts the socket. The handshake takes no token, and the cancellation then stops
+            // the loops.
             if (Ws!.State == WebSocketState.Open)
                 await Ws.CloseAsync(WebSocketCloseStatus.NormalClosure,
                                     string.Empty /* no reason */,
                                     CancellationToken.None /* no cancel */);
+            TokenSource.Cancel();
 
             State = WsTransportState.Disconnected;
             // Completing the queues makes pending and later receives on them end instead of
