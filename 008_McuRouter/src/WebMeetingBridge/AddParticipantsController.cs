@@ -299,12 +299,16 @@ namespace WebMeetingBridge
             };
 
 
-            // The report string is complete at this point, so the session's usage rows are deleted
-            // before the send rather than after it.
-            await McuRouter.SM.MeetingUsage.DeleteBySessionId(sessionId);
+            // The session's usage rows are deleted only after the report has been sent successfully.
             var res = await Config.MyPhoneConnector.Send(req);
-            // The connector's response is only logged, and no success flag is checked here.
+            // The connector's response is logged, and a false Success keeps the usage rows.
             MyLog.Info(res);
+            if (res is ResponseAcknowledge ack && ack.Success == false)
+            {
+                MyLog.Error(res);
+                return;
+            }
+            await McuRouter.SM.MeetingUsage.DeleteBySessionId(sessionId);
         }
     }
 
@@ -379,10 +383,10 @@ namespace WebMeetingBridge
             {
                 try
                 {
-                    // The cap is checked against the participants already stored, before any new
-                    // ones are counted. With maxParticipants=5, four stored participants pass the
-                    // check and five are rejected.
-                    if (maxParticipants > 0 && mfr.Meeting.Participants.Length >= maxParticipants)
+                    // The cap is checked against the participants already stored plus the ones in
+                    // this request. With maxParticipants=5, four stored participants pass the
+                    // check with one new attendee and are rejected with two.
+                    if (maxParticipants > 0 && mfr.Meeting.Participants.Length + request.Length > maxParticipants)
                     {
                         reply.ErrorInformation = "Maximum number of participants reached";
                         return BadRequest(reply);

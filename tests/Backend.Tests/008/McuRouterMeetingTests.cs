@@ -70,6 +70,10 @@ public class McuRouterMeetingTests
             Assert.True(edited.IsSuccessStatusCode, await edited.Content.ReadAsStringAsync());
             await McuRouterRun.Until(() => client.GetStringAsync("webmeeting/api/v1/meetings?extension=" + organizer.Number).Result.Contains("Edited " + organizer.Number));
 
+            // the cap counts the attendees of the request too: one stored and two more pass no cap of two
+            var over = await client.PostAsJsonAsync("webmeeting/api/v1/participants/" + meetingId + "?maxParticipants=2", new[] { new { Name = "Guest Two", Email = "guest2@test.local" }, new { Name = "Guest Three", Email = "guest3@test.local" } });
+            Assert.Equal(HttpStatusCode.BadRequest, over.StatusCode);
+
             // participants: one added (counted with the organizer), then removed by e-mail
             var added = await client.PostAsJsonAsync("webmeeting/api/v1/participants/" + meetingId, new[] { new { Name = "Guest Two", Email = "guest2@test.local" } });
             Assert.True(added.IsSuccessStatusCode, added.StatusCode + " " + await added.Content.ReadAsStringAsync());
