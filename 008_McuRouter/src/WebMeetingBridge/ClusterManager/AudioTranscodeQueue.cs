@@ -45,7 +45,6 @@ namespace WebMeetingBridge.ClusterManager
         public static void Start()
         {
             MyLog.Debug("AudioTranscodeQueue starting");
-            TokenSource = new CancellationTokenSource();
 
             // A second Start is a no-op while a buffer or worker exists; Stop clears both so
             // Restart can start again.
@@ -55,6 +54,7 @@ namespace WebMeetingBridge.ClusterManager
                 return;
             }
             
+            TokenSource = new CancellationTokenSource();
             ApiReplyParser = new McuRouterReplyParser();
             Queue = new System.Threading.Tasks.Dataflow.BufferBlock<AudioTranscodeItem>();
             QueuedIds = new HashSet<string>();
@@ -306,7 +306,7 @@ namespace WebMeetingBridge.ClusterManager
                     // Rechecked because the file may have been removed since it was validated.
                     if (File.Exists(cmd.FileName))
                     {
-                        for (var attempts = 0; attempts < cmd.Attempts; attempts++)
+                        for (var attempts = 0; cmd.Attempts == 0 || attempts < cmd.Attempts; attempts++)
                         {
                             try
                             {
