@@ -78,10 +78,15 @@ namespace WebMeetingBridge
                     ProtoBuf.IExtensible resultReceived = await McuRouter.Config.MyPhoneConnector!.Send(DeleteMeeting);
                     MyLog.Info(resultReceived);
                     // Any reply other than ResponseAcknowledge keeps the initial "Request Failed"
-                    // error, which is still sent with status 200 at the end.
+                    // error, which is sent with status 500.
                     if (resultReceived is MyPhone.Notifications.ResponseAcknowledge)
                     {
                         reply = new JApiReply("", "success");
+                    }
+                    else
+                    {
+                        reply.ErrorInformation = "Request Failed";
+                        return this.StatusCode(500, reply);
                     }
                 }
                 catch (Exception e)
