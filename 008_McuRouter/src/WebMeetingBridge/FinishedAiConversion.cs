@@ -3,8 +3,8 @@
  * phone system as one successful AudioTranscode entry. A shared challenge and connector readiness
  * are checked first. The transcript, summary and sentiment each arrive as separate JSON form
  * fields. Each field is parsed in its own try block, so a malformed one leaves only its own value
- * empty or null. The reply reports Result true even when forwarding fails; Error is set only when
- * an exception reaches the outer catch, such as the not-ready case.
+ * empty or null. The reply reports Result false when forwarding fails; Error is set when an
+ * exception reaches the outer catch, such as the not-ready case or a failed send.
  */
 using McuRouter;
 using Microsoft.AspNetCore.Mvc;
@@ -95,7 +95,7 @@ namespace WebMeetingBridge
                     // ignored
                 }
 
-                // Forwarding errors are only logged, so the caller is still told Result true.
+                // Forwarding errors are logged and passed on, so the caller is told Result false.
                 try
                 {
                     var notification = new AudioTranscode
@@ -115,6 +115,7 @@ namespace WebMeetingBridge
                 catch (Exception exception)
                 {
                     MyLog.Error(exception.Message);
+                    throw;
                 }
 
                 finishedConversionReply.Result = true;
