@@ -122,19 +122,19 @@ namespace WebMeetingBridge
                                             + CMUtils.DateTimeToMySql(d1.ToLocalTime().AddSeconds((double)item["duration"])) + ","
                                             + item["duration"]?.ToString() + ","
                                             + q
-                                            + ((string)item["name"]).Replace('\"', '`')
+                                            + ((string)item["name"])?.Replace('\"', '`')
                                             + q + ","
                                             + q
-                                            + ((string)item["email"]).Replace('\"', '`')
+                                            + ((string)item["email"])?.Replace('\"', '`')
                                             + q + ","
                                             + q
-                                            + ((string)item["key"]).Replace('\"', '`')
+                                            + ((string)item["key"])?.Replace('\"', '`')
                                             + q + ","
                                             + q
-                                            + ((string)item["useragent"]).Replace('\"', '`')
+                                            + ((string)item["useragent"])?.Replace('\"', '`')
                                             + q + ","
                                             + q
-                                            + ((string)item["ip"]).Replace('\"', '`')
+                                            + ((string)item["ip"])?.Replace('\"', '`')
                                             + q +"\r\n";
                                     }
                                 }
