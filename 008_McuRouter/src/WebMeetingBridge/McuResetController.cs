@@ -1,8 +1,8 @@
 /*
  * Takes the back-end notice that a media server was reset, and forgets that server by its FQDN.
  * After the challenge and connector readiness checks, it detaches the server from meetings and
- * then removes it from the cloud server table. Removal errors are only logged, so the reply
- * reports Result true even when nothing was removed.
+ * then removes it from the cloud server table. Removal errors are logged and returned in the
+ * reply's Error field, with Result left false.
  */
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
@@ -45,6 +45,7 @@ namespace WebMeetingBridge
                 catch (Exception exception)
                 {
                     MyLog.Error(exception.Message);
+                    throw;
                 }
 
                 mcuResetReply.Result = true;
