@@ -52,8 +52,8 @@ namespace WebMeetingBridge
                         foreach (var it in listMcus)
                         {
                             JObject jo = await it.ToJsonConvertibleAsync();
-                            jo["cloud"] = jo["mcu"]?["cloud"];
-                            jo["version"] = (Security.SanitizeParanoidString(((string)jo["mcu"]?["version"]).Replace('/', '_'))).Replace('_', '/');
+                            jo["cloud"] = (jo["mcu"] as JObject)?["cloud"];
+                            jo["version"] = (Security.SanitizeParanoidString(((string)(jo["mcu"] as JObject)?["version"] ?? "").Replace('/', '_'))).Replace('_', '/');
                             jo.Remove("mcu");
                             jo.Remove("restarttime");
                             jo.Remove("score");
