@@ -21,6 +21,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using WMClasses;
 using System.Globalization;
@@ -254,11 +255,12 @@ public class WmController : Controller
 				MyLog.Debug("SendJsonHttpRequest: " + s1);
 			}
 
-            // The timeout is set on the passed client itself, so it also applies to that client's
-            // other requests.
-            httpClient.Timeout = new TimeSpan(0, 0, timeout);
+            // The timeout applies only to this request; the passed client's own timeout is left
+            // as it is.
+            using CancellationTokenSource timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(SM.TokenSource.Token);
+            timeoutSource.CancelAfter(new TimeSpan(0, 0, timeout));
 
-			using HttpResponseMessage response = await httpClient.SendAsync(hreq, SM.TokenSource.Token);
+			using HttpResponseMessage response = await httpClient.SendAsync(hreq, timeoutSource.Token);
 			res.Content = await response.Content.ReadAsStringAsync();
 			res.StatusCode = (int)response.StatusCode;
 			MyLog.Debug("SendJsonHttpRequest Reply: " + res.Content);
