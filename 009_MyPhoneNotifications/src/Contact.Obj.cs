@@ -35,7 +35,7 @@ namespace MyPhone.Notifications
                 if (!String.IsNullOrEmpty(Company))
                     s += " company: " + Company;
                 if (!string.IsNullOrEmpty(AddressNumberOrData5))
-                    s += "email: " + AddressNumberOrData5;
+                    s += " email: " + AddressNumberOrData5;
 			}
             else
             {
