@@ -50,7 +50,7 @@ namespace MyPhone.Notifications {
 			// the other three parts as placeholders.
 			if (OtherPartyType != null || OtherPartyCallerId != null || OtherPartyDisplayName != null || OtherPartyDn != null) 
 				result.AppendLine ($"\tOtherPArty - {OtherPartyType} - {OtherPartyCallerId ?? "???"} - {OtherPartyDisplayName ?? "???"} - {OtherPartyDn ?? "???"}");
-			if (StartedAt != null || AnsweredAt != null) 
+			if (StartedAt != default(DateTime) || AnsweredAt != default(DateTime)) 
 				result.AppendLine ($"\tStarted {StartedAt} - Connected {AnsweredAt}");
 			// The owner line wraps the display name in quotes and the DN in brackets. For example,
 			// an owner with only OwnerDn "100" set prints as: Owner:  '???' ??? [100].
@@ -118,7 +118,12 @@ namespace MyPhone.Notifications {
                 RecordingPaused = this.RecordingPaused,
                 DeviceDirectControl  = this.DeviceDirectControl,
                 SIPDialogID = this.SIPDialogID,
-                CrmContactUrl = this.CrmContactUrl
+                CrmContactUrl = this.CrmContactUrl,
+                OtherPartyCompanyContactRefs = this.OtherPartyCompanyContactRefs,
+                ConferenceStateID = this.ConferenceStateID,
+                ConferenceType = this.ConferenceType,
+                ConferenceName = this.ConferenceName,
+                ConferenceOwner = this.ConferenceOwner
 			};
 		}
 
