@@ -630,6 +630,8 @@ namespace Integration.Crm
                 UpdateTtl(_phoneSystem.GetParameterValue("VMAIL_TRANSCRIBE_TIMEOUT"));
                 while (!token.IsCancellationRequested)
                 {
+                    try
+                    {
                     using (var array = _phoneSystem.GetAllStatisticsRecords("S_RECORDINGDATA").GetDisposer())
                     {
                         foreach (var statistic in array)
@@ -661,8 +663,13 @@ namespace Integration.Crm
                             }
                         }
                     }
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, "CRM: Error cleaning recording statistics");
+                    }
                     // Task.Delay throws when the token is cancelled; the empty catch below turns
-                    // that, and any other exception, into the end of the loop.
+                    // that into the end of the loop.
                     await Task.Delay(TimeSpan.FromMinutes(1), token);
                 }
             }
