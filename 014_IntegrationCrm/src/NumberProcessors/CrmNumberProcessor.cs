@@ -327,7 +327,7 @@ internal class CrmNumberProcessor
             UpdatePbe(existing, contact);
             return existing;
         }
-        using var pbe = t.CreatePhoneBookEntry();
+        var pbe = t.CreatePhoneBookEntry();
         pbe.PhoneNumber = contact.PhoneMobile;
         pbe.FirstName = Util.SanitizeName(contact.FirstName);
         pbe.LastName = Util.SanitizeName(contact.LastName);
