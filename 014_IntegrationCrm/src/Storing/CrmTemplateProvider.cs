@@ -134,7 +134,7 @@ namespace Integration.Crm.Storing
         public void Save(CrmIntegrationTemplate crmTemplate)
         {
             if (!Directory.Exists(_templatesFolder))
-                return;
+                Directory.CreateDirectory(_templatesFolder);
             foreach (var file in Directory.EnumerateFiles(_templatesFolder, "*.xml"))
             {
                 // An existing template is overwritten in whichever file already holds its name, so

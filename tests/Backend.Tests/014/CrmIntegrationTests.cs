@@ -141,6 +141,24 @@ public class CrmIntegrationTests : IAsyncLifetime
         }
     }
 
+    // A first save, before the templates folder exists, makes the folder and keeps the template.
+    [Fact]
+    public void Templates_FirstSaveMakesTheFolder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "crm014-" + Guid.NewGuid().ToString("N"));
+        var templates = new CrmTemplateProvider(Microsoft.Extensions.Logging.Abstractions.NullLogger<CrmTemplateProvider>.Instance, folder);
+        try
+        {
+            templates.Save(CrmTemplates.Read(CrmTemplates.Xml(_templateName)));
+            Assert.Equal(_templateName, templates.GetByName(_templateName)?.Name);
+        }
+        finally
+        {
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+        }
+    }
+
     // Job: lookup through ICrmProcessorFactory.Default, the processor built from the selected
     // configuration and its template, with the configuration's options.
     [Fact]
