@@ -68,28 +68,34 @@ namespace _BRIVOLIA.Filesystem.FTP
             // reads, so reads skip the check.
             long offset = 0;
 
-            // wait for transfer to complete
-            if (_uploading)
-                offset = _rawStream.Position;
-            _rawStream.Close();
-
-            // An empty upload also has an offset of 0 and so is never checked.
-            if (offset != 0)
+            try
             {
-                var uri = new UriBuilder(_name);
-                long size = _client.GetFileSize(uri.Uri.AbsolutePath);
-                // For example, 5000 bytes are written and the server first reports 4096; after a
-                // 1-second sleep it reports 5000 and the loop stops. The server size is re-read at
-                // most ten times, about ten seconds, before the exception below.
-                for (int i = 0; i < 10 && (offset != size); i++)
+                // wait for transfer to complete
+                if (_uploading)
+                    offset = _rawStream.Position;
+                _rawStream.Close();
+
+                // An empty upload also has an offset of 0 and so is never checked.
+                if (offset != 0)
                 {
-                    Thread.Sleep(1000);
-                    size = _client.GetFileSize(uri.Uri.AbsolutePath);
+                    var uri = new UriBuilder(_name);
+                    long size = _client.GetFileSize(uri.Uri.AbsolutePath);
+                    // For example, 5000 bytes are written and the server first reports 4096; after a
+                    // 1-second sleep it reports 5000 and the loop stops. The server size is re-read at
+                    // most ten times, about ten seconds, before the exception below.
+                    for (int i = 0; i < 10 && (offset != size); i++)
+                    {
+                        Thread.Sleep(1000);
+                        size = _client.GetFileSize(uri.Uri.AbsolutePath);
+                    }
+                    if (offset != size)
+                        throw new Exception($"Cannot upload data to FTP. required size = {offset}. realsize = {size}");
                 }
-                if (offset != size)
-                    throw new Exception($"Cannot upload data to FTP. required size = {offset}. realsize = {size}");
             }
-            _client.Dispose();
+            finally
+            {
+                _client.Dispose();
+            }
         }
 
         public override bool CanRead
