@@ -84,7 +84,8 @@ class GbFile : IFile
 
   public Task CopyToAsync(Stream destination, DownloadOptions? options, CancellationToken cancellationToken)
   {
-    return storageClient.DownloadObjectAsync(Bucket, Path, destination, null, cancellationToken);
+    return storageClient.DownloadObjectAsync(Bucket, Path, destination,
+      new DownloadObjectOptions { Range = options?.Range }, cancellationToken);
   }
 
   public Stream GetStream(DownloadOptions? options = null)
