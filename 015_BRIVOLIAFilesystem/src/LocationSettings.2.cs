@@ -493,9 +493,9 @@ namespace _BRIVOLIA.Filesystem
                     res.folder = "";
                     break;
             }
-            // SharePoint folders are trimmed by the platform directory separator, and all other
-            // types by /.
-            return res.folder.Trim(this.FileSystemType == FileSystemType.SharePoint ? Path.DirectorySeparatorChar : '/');
+            // SharePoint folders are trimmed by / and the platform directory separator, and all
+            // other types by /.
+            return res.folder.Trim(this.FileSystemType == FileSystemType.SharePoint ? new[] { '/', Path.DirectorySeparatorChar } : new[] { '/' });
         }
 
         static (string path, string folder) ExtractLastFolder(string path, char separator= '/')
