@@ -140,7 +140,12 @@ public class RemoteStorageService : IRemoteStorageService
         // A null folder removes the folder parameter instead of storing a value. Any other value,
         // an empty string included, is stored as given.
         if (folder == null)
-            phoneSystem.DeleteParameter(GetSubsystemFolderParam(subsystem), null);
+        {
+            if (tran == null)
+                phoneSystem.DeleteParameter(GetSubsystemFolderParam(subsystem), null);
+            else if (phoneSystem.GetParameterByName(GetSubsystemFolderParam(subsystem)) is { } parameter)
+                tran.AppendDelete(parameter);
+        }
         else
             phoneSystem.SetParameter(GetSubsystemFolderParam(subsystem), folder, tran);
     }
