@@ -214,7 +214,7 @@ namespace _BRIVOLIA.Filesystem.SFTP
             // open until enumeration finishes or the enumerator is disposed.
             foreach (var item in conn.ListDirectory(ub.Uri.AbsolutePath))
             {
-                if (!item.IsDirectory)
+                if (!item.IsDirectory || item.Name == "." || item.Name == "..")
                     continue;
 
                 yield return item.Name;
