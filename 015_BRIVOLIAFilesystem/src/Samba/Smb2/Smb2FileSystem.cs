@@ -303,6 +303,8 @@ namespace _BRIVOLIA.Filesystem.Samba.Smb2
                     FileName = fileNameTo
                 };
                 status = smb.Store.SetFileInformation(handle, r);
+                if (status != NTStatus.STATUS_SUCCESS)
+                    throw new IOException($"{smb.RestPath} -> {fileNameTo} : {status}");
             }
             finally
             {
