@@ -235,6 +235,7 @@ namespace _BRIVOLIA.Filesystem.Samba.Smb2
 
                 var result = fileList.Cast<FileDirectoryInformation>()
                     .Where(x => x.FileAttributes.HasFlag(SMBLibrary.FileAttributes.Directory))
+                    .Where(x => x.FileName != "." && x.FileName != "..")
                     .Select(x => x.FileName)
                     .ToArray();
                 return result;
