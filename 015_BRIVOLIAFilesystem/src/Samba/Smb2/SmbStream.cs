@@ -54,7 +54,7 @@ namespace _BRIVOLIA.Filesystem.Samba.Smb2
         /// </summary>
         public override bool CanRead => _access == FileAccess.Read;
 
-        public override bool CanSeek => System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows);
+        public override bool CanSeek => true;
 
         public override bool CanWrite => _access == FileAccess.Write;
 
