@@ -2,7 +2,7 @@
  * Builds Microsoft Graph request builders from hand-written drive URLs, so callers can address
  * drive items, their children and upload sessions by a path relative to the root of /drive. Each
  * builder gets the client's RequestAdapter and the full URL. Children paths go into the URL
- * unescaped, while item and upload-session names pass through Uri.EscapeDataString first.
+ * escaped too, and like item and upload-session names pass through Uri.EscapeDataString first.
  */
 using System.Collections.Generic;
 using Microsoft.Graph;
@@ -19,7 +19,7 @@ internal static class GraphServiceClientExtensions
         // A null or empty path lists the root's children; otherwise the path-based form
         // root:/{path}:/children is used.
         return !String.IsNullOrEmpty(path)
-            ? $"https://graph.microsoft.com/v1.0/drive/root:/{path}:/children"
+            ? $"https://graph.microsoft.com/v1.0/drive/root:/{Uri.EscapeDataString(path)}:/children"
             : "https://graph.microsoft.com/v1.0/drive/root/children";
     }
 
