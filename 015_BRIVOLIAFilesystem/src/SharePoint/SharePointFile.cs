@@ -88,6 +88,7 @@ namespace _BRIVOLIA.Filesystem.SharePoint
                         await myClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                     try
                     {
+                        response.EnsureSuccessStatusCode();
                         await response.Content.CopyToAsync(destination, cancellationToken);
                     }
                     finally
@@ -127,6 +128,7 @@ namespace _BRIVOLIA.Filesystem.SharePoint
                         await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                     try
                     {
+                        response.EnsureSuccessStatusCode();
                         await response.Content.CopyToAsync(destination, cancellationToken);
                         // The offset moves past the inclusive range end only after the chunk has
                         // been copied; a failed request leaves the loop through the exception.
@@ -231,8 +233,7 @@ namespace _BRIVOLIA.Filesystem.SharePoint
             // Upload the file
             var uploadResult = await lfut.UploadAsync(progress, 3, cancellationToken);
 
-            // A failed upload is only logged at information level, and the method still completes
-            // normally.
+            // A failed upload is logged at information level and then raised as an exception.
             if (uploadResult.UploadSucceeded)
             {
                 // If the upload was successful, the response object contains the ID
@@ -242,6 +243,7 @@ namespace _BRIVOLIA.Filesystem.SharePoint
             else
             {
                 logger.LogInformation("Upload failed");
+                throw new Exception("Upload failed");
             }
         }
     }
