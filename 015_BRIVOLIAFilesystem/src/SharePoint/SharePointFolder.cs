@@ -77,7 +77,7 @@ namespace _BRIVOLIA.Filesystem.SharePoint
             {
                 CreateItem();
             }
-            catch(ODataError ex) when (ex.ResponseStatusCode == 400)
+            catch(ODataError ex) when (ex.ResponseStatusCode is 400 or 401)
             {
                 // retry once, the token may have not been refreshed
                 CreateItem();
