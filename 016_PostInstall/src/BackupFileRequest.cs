@@ -100,10 +100,10 @@ namespace PostInstall
         }
         catch (Exception ex)
         {
-          // A failed download is only logged. The steps below then run on whatever value holds:
-          // the original address, or the temporary file path if the failure came after it was
-          // created.
+          // A failed download is logged and the user is asked for the location again, since no
+          // complete local copy of the backup exists.
           _logger.LogWarning(ex, "Exception downloading file: `{Path}`", value);
+          return new Repeat("FILE_NOT_FOUND");
         }
       }
 

@@ -36,7 +36,7 @@ public class PostInstallTests : IDisposable
         services.Dispose();
     }
 
-    private string AnswersFile(string licenseKey, string more = "")
+    private string AnswersFile(string licenseKey, string more = "", string type = "new")
     {
         var path = Path.Combine(TestEnvironment.AppData, "answers-" + Guid.NewGuid().ToString("N") + ".xml");
         File.WriteAllText(path, $"""
@@ -44,7 +44,7 @@ public class PostInstallTests : IDisposable
             <SetupConfig>
               <tcxinit>
                 <option><code>WebOrConsole</code><answer>console</answer></option>
-                <option><code>InstallationType</code><answer>new</answer></option>
+                <option><code>InstallationType</code><answer>{type}</answer></option>
                 <option><code>LicenseKey</code><answer>{licenseKey}</answer></option>{more}
               </tcxinit>
               <extensions><extension><Number>100</Number><EmailAddress>op@example.com</EmailAddress></extension></extensions>
@@ -114,6 +114,17 @@ public class PostInstallTests : IDisposable
         var output = Run(() => setup.RequestSetupParametersAndExecute(typeof(PostInstallTests).Assembly.Location, ["-answers", answers, "-nologo"]));
 
         Assert.Contains("answer TunnelPort: Ports should not be equal", output);
+    }
+
+    [Fact]
+    public void Answers_file_restore_stops_at_a_backup_address_that_fails_to_download()
+    {
+        var setup = container.Resolve<Setup>();
+        var answers = AnswersFile("AB12-CD34-EF56-GH78", $"<option><code>BackupFile</code><answer>{services.Url}backup.zip</answer></option>", "restore");
+
+        var output = Run(() => setup.RequestSetupParametersAndExecute(typeof(PostInstallTests).Assembly.Location, ["-answers", answers, "-nologo"]));
+
+        Assert.Contains("answer BackupFile: File not found", output);
     }
 
     [Fact]
