@@ -1028,7 +1028,7 @@ internal sealed class CertificateGenerator : ICertificateGenerator
         if (!string.IsNullOrEmpty(adminEmail))
         {
             logger.LogInformation("Notify admin about failure");
-            SendEmailAboutFailure(adminEmail, sipdomain, shortMessage, longMessage).Wait();
+            SendEmailAboutFailure(adminEmail, sipdomain, longMessage, shortMessage).Wait();
         }
     }
 
@@ -1094,7 +1094,7 @@ internal sealed class CertificateGenerator : ICertificateGenerator
             }
         }
         
-        return (longMessage, shortMessage);
+        return (shortMessage, longMessage);
     }
 
     /// <summary>
