@@ -52,7 +52,14 @@ namespace PostInstall
           return repeat;
         }
 
-        SetPath(settings, path);
+        try
+        {
+          SetPath(settings, path);
+        }
+        catch (FormatException)
+        {
+          return new Repeat("INVALID_CERTIFICATE_FORMAT");
+        }
         return null;
       }, Validate);
     }
