@@ -15,7 +15,7 @@ namespace PostInstall
 
         public static bool CertificateHasHeader(string certificateFirstLine, params string[] headersToCheck)
         {
-            var header = certificateFirstLine.Trim().Trim('-');
+            var header = certificateFirstLine?.Trim().Trim('-');
             return headersToCheck.Any(h => string.Equals(header, h, System.StringComparison.OrdinalIgnoreCase));
         }
     }
