@@ -94,15 +94,14 @@ public class CloudDbManagerPlatformSpecific : IPlatformSpecific
                     // "NotFound" rather than being dropped.
                     var service = services.Where(s => string.Equals(srvName, s.ServiceName, StringComparison.OrdinalIgnoreCase)).ToArray();
                     string srvStatus = service.Length > 0 ? service[0].Status.ToString() : "NotFound";
-                    srvStatuses.Add(srvName, srvStatus);
+                    srvStatuses[srvName] = srvStatus;
                 }
                 catch (Exception e)
                 {
-                    // A repeated name makes the first Add throw, and this Add then throws again
-                    // for the same key, so a duplicate reaches the outer catch and the whole call
-                    // fails.
+                    // A failed lookup maps the name to a fixed text; a repeated name simply
+                    // overwrites its earlier entry.
                     _logger.LogInformation(e, "Error getting serice status");
-                    srvStatuses.Add(srvName, "Unknown or not installed");
+                    srvStatuses[srvName] = "Unknown or not installed";
                 }
             }
 
@@ -349,10 +348,11 @@ public class CloudDbManagerPlatformSpecific : IPlatformSpecific
             System.Net.IPAddress ip;
             List<string> names = new List<string>();
 
-            // Only host names get entries. An external value that parses as an IP address is
-            // skipped, and so is a local value that is blank, is an IP, or equals the external
-            // name ignoring case.
-            if (!System.Net.IPAddress.TryParse(UserWebPathExternal, out ip))
+            // Only host names get entries. An external value that is blank or parses as an IP
+            // address is skipped, and so is a local value that is blank, is an IP, or equals the
+            // external name ignoring case.
+            if (!string.IsNullOrWhiteSpace(UserWebPathExternal) &&
+                !System.Net.IPAddress.TryParse(UserWebPathExternal, out ip))
             {
                 names.Add(UserWebPathExternal);
             }
@@ -372,7 +372,7 @@ public class CloudDbManagerPlatformSpecific : IPlatformSpecific
                     string[] tokens = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                     if (tokens.Length >= 2 && tokens[0] == "127.0.0.1")
                     {
-                        names.Remove(tokens[1]);
+                        names.RemoveAll(n => n.Equals(tokens[1], StringComparison.OrdinalIgnoreCase));
                     }
                 }
 
