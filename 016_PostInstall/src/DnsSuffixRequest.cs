@@ -1,8 +1,8 @@
 /*
  * Loads the list of DNS suffixes from the registration service and lets the user choose one of
  * them within the domain group already chosen. GetFqdnDomains and SelectDomainByCode are static
- * and also serve DomainGroupRequest. CheckBeforeRequest builds the option list once, and
- * RequestData then pre-selects the configured domain before it prompts.
+ * and also serve DomainGroupRequest. CheckBeforeRequest builds the option list once (again after
+ * a failed fetch), and RequestData then pre-selects the configured domain before it prompts.
  */
 using System.Globalization;
 using PostInstall.DataProviders;
@@ -93,9 +93,9 @@ internal sealed class DnsSuffixRequest : RequestBase
 
     public override object? CheckBeforeRequest(IConsoleWrapper console, SetupSettings settings)
     {
-        // Options are built only while the field is still null, so a failure that produced the
-        // TRY_AGAIN array is not fetched again here.
-        if (optionSelector.Options == null)
+        // Options are built while the field is still null or holds only the TRY_AGAIN entry, so a
+        // failed fetch is retried here.
+        if (optionSelector.Options == null || optionSelector.Options.All(o => o.SelectedValue == null))
         {
             optionSelector.Options = GetOptions(console, settings);
         }
@@ -109,7 +109,7 @@ internal sealed class DnsSuffixRequest : RequestBase
         if (selectedDomain != null)
         {
             // domains are idempotent within one session, we should not worry about indices changing
-            var domainIndex = Array.IndexOf(erpService.DnsSuffixes, selectedDomain);
+            var domainIndex = optionSelector.Options?.ToList().FindIndex(o => Equals(o.SelectedValue, selectedDomain)) ?? -1;
             if (domainIndex >= 0)
             {
                 optionSelector.SuggestedValue = (domainIndex + 1).ToString(CultureInfo.InvariantCulture);
