@@ -4,7 +4,6 @@
 namespace PostInstall;
 
 using System;
-using System.Collections.Generic;
 using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -14,11 +13,6 @@ public class IPAddressConverter : JsonConverter
     public override bool CanConvert(Type objectType)
     {
         if (objectType == typeof(IPAddress))
-        {
-            return true;
-        }
-
-        if (objectType == typeof(List<IPAddress>))
         {
             return true;
         }
