@@ -4,6 +4,7 @@ using GenericUtilsNet;
 using GenericUtilsNet.Directories;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Globalization;
 using System.IO;
@@ -375,7 +376,14 @@ public class InitialPbxSetup
 
             try
             {
-                var outputDirPath = Path.Combine(PromptsSet, Path.GetDirectoryName(zipEntry.FullName));
+                var outputDirPath = Path.GetFullPath(Path.Combine(PromptsSet, Path.GetDirectoryName(zipEntry.FullName)));
+
+                var relativeDirPath = Path.GetRelativePath(Path.GetFullPath(PromptsSet), outputDirPath);
+
+                if (Path.IsPathRooted(relativeDirPath) || relativeDirPath == ".." || relativeDirPath.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                {
+                    continue;
+                }
 
                 if (!Directory.Exists(outputDirPath))
                 {
@@ -406,7 +414,9 @@ public class InitialPbxSetup
 
         if (_logger.IsEnabled(LogLevel.Information))
         {
-            _logger.LogInformation("SetupInitialParams: `{Data}`", JsonConvert.SerializeObject(settings, Formatting.Indented));
+            var settingsData = JObject.FromObject(settings);
+            settingsData.Remove(nameof(settings.SmtpPassword));
+            _logger.LogInformation("SetupInitialParams: `{Data}`", settingsData.ToString(Formatting.Indented));
         }
 
         SetParameter(root, ParameterDefinitions.EnableChatLogs, "0", true);
