@@ -3,7 +3,7 @@
  * fetched, or manual entry. The options are rebuilt on every check, so each pass reads the
  * service's current external IP. On failure it reports the error on the console and through the
  * optional notifier, then starts a new lookup. A backup install takes the detected option without
- * asking. Only the detected option writes PublicIp.
+ * asking, or the manual one when no address was detected. Only the detected option writes PublicIp.
  */
 using PostInstall.DataProviders;
 using System;
@@ -39,10 +39,12 @@ namespace PostInstall
             optionSelector.Options = GetOptions(console);
             if (settings.InstallFromBackup)
             {
-                // Picks the option whose Transition is Autodetected and returns that type in place
-                // of an answer.
-                SetOption(settings, optionSelector.Options.First(x => x.Transition is IpSelectType type && type == IpSelectType.Autodetected));
-                return IpSelectType.Autodetected;
+                // Picks the option whose Transition is Autodetected, or Manually when no address was
+                // detected, and returns that type in place of an answer.
+                var autodetected = optionSelector.Options.Any(x => x.Transition is IpSelectType type && type == IpSelectType.Autodetected);
+                var selectType = autodetected ? IpSelectType.Autodetected : IpSelectType.Manually;
+                SetOption(settings, optionSelector.Options.First(x => x.Transition is IpSelectType type && type == selectType));
+                return selectType;
             }
 
             return StdRequestResults.NotSkipRequest;
