@@ -87,7 +87,7 @@ namespace PostInstall
         {
             if (string.IsNullOrEmpty(email))
             {
-                return email;
+                return null;
             }
 
             var emails = email.Split(new[] {',', ';'}, System.StringSplitOptions.RemoveEmptyEntries);
