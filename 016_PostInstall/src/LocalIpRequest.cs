@@ -35,11 +35,12 @@ namespace PostInstall
                 return StdRequestResults.Back;
             }
 
-            if (settings.InstallFromBackup)
+            var autoOption = optionSelector.Options.FirstOrDefault(x => x.Code == "auto");
+            if (settings.InstallFromBackup && autoOption != null)
             {
-                // First needs an option coded auto, which exists only if the constructor found at
-                // least one IPv4 address.
-                SetOption(settings, optionSelector.Options.First(x => x.Code == "auto"));
+                // An option coded auto exists only if the constructor found at least one IPv4
+                // address; without it the prompt is shown instead.
+                SetOption(settings, autoOption);
                 return null;
             }
 
