@@ -128,7 +128,10 @@ public class MenuTree
                         return;
                     }
 
-                    currentNode = MoveToLastEditable(currentNode, setupSettings.SetupConfig);
+                    if (currentNode.ComeFrom != null)
+                    {
+                        currentNode = MoveToLastEditable(currentNode, setupSettings.SetupConfig);
+                    }
 
                     continue;
                 }
