@@ -84,10 +84,10 @@ public class NginxHelper : INginxHelper
             logger.LogInformation("Arguments: `{Value}`", startInfo.Arguments);
             logger.LogInformation("Working directory: `{Path}`", startInfo.WorkingDirectory);
 
-            // The process is not waited on and the returned Process is discarded, so the
+            // The process is not waited on and the returned Process is only disposed, so the
             // "completed" entry means only that the launch succeeded, not that nginx finished
             // reloading.
-            Process.Start(startInfo);
+            using var process = Process.Start(startInfo);
             logger.LogInformation("Nginx reload completed");
         }
         catch (Exception ex)
