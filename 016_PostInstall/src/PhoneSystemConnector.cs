@@ -37,8 +37,8 @@ public class PhoneSystemConnector
 
             ps = PhoneSystem.Reset("PbxConfigTool", cfgServerSettings.Host, cfgServerSettings.Port, cfgServerSettings.User, cfgServerSettings.Password);
             // On timeout the unconnected session is disconnected and null is returned. If
-            // WaitForConnect throws, the catch only logs it and the object from Reset is still
-            // returned; the second log line then shows whether it is connected.
+            // WaitForConnect throws, the catch logs it, disconnects the object from Reset and
+            // null is returned; the second log line then shows whether it is connected.
             bool connected = ps.WaitForConnect(TimeSpan.FromSeconds(30));
 
             timer.Stop();
@@ -53,6 +53,15 @@ public class PhoneSystemConnector
         catch (Exception ex)
         {
             logger.LogInformation(ex, "Can't connect to phone system, exception");
+            try
+            {
+                ps?.Disconnect();
+            }
+            catch (Exception disconnectEx)
+            {
+                logger.LogInformation(disconnectEx, "Error disconnecting from PhoneSystem");
+            }
+            ps = null;
         }
         logger.LogInformation("PhoneSystemConnected(2) = `{Value}`", ps?.Connected == true);
         return ps;
