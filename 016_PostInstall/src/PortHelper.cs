@@ -92,7 +92,7 @@ namespace PostInstall
                 // Runs the fixed script under /usr/sbin and waits for it to exit with no timeout;
                 // its exit code is not checked. A failure to start is only logged, and
                 // CheckOrReleasePort still rechecks the port afterwards.
-                var process = Process.Start("/usr/sbin/BRIVOLIADisableNginxDefault");
+                using var process = Process.Start("/usr/sbin/BRIVOLIADisableNginxDefault");
 
                 logger.LogInformation("Waiting stopping process to exit");
                 process.WaitForExit();
