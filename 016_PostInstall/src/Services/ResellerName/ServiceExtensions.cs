@@ -27,6 +27,7 @@ public static class ServiceExtensions
         }
 
         services.AddSingleton(options);
+        services.AddSingleton(Microsoft.Extensions.Options.Options.Create(options));
         // When first requested, the provider resolves IHttpClientFactory, IOptions<Options> and a
         // logger.
         services.AddSingleton<IResellerNameProvider, ResellerNameProvider>();
