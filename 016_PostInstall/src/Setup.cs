@@ -234,7 +234,7 @@ namespace PostInstall
             }
 
             WriteCompletedScreenMessage("");
-            WriteCompletedScreenMessage(Strings.Get("PUBLIC_IP") + settings.NetworkSettings.PublicIp.ToString());
+            WriteCompletedScreenMessage(Strings.Get("PUBLIC_IP") + settings.NetworkSettings.PublicIp?.ToString());
             WriteCompletedScreenMessage(string.Format(Strings.Get("FQDN_IS"), settings.NetworkSettings.FullExternalFqdn));
             WriteCompletedScreenMessage(Strings.Get("LICENSE_KEY_IS") + settings.LicenseKey);
 
