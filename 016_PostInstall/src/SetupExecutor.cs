@@ -224,7 +224,10 @@ internal class SetupExecutor(
 
                 tsk.Error += (_, x) =>
                 {
-                    errors.Add(x.ToString());
+                    lock (this)
+                    {
+                        errors.Add(x.ToString());
+                    }
                 };
             }
 
@@ -812,7 +815,7 @@ internal class SetupExecutor(
                 secureSipConfigurationUpdater.UpdateSecureSipConfiguration(
                     _setupSettings.CertificateSettings?.Certificate,
                     _setupSettings.CertificateSettings?.CertificateKey,
-                    _setupSettings.CertificateSettings.CertificateIssuer == CertificateIssuer.SollavexCertificate,
+                    _setupSettings.CertificateSettings?.CertificateIssuer == CertificateIssuer.SollavexCertificate,
                     false,
                     false,
                     PhoneSystem.Root);
