@@ -93,8 +93,8 @@ internal sealed class WebOrConsoleInstallationRequest : RequestBase
 
     private async Task<bool> CheckWebWizardStartedAndOpenBrowser(ushort portNumber, IConsoleWrapper console)
     {
-        // Only a non-success response counts toward the three-minute limit; a request that throws
-        // is logged and retried after the pause.
+        // A non-success response and a request that throws both count toward the three-minute
+        // limit; a request that throws is logged and retried after the pause.
         var maxWaitTime = TimeSpan.FromMinutes(3);
         var starTime = DateTime.Now;
         string url = $"http://localhost:{portNumber.ToString(CultureInfo.InvariantCulture)}";
@@ -113,16 +113,16 @@ internal sealed class WebOrConsoleInstallationRequest : RequestBase
                         logger.LogInformation("Connection succeed. Opening browser url: `{Value}`", url);
                         return OpenWebWizardInBrowser(portNumber);
                     }
-
-                    if (starTime.Add(maxWaitTime) < DateTime.Now)
-                    {
-                        logger.LogInformation("Can't start browser in `{Value}`", maxWaitTime);
-                        return false;
-                    }
                 }
                 catch (Exception)
                 {
                     logger.LogInformation("Url `{Value}` is not accessable", url);
+                }
+
+                if (starTime.Add(maxWaitTime) < DateTime.Now)
+                {
+                    logger.LogInformation("Can't start browser in `{Value}`", maxWaitTime);
+                    return false;
                 }
                 
                 // One attempt per second, printing a dot each time as progress on the console.
@@ -148,11 +148,11 @@ internal sealed class WebOrConsoleInstallationRequest : RequestBase
 
         // Arguments containing a space are quoted so each stays a single argument; the rest are
         // joined with single spaces.
-        var arguments = string.Join(" ", args.Select(a => a.Contains(' ') ? $@"""{a} """ : a));
+        var arguments = string.Join(" ", args.Select(a => a.Contains(' ') ? $@"""{a}""" : a));
         logger.LogInformation("RunWebWizard arguments to run PbxWebConfigTool = `{Data}`", arguments);
         // On Linux a fixed launcher path is run; elsewhere the tool name is left for process start
         // to resolve.
-        Process.Start(new ProcessStartInfo(RuntimeInformation.IsOSPlatform(OSPlatform.Linux)
+        using var process = Process.Start(new ProcessStartInfo(RuntimeInformation.IsOSPlatform(OSPlatform.Linux)
             ? "/usr/sbin/BRIVOLIALaunchWebConfigTool"
             : "PbxWebConfigTool", arguments)
         {
