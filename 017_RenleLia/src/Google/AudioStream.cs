@@ -120,7 +120,7 @@ namespace RenleLia.Google
                         "'languageCode': '" + Language + "', " +
                         "'sampleRateHertz': " + File.RiffHeader.SampleRate + ", " +
                         "'encoding': 'LINEAR16', " +
-                        "'enableAutomaticPunctuation':true " +
+                        "'enableAutomaticPunctuation':" + Punctuation.ToString().ToLowerInvariant() + " " +
                         "}, " +
                         "'audio': {" +
                         "'content': '";
