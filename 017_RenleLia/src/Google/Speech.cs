@@ -233,7 +233,7 @@ namespace RenleLia.Google
                         // Runs after success, failure or cancellation alike, as long as a file was
                         // uploaded; it deletes the file by its bare name in the same folder object
                         // it was created in.
-                        await remoteFolder.DeleteFileAsync(System.IO.Path.GetFileName(remoteFilename), cancel);
+                        await remoteFolder.DeleteFileAsync(System.IO.Path.GetFileName(remoteFilename), CancellationToken.None);
                     }
                 }
                 // Cancellation stops here with an empty string instead of trying the direct path.
@@ -719,9 +719,9 @@ namespace RenleLia.Google
                 return 1;
             if (score <= -0.2)
                 return 2;
-            if (score <= 0.2)
+            if (score <= 0.2f)
                 return 3;
-            if (score <= 0.6)
+            if (score <= 0.6f)
                 return 4;
             return 5;
         }
