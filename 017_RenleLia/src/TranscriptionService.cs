@@ -438,6 +438,8 @@ public class TranscriptionService : IDisposable, ITranscriptionService
                 }
                 else
                 {
+                    try
+                    {
                     var id = await speech.StartTranscription(rec.googleCloudFile, language);
                     if (id != null)
                     {
@@ -473,6 +475,17 @@ public class TranscriptionService : IDisposable, ITranscriptionService
                                 _cancelTranscribe);
                         }
                     }
+                    else
+                    {
+                        logger.LogWarning("SPEECH Failed to start transcription of {GoogleCloudFile}", rec.googleCloudFile);
+                        await InvokeCallback(rec, "");
+                    }
+                    }
+                    catch (Exception e) when (!_cancelTranscribe.IsCancellationRequested)
+                    {
+                        logger.LogError(e, "SPEECH Transcription of {GoogleCloudFile} failed", rec.googleCloudFile);
+                        await InvokeCallback(rec, "");
+                    }
                 }
             }
         }
@@ -486,6 +499,18 @@ public class TranscriptionService : IDisposable, ITranscriptionService
         // Reached on normal completion and on cancellation or disposal, since those exceptions are
         // caught above.
         logger.LogInformation("SPEECH QueueProcessor exited");
+    }
+
+    private async Task InvokeCallback(Record rec, string text)
+    {
+        try
+        {
+            await rec.resultCallback(text);
+        }
+        catch (Exception e)
+        {
+            logger.LogInformation(e, "SPEECH Exception in callback");
+        }
     }
 
     public void QueueForTranscription(string googleCloudFile, TimeSpan recDuration, Func<string, Task> resultCallback)

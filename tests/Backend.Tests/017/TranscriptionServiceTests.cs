@@ -117,8 +117,8 @@ public sealed class TranscriptionServiceTests : IDisposable
         Assert.Empty(host.Cloud.Requests);
     }
 
-    [Fact]
-    public async Task QueueForTranscription_StartsTheCloudJobPollsItAndHandsOnTheText()
+    /// <summary>The cloud engine over a bucket location, with en-US recognised in region eu.</summary>
+    private SpeechHost StartGoogle()
     {
         using var rsa = RSA.Create(2048);
         var account = new JsonObject
@@ -133,7 +133,13 @@ public sealed class TranscriptionServiceTests : IDisposable
         Set(TranscriptionService.ParamEngine, TranscriptionService.EngineGoogle);
         Set(TranscriptionService.ParamLanguage, "en-US");
         Set(TranscriptionService.ParamLanguages, """[{"Code":"en-US","Name":"English (United States)","Region":"eu","Model":"long","Punctuation":true,"Profanity":false}]""");
-        var host = Start();
+        return Start();
+    }
+
+    [Fact]
+    public async Task QueueForTranscription_StartsTheCloudJobPollsItAndHandsOnTheText()
+    {
+        var host = StartGoogle();
         host.Cloud.Route("POST eu-speech.googleapis.com/v2/projects/p017/locations/eu/recognizers/_:batchRecognize",
             _ => Played.Json("""{"name":"projects/p017/locations/eu/operations/op1"}"""));
         host.Cloud.Route("GET eu-speech.googleapis.com/v2/projects/p017/locations/eu/operations/op1",
@@ -147,6 +153,18 @@ public sealed class TranscriptionServiceTests : IDisposable
         Assert.Contains("\"uri\":\"gs://bucket/a.wav\"", start);
         Assert.Contains("\"language_codes\":[\"en-US\"]", start);
         Assert.Contains("\"model\":\"long\"", start);
+    }
+
+    [Fact]
+    public async Task QueueForTranscription_JobTheEngineRefusesToStart_HandsOnEmptyText()
+    {
+        var host = StartGoogle();
+        var result = new TaskCompletionSource<string>();
+
+        host.Speech.QueueForTranscription("bucket/a.wav", TimeSpan.Zero, text => { result.SetResult(text); return Task.CompletedTask; });
+
+        Assert.Equal("", await result.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Contains(host.Cloud.Requests, r => r.Request.RequestUri!.AbsolutePath.EndsWith(":batchRecognize"));
     }
 
     [Fact]
