@@ -96,13 +96,16 @@ namespace CallFlow.CFD
 
             byte[] bin = new byte[128];
             int read = 0;
+            using MemoryStream plain = new();
 
             do
             {
                 read = await decStream.ReadAsync(bin.AsMemory());
 
-                result += Encoding.UTF8.GetString(bin, 0, read);
-            } while (read == bin.Length);
+                plain.Write(bin, 0, read);
+            } while (read > 0);
+
+            result = Encoding.UTF8.GetString(plain.ToArray());
 
             return result;
         }
