@@ -324,7 +324,7 @@ namespace CallFlow.CFD
 
             // Copies the local recording stream into the target file; the using block closes the
             // file once the copy completes.
-            using (Stream outputFileStream = System.IO.File.OpenWrite(FileName))
+            using (Stream outputFileStream = System.IO.File.Create(FileName))
             {
                 //Copy the temp file to the final output file
                 await myCall.LocalRecordingStream.CopyToAsync(outputFileStream);
