@@ -80,6 +80,8 @@ namespace CallFlow.CFD
                 string result = string.Empty;
                 //-- GET THE RECEIVE BUFFER SIZE
                 dataByteArray = new byte[client.ReceiveBufferSize];
+                Decoder decoder = Encoding.UTF8.GetDecoder();
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(dataByteArray.Length)];
                 //-- RECEIVE A CHUNK OF DATA AT A TIME
                 //-- SET IT TO THE RESULT VARIABLE
                 int x = 0;
@@ -92,7 +94,8 @@ namespace CallFlow.CFD
                     //-- READ AMOUNT OF DATA
                     x = await stream.ReadAsync(dataByteArray);
                     //-- APPEND IT TO THE RESULT VARIABLE
-                    result += Encoding.UTF8.GetString(dataByteArray, 0, x);
+                    int charCount = decoder.GetChars(dataByteArray, 0, x, chars, 0, x != dataByteArray.Length);
+                    result += new string(chars, 0, charCount);
                 }
                 //-- KEEP READING UNTIL THE COUNT IS THE REACHED THE BUFFER SIZE
                 while (x == dataByteArray.Length);
