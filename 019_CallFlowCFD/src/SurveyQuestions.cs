@@ -310,6 +310,11 @@ public class RecordingSurveyQuestion : AbsSurveyQuestion
         }
         else if (this.state == QuestionStates.WaitingConfirmation)
         {
+            if (File.Exists(this.recordingFilePath))
+            {
+                File.Delete(this.recordingFilePath);
+            }
+
             return SurveyComponent.QuestionEventResults.WrongAnswer;
         }
         else
