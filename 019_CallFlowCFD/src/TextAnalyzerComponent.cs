@@ -10,6 +10,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
@@ -136,10 +137,16 @@ public class TextAnalyzerComponent(string name, ICallflow callflow, ICall myCall
                     var variableName = mapping.Value;
                     logFormatter.Trace("Mapping path '" + path + "' to variable '" + variableName + "'");
 
-                    // The result may be a boolean, a number, a string or a node sequence, and it
-                    // is converted with ToString. Paths wrapped in string() or number() give
+                    // The result may be a boolean, a number, a string or a node sequence; a node
+                    // sequence yields the value of its first node, and the result is converted
+                    // with ToString. Paths wrapped in string() or number() give
                     // scalar values; for example, string(/a) on <a>5</a> sets "5".
                     object result = xDocument.XPathEvaluate(path, xnm);
+                    if (result is IEnumerable<object> nodes)
+                    {
+                        var node = nodes.FirstOrDefault();
+                        result = node switch { XElement e => e.Value, XAttribute a => a.Value, XText t => t.Value, _ => node };
+                    }
                     if (result == null)
                     {
                         logFormatter.Trace("Path '" + path + "' could not be found, variable '" + variableName + "' will not be updated");
