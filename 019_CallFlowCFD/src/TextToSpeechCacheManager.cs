@@ -4,6 +4,7 @@
  * Cleanup on every manager every ten minutes. It holds the same lock that guards instance creation
  * and the map, so lookups wait while a cleanup runs.
  */
+using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
@@ -28,7 +29,14 @@ namespace CallFlow.CFD
         {
           foreach (var projectCacheManager in this.projectCacheMap)
           {
-            projectCacheManager.Value.Cleanup();
+            try
+            {
+              projectCacheManager.Value.Cleanup().GetAwaiter().GetResult();
+            }
+            catch (Exception e)
+            {
+              System.Diagnostics.Trace.TraceError("Text to speech cache cleanup failed: " + e);
+            }
           }
         }
       }
