@@ -22,6 +22,7 @@ namespace CallFlow.CFD
 		/// When true, recording is paused while digits are collected and resumed on any exit.
 		/// </summary>
 		private bool hasToPauseRecording;
+		private bool recordingPausedHere = false;
 		public enum UserInputResults { ValidDigits, InvalidDigits, Timeout }
 
 		public UserInputComponent(string name, ICallflow callflow, ICall myCall, string logHeader) : base(name, callflow, myCall, logHeader)
@@ -54,11 +55,12 @@ namespace CallFlow.CFD
 
 		private void CheckResumeRecordingOnExit()
 		{
-			// Resumes only when pausing was requested and the call is marked paused, so a
-			// recording never stopped by this component is left alone.
-			if (this.hasToPauseRecording && myCall["recordpaused"] == "1")
+			// Resumes only when this component paused the recording and the call is still marked
+			// paused, so a recording never stopped by this component is left alone.
+			if (this.hasToPauseRecording && this.recordingPausedHere && myCall["recordpaused"] == "1")
 			{
 				logFormatter.Trace("Resuming call recording after collecting digits from user.");
+				this.recordingPausedHere = false;
 				myCall.PS.RecordCall(myCall.CallID, myCall.DN.Number, true);
 			}
 		}
@@ -80,12 +82,14 @@ namespace CallFlow.CFD
 			this.currentTryNumber = 0;
 			this.Result = UserInputResults.Timeout;
 			this.Buffer = string.Empty;
+			this.recordingPausedHere = false;
 
-			// Pauses only a call that is recording and not already paused, which matches the check
-			// in CheckResumeRecordingOnExit.
+			// Pauses only a call that is recording and not already paused, and remembers it so
+			// CheckResumeRecordingOnExit resumes only what was paused here.
 			if (this.hasToPauseRecording && myCall["recordstate"] == "1" && myCall["recordpaused"] != "1")
 			{
 				logFormatter.Trace("Stopping call recording before collecting digits from user.");
+				this.recordingPausedHere = true;
 				myCall.PS.RecordCall(myCall.CallID, myCall.DN.Number, false);
 			}
 
