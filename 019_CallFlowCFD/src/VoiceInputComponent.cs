@@ -398,6 +398,8 @@ namespace CallFlow.CFD
 				// Opens a recognition session that the engine feeds back through
 				// SpeechRecognitionCallback.
 				var speechRecognitionTask = await speechToTextEngine.StartRecognition(LanguageCode, dictionary, hints, SpeechRecognitionCallback);
+				try
+				{
 				var audioByteList = new List<byte>();
 
 				logFormatter.Trace("Start sending audio stream bytes");
@@ -444,10 +446,13 @@ namespace CallFlow.CFD
 				}
 
 				logFormatter.Trace("Finishing speech recognition");
-
-				// Ends the session after the audio and any file are done, whichever of the stop
-				// paths set the event.
-				await speechToTextEngine.EndRecognition(speechRecognitionTask);
+				}
+				finally
+				{
+					// Ends the session after the audio and any file are done, whichever of the stop
+					// paths set the event.
+					await speechToTextEngine.EndRecognition(speechRecognitionTask);
+				}
 
 				logFormatter.Trace("Speech recognition finished");
 			}
