@@ -34,7 +34,7 @@ namespace CallFlow.CFD
 			int blockAlign = channelCount * 2;
 
 			await outputFileStream.WriteAsync(RIFF_HEADER);
-			await outputFileStream.WriteAsync(PackageInt(soundDataSize + 42, 4).AsMemory(0, 4));
+			await outputFileStream.WriteAsync(PackageInt(soundDataSize + 36, 4).AsMemory(0, 4));
 			await outputFileStream.WriteAsync(FORMAT_WAVE);
 			await outputFileStream.WriteAsync(FORMAT_TAG);
 			await outputFileStream.WriteAsync(PackageInt(16, 4).AsMemory(0, 4));

@@ -158,6 +158,25 @@ public class MediaTests(CfdHostFixture host) : IClassFixture<CfdHostFixture>
         }
     }
 
+    // Job: speech audio saved as a PCM WAV file whose RIFF size is the file's length less 8.
+    [Fact]
+    public async Task Speech_audio_is_saved_with_a_consistent_wav_header()
+    {
+        var file = Path.GetTempFileName();
+        try
+        {
+            await WavFileCreator.CreateWavFile(new MemoryStream(new byte[1600]), file);
+            var wav = await File.ReadAllBytesAsync(file);
+            Assert.Equal(44 + 1600, wav.Length);
+            Assert.Equal(wav.Length - 8, BitConverter.ToInt32(wav, 4));
+            Assert.Equal(1600, BitConverter.ToInt32(wav, 40));
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
     // Job: speech made once for a voice and text and then taken from the project's WAV cache (kept in
     // the CFD_TTS_CACHE_<project> parameter); another voice makes a new file.
     [Fact]
