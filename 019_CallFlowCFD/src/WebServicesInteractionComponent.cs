@@ -105,11 +105,12 @@ namespace CallFlow.CFD
             // "base/Lookup", and an empty service name still leaves the trailing slash.
             HttpRequestMessage httpRequest = new(HttpMethod.Post, Uri + "/" + WebServiceName);
             // Unlike the plain HTTP step, the body is attached unconditionally, with ContentType
-            // as its media type and UTF-8 encoding, even when Content is empty.
+            // (or text/plain when it is empty) as its media type and UTF-8 encoding, even when
+            // Content is empty.
             try
             {
                 // Add the body
-                httpRequest.Content = new StringContent(Content, System.Text.Encoding.UTF8, ContentType);
+                httpRequest.Content = new StringContent(Content, System.Text.Encoding.UTF8, string.IsNullOrEmpty(ContentType) ? "text/plain" : ContentType);
                 for (int i = 0; i < Headers.Count; i++)
                 {
                     Parameter header = Headers[i];
