@@ -290,7 +290,7 @@ namespace _BRIVOLIA.Adjuster
 
         private void AdjustConferenceKey()
         {
-            if (_adjustFrom > new Version("20.0.5.8"))
+            if (_adjustFrom >= new Version("20.0.5.8"))
                 return;
 
             var v = _phoneSystem.GetParameter(ParameterDefinitions.WebMeetingApiKey);
@@ -941,7 +941,7 @@ namespace _BRIVOLIA.Adjuster
                     using var tenant = ph.GetTenant();
                     // The gateway is configured in memory and handed to TryToCreateLine; this
                     // branch calls no Save on the gateway itself.
-                    var ourGw = ph.CreateGateway();
+                    using var ourGw = ph.CreateGateway();
                     ourGw.Name = BRIDGE_NAME;
                     ourGw.Host = "";
                     ourGw.Type = GatewayType.Native;
