@@ -19,18 +19,15 @@ public static partial class MailTemplateSender
         cachedParameters ??= new Dictionary<string, string?>();
 
         var regex = VariableRegex();
-        var match = regex.Match(content);
-
-        while (match.Success)
+        content = regex.Replace(content, match =>
         {
             var name = match.Value;
             if (!cachedParameters.TryGetValue(name, out var value))
                 cachedParameters[name] = value = getParameter(name);
 
             var encode = needEncode(name);
-            content = content.Replace(name, encode ? WebUtility.HtmlEncode(value) : value!);
-            match = regex.Match(content);
-        }
+            return (encode ? WebUtility.HtmlEncode(value) : value) ?? string.Empty;
+        });
 
         return content;
     }
