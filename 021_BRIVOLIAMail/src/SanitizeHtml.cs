@@ -72,7 +72,7 @@ namespace _BRIVOLIA.Mail
         {
             // SelectNodes returns null when nothing matches, which the empty fallback turns into
             // no iterations.
-            foreach (var node in doc.DocumentNode.SelectNodes("//body//text()")?.Where(x => x.InnerHtml.Contains('.')) ?? [])
+            foreach (var node in doc.DocumentNode.SelectNodes("//body//text()[not(ancestor::style)]")?.Where(x => x.InnerHtml.Contains('.')) ?? [])
             {
                 // For example, text a.b becomes a<span>.</span>b.
                 node.InnerHtml = node.InnerHtml.Replace(".", "<span>.</span>");

@@ -267,6 +267,13 @@ public sealed class MailTests : IDisposable
     }
 
     [Fact]
+    public void Stylesheet_in_an_html_body_is_kept_as_written()
+    {
+        const string html = "<html><body><style>p.note{margin:0.5em}</style></body></html>";
+        Assert.Equal(html, MailTemplateSender.EscapeHtmlTemplateBody(html));
+    }
+
+    [Fact]
     public void Admin_emails_are_admins_owners_when_asked_and_the_extra_addresses()
     {
         var tenant = _ps.GetTenant();
