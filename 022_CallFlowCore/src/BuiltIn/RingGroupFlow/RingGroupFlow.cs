@@ -143,6 +143,8 @@ namespace CallFlowCore.BuiltIn.RingGroupFlow
 											}
 											return Task.FromCanceled<CallControlResult>(new System.Threading.CancellationToken(true));
 										}
+										if (x.IsCanceled)
+											return Task.FromCanceled<CallControlResult>(new System.Threading.CancellationToken(true));
 										return Task.FromResult(x.Result);
 									}).Unwrap();
 								}
