@@ -352,6 +352,7 @@ public class Router : CallFlow.ScriptBase<Router>
                     // These service destinations are handed off in the same way as the PARK case:
                     // on behalf of the extension for route points, then route or divert by call
                     // status.
+                    case DestinationType.External:
                     case DestinationType.Queue:
                     case DestinationType.ActiveReception:
                     case DestinationType.RingGroup:
