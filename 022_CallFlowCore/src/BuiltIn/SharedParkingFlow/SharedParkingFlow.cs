@@ -257,6 +257,8 @@ public class SharedParkingFlow : ScriptBase<SharedParkingFlow>
             {
                 MyCall.Error($"SharedParkingFlow finalize exception {trex}");
             }
+
+            (referredBy as IDisposable)?.Dispose();
         }
 
         return result;
