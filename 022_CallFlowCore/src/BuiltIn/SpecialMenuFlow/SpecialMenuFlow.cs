@@ -67,16 +67,17 @@ namespace CallFlowCore.BuiltIn.SpecialMenuFlow
                     switch (answ)
                     {
                         case "*":
-                            await PlayMessages();
+                            if (!await PlayMessages())
+                                return true;
                             break;
                         case "9":
                             await OptionsMenu();
-                            break;
+                            return true;
                         case "":
                             break;
                         default:
                             await ExitBye();
-                            break;
+                            return true;
                     }
                 }
 
@@ -125,6 +126,7 @@ namespace CallFlowCore.BuiltIn.SpecialMenuFlow
             {
                 var defaultSet = PS.GetParameterValue("ACPRMSET");
                 PromptSet = PS.GetPromptSets().ExtractFirstOrDefault(x => x.Folder == defaultSet);
+                PromptSetName = defaultSet;
             }
         }
 
@@ -279,7 +281,7 @@ namespace CallFlowCore.BuiltIn.SpecialMenuFlow
 
             public string FileName { get; }
 
-            public bool IsRead { get; }
+            public bool IsRead { get; private set; }
 
             public bool IsValid { get; }
 
@@ -574,7 +576,7 @@ namespace CallFlowCore.BuiltIn.SpecialMenuFlow
                             if (u > 0)
                             {
                                 prompts.Add($"NUM_{u}_O");
-                                prompts.Add("#NUM_AND");
+                                prompts.Add("NUM_AND");
                             }
 
                             if (tens <= 30)
@@ -596,6 +598,7 @@ namespace CallFlowCore.BuiltIn.SpecialMenuFlow
                 stat["heard"] = "1";
                 stat["heard_time"] = DateTime.UtcNow.ToString(DateTimeFormat);
                 stat.update(true);
+                IsRead = true;
             }
 
             public void Delete()
@@ -747,7 +750,11 @@ namespace CallFlowCore.BuiltIn.SpecialMenuFlow
             MyCall.Drop();
         }
 
-        private async Task PlayMessages()
+        /// <summary>
+        /// False once the call was dropped (exit key here or in the options menu), so callers stop
+        /// prompting.
+        /// </summary>
+        private async Task<bool> PlayMessages()
         {
             Position = 0;
             while (Position >= 0 && Position < Messages.Count)
@@ -798,17 +805,18 @@ namespace CallFlowCore.BuiltIn.SpecialMenuFlow
                     if (ans == "9")
                     {
                         await OptionsMenu();
-                        break;
+                        return false;
                     }
                 } while (ans != EndOfInputChar + "");
                 if (ans == EndOfInputChar + "")
                 {
                     await ExitBye();
-                    return;
+                    return false;
                 }
             }
 
             await PlayPrompt(new[] { "ENDOFMSGS" });
+            return true;
         }
 
         private async Task DeleteMessage(Message msg)
@@ -916,11 +924,12 @@ namespace CallFlowCore.BuiltIn.SpecialMenuFlow
                         await ChangeGreeting();
                         break;
                     case '*':
-                        await PlayMessages();
+                        if (!await PlayMessages())
+                            return;
                         break;
                     case EndOfInputChar:
                         await ExitBye();
-                        break;
+                        return;
                 }
             }
         }
