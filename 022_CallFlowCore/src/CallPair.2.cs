@@ -70,17 +70,21 @@ namespace CallFlowCore
 
                     // The event is raised only when the party connection differs from the stored
                     // one. An equal connection is still assigned, so the snapshot holds the newest
-                    // object. Exceptions thrown by subscribers are swallowed, so a failing script
-                    // handler cannot interrupt the refresh.
+                    // object. Exceptions thrown by subscribers are logged, and each subscriber is
+                    // called separately, so a failing script handler cannot interrupt the refresh.
                     if ( old?.Equals( callerconnection ) != true )
                     {
                         myCaller.CallerConnection = callerconnection;
-                        try
+                        foreach ( var handler in OnPartyChanged?.GetInvocationList() ?? [] )
                         {
-                            OnPartyChanged?.Invoke();
-                        }
-                        catch
-                        {
+                            try
+                            {
+                                ( (Action)handler )();
+                            }
+                            catch ( Exception ex )
+                            {
+                                logger.LogError( ex, "OnPartyChanged handler failed" );
+                            }
                         }
                     }
                     else
