@@ -81,7 +81,7 @@ namespace CallFlowCore
             bool need_and = false;
             if ( num >= 1_000_000 )
             {
-                DecimalNumber( here, (num / 1_000_000) % 1_000, germ );  // thousands of thousands (millions)
+                DecimalNumber( here, num / 1_000_000, germ );  // thousands of thousands (millions)
                 here.Add( $"NUM_MLN" );
                 num %= 1_000_000;
                 need_and = true;
@@ -346,6 +346,8 @@ namespace CallFlowCore
                         catch
                         {
                             // delay to emulate passing to another thread
+                            lastprompt = default;
+                            lastfinished = null;
                             new Task(() => { finished.Invoke( false ); } ).Start();
                         }
                     }
