@@ -119,8 +119,8 @@ namespace CallFlowCore
         public void SwitchTo(string CallFlow)
         {
             // Replaces the running flow without pushing a return point, so a later Return goes to
-            // whichever entry is already on the stack. DTMF and termination subscribers are reset,
-            // and those of the top entry are added. The previous handler is put into Standby even
+            // whichever entry is already on the stack. DTMF, party-changed and termination subscribers
+            // are reset, and those of the top entry are added. The previous handler is put into Standby even
             // when the switch fails, and a failure runs Return(false).
             var prev = CallHandler;
             try
@@ -130,7 +130,7 @@ namespace CallFlowCore
                     logger.LogInformation( "Switching to {CallFlow}", CallFlow );
                     OnTerminated = null;
                     OnDTMFInput = null;
-                    OnTerminated = null;
+                    OnPartyChanged = null;
 
                     if ( stack.Count > 0 )
                     {
@@ -178,6 +178,7 @@ namespace CallFlowCore
                         // clear temporary stuff
                         OnDTMFInput = null;
                         OnTerminated = null;
+                        OnPartyChanged = null;
                         lastprompt = default;
                         lastPlayPromptOptions = PlayPromptOptions.Disable;
                         lastfinished = null;
