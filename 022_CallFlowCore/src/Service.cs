@@ -20,6 +20,7 @@ namespace CallFlowCore
 
 		internal void ServerConnected(PhoneSystem x)
 		{
+			scriptRunner?.Dispose();
 			scriptRunner = new ScriptRunner(x, loggerFactory);
 		}
 
@@ -77,6 +78,7 @@ namespace CallFlowCore
 			// The listener goes first, so no connect event can create a runner after the current
 			// one is released.
 			serverConnectionListener?.Dispose();
+			AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
 			scriptRunner?.Dispose();
 			scriptRunner = null;
 
