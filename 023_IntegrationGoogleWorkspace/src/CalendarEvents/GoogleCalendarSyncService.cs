@@ -113,10 +113,10 @@ internal sealed class GoogleCalendarSyncService : IGoogleCalendarSyncService, ID
     public void Dispose()
     {
         // User blocks are dropped from the dictionary without being completed; cancelling the
-        // shared token below is what stops them.
-        RemoveAllActionFromDictionary();
+        // shared token is what stops them.
         cancellationTokenSource.Cancel();
         splitterBlock.Complete();
+        splitterBlock.Completion.ContinueWith(_ => RemoveAllActionFromDictionary(), TaskScheduler.Default);
     }
     
     public void Clear(string userId)
@@ -334,12 +334,19 @@ internal sealed class GoogleCalendarSyncService : IGoogleCalendarSyncService, ID
         request.OrderBy = EventsResource.ListRequest.OrderByEnum.StartTime;
         
         var events = await request.ExecuteAsync();
+        var items = new List<Event>(events.Items);
+        for (var page = events; page.NextPageToken != null;)
+        {
+            request.PageToken = page.NextPageToken;
+            page = await request.ExecuteAsync();
+            items.AddRange(page.Items);
+        }
         var triggers = new List<ITrigger>();
         // The calendar's own zone name, converted by TimeZoneConverter; UTC is used when the name
         // is missing or unknown.
         var timeZoneInfo = TimeZoneConverter.TZConvert.TryGetTimeZoneInfo(events.TimeZone, out var timezone) ? timezone : TimeZoneInfo.Utc;
             
-        foreach (var @event in events.Items)
+        foreach (var @event in items)
         {
             // Events of any other type produce no trigger.
             if (GetProfileName(@event) is not {} profileName)

@@ -135,6 +135,20 @@ public sealed class WorkspaceEventTests : IClassFixture<WorkspaceJobs>, IDisposa
     }
 
     [Fact]
+    public async Task EventsOnALaterPageGetTriggersToo()
+    {
+        Linked(("gw-g1", "pages@played.test"));
+        var now = DateTimeOffset.UtcNow;
+        Played.Route("GET /calendar/v3/calendars/primary/events", (request, _) => PlayedGoogle.Query(request)["pageToken"] == null
+            ? new { timeZone = "UTC", nextPageToken = "page-2", items = new object[] { new { eventType = "outOfOffice", start = When(now.AddHours(1)), end = When(now.AddHours(2)) } } }
+            : (object)new { timeZone = "UTC", items = new object[] { new { eventType = "default", start = When(now.AddHours(3)), end = When(now.AddHours(4)) } } });
+        var scheduler = Resolve<IScheduler>();
+        Configure(c => c.UserSyncConfiguration.UseCalendarEventsAsPresence = true);
+        // the second page's event too
+        await Until(() => scheduler.GetTriggersOfJob(new JobKey("gw-g1", "GoogleCalendarSyncService")).Result.Count == 2);
+    }
+
+    [Fact]
     public async Task AnEventStartSetsTheProfileOverrideButLeavesCustomProfilesAlone()
     {
         var ext = Linked(("gw-p1", "p1@played.test"), ("gw-p2", "p2@played.test"));
