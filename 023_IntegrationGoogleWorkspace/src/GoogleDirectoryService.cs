@@ -7,6 +7,7 @@
  */
 using System.Runtime.CompilerServices;
 using Google.Apis.Admin.Directory.directory_v1;
+using Google.Apis.Admin.Directory.directory_v1.Data;
 using Microsoft.Extensions.Logging;
 
 namespace Integration.Google.Workspace;
@@ -94,7 +95,7 @@ internal sealed class GoogleDirectoryService : IGoogleDirectoryService
 		{
 			var response = await request.ExecuteAsync(cancellationToken);
 
-			foreach (var user in response.UsersValue)
+			foreach (var user in response.UsersValue ?? Array.Empty<User>())
 			{
 				yield return user.PrimaryEmail;
 			}
@@ -121,7 +122,7 @@ internal sealed class GoogleDirectoryService : IGoogleDirectoryService
 		{
 			var response = await request.ExecuteAsync(cancellationToken);
 
-			foreach (var user in response.UsersValue)
+			foreach (var user in response.UsersValue ?? Array.Empty<User>())
 			{
 				yield return GoogleUser.From(user);
 			}
