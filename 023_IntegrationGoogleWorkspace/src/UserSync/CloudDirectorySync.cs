@@ -47,7 +47,7 @@ public sealed class GoogleUserSyncJob(
             await userSynchronizerProvider().SyncWorkspaceAsync(cfg.UserSyncConfiguration, context.CancellationToken);
             GoogleSyncUtils.SetGoogleWorkspaceSyncStatusToOk(phoneSystem);
         }
-        catch (TaskCanceledException)
+        catch (OperationCanceledException)
         {
         }
         catch (Exception e)
