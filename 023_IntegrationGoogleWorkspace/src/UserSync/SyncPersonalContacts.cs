@@ -146,12 +146,13 @@ file static class PhoneBookUtils
                     dest.PhoneNumber = mobilePhones[0].Value;
                 }
 
-                // The second mobile slot is written only when there are at least two mobile
+                // The second mobile slot is written empty when there are fewer than two mobile
                 // numbers.
-                if (mobilePhones.Count > 1 && dest.AddressNumberOrData0 != mobilePhones[1].Value)
+                var secondMobile = mobilePhones.Count > 1 ? mobilePhones[1].Value : string.Empty;
+                if (dest.AddressNumberOrData0 != secondMobile)
                 {
                     updated = true;
-                    dest.AddressNumberOrData0 = mobilePhones[1].Value;
+                    dest.AddressNumberOrData0 = secondMobile;
                 }
             }
             else
@@ -168,10 +169,11 @@ file static class PhoneBookUtils
                     dest.AddressNumberOrData3 = businessPhones[0].Value;
                 }
 
-                if (businessPhones.Count > 1 && dest.AddressNumberOrData4 != businessPhones[1].Value)
+                var secondBusiness = businessPhones.Count > 1 ? businessPhones[1].Value : string.Empty;
+                if (dest.AddressNumberOrData4 != secondBusiness)
                 {
                     updated = true;
-                    dest.AddressNumberOrData4 = businessPhones[1].Value;
+                    dest.AddressNumberOrData4 = secondBusiness;
                 }
             }
             else
@@ -207,14 +209,13 @@ file static class PhoneBookUtils
 
         if (person.Organizations is not null)
         {
-            // Prefers the single organization whose department, title and name are all non-blank;
+            // Prefers the first organization whose department, title and name are all non-blank;
             // if none qualifies, the first organization is used. Example: [A with a name only, B
-            // complete] picks B. Two complete organizations make SingleOrDefault throw, and
-            // SyncAsync's catch logs that.
+            // complete] picks B. With two complete organizations the first of them is used.
             var org = person.Organizations.Where(x => !string.IsNullOrWhiteSpace(x.Department))
                           .Where(x => !string.IsNullOrWhiteSpace(x.Title))
                           .Where(x => !string.IsNullOrWhiteSpace(x.Name))
-                          .SingleOrDefault()
+                          .FirstOrDefault()
                       ?? person.Organizations.First();
             updated |= dest.SetCompanyNameField(org.Name ?? string.Empty);
             updated |= dest.SetDepartmentField(org.Department ?? string.Empty);
