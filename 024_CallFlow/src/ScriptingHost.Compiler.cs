@@ -343,9 +343,9 @@ public static partial class ScriptingHost
             /// </summary>
             public override SyntaxNode VisitNamespaceDeclaration(NamespaceDeclarationSyntax node)
             {
-                // Only a simple name matches; a dotted name such as A.B has no IdentifierName
-                // child, so First throws and the exception leaves Compile.
-                var n = node.ChildNodes().First(x => x.IsKind(SyntaxKind.IdentifierName));
+                // The whole declared name is replaced, so a dotted name such as A.B becomes the
+                // single new name as well.
+                var n = node.Name;
                 // Copying the trivia keeps spacing identical, so only the name's characters differ
                 // between the texts, which keeps the changed spans narrow.
                 var rv = node.ReplaceNode(n, SyntaxFactory.ParseName(Override).WithLeadingTrivia(n.GetLeadingTrivia()).WithTrailingTrivia(n.GetTrailingTrivia()));

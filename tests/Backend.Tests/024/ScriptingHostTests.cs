@@ -94,6 +94,17 @@ public class ScriptingHostTests
     }
 
     [Fact]
+    public void Script_in_a_dotted_namespace_is_compiled()
+    {
+        var dn = "9" + Interlocked.Increment(ref next);
+        var code = Script("return true;").Replace("namespace MyScripts", "namespace MyScripts.Office");
+        Assert.True(ScriptingHost.UpdateScript(dn, code, out var result, out var report, out _), report);
+        Assert.True(result.Success);
+        Assert.NotNull(ScriptingHost.GetInstance(new ScriptCall(), dn));
+        ScriptingHost.UpdateScript(dn, "", out _, out _, out _);
+    }
+
+    [Fact]
     public void Empty_code_unloads_a_loaded_script()
     {
         var dn = "9" + Interlocked.Increment(ref next);
