@@ -141,13 +141,16 @@ public static partial class ScriptingHost
         Assembly assembly = Compiler.Compile(substitutedscriptNameDN, code, out CompilationResult, out var className, out var after, out var shift);
         if (assembly != null)
         {
-            Interlocked.Increment(ref _TotalLoaded);
             // The rewritten namespace equals the assembly name, so DN "100" on its seventh compile
             // with class MyScript resolves "_100_7.MyScript".
             Type type = assembly.GetType(assembly.GetName().Name + "." + className);
             // createNew is taken from the script class's base type; replacing the entry makes
             // later GetInstance calls use the new assembly.
-            scripts[scriptNameDN] = type.BaseType.GetMethod("createNew", BindingFlags.Public | BindingFlags.Static);
+            var factory = type.BaseType.GetMethod("createNew", BindingFlags.Public | BindingFlags.Static);
+            if (scripts.TryAdd(scriptNameDN, factory))
+                Interlocked.Increment(ref _TotalLoaded);
+            else
+                scripts[scriptNameDN] = factory;
 
             // Sorted by line, then column; a successful compile can still report warnings.
             var diagnostics = CompilationResult
