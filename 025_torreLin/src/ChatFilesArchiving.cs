@@ -217,106 +217,125 @@ class ChatFilesArchiving : IHostedService
 		// being copied.
 		location.Archiving = true;
 
-		var target = await location.OpenFolderAsync();
-
-		if (target == null)
-		{
-			_logger.LogWarning("AutoArchiving: there is no remote subdirectory, keeping the files");
-			location.Archiving = false;
-			Interlocked.Exchange(ref _inProgress, 0);
-			return;
-		}
-
-		NpgsqlParameter[]? parameterdData = null;
-		// A scheduled run limits the query to messages older than MaxFileAge. A manual run takes
-		// every unarchived file.
-		var query = GetOldFilesQuery;
-		if (!manualStart)
-		{
-			var before = DateTimeOffset.UtcNow - MaxFileAge;
-			parameterdData = [new NpgsqlParameter<DateTimeOffset>("dt", before)];
-			query += " and time_sent < :dt;";
-		}
-		else
-		{
-			query += ";";
-		}
-		// Keyed by internal file name because several messages can point to one file. All of their
-		// ids are marked archived together.
-		var files = new Dictionary<string, List<int>>();
-
-		await _db.ExecuteReaderAsync(query, parameterdData, x =>
-		{
-			var fileName = (string)x["internal_file_name"];
-			var messageId = (int)x["id_message"];
-			if (!files.TryGetValue(fileName, out var messages))
-			{
-				files.Add(fileName, messages = []);
-			}
-
-			messages.Add(messageId);
-			return Task.CompletedTask;
-		});
-
-		if (files.Count == 0)
-		{
-			_logger.LogInformation("There is no chat files to archive");
-			location.Archiving = false;
-			Interlocked.Exchange(ref _inProgress, 0);
-			return;
-		}
-
-		_logger.LogInformation("Starting auto archiving of {FilesCount} chat files", files.Count);
-
 		try
 		{
-			var ids = new List<int>();
-			foreach (var file in files)
+			var target = await location.OpenFolderAsync();
+
+			if (target == null)
 			{
-				try
-				{
-					_logger.LogDebug("Moving file '{File}' to archive", file.Key);
-					var localFilePath = Path.Combine(ChatFilesFolder, file.Key);
-					// A file that is missing locally adds no ids, so its messages stay unarchived
-					// and are selected again on the next run.
-					if (File.Exists(localFilePath))
-					{
-						using (var localStream = File.OpenRead(localFilePath))
-						using (var remoteFile = target.CreateFile(file.Key))
-						{
-							await remoteFile.CopyFromAsync(localStream);
-							// Ids are added only after the copy has finished. A file that fails to
-							// copy is neither marked nor deleted.
-							ids.AddRange(file.Value);
-						}
-						// The delete comes after the using block, once the local stream is closed.
-						File.Delete(localFilePath);
-						_logger.LogDebug("'{File}' has been successfully archived", file.Key);
-					}
-					else
-					{
-						_logger.LogWarning("Chat file '{File}' doesn't exist", file.Key);
-					}
-				}
-				catch (Exception ex)
-				{
-					_logger.LogError(ex, "Unknown exception");
-				}
+				_logger.LogWarning("AutoArchiving: there is no remote subdirectory, keeping the files");
+				location.Archiving = false;
+				Interlocked.Exchange(ref _inProgress, 0);
+				return;
 			}
 
-			// One update marks every message whose file was copied. If nothing was copied, it runs
-			// with an empty array and changes no rows.
-			await _db.ExecuteScalarAsync(SetArchivedQuery, [new NpgsqlParameter<int[]>("ids", ids.ToArray())]);
-		}
-		catch (Exception ex)
-		{
-			_logger.LogError(ex, "Unknown exception");
-		}
+			NpgsqlParameter[]? parameterdData = null;
+			// A scheduled run limits the query to messages older than MaxFileAge. A manual run takes
+			// every unarchived file.
+			var query = GetOldFilesQuery;
+			if (!manualStart)
+			{
+				var before = DateTimeOffset.UtcNow - MaxFileAge;
+				parameterdData = [new NpgsqlParameter<DateTimeOffset>("dt", before)];
+				query += " and time_sent < :dt;";
+			}
+			else
+			{
+				query += ";";
+			}
+			// Keyed by internal file name because several messages can point to one file. All of their
+			// ids are marked archived together.
+			var files = new Dictionary<string, List<int>>();
 
-		_phoneSystem.NotifyParameterUpdate("CHATS_USED_SPACE_TRIGGER"); // notifying to delete the cache
-		_logger.LogInformation("Finished chat files auto archiving...");
-		location.Archiving = false;
-		Interlocked.Exchange(ref _inProgress, 0);
+			await _db.ExecuteReaderAsync(query, parameterdData, x =>
+			{
+				var fileName = (string)x["internal_file_name"];
+				var messageId = (int)x["id_message"];
+				if (!files.TryGetValue(fileName, out var messages))
+				{
+					files.Add(fileName, messages = []);
+				}
+
+				messages.Add(messageId);
+				return Task.CompletedTask;
+			});
+
+			if (files.Count == 0)
+			{
+				_logger.LogInformation("There is no chat files to archive");
+				location.Archiving = false;
+				Interlocked.Exchange(ref _inProgress, 0);
+				return;
+			}
+
+			_logger.LogInformation("Starting auto archiving of {FilesCount} chat files", files.Count);
+
+			try
+			{
+				var ids = new List<int>();
+				var copied = new List<string>();
+				foreach (var file in files)
+				{
+					try
+					{
+						_logger.LogDebug("Moving file '{File}' to archive", file.Key);
+						var localFilePath = Path.Combine(ChatFilesFolder, file.Key);
+						// A file that is missing locally adds no ids, so its messages stay unarchived
+						// and are selected again on the next run.
+						if (File.Exists(localFilePath))
+						{
+							using (var localStream = File.OpenRead(localFilePath))
+							using (var remoteFile = target.CreateFile(file.Key))
+							{
+								await remoteFile.CopyFromAsync(localStream);
+								// Ids are added only after the copy has finished. A file that fails to
+								// copy is neither marked nor deleted.
+								ids.AddRange(file.Value);
+							}
+							// The file is deleted after the batch update below, once the local stream is closed.
+							copied.Add(localFilePath);
+							_logger.LogDebug("'{File}' has been successfully archived", file.Key);
+						}
+						else
+						{
+							_logger.LogWarning("Chat file '{File}' doesn't exist", file.Key);
+						}
+					}
+					catch (Exception ex)
+					{
+						_logger.LogError(ex, "Unknown exception");
+					}
+				}
+
+				// One update marks every message whose file was copied. If nothing was copied, it runs
+				// with an empty array and changes no rows.
+				await _db.ExecuteScalarAsync(SetArchivedQuery, [new NpgsqlParameter<int[]>("ids", ids.ToArray())]);
+
+				foreach (var localFilePath in copied)
+				{
+					try
+					{
+						File.Delete(localFilePath);
+					}
+					catch (Exception ex)
+					{
+						_logger.LogError(ex, "Can't delete file");
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				_logger.LogError(ex, "Unknown exception");
+			}
+
+			_phoneSystem.NotifyParameterUpdate("CHATS_USED_SPACE_TRIGGER"); // notifying to delete the cache
+			_logger.LogInformation("Finished chat files auto archiving...");
+		}
+		finally
+		{
+			location.Archiving = false;
+			Interlocked.Exchange(ref _inProgress, 0);
+		}
 	}
 
 	/// <summary>
