@@ -369,11 +369,12 @@ internal class ConfigAdjuster : IHostedService
                         bool bAllOk = false;
                         bool tryDefault = true;
 
-                        // The first attempt uses the line number as AuthID and every later one a
-                        // generated AuthID; the loop ends only when a line saves.
+                        // The first attempt uses the line number as AuthID and the second a
+                        // generated AuthID; the loop ends when a line saves or the second attempt fails.
                         do
                         {
                             bAllOk = TryToCreateLine(tenant, gw, tryDefault);
+                            if (!bAllOk && !tryDefault) break;
                             tryDefault = false;
                         } while (!bAllOk);
                     }
