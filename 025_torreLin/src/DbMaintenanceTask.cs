@@ -162,6 +162,7 @@ namespace _torreLin
         private readonly ILogger<DbMaintenanceTask> logger;
 
         bool _enableMaintenance = true;
+        int _manualRun;
         DateTime NextTrigger
         {
             get
@@ -170,7 +171,7 @@ namespace _torreLin
                 string hour = _phoneSystem.GetParameterValue(MaintenanceParamName);
                 // TryParse writes zero into nStartHour on failure, so the default has to be set
                 // again here.
-                if (string.IsNullOrEmpty(hour) || !int.TryParse(hour, out nStartHour))
+                if (string.IsNullOrEmpty(hour) || !int.TryParse(hour, out nStartHour) || nStartHour > 23)
                 {
                     nStartHour = 2;
                 }
@@ -208,13 +209,20 @@ namespace _torreLin
                 // The request is reset first so the parameter acts as a one-shot trigger, and the
                 // next "1" counts as a new request.
                 _phoneSystem.SetParameter("DBMAINTENANCE_START", "0");
-                if (_phoneSystem.GetParameterValue("DBMAINTENANCE_STATE") != "1")
+                if (_phoneSystem.GetParameterValue("DBMAINTENANCE_STATE") != "1" && Interlocked.CompareExchange(ref _manualRun, 1, 0) == 0)
                 {
                     // The full run is started off the notification thread, so the handler returns
                     // at once.
                     Task.Run(() =>
                     {
-                        DoDbMaintenance("VACUUM FULL FREEZE ANALYZE");
+                        try
+                        {
+                            DoDbMaintenance("VACUUM FULL FREEZE ANALYZE");
+                        }
+                        finally
+                        {
+                            Interlocked.Exchange(ref _manualRun, 0);
+                        }
                     });
                 }
                 else
