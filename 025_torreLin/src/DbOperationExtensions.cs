@@ -83,7 +83,7 @@ namespace _torreLin
             {
                 HasProgress = true,
                 CurrentProgressValue = 0,
-                MaxProgressValue = (tables.Length * 2) + 2,
+                MaxProgressValue = (string.IsNullOrWhiteSpace(vacuumCommand) ? 0 : tables.Length) + (doReindex ? tables.Length : 0) + (includeSystemTables ? 2 : 0),
                 MaxProgressFixed = true,
                 Name = "Maintenance task"
             };
