@@ -121,9 +121,10 @@ namespace _torreLin
                 {
                     // This runs on every exit, so Stop and the time-change handler can restart the
                     // task once they have awaited the loop.
-                    _running = false;
-                    _cancellationTokenSource.Dispose();
+                    var oldTokenSource = _cancellationTokenSource;
                     _cancellationTokenSource = new CancellationTokenSource();
+                    oldTokenSource.Dispose();
+                    _running = false;
                 }
             });
         }
