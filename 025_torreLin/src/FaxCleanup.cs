@@ -80,11 +80,11 @@ namespace _torreLin
                     var (tif, pdf) = GetFaxFiles(xmlFile);
                     if (tif != null)
                     {
-                        await ProcessFile(targetDir, System.IO.Path.Combine(dir, tif));
+                        await ProcessFile(targetDir, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(xmlFile), tif));
                     }
                     if (pdf != null)
                     {
-                        await ProcessFile(targetDir, System.IO.Path.Combine(dir, pdf));
+                        await ProcessFile(targetDir, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(xmlFile), pdf));
                     }
                     // The XML file is processed last, after its TIF and PDF.
                     await ProcessFile(targetDir, xmlFile);
