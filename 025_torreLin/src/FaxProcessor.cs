@@ -181,7 +181,13 @@ namespace _torreLin
             // The onError callback in Run rewrites the record inside ToSend, which raises Changed;
             // skipping known-failed paths keeps that save from causing an instant retry, leaving
             // retries to the timer.
-            if (!_failedXml.Contains(e.FullPath, StringComparer.OrdinalIgnoreCase))
+            bool known;
+            lock (_failedXml)
+            {
+                known = _failedXml.Contains(e.FullPath, StringComparer.OrdinalIgnoreCase);
+            }
+
+            if (!known)
             {
                 _fileEvent.Set();
             }
@@ -388,7 +394,10 @@ namespace _torreLin
                         // The record is moved last, so if an earlier move fails the record still
                         // sits in ToSend alongside what was left.
                         SafeFileMoveRewrite(sXml, Path.Combine(sSent, xml));
-                        _failedXml.Remove(sXml);
+                        lock (_failedXml)
+                        {
+                            _failedXml.Remove(sXml);
+                        }
                     },
                     y =>
                     {
@@ -428,9 +437,12 @@ namespace _torreLin
                                 DateTime.UtcNow.ToString("yyyyMMddHHmmss.fff");
                         }
 
-                        if (!_failedXml.Contains(sXml, StringComparer.OrdinalIgnoreCase))
+                        lock (_failedXml)
                         {
-                            _failedXml.Add(sXml);
+                            if (!_failedXml.Contains(sXml, StringComparer.OrdinalIgnoreCase))
+                            {
+                                _failedXml.Add(sXml);
+                            }
                         }
 
                         // FileMode.Create truncates the record before saving, so the file holds
@@ -448,7 +460,10 @@ namespace _torreLin
                     Log.Error("Not processed files will be moved to 'Failed' folder.");
                     SafeFileMoveRewrite(sXml, Path.Combine(sFailed, xml));
                     SafeFileMoveRewrite(tif, Path.Combine(sFailed, tifName));
-                    _failedXml.Remove(sXml);
+                    lock (_failedXml)
+                    {
+                        _failedXml.Remove(sXml);
+                    }
                 }
             }
         }
@@ -640,7 +655,7 @@ namespace _torreLin
                     if (string.IsNullOrEmpty(pdfName) || !File.Exists(pdfName))
                     {
                         pdfName = Path.Combine(sToSend, Path.GetFileNameWithoutExtension(tifFile) + ".pdf");
-                        xml.Element("FAX").Element("INFO").Element("PDFFILE").Value = pdfName;
+                        xml.Element("FAX").Element("INFO").SetElementValue("PDFFILE", pdfName);
                         needToConvert = true;
                         logger.LogInformation("Fax {TifFilename} will be converted to {PdfFilename}", tifFile, pdfName);
                     }

@@ -171,6 +171,10 @@ public partial class TorreLinRun : IDisposable
         File.WriteAllText(Path.Combine(toSend, Tag + "-bad.tif"), "not an image");
         File.WriteAllText(Path.Combine(toSend, Tag + "-bad.xml"), $"<FAX><INFO PAGES=\"1\" FAX_ID=\"{Tag}-bad\" CALLEE_ID=\"{FaxTo.Number}\" CALLER_ID=\"5550778\">"
             + $"<IMGFILE>{Tag}-bad.tif</IMGFILE><PDFFILE></PDFFILE><STARTTIME>{time}</STARTTIME><STOPTIME>{time}</STOPTIME></INFO></FAX>");
+        // a record that names no PDF yet
+        WriteTiff(Path.Combine(toSend, Tag + "-new.tif"));
+        File.WriteAllText(Path.Combine(toSend, Tag + "-new.xml"), $"<FAX><INFO PAGES=\"1\" FAX_ID=\"{Tag}-new\" CALLEE_ID=\"{FaxTo.Number}\" CALLER_ID=\"5550779\">"
+            + $"<IMGFILE>{Tag}-new.tif</IMGFILE><STARTTIME>{time}</STARTTIME><STOPTIME>{time}</STOPTIME></INFO></FAX>");
         Set("MAILTEMPLATE_FAX_DEFAULT", "<mail><subject>Fax from %%CALLER_ID%% " + Tag + "</subject><body>%%PAGES%% page(s).</body></mail>");
         // fax clean-up: sent faxes older than the remote schedule's day go to the FTP server
         Set("FAX_REMOTE_ENABLE", "1");

@@ -140,6 +140,14 @@ public sealed partial class TorreLinTests(TorreLinRun run) : IClassFixture<Torre
     }
 
     [Fact]
+    public async Task FaxProcessor_RecordWithoutAPdfFile_IsMailedAndMovedToSent()
+    {
+        await run.Until(() => File.Exists(Path.Combine(run.FaxFolder, "Sent", run.Tag + "-new.xml")) || File.Exists(Path.Combine(run.FaxFolder, "Failed", run.Tag + "-new.xml")));
+        Assert.Contains(run.Inbox.Messages, m => m.Data.Contains("Fax from 5550779 " + run.Tag));
+        Assert.True(File.Exists(Path.Combine(run.FaxFolder, "Sent", run.Tag + "-new.pdf")));
+    }
+
+    [Fact]
     public async Task FaxProcessor_ImageThatIsNoTiff_IsMovedToFailedWithoutMail()
     {
         var failed = Path.Combine(run.FaxFolder, "Failed");
