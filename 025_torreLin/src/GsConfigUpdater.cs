@@ -69,7 +69,7 @@ namespace _torreLin
         /// Ignores events for other entity types. A delete removes the entry by record ID. An add
         /// or update of a flagged line either patches user and password in place or adds a new
         /// entry, and the file is rewritten only when something actually differed. A line whose
-        /// flag is not "1" leaves the map untouched. Exceptions are logged and swallowed, so one
+        /// flag is not "1" is removed from the map if present. Exceptions are logged and swallowed, so one
         /// bad notification does not break the subscription.
         /// </summary>
         private void Instance_ExternalLineChanged(NotificationEventArgs args, UpdateOperation op)
@@ -113,6 +113,10 @@ namespace _torreLin
                         });
                         UpdateConfigFile();
                     }
+                }
+                else if (args.ConfObject is ExternalLine && _bridges.Remove(args.RecID))
+                {
+                    UpdateConfigFile();
                 }
             }
             catch (Exception e)

@@ -34,6 +34,28 @@ public sealed partial class TorreLinTests
     }
 
     [Fact]
+    public async Task GsConfigUpdater_ALineNoLongerABridge_LeavesTheFile()
+    {
+        var file = Path.Combine(TestEnvironment.AppData, "Bin", "BRIVOLIAGatewayService.config.json");
+        var line = Ps.GetTenant().CreateExternalLine(((ExternalLine)Ps.GetDNByNumber(run.BridgeLine.Number)).Gateway, "8" + Random.Shared.Next(1000000, 9999999));
+        line.AuthPassword = "off" + run.Tag;
+        line.SetProperty("WEBRTC_ACTIVE_BRIDGE", "1");
+        line.Save();
+        try
+        {
+            await run.Until(() => Read(file).Contains("\"Password\": \"off" + run.Tag + "\""));
+            line.SetProperty("WEBRTC_ACTIVE_BRIDGE", "0");
+            line.Save();
+            await run.Until(() => !Read(file).Contains("\"Password\": \"off" + run.Tag + "\""), 30);
+            Assert.DoesNotContain("\"Password\": \"off" + run.Tag + "\"", Read(file));
+        }
+        finally
+        {
+            line.Delete();
+        }
+    }
+
+    [Fact]
     public async Task AuditLogPurgeService_DeletesEntriesBeyondTheBacklog()
     {
         await run.Until(() => !run.AuditEntryStored().Result, 120);
