@@ -112,7 +112,7 @@ namespace _torreLin
 					// count of 4 is read, becomes 5 and update() stores it.
 					using (Statistics misseCallStat = phoneSystem.CreateStatistics("S_MISSEDCALLSSTAT", string.Format("MISSEDCALLS_{0}", args.DnOwner)))
 					{
-						misseCallStat["EXTID"] = extToNotify.GetHashCode().ToString();
+						misseCallStat["EXTID"] = extToNotify.ID.ToString();
 						totalMissedCalls = GetMissedCallsCount(misseCallStat);
 						totalMissedCalls++;
 						misseCallStat["LAST_MISSED_CALL_STARTTIME"] = args.StartTime.ToString("yyyy/MM/dd HHmmss");
