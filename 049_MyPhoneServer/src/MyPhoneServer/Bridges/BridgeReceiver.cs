@@ -519,6 +519,7 @@ internal class BridgeReceiver : IDisposable
         Log.LogInformation("[BR] BridgeReceiver {BridgeNumber} trying to connect to {Url}", BridgeNumber, channelUri);
         lock (reconnectSync)
         {
+            DisposeReceiver();
             channel = ClientChannelFactory.CreateChannel(
                 InjectionVariables.LoggerFactory.CreateLogger("BR"),
                 new Uri(channelUri), 
