@@ -1,8 +1,8 @@
 /*
  * Takes the back-end callback for a finished recording and hands the meeting id, session id and
  * recording URL to ApiUtils.ProcessFinishedRecording. A shared challenge and connector readiness
- * are checked first. Processing errors are only logged, so the reply still reports Result true.
- * Only a not-ready connector ends in an Error reply, and a wrong challenge gets a bare 401.
+ * are checked first. A processing error or a not-ready connector ends in an Error reply with
+ * Result false, and a wrong challenge gets a bare 401.
  */
 using McuRouter;
 using Microsoft.AspNetCore.Mvc;
@@ -39,13 +39,13 @@ namespace WebMeetingBridge
 
                 try
                 {
-                    // Any exception from processing stops here and is logged, so it never reaches
-                    // the reply.
+                    // An exception from processing is logged and passed on to the reply.
                     await ApiUtils.ProcessFinishedRecording(meetingId, sessionId, recordingUrl);
                 }
                 catch (Exception exception)
                 {
                     MyLog.Error(exception.Message);
+                    throw;
                 }
 
                 finishedConversionReply.Result = true;
