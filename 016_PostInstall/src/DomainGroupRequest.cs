@@ -36,7 +36,9 @@ internal sealed class DomainGroupRequest : RequestBase
 
     public override object? CheckBeforeRequest(IConsoleWrapper console, SetupSettings settings)
     {
-        if (optionSelector.Options == null)
+        // Options are built while the field is still null or holds only the TRY_AGAIN entry, so a
+        // failed fetch is retried here.
+        if (optionSelector.Options == null || optionSelector.Options.All(o => o.SelectedValue == null))
         {
             optionSelector.Options = GetOptions(console, settings);
         }
