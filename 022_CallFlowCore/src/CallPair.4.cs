@@ -293,15 +293,22 @@ namespace CallFlowCore
                     // PlayPrompt recomputes IgnoreDTMF from the options it receives.
                     if (notIgnored)
                     {
-                        // Digits are delivered one at a time, and a subscriber that throws does
-                        // not stop delivery of the remaining digits.
+                        // Digits are delivered one at a time to each subscriber separately, and a
+                        // subscriber that throws is logged and stops neither the other subscribers
+                        // nor the remaining digits.
                         foreach ( var sym in effectiveinput )
                         {
-                            try
+                            foreach ( var handler in OnDTMFInput?.GetInvocationList() ?? [] )
                             {
-                                OnDTMFInput?.Invoke( sym );
+                                try
+                                {
+                                    ( (Action<char>)handler )( sym );
+                                }
+                                catch ( Exception ex )
+                                {
+                                    logger.LogError( ex, "OnDTMFInput handler failed" );
+                                }
                             }
-                            catch { }
                         }
                     }
 
@@ -393,7 +400,7 @@ namespace CallFlowCore
         /// <summary>
         /// Puts the current handler and every handler on the return stack into Standby, so Return
         /// will not switch any of them back to Work. It then cancels media-bound tasks and notifies
-        /// subscribers under the lock, swallowing their exceptions.
+        /// subscribers under the lock, each separately, logging their exceptions.
         /// </summary>
         internal void FireTerminated()
         {
@@ -409,11 +416,17 @@ namespace CallFlowCore
 
                 MediaCancellationTokenSource.Value.Cancel();
 
-                try
+                foreach ( var handler in OnTerminated?.GetInvocationList() ?? [] )
                 {
-                    OnTerminated?.Invoke();
+                    try
+                    {
+                        ( (Action)handler )();
+                    }
+                    catch ( Exception ex )
+                    {
+                        logger.LogError( ex, "OnTerminated handler failed" );
+                    }
                 }
-                catch { }
             }
 
             // The flag is checked and set under the static lock. The task clears the flag after
