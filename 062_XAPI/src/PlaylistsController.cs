@@ -190,7 +190,7 @@ namespace XAPI
             // nothing if it already does.
             Directory.CreateDirectory(sourcePath);
             using var fileStream = file.OpenReadStream();
-            using var localFile = System.IO.File.OpenWrite(filePath);
+            using var localFile = System.IO.File.Create(filePath);
             fileStream.CopyTo(localFile);
             _auditLog.AuditAction(AuditActionType.Edit, CfgItemType.AudioFeed, playlist.Source);
             return NoContent();
