@@ -180,7 +180,7 @@ namespace XAPI.Services
             Directory.CreateDirectory(directory);
             var filePath = Path.Combine(directory, file.FileName);
             using Stream stream = file.OpenReadStream();
-            using FileStream fileStream1 = IOFile.OpenWrite(filePath);
+            using FileStream fileStream1 = IOFile.Create(filePath);
             stream.CopyTo(fileStream1);
 
             return HttpStatusCode.NoContent;
