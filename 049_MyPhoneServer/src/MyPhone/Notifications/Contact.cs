@@ -598,7 +598,7 @@ namespace MyPhone.Notifications
 					s += " company: " + Company;
 				
 				if (!string.IsNullOrEmpty(AddressNumberOrData5))
-					s += "email: " + AddressNumberOrData5;
+					s += " email: " + AddressNumberOrData5;
 				return s;
 			}
 
