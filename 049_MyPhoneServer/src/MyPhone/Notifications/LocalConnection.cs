@@ -874,7 +874,7 @@ namespace MyPhone.Notifications
             if (OtherPartyType != null || OtherPartyCallerId != null || OtherPartyDisplayName != null || OtherPartyDn != null)
                 sb.AppendLine($"\tOtherPArty - {OtherPartyType} - {OtherPartyCallerId ?? "???"} - {OtherPartyDisplayName ?? "???"} - {OtherPartyDn ?? "???"}");
             // This prints both times using DateTime's default formatting.
-            if (StartedAt != null || AnsweredAt != null)
+            if (StartedAt != default || AnsweredAt != default)
                 sb.AppendLine($"\tStarted {StartedAt} - Connected {AnsweredAt}");
             if (OwnerType != null || OwnerDisplayName != null || OwnerCallerId != null || OwnerDn != null)
                 sb.AppendLine($"\tOwner: {OwnerType} '{OwnerDisplayName ?? "???"}' {OwnerCallerId ?? "???"} [{OwnerDn ?? "???"}]");
@@ -939,6 +939,11 @@ namespace MyPhone.Notifications
                 DeviceDirectControl = this.DeviceDirectControl,
                 SIPDialogID = this.SIPDialogID,
                 CrmContactUrl = this.CrmContactUrl,
+                OtherPartyCompanyContactRefs = this.OtherPartyCompanyContactRefs,
+                ConferenceStateID = this.ConferenceStateID,
+                ConferenceType = this.ConferenceType,
+                ConferenceName = this.ConferenceName,
+                ConferenceOwner = this.ConferenceOwner,
             };
         }
     }
