@@ -50,7 +50,7 @@ internal sealed class GoogleDirectorySyncJob(
 			TimeSpan subscriptionInterval = TimeSpan.FromMinutes(jobInterval);
 			await subscriptionManager.UpdateSubscriptionsAsync(subscriptionInterval, context.CancellationToken);
 		}
-		catch (TaskCanceledException)
+		catch (OperationCanceledException)
 		{
 		}
 		catch (Exception ex)
