@@ -286,37 +286,15 @@ public sealed class PresenceTests : M365TestBase
         Assert.Contains("\"sessionId\":\"app-43\"", busy);
 
         first.Delete();
+        // the last call ends in another state than it began in: its end still clears busy
+        second.Status = ConnectionStatus.Connected;
+        second.Save();
         await Task.Delay(300);
         Assert.Single(presence());
         second.Delete();
         await M365Host.Until(() => presence().Length == 2, "presence cleared");
         Assert.StartsWith("POST /v1.0/users/id-kim/presence/clearPresence", presence()[1]);
         Assert.DoesNotContain(presence(), p => p.Contains("id-lou"));
-    }
-
-    [Fact]
-    public async Task A_call_that_ends_in_another_state_clears_busy()
-    {
-        Configure(c =>
-        {
-            c.Public.ADUsers.SetTeamsPresence = true;
-            c.Public.ADUsers.StatusSyncConfiguration.PBXToM365Busy = true;
-        });
-        var licensed = NewExtension(e =>
-        {
-            e.SetProperty("AZURE_UPN", "kim@m365.example");
-            e.SetProperty("AZURE_USER_ID", "id-kim");
-            e.SetProperty("HAS_EXCHANGE_LICENSE", "1");
-        });
-        await StartHost();
-        int presence() => Cloud.Graph.Count(r => r.Path.Contains("/presence/"));
-
-        var call = Call(licensed);
-        await M365Host.Until(() => presence() == 1, "busy sent");
-        call.Status = ConnectionStatus.Connected;
-        call.Save();
-        call.Delete();
-        await M365Host.Until(() => presence() == 2, "presence cleared");
     }
 
     static ActiveConnection Call(Extension ext)
