@@ -75,17 +75,7 @@ namespace CallFlowCore
                     if ( old?.Equals( callerconnection ) != true )
                     {
                         myCaller.CallerConnection = callerconnection;
-                        foreach ( var handler in OnPartyChanged?.GetInvocationList() ?? [] )
-                        {
-                            try
-                            {
-                                ( (Action)handler )();
-                            }
-                            catch ( Exception ex )
-                            {
-                                logger.LogError( ex, "OnPartyChanged handler failed" );
-                            }
-                        }
+                        InvokeEach( OnPartyChanged, handler => handler(), nameof( OnPartyChanged ) );
                     }
                     else
                     {

@@ -298,17 +298,7 @@ namespace CallFlowCore
                         // nor the remaining digits.
                         foreach ( var sym in effectiveinput )
                         {
-                            foreach ( var handler in OnDTMFInput?.GetInvocationList() ?? [] )
-                            {
-                                try
-                                {
-                                    ( (Action<char>)handler )( sym );
-                                }
-                                catch ( Exception ex )
-                                {
-                                    logger.LogError( ex, "OnDTMFInput handler failed" );
-                                }
-                            }
+                            InvokeEach( OnDTMFInput, handler => handler( sym ), nameof( OnDTMFInput ) );
                         }
                     }
 
@@ -416,17 +406,7 @@ namespace CallFlowCore
 
                 MediaCancellationTokenSource.Value.Cancel();
 
-                foreach ( var handler in OnTerminated?.GetInvocationList() ?? [] )
-                {
-                    try
-                    {
-                        ( (Action)handler )();
-                    }
-                    catch ( Exception ex )
-                    {
-                        logger.LogError( ex, "OnTerminated handler failed" );
-                    }
-                }
+                InvokeEach( OnTerminated, handler => handler(), nameof( OnTerminated ) );
             }
 
             // The flag is checked and set under the static lock. The task clears the flag after
@@ -450,6 +430,25 @@ namespace CallFlowCore
                          catch { }
                          GCTaskRunning = false;
                      } );
+                }
+            }
+        }
+
+        /// <summary>
+        /// Calls each subscriber of an event separately; a subscriber that throws is logged and
+        /// does not stop the others.
+        /// </summary>
+        private void InvokeEach<T>( T handlers, Action<T> invoke, string name ) where T : Delegate
+        {
+            foreach ( var handler in handlers?.GetInvocationList() ?? [] )
+            {
+                try
+                {
+                    invoke( (T)handler );
+                }
+                catch ( Exception ex )
+                {
+                    logger.LogError( ex, "{Event} handler failed", name );
                 }
             }
         }
