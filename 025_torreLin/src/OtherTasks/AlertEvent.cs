@@ -23,7 +23,7 @@ namespace _torreLin.OtherTasks
         {
             // ALERTID is XORed with the sum of the parameter hashes, so alerts that Equals treats
             // as equal always hash alike.
-            return ALERTID ^ PARAMS.Select(x => x.GetHashCode()).Sum();
+            return ALERTID ^ PARAMS.Aggregate(0, (h, x) => unchecked(h + x.GetHashCode()));
         }
         public override bool Equals(object obj)
         {
@@ -32,6 +32,9 @@ namespace _torreLin.OtherTasks
             if(obj is AlertEvent e2)
             {
                 if (ALERTID != e2.ALERTID)
+                    return false;
+
+                if (PARAMS.Length != e2.PARAMS.Length)
                     return false;
 
                 for (int i = 0; i < PARAMS.Length; i++)
