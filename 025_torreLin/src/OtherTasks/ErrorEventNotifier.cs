@@ -271,7 +271,7 @@ namespace _torreLin.OtherTasks
 							// 4099 is left out here because it has its own emergency path below;
 							// because this is an if/else, an id listed in PBXERRORCODES never
 							// reaches the queue branch.
-							if (eventId != 4099 && _pbxErrorCodes.Contains(eventId))
+							if (eventId != 4099 && HasErrorCode(eventId))
 							{
 								// A 4102 row with entry type 4 sends no administrator mail.
 								if (!(eventId == 4102 && entryType == 4))
@@ -482,7 +482,7 @@ namespace _torreLin.OtherTasks
 			string? admintEmail = "";
 			// Administrators are included only when 4099 is listed in PBXERRORCODES; external
 			// addresses are added either way.
-			if (_pbxErrorCodes.Contains(4099)) // enabled
+			if (HasErrorCode(4099)) // enabled
 				admintEmail = AdminEmail;
 			var set_email = _phoneSystem1.GetParameterValue("EMERGENCY_EXTERNAL_EMAILS");
 
@@ -1137,24 +1137,35 @@ namespace _torreLin.OtherTasks
 		/// </summary>
 		private void LoadErrorCodes()
 		{
-			_pbxErrorCodes.Clear();
-
-			var pbxErrCodes = _phoneSystem1.GetParameterValue("PBXERRORCODES");
-
-			if (!string.IsNullOrEmpty(pbxErrCodes))
+			lock (_pbxErrorCodes)
 			{
-				_logger.LogInformation("PBXERRORCODES param is set to {Data}", pbxErrCodes);
-				foreach (var ec in pbxErrCodes.Split(',', StringSplitOptions.RemoveEmptyEntries))
+				_pbxErrorCodes.Clear();
+
+				var pbxErrCodes = _phoneSystem1.GetParameterValue("PBXERRORCODES");
+
+				if (!string.IsNullOrEmpty(pbxErrCodes))
 				{
-					if (int.TryParse(ec, out int e))
+					_logger.LogInformation("PBXERRORCODES param is set to {Data}", pbxErrCodes);
+					foreach (var ec in pbxErrCodes.Split(',', StringSplitOptions.RemoveEmptyEntries))
 					{
-						_pbxErrorCodes.Add(e);
-						// Enabling 4100 also enables 4102, so SBC status mails follow the trunk
-						// status setting.
-						if (e == 4100)
-							_pbxErrorCodes.Add(4102);
+						if (int.TryParse(ec, out int e))
+						{
+							_pbxErrorCodes.Add(e);
+							// Enabling 4100 also enables 4102, so SBC status mails follow the trunk
+							// status setting.
+							if (e == 4100)
+								_pbxErrorCodes.Add(4102);
+						}
 					}
 				}
+			}
+		}
+
+		private bool HasErrorCode(int id)
+		{
+			lock (_pbxErrorCodes)
+			{
+				return _pbxErrorCodes.Contains(id);
 			}
 		}
 
