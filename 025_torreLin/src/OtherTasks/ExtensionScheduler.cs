@@ -363,7 +363,7 @@ namespace _torreLin.OtherTasks
                 // Either parameter can disable the functions but leave other working.
                 GetSettings(ext, out bool autoSwitch, out bool autoInternal);
 
-                if (!autoSwitch)
+                if (!autoSwitch && !autoInternal)
                 {
                     Log.Trace("ExtensionScheduler.NextTime: Auto-switching is disabled for " + entity);
                     return null;
@@ -454,7 +454,7 @@ namespace _torreLin.OtherTasks
             // Either parameter can disable the functions but leave other working.
             GetSettings(ext, out bool autoSwitch, out bool autoInternal);
 
-            if (!autoSwitch)
+            if (!autoSwitch && !autoInternal)
             {
                 Log.Trace("ExtensionScheduler.Trigger: Auto-switching is disabled for " + entity);
                 return;
