@@ -367,12 +367,13 @@ internal class HotDeskingManager : IHostedService
         if (!string.IsNullOrEmpty(newUser))
             AssignDeskToUser(deskNumber, newUser);
 
+        using var userDn = !string.IsNullOrEmpty(curUser) && curUser != newUser ? PhoneSystem.GetDNByNumber(curUser) : null;
         Extension? user = null;
         // The old user is cleared only when it differs from the new one, so the same user logging
         // in again keeps its desk.
         if (!string.IsNullOrEmpty(curUser) && curUser != newUser)
         {
-            user = PhoneSystem.GetDNByNumber(curUser) as Extension;
+            user = userDn as Extension;
             if (user != null)
                 AssignDeskToUser("", user);
         }
