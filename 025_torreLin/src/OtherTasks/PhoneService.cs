@@ -299,12 +299,13 @@ namespace _torreLin.OtherTasks
                 Logger.LogInformation("RPS Updating {Data} of extension {Number}", pi, ext.Number);
                 // The Register result is compared with "OK" ignoring case. Once any phone
                 // succeeds, save stays true for the rest of the loop.
-                if ((await rpsService.Register((pi.MAC, pi.Vendor, pi.Secret, pi.NetworkInterface), ext)).Equals("OK", StringComparison.OrdinalIgnoreCase))
+                var ok = (await rpsService.Register((pi.MAC, pi.Vendor, pi.Secret, pi.NetworkInterface), ext)).Equals("OK", StringComparison.OrdinalIgnoreCase);
+                if (ok)
                     save = true;
 
                 // Clearing RpsRemoved lets RemoveFromRPS unregister the phone again after its next
                 // first registration.
-                if (save && !AutoUnregisterOff.Enabled)
+                if (ok && !AutoUnregisterOff.Enabled)
                 {
                     var pd = phones.FirstOrDefault(x => EqualNoCase(x.MAC, pi.MAC));
                     if (pd != null)
