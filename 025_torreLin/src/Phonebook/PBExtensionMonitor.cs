@@ -170,19 +170,19 @@ namespace _torreLin.Phonebook
                             // company entries alphabetically; e.g. a personal "Anna Berg" lands
                             // before a company "Bob Lee".
                             phBook = phBook.OrderBy(x => x.FullName).ToList();
-                            // A book with no entries is removed instead of written, and the device
-                            // is skipped whether or not the deletion succeeds.
-                            if (phBook.Count == 0)
+                        }
+                        // A book with no entries is removed instead of written, and the device
+                        // is skipped whether or not the deletion succeeds.
+                        if (phBook.Count == 0)
+                        {
+                            try
                             {
-                                try
-                                {
-                                    File.Delete(notebookFile);
-                                    continue;
-                                }
-                                catch
-                                {
-                                    continue;
-                                }
+                                File.Delete(notebookFile);
+                                continue;
+                            }
+                            catch
+                            {
+                                continue;
                             }
                         }
                         // With CheckCharacters off, names containing characters that XML forbids
@@ -498,21 +498,35 @@ namespace _torreLin.Phonebook
         private static string CreateBookFile(string file, Stream src)
         {
             string temp = Path.GetTempFileName();
-            // The writer leaves the position at the end, so the stream is rewound before copying.
-            src.Seek(0, SeekOrigin.Begin);
-            using (var fStream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.Read))
+            try
             {
-                src.CopyTo(fStream);
+                // The writer leaves the position at the end, so the stream is rewound before copying.
+                src.Seek(0, SeekOrigin.Begin);
+                using (var fStream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.Read))
+                {
+                    src.CopyTo(fStream);
+                }
+                if (File.Exists(file + "_old"))
+                {
+                    File.Delete(file + "_old");
+                }
+                if (File.Exists(file))
+                {
+                    File.Move(file, file + "_old");
+                }
+                File.Move(temp, file);
             }
-            if (File.Exists(file + "_old"))
+            catch
             {
-                File.Delete(file + "_old");
+                try
+                {
+                    File.Delete(temp);
+                }
+                catch
+                {
+                }
+                throw;
             }
-            if (File.Exists(file))
-            {
-                File.Move(file, file + "_old");
-            }
-            File.Move(temp, file);
             if (File.Exists(file + "_old"))
             {
                 try
