@@ -29,7 +29,7 @@ internal class PushCalls : IHostedService
 
     /// <summary>
     /// Senders keyed by ActiveConnection.ID. An entry exists from the first qualifying update until
-    /// the Remove event for that connection.
+    /// the Remove event for that connection or until StopAsync.
     /// </summary>
     private readonly Dictionary<int, PushSending> _hashCodeToAc;
 
@@ -203,6 +203,14 @@ internal class PushCalls : IHostedService
     {
         _objectModelManager.ActiveConnectionChanged -= Instance_ActiveConnectionChanged;
         _objectModelManager.ParameterChanged -= ObjectModelManager_ParameterChanged;
+        foreach (var snd in _hashCodeToAc.Values)
+        {
+            using (snd)
+            {
+                snd.Stop();
+            }
+        }
+        _hashCodeToAc.Clear();
         return Task.CompletedTask;
     }
 }
