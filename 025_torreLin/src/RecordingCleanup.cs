@@ -26,6 +26,8 @@ internal class RecordingCleanup(SOLLAVEX.Configuration.IPhoneSystem phoneSystem,
     /// </summary>
     private readonly ConcurrentDictionary<string, Statistics> RecordingData = new();
 
+    private readonly object RecordingDataLock = new();
+
     protected override async Task Cleanup(IRemoteStorageService storage, bool manual, CancellationToken cancellationToken)
     {
         if (storage.IsConfigured())
@@ -76,26 +78,32 @@ internal class RecordingCleanup(SOLLAVEX.Configuration.IPhoneSystem phoneSystem,
 
         var eventHistoryItem = (Statistics)stat.Clone();
         // When a newer state replaces an entry, the clone it replaces is disposed.
-        RecordingData.AddOrUpdate(stat.GetName(),
-            _ => eventHistoryItem,
-            (_, data) =>
-            {
-                data.Dispose();
-                return eventHistoryItem;
-            });
+        lock (RecordingDataLock)
+        {
+            RecordingData.AddOrUpdate(stat.GetName(),
+                _ => eventHistoryItem,
+                (_, data) =>
+                {
+                    data.Dispose();
+                    return eventHistoryItem;
+                });
+        }
     }
 
     private bool StillProcessing(RecordingData rec)
     {
-        if (RecordingData.TryGetValue(rec.RecordingUrl, out var stat))
+        lock (RecordingDataLock)
         {
-            var state = stat["state"];
-            // Any state other than "success" or "failed" postpones the recording. A recording with
-            // no statistic entry is archived.
-            if (state is not "success" and not "failed")
+            if (RecordingData.TryGetValue(rec.RecordingUrl, out var stat))
             {
-                logger.LogInformation("Postpone archiving of rec.{Id}: '{State}'", rec.Id, state);
-                return true;
+                var state = stat["state"];
+                // Any state other than "success" or "failed" postpones the recording. A recording with
+                // no statistic entry is archived.
+                if (state is not "success" and not "failed")
+                {
+                    logger.LogInformation("Postpone archiving of rec.{Id}: '{State}'", rec.Id, state);
+                    return true;
+                }
             }
         }
 
