@@ -57,7 +57,7 @@ internal class EnforceQuotaService(SOLLAVEX.Configuration.IPhoneSystem phoneSyst
         {
             expireDays = 30;
         }
-        return DateTimeOffset.UtcNow.Date.Subtract(TimeSpan.FromDays(expireDays)).ToUniversalTime();
+        return DateTime.UtcNow.Date.Subtract(TimeSpan.FromDays(expireDays)).ToUniversalTime();
     }
 
     public async Task<bool> SendMail(string tmpl, ulong curSize, ulong quota, double curPC, double quotaPC, string folder)
