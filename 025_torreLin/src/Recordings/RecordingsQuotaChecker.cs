@@ -84,7 +84,12 @@ internal class RecordingsQuotaChecker : IHostedService
         // A quota of "0" means no limit, and the else branch clears the stop flag.
         if (sQuota != "0")
         {
-            double.TryParse(sQuota, out double qr);
+            if (!double.TryParse(sQuota, out double qr))
+            {
+                logger.LogWarning("Quota for recordings is not a number: {Value}", sQuota);
+                quotaService.SetStopParam(ParameterDefinitions.StopRecordings.Name, false);
+                return;
+            }
             // The parameter is in gigabytes. For example, "5" becomes 5 × 1024³ = 5368709120
             // bytes.
             qr *= 1024.0 * 1024 * 1024;
@@ -154,13 +159,14 @@ internal class RecordingsQuotaChecker : IHostedService
             {
                 while (true)
                 {
-                    // Fetches up to 1000 recordings older than the cutoff. The loop ends only when
-                    // a fetch returns none.
+                    // Fetches up to 1000 recordings older than the cutoff. The loop ends when a
+                    // fetch returns none or when no recording of a batch could be deleted.
                     var recs = await rc.BulkFetchRecordings(conn, false, dtOlderThen, 1000);
                     if (recs.Count == 0)
                     {
                         break;
                     }
+                    int deletedBefore = deleted;
                     foreach (var rec in recs)
                     {
                         try
@@ -172,6 +178,10 @@ internal class RecordingsQuotaChecker : IHostedService
                         {
                             LoggerNet.Log.Error(ex.Message);
                         }
+                    }
+                    if (deleted == deletedBefore)
+                    {
+                        break;
                     }
                 }
 
