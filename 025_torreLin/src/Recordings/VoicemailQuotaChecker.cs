@@ -57,7 +57,12 @@ internal class VoicemailQuotaChecker : IHostedService
         // "0" disables the quota, and the else branch clears the stop flag.
         if (sQuota != "0")
         {
-            double.TryParse(sQuota, out double qvm);
+            if (!double.TryParse(sQuota, out double qvm))
+            {
+                logger.LogWarning("INST_QUOTA_VMBOX value {Value} is not a number", sQuota);
+                quotaService.SetStopParam(ParameterDefinitions.StopVMRecordings.Name, false);
+                return;
+            }
             // The quota is given in gigabytes, so "2" becomes 2147483648 bytes.
             qvm *= 1024.0 * 1024 * 1024;
             ulong sz = Utilities.GetAudioDirectorySize(vmPath, logger);
