@@ -107,6 +107,7 @@ namespace _torreLin
         {
             // Writing 2 before any work means a restart during the run resumes it through
             // StartAsync.
+            var resumed = _phoneSystem.GetParameterValue(SplitDnsModeParam) == "2";
             _phoneSystem.SetParameter(SplitDnsModeParam, "2");
             _phoneSystem.SetParameter(SplitDnsProgressParam, "0.00");
             Log.Info("Split DNS conversion has been started");
@@ -187,6 +188,10 @@ namespace _torreLin
                                         anyChanged = true;
                                         toReprovision.Add((extension, dev));
                                         Log.Debug($"Ext.{extension.Number} PhoneDevice {dev.GetModel()} {dev.MAC} interface is changed");
+                                    }
+                                    else if (resumed && string.Equals(dev.Interface, publicIp, StringComparison.OrdinalIgnoreCase))
+                                    {
+                                        toReprovision.Add((extension, dev));
                                     }
                                 }
                             }
