@@ -602,11 +602,11 @@ namespace _torreLin.TaskScheduler
         /// </summary>
         private DateTimeOffset? GetNextRunDateWeekly(DateTimeOffset currentDateTime, bool useRecur, bool isTaskTrigToday, bool getNextRunDate)
         {
-            // For a following run with Recur 2, the base moves 14 days ahead before the day
+            // For a following run with Recur 2, the base moves 7 days ahead before the day
             // search.
             if (getNextRunDate && useRecur && Recur > 1)
             {
-                currentDateTime = currentDateTime.AddDays(7 * Recur);
+                currentDateTime = currentDateTime.AddDays(7 * (Recur - 1));
             }
 
             ushort days = (ushort)currentDateTime.DayOfWeek;
@@ -652,7 +652,7 @@ namespace _torreLin.TaskScheduler
         private static DateTimeOffset GetNextRunDateMonthly(DateTimeOffset currentDateTime, bool isTaskTrigToday, bool getNextRunDate)
         {
             DateTimeOffset runDate = new(currentDateTime.Year, currentDateTime.Month, 1, currentDateTime.Hour, currentDateTime.Minute, currentDateTime.Second, currentDateTime.Offset);
-            if (runDate > currentDateTime && !getNextRunDate && isTaskTrigToday)
+            if (runDate >= currentDateTime && !getNextRunDate && isTaskTrigToday)
                 return runDate;
 
             return runDate.AddMonths(1);
