@@ -217,7 +217,7 @@ internal class BoxesMonitor : IBoxesMonitor
                 added = _transcriptionStates.Add(statName);
 
             // When the run was started earlier, added is false and control falls through to the
-            // normal due-time calculation.
+            // pending check below.
             if (added)
             {
                 // TryAdd keeps any source already present, so the awaited task is the one
@@ -285,7 +285,7 @@ internal class BoxesMonitor : IBoxesMonitor
                 return default;
             }
         }
-        else if (_pendingTranscriptions.TryGetValue(statName, out _))
+        if (_pendingTranscriptions.TryGetValue(statName, out _))
         {
             logger.LogTrace("Transcription is still pending");
             return default;
@@ -487,7 +487,7 @@ internal class BoxesMonitor : IBoxesMonitor
         if (!string.IsNullOrEmpty(stat["result"])
             && _pendingTranscriptions.TryGetValue(stat.GetName(), out var res))
         {
-            res.SetResult();
+            res.TrySetResult();
         }
     }
 
@@ -782,7 +782,7 @@ internal class BoxesMonitor : IBoxesMonitor
             return;
         }
 
-        stopRetryAfter = 24;
+        int stop = 24;
         retryAfter = 10;
         try
         {
@@ -807,18 +807,20 @@ internal class BoxesMonitor : IBoxesMonitor
             var str2 = _phoneSystem.GetParameterValue("VMN_STOP_RETRY_HOURS");
             if (!string.IsNullOrEmpty(str2))
             {
-                stopRetryAfter = int.Parse(str2);
+                stop = int.Parse(str2);
             }
 
-            if (stopRetryAfter < 1)
+            if (stop < 1)
             {
-                stopRetryAfter = 1;
+                stop = 1;
             }
         }
         catch
         {
-            stopRetryAfter = 24;
+            stop = 24;
         }
+
+        stopRetryAfter = stop;
 
         Log.Debug("VMMonitor: retrytime=" + retryAfter + " minutes. Don't send notification after " + stopRetryAfter + " hours");
     }
