@@ -56,7 +56,7 @@ namespace _torreLin.VoicemailBoxes
                             iteration++;
                         }
                     }
-                    catch (TaskCanceledException)
+                    catch (OperationCanceledException)
                     {
                     }
                     catch (Exception ex)
