@@ -338,8 +338,8 @@ namespace _torreLin.VoicemailBoxes
                             {
                                 // The text after the nine characters of "DATETIME:" becomes a
                                 // composite format string. For example, "%%DATETIME:yyyy-MM-dd%%"
-                                // turns into "{0:yyyy-MM-dd}", which is applied to dt.
-                                sb.Append(string.Format(string.Concat("{0:", parts[i].AsSpan(9), "}"), dt)); //All after "DATETIME:" is handed to standard formatting
+                                // turns into "{0:yyyy-MM-dd}", which is applied to convDt.
+                                sb.Append(string.Format(MailTemplateFuncs.GetMyCulture(omext.Language), string.Concat("{0:", parts[i].AsSpan(9), "}"), convDt)); //All after "DATETIME:" is handed to standard formatting
                             }
                             catch (Exception)
                             {
