@@ -25,6 +25,8 @@ namespace _torreLin.Webmeeting
         private readonly IPhoneSystem _phoneSystem;
         private readonly IObjectModelManager _objectModelManager;
         private readonly ILogger<McuListIpUpdater> _logger;
+        private readonly object _syncLock = new object();
+        private string _latestValue;
 
         public McuListIpUpdater(IPhoneSystem phoneSystem, IObjectModelManager objectModelManager, ILogger<McuListIpUpdater> logger)
         {
@@ -46,7 +48,8 @@ namespace _torreLin.Webmeeting
             {
                 // Runs off the notification thread and is not awaited; errors are logged inside
                 // UpdateMcuIpList.
-                Task.Run(() => UpdateMcuIpList(prm.Value));
+                Volatile.Write(ref _latestValue, prm.Value);
+                Task.Run(() => { lock (_syncLock) { UpdateMcuIpList(Volatile.Read(ref _latestValue)); } });
             }
         }
 
