@@ -572,8 +572,9 @@ namespace _torreLin.Webmeeting
                         }
                     }
                 }
-                catch
+                catch (Exception e)
                 {
+                    Log.Exception(e);
                 }
             }
 
