@@ -175,6 +175,7 @@ internal class WmReportsSender : IHostedService
 		catch (Exception exception3)
 		{
 			Log.Exception(exception3);
+			Resend();
 		}
 	}
 
@@ -271,36 +272,42 @@ internal class WmReportsSender : IHostedService
 			text = MailTemplateSender.RemoveMarkedBlock(text, "%%IF_RECORDING_AVAILABLE_START%%", "%%IF_RECORDING_AVAILABLE_END%%");
 		}
 		int num = text.IndexOf("%%PARTICIPANT_LIST_START%%", StringComparison.Ordinal);
-		int endIndex = text.IndexOf("%%PARTICIPANT_LIST_END%%", num, StringComparison.Ordinal);
-		// 26 and 24 are the lengths of the list start and end markers. The text between them is
-		// repeated once per participant, and the markers themselves are dropped.
-		string text2 = text.Substring(num + 26, endIndex - num - 26);
-		string text3 = text.Substring(0, num);
-		string text4 = text.Substring(endIndex + 24);
-		StringBuilder stringBuilder = new StringBuilder();
-		foreach (ParticipantEntry participant in repObj.Participants)
+		int endIndex = (num < 0) ? (-1) : text.IndexOf("%%PARTICIPANT_LIST_END%%", num, StringComparison.Ordinal);
+		if (num >= 0 && endIndex >= 0)
 		{
-			stringBuilder.Append(text2.Replace("%%PARTICIPANT_NAME%%", participant.Name).Replace("%%PARTICIPANT_EMAIL%%", participant.Email));
+			// 26 and 24 are the lengths of the list start and end markers. The text between them is
+			// repeated once per participant, and the markers themselves are dropped.
+			string text2 = text.Substring(num + 26, endIndex - num - 26);
+			string text3 = text.Substring(0, num);
+			string text4 = text.Substring(endIndex + 24);
+			StringBuilder stringBuilder = new StringBuilder();
+			foreach (ParticipantEntry participant in repObj.Participants)
+			{
+				stringBuilder.Append(text2.Replace("%%PARTICIPANT_NAME%%", participant.Name).Replace("%%PARTICIPANT_EMAIL%%", participant.Email));
+			}
+			text = text3 + stringBuilder + text4;
 		}
-		text = text3 + stringBuilder + text4;
 		int num2 = text.IndexOf("%%PARTICIPANT_SUMMARY_START%%", StringComparison.Ordinal);
-		int endIndex2 = text.IndexOf("%%PARTICIPANT_SUMMARY_END%%", num2, StringComparison.Ordinal);
-		// The same splitting with the summary markers, which are 29 and 27 characters long.
-		string text5 = text.Substring(num2 + 29, endIndex2 - num2 - 29);
-		string text6 = text.Substring(0, num2);
-		string text7 = text.Substring(endIndex2 + 27);
-		int num3 = 1;
-		StringBuilder stringBuilder2 = new StringBuilder();
-		foreach (SummaryEntry summaryEntry in repObj.Summary)
+		int endIndex2 = (num2 < 0) ? (-1) : text.IndexOf("%%PARTICIPANT_SUMMARY_END%%", num2, StringComparison.Ordinal);
+		if (num2 >= 0 && endIndex2 >= 0)
 		{
-			// Positions count from 1. Durations are seconds, so 5400 shows as 01:30:00. With P2,
-			// 1800 seconds of a 3600-second meeting shows as 50.00 %.
-			stringBuilder2.Append(text5.Replace("%%PARTICIPANT_POSITION%%", num3.ToString()).Replace("%%PSUMMARY_NAME%%", summaryEntry.Name).Replace("%%PSUMMARY_EMAIL%%", summaryEntry.Email).Replace("%%PSUMMARY_JOINS%%", summaryEntry.Joins.ToString())
-				.Replace("%%PSUMMARY_DURATION%%", TimeSpan.FromSeconds(summaryEntry.Duration).ToString())
-				.Replace("%%PSUMMARY_DURATION_PERCENT%%", ((double)summaryEntry.Duration / (double)repObj.Duration).ToString("P2")));
-			num3++;
+			// The same splitting with the summary markers, which are 29 and 27 characters long.
+			string text5 = text.Substring(num2 + 29, endIndex2 - num2 - 29);
+			string text6 = text.Substring(0, num2);
+			string text7 = text.Substring(endIndex2 + 27);
+			int num3 = 1;
+			StringBuilder stringBuilder2 = new StringBuilder();
+			foreach (SummaryEntry summaryEntry in repObj.Summary)
+			{
+				// Positions count from 1. Durations are seconds, so 5400 shows as 01:30:00. With P2,
+				// 1800 seconds of a 3600-second meeting shows as 50.00 %.
+				stringBuilder2.Append(text5.Replace("%%PARTICIPANT_POSITION%%", num3.ToString()).Replace("%%PSUMMARY_NAME%%", summaryEntry.Name).Replace("%%PSUMMARY_EMAIL%%", summaryEntry.Email).Replace("%%PSUMMARY_JOINS%%", summaryEntry.Joins.ToString())
+					.Replace("%%PSUMMARY_DURATION%%", TimeSpan.FromSeconds(summaryEntry.Duration).ToString())
+					.Replace("%%PSUMMARY_DURATION_PERCENT%%", ((double)summaryEntry.Duration / (double)repObj.Duration).ToString("P2")));
+				num3++;
+			}
+			text = text6 + stringBuilder2 + text7;
 		}
-		text = text6 + stringBuilder2 + text7;
 		XDocument template = SafeXDocument.Parse(text);
 		string dtStart = repObj.MeetingStart;
 		string dtEnd = repObj.MeetingEnd;
