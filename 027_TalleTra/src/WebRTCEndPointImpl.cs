@@ -4,8 +4,8 @@
  * endpoint adopts a call pointer the native side already created and attaches a fresh bridge to
  * it. Hold, SDP delivery, DTMF, text messages and termination pass the stored call pointer to
  * native functions. The nested CallBacks class turns native callbacks into calls on the
- * IWebRTCEndpointHandler; the native call is released by Dispose or the finalizer, the bridge by
- * its own finalizer.
+ * IWebRTCEndpointHandler; the native call and then the bridge are released by Dispose or the
+ * finalizer.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -189,7 +189,7 @@ namespace TalleTra
         private bool disposedValue;
 
         /// <summary>
-        /// Both paths release the native call. The disposing path additionally suppresses the
+        /// Both paths release the native call, then the bridge. The disposing path additionally suppresses the
         /// finalizer, since there are no managed resources to free.
         /// </summary>
         protected virtual void Dispose(bool disposing)
@@ -207,6 +207,9 @@ namespace TalleTra
                     WebRTCEndPoint_Destructor(nativeCall_);
                     nativeCall_ = IntPtr.Zero;
                 }
+
+                // Native listener, only after the call that references it is gone
+                myCallback?.Release();
 
                 disposedValue = true;
             }
@@ -238,8 +241,8 @@ namespace TalleTra
         private class CallBacks
         {
             /// <summary>
-            /// Native listener pointer, handed to MakeCall or setListener and freed by the
-            /// finalizer.
+            /// Native listener pointer, handed to MakeCall or setListener and freed by
+            /// Release.
             /// </summary>
             internal IntPtr nativeObj;
             #region Delegates
@@ -348,6 +351,8 @@ namespace TalleTra
                 nativeObj = WebRTCEndpointHandlerInterop_Constructor
                     (getOffer_, getAnswer_, setAnswer_, hold_, held_, ended_, RequestFailed_
                      , PartyUpdated_, message_arrived_, message_failed_, message_delivered_, SipChatAllowed_, RequestAsyncOffer_, RequestAsyncAnswer_, SIPDialogSetIDUpdatedCallback_, EstablishedCallback_);
+                // The owning endpoint calls Release after its native call is destroyed.
+                GC.SuppressFinalize(this);
             }
 
             /// <summary>
@@ -433,8 +438,20 @@ namespace TalleTra
 
             #region Dispose
             /// <summary>
-            /// Frees the native listener once the bridge is collected, which can happen only after
-            /// its owning endpoint is unreachable.
+            /// Frees the native listener; called by the owning endpoint after its native call.
+            /// </summary>
+            internal void Release()
+            {
+                if (nativeObj != IntPtr.Zero)
+                {
+                    WebRTCEndpointHandlerInterop_Destructor(nativeObj);
+                    nativeObj = IntPtr.Zero;
+                }
+            }
+
+            /// <summary>
+            /// Suppressed in the constructor; the owning endpoint frees the listener through
+            /// Release.
             /// </summary>
             ~CallBacks()
             {
