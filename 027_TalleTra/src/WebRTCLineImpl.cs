@@ -47,6 +47,7 @@ namespace TalleTra
         internal WebRTCLineImpl(WebRTCLineCfg cfg, IWebRTCLineHandler handler)
         {
             myCallBacks = new CallBacks(handler);
+            GC.SuppressFinalize(myCallBacks);
             webRTCLine = WebRTCLine_Constructor(cfg.Server, cfg.Proxy, cfg.User, cfg.AuthUser, cfg.AuthPass, myCallBacks.nativeObj);
         }
         #endregion
@@ -124,6 +125,11 @@ namespace TalleTra
             if (webRTCLine != IntPtr.Zero)
             {
                 WebRTCLine_Destructor(webRTCLine);
+            }
+            // The bridge is finalized only after the native line is gone.
+            if (myCallBacks != null)
+            {
+                GC.ReRegisterForFinalize(myCallBacks);
             }
         }
         #endregion
