@@ -21,10 +21,20 @@ namespace Sollavex.Win32
         return null;
 
       byte[] buf = new byte[sz];
-      Api.GetExtendedUdpTable(
+      var rc = Api.GetExtendedUdpTable(
         buf, ref sz,
         1, 2, 1, 0
       );
+      while(rc == 122)
+      {
+        buf = new byte[sz];
+        rc = Api.GetExtendedUdpTable(
+          buf, ref sz,
+          1, 2, 1, 0
+        );
+      }
+      if(rc != 0)
+        return null;
 
       int n = buf[0] + buf[1] * 256;
       var l = new List<PortOwnerInfo>();
