@@ -110,7 +110,7 @@ namespace TelvoRa.STUN
 
     internal virtual int Write(byte[] dgram, int pos)
     {
-      if(mValue == null || mLength == 0)
+      if(mValue == null)
         return pos;
 
       Udp.NetHelper.WriteN(dgram, pos, 2, mType);
@@ -137,7 +137,7 @@ namespace TelvoRa.STUN
         return new AddressAttr(attr_type, dgram, value_pos);
 
       case ATTR_CHANGE_REQUEST:
-        if(value_pos + 8 > dgram.Length)
+        if(value_pos + 4 > dgram.Length)
           return null;
         return new ChangeReqAttr(attr_type, dgram, value_pos);
 
@@ -178,6 +178,7 @@ namespace TelvoRa.STUN
     {
       mPort = port;
       mAddr = IPAddress.Parse(ip_addr);
+      mValue[1] = 0x01;
     }
 
     internal override int Write(byte[] dgram, int pos)
@@ -217,7 +218,7 @@ namespace TelvoRa.STUN
   public class ChangeReqAttr: Attrib
   {
     public ChangeReqAttr(ushort attr_type, byte[] dgram, int pos):
-      base(attr_type, 8, dgram, pos)
+      base(attr_type, 4, dgram, pos)
     {}
 
     public ChangeReqAttr(bool ip, bool port):
