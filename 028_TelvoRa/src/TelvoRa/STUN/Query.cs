@@ -207,6 +207,7 @@ namespace TelvoRa.STUN
 				// A send error ends the query at once; Process has no case for Failed, so later
 				// calls do nothing.
 				mState = QueryState.Failed;
+				mSktProc.OnReceive -= mSktProc_OnReceive;
 				mFinished.Set ();
 			}
 
@@ -251,6 +252,7 @@ namespace TelvoRa.STUN
 			mSeenAs = m.MappedAddress?.EndPoint;
 			mOtherServerEndpoint = m.ChangedAddress?.EndPoint;
 			mLastRTTime = mReply.Timestamp - mReq.Timestamp;
+			mSktProc.OnReceive -= mSktProc_OnReceive;
 
 			OnUpdate?.Invoke ( this );
 			mFinished.Set ();
@@ -260,6 +262,7 @@ namespace TelvoRa.STUN
 		{
 			// On timeout, RTT holds the time elapsed so far rather than a round trip.
 			mLastRTTime = DateTime.Now - mReq.Timestamp;
+			mSktProc.OnReceive -= mSktProc_OnReceive;
 
 			OnUpdate?.Invoke ( this );
 			mFinished.Set ();
@@ -296,6 +299,8 @@ namespace TelvoRa.STUN
 			// The alternate endpoint stays null until a processed reply supplies one.
 			if ( set_reply_from )
 				mReplyFrom = OtherServerEndpoint;
+			mSktProc.OnReceive -= mSktProc_OnReceive;
+			mSktProc.OnReceive += mSktProc_OnReceive;
 			mFinished.Reset ();
 		}
 
