@@ -170,7 +170,14 @@ namespace TelvoRa.Udp
       if(Interlocked.Exchange(ref disposed, 1) == 1)
         return;
 
-      Stop();
+      try
+      {
+        Stop();
+      }
+      catch(AggregateException)
+      {
+        // the worker has already ended; sockets are still released below
+      }
 
       lock(mReads)
       {
@@ -341,7 +348,7 @@ namespace TelvoRa.Udp
 
     // The input packet queue available externally.
     // Semaphore object holds the total amount of INetPackets in the queue.
-    private readonly Semaphore mInQSema = new Semaphore(0, 1000);
+    private readonly Semaphore mInQSema = new Semaphore(0, int.MaxValue);
   } // SocketProcessor
 
   public sealed class UdpSocket: IDisposable
@@ -392,8 +399,14 @@ namespace TelvoRa.Udp
         var dns_task = Dns.GetHostAddressesAsync(host_or_ip);
         dns_task.Wait();
         var adrs = dns_task.Result;
-        if(adrs.Length >= 1)
-          ip = adrs[0];
+        foreach(var a in adrs)
+        {
+          if(a.AddressFamily == AddressFamily.InterNetwork)
+          {
+            ip = a;
+            break;
+          }
+        }
       }
 
       if(ip == null)
