@@ -328,7 +328,7 @@ namespace _BRIVOLIACloudDBManager
             var res = new HashSet<string>(tenants.ToString().Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
             if (res.FirstOrDefault(x => x.Equals(serviceId, StringComparison.OrdinalIgnoreCase)) != null)
             {
-                res.Remove(serviceId);
+                res.RemoveWhere(x => x.Equals(serviceId, StringComparison.OrdinalIgnoreCase));
             }
             m_platform.IniFileWriteString("General", "tenants", string.Join(" ", res), path);
             m_platform.NotifyMediaServer();
