@@ -171,7 +171,7 @@ namespace _BRIVOLIACloudDBManager
                 int wordstart = 1;
                 if (z.StartsWith("/*", StringComparison.Ordinal))
                 {
-                    multiline_comment = true;
+                    multiline_comment = z.IndexOf("*/", 2, StringComparison.Ordinal) < 0;
                 }
                 else
                 {
