@@ -19,9 +19,8 @@ namespace _BRIVOLIACloudDBManager
         internal string PromptFile = string.Empty;
         internal string Transcription = string.Empty;
         /// <summary>
-        /// Every exception in here, including those from Validate, is caught and dropped, so a bad
-        /// element still yields a Prompt holding whatever fields were set before the failure, with
-        /// empty strings for the rest.
+        /// Every exception in here, including those from Validate, is passed on to the caller, so a
+        /// bad element yields no Prompt.
         /// </summary>
         internal Prompt(XElement node)
         {
@@ -48,6 +47,7 @@ namespace _BRIVOLIACloudDBManager
             }
             catch
             {
+                throw;
             }
         }
         /// <summary>
