@@ -31,9 +31,9 @@ public static class PhoneTemplatesExtensions
         }
 
         string[] keys = _template.CodecPrToCodecs.Keys.ToArray();
-        // The keys are strings, so "10" sorts before "2"; keys 1, 2 and 10 give the first codec of
-        // priorities 1, 10 and 2, in that order.
-        Array.Sort(keys);
+        // The keys are strings, so they are ordered by length and then by character, which puts
+        // numeric keys 1, 2 and 10 in priority order 1, 2 and 10.
+        Array.Sort(keys, (a, b) => a.Length != b.Length ? a.Length.CompareTo(b.Length) : string.CompareOrdinal(a, b));
 
         return keys.Select(key => _template.CodecPrToCodecs[key].First().DisplayText).ToArray();
     }
