@@ -388,8 +388,8 @@ namespace SOLLAVEX.Configuration
 				return ModelInformation?.InterfaceLink?.Replace("%%PHONE_IP%%", ip).Replace("%%PHONE_WEB_PASSWORD%%", phonePassword);
 			}
 			/// <summary>
-			/// fileIndex counts deviceconfig elements that have a filename attribute in document
-			/// order; an index outside that range throws.
+			/// fileIndex counts the first deviceconfig of each device when it has a filename
+			/// attribute, in document order; an index outside that range throws.
 			/// </summary>
 			public string GetDeviceConfig(int fileIndex)
 			{
@@ -403,11 +403,11 @@ namespace SOLLAVEX.Configuration
 				{
 					using (var fstream = new FileStream(_fullPathFilename, FileMode.Open, FileAccess.Read))
 					{
-						return XDocument.Load(fstream)
-							.Descendants("data")
-							.Descendants("device")
-							.Descendants("deviceconfig")
-							.Where(x => x.GetAttribute("filename") != null).ToArray()[fileIndex].Value;
+						return XDocument.Load(fstream).Root
+							.Elements("data")
+							.Elements("device")
+							.Select(x => x.Element("deviceconfig"))
+							.Where(x => x != null && x.Attribute("filename") != null).ToArray()[fileIndex].Value;
 					}
 				}
 			}
