@@ -70,9 +70,9 @@ public class PluginManager : IPluginManager
     {
         lock (_sync)
         {
-            // The key is the argument's file name with its extension kept, compared
+            // The key is the argument's file name without its extension, compared
             // case-sensitively; an unknown name returns an empty string.
-            if (_pluginVersions.TryGetValue(Path.GetFileName(file), out var result))
+            if (_pluginVersions.TryGetValue(Path.GetFileNameWithoutExtension(file), out var result))
             {
                 return result;
             }
