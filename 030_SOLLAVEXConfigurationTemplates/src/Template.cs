@@ -437,7 +437,11 @@ namespace SOLLAVEX.Configuration.Templates
         public void SubscribeToSubfolderChanges(string subfolder, Action action)
         {
             // The same action added twice is stored twice and so invoked twice per change.
-            _eventTable.GetOrAdd(key: subfolder, _ => new List<Action>()).Add(action);
+            var list = _eventTable.GetOrAdd(key: subfolder, _ => new List<Action>());
+            lock (list)
+            {
+                list.Add(action);
+            }
         }
 
         /// <summary> Remove action from the subfolder change notifications. </summary>
@@ -446,7 +450,11 @@ namespace SOLLAVEX.Configuration.Templates
         {
             // Removes one occurrence only; for an unknown subfolder it creates and keeps an empty
             // list.
-            _eventTable.GetOrAdd(subfolder, _ => new List<Action>()).Remove(action);
+            var list = _eventTable.GetOrAdd(subfolder, _ => new List<Action>());
+            lock (list)
+            {
+                list.Remove(action);
+            }
         }
 
         /// <summary>
@@ -485,7 +493,10 @@ namespace SOLLAVEX.Configuration.Templates
         /// </summary>
         public void RemoveFolder(string path)
         {
-            _ = _watchers.TryRemove(path, out _);
+            if (_watchers.TryRemove(path, out var removed))
+            {
+                removed.Watcher?.Dispose();
+            }
         }
 
         /// <summary>
@@ -510,7 +521,12 @@ namespace SOLLAVEX.Configuration.Templates
             // AnyFolderChange.
             if (_eventTable.TryGetValue(subFolder, out var events))
             {
-                foreach (var item in events)
+                Action[] snapshot;
+                lock (events)
+                {
+                    snapshot = events.ToArray();
+                }
+                foreach (var item in snapshot)
                 {
                     item.Invoke();
                 }
