@@ -874,6 +874,10 @@ namespace _BRIVOLIA.Push
             if (escapedFromName.Length > 255)
             {
                 escapedFromName = escapedFromName[..255];
+                if ((escapedFromName.Length - escapedFromName.TrimEnd('\\').Length) % 2 == 1)
+                {
+                    escapedFromName = escapedFromName[..^1];
+                }
             }
             if (nonEscapedFromName.Length > 255)
             {
@@ -884,6 +888,10 @@ namespace _BRIVOLIA.Push
             if (escapedFromNum.Length > 255)
             {
                 escapedFromNum = escapedFromNum[..255];
+                if ((escapedFromNum.Length - escapedFromNum.TrimEnd('\\').Length) % 2 == 1)
+                {
+                    escapedFromNum = escapedFromNum[..^1];
+                }
             }
             if (fromNum.Length > 255)
             {
@@ -1085,7 +1093,7 @@ namespace _BRIVOLIA.Push
             {
                 return PushTask.CutToUTF8Length(s, bytesToCut);
             }
-            return "";
+            return s;
         }
         /// <summary>
         /// Returns an empty list when pushes are blocked for the extension. Otherwise it creates a
