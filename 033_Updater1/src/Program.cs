@@ -178,7 +178,7 @@ namespace Updater1
                     if (!resp.IsSuccessStatusCode)
                         throw new Exception($"Server returned error code {resp.StatusCode}");
 
-                    var len = resp.Content.Headers.ContentLength.Value;
+                    var len = resp.Content.Headers.ContentLength ?? -1;
                     using var from = await resp.Content.ReadAsStreamAsync();
                     if (cursorAvailable)
                         isOK = await DownloadFile(from, DownloadTo, len);
@@ -267,7 +267,7 @@ namespace Updater1
                 }
                 WriteLine("Done");
                 FileInfo fi = new(fileTo);
-                if (fi.Length != expectedLength)
+                if (expectedLength >= 0 && fi.Length != expectedLength)
                 {
                     WriteLine("File downloading was interrupted");
                     return false;
@@ -322,7 +322,7 @@ namespace Updater1
                     bw.Flush();
                 }
                 WriteLine(" Done");
-                if (total != expectedLength)
+                if (expectedLength >= 0 && total != expectedLength)
                 {
                     WriteLine("");
                     WriteLine("File downloading was interrupted");
@@ -379,9 +379,9 @@ namespace Updater1
 
         private static void WriteLine(string msg, params string[] args)
         {
-            Console.WriteLine(msg, args);
+            Console.WriteLine(args.Length == 0 ? msg : string.Format(msg, args));
             _swLog.Write($"{DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fff")}|{Environment.CurrentManagedThreadId:D4}| ");
-            _swLog.WriteLine(msg, args);
+            _swLog.WriteLine(args.Length == 0 ? msg : string.Format(msg, args));
             _swLog.Flush();
         }
     }
