@@ -172,7 +172,7 @@ public static class PhonebookRepository
     }
 
     /// <summary>
-    /// Only tenant entries whose Tag contains foldername are considered, which matches the
+    /// Only tenant entries whose Tag contains [foldername] are considered, which matches the
     /// bracketed folder name that Contact.Import adds; entries from other sources are left alone.
     /// Deletions run before the add/update pass.
     /// </summary>
@@ -188,7 +188,7 @@ public static class PhonebookRepository
         // Entries with a null Tag fail the Contains check and are excluded.
         var tenantPhonebookDictionary =
             tenantPhonebook
-                .Where(x => x.Tag?.Contains(foldername) == true)
+                .Where(x => x.Tag?.Contains($"[{foldername}]") == true)
                 .ToIgnoreNonUniqueDictionary(x => x.Tag);
 
         foreach (var phonebook in tenantPhonebookDictionary.Values)
