@@ -35,7 +35,7 @@ public class PhoneSystemUpdate(ILogger<Update> log) : Update(log), IUpdateType
     public override void ReadLocalVersion(string baseDir, string category, IUpdateHandler? updateService)
     {
         Category = category;
-        LocalVersion = _systemAccessor.PbxVersion.ToString();
+        LocalVersion = _systemAccessor?.PbxVersion.ToString();
     }
 
     public override bool OutOfDate => string.IsNullOrEmpty(LocalVersion) || (VersionStringComparer.CompareStatic(LocalVersion, ServerVersion) < 0);
