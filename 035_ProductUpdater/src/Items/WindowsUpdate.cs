@@ -27,14 +27,14 @@ namespace ProductUpdater.Items
 
         public override Task UpdateAsync(IUpdateHandler updater, CancellationToken cancellationToken)
         {
-            // Runs without being awaited: the returned task completes at once, and InstallUpdate's
-            // outcome and exceptions never reach the caller. The token only stops the task if it
+            // Runs on the thread pool: the returned task completes when InstallUpdate does, and its
+            // outcome and exceptions reach the caller. The token only stops the task if it
             // is cancelled before it starts, and LocalVersion is not changed here.
-            _ = Task.Run(() =>
+            var installTask = Task.Run(() =>
             {
                 _phoneSystemUpdate.InstallUpdate(DownloadLink);
             }, cancellationToken);
-            return Task.CompletedTask;
+            return installTask;
         }
     }
 }
