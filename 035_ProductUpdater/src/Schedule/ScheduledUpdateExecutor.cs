@@ -50,6 +50,7 @@ public class ScheduledUpdateExecutor : IJob
     private readonly IPhoneSystem _phoneSystemAccessor;
     private readonly ITeamsCertificateUpdater _teamsCertificateUpdater;
     private readonly ISbcUpdateService _sbcUpdateService;
+    private PhoneSystemUpdate _notifiedUpdate;
 
     public ScheduledUpdateExecutor(ILogger<ScheduledUpdateExecutor> _logger,
         IUpdateService updateService,
@@ -185,8 +186,7 @@ public class ScheduledUpdateExecutor : IJob
         PhoneSystemUpdate psUpdate = updates.OfType<PhoneSystemUpdate>().FirstOrDefault();
         if (psUpdate != null)
         {
-            // After a successful send, the saved last version makes this second call return before
-            // emailing again.
+            // Execute already handled this update object, so this second call returns at once.
             await SendEmailAboutUpdateIfNeeded(psUpdate);
 
             if (categoriesToCheck.Contains(ScheduleCategory.UpdatesPbx))
@@ -222,6 +222,13 @@ public class ScheduledUpdateExecutor : IJob
         {
             return;
         }
+
+        // The same update object is handled once per run.
+        if (ReferenceEquals(update, _notifiedUpdate))
+        {
+            return;
+        }
+        _notifiedUpdate = update;
         
         var revision = Version.Parse(update.ServerVersion);
         var notificationData = UpdateNotificationData.Read(this._systemAccessor);
@@ -272,7 +279,7 @@ public class ScheduledUpdateExecutor : IJob
                     emailTo);
 
             // The version is saved only after the send succeeds, so a failed send leaves it
-            // unsaved and the next call tries again.
+            // unsaved and the next run tries again.
             notificationData.LastVersion = revision;
             notificationData.Save(this._systemAccessor);
         }
