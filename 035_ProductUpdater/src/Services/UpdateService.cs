@@ -131,6 +131,13 @@ public sealed class UpdateService : IUpdateService, IDisposable
 				}
 				catch (ServerUnreachableException)
 				{
+					try
+					{
+						await Task.WhenAll(updateTasks);
+					}
+					catch
+					{
+					}
 					throw;
 				}
 				catch (Exception ex)
@@ -202,7 +209,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
             }
 
             // Returns the caller's sequence as given, ignored items included; a deferred query
-            // from CheckUpdateAsync is enumerated again by whoever reads it.
+            // is enumerated again by whoever reads it.
             return items;
 		}
 		finally
@@ -228,8 +235,8 @@ public sealed class UpdateService : IUpdateService, IDisposable
 				if (item.Ignore)
 					continue;
 
-				// A TaskCanceledException from an item is swallowed without recording an error; a
-				// cancelled token then stops the loop at the next ThrowIfCancellationRequested.
+				// A TaskCanceledException from a cancelled token stops the loop; any other is logged
+				// and remembered like other failures.
 				try
 				{
 					_logger.LogInformation("Updating {Name}", item.Name);
@@ -242,9 +249,9 @@ public sealed class UpdateService : IUpdateService, IDisposable
 
 					await item.UpdateAsync(updatesHandler.Value, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 				}
-				catch (TaskCanceledException)
+				catch (TaskCanceledException) when (cancellationToken.IsCancellationRequested)
 				{
-
+					throw;
 				}
 				catch (Exception ex)
 				{
@@ -262,11 +269,12 @@ public sealed class UpdateService : IUpdateService, IDisposable
 
 	public async Task<IEnumerable<IUpdate>> CheckUpdateAsync(CancellationToken cancellationToken, params IUpdateSource[] updateSource)
 	{
-		// The filters are deferred, so Any and UpdateAsync each re-run them over the built list.
+		// The filtered list is built once, so Any and UpdateAsync see the same items.
 		// Passing false to IsAllowedForAutoUpdate keeps only items allowed for automatic updates.
 		IEnumerable<IUpdate> allowedByDate = (await BuildListForUpdateAsync(cancellationToken, updateSource))
 			.Where(x => x.IsAllowedForAutoUpdate(false))
-			.Where(x => x.OutOfDate);
+			.Where(x => x.OutOfDate)
+			.ToList();
 
 		return allowedByDate.Any() ? await UpdateAsync(allowedByDate, cancellationToken) : Array.Empty<IUpdate>();
 	}
