@@ -32,8 +32,8 @@ public class VersionStringComparer : IComparer<string>
 		{
 			try
 			{
-				// If a segment fails to parse before any difference is found, the result is -1.
-				// For example, 17.0.5.31.SP0 compared with 17.0.5.31.SP1 gives -1 in either order.
+				// If a segment fails to parse before any difference is found, the segments are compared as ordinal strings.
+				// For example, 17.0.5.31.SP0 compared with 17.0.5.31.SP1 gives -1, and 1 in the reverse order.
 				int xInt = i < xSplit.Length ? int.Parse(xSplit[i], CultureInfo.InvariantCulture) : 0;
 				int yInt = i < ySplit.Length ? int.Parse(ySplit[i], CultureInfo.InvariantCulture) : 0;
 
@@ -43,7 +43,8 @@ public class VersionStringComparer : IComparer<string>
 			catch
 			{
 				// Not a int value, comparing is done only on new format
-				return -1;
+				int cmp = string.CompareOrdinal(i < xSplit.Length ? xSplit[i] : "0", i < ySplit.Length ? ySplit[i] : "0");
+				if (cmp != 0) return cmp > 0 ? 1 : -1;
 			}
 		}
 
