@@ -55,8 +55,10 @@ internal class VersionTypeService : IVersionTypeService
 			catch (Exception ex)
 			{
 				_logger.LogWarning(ex, "Unknown exception");
-				// The null returned on error is cached like any other result, so a failed lookup
-				// is not retried until the hour expires.
+				// The entry expires at once on error, so the null is not kept and the next call
+				// tries the lookup again.
+				entry.AbsoluteExpirationRelativeToNow = null;
+				entry.AbsoluteExpiration = DateTimeOffset.UtcNow;
 				return null;
 			}
 		});
