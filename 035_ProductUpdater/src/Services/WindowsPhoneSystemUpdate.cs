@@ -62,7 +62,7 @@ public class WindowsPhoneSystemUpdate : IUpdateFinalizer
 			// UseShellExecute starts the updater through the OS shell instead of as a direct child
 			// process.
 			ProcessStartInfo psi = new(_updaterFilename, link) { UseShellExecute = true };
-            Process proc = Process.Start(psi)!;
+            using Process proc = Process.Start(psi)!;
 
             proc.WaitForExit();
 			if (proc.ExitCode != 0)
