@@ -80,32 +80,36 @@ namespace McuRouter
 			{
 				MyLog.Debug("Adding new request to {0}: {1} {2}", queueName, apiCommand.Command, apiCommand.Url);
 
-				if (Queues == null)
+				Task<bool> sent;
+				lock (queueListLock)
 				{
-					Queues = new SortedDictionary<string, BufferBlock<ApiCommand>>();
-				}
-
-				if (TasksLoop == null)
-				{
-					TasksLoop = new SortedDictionary<string, Task>();
-				}
-
-				if (!Queues.ContainsKey(queueName))
-				{
-					lock (queueListLock)
+					if (Queues == null)
 					{
-						Queues[queueName] = new BufferBlock<ApiCommand>();
+						Queues = new SortedDictionary<string, BufferBlock<ApiCommand>>();
+					}
+
+					if (TasksLoop == null)
+					{
+						TasksLoop = new SortedDictionary<string, Task>();
+					}
+
+					if (!Queues.TryGetValue(queueName, out var block))
+					{
+						block = new BufferBlock<ApiCommand>();
+						Queues[queueName] = block;
 						// The loop gets the block itself, so it keeps holding that block even
 						// after the name is removed from Queues.
-						TasksLoop[queueName] = Task.Run(() => MainLoopAsync(Queues[queueName], queueName));
+						TasksLoop[queueName] = Task.Run(() => MainLoopAsync(block, queueName));
 						MyLog.Info("Created Queue {0}", queueName);
 					}
-				}
 
-				MyLog.Debug("Added to queue {0} waiting={1}", queueName, Queues[queueName].Count);
-				// An unbounded BufferBlock accepts at once, so Append returns without waiting for
-				// the command to be sent.
-				await Queues[queueName].SendAsync(apiCommand);
+					MyLog.Debug("Added to queue {0} waiting={1}", queueName, block.Count);
+					// An unbounded BufferBlock accepts at once, so Append returns without waiting for
+					// the command to be sent. Offered under the lock, the command never reaches a
+					// block that the loop or Clear completes and removes.
+					sent = block.SendAsync(apiCommand);
+				}
+				await sent;
 			}
 			else
 			{
@@ -186,10 +190,10 @@ namespace McuRouter
 						// Removes the queue once it is drained, or after a successful SendStatus
 						// even with commands waiting; the loop then breaks, so it never sends
 						// those commands. A later Append with the same name makes a fresh queue.
-						if (queue.Count == 0 || (reply.Result && cmd.Command == ApiCommandType.SendStatus))
+						lock (queueListLock)
 						{
 							// Server is back we can remove the queue, race condition check
-							lock (queueListLock)
+							if (queue.Count == 0 || (reply.Result && cmd.Command == ApiCommandType.SendStatus))
 							{
 								MyLog.Info("Removing Queue {0} containing {1} elements", queueName, queue.Count);
 								queue.Complete();
