@@ -101,6 +101,10 @@ public static class ApiRequestSender
             {
                 MyLog.Debug("Timeout Aborted");
             }
+            catch (AggregateException)
+            {
+                MyLog.Debug("Timeout Aborted");
+            }
 
             TimeoutTask = null;
         }
