@@ -166,6 +166,8 @@ public static partial class CMUtils
         // Upper-casing lets lowercase ids match RXFacilityId: five groups of five letters or
         // digits joined by dashes, 29 characters in all.
         facilityId = facilityId?.ToUpperInvariant();
+        if (facilityId == null)
+            return false;
         var match = RXFacilityId().Match(facilityId);
         return match.Success;
     }
@@ -469,8 +471,9 @@ public static partial class CMUtils
         DateTime? v = def;
         try
         {
-            // def is kept only when the cast throws.
-            v = (DateTime?)jo[name];
+            // def is kept when the property is missing or the cast throws.
+            if (jo.Property(name) != null)
+                v = (DateTime?)jo[name];
         }
         catch
         {
