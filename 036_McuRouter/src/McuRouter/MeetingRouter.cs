@@ -33,7 +33,7 @@ namespace McuRouter
             var m = JObject.Parse(MeetingObj.Serialize(MeetingObject));
             // Stored as text rather than a child object, so readers must parse this field a second
             // time.
-            m["pollingobj"] = PollingObject.ToString(Newtonsoft.Json.Formatting.None);
+            m["pollingobj"] = PollingObject?.ToString(Newtonsoft.Json.Formatting.None);
         
             var name = ((string)m["organizer"]["name"]).Trim();
             if (string.IsNullOrEmpty(name)) name = "Organizer"; // This is for outlook, it doesn't like empty names
