@@ -35,7 +35,11 @@ public partial class Security
     // This one is the most restrictive. Use it whenever you think you can (and nobody will kill you)
     [GeneratedRegex("[^a-z0-9._\\-]", RegexOptions.IgnoreCase)]
     private static partial Regex SanitizeParanoid();
-    [GeneratedRegex("/[^a-z0-9_.\\-@]/")]
+    /// <summary>
+    /// Strips what an unquoted address can't hold (spaces, double quotes, brackets, commas...)
+    /// and keeps the other characters an address may have before the @, such as + and '.
+    /// </summary>
+    [GeneratedRegex("[^a-z0-9_.\\-@+!#$%&'*/=?^`{|}~]", RegexOptions.IgnoreCase)]
     private static partial Regex SanitizeEmail();
     [GeneratedRegex(@"[^a-z0-9._:\-]", RegexOptions.IgnoreCase)]
     private static partial Regex RXSimpleHost();
