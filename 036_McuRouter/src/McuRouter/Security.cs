@@ -61,7 +61,7 @@ namespace McuRouter
             {
                 if (v == null) return null;
                 v = v.ToLowerInvariant();
-                if (v.Substring(0, 4) != "http")
+                if (!v.StartsWith("http", StringComparison.Ordinal))
                     v = "http://" + v;
                 return (new Uri(v)).ToString();
             }
