@@ -80,7 +80,7 @@ namespace Integration.Exchange
 
             var time = cdm.Replace(" ", "");
    
-            if (string.IsNullOrEmpty(time) || !Regex.Match(time, "^[0-9][0-9][0-9][0-9]$").Success)
+            if (string.IsNullOrEmpty(time) || !Regex.Match(time, "^([01][0-9]|2[0-3])[0-5][0-9]$").Success)
             {
                 logger.LogInformation("CDM_EX_TIME is empty or in invalid format, no recurring sync started. Required format is hhmm");
                 return;
