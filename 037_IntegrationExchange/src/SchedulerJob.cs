@@ -124,7 +124,7 @@ namespace Integration.Exchange
                     {
                         foreach (var phone in phoneBookEntriesDN)
                         {
-                            if ((phone.Tag != string.Empty) && (!emails.Any(mail => { return phone.Tag.Contains(mail); })))
+                            if (!string.IsNullOrEmpty(phone.Tag) && (!emails.Any(mail => { return phone.Tag.Contains(mail); })))
                             {
                                 phone.Delete();
                             }
