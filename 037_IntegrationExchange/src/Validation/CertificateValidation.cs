@@ -22,7 +22,7 @@ namespace Integration.Exchange.Validation
             }
 
             // If there are errors in the certificate chain, look at each error to determine the cause.
-            if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+            if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors)
             {
                 if (chain != null && chain.ChainStatus != null && certificate != null)
                 {
@@ -40,6 +40,10 @@ namespace Integration.Exchange.Validation
                             return false;
                         }
                     }
+                }
+                else
+                {
+                    return false;
                 }
 
                 // When processing reaches this line, the only errors in the certificate chain are 
