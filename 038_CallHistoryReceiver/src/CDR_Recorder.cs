@@ -242,7 +242,16 @@ namespace CallHistoryReceiver
                         }
                         break;
                     case "CDR_STRING":
-                        UpdateFormat(p.Value);
+                        try
+                        {
+                            UpdateFormat(p.Value);
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Error("[CDR] Failed to parse CDR_STRING: {0}", ex.ToString());
+                            _format_param = "";
+                            _splitted_format = null;
+                        }
                         break;
                     case "BILLINGROUNDUP":
                         _roundToMinutes = p.Value == "1";
@@ -289,11 +298,13 @@ namespace CallHistoryReceiver
         internal void WriteCDR(int callDBId, List<CDR> cdrList, List<CDR> missedCDRlist)
         {
             // Avoid empty chains
-            if (cdrList.Count + missedCDRlist.Count < 1)
+            if (cdrList.Count < 1)
             {
                 Log.Warn("[CDR] no segments in call");
                 return;
             }
+            lock (this)
+            {
             // Check if feature is disabled
             if (_writer == null || _splitted_format == null || _splitted_format.Length < 2)
             {
@@ -368,6 +379,7 @@ namespace CallHistoryReceiver
             }
             // Flush and close
             _writer.FlushAndClose();
+            }
         }
 
 
