@@ -283,14 +283,13 @@ namespace CallHistoryReceiver
 				switch (para.Name)
 				{
 				// Deleting the address stops listening by setting the port to 0, while the address
-				// value itself is kept. Unlike a change, this path shuts down and disposes the
-				// socket directly instead of calling Listener.Close.
+				// value itself is kept. Like a change, this path calls Listener.Close, which shuts
+				// down and disposes the socket.
 				case "CHR_LISTEN_IP":
 					if (_listener != null)
 					{
 						_listener.OnAcceptedConnection -= _listener_OnAcceptedConnection;
-						_listener.Socket.Shutdown(SocketShutdown.Both);
-						_listener.Socket.Dispose();
+						_listener.Close();
 						_listener = null;
 					}
 					_port = 0;
@@ -299,13 +298,12 @@ namespace CallHistoryReceiver
 				case "CHR_LISTEN_PORT":
 				{
 					int deletedPort = 0;
-					if (int.TryParse(para.Value, out deletedPort) && deletedPort != _port)
+					if (int.TryParse(para.Value, out deletedPort) && deletedPort == _port)
 					{
 						if (_listener != null)
 						{
 							_listener.OnAcceptedConnection -= _listener_OnAcceptedConnection;
-							_listener.Socket.Shutdown(SocketShutdown.Both);
-							_listener.Socket.Dispose();
+							_listener.Close();
 							_listener = null;
 						}
 						Log.Info("Listening port (" + _port + ") is deleted from configuration. Stop listening");
@@ -332,7 +330,7 @@ namespace CallHistoryReceiver
 		/// for up to 1 second, then flushes finished calls to the parser. An exception in a pass is
 		/// logged and the loop continues with the next pass.
 		/// </summary>
-		private async void WorkerMethod()
+		private void WorkerMethod()
 		{
             Log.Info("Worker thread started");
             while (!_stopEvent.WaitOne(0))
@@ -410,7 +408,7 @@ namespace CallHistoryReceiver
                         // Processing runs outside the locks, so packets keep being merged
                         // meanwhile. The unbound recordings are passed as a new list, and the
                         // recordings ProcessData returns become the next unbound list.
-                        var ue = await _parser.ProcessData(callListFinished, cdrListFinished, recListFinished, partyChangedListFinished, attendedTransferListFinished, [.. unboundRecList], pickupListFinished);
+                        var ue = _parser.ProcessData(callListFinished, cdrListFinished, recListFinished, partyChangedListFinished, attendedTransferListFinished, [.. unboundRecList], pickupListFinished).GetAwaiter().GetResult();
                         lock (callList) lock (cdrList) lock (recList) lock (partyChangedList) lock (attendedTransferList)
                                 {
                                     // Removal uses the snapshot rather than the IsFinished flag,
