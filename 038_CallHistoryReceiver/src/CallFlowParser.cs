@@ -1904,7 +1904,8 @@ namespace CallHistoryReceiver
             if (!String.IsNullOrEmpty(caller.origin_dial))
             {
                 foreach (var item in _DialCodes)
-                    if (caller.origin_dial.StartsWith(item.Prefix, StringComparison.Ordinal))
+                    if (!String.IsNullOrEmpty(item.Prefix) &&
+                        caller.origin_dial.StartsWith(item.Prefix, StringComparison.Ordinal))
                     {
                         partyInfo.DN = "SPEC";
                         partyInfo.CallerNumber = item.DNName;
