@@ -153,9 +153,10 @@ namespace CallHistoryReceiver {
               pms._wait_dur = pms._talk_dur;
           }
         } else if (segm._type == CallSegment.Type.Talking) {
-          pms._talk_dur += segm._ended_at - segm._started_at;
+          TimeSpan talk_dur = segm._ended_at - segm._started_at;
+          pms._talk_dur += talk_dur;
           if (segm._part_dst != null && segm._part_dst._info.DNType == EndpointType.MyPhoneAppDevice)
-            pms._wait_dur += pms._talk_dur;
+            pms._wait_dur = (pms._wait_dur ?? TimeSpan.Zero) + talk_dur;
         }
       }
       rps.UnionWith(_parts.Values.Where(x => x._info.PartyType == ePartyType.BargeIn));
