@@ -783,7 +783,7 @@ namespace CallHistoryReceiver.Metadata
                 $"TerminatedPrtID={{{(TerminatedPartyId ?? "").PadRight(12)}}}; " +
                 $"SrcDNType={{{(SourceDNType ?? EndpointType.Unknown).ToString().PadRight(11)}}}; " +
                 $"DstDNType={{{(DestDNType ?? EndpointType.Unknown).ToString().PadRight(11)}}}; " +
-                $"ActPrtID={{{ActPartyId ?? "".PadRight(12)}}}; " +
+                $"ActPrtID={{{(ActPartyId ?? "").PadRight(12)}}}; " +
                 $"ActCallerNum={{{(ActCallerNumber ?? "").PadRight(10)}}}; " +
                 $"ActDN={{{(ActDN ?? "").PadRight(10)}}}; " +
                 $"ActDNType={{{(ActDNType ?? EndpointType.Unknown).ToString().PadRight(11)}}}; "
