@@ -310,8 +310,8 @@ namespace CallHistoryReceiver.Metadata
                                     filteredCDRItemsOrderedBySegmentId.Where(cdrItem => cdrItem.TerminatedReasonId is (ulong)FailCode.CalleeAbsentTransfer).ForEach(cdrItem => { cdrItem.TerminatedReasonId = (ulong?)FailCode.UserTerminated; cdrItem.TerminatedReason = FailCode.UserTerminated.ToString(); cdrItem.IsModified = true; });
                                     cdrItemsAll.Where(cdrItem => cdrItem.CallId == sp.Item1 && cdrItem.TerminatedReasonId is (ulong)FailCode.CalleeAbsentTransfer).ForEach(cdrItem => { cdrItem.TerminatedReasonId = (ulong?)FailCode.UserTerminated; cdrItem.TerminatedReason = FailCode.UserTerminated.ToString(); cdrItem.IsModified = true; });
 
-                                    recListFinished.Where(r => r.SegmentId == nextCDR.SegmentId).ForEach(r => r.SetDBRecordForUpdate(cdr.SegmentId));
-                                    unboundRecListFinished.Where(r => r.SegmentId == nextCDR.SegmentId).ForEach(r => r.SetDBRecordForUpdate(cdr.SegmentId));
+                                    recListFinished.Where(r => r.SegmentId == cdr.SegmentId).ForEach(r => r.SetDBRecordForUpdate(nextCDR.SegmentId));
+                                    unboundRecListFinished.Where(r => r.SegmentId == cdr.SegmentId).ForEach(r => r.SetDBRecordForUpdate(nextCDR.SegmentId));
 
                                     // No clone is placed here, so the successor object itself
                                     // stays in its slot and becomes the cdr of the next step.
@@ -343,8 +343,8 @@ namespace CallHistoryReceiver.Metadata
                                     
                                     cdrItemsAll.Where(cdrItem => cdrItem.CallId == sp.Item1 && cdrItem.TerminatedReasonId is (ulong)FailCode.CalleeAbsentTransfer).ForEach(cdrItem => { cdrItem.TerminatedReasonId = (ulong?)FailCode.UserTerminated; cdrItem.TerminatedReason = FailCode.UserTerminated.ToString(); cdrItem.IsModified = true; });
 
-                                    recListFinished.Where(r => r.SegmentId == nextCDR.SegmentId).ForEach(r => r.SetDBRecordForUpdate(cdr.SegmentId));
-                                    unboundRecListFinished.Where(r => r.SegmentId == nextCDR.SegmentId).ForEach(r => r.SetDBRecordForUpdate(cdr.SegmentId));
+                                    recListFinished.Where(r => r.SegmentId == cdr.SegmentId).ForEach(r => r.SetDBRecordForUpdate(nextCDR.SegmentId));
+                                    unboundRecListFinished.Where(r => r.SegmentId == cdr.SegmentId).ForEach(r => r.SetDBRecordForUpdate(nextCDR.SegmentId));
 
                                     cdr.IsDeleted = true;
                                 }
@@ -449,8 +449,8 @@ namespace CallHistoryReceiver.Metadata
                         {
                             // This branch handles Ok-led groups of three or more. Ok pairs are
                             // absorbed into the earlier segment and carried forward by clone. The
-                            // other branches fold cdr into its successor, while recordings go from
-                            // the successor's segment id to cdr's.
+                            // other branches fold cdr into its successor, and recordings go from
+                            // cdr's segment id to the successor's.
                             for (int cdrIndex = 0; cdrIndex < filteredCDRItemsOrderedBySegmentId.Count; cdrIndex++)
                             {
                                 CDR cdr = filteredCDRItemsOrderedBySegmentId[cdrIndex];
@@ -523,8 +523,8 @@ namespace CallHistoryReceiver.Metadata
                                     filteredCDRItemsOrderedBySegmentId.Where(cdrItem => cdrItem.TerminatedReasonId is (ulong)FailCode.CalleeAbsentTransfer).ForEach(cdrItem => { cdrItem.TerminatedReasonId = (ulong?)FailCode.UserTerminated; cdrItem.TerminatedReason = FailCode.UserTerminated.ToString(); cdrItem.IsModified = true; });
                                     cdrItemsAll.Where(cdrItem => cdrItem.CallId == sp.Item1 && cdrItem.TerminatedReasonId is (ulong)FailCode.CalleeAbsentTransfer).ForEach(cdrItem => { cdrItem.TerminatedReasonId = (ulong?)FailCode.UserTerminated; cdrItem.TerminatedReason = FailCode.UserTerminated.ToString(); cdrItem.IsModified = true; });
 
-                                    recListFinished.Where(r => r.SegmentId == nextCDR.SegmentId).ForEach(r => r.SetDBRecordForUpdate(cdr.SegmentId));
-                                    unboundRecListFinished.Where(r => r.SegmentId == nextCDR.SegmentId).ForEach(r => r.SetDBRecordForUpdate(cdr.SegmentId));
+                                    recListFinished.Where(r => r.SegmentId == cdr.SegmentId).ForEach(r => r.SetDBRecordForUpdate(nextCDR.SegmentId));
+                                    unboundRecListFinished.Where(r => r.SegmentId == cdr.SegmentId).ForEach(r => r.SetDBRecordForUpdate(nextCDR.SegmentId));
 
                                     cdr.IsDeleted = true;
                                     continue;
@@ -546,8 +546,8 @@ namespace CallHistoryReceiver.Metadata
                                     filteredCDRItemsOrderedBySegmentId.Where(cdrItem => cdrItem.TerminatedReasonId is (ulong)FailCode.CalleeAbsentTransfer).ForEach(cdrItem => { cdrItem.TerminatedReasonId = (ulong?)FailCode.UserTerminated; cdrItem.TerminatedReason = FailCode.UserTerminated.ToString(); cdrItem.IsModified = true; });
                                     cdrItemsAll.Where(cdrItem => cdrItem.CallId == sp.Item1 && cdrItem.TerminatedReasonId is (ulong)FailCode.CalleeAbsentTransfer).ForEach(cdrItem => { cdrItem.TerminatedReasonId = (ulong?)FailCode.UserTerminated; cdrItem.TerminatedReason = FailCode.UserTerminated.ToString(); cdrItem.IsModified = true; });
 
-                                    recListFinished.Where(r => r.SegmentId == nextCDR.SegmentId).ForEach(r => r.SetDBRecordForUpdate(cdr.SegmentId));
-                                    unboundRecListFinished.Where(r => r.SegmentId == nextCDR.SegmentId).ForEach(r => r.SetDBRecordForUpdate(cdr.SegmentId));
+                                    recListFinished.Where(r => r.SegmentId == cdr.SegmentId).ForEach(r => r.SetDBRecordForUpdate(nextCDR.SegmentId));
+                                    unboundRecListFinished.Where(r => r.SegmentId == cdr.SegmentId).ForEach(r => r.SetDBRecordForUpdate(nextCDR.SegmentId));
 
                                     cdr.IsDeleted = true;
                                 }
@@ -569,8 +569,8 @@ namespace CallHistoryReceiver.Metadata
                                     filteredCDRItemsOrderedBySegmentId.Where(cdrItem => cdrItem.TerminatedReasonId is (ulong)FailCode.CalleeAbsentTransfer).ForEach(cdrItem => { cdrItem.TerminatedReasonId = (ulong?)FailCode.UserTerminated; cdrItem.TerminatedReason = FailCode.UserTerminated.ToString(); cdrItem.IsModified = true; });
                                     cdrItemsAll.Where(cdrItem => cdrItem.CallId == sp.Item1 && cdrItem.TerminatedReasonId is (ulong)FailCode.CalleeAbsentTransfer).ForEach(cdrItem => { cdrItem.TerminatedReasonId = (ulong?)FailCode.UserTerminated; cdrItem.TerminatedReason = FailCode.UserTerminated.ToString(); cdrItem.IsModified = true; });
 
-                                    recListFinished.Where(r => r.SegmentId == nextCDR.SegmentId).ForEach(r => r.SetDBRecordForUpdate(cdr.SegmentId));
-                                    unboundRecListFinished.Where(r => r.SegmentId == nextCDR.SegmentId).ForEach(r => r.SetDBRecordForUpdate(cdr.SegmentId));
+                                    recListFinished.Where(r => r.SegmentId == cdr.SegmentId).ForEach(r => r.SetDBRecordForUpdate(nextCDR.SegmentId));
+                                    unboundRecListFinished.Where(r => r.SegmentId == cdr.SegmentId).ForEach(r => r.SetDBRecordForUpdate(nextCDR.SegmentId));
 
                                     cdr.IsDeleted = true;
                                     
@@ -594,8 +594,8 @@ namespace CallHistoryReceiver.Metadata
                                     filteredCDRItemsOrderedBySegmentId.Where(cdrItem => cdrItem.TerminatedReasonId is (ulong)FailCode.CalleeAbsentTransfer).ForEach(cdrItem => { cdrItem.TerminatedReasonId = (ulong?)FailCode.UserTerminated; cdrItem.TerminatedReason = FailCode.UserTerminated.ToString(); cdrItem.IsModified = true; });
                                     cdrItemsAll.Where(cdrItem => cdrItem.CallId == sp.Item1 && cdrItem.TerminatedReasonId is (ulong)FailCode.CalleeAbsentTransfer).ForEach(cdrItem => { cdrItem.TerminatedReasonId = (ulong?)FailCode.UserTerminated; cdrItem.TerminatedReason = FailCode.UserTerminated.ToString(); cdrItem.IsModified = true; });
 
-                                    recListFinished.Where(r => r.SegmentId == nextCDR.SegmentId).ForEach(r => r.SetDBRecordForUpdate(cdr.SegmentId));
-                                    unboundRecListFinished.Where(r => r.SegmentId == nextCDR.SegmentId).ForEach(r => r.SetDBRecordForUpdate(cdr.SegmentId));
+                                    recListFinished.Where(r => r.SegmentId == cdr.SegmentId).ForEach(r => r.SetDBRecordForUpdate(nextCDR.SegmentId));
+                                    unboundRecListFinished.Where(r => r.SegmentId == cdr.SegmentId).ForEach(r => r.SetDBRecordForUpdate(nextCDR.SegmentId));
 
                                     cdr.IsDeleted = true;
                                 }
@@ -690,8 +690,7 @@ namespace CallHistoryReceiver.Metadata
                                     var unboundRecListFinishedSegmentIdToSet = unboundRecListFinished.Where(r => r.SegmentId == nextCDR.SegmentId);
                                     unboundRecListFinishedSegmentIdToSet.ForEach(r => r.SetDBRecordForUpdate(firstCDR.SegmentId));
 
-                                    nextCDR = firstCDR.Clone();
-                                    firstCDR.IsDeleted = true;
+                                    nextCDR.IsDeleted = true;
                                 }
                             }
                         }
@@ -701,9 +700,10 @@ namespace CallHistoryReceiver.Metadata
                 // Group cleanup runs even for empty groups. Every deleted record, from this group
                 // or an earlier one, leaves the shared list here.
                 cdrItemsAll.RemoveAll(c => c.IsDeleted == true);
-                // Working-list items flagged IsModified are then appended. Objects that live only
-                // in the working list reach cdrItemsAll through this step alone.
-                cdrItemsAll.AddRange(filteredCDRItemsOrderedBySegmentId.Where(c => c.IsModified == true));
+                // Working-list items flagged IsModified, not deleted and not already in cdrItemsAll
+                // are then appended. Objects that live only in the working list reach cdrItemsAll
+                // through this step alone.
+                cdrItemsAll.AddRange(filteredCDRItemsOrderedBySegmentId.Where(c => c.IsModified == true && c.IsDeleted != true && !cdrItemsAll.Contains(c)).ToList());
             });
         }
     }
