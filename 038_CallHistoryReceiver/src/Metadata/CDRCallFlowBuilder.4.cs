@@ -1,7 +1,7 @@
 /*
  * Groups call detail records into chains and links each chain's recordings, storing the links in a
  * list shared by all instances. FirstPassMethod converts every record's times to UTC and takes
- * each record with no SegmentId as the start of a chain. TraverseForwardAndBackward walks from
+ * each record with a SegmentId as the start of a chain. TraverseForwardAndBackward walks from
  * that start through transfer, forward and answered-elsewhere hops. The chain is logged, every
  * member gets the start's SegmentId, and LinkRecordings hands the chain's recordings to a handler
  * chosen by how many there are. Every link is added through AddRecordingLink and can be read back
@@ -24,7 +24,7 @@ namespace CallHistoryReceiver.Metadata
         
         /// <summary>
         /// Changes the passed CDRs in place: their times and their SegmentId. A chain is built for
-        /// each record that had no SegmentId at entry, and its recordings are linked before the
+        /// each record that had a SegmentId at entry, and its recordings are linked before the
         /// next chain starts.
         /// </summary>
         private void FirstPassMethod(List<CDR> cdrs, List<Recording> recordings)
@@ -42,7 +42,7 @@ namespace CallHistoryReceiver.Metadata
 
             // ToList takes a snapshot, so the SegmentId writes made further down do not change
             // which records this loop visits.
-            var sortedCdrs = cdrs.Where(cdr => !cdr.SegmentId.HasValue).ToList();
+            var sortedCdrs = cdrs.Where(cdr => cdr.SegmentId.HasValue).ToList();
             
             foreach (var firstCDR in sortedCdrs)
             {
@@ -57,11 +57,11 @@ namespace CallHistoryReceiver.Metadata
                 _logger.Log(LogLevel.INFO, $"Transaction Chain L{firstCDR.DisplayId} is {string.Join(" -> ", currentChain.Select(cdr => "L" + cdr.DisplayId))}");
                 
                 // Every member of the chain, the first CDR included, ends up with the same
-                // SegmentId, which here is null.
-                firstCDR.SegmentId = null;
+                // SegmentId, the one the first CDR had.
+                var chainSegmentId = firstCDR.SegmentId;
                 foreach (CDR chainedCdr in currentChain)
                 {
-                    chainedCdr.SegmentId = firstCDR.SegmentId;
+                    chainedCdr.SegmentId = chainSegmentId;
                 }
 
                 // Runs once per chain, right after that chain's SegmentIds are set.
