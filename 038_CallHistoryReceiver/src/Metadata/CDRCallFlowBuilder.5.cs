@@ -40,10 +40,12 @@ public partial class CDRCallFlowBuilder
         // its reported reason first.
         cdrItemsAll.ForEach(cdr =>
         {
-            // Records with one of these ids go through the per-reason branches below. A record
+            // Records with one of these ids go through the per-reason branches below; reasons 19
+            // and 14 do so only when the record has a creator. A record
             // with any other id is handled only when it has no CreatedFromSegmentId, so a child
             // record with an unlisted reason leaves this pass unchanged.
-            if (cdr.TerminatedReasonId is 34 or 35 or 36 or 37 or 38 or 39 or 40 or 41 or 42 or 19 or 14 or 9 or 13)
+            if (cdr.TerminatedReasonId is 34 or 35 or 36 or 37 or 38 or 39 or 40 or 41 or 42 or 9 or 13 ||
+                ((cdr.TerminatedReasonId is 19 or 14) && cdr.CreatedFromSegmentId.HasValue))
             {
                 // IsDeleted is also set during this pass, for merged ghost segments and for
                 // children absorbed into their parent, so such a record is not processed again
@@ -56,11 +58,13 @@ public partial class CDRCallFlowBuilder
                 // termination time, and for the other reasons its start time. Example: a reason 9
                 // child started at 10:00:05 sets its creator's answered and terminated times to
                 // 10:00:05.
+                var createdFromWasUnanswered = false;
                 if (cdr.CreatedFromSegmentId.HasValue)
                 {
                     var createdFromCDR = cdrItemsAll.FirstOrDefault(x => x.SegmentId == cdr.CreatedFromSegmentId);
                     if (createdFromCDR != null)
                     {
+                        createdFromWasUnanswered = createdFromCDR.AnsweredDateTime == null;
                         if (cdr.TerminatedReasonId == 34)
                         {
                             createdFromCDR.AnsweredDateTime = cdr.TerminatedDateTime;
@@ -778,7 +782,7 @@ public partial class CDRCallFlowBuilder
                 {
                     var createdFromParentCDR = cdrItemsAll.FirstOrDefault(x => x.SegmentId == cdr.CreatedFromSegmentId);
 
-                    if (createdFromParentCDR != null && createdFromParentCDR.AnsweredDateTime == null)
+                    if (createdFromParentCDR != null && createdFromWasUnanswered)
                     {
                         createdFromParentCDR.AnsweredDateTime = cdr.StartedDateTime;
                         createdFromParentCDR.TerminatedDateTime = cdr.StartedDateTime;
