@@ -205,7 +205,7 @@ public class CDRCallFlowBuilder
 					cdr.DestBillingGroup = tuple2.Item4;
 					if (cdr.TerminatedDateTime.HasValue)
 					{
-						TimeSpan timeSpan2 = cdr.TerminatedDateTime.Value - cdr.StartedDateTime.Value;
+						TimeSpan timeSpan2 = cdr.TerminatedDateTime.Value - cdr.AnsweredDateTime.Value;
 						double num2 = Math.Abs(timeSpan2.TotalSeconds / 60.0 * tuple2.Item5);
 						cdr.DestBillingCost = num2;
 						cdr.DestBillingDuration = timeSpan2;
@@ -453,10 +453,10 @@ public class CDRCallFlowBuilder
 				if (cdr.SubIndex > 0)
 				{
 					CDR previousCDR = (from l in cdrListFinished
-						where l.SourcePartyId == cdr.SourcePartyId && l.SubIndex <= cdr.SubIndex && l.SegmentId >= party.StartSegmentId && l.SegmentId <= party.StopSegmentId
+						where l.SourcePartyId == cdr.SourcePartyId && l.SubIndex < cdr.SubIndex && l.SegmentId >= party.StartSegmentId && l.SegmentId <= party.StopSegmentId
 						orderby l.SubIndex descending
-						select l).First();
-					if (previousCDR.DestDNType == EndpointType.Queue || previousCDR.DestDNType == EndpointType.RingGroup)
+						select l).FirstOrDefault();
+					if (previousCDR != null && (previousCDR.DestDNType == EndpointType.Queue || previousCDR.DestDNType == EndpointType.RingGroup))
 					{
 						cdr.SourceDN = previousCDR.DestDN;
 						cdr.SourceDNType = previousCDR.DestDNType;
