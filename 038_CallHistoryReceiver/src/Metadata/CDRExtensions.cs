@@ -71,7 +71,7 @@ namespace CallHistoryReceiver.Metadata
                     }
                 }
 
-                cdr.IsQueueOrRingGroupCall = true;
+                cdr.IsQueueOrRingGroupCall = isQueueOrRingGroupCall;
 
                 cdr.SetVia(afterCDR.DestDN, afterCDR.DestDNType);
 
