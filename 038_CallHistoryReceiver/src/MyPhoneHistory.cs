@@ -492,7 +492,7 @@ namespace CallHistoryReceiver
                         // recent state of the call.
                         this_in._mph.IsRingGroupCall = bRingGroup;
                         this_in._mph.IsQueueCall = bRequeued;
-                        if (this_in._opponent == null)
+                        if (this_in._opponent == null && cs._part_src != null)
                         {
                             this_in.SetOpponent(cs, cs._part_src);
                             if (cs._type == CallSegment.Type.Ringing)
