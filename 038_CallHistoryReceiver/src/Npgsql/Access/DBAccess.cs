@@ -51,6 +51,12 @@ namespace Npgsql.Access
         {
             if (_db_conn == null || _db_conn.State.HasFlag(System.Data.ConnectionState.Open) == false)
             {
+                if (_db_conn != null)
+                {
+                    _curr_transact = null;
+                    await _db_conn.DisposeAsync();
+                    _db_conn = null;
+                }
                 if (!await OpenConnection())
                     return false;
                 else
