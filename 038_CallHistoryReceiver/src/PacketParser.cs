@@ -642,10 +642,10 @@ namespace CallHistoryReceiver
             // termination reason id.
             result.CDRs = cdrList
                 .Where(l => l.TerminatedDateTime.HasValue && l.SourceDN != null && !l.IsDeleted && l.TerminatedReasonId.HasValue).ToList();
-            // Unfinished output is every other undeleted record that has a termination reason id
-            // and whose segment has no finished record.
+            // Unfinished output is every other undeleted record that is still in progress or has
+            // a termination reason id, and whose segment has no finished record.
             result.UnfinishedCDRs = cdrList
-                .Where(l => !result.CDRs.Any(cdr => cdr.SegmentId == l.SegmentId) && !l.IsDeleted && l.TerminatedReasonId.HasValue).ToList();
+                .Where(l => !result.CDRs.Any(cdr => cdr.SegmentId == l.SegmentId) && !l.IsDeleted && (!l.TerminatedDateTime.HasValue || l.TerminatedReasonId.HasValue)).ToList();
             // Recordings holds every recording, the unbound ones included. A recording is unbound
             // when no finished record has its segment id. With no finished records, All over an
             // empty list is true, so every recording is unbound.
