@@ -201,7 +201,7 @@ namespace CallHistoryReceiver
                     return;
                 }
             }
-            _events.Add(evt);
+            _events.Insert(0, evt);
         }
         internal bool Process(CallFlowParser parser)
         {
@@ -268,14 +268,16 @@ namespace CallHistoryReceiver
                             }
                             break;
                         case CHEventState.State.Recording:
+                            OnRecording(evt, parser);
                             break;
                         default:
                             Log.Error("Unknown event: {0}", evt.GetFullString());
                             break;
                     }
                 }
-                catch
+                catch (Exception e)
                 {
+                    Log.Exception(e);
                     keepEvent = true;
                 }
                 if (!keepEvent)
