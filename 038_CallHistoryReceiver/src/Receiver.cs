@@ -88,7 +88,7 @@ internal class Receiver : SocketWrapper
                 _len_pos = 0;
                 // The header holds the body length, little-endian; the 4 header bytes are added.
                 // For example, header bytes 10, 1, 0, 0 give 4 + 10 + 256 = 270.
-                int nBufferSize = 4 + _len_buf[0] + _len_buf[1] * 256 + _len_buf[2] * 65536 + _len_buf[3] * 16777216;
+                long nBufferSize = 4L + _len_buf[0] + _len_buf[1] * 256L + _len_buf[2] * 65536L + _len_buf[3] * 16777216L;
                 // The limit of 1048576 bytes includes the header; a larger length drops the
                 // connection rather than allocating the buffer.
                 if (nBufferSize > 1048576)  // 1M
@@ -103,6 +103,12 @@ internal class Receiver : SocketWrapper
                 _current_buffer = new byte[nBufferSize];
                 _len_buf.CopyTo(_current_buffer, 0);
                 _current_pos = 4;
+
+                if (_current_pos == nBufferSize)
+                {
+                    callOnPacketReceived();
+                    return;
+                }
 
                 // The body is read in this same call only if bytes are already waiting; otherwise
                 // the next readiness event continues it.
