@@ -2,7 +2,7 @@
  * Rebuilds the Begin/End asynchronous pattern for socket receive and listener accept on top of the
  * task-based methods. Each Begin call creates a TaskCompletionSource that carries the caller's
  * state and copies the outcome of the underlying task into it. It then invokes the callback with
- * that task. The matching End call casts the IAsyncResult back to the task and reads Result.
+ * that task. The matching End call casts the IAsyncResult back to the task and reads its result.
  */
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -37,9 +37,9 @@ internal static class SocketExtensions
 
     internal static int EndReceive(this Socket sock, IAsyncResult result)
     {
-        // Result blocks until completion and rethrows a failure wrapped in an AggregateException.
+        // GetResult blocks until completion and rethrows a failure as the original exception.
         var task = (Task<int>)result;
-        return task.Result;
+        return task.GetAwaiter().GetResult();
     }
 
     internal static IAsyncResult BeginAcceptSocket(this TcpListener sock, AsyncCallback callback, object state)
@@ -65,6 +65,6 @@ internal static class SocketExtensions
     internal static Socket EndAcceptSocket(this TcpListener sock, IAsyncResult asyncResult)
     {
         var task = (Task<Socket>)asyncResult;
-        return task.Result;
+        return task.GetAwaiter().GetResult();
     }
 }
