@@ -34,8 +34,16 @@ internal class UsernameTokenExpiry : IDisposable
     {
         // Each call wraps the shared source in a new change token, and all of them fire together
         // when that source is cancelled.
-        return new CancellationChangeToken(_usernameToExpire.GetOrAdd(username, _ => new CancellationTokenSource())
-                                                            .Token);
+        try
+        {
+            return new CancellationChangeToken(_usernameToExpire.GetOrAdd(username, _ => new CancellationTokenSource())
+                                                                .Token);
+        }
+        catch (ObjectDisposedException)
+        {
+            // The source was cancelled and disposed after lookup, so hand out an already-cancelled token.
+            return new CancellationChangeToken(new CancellationToken(true));
+        }
     }
 
     public void InvalidateUsername(string username)
