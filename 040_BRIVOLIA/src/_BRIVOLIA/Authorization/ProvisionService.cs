@@ -38,7 +38,7 @@ public class ProvisionService(IPhoneSystem phoneSystem, IOneTimeProvisionService
 				break;
 		}
 
-		if (args != null)
+		if (args != null && args.Count != 0)
 		{
 			phoneSystem.InvokeCommand("reboot-phone", args!);
 		}
@@ -242,10 +242,10 @@ public class ProvisionService(IPhoneSystem phoneSystem, IOneTimeProvisionService
 		// Devices lacking the Restart capability bit are refused without sending a command.
 		if ((device.Capabilities & CfgNetworkDeviceCapabilities.CanBeRebooted) == 0)
 		{
-			logger.LogWarning("Device {This} cannot be rebooted", this);
+			logger.LogWarning("Device {This} cannot be rebooted", device);
 			return Task.FromResult(false);
 		}
-		logger.LogInformation("Rebooting device {This}", this);
+		logger.LogInformation("Rebooting device {This}", device);
 
 		// The work is synchronous, and the returned task is already completed.
 		return Task.FromResult(RebootBySipCommand(device));
@@ -306,7 +306,7 @@ public class ProvisionService(IPhoneSystem phoneSystem, IOneTimeProvisionService
 
 	private bool RebootBySipCommand(SIPDevice device)
 	{
-		if (device.TemplateInfo != null)
+		if (device.TemplateInfo != null && device.RegistrarRecord != null)
 		{
 			var args = GetRebootCommandArgs(device.TemplateInfo, device.PhoneDevice, device.RegistrarRecord);
 			// An empty argument set is treated like null, so nothing is sent.
