@@ -129,9 +129,9 @@ namespace Updater2
         }
 
         /// <summary>
-        /// After a successful copy, only the top-level files of To are deleted before the base
-        /// class copies the backups back; after a failed copy nothing is deleted first. A missing
-        /// To is recreated.
+        /// After a successful copy, the files of To and of its non-excluded subfolders are deleted
+        /// before the base class copies the backups back; after a failed copy nothing is deleted
+        /// first. A missing To is recreated.
         /// </summary>
         public override void Rollback()
         {
@@ -149,6 +149,11 @@ namespace Updater2
                         }
                         catch { }
                     }
+
+                    foreach (string dir in Directory.GetDirectories(To))
+                    {
+                        DeleteFilesRec(dir);
+                    }
                 }
             }
             else
@@ -157,6 +162,28 @@ namespace Updater2
             }
 
             base.Rollback();
+        }
+
+        private void DeleteFilesRec(string path)
+        {
+            if (_excludeSubDir(path))
+            {
+                return;
+            }
+
+            foreach (string file in Directory.GetFiles(path))
+            {
+                try
+                {
+                    File.Delete(file);
+                }
+                catch { }
+            }
+
+            foreach (string dir in Directory.GetDirectories(path))
+            {
+                DeleteFilesRec(dir);
+            }
         }
     }
 }
