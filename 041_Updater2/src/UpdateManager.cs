@@ -513,15 +513,20 @@ internal class UpdateManager : TasksProcessor
         // The target is the first subdirectory listed under Interface\provisioning when BuildTasks
         // runs. Directory.GetDirectories throws if the provisioning folder itself is missing, so
         // the whole build stops before any step runs.
-        var task17 = new CopyFilesTask(this,
-            Path.Combine(UpdatesFolder, "AppData", "Data", "Http", "provsubdir"),
-            Directory.GetDirectories(Path.Combine(instanceProgramData, "Data", "Http", "Interface", "provisioning")).FirstOrDefault()!)
+        // When there is no subdirectory yet, the step is not queued.
+        var provSubDir = Directory.GetDirectories(Path.Combine(instanceProgramData, "Data", "Http", "Interface", "provisioning")).FirstOrDefault();
+        if (provSubDir != null)
         {
-            // The rollback copy is filed under the package folder name provsubdir, not under the
-            // real subdirectory name.
-            RollbackFolder = Path.Combine(backupLocationInstance1, "Data", "Http", "provsubdir")
-        };
-        _tasks.Add(task17);
+            var task17 = new CopyFilesTask(this,
+                Path.Combine(UpdatesFolder, "AppData", "Data", "Http", "provsubdir"),
+                provSubDir)
+            {
+                // The rollback copy is filed under the package folder name provsubdir, not under the
+                // real subdirectory name.
+                RollbackFolder = Path.Combine(backupLocationInstance1, "Data", "Http", "provsubdir")
+            };
+            _tasks.Add(task17);
+        }
 
         // Queued after the provsubdir copy, so the instance webroot folder is removed late in the
         // instance sequence.
