@@ -87,8 +87,8 @@ internal class Updater
             }
 
             // In an unquoted PathName such as C:\a.exe -x, ".exe" is found at index 4 and
-            // Substring(0, 8) keeps C:\a.exe. The search is ordinal and therefore case-sensitive.
-            var num = text.IndexOf(".exe", StringComparison.Ordinal);
+            // Substring(0, 8) keeps C:\a.exe. The search is ordinal and ignores case.
+            var num = text.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
             return Path.GetFullPath(text.Substring(0, num + 4));
         }
 
