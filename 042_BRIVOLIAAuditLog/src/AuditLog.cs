@@ -52,6 +52,7 @@ public class AuditLog : BackgroundService, IAuditLog
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         logger.LogInformation("Auditor started");
+        while (!stoppingToken.IsCancellationRequested)
         try
         {
             // Returns false once the writer is completed and throws when stoppingToken fires; the
@@ -59,8 +60,8 @@ public class AuditLog : BackgroundService, IAuditLog
             while (await WorkQueue.Reader.WaitToReadAsync(stoppingToken))
             {
                 // The connection and command are disposed at the end of each pass. Opening and
-                // preparing ignore stoppingToken, and an exception here leaves the loop through
-                // the outer catch.
+                // preparing ignore stoppingToken, and an exception here ends this pass through
+                // the outer catch, which logs it and starts again.
                 using var conn = await dbDataSource.OpenConnectionAsync(CancellationToken.None);
                 var sql = "INSERT INTO audit_log(user_name,ip,action,object_type,object_name,prev_data,new_data) VALUES (:user,:ip,:action,:type,:name,:prevData,:newData) RETURNING id";
                 using var cmd = new NpgsqlCommand(sql, conn);
@@ -89,9 +90,17 @@ public class AuditLog : BackgroundService, IAuditLog
                     }
                 }
             }
+            break;
         }
-        catch
+        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
         {
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex, "[AuditLog] Writer failed; retrying");
+            // Waits before the next pass so that an unreachable database is not retried in a
+            // tight loop; a stop ends the wait at once.
+            await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(5), stoppingToken));
         }
         logger.LogInformation("Auditor exited");
     }
