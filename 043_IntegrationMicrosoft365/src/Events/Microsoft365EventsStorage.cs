@@ -348,8 +348,8 @@ public sealed class Microsoft365EventsStorage : IMicrosoft365EventsStorage, IDis
     /// </summary>
     public void Dispose()
     {
-        RemoveAllActionFromDictionary();
         _splitterBlock.Complete();
+        _ = _splitterBlock.Completion.ContinueWith(_ => RemoveAllActionFromDictionary(), TaskScheduler.Default);
     }
 
     private void RemoveAllActionFromDictionary()
