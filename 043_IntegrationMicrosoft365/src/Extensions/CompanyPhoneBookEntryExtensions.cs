@@ -75,9 +75,11 @@ public static class CompanyPhoneBookEntryExtensions
         }
 
         var split = phoneBookEntrycontact.Tag.Split('[');
+        var sharedMailboxEnd = split[1].IndexOf(']');
 
-        // Text between the first '[' and the following ']', lowercased, so abc[Box]; gives box.
-        return split[1][..split[1].IndexOf(']')].ToLowerInvariant();
+        // Text between the first '[' and the following ']', lowercased, so abc[Box]; gives box; a
+        // tag with no ']' after the '[' gives null.
+        return sharedMailboxEnd < 0 ? null : split[1][..sharedMailboxEnd].ToLowerInvariant();
     }
 
     public static bool IsMicrosoft365CompanyEntryOfSharedMailBox(this PhoneBookEntry contact, string email)
@@ -97,11 +99,12 @@ public static class CompanyPhoneBookEntryExtensions
             return false;
         }
 
-        // This is a substring match, not an equality test. The searched text runs from the first
-        // '[' to any next '[', including the closing ']' and ';'.
+        // An exact comparison that ignores case. The compared text runs from the first '[' to the
+        // following ']'.
         var sharedMailboxStr = contact.Tag.Split('[')[1];
+        var sharedMailboxEnd = sharedMailboxStr.IndexOf(']');
 
-        if (sharedMailboxStr.Contains(email, StringComparison.OrdinalIgnoreCase))
+        if (sharedMailboxEnd >= 0 && string.Equals(sharedMailboxStr[..sharedMailboxEnd], email, StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
@@ -122,10 +125,15 @@ public static class CompanyPhoneBookEntryExtensions
         }
 
         var split = contact.Tag.Split('[');
-        var sharedMailbox = split[1][..split[1].IndexOf(']')].ToLowerInvariant();
+        var sharedMailboxEnd = split[1].IndexOf(']');
+        if (sharedMailboxEnd < 0)
+        {
+            return false;
+        }
 
-        // An exact comparison that ignores case, unlike the substring test in the single-address
-        // overload.
+        var sharedMailbox = split[1][..sharedMailboxEnd].ToLowerInvariant();
+
+        // An exact comparison that ignores case, as in the single-address overload.
         if (emails.Select(x => x.ToLowerInvariant()).Contains(sharedMailbox))
         {
             return true;
