@@ -221,8 +221,8 @@ namespace Integration.Microsoft365
         /// <inheritdoc/>
         public async Task GetEventsAsync(string upn, DateTimeOffset fromTime, DateTimeOffset toTime, Action<Event> callback, CancellationToken token)
         {
-            // The "s" pattern writes the offset's own clock time as yyyy-MM-ddTHH:mm:ss and drops
-            // the offset itself, so both bounds are sent without a zone.
+            // Both bounds are converted to UTC first; the "s" pattern then writes them as
+            // yyyy-MM-ddTHH:mm:ss without a zone.
             const string dateTimeFormat = "s";
 
             try
@@ -233,8 +233,8 @@ namespace Integration.Microsoft365
                 .CalendarView
                 .GetAsync(config =>
                 {
-                    config.QueryParameters.StartDateTime = fromTime.ToString(dateTimeFormat);
-                    config.QueryParameters.EndDateTime = toTime.ToString(dateTimeFormat);
+                    config.QueryParameters.StartDateTime = fromTime.UtcDateTime.ToString(dateTimeFormat);
+                    config.QueryParameters.EndDateTime = toTime.UtcDateTime.ToString(dateTimeFormat);
                     config.QueryParameters.Top = PageSize;
                     config.QueryParameters.Select = EventSelectFields;
                 }, token);
@@ -457,7 +457,7 @@ namespace Integration.Microsoft365
                 }
 
                 // Second request, for the binary content of the same 120x120 photo.
-                var fileStream = await _client.Users[id].Photos[PhotoSizeId120].Content.GetAsync();
+                using var fileStream = await _client.Users[id].Photos[PhotoSizeId120].Content.GetAsync();
                 if (fileStream != null)
                 {
                     newFullPhotoName.Append(mediaEtag);
@@ -481,13 +481,6 @@ namespace Integration.Microsoft365
                         File.Delete(Path.Combine(path, newFullPhotoName.ToString()));
                     }
 
-                    // The previous photo is deleted by its full stored name, extension included,
-                    // so only the newest image stays in the folder.
-                    if (!string.IsNullOrEmpty(photoName) && File.Exists(Path.Combine(path, photoName)))
-                    {
-                        File.Delete(Path.Combine(path, photoName));
-                    }
-
                     var fileName = Path.Combine(path, newFullPhotoName.ToString());
                     // IsSuccessful and NewName are set only after CopyTo returns; NewName holds
                     // the bare file name, without the folder.
@@ -496,6 +489,13 @@ namespace Integration.Microsoft365
                         fileStream.CopyTo(outputFileStream);
                         result.IsSuccessful = true;
                         result.NewName = newFullPhotoName.ToString();
+                    }
+
+                    // The previous photo is deleted by its full stored name, extension included,
+                    // so only the newest image stays in the folder.
+                    if (!string.IsNullOrEmpty(photoName) && photoName != newFullPhotoName.ToString() && File.Exists(Path.Combine(path, photoName)))
+                    {
+                        File.Delete(Path.Combine(path, photoName));
                     }
 
                     _logger.LogDebug("Photo for user {Id} is downloaded and saved to {Filename}.", id, fileName);
