@@ -161,20 +161,20 @@ namespace Integration.Microsoft365
             if (e.EntityName == "DN" &&
                 e.ConfObject is Extension extension)
             {
-                // Forgetting the number means later events for it are ignored until the service
-                // restarts.
+                // Forgetting the number means a later insert for it is treated as a new extension
+                // and synced.
                 extensionToConfig.Remove(extension.Number);
             }
         }
 
         private void PhoneSystem_Updated(object sender, NotificationEventArgs e)
         {
-            // Only numbers recorded at start and not deleted since are tracked; an inserted
-            // extension whose number is not in the dictionary is ignored.
+            // A number not in the dictionary, such as a newly inserted extension, has no stored
+            // string, so it is treated as changed and posted.
             if (e.EntityName == "DN" &&
-                e.ConfObject is Extension extension &&
-                extensionToConfig.TryGetValue(extension.Number, out var currentHash))
+                e.ConfObject is Extension extension)
             {
+                extensionToConfig.TryGetValue(extension.Number, out var currentHash);
                 var newHash = GetExtensionHash(extension);
                 // Post returns false once the block has completed; the stored string is then left
                 // unchanged, so a later event for the same change can post again.
