@@ -26,13 +26,13 @@ public static class Microsoft365SyncPersonalContacts
     {
         logger.LogTrace("About to synchronize personal contacts of {EmailAddress}", extension.EmailAddress);
 
+        var newContactsToCreate = new List<PhoneBookEntry>();
         try
         {
             // Holds both changed existing entries and newly filled entries, so a single save call
             // covers updates and creations.
             var contactsToSaveBackToPBX = new List<PhoneBookEntry>();
             var contactsToDeleteFromPBX = new List<PhoneBookEntry>();
-            var newContactsToCreate = new List<PhoneBookEntry>();
             var updatedContacts = 0;
             var deletedContacts = 0;
             var createdContacts = 0;
@@ -116,9 +116,6 @@ public static class Microsoft365SyncPersonalContacts
                 "PBX personal contacts synchronization info for {EmailAddress}, created {Created}, updated {Updated}, deleted {Deleted}",
                 extension.EmailAddress, createdContacts, updatedContacts, deletedContacts);
 
-            // New entries are released only after both batch calls have finished.
-            foreach (var pb in newContactsToCreate)
-                pb.Dispose();
         }
         catch (Exception e)
         {
@@ -126,6 +123,12 @@ public static class Microsoft365SyncPersonalContacts
             // extensions can go on.
             logger.LogError("Error synchronize personal contacts of {EmailAddress}: {Message}", extension.EmailAddress,
                 e.Message);
+        }
+        finally
+        {
+            // New entries are released after both batch calls have finished, or after a failure.
+            foreach (var pb in newContactsToCreate)
+                pb.Dispose();
         }
     }
 
