@@ -42,9 +42,9 @@ namespace _BRIVOLIA.BackupRestore.Helpers
 		/// </summary>
 		BackupFolders CreateFolders(string cfgPath, bool supportInfo)
 		{
-			// Starts as the provisioning path and becomes the Recordings folder; a non-empty
-			// CALLRECORDSROOT parameter replaces it.
-			string _path3 = System.IO.Path.Combine(cfgPath, "Data", "Http", "Interface", "provisioning");
+			// Starts as the Recordings folder under Data; a non-empty CALLRECORDSROOT parameter
+			// replaces it.
+			string _path3 = System.IO.Path.Combine(cfgPath, "Data", "Recordings");
 			// The ".." makes this a sibling of cfgPath, for example cfgPath "/x/Instance1" gives
 			// "/x/Data/Http/wwwroot", whose user_images subfolder holds profile pictures.
 			string _userimages_path = System.IO.Path.GetFullPath(System.IO.Path.Combine(cfgPath, "..", "Data", "Http", "wwwroot"));
