@@ -692,12 +692,9 @@ namespace _BRIVOLIA.QueueManager
             lock (_calls)
             {
                 uniqTicketIDs = new HashSet<string>(_calls.Select(x => x.TicketId));
-            }
-            // Counts distinct ticket ids including the new call: queued tickets A, A and B give 2,
-            // so an arrival with ticket B keeps 2, while an arrival with C gives 3.
-            curr_calls = uniqTicketIDs.Count + (uniqTicketIDs.Contains(incall.TicketId) ? 0 : 1);
-            lock (_calls)
-            {
+                // Counts distinct ticket ids including the new call: queued tickets A, A and B give 2,
+                // so an arrival with ticket B keeps 2, while an arrival with C gives 3.
+                curr_calls = uniqTicketIDs.Count + (uniqTicketIDs.Contains(incall.TicketId) ? 0 : 1);
                 _calls.Add(call);
             }
             call.Initialize(taken_out: false);
