@@ -27,6 +27,7 @@ namespace _BRIVOLIA.QueueManager
         private Func<IDbWriter> _dbWriter;
 
         private readonly Dictionary<int, Agent> _agents;
+        private readonly object _createAgentLock = new();
         private readonly Dictionary<int, CallsQ> _queues;
 
         public Globals(AllQueueCalls queueCalls, PollingCallList callList, ILoggerFactory loggerFactory, IOmCallsManager omCallsManager, IPhoneSystem phoneSystem, Func<IQCfgMgr> cfgMgr, IScheduler scheduler, IPollProcessor pollProcessor, Func<IDbWriter> dbWriter)
@@ -52,12 +53,19 @@ namespace _BRIVOLIA.QueueManager
             if (ag != null)
                 return ag;
 
-            ag = new Agent(_loggerFactory, _phoneSystem, this, _cfgMgr(), _scheduler, agdn);
-            // Add requires the key to be absent; the lookup above normally returns the existing
-            // agent instead.
-            lock (_agents)
+            // Creations are serialised by their own lock, so a second caller finds the first
+            // one's agent. _agents is not held while the agent is built: its monitor subscribes
+            // to registration changes, whose callbacks look agents up under that lock.
+            lock (_createAgentLock)
             {
-                _agents.Add(ag.UID, ag);
+                ag = Agent(aguid);
+                if (ag != null)
+                    return ag;
+                ag = new Agent(_loggerFactory, _phoneSystem, this, _cfgMgr(), _scheduler, agdn);
+                lock (_agents)
+                {
+                    _agents.Add(ag.UID, ag);
+                }
             }
             // Initialize runs after registration and outside the lock, so Agent() can already find
             // the agent while it initialises.
