@@ -553,6 +553,8 @@ namespace _BRIVOLIA.QueueManager
             catch(Exception ex)
             {
                 LogMessages.Exception(logger, $"IncomingCall.Transfer({number}). {ToString()}", ex);
+                _dialingGuard?.Cancel();
+                _dialingGuard = null;
                 // A failure to send the request is reported through OnTransferFailed and returns
                 // false, while IsDNA stays set.
                 OnTransferFailed?.Invoke(this, new Failure(480, "Unavailable. Transfer initiation failure"));
