@@ -242,8 +242,8 @@ namespace _BRIVOLIA.QueueManager
                                         // call is routed directly.
                                         var reason_destinationPrompt = reason switch
                                         {
-                                            CallControlAPI.DivertReason.NightTime => (q.OfficeHoursRoutePrompt, q.OfficeHoursRoutePromptEnabled),
-                                            CallControlAPI.DivertReason.OfficeTime => (q.OutOfOfficeHoursRoutePrompt, q.OutOfOfficeHoursRoutePromptEnabled),
+                                            CallControlAPI.DivertReason.NightTime => (q.OutOfOfficeHoursRoutePrompt, q.OutOfOfficeHoursRoutePromptEnabled),
+                                            CallControlAPI.DivertReason.OfficeTime => (q.OfficeHoursRoutePrompt, q.OfficeHoursRoutePromptEnabled),
                                             CallControlAPI.DivertReason.BreakTime => (q.BreakTimeRoutePrompt, q.BreakTimeRoutePromptEnabled),
                                             CallControlAPI.DivertReason.Holiday => (q.HolidaysRoutePrompt, q.HolidaysRoutePromptEnabled),
                                             _ => ((string)null, false)
