@@ -228,7 +228,7 @@ namespace _BRIVOLIA.QueueManager
               PollingCall pc = _qc.OwnerQueue.MakePollingCall(_qc, qa);
               if (pc == null)
               {
-                return;
+                continue;
               }
               logger.LogTrace("New polling call is created {Data}", pc);
               // The call is listed even when StartCall returns false. Only agents whose call
