@@ -165,13 +165,13 @@ namespace _BRIVOLIA.QueueManager
 
             // The returned flag is separate from theHoliday. A Group is on holiday when its
             // current override is ForceHoliday, or when a holiday was found and the override is
-            // PreferWork. Any Extension returns true. Other DNs use the found holiday alone when
-            // they have no primary group, and otherwise apply the Group rule to that group. For
+            // PreferWork. Extensions and other DNs use the found holiday alone when they have no
+            // primary group, and otherwise apply the Group rule to that group. For
             // example, a Group under PreferWork with no holiday found returns false.
             return dn switch
             {
                 Group g => g.GetCurrentHoursModeOverride(dnTime) == GroupHoursMode.ForceHoliday || (theHoliday is not null && g.GetCurrentHoursModeOverride(dnTime) == GroupHoursMode.PreferWork),
-                Extension => true, //extension chose to respect group overrides - so we do not trust its own rules if group rule is different
+                Extension => (group == null && theHoliday is not null) || (group is not null && (group.GetCurrentHoursModeOverride(dnTime) == GroupHoursMode.ForceHoliday || (theHoliday is not null && group.GetCurrentHoursModeOverride(dnTime) == GroupHoursMode.PreferWork))), //extension chose to respect group overrides - so we do not trust its own rules if group rule is different
                 { } => (group == null && theHoliday is not null) || (group is not null && (group.GetCurrentHoursModeOverride(dnTime) == GroupHoursMode.ForceHoliday || (theHoliday is not null && group.GetCurrentHoursModeOverride(dnTime) == GroupHoursMode.PreferWork)))
             };
         }
