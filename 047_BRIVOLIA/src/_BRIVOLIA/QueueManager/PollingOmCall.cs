@@ -144,7 +144,7 @@ public class PollingOmCall
         {
 			// Termination happens only when no connection left belongs to the dialed number.
 			// _terminated makes sure OnTerminated and RemoveFromPolling run only once.
-			if (!_connections.Any(x=> x.Value.DN.Number == DialedNumber)) // no connection to the dialed number left
+			if (!_connections.Any(x=> x.Value.DN?.Number == DialedNumber)) // no connection to the dialed number left
 			{ 
 				_terminated = true;
 				if (_established)
