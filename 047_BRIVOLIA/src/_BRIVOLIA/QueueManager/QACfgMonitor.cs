@@ -126,7 +126,7 @@ namespace _BRIVOLIA.QueueManager
                     var new_stat = logged;
                     // A queue-level logout always wins over the global or forced login.
                     if (qa.QueueStatus == QueueStatusType.qsLoggedOut) new_stat = false;
-                    _log_stats.Add(qa.Queue.ID, new_stat);
+                    _log_stats[qa.Queue.ID] = new_stat;
                 }
 
                 var agent = globals.Agent(_agent_uid);
