@@ -62,7 +62,7 @@ namespace _BRIVOLIA.QueueManager
             this.Agent = agent;
             // Drops the reference when the shared agent is deleted, which turns the forwarding
             // members below into no-ops.
-            agent.OnDeleted = () => this.Agent = null;
+            agent.OnDeleted += () => this.Agent = null;
             this.AgentId = agent.UID;
             this.QueueId = cq.UID;
             this.QNumber = cq.Number;
