@@ -27,9 +27,13 @@ public class Waiter
 
     internal bool Wait()
     {
-        WaitHandle[] wait_hadles = _handles.ToArray();
-        _handles.Clear();
-        _handles.Add(_cancelEvent);
+        WaitHandle[] wait_hadles;
+        lock (_handles)
+        {
+            wait_hadles = _handles.ToArray();
+            _handles.Clear();
+            _handles.Add(_cancelEvent);
+        }
         // Values too large for an int fall back to 10 s.
         if (WaitTime >= int.MaxValue)
         {
