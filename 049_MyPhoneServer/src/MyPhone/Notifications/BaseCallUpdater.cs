@@ -66,6 +66,11 @@ namespace MyPhone.Notifications
                     if (op == Operation.Deleted)
                     {
                         increment = CallCollection.Remove(ac.ID);
+                        if (notregistered.TryGetValue(ac.CallID, out var pending))
+                        {
+                            pending.Remove(ac.ID);
+                            if (pending.Count == 0) notregistered.Remove(ac.CallID);
+                        }
                     }
                     else if (theCall != null && theCall.Participants.Contains(Id))
                     {
