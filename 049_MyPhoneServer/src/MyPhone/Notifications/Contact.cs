@@ -465,7 +465,7 @@ namespace MyPhone.Notifications
 
 		public bool MatchByBusinessFax(string val)
 		{
-			return val != "" && AddressNumberOrData7.Contains(val);
+			return val != "" && CleanNumber(AddressNumberOrData7).Contains(val);
 		}
 
 		/// <summary>
@@ -520,23 +520,23 @@ namespace MyPhone.Notifications
 			if (val.Length < minLen)
 				return false;
 
-			// Only the first cached number at least minLen long is tried, and its result is final.
+			// Every cached number at least minLen long is tried, and any match returns true.
 			// With minLen 6, a value of "0015550102030" against a number of "5550102030" compares
 			// "102030" and "102030", so it returns true.
-			if (this._normalNumber.Length >= minLen)
-				return MatchXDigits(val, this._normalNumber, minLen);
+			if (this._normalNumber.Length >= minLen && MatchXDigits(val, this._normalNumber, minLen))
+				return true;
 
-			if (this._normalAddressNumberOrData0.Length >= minLen)
-				return MatchXDigits(val, this._normalAddressNumberOrData0, minLen);
+			if (this._normalAddressNumberOrData0.Length >= minLen && MatchXDigits(val, this._normalAddressNumberOrData0, minLen))
+				return true;
 
-			if (this._normalAddressNumberOrData1.Length >= minLen)
-				return MatchXDigits(val, this._normalAddressNumberOrData1, minLen);
+			if (this._normalAddressNumberOrData1.Length >= minLen && MatchXDigits(val, this._normalAddressNumberOrData1, minLen))
+				return true;
 
-			if (this._normalAddressNumberOrData3.Length >= minLen)
-				return MatchXDigits(val, this._normalAddressNumberOrData3, minLen);
+			if (this._normalAddressNumberOrData3.Length >= minLen && MatchXDigits(val, this._normalAddressNumberOrData3, minLen))
+				return true;
 
-			if (this._normalAddressNumberOrData4.Length >= minLen)
-				return MatchXDigits(val, this._normalAddressNumberOrData4, minLen);
+			if (this._normalAddressNumberOrData4.Length >= minLen && MatchXDigits(val, this._normalAddressNumberOrData4, minLen))
+				return true;
 
 			return false;
 		}
