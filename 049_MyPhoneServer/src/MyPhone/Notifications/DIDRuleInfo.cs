@@ -51,8 +51,8 @@ namespace MyPhone.Notifications
             // off. CalledAtSpecifiedTime is set on the line above, so .Value cannot be null here.
             CalledOutOfSpecifiedTime = (ActiveHoursType == HoursType.AllHours && CalledAtSpecifiedTime.Value) || (ddest.AlterDestinationDuringOutOfOfficeHours && dn.Equals(ddest.OutOfOfficeHoursDestination.Internal));
             // Holidays follow the out-of-hours result unless the rule switches destination during
-            // holidays, in which case this is always false.
-            CalledOnHolidays = CalledOutOfSpecifiedTime.Value && !ddest.AlterDestinationDuringHolidays;
+            // holidays, in which case this is true when this DN is the holiday destination.
+            CalledOnHolidays = ddest.AlterDestinationDuringHolidays ? dn.Equals(ddest.HolidaysDestination.Internal) : CalledOutOfSpecifiedTime.Value;
         }
 
         public DIDRuleInfo()
