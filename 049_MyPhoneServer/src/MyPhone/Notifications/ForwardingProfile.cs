@@ -353,10 +353,10 @@ namespace MyPhone.Notifications
                 var p2 = new ForwardingProfile(p, ext);
 
                 Items.Add(p2);
-                // Configured profiles are keyed by p.GetHashCode(). JoinTool looks up stored
+                // Configured profiles are keyed by their Id. JoinTool looks up stored
                 // entries in TheList by the new item's Id, so these keys decide which stored entry
                 // each profile is matched with.
-                TheList[p.GetHashCode()] = p2;
+                TheList[p2.Id.Value] = p2;
             }
 
             var p3 = new ForwardingProfile(ext, "Exceptions");
