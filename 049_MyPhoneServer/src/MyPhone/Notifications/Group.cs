@@ -130,10 +130,10 @@ namespace MyPhone.Notifications
             Members = new GroupMembers(grp.GroupMembers);
             Language = grp.GetPropertyValue("LANGUAGE_OVERRIDE");
             CurrentGroupHours = (GroupHoursMode)grp.CurrentGroupHours;
-            // The stored expiry is read as an unspecified-kind time in the group's zone, or in the
-            // server's local zone when IsFavorite() is true, and converted to UTC. Example: 10:00
+            // The stored expiry is read as an unspecified-kind time in the group's zone and
+            // converted to UTC. Example: 10:00
             // in a zone at UTC+2 becomes 08:00 UTC.
-            OverrideExpiresAt = TimeZoneInfo.ConvertTime(System.DateTime.SpecifyKind(grp.OverrideExpiresAt, DateTimeKind.Unspecified), grp.IsFavorite() ? TimeZoneInfo.Local : grp.GetTimeZoneInfo(), TimeZoneInfo.Utc);
+            OverrideExpiresAt = TimeZoneInfo.ConvertTime(System.DateTime.SpecifyKind(grp.OverrideExpiresAt, DateTimeKind.Unspecified), grp.GetTimeZoneInfo(), TimeZoneInfo.Utc);
             OpenedHoursOperator = new ForwardDestination(grp.OpenedHoursOperator);
             ClosedHoursOperator = new ForwardDestination(grp.ClosedHoursOperator);
             BreakTimeOperator = new ForwardDestination(grp.BreakTimeOperator);
