@@ -102,7 +102,7 @@ namespace MyPhone.Notifications
             var all = new LocalConnections(ClientManager.GetLocalConnections(dn));
             var queuecalls = all.Items.Where(x => string.IsNullOrEmpty(x.Id.HasValue ? CallStorage.GetActiveConnection(x.Id.Value)?["requested-target-id"] : null) ||
                                                   x.State != LocalConnectionState.Ringing
-            );
+            ).ToList();
 
             // The lists are rewritten only when the filter dropped something. Otherwise the object
             // built from ClientManager is returned untouched.
@@ -161,27 +161,30 @@ namespace MyPhone.Notifications
                 IsConnected     = true
             }); // Make reset all clients
 
-            // Each Group is built with a back reference to this distributor.
-            groups = grps.ToDictionary(x => x.ID, x => new Group(x, this));
-
-            _AllExtensionCalls.Clear();
-            allIVRReceivers.Clear();
-            allParkingReceivers.Clear();
-
-            // The global receiver sets start as the plain union of the per-group sets. Later
-            // changes adjust them incrementally.
-            foreach (var group in groups.Values)
+            lock (this)
             {
-                allIVRReceivers.UnionWith(group.IvrReceivers);
-                allParkingReceivers.UnionWith(group.ParkingReceivers);
+                // Each Group is built with a back reference to this distributor.
+                groups = grps.ToDictionary(x => x.ID, x => new Group(x, this));
+
+                _AllExtensionCalls.Clear();
+                allIVRReceivers.Clear();
+                allParkingReceivers.Clear();
+
+                // The global receiver sets start as the plain union of the per-group sets. Later
+                // changes adjust them incrementally.
+                foreach (var group in groups.Values)
+                {
+                    allIVRReceivers.UnionWith(group.IvrReceivers);
+                    allParkingReceivers.UnionWith(group.ParkingReceivers);
+                }
+
+                allParkings.Reload();
+                allIVRs.Reload();
+
+                // The ??= assignment means repeated Reset calls start the background sender only once.
+                // LongRunning gives it its own thread, because SendFullStateImpl never returns.
+                myfullupdate ??= Task.Factory.StartNew (SendFullStateImpl, TaskCreationOptions.LongRunning);
             }
-
-            allParkings.Reload();
-            allIVRs.Reload();
-
-            // The ??= assignment means repeated Reset calls start the background sender only once.
-            // LongRunning gives it its own thread, because SendFullStateImpl never returns.
-            myfullupdate ??= Task.Factory.StartNew (SendFullStateImpl, TaskCreationOptions.LongRunning);
 
             // Only extension sessions are queued. Other client types get only the empty reset sent
             // above.
