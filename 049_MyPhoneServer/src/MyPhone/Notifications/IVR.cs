@@ -159,9 +159,9 @@ namespace MyPhone.Notifications
 
         public IVRInfo CompareAndUpdate(IVRInfo fullUpdate)
         {
-            // Diffs this item's Name and Number into fullUpdate. Id must be set, because Id.Value
-            // throws when it is null.
-            return SyncProps2(fullUpdate, new IVRInfo { Number = Number, Name = Name }, Id.Value);
+            // Diffs this item's Name, Number and waiting calls into fullUpdate. Id must be set,
+            // because Id.Value throws when it is null.
+            return SyncProps2(fullUpdate, new IVRInfo { Number = Number, Name = Name, WaitingCalls = WaitingCalls }, Id.Value);
         }
 
         internal static IVRInfo SyncProps2(IVRInfo fullUpdate, IVRInfo val, int id)
