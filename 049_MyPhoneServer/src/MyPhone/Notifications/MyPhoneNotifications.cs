@@ -202,7 +202,7 @@ namespace MyPhone.Notifications
         /// </summary>
         public override string ToString()
         {
-            string mainPart = this.Number.ToString();
+            string mainPart = this.Number ?? "";
             if (Type == DnType.Extension)
                 return mainPart + " " + LastName + " " + FirstName;
             else if (Type == DnType.Queue || Type == DnType.IVR || Type == DnType.RingGroup)
@@ -349,6 +349,8 @@ namespace MyPhone.Notifications
             // and only Number, DisplayName and Status are compared.
             if (Id == null)
                 return null;
+            if (fullUpdate == null)
+                fullUpdate = new ConferenceParticipant();
             return SyncProps2(fullUpdate,
                 new ConferenceParticipant()
                 {
