@@ -26,7 +26,7 @@ namespace MyPhone.Notifications
       // at its default value, so LastActivity then comes from that default rather than from the
       // statistics.
       DateTimeOffset.TryParseExact(stat[@"last_activity"], @"yyyy-MM-dd HH\:mm\:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out DateTimeOffset utc);
-      LastActivity = utc.DateTime.ToUniversalTime();
+      LastActivity = utc.UtcDateTime;
     }
     public PushSubscription CompareAndUpdate(PushSubscription fullUpdate)
     {
@@ -44,7 +44,7 @@ namespace MyPhone.Notifications
       fullUpdate.Action = ActionType.FullUpdate;
       // Lazy defers building the delta until the first differing field. IsValueCreated at the end
       // then tells a change apart from no change.
-      var result = new Lazy<PushSubscription>(() => new PushSubscription { Action = ActionType.Updated, Id=id });
+      var result = new Lazy<PushSubscription>(() => new PushSubscription { Action = ActionType.Updated, Id=id, Subscription = new PushSubscriptionData() });
 
       if (val.Action != null && val.Action != fullUpdate.Action)
       {
