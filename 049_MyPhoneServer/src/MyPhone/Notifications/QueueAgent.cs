@@ -164,9 +164,9 @@ namespace MyPhone.Notifications
         /// </summary>
         internal QueueAgent UpdateConnection(Operation op, ActiveConnection ac)
         {
+            bool needCreate = false;
             try
             {
-                bool needCreate = false;
                 // On first creation the whole new list is returned rather than the change, so the
                 // client receives the calls as a full update.
                 if (ActiveCalls == null)
@@ -194,7 +194,11 @@ namespace MyPhone.Notifications
                 }
                 return new QueueAgent { Action = ActionType.Updated, Id = Id, ActiveCalls = needCreate ? ActiveCalls : like };
             }
-            catch { return null; }
+            catch (Exception ex)
+            {
+                Log.LogError(ex, "AG.{A}.ActiveCalls update failed", Number);
+                return needCreate ? new QueueAgent { Action = ActionType.Updated, Id = Id, ActiveCalls = ActiveCalls } : null;
+            }
         }
         /// <summary>
         /// Merges val into fullUpdate field by field; a field counts only when it is set in val and
