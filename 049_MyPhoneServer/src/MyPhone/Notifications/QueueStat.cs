@@ -691,6 +691,8 @@ namespace MyPhone.Notifications
             var qstatus = new QueueStat();
             if (del)
             {
+                qstatus.Id = this.Id;
+                qstatus.Action = ActionType.Updated;
                 qstatus.Stat = this.Stat = new QueueStatistics
                 {
                     Action = ActionType.FullUpdate
