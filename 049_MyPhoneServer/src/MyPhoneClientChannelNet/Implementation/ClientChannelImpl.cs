@@ -533,11 +533,12 @@ namespace MyPhoneClientChannelNet.Implementation
         private void DoConnect()
         {
             thNotif = new CancellationTokenSource();
+            var token = thNotif.Token;
             Task.Run(async () =>
             {
                 try
                 {
-                    await NotifReaderThread(thNotif.Token);
+                    await NotifReaderThread(token);
                 }
                 catch (Exception e)
                 {
@@ -605,7 +606,7 @@ namespace MyPhoneClientChannelNet.Implementation
             {
                 if (ServerUri == null)
                     return;
-                var sslink1 = ServerUri.AbsoluteUri.Remove(ServerUri.AbsoluteUri.Length - Path.GetFileName(ServerUri.LocalPath).Length);
+                var sslink1 = ServerUri.GetLeftPart(UriPartial.Path).Remove(ServerUri.GetLeftPart(UriPartial.Path).Length - Path.GetFileName(ServerUri.LocalPath).Length);
 
                 sslink1 += "a.MyPhoneAsyncHandler?" +
                 $"sessionId={SessionId}";
@@ -738,13 +739,13 @@ namespace MyPhoneClientChannelNet.Implementation
             {
                 if (isDisposed)
                 {
-                    throw new InvalidOperationException("Object is already disposed");
+                    return;
                 }
                 isDisposed = true;
             }
             if (IsAuthenticated)
             {
-                LogoutAsync().Wait();
+                Task.Run(() => LogoutAsync()).Wait();
             }
             IsAuthenticated = false;
             thNotif?.Cancel();
@@ -771,7 +772,7 @@ namespace MyPhoneClientChannelNet.Implementation
             LoginInfo li = null;
             try
             {
-                li = DoLogin().Result;
+                li = Task.Run(() => DoLogin()).Result;
             }
             catch
             {
