@@ -108,7 +108,6 @@ namespace MyPhoneServer.Bridges
                     continue;
 
                 AddBridge(el);
-                UpdateReceiver(el);
             }
         }
 
@@ -142,6 +141,8 @@ namespace MyPhoneServer.Bridges
             // if WebMeeting Bridge, register separately and exit
             if (el.GetPropertyValue("WEBRTC_ACTIVE_BRIDGE") == "1")
             {
+                lock (publishers) { publishers.Remove(el); }
+                lock (receivers) { receivers.Remove(el); }
                 WmBridge.AddOrUpdate(el);
                 return true;
             }
