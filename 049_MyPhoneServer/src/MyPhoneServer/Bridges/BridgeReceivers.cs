@@ -78,6 +78,8 @@ internal class BridgeReceivers
             try
             {
                 b.SendBridgeDisconnectedToAllClients();
+                b.DisconnectReceiver();
+                b.Dispose();
             }
             catch (Exception e)
             {
