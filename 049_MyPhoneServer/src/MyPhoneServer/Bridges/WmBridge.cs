@@ -705,14 +705,15 @@ namespace MyPhoneServer.Bridges
         /// </summary>
         internal void RequestMyInfoReceived()
         {
-            if (_client != null)
+            var client = _client;
+            if (client != null)
             {
                 var prms = new WmBridgeParameters();
                 prms.Parameters.AddRange(_myGlobalParams.Parameters);
                 prms.Parameters.AddRange(_myLocalParams.Parameters);
                 byte[] raw = ClientManager.serializer.Serialize(prms);
-                _client.SendNotification(prms, raw);
-                _client.SendNotification(ClientManager.allConferences.GetFullState(_client.DNHash), default);
+                client.SendNotification(prms, raw);
+                client.SendNotification(ClientManager.allConferences.GetFullState(client.DNHash), default);
                 NotifyAll(ObjectModelCache.ScheduledConfStorage.GetMeetingRows());
                 NotifyAll(ObjectModelCache.WmPollingConfStorage.GetPollings());
                 _aiReadyToSend.Set();
@@ -949,14 +950,14 @@ namespace MyPhoneServer.Bridges
             }
         }
         /// <summary>
-        /// Returns the dictionary's live value collection, not a copy; the lock covers only getting
-        /// it, and later registry changes show through it.
+        /// Returns a copy of the dictionary's values taken under the lock; later registry changes
+        /// do not show through it.
         /// </summary>
         internal static IEnumerable<WmBridge> AllBridges { 
             get {
                 lock(_bridges)
                 {
-                    return _bridges.Values;
+                    return _bridges.Values.ToList();
                 }
             }
         }
