@@ -341,7 +341,8 @@ namespace MyPhoneServer.Common
             Success = false,
             Message = message,
             ErrorType = ErrorCodes.RequiredFieldIsEmpty,
-            IsCustomMessage = true
+            IsCustomMessage = true,
+            Parameters = { parameters ?? "???" }
         };
 
         /// <summary>
