@@ -66,7 +66,7 @@ internal abstract class CallUpdater<TExtensionType, TMessageTypeRoot, TMessageTy
             foreach (var ag in data!)
             {
                 // Null entities are skipped; the entity ID is the key.
-                if (ag != null) itemStates[ag.ID] = buildItem(ag);
+                if (ag != null && buildItem(ag) is { } item) itemStates[ag.ID] = item;
             }
         }
         catch (Exception ex)
@@ -103,7 +103,9 @@ internal abstract class CallUpdater<TExtensionType, TMessageTypeRoot, TMessageTy
             if (op != Operation.Deleted)
             {
                 // Probably a new item added to configuration, add it to statefull updater
-                itemStates[pe.ID] = pl = buildItem(pe);
+                pl = buildItem(pe);
+                if (pl == null) return default;
+                itemStates[pe.ID] = pl;
                 var res = buildRootMessageType(ActionType.Updated);
                 res.Items.Add(pl);
                 return res;
