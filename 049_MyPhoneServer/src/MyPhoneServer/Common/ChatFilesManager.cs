@@ -543,7 +543,10 @@ public static class ChatFilesManager
 
             FireNotifyProgress();
 
-            _clients.Clear();
+            lock (_clients)
+            {
+                _clients.Clear();
+            }
         }
 
         private async Task UpdateDB()
@@ -828,7 +831,10 @@ public static class ChatFilesManager
             {
                 Size = size.Value;
                 if ((ulong)Size > MaxChatFileSize)
+                {
+                    fstream.Dispose();
                     throw new IOException("File size is too big");
+                }
             }
             Log.LogTrace("File size is {Size}", Size);
 
@@ -903,6 +909,12 @@ public static class ChatFilesManager
         {
             _waitForPreview.Dispose();
             _cancelWaiting.Dispose();
+            try
+            {
+                if (File.Exists(TemporaryFile))
+                    File.Delete(TemporaryFile);
+            }
+            catch { }
         }
         #endregion
     }
@@ -935,7 +947,15 @@ public static class ChatFilesManager
     internal static ProtoBuf.IExtensible DataFromBridge(string bridgeNumber, NotificationChatFileProgress request)
     {
         Log.LogTrace("DataFromBridge({Bridge}) {FileName}, {FileState}, {Progress}", bridgeNumber, request.File.FileName, request.File.FileState, request.File.Progress);
-        if (_waitingForUpload.TryGetValue(request.File.FileLink, out var v))
+        ChatFileRunTime v;
+        bool found;
+        lock (_waitingForUpload)
+        {
+            found = _waitingForUpload.TryGetValue(request.File.FileLink, out v);
+            if (found && request.File.FileState != ChatFileState.CF_Uploading)
+                _waitingForUpload.Remove(request.File.FileLink);
+        }
+        if (found)
         {
             if (request.File.FileState == ChatFileState.CF_Uploading)
             {
@@ -967,7 +987,10 @@ public static class ChatFilesManager
         if (file.FileState == ChatFileState.CF_Uploading)
         {
             Log.LogTrace("_waitForUpload.Add({FileLink}, dt={DownloadToken}, ut={UploadToken})", file.FileLink, f.DownloadToken, f.UploadToken);
-            _waitingForUpload.Add(file.FileLink, f);
+            lock (_waitingForUpload)
+            {
+                _waitingForUpload[file.FileLink] = f;
+            }
         }
         else if (file.FileState == ChatFileState.CF_Available)
         {
@@ -1009,6 +1032,7 @@ public static class ChatFilesManager
                 }
                 Log.LogTrace("Downloading {Url}", ub.Uri);
                 var r = await httpClient.GetAsync(ub.Uri);
+                r.EnsureSuccessStatusCode();
 
                 using (var s = v.GetStreamForUpload(r.Content.Headers.ContentLength))
                 {
