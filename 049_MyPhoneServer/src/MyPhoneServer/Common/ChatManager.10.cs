@@ -123,10 +123,10 @@ static partial class ChatManager
 
                 // A chat with a false finished flag and a single counted member is an external
                 // chat handled by this extension alone, so it is closed rather than edited. A
-                // false flag with more members matches neither branch.
+                // false flag with more members is handled by the second branch.
                 if (isFinished is false && participantCount == 1)
                     await CloseExternalConversation(idCnv, ExternalChatCloseReason.ECCR_NotAvailable, "Agent has been deleted", ChatMessageType.CMT_Closed);
-                else if (isFinished == null)
+                else if (isFinished != true)
                 {
                     // With only the deleted member left, no message is sent, but the membership is
                     // still marked removed below.
