@@ -223,6 +223,10 @@ static partial class ChatManager
                     dbCmdInsertMembers.Parameters.Add(new NpgsqlParameter<string>("email", sender.Email ?? ""));
                     dbCmdInsertMembers.Parameters.Add(new NpgsqlParameter<string>("phone", sender.PhoneNumber ?? ""));
                     dbCmdInsertMembers.Parameters.Add(new NpgsqlParameter<string>("ip", sender.IpAddress ?? ""));
+                    dbCmdInsertMembers.Parameters.Add(new NpgsqlParameter<int>("type", (int)(sender.RecipientType ?? 0)));
+                    dbCmdInsertMembers.Parameters.Add(new NpgsqlParameter<bool>("whisperer", sender.IsQM));
+                    dbCmdInsertMembers.Parameters.Add(new NpgsqlParameter<bool>("moderator", sender.IsModerator ?? false));
+                    dbCmdInsertMembers.Parameters.Add(new NpgsqlParameter<string>("grpno", queueNum ?? ""));
                     dbCmdInsertMembers.Parameters.Add(new NpgsqlParameter<string>("member_gid", sender.MemberGid));
                     dbCmdInsertMembers.Parameters.Add(new NpgsqlParameter<string>("user_data", sender.UserData));
 
@@ -240,6 +244,9 @@ static partial class ChatManager
                         dbCmdInsertMembers.Parameters["email"].Value = "";
                         dbCmdInsertMembers.Parameters["phone"].Value = "";
                         dbCmdInsertMembers.Parameters["ip"].Value = "";
+                        dbCmdInsertMembers.Parameters["type"].Value = (int)(recp.RecipientType ?? 0);
+                        dbCmdInsertMembers.Parameters["whisperer"].Value = recp.IsQM;
+                        dbCmdInsertMembers.Parameters["moderator"].Value = recp.IsModerator ?? false;
                         dbCmdInsertMembers.Parameters["member_gid"].Value = recp.MemberGid;
                         dbCmdInsertMembers.Parameters["user_data"].Value = recp.UserData;
 
@@ -367,7 +374,7 @@ static partial class ChatManager
             Dictionary<string, Dictionary<int, NotificationChatMessageStatus>> toSend = new Dictionary<string, Dictionary<int, NotificationChatMessageStatus>>();
             await DBUtils.ExecuteActionAsync(async (connDB, token) =>
             {
-                await using var dbCmd = new NpgsqlCommand("update chat_participant p set is_received=true, time_received=:dttim from chat_conversation_member cp where p.fkid_chat_conversation_member=cp.id and p.is_received=false and p.is_sender=false and cp.participant_no=:ext returning fkid_message, cp.is_external, fkid_chat_conversation, cp.participant_pbx;", connDB);
+                await using var dbCmd = new NpgsqlCommand("update chat_participant p set is_received=true, time_received=:dttim from chat_conversation_member cp where p.fkid_chat_conversation_member=cp.id and p.is_received=false and p.is_sender=false and cp.participant_no=:ext returning fkid_message, cp.is_external, fkid_chat_conversation, cp.participant_pbx, p.time_received;", connDB);
                 dbCmd.Parameters.Add(new NpgsqlParameter<DateTime>("dttim", DateTime.UtcNow));
                 dbCmd.Parameters.Add(new NpgsqlParameter<string>("ext", ext));
                 await using var dr = await dbCmd.ExecuteReaderAsync(token);
@@ -375,7 +382,7 @@ static partial class ChatManager
                 {
                     var id = (int)dr["fkid_message"];
                     var isExternal = (bool)dr["is_external"];
-                    var idCnv = (int)dr["fkid_conversation"];
+                    var idCnv = (int)dr["fkid_chat_conversation"];
                     var pbx = dr["participant_pbx"] as string;
 
                     if (!isExternal)
