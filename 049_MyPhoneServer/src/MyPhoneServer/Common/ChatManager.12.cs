@@ -293,6 +293,8 @@ where cpme.fkid_chat_conversation_member=:idmember and cpsender.is_sender and ms
                         // participants_gid is read as text such as "{g1,g2}": braces are stripped
                         // and the rest is split on commas, giving g1 and g2, while "{}" or null
                         // gives no parties.
+                        if (!await x.ReadAsync(t))
+                            return;
                         string gids = x["participants_gid"] as string ?? "";
                         gids = gids.Replace("{", "").Replace("}", "");
                         if (gids.Length > 0)
