@@ -268,6 +268,8 @@ namespace MyPhoneServer.Common
                                 // Restoring a member has no type restriction, unlike removal.
                                 updated = true;
                                 renqueryList.Add($"is_removed={up.IsRemoved.Value}");
+                                current.IsRemoved = false;
+                                notifyAdded.Add(current.Recipient);
                             }
 
                         }
@@ -310,6 +312,7 @@ namespace MyPhoneServer.Common
                         {
                             renqueryList.Add("participant_ip=:ip");
                             newValue.Add(new NpgsqlParameter<string>("ip", up.Recipient.IpAddress));
+                            updated = true;
                         }
 
 
@@ -656,8 +659,8 @@ namespace MyPhoneServer.Common
                 if (newList == null)
                 {
                     // Without participant edits, newList was never built, so it is taken from the
-                    // active local members of the snapshot.
-                    newList = currentList.Where(x => x.Recipient.RecipientType == ChatRecipientType.CRT_Local && x.IsRemoved == false).Select(x => x.Recipient).ToList();
+                    // active local and bridge members of the snapshot.
+                    newList = currentList.Where(x => (x.Recipient.RecipientType == ChatRecipientType.CRT_Local || x.Recipient.RecipientType == ChatRecipientType.CRT_brivoliaBridge) && x.IsRemoved == false).Select(x => x.Recipient).ToList();
                 }
 
                 foreach (var one in newList.Where(x => x.RecipientType == ChatRecipientType.CRT_Local).Select(x => x.ExtNumber))
