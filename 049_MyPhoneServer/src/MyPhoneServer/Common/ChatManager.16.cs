@@ -521,9 +521,10 @@ namespace MyPhoneServer.Common
                                         "from chat_participant as cpme\r\n" +
                                         "inner join chat_message on (fkid_message=id_message)\r\n" +
                                         "inner join chat_participant as cpprt on (cpprt.fkid_message=id_message)\r\n" +
-                                        "where cpme.is_visible and cpme.is_received=false and cpme.is_sender=false and cpme.fkid_chat_conversation_member=:newid and id_message = (select max(id_message) from chat_message m where m.fkid_chat_conversation=fkid_chat_conversation)", connDB, tr))
+                                        "where cpme.is_visible and cpme.is_received=false and cpme.is_sender=false and cpme.fkid_chat_conversation_member=:newid and id_message = (select max(id_message) from chat_message m where m.fkid_chat_conversation=:idcnv)", connDB, tr))
                                     {
                                         cmdQuery.Parameters.Add(new NpgsqlParameter<int>("newid", idmember));
+                                        cmdQuery.Parameters.Add(new NpgsqlParameter<int>("idcnv", idCnv));
                                         await cmdQuery.PrepareAsync(token2);
                                         using (var dbreader = await cmdQuery.ExecuteReaderAsync(token2))
                                         {
