@@ -442,8 +442,8 @@ where chat_conversation_member.member_gid=$1;", connDB))
             // paging clause for $3 and $4.
             var query = @$"select chat_conversation_event.id_message, message_type, time_sent, message, sender.id as id_sender, sender.ext_no as sender_no, sender.ext_name as sender_name, sender.ext_email as sender_email, sender.ext_pbx as sender_pbx, sender.ext_type as sender_type, sender.is_moderator as sender_moderator, sender.sender_user_data, sender.sender_phone, sender.member_gid, chat_conversation_event.sender_ip
             from chat_conversation_event, chat_conversation_member as sender where chat_conversation_event.fkid_sender = sender.id and not sender.is_whisperer and chat_conversation_event.fkid_conversation={"$2"}
-and (exists (select chat_conversation_member.id from chat_conversation_member where participant_no='{"$1"}' and fkid_conversation = {"$2"} and (not is_removed or chat_conversation_member.type=0) and (sender.id = chat_conversation_member.id or sender.type=0 or sender.type={(int)ChatMemberType.CMR_Api})))
-or {"$1"}=sender.ext_no
+and (exists (select chat_conversation_member.id from chat_conversation_member where participant_no={"$1"} and fkid_conversation = {"$2"} and (not is_removed or chat_conversation_member.type=0) and (sender.id = chat_conversation_member.id or sender.type=0 or sender.type={(int)ChatMemberType.CMR_Api}))
+or {"$1"}=sender.ext_no)
 order by sender.type=0 desc, time_sent, message_type desc
 "+ SqlPaging("$3", "$4");
 
