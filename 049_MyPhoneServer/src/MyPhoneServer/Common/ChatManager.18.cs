@@ -3,8 +3,8 @@
  * pair, and marks the user's undelivered incoming messages as delivered. Rows for the same message
  * are merged into one ChatMessage. Participants are cached once across all messages, so every
  * message shares the same ChatRecipient instance for a participant. After reading, the delivered
- * ids are saved through SetDelivered, grouped by sender and pushed to each sender, who is not
- * removed, as a single status notification.
+ * ids are saved through SetDelivered, grouped by sender and conversation, and pushed to each
+ * sender, who is not removed, as one status notification per conversation.
  */
 namespace MyPhoneServer.Common
 {
@@ -36,8 +36,8 @@ namespace MyPhoneServer.Common
             string cid = _.Length > 1 ? _[1] : "";
             Dictionary<int, ChatMessage> messages = [];
             Dictionary<int, List<int>> deliveringMessages = [];
-            // Overwritten by every new message, so the notifications below carry the conversation
-            // of the last message read.
+            // Overwritten by every new message. The notifications below take the conversation of
+            // each delivered message from that message instead.
             int id_conversation = 0;
             string cnv_gid = null;
             ChatRecipientRef myRecipient = null;
@@ -163,8 +163,7 @@ namespace MyPhoneServer.Common
 
                         deliveryList.Add(id_message);
 
-                        // Keeps the first row marked, and every notification below uses it as its
-                        // RecipientStatus.
+                        // Keeps the first row marked; it tells below whether anything was marked.
                         myRecipient ??= recipient; // only for blank (first) messages
                     }
 
@@ -221,9 +220,9 @@ namespace MyPhoneServer.Common
                     await SetDelivered(deliverItem.Value, deliverItem.Key);
                 }
 
-                Dictionary<ChatRecipient, NotificationChatMessageStatus> mapStatus = [];
+                Dictionary<(ChatRecipient Recipient, int? IdConversation), NotificationChatMessageStatus> mapStatus = [];
 
-                foreach (var idMsg in deliveringMessages.SelectMany(x => x.Value))
+                foreach (var (idMe, idMsg) in deliveringMessages.SelectMany(x => x.Value.Select(m => (x.Key, m))))
                 {
                     var sender = messages[idMsg].Recipients.FirstOrDefault(x => x.IsSender == true);
 
@@ -233,28 +232,30 @@ namespace MyPhoneServer.Common
                         var exOfSender = recipientMap[idr];
                         if (exOfSender.IsRemoved != true)
                         {
-                            // Keyed on the shared ChatRecipient from recipientMap. Several
-                            // messages from the same sender therefore gather into one status, with
+                            // Keyed on the shared ChatRecipient from recipientMap and the
+                            // message's conversation. Several messages from the same sender in
+                            // one conversation therefore gather into one status, with
                             // IdMessage and MsgGid filled in the same order.
-                            if (!mapStatus.TryGetValue(exOfSender.Recipient, out NotificationChatMessageStatus status))
+                            var statusKey = (exOfSender.Recipient, messages[idMsg].IdConversation);
+                            if (!mapStatus.TryGetValue(statusKey, out NotificationChatMessageStatus status))
                             {
                                 status = new NotificationChatMessageStatus
                                 {
-                                    RecipientStatus = myRecipient,
-                                    IdConversation = id_conversation,
-                                    CnvGid = cnv_gid,
+                                    RecipientStatus = messages[idMsg].Recipients.FirstOrDefault(x => x.IdRecipient == idMe) ?? myRecipient,
+                                    IdConversation = messages[idMsg].IdConversation,
+                                    CnvGid = messages[idMsg].CnvGid,
                                     SenderGid = sender.MemberGid,
                                 };
-                                mapStatus.Add(exOfSender.Recipient, status);
+                                mapStatus.Add(statusKey, status);
                             }
                             status.IdMessage.Add(idMsg);
                             status.MsgGid.Add(messages[idMsg].MsgGid);
                         }
                     }
                 }
-                // Sends one notification per sender, addressed by that sender's member gid,
-                // extension and bridge number.
-                mapStatus.AsyncParallelForEach(x => ClientManager.NotifySenderAboutDelivery(x.Key.MemberGid, x.Key.ExtNumber, x.Key.BridgeNumber, x.Value));
+                // Sends one notification per sender and conversation, addressed by that sender's
+                // member gid, extension and bridge number.
+                mapStatus.AsyncParallelForEach(x => ClientManager.NotifySenderAboutDelivery(x.Key.Recipient.MemberGid, x.Key.Recipient.ExtNumber, x.Key.Recipient.BridgeNumber, x.Value));
             }
         }
     }
