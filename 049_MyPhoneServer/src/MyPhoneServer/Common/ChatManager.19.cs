@@ -372,6 +372,8 @@ namespace MyPhoneServer.Common
 			catch (Exception ex)
 			{
 				Log.LogException(ex, "SendChatToConversation");
+				if (nestedTran != null)
+					await nestedTran.DisposeAsync(); //rolls back if not committed
 				acknowledge = Acknowledges.ExceptionOccured(ex, "SendChatToConversation");
 			}
 
