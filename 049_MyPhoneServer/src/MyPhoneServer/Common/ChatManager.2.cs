@@ -274,6 +274,8 @@ internal static partial class ChatManager
         try
         {
             Log.LogDebug("SendChatToConversation(*, {Id}, {UserId}, {Anonymous} )", idCnv, userId, sendAnonymousActive);
+            if (connType == ClientTypes.Anonymous && msgType == ChatMessageType.CMT_Normal && client.Session?["IdConversation"] is int sessCnv)
+                idCnv = sessCnv;
             string? qNo = null;
             var isTaken = false;
             string? cnvGid = null;
