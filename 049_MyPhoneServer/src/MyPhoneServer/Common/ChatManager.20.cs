@@ -104,6 +104,7 @@ namespace MyPhoneServer.Common
                         }                                                          
                     });
 
+                    anonRecipient.Recipient.UserData = userData;
                     Log.LogInformation("livechat user_data from CRM has been successfully updated");
                 }
                 else
