@@ -143,7 +143,7 @@ internal static partial class ChatManager
             if (pbx == bridgeNumber)
                pbx = "";
             else
-               pbx += ("@" + bridgeNumber).TrimStart('@');
+               pbx = (pbx + "@" + bridgeNumber).TrimStart('@');
 
             // A local member is paired with the bridge's recipient that has the same bridge number
             // and extension; unmatched members keep their current member_gid.
