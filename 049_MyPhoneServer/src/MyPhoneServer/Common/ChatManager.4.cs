@@ -37,7 +37,7 @@ namespace MyPhoneServer.Common
                 // participant of each picked message, not only the bridge's recipients, ordered by
                 // send time.
                 var dbCommand = new NpgsqlCommand(@"with mids as (
-select cpprt.fkid_message
+select distinct cpprt.fkid_message
 from chat_participant as cpprt
 inner join chat_conversation_member as prt on (prt.id=cpprt.fkid_chat_conversation_member)
 inner join chat_participant as cpme on (cpme.fkid_message = cpprt.fkid_message)
@@ -393,7 +393,7 @@ where csender.participant_no=:ext and chat_participant.delivery_status<1 and cha
                 // message, found by its gid and the sender number, as status 4. The second lists,
                 // for that message's conversation, the non-sender rows of earlier question-type
                 // messages together with their party.
-                using var dbCommand = new NpgsqlCommand(@"update chat_participant set delivery_status=4 where fkid_chat_conversation_member=:idrecipient and fkid_message=(
+                using var dbCommand = new NpgsqlCommand(@"update chat_participant set delivery_status=4 where fkid_chat_conversation_member=$3 and fkid_message=(
 select chat_message.id_message from chat_message
 inner join chat_participant on (chat_message.id_message=chat_participant.fkid_message)
 inner join chat_conversation_member on (chat_conversation_member.id=chat_participant.fkid_chat_conversation_member) 
@@ -403,7 +403,7 @@ select fkid_chat_conversation, party, fkid_message from chat_participant cpp
 inner join chat_message as mp on (mp.id_message=cpp.fkid_message)
 inner join chat_message as mn on (mn.fkid_chat_conversation=mp.fkid_chat_conversation)
 inner join chat_conversation as cnv on (cnv.id=mn.fkid_chat_conversation)
-where not cpp.is_sender and mn.msg_gid=$1 and mp.id_message<mn.id_message and mp.message_type=$3;", connDB);
+where not cpp.is_sender and mn.msg_gid=$1 and mp.id_message<mn.id_message and mp.message_type=$4;", connDB);
 
                 dbCommand.Parameters.Add(new NpgsqlParameter { Value = message.IdMessage });
                 dbCommand.Parameters.Add(new NpgsqlParameter { Value = message.RecipientStatus.Extension });
@@ -628,12 +628,12 @@ order by id_message DESC;", connDB);
                 await DBUtils.ExecuteActionAsync(async (connDB, token) =>
                 {
                     // Unlike the id overload, conversations are found here by party key and the
-                    // member type is fixed at 0. The inner selection has no ordering, so only the
+                    // member type is fixed at 0. The inner selection takes the newest ids, and the
                     // final rows come newest first.
                     var dbCommand = new NpgsqlCommand($@"with lastmsgs as (
 select id_message from chat_message
 inner join chat_conversation on (chat_message.fkid_chat_conversation = chat_conversation.id)
-where chat_conversation.party=:party{startFilter} limit :limit
+where chat_conversation.party=:party{startFilter} order by id_message DESC limit :limit
 )
 select chat_conversation.id as id_conversation, lastmsgs.id_message, time_sent, chat_conversation.party, cnv_gid, message, edited_at, message_type, param, public_file_name, internal_file_name, file_info, msg_gid, replyon_id, replyon_msg_gid, forward_id, file_archived,
 (chat_conversation.is_external=false or (select not is_finished from chat_results where fkid_conversation=chat_conversation.id)) as is_active,
