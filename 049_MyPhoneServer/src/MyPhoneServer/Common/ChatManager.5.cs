@@ -721,8 +721,8 @@ select id, phone_primary_external, phone_mobile, phone_mobile_personal, phone_bu
 
                         dbCommand.Parameters.Add(new NpgsqlParameter<string>("pno", contact?.Phone ?? userId));
                         // Without a matching contact, the number falls back to userId and the name
-                        // to the part of UserID after its first ':'.
-                        dbCommand.Parameters.Add(new NpgsqlParameter<string>("pname", contact?.Name ?? client.UserID.Split(':')[1]));
+                        // to the part of UserID after its first ':', or to UserID itself without one.
+                        dbCommand.Parameters.Add(new NpgsqlParameter<string>("pname", contact?.Name ?? (client.UserID.Contains(":") ? client.UserID.Split(':')[1] : client.UserID)));
                         dbCommand.Parameters.Add(new NpgsqlParameter<int>("fkid", contact?.Id ?? 0));
                     }
                     else
@@ -748,21 +748,21 @@ where not exists(Select * from chat_participant where fkid_chat_conversation_mem
 update chat_conversation set recipients=concat(recipients, ';m:'||(select participant_no||'@local' from chat_conversation_member where id=:id)) where id=:fkid and position((select participant_no||'@local' from chat_conversation_member where id=:id) in recipients)=0;";
 
                     if (forceBySessionId)
-                        qEx = @"with newid as( select id from chat_conversation_member where fkid_conversation=:fkid and type=2),
+                        qEx = @"with newid as( select id from chat_conversation_member where fkid_conversation=:fkid and type=2)
 insert into chat_participant(fkid_chat_conversation_member, fkid_message, is_received, is_sender, is_visible)
 select newid.id, (select id from chat_message where fkid_chat_conversation=:fkid order by time_sent desc limit 1), true, false,
 case when (select queue is not null from chat_conversation where id=:fkid limit 1) then (select not count(m.id)=0 from chat_conversation_member as m where m.fkid_conversation=:fkid and type=:rt and m.is_removed=false)
-when (select queue is null from chat_conversation where id=:fkid) then (select count(*) not in (1,2) from chat_conversation_member where fkid_conversation=:fkid and type=0 and is_removed=false) end
+when (select queue is null from chat_conversation where id=:fkid) then (select count(*) not in (1,2) from chat_conversation_member where fkid_conversation=:fkid and type=0 and is_removed=false) end from newid
 where not exists(Select * from chat_participant where fkid_chat_conversation_member=:id and fkid_message in (SELECT id from chat_message where fkid_chat_conversation=:fkid));
 update chat_conversation set recipients=concat(recipients, ';m:'||(select participant_no||'@local' from chat_conversation_member where id=:id)) where id=:fkid and position((select participant_no||'@local' from chat_conversation_member where id=:id) in recipients)=0;";
 
                     // Creates the external conversation for the visitor unless a not-yet-started
-                    // conversation exists whose party equals :pnum. The stored party is
+                    // conversation exists with the same stored party. The stored party is
                     // "pnum=:UserID", and RETURNING yields the new id only when a row was actually
                     // inserted.
                     using var dbCommand1 = new NpgsqlCommand(@"insert into chat_conversation(party, is_external, chat_start_time, public_name, account_id, is_public, fk_last_message,recipients)
 select concat(:pnum, '=:', :ext), true, :crtime, :pname, :fkacc, false, (select id from chat_message order by id desc limit 1),'0=wrtc'
-where not exists(select * from chat_conversation where party=:pnum and chat_started = false) returning id;", connDB);
+where not exists(select * from chat_conversation where party=concat(:pnum, '=:', :ext) and chat_started = false) returning id;", connDB);
                     // The public name is ":{phone or first last}@{CLIENT_EXTERNAL_LOGIN}", so
                     // phone "555" and login "site" give ":555@site".
                     var party = $":{(client.Session.ContainsKey("CLIENT_PHONE_NUMBER") ? client.Session["CLIENT_PHONE_NUMBER"] : client.FirstName + " " + client.LastName)}@{client.Session["CLIENT_EXTERNAL_LOGIN"]}";
@@ -782,8 +782,9 @@ where not exists(select * from chat_conversation where party=:pnum and chat_star
                         // When no row was inserted, the existing unstarted conversation's id is
                         // looked up instead. Its public name is refreshed and a ";m:...@local"
                         // entry is appended to its recipients.
-                        var dbCommand4 = new NpgsqlCommand("select id from chat_conversation where party=:pnum and chat_started = false;", connDB);
+                        var dbCommand4 = new NpgsqlCommand("select id from chat_conversation where party=concat(:pnum, '=:', :ext) and chat_started = false;", connDB);
                         dbCommand4.Parameters.Add(new NpgsqlParameter<string>("pnum", potentialSessionId ?? userId));
+                        dbCommand4.Parameters.Add(new NpgsqlParameter<string>("ext", client.UserID));
                         result = await dbCommand4.ExecuteScalarAsync(token) as int?;
 
                         await DBUtils.ExecuteActionAsync("update chat_conversation set public_name=:party, recipients=concat(recipients, ';m:'||(select participant_no||'@local'from chat_conversation_member where id=:id)) where id=:cid;", token, new NpgsqlParameter<int>("id", client.CurrentChat.IdConversation), new NpgsqlParameter<string>("party", party), new NpgsqlParameter<int?>("cid", result));
@@ -807,7 +808,8 @@ where not exists(select * from chat_conversation where party=:pnum and chat_star
                     // rt is the integer value of CRT_Local, used by the visibility test in the
                     // participant insert.
                     dbCommand1.Parameters.Add(new NpgsqlParameter<int>("rt", (int)ChatRecipientType.CRT_Local));
-                    await dbCommand1.ExecuteNonQueryAsync(token);
+                    dbCommand1.Parameters.Add(new NpgsqlParameter<int>("fkid", client.CurrentChat.IdConversation));
+                    await (!forceBySessionId ? dbCommand : dbCommand1).ExecuteNonQueryAsync(token);
 
                     // The action runs with CancellationToken.None, so a caller's cancellation
                     // cannot interrupt it halfway through.
@@ -874,7 +876,7 @@ where not exists(select * from chat_conversation where party=:pnum and chat_star
                     // The agent id is found through the queue's agent_id. A null result, meaning
                     // no queue or no agent, gives 0, which sends DoDbTakeOver down its branch
                     // without an agent.
-                    using (var x = new NpgsqlCommand("select timezone, id from users where id=(select agent_id from chat_queue where queue_number=(select queue from chat_conversation where id=:id))", connDB))
+                    using (var x = new NpgsqlCommand("select id, timezone from users where id=(select agent_id from chat_queue where queue_number=(select queue from chat_conversation where id=:id))", connDB))
                     {
                         x.Parameters.Add(new NpgsqlParameter<int>("id", idCnv));
                         x.Connection = connDB;
@@ -904,7 +906,7 @@ where not exists(select * from chat_conversation where party=:pnum and chat_star
                     if (idAgent > 0)
                     {
                         using var x = new NpgsqlCommand(
-                            "select whisper_on, id_alias distr, id_login ownr, is_removed, 1 as sendwhosp from chat_queue where queue_number=(select queue from chat_conversation where id=:id);(select extensions_no from switchboard where id = (select switchboard_id from queue where queue_number=(select queue from chat_conversation where id=:id))) as cnt", connDB);
+                            "select whisper_on, id_alias distr, id_login ownr, is_removed, 1 as sendwhosp, (select extensions_no from switchboard where id = (select switchboard_id from queue where queue_number=(select queue from chat_conversation where id=:id))) as cnt from chat_queue where queue_number=(select queue from chat_conversation where id=:id);", connDB);
                         x.Parameters.Add(new NpgsqlParameter<int>("id", idCnv));
                         await DBUtils.ExecuteReaderAsync(x, async (dr, _, _, token) =>
                         {
@@ -977,7 +979,7 @@ union select participant_no, participant_pbx, (select queue_name from queue wher
                     {
                         using var dbCommand = new NpgsqlCommand(
                           @"insert into chat_conversation_member(fkid_conversation, participant_no, participant_pbx, participant_name, type)
-select :id, :uuid||'$', '', :upname||'[', 2 where not exists(select * from chat_conversation_member where not is_removed and type=2 and participant_no=:uuid and fkid_conversation=:id);
+select :id, :uuid, '', :upname||'[', 2 where not exists(select * from chat_conversation_member where not is_removed and type=2 and participant_no=:uuid and fkid_conversation=:id);
 update chat_conversation set taken_by_member_id=(select id from chat_conversation_member where participant_no=:uuid and fkid_conversation=:id and type=2 and is_removed=false), taken_by_history=taken_by_history||cast((select id from chat_conversation_member where participant_no=:uuid and fkid_conversation=:id and type=2) as varchar)||';'
 where id=:id and not exists(select * from chat_conversation where id=:id and taken_by_member_id=(select id from chat_conversation_member where type=2 and participant_no=:uuid and fkid_conversation=:id and is_removed=false));", connDB);
 
@@ -1004,6 +1006,7 @@ where id=:id and not exists(select * from chat_conversation where id=:id and tak
                     // queue's logged-in clients and the queue number.
                     await DoDbTakeOver(connDB, idCnv, idAgent, me.FirstOrDefault(), anoClients, qNo, token);
                 }, token);
+                resp = Acknowledges.Success();
 #else
                 var scope = new AgentTakeOverContext { client = client, idCnv = idCnv, resp = resp };
                 await DBUtils.ExecuteActionAsync(scope.TakeOverAgentConversation, token);
@@ -1104,9 +1107,9 @@ where id=:id and not exists(select * from chat_conversation where id=:id and tak
                 {
                     // One batch updates the queue first and then reads, in order: the conversation
                     // row, the queue's chat_on, the active type-0 and type-2 members ordered by
-                    // type, and the active members of all other types. The queue update is already
-                    // applied when chat_on is found false.
-                    using var dbCommand = new NpgsqlCommand($@"update chat_conversation set queue=:queue, queue_hg=:queue_hg where id=:id;
+                    // type, and the active members of all other types. The queue update is skipped
+                    // when chat_on is found false or null.
+                    using var dbCommand = new NpgsqlCommand($@"update chat_conversation set queue=:queue, queue_hg=:queue_hg where id=:id and not exists(select * from chat_queue where queue_number=:queue and chat_on is not true);
 select is_external, party, queue, cnv_gid from chat_conversation where id=:id;
 select chat_on from chat_queue where queue_number=:queue;
 select participant_no, participant_pbx, type, participant_name from chat_conversation_member where fkid_conversation=:id and type in (0,2) and is_removed=false order by type;
@@ -1494,7 +1497,7 @@ insert into chat_participant(fkid_chat_conversation_member, fkid_message, is_rec
                             // bridge was normalized to "", id 12 with number "101" gives
                             // "m12=ext:101@".
                             dbCommand.Parameters.Add(new NpgsqlParameter<string>("old", "m" + toRemoveId + "=" + (recp.ExtNumber == null ? (recp.PhoneNumber == null ? (recp.Email == null ? "wrtc" : "email") : "sms") : "ext:" + recp.ExtNumber + (recp.BridgeNumber != null ? "@" + recp.BridgeNumber : ""))));
-                            dbCommand.Parameters.Add(new NpgsqlParameter<string>("new", "m" + idmember + "=" + (recp.ExtNumber == null ? (recp.PhoneNumber == null ? (recp.Email == null ? "wrtc" : "email") : "sms") : "ext:" + recp.ExtNumber + (recp.BridgeNumber != null ? "@" + recp.BridgeNumber : ""))));
+                            dbCommand.Parameters.Add(new NpgsqlParameter<string>("new", "m" + toRemoveId + "=" + (recp.ExtNumber == null ? (recp.PhoneNumber == null ? (recp.Email == null ? "wrtc" : "email") : "sms") : "ext:" + recp.ExtNumber + (recp.BridgeNumber != null ? "@" + recp.BridgeNumber : ""))));
 
                             await dbCommand.ExecuteNonQueryAsync(token);
                         }
@@ -1727,7 +1730,7 @@ insert into chat_participant(fkid_chat_conversation_member, fkid_message, is_rec
                                     x.Recipient.IdRecipient.HasValue &&
                                     x.IsRemoved.GetValueOrDefault() &&
                                     x.Recipient.RecipientType == ChatRecipientType.CRT_Local)
-                                .Where(x => !members[x.Recipient.IdRecipient.Value].IsRemoved))
+                                .Where(x => members.TryGetValue(x.Recipient.IdRecipient.Value, out var m) && !m.IsRemoved))
                         {
                             var mem = ClientManager.FindLoggedInClient(p.Recipient.ExtNumber);
                             if (mem == null)
