@@ -302,8 +302,10 @@ internal static partial class ChatManager
         ResponseGetConversations resp = new();
         await DBUtils.ExecuteActionAsync(async (connDB, token) => {
             foreach (string cnvGid in req.CnvGids) {
-                ChatPartyInfo partyInfo = await ChatPartyInfoByGid(connDB, cnvGid, iddnrequestor, token);
-                resp.Conversations.Add(partyInfo);
+                ChatPartyInfo? partyInfo = await ChatPartyInfoByGid(connDB, cnvGid, iddnrequestor, token);
+                if (partyInfo != null) {
+                    resp.Conversations.Add(partyInfo);
+                }
             }
         },token);
         return resp;
