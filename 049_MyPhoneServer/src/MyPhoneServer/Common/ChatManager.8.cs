@@ -416,6 +416,7 @@ namespace MyPhoneServer.Common
                 }
             }
 
+            owner = recipients.FirstOrDefault(x => x.RecipientType == ChatRecipientType.CRT_Local && x.ExtNumber == client?.UserID);
             using var wtch = new MyPhoneWatcher(Log, "ConversationIdFromPartyTask(user={0}, party={1})", client?.UserID, party);
             // All inserts share this transaction, so a failure in any member row also removes the
             // conversation row and the result row.
