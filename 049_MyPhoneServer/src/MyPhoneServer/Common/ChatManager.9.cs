@@ -17,6 +17,7 @@ using ProtoBuf;
 using System.Collections.Concurrent;
 using System.Data.Common;
 using System.Text.Encodings.Web;
+using System.Text.RegularExpressions;
 using System.Threading.Channels;
 using SOLLAVEX.Configuration;
 
@@ -53,7 +54,7 @@ where not is_finished and chat_conversation_member.participant_no=$1 and chat_co
         // With endwith, the number becomes a regex anchored at its end for the ~ operator. For
         // example "1234@pbx1" gives "1234$", which matches a stored participant_no such as
         // "+441234" as well as "1234".
-        string tmp0 = endwith ? tmpArr[0] + "$" : tmpArr[0];
+        string tmp0 = endwith ? Regex.Escape(tmpArr[0]) + "$" : tmpArr[0];
         using NpgsqlCommand dbCommand = new(sql, connDB);
         // The parameters are positional, so they must be added in the order $1 number, $2 pbx, $3
         // member type.
