@@ -576,7 +576,7 @@ internal static partial class ChatManager
             while (await dataReader.ReadAsync(token))
             {
                 // The stored time is taken as UTC and converted to Unix seconds; for example,
-                // 1970-01-01 00:01:00 gives 60. IsIncoming is true when the sender id reads as 0.
+                // 1970-01-01 00:01:00 gives 60. IsIncoming is true when another member sent it.
                 MyPhone.Notifications.ConversationEvents events = new()
                 {
                     ParticipantNumber = iddn,
@@ -598,7 +598,7 @@ internal static partial class ChatManager
                         IsModerator = platformComponent.DBStore.DbNull2Null<bool?>(dataReader, 13),
                         MemberGid = platformComponent.DBStore.DbNull2Null<string?>(dataReader, 14),
                     },
-                    IsIncoming = 0 == platformComponent.DBStore.DbNull2Default<int>(dataReader, 4),
+                    IsIncoming = 0 != platformComponent.DBStore.DbNull2Default<int>(dataReader, 4) && (ext != platformComponent.DBStore.DbNull2Default<string?>(dataReader, 5) || 0 != platformComponent.DBStore.DbNull2Default<int>(dataReader, 10)),
                 };
                 // A newer MessageAdded event gets IsLastSent true when this older event differs
                 // from it in direction. The oldest row of the page is never compared, so its
