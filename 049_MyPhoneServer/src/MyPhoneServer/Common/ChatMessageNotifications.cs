@@ -45,7 +45,14 @@ namespace MyPhoneServer.Common
 
                     int idcnv = 0;
                     string cnvGid = null;
-                    (idcnv, cnvGid, senders) = await SetReceived(s.Value, s.Key, "");
+                    try
+                    {
+                        (idcnv, cnvGid, senders) = await SetReceived(s.Value, s.Key, "");
+                    }
+                    catch (Exception)
+                    {
+                        // logged by SetReceived; the other users' receipts are still stored
+                    }
                     var id = ObjectModel.InvokeOnDNType<int?, Extension>(s.Key, ext => ext?.ID);
                     if (id.HasValue)
                     {
@@ -196,6 +203,7 @@ where cpsender.fkid_message=ANY(:ids) and cpsender.is_sender order by participan
             catch (Exception e)
             {
                 Log.LogException(e, nameof(SetReceived));
+                throw;
             }
             if (Log.IsEnabled(LogLevel.Trace))
                 Log.LogTrace("SetReceived() result=idcnv={Idcnv}, cnvGid={CnvGid} senders={Senders}", idcnv, cnvGid, string.Join(',', senders.Keys));
@@ -459,6 +467,7 @@ where fkid_message=:idmsg and fkid_chat_conversation_member=(select id from chat
             catch (Exception e)
             {
                 Log.LogException(e, nameof(DoSetMessageEmoji));
+                return Acknowledges.ExceptionOccured(e, nameof(DoSetMessageEmoji));
             }
             return Acknowledges.Success();
         }
@@ -537,6 +546,7 @@ where chat_participant.fkid_message=:idmsg and type=0 and (chat_conversation_mem
             catch (Exception e)
             {
                 Log.LogException(e, nameof(DoEditMessage));
+                return Acknowledges.ExceptionOccured(e, nameof(DoEditMessage));
             }
             return Acknowledges.Success();
         }
