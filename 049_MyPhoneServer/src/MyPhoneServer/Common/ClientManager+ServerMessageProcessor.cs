@@ -524,7 +524,7 @@ namespace MyPhoneServer.Common
 				{
 					// Days drives both arguments: Days=7 gives true and a 7-day span, while Days=0
 					// gives false and a zero span.
-					callMonitor.MonitorDNs(new[] { msg.DN }, msg.Days > 0, TimeSpan.FromDays(msg.Days.Value));
+					callMonitor.MonitorDNs(new[] { msg.DN }, msg.Days > 0, TimeSpan.FromDays(msg.Days ?? 0));
 					return Task.FromResult<IExtensible>(Acknowledges.Success());
 				}
 
