@@ -394,6 +394,15 @@ namespace MyPhoneServer.Common
                     var value = ExactMatchCrm(processor, number);
                     cacheEntry.Value = value;
                     _crmContactCache.Set(number, cacheEntry, _crmContactCacheOptions);
+                    _ = value.ContinueWith(t =>
+                    {
+                        lock (_crmContactCache)
+                        {
+                            if (_crmContactCache.TryGetValue(number, out var current)
+                                && current is ICacheEntry { Value: var currentTask } && ReferenceEquals(currentTask, t))
+                                _crmContactCache.Remove(number);
+                        }
+                    }, TaskContinuationOptions.OnlyOnFaulted);
 
                     return value;
                 }
