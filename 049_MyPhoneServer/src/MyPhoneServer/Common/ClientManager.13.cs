@@ -442,6 +442,7 @@ namespace MyPhoneServer.Common
                         if (message.Rating.IdConversation != null)
                         {
                             await ChatManager.SaveRating(message.Rating.IdConversation.Value, message.Rating, args.CancellationToken);
+                            return Acknowledges.Success();
                         }
                     }
 
