@@ -162,6 +162,8 @@ namespace MyPhoneServer.Common
                 // result is null otherwise, which is mapped to ExtensionNotFound at the end.
                 var res = await ObjectModel.InvokeOnDNType<IExtensible, Extension>(client.UserID, async ext =>
                 {
+                    string tempName = null;
+                    bool handedOver = false;
                     try
                     {
                         // Fetched before the mailbox lookup, so a user without a voicemail folder
@@ -195,7 +197,8 @@ namespace MyPhoneServer.Common
                                     {
                                         // The ".wav" suffix is appended to the generated temporary
                                         // name.
-                                        filePath = Path.GetTempFileName() + ".wav";
+                                        tempName = Path.GetTempFileName();
+                                        filePath = tempName + ".wav";
 
                                         using (var tempFile = File.OpenWrite(filePath))
                                             await remoteFile.CopyToAsync(tempFile);
@@ -218,7 +221,13 @@ namespace MyPhoneServer.Common
                         // The same check covers both branches, including an archived message whose
                         // download did not happen.
                         if (File.Exists(filePath))
-                            return await ProcessRequestPlayFileOnPhone(filePath, client);
+                        {
+                            var played = await ProcessRequestPlayFileOnPhone(filePath, client);
+                            // The phone plays the file after this reply, so a handed-over copy stays.
+                            if (played is ResponseAcknowledge { Success: true })
+                                handedOver = true;
+                            return played;
+                        }
                         
                         // Logs the archive flag with the path so a miss can be traced to the local
                         // or remote branch.
@@ -229,6 +238,22 @@ namespace MyPhoneServer.Common
                         // Any exception falls through to FileNotFound rather than an exception
                         // acknowledgement.
                         Log.LogException(e);
+                    }
+                    finally
+                    {
+                        if (tempName != null)
+                        {
+                            try
+                            {
+                                File.Delete(tempName);
+                                if (!handedOver)
+                                    File.Delete(tempName + ".wav");
+                            }
+                            catch (Exception e)
+                            {
+                                Log.LogException(e);
+                            }
+                        }
                     }
 
                     return Acknowledges.FileNotFound;
