@@ -104,7 +104,7 @@ internal static partial class ClientManager
 					string addIns = string.Join("\\n", participants);
 					// CR is removed first, so CRLF becomes a single escaped \n rather than two
 					// line breaks.
-					string descriptionIns = stat["description"].Replace("\r", "").Replace("\n", "\\n");
+					string descriptionIns = stat["description"]?.Replace("\r", "").Replace("\n", "\\n");
 					if (!string.IsNullOrEmpty(addIns))
 					{
 						descriptionIns += "\\n" + addIns;
