@@ -46,6 +46,7 @@ static internal partial class ClientManager
     /// </summary>
     private static void UpdateVoiceMailBox( Operation op, DN dn )
     {
+        lock( clientsHashes )
         if (op == Operation.Deleted)
         {
             if( voiceMailBoxes.Remove( dn.Number ) )
