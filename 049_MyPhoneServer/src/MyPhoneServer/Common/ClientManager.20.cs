@@ -386,12 +386,13 @@ namespace MyPhoneServer.Common
                         // releases the looked-up DN objects once the save is done.
                         using (IArrayDisposer<DN> arrayDisposer = (from x in source
                                                                    select PhoneSystem.Root.GetDNByNumber(x) into x
-                                                                   where x is Extension
+                                                                   where x != null
                                                                    select x).ToArray().GetDisposer())
                         {
-                            if (arrayDisposer.Length != 0)
+                            DN[] extensions = arrayDisposer.Where((DN x) => x is Extension).ToArray();
+                            if (extensions.Length != 0)
                             {
-                                myFavorites.AttachOnSave(arrayDisposer.Select((DN x) => myFavorites.CreateGroupMember(x, emptyuseroverrides)));
+                                myFavorites.AttachOnSave(extensions.Select((DN x) => myFavorites.CreateGroupMember(x, emptyuseroverrides)));
                             }
 
                             // Save runs only when something is attached to the group.
