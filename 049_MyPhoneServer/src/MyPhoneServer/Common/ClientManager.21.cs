@@ -328,9 +328,9 @@ namespace MyPhoneServer.Common
 
                                 // there can be no self-refs at creation time
 
-                                gr.ActionBusyDst = message.BusyAction.ToDestinationDN(ps).DestinationName;
-                                gr.ActionNoanswerDst = message.NoAnswerAction.ToDestinationDN(ps).DestinationName;
-                                gr.ActionUserincontrol = message.OutsideOfficeHoursAction.ToDestinationDN(ps).DestinationName;
+                                gr.ActionBusyDst = message.BusyAction?.ToDestinationDN(ps)?.DestinationName;
+                                gr.ActionNoanswerDst = message.NoAnswerAction?.ToDestinationDN(ps)?.DestinationName;
+                                gr.ActionUserincontrol = message.OutsideOfficeHoursAction?.ToDestinationDN(ps)?.DestinationName;
                                 gr.Save();
                                 added = true;
                                 newGroupId = gr.ID;
