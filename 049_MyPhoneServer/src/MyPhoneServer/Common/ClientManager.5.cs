@@ -78,6 +78,8 @@ static partial class ClientManager
                     {
                         Log.LogError("SessionId {SessionId}: User {User} 2FA required", session.SessionID4Log,
                             request.User);
+                        nli.ValidationMessage = "2FA required";
+                        return true;
                     }
                 }
 
