@@ -234,7 +234,7 @@ namespace MyPhoneServer.Common
                                                 count++;
                                             }
                                         }
-                                        else
+                                        else if (!_uniqueParticipants.Contains(newRecip.ExtNumber))
                                         {
                                             loggedOutAgents[agentExt.Number] = newRecip;
                                         }
