@@ -147,6 +147,7 @@ internal static partial class ClientManager
                 {
                     await NotifySenderAboutDelivery(pair.Key, pair.Value.SenderNumber, pair.Value.SenderBridge, notif);
                     notif.IdMessage.Clear();
+                    notif.MsgGid.Clear();
                     notif.RecipientStatus.IdRecipient = delrec.ParticipantId;
                     notif.RecipientStatus.MemberGid = delrec.ParticipantGid;
                 }
