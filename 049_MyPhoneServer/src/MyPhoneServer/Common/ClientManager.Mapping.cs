@@ -166,10 +166,8 @@ namespace MyPhoneServer.Common
 
 								var pi = new ProviderInfo() { ExternalNumber = did, UsePhoneNumbers = true, EncodedProvider = did + "." + providerType, Type = "sms", InstanceName = extLine.Gateway.Name };
 								var encoded = did + "." + providerType;
-								if (tempProviders.TryAdd(encoded, pi))
-								{
-									eps.Add(encoded);
-								}
+								tempProviders.TryAdd(encoded, pi);
+								eps.Add(encoded);
 							}
 							else
 							{
@@ -178,10 +176,8 @@ namespace MyPhoneServer.Common
 									var did = site;
 									var pi = new ProviderInfo() { ExternalNumber = did, UsePhoneNumbers = true, EncodedProvider = did + "." + providerType, Type = "sms", InstanceName = extLine.Gateway.Name };
 									var encoded = did + "." + providerType;
-									if (tempProviders.TryAdd(encoded, pi))
-									{
-										eps.Add(encoded);
-									}
+									tempProviders.TryAdd(encoded, pi);
+									eps.Add(encoded);
 								}
 							}
 
