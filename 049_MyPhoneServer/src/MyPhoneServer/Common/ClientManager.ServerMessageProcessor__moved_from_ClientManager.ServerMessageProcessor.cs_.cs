@@ -92,7 +92,7 @@ internal static partial class ClientManager
 							stat.Delete();
 							break;
 						default:
-							return Task.FromResult<IExtensible>(Acknowledges.ActionIsNotAllowed(message.Subscriptions.Action));
+							return Task.FromResult<IExtensible>(Acknowledges.ActionIsNotAllowed(subscription.Action));
 					}
 				}
 
