@@ -468,12 +468,13 @@ namespace MyPhoneServer.Common
             Log.LogTrace("Client {UserId}({Address}) with SessionId {SessionId} has been removed", client.UserID, session.UserHostAddress, session.SessionID4Log);
             Log.LogTrace("{Count} clients are currently connected", count);
 
-            // Only extension clients are taken out of clientsHashes here; bridge clients are
-            // handed to WmBridge.
+            // Only extension and phone clients are taken out of clientsHashes here; bridge
+            // clients are handed to WmBridge.
             switch (clientType)
             {
                 case ClientTypes.Extension:
-                    ObjectModel.InvokeOnDNType<Extension>(client.UserID, ext =>
+                case ClientTypes.Phone:
+                    ObjectModel.InvokeOnDNType<DN>(client.UserID, ext =>
                     {
                         if (ext != null)
                         {
