@@ -205,6 +205,35 @@ public sealed class PhoneProvisioningTests : TemplatesTestBase
     }
 
     [Fact]
+    public void Later_device_gets_its_own_file_and_default_codecs_follow_numeric_priority()
+    {
+        var codecs = string.Concat(Enumerable.Range(1, 10).Select(i => $"""<Codecspriority variableName="codec{i}" priority="{i}"><option value="c{i}">C{i}</option></Codecspriority>"""));
+        var template = WriteTemplate("phones", $$"""
+            <template>
+              <header>
+                <name>{{Tag}} Phone</name>
+                <type>phone-template</type>
+                <models><model ua="{{Tag}}UA">{{Tag}} Model</model></models>
+                <resyncParams><event>check-sync</event></resyncParams>
+                <timezoneParams param="tz"><option value="GMT0" id="36" zone="0:00">GMT</option></timezoneParams>
+                <Codecspriorities enabled="1" disabled="0">{{codecs}}</Codecspriorities>
+              </header>
+              <data>
+                <device><type>phone</type><deviceconfig filename="a.cfg">first</deviceconfig><deviceconfig filename="b.cfg">extra</deviceconfig></device>
+                <device><type>phone</type><deviceconfig filename="c.cfg">second</deviceconfig></device>
+              </data>
+            </template>
+            """);
+        var (ext, pd) = Phone(template, Tag + "9", ProvType.LocalLan);
+        var c = Start();
+        var pt = c.Resolve<IPhoneTemplates>().GetPhoneTemplateOfDevice(pd);
+
+        Assert.Equal(new[] { "a.cfg", "c.cfg" }, pt.DeviceConfigFilenameTemplate.Select(x => x["d"]));
+        Assert.Equal(new[] { "second" }, Lines(c.Resolve<IProvisioningWriter>().GetProvisioningContent(ext, pd, pt, 1, FileFormat.Undefined, "192.0.2.9")));
+        Assert.Equal(Enumerable.Range(1, 10).Select(i => "C" + i), pt.GetDefaultCodecSet());
+    }
+
+    [Fact]
     public void Provisioning_links_follow_the_device_kind_the_address_and_the_secure_settings()
     {
         Assert.Equal("http://192.0.2.9:5000/provisioning/", TemplatesFactory.GetProvLink(Ps, ProvType.LocalLan, false, "192.0.2.9"));
