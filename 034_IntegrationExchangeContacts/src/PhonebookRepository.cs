@@ -148,7 +148,7 @@ public static class PhonebookRepository
     }
 
     /// <summary>
-    /// Replaces rather than merges: every tenant entry whose Tag contains "GAL" is deleted, then
+    /// Replaces rather than merges: every tenant entry whose Tag contains "[GAL]" is deleted, then
     /// every incoming entry is created again, so no in-place updates happen here.
     /// </summary>
     public static void SynchronizeGALContacts(
@@ -159,7 +159,7 @@ public static class PhonebookRepository
         // The entry collection is disposed before the adds begin.
         using (var tenantPhonebook = tenant.GetPhoneBookEntries().GetDisposer())
         {
-            foreach (var phonebook in tenantPhonebook.Where(x => x.Tag?.Contains("GAL") == true))
+            foreach (var phonebook in tenantPhonebook.Where(x => x.Tag?.Contains("[GAL]") == true))
             {
                 phonebook.Delete();
             }
