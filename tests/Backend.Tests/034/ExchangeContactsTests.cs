@@ -83,6 +83,8 @@ public sealed class ExchangeContactsTests : IDisposable
         var matched = Entry("c1[Company/Contacts]", "Old");
         var stale = Entry("gone[Company/Contacts]", "Gone");
         var other = Entry("x[Other]", "Other");
+        var longer = Entry("y[Company/Contacts/Old]", "Longer");
+        _objects.Add(longer);
 
         PhonebookRepository.SynchronizePublicFolderContacts(server.Url, contacts, "Company/Contacts");
 
@@ -91,6 +93,7 @@ public sealed class ExchangeContactsTests : IDisposable
         Assert.Equal("0015550100", book.Single(e => e.ID == matched.ID).AddressNumberOrData3);
         Assert.DoesNotContain(book, e => e.ID == stale.ID);
         Assert.Contains(book, e => e.ID == other.ID);
+        Assert.Contains(book, e => e.ID == longer.ID);
         Assert.Equal("Globex", book.Single(e => e.Tag == "c2[Company/Contacts]").CompanyName);
 
         // The GAL sync replaces every GAL entry.
