@@ -78,6 +78,20 @@ public class ApiRequestSenderTests
         Assert.Equal("API Request Aborted", aborted.HttpError);
     }
 
+    [Fact]
+    public async Task Send_WithTheQueueTokenAlreadyCancelled_LeavesLaterRequestsWorking()
+    {
+        using var router = new RouterListener { Answer = _ => (200, "{\"result\":true}") };
+        using var cancelled = new CancellationTokenSource();
+        cancelled.Cancel();
+
+        await ApiRequestSender.Send(new TestCommand(router.Url + "first"), new TestReplyParser(), cancelled);
+        var next = await ApiRequestSender.Send(new TestCommand(router.Url + "next"), new TestReplyParser(), new CancellationTokenSource());
+
+        Assert.Null(next.HttpError);
+        Assert.True(next.Result);
+    }
+
     /// <summary>Picks the set-parameters reply view, as 008's parser does.</summary>
     private sealed class SetPbxParser : ApiReplyParser
     {
