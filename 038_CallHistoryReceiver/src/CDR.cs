@@ -109,21 +109,21 @@ public class CDR
     /// </summary>
     public override string ToString()
     {
-        // The tripled braces wrap each value in literal braces, e.g. CallID={abc}; a null party id
-        // prints twelve spaces but a set one is not padded, unlike the other text fields, and a
-        // null DN type falls back to the enum value 15.
+        // The tripled braces wrap each value in literal braces, e.g. CallID={abc}; party ids are
+        // padded to twelve characters like the other text fields, and a null DN type falls back
+        // to the enum value 15.
         return $"CallID={{{(CallId ?? "")}}}; " +
                $"EvtDT={{{(EventDateTime.HasValue ? EventDateTime.Value.ToString("yyyy-MM-dd HH:mm:ss.ffffff") : "".PadRight(26))}}}; " +
                $"EvtID={{{EventId}}}; " +
                $"SegType={{{(EventId == 201 ? "NEW" : "UPD")}}}; " +
                $"SegID={{{(SegmentId.HasValue ? SegmentId.Value.ToString() : "").PadRight(6)}}}; " +
-               $"SrcPrtID={{{SourcePartyId ?? "".PadRight(12)}}}; " +
+               $"SrcPrtID={{{(SourcePartyId ?? "").PadRight(12)}}}; " +
                $"SrcCallerNum={{{(SourceCallerNumber ?? "").PadRight(10)}}}; " +
                $"SrcDN={{{(SourceDN ?? "").PadRight(5)}}}; " +
                $"SrcDNType ={{{(SourceDNType ?? (EndpointType)15).ToString().PadRight(11)}}}; " +
                $"SrcDispName={{{(SourceDisplayName ?? "").PadRight(20)}}}; " +
                $"SrcPrtType={{{(SourcePartyType ?? 0).ToString().PadRight(11)}}}; " +
-               $"DstPrtID={{{DestPartyId ?? "".PadRight(12)}}}; " +
+               $"DstPrtID={{{(DestPartyId ?? "").PadRight(12)}}}; " +
                $"DstCallerNum={{{(DestCallerNumber ?? "").PadRight(10)}}}; " +
                $"DstDN={{{(DestDN ?? "").PadRight(5)}}}; " +
                $"DstDNType={{{(DestDNType ?? (EndpointType)15).ToString().PadRight(11)}}}; " +
@@ -135,7 +135,7 @@ public class CDR
                $"AnsweredDT={{{(AnsweredDateTime.HasValue ? AnsweredDateTime.Value.ToString("yyyy-MM-dd HH:mm:ss.ffffff") : "".PadRight(26))}}}; " +
                $"TerminatedInt={{{(TerminatedInt.HasValue ? TerminatedInt.Value.ToString() : "".PadRight(18))}}}; " +
                $"TerminatedDT={{{(TerminatedDateTime.HasValue ? TerminatedDateTime.Value.ToString("yyyy-MM-dd HH:mm:ss.ffffff") : "".PadRight(26))}}}; " +
-               $"TerminatedPrtID={{{(TerminatedPartyId ?? "".PadRight(12))}}}; " +
+               $"TerminatedPrtID={{{(TerminatedPartyId ?? "").PadRight(12)}}}; " +
                $"TerminatedRsn={{{(TerminatedReason ?? "").PadRight(20)}}}; " +
                $"TerminatedRsnID={{{(TerminatedReasonId.HasValue ? TerminatedReasonId.Value.ToString() : "").PadRight(2)}}}; ";
     }
