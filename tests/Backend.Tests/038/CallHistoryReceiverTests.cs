@@ -15,8 +15,10 @@ namespace Backend.Tests.Part038;
 /// </summary>
 public class CallHistoryReceiverTests
 {
+    private const ulong SegmentStart = 201;    // CHEventState.State.KeepAliveReq
     private const ulong SegmentUpdate = 202;   // CHEventState.State.KeepAliveRes
     private const ulong Disconnected = 6;      // CHEventState.State.Disconnected
+    private const ulong TargetAdded = 51;      // CHEventState.State.TargetAdded
     private const ulong Recording = 59;        // CHEventState.State.Recording
     // EndpointType codes the core sends
     private const ulong Line = 1, User = 0;   // User: the extension's kind (038's Office too)
@@ -305,6 +307,84 @@ public class CallHistoryReceiverTests
             Assert.Single(await History(extension, caller));
             using var old = new TcpClient();
             await Assert.ThrowsAsync<SocketException>(() => old.ConnectAsync(IPAddress.Loopback, host.Port));
+        }
+        finally
+        {
+            await ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
+
+    [Fact]
+    public async Task ReceiverStopsWhenItsPortIsDeletedAndListensWhenItIsSetAgain()
+    {
+        var extension = NewExtension();
+        var line = NewLine();
+        var caller = NewCaller();
+        var chid = NewChid();
+        try
+        {
+            using var host = new ReceiverHost();
+            await ReceiverHost.Send(host.Port);
+            Ps.DeleteParameter("CHR_LISTEN_PORT");
+            using (var refused = new TcpClient())
+                await Assert.ThrowsAsync<SocketException>(() => refused.ConnectAsync(IPAddress.Loopback, host.Port));
+            Ps.SetParameter("CHR_LISTEN_PORT", host.Port.ToString());
+            await ReceiverHost.Send(host.Port, InboundCall(chid, line, caller, extension, DateTime.UtcNow.AddMinutes(-1), answered: false));
+
+            Assert.Single(await History(extension, caller));
+        }
+        finally
+        {
+            await ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
+
+    [Fact]
+    public async Task SegmentStartedInOnePacketAndEndedInTheNextIsSaved()
+    {
+        var extension = NewExtension();
+        var line = NewLine();
+        var caller = NewCaller();
+        var chid = NewChid();
+        try
+        {
+            using var host = new ReceiverHost();
+            var start = DateTime.UtcNow.AddMinutes(-1);
+            var end = start.AddSeconds(20);
+            // the segment's start carries the caller; its end, in the next packet, does not
+            var started = new Packet().Int("cs", SegmentStart).Time("ts", start).Text("chid", chid)
+                .Text("ep.party.id", chid + "-src").Text("ep.dn", line).Int("ep.dn.type", Line)
+                .Text("ep.dn.name", "Caller " + caller).Text("ep.name", caller).Text("caller_id", caller)
+                .Int("segmid.int", 1).Time("started.int", start)
+                .Text("dest.ep.party.id", chid + "-dst").Text("dest.ep.dn", extension).Int("dest.ep.dn.type", User)
+                .Int("cs", TargetAdded).Time("ts", start).Text("chid", chid);
+            var ended = new Packet().Int("cs", SegmentUpdate).Time("ts", end).Text("chid", chid).Int("segmid.int", 1)
+                .Time("terminated.int", end).Int("terminated.reason.int", (ulong)FailCode.NoAnswerTimeout)
+                .Text("dest.ep.party.id", chid + "-dst").Text("dest.ep.dn", extension).Int("dest.ep.dn.type", User);
+            await host.Send(started.ToBytes(), End(ended, chid, end).ToBytes());
+
+            Assert.Single(await History(extension, caller));
+        }
+        finally
+        {
+            await ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
+
+    [Fact]
+    public async Task EmptyPacketLeavesTheConnectionOpen()
+    {
+        var extension = NewExtension();
+        var line = NewLine();
+        var caller = NewCaller();
+        var chid = NewChid();
+        try
+        {
+            using var host = new ReceiverHost();
+            // a header announcing no body, then a call on the same connection
+            await host.Send(new byte[4], InboundCall(chid, line, caller, extension, DateTime.UtcNow.AddMinutes(-1), answered: false));
+
+            Assert.Single(await History(extension, caller));
         }
         finally
         {
