@@ -221,6 +221,19 @@ public sealed class M365IntegrationTests : M365TestBase
     }
 
     [Fact]
+    public async Task An_extension_made_after_start_is_synced_from_its_user()
+    {
+        Configure();
+        Host = await M365Host.Start(Cloud);
+        await Host.WaitExecuted(SyncGroup);
+        Cloud.Users.Add(PlayedCloud.User("id-jo", "jo@m365.example", "Jo", "Jones"));
+
+        var jo = NewExtension(e => e.SetProperty("AZURE_UPN", "jo@m365.example"));
+
+        await M365Host.Until(() => Reload(jo).FirstName == "Jo", "new extension synced");
+    }
+
+    [Fact]
     public async Task A_resync_record_reaches_the_consumer_which_schedules_the_users_events()
     {
         Configure();
