@@ -15,13 +15,13 @@ namespace MyPhone.Notifications
     public partial class ExtensionInfo : global::ProtoBuf.IExtensible
     {
         /// <summary>
-        /// Number is dereferenced with ToString, so it must be non-null when this is called. A null
-        /// Type matches no case and goes to the default branch, where it prints as empty text. For
-        /// example, Queue with Number "800" and LastName "Sales" gives "Queue - 800 Sales".
+        /// A null Number prints as empty text. A null Type matches no case and goes to the default
+        /// branch, where it prints as empty text. For example, Queue with Number "800" and LastName
+        /// "Sales" gives "Queue - 800 Sales".
         /// </summary>
         public override string ToString()
         {
-            string number = this.Number.ToString();
+            string number = this.Number ?? "";
             switch (this.Type)
             {
                 case DnType.Extension:
