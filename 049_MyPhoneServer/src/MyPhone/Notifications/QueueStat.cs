@@ -756,6 +756,7 @@ namespace MyPhone.Notifications
                     a2 = new QueueAgent
                     {
                         Id = a.Id,
+                        Action = ActionType.Updated,
                         Stat = new QueueAgentStat
                         {
                             Action = ActionType.FullUpdate,
