@@ -292,6 +292,19 @@ internal class BridgeReceiver : IDisposable
         string newAuthId = GetAuthId(el);
         var pwd = GetPassword(el);
 
+        HashSet<int> newIds;
+        try
+        {
+            // If any entry fails to parse, the whole new list is empty, which then hides the
+            // bridge from every previous user.
+            newIds = new(users.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse));
+        }
+        catch (Exception ex)
+        {
+            newIds = new HashSet<int>();
+            Log.LogError(ex, "[BR] BridgeReceiver {BridgeNumber}. Failed to parse REMOTEPBX_USERS", BridgeNumber);
+        }
+
         if (!newUri.Equals(channelUri) ||
             AuthId != newAuthId ||
             Password != pwd)
@@ -299,10 +312,11 @@ internal class BridgeReceiver : IDisposable
             AuthId = newAuthId;
             Password = pwd;
             channelUri = newUri;
-            // The user list is taken here only when none is known yet; an existing list stays
-            // until a later Update that needs no reconnect replaces it.
-            if (allowedIds.Count == 0)
-                allowedIds = new(users.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => int.Parse(x)));
+            // The user list is replaced here as well, and users no longer listed are told the
+            // bridge is gone; the new link's full update goes to the new list.
+            SendBridgeDisconnectedTo(allowedIds.Except(newIds).ToArray());
+            lock (groupsSync)
+                allowedIds = newIds;
 
             // The reconnect runs off the caller's thread, and reconnectDelay is reset first so the
             // first login attempt does not wait.
@@ -371,18 +385,6 @@ internal class BridgeReceiver : IDisposable
             }
 
             var oldIds = allowedIds ?? [];
-            HashSet<int> newIds;
-            try
-            {
-                // If any entry fails to parse, the whole new list is empty, which then hides the
-                // bridge from every previous user.
-                newIds = new(users.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse));
-            }
-            catch (Exception ex)
-            {
-                newIds = new HashSet<int>();
-                Log.LogError(ex, "[BR] BridgeReceiver {BridgeNumber}. Failed to parse REMOTEPBX_USERS", BridgeNumber);
-            }
 
             //we should hide this bridge for removed users
             SendBridgeDisconnectedTo(oldIds.Except(newIds).ToArray());
