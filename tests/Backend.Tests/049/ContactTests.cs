@@ -85,6 +85,30 @@ public class ContactTests
     }
 
     [Fact]
+    public async Task MatchByTheLastDigitsTriesEveryNumberOfTheContact()
+    {
+        await using var a = await Client.LogIn();
+        using var _ = Fixtures.Parameters(("PHONEBOOK_MIN_MATCH", "6"));
+        var business = Fixtures.Number();
+        var entry = PhoneSystem.Root.GetTenant().CreatePhoneBookEntry();
+        entry.LastName = Name();
+        entry.PhoneNumber = Fixtures.Number();
+        entry.AddressNumberOrData3 = business;
+        entry.Save();
+        try
+        {
+            // the caller's number has another prefix and ends in the business number's digits;
+            // the mobile number, tried first, ends otherwise
+            var match = await Fixtures.Until(() => a.Request<ResponseExactMatch>(new RequestExactMatch { Number = "00" + business[1..], SearchCompany = true }), r => r.Contact != null);
+            Assert.Equal(entry.LastName, match.Contact?.LastName);
+        }
+        finally
+        {
+            entry.Delete();
+        }
+    }
+
+    [Fact]
     public async Task PersonalContactIsUpdatedAndDeleted()
     {
         await using var a = await Client.LogIn();
