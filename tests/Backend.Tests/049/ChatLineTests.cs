@@ -85,6 +85,25 @@ public class ChatLineTests
     }
 
     [Fact]
+    public async Task MakersPrivateNameIsKeptAndLastMessagesByPartyAreTheNewest()
+    {
+        await using var a = await ChatClient.New();
+        await using var b = await ChatClient.New();
+        await ChatSwitch.On(a);
+
+        var made = await a.Request<ResponseConversationInfo>(new RequestCreateConversation { Party = b.Number, PublicName = "shared", PrivateName = "mine" });
+        Assert.Equal("mine", made.Conversation.PrivateName);
+
+        foreach (var text in new[] { "older", "newer" })
+        {
+            Assert.True((await a.Request<ResponseAcknowledge>(new RequestSendChatMessage { Message = text, Recipients = { new ChatRecipient { ExtNumber = b.Number } } })).Success);
+            await b.Message(text);
+        }
+        var last = await a.Request<ResponseMyMessages>(new RequestGetMyLastMessages { Party = b.Number, Count = 1 });
+        Assert.Equal("newer", Assert.Single(last.Messages).Message);
+    }
+
+    [Fact]
     public async Task ConversationAskedForManyTimesAtOnceIsMadeOnce()
     {
         await using var a = await ChatClient.New();

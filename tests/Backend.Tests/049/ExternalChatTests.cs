@@ -89,6 +89,35 @@ public class ExternalChatTests
     }
 
     [Fact]
+    public async Task SmsConversationIsFoundByItsNumberAndLosesADeletedAgent()
+    {
+        await using var a = await ChatClient.New();
+        await using var b = await ChatClient.New();
+        await ChatSwitch.On(a);
+        var gateway = await Gateway();
+        var outside = "+1555" + a.Number;
+        try
+        {
+            var made = Assert.IsType<ResponseConversationInfo>(await gateway.RequestAsync(new RequestCreateConversation { Party = $"{outside}@sms49:{a.Number}:{b.Number}", PublicName = "SMS " + outside }));
+            var idCnv = made.Conversation.IdConversation!.Value;
+            var found = Assert.IsType<ResponseConversationInfo>(await gateway.RequestAsync(new RequestCreateConversation { Party = $"SEARCHONLY:{outside}@sms49" }));
+            Assert.Equal(idCnv, found.Conversation.IdConversation);
+
+            PhoneSystem.Root.GetDNByNumber(b.Number).Delete();
+            for (var i = 0; i < 200 && !Equals(await Scalar("select is_removed from chat_conversation_member where fkid_conversation=$1 and participant_no=$2", idCnv, b.Number), true); i++)
+                await Task.Delay(50);
+            Assert.Equal(true, await Scalar("select is_removed from chat_conversation_member where fkid_conversation=$1 and participant_no=$2", idCnv, b.Number));
+            Assert.Equal(false, await Scalar("select is_removed from chat_conversation_member where fkid_conversation=$1 and participant_no=$2", idCnv, a.Number));
+        }
+        finally
+        {
+            try { await gateway.LogoutAsync(); } catch { }
+            GiveBackGateway();
+            await Scalar("delete from chat_conversation where id in (select fkid_conversation from chat_conversation_member where participant_no=$1)", outside);
+        }
+    }
+
+    [Fact]
     public async Task SendChatRecordReachesItsRecipientsAndIsDeleted()
     {
         await using var a = await ChatClient.New();
