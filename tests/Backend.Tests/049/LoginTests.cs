@@ -41,6 +41,15 @@ public class LoginTests
     }
 
     [Fact]
+    public async Task PasswordLoginOfAUserWithTwoFactorIsRefused()
+    {
+        var number = Users.Make("password4", ext => ext.Set2FAEnabled(true));
+        var channel = ClientChannelFactory.CreateChannel(NullLogger.Instance, MyPhoneHost.Url, "Backend.Tests", false);
+        var info = await channel.LoginAsync(number, "password4");
+        Assert.False(channel.IsAuthenticated, info?.ValidationMessage);
+    }
+
+    [Fact]
     public async Task NothingListeningFailsTheLoginAndRaisesError()
     {
         var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
