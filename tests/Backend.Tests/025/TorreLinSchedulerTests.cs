@@ -17,6 +17,8 @@ public sealed partial class TorreLinTests
     {
         await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
         var extension = Part058.ExtensionUtilsHost.NewExtension();
+        // a second one with internal-only (16) alone
+        var internalOnly = Part058.ExtensionUtilsHost.NewExtension();
         try
         {
             // auto-switching of the profile (2) and internal-only outside office hours (16), out of office now,
@@ -29,12 +31,21 @@ public sealed partial class TorreLinTests
             hours.Add(begin.DayOfWeek, begin.TimeOfDay, begin.TimeOfDay + TimeSpan.FromHours(1));
             extension.Hours = hours;
             extension.Save();
+            internalOnly.SetExtensionOfficeHoursProperties(16);
+            internalOnly.Internal = true;
+            begin = internalOnly.GetLocalTime().AddSeconds(30);
+            hours = new Schedule(RuleHoursType.SpecificHours);
+            hours.Add(begin.DayOfWeek, begin.TimeOfDay, begin.TimeOfDay + TimeSpan.FromHours(1));
+            internalOnly.Hours = hours;
+            internalOnly.Save();
 
             await run.Until(() => Ps.GetDNByNumber(extension.Number) is Extension e && e.CurrentProfile?.Name == "Available" && !e.Internal, 120);
+            await run.Until(() => Ps.GetDNByNumber(internalOnly.Number) is Extension e && !e.Internal, 60);
         }
         finally
         {
             extension.Delete();
+            internalOnly.Delete();
         }
     }
 
