@@ -141,19 +141,7 @@ namespace Updater2
                 {
                     Log.LogInformation("Deleting all old files from {To}", To);
 
-                    foreach (string file in Directory.GetFiles(To))
-                    {
-                        try
-                        {
-                            File.Delete(file);
-                        }
-                        catch { }
-                    }
-
-                    foreach (string dir in Directory.GetDirectories(To))
-                    {
-                        DeleteFilesRec(dir);
-                    }
+                    DeleteFilesRec(To);
                 }
             }
             else
