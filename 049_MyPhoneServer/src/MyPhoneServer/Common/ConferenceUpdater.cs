@@ -137,15 +137,18 @@ public class ConferenceUpdater
     {
         try
         {
-            // Any exception is logged and swallowed, so the map can be left partly rebuilt.
-            conferences.Clear();
-
-            foreach (Statistics conf in ObjectModelCache.ConferenceStorage.GetAllConferences())
+            lock (ClientManager.clientsHashes)
             {
-                if (conf != null)
+                // Any exception is logged and swallowed, so the map can be left partly rebuilt.
+                conferences.Clear();
+
+                foreach (Statistics conf in ObjectModelCache.ConferenceStorage.GetAllConferences())
                 {
-                    ConferenceState state = new ConferenceState(conf);
-                    conferences[conf.GetHashCode()] = state;
+                    if (conf != null)
+                    {
+                        ConferenceState state = new ConferenceState(conf);
+                        conferences[conf.GetHashCode()] = state;
+                    }
                 }
             }
 
