@@ -284,8 +284,14 @@ namespace MyPhoneServer.Common
                 // The company data, personal data and cache are cleared only after the DN books
                 // are ready, and are refilled from the phonebook table below.
                 TenantContacts.Clear();
-                DNPhoneBooks.Clear();
-                _cachedAllContacts.Entries.Clear();
+                lock (DNPhoneBooks)
+                {
+                    DNPhoneBooks.Clear();
+                }
+                lock (_cachedAllContacts)
+                {
+                    _cachedAllContacts.Entries.Clear();
+                }
 
                 using (var pbes = curSys.GetPhoneBook().GetDisposer())
                 {
@@ -302,9 +308,13 @@ namespace MyPhoneServer.Common
                             }
                             else
                             {
-                                if (!DNPhoneBooks.TryGetValue(dn.ID, out var personalPhonebook))
+                                EntityPhoneBook personalPhonebook;
+                                lock (DNPhoneBooks)
                                 {
-                                    DNPhoneBooks[dn.ID] = personalPhonebook = new EntityPhoneBook();
+                                    if (!DNPhoneBooks.TryGetValue(dn.ID, out personalPhonebook))
+                                    {
+                                        DNPhoneBooks[dn.ID] = personalPhonebook = new EntityPhoneBook();
+                                    }
                                 }
                                 personalPhonebook.Add(el.ID, new Contact(el, ContactType.PersonalPhonebook));
                             }
@@ -312,7 +322,12 @@ namespace MyPhoneServer.Common
                     }
                     // Union drops entries that Contact equality treats as the same, and the result
                     // is sorted by Number, the order that OldLookup serves.
-                    _cachedAllContacts.Entries.AddRange(TenantContacts.GetAll().Union(ExtensionContacts.GetAll()).OrderBy(x => x.Number));
+                    lock (_cachedAllContacts)
+                    {
+                        // Cleared again, as OldLookup may have refilled it since the clear above.
+                        _cachedAllContacts.Entries.Clear();
+                        _cachedAllContacts.Entries.AddRange(TenantContacts.GetAll().Union(ExtensionContacts.GetAll()).OrderBy(x => x.Number));
+                    }
                     Log.LogDebug("ExtensionContacts.Count={A}\nTenantPhonebook.Count={B}\nPersonalPhoneBooks.Count={C}", ExtensionContacts.Count, TenantContacts.Count, DNPhoneBooks.Count);
                 }
             }
