@@ -425,10 +425,10 @@ order by cl_calls.start_time DESC limit 100", connDB);
     private static string BuildChFilter(string searchString, DateTime from, DateTime to, List<NpgsqlParameter> prms)
     {
         var chfilter = "";
-        // Single quotes are doubled and surrounding % and spaces are stripped. For example, %ab'c%
-        // becomes ab''c and is bound as %ab''c% for a contains match against party name and caller
+        // Surrounding % and spaces are stripped. For example, %ab'c%
+        // becomes ab'c and is bound as %ab'c% for a contains match against party name and caller
         // id. Blank or null input adds no condition.
-        var search = (searchString ?? "").Replace("'", "''").Trim('%').Trim();
+        var search = (searchString ?? "").Trim('%').Trim();
         if (search != "")
         {
             search = "%" + search + "%";
@@ -458,7 +458,7 @@ order by cl_calls.start_time DESC limit 100", connDB);
     /// </summary>
     private static (string, NpgsqlParameter) BuildQcFilter(string searchString)
     {
-        var search = (searchString ?? "").Replace("'", "''").Trim('%').Trim();
+        var search = (searchString ?? "").Trim('%').Trim();
         if (search == string.Empty) return (string.Empty, null);
         var filter = " and (q_num ilike :search or from_userpart ilike :search or from_displayname ilike :search)";
         return (filter, new NpgsqlParameter<string>("search", "%" + search + "%"));
@@ -797,7 +797,8 @@ order by cl_calls.start_time DESC limit 100", connDB);
                                 {
                                     DnOwner = dr.Get<string>("dnowner"),
                                     Id = dr.Get<int?>("call_id"),
-                                    HasQualityRecords = dr.Get<bool?>("has_quality_report") ?? false
+                                    HasQualityRecords = dr.Get<bool?>("has_quality_report") ?? false,
+                                    connections = new CallHistoryConnections()
                                 };
                                 records.Add(record);
                                 lastCallId = callId;
@@ -831,7 +832,7 @@ order by cl_calls.start_time DESC limit 100", connDB);
                                     party.PartyDNName = party.PartyContact.GetDisplayName(ClientManager.PhonebookLastFirst);
                             }
 
-                            // The connections object is created on the first party of each record.
+                            // The connections object is created together with each record.
                             record.connections ??= new CallHistoryConnections();
                             record.connections.parties.Add(party);
                         }
