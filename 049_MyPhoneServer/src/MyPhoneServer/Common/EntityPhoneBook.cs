@@ -59,8 +59,17 @@ internal class EntityPhoneBook: IDisposable
     /// </summary>
     public void Clear()
     {
-        _content.Clear();
-        IsDirty = false;
+        _locker.EnterWriteLock();
+        try
+        {
+            _updates = null;
+            _content.Clear();
+            IsDirty = false;
+        }
+        finally
+        {
+            _locker.ExitWriteLock();
+        }
     }
 
     public int Count => _content.Count;
@@ -85,9 +94,9 @@ internal class EntityPhoneBook: IDisposable
     /// <returns>True if the entry has changed and external signaler should be set</returns>
     public bool Update(int key, Contact? value)
     {
-        // Holding the read lock keeps Synchronize, which needs the write lock, from swapping out
-        // the pending changes while this call reads and records them.
-        _locker.EnterReadLock();
+        // Holding the upgradeable read lock keeps Synchronize, which needs the write lock, and other
+        // Update calls from touching the pending changes while this call reads and records them.
+        _locker.EnterUpgradeableReadLock();
         try
         {
             // This is in a separate lock with shorter lifetime to minimize the lock time
@@ -95,7 +104,7 @@ internal class EntityPhoneBook: IDisposable
             // oldContent is the committed contact and updating the pending one, each null when
             // absent.
             _content.TryGetValue(key, out var oldContent);
-            _updates?.TryGetValue(key, out updating);
+            var pending = _updates?.TryGetValue(key, out updating) == true;
 				
             // Records a change when a delete hits a committed or pending entry, or when a new
             // value differs from the pending or the committed one. Example: id 7 committed as A
@@ -104,6 +113,7 @@ internal class EntityPhoneBook: IDisposable
             if ((value == null && (oldContent != null || updating != null)) || (value != null && 
                                                                                 (
                                                                                     (updating != null && !value.Equals(updating)) || 
+                                                                                    (pending && updating == null) || 
                                                                                     (!value.Equals(oldContent)))
                 ))
             {
@@ -119,7 +129,7 @@ internal class EntityPhoneBook: IDisposable
         }
         finally
         {
-            _locker.ExitReadLock();
+            _locker.ExitUpgradeableReadLock();
         }
     }
 
@@ -185,7 +195,7 @@ internal class EntityPhoneBook: IDisposable
         _locker.EnterReadLock();
         try
         {
-            return _content.Values;
+            return _content.Values.ToList();
         }
         finally
         {
