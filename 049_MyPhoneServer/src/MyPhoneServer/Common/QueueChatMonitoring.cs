@@ -416,9 +416,9 @@ where queue_no=:queue and not is_finished order by idc, participant_id;", connDB
                                 CanBeDeleted = false
                             };
 
-                            // Matches this client by comparing the member's name with the client's
-                            // user id, for local members only.
-                            if (r.Recipient.Name == client.UserID && r.Recipient.RecipientType == ChatRecipientType.CRT_Local)
+                            // Matches this client by comparing the member's extension number with
+                            // the client's user id, for local members only.
+                            if (r.Recipient.ExtNumber == client.UserID && r.Recipient.RecipientType == ChatRecipientType.CRT_Local)
                                 myId = r.Recipient.IdRecipient.Value;
 
                             // Anonymous members are flagged active by their type here;
@@ -1144,14 +1144,14 @@ order by id_message DESC {0};",
                         {
                             while (await dr.ReadAsync(t))
                             {
-                                // Each row becomes one event with its sender.
+                                // Each row becomes one event, with its sender when one is recorded.
                                 ConversationEvent evt = new()
                                 {
                                     IdMessage = (int)dr["id_message"],
                                     Message = dr["message"] as string,
                                     MessageType = (ChatMessageType)(int)dr["message_type"],
                                     TimeSent = DateTime.SpecifyKind((System.DateTime)dr["time_sent"], DateTimeKind.Utc),
-                                    Sender = new()
+                                    Sender = dr["id_sender"] == DBNull.Value ? null : new()
                                     {
                                         IdRecipient = (int)dr["id_sender"],
                                         ExtNumber = dr["sender_no"] as string,
@@ -1169,7 +1169,8 @@ order by id_message DESC {0};",
 
                                 // The sender is filled for the requesting client's DN, as
                                 // elsewhere.
-                                ChatManager.FillRecipient(evt.Sender, client.DNHash);
+                                if (evt.Sender != null)
+                                    ChatManager.FillRecipient(evt.Sender, client.DNHash);
 
                                 resp.Events.Add(evt);
                             }
