@@ -70,16 +70,19 @@ namespace MyPhoneServer.Common
         {
             try
             {
-                // Replaced before loading, so if loading throws part-way the map holds only the
-                // queues read so far.
-                queueStates = new Dictionary<int, QueueStat>();
-
-                using (var queues = PhoneSystem.Root.GetQueues().GetDisposer())
-                foreach (var q in queues)
+                lock (ClientManager.clientsHashes)
                 {
-                    var qc = new QueueStat(q);
-                    queueStates[q.ID] = qc;
-                    Log.LogInformation("Loaded queue {Value}", q.Number);
+                    // Replaced before loading, so if loading throws part-way the map holds only the
+                    // queues read so far.
+                    queueStates = new Dictionary<int, QueueStat>();
+
+                    using (var queues = PhoneSystem.Root.GetQueues().GetDisposer())
+                    foreach (var q in queues)
+                    {
+                        var qc = new QueueStat(q);
+                        queueStates[q.ID] = qc;
+                        Log.LogInformation("Loaded queue {Value}", q.Number);
+                    }
                 }
 
                 // Each client hash gets its own snapshot, serialized once and reused for every
@@ -297,7 +300,10 @@ namespace MyPhoneServer.Common
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception e)
+                    {
+                        Log.LogError(e, "Cannot update queue statistics");
+                    }
                 }
             });
         }
