@@ -291,6 +291,7 @@ internal static partial class ClientManager
                     return Acknowledges.WebMeetingPinIsReadonly;
                 if (!string.IsNullOrEmpty(message.NumberToCall) && stat["numbertocall"] != message.NumberToCall)
                     return Acknowledges.WebMeetingNumberToCallIsReadonly;
+                var storedCalendarType = stat["pv_calendar_type"];
                 stat.clearall();
                 stat["pv_sequence"] = seq.ToString();
                 // Each field below changes only when the request carries it, so null means
@@ -439,7 +440,8 @@ internal static partial class ClientManager
                 // The record is disposed when the method returns, so the background tasks work
                 // from this Content snapshot and the meeting object.
                 var statContent = stat.Content;
-                if (IsWebinar(meeting1) || message.CalendarType == CalendarServiceType.Sollavex)
+                if (IsWebinar(meeting1) || message.CalendarType == CalendarServiceType.Sollavex ||
+                    (message.CalendarType == null && storedCalendarType == nameof(CalendarServiceType.Sollavex)))
                 {
                     // Mailing is fire-and-forget: success is returned without waiting,
                     // cancellations go before invitations, and errors in the task never reach the
