@@ -289,7 +289,7 @@ namespace MyPhoneServer.Common.WebRTC
                                     // Converting to network order makes GetAddressBytes return the
                                     // mask octets in address order, for example 255,255,255,0 for
                                     // /24.
-                                    var calcMask = new IPAddress(IPAddress.HostToNetworkOrder((int)maskBits)).GetAddressBytes();
+                                    var calcMask = new IPAddress((uint)IPAddress.HostToNetworkOrder((int)maskBits)).GetAddressBytes();
 
                                     if ((originalInput2[0] & calcMask[0]) == (ipBytes[0] & calcMask[0]) &&
                                         (originalInput2[1] & calcMask[1]) == (ipBytes[1] & calcMask[1]) &&
@@ -396,11 +396,11 @@ namespace MyPhoneServer.Common.WebRTC
                 return new ResponseWebRTCChangeSDPState { Success = false, Message = "Endpoint is not registered", CallId = 0 };
             // MaxAllowedCalls is int.MaxValue when the session sets no WRTC_MAX_CALLS, so there is
             // no limit by default.
-            if (calls.Count >= CallDestination.MaxAllowedCalls)
-                return new ResponseWebRTCChangeSDPState { Success = false, Message = $"Only {CallDestination.MaxAllowedCalls} simultaneous call(s) allowed" };
-
             lock (this)
             {
+                if (calls.Count >= CallDestination.MaxAllowedCalls)
+                    return new ResponseWebRTCChangeSDPState { Success = false, Message = $"Only {CallDestination.MaxAllowedCalls} simultaneous call(s) allowed" };
+
                 // Checked under the same lock SinkCalls holds while setting SinkMe and terminating
                 // calls, so no call can start once sinking has begun.
                 if (SinkMe)
@@ -514,7 +514,7 @@ namespace MyPhoneServer.Common.WebRTC
 
                                     return new ResponseWebRTCChangeSDPState { Success = true, Message = "Offer accepted", CallId = callid };
                                 }
-                                else if (transactionId == null && sdp == null)
+                                else if (transactionId == null)
                                     return new ResponseWebRTCChangeSDPState { Success = false, Message = "Expects transactionId", CallId = callid };
                                 else
                                     return new ResponseWebRTCChangeSDPState { Success = false, Message = "Offer is not accepted", CallId = callid };
