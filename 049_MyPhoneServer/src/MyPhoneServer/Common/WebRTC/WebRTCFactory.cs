@@ -116,7 +116,8 @@ namespace MyPhoneServer.Common.WebRTC
 
                 // An existing staff line for this session is reused, and no new line is created
                 // for it.
-                if (webRTCLines.TryGetValue(client.Session.SessionID, out MyPhoneWebRTCLineHandler eld))
+                MyPhoneWebRTCLineHandler eld = null;
+                if (client.Session.SessionID != null && webRTCLines.TryGetValue(client.Session.SessionID, out eld))
                 {
                     // Only an explicit true re-registers the line. A null or false register flag
                     // unregisters it, but the handler stays in the table.
@@ -322,7 +323,7 @@ namespace MyPhoneServer.Common.WebRTC
                     // Staff clients must have registered a line first. The connection found by
                     // VerifyChangeSDPRequest is passed on so the line can pick up or barge in on
                     // it.
-                    return (webRTCLines.TryGetValue(client.Session.SessionID, out MyPhoneWebRTCLineHandler myphoneline)) ? myphoneline.ChangeSDPState(msg.Id!.Value, msg.sdpType, msg.transactionId, msg.sdp, msg.destination_number, msg.CallerDisplayName, msg.CallerID, connection) : new ResponseWebRTCChangeSDPState() { Success = false, Message = "WebRTC line is not registered" };
+                    return (client.Session.SessionID != null && webRTCLines.TryGetValue(client.Session.SessionID, out MyPhoneWebRTCLineHandler myphoneline)) ? myphoneline.ChangeSDPState(msg.Id!.Value, msg.sdpType, msg.transactionId, msg.sdp, msg.destination_number, msg.CallerDisplayName, msg.CallerID, connection) : new ResponseWebRTCChangeSDPState() { Success = false, Message = "WebRTC line is not registered" };
 
             }
 
@@ -479,7 +480,7 @@ namespace MyPhoneServer.Common.WebRTC
 
                         // With _initialized now set, this tries to build the bridge. A missing
                         // bridge only produces a warning and does not fail the gateway.
-                        if (GetWebMeetingBridge() == null)
+                        if (!_initialized || GetWebMeetingBridge() == null)
                         {
                             Log.LogWarning("WebMeetingBridge is not found");
                         }
