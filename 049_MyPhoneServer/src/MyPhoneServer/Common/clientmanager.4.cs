@@ -367,8 +367,8 @@ namespace MyPhoneServer.Common
 
 			string[] version = vi.Split('.');
 
-			int v1 = int.Parse(version[0]);
-			int v2 = int.Parse(version[1]);
+			if (version.Length < 2 || !int.TryParse(version[0], out int v1) || !int.TryParse(version[1], out int v2))
+				return false;
 
 			if (v1 < 1)
 				return false;
