@@ -104,6 +104,7 @@ public sealed class HttpClient : AbstractClient
 
         // A due time of AddpTimeout with an infinite period makes the timer fire once;
         // AddpTimedout and SendNotification re-arm it.
+        StopAddpTimer();
         addpTimer = new Timer(AddpTimedout, null, AddpTimeout, Timeout.Infinite);
     }
 
@@ -295,6 +296,7 @@ public sealed class HttpClient : AbstractClient
         {
             // Disposed under the same lock that the timer callback checks.
             addpTimer?.Dispose();
+            addpTimer = null;
         }
 
         base.Dispose();
