@@ -254,8 +254,8 @@ namespace MyPhoneServer
 		internal static IPhoneSystem Connect(IPhoneSystem ps)
 		{
 			_phoneSystem = ps;
-			// Any exception while attaching the handlers retries right away, with no delay or
-			// attempt limit.
+			// An exception while attaching the handlers detaches them again, is logged, and the
+			// attach is retried after a second.
 			while (true)
 			{
 				try
@@ -265,7 +265,14 @@ namespace MyPhoneServer
 					ps.Deleted += psDeleted;
 					return ps;
 				}
-				catch { continue; }
+				catch (Exception ex)
+				{
+					ps.Inserted -= psInserted;
+					ps.Updated -= psUpdated;
+					ps.Deleted -= psDeleted;
+					Log.LogError(ex, "Failed to attach configuration server handlers");
+					Thread.Sleep(1000);
+				}
 			}
 		}
 
