@@ -292,7 +292,10 @@ internal class RefQueue : IDisposable
 
                         // With the lookup entry removed, the next Put for this record creates and
                         // enqueues a fresh ref.
-                        queueRefs[val.args.EntityName].Remove(val.args.RecID);
+                        if (queueRefs.TryGetValue(val.args.EntityName, out var pending))
+                        {
+                            pending.Remove(val.args.RecID);
+                        }
                         return val;
                     }
 
