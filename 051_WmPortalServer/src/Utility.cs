@@ -22,7 +22,7 @@ namespace Wm.PortalServer
       // timestamp prefix plus the MD5 string.
       byte[] idInput = [.. UTF8Encoding.UTF8.GetBytes(key), .. RandomNumberGenerator.GetBytes(16)];
       byte[] hashMD5 = MD5.HashData(idInput);
-      string md5string = DateTime.UtcNow.ToString("yyyyMMddhhmmss") + Utilities.BinaryToString(hashMD5, false);
+      string md5string = DateTime.UtcNow.ToString("yyyyMMddHHmmss") + Utilities.BinaryToString(hashMD5, false);
       mo.MeetingId = md5string;
       // The link hashes the finished ID together with fresh random bytes.
       byte[] linkInput = [.. UTF8Encoding.UTF8.GetBytes(md5string), .. RandomNumberGenerator.GetBytes(32)];
