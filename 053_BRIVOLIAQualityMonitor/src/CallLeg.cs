@@ -120,6 +120,7 @@ public class CallLeg {
             HasEnded = true;
         }
         logger.LogDebug( "AC Deleted CallLeg {Name}", Name );
+        SetSummary( HasEnded );
     }
 
     //ReSharper disable InconsistentNaming
