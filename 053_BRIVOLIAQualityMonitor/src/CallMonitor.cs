@@ -1219,7 +1219,14 @@ public sealed class CallMonitor : PsTypeEventListener<ActiveConnection>, ICallMo
                 DebugLog("Monitor for DN " + dn.Number + " expired, switching off");
                 dn.SetProperty(MonitorProperty, "0");
                 dn.DeleteProperty(ExpiresProperty);
-                dn.Save();
+                try
+                {
+                    dn.Save();
+                }
+                catch (Exception ex)
+                {
+                    DebugLog($"Monitor for DN {dn.Number} could not be switched off:\n{ex}");
+                }
             }
         }
     }
