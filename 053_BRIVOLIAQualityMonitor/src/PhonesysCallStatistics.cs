@@ -62,7 +62,7 @@ namespace _BRIVOLIA.QualityMonitor
             {
                 // Adds the first history period to the span from first report to end: first report
                 // 10:00:00, end 10:01:00 and a 5 s first period give 65 s.
-                var totalDuration = EndedAt - FirstReportAt.Value + Remote.History[0].Duration;
+                var totalDuration = SafeEndedAt - FirstReportAt.Value + Remote.History[0].Duration;
                 // The PBX bar gets its title above and the caller bar below, so the two titles
                 // bracket the ruler placed between them.
                 var (pbxBar, mosFromPbx) = ColorMosHtml(Remote, "Audio Stream From PBX", true, totalDuration);
