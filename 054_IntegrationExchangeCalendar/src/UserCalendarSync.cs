@@ -244,7 +244,7 @@ namespace Integration.Exchange.Calendar
 
         /// <summary>
         /// Turns a recurrence into one or more triggers that start at the series start in UTC and
-        /// end at the recurrence end date, if there is one. Times of day in the cron text come from
+        /// end after the day of the recurrence end date, if there is one. Times of day in the cron text come from
         /// the local start. For series repeating every n weeks or months with n above 1, the cron
         /// still fires every week or month, and the interval is returned through optionalCalendar
         /// for the caller to attach.
@@ -308,10 +308,10 @@ namespace Integration.Exchange.Calendar
                     }
                     break;
                 case Recurrence.RelativeMonthlyPattern pattern:
-                    // Uses the cron day#n form with both enum values shifted up by one. For
-                    // example, day value 1 and index value 1 give 2#2, the second cron day 2 of
-                    // the month.
-                    var monthlyPattern = $"0 {startLocal.Minute} {startLocal.Hour} ? * {(int)pattern.DayOfTheWeek + 1}#{(int)pattern.DayOfTheWeekIndex + 1}";
+                    // Uses the cron day#n form with both enum values shifted up by one, and the
+                    // dayL form for the last index. For example, day value 1 and index value 1
+                    // give 2#2, the second cron day 2 of the month.
+                    var monthlyPattern = $"0 {startLocal.Minute} {startLocal.Hour} ? * {(int)pattern.DayOfTheWeek + 1}{(pattern.DayOfTheWeekIndex == DayOfTheWeekIndex.Last ? "L" : "#" + ((int)pattern.DayOfTheWeekIndex + 1))}";
                     if (pattern.Interval > 1)
                     {
                         optionalCalendar = new MonthIntervalCalendar(start, pattern.Interval);
@@ -319,12 +319,12 @@ namespace Integration.Exchange.Calendar
                     builders.Add(TriggerBuilder.Create().WithCronSchedule(monthlyPattern));
                     break;                
                 case Recurrence.YearlyPattern pattern:                    
-                    // The month value is shifted up by one. 29 February becomes L, so the trigger
-                    // fires on the last day of February in years without that date.
-                    builders.Add(TriggerBuilder.Create().WithCronSchedule($"0 {startLocal.Minute} {startLocal.Hour} {(pattern.Month == Month.February && pattern.DayOfMonth == 29 ? "L" : pattern.DayOfMonth.ToString())} {(int)pattern.Month+1} ? *"));
+                    // The month value is used as is, since both count from 1. 29 February becomes L,
+                    // so the trigger fires on the last day of February in years without that date.
+                    builders.Add(TriggerBuilder.Create().WithCronSchedule($"0 {startLocal.Minute} {startLocal.Hour} {(pattern.Month == Month.February && pattern.DayOfMonth == 29 ? "L" : pattern.DayOfMonth.ToString())} {(int)pattern.Month} ? *"));
                     break;
                 case Recurrence.RelativeYearlyPattern pattern:
-                    var yearlyPattern = $"0 {startLocal.Minute} {startLocal.Hour} ? {(int)pattern.Month+1} {(int)pattern.DayOfTheWeek+1}#{(int)pattern.DayOfTheWeekIndex+1} *";
+                    var yearlyPattern = $"0 {startLocal.Minute} {startLocal.Hour} ? {(int)pattern.Month} {(int)pattern.DayOfTheWeek+1}{(pattern.DayOfTheWeekIndex == DayOfTheWeekIndex.Last ? "L" : "#" + ((int)pattern.DayOfTheWeekIndex+1))} *";
                     builders.Add(TriggerBuilder.Create().WithCronSchedule(yearlyPattern));
                     break;
                 default:
@@ -345,7 +345,7 @@ namespace Integration.Exchange.Calendar
                 // Without an end date, the series triggers run indefinitely.
                 if (appointment.Recurrence.EndDate != null)
                 {
-                    builder.EndAt(appointment.Recurrence.EndDate.Value.ToUniversalTime());
+                    builder.EndAt(appointment.Recurrence.EndDate.Value.AddDays(1).ToUniversalTime());
                 }
             }
             return builders;
@@ -494,15 +494,15 @@ namespace Integration.Exchange.Calendar
         }
 
         /// <summary>
-        /// A series matters while its status is one of those two and it has no end date or ends
-        /// after now.
+        /// A series matters while its status is one of those two and it has no end date or its
+        /// end day has not yet passed.
         /// </summary>
         private static bool IsRecurringMasterIntresting(Appointment appointment, DateTime now)
         {
             try
             {
                 return IsFreeBusyStatusIntresting(appointment.LegacyFreeBusyStatus) && (appointment.Recurrence.EndDate == null ||
-                       appointment.Recurrence.EndDate > now);
+                       appointment.Recurrence.EndDate.Value.AddDays(1) > now);
             }
             catch (Exception)
             {
@@ -525,6 +525,7 @@ namespace Integration.Exchange.Calendar
         {
             _tokenSource.Cancel();
             await _complete.Task;
+            _tokenSource.Dispose();
             await _scheduler.DeleteJob(_changeProfileJobKey).ConfigureAwait(false);
             var names = await _scheduler.GetCalendarNames().ConfigureAwait(false);
             foreach (var name in names)

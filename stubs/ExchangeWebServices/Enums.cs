@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Exchange web services client: the enumerations the callers use. Their names are
  * the values written into and read from the EWS SOAP messages; the numeric order is the one the
- * callers count on (days, months and week indexes start at 0).
+ * callers count on (days and week indexes start at 0, months at 1).
  */
 namespace Microsoft.Exchange.WebServices.Data;
 
@@ -37,4 +37,4 @@ public enum DayOfTheWeek { Sunday, Monday, Tuesday, Wednesday, Thursday, Friday,
 
 public enum DayOfTheWeekIndex { First, Second, Third, Fourth, Last }
 
-public enum Month { January, February, March, April, May, June, July, August, September, October, November, December }
+public enum Month { January = 1, February, March, April, May, June, July, August, September, October, November, December }
