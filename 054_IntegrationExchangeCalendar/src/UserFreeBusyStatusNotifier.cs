@@ -324,6 +324,7 @@ namespace Integration.Exchange.Calendar
             {
                 _scheduler.DeleteJob(_reconnectJobKey).Wait();
                 RemoveSubscriptions().Wait();
+                _tokenSource.Dispose();
             }
             Log.Debug("Completed user free/busy notifier for anchor mailbox {0}", _anchorMailbox);
         }
