@@ -128,8 +128,8 @@ namespace Integration.Exchange.Calendar
         public bool Equals(WeekIntervalCalendar obj)
         {
             if (obj == null) return false;
-            // The base calendars are compared only when this instance has one.
-            return ((CalendarBase == null) || CalendarBase.Equals(obj.CalendarBase)) && obj._startAt.Equals(_startAt) && obj._interval.Equals(_interval);
+            // The base calendars are compared as well, and two missing base calendars count as equal.
+            return object.Equals(CalendarBase, obj.CalendarBase) && obj._startAt.Equals(_startAt) && obj._interval.Equals(_interval);
         }
 
         public override bool Equals(object obj)
