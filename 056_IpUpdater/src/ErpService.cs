@@ -407,11 +407,11 @@ namespace IpUpdater
                 }
                 catch (TaskCanceledException ex)
                 {
-                    // If the exception's token reports cancellation, polling ends as OtherError.
+                    // If the caller's token reports cancellation, polling ends as OtherError.
                     // Otherwise, as with an HTTP timeout, the exception is logged and polling goes
                     // on.
                     _logger.LogInformation(ex, "Task was cancelled.");
-                    if (ex.CancellationToken.IsCancellationRequested)
+                    if (token.IsCancellationRequested)
                     {
                         throw new FqdnGenerationException(FqdnCreationResultType.OtherError, ex.Message, ex);
                     }
@@ -419,7 +419,7 @@ namespace IpUpdater
                 catch (AggregateException ex) when (ex.InnerException is TaskCanceledException taskCancelException)
                 {
                     _logger.LogInformation(ex, "Task was cancelled.");
-                    if (taskCancelException.CancellationToken.IsCancellationRequested)
+                    if (token.IsCancellationRequested)
                     {
                         throw new FqdnGenerationException(FqdnCreationResultType.OtherError, taskCancelException.Message, ex);
                     }
