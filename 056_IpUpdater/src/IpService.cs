@@ -72,7 +72,7 @@ namespace IpUpdater
             // C, A.
             IpInfo[] ips = NetworkInterface
                 .GetAllNetworkInterfaces()
-                .Where(addr => (addr.OperationalStatus == OperationalStatus.Up || addr.OperationalStatus != OperationalStatus.Unknown) && addr.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .Where(addr => (addr.OperationalStatus == OperationalStatus.Up || addr.OperationalStatus == OperationalStatus.Unknown) && addr.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                 .SelectMany(addr =>
                 {
                     var ipProps = addr.GetIPProperties();
