@@ -214,6 +214,8 @@ namespace syleZa
 				// Cost data is sent regardless if fias accepts it or not!
 				if (FiasSendExtLineCost(score))
 					ScheduledCostCalls.TryDequeue(out score);
+				else
+					break;
 			}
 		}
 
@@ -585,7 +587,7 @@ namespace syleZa
 
 			// The target room must be in the in-memory cache, not just in the phone system; an
 			// unknown number is logged and ignored.
-			using var toRoom = FindExtension(newRoomNo);
+			var toRoom = FindExtension(newRoomNo);
 
 			if (toRoom == null)
 			{
@@ -602,7 +604,7 @@ namespace syleZa
 				// move carries them over, and the new room is checked in with "FirstName
 				// LastName", which RoomCheckin splits back at the first space; in this branch the
 				// names in the GC record are not used.
-				using var fromRoom = FindExtension(oldRoomNo);
+				var fromRoom = FindExtension(oldRoomNo);
 				if (fromRoom == null)
 				{
 					logger.LogInformation("The provided old extension for guest change is invalid {Number}", oldRoomNo);
@@ -1014,7 +1016,8 @@ namespace syleZa
 
 					// The sequence number is registered before sending, so a quick PA reply can
 					// already be matched.
-					addPostingSequence(++_seqNo, PostingTypes.CallCharge);
+					var seqNo = Interlocked.Increment(ref _seqNo);
+					addPostingSequence(seqNo, PostingTypes.CallCharge);
 
 					StringBuilder sb = new StringBuilder();
 					sb.Append('\u0002');
@@ -1033,7 +1036,7 @@ namespace syleZa
 					sb.Append(startTime.ToString("HHmmss", DateTimeFormatInfo.InvariantInfo));
 					sb.Append('|');
 					sb.Append(FiasFields.SequenceNo);
-					sb.Append(_seqNo);
+					sb.Append(seqNo);
 					sb.Append('|');
 					string to_no = rdr["to_no"].ToString();
 					if (to_no == null) to_no = string.Empty;
@@ -1062,7 +1065,7 @@ namespace syleZa
 					var txt = sb.ToString();
 					logger.LogDebug("Sending message to PMS: {Data}", txt);
 					Link.SendMessage(txt);
-					logger.LogInformation("Call charge information successfully sent for extension: {Number} to destination {Dest} with sequence no {Seq}", extNo, rdr["to_no"], _seqNo);
+					logger.LogInformation("Call charge information successfully sent for extension: {Number} to destination {Dest} with sequence no {Seq}", extNo, rdr["to_no"], seqNo);
 				}
 				return true;
 			}
@@ -1103,7 +1106,8 @@ namespace syleZa
 				sb.Append('M'); //minibar
 				sb.Append('|');
 				// Registered before the record is sent, so the PA reply can be matched.
-				addPostingSequence(++_seqNo, PostingTypes.Minibar);
+				var seqNo = Interlocked.Increment(ref _seqNo);
+				addPostingSequence(seqNo, PostingTypes.Minibar);
 				for (int i = 0; i < AnyMinibar.Length; i += 2)
 				{
 					sb.Append(FiasFields.MinibarArticle);
@@ -1123,7 +1127,7 @@ namespace syleZa
 				sb.Append(dt.ToString("HHmmss", DateTimeFormatInfo.InvariantInfo));
 				sb.Append('|');
 				sb.Append(FiasFields.SequenceNo);
-				sb.Append(_seqNo);
+				sb.Append(seqNo);
 				sb.Append('|');
 				sb.Append('\u0003');
 				var txt = sb.ToString();
@@ -1205,16 +1209,20 @@ namespace syleZa
 				{
 					// Completes a notification recorded by SendUHLLNewMessNotif; removing an
 					// unknown transaction does nothing.
-					_ackUhlDict.Remove(uhllObj.transaction);
+					lock (_ackUhlDict)
+						_ackUhlDict.Remove(uhllObj.transaction);
 					return;
 				}
 				case 46:
 				{
-					// Sends the received message back out only while its transaction is still
+					// Resends the stored notification only while its transaction is still
 					// awaiting acknowledgment.
-					if (_ackUhlDict.ContainsKey(uhllObj.transaction))
+					lock (_ackUhlDict)
 					{
-						Link.SendMessage(FlattenUhlData(uhllObj));
+						if (_ackUhlDict.TryGetValue(uhllObj.transaction, out var pending))
+						{
+							Link.SendMessage(FlattenUhlData(pending));
+						}
 					}
 					break;
 				}
@@ -1411,7 +1419,8 @@ namespace syleZa
 					length = ext.Number.Length
 				};
 				nObj.messageList.Add(xd);
-				_ackUhlDict.Add(nObj.transaction, nObj);
+				lock (_ackUhlDict)
+					_ackUhlDict[nObj.transaction] = nObj;
 				Link.SendMessage(FlattenUhlData(nObj));
 				logger.LogTrace("Send new message notification for extension: {Number}", ext.Number);
 			}
