@@ -357,12 +357,12 @@ namespace syleZa
 
         /// <summary>
         /// Reads length bytes at pos as Latin-1 text, trims surrounding spaces and advances pos.
-        /// Unless pos + length is below Offset, it returns false and leaves pos and value
+        /// If pos + length exceeds Offset, it returns false and leaves pos and value
         /// unchanged.
         /// </summary>
         protected bool ReadString(ref int pos, int length, ref string value)
         {
-            if (pos + length >= Offset)
+            if (pos + length > Offset)
             {
                 return false;
             }
