@@ -210,6 +210,10 @@ namespace syleZa
             {
                 if (Buffer[pos] == ETX_FLAG)
                 {
+                    if (pos + 2 > Offset)
+                    {
+                        break;
+                    }
                     pos += 2;
                     res = true;
                     break;
