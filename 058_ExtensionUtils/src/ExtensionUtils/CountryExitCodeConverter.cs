@@ -35,13 +35,13 @@ namespace ExtensionUtils
         return;
 
       // Strips the exit code or '+', e.g. with prefix "00" the stored "0044,+44" becomes
-      // "44","44", and Distinct leaves a single "44".
-      var codes = GetNotAllowedCountryCodes(ps).Select(c => c.StartsWith(intCode, StringComparison.Ordinal) 
+      // "44","44", and Distinct leaves a single "44". Entries with an older exit code are
+      // dropped; their '+' forms still give the codes.
+      var codes = GetNotAllowedCountryCodes(ps).Where(c => c.StartsWith(intCode, StringComparison.Ordinal)
+          || c.StartsWith(AdditionalCodePrefix, StringComparison.Ordinal)).Select(c => c.StartsWith(intCode, StringComparison.Ordinal) 
           ? c.Substring(intCode.Length) 
-          : (c.StartsWith(AdditionalCodePrefix, StringComparison.Ordinal)
-                ? c.Substring(AdditionalCodePrefix.Length)
-                : c
-          )).Distinct().ToArray();
+          : c.Substring(AdditionalCodePrefix.Length)
+          ).Distinct().ToArray();
 
       codes = ApplyCountryExitCodes(codes, intCode);
 
