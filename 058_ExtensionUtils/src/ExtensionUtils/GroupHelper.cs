@@ -113,6 +113,7 @@ public static class GroupHelper
             canSeeGroupCalls = true,
             canSeeGroupMembers = true,
             showMyPresence = true,
+            showMyCalls = true,
             performOperations = true,
             allowParking = true,
             allowIVR = true,
