@@ -115,7 +115,7 @@ public class NonContigousDictionary<TKey, TValue> : IDictionary<TKey, TValue>
 
   public bool Remove(KeyValuePair<TKey, TValue> item)
   {
-    return _dictionaries[GetBucket(item.Key)].Remove(item.Key);
+    return ((ICollection<KeyValuePair<TKey, TValue>>)_dictionaries[GetBucket(item.Key)]).Remove(item);
   }
 
   public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()
