@@ -110,10 +110,11 @@ namespace ExtensionUtils
 
         public Task ResetSequenceAsync(string table, string idField, string sequence)
         {
-            // Sets the sequence to the largest id in the table, or 1 when it's empty; setval marks
-            // the value as used, so with MAX 41 the next nextval returns 42.
+            // Sets the sequence to the largest id in the table, or 1 when it's empty; with rows
+            // setval marks the value as used, so with MAX 41 the next nextval returns 42, and for
+            // an empty table the next nextval returns 1.
             var query =
-                $"SELECT setval('{sequence}', (SELECT case when MAX({idField}) is null then 1 else MAX({idField}) end FROM {table}))";
+                $"SELECT setval('{sequence}', (SELECT case when MAX({idField}) is null then 1 else MAX({idField}) end FROM {table}), (SELECT MAX({idField}) is not null FROM {table}))";
             return ExecuteScalarAsync(query, null);
         }
 
