@@ -101,6 +101,11 @@ namespace ExtensionUtils.Tenants
                 prm.Dispose();
                 return default;
             }
+            if (connectable is IVR ivr && IvrUtils.IsHiddenIVR(ivr))
+            {
+                ivr.Dispose();
+                return default;
+            }
             if (connectable is DN dn && dn.SystemDN)
             {
                 dn.Dispose();
