@@ -508,7 +508,7 @@ namespace GenericUtilsNet
         public static readonly IntParameterObj PickupAnyCall = new("PICKUP_ANY", "Specifies that the extension can pickup any call", 0);
         public static readonly IntParameterObj VoiceMailPinAuth = new("VOICEMAILPINAUTH", "Specifies that the extension can read voice mail without pin authentication.Set to 0 will access the VM menu directly", 0);
 
-        public static readonly BoolParameterObj VoiceMailPinRequiredGen = new("VMPINREQUIRED", "Determines whether VM will ask for pin. By default it is 1. Set to 0 to access the VM menu directly(e.g. Hotel extensions).", false);
+        public static readonly BoolParameterObj VoiceMailPinRequiredGen = new("VMPINREQUIRED", "Determines whether VM will ask for pin. By default it is 1. Set to 0 to access the VM menu directly(e.g. Hotel extensions).", true);
         public static readonly BoolParameterObj RecordingNotification = new("REC_NOTIFICATION", "Send email notification for call recordings", false);
         public static readonly IntParameterObj DontShowExtPhBook = new("DONT_SHOW_EXT_IN_PHBK", "Do not show extension in BRIVOLIA company phonebook", 0);
         public static readonly IntParameterObj FirmwareLangStringProp = new("FIRMWARE_LANG_STRING", "Firmware language string (cisco templates use it)", 0);
