@@ -66,7 +66,7 @@ namespace _BRIVOLIA.Reports.Extensions
 
         /// <summary>
         /// Accepts either a whole hour from 0 to 23 ("7" becomes 07:00) or time span text ("07:30"
-        /// becomes 07:30). For the second form only the Hours component is checked. A null, empty
+        /// becomes 07:30). For the second form the Days and Hours components are checked. A null, empty
         /// or unparseable value returns null, which lets the callers' ?? chains fall through to the
         /// next source.
         /// </summary>
@@ -79,7 +79,7 @@ namespace _BRIVOLIA.Reports.Extensions
                     return TimeSpan.FromHours(reportGenerationHour);
                 }
 
-                if (TimeSpan.TryParse(reportGenerationHourStr, out var reportGenerationTime) && reportGenerationTime.Hours is >= 0 and <= 23)
+                if (TimeSpan.TryParse(reportGenerationHourStr, out var reportGenerationTime) && reportGenerationTime.Days == 0 && reportGenerationTime.Hours is >= 0 and <= 23)
                 {
                     return reportGenerationTime;
                 } 
