@@ -12,11 +12,11 @@ namespace _BRIVOLIA.Reports.Models;
 public class XQueuePerformanceOverview
 {
     /// <summary>
-    /// QueueDn carries no [Key]. Identity comes from QueueDisplayName together with ExtensionDn, so
-    /// two queues with the same display name share key values.
+    /// QueueDisplayName carries no [Key]. Identity comes from QueueDn together with ExtensionDn, so
+    /// two queues with the same display name keep distinct key values.
     /// </summary>
-    [Column("queue_dn")]                                           public string?   QueueDn           { get; set; }
-    [Key]                               [Column("queue_display_name")]   public string?   QueueDisplayName  { get; set; }
+    [Key]                               [Column("queue_dn")]             public string?   QueueDn           { get; set; }
+    [Column("queue_display_name")]                                   public string?   QueueDisplayName  { get; set; }
     [Key]                               [Column("extension_dn")]         public string?   ExtensionDn       { get; set; }
     [Column("extension_display_name")]                               public string?   ExtensionDisplayName { get; set; }
     /// <summary>

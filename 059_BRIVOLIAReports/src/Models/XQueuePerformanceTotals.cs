@@ -12,7 +12,7 @@ namespace _BRIVOLIA.Reports.Models;
 public class XQueuePerformanceTotals
 {
     /// <summary>
-    /// The key here is queue_dn, while XQueuePerformanceOverview is keyed by display name and
+    /// The key here is queue_dn, while XQueuePerformanceOverview is keyed by queue_dn and
     /// extension, so rows are matched across the two by QueueDn.
     /// </summary>
     [Key]                               [Column("queue_dn")]           public string?   QueueDn           { get; set; }
