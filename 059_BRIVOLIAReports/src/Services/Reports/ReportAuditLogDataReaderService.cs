@@ -41,8 +41,8 @@ namespace _BRIVOLIA.Reports.Services.Reports
         public IQueryable<XAuditLog> ApplyVisibilityFilter(ReportAuditLogDataReaderServiceParams p)
         {
             // Only the platform-owner tenant level sees every entry. Everyone else is limited to
-            // rows whose user_name starts with their own extension number, or with an empty string
-            // when GetSelf returns null.
+            // rows whose user_name starts with their own extension number, and sees no rows when
+            // GetSelf returns null.
             var isPlatformAdmin = _tenant.TenantLevel == GroupHelper.SysOwnersIndex;
             var selfExtNumber = _tenant.GetSelf()?.Number ?? "";
 
@@ -82,7 +82,7 @@ namespace _BRIVOLIA.Reports.Services.Reports
                         OR host(l.ip)       ILIKE {12}
                     )
                 )
-                ORDER BY l.id DESC", isPlatformAdmin, selfExtNumber, isDefaultParams, isDefaultParams ? DBNull.Value : p.PeriodFrom, isDefaultParams ? DBNull.Value : p.PeriodTo,
+                ORDER BY l.id DESC", isPlatformAdmin, selfExtNumber == "" ? DBNull.Value : selfExtNumber, isDefaultParams, isDefaultParams ? DBNull.Value : p.PeriodFrom, isDefaultParams ? DBNull.Value : p.PeriodTo,
                 isDefaultParams || p.Action is null, !isDefaultParams && p.Action is not null ? p.Action : DBNull.Value,
                 isDefaultParams || p.ObjectType is null, !isDefaultParams && p.ObjectType is not null ? p.ObjectType : DBNull.Value,
                 isDefaultParams || p.Search == "", "%" + (isDefaultParams ? "" : p.Search) + "%", "%" + (isDefaultParams ? "" : p.Search) + "%", "%" + (isDefaultParams ? "" : p.Search) + "%");
