@@ -459,28 +459,34 @@ namespace _BRIVOLIA.SBC
         {
             lock (SyncRoot)
             {
-                Token = new CancellationTokenSource();
+                Token?.Cancel();
+                var cts = new CancellationTokenSource();
+                Token = cts;
                 // ContinueWith without options runs even when the delay is cancelled, so the
                 // IsCancellationRequested check is what keeps a cancelled action from running. The
                 // continuation runs on the thread pool through TaskScheduler.Default.
-                Task.Delay(delay, Token.Token).ContinueWith(_ =>
+                Task.Delay(delay, cts.Token).ContinueWith(_ =>
                 {
-                    using (Token)
+                    using (cts)
                     {
-                        if (!Token.IsCancellationRequested)
+                        if (!cts.IsCancellationRequested)
                             action();
+                        // Clearing Token before disposal tells CancelNotification that nothing is
+                        // pending.
+                        lock (SyncRoot)
+                        {
+                            if (Token == cts)
+                                Token = null;
+                        }
                     }
-                    // Clearing Token after disposal tells CancelNotification that nothing is
-                    // pending.
-                    Token = null;
                 }, TaskScheduler.Default);
             }
         }
 
         /// <summary>
         /// Cancels the pending delay if there is one that is not already cancelled. The
-        /// continuation disposes the source without taking SyncRoot, so Cancel can meet a disposed
-        /// source; that case is ignored.
+        /// continuation clears Token under SyncRoot before it disposes the source; a disposed
+        /// source is still ignored.
         /// </summary>
         internal void CancelNotification()
         {
