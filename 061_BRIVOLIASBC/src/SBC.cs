@@ -188,7 +188,7 @@ namespace _BRIVOLIA.SBC
                     ProvisionLink,
                     PublicIP = PublicIPv4 ?? "",
                     LocalIP = LocalIP?.ToString() ?? "",
-                    Version = c?.Version?.ToString(3) ?? "",
+                    Version = c?.GetVersion() ?? "",
                     Secure = (c != null && c.TcpSecure && c.UdpSecure),
                     OS = c?.OS  ?? "",
                     OutOfDate = IsOutOfDate,

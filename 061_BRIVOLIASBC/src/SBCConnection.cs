@@ -86,7 +86,7 @@ namespace _BRIVOLIA.SBC
 
         public string RecvTx { get; private set; }
 
-        public string GetVersion() { return Version?.ToString(3); }
+        public string GetVersion() { return Version?.ToString(Version.Build < 0 ? 2 : 3); }
 
         public SBCConnection(SbcRuntimeData c, SBC sbc)
         {
@@ -106,7 +106,7 @@ namespace _BRIVOLIA.SBC
             UdpSecure = c[F_UDP_STATE] == "Secure";
             // A state of "Secure" also counts as active, so UdpSecure implies UdpActive; any state
             // beginning with "Activated" is active but not secure.
-            UdpActive = c[F_UDP_STATE].StartsWith("Activated", StringComparison.Ordinal) || c[F_UDP_STATE] == "Secure";
+            UdpActive = c[F_UDP_STATE]?.StartsWith("Activated", StringComparison.Ordinal) == true || c[F_UDP_STATE] == "Secure";
 
             // An unparseable ping leaves UdpPing null, which Pack shows as "-".
             if (uint.TryParse(c[F_PING], out var udpPing))

@@ -35,7 +35,7 @@ namespace ProductUpdater.Items
 
         public string LocalVersion
         {
-            get { return _sbc.RunTimeData?.Version?.ToString(3); }
+            get { return _sbc.RunTimeData?.GetVersion(); }
             set { throw new System.NotSupportedException(); }
         }
 
