@@ -467,7 +467,7 @@ public sealed partial class BackupsController(
 
     var newFilePath = Path.Combine(fileSystemRoot, file.FileName);
 
-    if (Directory.EnumerateFiles(fileSystemRoot).Count() > FailoverScriptsMaxCount)
+    if (!System.IO.File.Exists(newFilePath) && Directory.EnumerateFiles(fileSystemRoot).Count() >= FailoverScriptsMaxCount)
     {
       return BadRequest("Too many failover scripts");
     }
