@@ -38,9 +38,11 @@ namespace XAPI
         {
             // The cast yields null when the number belongs to a record of another kind, so such
             // numbers also answer NotFound.
-            using var record = Tenant.GetDNByNumber(number) as TOMType;
+            var found = Tenant.GetDNByNumber(number);
+            using var record = found as TOMType;
             if (record is null)
             {
+                (found as IDisposable)?.Dispose();
                 return NotFound();
             }
 
