@@ -191,8 +191,8 @@ namespace XAPI
 
             if (model.CallerId is not null)
             {
-                // The duplicate check skips any entry whose CallerID_orig equals model.Id.
-                if (existingEntries.Any(x => x.CallerID == model.CallerId && x.CallerID_orig != model.Id))
+                // The duplicate check skips any entry whose CallerID_orig equals key.
+                if (existingEntries.Any(x => x.CallerID == model.CallerId && x.CallerID_orig != key))
                 {
                     ModelState.AddModelError(nameof(XBlackListNumber.CallerId), "WARNINGS.XAPI.ALREADY_IN_USE");
                     return BadRequest(ModelState);
