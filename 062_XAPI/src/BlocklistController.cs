@@ -133,7 +133,7 @@ namespace XAPI
         {
             // Every id must match an existing entry, and a single miss returns NotFound before
             // anything is deleted.
-            var bles = phoneSystem.GetBlackListEntries();
+            using var bles = phoneSystem.GetBlackListEntries().GetDisposer();
 
 
             var deletedEntries = new List<BlackListEntry>();
