@@ -118,7 +118,13 @@ public class CDRSettingsController : ODataController
         // new delimiter choice through GetDelimiter.
         if (settings.RemoveCommaDelimiters is { } removeCommaDelimiters)
         {
+            var storedFields = settings.EnabledFields is null
+                ? ParseCDRFields(phoneSystem.GetCDRString()) : null;
             phoneSystem.SetRemoveCommaDelimitersFromCdrString(removeCommaDelimiters);
+            if (storedFields is { })
+            {
+                phoneSystem.SetCDRString(FormatCDRFilds(storedFields));
+            }
         }
 
         // The supplied list replaces the whole stored template in the given order. Entries missing
