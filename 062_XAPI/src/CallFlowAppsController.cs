@@ -93,7 +93,7 @@ public class CallFlowAppsController : BaseEntityController<RoutePoint, XCallFlow
 
         // Only the fields set in the delta are non-null on the instance, so TryValidateAndSave
         // leaves every other setting of the existing route point unchanged.
-        TryValidateAndSave(delta.GetInstance(), rp);
+        using var savedRp = TryValidateAndSave(delta.GetInstance(), rp);
         if (!ModelState.IsValid)
             return BadRequest(ModelState);
         return NoContent();
