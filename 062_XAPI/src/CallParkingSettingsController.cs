@@ -45,7 +45,7 @@ public sealed class CallParkingSettingsController : ODataController
         return Ok(GetSavedSettings());
     }
 
-    [HttpGet]
+    [HttpPatch]
     public IActionResult Patch(
         [FromBody, Required] Delta<XCallParkingSettings> delta,
         [FromServices] ITenant tenant)
