@@ -561,6 +561,7 @@ namespace XAPI
                     }
                     catch (PhoneBookValidationException e)
                     {
+                        newContact.Dispose();
                         // A validation error with no field name is rethrown. The outer catch then
                         // records it as res.Exception, and reading stops at that row.
                         if (string.IsNullOrEmpty(e.Field))
@@ -573,6 +574,7 @@ namespace XAPI
                     }
                     catch (Exception e)
                     {
+                        newContact.Dispose();
                         // Any other error in Validate is recorded for that line, with the
                         // exception message in the second argument (the slot the field name uses
                         // above) and no message.
@@ -595,12 +597,20 @@ namespace XAPI
             // an exception.
             res.importCount = itemsToImport.Count;
 
-            if (itemsToImport.Count > 0)
+            try
             {
-                // All valid rows are saved in one call, with a description that gives their
-                // number. The import is audited only when at least one row was saved.
-                CollectionTransactionsHelper.OMSave(itemsToImport, $"Importing {itemsToImport.Count} PHONEBOOK entries");
-                Auditor.AuditAction( AuditActionType.Import, this.AuditType);
+                if (itemsToImport.Count > 0)
+                {
+                    // All valid rows are saved in one call, with a description that gives their
+                    // number. The import is audited only when at least one row was saved.
+                    CollectionTransactionsHelper.OMSave(itemsToImport, $"Importing {itemsToImport.Count} PHONEBOOK entries");
+                    Auditor.AuditAction( AuditActionType.Import, this.AuditType);
+                }
+            }
+            finally
+            {
+                foreach (PhoneBookEntry item in itemsToImport)
+                    item.Dispose();
             }
 
             return res;
