@@ -194,6 +194,9 @@ namespace XAPI
             }
             var group = tenant.MyGroup;
             var fullpath = Path.Combine(promptsPath, filename);
+            // The folder is created before the count and the call, so the recording has a place
+            // to be written.
+            Directory.CreateDirectory(promptsPath);
 
             // Applies the same limit rule as Upload to the recording's target file.
             if (group?.GetPromptsMaxCount() is int maxCount)
@@ -206,8 +209,6 @@ namespace XAPI
                     return BadRequest("WARNINGS.XAPI.TOO_MANY_PROMPTS");
                 }
             }
-            // The folder is created before the call so the recording has a place to be written.
-            Directory.CreateDirectory(promptsPath);
             // The number is trimmed before it is passed as the extension to call for recording.
             var args = new Dictionary<string, string>
             {
