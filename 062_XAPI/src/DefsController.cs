@@ -74,6 +74,9 @@ namespace XAPI
             // the port at 0.
             int firstExternalPort;
             int webrtc_wrtc_last_port;
+            bool emRuleCreationAllowed;
+            using (var routableLines = phoneSystem.GetRoutableExternalLines().GetDisposer())
+                emRuleCreationAllowed = routableLines.Any();
 
             // Every field is read live on each request. SipsPort is always the SIP port plus one,
             // so 5060 gives 5061. The HTTP and HTTPS ports are taken from the port of the external
@@ -104,7 +107,7 @@ namespace XAPI
                     IsHosted = phoneSystem.IsHosted(),
                     RpsEnabled = phoneSystem.UseRpsForLocalPhones(),
                     Version = versionService.Version.ToString(),
-                    EmRuleCreationAllowed = phoneSystem.GetRoutableExternalLines().Any(),
+                    EmRuleCreationAllowed = emRuleCreationAllowed,
 
                     License = new XLicense
                     {
