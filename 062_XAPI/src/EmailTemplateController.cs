@@ -112,8 +112,7 @@ namespace XAPI
         public IActionResult Get([Required] string key)
         {
             // GetTemplate returns null when no XML is stored for the key, which gives a 404. A key
-            // outside the allowed list still resolves if XML exists, but with a null Name and
-            // IsConference.
+            // outside the allowed list also gives a 404.
             var template = GetTemplate(key);
             if (template == null)
                 return NotFound();
@@ -177,6 +176,9 @@ namespace XAPI
         [HttpPost]
         public IActionResult SetDefault([Required] string key)
         {
+            if (!_allowedTemplatesInfo.Any(info => info.Path == key))
+                return NotFound();
+
             string parameterName = MailTemplateFuncs.GetCustomTemplatePath(key);
 
             // Removing the custom parameter makes the default apply again. When Patch ends up
@@ -192,9 +194,10 @@ namespace XAPI
 
         private XEmailTemplate GetTemplate(string template)
         {
-            // Null when the key is not in the allowed list; Name and IsConference are then null in
-            // the result.
+            // Null when the key is not in the allowed list; no template is then returned.
             var templateInfo = _allowedTemplatesInfo.FirstOrDefault(templateInfo => templateInfo.Path == template);
+            if (templateInfo == null)
+                return null;
 
             string xml = MailTemplateFuncs.GetMailTemplate(ado, template, out bool isDefaultTemplate);
 
