@@ -37,6 +37,9 @@ namespace XAPI
         [HttpPost]
         public IActionResult Update([FromODataBody] [Required] IEnumerable<XEmergencyGeoLocation> locations)
         {
+            if (locations == null || !ModelState.IsValid)
+                return BadRequest(ModelState);
+
             // The posted sequence is turned into an array once before the service gets it.
             _locationService.UpdateLocations(locations.ToArray(), new ModelStack(ModelState));
 
