@@ -18,12 +18,11 @@ internal static class CfgNetworkDeviceProviderExtensions
         HashSet<string> reqMacs = macs.ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach(SIPDevice device in phoneProvider.RegisteredDevices) {
             // Matching ignores case, and each requested MAC is used up by the first registered
-            // device that has it, even when that device's extension does not match, so a later
-            // device with the same MAC is never considered; the scan stops once every MAC is
+            // device that has it and whose extension matches, so a later device with the same
+            // MAC is then skipped; the scan stops once every MAC is
             // found.
-            if(reqMacs.Remove(device.MacAddress)) {
-                if(extensionId == null || extensionId == device.ExtensionId)
-                    result.Add(device);
+            if((extensionId == null || extensionId == device.ExtensionId) && reqMacs.Remove(device.MacAddress)) {
+                result.Add(device);
                 if(reqMacs.Count == 0) {
                     break;
                 }
