@@ -119,7 +119,7 @@ public class FaxController : BaseDNController<FaxExtension, X>
 	[Authorize(Policy = "Paid")]
 	public override IActionResult Delete([FromServices] ITenant tenant, [Required] int key)
 	{
-		FaxExtension? extension = _phoneSystem.GetByID<FaxExtension>(key);
+		using FaxExtension? extension = _phoneSystem.GetByID<FaxExtension>(key);
 
 		// An unknown key is not rejected here; it is passed on to the base delete.
 		if (extension is not null && extension.Number == _phoneSystem.GetFaxOverEmailGateway())
