@@ -239,11 +239,11 @@ namespace XAPI
                 transaction.AppendUpdate(member);
             }
 
-            // The predicate reads (group.ID != company.ID) == false, so it picks rules whose every
-            // group is the company. A rule with groups [company] is picked and ends with an empty
-            // list; a rule listing the company and another group is not picked.
+            // The predicate picks rules that list the company among their groups. A rule with
+            // groups [company] ends with an empty list; a rule listing the company and another
+            // group keeps only the other group.
             var outboundRules = _phoneSystem.GetOutboundRules(true)
-                .Where(rule => rule.DNGroups.Length > 0 && rule.DNGroups.All(group => group.ID != company.ID == false));
+                .Where(rule => rule.DNGroups.Length > 0 && rule.DNGroups.Any(group => group.ID == company.ID));
             foreach (var rule in outboundRules)
             {
                 rule.DNGroups = rule.DNGroups.Where(group => group.ID != company.ID).ToArray();
@@ -323,6 +323,11 @@ namespace XAPI
             // not a group; either gives 404.
             if (_phoneSystem.GetDNByNumber(number) is not SOLLAVEX.Configuration.Group company)
                 return NotFound();
+
+            if (EraseMCMGroupChatHistory(company) == false)
+            {
+                return BadRequest("WARNINGS.GROUP_CANNOT_BE_DELETED");
+            }
 
             return await DeleteCompany(company);
         }
