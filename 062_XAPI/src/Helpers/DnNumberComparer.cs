@@ -1,6 +1,7 @@
 /*
  * Orders extension-style strings made of a non-digit prefix and up to nine digits by their numeric
- * value when the prefixes agree, ignoring case. Every other pair falls back to ordinal comparison.
+ * value when the prefixes agree, ignoring case. Pairs of such strings whose prefixes differ are
+ * ordered by prefix, ignoring case. Every other pair falls back to ordinal comparison.
  */
 using System.Text.RegularExpressions;
 
@@ -30,7 +31,7 @@ namespace XAPI.Helpers
 
             // Compare prefixes
             if (!string.Equals(xMatch.Groups["prefix"].Value, yMatch.Groups["prefix"].Value, StringComparison.OrdinalIgnoreCase))
-                return string.Compare(x, y, StringComparison.Ordinal);
+                return string.Compare(xMatch.Groups["prefix"].Value, yMatch.Groups["prefix"].Value, StringComparison.OrdinalIgnoreCase);
 
             var xNum = int.Parse(xMatch.Groups["number"].Value);
             var yNum = int.Parse(yMatch.Groups["number"].Value);
