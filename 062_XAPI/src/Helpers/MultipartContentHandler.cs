@@ -51,7 +51,7 @@ namespace XAPI.Helpers
                     }
                     else
                     {                        
-                        var trustedFileName = contentDisposition!.FileName.Value;
+                        var trustedFileName = contentDisposition!.FileName.Value ?? contentDisposition.FileNameStar.Value;
                         var result = await sectionHandler(trustedFileName!, section);
                         // Null means move on to the next section; the first non-null result ends
                         // the loop.
