@@ -837,7 +837,7 @@ namespace XAPI.Helpers
                     switch (type)
                     {
                         case BLFType.Profile:
-                            if (!string.IsNullOrEmpty(item.value))
+                            if (!string.IsNullOrEmpty(item.value) && Array.IndexOf(ProfileNamesSortedForBlf, item.value) >= 0)
                             {
                                 // Profile name back to its index. Example: "Custom 1" becomes "3".
                                 originalBlf.BLFValue = Array.IndexOf(ProfileNamesSortedForBlf, item.value).ToString();
