@@ -206,13 +206,13 @@ namespace XAPI {
                 number = parts[1];
             }
 
-            // A stored value that matches no DN, such as a raw external number, reads back as None
-            // with empty fields.
+            // A stored value that matches no DN, such as a raw external number, reads back as
+            // External with the stored text; a "v" entry with no DN reads back as None.
             var noAnswerDN = _phoneSystem.GetDNByNumber(number);
 
             if (noAnswerDN == null) {
-                noAnswerDestination.External = string.Empty;
-                noAnswerDestination.To = DestinationType.None;
+                noAnswerDestination.External = prefix == "v" ? string.Empty : rawNoAnswerForwarding;
+                noAnswerDestination.To = prefix == "v" ? DestinationType.None : DestinationType.External;
                 noAnswerDestination.Number = string.Empty;
                 noAnswerDestination.Name = string.Empty;
 
@@ -242,13 +242,10 @@ namespace XAPI {
                 noAnswerDestination.To = DestinationType.RoutePoint;
             }
 
-            // An entry with the "v" prefix is reported as None with empty fields even when its
-            // number resolves; any other prefix is ignored.
+            // An entry with the "v" prefix is reported as Voicemail for the resolved number; any
+            // other prefix is ignored.
             if (prefix == "v") {
-                noAnswerDestination.External = string.Empty;
-                noAnswerDestination.Name = string.Empty;
-                noAnswerDestination.Number = string.Empty;
-                noAnswerDestination.To = DestinationType.None;
+                noAnswerDestination.To = DestinationType.Voicemail;
             }
 
             return noAnswerDestination;
