@@ -221,6 +221,10 @@ namespace XAPI
 			// both old and new values.
 			var oldIxrule = inboundRuleReaderService.ToXAPI(rule);
 			inboundRuleWriterService.ToPhoneSystem(ctx, rule, xrule);
+			if (!ModelState.IsValid)
+			{
+				return BadRequest(ModelState);
+			}
 			rule.OMSave();
 
 			auditor.AuditUpdate(AuditType, oldIxrule.RuleName, oldIxrule, xrule);
