@@ -14,7 +14,7 @@ namespace XAPI.Models;
 
 /// <summary>
 /// Two schedules are equal when the type and holiday flag match and either both period arrays are
-/// null or both have the same length and every period here matches exactly one period in the other.
+/// null or both have the same length and every period appears the same number of times in each.
 /// Period order therefore does not matter, and the record's == operator uses this comparison.
 /// </summary>
 [DataContract(Name = "Schedule")]
@@ -47,10 +47,10 @@ public record XSchedule
             ? other.Periods is null
             : other.Periods is not null
                 && Periods.Length == other.Periods.Length
-                && Periods.All(p => other.Periods.Count(p.Equals) == 1));
+                && Periods.All(p => Periods.Count(p.Equals) == other.Periods.Count(p.Equals)));
 
     /// <inheritdoc/>
-    public override int GetHashCode() => HashCode.Combine(Type, IgnoreHolidays, Periods);
+    public override int GetHashCode() => HashCode.Combine(Type, IgnoreHolidays, Periods?.Length);
 
     /// <inheritdoc/>
     public override string ToString()
