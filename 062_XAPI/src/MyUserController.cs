@@ -136,6 +136,8 @@ namespace XAPI
             if (resultFileStream == null)
                 return StatusCode((int)resultHttpStatus);
 
+            using var openedFileStream = resultFileStream;
+
             // The file is served as audio/x-wav under its own file name, taken from that path.
             return PhysicalFile(
                 physicalPath: resultFileStream.Name,
