@@ -155,7 +155,7 @@ public sealed class NotificationSettingsController : ODataController
             _phoneSystem.SetParameter(ParameterDefinitions.MailSvPass, password, batch);
         }
 
-        if (update.EmailAddresses != null)
+        if (update.EmailAddresses != null && IsGlobalAdmin)
         {
             _phoneSystem.SetParameter(ParameterDefinitions.EmailErrorCodes, update.EmailAddresses, batch);
         }
