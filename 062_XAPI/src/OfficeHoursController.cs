@@ -147,6 +147,9 @@ namespace XAPI {
 		}
 
 		public IActionResult Patch([FromBody][Required] Delta<XOfficeHours> delta) {
+			if (delta == null || !ModelState.IsValid) {
+				return BadRequest(ModelState);
+			}
 			// Captured before any change so the audit entry can compare old and new values.
 			XOfficeHours original = GetOriginal();
 			XOfficeHours model = delta.GetInstance();
