@@ -328,6 +328,10 @@ namespace XAPI
             batch.AppendDelete(om);
 
             using var result = batch.Commit();
+            if (!string.IsNullOrEmpty(result?.Explanation))
+            {
+                return Problem(result.Explanation);
+            }
 
             ConfigurationManagementModel.PhoneSystemExtension.UpdateEmergencyNumbers(phoneSystem);
 
