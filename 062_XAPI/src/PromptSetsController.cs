@@ -317,7 +317,7 @@ namespace XAPI
             // Language and culture come from the source. The type comes from the override, else
             // the source. Alternate pronunciation comes from the override, else false, so it is
             // not inherited. Description and version are copied.
-            var newPromptSet = _phoneSystem.CreatePromptSet(overrides.PromptSetName, folder, originalPromptSet.LanguageCode, originalPromptSet.CultureCode);
+            using var newPromptSet = _phoneSystem.CreatePromptSet(overrides.PromptSetName, folder, originalPromptSet.LanguageCode, originalPromptSet.CultureCode);
             newPromptSet.PromptSetType = overrides.PromptSetType ?? originalPromptSet.PromptSetType;
             newPromptSet.Description = originalPromptSet.Description;
             newPromptSet.UseAlternateNumberPronunciation = overrides.UseAlternateNumberPronunciation ?? false;
@@ -360,7 +360,7 @@ namespace XAPI
             }
             // The FileStreamResult takes the stream and disposes it after writing the response;
             // FileDownloadName sends the file as an attachment under its on-disk name.
-            var stream = new FileStream(filename, FileMode.Open);
+            var stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
             return new FileStreamResult(stream, "application/octet-stream")
             {
                 FileDownloadName = Path.GetFileName(filename)
@@ -397,8 +397,8 @@ namespace XAPI
                 {
                     return BadRequest("WARNINGS.SUPPORTED_MEDIA_FORMAT_WAV");
                 }
-                // FileMode.Open requires the prompt file to already exist on disk.
-                using (var localFile = new FileStream(filename, FileMode.Open))
+                // FileMode.Truncate requires the prompt file to already exist on disk.
+                using (var localFile = new FileStream(filename, FileMode.Truncate))
                 {
                     uploadedFile.CopyTo(localFile);
                     return NoContent();
@@ -511,7 +511,12 @@ namespace XAPI
             if (!string.IsNullOrEmpty(promptSet.Folder)
                     && _phoneSystem.SetParameter<string>(ParameterDefinitions.CurrPromptName, promptSet.Folder))
             {
-                string oldSet = !string.IsNullOrEmpty(prevFolder) ? FindPromptSet(s => s.Folder == prevFolder)?.PromptSetName : null;
+                string oldSet = null;
+                if (!string.IsNullOrEmpty(prevFolder))
+                {
+                    using var prevSet = FindPromptSet(s => s.Folder == prevFolder);
+                    oldSet = prevSet?.PromptSetName;
+                }
                 _phoneSystem.SetParameter<string>(ParameterDefinitions.PromptDateTime, DateTime.Now.ToString());
                 _auditor.AuditUpdate(CfgItemType.PromptSet, "Active Promptset", oldSet, promptSet.PromptSetName);
                 return true;
