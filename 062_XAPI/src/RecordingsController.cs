@@ -155,7 +155,7 @@ namespace XAPI
                         {
                             _logger.LogWarning(x, "Recording {Id} is failed to download: {Message}", id, x.Message);
                             report.AppendLine("Recording is failed to download:");
-                            report.AppendLine($"Url:`{recording.RecordingUrl}`, `{recording.Participants[0].DisplayName}` - `{recording.Participants[1].DisplayName}`");
+                            report.AppendLine($"Url:`{recording.RecordingUrl}`, `{recording.Participants.ElementAtOrDefault(0)?.DisplayName}` - `{recording.Participants.ElementAtOrDefault(1)?.DisplayName}`");
                             continue;
                         }
 
@@ -206,7 +206,8 @@ namespace XAPI
             {
                 // A group tenant needs at least one participant extension in common with its group
                 // members.
-                var allowedExtension = tenant.GetAll<Group>().SelectMany(g => g.GroupMembers).Select(m => m.DN.Number).Intersect(recording.Participants.Select(p => p.Dn));
+                using var groups = tenant.GetAll<Group>().GetDisposer();
+                var allowedExtension = groups.SelectMany(g => g.GroupMembers).Select(m => m.DN.Number).Intersect(recording.Participants.Select(p => p.Dn));
 
                 if (!allowedExtension.Any())
                 {
@@ -395,6 +396,7 @@ namespace XAPI
 
                 // The first id with no recording ends the request with 404 at that point, and the
                 // remaining ids are not processed.
+                this._auditLog.AuditBatchDelete(CfgItemType.RECORDING, log);
                 return NotFound();
             }
 
