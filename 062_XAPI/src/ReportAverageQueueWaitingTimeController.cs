@@ -95,13 +95,13 @@ namespace XAPI
         [TypeFilter(typeof(ConcurrencyRateLimiting))]
         public IActionResult GetAverageQueueWaitingTimeData([FromODataUri] DateTimeOffset chartDate, [FromODataUri] string chartBy, [FromODataUri] string queueDnStr, [FromODataUri] string waitInterval, [FromODataUri] string clientTimeZone)
         {
-            // TimeZoneConverter accepts both Windows and IANA zone ids. Only the zone's
-            // BaseUtcOffset is passed on to the query.
+            // TimeZoneConverter accepts both Windows and IANA zone ids. Only the zone's UTC
+            // offset at the chart date is passed on to the query.
             if (!TimeZoneConverter.TZConvert.TryGetTimeZoneInfo(clientTimeZone, out var tz))
             {
                 return BadRequest("WARNINGS.XAPI.INVALID_TIMEZONE");
             }
-            var (statusCode, query) = ApplyVisibilityFilter(chartDate, chartBy, queueDnStr, tz.BaseUtcOffset, waitInterval);
+            var (statusCode, query) = ApplyVisibilityFilter(chartDate, chartBy, queueDnStr, tz.GetUtcOffset(chartDate), waitInterval);
             if (statusCode != HttpStatusCode.OK)
             {
                 return StatusCode((int)statusCode);
@@ -127,7 +127,7 @@ namespace XAPI
             {
                 return BadRequest("WARNINGS.XAPI.INVALID_TIMEZONE");
             }
-            var (statusCode, query) = ApplyVisibilityFilter(chartDate, chartBy, queueDnStr, tz.BaseUtcOffset, waitInterval);
+            var (statusCode, query) = ApplyVisibilityFilter(chartDate, chartBy, queueDnStr, tz.GetUtcOffset(chartDate), waitInterval);
             if (statusCode != HttpStatusCode.OK)
             {
                 return StatusCode((int)statusCode);
