@@ -149,14 +149,14 @@ namespace XAPI
                 return BadRequest("WARNINGS.XAPI.INVALID_TIMEZONE");
             }
 
-            // Only the zone's base offset is passed, for example +01:00 for a zone at UTC+1 in
-            // standard time, whatever date is charted.
+            // The zone's offset at the charted date is passed, for example +02:00 for a zone at
+            // UTC+1 when that date falls in its summer time.
             var (statusCode, queryableReportData) = this.ApplyVisibilityFilter(chartDate, chartBy,
                                                         includeInternalCalls,
                                                         includeQueueCalls,
                                                         queueDnStr,
                                                         groupStr,
-                                                        tz.BaseUtcOffset, waitInterval);
+                                                        tz.GetUtcOffset(chartDate), waitInterval);
 
             if (statusCode != HttpStatusCode.OK)
             {
@@ -195,7 +195,7 @@ namespace XAPI
                                                         includeQueueCalls,
                                                         queueDnStr,
                                                         groupStr,
-                                                        tz.BaseUtcOffset, 
+                                                        tz.GetUtcOffset(chartDate), 
                                                         waitInterval);
 
             if (statusCode != HttpStatusCode.OK)
