@@ -78,7 +78,7 @@ public class ReportQueueAgentsChatStatisticsTotalsController(AppDbContext DbCont
             return _dbContext.QueueAgentsChatStatisticsTotals.FromSqlInterpolated(rawSqlQuery).Where(t => queues.Contains(t.Queue));
         }
 
-        return Enumerable.Empty<XQueueAgentsChatStatisticsTotals>().AsQueryable(); }
+        return _dbContext.QueueAgentsChatStatisticsTotals.FromSqlInterpolated(rawSqlQuery).Where(t => false); }
 
     /// <summary>
     /// Returns one page of totals; the DateTime arguments convert implicitly to DateTimeOffset when
