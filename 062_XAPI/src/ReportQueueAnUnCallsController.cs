@@ -76,14 +76,14 @@ public class ReportQueueAnUnCallsController(AppDbContext DbContext, ITenant Tena
     [TypeFilter(typeof(ConcurrencyRateLimiting))]
     public IActionResult GetQueueAnUnCallsData([FromODataUri] DateTimeOffset chartDate, [FromODataUri] string chartBy, [FromODataUri] string queueDnStr, [FromODataUri] string clientTimeZone, [FromODataUri] string waitInterval)
     {
-        // Unknown time zone names are rejected with a message key. Only the zone's BaseUtcOffset,
-        // its standard offset without daylight-saving adjustment, reaches the query.
+        // Unknown time zone names are rejected with a message key. The zone's offset in effect at
+        // chartDate, including any daylight-saving adjustment, reaches the query.
         if (!TZConvert.TryGetTimeZoneInfo(clientTimeZone, out var tz))
         {
             return BadRequest("WARNINGS.XAPI.INVALID_TIMEZONE");
         }
         
-        var (status, queryResult) = ApplyVisibilityFilter(chartDate, chartBy, queueDnStr, tz.BaseUtcOffset, waitInterval);
+        var (status, queryResult) = ApplyVisibilityFilter(chartDate, chartBy, queueDnStr, tz.GetUtcOffset(chartDate), waitInterval);
         if (status != HttpStatusCode.OK)
         {
             return StatusCode((int)status);
@@ -102,7 +102,7 @@ public class ReportQueueAnUnCallsController(AppDbContext DbContext, ITenant Tena
             return BadRequest("WARNINGS.XAPI.INVALID_TIMEZONE");
         }
         
-        var (status, queryResult) = ApplyVisibilityFilter(chartDate, chartBy, queueDnStr, tz.BaseUtcOffset, waitInterval);
+        var (status, queryResult) = ApplyVisibilityFilter(chartDate, chartBy, queueDnStr, tz.GetUtcOffset(chartDate), waitInterval);
         if (status != HttpStatusCode.OK)
         {
             return StatusCode((int)status);
