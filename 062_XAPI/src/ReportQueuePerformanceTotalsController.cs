@@ -98,6 +98,20 @@ public class ReportQueuePerformanceTotalsController : ODataController
     }
 
 
+    private static async IAsyncEnumerable<T> AsAsyncRows<T>(IQueryable<T> source, CancellationToken cancellationToken)
+    {
+        if (source is IAsyncEnumerable<T> asyncSource)
+        {
+            await foreach (var item in asyncSource.WithCancellation(cancellationToken))
+                yield return item;
+            yield break;
+        }
+
+        foreach (var item in source)
+            yield return item;
+    }
+
+
     [HttpGet]
     [TypeFilter(typeof(ConcurrencyRateLimiting))]
     public async Task<PageResult<XQueuePerformanceTotals>> GetQueuePerformanceTotalsData([FromODataUri] DateTimeOffset periodFrom,
@@ -131,9 +145,8 @@ public class ReportQueuePerformanceTotalsController : ODataController
                 await writer.WriteLineAsync("Queue,Queue Received,Extension Serviced,Extension Unanswered");
 
                 // Stream data rows
-                await foreach (var item in queryOptions.ApplyTo(ApplyVisibilityFilter(periodFrom, periodTo, queueDns, waitInterval)).OfType<XQueuePerformanceTotals>()
-                    .Take(reportOptions.MaxReportRowsCount)
-                    .AsAsyncEnumerable().WithCancellation(cancellationToken))
+                await foreach (var item in AsAsyncRows(queryOptions.ApplyTo(ApplyVisibilityFilter(periodFrom, periodTo, queueDns, waitInterval)).OfType<XQueuePerformanceTotals>()
+                    .Take(reportOptions.MaxReportRowsCount), cancellationToken))
                 {
                     // Null counts are written as 0, and the invariant culture keeps numbers free
                     // of locale-specific formatting. Each field passes through EscapeForCSV before
