@@ -125,14 +125,14 @@ public class ReportUserActivityController : ODataController
         [FromODataUri] string clientTimeZone,
         [FromODataUri] string waitInterval)
     {
-        // TimeZoneConverter accepts both Windows and IANA zone ids. Only the zone's BaseUtcOffset
-        // is passed to the query.
+        // TimeZoneConverter accepts both Windows and IANA zone ids. Only the zone's UTC offset at
+        // the chart date is passed to the query.
         if (!TimeZoneConverter.TZConvert.TryGetTimeZoneInfo(clientTimeZone, out var tz))
         {
             return BadRequest("WARNINGS.XAPI.INVALID_TIMEZONE");
         }
 
-        var (status, query) = ApplyVisibilityFilter(chartDate, chartBy, includeInternalCalls, includeQueueCalls, queueDnStr, tz.BaseUtcOffset, waitInterval);
+        var (status, query) = ApplyVisibilityFilter(chartDate, chartBy, includeInternalCalls, includeQueueCalls, queueDnStr, tz.GetUtcOffset(chartDate), waitInterval);
 
         if (status != HttpStatusCode.OK)
         {
@@ -163,7 +163,7 @@ public class ReportUserActivityController : ODataController
             return BadRequest("WARNINGS.XAPI.INVALID_TIMEZONE");
         }
 
-        var (status, query) = ApplyVisibilityFilter(chartDate, chartBy, includeInternalCalls, includeQueueCalls, queueDnStr, tz.BaseUtcOffset, waitInterval);
+        var (status, query) = ApplyVisibilityFilter(chartDate, chartBy, includeInternalCalls, includeQueueCalls, queueDnStr, tz.GetUtcOffset(chartDate), waitInterval);
 
         if (status != HttpStatusCode.OK)
         {
