@@ -149,6 +149,8 @@ public class ScheduledReportsController : ODataController
         // Only the properties present in the delta are copied onto the tracked entity. If
         // validation then fails, SaveChanges is never called in this request.
         delta.Patch(scheduledReport);
+        scheduledReport.DN = myExtension.Number;
+        scheduledReport.Id = before.Id;
 
         if (!TryValidateModel(scheduledReport)
             || !TryCustomValidateModel(new ModelStack(ModelState), scheduledReport))
