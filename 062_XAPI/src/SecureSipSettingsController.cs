@@ -79,9 +79,9 @@ namespace XAPI
             {
                 try
                 {
-                    // If ReadObject yields null, privateKey stays null and the match check below
-                    // is skipped.
-                    privateKey = new PemReader(new StringReader(privateKeyString)).ReadObject();
+                    // If ReadObject yields null, the text holds no PEM block. That lands in the
+                    // catch and reports the private key as invalid.
+                    privateKey = new PemReader(new StringReader(privateKeyString)).ReadObject() ?? throw new FormatException();
                 }
                 catch (Exception)
                 {
