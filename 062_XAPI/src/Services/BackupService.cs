@@ -186,7 +186,8 @@ namespace XAPI.Services
             // pathName and emailSent are declared before the try so that both the catch and the
             // Finished handler can use them; pathName is still empty if a failure comes before the
             // name is resolved.
-            Stream stream;
+            Stream stream = null;
+            Action disposeBackup = null;
             try
             {
                 var settings = Settings;
@@ -197,6 +198,7 @@ namespace XAPI.Services
                 await settings.CreateSubFolderAsync();
                 stream = fs.CreateFile(pathName);
                 var backup = utils.CreateBackup(_db, config, _logger);
+                disposeBackup = backup.Dispose;
                 // Every task error is logged and collected; Finished then adds the backup's own
                 // Exceptions, and the last backup date is written only when the combined list is
                 // empty.
@@ -225,6 +227,8 @@ namespace XAPI.Services
                 // Exceptions thrown while preparing or starting the backup are logged, collected
                 // and mailed here, still at most once.
                 _logger.LogError(ex, "Backup failed");
+                disposeBackup?.Invoke();
+                stream?.Dispose();
                 errors.Add(ex);
                 if (!emailSent)
                     await SendMail(pathName, errors);
