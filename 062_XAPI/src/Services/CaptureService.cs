@@ -152,6 +152,7 @@ namespace XAPI.Services
                     }
                     processInfo = new ProcessStartInfo("/usr/bin/sudo", arguments);
                 }
+                _captureProcess?.Dispose();
                 _captureProcess = Process.Start(processInfo);
                 // This ties the capture's lifetime to the token: cancelling it later ends the
                 // process through StopCapture.
@@ -183,7 +184,8 @@ namespace XAPI.Services
                 {
                     // The capture runs under sudo, so tcpdump is ended by name with killall
                     // instead of through the held process handle.
-                    Process.Start("/usr/bin/sudo", "killall tcpdump -s 2").WaitForExit();
+                    using var killProcess = Process.Start("/usr/bin/sudo", "killall tcpdump -s 2");
+                    killProcess.WaitForExit();
                 }
             }
             catch
@@ -242,7 +244,7 @@ namespace XAPI.Services
             processInfo.RedirectStandardOutput = true;
             processInfo.StandardOutputEncoding = Encoding.UTF8;
             processInfo.UseShellExecute = false;
-            var process = Process.Start(processInfo);
+            using var process = Process.Start(processInfo);
             var result = new List<string>();
             // All output is read before waiting for exit, so a full stdout pipe cannot stall the
             // process.
