@@ -25,8 +25,8 @@ namespace XAPI.Services.FirewallChecker
         }
 
         /// <summary>
-        /// Appending locks _sync so parallel tests can add children to one parent; Close takes no
-        /// lock of its own, and callers here lock on the Log object.
+        /// Appending locks _sync so parallel tests can add children to one parent; Close takes the
+        /// same lock, so a copy sees status and resolution together.
         /// </summary>
         public Log Add(object description, Status status = Status.OPEN)
         {
@@ -45,8 +45,11 @@ namespace XAPI.Services.FirewallChecker
 
         public void Close(object resolution = null)
         {
-            this.status = Status.CLOSED;
-            this.resolution = resolution;
+            lock (_sync)
+            {
+                this.status = Status.CLOSED;
+                this.resolution = resolution;
+            }
         }
 
         /// <summary>
