@@ -176,6 +176,9 @@ internal partial class Message
         // header is B with value c, and the content is xyz.
         for(eol += CRLF.Length; eol >= 0; eol += CRLF.Length) {
             int oh = data.IndexOf(CRLF, eol, StringComparison.Ordinal);
+            if(oh < 0) {
+                throw new MalformedException();
+            }
             if(eol == oh) {
                 message.content = data[(oh + CRLF.Length)..];
                 break;
