@@ -12,6 +12,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace XAPI.Services.FirewallChecker;
@@ -82,8 +83,9 @@ internal class SipClient {
         // Datagrams from any other endpoint are dropped and waiting resumes with the time still
         // left; only a reply from source within the timeout ends the loop.
         for(TimeSpan left = timeout - elapsed.Elapsed; left > TimeSpan.Zero; left = timeout - elapsed.Elapsed) {
-            Task<UdpReceiveResult> accept = udp.ReceiveAsync();
-            if(await Task.WhenAny(accept, Task.Delay(left)) == accept) {
+            using CancellationTokenSource cts = new(left);
+            Task<UdpReceiveResult> accept = udp.ReceiveAsync(cts.Token).AsTask();
+            if(await Task.WhenAny(accept) == accept && !accept.IsCanceled) {
                 if(accept.Exception != null) {
                     throw accept.Exception.InnerException!;
                 }
