@@ -74,7 +74,7 @@ namespace XAPI.Services
                     task = checker.Test(tokensrc.Token);
                     // OnFinish runs on the thread pool whether the test completes, faults or is
                     // cancelled.
-                    task.ContinueWith(OnFinish, TaskScheduler.Default);
+                    task = task.ContinueWith(OnFinish, TaskScheduler.Default);
                 }
                 return state;
             }
