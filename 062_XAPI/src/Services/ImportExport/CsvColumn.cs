@@ -45,7 +45,7 @@ namespace XAPI.Services.ImportExport
         {
             var baseChar = 65;
             var coltext = "";
-            if (DefaultPosition > 26)
+            if (DefaultPosition >= 26)
                 coltext = $"{(char)(baseChar + DefaultPosition / 26 - 1)}";
             coltext = $"{coltext}{(char)(baseChar + DefaultPosition % 26)}";
             coltext = coltext.TrimEnd('\0');
