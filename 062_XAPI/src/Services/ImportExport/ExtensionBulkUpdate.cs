@@ -45,7 +45,7 @@ public class ExtensionBulkUpdate(ISbcService sbcService, ILogger<ExtensionBulkUp
     /// Shared settings given to every newly appended rule: all call types, a schedule that always
     /// matches and no holiday destination.
     /// </summary>
-    private readonly RuleCondition Condition = new(RuleConditionType.CalledVia, "", "");
+    private readonly RuleCondition Condition = new(RuleConditionType.NumberDialed, "", "");
     private readonly RuleCallType CallType = new(RuleCallTypeType.ctAny);
     private readonly Schedule Schedule = new(SetAs.AlwaysMatch, 0);
     private readonly DestinationStruct Holiday = new(DestinationType.None, null, "");
