@@ -715,14 +715,14 @@ public class ExtensionsImportExportService : IExtensionsImportExportService
         }
         catch (Exception e)
         {
-            // Any exception is reported in the result; an SBC mapped to this phone's MAC is
-            // deleted, and both router maps drop the MAC.
+            // Any exception is reported in the result; an SBC created by this import for this
+            // phone's MAC is deleted, and both router maps drop the MAC.
             context.Result.Exception = $"Exception when importing phone device for {ext.Number}: {e.ToString()}";
-            if (RouterMac2Sbc.Remove(phone.MAC, out var sbcName))
+            if (NewRouters.Remove(phone.MAC, out var sbcName))
             {
+                RouterMac2Sbc.Remove(phone.MAC);
                 _sbcService.Delete(sbcName);
             }
-            NewRouters.Remove(phone.MAC);
         }
         finally
         {
@@ -857,8 +857,8 @@ public class ExtensionsImportExportService : IExtensionsImportExportService
             // Falls back to the first group when the tenant has no group of its own.
             var group = _tenant.MyGroup ?? _tenant.GetAll<Group>().FirstOrDefault();
             settings.ProvisionType = ProvType.Registrar;
-            // Exact comparison against the upper-cased MAC.
-            if (template.CanBeSBC && value == phone.MAC)
+            // Case-insensitive comparison against the upper-cased MAC.
+            if (template.CanBeSBC && string.Equals(value, phone.MAC, StringComparison.OrdinalIgnoreCase))
             {
                 if (GroupExtension.IsSbcLimitReached(group, _sbcService))
                 {
@@ -1002,7 +1002,7 @@ public class ExtensionsImportExportService : IExtensionsImportExportService
                     if (rows.Where(x => !string.IsNullOrEmpty(x.record[index])).Any())
                     {
                         // Rows whose Router equals their own MAC (new SBCs) are processed first
-                        rows = rows.OrderByDescending(x => x.record[index] == x.record[macIndex] ? 1 : 0).ToList();
+                        rows = rows.OrderByDescending(x => macIndex != -1 && x.record[index] == x.record[macIndex] ? 1 : 0).ToList();
                     }
                 }
 
