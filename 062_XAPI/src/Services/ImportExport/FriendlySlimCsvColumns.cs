@@ -391,7 +391,14 @@ namespace XAPI.Services.ImportExport
             {
                 using (var reader = XmlReader.Create(textReader, new XmlReaderSettings() { ValidationType = ValidationType.None }))
                 {
-                    return XRightsSerializer.Deserialize(reader) as XRights;
+                    try
+                    {
+                        return XRightsSerializer.Deserialize(reader) as XRights;
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        return null;
+                    }
                 }
             }
         }
