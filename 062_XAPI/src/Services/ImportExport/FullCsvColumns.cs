@@ -276,7 +276,7 @@ public class FullCsvColumns : ICsvColumns
       return "WARNINGS.XAPI.INVALID";
     }
 
-    if (data.DNs.OfType<Extension>().Any(ex => ex.Number != ext.Number && ex.EmailAddress == value))
+    if (data.DNs.OfType<Extension>().Any(ex => ex.Number != ext.Number && string.Equals(ex.EmailAddress, value, StringComparison.OrdinalIgnoreCase)))
     {
       return "WARNINGS.XAPI.DUPLICATE";
     }
