@@ -109,7 +109,7 @@ namespace XAPI.Services.PhoneSystemListener
 				case null:
 					break;
 				default:
-					DNRegistrationUpdated(update.ID, update.IsRegistered, systemExtensions, ref systemExtensionsUp);
+					DNRegistrationUpdated(update.ID, update.IsRegistered || (update is RingGroup ring && ring.RingStrategy != StrategyType.Sequentially), systemExtensions, ref systemExtensionsUp);
 					break;
 			}
 		}
@@ -232,8 +232,8 @@ namespace XAPI.Services.PhoneSystemListener
 			};
 
 			// Replaces the empty stores from the field initializers with the current
-			// configuration; the outbound rule seed takes every rule ID.
-			outboundrules = PS.GetAll<OutboundRule>().Select(x => x.ID).ToHashSet();
+			// configuration; the outbound rule seed takes every non-emergency rule ID.
+			outboundrules = PS.GetAll<OutboundRule>().Where(x => !x.IsEmergencyRule()).Select(x => x.ID).ToHashSet();
 
 			extensions = PS.GetAll<Extension>().ToDictionary(x => x.ID, x => x.IsRegistered);
 			trunks = PS.GetAll<ExternalLine>().ToDictionary(x => x.ID, x => x.IsRegistered || x.Gateway.RequireRegistrationFor == RequireRegistrationForType.None);
