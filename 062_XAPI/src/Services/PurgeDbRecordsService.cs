@@ -107,7 +107,8 @@ public sealed class PurgeDbRecordsService
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var folder = System.IO.Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", "Chat");
         // Move the temp folder to the randomly named folder to prevent name collissions
-        var folder_delete = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
+        // The folder sits beside the chat folder, on the same volume, so the whole folder can be moved
+        var folder_delete = System.IO.Path.Combine(PathUtils.GetAppDataInstancePath(), "Data", System.IO.Path.GetRandomFileName());
         // Tells the catch block whether files were moved aside and must be restored; the period
         // branch overwrites it.
         var hasChatAttachmentFolder = Directory.Exists(folder);
@@ -226,13 +227,15 @@ public sealed class PurgeDbRecordsService
             if (target != null) {
                 // Non blocking background Task
                 _ = Task.Run(async () => {
-                    try {
-                        foreach (var file in archived) {
+                    foreach (var file in archived) {
+                        try {
                             if (await target.FileExistsAsync(file)) {
                                 await target.DeleteFileAsync(file);
                             }
+                        } catch (Exception e) {
+                            _logger.LogError(e, "Cannot delete remote file `{File}`", file);
                         }
-                    } catch { }
+                    }
                 });
             }
         }
@@ -308,14 +311,24 @@ public sealed class PurgeDbRecordsService
         }
         await Task.Run(() => {
             try {
-                // Moves back only top-level files, overwriting files with the same name; any
-                // exception stops the restore without a log entry.
+                // Moves back only top-level files, overwriting files with the same name; a file
+                // that cannot be moved is logged and the temporary folder is kept.
+                var failed = false;
                 foreach (var f in Directory.EnumerateFiles(folder_delete)) {
-                    File.Move(f, Path.Combine(folder, Path.GetFileName(f)), true);
+                    try {
+                        File.Move(f, Path.Combine(folder, Path.GetFileName(f)), true);
+                    } catch (Exception err) {
+                        failed = true;
+                        _logger.LogError(err, "Purge chat messages: Cannot restore chat file `{File}`", f);
+                    }
                 }
-                DeleteFolderInBackground(folder_delete);
-                _logger.LogInformation("Purge chat messages: Chat files were restored.");
-            } catch { }
+                if (!failed) {
+                    DeleteFolderInBackground(folder_delete);
+                    _logger.LogInformation("Purge chat messages: Chat files were restored.");
+                }
+            } catch (Exception err) {
+                _logger.LogError(err, "Purge chat messages: Cannot restore chat files from `{Folder}`", folder_delete);
+            }
         });
     }
 }
