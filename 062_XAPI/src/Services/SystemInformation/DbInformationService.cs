@@ -70,7 +70,7 @@ public sealed class DbInformationService : IDbInformationService
         // The window runs from UTC midnight to now. For example, at 14:30 UTC it covers 00:00 to
         // 14:30 of that UTC day, whatever the server's local time zone.
         var todayUtc = DateTime.Now.ToUniversalTime();
-        var startOfTodayUtc = new DateTime(todayUtc.Year, todayUtc.Month, todayUtc.Day);
+        var startOfTodayUtc = new DateTime(todayUtc.Year, todayUtc.Month, todayUtc.Day, 0, 0, 0, DateTimeKind.Utc);
 
         await using var dbCommand = conn.CreateCommand();
         dbCommand.CommandText = TodayOutboundCallsCountSqlCommand;
