@@ -196,11 +196,11 @@ namespace XAPI.Services.SystemInformation
             }
             _isStarted = true;
 
-            // A due time of 0 fires a tick at once, and the direct SampleData call fills the
+            // The first tick comes one interval later, and the direct SampleData call fills the
             // samples before Start returns. When Start is reached from
             // GetProcessInformationSample, which already holds _sync, that call re-enters the same
             // lock on that thread, so the caller reads fresh data.
-            _timer = new Timer(SampleDataCallback, this, 0, DataAcquisitionIntervalMs);
+            _timer = new Timer(SampleDataCallback, this, DataAcquisitionIntervalMs, DataAcquisitionIntervalMs);
             SampleData();
         }
 
