@@ -48,18 +48,11 @@ public class WebSiteLinkUniqService : IWebSiteLinkUniqService
 
     private DN[] GetClicktoCallDNS(string c2cid)
     {
-        try
+        // Calls to the shared lookup are serialized. Any exception is passed on to the caller, so
+        // Has and HasMoreThanOnePersonal never treat a failed lookup as finding no DNs.
+        lock (_sync)
         {
-            // Calls to the shared lookup are serialized. Any exception yields an empty array, so
-            // Has and HasMoreThanOnePersonal then see no DNs.
-            lock (_sync)
-            {
-                return c2cLookup.Lookup(c2cid);
-            }
-        }
-        catch
-        {
-            return Array.Empty<DN>();
+            return c2cLookup.Lookup(c2cid);
         }
     }
 }
