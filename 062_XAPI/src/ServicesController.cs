@@ -3,7 +3,7 @@
  * starts, stops, enables, disables and restarts them; runs a manual garbage collection; and
  * reboots the OS. Each service action is audited synchronously, then handed to ProcessService or
  * ServiceManagerUtils on a background task. The 204 reply therefore goes out before that work
- * runs, and exceptions from it are caught and dropped. Only the OS reboot waits for its command
+ * runs, and exceptions from it are caught and logged. Only the OS reboot waits for its command
  * and can answer with a problem response.
  */
 using Microsoft.AspNetCore.Authorization;
@@ -36,11 +36,13 @@ namespace XAPI
     {
         private readonly ProcessService _procService;
         private readonly IProcessInformationService _processInformationService;
+        private readonly ILogger<ServicesController> _logger;
 
-        public ServicesController(ProcessService procService, IProcessInformationService processInformationService)
+        public ServicesController(ProcessService procService, IProcessInformationService processInformationService, ILogger<ServicesController> logger)
         {
             _procService = procService;
             _processInformationService = processInformationService;
+            _logger = logger;
         }
 
         /// <summary>
@@ -104,7 +106,10 @@ namespace XAPI
                 {
                     _procService.StartServices(options.ServiceNames);
                 }
-                catch (Exception) { }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, "Starting services failed: {Services}", string.Join(",", options.ServiceNames));
+                }
             });
             return NoContent();
         }
@@ -119,7 +124,10 @@ namespace XAPI
                 {
                     _procService.StopServices(options.ServiceNames);
                 }
-                catch (Exception) { }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, "Stopping services failed: {Services}", string.Join(",", options.ServiceNames));
+                }
             });
             return NoContent();
         }
@@ -134,7 +142,10 @@ namespace XAPI
                 {
                     _procService.EnableServices(options.ServiceNames);
                 }
-                catch (Exception) { }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, "Enabling services failed: {Services}", string.Join(",", options.ServiceNames));
+                }
             });
             return NoContent();
         }
@@ -149,7 +160,10 @@ namespace XAPI
                 {
                     _procService.DisableServices(options.ServiceNames);
                 }
-                catch (Exception) { }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, "Disabling services failed: {Services}", string.Join(",", options.ServiceNames));
+                }
             });
             return NoContent();
         }
@@ -185,7 +199,10 @@ namespace XAPI
                             ServiceManagerUtils.RestartWindowsServices(excecutingPath, serviceNames);
                     }
                 }
-                catch (Exception) { }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, "Restarting services failed: {Services}", string.Join(", ", serviceNames));
+                }
             });
         }
 
@@ -200,7 +217,10 @@ namespace XAPI
                 {
                     _procService.RestartAll();
                 }
-                catch (Exception) { }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, "Restarting all services failed");
+                }
             });
             return NoContent();
         }
