@@ -148,6 +148,8 @@ namespace XAPI
                 });
             }
 
+            var movedRequestBodies = new HashSet<string>();
+
             foreach (var path in document.Paths.Values)
             {
                 foreach (var path_operation in path.Operations.Values)
@@ -171,8 +173,8 @@ namespace XAPI
                                     // Only the first media type's schema is kept. Its key must not
                                     // already name a schema, because Add rejects duplicate keys.
                                     var schema = resolvedRequestBody.Content.Values.First().Schema;
-                                    document.Components.Schemas.Add(requestEntry.Key, schema);
-                                    document.Components.RequestBodies.Remove(requestEntry.Key);
+                                    if (movedRequestBodies.Add(requestEntry.Key))
+                                        document.Components.Schemas.Add(requestEntry.Key, schema);
 
                                     var reference = new OpenApiReference()
                                     {
@@ -253,6 +255,9 @@ namespace XAPI
                     }
                 }
             }
+
+            foreach (var movedKey in movedRequestBodies)
+                document.Components.RequestBodies.Remove(movedKey);
 
             AddXapiWarnings(document);
 
