@@ -110,7 +110,7 @@ public class TrunksController : BaseEntityController<ExternalLine, XTrunk>
     {
         // When no trunk has this ID, the checks below are skipped and the call goes straight to
         // base.Delete.
-        var trunk = m_Tenant.GetByID<ExternalLine>(key);
+        using var trunk = m_Tenant.GetByID<ExternalLine>(key);
         if (trunk != null)
         {
             // Bridge trunks and generic-gateway trunks can only be deleted by a user in the Admin
@@ -785,6 +785,11 @@ public class TrunksController : BaseEntityController<ExternalLine, XTrunk>
                 if (xGroups != null)
                 {
                     m_GroupService.ToPhoneSystem(stack.Next("Groups"), createdTrunk.Trunk, xGroups);
+                }
+
+                if (!ModelState.IsValid)
+                {
+                    return BadRequest(ModelState);
                 }
 
                 createdTrunk.Trunk.Save();
