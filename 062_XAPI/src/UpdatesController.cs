@@ -260,6 +260,7 @@ namespace XAPI
             // extensions share an address that differs only in case, the count is 2 and neither
             // qualifies.
             bool so = disposer.Subject.Any(ext => ext.GroupMembership.Any(member => rightsCache.Deserialize(member.RoleTag).RoleName == _SO_) 
+                                                                        && ext.EmailAddress != null
                                                                         && emails.TryGetValue(ext.EmailAddress, out int count) 
                                                                         && count == 1);
             return Ok(new { HasSystemOwner = so, HasDebianUpgrade = updates.Any(item => item.OutOfDate) } );
