@@ -266,7 +266,8 @@ namespace XAPI
                 try
                 {
                     // The context is owned by whichever path finishes with it: the background save
-                    // disposes it on success, and the catch below disposes it when parsing throws.
+                    // disposes it when there are updates, the no-change branch disposes it at once,
+                    // and the catch below disposes it when parsing throws.
                     var context = new ExtensionsImportContext(_tenant, templateService, _phoneSystem, csvColumns);
 
                     try
@@ -289,6 +290,7 @@ namespace XAPI
                         else
                         {
                             result.WarningLines.Add(new ImportWarning("No changes have been applied"));
+                            context.Dispose();
                         }
                         return Ok(result);
                     }
@@ -623,7 +625,7 @@ namespace XAPI
         [HttpGet]
         public IActionResult GenerateProvLink([Required] int key, [FromServices] IOneTimeProvisionService oneTimeProvisionService)
         {
-            var ext = _tenant.GetByID<Extension>(key);
+            using var ext = _tenant.GetByID<Extension>(key);
             if (ext is null)
             {
                 return NotFound();
@@ -640,7 +642,7 @@ namespace XAPI
         /// </summary>
         public override IActionResult Delete([FromServices] ITenant tenant, [Required] int key)
         {
-            var ext = _tenant.GetByID<Extension>(key);
+            using var ext = _tenant.GetByID<Extension>(key);
 
             if (ext is not null)
             {
