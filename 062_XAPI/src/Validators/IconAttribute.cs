@@ -28,7 +28,15 @@ internal sealed class IconAttribute : ValidationAttribute
             {
                 return new ValidationResult("WARNINGS.XAPI.INVALID");
             }
-            var bytes = Convert.FromBase64String(dataURI.Data);
+            byte[] bytes;
+            try
+            {
+                bytes = Convert.FromBase64String(dataURI.Data);
+            }
+            catch (FormatException)
+            {
+                return new ValidationResult("WARNINGS.XAPI.INVALID");
+            }
             if (!userImageSvc.TryValidateImage(bytes, out _))
             {
                 return new ValidationResult("WARNINGS.XAPI.INVALID");
