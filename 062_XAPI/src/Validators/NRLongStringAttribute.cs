@@ -31,6 +31,7 @@ internal sealed class NRLongStringAttribute : ValidationAttribute
             }
             if (str.Length > 255)
             {
+                ErrorMessage = "WARNINGS.LENGTH_NOT_MORE_255_CHARS";
                 return false;
             }
         }
