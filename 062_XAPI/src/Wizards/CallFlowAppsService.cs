@@ -42,15 +42,15 @@ public class CallFlowAppsService : IReaderService<RoutePoint, XCallFlowApp>
     }
 
     /// <summary>
-    /// Filtering and conversion are lazy over the tenant's route points; only the select/expand
+    /// The tenant's route points are filtered and converted eagerly, then disposed; only the select/expand
     /// clause of the query options is passed on.
     /// </summary>
     public IEnumerable<XCallFlowApp> Get(ODataQueryOptions<XCallFlowApp> queryOptions)
     {
-        var routePoints = _tenant.GetAll<RoutePoint>().Where(val =>
+        using var routePoints = _tenant.GetAll<RoutePoint>().GetDisposer(val =>
             val.GetProperty(RoutePointProperties.CF_APP_TYPE) == XRoutePointType.CallFlowApp);
         return routePoints.Select(val =>
-            ToXAPI(val, queryOptions.SelectExpand?.SelectExpandClause));
+            ToXAPI(val, queryOptions.SelectExpand?.SelectExpandClause)).ToArray();
     }
 
     public XCallFlowApp ToXAPI(RoutePoint routePoint, SelectExpandClause selectExpand = null)
