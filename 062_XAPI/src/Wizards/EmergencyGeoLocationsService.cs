@@ -129,8 +129,9 @@ public class EmergencyGeoLocationsService
         foreach (XEmergencyGeoLocation location in locations)
         {
             // An input with no Id, or with an Id that no visible record has, becomes a new record
-            // under a fresh GUID name rather than an error.
-            Statistics stat = !string.IsNullOrEmpty(location.Id) && recordMap.TryGetValue(location.Id, out Statistics? s) ? s : CreateLocationRecord();
+            // under a fresh GUID name rather than an error; only such a new record is disposed here.
+            using Statistics? created = !string.IsNullOrEmpty(location.Id) && recordMap.ContainsKey(location.Id) ? null : CreateLocationRecord();
+            Statistics stat = created ?? recordMap[location.Id!];
 
             stat[LOCATION_FRIENDLY_NAME] = location.FriendlyName;
 
