@@ -74,7 +74,7 @@ internal class InboundRuleWriterService : IWriterService<ExternalLineRule, XInbo
         if (alterHoliday.HasValue)
         {
             var ad = alterHoliday.GetValueOrDefault();
-            externalLineRule.ForwardDestinations.AlterDestinationDuringOutOfOfficeHours = ad;
+            externalLineRule.ForwardDestinations.AlterDestinationDuringHolidays = ad;
         }
 
         var alterOO = model.AlterDestinationDuringOutOfOfficeHours;
