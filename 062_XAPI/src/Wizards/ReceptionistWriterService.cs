@@ -237,7 +237,10 @@ namespace XAPI.Wizards
                     if (f.CustomData is string promptPath)
                     {
                         if (!promptPath.IsValidSubPath())
+                        {
                             stateForward.AddModelError(nameof(f.CustomData), "WARNINGS.XAPI.INVALID");
+                            continue;
+                        }
                         else
                             forwardCustomData = _tenant.RelPromptPath(_phoneSystem, promptPath);
                     }
