@@ -145,7 +145,7 @@ public class ServicePrincipalService : IReaderService<RoutePoint, XServicePrinci
         // found are silently dropped, and a missing property leaves Peers null.
         var peers = peersString?.Split(",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(tenant.GetPeerByNumber).Where(dn => dn is not null)
-            .Select(dn => dn!.DnToPeerFactory(ps, hideSystemExtensions))
+            .Select(dn => { using (dn) { return dn!.DnToPeerFactory(ps, hideSystemExtensions); } })
             .Order(new PeerComparer())
             .ToArray();
         return new XServicePrincipal
