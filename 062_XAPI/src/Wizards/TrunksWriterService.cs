@@ -687,15 +687,22 @@ namespace XAPI.Wizards
                 var phoneMetadata = PhoneNumberUtil.GetInstance().GetMetadataForRegion(model.E164CountryCode);
                 PhoneNumberOfflineGeocoder.GetInstance().LoadDataFile(Locale.English, 7);
 
-                // Each value comes from the libphonenumber metadata for the region, and is an
-                // empty string when the metadata lacks it. Lists of possible lengths are joined
-                // with commas, so lengths 9 and 10 become "9,10".
-                trunk.SetProperty("E164_INTERNATIONAL_PREFIX", phoneMetadata.HasInternationalPrefix ? phoneMetadata.InternationalPrefix : string.Empty);
-                trunk.SetProperty("E164_NATIONAL_PREFIX", phoneMetadata.HasNationalPrefix ? phoneMetadata.NationalPrefix : string.Empty);
-                trunk.SetProperty("E164_COUNTRY_CODE", phoneMetadata.HasCountryCode ? phoneMetadata.CountryCode.ToString() : string.Empty);
-                trunk.SetProperty("E164_GENERAL_DESC_NATIONAL_NUMBER_PATTERN", (phoneMetadata.HasGeneralDesc && phoneMetadata.GeneralDesc.HasNationalNumberPattern) ? phoneMetadata.GeneralDesc.NationalNumberPattern : string.Empty);
-                trunk.SetProperty("E164_GENERAL_DESC_POSSIBLE_LENGTH_NATIONAL", (phoneMetadata.HasGeneralDesc && phoneMetadata.GeneralDesc.PossibleLengthCount > 0) ? string.Join(',', phoneMetadata.GeneralDesc.PossibleLengthList) : string.Empty);
-                trunk.SetProperty("E164_GENERAL_DESC_POSSIBLE_LENGTH_LOCAL", (phoneMetadata.HasGeneralDesc && phoneMetadata.GeneralDesc.PossibleLengthLocalOnlyCount > 0) ? string.Join(',', phoneMetadata.GeneralDesc.PossibleLengthLocalOnlyList) : string.Empty);
+                if (phoneMetadata == null)
+                {
+                    state.AddModelError(nameof(model.E164CountryCode), "WARNINGS.XAPI.INVALID");
+                }
+                else
+                {
+                    // Each value comes from the libphonenumber metadata for the region, and is an
+                    // empty string when the metadata lacks it. Lists of possible lengths are joined
+                    // with commas, so lengths 9 and 10 become "9,10".
+                    trunk.SetProperty("E164_INTERNATIONAL_PREFIX", phoneMetadata.HasInternationalPrefix ? phoneMetadata.InternationalPrefix : string.Empty);
+                    trunk.SetProperty("E164_NATIONAL_PREFIX", phoneMetadata.HasNationalPrefix ? phoneMetadata.NationalPrefix : string.Empty);
+                    trunk.SetProperty("E164_COUNTRY_CODE", phoneMetadata.HasCountryCode ? phoneMetadata.CountryCode.ToString() : string.Empty);
+                    trunk.SetProperty("E164_GENERAL_DESC_NATIONAL_NUMBER_PATTERN", (phoneMetadata.HasGeneralDesc && phoneMetadata.GeneralDesc.HasNationalNumberPattern) ? phoneMetadata.GeneralDesc.NationalNumberPattern : string.Empty);
+                    trunk.SetProperty("E164_GENERAL_DESC_POSSIBLE_LENGTH_NATIONAL", (phoneMetadata.HasGeneralDesc && phoneMetadata.GeneralDesc.PossibleLengthCount > 0) ? string.Join(',', phoneMetadata.GeneralDesc.PossibleLengthList) : string.Empty);
+                    trunk.SetProperty("E164_GENERAL_DESC_POSSIBLE_LENGTH_LOCAL", (phoneMetadata.HasGeneralDesc && phoneMetadata.GeneralDesc.PossibleLengthLocalOnlyCount > 0) ? string.Join(',', phoneMetadata.GeneralDesc.PossibleLengthLocalOnlyList) : string.Empty);
+                }
             }
 
             if (model.EmergencyGeoLocations != null)
