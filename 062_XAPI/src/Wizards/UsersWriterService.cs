@@ -866,7 +866,7 @@ class UsersWriterService : IWriterService<Extension, XUser>
             );
             if (foundMac is not null)
             {
-                var macStack = stack.Next(0);
+                var macStack = stack.Next(Array.IndexOf(phones, newPhone));
                 macStack.AddModelError(
                     nameof(newPhone.MacAddress),
                     Messages.XAPI_DUPLICATE
@@ -1162,7 +1162,7 @@ class UsersWriterService : IWriterService<Extension, XUser>
         if (updatedAwayRouting.External is { } updatedExternalRouting)
         {
             awayRouting.External.AllHours = _destWriter.ToPhoneSystem(
-                stack.Next(nameof(XAwayRouting.AllHoursExternal)),
+                stack.Next(nameof(XAwayRouting.External)),
                 updatedExtension,
                 updatedExternalRouting);
         }
@@ -1173,7 +1173,7 @@ class UsersWriterService : IWriterService<Extension, XUser>
         if (updatedAwayRouting.Internal is {  } updatedInternalRouting)
         {
             awayRouting.Internal.AllHours = _destWriter.ToPhoneSystem(
-                stack.Next(nameof(XAwayRouting.AllHoursInternal)),
+                stack.Next(nameof(XAwayRouting.Internal)),
                 updatedExtension,
                 updatedInternalRouting);
         }
@@ -1213,7 +1213,7 @@ class UsersWriterService : IWriterService<Extension, XUser>
                 // The built destination is copied into the rule's own Forward object instead of
                 // replacing it.
                 rule.Forward.CopyFrom(_destWriter.ToPhoneSystem(
-                    stack.Next(nameof(XExtensionRule.Destination)),
+                    profileModelStack.Next(nameof(XExtensionRule.Destination)),
                     ext,
                     updatedForwardingException.Destination)
                     );
