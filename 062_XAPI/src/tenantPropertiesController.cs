@@ -104,6 +104,7 @@ namespace XAPI
                 };
 
                 delta.Patch(oldvalue);
+                oldvalue.Name = key;
 
                 // Validation runs on the patched copy, and on failure nothing is written.
                 if (!TryValidateModel(oldvalue))
