@@ -105,7 +105,9 @@ namespace BackupCmd
                     {
                         cts.Cancel();
 
-                        var current = progresses.Sum(a => a.MaxProgressValue);
+                        long current;
+                        lock (typeof(Program))
+                            current = progresses.Sum(a => a.MaxProgressValue);
                         logger.LogInformation("Progress: {Value:P}, {Current}/{Max} items processed", 1, current, current);
                     };
 
@@ -161,6 +163,7 @@ namespace BackupCmd
                     }
 
                     bool canceled = false;
+                    var cleanupDone = new ManualResetEventSlim(false);
                     // Setting Cancel keeps the process alive so that cleanup can run. The canceled
                     // flag makes later presses do nothing. The handler waits for the job to stop
                     // before it deletes the partial file.
@@ -178,6 +181,7 @@ namespace BackupCmd
 
                             // Delete backup file, cancelled
                             filesystem.DeleteAsync(fullpathFilename, CancellationToken.None).Wait();
+                            cleanupDone.Set();
                         }
                     };
 
@@ -192,6 +196,8 @@ namespace BackupCmd
                     // Blocks until the job has finished, so the mail step and "DONE." come after
                     // all writing.
                     backup.WaitForFinish();
+                    if (canceled)
+                        cleanupDone.Wait();
 
                     // Skipped when --noemail was given or the run was cancelled; the helper
                     // receives every exception the job collected.
@@ -211,7 +217,7 @@ namespace BackupCmd
         /// </summary>
         private static BackupConfig ParseOptions(string[] opts)
         {
-            if (opts.Length == 0 || opts[0].Equals("ALL", System.StringComparison.CurrentCultureIgnoreCase))
+            if (opts.Length == 0 || opts[0].Equals("ALL", System.StringComparison.OrdinalIgnoreCase))
             {
                 return new BackupConfig()
                 {
@@ -234,31 +240,31 @@ namespace BackupCmd
 
                 foreach (var opt in opts)
                 {
-                    if (opt.Equals("CH", System.StringComparison.CurrentCultureIgnoreCase))
+                    if (opt.Equals("CH", System.StringComparison.OrdinalIgnoreCase))
                     {
                         o.CallHistory = true;
                     }
-                    else if (opt.Equals("LIC", System.StringComparison.CurrentCultureIgnoreCase))
+                    else if (opt.Equals("LIC", System.StringComparison.OrdinalIgnoreCase))
                     {
                         o.License = true;
                     }
-                    else if (opt.Equals("FQDN", System.StringComparison.CurrentCultureIgnoreCase))
+                    else if (opt.Equals("FQDN", System.StringComparison.OrdinalIgnoreCase))
                     {
                         o.FqdnAndCerts = true;
                     }
-                    else if (opt.Equals("PROMPTS", System.StringComparison.CurrentCultureIgnoreCase))
+                    else if (opt.Equals("PROMPTS", System.StringComparison.OrdinalIgnoreCase))
                     {
                         o.Prompts = true;
                     }
-                    else if (opt.Equals("FW", System.StringComparison.CurrentCultureIgnoreCase))
+                    else if (opt.Equals("FW", System.StringComparison.OrdinalIgnoreCase))
                     {
                         o.PhoneFirmwares = true;
                     }
-                    else if (opt.Equals("REC", System.StringComparison.CurrentCultureIgnoreCase))
+                    else if (opt.Equals("REC", System.StringComparison.OrdinalIgnoreCase))
                     {
                         o.Recordings = true;
                     }
-                    else if (opt.Equals("VM", System.StringComparison.CurrentCultureIgnoreCase))
+                    else if (opt.Equals("VM", System.StringComparison.OrdinalIgnoreCase))
                     {
                         o.Voicemails = true;
                     }
