@@ -3,8 +3,8 @@
  * runs App once. App gets the parsed file name, password, option list and mail flag. Services
  * registered with Microsoft dependency injection are copied into an Autofac container, which then
  * adds the phone system, Npgsql data access, filesystem, mail and integration modules. Failures
- * inside the backup run are logged as critical, and only exceptions escaping the setup print to
- * the console and give exit code 1.
+ * inside the backup run are logged as critical and give exit code 1, and exceptions escaping the
+ * setup print to the console and give exit code 1.
  */
 using System.Runtime.InteropServices;
 using Autofac;
@@ -141,6 +141,7 @@ namespace BackupCmd
 							// The logger comes from the same container, so the failure goes to the
 							// same file or console as the rest of the run.
 							container.Resolve<ILogger<Program>>().LogCritical("Backup failed: {Message}", ex.ToString());
+							return 1;
 						}
 
 						return 0;

@@ -125,13 +125,13 @@ public sealed class BackupCmdTests : IDisposable
     }
 
     [Fact]
-    public void A_target_that_cannot_be_created_is_logged_critical_and_exits_0()
+    public void A_target_that_cannot_be_created_is_logged_critical_and_exits_1()
     {
         File.WriteAllText(Path.Combine(_appData, "blocker"), "");
 
         var (code, stdout, _) = Run($"--file={Path.Combine(_appData, "blocker", "backup.zip")}", "--noemail");
 
-        Assert.Equal(0, code);
+        Assert.Equal(1, code);
         Assert.Contains("crit", Text(stdout));
         Assert.Contains("Backup failed", Text(stdout));
     }
