@@ -164,9 +164,19 @@ namespace VBMutils
             {
                 _monitorTask = Task.Run(async () =>
                 {
-                    var transcript = await transTask();
-                    Transcription = transcript ?? "";
-                    evt.Set();
+                    try
+                    {
+                        var transcript = await transTask();
+                        Transcription = transcript ?? "";
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Exception(ex);
+                    }
+                    finally
+                    {
+                        evt.Set();
+                    }
                 });
             }
         }
@@ -285,6 +295,7 @@ namespace VBMutils
                 }
 
                 ForwardInfo ptrFwd = null;
+                mForwarded = null;
                 element = root.Element("FORWARDED");
                 // Walks nested FORWARDED elements: the outermost becomes mForwarded and each inner
                 // one is attached as olderFwd of the previous, so the head is the element directly
@@ -307,7 +318,7 @@ namespace VBMutils
                 if (_monitorTask == null || _monitorTask.IsCompleted)
                 {
                     _monitorTask = null;
-                    Transcription = root.Element("TRANSCRIPTION")?.Value;
+                    _transcription = root.Element("TRANSCRIPTION")?.Value ?? "";
                 }
                 // Clearing the rescan flag only here means any early return or exception above
                 // leaves a forced reload pending.
@@ -659,9 +670,9 @@ namespace VBMutils
                 var options = new EnumerationOptions()
                 {
                     IgnoreInaccessible = true,
-                    RecurseSubdirectories = true
+                    RecurseSubdirectories = false
                 };
-                // Matches XML files in nested subfolders too, and entries are keyed by bare file
+                // Matches XML files directly in the folder only, and entries are keyed by bare file
                 // name.
                 var entries = di.EnumerateFiles("*.xml", options);
                 var map = entries.Select(x=>Path.GetFileNameWithoutExtension(x.Name)).ToHashSet();
