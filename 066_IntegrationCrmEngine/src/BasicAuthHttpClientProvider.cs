@@ -40,11 +40,11 @@ internal class BasicAuthHttpClientProvider :  IHttpClientProvider
             throw new ArgumentException("Context expected here");
         }
 
-        // The evaluated text is ASCII-encoded and then Base64-encoded, so user:pass becomes
-        // dXNlcjpwYXNz; characters outside ASCII turn into question marks.
+        // The evaluated text is UTF-8-encoded and then Base64-encoded, so user:pass becomes
+        // dXNlcjpwYXNz; characters outside ASCII are kept as their UTF-8 bytes.
         var authString = Context.ExpressionEvaluator.ParseExpression(_authentication.Values[0], false);
         httpClient.DefaultRequestHeaders.Authorization =
-            new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.ASCII.GetBytes(authString
+            new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(authString
                                                                                                    ?? throw new Exception("AuthString expected"))));
         httpClient.DefaultRequestHeaders.Accept.Add(
             new MediaTypeWithQualityHeaderValue("application/json"));
