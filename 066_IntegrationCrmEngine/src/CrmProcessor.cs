@@ -196,7 +196,7 @@ internal class CrmProcessor : ICrmProcessor
                 // Backslashes are placed before % and _ so the text stays literal inside an SQL
                 // LIKE pattern; "50%_off" becomes "50\%\_off".
                 sqlParameters = [
-                    new SqlQueryParameter("SearchText", searchText.Replace("%", "\\%").Replace("_", "\\_")),
+                    new SqlQueryParameter("SearchText", (searchText ?? "").Replace("%", "\\%").Replace("_", "\\_")),
                     new SqlQueryParameter("MaxCount", maxContactCount ?? 10)
                 ];
             }
