@@ -18,7 +18,7 @@ namespace Integration.Crm.Engine
 			= new Regex(@"'%\[([^\]]+)\]%'", RegexOptions.Compiled);
 
 		private static readonly Regex ParameterRegex
-			= new Regex(@"'%?\[([^\]]+)\]%?'", RegexOptions.Compiled);
+			= new Regex(@"'(%?)\[([^\]]+)\](%?)'", RegexOptions.Compiled);
 
 		public OptionsValueProvider(IOptionsStorage _optionsStorage, ImmutableHashSet<string> _sqlParameterNames)
 		{
@@ -47,7 +47,9 @@ namespace Integration.Crm.Engine
 
 				foreach (Match m in ParameterRegex.Matches(s).Cast<Match>().Reverse())
 				{
-					s = s.Replace(m.Index, m.Length, "@" + m.Groups[1].Value);
+					string param = "@" + m.Groups[2].Value;
+					s = s.Replace(m.Index, m.Length, (m.Groups[1].Length + m.Groups[3].Length == 0) ? param
+						: "CONCAT(" + (m.Groups[1].Length > 0 ? "'%'," : "") + param + (m.Groups[3].Length > 0 ? ",'%'" : "") + ")");
 				}
 
 				value = s;
