@@ -36,7 +36,7 @@ namespace Integration.Crm.Engine
             return _dataSource.CreateConnection();
         }
 
-        [GeneratedRegex("COPY.+(TO|FROM)", RegexOptions.Compiled | RegexOptions.IgnoreCase, "en-US")]
+        [GeneratedRegex("COPY.+(TO|FROM)", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline, "en-US")]
         private static partial Regex CopyRegex();
     }
 }
