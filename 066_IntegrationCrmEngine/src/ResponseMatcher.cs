@@ -165,9 +165,9 @@ namespace Integration.Crm.Engine
 				{
 					if (obj?.Properties == null)
 					{
-						// This is break, not continue: the first item without properties also ends
-						// the scan of its remaining siblings.
-						break;
+						// An item without properties is skipped, and its remaining siblings are
+						// still searched.
+						continue;
 					}
 
 					string pathElement = pathElements[position];
