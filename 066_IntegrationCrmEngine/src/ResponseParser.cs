@@ -130,8 +130,8 @@ internal class XmlResponseParser : IResponseParser
 
     private static ResponseRepresentation ParseNode(XElement node)
     {
-        // Dictionary.Add throws if an attribute and a child element share a local name, or two
-        // attributes do after namespaces are dropped.
+        // A child element replaces an attribute with the same local name; Dictionary.Add throws if
+        // two attributes share a local name after namespaces are dropped.
         var props = new Dictionary<string, ResponseRepresentation>();
         if (node.Attributes().Any())
         {
@@ -149,22 +149,23 @@ internal class XmlResponseParser : IResponseParser
             var childs = group.Select(ParseNode).ToList();
             if (childs.Count == 1)
             {
-                props.Add(childName, childs[0]);
+                props[childName] = childs[0];
             }
             else
             {
-                props.Add(childName, ResponseRepresentation.AsArray(childs));
+                props[childName] = ResponseRepresentation.AsArray(childs);
             }
         }
 
         
         if (props.Count > 0)
         {
-            // XElement.Value joins all descendant text. For <a x="1">t</a> the result is {x:"1",
+            // Only the element's own text nodes are kept. For <a x="1">t</a> the result is {x:"1",
             // a:"t"}.
-            if (!string.IsNullOrEmpty(node.Value))
+            var ownText = string.Concat(node.Nodes().OfType<XText>().Select(t => t.Value));
+            if (!string.IsNullOrEmpty(ownText))
             {
-                props.Add(node.Name.LocalName, ResponseRepresentation.AsValue(node.Value));
+                props.TryAdd(node.Name.LocalName, ResponseRepresentation.AsValue(ownText));
             }
 
             return ResponseRepresentation.AsProperties(props);
