@@ -84,13 +84,13 @@ internal class ScenarioAuthHttpClientProvider : IHttpClientProvider, IDisposable
         // MinValue.
         if (_bearerExpirationUtc <= DateTime.UtcNow)
         {
-            var scenarioName = _authentication.Values.First();
-            logger.LogDebug("CRM: Executing scenario '{Name}' for authentication.", scenarioName);
-
             if (_authentication.Values.Length != 1)
             {
                 throw new ArgumentException("Scenario authentication uses only one value");
             }
+
+            var scenarioName = _authentication.Values.First();
+            logger.LogDebug("CRM: Executing scenario '{Name}' for authentication.", scenarioName);
 
             // The scenario's own requests go through a fresh no-auth provider, so they carry no
             // bearer and don't wait on this provider's lock.
@@ -199,15 +199,21 @@ internal class ScenarioAuthHttpClientProvider : IHttpClientProvider, IDisposable
     }
     
     /// <summary>
-    /// The lock covers only the token check and refresh; headers are applied afterwards from the
-    /// cached fields.
+    /// The lock covers only the token check and refresh and copying the cached fields; headers are
+    /// applied afterwards from those copies.
     /// </summary>
     public async Task<HttpClient> Create(CancellationToken token)
     {
+        string? bearer = null;
+        string? headerName = null;
+        string? headerValue = null;
         await _semaphoreSlim.WaitAsync(token);
         try
         {
             await PerformScenarioIfNeeded(token);
+            bearer = _bearer;
+            headerName = _headerName;
+            headerValue = _headerValue;
         }
         finally
         {
@@ -216,15 +222,15 @@ internal class ScenarioAuthHttpClientProvider : IHttpClientProvider, IDisposable
 
         var httpClient = _httpClientFactory.CreateClient();
 
-        if (!string.IsNullOrEmpty(_bearer))
+        if (!string.IsNullOrEmpty(bearer))
         {
             httpClient.DefaultRequestHeaders.Authorization =
-                new AuthenticationHeaderValue("Bearer", _bearer);
+                new AuthenticationHeaderValue("Bearer", bearer);
         }
 
-        if (!string.IsNullOrEmpty(_headerName))
+        if (!string.IsNullOrEmpty(headerName))
         {
-            httpClient.DefaultRequestHeaders.Add(_headerName, _headerValue);
+            httpClient.DefaultRequestHeaders.Add(headerName, headerValue);
         }
 
         httpClient.DefaultRequestHeaders.Accept.Add(
