@@ -436,7 +436,8 @@ internal abstract partial class ScenarioProcessorBase
                 }
                 else
                 {
-                    insertCommand = _context.ExpressionEvaluator.ParseExpression(commandText, false, customManager) ?? "";
+                    // commandText is already processed, so we can use it directly
+                    insertCommand = commandText;
                     _context.Debugger?.ScenarioRequestMessageObtained(insertCommand);
                     _logger.LogDebug("CRM: Insert NoSQL Command Data passed as text in Command Property: \n'{Data}'.", insertCommand);
                 }
