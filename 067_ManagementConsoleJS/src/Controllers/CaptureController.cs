@@ -119,11 +119,11 @@ public class CaptureController : Controller
             
         var localInterfaceName = localInterface?.Name;
         
-        // With no match, or a match the service didn't list, the first entry is used. For example,
-        // ["*", "eth0"] gives "*", and an empty list gives null.
+        // With no match, or a match the service didn't list, the first entry that can be offered is
+        // used. For example, ["*", "eth0"] gives "*" ("eth0" on hosted), and an empty list gives null.
         if (string.IsNullOrEmpty(localInterfaceName) || !interfaces.Any(i => i.Equals(localInterfaceName, StringComparison.OrdinalIgnoreCase)))
         {
-            localInterfaceName = interfaces.FirstOrDefault();
+            localInterfaceName = interfaces.FirstOrDefault(i => !_phoneSystem.IsHosted3CX() || !IsDangerousInterface(i));
         }
         
         // Hide loopback on hosted
