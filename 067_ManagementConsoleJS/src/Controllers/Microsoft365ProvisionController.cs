@@ -58,8 +58,7 @@ namespace ManagementConsoleJS.Controllers
                 // The null password means the PKCS#12 blob must open without one. Exportable lets
                 // the private key be read back through GetRSAPrivateKey for the BouncyCastle
                 // conversion further down.
-                cert = X509CertificateLoader.LoadPkcs12(arr, null, X509KeyStorageFlags.Exportable |
-                                                           X509KeyStorageFlags.PersistKeySet);
+                cert = X509CertificateLoader.LoadPkcs12(arr, null, X509KeyStorageFlags.Exportable);
             }
             catch
             {
