@@ -130,9 +130,9 @@ namespace ManagementConsoleJS.Controllers
         /// the response envelope without an XML writer.
         /// </summary>
         private const string SoapResponseBegin = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope " +
-                                                         "xmlns:soap=\"https://schemas.xmlsoap.org/soap/envelope/\" " +
-                                                         "xmlns:xsi=\"https://www.w3.org/2001/XMLSchema-instance\" " +
-                                                         "xmlns:xsd=\"https://www.w3.org/2001/XMLSchema\">" +
+                                                         "xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" " +
+                                                         "xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" " +
+                                                         "xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
                                                          "<soap:Body><CallResponse xmlns=\"https://brivolia.com/webservices\">" +
                                                          "<CallResult>";
 
@@ -843,7 +843,7 @@ namespace ManagementConsoleJS.Controllers
         }
 
         /// <summary>
-        /// HEAD twin of Download; it shares the one-year public cache header and validates the
+        /// HEAD twin of Download; it sends a one-year public cache header and validates the
         /// model before delegating.
         /// </summary>
         [HttpHead("downloadchatfile/{token}"), EnableCors("MyPhoneCors"), ResponseCache(Duration = 365 * 24 * 60 * 60, Location = ResponseCacheLocation.Any)]
@@ -863,7 +863,7 @@ namespace ManagementConsoleJS.Controllers
         /// their upload answer 102. Full files come from local disk or, once archived, from the
         /// chat remote storage.
         /// </summary>
-        [HttpGet("downloadchatfile/{token}"), EnableCors("MyPhoneCors"), ResponseCache(Duration = 365 * 24 * 60 * 60, Location = ResponseCacheLocation.Any)]
+        [HttpGet("downloadchatfile/{token}"), EnableCors("MyPhoneCors"), ResponseCache(Duration = 365 * 24 * 60 * 60, Location = ResponseCacheLocation.Client)]
         public async Task<IActionResult> Download([FromRoute, Required] string token, [FromQuery] string? sessionId, [FromServices] Func<RemoteStorageSubsystem, IRemoteStorageService> remoteStorageServiceFactory)
         {
             if (!this.ModelState.IsValid)
