@@ -72,7 +72,7 @@ namespace ManagementConsoleJS.Controllers
                 // Every query parameter is passed on with its value URL-decoded; a key given
                 // several times becomes one comma-joined string through the StringValues-to-string
                 // cast.
-                IEnumerable<KeyValuePair<string, object>> parameters = Request.Query.Select(q => new KeyValuePair<string, object>(q.Key, WebUtility.UrlDecode((string)q.Value)));
+                IEnumerable<KeyValuePair<string, object>> parameters = Request.Query.Select(q => new KeyValuePair<string, object>(q.Key, (string)q.Value));
 
                 // RedirectUri from the cached state is added to the parameters, and Union drops
                 // any pair identical to one already present.
