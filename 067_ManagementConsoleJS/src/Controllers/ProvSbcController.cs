@@ -39,7 +39,7 @@ namespace ManagementConsoleJS.Controllers
 
             var configSbc=sbcData.GenerateConfig(true);
             context.Response.ContentType = "text/plain";
-            context.Response.ContentLength = configSbc.Length;
+            context.Response.ContentLength = System.Text.Encoding.UTF8.GetByteCount(configSbc);
             context.Response.StatusCode = 200;
             return configSbc;
         }
