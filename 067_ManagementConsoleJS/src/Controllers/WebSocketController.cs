@@ -61,14 +61,14 @@ public class WebSocketController : ControllerBase
     /// <summary>
     /// Waits for data, then drains every queued item: byte arrays go out as binary frames and other
     /// items as UTF-8 text frames. After each drained batch the session is marked alive. The loop
-    /// ends when the channel completes, or by throwing when the token is cancelled; only the wait
-    /// uses the token, not the sends.
+    /// ends when the channel completes, or by throwing when the token is cancelled; once cancelled no
+    /// further item is taken, and the sends themselves do not use the token.
     /// </summary>
     private static async Task SendFunc(System.Threading.Channels.ChannelReader<object> source, WebSocket webSocket, MyPhoneSession session, CancellationToken cancellationToken)
     {
         while (await source.WaitToReadAsync(cancellationToken))
         {
-            while (source.TryRead(out var item))
+            while (!cancellationToken.IsCancellationRequested && source.TryRead(out var item))
             {
                 if (item is byte[])
                 {
@@ -88,7 +88,7 @@ public class WebSocketController : ControllerBase
 
     private static async Task Process(System.Threading.Channels.ChannelReader<object> source, CancellationToken appStopping, CancellationToken aborted, WebSocketManager socketManager, MyPhoneSession session)
     {
-        // Cancels the sender when the app is stopping or the HTTP request is aborted.
+        // Cancels the sender when the app is stopping, the HTTP request is aborted or the connection ends.
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(appStopping, aborted);
         using var webSocket = await socketManager.AcceptWebSocketAsync();
         try
@@ -99,6 +99,7 @@ public class WebSocketController : ControllerBase
         }
         finally
         {
+            cts.Cancel();
             if (webSocket.State == WebSocketState.Open || webSocket.State == WebSocketState.CloseReceived)
             {
                 // Send CloseFrame since we are closing the channel because of and internal reason
