@@ -32,6 +32,7 @@ public sealed class MyPhoneSession : IMyPhoneSession, IDisposable
     private LoginPhase _authPhase;
     private DateTime _connectedAt = DateTime.UtcNow;
     private readonly object _syncRoot = new();
+    private bool _timerDisposed;
     private readonly Dictionary<string, object> _sessionContext = new();
 
     /// <summary>
@@ -83,7 +84,8 @@ public sealed class MyPhoneSession : IMyPhoneSession, IDisposable
                 // here, so this path raises Closed at most once.
                 if (_sessionTimer == null)
                     return;
-                _sessionTimer.Change(-1, -1);
+                if (!_timerDisposed)
+                    _sessionTimer.Change(-1, -1);
                 _sessionTimer.Dispose();
                 _sessionTimer = null;
             }
@@ -170,7 +172,7 @@ public sealed class MyPhoneSession : IMyPhoneSession, IDisposable
         lock (_syncRoot) // lock 
         {
             var timer = _sessionTimer;
-            if (timer == null)
+            if (timer == null || _timerDisposed)
                 return;
 
             // Restarts the countdown from now, e.g. with the default timeout the session ends
@@ -218,6 +220,7 @@ public sealed class MyPhoneSession : IMyPhoneSession, IDisposable
             // Disposing only stops the timer; unlike SyncAbandon, it neither removes the cache
             // entry nor raises Closed.
             timer.Dispose();
+            _timerDisposed = true;
         }
     }
 }
