@@ -103,11 +103,12 @@ public static class MyPhoneStreamUtils
                         // validates the client session using session ID and password                        
                         if (!client.NotificationHandlerConnected(asyncClient, password)) // is not connected
                         {
-                            // Session is already set here, so a rejected password still leads the
+                            // Session is cleared below, so a rejected password does not lead the
                             // finally block to abandon that session.
                             logger.LogWarning("ProcessMyPhoneStream() detects hack attempt, reason: password is wrong. SessionId: {SessionId}, IP: {Ip}, ClientInfo: {ClientInfo}, Type: {ClientType}", loggedSessionId, remoteIp, session.ClientInfo, session.ClientType);
                             HttpClientFactory.ProcessWrongAttempt(remoteIp, userAgent);
                             asyncClient.SendStop();
+                            session = null;
                         }
                     }
                 }
