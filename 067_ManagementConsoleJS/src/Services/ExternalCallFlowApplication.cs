@@ -114,7 +114,7 @@ namespace ManagementConsoleJS.Services
                     }
                     catch (Exception ex)
                     {
-                        logger.LogDebug("{AppID}: Undelivarable {TheData}\n{Exception}", AppID, JsonSerializer.Serialize(thePacket, serializerOptions), ex.Message);
+                        logger.LogDebug("{AppID}: Undelivarable {TheData}\n{Exception}", AppID, thePacket.SequenceNumber, ex.Message);
                     }
                 }
 
