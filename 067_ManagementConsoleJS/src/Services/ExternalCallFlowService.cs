@@ -314,9 +314,13 @@ namespace ManagementConsoleJS.Services
             foreach (var dnToRemove in app.DNs.Except(appSettings.DNs))
             {
                 // Remove is sent only when this call actually took the app id out of the DN's set.
-                if (dnIdToAppId.TryGetValue(dnToRemove.Key, out var appids) && appids.Remove(app.AppID))
+                // The set is replaced by a copy without the app id, not changed in place.
+                if (dnIdToAppId.TryGetValue(dnToRemove.Key, out var appids) && appids.Contains(app.AppID))
                 {
-                    if (appids.Count == 0)
+                    var remaining = appids.Where(x => x != app.AppID).ToHashSet();
+                    if (!dnIdToAppId.TryUpdate(dnToRemove.Key, remaining, appids))
+                        continue;
+                    if (remaining.Count == 0)
                     {
                         logger.LogDebug("removed '{Dnid}' from application {AppID}", dnToRemove.Value, app.AppID);
                         dnIdToAppId.TryRemove(dnToRemove.Key, out _);
@@ -457,8 +461,9 @@ namespace ManagementConsoleJS.Services
                         {
                             // Sets left empty are dropped so the access map never keeps DN ids
                             // that no application may see.
-                            if (appids.Remove(application.AppID))
-                                if (appids.Count == 0)
+                            var remaining = appids.Where(x => x != application.AppID).ToHashSet();
+                            if (remaining.Count != appids.Count && dnIdToAppId.TryUpdate(dnid_todetach.Key, remaining, appids))
+                                if (remaining.Count == 0)
                                 {
                                     logger.LogDebug("Removed mapping DN.ID({Dnid}) from application {AppID}", dnid_todetach, application.AppID);
                                     dnIdToAppId.TryRemove(dnid_todetach.Key, out _);
