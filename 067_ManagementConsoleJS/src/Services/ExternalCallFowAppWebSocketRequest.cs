@@ -66,13 +66,14 @@ namespace ManagementConsoleJS.Services
 
         /// <summary>
         /// Cancels first so both loops stop before the socket is closed, and ignores errors from
-        /// closing. A second call skips the close because the socket is no longer Open, so calling
-        /// it on a loop exit and again from the finally block does no harm.
+        /// closing. A second call skips the close because the socket is no longer Open or
+        /// CloseReceived, so calling it on a loop exit and again from the finally block does no
+        /// harm.
         /// </summary>
         public async Task ShutdownAsync( WebSocketCloseStatus closeReason, string message )
         {
             await CancellationTokenSource.CancelAsync();
-            if (ws.State == WebSocketState.Open)
+            if (ws.State == WebSocketState.Open || ws.State == WebSocketState.CloseReceived)
                 try
                 {
                     await ws.CloseAsync(closeReason, message, CancellationToken.None);
