@@ -34,7 +34,7 @@ namespace ManagementConsoleJS.Services
                     // The first failure creates an entry whose count starts at 1, so counts go 1,
                     // 2, ..., 10 and the block fires on the tenth failure, which is the ninth
                     // increment.
-                    Attempts[ipAddress] = new LoginStat();
+                    Attempts[ipAddress] = new LoginStat { LastAccess = timeProvider.GetUtcNow() };
                     return;
                 }
                 if (++entry.count >= FailedLoginCount)
@@ -62,7 +62,7 @@ namespace ManagementConsoleJS.Services
     {
         public bool Expired( DateTimeOffset now )
         {
-            // Measured from LastAccess, which its initializer sets when the entry is created, so
+            // Measured from LastAccess, which is set when the entry is created, so
             // an entry expires 30 minutes after that point.
             return now - LastAccess >= CleanupTimeout;
         }
