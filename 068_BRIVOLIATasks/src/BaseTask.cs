@@ -149,6 +149,7 @@ namespace _BRIVOLIA.Tasks
             }
             // A task never handed to an invoker is finished on the spot, and setting its event
             // releases any DependedTask blocked on it.
+            lock (_stateLock)
             if (_state == TaskState.Waiting)
 			{
 				State = TaskState.Cancelled;
@@ -192,6 +193,7 @@ namespace _BRIVOLIA.Tasks
 			// Only a Waiting task is started; any other state, such as one cancelled before
 			// scheduling, falls through to set the event and return null, so the processor does
 			// not wait on it.
+			lock (_stateLock)
 			if (State == TaskState.Waiting)
 			{
 				// The skip predicate is evaluated once, here on the scheduling thread, not when
@@ -287,7 +289,7 @@ namespace _BRIVOLIA.Tasks
 		public virtual void DoAction()
 		{
 			StartWatch();
-			_action(this);
+			_action?.Invoke(this);
 			StopWatch();
 		}
 
@@ -326,6 +328,7 @@ namespace _BRIVOLIA.Tasks
 		/// Defaults to Waiting, the first enum member, so a new task is ready for Invoke.
 		/// </summary>
 		private TaskState _state;
+		private readonly object _stateLock = new();
 		#endregion
 	}
 
@@ -390,6 +393,10 @@ namespace _BRIVOLIA.Tasks
 		public override void DoAction()
 		{
 			WaitForDepends();
+			if (!CanContinue)
+			{
+				return;
+			}
 			base.DoAction();
 		}
 
