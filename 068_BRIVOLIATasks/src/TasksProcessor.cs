@@ -122,7 +122,10 @@ namespace _BRIVOLIA.Tasks
 				{
 					//Mark the process as not successful
 					IsSuccess = false;
-					_exceptions.Add(y);
+					lock (_exceptions)
+					{
+						_exceptions.Add(y);
+					}
 					//If the StopOnError property is true, cancell the further tasks execution when the error occur
 					if (StopOnError == true)
 					{
