@@ -45,6 +45,28 @@ public class HistoryTests
         }
     }
 
+    [Fact]
+    public async Task CallHistorySearchFindsANameWithAnApostrophe()
+    {
+        await using var a = await Client.LogIn();
+        var call = Random.Shared.Next(1_000_000, int.MaxValue);
+        var start = System.DateTime.UtcNow.AddHours(-1);
+        try
+        {
+            await Fixtures.Sql("insert into myphone_callhistory_v14 (call_id, calltype, dnowner, party_dn, party_dntype, party_name, party_callerid, start_time, end_time) values ($1, 1, $2, $3, 128, 'Dan O''Brien', $3, $4, $5)",
+                call, a.Number, Fixtures.Number(), start, start.AddMinutes(2));
+
+            var page = await a.Request<ResponseCallHistory>(new RequestCallHistory { CallType = CallHistoryType.AllCalls, DnOwner = a.Number, Search = "O'Brien", RecordLimit = 10, RecordOffset = 0 });
+            Assert.Equal(call, Assert.Single(page.Records).Id);
+            var count = await a.Request<ResponseCallHistoryCount>(new RequestCallHistoryCount { CallType = CallHistoryType.AllCalls, DnOwner = a.Number, Search = "O'Brien" });
+            Assert.Equal(1, count.Count);
+        }
+        finally
+        {
+            await Fixtures.Sql("delete from myphone_callhistory_v14 where dnowner=$1", a.Number);
+        }
+    }
+
     static Queue MakeQueue(Extension manager, Extension agent)
     {
         var q = PhoneSystem.Root.GetTenant().CreateQueue("4987" + Random.Shared.Next(100, 999));
