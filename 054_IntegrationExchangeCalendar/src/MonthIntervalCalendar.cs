@@ -82,7 +82,7 @@ namespace Integration.Exchange.Calendar
         public bool Equals(MonthIntervalCalendar obj)
         {
             if (obj == null) return false;
-            return ((CalendarBase == null) || CalendarBase.Equals(obj.CalendarBase)) && obj._startAt.Equals(_startAt) && obj._interval.Equals(_interval);
+            return object.Equals(CalendarBase, obj.CalendarBase) && obj._startAt.Equals(_startAt) && obj._interval.Equals(_interval);
         }
 
         public override bool Equals(object obj)
