@@ -171,6 +171,9 @@ public sealed class CallMonitorTests : IDisposable
         WaitFor(() => ps.GetParameterValue(CallMonitor.CallSaveParameter) == History);
         var report = Assert.Single(ended);
         Assert.Equal((History, a.Number, b.Number), (report.CallHistoryID, report.Party1.Number, report.Party2.Number));
+        // all four directions had valid reports: their mean, and no reason to doubt them
+        Assert.InRange(report.MOS, 4.0f, 4.5f);
+        Assert.Null(report.Reason);
         var logged = Assert.Single(ps.GetAll<EventLogEntry>().Where(e => e.EventId == 10034 && e.Args.Any(x => x.Contains($"\"Number\": \"{a.Number} Ann1 Lee\""))));
         Assert.Equal(PhoneSystem.LogEventEntryType.Client, logged.Type);
 
