@@ -148,6 +148,19 @@ public class IpUpdaterTests : IDisposable
     }
 
     [Fact]
+    public async Task Fqdn_wait_goes_on_after_a_poll_that_hits_the_client_timeout()
+    {
+        var server = new ActivationService("SLOW", "{\"Status\":\"COMPLETED\",\"WebmeetingFQDN\":\"pbx.example.net\",\"PEM\":\"pem\"}") { Timeout = TimeSpan.FromMilliseconds(200) };
+        var erp = new ErpService(NullLogger.Instance, server);
+
+        var result = await erp.WaitForFqdnCreation(
+            new PostCreateFqdnResponse { RequestId = 7, RequestKey = "k7", TotalTimeFQDN = 10, ClientCheckStatusIntervalInSeconds = 1 }, null);
+
+        Assert.Equal("pbx.example.net", result.WebmeetingFqdn);
+        Assert.Equal(2, server.Polls);
+    }
+
+    [Fact]
     public async Task Fqdn_wait_stops_when_the_service_does_not_know_the_request()
     {
         var server = new ActivationService { NotFound = true };
@@ -160,14 +173,15 @@ public class IpUpdaterTests : IDisposable
         Assert.Equal(1, server.Polls);
     }
 
-    /// <summary>The activation service as the HTTP client factory's handler: takes the order, then answers the polls in turn (a bare word is a status).</summary>
+    /// <summary>The activation service as the HTTP client factory's handler: takes the order, then answers the polls in turn (a bare word is a status; SLOW never answers, so the poll ends at the client timeout).</summary>
     private sealed class ActivationService(params string[] answers) : HttpMessageHandler, IHttpClientFactory
     {
         public string? PostedBody, PostedPath, PolledQuery;
         public int Polls;
         public bool NotFound;
+        public TimeSpan Timeout = System.Threading.Timeout.InfiniteTimeSpan;
 
-        public HttpClient CreateClient(string name) => new(this, false);
+        public HttpClient CreateClient(string name) => new(this, false) { Timeout = Timeout };
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
@@ -187,6 +201,8 @@ public class IpUpdaterTests : IDisposable
             }
 
             string answer = answers[Math.Min(Polls++, answers.Length - 1)];
+            if (answer == "SLOW")
+                await Task.Delay(System.Threading.Timeout.Infinite, cancellationToken);
             return Json(answer.StartsWith('{') ? answer : "{\"Status\":\"" + answer + "\"}");
         }
 
