@@ -117,6 +117,24 @@ public sealed class PmsLinkTests : IDisposable
     }
 
     [Fact]
+    public async Task Client_waits_for_a_LogicLink_check_byte_that_arrives_with_the_next_frame()
+    {
+        var pms = Listen();
+        _dispose.Add(new Stopper(pms));
+        var client = new TCPClientConn(NullLogger.Instance, _stop, "127.0.0.1", ((IPEndPoint)pms.LocalEndpoint).Port, _queue, SuppProtocols.LogicLink);
+        client.Start();
+        _dispose.Add(new Stopper(client));
+        using var socket = await Within(pms.AcceptSocketAsync());
+
+        await Write(socket, $"{STX}15001  00010001174003101{ETX}");
+        await Task.Delay(300);
+        await Write(socket, $"x{STX}14001  00020002174003102{ETX}x");
+
+        var frames = (await Dequeue(2)).Cast<UHLLObj>().Select(f => (f.messType, f.transaction, f.messageList[0].data));
+        Assert.Equal([(15, 1, "101"), (14, 2, "102")], frames);
+    }
+
+    [Fact]
     public async Task Server_accepts_the_PMS_turns_each_function_into_a_MyPmsObj_sends_queued_text_and_takes_a_new_connection()
     {
         var server = new TCPServerCon(NullLogger.Instance, _stop, "127.0.0.1", 0, _queue);
