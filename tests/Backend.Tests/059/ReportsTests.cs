@@ -239,7 +239,7 @@ public sealed class ReportsTests : IDisposable
     }
 
     [Fact]
-    public async Task Group_tenant_sees_only_its_own_queues()
+    public async Task Group_tenant_sees_only_its_own_queues_and_no_audit_entries_of_others()
     {
         var roles = host.Value.Services.GetRequiredService<IUserGroupRolesService>();
         using var tenant = new GroupTenant(ps, roles, group);
@@ -247,6 +247,9 @@ public sealed class ReportsTests : IDisposable
         Assert.Single(lines);
         (lines, _) = await Csv(XScheduledReportType.QueueCallbacks, Params("{START},\"QueueDnStr\":\"{Q}\""));
         Assert.Equal(2, lines.Length);
+        // a group tenant has no extension of its own, so no user name is its own
+        (lines, _) = await Csv(XScheduledReportType.AuditLogs, Params("{PERIOD},\"Search\":\"{P}admin\""), tenant);
+        Assert.Single(lines);
     }
 
     [Fact]
