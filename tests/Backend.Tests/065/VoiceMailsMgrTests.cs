@@ -118,6 +118,19 @@ public sealed class VoiceMailsMgrTests : IDisposable
     }
 
     [Fact]
+    public void Transcription_ThatFails_StillReleasesTheWaiter()
+    {
+        Message("101", "a", File100);
+        var vm = Assert.Single(new VoiceMailsMgr(_root).Scan(true, null, []));
+        using var done = new ManualResetEvent(false);
+
+        vm.MonitorTranscription(() => throw new InvalidOperationException("engine down"), done);
+
+        Assert.True(done.WaitOne(10_000));
+        Assert.Equal("", vm.Transcription);
+    }
+
+    [Fact]
     public void ForwardedChain_IsReadOutermostFirst()
     {
         Message("101", "a", File100 +
