@@ -74,6 +74,28 @@ public class TasksTests
     }
 
     [Fact]
+    public void Cancel_while_a_dependent_waits_keeps_its_action_from_running()
+    {
+        using var gate = new ManualResetEventSlim();
+        using var batch = new Batch();
+        var slow = new BaseTask(_ => gate.Wait(TimeSpan.FromSeconds(10))) { Name = "slow" };
+        var ran = false;
+        var dependent = new DependedTask(batch, _ => ran = true, slow) { Name = "dependent" };
+        batch.Add(slow, dependent);
+
+        batch.Start();
+        for (var i = 0; i < 200 && dependent.State != TaskState.Running; i++)
+            Thread.Sleep(10);
+        Thread.Sleep(100); // blocked on slow by now
+        batch.Cancel();
+        gate.Set();
+        batch.WaitForFinish();
+
+        Assert.False(ran);
+        Assert.Equal(TaskState.Cancelled, dependent.State);
+    }
+
+    [Fact]
     public void Second_start_while_working_is_rejected()
     {
         using var gate = new ManualResetEventSlim();
