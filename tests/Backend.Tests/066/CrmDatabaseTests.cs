@@ -107,6 +107,10 @@ public class CrmDatabaseTests : IAsyncLifetime
                   <Query DatabaseType="{{databaseType}}" ConnectionString="[ConnectionString]" Statement="copy {{_table}} to stdout" />
                   <Outputs AllowEmpty="true" />
                 </Scenario>
+                <Scenario Id="CopyOutLines" Type="SQLDatabase">
+                  <Query DatabaseType="{{databaseType}}" ConnectionString="[ConnectionString]" Statement="copy {{_table}}&#10;to stdout" />
+                  <Outputs AllowEmpty="true" />
+                </Scenario>
                 <Scenario Id="MongoInsert" Type="NoSQLDatabase">
                   <Command DatabaseType="MongoDB" ConnectionString="[MongoUrl]" Database="crm" Collection="contacts" CommandType="Insert">
                     <CommandData>
@@ -153,11 +157,13 @@ public class CrmDatabaseTests : IAsyncLifetime
         Assert.Equal(["50% Off"], (await processor.SearchContacts("50", 1)).Select(c => c.FirstName));
     }
 
-    // Error path: COPY TO/FROM is refused before PostgreSQL is asked.
-    [Fact]
-    public async Task Postgres_CopyRefused()
+    // Error path: COPY TO/FROM is refused before PostgreSQL is asked, also with a line break before TO.
+    [Theory]
+    [InlineData("CopyOut")]
+    [InlineData("CopyOutLines")]
+    public async Task Postgres_CopyRefused(string scenario)
     {
-        var error = await Assert.ThrowsAsync<Exception>(() => Processor("PostgreSQL", PostgresConnection).ExecuteScenarioByName("CopyOut", [], false));
+        var error = await Assert.ThrowsAsync<Exception>(() => Processor("PostgreSQL", PostgresConnection).ExecuteScenarioByName(scenario, [], false));
         Assert.Equal("COPY TO/FROM statement is prohibited.", error.Message);
     }
 

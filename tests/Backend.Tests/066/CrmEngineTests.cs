@@ -186,6 +186,11 @@ public class CrmEngineTests : IAsyncLifetime
 
         _options.SetValue("Password", "wrong");
         Assert.Empty(await Processor(CrmTemplates.BasicAuthentication).GetContactInfo("+44 20 7946 0002", InteractionTypes.OutboundCall));
+
+        // A password outside ASCII is sent as its UTF-8 bytes.
+        _options.SetValue("Password", "pässwort");
+        _crm.RequiredAuthorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("agent:pässwort"));
+        Assert.Single(await Processor(CrmTemplates.BasicAuthentication).GetContactInfo("+44 20 7946 0002", InteractionTypes.OutboundCall));
     }
 
     // Job: scenario authentication: the token from the Auth scenario, kept with its expiry and the
