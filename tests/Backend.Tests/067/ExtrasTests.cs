@@ -145,7 +145,7 @@ public class ExtrasTests
             using (var wrong = await streams.GetAsync($"MyPhone/a.MyPhoneAsyncHandler?sessionId={sessionId}&pass=wrong67", HttpCompletionOption.ResponseHeadersRead))
                 Assert.Equal("NOT AUTH", await new StreamReader(await wrong.Content.ReadAsStreamAsync()).ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(15)));
 
-            (sessionId, pass) = await VisitorSession(client, link);
+            // the wrong pass leaves the session to its owner, whose stream still starts
             using (var streams = ManagementConsoleHost.Client())
             using (var stream = await streams.GetAsync($"MyPhone/a.MyPhoneAsyncHandler?sessionId={sessionId}&pass={pass}&eventsource=true", HttpCompletionOption.ResponseHeadersRead))
             {
