@@ -188,15 +188,14 @@ public class EventLogsController : ODataController
 	}
 
 	/// <summary>
-	/// Replaces %1 with args[0], %2 with args[1] and so on, the last first, so that %1 does not
-	/// rewrite the start of %10. For example, "Trunk %1 is %2" with ["7", "down"] gives "Trunk 7
-	/// is down". A placeholder with no matching argument stays as written.
+	/// Replaces %1 with args[0], %2 with args[1] and so on, in one pass, so that %1 does not
+	/// rewrite the start of %10 and inserted text is not substituted again. For example, "Trunk %1
+	/// is %2" with ["7", "down"] gives "Trunk 7 is down". A placeholder with no matching argument
+	/// stays as written.
 	/// </summary>
 	private static string FormatParams(string msg, params string[] args)
 	{
-		string result = msg;
-		for (int i = args.Length - 1; i >= 0; i--)
-			result = result.Replace("%" + (i + 1).ToString(), args[i]);
-		return result;
+		return System.Text.RegularExpressions.Regex.Replace(msg, @"%(\d+)", m =>
+			int.TryParse(m.Groups[1].Value, out int n) && n >= 1 && n <= args.Length ? args[n - 1] ?? string.Empty : m.Value);
 	}
 }
