@@ -101,15 +101,14 @@ namespace _BRIVOLIA.BackupRestore.BackupTasks
         }
 
         /// <summary>
-        /// Placeholder "%n" is replaced with args[n-1]. For example, "Trunk %1 is %2" with ["T1",
-        /// "down"] gives "Trunk T1 is down". A null argument removes its placeholder.
+        /// Placeholder "%n" is replaced with args[n-1] in one pass, so inserted text is not
+        /// substituted again. For example, "Trunk %1 is %2" with ["T1", "down"] gives "Trunk T1 is
+        /// down". A null argument removes its placeholder.
         /// </summary>
         private static string FormatParams(string msg, params string?[] args)
         {
-            string rst = msg;
-            for (int p = args.Length - 1; p >= 0; --p)
-                rst = rst.Replace("%" + (p + 1).ToString(), args[p]);
-            return rst;
+            return System.Text.RegularExpressions.Regex.Replace(msg, @"%(\d+)", m =>
+                int.TryParse(m.Groups[1].Value, out int n) && n >= 1 && n <= args.Length ? args[n - 1] ?? string.Empty : m.Value);
         }
 
     }
