@@ -42,6 +42,27 @@ public class RoutingAreaCTests
     }
 
     [Fact]
+    public async Task A_blacklisted_callers_description_is_changed_by_a_patch_that_repeats_its_own_caller()
+    {
+        var list = XapiHost.Services.GetRequiredService<IPhoneBlackList>();
+        var before = list.GetPhoneBlackListEntries();
+        try
+        {
+            using var client = XapiHost.Client();
+            var created = await client.PostAsync("/xapi/v1/BlackListNumbers", Json("""{ "CallerId": "62900112", "Description": "nuisance" }"""));
+            Assert.True(created.StatusCode == HttpStatusCode.Created, await created.Content.ReadAsStringAsync());
+
+            var patched = await client.PatchAsync("/xapi/v1/BlackListNumbers('62900112')", Json("""{ "CallerId": "62900112", "Description": "calls at night" }"""));
+            Assert.True(patched.IsSuccessStatusCode, await patched.Content.ReadAsStringAsync());
+            Assert.Contains(list.GetPhoneBlackListEntries(), e => e.CallerID == "62900112" && e.Description == "calls at night");
+        }
+        finally
+        {
+            list.SetPhoneBlackListEntries(before);
+        }
+    }
+
+    [Fact]
     public async Task Creating_a_fax_extension_is_refused_at_the_paid_licence_policy()
     {
         using var client = XapiHost.Client();
