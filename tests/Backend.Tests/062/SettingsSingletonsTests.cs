@@ -101,6 +101,24 @@ public class SettingsSingletonsTests
         await Audited(start, $"%TimeZoneId%{berlin}%");
     }
 
+    [Fact]
+    public async Task CDR_fields_are_read_back_after_a_patch_that_changes_only_the_delimiter_choice()
+    {
+        using var kept = new ParametersKept();
+        using var client = XapiHost.Client();
+        var set = await client.PatchAsync("/xapi/v1/CDRSettings", Json("""{ "RemoveCommaDelimiters": false, "EnabledFields": [{ "Name": "callid", "Length": 10 }, { "Name": "from-no", "Length": 0 }] }"""));
+        Assert.True(set.IsSuccessStatusCode, $"{(int)set.StatusCode} {await set.Content.ReadAsStringAsync()}");
+
+        var patch = await client.PatchAsync("/xapi/v1/CDRSettings", Json("""{ "RemoveCommaDelimiters": true }"""));
+        Assert.True(patch.IsSuccessStatusCode, $"{(int)patch.StatusCode} {await patch.Content.ReadAsStringAsync()}");
+        var read = await client.GetAsync("/xapi/v1/CDRSettings");
+        var body = await read.Content.ReadAsStringAsync();
+        Assert.True(read.StatusCode == HttpStatusCode.OK, body);
+        var fields = JsonDocument.Parse(body).RootElement.GetProperty("EnabledFields").EnumerateArray()
+            .Select(f => (f.GetProperty("Name").GetString(), f.GetProperty("Length").GetInt32()));
+        Assert.Equal([("callid", 10), ("from-no", 0)], fields);
+    }
+
     /// <summary>The audit log's last row id, taken before a change.</summary>
     internal static async Task<long> AuditStart()
     {
