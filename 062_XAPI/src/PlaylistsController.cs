@@ -230,7 +230,7 @@ namespace XAPI
                 return BadRequest("WARNINGS.XAPI.PLAYLIST_NO_SOURCE");
             }
             string filePath = Path.Combine(sourcePath, fileName);
-            if (!System.IO.File.Exists(filePath) || GetFiles(playlist).FirstOrDefault(path => path == filePath) != null)
+            if (!System.IO.File.Exists(filePath) || GetFiles(playlist).FirstOrDefault(path => EqualsIgnoreCase(path, fileName)) == null)
             {
                 return NotFound(filePath);
             }
@@ -304,7 +304,7 @@ namespace XAPI
                 await Retry(() => Directory.Move(oldSourcePath, newSourcePath));
                 await Retry(() =>
                 {
-                    if (Directory.Exists(oldSourcePath))
+                    if (!EqualsIgnoreCase(oldSourcePath, newSourcePath) && Directory.Exists(oldSourcePath))
                     {
                         Directory.Delete(oldSourcePath, true);
                     }
@@ -336,7 +336,7 @@ namespace XAPI
             if (isNew)
             {
                 // Reloading by Source returns the stored state rather than the in-memory object.
-                var created = GetPlaylistBySource(playlist.Source);
+                using var created = GetPlaylistBySource(playlist.Source);
                 return created != null
                     ? Created(ToXAPI(created))
                     : throw new Exception($"Could not create playlist {nameof(AudioFeed)} '{playlist.Source}'");
