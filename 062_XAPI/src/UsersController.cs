@@ -753,6 +753,7 @@ namespace XAPI
                 return NotFound();
 
             var (status, file) = greetingsService.DownloadGreetingByExtNumber(ext.Number, fileName);
+            using var openedFile = file;
             if (file != null)
             {
                 // The service returns the file's full path in Name; the client sees only its last
