@@ -58,7 +58,7 @@ public class CurrentUserController : Controller
         // FileMode.Open a missing file throws instead of being created, and File() disposes the
         // stream once it is sent.
         return File(new FileStream(Path.Combine(PathUtils.GetExtensionResourcePath(),
-                        username, "Notifications", id), FileMode.Open),
+                        username, "Notifications", id), FileMode.Open, FileAccess.Read, FileShare.Read),
             "audio/mp3");
     }
 
