@@ -135,6 +135,9 @@ public class VoicemailPromptsTests
             Assert.Equal(Wav(100), await download.Content.ReadAsByteArrayAsync());
             await Ok(await client.PostAsync($"/xapi/v1/PromptSets({set.ID})/UploadPrompt?promptId=P627", File("new627.wav", Wav(400))), HttpStatusCode.NoContent);
             Assert.Equal(Wav(400), System.IO.File.ReadAllBytes(Path.Combine(dir, "p627.wav")));
+            // A shorter recording replaces the longer one whole, with no old bytes left after it.
+            await Ok(await client.PostAsync($"/xapi/v1/PromptSets({set.ID})/UploadPrompt?promptId=P627", File("old627.wav", Wav(100))), HttpStatusCode.NoContent);
+            Assert.Equal(Wav(100), System.IO.File.ReadAllBytes(Path.Combine(dir, "p627.wav")));
             var refused = await client.PostAsync($"/xapi/v1/PromptSets({set.ID})/UploadPrompt?promptId=P627", File("new627.mp3", Encoding.ASCII.GetBytes("ID3 not a wave")));
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/xapi/v1/PromptSets({set.ID})/DownloadPrompt?promptId=P999")).StatusCode);
