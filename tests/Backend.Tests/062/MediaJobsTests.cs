@@ -144,6 +144,9 @@ public class MediaJobsTests
             var playlist = await Read(await client.GetAsync($"/xapi/v1/Playlists('{key}')"));
             Assert.Equal(["song.wav"], playlist.GetProperty("Files").EnumerateArray().Select(f => f.GetString()));
             Assert.Equal(wav, await client.GetByteArrayAsync($"/xapi/v1/Playlists/Pbx.DownloadPlaylistFile(playlistKey='{key}',fileName='song.wav')"));
+            // Only the wave files the playlist lists are served, not other files in its folder.
+            System.IO.File.WriteAllText(Path.Combine(playlist.GetProperty("RepositoryPath").GetString(), "notes.txt"), "notes");
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/xapi/v1/Playlists/Pbx.DownloadPlaylistFile(playlistKey='{key}',fileName='notes.txt')")).StatusCode);
 
             Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("/xapi/v1/Playlists/Pbx.DeletePlaylistFile", Json(new { playlistKey = key, fileName = "song.wav" }))).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/xapi/v1/Playlists/Pbx.DownloadPlaylistFile(playlistKey='{key}',fileName='song.wav')")).StatusCode);
