@@ -161,7 +161,7 @@ public class ChatTests
                 await addLanguage.ExecuteNonQueryAsync();
             }
             var lang = (await a.Request<ResponseGetChatTemplateLanguages>(new RequestGetChatTemplateLanguages())).Languages.Single(l => l.Name == name);
-            Assert.True((await a.Request<ResponseAcknowledge>(new RequestUpdateChatTemplate { Action = ActionType.Inserted, Template = new ChatTemplate { IdCategory = cat.Id, IdLanguage = lang.Id, Name = "hello", Template = "Hello, how can I help?" } })).Success);
+            Assert.True((await a.Request<ResponseAcknowledge>(new RequestUpdateChatTemplate { Action = ActionType.Inserted, Template = new ChatTemplate { IdCategory = cat.Id, IdLanguage = lang.Id, Name = name, Template = "Hello, how can I help?" } })).Success);
             var templates = await b.Request<ResponseGetChatTemplates>(new RequestGetChatTemplates { IdCategory = cat.Id });
             Assert.Equal("Hello, how can I help?", Assert.Single(templates.Templates).Template);
 
@@ -171,7 +171,7 @@ public class ChatTests
         {
             group.Delete();
             await using var conn = await Db.OpenConnectionAsync();
-            foreach (var sql in new[] { "delete from chattemplate where fkid_category in (select id from chattemplate_category where name=$1)", "delete from chattemplate_category where name=$1", "delete from chattemplate_language where name=$1" })
+            foreach (var sql in new[] { "delete from chattemplate where name=$1", "delete from chattemplate_category where name=$1", "delete from chattemplate_language where name=$1" })
             {
                 await using var drop = new NpgsqlCommand(sql, conn);
                 drop.Parameters.Add(new NpgsqlParameter { Value = name });
