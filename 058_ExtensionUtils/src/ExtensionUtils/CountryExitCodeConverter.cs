@@ -37,11 +37,12 @@ namespace ExtensionUtils
       // Strips the exit code or '+', e.g. with prefix "00" the stored "0044,+44" becomes
       // "44","44", and Distinct leaves a single "44". Entries with an older exit code are
       // dropped; their '+' forms still give the codes.
-      var codes = GetNotAllowedCountryCodes(ps).Where(c => c.StartsWith(intCode, StringComparison.Ordinal)
-          || c.StartsWith(AdditionalCodePrefix, StringComparison.Ordinal)).Select(c => c.StartsWith(intCode, StringComparison.Ordinal) 
+      var codes = GetNotAllowedCountryCodes(ps).Select(c => c.StartsWith(intCode, StringComparison.Ordinal) 
           ? c.Substring(intCode.Length) 
-          : c.Substring(AdditionalCodePrefix.Length)
-          ).Distinct().ToArray();
+          : (c.StartsWith(AdditionalCodePrefix, StringComparison.Ordinal)
+                ? c.Substring(AdditionalCodePrefix.Length)
+                : null
+          )).Where(c => c != null).Distinct().ToArray();
 
       codes = ApplyCountryExitCodes(codes, intCode);
 
