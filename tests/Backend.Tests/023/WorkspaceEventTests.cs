@@ -84,7 +84,8 @@ public sealed class WorkspaceEventTests : IClassFixture<WorkspaceJobs>, IDisposa
     {
         Linked(("gw-c1", "cal@played.test"));
         var now = DateTimeOffset.UtcNow;
-        var day = DateTime.UtcNow.Date.AddDays(1);
+        // tomorrow in the calendar's zone, whose midnight is always ahead and within the day synced
+        var day = TimeZoneInfo.ConvertTime(now, TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin")).Date.AddDays(1);
         Played.Route("GET /calendar/v3/calendars/primary/events", new
         {
             timeZone = "Europe/Berlin",
