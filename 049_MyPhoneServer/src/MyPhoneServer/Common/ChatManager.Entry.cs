@@ -1,7 +1,7 @@
 /*
- * The state halves of the two scope classes whose database steps stand in ChatManager.14.cs
- * (AgentTakeOverContext.TakeOverAgentConversation) and ChatManager.16.cs
- * (TransferChatScope.TransferChatTo). AgentTakesOverChat and TransferChatTo (ChatManager.5.cs) fill
+ * The state halves of the two scope classes whose database steps stand in ChatManager.AgentTakeOver.cs
+ * (AgentTakeOverContext.TakeOverAgentConversation) and ChatManager.TransferChat.cs
+ * (TransferChatScope.TransferChatTo). AgentTakesOverChat and TransferChatTo (ChatManager.MessagesAndTransfers.cs) fill
  * a scope, run its step on one connection and read the results back. A transfer to a queue goes the
  * same way, to each of its agents. Also the pieces the request handlers and the
  * linked-office (bridge) receivers call: unread-messages count, typing notices, delivery states

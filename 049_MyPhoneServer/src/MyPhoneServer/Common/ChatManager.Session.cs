@@ -1,6 +1,6 @@
 /*
  * The conversation a client's session is in: kept under the session key "Conversation", where
- * UpdateLiveChatUser (ChatManager.20.cs) reads it back; and the gateway service's client, to which
+ * UpdateLiveChatUser (ChatManager.LiveChatUser.cs) reads it back; and the gateway service's client, to which
  * chat for outside channels is also sent (ClientManager.Notify.cs).
  */
 using MyPhone.Notifications;

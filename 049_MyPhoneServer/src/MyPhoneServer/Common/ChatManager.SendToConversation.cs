@@ -359,7 +359,7 @@ namespace MyPhoneServer.Common
 				if (sendPushTo.Count != 0)
 					_ = Task.Run(async () =>
 					{
-#if !MYPHONESERVER // the push goes out through SendChatPush (ChatManager.3.cs)
+#if !MYPHONESERVER // the push goes out through SendChatPush (ChatManager.BridgeSync.cs)
 						await ChatMessageNotifier.NotifyNewMessage(
 							pbxSender: sender.BridgeNumber!, sendPushTo.ToArray(),
 							msgType, message, senderName, msg: msg, idCnv: idCnv);

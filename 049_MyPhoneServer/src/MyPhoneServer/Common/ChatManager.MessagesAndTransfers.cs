@@ -185,7 +185,7 @@ where me.participant_no=:ext and me.type=0 and id_message=ANY(:msgids)", connDB)
         }
 
 
-#if !MYPHONESERVER // second copy, of another message revision: rows are read by ReadMyMessages in ChatManager.18.cs
+#if !MYPHONESERVER // second copy, of another message revision: rows are read by ReadMyMessages in ChatManager.ReadMyMessages.cs
         /// <summary>
         /// Maps each joined row to a ChatMessage by column position: 0-17 are message and
         /// conversation columns, 18-25 the participant member (id, number, pbx, name, removed,
@@ -296,7 +296,7 @@ where me.participant_no=:ext and me.type=0 and id_message=ANY(:msgids)", connDB)
 
                 // All reads and writes run inside one callback on one connection, and the
                 // acknowledgement it returns becomes resp.
-#if !MYPHONESERVER // database step of another revision (recipients text, customer and device ids): it runs in UpdateConversationCore (ChatManager.13.cs)
+#if !MYPHONESERVER // database step of another revision (recipients text, customer and device ids): it runs in UpdateConversationCore (ChatManager.UpdateConversation.cs)
                 var resp = await DBUtils.ExecuteActionAsync(async (connDB, token) =>
                 {
                     var roleModerator = 0;
@@ -611,7 +611,7 @@ update chat_conversation set recipients=replace(recipients, :old, :new) where id
             }
         }
 
-#if !MYPHONESERVER // second copy: the one in ChatManager.20.cs is built (its retry caller, AbstractClient.UserInfoUpdated, waits for the conversation it looks up)
+#if !MYPHONESERVER // second copy: the one in ChatManager.LiveChatUser.cs is built (its retry caller, AbstractClient.UserInfoUpdated, waits for the conversation it looks up)
         /// <summary>
         /// Registers a website visitor as a member of the current chat and links them to a pending
         /// external conversation. The visitor's identity comes from session keys: a
@@ -870,7 +870,7 @@ where not exists(select * from chat_conversation where party=concat(:pnum, '=:',
                     _takenConversions.Add(idCnv);
                 }
 
-#if !MYPHONESERVER // database step of another revision (users, chat_queue, switchboard tables): it runs in AgentTakeOverContext (ChatManager.14.cs)
+#if !MYPHONESERVER // database step of another revision (users, chat_queue, switchboard tables): it runs in AgentTakeOverContext (ChatManager.AgentTakeOver.cs)
                 await DBUtils.ExecuteActionAsync(async (connDB, token) =>
                 {
                     // The agent id is found through the queue's agent_id. A null result, meaning
@@ -1077,7 +1077,7 @@ where id=:id and not exists(select * from chat_conversation where id=:id and tak
             ChangeWrtcDestination(anoClient, extClient.UserID, extClient.DNHash);
         }
 
-#if !MYPHONESERVER // second copy, of another revision (chat_queue, customer and device ids): a transfer runs in TransferChatScope (ChatManager.16.cs), entered from ChatManager.Entry.cs
+#if !MYPHONESERVER // second copy, of another revision (chat_queue, customer and device ids): a transfer runs in TransferChatScope (ChatManager.TransferChat.cs), entered from ChatManager.Entry.cs
         /// <summary>
         /// Moves a conversation into the group queue derived from the target's number and records a
         /// transfer message. It builds the transfer notification from fresh party info and finds
@@ -1365,7 +1365,7 @@ insert into chat_participant(fkid_chat_conversation_member, fkid_message, is_rec
                 if (recp.RecipientType == null && recp.BridgeNumber == "")
                     recp.RecipientType = ChatRecipientType.CRT_Local;
                 Log.LogInformation("TransferChatTo({Value}, {Id}, {Recipient})", replaceMe, idCnv, recp);
-#if !MYPHONESERVER // database step of another revision (customer and device ids, switchboard): it runs in TransferChatScope (ChatManager.16.cs)
+#if !MYPHONESERVER // database step of another revision (customer and device ids, switchboard): it runs in TransferChatScope (ChatManager.TransferChat.cs)
                 await DBUtils.ExecuteActionAsync(async (connDB, token) =>
                 {
                     // One row supplies the replacer's type-0 member id, is_external, party, queue,
@@ -1867,7 +1867,7 @@ insert into chat_participant(fkid_chat_conversation_member, fkid_message, is_rec
             return result;
         }
 
-#if !MYPHONESERVER // second copy, of another revision (users and queue tables): the takeover's database step is DoDbTakeOver in ChatManager.17.cs
+#if !MYPHONESERVER // second copy, of another revision (users and queue tables): the takeover's database step is DoDbTakeOver in ChatManager.DbTakeOver.cs
         /// <summary>
         /// Records and announces who owns a visitor chat. With an agent id, it sets taken_by to the
         /// agent's type-2 member, sends fresh party info to local recipients, and then informs the

@@ -29,7 +29,7 @@ namespace MyPhoneServer.Common
     {
         internal partial class ServerMessageProcessor : MyPhone.Notifications.ServerMessageProcessor<CallbackArgs>
         {
-#if !MYPHONESERVER // second copy: RequestGetMeetingDetails is handled by processRequestGetMeetingDetailsCallback (ClientManager.19.cs)
+#if !MYPHONESERVER // second copy: RequestGetMeetingDetails is handled by processRequestGetMeetingDetailsCallback (ClientManager.MeetingInvitations.cs)
             internal async Task<ProtoBuf.IExtensible> ProcessGetMeetingDetails(IClient client, MyPhone.Notifications.RequestGetMeetingDetails message, CancellationToken cancel)
             {
                 MyPhone.Notifications.ResponseMeetingDetails result = new MyPhone.Notifications.ResponseMeetingDetails();
@@ -206,7 +206,7 @@ namespace MyPhoneServer.Common
                     return Acknowledges.ExceptionOccured(ex, "GetRecordings");
                 }
             }
-#if !MYPHONESERVER // second copy: RequestUpdateGroup is handled by processRequestUpdateGroupCallback (ClientManager.12.cs), which the dispatcher calls
+#if !MYPHONESERVER // second copy: RequestUpdateGroup is handled by processRequestUpdateGroupCallback (ClientManager.TemplatesAndGroups.cs), which the dispatcher calls
             internal ProtoBuf.IExtensible ProcessUpdateGroup(IClient client, MyPhone.Notifications.RequestUpdateGroup message, IPhoneSystem ps)
             {
 
@@ -376,7 +376,7 @@ namespace MyPhoneServer.Common
             }
 #endif
 
-#if !MYPHONESERVER // second copy: RequestUpdateContact is handled by ProcessUpdateContact in ClientManager.14.cs (the form processRequestUpdateContactCallback calls)
+#if !MYPHONESERVER // second copy: RequestUpdateContact is handled by ProcessUpdateContact in ClientManager.ContactsAndCalls.cs (the form processRequestUpdateContactCallback calls)
             internal async Task<ProtoBuf.IExtensible> ProcessUpdateContact(IClient client, RequestUpdateContact request, IPhoneSystem ps, CancellationToken token)
             {
                 return ObjectModel.InvokeOnDNType(client.UserID, (SOLLAVEX.Configuration.Extension ext) =>

@@ -29,7 +29,7 @@ namespace MyPhoneServer.Common
 {
     static partial class ClientManager
     {
-#if !MYPHONESERVER // second copy: RequestMyInfo is handled by ProcessRequestMyInfo in ClientManager.3.cs (the form processRequestMyInfoCallback calls)
+#if !MYPHONESERVER // second copy: RequestMyInfo is handled by ProcessRequestMyInfo in ClientManager.MyInfoAndFiles.cs (the form processRequestMyInfoCallback calls)
         /// <summary>
         /// Always returns an acknowledgement synchronously. For website chat routes the
         /// conversation work continues after it returns, so the client may get the acknowledgement
@@ -359,7 +359,7 @@ namespace MyPhoneServer.Common
 
         }
 #endif
-#if !MYPHONESERVER // uncalled second copies: transfer, barge-in, make-call and pick-up run in ClientManager.7.cs (the forms the dispatcher calls)
+#if !MYPHONESERVER // uncalled second copies: transfer, barge-in, make-call and pick-up run in ClientManager.CallControl.cs (the forms the dispatcher calls)
 
         /// <summary>
         /// Transfers the connection to request.Destination, passing the DN of the line carrying the

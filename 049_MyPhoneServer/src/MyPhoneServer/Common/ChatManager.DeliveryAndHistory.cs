@@ -372,7 +372,7 @@ where csender.participant_no=:ext and chat_participant.delivery_status<1 and cha
             });
         }
 
-#if !MYPHONESERVER // second copy, of another revision (one message gid, a positional delivery record): the one in ChatManager.12.cs is built
+#if !MYPHONESERVER // second copy, of another revision (one message gid, a positional delivery record): the one in ChatManager.GatewayDelivery.cs is built
         // Used by Server2PBX
         public static async Task<(int? idCnv, Dictionary<string, DeliveryInfo>)> SetReceivedFromGateway(NotificationChatMessageStatus message)
         {

@@ -40,7 +40,7 @@ namespace MyPhoneServer.Common
 	internal static partial class ChatManager {
 		#region > Methods : Public
 
-#if !MYPHONESERVER // uncalled second copy: forwarding and conversation set-up run through ChatManager.ForwardMessage (ChatManager.cs), ConversationIdFromPartyTask (ChatManager.8.cs) and UpdateConversation (ChatManager.5.cs)
+#if !MYPHONESERVER // uncalled second copy: forwarding and conversation set-up run through ChatManager.ForwardMessage (ChatManager.cs), ConversationIdFromPartyTask (ChatManager.ConversationFromParty.cs) and UpdateConversation (ChatManager.MessagesAndTransfers.cs)
 		/// <summary>
 		/// Public entry point that passes every argument unchanged to the private loader, which
 		/// reads the message and then creates the conversation.
@@ -54,7 +54,7 @@ namespace MyPhoneServer.Common
 
 		#region v ChatEnvelopes : Send Forwarded Message to target v
 
-#if !MYPHONESERVER // uncalled second copy: forwarding and conversation set-up run through ChatManager.ForwardMessage (ChatManager.cs), ConversationIdFromPartyTask (ChatManager.8.cs) and UpdateConversation (ChatManager.5.cs)
+#if !MYPHONESERVER // uncalled second copy: forwarding and conversation set-up run through ChatManager.ForwardMessage (ChatManager.cs), ConversationIdFromPartyTask (ChatManager.ConversationFromParty.cs) and UpdateConversation (ChatManager.MessagesAndTransfers.cs)
 		/// <summary>
 		/// When no row matches, idCnvSrc stays 0 and message and file stay null, and these values
 		/// are still passed to SendChatMessageAsync, whose result is returned.
@@ -99,7 +99,7 @@ namespace MyPhoneServer.Common
 
 		#region v ChatEnvelopes : Set Conversation v
 
-#if !MYPHONESERVER // uncalled second copy: forwarding and conversation set-up run through ChatManager.ForwardMessage (ChatManager.cs), ConversationIdFromPartyTask (ChatManager.8.cs) and UpdateConversation (ChatManager.5.cs)
+#if !MYPHONESERVER // uncalled second copy: forwarding and conversation set-up run through ChatManager.ForwardMessage (ChatManager.cs), ConversationIdFromPartyTask (ChatManager.ConversationFromParty.cs) and UpdateConversation (ChatManager.MessagesAndTransfers.cs)
 		/// <summary>
 		/// A result that is already a ConversationInfo is filled in place; otherwise a new one is
 		/// created and filled.
@@ -380,7 +380,7 @@ namespace MyPhoneServer.Common
 		#endregion ^ ChatEnvelopes : Set Conversation ^
 		#region v ChatEnvelopes : Send CreateConversation v
 
-#if !MYPHONESERVER // uncalled second copy: forwarding and conversation set-up run through ChatManager.ForwardMessage (ChatManager.cs), ConversationIdFromPartyTask (ChatManager.8.cs) and UpdateConversation (ChatManager.5.cs)
+#if !MYPHONESERVER // uncalled second copy: forwarding and conversation set-up run through ChatManager.ForwardMessage (ChatManager.cs), ConversationIdFromPartyTask (ChatManager.ConversationFromParty.cs) and UpdateConversation (ChatManager.MessagesAndTransfers.cs)
 		/// <summary>
 		/// The query returns a message only when it sits in an external conversation whose queue
 		/// number is a local participant of that message. Only $1 is bound; the type values are

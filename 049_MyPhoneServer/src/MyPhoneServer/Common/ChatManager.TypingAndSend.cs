@@ -567,7 +567,7 @@ internal static partial class ChatManager
         bool external = sender.RecipientType is ChatRecipientType.CRT_brivoliaBridge or ChatRecipientType.CRT_External or ChatRecipientType.CRT_Anonymous;
         int idCnv = 0;
         int idsender = 0;
-#if !MYPHONESERVER // step of another revision (a message without a conversation id, which SendChatToConversation refuses): the conversation is found or made and the message stored by AddMessage (ChatManager.11.cs)
+#if !MYPHONESERVER // step of another revision (a message without a conversation id, which SendChatToConversation refuses): the conversation is found or made and the message stored by AddMessage (ChatManager.AddMessage.cs)
         return await DBUtils.ExecuteActionAsync(async (connDB, token2) =>
         {
             if (msgType == ChatMessageType.CMT_Normal && idCnv is not 0 && !string.IsNullOrEmpty(queueNum) && !external && !string.IsNullOrEmpty(senderExt) && ClientManager.ChatAllowed)

@@ -149,7 +149,7 @@ namespace MyPhoneServer.Common
 
         internal static IExtensible ProcessRequestMyInfo(RequestMyInfo request, IClient client, ICrmProcessorFactory crmProcessorFactory)
         {
-            // The state pushed to a user (as ClientManager.23.cs's copy does for the "extension"
+            // The state pushed to a user (as ClientManager.MyInfoAndCallRequests.cs's copy does for the "extension"
             // route): the extension, push subscriptions and voicemail box, then groups, queues,
             // conferences and the meeting state; then messages to the user are marked delivered.
             ResponseAcknowledge cxn(DN dn)
@@ -187,7 +187,7 @@ namespace MyPhoneServer.Common
             void cxm() => ObjectModel.InvokeOnDNType<ResponseAcknowledge, DN>(client.UserID, cxn);
 
             // An anonymous visitor: the conversation with the DN it came for (its route), as
-            // ClientManager.23.cs's copy opens it for a website route.
+            // ClientManager.MyInfoAndCallRequests.cs's copy opens it for a website route.
             async Task cxp()
             {
                 try

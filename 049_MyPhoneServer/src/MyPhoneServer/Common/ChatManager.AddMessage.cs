@@ -360,7 +360,7 @@ static partial class ChatManager
         return (totalUnread, countPartyUnread, totalParties);
     }
 
-#if !MYPHONESERVER // second copy: the synchronous one in ChatManager.4.cs is built (ClientManager.23 calls it without awaiting)
+#if !MYPHONESERVER // second copy: the synchronous one in ChatManager.DeliveryAndHistory.cs is built (ClientManager.MyInfoAndCallRequests.cs calls it without awaiting)
     /// <summary>
     /// SetMyMessagesAsDelivered
     /// </summary>

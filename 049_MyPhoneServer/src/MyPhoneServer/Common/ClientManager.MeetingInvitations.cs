@@ -196,7 +196,7 @@ namespace MyPhoneServer.Common
                 }
             }
 
-#if !MYPHONESERVER // second copy: the invitation mail is sent by SendInviteToParticipant in ClientManager.22.cs (same parameters, other order)
+#if !MYPHONESERVER // second copy: the invitation mail is sent by SendInviteToParticipant in ClientManager.InviteAndContactOrder.cs (same parameters, other order)
             private static async Task SendInviteToParticipant(MeetingObj meeting, IDictionary<string, string> stat, ParticipantDetails participant, string? emailToSend, string mailTemplateParam)
             {
                 // A queue member address passed in wins over the participant's own Email.

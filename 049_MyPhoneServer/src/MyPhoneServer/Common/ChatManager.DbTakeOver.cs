@@ -135,7 +135,7 @@ namespace MyPhoneServer.Common
             }
         }
 
-#if !MYPHONESERVER // uncalled second copy: conversations are found or made by the ConversationIdFromPartyTask in ChatManager.8.cs (ChatManager.3 and ChatCreateProcessor call it)
+#if !MYPHONESERVER // uncalled second copy: conversations are found or made by the ConversationIdFromPartyTask in ChatManager.ConversationFromParty.cs (ChatManager.BridgeSync.cs and ChatCreateProcessor call it)
         /// <summary>
         /// Builds the recipient list for a new chat from startChatInfo.Party and returns a
         /// conversation key derived from it. It returns null when there are no parties or no
