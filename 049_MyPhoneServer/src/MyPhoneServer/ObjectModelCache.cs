@@ -167,8 +167,7 @@ namespace MyPhoneServer
                     // Clearing before refilling drops conferences that are missing from the new
                     // snapshot.
                     conferences.Clear();
-                    Statistics[] array = statistics;
-                    foreach (Statistics statistics2 in array) {
+                    foreach (Statistics statistics2 in statistics) {
                         // Each entry has its own try block, so one unreadable record is logged and
                         // skipped without stopping the rest of the load.
                         try {
@@ -269,10 +268,9 @@ namespace MyPhoneServer
             public static void Reload()
             {
                 try {
-                    Statistics[] array = PhoneSystem.Root.InitializeStatistics("S_MISSEDCALLSSTAT");
+                    Statistics[] records = PhoneSystem.Root.InitializeStatistics("S_MISSEDCALLSSTAT");
                     lock (lockObj) {
-                        Statistics[] array2 = array;
-                        foreach (Statistics statistics in array2) {
+                        foreach (Statistics statistics in records) {
                             try {
                                 // A record whose EXTID is not numeric throws in int.Parse. It is
                                 // logged and skipped; the other records still load.
@@ -296,9 +294,9 @@ namespace MyPhoneServer
                                 // The id is parsed before the lock is taken. A bad EXTID throws,
                                 // and the empty catch below swallows it, so the delete is silently
                                 // ignored.
-                                int num = int.Parse(statistics2["EXTID"]);
+                                int extId = int.Parse(statistics2["EXTID"]);
                                 lock (lockObj) {
-                                    MissedCalls.statistics.Remove(num);
+                                    MissedCalls.statistics.Remove(extId);
                                 }
                             } catch {
                             }
@@ -311,9 +309,9 @@ namespace MyPhoneServer
                             try {
                                 // As with delete, a non-numeric EXTID ends the upsert without
                                 // logging and leaves the cache unchanged.
-                                int num2 = int.Parse(statistics["EXTID"]);
+                                int extId = int.Parse(statistics["EXTID"]);
                                 lock (lockObj) {
-                                    MissedCalls.statistics[num2] = statistics;
+                                    MissedCalls.statistics[extId] = statistics;
                                 }
                             } catch {
                             }
@@ -398,13 +396,12 @@ namespace MyPhoneServer
             public static void Reload()
             {
                 try {
-                    Statistics[] array = PhoneSystem.Root.InitializeStatistics();
-                    if (array == null) {
+                    Statistics[] records = PhoneSystem.Root.InitializeStatistics();
+                    if (records == null) {
                         return;
                     }
                     lock (lockObj) {
-                        Statistics[] array2 = array;
-                        foreach (Statistics statistics in array2) {
+                        foreach (Statistics statistics in records) {
                             try {
                                 // Entries are upserted by name. One that throws is logged and
                                 // skipped, so a single bad record does not abort the reload.
@@ -465,11 +462,10 @@ namespace MyPhoneServer
             public static void Reload()
             {
                 try {
-                    Statistics[] array = PhoneSystem.Root.InitializeStatistics("S_SCHEDULEDCONF");
+                    Statistics[] records = PhoneSystem.Root.InitializeStatistics("S_SCHEDULEDCONF");
                     _cachebyid.Clear();
                     _meetingRows.Clear();
-                    Statistics[] array2 = array;
-                    foreach (Statistics statistics in array2) {
+                    foreach (Statistics statistics in records) {
                         _cachebyid[statistics.ID] = statistics;
                         _meetingRows[statistics.ID] = new MyPhone.Notifications.MeetingRow(statistics);
                     }
@@ -596,11 +592,10 @@ namespace MyPhoneServer
             public static void Reload()
             {
                 try {
-                    Statistics[] array = PhoneSystem.Root.InitializeStatistics("S_WMPOLLING");
+                    Statistics[] records = PhoneSystem.Root.InitializeStatistics("S_WMPOLLING");
                     _cachebyid.Clear();
                     _pollings.Clear();
-                    Statistics[] array2 = array;
-                    foreach (Statistics statistics in array2) {
+                    foreach (Statistics statistics in records) {
                         _cachebyid[statistics.GetHashCode()] = statistics;
                         _pollings[statistics.GetHashCode()] = new MyPhone.Notifications.WmPolling(statistics);
                         Log.LogDebug("Added WmPolling: {Name} {Data}", statistics.GetName(), statistics);

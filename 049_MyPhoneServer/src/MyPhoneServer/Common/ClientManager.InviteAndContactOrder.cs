@@ -43,27 +43,27 @@ namespace MyPhoneServer.Common
                     }
                     (string joinUrl, string) tuple = ServerMessageProcessor.GetWebMeetingUrls(stat, "join", participant.Key);
                     // When these system parameters are not set, the literal defaults here apply.
-                    string parameterValue = SOLLAVEX.Configuration.PhoneSystem.Root.GetParameterValue("ICS_METHOD") ?? "REQUEST";
-                    string parameterValue2 = SOLLAVEX.Configuration.PhoneSystem.Root.GetParameterValue("ICS_ATTENDEE_OVERRIDE") ?? "RSVP=TRUE;PARTSTAT=ACCEPTED;";
+                    string icsMethod = SOLLAVEX.Configuration.PhoneSystem.Root.GetParameterValue("ICS_METHOD") ?? "REQUEST";
+                    string attendeeOverride = SOLLAVEX.Configuration.PhoneSystem.Root.GetParameterValue("ICS_ATTENDEE_OVERRIDE") ?? "RSVP=TRUE;PARTSTAT=ACCEPTED;";
                     StringBuilder stringBuilder = new StringBuilder();
                     // The order of the AppendFormat calls sets the order of the calendar sections:
                     // header first, footer last.
-                    stringBuilder.AppendFormat(null, ServerMessageProcessor.WmIcsStrings.UpdateHeader, parameterValue);
+                    stringBuilder.AppendFormat(null, ServerMessageProcessor.WmIcsStrings.UpdateHeader, icsMethod);
                     stringBuilder.AppendFormat(null, ServerMessageProcessor.WmIcsStrings.OrganizerFormat, ServerMessageProcessor.MailServerFromAddress);
                     // The attendee line is added only when ICS_PUT_ATTENDEE is exactly "1"; any
                     // other value or no value skips it.
                     if (SOLLAVEX.Configuration.PhoneSystem.Root.GetParameterValue("ICS_PUT_ATTENDEE") == "1")
                     {
-                        stringBuilder.AppendFormat(null, ServerMessageProcessor.WmIcsStrings.AttendeeFormat, participant.Name, participant.Email, parameterValue2);
+                        stringBuilder.AppendFormat(null, ServerMessageProcessor.WmIcsStrings.AttendeeFormat, participant.Name, participant.Email, attendeeOverride);
                     }
-                    DateTime dateTime;
-                    DateTime dateTime2;
+                    DateTime startAt;
+                    DateTime endAt;
                     // A quick meeting ignores the stored times and gets a one-hour slot starting
                     // five minutes from now, for example sent at 10:00 UTC it runs 10:05 to 11:05.
                     if (meeting.MeetingParams?.QuickMeeting == 1)
                     {
-                        dateTime = DateTime.UtcNow.AddMinutes(5.0);
-                        dateTime2 = DateTime.UtcNow.AddMinutes(65.0);
+                        startAt = DateTime.UtcNow.AddMinutes(5.0);
+                        endAt = DateTime.UtcNow.AddMinutes(65.0);
                     }
                     else
                     {
@@ -78,7 +78,7 @@ namespace MyPhoneServer.Common
                             // An unparsable start time becomes the current time.
                             result = DateTime.UtcNow;
                         }
-                        dateTime = result;
+                        startAt = result;
                         if (DateTime.TryParseExact(stat["endat"], "yyyy-MM-dd HH\\:mm\\:ss", DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AssumeUniversal, out result))
                         {
                             result = result.ToUniversalTime();
@@ -89,37 +89,36 @@ namespace MyPhoneServer.Common
                             // with no valid times is five minutes long.
                             result = DateTime.UtcNow + TimeSpan.FromMinutes(5.0);
                         }
-                        dateTime2 = result;
+                        endAt = result;
                     }
                     // Carriage returns are dropped and line feeds become the two-character escape
                     // backslash-n, which iCalendar text uses for a line break.
-                    string text = meeting.MeetingParams?.Note?.Replace("\r", "").Replace("\n", "\\n");
+                    string description = meeting.MeetingParams?.Note?.Replace("\r", "").Replace("\n", "\\n");
                     // The organizer's name goes in first and duplicates are dropped, so organizer
                     // Ann with participants Ann and Bob gives the list Ann, Bob. Missing names
                     // become empty strings.
-                    HashSet<string> hashSet = new HashSet<string>
+                    HashSet<string> nameSet = new HashSet<string>
                     {
                         meeting.Organizer.Name?.Replace("\r", "").Replace("\n", " ") ?? ""
                     };
-                    HashSet<string> hashSet2 = hashSet;
                     ParticipantDetails[] participants = meeting.Participants;
-                    hashSet2.UnionWith(participants?.Select(x => x.Name?.Replace("\r", "").Replace("\n", " ") ?? "") ?? Array.Empty<string>());
-                    string text2 = string.Join("\\n", hashSet);
+                    nameSet.UnionWith(participants?.Select(x => x.Name?.Replace("\r", "").Replace("\n", " ") ?? "") ?? Array.Empty<string>());
+                    string participantNames = string.Join("\\n", nameSet);
                     // The joined list is empty only when every name is empty.
-                    if (!string.IsNullOrEmpty(text2))
+                    if (!string.IsNullOrEmpty(participantNames))
                     {
                         MeetingParams meetingParams = meeting.MeetingParams;
                         if (meetingParams == null || meetingParams.HideParticipants != 1)
                         {
                             // If there is no note, the text starts with the escaped line break,
                             // because a null string concatenates as empty.
-                            text = text + "\\n" + text2;
+                            description = description + "\\n" + participantNames;
                         }
                     }
                     // The stat dictionary must hold idstat and pv_sequence as well as startat and
                     // endat. If a key is missing, the exception goes to the outer catch and the
                     // whole invite is dropped.
-                    stringBuilder.AppendFormat(null, ServerMessageProcessor.WmIcsStrings.UpdateFooter, DateTime.UtcNow, dateTime, dateTime2, meeting.MeetingParams?.MeetingTitle?.Replace("\r", "").Replace("\n", " "), tuple.joinUrl, text, stat["idstat"], stat["pv_sequence"]);
+                    stringBuilder.AppendFormat(null, ServerMessageProcessor.WmIcsStrings.UpdateFooter, DateTime.UtcNow, startAt, endAt, meeting.MeetingParams?.MeetingTitle?.Replace("\r", "").Replace("\n", " "), tuple.joinUrl, description, stat["idstat"], stat["pv_sequence"]);
                     (string body, string subject, string groupNumber) = ServerMessageProcessor.WmIcsStrings.ComposeEmailText(meeting, stat, participant, mailTemplateParam, false);
                     // A template that yields no body or subject stops the send silently, after the
                     // calendar text has already been built.
@@ -192,12 +191,12 @@ namespace MyPhoneServer.Common
                 // IndexOf returns -1 for a source that is not in the list, so such contacts sort
                 // before every listed source. With the list [CS_Bridges, CS_Extension], a bridge
                 // (index 0) sorts before an extension (index 1).
-                int num = Comparer<int>.Default.Compare(_sources.IndexOf(SourceOfContact(x)), _sources.IndexOf(SourceOfContact(y)));
+                int bySource = Comparer<int>.Default.Compare(_sources.IndexOf(SourceOfContact(x)), _sources.IndexOf(SourceOfContact(y)));
                 // Contacts from different sources, or any pair when no sort key is given, are
                 // ordered by source alone, and equal sources then compare as 0.
-                if (num != 0 || !_sortBy.HasValue)
+                if (bySource != 0 || !_sortBy.HasValue)
                 {
-                    return num;
+                    return bySource;
                 }
                 if (_sortBy == SortContactsBy.FirstName)
                 {

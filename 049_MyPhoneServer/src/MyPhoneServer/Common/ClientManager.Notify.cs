@@ -203,8 +203,7 @@ internal static partial class ClientManager
 							// With a file, msg.File differs per session, so each client gets its
 							// own serialization of resp1, which refers to msg.
 							var bytes1 = serializer.Serialize(resp1);
-							IClient[] array3 = recipients;
-							foreach (IClient client1 in array3)
+							foreach (IClient client1 in recipients)
 							{
 								if (cfrt != null)
 								{
