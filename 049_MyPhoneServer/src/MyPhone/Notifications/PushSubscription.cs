@@ -18,7 +18,7 @@ namespace MyPhone.Notifications
     {
       // The key is the hash code of the statistics viewed as a snapshot, so two statistics objects
       // with equal hash codes land on the same list entry.
-      Id = (int)((SOLLAVEX.Configuration.IOMSnapshot)stat).GetHashCode();
+      Id = ((SOLLAVEX.Configuration.IOMSnapshot)stat).GetHashCode();
       Action = ActionType.FullUpdate;
       Subscription = new PushSubscriptionData(stat);
 

@@ -277,11 +277,11 @@ public static class ChatFilesManager
                 {
                     if (await dr.ReadAsync(t))
                     {
-                        var o = (object)dr["id_message"];
-                        var oidc = (object)dr["fkid_chat_conversation"];
-                        if (o != DBNull.Value)
+                        var idMessage = dr["id_message"];
+                        var idConversation = dr["fkid_chat_conversation"];
+                        if (idMessage != DBNull.Value)
                         {
-                            file = GetOrAddFile((int)o, null, (int)oidc, dr);
+                            file = GetOrAddFile((int)idMessage, null, (int)idConversation, dr);
                         }
                     }
                 }, token2);
