@@ -950,7 +950,7 @@ namespace MyPhoneServer.Common
 
             // System DNs are searched for any dnmask value greater than 1. A contact is kept only
             // when its DnType shares a flag with dnmask.
-            if ((dnmask > (DnType)1))
+            if ((dnmask > DnType.Extension))
             {
                 // With parking in the mask, the raw search string is used, which is how an input
                 // that cleans to empty can reach a match. Otherwise the cleaned number is used.
