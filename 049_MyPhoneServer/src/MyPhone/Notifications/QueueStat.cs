@@ -443,12 +443,12 @@ namespace MyPhone.Notifications
         /// </summary>
         internal QueueStat? UpdateAgentCall(Operation op, SOLLAVEX.Configuration.ActiveConnection ac)
         {
-            var obj = ac.DN;
-            if (obj is SOLLAVEX.Configuration.ExternalLine || obj == null)
+            var dn = ac.DN;
+            if (dn is SOLLAVEX.Configuration.ExternalLine || dn == null)
             {
-                obj = SOLLAVEX.Configuration.OMCallCollector.CallStateSnapshot.GetOnBehalfOf(ac, obj);
+                dn = SOLLAVEX.Configuration.OMCallCollector.CallStateSnapshot.GetOnBehalfOf(ac, dn);
             }
-            if (obj != null && this.Agents.TheList.TryGetValue(obj.ID, out var a))
+            if (dn != null && this.Agents.TheList.TryGetValue(dn.ID, out var a))
             {
                 var call = a.UpdateConnection(op, ac);
                 if (call != null)

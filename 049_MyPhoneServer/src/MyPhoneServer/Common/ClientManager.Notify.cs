@@ -136,7 +136,7 @@ internal static partial class ClientManager
 				msg.IsAnonymousActive = anonymousActive;
 			}
 			HashSet<int> delivered = new HashSet<int>();
-			IEnumerable<IClient> clients2 = null;
+			IEnumerable<IClient> senderClients = null;
 			// Recipients see IsNew true. It is set back to false before the echo to the sender.
 			msg.IsNew = true;
 			Dictionary<int, ChatRecipientRef> recpsRef = new Dictionary<int, ChatRecipientRef>();
@@ -193,7 +193,7 @@ internal static partial class ClientManager
 							// leaves the switch, so Delivery is not set for the sender.
 							if (keyValuePair.Value.ExtNumber == msg.SenderNumber && keyValuePair.Value.BridgeNumber == msg.SenderBridgeNumber)
 							{
-								clients2 = recipients;
+								senderClients = recipients;
 								break;
 							}
 							msg.Recipient = keyValuePair.Value;
@@ -243,7 +243,7 @@ internal static partial class ClientManager
 						{
                             if (keyValuePair.Value.ExtNumber == msg.SenderNumber && keyValuePair.Value.BridgeNumber == msg.SenderBridgeNumber)
                             {
-                                clients2 = new List<IClient>(list);
+                                senderClients = new List<IClient>(list);
                                 break;
                             }
 							foreach (IClient item in list)
@@ -365,13 +365,13 @@ internal static partial class ClientManager
             }
             // The echo to the sender goes out after delivery is recorded. It carries the recipient
             // references with their updated Delivery values.
-            if (clients2 != null!)
+            if (senderClients != null!)
             {
                 msg.IsNew = false;
                 ResponseMyMessages resp4 = new ResponseMyMessages();
                 resp4.Messages.Add(msg);
                 var bytes4 = serializer.Serialize(resp4);
-                foreach (IClient item2 in clients2)
+                foreach (IClient item2 in senderClients)
                 {
                     Log.LogTrace("Send chat notification to sender {UserID}", item2.UserID);
                     if (cfrt != null)
@@ -384,7 +384,7 @@ internal static partial class ClientManager
                     else
                         NotifyClient(item2, resp4, bytes4);
                 }
-                cfrt?.NotifyAboutProgress(clients2);
+                cfrt?.NotifyAboutProgress(senderClients);
             }
             if (senderBridge != null)
             {
