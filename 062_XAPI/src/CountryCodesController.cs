@@ -23,18 +23,18 @@ namespace XAPI
     [ApiExplorerSettings(IgnoreApi = true)]
     public class CountryCodesController : ODataController
     {
-        private IPhoneSystem acs;
+        private IPhoneSystem phoneSystem;
 
         public CountryCodesController(IPhoneSystem _phoneSystem)
         {
-            acs = _phoneSystem;
+            phoneSystem = _phoneSystem;
         }
 
         [HttpGet]
         public IActionResult Get()
         {
             // A null result is reported as the missing-prefix warning.
-            var values = ExtensionUtils.CountryExitCodeConverter.GetPureNotAllowedCountryCodes(acs, true);
+            var values = ExtensionUtils.CountryExitCodeConverter.GetPureNotAllowedCountryCodes(phoneSystem, true);
             if (values == null)
             {
                 return BadRequest("WARNINGS.INTERNATIONALPREFIX_IS_MISSING");
@@ -51,14 +51,14 @@ namespace XAPI
             var value = delta.GetInstance();
             // The old list is captured before anything is written so the audit entry shows the
             // previous state. A null is stored as an empty array.
-            var oldValue = ExtensionUtils.CountryExitCodeConverter.GetPureNotAllowedCountryCodes(acs, true) ?? Array.Empty<string>();
+            var oldValue = ExtensionUtils.CountryExitCodeConverter.GetPureNotAllowedCountryCodes(phoneSystem, true) ?? Array.Empty<string>();
             if (!TryValidateModel(value))
             {
                 return BadRequest(ModelState);
             }
             // The prefix is fetched directly because ApplyCountryExitCodes needs it to rewrite the
             // submitted codes before they are stored.
-            var intPrefix = acs.GetParameterValue(ParameterDefinitions.InternationalPrefix.Name);
+            var intPrefix = phoneSystem.GetParameterValue(ParameterDefinitions.InternationalPrefix.Name);
             if (intPrefix == null)
             {
                 return BadRequest("WARNINGS.INTERNATIONALPREFIX_IS_MISSING");
@@ -67,7 +67,7 @@ namespace XAPI
             // below is still written with a null new value.
             if (value.CountryCodes != null)
             {
-                ExtensionUtils.CountryExitCodeConverter.SetNotAllowedCountryCodes(acs,
+                ExtensionUtils.CountryExitCodeConverter.SetNotAllowedCountryCodes(phoneSystem,
                     ExtensionUtils.CountryExitCodeConverter.ApplyCountryExitCodes(value.CountryCodes, intPrefix ));
             }
             

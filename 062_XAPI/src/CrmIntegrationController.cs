@@ -32,25 +32,25 @@ namespace XAPI
     [ApiExplorerSettings(IgnoreApi = true)]
     public class CrmIntegrationController : ODataController
     {
-        private readonly IRequestAudit act;
-        private readonly IPhoneSystem acu;
+        private readonly IRequestAudit auditLog;
+        private readonly IPhoneSystem phoneSystem;
         /// <summary>
         /// Owns the selected CRM configuration; every error it reports reaches the client through
         /// ModelState.
         /// </summary>
-        private readonly CrmIntegrationService acv;
+        private readonly CrmIntegrationService crmIntegrationService;
 
         public CrmIntegrationController(IRequestAudit _auditLog, IPhoneSystem _phoneSystem, CrmIntegrationService _crmIntegrationService)
         {
-            act = _auditLog;
-            acu = _phoneSystem;
-            acv = _crmIntegrationService;
+            auditLog = _auditLog;
+            phoneSystem = _phoneSystem;
+            crmIntegrationService = _crmIntegrationService;
         }
 
         [EnableQuery]
         public ActionResult<XCrmIntegration> Get()
         {
-            var state = acv.GetSelected();
+            var state = crmIntegrationService.GetSelected();
             if (state == null)
             {
                 return NotFound();
@@ -69,7 +69,7 @@ namespace XAPI
             }
             // The system parameter is written only after the service reports a successful save, so
             // a rejected configuration never changes phonebook sync.
-            if (acv.Saved(new ModelStack(ModelState), value))
+            if (crmIntegrationService.Saved(new ModelStack(ModelState), value))
             {
                 if (value.PhonebookSynchronization != null)
                 {
@@ -80,7 +80,7 @@ namespace XAPI
                     if (phonebookSynchronization.HasValue)
                     {
                         newIsOn = phonebookSynchronization.GetValueOrDefault();
-                        acu.SetParameter(ParameterDefinitions.CrmPhonebookSync, newIsOn);
+                        phoneSystem.SetParameter(ParameterDefinitions.CrmPhonebookSync, newIsOn);
                     }
                 }
             }
@@ -100,7 +100,7 @@ namespace XAPI
             var modelState = new ModelStack(ModelState);
             // The result is returned only when the service added no errors to ModelState during
             // the test.
-            var result = await acv.Test(number, modelState, cancellationToken);
+            var result = await crmIntegrationService.Test(number, modelState, cancellationToken);
             if (!ModelState.IsValid)
             {
                 return BadRequest(ModelState);
@@ -113,7 +113,7 @@ namespace XAPI
         public IActionResult DeleteCrmContacts()
         {
             // The tenant is disposed when the block exits, after every matching entry is deleted.
-            using (Tenant tenant = acu.GetTenant())
+            using (Tenant tenant = phoneSystem.GetTenant())
             {
                 // Entries are removed one at a time, filtered by IsCrmEntry, so manual phonebook
                 // entries are kept.
@@ -123,7 +123,7 @@ namespace XAPI
                 }
                 // One audit entry covers the whole batch and is written even when no CRM entries
                 // existed.
-                act.AuditAction(AuditActionType.Delete, CfgItemType.PhonebookCrmSync, "CRM");
+                auditLog.AuditAction(AuditActionType.Delete, CfgItemType.PhonebookCrmSync, "CRM");
                 return NoContent();
             }
         }
@@ -145,7 +145,7 @@ namespace XAPI
         [HttpGet("GetOAuth")]
         public IActionResult GetOAuth([Required] string variable)
         {
-            var (protocolId, resultValue) = acv.GetOauthValueByKey(variable, new ModelStack(ModelState));
+            var (protocolId, resultValue) = crmIntegrationService.GetOauthValueByKey(variable, new ModelStack(ModelState));
             // A null protocol id counts as failure and returns whatever errors the service put
             // into ModelState.
             if (protocolId == null)
@@ -167,7 +167,7 @@ namespace XAPI
         [HttpGet]
         public IActionResult GetCrmTemplateSource([Required] string name)
         {
-            var source = acv.ReadTemplateSource(name);
+            var source = crmIntegrationService.ReadTemplateSource(name);
             // Both a null and an empty template source produce 404.
             if (string.IsNullOrEmpty(source))
             {

@@ -27,15 +27,15 @@ namespace XAPI
     [ApiExplorerSettings(IgnoreApi = true)]
     public class CrmTemplatesController : ODataController
     {
-        private readonly ICrmTemplateProvider acw;
-        private readonly CrmIntegrationService acx;
-        private readonly ILicenseService acy;
+        private readonly ICrmTemplateProvider crmTemplateProvider;
+        private readonly CrmIntegrationService crmIntegrationService;
+        private readonly ILicenseService licenseService;
 
         public CrmTemplatesController(ICrmTemplateProvider _crmTemplateProvider, CrmIntegrationService _crmIntegrationService, ILicenseService _licenseService)
         {
-            acw = _crmTemplateProvider;
-            acx = _crmIntegrationService;
-            acy = _licenseService;
+            crmTemplateProvider = _crmTemplateProvider;
+            crmIntegrationService = _crmIntegrationService;
+            licenseService = _licenseService;
         }
 
         /// <summary>
@@ -88,7 +88,7 @@ namespace XAPI
         {
             // The whole template set is turned into an array, and EnableQuery then applies the
             // client's OData options in memory.
-            var all = acw.GetAll();
+            var all = crmTemplateProvider.GetAll();
 
             return Ok(all.Select(ToXAPI).ToArray());
         }
@@ -96,7 +96,7 @@ namespace XAPI
         public IActionResult Get([Required] string key)
         {
             // The key is looked up as a template name, and an unknown name gives 404.
-            var template = acw.GetByName(key);
+            var template = crmTemplateProvider.GetByName(key);
             if (template == null)
             {
                 return NotFound();
@@ -109,7 +109,7 @@ namespace XAPI
         {
             // A false result from the service becomes a generic problem response (status 500) with
             // no further detail.
-            if (!acx.DeleteCrm(key))
+            if (!crmIntegrationService.DeleteCrm(key))
             {
                 return Problem("Unable perform delete operation");
             }
@@ -128,7 +128,7 @@ namespace XAPI
         {
             // This license check runs on top of the Paid policy and lets only professional or
             // enterprise licenses through.
-            if (!acy.IsProfessional && !acy.IsEnterprise)
+            if (!licenseService.IsProfessional && !licenseService.IsEnterprise)
             {
                 return Forbid();
             }
@@ -148,7 +148,7 @@ namespace XAPI
             {
                 // The provider rejects template names that are not alphanumeric, and that
                 // rejection becomes an invalid-name response.
-                acw.Save(template);
+                crmTemplateProvider.Save(template);
             }
             catch (AlphaNumericNameAllowedException)
             {
@@ -158,7 +158,7 @@ namespace XAPI
             // Auditing and selection happen only after a successful save, so a rejected upload
             // neither writes an audit entry nor changes the selected template.
             auditLog.AuditCreate(CfgItemType.CrmIntegration, template.Name, template);
-            acx.SelectNewTemplate(template);
+            crmIntegrationService.SelectNewTemplate(template);
             return NoContent();
             
         }

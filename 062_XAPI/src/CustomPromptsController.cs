@@ -45,11 +45,11 @@ namespace XAPI
         /// <summary>
         /// Used to resolve the prompts folder and playlists and to place the recording call.
         /// </summary>
-        private readonly IPhoneSystem acz;
+        private readonly IPhoneSystem phoneSystem;
 
         public CustomPromptsController(IPhoneSystem _phoneSystem)
         {
-            acz = _phoneSystem;
+            phoneSystem = _phoneSystem;
         }
 
         [Authorize(Policy = "CustomPromptsRead")]
@@ -59,7 +59,7 @@ namespace XAPI
             // This purpose string must match the one in Download, otherwise the keys issued here
             // cannot be unprotected there.
             var protector = provider.CreateProtector("XAPI.V1.CustomPrompts").ToTimeLimitedDataProtector();
-            var promptsPath = tenant.GetPromptsPath(acz);
+            var promptsPath = tenant.GetPromptsPath(phoneSystem);
             IEnumerable<XCustomPrompt> result;
             // Evaluated once per request and reused for every file to decide both the download
             // link and the delete flag.
@@ -87,7 +87,7 @@ namespace XAPI
             }
             // ToArray materializes the playlist entries before the disposer runs at the end of the
             // method. Only the Union with the file query stays deferred.
-            using var playlists = acz.GetAllPlaylists(tenant).GetDisposer();
+            using var playlists = phoneSystem.GetAllPlaylists(tenant).GetDisposer();
             result = (from playlist in playlists
                       select new XCustomPrompt
                       {
@@ -143,7 +143,7 @@ namespace XAPI
             {
                 return StatusCode(415);
             }
-            var promptsPath = tenant.GetPromptsPath(acz);
+            var promptsPath = tenant.GetPromptsPath(phoneSystem);
             if (promptsPath == null)
             {
                 return BadRequest("Prompts path is not defined");
@@ -187,7 +187,7 @@ namespace XAPI
             {
                 return BadRequest(ModelState);
             }
-            var promptsPath = tenant.GetPromptsPath(acz);
+            var promptsPath = tenant.GetPromptsPath(phoneSystem);
             if (promptsPath == null)
             {
                 return BadRequest("Prompts path is not defined");
@@ -215,7 +215,7 @@ namespace XAPI
                 {"extension", dn.Trim()},
                 {"filename", fullpath }
             };
-            acz.MakeCall("RecordFile", args);
+            phoneSystem.MakeCall("RecordFile", args);
             return NoContent();
         }
         [Authorize(Policy = "CustomPromptsRead")]
@@ -233,7 +233,7 @@ namespace XAPI
                 return Forbid();
             }
 
-            var promptsPath = tenant.GetPromptsPath(acz);
+            var promptsPath = tenant.GetPromptsPath(phoneSystem);
             if (promptsPath == null)
             {
                 return NotFound();

@@ -1,6 +1,6 @@
 /*
  * Reads, creates, updates and deletes generic properties of an extension found by number through
- * adj, and records each change through adk. On hosted systems a fixed list of property names is
+ * phoneSystem, and records each change through audit. On hosted systems a fixed list of property names is
  * hidden from callers without the GlobalAdmin role. IsAllowed filters those names out of listings
  * and makes single-name calls answer NotFound, so a hidden property looks absent rather than
  * forbidden. Every write calls Save on the DN before auditing, and audit entries label the
@@ -39,8 +39,8 @@ namespace XAPI;
 [Authorize(Policy = "X.GlobalAdmin")]
 public class DNPropertiesController : ODataController
 {
-    private readonly IPhoneSystem adj;
-    private readonly IRequestAudit adk;
+    private readonly IPhoneSystem phoneSystem;
+    private readonly IRequestAudit audit;
     /// <summary>
     /// Read once in the constructor, so a controller instance keeps the hosting state it saw when
     /// it was created.
@@ -54,9 +54,9 @@ public class DNPropertiesController : ODataController
     /// <param name="Audit">The <see cref="IRequestAudit"/></param>
     public DNPropertiesController(IPhoneSystem PhoneSystem, IRequestAudit Audit)
     {
-        adj = PhoneSystem;
-        adk = Audit;
-        isHosted3CX = adj.IsHosted3CX();
+        phoneSystem = PhoneSystem;
+        audit = Audit;
+        isHosted3CX = phoneSystem.IsHosted3CX();
     }
 
     /// <summary>
@@ -97,7 +97,7 @@ public class DNPropertiesController : ODataController
     [EnableQuery]
     public IActionResult GetPropertiesByDn([FromODataUri][Required] string dnNumber)
     {
-        using DN? dn = adj.GetDNByNumber(dnNumber);
+        using DN? dn = phoneSystem.GetDNByNumber(dnNumber);
         if (dn == null)
         {
             return NotFound();
@@ -117,7 +117,7 @@ public class DNPropertiesController : ODataController
     [HttpPost]
     public IActionResult CreateDNProperty([Required][FromODataBody][ShortString] string dnNumber, [Required][FromODataBody] XDNProperty property)
     {
-        using DN? dn = adj.GetDNByNumber(dnNumber);
+        using DN? dn = phoneSystem.GetDNByNumber(dnNumber);
         if (dn == null)
         {
             return NotFound();
@@ -139,7 +139,7 @@ public class DNPropertiesController : ODataController
         // Save comes before the audit call, so an entry is written only after the change has been
         // saved.
         dn.Save();
-        adk.AuditCreate(CfgItemType.Extension, GetAuditName(dn), property);
+        audit.AuditCreate(CfgItemType.Extension, GetAuditName(dn), property);
         return NoContent();
     }
 
@@ -152,7 +152,7 @@ public class DNPropertiesController : ODataController
     [HttpPost]
     public IActionResult UpdateDNProperty([Required][FromODataBody][ShortString] string dnNumber, [Required][FromODataBody] XDNProperty property)
     {
-        using DN? dn = adj.GetDNByNumber(dnNumber);
+        using DN? dn = phoneSystem.GetDNByNumber(dnNumber);
         if (dn == null)
         {
             return NotFound();
@@ -166,7 +166,7 @@ public class DNPropertiesController : ODataController
         // the audit then receives null as the old value.
         dn.SetProperty(property.Name, property.Value, PropertyType.Generic, property.Description);
         dn.Save();
-        adk.AuditUpdate(CfgItemType.Extension, GetAuditName(dn), previousValue != null ? ToXAPI(previousValue) : null, property);
+        audit.AuditUpdate(CfgItemType.Extension, GetAuditName(dn), previousValue != null ? ToXAPI(previousValue) : null, property);
         return NoContent();
     }
 
@@ -185,7 +185,7 @@ public class DNPropertiesController : ODataController
         {
             return NotFound();
         }
-        using DN? dn = adj.GetDNByNumber(dnNumber);
+        using DN? dn = phoneSystem.GetDNByNumber(dnNumber);
         if (dn == null)
         {
             return NotFound();
@@ -199,7 +199,7 @@ public class DNPropertiesController : ODataController
         }
         dn.DeleteProperty(propertyName);
         dn.Save();
-        adk.AuditDelete(CfgItemType.Extension, GetAuditName(dn), ToXAPI(property));
+        audit.AuditDelete(CfgItemType.Extension, GetAuditName(dn), ToXAPI(property));
         return NoContent();
     }
 
@@ -216,7 +216,7 @@ public class DNPropertiesController : ODataController
         {
             return NotFound();
         }
-        using DN? dn = adj.GetDNByNumber(dnNumber);
+        using DN? dn = phoneSystem.GetDNByNumber(dnNumber);
         if (dn == null)
         {
             return NotFound();

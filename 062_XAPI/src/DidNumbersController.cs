@@ -2,7 +2,7 @@
  * Lists every DID number on every trunk as an XDidNumber carrying the trunk ID and the gateway
  * template file name. The inbound routing rule is filled in only when the OData query expands
  * RoutingRule. Get passes the parsed select/expand clause to ToXAPI, which walks all trunks from
- * adh and converts matching rules through adi. EnableQuery then applies the remaining query
+ * tenant and converts matching rules through ruleReader. EnableQuery then applies the remaining query
  * options to the returned array.
  */
 using ConfigurationManagementModel;
@@ -45,11 +45,11 @@ public class DidNumbersController : ODataController
     /// <summary>
     /// Source of the trunks read by ToXAPI on every call.
     /// </summary>
-    readonly ITenant          adh;
+    readonly ITenant          tenant;
     /// <summary>
     /// Converts a matched ExternalLineRule into the XInboundRule placed in RoutingRule.
     /// </summary>
-    private readonly IReaderService<ExternalLineRule, XInboundRule> adi;
+    private readonly IReaderService<ExternalLineRule, XInboundRule> ruleReader;
     /// <summary>
     /// Initializes a new instance of the <see cref="DidNumbersController"/> class.
     /// </summary>
@@ -57,8 +57,8 @@ public class DidNumbersController : ODataController
     /// <param name="ruleReader">The <see cref="IReaderService{TEntity, TModel}"/></param>
     public DidNumbersController(ITenant tenant, IReaderService<ExternalLineRule, XInboundRule> ruleReader)
     {
-        adh = tenant;
-        adi = ruleReader;
+        this.tenant = tenant;
+        this.ruleReader = ruleReader;
     }
 
     /// <summary>
@@ -74,7 +74,7 @@ public class DidNumbersController : ODataController
         // Decided once per request, so no rule map is built when the client did not ask for
         // RoutingRule.
         bool routingRuleExpanded = selectExpand.IsNavigationPropExpanded(nameof(XDidNumber.RoutingRule));
-        using IArrayDisposer<ExternalLine> trunks = adh.GetAll<ExternalLine>().GetDisposer();
+        using IArrayDisposer<ExternalLine> trunks = tenant.GetAll<ExternalLine>().GetDisposer();
         // SelectMany is lazy, so the final ToArray makes it run while trunks is still in scope.
         // Returning the enumerable alone would enumerate the trunks after the using block has
         // disposed them.
@@ -94,7 +94,7 @@ public class DidNumbersController : ODataController
                     Number = did,
                     TrunkId = trunk.ID,
                     TemplateFileName = trunk.Gateway.TemplateFilename,
-                    RoutingRule = routingRuleExpanded && rules.TryGetValue(did, out ExternalLineRule? rule) ? adi.ToXAPI(rule) : null
+                    RoutingRule = routingRuleExpanded && rules.TryGetValue(did, out ExternalLineRule? rule) ? ruleReader.ToXAPI(rule) : null
                 });
         }).ToArray();
     }

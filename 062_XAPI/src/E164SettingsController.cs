@@ -1,7 +1,7 @@
 /*
- * Reads and partially updates the phone number formatting parameters kept in adm. Get assembles
+ * Reads and partially updates the phone number formatting parameters kept in phoneSystem. Get assembles
  * the stored parameters into an XE164Settings. Patch writes only the fields the client supplied,
- * all in one batch, and audits through adn only after the batch commits without an explanation.
+ * all in one batch, and audits through audit only after the batch commits without an explanation.
  * Changing the international code also rewrites the list of not-allowed country codes, which gets
  * its own audit entry.
  */
@@ -29,8 +29,8 @@ namespace XAPI;
 [Authorize(Policy = "X.Admin")]
 public sealed class E164SettingsController : ODataController
 {
-    private readonly IPhoneSystem adm;
-    private readonly IRequestAudit adn;
+    private readonly IPhoneSystem phoneSystem;
+    private readonly IRequestAudit audit;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="E164SettingsController"/> class.
@@ -39,8 +39,8 @@ public sealed class E164SettingsController : ODataController
     /// <param name="_audit">The <see cref="IRequestAudit"/></param>
     public E164SettingsController(IPhoneSystem _phoneSystem, IRequestAudit _audit)
     {
-        adm = _phoneSystem;
-        adn = _audit;
+        phoneSystem = _phoneSystem;
+        audit = _audit;
     }
 
     /// <summary>
@@ -79,50 +79,50 @@ public sealed class E164SettingsController : ODataController
             };
         }
         // Every parameter write below goes into this batch and takes effect together at Commit.
-        using var trans = adm.CreateBatch("E164SettingsUpdate");
+        using var trans = phoneSystem.CreateBatch("E164SettingsUpdate");
         if (settings.Enabled != null)
         {
-            adm.SetParameter(GenericUtilsNet.ParameterDefinitions.E164Enabled, settings.Enabled.Value, trans);
+            phoneSystem.SetParameter(GenericUtilsNet.ParameterDefinitions.E164Enabled, settings.Enabled.Value, trans);
         }
         if (settings.CountryCode != null)
         {
-            adm.SetParameter(GenericUtilsNet.ParameterDefinitions.CountryCode, settings.CountryCode, trans);
+            phoneSystem.SetParameter(GenericUtilsNet.ParameterDefinitions.CountryCode, settings.CountryCode, trans);
         }
         if (settings.CountryName != null)
         {
-            adm.SetParameter(GenericUtilsNet.ParameterDefinitions.CountryIndexName, settings.CountryName, trans);
+            phoneSystem.SetParameter(GenericUtilsNet.ParameterDefinitions.CountryIndexName, settings.CountryName, trans);
         }
         if (settings.RemoveCountryCode != null)
         {
-            adm.SetParameter(GenericUtilsNet.ParameterDefinitions.RemoveCountryCode, settings.RemoveCountryCode.Value, trans);
+            phoneSystem.SetParameter(GenericUtilsNet.ParameterDefinitions.RemoveCountryCode, settings.RemoveCountryCode.Value, trans);
         }
         if (settings.RemoveAreaCode != null)
         {
-            adm.SetParameter(GenericUtilsNet.ParameterDefinitions.RemoveAreaCode, settings.RemoveAreaCode.Value, trans);
+            phoneSystem.SetParameter(GenericUtilsNet.ParameterDefinitions.RemoveAreaCode, settings.RemoveAreaCode.Value, trans);
         }
         if (settings.AreaCode != null)
         {
-            adm.SetParameter(GenericUtilsNet.ParameterDefinitions.AreaCode, settings.AreaCode, trans);
+            phoneSystem.SetParameter(GenericUtilsNet.ParameterDefinitions.AreaCode, settings.AreaCode, trans);
         }
         if (settings.NationalCode != null)
         {
-            adm.SetParameter(GenericUtilsNet.ParameterDefinitions.NationalPrefix, settings.NationalCode, trans);
+            phoneSystem.SetParameter(GenericUtilsNet.ParameterDefinitions.NationalPrefix, settings.NationalCode, trans);
         }
         if (settings.Prefix != null)
         {
-            adm.SetParameter(GenericUtilsNet.ParameterDefinitions.Prefix, settings.Prefix, trans);
+            phoneSystem.SetParameter(GenericUtilsNet.ParameterDefinitions.Prefix, settings.Prefix, trans);
         }
         string[]? prevCodes = null;
         string[]? newCodes = null;
         if (settings.InternationalCode != null)
         {
             // Read before the commit, so it holds the list in force before this request.
-            prevCodes = adm.GetParameter(GenericUtilsNet.ParameterDefinitions.NotAllowedCountryCodes);
+            prevCodes = phoneSystem.GetParameter(GenericUtilsNet.ParameterDefinitions.NotAllowedCountryCodes);
             // The new not-allowed list is derived from the new international code by
             // ReplaceCountryExitCodes and is written in the same batch.
-            newCodes = adm.ReplaceCountryExitCodes(settings.InternationalCode);
-            adm.SetParameter(GenericUtilsNet.ParameterDefinitions.InternationalPrefix, settings.InternationalCode, trans);
-            adm.SetParameter(GenericUtilsNet.ParameterDefinitions.NotAllowedCountryCodes, newCodes, trans);
+            newCodes = phoneSystem.ReplaceCountryExitCodes(settings.InternationalCode);
+            phoneSystem.SetParameter(GenericUtilsNet.ParameterDefinitions.InternationalPrefix, settings.InternationalCode, trans);
+            phoneSystem.SetParameter(GenericUtilsNet.ParameterDefinitions.NotAllowedCountryCodes, newCodes, trans);
         }
         using var result = trans.Commit();
         // A non-empty Explanation stops the request: Problem answers with status 500 and the
@@ -133,12 +133,12 @@ public sealed class E164SettingsController : ODataController
         }
         // Audits the saved settings against the applied ones, which after a reset hold only
         // Enabled.
-        adn.AuditUpdate(CfgItemType.E164Params, null, savedSettings, settings);
+        audit.AuditUpdate(CfgItemType.E164Params, null, savedSettings, settings);
         // Both values stay null unless InternationalCode was supplied, so this second entry is
         // considered only for requests that set it.
         if (prevCodes != newCodes)
         {
-            adn.AuditUpdate(AuditGenericType.Parameter, GenericUtilsNet.ParameterDefinitions.NotAllowedCountryCodes.Name, prevCodes, newCodes);
+            audit.AuditUpdate(AuditGenericType.Parameter, GenericUtilsNet.ParameterDefinitions.NotAllowedCountryCodes.Name, prevCodes, newCodes);
         }
         return NoContent();
     }
@@ -151,15 +151,15 @@ public sealed class E164SettingsController : ODataController
     {
         return new()
         {
-            Enabled = adm.GetParameter(GenericUtilsNet.ParameterDefinitions.E164Enabled),
-            CountryCode = adm.GetParameter(GenericUtilsNet.ParameterDefinitions.CountryCode),
-            CountryName = adm.GetParameter(GenericUtilsNet.ParameterDefinitions.CountryIndexName),
-            RemoveCountryCode = adm.GetParameter(GenericUtilsNet.ParameterDefinitions.RemoveCountryCode),
-            RemoveAreaCode = adm.GetParameter(GenericUtilsNet.ParameterDefinitions.RemoveAreaCode),
-            AreaCode = adm.GetParameter(GenericUtilsNet.ParameterDefinitions.AreaCode),
-            NationalCode = adm.GetParameter(GenericUtilsNet.ParameterDefinitions.NationalPrefix),
-            InternationalCode = adm.GetParameter(GenericUtilsNet.ParameterDefinitions.InternationalPrefix),
-            Prefix = adm.GetParameter(GenericUtilsNet.ParameterDefinitions.Prefix)
+            Enabled = phoneSystem.GetParameter(GenericUtilsNet.ParameterDefinitions.E164Enabled),
+            CountryCode = phoneSystem.GetParameter(GenericUtilsNet.ParameterDefinitions.CountryCode),
+            CountryName = phoneSystem.GetParameter(GenericUtilsNet.ParameterDefinitions.CountryIndexName),
+            RemoveCountryCode = phoneSystem.GetParameter(GenericUtilsNet.ParameterDefinitions.RemoveCountryCode),
+            RemoveAreaCode = phoneSystem.GetParameter(GenericUtilsNet.ParameterDefinitions.RemoveAreaCode),
+            AreaCode = phoneSystem.GetParameter(GenericUtilsNet.ParameterDefinitions.AreaCode),
+            NationalCode = phoneSystem.GetParameter(GenericUtilsNet.ParameterDefinitions.NationalPrefix),
+            InternationalCode = phoneSystem.GetParameter(GenericUtilsNet.ParameterDefinitions.InternationalPrefix),
+            Prefix = phoneSystem.GetParameter(GenericUtilsNet.ParameterDefinitions.Prefix)
         };
     }
 }

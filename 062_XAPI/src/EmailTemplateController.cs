@@ -74,7 +74,7 @@ namespace XAPI
             new ("MAILTEMPLATE_VMQUOTA_REACHED", "Voicemail folder quota reached", false),
             new ("MAILTEMPLATE_CALLREC", "RecordingMail", false)
         ];
-        private IPhoneSystem ado;
+        private IPhoneSystem phoneSystem;
         /// <summary>
         /// Edits and resets are both audited under this one type.
         /// </summary>
@@ -82,7 +82,7 @@ namespace XAPI
 
         public EmailTemplateController(IPhoneSystem _phoneSystem)
         {
-            ado = _phoneSystem;
+            phoneSystem = _phoneSystem;
         }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace XAPI
             // and the content is then discarded, so the list carries no subject or body.
             return Ok(_allowedTemplatesInfo.Select(templateInfo =>
            {
-               MailTemplateFuncs.GetMailTemplate(ado, templateInfo.Path, out var isDefaultTemplate);
+               MailTemplateFuncs.GetMailTemplate(phoneSystem, templateInfo.Path, out var isDefaultTemplate);
                return new XEmailTemplate
                {
                    TemplatePath = templateInfo.Path,
@@ -155,7 +155,7 @@ namespace XAPI
             string newTemplateValue = stringwriter.ToString();
             // The comparison below is an exact string match, so any difference in whitespace or
             // escaping keeps a custom copy.
-            string defaultTemplateValue = ado.GetParameterValue(MailTemplateFuncs.GetDefaultTemplatePath(key));
+            string defaultTemplateValue = phoneSystem.GetParameterValue(MailTemplateFuncs.GetDefaultTemplatePath(key));
 
             //If the new and the default templates are equal remove the custom template
             // so XAPI will stop saving an outdated custom template and continue using it when the base template is updated.
@@ -166,7 +166,7 @@ namespace XAPI
             string parameterName = MailTemplateFuncs.GetCustomTemplatePath(key);
 
             // Overwrites any earlier custom value; the default parameter is never touched.
-            ado.SetParameter(parameterName, newTemplateValue);
+            phoneSystem.SetParameter(parameterName, newTemplateValue);
 
             Auditor.AuditUpdate(AuditType, template.Name, originTemplate, template);
 
@@ -183,7 +183,7 @@ namespace XAPI
 
             // Removing the custom parameter makes the default apply again. When Patch ends up
             // here, the change is audited as a delete, not an update.
-            ado.DeleteParameter(parameterName, null);
+            phoneSystem.DeleteParameter(parameterName, null);
 
             // GetTemplate runs after the deletion, so it reads the default template. If nothing
             // can be read, the parameter name is used as the label.
@@ -199,7 +199,7 @@ namespace XAPI
             if (templateInfo == null)
                 return null;
 
-            string xml = MailTemplateFuncs.GetMailTemplate(ado, template, out bool isDefaultTemplate);
+            string xml = MailTemplateFuncs.GetMailTemplate(phoneSystem, template, out bool isDefaultTemplate);
 
             if (string.IsNullOrEmpty(xml))
                 return null;

@@ -30,12 +30,12 @@ namespace XAPI
     [Authorize(Policy = "X.Admin")]
     public class EmergencyNotificationsSettingsController : ODataController
     {
-        private IPhoneSystem ado;
+        private IPhoneSystem phoneSystem;
         private ITenant _tenant;
 
         public EmergencyNotificationsSettingsController(IPhoneSystem _phoneSystem, ITenant _tenant)
         {
-            ado = _phoneSystem;
+            phoneSystem = _phoneSystem;
             this._tenant = _tenant;
         }
 
@@ -61,25 +61,25 @@ namespace XAPI
 
             // All writes below are grouped in this batch and take effect on Commit; the using
             // block disposes it on every return path.
-            using (var batch = ado.CreateBatch("EmergencyNotificationSettingsUpdate"))
+            using (var batch = phoneSystem.CreateBatch("EmergencyNotificationSettingsUpdate"))
             {
                 // A null prompt is stored as an empty string; otherwise the next block stores the
                 // given text.
                 if (origin.EmergencyPlayPrompt == null)
                 {
-                    CustomProperties.SetEmergencyPrompt(ado, "");
+                    CustomProperties.SetEmergencyPrompt(phoneSystem, "");
                 }
 
                 string emergencyPlayPromptString = origin.EmergencyPlayPrompt;
                 if (emergencyPlayPromptString != null)
                 {
-                    CustomProperties.SetEmergencyPrompt(ado, emergencyPlayPromptString);
+                    CustomProperties.SetEmergencyPrompt(phoneSystem, emergencyPlayPromptString);
                 }
 
                 // Sets the value of Emergency_Do_Not_Call_Extension param to empty if the corresponding field did not pass in Patch. 
                 if (origin.EmergencyDNPrompt == null)
                 {
-                    CustomProperties.SetEmergencyCallTo(ado, "");
+                    CustomProperties.SetEmergencyCallTo(phoneSystem, "");
                 }
 
                 XPeer emergencyDnPromptObj = origin.EmergencyDNPrompt;
@@ -95,25 +95,25 @@ namespace XAPI
                         DN emergencyDn = _tenant.GetPeerByNumber(emergencyDnPromptString);
 
                         if (emergencyDn != null)
-                            CustomProperties.SetEmergencyCallTo(ado, emergencyDnPromptString);
+                            CustomProperties.SetEmergencyCallTo(phoneSystem, emergencyDnPromptString);
                     }
                 }
 
                 // Unlike the other fields, chat recipients are written only when present; null
                 // leaves the stored setting as it is.
                 if (origin.ChatRecipients is { } chatRecipientsXValue)
-                    PhoneSystemExtension.SetProperty(ado, ParameterDefinitions.EmergencyChatRecipients, chatRecipientsXValue);
+                    PhoneSystemExtension.SetProperty(phoneSystem, ParameterDefinitions.EmergencyChatRecipients, chatRecipientsXValue);
 
                 // A null list is stored as an empty string, which clears the e-mail recipients.
                 if (origin.SpecifiedList == null)
                 {
-                    CustomProperties.SetEmergencyEmailAddresses(ado, "");
+                    CustomProperties.SetEmergencyEmailAddresses(phoneSystem, "");
                 }
 
                 string sendListEmailsString = origin.SpecifiedList;
                 if (sendListEmailsString != null)
                 {
-                    CustomProperties.SetEmergencyEmailAddresses(ado, sendListEmailsString);
+                    CustomProperties.SetEmergencyEmailAddresses(phoneSystem, sendListEmailsString);
                 }
 
                 using IOMTransactionResult result = batch.Commit();
@@ -132,11 +132,11 @@ namespace XAPI
 
         private XEmergencyNotificationsSettings GetSavedSettings()
         {
-            string emergencyCallTo = ado.GetEmergencyCallTo();
+            string emergencyCallTo = phoneSystem.GetEmergencyCallTo();
 
             // By default Emergency_Do_Not_Call_Extension param remains unchanged when a DN is deleted in Users & groups.
             // A check for an DN existence should be made when trying to return the value.
-            string emergencyPlayPrompt = ado.GetEmergencyPrompt();
+            string emergencyPlayPrompt = phoneSystem.GetEmergencyPrompt();
             XPeer extensionPlayEmergencyPrompt = null;
             // The stored number may name an extension that no longer exists. If the lookup fails,
             // EmergencyDNPrompt is returned as null even though a value is stored.
@@ -156,10 +156,10 @@ namespace XAPI
             }
             return new XEmergencyNotificationsSettings
             {
-                ChatRecipients = ToXAPI(CustomProperties.GetEmergencyChatRecipients(ado)),
+                ChatRecipients = ToXAPI(CustomProperties.GetEmergencyChatRecipients(phoneSystem)),
                 EmergencyDNPrompt = extensionPlayEmergencyPrompt,
                 EmergencyPlayPrompt = emergencyPlayPrompt,
-                SpecifiedList = CustomProperties.GetEmergencyEmailAddresses(ado)
+                SpecifiedList = CustomProperties.GetEmergencyEmailAddresses(phoneSystem)
             };
         }
 
