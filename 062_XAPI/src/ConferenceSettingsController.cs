@@ -367,10 +367,9 @@ namespace XAPI
                     {
                         mcuRequestStatus = string.Empty;
                     }
-                    string value2 = mcuRequestStatus;
                     // The property is set on the line and Save is called on it inside the using
                     // block, before the line is disposed.
-                    extLine.SetProperty(ParameterDefinitions.OnBoardMCURequest.Name, value2, PropertyType.String, string.Empty);
+                    extLine.SetProperty(ParameterDefinitions.OnBoardMCURequest.Name, mcuRequestStatus, PropertyType.String, string.Empty);
                     extLine.Save();
                     return NoContent();
                 }

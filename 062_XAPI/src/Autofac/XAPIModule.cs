@@ -347,7 +347,7 @@ public class XAPIModule : Module
 			// Autofac tags its root scope "root". Resolving here would create a tenant that lives
 			// as long as the container and is shared by every request, so this fails loudly
 			// instead.
-			if (((object)context.Resolve<ILifetimeScope>().Tag).ToString() == "root")
+			if (context.Resolve<ILifetimeScope>().Tag.ToString() == "root")
 			{
 				throw new Exception("Tenant should never be resolved in root scope");
 			}

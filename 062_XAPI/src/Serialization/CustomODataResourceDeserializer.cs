@@ -34,7 +34,7 @@ internal class CustomODataResourceDeserializer : ODataResourceDeserializer
             System.Reflection.PropertyInfo udpateableProps = deltaObj.GetType().GetProperty("UpdatableProperties");
             // The list is found by property name on the runtime type; if that property is absent
             // or is not an IList<string>, the delta is returned unchanged.
-            if (udpateableProps?.GetValue((object)entryDelta) is IList<string> updatableProps)
+            if (udpateableProps?.GetValue(entryDelta) is IList<string> updatableProps)
             {
                 foreach (IEdmNavigationProperty prop in structuredType.NavigationProperties())
                 {

@@ -482,7 +482,7 @@ public class ExtensionsImportExportService : IExtensionsImportExportService
                         // nothing is set. A conversion error, such as "abc" for an int property,
                         // throws and is caught below as this column's error.
                         ExtensionProps.TryGetValue(col.Parameter, out var pInfo);
-                        var value = (object)ConvertType(field, pInfo);
+                        var value = ConvertType(field, pInfo);
                         pInfo?.SetValue(ext, value, null);
                     }
                     else if (col.Type == ObjectType.Function)
