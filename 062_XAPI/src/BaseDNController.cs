@@ -58,7 +58,7 @@ namespace XAPI
             // Errors from number validation or allocation are recorded under the Number key. The
             // new record then goes through Saved, which treats a record whose ID is still zero as
             // a create.
-            if (delta.TryGetPropertyValue("Number", out var obj) && obj is string number)
+            if (delta.TryGetPropertyValue("Number", out var numberValue) && numberValue is string number)
             {
                 if (!numberService.TryValidate(numberStack, _type, number))
                 {

@@ -35,9 +35,9 @@ public static class ODataExtensions
         }
 
         // Database queries run asynchronously and can be cancelled through cancellationToken.
-        var list2 = await query.OfType<T>().ToListAsync(cancellationToken);
+        var rows = await query.OfType<T>().ToListAsync(cancellationToken);
         var count = xfeature.TotalCount;
 
-        return new PageResult<T>(list2, request.HttpContext.ODataFeature().NextLink, count);
+        return new PageResult<T>(rows, request.HttpContext.ODataFeature().NextLink, count);
     }
 }

@@ -34,7 +34,7 @@ internal static class SelectExpandQueryOptionExtension
         // Only PathSelectItem entries count, and only the first segment of each path is compared.
         // For example, $select=Name matches "Name".
         return selectExpand is null || selectExpand.SelectedItems.Any(item =>
-            item is PathSelectItem item1 && item1.SelectedPath.FirstSegment?.Identifier == propertyName);
+            item is PathSelectItem pathItem && pathItem.SelectedPath.FirstSegment?.Identifier == propertyName);
     }
 
     public static bool IsPropSelected(this SelectExpandQueryOption selectExpand, string propertyName)

@@ -202,7 +202,7 @@ namespace XAPI.Services
                 // Every task error is logged and collected; Finished then adds the backup's own
                 // Exceptions, and the last backup date is written only when the combined list is
                 // empty.
-                backup.Tasks.ForEach(x => x.Error += (_, ex1) => { _logger.LogError(ex1, "Error"); errors.Add(ex1); });
+                backup.Tasks.ForEach(x => x.Error += (_, taskException) => { _logger.LogError(taskException, "Error"); errors.Add(taskException); });
                 backup.Finished += (_, _) =>
                 {
                     _logger.LogInformation("Backup {BackupDescription} created", backupDescription);

@@ -106,9 +106,9 @@ namespace XAPI.Wizards
         /// </summary>
         public XCrmIntegration GetSelected()
         {
-            var obj = GetSelectedConfig();
+            var config = GetSelectedConfig();
 
-            return ToXAPI(obj);
+            return ToXAPI(config);
         }
 
         /// <summary>

@@ -228,7 +228,7 @@ public class EmergencyGeoLocationsService
 
             // A new row is created under the derived key when the trunk has none yet. All three
             // fields are overwritten either way, including with a null provider URI.
-            Statistics s = recordMap.TryGetValue(id, out Statistics? s1) ? s1 : phoneSystem.CreateStatistics(TRUNK_LOCATION_TABLE_NAME, id);
+            Statistics s = recordMap.TryGetValue(id, out Statistics? existing) ? existing : phoneSystem.CreateStatistics(TRUNK_LOCATION_TABLE_NAME, id);
 
             s[TRUNK_LOCATION_TRUNK_NUMBER] = trunk.Number;
             s[TRUNK_LOCATION_LOCATION_ID] = locationId;

@@ -51,8 +51,8 @@ namespace XAPI.Services.FirewallChecker
         {
             get
             {
-                int num = to - from + 1;
-                return striping != Striping.EVERY ? (num + 1) / 2 : num;
+                int count = to - from + 1;
+                return striping != Striping.EVERY ? (count + 1) / 2 : count;
             }
         }
     }

@@ -145,40 +145,40 @@ public class ExtensionsImportExportService : IExtensionsImportExportService
     /// </summary>
     private static PropertyInfo[] GetPublicProperties(Type type)
     {
-        BindingFlags properties = BindingFlags.Public | BindingFlags.FlattenHierarchy | BindingFlags.Instance;
+        BindingFlags bindingFlags = BindingFlags.Public | BindingFlags.FlattenHierarchy | BindingFlags.Instance;
         if (type.IsInterface)
         {
-            List<PropertyInfo> list = new List<PropertyInfo>();
-            List<Type> list2 = new List<Type>();
+            List<PropertyInfo> propertyInfos = new List<PropertyInfo>();
+            List<Type> visitedInterfaces = new List<Type>();
             Queue<Type> queue = new Queue<Type>();
-            // list2 holds visited interfaces, so a base reached through two paths is queued only
+            // visitedInterfaces holds visited interfaces, so a base reached through two paths is queued only
             // once.
-            list2.Add(type);
+            visitedInterfaces.Add(type);
             queue.Enqueue(type);
             while (queue.Count > 0)
             {
-                Type type2 = queue.Dequeue();
-                Type[] interfaces = type2.GetInterfaces();
-                foreach (Type type3 in interfaces)
+                Type currentInterface = queue.Dequeue();
+                Type[] interfaces = currentInterface.GetInterfaces();
+                foreach (Type baseInterface in interfaces)
                 {
-                    if (!list2.Contains(type3))
+                    if (!visitedInterfaces.Contains(baseInterface))
                     {
-                        list2.Add(type3);
-                        queue.Enqueue(type3);
+                        visitedInterfaces.Add(baseInterface);
+                        queue.Enqueue(baseInterface);
                     }
                 }
 
                 // Each dequeued interface's properties are inserted at the front, so
                 // base-interface properties end up before those of the interfaces derived from
                 // them.
-                IEnumerable<PropertyInfo> collection = type2.GetProperties(properties).Where((PropertyInfo x) => !list.Contains(x));
-                list.InsertRange(0, collection);
+                IEnumerable<PropertyInfo> collection = currentInterface.GetProperties(bindingFlags).Where((PropertyInfo x) => !propertyInfos.Contains(x));
+                propertyInfos.InsertRange(0, collection);
             }
 
-            return list.ToArray();
+            return propertyInfos.ToArray();
         }
 
-        return type.GetProperties(properties);
+        return type.GetProperties(bindingFlags);
     }
 
     /// <summary>
@@ -211,21 +211,21 @@ public class ExtensionsImportExportService : IExtensionsImportExportService
                     // An unknown Parameter name also yields an empty cell.
                     if (ExtensionProps.TryGetValue(col.Parameter, out PropertyInfo? propertyInfo))
                     {
-                        object? value2 = propertyInfo.GetValue(ext, null);
+                        object? propertyValue = propertyInfo.GetValue(ext, null);
                         // Enums are written as their integer value and booleans as "1" or "0";
                         // ConvertType reads both forms back on import.
-                        if (value2 is Enum)
+                        if (propertyValue is Enum)
                         {
-                            return ((int)value2).ToString();
+                            return ((int)propertyValue).ToString();
                         }
 
-                        if (value2 is bool)
+                        if (propertyValue is bool)
                         {
-                            return (!(bool)value2) ? "0" : "1";
+                            return (!(bool)propertyValue) ? "0" : "1";
                         }
 
                         // A null property value gives a null cell.
-                        return value2?.ToString();
+                        return propertyValue?.ToString();
                     }
                 }
                 else if (col.Type == ObjectType.Function && col.GetFunction != null)

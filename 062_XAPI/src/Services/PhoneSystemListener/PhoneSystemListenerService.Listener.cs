@@ -255,13 +255,13 @@ namespace XAPI.Services.PhoneSystemListener
 
 		private void Updated(NotificationEventArgs args)
 		{
-			if (handlers.TryGetValue(args.EntityName, out var value))
-				value[0](args);
+			if (handlers.TryGetValue(args.EntityName, out var actions))
+				actions[0](args);
 		}
 		private void Deleted(NotificationEventArgs args)
 		{
-			if (handlers.TryGetValue(args.EntityName, out var value))
-				value[1](args);
+			if (handlers.TryGetValue(args.EntityName, out var actions))
+				actions[1](args);
 		}
 	}
 }
