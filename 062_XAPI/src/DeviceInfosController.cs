@@ -82,26 +82,26 @@ namespace XAPI
         /// </summary>
         private XDeviceInfo ToXAPI(DeviceInfo dev)
         {
-            var dev2 = this.cfgNetworkDevicesProvider.GetDeviceForPNP(dev);
+            var device = this.cfgNetworkDevicesProvider.GetDeviceForPNP(dev);
             // A MAC that is not unique is treated as already in use, so Assigned is its negation,
             // and the assigned user is looked up only in that case and is otherwise null.
-            var isUnique = this.macAddressUniqueService.IsMACUnique(dev2.MacAddress);
+            var isUnique = this.macAddressUniqueService.IsMACUnique(device.MacAddress);
             return new XDeviceInfo
             {
                 Id = dev.ID,
-                ViaSBC = dev2.ViaSBC,
-                InterfaceLink = dev2.InterfaceLink,
-                TemplateName = dev2.TemplateInfo?.ActualFileName,
-                SbcName = dev2.SbcName,
-                Vendor = dev2.Vendor,
-                Model = dev2.Model,
-                FirmwareVersion = dev2.FirmwareVersion,
+                ViaSBC = device.ViaSBC,
+                InterfaceLink = device.InterfaceLink,
+                TemplateName = device.TemplateInfo?.ActualFileName,
+                SbcName = device.SbcName,
+                Vendor = device.Vendor,
+                Model = device.Model,
+                FirmwareVersion = device.FirmwareVersion,
                 DetectedAt = dev.DetectedAt,
-                MAC = dev2.MacAddress,
+                MAC = device.MacAddress,
                 NetworkAddress = dev.NetworkAddress,
                 Assigned = !isUnique,
-                AssignedUser = isUnique ? null : this.macAddressUniqueService.GetAssignedUser(dev2.MacAddress),
-                NetworkPath = dev2.Ip,
+                AssignedUser = isUnique ? null : this.macAddressUniqueService.GetAssignedUser(device.MacAddress),
+                NetworkPath = device.Ip,
                 Parameters = dev.Parameters,
                 UserAgent = dev.UserAgent,
             };

@@ -252,8 +252,8 @@ namespace XAPI
                     using var existingRules = phoneSystem.GetOutboundRules().GetDisposer();
                     // Next priority after the current highest, for example existing priorities 2
                     // and 5 give 6, or 0 when there are no rules.
-                    var value2 = existingRules.Length > 0 ? existingRules.Max(rule => rule.Priority) + 1 : 0;
-                    delta.TrySetPropertyValue(nameof(XOutboundRule.Priority), value2);
+                    var nextPriority = existingRules.Length > 0 ? existingRules.Max(rule => rule.Priority) + 1 : 0;
+                    delta.TrySetPropertyValue(nameof(XOutboundRule.Priority), nextPriority);
                 }
 
                 ConfigurationManagementModel.PhoneSystemExtension.UpdateEmergencyNumbers(phoneSystem);

@@ -116,20 +116,20 @@ public sealed class RemoteArchivingSettingsController(
             XRemoteArchivingSettings current = LoadSettings(false);
             LocationSettings model;
 
-            var update2 = update.Location;
-            if (update2 is not null)
+            var locationUpdate = update.Location;
+            if (locationUpdate is not null)
             {
-                var location = update2.Patch(current.Location);
+                var location = locationUpdate.Patch(current.Location);
                 ModelStack stack = new(ModelState, string.Empty);
 
                 // Only a LocalPath that differs from the stored one is rejected, so a client that
                 // echoes back the current value still passes.
-                if (update2.LocalPath is not null && _phoneSystem.IsHosted3CX())
+                if (locationUpdate.LocalPath is not null && _phoneSystem.IsHosted3CX())
                 {
                     // LocalPath cannot be changed on our cloud instances
-                    if (current.Location?.LocalPath != update2.LocalPath)
+                    if (current.Location?.LocalPath != locationUpdate.LocalPath)
                     {
-                        stack.AddModelError(nameof(update2.LocalPath), "WARNINGS.XAPI.INVALID");
+                        stack.AddModelError(nameof(locationUpdate.LocalPath), "WARNINGS.XAPI.INVALID");
                     }
                 }
 

@@ -986,9 +986,9 @@ namespace XAPI
             }
 
             using var batch = _phoneSystem.CreateBatch("MultiUserUpdate");
-            var ids2 = new List<int>();
+            var updatedIds = new List<int>();
             var extNames = new List<string>();
-            var myTemp = new ModelStack(ModelState);
+            var stack = new ModelStack(ModelState);
             // Snapshots of every user are taken before any change and keyed by ID, so each user's
             // update is built from its own original values.
             var originalUsersById = ToXAPIForMultiEdit(extensions).ToDictionary(m => m.Id.Value);
@@ -999,14 +999,14 @@ namespace XAPI
             {
                 // The merged model is written into the extension in memory; the ModelStack wraps
                 // ModelState, so the validity check below sees errors it added.
-                Writer.ToPhoneSystem(myTemp, ext, UserMultiEditUtilities.BuildMultiUpdateModel(originalUsersById[ext.ID], user, forwardingExceptions, ignoreForwardingExceptions));
+                Writer.ToPhoneSystem(stack, ext, UserMultiEditUtilities.BuildMultiUpdateModel(originalUsersById[ext.ID], user, forwardingExceptions, ignoreForwardingExceptions));
                 if (!ModelState.IsValid)
                 {
                     // The first invalid user stops the request before Commit, so nothing in the
                     // batch is committed.
                     return BadRequest(ModelState);
                 }
-                ids2.Add(ext.ID);
+                updatedIds.Add(ext.ID);
                 extNames.Add(ext.ToName());
                 batch.AppendUpdate(ext);
             }
@@ -1014,7 +1014,7 @@ namespace XAPI
             using var result = batch.Commit();
 
             // Cached models for every updated user are invalidated once the commit has run.
-            usersCache.RemoveFromCache(ids2);
+            usersCache.RemoveFromCache(updatedIds);
 
             // The audit lists names joined with ", " and records the edit model that was applied.
             _audit.AuditUpdate(AuditType, string.Join(", ", extNames), null, user);

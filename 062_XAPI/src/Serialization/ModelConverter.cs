@@ -70,12 +70,12 @@ internal class ModelConverter<OMType, XAPIType> : IModelConverter<OMType, XAPITy
         foreach (var (key, value) in _pbxToXapi)
         {
             (PropertyInfo, PropertyInfo) tuple = value;
-            object value2 = tuple.Item1.GetValue(src);
+            object apiValue = tuple.Item1.GetValue(src);
             // Null API values are skipped, so a property the client left null keeps the
             // destination's value; an int of zero is not null and is copied.
-            if (value2 != null && tuple.Item2.CanWrite)
+            if (apiValue != null && tuple.Item2.CanWrite)
             {
-                tuple.Item2.SetValue(dest, value2);
+                tuple.Item2.SetValue(dest, apiValue);
             }
         }
 

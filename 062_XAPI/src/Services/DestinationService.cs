@@ -79,16 +79,16 @@ namespace XAPI.Services
 
         public DestinationStruct ToPhoneSystem(ModelStack state, DN current, XDestination model)
         {
-            DN current1 = null;
+            DN peer = null;
             if (model.Number is { } number)
             {
                 // An empty number leaves no internal peer and adds no error, unlike an unknown
                 // number.
                 if (!string.IsNullOrEmpty(number))
                 {
-                    current1 = current.Number == number ? current : _tenant.GetPeerByNumber(number);
+                    peer = current.Number == number ? current : _tenant.GetPeerByNumber(number);
 
-                    if (current1 == null)
+                    if (peer == null)
                     {
                         state.AddModelError(nameof(XDestination.Number), "WARNINGS.XAPI.NOT_FOUND");
                     }
@@ -97,7 +97,7 @@ namespace XAPI.Services
 
             // A missing To defaults to NoneType; External is passed through as given, even when
             // null.
-            return new DestinationStruct(model.To ?? DestinationType.NoneType, current1, model.External);
+            return new DestinationStruct(model.To ?? DestinationType.NoneType, peer, model.External);
         }
 
         /// <summary>

@@ -180,8 +180,8 @@ namespace XAPI.Services
             Directory.CreateDirectory(directory);
             var filePath = Path.Combine(directory, file.FileName);
             using Stream stream = file.OpenReadStream();
-            using FileStream fileStream1 = IOFile.Create(filePath);
-            stream.CopyTo(fileStream1);
+            using FileStream greetingFile = IOFile.Create(filePath);
+            stream.CopyTo(greetingFile);
 
             return HttpStatusCode.NoContent;
         }

@@ -24,21 +24,21 @@ public class StringListAttribute : ValidationAttribute
 
     public override bool IsValid(object value)
     {
-        if (value is string[] array)
+        if (value is string[] items)
         {
-            if (array.Length > maxArrayLength)
+            if (items.Length > maxArrayLength)
             {
                 return false;
             }
 
             // Duplicates are found by comparing the set size with the array length,
             // case-sensitively: ["a","a"] gives 1 against 2 and fails.
-            if (array.ToImmutableHashSet().Count != array.Length)
+            if (items.ToImmutableHashSet().Count != items.Length)
             {
                 return false;
             }
 
-            foreach (string item in array)
+            foreach (string item in items)
             {
                 if (item == null || item.Length > maxStringLength || GenericValidators.SanitizePrintable().IsMatch(item))
                 {
