@@ -182,8 +182,7 @@ namespace XAPI
                 {
                     if (dnproperty != null)
                     {
-                        DNProperty? dnproperty2 = dnproperty;
-                        if (dnproperty2 != null && !string.IsNullOrEmpty(dnproperty2.Value))
+                        if (dnproperty != null && !string.IsNullOrEmpty(dnproperty.Value))
                         {
                             try
                             {
@@ -216,8 +215,7 @@ namespace XAPI
                 {
                     if (dnproperty != null)
                     {
-                        DNProperty? dnproperty2 = dnproperty;
-                        if (dnproperty2 != null && !string.IsNullOrEmpty(dnproperty2.Value))
+                        if (dnproperty != null && !string.IsNullOrEmpty(dnproperty.Value))
                         {
                             try
 						    {
@@ -271,8 +269,7 @@ namespace XAPI
                 {
                     if (dnproperty != null)
                     {
-                        DNProperty? dnproperty2 = dnproperty;
-                        if (dnproperty2 != null && !string.IsNullOrEmpty(dnproperty2.Value))
+                        if (dnproperty != null && !string.IsNullOrEmpty(dnproperty.Value))
                         {
                             try
                             {

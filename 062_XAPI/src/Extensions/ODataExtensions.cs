@@ -30,8 +30,7 @@ public static class ODataExtensions
             // Entity Framework Core's ToListAsync throws for sources that are not
             // async-enumerable.
             var list = query.OfType<T>().ToList();
-            var xfeature2 = request.HttpContext.ODataFeature();
-            return new PageResult<T>(list, request.HttpContext.ODataFeature().NextLink, xfeature2.TotalCount);
+            return new PageResult<T>(list, request.HttpContext.ODataFeature().NextLink, xfeature.TotalCount);
         }
 
         // Database queries run asynchronously and can be cancelled through cancellationToken.
