@@ -326,7 +326,7 @@ namespace McuRouter
         /// <summary>
         /// Without the NotEmpty rule, a stored 0 and a missing value both give 0.
         /// </summary>
-        public static int McuOnBoardConfiguration => ReadPbxConfig("WEBMEETING_ONBOARD", (int)0);
+        public static int McuOnBoardConfiguration => ReadPbxConfig("WEBMEETING_ONBOARD", 0);
 
         /// <summary>
         /// WEBMEETING_ONBOARD values: Manual (0) uses the router's media servers of the zone.

@@ -265,7 +265,7 @@ namespace McuRouter
                     p => new Participant(p)));
             
             // Remove participants not in newparticipants list
-            var removeparticipants = ((List<string>) Participants.Keys.ToList()).Except(newparticipants.Keys.ToList());
+            var removeparticipants = Participants.Keys.ToList().Except(newparticipants.Keys.ToList());
             // The keys were copied with ToList before Except, so removing entries here does not
             // disturb the enumeration. Example: current keys {a,b,c} and new keys {b,d}: a and c
             // are removed here, d is added below and b is updated in place.

@@ -55,7 +55,7 @@ namespace McuRouter
                     MyLog.Warn("ConverterData not found on StartReply");
                     // A converter with no cached entry is created with a null array before its
                     // version is set.
-                    md = new ConverterData(converter, (JArray)null);
+                    md = new ConverterData(converter, null);
                 }
                 md.Ts = DateTime.UtcNow;
                 md.Converter.SetVersion((string)jo["details"]["version"]);

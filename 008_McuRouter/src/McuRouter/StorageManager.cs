@@ -237,8 +237,7 @@ namespace McuRouter
             // Takes the first active entry. With no active storage, FirstOrDefault yields an empty
             // pair and the method returns null. LoadRemoteServicesAsync supplies at most one
             // storage host, so ordering does not matter with that data source.
-            Storage storage = (Storage)(await GetActiveDictionary()).FirstOrDefault().Value;
-            return storage;
+            return (Storage)(await GetActiveDictionary()).FirstOrDefault().Value;
         }
     }
 }
