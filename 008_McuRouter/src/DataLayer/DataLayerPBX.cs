@@ -194,7 +194,7 @@ namespace DataLayer
                 schedule.UrlSyntax = "v2";
                 // 6 is the value ConverterScheduleResetUnfinished treats as done, since only jobs
                 // below 6 are reset.
-                schedule.Status = 6; // COMPLETED
+                schedule.Status = (int)McuRouter.ConvSchedStat.Ended; // COMPLETED
                 await McuRouter.SM.ConverterSchedule.Set(sessionId, schedule);
             }
             else
@@ -249,7 +249,7 @@ namespace DataLayer
                 McuRouter.ConverterScheduleData schedule = await McuRouter.SM.ConverterSchedule.Get(sessionId);
                 // Status 6 is the only finished value used in this class, so any lower status,
                 // pending or assigned, qualifies for the reset.
-                if (schedule != null && schedule.Status < 6 && schedule.Converter == host)
+                if (schedule != null && schedule.Status < (int)McuRouter.ConvSchedStat.Ended && schedule.Converter == host)
                 {
                     schedule.Status = 0; // PENDING
                     // MinValue matches what ConverterScheduleAdd starts with, so by its timestamps
