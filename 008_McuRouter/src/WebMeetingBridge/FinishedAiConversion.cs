@@ -43,7 +43,7 @@ namespace WebMeetingBridge
                 }
 
                 var transcription = "";
-                var s = "";
+                var summaryText = "";
                 var sentimentText = "";
                 int? sentimentScore = null;
                 try
@@ -71,7 +71,7 @@ namespace WebMeetingBridge
                 {
                     if (!string.IsNullOrEmpty(summary))
                     {
-                        s = (string)JObject.Parse(summary)["summary"]!;
+                        summaryText = (string)JObject.Parse(summary)["summary"]!;
                     }
                 }
                 catch
@@ -83,11 +83,11 @@ namespace WebMeetingBridge
                 {
                     if (!string.IsNullOrEmpty(sentiment))
                     {
-                        var o1 = JObject.Parse(sentiment);
+                        var sentimentJson = JObject.Parse(sentiment);
                         // The text is assigned before the score is cast, so a score that cannot
                         // become an int leaves the text set and the score null.
-                        sentimentText = (string)o1["sentimenttext"]!;
-                        sentimentScore = (int)o1["sentimentscore"]!;
+                        sentimentText = (string)sentimentJson["sentimenttext"]!;
+                        sentimentScore = (int)sentimentJson["sentimentscore"]!;
                     }
                 }
                 catch
@@ -103,7 +103,7 @@ namespace WebMeetingBridge
                         Success = true,
                         Id = callId,
                         Transcription = transcription,
-                        Summary = s,
+                        Summary = summaryText,
                         SentimentText = sentimentText,
                         SentimentScore = sentimentScore
                     };

@@ -116,10 +116,10 @@ namespace WebMeetingBridge
                                 {
                                     foreach (Newtonsoft.Json.Linq.JObject item in (Newtonsoft.Json.Linq.JArray)s)
                                     {
-                                        var d1 = (DateTime)item["join"];
+                                        var joinTime = (DateTime)item["join"];
 
-                                        csvContent += CMUtils.DateTimeToMySql(d1.ToLocalTime()) + ","
-                                            + CMUtils.DateTimeToMySql(d1.ToLocalTime().AddSeconds((double)item["duration"])) + ","
+                                        csvContent += CMUtils.DateTimeToMySql(joinTime.ToLocalTime()) + ","
+                                            + CMUtils.DateTimeToMySql(joinTime.ToLocalTime().AddSeconds((double)item["duration"])) + ","
                                             + item["duration"]?.ToString() + ","
                                             + q
                                             + ((string)item["name"])?.Replace('\"', '`')

@@ -251,8 +251,8 @@ public class WmController : Controller
                 hreq.Content = content;
 
 				// Logging only, don't touch content after this
-				var s1 = await content.ReadAsStringAsync();
-				MyLog.Debug("SendJsonHttpRequest: " + s1);
+				var postedText = await content.ReadAsStringAsync();
+				MyLog.Debug("SendJsonHttpRequest: " + postedText);
 			}
 
             // The timeout applies only to this request; the passed client's own timeout is left
