@@ -27,8 +27,7 @@ namespace MyPhone.Notifications
         /// </summary>
         public override string ToString()
         {
-            string str = $"RequestGetExtensions: Type={Type}";
-            return str;
+            return $"RequestGetExtensions: Type={Type}";
         }
     }
 }
