@@ -51,7 +51,7 @@ namespace MyPhone.Notifications
         private string _DeviceContact;
 
         [ProtoMember(3, IsRequired = false, Name = "DeviceContact", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public string DeviceContact
         {
             get
@@ -67,7 +67,7 @@ namespace MyPhone.Notifications
         private bool? _EnableCallControl;
 
         [ProtoMember(4, IsRequired = false, Name = "EnableCallControl", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public bool? EnableCallControl
         {
             get

@@ -19,7 +19,7 @@ namespace MyPhone.Notifications
         /// empty message. Whether that message is acceptable is decided on the receiving side.
         /// </summary>
         [ProtoMember(1, IsRequired = false, Name = "method", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public string method
         {
             get
@@ -35,7 +35,7 @@ namespace MyPhone.Notifications
         private string _member;
 
         [ProtoMember(2, IsRequired = false, Name = "member", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public string member
         {
             get
@@ -51,7 +51,7 @@ namespace MyPhone.Notifications
         private string _mute;
 
         [ProtoMember(3, IsRequired = false, Name = "mute", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public string mute
         {
             get
@@ -67,7 +67,7 @@ namespace MyPhone.Notifications
         private string _hold;
 
         [ProtoMember(4, IsRequired = false, Name = "hold", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public string hold
         {
             get
@@ -87,7 +87,7 @@ namespace MyPhone.Notifications
         /// message from the ConferencePIN member of the join request.
         /// </summary>
         [ProtoMember(5, IsRequired = false, Name = "pin", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public string pin
         {
             get

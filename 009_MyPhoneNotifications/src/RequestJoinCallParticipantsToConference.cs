@@ -50,7 +50,7 @@ namespace MyPhone.Notifications
         /// The PIN is a string, so leading zeros are preserved exactly as given.
         /// </summary>
         [ProtoMember(3, IsRequired = false, Name = "ConferencePIN", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public string ConferencePIN
         {
             get
@@ -69,7 +69,7 @@ namespace MyPhone.Notifications
         /// same.
         /// </summary>
         [ProtoMember(4, IsRequired = false, Name = "Participants", DataFormat = DataFormat.TwosComplement)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public OptConnectParticipant? Participants
         {
             get

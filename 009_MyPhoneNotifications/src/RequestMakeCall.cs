@@ -34,7 +34,7 @@ namespace MyPhone.Notifications
         private bool? _UseIntercomToSource;
 
         [ProtoMember(2, IsRequired = false, Name = "UseIntercomToSource", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public bool? UseIntercomToSource
         {
             get
@@ -50,7 +50,7 @@ namespace MyPhone.Notifications
         private string _DeviceID;
 
         [ProtoMember(3, IsRequired = false, Name = "DeviceID", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public string DeviceID
         {
             get
@@ -66,7 +66,7 @@ namespace MyPhone.Notifications
         private bool? _EnableCallControl;
 
         [ProtoMember(4, IsRequired = false, Name = "EnableCallControl", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public bool? EnableCallControl
         {
             get

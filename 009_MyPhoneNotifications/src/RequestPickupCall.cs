@@ -36,7 +36,7 @@ namespace MyPhone.Notifications
         /// either side has to handle that third state.
         /// </summary>
         [ProtoMember(2, IsRequired = false, Name = "IsLocal", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public bool? IsLocal
         {
             get
@@ -50,7 +50,7 @@ namespace MyPhone.Notifications
         }
 
         [ProtoMember(3, IsRequired = false, Name = "DeviceID", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public string DeviceID
         {
             get
@@ -69,7 +69,7 @@ namespace MyPhone.Notifications
         /// Tag 4 is EnableCallControl here, as it is in the barge-in and make-call requests.
         /// </summary>
         [ProtoMember(4, IsRequired = false, Name = "EnableCallControl", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public bool? EnableCallControl
         {
             get

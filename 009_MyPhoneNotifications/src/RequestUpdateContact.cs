@@ -50,7 +50,7 @@ namespace MyPhone.Notifications
         /// 2,000 needs two varint bytes.
         /// </summary>
         [ProtoMember(3, IsRequired = false, Name = "ImageContent", DataFormat = DataFormat.Default)]
-        [DefaultValue((string)null)]
+        [DefaultValue(null)]
         public byte[] ImageContent
         {
             get
