@@ -243,11 +243,11 @@ public static partial class CMUtils
     {
         if (string.IsNullOrEmpty(email))
             return "*";
-        var x = email.Split('@');
-        if (x.Length < 2)
+        var emailParts = email.Split('@');
+        if (emailParts.Length < 2)
             return "***";
-        var z = x[1].Split('.');
-        return (x[0] + "**").Substring(0, 2) + "**@" + (z[0] + "**").Substring(0,2) + "**." + z[z.Length-1];
+        var domainParts = emailParts[1].Split('.');
+        return (emailParts[0] + "**").Substring(0, 2) + "**@" + (domainParts[0] + "**").Substring(0,2) + "**." + domainParts[domainParts.Length-1];
     }
     
     public static string GenerateUploadDirectory(string portalFqdn, SaltString? portalSalt, string meetingId = "", SaltString? meetingSalt = null, string sessionId = "", SaltString? sessionSalt = null)

@@ -86,9 +86,9 @@ namespace McuRouter
             {
                 // Drops everything from the first slash: '1.2.3/beta' gives '1.2.3', and text that
                 // Version cannot parse gives an empty string.
-                var vntv = (v + "/").Split('/')[0];
-                var vnt = new Version(vntv);
-                return vnt.ToString();
+                var versionText = (v + "/").Split('/')[0];
+                var version = new Version(versionText);
+                return version.ToString();
             }
             catch (Exception)
             {
