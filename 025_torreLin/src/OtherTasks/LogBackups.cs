@@ -223,14 +223,14 @@ internal class LogBackups : IHostedService
 					_deleted = true;
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				logger.LogInformation(ex2, "Can not delete folder {FolderName}", di.FullName);
+				logger.LogInformation(ex, "Can not delete folder {FolderName}", di.FullName);
 			}
 		}
-		catch (Exception ex3)
+		catch (Exception ex)
 		{
-			logger.LogInformation(ex3, "Can not delete folder {FolderName}", di.FullName);
+			logger.LogInformation(ex, "Can not delete folder {FolderName}", di.FullName);
 		}
 	}
 
@@ -282,12 +282,12 @@ internal class LogBackups : IHostedService
 		{
 			// The global backup folder is three levels above LogFolder, under Data/Logs/Backup,
 			// and the method does nothing when that folder is absent.
-			string text = Path.Combine(Path.GetFullPath(Path.Combine(LogFolder, "..", "..", "..")), "Data", "Logs", "Backup");
-			if (!Directory.Exists(text))
+			string globalBackupFolder = Path.Combine(Path.GetFullPath(Path.Combine(LogFolder, "..", "..", "..")), "Data", "Logs", "Backup");
+			if (!Directory.Exists(globalBackupFolder))
 			{
 				return;
 			}
-			DirectoryInfo directoryInfo = new DirectoryInfo(text);
+			DirectoryInfo directoryInfo = new DirectoryInfo(globalBackupFolder);
 			if (!IsEnabled())
 			{
 				// With backups disabled, every subfolder is removed whatever its name.
@@ -299,31 +299,31 @@ internal class LogBackups : IHostedService
 			}
 			else
 			{
-				int num = KeepDays();
-				if (num < 0)
+				int keepDays = KeepDays();
+				if (keepDays < 0)
 				{
 					logger.LogInformation("Cleaning old global logs task is disabled");
 					return;
 				}
 				logger.LogInformation("Cleaning old global logs task has been started...");
 				DateTime now = DateTime.Now;
-				TimeSpan value = TimeSpan.FromDays(num);
+				TimeSpan value = TimeSpan.FromDays(keepDays);
 				DateTime dateTime = now - value;
 				// The cutoff is the date KeepDays ago, written as yyyyMMdd and read as an integer,
 				// so folder names compare in date order. With KeepDays 3, the folder for exactly
 				// three days ago is kept because the test below is strict.
 				int minValue = int.Parse(dateTime.ToString("yyyyMMdd"));
-				DirectoryInfo[] array = directoryInfo.GetDirectories("????????").OrderBy((DirectoryInfo x) => x.Name).ToArray();
-				foreach (DirectoryInfo directoryInfo2 in array)
+				DirectoryInfo[] dayFolders = directoryInfo.GetDirectories("????????").OrderBy((DirectoryInfo x) => x.Name).ToArray();
+				foreach (DirectoryInfo dayFolder in dayFolders)
 				{
 					// Names that don't parse as integers are logged and left in place.
-					if (!int.TryParse(directoryInfo2.Name, out var result))
+					if (!int.TryParse(dayFolder.Name, out var result))
 					{
-						logger.LogInformation("{FolderName} directory was skipped.", directoryInfo2.Name);
+						logger.LogInformation("{FolderName} directory was skipped.", dayFolder.Name);
 					}
 					else if (result < minValue)
 					{
-						SafeRemoveDir(directoryInfo2);
+						SafeRemoveDir(dayFolder);
 					}
 				}
 				logger.LogInformation("Cleaning old global logs task has been finished");
@@ -341,112 +341,112 @@ internal class LogBackups : IHostedService
 		{
 			// Records whether anything was removed or moved this run; it decides whether the
 			// nothing-to-backup message is logged below.
-			bool flag = false;
+			bool cleaned = false;
 			DateTime dateTime = DateTime.Now - new TimeSpan(KeepDays(), 0, 0, 0);
 			int minValue = int.Parse(dateTime.ToString("yyyyMMdd"));
-			bool flag2 = IsEnabled();
-			if (!flag2)
+			bool keepBackups = IsEnabled();
+			if (!keepBackups)
 			{
-				flag = true;
+				cleaned = true;
 				SafeRemoveDir(new DirectoryInfo(BackupFolder));
 			}
 			else
 			{
 				DirectoryInfo directoryInfo = new DirectoryInfo(BackupFolder);
-				DirectoryInfo[] array = (from x in directoryInfo.GetDirectories("????????")
+				DirectoryInfo[] dayFolders = (from x in directoryInfo.GetDirectories("????????")
 					orderby x.Name
 					select x).ToArray();
-				foreach (DirectoryInfo directoryInfo2 in array)
+				foreach (DirectoryInfo dayFolder in dayFolders)
 				{
-					if (!int.TryParse(directoryInfo2.Name, out var result))
+					if (!int.TryParse(dayFolder.Name, out var result))
 					{
-						logger.LogInformation("{FolderName} directory was skipped.", directoryInfo2.Name);
+						logger.LogInformation("{FolderName} directory was skipped.", dayFolder.Name);
 					}
 					else if (result < minValue)
 					{
-						flag = true;
-						SafeRemoveDir(directoryInfo2);
+						cleaned = true;
+						SafeRemoveDir(dayFolder);
 					}
 				}
 			}
-			DirectoryInfo directoryInfo3 = new DirectoryInfo(LogFolder);
+			DirectoryInfo logDirectory = new DirectoryInfo(LogFolder);
 			// Name order is used as age order: the first entries are the ones deleted or moved
 			// below.
-			List<FileInfo> list = (from x in directoryInfo3.GetFiles("BRIVOLIAPhoneSystem-*.blrec")
+			List<FileInfo> binLogs = (from x in logDirectory.GetFiles("BRIVOLIAPhoneSystem-*.blrec")
 				orderby x.Name
 				select x).ToList();
-			if (list.Count == 0)
+			if (binLogs.Count == 0)
 			{
 				logger.LogWarning("blrec files not found. PBX is stopped?");
 				return;
 			}
 			// Counts files still in the log folder. It drops on every delete attempt, including
 			// failed ones, but not on moves.
-			int num = list.Count;
-			int num2 = MaxBinLogFiles();
-			logger.LogInformation("{Count} blrec file(s) was found", num);
-			List<FileInfo> list2 = new List<FileInfo>();
-			if (!flag2)
+			int filesLeft = binLogs.Count;
+			int maxFiles = MaxBinLogFiles();
+			logger.LogInformation("{Count} blrec file(s) was found", filesLeft);
+			List<FileInfo> failedDeletes = new List<FileInfo>();
+			if (!keepBackups)
 			{
 				// With backups disabled, only the last MaxBinLogFiles by name stay. With 5 files
-				// and a limit of 2, the first 3 are deleted, and any that fail go into list2 for a
+				// and a limit of 2, the first 3 are deleted, and any that fail go into failedDeletes for a
 				// retry.
-				for (int j = 0; j < list.Count - num2; j++)
+				for (int j = 0; j < binLogs.Count - maxFiles; j++)
 				{
-					flag = true;
-					if (!SafeRemoveFile(list[j]))
+					cleaned = true;
+					if (!SafeRemoveFile(binLogs[j]))
 					{
-						list2.Add(list[j]);
+						failedDeletes.Add(binLogs[j]);
 					}
-					num--;
+					filesLeft--;
 				}
 			}
 			else
 			{
-				// Iterates over a copy because matching files are removed from list inside the
+				// Iterates over a copy because matching files are removed from binLogs inside the
 				// loop.
-				FileInfo[] array2 = list.ToArray();
-				foreach (FileInfo fileInfo in array2)
+				FileInfo[] binLogsCopy = binLogs.ToArray();
+				foreach (FileInfo fileInfo in binLogsCopy)
 				{
 					// The eight characters from index 15 of the name are read as a yyyyMMdd value.
-					// Files older than the cutoff are deleted and dropped from list, so the move
+					// Files older than the cutoff are deleted and dropped from binLogs, so the move
 					// loop sees only the rest.
 					if (int.TryParse(fileInfo.Name.AsSpan(15, 8), out var dateValue) && dateValue < minValue)
 					{
-						flag = true;
+						cleaned = true;
 						if (!SafeRemoveFile(fileInfo))
 						{
-							list2.Add(fileInfo);
+							failedDeletes.Add(fileInfo);
 						}
-						list.Remove(fileInfo);
-						num--;
+						binLogs.Remove(fileInfo);
+						filesLeft--;
 					}
 				}
 				// Of the files left, all but the last MaxBinLogFiles are moved into a Backup
 				// subfolder named after their date part. With 4 left and a limit of 2, the first 2
 				// are moved.
-				for (int k = 0; k < list.Count - num2; k++)
+				for (int k = 0; k < binLogs.Count - maxFiles; k++)
 				{
-					string dirName = list[k].Name.Substring(15, 8);
+					string dirName = binLogs[k].Name.Substring(15, 8);
 					string dest = Path.Combine(BackupFolder, dirName);
-					SafeMoveFile(list[k], dest);
-					flag = true;
+					SafeMoveFile(binLogs[k], dest);
+					cleaned = true;
 				}
 			}
-			if (!flag)
+			if (!cleaned)
 			{
 				logger.LogInformation("There is nothing to backup (no logs for move/delete).");
 				return;
 			}
 			// If every delete succeeded and files remain, the phone system isn't asked to purge.
 			// It is asked when all files were deleted or when some couldn't be.
-			if (list2.Count == 0 && num != 0)
+			if (failedDeletes.Count == 0 && filesLeft != 0)
 			{
 				return;
 			}
 			logger.LogInformation("Setting PURGE_BINARY_LOG to 1");
 			_phoneSystem.SetParameter("PURGE_BINARY_LOG", "1");
-			if (list2.Count == 0)
+			if (failedDeletes.Count == 0)
 			{
 				return;
 			}
@@ -461,7 +461,7 @@ internal class LogBackups : IHostedService
 				}
 				Thread.Sleep(1000);
 			}
-			foreach (FileInfo fi in list2)
+			foreach (FileInfo fi in failedDeletes)
 			{
 				SafeRemoveFile(fi);
 			}
