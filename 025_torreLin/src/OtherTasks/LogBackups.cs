@@ -61,7 +61,7 @@ internal class LogBackups : IHostedService
 	{
 		// Only "1" or a case-insensitive "true" enables keeping backups; a missing parameter
 		// becomes an empty string and so counts as disabled.
-		string parameterValue = _phoneSystem.GetParameterValue("MAINTENANCE_KEEP_LOGS") ?? "";
+		string parameterValue = _phoneSystem.GetParameterValue(KeepBackupLogs) ?? "";
 		return parameterValue.Equals("1") || parameterValue.Equals("true", StringComparison.OrdinalIgnoreCase);
 	}
 
@@ -69,7 +69,7 @@ internal class LogBackups : IHostedService
 	{
 		// A missing or non-numeric value gives 3 days, and numeric values are raised to at least
 		// 1, so "0" and "-5" both give 1.
-		if (!int.TryParse(_phoneSystem.GetParameterValue("MAINTENANCE_KEEP_DAYS"), out var result))
+		if (!int.TryParse(_phoneSystem.GetParameterValue(KeepLogsDays), out var result))
 		{
 			return 3;
 		}
@@ -79,7 +79,7 @@ internal class LogBackups : IHostedService
 	private int MaxBinLogFiles()
 	{
 		// Defaults to 2 files when the value can't be parsed, and never goes below 1.
-		if (!int.TryParse(_phoneSystem.GetParameterValue("MAINTENANCE_CMBINLOG_MAXFILES"), out var result))
+		if (!int.TryParse(_phoneSystem.GetParameterValue(BinLogsMaxFiles), out var result))
 		{
 			return 2;
 		}
@@ -92,7 +92,7 @@ internal class LogBackups : IHostedService
 		{
 			// Value is in minutes and defaults to 60 when the parameter is missing or not a
 			// number.
-			if (!int.TryParse(_phoneSystem.GetParameterValue("MAINTENANCE_CHECK_INTERVAL"), out var result))
+			if (!int.TryParse(_phoneSystem.GetParameterValue(LogCheckInterval), out var result))
 			{
 				return 60;
 			}
@@ -123,7 +123,7 @@ internal class LogBackups : IHostedService
 		// Only a change to the check interval restarts the task, and the stop is waited on
 		// synchronously before the restart. Other settings need no action because each run reads
 		// them again.
-		if ((args.ConfObject as Parameter).Name == "MAINTENANCE_CHECK_INTERVAL")
+		if ((args.ConfObject as Parameter).Name == LogCheckInterval)
 		{
 			_task.Stop().Wait();
 			_task.StartNow();
