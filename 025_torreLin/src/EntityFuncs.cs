@@ -46,7 +46,7 @@ public sealed class EntityFuncs : IDisposable
     /// <summary>
     /// Note: It seems that chat data are erased manually, not through trigger.
     /// </summary>
-    public async Task EraseChatAndCallHistory(DN obj)
+    public async Task EraseChatAndCallHistory(DN dn)
     {
         // Outside multi-company mode the method returns at once without touching the database.
         if (_phoneSystem.IsMultiCompanyMode())
@@ -68,7 +68,7 @@ public sealed class EntityFuncs : IDisposable
                 // in between.
                 await _semaphore.WaitAsync();
 
-                LoggerNet.Log.Trace("Delete call history data (cl_* tables) for {0}", obj.Number);
+                LoggerNet.Log.Trace("Delete call history data (cl_* tables) for {0}", dn.Number);
                 // The statements run in sequence on one connection with no transaction: if one
                 // fails, the deletes before it stay done, the later ones are skipped, and the
                 // exception is only logged, so the caller's task still completes normally.
@@ -77,62 +77,62 @@ public sealed class EntityFuncs : IDisposable
                     await using (var command = conn.CreateCommand())
                     {
                         command.CommandText = cmdDelClCallHistory;
-                        command.Parameters.AddWithValue("num", obj.Number);
+                        command.Parameters.AddWithValue("num", dn.Number);
                         // Zero disables the command timeout, so a slow delete over a long history
                         // waits as long as the database needs instead of failing.
                         command.CommandTimeout = 0;
                         await command.ExecuteNonQueryAsync();
                     }
 
-                    LoggerNet.Log.Trace("Delete call history data (myphone_callhistory* table) for {0}", obj.Number);
+                    LoggerNet.Log.Trace("Delete call history data (myphone_callhistory* table) for {0}", dn.Number);
                     await using (var command = conn.CreateCommand())
                     {
                         command.CommandText = cmdDelMyPhoneCallHistory;
-                        command.Parameters.AddWithValue("num", obj.Number);
+                        command.Parameters.AddWithValue("num", dn.Number);
                         command.CommandTimeout = 0;
                         await command.ExecuteNonQueryAsync();
                     }
 
                     // Chat history is removed only for ring groups and queues; other entity types
                     // stop after the two call-history deletes.
-                    if (obj is RingGroup || obj is Queue)
+                    if (dn is RingGroup || dn is Queue)
                     {
-                        LoggerNet.Log.Trace("Delete chat history data (chat_* tables) for {0}", obj.Number);
+                        LoggerNet.Log.Trace("Delete chat history data (chat_* tables) for {0}", dn.Number);
                         await using (var command = conn.CreateCommand())
                         {
                             command.CommandText = cmdDelChatHistory;
-                            command.Parameters.AddWithValue("num", obj.Number);
+                            command.Parameters.AddWithValue("num", dn.Number);
                             command.CommandTimeout = 0;
                             await command.ExecuteNonQueryAsync();
                         }
 
                         // The three call-centre tables are keyed by queue number, so they are
                         // cleared only for queues.
-                        if (obj is Queue)
+                        if (dn is Queue)
                         {
-                            LoggerNet.Log.Trace("Delete callcent_queuecalls data for {0}", obj.Number);
+                            LoggerNet.Log.Trace("Delete callcent_queuecalls data for {0}", dn.Number);
                             await using (var command = conn.CreateCommand())
                             {
                                 command.CommandText = cmdDelCallCentQueueCalls;
-                                command.Parameters.AddWithValue("num", obj.Number);
+                                command.Parameters.AddWithValue("num", dn.Number);
                                 command.CommandTimeout = 0;
                                 await command.ExecuteNonQueryAsync();
                             }
 
-                            LoggerNet.Log.Trace("Delete callcent_ag_dropped_calls data for {0}", obj.Number);
+                            LoggerNet.Log.Trace("Delete callcent_ag_dropped_calls data for {0}", dn.Number);
                             await using (var command = conn.CreateCommand())
                             {
                                 command.CommandText = cmdDelCallCentAgDroppedCalls;
-                                command.Parameters.AddWithValue("num", obj.Number);
+                                command.Parameters.AddWithValue("num", dn.Number);
                                 command.CommandTimeout = 0;
                                 await command.ExecuteNonQueryAsync();
                             }
 
-                            LoggerNet.Log.Trace("Delete callcent_ag_queuestatus data for {0}", obj.Number);
+                            LoggerNet.Log.Trace("Delete callcent_ag_queuestatus data for {0}", dn.Number);
                             await using (var command = conn.CreateCommand())
                             {
                                 command.CommandText = cmdDelCallCentAgQueueStatus;
-                                command.Parameters.AddWithValue("num", obj.Number);
+                                command.Parameters.AddWithValue("num", dn.Number);
                                 command.CommandTimeout = 0;
                                 await command.ExecuteNonQueryAsync();
                             }

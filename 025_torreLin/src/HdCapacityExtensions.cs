@@ -11,14 +11,14 @@ namespace _torreLin
     {
         internal static void UpdateGlobalParam(this IPhoneSystem phoneSystem, string name)
         {
-            var strVal0 = phoneSystem.GetParameterValue("HD_" + name);
-            if (strVal0 == null)
+            var hdValue = phoneSystem.GetParameterValue("HD_" + name);
+            if (hdValue == null)
             {
-                strVal0 = "0";
+                hdValue = "0";
             }
 
-            var strVal1 = phoneSystem.GetParameterValue("QUOTA_" + name) ?? "0";
-            var hdState = strVal0 == "1" || strVal1 == "1";
+            var quotaValue = phoneSystem.GetParameterValue("QUOTA_" + name) ?? "0";
+            var hdState = hdValue == "1" || quotaValue == "1";
 
             var currentState = phoneSystem.GetParameterValue(name) == "1";
             if (hdState == currentState)

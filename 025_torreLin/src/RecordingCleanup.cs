@@ -46,9 +46,9 @@ internal class RecordingCleanup(SOLLAVEX.Configuration.IPhoneSystem phoneSystem,
         // loading. TryAdd keeps an entry if an event has already stored a newer one.
         objectModelManager.StatisticsChanged += StatisticsChanged;
         using var stats = phoneSystem.InitializeStatistics("S_RECORDINGDATA").GetDisposer(stat => stat["state"] != "empty");
-        foreach (var obj in stats)
+        foreach (var stat in stats)
         {
-            RecordingData.TryAdd(obj.GetName(), (Statistics)obj.Clone());
+            RecordingData.TryAdd(stat.GetName(), (Statistics)stat.Clone());
         }
     }
 
@@ -56,9 +56,9 @@ internal class RecordingCleanup(SOLLAVEX.Configuration.IPhoneSystem phoneSystem,
     {
         objectModelManager.StatisticsChanged -= StatisticsChanged;
         var values = RecordingData.Values;
-        foreach (var obj in values)
+        foreach (var stat in values)
         {
-            obj.Dispose();
+            stat.Dispose();
         }
     }
 

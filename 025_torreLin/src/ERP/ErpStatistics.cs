@@ -374,8 +374,8 @@ internal class ErpStatistics
                     // prefixes XML attributes with "@", and removing every "@" makes them plain
                     // property names. This also removes "@" from values.
                     string conv = JsonConvert.SerializeXNode(SafeXDocument.Parse(sc).Root.SelectSingleNode("UpdatesPbx")).Replace("@", "");
-                    JToken? tk2 = JObject.Parse(conv);
-                    toSend["AutoUpdate"] = tk2;
+                    JToken? autoUpdate = JObject.Parse(conv);
+                    toSend["AutoUpdate"] = autoUpdate;
                 }
 
                 toSend["TeamsEnabled"] = phoneSystem.GetParameterValue("TEAMS_ENABLED") == "1";
@@ -545,15 +545,15 @@ internal class ErpStatistics
                                 }
                             }
 
-                            if (!dc.TryGetValue(val, out NameVsCount? stats2))
+                            if (!dc.TryGetValue(val, out NameVsCount? counter))
                             {
-                                stats2 = new NameVsCount { Name = val, Count = 0 };
-                                dc[val] = stats2;
+                                counter = new NameVsCount { Name = val, Count = 0 };
+                                dc[val] = counter;
                             }
 
-                            // NameVsCount is a reference type here, so incrementing stats2 updates
+                            // NameVsCount is a reference type here, so incrementing counter updates
                             // the entry stored in the dictionary.
-                            stats2.Count++;
+                            counter.Count++;
                         }
                         catch (Exception ex)
                         {

@@ -162,7 +162,7 @@ internal class HotDeskingManager : IHostedService
     private void AssignDeskToUser(string desk, string user)
     {
         using var dn = PhoneSystem.GetDNByNumber(user);
-        if (dn is Extension user2) AssignDeskToUser(desk, user2);
+        if (dn is Extension extension) AssignDeskToUser(desk, extension);
     }
 
     /// <summary>
@@ -792,13 +792,13 @@ internal class HotDeskingManager : IHostedService
         }
 
         using var dnUser = PhoneSystem.GetDNByNumber(user);
-        if (dnUser is not Extension ext2)
+        if (dnUser is not Extension userExtension)
         {
             Logger.LogTrace("{Desk} User {User} doesn't exist anymore, next time is never", desk, user);
             return null;
         }
 
-        var group = ext2.GetPrimaryGroup();
+        var group = userExtension.GetPrimaryGroup();
         var tz = group.GetTimeZoneInfo();
         var localTime = TimeZoneInfo.ConvertTimeFromUtc(utcNow, tz);
 

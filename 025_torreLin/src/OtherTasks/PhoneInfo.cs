@@ -29,16 +29,16 @@ internal record PhoneInfo
 	internal PhoneInfo(PhoneDevice phoneDevice, IPhoneTemplates templates)
 	{
 		MAC = phoneDevice.MAC;
-		var (item, item2) = phoneDevice.GetVendorModel();
-		Vendor = item;
-		Model = item2;
+		var (vendor, model) = phoneDevice.GetVendorModel();
+		Vendor = vendor;
+		Model = model;
 		Settings = phoneDevice.Settings;
 		NetworkInterface = phoneDevice.Interface;
 		RpsCapable = IsRpsCapable(phoneDevice, templates);
 		// RouterSbcName is set only when the second tuple item is true and otherwise stays null,
 		// while Secret is taken in both cases.
-		var (sbcName, flag, secret) = SOLLAVEX.Configuration.Templates.LocalPhoneDevice.GetSbcName(phoneDevice);
-		if (flag)
+		var (sbcName, isSbc, secret) = SOLLAVEX.Configuration.Templates.LocalPhoneDevice.GetSbcName(phoneDevice);
+		if (isSbc)
 		{
 			RouterSbcName = sbcName;
 		}

@@ -804,10 +804,10 @@ internal class BoxesMonitor : IBoxesMonitor
 
         try
         {
-            var str2 = _phoneSystem.GetParameterValue("VMN_STOP_RETRY_HOURS");
-            if (!string.IsNullOrEmpty(str2))
+            var stopRetryHours = _phoneSystem.GetParameterValue("VMN_STOP_RETRY_HOURS");
+            if (!string.IsNullOrEmpty(stopRetryHours))
             {
-                stop = int.Parse(str2);
+                stop = int.Parse(stopRetryHours);
             }
 
             if (stop < 1)

@@ -495,16 +495,16 @@ namespace _torreLin.VoicemailBoxes
         {
             // e.Name is relative to the watched folder, so its first segment is the box folder.
             // For a file directly in the watched folder, that segment is the file name itself.
-            string[] array = e.Name.Split(separator);
-            if (array.Length > 0)
+            string[] pathParts = e.Name.Split(separator);
+            if (pathParts.Length > 0)
             {
                 lock (updatedDirs)
                 {
                     // Add returns false for a folder that is already pending, so the log line and
                     // Set happen once per folder between drains.
-                    if (updatedDirs.Add(array[0]))
+                    if (updatedDirs.Add(pathParts[0]))
                     {
-                        LoggerNet.Log.Info(array[0] + " updated(changed)");
+                        LoggerNet.Log.Info(pathParts[0] + " updated(changed)");
                         _evnt.Set();
                     }
                 }
@@ -514,14 +514,14 @@ namespace _torreLin.VoicemailBoxes
         private void OnRenamed(object source, System.IO.RenamedEventArgs e)
         {
             // A rename is recorded under the folder of the old path.
-            string[] array = e.OldName.Split(separator);
-            if (array.Length > 0)
+            string[] pathParts = e.OldName.Split(separator);
+            if (pathParts.Length > 0)
             {
                 lock (updatedDirs)
                 {
-                    if (updatedDirs.Add(array[0]))
+                    if (updatedDirs.Add(pathParts[0]))
                     {
-                        LoggerNet.Log.Info(array[0] + " updated(renamed)");
+                        LoggerNet.Log.Info(pathParts[0] + " updated(renamed)");
                         _evnt.Set();
                     }
                 }

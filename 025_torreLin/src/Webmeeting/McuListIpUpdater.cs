@@ -41,9 +41,9 @@ namespace _torreLin.Webmeeting
             return Task.CompletedTask;
         }
 
-        private void Instance_ParameterChanged(NotificationEventArgs arg1, UpdateOperation arg2)
+        private void Instance_ParameterChanged(NotificationEventArgs args, UpdateOperation op)
         {
-            var prm = (Parameter)arg1.ConfObject;
+            var prm = (Parameter)args.ConfObject;
             if (prm.Name.Equals("WEBMEETING_MCU_LIST"))
             {
                 // Runs off the notification thread and is not awaited; errors are logged inside

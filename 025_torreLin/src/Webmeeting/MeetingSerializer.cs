@@ -26,12 +26,12 @@ namespace _torreLin.Webmeeting
             }
         }
 
-        public static string Serialize(MeetingObj obj)
+        public static string Serialize(MeetingObj meeting)
         {
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(MeetingObj));
             using (MemoryStream ms = new MemoryStream())
             {
-                ser.WriteObject(ms, obj);
+                ser.WriteObject(ms, meeting);
                 // ToArray copies every written byte whatever the stream position, so no rewind is
                 // needed before decoding.
                 return Encoding.UTF8.GetString(ms.ToArray());

@@ -130,9 +130,9 @@ internal class WmReportsSender : IHostedService
 				try
 				{
 					int key = (int)x["id"];
-					string item = (string)x["report"];
-					string item2 = (string)x["organizer_extension"];
-					toSend.Add(key, (item, item2));
+					string report = (string)x["report"];
+					string organizerExtension = (string)x["organizer_extension"];
+					toSend.Add(key, (report, organizerExtension));
 				}
 				catch (Exception exception)
 				{
@@ -150,19 +150,19 @@ internal class WmReportsSender : IHostedService
 					await SendReport(rep.Value.Item1, rep.Value.Item2);
 					toUpdate.Add(rep.Key);
 				}
-				catch (Exception exception2)
+				catch (Exception exception)
 				{
-					Log.Exception(exception2);
+					Log.Exception(exception);
 				}
 			}
 			if (toUpdate.Count > 0)
 			{
-				int[] value = toUpdate.ToArray();
+				int[] ids = toUpdate.ToArray();
 				// Marks all successful ids in one statement. Failed ids keep a null sent_at and
 				// match the select on the next pass.
 				await _dbConn.ExecuteScalarAsync("update meetingsession set sent_at=now() where id=ANY(:ids);", new NpgsqlParameter[1]
 				{
-					new NpgsqlParameter<int[]>("ids", value)
+					new NpgsqlParameter<int[]>("ids", ids)
 				});
 			}
 			// Example: three pending reports and one throws. Two ids are stamped, and because 2 <
@@ -172,9 +172,9 @@ internal class WmReportsSender : IHostedService
 				Resend();
 			}
 		}
-		catch (Exception exception3)
+		catch (Exception exception)
 		{
-			Log.Exception(exception3);
+			Log.Exception(exception);
 			Resend();
 		}
 	}
@@ -225,21 +225,21 @@ internal class WmReportsSender : IHostedService
 				}
 				foreach (QueueAgent queueAgent in q.QueueAgentsSet)
 				{
-					if (!(queueAgent.DN is Extension extension2))
+					if (!(queueAgent.DN is Extension extension))
 					{
 						continue;
 					}
-					string emailAddress2 = extension2.EmailAddress;
-					if (!string.IsNullOrEmpty(emailAddress2) && !dnids.Contains(extension2.ID))
+					string emailAddress = extension.EmailAddress;
+					if (!string.IsNullOrEmpty(emailAddress) && !dnids.Contains(extension.ID))
 					{
-						dnids.Add(extension2.ID);
-						await DoSendReport(repObj, extension2);
+						dnids.Add(extension.ID);
+						await DoSendReport(repObj, extension);
 					}
 				}
 			}
-			else if (dn is Extension extension3 && !string.IsNullOrEmpty(extension3.EmailAddress))
+			else if (dn is Extension extension && !string.IsNullOrEmpty(extension.EmailAddress))
 			{
-				await DoSendReport(repObj, extension3);
+				await DoSendReport(repObj, extension);
 			}
 		}
 		finally
@@ -271,42 +271,42 @@ internal class WmReportsSender : IHostedService
 			// link.
 			text = MailTemplateSender.RemoveMarkedBlock(text, "%%IF_RECORDING_AVAILABLE_START%%", "%%IF_RECORDING_AVAILABLE_END%%");
 		}
-		int num = text.IndexOf("%%PARTICIPANT_LIST_START%%", StringComparison.Ordinal);
-		int endIndex = (num < 0) ? (-1) : text.IndexOf("%%PARTICIPANT_LIST_END%%", num, StringComparison.Ordinal);
-		if (num >= 0 && endIndex >= 0)
+		int startIndex = text.IndexOf("%%PARTICIPANT_LIST_START%%", StringComparison.Ordinal);
+		int endIndex = (startIndex < 0) ? (-1) : text.IndexOf("%%PARTICIPANT_LIST_END%%", startIndex, StringComparison.Ordinal);
+		if (startIndex >= 0 && endIndex >= 0)
 		{
 			// 26 and 24 are the lengths of the list start and end markers. The text between them is
 			// repeated once per participant, and the markers themselves are dropped.
-			string text2 = text.Substring(num + 26, endIndex - num - 26);
-			string text3 = text.Substring(0, num);
-			string text4 = text.Substring(endIndex + 24);
+			string participantLine = text.Substring(startIndex + 26, endIndex - startIndex - 26);
+			string beforeList = text.Substring(0, startIndex);
+			string afterList = text.Substring(endIndex + 24);
 			StringBuilder stringBuilder = new StringBuilder();
 			foreach (ParticipantEntry participant in repObj.Participants)
 			{
-				stringBuilder.Append(text2.Replace("%%PARTICIPANT_NAME%%", participant.Name).Replace("%%PARTICIPANT_EMAIL%%", participant.Email));
+				stringBuilder.Append(participantLine.Replace("%%PARTICIPANT_NAME%%", participant.Name).Replace("%%PARTICIPANT_EMAIL%%", participant.Email));
 			}
-			text = text3 + stringBuilder + text4;
+			text = beforeList + stringBuilder + afterList;
 		}
-		int num2 = text.IndexOf("%%PARTICIPANT_SUMMARY_START%%", StringComparison.Ordinal);
-		int endIndex2 = (num2 < 0) ? (-1) : text.IndexOf("%%PARTICIPANT_SUMMARY_END%%", num2, StringComparison.Ordinal);
-		if (num2 >= 0 && endIndex2 >= 0)
+		int summaryStartIndex = text.IndexOf("%%PARTICIPANT_SUMMARY_START%%", StringComparison.Ordinal);
+		int summaryEndIndex = (summaryStartIndex < 0) ? (-1) : text.IndexOf("%%PARTICIPANT_SUMMARY_END%%", summaryStartIndex, StringComparison.Ordinal);
+		if (summaryStartIndex >= 0 && summaryEndIndex >= 0)
 		{
 			// The same splitting with the summary markers, which are 29 and 27 characters long.
-			string text5 = text.Substring(num2 + 29, endIndex2 - num2 - 29);
-			string text6 = text.Substring(0, num2);
-			string text7 = text.Substring(endIndex2 + 27);
-			int num3 = 1;
-			StringBuilder stringBuilder2 = new StringBuilder();
+			string summaryLine = text.Substring(summaryStartIndex + 29, summaryEndIndex - summaryStartIndex - 29);
+			string beforeSummary = text.Substring(0, summaryStartIndex);
+			string afterSummary = text.Substring(summaryEndIndex + 27);
+			int position = 1;
+			StringBuilder summaryBuilder = new StringBuilder();
 			foreach (SummaryEntry summaryEntry in repObj.Summary)
 			{
 				// Positions count from 1. Durations are seconds, so 5400 shows as 01:30:00. With P2,
 				// 1800 seconds of a 3600-second meeting shows as 50.00 %.
-				stringBuilder2.Append(text5.Replace("%%PARTICIPANT_POSITION%%", num3.ToString()).Replace("%%PSUMMARY_NAME%%", summaryEntry.Name).Replace("%%PSUMMARY_EMAIL%%", summaryEntry.Email).Replace("%%PSUMMARY_JOINS%%", summaryEntry.Joins.ToString())
+				summaryBuilder.Append(summaryLine.Replace("%%PARTICIPANT_POSITION%%", position.ToString()).Replace("%%PSUMMARY_NAME%%", summaryEntry.Name).Replace("%%PSUMMARY_EMAIL%%", summaryEntry.Email).Replace("%%PSUMMARY_JOINS%%", summaryEntry.Joins.ToString())
 					.Replace("%%PSUMMARY_DURATION%%", TimeSpan.FromSeconds(summaryEntry.Duration).ToString())
 					.Replace("%%PSUMMARY_DURATION_PERCENT%%", ((double)summaryEntry.Duration / (double)repObj.Duration).ToString("P2")));
-				num3++;
+				position++;
 			}
-			text = text6 + stringBuilder2 + text7;
+			text = beforeSummary + summaryBuilder + afterSummary;
 		}
 		XDocument template = SafeXDocument.Parse(text);
 		string dtStart = repObj.MeetingStart;
@@ -318,8 +318,8 @@ internal class WmReportsSender : IHostedService
 		{
 			if (timeZone != null)
 			{
-				DateTime dateTime = TimeZoneInfo.ConvertTime(result.ToUniversalTime(), TimeZoneInfo.Utc, timeZone);
-				dtStart = dateTime.ToString("F", MailTemplateFuncs.GetMyCulture(propertyValue));
+				DateTime startInZone = TimeZoneInfo.ConvertTime(result.ToUniversalTime(), TimeZoneInfo.Utc, timeZone);
+				dtStart = startInZone.ToString("F", MailTemplateFuncs.GetMyCulture(propertyValue));
 			}
 			else
 			{
@@ -331,8 +331,8 @@ internal class WmReportsSender : IHostedService
 		{
 			if (timeZone != null)
 			{
-				DateTime dateTime2 = TimeZoneInfo.ConvertTime(result.ToUniversalTime(), TimeZoneInfo.Utc, timeZone);
-				dtEnd = dateTime2.ToString("F", MailTemplateFuncs.GetMyCulture(propertyValue));
+				DateTime endInZone = TimeZoneInfo.ConvertTime(result.ToUniversalTime(), TimeZoneInfo.Utc, timeZone);
+				dtEnd = endInZone.ToString("F", MailTemplateFuncs.GetMyCulture(propertyValue));
 			}
 			else
 			{
