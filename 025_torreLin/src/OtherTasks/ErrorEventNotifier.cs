@@ -37,14 +37,14 @@ namespace _torreLin.OtherTasks
 {
 	internal class ErrorEventNotifier : IHostedService
 	{
-		private IPhoneSystem _phoneSystem1;
+		private IPhoneSystem _phoneSystem;
 		private IMailSenderService _mailSender;
 		private ILicenseService _licenseService;
 		private ILogger<ErrorEventNotifier> _logger;
 		private IObjectModelManager _objectModelManager;
 		private IHttpClientFactory _httpClientFactory;
 		private BlacklistNotifier _blacklistNotifier;
-		private IDbOperationAsync _db1;
+		private IDbOperationAsync _db;
 
 		/// <summary>
 		/// Rows with this event id are routed to the blocked-countries mail instead of the generic
@@ -136,14 +136,14 @@ namespace _torreLin.OtherTasks
 			IObjectModelManager objectModelManager, IHttpClientFactory httpClientFactory, BlacklistNotifier blacklistNotifier,
 			IDbOperationAsync db)
 		{
-			_phoneSystem1 = phoneSystem;
+			_phoneSystem = phoneSystem;
 			_mailSender = mailSenderService;
 			_licenseService = licenseService;
 			_logger = logger;
 			_objectModelManager = objectModelManager;
 			_httpClientFactory = httpClientFactory;
 			_blacklistNotifier = blacklistNotifier;
-			_db1 = db;
+			_db = db;
 
 			_applicationStopping = applicationLifetime.ApplicationStopping;
 		}
@@ -153,7 +153,7 @@ namespace _torreLin.OtherTasks
 		/// </summary>
 		private async Task<int> GetCurrentMaxId()
 		{
-			var n = await _db1.ExecuteScalarAsync("select max(ideventlog) from eventlog", null).ConfigureAwait(false);
+			var n = await _db.ExecuteScalarAsync("select max(ideventlog) from eventlog", null).ConfigureAwait(false);
 			if (n == null || n == DBNull.Value)
 				return 0;
 			return (int)n;
@@ -163,21 +163,21 @@ namespace _torreLin.OtherTasks
 		{
 			// A missing or unparsable value gives 0, so every row with a positive id is processed
 			// again.
-			if (!int.TryParse(_phoneSystem1.GetParameterValue("LAST_PROCESSED_LOGEVENT_ID"), out var lastid))
+			if (!int.TryParse(_phoneSystem.GetParameterValue("LAST_PROCESSED_LOGEVENT_ID"), out var lastid))
 				return 0;
 			return lastid;
 		}
 
 		private void SetLastProcessedId(int id)
 		{
-			_phoneSystem1.SetParameter("LAST_PROCESSED_LOGEVENT_ID", id.ToString());
+			_phoneSystem.SetParameter("LAST_PROCESSED_LOGEVENT_ID", id.ToString());
 		}
 
 		private bool IsPagerdutyEnabled
 		{
 			// Forwarding follows the phone system's hosted check; ProcessNewEvents reads it once
 			// per batch, so a change applies from the next batch.
-			get { return _phoneSystem1.IsHosted3CX(); }
+			get { return _phoneSystem.IsHosted3CX(); }
 		}
 
 		private async Task LogProcessor()
@@ -188,7 +188,7 @@ namespace _torreLin.OtherTasks
 			// same lock.
 			lock (_toSend)
 			{
-				_toSend.FQDN = _phoneSystem1.GetParameterValue("SIPDOMAIN");
+				_toSend.FQDN = _phoneSystem.GetParameterValue("SIPDOMAIN");
 			}
 
 			while (_working)
@@ -239,7 +239,7 @@ namespace _torreLin.OtherTasks
 				// Rows arrive ordered by ideventlog, so the mark rises steadily; each row has its
 				// own try, so a row that throws is logged and skipped, and a later good row moves
 				// the mark past it.
-				await _db1.ExecuteReaderAsync(
+				await _db.ExecuteReaderAsync(
 					"select * from eventlog join eventmessage on eventlog.eventid=eventmessage.eventid where ideventlog > @lastId order by ideventlog",
 					new[] { new NpgsqlParameter("lastId", _lastProcessedId) },
 					async x =>
@@ -258,12 +258,12 @@ namespace _torreLin.OtherTasks
 							var groupDn = x["group_dn"]?.ToString();
 							Group? grp = null;
 							if (groupDn != null)
-								grp = _phoneSystem1.GetDNByNumber(groupDn) as Group;
+								grp = _phoneSystem.GetDNByNumber(groupDn) as Group;
 
 							// Every row is offered to the blacklist notifier while the phone
 							// system reports the security program as enabled, whatever the event
 							// id.
-							if (_phoneSystem1.GetSecDefenseProgramEnabled())
+							if (_phoneSystem.GetSecDefenseProgramEnabled())
 							{
 								_blacklistNotifier.PostForBlacklist(eventId, prms);
 							}
@@ -363,7 +363,7 @@ namespace _torreLin.OtherTasks
 			{
 				// Read every cycle so a changed value applies on the next wait; missing or
 				// unparsable means 300000 ms, five minutes.
-				if (!int.TryParse(_phoneSystem1.GetParameterValue("PAGERDUTY_DELAY_MS"), out var delay))
+				if (!int.TryParse(_phoneSystem.GetParameterValue("PAGERDUTY_DELAY_MS"), out var delay))
 					delay = 300000;
 
 				using (var cts = CancellationTokenSource.CreateLinkedTokenSource(_applicationStopping))
@@ -460,7 +460,7 @@ namespace _torreLin.OtherTasks
 			{
 				["%%GROUPNAME%%"] = grp?.GetDisplayName() ?? "System wide",
 				["%%SOURCE%%"] = source,
-				["%%SIPDOMAIN%%"] = _phoneSystem1.GetParameterValue("SIPDOMAIN") ?? "",
+				["%%SIPDOMAIN%%"] = _phoneSystem.GetParameterValue("SIPDOMAIN") ?? "",
 				["%%EMERGENCYNUMBER%%"] = prms[0],
 				["%%CALLFROM%%"] = prms[1],
 				["%%CALLERNAME%%"] = prms[2]
@@ -484,7 +484,7 @@ namespace _torreLin.OtherTasks
 			// addresses are added either way.
 			if (HasErrorCode(4099)) // enabled
 				admintEmail = AdminEmail;
-			var set_email = _phoneSystem1.GetParameterValue("EMERGENCY_EXTERNAL_EMAILS");
+			var set_email = _phoneSystem.GetParameterValue("EMERGENCY_EXTERNAL_EMAILS");
 
 			// Trimming commas removes the separator left by an empty side, so an empty admin list
 			// plus one external list gives just the external list; with both empty the result is
@@ -508,14 +508,14 @@ namespace _torreLin.OtherTasks
 			//make call
 			try
 			{
-				var call_to = _phoneSystem1.GetParameterValue("EMERGENCY_CALL_TO");
-				var play_prompt = _phoneSystem1.GetParameterValue("EMERGENCY_PLAY_PROMPT");
+				var call_to = _phoneSystem.GetParameterValue("EMERGENCY_CALL_TO");
+				var play_prompt = _phoneSystem.GetParameterValue("EMERGENCY_PLAY_PROMPT");
 
 				// Both an extension and a prompt file are required; otherwise the call step is
 				// skipped silently.
 				if (!string.IsNullOrEmpty(call_to) && !string.IsNullOrEmpty(play_prompt))
 				{
-					_phoneSystem1.ServiceCall("PlayFile", new System.Collections.Generic.Dictionary<string, string>() {
+					_phoneSystem.ServiceCall("PlayFile", new System.Collections.Generic.Dictionary<string, string>() {
 					{ "extension", call_to },
 					{ "filename", play_prompt }
 				});
@@ -528,7 +528,7 @@ namespace _torreLin.OtherTasks
 
 			if (body != null)
 			{
-				var settingsValue = _phoneSystem1.GetParameterValue("EMERGENCY_CHAT_RECIPIENTS");
+				var settingsValue = _phoneSystem.GetParameterValue("EMERGENCY_CHAT_RECIPIENTS");
 				// EMERGENCY_CHAT_RECIPIENTS chooses the audience: empty or "0" turns chat off, "1"
 				// to "3" select a rule below, and any other value sends nothing.
 				if (string.IsNullOrEmpty(settingsValue) || settingsValue == "0")
@@ -542,7 +542,7 @@ namespace _torreLin.OtherTasks
 				HashSet<string>? participants = null;
 				if (settingsValue == "1") // user with the managers role in the group the dialer is in 
 				{
-					using var dn = _phoneSystem1.GetDNByNumber(dn_number);
+					using var dn = _phoneSystem.GetDNByNumber(dn_number);
 					if (dn != null)
 					{
 						participants = dn.Groups
@@ -555,7 +555,7 @@ namespace _torreLin.OtherTasks
 				}
 				else if (settingsValue == "2") // all extensions in the same groups as the dialer
 				{
-					using var dn = _phoneSystem1.GetDNByNumber(dn_number);
+					using var dn = _phoneSystem.GetDNByNumber(dn_number);
 					if (dn != null)
 					{
 						participants = dn.Groups
@@ -570,7 +570,7 @@ namespace _torreLin.OtherTasks
 				{
 					// Mode 3 ignores the caller and takes every extension holding a managers role
 					// in any non-favorite group.
-					using var exts = _phoneSystem1.GetExtensions().GetDisposer();
+					using var exts = _phoneSystem.GetExtensions().GetDisposer();
 					{
 						participants = exts.Where(x => x.GroupMembership
 							.Where(c => !c.Group.IsFavorite())
@@ -597,7 +597,7 @@ namespace _torreLin.OtherTasks
 					{
 						// Each chunk becomes its own S_SENDCHAT record under a fresh GUID;
 						// recipients are joined with colons and update() commits the record.
-						using var s = _phoneSystem1.CreateStatistics("S_SENDCHAT", Guid.NewGuid().ToString());
+						using var s = _phoneSystem.CreateStatistics("S_SENDCHAT", Guid.NewGuid().ToString());
 						s["message"] = body.Trim();
 						s["sender_number"] = "BRIVOLIA";
 						s["sender_name"] = "EMERGENCY";
@@ -615,7 +615,7 @@ namespace _torreLin.OtherTasks
 			{
 				// Read on every access, so edits to the administrator addresses apply to the next
 				// mail.
-				return MailTemplateFuncs.GetAdminEmails(_phoneSystem1);
+				return MailTemplateFuncs.GetAdminEmails(_phoneSystem);
 			}
 		}
 
@@ -623,7 +623,7 @@ namespace _torreLin.OtherTasks
 		{
 			// Loads the system-level template by name; the DN overload below takes the template
 			// for that DN, used for queue managers.
-			return SafeXDocument.Parse(MailTemplateFuncs.GetMailTemplate(_phoneSystem1, name) ?? "");
+			return SafeXDocument.Parse(MailTemplateFuncs.GetMailTemplate(_phoneSystem, name) ?? "");
 		}
 
 		private static XDocument GetTemplate(DN dn, string name)
@@ -646,7 +646,7 @@ namespace _torreLin.OtherTasks
 
 			try
 			{
-				var sipDomain = _phoneSystem1.GetParameterValue("SIPDOMAIN");
+				var sipDomain = _phoneSystem.GetParameterValue("SIPDOMAIN");
 
 				var xd = GetTemplate("BLOCKEDCOUNTRIES");
 
@@ -695,7 +695,7 @@ namespace _torreLin.OtherTasks
 			{
 				["%%GROUPNAME%%"] = grp?.GetDisplayName() ?? "System wide",
 				["%%SOURCE%%"] = source,
-				["%%SIPDOMAIN%%"] = _phoneSystem1.GetParameterValue("SIPDOMAIN") ?? ""
+				["%%SIPDOMAIN%%"] = _phoneSystem.GetParameterValue("SIPDOMAIN") ?? ""
 			};
 
 			// Each id expects fixed parameter positions; an id with no branch leaves xd null and
@@ -831,7 +831,7 @@ namespace _torreLin.OtherTasks
 			_newLogEvent.Set();
 
 			// Runs once per start; any warnings are written back through ReportLogEvents.
-			ReportWeakPasswords(_phoneSystem1);
+			ReportWeakPasswords(_phoneSystem);
 
 			return Task.CompletedTask;
 		}
@@ -938,7 +938,7 @@ namespace _torreLin.OtherTasks
 		{
 			string queueNumber = prms[1];
 
-			using var dn = _phoneSystem1.GetDNByNumber(queueNumber);
+			using var dn = _phoneSystem.GetDNByNumber(queueNumber);
 
 			var groupdn = grp?.Number;
 
@@ -1026,7 +1026,7 @@ namespace _torreLin.OtherTasks
 
 			_logger.LogInformation("EmailQueueLostCall: event {EventId}, queue #{Number}", evtId, queueNumber);
 
-			using var dn = _phoneSystem1.GetDNByNumber(queueNumber);
+			using var dn = _phoneSystem.GetDNByNumber(queueNumber);
 
 			if (dn is Queue rule)
 			{
@@ -1080,7 +1080,7 @@ namespace _torreLin.OtherTasks
 
 			string queueNumber = prms[1];
 
-			using var dn = _phoneSystem1.GetDNByNumber(queueNumber);
+			using var dn = _phoneSystem.GetDNByNumber(queueNumber);
 
 			_logger.LogInformation("EmailQueueOnSLA: event {EventId}, queue #{Number}", evtId, queueNumber);
 
@@ -1141,7 +1141,7 @@ namespace _torreLin.OtherTasks
 			{
 				_pbxErrorCodes.Clear();
 
-				var pbxErrCodes = _phoneSystem1.GetParameterValue("PBXERRORCODES");
+				var pbxErrCodes = _phoneSystem.GetParameterValue("PBXERRORCODES");
 
 				if (!string.IsNullOrEmpty(pbxErrCodes))
 				{
