@@ -354,50 +354,50 @@ namespace _torreLin.Phonebook
                 var ms = memStreamDict[f.Key] = new MemoryStream();
                 streamDict[f.Key] = XmlWriter.Create(ms, settings);
             }
-            XmlWriter w1 = streamDict["polycomXml"];
-            w1.WriteStartDocument();
-            w1.WriteComment("$RCSfile: 000000000000-directory~.xml,v $  $Revision: 1.3 $ ");
-            w1.WriteStartElement("directory");
-            w1.WriteStartElement("item_list");
+            XmlWriter polycomWriter = streamDict["polycomXml"];
+            polycomWriter.WriteStartDocument();
+            polycomWriter.WriteComment("$RCSfile: 000000000000-directory~.xml,v $  $Revision: 1.3 $ ");
+            polycomWriter.WriteStartElement("directory");
+            polycomWriter.WriteStartElement("item_list");
 
-            XmlWriter w2 = streamDict["grandStreamXml"];
-            w2.WriteStartDocument();
-            w2.WriteStartElement("AddressBook");
+            XmlWriter grandStreamWriter = streamDict["grandStreamXml"];
+            grandStreamWriter.WriteStartDocument();
+            grandStreamWriter.WriteStartElement("AddressBook");
 
-            XmlWriter w21 = streamDict["grandStreamXml2"];
-            w21.WriteStartDocument();
-            w21.WriteStartElement("AddressBook");
+            XmlWriter grandStream2Writer = streamDict["grandStreamXml2"];
+            grandStream2Writer.WriteStartDocument();
+            grandStream2Writer.WriteStartElement("AddressBook");
 
-            XmlWriter w3 = streamDict["snomXml"];
-            w3.WriteStartDocument();
-            w3.WriteStartElement("tbook");
+            XmlWriter snomWriter = streamDict["snomXml"];
+            snomWriter.WriteStartDocument();
+            snomWriter.WriteStartElement("tbook");
             // When this parameter is missing, the complete attribute is left off the tbook root.
             var complete = phoneSystem.GetParameterValue("SNOM_TBOOK");
             if (complete != null)
             {
-                w3.WriteAttributeString("complete", complete);
+                snomWriter.WriteAttributeString("complete", complete);
             }
 
-            XmlWriter w4 = streamDict["yealinkXml"];
-            w4.WriteStartDocument();
-            w4.WriteStartElement("XXXIPPhoneDirectory");
+            XmlWriter yealinkWriter = streamDict["yealinkXml"];
+            yealinkWriter.WriteStartDocument();
+            yealinkWriter.WriteStartElement("XXXIPPhoneDirectory");
             // Title and Prompt are written once here, before any DirectoryEntry, as fixed header
             // elements of this root.
-            w4.WriteAttributeString("clearlight", "true");
-            w4.WriteElementString("Title", "Phonelist");
-            w4.WriteElementString("Prompt", "Prompt");
+            yealinkWriter.WriteAttributeString("clearlight", "true");
+            yealinkWriter.WriteElementString("Title", "Phonelist");
+            yealinkWriter.WriteElementString("Prompt", "Prompt");
 
-            XmlWriter w5 = streamDict["ciscoXml"];
-            w5.WriteStartDocument();
-            w5.WriteStartElement("CiscoIPPhoneDirectory");
+            XmlWriter ciscoWriter = streamDict["ciscoXml"];
+            ciscoWriter.WriteStartDocument();
+            ciscoWriter.WriteStartElement("CiscoIPPhoneDirectory");
 
-            XmlWriter w6 = streamDict["fanvil"];
-            w6.WriteStartDocument();
-            w6.WriteStartElement("PhoneBook");
+            XmlWriter fanvilWriter = streamDict["fanvil"];
+            fanvilWriter.WriteStartDocument();
+            fanvilWriter.WriteStartElement("PhoneBook");
 
-            XmlWriter w7 = streamDict["gigaset"];
-            w7.WriteStartDocument();
-            w7.WriteStartElement("list");
+            XmlWriter gigasetWriter = streamDict["gigaset"];
+            gigasetWriter.WriteStartDocument();
+            gigasetWriter.WriteStartElement("list");
 
             var companyList = new List<PhoneBookObj>();
 
@@ -447,7 +447,7 @@ namespace _torreLin.Phonebook
 
             // The item_list writer has two open elements, so its inner one is closed here; the
             // loop below closes one root element per writer.
-            w1.WriteEndElement();
+            polycomWriter.WriteEndElement();
 
             List<string> dispose = new();
             foreach (var w in streamDict)
@@ -549,100 +549,100 @@ namespace _torreLin.Phonebook
         private static void SavePhoneBookEntry(Dictionary<string, XmlWriter> streamDict, StreamWriter astraStream, PhoneBookObj phObj)
         {
             astraStream.WriteLine(phObj.FName + " " + phObj.LName + "," + phObj.PhoneNo);
-            var w = streamDict["grandStreamXml"];
-            w.WriteStartElement("Contact");
-            w.WriteElementString("LastName", phObj.LName);
-            w.WriteElementString("FirstName", phObj.FName);
-            w.WriteStartElement("Phone");
-            w.WriteElementString("phonenumber", phObj.PhoneNo);
-            w.WriteElementString("accountindex", "0");
-            w.WriteEndElement();
-            w.WriteEndElement();
+            var grandStreamWriter = streamDict["grandStreamXml"];
+            grandStreamWriter.WriteStartElement("Contact");
+            grandStreamWriter.WriteElementString("LastName", phObj.LName);
+            grandStreamWriter.WriteElementString("FirstName", phObj.FName);
+            grandStreamWriter.WriteStartElement("Phone");
+            grandStreamWriter.WriteElementString("phonenumber", phObj.PhoneNo);
+            grandStreamWriter.WriteElementString("accountindex", "0");
+            grandStreamWriter.WriteEndElement();
+            grandStreamWriter.WriteEndElement();
 
 
-            var w2 = streamDict["grandStreamXml2"];
-            w2.WriteStartElement("Contact");
-            w2.WriteElementString("LastName", phObj.LName);
-            w2.WriteElementString("FirstName", phObj.FName);
-            w2.WriteStartElement("Phone");
-            w2.WriteElementString("phonenumber", phObj.PhoneNo);
-            w2.WriteElementString("accountindex", "0");
-            w2.WriteEndElement();
-            w2.WriteEndElement();
+            var grandStream2Writer = streamDict["grandStreamXml2"];
+            grandStream2Writer.WriteStartElement("Contact");
+            grandStream2Writer.WriteElementString("LastName", phObj.LName);
+            grandStream2Writer.WriteElementString("FirstName", phObj.FName);
+            grandStream2Writer.WriteStartElement("Phone");
+            grandStream2Writer.WriteElementString("phonenumber", phObj.PhoneNo);
+            grandStream2Writer.WriteElementString("accountindex", "0");
+            grandStream2Writer.WriteEndElement();
+            grandStream2Writer.WriteEndElement();
 
-            var w7 = streamDict["gigaset"];
-            w7.WriteStartElement("entry");
-            w7.WriteAttributeString("surname", phObj.LName);
-            w7.WriteAttributeString("name", phObj.FName);
-            w7.WriteAttributeString("office1", phObj.PhoneNo);
-            w7.WriteAttributeString("office2", "");
-            w7.WriteAttributeString("home1", "");
-            w7.WriteAttributeString("home2", "");
-            w7.WriteAttributeString("mobile1", "");
-            w7.WriteAttributeString("mobile2", "");
-            w7.WriteEndElement();
+            var gigasetWriter = streamDict["gigaset"];
+            gigasetWriter.WriteStartElement("entry");
+            gigasetWriter.WriteAttributeString("surname", phObj.LName);
+            gigasetWriter.WriteAttributeString("name", phObj.FName);
+            gigasetWriter.WriteAttributeString("office1", phObj.PhoneNo);
+            gigasetWriter.WriteAttributeString("office2", "");
+            gigasetWriter.WriteAttributeString("home1", "");
+            gigasetWriter.WriteAttributeString("home2", "");
+            gigasetWriter.WriteAttributeString("mobile1", "");
+            gigasetWriter.WriteAttributeString("mobile2", "");
+            gigasetWriter.WriteEndElement();
 
-            var w3 = streamDict["snomXml"];
-            w3.WriteStartElement("item");
-            w3.WriteAttributeString("context", "active");
-            w3.WriteAttributeString("type", "colleagues");
+            var snomWriter = streamDict["snomXml"];
+            snomWriter.WriteStartElement("item");
+            snomWriter.WriteAttributeString("context", "active");
+            snomWriter.WriteAttributeString("type", "colleagues");
             // A space joins the names only when both are non-empty, so "Reception" with an empty
             // last name is written as "Reception", without a trailing space.
             if (phObj.LName != string.Empty && phObj.FName != string.Empty)
             {
-                w3.WriteElementString("name", phObj.FName + " " + phObj.LName);
+                snomWriter.WriteElementString("name", phObj.FName + " " + phObj.LName);
             }
             else
             {
-                w3.WriteElementString("name", phObj.FName + phObj.LName);
+                snomWriter.WriteElementString("name", phObj.FName + phObj.LName);
             }
-            w3.WriteElementString("number", phObj.PhoneNo);
-            w3.WriteEndElement();
+            snomWriter.WriteElementString("number", phObj.PhoneNo);
+            snomWriter.WriteEndElement();
 
-            var w1 = streamDict["polycomXml"];
-            w1.WriteStartElement("item");
-            w1.WriteElementString("ln", phObj.LName);
-            w1.WriteElementString("fn", phObj.FName);
-            w1.WriteElementString("ct", phObj.PhoneNo);
-            w1.WriteElementString("rt", "0");
-            w1.WriteElementString("dc", null);
-            w1.WriteElementString("ad", "0");
-            w1.WriteElementString("ar", "0");
-            w1.WriteElementString("bw", "1");
-            w1.WriteElementString("bb", "0");
-            w1.WriteEndElement();
+            var polycomWriter = streamDict["polycomXml"];
+            polycomWriter.WriteStartElement("item");
+            polycomWriter.WriteElementString("ln", phObj.LName);
+            polycomWriter.WriteElementString("fn", phObj.FName);
+            polycomWriter.WriteElementString("ct", phObj.PhoneNo);
+            polycomWriter.WriteElementString("rt", "0");
+            polycomWriter.WriteElementString("dc", null);
+            polycomWriter.WriteElementString("ad", "0");
+            polycomWriter.WriteElementString("ar", "0");
+            polycomWriter.WriteElementString("bw", "1");
+            polycomWriter.WriteElementString("bb", "0");
+            polycomWriter.WriteEndElement();
 
-            var w5 = streamDict["ciscoXml"];
-            var w6 = streamDict["fanvil"];
+            var ciscoWriter = streamDict["ciscoXml"];
+            var fanvilWriter = streamDict["fanvil"];
             // The three DirectoryEntry elements are opened together so that one name decision
             // below fills all of them; each is closed after its Telephone element.
-            w5.WriteStartElement("DirectoryEntry");
-            w6.WriteStartElement("DirectoryEntry");
+            ciscoWriter.WriteStartElement("DirectoryEntry");
+            fanvilWriter.WriteStartElement("DirectoryEntry");
 
-            var w4 = streamDict["yealinkXml"];
-            w4.WriteStartElement("DirectoryEntry");
+            var yealinkWriter = streamDict["yealinkXml"];
+            yealinkWriter.WriteStartElement("DirectoryEntry");
 
             if (phObj.LName != string.Empty && phObj.FName != string.Empty)
             {
-                w4.WriteElementString("Name", phObj.FName + " " + phObj.LName);
-                w5.WriteElementString("Name", phObj.FName + " " + phObj.LName);
-                w6.WriteElementString("Name", phObj.FName + " " + phObj.LName);
+                yealinkWriter.WriteElementString("Name", phObj.FName + " " + phObj.LName);
+                ciscoWriter.WriteElementString("Name", phObj.FName + " " + phObj.LName);
+                fanvilWriter.WriteElementString("Name", phObj.FName + " " + phObj.LName);
             }
             else
             {
-                w4.WriteElementString("Name", phObj.FName + phObj.LName);
-                w5.WriteElementString("Name", phObj.FName + phObj.LName);
-                w6.WriteElementString("Name", phObj.FName + phObj.LName);
+                yealinkWriter.WriteElementString("Name", phObj.FName + phObj.LName);
+                ciscoWriter.WriteElementString("Name", phObj.FName + phObj.LName);
+                fanvilWriter.WriteElementString("Name", phObj.FName + phObj.LName);
             }
 
-            w4.WriteElementString("Telephone", phObj.PhoneNo);
-            w4.WriteEndElement();
+            yealinkWriter.WriteElementString("Telephone", phObj.PhoneNo);
+            yealinkWriter.WriteEndElement();
 
-            w5.WriteElementString("Telephone", phObj.PhoneNo);
-            w5.WriteEndElement();
+            ciscoWriter.WriteElementString("Telephone", phObj.PhoneNo);
+            ciscoWriter.WriteEndElement();
 
-            w6.WriteElementString("Telephone", phObj.PhoneNo);
-            w6.WriteEndElement();
+            fanvilWriter.WriteElementString("Telephone", phObj.PhoneNo);
+            fanvilWriter.WriteEndElement();
         }
 
         #endregion
