@@ -407,7 +407,7 @@ namespace _torreLin
         /// </summary>
         private void Instance_ParameterChanged(NotificationEventArgs args, UpdateOperation op)
         {
-            var param = (Parameter)(object)args.ConfObject;
+            var param = (Parameter)args.ConfObject;
             if (_paramsToCheck.Contains(param.Name))
             {
                 TriggerGenerate();

@@ -195,8 +195,7 @@ internal class WmReportsSender : IHostedService
 	{
 		DataContractJsonSerializer jsonSerializer = new DataContractJsonSerializer(typeof(ReportObj));
 		using MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(report));
-		object obj = jsonSerializer.ReadObject(ms);
-		ReportObj repObj = obj as ReportObj;
+		ReportObj repObj = jsonSerializer.ReadObject(ms) as ReportObj;
 		if (repObj == null)
 		{
 			// Throwing here keeps the row unstamped so the caller schedules a retry.
