@@ -146,7 +146,7 @@ namespace _torreLin
             logger.LogInformation("FaxProcessor.DoStop() called");
             // Stops the restart timer (-1 is Timeout.Infinite) so it cannot recreate the watcher
             // while it is being torn down.
-            _tmRestart.Change(-1, -1);
+            _tmRestart.Change(Timeout.Infinite, Timeout.Infinite);
 
             if (_fileWatcher != null)
             {

@@ -90,7 +90,7 @@ internal class WmReportsSender : IHostedService
 	{
 		// Arms a single shot ten minutes out with no period. A later call before it fires pushes
 		// the due time back rather than adding a second shot.
-		_tmResend.Change((int)TimeSpan.FromMinutes(10.0).TotalMilliseconds, -1);
+		_tmResend.Change((int)TimeSpan.FromMinutes(ResendInterval).TotalMilliseconds, Timeout.Infinite);
 	}
 
 	private async Task SendingThread()
