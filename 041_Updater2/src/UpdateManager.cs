@@ -284,7 +284,7 @@ internal class UpdateManager : TasksProcessor
     public void BuildTasks()
     {
         // The trailing separator matters where a root is used as a string on its own, as with
-        // GlobalBinFolder for task0. Path.Combine adds a separator itself either way. The EndsWith
+        // GlobalBinFolder for binCopy. Path.Combine adds a separator itself either way. The EndsWith
         // check keeps a second call from adding another one.
         if (!GlobalBinFolder.EndsWith(Path.DirectorySeparatorChar))
             GlobalBinFolder += Path.DirectorySeparatorChar;
@@ -300,7 +300,7 @@ internal class UpdateManager : TasksProcessor
 
         // Global Programs\\Bin and direct subfolders
 
-        var task0 = new CopyFilesTask(this,
+        var binCopy = new CopyFilesTask(this,
             Path.Combine(UpdatesFolder, "Programs", "Bin"),
             GlobalBinFolder)
         {
@@ -311,11 +311,11 @@ internal class UpdateManager : TasksProcessor
         // Subfolders are skipped by suffix, so any directory whose path ends in Codec or wwwroot
         // is left out, e.g. Bin\VideoCodec too. The Codec and wwwroot folders are handled next by
         // their own clear-and-copy steps.
-        _tasks.Add(task0);
+        _tasks.Add(binCopy);
 
         // Global Programs\\Bin\Codec folder: erase completely first !!!!!!!!
 
-        var task1 = new ClearAndCopyFilesTask(this,
+        var codecCopy = new ClearAndCopyFilesTask(this,
             Path.Combine(UpdatesFolder, "Programs", "Bin", "Codec"),
             Path.Combine(GlobalBinFolder, "Codec"))
         {
@@ -323,20 +323,20 @@ internal class UpdateManager : TasksProcessor
         };
         // Codec under Bin gets its own step with its own rollback folder, separate from the plain
         // copy of Bin.
-        _tasks.Add(task1);
+        _tasks.Add(codecCopy);
 
-        var task2 = new ClearAndCopyFilesTask(this,
+        var binWwwrootCopy = new ClearAndCopyFilesTask(this,
             Path.Combine(UpdatesFolder, "Programs", "Bin", "wwwroot"),
             Path.Combine(GlobalBinFolder, "wwwroot"))
         {
             RollbackFolder = Path.Combine(RollbackFolder, "Programs", "Bin", "wwwroot")
         };
-        // Same treatment for Bin\wwwroot, the other subfolder task0 leaves out.
-        _tasks.Add(task2);
+        // Same treatment for Bin\wwwroot, the other subfolder binCopy leaves out.
+        _tasks.Add(binWwwrootCopy);
 
         // Global ProgramData\\Bin folder
 
-        var task3 = new CopyFilesTask(this,
+        var dataBinCopy = new CopyFilesTask(this,
             Path.Combine(UpdatesFolder, "AppData", "Bin"),
             Path.Combine(GlobalDataFolder, "Bin"))
         {
@@ -344,11 +344,11 @@ internal class UpdateManager : TasksProcessor
         };
         // Rollback paths mirror the package layout: AppData\Bin in the package maps to AppData\Bin
         // under RollbackFolder.
-        _tasks.Add(task3);
+        _tasks.Add(dataBinCopy);
 
         // %ProgramData%\BRIVOLIA Phone System\Data\Http (wwwroot)
 
-        var task4 = new CopyFilesTask(this,
+        var httpCopy = new CopyFilesTask(this,
             Path.Combine(UpdatesFolder, "AppData", "Data", "Http"),
             Path.Combine(GlobalDataFolder, "Data", "Http"))
         {
@@ -360,60 +360,60 @@ internal class UpdateManager : TasksProcessor
         };
         // config.json is matched by file name alone, so an existing config.json at any depth under
         // Http is not overwritten. The gateway, fxs and wwwroot folders are left out here because
-        // task5 to task7 replace them whole.
-        _tasks.Add(task4);
+        // gatewayTemplatesCopy to httpWwwrootCopy replace them whole.
+        _tasks.Add(httpCopy);
 
-        var task5 = new ClearAndCopyFilesTask(this,
+        var gatewayTemplatesCopy = new ClearAndCopyFilesTask(this,
             Path.Combine(UpdatesFolder, "AppData", "Data", "Http", "Templates", "gateway"),
             Path.Combine(GlobalDataFolder, "Data", "Http", "Templates", "gateway"))
         {
             RollbackFolder = Path.Combine(RollbackFolder, "AppData", "Data", "Http", "Templates", "gateway")
         };
         // The gateway templates are replaced as a unit rather than merged like the rest of Http.
-        _tasks.Add(task5);
+        _tasks.Add(gatewayTemplatesCopy);
 
-        var task6 = new ClearAndCopyFilesTask(this,
+        var fxsTemplatesCopy = new ClearAndCopyFilesTask(this,
             Path.Combine(UpdatesFolder, "AppData", "Data", "Http", "Templates", "fxs"),
             Path.Combine(GlobalDataFolder, "Data", "Http", "Templates", "fxs"))
         {
             RollbackFolder = Path.Combine(RollbackFolder, "AppData", "Data", "Http", "Templates", "fxs")
         };
-        _tasks.Add(task6);
+        _tasks.Add(fxsTemplatesCopy);
 
         // %ProgramData%\BRIVOLIA Phone System\Data\Http\wwwroot
 
-        var task7 = new ClearAndCopyFilesTask(this,
+        var httpWwwrootCopy = new ClearAndCopyFilesTask(this,
             Path.Combine(UpdatesFolder, "AppData", "Data", "Http", "wwwroot"),
             Path.Combine(GlobalDataFolder, "Data", "Http", "wwwroot"))
         {
             RollbackFolder = Path.Combine(RollbackFolder, "AppData", "Data", "Http", "wwwroot"),
             _excludeSubDir = x => x.EndsWith(Path.Combine("Http", "wwwroot", "user_images"), StringComparison.OrdinalIgnoreCase)
         };
-        _tasks.Add(task7);
+        _tasks.Add(httpWwwrootCopy);
 
         // Section to delete obsolete files
 
-        var files = _obsoleteTemplates.Select(x => Path.Combine(GlobalDataFolder, "Data", "Http", "Templates", x));
+        var globalObsoleteTemplates = _obsoleteTemplates.Select(x => Path.Combine(GlobalDataFolder, "Data", "Http", "Templates", x));
         // Each relative entry is placed under the global templates folder, e.g.
         // provider\fonia.pv.xml becomes
         // <GlobalDataFolder>Data\Http\Templates\provider\fonia.pv.xml. The steps that write into
-        // that tree, task4 to task7, are passed along with the list. The delete step is queued
+        // that tree, httpCopy to httpWwwrootCopy, are passed along with the list. The delete step is queued
         // after all of them.
-        _tasks.Add(new DeleteFilesTask(this, files, task4, task5, task6, task7));
+        _tasks.Add(new DeleteFilesTask(this, globalObsoleteTemplates, httpCopy, gatewayTemplatesCopy, fxsTemplatesCopy, httpWwwrootCopy));
 
         // Removes the global Guides folder under Data\Http as a whole.
         _tasks.Add(new DeleteFolderTask(this, Path.Combine(GlobalDataFolder, "Data", "Http", "Guides")));
 
         // Then the database task
 
-        var task8 = new GlobalDbUpdateTask(_updateInfoExtractor, _serviceManager, this, task0)
+        var globalDbUpdate = new GlobalDbUpdateTask(_updateInfoExtractor, _serviceManager, this, binCopy)
         {
             Name = "Update Global DB task",
             Description = "Update Global DB task"
         };
-        // Queued after every global file step and before any instance step. task0, the step that
+        // Queued after every global file step and before any instance step. binCopy, the step that
         // copies the global Bin folder, is passed to it.
-        _tasks.Add(task8);
+        _tasks.Add(globalDbUpdate);
 
         // All tasks for the Instance1
 
@@ -425,15 +425,15 @@ internal class UpdateManager : TasksProcessor
 
         // Instance files come from the package's AppData\Instance1 tree. Their rollback copies go
         // under RollbackFolder\Instance1, kept apart from the global ones.
-        var task9 = new CopyFilesTask(this,
+        var instanceDataCopy = new CopyFilesTask(this,
             Path.Combine(UpdatesFolder, "AppData", "Instance1", "Data"),
             Path.Combine(instanceProgramData, "Data"))
         {
             RollbackFolder = Path.Combine(backupLocationInstance1, "Data")
         };
-        _tasks.Add(task9);
+        _tasks.Add(instanceDataCopy);
 
-        var task10 = new CopyFilesTask(this,
+        var instanceBinCopy = new CopyFilesTask(this,
             Path.Combine(UpdatesFolder, "AppData", "Instance1", "Bin"),
             Path.Combine(instanceProgramData, "Bin"))
         {
@@ -441,74 +441,74 @@ internal class UpdateManager : TasksProcessor
         };
         // The instance Bin rollback goes to a folder named DataBin, not Bin, under the Instance1
         // rollback folder.
-        _tasks.Add(task10);
+        _tasks.Add(instanceBinCopy);
 
         // The source is the package's global templates folder, not an Instance1 folder. The
-        // instance fxs templates therefore get the same content as task6 writes to the global
-        // folder. task12 to task16 follow the same pattern for their subfolders.
-        var task11 = new ClearAndCopyFilesTask(this,
+        // instance fxs templates therefore get the same content as fxsTemplatesCopy writes to the global
+        // folder. instancePhonesCopy to instanceCrmCopy follow the same pattern for their subfolders.
+        var instanceFxsCopy = new ClearAndCopyFilesTask(this,
             Path.Combine(UpdatesFolder, "AppData", "Data", "Http", "Templates", "fxs"),
             Path.Combine(instanceProgramData, "Data", "Http", "Templates", "fxs"))
         {
             RollbackFolder = Path.Combine(backupLocationInstance1, "Data", "Http", "Templates", "fxs")
         };
-        _tasks.Add(task11);
+        _tasks.Add(instanceFxsCopy);
 
-        var task12 = new CopyFilesTask(this,
+        var instancePhonesCopy = new CopyFilesTask(this,
             Path.Combine(UpdatesFolder, "AppData", "Data", "Http", "Templates", "phones"),
             Path.Combine(instanceProgramData, "Data", "Http", "Templates", "phones"))
         {
             RollbackFolder = Path.Combine(backupLocationInstance1, "Data", "Http", "Templates", "phones")
         };
-        _tasks.Add(task12);
+        _tasks.Add(instancePhonesCopy);
 
-        var task13 = new CopyFilesTask(this,
+        var instanceProviderCopy = new CopyFilesTask(this,
             Path.Combine(UpdatesFolder, "AppData", "Data", "Http", "Templates", "provider"),
             Path.Combine(instanceProgramData, "Data", "Http", "Templates", "provider"))
         {
             RollbackFolder = Path.Combine(backupLocationInstance1, "Data", "Http", "Templates", "provider")
         };
-        _tasks.Add(task13);
+        _tasks.Add(instanceProviderCopy);
 
-        var task14 = new CopyFilesTask(this,
+        var instanceMessagingCopy = new CopyFilesTask(this,
             Path.Combine(UpdatesFolder, "AppData", "Data", "Http", "Templates", "messaging"),
             Path.Combine(instanceProgramData, "Data", "Http", "Templates", "messaging"))
         {
             RollbackFolder = Path.Combine(backupLocationInstance1, "Data", "Http", "Templates", "messaging")
         };
-        _tasks.Add(task14);
+        _tasks.Add(instanceMessagingCopy);
 
-        var task15 = new ClearAndCopyFilesTask(this,
+        var instanceGatewayCopy = new ClearAndCopyFilesTask(this,
             Path.Combine(UpdatesFolder, "AppData", "Data", "Http", "Templates", "gateway"),
             Path.Combine(instanceProgramData, "Data", "Http", "Templates", "gateway"))
         {
             RollbackFolder = Path.Combine(backupLocationInstance1, "Data", "Http", "Templates", "gateway")
         };
-        _tasks.Add(task15);
+        _tasks.Add(instanceGatewayCopy);
 
-        var task16 = new CopyFilesTask(this,
+        var instanceCrmCopy = new CopyFilesTask(this,
             Path.Combine(UpdatesFolder, "AppData", "Data", "Http", "Templates", "crm"),
             Path.Combine(instanceProgramData, "Data", "Http", "Templates", "crm"))
         {
             RollbackFolder = Path.Combine(backupLocationInstance1, "Data", "Http", "Templates", "crm")
         };
-        _tasks.Add(task16);
+        _tasks.Add(instanceCrmCopy);
 
-        var files2 = _obsoleteTemplates.Select(x => Path.Combine(instanceProgramData, "Data", "Http", "Templates", x));
+        var instanceObsoleteTemplates = _obsoleteTemplates.Select(x => Path.Combine(instanceProgramData, "Data", "Http", "Templates", x));
         // The same obsolete list is applied under the instance templates folder. It is passed
-        // task12 to task16; task11, the fxs replacement, is not among them.
-        _tasks.Add(new DeleteFilesTask(this, files2, task12, task13, task14, task15, task16));
+        // instancePhonesCopy to instanceCrmCopy; instanceFxsCopy, the fxs replacement, is not among them.
+        _tasks.Add(new DeleteFilesTask(this, instanceObsoleteTemplates, instancePhonesCopy, instanceProviderCopy, instanceMessagingCopy, instanceGatewayCopy, instanceCrmCopy));
 
         // Section to delete obsolete files
 
-        var files3 = new[]
+        var obsoleteLogs = new[]
         {
             Path.Combine(instanceProgramData, "Data", "Logs", "vce-resip.log")
         };
 
-        // Removes one log file under the instance Data\Logs and passes task9, the step that copies
+        // Removes one log file under the instance Data\Logs and passes instanceDataCopy, the step that copies
         // the instance Data folder containing it.
-        _tasks.Add(new DeleteFilesTask(this, files3, task9));
+        _tasks.Add(new DeleteFilesTask(this, obsoleteLogs, instanceDataCopy));
 
         // The target is the first subdirectory listed under Interface\provisioning when BuildTasks
         // runs. Directory.GetDirectories throws if the provisioning folder itself is missing, so
@@ -517,7 +517,7 @@ internal class UpdateManager : TasksProcessor
         var provSubDir = Directory.GetDirectories(Path.Combine(instanceProgramData, "Data", "Http", "Interface", "provisioning")).FirstOrDefault();
         if (provSubDir != null)
         {
-            var task17 = new CopyFilesTask(this,
+            var provSubDirCopy = new CopyFilesTask(this,
                 Path.Combine(UpdatesFolder, "AppData", "Data", "Http", "provsubdir"),
                 provSubDir)
             {
@@ -525,7 +525,7 @@ internal class UpdateManager : TasksProcessor
                 // real subdirectory name.
                 RollbackFolder = Path.Combine(backupLocationInstance1, "Data", "Http", "provsubdir")
             };
-            _tasks.Add(task17);
+            _tasks.Add(provSubDirCopy);
         }
 
         // Queued after the provsubdir copy, so the instance webroot folder is removed late in the
@@ -534,7 +534,7 @@ internal class UpdateManager : TasksProcessor
 
         // Section to delete obsolete files
 
-        var files4 = new[]
+        var obsoleteConfigs = new[]
         {
             "torreLin.exe.config",
             "CloudServicesWatcher.exe.config",
@@ -544,8 +544,8 @@ internal class UpdateManager : TasksProcessor
         };
 
         // The names are bare file names placed directly in the global Bin folder. This step is
-        // queued after the global Bin copy in task0 has run.
-        _tasks.Add(new DeleteFilesTask(this, files4.Select(x => Path.Combine(GlobalBinFolder, x))));
+        // queued after binCopy, the global Bin copy, has run.
+        _tasks.Add(new DeleteFilesTask(this, obsoleteConfigs.Select(x => Path.Combine(GlobalBinFolder, x))));
 
         // Section for deleting any .bak files still around in the bin folder
 
