@@ -78,18 +78,18 @@ internal class Updater
         using var managementObjects = managementObjectSearcher.Get();
         foreach (ManagementBaseObject managementBaseObject in managementObjects)
         {
-            var text = managementBaseObject["PathName"] as string;
+            var pathName = managementBaseObject["PathName"] as string;
             // A quoted PathName such as "C:\Dir Name\svc.exe" -k is split on quotes with empty
             // entries dropped, so the first piece is the path without its arguments.
-            if (text[0] == '"')
+            if (pathName[0] == '"')
             {
-                return Path.GetFullPath(text.Split('"', StringSplitOptions.RemoveEmptyEntries)[0]);
+                return Path.GetFullPath(pathName.Split('"', StringSplitOptions.RemoveEmptyEntries)[0]);
             }
 
             // In an unquoted PathName such as C:\a.exe -x, ".exe" is found at index 4 and
             // Substring(0, 8) keeps C:\a.exe. The search is ordinal and ignores case.
-            var num = text.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-            return Path.GetFullPath(text.Substring(0, num + 4));
+            var exeIndex = pathName.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+            return Path.GetFullPath(pathName.Substring(0, exeIndex + 4));
         }
 
         return null;
@@ -176,29 +176,29 @@ internal class Updater
 
             try
             {
-                bool flag = false;
-                // flag marks that a second stop attempt is needed: some service is still reported
+                bool stopAgain = false;
+                // stopAgain marks that a second stop attempt is needed: some service is still reported
                 // running, or a service process is found below.
                 if (!string.IsNullOrWhiteSpace(servicesNotStoppedSoFar))
                 {
                     _logger.LogWarning("Some services were not stopped. Killing stuck processes...");
-                    flag = true;
+                    stopAgain = true;
                 }
 
                 // Checks the services from index 2 of AllServices on.
                 for (int j = 2; j < ServiceManagerUtils.AllServices.Length; j++)
                 {
-                    var value = ServiceManagerUtils.AllServices[j].Name;
-                    var pathToService = GetPathToService(value);
+                    var serviceName = ServiceManagerUtils.AllServices[j].Name;
+                    var pathToService = GetPathToService(serviceName);
                     // A service with no path, or whose executable is not running, needs no action.
                     var process = string.IsNullOrEmpty(pathToService) ? null : GetProcessByPath(pathToService);
                     if (process == null)
                     {
                         continue;
                     }
-                    flag = true;
+                    stopAgain = true;
                     _logger.LogInformation("Waiting for process {ProcessName} exit of service {SrvName}",
-                        process.ProcessName, value);
+                        process.ProcessName, serviceName);
                     try
                     {
                         // Waits up to 15 seconds, then kills the process. Any failure here is
@@ -207,7 +207,7 @@ internal class Updater
                         if (!process.WaitForExit(15000))
                         {
                             _logger.LogWarning("Killing process {ProcessName} of service {SrvName}",
-                                process.ProcessName, value);
+                                process.ProcessName, serviceName);
                             process.Kill();
                         }
                     }
@@ -220,7 +220,7 @@ internal class Updater
                     }
                 }
 
-                if (flag)
+                if (stopAgain)
                 {
                     // Second stop attempt. If any names remain, the update is abandoned before any
                     // task runs: a Services result is written, a best-effort restart is tried, and
@@ -243,11 +243,11 @@ internal class Updater
                     }
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
                 // Failures while checking service processes are only logged, and the update still
                 // proceeds.
-                _logger.LogWarning("Cannot check statuses of service processes: {Message}", ex3.Message);
+                _logger.LogWarning("Cannot check statuses of service processes: {Message}", ex.Message);
             }
 
             var appDataPath = PathUtils.GetAppDataPath();
@@ -294,11 +294,11 @@ internal class Updater
                 updateManager.WaitForFinish();
                 // Tasks that are not ITransactional count as successful; with an empty task list
                 // All returns true and the update counts as a success.
-                var flag2 = updateManager.Tasks.All(delegate (I3cxTask x)
+                var allSucceeded = updateManager.Tasks.All(delegate (I3cxTask x)
                 {
                     return (object)x is not ITransactional transactional || transactional.IsSuccess;
                 });
-                if (flag2)
+                if (allSucceeded)
                 {
                     _logger.LogInformation("Overall result of update is success. Starting to commit...");
                 }
@@ -322,38 +322,38 @@ internal class Updater
                 // Database tasks are committed or rolled back before all other tasks. Each IDbTask
                 // must also be ITransactional, because the cast otherwise throws and ends in the
                 // outer catch.
-                foreach (var item2 in updateManager.Tasks.Where(delegate (I3cxTask x)
+                foreach (var dbTask in updateManager.Tasks.Where(delegate (I3cxTask x)
                 {
                     return (object)x is IDbTask;
                 }))
                 {
-                    if (flag2)
+                    if (allSucceeded)
                     {
-                        ((ITransactional)item2).Commit();
+                        ((ITransactional)dbTask).Commit();
                     }
                     else
                     {
-                        ((ITransactional)item2).Rollback();
+                        ((ITransactional)dbTask).Rollback();
                     }
                 }
 
-                foreach (var item3 in updateManager.Tasks.Where(delegate (I3cxTask x)
+                foreach (var otherTask in updateManager.Tasks.Where(delegate (I3cxTask x)
                 {
                     return (object)x is not IDbTask;
                 }))
                 {
                     // Non-database tasks without ITransactional are skipped.
-                    if (item3 is not ITransactional transactional2)
+                    if (otherTask is not ITransactional transactional)
                     {
                         continue;
                     }
-                    if (flag2)
+                    if (allSucceeded)
                     {
-                        transactional2.Commit();
+                        transactional.Commit();
                     }
                     else
                     {
-                        transactional2.Rollback();
+                        transactional.Rollback();
                     }
                 }
 
@@ -367,13 +367,13 @@ internal class Updater
                         Directory.Delete(updateManager.RollbackFolder, true);
                     }
                 }
-                catch (Exception ex6)
+                catch (Exception ex)
                 {
-                    _logger.LogWarning("Error delete rollback: {Message}", ex6.Message);
+                    _logger.LogWarning("Error delete rollback: {Message}", ex.Message);
                 }
                 // The result is written before Teredo and the service restart. A later exception
                 // reaches the outer catch, which overwrites the file with Unknown.
-                if (flag2)
+                if (allSucceeded)
                 {
                     DumpResult(ErrorCodes.Success);
                 }
@@ -423,11 +423,11 @@ internal class Updater
                 updateManager?.Dispose();
             }
         }
-        catch (Exception ex8)
+        catch (Exception ex)
         {
             // Only the exception message is logged; the full exception goes to the result file.
-            _logger.LogError("DoWork failure: {Message}", ex8.Message);
-            DumpResult(ErrorCodes.Unknown, null, ex8);
+            _logger.LogError("DoWork failure: {Message}", ex.Message);
+            DumpResult(ErrorCodes.Unknown, null, ex);
         }
     }
 
