@@ -296,7 +296,7 @@ internal class Updater
                 // All returns true and the update counts as a success.
                 var allSucceeded = updateManager.Tasks.All(delegate (I3cxTask x)
                 {
-                    return (object)x is not ITransactional transactional || transactional.IsSuccess;
+                    return x is not ITransactional transactional || transactional.IsSuccess;
                 });
                 if (allSucceeded)
                 {
@@ -307,10 +307,10 @@ internal class Updater
                     _logger.LogError("Overall result of update is fail. Failed task(s):");
                     foreach (var item in updateManager.Tasks.Where(delegate (I3cxTask x)
                     {
-                        return (object)x is ITransactional;
+                        return x is ITransactional;
                     }))
                     {
-                        if (!((ITransactional)(object)item).IsSuccess)
+                        if (!((ITransactional)item).IsSuccess)
                         {
                             _logger.LogError("Failed: {Description}", item.Description);
                         }
@@ -324,7 +324,7 @@ internal class Updater
                 // outer catch.
                 foreach (var dbTask in updateManager.Tasks.Where(delegate (I3cxTask x)
                 {
-                    return (object)x is IDbTask;
+                    return x is IDbTask;
                 }))
                 {
                     if (allSucceeded)
@@ -339,7 +339,7 @@ internal class Updater
 
                 foreach (var otherTask in updateManager.Tasks.Where(delegate (I3cxTask x)
                 {
-                    return (object)x is not IDbTask;
+                    return x is not IDbTask;
                 }))
                 {
                     // Non-database tasks without ITransactional are skipped.
