@@ -562,12 +562,12 @@ internal class SetupExecutor(
                     // Ports are formatted with the invariant culture. For example, HTTP 5000,
                     // HTTPS 5001, SIP 5060 and tunnel 5090 give the arguments " --http=5000
                     // --https=5001 --sip=5060 --tunnel=5090".
-                    string port1 = _setupSettings.NetworkSettings.NginxHttpPort.ToString(CultureInfo.InvariantCulture);
-                    string port2 = _setupSettings.NetworkSettings.NginxHttpsPort.ToString(CultureInfo.InvariantCulture);
-                    string port3 = _setupSettings.NetworkSettings.SipPort.ToString(CultureInfo.InvariantCulture);
-                    string port4 = _setupSettings.NetworkSettings.TunnelPort.ToString(CultureInfo.InvariantCulture);
+                    string httpPort = _setupSettings.NetworkSettings.NginxHttpPort.ToString(CultureInfo.InvariantCulture);
+                    string httpsPort = _setupSettings.NetworkSettings.NginxHttpsPort.ToString(CultureInfo.InvariantCulture);
+                    string sipPort = _setupSettings.NetworkSettings.SipPort.ToString(CultureInfo.InvariantCulture);
+                    string tunnelPort = _setupSettings.NetworkSettings.TunnelPort.ToString(CultureInfo.InvariantCulture);
 
-                    string args = $" --http={port1} --https={port2} --sip={port3} --tunnel={port4}";
+                    string args = $" --http={httpPort} --https={httpsPort} --sip={sipPort} --tunnel={tunnelPort}";
 
                     logger.LogInformation("Configuring linux ip tables, starting `{ProcessName}{Args}`", cmd, args);
 
@@ -1951,15 +1951,15 @@ internal class SetupExecutor(
                 defaultRule.Conditions.CallType = root.GetRuleCallTypeByType(RuleCallTypeType.Internal);
                 defaultRule.Conditions.Condition = root.GetRuleConditionByType(RuleConditionType.Undefined);
                 defaultRule.Hours = new Schedule(root.GetRuleHourTypeByType(RuleHoursType.OfficeHoursOnly));
-                var d3 = defaultRule.ForwardDestinations;
+                var forwardDestinations = defaultRule.ForwardDestinations;
                 defaultRule.ForwardDestinations.AlterDestinationDuringOutOfOfficeHours = true;
 
-                d3.OfficeHoursDestination = new DestinationStruct(
+                forwardDestinations.OfficeHoursDestination = new DestinationStruct(
                     sipTrunk.OfficeHoursDestinationType,
                     sipTrunk.OfficeHoursDestinationType == DestinationType.TrunkGroup ? null : root.GetDNByNumber(sipTrunk.OfficeHoursDestination),
                     sipTrunk.OfficeHoursDestinationType == DestinationType.TrunkGroup ? sipTrunk.OfficeHoursDestination : null);
 
-                d3.OutOfOfficeHoursDestination = new DestinationStruct(
+                forwardDestinations.OutOfOfficeHoursDestination = new DestinationStruct(
                     sipTrunk.OutOfOfficeHoursDestinationType,
                     sipTrunk.OutOfOfficeHoursDestinationType == DestinationType.TrunkGroup ? null : root.GetDNByNumber(sipTrunk.OutOfOfficeHoursDestination),
                     sipTrunk.OutOfOfficeHoursDestinationType == DestinationType.TrunkGroup ? sipTrunk.OutOfOfficeHoursDestination : null);
