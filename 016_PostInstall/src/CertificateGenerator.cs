@@ -324,8 +324,7 @@ internal sealed class CertificateGenerator : ICertificateGenerator
         try
         {
             var decryptedKey = CertificateUtils.DecryptRsaKey(Encoding.ASCII.GetString(pemCertificateKey), password);
-            var result = Encoding.ASCII.GetBytes(decryptedKey);
-            return result;
+            return Encoding.ASCII.GetBytes(decryptedKey);
         }
         catch (Exception e)
         {

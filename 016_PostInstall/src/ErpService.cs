@@ -145,8 +145,7 @@ public class ErpService(IHttpClientFactory httpClientFactory, IInstallConfig con
         // A new service instance per call shares no state with PostCreateFqdnRequest beyond the
         // response passed in.
         var service = new IpUpdater.ErpService(logger, httpClientFactory);
-        var res = await service.WaitForFqdnCreation(parameters, changeStatusCallback);
-        return res;
+        return await service.WaitForFqdnCreation(parameters, changeStatusCallback);
     }
 
     private async Task<Promptset[]> StartPromptsetsRequestInternal(bool retry)
