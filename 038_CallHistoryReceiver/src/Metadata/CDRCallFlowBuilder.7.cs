@@ -1,6 +1,0 @@
-namespace CallHistoryReceiver.Metadata
-{
-    public partial class CDRCallFlowBuilder
-    {
-    }
-}
