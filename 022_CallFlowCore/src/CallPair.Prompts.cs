@@ -70,26 +70,26 @@ namespace CallFlowCore
         /// recurses on 1, giving NUM_1, then adds NUM_THSND and leaves 5. Because a larger part was
         /// spoken, NUM_AND follows, then NUM_5.
         /// </summary>
-        private void DecimalNumber(List<string> here, int num, bool germ)
+        private void DecimalNumber(List<string> promptset, int num, bool unitsBeforeTens)
         {
             if (num == 0)
             { 
-                here.Add( $"NUM_0" );
+                promptset.Add( $"NUM_0" );
                 return;
             }
 
             bool need_and = false;
             if ( num >= 1_000_000 )
             {
-                DecimalNumber( here, num / 1_000_000, germ );  // thousands of thousands (millions)
-                here.Add( $"NUM_MLN" );
+                DecimalNumber( promptset, num / 1_000_000, unitsBeforeTens );  // thousands of thousands (millions)
+                promptset.Add( $"NUM_MLN" );
                 num %= 1_000_000;
                 need_and = true;
             }
             if (num >= 1000)
             {
-                DecimalNumber( here, (num / 1000) % 1_000, germ ); 
-                here.Add( $"NUM_THSND" );
+                DecimalNumber( promptset, (num / 1000) % 1_000, unitsBeforeTens ); 
+                promptset.Add( $"NUM_THSND" );
                 num %= 1000;
                 need_and = true;
             }
@@ -98,18 +98,18 @@ namespace CallFlowCore
             // The AND appears only after a thousands or millions part.
             if (num >= 100)
             {
-                here.Add( $"NUM_{num/100}" );
-                here.Add( $"NUM_HNDR" );
+                promptset.Add( $"NUM_{num/100}" );
+                promptset.Add( $"NUM_HNDR" );
                 num %= 100;
             }
 
 
             if ( need_and && num > 0 )
-                here.Add( $"NUM_AND" );
+                promptset.Add( $"NUM_AND" );
 
             if (num>0 && num<20)
             {
-                here.Add( $"NUM_{num}" );
+                promptset.Add( $"NUM_{num}" );
             }
             else if (num>=20)
             {
@@ -119,23 +119,23 @@ namespace CallFlowCore
                 var lowdigit = num % 10;
                 var highdigit = num - lowdigit;
 
-                if ( germ )
+                if ( unitsBeforeTens )
                 {
                     if ( lowdigit > 0 )
                     {
-                        here.Add( $"NUM_{lowdigit}" );
-                        here.Add( $"NUM_AND" );
+                        promptset.Add( $"NUM_{lowdigit}" );
+                        promptset.Add( $"NUM_AND" );
                     }
-                    here.Add( $"NUM_{highdigit}" );
+                    promptset.Add( $"NUM_{highdigit}" );
                 }
                 else
                 {
                     if ( lowdigit > 0 )
                     {
-                        here.Add( $"NUM_{highdigit}+" ); here.Add( $"NUM_{lowdigit}" );
+                        promptset.Add( $"NUM_{highdigit}+" ); promptset.Add( $"NUM_{lowdigit}" );
                     }
                     else
-                        here.Add( $"NUM_{highdigit}" );
+                        promptset.Add( $"NUM_{highdigit}" );
                 }
             }
         }
@@ -145,12 +145,12 @@ namespace CallFlowCore
         /// number. Nothing is added when no digits remain or when the digits do not fit in an int.
         /// With skip_if_zero, "000" adds nothing; without it, "000" parses to 0 and gives NUM_0.
         /// </summary>
-        private void AsDecimal(List<string> promptset, IEnumerable<char> number, bool germ, bool skip_if_zero = false)
+        private void AsDecimal(List<string> promptset, IEnumerable<char> number, bool unitsBeforeTens, bool skip_if_zero = false)
         {
             var filtered = number.Where(x => char.IsAsciiDigit( x )).SkipWhile(x=>x == '0' && skip_if_zero);
             if (filtered.Any() && int.TryParse(new string(filtered.ToArray()), out var i ))
             {
-                DecimalNumber( promptset, i, germ );
+                DecimalNumber( promptset, i, unitsBeforeTens );
             }
         }
         /// <summary>
@@ -169,7 +169,7 @@ namespace CallFlowCore
         /// digits are cut into "45", "23" and "1", and the list is then reversed to "1", "23",
         /// "45".
         /// </summary>
-        private void SayGroup(List<string> promptset, IEnumerable<char> number, int max_group_len, bool germ)
+        private void SayGroup(List<string> promptset, IEnumerable<char> number, int max_group_len, bool unitsBeforeTens)
         {
             var filtered = number.Where( x => char.IsAsciiDigit( x ) ).Reverse();
             List<string> by_groups = [];
@@ -187,7 +187,7 @@ namespace CallFlowCore
                 ByDigits( promptset, group.TakeWhile( x => x == '0' ) );
                 // A group "05" gives NUM_0 from its leading zero and then NUM_5. An all-zero group
                 // "00" gives two NUM_0 prompts and nothing from this call.
-                AsDecimal( promptset, group.SkipWhile( x => x == '0' ), germ, skip_if_zero:true );
+                AsDecimal( promptset, group.SkipWhile( x => x == '0' ), unitsBeforeTens, skip_if_zero:true );
             }
 
         }
@@ -196,21 +196,21 @@ namespace CallFlowCore
         /// Any non-digit character separates runs, so "555-0102" is read as "555" and "0102"
         /// independently, never joined into one number.
         /// </summary>
-        private void ByGroups(List<string> promptset, int max_group_len, string number, bool germ)
+        private void ByGroups(List<string> promptset, int max_group_len, string number, bool unitsBeforeTens)
         { 
             // split by non-numbers first
             string[] digits_only = new string(number.Select(x => char.IsAsciiDigit( x ) ? x : ' ').ToArray())
                 .Split( ' ', StringSplitOptions.RemoveEmptyEntries );
             
             foreach ( var group in digits_only )
-                SayGroup( promptset, group, max_group_len, germ );
+                SayGroup( promptset, group, max_group_len, unitsBeforeTens );
         }
         
         /// <summary>
         /// Retrieves the list of prompts for reading a number
         /// </summary>
         /// <param name="number">Any character sequence that will be filtered to 0-9</param>
-        /// <param name="germ">
+        /// <param name="unitsBeforeTens">
         /// true  => units are read before tens [23] == '[3][AND][20]'
         /// false => tens are read before units [23] == '[20+][3]'
         /// </param>
@@ -219,7 +219,7 @@ namespace CallFlowCore
         /// 0        => no groups - the number is read as a whole with millions, thousands, hundreds and tens
         /// x(x>0)   => digit runs are split from the right into groups of at most x digits and read group by group
         /// </param>
-        private List<string> SayNumber(string number, bool germ, int maxgroup = 0)
+        private List<string> SayNumber(string number, bool unitsBeforeTens, int maxgroup = 0)
         {
             List<string> promptset = [];
 
@@ -227,10 +227,10 @@ namespace CallFlowCore
             // starting with two hash signs and 0 otherwise.
             if ( maxgroup != 0 )
             {
-                ByGroups( promptset, maxgroup, number, germ );
+                ByGroups( promptset, maxgroup, number, unitsBeforeTens );
             }
             else
-                AsDecimal( promptset, number, germ );
+                AsDecimal( promptset, number, unitsBeforeTens );
             return promptset;
         }
 

@@ -18,19 +18,19 @@ namespace CallFlowCore
 		ScriptRunner scriptRunner;
 		ILoggerFactory loggerFactory;
 
-		internal void ServerConnected(PhoneSystem x)
+		internal void ServerConnected(PhoneSystem ps)
 		{
 			scriptRunner?.Dispose();
-			scriptRunner = new ScriptRunner(x, loggerFactory);
+			scriptRunner = new ScriptRunner(ps, loggerFactory);
 		}
 
 
-		internal void ServerUpdated(PhoneSystem x)
+		internal void ServerUpdated(PhoneSystem ps)
 		{
 		}
 
 
-		internal void ServerDisconnected(PhoneSystem x, int y)
+		internal void ServerDisconnected(PhoneSystem ps, int y)
 		{
 			scriptRunner?.Dispose();
 			scriptRunner = null;
@@ -40,11 +40,11 @@ namespace CallFlowCore
 		{
 
 
-			var parts = new AssemblyName(args.Name).Name;
+			var assemblyName = new AssemblyName(args.Name).Name;
 
 			try
 			{
-				return CallFlow.ScriptingHost.TryLoadAssembly(parts);
+				return CallFlow.ScriptingHost.TryLoadAssembly(assemblyName);
 			}
 			catch
 			{
@@ -87,13 +87,13 @@ namespace CallFlowCore
 
 	class ScriptLogConsole : Microsoft.Extensions.Logging.ILogger
 	{
-		private IScriptHostLogObject ch;
-		private Microsoft.Extensions.Logging.ILogger ci;
+		private IScriptHostLogObject logObject;
+		private Microsoft.Extensions.Logging.ILogger logger;
 
-		public ScriptLogConsole(IScriptHostLogObject obj, Microsoft.Extensions.Logging.ILogger logger)
+		public ScriptLogConsole(IScriptHostLogObject logObject, Microsoft.Extensions.Logging.ILogger logger)
 		{
-			ch = obj;
-			ci = logger;
+			this.logObject = logObject;
+			this.logger = logger;
 		}
 
 		public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, Microsoft.Extensions.Logging.EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
@@ -103,9 +103,9 @@ namespace CallFlowCore
 				Func<TState, Exception, string> f = (_TState, _Exception) => {
 					// The wrapper ignores its own arguments and formats the captured state and
 					// exception, joined to the log id by a hyphen.
-					return $"{ch.LogID}-{formatter(state, exception)}";
+					return $"{logObject.LogID}-{formatter(state, exception)}";
 				};
-				ci.Log(logLevel, eventId, state, exception, f);
+				logger.Log(logLevel, eventId, state, exception, f);
 
 			}
 		}
@@ -113,12 +113,12 @@ namespace CallFlowCore
 
 		public bool IsEnabled(Microsoft.Extensions.Logging.LogLevel logLevel)
 		{
-			return ci.IsEnabled(logLevel);
+			return logger.IsEnabled(logLevel);
 		}
 
 		public IDisposable BeginScope<TState>(TState state)
 		{
-			return ci.BeginScope(state);
+			return logger.BeginScope(state);
 		}
 	}
 
