@@ -43,15 +43,15 @@ public class CDRCallFlowBuilder
 	/// </summary>
 	private static int MatchStrings(string s1, string s2)
 	{
-		int num = ((s1.Length < s2.Length) ? s1.Length : s2.Length);
-		for (int i = 0; i < num; i++)
+		int shorterLength = ((s1.Length < s2.Length) ? s1.Length : s2.Length);
+		for (int i = 0; i < shorterLength; i++)
 		{
 			if (s1[i] != s2[i])
 			{
 				return i;
 			}
 		}
-		return num;
+		return shorterLength;
 	}
 
 	/// <summary>
@@ -62,14 +62,14 @@ public class CDRCallFlowBuilder
 	/// </summary>
 	public static BillingInfo? FindBilling(string dialed, BillingInfo? billingDefault, List<BillingInfo> billing)
 	{
-		int num = 0;
+		int longestMatch = 0;
 		BillingInfo? result = billingDefault;
 		foreach (BillingInfo item in billing)
 		{
-			int num2 = MatchStrings(dialed, item.Prefix);
-			if (num2 >= item.Prefix.Length && num < num2)
+			int matchLength = MatchStrings(dialed, item.Prefix);
+			if (matchLength >= item.Prefix.Length && longestMatch < matchLength)
 			{
-				num = num2;
+				longestMatch = matchLength;
 				result = item;
 			}
 		}
@@ -84,11 +84,11 @@ public class CDRCallFlowBuilder
 	{
 		FileInfo fileInfo = new FileInfo(filePath);
 		fileInfo.Directory?.Create();
-		int num = 0;
+		int copyNumber = 0;
 		while (fileInfo.Exists)
 		{
-			num++;
-			fileInfo = new FileInfo(Path.Combine(fileInfo.Directory.FullName, Path.GetFileNameWithoutExtension(filePath) + "_" + num.ToString(CultureInfo.InvariantCulture) + ".json"));
+			copyNumber++;
+			fileInfo = new FileInfo(Path.Combine(fileInfo.Directory.FullName, Path.GetFileNameWithoutExtension(filePath) + "_" + copyNumber.ToString(CultureInfo.InvariantCulture) + ".json"));
 		}
 		File.WriteAllText(fileInfo.FullName, fileJsonContent);
 	}
@@ -172,20 +172,20 @@ public class CDRCallFlowBuilder
 			}
 			if (cdr.StartedDateTime.HasValue)
 			{
-				(string, string, string, string, double) tuple = billingCodeRates.FirstOrDefault(((string Id, string BillingCode, string BillingRateName, string BillingGroup, double BillingRate) l) => l.Id == cdr.SourcePartyId);
-				if (!string.IsNullOrEmpty(tuple.Item1))
+				(string, string, string, string, double) sourceRate = billingCodeRates.FirstOrDefault(((string Id, string BillingCode, string BillingRateName, string BillingGroup, double BillingRate) l) => l.Id == cdr.SourcePartyId);
+				if (!string.IsNullOrEmpty(sourceRate.Item1))
 				{
-					cdr.SourceBillingCode = tuple.Item2;
-					cdr.SourceBillingRateName = tuple.Item3;
-					cdr.SourceBillingRate = tuple.Item5;
-					cdr.SourceBillingGroup = tuple.Item4;
+					cdr.SourceBillingCode = sourceRate.Item2;
+					cdr.SourceBillingRateName = sourceRate.Item3;
+					cdr.SourceBillingRate = sourceRate.Item5;
+					cdr.SourceBillingGroup = sourceRate.Item4;
 					if (cdr.TerminatedDateTime.HasValue)
 					{
 						// Source cost covers the whole span from start to termination, at a
 						// per-minute rate: 90 s at rate 0.2 costs 1.5 × 0.2 = 0.3. Abs keeps a
 						// reversed span positive.
 						TimeSpan timeSpan = cdr.TerminatedDateTime.Value - cdr.StartedDateTime.Value;
-						double num = Math.Abs(timeSpan.TotalSeconds / 60.0 * tuple.Item5);
+						double num = Math.Abs(timeSpan.TotalSeconds / 60.0 * sourceRate.Item5);
 						cdr.SourceBillingCost = num;
 						cdr.SourceBillingDuration = timeSpan;
 					}
@@ -196,17 +196,17 @@ public class CDRCallFlowBuilder
 			// from the dial string.
 			if ((cdr.BillingCodeFromDial ?? "") != "" && cdr.StartedDateTime.HasValue)
 			{
-				(string, string, string, string, double) tuple2 = billingCodeRates.FirstOrDefault(((string Id, string BillingCode, string BillingRateName, string BillingGroup, double BillingRate) l) => l.Id == cdr.DestPartyId);
-				if (!string.IsNullOrEmpty(tuple2.Item1))
+				(string, string, string, string, double) destRate = billingCodeRates.FirstOrDefault(((string Id, string BillingCode, string BillingRateName, string BillingGroup, double BillingRate) l) => l.Id == cdr.DestPartyId);
+				if (!string.IsNullOrEmpty(destRate.Item1))
 				{
-					cdr.DestBillingCode = tuple2.Item2;
-					cdr.DestBillingRateName = tuple2.Item3;
-					cdr.DestBillingRate = tuple2.Item5;
-					cdr.DestBillingGroup = tuple2.Item4;
+					cdr.DestBillingCode = destRate.Item2;
+					cdr.DestBillingRateName = destRate.Item3;
+					cdr.DestBillingRate = destRate.Item5;
+					cdr.DestBillingGroup = destRate.Item4;
 					if (cdr.TerminatedDateTime.HasValue)
 					{
 						TimeSpan timeSpan2 = cdr.TerminatedDateTime.Value - cdr.AnsweredDateTime.Value;
-						double num2 = Math.Abs(timeSpan2.TotalSeconds / 60.0 * tuple2.Item5);
+						double num2 = Math.Abs(timeSpan2.TotalSeconds / 60.0 * destRate.Item5);
 						cdr.DestBillingCost = num2;
 						cdr.DestBillingDuration = timeSpan2;
 					}
@@ -222,22 +222,22 @@ public class CDRCallFlowBuilder
 					orderby l.SegmentId
 					select l).FirstOrDefault((CDR l) => l.IsDeleted && l.DestPartyId == cdr.DestPartyId) == null)
 				{
-					string text = cdr.BillingCodeFromDial ?? "";
+					string dialCode = cdr.BillingCodeFromDial ?? "";
 					// The dial code is appended after "**", e.g. number "0044201" with code "77"
 					// gives "0044201**77"; the prefix search then runs on this combined string.
-					string text2 = cdr.DestNumber + ((text != "") ? ("**" + text) : "");
-					string text3 = "";
+					string dialedWithCode = cdr.DestNumber + ((dialCode != "") ? ("**" + dialCode) : "");
+					string billingGroup = "";
 					// Ordinal search; whatever follows the first occurrence of billingCode becomes
 					// the billing group if it is non-empty.
-					int num3 = text2.IndexOf(billingCode, StringComparison.Ordinal);
-					if (num3 >= 0)
+					int codeIndex = dialedWithCode.IndexOf(billingCode, StringComparison.Ordinal);
+					if (codeIndex >= 0)
 					{
-						text3 = text2.Substring(num3 + billingCode.Length);
+						billingGroup = dialedWithCode.Substring(codeIndex + billingCode.Length);
 					}
-					BillingInfo? billingInfo = FindBilling(text2, billingDefault, billing);
+					BillingInfo? billingInfo = FindBilling(dialedWithCode, billingDefault, billing);
 					if (billingInfo.HasValue)
 					{
-						cdr.DestBillingCode = ((text != "") ? text : billingInfo.Value.Prefix);
+						cdr.DestBillingCode = ((dialCode != "") ? dialCode : billingInfo.Value.Prefix);
 						cdr.DestBillingRateName = billingInfo.Value.Name;
 						cdr.DestBillingRate = billingInfo.Value.Rate;
 						// Unlike source cost, destination cost covers only answered-to-terminated
@@ -246,9 +246,9 @@ public class CDRCallFlowBuilder
 						double num4 = Math.Abs(timeSpan3.TotalSeconds / 60.0 * billingInfo.Value.Rate);
 						cdr.DestBillingCost = num4;
 						cdr.DestBillingDuration = timeSpan3;
-						if (text3 != "")
+						if (billingGroup != "")
 						{
-							cdr.DestBillingGroup = text3;
+							cdr.DestBillingGroup = billingGroup;
 						}
 						// Dropping the entries for both parties keeps one entry per party, now
 						// keyed by the destination party. Later segments in which that party is
@@ -517,10 +517,10 @@ public class CDRCallFlowBuilder
 			logger.Write(LogLevel.Error, "Destination DN wasn't set, cdr=" + cdr.ToString());
 			cdr.DestDN = "?";
 		});
-		List<CDR> list3 = (from l in cdrItemsAll
+		List<CDR> visibleCDRs = (from l in cdrItemsAll
 			where !l.IsDeleted
 			orderby l.SegmentId, l.SubIndex
 			select l).ToList();
-		return (call, list3, missedCDRs, recListFinished, unboundRecListFinished);
+		return (call, visibleCDRs, missedCDRs, recListFinished, unboundRecListFinished);
 	}
 }

@@ -59,9 +59,9 @@ namespace Npgsql.Access
             return new DBValue(bval ? "TRUE" : "FALSE");
         }
 
-        public static DBValue From(double p)
+        public static DBValue From(double val)
         {
-            string sval = p.ToString("G", System.Globalization.CultureInfo.InvariantCulture);
+            string sval = val.ToString("G", System.Globalization.CultureInfo.InvariantCulture);
             return new("'" + sval + "'");
 
         }
