@@ -185,8 +185,7 @@ public class CDRCallFlowBuilder
 						// per-minute rate: 90 s at rate 0.2 costs 1.5 × 0.2 = 0.3. Abs keeps a
 						// reversed span positive.
 						TimeSpan timeSpan = cdr.TerminatedDateTime.Value - cdr.StartedDateTime.Value;
-						double num = Math.Abs(timeSpan.TotalSeconds / 60.0 * sourceRate.Item5);
-						cdr.SourceBillingCost = num;
+						cdr.SourceBillingCost = Math.Abs(timeSpan.TotalSeconds / 60.0 * sourceRate.Item5);
 						cdr.SourceBillingDuration = timeSpan;
 					}
 				}
@@ -206,8 +205,7 @@ public class CDRCallFlowBuilder
 					if (cdr.TerminatedDateTime.HasValue)
 					{
 						TimeSpan timeSpan2 = cdr.TerminatedDateTime.Value - cdr.AnsweredDateTime.Value;
-						double num2 = Math.Abs(timeSpan2.TotalSeconds / 60.0 * destRate.Item5);
-						cdr.DestBillingCost = num2;
+						cdr.DestBillingCost = Math.Abs(timeSpan2.TotalSeconds / 60.0 * destRate.Item5);
 						cdr.DestBillingDuration = timeSpan2;
 					}
 					destBillingFound = true;
@@ -243,8 +241,7 @@ public class CDRCallFlowBuilder
 						// Unlike source cost, destination cost covers only answered-to-terminated
 						// time: 12:00:00 to 12:02:30 at rate 0.1 costs 2.5 × 0.1 = 0.25.
 						TimeSpan timeSpan3 = cdr.TerminatedDateTime.Value - cdr.AnsweredDateTime.Value;
-						double num4 = Math.Abs(timeSpan3.TotalSeconds / 60.0 * billingInfo.Value.Rate);
-						cdr.DestBillingCost = num4;
+						cdr.DestBillingCost = Math.Abs(timeSpan3.TotalSeconds / 60.0 * billingInfo.Value.Rate);
 						cdr.DestBillingDuration = timeSpan3;
 						if (billingGroup != "")
 						{
