@@ -23,7 +23,6 @@ public class ExpressionEvaluator : IExpressionEvaluator
   {
     // customManager replaces the default value source for this call only.
     var el = _lexParser.Parse(expression, asExpression);
-    var res = _lexProcessor.Process(el, customManager ?? _valueManager, false);
-    return res;
+    return _lexProcessor.Process(el, customManager ?? _valueManager, false);
   }
 }

@@ -78,8 +78,7 @@ internal class LexEvaluator
     var path = codeElement.Path;
     // Returns whatever the value manager yields for the path segments, without converting it to
     // text.
-    var valueVariable = valueManager.GetByPath(path);
-    return valueVariable;
+    return valueManager.GetByPath(path);
   }
 
   private static void ThrowArgumentCountException(string name, int count, int referenceCount)
@@ -197,8 +196,7 @@ internal class LexEvaluator
     // The method is found by name and the exact runtime types of the arguments: Substring(0, 2)
     // needs Substring(int, int).
     var method = instance.GetType().GetMethod(functionElement.Function, arr.Select(p => p.GetType()).ToArray());
-    var result = method.Invoke(instance, arr);
-    return result;
+    return method.Invoke(instance, arr);
   }
 
   private object ScriptFunction(IValueManager valueManager, string functionName, List<Element> arguments)
@@ -206,8 +204,7 @@ internal class LexEvaluator
     // Select is deferred, so arguments are evaluated only when Execute enumerates them, and again
     // on each enumeration.
     var args = arguments.Select(a => Process(a, valueManager, true));
-    var result = _script.Execute(functionName, args);
-    return result;
+    return _script.Execute(functionName, args);
   }
 
   private object IIf(IValueManager valueManager, Element condition, Element arg1, Element arg2)
