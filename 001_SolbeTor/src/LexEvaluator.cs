@@ -250,16 +250,16 @@ internal class LexEvaluator
   {
     // The casts truncate toward zero: 2.9 and -2.9 give 2 and -2. Any other type, numeric text
     // included, yields 0.
-    object obj = Process(arg1, valueManager, false);
-    if (obj is double d)
+    object value = Process(arg1, valueManager, false);
+    if (value is double d)
       return (int)d;
-    if (obj is float f)
+    if (value is float f)
       return (int)f;
-    if (obj is int i)
+    if (value is int i)
       return i;
-    if (obj is decimal m)
+    if (value is decimal m)
       return (int)m;
-    if (obj is long l)
+    if (value is long l)
       return (int)l;
     return 0;
   }

@@ -197,14 +197,14 @@ public static class Utils
         var type = o1.GetType();
         // Only the left operand's type is searched for an operator, and both operands are passed
         // as they are.
-        var x = type.GetMethod("op_Addition", BindingFlags.Static | BindingFlags.Public);
+        var operatorMethod = type.GetMethod("op_Addition", BindingFlags.Static | BindingFlags.Public);
 
-        if (x == null)
+        if (operatorMethod == null)
         {
             throw new ArgumentException("Unable to sum objects of type " + type.FullName + ".");
         }
 
-        return x.Invoke(null, new[] { o1, o2 });
+        return operatorMethod.Invoke(null, new[] { o1, o2 });
     }
 
     public static object? Divide(object? o1, object? o2)
@@ -238,14 +238,14 @@ public static class Utils
             return TimeSpan.FromTicks(span.Ticks / (int)o2!);
         }
         var type = o1.GetType();
-        var x = type.GetMethod("op_Division", BindingFlags.Static | BindingFlags.Public);
+        var operatorMethod = type.GetMethod("op_Division", BindingFlags.Static | BindingFlags.Public);
 
-        if (x == null)
+        if (operatorMethod == null)
         {
             throw new ArgumentException("Unable to divide objects of type " + type.FullName + ".");
         }
 
-        return x.Invoke(null, new[] { o1, o2 });
+        return operatorMethod.Invoke(null, new[] { o1, o2 });
     }
 
 
@@ -279,14 +279,14 @@ public static class Utils
         }
 
         var type = o1.GetType();
-        var x = type.GetMethod("op_Multiply", BindingFlags.Static | BindingFlags.Public);
+        var operatorMethod = type.GetMethod("op_Multiply", BindingFlags.Static | BindingFlags.Public);
 
-        if (x == null)
+        if (operatorMethod == null)
         {
             throw new ArgumentException("Unable to divide objects of type " + type.FullName + ".");
         }
 
-        return x.Invoke(null, new[] { o1, o2 });
+        return operatorMethod.Invoke(null, new[] { o1, o2 });
     }
 
     public static object? Minus(object? o1, object? o2)
@@ -330,14 +330,14 @@ public static class Utils
         var type = o.GetType();
         // This overload searches public methods taking exactly one parameter of the operand's own
         // type.
-        var x = type.GetMethod("op_UnaryNegation", new[] { type });
+        var operatorMethod = type.GetMethod("op_UnaryNegation", new[] { type });
 
-        if (x == null)
+        if (operatorMethod == null)
         {
             throw new ArgumentException("Unable to unary minus object of type " + type.FullName + ".");
         }
 
-        return x.Invoke(null, new[] { o });
+        return operatorMethod.Invoke(null, new[] { o });
     }
 
     public static object? DefaultValue(object? value)
