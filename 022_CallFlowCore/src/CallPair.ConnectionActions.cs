@@ -274,8 +274,7 @@ namespace CallFlowCore
                 ["public_default_nameooverride"] = custom_display_name is null ? "" : $"\"{custom_display_name}\"<sip:{Caller.CallerID}@{ps.GetParameterValue("SIPDOMAIN")}>"
             });
 
-            var ret = attachedData.ContinueWith( x => x.IsCompletedSuccessfully );
-            return ret;
+            return attachedData.ContinueWith( x => x.IsCompletedSuccessfully );
         }
 
         /// <summary>
