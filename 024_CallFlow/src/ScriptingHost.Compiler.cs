@@ -348,8 +348,7 @@ public static partial class ScriptingHost
                 var n = node.Name;
                 // Copying the trivia keeps spacing identical, so only the name's characters differ
                 // between the texts, which keeps the changed spans narrow.
-                var rv = node.ReplaceNode(n, SyntaxFactory.ParseName(Override).WithLeadingTrivia(n.GetLeadingTrivia()).WithTrailingTrivia(n.GetTrailingTrivia()));
-                return rv;
+                return node.ReplaceNode(n, SyntaxFactory.ParseName(Override).WithLeadingTrivia(n.GetLeadingTrivia()).WithTrailingTrivia(n.GetTrailingTrivia()));
             }
         }
     }                                         
