@@ -229,8 +229,8 @@ public static partial class ScriptingHost
                 // The condition counts only block-form namespace declarations; a file-scoped
                 // namespace is a different syntax kind and is treated like global code. Exactly
                 // one namespace with exactly one directly contained class is accepted.
-                var x = theTree.GetRoot().ChildNodes();
-                if (x.Where(x => x.IsKind(SyntaxKind.NamespaceDeclaration)).Count() == 1 &&
+                var rootChildren = theTree.GetRoot().ChildNodes();
+                if (rootChildren.Where(x => x.IsKind(SyntaxKind.NamespaceDeclaration)).Count() == 1 &&
                     theTree.GetRoot().ChildNodes().First(x => x.IsKind(SyntaxKind.NamespaceDeclaration)).ChildNodes().Where(x => x.IsKind(SyntaxKind.ClassDeclaration)).Count() == 1)
                 {
                     //change the namespace to a unique name
@@ -292,9 +292,9 @@ public static partial class ScriptingHost
 
             // The assembly name equals the rewritten namespace, so the caller can find the class
             // as "<assembly name>.<class name>".
-            var c = CSharpCompilation.Create(assName, null, null, null).WithOptions(options);
-            c = c.AddReferences(metareferences);
-            c = c.AddSyntaxTrees(theTree);
+            var compilation = CSharpCompilation.Create(assName, null, null, null).WithOptions(options);
+            compilation = compilation.AddReferences(metareferences);
+            compilation = compilation.AddSyntaxTrees(theTree);
 
 
             // The assembly is loaded from the stream before the using disposes it at method exit.
@@ -302,7 +302,7 @@ public static partial class ScriptingHost
 
             // The result carries diagnostics, including warnings, whether or not the emit
             // succeeds.
-            CompilationResult = c.Emit(ms);
+            CompilationResult = compilation.Emit(ms);
 
             if (CompilationResult.Success)
             {
