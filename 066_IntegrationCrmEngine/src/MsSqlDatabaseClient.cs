@@ -19,14 +19,12 @@ namespace Integration.Crm.Engine
         protected override object CreateParameter(SqlQueryParameter sqlParameter)
         {
             // The "@" prefix matches the placeholder in the statement, so key "id" binds to @id.
-            var sqlParam = new SqlParameter("@" + sqlParameter.Key, sqlParameter.Value);
-            return sqlParam;
+            return new SqlParameter("@" + sqlParameter.Key, sqlParameter.Value);
         }
 
         protected override DbConnection CreateConnection()
         {
-            var connection = new SqlConnection(_connectionString);
-            return connection;
+            return new SqlConnection(_connectionString);
         }
     }
 }
