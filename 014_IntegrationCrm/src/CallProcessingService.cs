@@ -632,9 +632,9 @@ namespace Integration.Crm
                 {
                     try
                     {
-                    using (var array = _phoneSystem.GetAllStatisticsRecords("S_RECORDINGDATA").GetDisposer())
+                    using (var statistics = _phoneSystem.GetAllStatisticsRecords("S_RECORDINGDATA").GetDisposer())
                     {
-                        foreach (var statistic in array)
+                        foreach (var statistic in statistics)
                         {
                             // created_at is read as a UTC timestamp in the yyyyMMddHHmmss pattern;
                             // records whose value does not parse are deleted outright.
@@ -699,11 +699,11 @@ namespace Integration.Crm
         /// </summary>
         private static bool FilterOutRecData(CallData callData, Statistics x)
         {
-            var nt = callData.Extension;
-            return (nt == x["CallerDn"] && callData.Number == x["CalleeNumber"]) // inbound external-to-inside call pattern
-                   || (nt == x["CalleeNumber"] && callData.Number == x["CallerDn"]) // outbound inside-to-external call pattern
-                   || (callData.Number == x["CallerNumber"] && nt == x["CalleeNumber"]) // inbound external-to-inside call pattern, but CallerDn is empty 
-                   || (nt == x["CallerNumber"] && callData.Number == x["CalleeNumber"]); // inside-to-inside local call pattern
+            var extension = callData.Extension;
+            return (extension == x["CallerDn"] && callData.Number == x["CalleeNumber"]) // inbound external-to-inside call pattern
+                   || (extension == x["CalleeNumber"] && callData.Number == x["CallerDn"]) // outbound inside-to-external call pattern
+                   || (callData.Number == x["CallerNumber"] && extension == x["CalleeNumber"]) // inbound external-to-inside call pattern, but CallerDn is empty 
+                   || (extension == x["CallerNumber"] && callData.Number == x["CalleeNumber"]); // inside-to-inside local call pattern
         }
 
         /// <summary>
@@ -729,10 +729,10 @@ namespace Integration.Crm
             // from both acting on the same waiting call.
             lock (_waitingForRecording)
             {
-                var stat1 = recStats.FirstOrDefault(x => FilterOutRecData(callData, x));
+                var recordingStat = recStats.FirstOrDefault(x => FilterOutRecData(callData, x));
                 // No matching record yet means the recording has not been registered; the call
                 // waits until Root_Updated sees a record for its history id.
-                if (stat1 == null)
+                if (recordingStat == null)
                 {
                     _logger.LogInformation("CRM: Waiting for recording processing. Statistics is not yet created");
                     _waitingForRecording.TryAdd(callData.CallHistoryId, callData);
@@ -743,7 +743,7 @@ namespace Integration.Crm
                 // other final state sends it without a recording id.
                 if (RecordingProcessingEnabled)
                 {
-                    var state = stat1["state"];
+                    var state = recordingStat["state"];
                     if (state is "created" or "processing")
                     {
                         _logger.LogInformation("CRM: Waiting for recording processing. State is {State}", state);
@@ -753,14 +753,14 @@ namespace Integration.Crm
 
                     if (state is "success" or "failed")
                     {
-                        callData.RecordingId = int.TryParse(stat1["recording_id"], out var v) ? v : null;
+                        callData.RecordingId = int.TryParse(recordingStat["recording_id"], out var v) ? v : null;
                     }
                 }
                 else
                 {
                     // With transcription off, any matching record provides the recording id
                     // immediately.
-                    callData.RecordingId = int.TryParse(stat1["recording_id"], out var v) ? v : null;
+                    callData.RecordingId = int.TryParse(recordingStat["recording_id"], out var v) ? v : null;
                 }
 
                 // Removes an entry left by an earlier wait for the same history id.

@@ -15,9 +15,9 @@ internal class ProcessingTask
 {
     private readonly ConcurrentDictionary<int, ActiveConnection> _connections;
 
-    public ProcessingTask(string num, string callHistId, InteractionTypes interactionType, ConcurrentDictionary<int, ActiveConnection> connections)
+    public ProcessingTask(string number, string callHistId, InteractionTypes interactionType, ConcurrentDictionary<int, ActiveConnection> connections)
     {
-        Number = num;
+        Number = number;
         CallHistId = callHistId;
         InteractionType = interactionType;
         _connections = connections;
