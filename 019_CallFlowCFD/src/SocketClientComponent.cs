@@ -84,7 +84,7 @@ namespace CallFlow.CFD
                 char[] chars = new char[Encoding.UTF8.GetMaxCharCount(dataByteArray.Length)];
                 //-- RECEIVE A CHUNK OF DATA AT A TIME
                 //-- SET IT TO THE RESULT VARIABLE
-                int x = 0;
+                int bytesRead = 0;
                 // Reading continues only while a read fills the whole buffer, and any shorter read
                 // ends the loop. With an 8192-byte receive buffer, reads returning 8192 and then
                 // 1808 bytes give a 10000-byte reply. A read of 0 bytes, as when the server closes
@@ -92,13 +92,13 @@ namespace CallFlow.CFD
                 do
                 {
                     //-- READ AMOUNT OF DATA
-                    x = await stream.ReadAsync(dataByteArray);
+                    bytesRead = await stream.ReadAsync(dataByteArray);
                     //-- APPEND IT TO THE RESULT VARIABLE
-                    int charCount = decoder.GetChars(dataByteArray, 0, x, chars, 0, x != dataByteArray.Length);
+                    int charCount = decoder.GetChars(dataByteArray, 0, bytesRead, chars, 0, bytesRead != dataByteArray.Length);
                     result += new string(chars, 0, charCount);
                 }
                 //-- KEEP READING UNTIL THE COUNT IS THE REACHED THE BUFFER SIZE
-                while (x == dataByteArray.Length);
+                while (bytesRead == dataByteArray.Length);
                 //-- SET THE RESPONSE VARIABLE
                 Response = result;
             }
