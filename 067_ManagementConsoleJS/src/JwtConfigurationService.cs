@@ -153,8 +153,7 @@ internal class JwtConfigurationService
                         return true;
 
                     IRefreshTokenService requiredService = httpContext.RequestServices.GetRequiredService<IRefreshTokenService>();
-                    bool flag = await requiredService.IsTokenValid(jti, httpContext.RequestAborted);
-                    return flag;
+                    return await requiredService.IsTokenValid(jti, httpContext.RequestAborted);
                 }
             }
             else if (principal.IsInRole("App"))

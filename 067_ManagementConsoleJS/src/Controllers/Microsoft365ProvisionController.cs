@@ -128,13 +128,13 @@ namespace ManagementConsoleJS.Controllers
             newConfig.Public.ADUsers.SyncPersonalContacts = canSyncContacts;
             newConfig.Public.SharedMailboxesSync.IsEnabled = canSyncContacts;
 
-            Org.BouncyCastle.X509.X509Certificate cert2 = DotNetUtilities.FromX509Certificate(cert);
+            Org.BouncyCastle.X509.X509Certificate bouncyCastleCert = DotNetUtilities.FromX509Certificate(cert);
             Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair keyPair =
                 DotNetUtilities.GetRsaKeyPair(cert.GetRSAPrivateKey());
 
             // The certificate is saved on every successful provision, whether or not the
             // configuration itself changed.
-            Microsoft365AuthorizationToolkit.SaveAccessCertificate(phoneSystem, cert2, keyPair.Private);
+            Microsoft365AuthorizationToolkit.SaveAccessCertificate(phoneSystem, bouncyCastleCert, keyPair.Private);
 
             configRepository.NotifyCache();
 

@@ -117,9 +117,8 @@ public class SmsController : Controller
             string result;
             // A "deleted" reply triggers exactly one retry with the same object, and the second
             // result decides the status.
-            string text =
-                result = await service.OnMessageFromProvider(el, jobj);
-            if (text == "deleted") { result = await service.OnMessageFromProvider(el, jobj); }
+            result = await service.OnMessageFromProvider(el, jobj);
+            if (result == "deleted") { result = await service.OnMessageFromProvider(el, jobj); }
             // Null or empty means handled (204). "deleted" after the retry gives 500, "too early"
             // 425, "too fast" 429, and any other text 404.
             if (string.IsNullOrEmpty(result))
@@ -153,12 +152,10 @@ public class SmsController : Controller
             foreach (JToken item in jarr)
             {
                 JObject jo = (JObject)item;
-                string result2;
-                string text2 =
-                    result2 = await service.OnMessageFromProvider(el, jo);
-                if (text2 == "deleted")
+                string result = await service.OnMessageFromProvider(el, jo);
+                if (result == "deleted")
                 {
-                    result2 = await service.OnMessageFromProvider(el, jo);
+                    result = await service.OnMessageFromProvider(el, jo);
                 }
             }
             HttpContext.Response.StatusCode = StatusCodes.Status204NoContent;

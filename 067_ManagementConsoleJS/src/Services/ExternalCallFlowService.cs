@@ -778,8 +778,8 @@ namespace ManagementConsoleJS.Services
                             var result = await CallControlAPI.MakeCallAsync(devices[0], request.Destination);
                             return (StatusCodes.Status200OK, new DNCallControlResultResponse(result));
                         default:
-                            var result2 = await CallControlAPI.MakeCallAsync(dn, request.Destination);
-                            return (StatusCodes.Status202Accepted, new DNCallControlResultResponse(result2));
+                            var dnResult = await CallControlAPI.MakeCallAsync(dn, request.Destination);
+                            return (StatusCodes.Status202Accepted, new DNCallControlResultResponse(dnResult));
                     }
 
 
@@ -810,8 +810,8 @@ namespace ManagementConsoleJS.Services
                         // other value is dialed as a raw string.
                         if (DestinationStruct.TryParse(request.Destination, out target))
                         {
-                            var result2 = await CallControlAPI.MakeCallAsync(device, target);
-                            return (StatusCodes.Status200OK, new DNCallControlResultResponse(result2));
+                            var result = await CallControlAPI.MakeCallAsync(device, target);
+                            return (StatusCodes.Status200OK, new DNCallControlResultResponse(result));
 
                         }
                         else
