@@ -89,8 +89,8 @@ namespace _BRIVOLIA.QualityMonitor
 
             // The second item of the MOS2Color pair is shown as the text estimate; the averages
             // are narrowed to float for that call.
-            html.Append($"<tr><td>Estimate</td><td>{MediaStat.MOS2Color(new float?((float)mosFromPbx)).Item2}</td><td>{MediaStat.MOS2Color(new float?((float)mosFromCaller)).Item2}</td></tr>");
-            html.Append($"<tr><td>MOS</td><td>{Utils.Rnd(new double?(mosFromPbx), 1)}</td><td>{Utils.Rnd(new double?(mosFromCaller), 1)}</td></tr>");
+            html.Append($"<tr><td>Estimate</td><td>{MediaStat.MOS2Color((float)mosFromPbx).Item2}</td><td>{MediaStat.MOS2Color((float)mosFromCaller).Item2}</td></tr>");
+            html.Append($"<tr><td>MOS</td><td>{Utils.Rnd(mosFromPbx, 1)}</td><td>{Utils.Rnd(mosFromCaller, 1)}</td></tr>");
 
             html.Append($"<tr><td>Codec</td><td>{Remote.Encoder}</td><td>{Local.Encoder}</td></tr>");
 
@@ -150,14 +150,14 @@ namespace _BRIVOLIA.QualityMonitor
                 averageMOS += (mos ?? 0) * actualPart;
             }
 
-            Utils.Rnd(new double?(averageMOS), 1);
-            MediaStat.MOS2Color(new float?((float)averageMOS));
+            Utils.Rnd(averageMOS, 1);
+            MediaStat.MOS2Color((float)averageMOS);
 
-            var title2 = $"<p>{title}</p>";
+            var titleParagraph = $"<p>{title}</p>";
             if (up)
-                html.Insert(0, title2);
+                html.Insert(0, titleParagraph);
             else
-                html.Append(title2);
+                html.Append(titleParagraph);
 
             return (html.ToString(), averageMOS);
         }

@@ -18,7 +18,7 @@ namespace _BRIVOLIA.QualityMonitor
             if (val == null)
                 return "";
 
-            double rounded = Math.Truncate((double)val * 10) / (double)10;
+            double rounded = Math.Truncate((double)val * 10) / 10;
             string formatThousand = "{0:N" + fractional + "}";
             return string.Format(CultureInfo.InvariantCulture, formatThousand, rounded);
         }
