@@ -283,10 +283,10 @@ namespace ExtensionUtils
         {
             // Path.Combine returns PROVISIONING_FOLDER alone when that value is a rooted path,
             // dropping PROVISIONING_FOLDER_ROOT.
-            var root2 = root.GetRequiredParameterValue("PROVISIONING_FOLDER_ROOT");
+            var folderRoot = root.GetRequiredParameterValue("PROVISIONING_FOLDER_ROOT");
             var path = root.GetRequiredParameterValue("PROVISIONING_FOLDER");
 
-            return Path.Combine(root2, path);
+            return Path.Combine(folderRoot, path);
         }
 
         /// <summary>

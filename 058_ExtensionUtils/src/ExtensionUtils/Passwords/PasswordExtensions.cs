@@ -217,14 +217,14 @@ namespace ExtensionUtils.Passwords
             {
                 byte[] hashBytes = hmac.GetBytes(HashSizeInBytes);
                 byte[] saltBytes = hmac.Salt;
-                var ref2 = new PasswordParams
+                var passwordParams = new PasswordParams
                 {
                     Algorithm = HashAlgorithmRef.SHA512,
                     Hash = hashBytes,
                     Salt = saltBytes,
                     DerivedBytesIterationCount = iterCount
                 };
-                return ref2.ToString();
+                return passwordParams.ToString();
             }
         }
 
@@ -248,14 +248,14 @@ namespace ExtensionUtils.Passwords
             {
                 byte[] hashBytes = hmac.GetBytes(HashSizeInBytes);
                 byte[] saltBytes = hmac.Salt;
-                var ref2 = new PasswordParams
+                var passwordParams = new PasswordParams
                 {
                     Algorithm = HashAlgorithmRef.SHA256,
                     Hash = hashBytes,
                     Salt = saltBytes,
                     DerivedBytesIterationCount = iterCount
                 };
-                return ref2.ToString();
+                return passwordParams.ToString();
             }
         }
     }
