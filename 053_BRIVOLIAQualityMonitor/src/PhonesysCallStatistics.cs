@@ -205,10 +205,10 @@ namespace _BRIVOLIA.QualityMonitor
             }
 
             ticksHtml.Append("</div>");
-            var ticksHtml2 = ticksHtml.ToString();
+            var ticksText = ticksHtml.ToString();
             // Ticks, then labels, then the same ticks again. The labels div is closed here because
             // only the ticks builder was closed above.
-            return ticksHtml2 + labelsHtml.ToString() + "</div>" + ticksHtml2;
+            return ticksText + labelsHtml.ToString() + "</div>" + ticksText;
         }
 
         /// <summary>
