@@ -61,11 +61,11 @@ namespace Integration.Exchange.Calendar
 
         public override ICalendar Clone()
         {
-            MonthIntervalCalendar obj = new MonthIntervalCalendar(_startAt, _interval);
-            CloneFields(obj);
-            obj._interval = _interval;
-            obj._startAt = _startAt;
-            return obj;
+            MonthIntervalCalendar clone = new MonthIntervalCalendar(_startAt, _interval);
+            CloneFields(clone);
+            clone._interval = _interval;
+            clone._startAt = _startAt;
+            return clone;
         }
 
         public override int GetHashCode()

@@ -101,13 +101,13 @@ namespace Integration.Exchange.Calendar
         public override ICalendar Clone()
         {
             // Quartz 3 no longer copies the derived type in BaseCalendar.Clone: the copy is made here.
-            WeekIntervalCalendar obj = new WeekIntervalCalendar(_startAt, _interval);
-            CloneFields(obj);
+            WeekIntervalCalendar clone = new WeekIntervalCalendar(_startAt, _interval);
+            CloneFields(clone);
             // The two fields are set explicitly on the copy, so it keeps the same start and
             // interval.
-            obj._interval = _interval;
-            obj._startAt = _startAt;
-            return obj;
+            clone._interval = _interval;
+            clone._startAt = _startAt;
+            return clone;
         }
 
         /// <summary>
