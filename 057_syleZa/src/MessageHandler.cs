@@ -343,18 +343,18 @@ namespace syleZa
 				// The time is read again so that the LA carries the moment after the LR records
 				// were sent.
 				dtNow = Utilities.ClientNow();
-				StringBuilder sb1 = new StringBuilder();
-				sb1.Append('\u0002');
-				sb1.Append("LA");
-				sb1.Append('|');
-				sb1.Append(FiasFields.FiasDate);
-				sb1.Append(dtNow.ToString("yyMMdd", DateTimeFormatInfo.InvariantInfo));
-				sb1.Append('|');
-				sb1.Append(FiasFields.FiasTime);
-				sb1.Append(dtNow.ToString("HHmmss", DateTimeFormatInfo.InvariantInfo));
-				sb1.Append('|');
-				sb1.Append('\u0003');
-				txt = sb1.ToString();
+				StringBuilder linkAlive = new StringBuilder();
+				linkAlive.Append('\u0002');
+				linkAlive.Append("LA");
+				linkAlive.Append('|');
+				linkAlive.Append(FiasFields.FiasDate);
+				linkAlive.Append(dtNow.ToString("yyMMdd", DateTimeFormatInfo.InvariantInfo));
+				linkAlive.Append('|');
+				linkAlive.Append(FiasFields.FiasTime);
+				linkAlive.Append(dtNow.ToString("HHmmss", DateTimeFormatInfo.InvariantInfo));
+				linkAlive.Append('|');
+				linkAlive.Append('\u0003');
+				txt = linkAlive.ToString();
 				logger.LogDebug("Sending message to PMS: {Data}", txt);
 				Link.SendMessage(txt);
 				logger.LogInformation("Send link description message");
@@ -375,18 +375,18 @@ namespace syleZa
 			try
 			{
 				DateTime dtNow = Utilities.ClientNow();
-				StringBuilder sb1 = new StringBuilder();
-				sb1.Append('\u0002');
-				sb1.Append("LA");
-				sb1.Append('|');
-				sb1.Append(FiasFields.FiasDate);
-				sb1.Append(dtNow.ToString("yyMMdd", DateTimeFormatInfo.InvariantInfo));
-				sb1.Append('|');
-				sb1.Append(FiasFields.FiasTime);
-				sb1.Append(dtNow.ToString("HHmmss", DateTimeFormatInfo.InvariantInfo));
-				sb1.Append('|');
-				sb1.Append('\u0003');
-				var txt = sb1.ToString();
+				StringBuilder sb = new StringBuilder();
+				sb.Append('\u0002');
+				sb.Append("LA");
+				sb.Append('|');
+				sb.Append(FiasFields.FiasDate);
+				sb.Append(dtNow.ToString("yyMMdd", DateTimeFormatInfo.InvariantInfo));
+				sb.Append('|');
+				sb.Append(FiasFields.FiasTime);
+				sb.Append(dtNow.ToString("HHmmss", DateTimeFormatInfo.InvariantInfo));
+				sb.Append('|');
+				sb.Append('\u0003');
+				var txt = sb.ToString();
 				logger.LogDebug("Sending message to PMS: {Data}", txt);
 				Link.SendMessage(txt);
 				logger.LogInformation("Link alive request message sent");
@@ -441,18 +441,18 @@ namespace syleZa
 			// calls it when HOTEL_MODULE_RESYNC_DATABASE is "1".
 			try
 			{
-				StringBuilder sb1 = new StringBuilder();
-				sb1.Append('\u0002');
-				sb1.Append("DR");
-				sb1.Append('|');
-				sb1.Append(FiasFields.FiasDate);
-				sb1.Append(DateTime.Now.ToString("yyMMdd", DateTimeFormatInfo.InvariantInfo));
-				sb1.Append('|');
-				sb1.Append(FiasFields.FiasTime);
-				sb1.Append(DateTime.Now.ToString("HHmmss", DateTimeFormatInfo.InvariantInfo));
-				sb1.Append('|');
-				sb1.Append('\u0003');
-				var txt = sb1.ToString();
+				StringBuilder sb = new StringBuilder();
+				sb.Append('\u0002');
+				sb.Append("DR");
+				sb.Append('|');
+				sb.Append(FiasFields.FiasDate);
+				sb.Append(DateTime.Now.ToString("yyMMdd", DateTimeFormatInfo.InvariantInfo));
+				sb.Append('|');
+				sb.Append(FiasFields.FiasTime);
+				sb.Append(DateTime.Now.ToString("HHmmss", DateTimeFormatInfo.InvariantInfo));
+				sb.Append('|');
+				sb.Append('\u0003');
+				var txt = sb.ToString();
 				logger.LogDebug("Sending message to PMS: {Data}", txt);
 				Link.SendMessage(txt);
 				logger.LogInformation("Database synchronization request message sent");
@@ -678,19 +678,19 @@ namespace syleZa
 		{
 			try
 			{
-				StringBuilder sb1 = new StringBuilder();
-				sb1.Append('\u0002');
-				sb1.Append("WC");
-				sb1.Append('|');
-				sb1.Append(FiasFields.RoomNO);
-				sb1.Append(extNo);
-				sb1.Append('|');
-				sb1.Append(FiasFields.FiasDate);
-				sb1.Append('|');
-				sb1.Append(FiasFields.FiasTime);
-				sb1.Append('|');
-				sb1.Append('\u0003');
-				var txt = sb1.ToString();
+				StringBuilder sb = new StringBuilder();
+				sb.Append('\u0002');
+				sb.Append("WC");
+				sb.Append('|');
+				sb.Append(FiasFields.RoomNO);
+				sb.Append(extNo);
+				sb.Append('|');
+				sb.Append(FiasFields.FiasDate);
+				sb.Append('|');
+				sb.Append(FiasFields.FiasTime);
+				sb.Append('|');
+				sb.Append('\u0003');
+				var txt = sb.ToString();
 				logger.LogDebug("Sending message to PMS: {Data}", txt);
 				Link.SendMessage(txt);
 				logger.LogInformation("Send clear wake-up call(fidelio) for extension: {Number}", extNo);
@@ -712,25 +712,25 @@ namespace syleZa
 
 			try
 			{
-				StringBuilder sb1 = new StringBuilder();
-				sb1.Append('\u0002');
-				sb1.Append("WA");
-				sb1.Append('|');
-				sb1.Append(FiasFields.RoomNO);
-				sb1.Append(extNo);
-				sb1.Append('|');
-				sb1.Append(FiasFields.FiasDate);
-				sb1.Append(date.ToString("yyMMdd", DateTimeFormatInfo.InvariantInfo));
-				sb1.Append('|');
-				sb1.Append(FiasFields.FiasTime);
-				sb1.Append(date.ToString("HHmmss", DateTimeFormatInfo.InvariantInfo));
-				sb1.Append('|');
-				sb1.Append(FiasFields.AnswStat);
+				StringBuilder sb = new StringBuilder();
+				sb.Append('\u0002');
+				sb.Append("WA");
+				sb.Append('|');
+				sb.Append(FiasFields.RoomNO);
+				sb.Append(extNo);
+				sb.Append('|');
+				sb.Append(FiasFields.FiasDate);
+				sb.Append(date.ToString("yyMMdd", DateTimeFormatInfo.InvariantInfo));
+				sb.Append('|');
+				sb.Append(FiasFields.FiasTime);
+				sb.Append(date.ToString("HHmmss", DateTimeFormatInfo.InvariantInfo));
+				sb.Append('|');
+				sb.Append(FiasFields.AnswStat);
 				// failed selects the no-response status; otherwise the OK status is sent.
-				sb1.Append(failed ? FiasFields.AnswStatNoResp : FiasFields.AnswStatOk);
-				sb1.Append('|');
-				sb1.Append('\u0003');
-				var txt = sb1.ToString();
+				sb.Append(failed ? FiasFields.AnswStatNoResp : FiasFields.AnswStatOk);
+				sb.Append('|');
+				sb.Append('\u0003');
+				var txt = sb.ToString();
 				logger.LogDebug("Sending message to PMS: {Data}", txt);
 				Link.SendMessage(txt);
 				logger.LogInformation("Send answer wake-up call for extension: {Number}", extNo);
@@ -780,18 +780,18 @@ namespace syleZa
 		{
 			try
 			{
-				StringBuilder sb1 = new StringBuilder();
-				sb1.Append('\u0002');
-				sb1.Append("RE");
-				sb1.Append('|');
-				sb1.Append(FiasFields.RoomNO);
-				sb1.Append(extNo);
-				sb1.Append('|');
-				sb1.Append(FiasFields.RoomStatus);
-				sb1.Append(dialCode);
-				sb1.Append('|');
-				sb1.Append('\u0003');
-				var txt = sb1.ToString();
+				StringBuilder sb = new StringBuilder();
+				sb.Append('\u0002');
+				sb.Append("RE");
+				sb.Append('|');
+				sb.Append(FiasFields.RoomNO);
+				sb.Append(extNo);
+				sb.Append('|');
+				sb.Append(FiasFields.RoomStatus);
+				sb.Append(dialCode);
+				sb.Append('|');
+				sb.Append('\u0003');
+				var txt = sb.ToString();
 				logger.LogDebug("Sending message to PMS: {Data}", txt);
 				Link.SendMessage(txt);
 				logger.LogInformation("Send made code {Code} for extension: {Number}", dialCode, extNo);
@@ -1859,10 +1859,10 @@ namespace syleZa
 						// already succeeded, and the clone is saved when either of them changed a
 						// property.
 						UpdateExt(ext);
-						using var ext1 = (Extension)ext.Clone();
-						if (SendMaidCode(ext1) |
-							SendMinibarCode(ext1))
-							ext1.Save();
+						using var extCopy = (Extension)ext.Clone();
+						if (SendMaidCode(extCopy) |
+							SendMinibarCode(extCopy))
+							extCopy.Save();
 					}
 				}
 				else if (e.ConfObject is Parameter param)
@@ -2149,18 +2149,18 @@ namespace syleZa
 				return;
 			// Split the names
 			var nameArr = name.Split(' ', 2);
-			var txt1 = "";
-			var txt2 = "";
+			var firstName = "";
+			var lastName = "";
 			if (nameArr.Length > 1)
 			{
-				txt1 = nameArr[0].Trim();
-				txt2 = nameArr[1].Trim();
+				firstName = nameArr[0].Trim();
+				lastName = nameArr[1].Trim();
 			}
 			else
 			{
-				txt1 = name;
+				firstName = name;
 			}
-			RoomCheckin(room, txt1, txt2, false);
+			RoomCheckin(room, firstName, lastName, false);
 		}
 
 		private void RoomCheckout(string room)
@@ -2500,14 +2500,14 @@ namespace syleZa
 			// characters, then "  101"; codes longer than 30 are not shortened.
 			try
 			{
-				StringBuilder sb1 = new StringBuilder();
-				sb1.Append('\u0002');
-				sb1.Append("MNB");
-				sb1.AppendFormat(" ");
-				sb1.AppendFormat("{0}", dialCode.PadRight(30, ' '));//append the minibar code
-				sb1.AppendFormat("{0}", dnNo.PadLeft(5, ' '));//append the phone nuber
-				sb1.Append('\u0003');
-				var txt = sb1.ToString();
+				StringBuilder sb = new StringBuilder();
+				sb.Append('\u0002');
+				sb.Append("MNB");
+				sb.AppendFormat(" ");
+				sb.AppendFormat("{0}", dialCode.PadRight(30, ' '));//append the minibar code
+				sb.AppendFormat("{0}", dnNo.PadLeft(5, ' '));//append the phone nuber
+				sb.Append('\u0003');
+				var txt = sb.ToString();
 				logger.LogDebug("Sending message to PMS: {Data}", txt);
 				Link.SendMessage(txt);
 				logger.LogInformation("Sent minibar code {Code} for extension: {Number}", dialCode, dnNo);
@@ -2530,14 +2530,14 @@ namespace syleZa
 					return;
 				}
 
-				StringBuilder sb1 = new StringBuilder();
-				sb1.Append('\u0002');
-				sb1.Append("STS");
+				StringBuilder sb = new StringBuilder();
+				sb.Append('\u0002');
+				sb.Append("STS");
 				// Example: code "3" for room 101 gives "STS3   101".
-				sb1.AppendFormat("{0}", dialCode.PadRight(2, ' '));//append the maid code
-				sb1.AppendFormat("{0}", dnNo.PadLeft(5, ' '));//append the phone nuber
-				sb1.Append('\u0003');
-				var txt = sb1.ToString();
+				sb.AppendFormat("{0}", dialCode.PadRight(2, ' '));//append the maid code
+				sb.AppendFormat("{0}", dnNo.PadLeft(5, ' '));//append the phone nuber
+				sb.Append('\u0003');
+				var txt = sb.ToString();
 				logger.LogDebug("Sending message to PMS: {Data}", txt);
 				Link.SendMessage(txt);
 				logger.LogTrace("Send maid code from extension: {Number}", dnNo);
@@ -2556,13 +2556,13 @@ namespace syleZa
 				// 101", and more than 9999 seconds gives more digits.
 				if (!(dnNo is Extension))
 					return;
-				StringBuilder sb1 = new StringBuilder();
-				sb1.Append('\u0002');
-				sb1.Append("MR ");
-				sb1.Append(seconds.ToString().PadLeft(4, '0'));
-				sb1.Append(dnNo.Number.PadLeft(5, ' '));
-				sb1.Append('\u0003');
-				var txt = sb1.ToString();
+				StringBuilder sb = new StringBuilder();
+				sb.Append('\u0002');
+				sb.Append("MR ");
+				sb.Append(seconds.ToString().PadLeft(4, '0'));
+				sb.Append(dnNo.Number.PadLeft(5, ' '));
+				sb.Append('\u0003');
+				var txt = sb.ToString();
 				logger.LogDebug("Sending message to PMS: {Data}", txt);
 				Link.SendMessage(txt);
 				logger.LogTrace("Send New external call for extension: {Number}", dnNo.Number);
