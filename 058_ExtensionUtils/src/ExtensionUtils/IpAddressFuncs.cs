@@ -248,18 +248,18 @@ namespace ExtensionUtils
                 for (var i = 0; i < ipAddrBytes.Length; i++)
                     ipAddrBytes[i] = (byte)(ipAddrBytes[i] & ipMaskBytes[i]);
 
-                var tmpMask = new BitArray(ipMaskBytes)
+                var hostMask = new BitArray(ipMaskBytes)
                     .Xor(parsedIpAddr.AddressFamily == AddressFamily.InterNetworkV6
                         ? IPV6Mask
                         : IPV4Mask);
 
-                var tmpMask2 = new BitArray(ipAddrBytes).Or(tmpMask);
+                var maxAddressBits = new BitArray(ipAddrBytes).Or(hostMask);
 
                 ip_min = new IPAddress(ipAddrBytes).ToString();
 
                 // With no host bits (a full mask) both ends are the same address.
-                ip_max = tmpMask.Cast<bool>().Contains(true)
-                    ? (new IPAddress(BitArrayToByteArray(tmpMask2))).ToString()
+                ip_max = hostMask.Cast<bool>().Contains(true)
+                    ? (new IPAddress(BitArrayToByteArray(maxAddressBits))).ToString()
                     : (new IPAddress(ipAddrBytes)).ToString();
 
                 return ip_min + " - " + ip_max;
