@@ -193,10 +193,9 @@ namespace _BRIVOLIA.Tasks
 			{
 				if (i != null)
 				{
-					var varBeamTask = i;
 					// Elapsed stays zero for tasks that never reached StopWatch, such as skipped
 					// ones or ones cancelled before running.
-					Log.LogInformation("{Name}.Elapsed = {Elapsed}", i.Name, varBeamTask.Elapsed);
+					Log.LogInformation("{Name}.Elapsed = {Elapsed}", i.Name, i.Elapsed);
 				}
 			}
 
