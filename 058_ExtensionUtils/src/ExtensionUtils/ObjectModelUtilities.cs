@@ -26,8 +26,7 @@ namespace ExtensionUtils
 		public static Country GetMyCountry()
 		{
 			var country = PhoneSystem.Root.GetParameterValue("COUNTRYINDEXNAME");
-			var res = Countries.GetCountry(country);
-			return res;
+			return Countries.GetCountry(country);
 		}
 
 		public static bool IsInPassiveMode()
