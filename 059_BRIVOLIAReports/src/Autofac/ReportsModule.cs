@@ -48,8 +48,7 @@ namespace _BRIVOLIA.Reports.Autofac
                     // TypedParameter hands the tenant to the reader's constructor. A report type
                     // with no keyed registration, such as None or InboundRules here, makes
                     // ResolveKeyed throw.
-                    var subscriberService = componentContext.ResolveKeyed<IReportDataReaderService>(reportType, TypedParameter.From(tenant));
-                    return subscriberService;
+                    return componentContext.ResolveKeyed<IReportDataReaderService>(reportType, TypedParameter.From(tenant));
                 });
             });
 
