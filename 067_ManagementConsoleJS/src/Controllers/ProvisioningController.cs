@@ -98,8 +98,7 @@ public class ProvisioningController : Controller
             return NotFound();
         }
 
-        var result = await AllocateRefreshTokenIfNeeded(version, ext, cancellationToken);
-        return result;
+        return await AllocateRefreshTokenIfNeeded(version, ext, cancellationToken);
     }
 
     [AllowAnonymous]
@@ -122,8 +121,7 @@ public class ProvisioningController : Controller
             return NotFound();
         }
 
-        var result = await AllocateRefreshTokenIfNeeded(version, ext, cancellationToken);
-        return result;
+        return await AllocateRefreshTokenIfNeeded(version, ext, cancellationToken);
     }
 
     private async Task<IActionResult> AllocateRefreshTokenIfNeeded(ProvisionVersion provisionVersion,

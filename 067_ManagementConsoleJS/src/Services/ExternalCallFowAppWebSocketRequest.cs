@@ -92,8 +92,7 @@ namespace ManagementConsoleJS.Services
 
         public async Task<string> ReceiveAsync()
         {
-            var text = await ReceiveQueue.ReceiveAsync(CancellationTokenSource.Token);
-            return text;
+            return await ReceiveQueue.ReceiveAsync(CancellationTokenSource.Token);
         }
 
         public async Task ProcessWebSocketAsync( CancellationToken token )
