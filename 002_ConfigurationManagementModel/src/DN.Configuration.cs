@@ -121,15 +121,15 @@ public static class DNExtension
         using var promptSets = ps.GetPromptSets().GetDisposer();
         // Folder names are compared with exact string equality, so a stored folder with no
         // matching set still yields the first prompt set.
-        var obj = promptSets.FirstOrDefault(x => x.Folder == folder) ?? promptSets.FirstOrDefault();
-        if (obj == null)
+        var promptSet = promptSets.FirstOrDefault(x => x.Folder == folder) ?? promptSets.FirstOrDefault();
+        if (promptSet == null)
         {
             return null;
         }
         // The chosen prompt set is kept out of disposal so that it isn't disposed along with the
         // rest of the collection.
-        promptSets.ExcludeFromDispose(obj);
-        return obj.Folder;
+        promptSets.ExcludeFromDispose(promptSet);
+        return promptSet.Folder;
     }
 
     /// <summary>

@@ -159,8 +159,8 @@ namespace ConfigurationManagementModel.Phones
                     DeviceType = CfgNetworkDeviceType.SOLLAVEXPhoneForWindows;
                     // The version here comes from the model field: "w 18.0" gives "18.0", and any
                     // other shape is used whole.
-                    string[] array2 = paramParser.Model.Split(' ');
-                    FirmwareVersion = array2.Length == 2 ? array2[1] : paramParser.Model;
+                    string[] modelParts = paramParser.Model.Split(' ');
+                    FirmwareVersion = modelParts.Length == 2 ? modelParts[1] : paramParser.Model;
                 }
                 else if ( userAgent.StartsWith("BRIVOLIAPhone for Windows", StringComparison.Ordinal) )
                 {
