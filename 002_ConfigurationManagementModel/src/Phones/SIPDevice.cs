@@ -303,8 +303,7 @@ namespace ConfigurationManagementModel.Phones
 			if (provisionFilenameDict is null)
 				return null;
 
-			var file = provisionFilenameDict.FirstOrDefault().Value.Replace("%%mac_address%%", mac);
-			return file;
+			return provisionFilenameDict.FirstOrDefault().Value.Replace("%%mac_address%%", mac);
 		}
 
 		/// <summary>
