@@ -575,8 +575,7 @@ namespace _BRIVOLIA.Recordings
         {
             // All applies no call-type filter; the time range, archived flag, offset and
             // count are passed through unchanged.
-            var result = await recordings.Lookup(RecordingCallTypeFilter.All, from, to, archived: archived, offset: offset, limit: count);
-            return result;
+            return await recordings.Lookup(RecordingCallTypeFilter.All, from, to, archived: archived, offset: offset, limit: count);
         }
     }
 }
