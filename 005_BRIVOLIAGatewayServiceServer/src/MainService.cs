@@ -338,9 +338,9 @@ namespace _BRIVOLIA.GatewayService.Server
         /// </summary>
         internal static bool PhoneContainedIn(string DIDNumbers, string phone)
         {
-            var array = new HashSet<string>(DIDNumbers.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(CleanNumber));
+            var dids = new HashSet<string>(DIDNumbers.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(CleanNumber));
             var p = CleanNumber(phone);
-            return array.Any(x => PhoneCleanedEquals(x, p));
+            return dids.Any(x => PhoneCleanedEquals(x, p));
         }
 
         /// <summary>

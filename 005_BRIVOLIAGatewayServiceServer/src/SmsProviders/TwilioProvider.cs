@@ -206,8 +206,8 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
                 // must be a JSON object, because JObject.Parse throws on anything else.
                 if (message.Id.HasValue)
                 {
-                    var obj = JObject.Parse(response);
-                    string smsId = obj["sid"]?.ToString()!;
+                    var json = JObject.Parse(response);
+                    string smsId = json["sid"]?.ToString()!;
                     AddToDelivery(smsId, message.Id.Value, cnv, receiver);
                 }
             }

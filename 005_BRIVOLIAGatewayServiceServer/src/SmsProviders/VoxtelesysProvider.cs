@@ -64,12 +64,12 @@ namespace _BRIVOLIA.GatewayService.Server.SmsProviders
         {
             // Incoming messages carry their id in "id" and delivery reports in "message_id"; any
             // other type gives null.
-            var obj = data["type"]?.ToString();
+            var type = data["type"]?.ToString();
             string? msgId=null;
-            if (obj == "mo")
+            if (type == "mo")
             {
                 msgId = data["id"]?.ToString();
-            }else if (obj == "per_recipient")
+            }else if (type == "per_recipient")
             {
                 msgId = data["message_id"]?.ToString();
             }
