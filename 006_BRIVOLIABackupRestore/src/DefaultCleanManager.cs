@@ -1504,12 +1504,12 @@ namespace _BRIVOLIA.BackupRestore
             ext.Internal = false;
             ext.VMEnabled = true;
 
-            var val0 = ext.GetPropertyValue("OFFICEHOURSPROPERTIES");
+            var officeHoursProperties = ext.GetPropertyValue("OFFICEHOURSPROPERTIES");
             // Sets bit value 2 while keeping the others. For example, "4" becomes "6" and "2"
             // stays "2", while an empty value becomes "3". A non-numeric value makes int.Parse
             // throw, and AdjustObject logs it, leaving this extension partly adjusted.
-            val0 = !string.IsNullOrEmpty(val0) ? (int.Parse(val0) | 2).ToString() : "3";
-            ext.SetProperty("OFFICEHOURSPROPERTIES", val0);
+            officeHoursProperties = !string.IsNullOrEmpty(officeHoursProperties) ? (int.Parse(officeHoursProperties) | 2).ToString() : "3";
+            ext.SetProperty("OFFICEHOURSPROPERTIES", officeHoursProperties);
 
             FwdProfile? availableProfile = null;
 
