@@ -42,7 +42,7 @@ namespace ConfigurationManagementModel
         {
             // Addresses that fail IsValidEmail, which is called with 254, give an empty array and
             // never reach the lookup.
-            if (!GenericValidators.IsValidEmail(email, 254))
+            if (!GenericValidators.IsValidEmail(email, GenericValidators.MaxEmailLength))
                 return Array.Empty<string>();
 
             return GetExtensionEmails(email)

@@ -43,7 +43,7 @@ internal class PhoneBlackList(IPhoneSystem ps) : IPhoneBlackList
         var updates = new List<TenantProperty>();
         var i = 1;
         // Only the first 9999 entries are kept, the most that four-digit names can number.
-        foreach (var entry in entries.Take(9999))
+        foreach (var entry in entries.Take(Constants.MaxBlackListEntries))
         {
             var entryName = BlackListPrefix + i.ToString("D4");
 
