@@ -469,8 +469,8 @@ namespace _BRIVOLIA.GatewayService.Server
             var number = src;
             // NUMBERLEN keeps only the last digits: with "10", "+15551234567" becomes
             // "5551234567". A missing or non-numeric value leaves the number whole.
-            if (int.TryParse(numberLen, out var si1) && number.Length > si1)
-                number = number[^si1..];
+            if (int.TryParse(numberLen, out var keptDigits) && number.Length > keptDigits)
+                number = number[^keptDigits..];
             // A leading '+' left after trimming is removed; src must not be empty, as the first
             // character is read.
             if (number[0] == '+')
