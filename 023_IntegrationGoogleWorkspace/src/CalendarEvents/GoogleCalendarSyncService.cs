@@ -388,8 +388,8 @@ internal sealed class GoogleCalendarSyncService : IGoogleCalendarSyncService, ID
         // All-day events carry only a date, which is read as midnight in the calendar's zone.
         if (@event.Start.DateTimeDateTimeOffset is null)
         {
-            var dob = DateOnly.ParseExact(@event.Start.Date, "yyyy-MM-dd");
-            var date = new DateTime(dob, TimeOnly.MinValue);
+            var day = DateOnly.ParseExact(@event.Start.Date, "yyyy-MM-dd");
+            var date = new DateTime(day, TimeOnly.MinValue);
             
             // For a zone at +02:00, an all-day event starts at local midnight, which is 22:00 UTC
             // on the previous day.
@@ -404,8 +404,8 @@ internal sealed class GoogleCalendarSyncService : IGoogleCalendarSyncService, ID
 
         if (@event.End.DateTimeDateTimeOffset is null)
         {
-            var dob = DateOnly.ParseExact(@event.End.Date, "yyyy-MM-dd");
-            var date = new DateTime(dob, TimeOnly.MinValue);
+            var day = DateOnly.ParseExact(@event.End.Date, "yyyy-MM-dd");
+            var date = new DateTime(day, TimeOnly.MinValue);
             
             endTime = new DateTimeOffset(date, timezone.GetUtcOffset(date));
         }
