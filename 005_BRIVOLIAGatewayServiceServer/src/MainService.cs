@@ -111,13 +111,13 @@ namespace _BRIVOLIA.GatewayService.Server
                         // Only trunks with a messaging provider type are mapped; the type is
                         // lower-cased so bridge strings compare consistently with the ones built
                         // on update.
-                        var tm = trunk.GetPropertyValue("MESSAGING_PROVIDER_TYPE")?.ToLowerInvariant();
+                        var providerType = trunk.GetPropertyValue("MESSAGING_PROVIDER_TYPE")?.ToLowerInvariant();
                         // For DIDNumbers "5550001,5550002" and type "SMS" the set becomes
                         // {"5550001.sms", "5550002.sms"}; empty entries from stray commas are
                         // dropped. Add throws on a repeated trunk ID, which ends start-up in the
                         // catch below.
-                        if (tm != null)
-                            _trunkToDids.Add(trunk.ID, new HashSet<string>(trunk.DIDNumbers.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => $"{x}.{tm}")));
+                        if (providerType != null)
+                            _trunkToDids.Add(trunk.ID, new HashSet<string>(trunk.DIDNumbers.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => $"{x}.{providerType}")));
                     }
                     // Handlers are attached only after the initial map is built, so update and
                     // delete notifications always find the starting DID sets.
