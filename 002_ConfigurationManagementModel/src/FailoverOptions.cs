@@ -57,7 +57,7 @@ namespace ConfigurationManagementModel
             // Booleans interpolate as "True" or "False", which bool.Parse accepts when loading. An
             // empty script name is written as an empty element; otherwise a name such as "pre.sh"
             // becomes the script folder joined with "pre.sh".
-            var xml = $"<failover_options enabled=\"{Enabled}\" state=\"{ModeAsString}\" interval=\"{Interval}\" triggered_by=\"{ConditionAsString}\">" +
+            return $"<failover_options enabled=\"{Enabled}\" state=\"{ModeAsString}\" interval=\"{Interval}\" triggered_by=\"{ConditionAsString}\">" +
                 $"<remote_fqdn>{System.Security.SecurityElement.Escape(RemoteServer)}</remote_fqdn>" +
                 $"<pre_start_script>{(string.IsNullOrEmpty(PreStartScript) ? "" : System.Security.SecurityElement.Escape(System.IO.Path.Combine(ps.GetFailoverScriptPath(), PreStartScript)))}</pre_start_script>" +
                 $"<post_start_script>{(string.IsNullOrEmpty(PostStartScript) ? "" : System.Security.SecurityElement.Escape(System.IO.Path.Combine(ps.GetFailoverScriptPath(), PostStartScript)))}</post_start_script>" +
@@ -65,8 +65,6 @@ namespace ConfigurationManagementModel
                 $"<check_http enabled=\"{TestWebServer}\"/>" +
                 $"<check_tunnel enabled=\"{TestTunnel}\" />" +
                 $"</failover_options>";
-
-            return xml;
         }
 
         private void LoadXML(string xml)
