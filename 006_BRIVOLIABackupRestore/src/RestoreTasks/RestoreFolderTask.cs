@@ -119,10 +119,9 @@ namespace _BRIVOLIA.BackupRestore.RestoreTasks
             // Appending a separator to both sides makes the folder match only as a whole path
             // segment. With _zipDir "certs", "certs\a.pem" matches but "certsold\a.pem" does not.
             // A file at the archive root never matches, because its directory part is empty.
-            var isMyFile =
+            return
                 (Path.GetDirectoryName(name) + Path.DirectorySeparatorChar).StartsWith(_zipDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
                     (AllowedFileExtensions.Count == 0 || AllowedFileExtensions.Contains(Path.GetExtension(name)));
-            return isMyFile;
         }
 
         public void RestoreFile(string name, Stream content, ref bool leaveOpen)
