@@ -384,9 +384,7 @@ public class RemoteStorageService : IRemoteStorageService
         if (folder != null)
             remote = remoteFilesystem.Combine(remote, folder);
 
-        var remoteFolder = remoteFilesystem.OpenFolder(remote);
-
-        return remoteFolder;
+        return remoteFilesystem.OpenFolder(remote);
     }
 
     /// <summary>

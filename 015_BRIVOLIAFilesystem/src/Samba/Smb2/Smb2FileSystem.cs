@@ -245,11 +245,10 @@ namespace _BRIVOLIA.Filesystem.Samba.Smb2
                     handle,
                     searchpattern, FileInformationClass.FileDirectoryInformation);
 
-                var result = fileList.Cast<FileDirectoryInformation>()
+                return fileList.Cast<FileDirectoryInformation>()
                     .Where(x => !x.FileAttributes.HasFlag(SMBLibrary.FileAttributes.Directory))
                     .Select(x => new FileDesc(x.FileName, x.LastWriteTime, x.EndOfFile, null))
                     .ToArray();
-                return result;
             }
             finally
             {

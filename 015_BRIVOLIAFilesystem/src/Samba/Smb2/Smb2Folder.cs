@@ -233,12 +233,11 @@ namespace _BRIVOLIA.Filesystem.Samba.Smb2
                     handle,
                     "*", FileInformationClass.FileDirectoryInformation);
 
-                var result = fileList.Cast<FileDirectoryInformation>()
+                return fileList.Cast<FileDirectoryInformation>()
                     .Where(x => x.FileAttributes.HasFlag(SMBLibrary.FileAttributes.Directory))
                     .Where(x => x.FileName != "." && x.FileName != "..")
                     .Select(x => x.FileName)
                     .ToArray();
-                return result;
             }
             finally
             {
