@@ -340,8 +340,8 @@ namespace SOLLAVEX.Configuration.Templates
         public static void SaveCommonBlfs(Extension ext, Dictionary<string, BLF> blfs, bool save)
         {
             var xmldoc = new XDocument();
-            var element = new XElement((XName)PhDevNode, (object)new XAttribute((XName)"Version", (object)"1"));
-            xmldoc.Add((object)element);
+            var element = new XElement(PhDevNode, new XAttribute("Version", "1"));
+            xmldoc.Add(element);
             BlfsToXml(blfs, xmldoc);
             ext.SetProperty("SHARED_BLFS", xmldoc.ToString(SaveOptions.DisableFormatting), PropertyType.String,
                 "Shared BLFs for this extension (used for all phones belong to this extension)");
@@ -356,7 +356,7 @@ namespace SOLLAVEX.Configuration.Templates
         /// </summary>
         private void LoadBlfs(XDocument doc)
         {
-            OwnBlfs = doc.Root.Element((XName)BLFsNode).GetAttribute("OwnBlfs") == "1";
+            OwnBlfs = doc.Root.Element(BLFsNode).GetAttribute("OwnBlfs") == "1";
             BLFS.Clear();
             XmlToBlfs(doc, BLFS);
         }
@@ -375,26 +375,26 @@ namespace SOLLAVEX.Configuration.Templates
                 return;
             foreach (var element1 in elements)
             {
-                if (element1.Attribute((XName)BlfTypeAttr) != null & element1.Attribute((XName)BLFNoAttr) != null &&
-                    element1.Attribute((XName)BLFIDAttr) != null)
+                if (element1.Attribute(BlfTypeAttr) != null & element1.Attribute(BLFNoAttr) != null &&
+                    element1.Attribute(BLFIDAttr) != null)
                 {
-                    var element2 = new BLF() { Number = element1.Attribute((XName)BLFNoAttr).Value };
+                    var element2 = new BLF() { Number = element1.Attribute(BLFNoAttr).Value };
                     try
                     {
-                        element2.Type = Enum.Parse<BLFType>(element1.Attribute((XName)BlfTypeAttr).Value);
+                        element2.Type = Enum.Parse<BLFType>(element1.Attribute(BlfTypeAttr).Value);
                     }
                     catch
                     {
                         int result;
                         // Only numeric IDs from 0 to 5 are accepted; anything else skips the entry
                         // through continue.
-                        if (!int.TryParse(element1.Attribute((XName)BlfTypeAttrID).Value, out result) || result < 0 ||
+                        if (!int.TryParse(element1.Attribute(BlfTypeAttrID).Value, out result) || result < 0 ||
                             result > 5)
                             continue;
                         element2.Type = (BLFType)result;
                     }
 
-                    element2.BLFID = element1.Attribute((XName)BLFIDAttr).Value;
+                    element2.BLFID = element1.Attribute(BLFIDAttr).Value;
                     // The element's text content is the BLF value, which BlfsToXml writes back as
                     // the element content.
                     element2.BLFValue = element1.Value;
@@ -415,22 +415,22 @@ namespace SOLLAVEX.Configuration.Templates
                 return;
             foreach (var element in elements)
             {
-                if (element.Attribute((XName)TextAtt) != null && element.Attribute((XName)Priority) != null &&
-                    element.Attribute((XName)CodecVarName) != null)
+                if (element.Attribute(TextAtt) != null && element.Attribute(Priority) != null &&
+                    element.Attribute(CodecVarName) != null)
                 {
                     var codecPriority = new CodecPriority()
                     {
-                        CodecVarName = element.Attribute((XName)CodecVarName).Value,
-                        DisplayText = element.Attribute((XName)TextAtt).Value,
-                        Priority = element.Attribute((XName)Priority).Value
+                        CodecVarName = element.Attribute(CodecVarName).Value,
+                        DisplayText = element.Attribute(TextAtt).Value,
+                        Priority = element.Attribute(Priority).Value
                     };
                     // PayloadTypeName is read only together with a payload attribute. SaveCodecs,
                     // for its part, writes the payload only together with PayloadTypeName.
-                    if (element.Attribute((XName)PayLoadAttrName) != null)
+                    if (element.Attribute(PayLoadAttrName) != null)
                     {
-                        codecPriority.PayLoad = element.Attribute((XName)PayLoadAttrName).Value;
-                        if (element.Attribute((XName)PayLoadVarAttrName) != null)
-                            codecPriority.PayLoadVarName = element.Attribute((XName)PayLoadVarAttrName).Value;
+                        codecPriority.PayLoad = element.Attribute(PayLoadAttrName).Value;
+                        if (element.Attribute(PayLoadVarAttrName) != null)
+                            codecPriority.PayLoadVarName = element.Attribute(PayLoadVarAttrName).Value;
                     }
 
                     // The element's text is the codec value, matching the content that SaveCodecs
@@ -610,27 +610,27 @@ namespace SOLLAVEX.Configuration.Templates
         /// </summary>
         private void SaveCodecs(XDocument doc)
         {
-            var element1 = doc.Root.Element((XName)CodecsNode);
+            var element1 = doc.Root.Element(CodecsNode);
             if (element1 != null)
                 element1.Remove();
-            var element2 = new XElement((XName)CodecsNode);
-            doc.Root.Add((object)element2);
+            var element2 = new XElement(CodecsNode);
+            doc.Root.Add(element2);
             foreach (var codec in Codecs.Values)
             {
                 if (codec != null)
                 {
-                    var content = new XElement((XName)CodecNode, (object)codec.Value);
-                    content.Add((object)new XAttribute((XName)Priority, (object)codec.Priority));
-                    content.Add((object)new XAttribute((XName)CodecVarName, (object)codec.CodecVarName));
-                    content.Add((object)new XAttribute((XName)TextAtt, (object)codec.DisplayText));
+                    var content = new XElement(CodecNode, codec.Value);
+                    content.Add(new XAttribute(Priority, codec.Priority));
+                    content.Add(new XAttribute(CodecVarName, codec.CodecVarName));
+                    content.Add(new XAttribute(TextAtt, codec.DisplayText));
                     if (!string.IsNullOrEmpty(codec.PayLoadVarName))
                     {
-                        content.Add((object)new XAttribute((XName)PayLoadVarAttrName, (object)codec.PayLoadVarName));
+                        content.Add(new XAttribute(PayLoadVarAttrName, codec.PayLoadVarName));
                         if (!string.IsNullOrEmpty(codec.PayLoad))
-                            content.Add((object)new XAttribute((XName)PayLoadAttrName, (object)codec.PayLoad));
+                            content.Add(new XAttribute(PayLoadAttrName, codec.PayLoad));
                     }
 
-                    element2.Add((object)content);
+                    element2.Add(content);
                 }
             }
         }
@@ -642,8 +642,8 @@ namespace SOLLAVEX.Configuration.Templates
         private void SaveBlfs(XDocument doc)
         {
             BlfsToXml(BLFS, doc);
-            doc.Root.Element((XName)BLFsNode)
-                .Add((object)new XAttribute((XName)"OwnBlfs", (object)(OwnBlfs ? "1" : "0")));
+            doc.Root.Element(BLFsNode)
+                .Add(new XAttribute("OwnBlfs", OwnBlfs ? "1" : "0"));
         }
 
         /// <summary>
@@ -653,19 +653,19 @@ namespace SOLLAVEX.Configuration.Templates
         /// </summary>
         public static void BlfsToXml(Dictionary<string, BLF> blfs, XDocument doc)
         {
-            var element1 = doc.Root.Element((XName)BLFsNode);
+            var element1 = doc.Root.Element(BLFsNode);
             if (element1 != null)
                 element1.Remove();
-            var element2 = new XElement((XName)BLFsNode);
-            doc.Root.Add((object)element2);
+            var element2 = new XElement(BLFsNode);
+            doc.Root.Add(element2);
             foreach (var blf in blfs.Values)
             {
-                var content = new XElement((XName)BLFNode, (object)blf.BLFValue);
-                content.Add((object)new XAttribute((XName)BLFNoAttr, (object)blf.Number));
-                content.Add((object)new XAttribute((XName)BlfTypeAttr, (object)blf.Type.ToString()));
-                content.Add((object)new XAttribute((XName)BlfTypeAttrID, (object)((int)blf.Type).ToString()));
-                content.Add((object)new XAttribute((XName)BLFIDAttr, (object)blf.BLFID));
-                element2.Add((object)content);
+                var content = new XElement(BLFNode, blf.BLFValue);
+                content.Add(new XAttribute(BLFNoAttr, blf.Number));
+                content.Add(new XAttribute(BlfTypeAttr, blf.Type.ToString()));
+                content.Add(new XAttribute(BlfTypeAttrID, ((int)blf.Type).ToString()));
+                content.Add(new XAttribute(BLFIDAttr, blf.BLFID));
+                element2.Add(content);
             }
         }
     }
