@@ -21,12 +21,12 @@ public class BLF
   /// <summary>
   /// Arguments map in order to Number, BLFValue, then BLFID.
   /// </summary>
-  public BLF(BLFType type1, string text1, string text2, string text3)
+  public BLF(BLFType type, string number, string blfValue, string blfId)
   {
-    Type = type1;
-    Number = text1;
-    BLFValue = text2;
-    BLFID = text3;
+    Type = type;
+    Number = number;
+    BLFValue = blfValue;
+    BLFID = blfId;
   }
 
   public string BLFID { get; set; }

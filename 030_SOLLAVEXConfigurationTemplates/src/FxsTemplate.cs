@@ -116,11 +116,11 @@ namespace SOLLAVEX.Configuration.Templates
             string interfaceLink = doc.Root.SelectSingleNode("header/interfaceLink")?.Value?.Trim() ?? "http://%%PHONE_IP%%";
             if (mmaps != null)
             {
-                foreach (XElement el2 in mmaps)
+                foreach (XElement modelElement in mmaps)
                 {
-                    string modelName = el2.Value;
-                    string modelNameUa = el2.Attribute("ua")?.Value;
-                    string modelInterfaceLink = el2.Attribute("interfaceLink")?.Value;
+                    string modelName = modelElement.Value;
+                    string modelNameUa = modelElement.Attribute("ua")?.Value;
+                    string modelInterfaceLink = modelElement.Attribute("interfaceLink")?.Value;
 
                     if (string.IsNullOrEmpty(modelInterfaceLink))
                     {
@@ -136,7 +136,7 @@ namespace SOLLAVEX.Configuration.Templates
                     this.ModelMap[modelNameUa] = modelName;
                     this.ModelLinks[modelNameUa] = modelInterfaceLink;
 
-                    string modelRegex = el2.Attribute("regex")?.Value;
+                    string modelRegex = modelElement.Attribute("regex")?.Value;
                     if (!string.IsNullOrEmpty(modelRegex))
                     {
                         // Compiled with default options, so matching is case-sensitive.
@@ -145,7 +145,7 @@ namespace SOLLAVEX.Configuration.Templates
 
                     // Only a parseable "true" marks a model SBC-capable; a missing or malformed
                     // attribute is ignored.
-                    if (bool.TryParse(el2.Attribute("canbesbc")?.Value, out var res) && res)
+                    if (bool.TryParse(modelElement.Attribute("canbesbc")?.Value, out var res) && res)
                     {
                         SbcCapableModels.Add(modelName);
                     }
@@ -200,11 +200,11 @@ namespace SOLLAVEX.Configuration.Templates
             DeviceProvFiles = new();
             // Every data/device element whose deviceconfig carries a filename yields one
             // provisioning file; AllowDownload is true only for a case-insensitive "true".
-            foreach (XElement el2 in doc.Root.Elements("data"))
+            foreach (XElement dataElement in doc.Root.Elements("data"))
             {
-                foreach (XElement el3 in el2.Elements("device"))
+                foreach (XElement deviceElement in dataElement.Elements("device"))
                 {
-                    var cfg_node = el3.Element("deviceconfig");
+                    var cfg_node = deviceElement.Element("deviceconfig");
                     if (cfg_node != null && cfg_node.Attribute("filename") != null)
                     {
                         FxsDeviceProvContent prov_data = new(_logger, this, cfg_node.Attribute("filename").Value)

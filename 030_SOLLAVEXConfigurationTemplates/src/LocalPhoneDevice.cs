@@ -296,8 +296,8 @@ namespace SOLLAVEX.Configuration.Templates
         {
             foreach (var blf in blfs.Values)
             {
-                int num;
-                if (!int.TryParse(blf.Number, out num) || (num > MAX_BLF_NUMBER) || (num < 1))
+                int blfNumber;
+                if (!int.TryParse(blf.Number, out blfNumber) || (blfNumber > MAX_BLF_NUMBER) || (blfNumber < 1))
                 {
                     message = blf.Number + " is not a valid blf number";
                     return false;
@@ -373,32 +373,32 @@ namespace SOLLAVEX.Configuration.Templates
             var elements = doc.Root.SelectNodes(BLFsNode, BLFNode);
             if (elements == null)
                 return;
-            foreach (var element1 in elements)
+            foreach (var blfElement in elements)
             {
-                if (element1.Attribute(BlfTypeAttr) != null & element1.Attribute(BLFNoAttr) != null &&
-                    element1.Attribute(BLFIDAttr) != null)
+                if (blfElement.Attribute(BlfTypeAttr) != null & blfElement.Attribute(BLFNoAttr) != null &&
+                    blfElement.Attribute(BLFIDAttr) != null)
                 {
-                    var element2 = new BLF() { Number = element1.Attribute(BLFNoAttr).Value };
+                    var blf = new BLF() { Number = blfElement.Attribute(BLFNoAttr).Value };
                     try
                     {
-                        element2.Type = Enum.Parse<BLFType>(element1.Attribute(BlfTypeAttr).Value);
+                        blf.Type = Enum.Parse<BLFType>(blfElement.Attribute(BlfTypeAttr).Value);
                     }
                     catch
                     {
-                        int result;
+                        int typeId;
                         // Only numeric IDs from 0 to 5 are accepted; anything else skips the entry
                         // through continue.
-                        if (!int.TryParse(element1.Attribute(BlfTypeAttrID).Value, out result) || result < 0 ||
-                            result > 5)
+                        if (!int.TryParse(blfElement.Attribute(BlfTypeAttrID).Value, out typeId) || typeId < 0 ||
+                            typeId > 5)
                             continue;
-                        element2.Type = (BLFType)result;
+                        blf.Type = (BLFType)typeId;
                     }
 
-                    element2.BLFID = element1.Attribute(BLFIDAttr).Value;
+                    blf.BLFID = blfElement.Attribute(BLFIDAttr).Value;
                     // The element's text content is the BLF value, which BlfsToXml writes back as
                     // the element content.
-                    element2.BLFValue = element1.Value;
-                    blfs[element2.Number] = element2;
+                    blf.BLFValue = blfElement.Value;
+                    blfs[blf.Number] = blf;
                 }
             }
         }
@@ -610,11 +610,11 @@ namespace SOLLAVEX.Configuration.Templates
         /// </summary>
         private void SaveCodecs(XDocument doc)
         {
-            var element1 = doc.Root.Element(CodecsNode);
-            if (element1 != null)
-                element1.Remove();
-            var element2 = new XElement(CodecsNode);
-            doc.Root.Add(element2);
+            var oldCodecs = doc.Root.Element(CodecsNode);
+            if (oldCodecs != null)
+                oldCodecs.Remove();
+            var codecsElement = new XElement(CodecsNode);
+            doc.Root.Add(codecsElement);
             foreach (var codec in Codecs.Values)
             {
                 if (codec != null)
@@ -630,7 +630,7 @@ namespace SOLLAVEX.Configuration.Templates
                             content.Add(new XAttribute(PayLoadAttrName, codec.PayLoad));
                     }
 
-                    element2.Add(content);
+                    codecsElement.Add(content);
                 }
             }
         }
@@ -653,11 +653,11 @@ namespace SOLLAVEX.Configuration.Templates
         /// </summary>
         public static void BlfsToXml(Dictionary<string, BLF> blfs, XDocument doc)
         {
-            var element1 = doc.Root.Element(BLFsNode);
-            if (element1 != null)
-                element1.Remove();
-            var element2 = new XElement(BLFsNode);
-            doc.Root.Add(element2);
+            var oldBlfs = doc.Root.Element(BLFsNode);
+            if (oldBlfs != null)
+                oldBlfs.Remove();
+            var blfsElement = new XElement(BLFsNode);
+            doc.Root.Add(blfsElement);
             foreach (var blf in blfs.Values)
             {
                 var content = new XElement(BLFNode, blf.BLFValue);
@@ -665,7 +665,7 @@ namespace SOLLAVEX.Configuration.Templates
                 content.Add(new XAttribute(BlfTypeAttr, blf.Type.ToString()));
                 content.Add(new XAttribute(BlfTypeAttrID, ((int)blf.Type).ToString()));
                 content.Add(new XAttribute(BLFIDAttr, blf.BLFID));
-                element2.Add(content);
+                blfsElement.Add(content);
             }
         }
     }
