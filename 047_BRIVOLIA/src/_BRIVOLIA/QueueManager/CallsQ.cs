@@ -209,13 +209,13 @@ namespace _BRIVOLIA.QueueManager
                 LogMessages.Exception(logger, $"CallsQ.Initialize()", ex);
             }
         }
-        private void OmCallsManager_OnNewCall(IncomingCall obj)
+        private void OmCallsManager_OnNewCall(IncomingCall call)
         {
              // The event is raised for every new call omCallsManager sees; this queue keeps only
              // those whose ToUser equals its Number.
-             if (obj.Info.ToUser == Number)
+             if (call.Info.ToUser == Number)
             {
-                _phone_OnNewCall(obj);
+                _phone_OnNewCall(call);
             }
         }
 

@@ -69,12 +69,12 @@ public class VCEHostPlugIn : IHostedService
         return Task.CompletedTask;
     }
 
-    private void QCfgMgr_OnDnUpdateNotProcessed(OMNotificationRecord obj)
+    private void QCfgMgr_OnDnUpdateNotProcessed(OMNotificationRecord record)
     {
         // Only queue objects are forwarded; other configuration records are ignored.
-        if (obj.ConfObject is Queue queue)
+        if (record.ConfObject is Queue queue)
         {
-            On_DN_Event(obj.Action, queue.ID);
+            On_DN_Event(record.Action, queue.ID);
         }
     }
 

@@ -217,19 +217,19 @@ public static class Helpers
         }
         else
         {
-            string? val2 = null;
+            string? prependName = null;
             try
             {
-                val2 = SOLLAVEX.Configuration.PhoneSystem.Root.GetParameterValue("PREPENDNAMETOCID");
+                prependName = SOLLAVEX.Configuration.PhoneSystem.Root.GetParameterValue("PREPENDNAMETOCID");
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                logger.Exception("MakeNameAddr(PREPENDNAMETOCID)", ex2);
+                logger.Exception("MakeNameAddr(PREPENDNAMETOCID)", ex);
             }
 
             // The queue name is added to the display name: with PREPENDNAMETOCID missing or "0",
             // queue "Sales" and caller "Bob" give "Bob:Sales"; otherwise they give "Sales:Bob".
-            if (val2 == null || val2 == "0")
+            if (prependName == null || prependName == "0")
             {
                 return (string.Format("\"{1}:{0}\" ", qname, caller_name) + MakeSipUri(logger, caller_id, uri_params));
             }
@@ -352,9 +352,9 @@ internal struct Prompt_Info
     /// <summary>
     /// Equality uses only the number, the string and the number flag.
     /// </summary>
-    public bool Equals(Prompt_Info obj2) { return m_number == obj2.m_number && m_str == obj2.m_str && m_is_number == obj2.m_is_number; }
+    public bool Equals(Prompt_Info other) { return m_number == other.m_number && m_str == other.m_str && m_is_number == other.m_is_number; }
 
-    public override bool Equals(object? obj2) => obj2 is Prompt_Info pi && Equals(pi);
+    public override bool Equals(object? obj) => obj is Prompt_Info pi && Equals(pi);
 
     public static bool operator ==(Prompt_Info left, Prompt_Info right) { return left.Equals(right); }
 
@@ -368,17 +368,17 @@ internal struct Prompt_Info
     {
         int hash = 23;
         hash *= 31;
-        int hash2 = m_number.GetHashCode();
-        hash += hash2;
+        int fieldHash = m_number.GetHashCode();
+        hash += fieldHash;
         if (m_str != null)
         {
             hash *= 31;
-            hash2 = m_str.GetHashCode();
-            hash += hash2;
+            fieldHash = m_str.GetHashCode();
+            hash += fieldHash;
         }
         hash *= 31;
-        hash2 = m_is_number.GetHashCode();
-        hash += hash2;
+        fieldHash = m_is_number.GetHashCode();
+        hash += fieldHash;
         return hash;
     }
 }

@@ -254,8 +254,8 @@ internal class PS_RoundRobin : IPollStrategy
 		var result = new List<QAgent>();
 		// Scans the tail from _last_pos. When _last_pos is at or past the end, the tail is empty
 		// and the scan goes straight to the wrap-around.
-		var l = agents.Skip(_last_pos).ToList();
-		foreach (var a in l)
+		var tail = agents.Skip(_last_pos).ToList();
+		foreach (var a in tail)
 		{
 			// Incremented for every agent visited, including skipped ones. Example: with four
 			// agents, a limit of 1 and _last_pos 0, reserving A1 leaves _last_pos at 1, so the
@@ -283,9 +283,9 @@ internal class PS_RoundRobin : IPollStrategy
 		// The head part, the agents before the old start position, is found by Except. _last_pos
 		// is recounted from 0 so it again points just past the last agent visited. Example: with
 		// start 3 and four agents, an ineligible A4 wraps the scan, and reserving A1 leaves 1.
-		var l1 = agents.Except(l).ToList();
+		var head = agents.Except(tail).ToList();
 
-		foreach (var a in l1)
+		foreach (var a in head)
 		{
 			_last_pos++;
 			if ((a.AvailState & mask) == 0)
@@ -772,8 +772,8 @@ internal class PS_SkillRouting_RingAll : IPollStrategy
 			var f = agents.Where(x => (x.AvailState & mask) != 0).ToList();
 			if (_logger.IsEnabled(LogLevel.Trace))
 			{
-				var ql1 = string.Join(", ", f.Select(x => $"{x.ANumber}:{x.AvailState}"));
-				_logger.LogTrace("{Call}: current skill:{Index}, available: {Data}", qc.InCallGUID, index.data, ql1);
+				var availableAgents = string.Join(", ", f.Select(x => $"{x.ANumber}:{x.AvailState}"));
+				_logger.LogTrace("{Call}: current skill:{Index}, available: {Data}", qc.InCallGUID, index.data, availableAgents);
 			}
 
 			var skill = f.Min(x => x.SkillGroup);
