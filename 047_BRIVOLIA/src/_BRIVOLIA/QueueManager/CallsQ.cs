@@ -365,7 +365,7 @@ namespace _BRIVOLIA.QueueManager
             // Parsed as int, so negative values are kept; -1 is the fallback.
             CBEnabledTime = (int.TryParse(cfgMgr.GetQCfgParam(qcfg, "CALLBACK_ENABLE_TIME", "-1"), out var tt)) ? tt : -1;
             // Unparsable values give 0, which QueueIsFull treats as unlimited.
-            MaxCallsIn = (uint)(uint.TryParse(cfgMgr.GetQCfgParam(qcfg, "MAXCALLERSINQUEUE", "0"), out var maxin) ? maxin : 0);
+            MaxCallsIn = uint.TryParse(cfgMgr.GetQCfgParam(qcfg, "MAXCALLERSINQUEUE", "0"), out var maxin) ? maxin : 0;
             // The TryParse result is ignored; a failed parse leaves optout_v at 0, which means
             // Disabled. A value of 1 gives OptOut, and any other number, such as 2 or 7, gives
             // OptIn.
