@@ -1169,15 +1169,15 @@ namespace _BRIVOLIA.Push
         /// </summary>
         public PushTask CreatePushTask(Statistics stat, Func<string, int, string> GetData, string priority, bool isStartCall, MessageTypes type, CancellationToken token)
         {
-            var type2 = stat["delivery_type"];
-            if (type2 == "F")
+            var deliveryType = stat["delivery_type"];
+            if (deliveryType == "F")
             {
                 return null;
             }
 
             // !!! Don't forget to update "UnregisterDevice" method when add new fields
 
-            return new PushTask(_phoneSystem, type2, stat["destination_address"], stat["instance"], GetData)
+            return new PushTask(_phoneSystem, deliveryType, stat["destination_address"], stat["instance"], GetData)
             {
                 Cancel = token,
                 ExtNumber = stat["extension"],
