@@ -240,9 +240,9 @@ public static class PhonebookRepository
         }
 
         // The book is read again after the deletions so the lookup holds only surviving entries.
-        using var tenantPhonebook2 = extension.GetPhoneBookEntries().GetDisposer();
+        using var survivingPhonebook = extension.GetPhoneBookEntries().GetDisposer();
         var tenantPhonebookDictionary =
-            tenantPhonebook2
+            survivingPhonebook
                 .Where(x => !string.IsNullOrEmpty(x.Tag))
                 .ToIgnoreNonUniqueDictionary(x => x.Tag);
 
