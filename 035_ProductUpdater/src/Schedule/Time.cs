@@ -59,15 +59,15 @@ public sealed class Time
 
     public static Time Parse(string str)
     {
-        var array = str.Split(':');
-        if (array.Length != 2)
+        var parts = str.Split(':');
+        if (parts.Length != 2)
         {
             throw new ArgumentException();
         }
 
         // byte.Parse throws on non-numeric parts or on values over 255; the setters then reject
         // hours and minutes out of range.
-        return new Time(byte.Parse(array[0]), byte.Parse(array[1]));
+        return new Time(byte.Parse(parts[0]), byte.Parse(parts[1]));
     }
 
     public DateTime ApplyToDate(DateTime dateTime)
