@@ -182,18 +182,18 @@ public class Microsoft365SyncJob : IJob
 
     private async Task<AzureDirectoryUser[]> GetSharedMailboxDirectoryUsers()
     {
-        var users1 = await GetUsersCached();
+        var users = await GetUsersCached();
 
-        return users1.SharedMailboxUsers;
+        return users.SharedMailboxUsers;
     }
 
     private async Task<List<AzureDirectoryUser>> GetAllDirecoryUsers(bool isGuestUsersAllowed)
     {
-        var users2 = await GetUsersCached();
+        var users = await GetUsersCached();
         // Copies into a new list, so adding the guest users does not change the cached result.
-        var r = users2.OrdinaryUsers.ToList();
+        var r = users.OrdinaryUsers.ToList();
         if (isGuestUsersAllowed)
-            r.AddRange(users2.GuestUsers);
+            r.AddRange(users.GuestUsers);
         return r;
     }
 

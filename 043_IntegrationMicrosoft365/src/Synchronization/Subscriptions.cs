@@ -99,10 +99,10 @@ namespace Integration.Microsoft365.Synchronization
             // claimed by any bucket.
             if (!sub.NotificationUrl.StartsWith(_myNotificationUri, StringComparison.Ordinal)) return false;
             var m = pbxRegex.Match(sub.NotificationUrl);
-            var m2 = office365regex.Match(sub.Resource);
+            var resourceMatch = office365regex.Match(sub.Resource);
             // Both the notification URL and the resource must match; a match on only one leaves
             // the subscription for the later checks.
-            if (m2.Success && m.Success)
+            if (resourceMatch.Success && m.Success)
             {
                 // The key is taken from the URL exactly as written, with no change of case.
                 var key = m.Groups[1].Value;
