@@ -178,7 +178,7 @@ public sealed class Provisioning : IDisposable, IProvisioning
             // to the writer.
             foreach ((var configTemplate, var index) in template.DeviceConfigFilenameTemplate.Select((configTemplate, index) => (configTemplate, index)))
             {
-                if ((configTemplate.TryGetValue(template.Name, out var template2) || configTemplate.TryGetValue("d", out template2)))
+                if ((configTemplate.TryGetValue(template.Name, out var fileNameTemplate) || configTemplate.TryGetValue("d", out fileNameTemplate)))
                 {
                     // Example: the pattern "cfg%%extension_number%%.xml" for extension 101 gives
                     // "cfg101.xml", and the .xml ending later selects XML output.
@@ -188,7 +188,7 @@ public sealed class Provisioning : IDisposable, IProvisioning
                         Secret = phoneDevice.Secret,
                         ExtNumber = ext.Number,
                         FileIndex = index,
-                        FileName = template2.Replace("%%mac_address%%", device.MAC).Replace("%%extension_number%%", ext.Number)
+                        FileName = fileNameTemplate.Replace("%%mac_address%%", device.MAC).Replace("%%extension_number%%", ext.Number)
                     };
                     AddItem(item.FileName, item);
                 }
