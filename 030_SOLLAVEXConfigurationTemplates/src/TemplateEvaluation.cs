@@ -108,10 +108,10 @@ internal class EvaluationContext
     {
         LocalPhoneDevice ar = LocalPhDev!;
         int netType = iNetType;
-        if (netType == 0)
+        if (netType == (int)ProvType.LocalLan)
             return netContent;
 
-        if (netType == 1)
+        if (netType == (int)ProvType.RemoteExt)
         {
             netContent = netContent.Replace("%%phonesipport%%", ar.LocalSipPort.ToString());
             netContent = netContent.Replace("%%rtp_port_min%%", ar.LocalRTPPortStart.ToString());
@@ -120,13 +120,13 @@ internal class EvaluationContext
             netContent = netContent.Replace("%%rtp_port_count%%", (ar.LocalRTPPortEnd - ar.LocalRTPPortStart).ToString());
             return netContent;
         }
-        if (netType == 2)
+        if (netType == (int)ProvType.RemoteExtSipProxyMgr)
         {
             netContent = netContent.Replace("%%local_spm_ip%%", ar.RemoteSpmHost);
             netContent = netContent.Replace("%%local_spm_port%%", ar.RemoteSpmPort.ToString());
             return netContent;
         }
-        if (netType == 3)
+        if (netType == (int)ProvType.SBC)
         {
             netContent = netContent.Replace("%%local_sbc_ip%%", ar.RemoteSpmHost);
             netContent = netContent.Replace("%%local_sbc_port%%", ar.RemoteSpmPort.ToString());
