@@ -72,8 +72,7 @@ public class SbcUpdateService : ISbcUpdateService
         var entries = await CheckSbcEntriesAsync2(true, cancellationToken).ConfigureAwait(false);
         if (entries is not { } found)
             return [];
-        var updated = found.Sbcs.Where(sbc => Update(sbc, found.Version)).ToList();
-        return updated;
+        return found.Sbcs.Where(sbc => Update(sbc, found.Version)).ToList();
     }
 
     public async Task<SbcUpdate> UpdateAsync(SBC sbc, CancellationToken cancellationToken)
