@@ -126,10 +126,7 @@ public sealed class JwtTokenService : IJwtTokenService, IDisposable
         var tokenDescriptor = tokenHandler.CreateJwtSecurityToken(_issuer, audience, new ClaimsIdentity(claims), issuedAt,
             expires, issuedAt, signingCredentials);
 
-        var tokenString = tokenHandler.WriteToken(tokenDescriptor);
-
-
-        return tokenString;
+        return tokenHandler.WriteToken(tokenDescriptor);
 
     }
 
