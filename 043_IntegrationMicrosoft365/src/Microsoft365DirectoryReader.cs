@@ -359,8 +359,7 @@ namespace Integration.Microsoft365
             {
                 // No Select is set, so the contact comes back with Graph's default fields; any
                 // error is logged and turned into null.
-                var result = await _client.Users[upn].Contacts[id].GetAsync(cancellationToken: token);
-                return result;
+                return await _client.Users[upn].Contacts[id].GetAsync(cancellationToken: token);
             }
             catch (Exception ex)
             {
