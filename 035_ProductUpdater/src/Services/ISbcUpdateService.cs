@@ -22,7 +22,7 @@ namespace ProductUpdater.Services
         /// The result is a nullable tuple, so callers must check HasValue before reading Sbcs and
         /// Version.
         /// </summary>
-        Task<(IEnumerable<SBC> Sbcs, SbcUpdate Version)?> CheckSbcEntriesAsync2(bool releaseOnly, CancellationToken cancellationToken);
+        Task<(IEnumerable<SBC> Sbcs, SbcUpdate Version)?> CheckSbcEntriesAsync(bool releaseOnly, CancellationToken cancellationToken);
         string Category { get; }
         bool Update(SBC sbc, SbcUpdate version);
     }

@@ -69,7 +69,7 @@ public class SbcUpdateService : ISbcUpdateService
 
     public async Task<IEnumerable<SBC>> UpdateAllReleasedAsync(CancellationToken cancellationToken)
     {
-        var entries = await CheckSbcEntriesAsync2(true, cancellationToken).ConfigureAwait(false);
+        var entries = await CheckSbcEntriesAsync(true, cancellationToken).ConfigureAwait(false);
         if (entries is not { } found)
             return [];
         return found.Sbcs.Where(sbc => Update(sbc, found.Version)).ToList();
@@ -83,7 +83,7 @@ public class SbcUpdateService : ISbcUpdateService
         return latest!;
     }
 
-    public async Task<(IEnumerable<SBC> Sbcs, SbcUpdate Version)?> CheckSbcEntriesAsync2(bool releaseOnly, CancellationToken cancellationToken)
+    public async Task<(IEnumerable<SBC> Sbcs, SbcUpdate Version)?> CheckSbcEntriesAsync(bool releaseOnly, CancellationToken cancellationToken)
     {
         var latest = await GetNewestAsync(releaseOnly, cancellationToken).ConfigureAwait(false);
         if (latest == null)

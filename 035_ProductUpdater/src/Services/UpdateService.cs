@@ -148,7 +148,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
 
 			if (refreshUpdatesCount)
 			{
-				(IEnumerable<SBC> SbcList, SbcUpdate? SbcVersion)? value = await _sbcUpdateService.CheckSbcEntriesAsync2(false, cancellationToken);
+				(IEnumerable<SBC> SbcList, SbcUpdate? SbcVersion)? value = await _sbcUpdateService.CheckSbcEntriesAsync(false, cancellationToken);
 				SbcUpdate? sbcVersion = value?.SbcVersion;
 				if (sbcVersion != null)
 				{
