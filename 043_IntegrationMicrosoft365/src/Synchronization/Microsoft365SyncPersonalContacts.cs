@@ -46,13 +46,13 @@ public static class Microsoft365SyncPersonalContacts
                 // Example: with entry tags {a, b} and contact Ids {b, c}, a is deleted, b is
                 // updated if it changed, and c is created.
                 foreach (var contact in m365Entries)
-                    if (!phoneBookIds.ContainsKey((string)contact.Tag))
+                    if (!phoneBookIds.ContainsKey(contact.Tag))
                     {
                         deletedContacts += 1;
                         contactsToDeleteFromPBX.Add(contact);
                     }
 
-                var existedPhoneBooks = m365Entries.ToIgnoreNonUniqueDictionary(x => (string)x.Tag);
+                var existedPhoneBooks = m365Entries.ToIgnoreNonUniqueDictionary(x => x.Tag);
 
 
                 // Upserting new contacts
