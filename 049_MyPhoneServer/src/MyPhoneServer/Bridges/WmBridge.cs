@@ -857,7 +857,7 @@ namespace MyPhoneServer.Bridges
             {
                 Id = $"V{((IOMSnapshot)s).ID}",
                 File = Path.Combine(vmfolder, "Extensions", s.GetName().Replace('/', Path.DirectorySeparatorChar) + ".wav"),
-                Type = 2,
+                Type = AudioPriority.Voicemail,
                 Language = language,
                 CallerNumber = s["caller"],
                 CallerName = s["caller_name"],
