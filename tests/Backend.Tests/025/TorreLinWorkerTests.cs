@@ -185,6 +185,8 @@ public sealed partial class TorreLinTests
         record.Save();
         // the workers after DnCleanup have started
         await run.Until(() => run.Log.Contains("Starting ScheduledReportsService"));
+        // the program has read the extension (a create and delete between two of its reads would pass it by)
+        await run.Until(() => run.Log.Contains($"for {extension.Number} will be at"));
         extension.Delete();
         await run.Until(() => !File.Exists(Path.Combine(box, "old.wav"))
             && !Ps.GetAllStatisticsRecords("S_VOICEMAIL").Any(s => s.GetName() == extension.Number + "/old"));
