@@ -22,7 +22,8 @@ public class ExtrasTests
     static HttpRequestMessage From(string ip, string url, HttpMethod method = null) =>
         new(method ?? HttpMethod.Get, url) { Headers = { { "X-Forwarded-For", ip } } };
 
-    static string Ip() => $"198.51.100.{Random.Shared.Next(1, 255)}";
+    // the throttlers count by address alone, across endpoints: a wide range keeps tests (here and 049's) from sharing one
+    static string Ip() => $"198.18.{Random.Shared.Next(0, 256)}.{Random.Shared.Next(1, 255)}";
 
     static void Restore(string name, string value)
     {
@@ -101,7 +102,7 @@ public class ExtrasTests
         Assert.Equal((HttpStatusCode)429, (await client.SendAsync(From(ip, "MyPhone/c2cinfo?c2cid=nosuchlink67"))).StatusCode);
         Assert.Equal((HttpStatusCode)429, (await client.SendAsync(From(ip, "MyPhone/config/nosuchlink67"))).StatusCode);
         // another address is not held back
-        Assert.Equal(HttpStatusCode.NotFound, (await client.SendAsync(From(Ip() + "1", "MyPhone/c2cinfo?c2cid=nosuchlink67"))).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.SendAsync(From(Ip(), "MyPhone/c2cinfo?c2cid=nosuchlink67"))).StatusCode);
     }
 
     [Fact]
