@@ -717,13 +717,13 @@ namespace ManagementConsoleJS.Services
                             case (_, "transferto", { } rt) when !DestinationStruct.TryParse(rt.Destination, out destination):       // internal destination number or external number
                                 result = await CallControlAPI.ReplaceWithAsync(participant, rt.Destination, null, Enum.TryParse<CallControlAPI.DivertReason>(request.Reason, out var trtm) ? trtm : CallControlAPI.DivertReason.NotApplicable);
                                 break;
-                            // Attached data is accepted only when at least one key starts with
-                            // public_, compared ordinally and case-sensitively; data with no such
-                            // key falls to the default case and gives 422.
-                            case (_, "attach_participant_data", { } arg_pd) when arg_pd.AttachedData?.Any(x => x.Key.StartsWith("public_", StringComparison.Ordinal)) == true:      // caller data public
+                            // Attached data is accepted only when it has keys and every key starts
+                            // with public_, compared ordinally and case-sensitively; other data
+                            // falls to the default case and gives 422.
+                            case (_, "attach_participant_data", { } arg_pd) when arg_pd.AttachedData?.Count > 0 && arg_pd.AttachedData.All(x => x.Key.StartsWith("public_", StringComparison.Ordinal)):      // caller data public
                                 result = await CallControlAPI.AttachConnectionDataAsync(participant, arg_pd.AttachedData);
                                 break;
-                            case (_, "attach_party_data", { } arg_pt) when arg_pt.AttachedData?.Any(x => x.Key.StartsWith("public_", StringComparison.Ordinal)) == true:          // party data public
+                            case (_, "attach_party_data", { } arg_pt) when arg_pt.AttachedData?.Count > 0 && arg_pt.AttachedData.All(x => x.Key.StartsWith("public_", StringComparison.Ordinal)):          // party data public
                                 // Party data is written to the connection on the other side of the
                                 // call; if there is no party connection, the request gives 422.
                                 if (participant.GetPartyConnection() is ActiveConnection pt)

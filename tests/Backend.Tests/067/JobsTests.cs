@@ -320,6 +320,41 @@ public class JobsTests
     }
 
     [Fact]
+    public async Task Call_flow_app_attaches_data_to_its_participant_only_when_every_key_is_public()
+    {
+        // the call-control service of the program, asked directly (the token for it needs an enterprise licence)
+        var ps = PhoneSystem.Root;
+        var service = ManagementConsoleHost.Host.Services.GetRequiredService<ManagementConsoleJS.Services.IExternalCallFlowService>();
+        var app = ps.GetTenant().CreateRoutePoint("67" + Random.Shared.Next(10000, 99999), "");
+        ExtensionUtils.DNExtensions.SetProperty(app, XAPI.Extensions.RoutePointProperties.CF_APP_TYPE, XAPI.Models.XRoutePointType.ServicePrincipal);
+        ExtensionUtils.DNExtensions.SetProperty(app, XAPI.Extensions.RoutePointProperties.CALL_CONTROL_ENABLED, true);
+        XAPI.Extensions.RoutePointProperties.Generate(app, ps);
+        app.Save();
+        var call = new ActiveConnection { CallID = Random.Shared.Next(100000, 999999), CallConnectionID = 1, DN = app, ExternalParty = "15550006701", Status = ConnectionStatus.Connected,
+            AttachedData = new() { ["sip_dialog_set_id"] = "dlg67-" + Guid.NewGuid().ToString("N") } };
+        call.Save();
+        try
+        {
+            for (var i = 0; i < 100 && service.GetDNInfo(app.Number, app.Number).Item1 != (int)HttpStatusCode.OK; i++)
+                await Task.Delay(100);
+            Task<(int, ManagementConsoleJS.Models.CallControl.DNCallControlResultResponse)> Attach(Dictionary<string, string> data) =>
+                service.ControlParticipantAsync(app.Number, app.Number, call.ID, "attach_participant_data", new() { AttachedData = data });
+
+            Assert.Equal((int)HttpStatusCode.OK, (await Attach(new() { ["public_note"] = "first" })).Item1);
+            Assert.Equal("first", ps.GetByID<ActiveConnection>(call.ID)["public_note"]);
+            // one public key does not carry a key of the phone system's own along with it
+            Assert.Equal((int)HttpStatusCode.UnprocessableEntity, (await Attach(new() { ["public_note"] = "second", ["directcallctrl"] = "1" })).Item1);
+            Assert.Null(ps.GetByID<ActiveConnection>(call.ID)["directcallctrl"]);
+            Assert.Equal("first", ps.GetByID<ActiveConnection>(call.ID)["public_note"]);
+        }
+        finally
+        {
+            call.Delete();
+            app.Delete();
+        }
+    }
+
+    [Fact]
     public async Task Webhooks_echo_the_validation_token()
     {
         using var client = ManagementConsoleHost.Client();
