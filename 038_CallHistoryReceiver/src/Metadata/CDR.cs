@@ -659,9 +659,9 @@ namespace CallHistoryReceiver.Metadata
             var DIDNumber = this.SourceDIDNumber ?? "";
             var sourceNumber = this.SourceNumber ?? "";
             // When the caller number holds the DID without a plus sign followed by "@", the DID is
-            // returned as stored. For example, DID "+123" and caller "123@x" return "+123". With a
-            // null DID the test becomes a plain "@" search, and a match returns the empty DID.
-            if ((SourceCallerNumber ?? "").Contains(DIDNumber.Replace("+", string.Empty) + "@"))
+            // returned as stored. For example, DID "+123" and caller "123@x" return "+123". Without
+            // a DID the source number is returned.
+            if (DIDNumber != "" && (SourceCallerNumber ?? "").Contains(DIDNumber.Replace("+", string.Empty) + "@"))
             {
                 return DIDNumber;
             }

@@ -56,13 +56,14 @@ public class CallHistoryReceiverTests
 
     /// <summary>One finished segment of a call from a party (DN and type) to another.</summary>
     internal static Packet Segment(Packet p, string chid, ulong segment, string sourceDn, ulong sourceType, string caller,
-        string destDn, ulong destType, DateTime started, DateTime? answered, DateTime ended, ulong reason, string dialed = null)
+        string destDn, ulong destType, DateTime started, DateTime? answered, DateTime ended, ulong reason, string dialed = null,
+        string callerName = null)
     {
         p.Int("cs", SegmentUpdate).Time("ts", ended).Text("chid", chid)
             .Text("ep.party.id", chid + "-src").Text("ep.dn", sourceDn);
         if (sourceType != NoType)
             p.Int("ep.dn.type", sourceType);
-        p.Text("ep.dn.name", "Caller " + caller).Text("ep.name", caller).Text("caller_id", caller)
+        p.Text("ep.dn.name", callerName ?? "Caller " + caller).Text("ep.name", caller).Text("caller_id", caller)
             .Int("segmid.int", segment).Time("started.int", started);
         if (answered.HasValue)
             p.Time("answered.int", answered.Value);
@@ -479,6 +480,31 @@ public class CallHistoryReceiverTests
             Assert.Equal(contact, row["party_crm_contact"]);
             Assert.Contains(await ReceiverHost.Rows("SELECT crm_contact FROM cl_party_info WHERE dn = $1 AND caller_number = $2", line, caller),
                 r => (string)r["crm_contact"] == contact);
+        }
+        finally
+        {
+            await ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
+
+    [Fact]
+    public async Task ExternalCallerWithAnAddressAndNoNameIsShownByItsNumber()
+    {
+        var extension = NewExtension();
+        var line = NewLine();
+        var caller = NewCaller() + "@127.0.0.1";
+        var chid = NewChid();
+        var start = DateTime.UtcNow.AddMinutes(-1);
+        try
+        {
+            using var host = new ReceiverHost();
+            // a caller without a display name, on a line that reports no DID
+            var p = Segment(new Packet(), chid, 1, line, Line, caller, extension, User, start, null,
+                start.AddSeconds(20), (ulong)FailCode.NoAnswerTimeout, callerName: "");
+            await host.Send(End(p, chid, start.AddSeconds(20)).ToBytes());
+
+            var row = Assert.Single(await History(extension, caller));
+            Assert.Equal(caller, row["party_name"]);
         }
         finally
         {
