@@ -511,4 +511,12 @@ public class CallHistoryReceiverTests
             await ReceiverHost.CleanUp(chid, extension, line);
         }
     }
+
+    [Fact]
+    public void TextCutToItsLengthStaysAWholeLiteral()
+    {
+        // the older row path's text value (Npgsql.Access.DBValue), cut to six characters right at an apostrophe
+        var from = typeof(CHReceiver).Assembly.GetType("Npgsql.Access.DBValue")!.GetMethod("From", new[] { typeof(string), typeof(int) })!;
+        Assert.Equal("'Ann O'''", from.Invoke(null, new object[] { "Ann O'Brien", 6 })!.ToString());
+    }
 }

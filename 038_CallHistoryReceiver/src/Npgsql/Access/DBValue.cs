@@ -29,9 +29,9 @@ namespace Npgsql.Access
             if (s == null)
                 return new DBValue("''");
 
-            s = s.Replace("'", "''"); // SQL injection defence
             if (s.Length > maxlen)
                 s = s.Remove(maxlen);
+            s = s.Replace("'", "''"); // SQL injection defence
 
             return new("'" + s + "'");
         }
