@@ -834,8 +834,8 @@ namespace McuRouter
             // The built-in list holds lower-case extensions without dots. A non-empty stored array
             // replaces it completely.
             BlockedExtensions = ReadPbxConfigNotEmpty("WMCM_BLOCKED_EXTENSIONS", new JArray("ade", "adp", "apk", "bat", "cab", "chm", "cmd", "com", "cpl", "dll", "dmg", "exe", "hta", "ins", "isp", "jar", "js", "jse", "lib", "lnk", "mde", "msc", "msi", "msp", "mst", "nsh", "pif", "scr", "sct", "shb", "sys", "vb", "vbe", "vbs", "vxd", "wsc", "wsf", "wsh", "php")).ToObject<List<String>>();
-            // Writes the whole parameter table to the log at Debug level after every reload.
-            MyLog.Debug(PbxParametersTable.Dump());
+            // Writes the whole parameter table to the log at Trace level after every reload.
+            MyLog.Trace(PbxParametersTable.Dump());
         }
     }
 }

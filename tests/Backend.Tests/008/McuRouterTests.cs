@@ -70,6 +70,32 @@ public class McuRouterTests
     }
 
     [Fact]
+    public async Task SettingsLoad_AtTheDefaultLogLevel_WritesNoParameterValueToTheLog()
+    {
+        await McuRouterRun.App;
+        var level = McuRouter.Config.ReadPbxConfig("SYSTEMLOGGINGLEVEL", "");
+        var password = McuRouter.Config.ReadPbxConfig("WMCM_MCUMANAGER_PASSWORD", "");
+        var secret = "manager-pw-" + Guid.NewGuid().ToString("N")[..8];
+        McuRouter.PbxParametersTable.Update("SYSTEMLOGGINGLEVEL", "3");
+        McuRouter.PbxParametersTable.Update("WMCM_MCUMANAGER_PASSWORD", secret);
+        try
+        {
+            McuRouter.Config.Load();
+            Assert.Equal(secret, McuRouter.Config.McuManagerPassword);
+            using var file = new FileStream(Path.Combine(McuRouter.Config.LogDirectory, "BRIVOLIAWebMeeting.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var log = new StreamReader(file).ReadToEnd();
+            Assert.Contains("Level=Debug", log);
+            Assert.DoesNotContain(secret, log);
+        }
+        finally
+        {
+            McuRouter.PbxParametersTable.Update("SYSTEMLOGGINGLEVEL", level);
+            McuRouter.PbxParametersTable.Update("WMCM_MCUMANAGER_PASSWORD", password);
+            McuRouter.Config.Load();
+        }
+    }
+
+    [Fact]
     public async Task Callbacks_RefuseAWrongChallenge()
     {
         using var client = await McuRouterRun.Client(withKey: false);
