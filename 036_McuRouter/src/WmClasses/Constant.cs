@@ -16,7 +16,7 @@ namespace WmClasses
         [GeneratedRegex(@"[^a-z0-9._\-]", RegexOptions.IgnoreCase)]
         private static partial Regex UnsafeFileNameCharRegex();
 
-        [GeneratedRegex(@"/[^a-z0-9_.\-@]/")]
+        [GeneratedRegex(@"[^a-z0-9_.\-@]")]
         private static partial Regex InvalidSlashedCharRegex();
 
         [GeneratedRegex(@"[^a-z0-9._:\-]", RegexOptions.IgnoreCase)]
