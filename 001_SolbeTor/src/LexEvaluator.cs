@@ -194,8 +194,8 @@ internal class LexEvaluator
     if (instance == null) return null;
 
     // The method is found by name and the exact runtime types of the arguments: Substring(0, 2)
-    // needs Substring(int, int).
-    var method = instance.GetType().GetMethod(functionElement.Function, arr.Select(p => p.GetType()).ToArray());
+    // needs Substring(int, int). A null argument is looked up as object: Equals(null) needs Equals(object).
+    var method = instance.GetType().GetMethod(functionElement.Function, arr.Select(p => p?.GetType() ?? typeof(object)).ToArray());
     return method.Invoke(instance, arr);
   }
 

@@ -96,6 +96,10 @@ public class ExpressionEvaluatorTests
         Assert.Null(Eval("[[none].Trim()]"));
     }
 
+    // A null argument (a path with no value) still resolves the method.
+    [Fact]
+    public void InstanceCall_WithNullArgument_ResolvesMethod() => Assert.Equal(false, Eval("[[name].Equals([none])]"));
+
     // Job: custom script call; integer text arrives as int.
     [Fact]
     public void UnknownName_GoesToCustomScript()
