@@ -135,18 +135,16 @@ public static class CommonRoutingExtensions
                 break;
         }
 
-        // Only ruleDefined and useHolidayRouteUseAfterhoursRoute read the holiday calendar: the
-        // group's if there is one, else the tenant's. Every other value, including
-        // useHolidayRouteAlwaysRoute, leaves theHoliday null.
+        // Every value but ignoreHolidays reads the holiday calendar: the group's if there is one,
+        // else the tenant's. ignoreHolidays leaves theHoliday null.
         switch (holidaysActivity)
         {
             case HolidaysHandling.ruleDefined:
             case HolidaysHandling.useHolidayRouteUseAfterhoursRoute:
+            case HolidaysHandling.useHolidayRouteAlwaysRoute:
                 if ((group is not null ? group.GetOfficeHolidayFor(dnTime) : dn.GetTenant().GetOfficeHolidayFor(dnTime)) is OfficeHoliday holiday)
                     theHoliday = holiday;
 
-                break;
-            case HolidaysHandling.useHolidayRouteAlwaysRoute:
                 break;
         }
 

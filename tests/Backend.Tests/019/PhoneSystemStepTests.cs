@@ -130,6 +130,29 @@ public class PhoneSystemStepTests(CfdHostFixture host) : IClassFixture<CfdHostFi
         }
     }
 
+    // A group whose holidays always take the holiday route, on a day of its holiday calendar.
+    [Fact]
+    public void Holiday_route_is_taken_on_a_calendar_holiday_when_holidays_always_use_it()
+    {
+        var group = PhoneSystem.Root.GetTenant().CreateGroup("CFD holidays " + Guid.NewGuid().ToString("N")[..8], []);
+        var today = DateTime.Now.Date;
+        var holiday = group.CreateOfficeHoliday("Test holiday", today.AddDays(-1).Day, today.AddDays(-1).Month, today.AddDays(-1).Year, TimeSpan.Zero,
+            today.AddDays(1).Day, today.AddDays(1).Month, today.AddDays(1).Year, TimeSpan.Zero);
+        group.HolidaysActivity = HolidaysHandling.useHolidayRouteAlwaysRoute;
+        group.Save();
+        try
+        {
+            var info = CallFlow.CommonRoutingExtensions.GetTimeBasedRoutingInfo(group);
+            Assert.Equal(SOLLAVEX.PBXAPI.CallControlAPI.DivertReason.HolidayRoute, info.reason);
+            Assert.Equal("Test holiday", info.holiday?.Name);
+        }
+        finally
+        {
+            group.Delete();
+            PhoneSystem.Root.GetByID<OfficeHoliday>(holiday.ID)?.Delete();
+        }
+    }
+
     // Job: variables stepped up and down, a CSV line split into fields, a file written, appended,
     // read and deleted; errors: an unknown variable, an unterminated quote, a missing file.
     [Fact]
