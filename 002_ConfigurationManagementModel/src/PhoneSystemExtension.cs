@@ -381,15 +381,15 @@ namespace ConfigurationManagementModel
             // Refreshed first so the comparisons below use its current stored state.
             removedDN.Refresh();
             // Every dangling reference is redirected to the operator extension's DN. If no DN has
-            // that number, the destinations that redirect through RemoveFixDestination end up
-            // pointing at nothing.
+            // that number, or the operator is the removed DN itself, the destinations that redirect
+            // through RemoveFixDestination end up pointing at nothing.
             var operatorNumber = CustomProperties.GetOperatorExtension(ps);
             using var oper = ps.GetDNByNumber(operatorNumber);
             using var allDns = ps.GetDN().GetDisposer();
             // Every DN except the removed one is checked, and only those whose references changed
             // are saved and logged. All fetched DNs are released through the disposer when the
             // method returns.
-            allDns.Where(x => !x.Equals(removedDN) && x.RemoveFixReference(removedDN, oper)).ForEach(
+            allDns.Where(x => !x.Equals(removedDN) && x.RemoveFixReference(removedDN, removedDN.Equals(oper) ? null : oper)).ForEach(
                 x =>
                 {
                     x.Save();

@@ -211,6 +211,22 @@ public sealed class SettingsTests : ConfigurationModelTestBase
     }
 
     [Fact]
+    public void Removing_the_operator_itself_leaves_what_pointed_at_it_pointing_at_nothing()
+    {
+        var removed = NewExtension(Number(1));
+        SetParameter("OPERATOR", removed.Number);
+        var queue = Ps.GetTenant().CreateQueue(Number(3));
+        queue.ForwardNoAnswer.To = DestinationType.Extension;
+        queue.ForwardNoAnswer.Internal = removed;
+        Save(queue);
+
+        Ps.RemoveDN(removed);
+
+        queue = Reread(queue);
+        Assert.Equal((DestinationType.Nothing, (string)null), (queue.ForwardNoAnswer.To, queue.ForwardNoAnswer.Internal?.Number));
+    }
+
+    [Fact]
     public void Removing_a_dn_without_an_operator_still_removes_it()
     {
         var removed = NewExtension(Number(1));
