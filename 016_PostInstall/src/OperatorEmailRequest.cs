@@ -47,7 +47,7 @@ internal sealed class OperatorEmailRequest : RequestBase
             }
         }
 
-        return null;
+        return StdRequestResults.NotSkipRequest;
     }
 
     public override dynamic RequestData(IConsoleWrapper console, SetupSettings settings, string? existingAnswer)

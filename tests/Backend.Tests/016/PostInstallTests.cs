@@ -128,6 +128,26 @@ public class PostInstallTests : IDisposable
     }
 
     [Fact]
+    public void Operator_email_is_asked_when_neither_a_backup_nor_the_answers_file_gives_a_valid_one()
+    {
+        var nodes = new List<MenuNode> { container.Resolve<MenuBuilder>().BuildMenu() };
+        for (var i = 0; i < nodes.Count; i++)
+            nodes.AddRange(nodes[i].Transitions.Select(t => t.To).Where(n => !nodes.Contains(n)));
+        var request = nodes.First(n => n.Request.RequestCode == "OperatorEmail").Request;
+        var settings = new SetupSettings { SetupConfig = new SetupConfig { ManagementConsoleWizardSettings = new() } };
+        var console = container.Resolve<IConsoleWrapper>();
+
+        object interactive = request.CheckBeforeRequest(console, settings);
+        settings.InstallFromConfig = true;
+        settings.SetupConfig.Extensions = [new() { Number = "100", EmailAddress = "not-an-address" }];
+        object answersFile = request.CheckBeforeRequest(console, settings);
+
+        Assert.NotNull(interactive);
+        Assert.NotNull(answersFile);
+        Assert.Null(settings.SetupConfig.ManagementConsoleWizardSettings.OperatorExtensionEmailAddress);
+    }
+
+    [Fact]
     public void Help_prints_the_options_and_runs_nothing()
     {
         var setup = container.Resolve<Setup>();
