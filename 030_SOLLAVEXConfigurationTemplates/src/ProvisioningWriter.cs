@@ -1317,10 +1317,10 @@ namespace SOLLAVEX.Configuration.Templates
 																};
 
 		/// <summary>
-		/// The condition is captured by a greedy ".+" that does not cross line breaks, so it ends
-		/// at the last "}" on the IF's line.
+		/// The condition is captured by a lazy ".+?" that does not cross line breaks, so it ends
+		/// at the first "}" after the IF, and a body or ENDIF on the same line stays outside it.
 		/// </summary>
-		internal readonly static Regex _ifRegex = new Regex("\\{\\s*IF\\s+(?<cond>.+)\\s*\\}", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+		internal readonly static Regex _ifRegex = new Regex("\\{\\s*IF\\s+(?<cond>.+?)\\s*\\}", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
 		/// <summary>
 		/// Logger used by instance methods; static helpers take their logger as a parameter

@@ -143,6 +143,15 @@ public sealed class PhoneProvisioningTests : TemplatesTestBase
     }
 
     [Fact]
+    public void Phone_file_with_an_IF_and_its_ENDIF_on_one_line_keeps_the_branch_that_holds()
+    {
+        var template = PhoneTemplate("a\n{IF network=LOCALLAN}b{ENDIF}\n{IF network=SBC}c{ELSE}d{ENDIF}\n");
+        var (ext, pd) = Phone(template, Tag + "13", ProvType.LocalLan);
+
+        Assert.Equal(new[] { "a", "b", "d" }, Render(Start(), ext, pd));
+    }
+
+    [Fact]
     public void Softphone_provisioning_is_legacy_below_version_3_and_authenticated_from_it()
     {
         SetParameter("MS_LOCAL_CODEC_LIST", "opus PCMU");
