@@ -53,15 +53,14 @@ namespace GenericUtilsNet
 
         public void Set()
         {
-            TaskCompletionSource<bool> toRelease = null;
             lock (m_waits)
             {
-                if (m_waits.Count > 0)
-                    toRelease = m_waits.Dequeue();
-                else if (!m_signaled)
+                while (m_waits.Count > 0)
+                    if (m_waits.Dequeue().TrySetResult(true))
+                        return;
+                if (!m_signaled)
                     m_signaled = true;
             }
-            toRelease?.TrySetResult(true);
         }
 
         private readonly static Task s_completed = Task.FromResult(true);

@@ -33,6 +33,19 @@ public class AsyncAndCollectionTests
     }
 
     [Fact]
+    public async Task AutoResetEvent_SetSkipsACancelledWaiter()
+    {
+        var ev = new AsyncAutoResetEvent();
+        using var cts = new CancellationTokenSource();
+        var cancelled = ev.WaitAsync(cts.Token);
+        cts.Cancel();
+        var live = ev.WaitAsync();
+        ev.Set();                                    // goes to the waiter still waiting
+        await live.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.True(cancelled.IsCanceled);
+    }
+
+    [Fact]
     public async Task ManualResetEvent_ReleasesAllUntilReset()
     {
         var ev = new AsyncManualResetEvent();
