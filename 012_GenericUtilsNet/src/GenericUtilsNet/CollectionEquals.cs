@@ -17,7 +17,8 @@ namespace GenericUtilsNet
             ArgumentNullException.ThrowIfNull(left, "left");
             ArgumentNullException.ThrowIfNull(right, "right");
 
-            return left.Length == right.Length && !left.Except(right, equalityComparer).Any();
+            var rightCounts = right.ToLookup(v => v, equalityComparer);
+            return left.Length == right.Length && left.ToLookup(v => v, equalityComparer).All(g => rightCounts[g.Key].Count() == g.Count());
         }
 
         public static bool EqualsInvariantOrder<TValue>(this TValue[] left, TValue[] right)

@@ -73,6 +73,13 @@ public class AsyncAndCollectionTests
     }
 
     [Fact]
+    public void CollectionEquals_CountsDuplicates()
+    {
+        Assert.False(CollectionEquals.EqualsInvariantOrder(new[] { 1, 1, 2 }, new[] { 1, 2, 2 }));
+        Assert.True(CollectionEquals.EqualsInvariantOrder(new[] { 1, 2, 1 }, new[] { 1, 1, 2 }));
+    }
+
+    [Fact]
     public async Task AsyncParallelForEach_RunsTheBodyForEveryItem()
     {
         var seen = new System.Collections.Concurrent.ConcurrentBag<int>();
