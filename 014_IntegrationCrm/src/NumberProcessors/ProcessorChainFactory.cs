@@ -92,7 +92,13 @@ internal class ProcessorChainFactory
 
             lock (_processingNumbers)
             {
-                _processingNumbers.Add(number, connections);
+                // Another connection with the number may have registered since the check above:
+                // this one then joins its set, as in the check.
+                if (!_processingNumbers.TryAdd(number, connections))
+                {
+                    _processingNumbers[number][connection.ID] = connection;
+                    return null;
+                }
             }
 
             return synchronizationqueue;

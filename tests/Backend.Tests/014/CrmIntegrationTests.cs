@@ -3,9 +3,11 @@ using Backend.Tests.Part066;
 using ExtensionUtils;
 using GenericUtilsNet;
 using Integration.Crm.Engine;
+using Integration.Crm.NumberProcessors;
 using Integration.Crm.Storing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
 using SOLLAVEX.Configuration;
 using Xunit;
 
@@ -204,6 +206,36 @@ public class CrmIntegrationTests : IAsyncLifetime
         Repository.Save(Configuration("DEFAULT", templateName: "Missing" + _templateName));
         Assert.Null(Repository.GetSelected());
         Assert.Null(Resolve<ICrmProcessorFactory>().Default.Processor);
+    }
+
+    // Two connections with one number reach the lookup chain at once, both past the check before
+    // either registers the number: one gets the lookup, the other joins it and gets none.
+    [Fact]
+    public async Task ProcessorChain_SameNumberAtOnce_OneLookupForBoth()
+    {
+        Repository.Save(Configuration("DEFAULT"));
+        var types = typeof(ICrmProcessorFactory).Assembly;
+        var queueType = types.GetType("Integration.Crm.NumberProcessors.CrmProcessorQueue")!;
+        var chainType = types.GetType("Integration.Crm.NumberProcessors.ProcessorChainFactory")!;
+        object Logger(Type t) => Activator.CreateInstance(typeof(Microsoft.Extensions.Logging.Logger<>).MakeGenericType(t), NullLoggerFactory.Instance)!;
+        var queue = Activator.CreateInstance(queueType, NullLoggerFactory.Instance, Logger(queueType), new BothAtOnceFactory(Resolve<ICrmProcessorFactory>()));
+        var chains = Activator.CreateInstance(chainType, Logger(chainType), queue)!;
+        object Build(int callId) => chainType.GetMethod("BuildProcessors")!.Invoke(chains,
+            [new ActiveConnection { CallID = callId, ExternalParty = "+442079460001", IsInbound = true, HistoryIDOfTheCall = "hist-" + callId },
+             (ContactLookupCompleteFunc)((_, _, _) => { })]);
+
+        var chainsBuilt = await Task.WhenAll(Task.Run(() => Build(1)), Task.Run(() => Build(2))).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Single(chainsBuilt, c => c != null);
+        await (Task)chainType.GetMethod("Complete")!.Invoke(chains, null)!;
+    }
+
+    // The selected integration, handed out only once two callers ask for it.
+    private sealed class BothAtOnceFactory(ICrmProcessorFactory factory) : ICrmProcessorFactory
+    {
+        private readonly Barrier _both = new(2);
+        public ICrmProcessorWrapper Default => _both.SignalAndWait(TimeSpan.FromSeconds(5)) ? factory.Default : null;
+        public ICrmProcessorWrapper Get(string crmIntegrationId) => factory.Get(crmIntegrationId);
+        public ICrmProcessorWrapper Get(CrmIntegrationConfiguration crmIntegration) => factory.Get(crmIntegration);
     }
 
     // Job: live lookup and journaling of external calls: the hosted service follows the calls on
