@@ -40,15 +40,15 @@ namespace _torreLin
 
         protected override async Task Cleanup(IRemoteStorageService storage, bool manual, CancellationToken cancellationToken)
         {
+            // If the monitor is not paused within 60 seconds, this run does nothing.
+            if (!await _boxesMonitorFlow.WaitAsync(60000, cancellationToken))
+            {
+                _logger.LogWarning("Cannot suspend BoxesMonitor. Skip AutoCleanup task");
+                return;
+            }
+
             try
             {
-                // If the monitor is not paused within 60 seconds, this run does nothing.
-                if (!await _boxesMonitorFlow.WaitAsync(60000, cancellationToken))
-                {
-                    _logger.LogWarning("Cannot suspend BoxesMonitor. Skip AutoCleanup task");
-                    return;
-                }
-
                 TimeSpan age = MaxVoicemailAge(storage);
                 if (storage.IsConfigured())
                     await ArchiveVoicemails(storage, manual ? TimeSpan.Zero : age, cancellationToken);
@@ -58,7 +58,8 @@ namespace _torreLin
             }
             finally
             {
-                // Runs whichever branch was taken, so the monitor is resumed after every run.
+                // Runs whichever branch was taken, so the monitor is resumed after every run that
+                // paused it.
                 _logger.LogDebug("Resuming VMBox monitor");
                 _boxesMonitorFlow.Release();
             }

@@ -68,6 +68,23 @@ public sealed partial class TorreLinTests
     }
 
     [Fact]
+    public async Task VoicemailCleanup_RunCancelledWhileTheBoxMonitorScans_LeavesTheScanItsPause()
+    {
+        var flow = new _torreLin.VoicemailBoxes.BoxesMonitorFlow();
+        // the box monitor is scanning (it holds the pause), and the job's run is cancelled while it waits for it
+        Assert.True(flow.Wait(0));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new CancelledVoicemailCleanup(flow).Run());
+        // the scan still holds it: nobody else gets in until the scan releases it
+        Assert.False(flow.Wait(0));
+    }
+
+    private sealed class CancelledVoicemailCleanup(_torreLin.VoicemailBoxes.BoxesMonitorFlow flow)
+        : _torreLin.VoicemailCleanup(_ => null, Ps, flow, null, Microsoft.Extensions.Logging.Abstractions.NullLogger<_torreLin.VoicemailCleanup>.Instance)
+    {
+        public Task Run() => Cleanup(null, false, new CancellationToken(true));
+    }
+
+    [Fact]
     public async Task LicenseChecks_RefreshAtStart_IsRefusedByTheLicenceServerAndNotifiesNothing()
     {
         await run.Until(() => run.Log.Contains("License was not refreshed."));
