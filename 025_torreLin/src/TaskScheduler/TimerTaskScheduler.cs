@@ -154,7 +154,12 @@ namespace _torreLin.TaskScheduler
                                 continue;
 
                             if (task.RunDate.Value < currentDateTime)
+                            {
+                                // A one-time task dropped as past is forgotten too, as after a
+                                // run.
+                                stTasksDict.Remove(task.ID);
                                 continue;
+                            }
                         }
 
                         if (task.RunDate.HasValue)
@@ -202,6 +207,13 @@ namespace _torreLin.TaskScheduler
                             // Removed before running so a recurring task can be requeued under a
                             // new key.
                             sl.RemoveAt(0);
+                            if (firstTask.Type == TimerTaskType.OneTime)
+                            {
+                                // A one-time task taken from the list, run or skipped as late, is
+                                // forgotten, so the same ID can later be added as new.
+                                stTasksDict.Remove(firstTask.ID);
+                            }
+
                             // A run more than 120 seconds late is only logged, not run, e.g. due
                             // at 10:00:00 and reached at 10:02:30; a recurring task is still
                             // requeued below.
@@ -211,13 +223,6 @@ namespace _torreLin.TaskScheduler
                             }
                             else
                             {
-                                if (firstTask.Type == TimerTaskType.OneTime)
-                                {
-                                    // A fired one-time task is forgotten, so the same ID can later
-                                    // be added as new.
-                                    stTasksDict.Remove(firstTask.ID);
-                                }
-
                                 // The action runs on the thread pool, so a slow or failing action
                                 // neither blocks the loop nor holds the lock; runs of one task can
                                 // overlap if one lasts past the next RunDate.
