@@ -29,7 +29,7 @@ public class PollingOmCall
 	private readonly IPhoneSystem                    phoneSystem;
 	/// <summary>
 	/// Current PBX connections of this reroute, keyed by connection ID. Update inserts or replaces
-	/// entries and Delete removes them.
+	/// entries and Delete removes them, under a lock on the dictionary itself.
 	/// </summary>
 	private readonly Dictionary<int, ActiveConnection> _connections = new Dictionary<int, ActiveConnection>();
 	private readonly int                             _timeout;
@@ -87,11 +87,11 @@ public class PollingOmCall
 	internal void Update(ActiveConnection ac)
 	{
 		// Any connection update means the PBX has acted on the reroute, so the dial timeout guard
-		// is no longer needed.
-		_dialingGuard?.Cancel();
-		_dialingGuard = null;
+		// is no longer needed. It is taken atomically, as Reject may cancel it on another thread.
+		Interlocked.Exchange(ref _dialingGuard, null)?.Cancel();
       
         logger.LogTrace("PollingOmCall.Update({A}). AC.ID={B}, AC.DN={C}, Number={D}, CallGUID={E}", ac.CallID, ac.ID, ac.DN?.Number, DialedNumber, CallGUID);
+        lock (_connections)
         if (!_connections.TryGetValue(ac.ID, out var conn))
         {
             _connections.Add(ac.ID, ac);
@@ -134,16 +134,20 @@ public class PollingOmCall
 	{
 		if (ac != null)
 		{
-			_dialingGuard?.Cancel();
-			_dialingGuard = null;
+			Interlocked.Exchange(ref _dialingGuard, null)?.Cancel();
 			logger.LogTrace("PollingOmCall.Delete({A}). AC.ID={B}, AC.DN={C}, Number={D}, CallGUID={E}", ac.CallID, ac.ID, ac.DN?.Number, DialedNumber, CallGUID);
+            lock (_connections)
             _connections.Remove(ac.ID);
         }
 
+        lock (_connections)
         if (!_terminated)
         {
 			// Termination happens only when no connection left belongs to the dialed number.
-			// _terminated makes sure OnTerminated and RemoveFromPolling run only once.
+			// _terminated, checked and set under the lock, makes sure OnTerminated and
+			// RemoveFromPolling run only once, also when Delete(null) from the dial timeout or from
+			// Reject runs beside a PBX delete. Reject and Cancel take no lock, so handlers may call
+			// them.
 			if (!_connections.Any(x=> x.Value.DN?.Number == DialedNumber)) // no connection to the dialed number left
 			{ 
 				_terminated = true;
@@ -166,8 +170,7 @@ public class PollingOmCall
         logger.LogTrace("PollingOmCall.Cancel(). ParentCallGUID={Value}, Number={Number}", ParentCallGUID, DialedNumber);
         if (_connections.Count == 0)
 		{
-			_dialingGuard?.Cancel();
-			_dialingGuard = null;
+			Interlocked.Exchange(ref _dialingGuard, null)?.Cancel();
 		}
 		OnTerminated?.Invoke(this, _failure);
 	}
@@ -238,8 +241,7 @@ public class PollingOmCall
 			return false;	// fake: callback target
 
 		_failure = new QmInterfaces.Failure(code, text);
-		_dialingGuard?.Cancel();
-		_dialingGuard = null;
+		Interlocked.Exchange(ref _dialingGuard, null)?.Cancel();
         try
 		{
             var args = new Dictionary<string, string>
