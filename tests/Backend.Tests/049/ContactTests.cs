@@ -50,6 +50,26 @@ public class ContactTests
     }
 
     [Fact]
+    public async Task LookupByNameFindsAContactWithoutAFirstName()
+    {
+        await using var a = await Client.LogIn();
+        var name = Name();
+        var entry = PhoneSystem.Root.GetTenant().CreatePhoneBookEntry();
+        entry.LastName = name;
+        entry.PhoneNumber = Fixtures.Number();
+        entry.Save();
+        try
+        {
+            var found = await Fixtures.Until(() => a.Request<ResponseLookup>(new RequestLookupContact { Input = name, SearchCompany = true, SearchPersonal = false, ExtIncluded = false }), r => r.Entries.Count > 0);
+            Assert.Equal(name, Assert.Single(found.Entries).LastName);
+        }
+        finally
+        {
+            entry.Delete();
+        }
+    }
+
+    [Fact]
     public async Task ExactAndBatchMatchByNumberAndContactsByIdAndReference()
     {
         await using var a = await Client.LogIn();

@@ -178,11 +178,12 @@ namespace MyPhoneServer.Common
         /// Word-start match. source is split on SearchUtils.Separator with empty pieces dropped,
         /// and the search text must be a prefix of at least one piece, as
         /// SearchUtils.IsPrefixAccentInvariant judges. A search for the start of a second given
-        /// name still finds the contact, while text from the middle of a word does not.
+        /// name still finds the contact, while text from the middle of a word does not. A missing
+        /// source (a contact without that name) matches nothing.
         /// </summary>
         private static bool StartsWith(CompareInfo compareInfo, string source, string search)
         {
-            return source.Split(SearchUtils.Separator, StringSplitOptions.RemoveEmptyEntries).Any(x => SearchUtils.IsPrefixAccentInvariant(compareInfo, x, search));
+            return source != null && source.Split(SearchUtils.Separator, StringSplitOptions.RemoveEmptyEntries).Any(x => SearchUtils.IsPrefixAccentInvariant(compareInfo, x, search));
         }
 
         /// <summary>
