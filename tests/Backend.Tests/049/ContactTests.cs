@@ -50,6 +50,32 @@ public class ContactTests
     }
 
     [Fact]
+    public async Task PersonalBookIsFilteredByThePersonalOrigins()
+    {
+        await using var a = await Client.LogIn();
+        var name = Name();
+        var entry = ((Extension)PhoneSystem.Root.GetDNByNumber(a.Number)).CreatePhoneBookEntry();
+        entry.FirstName = "Ada";
+        entry.LastName = name;
+        entry.PhoneNumber = Fixtures.Number();
+        entry.Tag = "[CRM]49";
+        entry.Save();
+        try
+        {
+            RequestLookupContact Ask(ContactOptionMask company, ContactOptionMask personal) =>
+                new() { Input = name, SearchCompany = true, SearchPersonal = true, ExtIncluded = false, IncludeCompanyOptions = (int)company, IncludePersonalOptions = (int)personal };
+            // a CRM entry of the personal book: found when the personal origins admit CRM, whatever the company ones say
+            var found = await Fixtures.Until(() => a.Request<ResponseLookup>(Ask(ContactOptionMask.CO_BRIVOLIA, ContactOptionMask.CO_CRM)), r => r.Entries.Count > 0);
+            Assert.Equal(name, Assert.Single(found.Entries).LastName);
+            Assert.Empty((await a.Request<ResponseLookup>(Ask(ContactOptionMask.CO_CRM, ContactOptionMask.CO_BRIVOLIA))).Entries);
+        }
+        finally
+        {
+            entry.Delete();
+        }
+    }
+
+    [Fact]
     public async Task LookupByNameFindsAContactWithoutAFirstName()
     {
         await using var a = await Client.LogIn();

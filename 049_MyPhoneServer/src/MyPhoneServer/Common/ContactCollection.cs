@@ -745,7 +745,8 @@ namespace MyPhoneServer.Common
         /// <summary>
         /// Flag-driven variant of the search. The booleans and sysExtMask choose the stores,
         /// mustHaveEmail and mustHaveMobile the required fields, searchBy the matched fields, and
-        /// includeOptionsCompany the origin filter. The group restriction, input cleanup and
+        /// includeOptionsCompany and includeOptionsPersonal the origin filters of the company and
+        /// personal books. The group restriction, input cleanup and
         /// multi-token narrowing work as in the source-driven Lookup above.
         /// </summary>
         internal ContactList Lookup(bool searchExt, bool searchBridge, bool searchCompany, bool searchPersonal, DnType sysExtMask, string input, bool mustHaveEmail, bool mustHaveMobile, SearchByMask searchBy, int dnhash, ContactOptionMask? includeOptionsCompany, ContactOptionMask? includeOptionsPersonal)
@@ -809,9 +810,7 @@ namespace MyPhoneServer.Common
 
                         mayGetAll = true;
 
-                        // The company origin options are passed to DoLookup, which applies them to
-                        // the personal book as well.
-                        DoLookup(res, searchExt, sysExtMask, searchCompany, firstString, firstStringSan, mustHaveEmail, mustHaveMobile, dnBook, dns, mf, bridges, includeOptionsCompany);
+                        DoLookup(res, searchExt, sysExtMask, searchCompany, firstString, firstStringSan, mustHaveEmail, mustHaveMobile, dnBook, dns, mf, bridges, includeOptionsCompany, includeOptionsPersonal);
 
                         if (inputs.Length > 1)
                         {
@@ -822,7 +821,7 @@ namespace MyPhoneServer.Common
 
                 if (!mayGetAll)
                 {
-                    DoLookup(res, searchExt, sysExtMask, searchCompany, null, null, mustHaveEmail, mustHaveMobile, dnBook, dns, null, bridges, includeOptionsCompany);
+                    DoLookup(res, searchExt, sysExtMask, searchCompany, null, null, mustHaveEmail, mustHaveMobile, dnBook, dns, null, bridges, includeOptionsCompany, includeOptionsPersonal);
                 }
 
                 Log.LogDebug("Total contacts matched requested criteria: {Count} entries", res.Count);
@@ -1067,7 +1066,7 @@ namespace MyPhoneServer.Common
         /// every store.
         /// </summary>
         private void DoLookup(ContactList here, bool searchLocal, DnType sysExtMask, bool searchCompany, string input, string sanInput,
-            bool mustHaveEmail, bool mustHaveMobile, EntityPhoneBook dnbook, HashSet<int> allowedDns, Func<string, string, Contact, bool> mf, IEnumerable<EntityPhoneBook> bridges, ContactOptionMask? includeOptionsCompany)
+            bool mustHaveEmail, bool mustHaveMobile, EntityPhoneBook dnbook, HashSet<int> allowedDns, Func<string, string, Contact, bool> mf, IEnumerable<EntityPhoneBook> bridges, ContactOptionMask? includeOptionsCompany, ContactOptionMask? includeOptionsPersonal)
         {
             bool filterBoth(Contact x) => !string.IsNullOrEmpty(x.AddressNumberOrData5) && !string.IsNullOrEmpty(x.Number);
             bool filterNumber(Contact x) => !string.IsNullOrEmpty(x.Number);
@@ -1123,8 +1122,8 @@ namespace MyPhoneServer.Common
                 TenantContacts.Lookup(here, input, sanInput, mf, mustHaveEmail ? x => FilterContact(x, includeOptionsCompany) && aih(x) : (Func<Contact, bool>) (x => FilterContact(x, includeOptionsCompany)));
             }
 
-            // The personal book gets the same filter, built from the company options.
-            dnbook?.Lookup(here, input, sanInput, mf, mustHaveEmail ? x => FilterContact(x, includeOptionsCompany) && aih(x) : (Func<Contact, bool>)(x => FilterContact(x, includeOptionsCompany)));
+            // The personal book gets the same filter, built from the personal options.
+            dnbook?.Lookup(here, input, sanInput, mf, mustHaveEmail ? x => FilterContact(x, includeOptionsPersonal) && aih(x) : (Func<Contact, bool>)(x => FilterContact(x, includeOptionsPersonal)));
 
             if (bridges != null)
             {
