@@ -137,6 +137,48 @@ public class ChatTests
     }
 
     [Fact]
+    public async Task CloseByMemberGidIsAllowedToTheConversationsAgentOnly()
+    {
+        var agentGid = Guid.NewGuid().ToString();
+        await using var a = await ChatClient.New(e => e.SetProperty("EXTGUID", agentGid));
+        await using var b = await ChatClient.New();
+        await ChatSwitch.On(a);
+        await using var conn = await Db.OpenConnectionAsync();
+        await using var make = new NpgsqlCommand("insert into chat_conversation (party, is_external, cnv_gid) values ($1, true, $1) returning id", conn);
+        make.Parameters.Add(new NpgsqlParameter { Value = "cnv49-close-" + a.Number });
+        var idCnv = (int)(await make.ExecuteScalarAsync())!;
+        var visitorGid = Guid.NewGuid().ToString();
+        try
+        {
+            foreach (var (sql, values) in new[] { ("insert into chat_results (fkid_conversation) values ($1)", new object[] { idCnv }),
+                ("insert into chat_conversation_member (fkid_conversation, participant_no, type, member_gid) values ($1, $2, 0, $3), ($1, 'visitor', 3, $4)", [idCnv, a.Number, agentGid, visitorGid]) })
+            {
+                await using var insert = new NpgsqlCommand(sql, conn);
+                foreach (var v in values)
+                    insert.Parameters.Add(new NpgsqlParameter { Value = v });
+                await insert.ExecuteNonQueryAsync();
+            }
+
+            var server = typeof(ResponseAcknowledge).Assembly;
+            var mayClose = server.GetType("MyPhoneServer.Common.ChatManager").GetMethods().Single(m => m.Name == "CloseExternalConversation" && m.GetParameters()[0].ParameterType == typeof(NpgsqlConnection));
+            var clientsOf = server.GetType("MyPhoneServer.Common.ClientManager").GetMethod("GetClientsByDnId", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            async Task<bool> MayClose(string number)
+            {
+                var client = ((IEnumerable<object>)clientsOf.Invoke(null, [PhoneSystem.Root.GetDNByNumber(number).ID])).First();
+                return await (Task<bool>)mayClose.Invoke(null, [conn, visitorGid, ExternalChatCloseReason.ECCR_BlockedByExtension, client, CancellationToken.None]);
+            }
+            Assert.True(await MayClose(a.Number));
+            Assert.False(await MayClose(b.Number));
+        }
+        finally
+        {
+            await using var drop = new NpgsqlCommand("delete from chat_conversation where id=$1", conn);
+            drop.Parameters.Add(new NpgsqlParameter { Value = idCnv });
+            await drop.ExecuteNonQueryAsync();
+        }
+    }
+
+    [Fact]
     public async Task TemplateCategoriesAndTemplatesOfTheUsersGroup()
     {
         var group = PhoneSystem.Root.GetTenant().CreateGroup("Chat templates 49", []);

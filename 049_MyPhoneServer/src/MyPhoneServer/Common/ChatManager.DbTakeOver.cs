@@ -312,18 +312,17 @@ namespace MyPhoneServer.Common
 #endif
 
         /// <summary>
-        /// Reports whether the conversation of the member with memberGid may be closed for the
+        /// Reports whether client may close the conversation of the member with memberGid for the
         /// given reason. It returns false on any database error, when no rows match, or when the
         /// conversation is already finished with that same reason.
         /// </summary>
-        public static async Task<bool> CloseExternalConversation(NpgsqlConnection connDB, string memberGid, ExternalChatCloseReason reason, CancellationToken token2)
+        public static async Task<bool> CloseExternalConversation(NpgsqlConnection connDB, string memberGid, ExternalChatCloseReason reason, IClient client, CancellationToken token2)
         {
             bool OK = false;
             int idCnv = 0;
             bool cur_finished=false;
             int cur_reason=0;
             string queueNo = null, participant_ip=null;
-            IClient client=null;
 
             try
             {
