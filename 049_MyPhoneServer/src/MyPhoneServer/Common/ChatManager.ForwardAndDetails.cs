@@ -118,7 +118,7 @@ namespace MyPhoneServer.Common
 				// For external conversations the party column is the external label, and the third
 				// column becomes a boolean telling whether the conversation is external; a missing
 				// row makes ok false.
-				bool ok = await DBUtils.ExecuteReaderAsync(connDB, "select case when type="+(int)ChatRecipientType.CRT_External + " then external_party_label else party end as party, queue_no, type = " + (int)ChatRecipientType.CRT_External + ", cnv_gid from chat_conversation a where id_conversation=:a limit 1;", (dr, t) => {
+				bool ok = await DBUtils.ExecuteReaderAsync(connDB, "select case when type="+(int)ChatRecipientType.CRT_External + " then external_party_label else party end as party, queue_no, type = " + (int)ChatRecipientType.CRT_External + " as type, cnv_gid from chat_conversation a where id_conversation=:a limit 1;", (dr, t) => {
 					party = dr.Get<string>("party");
 					queue = dr.Get<string>("queue_no");
 					isExternal = dr.Get<bool>("type");
@@ -319,7 +319,7 @@ namespace MyPhoneServer.Common
 					}, new { a = requestMessages, b = 1, c = 4 }, token);
 
 					//retrieve temps which have been sent but whom the protocol forgot to say them about read private messages, these are delivered, but displayed as unread if we do not accumulate ours first and than compare with theirs 
-					await DBUtils.ExecuteReaderAsync(connDB, "select id_message,array_agg(participant_no) as par,type from chat_seen_private a left join chat_message b on id_message=a.fkid_chat_message WHERE fkid_chat_conversation = any ($1) and (type=$2 or (type=$3 and fkid_chat_message=any($4))) group by id_message, type order by type;", (dr, t) => {
+					await DBUtils.ExecuteReaderAsync(connDB, "select id_message,array_agg(participant_no) as par,type,max(a.ts) from chat_seen_private a left join chat_message b on id_message=a.fkid_chat_message WHERE fkid_chat_conversation = any ($1) and (type=$2 or (type=$3 and fkid_chat_message=any($4))) group by id_message, type order by type;", (dr, t) => {
 						int idMessage = dr.Get<int>("id_message");
 						var tp =  (ChatRecipientType)dr.Get<int>("type");
 						var par = dr.Get<List<string>>("par");
