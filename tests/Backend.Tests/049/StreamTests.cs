@@ -55,6 +55,21 @@ public class StreamTests
     }
 
     [Fact]
+    public void AnUnchangedOrUnsuppliedMonitorExpirationIsNoDelta()
+    {
+        MyPhone.Notifications.DateTime Expiry() => new System.DateTime(2030, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+        var info = new MyExtensionInfo { Id = 1, MonitorExpiration = Expiry() };
+        Assert.Null(new MyExtensionInfo { Id = 1, MonitorExpiration = Expiry() }.CompareAndUpdate(info));
+        Assert.Null(new MyExtensionInfo { Id = 1 }.CompareAndUpdate(info));
+        Assert.Equal(Expiry(), info.MonitorExpiration);
+
+        var member = new MyPhone.Notifications.GroupMember { Id = 1, MonitorExpiration = Expiry() };
+        Assert.Null(new MyPhone.Notifications.GroupMember { Id = 1, MonitorExpiration = Expiry() }.CompareAndUpdate(member));
+        Assert.Null(new MyPhone.Notifications.GroupMember { Id = 1 }.CompareAndUpdate(member));
+        Assert.Equal(Expiry(), member.MonitorExpiration);
+    }
+
+    [Fact]
     public async Task StreamEndedByTheServerRaisesDisconnected()
     {
         var a = await Client.LogIn();

@@ -286,7 +286,7 @@ namespace MyPhone.Notifications
         /// Diffs val against fullUpdate, the last known state, field by field. For each field that
         /// val sets and that differs, the new value goes into fullUpdate and into the delta at
         /// once, so fullUpdate ends up current and the delta holds exactly what moved. A null in
-        /// val never clears a stored field, except for MonitorExpiration.
+        /// val never clears a stored field.
         /// </summary>
         internal static GroupMember? SyncProps2(GroupMember fullUpdate, GroupMember val, int id)
         {
@@ -432,10 +432,10 @@ namespace MyPhone.Notifications
                                                val.OverrideNumber != fullUpdate.OverrideNumber))
                 fullUpdate.OverrideNumber = ret.Value.OverrideNumber = val.OverrideNumber;
 
-            // This field is compared even when val holds null, so an unset value in val is copied
-            // over a stored one. Because the constructor stores either a date or MonitoringOff,
-            // switching monitoring off shows up as a change to the sentinel.
-            if (fullUpdate.MonitorExpiration == null || val.MonitorExpiration != fullUpdate.MonitorExpiration)
+            // Compared part by part, as MonitoringOff (all parts 0) converts to no System.DateTime.
+            // Because the constructor stores either a date or MonitoringOff, switching monitoring
+            // off shows up as a change to the sentinel.
+            if (val.MonitorExpiration != null && (fullUpdate.MonitorExpiration == null || (val.MonitorExpiration.Year, val.MonitorExpiration.Month, val.MonitorExpiration.Day, val.MonitorExpiration.Hour, val.MonitorExpiration.Minute, val.MonitorExpiration.Second) != (fullUpdate.MonitorExpiration.Year, fullUpdate.MonitorExpiration.Month, fullUpdate.MonitorExpiration.Day, fullUpdate.MonitorExpiration.Hour, fullUpdate.MonitorExpiration.Minute, fullUpdate.MonitorExpiration.Second)))
                 fullUpdate.MonitorExpiration = ret.Value.MonitorExpiration = val.MonitorExpiration;
 
             return ret.IsValueCreated ? ret.Value : null;

@@ -452,10 +452,9 @@ public class MyExtensionInfo : BaseCallUpdater, IExtensibleExt, IExtensibleExtGe
 
         if (val.HasExchangeLicense != null && val.HasExchangeLicense.Equals(fullUpdate.HasExchangeLicense) == false) ext.Value.HasExchangeLicense = fullUpdate.HasExchangeLicense = val.HasExchangeLicense;
 
-        // Here a null val is not skipped, and the test is object identity: a different instance
-        // holding the same time still counts as a change. The field is also written whenever
-        // nothing is stored yet.
-        if (fullUpdate.MonitorExpiration == null || (object)val.MonitorExpiration != (object)fullUpdate.MonitorExpiration) fullUpdate.MonitorExpiration = ext.Value.MonitorExpiration = val.MonitorExpiration;
+        // Compared part by part, as the GroupMember.MonitoringOff sentinel (all parts 0) converts to
+        // no System.DateTime; a different instance holding the same time is no change.
+        if (val.MonitorExpiration != null && (fullUpdate.MonitorExpiration == null || (val.MonitorExpiration.Year, val.MonitorExpiration.Month, val.MonitorExpiration.Day, val.MonitorExpiration.Hour, val.MonitorExpiration.Minute, val.MonitorExpiration.Second) != (fullUpdate.MonitorExpiration.Year, fullUpdate.MonitorExpiration.Month, fullUpdate.MonitorExpiration.Day, fullUpdate.MonitorExpiration.Hour, fullUpdate.MonitorExpiration.Minute, fullUpdate.MonitorExpiration.Second))) fullUpdate.MonitorExpiration = ext.Value.MonitorExpiration = val.MonitorExpiration;
 
         // Returns null when no field differed, so the caller has nothing to send.
         return ext.IsValueCreated ? ext.Value : null;
@@ -623,7 +622,7 @@ public class MyExtensionInfo : BaseCallUpdater, IExtensibleExt, IExtensibleExtGe
 
     /// <summary>
     /// SyncProps2 compares this value as a System.DateTime, unlike MonitorExpiration, which it
-    /// compares by identity.
+    /// compares part by part.
     /// </summary>
     [ProtoMember(29, IsRequired = false, Name = "OverrideExpiresAtUTCTime", DataFormat = DataFormat.Default)]
     [DefaultValue(null)]
