@@ -216,6 +216,35 @@ public class MeetingTests
         }
     }
 
+    [Fact]
+    public async Task ConferenceOfAnOutboundScheduleIsReportedAsOutboundAudio()
+    {
+        await using var a = await Client.LogIn();
+        await a.Connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var pin = Random.Shared.Next(100000, 999999).ToString();
+        using var schedule = PhoneSystem.Root.CreateStatistics("S_SCHEDULEDCONF", pin);
+        schedule["pin"] = pin;
+        schedule["pv_meeting_type"] = "1";
+        schedule.update();
+        using var conf = PhoneSystem.Root.CreateStatistics("S_CONFERENCESTATE", pin);
+        conf["moderators"] = a.Number;
+        conf["sheduleid"] = schedule.ID.ToString();
+        conf.update();
+        // the server takes a conference in from its first change
+        conf["name"] = "outbound";
+        conf.update();
+        try
+        {
+            var state = (await a.WaitFor<Conferences>(m => m.Items.Any(c => c.Id == conf.ID))).Items.Single(c => c.Id == conf.ID);
+            Assert.Equal(MeetingType.OutboundAudio, state.Type);
+        }
+        finally
+        {
+            conf.Delete();
+            schedule.Delete();
+        }
+    }
+
     /// <summary>A web-meeting gateway logged in with the client library as a line of its own (WEBRTC_ACTIVE_BRIDGE=1).</summary>
     static async Task<(IClientChannel Channel, ExternalLine Line)> Gateway()
     {

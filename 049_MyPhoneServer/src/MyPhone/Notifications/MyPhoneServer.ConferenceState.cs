@@ -83,10 +83,10 @@ namespace MyPhone.Notifications
             ScheduleID = int.TryParse(stat["sheduleid"], out var val) ? val : 0;
             // ScheduleID was just set, so .Value does not throw; if no cached scheduled object
             // exists, temp is null and Type falls back to Audio, while pv_meeting_type "2" gives
-            // Web.
+            // Web and "1" OutboundAudio, as in Update.
             var schedObj = ObjectModel.GetCachedObject<SOLLAVEX.Configuration.Statistics, ScheduledConfObject>(Entity<SOLLAVEX.Configuration.Statistics, ScheduledConfObject>.EntityType, ScheduleID.Value);
             var temp = schedObj?["pv_meeting_type"];
-            Type = temp == "2" ? MeetingType.WebMeeting : MeetingType.AudioConference;
+            Type = temp == "2" ? MeetingType.WebMeeting : temp == "1" ? MeetingType.OutboundAudio : MeetingType.AudioConference;
             OwnedBy = ScheduleID == 0 ? stat["moderators"] : "";
         }
 
