@@ -472,6 +472,9 @@ namespace MyPhoneServer.Common
                             }
                             catch (OperationFailed ex)
                             {
+                                // With sticky attempts left, the handler below retries.
+                                if (max_attempts > 0)
+                                    throw;
                                 Log.LogException(ex);
 
                                 return Acknowledges.OperationFailed("Destination is not reachable");
