@@ -38,7 +38,7 @@ public record GoogleConfiguration
     {
         return this with
         {
-            UserSyncConfiguration = UserSyncConfiguration with { },
+            UserSyncConfiguration = UserSyncConfiguration with { SelectedUsers = new HashSet<string>(UserSyncConfiguration.SelectedUsers, UserSyncConfiguration.SelectedUsers.Comparer) },
             RecaptchaConfiguration = RecaptchaConfiguration with { }
         };
     }

@@ -194,6 +194,24 @@ public sealed class IntegrationGoogleTests : IDisposable
         Assert.True(Repository.IsExtensionAllowed(ext));
     }
 
+    [Fact]
+    public void DeepClone_EditsOfTheSelectedUsersStayInTheClone()
+    {
+        var config = new GoogleConfiguration();
+        config.UserSyncConfiguration.IsEnabled = true;
+        config.UserSyncConfiguration.SyncType = SyncType.SyncSelected;
+        config.UserSyncConfiguration.SelectedUsers.Add("Ann@Example.com");
+        Repository.SaveConfiguration(config);
+
+        var clone = Repository.Configuration.DeepClone();
+        clone.UserSyncConfiguration.SelectedUsers.Remove("ann@example.com");
+        clone.UserSyncConfiguration.SelectedUsers.Add("bob@example.com");
+
+        Assert.True(Repository.Configuration.UserSyncConfiguration.IsUserEnabledToSync("ann@example.com"));
+        Assert.False(Repository.Configuration.UserSyncConfiguration.IsUserEnabledToSync("bob@example.com"));
+        Assert.False(clone.UserSyncConfiguration.IsUserEnabledToSync("ann@example.com"));
+    }
+
     [Theory]
     [InlineData(SyncType.SyncAllUsers, true, true)]
     [InlineData(SyncType.SyncAllUsersExceptSelected, false, true)]
