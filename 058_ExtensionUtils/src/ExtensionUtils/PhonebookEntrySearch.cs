@@ -16,7 +16,7 @@ public static class PhonebookEntrySearch
 {
     /// <summary>
     /// Set under the type lock before loading, so the full phone book load and the event
-    /// subscription happen a single time.
+    /// subscription happen a single time until Release clears it.
     /// </summary>
     private static bool _inited;
     private static readonly Dictionary<string, HashSet<int>> _emailToPbe = new();
@@ -71,15 +71,16 @@ public static class PhonebookEntrySearch
         lock (typeof(PhonebookEntrySearch))
         {
             if (!_inited) return;
+            _inited = false;
+
+            PhoneSystem.Root.Inserted -= Root_Updated;
+            PhoneSystem.Root.Updated -= Root_Updated;
+            PhoneSystem.Root.Deleted -= Root_Deleted;
+
+            _emailToPbe.Clear();
+            _crmToPbe.Clear();
+            _numberToPbe.Clear();
         }
-
-        PhoneSystem.Root.Inserted -= Root_Updated;
-        PhoneSystem.Root.Updated -= Root_Updated;
-        PhoneSystem.Root.Deleted -= Root_Deleted;
-
-        _emailToPbe.Clear();
-        _crmToPbe.Clear();
-        _numberToPbe.Clear();
     }
 
     /// <summary>
@@ -187,32 +188,41 @@ public static class PhonebookEntrySearch
     {
         if (string.IsNullOrEmpty(number))
             return Array.Empty<int>();
-        Init();
-        ApplyChanges();
-        if (!_numberToPbe.TryGetValue(number, out var hashSet))
-            return Array.Empty<int>();
-        return hashSet.ToArray();
+        lock (typeof(PhonebookEntrySearch))
+        {
+            Init();
+            ApplyChanges();
+            if (!_numberToPbe.TryGetValue(number, out var hashSet))
+                return Array.Empty<int>();
+            return hashSet.ToArray();
+        }
     }
 
     public static int[] SearchByEmail(string email)
     {
         if (string.IsNullOrEmpty(email))
             return Array.Empty<int>();
-        Init();
-        ApplyChanges();
-        if (!_emailToPbe.TryGetValue(email.ToLowerInvariant(), out var hashSet))
-            return Array.Empty<int>();
-        return hashSet.ToArray();
+        lock (typeof(PhonebookEntrySearch))
+        {
+            Init();
+            ApplyChanges();
+            if (!_emailToPbe.TryGetValue(email.ToLowerInvariant(), out var hashSet))
+                return Array.Empty<int>();
+            return hashSet.ToArray();
+        }
     }
 
     public static int[] SearchByCrmData(string crmData)
     {
         if (string.IsNullOrEmpty(crmData))
             return Array.Empty<int>();
-        Init();
-        ApplyChanges();
-        if (!_crmToPbe.TryGetValue(crmData, out var hashSet))
-            return Array.Empty<int>();
-        return hashSet.ToArray();
+        lock (typeof(PhonebookEntrySearch))
+        {
+            Init();
+            ApplyChanges();
+            if (!_crmToPbe.TryGetValue(crmData, out var hashSet))
+                return Array.Empty<int>();
+            return hashSet.ToArray();
+        }
     }
 }

@@ -193,6 +193,34 @@ public class ExtensionUtilsTests
     ];
 
     [Fact]
+    public void PhonebookSearchesTogetherSeeQueuedChangesAndSearchAgainAfterRelease()
+    {
+        using var tenant = Ps.GetTenant();
+        var prefix = "pb" + Guid.NewGuid().ToString("N")[..8] + "-";
+        var entries = Enumerable.Range(0, 100).Select(i =>
+        {
+            var entry = tenant.CreatePhoneBookEntry();
+            entry.PhoneNumber = prefix + i;
+            entry.Save();
+            return entry;
+        }).ToArray();
+        Assert.Equal([entries[0].ID], PhonebookEntrySearch.SearchByNumber(prefix + 0));
+        for (var i = 0; i < entries.Length; i++)
+        {
+            entries[i].PhoneNumber = prefix + i + "b";
+            entries[i].Save();
+        }
+
+        var found = new int[entries.Length][];
+        Parallel.For(0, entries.Length, new ParallelOptions { MaxDegreeOfParallelism = 8 },
+            i => found[i] = PhonebookEntrySearch.SearchByNumber(prefix + i + "b"));
+        Assert.All(Enumerable.Range(0, entries.Length), i => Assert.Equal([entries[i].ID], found[i]));
+
+        PhonebookEntrySearch.Release();
+        Assert.Equal([entries[1].ID], PhonebookEntrySearch.SearchByNumber(prefix + 1 + "b"));
+    }
+
+    [Fact]
     public void CallCostsExportAndImportAsXml()
     {
         var costs = Resolve<ICallCostService>();
