@@ -538,8 +538,8 @@ namespace XAPI.Wizards
             }
             if (model.E164ProcessIncomingNumber is { } e164ProcessIncomingNumber)
             {
-                // Stored as "1" or "0". The derived E.164 properties further down are rebuilt only
-                // when this flag and E164CountryCode come in the same request.
+                // Stored as "1" or "0". The derived E.164 properties further down are rebuilt from
+                // the stored flag and country, whether or not this request sends them.
                 trunk.SetProperty("E164_PROCESS_INCOMING", e164ProcessIncomingNumber ? "1" : "0");
             }
             if (model.E164CountryCode is { } e164CountryCode)
@@ -671,9 +671,9 @@ namespace XAPI.Wizards
                 }
             }
 
-            // The derived E.164 properties are always deleted first and rebuilt only below, so
-            // they reflect this request alone. Unless it turns processing on and supplies a
-            // country code, they stay deleted.
+            // The derived E.164 properties are always deleted first and rebuilt below from the
+            // trunk's stored flag and country, as this request leaves them. Unless processing is on
+            // and a country code is stored, they stay deleted.
             trunk.DeleteProperty("E164_INTERNATIONAL_PREFIX");
             trunk.DeleteProperty("E164_NATIONAL_PREFIX");
             trunk.DeleteProperty("E164_COUNTRY_CODE");
@@ -681,10 +681,10 @@ namespace XAPI.Wizards
             trunk.DeleteProperty("E164_GENERAL_DESC_POSSIBLE_LENGTH_NATIONAL");
             trunk.DeleteProperty("E164_GENERAL_DESC_POSSIBLE_LENGTH_LOCAL");
 
-            if (model.E164ProcessIncomingNumber == true && !(string.IsNullOrEmpty(model.E164CountryCode)))
+            if (trunk.GetPropertyValue("E164_PROCESS_INCOMING") == "1" && !(string.IsNullOrEmpty(trunk.GetPropertyValue("E164_COUNTRY"))))
             {
                 // get the PhoneMetadata for the region code and load the geocoder data file
-                var phoneMetadata = PhoneNumberUtil.GetInstance().GetMetadataForRegion(model.E164CountryCode);
+                var phoneMetadata = PhoneNumberUtil.GetInstance().GetMetadataForRegion(trunk.GetPropertyValue("E164_COUNTRY"));
                 PhoneNumberOfflineGeocoder.GetInstance().LoadDataFile(Locale.English, 7);
 
                 if (phoneMetadata == null)
