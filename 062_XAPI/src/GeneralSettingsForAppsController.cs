@@ -3,8 +3,9 @@
  * partial update inside one named batch, then audits the change. Both paths use GetSavedSettings,
  * which builds the full settings object from stored parameters, with the two branding images
  * returned as base64 data URIs. SetImage handles both image fields: it decodes, checks type and
- * size, writes a new file, deletes the old one and points the parameter at the new name. The POST
- * snapshots the old settings before writing, so the audit can compare old against new.
+ * size, writes a new file and points the parameter at the new name in the batch; the old file is
+ * deleted once the batch commits. The POST snapshots the old settings before writing, so the audit
+ * can compare old against new.
  */
 using _BRIVOLIA.AuditLog;
 using _BRIVOLIA.ExtensionUtils;
@@ -99,6 +100,8 @@ namespace XAPI
 
             // Taken before any write so the audit entry records the values as they were.
             var previousSettings = GetSavedSettings();
+            // Image files the batch replaces or removes; they are deleted only after it commits.
+            var oldImages = new List<string>();
 
             using (var tx = _phoneSystem.CreateBatch("GeneralSettingsForAppsUpdate"))
             {
@@ -193,13 +196,13 @@ namespace XAPI
                     string brandLogoImage = settings.BrandLogoImage;
                     // Null skips the image, while an empty or whitespace string reaches SetImage
                     // and deletes it; a false result marks the field invalid.
-                    if (brandLogoImage != null && !SetImage(ParameterDefinitions.BrandLogoImage, brandLogoImage, ACCEPTABLE_SMALL_LOGO_DIMENSIONS))
+                    if (brandLogoImage != null && !SetImage(ParameterDefinitions.BrandLogoImage, brandLogoImage, ACCEPTABLE_SMALL_LOGO_DIMENSIONS, tx, oldImages))
                     {
                         mStack.AddModelError(nameof(XGeneralSettingsForApps.BrandLogoImage), "WARNINGS.XAPI.INVALID");
                     }
 
                     string brandMainImage = settings.BrandMainImage;
-                    if (brandMainImage != null && !SetImage(ParameterDefinitions.BrandMainImage, brandMainImage, ACCEPTABLE_MAIN_LOGO_DIMENSIONS))
+                    if (brandMainImage != null && !SetImage(ParameterDefinitions.BrandMainImage, brandMainImage, ACCEPTABLE_MAIN_LOGO_DIMENSIONS, tx, oldImages))
                     {
                         mStack.AddModelError(nameof(XGeneralSettingsForApps.BrandMainImage), "WARNINGS.XAPI.INVALID");
                     }
@@ -224,6 +227,7 @@ namespace XAPI
                     // Records the snapshot against the request instance, whose unsupplied fields
                     // are null or unset.
                     _auditor.AuditUpdate(CfgItemType.GeneralSettingsForApps, null, previousSettings, settings);
+                    oldImages.ForEach(image => _userImageService.DeleteImage(image));
                 }
             }
 
@@ -235,15 +239,15 @@ namespace XAPI
         /// base64, not PNG or JPEG, or fails the size check. For example
         /// "data:image/png;base64,AAAA" is reduced to "AAAA" before decoding.
         /// </summary>
-        private bool SetImage(StringParameterObj param, string imageContent, Size dimensions)
+        private bool SetImage(StringParameterObj param, string imageContent, Size dimensions, IOMTransaction tx, List<string> oldImages)
         {
             // If value is whitespace or empty, delete
             if (string.IsNullOrWhiteSpace(imageContent))
             {
-                // Removes the file named by the current parameter value, then the parameter
-                // itself.
-                _userImageService.DeleteImage(_phoneSystem.GetParameter(param));
-                _phoneSystem.DeleteParameter(param);
+                // Queues the file named by the current parameter value for deletion, and the
+                // parameter's delete in the batch.
+                oldImages.Add(_phoneSystem.GetParameter(param));
+                _phoneSystem.DeleteParameter(param, tx);
                 return true;
             }
 
@@ -288,10 +292,9 @@ namespace XAPI
             // The new file is written under ProfileImagePath before the old one is deleted.
             System.IO.File.WriteAllBytes(Path.Combine(_userImageService.ProfileImagePath, outGuid), actualBytes);
 
-            // Delete the old file and repoint the parameter at the new one
-            _userImageService.DeleteImage(_phoneSystem.GetParameter(param));
-            // Unlike the other writes in Patch, this call takes no batch argument.
-            _phoneSystem.SetParameter(param, outGuid);
+            // Queue the old file for deletion and repoint the parameter at the new one in the batch
+            oldImages.Add(_phoneSystem.GetParameter(param));
+            _phoneSystem.SetParameter(param, outGuid, tx);
             return true;
         }
 

@@ -1,9 +1,14 @@
 using System.Net;
+using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using ConfigurationManagementModel;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.OData.Deltas;
+using Microsoft.Extensions.DependencyInjection;
 using SOLLAVEX.Configuration;
 using Xunit;
 
@@ -125,5 +130,39 @@ public class SecureSipArchivingTests
             """)), HttpStatusCode.NoContent);
         Assert.Equal("Avail 627", ps.GetParameterValue(GenericUtilsNet.ParameterDefinitions.Custom1Name.Name));
         Assert.Equal((url, logo), (ps.GetParameterValue(GenericUtilsNet.ParameterDefinitions.BrandUrl.Name), ps.GetParameterValue(GenericUtilsNet.ParameterDefinitions.BrandLogoImage.Name)));
+    }
+
+    [Fact]
+    public void A_branding_change_refused_for_its_main_image_keeps_the_stored_logo_and_its_file()
+    {
+        using var kept = new ParametersKept();
+        var ps = XapiHost.Ps;
+        using var scope = XapiHost.Services.CreateScope();
+        var images = scope.ServiceProvider.GetRequiredService<ExtensionUtils.IUserImageService>();
+        byte[] png = [137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R', 0, 0, 0, 32, 0, 0, 0, 32, 8, 6, 0, 0, 0, 0, 0, 0, 0];
+        Directory.CreateDirectory(images.ProfileImagePath);
+        var filesBefore = Directory.GetFiles(images.ProfileImagePath);
+        var logo = Path.Combine(images.ProfileImagePath, "logo627.png");
+        File.WriteAllBytes(logo, png);
+        ps.SetParameter(GenericUtilsNet.ParameterDefinitions.BrandLogoImage.Name, "logo627.png");
+        try
+        {
+            // An admin in the Branding role (which the paid apps licence gives) sends a valid logo
+            // beside a main image that is no base64, as the console's POST passes them.
+            var request = new DefaultHttpContext { RequestServices = scope.ServiceProvider, User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Role, "Branding")], "Bearer")) };
+            scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = request;
+            var controller = ActivatorUtilities.CreateInstance<XAPI.GeneralSettingsForAppsController>(scope.ServiceProvider);
+            controller.ControllerContext = new ControllerContext { HttpContext = request };
+            var delta = new Delta<XAPI.Models.XGeneralSettingsForApps>();
+            delta.TrySetPropertyValue("BrandLogoImage", "data:image/png;base64," + Convert.ToBase64String(png));
+            delta.TrySetPropertyValue("BrandMainImage", "#627");
+            Assert.IsType<BadRequestObjectResult>(controller.Patch(delta));
+            Assert.Equal("logo627.png", ps.GetParameterValue(GenericUtilsNet.ParameterDefinitions.BrandLogoImage.Name));
+            Assert.True(File.Exists(logo));
+        }
+        finally
+        {
+            foreach (var file in Directory.GetFiles(images.ProfileImagePath).Except(filesBefore)) File.Delete(file);
+        }
     }
 }
