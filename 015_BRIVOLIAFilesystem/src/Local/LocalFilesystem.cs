@@ -128,7 +128,7 @@ public class FsFolder : IFolder
     // entry names are accepted here and in the members below.
     if (name.Contains('\\') || name.Contains('/'))
       throw new ArgumentException("file name is invalid");
-    return FsFile.Create(this, Path.Combine(FullName, name));
+    return FsFile.Create(this, name);
   }
 
   public void DeleteFile(string name)
@@ -152,8 +152,8 @@ public class FsFolder : IFolder
     if (name.Contains('\\') || name.Contains('/'))
       throw new ArgumentException("file name is invalid");
 
-    // Unlike the other members, this passes the bare name together with this folder, not the
-    // combined path, to FsFile.Open.
+    // Like CreateFile, this passes the bare name together with this folder, not the combined
+    // path, to FsFile.Open.
     return FsFile.Open(this, name, FileAccess.Read);
   }
 

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using _BRIVOLIA.Filesystem;
 using _BRIVOLIA.Filesystem.GoogleBuckets;
+using _BRIVOLIA.Filesystem.Local;
 using _BRIVOLIA.Filesystem.SharePoint;
 using Autofac;
 using Xunit;
@@ -182,6 +183,23 @@ public sealed class FilesystemTests : IClassFixture<FtpServerFixture>, IDisposab
         await folder.DeleteSubfolderAsync("2024", _ct);
         Assert.DoesNotContain("2024", folder.GetSubfolders());
         Assert.False(Directory.Exists(Path.Combine(diskDir, "2024")));
+    }
+
+    [Fact]
+    public void Folder_opened_by_a_relative_path_creates_its_files_in_it()
+    {
+        var relative = "fs015-" + Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(relative);
+        try
+        {
+            using (var file = FsFactory.OpenFolder(relative).CreateFile("a.wav"))
+                Assert.Equal("a.wav", file.Name);
+            Assert.True(File.Exists(Path.Combine(relative, "a.wav")));
+        }
+        finally
+        {
+            Directory.Delete(relative, true);
+        }
     }
 
     /// <summary>A service-account key of the shape the bucket backend reads (no server is asked).</summary>
