@@ -166,8 +166,8 @@ namespace _BRIVOLIA.Filesystem.SharePoint
                     }
                 }
 
-                // Download errors are only logged, and the writer is disposed when the task ends,
-                // whether or not the download failed.
+                // A download error is logged and set on the stream, so the reader throws it at the
+                // end of the data; the writer is disposed when the task ends.
                 Task.Run(async () =>
                 {
                     using (invertedStream.Writer)
@@ -179,6 +179,7 @@ namespace _BRIVOLIA.Filesystem.SharePoint
                         catch (Exception ex)
                         {
                             logger.LogError("Network error {Message}", ex.Message);
+                            invertedStream.SetException(ex);
                         }
                     }
                 });
@@ -187,7 +188,8 @@ namespace _BRIVOLIA.Filesystem.SharePoint
 
             // Any other access returns the writer side, while a background task uploads everything
             // read from the reader. closeEvent, given to the writer through SetCloseWaiter, is set
-            // once the upload ends, even when it threw, because errors are swallowed.
+            // once the upload ends; an upload error is set on the stream first, so closing the
+            // writer throws it.
             invertedStream.Writer.MainStream = true;
             var closeEvent = new ManualResetEvent(false);
             invertedStream.Writer.SetCloseWaiter(closeEvent);
@@ -197,8 +199,8 @@ namespace _BRIVOLIA.Filesystem.SharePoint
                 {
                     await CopyFromAsync(invertedStream.Reader);
                 }
-                catch
-                { /* ignore */ }
+                catch (Exception ex)
+                { invertedStream.SetException(ex); }
                 closeEvent.Set();
             });
 

@@ -7,6 +7,8 @@ using _BRIVOLIA.Filesystem.GoogleBuckets;
 using _BRIVOLIA.Filesystem.Local;
 using _BRIVOLIA.Filesystem.SharePoint;
 using Autofac;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Graph;
 using Xunit;
 
 namespace Backend.Tests.Part015;
@@ -200,6 +202,33 @@ public sealed class FilesystemTests : IClassFixture<FtpServerFixture>, IDisposab
         {
             Directory.Delete(relative, true);
         }
+    }
+
+    /// <summary>
+    /// A SharePoint upload whose session is refused, and a download whose content request fails,
+    /// are reported to the caller on close and at the end of the data.
+    /// </summary>
+    [Fact]
+    public void SharePoint_transfer_that_fails_is_reported_to_the_caller()
+    {
+        var graph = new Part021.HttpCapture((request, _) => request.RequestUri!.Host != "graph.microsoft.com"
+            ? new HttpResponseMessage(HttpStatusCode.InternalServerError)
+            : request.RequestUri.AbsolutePath.EndsWith("createUploadSession")
+                ? new HttpResponseMessage(HttpStatusCode.Forbidden)
+                : new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{\"size\":3,\"@microsoft.graph.downloadUrl\":\"http://127.0.0.1/a.zip\"}", Encoding.UTF8, "application/json") });
+        var fs = new SharePointFileSystem(NullLogger<SharePointFileSystem>.Instance, new GraphServiceClient(new HttpClient(graph)), new HttpFactory(graph));
+
+        var upload = fs.CreateFile("Backups/a.zip");
+        upload.Write(Data(10));
+        Assert.Throws<IOException>(upload.Dispose);
+
+        using var download = fs.OpenFile("Backups/a.zip");
+        Assert.Throws<IOException>(() => download.CopyTo(new MemoryStream()));
+    }
+
+    private sealed class HttpFactory(HttpMessageHandler handler) : IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => new(handler, false);
     }
 
     /// <summary>A service-account key of the shape the bucket backend reads (no server is asked).</summary>
