@@ -98,6 +98,16 @@ public sealed class ProductUpdaterTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Template_download_cancelled_by_its_caller_is_not_cached()
+    {
+        _server.Add("templates/fxs/list.xml", "<list/>");
+        var templates = _host.Get<CachedExceptionDefinitionProvider>();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => templates.LoadXmlAsync("fxs/list.xml", new CancellationToken(true)));
+        Assert.Equal("list", (await templates.LoadXmlAsync("fxs/list.xml", CancellationToken.None)).Root!.Name.LocalName);
+    }
+
+    [Fact]
     public async Task Schedule_change_rebuilds_the_pbx_update_trigger()
     {
         var scheduler = _host.Get<IScheduler>();
