@@ -168,7 +168,7 @@ public class Microsoft365SyncJob : IJob
             // Only the message is logged. A TaskCanceledException ends the run without any log
             // entry.
             _logger.LogError("Error running Office365 synchronization: {Message}", ex.Message);
-            _phoneSystem.SetMicrosoft365Status(new Microsoft365ExceptionStatus()); //Clear status
+            _phoneSystem.SetMicrosoft365Status(new Microsoft365ExceptionStatus(ex.Message));
         }
         
     }

@@ -5,6 +5,7 @@ using Integration.Microsoft365;
 using Integration.Microsoft365.Events.Interproc;
 using Integration.Microsoft365.Notifications;
 using Integration.Microsoft365.Notifications.Models;
+using Integration.Microsoft365.Synchronization;
 using Microsoft.Extensions.DependencyInjection;
 using Quartz;
 using Quartz.Impl.Matchers;
@@ -149,6 +150,8 @@ public sealed class M365IntegrationTests : M365TestBase
         Assert.Empty(Cloud.Graph);
         Assert.Empty(Linked("id-dee"));
         Assert.NotNull(Ps.GetParameterValue("OFFICE365_STATUS"));
+        // the failed run is reported to status readers, not stored as a cleared status
+        Assert.False(Ps.GetMicrosoft365Status().IsOk);
     }
 
     [Fact]
