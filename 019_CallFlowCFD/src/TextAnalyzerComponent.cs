@@ -84,8 +84,8 @@ public class TextAnalyzerComponent(string name, ICallflow callflow, ICall myCall
             }
 
             // A JSON null becomes an empty string, so {"a":null} with path "a" sets the variable
-            // to "".
-            SetVariable(variableMap, variableName, result.Value<string>() ?? string.Empty);
+            // to "". An object or array sets its JSON text, for example {"b":1}.
+            SetVariable(variableMap, variableName, (result is JValue ? result.Value<string>() : result.ToString(Newtonsoft.Json.Formatting.None)) ?? string.Empty);
 
         }
     }
