@@ -70,6 +70,16 @@ namespace CallFlowCore
                         // Without a file name, a unique name is built from a temp file name, an
                         // incremented counter and .wav, for example <temp>.3.wav.
                         var reqfile = FileName ?? $"{Path.GetTempFileName()}.{Interlocked.Increment( ref currentRecording )}.wav";
+                        // Stored before the request, as its state report may arrive before the
+                        // service call returns.
+                        record_started_callback = started;
+                        last_requested_file = reqfile;
+
+                        // Any stream left from an earlier recording is released, so Recording
+                        // opens a fresh one for this file.
+                        LocalRecordingStream?.Dispose();
+                        LocalRecordingStream = null;
+
                         ps.ServiceCall(Connection.DN.Number,
                             new Dictionary<string, string>
                             {
@@ -78,14 +88,6 @@ namespace CallFlowCore
                                 ["file"] = reqfile,
                                 ["mode"] = ((int)recordDirection).ToString()
                             } );
-
-                        record_started_callback = started;
-                        last_requested_file = reqfile;
-
-                        // Any stream left from an earlier recording is released, so Recording
-                        // opens a fresh one for this file.
-                        LocalRecordingStream?.Dispose();
-                        LocalRecordingStream = null;
                     }
                     else
                     {

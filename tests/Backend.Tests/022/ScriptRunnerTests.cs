@@ -32,6 +32,26 @@ public class ScriptRunnerTests
         }
         """;
 
+    private static string RecordingScript(string number) => $$"""
+        using System.Threading.Tasks;
+        using CallFlow;
+        using SOLLAVEX.Configuration;
+        using SOLLAVEX.PBXAPI;
+        namespace MyScripts
+        {
+            public class Recorder : ScriptBase<Recorder>
+            {
+                public override async Task<bool> StartAsync()
+                {
+                    if (!await MyCall.StartRecording("rec-{{number}}.wav"))
+                        return false;
+                    var result = await MyCall.RouteToAsync(new DestinationStruct(DestinationType.External, null, "{{number}}"), 30);
+                    return result.Success;
+                }
+            }
+        }
+        """;
+
     private static T Wait<T>(Func<T> read, Func<T, bool> done)
     {
         var until = DateTime.UtcNow.AddSeconds(20);
@@ -117,6 +137,47 @@ public class ScriptRunnerTests
         }
         finally
         {
+            foreach (var o in Enumerable.Reverse(made))
+                if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
+                    o.Delete();
+            PhoneSystem.Root.GetDNByNumber(number)?.Delete();
+        }
+    }
+
+    [Fact]
+    public void A_recording_the_core_reports_while_taking_the_request_completes_the_scripts_start()
+    {
+        var number = "88" + Interlocked.Increment(ref next);
+        var callId = 750000 + next;
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        var rp = new RoutePoint { Number = number, ScriptCode = RecordingScript("5550177") };
+        rp.Save();
+        var made = new List<OMObject>();
+        // the core answers the request at once: the dialogue reports the file as recording
+        EventHandler<NotificationEventArgs> core = (_, e) =>
+        {
+            if (e.ConfObject is CoreCommand c && c.Args.GetValueOrDefault("method") == "rec_start" && c.Args.GetValueOrDefault("dn") == number)
+            {
+                var dialogue = made.OfType<Statistics>().Single();
+                dialogue["recstate"] = "Recording";
+                dialogue["recfile"] = c.Args["file"];
+                dialogue.update();
+            }
+        };
+        PhoneSystem.Root.Inserted += core;
+        using var service = new ScriptingService(PhoneSystem.Root, NullLoggerFactory.Instance);
+        try
+        {
+            Assert.Equal("1", Wait(() => Property(number, "COMPILATION_SUCCEEDED"), v => v == "1"));
+            BuiltInFlowTests.RaiseCall(PhoneSystem.Root.GetDNByNumber(number), callId, made);
+
+            var route = Wait(() => PhoneSystem.Root.GetAll<CoreCommand>().FirstOrDefault(c => c.Time >= since && c.Name == "RouteTo" && c.Args.GetValueOrDefault("callid") == callId.ToString()),
+                c => c != null);
+            Assert.Equal("5550177", route?.Args["external"]);
+        }
+        finally
+        {
+            PhoneSystem.Root.Inserted -= core;
             foreach (var o in Enumerable.Reverse(made))
                 if (PhoneSystem.Root.GetByID<OMObject>(o.ID) != null)
                     o.Delete();
@@ -247,7 +308,7 @@ public class BuiltInFlowTests
     }
 
     /// <summary>A call on the DN as the core reports it: the caller's leg, the media dialogue and the leg on the DN.</summary>
-    private static ActiveConnection RaiseCall(DN dn, int callId, List<OMObject> made, Action<ActiveConnection> configure = null)
+    internal static ActiveConnection RaiseCall(DN dn, int callId, List<OMObject> made, Action<ActiveConnection> configure = null)
     {
         var dialog = "dlg-" + Guid.NewGuid().ToString("N");
         var caller = new ActiveConnection { CallID = callId, CallConnectionID = 1, ExternalParty = "5550100", Status = ConnectionStatus.Talking };
