@@ -427,12 +427,13 @@ internal sealed class Recordings : IRecordings
         
         var offsetClause = !offset.HasValue ? string.Empty : $"offset {offset.Value}";
         var limitClause = !limit.HasValue ? string.Empty : $"limit {limit.Value}";
-        // rec picks the distinct filtered ids with their start_time, then sorts and pages them.
+        // rec picks the distinct filtered ids with their start_time and archived flag (DISTINCT
+        // needs every ORDER BY column in its select list), then sorts and pages them.
         // The outer select joins back every participant row and repeats the ORDER BY plus
         // id_participant, so ReadData sees recordings in page order and participants in id order.
         // It must keep every column that ReadData and RecParticipant read.
         var query ="WITH " + idrecs +
-                   " rec AS (select distinct recordings.id_recording, start_time "
+                   " rec AS (select distinct recordings.id_recording, start_time, archived "
                    + (idrecs.Length == 0 
                        ?  "from recordings"
                        : "from idrecs join recordings on recordings.id_recording = idrecs.id_recording")
@@ -441,7 +442,7 @@ internal sealed class Recordings : IRecordings
                    + " join recording_participant as part_to on "
                    + toCondition
                    + $" {finalConditions} ORDER BY {orderBy} {offsetClause} {limitClause} ) "
-                   + "select recordings.id_recording, cl_participants_id, recording_url, recordings.start_time, end_time, transcription, archived, archived_url, id_participant, dn_type, dn, caller_number, display_name, did_number, is_from, crm_contact, call_type, summary, sentiment_score from rec join recordings on recordings.id_recording = rec.id_recording join recording_participant on fkid_recordings = rec.id_recording "
+                   + "select recordings.id_recording, cl_participants_id, recording_url, recordings.start_time, end_time, transcription, recordings.archived, archived_url, id_participant, dn_type, dn, caller_number, display_name, did_number, is_from, crm_contact, call_type, summary, sentiment_score from rec join recordings on recordings.id_recording = rec.id_recording join recording_participant on fkid_recordings = rec.id_recording "
                    + "ORDER BY " + orderBy
                    + ", id_participant";
 

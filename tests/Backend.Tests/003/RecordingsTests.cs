@@ -69,6 +69,8 @@ public sealed class RecordingsTests : IDisposable
         Assert.Equal([inbound], Ids(await recordings.Lookup(id_recording: inbound)));
         Assert.Equal([outbound], Ids(await recordings.Lookup(recordingUrl: outboundUrl)));
         Assert.Equal([local, inbound, outbound], Ids(await recordings.Lookup(after: _env.Day, before: _env.Day.AddDays(1), sortPredicate: "startDate")));
+        // archived last, each part newest first
+        Assert.Equal([inbound, local, outbound], Ids(await recordings.Lookup(after: _env.Day, before: _env.Day.AddDays(1), sortPredicate: "isArchived")));
         // paging counts recordings, not participant rows
         var page = await recordings.Lookup(after: _env.Day, before: _env.Day.AddDays(1), offset: 1, limit: 1);
         Assert.Equal([inbound], Ids(page));
