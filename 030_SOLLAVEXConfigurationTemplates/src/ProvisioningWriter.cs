@@ -912,7 +912,8 @@ namespace SOLLAVEX.Configuration.Templates
 		/// <summary>
 		/// Runs only when the template's codec set is available and the device has at least one
 		/// selection. The last selected codec serves as the fallback for priority slots with no
-		/// explicit selection, matched by display text. Templates with CodecIds additionally mark
+		/// explicit selection, matched by display text; a slot where that text matches no option
+		/// gets the "not present" value (its variable emptied). Templates with CodecIds additionally mark
 		/// each codec selected or not selected and blank the priority of codecs not placed in any
 		/// slot.
 		/// </summary>
@@ -930,7 +931,8 @@ namespace SOLLAVEX.Configuration.Templates
 						// search if there is something selected for a particular priority
 						CodecPriority selectedForThisPriority = selectedCodecs.FirstOrDefault(x => x.Priority == codec.Key) ??
 																// search for the same codec selected with selected priority
-																codec.Value.FirstOrDefault(x => x.DisplayText == selectedIdx.DisplayText);
+																codec.Value.FirstOrDefault(x => x.DisplayText == selectedIdx.DisplayText) ??
+																NotPresentCodec(codec);
 
 						// fill template variables with selected value (value=null means place there "not present" value)
 						contents = ReplaceCodec(contents, selectedForThisPriority);
@@ -944,13 +946,15 @@ namespace SOLLAVEX.Configuration.Templates
 						// search if there is something selected for a particular priority
 						var selectedForThisPriority = selectedCodecs.FirstOrDefault(x => x.Priority == codec.Key) ??
 														// search for the same codec selected with selected priority
-														codec.Value.FirstOrDefault(x => x.DisplayText == selectedIdx.DisplayText);
+														codec.Value.FirstOrDefault(x => x.DisplayText == selectedIdx.DisplayText) ??
+														NotPresentCodec(codec);
 						// An entry without Id is re-resolved by display text within this slot's
-						// own options, so the slot's Id-bearing variant is used.
+						// own options, so the slot's Id-bearing variant is used; with no such
+						// option the entry itself stays.
 						if (string.IsNullOrEmpty(selectedForThisPriority.Id))
 						{
 							// search for any value matched with selected codec, is it is change from old template
-							selectedForThisPriority = codec.Value.FirstOrDefault(x => x.DisplayText == selectedForThisPriority.DisplayText);
+							selectedForThisPriority = codec.Value.FirstOrDefault(x => x.DisplayText == selectedForThisPriority.DisplayText) ?? selectedForThisPriority;
 						}
 						if (!string.IsNullOrEmpty(selectedForThisPriority.Id))
 						{
@@ -972,6 +976,10 @@ namespace SOLLAVEX.Configuration.Templates
 			}
 			return contents;
 		}
+
+		/// <summary>The "not present" entry of a priority slot: its variable with a null value.</summary>
+		private static CodecPriority NotPresentCodec(KeyValuePair<string, List<CodecPriority>> slot) =>
+			new CodecPriority(null, null) { CodecVarName = slot.Value.FirstOrDefault()?.CodecVarName, Priority = slot.Key };
 
 		private static StringBuilder ParseCodecs(StringBuilder contents, PhoneTemplate t, LocalPhoneDevice phdev)
 		{

@@ -242,6 +242,36 @@ public sealed class PhoneProvisioningTests : TemplatesTestBase
         Assert.Equal(Enumerable.Range(1, 10).Select(i => "C" + i), pt.GetDefaultCodecSet());
     }
 
+    [Theory]
+    [InlineData("")]
+    [InlineData("id")]
+    public void Codec_slot_that_neither_the_device_nor_its_last_codec_fills_gets_the_not_present_value(string ids)
+    {
+        string Option(string value, string text) => $"""<option value="{value}"{(ids == "" ? "" : $" id=\"{text}\"")}>{text}</option>""";
+        var template = WriteTemplate("phones", $$"""
+            <template>
+              <header>
+                <name>{{Tag}} Phone</name>
+                <type>phone-template</type>
+                <models><model ua="{{Tag}}UA">{{Tag}} Model</model></models>
+                <timezoneParams param="tz"><option value="GMT0" id="36" zone="0:00">GMT</option></timezoneParams>
+                <Codecspriorities enabled="on" disabled="off">
+                  <Codecspriority variableName="codec1" priority="1">{{Option("c1", "C1")}}{{Option("c2", "C2")}}</Codecspriority>
+                  <Codecspriority variableName="codec2" priority="2">{{Option("c2", "C2")}}</Codecspriority>
+                  <Codecspriority variableName="codec3" priority="3">{{Option("c1", "C1")}}</Codecspriority>
+                </Codecspriorities>
+              </header>
+              <data><device><type>phone</type><deviceconfig filename="a.cfg">1=%%codec1%% 2=%%codec2%% 3=%%codec3%%</deviceconfig></device></data>
+            </template>
+            """);
+        var (ext, pd) = Phone(template, Tag + (ids == "" ? "14" : "15"), ProvType.LocalLan);
+        var settings = XDocument.Parse(pd.Settings);
+        settings.Root!.Element("CodecsPriority")!.Add(XElement.Parse("""<Codec Priority="1" PriorityVarName="codec1" DisplayText="C1">c1</Codec>"""));
+        pd.Settings = settings.ToString();
+
+        Assert.Equal(new[] { "1=c1 2= 3=c1" }, Render(Start(), ext, pd));
+    }
+
     [Fact]
     public void Provisioning_links_follow_the_device_kind_the_address_and_the_secure_settings()
     {
