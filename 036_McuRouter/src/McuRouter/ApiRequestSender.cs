@@ -2,9 +2,9 @@
  * Sends one ApiCommand over HTTP and turns the outcome into an ApiReply, with a 30-second limit
  * enforced both by HttpClient.Timeout and by a background timer task that cancels the request
  * token. Send is the entry point: it clears the stop flag, calls SendHttpContent and converts
- * every exception into ApiReply.HttpError. SendHttpContent replaces the static token sources
- * before each request, so the timer, the cancellation state and Stop always refer to the most
- * recently started request. Each request gets a short-lived client, but every client shares one
+ * every exception into ApiReply.HttpError. SendHttpContent gives each request its own token
+ * sources and timer, so requests sent at the same time never cancel each other, while Stop aborts
+ * every pending one. Each request gets a short-lived client, but every client shares one
  * pooled handler.
  */
 using System.Net;
@@ -26,12 +26,10 @@ public static class ApiRequestSender
     /// </summary>
     private static readonly int HttpTimeout = 30;
     /// <summary>
-    /// The timer task and both token sources are static and are replaced for each request by
-    /// ReinitializeRequest.
+    /// Cancelled by Stop; every request's token is linked to it, and Send replaces it once
+    /// cancelled.
     /// </summary>
-    private static Task? TimeoutTask;
-    private static CancellationTokenSource? TimeoutCts;
-    private static CancellationTokenSource? RequestCts;
+    private static CancellationTokenSource RequestCts = new();
     /// <summary>
     /// Set by Stop and cleared by Send; the timeout catch uses it to tell an abort from a timeout.
     /// </summary>
@@ -67,35 +65,32 @@ public static class ApiRequestSender
     {
         Stopped = true;
         
-        // Cancelling makes the pending SendAsync throw TaskCanceledException, which
-        // SendHttpContent reports as an abort because Stopped is already true.
-        if ((RequestCts != null) && (!RequestCts.IsCancellationRequested))
+        // Cancelling makes every pending SendAsync throw TaskCanceledException, which
+        // SendHttpContent reports as an abort because Stopped is already true; each request
+        // then stops its own timer.
+        if (!RequestCts.IsCancellationRequested)
             RequestCts.Cancel();
-
-        TimeoutTaskCleanup();
     }
 
-    private static void ReinitializeRequest()
+    private static (CancellationTokenSource RequestCts, CancellationTokenSource TimeoutCts) ReinitializeRequest()
     {
-        // Must run before the timer starts: it gives the request a fresh token, stops any earlier
-        // timer and only then creates the new timer's token.
-        RequestCts = new CancellationTokenSource();
-        TimeoutTaskCleanup();
-        TimeoutCts = new CancellationTokenSource();
+        // Must run before the timer starts: it gives the request a fresh token, linked to the one
+        // Stop cancels, and the timer's token.
+        return (CancellationTokenSource.CreateLinkedTokenSource(RequestCts.Token), new CancellationTokenSource());
     }
 
-    private static void TimeoutTaskCleanup()
+    private static void TimeoutTaskCleanup(Task? timeoutTask, CancellationTokenSource timeoutCts, CancellationTokenSource requestCts)
     {
-        if (TimeoutTask != null)
+        if (timeoutTask != null)
         {
-            if ((TimeoutCts != null) && (!TimeoutCts.IsCancellationRequested))
-                TimeoutCts.Cancel();
+            if (!timeoutCts.IsCancellationRequested)
+                timeoutCts.Cancel();
 
             try
             {
-                // Waiting matters because the timer lambda reads the static RequestCts when it
-                // fires, so a timer left running could cancel the next request's token.
-                TimeoutTask.Wait();
+                // Waiting matters because the timer cancels this request's token when it fires,
+                // which must not happen after the token is disposed below.
+                timeoutTask.Wait();
             }
             catch (TaskCanceledException)
             {
@@ -105,9 +100,10 @@ public static class ApiRequestSender
             {
                 MyLog.Debug("Timeout Aborted");
             }
-
-            TimeoutTask = null;
         }
+        // The linked token is unregistered from the one Stop cancels.
+        requestCts.Dispose();
+        timeoutCts.Dispose();
     }
 
 
@@ -139,25 +135,26 @@ public static class ApiRequestSender
             }
 
 
+            var (requestCts, timeoutCts) = ReinitializeRequest();
+            Task? timeoutTask = null;
             try
             {
-                ReinitializeRequest();
-                // After HttpTimeout seconds the timer cancels RequestCts, unless a response
-                // arrives first and cancels TimeoutCts; if the caller's token is already
+                // After HttpTimeout seconds the timer cancels requestCts, unless a response
+                // arrives first and cancels timeoutCts; if the caller's token is already
                 // cancelled, Task.Run never starts it.
-                TimeoutTask = Task.Run(async () =>
+                timeoutTask = Task.Run(async () =>
                 {
                     try
                     {
-                        await Task.Delay(HttpTimeout * 1000, TimeoutCts.Token);
-                        RequestCts.Cancel();
+                        await Task.Delay(HttpTimeout * 1000, timeoutCts.Token);
+                        requestCts.Cancel();
                     }
                     catch (TaskCanceledException) { /* do nothing*/ }
                 }, cts.Token);
                 using (var ht = GetClient(HttpTimeout))
-                using (var response = await ht.SendAsync(hreq, RequestCts.Token))
+                using (var response = await ht.SendAsync(hreq, requestCts.Token))
                 {
-                    TimeoutCts.Cancel();
+                    timeoutCts.Cancel();
 
                     return new ApiReply(apiReplyParser, req, response.StatusCode, response.ReasonPhrase, await response.Content.ReadAsStringAsync());
                 }
@@ -182,6 +179,10 @@ public static class ApiRequestSender
                     msg += " (" + e.InnerException.Message + ")";
                 throw new Exception(msg);
             }
+            finally
+            {
+                TimeoutTaskCleanup(timeoutTask, timeoutCts, requestCts);
+            }
         }
         finally
         {
@@ -192,9 +193,11 @@ public static class ApiRequestSender
     // Sends the request
     public static async Task<ApiReply> Send(ApiCommand req, ApiReplyParser apiReplyParser, CancellationTokenSource requestCts)
     {
-        // Reset first so a Stop left over from an earlier request does not turn this request's
-        // timeout into an abort.
+        // Reset first so a Stop left over from an earlier request neither turns this request's
+        // timeout into an abort nor cancels it at once.
         Stopped = false;
+        if (RequestCts.IsCancellationRequested)
+            RequestCts = new CancellationTokenSource();
         var reply = new ApiReply();
         try
         {

@@ -79,6 +79,22 @@ public class ApiRequestSenderTests
     }
 
     [Fact]
+    public async Task Send_TwoQueuesSendingAtOnce_StopAbortsBoth()
+    {
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/manager/meetingupdate";
+
+        var first = ApiRequestSender.Send(new TestCommand(url), new TestReplyParser(), new CancellationTokenSource());
+        var second = ApiRequestSender.Send(new TestCommand(url), new TestReplyParser(), new CancellationTokenSource());
+        await Task.Delay(500);
+        ApiRequestSender.Stop();
+
+        var replies = await Task.WhenAll(first, second).WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.All(replies, r => Assert.Equal("API Request Aborted", r.HttpError));
+    }
+
+    [Fact]
     public async Task Send_WithTheQueueTokenAlreadyCancelled_LeavesLaterRequestsWorking()
     {
         using var router = new RouterListener { Answer = _ => (200, "{\"result\":true}") };
