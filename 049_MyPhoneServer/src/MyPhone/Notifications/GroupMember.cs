@@ -55,6 +55,13 @@ namespace MyPhone.Notifications
         };
 
         /// <summary>
+        /// Compares two expirations part by part, as MonitoringOff (all parts 0) converts to no
+        /// System.DateTime.
+        /// </summary>
+        internal static bool SameMonitorExpiration(DateTime a, DateTime b) =>
+            (a.Year, a.Month, a.Day, a.Hour, a.Minute, a.Second) == (b.Year, b.Month, b.Day, b.Hour, b.Minute, b.Second);
+
+        /// <summary>
         /// Extension number kept only for log messages, including the source name handed to
         /// UpdateCalls.
         /// </summary>
@@ -435,7 +442,7 @@ namespace MyPhone.Notifications
             // Compared part by part, as MonitoringOff (all parts 0) converts to no System.DateTime.
             // Because the constructor stores either a date or MonitoringOff, switching monitoring
             // off shows up as a change to the sentinel.
-            if (val.MonitorExpiration != null && (fullUpdate.MonitorExpiration == null || (val.MonitorExpiration.Year, val.MonitorExpiration.Month, val.MonitorExpiration.Day, val.MonitorExpiration.Hour, val.MonitorExpiration.Minute, val.MonitorExpiration.Second) != (fullUpdate.MonitorExpiration.Year, fullUpdate.MonitorExpiration.Month, fullUpdate.MonitorExpiration.Day, fullUpdate.MonitorExpiration.Hour, fullUpdate.MonitorExpiration.Minute, fullUpdate.MonitorExpiration.Second)))
+            if (val.MonitorExpiration != null && (fullUpdate.MonitorExpiration == null || !SameMonitorExpiration(val.MonitorExpiration, fullUpdate.MonitorExpiration)))
                 fullUpdate.MonitorExpiration = ret.Value.MonitorExpiration = val.MonitorExpiration;
 
             return ret.IsValueCreated ? ret.Value : null;

@@ -454,7 +454,7 @@ public class MyExtensionInfo : BaseCallUpdater, IExtensibleExt, IExtensibleExtGe
 
         // Compared part by part, as the GroupMember.MonitoringOff sentinel (all parts 0) converts to
         // no System.DateTime; a different instance holding the same time is no change.
-        if (val.MonitorExpiration != null && (fullUpdate.MonitorExpiration == null || (val.MonitorExpiration.Year, val.MonitorExpiration.Month, val.MonitorExpiration.Day, val.MonitorExpiration.Hour, val.MonitorExpiration.Minute, val.MonitorExpiration.Second) != (fullUpdate.MonitorExpiration.Year, fullUpdate.MonitorExpiration.Month, fullUpdate.MonitorExpiration.Day, fullUpdate.MonitorExpiration.Hour, fullUpdate.MonitorExpiration.Minute, fullUpdate.MonitorExpiration.Second))) fullUpdate.MonitorExpiration = ext.Value.MonitorExpiration = val.MonitorExpiration;
+        if (val.MonitorExpiration != null && (fullUpdate.MonitorExpiration == null || !GroupMember.SameMonitorExpiration(val.MonitorExpiration, fullUpdate.MonitorExpiration))) fullUpdate.MonitorExpiration = ext.Value.MonitorExpiration = val.MonitorExpiration;
 
         // Returns null when no field differed, so the caller has nothing to send.
         return ext.IsValueCreated ? ext.Value : null;
