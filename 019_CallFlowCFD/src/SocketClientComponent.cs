@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace CallFlow.CFD
@@ -37,6 +38,8 @@ namespace CallFlow.CFD
 
         //PURPOSE               : THIS PROPERTY IDENTIFIES IF WE ARE GOING TO WAIT FOR A RESPONSE
         public bool WaitForResponse { set; get; }
+        //PURPOSE               : HOW LONG WE WAIT FOR THE RESPONSE IN MILLISECONDS, -1 WAITS WITHOUT LIMIT
+        public int Timeout { set; get; } = 30000;
         //PURPOSE               : THIS IS THE VALUE USED TO HOLD THE SERVERS HOSTNAME OR IP ADDRESS
         public StringExpressionHandler HostHandler { set { hostHandler = value; } }
         //PURPOSE               : THIS IS THE VALUE USED TO HOLD THE SERVERS PORT
@@ -88,11 +91,13 @@ namespace CallFlow.CFD
                 // Reading continues only while a read fills the whole buffer, and any shorter read
                 // ends the loop. With an 8192-byte receive buffer, reads returning 8192 and then
                 // 1808 bytes give a 10000-byte reply. A read of 0 bytes, as when the server closes
-                // the connection, also stops the loop at once.
+                // the connection, also stops the loop at once. A reply not read in full within
+                // Timeout cancels the read, and that exception ends the step.
+                using CancellationTokenSource timeout = new CancellationTokenSource(Timeout);
                 do
                 {
                     //-- READ AMOUNT OF DATA
-                    bytesRead = await stream.ReadAsync(dataByteArray);
+                    bytesRead = await stream.ReadAsync(dataByteArray, timeout.Token);
                     //-- APPEND IT TO THE RESULT VARIABLE
                     int charCount = decoder.GetChars(dataByteArray, 0, bytesRead, chars, 0, bytesRead != dataByteArray.Length);
                     result += new string(chars, 0, charCount);
@@ -119,8 +124,10 @@ namespace CallFlow.CFD
             if (WaitForResponse)
             {
                 // Waits for the next datagram that reaches this client's local port and takes its
-                // whole buffer as the reply; only one datagram is read.
-                UdpReceiveResult response = await client.ReceiveAsync();
+                // whole buffer as the reply; only one datagram is read. With none within Timeout,
+                // the receive is cancelled and that exception ends the step.
+                using CancellationTokenSource timeout = new CancellationTokenSource(Timeout);
+                UdpReceiveResult response = await client.ReceiveAsync(timeout.Token);
 
                 Response = Encoding.UTF8.GetString(response.Buffer);
             }
