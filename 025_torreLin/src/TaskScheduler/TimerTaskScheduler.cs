@@ -76,9 +76,8 @@ namespace _torreLin.TaskScheduler
                     if (ct.CheckAndUpdateTask(newTask))
                     {
                         // The held task must first leave the sorted list; if it has no pending run
-                        // there, such as a task with a null RunDate, nothing is requeued.
-                        if (!RemoveTask(ct))
-                            return false;
+                        // there, such as a task with a null RunDate, there is nothing to remove.
+                        RemoveTask(ct);
 
                         // The held instance is requeued, not the argument, so references already
                         // given out stay valid.
@@ -102,8 +101,7 @@ namespace _torreLin.TaskScheduler
                 Monitor.Pulse(stSync);
             }
 
-            // True only for a newly seen ID; false for updates, unchanged tasks and failed
-            // requeues.
+            // True only for a newly seen ID; false for updates and unchanged tasks.
             return newTaskAdded;
         }
 

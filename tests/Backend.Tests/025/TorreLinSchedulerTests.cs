@@ -265,4 +265,32 @@ public sealed partial class TorreLinTests
             Ps.GetByID<Queue>(queue.ID)?.Delete();
         }
     }
+
+    [Fact]
+    public async Task SollavexTasksController_TaskWithoutARunGivenOne_RunsIt()
+    {
+        await run.Until(() => LogSoFar().Contains("Starting ScheduledReportsService"));
+        var queue = Ps.GetTenant().CreateQueue("87" + Random.Shared.Next(10000, 99999));
+        queue.Name = "Tasks " + run.Tag;
+        var id = Guid.NewGuid();
+        // a weekly task on no day from Sunday (0) to Saturday (6): known, but with no run
+        queue.SetProperty("QUEUESCHEDULEDTASKSEN", "1");
+        queue.SetProperty("QUEUESCHEDULEDTASKS", $"<task><id>{id}</id><name>Week {run.Tag}</name><startAt>08:00:00</startAt><tasktype>2</tasktype><days><d>7</d></days></task>");
+        queue.Save();
+        try
+        {
+            await run.Until(() => LogSoFar().Contains("RUN TIME for Timer trigger: Timer Task: Name: Week " + run.Tag));
+            await Task.Delay(1000);
+            // the same task made a one-time one 15 seconds from now
+            var at = DateTime.Now.AddSeconds(15).ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+            queue = Ps.GetByID<Queue>(queue.ID);
+            queue.SetProperty("QUEUESCHEDULEDTASKS", $"<task><id>{id}</id><name>Once {run.Tag}</name><startAt>{at}</startAt><tasktype>0</tasktype></task>");
+            queue.Save();
+            await run.Until(() => Ps.GetByID<Queue>(queue.ID)?.GetPropertyValue("RESET_STATS") == "1", 60);
+        }
+        finally
+        {
+            Ps.GetByID<Queue>(queue.ID)?.Delete();
+        }
+    }
 }
