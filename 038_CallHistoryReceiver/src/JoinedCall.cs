@@ -4,7 +4,8 @@
  * makes missing legs with the factory, and two joined calls merge with JoinInto. Process drives
  * each unfinished leg, and if one fails it drops this call from the parser's set and clears it.
  * SaveToDB then collects all segments, numbers their groups and works out start, end, answered
- * state and duration totals. OnFillData copies such totals into the cl_calls record parameters.
+ * state and duration totals. OnFillData copies such totals into the cl_calls record parameters,
+ * and SaveToDB writes that record, then its parties, segments and the users' history rows.
  */
 using _BRIVOLIA.CallHistory;
 using _BRIVOLIA.Recordings;
@@ -114,7 +115,7 @@ namespace CallHistoryReceiver {
       _segm_list.Clear();
     }
 
-    internal Task SaveToDB(CallFlowParser parser, IRecordings recordings) {
+    internal async Task SaveToDB(CallFlowParser parser, IRecordings recordings) {
       LoggerNet.Log.Trace("Saving joined call:");
       // Needs at least one leg, because First() throws on an empty dictionary, and the first leg
       // seeds the earliest-start and latest-end search.
@@ -163,9 +164,14 @@ namespace CallHistoryReceiver {
       // Queue waiting is taken out of talk time, so 90 s talking with 30 s waiting leaves 60 s.
       if (pms._wait_dur != null)
         pms._talk_dur -= pms._wait_dur;
-      MyPhoneHistory.AnalyzeCall(this);
-
-      return Task.CompletedTask;
+      // The call row goes first, so that the parties, segments and history rows link to its id.
+      await ExecuteAsync(parser.DB, pms);
+      foreach (var rp in rps)
+        await rp.SaveToDB(parser.DB, this);
+      foreach (var pc in _joined_calls.Values)
+        await pc.SaveToDB(parser);
+      foreach (var mph in MyPhoneHistory.AnalyzeCall(this))
+        await mph.SaveToDB(parser.DB, this);
     }
 
     public override Task OnFillData(IDBAccess db, object o) {

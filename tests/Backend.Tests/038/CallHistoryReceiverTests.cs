@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Backend.Tests.Part058;
+using Microsoft.Extensions.DependencyInjection;
 using CallHistoryReceiver;
 using SOLLAVEX.Configuration;
 using Xunit;
@@ -18,7 +19,9 @@ public class CallHistoryReceiverTests
     private const ulong SegmentStart = 201;    // CHEventState.State.KeepAliveReq
     private const ulong SegmentUpdate = 202;   // CHEventState.State.KeepAliveRes
     private const ulong Disconnected = 6;      // CHEventState.State.Disconnected
+    private const ulong IncomingCall = 50;     // CHEventState.State.IncomingCall
     private const ulong TargetAdded = 51;      // CHEventState.State.TargetAdded
+    private const ulong TargetFailed = 53;     // CHEventState.State.TargetFailed
     private const ulong Recording = 59;        // CHEventState.State.Recording
     // EndpointType codes the core sends
     private const ulong Line = 1, User = 0;   // User: the extension's kind (038's Office too)
@@ -151,6 +154,43 @@ public class CallHistoryReceiverTests
         finally
         {
             await ReceiverHost.CleanUp(chid, extension, line);
+        }
+    }
+
+    [Fact]
+    public async Task CallFlowOfEventsIsSavedWithItsTimesAndRinging()
+    {
+        var extension = NewExtension();
+        var caller = NewCaller();
+        var chid = NewChid();
+        var start = DateTime.UtcNow.AddMinutes(-2);
+        var recordings = Ps.GetParameterValue("CALLRECORDSROOT");   // a pass makes its recordings store
+        try
+        {
+            using var host = new ReceiverHost(ps => ps.SetParameter("CALLRECORDSROOT", recordings ?? Path.GetTempPath()));
+            // the caller rings the extension for 21 s without an answer; the call ends a second later
+            var p = new Packet().Int("cs", IncomingCall).Time("ts", start).Text("chid", chid)
+                .Text("ep.party.id", chid + "-src").Text("ep.dn", caller).Int("ep.dn.type", Line);
+            p.Int("cs", TargetAdded).Time("ts", start.AddSeconds(1)).Text("chid", chid).Text("ep.party.id", chid + "-dst")
+                .Text("ep.dn", extension).Int("ep.dn.type", User).Text("orig.party.id", chid + "-src");
+            p.Int("cs", TargetFailed).Time("ts", start.AddSeconds(21)).Text("chid", chid).Text("ep.party.id", chid + "-dst")
+                .Int("ep.failed", (ulong)FailCode.NoAnswerTimeout);
+            End(p, chid, start.AddSeconds(22));
+            var parser = host.Services.GetRequiredService<ICallFlowParser>();
+            parser.AddEvents(host.Services.GetRequiredService<IPacketParser>().CreateFromPacket(p.ToBytes(), new(), new()).Events);
+            await parser.ProcessFlows(true);
+
+            var row = Assert.Single(await ReceiverHost.Rows(
+                "SELECT c.* FROM cl_calls c JOIN cl_participants p ON p.call_id = c.id JOIN cl_party_info i ON i.id = p.info_id WHERE i.dn = $1", extension));
+            Assert.Equal(TimeSpan.FromSeconds(22), (DateTime)row["end_time"] - (DateTime)row["start_time"]);
+            Assert.Equal(false, row["is_answered"]);
+            Assert.Equal(TimeSpan.FromSeconds(21), row["ringing_dur"]);
+            Assert.Null(row["talking_dur"]);
+        }
+        finally
+        {
+            Ps.SetParameter("CALLRECORDSROOT", recordings ?? "");
+            await ReceiverHost.CleanUp(chid, extension, caller);
         }
     }
 
