@@ -185,10 +185,9 @@ namespace MyPhoneServer.Common
 					var extension = dr.Get<string>("extension");
 					var name = dr.Get<string>("display_name");
 					if(extension != null && name == null) {
-						// Client lookup runs only while anoClients is still null; once set, the
-						// list is reused.
-						anoClients ??= await ClientManager.GetClientsAsync(extension ?? no.ToString()).ConfigureAwait(false);
-						name = anoClients.FirstOrDefault()?.DisplayName;
+						// Each such member is named from its own clients; anoClients stays for
+						// the caller's clients below.
+						name = (await ClientManager.GetClientsAsync(extension ?? no.ToString()).ConfigureAwait(false)).FirstOrDefault()?.DisplayName;
 					}
 					// Local members that have no resolvable name are left out of the map entirely.
 					if(name == null && recipientType == ChatRecipientType.CRT_Local) //unknown users should not be added 
