@@ -318,7 +318,7 @@ namespace MyPhoneServer.Common
 					}, new { a = requestMessages, b = 1, c = 4 }, token);
 
 					//retrieve temps which have been sent but whom the protocol forgot to say them about read private messages, these are delivered, but displayed as unread if we do not accumulate ours first and than compare with theirs 
-					await DBUtils.ExecuteReaderAsync(connDB, "select id_message,array_agg(participant_no) as par,type,max(a.ts) from chat_seen_private a left join chat_message b on id_message=a.fkid_chat_message WHERE fkid_chat_conversation = any ($1) and (type=$2 or (type=$3 and fkid_chat_message=any($4))) group by id_message, type order by type;", (dr, t) => {
+					await DBUtils.ExecuteReaderAsync(connDB, "select id_message,array_agg(participant_no) as par,type,max(a.ts) from chat_seen_private a left join chat_message b on id_message=a.fkid_chat_message WHERE fkid_chat_conversation = $1 and (type=$2 or (type=$3 and fkid_chat_message=any($4))) group by id_message, type order by type;", (dr, t) => {
 						int idMessage = dr.Get<int>("id_message");
 						var tp =  (ChatRecipientType)dr.Get<int>("type");
 						var par = dr.Get<List<string>>("par");
@@ -346,7 +346,7 @@ namespace MyPhoneServer.Common
 							m.Value.HasFetched = dr.Get<DateTime>("max");
 						}
 						return Task.CompletedTask;
-					}, new { id=idCnv, a = ChatRecipientType.CRT_Local, b = 3, m = requestMessages}, token);
+					}, new { id=idCnv, a = (int)ChatRecipientType.CRT_Local, b = 3, m = requestMessages}, token);
 				}
 
 				cnv.IsExternal = isExternal;
