@@ -512,11 +512,10 @@ namespace syleZa
 				else if (txt.StartsWith(FiasFields.FirstName, StringComparison.Ordinal)) lName = txt.Replace(FiasFields.FirstName, string.Empty);
 				else if (txt.StartsWith(FiasFields.GuestTitle, StringComparison.Ordinal)) title = txt.Replace(FiasFields.GuestTitle, string.Empty);
 			}
-			// With title T, first-name value F and guest-name value G the result is "T F G", and
-			// Trim drops the spaces left by missing parts. RoomCheckin later splits at the first
-			// space, so T becomes the first name and "F G" the last name; without a title, F and
-			// G.
-			fName = $"{title} {lName} {fName}".Trim();
+			// With first-name value F and guest-name (surname) value G the result is "F G", which
+			// RoomCheckin splits at the first space into first name F and last name G; without F
+			// the first name is empty. The title is not stored, as in a guest change.
+			fName = $"{lName} {fName}";
 
 			RoomCheckin(extNo, fName);
 			return;

@@ -1,9 +1,11 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using _BRIVOLIA.UserData;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
 using Npgsql;
 using SOLLAVEX.Configuration;
 using syleZa;
@@ -91,6 +93,45 @@ public sealed class HotelModuleTests
             foreach (var stat in ps.InitializeStatistics("S_WAKEUPCALLS").Where(s => s.Key == number))
                 stat.Delete();
             ps.GetDNByNumber(number)?.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task Check_in_record_stores_the_first_name_and_the_surname_and_no_title()
+    {
+        using var host = HotelModuleHost.Build();
+        var ps = host.Services.GetRequiredService<IPhoneSystem>();
+        var handler = host.Services.GetServices<IHostedService>().OfType<MessageHandler>().Single();
+        var number = "57" + Random.Shared.Next(10000000, 99999999);
+        var group = ps.GetTenant().CreateGroup("Rooms " + number, [new RoleDescription { Name = "users" }]);
+        group.Save();
+        var ext = ps.GetTenant().CreateExtension(number);
+        ext.Groups = [group];
+        ext.Save();
+        ps.SetParameter("HOTELGROUPS", group.Name);
+        var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+        typeof(MessageHandler).GetField("Link", flags).SetValue(handler, new TCPClientConn(NullLogger.Instance, new ManualResetEvent(false), "127.0.0.1", 1, new(), SuppProtocols.Fidelio));
+        var parse = typeof(MessageHandler).GetMethod("InterPretFidelioMess", flags);
+        try
+        {
+            parse.Invoke(handler, [$"GI|RN{number}|GNLee|GFAnn|GTMr|"]);
+            var guest = ps.GetDNByNumber(number) as Extension;
+            Assert.Equal(("Ann", "Lee"), (guest.FirstName, guest.LastName));
+
+            parse.Invoke(handler, [$"GI|RN{number}|GNLee|"]);
+            guest = ps.GetDNByNumber(number) as Extension;
+            Assert.Equal(("", "Lee"), (guest.FirstName, guest.LastName));
+        }
+        finally
+        {
+            await using (var audit = host.Services.GetRequiredService<NpgsqlDataSource>().CreateCommand("DELETE FROM audit_log WHERE object_name LIKE $1"))
+            {
+                audit.Parameters.AddWithValue("%" + number + "%");
+                await audit.ExecuteNonQueryAsync();
+            }
+            ps.DeleteParameter("HOTELGROUPS");
+            ps.GetDNByNumber(number)?.Delete();
+            group.Delete();
         }
     }
 }
