@@ -606,9 +606,13 @@ namespace XAPI.Services.ImportExport
                     }
                 }
 
-                // Any commit exception is caught below. Unlike the caller-ID import, a returned
-                // explanation is not read.
+                // Any commit exception is caught below. As in the caller-ID import, a returned
+                // explanation is reported as the import exception.
                 using var batchResult = batch.Commit();
+                if (batchResult != null && !string.IsNullOrEmpty(batchResult.Explanation))
+                {
+                    res.Exception = batchResult.Explanation;
+                }
             }
             catch (Exception ex)
             {
