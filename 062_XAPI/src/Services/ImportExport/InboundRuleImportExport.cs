@@ -62,7 +62,14 @@ namespace XAPI.Services.ImportExport
             SOLLAVEX.Configuration.DestinationType.DestWakeUp, SOLLAVEX.Configuration.DestinationType.DestAnswering, SOLLAVEX.Configuration.DestinationType.DestRingGroup
         ];
 
-        private static readonly string[] importColumns;
+        /// <summary>
+        /// The header that Export writes and ImportAsync validates against, one name for each cell
+        /// of an exported row, in its order.
+        /// </summary>
+        private static readonly string[] importColumns = [
+            "PRIORITY", "NAME", "TYPE", "MASK", "PORTS", "INOFFICE_DEST_TYPE", "INOFFICE_DEST_NUMBER", "SAME_DEST_AS_INOFFICE",
+            "SPECIFIC_HOURS", "SPECIFIC_HOURS_TIME", "INCLUDE_HOLIDAYS", "OUTOFOFFICE_DEST_TYPE", "OUTOFOFFICE_DEST_NUMBER", "PLAY_HOLIDAY_PROMPT"
+        ];
 
         /// <summary>
         /// Writes only the rules where IsCallerIdRule() holds. Each row carries the office-hours
@@ -79,11 +86,12 @@ namespace XAPI.Services.ImportExport
                 // First destination is office hours destination (always used)
                 var officeHoursDest = rule.ForwardDestinations.OfficeHoursDestination;
                 // The type is written as its integer, so import can read it back through
-                // Enum.TryParse. A voicemail destination exports its External text, an internal
-                // destination exports its DN number, and anything else exports an empty cell.
+                // Enum.TryParse. A voicemail, external or transfer destination exports its External
+                // text, an internal destination exports its DN number, and anything else exports an
+                // empty cell.
                 var lineToExport = new string[] { 
                     rule.Line.Number, rule.RuleName, rule.Data, ((int)officeHoursDest.To).ToString("d"),
-                    officeHoursDest.To == SOLLAVEX.Configuration.DestinationType.DestVoicemail ? officeHoursDest.External : officeHoursDest.Internal != null ? officeHoursDest.Internal.Number : ""
+                    officeHoursDest.To is SOLLAVEX.Configuration.DestinationType.DestVoicemail or SOLLAVEX.Configuration.DestinationType.DestExternal or SOLLAVEX.Configuration.DestinationType.DestTransfer ? officeHoursDest.External : officeHoursDest.Internal != null ? officeHoursDest.Internal.Number : ""
                 }.Select(item => item.EscapeForCSV());
                 string lineString = string.Join(",", lineToExport);
                 await writer.WriteLineAsync(lineString.AsMemory(), cancellationToken);
@@ -326,8 +334,8 @@ namespace XAPI.Services.ImportExport
         /// </summary>
         private static void ExportForwardInfo(System.Text.StringBuilder sb, SOLLAVEX.Configuration.DestinationStruct dest)
         {
-            // Special case when exporting to voicemail, forward info is stored as To == DestVoicemail, External == voicemail number
-            if (dest.To == SOLLAVEX.Configuration.DestinationType.DestVoicemail)
+            // Voicemail, external and transfer destinations keep their typed number in External
+            if (dest.To is SOLLAVEX.Configuration.DestinationType.DestVoicemail or SOLLAVEX.Configuration.DestinationType.DestExternal or SOLLAVEX.Configuration.DestinationType.DestTransfer)
                 sb.Append((int)dest.To).Append(',').Append(dest.External).Append(',');
             else if (dest.Internal != null)
                 sb.Append((int)dest.To).Append(',').Append(dest.Internal.Number).Append(',');
@@ -372,7 +380,7 @@ namespace XAPI.Services.ImportExport
                     var type = rule.HoursType();
                     var hasIndHours = type == RuleHoursType.HoursTypeIndividualHours || type == RuleHoursType.HoursTypeIndividualHoursWithHoliday;
                     var includeHolidays = rule.HoursType() == RuleHoursType.HoursTypeIndividualHoursWithHoliday;
-                    // Type of schedule
+                    // Written as SAME_DEST_AS_INOFFICE: 0, so import reads the out-of-office cells.
                     sb.Append(0).Append(',');
                     // Written as SPECIFIC_HOURS, which ImportAsync compares with "1".
                     sb.Append(hasIndHours ? 1 : 0).Append(',');
@@ -427,8 +435,8 @@ namespace XAPI.Services.ImportExport
 
         /// <summary>
         /// The type text must be an integer DestinationType value, or int.Parse throws. Null type
-        /// or number throws as well, and the caller's per-row handler turns either into a row
-        /// error.
+        /// or number throws as well, as does a number that matches no DN, and the caller's
+        /// per-row handler turns each into a row error.
         /// </summary>
         private static DestinationStruct DestinationStructFromData(IPhoneSystem ps, string type, string num)
         {
@@ -440,12 +448,13 @@ namespace XAPI.Services.ImportExport
                 case DestinationType.DestNone:
                     return new DestinationStruct(destType, null, "");
                 case DestinationType.DestVoicemail:
+                case DestinationType.DestExternal:
                 case DestinationType.DestTransfer:
                     return new DestinationStruct(destType, null, num);
                 default:
-                    // Any other type is resolved through GetDNByNumber, and the lookup result is
-                    // passed on unchecked.
-                    return new DestinationStruct(destType, ps.GetDNByNumber(num), "");
+                    // Any other type is resolved through GetDNByNumber. An empty number gives no
+                    // DN, and a number that matches no DN fails the row.
+                    return new DestinationStruct(destType, num == "" ? null : ps.GetDNByNumber(num) ?? throw new InvalidOperationException("WARNINGS.XAPI.NOT_FOUND"), "");
             }
         }
 
