@@ -1,4 +1,6 @@
+using System.Reflection;
 using MyPhone.Notifications;
+using MyPhoneServer.Common;
 using MyPhoneServer.Http;
 using SOLLAVEX.Configuration;
 using Xunit;
@@ -90,5 +92,61 @@ public class StreamTests
         Assert.False(a.Disconnected.Task.IsCompleted);
         Assert.True(a.Channel.IsAuthenticated);
         Assert.True(a.Channel.NotificationBytesReceived > before);
+    }
+
+    [Fact]
+    public async Task EachGroupOfAFullStateGoesWithTheBytesOfItsOwnMessage()
+    {
+        await using var a = await Client.LogIn();
+        await a.Connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var groups = Enumerable.Range(0, 2).Select(_ =>
+        {
+            var g = PhoneSystem.Root.GetTenant().CreateGroup("F49-" + Guid.NewGuid().ToString("N")[..8], []);
+            g.SetProperty("GLOBALLY_VISIBLE", "1");
+            g.Save();
+            return g;
+        }).ToArray();
+        try
+        {
+            await Task.Delay(1000);
+            // a session of the same extension that records what the full-state sender hands it
+            var sent = new Recorder(HttpClientFactory.GetClient(a.Channel.SessionId));
+            var updater = typeof(IClient).Assembly.GetType("MyPhoneServer.Common.ClientManager")!.GetField("groupsUpdater", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!;
+            updater.GetType().GetMethod("QueueFullState", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(updater, [sent]);
+            (Groups Message, byte[] Bytes)[] full = [];
+            for (var i = 0; i < 100 && full.Count(x => x.Message.Items.Any(g => g.Name?.StartsWith("F49-") == true)) < 2; i++)
+            {
+                await Task.Delay(50);
+                lock (sent.Received) full = sent.Received.Where(x => x.Message.Items.Count > 0).ToArray();
+            }
+            Assert.True(full.Length >= 2);
+            Assert.Equal(ActionType.FullUpdate, full[0].Message.Action);
+            Assert.All(full.Skip(1), x => Assert.Equal(ActionType.Updated, x.Message.Action));
+            Assert.All(full, x => Assert.Equal(sent.Serializer.Serialize(x.Message), x.Bytes));
+        }
+        finally
+        {
+            foreach (var g in groups) PhoneSystem.Root.GetGroupByName(g.Name)?.Delete();
+        }
+    }
+
+    sealed class Recorder(IClient inner) : IClient
+    {
+        public readonly List<(Groups Message, byte[] Bytes)> Received = new();
+        public int AddpTimeout => inner.AddpTimeout;
+        public string UserID => inner.UserID;
+        public IMyPhoneSession Session => inner.Session;
+        public IMessageSerializer Serializer => inner.Serializer;
+        public int DNHash => inner.DNHash;
+        public string ChatId => inner.ChatId;
+        public Task<bool> HandleRequest(IServiceProvider serviceProvider, GenericMessage request, RequestContext transport,
+            System.DateTime dtUtcArrived, Stream response, string traceId, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public bool SendNotification(ProtoBuf.IExtensible eMessage, byte[] bytes)
+        {
+            if (eMessage is Groups g) lock (Received) Received.Add((g, bytes));
+            return true;
+        }
+        public Task SyncAnonymousSessionData(bool sendMessageOnCall = true) => Task.CompletedTask;
+        public void Disconnect() { }
     }
 }

@@ -1025,8 +1025,8 @@ namespace MyPhone.Notifications
                                     Action = ActionType.Updated
                                 }
                             }, GetCallsFullState(x.Value.CallsShown.ToArray()))),
-                            bytesupdate: ClientManager.serializer.Serialize(MakeUpdate(ActionType.FullUpdate, x.Value)),
-                            bytesfull: ClientManager.serializer.Serialize(MakeUpdate(ActionType.Updated, x.Value)),
+                            bytesupdate: ClientManager.serializer.Serialize(MakeUpdate(ActionType.Updated, x.Value)),
+                            bytesfull: ClientManager.serializer.Serialize(MakeUpdate(ActionType.FullUpdate, x.Value)),
                             bytescalls: ClientManager.serializer.Serialize(MakeUpdate(ActionType.Updated, Group.MakeUpdate(new Group
                             {
                                 Action = ActionType.Updated,
@@ -1048,8 +1048,8 @@ namespace MyPhone.Notifications
                             foreach (var client in targets.Where(x => groups[group.Key].Receivers.Contains(x.Key)))
                             {
                                 // Remove is true the first time a DN hash is met. The first group
-                                // sent to it takes the protoupdate and bytesupdate pair, and every
-                                // later group takes the protofull and bytesfull pair.
+                                // sent to it takes the protofull and bytesfull pair, and every
+                                // later group takes the protoupdate and bytesupdate pair.
                                 var isupdate = needfullupdate.Remove(client.Key);
 
                                 foreach (var cdata in client.Value)
@@ -1063,7 +1063,7 @@ namespace MyPhone.Notifications
                                             Log.LogTrace("Send full state of the group '{Name}' to {SessionId} as Groups.Updated ({Count} bytes)", group.Value.protoupdate.Items.First().Name, session, group.Value.bytesupdate.Length);
                                     }
 
-                                    ClientManager.NotifyClient(cdata.Client, isupdate?group.Value.protoupdate:group.Value.protofull, isupdate?group.Value.bytesupdate:group.Value.bytesfull);
+                                    ClientManager.NotifyClient(cdata.Client, isupdate?group.Value.protofull:group.Value.protoupdate, isupdate?group.Value.bytesfull:group.Value.bytesupdate);
 
                                     // Call details follow only for sessions whose DN hash is in
                                     // the group's CallsReceivers.
